@@ -1,0 +1,115 @@
+using Torlavex.Art;
+using Torlavex.Beings;
+using Torlavex.World;
+using Torlavex.World.SiteData;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Torlavex.Actions;
+using Torlavex.Beings;
+using Torlavex.Core;
+using Torlavex.Gameplay;
+using Torlavex.World;
+using Torlavex.World.UI;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UIElements;
+
+#if UNITY_EDITOR
+using Torlavex.Generation.SiteAreas;
+using UnityEngine.Rendering;
+#endif
+
+namespace Torlavex.Play
+{
+    public sealed partial class PlayerSelfTest : MonoBehaviour
+    {
+        IEnumerator BrushFenceTest()
+        {
+            var controller = bootstrap.Controller;
+            var hud = bootstrap.Interface;
+            var windowed = !Application.isBatchMode;
+
+            yield return Frames(5);
+            var start = OpenArea();
+            Check(start != null, "found an open area");
+            if (start == null) yield break;
+            var origins = new List<Cell> { start };
+            var pool = HexSelection.Brush(start, 40, bootstrap.Site);
+            foreach (var candidate in pool)
+            {
+                if (origins.Count >= 6 || !Allows(candidate)) continue;
+                if (HexSelection.Brush(candidate, 3, bootstrap.Site).Count(Allows) >= 37 &&
+                    origins.All(other => bootstrap.Site.Distance(candidate, other) >= 7))
+                    origins.Add(candidate);
+            }
+            Check(origins.Count >= 6, "found six open places for the cases (" + origins.Count + ")");
+            if (origins.Count < 6) yield break;
+
+            yield return OpenHere(origins[0]);
+            yield return OpenBrush(1);
+            yield return DragTo(origins[0], Vector2.zero);
+            yield return StagedLine("the 7-hex brush, then F with the brush still on", Press(Key.F), 7);
+
+            // Esc ends brush mode; the painted hexes stay what F acts on.
+            yield return OpenHere(origins[1]);
+            yield return OpenBrush(1);
+            yield return DragTo(origins[1], Vector2.zero);
+            yield return Press(Key.Escape);
+            Check(!controller.BrushSelect && controller.Selection.Count >= 7, "Esc ends the brush and keeps the painted hexes");
+            yield return StagedLine("the 7-hex brush, Esc, then F", Press(Key.F), 7);
+
+            yield return OpenHere(origins[2]);
+            yield return OpenBrush(1);
+            yield return DragTo(origins[2], Vector2.zero);
+            yield return StagedLine("the 7-hex brush, then a click on Fence with the brush on", Fence(), 7);
+            yield return OpenHere(origins[3]);
+            yield return OpenBrush(2);
+            yield return DragTo(origins[3], Vector2.zero);
+            yield return StagedLine("the 19-hex brush, then F", Press(Key.F), 19);
+
+            yield return OpenHere(origins[4]);
+            yield return OpenBrush(1);
+            yield return DragTo(origins[4], new Vector2(0f, 30f));
+            yield return DragTo(origins[4], new Vector2(0f, -30f));
+            yield return StagedLine("two strokes, then a click on Fence", Fence(), 7);
+
+            yield return OpenHere(origins[5]);
+            yield return new WaitForSecondsRealtime(0.45f);
+            yield return Click(ScreenOf(origins[5]));
+            Check(controller.Selection.Count == 1, "a click selects one hex first");
+            yield return OpenBrush(1);
+            var beside = origins[5].neighbors.Select(bootstrap.Site.CellFor)
+                .OrderByDescending(cell =>
+                    Vector2.SignedAngle(controller.Right, (Vector2)(cell.va - origins[5].va)))
+                .First();
+            yield return DragTo(beside, new Vector2(20f, 0f));
+            // A stroke that starts on a selected hex adds to the whole
+            // selection rather than replacing it.
+            yield return StagedLine("a stroke that adds to a clicked hex, then F", Press(Key.F), 7);
+
+            Cell building = bootstrap.Site.cells.FirstOrDefault(c => c.infrastructure != null && c.infrastructure.Count > 0);
+            Check(building != null, "the site has a building");
+            if (building != null)
+            {
+                yield return OpenHere(building);
+                yield return new WaitForSecondsRealtime(0.45f);
+                yield return Click(ScreenOf(building));
+                hud.ForceRefresh();
+                yield return Frames(3);
+                yield return Snapshot("building-clicked");
+
+                var buttons = hud.InterfaceRoot.Query<TextElement>().ToList().Select(t => t.text ?? "").ToList();
+                Check(controller.Focus?.Kind == "building" &&
+                      controller.FocusVerbs().Count == 0 &&
+                      hud.FocusButtons.Count == 0 &&
+                      !buttons.Any(t => t.Contains("Open seed bank")),
+                    "a click on a building (" + controller.Focus?.Kind + ") shows no action in the action box (" +
+                    controller.FocusVerbs().Count + " actions, " + hud.FocusButtons.Count + " buttons)");
+
+                controller.ClearSelection();
+            }
+        }
+    }
+}

@@ -1,0 +1,1359 @@
+/*
+ * Holds one-expression helpers that the self-test passes around as predicates, selectors and
+ * formatters. They cover cells, trees, structures, jobs, footsteps, graphics options, progression
+ * state and UI Toolkit elements, and two of them are callbacks that log refused intents and
+ * skipped walk beats. The helpers keep no fields of their own; the only shared state they read is
+ * static: ProgressionState.Current, LoadingStatus.Step and Application.isFocused. Entities arrive
+ * as (kind, JObject) tuples, are filtered by kind and are then projected to their JObject. rgi,
+ * rkm, rkv and rkw read ProgressionState.Current without a null check, so rfj or rkk must return
+ * true first or those calls throw a NullReferenceException.
+ */
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using Newtonsoft.Json.Linq;
+using Torlavex.Live;
+using Torlavex.Net;
+using Torlavex.Presentation;
+using Torlavex.World;
+using Torlavex.World.SiteData;
+using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.SceneManagement;
+using UnityEngine.UIElements;
+using Object = UnityEngine.Object;
+
+namespace Torlavex.Play
+{
+    public sealed partial class PlayerSelfTest : MonoBehaviour
+    {
+        private sealed partial class afk
+        {
+            internal string rbz(Slider s)
+            {
+                // Formats the slider value with two decimals in the current culture, so 0.5
+                // becomes "0.50". rpi, by contrast, parses with the invariant culture.
+                return s.value.ToString("0.00");
+            }
+
+            /// <summary>
+            /// Projects a cell to its x coordinate as a sort key along x. rcc, rha, rmi and rpg
+            /// compute the same value.
+            /// </summary>
+            internal float rcb(Cell c)
+            {
+                return c.x;
+            }
+
+            internal float rcc(Cell c)
+            {
+                return c.x;
+            }
+
+            internal string rcd((Cell, string) p)
+            {
+                // Keys a (cell, string) pair by the cell's index and ignores the string.
+                return p.Item1.index;
+            }
+
+            internal bool rce((Cell, string, string) t)
+            {
+                // Selects triples whose third element is null.
+                return t.Item3 == null;
+            }
+
+            internal bool rcg(JObject r)
+            {
+                return r != null;
+            }
+
+            internal bool rch(JObject r)
+            {
+                // Passes only when FallenTrees.DecayRateOf reports exactly 10 as a long. Any other
+                // rate fails, whether smaller or larger.
+                return FallenTrees.DecayRateOf(r) == 10L;
+            }
+
+            internal bool rcl(JObject d)
+            {
+                // Matches a record whose "name" field is exactly "Lani". A missing field casts to
+                // null and does not match.
+                return (string)d["name"] == "Lani";
+            }
+
+            internal bool rcm(JObject d)
+            {
+                return (string)d["name"] == "Koa";
+            }
+
+            internal bool rcn(Label label)
+            {
+                return label.text == "Bridge";
+            }
+
+            internal string rco(JObject d)
+            {
+                // Reads "sex" as a string, giving null when the field is missing.
+                return (string)d["sex"];
+            }
+
+            internal bool rcp(string sex)
+            {
+                // Only the exact lowercase words "male" and "female" pass, so null, empty text or
+                // other casing fail.
+                return sex == "male" || sex == "female";
+            }
+
+            internal string rcq(string s)
+            {
+                // Replaces null with the word "none" so a missing value can still be printed. rfr
+                // treats that same word as absent.
+                return s ?? "none";
+            }
+
+            internal bool rcr(JObject d)
+            {
+                return (string)d["name"] == "Bridge";
+            }
+
+            /// <summary>
+            /// Wraps the five-part tuple as a nullable value so it can stand beside null as a
+            /// result.
+            /// </summary>
+            internal (string, GameObject, float, float, int)? rcs((string, GameObject, float, float, int) d)
+            {
+                return d;
+            }
+
+            internal float rcw(Structure s)
+            {
+                return s.heightMeters;
+            }
+
+            /// <summary>
+            /// A null footprint lifts the comparison to null &gt;= 3, which is false. Only
+            /// structures with at least three footprint entries pass.
+            /// </summary>
+            internal bool rcx(Structure s)
+            {
+                return s.footprint?.Count >= 3;
+            }
+
+            internal Vector2 rcy(Point p)
+            {
+                // Drops the vertical axis: the point's x and z become the vector's x and y, so a
+                // point with x 2 and z 7 gives (2, 7).
+                return new Vector2(p.x, p.z);
+            }
+
+            internal bool rcz()
+            {
+                // True while LoadingStatus.Step holds a value.
+                return LoadingStatus.Step != null;
+            }
+
+            internal string rda(Button b)
+            {
+                return b.text;
+            }
+
+            internal string rdb(Button b)
+            {
+                // Describes a button by its text followed by its world-space bounding rectangle in
+                // Rect's own string form.
+                return string.Format("{0} {1}", b.text, b.worldBound);
+            }
+
+            internal bool rdc(Button b)
+            {
+                // Exact text match, so a label with extra spaces or different casing is not found.
+                return b.text == "Back to globe";
+            }
+
+            /// <summary>
+            /// True for cells with at least one canopy, and a null list counts as none. rdz asks
+            /// for two or more.
+            /// </summary>
+            internal bool rdd(Cell c)
+            {
+                var List = c.canopies;
+                return List != null && List.Count > 0;
+            }
+
+            internal bool rde((string kind, JObject entity) e)
+            {
+                // Keeps entities of kind "tree". rdf then keeps only their JSON.
+                return e.kind == "tree";
+            }
+
+            internal JObject rdf((string kind, JObject entity) e)
+            {
+                return e.entity;
+            }
+
+            internal bool rdg(JObject p)
+            {
+                // A tree qualifies only when "preExisting" is literally true (a missing or null
+                // field casts to null and fails) and "canopyIds" is a JSON array.
+                // DeadTreeView.Fells must also accept its species at its growth, which defaults to
+                // 1 when absent. reb and rec split this same test into two steps.
+                return (bool?)p["preExisting"] == true && p["canopyIds"] is JArray
+                       && DeadTreeView.Fells((string)p["species"], (int?)p["growth"] ?? 1);
+            }
+
+            internal string rdh(JToken c)
+            {
+                // Casts a JSON token to a string; a JSON null gives null.
+                return (string)c;
+            }
+
+            internal string rdi(string s)
+            {
+                // Trims surrounding whitespace. Combined with rdj, blank or whitespace-only
+                // strings drop out because their trimmed length is 0.
+                return s.Trim();
+            }
+
+            internal bool rdj(string s)
+            {
+                return s.Length > 0;
+            }
+
+            internal string rdk(SpeciesCatalog.Entry e)
+            {
+                return e.id;
+            }
+
+            internal string[] rdl(string p)
+            {
+                // Splits an id on ':'. rdm keeps only ids with exactly one colon, so "a:b" passes
+                // and "a:b:c", which gives three parts, is rejected.
+                return p.Split(':');
+            }
+
+            internal bool rdm(string[] p)
+            {
+                return p.Length == 2;
+            }
+
+            internal (string, string) rdn(string id)
+            {
+                // Pairs an id that has no colon with null, giving the same two-string shape that
+                // rdo produces, with null in the slot where rdo puts the first part.
+                return (id, null);
+            }
+            internal (string, string) rdo(string[] p)
+            {
+                // Returns the second part first, so ["x", "y"] gives ("y", "x"). The array must
+                // have exactly two parts, as rdm checks, because p[1] is out of range for a
+                // one-part array.
+                return (p[1], p[0]);
+            }
+
+            internal string rdp(ShiftCase c)
+            {
+                return c.name;
+            }
+
+            /// <summary>
+            /// Projects a (key, cell) pair to its key; rdr projects the same pair to the cell's
+            /// index.
+            /// </summary>
+            internal string rdq((string k, Cell c) p)
+            {
+                return p.k;
+            }
+
+            internal string rdr((string k, Cell c) p)
+            {
+                return p.c.index;
+            }
+
+            /// <summary>
+            /// True for cells holding two or more canopies; a null list counts as none.
+            /// </summary>
+            internal bool rdz(Cell c)
+            {
+                var List = c.canopies;
+                return List != null && List.Count > 1;
+            }
+
+            internal JObject rea((string kind, JObject entity) e)
+            {
+                return e.entity;
+            }
+
+            internal bool reb(JObject p)
+            {
+                // First half of rdg's test: "preExisting" is literally true and "canopyIds" is a
+                // JSON array.
+                return (bool?)p["preExisting"] == true && p["canopyIds"] is JArray;
+            }
+
+            internal bool rec(JObject p)
+            {
+                // Second half of rdg's test: DeadTreeView.Fells on the species and growth, with
+                // growth taken as 1 when the field is missing or null.
+                return DeadTreeView.Fells((string)p["species"], (int?)p["growth"] ?? 1);
+            }
+
+            internal string red(JToken c)
+            {
+                return (string)c;
+            }
+
+            internal string ree(string c)
+            {
+                return c;
+            }
+
+            internal string reg(JToken c)
+            {
+                return (string)c;
+            }
+
+            internal bool reh(Torlavex.World.MappedCanopies.Footprint? f)
+            {
+                // True when the nullable footprint holds a value.
+                return f != null;
+            }
+
+            internal string rei(JToken c)
+            {
+                return (string)c;
+            }
+
+            internal string rej(string c)
+            {
+                return c;
+            }
+
+            internal string rek(string c)
+            {
+                return c;
+            }
+
+            internal bool reu(VisualElement e)
+            {
+                // Finds the button whose text is exactly "Give Feedback / Report Bugs". The
+                // pattern match rejects other element types before any text is read, and rfa tests
+                // the same thing.
+                return e is Button b && b.text == "Give Feedback / Report Bugs";
+            }
+
+            internal bool rev(VisualElement e)
+            {
+                // Finds a button carrying the "feedback-submit" class, whatever its text. rfh
+                // tests the same thing.
+                return e is Button && e.ClassListContains("feedback-submit");
+            }
+
+            internal bool rew(VisualElement e)
+            {
+                // The text ends in the single ellipsis character, so a label written with three
+                // dots does not match.
+                return e is Button b && b.text == "Include images…";
+            }
+
+            internal bool rex(VisualElement e)
+            {
+                return e.name == "feedback-tile";
+            }
+
+            internal bool rey(VisualElement e)
+            {
+                // Finds a button carrying the "dialog-x" class. rez tests the same thing.
+                return e is Button b && b.ClassListContains("dialog-x");
+            }
+
+            internal bool rez(VisualElement e)
+            {
+                return e is Button b && b.ClassListContains("dialog-x");
+            }
+
+            internal bool rfa(VisualElement e)
+            {
+                return e is Button b && b.text == "Give Feedback / Report Bugs";
+            }
+
+            internal bool rfb(VisualElement e)
+            {
+                // rfb, rfc and rfe look for the "Show what is sent" text and rfd looks for "Hide
+                // what is sent", so a test can find the button under either label.
+                return e is Button b && b.text == "Show what is sent";
+            }
+
+            internal bool rfc(VisualElement e)
+            {
+                return e is Button b && b.text == "Show what is sent";
+            }
+
+            internal bool rfd(VisualElement e)
+            {
+                return e is Button b && b.text == "Hide what is sent";
+            }
+
+            internal bool rfe(VisualElement e)
+            {
+                return e is Button b && b.text == "Show what is sent";
+            }
+
+            internal string rff(Label l)
+            {
+                return l.text;
+            }
+
+            internal bool rfg(VisualElement e)
+            {
+                // Matches any element carrying the "feedback-server-folder" class, whatever its
+                // type.
+                return e.ClassListContains("feedback-server-folder");
+            }
+
+            internal bool rfh(VisualElement e)
+            {
+                return e is Button && e.ClassListContains("feedback-submit");
+            }
+
+            internal string rfi(JProperty p)
+            {
+                return p.Name;
+            }
+
+            internal bool rfj()
+            {
+                // Guards the progression state. rgi, rkm, rkv and rkw dereference
+                // ProgressionState.Current and rely on this having returned true.
+                return ProgressionState.Current != null;
+            }
+
+            internal bool rfk((string kind, JObject entity) e)
+            {
+                // Keeps tree entities unless "wild" is literally true. A missing "wild" field
+                // casts to null, so those trees are kept.
+                return e.kind == "tree" && (bool?)e.entity["wild"] != true;
+            }
+
+            internal bool rfl((Cell c, long seq) t)
+            {
+                // Keeps entries with a positive sequence number; zero and negative ones are
+                // dropped.
+                return t.seq > 0;
+            }
+
+            internal string rfm(JToken s)
+            {
+                return (string)s;
+            }
+
+            internal bool rfn(VisualElement e)
+            {
+                // Matches leaf elements that are actually laid out: no children, a resolved
+                // display other than None, and a world bound wider than zero. Collapsed or hidden
+                // leaves are therefore skipped.
+                return e.childCount == 0 && e.resolvedStyle.display != DisplayStyle.None && e.worldBound.width > 0;
+            }
+
+            internal string rfo(JToken id)
+            {
+                return (string)id;
+            }
+
+            internal bool rfr((Verb verb, string loc) p)
+            {
+                // Drops pairs whose location is the text "none". A null location still passes and
+                // is printed as "inside" by rfs.
+                return p.loc != "none";
+            }
+
+            internal string rfs((Verb verb, string loc) p)
+            {
+                return string.Format("{0}: {1}", p.verb, p.loc ?? "inside");
+            }
+
+            internal bool rft((Verb verb, string loc) p)
+            {
+                // Selects pairs with a null location, which rfu prints as the verb followed by ":
+                // inside".
+                return p.loc == null;
+            }
+
+            internal string rfu((Verb verb, string loc) p)
+            {
+                return string.Format("{0}: {1}", p.verb, p.loc ?? "inside");
+            }
+
+            internal long rfv((Cell c, long seq) t)
+            {
+                return t.seq;
+            }
+
+            internal string rfw((VisualElement land, Label count) pair)
+            {
+                // Reads the count label's text from a (land, count) pair and ignores the land
+                // element.
+                return pair.count.text;
+            }
+
+            internal bool rfx(JObject e)
+            {
+                // Matches refusals whose "reason" is exactly "not-enough-fertilizer"; rgd does the
+                // same for "not-enough-wood".
+                return (string)e["reason"] == "not-enough-fertilizer";
+            }
+
+            internal Cell rfy((Cell c, long seq) t)
+            {
+                return t.c;
+            }
+
+            internal long rfz((Cell c, long seq) t)
+            {
+                return t.seq;
+            }
+
+            internal bool rga(JobHandle j)
+            {
+                // Keeps only jobs whose verb is Fertilize.
+                return j.Verb == JobVerb.Fertilize;
+            }
+
+            internal string rgc((string, string) l)
+            {
+                // Turns a pair of ids into the key SiteRules.SegmentKey builds from them, passing
+                // them in the order given. rge does the same.
+                return SiteRules.SegmentKey(l.Item1, l.Item2);
+            }
+
+            internal bool rgd(JObject s)
+            {
+                return (string)s["reason"] == "not-enough-wood";
+            }
+
+            internal string rge((string, string) l)
+            {
+                return SiteRules.SegmentKey(l.Item1, l.Item2);
+            }
+
+            internal int rgf(JobHandle j)
+            {
+                // Projects a job to its Total; rgg is the same.
+                return j.Total;
+            }
+
+            internal int rgg(JobHandle j)
+            {
+                return j.Total;
+            }
+
+            internal bool rgh(JToken t)
+            {
+                // Keeps tokens that FallenTrees.IsDead does not report as dead.
+                return !FallenTrees.IsDead(t);
+            }
+
+            internal bool rgi()
+            {
+                // Reads the God flag and throws if ProgressionState.Current is null, so callers
+                // check rfj or rkk first.
+                return ProgressionState.Current.God;
+            }
+
+            internal string rgj(string id)
+            {
+                return id;
+            }
+
+            internal float rgk(Cell c)
+            {
+                // Squared distance of the cell from the origin in the x–z plane, used as a sort
+                // key without a square root. A cell at x 3, z 4 gives 25. Ordering matches true
+                // distance because squaring keeps the order of non-negative values. rin, rou and
+                // rpf compute the same.
+                return c.x * c.x + c.z * c.z;
+            }
+
+            internal (string, string) rgl(string a, string b)
+            {
+                // Packs two strings into a tuple in the given order; rgm is the same.
+                return (a, b);
+            }
+
+            internal (string, string) rgm(string a, string b)
+            {
+                return (a, b);
+            }
+
+            internal JObject rgn((string, string) pair)
+            {
+                // Builds a "fence.connect" intent from the first id to the second, with "long" set
+                // to false. Swapping the pair swaps from and to.
+                return new JObject
+                {
+                    ["type"] = "fence.connect", ["from"] = pair.Item1, ["to"] = pair.Item2, ["long"] = false
+                };
+            }
+
+            internal int rgo(int n)
+            {
+                return n;
+            }
+
+            internal IEnumerable<string> rgp(string line)
+            {
+                // Splits a line on '|' into its items, keeping empty items between adjacent
+                // separators.
+                return line.Split('|');
+            }
+
+            internal bool rgq(string item)
+            {
+                // Detects strings that contain a '|' character.
+                return item.Contains('|');
+            }
+
+            internal string rgr(JToken p)
+            {
+                return (string)p;
+            }
+
+            internal string rgs(string k)
+            {
+                return k;
+            }
+
+            internal bool rgv(SiteProp prop)
+            {
+                // Matches props whose type is exactly "wooden-gate".
+                return prop.Type == "wooden-gate";
+            }
+
+            internal float rgw(SiteProp prop)
+            {
+                return prop.Position.x;
+            }
+
+            /// <summary>
+            /// Takes a point's x and z into a vector's x and y for flat distance checks.
+            /// </summary>
+            internal Vector2 rgx(Point point)
+            {
+                return new Vector2(point.x, point.z);
+            }
+
+            internal float rgy(Vector2 point)
+            {
+                // Squared length of the vector, so (3, 4) gives 25. It orders points by distance
+                // from the origin without a square root.
+                return point.sqrMagnitude;
+            }
+
+            internal bool rgz(VisualElement e)
+            {
+                // Matches either count element name, but only while it is displayed. A count
+                // hidden with display None is ignored.
+                return (e.name == "decor-item-count" || e.name == "frame-decor-item-count") && e.resolvedStyle.display != DisplayStyle.None;
+            }
+
+            internal float rha(Cell c)
+            {
+                return c.x;
+            }
+
+            internal float rhb(Cell c)
+            {
+                return c.z;
+            }
+
+            internal bool rhc(JObject item)
+            {
+                // Matches inventory items by exact "item" id; rhd does the same for "pua-kala".
+                return (string)item["item"] == "terracotta-pot";
+            }
+
+            internal bool rhd(JObject item)
+            {
+                return (string)item["item"] == "pua-kala";
+            }
+
+            internal bool rhe(VisualElement e)
+            {
+                // Finds the count element of the pua-kala decor tile by its exact name; rhf does
+                // the same for ohai.
+                return e.name == "decor-tile-count-pua-kala";
+            }
+
+            internal bool rhf(VisualElement e)
+            {
+                return e.name == "decor-tile-count-ohai";
+            }
+
+            internal (string, long) rhg((Cell c, long n) p)
+            {
+                // Flattens a (cell, count) pair to (cell index, count). The result compares by
+                // value, not by cell reference.
+                return (p.c.index, p.n);
+            }
+
+            internal bool rhj()
+            {
+                return Application.isFocused;
+            }
+
+            internal bool rhk(PouchSlotView p)
+            {
+                // A pouch slot counts only if it holds a species and at least one seed. rip
+                // applies the same rule, and rqi drops the seed condition.
+                return p.Species != null && p.Seeds > 0;
+            }
+
+            internal bool rhl()
+            {
+                return true;
+            }
+
+            internal string rht((string stage, Rect bound) b)
+            {
+                return b.stage;
+            }
+
+            internal bool rhu((string stage, Rect bound) b)
+            {
+                // Marks the entry whose stage text is exactly "the (i)"; rhv marks the one whose
+                // stage is "▶".
+                return b.stage == "the (i)";
+            }
+
+            internal bool rhv((string stage, Rect bound) b)
+            {
+                return b.stage == "▶";
+            }
+
+            internal string rhw((string stage, Rect bound) b)
+            {
+                return b.stage;
+            }
+
+            internal string rhx(float d)
+            {
+                // Rounds to a whole number for display in the current culture, so 2.6 becomes "3".
+                return d.ToString("0");
+            }
+            internal bool rhz(VisualElement e)
+
+            {
+                // Matches only a button whose element name is "brush-7", not its text.
+                return e is Button b && b.name == "brush-7";
+            }
+
+            internal (string, Rect) rik(KeyValuePair<string, Rect> pair)
+            {
+                // Converts a dictionary entry to a (key, rect) tuple.
+                return (pair.Key, pair.Value);
+            }
+
+            internal float rin(Cell c)
+            {
+                return c.x * c.x + c.z * c.z;
+            }
+
+            internal string rio(Button b)
+            {
+                return b.name;
+            }
+
+            internal bool rip(PouchSlotView p)
+            {
+                return p.Species != null && p.Seeds > 0;
+            }
+
+            internal bool riq(VisualElement d)
+            {
+                // Checks d for null before calling Frame5Shows, so a missing element counts as not
+                // shown.
+                return d != null && PlayerSelfTest.Frame5Shows(d);
+            }
+
+            internal float rir(VisualElement d)
+            {
+                // yMax is the element's bottom edge in panel space, where y grows downwards.
+                return d.worldBound.yMax;
+            }
+
+            internal Rect ris(VisualElement d)
+            {
+                return d.worldBound;
+            }
+
+            internal string rjk(VisualElement p)
+            {
+                return p.name;
+            }
+
+            internal VisualElement rjl((VisualElement back, Label the) i)
+            {
+                // Keeps the back element of a (back, label) pair.
+                return i.back;
+            }
+
+            internal bool rjm(VisualElement e)
+            {
+                // True while the element still shows any sign of being visible or usable:
+                // Frame5Shows reports it, its resolved opacity is above 0.01, or it is a button
+                // that still takes pointer picks.
+                return PlayerSelfTest.Frame5Shows(e) || e.resolvedStyle.opacity > 0.01f || (e is Button && e.pickingMode == PickingMode.Position);
+            }
+
+            internal string rjn(VisualElement e)
+            {
+                return e.name;
+            }
+
+            internal bool rjo(VisualElement e)
+            {
+                // The mirror of rjm: true while any sign of being fully shown is missing, meaning
+                // Frame5Shows is false, opacity is below 0.99, or it is a button that ignores
+                // picks.
+                return !PlayerSelfTest.Frame5Shows(e) || e.resolvedStyle.opacity < 0.99f || (e is Button && e.pickingMode == PickingMode.Ignore);
+            }
+
+            internal string rjp(VisualElement e)
+            {
+                return e.name;
+            }
+
+            internal string rjq((string id, string item) p)
+            {
+                return p.id;
+            }
+
+            internal bool rkk()
+            {
+                return ProgressionState.Current != null;
+            }
+
+            internal string rkl(byte b)
+            {
+                // Formats a byte as two lowercase hex digits, so 10 gives "0a" and 255 gives "ff".
+                // Joining these over a byte array gives a lowercase hex string.
+                return b.ToString("x2");
+            }
+
+            internal bool rkm()
+            {
+                // True only when the config digest equals this fixed lowercase hex string and God
+                // mode is off. rkv checks the same string without the God condition.
+                return ProgressionState.Current.ConfigSha256 == "dde55bbacc6c24cb43df40e2d97ff5cfc3ecc99420ea0a181cb4e7a43e4c639d" && !ProgressionState.Current.God;
+            }
+
+            internal bool rkn(Button b)
+            {
+                // Section buttons are recognised by a leading "▶ " or "▼ " marker. rko then strips
+                // those two characters, so "▶ Trees" gives "Trees".
+                return b.text.StartsWith("▶ ") || b.text.StartsWith("▼ ");
+            }
+
+            internal string rko(Button b)
+            {
+                // Assumes the text is at least two characters long, which rkn guarantees.
+                return b.text.Substring(2);
+            }
+
+            internal string rkp(Label l)
+            {
+                return l.text;
+            }
+
+            internal bool rkq(Button b)
+            {
+                // Needs the text to begin with "✓ Default", while rku accepts "Default" anywhere
+                // in the text.
+                return b.text.StartsWith("✓ Default");
+            }
+
+            internal string rkr(Button b)
+            {
+                return b.text;
+            }
+
+            internal bool rks(Button c)
+            {
+                // Looks inside the button for the first Label with the "datafile-name" class. When
+                // there is none, the null-conditional yields null and the match fails instead of
+                // throwing.
+                return c.Q<Label>(null, "datafile-name")?.text == "broken-tree.json";
+            }
+
+            internal string rkt(Button b)
+            {
+                return b.text;
+            }
+
+            internal bool rku(Button b)
+            {
+                return b.text.Contains("Default");
+            }
+
+            internal bool rkv()
+            {
+                return ProgressionState.Current.ConfigSha256 == "dde55bbacc6c24cb43df40e2d97ff5cfc3ecc99420ea0a181cb4e7a43e4c639d";
+            }
+
+            internal bool rkw()
+            {
+                // Passes only while the progression shows no experience at all.
+                return ProgressionState.Current.Xp == 0;
+            }
+
+            internal bool rkx((Footsteps.Surface surface, bool indoors) s)
+            {
+                // Keeps indoor footstep samples. rky projects their surface and rla tests it for
+                // Wood.
+                return s.indoors;
+            }
+
+            internal Footsteps.Surface rky((Footsteps.Surface surface, bool indoors) s)
+            {
+                return s.surface;
+            }
+
+            internal string rkz((Footsteps.Surface surface, bool indoors) s)
+            {
+                // Labels a sample "floor" when indoors and "lawn" otherwise, followed by the
+                // surface's enum name, so (Wood, true) gives "floor Wood".
+                return (s.indoors ? "floor " : "lawn ") + s.surface;
+            }
+
+            internal bool rla(Footsteps.Surface s)
+            {
+                return s == Footsteps.Surface.Wood;
+            }
+
+            internal long rlb(long t)
+            {
+                return t;
+            }
+
+            internal bool rld(Cell c)
+            {
+                return c != null;
+            }
+
+            internal float rle(Vector2 p)
+            {
+                return p.x;
+            }
+
+            internal float rlf(Vector2 p)
+            {
+                return p.x;
+            }
+
+            internal float rlg(Vector2 p)
+            {
+                return p.y;
+            }
+
+            internal float rlh(Vector2 p)
+            {
+                return p.y;
+            }
+
+            internal Vector2 rlm(Vector2 a, Vector2 b)
+            {
+                // Sums two vectors component-wise; rln is the same.
+                return a + b;
+            }
+
+            internal Vector2 rln(Vector2 a, Vector2 b)
+            {
+                return a + b;
+            }
+
+            internal string rlo(GraphicsOption option)
+            {
+                return option.Id;
+            }
+
+            internal string rlp(Label l)
+            {
+                return l.text;
+            }
+
+            internal string rlq(VisualElement e)
+            {
+                return e.name;
+            }
+
+            internal bool rlr(GraphicsOption option)
+            {
+                // True when a changeable option sits away from its default by more than half a
+                // step, with 0.01 as the floor. With Step 0.1 the threshold is 0.05, so Get 0.8
+                // against default 0.7 differs by 0.1 and counts as changed. With Step 0 the
+                // threshold is 0.01.
+                return option.Changeable && Mathf.Abs(option.Get() - option.Default()) > Mathf.Max(0.01f, option.Step / 2f);
+            }
+
+            internal string rls(GraphicsOption option)
+            {
+                // Prints the option id, its current value and its default for the log.
+                return string.Format("{0} {1} (default {2})", option.Id, option.Get(), option.Default());
+            }
+
+            internal bool rlt(GraphicsOption o)
+            {
+                return o.Changeable;
+            }
+
+            internal bool rlu(GraphicsOption option)
+            {
+                return option.Type == GraphicsOption.Kind.Bool;
+            }
+
+            internal bool rlv((GraphicsOption option, Toggle toggle) pair)
+            {
+                // Relational operators bind tighter than !=, so this compares the toggle's value
+                // with Get() > 0.5f. A toggle that is on while Get returns 0.3 is reported, and a
+                // null toggle never is.
+                return pair.toggle != null && pair.toggle.value != pair.option.Get() > 0.5f;
+            }
+
+            internal string rlw((GraphicsOption option, Toggle toggle) pair)
+            {
+                return pair.option.Id;
+            }
+
+            internal bool rlx(GraphicsTest t)
+            {
+                // Selects the graphics test by exact id; rnz and roa do the same for the hex-fit
+                // cases.
+                return t.id == "kiawe-crown-1600";
+            }
+
+            internal void rmh(JObject intent, bool accepted, string reason)
+            {
+                // Intent callback: accepted intents are ignored. A refused one is logged with its
+                // type, item, cell and the reason, and missing fields print as empty text.
+                if (!accepted) Debug.Log(string.Format("SelfTest: the authority refused {0} {1} in {2}: {3}", intent["type"], intent["item"], intent["cell"], reason));
+            }
+
+            internal float rmi(Cell c)
+            {
+                return c.x;
+            }
+
+            internal long rmj(JObject item)
+            {
+                // Reads the "n" count as a long; rmk, rml, rmm and rmo read it the same way.
+                return (long)item["n"];
+            }
+
+            internal long rmk(JObject item)
+            {
+                return (long)item["n"];
+            }
+
+            internal long rml(JObject item)
+            {
+                return (long)item["n"];
+            }
+
+            internal long rmm(JObject item)
+            {
+                return (long)item["n"];
+            }
+
+            internal long rmo(JObject item)
+            {
+                return (long)item["n"];
+            }
+
+            internal bool rmp((string, JObject) e)
+            {
+                // Keeps tree entities whose species is exactly "acacia-koa".
+                return e.Item1 == "tree" && (string)e.Item2["species"] == "acacia-koa";
+            }
+
+            internal JObject rmq((string, JObject) e)
+            {
+                return e.Item2;
+            }
+
+            internal int rmr((Cell, long, int) p)
+            {
+                // Projects a triple to its third element, the int.
+                return p.Item3;
+            }
+
+            internal bool rmt(float s)
+            {
+                // Threshold checks on a float: rmt passes above 0.05, rmu above 3.8 and rmw below
+                // 0.01, all with exclusive bounds.
+                return s > 0.05f;
+            }
+
+            internal bool rmu(float s)
+            {
+                return s > 3.8f;
+            }
+
+            internal float rmv((float, Vector2, Vector3, float) s)
+            {
+                return s.Item1;
+            }
+
+            internal bool rmw(float s)
+            {
+                return s < 0.01f;
+            }
+
+            internal string rmx(int c, int i)
+            {
+                // Formats one slot of a per-surface count array. Counts of zero or less give null,
+                // which rmy filters out.
+                if (c <= 0) return null;
+                // Index i is cast to the Footsteps.Surface member with that numeric value and
+                // printed by name with its count.
+                return string.Format("{0} {1}", (Footsteps.Surface)i, c);
+            }
+
+            internal bool rmy(string s)
+            {
+                return s != null;
+            }
+
+            internal bool rmz((float, Vector2) h)
+            {
+                // Keeps entries whose first value is at least 0.5, inclusive. rna passes that
+                // value to Num with the "0.000" format.
+                return h.Item1 >= 0.5f;
+            }
+
+            internal string rna((float, Vector2) h)
+            {
+                return PlayerSelfTest.Num(h.Item1, "0.000");
+            }
+
+            internal bool rnb(Cell c)
+            {
+                // Keeps cells that have no pasture.
+                return c.pasture == null;
+            }
+            internal bool rnz(GraphicsTest t)
+            {
+                return t.id == "hex-fit-close-pair";
+            }
+
+            internal bool roa(GraphicsTest t)
+            {
+                return t.id == "hex-fit-crowded-hex";
+            }
+
+            internal string roe(JObject s)
+            {
+                return (string)s["species"];
+            }
+
+            internal void rog(JobHandle handle, string hex)
+            {
+                // Math.Min keeps Substring in range, so the job id is cut to six characters and
+                // shorter ids print whole.
+                Debug.Log("SelfTest: hex-fit: a walk beat skipped hex " + hex + " (job " + handle.Id.Substring(0, Math.Min(6, handle.Id.Length)) + ").");
+            }
+
+            internal string roh((string, JObject) e)
+            {
+                return (string)e.Item2["id"];
+            }
+
+            internal WalkState roi(JobHandle h)
+            {
+                return h.WalkNow;
+            }
+
+            internal bool roj(WalkState w)
+            {
+                // A walk counts as active only when it exists and has at least one entry.
+                return w != null && w.Entries.Count > 0;
+            }
+
+            internal bool rok(VisualElement e)
+            {
+                return e is Button b && b.text == "Grow selected · next stage";
+            }
+
+            internal bool rol(UIDocument d)
+            {
+                // Reads the inline style display, not the resolved style, so a root hidden only
+                // through a stylesheet still passes.
+                return d.rootVisualElement != null && d.rootVisualElement.style.display.value != DisplayStyle.None;
+            }
+
+            internal IEnumerable<ResidentView> rom(ResidentGroupView g)
+            {
+                return g.Residents;
+            }
+
+            internal (int, int) ron(int a, int b)
+            {
+                return (a, b);
+            }
+
+            internal (int a, int b) roo((int, int) a)
+            {
+                // Gives an unnamed int pair the field names a and b.
+                return (a.Item1, a.Item2);
+            }
+
+            internal string rop(JObject d)
+            {
+                return (string)d["id"];
+            }
+
+            internal bool roq(Torlavex.World.MappedCanopies.Footprint f)
+            {
+                // Keeps canopy footprints whose height is from 4 to 14 inclusive. ror supplies
+                // their squared x–z distance for ordering by nearness to the origin.
+                return f.Height >= 4 && f.Height <= 14;
+            }
+
+            internal float ror(Torlavex.World.MappedCanopies.Footprint f)
+            {
+                return f.X * f.X + f.Z * f.Z;
+            }
+
+            internal bool ros(Cell c)
+            {
+                // A cell must pass gdy and also SoilValue.BarePlantable. rox applies gdy alone.
+                return PlayerSelfTest.gdy(c) && SoilValue.BarePlantable(c);
+            }
+
+            internal float rou(Cell c)
+            {
+                return c.x * c.x + c.z * c.z;
+            }
+
+            internal string rov(Cell c)
+            {
+                return c.index;
+            }
+
+            internal bool rox(Cell c)
+            {
+                return PlayerSelfTest.gdy(c);
+            }
+
+            internal bool roy(SpeciesCatalog.Entry e)
+            {
+                return e != null;
+            }
+
+            internal string roz((Cell cell, SpeciesCatalog.Entry plantable) h)
+            {
+                // Keys a (cell, plantable) pair by the cell's index.
+                return h.cell.index;
+            }
+
+            internal string rpa(Cell c)
+            {
+                return c.index;
+            }
+
+            internal float rpf(Cell c)
+            {
+                return c.x * c.x + c.z * c.z;
+            }
+
+            internal float rpg(Cell c)
+            {
+                return c.x;
+            }
+
+            internal string rph(Cell c)
+            {
+                return c.index;
+            }
+
+            internal float rpi(string v)
+            {
+                // Parses with the invariant culture, so "1.5" gives 1.5 whatever the machine
+                // locale. Text that does not parse, such as "abc", gives NaN instead of throwing,
+                // and NaN compares false with every number.
+                return float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var f) ? f : float.NaN;
+            }
+
+            internal string rpj(Cell c)
+            {
+                return c.index;
+            }
+
+            internal float rpk(Vector3 p)
+            {
+                return p.x;
+            }
+
+            internal float rpl(Vector3 p)
+            {
+                return p.x;
+            }
+
+            internal float rpm(Vector3 p)
+            {
+                return p.y;
+            }
+
+            internal float rpn(Vector3 p)
+            {
+                return p.y;
+            }
+
+            internal bool rpo()
+            {
+                return Application.isFocused;
+            }
+
+            internal bool rpp()
+            {
+                // The negation of rpo and rpq, true while the application window lacks focus.
+                return !Application.isFocused;
+            }
+
+            internal bool rpq()
+            {
+                return Application.isFocused;
+            }
+
+            internal bool rpr(VisualElement e)
+            {
+                // Matches buttons carrying the "graphics-toggle" class.
+                return e is Button && e.ClassListContains("graphics-toggle");
+            }
+
+            internal bool rps(Label l)
+            {
+                // Matches a label by its leading text, so any suffix after "Freeze day/night
+                // cycle" is allowed.
+                return l.text.StartsWith("Freeze day/night cycle");
+            }
+
+            internal bool rpt(VisualElement e)
+            {
+                // Matches a displayed ScrollView that holds at least one descendant Label with the
+                // "help-term" class.
+                return e is ScrollView && PlayerSelfTest.Displayed(e) && e.Query<Label>(null, "help-term").ToList().Count > 0;
+            }
+            internal void rpu(ServerSetting _)
+            {
+            }
+
+            internal void rpv()
+            {
+            }
+
+            internal bool rqi(PouchSlotView p)
+            {
+                return p.Species != null;
+            }
+        }
+    }
+}

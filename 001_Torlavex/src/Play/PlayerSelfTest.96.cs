@@ -1,0 +1,378 @@
+/*
+ * Drives a raze scenario with composting off through the live site controller and checks its
+ * results. uqp turns composting off and picks wild-grass hexes nearest an open starting hex. It
+ * sets the closest eight aside and razes the rest one at a time until uqi() reaches cap. It then
+ * plants ʻilima and kiawe on two of the kept hexes and runs RazeFullCase on four selections.
+ * RazeFullCase selects the hexes, opens and confirms the raze question, waits for clearing, and
+ * checks the plants left, the cap and the last problem line. The second nested class holds state
+ * shared by handlers and waits that record raze items, count outline flashes and let the camera
+ * settle.
+ */
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Torlavex.Presentation;
+using Torlavex.World;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UIElements;
+
+namespace Torlavex.Play
+{
+    public sealed partial class PlayerSelfTest : MonoBehaviour
+    {
+        private sealed partial class ajk
+        {
+            internal IEnumerator uqp()
+            {
+                // The checks below expect the waste to stay once razing starts, so the switch is
+                // confirmed first; WaitFor gives it up to 10 seconds.
+                controller.SetCompost(false);
+                yield return WaitFor(uqq, 10f);
+                uqe.Check(!controller.CompostOn, "raze full: the compost bin is off, so the green waste stays");
+
+                // The start hex is the first cell passing afk.mth.sgk after ordering by
+                // afk.mth.sgl; if none exists, the check fails and the run stops.
+                SiteData.Cell centre = site.cells.Where(afk.mth.sgk).OrderBy<SiteData.Cell, float>(afk.mth.sgl).FirstOrDefault();
+                uqe.Check(centre != null, "raze full: found an open hex to start from");
+                if (centre == null)
+                {
+                    yield break;
+                }
+
+                // Squared distance orders the cells without a square root: a cell 3 across and 4
+                // along from centre sorts at 25, ahead of one 5 across and 1 along at 26.
+                List<SiteData.Cell> grass = site.cells
+                    .Where(uqr)
+                    .OrderBy<SiteData.Cell, float>(c => (c.x - centre.x) * (c.x - centre.x) + (c.z - centre.z) * (c.z - centre.z))
+                    .ToList();
+                // Eight hexes are set aside and the rest fill the store, so the run stops when
+                // fewer than 80 are found.
+                uqe.Check(grass.Count >= 80, $"raze full: wild grass hexes to fill the green waste and raze ({grass.Count})");
+                if (grass.Count < 80)
+                {
+                    yield break;
+                }
+
+                // The nearest eight are never razed in the filling loop: kept[0] is plain grass,
+                // kept[1] to kept[5] form the five-hex job, kept[6] and kept[7] get plantings.
+                List<SiteData.Cell> kept = grass.Take(8).ToList();
+                foreach (SiteData.Cell cell in grass.Skip(8))
+                {
+                    // The test runs before each submit, so filling stops once uqi() reaches cap;
+                    // if the remaining hexes never get there, the loop simply ends and the check
+                    // after it fails.
+                    if (uqi() >= cap)
+                    {
+                        break;
+                    }
+                    controller.Submit(new JObject
+                    {
+                        ["type"] = "raze",
+                        ["cell"] = cell.index,
+                        ["target"] = "all"
+                    }, null, true);
+                    // Waiting on uqj after each submit keeps the razes one at a time.
+                    yield return uqj(15f);
+                }
+
+                yield return WaitFor(uqs, 10f);
+                // The equality expects the store to settle exactly at cap, not above it.
+                uqe.Check(uqi() == cap, "raze full: the green waste is at its cap (" + Materials.Tenths(uqi()) + " of " + Materials.Tenths(cap) + ")");
+
+                SiteData.Cell lone = kept[6];
+                SiteData.Cell mixed = kept[7];
+                // Both species are seeded through DevAction before the plant submits that use
+                // them.
+                controller.DevAction(new JObject
+                {
+                    ["type"] = "debug.seed",
+                    ["species"] = "ilima",
+                    ["amount"] = 10
+                });
+                controller.DevAction(new JObject
+                {
+                    ["type"] = "debug.seed",
+                    ["species"] = "kiawe",
+                    ["amount"] = 10
+                });
+                yield return uqj(15f);
+
+                // Each hex is razed, then given an ʻilima at a random spot; only mixed also gets a
+                // centred kiawe, which gives the 1 and 2 residents expected below.
+                foreach (SiteData.Cell cell in new[] { lone, mixed })
+                {
+                    controller.Submit(new JObject
+                    {
+                        ["type"] = "raze",
+                        ["cell"] = cell.index,
+                        ["target"] = "all"
+                    }, null, true);
+                    controller.Submit(new JObject
+                    {
+                        ["type"] = "plant",
+                        ["cell"] = cell.index,
+                        ["species"] = "ilima",
+                        ["placement"] = "random"
+                    }, null, true);
+                }
+                controller.Submit(new JObject
+                {
+                    ["type"] = "plant",
+                    ["cell"] = mixed.index,
+                    ["species"] = "kiawe",
+                    ["placement"] = "centered"
+                }, null, true);
+                yield return uqj(15f);
+
+                // The Check repeats the condition after WaitFor, so running out the 10 seconds is
+                // recorded as a failure.
+                yield return WaitFor(() => SiteRules.Residents(uqk(lone)).Count() == 1 && SiteRules.Residents(uqk(mixed)).Count() == 2, 10f);
+                uqe.Check(SiteRules.Residents(uqk(lone)).Count() == 1 && SiteRules.Residents(uqk(mixed)).Count() == 2, $"raze full: an ʻilima stands alone and an ʻilima with a kiawe ({SiteRules.Residents(uqk(lone)).Count()}, {SiteRules.Residents(uqk(mixed)).Count()} plants)");
+                // Planting on and razing these two hexes must leave the store at cap.
+                uqe.Check(uqi() == cap, "raze full: the green waste is still at its cap (" + Materials.Tenths(uqi()) + ")");
+
+                // The cases run in this order on kept hexes; only the mixed case captures its open
+                // question, and rfull-2-after is taken once that case has finished.
+                yield return RazeFullCase("a hex of wild grass", new[] { kept[0] }, null);
+                yield return RazeFullCase("a native ʻilima ground cover", new[] { lone }, null);
+                yield return RazeFullCase("an ʻilima with a kiawe", new[] { mixed }, "rfull-1-question");
+                yield return uqe.Snapshot("rfull-2-after");
+                yield return RazeFullCase("five hexes of wild grass as one job", kept.Skip(1).Take(5).ToList(), null);
+            }
+
+            /// <summary>
+            /// Runs one raze through the player's input path and checks its outcome; cells must
+            /// hold at least one hex because cells[0] is read, and capture names a snapshot of the
+            /// open question when not null.
+            /// </summary>
+            internal IEnumerator RazeFullCase(string name, IReadOnlyList<SiteData.Cell> cells, string capture)
+            {
+                // uql gives the plants on a cell; a zero sum fails the check, but the case still
+                // runs.
+                int plants = cells.Sum(uql);
+                uqe.Check(plants > 0, $"raze full: {name}: plants to raze ({plants})");
+                SiteData.Cell first = cells[0];
+                uqe.bootstrap.CameraController.Frame(SiteFrame.ToUnity(first.x, uqe.bootstrap.GroundY(first.x, first.z) + 2f, first.z), LevelColourPlantElevation, 0.6f, CloseLookDown);
+                // A realtime wait is not slowed or stopped by Time.timeScale.
+                yield return new WaitForSecondsRealtime(ClickRiseRatio);
+
+                // Taken before any input, so the last check can tell whether this case raised a
+                // new problem.
+                int problems = controller.ProblemSequence;
+                // The mission panel is checked on touch both here and after selecting, since it
+                // can cover the tap targets at either point.
+                if (touch && uqe.bootstrap.Interface.NewMissionShown)
+                {
+                    uqe.bootstrap.Interface.CloseNewMissionForTest();
+                    yield return Frames(4);
+                }
+
+                // Several hexes are selected directly; a single hex goes through a tap or click at
+                // its screen position.
+                if (cells.Count > 1)
+                {
+                    controller.ApplySelection(cells.Select(c => c.index).ToList(), SiteController.SelectOp.Set, true);
+                }
+                else if (touch)
+                {
+                    yield return new WaitForSecondsRealtime(0.5f);
+                    yield return uqe.Tap(uqe.NextInterfaceTouch(), uqe.ScreenOf(first));
+                }
+                else
+                {
+                    yield return uqe.Click(uqe.ScreenOf(first));
+                }
+                yield return new WaitForSecondsRealtime(0.5f);
+
+                // Every cell must be selected; the message lists the actual selection for
+                // comparison.
+                uqe.Check(cells.All(c => controller.Selection.Contains(c.index)), "raze full: " + name + ": the hexes are selected (" + string.Join(", ", controller.Selection) + ")");
+                if (touch && uqe.bootstrap.Interface.NewMissionShown)
+                {
+                    uqe.bootstrap.Interface.CloseNewMissionForTest();
+                    yield return Frames(4);
+                }
+
+                // On keyboard the same key opens the question here and confirms it below; on touch
+                // the frame-raze element is tapped.
+                if (touch)
+                {
+                    yield return uqe.TapInterface(uqe.InterfaceElementAny(e => e.name == "frame-raze"), "Raze", false, true);
+                }
+                else
+                {
+                    yield return uqe.PressKey((Key)PhotoGridWide);
+                    yield return Frames(4);
+                }
+
+                // A non-null PendingRaze marks the question as open, and only then is the view
+                // model built from the controller.
+                yield return WaitFor(() => controller.PendingRaze != null, 5f);
+                RazeConfirmationView razeConfirmation = SiteViewModel.Build(controller).RazeConfirmation;
+                uqe.Check(razeConfirmation != null && razeConfirmation.CanApply, "raze full: " + name + ": the raze question offers the raze (\"" + razeConfirmation?.RazedLine + "\")");
+                // Passes when there is no view or when GainText mentions neither "full" nor "adds
+                // none"; a null GainText also passes, because comparing the null result with true
+                // gives false.
+                uqe.Check(razeConfirmation == null || (razeConfirmation.GainText?.Contains("full") != true && razeConfirmation.GainText?.Contains("adds none") != true), "raze full: " + name + ": the question says nothing about the full green waste (\"" + razeConfirmation?.GainText + "\")");
+                if (capture != null)
+                {
+                    yield return uqe.Snapshot(capture);
+                }
+
+                if (touch)
+                {
+                    // With Hud.Frame5 the confirm control is the frame-raze Button itself;
+                    // otherwise it is the element with the fr-raze-ok class.
+                    yield return uqe.TapInterface(Torlavex.UI.Hud.Frame5
+                        ? uqe.InterfaceElementAny(e => e is Button && e.name == "frame-raze")
+                        : uqe.InterfaceElementAny(e => e.ClassListContains("fr-raze-ok")), "Yes, Raze", true, true);
+                }
+                else
+                {
+                    yield return uqe.PressKey((Key)PhotoGridWide);
+                    yield return Frames(4);
+                }
+
+                // The timeout grows with the hex count: 18 seconds for one hex, 30 for five.
+                yield return WaitFor(() => cells.All(uqw), 15f + 3f * cells.Count);
+                uqe.Check(cells.All(c => uql(c) == 0), "raze full: " + name + ": every plant and its wild grass is razed (" + string.Join(", ", cells.Select(c => $"{c.index} {uql(c)} left")) + ")");
+                uqe.Check(uqi() == cap, "raze full: " + name + ": the green waste stays at its cap; the excess is discarded (" + Materials.Tenths(uqi()) + ")");
+                // Passes when no new problem was raised, or when the latest problem line does not
+                // mention "full"; a null LastProblem counts as not mentioning it.
+                uqe.Check(controller.ProblemSequence == problems || !(controller.LastProblem?.Contains("full") ?? false), $"raze full: {name}: no line says a store is full (\"{controller.LastProblem}\")");
+                // An empty Set clears the selection so the next case starts with nothing selected.
+                controller.ApplySelection(new List<string>(), SiteController.SelectOp.Set, true);
+                yield return Frames(4);
+            }
+        }
+
+        private sealed partial class ajo
+        {
+            public SiteData site;
+
+            public SiteController controller;
+
+            /// <summary>
+            /// One tuple per completed raze item: job id, item index, cell index or null, and the
+            /// gge result or null.
+            /// </summary>
+            public List<(string, int, string, List<string>)> sounds;
+
+            /// <summary>
+            /// Incremented once per outline flash by urq, whatever cells flashed.
+            /// </summary>
+            public int flashes;
+
+            public PlayerSelfTest uri;
+
+            public int cases;
+
+            public Torlavex.Live.WorldView view;
+
+            public List<string> silent;
+
+            public List<SiteData.Cell> ring;
+
+            public HashSet<string> taken;
+
+            public List<(SiteData.Cell, string, int)> plan;
+
+            public SiteData.Cell area;
+
+            public SiteData.Cell mixed;
+
+            public string koaInMixed;
+
+            public string mixedQuestion;
+
+            public string mixedRazes;
+
+            public SiteData.Cell mixed2;
+
+            public string kiawe2;
+
+            public List<SiteData.Cell> mass;
+
+            /// <summary>
+            /// Non-raze jobs are ignored; an index past Items still records an entry, with a null
+            /// cell index and a null list.
+            /// </summary>
+            internal void urp(JobHandle handle, int index)
+            {
+                if (handle.Verb != JobVerb.Raze)
+                {
+                    return;
+                }
+                IReadOnlyList<string> items = handle.Items;
+                string cellIndex = index < items.Count ? items[index] : null;
+                List<string> found = cellIndex != null && site.CellsByIndex.TryGetValue(cellIndex, out SiteData.Cell cell)
+                    ? gge(controller.ConfirmedWorld, cell)
+                    : null;
+                sounds.Add((handle.Id, index, cellIndex, found));
+            }
+
+            internal void urq(IReadOnlyList<SiteData.Cell> flashed)
+            {
+                flashes++;
+            }
+
+            /// <summary>
+            /// Detaches both handlers; removing a delegate that is not subscribed leaves the event
+            /// unchanged.
+            /// </summary>
+            internal void urr()
+            {
+                controller.OutlineFlash -= urq;
+                controller.Jobs.ItemCompleted -= urp;
+            }
+
+            /// <summary>
+            /// Returns as soon as no session work is pending or the time runs out, without telling
+            /// which happened.
+            /// </summary>
+            internal IEnumerator urs(float seconds = 15f)
+            {
+                float until = Time.realtimeSinceStartup + seconds;
+                while (controller.Session.Pending.Count > 0 && Time.realtimeSinceStartup < until)
+                {
+                    yield return null;
+                }
+            }
+
+            internal void urt(SiteData.Cell cell)
+            {
+                uri.bootstrap.CameraController.Frame(SiteFrame.ToUnity(cell.x, uri.bootstrap.GroundY(cell.x, cell.z) + 2f, cell.z), LevelColourPlantElevation, 0.6f, CloseLookDown);
+            }
+
+            /// <summary>
+            /// Samples the camera every five frames and stops once it moves less than 0.001 units
+            /// between samples (squared 1e-6), or after 8 seconds.
+            /// </summary>
+            internal IEnumerator uru()
+            {
+                Transform cam = uri.bootstrap.CameraController.transform;
+                Vector3 last = cam.position;
+                float until = Time.realtimeSinceStartup + 8f;
+                while (Time.realtimeSinceStartup < until)
+                {
+                    yield return Frames(5);
+                    if ((cam.position - last).sqrMagnitude < 1e-06f)
+                    {
+                        break;
+                    }
+                    last = cam.position;
+                }
+            }
+
+            /// <summary>
+            /// Looks up the same gge result that urp records, but for a cell given directly.
+            /// </summary>
+            internal List<string> urz(SiteData.Cell c)
+            {
+                return gge(controller.ConfirmedWorld, c);
+            }
+        }
+    }
+}

@@ -1,0 +1,13 @@
+/*
+ * Four pack priorities as fixed integers, from Travel at 0 to Prefetch at 3.
+ */
+namespace Torlavex.Packs
+{
+    public enum PackPriority
+    {
+        Travel = 0,
+        Needed = 1,
+        Soon = 2,
+        Prefetch = 3,
+    }
+}
