@@ -23,8 +23,6 @@ namespace UnityEngine
         static bool quitAsked, focusSent;
         static int quitCode;
 
-        // Hooks for other parts of the stand-in: input before Update, UI schedulers after Update.
-        internal static event Action EarlyUpdate, AfterUpdate;
 
         public static bool Booted { get; private set; }
         public static bool HasQuit { get; private set; }
@@ -63,6 +61,7 @@ namespace UnityEngine
             if (loadScene != null)
                 try { loadScene(); } catch (Exception e) { Debug.LogException(e); }
             Time.SceneLoaded();
+            Safe(SceneManagement.SceneManager.NotifyLoaded);
             RunHooks(RuntimeInitializeLoadType.AfterSceneLoad);
         }
 
@@ -70,7 +69,8 @@ namespace UnityEngine
         {
             if (SynchronizationContext.Current != context) { context.thread = Thread.CurrentThread; SynchronizationContext.SetSynchronizationContext(context); }
             Time.NextFrame();
-            Safe(EarlyUpdate);
+            var began = Time.realtimeSinceStartupAsDouble;
+            Safe(InputSystem.InputSystem.Update);
             for (var fixedSteps = Time.FixedSteps(); fixedSteps > 0; fixedSteps--)
             {
                 Time.inFixedStep = true;
@@ -84,12 +84,13 @@ namespace UnityEngine
             context.RunPosted();
             RunWaits();
             RunInvokes();
-            Safe(AfterUpdate);
+            Safe(UIElements.Scheduler.Tick);
             RunStarts();
             foreach (var b in Snapshot()) if (b.started && b.live && b.lateUpdate != null) Safe(b.lateUpdate);
             Application.BeforeRender();
             ResumeCoroutines(true);
             RunDestroys(false);
+            Time.lastFrameMs = (Time.realtimeSinceStartupAsDouble - began) * 1000.0;
             if (quitAsked) Quit();
         }
 
@@ -160,7 +161,7 @@ namespace UnityEngine
             lock (messages)
             {
                 if (messages.TryGetValue((type, name, arguments), out var found)) return found;
-                for (var t = type; found == null && t != null && t.Assembly != typeof(EngineLoop).Assembly; t = t.BaseType)
+                for (var t = type; found == null && t != null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject) && t != typeof(Object); t = t.BaseType)
                     found = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
                         .FirstOrDefault(m => m.Name == name && m.GetParameters().Length == arguments && !m.ContainsGenericParameters);
                 return messages[(type, name, arguments)] = found;

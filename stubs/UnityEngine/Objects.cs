@@ -234,6 +234,7 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
         public bool CompareTag(string tag) => this.tag == tag;
+        public SceneManagement.Scene scene => destroyed ? default : t.root.go.persistent ? SceneManagement.Scene.DontDestroyOnLoad : SceneManagement.Scene.Loaded;
         public bool activeSelf => activeFlag;
         public bool activeInHierarchy => activeFlag && !destroyed && (t.parentT is null || t.parentT.go.activeInHierarchy);
 

@@ -433,8 +433,13 @@ namespace UnityEngine
         {
             var ext = Path.GetExtension(file).ToLowerInvariant();
             if (textExtensions.Contains(ext) && wanted.IsAssignableFrom(typeof(TextAsset))) return new TextAsset(File.ReadAllBytes(file));
-            if ((ext == ".uss" || ext == ".tss") && wanted.Namespace == "UnityEngine.UIElements" && !wanted.IsAbstract)
-                return (Object)Activator.CreateInstance(wanted, true);
+            if (ext == ".uss" || ext == ".tss")
+            {
+                if (!wanted.Name.EndsWith("StyleSheet") || !typeof(ScriptableObject).IsAssignableFrom(wanted)) return null;
+                var sheet = ScriptableObject.CreateInstance(wanted);
+                wanted.GetProperty("text")?.SetValue(sheet, File.ReadAllText(file));
+                return sheet;
+            }
             if (imageExtensions.Contains(ext))
             {
                 var texture = typeof(Object).Assembly.GetType("UnityEngine.Texture2D");
