@@ -35,15 +35,14 @@ namespace UnityEngine
             context.thread = Thread.CurrentThread;
             SynchronizationContext.SetSynchronizationContext(context);
             Time.Begin();
-            var assemblies = gameAssemblies != null && gameAssemblies.Length > 0 ? gameAssemblies
-                : AppDomain.CurrentDomain.GetAssemblies().Where(a => a != typeof(EngineLoop).Assembly && !a.IsDynamic).ToArray();
+            var assemblies = gameAssemblies != null && gameAssemblies.Length > 0 ? gameAssemblies : GameAssemblies();
             var hooks = new List<(MethodInfo method, RuntimeInitializeLoadType when)>();
             foreach (var assembly in assemblies.Distinct())
             {
                 if (assembly == typeof(EngineLoop).Assembly) continue;
                 Type[] types;
                 try { types = assembly.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
-                foreach (var type in types)
+                foreach (var type in types.Where(t => !t.ContainsGenericParameters))
                     foreach (var method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                         if (method.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>() is { } hook && method.GetParameters().Length == 0 && !method.ContainsGenericParameters)
                             hooks.Add((method, hook.loadType));
@@ -63,6 +62,16 @@ namespace UnityEngine
             Time.SceneLoaded();
             Safe(SceneManagement.SceneManager.NotifyLoaded);
             RunHooks(RuntimeInitializeLoadType.AfterSceneLoad);
+        }
+
+        // The loaded assemblies built against this one, and those the entry program references.
+        static Assembly[] GameAssemblies()
+        {
+            var found = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).ToList();
+            foreach (var name in Assembly.GetEntryAssembly()?.GetReferencedAssemblies() ?? new AssemblyName[0])
+                try { found.Add(Assembly.Load(name)); } catch (Exception) { }
+            var engine = typeof(EngineLoop).Assembly.GetName().Name;
+            return found.Distinct().Where(a => a.GetReferencedAssemblies().Any(r => r.Name == engine)).ToArray();
         }
 
         public static void Step()
@@ -224,7 +233,13 @@ namespace UnityEngine
             }
         }
 
-        static int Order(MonoBehaviour b) => b.GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+        static readonly Dictionary<Type, int> orders = new Dictionary<Type, int>();
+        static int Order(MonoBehaviour b)
+        {
+            if (!orders.TryGetValue(b.GetType(), out var order))
+                orders[b.GetType()] = order = b.GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+            return order;
+        }
 
         static void RunStarts()
         {

@@ -39,6 +39,9 @@ namespace UnityEngine
             }
         }
 
+        // A copy made by Instantiate shares its original's arrays until this gives it its own.
+        internal virtual void Cloned() { }
+
         internal static List<Object> AllLive()
         {
             var list = new List<Object>();
@@ -106,6 +109,7 @@ namespace UnityEngine
                 copy.destroyed = false;
                 copy.Register();
                 copy.objectName = original.objectName + "(Clone)";
+                copy.Cloned();
                 return copy;
             }
             var map = new Dictionary<Object, Object>();

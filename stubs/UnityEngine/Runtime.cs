@@ -195,7 +195,7 @@ namespace UnityEngine
             lock (gate)
             {
                 if (type == LogType.Log || type == LogType.Warning) Console.Out.WriteLine(type == LogType.Warning ? "Warning: " + text : text);
-                else { Console.Error.WriteLine((type == LogType.Exception ? "" : type + ": ") + text); if (trace != null) Console.Error.WriteLine(trace); }
+                else Console.Error.WriteLine(message is Exception ex ? ex.ToString() : type + ": " + text);
             }
             try { Application.RaiseLog(text, trace ?? "", type); }
             catch (Exception failure) { lock (gate) Console.Error.WriteLine("A log handler failed: " + failure); }
