@@ -146,6 +146,7 @@ namespace UnityEngine
                 copy.Register();
                 copy.Unstarted();
                 copy.go = go;
+                copy.Cloned();
                 go.components.Add(copy);
                 map[c] = copy;
             }
