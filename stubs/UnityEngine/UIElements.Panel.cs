@@ -234,13 +234,6 @@ namespace UnityEngine.UIElements
             float s = panel?.scaledPixelsPerPoint ?? 1f;
             return s > 0 ? screenPosition / s : screenPosition;
         }
-
-        public static Vector2 CameraTransformWorldToPanel(IPanel panel, Vector3 worldPosition, Camera camera)
-        {
-            Vector2 screen = camera.WorldToScreenPoint(worldPosition);
-            screen.y = Screen.height - screen.y;
-            return ScreenToPanel(panel, screen);
-        }
     }
 
     public static class PointerCaptureHelper

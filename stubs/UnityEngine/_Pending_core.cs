@@ -21,4 +21,3 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager { internal static void NotifyLoaded() { } }
 }
 namespace UnityEngine.InputSystem { public static class InputSystem { public static void Update() { } } }
-namespace UnityEngine.UIElements { public static class Scheduler { public static void Tick() { } } }
