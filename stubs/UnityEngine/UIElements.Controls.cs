@@ -8,7 +8,6 @@ namespace UnityEngine.UIElements
     public enum SliderDirection { Horizontal, Vertical }
     public enum ScrollViewMode { Vertical, Horizontal, VerticalAndHorizontal }
     public enum ScrollerVisibility { Auto, AlwaysVisible, Hidden }
-    public enum TouchScrollBehavior { Unrestricted, Elastic, Clamped }
     public enum MouseButton { LeftMouse, RightMouse, MiddleMouse }
 
     public interface INotifyValueChanged<T>
@@ -398,6 +397,9 @@ namespace UnityEngine.UIElements
         readonly Label m_Text;
         protected BaseBoolField(string label) : base(label, null)
         {
+            var checkmark = new VisualElement { name = "unity-checkmark", pickingMode = PickingMode.Ignore };
+            checkmark.AddToClassList("unity-toggle__checkmark");
+            visualInput.Add(checkmark);
             m_Text = new Label { name = "unity-text", pickingMode = PickingMode.Ignore };
             m_Text.style.display = DisplayStyle.None;
             visualInput.Add(m_Text);
@@ -418,8 +420,10 @@ namespace UnityEngine.UIElements
     public class Toggle : BaseBoolField
     {
         public static readonly new string ussClassName = "unity-toggle";
+        public static readonly new string inputUssClassName = ussClassName + "__input";
+        public static readonly string checkmarkUssClassName = ussClassName + "__checkmark";
         public Toggle() : this(null) { }
-        public Toggle(string label) : base(label) { AddToClassList(ussClassName); }
+        public Toggle(string label) : base(label) { AddToClassList(ussClassName); visualInput.AddToClassList(inputUssClassName); }
         public override void SetValueWithoutNotify(bool newValue)
         {
             base.SetValueWithoutNotify(newValue);
@@ -429,6 +433,9 @@ namespace UnityEngine.UIElements
 
     public abstract class BaseSlider<TValueType> : BaseField<TValueType> where TValueType : IComparable<TValueType>
     {
+        public static readonly new string ussClassName = "unity-base-slider";
+        public static readonly string dragContainerUssClassName = ussClassName + "__drag-container";
+        public static readonly string draggerUssClassName = ussClassName + "__dragger";
         TValueType m_Low, m_High;
         int m_DragPointer = PointerId.invalidPointerId;
 
@@ -437,9 +444,12 @@ namespace UnityEngine.UIElements
             this.direction = direction;
             this.pageSize = pageSize;
             m_Low = start; m_High = end;
+            AddToClassList(ussClassName);
             dragContainer = new VisualElement { name = "unity-drag-container" };
+            dragContainer.AddToClassList(dragContainerUssClassName);
             visualInput.Add(dragContainer);
             dragElement = new VisualElement { name = "unity-dragger", pickingMode = PickingMode.Ignore };
+            dragElement.AddToClassList(draggerUssClassName);
             dragContainer.Add(dragElement);
             RegisterCallback<PointerDownEvent>(OnDown);
             RegisterCallback<PointerMoveEvent>(OnMove);
@@ -614,7 +624,10 @@ namespace UnityEngine.UIElements
 
     public class ScrollView : VisualElement
     {
+        public enum TouchScrollBehavior { Unrestricted, Elastic, Clamped }
         public static readonly string ussClassName = "unity-scroll-view";
+        public static readonly string viewportUssClassName = ussClassName + "__content-viewport";
+        public static readonly string contentUssClassName = ussClassName + "__content-container";
         readonly ScrollContent m_Content;
         ScrollViewMode m_Mode;
 
@@ -623,9 +636,11 @@ namespace UnityEngine.UIElements
         {
             AddToClassList(ussClassName);
             contentViewport = new VisualElement { name = "unity-content-viewport" };
+            contentViewport.AddToClassList(viewportUssClassName);
             contentViewport.style.overflow = Overflow.Hidden;
             hierarchy.Add(contentViewport);
             m_Content = new ScrollContent { name = "unity-content-container" };
+            m_Content.AddToClassList(contentUssClassName);
             contentViewport.Add(m_Content);
             horizontalScroller = new Scroller(0, 0, v => OnScroll(), SliderDirection.Horizontal) { name = "unity-horizontal-scroller" };
             verticalScroller = new Scroller(0, 0, v => OnScroll(), SliderDirection.Vertical) { name = "unity-vertical-scroller" };
@@ -734,8 +749,23 @@ namespace UnityEngine.UIElements
         public bool selectAllOnFocus { get; set; } = true;
         public bool selectAllOnMouseUp { get; set; } = true;
         public bool multiline { get; set; }
+        public ScrollerVisibility verticalScrollerVisibility { get; set; } = ScrollerVisibility.Hidden;
+        public ITextEdition textEdition => m_Edition ??= new TextEdition();
+        TextEdition m_Edition;
         public void SelectAll() { }
         public void SelectNone() { }
+    }
+
+    public interface ITextEdition
+    {
+        string placeholder { get; set; }
+        bool hidePlaceholderOnFocus { get; set; }
+    }
+
+    sealed class TextEdition : ITextEdition
+    {
+        public string placeholder { get; set; } = string.Empty;
+        public bool hidePlaceholderOnFocus { get; set; }
     }
 
     public class TextField : TextInputBaseField<string>

@@ -11,7 +11,7 @@ namespace UnityEngine.UIElements
 
     public struct Vertex
     {
-        public static readonly float nearZero = -(float)Math.Pow(2, -23);
+        public const float nearZ = -1.1920929E-07f;
         public Vector3 position;
         public Color32 tint;
         public Vector2 uv;
