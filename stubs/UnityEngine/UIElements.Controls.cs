@@ -316,6 +316,17 @@ namespace UnityEngine.UIElements
         }
     }
 
+    public class RepeatButton : TextElement
+    {
+        public static readonly new string ussClassName = "unity-repeat-button";
+        public RepeatButton() : this(null, 0, 0) { }
+        public RepeatButton(Action clickEvent, long delay, long interval)
+        {
+            AddToClassList(ussClassName);
+            this.AddManipulator(new Clickable(clickEvent ?? (() => { }), delay, interval));
+        }
+    }
+
     public class Image : VisualElement
     {
         public static readonly string ussClassName = "unity-image";
@@ -577,12 +588,18 @@ namespace UnityEngine.UIElements
             AddToClassList(ussClassName);
             slider = new Slider(lowValue, highValue, direction) { name = "unity-slider" };
             slider.RegisterValueChangedCallback(e => { e.StopPropagation(); this.valueChanged?.Invoke(e.newValue); });
+            lowButton = new RepeatButton(() => ScrollPageUp(0.1f), 250, 30) { name = "unity-low-button" };
+            highButton = new RepeatButton(() => ScrollPageDown(0.1f), 250, 30) { name = "unity-high-button" };
             Add(slider);
+            Add(lowButton);
+            Add(highButton);
             if (valueChanged != null) this.valueChanged += valueChanged;
             this.direction = direction;
         }
 
         public Slider slider { get; }
+        public RepeatButton lowButton { get; }
+        public RepeatButton highButton { get; }
         public float lowValue { get => slider.lowValue; set => slider.lowValue = value; }
         public float highValue { get => slider.highValue; set => slider.highValue = value; }
         public SliderDirection direction { get => slider.direction; set => slider.direction = value; }
@@ -754,6 +771,7 @@ namespace UnityEngine.UIElements
         TextEdition m_Edition;
         public void SelectAll() { }
         public void SelectNone() { }
+        public void SelectRange(int cursorIndex, int selectionIndex) { }
     }
 
     public interface ITextEdition

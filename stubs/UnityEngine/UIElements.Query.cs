@@ -83,6 +83,16 @@ namespace UnityEngine.UIElements
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
+    // The name-and-one-class forms are also instance members, so a call such as Q<Button>("name", null),
+    // which the game makes, binds to them instead of being ambiguous with the params form.
+    public partial class VisualElement
+    {
+        public VisualElement Q(string name = null, string className = null) => UQueryExtensions.Q(this, name, className);
+        public T Q<T>(string name = null, string className = null) where T : VisualElement => UQueryExtensions.Q<T>(this, name, className);
+        public UQueryBuilder<VisualElement> Query(string name = null, string className = null) => UQueryExtensions.Query(this, name, className);
+        public UQueryBuilder<T> Query<T>(string name = null, string className = null) where T : VisualElement => UQueryExtensions.Query<T>(this, name, className);
+    }
+
     public static class UQueryExtensions
     {
         public static VisualElement Q(this VisualElement e, string name = null, params string[] classes) => e.Query<VisualElement>(name, classes).First();
