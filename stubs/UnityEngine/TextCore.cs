@@ -9,7 +9,6 @@ namespace UnityEngine
     {
         public Font() { }
         public Font(string name) { this.name = name; }
-        public string[] fontNames { get; set; } = new string[0];
     }
 }
 
@@ -46,7 +45,6 @@ namespace UnityEngine.TextCore.Text
         public FaceInfo faceInfo { get; set; }
         public AtlasPopulationMode atlasPopulationMode { get; set; }
         public List<FontAsset> fallbackFontAssetTable { get; set; }
-        public bool isMultiAtlasTexturesEnabled { get; set; }
         public bool getFontFeatures { get; set; } = true;
         public int atlasWidth { get; private set; }
         public int atlasHeight { get; private set; }
@@ -63,7 +61,7 @@ namespace UnityEngine.TextCore.Text
             asset.sourceFontFile = font;
             asset.faceInfo = new FaceInfo { familyName = font.name, styleName = "Regular", pointSize = samplingPointSize, scale = 1f, lineHeight = samplingPointSize * 1.2f };
             asset.atlasPadding = atlasPadding; asset.atlasRenderMode = renderMode; asset.atlasWidth = atlasWidth; asset.atlasHeight = atlasHeight;
-            asset.atlasPopulationMode = atlasPopulationMode; asset.isMultiAtlasTexturesEnabled = enableMultiAtlasSupport;
+            asset.atlasPopulationMode = atlasPopulationMode;
             return asset;
         }
 
@@ -90,6 +88,5 @@ namespace UnityEngine.TextCore.Text
             return false;
         }
 
-        public void ClearFontAssetData(bool setAtlasSizeToZero = false) => m_Characters.Clear();
     }
 }

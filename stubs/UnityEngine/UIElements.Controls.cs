@@ -91,13 +91,11 @@ namespace UnityEngine.UIElements
         IVisualElementScheduledItem m_Repeater;
         int m_PointerId = PointerId.invalidPointerId;
 
-        public event Action<EventBase> clickedWithEventInfo;
         public event Action clicked;
         protected bool active { get; set; }
-        public Vector2 lastMousePosition { get; private set; }
+        Vector2 lastMousePosition;
 
         public Clickable(Action handler) { clicked = handler; AddDefaultActivator(); }
-        public Clickable(Action<EventBase> handler) { clickedWithEventInfo = handler; AddDefaultActivator(); }
         public Clickable(Action handler, long delay, long interval) : this(handler) { m_Delay = delay; m_Interval = interval; }
 
         void AddDefaultActivator() { activators.Add(new ManipulatorActivationFilter { button = MouseButton.LeftMouse }); }
@@ -176,7 +174,6 @@ namespace UnityEngine.UIElements
         protected void Invoke(EventBase evt)
         {
             clicked?.Invoke();
-            clickedWithEventInfo?.Invoke(evt);
         }
     }
 
@@ -219,9 +216,6 @@ namespace UnityEngine.UIElements
         }
 
         public bool enableRichText { get; set; } = true;
-        public bool parseEscapeSequences { get; set; }
-        public bool displayTooltipWhenElided { get; set; } = true;
-        public bool emojiFallbackSupport { get; set; } = true;
 
         public Vector2 MeasureTextSize(string textToMeasure, float width, MeasureMode widthMode, float height, MeasureMode heightMode)
             => TextMetrics.Measure(this, textToMeasure, width, widthMode, height, heightMode);
@@ -337,7 +331,6 @@ namespace UnityEngine.UIElements
         public Rect sourceRect { get; set; }
         public Rect uv { get; set; } = new Rect(0, 0, 1, 1);
         public ScaleMode scaleMode { get; set; } = ScaleMode.ScaleToFit;
-        public Color tintColor { get; set; } = Color.white;
 
         protected internal override Vector2 DoMeasure(float desiredWidth, MeasureMode widthMode, float desiredHeight, MeasureMode heightMode)
         {
@@ -377,7 +370,6 @@ namespace UnityEngine.UIElements
             set { labelElement.text = value; labelElement.style.display = string.IsNullOrEmpty(value) ? DisplayStyle.None : DisplayStyle.Flex; }
         }
         protected TValueType rawValue { get => m_Value; set => m_Value = value; }
-        public bool showMixedValue { get; set; }
 
         public virtual TValueType value
         {
@@ -422,8 +414,6 @@ namespace UnityEngine.UIElements
             get => m_Text.text;
             set { m_Text.text = value; m_Text.style.display = string.IsNullOrEmpty(value) ? DisplayStyle.None : DisplayStyle.Flex; }
         }
-
-        public bool toggleOnLabelClick { get; set; } = true;
 
         void OnClick() { if (enabledInHierarchy) value = !value; }
     }
@@ -472,7 +462,6 @@ namespace UnityEngine.UIElements
         public SliderDirection direction { get; set; }
         public float pageSize { get; set; }
         public bool inverted { get; set; }
-        public bool showInputField { get; set; }
         public TValueType lowValue { get => m_Low; set { m_Low = value; SetValueWithoutNotify(rawValue); } }
         public TValueType highValue { get => m_High; set { m_High = value; SetValueWithoutNotify(rawValue); } }
         public abstract TValueType range { get; }
@@ -491,8 +480,6 @@ namespace UnityEngine.UIElements
         }
 
         internal abstract TValueType SliderLerpUnclamped(TValueType a, TValueType b, float interpolant);
-
-        public void AdjustDragElement(float factor) { }
 
         void SetFromPointer(Vector2 local)
         {
@@ -555,25 +542,11 @@ namespace UnityEngine.UIElements
     public class MinMaxSlider : BaseField<Vector2>
     {
         public static readonly new string ussClassName = "unity-min-max-slider";
-        float m_LowLimit, m_HighLimit;
         public MinMaxSlider() : this(null) { }
-        public MinMaxSlider(float minValue, float maxValue, float minLimit, float maxLimit) : this(null, minValue, maxValue, minLimit, maxLimit) { }
-        public MinMaxSlider(string label, float minValue = 0, float maxValue = 10, float minLimit = float.MinValue, float maxLimit = float.MaxValue) : base(label, null)
+        public MinMaxSlider(string label, float minValue = 0, float maxValue = 10) : base(label, null)
         {
             AddToClassList(ussClassName);
-            m_LowLimit = minLimit; m_HighLimit = maxLimit;
             SetValueWithoutNotify(new Vector2(minValue, maxValue));
-        }
-        public float minValue { get => value.x; set => this.value = new Vector2(value, this.value.y); }
-        public float maxValue { get => value.y; set => this.value = new Vector2(this.value.x, value); }
-        public float range => Math.Abs(m_HighLimit - m_LowLimit);
-        public float lowLimit { get => m_LowLimit; set { m_LowLimit = value; SetValueWithoutNotify(rawValue); } }
-        public float highLimit { get => m_HighLimit; set { m_HighLimit = value; SetValueWithoutNotify(rawValue); } }
-        public override void SetValueWithoutNotify(Vector2 newValue)
-        {
-            float lo = Math.Max(m_LowLimit, Math.Min(newValue.x, m_HighLimit));
-            float hi = Math.Max(lo, Math.Min(newValue.y, m_HighLimit));
-            base.SetValueWithoutNotify(new Vector2(lo, hi));
         }
     }
 
@@ -613,11 +586,8 @@ namespace UnityEngine.UIElements
                 if (slider.value != before) valueChanged?.Invoke(slider.value);
             }
         }
-        public void Adjust(float factor) { }
-        public void ScrollPageUp() => ScrollPageUp(1f);
-        public void ScrollPageDown() => ScrollPageDown(1f);
-        public void ScrollPageUp(float factor) => value -= factor * Math.Max(1f, slider.pageSize);
-        public void ScrollPageDown(float factor) => value += factor * Math.Max(1f, slider.pageSize);
+        internal void ScrollPageUp(float factor) => value -= factor * Math.Max(1f, slider.pageSize);
+        internal void ScrollPageDown(float factor) => value += factor * Math.Max(1f, slider.pageSize);
     }
 
     sealed class ScrollContent : VisualElement
@@ -675,11 +645,7 @@ namespace UnityEngine.UIElements
         public ScrollerVisibility verticalScrollerVisibility { get; set; }
         public TouchScrollBehavior touchScrollBehavior { get; set; } = TouchScrollBehavior.Clamped;
         public float scrollDecelerationRate { get; set; } = 0.135f;
-        public float elasticity { get; set; } = 0.1f;
-        public long elasticAnimationIntervalMs { get; set; } = 16;
         public float mouseWheelScrollSize { get; set; } = 18f;
-        public float horizontalPageSize { get; set; } = -1;
-        public float verticalPageSize { get; set; } = -1;
 
         public ScrollViewMode mode
         {
@@ -770,7 +736,6 @@ namespace UnityEngine.UIElements
         public ITextEdition textEdition => m_Edition ??= new TextEdition();
         TextEdition m_Edition;
         public void SelectAll() { }
-        public void SelectNone() { }
         public void SelectRange(int cursorIndex, int selectionIndex) { }
     }
 
@@ -821,7 +786,6 @@ namespace UnityEngine.UIElements
     public abstract class TextValueField<TValueType> : TextInputBaseField<TValueType>
     {
         protected TextValueField(string label, int maxLength) : base(label, maxLength, '\0') { }
-        public string formatString { get; set; }
         public override void SetValueWithoutNotify(TValueType newValue)
         {
             base.SetValueWithoutNotify(newValue);
@@ -836,7 +800,7 @@ namespace UnityEngine.UIElements
         public IntegerField() : this(null) { }
         public IntegerField(int maxLength) : this(null, maxLength) { }
         public IntegerField(string label, int maxLength = 1000) : base(label, maxLength) { AddToClassList(ussClassName); SetValueWithoutNotify(0); }
-        protected override string ValueToString(int v) => v.ToString(formatString ?? "", System.Globalization.CultureInfo.InvariantCulture);
+        protected override string ValueToString(int v) => v.ToString(System.Globalization.CultureInfo.InvariantCulture);
     }
 
     public class FloatField : TextValueField<float>
@@ -845,7 +809,7 @@ namespace UnityEngine.UIElements
         public FloatField() : this(null) { }
         public FloatField(int maxLength) : this(null, maxLength) { }
         public FloatField(string label, int maxLength = 1000) : base(label, maxLength) { AddToClassList(ussClassName); SetValueWithoutNotify(0); }
-        protected override string ValueToString(float v) => v.ToString(formatString ?? "g7", System.Globalization.CultureInfo.InvariantCulture);
+        protected override string ValueToString(float v) => v.ToString("g7", System.Globalization.CultureInfo.InvariantCulture);
     }
 
     public abstract class BasePopupField<TValueType, TValueChoice> : BaseField<TValueType>

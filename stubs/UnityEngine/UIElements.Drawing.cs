@@ -45,8 +45,6 @@ namespace UnityEngine.UIElements
         public VisualElement visualElement { get; }
         public Painter2D painter2D => m_Painter ??= new Painter2D();
         public MeshWriteData Allocate(int vertexCount, int indexCount, Texture texture = null) => new MeshWriteData(vertexCount, indexCount);
-        public void DrawText(string text, Vector2 pos, float fontSize, Color color, UnityEngine.TextCore.Text.FontAsset font = null) { }
-        public void DrawVectorImage(VectorImage vectorImage, Vector2 offset, Angle rotationAngle, Vector2 scale) { }
     }
 
     public class Painter2D : IDisposable
@@ -56,7 +54,6 @@ namespace UnityEngine.UIElements
         public Color fillColor { get; set; } = Color.black;
         public LineJoin lineJoin { get; set; }
         public LineCap lineCap { get; set; }
-        public float miterLimit { get; set; } = 10f;
 
         public void Clear() { }
         public void Dispose() { }

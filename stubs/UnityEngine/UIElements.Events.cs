@@ -175,12 +175,9 @@ namespace UnityEngine.UIElements
     public sealed class PointerUpEvent : PointerEventBase<PointerUpEvent> { }
     public sealed class PointerMoveEvent : PointerEventBase<PointerMoveEvent> { }
     public sealed class PointerCancelEvent : PointerEventBase<PointerCancelEvent> { }
-    public sealed class PointerStationaryEvent : PointerEventBase<PointerStationaryEvent> { }
     public sealed class ClickEvent : PointerEventBase<ClickEvent> { }
     public sealed class PointerEnterEvent : PointerEventBase<PointerEnterEvent> { protected override void Init() { base.Init(); bubbles = false; tricklesDown = false; } }
     public sealed class PointerLeaveEvent : PointerEventBase<PointerLeaveEvent> { protected override void Init() { base.Init(); bubbles = false; tricklesDown = false; } }
-    public sealed class PointerOverEvent : PointerEventBase<PointerOverEvent> { }
-    public sealed class PointerOutEvent : PointerEventBase<PointerOutEvent> { }
 
     public sealed class PointerUpLinkTagEvent : PointerEventBase<PointerUpLinkTagEvent>
     {
@@ -199,10 +196,7 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public sealed class PointerCaptureEvent : PointerCaptureEventBase<PointerCaptureEvent> { }
     public sealed class PointerCaptureOutEvent : PointerCaptureEventBase<PointerCaptureOutEvent> { }
-    public sealed class MouseCaptureEvent : PointerCaptureEventBase<MouseCaptureEvent> { }
-    public sealed class MouseCaptureOutEvent : PointerCaptureEventBase<MouseCaptureOutEvent> { }
 
     public abstract class MouseEventBase<T> : EventBase<T>, IMouseEvent where T : MouseEventBase<T>, new()
     {
@@ -256,7 +250,6 @@ namespace UnityEngine.UIElements
 
     public sealed class MouseDownEvent : MouseEventBase<MouseDownEvent> { }
     public sealed class MouseUpEvent : MouseEventBase<MouseUpEvent> { }
-    public sealed class MouseMoveEvent : MouseEventBase<MouseMoveEvent> { }
 
     public sealed class WheelEvent : MouseEventBase<WheelEvent>
     {
@@ -288,11 +281,10 @@ namespace UnityEngine.UIElements
 
     public abstract class PanelChangedEventBase<T> : EventBase<T> where T : PanelChangedEventBase<T>, new()
     {
-        public IPanel originPanel { get; private set; }
         public IPanel destinationPanel { get; private set; }
         public static T GetPooled(IPanel originPanel, IPanel destinationPanel)
         {
-            var e = GetPooled(); e.originPanel = originPanel; e.destinationPanel = destinationPanel; return e;
+            var e = GetPooled(); e.destinationPanel = destinationPanel; return e;
         }
     }
 
@@ -323,8 +315,6 @@ namespace UnityEngine.UIElements
 
     public sealed class FocusInEvent : FocusEventBase<FocusInEvent> { protected override void Init() { base.Init(); bubbles = true; tricklesDown = true; } }
     public sealed class FocusOutEvent : FocusEventBase<FocusOutEvent> { protected override void Init() { base.Init(); bubbles = true; tricklesDown = true; } }
-    public sealed class FocusEvent : FocusEventBase<FocusEvent> { protected override void Init() { base.Init(); tricklesDown = true; } }
-    public sealed class BlurEvent : FocusEventBase<BlurEvent> { protected override void Init() { base.Init(); tricklesDown = true; } }
 
     public abstract class NavigationEventBase<T> : EventBase<T> where T : NavigationEventBase<T>, new()
     {
@@ -332,30 +322,12 @@ namespace UnityEngine.UIElements
     }
 
     public sealed class NavigationSubmitEvent : NavigationEventBase<NavigationSubmitEvent> { }
-    public sealed class NavigationCancelEvent : NavigationEventBase<NavigationCancelEvent> { }
-
-    public sealed class StylePropertyNameCollection : IEnumerable<StylePropertyName>
-    {
-        internal readonly List<StylePropertyName> names = new List<StylePropertyName>();
-        public bool Contains(StylePropertyName stylePropertyName) => names.Contains(stylePropertyName);
-        public IEnumerator<StylePropertyName> GetEnumerator() => names.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-    }
 
     public abstract class TransitionEventBase<T> : EventBase<T> where T : TransitionEventBase<T>, new()
     {
-        protected override void Init() { base.Init(); bubbles = true; tricklesDown = true; stylePropertyNames = new StylePropertyNameCollection(); elapsedTime = 0; }
-        public StylePropertyNameCollection stylePropertyNames { get; private set; }
-        public double elapsedTime { get; protected set; }
-        public static T GetPooled(StylePropertyName stylePropertyName, double elapsedTime)
-        {
-            var e = GetPooled(); e.stylePropertyNames.names.Add(stylePropertyName); e.elapsedTime = elapsedTime; return e;
-        }
-        public bool AffectsProperty(StylePropertyName stylePropertyName) => stylePropertyNames.Contains(stylePropertyName);
+        protected override void Init() { base.Init(); bubbles = true; tricklesDown = true; }
     }
 
-    public sealed class TransitionRunEvent : TransitionEventBase<TransitionRunEvent> { }
-    public sealed class TransitionStartEvent : TransitionEventBase<TransitionStartEvent> { }
     public sealed class TransitionEndEvent : TransitionEventBase<TransitionEndEvent> { }
     public sealed class TransitionCancelEvent : TransitionEventBase<TransitionCancelEvent> { }
 

@@ -224,7 +224,7 @@ namespace UnityEngine.UIElements
             }
         }
 
-        static bool IsSet(StyleLength v) => v.keyword == StyleKeyword.Undefined && !v.value.IsAuto() && !v.value.IsNone();
+        static bool IsSet(StyleLength v) => v.keyword == StyleKeyword.Undefined && !v.value.IsAuto();
 
         Vector2 Intrinsic()
         {
@@ -239,15 +239,6 @@ namespace UnityEngine.UIElements
                 var l = layout; var r = resolvedStyle;
                 float left = r.paddingLeft + r.borderLeftWidth, top = r.paddingTop + r.borderTopWidth;
                 return new Rect(left, top, Math.Max(0, l.width - left - r.paddingRight - r.borderRightWidth), Math.Max(0, l.height - top - r.paddingBottom - r.borderBottomWidth));
-            }
-        }
-
-        public Rect paddingRect
-        {
-            get
-            {
-                var l = layout; var r = resolvedStyle;
-                return new Rect(r.borderLeftWidth, r.borderTopWidth, Math.Max(0, l.width - r.borderLeftWidth - r.borderRightWidth), Math.Max(0, l.height - r.borderTopWidth - r.borderBottomWidth));
             }
         }
 
@@ -342,10 +333,5 @@ namespace UnityEngine.UIElements
         public static Rect ChangeCoordinatesTo(this VisualElement src, VisualElement dest, Rect rect) => dest.WorldToLocal(src.LocalToWorldRect(rect));
         public static void AddManipulator(this VisualElement ele, IManipulator manipulator) { if (manipulator != null) manipulator.target = ele; }
         public static void RemoveManipulator(this VisualElement ele, IManipulator manipulator) { if (manipulator != null && manipulator.target == ele) manipulator.target = null; }
-        public static void StretchToParentSize(this VisualElement elem)
-        {
-            var s = elem.style;
-            s.position = Position.Absolute; s.left = 0; s.top = 0; s.right = 0; s.bottom = 0;
-        }
     }
 }

@@ -161,14 +161,6 @@ namespace UnityEngine.UIElements
         public void Clear() => m_Sheets.Clear();
     }
 
-    public class VisualTreeAsset : ScriptableObject
-    {
-        public TemplateContainer Instantiate() => new TemplateContainer();
-        public void CloneTree(VisualElement target) { }
-    }
-
-    public class TemplateContainer : VisualElement { }
-
     public class UIDocument : MonoBehaviour
     {
         PanelSettings m_PanelSettings;
@@ -181,9 +173,7 @@ namespace UnityEngine.UIElements
             set { if (m_PanelSettings == value) return; Detach(); m_PanelSettings = value; if (enabled) Attach(); }
         }
 
-        public VisualTreeAsset visualTreeAsset { get; set; }
         public float sortingOrder { get => m_SortingOrder; set { m_SortingOrder = value; if (m_Root?.hierarchy.parent != null) Place(); } }
-        public IPanel runtimePanel => m_Root?.panel;
 
         public VisualElement rootVisualElement
         {
@@ -191,7 +181,7 @@ namespace UnityEngine.UIElements
             {
                 if (m_Root == null)
                 {
-                    m_Root = new TemplateContainer { name = (name ?? "UIDocument") + "-container", pickingMode = PickingMode.Ignore };
+                    m_Root = new VisualElement { name = (name ?? "UIDocument") + "-container", pickingMode = PickingMode.Ignore };
                     m_Root.m_FillsParent = true;
                     m_Root.userData = this;
                     if (enabled) Attach();
@@ -255,7 +245,6 @@ namespace UnityEngine.UIElements
             p.captures[pointerId] = handler;
             if (previous != null)
                 using (var e = PointerCaptureOutEvent.GetPooled(previous, handler, pointerId)) EventDispatch.Propagate(e);
-            using (var e = PointerCaptureEvent.GetPooled(handler, previous, pointerId)) EventDispatch.Propagate(e);
         }
 
         public static void ReleasePointer(this IEventHandler handler, int pointerId)
@@ -285,11 +274,8 @@ namespace UnityEngine.UIElements
 
     public static class MouseCaptureController
     {
-        public static bool IsMouseCaptured() => RuntimePanel.All.Any(p => p.captures.ContainsKey(PointerId.mousePointerId));
         public static bool HasMouseCapture(this IEventHandler handler) => handler.HasPointerCapture(PointerId.mousePointerId);
-        public static void CaptureMouse(this IEventHandler handler) => handler.CapturePointer(PointerId.mousePointerId);
         public static void ReleaseMouse(this IEventHandler handler) => handler.ReleasePointer(PointerId.mousePointerId);
-        public static void ReleaseMouse() { foreach (var p in RuntimePanel.All.ToArray()) p.ReleasePointer(PointerId.mousePointerId); }
     }
 
     public interface IVisualElementScheduler

@@ -38,17 +38,15 @@ namespace UnityEngine.UIElements
         public float value { get => m_Value; set => m_Value = value; }
         public LengthUnit unit { get => m_Unit; set => m_Unit = value; }
         public static Length Percent(float value) => new Length(value, LengthUnit.Percent);
-        public static Length Auto() => new Length { m_Keyword = 1 };
-        public static Length None() => new Length { m_Keyword = 2 };
-        public bool IsAuto() => m_Keyword == 1;
-        public bool IsNone() => m_Keyword == 2;
+        internal static Length Auto() => new Length { m_Keyword = 1 };
+        internal bool IsAuto() => m_Keyword == 1;
         public static implicit operator Length(float value) => new Length(value);
         public static bool operator ==(Length a, Length b) => a.m_Value == b.m_Value && a.m_Unit == b.m_Unit && a.m_Keyword == b.m_Keyword;
         public static bool operator !=(Length a, Length b) => !(a == b);
         public bool Equals(Length other) => this == other;
         public override bool Equals(object obj) => obj is Length l && this == l;
         public override int GetHashCode() => m_Value.GetHashCode() ^ ((int)m_Unit << 4) ^ m_Keyword;
-        public override string ToString() => IsAuto() ? "auto" : IsNone() ? "none" : m_Unit == LengthUnit.Percent ? m_Value + "%" : m_Value + "px";
+        public override string ToString() => IsAuto() ? "auto" : m_Unit == LengthUnit.Percent ? m_Value + "%" : m_Value + "px";
         internal float Resolve(float basis) => m_Keyword != 0 ? 0f : m_Unit == LengthUnit.Percent ? basis * m_Value / 100f : m_Value;
     }
 
@@ -60,12 +58,7 @@ namespace UnityEngine.UIElements
         public float value { get => m_Value; set => m_Value = value; }
         public AngleUnit unit { get => m_Unit; set => m_Unit = value; }
         public static Angle Degrees(float value) => new Angle(value, AngleUnit.Degree);
-        public static Angle Radians(float value) => new Angle(value, AngleUnit.Radian);
-        public static Angle Turns(float value) => new Angle(value, AngleUnit.Turn);
-        public static Angle Gradians(float value) => new Angle(value, AngleUnit.Gradian);
-        public static Angle None() => new Angle(0);
         public float ToDegrees() => m_Unit switch { AngleUnit.Radian => m_Value * 180f / (float)Math.PI, AngleUnit.Gradian => m_Value * 0.9f, AngleUnit.Turn => m_Value * 360f, _ => m_Value };
-        public float ToRadians() => ToDegrees() * (float)Math.PI / 180f;
         public static implicit operator Angle(float value) => new Angle(value);
         public static bool operator ==(Angle a, Angle b) => a.m_Value == b.m_Value && a.m_Unit == b.m_Unit;
         public static bool operator !=(Angle a, Angle b) => !(a == b);
@@ -99,7 +92,6 @@ namespace UnityEngine.UIElements
         public Length x { get; set; }
         public Length y { get; set; }
         public float z { get; set; }
-        public static Translate None() => new Translate { isNone = true };
         public static bool operator ==(Translate a, Translate b) => a.x == b.x && a.y == b.y && a.z == b.z && a.isNone == b.isNone;
         public static bool operator !=(Translate a, Translate b) => !(a == b);
         public bool Equals(Translate other) => this == other;
@@ -114,7 +106,7 @@ namespace UnityEngine.UIElements
         public Scale(Vector3 scale) { value = scale; isNone = false; }
         bool isNone;
         public Vector3 value { get; set; }
-        public static Scale None() => new Scale { isNone = true, value = Vector3.one };
+        internal static Scale None() => new Scale { isNone = true, value = Vector3.one };
         public static bool operator ==(Scale a, Scale b) => a.value == b.value && a.isNone == b.isNone;
         public static bool operator !=(Scale a, Scale b) => !(a == b);
         public bool Equals(Scale other) => this == other;
@@ -130,7 +122,7 @@ namespace UnityEngine.UIElements
         bool isNone;
         public Angle angle { get; set; }
         public Vector3 axis { get; set; }
-        public static Rotate None() => new Rotate { isNone = true, axis = Vector3.forward };
+        internal static Rotate None() => new Rotate { isNone = true, axis = Vector3.forward };
         public static bool operator ==(Rotate a, Rotate b) => a.angle == b.angle && a.axis == b.axis && a.isNone == b.isNone;
         public static bool operator !=(Rotate a, Rotate b) => !(a == b);
         public bool Equals(Rotate other) => this == other;
@@ -146,7 +138,6 @@ namespace UnityEngine.UIElements
         public Length x { get; set; }
         public Length y { get; set; }
         public float z { get; set; }
-        public static TransformOrigin Initial() => new TransformOrigin(Length.Percent(50), Length.Percent(50), 0);
         public static bool operator ==(TransformOrigin a, TransformOrigin b) => a.x == b.x && a.y == b.y && a.z == b.z;
         public static bool operator !=(TransformOrigin a, TransformOrigin b) => !(a == b);
         public bool Equals(TransformOrigin other) => this == other;
@@ -216,9 +207,7 @@ namespace UnityEngine.UIElements
         public static Background FromRenderTexture(RenderTexture rt) => new Background { renderTexture = rt };
         public static Background FromSprite(Sprite s) => new Background { sprite = s };
         public static Background FromVectorImage(VectorImage v) => new Background { vectorImage = v };
-        public static Background FromObject(Object obj) => obj switch { Texture2D t => FromTexture2D(t), RenderTexture r => FromRenderTexture(r), Sprite s => FromSprite(s), VectorImage v => FromVectorImage(v), _ => default };
-        public Object GetSelectedImage() => texture != null ? texture : sprite != null ? sprite : renderTexture != null ? renderTexture : (Object)vectorImage;
-        public bool IsEmpty() => GetSelectedImage() == null;
+        internal Object GetSelectedImage() => texture != null ? texture : sprite != null ? sprite : renderTexture != null ? renderTexture : (Object)vectorImage;
         public static implicit operator Background(Texture2D t) => FromTexture2D(t);
         public static implicit operator Background(RenderTexture rt) => FromRenderTexture(rt);
         public static implicit operator Background(Sprite s) => FromSprite(s);
@@ -248,7 +237,6 @@ namespace UnityEngine.UIElements
         readonly string m_Name;
         public StylePropertyName(string name) { m_Name = name; }
         public static implicit operator StylePropertyName(string name) => new StylePropertyName(name);
-        public static bool IsNullOrEmpty(StylePropertyName n) => string.IsNullOrEmpty(n.m_Name);
         public static bool operator ==(StylePropertyName a, StylePropertyName b) => a.m_Name == b.m_Name;
         public static bool operator !=(StylePropertyName a, StylePropertyName b) => !(a == b);
         public bool Equals(StylePropertyName other) => this == other;
@@ -295,21 +283,6 @@ namespace UnityEngine.UIElements
         public override bool Equals(object obj) => obj is StyleFloat s && this == s;
         public override int GetHashCode() => value.GetHashCode() ^ (int)keyword;
         public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
-    }
-
-    public struct StyleInt : IStyleValue<int>, IEquatable<StyleInt>
-    {
-        public StyleInt(int v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleInt(StyleKeyword k) { value = 0; keyword = k; }
-        public int value { get; set; }
-        public StyleKeyword keyword { get; set; }
-        public static implicit operator StyleInt(StyleKeyword k) => new StyleInt(k);
-        public static implicit operator StyleInt(int v) => new StyleInt(v);
-        public static bool operator ==(StyleInt a, StyleInt b) => a.keyword == b.keyword && a.value == b.value;
-        public static bool operator !=(StyleInt a, StyleInt b) => !(a == b);
-        public bool Equals(StyleInt other) => this == other;
-        public override bool Equals(object obj) => obj is StyleInt s && this == s;
-        public override int GetHashCode() => value ^ (int)keyword;
     }
 
     public struct StyleColor : IStyleValue<Color>, IEquatable<StyleColor>

@@ -231,13 +231,11 @@ namespace UnityEngine.UIElements
             if (previous != null)
             {
                 using (var e = FocusOutEvent.GetPooled(previous, next)) previous.SendEvent(e);
-                using (var e = BlurEvent.GetPooled(previous, next)) previous.SendEvent(e);
             }
             focusedElement = next;
             if (next != null)
             {
                 using (var e = FocusInEvent.GetPooled(next, previous)) next.SendEvent(e);
-                using (var e = FocusEvent.GetPooled(next, previous)) next.SendEvent(e);
             }
         }
 
