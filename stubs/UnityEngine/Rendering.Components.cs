@@ -39,6 +39,8 @@ namespace UnityEngine
         public int lightmapIndex { get; set; } = -1;
         public Vector4 lightmapScaleOffset { get; set; } = new Vector4(1, 1, 0, 0);
         public Transform probeAnchor { get; set; }
+        public uint shaderUserValue { get; private set; }
+        public void SetShaderUserValue(uint value) => shaderUserValue = value;
         public Matrix4x4 localToWorldMatrix => transform != null ? transform.localToWorldMatrix : Matrix4x4.identity;
         public Matrix4x4 worldToLocalMatrix => transform != null ? transform.worldToLocalMatrix : Matrix4x4.identity;
 

@@ -39,6 +39,8 @@ namespace UnityEngine
         public bool isSupported => true;
         public int renderQueue { get; internal set; } = 2000;
         public int passCount => Math.Max(1, passes.Count);
+        public LocalKeywordSpace keywordSpace => new LocalKeywordSpace(this);
+        public ShaderTagId FindPassTagValue(int passIndex, ShaderTagId tagName) => ShaderTagId.none;
 
         Shader(string name) { this.name = name; }
 
@@ -130,12 +132,23 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        internal readonly PropertyStore store = new PropertyStore();
-        readonly HashSet<string> keywords = new HashSet<string>();
-        readonly Dictionary<string, string> tags = new Dictionary<string, string>();
-        readonly HashSet<string> disabledPasses = new HashSet<string>();
-        readonly Dictionary<int, (Vector2 scale, Vector2 offset)> placement = new Dictionary<int, (Vector2, Vector2)>();
+        internal PropertyStore store = new PropertyStore();
+        HashSet<string> keywords = new HashSet<string>();
+        Dictionary<string, string> tags = new Dictionary<string, string>();
+        HashSet<string> disabledPasses = new HashSet<string>();
+        Dictionary<int, (Vector2 scale, Vector2 offset)> placement = new Dictionary<int, (Vector2, Vector2)>();
         int queue = -1;
+
+        internal override void Cloned()
+        {
+            var source = (store, keywords, tags, disabledPasses, placement);
+            store = new PropertyStore();
+            store.CopyFrom(source.store);
+            keywords = new HashSet<string>(source.keywords);
+            tags = new Dictionary<string, string>(source.tags);
+            disabledPasses = new HashSet<string>(source.disabledPasses);
+            placement = new Dictionary<int, (Vector2, Vector2)>(source.placement);
+        }
 
         public Material(Shader shader) { this.shader = shader; }
         public Material(Material source)
@@ -348,9 +361,18 @@ namespace UnityEngine
 
     public sealed class ComputeShader : Object
     {
-        readonly List<string> kernels = new List<string>();
-        internal readonly PropertyStore store = new PropertyStore();
-        readonly HashSet<string> keywords = new HashSet<string>();
+        List<string> kernels = new List<string>();
+        internal PropertyStore store = new PropertyStore();
+        HashSet<string> keywords = new HashSet<string>();
+
+        internal override void Cloned()
+        {
+            kernels = new List<string>(kernels);
+            var s = new PropertyStore();
+            s.CopyFrom(store);
+            store = s;
+            keywords = new HashSet<string>(keywords);
+        }
 
         public ComputeShader() { }
 
@@ -425,6 +447,13 @@ namespace UnityEngine.Rendering
         public override bool Equals(object o) => o is LocalKeyword k && Equals(k);
         public override int GetHashCode() => keywordName?.GetHashCode() ?? 0;
         public override string ToString() => keywordName;
+    }
+
+    public readonly struct LocalKeywordSpace
+    {
+        readonly Shader shader;
+        internal LocalKeywordSpace(Shader shader) { this.shader = shader; }
+        public LocalKeyword FindKeyword(string name) => new LocalKeyword(shader, name);
     }
 
     public readonly struct ShaderTagId : IEquatable<ShaderTagId>

@@ -24,10 +24,18 @@ namespace UnityEngine
         byte[] bonesPerVertex = new byte[0];
         BoneWeight1[] allWeights = new BoneWeight1[0];
         Matrix4x4[] poses = new Matrix4x4[0];
-        internal readonly List<(string name, List<(float weight, Vector3[] dv, Vector3[] dn, Vector3[] dt)> frames)> shapes = new List<(string, List<(float, Vector3[], Vector3[], Vector3[])>)>();
+        internal List<(string name, List<(float weight, Vector3[] dv, Vector3[] dn, Vector3[] dt)> frames)> shapes = new List<(string, List<(float, Vector3[], Vector3[], Vector3[])>)>();
         bool readable = true;
 
         public Mesh() { }
+
+        internal override void Cloned()
+        {
+            var source = (Mesh)MemberwiseClone();
+            lodRanges = new Dictionary<(int, int), MeshLodRange>();
+            shapes = new List<(string, List<(float, Vector3[], Vector3[], Vector3[])>)>();
+            Take(source);
+        }
 
         public bool isReadable => readable;
         public int vertexCount => count;
@@ -300,6 +308,17 @@ namespace UnityEngine
         public void SetSubMeshes(List<SubMeshDescriptor> desc, MeshUpdateFlags flags = MeshUpdateFlags.Default) => SetSubMeshes(desc.ToArray(), flags);
 
         internal int[] RawIndices => indexBuffer;
+
+        // Mesh levels of detail: one level covering each sub-mesh unless ranges are set.
+        Dictionary<(int submesh, int level), MeshLodRange> lodRanges = new Dictionary<(int, int), MeshLodRange>();
+        int levels = 1;
+        public int lodCount { get => levels; set { if (value < 1) throw new ArgumentException("lodCount"); levels = value; } }
+        public MeshLodRange GetLod(int submesh, int level)
+        {
+            if (level < 0 || level >= levels) throw new IndexOutOfRangeException("mesh LOD " + level + " of " + levels);
+            return lodRanges.TryGetValue((submesh, level), out var r) ? r : new MeshLodRange(0, (uint)GetSubMesh(submesh).indexCount);
+        }
+        public void SetLod(int submesh, int level, MeshLodRange levelRange, MeshUpdateFlags flags = MeshUpdateFlags.Default) => lodRanges[(submesh, level)] = levelRange;
 
         // Bounds, normals and tangents computed from the data
         public void RecalculateBounds() => RecalculateBounds(MeshUpdateFlags.Default);
@@ -782,9 +801,19 @@ namespace UnityEngine
             bonesPerVertex = (byte[])o.bonesPerVertex.Clone();
             allWeights = (BoneWeight1[])o.allWeights.Clone();
             poses = (Matrix4x4[])o.poses.Clone();
+            levels = o.levels;
+            lodRanges.Clear();
+            foreach (var p in o.lodRanges) lodRanges[p.Key] = p.Value;
             shapes.Clear();
             foreach (var s in o.shapes) shapes.Add((s.name, new List<(float, Vector3[], Vector3[], Vector3[])>(s.frames)));
         }
+    }
+
+    public struct MeshLodRange
+    {
+        public MeshLodRange(uint indexStart, uint indexCount) { this.indexStart = indexStart; this.indexCount = indexCount; }
+        public uint indexStart { get; set; }
+        public uint indexCount { get; set; }
     }
 
     public struct CombineInstance

@@ -99,6 +99,14 @@ namespace UnityEngine
             for (int m = 0; m < this.levels; m++) data[m] = new byte[LevelSize(m)];
         }
 
+        public PixelStore Copy()
+        {
+            var c = (PixelStore)MemberwiseClone();
+            c.data = new byte[levels][];
+            for (int m = 0; m < levels; m++) c.data[m] = (byte[])data[m].Clone();
+            return c;
+        }
+
         public static int FullChain(int w, int h, int d = 1) { int n = 1, s = Math.Max(w, Math.Max(h, d)); while (s > 1) { s >>= 1; n++; } return n; }
         public int W(int m) => Math.Max(1, width >> m);
         public int H(int m) => Math.Max(1, height >> m);
@@ -273,6 +281,8 @@ namespace UnityEngine
         bool readable = true;
         static Texture2D black, white, gray, linearGray, normal, red;
 
+        internal override void Cloned() => store = store.Copy();
+
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : this(width, height, textureFormat, mipChain ? -1 : 1, linear) { }
@@ -305,6 +315,7 @@ namespace UnityEngine
         public string mipmapLimitGroup { get; set; } = "";
         public int activeMipmapLimit => ignoreMipmapLimit ? 0 : QualitySettings.globalTextureMipmapLimit;
         public bool streamingMipmaps { get; set; }
+        public int loadedMipmapLevel => Math.Min(requestedMipmapLevel, store.levels - 1);
         public int requestedMipmapLevel { get; set; }
         public bool alphaIsTransparency { get; set; }
 
@@ -465,6 +476,8 @@ namespace UnityEngine
         public override int mipmapCount => store.levels;
         public override bool isReadable => true;
         public bool ignoreMipmapLimit { get; set; }
+        public string mipmapLimitGroup { get; set; } = "";
+        public int activeMipmapLimit => ignoreMipmapLimit ? 0 : QualitySettings.globalTextureMipmapLimit;
 
         public Color[] GetPixels(int arrayElement, int miplevel = 0)
         {

@@ -93,6 +93,34 @@ namespace UnityEngine
 
     public enum GraphicsTier { Tier1 = 0, Tier2 = 1, Tier3 = 2 }
 
+    public struct RenderingLayerMask
+    {
+        public uint value { get; set; }
+        public static RenderingLayerMask defaultRenderingLayerMask => new RenderingLayerMask { value = GraphicsSettings.defaultRenderingLayerMask };
+        public static implicit operator uint(RenderingLayerMask mask) => mask.value;
+        public static implicit operator RenderingLayerMask(uint v) => new RenderingLayerMask { value = v };
+        public static implicit operator int(RenderingLayerMask mask) => (int)mask.value;
+        public static implicit operator RenderingLayerMask(int v) => new RenderingLayerMask { value = (uint)v };
+    }
+
+    // The display of this stand-in has no HDR output (SystemInfo.hdrDisplaySupportFlags is None).
+    public class HDROutputSettings
+    {
+        public static HDROutputSettings[] displays { get; } = { new HDROutputSettings() };
+        public static HDROutputSettings main => displays[0];
+        public bool available => false;
+        public bool active { get; private set; }
+        public bool automaticHDRTonemapping { get; set; }
+        public ColorGamut displayColorGamut => ColorGamut.sRGB;
+        public GraphicsFormat graphicsFormat => GraphicsFormat.R8G8B8A8_SRGB;
+        public float paperWhiteNits { get; set; } = 160f;
+        public int maxFullFrameToneMapLuminance => -1;
+        public int maxToneMapLuminance => -1;
+        public int minToneMapLuminance => -1;
+        public bool HDRModeChangeRequested { get; private set; }
+        public void RequestHDRModeChange(bool enabled) { HDRModeChangeRequested = enabled && available; }
+    }
+
     public static class RenderSettings
     {
         public static Light sun { get; set; }
@@ -254,6 +282,7 @@ namespace UnityEngine.Rendering
     public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
     public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
     [Flags] public enum CopyTextureSupport { None = 0, Basic = 1, Copy3D = 2, DifferentTypes = 4, TextureToRT = 8, RTToTexture = 16 }
+    public enum ColorGamut { sRGB = 0, Rec709 = 1, Rec2020 = 2, DisplayP3 = 3, HDR10 = 4, DolbyHDR = 5, P3D65G22 = 6 }
     public enum ComputeQueueType { Default = 0, Background = 1, Urgent = 2 }
     public enum RenderBufferLoadAction { Load = 0, Clear = 1, DontCare = 2 }
     public enum RenderBufferStoreAction { Store = 0, Resolve = 1, StoreAndResolve = 2, DontCare = 3 }
@@ -261,7 +290,6 @@ namespace UnityEngine.Rendering
     public enum BuiltinRenderTextureType { CurrentActive = -1, None = 0, CameraTarget = 2, Depth = 3, DepthNormals = 4, PropertyName = -4, BufferPtr = -3, RenderTexture = -2 }
     [Flags] public enum SortingCriteria { None = 0, SortingLayer = 1, RenderQueue = 2, BackToFront = 4, QuantizedFrontToBack = 8, OptimizeStateChanges = 16, CanvasOrder = 32, RendererPriority = 64, CommonOpaque = 59, CommonTransparent = 23 }
     [Flags] public enum PerObjectData { None = 0, LightProbe = 1, ReflectionProbes = 2, LightProbeProxyVolume = 4, Lightmaps = 8, LightData = 16, MotionVectors = 32, LightIndices = 64, ReflectionProbeData = 128, OcclusionProbe = 256, OcclusionProbeProxyVolume = 512, ShadowMask = 1024 }
-    public enum TextureUVOrigin { BottomLeft = 0, TopLeft = 1 }
 
     public readonly struct RenderQueueRange
     {
@@ -460,7 +488,6 @@ namespace UnityEngine.Rendering
         public void SetupCameraProperties(Camera camera, bool stereoSetup = false) { }
         public RendererList CreateRendererList(ref RendererListParams param) => RendererList.nullRendererList;
         public RendererList CreateSkyboxRendererList(Camera camera) => RendererList.nullRendererList;
-        public TextureUVOrigin GetTextureUVOrigin(in RenderTargetIdentifier rt) => SystemInfo.graphicsUVStartsAtTop ? TextureUVOrigin.TopLeft : TextureUVOrigin.BottomLeft;
         public static bool EmitWorldGeometryForSceneView(Camera cullingCamera) => false;
         public bool Equals(ScriptableRenderContext o) => true;
         public override bool Equals(object o) => o is ScriptableRenderContext;
@@ -628,6 +655,7 @@ namespace UnityEngine.Rendering
         public void SetRenderTarget(RenderTargetIdentifier color, RenderTargetIdentifier depth, int mipLevel, CubemapFace cubemapFace, int depthSlice) { }
         public void SetRenderTarget(RenderTargetIdentifier color, RenderBufferLoadAction colorLoadAction, RenderBufferStoreAction colorStoreAction, RenderTargetIdentifier depth, RenderBufferLoadAction depthLoadAction, RenderBufferStoreAction depthStoreAction) { }
         public void SetRenderTarget(RenderTargetIdentifier[] colors, RenderTargetIdentifier depth) { }
+        public void SetRenderTarget(RenderTargetIdentifier[] colors, RenderTargetIdentifier depth, int mipLevel, CubemapFace cubemapFace, int depthSlice) { }
         public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor, float depth = 1f) { }
         public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor, float depth, uint stencil) { }
         public void ClearRenderTarget(RTClearFlags clearFlags, Color backgroundColor, float depth = 1f, uint stencil = 0) { }
@@ -668,26 +696,4 @@ namespace UnityEngine.Rendering
 
     [Flags] public enum RTClearFlags { None = 0, Color = 1, Depth = 2, Stencil = 4, All = 7, DepthStencil = 6, ColorDepth = 3, ColorStencil = 5 }
     [Flags] public enum CommandBufferExecutionFlags { None = 0, AsyncCompute = 2 }
-
-    // The compute subset of a command buffer, as render graph compute passes hand it out. Records nothing.
-    public class ComputeCommandBuffer
-    {
-        internal ComputeCommandBuffer() { }
-        public void SetComputeFloatParam(ComputeShader computeShader, int nameID, float val) { }
-        public void SetComputeIntParam(ComputeShader computeShader, int nameID, int val) { }
-        public void SetComputeIntParams(ComputeShader computeShader, int nameID, params int[] values) { }
-        public void SetComputeVectorParam(ComputeShader computeShader, int nameID, Vector4 val) { }
-        public void SetComputeVectorArrayParam(ComputeShader computeShader, int nameID, Vector4[] values) { }
-        public void SetComputeMatrixParam(ComputeShader computeShader, int nameID, Matrix4x4 val) { }
-        public void SetComputeTextureParam(ComputeShader computeShader, int kernelIndex, int nameID, RenderTargetIdentifier rt) { }
-        public void SetComputeBufferParam(ComputeShader computeShader, int kernelIndex, int nameID, ComputeBuffer buffer) { }
-        public void SetComputeBufferParam(ComputeShader computeShader, int kernelIndex, int nameID, GraphicsBuffer buffer) { }
-        public void DispatchCompute(ComputeShader computeShader, int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ) { }
-        public void DispatchCompute(ComputeShader computeShader, int kernelIndex, GraphicsBuffer indirectBuffer, uint argsOffset) { }
-        public void SetBufferData(GraphicsBuffer buffer, Array data) => buffer?.SetData(data);
-        public void SetBufferData(ComputeBuffer buffer, Array data) => buffer?.SetData(data);
-        public void RequestAsyncReadback(GraphicsBuffer src, Action<AsyncGPUReadbackRequest> callback) => AsyncGPUReadback.Request(src, callback);
-        public void RequestAsyncReadback(ComputeBuffer src, Action<AsyncGPUReadbackRequest> callback) => AsyncGPUReadback.Request(src, callback);
-        public void RequestAsyncReadback(GraphicsBuffer src, int size, int offset, Action<AsyncGPUReadbackRequest> callback) => AsyncGPUReadback.Request(src, size, offset, callback);
-    }
 }
