@@ -8,8 +8,6 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum ComputeBufferType { Default = 0, Raw = 1, Append = 2, Counter = 4, Constant = 8, Structured = 16, DrawIndirect = 256, IndirectArguments = 256 }
-    public enum ComputeBufferMode { Immutable = 0, Dynamic = 1, SubUpdates = 3 }
 
     // Bytes of one buffer, shared by ComputeBuffer and GraphicsBuffer.
     internal sealed class BufferBytes
@@ -47,18 +45,11 @@ namespace UnityEngine
     {
         internal BufferBytes bytes;
 
-        public ComputeBuffer(int count, int stride) : this(count, stride, ComputeBufferType.Default, ComputeBufferMode.Immutable) { }
-        public ComputeBuffer(int count, int stride, ComputeBufferType type) : this(count, stride, type, ComputeBufferMode.Immutable) { }
-        public ComputeBuffer(int count, int stride, ComputeBufferType type, ComputeBufferMode usage)
-        {
-            bytes = new BufferBytes(count, stride);
-            this.type = type;
-        }
+        public ComputeBuffer(int count, int stride) { bytes = new BufferBytes(count, stride); }
 
         public int count => bytes?.count ?? 0;
         public int stride => bytes?.stride ?? 0;
         public string name { get; set; }
-        public ComputeBufferType type { get; }
         public bool IsValid() => bytes != null;
         public void Release() => bytes = null;
         public void Dispose() => bytes = null;
@@ -99,16 +90,6 @@ namespace UnityEngine
             public uint instanceCount { get; set; }
             public uint startIndex { get; set; }
             public uint baseVertexIndex { get; set; }
-            public uint startInstance { get; set; }
-        }
-
-        [StructLayout(LayoutKind.Sequential)]
-        public struct IndirectDrawArgs
-        {
-            public const int size = 16;
-            public uint vertexCountPerInstance { get; set; }
-            public uint instanceCount { get; set; }
-            public uint startVertex { get; set; }
             public uint startInstance { get; set; }
         }
 

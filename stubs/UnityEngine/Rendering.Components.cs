@@ -9,9 +9,6 @@ namespace UnityEngine
     public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Rectangle = 3, Disc = 4 }
     public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum LightRenderMode { Auto = 0, ForcePixel = 1, ForceVertex = 2 }
-    public enum LightShadowResolution { FromQualitySettings = -1, Low = 0, Medium = 1, High = 2, VeryHigh = 3 }
-    public enum LightmapBakeType { Realtime = 4, Baked = 2, Mixed = 1 }
     public enum LODFadeMode { None = 0, CrossFade = 1, SpeedTree = 2 }
 
     public class Renderer : Component
@@ -284,22 +281,16 @@ namespace UnityEngine
         public float shadowBias { get; set; } = 0.05f;
         public float shadowNormalBias { get; set; } = 0.4f;
         public float shadowNearPlane { get; set; } = 0.2f;
-        public LightShadowResolution shadowResolution { get; set; } = LightShadowResolution.FromQualitySettings;
         public int shadowCustomResolution { get; set; } = -1;
         public int cullingMask { get; set; } = -1;
         public int renderingLayerMask { get; set; } = 1;
-        public LightRenderMode renderMode { get; set; }
-        public LightmapBakeType lightmapBakeType { get; set; } = LightmapBakeType.Realtime;
         public Texture cookie { get; set; }
         public float cookieSize { get; set; } = 10f;
-        public Flare flare { get; set; }
         public float[] layerShadowCullDistances { get; set; }
         public bool useBoundingSphereOverride { get; set; }
         public Vector4 boundingSphereOverride { get; set; }
         public bool useViewFrustumForShadowCasterCull { get; set; } = true;
     }
-
-    public sealed class Flare : Object { }
 
     public struct LOD
     {

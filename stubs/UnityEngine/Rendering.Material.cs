@@ -5,9 +5,6 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    [Flags]
-    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
-
     // One store of named shader values, shared by materials, property blocks, compute shaders and the global state.
     internal sealed class PropertyStore
     {
@@ -162,7 +159,6 @@ namespace UnityEngine
         public int renderQueue { get => queue >= 0 ? queue : shader != null ? shader.renderQueue : 2000; set => queue = value; }
         public bool enableInstancing { get; set; }
         public bool doubleSidedGI { get; set; }
-        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
         public int passCount => shader != null ? shader.passCount : 0;
 
         static readonly int BaseColor = Shader.PropertyToID("_BaseColor"), PlainColor = Shader.PropertyToID("_Color");
@@ -204,8 +200,6 @@ namespace UnityEngine
         public void SetMatrix(int id, Matrix4x4 value) => store.Set(id, value);
         public void SetTexture(string name, Texture value) => store.Set(Shader.PropertyToID(name), value);
         public void SetTexture(int id, Texture value) => store.Set(id, value);
-        public void SetTexture(string name, RenderTexture value, RenderTextureSubElement element) => store.Set(Shader.PropertyToID(name), value);
-        public void SetTexture(int id, RenderTexture value, RenderTextureSubElement element) => store.Set(id, value);
         public void SetBuffer(string name, ComputeBuffer value) => store.Set(Shader.PropertyToID(name), value);
         public void SetBuffer(int id, ComputeBuffer value) => store.Set(id, value);
         public void SetBuffer(string name, GraphicsBuffer value) => store.Set(Shader.PropertyToID(name), value);
@@ -290,7 +284,6 @@ namespace UnityEngine
             foreach (var p in source.tags) tags[p.Key] = p.Value;
             queue = source.queue;
             enableInstancing = source.enableInstancing;
-            globalIlluminationFlags = source.globalIlluminationFlags;
         }
 
         public void CopyMatchingPropertiesFromMaterial(Material source)
@@ -384,8 +377,6 @@ namespace UnityEngine
         }
 
         public bool HasKernel(string name) => true;
-        public void GetKernelThreadGroupSizes(int kernelIndex, out uint x, out uint y, out uint z) { x = 64; y = 1; z = 1; }
-        public bool IsSupported(int kernelIndex) => true;
 
         public void SetFloat(string name, float value) => store.Set(Shader.PropertyToID(name), value);
         public void SetFloat(int id, float value) => store.Set(id, value);

@@ -617,53 +617,6 @@ namespace UnityEngine
             return b;
         }
 
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes = true, bool useMatrices = true, bool hasLightmapData = false)
-        {
-            Clear();
-            var parts = new List<(List<int> indices, MeshTopology topology)>();
-            var chans = new List<Vector4>[AttributeCount];
-            int total = 0;
-            foreach (var ci in combine)
-            {
-                var m = ci.mesh;
-                if (m == null) continue;
-                var mx = ci.transform;
-                for (int a = 0; a < AttributeCount; a++)
-                {
-                    var src = m.channels[a];
-                    if (src == null) continue;
-                    if (chans[a] == null) { chans[a] = new List<Vector4>(); dims[a] = m.dims[a]; formats[a] = m.formats[a]; }
-                    while (chans[a].Count < total) chans[a].Add(default);
-                    foreach (var v in src)
-                    {
-                        var w = v;
-                        if (useMatrices && a == (int)VertexAttribute.Position) { var p = mx.MultiplyPoint3x4(P(v)); w = new Vector4(p.x, p.y, p.z, 0); }
-                        else if (useMatrices && a == (int)VertexAttribute.Normal) { var n = mx.MultiplyVector(P(v)).normalized; w = new Vector4(n.x, n.y, n.z, 0); }
-                        else if (useMatrices && a == (int)VertexAttribute.Tangent) { var n = mx.MultiplyVector(P(v)).normalized; w = new Vector4(n.x, n.y, n.z, v.w); }
-                        chans[a].Add(w);
-                    }
-                }
-                var sub = m.GetSubMesh(ci.subMeshIndex);
-                var idx = new List<int>();
-                foreach (var i in m.SubIndices(ci.subMeshIndex, true)) idx.Add(i + total);
-                if (mergeSubMeshes && parts.Count > 0) parts[0].indices.AddRange(idx);
-                else parts.Add((idx, sub.topology));
-                total += m.vertexCount;
-            }
-            for (int a = 0; a < AttributeCount; a++)
-            {
-                if (chans[a] == null) continue;
-                while (chans[a].Count < total) chans[a].Add(default);
-                channels[a] = chans[a].ToArray();
-            }
-            count = total;
-            layout = null;
-            if (total > 65535) format = IndexFormat.UInt32;
-            subMeshCount = Math.Max(1, parts.Count);
-            for (int s = 0; s < parts.Count; s++) ReplaceSub(s, parts[s].indices.ToArray(), parts[s].topology, 0, false);
-            RecalculateBounds();
-        }
-
         // Direct mesh data
         public struct MeshData
         {
@@ -814,13 +767,6 @@ namespace UnityEngine
         public MeshLodRange(uint indexStart, uint indexCount) { this.indexStart = indexStart; this.indexCount = indexCount; }
         public uint indexStart { get; set; }
         public uint indexCount { get; set; }
-    }
-
-    public struct CombineInstance
-    {
-        public Mesh mesh { get; set; }
-        public int subMeshIndex { get; set; }
-        public Matrix4x4 transform { get; set; }
     }
 
     static class VertexLayout

@@ -18,7 +18,6 @@ namespace UnityEngine
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7, ARGB2101010 = 8, DefaultHDR = 9, ARGB64 = 10, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16, ARGBInt = 17, RGInt = 18, RInt = 19, BGRA32 = 20, RGB111110Float = 22, RG32 = 23, RGBAUShort = 24, RG16 = 25, R16 = 28 }
     public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
     public enum RenderTextureMemoryless { None = 0, Color = 1, Depth = 2, MSAA = 4 }
-    public enum RenderTextureSubElement { Color = 0, Depth = 1, Stencil = 2, Default = 3 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
     public enum CubemapFace { Unknown = -1, PositiveX = 0, NegativeX, PositiveY, NegativeY, PositiveZ, NegativeZ }
@@ -67,21 +66,10 @@ namespace UnityEngine
         public int anisoLevel { get => aniso; set => aniso = value; }
         public float mipMapBias { get; set; }
         public bool isDataSRGB => GraphicsFormatUtility.IsSRGBFormat(graphicsFormat);
-        public Hash128 imageContentsHash { get; set; }
         public uint updateCount { get; internal set; }
         public void IncrementUpdateCount() => updateCount++;
         public IntPtr GetNativeTexturePtr() => IntPtr.Zero;
         public static void SetGlobalAnisotropicFilteringLimits(int forcedMin, int globalMax) { }
-    }
-
-    public struct Hash128 : IEquatable<Hash128>
-    {
-        public ulong u64_0, u64_1;
-        public bool isValid => u64_0 != 0 || u64_1 != 0;
-        public bool Equals(Hash128 o) => u64_0 == o.u64_0 && u64_1 == o.u64_1;
-        public override bool Equals(object o) => o is Hash128 h && Equals(h);
-        public override int GetHashCode() => u64_0.GetHashCode() ^ u64_1.GetHashCode();
-        public override string ToString() => u64_0.ToString("x16") + u64_1.ToString("x16");
     }
 
     // Pixel data of one texture: every mip level of every slice as raw bytes in the texture's format.
@@ -601,8 +589,6 @@ namespace UnityEngine
         public GraphicsFormat stencilFormat { get; set; }
         public GraphicsFormat depthStencilFormat { get; set; }
         public TextureDimension dimension { get; set; }
-        public ShadowSamplingMode shadowSamplingMode { get; set; }
-        public VRTextureUsage vrUsage { get; set; }
         public RenderTextureMemoryless memoryless { get; set; }
         public bool sRGB { get; set; }
         public bool useMipMap { get; set; }
@@ -641,9 +627,6 @@ namespace UnityEngine
             this.depthStencilFormat = depthStencilFormat;
         }
     }
-
-    public enum ShadowSamplingMode { CompareDepths = 0, RawDepth = 1, None = 2 }
-    public enum VRTextureUsage { None = 0, OneEye = 1, TwoEyes = 2, DeviceSpecific = 3 }
 
     public class RenderTexture : Texture
     {
@@ -689,7 +672,6 @@ namespace UnityEngine
         public bool useDynamicScale { get => desc.useDynamicScale; set { var d = desc; d.useDynamicScale = value; descriptor = d; } }
         public bool sRGB => desc.sRGB;
         public RenderTextureMemoryless memorylessMode { get => desc.memoryless; set { var d = desc; d.memoryless = value; descriptor = d; } }
-        public VRTextureUsage vrUsage { get => desc.vrUsage; set { var d = desc; d.vrUsage = value; descriptor = d; } }
         public override int mipmapCount => desc.useMipMap ? (desc.mipCount > 0 ? desc.mipCount : PixelStore.FullChain(desc.width, desc.height)) : 1;
         public override bool isReadable => false;
         public RenderTexture colorBuffer => this;
@@ -740,8 +722,4 @@ namespace UnityEngine
         public static bool SupportsStencil(RenderTexture rt) => rt == null || GraphicsFormatUtility.IsStencilFormat(rt.depthStencilFormat);
     }
 
-    public class CustomRenderTexture : RenderTexture
-    {
-        public CustomRenderTexture(int width, int height) : base(width, height, 0) { }
-    }
 }

@@ -36,18 +36,14 @@ namespace UnityEngine
         public ShadowCastingMode shadowCastingMode { get; set; }
         public bool receiveShadows { get; set; }
         public LightProbeUsage lightProbeUsage { get; set; }
-        public LightProbeProxyVolume lightProbeProxyVolume { get; set; }
         public bool overrideSceneCullingMask { get; set; }
         public ulong sceneCullingMask { get; set; }
         public int instanceID { get; set; }
     }
 
-    public sealed class LightProbeProxyVolume : Behaviour { }
-
     public static class Graphics
     {
         public static RenderTexture activeColorBuffer => RenderTexture.active;
-        public static GraphicsTier activeTier { get; set; } = GraphicsTier.Tier3;
 
         public static void Blit(Texture source, RenderTexture dest) { }
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass = -1) { }
@@ -61,7 +57,6 @@ namespace UnityEngine
         public static void CopyTexture(Texture src, int srcElement, int srcMip, int srcX, int srcY, int srcWidth, int srcHeight, Texture dst, int dstElement, int dstMip, int dstX, int dstY) { }
         public static void CopyBuffer(GraphicsBuffer source, GraphicsBuffer dest) { if (source?.bytes != null && dest?.bytes != null) Buffer.BlockCopy(source.bytes.data, 0, dest.bytes.data, 0, Math.Min(source.bytes.data.Length, dest.bytes.data.Length)); }
         public static void ExecuteCommandBuffer(CommandBuffer buffer) { }
-        public static void ExecuteCommandBufferAsync(CommandBuffer buffer, ComputeQueueType queueType) { }
         public static void SetRenderTarget(RenderTexture rt) => RenderTexture.active = rt;
         public static void SetRandomWriteTarget(int index, ComputeBuffer uav, bool preserveCounterValue = false) { }
         public static void SetRandomWriteTarget(int index, GraphicsBuffer uav, bool preserveCounterValue = false) { }
@@ -70,7 +65,7 @@ namespace UnityEngine
 
         public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer, Camera camera = null, int submeshIndex = 0, MaterialPropertyBlock properties = null, bool castShadows = true, bool receiveShadows = true, bool useLightProbes = true) { }
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera = null, int submeshIndex = 0, MaterialPropertyBlock properties = null, bool castShadows = true, bool receiveShadows = true, bool useLightProbes = true) { }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties, ShadowCastingMode castShadows, bool receiveShadows = true, Transform probeAnchor = null, LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes, LightProbeProxyVolume lightProbeProxyVolume = null) { }
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties, ShadowCastingMode castShadows, bool receiveShadows = true, Transform probeAnchor = null, LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes) { }
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties, ShadowCastingMode castShadows, bool receiveShadows, Transform probeAnchor, bool useLightProbes) { }
         public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count = -1, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, int layer = 0, Camera camera = null, LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes) { }
         public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, List<Matrix4x4> matrices, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, int layer = 0, Camera camera = null, LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes) { }
@@ -90,8 +85,6 @@ namespace UnityEngine
         public static void RenderPrimitivesIndirect(in RenderParams rparams, MeshTopology topology, GraphicsBuffer commandBuffer, int commandCount = 1, int startCommand = 0) { }
         public static void RenderPrimitivesIndexedIndirect(in RenderParams rparams, MeshTopology topology, GraphicsBuffer indexBuffer, GraphicsBuffer commandBuffer, int commandCount = 1, int startCommand = 0) { }
     }
-
-    public enum GraphicsTier { Tier1 = 0, Tier2 = 1, Tier3 = 2 }
 
     public struct RenderingLayerMask
     {
@@ -125,7 +118,6 @@ namespace UnityEngine
     {
         public static Light sun { get; set; }
         public static bool fog { get; set; }
-        public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
         public static Color fogColor { get; set; } = new Color(0.5f, 0.5f, 0.5f, 1f);
         public static float fogDensity { get; set; } = 0.01f;
         public static float fogStartDistance { get; set; }
@@ -140,7 +132,6 @@ namespace UnityEngine
         public static Color subtractiveShadowColor { get; set; } = new Color(0.42f, 0.478f, 0.627f, 1f);
         public static float reflectionIntensity { get; set; } = 1f;
         public static int reflectionBounces { get; set; } = 1;
-        public static DefaultReflectionMode defaultReflectionMode { get; set; }
         public static int defaultReflectionResolution { get; set; } = 128;
         public static Texture customReflectionTexture { get; set; }
         public static Material skybox { get; set; }
@@ -148,8 +139,6 @@ namespace UnityEngine
         public static float flareStrength { get; set; } = 1f;
         public static float flareFadeSpeed { get; set; } = 3f;
     }
-
-    public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
 
     public static class QualitySettings
     {
@@ -183,8 +172,6 @@ namespace UnityEngine
         public static ColorSpace desiredColorSpace => ColorSpace.Linear;
         public static int antiAliasing { get; set; }
         public static int pixelLightCount { get; set; } = 4;
-        public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
-        public static ShadowResolution shadowResolution { get; set; } = ShadowResolution.High;
         public static float shadowDistance { get; set; } = 150f;
         public static int shadowCascades { get; set; } = 4;
         public static bool softParticles { get; set; }
@@ -192,7 +179,6 @@ namespace UnityEngine
         public static bool billboardsFaceCameraPosition { get; set; } = true;
         public static int maxQueuedFrames { get; set; } = 2;
         public static bool streamingMipmapsActive { get; set; }
-        public static SkinWeights skinWeights { get; set; } = SkinWeights.FourBones;
         public static float resolutionScalingFixedDPIFactor { get; set; } = 1f;
         public static void SetTextureMipmapLimitSettings(string groupName, TextureMipmapLimitSettings textureMipmapLimitSettings) => mipmapLimits[groupName] = textureMipmapLimitSettings;
         public static TextureMipmapLimitSettings GetTextureMipmapLimitSettings(string groupName) => mipmapLimits.TryGetValue(groupName, out var s) ? s : default;
@@ -200,14 +186,8 @@ namespace UnityEngine
         public static void DecreaseLevel(bool applyExpensiveChanges = false) => SetQualityLevel(Math.Max(level - 1, 0), applyExpensiveChanges);
     }
 
-    public enum ShadowQuality { Disable = 0, HardOnly = 1, All = 2 }
-    public enum ShadowResolution { Low = 0, Medium = 1, High = 2, VeryHigh = 3 }
-    public enum SkinWeights { None = 0, OneBone = 1, TwoBones = 2, FourBones = 4, Unlimited = 255 }
-
     public static class ScreenCapture
     {
-        public enum StereoScreenCaptureMode { LeftEye = 1, RightEye = 2, BothEyes = 3 }
-
         // Nothing is drawn, so the screen holds opaque black pixels of the screen's size.
         static Texture2D Screen()
         {
@@ -274,7 +254,6 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
     public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
     public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
-    public enum DefaultReflectionMode { Skybox = 0, Custom = 1 }
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
     public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
     public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
@@ -283,10 +262,7 @@ namespace UnityEngine.Rendering
     public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
     [Flags] public enum CopyTextureSupport { None = 0, Basic = 1, Copy3D = 2, DifferentTypes = 4, TextureToRT = 8, RTToTexture = 16 }
     public enum ColorGamut { sRGB = 0, Rec709 = 1, Rec2020 = 2, DisplayP3 = 3, HDR10 = 4, DolbyHDR = 5, P3D65G22 = 6 }
-    public enum ComputeQueueType { Default = 0, Background = 1, Urgent = 2 }
-    public enum RenderBufferLoadAction { Load = 0, Clear = 1, DontCare = 2 }
     public enum RenderBufferStoreAction { Store = 0, Resolve = 1, StoreAndResolve = 2, DontCare = 3 }
-    [Flags] public enum ClearFlag { None = 0, Color = 1, Depth = 2, Stencil = 4, DepthStencil = 6, ColorStencil = 5, All = 7 }
     public enum BuiltinRenderTextureType { CurrentActive = -1, None = 0, CameraTarget = 2, Depth = 3, DepthNormals = 4, PropertyName = -4, BufferPtr = -3, RenderTexture = -2 }
     [Flags] public enum SortingCriteria { None = 0, SortingLayer = 1, RenderQueue = 2, BackToFront = 4, QuantizedFrontToBack = 8, OptimizeStateChanges = 16, CanvasOrder = 32, RendererPriority = 64, CommonOpaque = 59, CommonTransparent = 23 }
     [Flags] public enum PerObjectData { None = 0, LightProbe = 1, ReflectionProbes = 2, LightProbeProxyVolume = 4, Lightmaps = 8, LightData = 16, MotionVectors = 32, LightIndices = 64, ReflectionProbeData = 128, OcclusionProbe = 256, OcclusionProbeProxyVolume = 512, ShadowMask = 1024 }
@@ -346,9 +322,6 @@ namespace UnityEngine.Rendering
         public bool enableInstancing { get; set; }
         public Material overrideMaterial { get; set; }
         public int overrideMaterialPassIndex { get; set; }
-        public Material fallbackMaterial { get; set; }
-        public Shader overrideShader { get; set; }
-        public int overrideShaderPassIndex { get; set; }
         public int mainLightIndex { get; set; }
         public ShaderTagId GetShaderPassName(int index) => passes != null ? passes[index] : default;
         public void SetShaderPassName(int index, ShaderTagId shaderPassName) { if (passes != null) passes[index] = shaderPassName; }
@@ -367,19 +340,11 @@ namespace UnityEngine.Rendering
 
     public struct ShadowSplitData
     {
-        public int shadowCascadeBlendCullingFactorInt;
         public Vector4 cullingSphere { get; set; }
-        public float shadowCascadeBlendCullingFactor { get; set; }
-        public int cullingPlaneCount { get; set; }
-        public Plane GetCullingPlane(int index) => default;
-        public void SetCullingPlane(int index, Plane plane) { }
     }
 
     public struct CullingResults : IEquatable<CullingResults>
     {
-        public NativeArray<VisibleLight> visibleLights => new NativeArray<VisibleLight>(new VisibleLight[0], Allocator.None);
-        public NativeArray<VisibleLight> visibleOffscreenVertexLights => new NativeArray<VisibleLight>(new VisibleLight[0], Allocator.None);
-        public bool GetShadowCasterBounds(int lightIndex, out Bounds outBounds) { outBounds = default; return false; }
         public bool Equals(CullingResults o) => true;
         public override bool Equals(object o) => o is CullingResults;
         public override int GetHashCode() => 0;
@@ -440,13 +405,6 @@ namespace UnityEngine.Rendering
         public virtual string renderPipelineShaderTag => "";
     }
 
-    public abstract class RenderPipeline
-    {
-        public bool disposed { get; private set; }
-        protected abstract void Render(ScriptableRenderContext context, Camera[] cameras);
-        protected virtual void Render(ScriptableRenderContext context, List<Camera> cameras) => Render(context, cameras.ToArray());
-    }
-
     public static class GraphicsSettings
     {
         public static RenderPipelineAsset currentRenderPipeline => QualitySettings.renderPipeline ?? defaultRenderPipeline;
@@ -457,12 +415,9 @@ namespace UnityEngine.Rendering
         public static bool lightsUseColorTemperature { get; set; } = true;
         public static bool useScriptableRenderPipelineBatching { get; set; } = true;
         public static uint defaultRenderingLayerMask => 1;
-        public static TransparencySortMode transparencySortMode { get; set; }
         public static Vector3 transparencySortAxis { get; set; } = new Vector3(0, 0, 1);
         public static bool videoShadersIncludeInBuild { get; set; }
     }
-
-    public enum TransparencySortMode { Default = 0, Perspective = 1, Orthographic = 2, CustomAxis = 3 }
 
     public static class RenderPipelineManager
     {
@@ -475,20 +430,13 @@ namespace UnityEngine.Rendering
         public static event Action activeRenderPipelineTypeChanged;
         public static event Action activeRenderPipelineCreated;
         public static event Action activeRenderPipelineDisposed;
-        public static RenderPipeline currentPipeline => null;
     }
 
     public struct ScriptableRenderContext : IEquatable<ScriptableRenderContext>
     {
         public void ExecuteCommandBuffer(CommandBuffer commandBuffer) { }
-        public void ExecuteCommandBufferAsync(CommandBuffer commandBuffer, ComputeQueueType queueType) { }
         public void Submit() { }
-        public bool SubmitForRenderPassValidation() => true;
-        public void DrawSkybox(Camera camera) { }
-        public void SetupCameraProperties(Camera camera, bool stereoSetup = false) { }
         public RendererList CreateRendererList(ref RendererListParams param) => RendererList.nullRendererList;
-        public RendererList CreateSkyboxRendererList(Camera camera) => RendererList.nullRendererList;
-        public static bool EmitWorldGeometryForSceneView(Camera cullingCamera) => false;
         public bool Equals(ScriptableRenderContext o) => true;
         public override bool Equals(object o) => o is ScriptableRenderContext;
         public override int GetHashCode() => 0;
@@ -574,7 +522,6 @@ namespace UnityEngine.Rendering
 
         public void BeginSample(string name) { }
         public void EndSample(string name) { }
-        public void SetExecutionFlags(CommandBufferExecutionFlags flags) { }
 
         public void SetGlobalFloat(int nameID, float value) { }
         public void SetGlobalFloat(string name, float value) { }
@@ -587,7 +534,6 @@ namespace UnityEngine.Rendering
         public void SetGlobalMatrix(string name, Matrix4x4 value) { }
         public void SetGlobalTexture(int nameID, RenderTargetIdentifier value) { }
         public void SetGlobalTexture(string name, RenderTargetIdentifier value) { }
-        public void SetGlobalTexture(int nameID, RenderTargetIdentifier value, RenderTextureSubElement element) { }
         public void SetGlobalBuffer(int nameID, ComputeBuffer value) { }
         public void SetGlobalBuffer(int nameID, GraphicsBuffer value) { }
         public void SetGlobalFloatArray(int nameID, float[] values) { }
@@ -648,17 +594,13 @@ namespace UnityEngine.Rendering
         public void SetRenderTarget(RenderTargetIdentifier rt) { }
         public void SetRenderTarget(RenderTargetIdentifier rt, int mipLevel) { }
         public void SetRenderTarget(RenderTargetIdentifier rt, int mipLevel, CubemapFace cubemapFace, int depthSlice) { }
-        public void SetRenderTarget(RenderTargetIdentifier rt, RenderBufferLoadAction loadAction, RenderBufferStoreAction storeAction) { }
-        public void SetRenderTarget(RenderTargetIdentifier rt, RenderBufferLoadAction colorLoadAction, RenderBufferStoreAction colorStoreAction, RenderBufferLoadAction depthLoadAction, RenderBufferStoreAction depthStoreAction) { }
         public void SetRenderTarget(RenderTargetIdentifier color, RenderTargetIdentifier depth) { }
         public void SetRenderTarget(RenderTargetIdentifier color, RenderTargetIdentifier depth, int mipLevel) { }
         public void SetRenderTarget(RenderTargetIdentifier color, RenderTargetIdentifier depth, int mipLevel, CubemapFace cubemapFace, int depthSlice) { }
-        public void SetRenderTarget(RenderTargetIdentifier color, RenderBufferLoadAction colorLoadAction, RenderBufferStoreAction colorStoreAction, RenderTargetIdentifier depth, RenderBufferLoadAction depthLoadAction, RenderBufferStoreAction depthStoreAction) { }
         public void SetRenderTarget(RenderTargetIdentifier[] colors, RenderTargetIdentifier depth) { }
         public void SetRenderTarget(RenderTargetIdentifier[] colors, RenderTargetIdentifier depth, int mipLevel, CubemapFace cubemapFace, int depthSlice) { }
         public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor, float depth = 1f) { }
         public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor, float depth, uint stencil) { }
-        public void ClearRenderTarget(RTClearFlags clearFlags, Color backgroundColor, float depth = 1f, uint stencil = 0) { }
         public void SetViewport(Rect pixelRect) { }
         public void EnableScissorRect(Rect scissor) { }
         public void DisableScissorRect() { }
@@ -694,6 +636,4 @@ namespace UnityEngine.Rendering
         public void DrawRendererList(RendererList rendererList) { }
     }
 
-    [Flags] public enum RTClearFlags { None = 0, Color = 1, Depth = 2, Stencil = 4, All = 7, DepthStencil = 6, ColorDepth = 3, ColorStencil = 5 }
-    [Flags] public enum CommandBufferExecutionFlags { None = 0, AsyncCompute = 2 }
 }
