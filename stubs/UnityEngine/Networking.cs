@@ -271,7 +271,6 @@ namespace UnityEngine.Networking
         readonly SynchronizationContext context;
         readonly object gate = new object();
         Action continuations;
-        Action<AsyncOperation> callbacks;
         volatile bool finished;
 
         internal UnityWebRequestAsyncOperation(UnityWebRequest request, SynchronizationContext context)
@@ -281,40 +280,22 @@ namespace UnityEngine.Networking
         }
 
         public UnityWebRequest webRequest { get; }
-        public new bool isDone => finished;
-        public new float progress => finished ? 1f : webRequest.downloadProgress;
+        internal override bool Finished() => finished;
 
-        public new event Action<AsyncOperation> completed
-        {
-            add
-            {
-                var now = false;
-                lock (gate) { if (finished) now = true; else callbacks += value; }
-                if (now) value?.Invoke(this);
-            }
-            remove { lock (gate) callbacks -= value; }
-        }
-
+        // Completed handlers are run by the base class on the main thread; await continuations are
+        // posted to the context that sent the request.
         internal void Finish()
         {
             Action next;
-            Action<AsyncOperation> handlers;
             lock (gate)
             {
                 finished = true;
                 next = continuations;
-                handlers = callbacks;
                 continuations = null;
-                callbacks = null;
             }
-            if (next == null && handlers == null) return;
-            void Run()
-            {
-                handlers?.Invoke(this);
-                next?.Invoke();
-            }
-            if (context != null) context.Post(_ => Run(), null);
-            else Run();
+            if (next == null) return;
+            if (context != null) context.Post(_ => next(), null);
+            else next();
         }
 
         void OnFinished(Action continuation)
@@ -326,7 +307,7 @@ namespace UnityEngine.Networking
             else continuation();
         }
 
-        public Awaiter GetAwaiter() => new Awaiter(this);
+        public new Awaiter GetAwaiter() => new Awaiter(this);
 
         public readonly struct Awaiter : INotifyCompletion
         {
