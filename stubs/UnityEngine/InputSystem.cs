@@ -660,8 +660,8 @@ namespace UnityEngine.InputSystem.LowLevel
 
     public static class InputState
     {
-        static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
-        public static double currentTime => clock.Elapsed.TotalSeconds;
+        // Input time runs on the same clock as Time.realtimeSinceStartupAsDouble, as in Unity.
+        public static double currentTime => Time.realtimeSinceStartupAsDouble;
         public static InputUpdateType currentUpdateType { get; internal set; }
 
         public static void Change<TValue>(InputControl<TValue> control, TValue value,
