@@ -188,6 +188,7 @@ namespace UnityEngine.Networking
                     {
                         downloadHandler?.Receive(buffer, n);
                         Interlocked.Add(ref received, n);
+                        operation.progressValue = downloadProgress;
                     }
                     if (code >= 400)
                     {
@@ -230,7 +231,7 @@ namespace UnityEngine.Networking
             error = failure;
             result = outcome;
             done = true;
-            operation.Finish();
+            operation.Complete();
         }
 
         static string Describe(HttpRequestException e)
@@ -284,7 +285,7 @@ namespace UnityEngine.Networking
 
         // Completed handlers are run by the base class on the main thread; await continuations are
         // posted to the context that sent the request.
-        internal void Finish()
+        internal void Complete()
         {
             Action next;
             lock (gate)

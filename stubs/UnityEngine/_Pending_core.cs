@@ -9,16 +9,4 @@ namespace UnityEngine.Rendering
     public enum GraphicsDeviceType { Direct3D11 = 2, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21, Null = 4 }
     [Flags] public enum CopyTextureSupport { None = 0, Basic = 1, Copy3D = 2, DifferentTypes = 4, TextureToRT = 8, RTToTexture = 16 }
 }
-namespace UnityEngine.SceneManagement
-{
-    public readonly struct Scene
-    {
-        internal static readonly Scene Loaded = new Scene(1), DontDestroyOnLoad = new Scene(2);
-        internal Scene(int handle) { this.handle = handle; }
-        public int handle { get; }
-        public bool IsValid() => handle != 0;
-    }
-    public static class SceneManager { internal static void NotifyLoaded() { } }
-}
-namespace UnityEngine.InputSystem { public static class InputSystem { public static void Update() { } } }
 namespace UnityEngine.UIElements { public static class Scheduler { public static void Tick() { } } }
