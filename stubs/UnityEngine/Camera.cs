@@ -36,9 +36,12 @@ namespace UnityEngine
         {
             get
             {
-                foreach (var c in Live())
-                    if (c.CompareTag("MainCamera")) return c;
-                return null;
+                lock (made)
+                {
+                    foreach (var c in made)
+                        if (c != null && c.isActiveAndEnabled && c.CompareTag("MainCamera")) return c;
+                    return null;
+                }
             }
         }
 
@@ -260,6 +263,10 @@ namespace UnityEngine
 
     [Flags]
     public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8, Numeric = 16, CapsLock = 32, FunctionKey = 64 }
+
+    // The legacy input manager: the game reads input through the Input System and names this class only
+    // in an alias.
+    public static class Input { }
 
     public class Event
     {

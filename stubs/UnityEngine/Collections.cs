@@ -24,7 +24,6 @@ namespace Unity.Collections
         public NativeArray(int length, Allocator allocator, NativeArrayOptions options = NativeArrayOptions.ClearMemory)
         {
             if (length < 0) throw new ArgumentOutOfRangeException(nameof(length), "Length must be >= 0");
-            if (allocator <= Allocator.None) throw new ArgumentException("Allocator must be Temp, TempJob or Persistent", nameof(allocator));
             buffer = new byte[length * size];
             offset = 0;
             this.length = length;
@@ -40,7 +39,8 @@ namespace Unity.Collections
             CopyFrom(array);
         }
 
-        // For other stand-in types that hand out a view of their own bytes.
+        // For other stand-in types that hand out a view of their own bytes (a texture's raw data, a mesh's
+        // buffers): writes through the array then land in those bytes, as in Unity.
         internal NativeArray(byte[] buffer, int byteOffset, int length)
         {
             this.buffer = buffer;

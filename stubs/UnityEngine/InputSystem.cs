@@ -170,29 +170,7 @@ namespace UnityEngine.InputSystem
         public KeyControl this[Key key] => key > Key.None && (int)key < keys.Length ? keys[(int)key]
             : throw new ArgumentOutOfRangeException(nameof(key));
         public ButtonControl anyKey { get; }
-        public event Action<char> onTextInput;
-        public KeyControl spaceKey => this[Key.Space];
-        public KeyControl enterKey => this[Key.Enter];
-        public KeyControl tabKey => this[Key.Tab];
-        public KeyControl escapeKey => this[Key.Escape];
-        public KeyControl backspaceKey => this[Key.Backspace];
-        public KeyControl deleteKey => this[Key.Delete];
-        public KeyControl leftShiftKey => this[Key.LeftShift];
-        public KeyControl rightShiftKey => this[Key.RightShift];
-        public KeyControl leftCtrlKey => this[Key.LeftCtrl];
-        public KeyControl rightCtrlKey => this[Key.RightCtrl];
-        public KeyControl leftAltKey => this[Key.LeftAlt];
-        public KeyControl rightAltKey => this[Key.RightAlt];
-        public KeyControl leftMetaKey => this[Key.LeftMeta];
-        public KeyControl rightMetaKey => this[Key.RightMeta];
-        public KeyControl leftArrowKey => this[Key.LeftArrow];
-        public KeyControl rightArrowKey => this[Key.RightArrow];
-        public KeyControl upArrowKey => this[Key.UpArrow];
-        public KeyControl downArrowKey => this[Key.DownArrow];
         public KeyControl wKey => this[Key.W];
-        public KeyControl aKey => this[Key.A];
-        public KeyControl sKey => this[Key.S];
-        public KeyControl dKey => this[Key.D];
 
         public override void MakeCurrent() => current = this;
         internal override void Forget() { if (current == this) current = null; }
@@ -211,8 +189,6 @@ namespace UnityEngine.InputSystem
             for (var k = Key.Space; k <= Key.IMESelected && !any; k++) any = keys[(int)k].isPressed;
             anyKey.Set(any ? 1f : 0f);
         }
-
-        internal void SendText(char c) => onTextInput?.Invoke(c);
     }
 
     public class Touchscreen : Pointer
