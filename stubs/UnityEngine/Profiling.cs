@@ -112,6 +112,15 @@ namespace Unity.Profiling
         static int frame = -1;
         static long frameStart, lastFrame, collectsStart, lastCollects;
 
+        static bool ticking;
+
+        // Once a recorder exists, the frame's totals roll over once a frame, read or not.
+        static void Tick()
+        {
+            Roll();
+            UnityEngine.EngineLoop.When(() => true, Tick);
+        }
+
         static Func<long> TotalAllocatedReader()
         {
             var method = typeof(GC).GetMethod("GetTotalAllocatedBytes", new[] { typeof(bool) });
@@ -168,7 +177,11 @@ namespace Unity.Profiling
         }
 
         internal static Counter Of(ProfilerRecorderHandle handle)
-            => handle.Valid && handle.handle <= (ulong)All.Length ? All[handle.handle - 1] : null;
+        {
+            if (!handle.Valid || handle.handle > (ulong)All.Length) return null;
+            if (!ticking) { ticking = true; Tick(); }
+            return All[handle.handle - 1];
+        }
     }
 }
 
