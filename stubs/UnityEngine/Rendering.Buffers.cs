@@ -8,7 +8,6 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-
     // Bytes of one buffer, shared by ComputeBuffer and GraphicsBuffer.
     internal sealed class BufferBytes
     {
