@@ -1,5 +1,0 @@
-// Stands in for Unity: placeholder of render members the core files use until Rendering.cs lands. Delete then.
-using System;
-namespace UnityEngine
-{
-}
