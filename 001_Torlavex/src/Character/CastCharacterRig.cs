@@ -3803,6 +3803,28 @@ namespace Torlavex.Character
             /// </summary>
             public override bool Equals(object obj) => obj is MaterialKey other && Equals(other);
 
+            /// <summary>
+            /// Compares exactly what GetHashCode mixes in: the Unity objects by identity, the keyword
+            /// ordinally, and each optional value only when both keys flag it present.
+            /// </summary>
+            public bool Equals(MaterialKey other)
+            {
+                return Shader == other.Shader
+                    && string.Equals(ModeKeyword, other.ModeKeyword, StringComparison.Ordinal)
+                    && BaseMap == other.BaseMap && NormalMap == other.NormalMap && OrmMap == other.OrmMap
+                    && ClothMaskMap == other.ClothMaskMap && WrinkleMap == other.WrinkleMap
+                    && AnisoFlowMap == other.AnisoFlowMap && SkinZoneMap == other.SkinZoneMap
+                    && EyeIrisMap == other.EyeIrisMap
+                    && HasSkinShift == other.HasSkinShift && (!HasSkinShift || SkinShift.Equals(other.SkinShift))
+                    && HasIris == other.HasIris
+                    && (!HasIris || IrisColor.Equals(other.IrisColor) && IrisParams.Equals(other.IrisParams))
+                    && HasEyeCenter == other.HasEyeCenter && (!HasEyeCenter || EyeCenter.Equals(other.EyeCenter))
+                    && HasHairTint == other.HasHairTint
+                    && (!HasHairTint || HairTintColor.Equals(other.HairTintColor) && HairTintParams.Equals(other.HairTintParams))
+                    && Cutoff.Equals(other.Cutoff) && CullOff == other.CullOff
+                    && StudioLight == other.StudioLight && SpecScale.Equals(other.SpecScale);
+            }
+
             public override int GetHashCode()
             {
                 var hash = new HashCode();

@@ -84,7 +84,7 @@ namespace Torlavex.Play
         /// </summary>
         Vector2? TouchDoubleTap { get; }
         Vector2? TouchLongPress { get; }
-        (Vector2 start, Vector2 end)? TouchPaint { get; }
+        (Vector2 from, Vector2 to)? TouchPaint { get; }
         bool TouchPaintEnded { get; }
         Vector2? TouchTap { get; }
         event Action<Vector2> TreeDragged;

@@ -9,6 +9,6 @@ namespace Torlavex.Play
     {
         Vector2? TouchPressAt { get; }
         Vector2? TouchDragAt { get; }
-        (Vector2, bool)? TouchLift { get; }
+        (Vector2 at, bool flag)? TouchLift { get; }
     }
 }

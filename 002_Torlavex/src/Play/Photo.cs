@@ -35,7 +35,7 @@ namespace Torlavex.Play
     {
         void Freeze(bool on);
         float Lens { get; set; }
-        (float, float) LensRange { get; }
+        (float Min, float Max) LensRange { get; }
         float Exposure { get; set; }
         bool FocusAt(Vector2 screen);
         void ClearFocus();
@@ -53,7 +53,7 @@ namespace Torlavex.Play
         /// </summary>
         bool BeginAim(Vector3 eye, float yaw, float pitch, float fov);
         bool Aiming { get; }
-        (float, float, float) Aim { get; }
+        (float Yaw, float Pitch, float Fov) Aim { get; }
         void EndAim();
         void CaptureTimelapseFirst(TimelapseCamera.Spec camera);
         bool SaveVideoShown { get; }
