@@ -9,7 +9,7 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
-using Torlavex.UI.DogAdoption;
+using static Torlavex.UI.DogAdoption;
 using UnityEngine;
 
 namespace Torlavex.Play

@@ -6,7 +6,6 @@
  */
 using System.Collections.Generic;
 using Torlavex.Presentation;
-using Torlavex.Scene;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Torlavex.UI;

@@ -14,7 +14,6 @@ using Torlavex.UI;
 using Torlavex.Touch;
 using Torlavex.World;
 using Torlavex.Vegetation;
-using Torlavex.Observe;
 using Torlavex.CameraControl;
 
 namespace Torlavex.Play

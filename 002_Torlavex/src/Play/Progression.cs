@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Torlavex.Fog;
 using Torlavex.Net;
 
 namespace Torlavex.Play

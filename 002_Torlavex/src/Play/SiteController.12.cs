@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 using Torlavex.Net;
 using Torlavex.Presentation;
-using Torlavex.Shared;
 using Torlavex.UI;
 using Torlavex.World;
 using UnityEngine;

@@ -17,7 +17,6 @@ using Torlavex.Tutorials;
 using Newtonsoft.Json.Linq;
 using Torlavex.Net;
 using Torlavex.World;
-using Torlavex.Design;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;

@@ -15,7 +15,6 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
-using Torlavex.Flat;
 using Torlavex.Net;
 using Torlavex.Presentation;
 using Torlavex.UI;

@@ -13,7 +13,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
-using Torlavex.Models;
 using Torlavex.Net;
 using Torlavex.World;
 using UnityEngine;

@@ -17,10 +17,8 @@ using UnityEngine.InputSystem;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.UI;
 using Torlavex.Presentation;
-using Torlavex.Gameplay;
 using Torlavex.Net;
 using Torlavex.UI;
-using Torlavex.Models;
 using Torlavex.World;
 
 namespace Torlavex.Play {

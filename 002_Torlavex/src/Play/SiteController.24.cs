@@ -18,7 +18,6 @@ using UnityEngine.InputSystem;
 using Torlavex.CameraControl;
 using Torlavex.Net;
 using Torlavex.Presentation;
-using Torlavex.Story;
 using Torlavex.World;
 
 namespace Torlavex.Play

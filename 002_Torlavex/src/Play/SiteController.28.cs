@@ -122,11 +122,6 @@ namespace Torlavex.Play {
 		List<DecorSnap.End> decorEndsFound = new List<DecorSnap.End>();
 		readonly WallDraft decorWallPlace = new WallDraft();
 		readonly WallDraft decorWallEdited = new WallDraft();
-		/// <summary>
-		/// Both start at -1, which lies outside any valid list index.
-		/// </summary>
-		int decorWallPoint = -1;
-		int decorWallStretch = -1;
 		readonly List<WallDraft.WallSegment> decorWallOthers = new List<WallDraft.WallSegment>();
 		int fenceLinesVersion = -1;
 		List<string> marked = new List<string>();

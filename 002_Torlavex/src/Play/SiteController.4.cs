@@ -20,10 +20,7 @@ using UnityEngine.SceneManagement;
 using Torlavex.Live;
 using Torlavex.Presentation;
 using Torlavex.Vegetation;
-using Torlavex.Worldgen;
 using Torlavex.World;
-using Torlavex.Save;
-using Torlavex.Sport;
 using DecorLooks = Torlavex.Live.DecorLooks;
 using Cell = Torlavex.World.SiteData.Cell;
 using Torlavex.Net;
@@ -577,7 +574,7 @@ namespace Torlavex.Play
                     // 000 000 000.
                     var total = Math.Min(1000000000L, stock[id] + gained[id]);
                     // cgh is applied both to the amount gained and to the capped total.
-                    return (look.RunningName, kept: cgh(look, gained[id]), gained: gained[id], whole: cgh(look, total), total);
+                    return (look.RunningName, kept: look.Units(gained[id]), gained: gained[id], whole: look.Units(total), total);
                 })
                 .ToList();
 

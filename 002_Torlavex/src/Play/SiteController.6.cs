@@ -15,7 +15,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Torlavex.Live;
-using Torlavex.Map;
 using Torlavex.Presentation;
 using Torlavex.UI;
 using Torlavex.Vegetation;

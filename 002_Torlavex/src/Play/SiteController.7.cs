@@ -7,14 +7,8 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using Torlavex.Core;
-using Torlavex.Actions;
-using Torlavex.Observe;
 using Torlavex.Presentation;
 using Torlavex.World;
-using Torlavex.Geology;
-using Torlavex.Structures;
-using Torlavex.Saves;
 
 namespace Torlavex.Play
 {

@@ -14,10 +14,8 @@ using System.Linq;
 using UnityEngine;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Torlavex.Audio;
 using Torlavex.Net;
 using Torlavex.Presentation;
-using Torlavex.Sim;
 using Torlavex.UI;
 using Torlavex.World;
 

@@ -23,12 +23,12 @@ namespace Torlavex.Play
         /// Index of the selected point, or -1 for none; RemoveDecorWallSelection acts on it before
         /// the stretch when both are set.
         /// </summary>
-        int decorWallPoint;
+        int decorWallPoint = -1;
         /// <summary>
         /// Index of the selected segment running from point i to point i+1, so its valid range is 0
         /// to Count-2.
         /// </summary>
-        int decorWallStretch;
+        int decorWallStretch = -1;
 
         /// <summary>
         /// When blocked, the ghost and cleared feedback still update, but any press in progress is

@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Newtonsoft.Json.Linq;
-using SoilValue = Torlavex.Net.WorldAnchors.PlantValue;
 
 // A criterion says what conditions a creature's area must hold: native plant share,
 // invasive share, plants of given species at a stage, trees of given height, share of

@@ -534,7 +534,7 @@ namespace Torlavex.Play {
         // The verdict for each cell entry is computed once by the callback and looked up
         // afterwards; a cell whose verdict is NoCamera is skipped without reading its hex.
         if (cell != null && camerasByEntry.GetValue(cell,
-            entry => entry.Leaf.MayHaveDecor && cet(entry.Leaf.Leaf) ? SomeCamera : NoCamera) == NoCamera) { continue; }
+            entry => entry.Leaf.MayHaveDecor && Items(entry.Leaf.Leaf).Any(item => (string)item["item"] == CameraItem) ? SomeCamera : NoCamera) == NoCamera) { continue; }
         var hex = WorldCells.Hex(world, id);
         if (!(hex is JObject hexObj) || hexObj["decor"] == null) { continue; }
         // The lives value is read once per cell and shared by every item checked in it.

@@ -10,8 +10,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Torlavex.Play;
-using Torlavex.Play.Ribbons;
-using Torlavex.World.SiteData;
+using static Torlavex.Play.Ribbons;
+using static Torlavex.World.SiteData;
 using UnityEngine;
 
 namespace Torlavex.Presentation

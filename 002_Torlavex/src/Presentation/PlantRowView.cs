@@ -6,7 +6,7 @@
  * strings start null.
  */
 using System.Collections.Generic;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 
 namespace Torlavex.Presentation
 {
