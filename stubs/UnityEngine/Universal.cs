@@ -16,7 +16,7 @@ namespace UnityEngine.Rendering.Universal
     public enum TonemappingMode { None, Neutral, ACES }
     public enum MotionBlurMode { CameraOnly, CameraAndObjects }
     public enum DepthPrimingMode { Disabled, Auto, Forced }
-    public enum ShadowResolution { _256 = 256, _512 = 512, _1024 = 1024, _2048 = 2048, _4096 = 4096, _8192 = 8192 }
+    public enum CameraOverrideOption { Off, On, UsePipelineSettings }
 
     [Flags]
     public enum ScriptableRenderPassInput { None = 0, Depth = 1, Normal = 2, Color = 4, Motion = 8 }
@@ -48,11 +48,6 @@ namespace UnityEngine.Rendering.Universal
         public List<ScriptableRendererFeature> rendererFeatures { get; } = new List<ScriptableRendererFeature>();
     }
 
-    public class UniversalRendererData : ScriptableRendererData
-    {
-        public DepthPrimingMode depthPrimingMode { get; set; }
-    }
-
     public class UniversalRenderPipelineAsset : RenderPipelineAsset
     {
         public float renderScale { get; set; } = 1f;
@@ -62,6 +57,9 @@ namespace UnityEngine.Rendering.Universal
         public int shadowCascadeCount { get; set; } = 4;
         public float shadowDistance { get; set; } = 50f;
         public int mainLightShadowmapResolution { get; set; } = 2048;
+        public float cascade2Split { get; set; } = 0.25f;
+        public Vector2 cascade3Split { get; set; } = new Vector2(0.1f, 0.3f);
+        public Vector3 cascade4Split { get; set; } = new Vector3(0.067f, 0.2f, 0.467f);
         public ScriptableRendererData[] rendererDataList { get; set; } = new ScriptableRendererData[0];
     }
 
@@ -77,12 +75,9 @@ namespace UnityEngine.Rendering.Universal
         public struct Settings
         {
             public TemporalAAQuality quality;
-            public float frameInfluence;
+            public float baseBlendFactor;
             public float jitterScale;
-            public float mipBias;
             public float varianceClampScale;
-            public float contrastAdaptiveSharpening;
-            public bool resetHistoryFrames;
         }
     }
 
@@ -94,6 +89,9 @@ namespace UnityEngine.Rendering.Universal
         public bool renderShadows { get; set; } = true;
         public bool requiresColorTexture { get; set; }
         public bool requiresDepthTexture { get; set; }
+        public CameraOverrideOption requiresColorOption { get; set; } = CameraOverrideOption.UsePipelineSettings;
+        public CameraOverrideOption requiresDepthOption { get; set; } = CameraOverrideOption.UsePipelineSettings;
+        public Transform volumeTrigger { get; set; }
         public bool stopNaN { get; set; }
         public bool dithering { get; set; }
         public bool resetHistory { get; set; }
@@ -118,8 +116,9 @@ namespace UnityEngine.Rendering.Universal
     {
         public static UniversalAdditionalCameraData GetUniversalAdditionalCameraData(this Camera camera)
         {
-            var data = camera.GetComponent<UniversalAdditionalCameraData>();
-            return data != null ? data : camera.gameObject.AddComponent<UniversalAdditionalCameraData>();
+            var component = (Component)(object)camera;
+            var data = component.GetComponent<UniversalAdditionalCameraData>();
+            return data != null ? data : component.gameObject.AddComponent<UniversalAdditionalCameraData>();
         }
     }
 
@@ -230,6 +229,8 @@ namespace UnityEngine.Rendering.Universal
         public ScriptableRenderer renderer;
         public RenderTextureDescriptor cameraTargetDescriptor;
         public SortingCriteria defaultOpaqueSortFlags = SortingCriteria.CommonOpaque;
+        public Matrix4x4 GetViewMatrix(int viewIndex = 0) => camera != null ? camera.worldToCameraMatrix : Matrix4x4.identity;
+        public Matrix4x4 GetProjectionMatrix(int viewIndex = 0) => camera != null ? camera.projectionMatrix : Matrix4x4.identity;
     }
 
     public class UniversalLightData : ContextItem

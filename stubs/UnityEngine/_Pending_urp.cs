@@ -6,25 +6,12 @@ namespace UnityEngine
     public enum HideFlags { None = 0, DontSave = 52, HideAndDontSave = 61 }
     public class MaterialPropertyBlock { }
     public class ComputeShader : Object { }
-    public static class Mathf { public static float Clamp(float v, float a, float b) => Math.Min(Math.Max(v, a), b); public static int Clamp(int v, int a, int b) => Math.Min(Math.Max(v, a), b); public static float Max(float a, float b) => Math.Max(a, b); }
     public class Component : Object { public GameObject gameObject => null; public Transform transform => null; public T GetComponent<T>() => default; }
     public class GameObject : Object { public T AddComponent<T>() where T : Component, new() => new T(); }
     public class Transform : Component { }
     public class Behaviour : Component { public bool enabled { get; set; } = true; }
     public class MonoBehaviour : Behaviour { }
     public class ScriptableObject : Object { public static T CreateInstance<T>() where T : ScriptableObject, new() => new T(); public static ScriptableObject CreateInstance(System.Type t) => (ScriptableObject)System.Activator.CreateInstance(t); }
-    public struct Vector2 { public float x, y; public Vector2(float x, float y) { this.x = x; this.y = y; } }
-    public struct Vector3 { public static Vector3 operator +(Vector3 a, Vector3 b) => a; public static Vector3 operator *(Vector3 a, float b) => a; public float x, y, z; public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; } public static Vector3 zero => default; }
-        public struct Vector4 { public static Vector4 zero => default; public float x, y, z, w; public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; } }
-    public struct Vector2Int { public int x, y; }
-    public struct Color { public float r, g, b, a; public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; } public static Color white => new Color(1, 1, 1); public static Color black => new Color(0, 0, 0); public static Color clear => new Color(0, 0, 0, 0); }
-    public struct Matrix4x4 { public static Matrix4x4 identity => default; }
-    public struct Quaternion { public static Quaternion identity => default; }
-    public struct Rect { public Rect(float x, float y, float w, float h) { } }
-    public struct Keyframe { }
-    public class AnimationCurve { }
-    public class Gradient { }
-    public class Camera : Behaviour { }
     public class Light : Behaviour { }
     public class Renderer : Component { }
     public class Shader : Object { }
@@ -36,7 +23,6 @@ namespace UnityEngine
     public class RenderTexture : Texture { public RenderTexture(int w, int h, int d) { width = w; height = h; } }
     public struct RenderTextureDescriptor { public int width, height; public UnityEngine.Experimental.Rendering.GraphicsFormat graphicsFormat { get; set; } }
     public class GraphicsBuffer : Object { }
-    public struct Color32 { public byte r, g, b, a; public static implicit operator Color32(Color c) => default; }
     public static class Time { public static float time => 0f; public static float realtimeSinceStartup => 0f; }
     [System.AttributeUsage(System.AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponentAttribute : System.Attribute { public RequireComponentAttribute(System.Type t) { } }
     public enum FilterMode { Point, Bilinear, Trilinear }

@@ -25,6 +25,8 @@ namespace GLTFast
 
     public class GltfImport : IDisposable
     {
+        public GltfImport(Loading.IDownloadProvider downloadProvider = null, Materials.IMaterialGenerator materialGenerator = null) { }
+
         public bool LoadingDone { get; private set; }
         public bool LoadingError { get; private set; }
 
@@ -41,5 +43,12 @@ namespace GLTFast
     }
 }
 
-namespace GLTFast.Loading { }
-namespace GLTFast.Materials { }
+namespace GLTFast.Loading
+{
+    public interface IDownloadProvider { }
+}
+
+namespace GLTFast.Materials
+{
+    public interface IMaterialGenerator { }
+}
