@@ -2,16 +2,8 @@
 using System;
 namespace UnityEngine
 {
-    public class Object { public string name { get; set; } public HideFlags hideFlags { get; set; } public static implicit operator bool(Object o) => o is not null; public static void Destroy(Object o) { } public static void DestroyImmediate(Object o) { } }
-    public enum HideFlags { None = 0, DontSave = 52, HideAndDontSave = 61 }
     public class MaterialPropertyBlock { }
     public class ComputeShader : Object { }
-    public class Component : Object { public GameObject gameObject => null; public Transform transform => null; public T GetComponent<T>() => default; }
-    public class GameObject : Object { public T AddComponent<T>() where T : Component, new() => new T(); }
-    public class Transform : Component { }
-    public class Behaviour : Component { public bool enabled { get; set; } = true; }
-    public class MonoBehaviour : Behaviour { }
-    public class ScriptableObject : Object { public static T CreateInstance<T>() where T : ScriptableObject, new() => new T(); public static ScriptableObject CreateInstance(System.Type t) => (ScriptableObject)System.Activator.CreateInstance(t); }
     public class Light : Behaviour { }
     public class Renderer : Component { }
     public class Shader : Object { }
@@ -23,11 +15,8 @@ namespace UnityEngine
     public class RenderTexture : Texture { public RenderTexture(int w, int h, int d) { width = w; height = h; } }
     public struct RenderTextureDescriptor { public int width, height; public UnityEngine.Experimental.Rendering.GraphicsFormat graphicsFormat { get; set; } }
     public class GraphicsBuffer : Object { }
-    public static class Time { public static float time => 0f; public static float realtimeSinceStartup => 0f; }
-    [System.AttributeUsage(System.AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponentAttribute : System.Attribute { public RequireComponentAttribute(System.Type t) { } }
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum RenderTextureFormat { ARGB32, Depth }
     public enum MeshTopology { Triangles }
     public enum CubemapFace { Unknown = -1, PositiveX, NegativeX, PositiveY, NegativeY, PositiveZ, NegativeZ }
 }
