@@ -196,6 +196,8 @@ namespace UnityEngine.Rendering
 {
     using UnityEngine.Rendering.RenderGraphModule;
 
+    public enum GPUResidentDrawerMode { Disabled, InstancedDrawing }
+
     public class RasterCommandBuffer
     {
         public void SetKeyword(in GlobalKeyword keyword, bool value) { }
@@ -210,6 +212,8 @@ namespace UnityEngine.Rendering
         public void DrawProcedural(Matrix4x4 matrix, Material material, int shaderPass, MeshTopology topology, int vertexCount, int instanceCount = 1, MaterialPropertyBlock properties = null) { }
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex = 0, int shaderPass = -1, MaterialPropertyBlock properties = null) { }
         public void DrawMeshInstancedProcedural(Mesh mesh, int submeshIndex, Material material, int shaderPass, int count, MaterialPropertyBlock properties = null) { }
+        public void DrawMeshInstancedIndirect(Mesh mesh, int submeshIndex, Material material, int shaderPass, ComputeBuffer bufferWithArgs, int argsOffset = 0, MaterialPropertyBlock properties = null) { }
+        public void DrawMeshInstancedIndirect(Mesh mesh, int submeshIndex, Material material, int shaderPass, GraphicsBuffer bufferWithArgs, int argsOffset = 0, MaterialPropertyBlock properties = null) { }
     }
 
     public class UnsafeCommandBuffer
@@ -221,11 +225,19 @@ namespace UnityEngine.Rendering
     public class ComputeCommandBuffer
     {
         public void SetBufferData(GraphicsBuffer buffer, Array data) { }
-        public void SetComputeVectorParam(ComputeShader computeShader, string name, Vector4 val) { }
-        public void SetComputeFloatParam(ComputeShader computeShader, string name, float val) { }
+        public void SetBufferData(ComputeBuffer buffer, Array data) { }
+        public void SetComputeIntParam(ComputeShader computeShader, int nameID, int val) { }
         public void SetComputeIntParams(ComputeShader computeShader, string name, params int[] values) { }
+        public void SetComputeFloatParam(ComputeShader computeShader, string name, float val) { }
+        public void SetComputeFloatParam(ComputeShader computeShader, int nameID, float val) { }
+        public void SetComputeVectorParam(ComputeShader computeShader, string name, Vector4 val) { }
+        public void SetComputeVectorParam(ComputeShader computeShader, int nameID, Vector4 val) { }
+        public void SetComputeVectorArrayParam(ComputeShader computeShader, int nameID, Vector4[] values) { }
+        public void SetComputeMatrixParam(ComputeShader computeShader, int nameID, Matrix4x4 val) { }
         public void SetComputeTextureParam(ComputeShader computeShader, int kernelIndex, string name, TextureHandle rt) { }
         public void SetComputeBufferParam(ComputeShader computeShader, int kernelIndex, string name, GraphicsBuffer buffer) { }
+        public void SetComputeBufferParam(ComputeShader computeShader, int kernelIndex, int nameID, GraphicsBuffer buffer) { }
+        public void SetComputeBufferParam(ComputeShader computeShader, int kernelIndex, int nameID, ComputeBuffer buffer) { }
         public void DispatchCompute(ComputeShader computeShader, int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ) { }
     }
 

@@ -60,6 +60,8 @@ namespace UnityEngine.Rendering.Universal
         public float cascade2Split { get; set; } = 0.25f;
         public Vector2 cascade3Split { get; set; } = new Vector2(0.1f, 0.3f);
         public Vector3 cascade4Split { get; set; } = new Vector3(0.067f, 0.2f, 0.467f);
+        public GPUResidentDrawerMode gpuResidentDrawerMode { get; set; }
+        public bool gpuResidentDrawerEnableOcclusionCullingInCameras { get; set; }
         public ScriptableRendererData[] rendererDataList { get; set; } = new ScriptableRendererData[0];
     }
 

@@ -4,6 +4,7 @@ namespace UnityEngine
 {
     public class MaterialPropertyBlock { }
     public class ComputeShader : Object { }
+    public class ComputeBuffer { }
     public class Light : Behaviour { }
     public class Renderer : Component { }
     public class Shader : Object { }
