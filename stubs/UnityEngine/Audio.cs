@@ -116,8 +116,6 @@ namespace UnityEngine
         {
             if (type == AudioSourceCurveType.CustomRolloff) rolloffCurve = curve;
         }
-
-        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => type == AudioSourceCurveType.CustomRolloff ? rolloffCurve : null;
     }
 
     public sealed class AudioListener : Behaviour

@@ -15,8 +15,8 @@ namespace UnityEngine
     public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
     public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
     public enum ParticleSystemSortMode { None, Distance, OldestInFront, YoungestInFront, Depth }
-    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
-    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
+    internal enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
+    internal enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
     public enum ParticleSystemVertexStream
     {
         Position, Normal, Tangent, Color, UV, UV2, UV3, UV4, AnimBlend, AnimFrame, Center, VertexID,
@@ -39,11 +39,6 @@ namespace UnityEngine
         public float maxParticleSize { get; set; } = 0.5f;
 
         public void SetActiveVertexStreams(List<ParticleSystemVertexStream> streams) => this.streams = new List<ParticleSystemVertexStream>(streams);
-        public void GetActiveVertexStreams(List<ParticleSystemVertexStream> streams)
-        {
-            streams.Clear();
-            streams.AddRange(this.streams);
-        }
     }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
@@ -51,9 +46,9 @@ namespace UnityEngine
     {
         public struct MinMaxCurve
         {
-            public ParticleSystemCurveMode mode;
-            public float constant, constantMin, constantMax, curveMultiplier;
-            public AnimationCurve curve;
+            internal ParticleSystemCurveMode mode;
+            internal float constant, constantMin, constantMax, curveMultiplier;
+            internal AnimationCurve curve;
 
             public MinMaxCurve(float constant)
             {
@@ -83,9 +78,9 @@ namespace UnityEngine
 
         public struct MinMaxGradient
         {
-            public ParticleSystemGradientMode mode;
-            public Color color, colorMin, colorMax;
-            public Gradient gradient;
+            internal ParticleSystemGradientMode mode;
+            internal Color color;
+            internal Gradient gradient;
 
             public MinMaxGradient(Color color)
             {
@@ -107,14 +102,10 @@ namespace UnityEngine
 
         public struct Particle
         {
-            public Vector3 position;
-            public Vector3 velocity;
-            public float rotation;
-            public float startSize;
-            public Color32 startColor;
-            public float startLifetime;
-            public float remainingLifetime;
-            public uint randomSeed;
+            public Vector3 position { get; set; }
+            internal Vector3 velocity;
+            internal float rotation, startSize, startLifetime, remainingLifetime;
+            internal Color32 startColor;
         }
 
         public struct EmitParams
@@ -285,7 +276,6 @@ namespace UnityEngine
         public uint randomSeed { get; set; }
         public bool isPlaying => playing && !paused;
         public bool isPaused => paused;
-        public bool isStopped => !playing && !paused;
         public int particleCount
         {
             get

@@ -40,12 +40,10 @@ namespace UnityEngine.Rendering.RenderGraphModule
     {
         public int width;
         public int height;
-        public int slices;
         public GraphicsFormat format;
         public DepthBits depthBufferBits;
         public FilterMode filterMode;
         public TextureWrapMode wrapMode;
-        public TextureDimension dimension;
         public bool clearBuffer;
         public Color clearColor;
         public string name;
@@ -55,8 +53,6 @@ namespace UnityEngine.Rendering.RenderGraphModule
             this = default;
             this.width = width;
             this.height = height;
-            slices = 1;
-            dimension = TextureDimension.Tex2D;
             filterMode = FilterMode.Point;
             wrapMode = TextureWrapMode.Repeat;
         }
@@ -258,12 +254,9 @@ namespace UnityEngine.Rendering
         public string name { get; }
     }
 
-    public class ContextItem
-    {
-        public virtual void Reset() { }
-    }
+    public abstract class ContextItem { }
 
-    public class ContextContainer : IDisposable
+    public class ContextContainer
     {
         readonly Dictionary<Type, ContextItem> items = new Dictionary<Type, ContextItem>();
 
@@ -271,14 +264,6 @@ namespace UnityEngine.Rendering
         {
             if (!items.TryGetValue(typeof(T), out var item)) items[typeof(T)] = item = new T();
             return (T)item;
-        }
-
-        public bool Contains<T>() where T : ContextItem, new() => items.ContainsKey(typeof(T));
-
-        public void Dispose()
-        {
-            foreach (var item in items.Values) item.Reset();
-            items.Clear();
         }
     }
 
@@ -309,8 +294,6 @@ namespace UnityEngine.Rendering
             maxWidth = Math.Max(maxWidth, width);
             maxHeight = Math.Max(maxHeight, height);
         }
-
-        public static void Release(RTHandle rth) => rth?.Release();
     }
 
     public static class CoreUtils
@@ -325,8 +308,6 @@ namespace UnityEngine.Rendering
     public abstract class VolumeParameter
     {
         public bool overrideState { get; set; }
-        public abstract object BoxedValue { get; set; }
-        public virtual void SetValue(VolumeParameter parameter) { }
     }
 
     public class VolumeParameter<T> : VolumeParameter
@@ -341,15 +322,12 @@ namespace UnityEngine.Rendering
         }
 
         public virtual T value { get => m_Value; set => m_Value = value; }
-        public override object BoxedValue { get => value; set => this.value = (T)value; }
 
         public void Override(T x)
         {
             overrideState = true;
             value = x;
         }
-
-        public static implicit operator T(VolumeParameter<T> prop) => prop.m_Value;
     }
 
     public class BoolParameter : VolumeParameter<bool>
@@ -416,15 +394,9 @@ namespace UnityEngine.Rendering
         public AnimationCurveParameter(AnimationCurve value, bool overrideState = false) : base(value, overrideState) { }
     }
 
-    public class EnumParameter<T> : VolumeParameter<T> where T : Enum
-    {
-        public EnumParameter(T value, bool overrideState = false) : base(value, overrideState) { }
-    }
-
     public class VolumeComponent : ScriptableObject
     {
         public bool active = true;
-        public virtual bool IsActive() => active;
     }
 
     public sealed class VolumeProfile : ScriptableObject

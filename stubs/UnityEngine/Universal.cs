@@ -144,15 +144,13 @@ namespace UnityEngine.Rendering.Universal
         public virtual void RecordRenderGraph(RenderGraph renderGraph, ContextContainer frameData) { }
     }
 
-    public abstract class ScriptableRenderer : IDisposable
+    public abstract class ScriptableRenderer
     {
         readonly List<ScriptableRenderPass> activeRenderPassQueue = new List<ScriptableRenderPass>();
 
         public void EnqueuePass(ScriptableRenderPass pass) => activeRenderPassQueue.Add(pass);
 
         internal void SetupRenderGraphCameraProperties(RenderGraph renderGraph, TextureHandle target) { }
-
-        public void Dispose() => activeRenderPassQueue.Clear();
     }
 
     public sealed class UniversalRenderer : ScriptableRenderer
@@ -175,12 +173,10 @@ namespace UnityEngine.Rendering.Universal
         }
     }
 
-    public abstract class ScriptableRendererFeature : ScriptableObject, IDisposable
+    public abstract class ScriptableRendererFeature : ScriptableObject
     {
         public bool isActive { get; private set; } = true;
         public void SetActive(bool active) => isActive = active;
-        public virtual void Create() { }
-        public void Dispose() { }
     }
 
     public class ScreenSpaceAmbientOcclusion : ScriptableRendererFeature

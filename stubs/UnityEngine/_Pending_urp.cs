@@ -37,7 +37,6 @@ namespace UnityEngine.Rendering
     public struct ShadowSplitData { }
     public struct GlobalKeyword { }
     public enum SortingCriteria { None = 0, CommonOpaque = 59, CommonTransparent = 23 }
-    public enum TextureDimension { Unknown = -1, None, Any, Tex2D, Tex3D, Cube, Tex2DArray, CubeArray }
 }
 namespace UnityEngine.Experimental.Rendering
 {

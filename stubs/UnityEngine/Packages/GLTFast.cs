@@ -27,15 +27,8 @@ namespace GLTFast
     {
         public GltfImport(Loading.IDownloadProvider downloadProvider = null, Materials.IMaterialGenerator materialGenerator = null) { }
 
-        public bool LoadingDone { get; private set; }
-        public bool LoadingError { get; private set; }
-
         public Task<bool> Load(byte[] data, Uri uri = null, ImportSettings importSettings = null, CancellationToken cancellationToken = default)
-        {
-            LoadingDone = true;
-            LoadingError = true;
-            return Task.FromResult(false);
-        }
+            => Task.FromResult(false);
 
         public Mesh[] GetMeshes() => null;
         public Texture2D GetTexture(int index = 0) => null;
