@@ -63,6 +63,15 @@ namespace UnityEngine.Rendering.Universal
         public GPUResidentDrawerMode gpuResidentDrawerMode { get; set; }
         public bool gpuResidentDrawerEnableOcclusionCullingInCameras { get; set; }
         public ScriptableRendererData[] rendererDataList { get; set; } = new ScriptableRendererData[0];
+
+        ScriptableRenderer[] renderers;
+        internal ScriptableRenderer GetRenderer(int index)
+        {
+            int count = Math.Max(1, rendererDataList.Length);
+            if (renderers == null || renderers.Length != count) renderers = new ScriptableRenderer[count];
+            if (index < 0 || index >= count) index = 0;
+            return renderers[index] ??= new UniversalRenderer();
+        }
     }
 
     public static class UniversalRenderPipeline
@@ -105,8 +114,7 @@ namespace UnityEngine.Rendering.Universal
         int rendererIndex = -1;
         public void SetRenderer(int index) => rendererIndex = index;
 
-        ScriptableRenderer renderer;
-        public ScriptableRenderer scriptableRenderer => renderer ??= new UniversalRenderer();
+        public ScriptableRenderer scriptableRenderer => UniversalRenderPipeline.asset?.GetRenderer(rendererIndex);
     }
 
     public class UniversalAdditionalLightData : MonoBehaviour
@@ -137,7 +145,7 @@ namespace UnityEngine.Rendering.Universal
     {
         public RenderPassEvent renderPassEvent { get; set; } = RenderPassEvent.AfterRenderingOpaques;
         protected internal ProfilingSampler profilingSampler { get; set; }
-        public ScriptableRenderPassInput input { get; private set; }
+        internal ScriptableRenderPassInput input { get; private set; }
 
         public void ConfigureInput(ScriptableRenderPassInput passInput) => input = passInput;
 
@@ -147,8 +155,15 @@ namespace UnityEngine.Rendering.Universal
     public abstract class ScriptableRenderer
     {
         readonly List<ScriptableRenderPass> activeRenderPassQueue = new List<ScriptableRenderPass>();
+        int queuedFrame = -1;
 
-        public void EnqueuePass(ScriptableRenderPass pass) => activeRenderPassQueue.Add(pass);
+        // The queue holds the passes of the current frame only, as a rendered frame would clear it.
+        public void EnqueuePass(ScriptableRenderPass pass)
+        {
+            if (queuedFrame != Time.frameCount) activeRenderPassQueue.Clear();
+            queuedFrame = Time.frameCount;
+            activeRenderPassQueue.Add(pass);
+        }
 
         internal void SetupRenderGraphCameraProperties(RenderGraph renderGraph, TextureHandle target) { }
     }
