@@ -126,9 +126,8 @@ namespace UnityEngine.Rendering.Universal
     {
         public static UniversalAdditionalCameraData GetUniversalAdditionalCameraData(this Camera camera)
         {
-            var component = (Component)(object)camera;
-            var data = component.GetComponent<UniversalAdditionalCameraData>();
-            return data != null ? data : component.gameObject.AddComponent<UniversalAdditionalCameraData>();
+            var data = camera.GetComponent<UniversalAdditionalCameraData>();
+            return data != null ? data : camera.gameObject.AddComponent<UniversalAdditionalCameraData>();
         }
     }
 
