@@ -106,7 +106,7 @@ namespace UnityEngine.Rendering.Universal
         public bool stopNaN { get; set; }
         public bool dithering { get; set; }
         public bool resetHistory { get; set; }
-        public int volumeLayerMask { get; set; } = 1;
+        public LayerMask volumeLayerMask { get; set; } = 1;
         public List<Camera> cameraStack { get; } = new List<Camera>();
         public ref TemporalAA.Settings taaSettings => ref taa;
         TemporalAA.Settings taa;
@@ -334,6 +334,17 @@ namespace UnityEngine.Rendering.Universal
     public sealed class DepthOfFieldModeParameter : VolumeParameter<DepthOfFieldMode>
     {
         public DepthOfFieldModeParameter(DepthOfFieldMode value, bool overrideState = false) : base(value, overrideState) { }
+    }
+}
+
+namespace UnityEngine
+{
+    // Only the URP camera data's volume mask uses it.
+    public struct LayerMask
+    {
+        public int value { get; set; }
+        public static implicit operator int(LayerMask mask) => mask.value;
+        public static implicit operator LayerMask(int intVal) => new LayerMask { value = intVal };
     }
 }
 
