@@ -13,7 +13,7 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Torlavex.CameraControl;
-using Torlavex.CameraControl.EyeLevel;
+using static Torlavex.CameraControl.EyeLevel;
 using Torlavex.Character;
 using Torlavex.Climate;
 using Torlavex.Day;

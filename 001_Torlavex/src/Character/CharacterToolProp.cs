@@ -52,7 +52,7 @@ namespace Torlavex.Character
     /// `Tip`, `GripRight`, `GripLeft`.
     /// Also runs the two-hand scythe grip.
     /// </summary>
-    public sealed class CharacterToolProp : IDisposable
+    public sealed partial class CharacterToolProp : IDisposable
     {
         /// <summary>
         /// The cache is static and shared by every prop instance. It is keyed by exact,

@@ -14,7 +14,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Newtonsoft.Json.Linq;
-using Torlavex.CameraControl.EyeLevel;
+using static Torlavex.CameraControl.EyeLevel;
 using Torlavex.Play;
 using Torlavex.Play.Decor;
 using Torlavex.Shared;

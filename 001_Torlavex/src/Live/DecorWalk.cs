@@ -8,7 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
-using Torlavex.CameraControl.EyeLevel;
+using static Torlavex.CameraControl.EyeLevel;
 using Torlavex.Play.Decor;
 using Torlavex.World;
 using Torlavex.World.Buildings;

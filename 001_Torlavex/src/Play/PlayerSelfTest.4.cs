@@ -14,7 +14,7 @@ using Newtonsoft.Json.Linq;
 using System.Linq;
 using Torlavex.Actions;
 using Torlavex.CameraControl;
-using Torlavex.CameraControl.EyeLevel;
+using static Torlavex.CameraControl.EyeLevel;
 using Torlavex.RemoteClient;
 using Torlavex.UI;
 using Torlavex.UI.Icons;

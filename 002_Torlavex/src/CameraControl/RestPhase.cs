@@ -1,5 +1,6 @@
 /*
- * Phases of resting at a seat as fixed integers, with Idle as 0 and so the default.
+ * Phases of resting at a seat as fixed integers, with Idle as 0 and so the default. RestSit names
+ * the same phases Away (walking about), Arriving, Seated and Standing.
  */
 namespace Torlavex.CameraControl
 {
@@ -9,5 +10,10 @@ namespace Torlavex.CameraControl
         Settling = 1,
         Seated = 2,
         Rising = 3,
+        Away = Idle,
+        Walking = Idle,
+        Arriving = Settling,
+        Standing = Rising,
+        StandingUp = Rising,
     }
 }

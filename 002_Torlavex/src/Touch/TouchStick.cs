@@ -213,22 +213,22 @@ namespace Torlavex.Touch
             // The sole field finger qualifies only when gestures report it as not Pending and not
             // one of more, it is still down, nothing holds it, and its starting point is in the
             // band and not blocked.
-            if (finger == NoFinger && canStick && from is { } solo && !solo.Pending
-                && !solo.OneOfMore && present.Contains(solo.Id) && !holding.Contains(solo.Id)
-                && Takes(solo.Origin, screen, blocked))
+            if (finger == NoFinger && canStick && from is { } solo && !solo.Moved
+                && !solo.LongPressed && present.Contains(solo.Id) && !holding.Contains(solo.Id)
+                && Takes(solo.Position, screen, blocked))
             {
                 var moved = PositionOf(down, solo.Id);
                 // Example with a slop of 10 points at 1 pixel per point: a finger 12 pixels from
                 // its origin is taken; one 5 pixels away is taken only if another finger landed
                 // this frame and it has been down at least 0.2 seconds.
-                if ((moved - solo.Origin).magnitude > gestures.TapSlopPoints * gestures.PixelsPerPoint
-                    || newDown && now - solo.DownTime >= SecondFingerSeconds)
+                if ((moved - solo.Position).magnitude > gestures.TapSlopPoints * gestures.PixelsPerPoint
+                    || newDown && now - solo.DownAt >= SecondFingerSeconds)
                 {
                     // Take it from the gestures first, so it does not also pan or edit.
                     gestures.Release(solo.Id);
                     // Take gets the sole finger's origin as the down point, so the knob starts
                     // already offset by the distance dragged.
-                    Take(solo.Id, solo.Origin, moved, screen, blocked);
+                    Take(solo.Id, solo.Position, moved, screen, blocked);
                     TookFromField = moved;
                     // Clearing from stops the loop below from also making a newly landed finger
                     // the stick or showing a pending ring.
@@ -257,8 +257,8 @@ namespace Torlavex.Touch
                 // least SecondFingerSeconds; the new finger's own down point must be in the band
                 // and not blocked.
                 if (finger == NoFinger && canStick && !known.Contains(t.Id) && !holding.Contains(t.Id)
-                    && from is { } alone && alone.Id != t.Id && !alone.OneOfMore
-                    && (alone.Pending || now - alone.DownTime >= SecondFingerSeconds)
+                    && from is { } alone && alone.Id != t.Id && !alone.LongPressed
+                    && (alone.Moved || now - alone.DownAt >= SecondFingerSeconds)
                     && Takes(start, screen, blocked))
                 {
                     Take(t.Id, start, t.Position, screen, blocked);
@@ -268,15 +268,15 @@ namespace Torlavex.Touch
 
                 // The sole finger that may still become the stick shows where its ring
                 // would go.
-                if (finger == NoFinger && canStick && from is { } mover && !mover.Pending
-                    && !mover.OneOfMore && mover.Id == t.Id && !holding.Contains(t.Id)
-                    && Takes(mover.Origin, screen, blocked))
+                if (finger == NoFinger && canStick && from is { } mover && !mover.Moved
+                    && !mover.LongPressed && mover.Id == t.Id && !holding.Contains(t.Id)
+                    && Takes(mover.Position, screen, blocked))
                 {
                     // The ring place is worked out only when the pending finger changes.
                     if (pendingId != mover.Id)
                     {
                         pendingId = mover.Id;
-                        pendingRing = Clear(mover.Origin, screen, blocked) ?? mover.Origin;
+                        pendingRing = Clear(mover.Position, screen, blocked) ?? mover.Position;
                     }
                     Pending = pendingRing;
                 }
