@@ -353,7 +353,7 @@ namespace Torlavex.Photo
                 string publishError = null;
                 // The encoder writes only the temp file, so the visible film is replaced in one
                 // step, with publishError carrying the reason on failure.
-                if (!TimelapseFilm.ReplaceFileWithRetry(tempPath, finalInWorld, ref publishError))
+                if (!TimelapseFilm.ReplaceFileWithRetry(tempPath, finalInWorld, out publishError))
                 {
                     TryDelete(tempPath);
                     error = "Could not replace film file " + finalInWorld + ": " + publishError;
