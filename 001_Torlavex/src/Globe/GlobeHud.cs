@@ -1372,7 +1372,7 @@ namespace Torlavex.Globe
                     ? root.layout.width
                     : Screen.width / Mathf.Max(0.01f, InterfaceLayout.Scale());
                 return !InterfaceLayout.TabletSizesFor(
-                    InterfaceLayout.Tablet ? InterfaceLayout.Kind.Tablet : InterfaceLayout.Kind.Touch,
+                    InterfaceLayout.Tablet ? InterfaceLayout.Kind.Tablet : InterfaceLayout.Kind.Phone,
                     startupWidth);
             }
         }

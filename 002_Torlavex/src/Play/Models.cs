@@ -63,6 +63,9 @@ namespace Torlavex.Play
         Seated,
         Photo,
         TimelapseOverlay,
+        GlobePicker,
+        TorlavexFirstPerson,
+        InspectionFirstPerson,
     }
     /// <summary>
     /// Verb and JobVerb overlap but do not line up: Raze is 5 here and 1 in JobVerb. Map between
