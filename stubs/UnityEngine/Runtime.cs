@@ -384,6 +384,8 @@ namespace UnityEngine
     {
         public enum Status { Visible, Done, Canceled, LostFocus }
         public static bool isSupported => false;
+        public static bool visible => false;
+        public static Rect area => default;
         public bool active { get; set; }
         public Status status => Status.Done;
     }

@@ -743,12 +743,15 @@ namespace UnityEngine.UIElements
     {
         string placeholder { get; set; }
         bool hidePlaceholderOnFocus { get; set; }
+        TouchScreenKeyboard touchScreenKeyboard { get; }
     }
 
     sealed class TextEdition : ITextEdition
     {
         public string placeholder { get; set; } = string.Empty;
         public bool hidePlaceholderOnFocus { get; set; }
+        // The desktop player raises no on-screen keyboard.
+        public TouchScreenKeyboard touchScreenKeyboard => null;
     }
 
     public class TextField : TextInputBaseField<string>

@@ -300,7 +300,7 @@ namespace Torlavex.UI
             /// The session the request went out on; if the controller's session changes,
             /// RefreshTreesSection drops the wait.
             /// </summary>
-            public NetworkConnection session;
+            public WorldSession session;
             /// <summary>
             /// Realtime send stamp behind the 20 s no-answer timeout.
             /// </summary>

@@ -22,10 +22,6 @@ namespace Torlavex.UI
     /// </summary>
     public sealed partial class Hud : MonoBehaviour, IFieldProjector
     {
-        // ---- time lapse ----
-        private enum TimelapseStage { None, Placing, Ranging, Preparing, Previewing }
-        // ---- /time lapse ----
-
         // ---------- photo mode: a second bottom-right box, mode replies, and a save toast ----------
 
         private void PlacePhotoLayer()

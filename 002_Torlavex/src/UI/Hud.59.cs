@@ -102,7 +102,7 @@ namespace Torlavex.UI
             // the time-lapse stage is idle and a controller exists. In any other case the call
             // does nothing.
             if (!PhotoMode.Active || PhotoMode.Host == null || photoBusy
-                || timelapseStage != TimelapseStage.Idle || controller == null) return;
+                || timelapseStage != TimelapseStage.None || controller == null) return;
             if (photoWords != null)
             {
                 photoWords.text = "";
@@ -178,7 +178,7 @@ namespace Torlavex.UI
             // The shutter box comes back only if photo mode is still active and no time-lapse
             // capture has begun. The button row is then refreshed because cameras or films may
             // have changed while the list was open.
-            if (PhotoMode.Active && photoBox != null && timelapseStage == TimelapseStage.Idle)
+            if (PhotoMode.Active && photoBox != null && timelapseStage == TimelapseStage.None)
             {
                 photoBox.style.display = DisplayStyle.Flex;
                 photoBox.style.opacity = 1f;

@@ -466,7 +466,7 @@ namespace Torlavex.UI
             (p, s) =>
             {
                 p.lineWidth = 2f * s;
-                void S(params float[] pts) => VectorIcon.Stroke(p, s, pts);
+                void S(params float[] pts) => VectorIcon.StrokeLine(p, s, pts);
                 S(4f, 7f, 20f, 7f);
                 S(9f, 7f, 9f, 4f, 15f, 4f, 15f, 7f);
                 S(6f, 7f, 7f, 20f, 17f, 20f, SolderaApproachMeters, 7f);

@@ -108,8 +108,6 @@ namespace Torlavex.UI
         /// Values are unnamed tuples, so code reads them as Item1, Item2 and Item3. shadeChecks
         /// below stores unnamed (bool, float) pairs the same way.
         /// </summary>
-        readonly Dictionary<string, (string, string, bool)> playerPlants = new Dictionary<string, (string, string, bool)>();
-        readonly Dictionary<string, long> playerPlantShadeDeath = new Dictionary<string, long>();
         /// <summary>
         /// Ordinal comparer: seed kinds differing only in letter case count as different entries.
         /// </summary>

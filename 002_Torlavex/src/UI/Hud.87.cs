@@ -342,18 +342,6 @@ namespace Torlavex.UI {
         }
 
         /// <summary>
-        /// Null input leaves acc unchanged. Overlap width is the smaller right edge minus the
-        /// larger left edge: with a box from 0 to 100, a rect from 98 to 200 gives 2 and counts,
-        /// while one from 99 to 200 gives 1 and does not. Of the rects that overlap, the one whose
-        /// bottom edge is lowest is kept, and on a tie the first one stays.
-        /// </summary>
-        static void CoversBottoms(string name, Rect? shown, ref Bottoms acc) {
-            if (shown is not Rect r) return;
-            var w = Mathf.Min(r.xMax, acc.box.xMax) - Mathf.Max(r.xMin, acc.box.xMin);
-            if (w > 1.5f && (acc.lowest == null || r.yMax > acc.lowest.Value.Item1))
-                acc.lowest = (r.yMax, name);
-        }
-        /// <summary>
         /// TeachShown may give null, which is skipped; the Contains check keeps each card in the
         /// list once.
         /// </summary>
@@ -429,12 +417,6 @@ namespace Torlavex.UI {
             foreach (var (button, _) in graphicsTestButtons) yield return button;
         }
 
-        /// <summary>
-        /// Only cover panels get "coverSlots" as PercentOf; all others leave it null.
-        /// </summary>
-        static GraphPanel Panel(string title, string subtitle, Func<string, bool> include = null,
-            bool cover = false) => new()
-                { Title = title, Subtitle = subtitle, Include = include, PercentOf = cover ? "coverSlots" : null };
         /// <summary>
         /// The stored series and the live one are both found by id and are null when absent, and so
         /// is the live one when there is no context. The current time falls back from CurrentAt to

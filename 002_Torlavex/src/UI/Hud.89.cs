@@ -644,42 +644,6 @@ namespace Torlavex.UI
             public byte[] Bytes;
         }
 
-        private sealed class LookRow
-        {
-            public Label Value;
-            public VisualElement Fill;
-            public Slider Slider;
-            public float FillShown = -1f;
-        }
-        private sealed class TreePending
-        {
-            public string id, type, what, name, species;
-            public int fromClass;
-            public bool leavesTrunk;
-            public object session;
-            public float sentAt;
-        }
-
-        private readonly struct TreeTarget
-        {
-            public readonly string cell;
-            public readonly NetJson plant;
-            public readonly bool dead;
-
-            /// <summary>
-            /// `kept` is stored as `Mapped`.
-            /// </summary>
-            public TreeTarget(string cell, NetJson plant, bool dead, bool kept)
-            {
-                this.cell = cell;
-                this.plant = plant;
-                this.dead = dead;
-                Mapped = kept;
-            }
-
-            public readonly bool Mapped;
-        }
-
         private sealed class Dialog
         {
             public VisualElement Box;

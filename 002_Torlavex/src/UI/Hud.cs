@@ -367,9 +367,7 @@ namespace Torlavex.UI
         /// </summary>
         const float AsideSeconds = 10f;
         const float AsideWaitSeconds = 5f;
-        bool playerPlantsKnown;
         bool otherSeedsKnown;
-        int watchStep;
         float pollinatorCheckAt;
         /// <summary>
         /// Public, so other types can use the same aside key; ShadeLineKey below is private and
