@@ -13,7 +13,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
-using UnityEngine.UIElements.Experimental;
 using Torlavex.Net;
 using Torlavex.Packs;
 using Torlavex.Play;

@@ -14,12 +14,10 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
-using Torlavex.Net.Maps;
 using Torlavex.Net;
 using Torlavex.Play;
 using Torlavex.Presentation;
 using Torlavex.Tutorials;
-using Torlavex.Ui;
 using Torlavex.World;
 
 namespace Torlavex.UI {

@@ -12,10 +12,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Torlavex.CameraControl;
-using Torlavex.Flourish;
 using Torlavex.Play;
 using Torlavex.Tutorials;
-using Torlavex.UIKit;
 using UnityEngine;
 using UnityEngine.UIElements;
 namespace Torlavex.UI {

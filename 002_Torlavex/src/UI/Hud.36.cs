@@ -17,7 +17,6 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
 using Torlavex.Play;
-using Torlavex.Shared;
 
 namespace Torlavex.UI
 {

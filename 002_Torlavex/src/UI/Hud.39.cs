@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Torlavex.Play;
 using Torlavex.Presentation;
-using Torlavex.Rendering;
 using UnityEngine;
 using UnityEngine.UIElements;
 

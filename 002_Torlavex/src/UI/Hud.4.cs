@@ -13,7 +13,6 @@ using Torlavex.Catalog;
 using Torlavex.Net;
 using Torlavex.Play;
 using Torlavex.Presentation;
-using Torlavex.Rendering;
 using Torlavex.World;
 using UnityEngine;
 using UnityEngine.InputSystem;

@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Torlavex.Core;
 using Torlavex.Play;
 using Torlavex.CameraControl;
 using UnityEngine;

@@ -8,10 +8,7 @@
  */
 using Torlavex.IO.Save;
 using Torlavex;
-using Torlavex.IO;
 using Torlavex.IO.Chime;
-using Torlavex.Level;
-using Torlavex.Magic;
 using Torlavex.Play;
 using UnityEngine;
 using UnityEngine.UIElements;

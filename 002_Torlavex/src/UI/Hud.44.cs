@@ -12,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using Torlavex.Play;
 using Torlavex.Presentation;
-using Torlavex.Protocol;
 using Torlavex.UI.TechTree;
 using Torlavex.World;
 using UnityEngine;

@@ -16,7 +16,6 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Threading.Tasks;
-using Torlavex.Core;
 using Torlavex.Play;
 using UnityEngine;
 using UnityEngine.EventSystems;

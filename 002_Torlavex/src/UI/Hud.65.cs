@@ -16,7 +16,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Torlavex.Net;
 using Torlavex.Play;
-using Torlavex.Review;
 using UnityEngine;
 using UnityEngine.UIElements;
 

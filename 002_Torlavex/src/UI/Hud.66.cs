@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
-using Torlavex.Core;
 using Torlavex.Play;
 using Torlavex.Tutorials;
 using UnityEngine;

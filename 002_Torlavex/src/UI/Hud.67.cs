@@ -16,8 +16,6 @@ using UnityEngine;
 using UnityEngine.UIElements;
 using Torlavex.Play;
 using Torlavex.Presentation;
-using Torlavex.People;
-using Torlavex.Plants;
 using Torlavex.World;
 using Newtonsoft.Json.Linq;
 

@@ -10,8 +10,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Torlavex.Core;
-using Torlavex.Heartwood;
 using Torlavex.Play;
 using Torlavex.Presentation;
 using UnityEngine;

@@ -12,12 +12,8 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UIElements;
-using Torlavex.AR;
-using Torlavex.Party;
-using Torlavex.Combat;
 using Torlavex.Play;
 using Torlavex.Presentation;
-using Torlavex.Reactions;
 using Torlavex.UI.TechTree;
 
 namespace Torlavex.UI

@@ -12,16 +12,11 @@ using System;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
-using Torlavex.Dev;
 using Torlavex.Presentation;
-using Torlavex.Publishers;
 using Torlavex.Live;
-using Torlavex.Feed;
 using static Torlavex.Identifiers;
 using Torlavex.Play;
 using Torlavex.World;
-using Torlavex.Widgets;
-using Torlavex.Events;
 
 namespace Torlavex.UI
 {

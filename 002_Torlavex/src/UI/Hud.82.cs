@@ -12,8 +12,6 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using Torlavex.Assets;
-using Torlavex.Config;
 using Torlavex.Play;
 using Torlavex.Presentation;
 using Torlavex.Touch;

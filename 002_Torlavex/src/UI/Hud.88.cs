@@ -12,8 +12,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Torlavex.Core;
-using Torlavex.Io;
 using Torlavex.Net;
 using Torlavex.Play;
 using UnityEngine;

@@ -10,7 +10,6 @@
 using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
-using Torlavex.Agents;
 using Torlavex.Live;
 using Torlavex.Play;
 using UnityEngine;

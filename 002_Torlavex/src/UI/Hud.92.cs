@@ -12,7 +12,7 @@ using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
-using Torlavex.Live.DecorLooks;
+using static Torlavex.Live.DecorLooks;
 using Torlavex.Net;
 using Torlavex.Play;
 using Torlavex.Presentation;

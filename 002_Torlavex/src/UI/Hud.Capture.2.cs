@@ -11,7 +11,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Torlavex.Audio;
 using UnityEngine;
 using UnityEngine.UIElements;
 

@@ -9,11 +9,8 @@ using System;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
-using Torlavex.Core;
-using Torlavex.Narrative;
 using Torlavex.Play;
 using Torlavex.Presentation;
-using Torlavex.Progress;
 using Torlavex.Tutorials;
 using Torlavex.World;
 

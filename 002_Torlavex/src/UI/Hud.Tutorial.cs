@@ -13,11 +13,7 @@ using System.Globalization;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
-using Torlavex.Building;
-using Torlavex.Core;
-using Torlavex.Narrative;
 using Torlavex.Play;
-using Torlavex.Progress;
 using Torlavex.Tutorials;
 using Torlavex.World;
 

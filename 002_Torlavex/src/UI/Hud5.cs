@@ -16,7 +16,6 @@ namespace Torlavex.UI
     using UnityEngine;
     using UnityEngine.UIElements;
 
-    using Torlavex.Geometry;
     using Torlavex.Play;
     using Torlavex.Presentation;
     using static Torlavex.Play.Verb;
