@@ -23,7 +23,6 @@ using static Torlavex.UI.MissionText;
 using static Torlavex.UI.OverlayLayout;
 using static Torlavex.UI.PackLayout;
 using static Torlavex.World.KindColors;
-using VerbMenu = Torlavex.UI.Hud.VerbMenu;
 using Action = System.Action;
 
 namespace Torlavex.UI

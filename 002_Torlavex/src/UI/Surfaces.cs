@@ -15,16 +15,6 @@ using UnityEngine.UIElements;
 
 namespace Torlavex.UI
 {
-    /// <summary>The kind of thing that appears.</summary>
-    public enum SurfaceKind { Menu, Drawer, Wheel, Tray, Notice, Hint, Journal }
-
-    /// <summary>How a surface attaches to the screen.</summary>
-    public enum SurfaceAttach { Cornered, Floating, Adjacent }
-    public enum SurfaceLayer  { Hud, Menu, Modal, Notice, Hint, Tutorial }
-    /// <summary>Modal blocks what lies beneath. Transient dismisses when clicked away.
-    /// LightDismiss is a transient that closes when its owner's layout changes.</summary>
-    public enum SurfaceModality { Modal, Transient, LightDismiss }
-
     /// <summary>
     /// One thing that appears: a surface.
     ///
