@@ -123,11 +123,11 @@ app.MapGet("/snapshot", (HttpRequest request) =>
 app.MapPost("/actions", async (HttpRequest request) =>
 {
     var body = await Body(request);
-    if (body["actions"] is not JArray actions) throw new BadRequest("The body has no actions array.");
     string clientId = body["clientId"]?.Type == JTokenType.String ? (string)body["clientId"] : "";
     lock (gate)
     {
         if (UserOf(request) is not string user) return Unknown();
+        if (body["actions"] is not JArray actions) throw new BadRequest("The body has no actions array.");
         if (WorldOf(request, user) is not World world) return NoSite(request);
         var results = new JArray();
         // Applied in the stream's order; an id already seen gets its first answer again.
