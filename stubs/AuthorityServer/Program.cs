@@ -31,6 +31,8 @@ var settings = new Dictionary<string, JObject>(StringComparer.Ordinal);     // u
 var worlds = new Dictionary<(string Namespace, string Site), World>();
 
 var builder = WebApplication.CreateBuilder(args);
+// Without --urls: this computer's address the game's server picker offers.
+if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls("http://127.0.0.1:7781");
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
 var app = builder.Build();
 app.UsePathBase("/api");
