@@ -599,4 +599,24 @@ namespace UnityEngine
 
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
     }
+
+    /// <summary>What a physics ray met.</summary>
+    public struct RaycastHit
+    {
+        public Vector3 point;
+        public Vector3 normal;
+        public float distance;
+    }
+
+    /// <summary>
+    /// Physics queries. The stand-in has no colliders (the game adds none), so a ray meets nothing.
+    /// </summary>
+    public static class Physics
+    {
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        {
+            hitInfo = default;
+            return false;
+        }
+    }
 }

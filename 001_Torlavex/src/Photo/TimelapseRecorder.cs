@@ -230,7 +230,7 @@ namespace Torlavex.Photo
             int intervalHours = TimelapseCamera.IntervalHours;
             // The slot is null unless the clock lies inside this camera's slot window. Latching it
             // below stops Update from queuing the same slot again as a scheduled frame.
-            var slot = TimelapseCamera.CurrentSlotIfInside(spec.Hour, intervalHours, clock, windowFraction: 0.25f);
+            var slot = TimelapseCamera.CurrentSlotIfInside(spec.Hour, intervalHours, clock, windowHours: 0.25f);
             // Overwrites any existing latch, including one for a different pose.
             knownSlots[spec.CameraKey] = (spec.PoseKey, slot);
             queue.Enqueue(new PendingShot
@@ -309,7 +309,7 @@ namespace Torlavex.Photo
             foreach (var cam in cameras)
             {
                 var lastSlot = LastSlotFor(worldKey, siteId, cam);
-                var slot = TimelapseCamera.DueSlot(cam.Hour, interval, now, lastSlot, windowFraction: 0.25f);
+                var slot = TimelapseCamera.DueSlot(cam.Hour, interval, now, lastSlot, windowHours: 0.25f);
                 if (slot.HasValue)
                 {
                     // The latch moves to the due slot before the capture runs, so the next poll
@@ -380,7 +380,7 @@ namespace Torlavex.Photo
             if (cameras.Count == 0) return;
 
             // Expired films are included, so their last slots still count as taken.
-            var films = TimelapseStore.ReadFilms(worldKey, siteId, includeExpired: true);
+            var films = TimelapseStore.ReadFilms(worldKey, siteId, activeOnly: false);
             foreach (var cam in cameras)
             {
                 // A disk film counts only when its cell, N and pose key all match; after a pose

@@ -66,6 +66,7 @@ namespace Torlavex.Play
         GlobePicker,
         TorlavexFirstPerson,
         InspectionFirstPerson,
+        Overview,
     }
     /// <summary>
     /// Verb and JobVerb overlap but do not line up: Raze is 5 here and 1 in JobVerb. Map between
