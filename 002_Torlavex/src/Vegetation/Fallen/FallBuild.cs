@@ -8,7 +8,6 @@
  * Rand give repeatable values from a seed and a salt.
  */
 using System;
-using Torlavex.Core;
 
 namespace Torlavex.Vegetation.Fallen
 {

@@ -4,7 +4,6 @@
  * folded into one 64-bit value, to compare with ExpectedHash.
  */
 using System;
-using Torlavex.Core;
 using Torlavex.Play;
 
 namespace Torlavex.Vegetation.Fallen

@@ -7,7 +7,6 @@
  * Resources once and caches the result, caching a missing file as null.
  */
 using System.Collections.Generic;
-using Torlavex.Core;
 using UnityEngine;
 
 namespace Torlavex.Vegetation.Fallen

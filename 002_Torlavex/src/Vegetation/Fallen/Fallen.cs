@@ -3,7 +3,6 @@
  * records one solver contact: the body index, a local point and normal, and the values from before
  * the impulse.
  */
-using Foundation = Torlavex.Vegetation.Foundation;
 using UnityEngine;
 
 namespace Torlavex.Vegetation.Fallen
