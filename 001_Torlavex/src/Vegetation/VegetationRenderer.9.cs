@@ -213,7 +213,6 @@ namespace Torlavex.Vegetation
 		readonly List<Vector4> shotEyes = new();
 		readonly List<Vector4> predictShotEyes = new();
 		int[] levelCounts = Array.Empty<int>();
-		readonly List<CellEntry> shadowEntries = new();
 		bool[] checkSlots = Array.Empty<bool>();
 		readonly CullCommands recorder = new();
 		int clusterKernel = -1;
