@@ -2,7 +2,6 @@
  * Plain data for a growth timeline: an immutable branch segment row with bit flags, a texture tile
  * for sprays, and a mutable per-step snapshot whose counters are formatted into one HUD line.
  */
-using Torlavex.Simulation;
 using UnityEngine;
 
 namespace Torlavex.Vegetation

@@ -13,7 +13,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using Torlavex.Grass;
 using Torlavex.Ground;
-using Torlavex.GpuAllocation;
+using static Torlavex.GpuAllocation;
 using Torlavex.Live;
 using Torlavex.Play;
 using Torlavex.World;

@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Torlavex.Play;
-using Torlavex.Shared;
 using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Rendering;

@@ -13,7 +13,6 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Torlavex.Ground;
-using Torlavex.Http;
 using Torlavex.UI;
 using Torlavex.Vegetation.Fallen;
 using UnityEngine;

@@ -12,7 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Torlavex.Play.Decor;
+using static Torlavex.Play.Decor;
 using Torlavex.World.Buildings;
 using UnityEngine;
 

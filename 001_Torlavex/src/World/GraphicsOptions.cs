@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
-using Torlavex.CampusMap;
 using Torlavex.Live;
 namespace Torlavex.World
 {

@@ -8,7 +8,6 @@
  * apply to.
  */
 using UnityEngine;
-using Torlavex.Rendering;
 
 namespace Torlavex.World.Buildings
 {

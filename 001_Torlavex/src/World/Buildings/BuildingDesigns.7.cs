@@ -10,7 +10,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Torlavex.World.Plants;
 
 namespace Torlavex.World.Buildings
 {

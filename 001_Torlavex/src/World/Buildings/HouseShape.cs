@@ -10,8 +10,8 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Torlavex.World.SiteData;
-using Torlavex.World.SiteProps;
+using static Torlavex.World.SiteData;
+using static Torlavex.World.SiteProps;
 
 namespace Torlavex.World.Buildings
 {
