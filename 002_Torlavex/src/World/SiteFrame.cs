@@ -20,6 +20,7 @@ namespace Torlavex.World
         /// </summary>
         public static Vector3 ToUnity(float x, float y, float z) => new Vector3(x, y, -z);
         public static Vector3 ToUnity(SiteData.Point point, float y) => new Vector3(point.x, y, -point.z);
+        public static Vector3 ToUnity(SiteData.Point point) => ToUnity(point, 0f);
         public static (float x, float z) FromUnity(Vector3 position) => (position.x, -position.z);
 
         // The site's yaws follow three.js's convention, counter-clockwise viewed from

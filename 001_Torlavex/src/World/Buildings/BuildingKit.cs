@@ -643,16 +643,16 @@ namespace Torlavex.World.Buildings
             // The plinth is 0.18 wider in radius than the tank and runs from below the ground to
             // 0.12 above the base, where the wall starts.
             Mesh.Cylinder(new Vector3(baseCenter.x, floor - 0.3f, baseCenter.z), baseCenter + Vector3.up * 0.12f,
-                radius + 0.18f, segments, cap: true);
+                radius + 0.18f, segments, capTop: true);
 
             Mesh.Use(paint, Surface.TankWall);
             // The wall is open-ended because the plinth closes the bottom and the lid closes the
             // top.
-            Mesh.Cylinder(baseCenter + Vector3.up * 0.12f, baseCenter + Vector3.up * height, radius, segments, cap: false);
+            Mesh.Cylinder(baseCenter + Vector3.up * 0.12f, baseCenter + Vector3.up * height, radius, segments, capTop: false);
 
             Mesh.Use(paint * 0.9f, Surface.Metal);
             Mesh.Cylinder(baseCenter + Vector3.up * (height - 0.06f), baseCenter + Vector3.up * (height + 0.06f),
-                radius + 0.05f, segments, cap: false);
+                radius + 0.05f, segments, capTop: false);
 
             // Domed lid: a single cone gives the readable tank profile without metal weather maths.
             float lidRise = radius * 0.16f;
@@ -680,9 +680,9 @@ namespace Torlavex.World.Buildings
             // A vent on the lid's apex.
             Mesh.Use(Palette.Galvanized, Surface.Metal, 0.5f);
             Mesh.Cylinder(lidCenter - Vector3.up * 0.05f, lidCenter + Vector3.up * 0.25f,
-                radius * 0.08f + 0.08f, 8, cap: true);
+                radius * 0.08f + 0.08f, 8, capTop: true);
             Mesh.Cylinder(lidCenter + Vector3.up * 0.25f, lidCenter + Vector3.up * 0.32f,
-                radius * 0.08f + 0.16f, 8, cap: true);
+                radius * 0.08f + 0.16f, 8, capTop: true);
 
             Vector3 f = new Vector3(front.x, 0, front.z).normalized;
             Vector3 s = Vector3.Cross(Vector3.up, f);
