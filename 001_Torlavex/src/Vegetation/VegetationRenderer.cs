@@ -227,6 +227,25 @@ namespace Torlavex.Vegetation
         }
 
         /// <summary>
+        /// Adds a plant copy with its seed and returns its handle; -1 without a species or when
+        /// the table is full.
+        /// </summary>
+        public int Add(VegetationSpecies species, int variant, int stage, Matrix4x4 matrix,
+            float seed, float fade = 1f, bool outgoing = false, float morph = 0f, bool seat = true)
+        {
+            if (species == null)
+            {
+                return -1;
+            }
+            var handle = NewCopy(seed);
+            if (handle >= 0)
+            {
+                SetCopy(handle, species, variant, stage, matrix, fade, outgoing, morph, seat);
+            }
+            return handle;
+        }
+
+        /// <summary>
         /// A plant's species, placement and fade. A species that cannot draw yet draws as
         /// its stand-in until it can.
         /// </summary>

@@ -18,7 +18,7 @@ using Torlavex.Vegetation;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
-using VolumetricCloudsURP;
+using static VolumetricCloudsURP;
 using Debug = UnityEngine.Debug;
 
 namespace Torlavex.World
