@@ -612,7 +612,6 @@ namespace Torlavex.Play
         #endregion
 
         #region -benchmarkTimelapse
-        static (float, int, int) lapseSaved;
 
         /// <summary>
         /// Value following -benchmarkTimelapse, or null.

@@ -24,8 +24,6 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerCapture : MonoBehaviour
     {
-        private SiteBootstrap bootstrap;
-
         /// <summary>
         /// Each step runs round(seconds × 30) frames. On each frame the pace moves toward the
         /// step's target by acceleration/30, the heading turns by turn/30, and the dog advances

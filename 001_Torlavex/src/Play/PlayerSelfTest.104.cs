@@ -33,7 +33,10 @@ namespace Torlavex.Play
         /// Incremented before each Snap, so the first screenshot is numbered 01.
         /// </summary>
         int shot;
-        SiteController controller;
+        /// <summary>
+        /// The site's controller.
+        /// </summary>
+        SiteController controller => bootstrap.Controller;
         HashSet<string> removed;
         SiteCameraController camera;
         Camera fieldCamera;

@@ -121,6 +121,13 @@ namespace Torlavex.Play
         {
             public int next;
             public axf outer;
+            public Area area;
+
+            /// <summary>
+            /// A missing plant or growth field makes the comparison null, which reads as false.
+            /// </summary>
+            internal bool Reached() => (int?)area.zay()?["growth"] >= next;
+
             internal bool ReachedGrowth()
             {
                 // The cast gives null when xbn returns null or the growth entry is missing or

@@ -420,7 +420,7 @@ namespace Torlavex.Play
             }
         }
 
-        private sealed class PlantScope
+        private sealed partial class PlantScope
         {
             public SiteData.Cell cell;
             public YardScope scope;
@@ -506,19 +506,6 @@ namespace Torlavex.Play
             }
         }
 
-        private sealed class StockScope
-        {
-            public long at;
-            public long halfLife;
-
-            internal string Describe(JObject stock)
-            {
-                // Reports the fresh count as SiteRules.Fresh works it out at time at with the
-                // given half-life, beside the stored dry count.
-                return $"{stock["species"]} fresh {SiteRules.Fresh(stock, at, halfLife)} dry {stock["dry"]}";
-            }
-        }
-
         private sealed class PlantJobScope
         {
             public SiteController controller;
@@ -564,36 +551,7 @@ namespace Torlavex.Play
             }
         }
 
-        private sealed class SlotScope
-        {
-            public int index;
-            public long now;
-
-            internal string Report(string name, JToken world)
-            {
-                // Any missing level of seedBank.pouch, or an index past the end, leaves slot null.
-                var slot = (world?["seedBank"]?["pouch"] as JArray)?.OfType<JObject>().ElementAtOrDefault(index);
-                if (slot == null)
-                {
-                    return name + ": no slot";
-                }
-                var halfLife = SiteRules.FreshHalfLife(world);
-                var freshAt = (long?)slot["freshAt"];
-                // Elapsed time since freshAt in sixteenths of a half-life, using integer division:
-                // 3000 ms elapsed with a 12000 ms half-life gives 4. It is "-" when the half-life
-                // is not positive or freshAt is missing.
-                var sixteenths = halfLife > 0L && freshAt.HasValue ? ((now - freshAt.Value) * 16L / halfLife).ToString() : "-";
-                return $"{name}: {slot["species"]} fresh {slot["fresh"]} dry {slot["dry"]} freshMilli {slot["freshMilli"]} freshAt {freshAt} "
-                    + $"(count now {SiteRules.Fresh(slot, now, halfLife)}, half-life {halfLife} ms, {sixteenths} sixteenths since freshAt)";
-            }
-
-            internal bool IsSlot(PouchSlotView p)
-            {
-                return p.Index == index;
-            }
-        }
-
-        private sealed class ClipScope
+        private sealed partial class ClipScope
         {
             public Hud hud;
 

@@ -179,17 +179,6 @@ namespace Torlavex.Play
             }
         }
 
-        private sealed class GrowthWait
-        {
-            public int next;
-            public Area area;
-
-            /// <summary>
-            /// A missing plant or growth field makes the comparison null, which reads as false.
-            /// </summary>
-            internal bool Reached() => (int?)area.zay()?["growth"] >= next;
-        }
-
         private sealed class KiawePotWait
         {
             public string kiaweId;

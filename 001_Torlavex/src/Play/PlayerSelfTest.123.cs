@@ -296,35 +296,6 @@ namespace Torlavex.Play
             }
         }
 
-        private sealed class StockScope
-        {
-            public Dictionary<string, string> sent;
-            public List<string> refused;
-            public SiteController controller;
-            public int amount;
-
-            /// <summary>
-            /// Only refusals whose id was recorded in sent are kept, as the sent description
-            /// followed by ": " and the reason; accepted replies and unknown ids are ignored.
-            /// </summary>
-            internal void OnReply(string id, bool accepted, string reason)
-            {
-                if (!accepted && id != null && sent.TryGetValue(id, out string what))
-                {
-                    refused.Add(what + ": " + reason);
-                }
-            }
-
-            /// <summary>
-            /// A flower is scarce when stock is strictly below amount: with amount 5, a stock of 4
-            /// is scarce and a stock of 5 is not.
-            /// </summary>
-            internal bool IsScarceFlower(Decor.Entry entry)
-            {
-                return entry.IsFlower && Decor.Stock(controller.World, entry.Id) < amount;
-            }
-        }
-
         private sealed class DecorTrayScope
         {
             public SiteController controller;

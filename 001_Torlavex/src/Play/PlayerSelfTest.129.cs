@@ -225,7 +225,7 @@ namespace Torlavex.Play
             internal bool NotGuiding() => !camera.Guiding;
         }
 
-        private sealed class HexScope
+        private sealed partial class HexScope
         {
             public SiteData.Cell cell;
             public GardenScope scope;

@@ -128,14 +128,6 @@ namespace Torlavex.Play
         }
 
         /// <summary>
-        /// A count of 0 or less returns at once. Otherwise each yielded null waits one frame.
-        /// </summary>
-        private static IEnumerator Frames(int count)
-        {
-            for (var i = 0; i < count; i++) yield return null;
-        }
-
-        /// <summary>
         /// One start that fails produces the loading screen that says why, with
         /// Retry when no server answers. Also records the screen picture in that
         /// state and quits this run with pass/fail as its exit code.

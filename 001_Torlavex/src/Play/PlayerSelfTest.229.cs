@@ -28,8 +28,6 @@ namespace Torlavex.Play
     /// hexes and every mapped tree, in the shown and the authority's worlds.</summary>
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
-        JObject World { get; }
-
         IEnumerator SolderaBoxRaze(Cell start)
         {
             var controller = bootstrap.Controller;

@@ -22,7 +22,7 @@ namespace Torlavex.Play
     /// <summary>
     /// Drives the interface's own paths and checks its layout, reporting pass/fail lines to the log.
     /// </summary>
-    public sealed class PlayerSelfTest : MonoBehaviour
+    public sealed partial class PlayerSelfTest : MonoBehaviour
     {
         /// <summary>
         /// The interface every check measures; each method reads bootstrap.Interface afresh at its

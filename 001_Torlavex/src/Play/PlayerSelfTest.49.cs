@@ -412,14 +412,6 @@ namespace Torlavex.Play
         }
 
         /// <summary>
-        /// The site's controller.
-        /// </summary>
-        private SiteController controller()
-        {
-            return bootstrap.Controller;
-        }
-
-        /// <summary>
         /// Every ancestor of an element up to the root of its tree.
         /// </summary>
         private static IEnumerable<VisualElement> Ancestors(VisualElement element)

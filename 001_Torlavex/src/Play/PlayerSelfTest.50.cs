@@ -572,11 +572,5 @@ namespace Torlavex.Play
             controller.Deselect();
             yield return SetAnimalsFrozen(false, "select-bounds");
         }
-
-        /// <summary>
-        /// Keeps a 24-pixel margin on every side with strict bounds: on a 1600-wide window, x must
-        /// be between 24 and 1576.
-        /// </summary>
-        static bool InsideScreen(Vector2 p) => p.x > 24 && p.y > 24 && p.x < Screen.width - 24 && p.y < Screen.height - 24;
     }
 }

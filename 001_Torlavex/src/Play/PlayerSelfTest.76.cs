@@ -29,12 +29,6 @@ namespace Torlavex.Play
 /// </summary>
 public sealed partial class PlayerSelfTest : MonoBehaviour
 {
-   /// <summary>
-   /// Supplies Director and Interface; it must be set before OpenTutorialsCard or TypefaceTest
-   /// runs.
-   /// </summary>
-   SiteBootstrap bootstrap;
-
    const float FootstepsWalkSeconds = 12f;
    /// <summary>
    /// When true, Press taps instead of clicking, and failure messages speak of a finger.

@@ -586,12 +586,6 @@ namespace Torlavex.Play
                   + $" next id {world?["nextPlantId"]} jobs {(world?["jobs"] as JArray)?.Count ?? 0} progress {world?["walkProgress"]?.ToString(Newtonsoft.Json.Formatting.None) ?? "none"}";
         }
 
-        internal static (float x, float z) PlantPosition(Torlavex.World.SiteData.Cell cell, JObject plant)
-        {
-            // The plant offset is relative to the cell; missing fields leave the cell position.
-            return (cell.x + ((float?)plant?["position"]?["x"] ?? 0), cell.z + ((float?)plant?["position"]?["z"] ?? 0));
-        }
-
         /// <summary>A spot part way along the line from the cell to the post, a tip out from it
         /// along the line's perpendicular on the given side, and the line's direction.</summary>
         internal static ((float x, float z) spot, (float x, float z) tip, (float x, float z) along) BenchSpots(GraphicsTest test, Torlavex.World.SiteData.Cell cell, float side, float back)

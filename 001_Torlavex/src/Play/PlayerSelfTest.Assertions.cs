@@ -279,6 +279,12 @@ namespace Torlavex.Play
             internal bool PouchSettled() => hud.PouchListSettled;
             internal bool PouchHidden() => !hud.PouchListShown;
             internal bool GodRestored() => GameplayConfig.God(test.World) == god;
+
+		internal bool GraphsLoaded()
+		{
+			return !hud.GraphsLoading;
+		}
+	
         }
 
         private sealed class SeedScope
@@ -425,6 +431,112 @@ namespace Torlavex.Play
                 (PanelPoint(c) - new Vector2(ui.worldBound.width * 0.35f,
                                        ui.worldBound.height * 0.5f)).sqrMagnitude;
             internal bool RazeConfirms() => !controller.RazeSkipsConfirmation;
+
+            public PlayerSelfTest owner;
+            public PouchSlotView slot;
+            public string name;
+            public string species;
+            public SiteData.Cell area;
+
+            internal bool IsCatalogSeed(PouchSlotView p)
+            {
+                // A null species gives false. A species missing from the catalog turns into true
+                // through ?? and is negated to false. So only catalog species that are not ground
+                // cover pass.
+                if (p.Species != null)
+                    return !(controller.Catalog.Get(p.Species)?.isGroundCover ?? true);
+                return false;
+            }
+
+            internal bool SeedPouched()
+            {
+                // Requires an empty pending queue, so seeds predicted only on the client do not
+                // satisfy the check before the server confirms them.
+                return controller.Session.Pending.Count == 0 && owner.ViewModelNow().Pouch[slot.Index].Seeds > 0;
+            }
+
+            internal Button Slot(int index)
+            {
+                // Returns null when the slots container is absent. ElementAtOrDefault also yields
+                // null for an index beyond the cards found, so callers must handle a missing
+                // button.
+                VisualElement slots = hud.InterfaceRoot.Q(className: "inventory-slots");
+                if (slots == null) return null;
+                return slots.Query<Button>(className: "pouch-card").ToList().ElementAtOrDefault(index);
+            }
+
+            internal Button InventoryButton()
+            {
+                // Picks the first inventory row that contains any label whose text equals name
+                // exactly.
+                VisualElement row = hud.InterfaceRoot.Query(className: "inventory-row").ToList().FirstOrDefault(NamesSeed);
+                if (row == null) return null;
+                return row.Q<Button>(className: "inventory-button");
+            }
+
+            internal bool NamesSeed(VisualElement row)
+            {
+                return row.Query<Label>().ToList().Any(IsName);
+            }
+
+            internal bool IsName(Label l)
+            {
+                return l.text == name;
+            }
+
+            internal bool IsSpeciesView(CarriedView c)
+            {
+                return c.Species == species;
+            }
+
+            internal bool SlotEmptied()
+            {
+                // Passes once nothing is pending and the watched slot holds no species.
+                return controller.Session.Pending.Count == 0 && owner.ViewModelNow().Pouch[slot.Index].Species == null;
+            }
+
+            internal bool IsSpeciesViewLater(CarriedView c)
+            {
+                return c.Species == species;
+            }
+
+            internal bool IsSpeciesViewLast(CarriedView c)
+            {
+                return c.Species == species;
+            }
+
+            internal bool SlotCarries()
+            {
+                // Passes once nothing is pending and the watched slot carries the expected
+                // species.
+                return controller.Session.Pending.Count == 0 && owner.ViewModelNow().Pouch[slot.Index].Species == species;
+            }
+
+            internal bool AreaPlanted()
+            {
+                // Pairs an empty pending queue with Planted on area, so a planting that exists
+                // only locally is not accepted.
+                return controller.Session.Pending.Count == 0 && owner.Planted(area, species);
+            }
+
+            internal IEnumerator CloseInventory()
+            {
+                // Clicks the first button with the inventory-close class, then waits three frames
+                // for the panel to close.
+                yield return owner.ClickInterface(owner.Find(e => e is Button && e.ClassListContains("inventory-close")), null, 1);
+                yield return Frames(3);
+            }
+
+            internal IEnumerator PickSlot()
+            {
+                // The all-seeds view must be opened first so that the pouch cards exist when Slot
+                // looks them up by index. The frame waits between the clicks let the UI rebuild.
+                yield return owner.ClickInterface(owner.Find(e => e is Button && e.ClassListContains("all-seeds-button")), null, 1);
+                yield return Frames(5);
+                yield return owner.ClickInterface(Slot(slot.Index), null, 1);
+                yield return Frames(5);
+            }
+        
         }
 
         private sealed class MenuScope
@@ -506,6 +618,33 @@ namespace Torlavex.Play
             internal bool TenthSlotShown() => ui.Q("frame-slot-9") != null;
             internal bool HoldMenuShown() => hud.HoldMenuShown;
             internal bool TenthSlotGone() => ui.Q("frame-slot-9") == null;
+
+            public int index;
+            public long now;
+
+            internal string Report(string name, JToken world)
+            {
+                // Any missing level of seedBank.pouch, or an index past the end, leaves slot null.
+                var slot = (world?["seedBank"]?["pouch"] as JArray)?.OfType<JObject>().ElementAtOrDefault(index);
+                if (slot == null)
+                {
+                    return name + ": no slot";
+                }
+                var halfLife = SiteRules.FreshHalfLife(world);
+                var freshAt = (long?)slot["freshAt"];
+                // Elapsed time since freshAt in sixteenths of a half-life, using integer division:
+                // 3000 ms elapsed with a 12000 ms half-life gives 4. It is "-" when the half-life
+                // is not positive or freshAt is missing.
+                var sixteenths = halfLife > 0L && freshAt.HasValue ? ((now - freshAt.Value) * 16L / halfLife).ToString() : "-";
+                return $"{name}: {slot["species"]} fresh {slot["fresh"]} dry {slot["dry"]} freshMilli {slot["freshMilli"]} freshAt {freshAt} "
+                    + $"(count now {SiteRules.Fresh(slot, now, halfLife)}, half-life {halfLife} ms, {sixteenths} sixteenths since freshAt)";
+            }
+
+            internal bool IsSlot(PouchSlotView p)
+            {
+                return p.Index == index;
+            }
+        
         }
 
         private sealed class ProfileScope
@@ -634,6 +773,43 @@ namespace Torlavex.Play
             internal bool TogglesRestored() =>
                 controller.ChipperOn == chipperWas
                 && controller.CompostOn == compostWas;
+
+            public long at;
+            public long halfLife;
+
+            internal string Describe(JObject stock)
+            {
+                // Reports the fresh count as SiteRules.Fresh works it out at time at with the
+                // given half-life, beside the stored dry count.
+                return $"{stock["species"]} fresh {SiteRules.Fresh(stock, at, halfLife)} dry {stock["dry"]}";
+            }
+        
+
+            public Dictionary<string, string> sent;
+            public List<string> refused;
+            public int amount;
+
+            /// <summary>
+            /// Only refusals whose id was recorded in sent are kept, as the sent description
+            /// followed by ": " and the reason; accepted replies and unknown ids are ignored.
+            /// </summary>
+            internal void OnReply(string id, bool accepted, string reason)
+            {
+                if (!accepted && id != null && sent.TryGetValue(id, out string what))
+                {
+                    refused.Add(what + ": " + reason);
+                }
+            }
+
+            /// <summary>
+            /// A flower is scarce when stock is strictly below amount: with amount 5, a stock of 4
+            /// is scarce and a stock of 5 is not.
+            /// </summary>
+            internal bool IsScarceFlower(Decor.Entry entry)
+            {
+                return entry.IsFlower && Decor.Stock(controller.World, entry.Id) < amount;
+            }
+        
         }
 
         private sealed class GlobeScope
@@ -657,6 +833,149 @@ namespace Torlavex.Play
                 && globe.MarkersSettledForTest;
 
             internal bool Pinned(GlobeData.Project p) => globe.PinForTest(p.id) != null;
+
+		public GlobeController input;
+		public int clicks;
+		public Vector2 middle;
+		public PlayerSelfTest test;
+		public List<Vector2> outline;
+		public GlobeData.Project project;
+		public Vector2?[] spot;
+
+		internal bool AtGlobe()
+		{
+			// Only counts as at the globe once the mode is Globe, the cover is gone and no travel
+			// is running.
+			return director.Current == GameDirector.Mode.Globe && !director.Cover.Active && !director.Traveling;
+		}
+
+		internal bool Settled()
+		{
+			// Settled means no scripted flight and a rotation speed below 1e-4 in magnitude.
+			return input.Flight == null && Math.Abs(input.LogVelocity) < 0.0001;
+		}
+
+		internal void CountClick(Vector2 at)
+		{
+			// Only the number of clicks is kept; the position is ignored.
+			clicks++;
+		}
+
+		/// <summary>
+		/// Presses button at from (or middle), optionally holding left Alt, and slides the mouse by
+		/// a tenth of move per frame. It releases the button at start + move and writes to
+		/// result[0] the globe's rotation angle in radians and how closely its axis lines up with
+		/// the forward axis.
+		/// </summary>
+		internal IEnumerator Drag(MouseButton button, bool option, Vector2 move, (float, float)[] result, Vector2? from = null)
+		{
+			Vector2 start = from ?? middle;
+			UnityEngine.InputSystem.InputSystem.QueueStateEvent(test.mouse, new MouseState { position = start });
+			yield return Frames(2);
+			// The orientation is recorded only after the pointer has settled at the start, so the
+			// hover itself is not counted as rotation.
+			Quaternion before = director.Globe.Orientation;
+			if (option)
+			{
+				UnityEngine.InputSystem.InputSystem.QueueStateEvent(test.keyboard, new KeyboardState(Key.LeftAlt));
+			}
+			yield return Frames(2);
+			UnityEngine.InputSystem.InputSystem.QueueStateEvent(test.mouse, new MouseState { position = start }.WithButton(button, true));
+			yield return Frames(2);
+			for (int i = 1; i <= HudJobsStopAsksAbove; i++)
+			{
+				UnityEngine.InputSystem.InputSystem.QueueStateEvent(test.mouse, new MouseState { position = start + move * i / 10f }.WithButton(button, true));
+				yield return null;
+			}
+			// This state has no button set, which releases the button at the final position.
+			UnityEngine.InputSystem.InputSystem.QueueStateEvent(test.mouse, new MouseState { position = start + move });
+			yield return Frames(2);
+			if (option)
+			{
+				// A default keyboard state releases Alt.
+				UnityEngine.InputSystem.InputSystem.QueueStateEvent(test.keyboard, default(KeyboardState));
+			}
+			yield return Frames(3);
+			float angle;
+			Vector3 axis;
+			(director.Globe.Orientation * Quaternion.Inverse(before)).ToAngleAxis(out angle, out axis);
+			// The rotation is folded to the shorter way round. For example, 350° counts as 10°.
+			if (angle > 180f)
+			{
+				angle = 360f - angle;
+			}
+			result[0] = (angle * Mathf.Deg2Rad, Mathf.Abs(Vector3.Dot(axis.normalized, Vector3.forward)));
+		}
+
+		internal void ProjectOutline()
+		{
+			outline.Clear();
+			foreach (double[] point in project.boundary)
+			{
+				(float x, float y, bool visible) = input.Project(point[0], point[1], false);
+				if (visible)
+				{
+					// The projection's -1 to 1 coordinates are turned into pixels. For example, x
+					// = 0 lands at half the screen width.
+					outline.Add(new Vector2((x + 1f) * 0.5f * Screen.width, (y + 1f) * 0.5f * Screen.height));
+				}
+			}
+		}
+
+		/// <summary>
+		/// Tries the interior points of a 7 × 7 grid over the outline's bounding box and hovers
+		/// each one. It keeps the first where the globe input is neither blocked nor travelling.
+		/// spot[0] stays null if nothing fits or if fewer than three boundary points are visible.
+		/// </summary>
+		internal IEnumerator FindFreeSpot()
+		{
+			spot[0] = null;
+			ProjectOutline();
+			if (outline.Count < 3)
+			{
+				yield break;
+			}
+			float x0 = outline.Min(p => p.x);
+			float x1 = outline.Max(p => p.x);
+			float y0 = outline.Min(p => p.y);
+			float y1 = outline.Max(p => p.y);
+			int tried = 0;
+			for (int j = 1; j < 8 && !spot[0].HasValue; j++)
+			{
+				for (int i = 1; i < 8 && !spot[0].HasValue; i++)
+				{
+					Vector2 p = new Vector2(Mathf.Lerp(x0, x1, i / 8f), Mathf.Lerp(y0, y1, j / 8f));
+					// Points outside the outline or over the interface are skipped without moving
+					// the mouse and do not count as tried.
+					if (!EyeLevel.Inside(outline, p) || director.Interface.PointerOverInterfaceAt(p, false))
+					{
+						continue;
+					}
+					tried++;
+					UnityEngine.InputSystem.InputSystem.QueueStateEvent(test.mouse, new MouseState { position = p });
+					yield return Frames(2);
+					if (!input.PointerBlocked() && !input.TravelActive())
+					{
+						spot[0] = p;
+					}
+					else if (tried == 1)
+					{
+						Debug.Log(string.Format("SelfTest: {0} is blocked: over the interface {1}, dialog {2}, cover {3:0.00}, mouse inside {4}, travel {5}, input on {6}.",
+							p, director.Interface.PointerOverInterface(false), director.Interface.DialogOpen, director.Cover.Amount,
+							FixedCanvas.MouseInside, input.TravelActive(), input.enabled));
+					}
+				}
+			}
+			Debug.Log(string.Format("SelfTest: outline box {0:0}–{1:0} × {2:0}–{3:0}; {4} free candidates tried; found {5}.",
+				x0, x1, y0, y1, tried, spot[0]?.ToString() ?? "none"));
+		}
+
+		internal bool Leaving()
+		{
+			// True as soon as travel starts or the mode has already switched to Site.
+			return director.Traveling || director.Current == GameDirector.Mode.Site;
+		}
+	
         }
 
         private sealed class ClearanceScope

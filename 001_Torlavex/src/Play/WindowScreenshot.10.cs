@@ -29,7 +29,7 @@ namespace Torlavex.Play
         /// Holds the camera, site and job state for the job progress-bar captures. Frame, Shot and
         /// WaitUntil all depend on camera, bootstrap, controller and output being set first.
         /// </summary>
-        private sealed class JobsScene
+        private sealed partial class JobsScene
         {
             public CameraControl.SiteCameraController camera;
             public SiteBootstrap bootstrap;
@@ -37,8 +37,18 @@ namespace Torlavex.Play
             public SiteController controller;
             public List<string> log;
             public SiteData site;
+            /// <summary>
+            /// Cell indices from the dry run. They feed the planting job, the camera centre and the
+            /// raze scope.
+            /// </summary>
             public List<string> targets;
+            /// <summary>
+            /// Set before the fence search and ordering relies on it, so it must be assigned first.
+            /// </summary>
             public global::Torlavex.World.SiteData.Cell start;
+            /// <summary>
+            /// Mean neighbour distance in metres. It scales the fence camera distance.
+            /// </summary>
             public float spacing;
             public Func<global::Torlavex.World.SiteData.Cell, float> byRingError;
             public Func<string, bool> notTarget;

@@ -1,7 +1,7 @@
 /*
  * Drives developer captures from launch options once the host scene has run for a set real-time
  * delay. Start waits, then picks exactly one capture routine by checking the options in a fixed
- * order. With no capture folder it falls back to one plain screenshot at Path. With a folder and
+ * order. With no capture folder it falls back to one plain screenshot at ScreenshotPath. With a folder and
  * no mode option it runs Sweep: travel each -windowTravel leg (optionally filming frames and
  * logging camera positions), then for each -windowHours value light the site, frame every
  * reference view, wait for rendering to settle and save a PNG. Saved pictures go through
@@ -88,12 +88,12 @@ public sealed partial class WindowScreenshot : MonoBehaviour {
     }
     /// -windowScreenshot: frame after a short delay in the running game's own window;
     /// -windowCapture renders every reference view at each sun hour there.
-    public static string Path => Argument("-windowScreenshot");
+    public static string ScreenshotPath => Argument("-windowScreenshot");
     public static string CaptureFolder => ShotRecord.PictureFolder("-windowCapture");
     /// <summary>
-    /// True when either Path or CaptureFolder is non-null.
+    /// True when either ScreenshotPath or CaptureFolder is non-null.
     /// </summary>
-    public static bool Requested => Path != null || CaptureFolder != null;
+    public static bool Requested => ScreenshotPath != null || CaptureFolder != null;
     /// Goes on the scene's own host.
     public static void Attach(GameObject host) => host.AddComponent<WindowScreenshot>();
 
@@ -273,8 +273,8 @@ public sealed partial class WindowScreenshot : MonoBehaviour {
         // Without a capture folder, the whole screen is written to Path, not cropped to the
         // canvas. Waiting for the end of the frame makes the picture the finished frame.
         yield return new WaitForEndOfFrame();
-        ScreenCapture.CaptureScreenshot(Path);
-        Debug.Log($"Window screenshot: {Path} ({Screen.width}x{Screen.height})");
+        ScreenCapture.CaptureScreenshot(ScreenshotPath);
+        Debug.Log($"Window screenshot: {ScreenshotPath} ({Screen.width}x{Screen.height})");
     }
 
     /// The world's texture scaled to the given width at its own aspect: no distortion, no black bands.

@@ -256,26 +256,6 @@ public sealed partial class WindowScreenshot : MonoBehaviour {
 		Application.Quit(0);
 	}
 
-	private sealed partial class JobsScene {
-		public string output;
-		public SiteBootstrap bootstrap;
-		public SiteController controller;
-		public List<string> log;
-		/// <summary>
-		/// Cell indices from the dry run. They feed the planting job, the camera centre and the
-		/// raze scope.
-		/// </summary>
-		public List<string> targets;
-		/// <summary>
-		/// Set before the fence search and ordering relies on it, so it must be assigned first.
-		/// </summary>
-		public Cell start;
-		/// <summary>
-		/// Mean neighbour distance in metres. It scales the fence camera distance.
-		/// </summary>
-		public float spacing;
-	}
-
 	private sealed partial class MenusScene {
 		public string output;
 	}

@@ -108,17 +108,6 @@ namespace Torlavex.Play
             entry[key] = (double)(entry[key] ?? 0d) + value / 240d;
         }
 
-        /// <summary>
-        /// Yields one frame at a time until done is true or the real-time limit passes. Real time
-        /// is unaffected by timeScale. A timeout ends quietly, so callers must recheck done.
-        /// </summary>
-        private static IEnumerator WaitFor(Func<bool> done, float seconds = 10f)
-        {
-            float limit = Time.realtimeSinceStartup + seconds;
-            while (!done() && Time.realtimeSinceStartup < limit)
-                yield return null;
-        }
-
         private static Vector3 Pitched(Vector3 heading, float pitch)
         {
             Vector3 flat = new Vector3(heading.x, 0f, heading.z);

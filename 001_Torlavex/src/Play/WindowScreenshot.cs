@@ -54,8 +54,6 @@ namespace Torlavex.Play
         /// </summary>
         public const float LoudnessWindow = 0.05f;
 
-        public static string Path { get; }
-
         /// <summary>Records the site's ambience at each requested hour or camera height
         /// and writes a WAV, frame grabs and metrics for each.</summary>
         private IEnumerator AmbienceCapture(string folder)
