@@ -1,0 +1,169 @@
+/*
+ * The self-test's core: the tally that every part reports into and the shared numbers the parts
+ * use. Check logs one "SelfTest PASS:" or "SelfTest FAIL:" line per check (the lines GuardedSteps
+ * builds for steps) and counts the failures that Quit turns into the exit code; Inconclusive logs
+ * a check that could not be judged, without failing the run. The input devices are the ones the
+ * sections queue synthetic state into; each section adds the device it needs when it is missing.
+ * The constants are the numbers the parts share, written from what their callers do with them.
+ */
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Torlavex.UI;
+
+namespace Torlavex.Play
+{
+    public sealed partial class PlayerSelfTest : MonoBehaviour
+    {
+        /// <summary>Checks that failed so far; Quit exits with 1 when any did.</summary>
+        int failures;
+
+        /// <summary>Checks that passed so far.</summary>
+        int passes;
+
+        /// <summary>Checks that could not be judged, such as timings of a window that ran too slowly.</summary>
+        int inconclusive;
+
+        /// <summary>Set once Finish has run, so the round ends only once.</summary>
+        bool finished;
+
+        /// <summary>Set when the run froze the world's animals, so Finish thaws them before quitting.</summary>
+        bool frozeAnimals;
+
+        /// <summary>The run plays with touches (-touchLayout) rather than the mouse.</summary>
+        bool playTouch;
+
+        /// <summary>The devices the sections queue synthetic input into.</summary>
+        Keyboard keyboard;
+        Mouse mouse;
+        Touchscreen touchscreen;
+
+        /// <summary>
+        /// Records one check: a pass is logged, a failure is logged as an error and counted, so the
+        /// run's exit code reports it.
+        /// </summary>
+        internal void Check(bool passed, string what)
+        {
+            if (passed)
+            {
+                passes++;
+                Debug.Log("SelfTest PASS: " + what);
+            }
+            else
+            {
+                failures++;
+                Debug.LogError("SelfTest FAIL: " + what);
+            }
+        }
+
+        /// <summary>
+        /// Records a check that could not be judged, with the reason; it neither passes nor fails the run.
+        /// </summary>
+        internal void Inconclusive(string what, string why)
+        {
+            inconclusive++;
+            Debug.LogWarning("SelfTest INCONCLUSIVE: " + what + " (" + why + ")");
+        }
+
+        /// <summary>Houses taking less than this many milliseconds never count as too slow.</summary>
+        const double HousesFloorMs = 1000;
+
+        /// <summary>The jobs queue's rows before Hud asks to stop them all (Hud.StopAsksAbove); also the frames of a short settle.</summary>
+        internal const int HudJobsStopAsksAbove = Hud.StopAsksAbove;
+
+        /// <summary>The layer the follow portrait draws on (FollowPortrait.Layer); also the frames a shot waits after the camera moves.</summary>
+        internal const int SwayMaskLayer = 30;
+
+        /// <summary>Escape, as a key number (leaves photo mode, closes the selection); also a count of frames or trees.</summary>
+        internal const int RibbonPerfCount = 60;
+
+        /// <summary>R, as a key number (raze); also the width of the photo grid.</summary>
+        internal const int PhotoGridWide = 32;
+
+        /// <summary>The height of the photo grid; also the outline edges of a group of hexes.</summary>
+        internal const int PhotoGridHigh = 18;
+
+        /// <summary>Digit0, as a key number (Decorate); also the frames a streak settles over.</summary>
+        internal const int GrassStreakSettle = 50;
+
+        /// <summary>A frame distance, a wait in seconds and the nearest distance of a far cell.</summary>
+        internal const int LevelColourPlantElevation = 12;
+
+        /// <summary>Steps of a traced gesture or spring chain.</summary>
+        internal const int PileTraceLines = 20;
+
+        /// <summary>Pixel window of the vegetation shadow comparison.</summary>
+        internal const int VegShadowPixelStep = 16;
+
+        /// <summary>A queue length that leaves room.</summary>
+        internal const int RoomyQueue = 20;
+
+        /// <summary>Centimetres per metre, and per cent per unit.</summary>
+        internal const float ShotPanSpeed = 100f;
+
+        /// <summary>A half: a look's yaw, a short real-time wait, a pinch's end spacing.</summary>
+        internal const float CloseLookDown = 0.5f;
+
+        /// <summary>A viewport fraction, a pitch and a moment of stillness.</summary>
+        internal const float SwayCalmLevel = 0.3f;
+
+        /// <summary>A fraction of a reach and a height over the foot.</summary>
+        internal const float WallStartMeters = 0.8f;
+
+        /// <summary>The longest wait for a view to switch, in seconds; also a far distance.</summary>
+        internal const float SwayPopLimit = 30f;
+
+        /// <summary>The tutorial halo's period (TutorialHalo.Period), in seconds.</summary>
+        internal const float HighlightPeriod = 1.2f;
+
+        /// <summary>A quarter: a share of a screen, of a peak speed or of a step.</summary>
+        internal const float DecorFarMostInOneBin = 0.25f;
+
+        /// <summary>Seconds the weather or a hold is given to settle.</summary>
+        internal const float WeatherHoldSeconds = 2f;
+
+        /// <summary>A pitch and a viewport fraction.</summary>
+        internal const float GrassStreakRows = 0.4f;
+
+        /// <summary>Seconds a watch runs for.</summary>
+        internal const float WatchSeconds = 20f;
+
+        /// <summary>The slack of a height or pitch that may have changed.</summary>
+        internal const float DecorFarMostChanged = 0.05f;
+
+        /// <summary>The seasons' day turn (SiteSeasons.DayTurnSeconds); also a near distance in metres.</summary>
+        internal const float SkyDayTurnSeconds = 20f;
+
+        /// <summary>One and a half: a step limit, a tolerance in points, a scale.</summary>
+        internal const float FallFrameStepLimit = 1.5f;
+
+        /// <summary>An upper ratio of a reach, and a pitch.</summary>
+        internal const float FallFrameMedianLimit = 1.25f;
+
+        /// <summary>The interface's design width in points.</summary>
+        internal const float BatchDesktopPoints = 1280f;
+
+        /// <summary>A near distance in metres, and a growth factor.</summary>
+        internal const float BoulderNear = 2f;
+
+        /// <summary>Metres out from a ledge where an approach starts.</summary>
+        internal const float TopApproachMeters = 1f;
+
+        /// <summary>A share of the canvas and of a height.</summary>
+        internal const float PlinthPitch = 0.35f;
+
+        /// <summary>The walk-in bench's decor id.</summary>
+        internal const string WalkInBenchId = "bench";
+
+        /// <summary>The walk-in gazebo's decor id.</summary>
+        internal const string WalkInGazeboId = "gazebo";
+
+        /// <summary>The path wall that joins old walls.</summary>
+        internal const string ConnectWallId = "low-stone-wall";
+
+        /// <summary>The dialog known to reach under the Dev bar.</summary>
+        internal const string MenusClearKnownDialog = "settings-dialog";
+
+        /// <summary>The device the Skills page's shares were measured on.</summary>
+        internal const string SkillsSharesDevice = "ipad-mini-landscape";
+    }
+}
