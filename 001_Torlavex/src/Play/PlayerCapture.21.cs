@@ -192,7 +192,7 @@ namespace Torlavex.Play
             Texture2D readback, int width, int height, string output)
         {
             const int rowLength = 4;
-            ControllerBootstrap controller = bootstrap.Controller;
+            SiteController controller = bootstrap.Controller;
             WorldView view = bootstrap.View;
             SiteData site = bootstrap.Site;
             CameraController cameraControl = bootstrap.CameraController;

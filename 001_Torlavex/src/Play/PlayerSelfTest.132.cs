@@ -99,7 +99,7 @@ namespace Torlavex.Play
 
         private IEnumerator AccessionsTest()
         {
-            Hud hud = this.bootstrap.Interface; WorldController controller = this.bootstrap.Controller;
+            Hud hud = this.bootstrap.Interface; SiteController controller = this.bootstrap.Controller;
 
             VisualElement History() => this.InterfaceElement(e => e.ClassListContains("seed-bank-accessions"));
             VisualElement Bank() => this.InterfaceElement(e => e.ClassListContains("sb-overlay"));

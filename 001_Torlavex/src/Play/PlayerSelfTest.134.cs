@@ -82,7 +82,7 @@ namespace Torlavex.Play
         private IEnumerator ArmedRazeSteps(Torlavex.World.SiteData.Cell hex, System.Func<bool> planted, System.Func<IEnumerator> plantAgain)
         {
             Hud hud = bootstrap.Interface;
-            CycleController cycle = bootstrap.Controller;
+            SiteController cycle = bootstrap.Controller;
             VisualElement first = null;
             yield return Frames(12);
             // This wait is in real time, so a changed time scale does not shorten it.

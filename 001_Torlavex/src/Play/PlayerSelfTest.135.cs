@@ -28,14 +28,14 @@ namespace Torlavex.Play
         /// </summary>
         private IEnumerator BonusLightsTest()
         {
-            PlayerController controller = bootstrap.Controller;
+            SiteController controller = bootstrap.Controller;
             float until = Time.realtimeSinceStartup + WatchSeconds;
 
             // the world arrives late in a batch run
             while ((bootstrap.View?.World == null || bootstrap.Interface == null || bootstrap.Building)
                 && Time.realtimeSinceStartup < until)
                 yield return null;
-            YardHud hud = bootstrap.Interface;
+            Hud hud = bootstrap.Interface;
             Site site = bootstrap.Site;
             // The guard below repeats this condition, so the test stops here when the site,
             // interface or lighting is missing.

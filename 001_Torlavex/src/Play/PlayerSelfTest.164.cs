@@ -67,7 +67,7 @@ namespace Torlavex.Play
             // example, a 1170 px wide screen with TouchPoints returning 390 gives a scale of 3.
             bootstrap.Interface.Panel.scale = Screen.width / TouchPoints(layout == "tablet");
 
-            PlayerController controller = bootstrap.Controller;
+            SiteController controller = bootstrap.Controller;
             var decor = bootstrap.View.Decor;
             // Animals are frozen, and the light is fixed at hour 10.5 with advanceTime off, so the
             // scene does not change between the saved screenshots.

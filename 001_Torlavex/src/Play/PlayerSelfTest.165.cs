@@ -167,7 +167,7 @@ namespace Torlavex.Play
             string noticeWords = "There is a new version of the game available - download it here.  "
                 + $"Your current version will continue to run, but you should upgrade it to stay up to date.\n\n"
                 + $"Current version: {BuildInfo.About}\nLatest version: Testing Checkpoint 8";
-            GlobeInterface globe = director.Interface;
+            GlobeHud globe = director.Interface;
             Check(globe.UpdateNotice == noticeWords,
                 $"the planet shows the operator's words with both versions (\"{globe.UpdateNotice}\")");
             DesktopUpdateCheckBox(globe, "this screen");

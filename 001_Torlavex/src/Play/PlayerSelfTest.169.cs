@@ -24,7 +24,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
     /// </summary>
     private IEnumerator DevSurfaces()
     {
-        HudController hud = bootstrap.Interface;
+        Hud hud = bootstrap.Interface;
         // Touch play or a missing HUD skips the step silently. Missing developer tools, by
         // contrast, is reported through Check.
         if (playTouch || hud == null)

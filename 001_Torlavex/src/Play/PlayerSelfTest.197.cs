@@ -38,7 +38,7 @@ namespace Torlavex.Play
         /// element and where the panel stands against the Dev panel.</summary>
         private IEnumerator GraphicsPanelTest()
         {
-            HudController hud = bootstrap.Interface;
+            Hud hud = bootstrap.Interface;
             // The Dev panel's bounds are the reference for where the pull-out must stand, both
             // here and after the Dev panel is reopened.
             VisualElement devPanel = hud.DevPanelElement;

@@ -28,7 +28,7 @@ namespace Torlavex.Play
         /// </summary>
         IEnumerator LessonSlideChecks(string when, SiteData.Cell hex)
         {
-            HudController hud = bootstrap.Interface;
+            Hud hud = bootstrap.Interface;
             var camera = bootstrap.CameraController;
             string page = "seeds:0";
             // If a move for this page is already recorded, the coroutine ends here, with no checks

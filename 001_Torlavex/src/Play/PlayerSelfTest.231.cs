@@ -41,7 +41,7 @@ namespace Torlavex.Play
 		{
 			TorlavexBootstrap bootstrap = this.bootstrap;
 			SiteController controller = bootstrap.Controller;
-			HudPresenter hud = bootstrap.Interface;
+			Hud hud = bootstrap.Interface;
 			// Step a tutorial that is still running to its end.
 			if (controller.Tutorial is { Won: false })
 			{

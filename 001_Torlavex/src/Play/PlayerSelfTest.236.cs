@@ -22,7 +22,7 @@ namespace Torlavex.Play
         // Waits for a selection, closes it, and waits for the queue to settle before the Plant tool test on a cell.
         private IEnumerator PreparePlantToolQueue(Cell cell)
         {
-            PlayerController controller = bootstrap.Controller;
+            SiteController controller = bootstrap.Controller;
             // A selection still empty after the wait skips the close, but the queue-idle wait
             // below still runs.
             yield return WaitFor(() => controller.Selection.Count > 0, 10f);

@@ -30,7 +30,7 @@ namespace Torlavex.Play
     {
         private IEnumerator StartMapAfterStartOverSteps()
         {
-            GlobeDirector director = bootstrap.Director;
+            GameDirector director = bootstrap.Director;
             Check(LaunchArguments.Has("-startMapChoice"), "the run has -startMapChoice");
             Check(director.Current == GlobeView.Planet && !director.Traveling, $"the start map step begins on the planetary view ({director.Current})");
             // The Checks above only record results, so this guard is what stops the run, since

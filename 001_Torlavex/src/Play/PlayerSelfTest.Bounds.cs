@@ -36,7 +36,7 @@ namespace Torlavex.Play
         /// </summary>
         private IEnumerator SolderaSelectBounds()
         {
-            AgentController controller = bootstrap.Controller;
+            SiteController controller = bootstrap.Controller;
             Hud hud = bootstrap.Interface;
 
             // Waits up to 20 seconds for a connected tutorial with no running jobs, so the restart

@@ -64,6 +64,14 @@ namespace Torlavex.Play
             Debug.LogWarning("SelfTest INCONCLUSIVE: " + what + " (" + why + ")");
         }
 
+        /// <summary>
+        /// Records a check that is not run here, with the reason; it neither passes nor fails the run.
+        /// </summary>
+        internal void Skip(string what, string why)
+        {
+            Debug.Log("SelfTest SKIP: " + what + " (" + why + ")");
+        }
+
         /// <summary>Houses taking less than this many milliseconds never count as too slow.</summary>
         const double HousesFloorMs = 1000;
 

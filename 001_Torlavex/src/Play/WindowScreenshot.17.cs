@@ -59,7 +59,7 @@ namespace Torlavex.Play
                 Application.Quit(2);
                 yield break;
             }
-            SiteInterface hud = bootstrap.Interface;
+            Hud hud = bootstrap.Interface;
             List<string> log = new List<string>();
             CameraController camera = bootstrap.CameraController;
             SiteData site = bootstrap.Site;

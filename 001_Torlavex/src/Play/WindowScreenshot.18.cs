@@ -230,7 +230,7 @@ namespace Torlavex.Play
                 Application.Quit(2);
                 yield break;
             }
-            SiteInterface hud = bootstrap.Interface;
+            Hud hud = bootstrap.Interface;
             if (bootstrap.Lighting != null)
             {
                 // Only the first of the comma-separated -windowHours is used; with the argument

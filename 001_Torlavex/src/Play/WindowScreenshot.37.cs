@@ -45,7 +45,7 @@ namespace Torlavex.Play
             Directory.CreateDirectory(shots);
 
             var bootstrap = GetComponent<SiteBootstrap>();
-            ActionController controller = null;
+            SiteController controller = null;
 
             // Local check used as the loop condition below; it also refreshes the captured
             // controller on every call, so the last successful check leaves it set for the raze.
