@@ -19,12 +19,8 @@ using UnityEngine;
 using Torlavex.Grass;
 using Torlavex.Live;
 using Torlavex.Net;
-using Torlavex.NPC;
-using Torlavex.Terrain;
-using Torlavex.TerrainMaterial;
-using Torlavex.Water;
 using Torlavex.World;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 
 namespace Torlavex.Play
 {

@@ -14,7 +14,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using Torlavex.CameraControl;
-using Torlavex.Play.Capture;
 using Torlavex.Vegetation;
 using Torlavex.World;
 using UnityEngine;

@@ -19,7 +19,7 @@ using Newtonsoft.Json;
 using Torlavex.Globe;
 using Torlavex.Net;
 using Torlavex.UI;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 using Torlavex.World;
 using Torlavex.World.Buildings;
 

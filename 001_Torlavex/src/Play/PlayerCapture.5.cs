@@ -17,7 +17,6 @@ using Newtonsoft.Json.Linq;
 using Torlavex.CameraControl;
 using Torlavex.Net;
 using Torlavex.Play;
-using Torlavex.Shared;
 using Torlavex.World;
 
 namespace Torlavex.Play

@@ -14,7 +14,6 @@ using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Torlavex.CameraControl;
-using Torlavex.Simulation;
 using Torlavex.World;
 using Torlavex.Live;
 using Torlavex.Vegetation;

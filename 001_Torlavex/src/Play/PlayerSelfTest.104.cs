@@ -18,7 +18,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
-using Torlavex.Shared;
 using Torlavex.Net;
 using Torlavex.World;
 using Torlavex.UI;

@@ -10,7 +10,6 @@ using Newtonsoft.Json.Linq;
 using Torlavex;
 using Torlavex.CameraControl;
 using Torlavex.Live;
-using Torlavex.Main;
 using Torlavex.Net;
 using Torlavex.UI;
 using Torlavex.Vegetation;

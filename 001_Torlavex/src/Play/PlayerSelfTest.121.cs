@@ -17,7 +17,7 @@ using Torlavex.Net;
 using Torlavex.Play;
 using Torlavex.World;
 using Torlavex.UI;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;

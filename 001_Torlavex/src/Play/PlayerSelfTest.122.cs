@@ -18,7 +18,7 @@ using Torlavex.Grass;
 using Torlavex.Live;
 using Torlavex.Net;
 using Torlavex.UI;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 using UnityEngine.UIElements;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -15,7 +15,7 @@ using Newtonsoft.Json.Linq;
 using Torlavex.CameraControl;
 using Torlavex.Net;
 using Torlavex.UI;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;

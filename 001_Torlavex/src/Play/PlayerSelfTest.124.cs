@@ -16,7 +16,6 @@ using Newtonsoft.Json.Linq;
 using Torlavex.CameraControl;
 using Torlavex.Live;
 using Torlavex.Net;
-using Torlavex.Shared;
 using Torlavex.UI;
 using UnityEngine;
 using UnityEngine.SceneManagement;

@@ -15,7 +15,7 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using Torlavex.Live;
 using Torlavex.UI;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 using UnityEngine;
 using UnityEngine.UIElements;
 

@@ -21,7 +21,6 @@ using Torlavex.CameraControl;
 using Torlavex.Live;
 using Torlavex.Net;
 using Torlavex.Presentation;
-using Torlavex.Shared;
 using Torlavex.World;
 using Cell = Torlavex.World.SiteData.Cell;
 

@@ -13,7 +13,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Torlavex.Live;
-using Torlavex.Shared;
 using Torlavex.UI;
 using UnityEngine;
 using UnityEngine.UIElements;

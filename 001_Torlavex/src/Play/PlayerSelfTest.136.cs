@@ -1,17 +1,10 @@
-using Torlavex.Art;
-using Torlavex.Beings;
 using Torlavex.World;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Torlavex.Actions;
-using Torlavex.Beings;
-using Torlavex.Core;
-using Torlavex.Gameplay;
 using Torlavex.World;
-using Torlavex.World.UI;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;

@@ -12,7 +12,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Torlavex.Core;
 using Torlavex.Presentation;
 using Torlavex.UI;
 using UnityEngine;

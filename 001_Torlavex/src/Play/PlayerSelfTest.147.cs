@@ -14,7 +14,6 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.UIElements;
-using Torlavex.Render;
 using Torlavex.UI;
 
 namespace Torlavex.Play

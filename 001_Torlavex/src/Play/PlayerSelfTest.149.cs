@@ -17,7 +17,7 @@ using Torlavex.Grass;
 using Torlavex.Live;
 using Torlavex.Tutorials;
 using Torlavex.World;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;

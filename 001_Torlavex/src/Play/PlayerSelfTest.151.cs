@@ -12,14 +12,9 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Torlavex.Control;
-using Torlavex.Effects;
-using Torlavex.Shared;
 using Torlavex.UI;
-using Torlavex.UI.Dock;
 using Torlavex.World;
-using Torlavex.World.Derived;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 using UnityEngine;
 using UnityEngine.UIElements;
 

@@ -16,7 +16,6 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
-using Torlavex.Core;
 using Torlavex.World;
 using static Torlavex.Live.LiveConstants;
 using Live = Torlavex.Live;

@@ -6,7 +6,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 using Torlavex.Live;
-using Torlavex.Shared;
 using Torlavex.UI;
 using Torlavex.World;
 using UnityEngine;

@@ -20,7 +20,7 @@ using Torlavex.Globe;
 using Torlavex.Live;
 using Torlavex.UI;
 using Torlavex.World;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;

@@ -9,7 +9,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Decor;
 using Newtonsoft.Json.Linq;
 using Torlavex.Net;
 using Torlavex.UI;

@@ -15,14 +15,12 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.UIElements;
-using Torlavex.Characters;
 using Torlavex.Globe;
 using Torlavex.Play;
-using Torlavex.Shared;
 using Torlavex.UI;
 using Torlavex.Vegetation;
 using Torlavex.World;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 
 namespace Torlavex.Play
 {

@@ -6,7 +6,6 @@
  * DevSurfaceAt. The saved state is restored at the end.
  */
 using System.Collections;
-using Torlavex.Gameplay;
 using Torlavex.UI;
 using Torlavex.World;
 using UnityEngine;

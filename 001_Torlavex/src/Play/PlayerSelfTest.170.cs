@@ -12,7 +12,6 @@ using System.Collections;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Torlavex.Presentation;
-using Torlavex.Rendering;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;

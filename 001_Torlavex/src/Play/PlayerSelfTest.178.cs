@@ -13,7 +13,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Torlavex.CameraControl;
-using Torlavex.GameServer;
 using Torlavex.Ground;
 using Torlavex.UI;
 using Torlavex.World;

@@ -17,7 +17,6 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.UIElements;
-using Verb = Torlavex.Live.SiteActions.Verb;
 
 namespace Torlavex.Play
 {

@@ -7,12 +7,9 @@
  */
 using System.Collections;
 using Newtonsoft.Json;
-using Torlavex.Conventions;
 using Torlavex.Globe;
 using System.Collections.Generic;
 using UnityEngine.UIElements;
-using Torlavex.Input;
-using Torlavex.Project;
 using UnityEngine;
 
 namespace Torlavex.Play

@@ -16,7 +16,6 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Torlavex.Live;
-using Torlavex.Shared;
 using Torlavex.UI;
 using UnityEngine;
 using UnityEngine.UIElements;

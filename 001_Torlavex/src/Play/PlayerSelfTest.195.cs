@@ -7,9 +7,7 @@
  * and closing the panels.
  */
 using Newtonsoft.Json.Linq;
-using Torlavex.Animals;
 using Torlavex.Live;
-using Torlavex.Network;
 using Torlavex.UI;
 using Torlavex.World;
 using UnityEngine;

@@ -18,7 +18,7 @@ using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
 using Torlavex.Live;
-using AudioMix = WindowScreenshot.MixRecorder;
+using AudioMix = Torlavex.Play.WindowScreenshot.MixRecorder;
 
 namespace Torlavex.Play
 {

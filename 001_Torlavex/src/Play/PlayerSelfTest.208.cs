@@ -14,7 +14,6 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
 using Torlavex.Presentation;
-using Torlavex.Presentation.Dto;
 using Torlavex.UI;
 using Torlavex.UI.TechTree;
 

@@ -18,7 +18,6 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
 using UnityEngine.InputSystem;
-using Torlavex.Earth.Editor;
 
 namespace Torlavex.Play
 {

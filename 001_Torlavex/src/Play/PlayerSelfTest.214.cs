@@ -18,13 +18,10 @@ using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
 using cakeslice;
-using Torlavex.Bridge;
-using Torlavex.Content.Catalog;
 using Torlavex.Presentation;
-using Torlavex.Render;
 using Torlavex.UI;
 using Torlavex.World;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 using Button = UnityEngine.UIElements.Button;
 
 namespace Torlavex.Play

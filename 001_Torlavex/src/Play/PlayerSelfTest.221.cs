@@ -16,7 +16,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Torlavex.Live;
 using Torlavex.Net;
-using Torlavex.Shared;
 using Torlavex.World;
 using UnityEngine;
 using UnityEngine.InputSystem;

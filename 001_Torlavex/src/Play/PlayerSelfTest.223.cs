@@ -18,7 +18,7 @@ using Torlavex.Live;
 using Torlavex.Net;
 using Torlavex.UI;
 using Torlavex.World;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 
 namespace Torlavex.Play
 {

@@ -9,16 +9,9 @@
  */
 using System;
 using System.Collections;
-using Torlavex.Audio;
-using Torlavex.Earth;
-using Torlavex.Environment;
 using Torlavex.Globe;
-using Torlavex.Maps;
-using Torlavex.Mission;
 using Torlavex.Net;
 using Torlavex.Packs;
-using Torlavex.Photos;
-using Torlavex.Project;
 using Torlavex.UI;
 using Torlavex.World;
 using UnityEngine;

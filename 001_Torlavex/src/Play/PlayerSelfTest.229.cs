@@ -13,14 +13,12 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using Torlavex.CameraControl;
 using Torlavex.UI;
-using Torlavex.UI.HUD;
-using Torlavex.UI.Toolbar;
 using Torlavex.World;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
-using static Torlavex.World.SiteRules;
+using static Torlavex.Play.SiteRules;
 
 namespace Torlavex.Play
 {

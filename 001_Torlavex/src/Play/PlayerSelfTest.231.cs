@@ -10,16 +10,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Torlavex.Data;
-using Torlavex.Meshes;
 using System.Linq;
-using Torlavex.Abilities;
-using Torlavex.Actors;
-using Torlavex.Animals;
-using Torlavex.Equipment;
-using Torlavex.Persistence;
-using Torlavex.Plants;
-using Torlavex.Weather;
 using Torlavex.World;
 using Torlavex.Presentation;
 using Torlavex.Tutorials;

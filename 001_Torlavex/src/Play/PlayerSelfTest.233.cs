@@ -10,15 +10,11 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Torlavex.Domain;
 using Torlavex.Presentation;
-using Torlavex.Rendering;
-using Torlavex.Simulation;
 using Torlavex.UI;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.UIElements;
-using Torlavex.Presentation.UnityView.UI;
 
 namespace Torlavex.Play
 {

@@ -13,7 +13,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.UIElements;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 
 namespace Torlavex.Play
 {

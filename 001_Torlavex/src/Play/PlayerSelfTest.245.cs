@@ -18,7 +18,7 @@ using Torlavex.Net;
 using Torlavex.Presentation;
 using Torlavex.UI;
 using Torlavex.World;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 using UnityEngine;
 using UnityEngine.UIElements;
 

@@ -22,7 +22,6 @@ using Torlavex.Net;
 using Torlavex.UI;
 using Torlavex.World;
 using Torlavex;
-using Mat4 = Torlavex.Live.Mat4;
 namespace Torlavex.Play {
 public sealed partial class PlayerSelfTest : MonoBehaviour
     {

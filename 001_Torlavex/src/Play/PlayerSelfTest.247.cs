@@ -13,7 +13,7 @@ using System.Linq;
 using Torlavex.Presentation;
 using Torlavex.UI;
 using Torlavex.World;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 using UnityEngine;
 using UnityEngine.UIElements;
 

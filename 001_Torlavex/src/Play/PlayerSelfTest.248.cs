@@ -12,7 +12,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
-using Torlavex.Interface;
 using Torlavex.World;
 using UnityEngine;
 using UnityEngine.InputSystem;

@@ -18,7 +18,6 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Torlavex.Output;
 using Torlavex.CameraControl;
 using Torlavex.UI;
 using Torlavex.World;

@@ -9,12 +9,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Torlavex.Client;
-using Torlavex.Core;
-using Torlavex.Geo;
-using Torlavex.Landmass;
-using Torlavex.Map;
-using Torlavex.Materials;
 using Torlavex.Net;
 using Torlavex.UI;
 using UnityEngine;
@@ -22,7 +16,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.Networking;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.Rendering;
-using OpenReels.World;
 
 namespace Torlavex.Play
 {

@@ -23,19 +23,10 @@ using UnityEngine.SceneManagement;
 using UnityEngine.Networking;
 using UnityEngine.InputSystem;
 using Torlavex.Character;
-using Torlavex.Cameras;
-using Torlavex.Core;
 using Torlavex.Live;
 using Torlavex.Presentation;
 using Torlavex.UI;
-using Torlavex.Rendering;
 using Torlavex.World;
-using Flora = Torlavex.World.FoliageEngine;
-using Torlavex.Api;
-using Torlavex.Time;
-using Torlavex.Sim;
-using Torlavex.Store;
-using CatalogSpecies = Torlavex.Live.AddSpeciesCatalog.Species;
 
 namespace Torlavex.Play
 {

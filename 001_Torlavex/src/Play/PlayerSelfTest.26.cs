@@ -14,7 +14,6 @@ using System.Diagnostics;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Torlavex.Presentation;
-using Torlavex.Presentation.Estate;
 using Torlavex.UI;
 using UnityEngine;
 using UnityEngine.UIElements;

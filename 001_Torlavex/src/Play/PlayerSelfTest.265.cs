@@ -12,15 +12,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Torlavex.Core.Content;
-using Torlavex.Core.Content.Kinds;
-using Torlavex.Core.Matrix;
-using Torlavex.Core.Simulation;
-using Torlavex.Core.Vocabulary;
-using Torlavex.Shared.Api;
-using Torlavex.Shared.Matrix;
-using Torlavex.Shared.Simulation;
-using Torlavex.Simulation;
 using UnityEngine;
 using UnityEngine.UIElements;
 

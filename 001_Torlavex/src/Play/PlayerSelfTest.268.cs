@@ -18,7 +18,6 @@ using Unity.Collections;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
-using static SwayTrajectory;
 
 namespace Torlavex.Play
 {

@@ -17,7 +17,7 @@ using UnityEngine;
 using UnityEngine.UIElements;
 using Torlavex.Presentation;
 using Torlavex.UI;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour

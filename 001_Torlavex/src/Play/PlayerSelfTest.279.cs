@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Torlavex.Net;
 using Torlavex.Presentation;
-using Torlavex.Rendering;
-using Torlavex.Shared;
 using Torlavex.World;
 using Torlavex.Live;
 using Newtonsoft.Json.Linq;

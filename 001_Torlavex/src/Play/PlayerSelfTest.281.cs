@@ -10,19 +10,13 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Rain;
-using Torlavex.AR;
 using Torlavex.CameraControl;
-using Torlavex.Garden;
-using Torlavex.GameplaySimulation;
 using Torlavex.Live;
-using Torlavex.Map;
 using Torlavex.UI;
 using Torlavex.World;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 using UnityEngine;
 using UnityEngine.UIElements;
-using Torlavex.World.Projects.Mince;
 
 namespace Torlavex.Play
 {

@@ -6,16 +6,11 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Torlavex.Audio;
-using Torlavex.CloudSphere;
-using Torlavex.Dev;
-using Torlavex.Input;
 using Torlavex.World;
-using Torlavex.UI.Hud;
+using static Torlavex.UI.Hud;
 using UnityEngine;
 using UnityEngine.UIElements;
 using UnityEngine.Rendering.Universal;
-using Vanta;
 
 namespace Torlavex.Play
 {

@@ -16,8 +16,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json.Linq;
-using Torlavex.Cinematography.Scripts;
-using Torlavex.Input;
 using Torlavex.Net;
 using Torlavex.UI;
 using Torlavex.Globe;

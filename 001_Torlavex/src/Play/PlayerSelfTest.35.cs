@@ -12,7 +12,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Torlavex.Globe;
-using Torlavex.Shared;
 using Torlavex.UI;
 using UnityEngine;
 using UnityEngine.InputSystem;

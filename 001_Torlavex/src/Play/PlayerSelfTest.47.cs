@@ -16,7 +16,6 @@ using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
-using Torlavex.Shared;
 using Torlavex.UI;
 
 namespace Torlavex.Play

@@ -14,7 +14,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Torlavex;
 using Torlavex.Globe;
-using Torlavex.Narration;
 using Torlavex.UI;
 using Torlavex.Vegetation;
 using UnityEngine;

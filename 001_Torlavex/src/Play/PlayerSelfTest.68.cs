@@ -22,7 +22,7 @@ using Torlavex.Presentation;
 using Torlavex.Tutorials;
 using Torlavex.UI;
 using Key = UnityEngine.InputSystem.Key;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 using Torlavex.World;
 
 namespace Torlavex.Play

@@ -21,13 +21,11 @@ using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.SceneManagement;
 using Newtonsoft.Json.Linq;
 using Torlavex.CameraControl;
-using Torlavex.GlTF;
 using Torlavex.Net;
 using Torlavex.Presentation;
-using Torlavex.Sim;
 using Torlavex.UI;
 using Torlavex.World;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 using static Torlavex.Net.Jsons;
 
 namespace Torlavex.Play

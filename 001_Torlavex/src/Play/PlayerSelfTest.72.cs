@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Torlavex;
-using Torlavex.Garden;
 using Torlavex.Globe;
 using Torlavex.CameraControl;
 using Torlavex.Tutorials;

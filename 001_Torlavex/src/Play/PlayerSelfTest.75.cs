@@ -15,10 +15,8 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
-using Torlavex.Core;
 using Torlavex.Presentation;
 using Torlavex.UI;
-using Torlavex.Understory;
 
 namespace Torlavex.Play
 {

@@ -13,12 +13,10 @@ using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Torlavex.Figs;
 using Torlavex.Net;
 using Torlavex.Play;
 using Torlavex.UI;
 using Torlavex.World;
-using Torlavex.World.Terrain;
 using UnityEngine;
 using UnityEngine.UIElements;
 

@@ -18,14 +18,14 @@ using Newtonsoft.Json.Linq;
 using Torlavex.UI;
 using Torlavex.UI.TechTree;
 using Torlavex.World;
-using Torlavex.Live.SiteSeasons;
+using static Torlavex.Live.SiteSeasons;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.UIElements;
 using Unity.Profiling;
 using Unity.Profiling.LowLevel.Unsafe;
-using Torlavex.Live.Footsteps;
+using static Torlavex.Live.Footsteps;
 
 namespace Torlavex.Play;
 

@@ -16,7 +16,7 @@ using Torlavex.Live;
 using Torlavex.Net;
 using Torlavex.Presentation;
 using Torlavex.World;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;

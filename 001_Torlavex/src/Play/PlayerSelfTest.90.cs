@@ -14,8 +14,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Torlavex.Core;
-using Torlavex.Core.Api;
 using Torlavex.Globe;
 using Torlavex.Live;
 using Torlavex.Presentation;
@@ -24,7 +22,6 @@ using Torlavex.World;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
-using Torlavex.Rendering;
 
 namespace Torlavex.Play
 {

@@ -12,20 +12,14 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using MeshPush;
-using MeshPush.Geology;
-using Torlavex.Audio;
 using Torlavex.CameraControl;
 using Torlavex.Photo;
-using Torlavex.Terra;
 using Torlavex.UI;
-using Torlavex.Users;
 using Torlavex.World;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 using UnityEngine;
 using UnityEngine.UIElements;
-using Voracious.Terrain;
-using TextureFilterMode = UnityEngine.TextureFilterMode;
+using TextureFilterMode = UnityEngine.FilterMode;
 using static Torlavex.World.SiteLighting;
 
 namespace Torlavex.Play

@@ -16,7 +16,6 @@ using Newtonsoft.Json.Linq;
 using Torlavex.Globe;
 using Torlavex.Live;
 using Torlavex.Net;
-using Torlavex.Sim;
 using Torlavex.UI;
 using Torlavex.World;
 using UnityEngine;

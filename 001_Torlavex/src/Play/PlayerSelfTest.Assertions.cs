@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Torlavex.CameraControl;
-using Torlavex.Core;
 using Torlavex.Globe;
 using Torlavex.Net;
 using Torlavex.UI;

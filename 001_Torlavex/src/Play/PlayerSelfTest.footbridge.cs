@@ -17,7 +17,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
-using Torlavex.CameraControl.EyeLevel;
+using static Torlavex.CameraControl.EyeLevel;
 using Torlavex.World;
 
 namespace Torlavex.Play

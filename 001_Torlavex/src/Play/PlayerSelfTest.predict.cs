@@ -12,12 +12,10 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
-using Torlavex.Annex;
 using Torlavex.CameraControl;
 using Torlavex.Presentation;
-using Torlavex.Shared;
 using Torlavex.World;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 using UnityEngine;
 using UnityEngine.InputSystem;
 

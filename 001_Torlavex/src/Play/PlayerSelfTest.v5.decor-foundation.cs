@@ -13,7 +13,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using Decor;
 using Newtonsoft.Json.Linq;
 using Torlavex;
 using Torlavex.Live;

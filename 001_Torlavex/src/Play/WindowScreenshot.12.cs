@@ -15,7 +15,6 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using Torlavex.Net;
 using Torlavex.Play;
-using Torlavex.Terrain;
 using Torlavex.World;
 using UnityEngine;
 using UnityEngine.Rendering;

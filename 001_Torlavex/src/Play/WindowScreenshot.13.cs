@@ -10,7 +10,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Torlavex.Shared;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;

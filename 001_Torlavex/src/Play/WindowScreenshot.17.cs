@@ -14,9 +14,7 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Torlavex.Presentation;
-using Torlavex.Shared;
-using Torlavex.Visual;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 using UnityEngine;
 using UnityEngine.UIElements;
 

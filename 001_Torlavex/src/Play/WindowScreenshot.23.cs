@@ -13,7 +13,7 @@
   using System.Globalization;
   using System.Linq;
   using Torlavex.Live;
-  using Torlavex.Live.Wildlife;
+  using static Torlavex.Live.Wildlife;
   using Torlavex.Net;
   using Torlavex.UI;
   using Torlavex.World;

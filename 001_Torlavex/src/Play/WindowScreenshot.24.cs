@@ -19,7 +19,6 @@ using Newtonsoft.Json.Linq;
 using Torlavex.Live;
 using Torlavex.Presentation;
 using Torlavex.World;
-using Torlavex.Shared;
 using Torlavex.UI;
 using UnityEngine;
 using UnityEngine.InputSystem;

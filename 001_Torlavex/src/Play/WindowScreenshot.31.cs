@@ -16,8 +16,7 @@ using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Torlavex.Net;
-using Torlavex.Shared;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 using UnityEngine;
 
 namespace Torlavex.Play;

@@ -17,7 +17,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.UIElements;
-using Torlavex.Shared;
 using Torlavex.World;
 using Torlavex.World.Buildings;
 using Debug = UnityEngine.Debug;

@@ -8,7 +8,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Torlavex.Fauna;
 using Torlavex.Live;
 using Torlavex.World;
 
