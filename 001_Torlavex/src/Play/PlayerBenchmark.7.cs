@@ -95,7 +95,7 @@ namespace Torlavex.Play
          }
          (string Name, float Heading, float Pitch, float Lat, float Lon, float Hour) player = tour.First(v => v.Name == playerName);
          (string Name, float Heading, float Pitch, float Lat, float Lon, float Hour) shot = tour.First(v => v.Name == TimelapseArgument);
-         CameraController controller = bootstrap.CameraController;
+         CameraControl.SiteCameraController controller = bootstrap.CameraController;
          Camera main = Camera.main;
          // Moves the main camera to a view's heading, pitch and location and renders once, so its
          // transform reflects that view at once; the Hour field is not used.

@@ -191,7 +191,7 @@ namespace Torlavex.Play
             SiteController controller = bootstrap.Controller;
             WorldView view = bootstrap.View;
             SiteData site = bootstrap.Site;
-            CameraController cameraControl = bootstrap.CameraController;
+            CameraControl.SiteCameraController cameraControl = bootstrap.CameraController;
             if (controller == null || view == null || site == null || cameraControl == null)
             {
                 Debug.LogError("Growth-look capture: needs the site controller, the world view and the camera.");

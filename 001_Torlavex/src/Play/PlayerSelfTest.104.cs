@@ -32,10 +32,7 @@ namespace Torlavex.Play
         /// Incremented before each Snap, so the first screenshot is numbered 01.
         /// </summary>
         int shot;
-        /// <summary>
-        /// The site's controller.
-        /// </summary>
-        SiteController controller => bootstrap.Controller;
+        SiteController controller;
         HashSet<string> removed;
         SiteCameraController camera;
         Camera fieldCamera;

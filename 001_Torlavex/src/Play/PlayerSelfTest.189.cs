@@ -368,7 +368,7 @@ namespace Torlavex.Play
             /// </summary>
             public PlayerSelfTest owner;
 
-            public CameraController camera;
+            public CameraControl.SiteCameraController camera;
 
             /// <summary>
             /// Centre, facing and the gazebo's walk parts; the roof and floor are taken from the
@@ -446,7 +446,7 @@ namespace Torlavex.Play
 
         private sealed partial class GazeboWalk
         {
-            public CameraController camera;
+            public CameraControl.SiteCameraController camera;
 
             public Vector2 centre;
 

@@ -112,7 +112,7 @@ namespace Torlavex.Play
         // Presses space, with the held keys, and reads how high the camera and its eye rose.
         private IEnumerator PressSpaceAndRead(params Key[] held)
         {
-            CameraController cam = bootstrap.CameraController;
+            CameraControl.SiteCameraController cam = bootstrap.CameraController;
             float start = cam.transform.position.y;
             float feetStart = float.NaN;
             float feetPeak = 0f;

@@ -23,7 +23,7 @@ namespace Torlavex.Play
     {
         private IEnumerator TrackpadSteps()
         {
-            CameraController camera = bootstrap.CameraController;
+            CameraControl.SiteCameraController camera = bootstrap.CameraController;
             // Returns null rather than throwing when the interface has no root, so the settings
             // checks see a missing element instead of an exception.
             VisualElement Find(string name) => bootstrap.Interface.Root?.Q(name);

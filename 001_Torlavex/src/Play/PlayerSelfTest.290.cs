@@ -100,8 +100,8 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
             });
             Check(covered == 0,
                 $"{when}: no open hex is under a panel ({covered} of {points.Count} points under {cut.Count} panels; {desc})");
-            var stepPose = TutorialCamera.Load(bootstrap.Site.siteId, controller.Tutorial?.Site?.id)
-                ?.For(controller.Tutorial?.StepId);
+            var stepPose = TutorialCamera.Load(bootstrap.Site.siteId, bootstrap.Controller.Tutorial?.Site?.id)
+                ?.For(bootstrap.Controller.Tutorial?.StepId);
             // A null pose means this step stores none, so the check passes.
             Check(stepPose == null || hud.PoseStepForTest == stepPose.Step,
                 $"{when}: the last coach move went to step {stepPose?.Step}'s pose " +

@@ -430,7 +430,7 @@ namespace Torlavex.Play
         {
             // Opening the capture menu is wrapped as a factory, so SweepOpen can reopen it after
             // each reset.
-            System.Func<IEnumerator> open = Run(() => SweepHud.OpenCaptureMenuForTest(true));
+            System.Func<IEnumerator> open = () => RunNow(() => SweepHud.OpenCaptureMenuForTest(true));
             // Every readback waits 12 frames during this test. The finally block restores 0
             // whenever the try block is left, including the early yield break.
             Torlavex.UI.Captures.ReadbackDelayFramesForTest = 12;
@@ -523,12 +523,10 @@ namespace Torlavex.Play
         Hud SweepHud => bootstrap.Interface;
 
         /// <summary>
-        /// Returns a factory, so each call to open() makes a fresh enumerator that runs the action
-        /// and waits one frame. An iterator runs only once, and SweepOpen calls open() on every
+        /// Runs the action and waits one frame. Wrapped in a lambda, each call to open() makes a
+        /// fresh enumerator: an iterator runs only once, and SweepOpen calls open() on every
         /// reopen.
         /// </summary>
-        static System.Func<IEnumerator> Run(Action action) => () => RunNow(action);
-
         static IEnumerator RunNow(Action action)
         {
             action();

@@ -230,7 +230,7 @@ namespace Torlavex.Play {
 
         private IEnumerator TapSelectionClose() {
             // With nothing selected there is nothing to close, and no check is made.
-            if (controller.Selection.Count == 0) yield break;
+            if (bootstrap.Controller.Selection.Count == 0) yield break;
             // The × is checked only without Hud.Frame5, where the selection's box carries it.
             // Under Hud.Frame5 the touch deselect is a plain tap.
             if (!Hud.Frame5) {
@@ -241,7 +241,7 @@ namespace Torlavex.Play {
                 ? "a tap that clears the selection" : "the × of the selection's box");
             // Six frames pass before the selection is expected to be empty.
             yield return Frames(6);
-            Check(controller.Selection.Count == 0, "the player clears the selection");
+            Check(bootstrap.Controller.Selection.Count == 0, "the player clears the selection");
         }
 
         private IEnumerator PressPart(VisualElement element, string what) {

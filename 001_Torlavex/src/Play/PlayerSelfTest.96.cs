@@ -265,7 +265,7 @@ namespace Torlavex.Play
             /// </summary>
             public int flashes;
 
-            public PlayerSelfTest uri;
+            public PlayerSelfTest checks;
 
             public int cases;
 
@@ -343,7 +343,7 @@ namespace Torlavex.Play
 
             internal void urt(SiteData.Cell cell)
             {
-                uri.bootstrap.CameraController.Frame(SiteFrame.ToUnity(cell.x, uri.bootstrap.GroundY(cell.x, cell.z) + 2f, cell.z), LevelColourPlantElevation, 0.6f, CloseLookDown);
+                checks.bootstrap.CameraController.Frame(SiteFrame.ToUnity(cell.x, checks.bootstrap.GroundY(cell.x, cell.z) + 2f, cell.z), LevelColourPlantElevation, 0.6f, CloseLookDown);
             }
 
             /// <summary>
@@ -352,7 +352,7 @@ namespace Torlavex.Play
             /// </summary>
             internal IEnumerator uru()
             {
-                Transform cam = uri.bootstrap.CameraController.transform;
+                Transform cam = checks.bootstrap.CameraController.transform;
                 Vector3 last = cam.position;
                 float until = Time.realtimeSinceStartup + 8f;
                 while (Time.realtimeSinceStartup < until)

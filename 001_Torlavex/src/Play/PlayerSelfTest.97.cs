@@ -22,6 +22,9 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        /// <summary>The raze run's cases; its state is the closure ajo holds.</summary>
+        private sealed partial class ajo
+        {
         /// <summary>
         /// The input coroutine is only stepped at the yield of input, so everything it does lands
         /// after the before-state is taken. The case fails and stops at once when cells is empty or
@@ -308,5 +311,6 @@ namespace Torlavex.Play
                     && match(c, HexOf(controller.ConfirmedWorld, c)))
                 .OrderBy(c => (c.x - area.x) * (c.x - area.x) + (c.z - area.z) * (c.z - area.z))
                 .ToList();
+        }
     }
 }

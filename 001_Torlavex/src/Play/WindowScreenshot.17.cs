@@ -59,7 +59,7 @@ namespace Torlavex.Play
             }
             Hud hud = bootstrap.Interface;
             List<string> log = new List<string>();
-            CameraController camera = bootstrap.CameraController;
+            CameraControl.SiteCameraController camera = bootstrap.CameraController;
             SiteData site = bootstrap.Site;
             // The lighting is frozen at ten thirty, so the screenshot does not move while the
             // capture waits.

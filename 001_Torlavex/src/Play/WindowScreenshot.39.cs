@@ -60,7 +60,7 @@ namespace Torlavex.Play
             float originEast = float.Parse(placing[0], CultureInfo.InvariantCulture);
             float originNorth = float.Parse(placing[1], CultureInfo.InvariantCulture);
             string[] hours = (Argument("-windowHours") ?? "12").Split(',');
-            CameraController controller = bootstrap.CameraController;
+            CameraControl.SiteCameraController controller = bootstrap.CameraController;
             foreach (string tree in shown)
             {
                 string species = tree;

@@ -130,7 +130,7 @@ namespace Torlavex.Play
             // ReferenceViews.Site[1]; a start zoom twice that view's gives 300 m.
             float panMeters = 150f * start.zoom / ReferenceViews.Site[1].zoom;
 
-            CameraController controller = bootstrap.CameraController;
+            CameraControl.SiteCameraController controller = bootstrap.CameraController;
             // Reads the first and second values of -windowZoom, with 20 and 1200 as the fallbacks.
             float zoomNear = ArgumentFloat("-windowZoom", 0, 20f), zoomFar = ArgumentFloat("-windowZoom", 1, 1200f);
             float zoomPitch = ArgumentFloat("-windowMotionPitch", 0, 0.45f), zoomYaw = ArgumentFloat("-windowMotionYaw", 0, -2.2f);
