@@ -41,6 +41,20 @@ namespace Torlavex.Play
             Directory.CreateDirectory(output);
             SiteBootstrap bootstrap = GetComponent<SiteBootstrap>();
             List<string> log = new List<string>();
+            // Ends the arrival capture: the reason into its log and the log file, frame
+            // advancement stopped, and the process quit with the given code.
+            void Finish(int code, string why, List<string> lines)
+            {
+                // The reason is added to the run's log before the log is written, so the file
+                // always ends with it.
+                lines.Add(why);
+                Debug.Log("Arrival capture: " + why);
+                // The whole log is written again each time, overwriting log.txt.
+                File.WriteAllLines(Path.Combine(output, "log.txt"), lines);
+                // Setting captureFramerate to 0 returns time stepping to real time before quitting.
+                Time.captureFramerate = 0;
+                Application.Quit(code);
+            }
 
             // Polls once a frame for up to 120 real seconds until arrivals, a camera controller
             // and a connected session all exist; after the deadline it falls through, and only

@@ -514,22 +514,6 @@ namespace Torlavex.Play {
         }
 
         /// <summary>
-        /// Ends an arrival capture: the reason into its log and the log file, frame
-        /// advancement stopped, and the process quit with the given code.
-        /// </summary>
-        static void EndArrivalCapture(int code, string why, ref WindowScreenshot.ArrivalCaptureRun run) {
-            // The reason is added to the run's log before the log is written, so the file always
-            // ends with it.
-            run.log.Add(why);
-            Debug.Log("Arrival capture: " + why);
-            // The whole log is written again each time, overwriting log.txt.
-            System.IO.File.WriteAllLines(System.IO.Path.Combine(run.output, "log.txt"), run.log);
-            // Setting captureFramerate to 0 returns time stepping to real time before quitting.
-            Time.captureFramerate = 0;
-            Application.Quit(code);
-        }
-
-        /// <summary>
         /// The horizontal axis perpendicular to the quarter's direction, turned to the
         /// sun's side.
         /// </summary>
