@@ -15,7 +15,7 @@ using Newtonsoft.Json.Linq;
 using Torlavex.CameraControl;
 using Torlavex.Net;
 using Torlavex.UI;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
@@ -293,35 +293,6 @@ namespace Torlavex.Play
             internal bool IsChairSeat(Seat s)
             {
                 return s.Id.StartsWith($"{stack.chairCell.index}/{(long?)chair?["n"]}-");
-            }
-        }
-
-        private sealed class StockScope
-        {
-            public Dictionary<string, string> sent;
-            public List<string> refused;
-            public SiteController controller;
-            public int amount;
-
-            /// <summary>
-            /// Only refusals whose id was recorded in sent are kept, as the sent description
-            /// followed by ": " and the reason; accepted replies and unknown ids are ignored.
-            /// </summary>
-            internal void OnReply(string id, bool accepted, string reason)
-            {
-                if (!accepted && id != null && sent.TryGetValue(id, out string what))
-                {
-                    refused.Add(what + ": " + reason);
-                }
-            }
-
-            /// <summary>
-            /// A flower is scarce when stock is strictly below amount: with amount 5, a stock of 4
-            /// is scarce and a stock of 5 is not.
-            /// </summary>
-            internal bool IsScarceFlower(Decor.Entry entry)
-            {
-                return entry.IsFlower && Decor.Stock(controller.World, entry.Id) < amount;
             }
         }
 

@@ -14,7 +14,6 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.UIElements;
-using Torlavex.Render;
 using Torlavex.UI;
 
 namespace Torlavex.Play
@@ -125,14 +124,6 @@ namespace Torlavex.Play
                 yield return Frames(2);
             }
             yield return AtSize(900, 560, 1f, () => CheckBuildingListScroll(hud));
-        }
-
-        /// <summary>
-        /// A count of 0 or less returns at once. Otherwise each yielded null waits one frame.
-        /// </summary>
-        private static IEnumerator Frames(int count)
-        {
-            for (var i = 0; i < count; i++) yield return null;
         }
 
         /// <summary>

@@ -6,7 +6,6 @@
  * DevSurfaceAt. The saved state is restored at the end.
  */
 using System.Collections;
-using Torlavex.Gameplay;
 using Torlavex.UI;
 using Torlavex.World;
 using UnityEngine;
@@ -24,7 +23,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
     /// </summary>
     private IEnumerator DevSurfaces()
     {
-        HudController hud = bootstrap.Interface;
+        Hud hud = bootstrap.Interface;
         // Touch play or a missing HUD skips the step silently. Missing developer tools, by
         // contrast, is reported through Check.
         if (playTouch || hud == null)
