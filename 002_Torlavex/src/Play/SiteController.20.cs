@@ -112,7 +112,7 @@ public sealed partial class SiteController : MonoBehaviour, ISiteSource, IHexPic
             if (cell == null) continue;
             // First hex decides subtract-if-already-selected; the rest of
             // the stroke follows it.
-            touchPaintOp ??= selection.Contains(cell.index) ? SelectOp.Subtract : SelectOp.Add;
+            touchPaintOp ??= selection.Contains(cell.index) ? SelectOp.Remove : SelectOp.Add;
             // Only an adding stroke calls BeginSelectStroke, once per sample that hits a cell.
             if (touchPaintOp == SelectOp.Add) BeginSelectStroke(cell);
             // paintedThisStroke.Add returns false for hexes already painted earlier in the stroke,

@@ -202,7 +202,7 @@ namespace Torlavex.Play
             List<string> cells = JobHexes(jobs);
             ClearFocus();
             SelectedAnimal = null;
-            ApplySelection(cells, add ? SelectOp.Add : SelectOp.Select, true);
+            ApplySelection(cells, add ? SelectOp.Add : SelectOp.Replace, true);
             shownJob = new ShownJob { Verb = verb, Slot = slot, Version = SelectionVersion, Hexes = new HashSet<string>(selection) };
             // Hexes missing from the site's cell index are dropped before centring.
             var inView = cells.Select(id => Site.CellsByIndex.TryGetValue(id, out SiteData.Cell c) ? c : null).Where(cell => cell != null).ToList();

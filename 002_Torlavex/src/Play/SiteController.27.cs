@@ -494,7 +494,7 @@ namespace Torlavex.Play
             // Removals, a single-hex Set, and tutorials with no selectable set pass through
             // unchanged.
             if (op == SelectOp.Remove || TutorialGuide.Selectable(Tutorial, World, Site, Catalog) is not { } blue
-                || (op == SelectOp.Set && ids.Count == 1))
+                || (op == SelectOp.Replace && ids.Count == 1))
                 return ids;
             // A toggle of a hex that is already selected is kept so it can still be deselected.
             var kept = ids.Where(id => blue.Contains(id) || (op == SelectOp.Toggle && selection.Contains(id))).ToList();

@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
+using Torlavex.World;
 
 namespace Torlavex.Play
 {
@@ -103,5 +104,372 @@ namespace Torlavex.Play
         public static HashSet<string> OldLines(JToken world) =>
             new HashSet<string>(((world?["preExistingFenceSegments"] as JArray) ?? new JArray())
                 .Select(s => s.Type == JTokenType.Object ? (string)s["key"] : (string)s).Where(key => key != null), StringComparer.Ordinal);
+            /// <summary>
+        /// The plants of a cell with their part: every tree ("tree"), then every cultivated ground
+        /// cover row ("groundCover"), on a fresh list each call.
+        /// </summary>
+        public static List<(string Kind, JObject Plant)> Entries(JToken state)
+        {
+            var list = new List<(string Kind, JObject Plant)>();
+            if (state?["plants"]?["trees"] is JArray trees)
+                foreach (JObject tree in trees.OfType<JObject>()) list.Add(("tree", tree));
+            foreach (JObject cover in GroundCoverSlots.GroundCovers(state)) list.Add(("groundCover", cover));
+            return list;
+        }
+
+        /// <summary>
+        /// The key a species set names a plant by: "wild:" and the species for a wild record, the
+        /// species id otherwise.
+        /// </summary>
+        public static string OnlySpeciesKey(JObject plant)
+        {
+            string species = (string)plant?["species"];
+            bool wild = plant?["wild"] is JValue { Type: JTokenType.Boolean } flag && (bool)flag
+                || (((string)plant?["id"])?.StartsWith(GroundCoverSlots.WildPrefix, StringComparison.Ordinal) ?? false);
+            return wild ? GroundCoverSlots.WildPrefix + species : species;
+        }
+
+        /// <summary>
+        /// A species set as an action carries it: a non-empty array of at most 64 distinct,
+        /// non-empty strings.
+        /// </summary>
+        public static bool ValidOnlySpecies(JToken only)
+        {
+            if (!(only is JArray list) || list.Count == 0 || list.Count > 64) return false;
+            var seen = new HashSet<string>(StringComparer.Ordinal);
+            foreach (JToken item in list)
+                if (item.Type != JTokenType.String || string.IsNullOrEmpty((string)item) || !seen.Add((string)item)) return false;
+            return true;
+        }
+
+        /// <summary>The collect filters, in menu order: "non-invasive" (all except invasive) and "all".</summary>
+        public static readonly string[] CollectFilters = { "non-invasive", "all" };
+
+        /// <summary>Whether a collect filter takes a plant of this status; an unknown filter takes none.</summary>
+        public static bool CollectFilterSelects(string status, string filter) => filter switch
+        {
+            "non-invasive" => status != "invasive",
+            "all" => true,
+            _ => false,
+        };
+
+        /// <summary>
+        /// What one filtered or species-set collect reaches on a hex: the planted plants holding
+        /// seeds in cell order, the wild species with their ripe seeds, the seeds of both, the
+        /// plants with seeds that were held back, and the step time the wild seeds were read at
+        /// (null when none were read).
+        /// </summary>
+        public sealed class CollectPlan
+        {
+            public readonly List<JObject> Planted = new List<JObject>();
+            public readonly List<(string Species, int Seeds)> Wild = new List<(string Species, int Seeds)>();
+            public int Seeds;
+            public int Skipped;
+            public long? Now;
+        }
+
+        /// <summary>The collect plan of a filter: plants and wild species whose status the filter takes.</summary>
+        public static CollectPlan CollectByFilter(JToken world, SiteData.Cell cell, string filter, SpeciesCatalog catalog) =>
+            Collecting(world, cell, catalog, (key, species, status) => CollectFilterSelects(status, filter));
+
+        /// <summary>The collect plan of a species set, matched by OnlySpeciesKey ("wild:" for wild species).</summary>
+        public static CollectPlan CollectBySpecies(JToken world, SiteData.Cell cell, ICollection<string> only, SpeciesCatalog catalog) =>
+            Collecting(world, cell, catalog, (key, species, status) => only != null && only.Contains(key));
+
+        static CollectPlan Collecting(JToken world, SiteData.Cell cell, SpeciesCatalog catalog, Func<string, string, string, bool> takes)
+        {
+            var plan = new CollectPlan();
+            if (cell == null) return plan;
+            JToken state = Torlavex.Net.WorldCells.Hex(world, cell.index);
+            foreach (JObject plant in Residents(state))
+            {
+                long seeds = (long?)plant["seeds"] ?? 0;
+                if (seeds <= 0) continue;
+                string species = (string)plant["species"];
+                if (!takes(OnlySpeciesKey(plant), species, JobSchedule.Status(catalog, species))) { plan.Skipped++; continue; }
+                plan.Planted.Add(plant);
+                plan.Seeds += (int)Math.Min(int.MaxValue - plan.Seeds, seeds);
+            }
+            // Wild seeds are read at the world's step time, and only when the world steps its ecology.
+            if (world?["nextEcologyAt"]?.Type != JTokenType.Integer) return plan;
+            long now = Torlavex.Net.WorldAnchors.StepTime(world as JObject);
+            if (now <= 0) return plan;
+            foreach (string species in GroundCoverSlots.WildSpeciesNow(cell, state, catalog))
+            {
+                var entry = catalog?.Get(species);
+                if (entry == null || !GroundCoverSlots.WildPresent(cell, state, entry)) continue;
+                int seeds = WildSeedsAvailable(world, cell.index, species, entry, now);
+                if (seeds < 1) continue;
+                if (!takes(GroundCoverSlots.WildPrefix + species, species, entry.Status("hawaii"))) { plan.Skipped++; continue; }
+                plan.Wild.Add((species, seeds));
+                plan.Seeds += seeds;
+                plan.Now = now;
+            }
+            return plan;
+        }
+
+        /// <summary>
+        /// The seeds one collect takes of @held: the collect.fractionBp share, floored, but at
+        /// least one of a plant that holds any (10000 takes them all).
+        /// </summary>
+        public static long CollectTake(long held, long fractionBp)
+        {
+            if (held <= 0 || fractionBp <= 0) return 0;
+            if (fractionBp >= 10000) return held;
+            return Math.Max(1, (long)((decimal)held * fractionBp / 10000));
+        }
+
+        /// <summary>
+        /// The extra seeds a collect finds on top of its take: collect.extraSeeds, plus the
+        /// collect.extraBp share of the take, floored.
+        /// </summary>
+        public static long CollectExtra(long take, long extraSeeds, long extraBp) =>
+            take <= 0 ? 0 : Math.Max(0, extraSeeds) + Math.Max(0, (long)((decimal)take * Math.Max(0, extraBp) / 10000));
+
+        /// <summary>
+        /// How many more seeds of a species the pouch can carry at @t: pouch.slotSeeds for every
+        /// pouch assigned to the species (an empty pouch takes a species that has none; collecting
+        /// to the other seeds counts as one pouch), less what is carried already. God mode carries
+        /// up to the seed limit.
+        /// </summary>
+        public static long PouchRoom(JObject bank, string species, bool god, long slotSeeds, long t, long halfLife, bool otherSeeds)
+        {
+            long carried = SeedCount(bank, species, t, halfLife);
+            if (god) return Math.Max(0, 1000000000L - carried);
+            var pouches = (bank?["pouch"] as JArray)?.OfType<JObject>().ToList() ?? new List<JObject>();
+            long slots = pouches.Count(slot => (string)slot["species"] == species);
+            if (slots == 0 && pouches.Any(slot => slot["species"] == null || slot["species"].Type == JTokenType.Null)) slots = 1;
+            if (otherSeeds) slots = Math.Max(slots, 1);
+            return Math.Max(0, slots * slotSeeds - carried);
+        }
+
+        /// <summary>One wild seed cycle: a ground cover's stage, a tree's two stages, stretched by the species' stage time.</summary>
+        const int WildSeedCap = 10;
+
+        /// <summary>
+        /// How a wild species seeds: at most its cap of ripe seeds on a hex, one more each period
+        /// (GroundCoverSlots.StageMs for a ground cover, twice that for a wild tree, times the
+        /// species' stageTimeMultiplier). A species not native to @region bears half as many.
+        /// </summary>
+        public static (int cap, long period) WildSeedProfile(SpeciesCatalog.Entry species, string region = "hawaii")
+        {
+            if (species == null) return (0, GroundCoverSlots.StageMs);
+            double stretch = species.stageTimeMultiplier is double m && m > 0 ? m : 1d;
+            long period = Math.Max(1, (long)Math.Round(GroundCoverSlots.StageMs * (species.isGroundCover ? 1 : 2) * stretch));
+            return (species.Status(region) == "native" ? WildSeedCap : WildSeedCap / 2, period);
+        }
+
+        /// <summary>
+        /// The clock a hex's wild seeds of a species count from: its wildHarvests mark when one was
+        /// taken, otherwise the oldest seedsFrom of its wild slots; null when neither is known.
+        /// </summary>
+        public static long? WildSeedClock(JToken world, string cellIndex, string species)
+        {
+            if (cellIndex == null || species == null) return null;
+            if (world?["wildHarvests"]?[cellIndex]?[species] is JValue mark && mark.Type == JTokenType.Integer) return (long)mark;
+            return GroundCoverSlots.WildSeedStart(Torlavex.Net.WorldCells.Hex(world, cellIndex), species);
+        }
+
+        /// <summary>
+        /// The ripe wild seeds of a species on a hex at @now: one per whole period since its seed
+        /// clock, up to the cap; none before the clock or without one.
+        /// </summary>
+        public static int WildSeedsAvailable(JToken world, string cellIndex, string species, SpeciesCatalog.Entry entry, long now, string region = "hawaii")
+        {
+            if (entry == null || !(WildSeedClock(world, cellIndex, species) is long clock) || now < clock) return 0;
+            var (cap, period) = WildSeedProfile(entry, region);
+            return (int)Math.Min(cap, (now - clock) / period);
+        }
+
+        /// <summary>
+        /// The seed clock after @take of @available ripe seeds are collected at @now: the seeds left
+        /// stay ripe, and the progress toward the next seed is kept unless the hex was full.
+        /// </summary>
+        public static long WildHarvestAfter(JToken world, string cellIndex, string species, SpeciesCatalog.Entry entry, long now, long available, long take, string region = "hawaii")
+        {
+            var (cap, period) = WildSeedProfile(entry, region);
+            long left = Math.Max(0, available - Math.Max(0, take));
+            long progress = 0;
+            if (available < cap && WildSeedClock(world, cellIndex, species) is long clock && now >= clock)
+                progress = (now - clock) % period;
+            return now - progress - left * period;
+        }
+
+        /// <summary>
+        /// Why nothing of this species may be planted on the cell, or null: the neighbour's pasture,
+        /// buildings, unplantable ground; for a tree a fence post or a standing dead tree; for a
+        /// ground cover a hex whose cover slots are all taken.
+        /// </summary>
+        public static string PlantingBlocker(SiteData.Cell cell, JToken state, bool fenced, SpeciesCatalog.Entry species, bool standingDead = false)
+        {
+            if (cell == null) return "outside-play-area";
+            if (cell.pasture != null) return "neighbor-pasture";
+            if (cell.infrastructure != null && cell.infrastructure.Count > 0) return "infrastructure";
+            if (!cell.plantable || cell.excluded) return "not-plantable";
+            if (species == null) return "unknown-species";
+            if (species.isGroundCover)
+                return GroundCoverSlots.SlotsUsed(cell, state) >= GroundCoverSlots.MaxPerHex ? "occupied" : null;
+            if (fenced) return "fence-post";
+            return standingDead ? "dead-tree" : null;
+        }
+
+        /// <summary>
+        /// Why the cell may not be fertilized, or null: the neighbour's pasture, a hex with no plant,
+        /// or one fertilized already.
+        /// </summary>
+        public static string FertilizeBlocker(SiteData.Cell cell, JToken state)
+        {
+            if (cell == null) return "outside-play-area";
+            if (cell.pasture != null) return "neighbor-pasture";
+            if (Residents(state).Count == 0) return "plant-required";
+            return state?["fertilized"] is JValue { Type: JTokenType.Boolean } done && (bool)done ? "already-fertilized" : null;
+        }
+
+        /// <summary>
+        /// Whether an offset (meters from the cell centre) lies inside the cell's boundary; NaN or
+        /// infinite offsets never do. A cell without a boundary takes only its centre.
+        /// </summary>
+        public static bool PlantPositionInside(SiteData.Cell cell, double x, double z)
+        {
+            if (cell == null || double.IsNaN(x) || double.IsNaN(z) || double.IsInfinity(x) || double.IsInfinity(z)) return false;
+            if (cell.boundary == null || cell.boundary.Count < 3) return x == 0 && z == 0;
+            return PointInPolygon(cell.ExactX + x, cell.ExactZ + z, cell.boundary.Select(p => ((double)p.x, (double)p.z)).ToList());
+        }
+
+        /// <summary>Even-odd test of a point against a ring of (x, z) corners.</summary>
+        public static bool PointInPolygon(double px, double pz, IReadOnlyList<(double, double)> ring)
+        {
+            bool inside = false;
+            if (ring == null) return false;
+            for (int i = 0, j = ring.Count - 1; i < ring.Count; j = i++)
+            {
+                var a = ring[i];
+                var b = ring[j];
+                if ((a.Item2 > pz) != (b.Item2 > pz)
+                    && px < (b.Item1 - a.Item1) * (pz - a.Item2) / (b.Item2 - a.Item2) + a.Item1) inside = !inside;
+            }
+            return inside;
+        }
+
+        /// <summary>A 32-bit FNV-1a hash of the world seed and the texts, for choices that stay the same for a plant.</summary>
+        static uint Mix(uint seed, params string[] texts)
+        {
+            uint hash = 2166136261u ^ seed;
+            unchecked
+            {
+                hash *= 16777619u;
+                foreach (string text in texts)
+                    foreach (char c in text ?? "") { hash ^= c; hash *= 16777619u; }
+            }
+            return hash;
+        }
+
+        /// <summary>
+        /// A seedling's leaf colour: one of the species' leafColors picked from the world seed and
+        /// the plant id, or null (the species' own leaves) when the catalogue names none.
+        /// </summary>
+        public static string SeedlingLeafColor(uint seed, SpeciesCatalog.Entry species, string plantId)
+        {
+            var colors = species?.leafColors;
+            if (colors == null || colors.Count == 0) return null;
+            return colors[(int)(Mix(seed, "leaf", species.id, plantId) % (uint)colors.Count)];
+        }
+
+        /// <summary>
+        /// A plant's flower or fruit colour form: one of the species' reproColors picked from the
+        /// world seed and the plant id (@form, when one of them, is kept), or null when the
+        /// catalogue names none.
+        /// </summary>
+        public static string ReproColor(uint seed, SpeciesCatalog.Entry species, string plantId, string form)
+        {
+            var forms = species?.reproColors;
+            if (forms == null || forms.Count == 0) return null;
+            if (form != null && forms.Contains(form)) return form;
+            return forms[(int)(Mix(seed, "repro", species.id, plantId) % (uint)forms.Count)];
+        }
+
+        /// <summary>
+        /// Why a fence post may not stand on the cell, or null: the neighbour's pasture, buildings,
+        /// ground outside play, a tree growing there, or a mapped canopy not yet removed.
+        /// </summary>
+        public static string PostPlacementProblem(SiteData.Cell cell, JToken state, ICollection<string> removed)
+        {
+            if (cell == null) return "outside-play-area";
+            if (cell.pasture != null) return "neighbor-pasture";
+            if (cell.infrastructure != null && cell.infrastructure.Count > 0) return "infrastructure";
+            if (cell.excluded) return "not-plantable";
+            if (state?["plants"]?["trees"] is JArray trees && trees.OfType<JObject>().Any()) return "existing-canopy";
+            if (cell.canopies != null && cell.canopies.Any(id => removed == null || !removed.Contains(id))) return "existing-canopy";
+            return null;
+        }
+
+        /// <summary>
+        /// The cells of a fence from one cell to another: the hexes a straight line between their
+        /// centres crosses, each once and neighbour to the one before, starting at @from and ending
+        /// at @to. The refusal is the first cell without an existing post where a post may not stand.
+        /// </summary>
+        public static (List<string> route, string reason) FenceRoute(SiteData.Cell from, SiteData.Cell to, SiteData site, CellLocator locator, Torlavex.Net.WorldCells.View cells, ICollection<string> removed)
+        {
+            var route = new List<string>();
+            if (from == null || to == null) return (route, "outside-play-area");
+            route.Add(from.index);
+            if (from != to)
+            {
+                double dx = to.ExactX - from.ExactX, dz = to.ExactZ - from.ExactZ;
+                double length = Math.Sqrt(dx * dx + dz * dz);
+                // Quarter-metre steps along the line; each new hex must touch the one before.
+                int steps = Math.Max(1, (int)Math.Ceiling(length / 0.25));
+                var current = from;
+                for (int i = 1; i <= steps; i++)
+                {
+                    double t = (double)i / steps;
+                    var at = i == steps ? to : (locator ?? CellLocator.For(site)).Find((float)(from.ExactX + dx * t), (float)(from.ExactZ + dz * t));
+                    if (at == null) return (route, "outside-play-area");
+                    if (at == current) continue;
+                    if (current.neighbors?.Contains(at.index) != true)
+                    {
+                        // The line slipped past a corner: step through a shared neighbour.
+                        var bridge = current.neighbors?.Where(id => at.neighbors?.Contains(id) == true)
+                            .Select(id => site.CellsByIndex.TryGetValue(id, out var c) ? c : null).FirstOrDefault(c => c != null);
+                        if (bridge == null) return (route, "not-adjacent");
+                        route.Add(bridge.index);
+                    }
+                    route.Add(at.index);
+                    current = at;
+                }
+            }
+            var posts = new HashSet<string>(((cells?.World?["fencePosts"] as JArray) ?? new JArray()).Select(p => (string)p), StringComparer.Ordinal);
+            foreach (string id in route)
+            {
+                if (posts.Contains(id)) continue;
+                if (!site.CellsByIndex.TryGetValue(id, out var cell)) return (route, "outside-play-area");
+                string problem = PostPlacementProblem(cell, cells?[id], removed);
+                if (problem != null) return (route, problem);
+            }
+            return (route, null);
+        }
+
+        /// <summary>
+        /// Why the line between two cells may not be mended, or null: a line that stands needs no
+        /// mending, a line that is not broken cannot be found, and a broken line of the fence that
+        /// stood before play is past mending.
+        /// </summary>
+        public static string MendProblem(ICollection<string> standing, ICollection<string> broken, ICollection<string> oldLines, string from, string to)
+        {
+            string key = SegmentKey(from, to);
+            if (standing.Contains(key)) return "fence-exists";
+            if (!broken.Contains(key)) return "line-not-found";
+            return oldLines.Contains(key) ? "past-mending" : null;
+        }
+
+        /// <summary>
+        /// Whether a broken line is still one: not standing again, and both its posts still there.
+        /// </summary>
+        public static bool ImStanding(ICollection<string> standing, ICollection<string> posts, string key)
+        {
+            if (key == null || standing.Contains(key)) return false;
+            var ends = key.Split('|');
+            return ends.Length == 2 && posts.Contains(ends[0]) && posts.Contains(ends[1]);
+        }
     }
 }

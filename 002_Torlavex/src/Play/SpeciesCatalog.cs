@@ -30,6 +30,10 @@ namespace Torlavex.Play
             public double? stageTimeMultiplier;
             /// <summary>Spread overrides over the kind defaults (see SoilBank.Of); null when the species names none.</summary>
             public JObject spread;
+            /// <summary>Leaf colour palette ids a seedling may get (SiteRules.SeedlingLeafColor); null when the species has one.</summary>
+            public List<string> leafColors;
+            /// <summary>Flower or fruit colour form ids a plant may get (SiteRules.ReproColor); null when the species has one.</summary>
+            public List<string> reproColors;
 
             /// <summary>
             /// "native" when the species has no nativeRegions or lists @region exactly; otherwise
