@@ -27,5 +27,7 @@ namespace Torlavex.Play
         public Vector2 Screen;
         /// <summary>The ground point of the pick, in the site frame (x, z).</summary>
         public Vector2 Ground;
+        /// <summary>The verb waiting for a second press to confirm (a plant's raze), or null.</summary>
+        public FocusVerb? Armed;
     }
 }
