@@ -699,8 +699,8 @@ namespace Torlavex.Play
         /// <summary>The tree a trunk hosts, or nothing.</summary>
         public static JObject HostedBy(JToken state, string trunkId) =>
             SiteRules.Entries(state)
-                .Where(e => e.kind == "tree" && HostOf(e.record) == trunkId)
-                .Select(e => e.record).FirstOrDefault();
+                .Where(e => e.Kind == "tree" && HostOf(e.Plant) == trunkId)
+                .Select(e => e.Plant).FirstOrDefault();
 
         /// <summary>Every dead tree that may be razed: hosting no tree and holding no item.</summary>
         public static IEnumerable<JObject> RazableDeadTrees(JToken state) =>

@@ -344,7 +344,7 @@ namespace Torlavex.Play
         bool GrowsWild(SiteData.Cell cell, string species) => species != null && WildNow(cell).Contains(species);
 
         bool HasSpecies(string id, string species)
-            => SiteRules.Entries(Torlavex.Net.WorldCells.Hex(World, id)).Any(e => (string)e.value["species"] == species);
+            => SiteRules.Entries(Torlavex.Net.WorldCells.Hex(World, id)).Any(e => (string)e.Plant["species"] == species);
 
         void SelectSpeciesEverywhere(string species, SiteData.Cell from)
         {
@@ -366,8 +366,8 @@ namespace Torlavex.Play
             var entries = SiteRules.Entries(Torlavex.Net.WorldCells.Hex(World, cell.index));
             // The order of the modes matters: SelectSimilar falls back to the first one, so trees
             // win over ground cover, wild grass and bare soil.
-            if (entries.Any(e => e.type == "tree")) modes.Add(SimilarMode.Species);
-            if (entries.Any(e => e.type != "tree")) modes.Add(SimilarMode.GroundCover);
+            if (entries.Any(e => e.Kind == "tree")) modes.Add(SimilarMode.Species);
+            if (entries.Any(e => e.Kind != "tree")) modes.Add(SimilarMode.GroundCover);
             if (WildNow(cell).Count > 0) modes.Add(SimilarMode.WildGrass);
             // Bare soil requires no entries, no fence post and no infrastructure on the hex.
             if (entries.Count == 0 && !IsPost(cell.index) && (cell.infrastructure == null || cell.infrastructure.Count == 0)) modes.Add(SimilarMode.BareSoil);
@@ -386,7 +386,7 @@ namespace Torlavex.Play
             // The seed is the start hex's first tree entry, or its first non-tree entry for
             // GroundCover; with no such entry the key is null.
             var seed = SiteRules.Entries(cells?[start.index])
-                .FirstOrDefault(e => mode == SimilarMode.GroundCover ? e.type != "tree" : e.type == "tree").value;
+                .FirstOrDefault(e => mode == SimilarMode.GroundCover ? e.Kind != "tree" : e.Kind == "tree").Plant;
             switch (mode)
             {
                 // A hex matches Species only when it holds the seed species as a tree and

@@ -479,7 +479,7 @@ namespace Torlavex.Play
         {
             // With no cell or no plant id, grabbed stays default and its Node is null.
             var grabbed = cell == null || plantId == null ? default
-                : SiteRules.Entries(WorldCells.Hex(World, cell.index)).FirstOrDefault(e => (string)e.Node["id"] == plantId);
+                : SiteRules.Entries(WorldCells.Hex(World, cell.index)).FirstOrDefault(e => (string)e.Plant["id"] == plantId);
             if (grabbed.Node == null)
             {
                 // A missing plant with a known species is reported as ground cover or as needing
@@ -519,13 +519,13 @@ namespace Torlavex.Play
         string MoveProblemFor(SiteData.Cell cell)
         {
             // Only entries in the tree field count here.
-            var plants = cell == null ? new List<(string Field, JObject Node)>() : SiteRules.Entries(WorldCells.Hex(World, cell.index)).Where(e => e.Field == "tree").ToList();
+            var plants = cell == null ? new List<(string Kind, JObject Plant)>() : SiteRules.Entries(WorldCells.Hex(World, cell.index)).Where(e => e.Kind == "tree").ToList();
             if (plants.Count == 0)
                 return FieldHooks.TouchOnly ? "Only trees you planted can move. Hold one of your trees, then choose “Move tree”."
                     : "Only trees you planted can move. Click one of your trees, then choose “Move”.";
             // When every tree here was there before, the message says so. Otherwise a planted tree
             // exists but was not picked.
-            if (plants.All(p => (bool?)p.Node["preExisting"] == true))
+            if (plants.All(p => (bool?)p.Plant["preExisting"] == true))
                 return "Only trees you planted can move. This tree was here before.";
             return FieldHooks.TouchOnly ? "Hold the tree you want to move, then choose “Move tree”."
                 : "Click the tree you want to move, then choose “Move”.";

@@ -195,7 +195,7 @@ namespace Torlavex.Play
         /// Stays true only while the moving cell still holds a tree with the moving id that is not
         /// marked preExisting; UpdateMove ends the move otherwise.
         /// </summary>
-        private bool MovingPlantExists() => movingCell != null && SiteRules.Entries(Torlavex.Net.WorldCells.Hex(World, movingCell.index)).Any(e => e.kind == "tree" && (string)e.item["id"] == movingPlantId && (bool?)e.item["preExisting"] != true);
+        private bool MovingPlantExists() => movingCell != null && SiteRules.Entries(Torlavex.Net.WorldCells.Hex(World, movingCell.index)).Any(e => e.Kind == "tree" && (string)e.Plant["id"] == movingPlantId && (bool?)e.Plant["preExisting"] != true);
         /// <summary>
         /// Moving is allowed when there is no tutorial or when the tutorial does not report Move as
         /// locked.
@@ -243,9 +243,9 @@ namespace Torlavex.Play
             var cell = SelectedCell ?? HoveredCell;
             // Gives the reason a hold failed: no tree in the hex, only pre-existing trees, or
             // several trees where none is chosen.
-            var trees = cell == null ? new List<(string kind, JObject item)>() : SiteRules.Entries(Torlavex.Net.WorldCells.Hex(World, cell.index)).Where(e => e.kind == "tree").ToList();
+            var trees = cell == null ? new List<(string Kind, JObject Plant)>() : SiteRules.Entries(Torlavex.Net.WorldCells.Hex(World, cell.index)).Where(e => e.Kind == "tree").ToList();
             if (trees.Count == 0) return "Point at a tree you planted, or select its hex, then hold M and use the arrow keys.";
-            return trees.All(e => (bool?)e.item["preExisting"] == true)
+            return trees.All(e => (bool?)e.Plant["preExisting"] == true)
                 ? "Only trees you planted can move. This tree was here before."
                 : "This hex has several trees. Choose one in the hex's list, then hold M and use the arrow keys.";
         }

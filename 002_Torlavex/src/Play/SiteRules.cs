@@ -5,9 +5,11 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Torlavex.World;
+using UnityEngine;
 
 namespace Torlavex.Play
 {
@@ -470,6 +472,286 @@ namespace Torlavex.Play
             if (key == null || standing.Contains(key)) return false;
             var ends = key.Split('|');
             return ends.Length == 2 && posts.Contains(ends[0]) && posts.Contains(ends[1]);
+        }
+            /// <summary>The culture every number the player reads is written in (1,000 and 2:30 PM).</summary>
+        public static readonly CultureInfo Numbers = CultureInfo.GetCultureInfo("en-US");
+
+        /// <summary>A count in at most four characters: 999, 1.2k, 12k, 1.2M.</summary>
+        public static string CompactCount(long count)
+        {
+            long size = Math.Abs(count);
+            if (size < 1000) return count.ToString(Numbers);
+            if (size < 10000) return (Math.Floor(count / 100d) / 10d).ToString("0.#", Numbers) + "k";
+            if (size < 1000000) return Math.Floor(count / 1000d).ToString("0", Numbers) + "k";
+            if (size < 10000000) return (Math.Floor(count / 100000d) / 10d).ToString("0.#", Numbers) + "M";
+            return Math.Floor(count / 1000000d).ToString("0", Numbers) + "M";
+        }
+
+        /// <summary>A length with one decimal, as the info card writes heights: 1.25 gives "1.3".</summary>
+        public static string OneDecimal(double value) => value.ToString("0.0", Numbers);
+
+        /// <summary>Every seed the player carries at @t: each catalogue species and each species a stock row names, once.</summary>
+        public static int TotalCarried(JObject bank, SpeciesCatalog catalog, long t, long halfLife)
+        {
+            var species = new HashSet<string>(StringComparer.Ordinal);
+            if (catalog != null) foreach (var entry in catalog.Species) species.Add(entry.id);
+            foreach (JObject row in CarriedStocks(bank)) if ((string)row["species"] is string id) species.Add(id);
+            if (bank?["legacyFresh"] is JObject legacy) foreach (var pair in legacy) species.Add(pair.Key);
+            long total = species.Sum(id => SeedCount(bank, id, t, halfLife));
+            return (int)Math.Min(int.MaxValue, total);
+        }
+
+        /// <summary>
+        /// How many seeds a plant holds when full: its seed anchor's cap (an enhanced plant's anchor
+        /// carries its raised cap); 0 for a plant that bears none.
+        /// </summary>
+        public static int SeedCapacity(JObject plant, bool enhanced)
+        {
+            if (!Torlavex.Net.WorldAnchors.PlantAnchor.TryRead(plant, out var anchor) || !(anchor.Cap > 0)) return 0;
+            return (int)Math.Floor(anchor.Cap);
+        }
+
+        /// <summary>
+        /// A plant's height now and, for a plant that stands (not a ground cover), the height it
+        /// stands at: a mapped tree's measured height, else the stage height of @heights (stages 1
+        /// to 5) at its growth; null when neither is known.
+        /// </summary>
+        public static (double? now, double? stand) PlantHeights(JObject plant, SpeciesCatalog.Entry species, double[] heights, double? mapped)
+        {
+            double? now = mapped;
+            if (now == null && heights != null && heights.Length > 0)
+            {
+                int stage = Math.Max(1, Math.Min(heights.Length, (int?)plant?["growth"] ?? 1));
+                now = heights[stage - 1];
+            }
+            if (now is double h && !(h > 0)) now = null;
+            return (now, species != null && species.isGroundCover ? null : now);
+        }
+
+        /// <summary>A plant's full-grown height: the last authored stage height, else the catalogue's mature height.</summary>
+        static double? Adult(JObject plant, SpeciesCatalog.Entry species, IReadOnlyList<float> authored)
+        {
+            if (authored != null && authored.Count > 0 && authored[authored.Count - 1] > 0)
+                return authored[authored.Count - 1] * ((double?)plant?["proportionalScale"] ?? 1d) * ((double?)plant?["heightFactor"] ?? 1d);
+            return species != null && species.matureHeightMeters > 0 ? species.matureHeightMeters : (double?)null;
+        }
+
+        /// <summary>The adult height as the card shows it ("8.0 m"), or null when unknown; a mapped tree shows none.</summary>
+        public static string AdultHeight(JObject plant, SpeciesCatalog.Entry species, float[] authored) =>
+            (bool?)plant?["preExisting"] == true ? null : Adult(plant, species, authored) is double adult ? OneDecimal(adult) + " m" : null;
+
+        /// <summary>The note beside the adult height: where it comes from when it is the catalogue's and not the plant's own model.</summary>
+        public static string AdultHeightTooltip(JObject plant, SpeciesCatalog.Entry species, float[] authored)
+        {
+            if ((bool?)plant?["preExisting"] == true || authored != null && authored.Length > 0) return null;
+            return species != null && species.matureHeightMeters > 0 ? "Mature height from the species catalogue." : null;
+        }
+
+        /// <summary>The card's height line: "1.2 m of 8.0 m" while growing, "1.2 m" when the adult height is unknown or reached.</summary>
+        public static string HeightLine(JObject plant, SpeciesCatalog.Entry species, double[] heights, double? mapped)
+        {
+            if (!(PlantHeights(plant, species, heights, mapped).now is double now)) return null;
+            double? adult = mapped != null ? null
+                : heights != null && heights.Length > 0 && heights[heights.Length - 1] > 0 ? heights[heights.Length - 1]
+                : species != null && species.matureHeightMeters > 0 ? species.matureHeightMeters : (double?)null;
+            return adult is double a && a > now + 0.05 ? $"{OneDecimal(now)} m of {OneDecimal(a)} m" : $"{OneDecimal(now)} m";
+        }
+
+        /// <summary>How many plants of a species the hex holds in the given part ("tree" or "groundCover").</summary>
+        public static int SpeciesIn(JToken state, string species, string kind) =>
+            species == null ? 0 : Entries(state).Count(e => e.Kind == kind && (string)e.Plant["species"] == species);
+
+        /// <summary>Whether the hex's life is over: it holds dead trees and no living plant.</summary>
+        public static bool LifeDead(JToken state) => Entries(state).Count == 0 && FallenTrees.DeadTrees(state).Any();
+
+        /// <summary>
+        /// The tree the player may move: a planted tree, not mapped and not rooted on a trunk, named
+        /// by @residentId; with no id, the hex's only tree when it is such a tree.
+        /// </summary>
+        public static JObject MovableTree(JToken state, string residentId)
+        {
+            var trees = Entries(state).Where(e => e.Kind == "tree").Select(e => e.Plant).ToList();
+            JObject tree = residentId != null ? trees.FirstOrDefault(t => (string)t["id"] == residentId) : trees.Count == 1 ? trees[0] : null;
+            if (tree == null || (bool?)tree["preExisting"] == true) return null;
+            if (tree["hostTrunk"]?.Type == JTokenType.String || FallenTrees.FootCm(tree) > 0) return null;
+            return tree;
+        }
+
+        /// <summary>
+        /// An offset from the cell centre pulled back inside the cell: unchanged when inside,
+        /// otherwise the farthest point toward the centre along the same line that is.
+        /// </summary>
+        public static (double x, double z) ClampPlantOffset(SiteData.Cell cell, double x, double z)
+        {
+            if (cell == null || PlantPositionInside(cell, x, z)) return (x, z);
+            double inside = 0d, outside = 1d;
+            for (int i = 0; i < 30; i++)
+            {
+                double mid = (inside + outside) / 2;
+                if (PlantPositionInside(cell, x * mid, z * mid)) inside = mid; else outside = mid;
+            }
+            return (x * inside, z * inside);
+        }
+
+        /// <summary>The keys of the fence lines that stand (fenceSegments), as an ordinal set.</summary>
+        public static HashSet<string> FenceLines(JToken world) =>
+            new HashSet<string>(((world?["fenceSegments"] as JArray) ?? new JArray()).Select(s => (string)s).Where(key => key != null), StringComparer.Ordinal);
+
+        /// <summary>
+        /// A pair verb's targets read as lines: [a, b, c, d] gives "a|b" and "c|d". Null for an odd
+        /// count, an empty id or a line from a cell to itself.
+        /// </summary>
+        public static List<string> LinePairs(IReadOnlyList<string> targets)
+        {
+            if (targets == null || targets.Count % 2 != 0) return null;
+            var pairs = new List<string>();
+            for (int i = 0; i < targets.Count; i += 2)
+            {
+                if (string.IsNullOrEmpty(targets[i]) || string.IsNullOrEmpty(targets[i + 1]) || targets[i] == targets[i + 1]) return null;
+                pairs.Add(targets[i] + "|" + targets[i + 1]);
+            }
+            return pairs;
+        }
+
+        /// <summary>
+        /// Takes a new line for a plan: refused as fence-exists when it stands already (or an earlier
+        /// item of the plan took it), otherwise added to @lines.
+        /// </summary>
+        public static string TakeNewLine(ICollection<string> lines, string a, string b)
+        {
+            if (a == b) return null;
+            string key = SegmentKey(a, b);
+            if (lines.Contains(key)) return "fence-exists";
+            lines.Add(key);
+            return null;
+        }
+
+        /// <summary>Why the line between two cells may not be taken down: unknown ends, the neighbour's pasture, or no such line.</summary>
+        public static string UnfenceBlocker(ICollection<string> lines, SiteData.Cell a, SiteData.Cell b)
+        {
+            if (a == null || b == null) return "outside-play-area";
+            if (a.pasture != null || b.pasture != null) return "neighbor-pasture";
+            return lines.Contains(SegmentKey(a.index, b.index)) ? null : "line-not-found";
+        }
+
+        /// <summary>
+        /// Why the species may not be planted on the hex now, for the hover feedback: the tutorial's
+        /// lock, the planting blocker, a fallen log over it, and the crown space of the placement.
+        /// Seeds are not asked about.
+        /// </summary>
+        public static string PlantFeedback(SiteData site, JObject world, SiteData.Cell cell, SpeciesCatalog.Entry species, string placement, long nowMs)
+        {
+            if (cell == null) return "outside-play-area";
+            if (species == null) return "unknown-species";
+            if (world == null) return null;
+            if (cell.pasture == null && Tutorial.Of(site, world) is { } tutorial && tutorial.Locked(cell.index, "plant")) return "area-locked";
+            var state = Torlavex.Net.WorldCells.Hex(world, cell.index);
+            bool fenced = (world["fencePosts"] as JArray)?.Any(p => (string)p == cell.index) == true;
+            long time = Math.Max(FallenTrees.RuleTime(world), nowMs);
+            string blocker = PlantingBlocker(cell, state, fenced, species, FallenTrees.StandingDead(state, site?.siteId, time, null));
+            if (blocker != null) return blocker;
+            if (site != null && FallenTrees.LogOver(world, site, cell.index, time, null) != null) return "fallen-log";
+            if (world["nextPlantId"] == null) return null;
+            return CrownSpace.HexRefusal(world, site, cell, species.isGroundCover, placement ?? "random",
+                species.isGroundCover ? null : CrownSpace.RemovedCanopies(world), out _);
+        }
+
+        /// <summary>
+        /// The closed loops of the fence: every ring of post cell centres (x, z) that its standing
+        /// lines close, as the inner faces of the fence drawn as a plane graph. Lines whose posts
+        /// are missing or unknown are left out; a line that closes nothing adds no ring.
+        /// </summary>
+        public static List<List<Vector2>> ClosedFencePolygons(IEnumerable<string> posts, IEnumerable<string> segments, IReadOnlyDictionary<string, SiteData.Cell> cells)
+        {
+            var postSet = new HashSet<string>(posts ?? Enumerable.Empty<string>(), StringComparer.Ordinal);
+            var around = new Dictionary<string, List<string>>(StringComparer.Ordinal);
+            foreach (string key in new HashSet<string>(segments ?? Enumerable.Empty<string>(), StringComparer.Ordinal))
+            {
+                var ends = key?.Split('|');
+                if (ends == null || ends.Length != 2 || ends[0] == ends[1] || !postSet.Contains(ends[0]) || !postSet.Contains(ends[1])
+                    || cells == null || !cells.ContainsKey(ends[0]) || !cells.ContainsKey(ends[1])) continue;
+                foreach (var (from, to) in new[] { (ends[0], ends[1]), (ends[1], ends[0]) })
+                {
+                    if (!around.TryGetValue(from, out var list)) around[from] = list = new List<string>();
+                    if (!list.Contains(to)) list.Add(to);
+                }
+            }
+            Vector2 At(string id) => new Vector2(cells[id].x, cells[id].z);
+            // Each post's lines in counter-clockwise order of direction.
+            foreach (var pair in around)
+            {
+                var centre = At(pair.Key);
+                pair.Value.Sort((a, b) =>
+                {
+                    var da = At(a) - centre; var db = At(b) - centre;
+                    int order = Math.Atan2(da.y, da.x).CompareTo(Math.Atan2(db.y, db.x));
+                    return order != 0 ? order : string.CompareOrdinal(a, b);
+                });
+            }
+            var rings = new List<List<Vector2>>();
+            var used = new HashSet<(string, string)>();
+            foreach (var start in around.OrderBy(p => p.Key, StringComparer.Ordinal))
+                foreach (string first in start.Value)
+                {
+                    if (used.Contains((start.Key, first))) continue;
+                    // Walk the face on the left of each directed line: at every post take the line
+                    // just clockwise of the way back.
+                    var ring = new List<string>();
+                    string from = start.Key, to = first;
+                    while (used.Add((from, to)))
+                    {
+                        ring.Add(from);
+                        var next = around[to];
+                        int back = next.IndexOf(from);
+                        string after = next[(back - 1 + next.Count) % next.Count];
+                        from = to;
+                        to = after;
+                    }
+                    var points = ring.Select(At).ToList();
+                    double area = 0;
+                    for (int i = 0, j = points.Count - 1; i < points.Count; j = i++)
+                        area += (double)points[j].x * points[i].y - (double)points[i].x * points[j].y;
+                    // Inner faces wind counter-clockwise; the outer face of each piece winds the
+                    // other way, and a line that closes nothing gives no area.
+                    if (area / 2 > 1e-6) rings.Add(points);
+                }
+            return rings;
+        }
+
+        /// <summary>How many closed loops the world's fence makes on the site.</summary>
+        public static int ClosedFenceLoops(JToken world, SiteData site) =>
+            world == null || site == null ? 0
+            : ClosedFencePolygons(((world["fencePosts"] as JArray) ?? new JArray()).Select(p => (string)p),
+                ((world["fenceSegments"] as JArray) ?? new JArray()).Select(s => (string)s), site.CellsByIndex).Count;
+
+        /// <summary>The mission step of the world on this site (GameText.Missions).</summary>
+        public static int MissionStep(JObject world, SiteData site) => MissionStep(world, () => ClosedFenceLoops(world, site));
+
+        /// <summary>
+        /// The mission step (GameText.Missions, 0 to 5) the world has reached: plant a first plant;
+        /// plant again once pests took one; after two losses close a fence; with a closed fence,
+        /// keep a living planting; fertilize a hex where one grows; then the mission is done. A
+        /// closed fence skips the early steps. @loops counts the closed fence loops, asked only
+        /// when needed.
+        /// </summary>
+        public static int MissionStep(JObject world, Func<int> loops)
+        {
+            if (world == null) return 0;
+            int lost = PestKind.All.Sum(kind => PestCounts.Read(world, kind).PlantsLost);
+            int planted = 0;
+            bool fertilized = false;
+            var cells = Torlavex.Net.WorldCells.Of(world);
+            if (cells != null)
+                foreach (var pair in cells)
+                {
+                    var own = Residents(pair.Value).Where(p => (string)p["establishment"]?["origin"] == "player").ToList();
+                    planted += own.Count;
+                    if (own.Count > 0 && pair.Value?["fertilized"] is JValue { Type: JTokenType.Boolean } f && (bool)f) fertilized = true;
+                }
+            if ((loops?.Invoke() ?? 0) == 0)
+                return lost >= 2 ? 2 : lost == 1 ? 1 : 0;
+            if (planted == 0) return 3;
+            return fertilized ? 5 : 4;
         }
     }
 }

@@ -97,7 +97,7 @@ namespace Torlavex.Presentation
         /// Each tuple carries the first four fields of FocusItemView in the same order; Armed has
         /// no counterpart here.
         /// </summary>
-        List<(FocusVerb Verb, string Label, string Key, bool Enabled)> FocusVerbs();   // its choices, when outlined
+        List<(FocusVerb verb, string word, string need, bool terrain)> FocusVerbs();   // its choices, when outlined
         string FocusTitle();                              // the stand's heading
         FocusTarget HoverThing { get; }                   // the thing the pointer stands on the heading's name, live, flashed the moment a change turns off the mode it names, then shed
         string HoverThingName();                          // that heading's words, flash included, by the order which decides what heads the block
@@ -134,7 +134,7 @@ namespace Torlavex.Presentation
         IReadOnlyList<string> MarkedFenceLines { get; }
         List<Cell> PathCorners { get; }                     // the corners a builder draws along from where it stands → Play.Service.PathCorners
         int PathLegsBuilt { get; }                          // keys built so far in the current build; the HUD speaks turns from this → Play.Service.PathLegsBuilt
-        (List<string> Straight, List<string> Curved, string Lead) PathPreview();                                   // the corners the build would add: outline names from the live facing, when that facing would clear every overlaid wall → Play.Service.PathPreview
+        (List<string> Corners, List<string> NewBuilds, string Reason) PathPreview();                                   // the corners the build would add: outline names from the live facing, when that facing would clear every overlaid wall → Play.Service.PathPreview
         string Hint { get; }                                // standing callout: the first ask a verb raised this frame, cleared at frame start, highest priority first: an owner hint where Play reported countdown, then the service's, then Visual's themes and first-play lines
         float HintTime { get; }                             // Unity.Time.time at the raise that has the floor
         /// <summary>
@@ -162,7 +162,7 @@ namespace Torlavex.Presentation
         /// </summary>
         bool? StrokeTakesOut { get; }
         bool BrushVerbIsTool { get; }                         // the active verb is a tool, not a natural mover → the menu prompt keeps its words
-        (int Done, int Target)? JobProgressOf(Verb verb, int slot = -1);
+        (int done, int total)? JobProgressOf(Verb verb, int slot = -1);
         /// <summary>
         /// These two reads, like JobProgressOf above, take slot -1 by default, matching PlanVerb
         /// and VerbView.Slot.
@@ -203,7 +203,7 @@ namespace Torlavex.Presentation
         string ShortcutHint(string id);
 
         // the animals in a cell — confirmed occupancy, same animals as the selection
-        List<(string Id, string Name)> AnimalsIn(Cell cell);
+        List<(string id, string name)> AnimalsIn(Cell cell);
 
         // ---- the hex under the pointer's report ----
         // the animal the hex under the pointer offers to follow
@@ -234,7 +234,7 @@ namespace Torlavex.Presentation
         // (725 was reached from the carried gravel, which names no post), grouped BY RIBBON, 627: each ribbon's
         // target cells IN ONE ENTRY — none marked means none, says the service (6 related hexes are 6 marked,
         // on the hub's word — the groupings were the reported behavior)
-        List<(Cell Location, string Ribbon, string Color, Ribbon Identity)> RibbonsInSelection() => new List<(Cell Location, string Ribbon, string Color, Ribbon Identity)>();
+        List<(Cell cell, string id, string species, Ribbon ribbon)> RibbonsInSelection() => new List<(Cell cell, string id, string species, Ribbon ribbon)>();
 
         // consent flags where needed; the player pressed Raze, not Yes
         bool RazeSkipsConfirmation => false;
@@ -249,7 +249,7 @@ namespace Torlavex.Presentation
         bool CollectAll => false;                            // at 100 every undamaged kept animal gathers 30/day (662)
 
         // Collect's targets: by default each selected kind's seed count, the kinds with any seeds counted as targets.
-        Dictionary<string, (int Seeds, int Tenths)> PlantSelectionCollect(long fractionBp, out int targets)
+        Dictionary<string, (int take, int held)> PlantSelectionCollect(long fractionBp, out int targets)
         {
             // In the default body only PlantSelectionSeeds is read, so the result follows whatever
             // the seed projection answers, preview included.
