@@ -13,7 +13,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
-using UnityEngine.UIElements.Experimental;
 using Torlavex.Net;
 using Torlavex.Packs;
 using Torlavex.Play;
@@ -1372,7 +1371,7 @@ namespace Torlavex.Globe
                     ? root.layout.width
                     : Screen.width / Mathf.Max(0.01f, InterfaceLayout.Scale());
                 return !InterfaceLayout.TabletSizesFor(
-                    InterfaceLayout.Tablet ? InterfaceLayout.Kind.Tablet : InterfaceLayout.Kind.Touch,
+                    InterfaceLayout.Tablet ? InterfaceLayout.Kind.Tablet : InterfaceLayout.Kind.Phone,
                     startupWidth);
             }
         }
