@@ -258,6 +258,39 @@ namespace Torlavex.Play
             return items;
         }
 
+        /// <summary>
+        /// Packs cell codes ("id" or "a|b") against the table: per entry a flag bit (1 for a pair)
+        /// and a width-bit index per id, in six-bit digits padded with zero bits. An id the table
+        /// lacks throws, since the code could not be decoded again.
+        /// </summary>
+        public static string Encode(IEnumerable<string> codes, Table table)
+        {
+            var buffer = new BitBuffer { bits = new List<bool>() };
+            int count = 0;
+            foreach (var code in codes)
+            {
+                var ids = code.Split('|');
+                if (ids.Length > 2) throw new ArgumentException("a cell code names one id or a pair: " + code);
+                WriteBits(ids.Length == 2 ? 1 : 0, 1, ref buffer);
+                foreach (var id in ids)
+                {
+                    if (!table.Index.TryGetValue(id, out int index)) throw new ArgumentException("the table has no id " + id);
+                    WriteBits(index, table.Width, ref buffer);
+                }
+                count++;
+            }
+            var data = new System.Text.StringBuilder((buffer.bits.Count + 5) / 6);
+            for (int at = 0; at < buffer.bits.Count; at += 6)
+            {
+                int digit = 0;
+                for (int bit = 0; bit < 6; bit++)
+                    digit = digit * 2 + (at + bit < buffer.bits.Count && buffer.bits[at + bit] ? 1 : 0);
+                data.Append(Alphabet[digit]);
+            }
+            return count.ToString(CultureInfo.InvariantCulture) + "." + table.Width.ToString(CultureInfo.InvariantCulture)
+                + "." + table.Tag + "." + data;
+        }
+
         static void WriteBits(int value, int width, ref BitBuffer buffer)
         {
             // Appends the low width bits of value, most significant first, matching Read's order.

@@ -175,8 +175,11 @@ namespace Torlavex.Play
             Collecting(world, cell, catalog, (key, species, status) => CollectFilterSelects(status, filter));
 
         /// <summary>The collect plan of a species set, matched by OnlySpeciesKey ("wild:" for wild species).</summary>
-        public static CollectPlan CollectBySpecies(JToken world, SiteData.Cell cell, ICollection<string> only, SpeciesCatalog catalog) =>
-            Collecting(world, cell, catalog, (key, species, status) => only != null && only.Contains(key));
+        public static CollectPlan CollectBySpecies(JToken world, SiteData.Cell cell, IEnumerable<string> only, SpeciesCatalog catalog)
+        {
+            var set = new HashSet<string>(only ?? Enumerable.Empty<string>(), StringComparer.Ordinal);
+            return Collecting(world, cell, catalog, (key, species, status) => set.Contains(key));
+        }
 
         static CollectPlan Collecting(JToken world, SiteData.Cell cell, SpeciesCatalog catalog, Func<string, string, string, bool> takes)
         {
