@@ -476,7 +476,7 @@ namespace Torlavex.Globe
         {
             Current = Mode.Globe;
             TutorialResume.Shown(null);
-            Surfaces.SetView(SurfaceScope.Globe);
+            Surfaces.SetView(SurfaceScope.Planet);
             // Recorded so the HUD switch in Update waits until at least the next frame.
             shownGlobeFrame = Time.frameCount;
             using (PerfMarkers.Load("GlobeVisible").Auto())
@@ -1338,7 +1338,7 @@ namespace Torlavex.Globe
             if (switching == null)
                 PackTravel.Forget(targetProject);
             Cover.Cancel();
-            Surfaces.SetView(SurfaceScope.Globe);
+            Surfaces.SetView(SurfaceScope.Planet);
             Interface.ShowIntro(true);
             if (flying)
                 GlobeInput.SetMeters(GlobeInput.Meters);
@@ -2508,7 +2508,7 @@ namespace Torlavex.Globe
             hud.AskStartOver(SiteName(projectId) ?? projectId,
                 (requestId, cancel) => client.StartOverAsync(projectId, cancel, requestId),
                 result => StartedOverAsync(projectId, client.WorldNamespace, result),
-                SurfaceScope.Globe);
+                SurfaceScope.Planet);
         }
 
         public int TutorialResets { get; private set; }
@@ -2529,7 +2529,7 @@ namespace Torlavex.Globe
             var hud = bootstrap.Interface;
             if (hud == null || Current != Mode.Globe || !TutorialResetOffered(tutorialId)) return;
             TutorialInfo tutorial = TutorialCatalog.Find(tutorialId);
-            hud.AskTutorialReset(tutorial.Title, () => ResetTutorial(tutorial.Id), SurfaceScope.Globe);
+            hud.AskTutorialReset(tutorial.Title, () => ResetTutorial(tutorial.Id), SurfaceScope.Planet);
         }
 
         /// <summary>

@@ -543,8 +543,8 @@ namespace Torlavex.Globe
                     // Converts the circle's centre to NDC, the inverse of EarthCenter's formula: a
                     // point at (750, 300) in 1000×600 gives (0.5, 0).
                     shiftTarget = new Vector2(
-                        2 * fit.point.x / ViewportWidth - 1,
-                        1 - 2 * fit.point.y / ViewportHeight);
+                        2 * fit.center.x / ViewportWidth - 1,
+                        1 - 2 * fit.center.y / ViewportHeight);
                 }
             }
 

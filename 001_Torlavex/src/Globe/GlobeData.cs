@@ -89,6 +89,22 @@ namespace Torlavex.Globe
         /// </summary>
         public List<Project> tutorialProjects = new List<Project>();
 
+        /// <summary>
+        /// Shows the cards of tutorial-only sites in projects while the tutorials are open, and
+        /// hides them otherwise; keep names one project that stays shown either way. The cards
+        /// from the file are kept aside on the first call. True when the list changed.
+        /// </summary>
+        public bool ShowTutorialSites(bool open, string keep)
+        {
+            fileProjects ??= projects ?? new List<Project>();
+            var shown = fileProjects.FindAll(p => open || p.id == keep
+                || !Torlavex.Tutorials.TutorialCatalog.TutorialOnlySite(p.id));
+            if (projects != null && projects.Count == shown.Count && !shown.Exists(p => !projects.Contains(p)))
+                return false;
+            projects = shown;
+            return true;
+        }
+
         // MARK: - Schema
 
         public sealed class Earth

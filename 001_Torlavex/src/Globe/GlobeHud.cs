@@ -1638,6 +1638,24 @@ namespace Torlavex.Globe
             }
         }
 
+        // Gathers markers whose points lie closer than a cluster button (48 px)
+        // into one group, transitively; a group's id is its members' project ids
+        // in order, and its position the mean of their points.
+        static List<(string id, List<Marker> members, Vector2 position)> Cluster(List<(Marker marker, Vector2 point)> points)
+        {
+            var owner = Enumerable.Range(0, points.Count).ToArray();
+            int Root(int i) { while (owner[i] != i) i = owner[i] = owner[owner[i]]; return i; }
+            for (var a = 0; a < points.Count; a++)
+                for (var b = a + 1; b < points.Count; b++)
+                    if (Vector2.Distance(points[a].point, points[b].point) < 48f) owner[Root(b)] = Root(a);
+            return Enumerable.Range(0, points.Count).GroupBy(Root).Select(g =>
+            {
+                var members = g.Select(i => points[i].marker).OrderBy(m => m.project.id, StringComparer.Ordinal).ToList();
+                var position = g.Aggregate(Vector2.zero, (sum, i) => sum + points[i].point) / g.Count();
+                return (string.Join("+", members.Select(m => m.project.id)), members, position);
+            }).ToList();
+        }
+
         // Carries cluster groups across frames by their id: surviving groups
         // glide to their new position, vanished ones fade out, new ones fade
         // in.
@@ -1870,8 +1888,8 @@ namespace Torlavex.Globe
             if (!tutorial.Available) return "tutorial-later";
             switch (TutorialProgress.State(tutorial.Id))
             {
-                case TutorialState.Finished: return "tutorial-done";
-                case TutorialState.Progressed: return "tutorial-in-progress";
+                case TutorialState.Done: return "tutorial-done";
+                case TutorialState.InProgress: return "tutorial-in-progress";
                 default: return "tutorial-new";
             }
         }
@@ -1882,8 +1900,8 @@ namespace Torlavex.Globe
             if (!tutorial.Available) return tutorial.Later ?? "Coming later";
             switch (TutorialProgress.State(tutorial.Id))
             {
-                case TutorialState.Finished: return "Done ✓";
-                case TutorialState.Progressed: return "In progress";
+                case TutorialState.Done: return "Done ✓";
+                case TutorialState.InProgress: return "In progress";
                 default: return null;
             }
         }
@@ -2396,15 +2414,15 @@ namespace Torlavex.Globe
             // The resident card shows unless held back or a start-over
             // question covers it.
             introSurface = Surfaces.Register(new Surface {
-                Id = "intro-card", Kind = SurfaceKind.ResidentCard, Scope = SurfaceScope.PlanetPage,
-                Attach = SurfaceAttach.Plane, Layer = SurfaceLayer.PlanetaryInfo, Standing = true,
+                Id = "intro-card", Kind = SurfaceKind.Card, Scope = SurfaceScope.Planet,
+                Attach = SurfaceAttach.Screen, Layer = SurfaceLayer.Planet, Standing = true,
                 Element = intro, Owner = this,
                 Wanted = () => introWanted && !QuestionOver,
                 SetShown = shown => { if (!shown || Time.frameCount > globeShownFrame + 1) ApplyIntro(); }});
             // Closing the list card returns to the landing face.
             pickerSurface = Surfaces.Register(new Surface {
-                Id = "planet-list-card", Kind = SurfaceKind.ResidentCard, Scope = SurfaceScope.PlanetPage,
-                Attach = SurfaceAttach.Plane, Layer = SurfaceLayer.PlanetaryInfo, Element = listCard, Owner = this,
+                Id = "planet-list-card", Kind = SurfaceKind.Card, Scope = SurfaceScope.Planet,
+                Attach = SurfaceAttach.Screen, Layer = SurfaceLayer.Planet, Element = listCard, Owner = this,
                 Close = () => { CloseRowMenu(); face = Face.Landing;
                     // The landing face starts at its top again, and a shown load note asks to be
                     // scrolled back into view.
@@ -2416,22 +2434,22 @@ namespace Torlavex.Globe
             // The row menu is a disposable menu anchored to the current ⋯ button; the registry
             // closes it through CloseRowMenu.
             rowMenuSurface = Surfaces.Register(new Surface {
-                Id = "picker-menu", Kind = SurfaceKind.DisposableMenu, Scope = SurfaceScope.PlanetPage,
-                Attach = SurfaceAttach.Anchored, Layer = SurfaceLayer.PlanetaryInfo,
-                Modality = SurfaceModality.Self, Element = rowMenu, Owner = this,
+                Id = "picker-menu", Kind = SurfaceKind.Menu, Scope = SurfaceScope.Planet,
+                Attach = SurfaceAttach.Anchor, Layer = SurfaceLayer.Planet,
+                Modality = SurfaceModality.LightDismiss, Element = rowMenu, Owner = this,
                 Anchor = () => rowMenuAnchor, Close = CloseRowMenu });
             // A passive status note: resident while something to say exists.
             bannerSurface = Surfaces.Register(new Surface {
-                Id = "server-banner", Kind = SurfaceKind.StandingNote, Scope = SurfaceScope.PlanetPage,
-                Attach = SurfaceAttach.StatusRail, Layer = SurfaceLayer.PlanetaryInfo, Standing = true,
+                Id = "server-banner", Kind = SurfaceKind.Notice, Scope = SurfaceScope.Planet,
+                Attach = SurfaceAttach.Edge, Layer = SurfaceLayer.Planet, Standing = true,
                 Element = serverBanner, Owner = this,
                 Wanted = () => bannerWanted && !SiteWindowOver,
                 SetShown = shown => Show(serverBanner, shown)});
             // The local-file problem stays shown while it exists, even with
             // a window over the planet.
             pendingSurface = Surfaces.Register(new Surface {
-                Id = "pending-problem", Kind = SurfaceKind.StandingNote, Scope = SurfaceScope.Global,
-                Attach = SurfaceAttach.CornerNote, Layer = SurfaceLayer.PlanetaryInfo, Standing = true,
+                Id = "pending-problem", Kind = SurfaceKind.Notice, Scope = SurfaceScope.App,
+                Attach = SurfaceAttach.Corner, Layer = SurfaceLayer.Planet, Standing = true,
                 Element = pendingProblem, Owner = this,
                 Wanted = () => pendingWanted,
                 SetShown = shown => Show(pendingProblem, shown)});
@@ -2508,8 +2526,8 @@ namespace Torlavex.Globe
             });
             Show(updateNotice, false);
             Surfaces.Register(new Surface {
-                Id = "globe-update-notice", Kind = SurfaceKind.StandingNote, Scope = SurfaceScope.PlanetPage,
-                Attach = SurfaceAttach.Plane, Layer = SurfaceLayer.PlanetaryInfo, Standing = true,
+                Id = "globe-update-notice", Kind = SurfaceKind.Notice, Scope = SurfaceScope.Planet,
+                Attach = SurfaceAttach.Screen, Layer = SurfaceLayer.Planet, Standing = true,
                 Element = updateNotice, Owner = this,
                 Wanted = () => updateNoticeWanted && !SiteWindowOver,
                 SetShown = shown => Show(updateNotice, shown)});

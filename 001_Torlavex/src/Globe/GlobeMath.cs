@@ -339,7 +339,7 @@ namespace Torlavex.Globe
         /// The globe orientation that puts a location facing the camera with local
         /// north up, rolled by `yaw` about the view axis.
         /// </summary>
-        public static Quaternion DestinationOrientation(double lat, double lon, float yaw)
+        public static Quaternion DestinationOrientation(double lat, double lon, float yaw = 0f)
         {
             // `down` is the outward surface normal at the location, and `north` comes from a 0.01°
             // step in latitude projected onto the tangent plane.

@@ -92,7 +92,7 @@ namespace Torlavex.Tutorials
             // unavailable never counts as started.
             var tutorial = ForSite(siteId);
             return tutorial != null
-                && TutorialProgress.State(tutorial.Id) != TutorialState.NotStarted;
+                && TutorialProgress.State(tutorial.Id) != TutorialState.New;
         }
     }
 

@@ -136,7 +136,7 @@ namespace Torlavex.UI {
 			// Start and step are written only when the id or step changed, or when storage says
 			// NotStarted. A change to Won alone goes straight to the state sync below.
 			if (coachIdRecorded != shown.Id || coachStepRecorded != shown.Step
-				|| TutorialProgress.State(shown.Id) == TutorialState.NotStarted) {
+				|| TutorialProgress.State(shown.Id) == TutorialState.New) {
 				TutorialProgress.MarkStarted(shown.Id);
 				TutorialProgress.MarkStep(shown.Id, shown.Step);
 			}

@@ -435,7 +435,7 @@ namespace Torlavex.UI
                 return;
             }
             var state = TutorialProgress.State(tutorial.Id);
-            Debug.Log($"Tutorials: {(state == TutorialState.NotStarted ? "starting" : "resuming")} {tutorial.Id} at {tutorial.SiteId} ({state} on this device).");
+            Debug.Log($"Tutorials: {(state == TutorialState.New ? "starting" : "resuming")} {tutorial.Id} at {tutorial.SiteId} ({state} on this device).");
             // When already standing on the tutorial's site, only the surfaces close and the site
             // is not entered again.
             if (travel.Current == TravelMode.Site && bootstrap.siteId == tutorial.SiteId) return;

@@ -659,7 +659,7 @@ namespace Torlavex.UI
             teachOpened = false;
             // Tool cards open in the play scope, the rest in the tutorial's.
             if (!OpenDialog(teachDialog, IsToolCard(stepId)
-                ? SurfaceScope.Play : SurfaceScope.Tutorial))
+                ? SurfaceScope.Field : SurfaceScope.Tutorial))
                 return false;
             teachOpened = true;
             // The small card's settled opacity is kept from before the grow, so tests can compare
