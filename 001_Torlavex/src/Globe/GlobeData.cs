@@ -15,7 +15,7 @@ namespace Torlavex.Globe
     /// and regional travel targets. Loaded from globe.json, which tools/export-unity-globe.mjs
     /// writes into StreamingAssets/Torlavex/Generated/globe.
     /// </summary>
-    public sealed class GlobeData
+    public sealed partial class GlobeData
     {
         /// <summary>
         /// Load compares the file's format field against this value, so a renamed tag on either
@@ -88,22 +88,6 @@ namespace Torlavex.Globe
         /// filled if the JSON has a tutorialProjects key.
         /// </summary>
         public List<Project> tutorialProjects = new List<Project>();
-
-        /// <summary>
-        /// Shows the cards of tutorial-only sites in projects while the tutorials are open, and
-        /// hides them otherwise; keep names one project that stays shown either way. The cards
-        /// from the file are kept aside on the first call. True when the list changed.
-        /// </summary>
-        public bool ShowTutorialSites(bool open, string keep)
-        {
-            fileProjects ??= projects ?? new List<Project>();
-            var shown = fileProjects.FindAll(p => open || p.id == keep
-                || !Torlavex.Tutorials.TutorialCatalog.TutorialOnlySite(p.id));
-            if (projects != null && projects.Count == shown.Count && !shown.Exists(p => !projects.Contains(p)))
-                return false;
-            projects = shown;
-            return true;
-        }
 
         // MARK: - Schema
 

@@ -192,6 +192,9 @@ namespace Torlavex.UI {
 			}
 			var targets = new List<VisualElement>();
 			bool outline = false;
+			// A verb glows through its button (or frame cell); a flashed element joins as it is.
+			void Glow(Verb verb) { var target = VerbTarget(verb); if (target != null) targets.Add(target); }
+			void Flash(VisualElement element) { if (element != null) targets.Add(element); }
 			// While the teach card is open its own targets replace the per-step switch.
 			if (!coachHidden && TeachCardOpen) outline = TeachUpTargets(targets);
 			else if (!coachHidden) {

@@ -94,7 +94,7 @@ namespace Torlavex.UI
                 sbLineStyles.Add(new Dictionary<string, SeriesStyle>());
             }
             // sbChart is the first panel's chart.
-            sbChart = sbPanels[0].chart;
+            sbChart = sbPanels[0].Chart;
 
             // Both panels share one brush. Resetting it returns every graph to the whole history.
             sbBrush = new RangeBrush { name = "graph-range-brush" };
@@ -202,6 +202,10 @@ namespace Torlavex.UI
             // The lines a status graph would draw: one per status, present
             // or not, so a colour means the same in every graph.
             List<string> ByStatus(string kind) => Statuses.Select(status => $"{kind}:{status}").ToList();
+            // One chart panel of a view: its title, subtitle, the series it stacks (null: all)
+            // and whether it stacks them as percentages.
+            GraphPanel btn(string title, string subtitle, Func<string, bool> include, bool percent) =>
+                new GraphPanel { Title = title, Subtitle = subtitle, Include = include, Percent = percent };
             // Overview comes first in the returned list, so it is the default when no tab is
             // selected or the selected id is gone.
             GraphTab overview = new GraphTab

@@ -410,12 +410,140 @@ namespace Torlavex.UI
             var sort = Btn(bar, "", null, "fr-pouch-sort"); sort.name = "pouch-sort"; Text(sort, "Sort", "fr-pouch-sort-label", "w6");
             var sortValue = Text(sort, "", "fr-pouch-sort-value", "w6");
             var rows = Box(box, "fr-pouch-rows");
-            // The Refresh lambda captures key, so the value RenderPouch writes through ref
-            // persists across refreshes. Sort advances PouchSortPlayer, invalidates the pouch and
-            // re-renders the field.
-            string key = null; sort.clicked += () => { PouchSortPlayer = PouchSortPlayer.Next(); InvalidatePouch(); RenderField(); };
-            page.Refresh = () => RenderPouch(ViewModel(), slots, total, sortValue, rows, ref key);
+            // RenderPouch captures key, so the value it writes persists across refreshes. Sort
+            // advances pouchSort, drops the key and refreshes the page.
+            string key = null; sort.clicked += () => { pouchSort = (pouchSort + 1) % PouchSorts.Length; key = null; page.Refresh(); };
+            page.Refresh = RenderPouch;
             OpenPage(page);
+
+            // Rebuilds the page only when its key changes.
+            void RenderPouch()
+            {
+                // Uses the cached view model when one is set and builds a fresh one otherwise.
+                SiteViewModel m = current ?? ViewModel();
+                bool bank = m.BankAvailable;
+
+                // The key holds every input that changes what is drawn: carried entries are joined
+                // with ';' and their fields with ':'. An identical string on the next call means
+                // nothing visible would change.
+                string next = $"{PouchPageSlot}|{m.PouchKey}|{pouchSort}|{bank}|" +
+                    string.Join(";", m.Carried.Select(c => $"{c.Species}:{c.Name}:{c.Fresh}:{c.Dry}"));
+                // Returning early here is the whole cache; everything below runs only after an
+                // input changed.
+                if (next == key) return;
+                key = next;
+
+                // pouchSort indexes PouchSorts directly, so it must stay within that array's
+                // range.
+                sortValue.text = PouchSorts[pouchSort];
+
+                // Slot buttons are always rebuilt from scratch rather than updated in place.
+                slots.Clear();
+                foreach (var p in m.Pouch)
+                {
+                    // Copying the id into a loop-local gives each click handler its own slot
+                    // rather than a shared loop variable.
+                    string captured = p.SlotId;
+                    var slot = Btn(slots, "", () =>
+                    {
+                        Feedback.Raise(Feedback.Kind.Selection);
+                        PouchPageSlot = captured;
+                        // Clearing the cached key makes the next Redraw rebuild regardless of what
+                        // the new key would be.
+                        key = null;
+                        page.Refresh();
+                    }, "fr-pouch-slot");
+                    slot.name = $"pouch-slot-{p.Index}";
+                    // Marks the current slot as selected and slots without a species as empty.
+                    slot.EnableInClassList("fr-pouch-slot-selected", captured == PouchPageSlot);
+                    slot.EnableInClassList("fr-pouch-slot-empty", p.Species == null);
+                    MarkSeedOut(slot, p.Species, p.SlotSeeds);
+                    // Only filled slots get a portrait, a name shrunk to fit and a compact seed
+                    // count.
+                    if (p.Species != null)
+                    {
+                        Box(slot, "fr-pouch-portrait").style.backgroundImage = PouchPicture(p.Species);
+                        TextFit.Shrink(Text(slot, p.Name, "fr-pouch-slot-name", "w5"), FrameRadius);
+                        Text(slot, SiteRules.CompactCount(p.SlotSeeds), "fr-pouch-slot-count", "w6", "tabular");
+                    }
+                    else
+                    {
+                        Text(slot, "Empty", "fr-pouch-slot-empty-label", "w6");
+                    }
+                }
+
+                total.text = $"All seeds · {SiteRules.CompactCount(m.TotalCarried)}";
+
+                rows.Clear();
+                // The note appears when nothing is carried; the loop below then has no rows to
+                // add.
+                if (m.Carried.Count == 0) Text(rows, "No seeds.", "fr-pouch-note");
+                // Null when no slot is selected or the selected slot is empty, so no row counts as
+                // assigned.
+                string slotSpecies = m.Pouch.FirstOrDefault(p => p.SlotId == PouchPageSlot)?.Species;
+                // When one species sits in several slots, the first one in Pouch order supplies
+                // the index.
+                var slotOf = m.Pouch.Where(p => p.Species != null).GroupBy(p => p.Species)
+                    .ToDictionary(g => g.Key, g => g.First().Index);
+                // Sort 1 orders by name, sort 2 by total seeds descending then name. The default
+                // puts the selected slot's species first, then species by slot index, then
+                // unslotted ones, then name. Example: selected slot holds B, A is in slot 0, C in
+                // slot 2, D in none: B, A, C, D.
+                IEnumerable<CarriedView> ordered = pouchSort switch
+                {
+                    1 => m.Carried.OrderBy(c => c.Name, System.StringComparer.CurrentCulture),
+                    2 => m.Carried.OrderByDescending(c => c.Fresh + c.Dry).ThenBy(c => c.Name, System.StringComparer.CurrentCulture),
+                    _ => m.Carried.OrderBy(c => c.Species == slotSpecies ? 0 : 1)
+                        .ThenBy(c => slotOf.TryGetValue(c.Species, out int s) ? s : int.MaxValue)
+                        .ThenBy(c => c.Name, System.StringComparer.CurrentCulture),
+                };
+                foreach (var sp in ordered)
+                {
+                    // A row is assigned when its species is the one in the selected slot, which
+                    // turns its button into Unassign.
+                    bool assigned = slotSpecies == sp.Species;
+                    var row = Box(rows, "fr-pouch-row");
+                    row.name = $"pouch-row-{sp.Species}";
+                    row.EnableInClassList("fr-pouch-row-selected", assigned);
+
+                    // Portrait leads its species' row.
+                    Box(row, "fr-pouch-row-portrait").style.backgroundImage = PouchPicture(sp.Species);
+
+                    var words = Box(row, "fr-pouch-row-words");
+                    var nameLine = Box(words, "fr-pouch-row-name-line");
+                    Text(nameLine, sp.Name, "fr-pouch-row-name", "w5");
+                    if (controller.Catalog?.Get(sp.Species)?.isInvasive == true) Text(nameLine, "Invasive", "fr-pouch-invasive", "w6");
+                    int carried = sp.Fresh + sp.Dry;
+                    // Slot indices are shown one-based, so Index 0 reads "Slot 1".
+                    string sortSuffix = slotOf.TryGetValue(sp.Species, out int inSlot) ? $"Slot {inSlot + 1}" : "Not in the pouch";
+                    // The count is formatted with the invariant culture, and exactly 1 reads
+                    // "seed".
+                    Text(words, $"{carried.ToString(CultureInfo.InvariantCulture)} {(carried == 1 ? "seed" : "seeds")} · {sortSuffix}", "fr-pouch-row-detail", "w5");
+                    if (sp.Unnamed) Text(words, GameText.TutorialNameHint, "fr-pouch-row-detail", "w5");
+
+                    // Species and slot are captured at build time, so a click acts on them even if
+                    // the selection changes before it lands.
+                    string chosen = sp.Species, pouchSlot = PouchPageSlot;
+                    var assign = Btn(row, assigned ? "Unassign" : "Assign", () =>
+                    {
+                        Feedback.Raise(Feedback.Kind.ActionSent);
+                        // Assigned rows clear the slot; the others put this species into it.
+                        if (assigned) controller.ClearPouch(pouchSlot);
+                        else controller.AssignPouch(pouchSlot, chosen);
+                    }, "fr-pouch-assign", "w6");
+                    assign.name = $"pouch-assign-{sp.Species}";
+                    assign.EnableInClassList("fr-pouch-unassign", assigned);
+                    // Needs both an available bank and a selected slot; bank is part of the key,
+                    // so a change in it rebuilds and re-evaluates this.
+                    assign.SetEnabled(bank && pouchSlot != null);
+                    PlantInfoButton(row, chosen, sp.Name, "fr-plant-info");
+                }
+
+                // Runs after all rows and slots exist so that picking and fonts reach the newly
+                // built elements in the column.
+                SetPicking(page.Column);
+                UiFonts.Apply(page.Column);
+            }
         }
 
         // A stepper arm is a held control on each side of the count field.

@@ -399,7 +399,7 @@ namespace Torlavex.UI
         float graphicsMapListLeast = 80f;
         readonly Torlavex.Presentation.HistoryCache history = new Torlavex.Presentation.HistoryCache();
         readonly List<GraphTab> sbGraphTypes = new();
-        readonly List<(VisualElement, Label, Label, HistoryChart, VisualElement)> sbPanels = new();
+        readonly List<(VisualElement Panel, Label Title, Label Subtitle, HistoryChart Chart, VisualElement Legend)> sbPanels = new();
         readonly List<Dictionary<string, SeriesStyle>> sbLineStyles = new();
         readonly Dictionary<string, string> sbViewOfTab = new();
         readonly Dictionary<string, List<string>> sbAvailable = new();

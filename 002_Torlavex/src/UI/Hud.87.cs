@@ -111,7 +111,7 @@ namespace Torlavex.UI {
         /// mark) whatever the player's locale.
         /// </summary>
         static readonly CultureInfo GraphCulture = CultureInfo.GetCultureInfo("en-US");
-        static readonly (HistoryCache.Range, string)[] SbRanges = {
+        static readonly (HistoryCache.Range range, string label)[] SbRanges = {
             (HistoryCache.Range.Hour, "1 hour"), (HistoryCache.Range.Day, "1 day"), (HistoryCache.Range.Week, "1 week"), (HistoryCache.Range.All, "All")
         };
         static readonly string[] Statuses = { "native", "naturalized", "invasive" };

@@ -486,6 +486,34 @@ namespace Torlavex.UI
         OpenDialog(dialog, Here);
     }
 
+    /// <summary>
+    /// The palette for one status: a swatch per colour, the current one marked active. A swatch
+    /// stores its colour, closes the picker and calls picked so the rows show the change.
+    /// </summary>
+    private void OpenStatusColorPicker(int at, Action picked)
+    {
+        var status = PlantStatusColors.Statuses[at];
+        var box = Box(null, "help-dialog", "glass", "settings-dialog", "status-color-picker");
+        var dialog = new Dialog { Box = box, Backdrop = "backdrop-help" };
+        dialog.Focus = DialogHeader(box, dialog, "PLANT STATUS COLORS", PlantStatusColors.NameAt(at));
+        var swatches = Box(DialogBody(box), "status-swatches");
+        string current = PlantStatusColors.HexOf(status);
+        foreach (var (choice, word) in PlantStatusColors.Palette)
+        {
+            var swatch = Btn(swatches, "", () =>
+            {
+                PlantStatusColors.Set(status, choice);
+                CloseDialog(dialog);
+                picked?.Invoke();
+            }, "status-swatch");
+            swatch.style.backgroundColor = PlantStatusColors.Hex(choice);
+            swatch.EnableInClassList("active", string.Equals(choice, current, StringComparison.OrdinalIgnoreCase));
+            swatch.tooltip = word;
+            swatch.name = "status-swatch-" + status + "-" + word;
+        }
+        OpenDialog(dialog, Here);
+    }
+
     /// <summary>Test hook: the Seeds dialog, without finding its header button.</summary>
     public void OpenSeedInventoryForTest() => OpenSeedInventory(null);
 

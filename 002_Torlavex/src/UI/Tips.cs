@@ -192,6 +192,7 @@ namespace Torlavex.UI
         public const string DebugStripHex = "Seeds in soil: native species · Soil quality: 1 to 4, or its ground · Copy (⌘⇧C): hex id";
         public const string FollowPortrait = "Followed animal, live · stop: Stop Follow or Esc";
         public const string StatusShapes = "Circle: native · diamond: non-native · square: invasive";
+        public const string StatusColorChoose = "Choose this status's colour";
         public const string SeedBankClearSlot = "Clear pouch: seeds to Other seeds";
         public const string SeedBankDiscard = "Discard";
         public const string SeedBankCancelProcessing = "Cancel processing";
