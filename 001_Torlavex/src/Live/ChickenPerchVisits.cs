@@ -8,7 +8,6 @@
  */
 using System;
 using UnityEngine;
-using Torlavex.Decorate;
 using Torlavex.World;
 
 namespace Torlavex.Live

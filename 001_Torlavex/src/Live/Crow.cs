@@ -4,9 +4,6 @@
  */
 using System;
 using UnityEngine;
-using Torlavex.Data;
-using Torlavex.Platform;
-using Torlavex.Time;
 using Torlavex.World;
 
 namespace Torlavex.Live

@@ -7,7 +7,7 @@
  * which band to draw from an entry: the leg outlines, then the floor outline, then the circle.
  */
 using System.Collections.Generic;
-using Torlavex.Play.Decor;
+using static Torlavex.Play.Decor;
 using UnityEngine;
 using UnityEngine.Rendering;
 namespace Torlavex.Live

@@ -430,7 +430,6 @@ namespace Torlavex.Live
         private static readonly int SwayFlipId = Shader.PropertyToID("_SwayFlip");
         private static readonly Dictionary<string, Material> flowerMaterials =
             new Dictionary<string, Material>(StringComparer.Ordinal);
-        private static readonly int WiltId = Shader.PropertyToID("_Wilt");
 
         private static readonly float[] DecorationSwitches = { 0.25f, 0.06f, 0.0015f };
         private static readonly Dictionary<string, Material> decorationMaterials =

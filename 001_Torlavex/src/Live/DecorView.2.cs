@@ -22,7 +22,6 @@ using Torlavex.CameraControl;
 using Torlavex.Ground;
 using Torlavex.Play;
 using Torlavex.Net;
-using Torlavex.Player;
 using Torlavex.World;
 
 namespace Torlavex.Live

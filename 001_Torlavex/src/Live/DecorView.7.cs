@@ -13,7 +13,7 @@ using System.Linq;
 using Torlavex.Play;
 using Torlavex.Vegetation;
 using Torlavex.World;
-using Torlavex.World.SceneScan;
+using static Torlavex.World.SceneScan;
 using UnityEngine;
 using UnityEngine.Rendering;
 

@@ -12,15 +12,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Torlavex.Invocation;
-using Torlavex.Itemisation;
-using Torlavex.Shared;
 using Torlavex.Vegetation;
 using Torlavex.World;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
-using Torlavex.World.SceneScan;
+using static Torlavex.World.SceneScan;
 
 namespace Torlavex.Live
 {

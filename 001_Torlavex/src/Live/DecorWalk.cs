@@ -8,8 +8,8 @@
  */
 using System;
 using System.Collections.Generic;
-using Torlavex.CameraControl.EyeLevel;
-using Torlavex.Play.Decor;
+using static Torlavex.CameraControl.EyeLevel;
+using static Torlavex.Play.Decor;
 using Torlavex.World;
 using Torlavex.World.Buildings;
 using UnityEngine;

@@ -156,10 +156,10 @@ namespace Torlavex.Live
                 var sole = (JArray)leg["sole"];
                 // x is negated to bring the export's right-handed coordinates into Unity's
                 // left-handed space; the contact points below are flipped the same way.
-                legMeta.Add((((JArray)leg["bones"]).Select(b => gox((string)b)).ToArray(),
+                legMeta.Add((((JArray)leg["bones"]).Select(b => Bone((string)b)).ToArray(),
                     new Vector3(-(float)sole[0], (float)sole[1], (float)sole[2])));
             }
-            var spinePath = ((JArray)rig["spine"]).Select(b => gox((string)b)).ToArray();
+            var spinePath = ((JArray)rig["spine"]).Select(b => Bone((string)b)).ToArray();
             model = Root.transform;
             spineRoot = spinePath[0];
             // Short spines fall back in place: with one bone, spineNext and spine2 are both that
@@ -168,10 +168,10 @@ namespace Torlavex.Live
             spine2 = spinePath.Length > 2 ? spinePath[2] : spineNext;
             chest = spinePath[spinePath.Length - 1];
             chestChildren = chest.Cast<Transform>().ToArray();
-            neck1 = gox((string)rig["neck"][0]); neck2 = gox((string)rig["neck"][1]);
-            head = gox((string)rig["head"]); jaw = gox((string)rig["jaw"]);
-            tongue1 = gox((string)rig["tongue"][0]); tongue2 = gox((string)rig["tongue"][1]);
-            tail = gox((string)rig["tail"]);
+            neck1 = Bone((string)rig["neck"][0]); neck2 = Bone((string)rig["neck"][1]);
+            head = Bone((string)rig["head"]); jaw = Bone((string)rig["jaw"]);
+            tongue1 = Bone((string)rig["tongue"][0]); tongue2 = Bone((string)rig["tongue"][1]);
+            tail = Bone((string)rig["tail"]);
             lit = (string)rig["shading"] == "lit";
             furTemplate = asset.material;
             WithersHeight = ((float?)rig["witherHeightMeters"]).GetValueOrDefault();
@@ -181,16 +181,16 @@ namespace Torlavex.Live
             var hindRight = legList?.FirstOrDefault(l => (string)l["id"] == "hr")?["bones"] as JArray
                 ?? throw new InvalidOperationException("Bridge's rig metadata has no right hind leg (legs: hr). Re-export bridge-dog.glb.");
             for (int i = 0; i < 4; i++)
-                scratchLeg[i] = gox((string)hindRight[Math.Min(i, hindRight.Count - 1)]);
+                scratchLeg[i] = Bone((string)hindRight[Math.Min(i, hindRight.Count - 1)]);
             // Without a tailChain array the single tail bone becomes a one-segment chain, so
             // tailAngle and tailRate always get at least one entry.
             tailChain = rig["tailChain"] is JArray tc
-                ? tc.Select(b => gox((string)b)).ToArray()
+                ? tc.Select(b => Bone((string)b)).ToArray()
                 : new[] { tail };
             tailAngle = new Vector2[tailChain.Length];
             tailRate = new Vector2[tailChain.Length];
-            earBase[0] = gox((string)rig["ears"]["left"][0]); earTip[0] = gox((string)rig["ears"]["left"][1]);
-            earBase[1] = gox((string)rig["ears"]["right"][0]); earTip[1] = gox((string)rig["ears"]["right"][1]);
+            earBase[0] = Bone((string)rig["ears"]["left"][0]); earTip[0] = Bone((string)rig["ears"]["left"][1]);
+            earBase[1] = Bone((string)rig["ears"]["right"][0]); earTip[1] = Bone((string)rig["ears"]["right"][1]);
             bones = Root.GetComponentsInChildren<Transform>(true);
             // Taken before LoadClips and the pose sampling below, which move bones; ResetToRest
             // later restores these values.
@@ -207,7 +207,7 @@ namespace Torlavex.Live
             clipSaved = new (Vector3, Quaternion)[bones.Length];
             LoadClips(asset, rig);
             barkPeak = BarkPeak();
-            SetUpFace(rig, gox);
+            SetUpFace(rig, Bone);
             // The bones a sampled clip must not overwrite: the model root, the tail chain, the ears
             // and the face's own bones.
             var excluded = new HashSet<Transform> { model };
@@ -251,7 +251,7 @@ namespace Torlavex.Live
                 if (rig["contacts"]?[key] is JArray cs)
                     contacts[pose] = cs.Select(point =>
                     {
-                        var bone = gox((string)point["bone"]);
+                        var bone = Bone((string)point["bone"]);
                         var at = (JArray)point["at"];
                         // Each contact is converted into its bone's local space while the bones
                         // are still in this pose, so the point follows the bone wherever the pose

@@ -11,9 +11,6 @@ namespace Torlavex.Live;
 
 using UnityEngine;
 using Torlavex.World;
-using Torlavex.Bridge;
-using Torlavex.Dogs;
-using Torlavex.Data;
 
 /// <summary>The dog's projection into the 3D scene: mesh, expression, wag and bark.</summary>
 public sealed partial class DogVisual

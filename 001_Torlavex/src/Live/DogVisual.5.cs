@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
-using Torlavex.Shared;
 using UnityEngine;
 using UnityEngine.Rendering;
 

@@ -51,6 +51,7 @@ namespace Torlavex.Live
             }
 
             public override bool Equals(object other) => other is Fall f && Equals(f);
+            public bool Equals(Fall other) => Base == other.Base && Direction == other.Direction && Length == other.Length;
             /// <summary>
             /// Hashes the same three fields that a Fall is built from.
             /// </summary>

@@ -105,7 +105,7 @@ namespace Torlavex.Live
         /// built geometry, which is replayed into the buffers on a match.
         /// </summary>
         private (BarkMesh Mesh, Matrix4x4 Matrix, float RingWidth, float RingTop, float[] Top, float[] Bottom,
-            Vector3[] Vertices, (Vector3[] Normals, Vector2[] Uvs, int[] Triangles) Rest)? woodKept;
+            Vector3[] Vertices, (Vector3[] Normals, Vector2[] Uvs, int[] Triangles) Geometry)? woodKept;
 
         /// <summary>
         /// Creates the holder under parent and wires every part. block, sleeve and quad are
@@ -445,9 +445,9 @@ namespace Torlavex.Live
                 // A cache hit replays the stored copies into the buffers that BuildSleeve just
                 // cleared.
                 vertices.AddRange(kept.Vertices);
-                normals.AddRange(kept.Rest.Normals);
-                uvs.AddRange(kept.Rest.Uvs);
-                triangles.AddRange(kept.Rest.Triangles);
+                normals.AddRange(kept.Geometry.Normals);
+                uvs.AddRange(kept.Geometry.Uvs);
+                triangles.AddRange(kept.Geometry.Triangles);
                 return triangles.Count > 0;
             }
 

@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using UnityEngine.Rendering;
-using Wildlife = Torlavex.Core.Sim.Wildlife;
 
 namespace Torlavex.Live
 {

@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
-using Torlavex.Goats;
 using Torlavex.Ground;
 using Torlavex.Net;
 using Torlavex.Play;

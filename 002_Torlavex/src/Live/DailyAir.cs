@@ -7,7 +7,7 @@
 using System.Globalization;
 using UnityEngine;
 using Torlavex.Play;
-using Torlavex.Play.Rain;
+using static Torlavex.Play.Rain;
 
 namespace Torlavex.Live
 {

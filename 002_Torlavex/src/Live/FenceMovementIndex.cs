@@ -9,7 +9,7 @@
  */
 using System;
 using System.Collections.Generic;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 
 namespace Torlavex.Live
 {

@@ -88,7 +88,7 @@ namespace Torlavex.Play
         // The root of a pest's visual. Null where there is none.
         UnityEngine.GameObject PestRoot(string id);
 
-        (int goats, int cows) AnimalsIn(HashSet<string> hexes, double now);
+        (int Goats, int Cows) AnimalsIn(HashSet<string> hexes, double now);
     }
     public interface IDecorPictures
     {
@@ -153,9 +153,9 @@ namespace Torlavex.Play
     }
     public interface ILivingWorld
     {
-        (int, int)? Pollinators { get; }
-        (PlantIndex.Plant, float)? PueoPerchNow();
-        IReadOnlyList<(PlantIndex.Plant, float)> PueoTrees { get; }
+        (int butterflies, int birds)? Pollinators { get; }
+        (PlantIndex.Plant plant, float height)? PueoPerchNow();
+        IReadOnlyList<(PlantIndex.Plant plant, float height)> PueoTrees { get; }
         int WildlifeBuilds { get; }
     }
     public interface IPlantLooks

@@ -29,7 +29,7 @@ namespace Torlavex.Play
         /// floor and holder are optional. Leaving both null places the preview without a support.
         /// </summary>
         void PreviewAt(string cell, long n, float x, float z, int yaw, bool ok, long? floor = null, (string, long)? holder = null);
-        (Vector3, Quaternion) EpiphytePose(string id, string tree, Vector3 foot, float height, int yaw, int? up, int variant = 0, bool soon = false, int outMm = 0, int yawFine = 0);
+        (Vector3 Position, Quaternion Rotation) EpiphytePose(string id, string tree, Vector3 foot, float height, int yaw, int? up, int variant = 0, bool soon = false, int outMm = 0, int yawFine = 0);
         void PreviewOnTree(string cell, long n, string tree, Vector3 foot, float height, int yaw, bool ok, int? up = null, int outMm = 0, int yawFine = 0);
         void SetGhostRoots(string id, string tree, Vector3 foot, float height, int yaw, int? up, int outMm = 0, int yawFine = 0);
         void SetGhostRootsCarried(string id, string cell, long host, int spot, int yaw);
@@ -49,7 +49,7 @@ namespace Torlavex.Play
         bool GhostShown { get; }
         Bounds? GhostBounds();
         Bounds? HoldBounds(string cell, long n);
-        void TestLights(IReadOnlyList<(string, long)> selected);
+        void TestLights(IReadOnlyList<(string cell, long n)> selected);
         void PreviewTilt(string cell, long n, int degrees);
         void PreviewLightColors(string cell, long n, IReadOnlyList<int> colors);
         void HideGhost();
@@ -57,7 +57,7 @@ namespace Torlavex.Play
         /// part numbers start at zero, matching fromPart in HideWallGhost, which also defaults to
         /// zero.
         /// </summary>
-        void SetWallGhost(IReadOnlyList<Vector2> points, IReadOnlyList<bool> corners, int heightCm, int palette, int part = 0, (string, long)? replacing = null);
+        void SetWallGhost(IReadOnlyList<Vector2> points, IReadOnlyList<bool> corners, int heightCm, int palette, int part = 0, (string cell, long n)? replacing = null);
         void HideWallGhost(int fromPart = 0);
         SpeciesCatalog Catalog { get; }
         /// <summary>
@@ -69,10 +69,10 @@ namespace Torlavex.Play
         (Vector3, Quaternion) StandPose(string id, string cell, float x, float z, int yaw, long? floor, long? on, int liftCm = 0);
         (string, long, float, Vector2)? HolderUnder(Ray ray, float before, ICollection<(string, long)> skip);
         (string, long)? ModelUnder(Ray ray, float before);
-        (string, long, int)? PlaceUnder(Ray ray, float before, bool soilOnly, (string, long)? moving, int step);
-        (Vector3, Quaternion)? CarriedPose(string id, string cell, long host, int spot, int yaw, int variant = 0);
-        (float, int, int, bool)? StumpHit(string trunk, Ray ray);
-        (Vector3, Quaternion)? StumpPose(string id, string trunk, int yaw, int? up, bool middle = false, int variant = 0);
+        (string cell, long n, int spot)? PlaceUnder(Ray ray, float before, bool soilOnly, (string cell, long n)? moving, int step);
+        (Vector3 at, Quaternion rotation)? CarriedPose(string id, string cell, long host, int spot, int yaw, int variant = 0);
+        (float point, int top, int height, bool held)? StumpHit(string trunk, Ray ray);
+        (Vector3 at, Quaternion rotation)? StumpPose(string id, string trunk, int yaw, int? up, bool middle = false, int variant = 0);
         bool OnRockWall(float x, float z);
         /// <summary>
         /// OnRockWall is a yes or no, while RockWallAt returns an int for the same point.
