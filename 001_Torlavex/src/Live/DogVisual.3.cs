@@ -16,7 +16,7 @@ namespace Torlavex.Live
     using Torlavex;
     using Torlavex.Vegetation;
     using Torlavex.World;
-    using Torlavex.World.ModelLibrary;
+    using static Torlavex.World.ModelLibrary;
     using UnityEngine;
     using UnityEngine.Rendering;
     using UnityEngine.Serialization;

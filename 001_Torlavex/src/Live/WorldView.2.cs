@@ -147,7 +147,7 @@ namespace Torlavex.Live
             // stays unset and OnDestroy's release of it is skipped.
             if (vegetation != null && Vegetation.Flowers.FlowerCopies.On)
             {
-                decor.Copies = new Vegetation.Flowers.FlowerCopies(vegetation);
+                decor.Copies = new FlowerCopies(vegetation);
             }
             // A static slot shared by every view; OnDestroy clears it only while it still points
             // at this decor's report.
