@@ -65,9 +65,9 @@ namespace Torlavex.Play
         /// </summary>
         void SetCatalog(SpeciesCatalog value, JObject world);
         float StandY(float x, float z);
-        (Vector3, Quaternion) GroundPose(string id, float x, float z, int yaw);
+        (Vector3 pos, Quaternion rot) GroundPose(string id, float x, float z, int yaw);
         (Vector3, Quaternion) StandPose(string id, string cell, float x, float z, int yaw, long? floor, long? on, int liftCm = 0);
-        (string, long, float, Vector2)? HolderUnder(Ray ray, float before, ICollection<(string, long)> skip);
+        (string holder, long cell, float meters, Vector2 point)? HolderUnder(Ray ray, float before, ICollection<(string, long)> skip);
         (string, long)? ModelUnder(Ray ray, float before);
         (string cell, long n, int spot)? PlaceUnder(Ray ray, float before, bool soilOnly, (string cell, long n)? moving, int step);
         (Vector3 at, Quaternion rotation)? CarriedPose(string id, string cell, long host, int spot, int yaw, int variant = 0);
