@@ -286,7 +286,7 @@ namespace Torlavex.Live
             {
                 // ShowLift runs first so LiftCm holds the record-derived lift that StandPose then
                 // reads, and NearY is shifted back by the preview's delta.
-                ShowLift(item, Decor.StandingLiftCm(item.Id, item.RecordLiftCm));
+                ShowLift(item, Play.Decor.StandingLiftCm(item.Id, item.RecordLiftCm));
                 var coord = World.SiteFrame.FromUnity(item.Foot);
                 var x = coord.Item1;
                 var z = coord.Item2;
@@ -388,7 +388,7 @@ namespace Torlavex.Live
                 // Stump-hosted items count as tree-borne only when their catalog entry says
                 // OnTree.
                 var onTree = item.Stump != null
-                    && (Decor.Catalog.TryGetValue(item.Id ?? "", out var e)
+                    && (Play.Decor.Catalog.TryGetValue(item.Id ?? "", out var e)
                         && e.OnTree);
                 if (item.Tree == null && !onTree) continue;
                 if (!item.Placed || !Pickable(item.State) || item.Root == null) continue;
