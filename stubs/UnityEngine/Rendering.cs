@@ -522,6 +522,8 @@ namespace UnityEngine.Rendering
 
         public void BeginSample(string name) { }
         public void EndSample(string name) { }
+        public void BeginSample(UnityEngine.Profiling.CustomSampler sampler) { }
+        public void EndSample(UnityEngine.Profiling.CustomSampler sampler) { }
 
         public void SetGlobalFloat(int nameID, float value) { }
         public void SetGlobalFloat(string name, float value) { }

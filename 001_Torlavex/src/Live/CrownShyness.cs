@@ -302,7 +302,7 @@ namespace Torlavex.Live
                 string id,
                 in Crown crown,
                 float middle,
-                ITarget target
+                ITarget target = null
             )
             {
                 Entry entry;

@@ -125,7 +125,7 @@ namespace Torlavex.Live
             foreach (var end in controller.DecorFreeEnds)
             {
                 // Ends whose piece has no root in the view get no tick.
-                var root = view.RootOf(end.Piece.Key.path, end.Piece.Key.seed);
+                var root = view.RootOf(end.Piece.Key.Item1, end.Piece.Key.Item2);
                 if (root == null) continue;
                 var join = end.Piece.Joins[end.Join];
                 // Join U and V are divided by 100 (centimetres to local metres), and Dir is in
@@ -171,7 +171,7 @@ namespace Torlavex.Live
                 DecorLooks.LookOf(asset) is not { } look || end.Join >= look.Joins.Length ||
                 !Decor.Catalog.TryGetValue(asset ?? "", out var entry) || entry.OutlineCm == null) return;
             // A holder means a placed piece's root; otherwise the view's GhostRoot is used.
-            var root = holder.HasValue ? view.RootOf(holder.Value.path, holder.Value.seed) : view.GhostRoot;
+            var root = holder.HasValue ? view.RootOf(holder.Value.Item1, holder.Value.Item2) : view.GhostRoot;
             if (root == null) return;
             var join = look.Joins[end.Join];
             // (ax, az) is the join direction turned 90°, the across direction; Dir 0 gives (0, 1),

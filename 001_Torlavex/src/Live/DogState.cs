@@ -21,8 +21,8 @@ namespace Torlavex.Live
         public float actionTime, actionLength;
         /// <summary>The ground point she looks at, if any.</summary>
         public Vector2? look;
-        /// <summary>Moods from 0 to 1.</summary>
-        public float sniff, alert, wag, tailUp, tuck, sway, thump, pant, bark;
+        /// <summary>Moods from 0 to 1; eye is how hard she eyes a hen (the herding stare).</summary>
+        public float sniff, alert, wag, tailUp, tuck, sway, thump, pant, bark, eye;
         public bool chasing, playBow;
         /// <summary>The schedule's activity id ("stand", "walk", "chase", ...).</summary>
         public string activity;

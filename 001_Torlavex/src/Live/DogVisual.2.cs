@@ -49,7 +49,7 @@ namespace Torlavex.Live
         /// Filled in the constructor before any clip is sampled, so it holds the model's untouched
         /// local transforms and every later sample can be undone from it.
         /// </summary>
-        readonly Dictionary<Transform, (Vector3 position, Quaternion rotation)> rest = new Dictionary<Transform, (Vector3 position, Quaternion rotation)>();
+        readonly Dictionary<Transform, (Vector3 pos, Quaternion rot)> rest = new Dictionary<Transform, (Vector3 pos, Quaternion rot)>();
         /// Each named pose's bone transforms, sampled off the glb's own clips.
         readonly Dictionary<DogPose, Dictionary<Transform, (Vector3 position, Quaternion rotation)>> poses = new Dictionary<DogPose, Dictionary<Transform, (Vector3, Quaternion)>>();
         /// The contacts each held pose rests on: the bone, the point in its space and its height;
@@ -80,11 +80,11 @@ namespace Torlavex.Live
         /// metadata never reaches a division by strides.
         /// </summary>
         readonly Dictionary<string, (AnimationClip clip, float round, int strides)> gaitClips = new Dictionary<string, (AnimationClip, float, int)>();
-        readonly Dictionary<string, (AnimationClip clip, float round, int strides, QuadrupedLocomotion.SwingPath[] swing)> mix =
+        readonly Dictionary<string, (AnimationClip clip, float lands, int strides, QuadrupedLocomotion.SwingPath[] paths)> mix =
             new Dictionary<string, (AnimationClip, float, int, QuadrupedLocomotion.SwingPath[])>();
         Transform[] gallopBack = Array.Empty<Transform>(), walkBack = Array.Empty<Transform>();
         Quaternion[] gallopBackTurn = Array.Empty<Quaternion>(), walkBackTurn = Array.Empty<Quaternion>();
-        readonly Dictionary<AnimationClip, (Vector3[] positions, Quaternion[] rotations)> seams =
+        readonly Dictionary<AnimationClip, (Vector3[] pos, Quaternion[] rot)> seams =
             new Dictionary<AnimationClip, (Vector3[], Quaternion[])>();
         /// <summary>
         /// Filled from the right hind leg's bones; with only three bones the last one fills two

@@ -540,7 +540,7 @@ namespace Torlavex.Live
                         // becomes (3, 1) and matches points 2 to 4 units from the centreline on
                         // either side.
                         var strips = road.Strips()
-                            .Select(s => (Mathf.Abs(s.x), s.width / 2f)).ToArray();
+                            .Select(s => (Mathf.Abs(s.offset), s.width / 2f)).ToArray();
                         // The box is widened by the farthest strip edge, 4 in the example above,
                         // so it holds every point a strip can match.
                         ground.roads.Add((Box(mid, strips.Max(s => s.Item1 + s.Item2)),

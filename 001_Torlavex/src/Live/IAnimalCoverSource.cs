@@ -11,6 +11,8 @@ namespace Torlavex.Live
     {
         /// <summary>Changes whenever what CollectAnimalCover reports changes.</summary>
         int AnimalCoverVersion { get; }
+        /// <summary>Whether the world the cover comes from is the one shown (no other world is loading).</summary>
+        bool HasAnimalCoverWorld { get; }
         /// <summary>Appends each cover circle (centre on the ground plane, radius in metres).</summary>
         void CollectAnimalCover(List<(Vector2 centre, float radius)> into);
     }

@@ -145,7 +145,7 @@ namespace Torlavex.Live
             decor.PlantCopies = vegetation;
             // Flower copies need both a renderer and the flower switch; otherwise decor.Copies
             // stays unset and OnDestroy's release of it is skipped.
-            if (vegetation != null && Vegetation.Flowers.FlowerCopies.On)
+            if (vegetation != null && FlowerCopies.On)
             {
                 decor.Copies = new FlowerCopies(vegetation);
             }
@@ -338,7 +338,7 @@ namespace Torlavex.Live
             {
                 VegetationHealth.Flowers = null;
             }
-            Torlavex.Drops.AmbientSpace.Clear();
+            AmbientSpace.Clear();
             if (prepareStep != null)
             {
                 // prepareStep is null when Initialize never ran, so there is nothing to remove.

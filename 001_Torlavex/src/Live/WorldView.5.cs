@@ -20,6 +20,7 @@ using Torlavex.Vegetation;
 using Torlavex.World;
 using UnityEngine;
 using Object = UnityEngine.Object;
+using Debug = UnityEngine.Debug;
 
 namespace Torlavex.Live
 {
@@ -131,7 +132,7 @@ namespace Torlavex.Live
                 else if (plants[id].ShowsStageThree && trampledCells.TryGetValue(id, out var nose) &&
                          herd?.Trampler(nose, serverNow()) is var creature && creature.HasValue)
                     // The creature that walked over it is still there: it tramples the plant first.
-                    trampling.Add(new Trampled(plants[id], creature.Value.creature, creature.Value.at));
+                    trampling.Add(new Trampled(plants[id], creature.Value.beast, creature.Value.direction));
                 else
                     EndPlant(id, cell, plants[id], world);
                 // Removed from plants only now because every branch above still reads plants[id].
@@ -235,7 +236,7 @@ namespace Torlavex.Live
             else if (deadTrees != null && deadTrees.Adopt(id, cell, visual, World)) { } // borrowed view becomes our log pile
             else if (world != null && deadTrees.Fell(id, cell, visual, world)) { } // the next scene wants it fallen, not levelled
             else if (cell != null && visual.ShowsStageThree && herd?.Trampler(cell, serverNow()) is var creature && creature.HasValue)
-                trampling.Add(new Trampled(visual, creature.Value.creature, creature.Value.at));
+                trampling.Add(new Trampled(visual, creature.Value.beast, creature.Value.direction));
             else
                 EndPlant(id, cell, visual, world);
             plants.Remove(id);

@@ -86,8 +86,8 @@ namespace Torlavex.Live
         /// The record and cell each plant was last drawn from; cover refresh reads both, so a plant
         /// with no entry here gets no cover refresh.
         /// </summary>
-        private readonly Dictionary<string, (PlantVisual.Record Record, SiteData.Cell Cell)> lastRecords =
-            new Dictionary<string, (PlantVisual.Record Record, SiteData.Cell Cell)>();
+        private readonly Dictionary<string, (PlantVisual.Record record, SiteData.Cell cell)> lastRecords =
+            new Dictionary<string, (PlantVisual.Record record, SiteData.Cell cell)>();
         private readonly Dictionary<string, (float, float, float)> easing = new Dictionary<string, (float, float, float)>();
         private readonly List<string> arrivedCrowns = new List<string>();
         private readonly List<string> eased = new List<string>();
@@ -119,8 +119,8 @@ namespace Torlavex.Live
         private readonly ConditionalWeakTable<Net.WorldCells.Entry, List<GroundCoverMask.Slot>> coverSlotsByEntry =
             new ConditionalWeakTable<Net.WorldCells.Entry, List<GroundCoverMask.Slot>>();
         private int coverSlotsFrame = -1;
-        private readonly Dictionary<string, (List<GroundCoverMask.Slot>, string)> coverSlotsByHex =
-            new Dictionary<string, (List<GroundCoverMask.Slot>, string)>();
+        private readonly Dictionary<string, (List<GroundCoverMask.Slot> slots, string signature)> coverSlotsByHex =
+            new Dictionary<string, (List<GroundCoverMask.Slot> slots, string signature)>();
         private readonly List<string> groundDone = new List<string>();
         private readonly List<Vector3> pavedCircles = new List<Vector3>();
         private readonly HashSet<string> fenceDirty = new HashSet<string>();

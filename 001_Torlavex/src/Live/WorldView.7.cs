@@ -28,8 +28,8 @@ namespace Torlavex.Live
             /// Plant entries keyed by string, each holding the visual record, the site cell and the
             /// index state together; a new Digest starts from the Empty map with no plants.
             /// </summary>
-            public PersistentMap<string, (PlantVisual.Record record, SiteData.Cell cell, PlantIndex.Plant state)> Plants
-                = PersistentMap<string, (PlantVisual.Record record, SiteData.Cell cell, PlantIndex.Plant state)>.Empty;
+            public PersistentMap<string, (PlantVisual.Record Record, SiteData.Cell Cell, PlantIndex.Plant Plant)> Plants
+                = PersistentMap<string, (PlantVisual.Record Record, SiteData.Cell Cell, PlantIndex.Plant Plant)>.Empty;
 
             /// <summary>
             /// Integer per string key; starts from the Empty map.
@@ -58,7 +58,7 @@ namespace Torlavex.Live
             /// correction, startle and push, Item5 walking, Item6 whether a look target was chosen,
             /// and Item7 the gait step cycles.
             /// </summary>
-            public (double, double, float, float, bool, bool, double) Trace;
+            public (double id, double t, float heading, float speed, bool destination, bool returning, double kindAt) Trace;
             public readonly GameObject Root;
             /// <summary>
             /// Movement record read throughout; while it is null, Update does nothing and Startle

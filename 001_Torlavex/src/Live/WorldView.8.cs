@@ -26,7 +26,7 @@ namespace Torlavex.Live
 				foreach (var (renderer, originals, copies, originalShadowMode) in deathFade)
 				{
 					if (renderer != null) { renderer.sharedMaterials = originals; renderer.shadowCastingMode = originalShadowMode; }
-					foreach (var copy in copies) if (copy != null) Destroy(copy);
+					foreach (var copy in copies) if (copy != null) UnityEngine.Object.Destroy(copy);
 				}
 				// Clearing the record makes a second call a no-op.
 				deathFade = null;

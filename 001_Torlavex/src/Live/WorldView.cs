@@ -234,7 +234,7 @@ namespace Torlavex.Live
 
         /// <summary>The id of the first goat whose body is active in the scene.</summary>
         public string ShownGoatId()
-            => Goats.FirstOrDefault(g => g.root != null && g.root.activeInHierarchy).id;
+            => Goats.FirstOrDefault(g => g.Root != null && g.Root.activeInHierarchy).Id;
 
         IDecorView IWorldView.Decor => Decor;
 
@@ -634,8 +634,8 @@ namespace Torlavex.Live
         public IEnumerable<GameObject> PastureGoatRoots
             => pastureGoats.Select(goat => goat.Root);
 
-        private readonly Dictionary<string, float> matureSpread = new();
-        private readonly Dictionary<string, float> matureHeight = new();
+        private Dictionary<string, float> matureSpread;
+        private Dictionary<string, float> matureHeight;
         private SpeciesCatalog shadeCatalog;
         public static bool SpoolCovers;
 

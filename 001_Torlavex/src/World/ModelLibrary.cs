@@ -53,7 +53,7 @@ namespace Torlavex.World
         public struct FlowerCard
         {
             public Mesh mesh;
-            public Mesh card;
+            public Material card;
         }
 
         /// <summary>A decoration: its levels of detail, material and optional moss shells.</summary>

@@ -67,7 +67,7 @@ public static class DailyAir
         // The roll is keyed by seed, stream and the day as an invariant-culture string, so a day
         // rolls alike on every machine; Lerp clamps it to 0..1. Rain is tested first, so a rainy
         // cloudy day takes the rain range.
-        float roll = (float)Draws.At(seed, Stream, day.ToString(CultureInfo.InvariantCulture));
+        float roll = (float)Draws.At(seed, Stream, day.ToString(CultureInfo.InvariantCulture), 0);
         if (weather.Rain) return Mathf.Lerp(AfterRainLow, AfterRainHigh, roll);
         if (weather.Cloudy) return Mathf.Lerp(HazyLow, HazyHigh, roll);
         return Mathf.Lerp(ClearLow, ClearHigh, roll);
