@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Torlavex.Ground;
 using Torlavex.Play;
+using Torlavex.Vegetation;
 using Torlavex.World;
 using UnityEngine;
 
@@ -17,6 +18,12 @@ namespace Torlavex.Live
     {
         /// <summary>The flower copies drawing parked flower models, when flowers are drawn as copies.</summary>
         public FlowerCopies Copies { get; set; }
+
+        /// <summary>A host tree's bark as the world view reads it; Ok is false without one.</summary>
+        public Func<string, (bool Ok, BarkSurface Surface)> TreeSurface { get; set; }
+
+        /// <summary>A host tree's wind, so an epiphyte sways with its host; null without one.</summary>
+        public Func<string, CopyWindData?> TreeWind { get; set; }
 
         /// <summary>Shows or hides every item's ring with the decor mode.</summary>
         public void SetMode(bool on)

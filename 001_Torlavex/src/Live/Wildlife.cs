@@ -23,7 +23,7 @@ namespace Torlavex.Live
     /// The 3-D birds and butterflies — mesh close, near impostors at mid range and GPU flight everywhere
     /// else.
     /// </summary>
-    public sealed class Wildlife : IDisposable
+    public sealed partial class Wildlife : IDisposable
     {
         /// <summary>Must equal the size of <see cref="NearCreature"/> and the shader's record of it.</summary>
         public const int NearCreatureBytes = 112;

@@ -129,7 +129,7 @@ namespace Torlavex.Live
                         deadTrees?.Unfell(id);
                         // The visual's terrain is the plant's cell index, and it starts with no
                         // crown slot, crown or wind.
-                        visual = new PlantVisual(id, record.Species, prefab, models, transform, vegetation, crownSlot: null, declareOccluder: false, crown: null, wind: null, terrain: cell.index)
+                        visual = new PlantVisual(id, record.Species, prefab, models, transform, vegetation, hex: cell.index)
                         {
                             Clock = serverNow,
                             ShadeLifetimeMs = ShadeLifetime(record.Species),

@@ -54,7 +54,7 @@ namespace Torlavex.Live
                 // again.
                 deadTrees?.Unfell(id);
                 using (PerfMarkers.PlantCreate.Auto())
-                    plants[id] = visual = new PlantVisual(id, record.Species, prefab, models, transform, vegetation, cell: cell.index)
+                    plants[id] = visual = new PlantVisual(id, record.Species, prefab, models, transform, vegetation, hex: cell.index)
                         { Clock = serverNow, ShadeLifetimeMs = ShadeLifetime(record.Species), Woken = plantSchedule.Wake, Selected = selectedPlants.Contains(id) };
                 // Stopwatch ticks to milliseconds: 3,000,000 ticks at a frequency of 10,000,000
                 // give 300 ms.
@@ -191,7 +191,7 @@ namespace Torlavex.Live
                     if (!PlantVisual.CanDraw(record.Species, prefab, vegetation)) { NoModel(record.Species); continue; }
                     if (LeftOut(id)) continue;
                     deadTrees?.Unfell(id);
-                    plants[id] = visual = new PlantVisual(id, record.Species, prefab, models, transform, vegetation, cell: cell.index)
+                    plants[id] = visual = new PlantVisual(id, record.Species, prefab, models, transform, vegetation, hex: cell.index)
                         { Clock = serverNow, ShadeLifetimeMs = ShadeLifetime(record.Species), Woken = plantSchedule.Wake };
                     plantSchedule.MarkChanged();
                     changed = true;

@@ -391,26 +391,26 @@ namespace Torlavex.Live
             // matureHeight; later calls only look it up. Species missing from the file, or entries
             // without the field, give 4. If the read or parse throws, nothing is cached and the
             // next call tries again.
-            return matureHeight ?? (matureHeight = JsonObject.Parse(File.ReadAllText(Path.Combine(site.Directory, "species-catalog.json")))
+            return (matureHeight ?? (matureHeight = JsonObject.Parse(File.ReadAllText(Path.Combine(site.Directory, "species-catalog.json")))
                 .GetValue("species", StringComparison.Ordinal)
                 .OfType<JsonObject>()
                 .ToDictionary(
                     e => (string)e["id"],
                     e => (float?)e["matureHeightMeters"] ?? 4f
-                ))
+                )))
                 .GetValueOrDefault(species, 4f);
         }
 
         public float MatureSpread(string species)
         {
             // Same caching as MatureHeight, but its own dictionary and a default spread of 2.
-            return matureSpread ?? (matureSpread = JsonObject.Parse(File.ReadAllText(Path.Combine(site.Directory, "species-catalog.json")))
+            return (matureSpread ?? (matureSpread = JsonObject.Parse(File.ReadAllText(Path.Combine(site.Directory, "species-catalog.json")))
                 .GetValue("species", StringComparison.Ordinal)
                 .OfType<JsonObject>()
                 .ToDictionary(
                     e => (string)e["id"],
                     e => (float?)e["matureSpreadMeters"] ?? 2f
-                ))
+                )))
                 .GetValueOrDefault(species, 2f);
         }
 
