@@ -12,7 +12,7 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Torlavex.CameraControl;
-using Torlavex.CameraControl.EyeLevel;
+using static Torlavex.CameraControl.EyeLevel;
 using Torlavex.Play;
 using Torlavex.Ground;
 using Torlavex.Grass;

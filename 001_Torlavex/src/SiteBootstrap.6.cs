@@ -16,28 +16,16 @@ using UnityEngine;
 using Newtonsoft.Json.Linq;
 using Debug = UnityEngine.Debug;
 using UITK = UnityEngine.UIElements;
-using Torlavex.Cosmetic;
-using Torlavex.Dance;
 using Torlavex.Globe;
-using Torlavex.Graph;
 using Torlavex.Grass;
 using Torlavex.Ground;
-using Torlavex.Hex;
 using Torlavex.Live;
-using Torlavex.Moves;
 using Torlavex.Net;
 using Torlavex.Packs;
 using Torlavex.Play;
-using Torlavex.Player;
-using Torlavex.Server;
-using Torlavex.Spread;
 using Torlavex.Trees;
 using Torlavex.UI;
 using Torlavex.World;
-using Torlavex.World.Plants;
-using Torlavex.Notifications;
-using Torlavex.Network;
-using Torlavex.Shared.World;
 
 namespace Torlavex
 {

@@ -28,7 +28,7 @@ using Torlavex.Photo;
 using Torlavex.Vegetation;
 using Torlavex.Vegetation.Fallen;
 using Torlavex.World;
-using Torlavex.World.SiteProps;
+using static Torlavex.World.SiteProps;
 using Torlavex.UI;
 using UnityEngine;
 

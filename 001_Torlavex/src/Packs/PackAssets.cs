@@ -524,7 +524,7 @@ namespace Torlavex.Packs
                 // A species counts as having group packs when the catalog holds one for its first
                 // stage group; then every group pack from group 0 up to its top stage's group is
                 // added.
-                if (catalog.GroupPack(species, Torlavex.Vegetation.VegetationStageGroup.Groups[0].name) == null)
+                if (catalog.GroupPack(species, Torlavex.Vegetation.VegetationStageGroup.Groups[0].Group) == null)
                 // A species without group packs reads from its exact species pack.
                 {
                     add("species-" + species);
@@ -614,7 +614,7 @@ namespace Torlavex.Packs
             // groups with no pack for this species are skipped and the walk goes on to the next.
             var last = Torlavex.Vegetation.VegetationStageGroup.GroupOf(Math.Max(0, Math.Min(4, stage)));
             for (var g = 0; g <= last; g++)
-                if (catalog.GroupPack(species, Torlavex.Vegetation.VegetationStageGroup.Groups[g].name) is { } pack)
+                if (catalog.GroupPack(species, Torlavex.Vegetation.VegetationStageGroup.Groups[g].Group) is { } pack)
                     yield return pack.id;
         }
     }

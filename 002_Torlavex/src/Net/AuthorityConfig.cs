@@ -92,5 +92,31 @@ namespace Torlavex.Net
         public string Line => $"{(Offline ? OfflineLead : Lead)} · {Percent} %";
 
         public static readonly TimeSpan MinWait = TimeSpan.FromMilliseconds(250), MaxWait = TimeSpan.FromSeconds(2);
+
+        /// <summary>
+        /// The progress a 503 reply with code catching-up reports (done, due, percent,
+        /// awaySeconds, site, kind, retryAfterMs); null for any other answer. Without a percent it
+        /// is worked out from done of due; the wait before asking again is the server's hint held
+        /// between MinWait and MaxWait, or MinWait without one.
+        /// </summary>
+        public static CatchUpProgress From(int status, JObject reply)
+        {
+            if (status != 503 || reply == null || ((string)reply["code"] ?? (string)reply["error"]) != Code) return null;
+            int done = Math.Max(0, (int?)reply["done"] ?? 0);
+            int due = Math.Max(0, (int?)reply["due"] ?? 0);
+            int percent = (int?)reply["percent"] ?? (due > 0 ? (int)(100L * Math.Min(done, due) / due) : 0);
+            double? waitMs = (double?)reply["retryAfterMs"];
+            var wait = waitMs is double ms ? TimeSpan.FromMilliseconds(ms) : MinWait;
+            return new CatchUpProgress
+            {
+                Done = done,
+                Due = due,
+                Percent = Math.Max(0, Math.Min(100, percent)),
+                AwaySeconds = Math.Max(0L, (long?)reply["awaySeconds"] ?? 0L),
+                SiteId = (string)reply["site"] ?? (string)reply["siteId"],
+                Kind = (string)reply["kind"],
+                RetryWait = wait < MinWait ? MinWait : wait > MaxWait ? MaxWait : wait,
+            };
+        }
     }
 }

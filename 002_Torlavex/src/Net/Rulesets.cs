@@ -12,30 +12,4 @@ namespace Torlavex.Net
         public const int CurrentNumber = 272;
         public const string Current = "pac-flight-272";
     }
-
-    /// <summary>Why a site could not be joined.</summary>
-    public enum SiteProblem
-    {
-        /// <summary>
-        /// First and so 0, the value an unset SiteProblem holds.
-        /// </summary>
-        Other,
-        Unreachable,
-        MapData,
-        GameVersion,
-        SyncVersion,
-        WrongProject,
-        SignInMode,
-        SignIn,
-        Refused,
-        PendingChanges,
-        WorldStopped,
-        SiteBuild,
-        Stuck,
-        OldCodeServer,
-        ServerFull,
-        ServerBusy,
-        SavedWorldsHere,
-        Packs,
-    }
 }

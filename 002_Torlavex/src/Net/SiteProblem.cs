@@ -15,6 +15,8 @@ namespace Torlavex.Net
     // Why a client could not bring an already-open project online.
     public enum SiteProblem
     {
+        // First and so 0, the value an unset SiteProblem holds.
+        Other,
         // The server could not be reached at all: it is not running, or this
         // device has no network.
         Unreachable,
@@ -54,6 +56,20 @@ namespace Torlavex.Net
         WorldStopped,
         // The server has saved worlds but cannot tell which are this player's.
         SavedWorldsHere,
+
+        // Names other callers use for the same problems.
+        None = Other, Unknown = Other, Failure = Other,
+        ServerUnavailable = Unreachable, NotRunning = Unreachable, NetworkAccessRequired = Unreachable,
+        AccessDenied = Refused,
+        ServerTooOld = OldCodeServer,
+        MapsMismatch = MapData,
+        AppTooOld = GameVersion, RulesetMismatch = GameVersion,
+        WorldNotLoaded = NoSuchWorld, Uninhabited = NoSuchWorld,
+        BuildFailed = SiteBuild,
+        Stalled = Stuck, NeverLoaded = Stuck,
+        PackFailed = Packs,
+        ServerError = WorldStopped,
+        SavedWorlds = SavedWorldsHere, SavedWorldsClosed = SavedWorldsHere,
     }
 
     // Reads why changes a client left with were never confirmed.
@@ -73,8 +89,8 @@ namespace Torlavex.Net
             AuthorityException authority = lastError as AuthorityException;
             if (authority == null)
                 return SiteProblem.PendingChanges;
-            // default(SiteProblem) is Unreachable, the first member. An exception that carries
-            // Unreachable therefore counts as carrying no problem and falls through to the status
+            // default(SiteProblem) is Other, the first member. An exception that carries
+            // Other therefore counts as carrying no problem and falls through to the status
             // check.
             if (authority.Problem != default(SiteProblem))
                 return authority.Problem;

@@ -81,6 +81,16 @@ namespace Torlavex.Net
             public string RulesetVersion;
             public string SiteDataSha256;
 
+            public Key() { }
+
+            /// <summary>A key in the order a save names it: the server (which is also its address), the
+            /// user, the site, the world namespace, and the versions of the site data and ruleset.</summary>
+            public Key(string server, string userId, string site, string world, string siteDataSha256, string rulesetVersion)
+            {
+                Server = server; Address = server; UserId = userId; Site = site; World = world;
+                SiteDataSha256 = siteDataSha256; RulesetVersion = rulesetVersion;
+            }
+
             public string FileName
             {
                 get
@@ -193,7 +203,12 @@ namespace Torlavex.Net
         /// </summary>
         public enum OpenStatus { Ok, Missing, Mismatch, Unreadable }
 
-        public enum LoadStatus { Loaded, Missing, Mismatch, Unreadable, RootMismatch, Exception }
+        public enum LoadStatus
+        {
+            Loaded, Missing, Mismatch, Unreadable, RootMismatch, Exception,
+            // The names the bootstrap reports them by.
+            Skipped = Mismatch, Damaged = RootMismatch, Failed = Exception,
+        }
 
         // A load's ways out: loaded, nothing worth saying (a missing file), a stale or foreign cache; and the
         // faults: an unreadable file, leaves that do not give the root, or an exception while loading.

@@ -1110,7 +1110,7 @@ namespace Torlavex.Net
         {
             // A buffer whose first token is null deletes the leaf, the same as a null document in
             // Set.
-            if (leaf[0].Kind == WsTokenKind.Null) { Set(id, null); return; }
+            if (leaf[0].Kind == FlatJson.Kind.Null) { Set(id, null); return; }
             bool global = id.StartsWith("g:", StringComparison.Ordinal)
                       || id.StartsWith("goat:", StringComparison.Ordinal);
             counters.Leaves += 1;

@@ -9,5 +9,11 @@ namespace Torlavex.Packs
         Needed = 1,
         Soon = 2,
         Prefetch = 3,
+        // Names the 001 callers use for the same four levels.
+        First = Travel,
+        Next = Needed,
+        Landing = Needed,
+        Near = Soon,
+        Render = Soon,
     }
 }

@@ -100,7 +100,7 @@ namespace Torlavex.Play
     /// </summary>
     public interface IAmbientAnimals
     {
-        (string, float)? Pick(Ray ray, float maxDistance);
+        (string id, float distance)? Pick(Ray ray, float maxDistance);
         int ChickenCount { get; }
         bool Clickable(string id);
         GameObject RootOf(string id);
@@ -112,7 +112,7 @@ namespace Torlavex.Play
     public interface IFieldDev
     {
         string RearmFirstArrivals();
-        IReadOnlyList<(string, string)> WildlifeEvents();
+        IReadOnlyList<(string id, string label)> WildlifeEvents();
         string TriggerWildlifeEvent(string id);
         int ForgetIntros();
         float PueoDevSit { get; }
