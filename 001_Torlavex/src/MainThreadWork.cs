@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using UnityEngine;
 using UnityEngine.LowLevel;
+using Debug = UnityEngine.Debug;
 
 namespace Torlavex
 {

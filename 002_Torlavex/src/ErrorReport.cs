@@ -191,7 +191,7 @@ namespace Torlavex
                 // The request is cancelled after 20 seconds.
                 using var deadline = new System.Threading.CancellationTokenSource(System.TimeSpan.FromSeconds(RequestSeconds));
                 if (PostForTest != null) await PostForTest(target, Route, report, deadline.Token);
-                else await target.PostAsync(Route, report, deadline.Token);
+                else await target.PostAccountJsonAsync(Route, report, deadline.Token);
                 queue.Clear();
                 Sent++;
                 failures = 0;

@@ -8,6 +8,8 @@ namespace Torlavex.Packs
     /// <summary>Chooses which sites' packs to prepare, in order, for what the client knows now.</summary>
     public interface IPrefetchRule
     {
+        /// <summary>The rule as the logs name it.</summary>
+        string Name { get; }
         IReadOnlyList<string> Sites(PrefetchContext context);
     }
 }

@@ -68,6 +68,23 @@ namespace Torlavex.Net
         /// </summary>
         public AuthorityException(string message, bool fatal, int status = 0, JObject reply = null, SiteProblem problem = SiteProblem.Other, TimeSpan? retryAfter = null)
             : base(message) { Fatal = fatal; Status = status; Reply = reply; Problem = problem; RetryAfter = retryAfter; }
+
+        /// <summary>
+        /// A reply this client cannot take (the world sync's checks): always fatal to the session;
+        /// <paramref name="reconnectable"/> says whether connecting again, with other launch
+        /// arguments or a fresh full world, can get past it.
+        /// </summary>
+        public AuthorityException(string message, bool reconnectable, SiteProblem siteProblem)
+            : this(message, true, 0, null, siteProblem, null) { Reconnectable = reconnectable; }
+
+        /// <summary>Whether connecting again can get past this failure; set only by the sync store's checks.</summary>
+        public bool Reconnectable { get; }
+
+        /// <summary>Why the server refused, in its own words: the reply's code, else its error; null without a reply.</summary>
+        public string Reason => (string)Reply?["code"] ?? (string)Reply?["error"];
+
+        /// <summary>The failure on one line: the HTTP status when the server answered, then the message.</summary>
+        public string Describe() => Status == 0 ? Message : $"HTTP {Status}: {Message}";
     }
 
     public sealed class CatchUpProgress

@@ -33,6 +33,14 @@ public static class ReconnectPolicy
     public static TimeSpan AfterRateLimit(int inARow, TimeSpan? retryAfter, double random) =>
         AtLeast(ClientStreamIds.RateLimitedWait(inARow).TotalSeconds * (0.5 + 0.5 * random), retryAfter, random);
 
+    /// <summary>
+    /// The wait after a failed request: BaseSeconds doubled for each failure in a row after the
+    /// first, up to CapSeconds, jittered to between half and all of it, or longer when the
+    /// server's Retry-After asks for more. Example: the third failure with random 1 waits 2 s.
+    /// </summary>
+    public static TimeSpan AfterFailure(int inARow, TimeSpan? retryAfter, double random) =>
+        AtLeast(Math.Min(CapSeconds, BaseSeconds * Math.Pow(2, Math.Max(0, Math.Min(inARow, 30) - 1))) * (0.5 + 0.5 * random), retryAfter, random);
+
     static TimeSpan AtLeast(double seconds, TimeSpan? retryAfter, double random)
     {
         // The hint wins only when it is longer than the jittered wait. It then gets up to 10%

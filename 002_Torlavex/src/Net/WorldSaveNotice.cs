@@ -194,6 +194,72 @@ namespace Torlavex.Net
         }
 
         /// <summary>
+        /// Takes one health reading of a server. While its latest save fails, a standing notice
+        /// (one per server) says why, reported again only when the failure count moves, and
+        /// cleared once saves succeed. A lost save that has not been seen reports its drop notice
+        /// once, in place of the server's earlier one; the drop already on record at a server's
+        /// first reading happened before this game was there and is only marked seen. A failure
+        /// count that falls means the server began counting afresh, a new generation, so drop
+        /// identities built from the counts cannot repeat an old one. Returns whether a notice
+        /// was reported.
+        /// </summary>
+        public static bool TakeHealth(string baseUrl, JObject health)
+        {
+            var parsed = Parse(health);
+            if (!parsed.HasValue) return false;
+            var reading = parsed.Value;
+            string server = ServerSetting.Normalize(baseUrl) ?? (baseUrl ?? "").Trim();
+            var clear = new List<string>(2);
+            var report = new List<(string key, string body, string detail)>(2);
+            lock (gate)
+            {
+                activeServer = server;
+                if (!statesByServer.TryGetValue(server, out var state))
+                    statesByServer[server] = state = new ServerState();
+                if (state.Initialized && reading.SaveFailures < state.LastSaveFailures) state.Generation++;
+
+                if (reading.SaveFailing == true)
+                {
+                    string key = StandingNoticePrefix + server;
+                    if (state.ActiveStandingNoticeKey != key || state.LastReportedFailureCount != reading.SaveFailures)
+                    {
+                        var failure = reading.LastSaveFailure;
+                        report.Add((key, FormatStandingNotice(failure?.Message),
+                            BuildLogDetail(server, reading.SaveFailures, failure?.At, failure?.Message, null)));
+                        state.ActiveStandingNoticeKey = key;
+                        state.LastReportedFailureCount = reading.SaveFailures;
+                    }
+                }
+                else if (reading.SaveFailing == false && state.ActiveStandingNoticeKey != null)
+                {
+                    clear.Add(state.ActiveStandingNoticeKey);
+                    state.ActiveStandingNoticeKey = null;
+                    state.LastReportedFailureCount = 0;
+                }
+
+                if (reading.LastSaveDrop is DropRecord drop)
+                {
+                    string id = DropIdFor(state.Generation, reading.SaveFailures, drop);
+                    if (state.SeenDrops.Add(id) && state.Initialized)
+                    {
+                        string key = DropNoticePrefix + server + "|" + id;
+                        if (state.ActiveDropNoticeKey != null && state.ActiveDropNoticeKey != key) clear.Add(state.ActiveDropNoticeKey);
+                        state.ActiveDropNoticeKey = key;
+                        report.Add((key, FormatDropNotice(drop.LostSeconds, drop.At),
+                            BuildLogDetail(server, reading.SaveFailures, drop.At, drop.Message, drop.LostSeconds)));
+                    }
+                }
+
+                state.LastSaveFailures = reading.SaveFailures;
+                state.Initialized = true;
+            }
+            // The notices are told outside the lock, as ServerRestartNotice does.
+            foreach (var key in clear) FailureNotice.Clear(key);
+            foreach (var (key, body, detail) in report) FailureNotice.ReportPlayerAffecting(key, body, detail);
+            return report.Count > 0;
+        }
+
+        /// <summary>
         /// Standing-notice copy that turns a raw server error into a plain, actionable
         /// statement. Only the well-known storage tokens get bespoke wording; everything
         /// else gets the generic "your world can't be saved" line.

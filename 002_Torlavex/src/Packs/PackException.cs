@@ -78,13 +78,13 @@ namespace Torlavex.Packs
             /// Nothing is validated here; a null host or problem concatenates as empty text in
             /// ToString and in the message.
             /// </summary>
-            public Attempt(string host, int status, string problem, long bytesOnDevice, bool wrongFile = false, bool noAnswer = false)
+            public Attempt(string host, int status, string problem, long bytesOnDevice, bool transferStarted = false, bool noAnswer = false)
             {
                 Host = host;
                 Status = status;
                 Problem = problem;
                 BytesOnDevice = bytesOnDevice;
-                this.wrongFile = wrongFile;
+                wrongFile = transferStarted;
                 NoAnswer = noAnswer;
             }
 
