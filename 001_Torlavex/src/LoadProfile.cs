@@ -340,6 +340,31 @@ namespace Torlavex
             _ = SendAsync(target, json);
         }
 
+        /// <summary>
+        /// Sends one profile; `sending` keeps it to one at a time. A server that refuses profiles
+        /// is not asked again while the client points at it; any other failure is logged and the
+        /// profile is not sent again, since the next travel reports afresh.
+        /// </summary>
+        static async Task SendAsync(AuthorityClient target, JObject json)
+        {
+            sending = true;
+            try
+            {
+                using var budget = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(20));
+                await target.PostJsonAsync(Route, json, budget.Token, allowRefusal: true, attempts: 1);
+            }
+            catch (AuthorityRefusedException refusal)
+            {
+                refusedBy = target.BaseUrl;
+                Debug.Log($"Load profile: refused by the server (error {refusal.Error}); no more are sent to it.");
+            }
+            catch (Exception exception)
+            {
+                Debug.LogWarning($"Load profile: not sent ({exception.GetType().Name}: {exception.Message}).");
+            }
+            finally { sending = false; }
+        }
+
         /// <summary>How many profiles this session has produced.</summary>
         public static int Reports => reports;
 

@@ -598,6 +598,37 @@ namespace Torlavex.Net
             return SendAsync("POST", route, null, body, cancel);
         }
 
+        /// <summary>
+        /// POSTs JSON to a route outside the world's query (a report route) and returns the
+        /// answer. A failure the server did not make final (no answer, or a 5xx) is tried again up
+        /// to <paramref name="attempts"/> requests in all. With <paramref name="allowRefusal"/>, a
+        /// server that has the route switched off (403, or its error "disabled") throws
+        /// AuthorityRefusedException, and one without the route (404) answers null.
+        /// </summary>
+        public async Task<JObject> PostJsonAsync(string route, JObject body,
+            System.Threading.CancellationToken cancel, bool allowRefusal = false, int attempts = 1)
+        {
+            for (int attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    return await SendAsync("POST", route, null, body, cancel);
+                }
+                catch (AuthorityException refused) when (allowRefusal && (refused.Status == 403 || refused.Reason == "disabled"))
+                {
+                    throw new AuthorityRefusedException(refused.Reason ?? refused.Message, refused.Status);
+                }
+                catch (AuthorityException missing) when (allowRefusal && missing.Status == 404)
+                {
+                    return null;
+                }
+                catch (AuthorityException failed) when (attempt < attempts && !failed.Fatal && (failed.Status == 0 || failed.Status >= 500))
+                {
+                    await Task.Delay(TimeSpan.FromSeconds(attempt), cancel);
+                }
+            }
+        }
+
         /// <summary>Sends one JSON request on the world's query and returns
         /// its JSON answer. The caller names the method and the body; a non-2xx
         /// answer throws AuthorityException with its error.</summary>
