@@ -205,7 +205,7 @@ namespace Torlavex
         /// Saves while the session is still alive, then takes the client, store and key before
         /// Dispose so they can still be used afterwards.
         /// </summary>
-        private void RetireSession(string why, bool save = true)
+        private void RetireSession(string why = null, bool save = true)
         {
             WorldSession session = Session;
             if (session == null)
