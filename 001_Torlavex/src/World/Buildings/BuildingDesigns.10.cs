@@ -17,6 +17,11 @@ namespace Torlavex.World.Buildings
     {
         private sealed partial class PadWallScope
         {
+            public BuildingMesh m;
+            public SitePad pad;
+            public Vector2 center;
+            public List<(Vector2 mid, float drop, int edge)> samples;
+
             /// <summary>Raises a rock wall along one run of the pad's edge samples: a retaining wall where
             /// the natural ground stands above the pad on average, else a wall that drops to the ground.</summary>
             internal void BuildEdgeWall(List<int> indices, uint seed)

@@ -363,6 +363,17 @@ namespace Torlavex.World.Buildings
             }
         }
 
+        /// <summary>Whether a pad's edge sample lies on one of its walled edges.</summary>
+        static bool PadSampleWalled(SitePad pad, int i)
+        {
+            int edge = pad.EdgeSamples[i].edge;
+            return edge >= 0 && edge < pad.WalledEdges.Length && pad.WalledEdges[edge];
+        }
+
+        /// <summary>Raises the rock wall of one walled run of a pad's edge samples.</summary>
+        static void PadWallRun(BuildingMesh m, SitePad pad, Vector2 center, List<int> run, uint runIndex)
+            => new PadWallScope { m = m, pad = pad, center = center, samples = pad.EdgeSamples }.BuildEdgeWall(run, runIndex);
+
         /// <summary>Chain-link fences: a post per bay, top rail and two wires, left open across gates.</summary>
         public static void AddFences(BuildingMesh m, IReadOnlyList<SiteFence> fences, Func<float, float, float> groundY)
         {

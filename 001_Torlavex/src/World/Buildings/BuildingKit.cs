@@ -72,7 +72,7 @@ namespace Torlavex.World.Buildings
         /// <summary>
         /// Each element is equally likely, because Random.Next(n) returns an index from 0 to n-1.
         /// </summary>
-        public T Pick<T>(T[] options) => options[Random.Next(options.Length)];
+        public T Pick<T>(params T[] options) => options[Random.Next(options.Length)];
 
         // The lowest terrain under the footprint's perimeter. Walls built down to this never
         // leave their base in the air over a bank, and never need to be raised to hide it.
