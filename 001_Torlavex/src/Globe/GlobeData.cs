@@ -15,7 +15,7 @@ namespace Torlavex.Globe
     /// and regional travel targets. Loaded from globe.json, which tools/export-unity-globe.mjs
     /// writes into StreamingAssets/Torlavex/Generated/globe.
     /// </summary>
-    public sealed class GlobeData
+    public sealed partial class GlobeData
     {
         /// <summary>
         /// Load compares the file's format field against this value, so a renamed tag on either

@@ -13,7 +13,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.UIElements;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 
 namespace Torlavex.Play
 {
@@ -22,7 +22,7 @@ namespace Torlavex.Play
         // Waits for a selection, closes it, and waits for the queue to settle before the Plant tool test on a cell.
         private IEnumerator PreparePlantToolQueue(Cell cell)
         {
-            PlayerController controller = bootstrap.Controller;
+            SiteController controller = bootstrap.Controller;
             // A selection still empty after the wait skips the close, but the queue-idle wait
             // below still runs.
             yield return WaitFor(() => controller.Selection.Count > 0, 10f);
@@ -112,7 +112,7 @@ namespace Torlavex.Play
         // Presses space, with the held keys, and reads how high the camera and its eye rose.
         private IEnumerator PressSpaceAndRead(params Key[] held)
         {
-            CameraController cam = bootstrap.CameraController;
+            CameraControl.SiteCameraController cam = bootstrap.CameraController;
             float start = cam.transform.position.y;
             float feetStart = float.NaN;
             float feetPeak = 0f;

@@ -14,9 +14,7 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Torlavex.Presentation;
-using Torlavex.Shared;
-using Torlavex.Visual;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -59,9 +57,9 @@ namespace Torlavex.Play
                 Application.Quit(2);
                 yield break;
             }
-            SiteInterface hud = bootstrap.Interface;
+            Hud hud = bootstrap.Interface;
             List<string> log = new List<string>();
-            CameraController camera = bootstrap.CameraController;
+            CameraControl.SiteCameraController camera = bootstrap.CameraController;
             SiteData site = bootstrap.Site;
             // The lighting is frozen at ten thirty, so the screenshot does not move while the
             // capture waits.

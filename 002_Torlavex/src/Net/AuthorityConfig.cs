@@ -68,6 +68,23 @@ namespace Torlavex.Net
         /// </summary>
         public AuthorityException(string message, bool fatal, int status = 0, JObject reply = null, SiteProblem problem = SiteProblem.Other, TimeSpan? retryAfter = null)
             : base(message) { Fatal = fatal; Status = status; Reply = reply; Problem = problem; RetryAfter = retryAfter; }
+
+        /// <summary>
+        /// A reply this client cannot take (the world sync's checks): always fatal to the session;
+        /// <paramref name="reconnectable"/> says whether connecting again, with other launch
+        /// arguments or a fresh full world, can get past it.
+        /// </summary>
+        public AuthorityException(string message, bool reconnectable, SiteProblem siteProblem)
+            : this(message, true, 0, null, siteProblem, null) { Reconnectable = reconnectable; }
+
+        /// <summary>Whether connecting again can get past this failure; set only by the sync store's checks.</summary>
+        public bool Reconnectable { get; }
+
+        /// <summary>Why the server refused, in its own words: the reply's code, else its error; null without a reply.</summary>
+        public string Reason => (string)Reply?["code"] ?? (string)Reply?["error"];
+
+        /// <summary>The failure on one line: the HTTP status when the server answered, then the message.</summary>
+        public string Describe() => Status == 0 ? Message : $"HTTP {Status}: {Message}";
     }
 
     public sealed class CatchUpProgress
@@ -92,5 +109,31 @@ namespace Torlavex.Net
         public string Line => $"{(Offline ? OfflineLead : Lead)} · {Percent} %";
 
         public static readonly TimeSpan MinWait = TimeSpan.FromMilliseconds(250), MaxWait = TimeSpan.FromSeconds(2);
+
+        /// <summary>
+        /// The progress a 503 reply with code catching-up reports (done, due, percent,
+        /// awaySeconds, site, kind, retryAfterMs); null for any other answer. Without a percent it
+        /// is worked out from done of due; the wait before asking again is the server's hint held
+        /// between MinWait and MaxWait, or MinWait without one.
+        /// </summary>
+        public static CatchUpProgress From(int status, JObject reply)
+        {
+            if (status != 503 || reply == null || ((string)reply["code"] ?? (string)reply["error"]) != Code) return null;
+            int done = Math.Max(0, (int?)reply["done"] ?? 0);
+            int due = Math.Max(0, (int?)reply["due"] ?? 0);
+            int percent = (int?)reply["percent"] ?? (due > 0 ? (int)(100L * Math.Min(done, due) / due) : 0);
+            double? waitMs = (double?)reply["retryAfterMs"];
+            var wait = waitMs is double ms ? TimeSpan.FromMilliseconds(ms) : MinWait;
+            return new CatchUpProgress
+            {
+                Done = done,
+                Due = due,
+                Percent = Math.Max(0, Math.Min(100, percent)),
+                AwaySeconds = Math.Max(0L, (long?)reply["awaySeconds"] ?? 0L),
+                SiteId = (string)reply["site"] ?? (string)reply["siteId"],
+                Kind = (string)reply["kind"],
+                RetryWait = wait < MinWait ? MinWait : wait > MaxWait ? MaxWait : wait,
+            };
+        }
     }
 }

@@ -63,6 +63,10 @@ namespace Torlavex.Play
         Seated,
         Photo,
         TimelapseOverlay,
+        GlobePicker,
+        TorlavexFirstPerson,
+        InspectionFirstPerson,
+        Overview,
     }
     /// <summary>
     /// Verb and JobVerb overlap but do not line up: Raze is 5 here and 1 in JobVerb. Map between

@@ -108,8 +108,6 @@ namespace Torlavex.UI
         /// Values are unnamed tuples, so code reads them as Item1, Item2 and Item3. shadeChecks
         /// below stores unnamed (bool, float) pairs the same way.
         /// </summary>
-        readonly Dictionary<string, (string, string, bool)> playerPlants = new Dictionary<string, (string, string, bool)>();
-        readonly Dictionary<string, long> playerPlantShadeDeath = new Dictionary<string, long>();
         /// <summary>
         /// Ordinal comparer: seed kinds differing only in letter case count as different entries.
         /// </summary>
@@ -401,7 +399,7 @@ namespace Torlavex.UI
         float graphicsMapListLeast = 80f;
         readonly Torlavex.Presentation.HistoryCache history = new Torlavex.Presentation.HistoryCache();
         readonly List<GraphTab> sbGraphTypes = new();
-        readonly List<(VisualElement, Label, Label, HistoryChart, VisualElement)> sbPanels = new();
+        readonly List<(VisualElement Panel, Label Title, Label Subtitle, HistoryChart Chart, VisualElement Legend)> sbPanels = new();
         readonly List<Dictionary<string, SeriesStyle>> sbLineStyles = new();
         readonly Dictionary<string, string> sbViewOfTab = new();
         readonly Dictionary<string, List<string>> sbAvailable = new();
