@@ -32,7 +32,7 @@ namespace Torlavex.CameraControl
         /// </summary>
         public static ControlsDetector Detector { get; private set; } = new ControlsDetector(PointingDevice.None);
 
-        public static void Begin(PointingDevice current, bool chosenByHand)
+        public static void Begin(PointingDevice current, bool chosenByHand = false)
         {
             // Each Begin discards the previous detector. A device chosen by hand stops detection
             // straight away.

@@ -2548,7 +2548,7 @@ namespace Torlavex.CameraControl {
         /// <summary>
         /// Like FitDistance, but also moves the centre so the points sit in the free rectangle.
         /// </summary>
-        public CameraView FitView(Vector3 target, float pitch, float yaw, IReadOnlyList<Vector3> points, Rect free, IReadOnlyList<Rect> covered, float from) {
+        public CameraView FitView(Vector3 target, float pitch, float yaw, IReadOnlyList<Vector3> points, Rect free, IReadOnlyList<Rect> covered = null, float from = 0f) {
             Camera cam = viewCamera ?? (viewCamera = GetComponent<Camera>());
             float aspect = cam != null && cam.aspect > 0f ? cam.aspect : 16f / 9f;
             var (centre, distance) = EyeLevel.FitCentered(target, pitch, yaw, points, free, RestFieldOfView, aspect, GroundY, from, maxDistance, covered);
@@ -3614,9 +3614,9 @@ namespace Torlavex.CameraControl {
 
         /// <summary>
         /// restPower is the game lens's tangent over the set lens's, at least 1: a set fov of 30
-        /// with game fov 60 gives about 2.15.
+        /// with game fov 60 gives about 2.15. The game lens is the game's own 42° unless named.
         /// </summary>
-        public void SetRestLens(float fieldOfView, float gameFieldOfView) {
+        public void SetRestLens(float fieldOfView, float gameFieldOfView = GraphicsTests.GameFieldOfView) {
             EndViewZoomNow();
             if (viewCamera == null) viewCamera = GetComponent<Camera>();
             if (viewCamera != null) viewCamera.fieldOfView = fieldOfView;
