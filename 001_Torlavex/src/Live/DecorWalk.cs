@@ -9,7 +9,7 @@
 using System;
 using System.Collections.Generic;
 using static Torlavex.CameraControl.EyeLevel;
-using Torlavex.Play.Decor;
+using static Torlavex.Play.Decor;
 using Torlavex.World;
 using Torlavex.World.Buildings;
 using UnityEngine;
