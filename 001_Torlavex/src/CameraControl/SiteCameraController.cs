@@ -3616,7 +3616,7 @@ namespace Torlavex.CameraControl {
         /// restPower is the game lens's tangent over the set lens's, at least 1: a set fov of 30
         /// with game fov 60 gives about 2.15. The game lens is the game's own 42° unless named.
         /// </summary>
-        public void SetRestLens(float fieldOfView, float gameFieldOfView = GraphicsTests.GameFieldOfView) {
+        public void SetRestLens(float fieldOfView, float gameFieldOfView = 42f) {
             EndViewZoomNow();
             if (viewCamera == null) viewCamera = GetComponent<Camera>();
             if (viewCamera != null) viewCamera.fieldOfView = fieldOfView;
