@@ -479,6 +479,9 @@ namespace Torlavex.Play
             /// <summary>The culture every number the player reads is written in (1,000 and 2:30 PM).</summary>
         public static readonly CultureInfo Numbers = CultureInfo.GetCultureInfo("en-US");
 
+        /// <summary>A whole count with thousands separators, as the player reads it: 1234 gives "1,234".</summary>
+        public static string Count(long count) => count.ToString("N0", Numbers);
+
         /// <summary>A count in at most four characters: 999, 1.2k, 12k, 1.2M.</summary>
         public static string CompactCount(long count)
         {
