@@ -397,7 +397,7 @@ namespace Torlavex.Play {
       } else if (controller.Tool == Tool.Fence && anchor != null && hovered != null && hovered != anchor) {
         // Shift held: the chain between the anchor and the aimed post, red
         // when it stalls.
-        if (controller.ShiftHeld && controller.FenceMode == FenceMode.Build && controller.FencePreview() is { } chain) {
+        if (controller.ShiftHeld && controller.FenceMode == FenceMode.Connect && controller.FencePreview() is { } chain) {
           var (chainCells, stalled) = chain;
           // Posts are only the chain cells that are not already posts, so existing posts are not
           // drawn over.
@@ -411,8 +411,8 @@ namespace Torlavex.Play {
           bool drawn = ((controller.World?["fenceSegments"] as JArray)?.Any(s => (string)s == segment)) == true;
           // Build previews only a segment not yet drawn, and Remove only one that is; any other
           // case leaves lines null and draws nothing.
-          if (controller.FenceMode == FenceMode.Build && !drawn || controller.FenceMode == FenceMode.Remove && drawn) {
-            color = controller.FenceMode == FenceMode.Remove ? new Color32(0xF0, 0x85, 0x6C, 0xFF) : LegGreen;
+          if (controller.FenceMode == FenceMode.Connect && !drawn || controller.FenceMode == FenceMode.RemoveLine && drawn) {
+            color = controller.FenceMode == FenceMode.RemoveLine ? new Color32(0xF0, 0x85, 0x6C, 0xFF) : LegGreen;
             lines = new List<string> { segment };
             posts = new List<string>();
           }
@@ -609,12 +609,12 @@ namespace Torlavex.Play {
     // colour; null when there are none.
     (List<string> lines, List<string> posts, Color color)? SelectFencePreview() {
       // The mend pick previews the legs it would close.
-      if (controller.PointedVerb == Verb.Mend && controller.FenceMendCount > 0 && controller.FenceMendTargets() is { } mend)
+      if (controller.PointedVerb == Verb.Fence && controller.FenceMendCount > 0 && controller.FenceMendTargets() is { } mend)
         return (Enumerable.Range(0, mend.Count / 2).Select(i => SiteRules.SegmentKey(mend[2 * i], mend[2 * i + 1])).ToList(), new List<string>(), LegGreen);
       // Draw, or Mend while the fence verb is Draw. It returns null only when the plan has no
       // fence lines at all; otherwise it outlines just the new lines and posts.
-      if (controller.PointedVerb == Verb.Draw || controller.PointedVerb == Verb.Mend && controller.FenceVerb == Verb.Draw) {
-        var plan = controller.PlanVerb(Verb.Draw, -1);
+      if (controller.PointedVerb == Verb.FenceAround || controller.PointedVerb == Verb.Fence && controller.FenceVerb == Verb.FenceAround) {
+        var plan = controller.PlanVerb(Verb.FenceAround, -1);
         if (plan.FenceLines.Count == 0) return null;
         return (plan.FenceNewLines.Select(l => SiteRules.SegmentKey(l.Item1, l.Item2)).ToList(), plan.NewPosts, LegGreen);
       }

@@ -21,7 +21,7 @@ namespace Torlavex.Play
 {
     public sealed partial class SiteController : MonoBehaviour, ISiteSource, IHexPicker, IJobHost, IJobSource, ISelectionSource
     {
-        (WallPart part, int index) DecorWallHit(Vector2 pointer)
+        (WallPart Part, int Index) DecorWallHit(Vector2 pointer)
         {
             // Candidates are tried in tiers of falling priority, with the nearest hit inside reach
             // winning within a tier.
@@ -173,7 +173,7 @@ namespace Torlavex.Play
                 if (cameraController.TouchTap is not { } tap)
                     return false;
                 var hit = DecorWallHit(FixedCanvas.Pointer(tap));
-                if (hit.part != WallPart.Point && hit.part != WallPart.Stretch)
+                if (hit.Part != WallPart.Point && hit.Part != WallPart.Stretch)
                     return false;
                 decorWallEditing = true;
                 return true;
@@ -183,7 +183,7 @@ namespace Torlavex.Play
             if (cameraController.LeftPressOrigin is not { } position || decorPress is not null || MouseInput.Current == null)
                 return false;
             var pointerHit = DecorWallHit(PointerPixels());
-            if (pointerHit.part != WallPart.Point && pointerHit.part != WallPart.Dot)
+            if (pointerHit.Part != WallPart.Point && pointerHit.Part != WallPart.Dot)
                 return false;
             decorWallEditing = true;
             decorWallPressSpent = false;

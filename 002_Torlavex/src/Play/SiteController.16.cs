@@ -120,7 +120,7 @@ namespace Torlavex.Play {
 				// Only the first live tree item is acted on, and the method returns whether Submit
 				// succeeded or not. A failed send therefore still uses up its record; only success
 				// shows the note.
-				if (Submit(new JObject { ["type"] = "decor.remove", ["cell"] = rec.cell, ["n"] = rec.name }).ok)
+				if (Submit(new JObject { ["type"] = "decor.remove", ["cell"] = rec.cell, ["n"] = rec.n }).sent)
 					SetOrchidNote("Taken back.");
 				return;
 			}
@@ -482,7 +482,7 @@ namespace Torlavex.Play {
 			if (RazeConfirmationView.RemovedBy(Catalog, World, new[] { hex }, keys, false, "all", now).Count == 0) { ReportProblem("The selected plants are gone already."); return; }
 			var ids = RazeConfirmationView.RemovedBy(Catalog, World, new[] { hex }, keys, false, RazeFilter, now).Select(plant => (string)plant["id"]).ToList();
 			if (ids.Count == 0) { ReportProblem(RazeFilterKeepsPicks); return; }
-			StartJob(JobVerb.Cut, new List<string> { hex.index }, new JobOptions { PickSets = new[] { ids } });
+			StartJob(JobVerb.Raze, new List<string> { hex.index }, new JobOptions { PickSets = new[] { ids } });
 		}
 
 		// MARK: Ribbons — tying, restyling, untying a ribbon on one plant.
@@ -519,7 +519,7 @@ namespace Torlavex.Play {
 			// A plant that already has a ribbon is refused, so tying never restyles.
 			if (!CanTieRibbon(cell, plantId) || RibbonOf(plantId).HasValue) return false;
 			if (!Submit(Ribbons.Action(cell.index, plantId,
-					new Ribbons.Ribbon(Ribbons.Colors[0], Ribbons.Styles[0])), null, false).ok) return false;
+					new Ribbons.Ribbon(Ribbons.Colors[0], Ribbons.Styles[0])), null, false).sent) return false;
 			// The count and the sound follow only a successful submit.
 			RibbonsTied++;
 			Tones.Flutter(1f);
@@ -537,13 +537,13 @@ namespace Torlavex.Play {
 					name == null ? old.Value.Name : Ribbons.CleanName(name));
 			// An unchanged ribbon returns true without sending anything.
 			if (next.Equals(old.Value)) return true;
-			bool ok = Submit(Ribbons.Action(cell.index, plantId, next)).ok;
+			bool ok = Submit(Ribbons.Action(cell.index, plantId, next)).sent;
 			// The flutter plays only when color or style actually changed, not for a rename alone.
 			if (ok && ((color != null && color != old.Value.Color) || (style != null && style != old.Value.Style))) Tones.Flutter(0.6f);
 			return ok;
 		}
 		// Take the plant's ribbon off.
 		public bool UntieRibbon(Cell cell, string plantId) =>
-			cell != null && RibbonOf(plantId) is not null ? Submit(Ribbons.Action(cell.index, plantId, null)).ok : false;
+			cell != null && RibbonOf(plantId) is not null ? Submit(Ribbons.Action(cell.index, plantId, null)).sent : false;
 	}
 }

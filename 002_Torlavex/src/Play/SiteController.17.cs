@@ -397,7 +397,7 @@ namespace Torlavex.Play
                 case SimilarMode.WildGrass: { var species = WildNow(start).FirstOrDefault(); return (species, c => WildNow(c).Contains(species)); }
                 // Bare soil matches hexes with no entries, no post aspect and no infrastructure,
                 // the same test SimilarModes uses.
-                default: return (null, c => { var v = cells?[c.index]; return SiteRules.Entries(v).Count == 0 && !Map.IsFenceAspect(v, "post") && ((c.infrastructure == null || c.infrastructure.Count == 0)); });
+                default: return (null, c => { var v = cells?[c.index]; return SiteRules.Entries(v).Count == 0 && !IsPost(c.index) && ((c.infrastructure == null || c.infrastructure.Count == 0)); });
             }
         }
 

@@ -15,7 +15,6 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.Rendering.Universal;
-using UnityEngine.UI;
 using Torlavex.Presentation;
 using Torlavex.Net;
 using Torlavex.UI;
@@ -91,7 +90,7 @@ public sealed partial class SiteController : MonoBehaviour, ISiteSource, IHexPic
         foreach (string post in posts)
             if (!runs.Contains(post)) runs.UnionWith(FenceRun(post));
         ApplySelection(runs.Where(id => Site.CellsByIndex.TryGetValue(id, out var c)
-            && !Site.DrawnAsSurroundings(c)));
+            && !Site.DrawnAsSurroundings(c)), op);
         ClearFocus();
         Answered();
         return true;
@@ -121,7 +120,7 @@ public sealed partial class SiteController : MonoBehaviour, ISiteSource, IHexPic
                 .Where(c => !Site.DrawnAsSurroundings(c) && paintedThisStroke.Add(c.index)).Select(c => c.index));
         }
         // touchPaintOp stays null when no sample hit a cell; in that case nothing is applied.
-        if (added.Count > 0 && touchPaintOp is { } op) ApplySelection(added, op, noLoop: true);
+        if (added.Count > 0 && touchPaintOp is { } op) ApplySelection(added, op, queueCap: true);
     }
 
     /// <summary>The per-view match ("select similar"): visible cells,
@@ -156,7 +155,7 @@ public sealed partial class SiteController : MonoBehaviour, ISiteSource, IHexPic
         // the bound.
         Func<SiteData.Cell, bool> bound = SimilarBound(start);
         var picks = HexesInView(start).Where(c => !Site.DrawnAsSurroundings(c) && match(c) && bound(c)).Select(c => c.index).ToList();
-        ApplySelection(picks, noLoop: true);
+        ApplySelection(picks, queueCap: true);
         // The start cell and mode are recorded together with SelectionVersion as it stands after
         // the selection was applied.
         SimilarStart = start; Similar = mode; similarVersion = SelectionVersion;
@@ -185,7 +184,7 @@ public sealed partial class SiteController : MonoBehaviour, ISiteSource, IHexPic
         // When nothing in view matches, the current selection is kept rather than replaced with an
         // empty one.
         if (added.Count == 0) return;
-        ApplySelection(added, noLoop: true);
+        ApplySelection(added, queueCap: true);
         string value = wild ? "wild:" + species : species;
         // Several selected cells, or a wild match, set the single species value (prefixed "wild:"
         // when wild). A single tame cell instead selects the ids of the residents on that hex

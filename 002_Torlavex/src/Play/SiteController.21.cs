@@ -18,13 +18,14 @@ using Torlavex.Presentation;
 using Torlavex.World;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.UI;
 
 namespace Torlavex.Play
 {
     public sealed partial class SiteController : MonoBehaviour, ISiteSource, IHexPicker, IJobHost, IJobSource, ISelectionSource
     {
-        public VerbPlan PlanVerb(Verb verb, int slot, bool complete)
+        public VerbPlan PlanVerb(Verb verb, int slot = -1) => PlanVerb(verb, slot, dryRun: false);
+
+        public VerbPlan PlanVerb(Verb verb, int slot, bool dryRun)
         {
             // Fence mending takes priority over every other fence mode. Only when nothing needs
             // mending does the generic Fence button resolve to the concrete FenceVerb.
@@ -76,7 +77,7 @@ namespace Torlavex.Play
             SyncPlanMemo(world);
             // Incomplete tick work cannot become this action's final plan until the full verb
             // runs or the next complete action request pays for it explicitly.
-            planComplete = complete || !SpoolPlans;
+            planComplete = dryRun || !SpoolPlans;
             var plan = BuildPlan(verb, slot);
             planComplete = false;
             // A plan that still has pending hexes is never cached. Otherwise a partial answer

@@ -284,7 +284,7 @@ namespace Torlavex.Play {
 		/// The key packs a verb, four ints, a long, a flag and a string, so a change in any of
 		/// these misses the cache and never returns a plan built for other inputs.
 		/// </summary>
-		readonly Dictionary<(Verb, int, int, int, int, long, bool, string), (JObject, ulong, VerbPlan)> planCache = new Dictionary<(Verb, int, int, int, int, long, bool, string), (JObject, ulong, VerbPlan)>();
+		readonly Dictionary<(Verb, int, int, int, int, long, bool, string), (JObject World, ulong Fences, VerbPlan Plan)> planCache = new Dictionary<(Verb, int, int, int, int, long, bool, string), (JObject World, ulong Fences, VerbPlan Plan)>();
 		int planFrame = -1;
 		readonly Dictionary<string, string> fertilizeMemo = new Dictionary<string, string>(StringComparer.Ordinal);
 		readonly Dictionary<string, (int, int, int)> collectMemo = new Dictionary<string, (int, int, int)>(StringComparer.Ordinal);

@@ -16,7 +16,6 @@ using Torlavex.Presentation;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.TextCore;
-using UnityEngine.UI;
 
 namespace Torlavex.Play
 {
@@ -38,7 +37,7 @@ namespace Torlavex.Play
         /// Repeats the last answer, null included, when the ray and the Ground and Site objects are
         /// unchanged; swapping either object by reference forces a new march.
         /// </summary>
-        private (Vector2 hex, float y)? GroundHit(Ray ray)
+        private (Vector2 point, float dist)? GroundHit(Ray ray)
         {
             if (lastHitValid && ReferenceEquals(lastHitGround, bootstrap.Ground) && ReferenceEquals(lastHitSite, bootstrap.Site) && ray.origin.Equals(lastHitRay.origin) && ray.direction.Equals(lastHitRay.direction)) return lastHit;
             lastHit = MarchToGround(ray); lastHitRay = ray; lastHitGround = bootstrap.Ground; lastHitSite = bootstrap.Site; lastHitValid = true;
@@ -52,7 +51,7 @@ namespace Torlavex.Play
         /// the ray distance high, not a height. If nothing is hit within 6000 units, the result is
         /// null.
         /// </summary>
-        private (Vector2 hex, float y)? MarchToGround(Ray ray)
+        private (Vector2 point, float dist)? MarchToGround(Ray ray)
         {
             // If the very first sample is already underground, low stays 0 and the bisection runs
             // between the ray origin and 2.
@@ -148,7 +147,7 @@ namespace Torlavex.Play
             // The route blocker takes priority only while building a line with Shift held over a
             // cell other than the anchor; otherwise the hint depends on the mode and on whether an
             // anchor is chosen.
-            if (FenceMode == FenceMode.BuildLine && FenceAnchor != null && ShiftHeld && HoveredCell != null && HoveredCell != FenceAnchor &&
+            if (FenceMode == FenceMode.Connect && FenceAnchor != null && ShiftHeld && HoveredCell != null && HoveredCell != FenceAnchor &&
                 FencePreview() is var (_, blocker) && blocker != null) return blocker;
             return FenceMode switch
             {
@@ -377,7 +376,7 @@ namespace Torlavex.Play
         {
             // Without an anchor, an existing post is always a valid start, and any other cell must
             // pass the post placement check.
-            if (FenceMode != FenceMode.BuildLine || cell == FenceAnchor) return null;
+            if (FenceMode != FenceMode.Connect || cell == FenceAnchor) return null;
             var removed = (World?["removedCanopyIds"] as JArray)?.Select(id => (string)id).ToHashSet();
             if (FenceAnchor == null)
             {

@@ -555,7 +555,7 @@ namespace Torlavex.Play
             {
                 // Only accepted collects count. parts keeps each item's id in the order it was
                 // first accepted.
-                if (!Submit(new JObject { ["type"] = "decor.collect", ["cell"] = item.cell, ["n"] = item.n }).ok) continue;
+                if (!Submit(new JObject { ["type"] = "decor.collect", ["cell"] = item.cell, ["n"] = item.n }).sent) continue;
 
                 if (!gained.ContainsKey(id)) parts.Add(id);
                 gained[id] = gained.GetValueOrDefault(id) + grams;
@@ -645,7 +645,7 @@ namespace Torlavex.Play
                 return false;
             }
 
-            var (ok, _) = Submit(action);
+            var (ok, _, _) = Submit(action);
             // The preview ends after sending whether or not Submit accepted the edit.
             View?.Decor?.EndPreview(item.cell, item.n);
             return ok;

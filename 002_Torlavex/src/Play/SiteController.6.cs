@@ -137,7 +137,7 @@ namespace Torlavex.Play
                 // start, only have their preview ended and get no edit.
                 if (!decorHeightNow.TryGetValue(item, out var shown)
                     || !decorHeightFrom.TryGetValue(item, out var was) || shown == was)
-                    View?.Decor?.EndPreview(item.Cell, item.N); // Already just as chosen.
+                    View?.Decor?.EndPreview(item.cell, item.n); // Already just as chosen.
                 else
                 {
                     var edit = DecorEditAction(item);
@@ -175,7 +175,7 @@ namespace Torlavex.Play
             DecorHeightOn = false;
             // Unlike a commit, a cancel sends nothing and records no end frame; every selected
             // item's preview is ended so the live view shows it again.
-            foreach (var item in decorSelection) View?.Decor?.EndPreview(item.Cell, item.N);
+            foreach (var item in decorSelection) View?.Decor?.EndPreview(item.cell, item.n);
             decorHeightFrom.Clear();
             decorHeightNow.Clear();
             decorHeightBase.Clear();
@@ -329,7 +329,7 @@ namespace Torlavex.Play
                 // When a submission fails, the colour preview for that item is cleared by passing
                 // null.
                 if (!SubmitDecorEdit(item, edit))
-                    View?.Decor?.PreviewLightColors(item.Cell, item.N, null);
+                    View?.Decor?.PreviewLightColors(item.cell, item.n, null);
             }
         }
 
@@ -548,7 +548,7 @@ namespace Torlavex.Play
             decorMovePlan.Clear();
             DropDecorSnap();
             // Only previews are ended; nothing has been submitted, so no edit needs undoing.
-            foreach (var item in decorSelection) View?.Decor?.EndPreview(item.Cell, item.N);
+            foreach (var item in decorSelection) View?.Decor?.EndPreview(item.cell, item.n);
             Changed?.Invoke();
         }
 
@@ -588,17 +588,17 @@ namespace Torlavex.Play
             {
                 if (step.Edit != null)
                 {
-                    Submit(step.Edit, null, consult: false);
+                    Submit(step.Edit, null, quiet: false);
                     selected.Add(step.From);
                 }
                 else if (step.IsMove)
                 {
-                    if (Submit(step.Place, null, consult: false).Ok)
+                    if (Submit(step.Place, null, quiet: false).sent)
                         selected.Add((step.ToCell, step.NewN));
                 }
                 else if (Submit(new JObject
                         { ["type"] = "decor.remove", ["cell"] = step.From.Item1, ["n"] = step.From.Item2 },
-                        null, consult: false).Ok && Submit(step.Place, null, consult: false).Ok)
+                        null, quiet: false).sent && Submit(step.Place, null, quiet: false).sent)
                     selected.Add((step.ToCell, step.NewN));
                 // A remove-then-place step places only if the removal succeeded and joins the
                 // selection only if both did; each step's source preview is ended whatever the

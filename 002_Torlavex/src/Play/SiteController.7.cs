@@ -48,12 +48,12 @@ namespace Torlavex.Play
                 // A pose wins first, then a tree foot; otherwise the piece previews on the ground
                 // or a holder.
                 if (step.Pose is { } pose)
-                    View?.Decor?.PreviewPose(step.From.X, step.From.Z, pose.Item1, pose.Item2, construction);
+                    View?.Decor?.PreviewPose(step.From.cell, step.From.n, pose.Item1, pose.Item2, construction);
                 else if (step.Foot is { } foot)
-                    View?.Decor?.PreviewOnTree(step.From.X, step.From.Z, step.Tree, foot,
+                    View?.Decor?.PreviewOnTree(step.From.cell, step.From.n, step.Tree, foot,
                         step.Height, step.Yaw, construction, step.Up, step.Out, step.YawFine);
                 else
-                    View?.Decor?.PreviewAt(step.From.X, step.From.Z, step.X, step.Z,
+                    View?.Decor?.PreviewAt(step.From.cell, step.From.n, step.X, step.Z,
                         step.Yaw, construction, step.Floor, step.PreviewHolder);
             }
             Changed?.Invoke();

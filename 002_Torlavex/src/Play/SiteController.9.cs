@@ -39,7 +39,7 @@ namespace Torlavex.Play
             // The search reaches 0.15 m past where the ray meets the ground, so a spot standing
             // right at the ground hit still counts. With ground at 12 m the end is 12.15 m; with
             // no ground hit the fixed DecorRayMeters reach is used.
-            var end = (GroundHit(ray)?.distance ?? DecorRayMeters) + 0.15f;
+            var end = (GroundHit(ray)?.dist ?? DecorRayMeters) + 0.15f;
             if (entry.IsFlower || entry.IsPlant)
             {
                 // Plants always pass true as the third argument, and so do flowers not borne on a
@@ -124,7 +124,7 @@ namespace Torlavex.Play
             var tops = Site?.DecorTopsTable; if (tops == null) return null;
             // The top probe is limited to where the ray meets the ground, or to DecorRayMeters
             // without a ground hit.
-            var probe = TopUnder(tops, ray, GroundHit(ray)?.distance ?? DecorRayMeters);
+            var probe = TopUnder(tops, ray, GroundHit(ray)?.dist ?? DecorRayMeters);
             if (probe == null) return null;
             var normal = decorView.RockWallAt(probe.Value.hit.x, probe.Value.hit.y);
             // A negative normal means no rock wall stands at the probed point.

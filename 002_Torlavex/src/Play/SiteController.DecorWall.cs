@@ -555,7 +555,7 @@ namespace Torlavex.Play
             // This counter rises before the submit, so it also counts attempts that are not
             // queued.
             DecorWallActionsForTest++;
-            if (!Submit(action, null, false).queued) return;
+            if (!Submit(action, null, false).sent) return;
             DecorPlacedForTest++;
             // Splits are queued only after the main action is queued, and the draft is cleared
             // only after both.

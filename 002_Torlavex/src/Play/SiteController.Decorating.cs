@@ -78,8 +78,8 @@ namespace Torlavex.Play
         /// <summary>Every decoration action this session sent. Public only so the placement scenes can assert on it.</summary>
         public int DecorActionsSentForTest { get; private set; }
         /// <summary>Where the next item will be, if a press would place it (for the inspector read-back).</summary>
-        public (Cell cell, long x, long z, string item, int yaw, string palette, long? variant,
-            (long? wall, string place, long? height, long? length) where)? DecorGhost { get; private set; }
+        public (Cell cell, long x, long z, string tree, int yaw, string problem, long? floor,
+            long? on, string stump, long? host, long? spot)? DecorGhost { get; private set; }
         public int DecorPlacedForTest { get; private set; }
 
         public void SetDecorMode(bool on)
