@@ -20,6 +20,7 @@ using Torlavex.Vegetation;
 using Torlavex.World;
 using UnityEngine;
 using Object = UnityEngine.Object;
+using Debug = UnityEngine.Debug;
 
 namespace Torlavex.Live
 {
@@ -53,7 +54,7 @@ namespace Torlavex.Live
                 // again.
                 deadTrees?.Unfell(id);
                 using (PerfMarkers.PlantCreate.Auto())
-                    plants[id] = visual = new PlantVisual(id, record.Species, prefab, models, transform, vegetation, cell: cell.index)
+                    plants[id] = visual = new PlantVisual(id, record.Species, prefab, models, transform, vegetation, hex: cell.index)
                         { Clock = serverNow, ShadeLifetimeMs = ShadeLifetime(record.Species), Woken = plantSchedule.Wake, Selected = selectedPlants.Contains(id) };
                 // Stopwatch ticks to milliseconds: 3,000,000 ticks at a frequency of 10,000,000
                 // give 300 ms.
@@ -131,7 +132,7 @@ namespace Torlavex.Live
                 else if (plants[id].ShowsStageThree && trampledCells.TryGetValue(id, out var nose) &&
                          herd?.Trampler(nose, serverNow()) is var creature && creature.HasValue)
                     // The creature that walked over it is still there: it tramples the plant first.
-                    trampling.Add(new Trampled(plants[id], creature.Value.creature, creature.Value.at));
+                    trampling.Add(new Trampled(plants[id], creature.Value.beast, creature.Value.direction));
                 else
                     EndPlant(id, cell, plants[id], world);
                 // Removed from plants only now because every branch above still reads plants[id].
@@ -190,7 +191,7 @@ namespace Torlavex.Live
                     if (!PlantVisual.CanDraw(record.Species, prefab, vegetation)) { NoModel(record.Species); continue; }
                     if (LeftOut(id)) continue;
                     deadTrees?.Unfell(id);
-                    plants[id] = visual = new PlantVisual(id, record.Species, prefab, models, transform, vegetation, cell: cell.index)
+                    plants[id] = visual = new PlantVisual(id, record.Species, prefab, models, transform, vegetation, hex: cell.index)
                         { Clock = serverNow, ShadeLifetimeMs = ShadeLifetime(record.Species), Woken = plantSchedule.Wake };
                     plantSchedule.MarkChanged();
                     changed = true;
@@ -235,7 +236,7 @@ namespace Torlavex.Live
             else if (deadTrees != null && deadTrees.Adopt(id, cell, visual, World)) { } // borrowed view becomes our log pile
             else if (world != null && deadTrees.Fell(id, cell, visual, world)) { } // the next scene wants it fallen, not levelled
             else if (cell != null && visual.ShowsStageThree && herd?.Trampler(cell, serverNow()) is var creature && creature.HasValue)
-                trampling.Add(new Trampled(visual, creature.Value.creature, creature.Value.at));
+                trampling.Add(new Trampled(visual, creature.Value.beast, creature.Value.direction));
             else
                 EndPlant(id, cell, visual, world);
             plants.Remove(id);

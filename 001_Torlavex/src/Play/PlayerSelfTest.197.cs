@@ -11,13 +11,9 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Torlavex.Core;
-using Torlavex.Grid.Ground;
 using Torlavex.Live;
-using Torlavex.Play.Input;
 using Torlavex.UI;
 using Torlavex.World;
-using Torlavex.World.Assets;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Button = UnityEngine.UIElements.Button;
@@ -38,7 +34,7 @@ namespace Torlavex.Play
         /// element and where the panel stands against the Dev panel.</summary>
         private IEnumerator GraphicsPanelTest()
         {
-            HudController hud = bootstrap.Interface;
+            Hud hud = bootstrap.Interface;
             // The Dev panel's bounds are the reference for where the pull-out must stand, both
             // here and after the Dev panel is reopened.
             VisualElement devPanel = hud.DevPanelElement;
