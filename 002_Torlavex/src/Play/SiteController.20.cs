@@ -155,7 +155,7 @@ public sealed partial class SiteController : MonoBehaviour, ISiteSource, IHexPic
         // the bound.
         Func<SiteData.Cell, bool> bound = SimilarBound(start);
         var picks = HexesInView(start).Where(c => !Site.DrawnAsSurroundings(c) && match(c) && bound(c)).Select(c => c.index).ToList();
-        ApplySelection(picks, queueCap: true);
+        ApplySelection(picks, SelectOp.Replace, queueCap: true);
         // The start cell and mode are recorded together with SelectionVersion as it stands after
         // the selection was applied.
         SimilarStart = start; Similar = mode; similarVersion = SelectionVersion;
@@ -184,7 +184,7 @@ public sealed partial class SiteController : MonoBehaviour, ISiteSource, IHexPic
         // When nothing in view matches, the current selection is kept rather than replaced with an
         // empty one.
         if (added.Count == 0) return;
-        ApplySelection(added, queueCap: true);
+        ApplySelection(added, SelectOp.Replace, queueCap: true);
         string value = wild ? "wild:" + species : species;
         // Several selected cells, or a wild match, set the single species value (prefixed "wild:"
         // when wild). A single tame cell instead selects the ids of the residents on that hex

@@ -368,7 +368,7 @@ namespace Torlavex.Play
                 Run = _ => c.RemoveLastCorner(),
             });
             // F in FenceLine finishes through the fence verb, with Shift passed as walk.
-            map.Add("fence-line-end", "F", fencing, shift => c.RunVerb(Verb.Fence, walk: shift), Key.F);
+            map.Add("fence-line-end", "F", fencing, shift => c.RunVerb(Verb.Fence, keepOn: shift), Key.F);
 
             // ── Raze confirmation ──────────────────────────────────────────────
             map.Add(new ShortcutBinding
@@ -379,7 +379,7 @@ namespace Torlavex.Play
             map.Add(new ShortcutBinding
             {
                 Id = "raze-at-once", Label = "⇧R", Contexts = razing, Keys = new[] { Key.R }, Shift = ShiftUse.With,
-                Run = _ => c.RunVerb(Verb.Raze, walk: true),
+                Run = _ => c.RunVerb(Verb.Raze, keepOn: true),
             });
             // R is not free in RazeConfirm, so "raze everything" uses V. view-zoom has no binding
             // in this context.
@@ -408,14 +408,14 @@ namespace Torlavex.Play
                 // animal-on-hex case.
                 if (c.SelectedAnimal != null) c.ToggleFollow();
                 else if (!walk && c.HexAnimalToFollow() is string a) c.FollowFromHex(a);
-                else c.RunVerb(Verb.Fence, walk: walk);
+                else c.RunVerb(Verb.Fence, keepOn: walk);
             }, Key.F);
-            map.Add("fertilize", "G", interfaceHome, shift => c.RunVerb(Verb.Fertilize, walk: shift), Key.G);
-            map.Add("collect", "C", interfaceHome, shift => c.RunVerb(Verb.Collect, walk: shift), Key.C);
+            map.Add("fertilize", "G", interfaceHome, shift => c.RunVerb(Verb.Fertilize, keepOn: shift), Key.G);
+            map.Add("collect", "C", interfaceHome, shift => c.RunVerb(Verb.Collect, keepOn: shift), Key.C);
             // Raze stays out of RazeConfirm, where R confirms instead.
-            map.Add("raze", "R", rowPicker, shift => c.RunVerb(Verb.Raze, walk: shift), Key.R);
-            map.Add("shoo", "H", interfaceHome, shift => c.RunVerb(Verb.Shoo, walk: shift), Key.H);
-            map.Add("move", "M", interfaceHome, shift => c.RunVerb(Verb.Move, walk: shift), Key.M);
+            map.Add("raze", "R", rowPicker, shift => c.RunVerb(Verb.Raze, keepOn: shift), Key.R);
+            map.Add("shoo", "H", interfaceHome, shift => c.RunVerb(Verb.Shoo, keepOn: shift), Key.H);
+            map.Add("move", "M", interfaceHome, shift => c.RunVerb(Verb.Move, keepOn: shift), Key.M);
             map.Add("brush", "B", interfaceHome, shift =>
             {
                 // Shift+B steps the brush size, and plain B toggles adding hexes.
@@ -425,7 +425,7 @@ namespace Torlavex.Play
 
             // Delete and Backspace mean different things by context: this verb here, decor-remove
             // in Decor and fence-line-undo in FenceLine. The context sets never overlap.
-            map.Add("delete", "Del", interfaceHome, walk => c.RunVerb(Verb.Delete, walk: walk), Key.Delete, Key.Backspace);
+            map.Add("delete", "Del", interfaceHome, walk => c.RunVerb(Verb.Delete, keepOn: walk), Key.Delete, Key.Backspace);
 
             // Paging through the plant shelf.
             map.Add("page-back", "[", interfaceHome, _ => { c.PlantPageStep?.Invoke(-1); }, Key.LeftBracket);

@@ -207,7 +207,7 @@ namespace Torlavex.Play
         /// every other member is left null.
         /// </summary>
         internal void SetDecorGhostForTest(Cell cell, long x, long z) =>
-            DecorGhost = (cell, x, z, null, DecorYaw, null, null, (null, null, null, null));
+            DecorGhost = (cell, x, z, null, DecorYaw, null, null, null, null, null, null);
 
         /// Picks a decoration as the tests name it, by hex and running number.
         public void SelectDecorForTest(string? cell, long n) =>

@@ -142,7 +142,7 @@ namespace Torlavex.Play
             // refusal judges exactly the pose the ghost shows.
             var action = DecorAction(form.Cell, 0, 0, null, form.Yaw, null, null, form.Stump, form.Host, form.Spot);
             var reason = DecorRefusal(form.Cell, action, world, t, Torlavex.Net.WorldCells.Hex(world, form.Cell.index) as JObject);
-            DecorGhost = (form.Cell, 0, 0, null, form.Yaw, reason, null, (null, form.Stump, form.Host, form.Spot));  // cyan when it would do, red when not
+            DecorGhost = (form.Cell, 0, 0, null, form.Yaw, reason, null, null, form.Stump, form.Host, form.Spot);  // cyan when it would do, red when not
             var decorView = View?.Decor;
             if (decorView == null) return;
             // With no pose the ghost is hidden and the method returns before touching the carried

@@ -73,10 +73,10 @@ namespace Torlavex.Play
         }
 
         /// <summary>All the seeds of a species the player holds at @t, fresh and dry.</summary>
-        public static long SeedCount(JObject bank, string species, long t, long halfLife)
+        public static int SeedCount(JObject bank, string species, long t, long halfLife)
         {
             var (fresh, dry) = SeedParts(bank, species, t, halfLife);
-            return fresh + dry;
+            return (int)Math.Min(int.MaxValue, fresh + dry);
         }
 
         /// <summary>The plants living on a cell, trees first, on a fresh list each call.</summary>
