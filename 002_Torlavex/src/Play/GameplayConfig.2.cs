@@ -425,7 +425,7 @@ namespace Torlavex.Play
             public long X, Y, Cost;
             public bool Starting, ComingLater;
             public IReadOnlyList<string> Requires;
-            public IReadOnlyList<(string Race, string Effect, long Value)> Effects;
+            public IReadOnlyList<(string Constant, string Op, long Value)> Effects;
         }
 
         // HealthScalar is deliberately absent until GDD.md has an exact Q16.16

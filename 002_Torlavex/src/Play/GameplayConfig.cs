@@ -85,7 +85,104 @@ namespace Torlavex.Play
         /// Pairs of a problem code and a checker. Read runs them in array order and reports only
         /// the earliest candidate of the first checker that returns any.
         /// </summary>
-        private static readonly (string, Func<Node, Catalog, List<Candidate>>)[] Passes;
+        private static readonly (string, Func<Node, Catalog, List<Candidate>>)[] Passes =
+        {
+            ("config-shape", (root, catalog) => { var output = new List<Candidate>(); FieldProblems(root, ConfigShape, output); return output; }),
+            ("config-number", (root, catalog) =>
+            {
+                var numbers = new List<Node>();
+                Numbers(root, numbers);
+                return numbers.Where(n => !ValidInteger(n)).Select(At).ToList();
+            }),
+            ("config-text", (root, catalog) =>
+            {
+                var output = new List<Candidate>();
+                Text(root.Member("name"), 1, 80, output);
+                Text(root.Member("note"), 0, 2000, output);
+                foreach (var tier in root.Member("tiers")?.Items ?? new List<Node>()) { Text(tier.Member("name"), 1, 80, output); }
+                foreach (var branch in root.Member("branches").Items) Text(branch.Member("name"), 1, 80, output);
+                foreach (var node in root.Member("nodes").Items) { Text(node.Member("name"), 1, 80, output); Text(node.Member("text"), 1, 400, output); }
+                return output;
+            }),
+            ("config-constant", (root, catalog) =>
+            {
+                // Every constant is the catalog's, with base, min and max inside the catalog's range
+                // on its step, and min <= base <= max.
+                var output = new List<Candidate>();
+                foreach (var pair in root.Member("constants").Known)
+                {
+                    if (!catalog.Constants.TryGetValue(pair.Key, out var known)) { output.Add(At(pair.Value)); continue; }
+                    foreach (var field in new[] { "base", "min", "max" })
+                        if (pair.Value.Member(field) is { } value && (!InRange(value, known.Min, known.Max) || value.Int % known.Step != 0)) output.Add(At(value));
+                    long low = pair.Value.Member("min")?.Int ?? known.Min, high = pair.Value.Member("max")?.Int ?? known.Max;
+                    if (low > high || pair.Value.Member("base").Int < low || pair.Value.Member("base").Int > high) output.Add(At(pair.Value));
+                }
+                return output;
+            }),
+            ("config-tree", (root, catalog) =>
+            {
+                // Ids are well formed and unique; a node names a known branch, known prerequisites
+                // other than itself, known icons, and effects on catalog constants with a known op.
+                var output = new List<Candidate>();
+                var branches = new HashSet<string>(StringComparer.Ordinal);
+                foreach (var branch in root.Member("branches").Items)
+                {
+                    var id = branch.Member("id");
+                    if (!BranchId(id.Text) || !branches.Add(id.Text)) output.Add(At(id));
+                    if (branch.Member("icon") is { } icon && !IconId(icon.Text)) output.Add(At(icon));
+                }
+                var nodes = new HashSet<string>(StringComparer.Ordinal);
+                foreach (var node in root.Member("nodes").Items)
+                {
+                    var id = node.Member("id");
+                    if (!NodeId(id.Text) || !nodes.Add(id.Text)) output.Add(At(id));
+                }
+                foreach (var node in root.Member("nodes").Items)
+                {
+                    if (!branches.Contains(node.Member("branch").Text)) output.Add(At(node.Member("branch")));
+                    if (node.Member("icon") is { } icon && !IconId(icon.Text)) output.Add(At(icon));
+                    foreach (var requirement in node.Member("requires").Items)
+                        if (!nodes.Contains(requirement.Text) || requirement.Text == node.Member("id").Text) output.Add(At(requirement));
+                    foreach (var effect in node.Member("effects").Items)
+                    {
+                        if (!catalog.Constants.ContainsKey(effect.Member("constant").Text)) output.Add(At(effect.Member("constant")));
+                        if (!EffectOps.Contains(effect.Member("op").Text)) output.Add(At(effect.Member("op")));
+                    }
+                }
+                return output;
+            }),
+            ("config-brush", (root, catalog) =>
+            {
+                // Brush sizes are whole hex rings (1, 7, 19, ...), rising.
+                var output = new List<Candidate>();
+                Node previous = null;
+                foreach (var step in root.Member("brushSteps").Items)
+                {
+                    if (!CenteredHexagonal(step.Int) || previous != null && step.Int <= previous.Int) output.Add(At(step));
+                    previous = step;
+                }
+                return output;
+            }),
+        };
+
+        /// <summary>Parses strict JSON into nodes; a syntax fault gives config-json at its byte offset.</summary>
+        private static (Node Root, Problem Problem) ReadStrictJson(byte[] bytes)
+        {
+            if (bytes == null) return (null, new Problem("config-json", ""));
+            try { return (new Reader(bytes).Top(), null); }
+            catch (JsonProblem fault) { return (null, new Problem("config-json", "byte " + fault.At.ToString(CultureInfo.InvariantCulture))); }
+        }
+
+        /// <summary>
+        /// A gameplay data file from the build's resources (Resources/Gameplay/&lt;name&gt; as a text
+        /// asset); a missing file throws, since no rule can be read without it.
+        /// </summary>
+        private static byte[] LoadBytes(string name)
+        {
+            var asset = UnityEngine.Resources.Load<UnityEngine.TextAsset>("Gameplay/" + System.IO.Path.GetFileNameWithoutExtension(name));
+            if (asset == null) throw new InvalidOperationException("The gameplay data file Resources/Gameplay/" + name + " is missing.");
+            return asset.bytes;
+        }
 
         /// <summary>
         /// Field order matters: FieldProblems uses each field's index to order missing-field
@@ -314,13 +411,15 @@ namespace Torlavex.Play
 
         private static Config ConfigOf(Node root)
         {
-            var scope = new S();
+            // The tables are top-level members: a list of integers, or named integers in a given order.
+            IReadOnlyList<long> Table(string name) => root.Member(name).Items.Select(item => item.Int).ToList();
+            IReadOnlyDictionary<string, long> Names(string name, string[] names) =>
+                names.ToDictionary(key => key, key => root.Member(name).Member(key)?.Int ?? 0, StringComparer.Ordinal);
             var constants = new Dictionary<string, Entry>(StringComparer.Ordinal);
             // ConfigOf runs only after every pass has succeeded, so these member lookups assume
             // the validated structure.
             foreach (var pair in root.Member("constants").Known)
                 constants[pair.Key] = new Entry { Base = pair.Value.Member("base").Int, Min = pair.Value.Member("min")?.Int, Max = pair.Value.Member("max")?.Int };
-            scope.tables = root.Member("tables");
             // The node list is built first because both Nodes and the ancestor sets come from it.
             var nodes = root.Member("nodes").Items.Select(item => new TreeNode
             {
@@ -344,11 +443,11 @@ namespace Torlavex.Play
                     Order = branch.Member("order").Int,
                     Icon = branch.Member("icon")?.Text
                 }).ToList(),
-                LevelXp = scope.Table("levelXp"),
-                LevelPoints = scope.Table("levelPoints"),
-                BrushSteps = scope.Table("brushSteps"),
-                TierPoints = scope.Names("tierPoints", Tiers),
-                SeedWords = scope.Names("seedWords", new[] { "few", "many", "max" }),
+                LevelXp = Table("levelXp"),
+                LevelPoints = Table("levelPoints"),
+                BrushSteps = Table("brushSteps"),
+                TierPoints = Names("tierPoints", Tiers),
+                SeedWords = Names("seedWords", new[] { "few", "many", "max" }),
                 Nodes = nodes,
                 Ancestors = AncestorSets(nodes.Select(node => (node.Id, (IReadOnlyList<string>)node.Requires)).ToList())
             };
