@@ -384,7 +384,7 @@ namespace Torlavex.Play
                 jobs.Answered += (handle, sent, dropped) => Debug.Log(dropped.Count == 0
                     ? $"Jobs: the authority started {ActionJobs.VerbName(handle.Verb)} job {handle.Id} with all {sent} items sent."
                     : $"Jobs: the authority started {ActionJobs.VerbName(handle.Verb)} job {handle.Id} of {sent} items sent; " +
-                      $"it left out {dropped.Count} targets: {string.Join(", ", dropped.Take(32).Select(d => d.cell + " (" + d.reason + ")"))}{(dropped.Count > 32 ? ", …" : "")}.");
+                      $"it left out {dropped.Count} targets: {string.Join(", ", dropped.Take(32).Select(d => d.Target + " (" + d.Reason + ")"))}{(dropped.Count > 32 ? ", …" : "")}.");
                 jobs.ItemsSkipped += (handle, skipped) =>
                 {
                     Debug.Log($"Jobs: {ActionJobs.VerbName(handle.Verb)} job {handle.Id} skipped {skipped.Count} item(s): " +

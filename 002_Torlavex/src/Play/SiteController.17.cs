@@ -453,7 +453,13 @@ namespace Torlavex.Play
         }
 
         /// <summary>The actions the focus card offers, with their words.</summary>
-        public List<(FocusVerb verb, string word, string need, bool terrain)> FocusVerbs() => new List<(FocusVerb, string, string, bool)> { (FocusVerb.Move, "Move", "a move", false), (FocusVerb.Raze, Targets.StubbornLookups.Contains(Focus?.Species) ? "Unplant some more" : "Unplant", "an unplant", false), (FocusVerb.Separate, "Transplant", "a transplant", false), (FocusVerb.Fell, "Chop down", "a chop", true), (FocusVerb.Rename, "Name", "a naming", false) };
+        public List<(FocusVerb verb, string label, string key, bool enabled)> FocusVerbs() => Focus is not { Kind: "plant" } plant
+            ? new List<(FocusVerb, string, string, bool)>()
+            : new List<(FocusVerb, string, string, bool)>
+            {
+                (FocusVerb.RazePlant, plant.Armed == FocusVerb.RazePlant ? "Raze: press again" : "Raze", "R", plant.PlantId != null),
+                (FocusVerb.SelectSpecies, "Select this species", "S", plant.Species != null),
+            };
 
         /// <summary>The focus card's title for the current Focus, or null when there is none.</summary>
         public string FocusTitle()

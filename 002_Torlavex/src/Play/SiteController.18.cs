@@ -126,7 +126,7 @@ namespace Torlavex.Play
             var ambient = FieldHooks.AmbientAnimals.Invoke()?.Pick(ray, distance);
             // Reach shrinks to the ambient creature's distance, so a goat or cow wins only when it
             // is nearer than that creature.
-            var reach = ambient is { } a ? a.dist : distance;
+            var reach = ambient is { } a ? a.distance : distance;
             // A cow is tried only when no goat answers.
             if ((View?.PickGoat(ray, reach) ?? View?.PickCow(ray, reach)) is { } animal)
                 return (new FocusTarget { Kind = "animals", Animals = new List<string> { animal }, Cell = cell, Screen = window,

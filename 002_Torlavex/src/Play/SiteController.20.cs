@@ -90,7 +90,7 @@ public sealed partial class SiteController : MonoBehaviour, ISiteSource, IHexPic
         foreach (string post in posts)
             if (!runs.Contains(post)) runs.UnionWith(FenceRun(post));
         ApplySelection(runs.Where(id => Site.CellsByIndex.TryGetValue(id, out var c)
-            && !Site.DrawnAsSurroundings(c)), op);
+            && !Site.DrawnAsSurroundings(c)), SelectOp.Replace);
         ClearFocus();
         Answered();
         return true;

@@ -109,7 +109,7 @@ namespace Torlavex.Play
             // 0.
             var running = PlantClickTarget();
             var walk = running == null ? null : Jobs.WalkOf(running);
-            return walk == null ? (list, 0) : (walk.List, walk.Cursor);
+            return walk == null ? (list, 0) : (walk.List.ToList(), walk.Cursor);
         }
 
         /// <summary>The walk that the next left click extends.</summary>
@@ -480,18 +480,18 @@ namespace Torlavex.Play
             // With no cell or no plant id, grabbed stays default and its Node is null.
             var grabbed = cell == null || plantId == null ? default
                 : SiteRules.Entries(WorldCells.Hex(World, cell.index)).FirstOrDefault(e => (string)e.Plant["id"] == plantId);
-            if (grabbed.Node == null)
+            if (grabbed.Plant == null)
             {
                 // A missing plant with a known species is reported as ground cover or as needing
                 // its hex alone. Otherwise only planted trees can move.
                 if (species != null && Catalog?.Get(species) is { } raised) return raised.isGroundCover ? GroundCoverStays : "To move a tree, select only its hex.";
                 return OnlyPlantedTrees;
             }
-            if (grabbed.Field != "tree") return GroundCoverStays;
-            if ((bool?)grabbed.Node["preExisting"] == true) return "Only trees you planted can move. This tree was here before.";
+            if (grabbed.Kind != "tree") return GroundCoverStays;
+            if ((bool?)grabbed.Plant["preExisting"] == true) return "Only trees you planted can move. This tree was here before.";
             // A tree counts as rooted when it names a host trunk or has a positive integer footCm.
-            bool rooted = grabbed.Node["hostTrunk"]?.Type == JTokenType.String ||
-                          (grabbed.Node["footCm"]?.Type == JTokenType.Integer && (long)grabbed.Node["footCm"] > 0);
+            bool rooted = grabbed.Plant["hostTrunk"]?.Type == JTokenType.String ||
+                          (grabbed.Plant["footCm"]?.Type == JTokenType.Integer && (long)grabbed.Plant["footCm"] > 0);
             return rooted ? RootedOnTrunk : null;
         }
 

@@ -468,7 +468,7 @@ namespace Torlavex.Play
 
             return decorSelection.Where(item => WorldCells.Hex(world, item.cell) is { } idx
                 && Decor.Collect(idx, item.cell, item.n, time, () => 0, Site?.siteId,
-                    Decor.Lives(world, item.cell)).reason == null);
+                    Decor.Lives(world, item.cell)).code == null);
         }
 
         /// Whether collecting could take anything from the selection now.
@@ -535,7 +535,7 @@ namespace Torlavex.Play
                         .First(other => (long?)other["n"] == item.n)["item"]!,
                     grams: Decor.Collect(WorldCells.Hex(world, item.cell), item.cell, item.n, time,
                         () => SoilValue.Level(world, Site, Catalog, item.cell, time), Site?.siteId,
-                        Decor.Lives(world, item.cell)).grams))
+                        Decor.Lives(world, item.cell)).count))
                 .ToList();
 
             if (choices.Count == 0)

@@ -47,7 +47,7 @@ namespace Torlavex.Play
                 var hit = decorView.PlaceUnder(ray, end, entry.IsPlant || !entry.OnTree, moving, decorSpotStep);
                 // A hit whose tree index is not a known site cell falls through, so a flower can
                 // still try the stump search below.
-                if (hit != null && Site.CellsByIndex.TryGetValue(hit.Value.tree, out var cell))
+                if (hit != null && Site.CellsByIndex.TryGetValue(hit.Value.cell, out var cell))
                     return new DecorForm(cell, null, hit.Value.n, hit.Value.spot, yaw, null, false);
             }
             if (entry.IsPlant) return null;                                // plants go under a tree or in open ground only
@@ -126,12 +126,12 @@ namespace Torlavex.Play
             // without a ground hit.
             var probe = TopUnder(tops, ray, GroundHit(ray)?.dist ?? DecorRayMeters);
             if (probe == null) return null;
-            var normal = decorView.RockWallAt(probe.Value.hit.x, probe.Value.hit.y);
+            var normal = decorView.RockWallAt(probe.Value.point.x, probe.Value.point.y);
             // A negative normal means no rock wall stands at the probed point.
             if (normal < 0) return null;
             // The spot is taken at the turn step. A null spot, or one with no within value, gives
             // null, and the spot's fifth element is discarded.
-            return DecorSpotOf(new DecorSurface(probe.Value.hit, probe.Value.y, null), DecorTurnStep) is (var cell, var along, var across, { } within, _) ? (cell, along, across, within, normal) : null;
+            return DecorSpotOf(new DecorSurface(probe.Value.point, probe.Value.bossCm, null), DecorTurnStep) is (var cell, var along, var across, { } within, _) ? (cell, along, across, within, normal) : null;
         }
 
         /// <summary>Aims the ghost at a decor form: resets the aim steps, reads the form's refusal and shows the ghost with its carried roots.</summary>

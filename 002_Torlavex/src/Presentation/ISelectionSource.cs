@@ -97,7 +97,7 @@ namespace Torlavex.Presentation
         /// Each tuple carries the first four fields of FocusItemView in the same order; Armed has
         /// no counterpart here.
         /// </summary>
-        List<(FocusVerb verb, string word, string need, bool terrain)> FocusVerbs();   // its choices, when outlined
+        List<(FocusVerb verb, string label, string key, bool enabled)> FocusVerbs();   // its choices, when outlined
         string FocusTitle();                              // the stand's heading
         FocusTarget HoverThing { get; }                   // the thing the pointer stands on the heading's name, live, flashed the moment a change turns off the mode it names, then shed
         string HoverThingName();                          // that heading's words, flash included, by the order which decides what heads the block
