@@ -18,8 +18,6 @@ using Torlavex.Presentation;
 using Torlavex.Vegetation;
 using Torlavex.World;
 using Torlavex.Net;
-using TimeOfDay = Torlavex.World.TimeOfDay;
-using TorlavexJobs = Torlavex.World.Jobs;
 
 namespace Torlavex.Play
 {

@@ -125,6 +125,26 @@ namespace Torlavex.Play
             return SiteRules.PostPlacementProblem(cell, WorldCells.Hex(World, id), removed);
         }
 
+        /// <summary>Whether the hex lies in an area the tutorial has not opened yet.</summary>
+        bool TutorialCloses(SiteData.Cell cell) =>
+            cell != null && cell.pasture == null && Tutorial is { } tutorial && tutorial.Locked(cell.index, null);
+
+        /// <summary>
+        /// The order a painted or boxed selection grows in: by ring around the @first hex (in hex
+        /// spacings), then by angle around it, then by id.
+        /// </summary>
+        (int, double, string) SpiralKey(SiteData.Cell first, string id)
+        {
+            if (!Site.CellsByIndex.TryGetValue(id, out var cell)) return (int.MaxValue, 0d, id);
+            double spacing = first.neighbors?.Select(n => Site.CellsByIndex.TryGetValue(n, out var c) ? (double?)Vector2.Distance(new Vector2(c.x, c.z), new Vector2(first.x, first.z)) : null)
+                .FirstOrDefault(d => d > 0) ?? 1d;
+            double dx = cell.x - first.x, dz = cell.z - first.z;
+            int ring = (int)Math.Round(Math.Sqrt(dx * dx + dz * dz) / spacing);
+            double angle = Math.Atan2(dz, dx);
+            if (angle < 0) angle += 2 * Math.PI;
+            return (ring, angle, id);
+        }
+
         /// <summary>Whether the tutorial keeps this verb off the hex (the neighbour's pasture is never the tutorial's).</summary>
         bool TutorialLocks(SiteData.Cell cell, string verb) =>
             cell != null && cell.pasture == null && Tutorial is { } tutorial && tutorial.Locked(cell.index, verb);
