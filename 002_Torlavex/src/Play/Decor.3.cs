@@ -24,7 +24,7 @@ namespace Torlavex.Play
         {
             if (LivingTree(state, id) != null) { return true; }
             return FallenTrees.DeadTrees(state).Any(plant =>
-                (string)plant["id"] == id && (FallenTrees.PhaseAt(FallenTrees.TimesOf(plant, siteId), t) is FallenTrees.Phase.Lying or FallenTrees.Phase.Snag || FallenTrees.IsStump(plant, siteId, t)));
+                (string)plant["id"] == id && (FallenTrees.PhaseAt(FallenTrees.TimesOf(plant, siteId), t) is FallenTrees.Phase.Log or FallenTrees.Phase.Snag || FallenTrees.IsStump(plant, siteId, t)));
         }
 
         /// <summary>

@@ -368,8 +368,8 @@ namespace Torlavex.Play
             }
             if (!paved) return cell;
 
-            List<SiteData.ExclusionPiece> pieces = null;
-            AddPavedPieces(world, planned, cell, cell.index, cell, ref pieces);
+            var scan = new PavedScan { world = world, planned = planned, cell = cell };
+            AddPavedPieces(cell.index, cell, ref scan);
             if (cell.neighbors != null)
             {
                 // Neighbors are visited in ordinal order, so the piece list and anything derived
@@ -377,9 +377,10 @@ namespace Torlavex.Play
                 foreach (var neighbor in cell.neighbors.OrderBy(id => id, StringComparer.Ordinal))
                 {
                     if (site.CellsByIndex.TryGetValue(neighbor, out var at))
-                        AddPavedPieces(world, planned, cell, neighbor, at, ref pieces);
+                        AddPavedPieces(neighbor, at, ref scan);
                 }
             }
+            var pieces = scan.pieces;
             if (pieces == null) return cell;
             // Existing exclusions keep their place at the front of the list, and the paved pieces
             // follow them.
@@ -402,9 +403,9 @@ namespace Torlavex.Play
         /// ranges. The kind is copied, and the wall is shifted through its own method.
         /// </summary>
         private static Body Shifted(Body body, long dx, long dz) => new(
-            body.Solid?.Select(p => new Prism(p.Poly.Select(pt => new[] { pt[0] + dx, pt[1] + dz }).ToArray(), p.LoM, p.HiM)).ToArray(),
+            body.Solid?.Select(p => new Prism(p.Poly.Select(pt => new[] { pt[0] + dx, pt[1] + dz }).ToArray(), p.Low, p.High)).ToArray(),
             body.Kind,
-            body.Cut?.Select(p => new Prism(p.Poly.Select(pt => new[] { pt[0] + dx, pt[1] + dz }).ToArray(), p.LoM, p.HiM)).ToArray(),
+            body.Cut?.Select(p => new Prism(p.Poly.Select(pt => new[] { pt[0] + dx, pt[1] + dz }).ToArray(), p.Low, p.High)).ToArray(),
             body.Wall?.Shifted(dx, dz));
 
         /// <summary>True when the box lies farther than margin from every shifted prism's bounding box.</summary>

@@ -262,7 +262,7 @@ namespace Torlavex.Play
 
         /// The same against a prepared TABLE, for callers that decode many jobs.
         public static IReadOnlyList<JToken> Items(JObject job, HexCodes.Table table) =>
-            (job?["itemsCode"] as JValue) is { Type: JTokenType.String } code ? HexCodes.Decode((string)code, table) ?? Array.Empty<JToken>()
+            (job?["itemsCode"] as JValue) is { Type: JTokenType.String } code ? (IReadOnlyList<JToken>)HexCodes.Decode((string)code, table) ?? Array.Empty<JToken>()
             : ((job?["items"] as JArray)?.ToList()) ?? (IReadOnlyList<JToken>)Array.Empty<JToken>();
 
         /// When item `index` settles: within its pace, `at + (cycles + 1)·itemMs`, counting
