@@ -406,7 +406,7 @@ namespace Torlavex.UI
             var cam = bootstrap!.CameraController;
             // Altitude is shown only while exploring with a camera, ground and site present;
             // otherwise a dash is shown.
-            if (cam == null || bootstrap.Ground == null || bootstrap.Site == null || bootstrap.Director is { Current: not TravelState.Explore })
+            if (cam == null || bootstrap.Ground == null || bootstrap.Site == null || bootstrap.Director is { Current: not Torlavex.Globe.GameDirector.Mode.Site })
             {
                 // int.MinValue marks that the dash is already shown, so the text and tooltip are
                 // not rewritten every tick.

@@ -206,7 +206,7 @@ namespace Torlavex.UI
                 // float may pass over it.
                 if (touchStack != null)
                     foreach (var entry in touchStack.Entries)
-                        if (entry.Grow == OverlayGrow.Down && entry.Element != Toast?.Element)
+                        if (entry.Grow == OverlayStack.Grow.Down && entry.Element != Toast?.Element)
                             Under(entry.Placed);
             }
             else

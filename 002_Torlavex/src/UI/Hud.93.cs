@@ -493,11 +493,11 @@ namespace Torlavex.UI
             {
                 case "quantity":
                     // Most stored first; equal counts fall back to alphabetical.
-                    return a.Stored != b.Stored ? b.Stored.CompareTo(a.Stored) : CompareAlphabetically(a, b);
+                    return a.Stored != b.Stored ? b.Stored.CompareTo(a.Stored) : CompareBankRows(a, b);
                 case "quantity-ascending":
-                    return a.Stored != b.Stored ? a.Stored.CompareTo(b.Stored) : CompareAlphabetically(a, b);
+                    return a.Stored != b.Stored ? a.Stored.CompareTo(b.Stored) : CompareBankRows(a, b);
                 case "alphabetical":
-                    return CompareAlphabetically(a, b);
+                    return CompareBankRows(a, b);
                 default:
                     int group = BankGroup(a, pouchOrder, planted).CompareTo(BankGroup(b, pouchOrder, planted));
                     if (group != 0)
@@ -506,7 +506,7 @@ namespace Torlavex.UI
                     // pouchOrder; pouch rows keep pouch order, slot 2 before slot 5.
                     if (BankGroup(a, pouchOrder, planted) == 0 && pouchOrder[a.Species.id] != pouchOrder[b.Species.id])
                         return pouchOrder[a.Species.id].CompareTo(pouchOrder[b.Species.id]);
-                    return CompareAlphabetically(a, b);
+                    return CompareBankRows(a, b);
             }
         }
 

@@ -549,7 +549,7 @@ namespace Torlavex.UI
         void Refresh()
         {
             for (int i = 0; i < buttons.Count; i++)
-                UiStyle.Set(buttons[i], "on", Mathf.Abs(FieldHooks.RenderSize.Fraction - FieldHooks.RenderSize.Choices[i]) < 0.0001f);
+                buttons[i].EnableInClassList("on", Mathf.Abs(FieldHooks.RenderSize.Fraction - FieldHooks.RenderSize.Choices[i]) < 0.0001f);
         }
         Refresh();
         FieldHooks.RenderSize.Changed += Refresh;
