@@ -12,7 +12,7 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Torlavex.CameraControl;
-using Torlavex.CameraControl.EyeLevel;
+using static Torlavex.CameraControl.EyeLevel;
 using Torlavex.Play;
 using Torlavex.Ground;
 using Torlavex.Grass;
@@ -205,7 +205,7 @@ namespace Torlavex
         /// Saves while the session is still alive, then takes the client, store and key before
         /// Dispose so they can still be used afterwards.
         /// </summary>
-        private void RetireSession(string why, bool save = true)
+        private void RetireSession(string why = null, bool save = true)
         {
             WorldSession session = Session;
             if (session == null)

@@ -19,12 +19,8 @@ using UnityEngine;
 using Torlavex.Grass;
 using Torlavex.Live;
 using Torlavex.Net;
-using Torlavex.NPC;
-using Torlavex.Terrain;
-using Torlavex.TerrainMaterial;
-using Torlavex.Water;
 using Torlavex.World;
-using Torlavex.World.SiteData;
+using static Torlavex.World.SiteData;
 
 namespace Torlavex.Play
 {
@@ -192,10 +188,10 @@ namespace Torlavex.Play
             Texture2D readback, int width, int height, string output)
         {
             const int rowLength = 4;
-            ControllerBootstrap controller = bootstrap.Controller;
+            SiteController controller = bootstrap.Controller;
             WorldView view = bootstrap.View;
             SiteData site = bootstrap.Site;
-            CameraController cameraControl = bootstrap.CameraController;
+            CameraControl.SiteCameraController cameraControl = bootstrap.CameraController;
             if (controller == null || view == null || site == null || cameraControl == null)
             {
                 Debug.LogError("Growth-look capture: needs the site controller, the world view and the camera.");

@@ -13,7 +13,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Torlavex.Live;
-using Torlavex.Shared;
 using Torlavex.UI;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -28,14 +27,14 @@ namespace Torlavex.Play
         /// </summary>
         private IEnumerator BonusLightsTest()
         {
-            PlayerController controller = bootstrap.Controller;
+            SiteController controller = bootstrap.Controller;
             float until = Time.realtimeSinceStartup + WatchSeconds;
 
             // the world arrives late in a batch run
             while ((bootstrap.View?.World == null || bootstrap.Interface == null || bootstrap.Building)
                 && Time.realtimeSinceStartup < until)
                 yield return null;
-            YardHud hud = bootstrap.Interface;
+            Hud hud = bootstrap.Interface;
             Site site = bootstrap.Site;
             // The guard below repeats this condition, so the test stops here when the site,
             // interface or lighting is missing.

@@ -13,7 +13,6 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Torlavex.Ground;
-using Torlavex.Http;
 using Torlavex.UI;
 using Torlavex.Vegetation.Fallen;
 using UnityEngine;
@@ -213,7 +212,6 @@ namespace Torlavex.Vegetation
 		readonly List<Vector4> shotEyes = new();
 		readonly List<Vector4> predictShotEyes = new();
 		int[] levelCounts = Array.Empty<int>();
-		readonly List<CellEntry> shadowEntries = new();
 		bool[] checkSlots = Array.Empty<bool>();
 		readonly CullCommands recorder = new();
 		int clusterKernel = -1;
