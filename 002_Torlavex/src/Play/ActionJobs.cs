@@ -1513,7 +1513,7 @@ namespace Torlavex.Play
         }
 
         /// <summary>Where one item of a job happens -- a single cell for a verb, the middle of a line for a fence.</summary>
-        public (double, double)? ItemPoint(JobHandle handle, int index)
+        public (double X, double Z)? ItemPoint(JobHandle handle, int index)
         {
             if (handle is { IsWalk: true })
             {

@@ -161,14 +161,14 @@ namespace Torlavex.UI
             // inverted (To below From), which leaves no room at all; for example, a shown height
             // of 180 with To of 180 reads as the height words followed by " - Max height reached".
             if (controller.DecorHeightOn && controller.DecorHeightShown is { } could
-                && controller.DecorHeightLimits is { } cloud && (could.Item2 >= cloud.To || cloud.To < cloud.From))
+                && controller.DecorHeightLimits is { } cloud && (could.Item2 >= cloud.high || cloud.high < cloud.low))
             {
                 var word = HeightWords(could.Item1, could.Item2);
-                if (cloud.To < cloud.From)
+                if (cloud.high < cloud.low)
                 {
                     // The cause is chosen by an exact match on Why; any other reason gets the
                     // tree-too-small wording.
-                    var cause = cloud.Why == "This stem is too thin here"
+                    var cause = cloud.highWhy == "This stem is too thin here"
                         ? "this stem is too thin for this orchid" : "this tree is too small for this orchid";
                     return touchActive ? $"{word}: {cause}." : $"{word}: {cause}. Esc cancels.";
                 }

@@ -536,7 +536,7 @@ namespace Torlavex.UI
             if (!moreStatsOpen) return;
             RefreshTrends(desktopTrends);
             var stats = summary.Pests.SelectMany(pest => pest.Labeled())
-                .Select(stat => (Count: SiteRules.Count(stat.Count), stat.Label)).ToList();
+                .Select(stat => (Count: SiteRules.Count(stat.number), Label: stat.label)).ToList();
             // Tiles are rebuilt only when some count or label changes; an unchanged key leaves the
             // existing tiles in place.
             var key = string.Join("|", stats.Select(s => s.Count + ":" + s.Label));

@@ -207,7 +207,7 @@ namespace Torlavex.UI
         /// <summary>The touch resource row as text; null while touch is off or the row is hidden.</summary>
         public IReadOnlyList<string> TouchResourceTexts =>
             touchActive && frResources != null && !frResources.ClassListContains("hidden")
-            ? frResourceParts.Items.Select((part, i) => ResourceKinds[i].icon + " " + part.Value.text + (part.Resource.ClassListContains("resource-full") ? " full" : "")).ToList()
+            ? frResourceParts.Items.Select((part, i) => ResourceKinds[i].Letter + " " + part.Value.text + (part.Resource.ClassListContains("resource-full") ? " full" : "")).ToList()
             : null;
         public VisualElement TouchResourcesForTest => frResources;
 

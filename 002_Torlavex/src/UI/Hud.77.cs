@@ -181,7 +181,7 @@ namespace Torlavex.UI
                 .OrderBy(e => (bool?)e.Item2["preExisting"] == true).Select(e => (string)e.Item2["id"]).FirstOrDefault();
         }
 
-        public List<(string, Action)> PhoneCaptureStates(string selectCell)
+        public List<(string name, Action state)> PhoneCaptureStates(string selectCell = null)
         {
             // cell stays null when selectCell is null or no cell has that index. The lambdas below
             // capture it and read it only when a state runs.

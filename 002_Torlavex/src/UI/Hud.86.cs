@@ -39,7 +39,7 @@ namespace Torlavex.UI
         /// Each pouch card is a named tuple, read as .plate and .count. pouchKeys is a separate
         /// list of Labels.
         /// </summary>
-        readonly List<(Button plate, Label count)> pouchCards = new List<(Button, Label)>();
+        readonly List<(Button card, Label quantity)> pouchCards = new List<(Button, Label)>();
         readonly List<Label> pouchKeys = new List<Label>();
         readonly List<VisualElement> hiddenByCapture = new List<VisualElement>();
         readonly List<VisualElement> clearedByWorldOnly = new List<VisualElement>();
@@ -112,7 +112,7 @@ namespace Torlavex.UI
         /// Ordinal comparer: seed kinds differing only in letter case count as different entries.
         /// </summary>
         readonly HashSet<string> otherSeedKinds = new HashSet<string>(StringComparer.Ordinal);
-        readonly Dictionary<string, (bool, float)> shadeChecks = new Dictionary<string, (bool, float)>();
+        readonly Dictionary<string, (bool any, float at)> shadeChecks = new Dictionary<string, (bool, float)>();
         readonly HashSet<string> haloInDialogLogged = new HashSet<string>();
         readonly Dictionary<VisualElement, VisualElement> lockedByTutorial = new Dictionary<VisualElement, VisualElement>();
         /// <summary>
@@ -246,7 +246,7 @@ namespace Torlavex.UI
         /// Five-element unnamed tuples, read by position. The labels showing them sit in
         /// xpFloatLabels.
         /// </summary>
-        readonly List<(double, double, string, float, bool)> xpFloats = new List<(double, double, string, float, bool)>();
+        readonly List<(double X, double Z, string Text, float At, bool Gold)> xpFloats = new List<(double, double, string, float, bool)>();
         readonly List<Label> xpFloatLabels = new List<Label>();
 
         public readonly List<(string word, Vector2 at, Rect box)> XpFloatsShown = new();
@@ -257,7 +257,7 @@ namespace Torlavex.UI
         readonly List<TouchPage> pages = new();
 
         readonly KeyboardCover.Watch keyboardWatch = new KeyboardCover.Watch();
-        readonly List<(string id, Label line)> statusLines = new List<(string, Label)>();
+        readonly List<(string Key, Label Text)> statusLines = new List<(string, Label)>();
         readonly List<PhotoHiddenChild> photoHidden = new List<PhotoHiddenChild>();
         int timelapseHour = 12;
         /// <summary>
@@ -321,9 +321,9 @@ namespace Torlavex.UI
         readonly List<(Button button, Torlavex.CameraControl.SiteShots.Shot shot)> shotButtons = new();
         int devPanelPlaceFrame = -1;
         List<Torlavex.Presentation.DatafileEntry> datafileEntries = new();
-        readonly List<(double p, int h)> herdSamples = new();
+        readonly List<(double At, int Alive)> herdSamples = new();
         readonly List<Button> gameplayXpButtons = new();
-        readonly List<(string key, Torlavex.Net.WorldSession session, string status, string error)> gameplayPending = new();
+        readonly List<(string id, Torlavex.Net.WorldSession session, string what, string done)> gameplayPending = new();
         int gameplayConfigsShown = -1;
         List<GameplayFile> gameplayFiles = new();
         readonly List<(Torlavex.Live.MusicCatalog.Track track, Button button)> musicRowButtons = new();
@@ -372,7 +372,7 @@ namespace Torlavex.UI
         readonly Dictionary<Torlavex.Play.Verb, VisualElement> fr5Gears = new();
         readonly VisualElement[] frDecorSeps = new VisualElement[2];
         readonly Dictionary<string, Button> fr5DecorTabs = new();
-        readonly List<(string, VisualElement)> fr5DecorBlocks = new();
+        readonly List<(string group, VisualElement block)> fr5DecorBlocks = new();
         readonly Dictionary<DecorTileKey, Label> fr5DecorTileCounts = new();
         readonly Dictionary<DecorTileKey, VisualElement> fr5DecorTileOf = new();
         readonly List<(VisualElement, FrameBand)> roomFrames = new();
@@ -393,7 +393,7 @@ namespace Torlavex.UI
         float glassReadAt = -1f;
         float glassApplied = -1f;
         readonly List<GraphicsRow> graphicsRows = new();
-        readonly List<(Button, Torlavex.Play.GraphicsTest)> graphicsTestButtons = new();
+        readonly List<(Button button, Torlavex.Play.GraphicsTest test)> graphicsTestButtons = new();
         bool graphicsMapListOpen = true;
         float graphicsMapRowsCap = float.PositiveInfinity;
         float graphicsMapListLeast = 80f;
@@ -430,7 +430,7 @@ namespace Torlavex.UI
         /// </summary>
         int plantRowsPerPage = 4;
         int plantPages = 1;
-        readonly List<(VisualElement, Marquee, string)> plantRowSlots = new();
+        readonly List<(VisualElement Row, Marquee Label, string Key)> plantRowSlots = new();
         List<Torlavex.Presentation.PlantRowView> shownRows = new();
         /// <summary>
         /// Starting at -10 means a clock reading from zero upward is at least 10 seconds past it.

@@ -166,7 +166,7 @@ namespace Torlavex.UI {
         /// One player verb can stand for several job verbs: Fence also covers Mend, and Delete also
         /// covers Unfence.
         /// </summary>
-        static readonly (Verb, JobVerb[])[] LoopVerbs = {
+        static readonly (Verb verb, JobVerb[] jobs)[] LoopVerbs = {
             (Verb.Collect, new[] { JobVerb.Collect }),
             (Verb.Raze, new[] { JobVerb.Raze }),
             (Verb.Fertilize, new[] { JobVerb.Fertilize }),
@@ -176,7 +176,7 @@ namespace Torlavex.UI {
         static readonly Color GoldDeep = new(1f, 0.76f, 0.16f);
         static readonly Color GoldBright = new(1f, 0.95f, 0.62f);
         static readonly CultureInfo LandCulture = CultureInfo.GetCultureInfo("en-US");
-        static readonly (string, string, string)[] ResourceKinds = {
+        static readonly (string Id, string Letter, string Source)[] ResourceKinds = {
             ("wood", "Wood", "from razed trees"),
             ("clippings", "Green waste", "from razed grass and ground cover"),
             ("fertilizer", "Fertilizer", "the compost bin makes it from green waste")
@@ -259,7 +259,7 @@ namespace Torlavex.UI {
             ("raze", "razed"), ("plant", "planted"), ("fertilize", "fertilized"), ("collect", "collected")
         };
         static readonly JobVerb[] TendVerbs = { JobVerb.Weed };
-        static readonly (Verb, string, string)[] FrameVerbs = {
+        static readonly (Verb Verb, string Icon, string Place)[] FrameVerbs = {
             (Verb.Collect, "collect", "Collect"),
             (Verb.Fertilize, "fertilize", "Fertilize"),
             (Verb.Fence, "fence-line", "Fence"),
@@ -298,7 +298,7 @@ namespace Torlavex.UI {
         /// Each entry holds a metric id, a label and a short key; the ids are keys of
         /// SbMetricLabels, but some labels differ, such as "Goats" here and "Living goats" there.
         /// </summary>
-        static readonly (string, string, string)[] TrendMetrics = {
+        static readonly (string id, string label, string metric)[] TrendMetrics = {
             ("trees", "Living trees", "trees"),
             ("treeCoveragePercent", "Hexes with trees", "coverage"),
             ("soilQuality", "Soil quality", "soil"),

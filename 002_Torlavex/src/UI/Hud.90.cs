@@ -243,7 +243,7 @@ namespace Torlavex.UI
             public SwitchMarks ChipperMarks; public SwitchMarks CompostMarks;
             public VisualElement FillTrack, Fill;
             public VisualElement ClippingsTrack, ClippingsFill;
-            public readonly List<(VisualElement value, Label number)> Items = new List<(VisualElement value, Label number)>();
+            public readonly List<(VisualElement Resource, Label Value)> Items = new List<(VisualElement Resource, Label Value)>();
         }
 
         // The Shed's on/off buttons say two things at once: the butcher's

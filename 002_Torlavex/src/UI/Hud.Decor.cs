@@ -360,10 +360,10 @@ namespace Torlavex.UI
                     swatch.tooltip = ColourWords(look, i);
                     // The first colour fills the swatch, and a second colour, when present, is
                     // drawn as an accent box inside it.
-                    swatch.style.backgroundColor = look.Palettes[i].Colours[0];
-                    if (look.Palettes[i].Colours.Length > 1)
+                    swatch.style.backgroundColor = look.Palettes[i].Colors[0];
+                    if (look.Palettes[i].Colors.Length > 1)
                         Box(swatch, "decor-swatch-accent").style.backgroundColor
-                            = look.Palettes[i].Colours[1];
+                            = look.Palettes[i].Colors[1];
                     swatch.EnableInClassList("decor-swatch-chosen", i == chosen);
                     swatch.clicked += () =>
                     {
@@ -387,8 +387,8 @@ namespace Torlavex.UI
         /// </summary>
         private static string ColourWords(DecorLooks.Look look, int palette, int most = 3)
         {
-            string family = look.Palettes[palette].Family;
-            string[] niceties = look.PaletteOrigins[palette].Nicety;
+            string family = look.PaletteOrigins[palette].Family;
+            string[] niceties = look.PaletteOrigins[palette].Varieties;
             if (niceties.Length == 0) return family;
             return family + ": " + string.Join(", ", niceties.Take(most))
                 + (niceties.Length > most ? $" and {niceties.Length - most} more" : "");

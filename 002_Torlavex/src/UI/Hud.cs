@@ -1000,8 +1000,8 @@ namespace Torlavex.UI
         /// A delay of 0.3 seconds, shorter than any of the Soldera timings.
         /// </summary>
         const float GoatsSendDelay = 0.3f;
-        (int, float)? mealsDraft;
-        (int, float)? starveDraft;
+        (int value, float at)? mealsDraft;
+        (int value, float at)? starveDraft;
         bool goatsAwaiting;
         Button interfaceToggle;
         VisualElement interfacePanel;
@@ -1042,7 +1042,7 @@ namespace Torlavex.UI
         /// </summary>
         int datafilesVersion;
         string selectedDatafile;
-        (string, float) lastCardPress;
+        (string Path, float At) lastCardPress;
         /// <summary>
         /// ProfilerRecorder is a disposable struct; a started recorder holds native resources until
         /// Dispose is called.
@@ -1102,7 +1102,7 @@ namespace Torlavex.UI
         /// Static, so every Hud shares one folder string, and it stays across instances.
         /// </summary>
         static string selfTestConfigFolder;
-        (string, float) lastGameplayFilePress;
+        (string Path, float When) lastGameplayFilePress;
         Button musicToggle;
         Button musicPrevious;
         Button musicPlay;
