@@ -140,6 +140,13 @@ public sealed partial class Hud : MonoBehaviour, IFieldProjector
         // Trickle-down lets the item card see the press before its children do. The flag records
         // whether the press began on the Collect target as FeltTarget judges it, and stopping the
         // press keeps the card from starting its own catalogue press.
+        // A target counts when it is the Collect target or lies inside it.
+        bool FeltTarget(IEventHandler target)
+        {
+            for (var element = target as VisualElement; element != null && element != frDecorItem; element = element.parent)
+                if (element == frDecorCollect) return true;
+            return false;
+        }
         frDecorItem.RegisterCallback<PointerDownEvent>(e =>
         {
             frDecorCollectPressed = FeltTarget(e.target);

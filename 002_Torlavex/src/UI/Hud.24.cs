@@ -373,6 +373,9 @@ namespace Torlavex.UI
             // Each call passes an identifier, kind, layer, element and the action that closes it.
             // All but the seeds popover also pass the method that places them. The result is kept
             // for ShowDevSurface.
+            Surface R(string id, SurfaceKind kind, SurfaceLayer layer, VisualElement element, Action close,
+                Action place = null, SurfaceModality modality = SurfaceModality.None)
+                => Hudless(id, kind, layer, element, close, place, modality);
             devPanelSurface = R("dev-panel", SurfaceKind.Panel, SurfaceLayer.Frame, devPanel,
                 () => ToggleDevPanel(false), FitDevPanel);
             debugMessagesSurface = R("debug-messages-panel", SurfaceKind.Panel, SurfaceLayer.Overlay, debugMessagesPanel,
@@ -406,7 +409,7 @@ namespace Torlavex.UI
             var cam = bootstrap!.CameraController;
             // Altitude is shown only while exploring with a camera, ground and site present;
             // otherwise a dash is shown.
-            if (cam == null || bootstrap.Ground == null || bootstrap.Site == null || bootstrap.Director is { Current: not Torlavex.Globe.GameDirector.Mode.Site })
+            if (cam == null || bootstrap.Ground == null || bootstrap.Site == null || bootstrap.Director is { Current: not TravelMode.Site })
             {
                 // int.MinValue marks that the dash is already shown, so the text and tooltip are
                 // not rewritten every tick.

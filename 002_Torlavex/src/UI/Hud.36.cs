@@ -341,50 +341,8 @@ namespace Torlavex.UI
         /// </summary>
         private void WireDogViewportInput(VisualElement viewEl)
         {
-            viewEl.RegisterCallback<PointerDownEvent>(evt =>
-            {
-                var dl = DogLabHost;
-                // Only the left button starts an interaction; other buttons return here without
-                // stopping propagation.
-                if (dl == null || evt.button != (int)MouseButton.LeftMouse) return;
-                dl.DogPress(ViewportLocal(viewEl, evt));
-                // The drag starts after the host press, and capturing the pointer keeps move and
-                // up events coming to this view when the pointer leaves it.
-                hudPointer.StartDrag(evt.pointerId, evt.position.x, evt.position.y);
-                viewEl.CapturePointer(evt.pointerId);
-                evt.StopImmediatePropagation();
-            });
-            viewEl.RegisterCallback<PointerMoveEvent>(evt =>
-            {
-                // Moves are ignored unless hudPointer accepts this pointer as the active drag; the
-                // host gets the offset from hudPointer's LeftDragX and LeftDragY.
-                if (!hudPointer.TryDrag(evt.pointerId, evt.position.x, evt.position.y)) return;
-                DogLabHost?.DogDragPlanar(evt.position.x - hudPointer.LeftDragX, evt.position.y - hudPointer.LeftDragY);
-                evt.StopImmediatePropagation();
-            });
-            viewEl.RegisterCallback<PointerUpEvent>(evt =>
-            {
-                // The release and click go to the host only when BeginLeftUp accepts the event;
-                // propagation stops either way.
-                if (hudPointer.BeginLeftUp(evt.pointerId, evt.button, evt.position.x, evt.position.y))
-                {
-                    var dl = DogLabHost;
-                    dl?.DogRelease(ViewportLocal(viewEl, evt));
-                    // A click count of 2 or more is passed as the double-click flag.
-                    DogLabClicked(evt.clickCount >= 2);
-                }
-                evt.StopImmediatePropagation();
-            });
-            // A cancel releases the given pointer, while losing capture releases without naming
-            // one.
-            viewEl.RegisterCallback<PointerCancelEvent>(evt => { hudPointer.Release(evt.pointerId); evt.StopImmediatePropagation(); });
-            viewEl.RegisterCallback<PointerCaptureOutEvent>(_ => hudPointer.Release());
-            viewEl.RegisterCallback<WheelEvent>(evt =>
-            {
-                // The wheel's vertical delta goes to the host unscaled.
-                DogLabHost?.DogScroll(evt.delta.y);
-                evt.StopImmediatePropagation();
-            });
+            // Drag orbits (or pans the height), the wheel zooms: DogLabDragOrbit wires them.
+            DogLabDragOrbit(viewEl);
         }
 
         /// <summary>

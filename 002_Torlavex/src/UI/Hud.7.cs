@@ -476,80 +476,19 @@ namespace Torlavex.UI
 
         private void WireLabViewportInput(VisualElement viewEl)
         {
-            viewEl.RegisterCallback<PointerDownEvent>(evt =>
-            {
-                // The pointer id and start position are stored and the pointer is captured, so
-                // moves and the release still arrive when the drag leaves the view. The mode
-                // starts at None, which the move handler treats as orbit.
-                ClearPlainPress();
-                clDrag = evt.pointerId;
-                clDragX = evt.position.x;
-                clDragY = evt.position.y;
-                viewEl.CapturePointer(evt.pointerId);
-                SetCameraInputActive(true);
-                clDragMode = DragMode.None;
-            });
-
+            // Drag orbits (or, with Shift or another button, pans the height), the wheel zooms;
+            // the handlers share clDragPointer, so only the pointer that pressed moves the view.
+            viewEl.RegisterCallback<PointerDownEvent>(evt => OnLabPointerDown(viewEl, evt));
             viewEl.RegisterCallback<PointerMoveEvent>(evt =>
             {
-                // Only the pointer that started the drag moves the camera. A second touch is
-                // ignored.
-                if (clDrag != evt.pointerId)
-                {
-                    return;
-                }
-
-                Vector2 now = evt.position;
-                clDragLatch.Drive(evt.pointerId, now, evt.button == (int)MouseButton.MiddleMouse);
-                // The deltas are measured from the previous move and the stored position is then
-                // updated, so each event applies only its own motion.
-                float deltaX = now.x - clDragX;
-                float deltaY = now.y - clDragY;
-                clDragX = now.x;
-                clDragY = now.y;
-
-                if (clDragMode == DragMode.Pan)
-                {
-                    // Pan moves 0.009 per pixel, with x negated. A 100-pixel drag to the right
-                    // sends LabPan(-0.9, 0). Panning leaves the active preset unchanged.
-                    CharacterLabHost?.LabPan(-deltaX * 0.009f, deltaY * 0.009f);
-                }
-                else
-                {
-                    // Orbit turns 0.55 per horizontal pixel and 0.4 per vertical pixel, with
-                    // vertical inverted. A 100-pixel drag to the right sends 55 as the first
-                    // argument. Orbiting sets the preset to "custom".
-                    CharacterLabHost?.LabOrbit(deltaX * 0.55f, -deltaY * 0.4f);
-                    clActivePreset = "custom";
-                }
-
+                OnLabPointerMove(viewEl, evt);
                 // The telemetry line is hidden as soon as the camera is dragged.
-                Show(clTelemetry, false);
+                if (evt.pointerId == clDragPointer) Show(clTelemetry, false);
             });
-
-            // A release and a cancel both go through ReleaseLabDrag and differ only in the flag:
-            // true for a normal release, false for a cancel.
-            viewEl.RegisterCallback<PointerUpEvent>(evt => ReleaseLabDrag(evt.pointerId, evt.position, true));
-            viewEl.RegisterCallback<PointerCancelEvent>(evt => ReleaseLabDrag(evt.pointerId, evt.position, false));
-            viewEl.RegisterCallback<PointerCaptureOutEvent>(evt =>
-            {
-                // Losing capture ends the drag only when it belongs to the pointer being tracked.
-                if (clDrag == evt.pointerId)
-                {
-                    ResetLabDrag();
-                }
-            });
-
-            viewEl.RegisterCallback<WheelEvent>(evt =>
-            {
-                // Only the sign of the wheel delta is used, so every wheel event zooms by exactly
-                // 0.12. Unity's Mathf.Sign returns 1 for 0, so a zero delta zooms out.
-                // StopPropagation keeps the rail or parent from scrolling too.
-                CharacterLabHost?.LabZoom(Mathf.Sign(evt.delta.y) * 0.12f);
-                clActivePreset = "custom";
-                RefreshCharacterLab();
-                evt.StopPropagation();
-            });
+            viewEl.RegisterCallback<PointerUpEvent>(evt => OnLabPointerUp(viewEl, evt));
+            viewEl.RegisterCallback<PointerCancelEvent>(evt => OnLabPointerCancel(viewEl, evt));
+            viewEl.RegisterCallback<PointerCaptureOutEvent>(OnLabCaptureOut);
+            viewEl.RegisterCallback<WheelEvent>(evt => { OnLabWheel(evt); RefreshCharacterLab(); });
         }
 
         // ─── Character Lab feedback system ───────────────────────────────────────────

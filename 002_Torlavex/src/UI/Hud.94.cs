@@ -90,6 +90,15 @@ namespace Torlavex.UI
             public ScrollView rows;
             public VisualElement box;
 
+            // The lambdas the rebuild sorts and keys carried entries by: an entry's key holds
+            // every field shown; only dry seeds can be deposited.
+            static string CarriedKey(CarriedView c) => $"{c.Species}:{c.Name}:{c.Fresh}:{c.Dry}";
+            static bool CarriedDepositable(CarriedView c) => c.Dry > 0;
+            static string CarriedNameOrder(CarriedView c) => c.Name;
+            static int CarriedCountOrder(CarriedView c) => c.Fresh + c.Dry;
+            static string CarriedCountTieOrder(CarriedView c) => c.Name;
+            static string CarriedSlotTieOrder(CarriedView c) => c.Name;
+
             internal void ReleaseHeld()
             {
                 // Removes each stale row element from the hud's hold table, so old rows don't keep

@@ -274,97 +274,15 @@ namespace Torlavex.UI
         // One-finger pan while zoomed, two-finger pinch to change the zoom. Tracks up to two pointers by id.
         private void BindMobileStageGestures(MobileReportView view)
         {
-            // Every handler stops its event so nothing behind the stage reacts. Capturing the
-            // pointer keeps move and up events coming here even after the finger leaves the stage.
+            // ReportStageGestures holds the handlers: drag to pan or swipe on, pinch and wheel to
+            // zoom, double tap to toggle the zoom.
             VisualElement stage = view.Stage;
-            stage.RegisterCallback<PointerDownEvent>(delegate (PointerDownEvent evt)
-            {
-                evt.StopImmediatePropagation();
-                evt.StopPropagation();
-                stage.CapturePointer(evt.pointerId);
-                Vector2 pos = evt.localPosition;
-                // Pointers maps each pointer id to its latest local position. A second finger down
-                // turns the gesture into a pinch; a first finger starts a possible tap or pan.
-                view.Pointers[evt.pointerId] = pos;
-                if (view.Pointers.Count >= 2)
-                {
-                    StartMobilePinch(view);
-                }
-                else
-                {
-                    view.StartPointer = pos;
-                    view.LastPointer = pos;
-                    view.DragMoved = false;
-                    view.Swiping = false;
-                }
-            });
-            stage.RegisterCallback<PointerMoveEvent>(delegate (PointerMoveEvent evt)
-            {
-                evt.StopImmediatePropagation();
-                evt.StopPropagation();
-                // Moves from pointers that didn't go down on the stage are ignored.
-                if (!view.Pointers.ContainsKey(evt.pointerId)) return;
-                Vector2 pos = evt.localPosition;
-                view.Pointers[evt.pointerId] = pos;
-                if (view.Pinching && view.Pointers.Count >= 2)
-                {
-                    UpdateMobilePinch(view);
-                    return;
-                }
-                Vector2 total = pos - view.StartPointer;
-                // Moving more than 8 units on either axis from the start makes this a drag, which
-                // later rules out a tap.
-                if (Mathf.Abs(total.x) > 8 || Mathf.Abs(total.y) > 8) view.DragMoved = true;
-                // Panning works only while zoomed past 1.05. The pan follows the finger's step
-                // since the last move event, not its total distance from the start.
-                if (view.Zoom > 1.05f)
-                {
-                    Vector2 delta = pos - view.LastPointer;
-                    view.Pan += delta;
-                    PlaceMobileReportPicture();
-                }
-                view.LastPointer = pos;
-            });
-            stage.RegisterCallback<PointerUpEvent>(delegate (PointerUpEvent evt)
-            {
-                evt.StopImmediatePropagation();
-                evt.StopPropagation();
-                // An up for a pointer that isn't in the map is dropped before ReleasePointer is
-                // reached.
-                if (!view.Pointers.Remove(evt.pointerId)) return;
-                stage.ReleasePointer(evt.pointerId);
-                // A tap is a lift with no drag, no other finger still down and no pinch running.
-                // Two taps within 0.3 s and 30 units make a double tap. For example, (100,100)
-                // then (110,120) 0.2 s later are 22.4 apart, so the zoom toggles.
-                bool wasTap = !view.DragMoved && view.Pointers.Count == 0 && !view.Pinching;
-                Vector2 local = evt.localPosition;
-                if (wasTap)
-                {
-                    double now = Time.unscaledTimeAsDouble;
-                    bool dbl = now - view.LastTapTime < 0.3 && Vector2.Distance(local, view.LastTapPos) < 30;
-                    view.LastTapTime = now;
-                    view.LastTapPos = local;
-                    if (dbl) ToggleMobileReportDoubleTapZoom(local);
-                }
-                // Once fewer than two fingers remain, the pinch ends. A zoom left at 1.05 or below
-                // snaps to exactly 1 with no pan.
-                if (view.Pointers.Count < 2)
-                {
-                    view.Pinching = false;
-                    if (view.Zoom <= 1.05f)
-                    {
-                        view.Zoom = 1f;
-                        view.Pan = Vector2.zero;
-                        PlaceMobileReportPicture();
-                    }
-                }
-            });
-            // A cancelled gesture resets only when the zoom is near 1; a real zoom is kept.
-            stage.RegisterCallback<PointerCancelEvent>(delegate { if (view.Zoom <= 1.05f) ResetMobileReportZoom(); });
-            // The wheel asks for a fifth of delta.y, with negative y zooming in, and
-            // StepMobileReportZoom then rounds to half steps. A delta.y of −1 asks for +0.2, which
-            // rounds back to the same zoom and does nothing; −2 asks for +0.4 and moves 1 to 1.5.
-            stage.RegisterCallback<WheelEvent>(delegate (WheelEvent evt) { StepMobileReportZoom(-evt.delta.y * 0.2f); });
+            var gestures = new ReportStageGestures { view = view, stage = stage, hud = this };
+            stage.RegisterCallback<PointerDownEvent>(gestures.OnPointerDown);
+            stage.RegisterCallback<PointerMoveEvent>(gestures.OnPointerMove);
+            stage.RegisterCallback<PointerUpEvent>(gestures.OnPointerUp);
+            stage.RegisterCallback<PointerCancelEvent>(gestures.OnPointerCancel);
+            stage.RegisterCallback<WheelEvent>(gestures.OnWheel);
         }
 
         /// <summary>
@@ -422,66 +340,14 @@ namespace Torlavex.UI
         // Pointer handling on the second page: a horizontal swipe slides between the pages.
         private void BindMobileStep2Swipe(MobileReportView view)
         {
-            // On pointer down, the handler records the start point and stores
-            // CapturePickedTarget's result in Step2Ignore. While that flag is set, moves do
-            // nothing and the lift only clears it.
+            // ReportStep2Swipe holds the handlers: a swipe right on the note goes back to the
+            // picture; presses on the note or a button keep their own input.
             VisualElement layer = view.Step2;
-            layer.RegisterCallback<PointerDownEvent>(delegate (PointerDownEvent evt)
-            {
-                evt.StopImmediatePropagation();
-                evt.StopPropagation();
-                layer.CapturePointer(evt.pointerId);
-                view.Step2StartPointer = evt.localPosition;
-                view.Step2Ignore = CapturePickedTarget(layer, evt.position);
-                view.Step2Moved = false;
-                view.Step2Swiping = false;
-            });
-            layer.RegisterCallback<PointerMoveEvent>(delegate (PointerMoveEvent evt)
-            {
-                evt.StopImmediatePropagation();
-                evt.StopPropagation();
-                Vector2 total = evt.localPosition - view.Step2StartPointer;
-                if (Mathf.Abs(total.x) > 8 || Mathf.Abs(total.y) > 8) view.Step2Moved = true;
-                // A move counts as a swipe only past 12 units horizontally and when x is more than
-                // 1.4 times y. For example, (20,10) swipes, but (20,15) doesn't, since 15·1.4 =
-                // 21.
-                if (view.Step2Ignore || Mathf.Abs(total.x) <= 12 || Mathf.Abs(total.x) <= Mathf.Abs(total.y) * 1.4f) return;
-                view.Step2Swiping = true;
-                if ((view.SlideTarget == 1 && total.x > 0) || (view.SlideTarget == 0 && total.x < 0)) return;
-                // The width comes from the last ApplyMobileReportTrack and falls back to the root
-                // width before that has run. Max(1) guards the division.
-                float w = view.ViewportWidth > 1 ? view.ViewportWidth : root.layout.width;
-                view.SlideProgress = Mathf.Clamp(view.SlideTarget - total.x / Mathf.Max(1f, w), 0f, 1f);
-                ApplyMobileReportTrack();
-            });
-            // On lift, a swipe settles on whichever page is nearer: progress above 0.5 means the
-            // first page. A plain tap instead flips view.Hidden and reruns the layout.
-            layer.RegisterCallback<PointerUpEvent>(delegate (PointerUpEvent evt)
-            {
-                evt.StopImmediatePropagation();
-                evt.StopPropagation();
-                var step2Touch = view.LastTouch;
-                bool ignore = view.Step2Ignore;
-                bool wasTap = !view.Step2Moved;
-                if (ignore) { view.Step2Ignore = false; return; }
-                if (view.Step2Swiping)
-                {
-                    bool toStep1 = view.SlideProgress > 0.5f;
-                    view.Step2Swiping = false;
-                    SetMobileReportStep(toStep1 ? 0 : 1);
-                }
-                else if (wasTap)
-                {
-                    PulseTouch(root, step2Touch, "rgba(255,255,255,0.12)");
-                    bool hide = !view.Hidden;
-                    view.Hidden = hide;
-                    view.ActionBar.EnableInClassList("hidden", hide);
-                    PlaceMobileReport();
-                }
-            });
-            // A cancel clears the ignore and swipe flags, so TickMobileReport, which waits while
-            // Step2Swiping is set, resumes easing the track.
-            layer.RegisterCallback<PointerCancelEvent>(delegate { view.Step2Ignore = false; view.Step2Swiping = false; CancelByMove(layer); });
+            var swipe = new ReportStep2Swipe { hud = this, step2 = layer, view = view };
+            layer.RegisterCallback<PointerDownEvent>(swipe.OnPointerDown);
+            layer.RegisterCallback<PointerMoveEvent>(swipe.OnPointerMove);
+            layer.RegisterCallback<PointerUpEvent>(swipe.OnPointerUp);
+            layer.RegisterCallback<PointerCancelEvent>(swipe.OnPointerCancel);
         }
 
         /// <summary>
