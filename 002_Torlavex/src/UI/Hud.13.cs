@@ -468,7 +468,7 @@ namespace Torlavex.UI
         public bool FieldOpeningHeldForTest { get; set; }
 
         public string FieldOpeningForTest => fieldOpening.ToString();
-        public bool FieldOpeningRunningForTest => fieldOpening != FieldOpeningPart.None;
+        public bool FieldOpeningRunningForTest => fieldOpening != FieldOpeningPart.Idle;
         public string FieldOpeningEndForTest { get; private set; }
         public int FieldOpenSendsForTest { get; private set; }
         public CameraView? FieldGateViewForTest { get; private set; }
@@ -582,7 +582,7 @@ namespace Torlavex.UI
             opening.HoldGates(0f);
             SweepInterface(true);
             // With no gate to descend to, the sequence starts at Rise instead of Descend.
-            FieldPart(DescendToGate(camera, opening) ? FieldOpeningPart.Descend : FieldOpeningPart.Rise);
+            FieldPart(DescendToGate(camera, opening) ? FieldOpeningPart.Descending : FieldOpeningPart.Rising);
         }
         // The descent's target is the gate the tutorial's poses name; no name,
         // or a name not among the gates, takes the gate nearest ahead of the camera.

@@ -241,7 +241,7 @@ namespace Torlavex.UI
         /// Writes the same text to the player and gameplay status labels and skips whichever label
         /// is null; empty text hides them, and problem text gets the gameplay-problem class.
         /// </summary>
-        private void ShowGameplayStatus(string text, bool problem)
+        private void ShowGameplayStatus(string text, bool problem = false)
         {
             foreach (var label in new[] { playerStatus, gameplayStatus })
             {

@@ -338,14 +338,14 @@ namespace Torlavex.UI
             tooltipLabel = (Label)AboveDialogs(Text(root, "", "tooltip"));
             tooltipLabel.pickingMode = PickingMode.Ignore;
             tooltipLabel.style.position = Position.Absolute;
-            tooltipLabel.style.backgroundColor = new Color32(0xF7, 0xF7, 0xF7, 0xFF);
-            tooltipLabel.style.color = new Color32(0x22, 0x22, 0x22, 0xFF);
+            tooltipLabel.style.backgroundColor = (Color)new Color32(0xF7, 0xF7, 0xF7, 0xFF);
+            tooltipLabel.style.color = (Color)new Color32(0x22, 0x22, 0x22, 0xFF);
             tooltipLabel.style.fontSize = 12f;
             tooltipLabel.style.paddingLeft = tooltipLabel.style.paddingRight = 6f;
             tooltipLabel.style.paddingTop = tooltipLabel.style.paddingBottom = 3f;
             tooltipLabel.style.borderTopWidth = tooltipLabel.style.borderRightWidth
                 = tooltipLabel.style.borderBottomWidth = tooltipLabel.style.borderLeftWidth = 1f;
-            var border = new Color32(0x9A, 0x9A, 0x9A, 0xFF);
+            var border = (Color)new Color32(0x9A, 0x9A, 0x9A, 0xFF);
             tooltipLabel.style.borderTopColor = tooltipLabel.style.borderRightColor
                 = tooltipLabel.style.borderBottomColor = tooltipLabel.style.borderLeftColor = border;
             tooltipLabel.style.maxWidth = 360f;

@@ -219,7 +219,7 @@ namespace Torlavex.UI
         /// always means the toast now on screen.
         /// </summary>
         /// <param name="seconds">When above zero, hides the toast after this many seconds.</param>
-        private void ShowPhotoToast(string text, string action, Action run, float seconds = 0f)
+        private void ShowPhotoToast(string text, string action = null, Action run = null, float seconds = 0f)
         {
             // The words are blanked and made invisible, not removed, so the toast takes their
             // place.
@@ -384,7 +384,7 @@ namespace Torlavex.UI
         /// <summary>
         /// One radius, fill, border colour and width go to every corner and side alike.
         /// </summary>
-        private static void Rounded(VisualElement element, float radius, Color fill, Color border, float width)
+        private static void Rounded(VisualElement element, float radius, Color fill, Color border, float width = 1f)
         {
             element.style.borderTopLeftRadius = radius;
             element.style.borderTopRightRadius = radius;

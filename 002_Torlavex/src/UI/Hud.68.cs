@@ -104,7 +104,7 @@ namespace Torlavex.UI
                             filterMenu.style.right = StyleKeyword.Null; filterMenu.style.bottom = StyleKeyword.Null;
                             filterMenu.style.left = gb.xMin;
                             filterMenu.style.top = gb.yMin;
-                    } else if (sheet.Side == SheetSide.Left) {
+                    } else if (sheet.Side == SheetSide.LeftOf) {
                         filterMenu.style.left = StyleKeyword.Null; filterMenu.style.bottom = StyleKeyword.Null;
                         // right edge = the verb region's start edge.
                         filterMenu.style.right = width - gb.xMin;

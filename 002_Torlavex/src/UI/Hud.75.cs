@@ -323,7 +323,7 @@ namespace Torlavex.UI
                     // A null pending raze counts as not tree-first; a tree-first raze confirms the
                     // yes step instead of razing everything.
                     if (controller.PendingRaze?.TreeFirst ?? false) { controller.ConfirmRazeYes(); return; }
-                    controller.ConfirmRazeJob(all: true);
+                    controller.ConfirmRazeJob(clearAll: true);
                 }, "fr5-raze-all", "w6");
                 fr5RazeAll.name = "frame-raze-all";
                 // frRazeRazed is built in both branches, so code that sets the raze text works on
@@ -342,7 +342,7 @@ namespace Torlavex.UI
             Btn(choices, RazeCancelLabel, () => controller.CancelRazeConfirmation(), "fr-raze-choice", "w6").name = "raze-cancel";
             frRazeOk = Btn(choices, RazeYesLabel, () => { Feedback.Raise(Feedback.Kind.Destructive); controller.ConfirmRazeYes(); }, "fr-raze-choice", "fr-raze-ok", "w6");
             frRazeOk.name = "raze-ok";
-            frRazeAll = Btn(choices, RazeEverythingLabel, () => { Feedback.Raise(Feedback.Kind.Destructive); controller.ConfirmRazeJob(all: true); }, "fr-raze-choice", "fr-raze-all", "w6");
+            frRazeAll = Btn(choices, RazeEverythingLabel, () => { Feedback.Raise(Feedback.Kind.Destructive); controller.ConfirmRazeJob(clearAll: true); }, "fr-raze-choice", "fr-raze-all", "w6");
             frRazeAll.name = "raze-all";
             frRazeInfo = RazeInfoButton(frRaze, "text", 16, "fr-raze-info");
             choices.PlaceInFront(frRazeInfo);                             // hit-testing favours the later sibling

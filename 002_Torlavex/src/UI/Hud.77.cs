@@ -494,7 +494,7 @@ namespace Torlavex.UI
             // frame uses frRail with Above, and the other frame uses frBottom with Below.
             filterAnchor.Group = Frame5 ? fr5MenuBox : FrameColumn ? frRail : frBottom;
             filterAnchor.Control = cell.Root; // the verb's own pouch cell in the bar
-            filterAnchor.Side = Frame5 ? SheetSide.Left : FrameColumn ? SheetSide.Above : SheetSide.Below;
+            filterAnchor.Side = Frame5 ? SheetSide.LeftOf : FrameColumn ? SheetSide.Above : SheetSide.Below;
             return filterAnchor;
         }
 

@@ -89,13 +89,13 @@ namespace Torlavex.UI
                     for (int attempt = 0; attempt < 2; attempt++)
                     {
                         Vector2? beside = BesideFinger(first, across2, false);
-                        if (beside != null) return (beside.Value, first ? SheetSide.Right : SheetSide.Left, false, false);
+                        if (beside != null) return (beside.Value, first ? SheetSide.RightOf : SheetSide.LeftOf, false, false);
                         first = !first;
                     }
                     for (int attempt = 0; attempt < 2; attempt++)
                     {
                         Vector2? beside = BesideFinger(first, across2, true);
-                        if (beside != null) return (beside.Value, first ? SheetSide.Right : SheetSide.Left, false, false);
+                        if (beside != null) return (beside.Value, first ? SheetSide.RightOf : SheetSide.LeftOf, false, false);
                         first = !first;
                     }
                 }

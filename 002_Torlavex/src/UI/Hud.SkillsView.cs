@@ -176,7 +176,7 @@ namespace Torlavex.UI {
             }
             // The art fits inside the face padding on both sides: with Art 64 and FacePad 4 it is
             // drawn at 56.
-            Box(tile, "tt-face").Add(this.SkillArt(node, sizes.Art - 2 * sizes.FacePad, owned));
+            Box(tile, "tt-face").Add(SkillArt(node, sizes.Art - 2 * sizes.FacePad, owned));
             var nameLabel = Text(tile, node.Name, "tt-name", "w6");
             // Every name line takes the same height, so a tile whose name wraps to two lines is not pushed down past the next tile's.
             nameLabel.style.height = skNameLine > 0 ? skNameLine : sizes.NameLine(PixelsPerPoint);
@@ -235,7 +235,7 @@ namespace Torlavex.UI {
                 Box(tile, "tt-tag", "tt-tag-owned").Add(check);
             } else {
                 var cost = Box(tile, "tt-tag", "tt-tag-cost");
-                cost.Add(this.LeafIcon(phone ? 13 : 16));
+                cost.Add(LeafIcon(phone ? 13 : 16));
                 Text(cost, node.Cost.ToString(), "tt-tag-number", "w8");
             }
 
@@ -321,7 +321,7 @@ namespace Torlavex.UI {
                 // "node-tutorial".
                 var earned = SkillUnearned(selected) && !selected.ComingLater;
                 var head = Box(skDetailsBody, "tt-detail-head");
-                if (!phone) Box(head, "tt-detail-art", "tt-dark").Add(this.SkillArt(selected, touchActive ? 72 : 56, false));
+                if (!phone) Box(head, "tt-detail-art", "tt-dark").Add(SkillArt(selected, touchActive ? 72 : 56, false));
                 var words = Box(head, "tt-detail-words");
                 Text(Box(words, "tt-detail-title"), selected.Name, "tt-detail-name", "w7");
                 // The node's text shows only when it is coming later or earned; the line under it says why it is out of reach.
@@ -332,7 +332,7 @@ namespace Torlavex.UI {
                 var owns = skDev ? on.Contains(node.Id) : SkillRules.Owns(p, node);
                 var head = Box(skDetailsBody, "tt-detail-head");
                 // On the phone the art is left out to save room.
-                if (!phone) Box(head, "tt-detail-art").Add(this.SkillArt(node, touchActive ? 72 : 56, owns));
+                if (!phone) Box(head, "tt-detail-art").Add(SkillArt(node, touchActive ? 72 : 56, owns));
                 var words = Box(head, "tt-detail-words");
                 var title = Box(words, "tt-detail-title");
                 Text(title, node.Name, "tt-detail-name", "w7");

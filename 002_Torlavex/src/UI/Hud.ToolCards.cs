@@ -373,7 +373,7 @@ namespace Torlavex.UI
             // The backyard tutorial's field opening still to come.
             bool fieldOpeningDue = tutorial != null && tutorial.IsBackyard && bootstrap?.FieldOpening != null
                 && (bootstrap.Site?.tutorial?.field?.Count ?? 0) > 0
-                && (fieldOpenOnEntry || fieldOpening != FieldOpeningPart.None);
+                && (fieldOpenOnEntry || fieldOpening != FieldOpeningPart.Idle);
             // After a win, cards wait until the win panel is shown and any backyard field opening
             // has played.
             bool waitingForIntro = tutorial != null && tutorial.Won

@@ -281,7 +281,7 @@ namespace Torlavex.UI
         /// each direction; rectangles that only touch along an edge or a
         /// corner do not meet.
         /// </summary>
-        public static bool Meet(Rect a, Rect b, float slack) =>
+        public static bool Meet(Rect a, Rect b, float slack = 1.5f) =>
             Mathf.Min(a.xMax, b.xMax) - Mathf.Max(a.xMin, b.xMin) > slack &&
             Mathf.Min(a.yMax, b.yMax) - Mathf.Max(a.yMin, b.yMin) > slack;
 

@@ -11,7 +11,7 @@ namespace Torlavex.UI
     {
         public readonly Color Color;
         public readonly int Dash;
-        public SeriesStyle(Color color, int dash) { Color = color; Dash = dash; }
+        public SeriesStyle(Color color, int dash = 0) { Color = color; Dash = dash; }
         public int Key { get { return GraphStyles.Key(Color); } }
     }
 }
