@@ -39,6 +39,26 @@ namespace Torlavex.UI
         /// How far the corner bulges inward from the side edge, at its flat part.
         public float ReachSide => Corner.Length > 0 ? Corner[Corner.Length - 1].y : 0f;
 
+        /// Whether a camera housing (a notch) cuts into the top edge.
+        public bool HasHousing => Notch != null && Notch.Length > 0;
+
+        /// How deep the housing reaches down, this far along the top edge; zero
+        /// outside it. Notch[i] is { distance along the top edge, depth }, in order.
+        public float HousingDepth(float along)
+        {
+            if (!HasHousing || along <= Notch[0].x || along >= Notch[Notch.Length - 1].x)
+                return 0f;
+            for (int i = 1; i < Notch.Length; i++)
+            {
+                Vector2 before = Notch[i - 1], after = Notch[i];
+                if (along <= after.x)
+                    return after.x - before.x > 1e-6f
+                        ? Mathf.Lerp(before.y, after.y, (along - before.x) / (after.x - before.x))
+                        : after.y;
+            }
+            return 0f;
+        }
+
         /// How far the corner reaches in, this many pixels from the side edge.
         public float CornerDepth(float fromSide)
         {
