@@ -509,7 +509,7 @@ namespace Torlavex.UI
                 var note = reportNote.value;       // read now: the dialog releases its fields on close
                 var withInterface = capture.Interface;
                 CloseDialog(dialog);
-                SendReport(capture, note, withInterface);
+                _ = SendCaptureReport(capture, note, withInterface);
             }, "dialog-button", "primary-button", "report-send");
             if (!touchActive) dialog.Focus = reportNote;
             // If the dialog cannot open, a clip's path goes into the notice so the file is not

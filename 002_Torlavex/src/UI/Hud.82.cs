@@ -10,6 +10,7 @@
  * pixels.
  */
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Torlavex.Play;

@@ -741,6 +741,21 @@ namespace Torlavex.UI
             }
         }
 
+        /// <summary>Packs a capture report through ReportPack; dropped gets the count of older
+        /// pending reports the pack had to drop.</summary>
+        static string PackCaptureReport(PendingCapture capture, string note, bool clip, string log, JObject metadata,
+            string server, string world, string filesFolder, string pendingFolder, byte[] pixels, RectInt area, ref int dropped)
+        {
+            var pack = new ReportPack
+            {
+                clip = clip, capture = capture, filesFolder = filesFolder, pixels = pixels, area = area, note = note,
+                metadata = metadata, log = log, server = server, world = world, pendingFolder = pendingFolder,
+            };
+            string package = pack.Pack();
+            dropped = pack.dropped;
+            return package;
+        }
+
         // The settings dialog's choices and their subscriptions.
         sealed class SettingsState
         {

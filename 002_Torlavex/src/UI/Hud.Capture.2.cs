@@ -213,7 +213,7 @@ namespace Torlavex.UI
                 string note2 = reportNote.value;
                 bool withInterface = capture.Interface;
                 CloseDialog(dialog);
-                SendReport(capture, note2, withInterface);
+                _ = SendCaptureReport(capture, note2, withInterface);
             }, "primary-button", "report-send", "report-mobile-send", "w7");
             view.SendBtn.name = "report-send";
             if (tablet)
