@@ -16,7 +16,6 @@ using UnityEngine.Networking;
 using UnityEngine.UIElements;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Torlavex.Data;
 using Torlavex.Net;
 using Torlavex.Play;
 using Torlavex.Presentation;

@@ -20,10 +20,6 @@ using Torlavex.UI;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
-using Torlavex.Map;
-using Torlavex.Site;
-using DamageType = Torlavex.Play.DamageSystem.DamageType;
-using Faction = Torlavex.Play.Faction;
 
 namespace Torlavex.UI
 {

@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Torlavex.Data;
 using Torlavex.Net;
 using Torlavex.Play;
 using Torlavex.Presentation;

@@ -9,7 +9,6 @@
 using System;
 using System.Diagnostics;
 using System.IO.Compression;
-using Torlavex.Catalog;
 using Torlavex.Net;
 using Torlavex.Play;
 using Torlavex.Presentation;

@@ -6,9 +6,7 @@
  * through RegisterFrame5Bar with site scope. frMenu must already exist, and frSkills may be null;
  * both are replaced by the buttons made here.
  */
-using Torlavex.IO.Save;
 using Torlavex;
-using Torlavex.IO.Chime;
 using Torlavex.Play;
 using UnityEngine;
 using UnityEngine.UIElements;

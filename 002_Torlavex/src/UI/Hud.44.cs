@@ -17,9 +17,6 @@ using Torlavex.World;
 using UnityEngine;
 using UnityEngine.InputSystem.UI;
 using UnityEngine.UIElements;
-using static Torlavex.Play.StartPrefs;
-using static Torlavex.Presentation.OverviewText;
-using static Torlavex.World.TerrainMaterial;
 
 namespace Torlavex.UI
 {

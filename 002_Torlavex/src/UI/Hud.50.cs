@@ -20,7 +20,6 @@ using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.UI;
 using UnityEngine.UIElements;
 using Object = UnityEngine.Object;
-using static Torlavex.Presentation.FieldStatusPresentation;
 
 namespace Torlavex.UI
 {
@@ -291,12 +290,12 @@ namespace Torlavex.UI
             // Each answer names its key inside it: the top-left Escape badge belongs to the
             // station's own Close, so the confirmation rides inside its answers rather than
             // floating a second key badge into that corner.
-            (_, razeCancelText, razeCancelKey) = MenuRowKey(actions, RazeCancelLabel, "raze-cancel",
+            (_, razeCancelText, razeCancelKey) = AddRazeChoice(actions, RazeCancelLabel, "raze-cancel",
                 () => controller.CancelRaze(), "raze-cancel", "Cancel (Esc): keep everything, and the selection");
-            (razeOk, _, razeOkKey) = MenuRowKey(actions, RazeYesLabel, "raze-yes",
+            (razeOk, _, razeOkKey) = AddRazeChoice(actions, RazeYesLabel, "raze-yes",
                 () => controller.ConfirmRaze(),
                 "raze-ok", "Yes, Raze (R, Enter)");
-            (razeEverything, _, razeEverythingKey) = MenuRowKey(actions, RazeEverythingLabel, "raze-everything",
+            (razeEverything, _, razeEverythingKey) = AddRazeChoice(actions, RazeEverythingLabel, "raze-everything",
                 () => controller.ConfirmRazeEverything(),
                 "raze-all",
                 "Everything (V): clear plants, grass, fertilizer, mapped plants, posts · buildings stay");

@@ -11,11 +11,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using T = Torlavex.Shared;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Torlavex.Play;
-using static Torlavex.Play.GardenCommands;
 
 namespace Torlavex.UI
 {

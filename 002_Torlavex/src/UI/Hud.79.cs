@@ -14,7 +14,6 @@ using UnityEngine;
 using UnityEngine.UIElements;
 using Torlavex.Presentation;
 using Torlavex.Live;
-using static Torlavex.Identifiers;
 using Torlavex.Play;
 using Torlavex.World;
 

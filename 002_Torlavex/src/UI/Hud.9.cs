@@ -14,7 +14,6 @@ using Torlavex.Live;
 using Torlavex.Play;
 using UnityEngine;
 using UnityEngine.UIElements;
-using static Torlavex.Live.DevPanel;
 using Color = UnityEngine.Color;
 using Object = UnityEngine.Object;
 using Random = System.Random;

@@ -16,7 +16,6 @@ using static Torlavex.Live.DecorLooks;
 using Torlavex.Net;
 using Torlavex.Play;
 using Torlavex.Presentation;
-using Feedback = Torlavex.Play.Feedback;
 
 namespace Torlavex.UI
 {

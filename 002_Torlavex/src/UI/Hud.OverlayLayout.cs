@@ -16,14 +16,8 @@ using UnityEngine.UIElements;
 using Torlavex.Play;
 using Torlavex.Net;
 using Torlavex.World;
-using static Torlavex.UI.Accessibility;
-using static Torlavex.UI.Comfort;
-using static Torlavex.UI.KindRules;
-using static Torlavex.UI.MissionText;
-using static Torlavex.UI.OverlayLayout;
-using static Torlavex.UI.PackLayout;
-using static Torlavex.World.KindColors;
 using Action = System.Action;
+using MeasureMode = UnityEngine.UIElements.VisualElement.MeasureMode;
 
 namespace Torlavex.UI
 {
