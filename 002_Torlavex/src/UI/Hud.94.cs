@@ -90,6 +90,15 @@ namespace Torlavex.UI
             public ScrollView rows;
             public VisualElement box;
 
+            // The lambdas the rebuild sorts and keys carried entries by: an entry's key holds
+            // every field shown; only dry seeds can be deposited.
+            static string CarriedKey(CarriedView c) => $"{c.Species}:{c.Name}:{c.Fresh}:{c.Dry}";
+            static bool CarriedDepositable(CarriedView c) => c.Dry > 0;
+            static string CarriedNameOrder(CarriedView c) => c.Name;
+            static int CarriedCountOrder(CarriedView c) => c.Fresh + c.Dry;
+            static string CarriedCountTieOrder(CarriedView c) => c.Name;
+            static string CarriedSlotTieOrder(CarriedView c) => c.Name;
+
             internal void ReleaseHeld()
             {
                 // Removes each stale row element from the hud's hold table, so old rows don't keep
@@ -730,6 +739,21 @@ namespace Torlavex.UI
                 // returned.
                 return CaptureReports.Pack(path, note, metadata, log, server, world, DateTime.Now, pendingFolder, out dropped);
             }
+        }
+
+        /// <summary>Packs a capture report through ReportPack; dropped gets the count of older
+        /// pending reports the pack had to drop.</summary>
+        static string PackCaptureReport(PendingCapture capture, string note, bool clip, string log, JObject metadata,
+            string server, string world, string filesFolder, string pendingFolder, byte[] pixels, RectInt area, ref int dropped)
+        {
+            var pack = new ReportPack
+            {
+                clip = clip, capture = capture, filesFolder = filesFolder, pixels = pixels, area = area, note = note,
+                metadata = metadata, log = log, server = server, world = world, pendingFolder = pendingFolder,
+            };
+            string package = pack.Pack();
+            dropped = pack.dropped;
+            return package;
         }
 
         // The settings dialog's choices and their subscriptions.
