@@ -16,6 +16,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.UIElements;
 using UScreen = UnityEngine.Screen;
+using MouseButton = UnityEngine.InputSystem.LowLevel.MouseButton;
 
 namespace Torlavex.Play
 {

@@ -21,6 +21,7 @@ using Torlavex.UI;
 using Torlavex.Vegetation;
 using Torlavex.World;
 using static Torlavex.World.SiteData;
+using MouseButton = UnityEngine.InputSystem.LowLevel.MouseButton;
 
 namespace Torlavex.Play
 {

@@ -23,6 +23,7 @@ using Torlavex.UI;
 using Torlavex.World;
 using static Torlavex.World.SiteData;
 using Button = UnityEngine.UIElements.Button;
+using MouseButton = UnityEngine.InputSystem.LowLevel.MouseButton;
 
 namespace Torlavex.Play
 {

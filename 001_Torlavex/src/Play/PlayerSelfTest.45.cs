@@ -47,12 +47,12 @@ namespace Torlavex.Play
             // The check after the two-second wait reports whether this seat became the near one at
             // the given distance, 1.2 m by default.
             yield return this.WalkTo(seat, back, near);
-            yield return this.WaitFor(() => ReferenceEquals(rest.Near, seat), 2f);
+            yield return WaitFor(() => ReferenceEquals(rest.Near, seat), 2f);
             this.Check(ReferenceEquals(rest.Near, seat),
                 $"the seat is in reach {near:0.0} m away ({name}: near {rest.Near?.Id ?? "none"}, " +
                 $"eye weight {camera.EyeWeight:0.00})");
             // Five frames give the chip time to appear before its text is read.
-            yield return this.Frames(5);
+            yield return Frames(5);
             // The label carries the key hint only on the desktop path.
             this.Check(hud.RestChipShownForTest
                        && ((UnityEngine.UIElements.TextElement)hud.RestButtonForTest).text == (restTouch ? "Sit Down" : "Sit Down (T)"),
@@ -70,13 +70,13 @@ namespace Torlavex.Play
                 $"Sit Down starts a seat ({name}: state {rest.State})");
             // The settle time is read only after the wait, when the move has ended; 1.52 s passes,
             // while 1.85 s or 1.40 s fails.
-            yield return this.WaitFor(() => rest.State == RestPhase.Seated, 4f);
+            yield return WaitFor(() => rest.State == RestPhase.Seated, 4f);
             float rise = rest.SettleSecondsForTest;
             this.Check(rest.State == RestPhase.Seated,
                 $"the move ends seated ({name}: {rise:0.00} s, state {rest.State})");
             this.Check(rise >= 1.49f && rise < 1.8f,
                 $"the move to the seat takes about 1.5 s ({name}: {rise:0.00} s)");
-            yield return this.Frames(3);
+            yield return Frames(3);
             // Seats without a yaw of their own are checked against the yaw the controller chose.
             this.CheckSeated(seat, seat.Yaw ?? rest.SeatYaw, name);
             this.Check(Mathf.Abs(view.fieldOfView - fov) < 0.1f,
@@ -111,7 +111,7 @@ namespace Torlavex.Play
                 // Runs only on the desktop path, since the touch path has no keyboard shortcuts to
                 // block.
                 yield return this.Press(Key.O);
-                yield return this.Frames(3);
+                yield return Frames(3);
                 this.Check(!this.bootstrap.Controller.DecorMode, "O does nothing while seated (" + name + ")");
                 this.Check(!hud.DecorateDrawnForTest, "Decorate hides with the rest of the interface (" + name + ")");
             }
@@ -119,7 +119,7 @@ namespace Torlavex.Play
 
             // Turning the look: a held left or middle button, or one or two fingers on touch.
             yield return this.DragLook(new Vector2(-300f, 0f), MouseButton.Left);
-            yield return this.Frames(20);
+            yield return Frames(20);
             var turned = rest.LookGoalForTest;
             this.Check(turned.x != 0f && rest.State == RestPhase.Seated,
                 $"a {(restTouch ? "one-finger" : "left-button")} drag turns the view ({name}: goal {turned})");
@@ -127,7 +127,7 @@ namespace Torlavex.Play
             // goal, so a middle drag that did nothing fails even though the goal is already
             // non-zero.
             yield return this.DragLook(new Vector2(300f, 0f), MouseButton.Middle);
-            yield return this.Frames(20);
+            yield return Frames(20);
             this.Check(Mathf.Abs(rest.LookGoalForTest.x - turned.x) > 1f,
                 $"a {(restTouch ? "two-finger" : "middle-button")} drag turns it too ({name}: goal {rest.LookGoalForTest})");
 
@@ -136,7 +136,7 @@ namespace Torlavex.Play
             // The drag is big enough to turn past 90 degrees and to push the tilt into its limit;
             // the 83.01 bound leaves room for rounding at 83.
             yield return this.DragLook(new Vector2(-3000f, 6000f), MouseButton.Middle);
-            yield return this.Frames(40);
+            yield return Frames(40);
             var goal = rest.LookGoalForTest;
             this.Check(Mathf.Abs(goal.x) > 90f, $"the look turns freely ({name}: goal {goal.x:0.0})");
             this.Check(Mathf.Abs(goal.y) <= 83.01f,
@@ -161,7 +161,7 @@ namespace Torlavex.Play
 
             // A tap on W does not stand the player up.
             yield return this.Press(Key.W);
-            yield return this.Frames(5);
+            yield return Frames(5);
             this.Check(rest.State == RestPhase.Seated,
                 $"a tap on W does not stand the player up ({name}: state {rest.State})");
 
@@ -185,7 +185,7 @@ namespace Torlavex.Play
             // The nature sound gain must be back within 0.01 of 1.
             this.Check(Mathf.Abs(Ambience.RestGain - 1f) < 0.01f,
                 $"the nature sound is back to its level ({name}: {Ambience.RestGain:0.00})");
-            yield return this.Frames(10);
+            yield return Frames(10);
 
             // T sits and stands on the desktop; the Stand button stands on touch.
             if (!restTouch)
@@ -194,7 +194,7 @@ namespace Torlavex.Play
                 // Active is checked right after the press, while the move is still under way,
                 // before the wait for Seated.
                 this.Check(rest.Active, $"T sits ({name}: state {rest.State})");
-                yield return this.WaitFor(() => rest.State == RestPhase.Seated, 4f);
+                yield return WaitFor(() => rest.State == RestPhase.Seated, 4f);
                 yield return this.Press(Key.T);
                 yield return this.WaitFor(() => rest.State == RestPhase.Walking, 4f);
                 this.Check(rest.State == RestPhase.Walking, $"T stands up again ({name}: state {rest.State})");
@@ -202,7 +202,7 @@ namespace Torlavex.Play
             else
             {
                 yield return this.PressSit(hud);
-                yield return this.WaitFor(() => rest.State == RestPhase.Seated, 4f);
+                yield return WaitFor(() => rest.State == RestPhase.Seated, 4f);
                 // On touch the same chip is tapped, now labelled Stand.
                 yield return this.TapInterface(hud.RestButtonForTest, "Stand", true, true);
                 yield return this.WaitFor(() => rest.State == RestPhase.Walking, 4f);
@@ -223,7 +223,7 @@ namespace Torlavex.Play
             yield return this.WalkTo(seat, heading, 1.2f);
             // Seats are matched by eye point rather than reference, so a different Seat object at
             // the same point counts.
-            yield return this.WaitFor(() => rest.Near != null && rest.Near.Eye == seat.Eye, 2f);
+            yield return WaitFor(() => rest.Near != null && rest.Near.Eye == seat.Eye, 2f);
             this.Check(rest.Near != null && rest.Near.Eye == seat.Eye,
                 $"the seat is in reach for the view zoom case (near {rest.Near?.Id ?? "none"})");
             // Ends early when nothing is near; the check above has already reported it.
@@ -235,7 +235,7 @@ namespace Torlavex.Play
             float restFov = view.fieldOfView;
             // V is queued without a release, so it stays held until a later state event drops it.
             InputSystem.QueueStateEvent(this.keyboard, new KeyboardState(Key.V));
-            yield return this.WaitFor(() => orbit.ViewZoomPower > 3f, 2f);
+            yield return WaitFor(() => orbit.ViewZoomPower > 3f, 2f);
             float zoomed = view.fieldOfView;
             // The zoomed view must be under half the rest view: from 60 degrees, under 30.
             this.Check(orbit.ViewZoomActive && zoomed < restFov * 0.5f,
@@ -243,7 +243,7 @@ namespace Torlavex.Play
 
             // T goes down while V still holds.
             InputSystem.QueueStateEvent(this.keyboard, new KeyboardState(Key.V, Key.T));
-            yield return this.Frames(2);
+            yield return Frames(2);
             InputSystem.QueueStateEvent(this.keyboard, new KeyboardState(Key.V));
             // Any state other than Walking means the sit has begun, and the zoom must already be
             // off at that point.
@@ -252,24 +252,24 @@ namespace Torlavex.Play
                 $"T sits down during a view zoom (state {rest.State})");
             this.Check(!orbit.ViewZoomActive,
                 $"the sit ends the view zoom (power {orbit.ViewZoomPower:0.00})");
-            yield return this.WaitFor(() => rest.State == RestPhase.Seated, 4f);
+            yield return WaitFor(() => rest.State == RestPhase.Seated, 4f);
             this.Check(rest.State == RestPhase.Seated,
                 $"the sit that began in a view zoom arrives (state {rest.State})");
 
             // Seated with V still down: no zoom, and the shaders stay at 1.
-            yield return this.Frames(5);
+            yield return Frames(5);
             // ViewZoom.Now must be back at 1 even though V is still held.
             this.Check(!orbit.ViewZoomActive && Mathf.Approximately(ViewZoom.Now, 1f),
                 $"a seated player has no view zoom with V still down (power {orbit.ViewZoomPower:0.00}, " +
                 $"shaders {ViewZoom.Now:0.00})");
             // All keys are released before Escape, so standing does not happen with V down.
             InputSystem.QueueStateEvent(this.keyboard, new KeyboardState());
-            yield return this.Frames(2);
+            yield return Frames(2);
             yield return this.Press(Key.Escape);
             yield return this.WaitFor(() => rest.State == RestPhase.Walking, 4f);
             this.Check(rest.State == RestPhase.Walking,
                 $"the player stands after the sit that began in a view zoom (state {rest.State})");
-            yield return this.Frames(5);
+            yield return Frames(5);
             // Standing must restore the rest field of view to within 0.01 degrees.
             this.Check(Mathf.Abs(view.fieldOfView - restFov) < 0.01f && !orbit.ViewZoomActive,
                 $"the stand comes back to the rest field of view ({view.fieldOfView:0.00}°, {restFov:0.00}° before)");
@@ -283,7 +283,7 @@ namespace Torlavex.Play
             var rest = (RestSit)hud.Rest;
             yield return this.WalkTo(seat, heading, 1.2f);
             // Accepts this seat by reference or any seat at the same eye point.
-            yield return this.WaitFor(() => ReferenceEquals(rest.Near, seat)
+            yield return WaitFor(() => ReferenceEquals(rest.Near, seat)
                                             || rest.Near != null && rest.Near.Eye == seat.Eye,
                 2f);
             this.Check(rest.Near != null && rest.Near.Eye == seat.Eye,
@@ -300,9 +300,9 @@ namespace Torlavex.Play
             {
                 yield return this.Press(Key.T);
             }
-            yield return this.WaitFor(() => rest.State == RestPhase.Seated, 4f);
+            yield return WaitFor(() => rest.State == RestPhase.Seated, 4f);
             this.Check(rest.State == RestPhase.Seated, $"the player sits on the {name} (state {rest.State})");
-            yield return this.Frames(3);
+            yield return Frames(3);
             // The yaw check uses the seat actually sat on, and expectYaw when given, otherwise the
             // controller's chosen yaw.
             this.CheckSeated(rest.Sitting, expectYaw ?? rest.SeatYaw, name);
@@ -323,7 +323,7 @@ namespace Torlavex.Play
             yield return this.WaitFor(() => rest.State == RestPhase.Walking, 4f);
             this.Check(rest.State == RestPhase.Walking,
                 $"the player stands from the {name} (state {rest.State})");
-            yield return this.Frames(5);
+            yield return Frames(5);
         }
 
         /// <summary>
@@ -396,7 +396,7 @@ namespace Torlavex.Play
                 yield return null;
             }
             yield return this.PressSit(hud);
-            yield return this.WaitFor(() => rest.State == RestPhase.Seated, 4f);
+            yield return WaitFor(() => rest.State == RestPhase.Seated, 4f);
             pause = Time.realtimeSinceStartup + 1.5f;
             while (Time.realtimeSinceStartup < pause)
             {
@@ -461,14 +461,14 @@ namespace Torlavex.Play
             // Looks 70 degrees down, waiting 60 frames between setting the look and taking each
             // shot.
             rest.SetLookForTest(new Vector2(0f, -70f));
-            yield return this.Frames(60);
+            yield return Frames(60);
             yield return this.RestShot($"rest-{name}-down");
             rest.SetLookForTest(new Vector2(180f, -20f));
-            yield return this.Frames(60);
+            yield return Frames(60);
             yield return this.RestShot($"rest-{name}-behind");
             // The look is reset to forward so callers carry on from the seat's own view.
             rest.SetLookForTest(Vector2.zero);
-            yield return this.Frames(60);
+            yield return Frames(60);
         }
 
         /// <summary>
@@ -553,7 +553,7 @@ namespace Torlavex.Play
                     yield return null;
                 }
 
-                yield return this.Frames(3);
+                yield return Frames(3);
                 // Touch is done here, so the mouse path is skipped.
                 yield break;
             }
@@ -575,7 +575,7 @@ namespace Torlavex.Play
 
             // This last state carries no button, which releases it at the drag's end.
             InputSystem.QueueStateEvent(mouse, new MouseState { position = start + pixels });
-            yield return this.Frames(3);
+            yield return Frames(3);
         }
 
         /// <summary>A rest shot: a screenshot in an interactive run, a snapshot in batch mode.</summary>

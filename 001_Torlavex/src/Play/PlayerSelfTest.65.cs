@@ -62,7 +62,7 @@ namespace Torlavex.Play
             // The wait holds, for 20 seconds at most, until the restart has settled: step 1, not
             // won, a fresh yard, no restart pending, and the coach line no longer showing the
             // restart message.
-            yield return this.WaitFor(
+            yield return WaitFor(
                 () => controller.Tutorial is Tutorial g && g.Step == 1 && !g.Won && this.FreshYard() && controller.RestartPendingId == null
                     && hud.CoachLine != "Starting the yard over…", 20f);
             // Read again once the wait ends; if the wait timed out, the tutorial may be null or at
@@ -76,7 +76,7 @@ namespace Torlavex.Play
 
             // Twenty frames pass before the step-1 teaching card is closed, so the card is
             // dismissed on a laid-out interface.
-            yield return this.Frames(20);
+            yield return Frames(20);
             yield return this.CloseTeachCard("step 1", 3f);
 
             // Selecting the tutorial's start hex is what moves play to step 2, where the Raze verb
@@ -104,8 +104,8 @@ namespace Torlavex.Play
             controller.ClearSelection();
             yield return new WaitForSecondsRealtime(0.6f);
             var addButton = this.ToolButton(Verb.Add);
-            this.Check(addButton != null && !this.Pulsing(addButton) && !this.DirectiveEdge(addButton),
-                "step 6: Add hexes carries no highlight (" + (addButton == null ? "no button" : this.EdgeText(addButton)) + ")");
+            this.Check(addButton != null && !Pulsing(addButton) && !DirectiveEdge(addButton),
+                "step 6: Add hexes carries no highlight (" + (addButton == null ? "no button" : EdgeText(addButton)) + ")");
             if (this.playTouch)
             {
                 yield return this.TurnHalosStay(7, "collect");
@@ -117,7 +117,7 @@ namespace Torlavex.Play
             controller.DevAction(new JObject { ["type"] = "debug.tutorial.step", ["step"] = tutorial.StepCount });
             // The final step opens the win dialog; the test waits for an element carrying the
             // tutorial-stay class before doing anything with it.
-            yield return this.WaitFor(() => this.InterfaceElement(e => e.ClassListContains("tutorial-stay")) != null, LevelColourPlantElevation);
+            yield return WaitFor(() => this.InterfaceElement(e => e.ClassListContains("tutorial-stay")) != null, LevelColourPlantElevation);
             // The film is started before Stay here is pressed and, when it is not null, awaited
             // only after the field-opening checks, so whatever it records spans the click and
             // those checks.
@@ -134,7 +134,7 @@ namespace Torlavex.Play
             }
             // The dialog is judged closed only after HudJobsStopAsksAbove frames, giving the close
             // time to take effect.
-            yield return this.Frames(HudJobsStopAsksAbove);
+            yield return Frames(HudJobsStopAsksAbove);
             this.Check(!hud.DialogOpen, "Stay here closes the win dialog");
 
             // On the touch frame the bank is reached through the frame menu, so the menu control
@@ -152,9 +152,9 @@ namespace Torlavex.Play
                 yield return this.WaitFor(() =>
                 {
                     var row = this.InterfaceElementAny(e => e.name == "menu-seed-bank");
-                    return row != null && this.Visible(row) && row.worldBound.width > 1f;
+                    return row != null && Visible(row) && row.worldBound.width > 1f;
                 }, 5f);
-                yield return this.Frames(20);
+                yield return Frames(20);
                 yield return this.HighlightOn("menu-row", () => this.InterfaceElementAny(e => e.name == "menu-seed-bank"), 0, true);
             }
         }
@@ -163,7 +163,7 @@ namespace Torlavex.Play
         /// <param name="turns">The controls.</param>
         /// <returns>The text.</returns>
         private string TurnHaloText(VisualElement[] turns)
-            => string.Join("; ", turns.Select(e => e == null ? "missing" : e.name + ": " + this.EdgeText(e)));
+            => string.Join("; ", turns.Select(e => e == null ? "missing" : e.name + ": " + EdgeText(e)));
 
         /// <summary>Jumps to step 8, lets its teaching card go, and checks that Decorate stands open with nothing of its
         /// chain glowing; kept as an image.</summary>
@@ -180,12 +180,12 @@ namespace Torlavex.Play
             // The step-8 card is awaited for up to 5 s and advanced if it opened; the next wait
             // runs until it is both closed and done shrinking, so the read and the capture happen
             // once the card is fully gone.
-            yield return this.WaitFor(() => hud.TeachCardOpenForTest, 5f);
+            yield return WaitFor(() => hud.TeachCardOpenForTest, 5f);
             if (hud.TeachCardOpenForTest)
             {
                 hud.TeachNextForTest();
             }
-            yield return this.WaitFor(() => !hud.TeachCardOpenForTest && !hud.TeachShrinkingForTest, 5f);
+            yield return WaitFor(() => !hud.TeachCardOpenForTest && !hud.TeachShrinkingForTest, 5f);
             yield return new WaitForSecondsRealtime(0.6f);
             this.DecorateChainUnlit("step 8");
             yield return this.SaveTutorialCapture("highlight-8-decorate-unlit");
@@ -234,7 +234,7 @@ namespace Torlavex.Play
         /// <param name="element">The guided control.</param>
         /// <returns>Whether that is what it is.</returns>
         private bool HaloOnTop(VisualElement element)
-            => element != null && this.DirectiveEdge(element)
+            => element != null && DirectiveEdge(element)
                 && TutorialHalo.Of(element)?.parent == this.bootstrap.Interface.HaloLayerForTest;
 
         /// <summary>A lesson's target appears and, where asked, carries the pulse; its box is logged, and when the
@@ -253,18 +253,18 @@ namespace Torlavex.Play
             yield return this.WaitFor(() =>
             {
                 var shown = target();
-                return shown != null && (!pulses || this.Pulsing(shown)) && this.Visible(shown) && shown.worldBound.width > 1f;
+                return shown != null && (!pulses || Pulsing(shown)) && Visible(shown) && shown.worldBound.width > 1f;
             }, 5f);
             // Read once more after the wait, since the wait may have timed out; a missing element
             // ends the coroutine after the check reports it.
             var element = target();
-            this.Check(element != null && (!pulses || this.Pulsing(element)), what + ": the control carries the tutorial's highlight (" + (element?.name ?? "none") + ")");
+            this.Check(element != null && (!pulses || Pulsing(element)), what + ": the control carries the tutorial's highlight (" + (element?.name ?? "none") + ")");
             if (element == null)
             {
                 yield break;
             }
 
-            yield return this.Frames(HudJobsStopAsksAbove);
+            yield return Frames(HudJobsStopAsksAbove);
             // The scale turns panel points into screen pixels: a 1920-pixel window over a panel
             // 960 points wide gives 2, so a box at x 100 is logged as 200.
             var scale = element.panel != null ? Screen.width / element.panel.visualTree.worldBound.width : 1;
@@ -386,13 +386,13 @@ namespace Torlavex.Play
             yield return this.OrchardEndWalk(what + ", before fencing");
             yield return this.FramePatch(corners.Select(id => cells[id]).ToList());
             controller.ClearSelection();
-            yield return this.Frames(2);
+            yield return Frames(2);
             // The start hex is clicked and Fence pressed to open the path; if no path is active
             // within 3 s, the check reports the controller's last problem and the fence is
             // abandoned.
             yield return this.ClickHex(cells[corners[0]], "the fence's start " + corners[0] + " (" + what + ")");
             yield return this.Act(this.ToolButton(Verb.Fence), "Fence (" + what + ")", false);
-            yield return this.WaitFor(() => controller.PathActive, 3f);
+            yield return WaitFor(() => controller.PathActive, 3f);
             this.Check(controller.PathActive, "Fence starts fencing at " + corners[0] + " (" + what + "; problem " + (controller.LastProblem ?? "none") + ")");
             if (!controller.PathActive)
             {
@@ -418,7 +418,7 @@ namespace Torlavex.Play
                     {
                         yield return this.FenceLegPress(cell, "corner " + cell.index + " again (" + what + ")");
                     }
-                    yield return this.WaitFor(() => controller.PathLegsBuilt > legs || !controller.PathActive, 3f);
+                    yield return WaitFor(() => controller.PathLegsBuilt > legs || !controller.PathActive, 3f);
                     // A path that closed also counts as a built leg and ends the attempts; the
                     // outer loop then stops, since PathActive is false.
                     if (controller.PathLegsBuilt > legs || !controller.PathActive)
@@ -440,11 +440,11 @@ namespace Torlavex.Play
             if (controller.PathActive)
             {
                 yield return this.Act(this.ToolButton(Verb.Fence), "Done (" + what + ")", false);
-                yield return this.WaitFor(() => !controller.PathActive, 3f);
+                yield return WaitFor(() => !controller.PathActive, 3f);
             }
             // Waits for every job handle to finish, allowing two extra seconds per corner beyond
             // LevelColourPlantElevation.
-            yield return this.WaitFor(() => !controller.Jobs.Handles.Any(), LevelColourPlantElevation + corners.Count * 2f);
+            yield return WaitFor(() => !controller.Jobs.Handles.Any(), LevelColourPlantElevation + corners.Count * 2f);
             this.Log(string.Format("{0}: {1} legs of {2} built; {3} wood left",
                 what, built, corners.Count - 1, Materials.Tenths(Materials.Amount(controller.World, "wood"))));
         }
@@ -474,7 +474,7 @@ namespace Torlavex.Play
                 // Each goat is selected from a cleared selection; if the selection does not end on
                 // that goat, it is logged and skipped.
                 controller.ClearSelection();
-                yield return this.Frames(2);
+                yield return Frames(2);
                 yield return this.SelectGoat(goat);
                 if (controller.SelectedAnimal != goat)
                 {
@@ -482,7 +482,7 @@ namespace Torlavex.Play
                     continue;
                 }
                 yield return this.Act(this.ToolButton(Verb.Shoo), "Shoo (" + what + ": " + goat + ")", false);
-                yield return this.Frames(HudJobsStopAsksAbove);
+                yield return Frames(HudJobsStopAsksAbove);
             }
             controller.ClearSelection();
             this.Log(string.Format("shooed {0} goats ({1})", goats.Count, what));
@@ -499,7 +499,7 @@ namespace Torlavex.Play
             // to rise, and the difference is logged after the wait whatever it is.
             long before = Materials.Amount(controller.World, "wood");
             yield return this.OrchardRazeAll(tree, what);
-            yield return this.WaitFor(() => Materials.Amount(controller.World, "wood") > before, 15f);
+            yield return WaitFor(() => Materials.Amount(controller.World, "wood") > before, 15f);
             this.Log(what + " at " + tree.index + " gave " + Materials.Tenths(Materials.Amount(controller.World, "wood") - before) + " wood");
         }
 
@@ -516,7 +516,7 @@ namespace Torlavex.Play
             yield return this.ClickHex(tree, "hex " + tree.index + " (" + what + ")");
             yield return this.Act(this.ToolButton(Verb.Raze), "Raze (" + tree.index + ", " + what + ")", false);
             // If no raze question appears within 3 s, the raze ends without an answer.
-            yield return this.WaitFor(() => controller.PendingRaze != null, 3f);
+            yield return WaitFor(() => controller.PendingRaze != null, 3f);
             if (controller.PendingRaze == null)
             {
                 yield break;
@@ -527,7 +527,7 @@ namespace Torlavex.Play
             this.Check(controller.PendingRaze.TreeFirst,
                 "the raze question on " + tree.index + " (" + what + ", step " + controller.Tutorial?.Step + ") offers Everything first");
             // Three frames let the question lay out before its words and the coach card are read.
-            yield return this.Frames(3);
+            yield return Frames(3);
             this.Check(this.RazeDefaultWords() == "Everything",
                 "the raze question's first answer reads Everything (" + tree.index + ": \"" + this.RazeDefaultWords() + "\")");
             this.Check(this.bootstrap.Interface.CoachDoForTest?.Contains("Everything") ?? false,
@@ -637,13 +637,13 @@ namespace Torlavex.Play
                 // HudJobsStopAsksAbove.
                 if (controller.Session.Pending.Count > 40)
                 {
-                    yield return this.WaitFor(() => controller.Session.Pending.Count < HudJobsStopAsksAbove, LevelColourPlantElevation);
+                    yield return WaitFor(() => controller.Session.Pending.Count < HudJobsStopAsksAbove, LevelColourPlantElevation);
                 }
             }
 
             // The queue must drain completely, and a further second pass, before the log reads the
             // zone's shortfall again.
-            yield return this.WaitFor(() => controller.Session.Pending.Count == 0, LevelColourPlantElevation);
+            yield return WaitFor(() => controller.Session.Pending.Count == 0, LevelColourPlantElevation);
             yield return new WaitForSecondsRealtime(1f);
             // The growing count is the zone's need minus what shortOf still reports, read after
             // planting.

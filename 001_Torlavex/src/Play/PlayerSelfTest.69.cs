@@ -27,6 +27,7 @@ using Torlavex.UI;
 using Torlavex.World;
 using static Torlavex.World.SiteData;
 using static Torlavex.Net.Jsons;
+using MouseButton = UnityEngine.InputSystem.LowLevel.MouseButton;
 
 namespace Torlavex.Play
 {

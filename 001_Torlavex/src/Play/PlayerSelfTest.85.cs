@@ -26,6 +26,7 @@ using UnityEngine.UIElements;
 using Unity.Profiling;
 using Unity.Profiling.LowLevel.Unsafe;
 using static Torlavex.Live.Footsteps;
+using Surface = Torlavex.Live.Footsteps.Surface;
 
 namespace Torlavex.Play;
 

@@ -27,6 +27,7 @@ using Torlavex.CameraControl;
 using Torlavex.Globe;
 using Torlavex.UI;
 using Object = UnityEngine.Object;
+using MouseButton = UnityEngine.InputSystem.LowLevel.MouseButton;
 
 namespace Torlavex.Play {
 public sealed partial class WindowScreenshot : MonoBehaviour {

@@ -17,6 +17,7 @@ using System.Diagnostics.CodeAnalysis;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Torlavex.Live;
+using Debug = UnityEngine.Debug;
 using Torlavex.Presentation;
 using Torlavex.World;
 using Torlavex.UI;
