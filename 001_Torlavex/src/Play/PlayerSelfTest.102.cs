@@ -23,6 +23,21 @@ namespace Torlavex.Play
     {
         sealed partial class TouchSession
         {
+            public PlayerSelfTest test;
+            public CameraControl.SiteCameraController orbit;
+            public Torlavex.UI.Hud hud;
+            public SiteController controller;
+            public string device;
+            public Vector2 screen;
+            public Vector2 middle;
+            public int touchId;
+            public int frame;
+            public Rect deviceRect;
+            public string layout;
+            public bool clip;
+            public string film;
+            public float spreadPx;
+
             internal IEnumerator Follow()
             {
                 // Takes the first goat whose object is active and has no deathAt entry, which also

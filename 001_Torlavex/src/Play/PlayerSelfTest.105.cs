@@ -22,6 +22,10 @@ namespace Torlavex.Play
     {
         private sealed partial class ave
         {
+            public PlayerSelfTest test;
+            public SiteController controller;
+            public Torlavex.UI.Hud hud;
+
             internal IEnumerator wor()
             {
                 // A tree on the middle hex of a straight route of three or four lines, then a fence
@@ -30,21 +34,21 @@ namespace Torlavex.Play
                 List<string> path = null;
                 // Candidate starts come from at most 24 empty plantable cells that also pass wos.
                 // The first start with a usable route ends the whole search.
-                foreach (Cell s in wnt.EmptyPlantableCells(24, LevelColourPlantElevation).Where(wos))
+                foreach (Cell s in test.EmptyPlantableCells(24, LevelColourPlantElevation).Where(wos))
                 {
                     woh(s, WatchSeconds);
                     yield return Frames(5);
                     // A start is skipped unless woi accepts its screen position. The end cell and
                     // the middle hex must pass the same test.
-                    if (!woi(wnt.ScreenOf(s)))
+                    if (!woi(test.ScreenOf(s)))
                     {
                         continue;
                     }
                     // Ends are tried nearest first by squared grid distance, and only the first
                     // RibbonPerfCount of them. For example, with s at (0,0), an end at (2,1)
                     // scores 4+1=5 and is tried before one at (3,0), which scores 9.
-                    foreach (Cell k in wnt.bootstrap.Site.cells
-                        .Where(c => c != s && wog(c) && woi(wnt.ScreenOf(c)))
+                    foreach (Cell k in test.bootstrap.Site.cells
+                        .Where(c => c != s && wog(c) && woi(test.ScreenOf(c)))
                         .OrderBy(c => (c.x - s.x) * (c.x - s.x) + (c.z - s.z) * (c.z - s.z))
                         .Take(RibbonPerfCount))
                     {
@@ -53,7 +57,7 @@ namespace Torlavex.Play
                         // A null Item2 means the leg has no problem. A count of 4 or 5 steps gives
                         // three or four lines. Index 2 is the exact centre of five steps, and the
                         // later of the two inner steps of four.
-                        if (leg.Item2 == null && steps.Count >= 4 && steps.Count <= 5 && steps.All(wot) && wos(wof(steps[2])) && woi(wnt.ScreenOf(wof(steps[2]))))
+                        if (leg.Item2 == null && steps.Count >= 4 && steps.Count <= 5 && steps.All(wot) && wos(wof(steps[2])) && woi(test.ScreenOf(wof(steps[2]))))
                         {
                             start = s;
                             end = k;
@@ -69,7 +73,7 @@ namespace Torlavex.Play
                         break;
                     }
                 }
-                wnt.Check(start != null, "found a straight route of three or four lines with an open hex in its middle");
+                test.Check(start != null, "found a straight route of three or four lines with an open hex in its middle");
                 // Every later step dereferences start, end and tree, so the test stops here when
                 // the search failed.
                 if (start == null)
@@ -84,8 +88,8 @@ namespace Torlavex.Play
                     controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = species, ["amount"] = 3 });
                     yield return WaitFor(wou, 10f);
                     controller.Submit(new JObject { ["type"] = "plant", ["cell"] = tree.index, ["species"] = species, ["placement"] = "centered" }, null, true);
-                    yield return WaitFor(() => wnt.PlantedConfirmed(tree, species), 10f);
-                    if (wnt.PlantedConfirmed(tree, species))
+                    yield return WaitFor(() => test.PlantedConfirmed(tree, species), 10f);
+                    if (test.PlantedConfirmed(tree, species))
                     {
                         // Two single-cell grow actions, each waiting up to 10 seconds for wov.
                         for (int k = 0; k < 2; k++)
@@ -99,7 +103,7 @@ namespace Torlavex.Play
                 // The route between the same two ends is asked for again now that the tree stands.
                 // Its problem text must shorten to "Tree in the way".
                 string sealedBlock = controller.PathLeg(start, end).Item2;
-                wnt.Check(sealedBlock != null && GameText.ShortProblem(sealedBlock) == "Tree in the way", "a tree in " + tree.index + " blocks the route " + string.Join(">", path) + " (\"" + sealedBlock + "\")");
+                test.Check(sealedBlock != null && GameText.ShortProblem(sealedBlock) == "Tree in the way", "a tree in " + tree.index + " blocks the route " + string.Join(">", path) + " (\"" + sealedBlock + "\")");
                 // Only a missing problem stops the test. A different problem text is logged as a
                 // failure, and the test goes on.
                 if (sealedBlock == null)
@@ -115,19 +119,19 @@ namespace Torlavex.Play
                 yield return woo(start);
                 hud.ForceRefresh();
                 yield return Frames(3);
-                yield return wnt.TapInterface(wnt.FrameCell("frame-fence"), "Fence", true, false, null, null);
+                yield return test.TapInterface(test.FrameCell("frame-fence"), "Fence", true, false, null, null);
                 hud.ForceRefresh();
                 yield return Frames(3);
                 // Exactly one corner, equal to start, shows the line is open and nothing else has
                 // been added yet.
-                wnt.Check(
+                test.Check(
                     controller.PathActive && controller.PathCorners != null && controller.PathCorners.Count == 1 && controller.PathCorners[0] == start,
                     "the fence line starts at " + start.index + " (corners "
                     + string.Join(",", controller.PathCorners == null ? Enumerable.Empty<string>() : controller.PathCorners.Select(c => c.index)) + ")");
                 Previews previews = FindAnyObjectByType<Previews>();
                 Cell lineStart = previews is null ? null : previews.LineStartShown;
-                wnt.Check(lineStart == start, "the hex the line starts from is filled green (filled " + (lineStart?.index ?? "none") + ")");
-                SiteLighting lighting = wnt.bootstrap.Lighting;
+                test.Check(lineStart == start, "the hex the line starts from is filled green (filled " + (lineStart?.index ?? "none") + ")");
+                SiteLighting lighting = test.bootstrap.Lighting;
                 // Saved so the hour can be put back after both passes. It is only written back
                 // when lighting exists.
                 float hourBefore = lighting != null ? lighting.hour : FootstepsWalkSeconds;
@@ -150,7 +154,7 @@ namespace Torlavex.Play
                     // The tap on the end must leave the corner count at 1, while the preview must
                     // still include both the end and the tree's hex.
                     var (filled, redTargets, problem) = controller.PathPreview();
-                    wnt.Check(
+                    test.Check(
                         problem != null && filled.Contains(end.index) && filled.Contains(tree.index)
                         && controller.PathCorners != null && controller.PathCorners.Count == 1,
                         light + ": a tap on an end whose route a tree blocks shows that route, in red, and builds nothing ("
@@ -162,22 +166,22 @@ namespace Torlavex.Play
                     // and has a mesh. Its position is taken as that mesh's bounds centre.
                     MeshFilter mesh = blocker == null || !blocker.gameObject.activeInHierarchy ? null : blocker.GetComponent<MeshFilter>();
                     Vector3? markAt = mesh is null || mesh.sharedMesh is null ? (Vector3?)null : mesh.sharedMesh.bounds.center;
-                    Vector3 pat = SiteFrame.ToUnity(tree.x, wnt.bootstrap.GroundY(tree.x, tree.z), tree.z);
+                    Vector3 pat = SiteFrame.ToUnity(tree.x, test.bootstrap.GroundY(tree.x, tree.z), tree.z);
                     // Only x and z are compared, within 2 m. For example, a mark at x 3.0, z 4.5
                     // against a tree at x 2.0, z 4.0 lies about 1.1 m away and passes.
-                    wnt.Check(markAt.HasValue && new Vector2(markAt.Value.x - pat.x, markAt.Value.z - pat.z).magnitude < 2f, light + ": the tree's hex is marked red (" + (markAt.HasValue ? String.Format("the mark {0:0.0} m from it", new Vector2(markAt.Value.x - pat.x, markAt.Value.z - pat.z).magnitude) : "no mark") + ")");
+                    test.Check(markAt.HasValue && new Vector2(markAt.Value.x - pat.x, markAt.Value.z - pat.z).magnitude < 2f, light + ": the tree's hex is marked red (" + (markAt.HasValue ? String.Format("the mark {0:0.0} m from it", new Vector2(markAt.Value.x - pat.x, markAt.Value.z - pat.z).magnitude) : "no mark") + ")");
                     string notesShown = String.Join(" | ", hud.HexNotesShown.Select(n => n.Item1 + "@" + n.Item2.x + "," + n.Item2.y));
                     // The controller's note must sit on the tree's x and z within 0.01 and carry
                     // the exact text, and the HUD must be showing a note with that text.
-                    wnt.Check(
+                    test.Check(
                         controller.HexNotes.Any(n => Math.Abs(n.X - tree.x) < 0.01 && Math.Abs(n.Z - tree.z) < 0.01 && n.Text == "Tree in the way")
                         && hud.HexNotesShown.Any(n => n.Item1 == "Tree in the way"),
                         light + ": \"Tree in the way\" stands beside the tree (notes shown: " + notesShown + ")");
                     Cell outlined = FindAnyObjectByType<Previews>() == null ? null : FindAnyObjectByType<Previews>().LineEndShown;
-                    wnt.Check(outlined == end, light + ": the tapped end has its outline (outlined " + (outlined == null ? "none" : outlined.index) + ")");
+                    test.Check(outlined == end, light + ": the tapped end has its outline (outlined " + (outlined == null ? "none" : outlined.index) + ")");
                     // Passes when no toast is up, or when the toast that is up leaves out that
                     // phrase.
-                    wnt.Check(!hud.ToastShown || !hud.Toast.Text.Contains("blocks this fence"), light + ": the toast does not say it again (\"" + (hud.ToastShown ? hud.Toast.Text : "") + "\")");
+                    test.Check(!hud.ToastShown || !hud.Toast.Text.Contains("blocks this fence"), light + ": the toast does not say it again (\"" + (hud.ToastShown ? hud.Toast.Text : "") + "\")");
                     yield return wop("7-blocked-" + light);
                 }
                 // The hour is restored before Done, so the final check runs under the original
@@ -187,23 +191,23 @@ namespace Torlavex.Play
                     lighting.hour = hourBefore;
                     lighting.Apply();
                 }
-                yield return wnt.TapInterface(wnt.FrameCell("frame-fence"), "Done", true, false, null, null);
+                yield return test.TapInterface(test.FrameCell("frame-fence"), "Done", true, false, null, null);
                 hud.ForceRefresh();
                 yield return Frames(3);
                 // The child is looked up again after Done. A missing feedback object, a missing
                 // child or an inactive child all count as no mark.
                 bool markLive = feedback != null && feedback.transform.Find("Route blocker") is Transform mark && mark.gameObject.activeInHierarchy;
-                wnt.Check(!controller.PathActive && !markLive, string.Format("Done ends the line, and the red mark goes with its route (line {0}, mark {1})", controller.PathActive, markLive));
+                test.Check(!controller.PathActive && !markLive, string.Format("Done ends the line, and the red mark goes with its route (line {0}, mark {1})", controller.PathActive, markLive));
             }
 
             /// <summary>
             /// Waits half a real second, taps the given screen point with the next interface touch
-            /// from wnt, then gives the UI five frames to settle.
+            /// from test, then gives the UI five frames to settle.
             /// </summary>
             internal IEnumerator wom(Vector2 at)
             {
                 yield return new WaitForSecondsRealtime(0.5f);
-                yield return wnt.Tap(wnt.NextInterfaceTouch(), at);
+                yield return test.Tap(test.NextInterfaceTouch(), at);
                 yield return Frames(5);
             }
         }

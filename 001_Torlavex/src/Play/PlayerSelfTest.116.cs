@@ -1,6 +1,6 @@
 /*
  * Drives the client through coroutines that yield frames while they queue key states, click or tap
- * interface elements or screen points, and then pass each outcome to yxw.Check. The methods share
+ * interface elements or screen points, and then pass each outcome to test.Check. The methods share
  * state from the enclosing instance: the controller holds decoration mode, selection and pending
  * edits; the hud is force-refreshed and owns the new-mission pop-up; the camera is used for screen
  * projection; and the touch flag chooses between tap and mouse paths. PlaceDecorNear waits for
@@ -21,6 +21,13 @@ namespace Torlavex.Play
     {
         private sealed partial class bjs
         {
+            public PlayerSelfTest test;
+            public SiteController controller;
+            public Torlavex.UI.Hud hud;
+            public Camera camera;
+            public bool touch;
+            public Vector2 toEye;
+
             internal System.Collections.IEnumerator PressInterface(string name, string what)
             {
                 // The refresh and the three-frame wait come before the lookup so the search sees
@@ -28,11 +35,11 @@ namespace Torlavex.Play
                 // method stops without pressing anything.
                 hud.ForceRefresh();
                 yield return PlayerSelfTest.Frames(3);
-                var element = yxw.InterfaceElement(e => e.name == name);
-                yxw.Check(element != null, what + " is there and open (" + name + ")");
+                var element = test.InterfaceElement(e => e.name == name);
+                test.Check(element != null, what + " is there and open (" + name + ")");
                 if (element == null) { yield break; }
-                if (touch) { yield return yxw.TapInterface(element, what); }
-                else { yield return yxw.ClickInterface(element, null, 1); }
+                if (touch) { yield return test.TapInterface(element, what); }
+                else { yield return test.ClickInterface(element, null, 1); }
                 hud.ForceRefresh();
                 yield return PlayerSelfTest.Frames(3);
             }
@@ -45,12 +52,12 @@ namespace Torlavex.Play
                 yield return yxz(touch ? "height-phone-new-mission" : "height-new-mission");
                 if (touch)
                 {
-                    var close = yxw.InterfaceElement(delegate (UnityEngine.UIElements.VisualElement e) {
+                    var close = test.InterfaceElement(delegate (UnityEngine.UIElements.VisualElement e) {
     return e.name == "frame-mission-close";
 });
                     var present = close != null && PlayerSelfTest.Displayed(close);
-                    yxw.Check(present, "the new mission's × shows beside the open Decorate bar");
-                    if (present) { yield return yxw.TapInterface(close, "the new mission's ×"); }
+                    test.Check(present, "the new mission's × shows beside the open Decorate bar");
+                    if (present) { yield return test.TapInterface(close, "the new mission's ×"); }
                 }
                 // If the tap path did not close the pop-up, or if this is a desktop run, the
                 // pop-up is closed directly, so the next step starts without it either way.
@@ -64,7 +71,7 @@ namespace Torlavex.Play
                 yield return PressKey(Key.H);
                 // This passes only if all three hold: height stays off, ProblemSequence has grown
                 // since the key press, and the newest problem text equals why exactly.
-                yxw.Check(!controller.DecorHeightOn && controller.ProblemSequence > before && controller.LastProblem == why,
+                test.Check(!controller.DecorHeightOn && controller.ProblemSequence > before && controller.LastProblem == why,
                           state + ", H does nothing, and says why (" + controller.LastProblem + ")");
             }
 
@@ -76,11 +83,11 @@ namespace Torlavex.Play
                 if (controller.DecorMode) { yield break; }
                 if (touch)
                 {
-                    yield return yxw.TapInterface(yxw.InterfaceElement(delegate (UnityEngine.UIElements.VisualElement e) {
+                    yield return test.TapInterface(test.InterfaceElement(delegate (UnityEngine.UIElements.VisualElement e) {
     return e.name == "frame-menu";
 }), "Menu");
                     yield return PlayerSelfTest.Frames(6);
-                    yield return yxw.TapInterface(yxw.InterfaceElement(delegate (UnityEngine.UIElements.VisualElement e) {
+                    yield return test.TapInterface(test.InterfaceElement(delegate (UnityEngine.UIElements.VisualElement e) {
     return e.name == "menu-decorate";
 }), "Decorate on the Menu page", true);
                 }
@@ -89,7 +96,7 @@ namespace Torlavex.Play
                     yield return PressKey(Key.O);
                 }
                 yield return PlayerSelfTest.Frames(6);
-                yxw.Check(controller.DecorMode, "the player's way in turns decoration mode on");
+                test.Check(controller.DecorMode, "the player's way in turns decoration mode on");
             }
 
             internal System.Collections.IEnumerator PressKey(Key key)
@@ -97,12 +104,12 @@ namespace Torlavex.Play
                 // The press state keeps any held modifier down. After one frame, the modifier is
                 // read again so that the release lets go of only the key and leaves the modifier
                 // in its current state.
-                var held = yxw.heldModifier;
-                UnityEngine.InputSystem.InputSystem.QueueStateEvent(yxw.keyboard,
+                var held = test.heldModifier;
+                UnityEngine.InputSystem.InputSystem.QueueStateEvent(test.keyboard,
                     held.HasValue ? new KeyboardState(key, held.Value) : new KeyboardState(key));
                 yield return null;
-                held = yxw.heldModifier;
-                UnityEngine.InputSystem.InputSystem.QueueStateEvent(yxw.keyboard,
+                held = test.heldModifier;
+                UnityEngine.InputSystem.InputSystem.QueueStateEvent(test.keyboard,
                     held.HasValue ? new KeyboardState(held.Value) : default(KeyboardState));
                 hud.ForceRefresh();
                 yield return PlayerSelfTest.Frames(3);
@@ -110,7 +117,7 @@ namespace Torlavex.Play
 
             internal System.Collections.IEnumerator ThawAnimals()
             {
-                yield return yxw.SetAnimalsFrozen(false, "decor height");
+                yield return test.SetAnimalsFrozen(false, "decor height");
             }
 
             internal System.Collections.IEnumerator ClickToSelect((Torlavex.World.SiteData.Cell, long) at, string what)
@@ -122,25 +129,25 @@ namespace Torlavex.Play
                 var height = camera.WorldToScreenPoint(yyn(at) + UnityEngine.Vector3.up * 0.05f);
                 var screen = new UnityEngine.Vector2(height.x, height.y);
                 var on = height.z > 0 && yyj(screen);
-                // Only touch runs get a second try, after yxw.FrameClearOfInterface; on desktop an
+                // Only touch runs get a second try, after test.FrameClearOfInterface; on desktop an
                 // unreachable target fails straight away.
                 if (!on && touch)
                 {
-                    yield return yxw.FrameClearOfInterface(yyn(at) + UnityEngine.Vector3.up * 0.05f);
+                    yield return test.FrameClearOfInterface(yyn(at) + UnityEngine.Vector3.up * 0.05f);
                     height = camera.WorldToScreenPoint(yyn(at) + UnityEngine.Vector3.up * 0.05f);
                     screen = new UnityEngine.Vector2(height.x, height.y);
                     on = height.z > 0 && yyj(screen);
                 }
-                yxw.Check(on, string.Format("no panel covers the {0}, and it stands in the window ({1}, {2:0.0} m ahead{3})",
+                test.Check(on, string.Format("no panel covers the {0}, and it stands in the window ({1}, {2:0.0} m ahead{3})",
                                              what, screen, height.z, yyi(screen)));
                 if (!on) { yield break; }
-                if (touch) { yield return yxw.QuickTap(screen); } else { yield return yxw.Click(screen); }
+                if (touch) { yield return test.QuickTap(screen); } else { yield return test.Click(screen); }
                 yield return PlayerSelfTest.Frames(6);
                 hud.ForceRefresh();
                 yield return PlayerSelfTest.Frames(3);
                 // Passes only when exactly one thing is selected and it matches both the cell
                 // index and the number from at.
-                yxw.Check(controller.DecorSelection.Count == 1 && controller.DecorSelection[0].Item1 == at.Item1.index
+                test.Check(controller.DecorSelection.Count == 1 && controller.DecorSelection[0].Item1 == at.Item1.index
                           && controller.DecorSelection[0].Item2 == at.Item2,
                           "a " + (touch ? "tap" : "click") + " on the " + what + " selects it ("
                           + string.Join(",", controller.DecorSelection) + ")");
@@ -192,7 +199,7 @@ namespace Torlavex.Play
                 }
                 // Reached only when every offset failed. It reports the controller's last problem
                 // and the ghost's Item6 to help explain why.
-                yxw.Check(false, string.Format(
+                test.Check(false, string.Format(
                     "a {0} is placed near ({1:0.0}, {2:0.0}) ({3}; ghost {4})",
                     id, spot.x, spot.y, controller.LastProblem,
                     controller.DecorGhost?.Item6));
@@ -200,7 +207,7 @@ namespace Torlavex.Play
 
             internal System.Collections.IEnumerator HoverAt(UnityEngine.Vector2 at)
             {
-                yield return yxw.MoveMouse(at);
+                yield return test.MoveMouse(at);
                 hud.ForceRefresh();
                 yield return PlayerSelfTest.Frames(3);
             }
@@ -215,7 +222,7 @@ namespace Torlavex.Play
                 // below always runs.
                 if (controller.Session.Pending.Count > 0)
                 {
-                    yxw.Check(false, string.Format("the authority answers each edit within 15 s ({0} waiting)", controller.Session.Pending.Count));
+                    test.Check(false, string.Format("the authority answers each edit within 15 s ({0} waiting)", controller.Session.Pending.Count));
                 }
                 yield return PlayerSelfTest.Frames(4);
             }

@@ -21,6 +21,11 @@ using UnityEngine.UIElements;
 namespace Torlavex.Play {
     public sealed partial class PlayerSelfTest : MonoBehaviour {
         private sealed partial class bkn {
+            public PlayerSelfTest test;
+            public SiteController controller;
+            public Torlavex.Live.WorldView view;
+            public bool touch;
+
             /// <summary>
             /// Disables the camera controller, pulls the near clip plane in to 0.05 so close
             /// viewpoints keep nearby decor, then faces from eye toward look with world up; if eye
@@ -28,13 +33,13 @@ namespace Torlavex.Play {
             /// rotation.
             /// </summary>
             internal void LookFrom(Vector3 eye, Vector3 look) {
-                zcw.bootstrap.CameraController.enabled = false;
+                test.bootstrap.CameraController.enabled = false;
                 Camera.main.nearClipPlane = 0.05f;
                 Camera.main.transform.SetPositionAndRotation(eye, Quaternion.LookRotation(look - eye, Vector3.up));
             }
 
             internal void ReleaseCamera() {
-                zcw.bootstrap.CameraController.enabled = true;
+                test.bootstrap.CameraController.enabled = true;
             }
 
             /// <summary>
@@ -114,11 +119,11 @@ namespace Torlavex.Play {
             /// returned with it for messages.
             /// </summary>
             internal (string, VisualElement) Element(string name) {
-                return (name, zcw.InterfaceElement(e => e.name == name));
+                return (name, test.InterfaceElement(e => e.name == name));
             }
 
             internal (string, VisualElement) ElementLater(string name) {
-                return (name, zcw.InterfaceElement(e => e.name == name));
+                return (name, test.InterfaceElement(e => e.name == name));
             }
 
             /// <summary>
@@ -340,23 +345,23 @@ namespace Torlavex.Play {
             internal IEnumerator PressNamed(string name, string what) {
                 var match = new blf { name = name };
                 if (match.name.Contains("-light-"))
-                    yield return zcw.OpenDecorLights();
-                zcw.bootstrap.Interface.ForceRefresh();
+                    yield return test.OpenDecorLights();
+                test.bootstrap.Interface.ForceRefresh();
                 yield return Frames(3);
-                var element = zcw.InterfaceElement(match.zga);
-                zcw.Check(element != null, what + " is there");
+                var element = test.InterfaceElement(match.zga);
+                test.Check(element != null, what + " is there");
                 if (element == null) yield break;
                 if (touch)
-                    yield return zcw.TapInterface(element, what, false, false, null, null);
+                    yield return test.TapInterface(element, what, false, false, null, null);
                 else
-                    yield return zcw.ClickInterface(element, null, 1);
+                    yield return test.ClickInterface(element, null, 1);
                 yield return Frames(3);
                 yield return new WaitForSecondsRealtime(0.35000002f);
             }
 
             internal IEnumerator Shoot(string name) {
                 yield return Frames(3);
-                yield return zcw.SaveWindow(name);
+                yield return test.SaveWindow(name);
             }
         }
 
@@ -456,7 +461,7 @@ namespace Torlavex.Play {
             public int clipFrame;
             public string clipPrefix;
             /// <summary>
-            /// Supplies the controller, zcw and touch flag that the coroutines below use.
+            /// Supplies the controller, test and touch flag that the coroutines below use.
             /// </summary>
             public bkn walk;
 
@@ -482,14 +487,14 @@ namespace Torlavex.Play {
             /// </summary>
             internal IEnumerator FillStrip(int box) {
                 var match = new blb { zfj = this, box = box };
-                var element = walk.zcw.InterfaceElement(match.zfk);
+                var element = walk.test.InterfaceElement(match.zfk);
                 if (walk.touch) {
                     walk.controller.FillDecorLightStrip(match.box);
                     yield break;
                 }
-                yield return walk.zcw.MoveMouse(walk.zcw.PanelCenter(element));
-                InterfaceClick.Click(element, walk.zcw.HeldModifiers(), 1);
-                InterfaceClick.Click(element, walk.zcw.HeldModifiers(), 2);
+                yield return walk.test.MoveMouse(walk.test.PanelCenter(element));
+                InterfaceClick.Click(element, walk.test.HeldModifiers(), 1);
+                InterfaceClick.Click(element, walk.test.HeldModifiers(), 2);
             }
         }
     }

@@ -24,6 +24,12 @@ namespace Torlavex.Play
     {
         private sealed partial class bsp
         {
+            public PlayerSelfTest test;
+            public SiteController controller;
+            public Torlavex.UI.Hud hud;
+            public bool touch;
+            public int razed;
+
             /// <summary>
             /// Returns no cells when the world has no config values. Otherwise it takes every
             /// project cell passing aagx and sorts by squared planar distance from the from cell.
@@ -31,9 +37,9 @@ namespace Torlavex.Play
             /// no wood. For example, with from at (0,0), a cell at (3,4) sorts by 25, ahead of one
             /// at (6,0) at 36.
             /// </summary>
-            internal List<(SiteData.Cell at, long gold)> aagw(SiteData.Cell from, string filter) { var compost = GameplayConfig.WorldValues(aagq.World)
-            ; var now = WorldAnchors.StepTime(aagq.World); return compost is null ? new List<(SiteData.Cell, long gold)>() : aagq.bootstrap.Site.ProjectCells.Where(c => aagx(c)).OrderBy(c => (c.x - from.x) * (c.x - from.x) + (c.z - from.z) * (c.z - from.z))
-.Select(c => (c, Materials.RazeWood(RazeConfirmationView.Removed(controller.Catalog, aagq.World, new[] { c }, null, false, filter, now), controller.Catalog, compost, now, controller.Site?.siteId)))
+            internal List<(SiteData.Cell at, long gold)> aagw(SiteData.Cell from, string filter) { var compost = GameplayConfig.WorldValues(test.World)
+            ; var now = WorldAnchors.StepTime(test.World); return compost is null ? new List<(SiteData.Cell, long gold)>() : test.bootstrap.Site.ProjectCells.Where(c => aagx(c)).OrderBy(c => (c.x - from.x) * (c.x - from.x) + (c.z - from.z) * (c.z - from.z))
+.Select(c => (c, Materials.RazeWood(RazeConfirmationView.Removed(controller.Catalog, test.World, new[] { c }, null, false, filter, now), controller.Catalog, compost, now, controller.Site?.siteId)))
 .Where(t => t.Item2 > 0)
 .ToList();
             }
@@ -42,12 +48,12 @@ namespace Torlavex.Play
             /// flag is true; a missing flag compares as not true, so that tree is skipped.
             /// </summary>
             internal bool aagx(SiteData.Cell c) => controller.IsPost(c.index) is false
-            && SiteRules.Entries(WorldCells.Hex(aagq.World, c.index)).Any(e => e.Item1 == "tree" && (bool?)((JObject)e.Item2)["wild"] == true);
+            && SiteRules.Entries(WorldCells.Hex(test.World, c.index)).Any(e => e.Item1 == "tree" && (bool?)((JObject)e.Item2)["wild"] == true);
             /// <summary>
             /// Reads the world's fenceSegments array as strings; a null world or a missing or
             /// non-array field gives an empty set.
             /// </summary>
-            internal HashSet<string> aagy() => new HashSet<string>((aagq.World?["fenceSegments"] as JArray)?.Select(s => (string)s) ?? Enumerable.Empty<string>());
+            internal HashSet<string> aagy() => new HashSet<string>((test.World?["fenceSegments"] as JArray)?.Select(s => (string)s) ?? Enumerable.Empty<string>());
             /// <summary>
             /// On touch, the frame's word label counts as progress only when it differs from the
             /// plain verb name. On desktop, the progress-count label must be displayed and
@@ -55,7 +61,7 @@ namespace Torlavex.Play
             /// fertilize frame.
             /// </summary>
             internal string aagz(Verb verb = Verb.Fence) => touch
-            ? (((aagq.FrameCell(verb == Verb.Fence ? "frame-fence" : "frame-fertilize")?.Q<Label>(null, PlayerSelfTest.VerbWordClass))?.text) is { } home && home != (verb == Verb.Fence ? "Fence" : "Fertilize") ? home : null)
+            ? (((test.FrameCell(verb == Verb.Fence ? "frame-fence" : "frame-fertilize")?.Q<Label>(null, PlayerSelfTest.VerbWordClass))?.text) is { } home && home != (verb == Verb.Fence ? "Fence" : "Fertilize") ? home : null)
                 : hud.VerbButton(verb)?.Q<Label>("verb-progress-count") is { } counter && counter.resolvedStyle.display != DisplayStyle.None && !string.IsNullOrEmpty(counter.text) ? counter.text : null;
             internal string aaha(Verb verb = Verb.Fence) => hud.VerbEffectWordsForTest(verb);
             internal bool aahb(Verb verb = Verb.Fence) => hud.VerbEffectForTest(verb) is { } effect && effect.ClassListContains("verb-effect-short");
@@ -73,7 +79,7 @@ namespace Torlavex.Play
             {
                 var effect = hud.VerbEffectForTest(verb);
                 if (effect is null) return "none";
-                var button = touch ? aagq.FrameCell("frame-" + verb.ToString().ToLowerInvariant()) : hud.VerbButton(verb);
+                var button = touch ? test.FrameCell("frame-" + verb.ToString().ToLowerInvariant()) : hud.VerbButton(verb);
                 if (button is null) return "no button";
                 var safe = button.worldBound;
                 // Under Hud.Frame5 the allowed area becomes a strip 28 layout units tall beneath
@@ -126,31 +132,31 @@ namespace Torlavex.Play
             /// Compost on hand at the current server time, or 0 when the world has no config
             /// values.
             /// </summary>
-            internal long aahg() => GameplayConfig.WorldValues(aagq.World) is { } compost
-            ? Materials.CompostNow(aagq.World, controller.ServerNowMs, compost).Item2
+            internal long aahg() => GameplayConfig.WorldValues(test.World) is { } compost
+            ? Materials.CompostNow(test.World, controller.ServerNowMs, compost).Item2
             : 0;
             internal bool aahh() => ProgressionState.Current.God && aagu();
-            internal SiteData.Cell aahi(string id) => id is not null && aagq.bootstrap.Site.CellsByIndex.TryGetValue(id, out var n) ? n : null;
+            internal SiteData.Cell aahi(string id) => id is not null && test.bootstrap.Site.CellsByIndex.TryGetValue(id, out var n) ? n : null;
             /// <summary>
             /// Every condition must hold, ending with the post placement rules checked against the
             /// removed set.
             /// </summary>
-            internal bool aahj(SiteData.Cell c) => SoilValue.BarePlantable(c) && c.pasture is null && c.infrastructure.Count == 0 && c.canopies.Count == 0 && aagq.Empty(c)
-            && !controller.IsPost(c.index) && !animals.Contains(c.index) && SiteRules.PostPlacementProblem(c, WorldCells.Hex(aagq.World, c.index), removed) is null;
+            internal bool aahj(SiteData.Cell c) => SoilValue.BarePlantable(c) && c.pasture is null && c.infrastructure.Count == 0 && c.canopies.Count == 0 && test.Empty(c)
+            && !controller.IsPost(c.index) && !animals.Contains(c.index) && SiteRules.PostPlacementProblem(c, WorldCells.Hex(test.World, c.index), removed) is null;
             // The patch a whole brush stamps, and whether it fits.
-            internal bool aahk(SiteData.Cell c) => HexSelection.Brush(c, 2, aagq.bootstrap.Site) is { Count: 19 } p && p.All(aahj);
+            internal bool aahk(SiteData.Cell c) => HexSelection.Brush(c, 2, test.bootstrap.Site) is { Count: 19 } p && p.All(aahj);
             /// <summary>
             /// Pairs the cell with its lowest-index neighbour by ordinal order among those that
             /// resolve; First throws when none resolves.
             /// </summary>
             internal (SiteData.Cell, SiteData.Cell) aahl(SiteData.Cell c) => (c, c.neighbors.Select(aahi).Where(n => n is not null).OrderBy(n => n.index, StringComparer.Ordinal).First());
-            internal bool aahm((SiteData.Cell, SiteData.Cell) p) => HexSelection.Brush(first.Item1, 4, aagq.bootstrap.Site).Contains(p.Item1) is false;
+            internal bool aahm((SiteData.Cell, SiteData.Cell) p) => HexSelection.Brush(first.Item1, 4, test.bootstrap.Site).Contains(p.Item1) is false;
             /// <summary>
             /// Aims 4 units above the ground at the cell; the third argument is 0.9 on touch and
             /// HighlightPeriod otherwise.
             /// </summary>
-            internal void aahn(SiteData.Cell cell, float distance) => aagq.bootstrap.CameraController.Frame(
-                SiteFrame.ToUnity(cell.x, aagq.bootstrap.GroundY(cell.x, cell.z) + 4f, cell.z),
+            internal void aahn(SiteData.Cell cell, float distance) => test.bootstrap.CameraController.Frame(
+                SiteFrame.ToUnity(cell.x, test.bootstrap.GroundY(cell.x, cell.z) + 4f, cell.z),
                 distance, touch ? 0.9f : HighlightPeriod, 0);
             /// <summary>
             /// After framing, waits SwayMaskLayer frames and then one real-time second so the view
@@ -160,8 +166,8 @@ namespace Torlavex.Play
             /// <summary>
             /// The cell must be plantable and its screen point must not fall on interface.
             /// </summary>
-            internal bool aahr(SiteData.Cell n) => n is not null && aahj(n) && hud.InterfaceAt(aagq.ScreenOf(n)) is false;
-            internal float aahs(SiteData.Cell n) => aagq.ScreenOf(n).y;
+            internal bool aahr(SiteData.Cell n) => n is not null && aahj(n) && hud.InterfaceAt(test.ScreenOf(n)) is false;
+            internal float aahs(SiteData.Cell n) => test.ScreenOf(n).y;
             internal bool aahv() => !ProgressionState.Current.God && !aagu();
             internal bool aahw() => aahf()?.EffectShort is true;
             internal bool aahx() => aaha(Verb.Fence) == want;
@@ -236,13 +242,13 @@ namespace Torlavex.Play
             /// Windowed runs click the button's panel centre, others use an interface click; both
             /// then wait 5 frames.
             /// </summary>
-            internal IEnumerator aahu(VisualElement button) { if (windowed) yield return aagq.Click(aagq.PanelCenter(button));
-            else yield return aagq.ClickInterface(button);
+            internal IEnumerator aahu(VisualElement button) { if (windowed) yield return test.Click(test.PanelCenter(button));
+            else yield return test.ClickInterface(button);
             yield return Frames(5); }
             /// <summary>
             /// On touch it taps the fence frame for Fence and the raze frame for any other verb.
             /// </summary>
-            internal IEnumerator aaht(Verb verb, string what) { if (touch) yield return aagq.TapInterface(aagq.FrameCell(verb == Verb.Fence ? "frame-fence" : "frame-raze"), what); else yield return aahu(hud.VerbButton(verb)); }
+            internal IEnumerator aaht(Verb verb, string what) { if (touch) yield return test.TapInterface(test.FrameCell(verb == Verb.Fence ? "frame-fence" : "frame-raze"), what); else yield return aahu(hud.VerbButton(verb)); }
         }
     }
 }

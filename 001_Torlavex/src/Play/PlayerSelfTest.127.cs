@@ -36,7 +36,7 @@ namespace Torlavex.Play
                 // Clearing first means the selection checked below comes from this click alone.
                 controller.Deselect();
                 yield return aahp(cell, OfflineStartSeconds);
-                yield return aagq.Single(aagq.ScreenOf(cell));
+                yield return test.Single(test.ScreenOf(cell));
                 yield return Frames(5);
                 // A wrong selection only logs and ends this step without a failed check, so the
                 // caller can move on to the next kiawe.
@@ -46,19 +46,19 @@ namespace Torlavex.Play
                     yield break;
                 }
 
-                var step = WorldAnchors.StepTime(aagq.World);
+                var step = WorldAnchors.StepTime(test.World);
                 // The forecast is built for this single cell: Removed gives what razing it would
                 // take, and Gain turns that into the expected wood and text.
-                var gain = RazeConfirmationView.Gain(controller.Catalog, aagq.World,
-                    RazeConfirmationView.Removed(controller.Catalog, aagq.World, new[] { cell }, null, false,
+                var gain = RazeConfirmationView.Gain(controller.Catalog, test.World,
+                    RazeConfirmationView.Removed(controller.Catalog, test.World, new[] { cell }, null, false,
                         controller.RazeFilter, step),
-                    WorldAnchors.StepTime(aagq.World), controller.ServerNowMs, controller.Site?.siteId);
+                    WorldAnchors.StepTime(test.World), controller.ServerNowMs, controller.Site?.siteId);
                 // This may time out after 5 seconds, and the check below then reports the
                 // mismatch.
                 yield return WaitFor(() => aaha(Verb.Raze) == gain?.Text, 5f);
 
                 // HasValue is tested first, so gain.Value is read only when a forecast exists.
-                aagq.Check(gain.HasValue && gain.Value.WoodAdded > 0L
+                test.Check(gain.HasValue && gain.Value.WoodAdded > 0L
                         && aaha(Verb.Raze) == gain?.Text
                         && aaha(Verb.Raze).StartsWith("+")
                         && aaha(Verb.Raze).Contains(" wood"),
@@ -69,19 +69,19 @@ namespace Torlavex.Play
                 // gives null.
                 var want = gain.HasValue ? "+" + RazeGain.Short(gain.Value.WoodAdded) + " wood" : null;
                 // A null from aahd is shown as "inside" in the message.
-                aagq.Check(parts.FirstOrDefault() == want && aahd(Verb.Raze) == null
+                test.Check(parts.FirstOrDefault() == want && aahd(Verb.Raze) == null
                         && hud.VerbButton(Verb.Raze)?.tooltip?.Contains(Tips.RazeGives(gain?.Text)) == true,
                     $"Raze shows the wood with its icon, inside the button and clear of the gear (parts \"{string.Join(", ", parts)}\", "
                     + $"want \"{want}\" first; {aahd(Verb.Raze) ?? "inside"}; "
                     + $"hover \"{hud.VerbButton(Verb.Raze)?.tooltip?.Replace("\n", " / ")}\")");
                 // Only the first raze is captured.
-                if (razed == 1) yield return aagq.Snapshot("fcost-raze-line");
+                if (razed == 1) yield return test.Snapshot("fcost-raze-line");
 
                 yield return aaht(Verb.Raze, "Raze");
                 var yes = hud.InterfaceRoot.Q<UnityEngine.UIElements.Button>("raze-ok");
                 // Pressing Raze must leave a pending raze and a "raze-ok" button rather than
                 // acting at once.
-                aagq.Check(controller.PendingRaze != null && yes != null,
+                test.Check(controller.PendingRaze != null && yes != null,
                     $"Raze asks before it razes the kiawe in {cell.index} (asks {controller.PendingRaze != null}, Yes button {yes != null})");
                 if (yes != null) yield return aahu(yes);
 
@@ -107,26 +107,26 @@ namespace Torlavex.Play
                     yield return TapCell(place.Item1);
                     yield break;
                 }
-                yield return aagq.Single(aagq.ScreenOf(place.Item1));
+                yield return test.Single(test.ScreenOf(place.Item1));
                 yield return Frames(HudJobsStopAsksAbove);
 
                 // Neighbours are mapped by aahi and filtered by aahr, and the highest aahs wins;
                 // if none qualify, the pair's second cell is used.
                 var second = place.Item1.neighbors.Select(aahi).Where(aahr).OrderByDescending(aahs).FirstOrDefault()
                     ?? place.Item2;
-                yield return aagq.WithKey(Key.LeftShift, aagq.Single(aagq.ScreenOf(second)));
+                yield return test.WithKey(Key.LeftShift, test.Single(test.ScreenOf(second)));
                 yield return Frames(5);
                 // The covering-interface value helps tell a click swallowed by the HUD from a
                 // rejected selection.
                 Debug.Log($"SelfTest: selected {string.Join(",", controller.Selection)} for {place.Item1.index} and {second.index} "
-                    + $"(at {aagq.ScreenOf(second)}, covered {hud.InterfaceAt(aagq.ScreenOf(second))}); Fence is {controller.FenceVerb}.");
+                    + $"(at {test.ScreenOf(second)}, covered {hud.InterfaceAt(test.ScreenOf(second))}); Fence is {controller.FenceVerb}.");
             }
 
             internal IEnumerator TapCell(SiteData.Cell cell)
             {
                 // Real-time wait, so the half second holds even when time scale is changed.
                 yield return new WaitForSecondsRealtime(0.5f);
-                yield return aagq.Tap(aagq.NextInterfaceTouch(), aagq.ScreenOf(cell));
+                yield return test.Tap(test.NextInterfaceTouch(), test.ScreenOf(cell));
                 yield return Frames(5);
             }
         }

@@ -24,6 +24,12 @@ namespace Torlavex.Play
     {
         private sealed partial class GardenScope
         {
+            public PlayerSelfTest owner;
+            public SiteController controller;
+            public CameraControl.SiteCameraController sightCamera;
+            public string plantedId;
+            public ScalePost ownPost;
+
             /// <summary>Plants one seed of <paramref name="species"/> from the pouch on
             /// <paramref name="cell"/> through the player's own gestures, and reports when
             /// the plant shows and whether anything refused it.</summary>

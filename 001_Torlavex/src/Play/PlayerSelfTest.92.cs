@@ -28,6 +28,11 @@ namespace Torlavex.Play
         /// <summary>The fence steps: the brush, the Fence button, and the check that the painted hexes get fenced.</summary>
         sealed partial class FenceSteps
         {
+            public PlayerSelfTest test;
+            public SiteController controller;
+            public Torlavex.UI.Hud hud;
+            public bool windowed;
+
             /// <summary>
             /// Turns brush select on with one press if it is off, then presses the same key with
             /// Left Shift held until BrushSize equals size. After three tries it stops without

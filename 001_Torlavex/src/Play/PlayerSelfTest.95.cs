@@ -27,6 +27,10 @@ namespace Torlavex.Play
     {
         private sealed partial class SweepScene
         {
+            public PlayerSelfTest owner;
+            public SiteController controller;
+            public Torlavex.UI.Hud hud;
+
             internal IEnumerator WaitForQuiet()
             {
                 // Passes WaitFor a check that the session has no queued actions, with a 10 second

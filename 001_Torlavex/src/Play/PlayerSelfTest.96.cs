@@ -24,18 +24,23 @@ namespace Torlavex.Play
     {
         private sealed partial class ajk
         {
+            public PlayerSelfTest test;
+            public SiteController controller;
+            public bool touch;
+            public SiteData site;
+
             internal IEnumerator uqp()
             {
                 // The checks below expect the waste to stay once razing starts, so the switch is
                 // confirmed first; WaitFor gives it up to 10 seconds.
                 controller.SetCompost(false);
                 yield return WaitFor(uqq, 10f);
-                uqe.Check(!controller.CompostOn, "raze full: the compost bin is off, so the green waste stays");
+                test.Check(!controller.CompostOn, "raze full: the compost bin is off, so the green waste stays");
 
                 // The start hex is the first cell passing afk.mth.sgk after ordering by
                 // afk.mth.sgl; if none exists, the check fails and the run stops.
                 SiteData.Cell centre = site.cells.Where(afk.mth.sgk).OrderBy<SiteData.Cell, float>(afk.mth.sgl).FirstOrDefault();
-                uqe.Check(centre != null, "raze full: found an open hex to start from");
+                test.Check(centre != null, "raze full: found an open hex to start from");
                 if (centre == null)
                 {
                     yield break;
@@ -49,7 +54,7 @@ namespace Torlavex.Play
                     .ToList();
                 // Eight hexes are set aside and the rest fill the store, so the run stops when
                 // fewer than 80 are found.
-                uqe.Check(grass.Count >= 80, $"raze full: wild grass hexes to fill the green waste and raze ({grass.Count})");
+                test.Check(grass.Count >= 80, $"raze full: wild grass hexes to fill the green waste and raze ({grass.Count})");
                 if (grass.Count < 80)
                 {
                     yield break;
@@ -79,7 +84,7 @@ namespace Torlavex.Play
 
                 yield return WaitFor(uqs, 10f);
                 // The equality expects the store to settle exactly at cap, not above it.
-                uqe.Check(uqi() == cap, "raze full: the green waste is at its cap (" + Materials.Tenths(uqi()) + " of " + Materials.Tenths(cap) + ")");
+                test.Check(uqi() == cap, "raze full: the green waste is at its cap (" + Materials.Tenths(uqi()) + " of " + Materials.Tenths(cap) + ")");
 
                 SiteData.Cell lone = kept[6];
                 SiteData.Cell mixed = kept[7];
@@ -129,16 +134,16 @@ namespace Torlavex.Play
                 // The Check repeats the condition after WaitFor, so running out the 10 seconds is
                 // recorded as a failure.
                 yield return WaitFor(() => SiteRules.Residents(uqk(lone)).Count() == 1 && SiteRules.Residents(uqk(mixed)).Count() == 2, 10f);
-                uqe.Check(SiteRules.Residents(uqk(lone)).Count() == 1 && SiteRules.Residents(uqk(mixed)).Count() == 2, $"raze full: an ʻilima stands alone and an ʻilima with a kiawe ({SiteRules.Residents(uqk(lone)).Count()}, {SiteRules.Residents(uqk(mixed)).Count()} plants)");
+                test.Check(SiteRules.Residents(uqk(lone)).Count() == 1 && SiteRules.Residents(uqk(mixed)).Count() == 2, $"raze full: an ʻilima stands alone and an ʻilima with a kiawe ({SiteRules.Residents(uqk(lone)).Count()}, {SiteRules.Residents(uqk(mixed)).Count()} plants)");
                 // Planting on and razing these two hexes must leave the store at cap.
-                uqe.Check(uqi() == cap, "raze full: the green waste is still at its cap (" + Materials.Tenths(uqi()) + ")");
+                test.Check(uqi() == cap, "raze full: the green waste is still at its cap (" + Materials.Tenths(uqi()) + ")");
 
                 // The cases run in this order on kept hexes; only the mixed case captures its open
                 // question, and rfull-2-after is taken once that case has finished.
                 yield return RazeFullCase("a hex of wild grass", new[] { kept[0] }, null);
                 yield return RazeFullCase("a native ʻilima ground cover", new[] { lone }, null);
                 yield return RazeFullCase("an ʻilima with a kiawe", new[] { mixed }, "rfull-1-question");
-                yield return uqe.Snapshot("rfull-2-after");
+                yield return test.Snapshot("rfull-2-after");
                 yield return RazeFullCase("five hexes of wild grass as one job", kept.Skip(1).Take(5).ToList(), null);
             }
 
@@ -152,9 +157,9 @@ namespace Torlavex.Play
                 // uql gives the plants on a cell; a zero sum fails the check, but the case still
                 // runs.
                 int plants = cells.Sum(uql);
-                uqe.Check(plants > 0, $"raze full: {name}: plants to raze ({plants})");
+                test.Check(plants > 0, $"raze full: {name}: plants to raze ({plants})");
                 SiteData.Cell first = cells[0];
-                uqe.bootstrap.CameraController.Frame(SiteFrame.ToUnity(first.x, uqe.bootstrap.GroundY(first.x, first.z) + 2f, first.z), LevelColourPlantElevation, 0.6f, CloseLookDown);
+                test.bootstrap.CameraController.Frame(SiteFrame.ToUnity(first.x, test.bootstrap.GroundY(first.x, first.z) + 2f, first.z), LevelColourPlantElevation, 0.6f, CloseLookDown);
                 // A realtime wait is not slowed or stopped by Time.timeScale.
                 yield return new WaitForSecondsRealtime(ClickRiseRatio);
 
@@ -163,9 +168,9 @@ namespace Torlavex.Play
                 int problems = controller.ProblemSequence;
                 // The mission panel is checked on touch both here and after selecting, since it
                 // can cover the tap targets at either point.
-                if (touch && uqe.bootstrap.Interface.NewMissionShown)
+                if (touch && test.bootstrap.Interface.NewMissionShown)
                 {
-                    uqe.bootstrap.Interface.CloseNewMissionForTest();
+                    test.bootstrap.Interface.CloseNewMissionForTest();
                     yield return Frames(4);
                 }
 
@@ -178,20 +183,20 @@ namespace Torlavex.Play
                 else if (touch)
                 {
                     yield return new WaitForSecondsRealtime(0.5f);
-                    yield return uqe.Tap(uqe.NextInterfaceTouch(), uqe.ScreenOf(first));
+                    yield return test.Tap(test.NextInterfaceTouch(), test.ScreenOf(first));
                 }
                 else
                 {
-                    yield return uqe.Click(uqe.ScreenOf(first));
+                    yield return test.Click(test.ScreenOf(first));
                 }
                 yield return new WaitForSecondsRealtime(0.5f);
 
                 // Every cell must be selected; the message lists the actual selection for
                 // comparison.
-                uqe.Check(cells.All(c => controller.Selection.Contains(c.index)), "raze full: " + name + ": the hexes are selected (" + string.Join(", ", controller.Selection) + ")");
-                if (touch && uqe.bootstrap.Interface.NewMissionShown)
+                test.Check(cells.All(c => controller.Selection.Contains(c.index)), "raze full: " + name + ": the hexes are selected (" + string.Join(", ", controller.Selection) + ")");
+                if (touch && test.bootstrap.Interface.NewMissionShown)
                 {
-                    uqe.bootstrap.Interface.CloseNewMissionForTest();
+                    test.bootstrap.Interface.CloseNewMissionForTest();
                     yield return Frames(4);
                 }
 
@@ -199,11 +204,11 @@ namespace Torlavex.Play
                 // the frame-raze element is tapped.
                 if (touch)
                 {
-                    yield return uqe.TapInterface(uqe.InterfaceElementAny(e => e.name == "frame-raze"), "Raze", false, true);
+                    yield return test.TapInterface(test.InterfaceElementAny(e => e.name == "frame-raze"), "Raze", false, true);
                 }
                 else
                 {
-                    yield return uqe.PressKey((Key)PhotoGridWide);
+                    yield return test.PressKey((Key)PhotoGridWide);
                     yield return Frames(4);
                 }
 
@@ -211,37 +216,37 @@ namespace Torlavex.Play
                 // model built from the controller.
                 yield return WaitFor(() => controller.PendingRaze != null, 5f);
                 RazeConfirmationView razeConfirmation = SiteViewModel.Build(controller).RazeConfirmation;
-                uqe.Check(razeConfirmation != null && razeConfirmation.CanApply, "raze full: " + name + ": the raze question offers the raze (\"" + razeConfirmation?.RazedLine + "\")");
+                test.Check(razeConfirmation != null && razeConfirmation.CanApply, "raze full: " + name + ": the raze question offers the raze (\"" + razeConfirmation?.RazedLine + "\")");
                 // Passes when there is no view or when GainText mentions neither "full" nor "adds
                 // none"; a null GainText also passes, because comparing the null result with true
                 // gives false.
-                uqe.Check(razeConfirmation == null || (razeConfirmation.GainText?.Contains("full") != true && razeConfirmation.GainText?.Contains("adds none") != true), "raze full: " + name + ": the question says nothing about the full green waste (\"" + razeConfirmation?.GainText + "\")");
+                test.Check(razeConfirmation == null || (razeConfirmation.GainText?.Contains("full") != true && razeConfirmation.GainText?.Contains("adds none") != true), "raze full: " + name + ": the question says nothing about the full green waste (\"" + razeConfirmation?.GainText + "\")");
                 if (capture != null)
                 {
-                    yield return uqe.Snapshot(capture);
+                    yield return test.Snapshot(capture);
                 }
 
                 if (touch)
                 {
                     // With Hud.Frame5 the confirm control is the frame-raze Button itself;
                     // otherwise it is the element with the fr-raze-ok class.
-                    yield return uqe.TapInterface(Torlavex.UI.Hud.Frame5
-                        ? uqe.InterfaceElementAny(e => e is Button && e.name == "frame-raze")
-                        : uqe.InterfaceElementAny(e => e.ClassListContains("fr-raze-ok")), "Yes, Raze", true, true);
+                    yield return test.TapInterface(Torlavex.UI.Hud.Frame5
+                        ? test.InterfaceElementAny(e => e is Button && e.name == "frame-raze")
+                        : test.InterfaceElementAny(e => e.ClassListContains("fr-raze-ok")), "Yes, Raze", true, true);
                 }
                 else
                 {
-                    yield return uqe.PressKey((Key)PhotoGridWide);
+                    yield return test.PressKey((Key)PhotoGridWide);
                     yield return Frames(4);
                 }
 
                 // The timeout grows with the hex count: 18 seconds for one hex, 30 for five.
                 yield return WaitFor(() => cells.All(uqw), 15f + 3f * cells.Count);
-                uqe.Check(cells.All(c => uql(c) == 0), "raze full: " + name + ": every plant and its wild grass is razed (" + string.Join(", ", cells.Select(c => $"{c.index} {uql(c)} left")) + ")");
-                uqe.Check(uqi() == cap, "raze full: " + name + ": the green waste stays at its cap; the excess is discarded (" + Materials.Tenths(uqi()) + ")");
+                test.Check(cells.All(c => uql(c) == 0), "raze full: " + name + ": every plant and its wild grass is razed (" + string.Join(", ", cells.Select(c => $"{c.index} {uql(c)} left")) + ")");
+                test.Check(uqi() == cap, "raze full: " + name + ": the green waste stays at its cap; the excess is discarded (" + Materials.Tenths(uqi()) + ")");
                 // Passes when no new problem was raised, or when the latest problem line does not
                 // mention "full"; a null LastProblem counts as not mentioning it.
-                uqe.Check(controller.ProblemSequence == problems || !(controller.LastProblem?.Contains("full") ?? false), $"raze full: {name}: no line says a store is full (\"{controller.LastProblem}\")");
+                test.Check(controller.ProblemSequence == problems || !(controller.LastProblem?.Contains("full") ?? false), $"raze full: {name}: no line says a store is full (\"{controller.LastProblem}\")");
                 // An empty Set clears the selection so the next case starts with nothing selected.
                 controller.ApplySelection(new List<string>(), SiteController.SelectOp.Set, true);
                 yield return Frames(4);

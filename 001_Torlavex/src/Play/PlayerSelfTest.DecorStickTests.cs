@@ -1,6 +1,6 @@
 /*
  * Runs a scripted touch test of decor placing and moving in the stick's zone of the screen,
- * recording each result through yrr.Check and logging the measured distances. ytw is the main
+ * recording each result through test.Check and logging the measured distances. ytw is the main
  * sequence: it picks the Place tool and the bench, taps and drags the ghost, checks that no stick
  * shows while the colour strip is open, then places the bench, selects it, switches to Move and
  * drags it. ysu carries every button tap, ysm closes the colour strip and ysi checks a spot before
@@ -24,6 +24,12 @@ namespace Torlavex.Play
         /// a drag that starts on it walks it along, and in Move the same drag on a picked-up bench moves the bench.</summary>
         private sealed partial class bid
         {
+            public PlayerSelfTest test;
+            public SiteController controller;
+            public Torlavex.UI.Hud hud;
+            public Vector2 stickScreen;
+            public SiteData site;
+
             /// <summary>Taps a frame button, through the option's own tap where the step asks for it; the catalogue
             /// button is left alone while the catalogue is already open.</summary>
             internal IEnumerator ysu(string name, string what)
@@ -35,7 +41,7 @@ namespace Torlavex.Play
                 {
                     // ysv is handed to DecorOptionDTap as the tap to perform, and the yield break
                     // keeps the plain ysv tap below from firing a second time.
-                    yield return yrr.DecorOptionDTap(name, what, ysv);
+                    yield return test.DecorOptionDTap(name, what, ysv);
                     yield break;
                 }
                 yield return ysv(name, what);
@@ -46,7 +52,7 @@ namespace Torlavex.Play
             {
                 // The counter is post-incremented, so the first call saves decor-clip-000 and the
                 // next decor-clip-001; it carries over between calls on this instance.
-                yield return yrr.SaveWindow(string.Format("decor-clip-{0:000}", clip++));
+                yield return test.SaveWindow(string.Format("decor-clip-{0:000}", clip++));
             }
 
             /// <summary>Closes the colour strip with its X, when it shows.</summary>
@@ -54,7 +60,7 @@ namespace Torlavex.Play
             {
                 // Nothing is tapped when the strip is missing or not displayed, so this can be
                 // called whether or not the strip is open.
-                var strip = yrr.InterfaceElement(e => e.name == "decor-colour-strip");
+                var strip = test.InterfaceElement(e => e.name == "decor-colour-strip");
                 if (strip != null && Displayed(strip))
                     yield return ysu("decor-colour-close", "the colours' X");
             }
@@ -70,7 +76,7 @@ namespace Torlavex.Play
                 var shot = new bih
                 {
                     yub = this,
-                    orbit = yrr.bootstrap.CameraController,
+                    orbit = test.bootstrap.CameraController,
                     reach = WallStartMeters * stick.RingPixels,
                     zone = stickScreen.x * CloseLookDown,
                 };
@@ -86,13 +92,13 @@ namespace Torlavex.Play
 
                 // A failed Check does not end the coroutine; the pattern match on the next line
                 // ends it when no spot was found, so nothing after it runs without a ghost spot.
-                yrr.Check(shot.yuf().HasValue, $"the stick's zone has field for the ghost, clear of the thumb at {yty()}");
+                test.Check(shot.yuf().HasValue, $"the stick's zone has field for the ghost, clear of the thumb at {yty()}");
                 if (!(shot.yuf() is { } ghost0)) yield break;
                 yield return ysi(ghost0, "the ghost's place in the stick's zone", quick: true);
                 // Four frames pass before ytx() is read, because the check takes ytx() having a
                 // value as the sign that the tap placed the ghost.
                 yield return PlayerSelfTest.Frames(4);
-                yrr.Check(ytx().HasValue, $"a tap in the stick's zone puts the ghost there ({ghost0})");
+                test.Check(ytx().HasValue, $"a tap in the stick's zone puts the ghost there ({ghost0})");
                 yield return shot.yug("place-high");
 
                 // While the colour strip is open no stick shows at all.
@@ -100,7 +106,7 @@ namespace Torlavex.Play
                 {
                     // Colors… is tapped only when the strip is not already displayed, so the strip
                     // is open before the stick is checked.
-                    var shown = yrr.InterfaceElement(e => e.name == "decor-colour-strip");
+                    var shown = test.InterfaceElement(e => e.name == "decor-colour-strip");
                     if (shown == null || !Displayed(shown))
                         yield return ysu("decor-swatch-open", "Colors…");
                     yield return PlayerSelfTest.gbb();
@@ -109,7 +115,7 @@ namespace Torlavex.Play
                         $"SelfTest: decor stick, place-high with the colour strip: shown {stick.Shown}, rests at {stick.Rest?.ToString() ?? "nowhere"}, {beside ?? "clear of the interface"}");
                     // Only the exact string "hidden" passes; a null result, logged as clear of the
                     // interface, fails.
-                    yrr.Check(beside == "hidden", "with the colour strip open no stick shows (" + (beside ?? "shown, clear") + ")");
+                    test.Check(beside == "hidden", "with the colour strip open no stick shows (" + (beside ?? "shown, clear") + ")");
                     yield return ysk("decor-stick-place-strip");
                     // The strip is closed before the ghost is tapped and dragged, so the drag
                     // checks below run with it shut.
@@ -140,24 +146,24 @@ namespace Torlavex.Play
                     // The drag runs only when it starts left of the zone bound, its start is
                     // accepted by ytz and a target was found.
                     var ready = drag.from.x < drag.yui.zone && ytz(drag.from) && toward != Vector2.zero;
-                    yrr.Check(ready, $"the ghost stands on the field in the stick's zone, with field to drag it to ({drag.from}, the zone to {drag.yui.zone:0} px; to {toward})");
+                    test.Check(ready, $"the ghost stands on the field in the stick's zone, with field to drag it to ({drag.from}, the zone to {drag.yui.zone:0} px; to {toward})");
                     if (ready)
                     {
                         // A fresh touch id keeps this drag apart from the earlier taps.
-                        int fling = yrr.NextInterfaceTouch();
+                        int fling = test.NextInterfaceTouch();
                         var cameraAtStart = drag.yui.yuc();
                         var sawStick = false;
-                        yield return yrr.TouchEvent(fling, drag.from, TouchPhase.Began);
+                        yield return test.TouchEvent(fling, drag.from, TouchPhase.Began);
                         // The eight Moved events land at fractions i/8 of the way, the fourth at
                         // the midpoint; sawStick is OR-ed at each one, so a single step with the
                         // stick held or pending fails the check.
                         for (int i = 1; i <= 8; i++)
                         {
-                            yield return yrr.TouchEvent(fling, Vector2.Lerp(drag.from, toward, i / 8f), TouchPhase.Moved);
+                            yield return test.TouchEvent(fling, Vector2.Lerp(drag.from, toward, i / 8f), TouchPhase.Moved);
                             sawStick |= stick.Held || stick.Pending.HasValue;
                         }
                         yield return PlayerSelfTest.Frames(4);
-                        yield return yrr.TouchEvent(fling, toward, TouchPhase.Ended);
+                        yield return test.TouchEvent(fling, toward, TouchPhase.Ended);
                         yield return PlayerSelfTest.Frames(6);
                         var landed = ytx();
                         // With no ghost read back, offFinger is infinite and ghostMoved is 0, so
@@ -169,7 +175,7 @@ namespace Torlavex.Play
                         // Passing needs no stick, a ghost moved over 0.2 m and ending within half
                         // the drag length of the finger (under 100 px for a 200 px drag), and the
                         // camera moved under 0.05 m.
-                        yrr.Check(!sawStick && ghostMoved > 0.2f && offFinger < 0.5f * Vector2.Distance(drag.from, toward) && cameraFar < 0.05f,
+                        test.Check(!sawStick && ghostMoved > 0.2f && offFinger < 0.5f * Vector2.Distance(drag.from, toward) && cameraFar < 0.05f,
                             $"a drag that starts on the ghost in the stick's zone moves the ghost (the stick {(sawStick ? "took it" : "left it")}, the ghost {offFinger:0} px from the finger, the camera {cameraFar:0.00} m)");
                     }
                 }
@@ -181,7 +187,7 @@ namespace Torlavex.Play
                 yield return yrv(15f);
 
                 var previewed = placed != null ? yry(placed) : null;
-                yrr.Check((string?)previewed?["item"] == WalkInBenchId, $"Place puts the bench down ({previewed})");
+                test.Check((string?)previewed?["item"] == WalkInBenchId, $"Place puts the bench down ({previewed})");
                 if (previewed is null || placed is null) yield break;
                 // benchId pairs the cell index with the item's n value, the same shape compared
                 // against DecorSelected.
@@ -195,7 +201,7 @@ namespace Torlavex.Play
                 // Tapping the bench's screen point in Edit is expected to select it, which the
                 // next check confirms.
                 yield return ytq(ysb(onX, onZ));
-                yrr.Check(controller.DecorSelected == benchId, $"a tap selects the bench ({controller.DecorSelected})");
+                test.Check(controller.DecorSelected == benchId, $"a tap selects the bench ({controller.DecorSelected})");
                 yield return ysu("frame-decor-move", "Move");
                 yield return shot.yud();
 
@@ -209,20 +215,20 @@ namespace Torlavex.Play
                 // armed also requires DecorMoving and DecorHoldsAt at the start point, so the drag
                 // begins on a bench that is actually picked up.
                 var armed = controller.DecorMoving && move.from.x < move.yuk.zone && holds && away != Vector2.zero;
-                yrr.Check(armed, $"Move picks the bench up in the stick's zone, with field to drag it to (moving {controller.DecorMoving}; at {move.from}, the zone to {move.yuk.zone:0} px, on the moving items {holds}; to {away})");
+                test.Check(armed, $"Move picks the bench up in the stick's zone, with field to drag it to (moving {controller.DecorMoving}; at {move.from}, the zone to {move.yuk.zone:0} px, on the moving items {holds}; to {away})");
                 if (armed)
                 {
-                    int fling = yrr.NextInterfaceTouch();
+                    int fling = test.NextInterfaceTouch();
                     var cameraAtStart = move.yuk.yuc();
                     var sawStick = false;
-                    yield return yrr.TouchEvent(fling, move.from, TouchPhase.Began);
+                    yield return test.TouchEvent(fling, move.from, TouchPhase.Began);
                     for (int i = 1; i <= 8; i++)
                     {
-                        yield return yrr.TouchEvent(fling, Vector2.Lerp(move.from, away, i / 8f), TouchPhase.Moved);
+                        yield return test.TouchEvent(fling, Vector2.Lerp(move.from, away, i / 8f), TouchPhase.Moved);
                         sawStick |= stick.Held || stick.Pending.HasValue;
                     }
                     yield return PlayerSelfTest.Frames(4);
-                    yield return yrr.TouchEvent(fling, away, TouchPhase.Ended);
+                    yield return test.TouchEvent(fling, away, TouchPhase.Ended);
                     yield return PlayerSelfTest.Frames(6);
                     var cameraFar = Vector2.Distance(move.yuk.yuc(), cameraAtStart);
                     var refusal = controller.DecorMoveRefusal;
@@ -241,7 +247,7 @@ namespace Torlavex.Play
                             ? new Vector2(owner.x + (long)bench["x"] / ShotPanSpeed, owner.z + (long)bench["z"] / ShotPanSpeed) : (Vector2?)null;
                     var fromMove = moved is { } home ? Vector2.Distance(home, new Vector2(onX, onZ)) : 0f;
                     Debug.Log($"SelfTest: decor stick, move-high: a drag from the bench at {move.from} to {away} {(sawStick ? "took the stick" : "was not the stick's")}; the bench moved {fromMove:0.00} m (refusal {refusal ?? "none"}); the camera moved {cameraFar:0.00} m");
-                    yrr.Check(!sawStick && fromMove > 0.2f && cameraFar < 0.05f, $"in Move a drag that starts on the bench in the stick's zone moves the bench (the stick {(sawStick ? "took it" : "left it")}, the bench {fromMove:0.00} m, refusal {refusal ?? "none"}, the camera {cameraFar:0.00} m)");
+                    test.Check(!sawStick && fromMove > 0.2f && cameraFar < 0.05f, $"in Move a drag that starts on the bench in the stick's zone moves the bench (the stick {(sawStick ? "took it" : "left it")}, the bench {fromMove:0.00} m, refusal {refusal ?? "none"}, the camera {cameraFar:0.00} m)");
                 }
                 else if (controller.DecorMoving)
                 {
@@ -255,10 +261,10 @@ namespace Torlavex.Play
                 if (controller.DecorSelected is { } reselected)
                     benchId = reselected;
                 yield return shot.yug("edit-high");
-                yrr.Check(controller.DecorSelected == benchId, $"the pan keeps the bench selected ({controller.DecorSelected})");
+                test.Check(controller.DecorSelected == benchId, $"the pan keeps the bench selected ({controller.DecorSelected})");
                 // The camera is framed on the spot half a metre above the ground before the closer
                 // shots are taken.
-                shot.orbit.Frame(SiteFrame.ToUnity(spot.x, yrr.bootstrap.GroundY(spot.x, spot.z) + 0.5f, spot.z), 3f, 0.04f, CloseLookDown);
+                shot.orbit.Frame(SiteFrame.ToUnity(spot.x, test.bootstrap.GroundY(spot.x, spot.z) + 0.5f, spot.z), 3f, 0.04f, CloseLookDown);
                 yield return shot.yug("edit-eye");
                 yield return ysu("frame-decor-tool-place", "Place");
                 yield return shot.yug("place-eye");
@@ -268,10 +274,10 @@ namespace Torlavex.Play
             internal IEnumerator ysi(Vector2 at, string what, bool quick = true)
             {
                 // The check only records a failure; the tap below still happens.
-                yrr.Check(gax(at) && !hud.InterfaceAt(at), $"the finger's spot for {what} is on the field ({at}, under {ysc(at)})");
+                test.Check(gax(at) && !hud.InterfaceAt(at), $"the finger's spot for {what} is on the field ({at}, under {ysc(at)})");
                 // A quick tap is used by default; otherwise a plain tap on a fresh touch id.
-                if (quick) yield return yrr.QuickTap(at);
-                else yield return yrr.Tap(yrr.NextInterfaceTouch(), at);
+                if (quick) yield return test.QuickTap(at);
+                else yield return test.Tap(test.NextInterfaceTouch(), at);
             }
         }
     }

@@ -14,6 +14,8 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Torlavex.Presentation;
+using Torlavex.UI;
+using Torlavex.World;
 using static Torlavex.World.SiteData;
 using UnityEngine;
 using UnityEngine.UIElements;
