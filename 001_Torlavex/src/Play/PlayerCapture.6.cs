@@ -24,6 +24,28 @@ namespace Torlavex.Play
     {
         private sealed partial class xu
         {
+            public SiteController controller;
+            public WorldView view;
+            public SiteData site;
+            public Camera camera;
+            public CameraControl.SiteCameraController cameraControl;
+            public RenderTexture target;
+            public Texture2D readback;
+            public int width;
+            public int height;
+            public string outputDir;
+            public string clipFolder;
+            public float clipNext;
+            public int clipFrame;
+            public Vector3 toCameraFlat;
+            public System.Collections.Generic.List<SiteData.Cell> row;
+            public System.Collections.Generic.List<(SiteData.Cell cell, string id)> trees;
+            public System.Collections.Generic.List<string> seeds;
+            public string watching;
+            public SiteData.Cell mapCell;
+            public string mapId;
+            public Vector3 mapFoot;
+
             internal JObject TreeOf(SiteData.Cell cell, string speciesId)
             {
                 // Returns the first "tree" entry whose species field equals speciesId, or null if

@@ -30,6 +30,24 @@ namespace Torlavex.Play
     {
         private sealed partial class CaptureRun
         {
+            public PlayerCapture owner;
+            public SiteController controller;
+            public WorldView view;
+            public SiteData site;
+            public Camera camera;
+            public SiteCameraController cameraControl;
+            public string outputDir;
+            public string clipFolder;
+            public int clipFrame;
+            public float yaw;
+            public List<SiteData.Cell> row;
+            public Vector2 rowMiddle;
+            public Vector2 behind;
+            public List<string> helpers;
+            public SiteData.Cell mapCell;
+            public string mapId;
+            public Vector3 mapFoot;
+
             internal IEnumerator SeedOnTrunk(string seed)
             {
                 // Frames for a clip go to a per-seed folder only when this argument is given; the

@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Torlavex.Net;
+using Torlavex.Globe;
 using Torlavex.UI;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -26,6 +26,14 @@ public sealed partial class WindowScreenshot : MonoBehaviour
 {
     private sealed partial class Session
     {
+        public Hud hud;
+        public SiteController controller;
+        public float fps;
+        public MixRecorder recorder;
+        public int rate;
+        public int count;
+        public Vector2 focus;
+
         internal IEnumerator PlayPart(string name, Verb verb, JobVerb jobVerb, List<SiteData.Cell> cells, bool personTap)
         {
             string dir = Path.Combine(output, name);

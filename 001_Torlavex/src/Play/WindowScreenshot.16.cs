@@ -27,6 +27,30 @@ namespace Torlavex.Play
     {
         private sealed partial class TimberRun
         {
+            public WindowScreenshot progress;
+            public SiteBootstrap bootstrap;
+            public SiteController controller;
+            public WorldView view;
+            public SiteData site;
+            public CameraControl.SiteCameraController camera;
+            public DeadTreeView trees;
+            public TimberEffects effects;
+            public MixRecorder recorder;
+            public string output;
+            public List<string> log;
+            public JObject summary;
+            public Vector2 focus;
+            public bool bridgeRun;
+            public float fps;
+            public int rate;
+            public List<SiteData.Cell> chosen;
+            public List<(string, bool, string)> roles;
+            public List<string> ids;
+            public HashSet<string> used;
+            public int single;
+            public double? flatRest;
+            public DogSchedule herDay;
+
             /// <summary>
             /// Frames the chosen trees, razes (or, with <paramref name="fell"/>, fells) them two
             /// seconds in, and writes what every frame measured, the falls, the sounds and the
