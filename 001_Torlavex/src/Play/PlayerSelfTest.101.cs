@@ -30,6 +30,24 @@ namespace Torlavex.Play
     {
         private sealed partial class aqc
         {
+            public PlayerSelfTest test;
+            public SiteController controller;
+            public Torlavex.Live.WorldView view;
+            public SiteData.Cell cell;
+            public string koaId;
+            public StumpSeats.Seat seat;
+            public List<long> rim;
+            public Dictionary<long, Vector3> before;
+            public Dictionary<long, Vector3> last;
+            public Dictionary<long, float?> foreseen;
+            public float?[] side;
+            public float?[] top;
+            public int reachSpan;
+            public long firstN;
+            public long reachN;
+            public long cutCm;
+            public string refused;
+
             /// <summary>
             /// Sweeps every whole-degree yaw from 0 to 359 and is true as soon as vtz holds for one
             /// of them at the given span.
@@ -287,10 +305,10 @@ namespace Torlavex.Play
             {
                 // Sets the lighting hour and waits frames so the screenshot shows the applied
                 // lighting; aqs.vwz does the same.
-                vsp.bootstrap.Lighting.hour = FootstepsWalkSeconds;
-                vsp.bootstrap.Lighting.Apply();
+                test.bootstrap.Lighting.hour = FootstepsWalkSeconds;
+                test.bootstrap.Lighting.Apply();
                 yield return PlayerSelfTest.Frames(SwayMaskLayer);
-                yield return vsp.WindowShot(name);
+                yield return test.WindowShot(name);
             }
 
             internal IEnumerator vup(string when, float most)
@@ -303,7 +321,7 @@ namespace Torlavex.Play
                 foreach (long n in rim)
                 {
                     var root = view.Decor.RootOf(cell.index, n);
-                    vsp.Check(root != null && root.gameObject.activeInHierarchy, $"stump plant: {when}: each rim orchid is drawn (orchid {n})");
+                    test.Check(root != null && root.gameObject.activeInHierarchy, $"stump plant: {when}: each rim orchid is drawn (orchid {n})");
                     // A hidden root counts as having no position, so its distance becomes infinity
                     // and fails the distance check.
                     Vector3? now = root != null && root.gameObject.activeInHierarchy ? root.position : (Vector3?)null;
@@ -315,7 +333,7 @@ namespace Torlavex.Play
                     // instead checks height and radial direction against the seat top.
                     if (most > 0f)
                     {
-                        vsp.Check(still < most, $"stump plant: {when}: each rim orchid stayed within {most * ShotPanSpeed:F0} cm of where it was on the stump (orchid {n}: {still:F3} m)");
+                        test.Check(still < most, $"stump plant: {when}: each rim orchid stayed within {most * ShotPanSpeed:F0} cm of where it was on the stump (orchid {n}: {still:F3} m)");
                     }
                     else if (now.HasValue)
                     {
@@ -329,7 +347,7 @@ namespace Torlavex.Play
                         // Height must stay within 0.1 m and distance from the seat top axis may
                         // shrink by at most 0.03 m, e.g. 0.40 to 0.38 passes and 0.40 to 0.36
                         // fails.
-                        vsp.Check(
+                        test.Check(
                             Mathf.Abs(meters) < 0.1f && outward > -0.03f,
                             $"stump plant: {when}: each rim orchid kept its height, and went out, not in (orchid {n}: height {meters:F3} m, bearing turned {swung:F0} degrees, out {outward:F3} m)");
                     }
@@ -431,7 +449,7 @@ namespace Torlavex.Play
             public string treeSpecies;
             public string treeId;
             public JObject[] orchids;
-            public WorldView view;
+            public Torlavex.Live.WorldView view;
             public MountCard mount;
             public Func<string, SiteData.Cell> vwt;
 

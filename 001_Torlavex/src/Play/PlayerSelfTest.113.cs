@@ -1,7 +1,7 @@
 /*
  * Runs the decoration steps of the self-test as coroutines. Each step sends mouse or touch input,
  * waits some frames, then reads the controller, view and hud state and records results through
- * test.Check and Debug.Log. The touch flag picks the path: touch taps and presses buttons, while
+ * owner.Check and Debug.Log. The touch flag picks the path: touch taps and presses buttons, while
  * the mouse hovers first and then presses. PlaceOrchidAt aims at a point on the kiawe and checks
  * the ghost, the count of placed decorations, and the stored height and mount against the bark hit
  * by the same screen ray. PlaceAt presses at a site point and can drag east, turning the drag into
@@ -24,6 +24,14 @@ namespace Torlavex.Play
     {
         private sealed partial class DecorSteps
         {
+            public bool touch;
+            public string kiaweId;
+            public Torlavex.World.SiteData.Cell kiawe;
+            public Torlavex.Live.WorldView view;
+            public Vector3 kiaweFoot;
+            public float kiaweHeight;
+            public int dragYaw;
+
             /// <summary>
             /// On touch, null is passed to InterfaceLayout.Force before the animals are unfrozen
             /// under the "decor" tag.
@@ -35,7 +43,7 @@ namespace Torlavex.Play
                     InterfaceLayout.Force(null);
                 }
 
-                yield return test.SetAnimalsFrozen(false, "decor");
+                yield return owner.SetAnimalsFrozen(false, "decor");
             }
 
             internal IEnumerator PlaceOrchidAt(Vector3 world, string what)
@@ -50,14 +58,14 @@ namespace Torlavex.Play
                 // again because the camera has moved and the old screen position is stale.
                 if (touch && hud.InterfaceAt(at))
                 {
-                    yield return test.FrameClearOfInterface(world);
+                    yield return owner.FrameClearOfInterface(world);
                     screen = camera.WorldToScreenPoint(world);
                     at = new Vector2(screen.x, screen.y);
                 }
 
                 // A screen.z at or below zero means the point is behind the camera, where the x
                 // and y values are meaningless.
-                test.Check(screen.z > 0f && at.x > 0f && at.x < UScreen.width && at.y > 0f && at.y < UScreen.height, string.Format("the {0} is in the window ({1})", what, at));
+                owner.Check(screen.z > 0f && at.x > 0f && at.x < UScreen.width && at.y > 0f && at.y < UScreen.height, string.Format("the {0} is in the window ({1})", what, at));
                 // The ghost fields are reset so values left over from an earlier aim cannot
                 // satisfy the checks below.
                 aim.ghostTree = null;
@@ -67,22 +75,22 @@ namespace Torlavex.Play
                 // the gesture, and the picture is taken after it.
                 if (touch)
                 {
-                    test.Check(!hud.InterfaceAt(at), string.Format("the finger's spot for the kiawe's {0} is on the field ({1}, under {2})", what, at, UnderPoint(at)));
+                    owner.Check(!hud.InterfaceAt(at), string.Format("the finger's spot for the kiawe's {0} is on the field ({1}, under {2})", what, at, UnderPoint(at)));
                 }
                 else
                 {
-                    yield return test.MoveMouse(at);
+                    yield return owner.MoveMouse(at);
                     yield return Frames(4);
                     aim.ReadGhost();
                     yield return SaveShot("decor-6-orchid-aim-" + what);
                 }
 
-                yield return test.OrchidGesture(touch, at, at, 2, aim.NoteGesture, null, null);
+                yield return owner.OrchidGesture(touch, at, at, 2, aim.NoteGesture, null, null);
                 Debug.Log(string.Format("SelfTest: decor aim at the kiawe's {0}, window {1}, hover {2}, ghost {3} {4}, foot {5}, height {6:0.0}", what, at, controller.HoverPoint, aim.ghostTree, aim.ghostReason, kiaweFoot, kiaweHeight));
                 // A null ghostReason means the ghost reported no reason for refusing the
                 // placement.
-                test.Check(aim.ghostTree == kiaweId && aim.ghostReason == null, "the ghost goes on the kiawe when the " + (touch ? "finger presses" : "pointer is on") + " its " + what + " (" + aim.ghostTree + ", " + aim.ghostReason + ")");
-                test.Check(aim.ghostShown, "the ghost shows over the " + what);
+                owner.Check(aim.ghostTree == kiaweId && aim.ghostReason == null, "the ghost goes on the kiawe when the " + (touch ? "finger presses" : "pointer is on") + " its " + what + " (" + aim.ghostTree + ", " + aim.ghostReason + ")");
+                owner.Check(aim.ghostShown, "the ghost shows over the " + what);
                 if (touch)
                 {
                     yield return SaveShot("decor-6-orchid-aim-" + what);
@@ -95,8 +103,8 @@ namespace Torlavex.Play
                 // the test expects the click to produce.
                 if (view.BarkSurfaceOf(kiaweId, out bark))
                 {
-                    bark.Hit(test.bootstrap.CameraController.GetComponent<Camera>().ScreenPointToRay(FixedCanvas.Pointer(at)), 400f, out _, out var height);
-                    test.Check(placed?["up"] != null, "the orchid on the kiawe's " + what + " holds a height");
+                    bark.Hit(owner.bootstrap.CameraController.GetComponent<Camera>().ScreenPointToRay(FixedCanvas.Pointer(at)), 400f, out _, out var height);
+                    owner.Check(placed?["up"] != null, "the orchid on the kiawe's " + what + " holds a height");
                     var up = placed?["up"];
                     if (up != null)
                     {
@@ -105,7 +113,7 @@ namespace Torlavex.Play
                         SiteController.OrchidBand band;
                         // If PlantExtent fails, band stays default, so Low and High are both 0 and
                         // the clamp gives 0; the check then passes only if up is under 10.
-                        if (!test.bootstrap.View.PlantExtent(kiaweId, null, out _, out _, out _))
+                        if (!owner.bootstrap.View.PlantExtent(kiaweId, null, out _, out _, out _))
                         {
                             band = default;
                         }
@@ -117,12 +125,12 @@ namespace Torlavex.Play
                         // The stored "up" is in centimetres. For example, a hit at 1.234 m gives
                         // 123.4; with a band of 40 to 110 it clamps to 110, so an up of 105 passes
                         // (5 off) and an up of 123 fails.
-                        test.Check(Mathf.Abs((int)up - Mathf.Clamp(height * 100f, band.Low, band.High)) < 10f, string.Format("the orchid goes at the height clicked on the kiawe's {0}, within the tree's band ({1} cm, the ray names {2:0} cm, the band {3} to {4} cm, {5}; {6} mm out)", what, up, height * 100f, band.Low, band.High, band.HighWhy, outward));
+                        owner.Check(Mathf.Abs((int)up - Mathf.Clamp(height * 100f, band.Low, band.High)) < 10f, string.Format("the orchid goes at the height clicked on the kiawe's {0}, within the tree's band ({1} cm, the ray names {2:0} cm, the band {3} to {4} cm, {5}; {6} mm out)", what, up, height * 100f, band.Low, band.High, band.HighWhy, outward));
                         // CheckMount takes the height in metres, so up is scaled back by 0.01.
-                        test.CheckMount(view, bark, (string)placed["item"], "kiawe's " + what, kiawe.index, (long)placed["n"], (int)placed["yaw"], (int)up * 0.01f, outward, yawFine);
+                        owner.CheckMount(view, bark, (string)placed["item"], "kiawe's " + what, kiawe.index, (long)placed["n"], (int)placed["yaw"], (int)up * 0.01f, outward, yawFine);
                         if (what == "crown")
                         {
-                            yield return test.CheckBandTops(view, bark, kiaweId, (string)placed["item"], (int)placed["yaw"], "kiawe");
+                            yield return owner.CheckBandTops(view, bark, kiaweId, (string)placed["item"], (int)placed["yaw"], "kiawe");
                         }
 
                         // Crown pictures are taken only when CaptureDirectory is set and the
@@ -137,7 +145,7 @@ namespace Torlavex.Play
                                 // Each distance label becomes part of the picture's file name.
                                 foreach (var (distance, label) in new[] { (3f, "3m"), (6f, "6m") })
                                 {
-                                    test.bootstrap.CameraController.Frame(centre, distance, 0.12f, LookFromYaw(yaw));
+                                    owner.bootstrap.CameraController.Frame(centre, distance, 0.12f, LookFromYaw(yaw));
                                     yield return Frames(20);
                                     yield return SaveShot("decor-6-orchid-crown-top-" + label);
                                 }
@@ -146,9 +154,9 @@ namespace Torlavex.Play
                                 // checked, because later steps expect the orchid still in hand.
                                 controller.SetDecorMode(true);
                                 controller.ChooseDecor("phalaenopsis", 0);
-                                test.bootstrap.CameraController.Frame(kiaweFoot + Vector3.up * kiaweHeight * 0.45f, LevelColourPlantElevation, 0.1f, CloseLookDown);
+                                owner.bootstrap.CameraController.Frame(kiaweFoot + Vector3.up * kiaweHeight * 0.45f, LevelColourPlantElevation, 0.1f, CloseLookDown);
                                 yield return Frames(SwayMaskLayer);
-                                test.Check(controller.DecorMode && controller.DecorItem == "phalaenopsis", string.Format("back in decoration mode with the orchid in hand after the crown's pictures ({0}, {1})", controller.DecorMode, controller.DecorItem));
+                                owner.Check(controller.DecorMode && controller.DecorItem == "phalaenopsis", string.Format("back in decoration mode with the orchid in hand after the crown's pictures ({0}, {1})", controller.DecorMode, controller.DecorItem));
                             }
                         }
                     }
@@ -156,7 +164,7 @@ namespace Torlavex.Play
 
                 // The null-conditional on placed lets this check fail with a message, not an
                 // exception, when no record exists.
-                test.Check(((JContainer)DecorOn(kiawe)).Count == placedBefore + 1 && (string)placed?["tree"] == kiaweId, string.Format("a {0} on the kiawe's {1} places the orchid ({2} placed, {3})", touch ? "tap" : "click", what, ((JContainer)DecorOn(kiawe)).Count - placedBefore, placed));
+                owner.Check(((JContainer)DecorOn(kiawe)).Count == placedBefore + 1 && (string)placed?["tree"] == kiaweId, string.Format("a {0} on the kiawe's {1} places the orchid ({2} placed, {3})", touch ? "tap" : "click", what, ((JContainer)DecorOn(kiawe)).Count - placedBefore, placed));
             }
 
             /// <summary>
@@ -168,14 +176,14 @@ namespace Torlavex.Play
                 var match = new NamedElement { name = name };
                 if (UsesColourStrip())
                 {
-                    var strip = test.InterfaceElement(e => e.name == "decor-colour-strip");
+                    var strip = owner.InterfaceElement(e => e.name == "decor-colour-strip");
                     if (strip == null || !Displayed(strip))
                     {
                         yield return ClickButton("decor-swatch-open", "Colors…, to open the strip again");
                     }
                 }
 
-                var element = test.InterfaceElement(match.Matches);
+                var element = owner.InterfaceElement(match.Matches);
                 var scroll = element?.GetFirstAncestorOfType<ScrollView>();
                 // The enclosing ScrollView is scrolled to the element, with three frames for
                 // layout, so the click lands on it.
@@ -195,7 +203,7 @@ namespace Torlavex.Play
             internal IEnumerator PlaceAt(float x, float z, float dragEast = 0f, bool frames = false)
             {
                 var at = ScreenOf(x, z);
-                test.Check(at.x > 0f && at.x < UScreen.width && at.y > 0f && at.y < UScreen.height, string.Format("the placement spot is in the window ({0:0.00}, {1:0.00} at {2})", x, z, at));
+                owner.Check(at.x > 0f && at.x < UScreen.width && at.y > 0f && at.y < UScreen.height, string.Format("the placement spot is in the window ({0:0.00}, {1:0.00} at {2})", x, z, at));
                 if (touch)
                 {
                     yield return Tap(at, "a placement", true);
@@ -204,7 +212,7 @@ namespace Torlavex.Play
                     yield break;
                 }
 
-                yield return test.MoveMouse(at);
+                yield return owner.MoveMouse(at);
                 yield return Frames(3);
                 // The hover point before the press is the start of the drag, used for the yaw
                 // below.
@@ -224,7 +232,7 @@ namespace Torlavex.Play
                     at));
                 // The left button is held from here until the release state after the drag or
                 // after the plain press.
-                InputSystem.QueueStateEvent(test.mouse, new MouseState { position = at }.WithButton(MouseButton.Left, true));
+                InputSystem.QueueStateEvent(owner.mouse, new MouseState { position = at }.WithButton(MouseButton.Left, true));
                 yield return Frames(3);
                 if (dragEast > 0f)
                 {
@@ -233,7 +241,7 @@ namespace Torlavex.Play
                     // dragEast further east; it can capture a frame after each step.
                     for (var step = 1; step <= 12; step++)
                     {
-                        InputSystem.QueueStateEvent(test.mouse, new MouseState { position = Vector2.Lerp(at, to, step / 12f) }.WithButton(MouseButton.Left, true));
+                        InputSystem.QueueStateEvent(owner.mouse, new MouseState { position = Vector2.Lerp(at, to, step / 12f) }.WithButton(MouseButton.Left, true));
                         yield return Frames(2);
                         if (frames)
                         {
@@ -259,11 +267,11 @@ namespace Torlavex.Play
                     Debug.Log(string.Format("SelfTest: decor drag from {0} to {1}: {2}°, ghost {3}°", hover, controller.HoverPoint, dragYaw, controller.DecorYaw));
                     // A MouseState without the button set releases the left button at the end of
                     // the drag.
-                    InputSystem.QueueStateEvent(test.mouse, new MouseState { position = to });
+                    InputSystem.QueueStateEvent(owner.mouse, new MouseState { position = to });
                 }
                 else
                 {
-                    InputSystem.QueueStateEvent(test.mouse, new MouseState { position = at });
+                    InputSystem.QueueStateEvent(owner.mouse, new MouseState { position = at });
                 }
 
                 yield return Frames(3);
@@ -281,7 +289,7 @@ namespace Torlavex.Play
                 }
                 else
                 {
-                    yield return test.Click(at);
+                    yield return owner.Click(at);
                 }
 
                 yield return Frames(4);
@@ -295,7 +303,7 @@ namespace Torlavex.Play
             {
                 hud.ForceRefresh();
                 yield return Frames(3);
-                yield return test.SaveWindow(name);
+                yield return owner.SaveWindow(name);
             }
         }
     }

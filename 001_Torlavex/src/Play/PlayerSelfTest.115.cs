@@ -29,6 +29,12 @@ namespace Torlavex.Play
   {
     private sealed partial class DecorFarPass
     {
+        public PlayerSelfTest owner;
+        public Camera camera;
+        public List<Renderer> dots;
+        public bool saving;
+        public bool dotsDrew;
+
 /// <summary>
 /// Renders a baseline with every dot enabled, then two frames with every dot forced off. Dot-caused
 /// change is the baseline-to-hidden difference minus the difference between the two hidden frames,

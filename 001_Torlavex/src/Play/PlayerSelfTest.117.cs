@@ -26,6 +26,12 @@ namespace Torlavex.Play
     {
         private sealed partial class Area
         {
+            public PlayerSelfTest test;
+            public SiteController controller;
+            public Torlavex.World.SiteData site;
+            public Torlavex.UI.Hud hud;
+            public Torlavex.Live.WorldView view;
+
             /// <summary>
             /// Returns the first resident of zbl() whose species is kiawe, or null when none
             /// matches. KiaweGone and KiaweGrowthWait rely on that null.
@@ -100,9 +106,9 @@ namespace Torlavex.Play
                 Vector2 p = zar(world);
                 // Screen y grows upward, so requiring y above half the height keeps the point in
                 // the upper half of the window.
-                zaj.Check(p.x > 0f && p.x < Screen.width && p.y > Screen.height * 0.5f && p.y < Screen.height,
+                test.Check(p.x > 0f && p.x < Screen.width && p.y > Screen.height * 0.5f && p.y < Screen.height,
                     $"the spot is in the window, above the catalogue ({world} at {p})");
-                yield return zaj.MoveMouse(p);
+                yield return test.MoveMouse(p);
                 // Six frames pass so the game can react to the new pointer position before the
                 // caller goes on.
                 yield return Frames(6);
@@ -122,21 +128,21 @@ namespace Torlavex.Play
                 // mode is restored if each press toggles it.
                 bool decor = controller.DecorMode;
                 if (decor)
-                    yield return zaj.Press(Key.O);
+                    yield return test.Press(Key.O);
                 // The six-second wait is in real time, so it is not affected by the game's time
                 // scale.
                 yield return new WaitForSecondsRealtime(6f);
                 if (LaunchArguments.Has("-decorPhoneMaps"))
-                    zaj.DecorPhoneMaps();
+                    test.DecorPhoneMaps();
                 zas(subject, back, yaw);
                 // The pointer is parked 20 pixels in from the top-right corner, away from the
                 // framed subject.
-                yield return zaj.MoveMouse(new Vector2(Screen.width - 20f, Screen.height - 20f));
+                yield return test.MoveMouse(new Vector2(Screen.width - 20f, Screen.height - 20f));
                 // SwayMaskLayer is used here as a frame count.
                 yield return Frames(SwayMaskLayer);
                 yield return Capture(name);
                 if (decor)
-                    yield return zaj.Press(Key.O);
+                    yield return test.Press(Key.O);
                 yield return Frames(4);
             }
 
@@ -146,7 +152,7 @@ namespace Torlavex.Play
                 // repeated calls with the same value press it at most once.
                 if (controller.DecorEditing == on)
                     yield break;
-                yield return zaj.Press(Key.Tab);
+                yield return test.Press(Key.Tab);
                 yield return Frames(4);
             }
 
@@ -162,7 +168,7 @@ namespace Torlavex.Play
                 controller.Submit(action, null, false);
                 yield return WaitFor(() => controller.ProblemSequence != before, 15f);
                 // A null LastProblem counts as not refused, through the coalescing false.
-                zaj.Check(controller.LastProblem?.Contains(GameText.Problem("trunk-holds-item")) ?? false,
+                test.Check(controller.LastProblem?.Contains(GameText.Problem("trunk-holds-item")) ?? false,
                     what + " is refused in words (“" + controller.LastProblem + "”)");
                 yield return zal();
             }
@@ -175,7 +181,7 @@ namespace Torlavex.Play
                 // shows the current state.
                 hud.ForceRefresh();
                 yield return Frames(3);
-                yield return zaj.SaveWindow(name);
+                yield return test.SaveWindow(name);
             }
         }
 
@@ -281,7 +287,7 @@ namespace Torlavex.Play
                 // plus the offsets scaled by 0.01 at ground height; an x of 50 moves it 0.5 along
                 // x.
                 Vector3 foot = area.view.Decor.FootOf(bed.index, hostN)
-                    ?? SiteFrame.ToUnity(bed.x + x * 0.01f, area.zaj.bootstrap.GroundY(bed.x, bed.z), bed.z + z * 0.01f);
+                    ?? SiteFrame.ToUnity(bed.x + x * 0.01f, area.test.bootstrap.GroundY(bed.x, bed.z), bed.z + z * 0.01f);
                 yield return area.Shot("decor-hosts-look-2-orchids-on-" + hostItem, foot + Vector3.up * CloseLookDown, 3f, lookYaw);
                 if (near)
                     yield return area.Shot("decor-hosts-look-2b-orchids-on-" + hostItem + "-near", foot + Vector3.up * SwayCalmLevel, ClickRiseRatio, lookYaw);

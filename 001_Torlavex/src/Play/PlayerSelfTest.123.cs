@@ -31,6 +31,13 @@ namespace Torlavex.Play
         /// </summary>
         private sealed partial class DecorStackScope
         {
+            public PlayerSelfTest test;
+            public bool touch;
+            public Torlavex.UI.Hud hud;
+            public SiteController controller;
+            public Camera camera;
+            public long tableN;
+
             /// <summary>
             /// Looks up the hex for the item's cell and walks its decor items array; returns null
             /// when the hex, its decor or its items are missing. Entries that are not JSON objects,
@@ -80,20 +87,20 @@ namespace Torlavex.Play
             {
                 if (touch && hud.InterfaceAt(zog(world)))
                 {
-                    yield return znu.FrameClearOfInterface(world);
+                    yield return test.FrameClearOfInterface(world);
                 }
 
                 Vector2 screen = zog(world);
                 // Edges count as outside: a point at x = 0 or x = Screen.width fails the check.
-                znu.Check(screen.x > 0f && screen.x < Screen.width && screen.y > 0f && screen.y < Screen.height,
+                test.Check(screen.x > 0f && screen.x < Screen.width && screen.y > 0f && screen.y < Screen.height,
                     $"the spot is in the window ({world} at {screen})");
                 if (touch)
                 {
-                    yield return znu.Tap(znu.NextInterfaceTouch(), screen);
+                    yield return test.Tap(test.NextInterfaceTouch(), screen);
                 }
                 else
                 {
-                    yield return znu.MoveMouse(screen);
+                    yield return test.MoveMouse(screen);
                 }
 
                 yield return Frames(4);
@@ -107,14 +114,14 @@ namespace Torlavex.Play
             {
                 hud.ForceRefresh();
                 yield return Frames(3);
-                VisualElement element = znu.InterfaceElement(e => e.name == name);
+                VisualElement element = test.InterfaceElement(e => e.name == name);
                 if (touch)
                 {
-                    yield return znu.TapInterface(element, what, true, false, null, null);
+                    yield return test.TapInterface(element, what, true, false, null, null);
                 }
                 else
                 {
-                    yield return znu.ClickInterface(element, null, 1);
+                    yield return test.ClickInterface(element, null, 1);
                 }
 
                 yield return Frames(3);
@@ -138,15 +145,15 @@ namespace Torlavex.Play
                 {
                     // Moves the mouse to 20 pixels in from the top-left corner before framing;
                     // touch has no cursor to move.
-                    yield return znu.MoveMouse(new Vector2(20f, Screen.height - 20f));
+                    yield return test.MoveMouse(new Vector2(20f, Screen.height - 20f));
                 }
 
                 // Frames a point half a unit behind the subject along the flattened forward, then
                 // waits 20 frames for the camera to settle before saving.
-                znu.bootstrap.CameraController.Frame(subject - flatForward * 0.5f, 6f, pitch, CloseLookDown);
+                test.bootstrap.CameraController.Frame(subject - flatForward * 0.5f, 6f, pitch, CloseLookDown);
                 yield return Frames(20);
                 yield return SaveCapture(name);
-                znu.bootstrap.CameraController.Frame(subject, FootstepsWalkSeconds, GrassStreakRows, CloseLookDown);
+                test.bootstrap.CameraController.Frame(subject, FootstepsWalkSeconds, GrassStreakRows, CloseLookDown);
                 yield return Frames(20);
             }
 
@@ -161,7 +168,7 @@ namespace Torlavex.Play
                     InterfaceLayout.Force(null);
                 }
 
-                yield return znu.SetAnimalsFrozen(false, "decor stack");
+                yield return test.SetAnimalsFrozen(false, "decor stack");
             }
 
             /// <summary>
@@ -176,7 +183,7 @@ namespace Torlavex.Play
                 }
                 else
                 {
-                    yield return znu.Click(zog(world));
+                    yield return test.Click(zog(world));
                 }
 
                 yield return zny();
@@ -192,7 +199,7 @@ namespace Torlavex.Play
                 }
                 else
                 {
-                    yield return znu.Click(zog(world));
+                    yield return test.Click(zog(world));
                 }
 
                 yield return Frames(4);
@@ -206,7 +213,7 @@ namespace Torlavex.Play
             {
                 hud.ForceRefresh();
                 yield return Frames(3);
-                yield return znu.SaveWindow(name);
+                yield return test.SaveWindow(name);
             }
 
             /// <summary>
@@ -217,10 +224,10 @@ namespace Torlavex.Play
             {
                 if (hud.InterfaceAt(zog(world)))
                 {
-                    yield return znu.FrameClearOfInterface(world);
+                    yield return test.FrameClearOfInterface(world);
                 }
 
-                yield return znu.Tap(znu.NextInterfaceTouch(), zog(world));
+                yield return test.Tap(test.NextInterfaceTouch(), zog(world));
             }
 
             /// <summary>
@@ -236,11 +243,11 @@ namespace Torlavex.Play
 
                 string tool = edit ? "frame-decor-tool-edit" : "frame-decor-tool-place";
                 string verb = edit ? "Edit" : "Place";
-                if (touch && znu.DecorOptionD)
+                if (touch && test.DecorOptionD)
                 {
                     // Touch with DecorOptionD hands the tap off to DecorOptionDTap, passing
                     // TapInterfaceNamed as the tap callback.
-                    yield return znu.DecorOptionDTap(tool, verb, (n, w) => TapInterfaceNamed(n, w));
+                    yield return test.DecorOptionDTap(tool, verb, (n, w) => TapInterfaceNamed(n, w));
                 }
                 else if (touch)
                 {
@@ -250,7 +257,7 @@ namespace Torlavex.Play
                 {
                     // Mouse and keyboard switch with one Tab press; the early return ensures the
                     // mode differs first.
-                    yield return znu.Press(Key.Tab);
+                    yield return test.Press(Key.Tab);
                 }
 
                 yield return Frames(4);

@@ -31,6 +31,11 @@ namespace Torlavex.Play
         /// <summary>The steps shared by the plan map checks: markers, drags and taps on the map picture, the flags it should show, and its screenshots.</summary>
         private sealed partial class PlanMapContext
         {
+            public PlayerSelfTest test;
+            public Torlavex.UI.Hud hud;
+            public SiteController controller;
+            public bool captures;
+
             internal bool MarkerShown(int n)
             {
                 return MarkerAt(n) != null;

@@ -31,6 +31,12 @@ namespace Torlavex.Play
     {
         sealed partial class anf
         {
+            public PlayerSelfTest test;
+            public SiteController controller;
+            public Torlavex.UI.Hud hud;
+            public Torlavex.World.SiteData.Cell a;
+            public string nextTree;
+
             /// <summary>
             /// Pairs each row with its index and keeps rows whose label starts with the catalog
             /// name plus " - ". It returns the index of the nth match, or -1 when there are not
@@ -89,7 +95,7 @@ namespace Torlavex.Play
             {
                 // True only when nothing is pending and the confirmed position for nextTree no
                 // longer equals nextStood.
-                return controller.Session.Pending.Count == 0 && vie.ConfirmedPosition(a, nextTree) != nextStood;
+                return controller.Session.Pending.Count == 0 && test.ConfirmedPosition(a, nextTree) != nextStood;
             }
 
             internal IEnumerator Move(SiteData.Cell cell, bool shift = false)
@@ -99,17 +105,17 @@ namespace Torlavex.Play
                 // With shift, the same click runs inside WithKey so Left Shift is held for its
                 // whole duration.
                 if (shift)
-                    yield return vie.WithKey(Key.LeftShift, vie.Click(vie.ScreenOf(cell)));
+                    yield return test.WithKey(Key.LeftShift, test.Click(test.ScreenOf(cell)));
                 else
-                    yield return vie.Click(vie.ScreenOf(cell));
+                    yield return test.Click(test.ScreenOf(cell));
             }
 
             internal IEnumerator DoubleClickCell(SiteData.Cell cell, bool shift = false)
             {
                 if (shift)
-                    yield return vie.WithKey(Key.LeftShift, vie.DoubleClick(vie.ScreenOf(cell)));
+                    yield return test.WithKey(Key.LeftShift, test.DoubleClick(test.ScreenOf(cell)));
                 else
-                    yield return vie.DoubleClick(vie.ScreenOf(cell));
+                    yield return test.DoubleClick(test.ScreenOf(cell));
                 // Three frames let the double-click take effect before the caller inspects the
                 // result.
                 yield return Frames(3);
@@ -123,9 +129,9 @@ namespace Torlavex.Play
                 // 0.1 gets exactly one press, then the coroutine ends, so one call is at most one
                 // nudge.
                 foreach (var (dq, dr, k) in three)
-                    if (controller.NudgeReach(dq, dr) > 0.1f) { yield return vie.Press(k); yield return Frames(2); yield break; }
+                    if (controller.NudgeReach(dq, dr) > 0.1f) { yield return test.Press(k); yield return Frames(2); yield break; }
                 // Reached only when no direction has reach, and records a failed check.
-                vie.Check(false, $"move: an arrow key can nudge {what}");
+                test.Check(false, $"move: an arrow key can nudge {what}");
             }
 
             /// A plant-list click on the row itself. `shift` holds the modifier while clicking.
@@ -133,28 +139,28 @@ namespace Torlavex.Play
             {
                 var element = hud.PlantRowElement(slot);
                 // A missing row records a failure and stops without clicking anything.
-                if (element == null) { vie.Check(false, $"row {slot} shows"); yield break; }
+                if (element == null) { test.Check(false, $"row {slot} shows"); yield break; }
                 // Windowed runs click through the pointer at the row's panel centre; otherwise the
                 // click is sent straight to the element, with Shift faked through a queued
                 // keyboard state.
-                if (vie.windowed)
+                if (test.windowed)
                 {
-                    if (shift) yield return vie.WithKey(Key.LeftShift, vie.Click(vie.PanelCenter(element)));
-                    else yield return vie.Click(vie.PanelCenter(element));
+                    if (shift) yield return test.WithKey(Key.LeftShift, test.Click(test.PanelCenter(element)));
+                    else yield return test.Click(test.PanelCenter(element));
                 }
                 else
                 {
                     // Shift is queued before the null yield so the input system has processed it
                     // by the time the click is sent.
-                    if (shift) InputSystem.QueueStateEvent(vie.keyboard, new KeyboardState(Key.LeftShift));
+                    if (shift) InputSystem.QueueStateEvent(test.keyboard, new KeyboardState(Key.LeftShift));
                     yield return null;
                     // A null result means the click reached nothing; WhyNot supplies the reason
                     // for the failure message.
                     if (InterfaceClick.Click(element, shift ? EventModifiers.Shift : EventModifiers.None, 1) == null)
-                        vie.Check(false, $"a click reaches row {slot} ({InterfaceClick.WhyNot(element)})");
+                        test.Check(false, $"a click reaches row {slot} ({InterfaceClick.WhyNot(element)})");
                     yield return null;
                     // release the modifier again before the next input
-                    if (shift) InputSystem.QueueStateEvent(vie.keyboard, default(KeyboardState));
+                    if (shift) InputSystem.QueueStateEvent(test.keyboard, default(KeyboardState));
                     // Two frames let the row click and the Shift release settle before the next
                     // input.
                     yield return Frames(2);

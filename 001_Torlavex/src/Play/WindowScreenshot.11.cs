@@ -30,6 +30,13 @@ namespace Torlavex.Play
         // Poses the camera for one frame of the chosen capture path.
         sealed partial class FramePlan
         {
+            public SiteBootstrap bootstrap;
+            public CameraControl.SiteCameraController controller;
+            public string path;
+            public Vector2 focus;
+            public Wildlife reviewWildlife;
+            public int frames;
+
             /// <summary>
             /// Checks in a fixed order: lodWalk first, then drive, then the path name, so a set
             /// lodWalk or drive overrides any path. Any path not matched below falls through to the

@@ -25,6 +25,15 @@ public sealed partial class WindowScreenshot : MonoBehaviour
 {
     private sealed partial class RunScope
     {
+        public SiteBootstrap bootstrap;
+        public Camera camera;
+        public WildlifeFlight wildlife;
+        public List<CreatureShot> shots;
+        public string hourName;
+        public string output;
+        public float focusX;
+        public float focusZ;
+
         /// One still of the subject, named for the hour, with where the subject fell in the frame.
         internal IEnumerator Shot(string name, Vector3 subject, uint species)
         {
