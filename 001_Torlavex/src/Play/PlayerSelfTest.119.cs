@@ -302,6 +302,28 @@ namespace Torlavex.Play
             }
         }
 
+        /// <summary>
+        /// The lights suite's shared state: the test, the controller, whether it plays by touch,
+        /// and reads of the world that its steps compare before and after an input.
+        /// </summary>
+        private sealed class SuiteScope
+        {
+            public PlayerSelfTest owner;
+            public SiteController controller;
+            public bool touch;
+
+            /// <summary>The whole world serialized, so any edit anywhere shows as a different string.</summary>
+            internal string WorldJson() => controller.World?.ToString(Newtonsoft.Json.Formatting.None);
+
+            /// <summary>The decor item numbered at.Item2 in hex at.Item1, named by id, as its record reads now.</summary>
+            internal string DescribeAt(System.ValueTuple<string, long> at, string id)
+            {
+                var item = (Torlavex.Net.WorldCells.Hex(controller.World, at.Item1)?["decor"]?["items"] as JArray)?
+                    .OfType<JObject>().FirstOrDefault(i => (long?)i["n"] == at.Item2);
+                return id + " at " + at.Item1 + "/" + at.Item2 + ": " + (item?.ToString(Newtonsoft.Json.Formatting.None) ?? "no record");
+            }
+        }
+
         private sealed class BoxIndexMatch
         {
             public int i;

@@ -29,7 +29,7 @@ namespace Torlavex.Play
     {
         private IEnumerator GrassStreakTest()
         {
-            GrassStreakShot shot = new GrassStreakShot { test = this };
+            StreakScope shot = new StreakScope { test = this };
             // The wait is measured in real time, so a stalled or scaled game clock cannot stretch
             // it; after the deadline the load check below fails instead of hanging.
             float deadline = Time.realtimeSinceStartup + OfflineStartSeconds;
@@ -115,7 +115,7 @@ namespace Torlavex.Play
             try
             {
                 TemporalAntialiasing.Set(TemporalAntialiasing.Mode.Taa, true);
-                shot.Pose(0);
+                shot.FrameAt(0);
                 // Six warm-up frames give the render callback a chance to run. If drawnFrame is
                 // still negative afterwards, byHand is set and the log reports that the player
                 // loop draws no camera.
@@ -133,17 +133,17 @@ namespace Torlavex.Play
                     TemporalAntialiasing.Set(pass.mode, false);
                     GrassRenderer.MotionReach = pass.reach;
                     TemporalAntialiasing.FollowsMotion = pass.follows;
-                    shot.Pose(0);
+                    shot.FrameAt(0);
                     // Settle frames at pose 0 let TAA history fill before the walk, so each pass
                     // starts from the same state.
                     for (int f = 0; f < GrassStreakSettle; f++)
-                        yield return shot.Frame();
+                        yield return shot.RenderByHand();
                     for (int f = 1; f <= GrassStreakFrames; f++)
                     {
-                        shot.Pose(f);
-                        yield return shot.Frame();
+                        shot.FrameAt(f);
+                        yield return shot.RenderByHand();
                     }
-                    frames[p] = shot.Capture(pass.name);
+                    frames[p] = shot.ReadLuminance(pass.name);
                     // Only the reference pass is followed by the grass-hidden capture. It is
                     // rendered from the last pose of that pass, over two frames.
                     if (p > 0)
@@ -151,8 +151,8 @@ namespace Torlavex.Play
 
                     grass.Hidden = true;
                     for (int f = 0; f < 2; f++)
-                        yield return shot.Frame();
-                    bare = shot.Capture("bare");
+                        yield return shot.RenderByHand();
+                    bare = shot.ReadLuminance("bare");
                     grass.Hidden = false;
                 }
             }
