@@ -22,6 +22,10 @@ namespace Torlavex.Play
     {
         private sealed partial class ClipScope
         {
+            public SuiteScope scope;
+            public int clipFrame;
+            public string clipPrefix;
+
             // Every screenshot this test takes is named with the test and the frame,
             // so a reader can tell which clip a picture came from.
             const string Clip = "lights-clip-{0:000}";

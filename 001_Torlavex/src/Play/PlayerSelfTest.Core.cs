@@ -8,6 +8,7 @@
  */
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.UIElements;
 using Torlavex.UI;
 
 namespace Torlavex.Play
@@ -36,6 +37,70 @@ namespace Torlavex.Play
         Keyboard keyboard;
         Mouse mouse;
         Touchscreen touchscreen;
+
+        /// <summary>Whether the launch asks for the self-test.</summary>
+        public static bool Requested => LaunchArguments.Has("-selfTest");
+
+        /// <summary>Adds the self-test to the bootstrap's object; its Start runs the steps.</summary>
+        public static void Attach(SiteBootstrap bootstrap) =>
+            bootstrap.gameObject.AddComponent<PlayerSelfTest>().bootstrap = bootstrap;
+
+        /// <summary>
+        /// Runs the steps on GuardedSteps' own stack: a step that throws becomes a failed check
+        /// with its detail line and the round finishes as usual; each step that ends logs its
+        /// pass once.
+        /// </summary>
+        void Start() => StartCoroutine(GuardedSteps.Run(Steps(), StepFailed, StepEnded));
+
+        void StepFailed(System.Exception error, string path)
+        {
+            Debug.LogError(GuardedSteps.Detail(path, error));
+            Check(false, GuardedSteps.CheckName(path));
+            Finish();
+        }
+
+        void StepEnded(string path)
+        {
+            string line = stepPasses.Ended(path);
+            if (line != null) Debug.Log(line);
+        }
+
+        /// <summary>The sections' own input modes: touches rather than the mouse, per section.</summary>
+        bool restTouch, menusTouch, sweepTouch, spaceTouch;
+
+        /// <summary>The tutorial section replays the first run rather than a restart.</summary>
+        bool replayingFirstRun;
+
+        /// <summary>What the band section saw: the follow started, growth froze, a notice showed.</summary>
+        bool bandFollowStarted, bandFrozeGrowth, bandShowedNotice;
+
+        /// <summary>A render target of the simulated device's size, while one is in use.</summary>
+        RenderTexture sizedTarget;
+
+        /// <summary>A modifier key held down with the keys the sections press, if any.</summary>
+        Key? heldModifier;
+
+        /// <summary>How long the last tap was held, in seconds.</summary>
+        float lastTapHeld;
+
+        /// <summary>How far the feet rose after Space.</summary>
+        float spaceRise;
+
+        /// <summary>The player-experience task's counters, its id and title.</summary>
+        int uxClicks, uxDrags, uxKeys, uxNotches, uxShot;
+        string uxTask, uxTitle;
+
+        /// <summary>The hour slider the lighting sections drag.</summary>
+        Slider hourSlider;
+
+        /// <summary>The site -testStallSite stalls in the failed-load start-over steps.</summary>
+        internal const string StartOverStuckSite = "ohia-lani";
+
+        /// <summary>The name the ribbon section ties on a tree.</summary>
+        internal const string RibbonTestName = "Self-test tree";
+
+        /// <summary>How far, in points, the tags may move against their pins; also a far zoom distance.</summary>
+        internal const float LabelCalmLimit = 300f;
 
         /// <summary>
         /// Records one check: a pass is logged, a failure is logged as an error and counted, so the
