@@ -197,6 +197,16 @@ namespace Torlavex.Net
             => Take(server, reply?["features"] as JObject, reply?["faults"] as JArray);
 
         /// <summary>
+        /// A reply that carries the features record besides its own answer (a report route's):
+        /// taken for the server whose features are in use, and only when it names features, so a
+        /// reply without them changes nothing.
+        /// </summary>
+        public static void Apply(JObject reply)
+        {
+            if (reply?["features"] is JObject && Server != null) TakeReply(Server, reply);
+        }
+
+        /// <summary>
         /// Without attached faults, applyFaults is false, and the active faults and their notice
         /// stay exactly as they were.
         /// </summary>
