@@ -102,6 +102,10 @@ namespace Torlavex.Play
         /// BuildShortcuts. Without a slot, or for an unlisted verb, it returns null. All four
         /// fence-like verbs share "fence".
         /// </summary>
+        /// <summary>The key label a verb's button shows: its binding's label in the declared shortcuts, or "" when it has none.</summary>
+        public static string VerbKey(Verb verb, int slot = -1) =>
+            VerbShortcutId(verb, slot) is { } id ? Declared.Bindings.FirstOrDefault(binding => binding.Id == id)?.Label ?? "" : "";
+
         public static string VerbShortcutId(Verb verb, int slot = -1) => verb switch
         {
             Verb.Plant => slot >= 0 ? "plant-" + (slot + 1) : null,

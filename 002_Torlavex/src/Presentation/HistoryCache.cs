@@ -49,6 +49,10 @@ namespace Torlavex.Presentation
             public bool Equals(Window other) => Preset == other.Preset && Length.Equals(other.Length) && End == other.End;
             public override bool Equals(object obj) => obj is Window other && Equals(other);
             public override int GetHashCode() => HashCode.Combine(Preset, Length, End);
+            /// <summary>The window as a cache key: the preset's name, or the custom length and end in milliseconds.</summary>
+            public string Key => Preset is Range preset ? preset.ToString()
+                : "custom:" + Length.ToString("R", System.Globalization.CultureInfo.InvariantCulture) + ":"
+                  + (End?.ToString("R", System.Globalization.CultureInfo.InvariantCulture) ?? "now");
             public override string ToString() => Key;
         }
 

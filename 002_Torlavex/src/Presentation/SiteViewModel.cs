@@ -256,8 +256,8 @@ namespace Torlavex.Presentation
                         Name    = TutorialNames.Display(site, world, s.id, s.name),
                         Unnamed = TutorialNames.Unnamed(site, world, s.id),
                         Seeds   = SiteRules.SeedCount(bank, s.id, jobNow, freshHalfLife),
-                        Fresh   = fresh,
-                        Dry     = dry,
+                        Fresh   = (int)fresh,
+                        Dry     = (int)dry,
                         Form    = s.form,
                         GroundCover = s.isGroundCover,
                     };
