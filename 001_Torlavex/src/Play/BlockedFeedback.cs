@@ -195,7 +195,7 @@ public sealed class BlockedFeedback : MonoBehaviour {
 	/// or Fence in Ease mode.
 	/// </summary>
 	bool NearbyWanted() => controller.TouchLayout && !controller.MoveHeld &&
-		(controller.Tool is Tool.Walk or Tool.Block || (controller.Tool == Tool.Fence && controller.FenceMode == FenceMode.Ease));
+		(controller.Tool is Tool.Inspect or Tool.Plant || (controller.Tool == Tool.Fence && controller.FenceMode == FenceMode.Connect));
 
 	/// <summary>Whether a block reason means the cell is really filled: `area-locked`
 	/// cells do not count.</summary>

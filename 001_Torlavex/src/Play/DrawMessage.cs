@@ -132,11 +132,11 @@ namespace Torlavex.Play
 
         private void OnChanged(DrawCheck.State state)
         {
-            if (state == DrawCheck.State.Working)
+            if (state == DrawCheck.State.Draws)
             {
                 DrawMessage.Hide();
             }
-            else if (state == DrawCheck.State.NotDrawing && LastStep != "restart")
+            else if (state == DrawCheck.State.CannotDraw && LastStep != "restart")
             {
                 Rescue();
             }

@@ -226,8 +226,8 @@ namespace Torlavex.Play
 				if (name == "no change") { ordered.Add((name, _ => { })); continue; }
 				// When GpuCost has no part by that name, Find gives the default tuple, whose null
 				// setter drops the name with a warning.
-				var found = all.Find(p => p.name == name);
-				if (found.set != null) ordered.Add(found);
+				var found = all.Find(p => p.Name == name);
+				if (found.Set != null) ordered.Add(found);
 				else Debug.LogWarning($"GPU parts: no part \"{name}\" in GpuCost; the sweep leaves it out.");
 			}
 			return ordered;

@@ -424,8 +424,8 @@ namespace Torlavex.Play
 
       // Transfer bytes are fed in along with the step. With no bootstrap the site id passed is
       // null.
-      progress.Tick(Time.unscaledDeltaTime, LoadingStatus.Step, travelCompleted: travelCompleted,
-        travelTotal: travelTotal);
+      progress.Tick(Time.unscaledDeltaTime, LoadingStatus.Step, downloaded: travelCompleted,
+        download: travelTotal);
       bar.Set(progress.Shown, Time.unscaledTime, "startup");
     }
 
@@ -667,7 +667,7 @@ namespace Torlavex.Play
       // Falls back to the failing address when no setting is saved, so the picker starts from what
       // was tried.
       var current = ServerSetting.LoadSaved() ?? new ServerSetting { Server = server };
-      ServerPicker.Open(ServerPicker.Purpose.Startup, current,
+      ServerPicker.Open(ServerPicker.Purpose.FirstLaunch, current,
           setting => UseServer(setting),
           () => Debug.Log("Startup: the server picker closed without a change."))
         .ShowStartupProblem(what, detail, server);

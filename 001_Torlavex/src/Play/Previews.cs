@@ -197,7 +197,7 @@ namespace Torlavex.Play {
       var terrain = cell == null ? null : WorldCells.Hex(controller.World, cell.index);
       // A ghost shows only with the dig tool, a hovered cell and a known, named species, while
       // move is not held, and where SiteRules finds no planting blocker.
-      var shown = controller.Tool == Tool.Dig && cell != null && species != null && !controller.MoveHeld
+      var shown = controller.Tool == Tool.Plant && cell != null && species != null && !controller.MoveHeld
         && SiteRules.PlantingBlocker(cell, terrain, controller.IsPost(cell.index), species) == null && !Unnamed(species.id);
       var nextId = (long?)controller.World?["nextPlantId"];
       // Without a nextPlantId the id is "preview" and the record carries no predicted rotation,
@@ -641,7 +641,7 @@ namespace Torlavex.Play {
       // the new stump. A key set while the species is unknown or cannot be drawn leaves no ghosts
       // until the key changes.
       VerbPlan plan = null;
-      if (controller.PointedVerb == Verb.Summon) plan = controller.PlanVerb(Verb.Summon, controller.PointedSlot);
+      if (controller.PointedVerb == Verb.Plant) plan = controller.PlanVerb(Verb.Plant, controller.PointedSlot);
       // Cap the ghost so a region-spanning Summon cannot spawn hundreds of visuals.
       var ghostCells = plan == null || plan.Species == null || Unnamed(plan.Species)
         ? new List<SiteData.Cell>() : plan.Targets.Take(MaxVerbGhosts).ToList();

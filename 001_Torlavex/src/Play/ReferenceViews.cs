@@ -110,7 +110,7 @@ namespace Torlavex.Play
             return views;
         }
 
-        public static List<(string, float, float, float, float, float)> ParseViews(string text)
+        public static List<(string name, float x, float z, float distance, float pitch, float yaw)> ParseViews(string text)
         {
             var result = new List<(string, float, float, float, float, float)>();
             if (string.IsNullOrWhiteSpace(text)) return result;

@@ -1047,7 +1047,7 @@ namespace Torlavex.Play
         {
             Verb? verb = null; int index = -1;
             if (controller.PointedVerb.HasValue) { verb = controller.PointedVerb.Value; index = controller.PointedSlot; }
-            VerbPlan intended = verb.HasValue && !(verb is Verb.Select or Verb.Move or Verb.GatherTraining) ? controller.PlanVerb(verb.Value, index) : null;
+            VerbPlan intended = verb.HasValue && !(verb is Verb.Brush or Verb.Move or Verb.Follow) ? controller.PlanVerb(verb.Value, index) : null;
             string key = intended == null ? null : $"{verb}|{index}|{controller.SelectionVersion}|{string.Join(",", intended.Blocked.Keys)}|{intended.Targets.Count}";
             if (key == marksKey) return;
             marksKey = key;
