@@ -21,7 +21,7 @@ namespace Torlavex.Play
         /// Replaces the selection with exactly these keys, so an empty collection selects nothing.
         /// </summary>
         void Select(IReadOnlyCollection<(string, long)> chosen);
-        void Hover(string cell, long n);
+        void Hover(string cell = null, long n = 0);
         (string, long)? ItemAt(float x, float z);
         (string, long)? EpiphyteUnder(Ray ray, float reach);
         IEnumerable<(string, long)> ItemsOf(string id);

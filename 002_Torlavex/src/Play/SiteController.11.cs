@@ -350,7 +350,7 @@ namespace Torlavex.Play
         /// the test flag is off. With any other tool, it is in hand only while a placed wall is
         /// lifted and being edited.
         /// </summary>
-        public bool DecorWallInHand => DecorMode && (DecorToolNow == PlayMode.DraftPlace
+        public bool DecorWallInHand => DecorMode && (DecorToolNow == DecorTool.Place
             ? DecorItem == "low-stone-wall" && !DecorWallPiecesForTest
             : decorWallEdit != null && decorWallEditing);
         public bool DecorWallHandlesShown => DecorWallInHand || (DecorEditing && decorWallEdit != null);

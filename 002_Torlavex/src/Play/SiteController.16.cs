@@ -519,7 +519,7 @@ namespace Torlavex.Play {
 			// A plant that already has a ribbon is refused, so tying never restyles.
 			if (!CanTieRibbon(cell, plantId) || RibbonOf(plantId).HasValue) return false;
 			if (!Submit(Ribbons.Action(cell.index, plantId,
-					new Ribbons.Ribbon(Ribbons.Colors[0], Ribbons.Styles[0])), null, false).sent) return false;
+					new Ribbons.Ribbon(Ribbons.Colors[0], Ribbons.Styles[0], null)), null, false).sent) return false;
 			// The count and the sound follow only a successful submit.
 			RibbonsTied++;
 			Tones.Flutter(1f);

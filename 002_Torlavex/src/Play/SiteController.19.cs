@@ -402,7 +402,7 @@ namespace Torlavex.Play
             if (canopiesById == null)
                 canopiesById = (Site.mappedCanopies ?? new List<SiteData.MappedCanopy>())
                     .Where(canopy => canopy.id != null).GroupBy(canopy => canopy.id).ToDictionary(group => group.Key, group => group.First());
-            foreach (JObject plant in SiteRules.Residents(World.Hex(cell.index)))
+            foreach (JObject plant in SiteRules.Residents(Torlavex.Net.WorldCells.Hex(World, cell.index)))
             {
                 string id = (string)plant["id"];
                 if (plant["position"] is JObject position)

@@ -602,7 +602,7 @@ namespace Torlavex.Play
 
         /// <summary>Sends a settings request through the ordered settings queue. When a test override is set, the
         /// request goes to the override instead.</summary>
-        private Task<JObject> SettingsRequest(WorldSession session, string method, JObject body) =>
+        private Task<JObject> SettingsRequest(WorldSession session, string method, JObject body = null) =>
             settingsRequests.Run(() => SettingsRequestOverrideForTest != null
                 ? SettingsRequestOverrideForTest(method, body)
                 : session.Client.RequestAsync(method, "settings", body, session.Stopping));

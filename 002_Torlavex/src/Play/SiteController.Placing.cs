@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Torlavex.Vegetation;
+using Torlavex.Net;
 using Torlavex.World;
 using UnityEngine;
 
@@ -25,6 +26,52 @@ namespace Torlavex.Play
         /// that has a start, a record and a known cell, even when its move is refused, so the
         /// preview can still draw it.
         /// </summary>
+        /// <summary>
+        /// The hex record a move plan reads and writes: the world's own for a single item; with
+        /// several items, a copy kept in @scratch so each item sees the changes of those before it.
+        /// </summary>
+        static JObject PlannedHex(JObject world, Dictionary<string, JObject> scratch, bool several, string index)
+        {
+            if (!several) return WorldCells.Hex(world, index) as JObject;
+            if (!scratch.TryGetValue(index, out var hex))
+                scratch[index] = hex = (WorldCells.Hex(world, index) as JObject)?.DeepClone() as JObject ?? new JObject();
+            return hex;
+        }
+
+        /// <summary>
+        /// Where a placed item stands now, in the site frame: its record's offset (cm) from its
+        /// hex, else the foot the view draws it at; null when neither is known.
+        /// </summary>
+        Vector2? DecorStart((string cell, long n) key)
+        {
+            var record = DecorRecord(key);
+            if (record == null || !Site.CellsByIndex.TryGetValue(key.cell, out var cell)) return null;
+            if (Decor.IsInt(record["x"], out long x) && Decor.IsInt(record["z"], out long z))
+                return new Vector2(cell.x + x / 100f, cell.z + z / 100f);
+            if (View?.Decor?.FootOf(key.cell, key.n) is { } foot)
+            {
+                var (fx, fz) = SiteFrame.FromUnity(foot);
+                return new Vector2(fx, fz);
+            }
+            return null;
+        }
+
+        /// <summary>How many holders an item rests on in its hex (0 on the ground), following "on" up to the stack limit.</summary>
+        int StackDepth((string cell, long n) key)
+        {
+            int depth = 0;
+            var record = DecorRecord(key);
+            while (record != null && Decor.IsInt(record["on"], out long on) && depth < 64)
+            {
+                depth++;
+                record = DecorRecord((key.cell, on));
+            }
+            return depth;
+        }
+
+        /// <summary>How far ahead along the drag an item starts, so the leading items move first.</summary>
+        static float DragLead(Vector2 start, Vector2 delta) => delta.sqrMagnitude > 0f ? Vector2.Dot(start, delta.normalized) : 0f;
+
         private void PlanDecorSteps(Vector2 target, Vector2 delta)
         {
             decorMovePlan.Clear();

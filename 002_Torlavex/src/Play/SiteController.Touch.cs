@@ -78,6 +78,13 @@ namespace Torlavex.Play
             return view.z > 0f && view.x >= 0f && view.x <= 1f && view.y >= 0f && view.y <= 1f;
         }
 
+        /// <summary>Where a hex's centre shows in the view (0..1 across and up), projected at its ground height as OnScreen does.</summary>
+        private Vector2 ViewportPoint(Cell cell)
+        {
+            var view = viewCamera.WorldToViewportPoint(SiteFrame.ToUnity(cell.x, bootstrap.GroundY(cell.x, cell.z), cell.z));
+            return new Vector2(view.x, view.y);
+        }
+
         /// <summary>Whether this hex has a live note with this reason.</summary>
         public bool NotedNow(Cell cell, string reason) => cell != null && hexNotes.Exists(note =>
             note.Reason == reason && note.At >= Time.unscaledTime && Math.Abs(note.X - cell.x) < 0.01 && Math.Abs(note.Z - cell.z) < 0.01);

@@ -39,7 +39,7 @@ namespace Torlavex.Play
             /// "native" when the species has no nativeRegions or lists @region exactly; otherwise
             /// "invasive" when isInvasive, else "naturalized".
             /// </summary>
-            public string Status(string region) =>
+            public string Status(string region = "hawaii") =>
                 nativeRegions == null || nativeRegions.Contains(region) ? "native" : isInvasive ? "invasive" : "naturalized";
         }
 

@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 using Torlavex.Ground;
+using Torlavex.Net;
 using Torlavex.World;
 using UnityEngine;
 
