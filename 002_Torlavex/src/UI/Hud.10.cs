@@ -397,6 +397,9 @@ namespace Torlavex.UI
             long now = (long)bootstrap.ServerNow;
             long predicted = controller.JobsPredictedThroughMs;
             long shownAt = predicted == long.MinValue ? now : Math.Min(now, predicted);
+            // A hex's plant rains down once a raze job has reached its item by the time shown.
+            bool PlantIsRainingDown(string hex) => controller.Jobs.Handles.Any(job => job.Verb == JobVerb.Raze
+                && !job.Refused && job.Items.Take(job.DoneAt(shownAt)).Any(item => item == hex || item.StartsWith(hex + "|", StringComparison.Ordinal)));
             GameText.TutorialSituation s = new()
             {
                 RazeAsking = controller.PendingRaze != null,

@@ -452,6 +452,19 @@ namespace Torlavex.UI
             return row;
         }
 
+        /// Opens one of the site's rooms by its name: the seed bank, the skill tree or the
+        /// dogs' hall.
+        void OpenRoom(string room)
+        {
+            switch (room)
+            {
+                case "seedbank": OpenSeedBank(); break;
+                case "skilltree": OpenSkills(false); break;
+                case "hall": OpenDogs(); break;
+                default: Debug.LogWarning("Menu: no room named " + room + "."); break;
+            }
+        }
+
         /// The menu's rows name the places they lead; "About this build" stands at the end.
         public void OpenMenuPageForTest() => OpenMenuPage();
         void OpenMenuPage()

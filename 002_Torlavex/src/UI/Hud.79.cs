@@ -151,6 +151,24 @@ namespace Torlavex.UI
             Circle(p, new Vector2(12f * s, 16.8f * s), 0.6f * s); p.Stroke();
         });
 
+        // One stroked segment, and one stroked polyline through x, y pairs, in drawing units
+        // scaled by s.
+        private static void Line(Painter2D p, float x1, float y1, float x2, float y2, float s)
+        {
+            p.BeginPath();
+            p.MoveTo(new Vector2(x1 * s, y1 * s));
+            p.LineTo(new Vector2(x2 * s, y2 * s));
+            p.Stroke();
+        }
+
+        private static void Poly(Painter2D p, float[] xy, float s)
+        {
+            p.BeginPath();
+            p.MoveTo(new Vector2(xy[0] * s, xy[1] * s));
+            for (int i = 2; i + 1 < xy.Length; i += 2) p.LineTo(new Vector2(xy[i] * s, xy[i + 1] * s));
+            p.Stroke();
+        }
+
         private static VectorIcon Lines(float size) => new VectorIcon("book", size, (p, s) =>
         {
             p.lineWidth = 2f * s;

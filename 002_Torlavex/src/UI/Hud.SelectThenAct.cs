@@ -586,10 +586,10 @@ namespace Torlavex.UI
             sheet.Focus = DialogHeader(box, sheet, "SHORTCUTS", "Select, then act");
             var body = DialogBody(box);
             var columns = Box(body, "sheet-columns");
-            ShortcutColumn(columns, "Camera", SelectThenActHelp.CameraNow);
-            ShortcutColumn(columns, "Select", SelectThenActHelp.Selecting);
+            AddSheetColumn(columns, "Camera", SelectThenActHelp.CameraNow);
+            AddSheetColumn(columns, "Select", SelectThenActHelp.Selecting);
             // The act column falls back to 5 when there is no current view or pouch.
-            ShortcutColumn(columns, "Act", SelectThenActHelp.ActingFor(current?.Pouch?.Count ?? 5));
+            AddSheetColumn(columns, "Act", SelectThenActHelp.ActingFor(current?.Pouch?.Count ?? 5));
             Text(body, "Press ? again or Esc to close. The “?” button at the top has the full controls.", "help-paragraph");
             // The opening frame is recorded for ShortcutSheetOnTop before the dialog opens.
             shortcutSheetOpenedFrame = Time.frameCount;

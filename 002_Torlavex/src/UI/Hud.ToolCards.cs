@@ -497,8 +497,10 @@ namespace Torlavex.UI
         private bool ToolCardTargets(List<VisualElement> targets)
         {
             var shown = ToolCardShown;
+            // An element joins only while it is shown; a name finds the shown element with it.
+            void AddTarget(List<VisualElement> into, VisualElement element) { if (TeachShown(element) is { } seen) into.Add(seen); }
+            void AddNamedTarget(List<VisualElement> into, string name) => AddTarget(into, ShownNamed(name));
             // Skill cards add no targets here.
-            if (ToolCardScheduler.IsSkillCard(shown)) return false;
             switch (shown)
             {
                 case "tend":
