@@ -266,204 +266,42 @@ namespace Torlavex.UI
                 CloseOutside = true
             };
             // The selection falls back from the given slot to the first empty packet, then to the
-            // first packet, and stays null for an empty pouch.
+            // first packet, and stays null for an empty pouch. SeedBankManage holds the dialog's
+            // state and its handlers.
             var pouch = (current ?? ViewModel()).Pouch;
-            var selected = slotId ?? pouch.FirstOrDefault(p => p.Species == null)?.SlotId
-                ?? pouch.FirstOrDefault()?.SlotId;
-            // Clear empties every packet on the deck
-            void ClearDeck()
+            var manage = new SeedBankManage
             {
-                SeedBankSounds.Withdraw();
-                SendSeed(new JObject { ["type"] = "pouch.clear" });
-            }
-
-            // holding records the HUD key at each refresh. On close, the hold is released only if
-            // packet cells were built and the key hasn't changed since.
-            string holding = null;
-            var sortIndex = 0;
-            var held = new List<VisualElement>();
-            var head = Box(dialogRoot, "sb-manage-head");
-            dialog.OnClose = () =>
-            {
-                if (held.Count > 0 && key == holding)
-                {
-                    controller.ReleaseHold();
-                }
+                hud = this, dialog = dialog, box = dialogRoot, held = new List<VisualElement>(),
+                selected = slotId ?? pouch.FirstOrDefault(p => p.Species == null)?.SlotId
+                    ?? pouch.FirstOrDefault()?.SlotId,
             };
-            // sort the rows: Species ⇄ Seeds
-            var sort = Btn(head, "", () =>
-            {
-                // Flips between 0 (by species name) and 1 (by rank); the rows are rebuilt from
-                // sortIndex on the next refresh.
-                sortIndex = 1 - sortIndex;
-                dirty = true;
-            }, "fr5-list-button");
+            var head = Box(dialogRoot, "sb-manage-head");
+            var sort = Btn(head, "", manage.CycleSort, "fr5-list-button");
             sort.name = "seed-bank-manage-sort";
             var sortChip = Box(sort, "fr5-list-chip");
-            var sortWords = Text(sortChip, "", "fr5-list-button-word", "w6");
+            manage.sortWords = Text(sortChip, "", "fr5-list-button-word", "w6");
             var sortIcon = VectorIcon.Chevron(12f, false);
             sortIcon.StrokeToken = "text";
             sortIcon.AddToClassList("fr5-list-sort-mark");
             sortChip.Add(sortIcon);
-            // no dedicated icon exists for sweeping a pouch: the action sits in the
-            // sorting button's shape, and only the label tells it apart
-            var clear = Btn(head, "", ClearDeck, "fr5-list-button");
-            clear.name = "seed-bank-manage-clear";
-            Text(Box(clear, "fr5-list-chip"), "Clear", "fr5-list-button-word", "w6");
+            // Clear empties the chosen packet.
+            manage.clear = Btn(head, "", manage.ClearSelected, "fr5-list-button");
+            manage.clear.name = "seed-bank-manage-clear";
+            Text(Box(manage.clear, "fr5-list-chip"), "Clear", "fr5-list-button-word", "w6");
             Box(head, "fr5-list-header-space");
-            CloseX(head, "seed-bank-manage-close", () => dialog.Dismiss(DialogConfirm.Cancel), "sb-manage-x");
+            CloseX(head, "seed-bank-manage-close", manage.Close, "sb-manage-x");
 
             var pocket = Box(dialogRoot, "sb-manage-pouch");
-            var packets = Box(pocket, "sb-slots", "sb-manage-slots");
+            manage.packets = Box(pocket, "sb-slots", "sb-manage-slots");
             Box(pocket, "sb-manage-space");
-            // Sends through Submit with logging, then closes the page at once, unlike Clear.
-            var depositAll = Btn(pocket, "Deposit all", () =>
-            {
-                // the whole deck's contents; slot liveness is irrelevant here
-                Submit(new JObject
-                {
-                    ["type"] = "merge.depositDeck",
-                    ["actor"] = null,
-                    ["data"] = new JObject()
-                }, log: true);
-                dialog.Dismiss(DialogConfirm.Cancel);
-            }, "sb-manage-deposit", "w6");
-            depositAll.name = "seed-bank-deposit-all";
+            manage.depositAll = Btn(pocket, "Deposit all", manage.DepositAll, "sb-manage-deposit", "w6");
+            manage.depositAll.name = "seed-bank-deposit-all";
+            manage.rows = Scroll(dialogRoot, "sb-manage-rows");
 
-            var rows = Scroll(dialogRoot, "sb-manage-rows");
-
-            // Each refresh rebuilds the rows and packet cells from scratch from the latest deck,
-            // and reselects when the chosen slot no longer exists.
-            dialog.Refresh = () =>
-            {
-                var deck = current ?? ViewModel();
-                context.Focus = ContextStore.SeedPouch;
-                if (selected == null || deck.Pouch.All(p => p.SlotId != selected))
-                {
-                    selected = deck.Pouch.FirstOrDefault(p => p.Species == null)?.SlotId
-                        ?? deck.Pouch.FirstOrDefault()?.SlotId;
-                }
-                holding = key;
-                sortWords.text = sortIndex == 0 ? "Species" : "Seeds ";
-                // Clear is only of use while a packet holds seeds
-                clear.SetEnabled(deck.Pouch.Any(p => p.Species != null));
-
-                rows.Clear();
-                void SortBar(string text)
-                {
-                    var bar = Box(rows, "sb-manage-sort-bar");
-                    bar.Add(new UnityEngine.UIElements.Label(text));
-                }
-                // Only filled packets get rows, ordered by catalog name (a null name sorts as
-                // empty) or by RankedSeed.
-                var shown = deck.Pouch.Where(p => p.Species != null)
-                    .OrderBy(p => sortIndex == 0
-                        ? controller.Catalog.Name((SeedSpecies?)p.Species) ?? ""
-                        : RankedSeed((SeedSpecies?)p.Species))
-                    .ToList();
-                // order is still 0 inside the row loop, so the advance class depends only on the
-                // index.
-                var order = 0;
-                for (var i = 0; i < shown.Count; i++)
-                {
-                    var slot = shown[i];
-                    var name = controller.Catalog.Name((SeedSpecies?)slot.Species);
-                    // Letter headings appear only in the species sort. A new bar starts on the
-                    // first row and whenever the upper-cased initial changes; a non-letter initial
-                    // goes under "#".
-                    if (sortIndex == 0)
-                    {
-                        var first = name[0];
-                        if (i == 0 || char.ToUpperInvariant(first)
-                            != char.ToUpperInvariant(controller.Catalog.Name((SeedSpecies?)shown[i - 1].Species)[0]))
-                        {
-                            SortBar(char.IsLetter(first) ? char.ToUpperInvariant(first).ToString() : "#");
-                        }
-                    }
-                    // Clicking a row only selects its slot and sets dirty; moving happens on the
-                    // packet strip.
-                    var row = Btn(rows, null, () =>
-                    {
-                        selected = slot.SlotId;
-                        dirty = true;
-                    }, "bank-row");
-                    if (slot.SlotId == selected)
-                    {
-                        row.AddToClassList("selected");
-                        // selectedEl points at the row just built for the selected slot.
-                        selectedEl = row;
-                    }
-                    var rowIcon = Box(row, "bank-row-icon");
-                    uiIcons.Show(rowIcon, name);
-                    Text(row, name, "bank-row-name", "w6");
-                    Text(row, PluralCount(slot.Quantity, "seed"),
-                        "bank-row-bag", "num", "mute");
-                    var selectedRow = slot.SlotId == selected;
-                    PixelIcons.Paint(Box(row, "bank-row-check"),
-                        manageCheck, PixelIcons.CheckboxSize, dim: !selectedRow);
-                    // The selected row gets advance 0 and the others 1 + i·5/6 in integer
-                    // division: i = 0 or 1 gives 1, i = 2 gives 2, i = 6 gives 6.
-                    row.AddToClassList(AdvanceClass(
-                        selectedRow ? 0 : 1 + (shown.Count * order + i) * 5 / 6));
-                }
-                // The previous refresh's cells are removed by reference before new ones are added.
-                foreach (var element in held)
-                {
-                    packets.Remove(element);
-                }
-                held.Clear();
-                foreach (var slot in deck.Pouch)
-                {
-                    var held0 = slot.Species != null;
-                    // held1 is this cell's position in the strip, because it is read before the
-                    // cell is added. Clicking moves the selected packet to that slot number,
-                    // unless the position is beyond capacity or the selection has gone.
-                    var held1 = held.Count;
-                    var cell = Btn(packets, "", () =>
-                    {
-                        if (held1 >= deck.Capacity || selected == null
-                            || deck.Pouch.All(p => p.SlotId != selected))
-                        {
-                            return;
-                        }
-                        SendMove("packet:" + selected, "slot:" + held1);
-                        dirty = true;
-                    }, "sb-slot");
-                    if (held0)
-                    {
-                        cell.AddToClassList("sb-slot-held");
-                        uiIcons.Show(cell, controller.Catalog.Name((SeedSpecies?)slot.Species));
-                        // The count is prefixed with "$" and styled by tag: get for bought seeds,
-                        // seed for plain seeds.
-                        var heap = Text(cell, "$" + slot.Quantity, "sb-slot-count", "esb");
-                        heap.EnableInClassList("get", slot.Tag == SeedTag.Bought);
-                        heap.EnableInClassList("seed", slot.Tag == SeedTag.Seed);
-                    }
-                    if (slot.SlotId == selected)
-                    {
-                        cell.AddToClassList("selected");
-                    }
-                    // the selected packet's tooltip follows the cursor over its cell
-                    cell.RegisterCallback<PointerMoveEvent>(evt =>
-                    {
-                        if (selected != slot.SlotId || tooltipHost.panel == null)
-                        {
-                            return;
-                        }
-                        var local = evt.position - RoundTooltipOffset;
-                        tooltipHost.style.left = local.x;
-                        tooltipHost.style.top = local.y;
-                        tooltipHost.style.right = StyleKeyword.Null;
-                    });
-                    cell.RegisterCallback<PointerLeaveEvent>(_ => ResetTooltipPosition());
-                    held.Add(cell);
-                }
-                // order is incremented after being read, so this call gets capacity·2, which is 12
-                // for six packets.
-                SwapSpooled(packets, held, deck.Capacity >= 5, 0.6f, deck.Capacity * 2 + (order++));
-                PouchSlots(packets, held, deck.Capacity >= 5);
-                dialog.Claim();
-            };
+            // Each refresh rebuilds only when the dialog's key changed; closing drops the hold
+            // actions of the rows.
+            dialog.Refresh = manage.Refresh;
+            dialog.OnClose = manage.ReleaseHeld;
             // The first refresh runs before opening, so the dialog appears already filled.
             dialog.Refresh();
             OpenDialog(dialog, SurfaceScope.Site);
