@@ -386,7 +386,7 @@ namespace Torlavex.UI
             var warning = Text(body, "", "dialog-text", "clear-dialog-text");
             var status = Text(body, "", "dialog-text", "clear-dialog-text");
             var actions = Box(box, "clear-dialog-actions");
-            var cancel = Btn(actions, RazeCancelLabel, () => dialog.Close(), "clear-dialog-button");
+            var cancel = Btn(actions, RazeCancelLabel, () => CloseDialog(dialog), "clear-dialog-button");
             dialog.Focus = cancel;
             // The confirm button gets its click handler only after reset is declared below.
             var confirm = Btn(actions, "", null, "clear-dialog-button", "clear-dialog-confirm");
@@ -417,7 +417,7 @@ namespace Torlavex.UI
                 // Dropdown index 1 sends "project", anything else sends "region". The dialog
                 // closes and notifies only after success. A failure enables everything again and
                 // shows the error's message in status.
-                try { await ResetDeveloperData(target ?? (scope.index == 1 ? "project" : "region")); dialog.Close(); controller.Notify("Persistent research data was reset."); }
+                try { await ResetDeveloperData(target ?? (scope.index == 1 ? "project" : "region")); CloseDialog(dialog); controller.Notify("Persistent research data was reset."); }
                 catch (Exception error) { busy = false; refresh(); foreach (var field in box.Query<VisualElement>().ToList()) field.SetEnabled(true); cancel.focusable = previous; status.text = error.Message; }
             }
             confirm.clicked += reset;
