@@ -349,6 +349,90 @@ namespace Torlavex.UI
             }
         }
 
+        // ----- the settings dialog's choices: each marks the current setting, and a choice is
+        // sent only when it differs from what holds -----
+
+        static void ShowMusicSetting(List<Button> music)
+        {
+            // Choice 1 marks music on and choice 0 marks it off.
+            if (music != null) ShowChoice(music, MusicPlayer.Current.On ? 1 : 0);
+        }
+
+        /// <summary>The scheme, the slide speed and the inversion; sliding's own rows show only
+        /// with the trackpad scheme, and the detail names the keys of the chosen one.</summary>
+        static void ShowControlsSetting(Label detail, List<Button> controlChoices, VisualElement speedRow, float[] speeds,
+            List<Button> speedChoices, VisualElement invertRow, List<Button> invertChoices)
+        {
+            bool trackpad = ControlScheme.Trackpad;
+            ShowChoice(controlChoices, trackpad ? 1 : 0);
+            if (detail != null)
+                detail.text = trackpad
+                    ? "Slide to move or look. Add " + ControlScheme.ZoomKeyName + " to zoom, " + ControlScheme.OrbitKeyName + " to turn."
+                    : "Drag to move. Right or middle drag to turn and tilt, scroll to zoom.";
+            Show(speedRow, trackpad);
+            Show(invertRow, trackpad);
+            ShowChoice(speedChoices, Array.IndexOf(speeds, ControlScheme.SlideSpeed));
+            ShowChoice(invertChoices, ControlScheme.InvertLook ? 1 : 0);
+        }
+
+        static void ChooseSlideSpeed(float[] speeds, int index) => ControlScheme.SlideSpeed = speeds[index];
+
+        void ShowClickShooSetting(List<Button> choices) => ShowChoice(choices, controller.AccountClickShoo ? 1 : 0);
+
+        void ChooseClickShoo(bool on)
+        {
+            if (controller.AccountClickShoo != on) controller.SetClickShoo(on);
+        }
+
+        /// <summary>The settings close before the server picker opens.</summary>
+        void OpenWorldServerSetting(Dialog dialog)
+        {
+            CloseDialog(dialog);
+            bootstrap.OpenServerPicker(null);
+        }
+
+        void QuitFromSettings(Dialog dialog) => AskQuit();
+
+        /// <summary>Removes the handlers the settings dialog added; music and controls may have
+        /// none.</summary>
+        void CloseSettings(Action showMusic, Action showControls, Action showShoo)
+        {
+            controller.SettingsChanged -= showShoo;
+            if (showMusic != null) MusicPlayer.Changed -= showMusic;
+            if (showControls != null) ControlScheme.Changed -= showControls;
+        }
+
+        // ----- the palette tiles: a tile chooses its palette; while the tiles are on a panel
+        // they follow palette changes made elsewhere -----
+
+        readonly Dictionary<List<Button>, Action> paletteTileWatchers = new Dictionary<List<Button>, Action>();
+
+        void ChoosePalette(string id, List<Button> buttons)
+        {
+            Feedback.Raise(Feedback.Kind.Selection);
+            UiPalette.Set(id);
+            ShowPaletteChoice(buttons);
+        }
+
+        static void ShowPaletteChoice(List<Button> buttons)
+            => ShowChoice(buttons, Array.FindIndex(UiPalette.Palettes, palette => palette.id == UiPalette.Current));
+
+        void PaletteTilesAttached(List<Button> buttons)
+        {
+            PaletteTilesDetached(buttons);
+            Action show = () => ShowPaletteChoice(buttons);
+            paletteTileWatchers[buttons] = show;
+            UiPalette.Changed += show;
+            show();
+        }
+
+        void PaletteTilesDetached(List<Button> buttons)
+        {
+            if (!paletteTileWatchers.TryGetValue(buttons, out var show)) return;
+            UiPalette.Changed -= show;
+            paletteTileWatchers.Remove(buttons);
+        }
+
         /// <summary>
         /// The name is saved only when the field loses focus, not on each keystroke; a null stored
         /// name shows as empty. With page true, a page row with an icon is built instead of a
