@@ -531,7 +531,7 @@ namespace Torlavex.UI
             {
                 string end = corners[corners.Count - 1].index;
                 int built = controller.PathLegsBuilt;
-                step = built <= 0 ? GameText.FencePart.Handshake : built == 1 ? GameText.FencePart.Free : GameText.FencePart.Confirm;
+                step = built <= 0 ? GameText.FencePart.Leg1 : built == 1 ? GameText.FencePart.Leg2 : GameText.FencePart.Finish;
                 // The corner before the end, or Hex(end) when the path has a single corner.
                 string second = corners.Count >= 2 ? corners[corners.Count - 2].index : Hex(end);
                 pulse = Play.FenceCoach.NextCorner(ring, end, second, fx,

@@ -301,6 +301,10 @@ namespace Torlavex.UI
             return p.Length == 2 ? $"{p[0]} of {p[1]} seeds" : (seeds == "1" ? "1 seed" : $"{seeds} seeds");
         }
 
+        // A window point (measured from the bottom) in the panel's points.
+        static Vector2 PanelPoint(Vector2 window, IPanel panel)
+            => RuntimePanelUtils.ScreenToPanel(panel, new Vector2(window.x, Screen.height - window.y) * ActionToast.CaptureScale);
+
         void EaseFrame5Selection()
         {
             IReadOnlyCollection<string> sel = controller.Selection;
@@ -314,7 +318,7 @@ namespace Torlavex.UI
             // Glide the ground so the new hex clears the pouch list, or else
             // the block column.
             if (!controller.Site.CellsByIndex.TryGetValue(hex, out var cell) ||
-                WindowPoint(cell.x, cell.z) is not Vector2 point)
+                WindowPoint(cell.x, cell.z, 0f) is not Vector2 point)
             { fr5EasedHex = hex; return; }
             Vector2 pg = PanelPoint(point, panel);
             Rect menuBox = fr5MenuBox.worldBound;
