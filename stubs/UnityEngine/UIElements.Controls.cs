@@ -727,6 +727,7 @@ namespace UnityEngine.UIElements
         public int maxLength { get; set; }
         public bool isDelayed { get; set; }
         public bool isReadOnly { get; set; }
+        public TouchScreenKeyboardType keyboardType { get; set; }
         public bool isPasswordField { get; set; }
         public char maskChar { get; set; }
         public bool selectAllOnFocus { get; set; } = true;

@@ -100,7 +100,7 @@ namespace Torlavex.UI
             return disc.SetIcon(new GlassGlyph(glyph) { Replaces = stands }, size);
         }
         //The glyph is centred with its own transform: placed at half the holder's size and moved back by half its own.
-        public static GlassGlyph AttachCentred(VisualElement holder, string glyph, float percent, VisualElement stands)
+        public static GlassGlyph AttachCentred(VisualElement holder, string glyph, float percent, VisualElement stands = null)
         {
             stands?.AddToClassList("glass-swap");
             var tile = new GlassGlyph(glyph) { Replaces = stands };

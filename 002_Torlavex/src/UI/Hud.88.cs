@@ -565,8 +565,8 @@ namespace Torlavex.UI
             // The painted words, in the mark the board's words have always showed: a dark
             // halo under a light stroke, read on a bright mark or off it.
             Color Halo(float a = 1f) => new Color(16f / 255f, 12f / 255f, 8f / 255f, a * alpha);
-            Color Cream(float a) => new Color(250f / 255f, 238f / 255f, 208f / 255f, a * alpha);
-            Color Gold(float a) => new Color(240f / 255f, 182f / 255f, 64f / 255f, a * alpha);
+            Color Cream(float a = 1f) => new Color(250f / 255f, 238f / 255f, 208f / 255f, a * alpha);
+            Color Gold(float a = 1f) => new Color(240f / 255f, 182f / 255f, 64f / 255f, a * alpha);
 
             void Draw(MeshGenerationContext ctx)
             {
