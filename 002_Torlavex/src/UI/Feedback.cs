@@ -11,7 +11,7 @@ namespace Torlavex.UI
     /// </summary>
     public static class Feedback
     {
-        public enum Kind { Selection, ToolChanged, ActionSent, Rejected, Destructive }
+        public enum Kind { Selection, ToolChanged, ActionSent, Rejected, Destructive, SeedBankStep, ButtonTap, ClipStarted, ClipStopped }
         public static event Action<Kind> Requested;
         /// <summary>How many times the interface has asked for feedback, whether or not anyone is
         /// listening.</summary>
