@@ -28,6 +28,14 @@ namespace Torlavex.Play
 {
 public sealed partial class PlayerSelfTest : MonoBehaviour
 {
+    Camera lens;
+    float restFov;
+    float plantHeight;
+    Vector3 facing;
+    float yaw;
+    int frames;
+    int clipFrame;
+
     private IEnumerator ViewZoomTest()
     {
         // Only "tablet" and "phone" choose the touch path; any other value, or a missing argument,

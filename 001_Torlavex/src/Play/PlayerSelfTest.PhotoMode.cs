@@ -30,6 +30,23 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest
     {
+        SiteLighting skyLighting;
+        string timelapseCell;
+        string scratch;
+        string step;
+        float sunLonBefore;
+        bool filming;
+        bool calendarLiveBefore;
+        List<(PanelSettings, float)> scalesBefore;
+        StreamWriter filmTimes;
+        float fovBefore;
+        string prevTimelapseFolder;
+        string prevTimelapseFilmFolder;
+        int? prevTimelapseInterval;
+        int filmFrame;
+        float filmStart;
+        float timeScaleBefore;
+
         /// <summary>
         /// Photo Mode end to end: the photo card, entry by the 'P' key (the camera tab on touch),
         /// the frozen clock, sky and goat, Take Photo and where it saved, zooming out, the

@@ -19,6 +19,18 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest
     {
+        CameraControl.SiteCameraController orbit;
+        Rect deviceRect;
+        Vector2 origin;
+        Vector2 screen;
+        Vector2 middle;
+        Vector2 spot;
+        float spreadPx;
+        bool clip;
+        string film;
+        int frame;
+        int touchId;
+
         private System.Collections.IEnumerator TouchCameraTest()
         {
             // Without -touchLayout the layout is "phone", and any value other than "tablet" also
