@@ -26,6 +26,13 @@ using Torlavex.Net;
 using Cell = Torlavex.World.SiteData.Cell;
 namespace Torlavex.Play {
     public sealed partial class PlayerCapture : MonoBehaviour {
+        UnityEngine.Vector2 behind;
+        System.Collections.Generic.List<(string, Torlavex.World.SiteData.Cell, string)> trees;
+        UnityEngine.Vector2 rowMiddle;
+        System.Collections.Generic.Dictionary<string, Newtonsoft.Json.Linq.JObject> dead;
+        System.Collections.Generic.HashSet<string> died;
+        System.Collections.Generic.Dictionary<string, (UnityEngine.Vector2 Aim, float GroundAt, bool Joined, float PutDown)> lastAims;
+
 /// <summary>
         /// Plants one tree of each species in a row of plantable hexes, grows them, kills them, and shoots
         /// them as they die, stand as snags, fall and decay as logs.

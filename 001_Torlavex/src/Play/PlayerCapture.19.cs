@@ -25,6 +25,9 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerCapture : MonoBehaviour
     {
+        string outputDir;
+        System.Collections.Generic.List<string> notes;
+
         private IEnumerator CaptureFellMapped(string countText, Camera camera, RenderTexture target, Texture2D readback, int width, int height, string output)
         {
             var controller = bootstrap.Controller;

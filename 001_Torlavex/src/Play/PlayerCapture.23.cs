@@ -27,6 +27,26 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerCapture : MonoBehaviour
     {
+        UnityEngine.Camera captureCamera;
+        UnityEngine.RenderTexture captureTarget;
+        UnityEngine.Texture2D captureReadback;
+        int captureWidth;
+        int captureHeight;
+        Torlavex.Play.SiteController controller;
+        Torlavex.Live.WorldView view;
+        Torlavex.World.SiteData site;
+        Torlavex.CameraControl.SiteCameraController cameraControl;
+        System.Collections.Generic.List<Torlavex.World.SiteData.Cell> row;
+        string[] seeds;
+        string watching;
+        Torlavex.World.SiteData.Cell mapCell;
+        string mapId;
+        UnityEngine.Vector3 mapFoot;
+        UnityEngine.Vector3 toCameraFlat;
+        int clipFrame;
+        float clipNext;
+        string wiliwiliId;
+
         /// <summary>
         /// The trunk capture. It plants two kiawe in a row of bare hexes and puts ground covers behind them. It grows
         /// the kiawe, then kills, fells and decays them through every log class into trunks. It plants koaia and

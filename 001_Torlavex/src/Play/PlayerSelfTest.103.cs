@@ -23,6 +23,9 @@ using UnityEngine;
 namespace Torlavex.Play {
     public sealed partial class PlayerSelfTest : MonoBehaviour {
         private sealed partial class auq {
+            public Torlavex.Play.JobHandle jobA;
+            public Torlavex.Play.JobHandle jobB;
+
             /// <summary>
             /// Takes the last handle that is absent from the `before` snapshot, has the Plant verb
             /// and lists this cell's index. It returns null until such a job appears, so callers

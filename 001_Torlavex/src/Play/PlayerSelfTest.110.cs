@@ -27,6 +27,8 @@ namespace Torlavex.Play
     {
         private sealed partial class bax
         {
+            public float bloomTo;
+
             /// <summary>
             /// Runs once per frame while counting is set. From tutorial step 4 on, it stamps
             /// step4At with the first such frame, and on frames where gin returns true for the

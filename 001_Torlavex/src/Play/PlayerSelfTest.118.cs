@@ -21,6 +21,10 @@ using UnityEngine.UIElements;
 namespace Torlavex.Play {
     public sealed partial class PlayerSelfTest : MonoBehaviour {
         private sealed partial class bkn {
+            public UnityEngine.Texture2D first;
+            public UnityEngine.Texture2D again;
+            public UnityEngine.Texture2D second;
+
             public PlayerSelfTest test;
             public SiteController controller;
             public Torlavex.Live.WorldView view;

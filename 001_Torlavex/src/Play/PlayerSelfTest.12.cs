@@ -31,6 +31,9 @@ namespace Torlavex.Play
     // Exercises the player as a player would and says what it found.
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        float sunCore;
+        float sunRing;
+
         /// <summary>
         /// Compares on-screen rectangles with a one-pixel tolerance. It scrolls the list to its
         /// last visible button and checks that the button lands inside the panel. If the list needs

@@ -19,6 +19,11 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        int reachedLow;
+        int reachedTop;
+        string reachedWhy;
+        UnityEngine.Vector3 focus;
+
         /// <summary>
         /// Runs one height case on the current host: turn Height on, hold a key for a number of
         /// steps, check where the steps stopped and what the status line says, commit, then compare

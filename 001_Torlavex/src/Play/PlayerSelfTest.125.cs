@@ -25,6 +25,8 @@ namespace Torlavex.Play
     {
         private sealed partial class Run
         {
+            public bool koaTipped;
+
             /// <summary>
             /// Sets koaTipped once the tree with map id koa.Item3 is seen in the Hinge phase;
             /// nothing here clears it, so later polls still see the tip.

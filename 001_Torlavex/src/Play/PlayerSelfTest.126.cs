@@ -24,6 +24,8 @@ namespace Torlavex.Play
     {
         private sealed partial class bsp
         {
+            public System.Collections.Generic.HashSet<string> standingBefore;
+
             public PlayerSelfTest test;
             public SiteController controller;
             public Torlavex.UI.Hud hud;

@@ -24,6 +24,8 @@ namespace Torlavex.Play
     /// </summary>
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        string shotSuffix;
+
         /// <summary>Build info reads the running copy's version file.</summary>
         IEnumerator CheckBuildReady(string size)
         {

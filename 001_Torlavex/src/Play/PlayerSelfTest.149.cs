@@ -29,6 +29,8 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        Torlavex.Play.ScalePost foundationPost;
+
         // Closes every dialog, drops the tool and the held cell, parks the pointer at the bottom of the
         // window, and saves the full window in site view, with the Dev panel, and with the diagnostics card.
         private IEnumerator CleanCaptures()

@@ -20,6 +20,9 @@ namespace Torlavex.Play
     /// <summary>Checks the Data lists: every row completes the box's text, the menus fit the window, and a press on a row picks it and closes the menu.</summary>
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        bool captures;
+        System.Collections.Generic.List<string> reached;
+
         /// <summary>
         /// The coroutine stops early with yield break only when a list or menu is missing, because
         /// every later step reads from it; a failed Check is reported but does not stop the run.

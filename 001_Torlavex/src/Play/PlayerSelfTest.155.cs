@@ -22,6 +22,14 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        bool touch;
+        Torlavex.Live.WorldView view;
+        string prefix;
+        Torlavex.World.SiteData.Cell area;
+        UnityEngine.Vector2 toEye;
+        UnityEngine.UIElements.VisualElement tray;
+        float decorClock;
+
         /// <summary>
         /// The "-decorHeightTest" launch argument picks the branch: "reload" checks a saved world,
         /// "look" hands off to DecorHeightLook, and anything else runs the full sequence. Every

@@ -26,6 +26,8 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        string[] lookOrchids;
+
         /// <summary>
         /// A Unity coroutine: each yield hands back a frame or a nested coroutine, so the checks
         /// after a yield see the state after that wait. It writes the mouse and keyboard fields

@@ -32,6 +32,10 @@ namespace Torlavex.Play
     // Drives the player through its features against real input.
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        UnityEngine.Vector3 targetAtFocusGain;
+        UnityEngine.Vector3 targetAtFocusLoss;
+        Torlavex.Play.LoadingScreen startupScreen;
+
         /// <summary>
         /// True when the player was launched with -focusTest; OnApplicationFocus does nothing
         /// without it.

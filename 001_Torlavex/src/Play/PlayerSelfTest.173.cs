@@ -22,6 +22,8 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        bool lastDragLongPressed;
+
         /// <summary>
         /// One finger's press-drag-release on the touchscreen in even steps, with a frame's pause
         /// before the lift and two after it.

@@ -18,6 +18,10 @@ using UnityEngine.InputSystem.LowLevel;
 
 namespace Torlavex.Play {
     public sealed partial class PlayerSelfTest : MonoBehaviour {
+        int clicks;
+        Torlavex.Globe.GlobeData.Project project;
+        System.Collections.Generic.List<UnityEngine.Vector2> outline;
+
         /// <summary>
         /// The mouse on the globe: the globe holding still while idle, a right drag
         /// turning it, a middle drag and an Option + right drag rolling it, a left drag

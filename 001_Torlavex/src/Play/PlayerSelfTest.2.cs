@@ -26,6 +26,10 @@ using MouseButton = UnityEngine.InputSystem.LowLevel.MouseButton;
 namespace Torlavex.Play {
 
 public sealed partial class PlayerSelfTest : MonoBehaviour {
+    bool ambientSpotsLogged;
+    Torlavex.Play.LoadingScreen loadScreen;
+    Torlavex.LoadWait loadWait;
+
 
     /// <summary>The last step's exception becomes a failed check, not an immediately closed Player.log.</summary>
     private IEnumerator StepThatThrows() {

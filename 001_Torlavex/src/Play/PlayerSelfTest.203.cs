@@ -22,6 +22,9 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        bool grewByClick;
+        Torlavex.CameraControl.SiteCameraController sightCamera;
+
         private IEnumerator HexFitPlantTest()
         {
             Torlavex.Presentation.HudInterface hud = bootstrap.Interface;

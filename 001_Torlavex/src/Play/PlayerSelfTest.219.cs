@@ -25,6 +25,15 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest
     {
+        System.Text.StringBuilder clipLog;
+        System.Collections.Generic.List<int> ups;
+        System.Collections.Generic.List<string> stops;
+        System.Collections.Generic.HashSet<string> trees;
+        Torlavex.Live.MountCard card;
+        System.Collections.Generic.List<float> closeShares;
+        int closeMissed;
+        float closeAcross;
+
         // ---- An orchid held as a band on the bark ring ---------------------------------
         // Drags an orchid up a tree's bark along the ring's headings and checks that the
         // release places it on the tree. It then turns the placed orchid step by step with

@@ -29,6 +29,14 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        Torlavex.Live.WorldView swayView;
+        string[] swayViews;
+        float swaySeconds;
+        Torlavex.Play.JobHandle raze;
+        long onAt;
+        float gap;
+        long paceAt;
+
         /// <summary>
         /// Runs only when the launch names a capture directory, and produces work only when the
         /// launch asks for clips or pops.

@@ -19,6 +19,12 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        bool dialogSkipped;
+        string spaceFilm;
+        float spaceEyeRise;
+        bool spaceSlow;
+        string spaceWhy;
+
         // Waits for a selection, closes it, and waits for the queue to settle before the Plant tool test on a cell.
         private IEnumerator PreparePlantToolQueue(Cell cell)
         {

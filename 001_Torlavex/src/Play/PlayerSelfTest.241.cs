@@ -21,6 +21,10 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        System.Collections.Generic.HashSet<Torlavex.CameraControl.Seat[]> knownSeats;
+        int heldFrames;
+        float nearGap;
+
         /// <summary>
         /// A coroutine with no return value; it reports only through Check, Inconclusive and
         /// Debug.Log. hud.Rest must be a CameraControl.RestSit, or the cast below throws.

@@ -41,6 +41,8 @@ namespace Torlavex.Play
     /// </summary>
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        System.Collections.Generic.List<(float, bool, UnityEngine.Vector3, float)> samples;
+
         /// <summary>
         /// Shows the shot, then pans on by one way (the arrow key, a right-button drag or a trackpad swipe): the
         /// pan ends the shot, on that frame the camera is near the shot's place, no frame of the pan jumps, and

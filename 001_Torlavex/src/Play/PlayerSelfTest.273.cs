@@ -20,6 +20,9 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest
     {
+        string dragMisses;
+        float backDistance;
+
         // The Move tree menu driven by touch on either layout: from a hold on the tree in the
         // field, from a hold on its row in the Plant display, ended by × during a move, switched
         // to a second tree by a tap on its row, and refused for a tree that was here before

@@ -13,6 +13,9 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        Torlavex.World.SiteData.Cell cell;
+        string trunkId;
+
         /// <summary>
         /// A plant is planted on a stump rather than in the ground: grow a kiawe to stage 4 and
         /// raze it so the hex holds a free trunk. The pointer on the stump names it and lights

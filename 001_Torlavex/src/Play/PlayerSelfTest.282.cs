@@ -22,6 +22,8 @@ namespace Torlavex.Play
     /// <summary>The self-test's tutorial checks: the reset of a tutorial, the welcome window and the tutorials card.</summary>
     public sealed partial class PlayerSelfTest
     {
+        float tutorialsPoints;
+
         /// <summary>-tutorialResetTest: resets the new-player state in the backyard ("here", "firstrun") or after travelling to another project ("elsewhere"), or hands over to the restart ("restart") and row ("row") checks. "firstrun" then starts the backyard tutorial from the welcome window and plays it through.</summary>
         private IEnumerator TutorialResetTest(string where) // -tutorialResetTest (here, firstrun, restart, elsewhere or row; "playagain" is gone, and -tutorialResumeTest checks the return to a done yard instead)
         {

@@ -33,6 +33,8 @@ namespace Torlavex.Play
     /// </summary>
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        string uxTag;
+
         /// <summary>One scripted UX pass — mouse events, waits, and screenshots in the same order a
         /// player would make them.</summary>
         IEnumerator UxWalkthrough()

@@ -22,6 +22,11 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        Torlavex.CameraControl.Seat seat;
+        string fault;
+        bool asideWatching;
+        int goalTicksEarly;
+
         /// <summary>Walks to the seat, holds the forward key until the rest takes the seat or
         /// the camera window closes, and hands back the closest the walk came to the keep.</summary>
         private IEnumerator WalkUp(Seat seat, float heading, float back,

@@ -29,6 +29,9 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        bool pileWatched;
+        string pileClosestWhere;
+
         private IEnumerator WatchTutorialPile(Func<bool> until)
         {
             Hud hud = bootstrap.Interface;

@@ -24,6 +24,9 @@ namespace Torlavex.Play;
 
 public sealed partial class PlayerSelfTest : MonoBehaviour
 {
+    Torlavex.Play.CameraView yardView;
+    Torlavex.Play.CameraView area2View;
+
     /// <summary>
     /// Checks one widening pass for one area. fromPlayerView decides whether an ease-out is
     /// required for hexes that were hidden at the start. The final view is stored for the area, and

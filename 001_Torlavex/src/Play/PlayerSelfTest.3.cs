@@ -40,6 +40,9 @@ namespace Torlavex.Play
     /// </summary>
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        bool captureDirectoryRead;
+        string captureDirectory;
+
         /// True once the startup gave up: a fault cancelled it or the load never finished.
         bool LoadGaveUp()
         {

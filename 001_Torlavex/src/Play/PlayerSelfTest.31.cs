@@ -36,6 +36,8 @@ namespace Torlavex.Play
     /// </summary>
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        UnityEngine.UIElements.VisualElement keyboardBand;
+
         // IntroCheckTest steps
 
         /// <summary>

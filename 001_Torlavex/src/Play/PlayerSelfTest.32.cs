@@ -24,6 +24,8 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        string sizedName;
+
         /// <summary>The measured look of the loading frame, written by the coroutine that
         /// looks at that frame itself.</summary>
         public static FrameLook? LoadingLook { get; private set; }

@@ -37,6 +37,10 @@ namespace Torlavex.Play
     /// </summary>
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        Torlavex.Play.PhaseTimer motionPhases;
+        System.Collections.Generic.List<(string, Unity.Profiling.ProfilerRecorder)> devRecorders;
+        Unity.Profiling.ProfilerRecorder devGcAllocated;
+
         /// <summary>
         /// The menus a player can open over the site, each closed through
         /// the path its owner has — so what the game checks is what gets

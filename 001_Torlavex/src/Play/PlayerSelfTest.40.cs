@@ -18,6 +18,9 @@ using UnityEngine.UIElements;
 
 namespace Torlavex.Play {
 public sealed partial class PlayerSelfTest : MonoBehaviour {
+    (string, bool) heldToast;
+    int steadySkipped;
+
   /// <summary>
   ///   Runs the overlap check at a chosen point when -overlapTest asks for
   ///   it, then once more with the selection in the opposite state.

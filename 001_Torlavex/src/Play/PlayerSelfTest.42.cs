@@ -30,6 +30,8 @@ namespace Torlavex.Play
     // the millisecond times add what the frame rate costs.
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        double inputTime;
+
         // An empty plantable hex gets a fence post: each candidate is asked in turn until the authority confirms one.
         private IEnumerator PlacePost(Action<string> placed)
         {

@@ -27,6 +27,8 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        float DoubleClickGap;
+
         /// <summary>
         /// Runs after LandingTest has put the player on a site, and ends by backing out of the
         /// click's result and clearing the selection, so later tests start with nothing selected.

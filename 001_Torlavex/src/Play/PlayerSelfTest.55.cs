@@ -28,6 +28,8 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        bool stallRunning;
+
         private IEnumerator StagingOnlyTest()
         {
             // The test's own Mouse and Keyboard are added before anything waits, so later steps

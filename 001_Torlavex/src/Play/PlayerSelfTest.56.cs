@@ -30,6 +30,9 @@ namespace Torlavex.Play
     /// </summary>
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        (bool touch, bool tablet) sweepLayout;
+        bool sweepMenu;
+
         /// <summary>
         /// Finds how close the drawn bark growth comes to point, less reach, with a two-pass search
         /// over the shell's surface coordinates. The first pass is a coarse grid of quarter-row

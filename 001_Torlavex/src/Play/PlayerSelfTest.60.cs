@@ -28,6 +28,8 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        bool touchscreenReplaced;
+
         /// <summary>Checks that the top bar holds no Seed bank button, and that a click on the
         /// toolbar's Seed bank button opens the Seed Bank.</summary>
         IEnumerator TopBarTest()

@@ -23,6 +23,8 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        bool lastHoldReached;
+
         // A point of a hex where its plant is under the finger, so a hold reads the plant.
         private Vector2 OnPlant(float x, float z, float height)
         {

@@ -25,6 +25,8 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        int razePulseFrames;
+
         /// <summary>
         /// Asserts that decorate mode cannot be reached. On touch, the Menu page must lack the
         /// Decorate row and is then closed with Back. On desktop, the tray button must be hidden,

@@ -29,6 +29,8 @@ namespace Torlavex.Play
     /// <summary>The player self-test: the tutorial's highlight checks, and the orchard helpers the scenarios play with.</summary>
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        bool razeQuestionCaptured;
+
         /// <summary>The tutorial's highlights, played out on the backyard: the verb, the pouch and the bank carry what
         /// their steps ask for, Add hexes stays unlit, and Stay here closes the win dialog. When the self-test is
         /// capturing, the highlights are kept as images.</summary>

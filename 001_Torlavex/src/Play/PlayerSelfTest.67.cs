@@ -30,6 +30,13 @@ namespace Torlavex.Play
     /// </summary>
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        bool secondPressSeen;
+        bool secondFenceSeen;
+        int seedCountdownFrames;
+        int seedBarFall;
+        int lookProblems;
+        string lookHex;
+
         /// <summary>The bounds of everything drawn under a root (enabled mesh and skinned mesh renderers); null when nothing is drawn.</summary>
         static Bounds? DrawnBounds(GameObject root)
         {

@@ -22,6 +22,11 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        Torlavex.Play.PlayerSelfTest.TutorialClock tutorialClock;
+        System.Collections.Generic.Dictionary<string, UnityEngine.Rect> actionPlacesBeforeWin;
+        bool tutorialsScaled;
+        string windowFittedTo;
+
         /// <summary>
         /// Runs the tutorial play test with a fresh TutorialClock, logs the clock's table, then
         /// drops the clock so TutorialPart records nothing outside a timed run.

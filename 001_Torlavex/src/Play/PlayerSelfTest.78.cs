@@ -29,6 +29,8 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        (long, long, Torlavex.Live.SiteSeasons.SkyChoice, int?, double?, bool) worldDayKey;
+
         IEnumerator VegetationShadowsTest()
         {
             // Uses real time, so the time scale does not affect it; the loop ends after 90 s

@@ -29,6 +29,8 @@ namespace Torlavex.Play
     {
         private sealed partial class btk
         {
+            public bool released;
+
             /// <summary>
             /// Every call raises launched and highest to the extremes seen so far. The key press is
             /// queued only on the first call.

@@ -26,6 +26,8 @@ using UnityEngine.UIElements;
 
 namespace Torlavex.Play {
     public sealed partial class PlayerSelfTest : MonoBehaviour {
+        string stepFiveHex;
+
         /// <summary>The tutorial playthrough: every step acted through the
         /// interface, clicks or phone taps, up to the win and a restart from
         /// the menu, with the account's filters restored at the end.</summary>

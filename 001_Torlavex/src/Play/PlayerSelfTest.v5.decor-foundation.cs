@@ -27,6 +27,8 @@ namespace Torlavex.Play
     /// <summary>The decor arm: the ground foundation, walked onto a real site and on a hex of a known slope.</summary>
     public sealed partial class PlayerSelfTest
     {
+        int hiddenOnFlat;
+
         /// <summary>Every catalogue item with a foundation is placed on flat, sloped and
         /// steepest ground, and each one is checked where it stands.</summary>
         private IEnumerator DecorFoundationTest()

@@ -26,6 +26,8 @@ public sealed partial class WindowScreenshot : MonoBehaviour
 {
     private sealed partial class Session
     {
+        public System.Collections.Generic.List<Torlavex.World.SiteData.Cell> lastCells;
+
         public Hud hud;
         public SiteController controller;
         public float fps;

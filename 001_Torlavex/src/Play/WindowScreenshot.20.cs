@@ -22,6 +22,8 @@ namespace Torlavex.Play
 {
     public sealed partial class WindowScreenshot : MonoBehaviour
     {
+        string hourName;
+
         private IEnumerator Creatures(string folder)
         {
             string output = Path.Combine(folder, "creatures");

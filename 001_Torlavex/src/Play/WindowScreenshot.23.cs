@@ -35,6 +35,13 @@
       /// </summary>
       public sealed partial class WindowScreenshot : MonoBehaviour
       {
+          UnityEngine.Vector2 focus;
+          float distance;
+          bool yawAsked;
+          bool keepInterface;
+          string framedWhat;
+          System.Collections.Generic.List<float> frameTimes;
+
           /// <summary>
           /// Writes into folder/event, which is created if it does not exist yet. Code 2 means the
           /// capture could not be set up, and code 3 means it ran but nothing started. Any which

@@ -28,6 +28,13 @@ namespace Torlavex.Play
 {
     public sealed partial class WindowScreenshot : MonoBehaviour
     {
+        string _output;
+        UnityEngine.Camera _camera;
+        Torlavex.Live.Wildlife _wildlife;
+        System.Text.StringBuilder _views;
+        bool _first;
+        float _bestScore;
+
         /// <summary>Foot trails of the other creatures: the dog driven east from where it
         /// stands, then the first goat still on its wander.</summary>
         IEnumerator OtherWalkSlip(WorldView view, SiteController controller, List<string> log)

@@ -22,6 +22,16 @@ namespace Torlavex.Play
     /// </summary>
     public sealed partial class WindowScreenshot
     {
+        float bridgeYaw;
+        string breed;
+        Torlavex.Play.CapturePlace.Found place;
+        Torlavex.World.SiteData site;
+        Torlavex.Live.AdoptedDogs dogs;
+        double arrives;
+        int clock;
+        bool standing;
+        float adoptedYaw;
+
         /// <summary>
         /// Records Bridge and then an adopted dog, and checks that each pants aloud only with its mouth open.
         /// </summary>
