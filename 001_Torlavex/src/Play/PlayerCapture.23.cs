@@ -27,6 +27,8 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerCapture : MonoBehaviour
     {
+        System.Collections.Generic.List<string> helpers;
+
         UnityEngine.Camera captureCamera;
         UnityEngine.RenderTexture captureTarget;
         UnityEngine.Texture2D captureReadback;

@@ -25,6 +25,8 @@ namespace Torlavex.Play
     {
         private sealed partial class Run
         {
+            public bool played;
+
             public bool koaTipped;
 
             /// <summary>

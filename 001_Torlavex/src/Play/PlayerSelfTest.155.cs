@@ -22,6 +22,9 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        UnityEngine.Rect trayBox;
+        bool optionD;
+
         bool touch;
         Torlavex.Live.WorldView view;
         string prefix;

@@ -13,6 +13,8 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        UnityEngine.Vector3? stumpTop;
+
         Torlavex.World.SiteData.Cell cell;
         string trunkId;
 

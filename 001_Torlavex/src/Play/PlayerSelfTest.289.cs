@@ -22,6 +22,8 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        int goalTicksWatched;
+
         Torlavex.CameraControl.Seat seat;
         string fault;
         bool asideWatching;

@@ -18,6 +18,8 @@ using UnityEngine.UIElements;
 
 namespace Torlavex.Play {
 public sealed partial class PlayerSelfTest : MonoBehaviour {
+    int steadyCompared;
+
     (string, bool) heldToast;
     int steadySkipped;
 

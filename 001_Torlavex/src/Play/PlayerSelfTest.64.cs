@@ -25,6 +25,12 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        int razeFrames;
+
+        int razeWaitFrames;
+
+        int razeAgainFrames;
+
         int razePulseFrames;
 
         /// <summary>

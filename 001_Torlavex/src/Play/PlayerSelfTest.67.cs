@@ -30,6 +30,8 @@ namespace Torlavex.Play
     /// </summary>
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        int seedCountdownRise;
+
         bool secondPressSeen;
         bool secondFenceSeen;
         int seedCountdownFrames;

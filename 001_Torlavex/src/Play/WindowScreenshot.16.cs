@@ -4,7 +4,7 @@
  * two-second settle has passed. Every frame until settle plus the requested seconds, it samples
  * frame time, fell work, fall clearance and lean, effect counters and job tones, and takes
  * screenshots at the `fps` cadence. A local `Crashed` handler, attached for the loop only, shares
- * the `drawn` readings, and `progress.partStart`/`partFrame` give its timestamps. Afterwards it
+ * the `drawn` readings, and `Owner.partStart`/`partFrame` give its timestamps. Afterwards it
  * writes the CSV, WAV and PNG files into the run's folder and stores a JSON result in `summary`
  * under the run's name.
  */
@@ -27,7 +27,7 @@ namespace Torlavex.Play
     {
         private sealed partial class TimberRun
         {
-            public WindowScreenshot progress;
+            public WindowScreenshot Owner;
             public SiteBootstrap bootstrap;
             public SiteController controller;
             public WorldView view;
@@ -121,7 +121,7 @@ namespace Torlavex.Play
                 var drawn = new Dictionary<string, FallReading>();
                 // Fall touch and crash times are both measured from this moment, so the two can be
                 // compared in falls.csv.
-                progress.partStart = Time.realtimeSinceStartup;
+                Owner.partStart = Time.realtimeSinceStartup;
                 // Detached again right after the loop; while attached it writes into `drawn`.
                 trees.Crashed += Crashed;
                 var before = new List<float>();
@@ -183,7 +183,7 @@ namespace Torlavex.Play
                     }
                     // Published so the `Crashed` handler, which fires from `trees`, can stamp the
                     // current frame number.
-                    progress.partFrame = frame;
+                    Owner.partFrame = frame;
 
                     foreach (int i in which) {
                         var fall = trees.DrawnFall(ids[i]);
@@ -193,7 +193,7 @@ namespace Torlavex.Play
                         // Touch is the first frame whose drawn gap is at most 0.03; later frames
                         // never move it.
                         if (reading.touchAt < 0f && gap <= 0.03f) {
-                            reading.touchAt = Time.realtimeSinceStartup - progress.partStart;
+                            reading.touchAt = Time.realtimeSinceStartup - Owner.partStart;
                             reading.touchFrame = frame;
                         }
                         // After touch, `lowest` tracks the lowest drawn height and `rise` the
@@ -342,8 +342,8 @@ namespace Torlavex.Play
                 void Crashed(string id, Vector3 strike, Vector3 middle, float size)
                 {
                     if (!drawn.TryGetValue(id, out var crashReading)) drawn[id] = crashReading = new FallReading();
-                    crashReading.crashAt = Time.realtimeSinceStartup - progress.partStart;
-                    crashReading.crashFrame = progress.partFrame;
+                    crashReading.crashAt = Time.realtimeSinceStartup - Owner.partStart;
+                    crashReading.crashFrame = Owner.partFrame;
                 }
 
                 // A tree without a mapped canopy id is gone once the view has no plant for it. One

@@ -256,6 +256,8 @@ public sealed partial class WindowScreenshot : MonoBehaviour {
 	}
 
 	private sealed partial class MenusScene {
+		public Torlavex.UI.Hud hud;
+
 		public string output;
 	}
 }

@@ -22,6 +22,9 @@ namespace Torlavex.Play
     /// </summary>
     public sealed partial class WindowScreenshot
     {
+        UnityEngine.Vector2 from;
+        UnityEngine.Vector2 to;
+
         float bridgeYaw;
         string breed;
         Torlavex.Play.CapturePlace.Found place;
