@@ -318,28 +318,28 @@ namespace Torlavex.Play
         /// lifted 0.05, and looks back at the head. Each still is written as
         /// goat-call-name-side.png or goat-call-name-front.png.
         /// </summary>
-        private static void Goat(string name, ref GoatCallScope a)
+        private static void Goat(string name, Torlavex.Live.WorldView view, string id, GameObject goat, Camera camera, RenderTexture target, Texture2D readback, int width, int height, string output)
         {
-            Vector3 head = a.view.HeadForReview(a.id) ?? a.goat.transform.position + Vector3.up * 0.75f;
-            Vector3 right = Vector3.Cross(Vector3.up, a.goat.transform.forward).normalized;
-            foreach ((string label, Vector3 offset) in new (string, Vector3)[]{ ("side", right * 1.4f), ("front", a.goat.transform.forward * 1.2f + right * 0.4f)})
+            Vector3 head = view.HeadForReview(id) ?? goat.transform.position + Vector3.up * 0.75f;
+            Vector3 right = Vector3.Cross(Vector3.up, goat.transform.forward).normalized;
+            foreach ((string label, Vector3 offset) in new (string, Vector3)[]{ ("side", right * 1.4f), ("front", goat.transform.forward * 1.2f + right * 0.4f)})
             {
-                a.camera.transform.position = head + offset + Vector3.up * 0.05f;
-                a.camera.transform.LookAt(head);
-                a.camera.Render(); RenderTexture.active = a.target;
-                a.readback.ReadPixels(new Rect(0, 0, a.width, a.height), 0, 0); a.readback.Apply();
-                File.WriteAllBytes(Path.Combine(a.output, "goat-call-" + name + "-" + label + ".png"), a.readback.EncodeToPNG());
+                camera.transform.position = head + offset + Vector3.up * 0.05f;
+                camera.transform.LookAt(head);
+                camera.Render(); RenderTexture.active = target;
+                readback.ReadPixels(new Rect(0, 0, width, height), 0, 0); readback.Apply();
+                File.WriteAllBytes(Path.Combine(output, "goat-call-" + name + "-" + label + ".png"), readback.EncodeToPNG());
             }
         }
 
         /// <summary>
-        /// Maps a point through b.m with MultiplyPoint3x4, which skips the projective divide. It
-        /// then scales x by a.size.z and y by a.size.w and rounds each to four decimals.
+        /// Maps a point through m with MultiplyPoint3x4, which skips the projective divide. It
+        /// then scales x by size.z and y by size.w and rounds each to four decimals.
         /// </summary>
-        private static JArray Px(Vector3 p, ref PixelScope a, ref MatrixScope b)
+        private static JArray Px(Vector3 p, Vector4 size, Matrix4x4 m)
         {
-            Vector3 c = b.m.MultiplyPoint3x4(p);
-            return new JArray(Math.Round(c.x * a.size.z, 4), Math.Round(c.y * a.size.w, 4));
+            Vector3 c = m.MultiplyPoint3x4(p);
+            return new JArray(Math.Round(c.x * size.z, 4), Math.Round(c.y * size.w, 4));
         }
 
         /// The offset at the given distance along the side direction (east when the side is zero), lifted to the given height.
@@ -471,23 +471,23 @@ namespace Torlavex.Play
         internal static float Smooth01(float t) { t = Mathf.Clamp01(t); return t * t * (3 - 2 * t); }
 
         /// <summary>
-        /// Turns a.forward by angle degrees about the vertical, scales it by distance times size,
+        /// Turns forward by angle degrees about the vertical, scales it by distance times size,
         /// and adds half a size of lift above the bird.
         /// </summary>
-        private static Vector3 Sun(float angle, ref BirdScope a)
-            => a.bird.position + Quaternion.AngleAxis(angle, Vector3.up) * a.forward * a.distance * a.size + Vector3.up * 0.5f * a.size;
+        private static Vector3 Sun(float angle, Transform bird, Vector3 forward, float distance, float size)
+            => bird.position + Quaternion.AngleAxis(angle, Vector3.up) * forward * distance * size + Vector3.up * 0.5f * size;
 
         /// <summary>
         /// With no active rock field the line counts as clear. Otherwise it checks nine points,
         /// from the start up to 80% of the way to the bird, each within 0.05 of a rock.
         /// </summary>
-        private static bool Clear(Vector3 from, ref BirdScope a)
+        private static bool Clear(Vector3 from, Transform bird)
         {
             RockField near = RockField.Active;
             if (near == null) return true;
             for (int s = 0; s <= 8; s++)
             {
-                (float east, float north) = SiteFrame.FromUnity(Vector3.Lerp(from, a.bird.position, s / 10f));
+                (float east, float north) = SiteFrame.FromUnity(Vector3.Lerp(from, bird.position, s / 10f));
                 if (near.Near(east, north, 0.05f)) return false;
             }
             return true;

@@ -22,6 +22,13 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        (SiteData.Cell, long) benchAt;
+        (SiteData.Cell, long) spotAt;
+        (SiteData.Cell, long) lanternAt;
+        (SiteData.Cell, long) patioAt;
+        Rect heightBox;
+        Rect? heightBoxD;
+
         UnityEngine.Rect trayBox;
         bool optionD;
 

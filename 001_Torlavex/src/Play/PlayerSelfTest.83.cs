@@ -82,9 +82,9 @@ namespace Torlavex.Play
         /// True when the part ShownPart leaves after clipping against a.screen keeps the element's
         /// full width and height, within a pixel.
         /// </summary>
-        static bool gem(VisualElement el, ref cax a)
+        static bool gem(VisualElement el, Rect screen)
         {
-            var shown = InterfaceOverflow.ShownPart(el, el.worldBound, a.screen, null);
+            var shown = InterfaceOverflow.ShownPart(el, el.worldBound, screen, null);
             return shown.width >= el.worldBound.width - 1f && shown.height >= el.worldBound.height - 1f;
         }
 
@@ -126,8 +126,8 @@ namespace Torlavex.Play
         /// A null clip returns false before the catalog is read; otherwise First throws when no
         /// group has that id, so the group must exist.
         /// </summary>
-        static bool gfc(string clip, string group, ref cdh a)
-            => clip != null && a.catalog.groups.First(g => g.id == group).tracks.Any(t => t.clip == clip);
+        static bool gfc(string clip, string group, Torlavex.Live.MusicCatalog catalog)
+            => clip != null && catalog.groups.First(g => g.id == group).tracks.Any(t => t.clip == clip);
 
         /// <summary>
         /// Collects every Button with that name under each sweep root and returns the first that
@@ -139,8 +139,8 @@ namespace Torlavex.Play
         /// The cross product with the unit-length ray direction gives the perpendicular distance to
         /// the ray's whole line, including points behind its origin.
         /// </summary>
-        static float gfe(Vector3 point, ref cec a) // the gap from where the lens looks
-            => Vector3.Cross(a.ray.direction, point - a.ray.origin).magnitude;
+        static float gfe(Vector3 point, Ray ray) // the gap from where the lens looks
+            => Vector3.Cross(ray.direction, point - ray.origin).magnitude;
 
         /// <summary>
         /// Parses with the invariant culture, so "0.5" works in any locale; a missing or
@@ -173,8 +173,8 @@ namespace Torlavex.Play
         /// Wind levels are matched with exact float equality; Average throws when no entry has that
         /// level.
         /// </summary>
-        static float gfj(float windLevel, ref cfe a)
-            => a.byLevel.Where(b => b.Item1 == windLevel).Average(b => b.Item2);
+        static float gfj(float windLevel, IEnumerable<(float, float)> byLevel)
+            => byLevel.Where(b => b.Item1 == windLevel).Average(b => b.Item2);
 
         List<VisualElement> gfk() => InterfaceElements(e => e.ClassListContains("verb") || e.ClassListContains("fr5-act")
             || e.ClassListContains("fr-coach") || e.ClassListContains("fr-info-page-arrow"));
@@ -193,7 +193,7 @@ namespace Torlavex.Play
         /// <summary>
         /// Returns a new list holding only the overlap items whose element InBarSmall accepts.
         /// </summary>
-        static List<InterfaceOverlap.Item> gfn(ref afx a) => InterfaceOverlap.Items(a.root).Where(item => InterfaceOverlap.InBarSmall(item.Element)).ToList();
+        static List<InterfaceOverlap.Item> gfn(VisualElement root) => InterfaceOverlap.Items(root).Where(item => InterfaceOverlap.InBarSmall(item.Element)).ToList();
         /// <summary>
         /// The overlap depth on each axis is the smaller far edge minus the larger near edge; rects
         /// (0,0,10,10) and (8,0,10,10) overlap 2 across and 10 down, and both depths must exceed
@@ -325,7 +325,7 @@ namespace Torlavex.Play
         internal static float ggk(Vector2 way) => Mathf.Atan2(-way.x, -way.y); // screen direction to a yaw angle
 
         // The camera's target, distance, pitch and yaw
-        static (Vector3 target, float distance, float pitch, float yaw) ggs(ref amt a) => (a.camera.Target, a.camera.Distance, a.camera.Pitch, a.camera.Yaw);
+        static (Vector3 target, float distance, float pitch, float yaw) ggs(CameraControl.SiteCameraController camera) => (camera.Target, camera.Distance, camera.Pitch, camera.Yaw);
         /// <summary>
         /// Yaw is compared through DeltaAngle in degrees, so yaws a full turn apart still match;
         /// target and distance allow 0.01, pitch only 0.0001.
@@ -354,7 +354,7 @@ namespace Torlavex.Play
         static float ggz(int i, ref anv a) => ShotPanSpeed * Mathf.Max(a.samples[i].Item4, i > 0 ? a.samples[i - 1].Item4 : 0f);
 
         // The titles of every row a skill sheet shows
-        static List<string> ghh(ref aou a) => a.hud.SkillsPageForTest?.Query<VisualElement>(null, "tt-row").ToList().Select(RowText).ToList() ?? new List<string>();
+        static List<string> ghh(Hud hud) => hud.SkillsPageForTest?.Query<VisualElement>(null, "tt-row").ToList().Select(RowText).ToList() ?? new List<string>();
 
         /// <summary>
         /// Open only when both the button and its parent carry row-menu-open.

@@ -165,7 +165,7 @@ namespace Torlavex.Play
             /// Items are tried lazily in chosen order, and trying stops at the first refusal. The
             /// result is null when every item is accepted or chosen is empty.
             /// </summary>
-            internal string FirstRefusal(ref bto a) => a.chosen
+            internal string FirstRefusal(IEnumerable<(string name, long index)> chosen) => chosen
                 .Select(item => Collect(item).reason)
                 .FirstOrDefault(reason => reason != null);
 
