@@ -344,7 +344,7 @@ namespace Torlavex.Play
         bool GrowsWild(SiteData.Cell cell, string species) => species != null && WildNow(cell).Contains(species);
 
         bool HasSpecies(string id, string species)
-            => SiteRules.Entries(Torlavex.Net.WorldCells.Hex(World, id)).Any(e => (string)e.value["species"] == species);
+            => SiteRules.Entries(Torlavex.Net.WorldCells.Hex(World, id)).Any(e => (string)e.Plant["species"] == species);
 
         void SelectSpeciesEverywhere(string species, SiteData.Cell from)
         {
@@ -366,8 +366,8 @@ namespace Torlavex.Play
             var entries = SiteRules.Entries(Torlavex.Net.WorldCells.Hex(World, cell.index));
             // The order of the modes matters: SelectSimilar falls back to the first one, so trees
             // win over ground cover, wild grass and bare soil.
-            if (entries.Any(e => e.type == "tree")) modes.Add(SimilarMode.Species);
-            if (entries.Any(e => e.type != "tree")) modes.Add(SimilarMode.GroundCover);
+            if (entries.Any(e => e.Kind == "tree")) modes.Add(SimilarMode.Species);
+            if (entries.Any(e => e.Kind != "tree")) modes.Add(SimilarMode.GroundCover);
             if (WildNow(cell).Count > 0) modes.Add(SimilarMode.WildGrass);
             // Bare soil requires no entries, no fence post and no infrastructure on the hex.
             if (entries.Count == 0 && !IsPost(cell.index) && (cell.infrastructure == null || cell.infrastructure.Count == 0)) modes.Add(SimilarMode.BareSoil);
@@ -386,7 +386,7 @@ namespace Torlavex.Play
             // The seed is the start hex's first tree entry, or its first non-tree entry for
             // GroundCover; with no such entry the key is null.
             var seed = SiteRules.Entries(cells?[start.index])
-                .FirstOrDefault(e => mode == SimilarMode.GroundCover ? e.type != "tree" : e.type == "tree").value;
+                .FirstOrDefault(e => mode == SimilarMode.GroundCover ? e.Kind != "tree" : e.Kind == "tree").Plant;
             switch (mode)
             {
                 // A hex matches Species only when it holds the seed species as a tree and
@@ -397,7 +397,7 @@ namespace Torlavex.Play
                 case SimilarMode.WildGrass: { var species = WildNow(start).FirstOrDefault(); return (species, c => WildNow(c).Contains(species)); }
                 // Bare soil matches hexes with no entries, no post aspect and no infrastructure,
                 // the same test SimilarModes uses.
-                default: return (null, c => { var v = cells?[c.index]; return SiteRules.Entries(v).Count == 0 && !Map.IsFenceAspect(v, "post") && ((c.infrastructure == null || c.infrastructure.Count == 0)); });
+                default: return (null, c => { var v = cells?[c.index]; return SiteRules.Entries(v).Count == 0 && !IsPost(c.index) && ((c.infrastructure == null || c.infrastructure.Count == 0)); });
             }
         }
 
@@ -453,7 +453,13 @@ namespace Torlavex.Play
         }
 
         /// <summary>The actions the focus card offers, with their words.</summary>
-        public List<(FocusVerb verb, string word, string need, bool terrain)> FocusVerbs() => new List<(FocusVerb, string, string, bool)> { (FocusVerb.Move, "Move", "a move", false), (FocusVerb.Raze, Targets.StubbornLookups.Contains(Focus?.Species) ? "Unplant some more" : "Unplant", "an unplant", false), (FocusVerb.Separate, "Transplant", "a transplant", false), (FocusVerb.Fell, "Chop down", "a chop", true), (FocusVerb.Rename, "Name", "a naming", false) };
+        public List<(FocusVerb verb, string label, string key, bool enabled)> FocusVerbs() => Focus is not { Kind: "plant" } plant
+            ? new List<(FocusVerb, string, string, bool)>()
+            : new List<(FocusVerb, string, string, bool)>
+            {
+                (FocusVerb.RazePlant, plant.Armed == FocusVerb.RazePlant ? "Raze: press again" : "Raze", "R", plant.PlantId != null),
+                (FocusVerb.SelectSpecies, "Select this species", "S", plant.Species != null),
+            };
 
         /// <summary>The focus card's title for the current Focus, or null when there is none.</summary>
         public string FocusTitle()

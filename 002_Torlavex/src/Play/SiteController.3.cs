@@ -16,7 +16,6 @@ using Torlavex.Presentation;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.TextCore;
-using UnityEngine.UI;
 
 namespace Torlavex.Play
 {
@@ -38,7 +37,7 @@ namespace Torlavex.Play
         /// Repeats the last answer, null included, when the ray and the Ground and Site objects are
         /// unchanged; swapping either object by reference forces a new march.
         /// </summary>
-        private (Vector2 hex, float y)? GroundHit(Ray ray)
+        private (Vector2 point, float dist)? GroundHit(Ray ray)
         {
             if (lastHitValid && ReferenceEquals(lastHitGround, bootstrap.Ground) && ReferenceEquals(lastHitSite, bootstrap.Site) && ray.origin.Equals(lastHitRay.origin) && ray.direction.Equals(lastHitRay.direction)) return lastHit;
             lastHit = MarchToGround(ray); lastHitRay = ray; lastHitGround = bootstrap.Ground; lastHitSite = bootstrap.Site; lastHitValid = true;
@@ -52,7 +51,7 @@ namespace Torlavex.Play
         /// the ray distance high, not a height. If nothing is hit within 6000 units, the result is
         /// null.
         /// </summary>
-        private (Vector2 hex, float y)? MarchToGround(Ray ray)
+        private (Vector2 point, float dist)? MarchToGround(Ray ray)
         {
             // If the very first sample is already underground, low stays 0 and the bisection runs
             // between the ray origin and 2.
@@ -148,7 +147,7 @@ namespace Torlavex.Play
             // The route blocker takes priority only while building a line with Shift held over a
             // cell other than the anchor; otherwise the hint depends on the mode and on whether an
             // anchor is chosen.
-            if (FenceMode == FenceMode.BuildLine && FenceAnchor != null && ShiftHeld && HoveredCell != null && HoveredCell != FenceAnchor &&
+            if (FenceMode == FenceMode.Connect && FenceAnchor != null && ShiftHeld && HoveredCell != null && HoveredCell != FenceAnchor &&
                 FencePreview() is var (_, blocker) && blocker != null) return blocker;
             return FenceMode switch
             {
@@ -195,7 +194,7 @@ namespace Torlavex.Play
         /// Stays true only while the moving cell still holds a tree with the moving id that is not
         /// marked preExisting; UpdateMove ends the move otherwise.
         /// </summary>
-        private bool MovingPlantExists() => movingCell != null && SiteRules.Entries(Torlavex.Net.WorldCells.Hex(World, movingCell.index)).Any(e => e.kind == "tree" && (string)e.item["id"] == movingPlantId && (bool?)e.item["preExisting"] != true);
+        private bool MovingPlantExists() => movingCell != null && SiteRules.Entries(Torlavex.Net.WorldCells.Hex(World, movingCell.index)).Any(e => e.Kind == "tree" && (string)e.Plant["id"] == movingPlantId && (bool?)e.Plant["preExisting"] != true);
         /// <summary>
         /// Moving is allowed when there is no tutorial or when the tutorial does not report Move as
         /// locked.
@@ -243,9 +242,9 @@ namespace Torlavex.Play
             var cell = SelectedCell ?? HoveredCell;
             // Gives the reason a hold failed: no tree in the hex, only pre-existing trees, or
             // several trees where none is chosen.
-            var trees = cell == null ? new List<(string kind, JObject item)>() : SiteRules.Entries(Torlavex.Net.WorldCells.Hex(World, cell.index)).Where(e => e.kind == "tree").ToList();
+            var trees = cell == null ? new List<(string Kind, JObject Plant)>() : SiteRules.Entries(Torlavex.Net.WorldCells.Hex(World, cell.index)).Where(e => e.Kind == "tree").ToList();
             if (trees.Count == 0) return "Point at a tree you planted, or select its hex, then hold M and use the arrow keys.";
-            return trees.All(e => (bool?)e.item["preExisting"] == true)
+            return trees.All(e => (bool?)e.Plant["preExisting"] == true)
                 ? "Only trees you planted can move. This tree was here before."
                 : "This hex has several trees. Choose one in the hex's list, then hold M and use the arrow keys.";
         }
@@ -377,7 +376,7 @@ namespace Torlavex.Play
         {
             // Without an anchor, an existing post is always a valid start, and any other cell must
             // pass the post placement check.
-            if (FenceMode != FenceMode.BuildLine || cell == FenceAnchor) return null;
+            if (FenceMode != FenceMode.Connect || cell == FenceAnchor) return null;
             var removed = (World?["removedCanopyIds"] as JArray)?.Select(id => (string)id).ToHashSet();
             if (FenceAnchor == null)
             {

@@ -181,7 +181,7 @@ namespace Torlavex.UI
                 .OrderBy(e => (bool?)e.Item2["preExisting"] == true).Select(e => (string)e.Item2["id"]).FirstOrDefault();
         }
 
-        public List<(string, Action)> PhoneCaptureStates(string selectCell)
+        public List<(string name, Action state)> PhoneCaptureStates(string selectCell = null)
         {
             // cell stays null when selectCell is null or no cell has that index. The lambdas below
             // capture it and read it only when a state runs.
@@ -494,7 +494,7 @@ namespace Torlavex.UI
             // frame uses frRail with Above, and the other frame uses frBottom with Below.
             filterAnchor.Group = Frame5 ? fr5MenuBox : FrameColumn ? frRail : frBottom;
             filterAnchor.Control = cell.Root; // the verb's own pouch cell in the bar
-            filterAnchor.Side = Frame5 ? SheetSide.Left : FrameColumn ? SheetSide.Above : SheetSide.Below;
+            filterAnchor.Side = Frame5 ? SheetSide.LeftOf : FrameColumn ? SheetSide.Above : SheetSide.Below;
             return filterAnchor;
         }
 
