@@ -22,6 +22,7 @@ using Torlavex.UI;
 using static Torlavex.World.SiteData;
 using Torlavex.World;
 using Torlavex.World.Buildings;
+using Surface = Torlavex.World.Buildings.Surface;
 
 namespace Torlavex.Play
 {
