@@ -25,6 +25,8 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        Torlavex.World.ModelLibrary phoneModels;
+
         /// <summary>Checks a foundation where it stands: its base takes the ground as it is, or via its plane up to its bury cap.</summary>
         void CheckStand(string id, string where, string cell, DecorLooks.Look look, Transform root, float x, float z, DecorView decor, bool after)
         {

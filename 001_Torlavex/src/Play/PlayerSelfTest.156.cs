@@ -26,6 +26,10 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        long? lookPlaced;
+        string lookStumpHex;
+        string lookStumpSpecies;
+
         string[] lookOrchids;
 
         /// <summary>

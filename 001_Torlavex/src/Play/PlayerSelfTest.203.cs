@@ -22,6 +22,9 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        string plantedId;
+        ScalePost ownPost;
+
         bool grewByClick;
         Torlavex.CameraControl.SiteCameraController sightCamera;
 

@@ -21,6 +21,8 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        VisualElement hourFreeze;
+
         /// <summary>
         /// Checks the graph card in a narrow window. The card must take its narrow
         /// layout, and every tab must fit, also with the card scrolled to the node controls.

@@ -29,6 +29,8 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        System.Collections.Generic.List<string> razeHexes;
+
         Torlavex.Live.WorldView swayView;
         string[] swayViews;
         float swaySeconds;

@@ -21,6 +21,9 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        string seatId;
+        string rival;
+
         System.Collections.Generic.HashSet<Torlavex.CameraControl.Seat[]> knownSeats;
         int heldFrames;
         float nearGap;

@@ -20,6 +20,8 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest
     {
+        Vector3 backTarget;
+
         string dragMisses;
         float backDistance;
 
