@@ -23,6 +23,8 @@ namespace Torlavex.Live
         public Vector3 TailRoot;
         public Vector3 TailMidOffset;
         public Vector3 UdderCenter;
+        /// The udder's three radii about its centre, across, down and along.
+        public float UdderRadius, UdderRadiusY, UdderRadiusZ;
         /// The two JOINTS' offsets from their legs' own roots — the knee above the
         /// cannon, the hock above the pastern.
         public Vector3 KneeOffset;
@@ -92,6 +94,8 @@ namespace Torlavex.Live
             procedural.TailRoot = new Vector3(0f, 1.42f, -0.9f);
             procedural.TailMidOffset = new Vector3(0f, -0.42f, -0.06f);
             procedural.UdderCenter = new Vector3(0f, 0.58f, -0.44f);
+            // The radii of CowMeshes.Udder's blob.
+            procedural.UdderRadius = 0.15f; procedural.UdderRadiusY = 0.11f; procedural.UdderRadiusZ = 0.19f;
             procedural.KneeOffset = new Vector3(0f, -0.53f, 0.01f);
             procedural.HockOffset = new Vector3(0f, -0.43f, -0.07f);
             procedural.ForeFoot = new Vector3(0f, -0.45f, 0f);
@@ -119,6 +123,7 @@ namespace Torlavex.Live
             model.TailRoot = new Vector3(0f, 1.33f, -1.18f);
             model.TailMidOffset = new Vector3(0f, -0.45f, -0.04f);
             model.UdderCenter = new Vector3(0f, 0.52f, -0.72f);
+            model.UdderRadius = 0.15f; model.UdderRadiusY = 0.11f; model.UdderRadiusZ = 0.19f;
             model.KneeOffset = new Vector3(0f, -0.53f, -0.05f);
             model.HockOffset = new Vector3(0f, -0.56f, -0.12f);
             model.ForeFoot = new Vector3(0f, -0.42f, 0f);

@@ -1246,7 +1246,7 @@ public sealed partial class DeadTreeView
     {
       var phase = FallenTrees.PhaseAt(tree.times, (long)Math.Floor(now()));
       // No visual is built for Gone or Stump phases, which show no standing or lying tree.
-      if (phase != FallenTrees.Phase.Gone && phase != FallenTrees.Phase.Stump)
+      if (phase != FallenTrees.Phase.Gone && phase != FallenTrees.Phase.Trunk)
       {
         var prefab = models.SpeciesPrefab(species);
         if (!PlantVisual.CanDraw(species, prefab, vegetation)) return;
@@ -1298,7 +1298,7 @@ public sealed partial class DeadTreeView
         ResetFall(tree);
         return;
       }
-      if (phase == FallenTrees.Phase.Stump)
+      if (phase == FallenTrees.Phase.Trunk)
       {
         ShowCrown(tree, false);
         DropParts(tree);

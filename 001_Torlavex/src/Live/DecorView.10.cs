@@ -97,6 +97,8 @@ namespace Torlavex.Live
             public int ModelPrefab;
             public ModelLibrary.FlowerModel? FlowerModel;
             public bool Parked;
+            /// <summary>Whether the flower is drawn as flower copies rather than by its own renderers.</summary>
+            public bool FlowerCopy;
             public bool ModelHeld;
             public bool KeepsModel;
             public (Renderer ren, FlowerSwayArm arm, int hosting)[] SwayParts;

@@ -401,7 +401,7 @@ namespace Torlavex.Live
             // An empty palette list falls back to gray, and the palette index is clamped into
             // range.
             var colors = look.Palettes.Count == 0 ? new[] { Color.gray }
-                : look.Palettes[Mathf.Clamp(item.Palette, 0, look.Palettes.Count - 1)].colors;
+                : look.Palettes[Mathf.Clamp(item.Palette, 0, look.Palettes.Count - 1)].Colors;
             // A part with Bloom 0 always shows while visible; a part with Bloom k shows once
             // Blooms reaches k, so superBloom can reveal more parts than bloom.
             item.Blooms = state switch { "bloom" => 1, "superBloom" => Decor.BloomCount(item.Cell, item.N), "wilting" or "fading" => 1, _ => 0 };

@@ -102,7 +102,9 @@ namespace Torlavex.Live
 
             float f = UpOf(tree, foot, height, up, fetched.Value.Item2);
             // outMm is in millimetres, so an offset of 250 reaches FindSoon as 0.25.
-            bool settled = DecorSeats.FindSoon(fetched.Value.Item2, Play.OrchidBearing.Bearing(yaw, yawFine), f, mount, out var seat, out var actual, outMm * 0.001f);
+            var seat = new DecorSeat();
+            var actual = false;
+            bool settled = DecorSeats.FindSoon(fetched.Value.Item2, Play.OrchidBearing.Bearing(yaw, yawFine), f, mount, ref seat, ref actual, outMm * 0.001f);
             // The state is -1 when no seat is found and 0 when the seat found is not actual. An
             // actual seat gives 1 while GhostGlided reports a glide, and 2 otherwise.
             int state = settled ? actual ? ghostSeatState == 1 ? 1 : 2 : 0 : -1;

@@ -40,7 +40,7 @@ namespace Torlavex.Live
 
         /// <summary>How high (metres) an epiphyte's foot rides: the given centimetres,
         /// else the tree's bark read along its axis, else a share of the tree's height.</summary>
-        private float UpOf(string tree, Vector3 foot, float height, int? up, BarkSurface surface)
+        private float UpOf(string tree, Vector3 foot, float height, int? up, BarkSurface surface = default)
         {
             // An explicit centimetre height wins, so 150 becomes 1.5 m.
             if (up is { } cm) return cm * 0.01f;

@@ -36,9 +36,9 @@ namespace Torlavex.Live
             if (item.Tree != null) { item.OutPreview = outMm; item.YawFinePreview = yawFine; }
             // The order of checks picks the path: tree, then stump, then carrier host. Only an
             // item in none of these falls through to the ground pose below.
-            if (item.Tree != null) { PlaceOnTree(item, lookAt: true); return; }
+            if (item.Tree != null) { PlaceOnTree(item, roots: true); return; }
             if (item.Stump != null) { PlaceOnStump(item); return; }
-            if (item.Host != null) { SeatCarried(item, lookAt: true); return; }
+            if (item.Host != null) { SeatCarried(item, again: true); return; }
             BeginOldWallPreview(item);
             // The foot is converted back to site x/z so StandPose and SeatFoundation work in the
             // record's frame. The preview yaw is passed in, and item.Yaw is left untouched.
@@ -114,7 +114,7 @@ namespace Torlavex.Live
             // The tree placement runs on every accepted call, while the rootsDue entry below is
             // overwritten each time. Steady drag calls keep pushing the deadline 0.15 s ahead, so
             // roots appear only after the calls stop.
-            PlaceOnTree(item, lookAt: false);
+            PlaceOnTree(item, roots: false);
             // Roots are planted once the drag has rested.
             rootsDue[item] = Time.unscaledTime + 0.15f;
         }
@@ -279,9 +279,9 @@ namespace Torlavex.Live
             item.UpPreview = null;
             item.OutPreview = null;
             item.YawFinePreview = null;
-            if (item.Tree != null) PlaceOnTree(item, lookAt: true);
+            if (item.Tree != null) PlaceOnTree(item, roots: true);
             else if (item.Stump != null) PlaceOnStump(item);
-            else if (item.Host != null) SeatCarried(item, lookAt: true);
+            else if (item.Host != null) SeatCarried(item, again: true);
             else if (item.Placed)
             {
                 // ShowLift runs first so LiftCm holds the record-derived lift that StandPose then

@@ -117,7 +117,7 @@ namespace Torlavex.Live
                 var phase = Play.FallenTrees.PhaseAt(times, t);
                 // A fall at or before `t`, or one in any other phase, gives no deadline, so a host
                 // that has already fallen is never timed again.
-                return (phase == Play.FallenTrees.Phase.Upright || phase == Play.FallenTrees.Phase.Growing)
+                return (phase == Play.FallenTrees.Phase.Snag || phase == Play.FallenTrees.Phase.Dying)
                     && times.FallAt > t && times.FallAt < 9007199254740991L ? times.FallAt : long.MaxValue;
             }
             return long.MaxValue;
@@ -200,7 +200,7 @@ namespace Torlavex.Live
         /// Sets an item on top of the item it stands on, seating the holder first (up to
         /// `SeatPerFrame` deep), and refreshes its lights, carried items, seats and space body
         /// when it moved.
-        private void SeatOnHolder(Item item, int depth)
+        private void SeatOnHolder(Item item, int depth = 0)
         {
             // Items in a move preview, unplaced items, items standing on nothing, and holders that
             // are missing, unplaced, in a preview or hold nothing are all left alone.

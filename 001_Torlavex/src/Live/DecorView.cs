@@ -37,7 +37,7 @@ public sealed partial class DecorView : IDecorView, SceneScan.IBulk {
 	private readonly Func<double> serverNow;
 	private readonly Material lit, ghostMaterial;
 	private bool ghostDark;
-	private readonly Func<string, IReadOnlyList<string>, (bool standing, Vector3 nearRim, float rideRim, float size)> treeExtent;
+	private readonly Func<string, IReadOnlyList<string>, (bool standing, Vector3 attachAt, float radius, float size)> treeExtent;
 	private readonly Func<string, (bool placed, Vector3 butt, Vector3 top, float size)> treeBark;
 	private List<Obstacle> walkObstacles;
 	private List<Roof> walkRoofs;

@@ -484,7 +484,7 @@ namespace Torlavex.Live
             weather = mode;
             ApplyWetCoat(mode == DogLabWeather.Rain ? 1f : 0f);
             ApplyGroundAppearance();
-            if (weatherRenderer != null) weatherRenderer.enabled = mode != DogLabWeather.None;
+            if (weatherRenderer != null) weatherRenderer.enabled = mode != DogLabWeather.Clear;
         }
 
         /// <summary>
@@ -784,7 +784,7 @@ namespace Torlavex.Live
                 // is more than 16 m from the anchor, the anchor jumps to the current travel,
                 // restarting the ramp at zero height under the dog and rebuilding the plinth.
                 travelZ += speedMs * effective;
-                if (Mathf.Abs(travelZ - groundAnchorZ) > 16f && groundMode == DogLabGround.Treadmill)
+                if (Mathf.Abs(travelZ - groundAnchorZ) > 16f && groundMode == DogLabGround.Slope)
                 {
                     groundAnchorZ = travelZ;
                     plinthDirty = true;
@@ -1114,9 +1114,9 @@ namespace Torlavex.Live
         {
             return groundMode switch
             {
-                DogLabGround.Treadmill => Mathf.Clamp((z - groundAnchorZ) * 0.2125566f, -1.8f, 1.8f),
-                DogLabGround.LeftSlope => Mathf.Clamp(x * 0.2125566f, -1.2f, 1.2f),
-                DogLabGround.Rough => 0.055f * Mathf.Sin(x * 1.35f) * Mathf.Cos(z * 1.35f) +
+                DogLabGround.Slope => Mathf.Clamp((z - groundAnchorZ) * 0.2125566f, -1.8f, 1.8f),
+                DogLabGround.SideSlope => Mathf.Clamp(x * 0.2125566f, -1.2f, 1.2f),
+                DogLabGround.Uneven => 0.055f * Mathf.Sin(x * 1.35f) * Mathf.Cos(z * 1.35f) +
                                       0.032f * Mathf.Sin((x + z) * 0.85f),
                 DogLabGround.StepsUp => StepsFlight(z),
                 DogLabGround.StepsDown => -StepsFlight(z),
@@ -1894,7 +1894,7 @@ namespace Torlavex.Live
         {
             if (weatherRenderer == null || weatherMesh == null) return;
             bool shaking = activeMotion != null && string.Equals(activeMotion.Id, "shake", StringComparison.OrdinalIgnoreCase);
-            if (weather == DogLabWeather.None && !shaking)
+            if (weather == DogLabWeather.Clear && !shaking)
             {
                 weatherRenderer.enabled = false;
                 return;
@@ -1904,7 +1904,7 @@ namespace Torlavex.Live
             // use the motion clock instead.
             if (!paused) weatherTime += dt * speed;
 
-            if (shaking && weather == DogLabWeather.None && activeDog != null)
+            if (shaking && weather == DogLabWeather.Clear && activeDog != null)
             {
                 // Water droplets thrown off the body while shaking.
                 var side = view != null ? view.transform.right : Vector3.right;
@@ -1990,7 +1990,7 @@ namespace Torlavex.Live
             Color backdropTop, backdropBottom, glow;
             switch (lighting)
             {
-                case DogLabLighting.SoftDay:
+                case DogLabLighting.Daylight:
                     keyLight.transform.rotation = Quaternion.Euler(46f, -38f, 0f);
                     keyLight.color = new Color(1f, 0.96f, 0.89f); keyLight.intensity = 1.65f;
                     fillLight.transform.rotation = Quaternion.Euler(22f, 145f, 0f);
@@ -2011,14 +2011,14 @@ namespace Torlavex.Live
                     fillLight.color = new Color(0.78f, 0.83f, 0.88f); fillLight.intensity = 0.68f;
                     backdropTop = new Color(0.64f, 0.68f, 0.72f, 1f); backdropBottom = new Color(0.74f, 0.76f, 0.78f, 1f);
                     glow = new Color(0.82f, 0.84f, 0.86f, 1f); break;
-                case DogLabLighting.GreenShade:
+                case DogLabLighting.Shade:
                     keyLight.transform.rotation = Quaternion.Euler(52f, -45f, 0f);
                     keyLight.color = new Color(0.72f, 0.84f, 0.76f); keyLight.intensity = 0.58f;
                     fillLight.transform.rotation = Quaternion.Euler(26f, 130f, 0f);
                     fillLight.color = new Color(0.58f, 0.72f, 0.66f); fillLight.intensity = 0.52f;
                     backdropTop = new Color(0.32f, 0.42f, 0.36f, 1f); backdropBottom = new Color(0.46f, 0.52f, 0.44f, 1f);
                     glow = new Color(0.56f, 0.64f, 0.56f, 1f); break;
-                case DogLabLighting.NightLantern:
+                case DogLabLighting.Night:
                     keyLight.transform.rotation = Quaternion.Euler(38f, -44f, 0f);
                     keyLight.color = new Color(0.74f, 0.8f, 1f); keyLight.intensity = 0.52f;
                     fillLight.transform.rotation = Quaternion.Euler(26f, 136f, 0f);
@@ -2263,11 +2263,11 @@ namespace Torlavex.Live
         {
             switch (mode)
             {
-                case DogLabLighting.SoftDay: sky = new Color(0.55f, 0.70f, 0.90f); eq = new Color(0.58f, 0.60f, 0.56f); gnd = new Color(0.32f, 0.30f, 0.24f); refl = 0.65f; break;
+                case DogLabLighting.Daylight: sky = new Color(0.55f, 0.70f, 0.90f); eq = new Color(0.58f, 0.60f, 0.56f); gnd = new Color(0.32f, 0.30f, 0.24f); refl = 0.65f; break;
                 case DogLabLighting.GoldenHour: sky = new Color(0.45f, 0.44f, 0.62f); eq = new Color(0.66f, 0.50f, 0.38f); gnd = new Color(0.28f, 0.22f, 0.16f); refl = 0.55f; break;
                 case DogLabLighting.Overcast: sky = new Color(0.62f, 0.66f, 0.70f); eq = new Color(0.56f, 0.58f, 0.60f); gnd = new Color(0.32f, 0.32f, 0.30f); refl = 0.45f; break;
-                case DogLabLighting.GreenShade: sky = new Color(0.36f, 0.48f, 0.42f); eq = new Color(0.32f, 0.40f, 0.34f); gnd = new Color(0.20f, 0.24f, 0.18f); refl = 0.30f; break;
-                case DogLabLighting.NightLantern: sky = new Color(0.22f, 0.28f, 0.42f); eq = new Color(0.18f, 0.23f, 0.35f); gnd = new Color(0.11f, 0.14f, 0.21f); refl = 0.26f; break;
+                case DogLabLighting.Shade: sky = new Color(0.36f, 0.48f, 0.42f); eq = new Color(0.32f, 0.40f, 0.34f); gnd = new Color(0.20f, 0.24f, 0.18f); refl = 0.30f; break;
+                case DogLabLighting.Night: sky = new Color(0.22f, 0.28f, 0.42f); eq = new Color(0.18f, 0.23f, 0.35f); gnd = new Color(0.11f, 0.14f, 0.21f); refl = 0.26f; break;
                 default: sky = new Color(0.68f, 0.68f, 0.66f); eq = new Color(0.56f, 0.55f, 0.52f); gnd = new Color(0.36f, 0.34f, 0.30f); refl = 0.50f; break;
             }
         }
@@ -2280,12 +2280,12 @@ namespace Torlavex.Live
         {
             switch (mode)
             {
-                case DogLabLighting.SoftDay: return 1f;
-                case DogLabLighting.NeutralStudio: return 0.85f;
+                case DogLabLighting.Daylight: return 1f;
+                case DogLabLighting.Studio: return 0.85f;
                 case DogLabLighting.GoldenHour: return 0.72f;
                 case DogLabLighting.Overcast: return 0.58f;
-                case DogLabLighting.GreenShade: return 0.40f;
-                case DogLabLighting.NightLantern: return 0.05f;
+                case DogLabLighting.Shade: return 0.40f;
+                case DogLabLighting.Night: return 0.05f;
                 default: return 0.85f;
             }
         }

@@ -932,7 +932,7 @@ namespace Torlavex.Live
       return SiteWind.Current switch
       {
         SiteWind.Spell.Calm => 0,
-        SiteWind.Spell.Breeze => 1,
+        SiteWind.Spell.Windy => 1,
         _ => 2
       };
     }

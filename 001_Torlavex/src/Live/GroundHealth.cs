@@ -58,6 +58,38 @@ namespace Torlavex.Live
             Shader.SetGlobalVector("_GroundHealthArea", Vector4.zero);
         }
 
+        /// <summary>
+        /// The yard is every bare plantable project cell; the blocks are the cells bordering it,
+        /// each averaging the yard cells beside it. Every yard cell starts at nothing, shown at
+        /// once when <paramref name="show"/> is set.
+        /// </summary>
+        GroundHealth(SiteData site, bool show)
+        {
+            yard = new Dictionary<string, float>(StringComparer.Ordinal);
+            foreach (var cell in site.ProjectCells)
+                if (Play.SoilValue.BarePlantable(cell)) yard[cell.index] = 0f;
+            var strips = new Dictionary<string, List<string>>(StringComparer.Ordinal);
+            foreach (var cell in site.ProjectCells)
+            {
+                if (!yard.ContainsKey(cell.index) || cell.neighbors == null) continue;
+                foreach (var next in cell.neighbors)
+                {
+                    if (next == null || yard.ContainsKey(next)) continue;
+                    if (!strips.TryGetValue(next, out var members)) strips[next] = members = new List<string>();
+                    members.Add(cell.index);
+                }
+            }
+            stripYard = strips.ToDictionary(pair => pair.Key, pair => pair.Value.ToArray(), StringComparer.Ordinal);
+            yardStrip = strips.SelectMany(pair => pair.Value.Select(inner => (inner, block: pair.Key)))
+                .GroupBy(pair => pair.inner, StringComparer.Ordinal)
+                .ToDictionary(group => group.Key, group => group.Select(pair => pair.block).ToArray(), StringComparer.Ordinal);
+            shown = new Dictionary<string, float>(StringComparer.Ordinal);
+            Field = RestorationField.Named(site, "_GroundHealthField", "_GroundHealthArea", null);
+            if (!show) return;
+            foreach (var index in yard.Keys) Show(index, 0f);
+            foreach (var block in stripYard.Keys) Show(block, 0f);
+        }
+
         public bool Has(string index) => shown.ContainsKey(index);
 
         /// <summary>

@@ -53,6 +53,18 @@ namespace Torlavex.Live {
         public bool IsRooster => rooster;
         public bool IsYoung => Body == "Young";
 
+        /// <summary>
+        /// Writes the plumage onto a chicken's material: its three colours, and the natural,
+        /// barred and speckled switches with the paint's lightness packed into one vector.
+        /// </summary>
+        public void ApplyTo(Material material) {
+            material.SetColor("_PlumageA", a);
+            material.SetColor("_PlumageB", b);
+            material.SetColor("_PlumageC", c);
+            material.SetVector("_Plumage", new Vector4(natural ? 1f : 0f, barred ? 1f : 0f, speckled ? 1f : 0f, paintLum));
+            material.SetFloat("_Rooster", rooster ? 1f : 0f);
+        }
+
         /// <summary>Which look a chicken is, from its index and the population's seed,
         /// so every client gets the same flock.</summary>
         public static ChickenLook For(int index, uint seed, float roosterShare, float youngShare,

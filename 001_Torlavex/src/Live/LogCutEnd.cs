@@ -86,12 +86,12 @@ namespace Torlavex.Live
             Reach = reach;
             Middle = stem;
             // The hub passes 0 where the rim vertices pass 1 in the same argument slot.
-            var centre = part.Vertex(new Vector3(stem.x, 0f, stem.y), Vector3.down, Vector3.right, new Vector3(stem.x, 0f, stem.y), Vector3.up, 8f, FallenMesh.Part.Core, 0f, open, 1f);
+            var centre = part.Vertex(new Vector3(stem.x, 0f, stem.y), Vector3.down, Vector3.right, new Vector3(stem.x, 0f, stem.y), Vector3.up, 8f, FallenMesh.Part.Wood, 0f, open, 1f);
             var i = new int[rim.Length];
             for (var s = 0; s < rim.Length; s++)
             {
                 var under = new Vector3(rim[s].x, 0f, rim[s].y);
-                i[s] = part.Vertex(under, Vector3.down, Vector3.right, under, Vector3.up, 8f, FallenMesh.Part.Core, 1f, open, 1f);
+                i[s] = part.Vertex(under, Vector3.down, Vector3.right, under, Vector3.up, 8f, FallenMesh.Part.Wood, 1f, open, 1f);
             }
             for (var s = 0; s < rim.Length; s++)
             {

@@ -228,7 +228,7 @@ namespace Torlavex.Live
                 ? $"tree {hold.Value.Tree} {controller.DecorItem} {controller.DecorVariant}"
                 : hold is { Kind: OrchidHostKind.Stump }
                     ? $"stump {hold.Value.Stump}"
-                    : hold is { Kind: OrchidHostKind.Block }
+                    : hold is { Kind: OrchidHostKind.Holder }
                         ? hold.Value.Holder is { } held ? $"holder {held.Item1} {held.Item2}" : null
                         : null;
             // A failed build leaves sleeveKey null, so the non-null key differs next frame and the
@@ -371,7 +371,7 @@ namespace Torlavex.Live
                         });
                     break;
                 }
-                case OrchidHostKind.Block:
+                case OrchidHostKind.Holder:
                 {
                     // A placed decor item: a round of its catalog footprint around its foot.
                     if (hold.Holder is not { } holder || view.Decor?.FootOf(holder.Item1, holder.Item2) is not { } foot)

@@ -2456,7 +2456,7 @@ namespace Torlavex.Live
             perch = default;
             if (DrawnStage(out var matrix, out var stage)
                 && species.variants[variant].stages[stage].barkShell is { } shell)
-                return shell.OwlPerch(ref matrix, ref perch);
+                return shell.OwlPerch(in matrix, out perch);
             return false;
         }
 

@@ -159,7 +159,7 @@ namespace Torlavex.Live
 			var petal = new Color(color.r, color.g, color.b, 0);
 			// A lei whose colour id is "yellow" gets a different heart colour from every other
 			// lei.
-			var heart = (id == "yellow" ? (Color)new Color32(232, 122, 30, 255) : new Color32(245, 211, 90, 255))
+			var heart = (id == "yellow" ? (Color)new Color32(232, 122, 30, 255) : (Color)new Color32(245, 211, 90, 255))
 				.linear;
 			heart.a = 0;
 			// The added 6 mm keeps flowers readable at small scales.

@@ -66,6 +66,26 @@ namespace Torlavex.World
             public Material material;
             public Mesh mossShells;
             public Material mossMaterial;
+            /// <summary>Bark shells baked about points of the decoration where flowers mount.</summary>
+            public List<Vegetation.MountShell> mounts;
+
+            /// <summary>The mount shell about a point of the decoration's own frame facing outward:
+            /// a stored bake that fits, else one baked from its finest level (and kept where the
+            /// decoration keeps bakes); none where no usable shell can be had.</summary>
+            public Vegetation.MountShell MountAt(Vector3 at, Vector3 outward)
+            {
+                if (mounts != null)
+                    foreach (var mount in mounts)
+                        if (mount != null && mount.Usable && mount.Fits(at, outward)) return mount;
+                if (levels == null || levels.Length == 0 || levels[0] == null) return null;
+                var vertices = levels[0].vertices;
+                var triangles = new List<Vector3>();
+                foreach (var index in levels[0].triangles) triangles.Add(vertices[index]);
+                var baked = Vegetation.MountShell.Bake(triangles, at, outward);
+                if (baked == null || !baked.Usable) return null;
+                mounts?.Add(baked);
+                return baked;
+            }
         }
 
         /// <summary>A wall model: the meshes of its pieces and their material.</summary>

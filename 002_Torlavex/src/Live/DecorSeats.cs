@@ -307,7 +307,10 @@ namespace Torlavex.Live
         /// A mount sits when the quick pose from Asked has zero Miss, with no search around it.
         /// </summary>
         private static bool SitsAt(BarkSurface bark, float yaw, float up, MountCard mount, float outMeters = 0f)
-            => Asked(bark, yaw, up, mount, out var seat, outMeters) && Miss(bark, seat, mount) <= 0f;
+        {
+            var seat = default(DecorSeat);
+            return Asked(bark, yaw, up, mount, ref seat, outMeters) && Miss(bark, seat, mount) <= 0f;
+        }
 
         private static bool OnRing(BarkSurface bark, float outMeters)
             => outMeters > 0f && bark.Fine;
@@ -333,13 +336,13 @@ namespace Torlavex.Live
         /// Blocking lookup: a cached seat or a full Solve on this thread; failures are not cached,
         /// so they are solved again on the next ask.
         /// </summary>
-        public static bool Find(BarkSurface bark, float yaw, float up, MountCard mount, out DecorSeat seat, float outMeters = 0f)
+        public static bool Find(BarkSurface bark, float yaw, float up, MountCard mount, ref DecorSeat seat, float outMeters = 0f)
         {
             seat = default;
             if (!bark.Ok) return false;
             var key = (bark.Shell, bark.Matrix, bark.FootReach, yaw, up, OutKey(bark, outMeters), mount);
             if (found.TryGetValue(key, out seat)) return true;
-            if (!Solve(bark, yaw, up, mount, out seat, outMeters)) return false;
+            if (!Solve(bark, yaw, up, mount, ref seat, outMeters)) return false;
             if (found.Count >= MostFound) found.Clear();
             found[key] = seat;
             return true;
@@ -350,7 +353,7 @@ namespace Torlavex.Live
         /// full Solve runs, or waits to run, on a worker.
         /// </summary>
         public static bool FindSoon(BarkSurface bark, float yaw, float up,
-            MountCard mount, out DecorSeat seat, out bool settled, float outMeters = 0f)
+            MountCard mount, ref DecorSeat seat, ref bool settled, float outMeters = 0f)
         {
             seat = default;
             settled = true;
@@ -366,7 +369,7 @@ namespace Torlavex.Live
             if (soon.HasValue && soon.Value.key.Equals(key)) seat = soon.Value.seat;
             else
             {
-                if (!Asked(bark, yaw, up, mount, out seat, outMeters)) return false;
+                if (!Asked(bark, yaw, up, mount, ref seat, outMeters)) return false;
                 // A quick pose with no Miss is final, so it is cached and no search starts.
                 if (Miss(bark, seat, mount) <= 0f)
                 {
@@ -387,7 +390,7 @@ namespace Torlavex.Live
                 bool ok;
                 // Exceptions are logged and reported as a failure, so the key still leaves
                 // searching.
-                try { ok = Solve(bark, yaw, up, mount, out s, outMeters); }
+                try { ok = Solve(bark, yaw, up, mount, ref s, outMeters); }
                 catch (System.Exception e) { Debug.LogException(e); ok = false; }
                 searched.Enqueue((key, s, ok));
             });
@@ -438,7 +441,7 @@ namespace Torlavex.Live
         /// the nearest reachable spot and Try. It returns true with whatever depth the pose has
         /// left; only a missing spot gives false.
         /// </summary>
-        public static bool Asked(BarkSurface bark, float yaw, float up, MountCard mount, out DecorSeat seat, float outMeters = 0f)
+        public static bool Asked(BarkSurface bark, float yaw, float up, MountCard mount, ref DecorSeat seat, float outMeters = 0f)
         {
             seat = default;
             if (!bark.Ok) return false;
@@ -472,7 +475,7 @@ namespace Torlavex.Live
         }
 
         public static bool OnMount(BarkSurface bark, float bearing, float y, Vector3 point, Vector3 normal,
-            (Vector3 point, Quaternion angle) plain, MountCard mount, out DecorSeat seat, out bool fitted)
+            (Vector3 point, Quaternion angle) plain, MountCard mount, ref DecorSeat seat, ref bool fitted)
         {
             // The fitted seat is kept only if it barely differs from the plain pose: no depth
             // left, at most MostOutOfPlace out along the normal, its contact within 6 cm of point,
@@ -505,7 +508,7 @@ namespace Torlavex.Live
         /// Full search from yaw and height: ring spots go to SolveRing, others to SolveAt. It
         /// returns true whenever a start spot exists, even if the best pose still misses.
         /// </summary>
-        public static bool Solve(BarkSurface bark, float yaw, float up, MountCard mount, out DecorSeat seat, float outMeters = 0f)
+        public static bool Solve(BarkSurface bark, float yaw, float up, MountCard mount, ref DecorSeat seat, float outMeters = 0f)
         {
             seat = default;
             if (!bark.Ok) return false;
