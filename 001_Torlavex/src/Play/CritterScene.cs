@@ -831,6 +831,32 @@ namespace Torlavex.Play
             return Mathf.Clamp01((Mathf.Min(x, bands.width - x) - half) / EdgeFade);
         }
 
+        /// <summary>
+        /// A bird or butterfly: one sprite at its own height, tilted a little along its heading,
+        /// kept inside its band (birds the bird band, butterflies the fly band); the height it is
+        /// drawn at is kept in drawnY. Fliers cast no shadow.
+        /// </summary>
+        private void DrawFlier(Animal animal, Bands bands, float alpha, bool edgeFade)
+        {
+            CritterSheet.Clip clip = animal.clip;
+            float scale = bands.unitsPerMetre / clip.pixelsPerMetre;
+            bool bird = animal.kind == Kind.Bird;
+            alpha *= FadeAtEdges(animal.x, (bird ? 0.4f : 0.12f) * bands.unitsPerMetre, bands, edgeFade);
+            if (alpha <= 0f)
+                return;
+            Sprites.Add(new Sprite
+            {
+                frame = clip.At(animal.clipTime),
+                at = new Vector2(animal.x, animal.y),
+                scale = scale,
+                angle = -animal.heading * animal.dir * (bird ? 0.5f : 0.3f),
+                mirror = animal.dir < 0,
+                alpha = alpha,
+            });
+            float shift = Hold(bird ? bands.birdTop : bands.flyTop, bird ? bands.birdBottom : bands.flyBottom, Sprites.Count - 1, 1);
+            animal.drawnY = animal.y + shift;
+        }
+
         private void DrawOnGround(Animal animal, Bands bands, float alpha, bool edgeFade)
         {
             CritterSheet.Clip clip = animal.clip;

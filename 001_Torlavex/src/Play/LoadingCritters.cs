@@ -62,6 +62,9 @@ namespace Torlavex.Play
         /// elapsed time.
         /// </summary>
         static readonly float fixedStep = CaptureStep();
+
+        /// <summary>The fixed frame step of a capture run (Time.captureDeltaTime), 0 in ordinary play.</summary>
+        static float CaptureStep() => Time.captureDeltaTime > 0f ? Time.captureDeltaTime : 0f;
         /// <summary>
         /// Scratch buffer shared by Draw and Quad: Quad reads the four entries just filled, so
         /// every fill must come right before its Quad call.
@@ -168,7 +171,7 @@ namespace Torlavex.Play
             // The card in this element's own space; a card without a panel gives an empty rect.
             var cardRect = card == null || card.panel == null
                 ? default
-                : WorldToLocal(card.worldBound);
+                : this.WorldToLocal(card.worldBound);
 
             // The compositor draws the animals when it can; then this element draws none of its own.
             var unitsPerPixel = 1 / Mathf.Max(0.01f, panel?.scaledPixelsPerPoint ?? 1);
