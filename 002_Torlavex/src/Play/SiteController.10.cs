@@ -405,7 +405,7 @@ public sealed partial class SiteController : MonoBehaviour, ISiteSource, IHexPic
             // The height follows the pointer; a press after the measure began and its release commit it.
             if (MouseInput.Current is { } heightMouse)
             {
-                FollowDecorHeight(FixedCanvas.Pointer(heightMouse.position.ReadValue()).y, virtualPress: false);
+                FollowDecorHeight(FixedCanvas.Pointer(heightMouse.position.ReadValue()).y, finger: false);
                 // Presses in the frame the measure began are ignored, so the click that started it
                 // cannot also commit it.
                 if (heightMouse.leftButton.wasPressedThisFrame && UnityEngine.Time.frameCount > decorHeightStartFrame) decorHeightPressed = true;
