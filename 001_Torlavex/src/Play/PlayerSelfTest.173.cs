@@ -16,11 +16,14 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.UIElements;
+using MouseButton = UnityEngine.InputSystem.LowLevel.MouseButton;
 
 namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        bool lastDragLongPressed;
+
         /// <summary>
         /// One finger's press-drag-release on the touchscreen in even steps, with a frame's pause
         /// before the lift and two after it.

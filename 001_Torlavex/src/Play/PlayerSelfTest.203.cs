@@ -22,6 +22,12 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        string plantedId;
+        ScalePost ownPost;
+
+        bool grewByClick;
+        Torlavex.CameraControl.SiteCameraController sightCamera;
+
         private IEnumerator HexFitPlantTest()
         {
             Torlavex.Presentation.HudInterface hud = bootstrap.Interface;

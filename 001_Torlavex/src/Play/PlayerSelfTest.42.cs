@@ -20,6 +20,7 @@ using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
+using MouseButton = UnityEngine.InputSystem.LowLevel.MouseButton;
 
 namespace Torlavex.Play
 {
@@ -29,6 +30,8 @@ namespace Torlavex.Play
     // the millisecond times add what the frame rate costs.
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        double inputTime;
+
         // An empty plantable hex gets a fence post: each candidate is asked in turn until the authority confirms one.
         private IEnumerator PlacePost(Action<string> placed)
         {

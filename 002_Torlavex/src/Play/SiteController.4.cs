@@ -207,7 +207,7 @@ namespace Torlavex.Play
         /// every other member is left null.
         /// </summary>
         internal void SetDecorGhostForTest(Cell cell, long x, long z) =>
-            DecorGhost = (cell, x, z, null, DecorYaw, null, null, (null, null, null, null));
+            DecorGhost = (cell, x, z, null, DecorYaw, null, null, null, null, null, null);
 
         /// Picks a decoration as the tests name it, by hex and running number.
         public void SelectDecorForTest(string? cell, long n) =>
@@ -468,7 +468,7 @@ namespace Torlavex.Play
 
             return decorSelection.Where(item => WorldCells.Hex(world, item.cell) is { } idx
                 && Decor.Collect(idx, item.cell, item.n, time, () => 0, Site?.siteId,
-                    Decor.Lives(world, item.cell)).reason == null);
+                    Decor.Lives(world, item.cell)).code == null);
         }
 
         /// Whether collecting could take anything from the selection now.
@@ -535,7 +535,7 @@ namespace Torlavex.Play
                         .First(other => (long?)other["n"] == item.n)["item"]!,
                     grams: Decor.Collect(WorldCells.Hex(world, item.cell), item.cell, item.n, time,
                         () => SoilValue.Level(world, Site, Catalog, item.cell, time), Site?.siteId,
-                        Decor.Lives(world, item.cell)).grams))
+                        Decor.Lives(world, item.cell)).count))
                 .ToList();
 
             if (choices.Count == 0)
@@ -555,7 +555,7 @@ namespace Torlavex.Play
             {
                 // Only accepted collects count. parts keeps each item's id in the order it was
                 // first accepted.
-                if (!Submit(new JObject { ["type"] = "decor.collect", ["cell"] = item.cell, ["n"] = item.n }).ok) continue;
+                if (!Submit(new JObject { ["type"] = "decor.collect", ["cell"] = item.cell, ["n"] = item.n }).sent) continue;
 
                 if (!gained.ContainsKey(id)) parts.Add(id);
                 gained[id] = gained.GetValueOrDefault(id) + grams;
@@ -645,7 +645,7 @@ namespace Torlavex.Play
                 return false;
             }
 
-            var (ok, _) = Submit(action);
+            var (ok, _, _) = Submit(action);
             // The preview ends after sending whether or not Submit accepted the edit.
             View?.Decor?.EndPreview(item.cell, item.n);
             return ok;

@@ -18,8 +18,6 @@ using Torlavex.Presentation;
 using Torlavex.Vegetation;
 using Torlavex.World;
 using Torlavex.Net;
-using TimeOfDay = Torlavex.World.TimeOfDay;
-using TorlavexJobs = Torlavex.World.Jobs;
 
 namespace Torlavex.Play
 {
@@ -39,7 +37,7 @@ namespace Torlavex.Play
             // The search reaches 0.15 m past where the ray meets the ground, so a spot standing
             // right at the ground hit still counts. With ground at 12 m the end is 12.15 m; with
             // no ground hit the fixed DecorRayMeters reach is used.
-            var end = (GroundHit(ray)?.distance ?? DecorRayMeters) + 0.15f;
+            var end = (GroundHit(ray)?.dist ?? DecorRayMeters) + 0.15f;
             if (entry.IsFlower || entry.IsPlant)
             {
                 // Plants always pass true as the third argument, and so do flowers not borne on a
@@ -47,7 +45,7 @@ namespace Torlavex.Play
                 var hit = decorView.PlaceUnder(ray, end, entry.IsPlant || !entry.OnTree, moving, decorSpotStep);
                 // A hit whose tree index is not a known site cell falls through, so a flower can
                 // still try the stump search below.
-                if (hit != null && Site.CellsByIndex.TryGetValue(hit.Value.tree, out var cell))
+                if (hit != null && Site.CellsByIndex.TryGetValue(hit.Value.cell, out var cell))
                     return new DecorForm(cell, null, hit.Value.n, hit.Value.spot, yaw, null, false);
             }
             if (entry.IsPlant) return null;                                // plants go under a tree or in open ground only
@@ -124,14 +122,14 @@ namespace Torlavex.Play
             var tops = Site?.DecorTopsTable; if (tops == null) return null;
             // The top probe is limited to where the ray meets the ground, or to DecorRayMeters
             // without a ground hit.
-            var probe = TopUnder(tops, ray, GroundHit(ray)?.distance ?? DecorRayMeters);
+            var probe = TopUnder(tops, ray, GroundHit(ray)?.dist ?? DecorRayMeters);
             if (probe == null) return null;
-            var normal = decorView.RockWallAt(probe.Value.hit.x, probe.Value.hit.y);
+            var normal = decorView.RockWallAt(probe.Value.point.x, probe.Value.point.y);
             // A negative normal means no rock wall stands at the probed point.
             if (normal < 0) return null;
             // The spot is taken at the turn step. A null spot, or one with no within value, gives
             // null, and the spot's fifth element is discarded.
-            return DecorSpotOf(new DecorSurface(probe.Value.hit, probe.Value.y, null), DecorTurnStep) is (var cell, var along, var across, { } within, _) ? (cell, along, across, within, normal) : null;
+            return DecorSpotOf(new DecorSurface(probe.Value.point, probe.Value.bossCm, null), DecorTurnStep) is (var cell, var along, var across, { } within, _) ? (cell, along, across, within, normal) : null;
         }
 
         /// <summary>Aims the ghost at a decor form: resets the aim steps, reads the form's refusal and shows the ghost with its carried roots.</summary>
@@ -142,7 +140,7 @@ namespace Torlavex.Play
             // refusal judges exactly the pose the ghost shows.
             var action = DecorAction(form.Cell, 0, 0, null, form.Yaw, null, null, form.Stump, form.Host, form.Spot);
             var reason = DecorRefusal(form.Cell, action, world, t, Torlavex.Net.WorldCells.Hex(world, form.Cell.index) as JObject);
-            DecorGhost = (form.Cell, 0, 0, null, form.Yaw, reason, null, (null, form.Stump, form.Host, form.Spot));  // cyan when it would do, red when not
+            DecorGhost = (form.Cell, 0, 0, null, form.Yaw, reason, null, null, form.Stump, form.Host, form.Spot);  // cyan when it would do, red when not
             var decorView = View?.Decor;
             if (decorView == null) return;
             // With no pose the ghost is hidden and the method returns before touching the carried
