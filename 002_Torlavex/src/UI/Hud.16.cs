@@ -36,6 +36,38 @@ namespace Torlavex.UI
             var site = bootstrap.Site;
             var board = tutorial.Site;
             var poses = PosesOf(tutorial);
+            // The hexes the site knows, as cells, each once.
+            List<SiteData.Cell> Cover(IEnumerable<string> hexes) => hexes
+                .Where(hex => hex != null && site.CellsByIndex.ContainsKey(hex)).Distinct()
+                .Select(hex => site.CellsByIndex[hex]).ToList();
+            // The board's wood trees, nearest the patch first: with withPatch, after the patch's
+            // own cells and every tree; without, only the trees still standing.
+            List<SiteData.Cell> WoodFrame(List<SiteData.Cell> around, bool withPatch)
+            {
+                var world = controller.ConfirmedWorld ?? controller.World;
+                var trees = Cover((board.woodTrees ?? new List<string>())
+                    .Where(hex => withPatch || TutorialGuide.OrchardTreeStands(world, site, hex)));
+                if (around is { Count: > 0 })
+                {
+                    var centre = new Vector2(around.Average(c => c.x), around.Average(c => c.z));
+                    trees = trees.OrderBy(c => Vector2.Distance(centre, new Vector2(c.x, c.z))).ToList();
+                }
+                return withPatch && around != null ? around.Concat(trees).ToList() : trees;
+            }
+            // Soldera's move: the step's authored pose when there is one, else a view that
+            // holds the cells; holdMarks keeps the marks still while the camera travels.
+            void GuideSoldera(List<SiteData.Cell> cells, TutorialCamera.Pose pose, bool holdMarks)
+            {
+                if (pose != null)
+                    GuideToPose(camera, pose, PoseView(camera, pose, cells.Select(c => c.index)), 2.2f, "Soldera's " + tutorial.StepId + " step", holdMarks);
+                else if (cells.Count > 0)
+                {
+                    var (target, distance, yaw) = SolderaFit(cells, view, camera.Yaw);
+                    if (holdMarks) CoachGuideTo(camera, target, distance, TendPitch, yaw, 2.2f);
+                    else camera.GuideTo(target, distance, TendPitch, yaw, 2.2f);
+                }
+                solderaMovedAt = Time.unscaledTime;
+            }
             // Settled means nothing is guiding the camera and the player's last move is more than
             // 2.5 s old; a last move at 10.0 s and a clock at 12.6 s gives settled.
             bool settled = !camera.Guiding && Time.unscaledTime - camera.LastPlayerMoveAt > 2.5f;
