@@ -137,6 +137,25 @@ namespace Torlavex.UI
             dirty = true;
         }
 
+        // The height slider drives the draft wall live between a press and its release; any way
+        // the press ends (up, cancel, lost capture) ends the change. A new size of the strip
+        // asks for the layout again.
+        private void OnDecorWallHeightPointerDown(PointerDownEvent e) => controller.BeginDecorWallHeight();
+
+        private void OnDecorWallHeightChanged(ChangeEvent<int> e)
+        {
+            controller.SetDecorWallHeight(e.newValue, live: true);
+            if (decorWallHeightValue != null) decorWallHeightValue.text = $"{e.newValue} cm";
+        }
+
+        private void OnDecorWallHeightPointerUp(PointerUpEvent e) => controller.EndDecorWallHeight();
+
+        private void OnDecorWallHeightPointerCancel(PointerCancelEvent e) => controller.EndDecorWallHeight();
+
+        private void OnDecorWallHeightCaptureOut(PointerCaptureOutEvent e) => controller.EndDecorWallHeight();
+
+        private void OnDecorWallHeightStripGeometry(GeometryChangedEvent e) => dirty = true;
+
         /// <summary>Builds the wall magnifier (its view and cross) and the
         /// wall segment readout, hidden and never picked.</summary>
         private void BuildDecorWallOverlays()
