@@ -397,6 +397,9 @@ namespace Torlavex.UI
             long now = (long)bootstrap.ServerNow;
             long predicted = controller.JobsPredictedThroughMs;
             long shownAt = predicted == long.MinValue ? now : Math.Min(now, predicted);
+            // A yard hex is one of the backyard's yard; a bare one holds no plant.
+            bool HexIsYard(string hex) => tutorial.Site.yard.Contains(hex);
+            bool HexIsBare(string hex) => SiteRules.Residents(Net.WorldCells.Hex(controller.World, hex)).Count == 0;
             // A hex's plant rains down once a raze job has reached its item by the time shown.
             bool PlantIsRainingDown(string hex) => controller.Jobs.Handles.Any(job => job.Verb == JobVerb.Raze
                 && !job.Refused && job.Items.Take(job.DoneAt(shownAt)).Any(item => item == hex || item.StartsWith(hex + "|", StringComparison.Ordinal)));

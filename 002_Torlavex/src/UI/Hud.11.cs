@@ -383,6 +383,16 @@ namespace Torlavex.UI {
 
         // The shade-proof cover the player carries seeds of: the least light-hungry first, then the one
         // earliest in the pouch. Unnamed kinds get an article.
+        /// <summary>The shade cover to name first takes the most shade: shade, then sun or part
+        /// shade, then full sun, then a kind with no light need given.</summary>
+        static int LightNeedRank(string needs) => needs switch
+        {
+            "shade" => 0,
+            "sun-or-part-shade" => 1,
+            "full-sun" => 2,
+            _ => 3,
+        };
+
         public static string ShadeCoverName(SpeciesCatalog catalog, IEnumerable<CarriedView> carried, List<PouchSlotView> pouch) {
             // Only kinds with stock above zero that are shade-proof cover qualify. Ties in light
             // need go to the earliest pouch slot, and kinds missing from the pouch (or with no

@@ -144,7 +144,7 @@ namespace Torlavex.UI
             // bench list's on-screen order, and each quantity is capped at the row's Max. Rows
             // capped to 0 are dropped, so if nothing is left no request is sent.
             var items = sbBenchRows.Values
-                .Where(row => IsShown(row.Row) && !row.Row.ClassListContains("sb-busy") && row.Amount.Field.value > 0)
+                .Where(row => ShownWithAncestors(row.Row) && !row.Row.ClassListContains("sb-busy") && row.Amount.Field.value > 0)
                 .OrderBy(row => sbBenchList.IndexOf(row.Row))
                 .Select(row => new JObject { ["species"] = row.Species, ["quantity"] = Math.Min(row.Amount.Field.value, row.Amount.Max) })
                 .Where(item => (int)item["quantity"] > 0).ToList();
