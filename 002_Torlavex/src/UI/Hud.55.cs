@@ -284,9 +284,9 @@ namespace Torlavex.UI
             photoWords.text = text;
             // Large words start at PhotoWordsProbeSize and small words at 17.
             photoWords.style.fontSize = large ? PhotoWordsProbeSize : 17f;
-            // Starts at zero opacity before TakeText runs.
+            // Starts at zero opacity before the fade-in runs.
             photoWords.style.opacity = 0f;
-            StartCoroutine(TakeText());
+            StartCoroutine(ShowPhotoWords(text, seconds, large));
         }
 
         /// <summary>Sizes the words from their measured width against the layer's width.</summary>

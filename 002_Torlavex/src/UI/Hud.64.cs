@@ -332,11 +332,11 @@ namespace Torlavex.UI
 					// rescales them to the target font.
 					float scale = sbTitle.resolvedStyle.fontSize > 0f ? font / sbTitle.resolvedStyle.fontSize : 1f;
 					// The single line survives only while it fits the band.
-					wrap = (TitleMetric(GameText.SeedBankTitle(sbRegionName, false), font, scale) + 1f) > budget;
+					wrap = (MeasureSbTitle(GameText.SeedBankTitle(sbRegionName, false), scale) + 1f) > budget;
 					// A wrapped title whose longest line still overflows settles to a smaller size.
-					float longest = wrap ? Mathf.Max(TitleMetric("Seed Bank", font, scale), TitleMetric(sbRegionName, font, scale)) : 0f;
+					float longest = wrap ? Mathf.Max(MeasureSbTitle("Seed Bank", scale), MeasureSbTitle(sbRegionName, scale)) : 0f;
 					if (wrap && longest > budget - 1f)
-						font = Mathf.Max(18f, SettleTitleFont(budget, font, scale, longest));
+						font = Mathf.Max(18f, LeadingForSpace(budget, font, longest));
 					sbTitle.style.fontSize = font;
 				}
 			}
