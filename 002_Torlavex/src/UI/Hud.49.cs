@@ -517,10 +517,26 @@ namespace Torlavex.UI
             }
 
             double at = data.CurrentAt ?? data.LastAt.GetValueOrDefault();
+            // A series' first and last values inside the window, the live point counting at the
+            // current time; nulls where it has none there.
+            (double? first, double? latest) ValueAt(string series, double start, double end)
+            {
+                var measured = data.Series.FirstOrDefault(s => s.Id == series);
+                double? earliest = null, last = null;
+                for (int i = 0; measured != null && i < measured.Drawn; i++)
+                {
+                    double when = measured.AtOf(i, at);
+                    if (when < start || when > end) continue;
+                    earliest ??= measured.ValueOf(i);
+                    last = measured.ValueOf(i);
+                }
+                return (earliest, last);
+            }
             // The share tile divides by the ground covered at the window's end.
             var whole = ValueAt("coverSlots", from, to).Item2;
             foreach (var (id, _, _, percent) in SbTiles)
             {
+                double PercentOf(double v) => AsPercent(v, percent, whole);
                 var (valueLabel, changeLabel) = sbTileLabels[id];
                 var (first, latest) = ValueAt(id, from, to);
                 // A count with no value, or a share whose ground cover is zero, negative or not a
