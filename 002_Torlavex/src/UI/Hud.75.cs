@@ -272,6 +272,8 @@ namespace Torlavex.UI
         /// </summary>
         private FrameCell BuildFrameCell(VisualElement parent, Torlavex.Play.Verb verb, string icon, string label)
         {
+            // A cell's press runs its verb as a grid button's does, at tier -1.
+            void InvokeVerb(Torlavex.Play.Verb pressed) => VerbClicked(pressed, -1);
             // Frame 5 builds its own disc cell; earlier frames keep the drawn cell.
             if (Frame5)
                 return BuildFrame5Cell(verb, icon, label, () => InvokeVerb(verb), () => CancelPlantings(null));
