@@ -106,9 +106,9 @@ namespace Torlavex.UI
                 if (session == null) throw new InvalidOperationException("History service is not ready. Try again.");
                 await StartHistory(session, "regional");
                 // A stale reply from an older press or connection changes nothing on screen.
-                if (Current(session, generation, token)) ReportHistoryStart("");
+                if (SbCurrent(token, session, generation)) ReportHistoryStart("");
             }
-            catch (Exception e) { if (Current(session, generation, token)) ReportHistoryStart("History could not start: " + e.Message); }
+            catch (Exception e) { if (SbCurrent(token, session, generation)) ReportHistoryStart("History could not start: " + e.Message); }
         }
 
         // Asks the server to start history for the given scope and checks that the reply belongs

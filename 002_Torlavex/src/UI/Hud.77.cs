@@ -506,6 +506,11 @@ namespace Torlavex.UI
         {
             // Each tuple holds the sheet, its anchor element and its side.
             var sheets = new List<(VisualElement, VisualElement, SheetSide)>();
+            // A sheet is listed against its anchor's group at the side it was placed.
+            static void AddAnchoredSheet(VisualElement sheet, SheetAnchor anchor, ref List<(VisualElement, VisualElement, SheetSide)> into)
+            {
+                if (anchor.Group != null) into.Add((sheet, anchor.Group, anchor.Placed));
+            }
             // Without touch the list stays empty, whatever menus are open.
             if (!touchActive) return sheets;
             if (FilterMenuOpen)
