@@ -301,6 +301,23 @@ namespace Torlavex.UI
             return p.Length == 2 ? $"{p[0]} of {p[1]} seeds" : (seeds == "1" ? "1 seed" : $"{seeds} seeds");
         }
 
+        // The touch fence-line mark: a primary press is recorded on down, and the click that
+        // follows it starts a fence line (with feedback when one started); both are stopped so
+        // the fence disc underneath never fires.
+        void FenceLineMarkDown(PointerDownEvent e, ref bool pressed)
+        {
+            e.StopPropagation();
+            pressed = e.button == 0 || e.pointerType == PointerType.touch;
+        }
+
+        void FenceLineMarkClick(ClickEvent e, ref bool pressed)
+        {
+            e.StopPropagation();
+            if (!pressed) return;
+            pressed = false;
+            if (StartFenceLineByTouch()) Feedback.Raise(Feedback.Kind.ToolChanged);
+        }
+
         // A window point (measured from the bottom) in the panel's points.
         static Vector2 PanelPoint(Vector2 window, IPanel panel)
             => RuntimePanelUtils.ScreenToPanel(panel, new Vector2(window.x, Screen.height - window.y) * ActionToast.CaptureScale);
