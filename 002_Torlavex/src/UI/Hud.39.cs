@@ -200,6 +200,25 @@ namespace Torlavex.UI
         bool MenuHasBox => Frame5 && (FilterMenuOpen || HoldMenuShown) && (FilterMenuOpen || holdAnchor?.Group == fr5MenuBox);
         bool BlockWaits => MenuHasBox;
 
+        /// <summary>Frame 5's disc for an animal action in place of the block's text button:
+        /// the verb's icon and word on a round disc in the phone root, running the verb.</summary>
+        Button MakeFollowButton(Button old, Verb verb, string icon, string label)
+        {
+            Frame5Layout.Sizes s = InterfaceLayout.Tablet ? Frame5Layout.Tablet : Frame5Layout.Phone;
+            var disc = new RoundButton(old?.name ?? "frame-" + icon, s.Button, () =>
+            {
+                Feedback.Raise(Feedback.Kind.ActionSent);
+                controller.RunVerb(verb);
+            });
+            disc.AddToClassList("fr5-animal-action");
+            disc.SetIcon(NewActionIcon(icon), CloseXTouchDesktop);
+            disc.Word = label;
+            disc.style.position = Position.Absolute;
+            old?.RemoveFromHierarchy();
+            phoneRoot.Add(disc);
+            return disc;
+        }
+
         void BuildFrame5Block()
         {
             // Every block glyph is plain white, except those on way-x discs.
@@ -473,8 +492,8 @@ namespace Torlavex.UI
         void BuildFrame5Turn()
         {
             float size = Frame5Layout.TurnDisc(InterfaceLayout.Tablet);
-            fr5TurnLeft = MakeTurnDisc("frame-turn-left", true, 1, size);
-            fr5TurnRight = MakeTurnDisc("frame-turn-right", false, -1, size);
+            fr5TurnLeft = CreateFrame5Turn("frame-turn-left", true, 1, size);
+            fr5TurnRight = CreateFrame5Turn("frame-turn-right", false, -1, size);
             // Both turn discs pick by circle rather than by their bounding box.
             fr5TurnLeft.PickByCircle = fr5TurnRight.PickByCircle = true;
             frBrush.RemoveFromClassList(CornerClass);
