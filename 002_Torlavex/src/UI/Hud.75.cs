@@ -270,6 +270,18 @@ namespace Torlavex.UI
         /// Element names come from the lowercased label; a label "Raze" gives frame-raze-cell,
         /// frame-raze and frame-raze-stop.
         /// </summary>
+        /// <summary>Whether a pouch slot sits in the back row of a two-row pouch.</summary>
+        bool SlotBehind(int index) => frPouchRows != null && frPouchRows.Behind(index);
+
+        /// <summary>Brings the back row of a two-row pouch to the front.</summary>
+        void SwapPouchRows()
+        {
+            if (frPouchRows == null) return;
+            Feedback.Raise(Feedback.Kind.Selection);
+            frPouchRows.Swap();
+            dirty = true;
+        }
+
         private FrameCell BuildFrameCell(VisualElement parent, Torlavex.Play.Verb verb, string icon, string label)
         {
             // A cell's press runs its verb as a grid button's does, at tier -1.
