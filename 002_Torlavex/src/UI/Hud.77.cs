@@ -185,10 +185,10 @@ namespace Torlavex.UI
         {
             // cell stays null when selectCell is null or no cell has that index. The lambdas below
             // capture it and read it only when a state runs.
-            Bootstrap.SiteCell cell = null;
+            SiteData.Cell cell = null;
             if (selectCell != null) bootstrap.Site.CellsByIndex.TryGetValue(selectCell, out cell);
             // The index of the first seed slot in the pouch, or 0 when the pouch holds no seeds.
-            var firstSlot = ViewModel().Pouch.FirstOrDefault(s => s.IsSeed)?.Index ?? 0;
+            var firstSlot = ViewModel().Pouch.FirstOrDefault(s => s.Species != null)?.Index ?? 0;
             // With the -roundButtonSheet launch argument, the list holds only the round-sheet
             // state.
             if (LaunchArguments.Has("-roundButtonSheet"))
