@@ -392,6 +392,11 @@ namespace Torlavex.UI
         // the bottom): the parts the bloom's fit must keep its points out of.
         // A control that is shown but nearly transparent covers nothing.
 
+        // The glass panels cover the bloom where they stand, once they are more than faintly
+        // shown (the same 0.05 floor CoverCollector uses).
+        const string BloomGlassClass = "glass";
+        const float BloomGlassOpacity = 0.05f;
+
         private System.Collections.Generic.List<UnityEngine.Rect> BloomCovered()
         {
             var covered = new System.Collections.Generic.List<UnityEngine.Rect>();
