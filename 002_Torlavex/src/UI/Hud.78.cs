@@ -452,6 +452,14 @@ namespace Torlavex.UI
             return row;
         }
 
+        /// The menu's way to the globe: the pages close and the brand's action, which leaves
+        /// the site for the planet, runs.
+        void TravelToGlobe()
+        {
+            CloseAllPages();
+            BrandClicked?.Invoke();
+        }
+
         /// Opens one of the site's rooms by its name: the seed bank, the skill tree or the
         /// dogs' hall.
         void OpenRoom(string room)
@@ -497,7 +505,7 @@ namespace Torlavex.UI
                 if (tutorial != null)
                 {
                     PageSection(column, "Tutorial");
-                    RestartRow(PageRow(column, "menu-restart", VectorIcon.Turn(22, false), "Restart tutorial", null, RestartTutorial));
+                    RestartRow(PageRow(column, "menu-restart", VectorIcon.Turn(22, false), "Restart tutorial", null, AskRestartTutorial));
                 }
             }
             PageSection(column, "Options");
