@@ -465,7 +465,7 @@ namespace Torlavex.UI
             var box = Box(null, "help-dialog", "glass", "datafiles-dialog");
             // The dialog is kept in datafilesDialog until closed. Closing clears it and focuses
             // the Dev button.
-            var dialog = datafilesDialog = new Dialog { Box = box, Backdrop = "backdrop-help", OnClose = () => { datafilesDialog = null; devButton.Focus(); }, Parent = "dev" };
+            var dialog = datafilesDialog = new Dialog { Box = box, Backdrop = "backdrop-help", OnClose = () => { datafilesDialog = null; devToggle?.Focus(); }, Parent = "dev" };
             dialog.Focus = DialogHeader(box, dialog, "DEVELOPER TOOL", "Datafiles");
             Text(box, "A datafile holds this project's whole world. Save one to keep or share a test world, and load it here or in the browser game. " +
                       "These are not player save slots.", "dialog-text");
@@ -480,7 +480,7 @@ namespace Torlavex.UI
             datafileName = new TextField { value = Presentation.DatafileLibrary.DefaultName(bootstrap.Site.name, DateTimeOffset.Now) };
             datafileName.AddToClassList("datafiles-name");
             save.Add(datafileName);
-            datafileSave = Btn(save, "Save", SaveDatafile, "dialog-button", "datafiles-save-button");
+            datafileSave = Btn(save, "Save", () => _ = SaveDatafile(datafileName.value), "dialog-button", "datafiles-save-button");
             var load = Box(box, "datafiles-load-header");
             Text(load, "Load", "help-section-title", "w7", "ph-grow");
             datafileLoad = Btn(load, "Load", LoadSelectedDatafile, "dialog-button", "datafiles-load-button");
@@ -494,6 +494,18 @@ namespace Torlavex.UI
             datafileStatus.text = "";
             box.Add(datafileStatus);
             int shown = -1;
+            // The buttons follow the session, a running operation and the selection, and the
+            // cards mark the selected file.
+            void refreshDatafiles()
+            {
+                bool idle = !datafileBusy && controller.Session != null;
+                var selected = SelectedEntry();
+                datafileSave.SetEnabled(idle);
+                datafileLoad.SetEnabled(idle && selected != null && selected.Problem == null);
+                datafileDelete.SetEnabled(!datafileBusy && selected != null);
+                foreach (var card in datafilesList.Children())
+                    card.EnableInClassList("selected", card.userData is string path && path == selectedDatafile);
+            }
             dialog.Refresh = () =>
             {
                 // shown is set before FillDatafiles, because FillDatafiles calls this same Refresh
@@ -545,5 +557,15 @@ namespace Torlavex.UI
         /// Null when nothing is selected or the selected path is no longer listed.
         /// </summary>
         Presentation.DatafileEntry SelectedEntry() => datafileEntries.FirstOrDefault(e => e.Path == selectedDatafile);
+
+        /// <summary>The load and delete buttons act on the selected card, asking first.</summary>
+        void LoadSelectedDatafile() { if (SelectedEntry() is { } entry) ConfirmLoad(entry); }
+
+        void DeleteSelectedDatafile() { if (SelectedEntry() is { } entry) ConfirmDelete(entry); }
+
+        /// <summary>The project a datafile's cells belong to: this site's when any of them is
+        /// one of its cells, else unknown.</summary>
+        string ProjectForCells(IEnumerable<string> cells) =>
+            cells != null && cells.Any(bootstrap.Site.CellsByIndex.ContainsKey) ? bootstrap.Site.name ?? bootstrap.Site.ProjectId : null;
     }
 }
