@@ -303,253 +303,226 @@ internal IEnumerator DecorFar(string label)
         }
     }
 
-    private sealed partial class DecorBarRun
+    // The decoration Height steps' own helpers (DecorHeightSteps): the state they share is the
+    // partial class's fields; these were lifted into a closure class, DecorBarRun, that nothing built.
+    internal IEnumerator PressKeyTimes(Key key, int times)
     {
-        /// <summary>
-        /// The four record fields pair a cell with a record number and are filled by the Keep
-        /// methods as items are placed.
-        /// </summary>
-        public PlayerSelfTest owner;
-        public SiteController controller;
-        public Hud hud;
-        public bool touch;
-        public Camera camera;
-        public WorldView view;
-        public string prefix;
-        public SiteData.Cell area;
-        public Vector2 toEye;
-        public (SiteData.Cell, long) benchAt;
-        public (SiteData.Cell, long) spotAt;
-        public (SiteData.Cell, long) lanternAt;
-        public (SiteData.Cell, long) patioAt;
-        public VisualElement tray;
-        public Rect trayBox;
-        public bool optionD;
-        /// <summary>
-        /// Filled lazily the first time Height is visible in option D, then reused as that option's
-        /// reference.
-        /// </summary>
-        public Rect? heightBoxD;
-        public Rect heightBox;
-
-        internal IEnumerator PressTimes(Key key, int times)
-        {
-            // Each press finishes before the next starts.
-            for (var i = 0; i < times; i++) {
-                yield return Press(key);
-            }
-        }
-
-        internal JArray ItemsIn(SiteData.Cell cell)
-        {
-            return WorldCells.Hex(controller.World, cell.index)?["decor"]?["items"] as JArray ?? new JArray();
-        }
-
-        internal JObject RecordAt((SiteData.Cell, long) at)
-        {
-            // Null when the cell holds no record with that number.
-            return ItemsIn(at.Item1).OfType<JObject>().FirstOrDefault(i => (long?)i["n"] == at.Item2);
-        }
-
-        internal void Frame(float x, float y, float z, float distance)
-        {
-            owner.bootstrap.CameraController.Frame(SiteFrame.ToUnity(x, y, z), distance, GrassStreakRows, CloseLookDown);
-        }
-
-        internal Vector2 ToScreen(Vector3 world)
-        {
-            var screen = camera.WorldToScreenPoint(world);
-            return new Vector2(screen.x, screen.y);
-        }
-
-        internal string InterfaceNote(Vector2 at)
-        {
-            return hud.InterfaceAt(at) ? "; " + owner.WorldTapDiagnostics(at) : "";
-        }
-
-        internal bool Tappable(Vector2 at)
-        {
-            return OnScreen(at) && !hud.InterfaceAt(at);
-        }
-
-        internal IEnumerator ChooseStep(string n, string w)
-        {
-            return Choose(n, w);
-        }
-
-        internal Vector3 DrawnAt((SiteData.Cell, long) at)
-        {
-            var drawn = view.Decor.DrawnAt(at.Item1.index, at.Item2);
-            // A record that is not drawn reads as the origin, so callers cannot tell it from a
-            // real position at zero.
-            return drawn.HasValue ? drawn.Value.Item1 : Vector3.zero;
-        }
-
-        internal VisualElement HeightButton()
-        {
-            return owner.InterfaceElementAny(e => e.name == prefix + "-height");
-        }
-
-        internal bool IsHeight(VisualElement e)
-        {
-            return e.name == prefix + "-height";
-        }
-
-        internal bool HeightVisible()
-        {
-            var height = HeightButton();
-            if (height == null || height.resolvedStyle.visibility != Visibility.Visible) {
-                return false;
-            }
-            // Walks the ancestors, because a hidden parent leaves the button's own visibility
-            // reading Visible.
-            for (var e = height; e != null; e = e.parent) {
-                if (e.resolvedStyle.display == DisplayStyle.None) {
-                    return false;
-                }
-            }
-            return true;
-        }
-
-        internal bool HeightEnabled()
-        {
-            var height = HeightButton();
-            return height != null && height.enabledInHierarchy;
-        }
-
-        internal string StatusText()
-        {
-            return (owner.InterfaceElementAny(e => e.name == prefix + "-status") as Label)?.text;
-        }
-
-        internal bool IsStatus(VisualElement e)
-        {
-            return e.name == prefix + "-status";
-        }
-
-        internal int? HeightNumber()
-        {
-            return controller.DecorHeightShown?.Item2;
-        }
-
-        internal float Lift((SiteData.Cell, long) at, JObject record)
-        {
-            // Record x and z are stored in hundredths, so x 250 is 2.5 units from the cell; the
-            // result is the drawn height above the item's ground pose.
-            return DrawnAt(at).y - view.Decor.GroundPose((string)record["item"], at.Item1.x + (long)record["x"] / 100f, at.Item1.z + (long)record["z"] / 100f, (int)(long)record["yaw"]).Item1.y;
-        }
-
-        internal Vector3? BeamOf((SiteData.Cell, long) at)
-        {
-            var lights = view.Decor.Lights;
-            if (lights == null) {
-                return null;
-            }
-            // Takes the direction of the first spot lying within 0.6 of the record's drawn
-            // position; null when there are no lights or no spot that close.
-            return lights.SpotsForTest().Where(s => Vector3.Distance(s.Item1, DrawnAt(at)) < 0.6f).Select(s => (Vector3?)s.Item2).FirstOrDefault();
-        }
-
-        internal string HeadTilts((SiteData.Cell, long) at)
-        {
-            return string.Join(",", view.Decor.HeadsForTest(at.Item1.index, at.Item2).Select(h => {
-                var x = h.localEulerAngles.x;
-                // Local angles come back in 0 to 360, so 330 is first mapped to -30; the heads
-                // pitch by the negative tilt, so this prints 30.
-                return Mathf.RoundToInt(-(x > 180f ? x - 360f : x)).ToString();
-            }));
-        }
-
-        internal bool HeadsAt((SiteData.Cell, long) at, int tilt)
-        {
-            var heads = view.Decor.HeadsForTest(at.Item1.index, at.Item2);
-            // DeltaAngle handles the wrap at 360; false when there are no heads.
-            return heads != null && heads.Count > 0 && heads.All(h => Mathf.Abs(Mathf.DeltaAngle(h.localEulerAngles.x, -tilt)) < 0.5f);
-        }
-
-        internal void CheckTilt((SiteData.Cell, long) at, int tilt, string state)
-        {
-            owner.Check(HeadsAt(at, tilt), $"{state}: the spotlight's head joints stand at the tilt ({tilt} degrees; {HeadTilts(at)})");
-            var beam = BeamOf(at);
-            // The beam's elevation must lie within ClickRiseRatio degrees of the wanted tilt.
-            owner.Check(beam.HasValue && Mathf.Abs(Elevation(beam.Value) - tilt) < ClickRiseRatio, $"{state}: its beam follows the tilt over level ({(beam.HasValue ? Elevation(beam.Value) : float.NaN):0.0} degrees; {tilt} wanted)");
-        }
-
-        internal float ScreenScale((SiteData.Cell, long) at)
-        {
-            var foot = view.Decor.FootOf(at.Item1.index, at.Item2) ?? DrawnAt(at);
-            var onScreen = camera.WorldToScreenPoint(foot);
-            var across = ((Vector2)camera.WorldToScreenPoint(foot + camera.transform.right) - (Vector2)onScreen).magnitude;
-            // Pixels per world unit at the foot: the larger of one unit's height on screen and a
-            // third of one unit's width, never below 1. For example, 40 up and 90 across give 40.
-            return Mathf.Max(1f, camera.WorldToScreenPoint(foot + Vector3.up).y - onScreen.y, across / 3f);
-        }
-
-        internal Vector2 Pointer()
-        {
-            return owner.mouse.position.ReadValue();
-        }
-
-        internal void FrameArea()
-        {
-            // Targets ground height 3 units from the area along toEye, at distance 8.
-            Frame(area.x + toEye.x * 3f, owner.bootstrap.GroundY(area.x, area.z), area.z + toEye.y * 3f, 8f);
-        }
-
-        internal void KeepBench((SiteData.Cell, long) at)
-        {
-            benchAt = at;
-        }
-
-        internal void KeepSpot((SiteData.Cell, long) at)
-        {
-            spotAt = at;
-        }
-
-        internal void KeepLantern((SiteData.Cell, long) at)
-        {
-            lanternAt = at;
-        }
-
-        internal void KeepPatio((SiteData.Cell, long) at)
-        {
-            patioAt = at;
-        }
-
-        internal bool IsTray(VisualElement e)
-        {
-            // The touch layout's tray has a different element name than the desktop bar.
-            return e.name == (touch ? "frame-decor" : "decor-bar");
-        }
-
-        internal void CheckBoxes(string state)
-        {
-            var box = tray.worldBound;
-            // Sums the width, height and y differences; the tray's x is not compared.
-            owner.Check(Mathf.Abs(box.width - trayBox.width) + Mathf.Abs(box.height - trayBox.height) + Mathf.Abs(box.y - trayBox.y) < 0.1f, $"the tray keeps its box in {state} ({tray.worldBound}, was {trayBox})");
-            // In option D a hidden Height is skipped. Its first visible box becomes the reference
-            // for later states, while other options compare with heightBox.
-            if (optionD && !HeightVisible()) {
-                return;
-            }
-            if (optionD) {
-                heightBoxD ??= HeightButton().worldBound;
-            }
-            var was = heightBoxD ?? heightBox;
-            owner.Check((HeightButton().worldBound.position - was.position).magnitude < 0.1f, $"Height keeps its place in {state} ({HeightButton().worldBound}, was {was})");
-        }
-
-        internal string HeightHint(string height)
-        {
-            return touch ? height + ". Drag up or down." : height + " - Click to set or Esc to cancel";
-        }
-
-        internal float BenchTop()
-        {
-            var bounds = view.Decor.DrawnBounds(benchAt.Item1.index, benchAt.Item2, null);
-            // NaN when the bench has no drawn bounds, so any comparison with it fails.
-            return bounds.HasValue ? bounds.Value.max.y : float.NaN;
+        // Each press finishes before the next starts.
+        for (var i = 0; i < times; i++) {
+            yield return Press(key);
         }
     }
+
+    internal JArray ItemsIn(SiteData.Cell cell)
+    {
+        return WorldCells.Hex(controller.World, cell.index)?["decor"]?["items"] as JArray ?? new JArray();
+    }
+
+    internal JObject DecorRecord((SiteData.Cell, long) at)
+    {
+        // Null when the cell holds no record with that number.
+        return ItemsIn(at.Item1).OfType<JObject>().FirstOrDefault(i => (long?)i["n"] == at.Item2);
+    }
+
+    internal void Frame(float x, float y, float z, float distance)
+    {
+        bootstrap.CameraController.Frame(SiteFrame.ToUnity(x, y, z), distance, GrassStreakRows, CloseLookDown);
+    }
+
+    internal Vector2 ToScreen(Vector3 world)
+    {
+        var screen = fieldCamera.WorldToScreenPoint(world);
+        return new Vector2(screen.x, screen.y);
+    }
+
+    internal string InterfaceNote(Vector2 at)
+    {
+        return hud.InterfaceAt(at) ? "; " + WorldTapDiagnostics(at) : "";
+    }
+
+    internal bool Tappable(Vector2 at)
+    {
+        return OnScreen(at) && !hud.InterfaceAt(at);
+    }
+
+    internal IEnumerator ChooseStep(string n, string w)
+    {
+        return Choose(n, w);
+    }
+
+    internal Vector3 DrawnPosition((SiteData.Cell, long) at)
+    {
+        var drawn = view.Decor.DrawnAt(at.Item1.index, at.Item2);
+        // A record that is not drawn reads as the origin, so callers cannot tell it from a
+        // real position at zero.
+        return drawn.HasValue ? drawn.Value.Item1 : Vector3.zero;
+    }
+
+    internal VisualElement HeightButton()
+    {
+        return InterfaceElementAny(e => e.name == prefix + "-height");
+    }
+
+    internal bool IsHeight(VisualElement e)
+    {
+        return e.name == prefix + "-height";
+    }
+
+    internal bool HeightShown()
+    {
+        var height = HeightButton();
+        if (height == null || height.resolvedStyle.visibility != Visibility.Visible) {
+            return false;
+        }
+        // Walks the ancestors, because a hidden parent leaves the button's own visibility
+        // reading Visible.
+        for (var e = height; e != null; e = e.parent) {
+            if (e.resolvedStyle.display == DisplayStyle.None) {
+                return false;
+            }
+        }
+        return true;
+    }
+
+    internal bool HeightEnabled()
+    {
+        var height = HeightButton();
+        return height != null && height.enabledInHierarchy;
+    }
+
+    internal string StatusLine()
+    {
+        return (InterfaceElementAny(e => e.name == prefix + "-status") as Label)?.text;
+    }
+
+    internal bool IsStatus(VisualElement e)
+    {
+        return e.name == prefix + "-status";
+    }
+
+    internal int? HeightValue()
+    {
+        return controller.DecorHeightShown?.Item2;
+    }
+
+    internal float LiftOverGround((SiteData.Cell, long) at, JObject record)
+    {
+        // Record x and z are stored in hundredths, so x 250 is 2.5 units from the cell; the
+        // result is the drawn height above the item's ground pose.
+        return DrawnPosition(at).y - view.Decor.GroundPose((string)record["item"], at.Item1.x + (long)record["x"] / 100f, at.Item1.z + (long)record["z"] / 100f, (int)(long)record["yaw"]).Item1.y;
+    }
+
+    internal Vector3? BeamOf((SiteData.Cell, long) at)
+    {
+        var lights = view.Decor.Lights;
+        if (lights == null) {
+            return null;
+        }
+        // Takes the direction of the first spot lying within 0.6 of the record's drawn
+        // position; null when there are no lights or no spot that close.
+        return lights.SpotsForTest().Where(s => Vector3.Distance(s.Item1, DrawnPosition(at)) < 0.6f).Select(s => (Vector3?)s.Item2).FirstOrDefault();
+    }
+
+    internal string TiltText((SiteData.Cell, long) at)
+    {
+        return string.Join(",", view.Decor.HeadsForTest(at.Item1.index, at.Item2).Select(h => {
+            var x = h.localEulerAngles.x;
+            // Local angles come back in 0 to 360, so 330 is first mapped to -30; the heads
+            // pitch by the negative tilt, so this prints 30.
+            return Mathf.RoundToInt(-(x > 180f ? x - 360f : x)).ToString();
+        }));
+    }
+
+    internal bool TiltDrawn((SiteData.Cell, long) at, int tilt)
+    {
+        var heads = view.Decor.HeadsForTest(at.Item1.index, at.Item2);
+        // DeltaAngle handles the wrap at 360; false when there are no heads.
+        return heads != null && heads.Count > 0 && heads.All(h => Mathf.Abs(Mathf.DeltaAngle(h.localEulerAngles.x, -tilt)) < 0.5f);
+    }
+
+    internal void CheckTilt((SiteData.Cell, long) at, int tilt, string state)
+    {
+        Check(TiltDrawn(at, tilt), $"{state}: the spotlight's head joints stand at the tilt ({tilt} degrees; {TiltText(at)})");
+        var beam = BeamOf(at);
+        // The beam's elevation must lie within ClickRiseRatio degrees of the wanted tilt.
+        Check(beam.HasValue && Mathf.Abs(Elevation(beam.Value) - tilt) < ClickRiseRatio, $"{state}: its beam follows the tilt over level ({(beam.HasValue ? Elevation(beam.Value) : float.NaN):0.0} degrees; {tilt} wanted)");
+    }
+
+    internal float PixelsPerMetre((SiteData.Cell, long) at)
+    {
+        var foot = view.Decor.FootOf(at.Item1.index, at.Item2) ?? DrawnPosition(at);
+        var onScreen = fieldCamera.WorldToScreenPoint(foot);
+        var across = ((Vector2)fieldCamera.WorldToScreenPoint(foot + fieldCamera.transform.right) - (Vector2)onScreen).magnitude;
+        // Pixels per world unit at the foot: the larger of one unit's height on screen and a
+        // third of one unit's width, never below 1. For example, 40 up and 90 across give 40.
+        return Mathf.Max(1f, fieldCamera.WorldToScreenPoint(foot + Vector3.up).y - onScreen.y, across / 3f);
+    }
+
+    internal Vector2 Pointer()
+    {
+        return mouse.position.ReadValue();
+    }
+
+    internal void FrameArea()
+    {
+        // Targets ground height 3 units from the area along toEye, at distance 8.
+        Frame(area.x + toEye.x * 3f, bootstrap.GroundY(area.x, area.z), area.z + toEye.y * 3f, 8f);
+    }
+
+    internal void KeepBench((SiteData.Cell, long) at)
+    {
+        benchAt = at;
+    }
+
+    internal void KeepSpot((SiteData.Cell, long) at)
+    {
+        spotAt = at;
+    }
+
+    internal void KeepLantern((SiteData.Cell, long) at)
+    {
+        lanternAt = at;
+    }
+
+    internal void KeepPatio((SiteData.Cell, long) at)
+    {
+        patioAt = at;
+    }
+
+    internal bool IsTray(VisualElement e)
+    {
+        // The touch layout's tray has a different element name than the desktop bar.
+        return e.name == (touch ? "frame-decor" : "decor-bar");
+    }
+
+    internal void CheckBoxes(string state)
+    {
+        var box = tray.worldBound;
+        // Sums the width, height and y differences; the tray's x is not compared.
+        Check(Mathf.Abs(box.width - trayBox.width) + Mathf.Abs(box.height - trayBox.height) + Mathf.Abs(box.y - trayBox.y) < 0.1f, $"the tray keeps its box in {state} ({tray.worldBound}, was {trayBox})");
+        // In option D a hidden Height is skipped. Its first visible box becomes the reference
+        // for later states, while other options compare with heightBox.
+        if (optionD && !HeightShown()) {
+            return;
+        }
+        if (optionD) {
+            heightBoxD ??= HeightButton().worldBound;
+        }
+        var was = heightBoxD ?? heightBox;
+        Check((HeightButton().worldBound.position - was.position).magnitude < 0.1f, $"Height keeps its place in {state} ({HeightButton().worldBound}, was {was})");
+    }
+
+    internal string HeightHint(string height)
+    {
+        return touch ? height + ". Drag up or down." : height + " - Click to set or Esc to cancel";
+    }
+
+    internal float BenchTop()
+    {
+        var bounds = view.Decor.DrawnBounds(benchAt.Item1.index, benchAt.Item2, null);
+        // NaN when the bench has no drawn bounds, so any comparison with it fails.
+        return bounds.HasValue ? bounds.Value.max.y : float.NaN;
+    }
+
   }
 }

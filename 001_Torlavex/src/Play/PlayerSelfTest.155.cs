@@ -88,7 +88,7 @@ namespace Torlavex.Play
             controller = bootstrap.Controller;
             var site = bootstrap.Site;
             view = bootstrap.View;
-            camera = bootstrap.CameraController.GetComponent<Camera>();
+            fieldCamera = bootstrap.CameraController.GetComponent<Camera>();
             // The prefix picks which set of button names PressDecorButton uses, so that prefix +
             // "-height" names the Height button on either layout.
             prefix = touch ? "frame-decor" : "decor";
@@ -204,7 +204,7 @@ namespace Torlavex.Play
             StandNear(area.x, bootstrap.GroundY(area.x, area.z), area.z, 8f);
             yield return Frames(20);
 
-            var (eyeX, eyeZ) = SiteFrame.FromUnity(camera.transform.position);
+            var (eyeX, eyeZ) = SiteFrame.FromUnity(fieldCamera.transform.position);
             // toEye points from the area's centre toward the camera in site coordinates; side is
             // toEye turned a quarter turn, so offsets along it run across the view.
             toEye = new Vector2(eyeX - area.x, eyeZ - area.z).normalized;
