@@ -127,7 +127,7 @@ internal IEnumerator DecorFar(string label)
         public SiteController controller;
         public PlayerSelfTest owner;
 
-        internal JObject[] ItemsIn(SiteData.Cell cell)
+        internal JObject[] DecorIn(SiteData.Cell cell)
         {
             // Yields an empty array when the hex, its decor or its items are missing or not an
             // array; non-object entries are dropped.
@@ -313,7 +313,7 @@ internal IEnumerator DecorFar(string label)
         }
     }
 
-    internal JArray ItemsIn(SiteData.Cell cell)
+    internal JArray DecorIn(SiteData.Cell cell)
     {
         return WorldCells.Hex(controller.World, cell.index)?["decor"]?["items"] as JArray ?? new JArray();
     }
@@ -321,10 +321,10 @@ internal IEnumerator DecorFar(string label)
     internal JObject DecorRecord((SiteData.Cell, long) at)
     {
         // Null when the cell holds no record with that number.
-        return ItemsIn(at.Item1).OfType<JObject>().FirstOrDefault(i => (long?)i["n"] == at.Item2);
+        return DecorIn(at.Item1).OfType<JObject>().FirstOrDefault(i => (long?)i["n"] == at.Item2);
     }
 
-    internal void Frame(float x, float y, float z, float distance)
+    internal void StandNear(float x, float y, float z, float distance)
     {
         bootstrap.CameraController.Frame(SiteFrame.ToUnity(x, y, z), distance, GrassStreakRows, CloseLookDown);
     }
@@ -335,7 +335,7 @@ internal IEnumerator DecorFar(string label)
         return new Vector2(screen.x, screen.y);
     }
 
-    internal string InterfaceNote(Vector2 at)
+    internal string WhatIsAt(Vector2 at)
     {
         return hud.InterfaceAt(at) ? "; " + WorldTapDiagnostics(at) : "";
     }
@@ -466,7 +466,7 @@ internal IEnumerator DecorFar(string label)
     internal void FrameArea()
     {
         // Targets ground height 3 units from the area along toEye, at distance 8.
-        Frame(area.x + toEye.x * 3f, bootstrap.GroundY(area.x, area.z), area.z + toEye.y * 3f, 8f);
+        StandNear(area.x + toEye.x * 3f, bootstrap.GroundY(area.x, area.z), area.z + toEye.y * 3f, 8f);
     }
 
     internal void KeepBench((SiteData.Cell, long) at)
@@ -489,13 +489,13 @@ internal IEnumerator DecorFar(string label)
         patioAt = at;
     }
 
-    internal bool IsTray(VisualElement e)
+    internal bool IsDecorTray(VisualElement e)
     {
         // The touch layout's tray has a different element name than the desktop bar.
         return e.name == (touch ? "frame-decor" : "decor-bar");
     }
 
-    internal void CheckBoxes(string state)
+    internal void Stage(string state)
     {
         var box = tray.worldBound;
         // Sums the width, height and y differences; the tray's x is not compared.
@@ -512,7 +512,7 @@ internal IEnumerator DecorFar(string label)
         Check((HeightButton().worldBound.position - was.position).magnitude < 0.1f, $"Height keeps its place in {state} ({HeightButton().worldBound}, was {was})");
     }
 
-    internal string HeightHint(string height)
+    internal string StatusFor(string height)
     {
         return touch ? height + ". Drag up or down." : height + " - Click to set or Esc to cancel";
     }
