@@ -26,6 +26,10 @@ namespace Torlavex.Play
     {
         private sealed partial class acp
         {
+            public Camera camera;
+            public SiteController controller;
+            public Torlavex.Live.WorldView view;
+
             /// <summary>
             /// Order matters here: both render queues are filled before camera.Render, and target
             /// must be the active render texture before ReadPixels, because ReadPixels copies from

@@ -30,6 +30,9 @@ namespace Torlavex.Play
     {
         private sealed partial class ado
         {
+            public SiteController controller;
+            public Torlavex.UI.Hud hud;
+
             /// <summary>
             /// Runs lrm with the site-mode, no-travel, no-cover condition for up to the given
             /// seconds and stops if waited is false afterwards. Otherwise it pauses 2 s, disables

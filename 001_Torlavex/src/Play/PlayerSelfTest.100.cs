@@ -31,6 +31,8 @@ namespace Torlavex.Play
     {
         private sealed partial class OpenGroundScope
         {
+            public Torlavex.UI.Hud hud;
+
             /// <summary>
             /// Compares the cell's x,z with open.Item1 by straight-line distance, so a cell at
             /// (10,0) against (0,0) gives 10 and returns true; a cell exactly 8 away returns false.

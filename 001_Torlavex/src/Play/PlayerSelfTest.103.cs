@@ -23,6 +23,9 @@ using UnityEngine;
 namespace Torlavex.Play {
     public sealed partial class PlayerSelfTest : MonoBehaviour {
         private sealed partial class auq {
+            public CameraControl.SiteCameraController camera;
+            public SiteController controller;
+
             public Torlavex.Play.JobHandle jobA;
             public Torlavex.Play.JobHandle jobB;
 

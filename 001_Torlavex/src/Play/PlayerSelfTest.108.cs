@@ -26,6 +26,10 @@ namespace Torlavex.Play
     {
         private sealed partial class axf
         {
+            public SiteController controller;
+            public Torlavex.UI.Hud hud;
+            public bool windowed;
+
             /// <summary>
             /// Refreshes the HUD and waits three frames. It then presses the right bracket key at
             /// most three times, stopping as soon as xbq gives a non-negative result for key. If

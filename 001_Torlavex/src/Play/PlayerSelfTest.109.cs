@@ -11,6 +11,8 @@
 namespace Torlavex.Play {
 public sealed partial class PlayerSelfTest : UnityEngine.MonoBehaviour {
 private sealed partial class FenceCoachCheck {
+    public Torlavex.UI.Hud hud;
+
 /// <summary>
 /// Parsed as done OR (pulse AND fence part None), because &amp;&amp; binds tighter than ||. A
 /// finished step passes whatever the HUD shows.

@@ -27,6 +27,9 @@ namespace Torlavex.Play
     {
         private sealed partial class bax
         {
+            public SiteController controller;
+            public Torlavex.UI.Hud hud;
+
             public float bloomTo;
 
             /// <summary>

@@ -27,6 +27,11 @@ namespace Torlavex.Play
     {
         sealed partial class DecorTour
         {
+            public SiteController controller;
+            public Torlavex.UI.Hud hud;
+            public bool touch;
+            public Torlavex.Live.WorldView view;
+
             /// <summary>Presses the named interface element, by tap on touch and by click otherwise, with settled
             /// frames on both sides.</summary>
             internal IEnumerator PressNamed(string name, string what)

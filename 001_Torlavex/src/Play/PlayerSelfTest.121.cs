@@ -31,6 +31,8 @@ namespace Torlavex.Play
     {
         sealed partial class SessionSteps
         {
+            public SiteController controller;
+
             /// <summary>
             /// Polls once per frame until the pending queue is empty or 15 seconds of real time
             /// pass. Real time is used, so a changed time scale does not stretch the limit. A

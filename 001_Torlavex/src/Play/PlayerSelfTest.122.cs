@@ -30,6 +30,8 @@ namespace Torlavex.Play
     {
         private sealed partial class bmi
         {
+            public SiteController controller;
+
             // Waits until the authority has answered every pending edit, then lets its echo land.
             internal IEnumerator AwaitAuthority()
             {

@@ -24,6 +24,9 @@ using UnityEngine.UIElements;
 namespace Torlavex.Play {
   public sealed partial class PlayerSelfTest : MonoBehaviour {
     sealed partial class bqc {
+        public Torlavex.UI.Hud hud;
+        public bool touch;
+
       // Opens the settings as a page on a touch device and as a dialog on a mouse one, and reads the music
       // setting there: the switch on the page, the On/Off choice in the dialog.
       internal IEnumerator ShowsMusic(bool shows, bool? @set) {

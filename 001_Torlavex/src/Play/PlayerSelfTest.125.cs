@@ -25,6 +25,10 @@ namespace Torlavex.Play
     {
         private sealed partial class Run
         {
+            public SiteController controller;
+            public Torlavex.UI.Hud hud;
+            public Torlavex.Live.WorldView view;
+
             public bool played;
 
             public bool koaTipped;

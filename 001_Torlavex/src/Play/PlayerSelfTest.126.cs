@@ -24,6 +24,8 @@ namespace Torlavex.Play
     {
         private sealed partial class bsp
         {
+            public bool windowed;
+
             public System.Collections.Generic.HashSet<string> standingBefore;
 
             public PlayerSelfTest test;

@@ -33,6 +33,8 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
 {
 	sealed partial class PlantScope
 	{
+		public SiteController controller;
+
 		internal string ShownPlantId()
 		{
 			// Takes the first resident of this cell in the live world whose id is non-null and

@@ -25,6 +25,8 @@ namespace Torlavex.Play
     {
         private sealed partial class HexScope
         {
+            public Torlavex.World.SiteData site;
+
             /// <summary>
             /// A cell counts as an open patch only when it and every cell of its radius-1 brush
             /// pass IsOpenGround.

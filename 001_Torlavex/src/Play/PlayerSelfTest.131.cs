@@ -31,6 +31,8 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
 {
     private sealed partial class PageScope
     {
+        public Torlavex.UI.Hud hud;
+
         /// <summary>
         /// Searches the panel's whole visual tree, not just root's subtree, so elements outside
         /// root are found; returns null while root is not attached to a panel.

@@ -26,6 +26,9 @@ namespace Torlavex.Play
     {
         private sealed partial class cey
         {
+            public SiteController controller;
+            public Torlavex.Live.WorldView view;
+
             /// <summary>
             /// Stops early, after a failed Check, if the bark gives no spot at yaw 35 and the given
             /// height, if placement is refused, or if no decor item can be read back; otherwise it

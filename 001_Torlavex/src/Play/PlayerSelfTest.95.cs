@@ -27,6 +27,8 @@ namespace Torlavex.Play
     {
         private sealed partial class SweepScene
         {
+            public Torlavex.World.SiteData site;
+
             public PlayerSelfTest owner;
             public SiteController controller;
             public Torlavex.UI.Hud hud;

@@ -26,6 +26,10 @@ public sealed partial class WindowScreenshot : MonoBehaviour
 {
     private sealed partial class Session
     {
+        public SiteBootstrap bootstrap;
+        public CameraControl.SiteCameraController camera;
+        public bool touch;
+
         public System.Collections.Generic.List<Torlavex.World.SiteData.Cell> lastCells;
 
         public Hud hud;

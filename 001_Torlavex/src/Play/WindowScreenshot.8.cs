@@ -28,6 +28,8 @@ namespace Torlavex.Play
     {
         private sealed partial class DecorShots
         {
+            public CameraControl.SiteCameraController camera;
+
             /// <summary>
             /// Returns the name of the placed item closest to the body, ranked by the squared
             /// distance between its position and the body's Nearest point to it. First throws when
