@@ -26,6 +26,8 @@ namespace Torlavex.Play
     {
         private sealed partial class acp
         {
+            public PlayerCapture owner;
+
             public Camera camera;
             public SiteController controller;
             public Torlavex.Live.WorldView view;
@@ -55,7 +57,7 @@ namespace Torlavex.Play
             internal IEnumerator Frame(Vector2 look, float lift, float distance, float pitch, float facing)
             {
                 cameraControl.Frame(
-                    SiteFrame.ToUnity(look.x, lmw.bootstrap.GroundY(look.x, look.y) + lift, look.y),
+                    SiteFrame.ToUnity(look.x, owner.bootstrap.GroundY(look.x, look.y) + lift, look.y),
                     distance,
                     pitch,
                     facing);
@@ -71,7 +73,7 @@ namespace Torlavex.Play
             {
                 toward.Normalize();
                 cameraControl.Frame(
-                    SiteFrame.ToUnity(stand.x, lmw.bootstrap.GroundY(stand.x, stand.y), stand.y),
+                    SiteFrame.ToUnity(stand.x, owner.bootstrap.GroundY(stand.x, stand.y), stand.y),
                     3f,
                     pitch,
                     Mathf.Atan2(-toward.x, -toward.y));

@@ -30,6 +30,8 @@ namespace Torlavex.Play
     {
         private sealed partial class ado
         {
+            public PlayerCapture owner;
+
             public SiteController controller;
             public Torlavex.UI.Hud hud;
 
@@ -48,7 +50,7 @@ namespace Torlavex.Play
                 float settle = Time.realtimeSinceStartup + 2f;
                 while (Time.realtimeSinceStartup < settle)
                     yield return null;
-                controller = lrb.bootstrap.CameraController;
+                controller = owner.bootstrap.CameraController;
                 controller.enabled = false;
                 lrd();
                 lre();
@@ -75,7 +77,7 @@ namespace Torlavex.Play
             /// </summary>
             internal bool lrq(ShotList.Step at)
             {
-                WorldView view = lrb.bootstrap.View;
+                WorldView view = owner.bootstrap.View;
                 AdoptedDogs dogs = view is null ? null : view.AdoptedDogs;
                 GameObject dog = dogs == null
                     ? null

@@ -24,6 +24,8 @@ namespace Torlavex.Play
     {
         private sealed partial class xu
         {
+            public PlayerCapture owner;
+
             public SiteController controller;
             public WorldView view;
             public SiteData site;
@@ -68,7 +70,7 @@ namespace Torlavex.Play
             {
                 // Floors the fractional server time to whole seconds, so 1234.9 becomes 1234.
                 // Every phase and class check below therefore compares at one-second resolution.
-                return (long)Math.Floor(kvm.bootstrap.ServerNow);
+                return (long)Math.Floor(owner.bootstrap.ServerNow);
             }
 
             internal IEnumerator WaitFor(Func<bool> done, float seconds, string what)
@@ -252,7 +254,7 @@ namespace Torlavex.Play
                         var (x, z) = SiteFrame.FromUnity(plant.Position);
                         // floor is the plant's base height above the ground at its own x and z,
                         // less 0.02 m. crown adds the eased height on top of it.
-                        var floor = plant.Position.y - kvm.bootstrap.GroundY(x, z) - 0.02f;
+                        var floor = plant.Position.y - owner.bootstrap.GroundY(x, z) - 0.02f;
                         var crown = floor + plant.EasedHeight;
                         if (!float.IsNaN(foot))
                         {
@@ -451,7 +453,7 @@ namespace Torlavex.Play
                 // 0, which puts the foot at c.x, c.z with the ground height sampled there.
                 var position = TreeOf(c, "kiawe")["position"] as JObject;
                 var at = new Vector2(c.x + ((float?)position?["x"] ?? 0f), c.z + ((float?)position?["z"] ?? 0f));
-                return SiteFrame.ToUnity(at.x, kvm.bootstrap.GroundY(at.x, at.y), at.y);
+                return SiteFrame.ToUnity(at.x, owner.bootstrap.GroundY(at.x, at.y), at.y);
             }
 
             internal IEnumerator FlyToFoot(Vector3 foot)

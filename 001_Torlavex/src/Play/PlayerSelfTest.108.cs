@@ -26,6 +26,8 @@ namespace Torlavex.Play
     {
         private sealed partial class axf
         {
+            public PlayerSelfTest test;
+
             public SiteController controller;
             public Torlavex.UI.Hud hud;
             public bool windowed;
@@ -43,7 +45,7 @@ namespace Torlavex.Play
                 yield return Frames(3);
                 for (int tries = 0; tries < 3 && xbq(key) < 0; tries++)
                 {
-                    yield return xbh.Press(Key.RightBracket);
+                    yield return test.Press(Key.RightBracket);
                 }
             }
 
@@ -54,7 +56,7 @@ namespace Torlavex.Play
                 // directly through the controller. Both paths then wait six frames.
                 if (windowed)
                 {
-                    yield return xbh.MoveMouse(xbh.PanelCenter(hud.PouchCardForTest(index)));
+                    yield return test.MoveMouse(test.PanelCenter(hud.PouchCardForTest(index)));
                 }
                 else
                 {
@@ -69,15 +71,15 @@ namespace Torlavex.Play
                 // A null element is recorded as a failed check and nothing is clicked.
                 if (element == null)
                 {
-                    xbh.Check(false, "the element to click shows");
+                    test.Check(false, "the element to click shows");
                     yield break;
                 }
 
-                // Windowed runs click through xbh.Click at the element's panel centre and return
+                // Windowed runs click through test.Click at the element's panel centre and return
                 // without the two-frame wait that the synthetic path uses.
                 if (windowed)
                 {
-                    yield return xbh.Click(xbh.PanelCenter(element));
+                    yield return test.Click(test.PanelCenter(element));
                     yield break;
                 }
 
@@ -86,7 +88,7 @@ namespace Torlavex.Play
                 // gives for that element.
                 if (InterfaceClick.Click(element, EventModifiers.None, 1) == null)
                 {
-                    xbh.Check(false, $"a click reaches [{InterfaceClick.WhyNot(element)}]");
+                    test.Check(false, $"a click reaches [{InterfaceClick.WhyNot(element)}]");
                 }
 
                 yield return Frames(2);
@@ -104,17 +106,17 @@ namespace Torlavex.Play
                     float inward = z + UnityEngine.Mathf.Cos(CloseLookDown) * back;
                     // The camera sits ClickRiseRatio above the ground sampled at its own position,
                     // not above the stump.
-                    float ground = xbh.bootstrap.GroundY(far, inward) + ClickRiseRatio;
+                    float ground = test.bootstrap.GroundY(far, inward) + ClickRiseRatio;
                     // Pitch is the angle from the stump top up to the camera plus tilt. For
                     // example, a height difference of 2 over a back of 4 gives Atan2(2, 4), about
                     // 0.46 radians, and the default tilt raises it to about 0.60.
-                    xbh.bootstrap.CameraController.Frame(SiteFrame.ToUnity(far, ground, inward), 3f, UnityEngine.Mathf.Atan2(ground - top.y, back) + tilt, CloseLookDown);
+                    test.bootstrap.CameraController.Frame(SiteFrame.ToUnity(far, ground, inward), 3f, UnityEngine.Mathf.Atan2(ground - top.y, back) + tilt, CloseLookDown);
                     yield return Frames(SwayMaskLayer);
                 }
 
                 // The window shot is taken even when no stump top is set, from wherever the camera
                 // already is.
-                yield return xbh.WindowShot(name);
+                yield return test.WindowShot(name);
             }
         }
 

@@ -27,6 +27,8 @@ namespace Torlavex.Play
     {
         sealed partial class DecorTour
         {
+            public PlayerSelfTest test;
+
             public SiteController controller;
             public Torlavex.UI.Hud hud;
             public bool touch;

@@ -30,6 +30,8 @@ namespace Torlavex.Play
     {
         private sealed partial class bmi
         {
+            public PlayerSelfTest test;
+
             public SiteController controller;
 
             // Waits until the authority has answered every pending edit, then lets its echo land.
@@ -42,7 +44,7 @@ namespace Torlavex.Play
                     yield return null;
                 // Reports a failure only after the wait, with the count still pending, and then
                 // carries on so the rest of the test still runs.
-                if (controller.Session.Pending.Count > 0) zkf.Check(false, $"the authority answers each edit within 15 s ({controller.Session.Pending.Count} waiting)");
+                if (controller.Session.Pending.Count > 0) test.Check(false, $"the authority answers each edit within 15 s ({controller.Session.Pending.Count} waiting)");
                 // Even when nothing is pending, these frames let the echoed edit reach the world
                 // data and the view before the caller inspects them.
                 yield return Frames(4);
@@ -58,7 +60,7 @@ namespace Torlavex.Play
                 yield return Frames(4);
                 // One Tab press is expected to switch tools; if it does not, this check records
                 // the failure.
-                zkf.Check(controller.DecorEditing == edit, "Tab takes the " + (edit ? "Edit" : "Place") + " tool");
+                test.Check(controller.DecorEditing == edit, "Tab takes the " + (edit ? "Edit" : "Place") + " tool");
             }
         }
 
@@ -148,7 +150,7 @@ namespace Torlavex.Play
                 // single failure, and no further checks run.
                 if (!(flower is { } at) || !(track.test.decor.RootOf(at.Item1.index, at.Item2) is { } root))
                 {
-                    track.test.zkf.Check(false, when + ": the flower is drawn");
+                    track.test.test.Check(false, when + ": the flower is drawn");
                     return;
                 }
                 JObject placed = track.test.zkt(at.Item1, at.Item2);
@@ -162,11 +164,11 @@ namespace Torlavex.Play
                 // pot's tilt.
                 Vector3 foot = potRoot.InverseTransformPoint(root.position);
                 Debug.Log($"SelfTest: rest: {when}: the flower leans {lean:0.0}° in a pot that tilts {tilt:0.0}°; its foot is {new Vector2(foot.x, foot.z).magnitude * ShotPanSpeed:0.0} cm off the pot's axis, {foot.y * ShotPanSpeed:0.0} cm up it.");
-                track.test.zkf.Check((long?)placed?["host"] == track.pot.Item2, $"{when}: the pot carries the flower ({placed?.ToString(Formatting.None)})");
-                track.test.zkf.Check(lean < 0.5f, $"{when}: the flower stands upright ({lean:0.0}°)");
+                track.test.test.Check((long?)placed?["host"] == track.pot.Item2, $"{when}: the pot carries the flower ({placed?.ToString(Formatting.None)})");
+                track.test.test.Check(lean < 0.5f, $"{when}: the flower stands upright ({lean:0.0}°)");
                 // Rooted means within 0.05 of the axis and more than 0.1 up it; the log above
                 // prints the same values scaled by ShotPanSpeed.
-                track.test.zkf.Check(new Vector2(foot.x, foot.z).magnitude < 0.05f && foot.y > 0.1f, $"{when}: the flower is rooted in the pot's soil ({foot})");
+                track.test.test.Check(new Vector2(foot.x, foot.z).magnitude < 0.05f && foot.y > 0.1f, $"{when}: the flower is rooted in the pot's soil ({foot})");
             }
 
             internal bool PotNearTarget((Cell, JObject) e)
@@ -242,14 +244,14 @@ namespace Torlavex.Play
 
             internal void AimClose()
             {
-                test.zkf.AimAt(focus, 3f, GrassStreakRows, heading);
+                test.test.AimAt(focus, 3f, GrassStreakRows, heading);
             }
 
             internal void AimAsOperator()
             {
                 // Uses the fourth element of the operator's recorded view as heading when one was
                 // recorded, else the stored heading.
-                test.zkf.AimAt(focus, 3f, FallFrameMedianLimit, operatorView.HasValue ? operatorView.GetValueOrDefault().Item4 : heading);
+                test.test.AimAt(focus, 3f, FallFrameMedianLimit, operatorView.HasValue ? operatorView.GetValueOrDefault().Item4 : heading);
             }
         }
 

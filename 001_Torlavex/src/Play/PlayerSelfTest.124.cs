@@ -24,6 +24,8 @@ using UnityEngine.UIElements;
 namespace Torlavex.Play {
   public sealed partial class PlayerSelfTest : MonoBehaviour {
     sealed partial class bqc {
+        public PlayerSelfTest test;
+
         public Torlavex.UI.Hud hud;
         public bool touch;
 
@@ -44,11 +46,11 @@ namespace Torlavex.Play {
         if (touch) {
           var dev = zwi("settings-music");
           if (dev != null) {
-            yield return zvv.ScrollIntoView(dev);
+            yield return test.ScrollIntoView(dev);
           }
           // Passes only when the switch exists and carries the "on" class exactly when shows is
           // true. A missing switch fails the check and skips the click below.
-          zvv.Check(dev != null && dev.ClassListContains("on") == shows,
+          test.Check(dev != null && dev.ClassListContains("on") == shows,
             $"{what}'s Music switch shows {word}, as the Dev switch does");
           // The switch toggles, so it is clicked only when the wanted value differs from what it
           // shows. For example, shows true and set false gives one click, which should turn it
@@ -61,11 +63,11 @@ namespace Torlavex.Play {
           var off = zwi("settings-music-off");
           var on = zwi("settings-music-on");
           if (off != null) {
-            yield return zvv.ScrollIntoView(off);
+            yield return test.ScrollIntoView(off);
           }
           // Both choices must exist, and "active" must sit on exactly one of them. With shows
           // true, on must be active and off must not be.
-          zvv.Check(
+          test.Check(
             off != null && on != null && on.ClassListContains("active") == shows
             && !(off.ClassListContains("active") == shows),
             $"{what}'s Music choice shows {word}, as the Dev switch does");
@@ -79,7 +81,7 @@ namespace Torlavex.Play {
         // Reads the music object itself rather than the UI, so a click that restyles the control
         // without changing playback still fails.
         if (@set.HasValue) {
-          zvv.Check(music.On == @set.GetValueOrDefault(),
+          test.Check(music.On == @set.GetValueOrDefault(),
             $"{what}'s {(@set.GetValueOrDefault() ? "On" : "Off")} turns the music {(@set.GetValueOrDefault() ? "on" : "off")}");
         }
         // Closes everything so the next step starts with no dialog covering the screen.

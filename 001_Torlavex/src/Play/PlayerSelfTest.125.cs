@@ -25,6 +25,8 @@ namespace Torlavex.Play
     {
         private sealed partial class Run
         {
+            public PlayerSelfTest test;
+
             public SiteController controller;
             public Torlavex.UI.Hud hud;
             public Torlavex.Live.WorldView view;

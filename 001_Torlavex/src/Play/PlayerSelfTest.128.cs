@@ -33,6 +33,8 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
 {
 	sealed partial class PlantScope
 	{
+		public PlayerSelfTest test;
+
 		public SiteController controller;
 
 		internal string ShownPlantId()
@@ -41,7 +43,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
 			// which the view is currently drawing. The result is null when no resident is shown.
 			return SiteRules.Residents(WorldCells.Hex(controller.World, cell.index))
 				.Select(p => (string)p["id"])
-				.FirstOrDefault(id => id != null && aaue.bootstrap.View.PlantOf(id) != null);
+				.FirstOrDefault(id => id != null && test.bootstrap.View.PlantOf(id) != null);
 		}
 
 		internal bool HasShownPlant()
@@ -63,7 +65,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
 
 		internal bool LeftWorld()
 		{
-			return !aaue.bootstrap.View.ShowingWorld;
+			return !test.bootstrap.View.ShowingWorld;
 		}
 
 		internal bool IsOtherCell(SiteData.Cell c)
@@ -73,7 +75,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
 
 		internal bool RecruitsGone()
 		{
-			return aaue.bootstrap.View.PlantOf(RecruitTakenId) == null && aaue.bootstrap.View.PlantOf(RecruitLateId) == null;
+			return test.bootstrap.View.PlantOf(RecruitTakenId) == null && test.bootstrap.View.PlantOf(RecruitLateId) == null;
 		}
 
 		internal SiteData.Cell CellAt(string n)
@@ -81,7 +83,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
 			SiteData.Cell found;
 			// An index missing from the site yields null rather than throwing, so callers can
 			// probe indices freely.
-			if (!aaue.bootstrap.Site.CellsByIndex.TryGetValue(n, out found))
+			if (!test.bootstrap.Site.CellsByIndex.TryGetValue(n, out found))
 			{
 				return null;
 			}

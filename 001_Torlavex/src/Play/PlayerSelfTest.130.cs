@@ -25,6 +25,8 @@ namespace Torlavex.Play
     {
         private sealed partial class HexScope
         {
+            public PlayerSelfTest test;
+
             public Torlavex.World.SiteData site;
 
             /// <summary>
@@ -45,7 +47,7 @@ namespace Torlavex.Play
             {
                 return Enumerable.Range(0, 6).Select(k => SiteFrame.ToUnity(
                     c.x + Mathf.Cos(k * Mathf.PI / 3f + Mathf.PI / 6f) * size,
-                    abfi.bootstrap.GroundY(c.x, c.z),
+                    test.bootstrap.GroundY(c.x, c.z),
                     c.z + Mathf.Sin(k * Mathf.PI / 3f + Mathf.PI / 6f) * size));
             }
 
@@ -56,7 +58,7 @@ namespace Torlavex.Play
             internal IEnumerator Capture(string name)
             {
                 if (Application.isBatchMode || !LaunchArguments.Has("-selfTestCaptures")) yield break;
-                yield return abfi.SaveWindow(name);
+                yield return test.SaveWindow(name);
             }
         }
 
