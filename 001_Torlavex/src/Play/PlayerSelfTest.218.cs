@@ -42,14 +42,14 @@ namespace Torlavex.Play
             var hud = bootstrap.Interface;
             var controller = bootstrap.Controller;
             hud.ForceRefresh();
-            yield return WaitFor(() => hud.PlanMapAvailable, timeout: 5f);
+            yield return WaitFor(() => hud.PlanMapAvailable, seconds: 5f);
             Check(hud.PlanMapAvailable, "step 10: the plan map is available");
-            yield return WaitFor(() => MapButtonFor(hud) != null, timeout: 5f);
+            yield return WaitFor(() => MapButtonFor(hud) != null, seconds: 5f);
             Check(MapButtonFor(hud) != null, $"step 10: the {(playTouch ? "touch" : "desktop")} layout shows the Map button");
             if (MapButtonFor(hud) == null) yield break; // a blank map would read as a wrong cell, not as this bug
             if (playTouch) yield return TapInterface(MapButtonFor(hud), "the Map button");
             else yield return ClickInterface(MapButtonFor(hud));
-            yield return WaitFor(() => hud.PlanMapOpen, timeout: 3f);
+            yield return WaitFor(() => hud.PlanMapOpen, seconds: 3f);
             Check(hud.PlanMapOpen, "step 10: the Map button opens the plan map");
             if (!hud.PlanMapOpen) yield break;
 
@@ -118,7 +118,7 @@ namespace Torlavex.Play
                 {
                     var flags = PlanFlags.Of(controller.ConfirmedWorld);
                     return flags.Count == expected.Count && expected.All(e => flags.Any(f => f.n == e.Key && f.cell == e.Value));
-                }, timeout: 15f);
+                }, seconds: 15f);
                 Check(PlanFlags.Of(controller.ConfirmedWorld).Count == expected.Count && expected.All(e => PlanFlags.Of(controller.ConfirmedWorld).Any(f => f.n == e.Key && f.cell == e.Value)),
                     $"step 10: the authority holds flag {n} ({cell}; {string.Join(" ", PlanFlags.Of(controller.ConfirmedWorld).Select(f => $"{f.n}@{f.cell}"))})");
                 // A null view or a null flag set fails this check as well.
@@ -138,7 +138,7 @@ namespace Torlavex.Play
                 else yield return ClickInterface(close);
             }
             else hud.CloseDialogsForTest();
-            yield return WaitFor(() => !hud.PlanMapOpen, timeout: 3f);
+            yield return WaitFor(() => !hud.PlanMapOpen, seconds: 3f);
             Check(!hud.PlanMapOpen, "step 10: the plan map closes");
             yield return Frames(3);
         }
@@ -150,7 +150,7 @@ namespace Torlavex.Play
         private IEnumerator OrchardPlant(Cell cell, string species, string what)
         {
             var controller = bootstrap.Controller;
-            yield return WaitFor(() => HudCardTargetingPlantsCells(bootstrap.Interface) && bootstrap.Interface.PlantableCellsForTest().Contains(cell.index), timeout: 5f);
+            yield return WaitFor(() => HudCardTargetingPlantsCells(bootstrap.Interface) && bootstrap.Interface.PlantableCellsForTest().Contains(cell.index), seconds: 5f);
             yield return OrchardEndWalk($"{what}, before planting hex {cell.index}");
 
             // A click on the hex, then the pouch's card for the species; without
@@ -177,7 +177,7 @@ namespace Torlavex.Play
             }
             // Checks the local world, not the confirmed one, and reports the controller's last
             // problem on failure.
-            yield return WaitFor(() => TutorialGuide.HoldsSolderaPlayerPlant(controller.World, cell.index), timeout: 10f);
+            yield return WaitFor(() => TutorialGuide.HoldsSolderaPlayerPlant(controller.World, cell.index), seconds: 10f);
             Check(TutorialGuide.HoldsSolderaPlayerPlant(controller.World, cell.index), $"{species} is planted at {cell.index} ({what}; problem {controller.LastProblem ?? "none"})");
         }
 

@@ -90,7 +90,7 @@ namespace Torlavex.Play
             }
             // WaitFor gives up after 3 seconds either way, so the following Check is what records
             // whether the view opened and on which hex.
-            yield return WaitFor(() => hud.TendOpen, timeout: 3f);
+            yield return WaitFor(() => hud.TendOpen, seconds: 3f);
             Check(hud.TendOpen && hud.TendHex == cell.index, "tend: the view opens on " + cell.index);
             yield return cameraRests();
             // Each boundary point, lifted to ground height, is projected to viewport coordinates
@@ -144,7 +144,7 @@ namespace Torlavex.Play
             Check(bootstrap.Controller.TKeyNow == SiteController.TKey.Back, $"tend: with the view open, T is Tend ({bootstrap.Controller.TKeyNow})");
             yield return TendTooltip("back", "Back (T): close Tend and return to the earlier view");
             yield return PressKey(Key.T);
-            yield return WaitFor(() => !hud.TendOpen, timeout: 3f);
+            yield return WaitFor(() => !hud.TendOpen, seconds: 3f);
             Check(!hud.TendOpen, "tend: T closes the Tend view, as Back does");
             yield return cameraRests();
             // A forced refresh and two frames let the button switch from Back to Tend before its
@@ -153,7 +153,7 @@ namespace Torlavex.Play
             yield return Frames(2);
             yield return TendTooltip("tend", "Tend (T): weed this hex");
             yield return PressKey(Key.T);
-            yield return WaitFor(() => hud.TendOpen, timeout: 3f);
+            yield return WaitFor(() => hud.TendOpen, seconds: 3f);
             // Reopening must land on the same hex; the message names the hex actually open, or
             // none.
             Check(hud.TendOpen && hud.TendHex == cell.index, "tend: T opens the Tend view on " + cell.index + " again (open on " + (hud.TendHex ?? "none") + ")");
@@ -233,12 +233,12 @@ namespace Torlavex.Play
             float started = Time.realtimeSinceStartup;
             // Polls the authority's confirmed world rather than the hud, for up to 90 seconds;
             // TargetsNow rebuilds the targets on every poll.
-            yield return WaitFor(() => !TargetsNow(cell).Any(t => t.Verb == JobVerb.Weed && t.Key == slot), timeout: 90f);
+            yield return WaitFor(() => !TargetsNow(cell).Any(t => t.Verb == JobVerb.Weed && t.Key == slot), seconds: 90f);
             bool done = !TargetsNow(cell).Any(t => t.Verb == JobVerb.Weed && t.Key == slot);
             Check(done, $"tend: the authority's world no longer has the tuft {slot} ({Time.realtimeSinceStartup - started:0.0} s)");
             // Once the world has dropped the tuft, the hud gets up to 5 more seconds to remove its
             // marker.
-            yield return WaitFor(() => hud.TendMarkerForTest(JobVerb.Weed, slot) == null, timeout: 5f);
+            yield return WaitFor(() => hud.TendMarkerForTest(JobVerb.Weed, slot) == null, seconds: 5f);
             Check(hud.TendMarkerForTest(JobVerb.Weed, slot) == null, "tend: its marker goes with it");
             yield return shot("weeded");
         }
@@ -311,7 +311,7 @@ namespace Torlavex.Play
                 string what = $"arrival {arrival}";
                 director.ReturnToGlobe();
                 // The globe counts as reached only when the cover is down and travel has stopped.
-                yield return WaitFor(() => director.Current == GameDirector.Mode.Globe && !director.Cover.Active && !director.Traveling, timeout: 30f);
+                yield return WaitFor(() => director.Current == GameDirector.Mode.Globe && !director.Cover.Active && !director.Traveling, seconds: 30f);
                 Check(director.Current == GameDirector.Mode.Globe, what + ": back on the planetary view");
                 director.Enter(site);
                 bool sawPhoto = false;
