@@ -524,5 +524,17 @@ internal IEnumerator DecorFar(string label)
         return bounds.HasValue ? bounds.Value.max.y : float.NaN;
     }
 
+    /// <summary>A drawn height agrees with the wanted one within 6 mm.</summary>
+    internal static bool Near(float drawn, float wanted) => Mathf.Abs(drawn - wanted) < 0.006f;
+
+    // The touch layout's decoration cells (Hud's frame-decor cells) and the desktop bar's controls.
+    internal static bool IsMoveButton(VisualElement e) => e.name == "frame-decor-move";
+    internal static bool IsMoveButtonShown(VisualElement e) => IsMoveButton(e) && Visible(e);
+    internal static bool IsSetButton(VisualElement e) => e.name == "frame-decor-set";
+    internal static bool IsCancelButton(VisualElement e) => e.name == "frame-decor-cancel";
+    internal static bool IsRemoveButton(VisualElement e) => e.name == "frame-decor-remove";
+    internal static bool IsTurnButton(VisualElement e) => e.name == "frame-decor-turn-left" || e.name == "frame-decor-turn-right";
+    internal static bool IsTurnControl(VisualElement e) => e.name == "decor-turn-left" || e.name == "decor-turn-right";
+    internal static bool IsMoveControl(VisualElement e) => e.name == "decor-move";
   }
 }
