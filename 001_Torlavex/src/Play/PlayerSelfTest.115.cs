@@ -524,6 +524,24 @@ internal IEnumerator DecorFar(string label)
         return bounds.HasValue ? bounds.Value.max.y : float.NaN;
     }
 
+    /// <summary>Rests the pointer on a screen point.</summary>
+    internal IEnumerator PointAt(Vector2 screen) => MoveMouse(screen);
+
+    /// <summary>Where Height's button stands on the screen.</summary>
+    internal Vector2 HeightButtonPoint() => PanelCenter(HeightButton());
+
+    /// <summary>Presses a decoration button by name, a tap under touch and a click otherwise.</summary>
+    internal IEnumerator PressDecorButton(string name, string what) => Act(InterfaceElementAny(e => e.name == name), what);
+
+    /// <summary>Waits until the session has nothing pending.</summary>
+    internal IEnumerator AwaitIdle() => WaitFor(() => controller.Session.Pending.Count == 0, 10f);
+
+    /// <summary>Nothing selected.</summary>
+    internal void ClearSelection() => controller.ClearSelection();
+
+    /// <summary>A picture of the step, beside the run's other captures.</summary>
+    internal IEnumerator DecorShot(string name) => Snapshot(name);
+
     /// <summary>A drawn height agrees with the wanted one within 6 mm.</summary>
     internal static bool Near(float drawn, float wanted) => Mathf.Abs(drawn - wanted) < 0.006f;
 
