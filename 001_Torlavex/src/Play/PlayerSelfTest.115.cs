@@ -329,7 +329,7 @@ internal IEnumerator DecorFar(string label)
         bootstrap.CameraController.Frame(SiteFrame.ToUnity(x, y, z), distance, GrassStreakRows, CloseLookDown);
     }
 
-    internal Vector2 ToScreen(Vector3 world)
+    internal Vector2 ScreenPoint(Vector3 world)
     {
         var screen = fieldCamera.WorldToScreenPoint(world);
         return new Vector2(screen.x, screen.y);
