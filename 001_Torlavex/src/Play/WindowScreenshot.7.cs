@@ -25,6 +25,8 @@ public sealed partial class WindowScreenshot : MonoBehaviour
 {
     private sealed partial class RunScope
     {
+        public float gameFov;
+
         public SiteBootstrap bootstrap;
         public Camera camera;
         public WildlifeFlight wildlife;
