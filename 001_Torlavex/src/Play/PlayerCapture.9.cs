@@ -5,7 +5,7 @@
  * the shared dead map and died set. lfu saves one still per shot, lfq measures GPU time with
  * falling leaves on and off, and lge saves one tree's fall as numbered JPG frames. All of them
  * share the trees list of (label, cell, plant id) and the camera, render target, readback texture,
- * view and clock reached through lfh.
+ * view and clock reached through scene.
  */
 using System;
 using System.Collections;
@@ -24,30 +24,88 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerCapture : MonoBehaviour
     {
+        /// <summary>
+        /// A capture flag's number, read with the invariant culture; a missing or unreadable one
+        /// gives the shipped value.
+        /// </summary>
+        internal static float Fraction(string text, float otherwise) =>
+            float.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float value) ? value : otherwise;
+
+        /// <summary>
+        /// The dead-tree capture's scene: the site and view, the camera and its render target, the
+        /// output folder and the notes written beside the frames.
+        /// </summary>
+        private sealed class DeadTreeScene
+        {
+            public PlayerCapture owner;
+            public SiteController controller;
+            public SiteData site;
+            public WorldView view;
+            public Camera camera;
+            public CameraControl.SiteCameraController cameraControl;
+            public RenderTexture target;
+            public Texture2D readback;
+            public int width;
+            public int height;
+            public string outputDir;
+            public float yaw;
+            public List<string> notes = new List<string>();
+
+            internal void Note(string line)
+            {
+                notes.Add(line);
+                Debug.Log("Dead-tree capture: " + line);
+            }
+
+            /// <summary>Waits until the actions sent have been answered, at most the given real seconds.</summary>
+            internal IEnumerator AwaitSent(float seconds)
+            {
+                float until = Time.realtimeSinceStartup + seconds;
+                while (controller.Session.Pending.Count > 0 && Time.realtimeSinceStartup < until) yield return null;
+            }
+
+            /// <summary>The dead-tree entry in the hex whose id matches, or null when there is none.</summary>
+            internal JObject DeadTreeOf(string hex, string id) =>
+                FallenTrees.DeadTrees(WorldCells.Hex(controller.World, hex)).FirstOrDefault(p => (string)p["id"] == id);
+
+            /// <summary>The ground under a site point.</summary>
+            internal Vector3 GroundPoint(Vector2 p) => SiteFrame.ToUnity(p.x, owner.bootstrap.GroundY(p.x, p.y), p.y);
+        }
+
         private sealed partial class aad
         {
+            public DeadTreeScene scene;
+            public List<(string, Cell, string)> trees;
+            /// <summary>Every tree that has had a dead-tree record.</summary>
+            public HashSet<string> died;
+            /// <summary>The dead-tree records as last read, by plant id.</summary>
+            public Dictionary<string, JObject> dead;
+
+            /// <summary>The tree's dead-tree record as last read, or null.</summary>
+            internal JObject RecordOf(string id) => dead.TryGetValue(id, out JObject record) ? record : null;
+
             /// <summary>
             /// Builds the one-line state text used in logs and errors: the phase from the rules
             /// plus a detail, then the view's phase in brackets.
             /// </summary>
             internal string lfp(string id)
             {
-                JObject j = this.lfn(id);
+                JObject j = this.RecordOf(id);
                 if (j == null)
                 {
                     // With no record, a tree listed in died once had a record, so it is reported
                     // as gone along with whatever the view still shows; otherwise it never died.
                     return this.died.Contains(id)
-                        ? "gone (view: " + (this.lfh.view.DeadTrees.PhaseOf(id) is FallenTrees.Phase gone
+                        ? "gone (view: " + (this.scene.view.DeadTrees.PhaseOf(id) is FallenTrees.Phase gone
                             ? FallenTrees.PhaseName(gone)
                             : "none") + ")"
                         : "living";
                 }
-                FallenTrees.Times times = FallenTrees.TimesOf(j, this.lfh.site.siteId);
+                FallenTrees.Times times = FallenTrees.TimesOf(j, this.scene.site.siteId);
                 // Server time is floored to whole milliseconds so it matches the integer times in
                 // the record.
-                long now = (long)System.Math.Floor(this.lfh.ldh.bootstrap.ServerNow);
-                FallenTrees.Phase? phase = this.lfh.view.DeadTrees.PhaseOf(id);
+                long now = (long)System.Math.Floor(this.scene.owner.bootstrap.ServerNow);
+                FallenTrees.Phase? phase = this.scene.view.DeadTrees.PhaseOf(id);
                 FallenTrees.Phase at = FallenTrees.PhaseAt(times, now);
                 // Dying shows progress from diedAt to BareAt: with diedAt 1000, BareAt 11000 and
                 // now 6000, p is 5000/10000 = 0.50. Max(1, …) keeps a zero-length span from
@@ -75,13 +133,13 @@ namespace Torlavex.Play
                 // tree's offset from that point plus 12, scaled by 1.6 when framing. Trees at
                 // offsets up to 8 give 20, so the camera sits 32 away.
                 float distance = cluster.Max(t => Vector2.Distance(middle, new Vector2(t.Item2.x, t.Item2.z))) + 12f;
-                this.lfh.cameraControl.Frame(SiteFrame.ToUnity(middle.x, this.lfh.ldh.bootstrap.GroundY(middle.x, middle.y) + 4f, middle.y),
-                    distance * 1.6f, 0.35f, this.lfh.yaw);
-                yield return PlayerCapture.SettleView(this.lfh.camera);
+                this.scene.cameraControl.Frame(SiteFrame.ToUnity(middle.x, this.scene.owner.bootstrap.GroundY(middle.x, middle.y) + 4f, middle.y),
+                    distance * 1.6f, 0.35f, this.scene.yaw);
+                yield return PlayerCapture.SettleView(this.scene.camera);
                 // Waits until 30 s of server time have passed since killedAt, but gives up after
                 // 60 s of real time so a stalled clock cannot hang the run.
                 float until = Time.realtimeSinceStartup + 60f;
-                while (this.lfh.ldh.bootstrap.ServerNow < killedAt + 30000 && Time.realtimeSinceStartup < until)
+                while (this.scene.owner.bootstrap.ServerNow < killedAt + 30000 && Time.realtimeSinceStartup < until)
                 {
                     yield return null;
                 }
@@ -129,7 +187,7 @@ namespace Torlavex.Play
                 VegetationRenderer renderer = VegetationRenderer.Active.FirstOrDefault();
                 // Triangles and vertices are derived from the quad count as ×2 and ×6, so 500
                 // quads log 1000 and 3000. With no active renderer all three print -1.
-                this.lfh.ldp(
+                this.scene.Note(
                     string.Format("cost: {0} kiawe planted, {1} dying at the measurement, {2} leaf slots each; leaf quads drawn {3} ",
                         cluster.Count,
                         dying,
@@ -154,14 +212,14 @@ namespace Torlavex.Play
             /// </summary>
             internal Vector3[] lft(ValueTuple<string, Cell, string> tree, Vector2 middle)
             {
-                JObject j = this.lfn(tree.Item3);
+                JObject j = this.RecordOf(tree.Item3);
                 if (j == null)
                 {
-                    return new[] { this.lfh.lef(middle) };
+                    return new[] { this.scene.GroundPoint(middle) };
                 }
                 (double originX, double originZ) = FallenTrees.Base(tree.Item2, j);
                 (long unitX, long unitZ) = FallenTrees.Direction(FallenTrees.Bearing(tree.Item3));
-                long lengthCm = FallenTrees.LengthCm(j, this.lfh.site);
+                long lengthCm = FallenTrees.LengthCm(j, this.scene.site);
                 Vector3[] sample = new Vector3[3];
                 // The points sit at 1/4, 2/4 and 3/4 of the length, using integer division on
                 // centimetres, so 2000 cm gives 500, 1000 and 1500.
@@ -169,45 +227,45 @@ namespace Torlavex.Play
                 {
                     (double x, double z) = FallenTrees.PointAt(
                         (originX, originZ), (unitX, unitZ), lengthCm * (segment + 1) / 4);
-                    sample[segment] = this.lfh.lef(new Vector2((float)x, (float)z));
+                    sample[segment] = this.scene.GroundPoint(new Vector2((float)x, (float)z));
                 }
                 return sample;
             }
 
             /// <summary>
             /// Renders one still for the current phase, saves it as dead-{phase}-{name}.png, and
-            /// adds living/dead triangle counts to report.
+            /// adds living/dead triangle counts to triangles.
             /// </summary>
-            internal void lfu(string name, ref zw report)
+            internal void lfu(string name, string phase, List<string> triangles)
             {
                 // Surroundings and vegetation are queued before Render so this render draws them.
                 Surroundings.QueueAll();
                 VegetationRenderer.QueueAll(null);
-                this.lfh.camera.Render();
+                this.scene.camera.Render();
                 // ReadPixels reads from the active render texture, so the target must be made
                 // active first.
-                RenderTexture.active = this.lfh.target;
-                this.lfh.readback.ReadPixels(new Rect(0f, 0f, this.lfh.width, this.lfh.height), 0, 0);
-                this.lfh.readback.Apply();
-                File.WriteAllBytes(Path.Combine(this.lfh.outputDir, "dead-" + report.phase + "-" + name + ".png"),
-                    this.lfh.readback.EncodeToPNG());
+                RenderTexture.active = this.scene.target;
+                this.scene.readback.ReadPixels(new Rect(0f, 0f, this.scene.width, this.scene.height), 0, 0);
+                this.scene.readback.Apply();
+                File.WriteAllBytes(Path.Combine(this.scene.outputDir, "dead-" + phase + "-" + name + ".png"),
+                    this.scene.readback.EncodeToPNG());
                 ShotRecord.Record();
                 (long living, long dead, _) = VegetationRenderer.LastTriangles();
-                report.triangles.Add(name + " " + living + "/" + dead);
+                triangles.Add(name + " " + living + "/" + dead);
                 // Only the "play" and "far" shots check dead-copy levels. If the view shows any
                 // tree in a dead phase but no level comes back, that is logged as an error.
                 if (name == "play" || name == "far")
                 {
                     List<string> linger = VegetationRenderer.DeadCopyLevels(
-                        this.lfh.camera.transform.position, this.lfh.camera.fieldOfView);
+                        this.scene.camera.transform.position, this.scene.camera.fieldOfView);
                     foreach (string level in linger)
                     {
-                        this.lfh.ldp(report.phase + " " + name + " level: " + level);
+                        this.scene.Note(phase + " " + name + " level: " + level);
                     }
                     if (linger.Count == 0 &&
-                        this.trees.Any(t => this.lfh.view.DeadTrees.PhaseOf(t.Item3) != null))
+                        this.trees.Any(t => this.scene.view.DeadTrees.PhaseOf(t.Item3) != null))
                     {
-                        Debug.LogError("Dead-tree capture: " + report.phase + " " + name +
+                        Debug.LogError("Dead-tree capture: " + phase + " " + name +
                             ": the view draws dead trees, but the renderer reports no dead copy's level.");
                     }
                 }
@@ -229,14 +287,14 @@ namespace Torlavex.Play
                 // before any action goes out.
                 foreach (ValueTuple<string, Cell, string> t in this.trees.Where(need).ToList())
                 {
-                    this.lfh.controller.DevAction(new JObject
+                    this.scene.controller.DevAction(new JObject
                     {
                         ["type"] = type,
                         ["cell"] = t.Item2.index,
                         ["plantId"] = t.Item3,
                     });
                 }
-                yield return this.lfh.ldv(10f);
+                yield return this.scene.AwaitSent(10f);
                 // Polls for at most 15 s of real time and rereads every tree's record from the
                 // server each frame.
                 float until = Time.realtimeSinceStartup + 15f;
@@ -244,7 +302,7 @@ namespace Torlavex.Play
                 {
                     foreach (ValueTuple<string, Cell, string> t in this.trees)
                     {
-                        JObject record = this.lfh.lee(t.Item2.index, t.Item3);
+                        JObject record = this.scene.DeadTreeOf(t.Item2.index, t.Item3);
                         if (record != null)
                         {
                             // died only ever grows, so a tree whose record later disappears is
@@ -278,7 +336,7 @@ namespace Torlavex.Play
             /// </summary>
             internal bool lfx(ValueTuple<string, Cell, string> tree, FallenTrees.Phase phase)
             {
-                return this.lfn(tree.Item3) != null && this.lfh.view.DeadTrees.PhaseOf(tree.Item3) == phase;
+                return this.RecordOf(tree.Item3) != null && this.scene.view.DeadTrees.PhaseOf(tree.Item3) == phase;
             }
 
             /// <summary>
@@ -286,10 +344,10 @@ namespace Torlavex.Play
             /// </summary>
             internal int lfy(string id)
             {
-                JObject j = this.lfn(id);
+                JObject j = this.RecordOf(id);
                 return j == null
                     ? 0
-                    : FallenTrees.ClassAt(FallenTrees.TimesOf(j, this.lfh.site.siteId), (long)System.Math.Floor(this.lfh.ldh.bootstrap.ServerNow));
+                    : FallenTrees.ClassAt(FallenTrees.TimesOf(j, this.scene.site.siteId), (long)System.Math.Floor(this.scene.owner.bootstrap.ServerNow));
             }
 
             internal bool lfz(ValueTuple<string, Cell, string> t)
@@ -299,7 +357,7 @@ namespace Torlavex.Play
 
             internal bool lga(ValueTuple<string, Cell, string> t)
             {
-                return this.lfn(t.Item3) != null;
+                return this.RecordOf(t.Item3) != null;
             }
 
             /// <summary>
@@ -307,12 +365,12 @@ namespace Torlavex.Play
             /// </summary>
             internal long lgb(ValueTuple<string, Cell, string> t)
             {
-                return (long)this.lfn(t.Item3)["diedAt"];
+                return (long)this.RecordOf(t.Item3)["diedAt"];
             }
 
             internal bool lgc(ValueTuple<string, Cell, string> t)
             {
-                return this.lfn(t.Item3) != null;
+                return this.RecordOf(t.Item3) != null;
             }
 
             /// <summary>
@@ -320,7 +378,7 @@ namespace Torlavex.Play
             /// </summary>
             internal long lgd(ValueTuple<string, Cell, string> t)
             {
-                return FallenTrees.TimesOf(this.lfn(t.Item3), this.lfh.site.siteId).BareAt - (long)this.lfn(t.Item3)["diedAt"];
+                return FallenTrees.TimesOf(this.RecordOf(t.Item3), this.scene.site.siteId).BareAt - (long)this.RecordOf(t.Item3)["diedAt"];
             }
 
             internal IEnumerator lge(int fps)
@@ -328,16 +386,16 @@ namespace Torlavex.Play
                 // The tree index comes from -captureFallClipTree, or else -captureDyingClipTree,
                 // defaulting to 0 and clamped into the list, so at least one tree is required.
                 ValueTuple<string, Cell, string> tree = this.trees[Mathf.Clamp(
-                    (int)PlayerCapture.fze(PlayerCapture.Argument("-captureFallClipTree") ??
+                    (int)PlayerCapture.Fraction(PlayerCapture.Argument("-captureFallClipTree") ??
                         PlayerCapture.Argument("-captureDyingClipTree"), 0f), 0, this.trees.Count - 1)];
-                JObject died = this.lfn(tree.Item3);
+                JObject died = this.RecordOf(tree.Item3);
                 if (died == null)
                 {
                     Debug.LogError("Dead-tree capture: fall clip: " + tree.Item1 + " " + tree.Item3 +
                         " has no dead record: " + this.lfp(tree.Item3) + ".");
                     yield break;
                 }
-                FallenTrees.Times times = FallenTrees.TimesOf(died, this.lfh.site.siteId);
+                FallenTrees.Times times = FallenTrees.TimesOf(died, this.scene.site.siteId);
                 // A tree whose times say it stands never falls, so there is nothing to film.
                 if (times.Stands)
                 {
@@ -347,29 +405,29 @@ namespace Torlavex.Play
                 }
                 // Lead is the seconds to start before the fall and rest the seconds to keep
                 // filming after it settles; both default to 3 and cannot go below 0.
-                float lead = Mathf.Max(0f, PlayerCapture.fze(PlayerCapture.Argument("-captureFallClipLead"), 3f));
-                float rest = Mathf.Max(0f, PlayerCapture.fze(PlayerCapture.Argument("-captureFallClipRest"), 3f));
+                float lead = Mathf.Max(0f, PlayerCapture.Fraction(PlayerCapture.Argument("-captureFallClipLead"), 3f));
+                float rest = Mathf.Max(0f, PlayerCapture.Fraction(PlayerCapture.Argument("-captureFallClipRest"), 3f));
                 (double originX, double originZ) = FallenTrees.Base(tree.Item2, died);
                 (long unitX, long unitZ) = FallenTrees.Direction(FallenTrees.Bearing(tree.Item3));
                 // middle is the centre of the lying trunk: the base plus half the length (cm/100)
                 // along the fall direction.
                 Vector2 away = new Vector2((float)unitX, (float)unitZ).normalized;
-                float length = FallenTrees.LengthCm(died, this.lfh.site) / 100f;
+                float length = FallenTrees.LengthCm(died, this.scene.site) / 100f;
                 Vector2 middle = new Vector2((float)originX, (float)originZ) + away * (length * 0.5f);
                 // Camera bearing taken from the fall direction for viewing the fall from the side.
                 float bearing = Mathf.Atan2(away.y, -away.x);
                 // The sum equals cos(bearing − yaw). When it is negative the bearing is more than
                 // 90° from the configured yaw, so it is flipped to the opposite side.
-                if (Mathf.Sin(bearing) * Mathf.Sin(this.lfh.yaw) + Mathf.Cos(bearing) * Mathf.Cos(this.lfh.yaw) < 0f)
+                if (Mathf.Sin(bearing) * Mathf.Sin(this.scene.yaw) + Mathf.Cos(bearing) * Mathf.Cos(this.scene.yaw) < 0f)
                 {
                     bearing += Mathf.PI;
                 }
                 // Default distance is the larger of 14 and 1.5 × length, so a 20 m tree is filmed
                 // from 30.
-                float distance = PlayerCapture.fze(PlayerCapture.Argument("-captureFallClipDistance"),
+                float distance = PlayerCapture.Fraction(PlayerCapture.Argument("-captureFallClipDistance"),
                     Mathf.Max(14f, length * 1.5f));
-                float fallPitch = PlayerCapture.fze(PlayerCapture.Argument("-captureFallClipPitch"), 0.05f);
-                UnityEngine.Vector3[] fallPts = { SiteFrame.ToUnity(middle.x, this.lfh.ldh.bootstrap.GroundY(middle.x, middle.y), middle.y) };
+                float fallPitch = PlayerCapture.Fraction(PlayerCapture.Argument("-captureFallClipPitch"), 0.05f);
+                UnityEngine.Vector3[] fallPts = { SiteFrame.ToUnity(middle.x, this.scene.owner.bootstrap.GroundY(middle.x, middle.y), middle.y) };
                 // Heights checked above the ground point: 0.4, and 0.45 × length with at least
                 // 1.5.
                 float[] fallHeights = { 0.4f, Mathf.Max(1.5f, length * 0.45f) };
@@ -377,11 +435,11 @@ namespace Torlavex.Play
                 // returns null. If neither does, the camera stays on the second side.
                 foreach (float bearingTo in new[] { bearing, bearing + Mathf.PI })
                 {
-                    this.lfh.cameraControl.Frame(SiteFrame.ToUnity(middle.x,
-                        this.lfh.ldh.bootstrap.GroundY(middle.x, middle.y) + length * 0.45f, middle.y),
+                    this.scene.cameraControl.Frame(SiteFrame.ToUnity(middle.x,
+                        this.scene.owner.bootstrap.GroundY(middle.x, middle.y) + length * 0.45f, middle.y),
                         distance, fallPitch, bearingTo);
-                    yield return PlayerCapture.SettleView(this.lfh.camera);
-                    if (ShotRecord.Unseen(this.lfh.camera, fallPts, fallHeights, false) == null)
+                    yield return PlayerCapture.SettleView(this.scene.camera);
+                    if (ShotRecord.Unseen(this.scene.camera, fallPts, fallHeights, false) == null)
                     {
                         break;
                     }
@@ -391,19 +449,19 @@ namespace Torlavex.Play
                 // lead 3 starts at 97000 ms.
                 double startAt = times.FallAt - lead * 1000.0;
                 float until = Time.realtimeSinceStartup + 150f;
-                while (this.lfh.ldh.bootstrap.ServerNow < startAt && Time.realtimeSinceStartup < until)
+                while (this.scene.owner.bootstrap.ServerNow < startAt && Time.realtimeSinceStartup < until)
                 {
                     yield return null;
                 }
                 // More than 1 s late means the lead shot is short. Starting at 99500 against
                 // FallAt 100000 logs −0.5 s instead of −3.0 s.
-                if (this.lfh.ldh.bootstrap.ServerNow > startAt + 1000.0)
+                if (this.scene.owner.bootstrap.ServerNow > startAt + 1000.0)
                 {
                     Debug.LogError(string.Format("Dead-tree capture: fall clip: it starts {0:0.0} s from the fall of {1} {2}, not {3:0.0} s.",
-                        (this.lfh.ldh.bootstrap.ServerNow - times.FallAt) / 1000.0, tree.Item1, tree.Item3, -lead));
+                        (this.scene.owner.bootstrap.ServerNow - times.FallAt) / 1000.0, tree.Item1, tree.Item3, -lead));
                 }
 
-                string clipDir = Path.Combine(this.lfh.outputDir, "fall-clip");
+                string clipDir = Path.Combine(this.scene.outputDir, "fall-clip");
                 Directory.CreateDirectory(clipDir);
                 int savedRate = Time.captureFramerate;
                 // With a capture frame rate, game time advances 1/fps per frame however long each
@@ -414,7 +472,7 @@ namespace Torlavex.Play
                 // Trees already lying before filming are excluded from the closing check for logs
                 // that appeared without a fall.
                 HashSet<string> lyingBefore = new HashSet<string>(this.trees.Where(t =>
-                    this.lfh.view.DeadTrees.PhaseOf(t.Item3) == FallenTrees.Phase.Lying).Select(t => t.Item3));
+                    this.scene.view.DeadTrees.PhaseOf(t.Item3) == FallenTrees.Phase.Lying).Select(t => t.Item3));
                 // Collects trees whose view ever showed a Play or Hinge fall during the clip.
                 HashSet<string> played = new HashSet<string>();
                 int frames = 0;
@@ -427,8 +485,8 @@ namespace Torlavex.Play
                     yield return null;
                     foreach (ValueTuple<string, Cell, string> t in this.trees)
                     {
-                        (Live.DeadTreeView.Fall, float start, float end)? transition = this.lfh.view.DeadTrees.FallOf(t.Item3);
-                        string now = (this.lfh.view.DeadTrees.PhaseOf(t.Item3)?.ToString() ?? "none") + " " +
+                        (Live.DeadTreeView.Fall, float start, float end)? transition = this.scene.view.DeadTrees.FallOf(t.Item3);
+                        string now = (this.scene.view.DeadTrees.PhaseOf(t.Item3)?.ToString() ?? "none") + " " +
                             (transition?.Item1.ToString() ?? "none");
                         if (transition != null && (transition.Value.Item1 == Live.DeadTreeView.Fall.Play || transition.Value.Item1 == Live.DeadTreeView.Fall.Hinge))
                         {
@@ -439,23 +497,23 @@ namespace Torlavex.Play
                         if (now != shown[t.Item3])
                         {
                             shown[t.Item3] = now;
-                            this.lfh.ldp(string.Format("fall clip frame {0} ({1:0.00} s from the rules' fall): {2} {3} {4}",
-                                frames, (this.lfh.ldh.bootstrap.ServerNow - times.FallAt) / 1000.0, t.Item1, t.Item3, now));
+                            this.scene.Note(string.Format("fall clip frame {0} ({1:0.00} s from the rules' fall): {2} {3} {4}",
+                                frames, (this.scene.owner.bootstrap.ServerNow - times.FallAt) / 1000.0, t.Item1, t.Item3, now));
                         }
                     }
                     Surroundings.QueueAll();
                     VegetationRenderer.QueueAll(null);
-                    this.lfh.camera.Render();
-                    RenderTexture.active = this.lfh.target;
-                    this.lfh.readback.ReadPixels(new Rect(0f, 0f, this.lfh.width, this.lfh.height), 0, 0);
-                    this.lfh.readback.Apply();
+                    this.scene.camera.Render();
+                    RenderTexture.active = this.scene.target;
+                    this.scene.readback.ReadPixels(new Rect(0f, 0f, this.scene.width, this.scene.height), 0, 0);
+                    this.scene.readback.Apply();
                     // frames is incremented after it names the file, so the first file is
                     // frame-00000.jpg.
                     File.WriteAllBytes(Path.Combine(clipDir, string.Format("frame-{0:00000}.jpg", frames++)),
-                        this.lfh.readback.EncodeToJPG(92));
+                        this.scene.readback.EncodeToJPG(92));
                     // Marks the frame count at which the filmed tree first shows Scattered or
                     // Settle.
-                    if (stillAt < 0 && this.lfh.view.DeadTrees.FallOf(tree.Item3)?.Item1 is Live.DeadTreeView.Fall.Scattered or Live.DeadTreeView.Fall.Settle)
+                    if (stillAt < 0 && this.scene.view.DeadTrees.FallOf(tree.Item3)?.Item1 is Live.DeadTreeView.Fall.Scattered or Live.DeadTreeView.Fall.Settle)
                     {
                         stillAt = frames;
                     }
@@ -469,7 +527,7 @@ namespace Torlavex.Play
                 ShotRecord.Record();
                 // The original capture frame rate is restored only after the loop finishes.
                 Time.captureFramerate = savedRate;
-                this.lfh.ldp(
+                this.scene.Note(
                     string.Format("fall clip: {0} frames at {1} fps ({2:0.0} s of frame time; the server clock ran {3:0} s), ",
                         frames,
                         fps,
@@ -489,10 +547,10 @@ namespace Torlavex.Play
                 // A tree that became lying during the clip without ever showing Play or Hinge
                 // reached the log state with no fall drawn.
                 foreach (ValueTuple<string, Cell, string> t in this.trees.Where(x =>
-                    this.lfh.view.DeadTrees.PhaseOf(x.Item3) == FallenTrees.Phase.Lying && !lyingBefore.Contains(x.Item3) && !played.Contains(x.Item3)))
+                    this.scene.view.DeadTrees.PhaseOf(x.Item3) == FallenTrees.Phase.Lying && !lyingBefore.Contains(x.Item3) && !played.Contains(x.Item3)))
                 {
                     Debug.LogError("Dead-tree capture: fall clip: " + t.Item1 + " " + t.Item3 +
-                        " lies as a log with no fall played: " + this.lfh.view.DeadTrees.FallOf(t.Item3) + ".");
+                        " lies as a log with no fall played: " + this.scene.view.DeadTrees.FallOf(t.Item3) + ".");
                 }
             }
 
@@ -508,12 +566,12 @@ namespace Torlavex.Play
 
             internal bool lgh(ValueTuple<string, Cell, string> t)
             {
-                return this.lfn(t.Item3) != null;
+                return this.RecordOf(t.Item3) != null;
             }
 
             internal FallenTrees.Times lgi(ValueTuple<string, Cell, string> t)
             {
-                return FallenTrees.TimesOf(this.lfn(t.Item3), this.lfh.site.siteId);
+                return FallenTrees.TimesOf(this.RecordOf(t.Item3), this.scene.site.siteId);
             }
 
             internal bool lgj(ValueTuple<string, Cell, string> t)
@@ -528,7 +586,7 @@ namespace Torlavex.Play
 
             internal bool lgl(string id)
             {
-                JObject j = this.lfn(id);
+                JObject j = this.RecordOf(id);
                 return j != null && FallenTrees.LeavesTrunk(j);
             }
 
@@ -539,7 +597,7 @@ namespace Torlavex.Play
 
             internal bool lgn(ValueTuple<string, Cell, string> t)
             {
-                return this.lgl(t.Item3) && this.lfn(t.Item3) != null;
+                return this.lgl(t.Item3) && this.RecordOf(t.Item3) != null;
             }
 
             /// <summary>
@@ -548,12 +606,12 @@ namespace Torlavex.Play
             /// </summary>
             internal bool lgo(ValueTuple<string, Cell, string> t)
             {
-                return !this.lgl(t.Item3) || this.lfh.view.DeadTrees.PhaseOf(t.Item3) == FallenTrees.Phase.Down;
+                return !this.lgl(t.Item3) || this.scene.view.DeadTrees.PhaseOf(t.Item3) == FallenTrees.Phase.Down;
             }
 
             internal bool lgp(ValueTuple<string, Cell, string> t)
             {
-                return this.lfn(t.Item3) != null;
+                return this.RecordOf(t.Item3) != null;
             }
 
             /// <summary>
@@ -562,8 +620,8 @@ namespace Torlavex.Play
             /// </summary>
             internal bool lgq(ValueTuple<string, Cell, string> t)
             {
-                return this.lfn(t.Item3) == null ||
-                    (this.lfh.view.DeadTrees.PhaseOf(t.Item3) ?? FallenTrees.Phase.Hinging) == FallenTrees.Phase.Hinging;
+                return this.RecordOf(t.Item3) == null ||
+                    (this.scene.view.DeadTrees.PhaseOf(t.Item3) ?? FallenTrees.Phase.Hinging) == FallenTrees.Phase.Hinging;
             }
         }
     }
