@@ -31,6 +31,9 @@ namespace Torlavex.Play
         internal static float Fraction(string text, float otherwise) =>
             float.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float value) ? value : otherwise;
 
+        /// <summary>The mean of GPU frame times in milliseconds, or -1 when there are none (a batch player).</summary>
+        internal static double MeanMs(List<double> times) => times.Count > 0 ? times.Average() : -1d;
+
         /// <summary>
         /// The dead-tree capture's scene: the site and view, the camera and its render target, the
         /// output folder and the notes written beside the frames.
@@ -196,8 +199,8 @@ namespace Torlavex.Play
                     string.Format("({0} triangles, {1} vertices); GPU ms on {2:0.00} off {3:0.00} ",
                         renderer != null ? renderer.LeafQuadsDrawn * 2 : -1,
                         renderer != null ? renderer.LeafQuadsDrawn * 6 : -1,
-                        PlayerCapture.fzh(on),
-                        PlayerCapture.fzh(off)) +
+                        PlayerCapture.MeanMs(on),
+                        PlayerCapture.MeanMs(off)) +
                     string.Format("({0} and {1} frames; -1: no GPU timing, a batch player); mobile tier {2}; {3}x{4}",
                         on.Count,
                         off.Count,
