@@ -412,12 +412,8 @@ namespace Torlavex.Play {
         return FallenTrees.MappedCanDie(plant, SoilValue.StatusOf(this.controller.Catalog, (string)plant["species"], this.site.Region));
       }
       internal bool HasEntry(Torlavex.World.SiteData.Cell c, bool canDie) {
-        // The bqq instance carries this probe and canDie to its aaah, which Any applies to each
-        // entry in the hex.
-        var match = new PlayerSelfTest.bqq();
-        match.aaag = this;
-        match.canDie = canDie;
-        return SiteRules.Entries(Torlavex.Net.WorldCells.Hex(this.controller.World, c.index)).Any(match.aaah);
+        // Any entry in the hex counts; with canDie, only one whose plant can die.
+        return SiteRules.Entries(Torlavex.Net.WorldCells.Hex(this.controller.World, c.index)).Any(e => !canDie || CanDie(e.Item2));
       }
       internal bool HasEntry(Torlavex.World.SiteData.Cell c) {
         return this.HasEntry(c, false);
