@@ -22,6 +22,10 @@ namespace Torlavex.Play
     {
         private sealed partial class ClipScope
         {
+            public SuiteScope scope;
+            public int clipFrame;
+            public string clipPrefix;
+
             // Every screenshot this test takes is named with the test and the frame,
             // so a reader can tell which clip a picture came from.
             const string Clip = "lights-clip-{0:000}";
@@ -299,6 +303,28 @@ namespace Torlavex.Play
                 // The whole serialized world is compared as a string, so a change anywhere in the
                 // world counts, not only a change to this box.
                 return scope.scope.WorldJson() != before;
+            }
+        }
+
+        /// <summary>
+        /// The lights suite's shared state: the test, the controller, whether it plays by touch,
+        /// and reads of the world that its steps compare before and after an input.
+        /// </summary>
+        private sealed class SuiteScope
+        {
+            public PlayerSelfTest owner;
+            public SiteController controller;
+            public bool touch;
+
+            /// <summary>The whole world serialized, so any edit anywhere shows as a different string.</summary>
+            internal string WorldJson() => controller.World?.ToString(Newtonsoft.Json.Formatting.None);
+
+            /// <summary>The decor item numbered at.Item2 in hex at.Item1, named by id, as its record reads now.</summary>
+            internal string DescribeAt(System.ValueTuple<string, long> at, string id)
+            {
+                var item = (Torlavex.Net.WorldCells.Hex(controller.World, at.Item1)?["decor"]?["items"] as JArray)?
+                    .OfType<JObject>().FirstOrDefault(i => (long?)i["n"] == at.Item2);
+                return id + " at " + at.Item1 + "/" + at.Item2 + ": " + (item?.ToString(Newtonsoft.Json.Formatting.None) ?? "no record");
             }
         }
 
