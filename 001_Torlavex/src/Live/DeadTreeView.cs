@@ -1367,6 +1367,49 @@ public sealed partial class DeadTreeView
   public static float StumpHeight(JObject plant, SiteData site) => Stumps.Height(plant, site);
 
   /// <summary>
+  /// The stump's width below its cut and the canopy copy's width below the same height, each
+  /// twice its stem reach; null without a stump frame, a cut, or bark samples on the copy.
+  /// </summary>
+  private static (float, float)? StumpWidths(PlantVisual stump, in MappedCanopies.DrawnCopy copy, float height, string species)
+  {
+    if (!(height > 0f) || !stump.StumpFrame(out _, out var stage, out _)) return null;
+    var drawn = FittedReach(in copy, species, height);
+    if (!drawn.HasValue) return null;
+    return (2f * stump.StemAtStage(stage), 2f * drawn.Value);
+  }
+
+  /// <summary>
+  /// A tree that leaves a stump, from its record or from a saw cut, shows it once it is down
+  /// (lying or a trunk); while it stands, or where it leaves none, any stump goes. The stump is
+  /// made on first need, at the cut height, waiting for its model where that is still to arrive,
+  /// and takes the tree's dead look.
+  /// </summary>
+  private void ShowStump(Tree tree, FallenTrees.Phase phase)
+  {
+    var down = phase == FallenTrees.Phase.Log || phase == FallenTrees.Phase.Trunk;
+    var leaves = tree.times.Trunk || tree.felled && tree.cutAlong >= 0f;
+    var height = tree.felled && !tree.recordStump && tree.breakHeight > 0f ? tree.breakHeight : tree.stumpHeight;
+    if (!down || !leaves || !(height > 0f) || tree.cell == null)
+    {
+      tree.stump?.Destroy();
+      tree.stump = null;
+      return;
+    }
+    if (tree.stump == null)
+    {
+      if (vegetation == null) return;
+      if (PlantVisual.StumpModelOf(tree.species) == null) { WaitForStump(tree); return; }
+      var prefab = models.SpeciesPrefab(tree.species);
+      if (!PlantVisual.CanDraw(tree.species, prefab, vegetation)) return;
+      tree.stump = new PlantVisual(tree.id + ":stump", tree.species, prefab, models, parent, vegetation,
+        tree.stumpVariant, true, null, null, tree.hex) { Clock = now };
+      tree.stump.Apply(Stand(tree), tree.cell, groundY);
+      tree.stump.HoldPose(tree.stagePose);
+    }
+    tree.stump.SetDead(LookOf(tree, phase), null, height);
+  }
+
+  /// <summary>
   /// Compares the drawn stage height with the planted species' top-stage height. A 3 m drawn stage
   /// over a 6 m top stage gives 0.5. Returns 1 when that can't be computed.
   /// </summary>
