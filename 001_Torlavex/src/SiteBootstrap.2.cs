@@ -383,7 +383,7 @@ public sealed partial class SiteBootstrap : MonoBehaviour, ISiteHost, ICharacter
     /// <summary>Opens the server picker, prefilled with the given server or the
     /// launch server; a pick switches the server.</summary>
     public ServerPicker OpenServerPicker(ServerSetting prefill) =>
-        ServerPicker.Open(ServerPicker.Purpose.World, prefill ?? LaunchServer, SwitchServer, null);
+        ServerPicker.Open(ServerPicker.Purpose.Settings, prefill ?? LaunchServer, SwitchServer, null);
 
     /// <summary>Connects to another server from now on, saving the setting first.</summary>
     public void SwitchServer(ServerSetting setting) {

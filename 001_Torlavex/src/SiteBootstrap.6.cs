@@ -122,7 +122,7 @@ namespace Torlavex
             // value.
             yield return RockRenderer.AttachSteps(this, made => rockRenderer = made, false);
             steps.Mark("rocks");
-            GiveRocksToAnimals(waterFound: true);
+            GiveRocksToAnimals(chickens: true);
             steps.Mark("perches");
             Debug.Log($"Site play: {steps}.");
 

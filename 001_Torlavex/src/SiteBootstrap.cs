@@ -459,7 +459,7 @@ namespace Torlavex
             // until the picker finishes, and skips the wait when Open returns null.
             if (connectOnStart && ServerPicker.NeededAtStartup)
             {
-                var picker = ServerPicker.Open(ServerPicker.Purpose.FirstChoice, LoadSavedOrNull(),
+                var picker = ServerPicker.Open(ServerPicker.Purpose.FirstLaunch, LoadSavedOrNull(),
                     setting => launchServer = setting);
                 while (picker != null && !picker.Finished) yield return null;
 
