@@ -247,7 +247,7 @@ public sealed partial class SiteBootstrap : MonoBehaviour, ISiteHost, ICharacter
                 if (Near(Live.SiteAnimals.Active?.Dog?.Root)) return true;
                 var adopted = View == null || View.AdoptedDogs == null ? null : View.AdoptedDogs.Dogs;
                 if (adopted != null) foreach (var dog in adopted)
-                    if (dog.root != null && dog.root.activeInHierarchy && Near(dog.root)) return true;
+                    if (dog.Item2 != null && dog.Item2.activeInHierarchy && Near(dog.Item2)) return true;
                 return false;
             };
             // Uses the server clock when a controller exists, otherwise local UTC milliseconds.
