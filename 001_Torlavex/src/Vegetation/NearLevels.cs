@@ -8,6 +8,7 @@
  */
 using System.Collections.Generic;
 using System.Text;
+using Torlavex.Packs;
 using UnityEngine;
 
 namespace Torlavex.Vegetation

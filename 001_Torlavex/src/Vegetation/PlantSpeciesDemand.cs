@@ -209,7 +209,7 @@ namespace Torlavex.Vegetation
             // Read here, outside the lambda, so the worker works only on these cells and not on
             // the world object.
             var hexes = WorldCells.Of(world); // captured for the closure
-            scans.Add(Workers.Run(() => PackNeeds.FromHexes(hexes)));
+            scans.Add(Workers.Run<IReadOnlyDictionary<string, int>>(() => PackNeeds.FromHexes(hexes)));
         }
 
         /// <summary>Nothing this game still waits for: its files here, its first world read.</summary>

@@ -179,7 +179,7 @@ namespace Torlavex.Vegetation
             // A null PerfReport.Where makes the whole expression null, which counts as not at a
             // site.
             if (camera == null || camera != Camera.main || camera.orthographic || (camera.cullingMask & ProbeDead) == 0
-                || PerfReport.Where?.Invoke().where != "site")
+                || PerfReport.Where?.Invoke().view != "site")
             {
                 siteSince = -1;
                 return;
@@ -300,6 +300,33 @@ namespace Torlavex.Vegetation
             // BandName(10, 40) gives "10-40"; the invariant culture and "0" format keep the
             // numbers whole and the same on every locale.
             return start.ToString("0", CultureInfo.InvariantCulture) + "-" + end.ToString("0", CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// One reading as JSON: when, the platform, the probe's size and, per distance band
+        /// ("0-10", "10-40", "40-150" metres), the copies counted, the probe pixels, the share of
+        /// them that are leaves (left out when nothing drew) and the dead-tree pixels.
+        /// </summary>
+        static JObject ToJson(DateTime at, string platform, int width, int height,
+            uint[] copies, uint[] leaves, uint[] dead, uint[] total)
+        {
+            var bands = new JObject();
+            float near = 0f;
+            for (int band = 0; band < Bands; band++)
+            {
+                float far = BandEnds[band];
+                var entry = new JObject { ["copies"] = copies[band], ["px"] = total[band], ["deadPx"] = dead[band] };
+                if (total[band] > 0) entry["leaf"] = Math.Round((double)leaves[band] / total[band], 3);
+                bands[$"{near:0}-{far:0}"] = entry;
+                near = far;
+            }
+            return new JObject
+            {
+                ["at"] = at.ToString("o", System.Globalization.CultureInfo.InvariantCulture),
+                ["platform"] = platform,
+                ["probe"] = $"{width}x{height}",
+                ["bands"] = bands,
+            };
         }
 
         public static string Describe(JObject sample)

@@ -492,7 +492,7 @@ namespace Torlavex.Vegetation
             transform.SetRow(2, instance.row2);
             // The result comes straight from the shell's perch lookup, which fills perch through
             // the reference.
-            return shell.OwlPerch(ref transform, ref perch);
+            return shell.OwlPerch(in transform, out perch);
         }
 
         /// <summary>A placed instance's footprint: its foot, its scaled height and its crown radius

@@ -24,7 +24,10 @@ namespace Torlavex.Vegetation.Fallen
         {
             Bark = 0,       // outer, weathering surface
             InnerBark = 51, // the cambium face left on a split
-            Wood = 102, RootBark = 153, Soil = 204, Stone = 255
+            Wood = 102, RootBark = 153, Soil = 204, Stone = 255,
+            // The root plate's names: roots wear root bark, torn root ends show wood, and the
+            // plate is the soil the roots hold.
+            Root = RootBark, Torn = Wood, Plate = Soil
         }
 
         /// <summary>
