@@ -383,7 +383,7 @@ public sealed partial class SiteBootstrap : MonoBehaviour, ISiteHost, ICharacter
     /// <summary>Opens the server picker, prefilled with the given server or the
     /// launch server; a pick switches the server.</summary>
     public ServerPicker OpenServerPicker(ServerSetting prefill) =>
-        ServerPicker.Open(ServerPicker.Purpose.World, prefill ?? LaunchServer, SwitchServer, null);
+        ServerPicker.Open(ServerPicker.Purpose.Settings, prefill ?? LaunchServer, SwitchServer, null);
 
     /// <summary>Connects to another server from now on, saving the setting first.</summary>
     public void SwitchServer(ServerSetting setting) {
@@ -400,7 +400,7 @@ public sealed partial class SiteBootstrap : MonoBehaviour, ISiteHost, ICharacter
         // are the old server's.
         launchServer = setting;
         // Out of a field back to the globe first.
-        if (Director != null && Director.Current != GameDirector.Place.Globe) Director.ReturnToGlobe();
+        if (Director != null && Director.Current != GameDirector.Mode.Globe) Director.ReturnToGlobe();
         // Feature knowledge from the old server is forgotten and the director refreshes before
         // reconnecting.
         ServerFeatures.Forget();

@@ -122,7 +122,7 @@ namespace Torlavex
             // value.
             yield return RockRenderer.AttachSteps(this, made => rockRenderer = made, false);
             steps.Mark("rocks");
-            GiveRocksToAnimals(waterFound: true);
+            GiveRocksToAnimals(chickens: true);
             steps.Mark("perches");
             Debug.Log($"Site play: {steps}.");
 
@@ -276,7 +276,7 @@ namespace Torlavex
         /// Puts a captured world on disk for the next start to adopt. <paramref name="why"/>
         /// names the trigger for the log line.
         /// </summary>
-        private void SaveCurrentWorld(WorldSyncStore.StoreSnapshot snapshot, long savedAt, WorldCache.Key key, string why)
+        private static void SaveCurrentWorld(WorldSyncStore.StoreSnapshot snapshot, long savedAt, WorldCache.Key key, string why)
         {
             var watch = Stopwatch.StartNew();
             var globals = new JObject();

@@ -181,7 +181,7 @@ namespace Torlavex.Live {
         /// dogs throws, as with any Dictionary.
         /// </summary>
         public int Count => dogs.Count;
-        public IEnumerable<(string, GameObject, DogState)> Dogs
+        public IEnumerable<(string id, GameObject root, DogState state)> Dogs
             => dogs.Select(pair => (pair.Key, pair.Value.Visual.Root, pair.Value.Drawn));
 
         /// <summary>The closest dog the ray passes through: its id and the distance along the ray.</summary>

@@ -131,6 +131,10 @@ namespace Torlavex.Net
 
         public WorldSyncStore Sync { get; private set; }
 
+        /// <summary>The world this client's store holds, built whole at this instant, for the
+        /// memory report's copy probe; null without a store or before its first world.</summary>
+        public JObject DebugReport() => Sync?.MaterializeAt(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+
         /// <summary>Gives this client a store before its first world
         /// request; after that request it throws.</summary>
         public void AdoptStore(WorldSyncStore store)

@@ -297,6 +297,28 @@ namespace Torlavex.Net
         }
 
         /// <summary>
+        /// A session on the chosen server: the configuration's world and site, at the address the
+        /// setting names (the configuration's own address without one).
+        /// </summary>
+        public WorldSession(AuthorityConfig config, ServerSetting server)
+            : this(new AuthorityClient(server?.Server == null || server.Server == config.BaseUrl ? config : WithServer(config, server.Server)),
+                   config.SiteId)
+        {
+        }
+
+        static AuthorityConfig WithServer(AuthorityConfig config, string server)
+        {
+            var copy = config.WithWorld(config.WorldNamespace);
+            copy.BaseUrl = server;
+            return copy;
+        }
+
+        /// <summary>The world namespace, map data fingerprint and ruleset this session plays, as a world cache key files them.</summary>
+        public string WorldNamespace => client.WorldNamespace;
+        public string SiteDataSha256 => siteDataSha256;
+        public string RulesetVersion => rulesetVersion;
+
+        /// <summary>
         /// The one message for a snapshot answering against the wrong map data. The banner
         /// and the unavailable screen phrase it differently, so what counts as a mismatch
         /// and where it is caught cannot.
