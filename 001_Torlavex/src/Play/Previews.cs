@@ -225,7 +225,7 @@ namespace Torlavex.Play {
           hover.Apply(
             PreviewRecord(species, plantId, 5, nextId.HasValue),
             cell,
-            bootstrap.GroundY);
+            bootstrap.GroundY, false);
           hoverSeconds = 0;
           hoverPose = 4;
           hoverStage = 4;
@@ -280,7 +280,7 @@ namespace Torlavex.Play {
         Ghost(visual.Root, "pending", PendingColor, .4f);
         // growth 3 with ShowPose(2): pending ghosts show a fixed pose, and the predicted rotation
         // is used only once a plant id is committed.
-        visual.Apply(PreviewRecord(species, (string)plan["plantId"], 3, committed != null), cell, bootstrap.GroundY);
+        visual.Apply(PreviewRecord(species, (string)plan["plantId"], 3, committed != null), cell, bootstrap.GroundY, false);
         visual.ShowPose(2f);
         pending[id] = visual;
       }
@@ -662,7 +662,7 @@ namespace Torlavex.Play {
         Ghost(visual.Root, "preview", Color.white, .48f, .28f);
         // A null plant id gives no predicted rotation, and OnPickedTrunk lifts the ghost onto a
         // picked stump's top.
-        visual.Apply(OnPickedTrunk(PreviewRecord(species, null, 3, false), species, target), target, bootstrap.GroundY);
+        visual.Apply(OnPickedTrunk(PreviewRecord(species, null, 3, false), species, target), target, bootstrap.GroundY, false);
         visual.ShowPose(2f);
         verbGhosts.Add(visual);
       }
