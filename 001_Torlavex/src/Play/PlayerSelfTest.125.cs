@@ -25,6 +25,16 @@ namespace Torlavex.Play
     {
         private sealed partial class Run
         {
+            public PlayerSelfTest test;
+
+            public SiteController controller;
+            public Torlavex.UI.Hud hud;
+            public Torlavex.Live.WorldView view;
+
+            public bool played;
+
+            public bool koaTipped;
+
             /// <summary>
             /// Sets koaTipped once the tree with map id koa.Item3 is seen in the Hinge phase;
             /// nothing here clears it, so later polls still see the tip.

@@ -26,6 +26,12 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        long? lookPlaced;
+        string lookStumpHex;
+        string lookStumpSpecies;
+
+        string[] lookOrchids;
+
         /// <summary>
         /// A Unity coroutine: each yield hands back a frame or a nested coroutine, so the checks
         /// after a yield see the state after that wait. It writes the mouse and keyboard fields

@@ -219,6 +219,10 @@ namespace Torlavex.Net
         /// </summary>
         readonly string siteDataSha256;
         readonly string rulesetVersion;
+        public string SiteDataSha256 => siteDataSha256;
+        public string RulesetVersion => rulesetVersion;
+        /// <summary>The world namespace this session's client talks to.</summary>
+        public string WorldNamespace => client.WorldNamespace;
 
         /// <summary>
         /// Last world shown, or null before any; Accept treats a higher generation as a replacement
@@ -295,6 +299,28 @@ namespace Torlavex.Net
             streamKey = ClientStreamIds.KeyFor(client.BaseUrl, client.WorldNamespace, siteId);
             clientId = ClientStreamIds.For(streamKey, NewId);
         }
+
+        /// <summary>
+        /// A session on the chosen server: the configuration's world and site, at the address the
+        /// setting names (the configuration's own address without one).
+        /// </summary>
+        public WorldSession(AuthorityConfig config, ServerSetting server)
+            : this(new AuthorityClient(server?.Server == null || server.Server == config.BaseUrl ? config : WithServer(config, server.Server)),
+                   config.SiteId)
+        {
+        }
+
+        static AuthorityConfig WithServer(AuthorityConfig config, string server)
+        {
+            var copy = config.WithWorld(config.WorldNamespace);
+            copy.BaseUrl = server;
+            return copy;
+        }
+
+        /// <summary>The world namespace, map data fingerprint and ruleset this session plays, as a world cache key files them.</summary>
+        public string WorldNamespace => client.WorldNamespace;
+        public string SiteDataSha256 => siteDataSha256;
+        public string RulesetVersion => rulesetVersion;
 
         /// <summary>
         /// The one message for a snapshot answering against the wrong map data. The banner
