@@ -52,11 +52,29 @@ namespace Torlavex.Play
             public DogSchedule herDay;
 
             /// <summary>
+            /// The first tree planted for a role, grown or young as asked; -1 when none was, so the
+            /// part for that role is skipped.
+            /// </summary>
+            internal int RoleIndex(string role, bool grown)
+            {
+                for (int i = 0; i < roles.Count; i++)
+                    if (roles[i].Item3 == role && roles[i].Item2 == grown && ids[i] != null) return i;
+                return -1;
+            }
+
+            /// <summary>Adds a line to the run's log, which is written to log.txt beside the frames.</summary>
+            internal void Log(string line)
+            {
+                log.Add(line);
+                Debug.Log("Timber capture: " + line);
+            }
+
+            /// <summary>
             /// Frames the chosen trees, razes (or, with <paramref name="fell"/>, fells) them two
             /// seconds in, and writes what every frame measured, the falls, the sounds and the
             /// shots into a folder named after the run.
             /// </summary>
-            internal IEnumerator Take(string name, List<int> which, float distance, float pitch, float seconds, bool fell = false)
+            internal IEnumerator RecordPart(string name, List<int> which, float distance, float pitch, float seconds, bool fell = false)
             {
                 // Computed before entries without an id are dropped; true when any listed tree has
                 // an id and a first role field other than "kiawe". It is passed to
@@ -65,7 +83,7 @@ namespace Torlavex.Play
                 which = which.Where(i => ids[i] != null).ToList();
                 // Nothing is created on disk when no listed entry has a tree id; the coroutine
                 // simply ends.
-                if (which.Count == 0) { Note(name + ": no tree to take"); yield break; }
+                if (which.Count == 0) { Log(name + ": no tree to take"); yield break; }
 
                 var dir = Path.Combine(output, name);
                 Directory.CreateDirectory(dir);
@@ -93,7 +111,7 @@ namespace Torlavex.Play
                             // The camera aims halfway between the trees' centre and the dog, so
                             // both stay in view.
                             look = Vector2.Lerp(mid, dogScene.Dog.position, 0.5f);
-                            Note($"{name}: Bridge {upd:0.0} m from the trees, camera {distance:0.0} m away");
+                            Log($"{name}: Bridge {upd:0.0} m from the trees, camera {distance:0.0} m away");
                         }
                     }
                 }
@@ -172,12 +190,12 @@ namespace Torlavex.Play
                             // id.
                             foreach (int i in which)
                                 controller.DevAction(new JObject { ["type"] = "debug.tree.fell", ["cell"] = chosen[i].index, ["plantId"] = ids[i] });
-                            Note($"{name}: felling {cells.Count} trees at {controller.ServerNowMs}");
+                            Log($"{name}: felling {cells.Count} trees at {controller.ServerNowMs}");
                         } else {
                             controller.SetTool(Tool.Raze);
                             controller.RequestRaze(cells, mid, null, false);
                             controller.ConfirmRazeJob(canTake);
-                            Note($"{name}: razing {cells.Count} hexes at {controller.ServerNowMs}{(canTake ? " (raze all)" : "")}");
+                            Log($"{name}: razing {cells.Count} hexes at {controller.ServerNowMs}{(canTake ? " (raze all)" : "")}");
                         }
                         started = true;
                     }
@@ -334,7 +352,7 @@ namespace Torlavex.Play
                 result["bridgeBarks"] = voiceLog?.Count(line => line.EndsWith(",she hears a tree hit the ground")) ?? -1;
                 // A run with the same name replaces the earlier result.
                 summary[name] = result;
-                Note(name + ": " + result.ToString(Formatting.None));
+                Log(name + ": " + result.ToString(Formatting.None));
 
                 // A local handler capturing `drawn` and `progress`. It creates a reading even if
                 // no fall was drawn, and a later crash of the same tree overwrites the earlier
