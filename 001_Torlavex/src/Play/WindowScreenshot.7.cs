@@ -29,7 +29,7 @@ public sealed partial class WindowScreenshot : MonoBehaviour
 
         public SiteBootstrap bootstrap;
         public Camera camera;
-        public WildlifeFlight wildlife;
+        public Wildlife wildlife;
         public List<CreatureShot> shots;
         public string hourName;
         public string output;
