@@ -62,6 +62,41 @@ namespace Torlavex.Play
                 return -1;
             }
 
+            /// <summary>Waits until the actions sent have been answered, at most the given real seconds.</summary>
+            internal IEnumerator Settle(float seconds)
+            {
+                float until = Time.realtimeSinceStartup + seconds;
+                while (controller.Session.Pending.Count > 0 && Time.realtimeSinceStartup < until) yield return null;
+            }
+
+            /// <summary>The plants standing in a hex.</summary>
+            List<JObject> PlantsIn(SiteData.Cell cell) => SiteRules.Residents(WorldCells.Hex(controller.World, cell.index)).ToList();
+
+            /// <summary>The id of role i's species planted in its hex, or null when none stands there.</summary>
+            internal string PlantIdIn(SiteData.Cell cell, int i) =>
+                (string)PlantsIn(cell).FirstOrDefault(p => (string)p["species"] == roles[i].Item1)?["id"];
+
+            /// <summary>The growth stage of tree i, or null when it has no plant.</summary>
+            internal int? GrowthOf(int i) =>
+                ids[i] == null ? null : (int?)PlantsIn(chosen[i]).FirstOrDefault(p => (string)p["id"] == ids[i])?["growth"];
+
+            /// <summary>Tree i has reached growth 4.</summary>
+            internal bool IsGrown(int i) => GrowthOf(i) >= 4;
+
+            /// <summary>A tree is ready once grown, a young-role tree as soon as it stands; a hex with no plant never holds the run up.</summary>
+            internal bool IsReady(int i) => ids[i] == null || !roles[i].Item2 || IsGrown(i);
+
+            internal bool IsPlanted(int i) => ids[i] != null;
+            internal bool IsSingleRole(int i) => roles[i].Item3.StartsWith("single-");
+            internal bool IsMassRole(int i) => roles[i].Item3 == "mass";
+            internal bool IsBesideRole(int i) => roles[i].Item3 == "beside";
+
+            /// <summary>The catalog holds the species.</summary>
+            internal bool HasSpecies(string id) => controller.Catalog.Get(id) != null;
+
+            /// <summary>A chosen hex still shows no plant.</summary>
+            internal bool AwaitsPlant(SiteData.Cell cell) => PlantsIn(cell).Count == 0;
+
             /// <summary>Adds a line to the run's log, which is written to log.txt beside the frames.</summary>
             internal void Log(string line)
             {
