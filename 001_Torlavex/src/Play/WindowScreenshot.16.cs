@@ -91,6 +91,10 @@ namespace Torlavex.Play
             internal bool IsMassRole(int i) => roles[i].Item3 == "mass";
             internal bool IsBesideRole(int i) => roles[i].Item3 == "beside";
 
+            /// <summary>A cell of the site by its index; null off it.</summary>
+            internal SiteData.Cell CellAt(string index)
+                => site.CellsByIndex.TryGetValue(index, out var found) ? found : null;
+
             /// <summary>The catalog holds the species.</summary>
             internal bool HasSpecies(string id) => controller.Catalog.Get(id) != null;
 
