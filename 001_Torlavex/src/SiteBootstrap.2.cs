@@ -400,7 +400,7 @@ public sealed partial class SiteBootstrap : MonoBehaviour, ISiteHost, ICharacter
         // are the old server's.
         launchServer = setting;
         // Out of a field back to the globe first.
-        if (Director != null && Director.Current != GameDirector.Place.Globe) Director.ReturnToGlobe();
+        if (Director != null && Director.Current != GameDirector.Mode.Globe) Director.ReturnToGlobe();
         // Feature knowledge from the old server is forgotten and the director refreshes before
         // reconnecting.
         ServerFeatures.Forget();

@@ -410,10 +410,10 @@ namespace Torlavex
                 ownSite = siteId;
                 // Without Lighting, 15 is stored as the hour and no time-following is recorded.
                 pictureBeforeMap = (
-                    relinquish: Lighting != null && Lighting.FollowingTime,
-                    hour: Lighting != null ? Lighting.Hour : 15f,
-                    sky: Seasons.LastSky,
-                    month: Seasons.LastMonth);
+                    relinquish: Lighting != null && Lighting.advanceTime,
+                    hour: Lighting != null ? Lighting.hour : 15f,
+                    sky: Seasons.WeatherChoice,
+                    month: Seasons.MonthChoice);
             }
             // Each test arrives off the connection for its own world — every
             // arrival a Watch, so no test's stray could push its portal through
@@ -535,9 +535,9 @@ namespace Torlavex
             Director.ReturnToGlobe();
             // The deadline runs on real time, so it holds even when game time is paused or scaled.
             var until = Time.realtimeSinceStartup + WorldForPacksSeconds;
-            while ((Director.Current != Director.Network || Director.Traveling) && Time.realtimeSinceStartup < until) yield return null;
+            while ((Director.Current != Globe.GameDirector.Mode.Globe || Director.Traveling) && Time.realtimeSinceStartup < until) yield return null;
             // Checked again after the loop because it also ends when the deadline passes.
-            if (Director.Current != Director.Network) { GraphicsTripFailed("The trip to " + site + " did not start: the planet view did not open within " + (int)WorldForPacksSeconds + " s."); yield break; }
+            if (Director.Current != Globe.GameDirector.Mode.Globe) { GraphicsTripFailed("The trip to " + site + " did not start: the planet view did not open within " + (int)WorldForPacksSeconds + " s."); yield break; }
             Director.Enter(site);
         }
     

@@ -344,7 +344,7 @@ namespace Torlavex
         /// Start below and can already be loading when StartSite waits for it.
         /// </summary>
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
-        private static void MusicAtGameLoad() => MusicPlayer.Launch(initial: true).FirstHeard += clip =>
+        private static void MusicAtGameLoad() => MusicPlayer.Launch(onAtFirst: true).FirstHeard += clip =>
         {
             // Marks the timeline only while it is still open; a song first heard after startup
             // finished adds no mark.
@@ -434,7 +434,7 @@ namespace Torlavex
         private IEnumerator StartSite(bool startOnGlobe, bool connect)
         {
             // Created before any other step so that every failure below has a screen to report on.
-            var loadingScreen = LoadingScreen.Show(startWithSite: !startOnGlobe);  // behind the globe supervisor's screen on a globe start
+            var loadingScreen = LoadingScreen.Show(opensProject: !startOnGlobe);  // behind the globe supervisor's screen on a globe start
             // What the dialog marks as in use: a launch-time override, read live (tf-x3qvjp).
             loadingScreen.CurrentServer = () => (LaunchServer)?.Server;
             // Another server from the screen's dialog: building again as if the app had started now with it (tf-9biwnw).
