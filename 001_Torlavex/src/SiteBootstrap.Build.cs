@@ -40,6 +40,10 @@ namespace Torlavex
 
             // What an earlier build left (SwitchSiteSteps has already taken play down).
             if (WorldRoot != null) Destroy(WorldRoot.gameObject);
+            // The grass and the rocks hang under this object, not under the world root.
+            if (grassRenderer != null) Destroy(grassRenderer.gameObject);
+            if (rockRenderer != null) Destroy(rockRenderer.gameObject);
+            grassRenderer = null; rockRenderer = null;
             WorldRoot = null; Lighting = null; Seasons = null; Ground = null; Infrastructure = null;
             Vegetation = null; Canopies = null; View = null;
             DrawnGround.Surface = null;
