@@ -535,9 +535,9 @@ namespace Torlavex
             Director.ReturnToGlobe();
             // The deadline runs on real time, so it holds even when game time is paused or scaled.
             var until = Time.realtimeSinceStartup + WorldForPacksSeconds;
-            while ((Director.Current != Globe.GameDirector.Mode.Globe || Director.Traveling) && Time.realtimeSinceStartup < until) yield return null;
+            while ((Director.Current != Torlavex.Globe.GameDirector.Mode.Globe || Director.Traveling) && Time.realtimeSinceStartup < until) yield return null;
             // Checked again after the loop because it also ends when the deadline passes.
-            if (Director.Current != Globe.GameDirector.Mode.Globe) { GraphicsTripFailed("The trip to " + site + " did not start: the planet view did not open within " + (int)WorldForPacksSeconds + " s."); yield break; }
+            if (Director.Current != Torlavex.Globe.GameDirector.Mode.Globe) { GraphicsTripFailed("The trip to " + site + " did not start: the planet view did not open within " + (int)WorldForPacksSeconds + " s."); yield break; }
             Director.Enter(site);
         }
     
