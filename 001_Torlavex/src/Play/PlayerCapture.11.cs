@@ -26,6 +26,12 @@ namespace Torlavex.Play
     {
         private sealed partial class acp
         {
+            public PlayerCapture owner;
+
+            public Camera camera;
+            public SiteController controller;
+            public Torlavex.Live.WorldView view;
+
             /// <summary>
             /// Order matters here: both render queues are filled before camera.Render, and target
             /// must be the active render texture before ReadPixels, because ReadPixels copies from
@@ -51,7 +57,7 @@ namespace Torlavex.Play
             internal IEnumerator Frame(Vector2 look, float lift, float distance, float pitch, float facing)
             {
                 cameraControl.Frame(
-                    SiteFrame.ToUnity(look.x, lmw.bootstrap.GroundY(look.x, look.y) + lift, look.y),
+                    SiteFrame.ToUnity(look.x, owner.bootstrap.GroundY(look.x, look.y) + lift, look.y),
                     distance,
                     pitch,
                     facing);
@@ -67,7 +73,7 @@ namespace Torlavex.Play
             {
                 toward.Normalize();
                 cameraControl.Frame(
-                    SiteFrame.ToUnity(stand.x, lmw.bootstrap.GroundY(stand.x, stand.y), stand.y),
+                    SiteFrame.ToUnity(stand.x, owner.bootstrap.GroundY(stand.x, stand.y), stand.y),
                     3f,
                     pitch,
                     Mathf.Atan2(-toward.x, -toward.y));
