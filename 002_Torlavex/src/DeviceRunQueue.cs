@@ -140,10 +140,12 @@ namespace Torlavex
         {
             public string Run;
             public string Event;
-            public string At;
+            public DateTime At;
             public string Build;
             public string Reason;
             public string Install;
+            /// <summary>The whole line as read, for the fields a report carries beyond these.</summary>
+            public JObject Data;
         }
 
         // The lines the game has written, in order, ignoring what it
@@ -169,10 +171,11 @@ namespace Torlavex
                     records.Add(new Record {
                         Run = (string)line["run"],
                         Event = (string)line["event"],
-                        At = (string)line["at"],
+                        At = (DateTime?)line["at"] ?? DateTime.MinValue,
                         Build = (string)line["build"],
                         Reason = (string)line["reason"],
                         Install = (string)line["install"],
+                        Data = line,
                     });
                 }
                 catch (JsonException)

@@ -744,7 +744,7 @@ namespace Torlavex.Live
                 : ShadeStress.None;
         }
 
-        public void Apply(JObject plant, SiteData.Cell cell, Func<float, float, float> groundY, bool enhanced)
+        public void Apply(JObject plant, SiteData.Cell cell, Func<float, float, float> groundY, bool enhanced = false)
         {
             var record = Record.Read(plant, enhanced);
             Apply(in record, cell, groundY);

@@ -607,8 +607,8 @@ namespace Torlavex.Play
             // The send is awaited when the game is about to leave or when no age limit applies.
             // Otherwise it runs as its own coroutine, so the caller is not held for up to
             // SendSeconds.
-            if (goAway || afterSeconds <= 0f) yield return Send(UI.CaptureReports.Destination(), null, pack);
-            else StartCoroutine(Send(UI.CaptureReports.Destination(), null, pack));
+            if (goAway || afterSeconds <= 0f) yield return Send(UI.CaptureReports.Destination(null), null, pack);
+            else StartCoroutine(Send(UI.CaptureReports.Destination(null), null, pack));
         }
 
         /// <summary>A screenshot, or a plain picture where none can be taken.</summary>

@@ -63,6 +63,13 @@ namespace Torlavex.Play
         /// </summary>
         static readonly float fixedStep = CaptureStep();
         /// <summary>
+        /// The `-loadingCrittersStep` launch argument, in seconds of scene time per step; 0 (real
+        /// time) without it or when it does not parse as a positive number.
+        /// </summary>
+        static float CaptureStep() =>
+            float.TryParse(LaunchArguments.Value("-loadingCrittersStep"), System.Globalization.NumberStyles.Float,
+                System.Globalization.CultureInfo.InvariantCulture, out var step) && step > 0f ? step : 0f;
+        /// <summary>
         /// Scratch buffer shared by Draw and Quad: Quad reads the four entries just filled, so
         /// every fill must come right before its Quad call.
         /// </summary>
@@ -168,7 +175,7 @@ namespace Torlavex.Play
             // The card in this element's own space; a card without a panel gives an empty rect.
             var cardRect = card == null || card.panel == null
                 ? default
-                : WorldToLocal(card.worldBound);
+                : this.WorldToLocal(card.worldBound);
 
             // The compositor draws the animals when it can; then this element draws none of its own.
             var unitsPerPixel = 1 / Mathf.Max(0.01f, panel?.scaledPixelsPerPoint ?? 1);

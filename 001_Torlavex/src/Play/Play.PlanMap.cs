@@ -44,13 +44,14 @@ namespace Torlavex.Play
             UnityEngine.Debug.Log($"SelfTest: plan map, window {Screen.width}×{Screen.height}, {(playTouch ? $"taps on the {layout} layout" : "clicks")}.");
             // Screenshots are taken only in a windowed run that also passes `-selfTestCaptures`.
             captures = !Application.isBatchMode && LaunchArguments.Has("-selfTestCaptures");
-            site = controller.Site;
+            var site = controller.Site;
             Check(site?.siteId == "hoohui", $"the test plays at Hoʻohui (-site hoohui); here {site?.siteId ?? "no site"}");
             // The check above logs the wrong site, and the test stops here rather than pressing
             // hexes on another map.
             if (site?.siteId != "hoohui") yield break;
             // The refresh is forced before waiting on `HudRefreshed`, so the wait ends on a HUD
             // state built after this point.
+            var refreshAsked = Time.frameCount;
             ui.ForceRefresh();
             yield return WaitFor(HudRefreshed, 5f);
             Check(ui.PlanMapAvailable, "outside the orchard tutorial, Hoʻohui's plan map is there");
@@ -81,9 +82,9 @@ namespace Torlavex.Play
 
             // Press on a hex → a plant_flag for that hex; press on a flag and drag →
             // a move_flag (§16.15).
-            expected = new System.Collections.Generic.SortedDictionary<int, string>();
+            var expected = new System.Collections.Generic.SortedDictionary<int, string>();
             view = controller.View as WorldView;
-            picture = ui.PlanMapPictureForTest.worldBound;
+            var picture = ui.PlanMapPictureForTest.worldBound;
             // Each entry pairs a flag number with the two fractions given to `HexAt`; each press
             // is expected to ask for the next number, 1, then 2, then 3.
             foreach (var (n, px, pz) in new[]
@@ -238,6 +239,79 @@ namespace Torlavex.Play
             }
             ui.CloseDialogsForTest();
             yield return Frames(3);
+
+            // The HUD repaints a forced refresh on its next update, so two frames on it stands
+            // on a state built after the request.
+            bool HudRefreshed() => Time.frameCount > refreshAsked + 1;
+            // The Map button of the layout in play: the strip's on touch, the top bar's otherwise.
+            Button PlanMapButton() => playTouch ? ui.Frame5MapButtonForTest : ui.PlanMapButtonForTest;
+            bool PlanMapButtonShowing()
+            {
+                var button = PlanMapButton();
+                return button != null && button.panel != null && !button.ClassListContains("hidden")
+                    && button.resolvedStyle.display != DisplayStyle.None && button.worldBound.width > 0f;
+            }
+            // Screenshots only in a capturing run, named for the layout so layouts do not overwrite each other.
+            IEnumerator Capture(string name)
+            {
+                if (captures) yield return SaveWindow("planmap-" + layout + "-" + name);
+            }
+            // The hex under a point of the map picture, given as fractions of its width and height.
+            string HexAt(float px, float pz) =>
+                ui.PlanMapHexAtForTest(new Vector2(picture.xMin + px * picture.width, picture.yMin + pz * picture.height));
+            // A press on the map picture at a panel point: a tap on touch, a click otherwise.
+            IEnumerator PressAt(Vector2 panel)
+            {
+                var window = PanelToWindow(ui.PlanMapPictureForTest.panel, panel);
+                if (playTouch) yield return InterfaceTap(window);
+                else yield return MouseClick(window);
+                yield return Frames(3);
+            }
+            // A drag across the map picture between two panel points, by finger or with the left
+            // button held, in ten moves.
+            IEnumerator DragInterface(Vector2 from, Vector2 to)
+            {
+                var start = PanelToWindow(ui.PlanMapPictureForTest.panel, from);
+                var end = PanelToWindow(ui.PlanMapPictureForTest.panel, to);
+                if (playTouch) yield return FingerDrag(start, end, 10);
+                else
+                {
+                    UnityEngine.InputSystem.InputSystem.QueueStateEvent(mouse, new UnityEngine.InputSystem.LowLevel.MouseState { position = start });
+                    yield return Frames(3);
+                    UnityEngine.InputSystem.InputSystem.QueueStateEvent(mouse, new UnityEngine.InputSystem.LowLevel.MouseState { position = start }
+                        .WithButton(UnityEngine.InputSystem.LowLevel.MouseButton.Left, true));
+                    yield return Frames(2);
+                    for (int step = 1; step <= 10; step++)
+                    {
+                        UnityEngine.InputSystem.InputSystem.QueueStateEvent(mouse, new UnityEngine.InputSystem.LowLevel.MouseState { position = Vector2.Lerp(start, end, step / 10f) }
+                            .WithButton(UnityEngine.InputSystem.LowLevel.MouseButton.Left, true));
+                        yield return null;
+                    }
+                    UnityEngine.InputSystem.InputSystem.QueueStateEvent(mouse, new UnityEngine.InputSystem.LowLevel.MouseState { position = end });
+                }
+                yield return Frames(3);
+            }
+            // Whether flag n is asked for as `type`: the HUD's last request says so, or the world
+            // the player sees already shows it (a placed or moved flag on its hex, a removed one gone).
+            bool PendingIs(string type, int n, string hex)
+            {
+                var last = ui.PlanMapLastActionForTest;
+                if (last != null && (string)last["type"] == type && (int?)last["n"] == n && (hex == null || (string)last["cell"] == hex))
+                    return true;
+                var flags = PlanFlags.Of(controller.World);
+                return type == "flag.remove" ? flags.All(f => f.n != n) : flags.Any(f => f.n == n && f.cell == hex);
+            }
+            // Waits for the authority to answer what was asked, then says whether it did.
+            IEnumerator WaitForLine(string what)
+            {
+                yield return WaitFor(() => controller.Session != null && controller.Session.Pending.Count == 0, 15f);
+                Check(controller.Session != null && controller.Session.Pending.Count == 0, "the authority confirms " + what);
+            }
+            GameObject FlagObject(int n) => view?.PlanFlags?.FlagObject(n);
+            bool FlagsRow(int n, bool present) => (FlagObject(n) != null) == present;
+            bool PlanMapShownAgain() => ui.PlanMapOpen && ui.PlanMapShownForTest.Shown != null;
+            bool TakeDownShowing(Button takeDown) =>
+                takeDown != null && !takeDown.ClassListContains("hidden") && takeDown.worldBound.width > 0f;
         }
     }
 }

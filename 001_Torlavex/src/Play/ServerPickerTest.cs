@@ -110,8 +110,8 @@ namespace Torlavex.Play
 
             // A click that the game's hit test does not deliver is recorded, but the run goes on
             // and the next Expect shows its effect.
-            yield return Click(picker.OptionButton(ServerPicker.Choice.Network), "\"A server on this network\"");
-            Expect(picker.Selected == ServerPicker.Choice.Network, $"the click on \"A server on this network\" selects it (selected: {picker.Selected})");
+            yield return Click(picker.OptionButton(ServerPicker.Choice.Lan), "\"A server on this network\"");
+            Expect(picker.Selected == ServerPicker.Choice.Lan, $"the click on \"A server on this network\" selects it (selected: {picker.Selected})");
             if (mode == "open")
             {
                 // Before an open server: an address where nothing answers is not called wrong.
@@ -126,7 +126,7 @@ namespace Torlavex.Play
             if (mode == "old-code")
             {
                 // A server that still asks for a code: the picker must not grow one, and it changes nothing.
-                yield return Connect(picker, "old-code", new[] { ServerCheck.Outcome.TooOld }, new[] { "still asks for an access code" });
+                yield return Connect(picker, "old-code", new[] { ServerCheck.Outcome.OldCodeServer }, new[] { "still asks for an access code" });
                 ExpectNoCode(picker, "after a server that still asks for a code");
                 // old-code ends here; Finish(null) passes only if nothing failed earlier.
                 Expect(!picker.Finished && ServerSetting.LoadSaved() == null, "old-code: the picker stays open and saves nothing");

@@ -262,6 +262,26 @@ namespace Torlavex.UI
             return package;
         }
 
+        // A report a device run left waiting, packed without a picture of its own: the summary
+        // rides in the metadata and as the package's one file. A record without a run comes
+        // back named, so the note and the log line say whose report went.
+        public static string ReportWaiting(JObject summary, ref string run, ISiteHost bootstrap,
+                                           SiteController controller, AuthorityClient client)
+        {
+            if (string.IsNullOrEmpty(run)) run = "unnamed";
+            var metadata = Metadata(bootstrap, controller, bootstrap != null, "device-run");
+            foreach (var field in summary.Properties()) metadata[field.Name] = field.Value.DeepClone();
+            var log = Log();
+            Finish(metadata, false, null, log);
+            Directory.CreateDirectory(FilesFolder);
+            var file = Captures.NewPath(FilesFolder, "Device run " + run, ".json");
+            File.WriteAllText(file, summary.ToString(Formatting.Indented));
+            var package = Pack(file, "Device run " + run + ": the report an earlier start left waiting.", metadata, log,
+                Destination(client?.BaseUrl), client?.WorldNamespace ?? "", DateTime.Now, PendingFolder, out var dropped);
+            ReportDroppedPending(dropped);
+            return package;
+        }
+
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         static void ResetDroppedPendingOnLoad()
         {
