@@ -62,6 +62,9 @@ namespace Torlavex.Play
         /// elapsed time.
         /// </summary>
         static readonly float fixedStep = CaptureStep();
+
+        /// <summary>The fixed frame step of a capture run (Time.captureDeltaTime), 0 in ordinary play.</summary>
+        static float CaptureStep() => Time.captureDeltaTime > 0f ? Time.captureDeltaTime : 0f;
         /// <summary>
         /// The `-loadingCrittersStep` launch argument, in seconds of scene time per step; 0 (real
         /// time) without it or when it does not parse as a positive number.

@@ -219,6 +219,10 @@ namespace Torlavex.Net
         /// </summary>
         readonly string siteDataSha256;
         readonly string rulesetVersion;
+        public string SiteDataSha256 => siteDataSha256;
+        public string RulesetVersion => rulesetVersion;
+        /// <summary>The world namespace this session's client talks to.</summary>
+        public string WorldNamespace => client.WorldNamespace;
 
         /// <summary>
         /// Last world shown, or null before any; Accept treats a higher generation as a replacement
@@ -312,11 +316,6 @@ namespace Torlavex.Net
             copy.BaseUrl = server;
             return copy;
         }
-
-        /// <summary>The world namespace, map data fingerprint and ruleset this session plays, as a world cache key files them.</summary>
-        public string WorldNamespace => client.WorldNamespace;
-        public string SiteDataSha256 => siteDataSha256;
-        public string RulesetVersion => rulesetVersion;
 
         /// <summary>
         /// The one message for a snapshot answering against the wrong map data. The banner

@@ -185,10 +185,10 @@ namespace Torlavex.UI
         {
             // cell stays null when selectCell is null or no cell has that index. The lambdas below
             // capture it and read it only when a state runs.
-            Bootstrap.SiteCell cell = null;
+            SiteData.Cell cell = null;
             if (selectCell != null) bootstrap.Site.CellsByIndex.TryGetValue(selectCell, out cell);
             // The index of the first seed slot in the pouch, or 0 when the pouch holds no seeds.
-            var firstSlot = ViewModel().Pouch.FirstOrDefault(s => s.IsSeed)?.Index ?? 0;
+            var firstSlot = ViewModel().Pouch.FirstOrDefault(s => s.Species != null)?.Index ?? 0;
             // With the -roundButtonSheet launch argument, the list holds only the round-sheet
             // state.
             if (LaunchArguments.Has("-roundButtonSheet"))
@@ -506,6 +506,11 @@ namespace Torlavex.UI
         {
             // Each tuple holds the sheet, its anchor element and its side.
             var sheets = new List<(VisualElement, VisualElement, SheetSide)>();
+            // A sheet is listed against its anchor's group at the side it was placed.
+            static void AddAnchoredSheet(VisualElement sheet, SheetAnchor anchor, ref List<(VisualElement, VisualElement, SheetSide)> into)
+            {
+                if (anchor.Group != null) into.Add((sheet, anchor.Group, anchor.Placed));
+            }
             // Without touch the list stays empty, whatever menus are open.
             if (!touchActive) return sheets;
             if (FilterMenuOpen)
