@@ -63,15 +63,14 @@ namespace Torlavex.Play
         /// </summary>
         static readonly float fixedStep = CaptureStep();
 
-        /// <summary>The fixed frame step of a capture run (Time.captureDeltaTime), 0 in ordinary play.</summary>
-        static float CaptureStep() => Time.captureDeltaTime > 0f ? Time.captureDeltaTime : 0f;
         /// <summary>
-        /// The `-loadingCrittersStep` launch argument, in seconds of scene time per step; 0 (real
-        /// time) without it or when it does not parse as a positive number.
+        /// The `-loadingCrittersStep` launch argument, in seconds of scene time per step, else the
+        /// fixed frame step of a capture run (Time.captureDeltaTime); 0 in ordinary play.
         /// </summary>
         static float CaptureStep() =>
             float.TryParse(LaunchArguments.Value("-loadingCrittersStep"), System.Globalization.NumberStyles.Float,
-                System.Globalization.CultureInfo.InvariantCulture, out var step) && step > 0f ? step : 0f;
+                System.Globalization.CultureInfo.InvariantCulture, out var step) && step > 0f ? step
+            : Time.captureDeltaTime > 0f ? Time.captureDeltaTime : 0f;
         /// <summary>
         /// Scratch buffer shared by Draw and Quad: Quad reads the four entries just filled, so
         /// every fill must come right before its Quad call.

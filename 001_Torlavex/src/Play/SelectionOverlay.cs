@@ -424,7 +424,7 @@ namespace Torlavex.Play
         /// <summary>
         /// Colour of the selection outline and of its fill.
         /// </summary>
-        private static Color Glow => GroundMarks.GlowVertex;
+        private static Color Glow => GroundMarks.Glow;
 
         /// <summary>
         /// Loaded from Resources by AttachTutorial to make glowMaterial.
