@@ -46,7 +46,7 @@ namespace Torlavex.Play
             string species = null;
             string light = null;
 
-            IEnumerator PlantInfoShot(string step) => Screenshot("plant-info-" + layout + "-" + step);
+            IEnumerator PlantInfoShot(string step) => SaveWindow("plant-info-" + layout + "-" + step);
             bool PlantInfoShown(string name) => hud.PlantInfoShownForTest == name;
             string PlantInfoText() => hud.PlantInfoTextForTest ?? "";
             void LogPlantInfo(string name, string from) =>
@@ -266,7 +266,7 @@ namespace Torlavex.Play
                 {
                     ["type"] = "debug.seeds.add", ["slotId"] = anchor.SlotId, ["species"] = species
                 });
-                yield return WaitFor(() => ViewModelNow().Pouch.First(p => p.Species == species).Count > 0, 10f);
+                yield return WaitFor(() => ViewModelNow().Pouch.First(p => p.Species == species).Seeds > 0, 10f);
                 controller.Submit(new JObject
                 {
                     ["type"] = "seed.deposit", ["slotId"] = anchor.SlotId, ["species"] = species, ["quantity"] = 2

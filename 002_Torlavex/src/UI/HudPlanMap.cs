@@ -286,6 +286,17 @@ namespace Torlavex.UI
     /// <summary>The Light line the sheet shows, so a test can read what the player is shown.</summary>
     public string PlantInfoLightForTest { get; private set; }
 
+    /// <summary>Every line of text the open sheet shows, one per label; null with no sheet open.</summary>
+    public string PlantInfoTextForTest => PlantInfoForTest == null ? null
+        : string.Join("\n", PlantInfoForTest.Query<Label>().ToList().ConvertAll(label => label.text));
+
+    /// <summary>Closes the open sheet as its own close does, leaving the dialogs under it open.</summary>
+    public void ClosePlantInfoForTest()
+    {
+        var sheet = dialogs.FindLast(dialog => dialog.Box == PlantInfoForTest);
+        if (sheet != null) CloseDialog(sheet);
+    }
+
     /// <summary>The word for a plant's light need.</summary>
     private string LightOf(string species)
         => species != null ? GameText.LightNeed(controller.Catalog?.Get(species)?.lightNeeds) : null;
