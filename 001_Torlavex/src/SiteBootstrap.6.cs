@@ -276,7 +276,7 @@ namespace Torlavex
         /// Puts a captured world on disk for the next start to adopt. <paramref name="why"/>
         /// names the trigger for the log line.
         /// </summary>
-        private static void SaveCurrentWorld(WorldSyncStore.StoreSnapshot snapshot, long savedAt, WorldCache.Key key, string why)
+        private void SaveCurrentWorld(WorldSyncStore.StoreSnapshot snapshot, long savedAt, WorldCache.Key key, string why)
         {
             var watch = Stopwatch.StartNew();
             var globals = new JObject();

@@ -317,11 +317,6 @@ namespace Torlavex.Net
             return copy;
         }
 
-        /// <summary>The world namespace, map data fingerprint and ruleset this session plays, as a world cache key files them.</summary>
-        public string WorldNamespace => client.WorldNamespace;
-        public string SiteDataSha256 => siteDataSha256;
-        public string RulesetVersion => rulesetVersion;
-
         /// <summary>
         /// The one message for a snapshot answering against the wrong map data. The banner
         /// and the unavailable screen phrase it differently, so what counts as a mismatch
