@@ -608,7 +608,7 @@ namespace Torlavex.Live
         /// <summary>
         /// One pose at the nearest spot, with no search and no Reach check.
         /// </summary>
-        public static bool At(BarkSurface bark, float bearing, float y, float yaw, MountCard mount, out DecorSeat seat)
+        public static bool At(BarkSurface bark, float bearing, float y, float yaw, MountCard mount, ref DecorSeat seat)
         {
             seat = default;
             if (!bark.Ok || !bark.Nearest(ref bearing, ref y)) return false;
