@@ -191,8 +191,8 @@ namespace Torlavex.World
                             // it. For example, with last at (0,0), first at (10,0) and a 4 m gate
                             // at (5,1), along is 0.5 and the nearest point is (5,0). The distance
                             // of 1 is within 2 + 0.15, so the side counts as gated.
-                            var along = Mathf.Clamp01(Vector2.Dot(gate.center - last, side) / crossSquared);
-                            if (Vector2.Distance(gate.center, last + side * along)
+                            var along = Mathf.Clamp01(Vector2.Dot(gate.point - last, side) / crossSquared);
+                            if (Vector2.Distance(gate.point, last + side * along)
                                 <= gate.width * 0.5f + 0.15f)
                                 gated = true;
                         }
@@ -221,7 +221,7 @@ namespace Torlavex.World
                     // points with At. The gate is built in the shared mesh.
                     var openings = fence.Openings();
                     for (var i = 0; i < openings.Count; i++)
-                        Gate(mesh, fence, openings[i].start, openings[i].end, groundY, LeavesAt(fence, openings[i]));
+                        Gate(mesh, fence, openings[i].from, openings[i].to, groundY, LeavesAt(fence, openings[i]));
                     continue;
                 }
                 // The other wired styles share the line-fence builder, which returns a post mesh
@@ -265,7 +265,7 @@ namespace Torlavex.World
                 // alone by Flush.
                 var gaps = fence.Openings();
                 for (var i = 0; i < gaps.Count; i++)
-                    Gate(mesh, fence, gaps[i].start, gaps[i].end, groundY, LeavesAt(fence, gaps[i]));
+                    Gate(mesh, fence, gaps[i].from, gaps[i].to, groundY, LeavesAt(fence, gaps[i]));
             }
         }
 

@@ -378,7 +378,7 @@ namespace Torlavex.World.Buildings
         /// Windows spread along a wall from <paramref name="x0"/> to <paramref name="x1"/>, about one every 2.5 m,
         /// none within 0.9 m of a corner or 1.3 m of the door; then the door, when there is one.
         /// </summary>
-        private static void Openings(BuildingKit kit, float x0, float x1, float z, Vector3 outward, float sill, float width, float height, Color trim, Color? shutters, float? doorAt, float floor, float doorH, Color doorPaint, bool glazed)
+        private static void Openings(BuildingKit kit, float x0, float x1, float z, Vector3 outward, float sill, float width, float height, Color trim, Color? shutters, float? doorAt, float floor, float doorH, Color doorPaint, bool glazed = false)
         {
             float run = x1 - x0;
             // At least one window is tried even on a short wall, and the corner test may still

@@ -35,7 +35,7 @@ namespace Torlavex.World.Buildings
             float floorY = baseY + 0.12f, topY = baseY + h;
 
             // timber bearers across the plot set it level; proud of both faces, seen between two units in a row
-            m.Use(new Color(0.42f, 0.34f, 0.26f), Surface.Planks, z: 0.6f);
+            m.Use(new Color(0.42f, 0.34f, 0.26f), Surface.Planks, weathering: 0.6f);
             foreach (float t in new[] { ax + 0.5f, bx - 0.5f })
             {
                 // Takes the lower of the two ground samples at the bearer's ends, so the bearer
@@ -54,7 +54,7 @@ namespace Torlavex.World.Buildings
             kit.Walls(ax + BuildingDesigns.RoofModuleDepth, bx - BuildingDesigns.RoofModuleDepth, ay + BuildingDesigns.RoofModuleDepth, by - BuildingDesigns.RoofModuleDepth, floorY + 0.17f, topY - 0.17f);
 
             // accent paint for the frame
-            m.Use(accent, Surface.Paint, z: -1);
+            m.Use(accent, Surface.Paint, weathering: -1);
             m.TopY = topY;
             // corner posts with castings top and bottom
             foreach (var (px, py) in new[] { (ax, ay), (bx, ay), (bx, by), (ax, by) })
@@ -63,12 +63,12 @@ namespace Torlavex.World.Buildings
                 // are flush with the footprint. With L = 6, ax = -3 gives jx = -2.915.
                 float jx = px - Mathf.Sign(px) * 0.17f / 2, jz = py - Mathf.Sign(py) * 0.17f / 2;
                 m.Box(kit.P(jx, (floorY + topY) / 2, jz), plan.Along * 0.17f / 2, Vector3.up * (topY - floorY) / 2, plan.Across * 0.17f / 2, BoxFace.None);
-                m.Use(accent * 0.8f, Surface.Metal, z: -1);
+                m.Use(accent * 0.8f, Surface.Metal, weathering: -1);
                 // Castings are 0.19 wide against the 0.17 post, so they stand slightly proud of it
                 // at both ends.
                 m.Box(kit.P(jx, topY - 0.06f, jz), plan.Along * 0.095f, Vector3.up * .07f, plan.Across * .095f, BoxFace.None);
                 m.Box(kit.P(jx, floorY + 0.06f, jz), plan.Along * 0.095f, Vector3.up * .07f, plan.Across * .095f, BoxFace.None);
-                m.Use(accent, Surface.Paint, z: -1);
+                m.Use(accent, Surface.Paint, weathering: -1);
             }
             // top and bottom rails along both long sides
             foreach (float cy in new[] { ay + 0.06f, by - 0.06f })
@@ -88,7 +88,7 @@ namespace Torlavex.World.Buildings
                 m.Box(kit.P(cx, floorY + 0.085f, 0), plan.Along * 0.07f, Vector3.up * 0.17f / 2, plan.Across * (D / 2 - 0.17f), BoxFace.None);
             }
             // roof panel, slightly recessed inside the rails
-            m.Use(body * 0.95f, Surface.ContainerWall, z: -1);
+            m.Use(body * 0.95f, Surface.ContainerWall, weathering: -1);
             m.TopY = topY;
             // The roof quad is inset by RoofModuleStandoff on all four sides and set 0.03 below
             // topY, so the top rails frame it. It is built with an up normal and the across axis
@@ -99,15 +99,15 @@ namespace Torlavex.World.Buildings
             float endSign = Vector3.Dot(-plan.Center, plan.Along) >= 0 ? 1f : -1f;
             Vector3 outward = plan.Along * endSign;
             float outerX = endSign * (bx - BuildingDesigns.RoofModuleGap);
-            m.Use(body * 0.97f, Surface.ContainerWall, z: -1);
+            m.Use(body * 0.97f, Surface.ContainerWall, weathering: -1);
             // The door leaf is a slab 0.06 thick filling the opening between the rails and posts.
             m.Box(kit.P(outerX, (floorY + topY) / 2, 0), plan.Along * 0.03f, Vector3.up * ((topY - floorY) / 2 - 0.17f), plan.Across * (D / 2 - 0.17f), BoxFace.None);
-            m.Use(accent * 0.9f, Surface.Paint, z: -1);
+            m.Use(accent * 0.9f, Surface.Paint, weathering: -1);
             // A narrow vertical strip 0.03 further out runs down the middle of the door's width,
             // across offset 0.
             m.Box(kit.P(outerX + endSign * 0.03f, (floorY + topY) / 2, 0), plan.Along * .02f, Vector3.up * ((topY - floorY) / 2 - 0.17f), plan.Across * .02f, BoxFace.None);
             // locking bars with handles
-            m.Use(new Color(0.55f, 0.55f, 0.52f), Surface.Metal, z: .7f);
+            m.Use(new Color(0.55f, 0.55f, 0.52f), Surface.Metal, weathering: .7f);
             foreach (float ry in new float[] { -0.36f, -0.14f, 0.14f, 0.36f })
             {
                 // Bars are spread by fractions of D - 0.34. With D = 2.44 they sit at ±0.294 and
@@ -127,7 +127,7 @@ namespace Torlavex.World.Buildings
 
             // The Heimdal option adds HeimdalDetails. ContainerWall is then selected again so the
             // following panel is drawn in it.
-            if (kit.Look.Heimdal) { HeimdalDetails(kit, L, D, floorY, topY); m.Use(body * 0.97f, Surface.ContainerWall, z: -1); // door jamb wall on the inner face
+            if (kit.Look.Heimdal) { HeimdalDetails(kit, L, D, floorY, topY); m.Use(body * 0.97f, Surface.ContainerWall, weathering: -1); // door jamb wall on the inner face
                 // The panel starts at the door plane and extends outward by jw = D/2 - 0.17. It is
                 // 0.06 thick across and sits RoofModuleDepth beyond the +across side of the door
                 // opening.
@@ -166,17 +166,17 @@ namespace Torlavex.World.Buildings
                 // Bays start 0.30 in from the -L/2 end. Each cabinet's height is lowered by a
                 // random 0 to 0.35 below the shared roof line.
                 float x = -L / 2 + 0.30f + bay * (i + .5f), rise = roof + kit.Range(-0.35f, 0f) - pad;
-                m.Use(metal, Surface.Metal, z: -1); m.TopY = pad + rise;
+                m.Use(metal, Surface.Metal, weathering: -1); m.TopY = pad + rise;
                 m.Box(kit.P(x, pad + rise / 2, backY), plan.Along * (bay / 2 - 0.06f), Vector3.up * (rise / 2), plan.Across * (depth / 2), BoxFace.None);
-                m.Use(metal * 0.9f, Surface.Louver, z: -1);
+                m.Use(metal * 0.9f, Surface.Louver, weathering: -1);
                 // The louver panel sits just proud of the cabinet's front face, from 15% to 75% of
                 // its height.
                 m.Box(kit.P(x, pad + rise * 0.45f, backY + depth / 2 + .015f), plan.Along * (bay / 2 - 0.2f), Vector3.up * rise * 0.3f, plan.Across * 0.015f, BoxFace.None);
-                m.Use(metal * .8f, Surface.Metal, z: -1);
+                m.Use(metal * .8f, Surface.Metal, weathering: -1);
                 // The cap is wider across than the cabinet by 0.06 on each side, so it overhangs
                 // front and back.
                 m.Box(kit.P(x, pad + rise + BuildingDesigns.RoofModuleDepth, backY + BuildingDesigns.RoofModuleDepth), plan.Along * (bay / 2 - BuildingDesigns.RoofModuleGap), Vector3.up * BuildingDesigns.RoofModuleDepth, plan.Across * (depth / 2 + 0.06f), BoxFace.None);
-                m.Use(new Color(0.85f, 0.7f, 0.25f), Surface.Paint, z: .2f);
+                m.Use(new Color(0.85f, 0.7f, 0.25f), Surface.Paint, weathering: .2f);
                 m.Box(kit.P(x + bay * .2f, pad + rise * .85f, backY + depth / 2 + BuildingDesigns.RoofModuleGap), plan.Along * 0.08f, Vector3.up * .06f, plan.Across * .01f, BoxFace.None);
             }
             // painted round columns along the rest, each piped over to a rail along the far side
@@ -199,7 +199,7 @@ namespace Torlavex.World.Buildings
                 // The cap is a 0.12-tall disc on the column top, widened by CarportOverhang and
                 // shaded 10% darker.
                 m.Use(new Color(0.93f, 0.92f, 0.88f) * 0.9f, Surface.Paint, -1); m.Cylinder(e + Vector3.up * up, e + Vector3.up * (up + 0.12f), post * CarportOverhang, 8, true, false);
-                m.Use(Palette.Pipe, Surface.Metal, z: BuildingDesigns.RoofEaveSetback);
+                m.Use(Palette.Pipe, Surface.Metal, weathering: BuildingDesigns.RoofEaveSetback);
                 // Each pipe leaves the column's side 0.3 above the pad and runs to the rail height
                 // at the far edge.
                 m.Beam(e + plan.Across * post + Vector3.up * 0.3f, kit.P(x, beam, D / 2 - 0.25f), 0.09f, 0.09f, Vector3.up, BoxFace.None);
@@ -207,11 +207,11 @@ namespace Torlavex.World.Buildings
             // Columns set weathering to 0.3, so it is restored here before the rail and pipe run
             // are drawn.
             m.Weathering = 0.45f;
-            m.Use(Palette.Pipe, Surface.Metal, z: BuildingDesigns.RoofEaveSetback); m.Beam(kit.P(-L / 2 + 0.3f, beam, D / 2 - 0.25f), kit.P(L / 2 - 0.3f, beam, D / 2 - 0.25f), 0.11f, 0.11f, Vector3.up, BoxFace.None);
+            m.Use(Palette.Pipe, Surface.Metal, weathering: BuildingDesigns.RoofEaveSetback); m.Beam(kit.P(-L / 2 + 0.3f, beam, D / 2 - 0.25f), kit.P(L / 2 - 0.3f, beam, D / 2 - 0.25f), 0.11f, 0.11f, Vector3.up, BoxFace.None);
             // pipe run behind the cabinets
             m.Beam(kit.P(-L / 2 + 0.3f, pad + 0.35f, -D / 2 + 0.2f), kit.P(-L / 2 + shade, pad + 0.35f, -D / 2 + 0.2f), 0.08f, 0.08f, Vector3.up, BoxFace.None);
             // blue marker on the rail
-            m.Use(new Color(0.25f, 0.42f, 0.7f), Surface.Paint, z: .2f);
+            m.Use(new Color(0.25f, 0.42f, 0.7f), Surface.Paint, weathering: .2f);
             // The marker's along position is L scaled by RoofModuleStandoff, so it moves with the
             // pad length.
             m.Box(kit.P(L * BuildingDesigns.RoofModuleStandoff, beam + BuildingDesigns.SkirtDepth, D / 2 - 0.25f), plan.Along * 0.08f, Vector3.up * BuildingDesigns.RoofModuleStandoff, plan.Across * 0.08f, BoxFace.None);
@@ -255,9 +255,9 @@ namespace Torlavex.World.Buildings
             m.Cylinder(center + Vector3.up * BuildingDesigns.RoofModuleStandoff, center + Vector3.up * (h - 0.16f), r, 72, false, false);
             // The band colour brightens the paint by 10–12% per channel, each clamped at 1.
             Color jacket = new Color(Mathf.Min(1, paint.r * 1.12f), Mathf.Min(1, paint.g * 1.1f), Mathf.Min(1, paint.b * 1.12f));
-            m.Use(jacket, Surface.Paint, z: BuildingDesigns.SkirtDepth);
+            m.Use(jacket, Surface.Paint, weathering: BuildingDesigns.SkirtDepth);
             m.Cylinder(center + Vector3.up * (h - 0.17f), center + Vector3.up * h, r + BuildingDesigns.RoofModuleDepth, 72, false, false);
-            m.Use(paint * 0.9f, Surface.Paint, z: BuildingDesigns.SkirtDepth);
+            m.Use(paint * 0.9f, Surface.Paint, weathering: BuildingDesigns.SkirtDepth);
             // Every 9th of 72 steps gives 8 ribs 45° apart.
             for (int k = 0; k < 72; k += 9)
             {
@@ -271,7 +271,7 @@ namespace Torlavex.World.Buildings
             // The roof rises 6% of the radius, so a 5 m tank gets a 0.3 m cone.
             float apex = r * 0.06f;
             Vector3 peak = center + Vector3.up * (h + apex);
-            m.TopY = peak.y; m.Use(roof, Surface.Paint, z: .25f);
+            m.TopY = peak.y; m.Use(roof, Surface.Paint, weathering: .25f);
             for (int k = 0; k < 72; k++)
             {
                 // Rim points use the same half-step offset as the ribs, and a2 is one step past
@@ -283,10 +283,10 @@ namespace Torlavex.World.Buildings
                 // p2 - p1 is the tangent.
                 m.Triangle(p1, p2, peak, Vector3.up + outward.normalized * BuildingDesigns.RoofModuleStandoff, p2 - p1);
             }
-            m.Use(Palette.Galvanized, Surface.Metal, z: BuildingDesigns.RoofEaveSetback);
+            m.Use(Palette.Galvanized, Surface.Metal, weathering: BuildingDesigns.RoofEaveSetback);
             m.Cylinder(peak - Vector3.up * 0.05f, peak + Vector3.up * 0.25f, 0.18f, 8, true, false);
             m.Cylinder(peak + Vector3.up * 0.25f, peak + Vector3.up * 0.32f, 0.30f, 8, true, false); // flared air vent
-            m.Use(roof * .85f, Surface.Paint, z: .3f);
+            m.Use(roof * .85f, Surface.Paint, weathering: .3f);
             // The box sits 0.6·r toward world +z, whatever way the tank faces, raised a little
             // above the roof.
             Vector3 nameBase = center + Vector3.forward * r * 0.6f + Vector3.up * (h + apex * BuildingDesigns.RoofEaveSetback + .06f);
@@ -356,7 +356,7 @@ namespace Torlavex.World.Buildings
             // One bay per about 3.2 m, at least 1, with bays + 1 leg lines. L = 10 gives 3 bays
             // and 4 legs.
             int bays = Mathf.Max(1, Mathf.RoundToInt(L / 3.2f));
-            m.Use(Palette.Aluminium, Surface.Metal, z: BuildingDesigns.RoofModuleStandoff);
+            m.Use(Palette.Aluminium, Surface.Metal, weathering: BuildingDesigns.RoofModuleStandoff);
             // a leg and a rafter at each bay line, braced from the foot of the leg
             for (int i = 0; i <= bays; i++)
             {
@@ -397,7 +397,7 @@ namespace Torlavex.World.Buildings
             m.Quad(c00, c01, c01 - thick, c00 - thick, -plan.Along, plan.Across);
             m.Quad(c10, c11, c11 - thick, c10 - thick, plan.Along, plan.Across);
             // small inverter box near one end
-            m.Use(Palette.EquipmentGrey, Surface.Metal, z: .3f);
+            m.Use(Palette.EquipmentGrey, Surface.Metal, weathering: .3f);
             // The skid is built at height 0, so its footing height is added directly. The box's
             // bottom sits 0.23 above the footing, near the -L/2 end just behind the centre line.
             Vector3 skid = kit.P(-L / 2 + BuildingDesigns.RoofEaveSetback, 0, -.16f); m.Box(skid + Vector3.up * (Footing(skid) + 0.45f), plan.Along * 0.2f, Vector3.up * .22f, plan.Across * .08f);

@@ -246,7 +246,7 @@ namespace Torlavex.World.Buildings
         // A run of fixed mullion glazing: one wide pane, a frame of vertical members, and
         // optionally a transom across it.
         public void Glazing(Vector3 sill, Vector3 outward, float width, float height, Color frame,
-            int columns, bool transom = true, bool frosted = false, Surface glass = Surface.Glass)
+            int columns = 1, bool transom = true, bool frosted = false, Surface glass = Surface.Glass)
         {
             // As in Window, across comes from up and outward, so a horizontal outward keeps the
             // glazing vertical.
