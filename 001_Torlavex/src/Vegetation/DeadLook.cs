@@ -111,6 +111,17 @@ namespace Torlavex.Vegetation
             return copy;
         }
 
+        /// <summary>The same look with its clock held back by <paramref name="ms"/>: the decay
+        /// line, the dust and the wind start all move later by that much.</summary>
+        public DeadLook Shifted(double ms)
+        {
+            var copy = this;
+            copy.ZeroAtMs += ms;
+            if (Dusts) copy.DustAtMs += ms;
+            if (WindAtMs > 0d) copy.WindAtMs += ms;
+            return copy;
+        }
+
         public bool Equals(DeadLook other) =>
             Phase == other.Phase && ZeroAtMs.Equals(other.ZeroAtMs) && PerMs.Equals(other.PerMs)
             && StressAtDeath.Equals(other.StressAtDeath) && Down.Equals(other.Down)

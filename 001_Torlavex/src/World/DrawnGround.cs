@@ -35,6 +35,11 @@ namespace Torlavex.World
         static GroundRelief memoRelief;
 
         public static TriangleSurface Surface { get; set; }
+        /// <summary>
+        /// Toll mode: the near field and the models' owner-side height move together, so models
+        /// seated on the ground need no settle correction.
+        /// </summary>
+        public static bool Tolling { get; set; }
 
         /// <summary>The near-ground circle, read from the shader globals once per frame.</summary>
         public static Vector4 Circle

@@ -361,6 +361,11 @@ namespace Torlavex.World
         /// </summary>
         [JsonIgnore] public Dictionary<string, Cell> CellsByIndex { get; private set; }
 
+        /// <summary>Where the cell of this index lies, in site coordinates; null for a cell the
+        /// site does not know.</summary>
+        public (float Easting, float Northing)? About(string hex) =>
+            hex != null && CellsByIndex != null && CellsByIndex.TryGetValue(hex, out var cell) ? (cell.x, cell.z) : null;
+
         /// <summary>What the farmer can walk, sow and drill now: the map sans its paddocks and, while the
         /// field is shut, the field cells drawn as surroundings.</summary>
         List<Cell> projectCells;
