@@ -666,6 +666,10 @@ namespace Torlavex.Live
             public List<(string Family, string[] Varieties)> PaletteOrigins = new List<(string, string[])>();
             public List<bool> PaletteOffered = new List<bool>();
 
+            /// <summary>A colour look (no picture) is chosen by its palettes' swatches; a picture
+            /// look by its picture.</summary>
+            public bool IsColour => Picture == null;
+
             /// <summary>Whether a palette is offered; those past the list are.</summary>
             public bool Offers(int palette) => palette >= PaletteOffered.Count || PaletteOffered[palette];
 

@@ -66,7 +66,7 @@ namespace Torlavex.UI
             SeedsLeadMovedForTest = lead;
             // The flight takes 1.6 s with easing. seedsLeadSeen is already set, so a flight that
             // is interrupted is not retried for this lead.
-            GuideToPose(camera, pose, view, 1.6f, "the pouch ran out: the plant with seeds in hex " + lead, eased: true);
+            GuideToPose(camera, pose, view, 1.6f, "the pouch ran out: the plant with seeds in hex " + lead, holdMarks: true);
         }
 
         /// <summary>
@@ -166,7 +166,7 @@ namespace Torlavex.UI
                             BloomCoveredForTest = covered;
                             // The pose carries the widening over BloomWidenSeconds, fitted around
                             // the same hexes that gave the points.
-                            GuideToPose(camera, bloomPose, poseView, BloomWidenSeconds, "the yard opened (" + area + ")", eased: true);
+                            GuideToPose(camera, bloomPose, poseView, BloomWidenSeconds, "the yard opened (" + area + ")", holdMarks: true);
                         }
                         else if (points.All(p => InPart(camera.ViewCamera, p, BloomFree)))
                         {
@@ -249,7 +249,7 @@ namespace Torlavex.UI
             {
                 var view = PoseView(camera, zoomPose, new[] { hex });
                 StartZoomedForTest = view;
-                GuideToPose(camera, zoomPose, view, 2.2f, "step 1 zooms in on the gold hex " + hex, eased: true);
+                GuideToPose(camera, zoomPose, view, 2.2f, "step 1 zooms in on the gold hex " + hex, holdMarks: true);
                 return;
             }
             var points = BloomPoints(new[] { hex });

@@ -279,7 +279,7 @@ namespace Torlavex.UI
             // A running opening is ended first, so its camera guide, gates and sweep are released
             // before the per-yard fields are cleared.
             if (fieldOpening != FieldOpeningPart.Idle) EndFieldOpening("the yard was left or started over");
-            if (FieldBirdsForTest > 0) bootstrap.FieldOpening?.StopGateBirds();
+            if (FieldBirdsForTest > 0) bootstrap.FieldOpening?.StopGateBirds(true);
             fieldOpenSent = fieldOpenOnEntry = fieldLinePending = false;
             fieldGatePoints = Array.Empty<Vector3>();
             fieldBirdPerches = Array.Empty<Vector3>();

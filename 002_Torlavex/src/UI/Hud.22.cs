@@ -151,8 +151,8 @@ namespace Torlavex.UI
                 if (orchidHere != null) return orchidHere;
                 var hover = controller.DecorGhost;
                 if (hover == null) return touchActive ? "Tap a spot." : "Click to place. Hold and drag to turn.";
-                // Only the refusal element of the ghost's eight-part tuple is read here.
-                var (_, _, _, _, _, refusal, _, _) = hover.Value;
+                // Only the refusal element of the ghost's eleven-part tuple is read here.
+                var (_, _, _, _, _, refusal, _, _, _, _, _) = hover.Value;
                 if (refusal != null) return controller.DecorProblem(refusal);
                 if (controller.DecorJoined) return JoinedWords;
                 return touchActive ? "Drag into place." : "Click to place. Hold and drag to turn.";
@@ -453,6 +453,18 @@ namespace Torlavex.UI
             // decorColourShown records the highlighted palette, so fill passes can tell when
             // decorColourShow must refresh it.
             var buttons = new List<VisualElement>(); decorColourShown = chosen; decorColourShow = Show;
+            // A passing preview marks only the hovered swatch; Show also commits it as the shown
+            // palette.
+            void Preview(int index)
+            {
+                foreach (var button in buttons)
+                    button.EnableInClassList("decor-swatch-chosen", button.name == $"decor-swatch-{index}");
+            }
+            void Show(int index)
+            {
+                decorColourShown = index;
+                Preview(index);
+            }
             if (palettes)
             {
                 var scroll = new ScrollView(ScrollViewMode.Horizontal) { name = "decor-colour-row" };
@@ -464,6 +476,14 @@ namespace Torlavex.UI
                 var back = frame5 ? null : ColourArrow(colourRow, "decor-colour-back", false, scroll);
                 colourRow.Add(scroll);
                 var next = frame5 ? null : ColourArrow(colourRow, "decor-colour-next", true, scroll);
+                // The side arrows show only while there is more to scroll their way.
+                void AfterScrollMotion()
+                {
+                    if (back == null || next == null) return;
+                    var limit = Mathf.Max(0f, scroll.contentContainer.layout.width - scroll.contentViewport.layout.width);
+                    back.EnableInClassList("hidden", !(scroll.scrollOffset.x > 0.5f));
+                    next.EnableInClassList("hidden", !(scroll.scrollOffset.x < limit - 0.5f));
+                }
                 VisualElement chosenSwatch = null;
                 // Swatches follow OffersSorted order, and each carries its palette index in its
                 // name.

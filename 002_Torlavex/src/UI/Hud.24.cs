@@ -385,14 +385,14 @@ namespace Torlavex.UI
             captureMenuSurface = R("capture-menu", SurfaceKind.Menu, SurfaceLayer.Overlay, captureMenu,
                 () => ShowCaptureMenu(false), PlaceCaptureMenu);
             addSeedsSurface = R("dev-popover", SurfaceKind.Menu, SurfaceLayer.Overlay, addSeedsMenu,
-                CloseDevMenus, modality: SurfaceModality.LightDismiss);
+                () => CloseDevMenus(), modality: SurfaceModality.LightDismiss);
             // Missing panels are skipped. Each pull-out's entry is keyed by its element and closes
             // and places only that panel.
             foreach (var p in new[] { graphicsPanel, interfacePanel, goatsPanel, soundsPanel, musicPanel,
                                       resetPanel, shotsPanel, playerPanel, gameplayPanel, plantsPanel })
                 if (p is { } p2)
                     pullOutSurfaces[p2] = R($"pull-out-{PullOutName(p2)}", SurfaceKind.Panel, SurfaceLayer.Overlay, p2,
-                        () => ClosePullOut(p2), () => PlacePullOut(p2, place: true));
+                        () => ClosePullOut(p2), () => PlacePullOut(p2, limitHeight: true));
         }
 
         void ShowDevSurface(Surface? surface, VisualElement? element, bool open)
@@ -497,7 +497,7 @@ namespace Torlavex.UI
                 debugToggle!.text = $"{(open ? "▼" : "▶")} Debug messages {count}";
             }
             // Messages re-render only when the rendered version lags messageVersion.
-            if (open && debugMessages!.Rendered != messageVersion) RenderMessages(debugMessages, live: true);
+            if (open && debugMessages!.Rendered != messageVersion) RenderMessages(debugMessages, allowFollow: true);
         }
 
         // The reset notice's part about animals, empty when the site has none.

@@ -116,8 +116,8 @@ namespace Torlavex.UI
             // The popover sits in the overlay layer, not inside the panel, so the panel's scroll
             // view does not clip it; it takes the dev sizing.
             addSeedsMenu = Box(overlayLayer, "dev-popover", "hidden");
-            InheritSizing(addSeedsMenu, "dev");
-            DialogHeader(addSeedsMenu, CloseDevMenus, null, "Add seeds")
+            InheritSizing(addSeedsMenu, "dev", Vector2.zero);
+            DialogHeader(addSeedsMenu, () => CloseDevMenus(), null, "Add seeds")
                 .name = "dev-add-seeds-close";
             Text(addSeedsMenu, "Select a pouch to add 5 dry seeds.",
                 "dev-popover-text", "mono");

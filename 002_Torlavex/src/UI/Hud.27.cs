@@ -238,7 +238,7 @@ namespace Torlavex.UI
             goatsReset.SetEnabled(can && GoatTuning.Tuned(world));
             // The panel is placed again on every refresh, since its content may have changed its
             // size.
-            PlacePullOut(goatsPanel, force: true);
+            PlacePullOut(goatsPanel, limitHeight: true);
         }
 
         /// <summary>Tracks a pull-out being shown or hidden: an opened panel
@@ -269,7 +269,7 @@ namespace Torlavex.UI
                 // The just-opened panel goes on top and is placed once laid
                 // out, and again on each later resize.
                 panel.BringToFront();
-                panel.schedule.Execute(() => PlacePullOut(panel, force: true));
+                panel.schedule.Execute(() => PlacePullOut(panel, limitHeight: true));
                 // Add returns false on later openings, so the geometry callback is registered once
                 // per panel, not on every open.
                 if (placedOnGeometry.Add(panel))
@@ -278,7 +278,7 @@ namespace Torlavex.UI
                         // The callback stays registered after closing, so it checks again that
                         // touch is active and the panel is open.
                         if (touchActive && PullOutOpen(panel))
-                            PlacePullOut(panel, force: true);
+                            PlacePullOut(panel, limitHeight: true);
                     });
             }
             // The loop always keeps at least one panel, the newest, even if it alone doesn't fit.
@@ -367,7 +367,7 @@ namespace Torlavex.UI
                 result.text = devResult.text;
             if (result != null)
                 Show(result, !string.IsNullOrEmpty(devResult.text));
-            PlacePullOut(panel, force: true);
+            PlacePullOut(panel, limitHeight: true);
         }
 
         private void BuildInterfacePanel()

@@ -191,7 +191,7 @@ namespace Torlavex.UI
             bool enabled = controller.DeveloperToolsEnabled && controller.Session?.Connected == true && !datafileBusy && bootstrap.Director?.Traveling != true;
             RefreshTreesSection(enabled);
             RefreshLookGroup();
-            RefreshListPullOut(plantsPanel);
+            RefreshListPullOut(plantsPanel, null);
         }
 
         private void RefreshLookGroup()

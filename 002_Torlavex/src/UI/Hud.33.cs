@@ -321,7 +321,7 @@ namespace Torlavex.UI
             ShowTopDialog();
             // Focus is deferred to a later scheduler tick, after ShowTopDialog has placed the box
             // and shown the layer; a dialog without a Focus element focuses nothing.
-            dialog.Box.schedule.Execute(delegate
+            dialog.Box.schedule.Execute(delegate ()
             {
                 dialog.Focus?.Focus();
             });

@@ -505,7 +505,7 @@ namespace Torlavex.UI
             // Only the right disc's surface is kept in a field; the left one is registered but not
             // stored.
             RegisterFrame5Bar("frame5-turn", fr5TurnLeft, Frame5TurnWanted, SurfaceScope.Field);
-            fr5TurnRightSurface = RegisterFrame5Bar("frame5-turn-right", fr5TurnRight, Frame5TurnRightWanted, SurfaceScope.Field);
+            fr5TurnRightSurface = RegisterFrame5Bar("frame5-turn-right", fr5TurnRight, Frame5TurnShowing, SurfaceScope.Field);
         }
 
         void PlaceFrame5Turn()

@@ -205,7 +205,7 @@ namespace Torlavex.UI
             // The edges container ignores picking so the frame never blocks taps on the field.
             fr5Edges = Box(null, "fr5-edges");
             fr5Edges.pickingMode = PickingMode.Ignore;
-            fr5Band = new FrameBand(roomScope: false);
+            fr5Band = new FrameBand(lintel: false);
             fr5Edges.Add(fr5Band);
             foreach (var leaf in CornerLeaves)
                 Box(fr5Edges, "fr5-edge", leaf).pickingMode = PickingMode.Ignore;
@@ -222,7 +222,7 @@ namespace Torlavex.UI
             var frame = new VisualElement();
             frame.AddToClassList("fr5-room-frame");
             frame.pickingMode = PickingMode.Ignore;
-            var band = new FrameBand(roomScope: true);
+            var band = new FrameBand(lintel: true);
             frame.Add(band);
             foreach (var leaf in CornerLeaves)
             {

@@ -475,7 +475,7 @@ namespace Torlavex.UI
                 // The ring takes the colour of the first job kind. Its cancel goes through
                 // StopOrArm with slot -1 and stops every kind in the group.
                 ProgressLoop loop = LoopOn(button, 12f, JobColour(jobs[0]),
-                    () => StopOrArm(button, verb, -1, () => controller.CancelJobs(jobs)));
+                    () => StopOrArm(button, verb, -1, () => { foreach (var job in jobs) controller.CancelJobs(job); }));
                 // The recently-cancelled flag is passed only when the ring is not active.
                 loop.Set(active, done, total, !active && RecentlyCancelled(jobs));
                 // Collect uses its own count label instead of one created on the button.

@@ -578,7 +578,7 @@ namespace Torlavex.UI
                 part.style.display = DisplayStyle.Flex;
                 // Each fade starts from the part's current opacity; a box caught at 0.4 in its
                 // fade-out fades from 0.4 up to 1.
-                timelapseFades.Add(StartCoroutine(Fade(part, part.resolvedStyle.opacity, 1)));
+                timelapseFades.Add(StartCoroutine(Fade(part, part.resolvedStyle.opacity, 1, PhotoFade)));
             }
         }
 

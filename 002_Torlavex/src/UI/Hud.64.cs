@@ -359,7 +359,7 @@ namespace Torlavex.UI
 			(bank?["accessions"] as JArray)?.OfType<JObject>() ?? Enumerable.Empty<JObject>();
 
 		int SbTotal(JToken slot) =>
-			(int)SiteRules.Fresh(slot, BenchNow(), SiteRules.FreshHalfLife(controller.World)) + ((int?)slot?["dry"] ?? 0);
+			(int)SiteRules.Fresh((JObject)slot, BenchNow(), SiteRules.FreshHalfLife(controller.World)) + ((int?)slot?["dry"] ?? 0);
 
 		static string SortName(string name) => SbNameMarks.Replace(name ?? "", "");
 

@@ -316,7 +316,7 @@ namespace Torlavex.UI {
             // Already on screen? Opening again would reset the scroll; refreshing is
             // still the point, since the dev flag may just have changed the tree.
             if (!SkillsOpen)
-                OpenDialog(skDialog);
+                OpenDialog(skDialog, Here);
             // Forces a full repaint, since the tree or the dev flag may differ from the last
             // paint.
             skSignature = null;

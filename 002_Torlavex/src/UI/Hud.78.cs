@@ -497,7 +497,7 @@ namespace Torlavex.UI
                 // The skills row shows the level and free points, and exists only when SkillSource
                 // is enabled.
                 if (SkillSource.Enabled) PageRow(column, "menu-skills", VectorIcon.Plus(22), "Skills", $"Level {SkillSource.Progress.Level}, {TechTree.SkillRules.Points(SkillSource.Progress.PointsFree)}", () => OpenRoom("skilltree"));
-                if (!Frame5) PageRow(column, "menu-pouch", VectorIcon.Seed(22), "Seed pouch", null, OpenPouchPage);
+                if (!Frame5) PageRow(column, "menu-pouch", VectorIcon.Seed(22), "Seed pouch", null, () => OpenPouchPage(null));
                 if (!Frame5 && DogsOpen()) PageRow(column, "menu-dogs", VectorIcon.Paw(22), "Dogs", DogsMenuLine(), () => OpenRoom("hall"));
                 PageSection(column, "On the field");
                 if (controller.DecorateOpen) PageRow(column, "menu-decorate", Sparkle(22), "Decorate", null, OpenDecoratePage);
@@ -569,7 +569,7 @@ namespace Torlavex.UI
         {
             // The mission chip switch is offered only when Frame5Tracks is off, and its changes
             // are persisted.
-            if (!Frame5Tracks) PageSwitch(column, "menu-mission-chip", VectorIcon.Flag(22), "Show current mission", null, () => MissionChipOn, on => SetMissionChip(on, persist: true));
+            if (!Frame5Tracks) PageSwitch(column, "menu-mission-chip", VectorIcon.Flag(22), "Show current mission", null, () => MissionChipOn, on => SetMissionChip(on, save: true));
         }
 
         public void OpenSettingsPageForTest() => OpenSettingsPage();

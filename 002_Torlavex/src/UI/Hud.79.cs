@@ -27,7 +27,7 @@ namespace Torlavex.UI
             // to the field" when this is the first page.
             TouchPage page = NewPage("settings", "Settings", pages.Count > 0 ? "Menu" : "Back to the field", null);
             VisualElement children = page.Column;
-            AddNameSetting(children, withTitle: true);
+            AddNameSetting(children, page: true);
             // Field switches are added only in site mode on Frame5.
             if (Frame5 && SiteMode) AddFieldSwitches(children);
             // The speaker icon reads controller.SoundOn through a callback so its glyph follows
@@ -43,11 +43,11 @@ namespace Torlavex.UI
             // the row is left out.
             if (wind != null && FieldHooks.SetPlantWind != null)
                 PageSwitch(children, "settings-plant-wind", VectorIcon.Seed(22), "Plants in the wind", "Off saves battery.", wind, FieldHooks.SetPlantWind);
-            AddPaletteSetting(children, withTitle: true);
+            AddPaletteSetting(children, page: true);
             // Tapping closes every page before the server picker opens, so the picker is not
             // covered by the page stack.
             PageRow(children, "settings-server", VectorIcon.Globe(22), "World server",
-                ServerPicker.Describe(bootstrap.Server), () => { CloseAllPages(); bootstrap.OpenServerPicker(); });
+                ServerPicker.Describe(bootstrap.Server), () => { CloseAllPages(); bootstrap.OpenServerPicker(null); });
             OpenPage(page);
         }
 

@@ -519,6 +519,9 @@ namespace Torlavex.UI
             ToggleHexSection();
         }
 
+        /// <summary>Where the hex bar's press went down, in panel points.</summary>
+        Vector2 fr5PressFrom;
+
         /// <summary>
         /// Touch: the hex summary's divider is a tap target; a drag past the
         /// press budget reads as a missed tap.

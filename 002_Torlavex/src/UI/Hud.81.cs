@@ -122,7 +122,7 @@ namespace Torlavex.UI
                 OnHold(raw, () => InfoRowHeld(slot));
             }
             // The ribbon strip at the bottom of the box.
-            touchRibbon = BuildRibbonStrip(frInfo, switchPage: true);
+            touchRibbon = BuildRibbonStrip(frInfo, touch: true);
             if (Frame5)
             {
                 BuildFrame5HexDetailTab();

@@ -517,7 +517,7 @@ namespace Torlavex.UI
 
         /// <summary>A held button steps again every 110 ms after 400 ms; the step is told
         /// whether the hold has passed its faster threshold.</summary>
-        private sealed class HoldRepeat
+        private sealed partial class HoldRepeat
         {
             public IVisualElementScheduledItem repeat;
             public float started;

@@ -26,23 +26,23 @@ namespace Torlavex.UI
     {
         // A press that steps once on click unless holding has already
         // repeated the step.
-        sealed partial class RepeatPress
+        sealed partial class HoldRepeat
         {
             internal void OnPointerUp(PointerUpEvent _)
             {
                 // Lifting, cancelling and sliding off all end the press the same way, so a
                 // repeating hold always stops however the finger leaves.
-                Release();
+                Stop();
             }
 
             internal void OnPointerCancel(PointerCancelEvent _)
             {
-                Release();
+                Stop();
             }
 
             internal void OnPointerLeave(PointerLeaveEvent _)
             {
-                Release();
+                Stop();
             }
 
             internal void OnClick()

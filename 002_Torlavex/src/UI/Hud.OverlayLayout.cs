@@ -380,7 +380,7 @@ namespace Torlavex.UI
             OverlayStack.Span span = ChipColumn();
             // The span is narrowed only when CoachFoldedWidth returns a width for it.
             if (CoachFoldedWidth(span.Width) is not { } folded) return span;
-            return new OverlayStack.Span(span.Left, folded);
+            return new OverlayStack.Span(span.Left, folded, span.Fit, span.Anchor);
         }
 
         /// <summary>

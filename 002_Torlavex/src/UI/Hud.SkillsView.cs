@@ -57,8 +57,8 @@ namespace Torlavex.UI {
                 // on1 and to1 ask whether the line's parent and child ids are in the set passed
                 // in; the styling below reads only these two answers and, off dev mode, whether
                 // the child is dark.
-                bool on1 = on.Contains(line.Parent);
-                bool to1 = on.Contains(line.Child);
+                bool on1 = on.Contains(line.Parent.Id);
+                bool to1 = on.Contains(line.Child.Id);
                 if (skDev) {
                     // The dev reading: its own lights. Lit to lit, amber to one not yet lit, paper to the rest.
                     stroke = on1 && to1 ? learned : !on1 && to1 ? SkAmber : Paper(0.35f);

@@ -726,7 +726,7 @@ namespace Torlavex.UI
             // The open cell is the job's only cell; feedback reports Send when a handle comes back
             // and Error otherwise.
             var handle = controller.StartJob(target.Verb, new[] { tendHex }, options, false);
-            Feedback.Raise(handle != null ? Feedback.Kind.Send : Feedback.Kind.Error);
+            Feedback.Raise(handle != null ? Feedback.Kind.ActionSent : Feedback.Kind.Rejected);
             return handle;
         }
 

@@ -1229,7 +1229,7 @@ namespace Torlavex.UI
         Button landDogs;
         VisualElement landDogsDivider;
         Label landDogsCount;
-        (TechTree.SkillTreeDefinition, bool, int, int, bool, int, bool, (bool, bool, int)) landDogsKey;
+        (TechTree.SkillTreeDefinition, bool, int, int, bool, int, bool, bool, bool, int) landDogsKey;
         bool landDogsBuilt;
         Dialog dlDialog;
         bool dgCaptureFake;

@@ -85,7 +85,7 @@ namespace Torlavex.UI
             string glassGlyph = GlassGlyph.ForAction(icon);
             // ForAction returns null for icons without a glass glyph, and then nothing is
             // attached.
-            if (glassGlyph != null) GlassGlyph.Attach(button, glassGlyph, 30f, icon: cell.Icon);
+            if (glassGlyph != null) GlassGlyph.Attach(button, glassGlyph, 30f, stands: cell.Icon);
             // With TouchHidden.VerbInfo the label is a new Label that this method never adds to
             // the hierarchy; otherwise the button shows the word itself and the cell keeps a
             // reference to the button's word label.
