@@ -614,6 +614,8 @@ namespace Torlavex.UI
         // all stay within their lengths.
         private void ProjectGuide(VisualElement parent)
         {
+            // A text is within bounds when it is there and no longer than its cap.
+            static bool Bounded(string text, int most) => text != null && text.Length <= most;
             var shown = bootstrap.Site.guide;
             // Titles are capped at 120 and the note at 600; the limits text and the activity texts
             // are capped at MostNewMessages; there must be exactly three activities, none of them

@@ -418,7 +418,7 @@ namespace Torlavex.UI
                 // The bin looks off when it is dead, switched off, or locked.
                 parts.Bin.EnableInClassList("compost-off", !live || !materials.CompostOn || compostLocked);
                 parts.Arrow.State = !live || !materials.CompostOn || compostLocked ? CompostArrow.Look.Off
-                    : (materials.CompostRunning ? CompostArrow.Look.Running : CompostArrow.Look.Idle);
+                    : (materials.CompostRunning ? CompostArrow.Look.Flowing : CompostArrow.Look.Paused);
             }
             var tip = CompostTip(materials, live);
             if (parts.Bin.tooltip != tip) parts.Bin.tooltip = tip;
