@@ -29,8 +29,8 @@ namespace Torlavex.UI
             /// Each attach adds one handler and the matching detach removes it, so only icons that
             /// are on a panel repaint on palette changes, and re-attaching does not stack handlers.
             /// </summary>
-            void cyp(AttachToPanelEvent evt) { UiPalette.Changed += MarkDirtyRepaint; }
-            void cyq(DetachFromPanelEvent evt) { UiPalette.Changed -= MarkDirtyRepaint; }
+            void OnAttachToPanel(AttachToPanelEvent evt) { UiPalette.Changed += MarkDirtyRepaint; }
+            void OnDetachFromPanel(DetachFromPanelEvent evt) { UiPalette.Changed -= MarkDirtyRepaint; }
         }
 
         /// <summary>
