@@ -344,7 +344,7 @@ namespace Torlavex.UI
             // whether a given box overlaps any of them, and several Round calls clear a corner
             // flag when it does.
             var chipObstacles = touchStack?.Entries
-                .Where(e => e.Active && e.Displaced)
+                .Where(e => e.InStack && e.Moved)
                 .Select(e => e.Placed)
                 .ToList() ?? new List<Rect>();
             Func<Rect?, bool> chipUnder = box => chipObstacles.Overlaps(box);
