@@ -454,7 +454,7 @@ namespace Torlavex.UI
             var travel = bootstrap.Director;
             // Any time the player is not settled on the planet, welcomeAt resets, so the
             // 1.5-second delay starts over.
-            if (travel == null || travel.Current != TravelMode.Planet || travel.Traveling
+            if (travel == null || travel.Current != TravelMode.Globe || travel.Traveling
                 || travel.Cover.Active) { welcomeAt = -1f; return; }
             // The first settled tick schedules the decision 1.5 seconds ahead.
             if (welcomeAt < 0f) { welcomeAt = Time.unscaledTime + 1.5f; return; }
