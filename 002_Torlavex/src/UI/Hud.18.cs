@@ -489,9 +489,9 @@ namespace Torlavex.UI
             // field band and glided to over 0.8 s.
             if (pose != null)
             {
-                var band = TeachBandSides(host);
+                var sides = TeachBandSides(host);
                 CameraView home = LessonClearTarget(PoseView(cam, pose, new[] {hex}), BloomPoints(new[] {hex}), cam.RestFieldOfView, cam.ViewCamera.aspect,
-                    size.x, band.Left, band.Right);
+                    size.x, sides.Left, sides.Right);
                 LessonViewMoveForTest = (view, "pose", cam.Distance, home.Distance, Vector3.Distance(cam.Target, home.Target));
                 GuideToPose(cam, pose, home, 0.8f,
                     $"Aunty's {teachStep} card shows its hex {hex}", false);
