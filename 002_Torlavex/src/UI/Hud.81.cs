@@ -268,7 +268,7 @@ namespace Torlavex.UI
             element.RegisterCallback<PointerMoveEvent>(e =>
             {
                 // Strict: a move of exactly the threshold still lets the hold fire.
-                if ((e.position - start).magnitude > 10f) timer?.Pause();
+                if (((Vector2)e.position - start).magnitude > 10f) timer?.Pause();
             }, TrickleDown.TrickleDown);
             // Releasing or cancelling before the threshold pauses the timer, so a short press
             // never becomes a hold.
