@@ -228,6 +228,9 @@ namespace Torlavex.UI.TechTree
         /// </summary>
         public override string ToString() => Label + ": " + Before + " → " + After;
 
+        /// <summary>The before and after texts, for either side of a drawn arrow.</summary>
+        public (string Before, string After) Sides => (Before, After);
+
         public string Change
         {
             get
