@@ -92,6 +92,14 @@ namespace Torlavex.UI
             Changed?.Invoke();
         }
 
+        /// <summary>Hooks the confirmed gains once, so each takes its share off the estimate.</summary>
+        private static void Bind()
+        {
+            if (bound) return;
+            bound = true;
+            ProgressionState.XpGained += Confirm;
+        }
+
         /// Drain-timer hook: lets expired items leave the number.
         public static void Expire()
         {
