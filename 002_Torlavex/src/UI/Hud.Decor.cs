@@ -384,6 +384,8 @@ namespace Torlavex.UI
                         Box(swatch, "decor-swatch-accent").style.backgroundColor
                             = look.Palettes[i].Colors[1];
                     swatch.EnableInClassList("decor-swatch-chosen", i == chosen);
+                    // A chosen swatch stays shown: it becomes the committed choice that leaving restores.
+                    void Hold() => decorColourShow?.Invoke(index);
                     swatch.clicked += () =>
                     {
                         choose?.Invoke(index);
