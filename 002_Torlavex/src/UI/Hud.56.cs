@@ -582,6 +582,14 @@ namespace Torlavex.UI
             }
         }
 
+        /// <summary>Fades a part out from where it stands while a time-lapse spot is placed, then
+        /// takes it out of the layout; closing shows it again and fades it back in.</summary>
+        private IEnumerator RunApproachFade(VisualElement part)
+        {
+            yield return Fade(part, part.resolvedStyle.opacity, 0f, PhotoFade);
+            part.style.display = DisplayStyle.None;
+        }
+
         /// <summary>
         /// Disables a faded part and makes its whole tree ignore picking,
         /// recording each element's former picking mode.
