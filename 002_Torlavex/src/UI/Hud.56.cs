@@ -578,8 +578,16 @@ namespace Torlavex.UI
                 part.style.display = DisplayStyle.Flex;
                 // Each fade starts from the part's current opacity; a box caught at 0.4 in its
                 // fade-out fades from 0.4 up to 1.
-                timelapseFades.Add(StartCoroutine(Fade(part, part.resolvedStyle.opacity, 1)));
+                timelapseFades.Add(StartCoroutine(Fade(part, part.resolvedStyle.opacity, 1, PhotoFade)));
             }
+        }
+
+        /// <summary>Fades a part out from where it stands while a time-lapse spot is placed, then
+        /// takes it out of the layout; closing shows it again and fades it back in.</summary>
+        private IEnumerator RunApproachFade(VisualElement part)
+        {
+            yield return Fade(part, part.resolvedStyle.opacity, 0f, PhotoFade);
+            part.style.display = DisplayStyle.None;
         }
 
         /// <summary>
