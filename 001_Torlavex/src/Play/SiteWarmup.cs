@@ -608,6 +608,105 @@ public static class SiteWarmup {
     static readonly HashSet<Material> crossFadeMaterials = new HashSet<Material>();
     static readonly HashSet<Material> oceanMaterials = new HashSet<Material>();
 
+    /// <summary>
+    /// The warm-up tour of a loaded site, once per site and session: skipped when the warm-up is
+    /// off or the marker file says this pass was warmed before. Otherwise it widens the share of
+    /// hidden draws frame by frame (NextShare and NextGrowth from the frame times, until the whole
+    /// list or StopReason), then visits each of the tour's poses and their near probes with every
+    /// draw forced, reports probes that met a shader cold and views that stayed slow, warms the
+    /// selection look, remembers the pass, and puts the camera back where it was.
+    /// </summary>
+    public static IEnumerator Tour(SiteBootstrap bootstrap) {
+        if (bootstrap == null || Done(bootstrap)) {
+            yield break;
+        }
+        string key = Key(bootstrap);
+        SiteCameraController controller = bootstrap.CameraController;
+        Camera view = controller != null ? controller.GetComponent<Camera>() : null;
+        if (CompiledBefore(key) || view == null) {
+            warmedSite = bootstrap.siteId;
+            yield break;
+        }
+        Vector3 target = controller.Target;
+        float distance = controller.Distance, pitch = controller.Pitch, yaw = controller.Yaw;
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        Application.logMessageReceivedThreaded += CountCompile;
+        try {
+            // The spread: the share of hidden draws widens while the frames stay quick.
+            List<(Mesh, int, Material, Renderer)> draws = SceneDraws();
+            long machine = (long)SystemInfo.systemMemorySize << 20;
+            long startFootprint = MemoryReport.Footprint();
+            float share = FirstGrowth, growth = FirstGrowth, baseMs = float.MaxValue;
+            int grown = 0;
+            string stopped = null;
+            while (true) {
+                ForcedShare = Share = share;
+                long frameStart = clock.ElapsedTicks;
+                DrawHidden(draws, view);
+                yield return null;
+                float ms = (clock.ElapsedTicks - frameStart) * 1000f / System.Diagnostics.Stopwatch.Frequency;
+                int compiled = Interlocked.Exchange(ref compiles, 0);
+                // Only a frame that compiled nothing measures the floor.
+                if (compiled == 0) {
+                    baseMs = Mathf.Min(baseMs, ms);
+                }
+                if (share >= 1f) {
+                    break;
+                }
+                stopped = StopReason(clock.ElapsedMilliseconds / 1000f, startFootprint, MemoryReport.Footprint(), machine);
+                if (stopped != null) {
+                    break;
+                }
+                growth = NextGrowth(growth, ms, baseMs);
+                share = NextShare(share, growth, ++grown, baseMs);
+            }
+            if (stopped != null) {
+                Debug.Log($"Site warm-up: the spread stopped at {share:P0} of {draws.Count} draws: {stopped}.");
+            }
+            string slow = SlowViewReason(baseMs);
+            if (slow != null) {
+                Debug.LogWarning($"Site warm-up: {slow}.");
+            }
+
+            // The poses, every draw forced with its shadows.
+            ForceAllDraws = true;
+            ForceShadowDraws = true;
+            float shortestMs = float.MaxValue;
+            foreach (var pose in Poses(bootstrap)) {
+                foreach (var (at, away, tilt, turn) in ProbePoses(pose.Item1, pose.Item2, pose.Item3, pose.Item4)) {
+                    controller.Frame(at, away, tilt, turn);
+                    Interlocked.Exchange(ref compiles, 0);
+                    long probeStart = clock.ElapsedTicks;
+                    for (int frame = 0; frame < FramesPerPose; frame++) {
+                        long frameStart = clock.ElapsedTicks;
+                        yield return null;
+                        shortestMs = Mathf.Min(shortestMs, (clock.ElapsedTicks - frameStart) * 1000f / System.Diagnostics.Stopwatch.Frequency);
+                    }
+                    float probeMs = (clock.ElapsedTicks - probeStart) * 1000f / System.Diagnostics.Stopwatch.Frequency;
+                    int compiled = Interlocked.Exchange(ref compiles, 0);
+                    if (ProbeFoundCold(compiled, shortestMs < float.MaxValue, probeMs, FramesPerPose, shortestMs)) {
+                        Debug.Log($"Site warm-up: the view at {away:0} m found a shader cold ({compiled} compiled, {probeMs:0} ms).");
+                    }
+                }
+            }
+            ForceAllDraws = false;
+            ForceShadowDraws = false;
+            yield return WarmSelection(bootstrap);
+            RememberCompiled(key);
+            warmedSite = bootstrap.siteId;
+            Debug.Log($"Site warm-up: {bootstrap.siteId} warmed in {clock.ElapsedMilliseconds / 1000f:0.0} s.");
+        } finally {
+            Application.logMessageReceivedThreaded -= CountCompile;
+            ForceAllDraws = false;
+            ForceShadowDraws = false;
+            ForcedShare = 1f;
+            Share = 1f;
+            if (controller != null) {
+                controller.Frame(target, distance, pitch, yaw);
+            }
+        }
+    }
+
     // The tour's viewpoints: the spawn view, the ground just off the spawn point, the densest
     // patch of planting, and close views of that patch from two sides.
     static IEnumerable<(Vector3, float, float, float)> Poses(SiteBootstrap bootstrap) {

@@ -106,5 +106,24 @@ namespace Torlavex.Play {
 		public static IReadOnlyDictionary<string, Entry> Catalog { get { Load(); return catalog; } }
 		public static IReadOnlyList<Entry> Entries { get { Load(); return order; } }
 
+		/// <summary>
+		/// Reads the catalogue once from Resources/Decor/looks.json. A missing or invalid file
+		/// leaves it empty (items then draw as grey boxes), and later calls do not try again.
+		/// </summary>
+		static void Load() {
+			if (catalog != null) return;
+			catalog = new Dictionary<string, Entry>(StringComparer.Ordinal);
+			order = new List<Entry>();
+			var file = Resources.Load<TextAsset>("Decor/looks");
+			if (file == null) {
+				Debug.LogError("Decor: Resources/Decor/looks.json is missing; the decor catalogue is empty.");
+				return;
+			}
+			try { (catalog, order) = Read(JObject.Parse(file.text)); }
+			catch (Exception e) when (e is FormatException || e is JsonException) {
+				Debug.LogError("Decor: the decor catalogue in Resources/Decor/looks.json is invalid: " + e.Message);
+			}
+		}
+
 	}
 }

@@ -257,8 +257,12 @@ namespace Torlavex.Play
             }
             // Group jobs count the item's actions whose entry species gets a plantedV above zero.
             // A missing entry or species passes null to plantedV.
+            // An action's credit value: 1 for a species the catalog credits where it is planted
+            // (or any species with no catalog), 0 for none.
+            int plantedV(string planted, SiteData at) =>
+                planted == null ? 0 : catalog == null || catalog.HasDepth(planted, at.Region) ? 1 : 0;
             return JobSchedule.ItemActions(record, index, site)
-                .Count(a => plantedV(a.Object("entry")?["species"]?.ToString(), site) > 0);
+                .Count(a => plantedV((a["entry"] as JObject)?["species"]?.ToString(), site) > 0);
         }
 
         private void RebuildOverlay()

@@ -69,6 +69,13 @@ namespace Torlavex.Play
 
         public bool Has(string id) => Get(id) != null;
 
+        /// <summary>
+        /// Whether planting the species earns credit: the catalogue knows it and its status in
+        /// the region is one that gives Xp (anything but invasive).
+        /// </summary>
+        public bool HasDepth(string id, string region = "hawaii") =>
+            Get(id) is Entry entry && Progression.PlantGivesXp(entry.Status(region));
+
         /// <summary>The species' display name, or the id itself when the catalogue has none.</summary>
         public string Name(string id) => Get(id)?.name ?? id;
     }

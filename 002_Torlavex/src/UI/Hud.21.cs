@@ -543,8 +543,8 @@ public sealed partial class Hud : MonoBehaviour, IFieldProjector
         // trunk". Cm with 0 gives "On the ground" and Cm with -5 gives "5 cm down". Any other kind
         // with 10 gives "10° up" and with 0 gives "Level".
         if (kind == SiteController.DecorHeightKind.Up) return $"{value} cm up the trunk";
-        var unit = kind == SiteController.DecorHeightKind.Cm ? " cm" : "°";
-        if (value == 0) return kind == SiteController.DecorHeightKind.Cm ? "On the ground" : "Level";
+        var unit = kind == SiteController.DecorHeightKind.Lift ? " cm" : "°";
+        if (value == 0) return kind == SiteController.DecorHeightKind.Lift ? "On the ground" : "Level";
         return value > 0 ? $"{value}{unit} up" : $"{-value}{unit} down";
     }
     /// <summary>The wall status as it reads WITH the wall in hand
