@@ -531,7 +531,7 @@ namespace Torlavex.Play
                     // Saved at the first toggle and never cleared; the second argument to Set is
                     // false on both paths.
                     savedTaa ??= TemporalAntialiasing.Current;
-                    TemporalAntialiasing.Set(on ? savedTaa.Value : TemporalAntialiasing.Mode.Smaa, false);
+                    TemporalAntialiasing.Set(on ? savedTaa.Value : TemporalAntialiasing.Mode.Off, false);
                 }));
                 foreach (var scale in new[] { 0.7f, 0.5f })
                     parts.Add((string.Format("variant: shadow distance x{0:0.0}", scale), on =>
