@@ -32,6 +32,9 @@ namespace Torlavex.Play
     {
         sealed partial class RazeClips
         {
+            /// <summary>The raze-clip capture these clips shoot and report through.</summary>
+            public RazeClipCapture scene;
+
             /// <summary>
             /// Coroutine that does nothing unless the scene wants this clip name. It needs a
             /// non-empty cell list whose first entry is not null. The plants are recorded before
@@ -39,7 +42,7 @@ namespace Torlavex.Play
             /// </summary>
             internal IEnumerator Clip(string name, IReadOnlyList<SiteData.Cell> cells, float seconds, float[] moments)
             {
-                if (!scene.Wants(name))
+                if (!scene.Wanted(name))
                 {
                     yield break;
                 }
@@ -52,7 +55,7 @@ namespace Torlavex.Play
                 // single hex under 3 m is shot close: at 2 m the distance is clamp(8, 7, 12) = 8
                 // with pitch 0.75, aimed at the ground. At 10 m the distance is clamp(26, 5, 40) =
                 // 26 with pitch 0.2, aimed 4 m above the ground.
-                var height = cells.Count > 1 ? 6f : scene.TreeHeight(cells[0]);
+                var height = cells.Count > 1 ? 6f : scene.TallestOn(cells[0]);
                 var close = cells.Count == 1 && height < 3f;
                 var distance = cells.Count > 1 ? 60f
                     : close ? Mathf.Clamp(height * 4f, 7f, 12f) : Mathf.Clamp(height * 2.6f, 5f, 40f);
@@ -85,7 +88,7 @@ namespace Torlavex.Play
                             // && binds tighter than ||, so a hex with canopies or with residents
                             // adds 1 in either case, on top of 3 for infrastructure.
                             if (hex.canopies != null && hex.canopies.Count > 0
-                                || SiteRules.Residents(scene.CellState(hex)).Count > 0)
+                                || SiteRules.Residents(scene.ConfirmedHex(hex)).Count > 0)
                             {
                                 score++;
                             }
@@ -102,15 +105,15 @@ namespace Torlavex.Play
                     .First();
                 scene.cameraControl.Frame(
                     SiteFrame.ToUnity(middle.x,
-                        scene.owner.bootstrap.GroundY(middle.x, middle.y) + (close ? 0f : height * 0.4f), middle.y),
+                        scene.capture.bootstrap.GroundY(middle.x, middle.y) + (close ? 0f : height * 0.4f), middle.y),
                     distance, pitch, yaw);
                 // Waits for the camera view first, then for the scene to settle, before the
                 // reference shot.
                 yield return SettleView(scene.camera);
-                yield return scene.Settle(15f);
+                yield return scene.WaitForPending(15f);
 
-                var plants = cells.SelectMany(scene.PlantIds).ToList();
-                scene.Capture(name + "-before");
+                var plants = cells.SelectMany(scene.ResidentIds).ToList();
+                scene.Shoot(name + "-before");
                 // Selects exactly the clip's hexes, runs the raze verb, then clears the selection.
                 // The following shots are therefore taken with nothing selected, and the moments
                 // are measured from right after the verb.
@@ -141,7 +144,7 @@ namespace Torlavex.Play
                             scene.view.DeadTrees.RazedCount + scene.view.DeadTrees.Dusts.Count);
                     }
                     var shotAt = Time.time;
-                    yield return scene.CaptureRoutine(
+                    yield return scene.ShootHeld(
                         name + "-" + moment.ToString("00.0", CultureInfo.InvariantCulture) + "s");
                     paused += Time.time - shotAt;
                 }
@@ -153,7 +156,7 @@ namespace Torlavex.Play
                 {
                     frameMs.RemoveAt(0);
                     var sorted = frameMs.OrderBy(ms => ms).ToList();
-                    scene.Report(
+                    scene.Note(
                         string.Format("{0}: {1} frames between shots, median {2:0.0} ms, p95 {3:0.0} ms, max {4:0.0} ms; ",
                             name, frameMs.Count, sorted[sorted.Count / 2], sorted[(int)(sorted.Count * 0.95f)],
                             sorted[sorted.Count - 1])
@@ -169,12 +172,12 @@ namespace Torlavex.Play
                 {
                     yield return null;
                 }
-                yield return scene.Settle(15f);
+                yield return scene.WaitForPending(15f);
 
                 // A plant still listed as a resident of any clip hex after the raze is reported as
                 // an error with the counts.
                 var stayed = plants.Where(id => cells.Any(c =>
-                    SiteRules.Residents(scene.CellState(c)).Any(p => (string)p["id"] == id))).ToList();
+                    SiteRules.Residents(scene.ConfirmedHex(c)).Any(p => (string)p["id"] == id))).ToList();
                 if (stayed.Count > 0)
                 {
                     Debug.LogError(string.Format("Raze clip {0}: {1} of {2} plants stayed in the world.",
@@ -183,12 +186,12 @@ namespace Torlavex.Play
                 // Plant ids that now appear among the hexes' dead-tree records with a raze time
                 // set; each is listed via Describe.
                 var razed = plants.Where(id => cells.Any(c =>
-                    FallenTrees.DeadTrees(scene.CellState(c))
+                    FallenTrees.DeadTrees(scene.ConfirmedHex(c))
                         .Any(p => (string)p["id"] == id && FallenTrees.RazedAtOf(p).HasValue))).ToList();
-                scene.Report(string.Format("{0}: {1} razed trunk records ({2})",
+                scene.Note(string.Format("{0}: {1} razed trunk records ({2})",
                     name, razed.Count, string.Join(", ", razed.Select(scene.Describe))));
                 var dead = scene.view.DeadTrees;
-                scene.Report(string.Format(
+                scene.Note(string.Format(
                     "{0}: {1} plants in {2} hexes, height {3:0.0} m, yaw {4:0.00}, felled {5}, snaps {6}, capped {7}, dust {8}, dust capped {9}",
                     name, plants.Count, cells.Count, height, yaw, dead.FelledTotal, dead.Snaps, dead.FellsCapped,
                     dead.DustTotal, dead.DustsCapped));

@@ -48,6 +48,11 @@ namespace Torlavex.Play
         int clipFrame;
         float clipNext;
         string wiliwiliId;
+        /// <summary>The row's kiawe, each with its hex and plant id (CaptureTrunks; the dead-tree capture's trees are another list).</summary>
+        List<(SiteData.Cell cell, string plantId)> rowTrees;
+        /// <summary>The capture's heading (-captureDeadTreesYaw) and the folder of the clip being recorded.</summary>
+        float yaw;
+        string clipFolder;
 
         /// <summary>
         /// The trunk capture. It plants two kiawe in a row of bare hexes and puts ground covers behind them. It grows
@@ -204,8 +209,8 @@ namespace Torlavex.Play
                 // trees pairs each row hex with its kiawe's id, and a hex whose kiawe is missing
                 // drops out. Fewer than two ends the run, because every later step indexes
                 // trees[0] and trees[1].
-                trees = row.Select(anchor => (cell: anchor, plantId: (string)PlantOn(anchor, "kiawe")?["id"])).Where(t => t.plantId != null).ToList();
-                if (trees.Count < 2)
+                rowTrees = row.Select(anchor => (cell: anchor, plantId: (string)PlantOn(anchor, "kiawe")?["id"])).Where(t => t.plantId != null).ToList();
+                if (rowTrees.Count < 2)
                 {
                     Fail("fewer than two kiawe planted.");
                     yield break;
@@ -214,7 +219,7 @@ namespace Torlavex.Play
                 // 10-second Wait and one real second.
                 for (var i = 0; i < 4; i++)
                 {
-                    foreach (var tree in trees)
+                    foreach (var tree in rowTrees)
                     {
                         controller.DevAction(new JObject { ["type"] = "debug.grow", ["all"] = false, ["cell"] = tree.cell.index });
                     }
@@ -223,8 +228,8 @@ namespace Torlavex.Play
                 }
                 // A tree whose view is missing compares null against 5.4, which is false, so the
                 // wait holds until both trees are drawn at 5.4 or taller.
-                yield return WaitUntil(() => trees.All(t => view.PlantOf(t.plantId)?.DrawnHeight >= 5.4f), AdoptedChasePitch, "the kiawe eased to their grown size");
-                foreach (var tree in trees)
+                yield return WaitUntil(() => rowTrees.All(t => view.PlantOf(t.plantId)?.DrawnHeight >= 5.4f), AdoptedChasePitch, "the kiawe eased to their grown size");
+                foreach (var tree in rowTrees)
                 {
                     Note(string.Format("kiawe {0} in hex {1}, stage {2}", tree.plantId, tree.cell.index, (int?)PlantOn(tree.cell, "kiawe")?["growth"]));
                 }
@@ -253,7 +258,7 @@ namespace Torlavex.Play
                 yield return CaptureRow("log-5");
                 yield return ActOnTrees("debug.tree.decay", Decayable, IsTrunk, "a trunk");
                 yield return new WaitForSecondsRealtime(1f);
-                foreach (var tree in trees)
+                foreach (var tree in rowTrees)
                 {
                     // A missing trunk record goes to TrunkRadiusCm as an empty object so the note
                     // still prints, and a null record prints as empty text.
@@ -263,7 +268,7 @@ namespace Torlavex.Play
                 yield return CaptureRow("trunk");
                 // Without two trunks the plantings have no host, so the notes gathered so far are
                 // written and the run stops.
-                if (trees.Any(NotTrunk))
+                if (rowTrees.Any(NotTrunk))
                 {
                     Fail("not every kiawe became a trunk; the plantings need one.");
                     File.WriteAllLines(Path.Combine(outputDir, "trunks.txt"), notes);
@@ -274,10 +279,10 @@ namespace Torlavex.Play
                 seeds = new[] { "koaia", "hedychium-gardnerianum" };
                 for (var i = 0; i < 2; i++)
                 {
-                    var (seedQueued, _, seedReason) = controller.Submit(new JObject { ["type"] = "plant", ["cell"] = trees[i].cell.index, ["species"] = seeds[i], ["placement"] = "trunk", ["host"] = trees[i].plantId }, null, true);
+                    var (seedQueued, _, seedReason) = controller.Submit(new JObject { ["type"] = "plant", ["cell"] = rowTrees[i].cell.index, ["species"] = seeds[i], ["placement"] = "trunk", ["host"] = rowTrees[i].plantId }, null, true);
                     if (!seedQueued)
                     {
-                        Fail(string.Concat("planting ", seeds[i], " on trunk ", trees[i].plantId, " was not queued: ", seedReason, "."));
+                        Fail(string.Concat("planting ", seeds[i], " on trunk ", rowTrees[i].plantId, " was not queued: ", seedReason, "."));
                     }
                 }
                 yield return Wait(10f);
@@ -290,17 +295,17 @@ namespace Torlavex.Play
                 // A missing seedling skips the rest of its checks.
                 for (var i = 0; i < 2; i++)
                 {
-                    var seedling = PlantOn(trees[i].cell, seeds[i]);
+                    var seedling = PlantOn(rowTrees[i].cell, seeds[i]);
                     if (seedling == null)
                     {
-                        Fail(string.Concat("the world has no ", seeds[i], " in ", trees[i].cell.index, " after the trunk planting."));
+                        Fail(string.Concat("the world has no ", seeds[i], " in ", rowTrees[i].cell.index, " after the trunk planting."));
                         continue;
                     }
-                    if ((string)seedling["hostTrunk"] != trees[i].plantId)
+                    if ((string)seedling["hostTrunk"] != rowTrees[i].plantId)
                     {
                         Fail(string.Format("{0} {1} does not name its trunk: hostTrunk {2}.", seeds[i], seedling["id"], seedling["hostTrunk"]));
                     }
-                    var trunk = TrunkRecord(trees[i].cell, trees[i].plantId);
+                    var trunk = TrunkRecord(rowTrees[i].cell, rowTrees[i].plantId);
                     var seedlingPos = seedling["position"] as JObject;
                     var trunkPos = trunk?["position"] as JObject;
                     if (trunkPos != null && seedlingPos != null
@@ -312,11 +317,11 @@ namespace Torlavex.Play
                     // The seedling's foot is the hex centre plus its recorded offset, or the
                     // centre alone when the offset is missing. The noted height is the drawn
                     // height above the ground there, less 0.02, or NaN without a view.
-                    var footX = trees[i].cell.x + ((float?)seedlingPos?["x"] ?? 0f);
-                    var footZ = trees[i].cell.z + ((float?)seedlingPos?["z"] ?? 0f);
+                    var footX = rowTrees[i].cell.x + ((float?)seedlingPos?["x"] ?? 0f);
+                    var footZ = rowTrees[i].cell.z + ((float?)seedlingPos?["z"] ?? 0f);
                     var above = seedlingView != null ? seedlingView.Position.y - this.bootstrap.GroundY(footX, footZ) - 0.02f : float.NaN;
                     Note(string.Concat(string.Format("{0} {1} on trunk {2}: hostTrunk {3}, birthStageCap {4}, drawn {5:0.000} m above the ground ",
-                        seeds[i], seedling["id"], trees[i].plantId, seedling["hostTrunk"], seedling["birthStageCap"], above),
+                        seeds[i], seedling["id"], rowTrees[i].plantId, seedling["hostTrunk"], seedling["birthStageCap"], above),
                         string.Format("(trunk radius {0} cm; a plant stands on the cut, Stumps.Top); record {1}",
                         FallenTrees.TrunkRadiusCm(trunk ?? new JObject(), site), seedling.ToString(Formatting.None))));
                 }
@@ -328,7 +333,7 @@ namespace Torlavex.Play
                 // id is passed to WatchGrowth, a separate coroutine that runs alongside this loop,
                 // and watching is cleared after the loop before one frame is yielded.
                 var replacedAt = -1;
-                watching = (string)PlantOn(trees[0].cell, "koaia")?["id"];
+                watching = (string)PlantOn(rowTrees[0].cell, "koaia")?["id"];
                 if (watching == null)
                 {
                     Fail("no koaia to watch as it grows.");
@@ -342,11 +347,11 @@ namespace Torlavex.Play
                 // result and captures a frame.
                 for (var grow = 1; grow <= 4; grow++)
                 {
-                    controller.DevAction(new JObject { ["type"] = "debug.grow", ["all"] = false, ["cell"] = trees[0].cell.index });
+                    controller.DevAction(new JObject { ["type"] = "debug.grow", ["all"] = false, ["cell"] = rowTrees[0].cell.index });
                     yield return Wait(10f);
                     yield return new WaitForSecondsRealtime(1.5f);
-                    var koaia = PlantOn(trees[0].cell, "koaia");
-                    var trunkStands = TrunkRecord(trees[0].cell, trees[0].plantId) != null;
+                    var koaia = PlantOn(rowTrees[0].cell, "koaia");
+                    var trunkStands = TrunkRecord(rowTrees[0].cell, rowTrees[0].plantId) != null;
                     // A missing koaia reads as stage 0, and its stem radius is noted as 0.
                     var koaiaStage = (int?)koaia?["growth"] ?? 0;
                     yield return WaitUntil(() => GrownTo((string)koaia?["id"], koaiaStage), 30f, "the koaia eased to its new size");
@@ -359,7 +364,7 @@ namespace Torlavex.Play
                         : float.NaN;
                     Note(string.Format("grow {0}: koaia stage {1}, stem {2} cm, drawn {3:0.00} m tall, its foot {4:0.000} m above the ground, hostTrunk {5}, trunk {6}, view phase {7}",
                         grow, koaiaStage, koaia != null ? FallenTrees.StemRadiusCm(koaia, koaiaStage, site) : 0L, koaiaView?.DrawnHeight ?? 0f, koaiaFoot,
-                        koaia?["hostTrunk"], trunkStands ? "stands" : "gone", view.DeadTrees.PhaseOf(trees[0].plantId)));
+                        koaia?["hostTrunk"], trunkStands ? "stands" : "gone", view.DeadTrees.PhaseOf(rowTrees[0].plantId)));
                     yield return CaptureRow(string.Format("grow-{0}", grow));
                     // Replacement needs both signs at once: the trunk record gone and hostTrunk
                     // cleared. One without the other, such as the trunk gone while hostTrunk still
@@ -388,12 +393,12 @@ namespace Torlavex.Play
                 // The ginger grows twice and stays on its trunk.
                 for (var grow = 1; grow <= 2; grow++)
                 {
-                    controller.DevAction(new JObject { ["type"] = "debug.grow", ["all"] = false, ["cell"] = trees[1].cell.index });
+                    controller.DevAction(new JObject { ["type"] = "debug.grow", ["all"] = false, ["cell"] = rowTrees[1].cell.index });
                     yield return Wait(10f);
                     yield return new WaitForSecondsRealtime(1.5f);
                     // The ginger is read after each grow as the koaia is, but its stage only feeds
                     // the ease wait and the note, and nothing ends this loop early.
-                    var ginger = PlantOn(trees[1].cell, "hedychium-gardnerianum");
+                    var ginger = PlantOn(rowTrees[1].cell, "hedychium-gardnerianum");
                     var gingerStage = (int?)ginger?["growth"] ?? 0;
                     yield return WaitUntil(() => GrownTo((string)ginger?["id"], gingerStage), 30f, "the ginger eased to its new size");
                     var gingerView = ginger != null ? view.PlantOf((string)ginger["id"]) : null;
@@ -402,19 +407,19 @@ namespace Torlavex.Play
                         : float.NaN;
                     Note(string.Format("ginger grow {0}: stage {1}, drawn {2:0.00} m tall, its foot {3:0.000} m above the ground, hostTrunk {4}, trunk {5}",
                         grow, gingerStage, gingerView?.DrawnHeight ?? 0f, gingerFoot, ginger?["hostTrunk"],
-                        TrunkRecord(trees[1].cell, trees[1].plantId) != null ? "stands" : "gone"));
+                        TrunkRecord(rowTrees[1].cell, rowTrees[1].plantId) != null ? "stands" : "gone"));
                 }
                 yield return CaptureRow("ginger-3");
                 // The ginger passes only if it still exists, still names the second trunk, and
                 // that trunk's record is still there after both grows.
-                var keptGinger = PlantOn(trees[1].cell, "hedychium-gardnerianum");
-                if (keptGinger == null || (string)keptGinger["hostTrunk"] != trees[1].plantId || TrunkRecord(trees[1].cell, trees[1].plantId) == null)
+                var keptGinger = PlantOn(rowTrees[1].cell, "hedychium-gardnerianum");
+                if (keptGinger == null || (string)keptGinger["hostTrunk"] != rowTrees[1].plantId || TrunkRecord(rowTrees[1].cell, rowTrees[1].plantId) == null)
                 {
                     Fail("the ginger did not stay on its trunk.");
                 }
                 else
                 {
-                    Note(string.Concat("the ginger stays on trunk ", trees[1].plantId));
+                    Note(string.Concat("the ginger stays on trunk ", rowTrees[1].plantId));
                 }
             }
 
@@ -810,5 +815,138 @@ namespace Torlavex.Play
             // The normal end of the run writes every note gathered along the way.
             File.WriteAllLines(Path.Combine(outputDir, "trunks.txt"), notes);
         }
+
+        /// <summary>Keeps the line for trunks.txt and logs it.</summary>
+        void Note(string line)
+        {
+            notes.Add(line);
+            Debug.Log("Trunk capture: " + line);
+        }
+
+        /// <summary>Keeps the failure for trunks.txt, marked, and logs it as an error.</summary>
+        void Fail(string line)
+        {
+            notes.Add("FAILED: " + line);
+            Debug.LogError("Trunk capture: " + line);
+        }
+
+        /// <summary>Waits until the session has no pending action, or the real seconds pass.</summary>
+        IEnumerator Wait(float seconds)
+        {
+            float until = Time.realtimeSinceStartup + seconds;
+            while (controller.Session.Pending.Count > 0 && Time.realtimeSinceStartup < until)
+                yield return null;
+        }
+
+        /// <summary>Polls once a frame until done or the real seconds pass; a wait that runs out is noted.</summary>
+        IEnumerator WaitUntil(Func<bool> done, float seconds, string what)
+        {
+            float until = Time.realtimeSinceStartup + seconds;
+            while (!done() && Time.realtimeSinceStartup < until)
+                yield return null;
+            if (!done()) Note(string.Format("waited {0:0} s for {1}, in vain.", seconds, what));
+        }
+
+        /// <summary>The dead-tree record with that id in the hex (a log, a stump or a trunk), or null.</summary>
+        JObject TrunkRecord(SiteData.Cell cell, string id) =>
+            FallenTrees.DeadTrees(WorldCells.Hex(controller.World, cell.index)).FirstOrDefault(p => (string)p["id"] == id);
+
+        /// <summary>The map hex's free trunks as species:id pairs, at the world's rule time (the panel's stump rows).</summary>
+        string FreeTrunks() =>
+            string.Join(",", FallenTrees.FreeTrunks(WorldCells.Hex(controller.World, mapCell.index), site.siteId, FallenTrees.RuleTime(controller.World))
+                .Select(p => $"{p["species"]}:{p["id"]}"));
+
+        /// <summary>The phase of a row tree's dead-tree record at the world's rule time; null while it lives.</summary>
+        FallenTrees.Phase? PhaseOf((SiteData.Cell cell, string plantId) tree)
+        {
+            var dead = TrunkRecord(tree.cell, tree.plantId);
+            return dead == null ? null : FallenTrees.PhaseAt(FallenTrees.TimesOf(dead, site.siteId), FallenTrees.RuleTime(controller.World));
+        }
+
+        /// <summary>
+        /// Sends the dev action to each row tree that needs it (chosen before any is sent), lets the
+        /// session answer, then waits until every tree is done.
+        /// </summary>
+        IEnumerator ActOnTrees(string type, Func<(SiteData.Cell cell, string plantId), bool> need,
+            Func<(SiteData.Cell cell, string plantId), bool> done, string what)
+        {
+            foreach (var (cell, plantId) in rowTrees.Where(need).ToList())
+                controller.DevAction(new JObject { ["type"] = type, ["cell"] = cell.index, ["plantId"] = plantId });
+            yield return Wait(10f);
+            yield return WaitUntil(() => rowTrees.All(done), AdoptedChaseField, "after " + type + ", every kiawe " + what);
+        }
+
+        /// <summary>The row tree's decay class at the world's rule time; 0 without a record.</summary>
+        int ClassOf((SiteData.Cell cell, string plantId) tree)
+        {
+            var dead = TrunkRecord(tree.cell, tree.plantId);
+            return dead == null ? 0 : FallenTrees.ClassAt(FallenTrees.TimesOf(dead, site.siteId), FallenTrees.RuleTime(controller.World));
+        }
+
+        bool IsDying((SiteData.Cell cell, string plantId) tree) => PhaseOf(tree) == FallenTrees.Phase.Dying;
+        bool DeadStanding((SiteData.Cell cell, string plantId) tree) => PhaseOf(tree) is FallenTrees.Phase.Dying or FallenTrees.Phase.Snag;
+        bool IsLog((SiteData.Cell cell, string plantId) tree) => PhaseOf(tree) == FallenTrees.Phase.Log;
+        bool BelowClass((SiteData.Cell cell, string plantId) tree, int logClass) => IsLog(tree) && ClassOf(tree) < logClass;
+        bool ReachedClass((SiteData.Cell cell, string plantId) tree, int logClass) => !IsLog(tree) || ClassOf(tree) >= logClass;
+        bool Decayable((SiteData.Cell cell, string plantId) tree) => IsLog(tree);
+        bool IsTrunk((SiteData.Cell cell, string plantId) tree) => PhaseOf(tree) == FallenTrees.Phase.Trunk;
+
+        /// <summary>No row tree's fall is still playing in the view.</summary>
+        bool FallsPlayedOut() => rowTrees.All(t => !(view.DeadTrees.FallOf(t.plantId) is var fall && fall.HasValue && fall.Value.Item1 != DeadTreeView.Fall.Still));
+
+        /// <summary>Both seeds stand in their trees' hexes.</summary>
+        bool SeedsPlanted() => Enumerable.Range(0, 2).All(i => PlantOn(rowTrees[i].cell, seeds[i]) != null);
+
+        bool NotTrunk((SiteData.Cell cell, string plantId) tree) => !IsTrunk(tree);
+        bool MapIsLog() => MapPhase() == FallenTrees.Phase.Log;
+        bool MapFallPlayedOut() => !(view.DeadTrees.FallOf(mapId) is var fall && fall.HasValue && fall.Value.Item1 != DeadTreeView.Fall.Still);
+        bool WiliwiliRazed() => PlantOn(mapCell, "wiliwili") == null;
+
+        /// <summary>The plant is drawn and its pose has eased to the stage.</summary>
+        bool GrownTo(string id, int stage)
+        {
+            var plant = id == null ? null : view.PlantOf(id);
+            return plant != null && plant.CurrentPose >= stage - 1.001f;
+        }
+
+        /// <summary>A hex whose soil takes plants, to search the row in.</summary>
+        bool RowCandidate(SiteData.Cell c) => SoilValue.BarePlantable(c) && !c.excluded && c.pasture == null;
+
+        /// <summary>A bare plantable hex that is free now: nothing built and nothing growing in the world.</summary>
+        bool Plantable(SiteData.Cell c) =>
+            c != null && RowCandidate(c) && (c.infrastructure == null || c.infrastructure.Count == 0)
+            && SiteRules.Residents(WorldCells.Hex(controller.World, c.index)).Count == 0;
+
+        /// <summary>The plantable hex nearest the point, within the distance, or null.</summary>
+        SiteData.Cell NearestCell(float x, float z, float within) =>
+            site.cells.Where(c => Plantable(c) && Vector2.Distance(new Vector2(c.x, c.z), new Vector2(x, z)) <= within)
+                .OrderBy(c => Vector2.Distance(new Vector2(c.x, c.z), new Vector2(x, z))).FirstOrDefault();
+
+        /// <summary>A free hex off the row, for the ground covers.</summary>
+        bool GroundCoverHex(SiteData.Cell c) => Plantable(c) && !row.Contains(c);
+
+        /// <summary>How far the hex lies behind the kiawe's, along behind.</summary>
+        float BehindOf(SiteData.Cell from, SiteData.Cell c) => Vector2.Dot(new Vector2(c.x - from.x, c.z - from.z), behind);
+
+        /// <summary>A map hex with canopy, not pastured or excluded, whose kiawe is a map tree.</summary>
+        bool MapKiawe(SiteData.Cell c) =>
+            c.canopies != null && c.canopies.Count > 0 && c.pasture == null && !c.excluded
+            && (bool?)PlantOn(c, "kiawe")?["preExisting"] == true;
+
+        /// <summary>A free hex off the row and off the map kiawe's, for a gallery stump.</summary>
+        bool OpenForStump(SiteData.Cell c) => !row.Contains(c) && c != mapCell;
+
+        /// <summary>A free neighbour off the row, for the gallery's ground covers.</summary>
+        bool OpenNeighbour(SiteData.Cell c) => GroundCoverHex(c) && c != mapCell;
+
+        /// <summary>The map kiawe's phase, like PhaseOf.</summary>
+        FallenTrees.Phase? MapPhase() => PhaseOf((mapCell, mapId));
+
+        /// <summary>The site's cell with that index, or null.</summary>
+        SiteData.Cell CellAt(string index) => site.CellsByIndex.TryGetValue(index, out var c) ? c : null;
+
+        /// <summary>The world's plant of that species on the hex, or null.</summary>
+        JObject PlantOn(SiteData.Cell cell, string species) =>
+            SiteRules.Residents(WorldCells.Hex(controller.World, cell.index)).FirstOrDefault(p => (string)p["species"] == species);
     }
 }

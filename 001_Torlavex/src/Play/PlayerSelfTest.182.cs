@@ -62,18 +62,19 @@ namespace Torlavex.Play
             yield return new WaitForSecondsRealtime(0.5f);
             // The sweep is wired to the bootstrap's camera, controller and HUD before it is reset
             // and used for the rest of the test.
+            sweep.test = this;
             sweep.camera = bootstrap.CameraController;
             sweep.controller = bootstrap.Controller;
             sweep.hud = bootstrap.Interface;
             yield return Frames(10);
-            sweep.Reset();
+            sweep.FrameOrigin();
             yield return Frames(10);
 
             // Drag before any focus change, as a control on an unbanked yaw.
-            Vector2? openAt = sweep.Open(new Vector2(FixedCanvas.Width * SwayCalmLevel, FixedCanvas.Height * GrassStreakRows));
+            Vector2? openAt = sweep.WindowPoint(new Vector2(FixedCanvas.Width * SwayCalmLevel, FixedCanvas.Height * GrassStreakRows));
             // Both points are fractions of the fixed canvas size; a null from Open fails the check
             // and ends the run.
-            Vector2? open2At = sweep.Open(new Vector2(FixedCanvas.Width * PlinthPitch, FixedCanvas.Height * 0.42f));
+            Vector2? open2At = sweep.WindowPoint(new Vector2(FixedCanvas.Width * PlinthPitch, FixedCanvas.Height * 0.42f));
             Check(openAt != null && open2At != null, $"two window points over open world ({openAt}, {open2At})");
             if (openAt == null || open2At == null) { Finish(); yield break; }
             Vector2 open = openAt.Value;
@@ -86,7 +87,7 @@ namespace Torlavex.Play
             // match it within 2%: with a baseline of 0.300 rad they must land within 0.006 rad of
             // it.
             Check(sweep.baseline > 0.05f, $"a 100 px drag before any focus change turns the view ({sweep.baseline:0.000} rad)");
-            sweep.Reset();
+            sweep.FrameOrigin();
             yield return Frames(5);
 
             // Put a pouch slot on as the Plant tool, aimed at an empty plantable hex.
@@ -133,7 +134,7 @@ namespace Torlavex.Play
             // The brush is stopped so the drag that follows turns the view instead of using the
             // Plant tool.
             sweep.controller.StopBrush();
-            yield return WaitFor(sweep.Dragging, 10f);
+            yield return WaitFor(sweep.Idle, 10f);
             sweep.afterClick = 0f;
             yield return Drag(open2, ShotPanSpeed, delta => sweep.afterClick = delta);
             Check(Mathf.Abs(sweep.afterClick - sweep.baseline) < sweep.baseline * 0.02f, $"the first drag after focus returns turns normally ({sweep.afterClick:0.000} rad; before the focus change {sweep.baseline:0.000} rad)");
@@ -164,7 +165,7 @@ namespace Torlavex.Play
                 Check(sweep.controller.BrushSelect, "the next click on Brush turns it on");
                 sweep.controller.StopBrush();
             }
-            sweep.Reset();
+            sweep.FrameOrigin();
             yield return Hover(open);
 
             // W held across a focus change must not pan the camera while focus is
@@ -193,7 +194,7 @@ namespace Torlavex.Play
 
             // A right drag still held when focus returns: the held button is ignored
             // until it is released, and a new press then drags normally.
-            sweep.Reset();
+            sweep.FrameOrigin();
             yield return Hover(open);
             // Right button pressed at open, then moved 20 px while still down, so a drag is
             // underway before focus leaves.

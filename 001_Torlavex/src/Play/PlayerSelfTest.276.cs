@@ -493,5 +493,15 @@ namespace Torlavex.Play
                 panel.scale = scale;
             yield return SetAnimalsFrozen(false, "touch stick");
         }
+
+        /// The walker's place on the ground, in site x and z: where the orbit camera stands.
+        Vector2 WalkerAt()
+        {
+            var (x, z) = Torlavex.World.SiteFrame.FromUnity(bootstrap.CameraController.Target);
+            return new Vector2(x, z);
+        }
+
+        /// The ground height at a site point, for the walk probe.
+        float GroundHeight(Vector2 at) => bootstrap.GroundY(at.x, at.y);
     }
 }

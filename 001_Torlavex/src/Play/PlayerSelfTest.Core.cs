@@ -38,6 +38,9 @@ namespace Torlavex.Play
         Mouse mouse;
         Touchscreen touchscreen;
 
+        /// <summary>The focus test's view and click state (FocusTest).</summary>
+        readonly ClickScope sweep = new ClickScope();
+
         /// <summary>Whether the launch asks for the self-test.</summary>
         public static bool Requested => LaunchArguments.Has("-selfTest");
 

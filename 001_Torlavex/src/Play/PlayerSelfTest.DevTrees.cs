@@ -541,5 +541,25 @@ namespace Torlavex.Play
             // Releases the animals frozen at the start of the step.
             yield return SetAnimalsFrozen(false, "dev trees");
         }
+
+        /// The Plants pull-out's tree button for kill, fell or advance, looked up afresh each call.
+        Button Dev(string key) =>
+            bootstrap.Interface.InterfaceRoot.Q<Button>(className: "plants-tree-" + (key == "advance" ? "decay" : key));
+
+        /// The Dev panel's result line.
+        Label devResult() => bootstrap.Interface.InterfaceRoot.Q<Label>(className: "dev-result");
+
+        /// The three tree buttons, each with whether it is on and its tooltip, for the log.
+        string Status() => string.Join(", ", new[] { "kill", "fell", "advance" }.Select(key =>
+            Dev(key) is Button b ? $"{b.text} {(b.enabledSelf ? "on" : "off")} (“{b.tooltip}”)" : $"{key} missing"));
+
+        /// The button is off with a tooltip saying why, for the situation named.
+        void NoSelectionAsk(Button button, string situation, string label) =>
+            Check(button != null && !button.enabledSelf && !string.IsNullOrEmpty(button.tooltip),
+                $"{label}: {button?.text} is off for {situation} and says why (“{button?.tooltip}”)");
+
+        /// The button is on for the tree named.
+        void EnabledFor(Button button, string label) =>
+            Check(button != null && button.enabledSelf, $"{label}: {button?.text} is on (“{button?.tooltip}”)");
     }
 }

@@ -346,6 +346,24 @@ namespace Torlavex.Play
             // The log is written only here, so the early exits at codes 2 and 3 leave no log.txt.
             File.WriteAllLines(Path.Combine(output, "log.txt"), log);
             Application.Quit(0);
+
+            // Queues a planting of the species, at a random spot of the hex.
+            void Plant(Cell cell, string species) =>
+                controller.Submit(new JObject { ["type"] = "plant", ["cell"] = cell.index, ["species"] = species, ["placement"] = "random" });
+
+            // Aims the camera at the hex's ground from the distance, pitch and yaw.
+            void FrameFocus(Cell cell, float distance, float pitch, float yaw) =>
+                camera.Frame(SiteFrame.ToUnity(cell.x, bootstrap.GroundY(cell.x, cell.z), cell.z), distance, pitch, yaw);
+
+            // Lets the HUD and the frame settle, saves the window as name.png and logs its caption.
+            IEnumerator Frame(string name, string caption)
+            {
+                hud.ForceRefresh();
+                for (int i = 0; i < 3; i++) yield return null;
+                yield return new WaitForEndOfFrame();
+                File.WriteAllBytes(Path.Combine(output, name + ".png"), CanvasShot().EncodeToPNG());
+                log.Add($"{name}: {caption}");
+            }
         }
     }
 }

@@ -245,6 +245,55 @@ namespace Torlavex.Play {
                     $"the planetary view after the site: the site's panels and the strip hide (strip shown {hud.DebugStripShown})");
             }
             Finish();
+
+            // Lets the given real seconds pass so the interface and the frame settle.
+            IEnumerator Idle(float seconds) {
+                yield return new WaitForSecondsRealtime(seconds);
+            }
+
+            // Polls once a frame until done holds or the real seconds pass.
+            IEnumerator Wait(Func<bool> done, float seconds) {
+                float until = Time.realtimeSinceStartup + seconds;
+                while (!done() && Time.realtimeSinceStartup < until) yield return null;
+            }
+
+            // Saves the window as name.png in the folder once rendering is done, and logs the note.
+            IEnumerator Capture(string dir, string name, string note) {
+                hud.ForceRefresh();
+                for (int i = 0; i < 3; i++) yield return null;
+                yield return new WaitForEndOfFrame();
+                File.WriteAllBytes(Path.Combine(dir, name + ".png"), CanvasShot().EncodeToPNG());
+                log.Add($"{name}: {note}");
+            }
+
+            // Restores the debug switch and the clipboard, writes log.txt and ends the app.
+            void Finish() {
+                DebugInfo.Preference = debugSaved;
+                GUIUtility.systemCopyBuffer = clipboardSaved;
+                File.WriteAllLines(Path.Combine(output, "log.txt"), log);
+                Application.Quit(0);
+            }
+
+            // Queues a centred planting of the species on the hex.
+            void Plant(SiteData.Cell cell, string species) =>
+                controller.Submit(new Newtonsoft.Json.Linq.JObject
+                    { ["type"] = "plant", ["cell"] = cell.index, ["species"] = species, ["placement"] = "centered" });
+
+            List<Newtonsoft.Json.Linq.JObject> Residents(SiteData.Cell cell) => SiteRules.Residents(WorldCells.Hex(controller.World, cell.index));
+            bool IsTreeSpecies(string species) => controller.Catalog?.Get(species)?.form is "tree" or "palm";
+            bool IsOpenCell(SiteData.Cell c) => SoilValue.BarePlantable(c) && !c.excluded && c.pasture == null
+                && (c.infrastructure == null || c.infrastructure.Count == 0);
+            bool IsPlantable(SiteData.Cell c) => Residents(c).Count == 0;
+            bool IsRingCell(SiteData.Cell c) => c != hex && IsOpenCell(c) && IsPlantable(c);
+            // Every planted hex shows a resident in the world.
+            bool Planted() => Residents(hex).Count > 0 && ring.All(c => Residents(c).Count > 0);
+            // The grow round is answered: no action waits on the session.
+            bool Grown() => controller.Session.Pending.Count == 0;
+            List<PouchSlotView> PouchSlots() => SiteViewModel.Build(controller).Pouch;
+            bool IsSelectedSlot(PouchSlotView p) => p.Index == slot.Index;
+            bool Unassigned() => PouchSlots().First(IsSelectedSlot).Species == null;
+            bool Reassigned() => PouchSlots().First(IsSelectedSlot).Species == slot.Species;
+            bool OnGlobe() => director.Current == Torlavex.Globe.GameDirector.Mode.Globe;
         }
     }
 }
