@@ -18,6 +18,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Torlavex.Live;
 using Torlavex.Net;
+using Torlavex.Vegetation;
 using Torlavex.World;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -938,6 +939,139 @@ namespace Torlavex.Play
 
         /// <summary>A free neighbour off the row, for the gallery's ground covers.</summary>
         bool OpenNeighbour(SiteData.Cell c) => GroundCoverHex(c) && c != mapCell;
+
+        /// <summary>Renders the capture camera into the readback and writes it as a PNG in the output folder.</summary>
+        void RenderTo(string file)
+        {
+            Surroundings.QueueAll();
+            VegetationRenderer.QueueAll(null);
+            captureCamera.Render();
+            RenderTexture.active = captureTarget;
+            captureReadback.ReadPixels(new Rect(0, 0, captureWidth, captureHeight), 0, 0);
+            captureReadback.Apply();
+            File.WriteAllBytes(Path.Combine(outputDir, file), captureReadback.EncodeToPNG());
+        }
+
+        /// <summary>
+        /// Shoots the map foot from eight views in two lightings: the row's side (toCameraFlat) and
+        /// backlit against the sun; files are map-phase[-backlit]-view.png.
+        /// </summary>
+        IEnumerator CaptureMap(string phase)
+        {
+            cameraControl.enabled = false;
+            var sun = RenderSettings.sun;
+            var backlit = sun != null ? new Vector3(sun.transform.forward.x, 0f, sun.transform.forward.z).normalized : -toCameraFlat;
+            foreach (var (light, flat) in new[] { ("", toCameraFlat), ("-backlit", backlit) })
+            {
+                foreach (var (name, distance, pitch) in new[]
+                {
+                    ("near", 4.6f, 0.2f), ("wide", 10.3f, 0.46f), ("top", 3.2f, 0.95f), ("play", 32f, 0.6f),
+                    ("high", 3.2f, 1.32f), ("eye", 1.9f, 0.6f), ("eye2", 2.8f, 0.5f), ("normal", 3.45f, 0.52f),
+                })
+                {
+                    var aim = mapFoot + Vector3.up * AdoptedChaseFit;
+                    var back = flat * Mathf.Cos(pitch) + Vector3.up * Mathf.Sin(pitch);
+                    captureCamera.transform.SetPositionAndRotation(aim + back * distance, Quaternion.LookRotation(-back));
+                    yield return SettleView(captureCamera);
+                    var near = captureCamera.nearClipPlane;
+                    if (distance < 3f) captureCamera.nearClipPlane = 0.2f;
+                    RenderTo("map-" + phase + light + "-" + name + ".png");
+                    captureCamera.nearClipPlane = near;
+                }
+            }
+            cameraControl.enabled = true;
+        }
+
+        /// <summary>Where a pop clip looks: the foot of the hex's kiawe, on the ground.</summary>
+        Vector3 PopView(SiteData.Cell c)
+        {
+            var position = PlantOn(c, "kiawe")?["position"] as JObject;
+            var at = new Vector2(c.x + ((float?)position?["x"] ?? 0f), c.z + ((float?)position?["z"] ?? 0f));
+            return SiteFrame.ToUnity(at.x, bootstrap.GroundY(at.x, at.y), at.y);
+        }
+
+        /// <summary>Places the capture camera 5 m back from the foot along a 0.35 rad tilt; the camera control stays off for the clip.</summary>
+        IEnumerator MoveCamera(Vector3 foot)
+        {
+            cameraControl.enabled = false;
+            var back = toCameraFlat * Mathf.Cos(0.35f) + Vector3.up * Mathf.Sin(0.35f);
+            captureCamera.transform.SetPositionAndRotation(foot + Vector3.up * 0.5f + back * 5f, Quaternion.LookRotation(-back));
+            yield return SettleView(captureCamera);
+        }
+
+        /// <summary>Shoots count frames from the camera's pose, gap real seconds apart, as pop-name-NN.png from number from.</summary>
+        IEnumerator ClipFrames(string name, int from, int count, float gap)
+        {
+            for (var i = from; i < from + count; i++)
+            {
+                RenderTo($"pop-{name}-{i:00}.png");
+                yield return new WaitForSecondsRealtime(gap);
+            }
+        }
+
+        /// <summary>Plants the seed on the map kiawe's trunk, then waits for it to stand there.</summary>
+        IEnumerator PlantOnStump(string seed)
+        {
+            controller.Submit(new JObject { ["type"] = "plant", ["cell"] = mapCell.index, ["species"] = seed, ["placement"] = "trunk", ["host"] = mapId }, null, true);
+            yield return Wait(10f);
+            yield return WaitUntil(() => (string)PlantOn(mapCell, seed)?["hostTrunk"] == mapId, 10f, seed + " planted on the map kiawe's trunk");
+            yield return new WaitForSecondsRealtime(2f);
+        }
+
+        /// <summary>
+        /// Shoots the row from the side away from its covers (the same flat direction toCameraFlat
+        /// takes from behind), near and wide, as trunks-label-view.png.
+        /// </summary>
+        IEnumerator CaptureRow(string label)
+        {
+            cameraControl.enabled = false;
+            var flat = new Vector3(-behind.x, 0f, behind.y);
+            var aim = SiteFrame.ToUnity(rowMiddle.x, bootstrap.GroundY(rowMiddle.x, rowMiddle.y), rowMiddle.y) + Vector3.up * 1.5f;
+            foreach (var (name, distance, pitch) in new[] { ("near", 14f, 0.3f), ("wide", 26f, 0.5f) })
+            {
+                var back = flat * Mathf.Cos(pitch) + Vector3.up * Mathf.Sin(pitch);
+                captureCamera.transform.SetPositionAndRotation(aim + back * distance, Quaternion.LookRotation(-back));
+                yield return SettleView(captureCamera);
+                RenderTo("trunks-" + label + "-" + name + ".png");
+            }
+            cameraControl.enabled = true;
+        }
+
+        /// <summary>
+        /// Runs beside the grow loop while watching names the plant: each frame it measures how
+        /// fast the drawn foot moves and whether the top drops, then notes the worst and fails a
+        /// foot jump over 0.15 m, a top drop over 0.02 m, or no watched frame.
+        /// </summary>
+        IEnumerator WatchGrowth(string id, string label)
+        {
+            float foot = float.NaN, top = float.NaN;
+            float speed = 0f, fall = 0f, drop = 0f;
+            var frames = 0;
+            while (watching == id)
+            {
+                var plant = view.PlantOf(id);
+                if (plant != null)
+                {
+                    var (x, z) = SiteFrame.FromUnity(plant.Position);
+                    var floor = plant.Position.y - bootstrap.GroundY(x, z) - 0.02f;
+                    var crown = floor + plant.EasedHeight;
+                    if (!float.IsNaN(foot))
+                    {
+                        var step = Mathf.Abs(floor - foot) / Mathf.Max(Time.unscaledDeltaTime, 1f / 60f);
+                        speed = Mathf.Max(speed, step);
+                        if (step > 3f) drop = Mathf.Max(drop, Mathf.Abs(floor - foot));
+                        fall = Mathf.Max(fall, top - crown);
+                        frames++;
+                    }
+                    (foot, top) = (floor, crown);
+                }
+                yield return null;
+            }
+            Note($"{label} over {frames} frames of growth: its foot moved at most {speed:0.000} m/s, its top fell at most {fall:0.000} m in a frame");
+            if (frames == 0) Fail(label + ": no frame of its growth was watched.");
+            if (drop > 0.15f) Fail($"{label}: its foot moved {drop:0.000} m in one frame, at {speed:0.000} m/s: a drop.");
+            if (fall > 0.02f) Fail($"{label}: its top fell {fall:0.000} m in one frame.");
+        }
 
         /// <summary>The map kiawe's phase, like PhaseOf.</summary>
         FallenTrees.Phase? MapPhase() => PhaseOf((mapCell, mapId));

@@ -14,6 +14,7 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Torlavex.Live;
+using Torlavex.Net;
 using Torlavex.Vegetation;
 using Torlavex.World;
 using UnityEngine;
@@ -53,7 +54,7 @@ namespace Torlavex.Play
                 // Returns the first "tree" entry whose species field equals speciesId, or null if
                 // there is none. A missing species field casts to a null string, so it never
                 // matches a real id.
-                return SiteRules.Entries(kwe(cell))
+                return SiteRules.Entries(WorldCells.Hex(controller.World, cell.index))
                     .Where(e => e.Item1 == "tree" && (string)e.Item2["species"] == speciesId)
                     .Select(e => e.Item2)
                     .FirstOrDefault();
@@ -63,7 +64,7 @@ namespace Torlavex.Play
             {
                 // Matches on the id field and returns null when no dead tree in the cell has that
                 // id.
-                return FallenTrees.DeadTrees(kwe(cell)).FirstOrDefault(p => (string)p["id"] == id);
+                return FallenTrees.DeadTrees(WorldCells.Hex(controller.World, cell.index)).FirstOrDefault(p => (string)p["id"] == id);
             }
 
             internal long ServerSecond()
@@ -84,7 +85,7 @@ namespace Torlavex.Play
                 // is not reported. A timeout only reports through kvz and never throws, so the
                 // calling coroutine carries on either way.
                 if (!done())
-                    kvz($"after {seconds:0} s, not yet: {what}.");
+                    owner.Fail($"after {seconds:0} s, not yet: {what}.");
             }
 
             internal bool IsKnownSpecies(string id)
@@ -100,7 +101,7 @@ namespace Torlavex.Play
 
             internal bool IsGoodCell(SiteData.Cell c)
             {
-                return c != null && kwa(c) && !row.Contains(c);
+                return c != null && owner.Plantable(c) && !row.Contains(c);
             }
 
             internal bool RowAdopted()
@@ -159,7 +160,7 @@ namespace Torlavex.Play
                 // the actions themselves cannot change which trees are chosen during the loop.
                 foreach (var (cell, id) in trees.Where(t => need(t)).ToList())
                     controller.DevAction(new JObject { ["type"] = type, ["cell"] = cell.index, ["plantId"] = id });
-                yield return kwd(10f);
+                yield return owner.Wait(10f);
                 // Waits until done holds for every tree, for at most AdoptedChaseField seconds,
                 // then reports the action and the expected state if it still does not hold.
                 yield return WaitFor(() => trees.All(t => done(t)), AdoptedChaseField, "after " + type + ", every kiawe is " + what);
@@ -184,17 +185,17 @@ namespace Torlavex.Play
 
             internal bool IsStanding((SiteData.Cell cell, string id) tree)
             {
-                return PhaseOf(tree) == FallenTrees.Phase.Standing;
+                return PhaseOf(tree) == FallenTrees.Phase.Snag;
             }
 
             internal bool IsNotLying((SiteData.Cell cell, string id) tree)
             {
-                return PhaseOf(tree) != FallenTrees.Phase.Lying;
+                return PhaseOf(tree) != FallenTrees.Phase.Log;
             }
 
             internal bool IsLying((SiteData.Cell cell, string id) tree)
             {
-                return PhaseOf(tree) == FallenTrees.Phase.Lying;
+                return PhaseOf(tree) == FallenTrees.Phase.Log;
             }
 
             internal bool AllStill()
@@ -212,7 +213,7 @@ namespace Torlavex.Play
 
             internal bool HasFallen((SiteData.Cell cell, string id) tree)
             {
-                return PhaseOf(tree) == FallenTrees.Phase.Lying;
+                return PhaseOf(tree) == FallenTrees.Phase.Log;
             }
 
             internal bool IsGone((SiteData.Cell cell, string id) tree)
@@ -278,12 +279,12 @@ namespace Torlavex.Play
                     }
                     yield return null;
                 }
-                kvy($"{label} over {frames} frames of growth: its foot moved at most {speed:0.000} m/s, its top fell at most {fall:0.000} m in a frame");
+                owner.Note($"{label} over {frames} frames of growth: its foot moved at most {speed:0.000} m/s, its top fell at most {fall:0.000} m in a frame");
                 // A foot jump over 0.15 m, a crown drop over 0.02 m, or no watched frame at all is
                 // reported through kvz.
-                if (frames == 0) kvz(label + ": no frame of its growth was watched.");
-                if (drop > 0.15f) kvz($"{label}: its foot moved {drop:0.000} m in one frame, at {speed:0.000} m/s: a drop.");
-                if (fall > 0.02f) kvz($"{label}: its top fell {fall:0.000} m in one frame.");
+                if (frames == 0) owner.Fail(label + ": no frame of its growth was watched.");
+                if (drop > 0.15f) owner.Fail($"{label}: its foot moved {drop:0.000} m in one frame, at {speed:0.000} m/s: a drop.");
+                if (fall > 0.02f) owner.Fail($"{label}: its top fell {fall:0.000} m in one frame.");
             }
 
             internal bool IsTrustedKiaweCell(SiteData.Cell c)
@@ -348,7 +349,7 @@ namespace Torlavex.Play
             {
                 // Lists free trunks as species:id pairs joined by commas. They are judged at the
                 // controller world's rule time, not at ServerSecond.
-                return string.Join(",", FallenTrees.FreeTrunks(kwe(mapCell), site.siteId, FallenTrees.RuleTime(controller.World))
+                return string.Join(",", FallenTrees.FreeTrunks(WorldCells.Hex(controller.World, mapCell.index), site.siteId, FallenTrees.RuleTime(controller.World))
                     .Select(p => $"{p["species"]}:{p["id"]}"));
             }
 
@@ -433,7 +434,7 @@ namespace Torlavex.Play
 
             internal bool MapLying()
             {
-                return MapPhase() == FallenTrees.Phase.Lying;
+                return MapPhase() == FallenTrees.Phase.Log;
             }
 
             internal bool MapStill()
@@ -516,7 +517,7 @@ namespace Torlavex.Play
 
             internal bool IsFreeCell(SiteData.Cell c)
             {
-                return c != null && kwa(c) && !row.Contains(c);
+                return c != null && owner.Plantable(c) && !row.Contains(c);
             }
 
             internal IEnumerator PlantOnMapTrunk(string seed)
@@ -524,7 +525,7 @@ namespace Torlavex.Play
                 // Submits a trunk placement with mapId as the host. It then waits up to 10 s for
                 // the view to show a plant under mapId, the host's id, and then 2 s more.
                 controller.Submit(new JObject { ["type"] = "plant", ["cell"] = mapCell.index, ["species"] = seed, ["placement"] = "trunk", ["host"] = mapId }, null, true);
-                yield return kwd(10f);
+                yield return owner.Wait(10f);
                 yield return WaitFor(() => view.PlantOf(mapId) != null, 10f, seed + " planted on the map kiawe's trunk");
                 yield return new WaitForSecondsRealtime(2f);
             }

@@ -194,6 +194,12 @@ namespace Torlavex.Play
                     problems.Add(line + ": unknown command");
                     yield break;
             }
+
+            // The field at that index read as a number (invariant culture); NaN when it is missing
+            // or is not a number.
+            float Explicit(int index) =>
+                index < parts.Length && float.TryParse(parts[index], System.Globalization.NumberStyles.Float,
+                    System.Globalization.CultureInfo.InvariantCulture, out var value) ? value : float.NaN;
         }
         /// <summary>
         /// Maps a script key name to an Input System Key, succeeding only for a key other than

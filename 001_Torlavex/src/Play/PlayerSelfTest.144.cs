@@ -336,5 +336,12 @@ namespace Torlavex.Play
             yield return WaitFor(() => hud.Frame5PouchTierForTest == 0, 10f);
             if (!wasGod) yield return GodModeForPouch(false);
         }
+
+        /// <summary>The element's drawn rect from the interface root's corner, in the points Frame5Layout plans in.</summary>
+        private Rect Rect_(VisualElement element)
+        {
+            Rect root = bootstrap.Interface.InterfaceRoot.worldBound;
+            return new Rect(element.worldBound.position - root.position, element.worldBound.size);
+        }
     }
 }

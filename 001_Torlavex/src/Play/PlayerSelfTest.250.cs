@@ -23,6 +23,9 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        /// The interface that raises the problem dialog and counts the problems it has shown.
+        Hud problemDialog => bootstrap.Interface;
+
         /// <summary>
         /// Runs in a fixed order: land with the server, queue a change, lose the server, see the
         /// dialog, restore it so the queue drains, lose it again, travel, then revisit the first

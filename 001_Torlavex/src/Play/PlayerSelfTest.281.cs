@@ -233,5 +233,12 @@ namespace Torlavex.Play
                 climate.TodayForTest = null;
             }
         }
+
+        /// <summary>The hour as hhmm for logs and file names: 7.5 reads 0730, 16.5 reads 1630.</summary>
+        private static string HourLabel(float hour)
+        {
+            int minutes = Mathf.RoundToInt(hour * 60f);
+            return $"{minutes / 60:00}{minutes % 60:00}";
+        }
     }
 }

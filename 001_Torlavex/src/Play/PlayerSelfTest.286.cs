@@ -391,5 +391,8 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         yield return WaitFor(ZoomEnded, 6f);
         yield return SetAnimalsFrozen(false, "view zoom");
     }
+
+    /// Puts the view-zoom key, V, down or lets it up, as a keyboard state event.
+    void HoldZoomKey(bool down) => InputSystem.QueueStateEvent(keyboard, down ? new KeyboardState(Key.V) : new KeyboardState());
 }
 }

@@ -343,6 +343,17 @@ namespace Torlavex.Play
                 Check(seasons.Wet == wet, "the sprouting flush is the rule's, unchanged by the choices");
             Check(Calendar.MonthWords[Calendar.CivilDate(seasons.Moment.Day).Month - 1] == month,
                 "the world's own date did not change");
+
+            // Clicks the choice cell of this prefix's weather rows (prefix-weather-cloudy and the
+            // like) as the player would, then lets the HUD and the sky take it.
+            IEnumerator Choose(string name)
+            {
+                var cell = UnityEngine.UIElements.UQueryExtensions.Q<UnityEngine.UIElements.Button>(hud.InterfaceRoot, prefix + "-" + name);
+                Check(cell != null, $"{prefix}: the {name} cell is there");
+                if (cell != null) yield return PlayerClick(cell, name);
+                hud.ForceRefresh();
+                yield return Frames(3);
+            }
         }
     }
 }

@@ -460,7 +460,7 @@ namespace Torlavex.Play
             yield return Frames(3);
         }
 
-        IEnumerator ClickHex(Cell cell, string what)
+        IEnumerator ClickHex(Cell cell, string what = "the hex")
         {
             // Up to three attempts, repeated only when the hex stayed unselected because an animal
             // in front of it was picked instead, with a 2 s wait between them.

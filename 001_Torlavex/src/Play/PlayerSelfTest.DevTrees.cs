@@ -324,8 +324,8 @@ namespace Torlavex.Play
                 // decay may stay on.
                 if (step == 6)
                 {
-                    yield return WaitFor(() => view.DeadTrees.PhaseOf(kiawe.id) == FallenTrees.Phase.Stump, 10f);
-                    Check(view.DeadTrees.PhaseOf(kiawe.id) == FallenTrees.Phase.Stump, $"Advance decay past class V leaves a trunk in view ({view.DeadTrees.PhaseOf(kiawe.id)})");
+                    yield return WaitFor(() => view.DeadTrees.PhaseOf(kiawe.id) == FallenTrees.Phase.Trunk, 10f);
+                    Check(view.DeadTrees.PhaseOf(kiawe.id) == FallenTrees.Phase.Trunk, $"Advance decay past class V leaves a trunk in view ({view.DeadTrees.PhaseOf(kiawe.id)})");
                     Debug.Log($"SelfTest: dev trees, the trunk: line “{devResult()?.text}”; status “{StatusLine()}”; {Status()}.");
                     NoSelectionAsk(Dev("kill"), "a stump", "kiawe stump");
                     NoSelectionAsk(Dev("fell"), "a stump", "kiawe stump");
@@ -502,7 +502,7 @@ namespace Torlavex.Play
             {
                 // Both flags latch, because Bare and the fall are passing states that a later poll
                 // could miss.
-                wasBare |= view.DeadTrees.PhaseOf(fast.id) == FallenTrees.Phase.Bare;
+                wasBare |= view.DeadTrees.PhaseOf(fast.id) == FallenTrees.Phase.Snag;
                 if (view.DeadTrees.FallOf(fast.id)?.Item1 == DeadTreeView.Fall.Play)
                     fellAlone = true;
                 yield return WindowShot($"trees-13-decay-x10-{shots++:00}");
@@ -557,6 +557,81 @@ namespace Torlavex.Play
         void NoSelectionAsk(Button button, string situation, string label) =>
             Check(button != null && !button.enabledSelf && !string.IsNullOrEmpty(button.tooltip),
                 $"{label}: {button?.text} is off for {situation} and says why (“{button?.tooltip}”)");
+
+        /// Aims the camera down at the hex from close by; CameraSettle waits for it to arrive.
+        void FrameHex(Cell cell) =>
+            bootstrap.CameraController.Frame(SiteFrame.ToUnity(cell.x, bootstrap.GroundY(cell.x, cell.z), cell.z), 24f, 0.62f, -1.2f);
+
+        /// Waits until the camera holds still for five frames running, at most 5 s of real time.
+        IEnumerator CameraSettle()
+        {
+            var camera = bootstrap.CameraController.transform;
+            float until = Time.realtimeSinceStartup + 5f;
+            int still = 0;
+            var at = (camera.position, camera.rotation);
+            while (still < 5 && Time.realtimeSinceStartup < until)
+            {
+                yield return null;
+                var now = (camera.position, camera.rotation);
+                still = Vector3.Distance(now.position, at.position) < 0.001f && Quaternion.Angle(now.rotation, at.rotation) < 0.01f ? still + 1 : 0;
+                at = now;
+            }
+        }
+
+        /// Waits until the server's clock has moved the given seconds on, at most four times as
+        /// long (plus 10 s) of real time.
+        IEnumerator SimSeconds(float seconds)
+        {
+            double until = bootstrap.ServerNow + seconds;
+            float deadline = Time.realtimeSinceStartup + seconds * 4f + 10f;
+            while (bootstrap.ServerNow < until && Time.realtimeSinceStartup < deadline)
+                yield return null;
+        }
+
+        /// The world's plant of the species in the hex, or null.
+        JObject PlantRecord(Cell cell, string species) =>
+            SiteRules.Residents(WorldCells.Hex(bootstrap.Controller.World, cell.index)).FirstOrDefault(p => (string)p["species"] == species);
+
+        /// The hex's dead-tree record with that id, or null.
+        JObject DeadTree(Cell cell, string id) =>
+            FallenTrees.DeadTrees(WorldCells.Hex(bootstrap.Controller.World, cell.index)).FirstOrDefault(p => (string)p["id"] == id);
+
+        /// The tree is drawn and its pose has eased to its growth stage.
+        bool Grown(Cell cell, string id)
+        {
+            var plant = bootstrap.View.PlantOf(id);
+            var growth = (int?)SiteRules.Residents(WorldCells.Hex(bootstrap.Controller.World, cell.index)).FirstOrDefault(p => (string)p["id"] == id)?["growth"];
+            return plant != null && growth != null && plant.CurrentPose >= growth.Value - 1.001f;
+        }
+
+        /// One tree for the log: species, id, hex and stage.
+        string TreeLine(Cell cell, string species, string id) =>
+            $"{species} {id} in {cell.index}, stage {(int?)PlantRecord(cell, species)?["growth"]}";
+
+        /// The camera has not moved since the pose taken before the tree actions.
+        void CameraHeld(Transform camera, (Vector3 position, Quaternion rotation) at, string after) =>
+            Check(Vector3.Distance(camera.position, at.position) < 0.01f && Quaternion.Angle(camera.rotation, at.rotation) < 0.1f,
+                $"{after}: the camera stays put (moved {Vector3.Distance(camera.position, at.position):0.00} m, turned {Quaternion.Angle(camera.rotation, at.rotation):0.0}°)");
+
+        /// Clicks the tree button as the player would, then waits up to 10 s for the Dev panel's
+        /// line to report the word, calling poll each frame, and checks it did.
+        IEnumerator FallButtonClick(Button button, string label, string word, Action poll)
+        {
+            yield return PlayerClick(button, label);
+            float until = Time.realtimeSinceStartup + 10f;
+            while (!(devResult()?.text?.Contains(word) ?? false) && Time.realtimeSinceStartup < until)
+            {
+                poll?.Invoke();
+                yield return null;
+            }
+            Check(devResult()?.text?.Contains(word) ?? false, $"{label}: the line says {word} (“{devResult()?.text}”)");
+        }
+
+        /// The hex holds a living map tree that mapping keeps (a map palm or a map tree that is not
+        /// invasive), so the tree buttons must stay off for it.
+        static bool StayingMapTree(SiteController controller, Cell cell) =>
+            SiteRules.Residents(WorldCells.Hex(controller.World, cell.index)).Any(plant => (bool?)plant["preExisting"] == true
+                && !FallenTrees.MappedCanDie(plant, SoilValue.StatusOf(controller.Catalog, (string)plant["species"], controller.Site?.Region ?? "hawaii")));
 
         /// The button is on for the tree named.
         void EnabledFor(Button button, string label) =>

@@ -148,6 +148,37 @@ namespace Torlavex.Play
 			Rect short_bounds = hud.GraphicsPanelElement.worldBound;
 			Debug.Log($"Window capture: short window: Graphics pull-out {short_bounds}, interface {hud.InterfaceRoot.worldBound}.");
 			Application.Quit(0);
+
+			// Lets the interface lay out and the frame render, then saves the window as name.png.
+			IEnumerator Capture(string name)
+			{
+				hud.ForceRefresh();
+				for (int i = 0; i < 3; i++) yield return null;
+				yield return new WaitForEndOfFrame();
+				File.WriteAllBytes(Path.Combine(output, name + ".png"), CanvasShot().EncodeToPNG());
+			}
+
+			// Rests the mouse on the element's middle for the given frames, so its tooltip can show;
+			// a missing element is logged and only the frames pass.
+			IEnumerator Hover(VisualElement element, int frames)
+			{
+				if (element == null) Debug.LogWarning("Window capture: nothing to hover.");
+				else if (UnityEngine.InputSystem.Mouse.current is { } mouse)
+				{
+					var layoutCenter = element.worldBound.center * FixedCanvas.LayoutScale(hud.Panel);
+					var at = FixedCanvas.ToWindow(new Vector2(layoutCenter.x, FixedCanvas.Height - layoutCenter.y));
+					UnityEngine.InputSystem.InputSystem.QueueStateEvent(mouse, new UnityEngine.InputSystem.LowLevel.MouseState { position = at });
+				}
+				for (int i = 0; i < frames; i++) yield return null;
+			}
+
+			// Keeps each measured check, with its outcome, for window-checks.txt and the log.
+			void Check(bool ok, string what)
+			{
+				checks.AppendLine((ok ? "PASS " : "FAIL ") + what);
+				if (ok) Debug.Log("Window capture: " + what);
+				else Debug.LogError("Window capture: FAILED: " + what);
+			}
 		}
 
 		/// <summary>
@@ -222,6 +253,38 @@ namespace Torlavex.Play
 				yield return Frame("range-overview");
 			}
 			Debug.Log("Window capture: graphs done.");
+
+			// Ten frames for the charts to redraw after a change.
+			IEnumerator Settle()
+			{
+				for (int i = 0; i < 10; i++) yield return null;
+			}
+
+			// Saves the window as graph-name.png in the folder once the charts have settled.
+			IEnumerator Frame(string name)
+			{
+				yield return Settle();
+				yield return new WaitForEndOfFrame();
+				File.WriteAllBytes(Path.Combine(folder, "graph-" + name + ".png"), CanvasShot().EncodeToPNG());
+			}
+
+			// Clicks the graphs element with that name (a tab, a view or a range button) and lets the
+			// charts settle; a missing one is logged.
+			IEnumerator openGraphTab(string name)
+			{
+				var element = hud.InterfaceRoot.Q<VisualElement>(name);
+				if (element == null || InterfaceClick.Click(element) == null)
+					Debug.LogWarning("Window capture: the graphs have no " + name + " to click.");
+				yield return Settle();
+			}
+
+			// The -windowRange part at that index as a fraction, or the fallback when absent or unreadable.
+			double RangePart(int index, double fallback)
+			{
+				string[] given = (Argument("-windowRange") ?? "").Split(',');
+				return given.Length > index && double.TryParse(given[index], System.Globalization.NumberStyles.Float,
+					System.Globalization.CultureInfo.InvariantCulture, out double value) ? value : fallback;
+			}
 		}
 	}
 }

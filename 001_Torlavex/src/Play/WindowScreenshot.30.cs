@@ -14,6 +14,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using Torlavex.CameraControl;
+using Torlavex.Net;
 using Torlavex.World;
 using UnityEngine;
 using UnityEngine.UIElements;
