@@ -928,5 +928,20 @@ namespace Torlavex.Play
             // Animals are unfrozen at the end, whether or not the look section ran.
             yield return SetAnimalsFrozen(false, "decor hosts");
         }
+
+        /// <summary>Saves the window as it stands, once the last change has drawn.</summary>
+        private IEnumerator Photograph(string name)
+        {
+            yield return Frames(3);
+            yield return SaveWindow(name);
+        }
+
+        /// <summary>Frames the camera on the point from the distance and heading, lets it settle, then saves the window.</summary>
+        private IEnumerator Photograph(string name, Vector3 aim, float distance, float yaw)
+        {
+            bootstrap.CameraController.Frame(aim, distance, 0.5f, yaw);
+            yield return Frames(30);
+            yield return SaveWindow(name);
+        }
     }
 }

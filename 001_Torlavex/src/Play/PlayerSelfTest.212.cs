@@ -332,5 +332,11 @@ namespace Torlavex.Play
             // Leaves the controller with nothing selected once the sequence ends.
             controller.Deselect();
         }
+
+        /// <summary>The action box's Assign button.</summary>
+        VisualElement AssignCell() => FrameCell("frame-assign");
+
+        /// <summary>The element is there and drawn.</summary>
+        static bool IsShown(VisualElement element) => element != null && Frame5Shows(element);
     }
 }
