@@ -361,5 +361,9 @@ namespace Torlavex.Play
             yield return Frames(3);
             yield return HighlightBeamIgnoresClicks();
         }
+
+        /// <summary>An offset from the view's middle, as fractions of the view, read as percentages across and up.</summary>
+        private static string Grade(Vector2 offset) =>
+            $"{offset.magnitude * 100f:0.0} % off the middle ({offset.x * 100f:0.0} % across, {offset.y * 100f:0.0} % up)";
     }
 }
