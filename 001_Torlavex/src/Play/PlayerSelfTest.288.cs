@@ -281,5 +281,10 @@ namespace Torlavex.Play
                 }
             }
         }
+
+        /// <summary>How many of the hex's ground-cover slots are taken: its residents whose species is a ground cover.</summary>
+        private int Used(SiteData.Cell cell) =>
+            SiteRules.Residents(Torlavex.Net.WorldCells.Hex(bootstrap.Controller.World, cell.index))
+                .Count(p => bootstrap.Controller.Catalog?.Get((string)p["species"])?.isGroundCover == true);
     }
 }
