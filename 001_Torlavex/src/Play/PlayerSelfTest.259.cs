@@ -365,5 +365,13 @@ namespace Torlavex.Play
             CapturePage("at the end");
             hud.CloseDialogsForTest();
         }
+
+        /// <summary>The bank's stored seeds of the species, at the server's time.</summary>
+        private int SeedsOf(string species) =>
+            (int)SeedBench.Stored(bootstrap.Controller.SeedBank, species, bootstrap.Controller.ServerNowMs);
+
+        /// <summary>The dry seeds in the slot's pouch entry; 0 when the bank, the pouch or the entry is missing.</summary>
+        private int DryIn(PouchSlotView slot) =>
+            (int?)(bootstrap.Controller.SeedBank?["pouch"] as JArray)?.OfType<JObject>().FirstOrDefault(s => (string)s["id"] == slot.SlotId)?["dry"] ?? 0;
     }
 }
