@@ -355,5 +355,8 @@ namespace Torlavex.Play
                 yield return Frames(3);
             }
         }
+
+        /// <summary>The first word of the top bar's painted weather line (cloudy, sunny, clear, rain), or null while it is hidden.</summary>
+        private string WeatherWord() => bootstrap.Interface.WeatherLineForTest?.Split(' ')[0];
     }
 }
