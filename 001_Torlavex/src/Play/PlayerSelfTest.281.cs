@@ -240,5 +240,12 @@ namespace Torlavex.Play
             int minutes = Mathf.RoundToInt(hour * 60f);
             return $"{minutes / 60:00}{minutes % 60:00}";
         }
+
+        /// <summary>Lets the look draw for two frames, then saves the window under the name.</summary>
+        private IEnumerator Shot(string name)
+        {
+            yield return Frames(2);
+            yield return SaveWindow(name);
+        }
     }
 }
