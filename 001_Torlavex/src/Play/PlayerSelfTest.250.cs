@@ -399,6 +399,9 @@ namespace Torlavex.Play
             // Reports true only on an exact match, so a timeout in either wait shows as false
             // instead of throwing.
             done(seeds(species) == count);
+
+            // The seeds of the species the server's bank copy holds, fresh and dry.
+            long seeds(string of) => SiteRules.SeedCount(controller.SeedBank, of, 0, 0);
         }
     }
 }
