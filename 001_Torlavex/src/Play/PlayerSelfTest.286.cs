@@ -31,6 +31,8 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
     Camera lens;
     float restFov;
     float plantHeight;
+    /// The zoomed plant's middle, in Unity space (TouchCamera's middle is a screen point).
+    Vector3 plantMiddle;
     Vector3 facing;
     float yaw;
     int frames;
@@ -130,7 +132,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         }
         // The plant centre falls back from the mount's bounds to the drawn point, and then to the
         // origin.
-        middle = view.Decor.MountForTest(mapCell.index, mount)?.Bounds.center
+        plantMiddle = view.Decor.MountForTest(mapCell.index, mount)?.Bounds.center
             ?? view.Decor.DrawnAt(mapCell.index, mount)?.point ?? Vector3.zero;
         plantHeight = view.Decor.DrawnBounds(mapCell.index, mount)?.size.y ?? .45f;
         // Only the horizontal part of the bark normal is kept. For a normal along +z, atan2(0, 1)
@@ -303,7 +305,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         HoldZoomKey(true);
         yield return new WaitForSecondsRealtime(0.5f);
         var shots = ShotView.For(orbit);
-        var (siteX, siteZ) = SiteFrame.FromUnity(middle);
+        var (siteX, siteZ) = SiteFrame.FromUnity(plantMiddle);
         // The shot stands 10 m off the plant on both site axes, 5 m above the ground.
         shots.Show(new SiteShots.Shot
         {
@@ -328,7 +330,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
 
         yield return Dolly(25f);
         // The follow target is a local copy of the plant centre, so the followed point is fixed.
-        var stands = middle;
+        var stands = plantMiddle;
         orbit.StartFollow("view zoom test", () => stands);
         yield return new WaitForSecondsRealtime(2f);
         var followPosition = lens.transform.position;
@@ -391,6 +393,9 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         yield return WaitFor(ZoomEnded, 6f);
         yield return SetAnimalsFrozen(false, "view zoom");
     }
+
+    /// Where the zoomed plant's middle shows in the window, in pixels.
+    Vector2 PlantOnScreen() => lens.WorldToScreenPoint(plantMiddle);
 
     /// Puts the view-zoom key, V, down or lets it up, as a keyboard state event.
     void HoldZoomKey(bool down) => InputSystem.QueueStateEvent(keyboard, down ? new KeyboardState(Key.V) : new KeyboardState());
