@@ -195,10 +195,11 @@ namespace Torlavex.Play
                     yield break;
             }
 
-            // The field at that index read as a number (invariant culture); NaN when it is missing
-            // or is not a number.
-            float Explicit(int index) =>
-                index < parts.Length && float.TryParse(parts[index], System.Globalization.NumberStyles.Float,
+            // The field at that index read as a number (invariant culture); the fallback (NaN
+            // unless given) when it is missing, NaN when it is not a number.
+            float Explicit(int index, float fallback = float.NaN) =>
+                index >= parts.Length ? fallback
+                : float.TryParse(parts[index], System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out var value) ? value : float.NaN;
         }
         /// <summary>

@@ -930,14 +930,14 @@ namespace Torlavex.Play
         }
 
         /// <summary>Saves the window as it stands, once the last change has drawn.</summary>
-        private IEnumerator Photograph(string name)
+        private System.Collections.IEnumerator Photograph(string name)
         {
             yield return Frames(3);
             yield return SaveWindow(name);
         }
 
         /// <summary>Frames the camera on the point from the distance and heading, lets it settle, then saves the window.</summary>
-        private IEnumerator Photograph(string name, Vector3 aim, float distance, float yaw)
+        private System.Collections.IEnumerator Photograph(string name, Vector3 aim, float distance, float yaw)
         {
             bootstrap.CameraController.Frame(aim, distance, 0.5f, yaw);
             yield return Frames(30);
