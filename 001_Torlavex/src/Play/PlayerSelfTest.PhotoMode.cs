@@ -760,5 +760,12 @@ namespace Torlavex.Play
             // was recorded.
             End();
         }
+
+        /// <summary>Lets the real seconds pass (time scale does not stretch them); 0 waits one frame.</summary>
+        private IEnumerator Wait(float seconds)
+        {
+            if (seconds <= 0f) yield return null;
+            else yield return new WaitForSecondsRealtime(seconds);
+        }
     }
 }
