@@ -370,6 +370,10 @@ namespace Torlavex.Play
         private int SeedsOf(string species) =>
             (int)SeedBench.Stored(bootstrap.Controller.SeedBank, species, bootstrap.Controller.ServerNowMs);
 
+        /// <summary>The seeds in the slot's pouch entry, dry plus fresh, with missing fields taken as 0.</summary>
+        private int SlotSeeds(PouchSlotView slot) =>
+            DryIn(slot) + ((int?)(bootstrap.Controller.SeedBank?["pouch"] as JArray)?.OfType<JObject>().FirstOrDefault(s => (string)s["id"] == slot.SlotId)?["fresh"] ?? 0);
+
         /// <summary>The dry seeds in the slot's pouch entry; 0 when the bank, the pouch or the entry is missing.</summary>
         private int DryIn(PouchSlotView slot) =>
             (int?)(bootstrap.Controller.SeedBank?["pouch"] as JArray)?.OfType<JObject>().FirstOrDefault(s => (string)s["id"] == slot.SlotId)?["dry"] ?? 0;
