@@ -300,5 +300,8 @@ namespace Torlavex.Play
             // The interface scale saved at the start is put back.
             hud.Panel.scale = scale;
         }
+
+        /// <summary>The interface element of that name (a hold-menu action such as move-tree), or null when it is not built.</summary>
+        private VisualElement TestElement(string name) => bootstrap.Interface.InterfaceRoot.Q(name);
     }
 }
