@@ -194,6 +194,13 @@ namespace Torlavex.Play
                     problems.Add(line + ": unknown command");
                     yield break;
             }
+
+            // The field at that index read as a number (invariant culture); the fallback (NaN
+            // unless given) when it is missing, NaN when it is not a number.
+            float Explicit(int index, float fallback = float.NaN) =>
+                index >= parts.Length ? fallback
+                : float.TryParse(parts[index], System.Globalization.NumberStyles.Float,
+                    System.Globalization.CultureInfo.InvariantCulture, out var value) ? value : float.NaN;
         }
         /// <summary>
         /// Maps a script key name to an Input System Key, succeeding only for a key other than

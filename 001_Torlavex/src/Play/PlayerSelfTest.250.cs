@@ -23,6 +23,9 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        /// The interface that raises the problem dialog and counts the problems it has shown.
+        Hud problemDialog => bootstrap.Interface;
+
         /// <summary>
         /// Runs in a fixed order: land with the server, queue a change, lose the server, see the
         /// dialog, restore it so the queue drains, lose it again, travel, then revisit the first
@@ -396,6 +399,9 @@ namespace Torlavex.Play
             // Reports true only on an exact match, so a timeout in either wait shows as false
             // instead of throwing.
             done(seeds(species) == count);
+
+            // The seeds of the species the server's bank copy holds, fresh and dry.
+            long seeds(string of) => SiteRules.SeedCount(controller.SeedBank, of, 0, 0);
         }
     }
 }
