@@ -219,6 +219,10 @@ namespace Torlavex.Net
         /// </summary>
         readonly string siteDataSha256;
         readonly string rulesetVersion;
+        public string SiteDataSha256 => siteDataSha256;
+        public string RulesetVersion => rulesetVersion;
+        /// <summary>The world namespace this session's client talks to.</summary>
+        public string WorldNamespace => client.WorldNamespace;
 
         /// <summary>
         /// Last world shown, or null before any; Accept treats a higher generation as a replacement
