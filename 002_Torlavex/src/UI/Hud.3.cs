@@ -512,91 +512,78 @@ namespace Torlavex.UI
         /// states change it. Ids with empty actions need no HUD setup here, and the tool-card
         /// states are appended at the end.
         /// </summary>
-        public List<(string id, Action open)> CaptureStates(string selectCell)
+        public List<(string name, Action state)> CaptureStates(string selectCell = null)
         {
             var debugInfoPreference = DebugInfo.Preference;
-            var states = new List<(string id, Action open)>
+            var states = new List<(string name, Action state)>
             {
                 ("hud-overview", () =>
                 {
                     DebugInfo.Preference = debugInfoPreference;
-                    DebugInfo.Enabled = false;
-                    DebugInfo.Timings = false;
+                    debugStripOpen = false;
                 }),
                 ("hud-selected", () =>
                 {
-                    controller.CenterOnCell(selectCell);
-                    controller.NoteSelect();
+                    controller.SelectCell(selectCell != null && bootstrap.Site.CellsByIndex.TryGetValue(selectCell, out var cell) ? cell : null);
                 }),
                 ("hud-fence-ghost", () =>
                 {
-                    controller.CenterOnCell("13,8");
-                    controller.ArmSeedTool();
-                    controller.NoteFencePreview(controller.RenderCell("13,8"));
+                    controller.AimFenceLegForCapture(bootstrap.Site.CellsByIndex.GetValueOrDefault("13,8"));
                 }),
-                ("hud-debug-strip", () => DebugInfo.Preference |= DebugInfo.Framerate | DebugInfo.TileDistance),
-                ("hud-settings", () => { controller.CenterOnCell("13,8"); settings.Open(); }),
-                ("hud-window-quit", () => quitWindow.Open()),
-                ("hud-help", () => help.Open()),
-                ("hud-credits", credits.Open),
-                ("hud-missions", missions.Open),
+                ("hud-debug-strip", () => { DebugInfo.Preference = true; debugStripOpen = true; }),
+                ("hud-settings", () => OpenSettings()),
+                ("hud-window-quit", () => AskWindowQuitForCapture()),
+                ("hud-help", () => OpenHelp()),
+                ("hud-credits", OpenCredits),
+                ("hud-missions", OpenMissions),
                 ("hud-collect-filter", () =>
                 {
-                    // The collect-filter states differ only in collectFilterSlot: 1 here and 0 for
-                    // the all-card state.
-                    collectFilterSlot = 1;
-                    controller.ArmCollectTool();
-                    CollectFilterOpen = true;
+                    OpenFilterMenu(Verb.Collect);
                 }),
                 ("hud-collect-all-card", () =>
                 {
-                    collectFilterSlot = 0;
-                    controller.ArmCollectTool();
-                    CollectFilterOpen = true;
+                    OpenFilterMenu(Verb.Collect);
                 }),
-                ("hud-plant", () => controller.ArmSeedTool()),
-                ("hud-inventory", () => OpenHoldingsSheet()),
+                ("hud-plant", () => PouchCardClicked(0)),
+                ("hud-inventory", () => OpenSeedInventory(null)),
                 ("hud-seedbank", () => OpenSeedBank()),
-                ("hud-seedbank-storage", () => OpenSeedBank(controller.SeedBank.First().Key)),
-                ("hud-seedbank-slot", () => OpenSeedInventory(0)),
-                ("hud-dev", dev.Open),
-                ("hud-dev-graphics", () => dev.Open()),
+                ("hud-seedbank-storage", () => { OpenSeedBank(); sbStation = "storage"; RefreshSeedBank(); }),
+                ("hud-seedbank-slot", () => OpenSeedInventory(ViewModel().Pouch.FirstOrDefault()?.SlotId)),
+                ("hud-dev", () => DevPanelOpen = true),
+                ("hud-dev-graphics", () => { DevPanelOpen = true; GraphicsPanelOpen = true; }),
                 ("hud-decor-place", () =>
                 {
                     // Both decor states open the fixture tool and show the decor panel; the edit
                     // state also arms the edit-decor tool.
-                    fixtureTool.IsOpen = true;
-                    Show(decor, true);
+                    EnterDecorForCapture();
                 }),
                 ("hud-decor-edit", () =>
                 {
-                    fixtureTool.IsOpen = true;
-                    Show(decor, true);
-                    controller.ArmEditDecorTool();
+                    EnterDecorForCapture();
+                    controller.SetDecorTool(DecorTool.Edit);
                 }),
-                ("hud-clear-plants", () => dev.Open(DevGroup.Site)),
+                ("hud-clear-plants", () => { DevPanelOpen = true; OpenClearDialog("plants", devPanel.Q<Button>(className: "clear-plants")); }),
                 ("hud-datafiles", OpenDatafiles),
-                ("hud-capture-menu", captureMenu.Open),
-                ("hud-debug-messages", () => messages.Open()),
-                ("hud-dev-bar-more", () => devBar.Open()),
-                ("hud-coach-menu", coach.Open),
+                ("hud-capture-menu", () => OpenCaptureMenuForTest(true)),
+                ("hud-debug-messages", () => OpenDebugMessages()),
+                ("hud-dev-bar-more", () => OpenDevBarMoreForTest(true)),
+                ("hud-coach-menu", OpenCoachMenu),
                 ("hud-orchard-zones", () =>
                 {
                     // Turns on the zone layer and shows the layers panel.
-                    ZoneLayer = true;
-                    Show(layers, true);
+                    OpenPlanMap();
                 }),
-                ("hud-orchard-counter", () => Toast("A woven storage box. You collected 12 species!")),
-                ("hud-orchard-card", () => Toast("You celebrated an orchard! You collected 3 new species.")),
+                ("hud-orchard-counter", () => Toast.Show("A woven storage box. You collected 12 species!")),
+                ("hud-orchard-card", () => Toast.Show("You celebrated an orchard! You collected 3 new species.")),
                 ("hud-orchard-card-map", () =>
                 {
-                    ZoneLayer = true;
-                    Toast("You celebrated an orchard! Let's open the Map to see all your orchards.");
+                    OpenPlanMap();
+                    Toast.Show("You celebrated an orchard! Let's open the Map to see all your orchards.");
                 }),
-                ("hud-orchard-card-grass", () => Toast("You celebrated an orchard! You are allowed to modify 2 seeds in native grass.")),
-                ("hud-orchard-win", () => modal.OpenHosted(Confirm(
+                ("hud-orchard-card-grass", () => Toast.Show("You celebrated an orchard! You are allowed to modify 2 seeds in native grass.")),
+                ("hud-orchard-win", () => OpenDialog(Confirm(
                     "You collected 5 orchard zones. Next milestone is 25. Run more missions to preserve more and earn new seeds.",
-                    () => { }))),
+                    () => { }), Here)),
                 ("dogs-adopt", () => { }),
                 ("dogs-entry-skill", () => { }),
                 ("dogs-entry-button", () => { }),
@@ -610,6 +597,16 @@ namespace Torlavex.UI
             // The tool-card states take the same cell as the selection state.
             states.AddRange(ToolCardCaptureStates(selectCell));
             return states;
+        }
+
+        /// <summary>A message dialog whose one button closes it and then runs done.</summary>
+        Dialog Confirm(string text, Action done)
+        {
+            VisualElement box = Box(null, "help-dialog", "glass", "clear-dialog");
+            var dialog = new Dialog { Box = box, Backdrop = "backdrop-help" };
+            Text(DialogBody(box), text, "dialog-text");
+            dialog.Focus = Btn(Box(box, "clear-dialog-actions"), "OK", () => { CloseDialog(dialog); done(); }, "clear-dialog-button");
+            return dialog;
         }
 
         // ------------------------------------------------------- plumbing

@@ -181,6 +181,13 @@ namespace Torlavex.UI
                 .OrderBy(e => (bool?)e.Item2["preExisting"] == true).Select(e => (string)e.Item2["id"]).FirstOrDefault();
         }
 
+        /// <summary>Runs one capture state's setup on the site, then marks the HUD for a redraw.</summary>
+        void OpenCaptured(string name, Action<SiteData> setup)
+        {
+            setup(bootstrap.Site);
+            dirty = true;
+        }
+
         public List<(string name, Action state)> PhoneCaptureStates(string selectCell = null)
         {
             // cell stays null when selectCell is null or no cell has that index. The lambdas below
@@ -196,52 +203,39 @@ namespace Torlavex.UI
             // Each entry pairs a capture name with the action that sets up its screen.
             // OpenCaptured takes a capture name and a setup callback that receives g. Entries with
             // an empty callback do no setup here beyond opening the capture by name. Page states
-            // open a page by its element name instead.
+            // open their page directly.
             var list = new List<(string, Action)>
             {
-                ("overview", () => OpenCaptured(CaptureId("overview", selectCell), g => controller.FocusCell(g.CellByIndex(cell.index), false))),
-                ("selected", () => OpenCaptured("selected", g => controller.FocusCell(g.CellByIndex(cell.index), false))),
-                ("brush", () => OpenCaptured("brush", g => ToggleBrushTool(Tool.RaiseLower))),
-                ("plant", () => OpenCaptured("plant", g => Plant(firstSlot))),
-                ("raze", () => OpenCaptured("raze", g => ToggleBrushTool(Tool.Raze))),
-                ("picked", () => OpenCaptured("picked", g => { ToggleBrushTool(Tool.RaiseLower); controller.Plant(firstSlot); })),
-                ("brush-menu", () => OpenCaptured("brush-menu", g => OpenCommandMenu(Torlavex.Play.Verb.Paintbrush))),
-                ("raze-filter", () => OpenCaptured("raze-filter", g => OpenCommandMenu(Torlavex.Play.Verb.Raze))),
-                ("hold-hex", () => OpenCaptured("hold-hex", g => BeginHold(new CellTarget(g.CellByIndex(cell.index))))),
-                ("hold-row", () => OpenCaptured("hold-row", g => { SelectPlantMode(true); BeginHold(new CellTarget(g.CellByIndex(cell.index))); })),
-                ("hold-plant", () => OpenCaptured("hold-plant", g => { var t = CaptureTree(g.CellByAxial(cell.q, cell.r)); if (t != null) CaptureBlock().holdRow(TestReport.AtOrFirst(bootstrap.Site.CellsByIndex, selectCell, true), new JObject { ["kind"] = "tree", ["id"] = t, ["variant"] = (int)BioData.Render(g).First(p => p.Item1 == t).Item2, ["tropical"] = g.TerrainKindAt(cell.q, cell.r) == 4 ? (bool?)true : null }); })),
-                ("fence-ghost", () => OpenCaptured("fence-ghost", g => { controller.ToggleFenceTool(); var free = g.SurroundingPos(g.CellByIndex(cell.index)).Where(p => g.CellAt(p.q, p.r) != null).OrderBy(p => p).ToList(); if (free.Count >= 2) { TapAt(cell.index, 1); TapAt(g.PosKey(free[0]), 1); TapAt(g.PosKey(free[1]), 1); } })),
-                ("move", () => OpenCaptured("move", g => BeginFenceMove(g.CellByIndex(cell.index), new Vec2i(1, 0)))),
-                ("animal", () => OpenCaptured("animal", g => { AnimalGet(); curry((Animal animal) => OpenAnimalDialog(animal, null))(); })),
-                ("problem-toast", () => OpenCaptured("problem-toast", g => { Toast.SetProblemToast(); Toast.Show("Setup check failed"); dirty = true; })),
-                ("species-picker", () => OpenCaptured("species-picker", g => { filterMenu.Clear(); BuildSpeciesPicker(cell.index); filterMenu.RemoveFromClassList("hidden"); PlaceFilterMenu(); dirty = true; })),
-                ("missions", () => OpenPageState("page-book", true)),
-                ("skills", () => OpenPageState("page-report", true)),
-                ("menu", () => OpenPageState("page-menu", true)),
-                ("settings", () => OpenPageState("page-settings", true)),
-                ("developer", () => OpenPageState("page-dev", true)),
-                ("help", () => OpenPageState("page-help", true)),
-                ("feedback", () => OpenPageState("page-feedback", true)),
-                ("credits", () => OpenPageState("page-credits", true)),
-                ("tutorials", () => OpenPageState("page-tutorials", true)),
-                ("welcome", () => { if (dialogs.Count == 0) OpenDialog(WelcomeDialog("First steps", new[] { "Welcome. The deck lets you work " + controller.Site.Name + ".", "Tap the ground to select where it is. A second tap on a selected tree picks it.", "On the phone, a twist alone turns the map whatever already touches the screen; a twist on a finger rising out of the screen's edge turns it about the point the other held. Hold a finger over a plant for what to do with it, and over the ground for hexes like it." }), true); }),
-                ("seedbank", () => OpenPageState("page-bag", true)),
-                ("seedbank-storage", () => {
-                // Prefers the tutorial log section whose prefix is "captureSpecies", skipping null
-                // sections.
-                var spLog = TutorialScript.LogSections().FirstOrDefault(s => s != null && s.LogPrefix == "captureSpecies");
-                // With that section, Areas runs first, then the bag page opens, then Pick runs.
-                // Areas and Pick both get sbStation, and the capture is centred on the section's
-                // own log cell.
-                if (spLog != null) OpenCapture("seedbank-storage", (g, d) => { spLog.Areas(g, d, this, sbStation); OpenPage("page-bag"); spLog.Pick(g, d, controller, this, sbStation); }, captureCell: spLog.LogCell(controller.World));
-                else OpenCaptured("seedbank-storage", g => {
-                // Without the section, the soft actions are tried in turn: "sell-grass", then
-                // "sell-2", then "sell-whole" after opening the dev page. "grow" is tapped only
-                // when "sell-grass" failed.
-                if (TapSoftAction("sell-grass")) OpenPageState("page-dev", true);
-                else { if (TapSoftAction("sell-2")) OpenPageState("page-dev", true); else { OpenPageState("page-dev", true); if (TapSoftAction("sell-whole")) OpenPageState("page-dev", true); } TapSoftAction("grow"); } }); }),
-                ("seedbank-graphs", () => { var sbLog = TutorialScript.LogSections().FirstOrDefault(s => s != null && s.LogPrefix == "liveHistory"); if (sbLog != null) OpenCapture("seedbank-graphs", (g, d) => sbLog.Areas(g, d, this, sbStation), captureCell: sbLog.LogCell(controller.World)); }),
-                ("datafiles", () => OpenCaptured("datafiles", g => Tap("-messages"))),
+                ("overview", () => OpenCaptured("overview", g => { })),
+                ("selected", () => OpenCaptured("selected", g => controller.SelectCell(cell))),
+                ("brush", () => OpenCaptured("brush", g => VerbClicked(Torlavex.Play.Verb.Brush, -1))),
+                ("plant", () => OpenCaptured("plant", g => PouchCardClicked(firstSlot))),
+                ("raze", () => OpenCaptured("raze", g => VerbClicked(Torlavex.Play.Verb.Raze, -1))),
+                ("picked", () => OpenCaptured("picked", g => { controller.SelectCell(cell); controller.SelectResident(CaptureTree(cell)); })),
+                ("brush-menu", () => OpenCaptured("brush-menu", g => OpenBrushMenu())),
+                ("raze-filter", () => OpenCaptured("raze-filter", g => OpenTouchFilter(Torlavex.Play.Verb.Raze))),
+                ("hold-hex", () => OpenCaptured("hold-hex", g => OpenHexMenuAt(MiddleAnchor(), cell))),
+                ("hold-row", () => OpenCaptured("hold-row", g => { controller.SelectCell(cell); RefreshNowForTest(); HoldForTest(PlantRowElement(0)); })),
+                ("hold-plant", () => OpenCaptured("hold-plant", g => { var t = CaptureTree(cell); if (t != null) OpenFieldPlantMenuAt(cell, t, MiddleAnchor()); })),
+                ("fence-ghost", () => OpenCaptured("fence-ghost", g => controller.AimFenceLegForCapture(cell))),
+                ("move", () => OpenCaptured("move", g => controller.StartTouchMove(cell, CaptureTree(cell, true)))),
+                ("animal", () => OpenCaptured("animal", g => controller.SelectAnimal(controller.AnimalsIn(cell).FirstOrDefault().id))),
+                ("problem-toast", () => OpenCaptured("problem-toast", g => { Toast.Show("Setup check failed"); dirty = true; })),
+                ("species-picker", () => OpenCaptured("species-picker", g => OpenSeedInventory(null))),
+                ("missions", () => OpenMissionsPage()),
+                ("skills", () => OpenSkillsForCapture()),
+                ("menu", () => OpenMenuPage()),
+                ("settings", () => OpenSettingsPage()),
+                ("developer", () => OpenDevForCapture()),
+                ("help", () => OpenHelpPage()),
+                ("feedback", () => OpenFeedback()),
+                ("credits", () => OpenCreditsPage()),
+                ("tutorials", () => OpenTutorialsPage()),
+                ("welcome", () => { if (dialogs.Count == 0) OpenWelcome(); }),
+                ("seedbank", () => OpenSeedBank()),
+                ("seedbank-storage", () => { OpenSeedBank(); sbStation = "storage"; RefreshSeedBank(); }),
+                ("seedbank-graphs", () => { OpenSeedBank(); sbStation = "data"; RefreshSeedBank(); }),
+                ("datafiles", () => OpenCaptured("datafiles", g => OpenDatafiles())),
                 ("decor-place", () => OpenCaptured("decor-place", g => { })),
                 ("decor-catalogue", () => OpenCaptured("decor-catalogue", g => { })),
                 ("decor-edit", () => OpenCaptured("decor-edit", g => { })),
