@@ -524,7 +524,7 @@ namespace Torlavex.UI
                 }),
                 ("hud-selected", () =>
                 {
-                    controller.SelectCell(selectCell != null && bootstrap.Site.CellsByIndex.TryGetValue(selectCell, out var cell) ? cell : null);
+                    controller.ApplySelection(new[] { selectCell }, SiteController.SelectOp.Replace);
                 }),
                 ("hud-fence-ghost", () =>
                 {

@@ -207,15 +207,15 @@ namespace Torlavex.UI
             var list = new List<(string, Action)>
             {
                 ("overview", () => OpenCaptured("overview", g => { })),
-                ("selected", () => OpenCaptured("selected", g => controller.SelectCell(cell))),
+                ("selected", () => OpenCaptured("selected", g => controller.ApplySelection(new[] { selectCell }, SiteController.SelectOp.Replace))),
                 ("brush", () => OpenCaptured("brush", g => VerbClicked(Torlavex.Play.Verb.Brush, -1))),
                 ("plant", () => OpenCaptured("plant", g => PouchCardClicked(firstSlot))),
                 ("raze", () => OpenCaptured("raze", g => VerbClicked(Torlavex.Play.Verb.Raze, -1))),
-                ("picked", () => OpenCaptured("picked", g => { controller.SelectCell(cell); controller.SelectResident(CaptureTree(cell)); })),
+                ("picked", () => OpenCaptured("picked", g => { controller.ApplySelection(new[] { selectCell }, SiteController.SelectOp.Replace); controller.SelectResident(CaptureTree(cell)); })),
                 ("brush-menu", () => OpenCaptured("brush-menu", g => OpenBrushMenu())),
                 ("raze-filter", () => OpenCaptured("raze-filter", g => OpenTouchFilter(Torlavex.Play.Verb.Raze))),
                 ("hold-hex", () => OpenCaptured("hold-hex", g => OpenHexMenuAt(MiddleAnchor(), cell))),
-                ("hold-row", () => OpenCaptured("hold-row", g => { controller.SelectCell(cell); RefreshNowForTest(); HoldForTest(PlantRowElement(0)); })),
+                ("hold-row", () => OpenCaptured("hold-row", g => { controller.ApplySelection(new[] { selectCell }, SiteController.SelectOp.Replace); RefreshNowForTest(); HoldForTest(PlantRowElement(0)); })),
                 ("hold-plant", () => OpenCaptured("hold-plant", g => { var t = CaptureTree(cell); if (t != null) OpenFieldPlantMenuAt(cell, t, MiddleAnchor()); })),
                 ("fence-ghost", () => OpenCaptured("fence-ghost", g => controller.AimFenceLegForCapture(cell))),
                 ("move", () => OpenCaptured("move", g => controller.StartTouchMove(cell, CaptureTree(cell, true)))),
