@@ -509,8 +509,7 @@ namespace Torlavex.UI
         /// <summary>
         /// Each id is paired with an action that sets the HUD state for a screenshot. The debug
         /// preference is read when the list is built, so "hud-overview" can restore it after other
-        /// states change it. Ids with empty actions need no HUD setup here, and the tool-card
-        /// states are appended at the end.
+        /// states change it. The tool-card states are appended at the end.
         /// </summary>
         public List<(string name, Action state)> CaptureStates(string selectCell = null)
         {
@@ -584,15 +583,15 @@ namespace Torlavex.UI
                 ("hud-orchard-win", () => OpenDialog(Confirm(
                     "You collected 5 orchard zones. Next milestone is 25. Run more missions to preserve more and earn new seeds.",
                     () => { }), Here)),
-                ("dogs-adopt", () => { }),
-                ("dogs-entry-skill", () => { }),
-                ("dogs-entry-button", () => { }),
-                ("dogs-list", () => { }),
-                ("dogs-adopt-long", () => { }),
-                ("dogs-list-long", () => { }),
-                ("dogs-home-long", () => { }),
-                ("character-lab", () => { }),
-                ("dog-lab", () => { })
+                ("dogs-adopt", () => DogsCaptureAdopt()),
+                ("dogs-entry-skill", () => DogsCaptureSkill(false)),
+                ("dogs-entry-button", () => DogsCaptureButton()),
+                ("dogs-list", () => DogsCaptureList()),
+                ("dogs-adopt-long", () => DogsCaptureAdopt(true)),
+                ("dogs-list-long", () => DogsCaptureList(true)),
+                ("dogs-home-long", () => DogsCaptureHome()),
+                ("character-lab", () => OpenCharacterLab()),
+                ("dog-lab", () => OpenDogLab())
             };
             // The tool-card states take the same cell as the selection state.
             states.AddRange(ToolCardCaptureStates(selectCell));
