@@ -552,7 +552,7 @@ namespace Torlavex.UI
                 ("hud-dev-graphics", () => { DevPanelOpen = true; GraphicsPanelOpen = true; }),
                 ("hud-decor-place", () =>
                 {
-                    // Both decor states open the fixture tool and show the decor panel; the edit
+                    // Both decor states enter decor mode with the strip asked open; the edit
                     // state also arms the edit-decor tool.
                     EnterDecorForCapture();
                 }),
@@ -569,7 +569,7 @@ namespace Torlavex.UI
                 ("hud-coach-menu", OpenCoachMenu),
                 ("hud-orchard-zones", () =>
                 {
-                    // Turns on the zone layer and shows the layers panel.
+                    // Opens the Map, which shows the orchard zones.
                     OpenPlanMap();
                 }),
                 ("hud-orchard-counter", () => Toast.Show("A woven storage box. You collected 12 species!")),
