@@ -573,7 +573,7 @@ namespace Torlavex.UI
         /// Builds a short path for reports from each element's type name, its #name when set, and
         /// its classes in brackets, such as VisualElement[card] &gt; Label#title[heading].
         /// </summary>
-        private static string Describe(VisualElement element)
+        internal static string Describe(VisualElement element)
         {
             static string One(VisualElement e)
             {
