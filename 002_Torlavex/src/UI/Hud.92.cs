@@ -147,6 +147,34 @@ namespace Torlavex.UI
             }
         }
 
+        /// <summary>The plants the world reports, or -1 before its first view.</summary>
+        int plantCount => current?.Stewardship?.Plants ?? -1;
+
+        // A swatch cell's tap.
+        static void SwitchTap(VisualElement cell, Action tapped) => cell.RegisterCallback<ClickEvent>(_ => tapped());
+
+        // A developer tool's dialog, opened with its header; returns it and the box to fill.
+        (Dialog, VisualElement) FreshDialog(string title, Action closed)
+        {
+            var box = Box(null, "help-dialog", "glass");
+            var dialog = new Dialog { Box = box, Backdrop = "backdrop-help", OnClose = closed, Parent = "dev" };
+            dialog.Focus = DialogHeader(box, dialog, "DEVELOPER TOOL", title);
+            OpenDialog(dialog, Here);
+            return (dialog, box);
+        }
+
+        // A dialog's scrolling middle; its footer row follows it into whatever holds it.
+        static VisualElement DialogBody(out VisualElement footer)
+        {
+            var body = new ScrollView(ScrollViewMode.Vertical) { horizontalScrollerVisibility = ScrollerVisibility.Hidden };
+            body.AddToClassList("dialog-body");
+            var row = footer = Box(null, "clear-dialog-actions");
+            body.RegisterCallback<AttachToPanelEvent>(_ => { if (row.parent == null) body.parent?.Insert(body.parent.IndexOf(body) + 1, row); });
+            return body;
+        }
+
+        static Label DialogLabel(VisualElement parent) => Text(parent, "", "dialog-text", "clear-dialog-text");
+
         // Developer tool: clears one chosen scope of saved data after a
         // confirmation. The confirm button is live only while a scope is
         // chosen, the session may still reset, and the project the dialog
