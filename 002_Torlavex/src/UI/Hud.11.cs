@@ -367,7 +367,7 @@ namespace Torlavex.UI {
                 crowns ??= ForestShade.CrownsAround(world, bootstrap.Site, controller.Catalog, index, now);
                 // A tree with shade allowance left does not stop the search; the first tree with
                 // none makes the cell count.
-                if (ForestShade.Of(world, bootstrap.Site, controller.Catalog, index, row, now, crowns).Remaining > 0) continue;
+                if (ForestShade.Of(world, bootstrap.Site, controller.Catalog, index, row, now, crowns).speed > 0) continue;
                 return true;
             }
             return false;

@@ -111,7 +111,7 @@ namespace Torlavex.UI
             if (winSweep == WinSweep.Running && !camera.Guiding) EndWinSweep("arrived or taken");
             else if (winSweep == WinSweep.Running && Time.unscaledTime - winSweepAt > 16f)
             {
-                camera.StopGuide("the win's sweep took too long", eased: true);
+                camera.StopGuide("the win's sweep took too long", arrive: true);
                 EndWinSweep("time");
             }
             // The tutorial's own pose, decided once when the view starts.

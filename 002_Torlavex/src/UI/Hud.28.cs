@@ -417,7 +417,7 @@ namespace Torlavex.UI
                 // Dropdown index 1 sends "project", anything else sends "region". The dialog
                 // closes and notifies only after success. A failure enables everything again and
                 // shows the error's message in status.
-                try { await ResetDeveloperData(target ?? (scope.index == 1 ? "project" : "region")); CloseDialog(dialog); controller.Notify("Persistent research data was reset."); }
+                try { await ResetDeveloperData(target ?? (scope.index == 1 ? "project" : "region")); CloseDialog(dialog); controller.ShowInActionBox("Persistent research data was reset."); }
                 catch (Exception error) { busy = false; refresh(); foreach (var field in box.Query<VisualElement>().ToList()) field.SetEnabled(true); cancel.focusable = previous; status.text = error.Message; }
             }
             confirm.clicked += reset;

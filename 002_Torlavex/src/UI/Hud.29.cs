@@ -208,6 +208,37 @@ namespace Torlavex.UI
         /// <summary>Whether the topmost dialog is the repair question.</summary>
         public bool RepairQuestionOpen => dialogs.Count > 0 && dialogs[dialogs.Count - 1].Box.ClassListContains("datafile-repair-dialog");
 
+        /// <summary>Sends a datafile to the server as the world's import. A lossy import that the
+        /// server refuses with a repair report asks first; repair sends it again to be repaired.</summary>
+        private async System.Threading.Tasks.Task LoadDatafile(JObject datafile, string name, bool repair = false)
+        {
+            WorldSession session = controller.Session;
+            if (session == null || datafileBusy) return;
+            try
+            {
+                JObject reply = await DatafileOperation(session, async () =>
+                {
+                    JObject snapshot = await session.RefreshAsync();
+                    return await session.Client.RequestAsync("POST", "datafile",
+                        DatafileRepairReport.ImportPayload(datafile, snapshot, Guid.NewGuid().ToString(), repair), session.Stopping);
+                });
+                session.Receive(reply);
+                string backup = (string)reply?["backupId"] ?? "none";
+                datafileStatus.text = !repair ? $"Datafile loaded: “{name}”. Backup: {backup}"
+                    : DatafileRepairReport.Parse(reply?["repair"])?.LoadedStatus(backup)
+                      ?? $"Datafile loaded with repairs. The file is unchanged; save the world to keep the repaired version. Backup: {backup}";
+            }
+            catch (AuthorityException refusal) when (!repair && DatafileRepairReport.FromRefusal(refusal.Status, refusal.Reply) is { } report)
+            {
+                datafileStatus.text = "The datafile needs repairs before it loads.";
+                ConfirmRepair(datafile, name, report);
+            }
+            catch (Exception error)
+            {
+                DatafileFailed(error);
+            }
+        }
+
         private void DatafileFailed(Exception error)
         {
             // The player sees only the exception message; the full exception, stack included, goes

@@ -335,6 +335,15 @@ namespace Torlavex.UI
         /// Gives the first reason that applies: a progression error, dev tools not allowed, no
         /// record, then the tree being off; null means all is well and hides the note.
         /// </summary>
+        /// <summary>The Player panel's level line: level, XP, the next level's XP and the free points.</summary>
+        private static string GameplayLevelLine(ProgressionRecord record)
+        {
+            if (record == null) return "Level —";
+            var values = ProgressionState.Values;
+            return $"Level {values.Level} · {values.Xp} XP" + (values.NextLevelXp is long next ? $" · next level at {next}" : " · top level")
+                + $" · {values.Free} points free";
+        }
+
         private static string GameplayNote(ProgressionRecord record, bool devTools)
         {
             if (ProgressionState.Error is string error) return error;
@@ -553,14 +562,12 @@ namespace Torlavex.UI
                 // open.
                 var picked = gameplayFileList.Query<Button>(null, "selected").First()?.userData as string;
                 if (picked == null) return;
-                CloseDialog(dialog);
-                var (sent, id, reason) = ProgressionState.LoadConfigFile(picked, controller.Session, controller.DeveloperToolsEnabled);
-                if (!sent) { GameplayProblem("Load config", reason); return; }
-
-                GameplaySent(id, "Load config", "Sending config to server…", "Gameplay config loaded.");
+                // The upload closes the dialog once the server has the config.
+                if (gameplayFiles.FirstOrDefault(f => f.Path == picked) is { Problem: null } file && !gameplayUploading)
+                    _ = UploadGameplayConfig(file);
             }, "clear-dialog-button", "gameplay-load-confirm");
 
-            dialog.Refresh = ShowGameplayFiles;
+            dialog.Refresh = () => gameplayLoadConfirm.SetEnabled(SelectedGameplayFile() is { Problem: null } && !gameplayUploading);
             dialog.Refresh();
 
             // The search starts only when the dialog actually opens, and its task is not awaited.

@@ -347,7 +347,7 @@ namespace Torlavex.UI
                 .Where(e => e.InStack && e.Moved)
                 .Select(e => e.Placed)
                 .ToList() ?? new List<Rect>();
-            Func<Rect?, bool> chipUnder = box => chipObstacles.Overlaps(box);
+            Func<Rect?, bool> chipUnder = box => box is Rect b && chipObstacles.Any(o => o.Overlaps(b));
             if (frCoachRestart != null)
             {
                 var restart = frCoachRestart.style;

@@ -40,6 +40,8 @@ namespace Torlavex.UI
                 Name = name; Width = width; Height = height; Scale = scale; Safe = safe; Layout = layout; Corner = corner; Model = model;
             }
             public override string ToString() => Name;
+            /// Wider than tall.
+            public bool Landscape => Width >= Height;
         }
 
         /// The known devices, landscape, in points.
