@@ -264,6 +264,14 @@ namespace UnityEngine
         public string name;
     }
 
+    public enum CursorMode { Auto, ForceSoftware }
+
+    // The hardware pointer's look: the stand-in draws no pointer.
+    public static class Cursor
+    {
+        public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { }
+    }
+
     public static class Screen
     {
         const int DesktopWidth = 1920, DesktopHeight = 1080;

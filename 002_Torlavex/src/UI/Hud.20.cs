@@ -580,5 +580,10 @@ namespace Torlavex.UI
             Text(button, key, "verb-key", "mono");
             return button;
         }
+
+        // In decor mode the keyboard drives the decor: a submit must not also press the
+        // focused control.
+        void KeepDecorKeysFromNavigation()
+            => root.RegisterCallback<NavigationSubmitEvent>(e => { if (controller.DecorMode) e.StopPropagation(); }, TrickleDown.TrickleDown);
     }
 }

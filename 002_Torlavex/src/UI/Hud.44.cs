@@ -504,6 +504,11 @@ namespace Torlavex.UI
             dirty = true;
         }
 
+        // Where the pill stands as the planet's menu alone: the menu's box at the top-right
+        // corner inset, where the band pins the menu.
+        private Vector2 PlanetMenuPlace(Rect menu)
+            => new Vector2(root.layout.width - CornerInset(phSafe.Right, phSafe.Top) - menu.width, phSafe.Top);
+
         /// <summary>Places the pill for the site screen or back in the planet
         /// menu's place.</summary>
         private void PlaceFrame5PillSite()

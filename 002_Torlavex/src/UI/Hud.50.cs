@@ -89,7 +89,7 @@ namespace Torlavex.UI
         /// This is null when no custom window is set; GraphStateForTest then reports the preset
         /// range instead.
         /// </summary>
-        public (DateTime From, DateTime To)? GraphWindowForTest => sbWindow;
+        public HistoryCache.Window? GraphWindowForTest => sbWindow;
 
         // 444: run one whole-run chart read against the connected world the way opening the Data
         // station's Project view does.
@@ -291,12 +291,12 @@ namespace Torlavex.UI
             // station's own Close, so the confirmation rides inside its answers rather than
             // floating a second key badge into that corner.
             (_, razeCancelText, razeCancelKey) = AddRazeChoice(actions, RazeCancelLabel, "raze-cancel",
-                () => controller.CancelRaze(), "raze-cancel", "Cancel (Esc): keep everything, and the selection");
+                () => controller.CancelRazeConfirmation(), "raze-cancel", "Cancel (Esc): keep everything, and the selection");
             (razeOk, _, razeOkKey) = AddRazeChoice(actions, RazeYesLabel, "raze-yes",
-                () => controller.ConfirmRaze(),
+                () => controller.ConfirmRazeYes(),
                 "raze-ok", "Yes, Raze (R, Enter)");
             (razeEverything, _, razeEverythingKey) = AddRazeChoice(actions, RazeEverythingLabel, "raze-everything",
-                () => controller.ConfirmRazeEverything(),
+                () => controller.ConfirmRazeJob(true),
                 "raze-all",
                 "Everything (V): clear plants, grass, fertilizer, mapped plants, posts · buildings stay");
             // The info button is added after the answers, so it comes last among the

@@ -254,7 +254,7 @@ public sealed partial class Hud : MonoBehaviour, IFieldProjector
         {
             if (photoBlend != null)
                 return;
-            photoBlend = StartCoroutine(BlendOutOfPhoto());
+            photoBlend = StartCoroutine(Teach());
             return;
         }
         StopPhotoBlend();
@@ -349,7 +349,7 @@ public sealed partial class Hud : MonoBehaviour, IFieldProjector
             was.Child.style.scale = was.ScaleWas;
             was.Child.SetEnabled(was.EnabledWas);
         }
-        StartCoroutine(RestorePhotoTransitions(count));
+        StartCoroutine(PutBackPhotoTransitionsLater(count));
     }
 
     /// <summary>

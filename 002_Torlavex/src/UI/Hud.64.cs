@@ -401,8 +401,8 @@ namespace Torlavex.UI
 
 			// Every catalog species gets a row, even one with no stock, so the row list tracks the
 			// catalog rather than the bank.
-			var rows = controller.Catalog.Species.Select(entry => BankRow(entry, bank, fresh, now, pouchOrder, planted)).ToList();
-			rows.Sort((x, y) => CompareBankRows(x, y, sort));
+			var rows = controller.Catalog.Species.Select(entry => BankRow(entry, fresh, bank, now)).ToList();
+			rows.Sort((x, y) => CompareBankRows(x, y, sort, pouchOrder, planted));
 			return rows;
 		}
 

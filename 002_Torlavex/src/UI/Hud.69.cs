@@ -364,6 +364,18 @@ namespace Torlavex.UI
             var session = controller.Session; if (session != null && session.Connected) CaptureReports.Tick(session.Client, session.Stopping); else if (controller.Session == null) CaptureReports.Tick(null, destroyCancellationToken);
         }
 
+        // The still just grabbed holds the interface; a second grab with it hidden gives the
+        // clean one, and both go to done (clean first).
+        void CaptureInterface(byte[] withInterface, RectInt read, Action<byte[], byte[]> done)
+        {
+            if (withInterface == null) { reportGrabbing = false; ReportProblem("The screenshot could not be taken."); return; }
+            Captures.Grab(read, HideInterfaceForShot, ShowInterfaceAfterShot, (clean, _, problem) =>
+            {
+                if (clean == null) { reportGrabbing = false; ReportProblem(problem); return; }
+                done(clean, withInterface);
+            });
+        }
+
         // Grab the whole window and offer it in the send dialog.
         public void SendScreenshot()
         {

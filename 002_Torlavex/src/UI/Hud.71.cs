@@ -592,8 +592,8 @@ namespace Torlavex.UI {
             // In Dev, nodes sort by level first; otherwise coming-later nodes go to the end. Level
             // and then column break ties.
             var branch = tree.InBranch(skBranch)
-                .OrderBy(n => skDev ? n.Level : n.ComingLater ? 1 : 0)
-                .ThenBy(n => n.Level).ThenBy(n => n.Column).ToList();
+                .OrderBy(n => skDev ? n.Y : n.ComingLater ? 1 : 0)
+                .ThenBy(n => n.Y).ThenBy(n => n.X).ToList();
             // An empty branch selects nothing.
             if (branch.Count == 0) return null;
 
@@ -605,16 +605,16 @@ namespace Torlavex.UI {
             // 1. Something you can act on: a skill in reach, first with points to
             //    spend, then one short of points.
             var available = new[] { SkillState.CanUnlock, SkillState.ShortOfPoints };
-            // State is null when skLedger has no progress, so nothing matches and the branch's
+            // With no progress nothing matches, and the branch's
             // first node is chosen.
             if (SkillsTutorialPage)
                 foreach (var want in available) {
-                    var hit = branch.FirstOrDefault(n => skLedger.Progress?.State(n, skDev, skUndoStack) == want);
+                    var hit = branch.FirstOrDefault(n => p != null && SkillRules.State(tree, p, n) == want);
                     if (hit != null) return hit.Id;
                 }
             if (!skDev)
                 foreach (var want in available) {
-                    var hit = branch.FirstOrDefault(n => skLedger.Progress?.State(n, skDev, skUndoStack) == want);
+                    var hit = branch.FirstOrDefault(n => p != null && SkillRules.State(tree, p, n) == want);
                     if (hit != null) return hit.Id;
                 }
             // 2. Otherwise the branch's first node.

@@ -131,6 +131,10 @@ namespace Torlavex.UI
             // The tiles are first built with the last known line count (always 3 on touch). Text
             // is then measured at the tile width less 7 on each side, and the tiles are rebuilt
             // only if the count differs.
+            // The grid for tiles of that many text lines, its columns clear of the box and its
+            // rows below it.
+            SkillGrid TileHost(int textLines) => SkillLayout.Grid(span.leftSlots, span.rightSlots, area, pad, sizes.TileMin,
+                sizes.TileMax, sizes.TileHeight(PixelsPerPoint, textLines), sizes.Gap, sizes.RowGap, boxLeft, 12f + sizes.BoxHeight);
             SkillGrid tiles = TileHost(touchActive ? 3 : skTextLines);
             int lines = touchActive || tree == null ? 3 : SkillsTextLines(tree, tiles.TileWidth - 2f * 7f);
             if (lines != (touchActive ? 3 : skTextLines)) tiles = TileHost(lines);

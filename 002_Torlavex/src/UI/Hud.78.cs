@@ -500,7 +500,7 @@ namespace Torlavex.UI
                 if (!Frame5) PageRow(column, "menu-pouch", VectorIcon.Seed(22), "Seed pouch", null, () => OpenPouchPage(null));
                 if (!Frame5 && DogsOpen()) PageRow(column, "menu-dogs", VectorIcon.Paw(22), "Dogs", DogsMenuLine(), () => OpenRoom("hall"));
                 PageSection(column, "On the field");
-                if (controller.DecorateOpen) PageRow(column, "menu-decorate", Sparkle(22), "Decorate", null, OpenDecoratePage);
+                if (controller.DecorateOpen) PageRow(column, "menu-decorate", Sparkle(22), "Decorate", null, OpenDecorCatalogue);
                 if (!Frame5) AddFieldSwitches(column);
                 if (tutorial != null)
                 {
@@ -511,12 +511,12 @@ namespace Torlavex.UI
             PageSection(column, "Options");
             PageRow(left, "menu-settings", VectorIcon.Gear(22), "Settings", null, OpenSettingsPage);
             PageRow(left, "menu-help", Question(22), "Help", null, OpenHelpPage);
-            PageRow(left, "menu-feedback", VectorIcon.Bubble(22), "Give feedback", null, () => Surfaces.OpenFeedback());
-            PageRow(dev, "menu-send-shot", CameraIcon(22), "Send screenshot", null, () => Surfaces.OpenShotSend());
-            // While recording, the row stops the clip; otherwise it starts one named clip- plus a
-            // number from 1000 to 9999 and, when that succeeds, closes every page.
+            PageRow(left, "menu-feedback", VectorIcon.Bubble(22), "Give feedback", null, () => OpenFeedback());
+            PageRow(dev, "menu-send-shot", CameraIcon(22), "Send screenshot", null, () => OpenFeedbackWithScreenshot());
+            // While recording, the row stops the clip; otherwise it starts one in the reports'
+            // folder and, when that succeeds, closes every page.
             if (ClipRecorder.Recording) PageRow(dev, "menu-record-clip", RecordIcon(22, () => ClipRecorder.Recording), "Stop clip", null, () => ClipRecorder.Stop());
-            else PageRow(dev, "menu-record-clip", RecordIcon(22), "Record clip", null, () => { if (ClipRecorder.Start("clip-" + UnityEngine.Random.Range(1000, 10000))) { CloseAllPages(); ClosePages(); } });
+            else PageRow(dev, "menu-record-clip", RecordIcon(22), "Record clip", null, () => { if (ClipRecorder.Start(CaptureReports.FilesFolder, null) == null) { CloseAllPages(); } });
             PageRow(right, "menu-credits", Lines(22), "Credits", null, OpenCreditsPage);
             if (DevToolsAvailable)
             {

@@ -100,7 +100,7 @@ namespace Torlavex.UI
                 ShowDebugMessages(open);
                 // Only when opening is the panel raised, re-rendered with force and marked as
                 // read.
-                if (open) { debugMessagesPanel.BringToFront(); RenderMessages(debugMessages, force: true); MessagesOpened(debugMessages); }
+                if (open) { debugMessagesPanel.BringToFront(); debugMessages.RenderedEnd = -1; RenderMessages(debugMessages); MessagesOpened(debugMessages); }
             });
             // The row stays visible but is disabled when developer tools are off.
             if (!controller.DeveloperToolsEnabled) messages.SetEnabled(false);

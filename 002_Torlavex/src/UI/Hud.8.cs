@@ -286,6 +286,9 @@ namespace Torlavex.UI
             OpenDialog(dialog, SurfaceScope.Tutorial);
         }
 
+        // A ceremony stands over her card: a dialog, a win waiting to open, or the win's sweep.
+        bool CeremonyOpen(IPointerEvent e) => DialogOpen || winPending || winSweep == WinSweep.Running;
+
         /// A primary press and release inside her card, with no ceremony open: the click
         /// sounds when the tap was her 'i''s (`CoachCardPressed`).
         void HookCoachCardClick()

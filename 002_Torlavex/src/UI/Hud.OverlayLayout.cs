@@ -397,6 +397,10 @@ namespace Torlavex.UI
         /// <summary>
         /// Infinity outside Frame5 means the coach width is not limited.
         /// </summary>
+        // Folded in Frame 5, the coach keeps clear of the mission box's reach past the arrow;
+        // null while it stands open.
+        private float? CoachFoldedWidth(float column) => Frame5 && CoachFolded ? column - CoachPastSafe() : null;
+
         private float CoachInnerWidth => Frame5
             ? ChipColumn().Width - CoachPastSafe() : float.PositiveInfinity;
 

@@ -220,7 +220,7 @@ namespace Torlavex.UI
             lastRowPress = doubled ? null : key;
             lastRowPressShift = shift;
             lastRowPressTime = now;
-            PlantRowClicked(key, doubled ? (shift ? PlantPick.BothMenu : PlantPick.Invoke) : (shift ? PlantPick.ShiftSelect : PlantPick.Select));
+            PlantRowClicked(key, doubled ? (shift ? PlantPick.AddSpecies : PlantPick.Species) : (shift ? PlantPick.Toggle : PlantPick.Only));
         }
         /// <summary>The tooltip's target (#157 step 2): the species' own strip row while the list is shown, else the field ground.</summary>
         public VisualElement PlantRowElement(int slot) => slot < 0 || slot >= plantRowSlots.Count || plantRowSlots[slot].Row.ClassListContains("hidden") ? null : plantRowSlots[slot].Row;

@@ -442,6 +442,9 @@ namespace Torlavex.World
 
         public bool DrawnAsSurroundings(Cell cell) => cell.pasture != null || OutsideField(cell);
 
+        /// <summary>The cells that are the player's project with the field open or shut.</summary>
+        public int PlayableCount(bool fieldOpen) => cells?.Count(cell => !OutsideProject(cell, fieldOpen)) ?? 0;
+
         /// <summary>
         /// Throws `FileNotFoundException` when neither file exists, and `InvalidDataException` for
         /// a null result or a format or version mismatch. The site's cells list must be present for
