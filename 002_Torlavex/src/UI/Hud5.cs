@@ -112,11 +112,11 @@ namespace Torlavex.UI
                 fr5RazeYes.AddToClassList("hidden");
                 button.Add(fr5RazeYes);
             }
-            // Collect and Raze get a display-only filter gear, which is then found through its
+            // Collect and Raze get a round filter gear, which is then found through its
             // "verb-gear" class and restyled.
             if (verb == Collect || verb == Raze)
             {
-                AddFilterGear(button, verb: verb, displayOnly: true);
+                AddFilterGear(button, verb: verb, round: true);
                 VisualElement verbGear = button.Q(null, "verb-gear");
                 VisualElement plate = Box(null, "fr5-gear-plate");
                 plate.pickingMode = PickingMode.Ignore;
@@ -205,7 +205,7 @@ namespace Torlavex.UI
                 Mathf.Min(razePlace.xMin, fertPlace.xMin), Mathf.Min(razePlace.yMin, fertPlace.yMin),
                 Mathf.Max(razePlace.xMax, fertPlace.xMax), Mathf.Max(razePlace.yMax, fertPlace.yMax)));
             // The follow and shoo discs take the raze and fertilize places.
-            foreach ((RoundButton button, string place) in new (RoundButton, string)[] { (frAnimalFollow, "Raze"), (frAnimalShoo, "Fertilize") })
+            foreach ((RoundButton button, string place) in new (RoundButton, string)[] { ((RoundButton)frAnimalFollow, "Raze"), ((RoundButton)frAnimalShoo, "Fertilize") })
             {
                 // Each disc is resized to its place's width before it is placed, so the disc fills
                 // the place it takes.
@@ -275,7 +275,7 @@ namespace Torlavex.UI
                 // A tutorial pile rectangle overrides the cell's home place, but the button is
                 // still sized from the home box width.
                 Place(cell.Root, fr5TutorialPlaces != null && fr5TutorialPlaces.TryGetValue(place, out Rect pile) ? pile : box);
-                cell.Button.Resize(box.width);
+                ((RoundButton)cell.Button).Resize(box.width);
                 FitVerbBand(cell, Local(box), verbs.TryGetValue(place + " word", out Rect ownWord) ? Local(ownWord) : (Rect?)null);
                 string part = Frame5Layout.RimPart(place);
                 // A gear is placed only when the place has a rim part, the layout gives a "<part>
@@ -394,7 +394,7 @@ namespace Torlavex.UI
                 Show(cell.Root, Surfaces.Shows(fr5VerbSurfaces[verb]));
                 // && binds tighter than ||, so the button is on when its entry is active, or for
                 // Raze while a raze confirmation is pending.
-                cell.Button.SetOn(entry != null && entry.Active || verb == Raze && current?.RazeConfirmation != null);
+                ((RoundButton)cell.Button).SetOn(entry != null && entry.Active || verb == Raze && current?.RazeConfirmation != null);
                 if (verb == Fence && fr5LineMark != null)
                     Show(fr5LineMark, FenceEntry.LineMarkShows(
                         FenceLineMark.On,
@@ -529,6 +529,23 @@ namespace Torlavex.UI
         /// Only the position moves; e.g. (10,20,60,60) shifted by (5,-5) gives (15,15,60,60).
         /// </summary>
         private static Rect Shifted(Rect place, Vector2 by) => new Rect(place.position + by, place.size);
+
+        // In a lesson the open verbs gather on the pile's path, in path order; outside one, or
+        // before the verbs have places, every verb keeps its home place. The cells move only
+        // when the open set changes.
+        private void PlaceFrame5TutorialPile(Tutorial shown)
+        {
+            var order = shown == null || fr5VerbPlaces == null ? null
+                : Frame5Layout.TutorialOrder(FrameVerbs.Where(v => shown.Unlocked(v.Verb)).Select(v => v.Place));
+            var key = order == null ? null : string.Join(",", order);
+            if (key == fr5TutorialPileKey) return;
+            fr5TutorialPileKey = key;
+            fr5TutorialPlaces = order == null ? null : Frame5Layout.TutorialPile(fr5VerbPlaces, order);
+            if (fr5VerbPlaces == null) return;
+            foreach (var (verb, _, place) in FrameVerbs)
+                if (frCells.TryGetValue(verb, out var cell) && fr5VerbPlaces.TryGetValue(place, out Rect home))
+                    Place(cell.Root, fr5TutorialPlaces != null && fr5TutorialPlaces.TryGetValue(place, out Rect pile) ? pile : home);
+        }
 
         /// <summary>
         /// How far the tutorial pile moves a verb from its home place, or zero
