@@ -105,5 +105,19 @@ namespace Torlavex.Play
         /// Null by default, so readers have to allow for a host without decor pictures.
         /// </summary>
         IDecorPictures DecorPictures => null;
+
+        /// <summary>Whether the view is the site's own: no travel or guided move steers the camera.</summary>
+        bool FrameIsOurs() => Director?.Traveling != true && CameraController?.Guiding != true;
+
+        /// <summary>Asks the world to let one of the player's dogs go, and tells the view so the dog
+        /// leaves with a goodbye. The action's id, or null and why.</summary>
+        (string id, string reason) DismissDog(string dogId)
+        {
+            View?.ExpectDismiss(dogId);
+            return Session?.Submit(new Newtonsoft.Json.Linq.JObject { ["type"] = "dogs.dismiss", ["id"] = dogId }) ?? (null, "not-connected");
+        }
+
+        /// <summary>The same for an animal named by its whole id.</summary>
+        (string id, string reason) DismissAnimal(string animalId) => DismissDog(animalId);
     }
 }

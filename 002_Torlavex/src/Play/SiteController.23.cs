@@ -362,6 +362,9 @@ namespace Torlavex.Play
         /// <summary>True when the animal has an active object on the ground.</summary>
         public bool AnimalShown(string id) => id != null && AnimalPosition(id) != null;
 
+        /// <summary>How long, in real seconds, a release waits for the camera to frame the animal.</summary>
+        public const float AnimalFramingMaxWaitSeconds = 5f;
+
         /// <summary>True when the animal sits near the middle of the view and close to the camera's target and the
         /// camera. Also true when there is nothing to check.</summary>
         public bool AnimalFramed(string id)

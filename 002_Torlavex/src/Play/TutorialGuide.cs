@@ -368,17 +368,17 @@ namespace Torlavex.Play
 
         /// <summary>
         /// The hint shown over a hex while planting in the orchard: which zone the hex is in and
-        /// whether the chosen species belongs there; null outside the orchard or a zone.
+        /// whether the chosen species belongs there (good); null outside the orchard or a zone.
         /// </summary>
-        public static string OrchardZoneHint(Tutorial tutorial, SiteData site, string cell, string species, SpeciesCatalog catalog)
+        public static (string text, bool good)? OrchardZoneHint(Tutorial tutorial, SiteData site, string cell, string species, SpeciesCatalog catalog)
         {
             if (tutorial == null || !tutorial.IsOrchard || cell == null) return null;
             if (site?.planZones?.OfHex == null || !site.planZones.OfHex.TryGetValue(cell, out var zone) || zone == null) return null;
             string plays = tutorial.OrchardPlays(species);
             bool fits = plays == null || zone.species == null || zone.species.Count == 0 || zone.species.Contains(plays);
             string name = catalog?.Get(species)?.name ?? species;
-            return fits ? OrchardZoneDisplayName(zone) + ": " + name + " belongs here."
-                : OrchardZoneDisplayName(zone) + " asks for " + OrchardZonePhrase(zone, true) + ".";
+            return fits ? (OrchardZoneDisplayName(zone) + ": " + name + " belongs here.", true)
+                : (OrchardZoneDisplayName(zone) + " asks for " + OrchardZonePhrase(zone, true) + ".", false);
         }
 
         /// <summary>Whether a tree stands in the hex: a living tree, not fallen.</summary>

@@ -108,6 +108,8 @@ namespace Torlavex.Presentation
 
         // ---- select-to-use --------------------------------------------------------------
         public SelectView         SelectThenAct;
+        /// <summary>Whether select-then-act shows verbs for the selection; null without it.</summary>
+        public bool? VerbShown => SelectThenAct == null ? null : SelectThenAct.Verbs.Count > 0;
 
         /// <summary>The chip for one job verb, or null when none of its jobs is running.</summary>
         public JobVerbView JobsOf(JobVerb verb) => Jobs.FirstOrDefault(job => job.Verb == verb);

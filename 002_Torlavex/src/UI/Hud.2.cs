@@ -48,6 +48,7 @@ namespace Torlavex.UI
             created.transform.SetParent(bootstrap.transform, false);
             created.bootstrap = bootstrap;
             created.controller = controller;
+            ScreenFade.Host = bootstrap;
             created.Build();
             return created;
         }

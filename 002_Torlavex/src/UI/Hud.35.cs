@@ -341,7 +341,7 @@ namespace Torlavex.UI
                     wait.Pause(); // on her
                     Release();
                 }
-                else if (UnityEngine.Time.realtimeSinceStartup - start >= DYMapController.AnimalFramingMaxWaitSeconds)
+                else if (UnityEngine.Time.realtimeSinceStartup - start >= SiteController.AnimalFramingMaxWaitSeconds)
                 {
                     wait.Pause(); // lost her (paused, wiped): let go anyway rather than hang
                     Release();

@@ -160,6 +160,16 @@ namespace Torlavex.UI
                 filterMenu.style.maxHeight = cap;
         }
 
+        // The roof pushed below every entry of the touch stack that grows down from the top
+        // and stands over the span.
+        float BelowTopStack(float xMin, float xMax, float roof)
+        {
+            foreach (var entry in touchStack?.Entries ?? (IReadOnlyList<OverlayStack.Entry>)Array.Empty<OverlayStack.Entry>())
+                if (entry.InStack && entry.Grow == OverlayStack.Grow.Down && entry.Placed.xMax > xMin && entry.Placed.xMin < xMax)
+                    roof = Mathf.Max(roof, entry.Placed.yMax + entry.Gap);
+            return roof;
+        }
+
         // The filter's roof: below the mission box line, and below the stock wing when that
         // wing reaches over the menu's left edge; never lower than the box's own top.
         float Frame5FilterRoof(Rect box)
@@ -402,6 +412,17 @@ namespace Torlavex.UI
 
         // The verb tile's press handling: down captures the pointer and shows the pressed
         // state; up, cancel and leave free the tile again.
+        // A press that select-then-act points a verb with.
+        bool pressedBySelectThenAct => current?.SelectThenAct?.Active == true;
+
+        // Lets go of a verb tile: its pointer and its pressed look.
+        static void FreeTile(VisualElement element)
+        {
+            for (int id = 0; id < PointerId.maxPointers; id++)
+                if (element.HasPointerCapture(id)) element.ReleasePointer(id);
+            element.SetPressed(false);
+        }
+
         void PointWhilePressed(VisualElement element, Verb verb)
         {
             element.RegisterCallback<PointerDownEvent>(evt => {
