@@ -419,6 +419,71 @@ namespace Torlavex.Play
                 : done.ToString(CultureInfo.InvariantCulture) + "/"
                     + total.ToString(CultureInfo.InvariantCulture) + " planted";
 
+        /// <summary>The backyard's hint for a step, or null where there is nothing to do: the
+        /// running raze first, then its question, then what to select or press.</summary>
+        public static string TutorialDo(string step, TutorialSituation now, bool touch)
+        {
+            string tap = touch ? "Tap" : "Click";
+            if ((step == "raze" || step == "area") && now.RazeAsking) return tap + " \u201CYes, Raze\u201D.";
+            switch (step)
+            {
+                case "select":
+                    return now.TargetSelected ? null : tap + " the gold hex by the gate.";
+                case "raze":
+                    if (now.Razing) return TutorialRazing;
+                    return now.TargetSelected ? tap + " \u201CRaze\u201D." : tap + " the gold hex by the gate.";
+                case "plant":
+                    return now.TargetSelected ? tap + " \u201CPlant\u201D." : tap + " the gold hex by the gate.";
+                case "fertilize":
+                    return now.TargetSelected ? tap + " \u201CFertilize\u201D." : tap + " your plant's hex.";
+                case "grow":
+                    return TutorialGrowWait;
+                case "area":
+                    // With weeds among the chosen hexes the hint is to raze them; with none, to plant.
+                    if (now.AreaSelected == 0) return now.Razing ? TutorialRazing : tap + " the gold hexes to select them.";
+                    return now.AreaWeeds ? tap + " \u201CRaze\u201D to clear " + Hexes(now.AreaSelected) + "."
+                        : tap + " \u201CPlant\u201D to plant " + Hexes(now.AreaSelected) + ".";
+                case "collect":
+                    if (!now.SeedsReady) return touch ? TutorialSeedsWait : TutorialSeedsWaitKeys;
+                    return now.TargetSelected ? tap + " \u201CCollect\u201D." : tap + " the plant with seeds.";
+                case "yard":
+                    if (now.PouchEmpty)
+                        return !now.SeedsReady ? TutorialPouchEmptyWait
+                            : now.TargetSelected ? tap + " \u201CCollect\u201D." : tap + " the plant with seeds.";
+                    return now.YardWeeds ? tap + " \u201CRaze\u201D to clear the grass."
+                        : now.YardBare ? tap + " \u201CPlant\u201D to plant the bare hexes."
+                        : now.Yard.Met(TutorialGuide.YardGoal.Hexes) && now.Yard.Met(TutorialGuide.YardGoal.Species) ? null
+                        : "Select yard hexes to clear and plant.";
+            }
+            return null;
+        }
+
+        /// <summary>The yard goal card's row for one goal.</summary>
+        public static string TutorialGoalRow(TutorialGuide.YardGoal goal, TutorialGuide.YardCount yard) => goal switch
+        {
+            TutorialGuide.YardGoal.Invasive => "No invasive plants in the yard",
+            TutorialGuide.YardGoal.Hexes => "A native plant (size " + yard.Stage + ") in every yard hex",
+            _ => yard.SpeciesNeeded + " kinds of native plants or more",
+        };
+
+        /// <summary>The row's count, capped at its goal: hexes cleared of invasives, hexes with a
+        /// grown native, native kinds.</summary>
+        public static string TutorialGoalCount(TutorialGuide.YardGoal goal, TutorialGuide.YardCount yard) => goal switch
+        {
+            TutorialGuide.YardGoal.Invasive => (yard.Hexes - Math.Min(yard.Invasive, yard.Hexes)) + "/" + yard.Hexes,
+            TutorialGuide.YardGoal.Hexes => Math.Min(yard.Natives, yard.Hexes) + "/" + yard.Hexes,
+            _ => Math.Min(yard.Species, yard.SpeciesNeeded) + "/" + yard.SpeciesNeeded,
+        };
+
+        /// <summary>The folded coach's count at the yard step: (3 of 8) gives "3/8 hexes".</summary>
+        public static string TutorialFoldedCount(TutorialGuide.YardCount yard)
+            => Math.Min(yard.Natives, yard.Hexes).ToString(CultureInfo.InvariantCulture) + "/"
+                + yard.Hexes.ToString(CultureInfo.InvariantCulture) + " hexes";
+
+        /// <summary>The coach bar's count at the yard step: (3 of 8) gives "3/8 planted".</summary>
+        public static string TutorialBarCount(TutorialGuide.YardCount yard)
+            => TutorialAreaBarCount(Math.Min(yard.Natives, yard.Hexes), yard.Hexes) ?? "";
+
         /// <summary>The seed bank's title, with the region on the same or the next line.</summary>
         public static string SeedBankTitle(string regionName, bool twoLines = false)
             => string.IsNullOrEmpty(regionName) ? "Seed Bank"
