@@ -61,7 +61,7 @@ namespace Torlavex.Grass
             var results = new JArray();
             var views = new System.Collections.Generic.List<(string label, float x, float z, float yaw, float pitch, float radius)>(PlayerBenchmark.Views());
             // Also the live reference views.
-            views.AddRange(ReferenceViews.WithFocus("-40,25").FindAll(v => v.label.StartsWith("live")));
+            views.AddRange(ReferenceViews.WithFocus("-40,25").FindAll(v => v.Item1.StartsWith("live")));
             foreach (var view in views)
             {
                 // The focus point is lifted 4 units above the sampled ground height, and the 1.5

@@ -158,9 +158,9 @@ namespace Torlavex.Grass
             foreach (var footbridge in footbridges)
             {
                 var deck = SiteGardenFeatures.DeckTop(footbridge, groundY);
-                var a = deck.start;
-                var b = deck.end;
-                var radius = deck.radius;
+                var a = deck.from;
+                var b = deck.to;
+                var radius = deck.halfWidth;
                 var span = new Vector2(b.x - a.x, b.z - a.z);
                 // A deck with no horizontal span has no direction to widen along, so it is
                 // skipped.

@@ -168,7 +168,7 @@ namespace Torlavex.Grass
             var profile = GroundProfile.Current;
             var far = profile.EffectiveFarWind(GrassRenderer.MeadowActive);
             // Under TAA the far ripple drops to TemporalFarRipple.
-            var temporal = TemporalAntialiasing.Current == TemporalAA.Off ? 1f : TemporalFarRipple;
+            var temporal = TemporalAntialiasing.Current == TemporalAntialiasing.Mode.Off ? 1f : TemporalFarRipple;
             // Both layers scale with the profile's far wind.
             Shader.SetGlobalFloat(FarWaveId, FarWave * far);
             Shader.SetGlobalFloat(FarRippleId, FarRipple * far * temporal);

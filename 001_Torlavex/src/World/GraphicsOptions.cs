@@ -103,7 +103,7 @@ namespace Torlavex.World
                         value ? LaunchArguments.Value("-taa") == "stp"
                             ? TemporalAntialiasing.Mode.Stp : TemporalAntialiasing.Mode.Taa
                             : TemporalAntialiasing.Mode.Off,
-                        persist: true),
+                        log: true),
                     () => TemporalAntialiasing.DefaultMode != TemporalAntialiasing.Mode.Off),
 
                 Toggle("Wind", "wind-follows", "Wind follows the weather",

@@ -119,7 +119,7 @@ namespace Torlavex.World
             if (walkOff) { Debug.Log("Walk surfaces: off (-walkSurfaces off)."); }
             else if (!walkSurfaces.IsEmpty)
             {
-                Debug.Log($"Walk surfaces: {walkSurfaces.Points} points {WalkSurfaces.Spacing} m apart on roads, "
+                Debug.Log($"Walk surfaces: {walkSurfaces.Points} points {WalkSurfaces.Cell} m apart on roads, "
                     + $"footbridges and {floors.Count} walk-in floors.");
             }
             var buildings = Resources.Load<Material>(MaterialResource);
@@ -249,7 +249,7 @@ namespace Torlavex.World
             }
             else
             {
-                Debug.Log($"Stand tops: {tops.Points} points {WalkSurfaces.Spacing} m apart on {topFaces} faces of the "
+                Debug.Log($"Stand tops: {tops.Points} points {WalkSurfaces.Cell} m apart on {topFaces} faces of the "
                     + $"structures, garden features and props, {tops.Tiles} tiles of 16 KB ({tiling}).");
             }
             // An empty mesh makes no Buildings object and adds no mesh step to the timings.

@@ -563,7 +563,7 @@ namespace Torlavex.World
             noteAt = Time.unscaledTime + 0.5f;
             // The note waits while the site view surface is inactive or while the caller's arrived
             // check returns false; a null arrived check never holds it back.
-            if (!Surfaces.Active(SurfaceScope.SiteView) || noteArrived?.Invoke() == false)
+            if (!Surfaces.Active(SurfaceScope.Site) || noteArrived?.Invoke() == false)
             {
                 return;
             }
@@ -922,6 +922,31 @@ namespace Torlavex.World
             // (-y, x) is the left-hand perpendicular, which points inward for a counterclockwise
             // loop.
             return new Vector2(-tangent.y, tangent.x);
+        }
+
+        /// <summary>The ground line: a closed strip along the loop, inset by
+        /// <see cref="GroundMarks.GlowInward"/>, in the glow marks' vertex layout (the inset
+        /// side carries its width in UV0.x, the outline 0).</summary>
+        static Mesh LineMesh(IReadOnlyList<Vector2> loop, Func<float, float, float> groundY)
+        {
+            var marks = new MarkMesh();
+            int n = loop.Count;
+            Vector3 On(Vector2 p) => SiteFrame.ToUnity(p.x, groundY(p.x, p.y), p.y);
+            int first = marks.VertexCount;
+            for (int i = 0; i < n; i++)
+            {
+                Vector2 inset = loop[i] + Inward(loop, i) * GroundMarks.GlowInward;
+                Vector3 normal = GroundMarks.NormalOf(On(loop[i]), On(inset), On(loop[(i + 1) % n]), On(loop[(i + n - 1) % n]));
+                marks.Vertex(On(loop[i]), normal, LineColour, 0f, 0f, Vector2.zero);
+                marks.Vertex(On(inset), normal, LineColour, GroundMarks.GlowInward, 0f, Vector2.zero);
+            }
+            for (int i = 0; i < n; i++)
+            {
+                int a = first + 2 * i, b = first + 2 * ((i + 1) % n);
+                marks.Triangle(a, b, a + 1);
+                marks.Triangle(a + 1, b, b + 1);
+            }
+            return marks.Finish("Site edge line");
         }
 
         /// <summary>A wall's height, in metres.</summary>

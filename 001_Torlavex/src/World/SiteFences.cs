@@ -547,7 +547,7 @@ namespace Torlavex.World
                 // A post that would stand in a trunk is left out.
                 if (FenceClearance.InTrunk(places[i], radius, trunks)) continue;
                 m.Use(PastureWood * gray, Surface.Planks, 0.8f);
-                m.Cylinder(bottom, top, radius, 6, push: true, steel: false);
+                m.Cylinder(bottom, top, radius, 6, capTop: true, capBottom: false);
             }
         }
 
@@ -559,7 +559,7 @@ namespace Torlavex.World
             // paired GateLeaves entry is used, and with no match the gate gets one closed leaf.
             var middle = (opening.start + opening.end) / 2;
             for (var i = 0; i < fence.Gates.Count; i++)
-                if (Mathf.Abs(fence.Project(fence.Gates[i].center) - middle) < 0.01f)
+                if (Mathf.Abs(fence.Project(fence.Gates[i].point) - middle) < 0.01f)
                     return i < fence.GateLeaves.Count ? fence.GateLeaves[i] : (1, 0);
             return (1, 0);
         }
@@ -752,10 +752,10 @@ namespace Torlavex.World
             // runs from the hinge bottom to the free end's top.
             var free = hinge + toward.normalized * length;
             foreach (var along in new[] { 0.18f, 0.45f, 0.72f, 0.99f, 1.25f })
-                m.Cylinder(World(hinge, along, groundY), World(free, along, groundY), 0.022f, 6, push: true, steel: true);
+                m.Cylinder(World(hinge, along, groundY), World(free, along, groundY), 0.022f, 6, capTop: true, capBottom: true);
             foreach (var end in new[] { hinge, free })
-                m.Cylinder(World(end, 0.12f, groundY), World(end, 1.27f, groundY), 0.024f, 6, push: true, steel: true);
-            m.Cylinder(World(hinge, 0.18f, groundY), World(free, 1.25f, groundY), 0.018f, 6, push: true, steel: true);
+                m.Cylinder(World(end, 0.12f, groundY), World(end, 1.27f, groundY), 0.024f, 6, capTop: true, capBottom: true);
+            m.Cylinder(World(hinge, 0.18f, groundY), World(free, 1.25f, groundY), 0.018f, 6, capTop: true, capBottom: true);
         }
 
         static readonly Color GatePostWood = new Color(0.62f, 0.6f, 0.55f);

@@ -305,6 +305,7 @@ namespace Torlavex.World.Buildings
             Shop,
             Office,
             Garage,
+            Service,
         }
     }
 }

@@ -410,7 +410,7 @@ namespace Torlavex.World.Buildings
             //   running out along it.
             kit.HipRoof(kit.P(0f, 0f, 0f), plan.Along, plan.Across, L / 2f, W / 2f, eave, ridge,
                 roofColor, 0.14f, Surface.CorrugatedRoof,
-                gable: new Color(0.75f, 0.72f, 0.66f), end: trim);
+                soffit: new Color(0.75f, 0.72f, 0.66f), fascia: trim);
             // The gutters run along both long eaves over the full roof length L, not the inset
             // wall length.
             foreach (var y in new[] { -1f, 1f })

@@ -515,6 +515,44 @@ namespace Torlavex.World.Buildings
             return false;
         }
 
+        /// <summary>Ribbon roads as lane strips on the ground (none under a footbridge deck), their
+        /// painted lines where the road has markings, and tufts along gravel roads.</summary>
+        public static void AddRoads(BuildingMesh m, IReadOnlyList<SiteRoad> roads, Func<float, float, float> groundY,
+            IReadOnlyList<SiteGardenFeatures.Footbridge> footbridges)
+        {
+            var ground = new GroundScope { groundY = groundY };
+            foreach (var road in roads ?? new List<SiteRoad>())
+            {
+                if (road.Surface == SiteRoad.Gravel) GravelTufts(m, road, groundY);
+                if (!IsRibbon(road)) continue;
+                var ribbon = new RibbonScope { worn = road.Worn, litter = road.Surface == SiteRoad.Litter, line = road.Smoothed(),
+                    roadScope = new RoadScope { road = road, ground = ground } };
+                var lanes = RibbonLanes(road);
+                m.Seed = Hash(road.Id) % 997 / 997f;
+                m.PatternOrigin = Vector3.zero;
+                m.PatternScale = Vector2.one;
+                var paint = road.ColorSrgb?.linear ?? (ribbon.litter ? new Color(0.36f, 0.29f, 0.2f)
+                    : road.Surface == SiteRoad.Asphalt ? new Color(0.22f, 0.22f, 0.23f) : Palette.Concrete);
+                m.Use(paint, ribbon.litter ? Surface.Foliage : road.Surface == SiteRoad.Asphalt ? Surface.Dark : Surface.Concrete,
+                    road.Worn ? 0.7f : 0.3f);
+                for (int i = 0; i + 1 < ribbon.line.Count; i++)
+                {
+                    if (UnderFootbridge(road, ribbon.line, i, footbridges)) continue;
+                    for (int j = 0; j + 1 < lanes.Length; j++)
+                    {
+                        var a0 = ribbon.Point(i, lanes[j]);
+                        var b0 = ribbon.Point(i + 1, lanes[j]);
+                        var a1 = ribbon.Point(i, lanes[j + 1]);
+                        var b1 = ribbon.Point(i + 1, lanes[j + 1]);
+                        m.GroundY = Mathf.Min(a0.y, b1.y) - 0.1f;
+                        m.TopY = Mathf.Max(a0.y, b1.y) + 0.1f;
+                        m.Quad(a0, b0, b1, a1, Vector3.up, b0 - a0);
+                    }
+                }
+                if (!string.IsNullOrEmpty(road.Markings)) RoadMarkings(m, road, ribbon.line, ribbon.Point);
+            }
+        }
+
         /// <summary>Yellow centre lines and white edge lines painted along a road.</summary>
         static void RoadMarkings(BuildingMesh m, SiteRoad road, List<Vector2> line, Func<int, float, float, Vector3> at)
         {

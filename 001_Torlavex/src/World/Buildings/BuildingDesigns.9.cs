@@ -133,6 +133,16 @@ namespace Torlavex.World.Buildings
                 // opening.
                 Vector3 jc = kit.P(outerX, 0, D / 2 - 0.17f); float jw = D / 2 - 0.17f; m.Box(jc + outward * (jw / 2) + Vector3.up * (floorY + topY) / 2 + plan.Across * BuildingDesigns.RoofModuleDepth, outward * (jw / 2), Vector3.up * ((topY - floorY) / 2 - 0.17f), plan.Across * 0.03f, BoxFace.None); }
         }
+        /// <summary>A fitted-out unit: a door and two windows cut into the +across long face.</summary>
+        private static void HeimdalDetails(BuildingKit kit, float L, float D, float floorY, float topY)
+        {
+            var side = kit.Plan.Across;
+            Color trim = kit.Look.Trim ?? new Color(0.9f, 0.9f, 0.88f);
+            kit.Door(kit.P(-L * 0.25f, floorY, D / 2) + side * 0.01f, side, 0.9f, Mathf.Min(2.05f, topY - floorY - 0.3f),
+                new Color(0.3f, 0.3f, 0.32f), trim);
+            foreach (var s in new[] { 0.05f, 0.3f })
+                kit.Window(kit.P(L * s, floorY + 1.0f, D / 2) + side * 0.01f, side, 1.1f, 0.9f, trim);
+        }
         private static void Equipment(BuildingKit kit, float baseY, float h)
         {
             BuildingMesh m = kit.Mesh;

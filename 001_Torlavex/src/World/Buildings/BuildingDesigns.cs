@@ -233,7 +233,7 @@ namespace Torlavex.World.Buildings
                 if (SiteLooks.For(s.id).Yard is null) continue;
                 var pts = s.footprint;
                 if (pts == null || pts.Count != 4) continue;
-                if (SiteSoftEdges.ClearsWholeHex(site.siteId, s.id) == wildGround) continue;
+                if (SiteSoftEdges.ClearsWholeHex(site.siteId, new[] { s.id }) == wildGround) continue;
                 var plan = Footprint.From(s.footprint);
                 Vector2 C(float x, float z) { var w = plan.P(x, 0f, z); return new Vector2(w.x, w.z); }
                 float yardWidth = wildGround ? 3f : YardWidth;
@@ -280,7 +280,7 @@ namespace Torlavex.World.Buildings
                 if (look.Yard is null || look.Style != "office") continue;
                 var pts = s.footprint;
                 if (pts == null || pts.Count != 4) continue;
-                if (SiteSoftEdges.ClearsWholeHex(site.siteId, s.id)) continue;
+                if (SiteSoftEdges.ClearsWholeHex(site.siteId, new[] { s.id })) continue;
                 var plan = Footprint.From(s.footprint);
                 // C captures the plan variable, so it uses the frame as reoriented by
                 // FaceAcrossToward below, not the frame as loaded.

@@ -2238,7 +2238,7 @@ namespace Torlavex.World.Buildings
         {
             // The origin sits at the ground under the prop's position plus floorMeters, with F
             // from the heading.
-            return new Frame(prop.Position, prop.Heading, groundY(prop.Position.x, prop.Position.y) + prop.Get("floorMeters"));
+            return new Frame(prop.Position, prop.Heading, groundY(prop.Position.x, prop.Position.y) + prop.Get("floorMeters", 0f));
         }
 
         static Frame Begin(BuildingMesh m, SiteProp prop, Func<float, float, float> groundY)
