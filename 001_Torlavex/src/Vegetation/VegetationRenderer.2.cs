@@ -11,6 +11,72 @@ namespace Torlavex.Vegetation
 {
     public sealed partial class VegetationRenderer : MonoBehaviour, IPlantInstances
     {
+        /// <summary>Adds every species an active renderer draws a copy with, or waits to draw, to the set.</summary>
+        public static void AddSpeciesInUse(ISet<VegetationSpecies> into)
+        {
+            foreach (var renderer in active)
+            {
+                foreach (var prototype in renderer.owner)
+                    if (prototype?.species != null) into.Add(prototype.species);
+                foreach (var asked in renderer.standing.Values)
+                    if (asked.species != null) into.Add(asked.species);
+            }
+        }
+
+        const int SkyRays = 64;
+
+        /// <summary>
+        /// The share of the sky over <paramref name="eye"/> that the copies' bounding spheres hide,
+        /// 0..1, from <see cref="SkyRays"/> cosine-weighted directions over the upper hemisphere.
+        /// When the crowns' summed caps cannot hide <paramref name="least"/> of the sky, that sum
+        /// is returned without casting the rays.
+        /// </summary>
+        public float SkyCover(Vector3 eye, float least)
+        {
+            var crowns = new List<Vector4>();
+            var reach = 0f;
+            for (var handle = 0; handle < instanceCount; handle++)
+            {
+                var copyOf = owner[handle];
+                if (copyOf == null) continue;
+                var instance = instances[handle];
+                var matrix = Matrix4x4.identity;
+                matrix.SetRow(0, instance.row0);
+                matrix.SetRow(1, instance.row1);
+                matrix.SetRow(2, instance.row2);
+                var centre = matrix.MultiplyPoint3x4(copyOf.sphere);
+                var radius = copyOf.sphere.w * Mathf.Max(matrix.GetColumn(0).magnitude,
+                    Mathf.Max(matrix.GetColumn(1).magnitude, matrix.GetColumn(2).magnitude));
+                var to = centre - eye;
+                if (to.y + radius <= 0f) continue;
+                // The cap a sphere covers, as a share of the hemisphere: 1 - cos of its half angle.
+                reach += 1f - Mathf.Sqrt(Mathf.Max(0f, 1f - radius * radius / Mathf.Max(to.sqrMagnitude, 1e-6f)));
+                crowns.Add(new Vector4(to.x, to.y, to.z, radius));
+            }
+            if (reach < least) return reach;
+            var hidden = 0;
+            for (var i = 0; i < SkyRays; i++)
+            {
+                // A golden-angle spiral, denser toward the zenith.
+                var u = (i + 0.5f) / SkyRays;
+                var r = Mathf.Sqrt(u);
+                var angle = i * 2.3999632f;
+                var direction = new Vector3(r * Mathf.Cos(angle), Mathf.Sqrt(1f - u), r * Mathf.Sin(angle));
+                foreach (var c in crowns)
+                {
+                    var to = new Vector3(c.x, c.y, c.z);
+                    var along = Vector3.Dot(to, direction);
+                    var inside = to.sqrMagnitude <= c.w * c.w;
+                    if (inside || (along > 0f && to.sqrMagnitude - along * along <= c.w * c.w))
+                    {
+                        hidden++;
+                        break;
+                    }
+                }
+            }
+            return hidden / (float)SkyRays;
+        }
+
         /// <summary>
         /// Lists, for every active renderer and in handle order, the level the GPU picked for each
         /// copy with a dead look, beside the switches and projected size that led to it.
