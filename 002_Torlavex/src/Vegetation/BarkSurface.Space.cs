@@ -42,6 +42,13 @@ namespace Torlavex.Vegetation
             return true;
         }
 
+        /// <summary>A stage point and normal in world space, the foot warp applied; the inverse of ToStage.</summary>
+        public void ToWorld(Vector3 stage, Vector3 stageNormal, out Vector3 point, out Vector3 normal)
+        {
+            point = Matrix.MultiplyPoint3x4(Drawn(stage));
+            normal = inverse.transpose.MultiplyVector(stageNormal).normalized;
+        }
+
         /// <summary>Where a ray of the given length first meets the bark, as a placement: yaw,
         /// height and the hit's distance from the axis, in metres.</summary>
         public bool Hit(Ray ray, float length, out float yawDegrees, out float upMeters, out float outMeters)

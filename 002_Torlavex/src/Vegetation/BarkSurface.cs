@@ -253,6 +253,15 @@ namespace Torlavex.Vegetation
             return Nearest(ref bearing, ref y) && SpotAt(bearing, y, out point, out normal);
         }
 
+        /// <summary>The world point and normal of RingSpot's spot for a placement with a shelf of
+        /// outMeters; point and normal are left as they were when there is none.</summary>
+        public bool Spot(float yawDegrees, float upMeters, float outMeters, ref Vector3 point, ref Vector3 normal)
+        {
+            if (!RingSpot(yawDegrees, upMeters, outMeters, out Vector3 stage, out Vector3 stageNormal)) return false;
+            ToWorld(stage, stageNormal, out point, out normal);
+            return true;
+        }
+
         /// <summary>
         /// Casts the segment origin to far. Off is the hit's horizontal distance from the axis; it
         /// stays 0 on the shell path.
