@@ -485,7 +485,7 @@ namespace Torlavex.Live
         /// The root stands this far (2 cm) above the ground, and it is also the size of one
         /// foot-reach step.
         /// </summary>
-        const float StumpClearance = 0.02f;
+        internal const float StumpClearance = 0.02f;
 
         /// <summary>
         /// Base-cell numbers for which LatticeSum gives up.
