@@ -417,6 +417,106 @@ namespace Torlavex.Live
 
         static readonly List<Vector4> noOwnSway = new List<Vector4>();
 
+        const int PathSteps = 10;
+
+        /// <summary>
+        /// Builds the root strands of a mount seated on the bark into <paramref name="mesh"/>, in
+        /// the frame <paramref name="toMesh"/> takes world points to: the share of the card's roots
+        /// that <see cref="Picks"/> gives, each a tube of <paramref name="sides"/> sides from the
+        /// plant over a bridge onto the bark, then straight down or, for a round root, round the
+        /// trunk to its side, and for a hanging root off into a drooping tail. Every
+        /// <paramref name="every"/>-th station is kept. Submesh 0 is the body, 1 the tips; with
+        /// <paramref name="ownSway"/>, the free rings of root i carry its entry in uv 2.
+        /// </summary>
+        public static void Build(Mesh mesh, BarkSurface bark, DecorSeat seat, MountCard card, int seed,
+            Matrix4x4 toMesh, int sides, float share, int every, List<Vector4> ownSway = null)
+        {
+            mesh.Clear();
+            if (card == null || !bark.Ok || card.RootCount <= 0) return;
+            ownSway ??= noOwnSway;
+            var toStageMesh = toMesh * bark.Matrix;
+            var normalTo = toStageMesh.inverse.transpose;
+            var meter = 1f / bark.PerMeter;
+            var sidesOf = Sides(card, seed);
+            var frame = new RootFrame { seat = seat, card = card, footZ = card.Foot.Length > 0 ? System.Linq.Enumerable.Min(card.Foot, f => f.z) : 0f };
+            var positions = new List<Vector3>();
+            var normals = new List<Vector3>();
+            var uvs = new List<Vector2>();
+            var tangents = new List<Vector4>();
+            var body = new List<int>();
+            var tips = new List<int>();
+            var freeRings = new List<bool>();
+            var sway = new List<Vector4>();
+            var rootIndex = 0;
+            foreach (var pick in Picks(card, share))
+            {
+                var route = new RootRoute { rootRandom = new System.Random(seed + 7919 * pick), frame = frame };
+                route.startAngle = 2f * Mathf.PI * (pick + route.Between(-0.3f, 0.3f)) / card.RootCount;
+                var width = route.Between(card.RootMinMm, card.RootMaxMm) * 0.001f * meter;
+                var side = sidesOf[pick];
+                var length = (side != 0 ? route.Between(card.RootWrapMinCm, card.RootWrapMaxCm)
+                    : route.Between(card.RootMinCm, card.RootMaxCm)) * 0.01f * meter;
+                var hangs = route.Between(0f, 1f) < card.RootHang;
+                var lifts = route.Between(0f, 1f) < card.RootLift;
+                // The root leaves the pad's rim where that still lies on the bark.
+                var start = bark.ToStage(route.StartAt(OnBarkScale(bark, route.StartAt, 1f)));
+                var middle = bark.MiddleAt(start.y);
+                var bearing = Mathf.Atan2(start.z - middle.y, start.x - middle.x);
+                var y = start.y;
+                var path = new List<(Vector3 position, Vector3 outward)>();
+                if (bark.StageSpot(bearing, y, out var at, out var normal)) path.Add((at, normal));
+                var step = length / PathSteps;
+                var droop = Mathf.Sin(card.LeanDegrees * Mathf.Deg2Rad) * route.Between(0.2f, 1f);
+                for (var s = 1; s <= PathSteps; s++)
+                {
+                    // A round root turns about the axis by its step over the local radius and sinks
+                    // slowly; any other root runs straight down the bark.
+                    if (side != 0)
+                    {
+                        var radius = Mathf.Max(1e-3f, (new Vector2(at.x, at.z) - bark.MiddleAt(y)).magnitude);
+                        bearing += side * step / radius;
+                        y -= step * droop;
+                    }
+                    else y -= step;
+                    if (y < 0.02f || !bark.StageSpot(bearing, y, out at, out normal)) break;
+                    path.Add((at, normal));
+                }
+                if (path.Count < 2) continue;
+                var freeFrom = path.Count;
+                if (hangs)
+                    Tail(path, bark, Vector3.down, route.Between(card.RootHangMinCm, card.RootHangMaxCm) * 0.01f * meter,
+                        width, route.Between(-1f, 1f), Gap * meter);
+                freeFrom += Bridge(path, bark.ToStage(route.StartAt(0f)), width);
+                // The coarser copies keep every n-th station and always the last.
+                var kept = new List<(Vector3 position, Vector3 outward)>();
+                var keptFree = path.Count;
+                for (var s = 0; s < path.Count; s++)
+                {
+                    if (s % Mathf.Max(1, every) != 0 && s != path.Count - 1) continue;
+                    if (s >= freeFrom && keptFree == path.Count) keptFree = kept.Count;
+                    kept.Add((bark.Drawn(path[s].position), path[s].outward));
+                }
+                if (kept.Count < 2) continue;
+                var first = positions.Count;
+                freeRings.Clear();
+                AddTube(kept, toStageMesh, normalTo, width, meter, sides, lifts, keptFree,
+                    positions, normals, uvs, tangents, body, tips, freeRings);
+                var own = rootIndex < ownSway.Count ? ownSway[rootIndex] : Vector4.zero;
+                for (var v = first; v < positions.Count; v++)
+                    sway.Add(freeRings[(v - first) / (sides + 1)] ? own : Vector4.zero);
+                rootIndex++;
+            }
+            mesh.SetVertices(positions);
+            mesh.SetNormals(normals);
+            mesh.SetUVs(0, uvs);
+            mesh.SetTangents(tangents);
+            if (ownSway.Count > 0) mesh.SetUVs(2, sway);
+            mesh.subMeshCount = 2;
+            mesh.SetTriangles(body, 0);
+            mesh.SetTriangles(tips, 1);
+            mesh.RecalculateBounds();
+        }
+
         sealed class RootFrame
         {
             public DecorSeat seat;
