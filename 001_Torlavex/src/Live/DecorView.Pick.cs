@@ -33,6 +33,21 @@ namespace Torlavex.Live
                 if (item.Ring != null) item.Ring.SetActive(on);
         }
 
+        /// <summary>Hides or shows every decoration, its hung strings and its lamps.</summary>
+        public void SetHidden(bool value)
+        {
+            hidden = value;
+            lights?.SetHidden(value);
+            foreach (var holder in hungRoots)
+                if (holder != null) holder.SetActive(!hidden);
+            foreach (var item in items.Values)
+            {
+                if (item.Root == null || !item.Placed) continue;
+                item.Root.SetActive(Visible(item.State) && !hidden);
+                SyncCopies(item);
+            }
+        }
+
         /// <summary>Replaces the selection; only the rings of items that joined or left it are repainted.</summary>
         public void Select(IReadOnlyCollection<(string, long)> chosen)
         {

@@ -281,6 +281,25 @@ namespace Torlavex.Live
         public bool PlantPicked(string id) => id != null && selectedPlants.Contains(id);
         public bool CanopySelected(int handle) => selectedCanopies.Contains(handle);
 
+        /// <summary>Outlines the picked residents: each plant by id, and the mapped canopies it stands for.</summary>
+        public void SetSelectedPlants(IEnumerable<(string plant, IReadOnlyList<string> canopies)> picked)
+        {
+            var ids = new HashSet<string>(picked.Select(p => p.plant).Where(id => id != null));
+            var handles = new HashSet<int>(picked.SelectMany(p => p.canopies ?? Array.Empty<string>())
+                .Select(id => canopies?.Instance(id)).Where(h => h.HasValue).Select(h => h.Value));
+            if (ids.SetEquals(selectedPlants) && handles.SetEquals(selectedCanopies)) return;
+            foreach (var id in selectedPlants)
+                if (!ids.Contains(id) && plants.TryGetValue(id, out var visual)) visual.Selected = false;
+            foreach (var id in ids)
+                if (plants.TryGetValue(id, out var visual)) visual.Selected = true;
+            foreach (var handle in selectedCanopies)
+                if (!handles.Contains(handle)) vegetation?.SetSelected(handle, false);
+            foreach (var handle in handles) vegetation?.SetSelected(handle, true);
+            selectedPlants.Clear(); selectedPlants.UnionWith(ids);
+            selectedCanopies.Clear(); selectedCanopies.UnionWith(handles);
+            PickedVersion++;
+        }
+
         /// <summary>
         /// The plant's drawn visual, else the standing visual a dead tree
         /// still keeps for it.

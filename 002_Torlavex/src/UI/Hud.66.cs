@@ -33,6 +33,9 @@ namespace Torlavex.UI
         /// <summary>Overrides the shown storage total in tests.</summary>
         public int? SeedBankStorageCountForTest { get; set; }
 
+        /// <summary>The bank's stored seeds of a species, at the server's time.</summary>
+        public int SeedBankCountForTest(string species) => (int)SeedBench.Stored(controller.SeedBank, species, controller.ServerNowMs);
+
         /// <summary>
         /// Does nothing until the storage label exists. The test override wins over the computed
         /// total.
