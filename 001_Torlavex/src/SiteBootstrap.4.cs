@@ -384,23 +384,29 @@ namespace Torlavex
         {
             // A second open while the world is still being prepared is ignored.
             if (graphicsRequesting) return;
-            var tests = GraphicsTests.Load();
-            // An empty set of tests reports the loader's failure and connects nothing.
-            if (tests.Count == 0) { graphicsProblem = "No graphics tests: " + GraphicsTests.OpenFailure; return; }
-            if (!tests.TryGetValue(map, out var test)) { graphicsProblem = "No graphics test called " + map + "."; return; }
-            // Cleared only after the test is found, so a bad name leaves the earlier problem in
-            // place until it is replaced.
-            graphicsProblem = null;
-            // By this call the test's world (and really only for the one without a
-            // site of its own, which this one has) is on the api — wait for it to
-            // come up before the camera flies there (docs/maptiles.md).
+            // The session's client asks the server to build the map on this site, under the
+            // map's own namespace (POST debug/graphics-map), and the reply lists its tests.
+            var client = Session?.Client;
+            if (client == null) { graphicsProblem = "The graphics test map needs this site's world connected first."; return; }
+            var mapNamespace = GraphicsTests.MapNamespaceFor(authority.WorldNamespace);
             ConnectionError = null;
             // The finally releases the flag even when preparation throws, so later opens are not
             // blocked for good.
             graphicsRequesting = true;
-            try { await World.Community.SiteWorld.PrepareAsync(test.world); }
+            JObject reply;
+            try { reply = await client.PostGraphicsMapAsync(mapNamespace, siteId, System.Threading.CancellationToken.None, map); }
+            catch (Exception error)
+            {
+                var refusal = error as AuthorityException;
+                graphicsProblem = GraphicsTests.RefusalText(refusal?.Status ?? 0, refusal?.Reply, error.Message);
+                return;
+            }
             finally { graphicsRequesting = false; }
-            if (ConnectionError != null) { graphicsProblem = "The graphics test map's world didn't come up: " + ConnectionError; return; }
+            var tests = GraphicsTests.Parse(reply?["tests"]);
+            // An empty set of tests reports the failure and connects nothing.
+            if (tests.Count == 0) { graphicsProblem = "No graphics tests: the server's graphics test map has none."; return; }
+            // Placements the map's hexes refused stay as the problem while the map is open.
+            graphicsProblem = GraphicsTests.RefusedText(reply["refused"]);
             // The first open and a move between tests get different busy texts.
             graphicsBusyText = graphicsMap == null ? "Opening the graphics tests…" : "Moving through the world…";
             // Only the first open records the player's site and picture; moving between tests
@@ -420,24 +426,14 @@ namespace Torlavex
             // the Director's guard (and nothing else did: on the touch logs a
             // test's world framed up as the course went down, 2026-07-06) — so
             // the test waits where it lands for that world's own frame.
-            graphicsMap = tests;
-            // graphicsMap must be set before SessionConfig is built, or the session would connect
-            // to the player's namespace rather than the test's.
-            Session = null;
-            // With leaving cleared, the watch below takes this session only because its namespace
-            // matches the map's.
+            graphicsMap = new GraphicsMapVisit { Namespace = mapNamespace, Site = siteId, Tests = tests };
+            graphicsCurrent = null;
+            // With leaving cleared, the watch takes the new session only because its namespace
+            // matches the map's. graphicsMap is set before SessionConfig is built, so the session
+            // connects to the map's namespace rather than the player's.
             graphicsLeaving = false;
-            var session = new WorldSession(SessionConfig(), LaunchServer);
-            // Watching begins before connecting, so the session's first snapshot change is caught.
-            WatchGraphicsMapSession(session);
-            graphicsCurrent = test;
-            ApplyAtmosphere();
-            Director.Careful = true;
-            await session.ConnectAsync();
-            // An error is reported, yet the switch still proceeds; Problem and Busy then show what
-            // happened.
-            if (session.Error != null) ReportWorldError(session.Error);
-            TrySwitch(session);
+            RetireSession(); Session = null;
+            await ConnectAsync();
         }
     
         // The world a test names for itself wins; any other world passes its
