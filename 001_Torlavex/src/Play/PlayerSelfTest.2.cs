@@ -521,12 +521,12 @@ public sealed partial class PlayerSelfTest : MonoBehaviour {
             + $"(disc {(element as RoundButton)?.Diameter:0.#}, box {(element as RoundButton)?.layout.width:0.#} by {(element as RoundButton)?.layout.height:0.#})");
     }
 
-    private static IEnumerator Frames(int count) {
+    private static IEnumerator Frames(int count = 1) {
         for (int i = 0; i < count; i++) { yield return null; }
     }
 
     /// <summary>Wait for a condition, or the longest the case allows.</summary>
-    private static IEnumerator WaitFor(System.Func<bool> condition, float seconds) {
+    private static IEnumerator WaitFor(System.Func<bool> condition, float seconds = 10f) {
         // Real time keeps the limit independent of the game's time scale.
         float until = Time.realtimeSinceStartup + seconds;
         while (!condition() && Time.realtimeSinceStartup < until) { yield return null; }

@@ -469,7 +469,7 @@ namespace Torlavex.Play
         /// steps; 50 px makes 6.25 px per frame. The optional snapshot is taken with the button
         /// still down, before the release at to.
         /// </summary>
-        IEnumerator Drag(Vector2 from, Vector2 to, MouseButton button, bool select = false,
+        IEnumerator Drag(Vector2 from, Vector2 to, MouseButton button = MouseButton.Left, bool select = false,
             string snapshot = null)
         {
             yield return MoveMouse(from);

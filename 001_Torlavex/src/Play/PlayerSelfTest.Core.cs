@@ -6,6 +6,11 @@
  * sections queue synthetic state into; each section adds the device it needs when it is missing.
  * The constants are the numbers the parts share, written from what their callers do with them.
  */
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Torlavex.World;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
@@ -241,5 +246,78 @@ namespace Torlavex.Play
 
         /// <summary>The device the Skills page's shares were measured on.</summary>
         internal const string SkillsSharesDevice = "ipad-mini-landscape";
+        /// <summary>The overflow sweeps' tally: states checked and states with problems.</summary>
+        int overflowChecks, overflowFailures;
+
+        /// <summary>The surfaces check's findings already in the backlog and new ones.</summary>
+        int surfaceKnown, surfaceNew;
+
+        /// <summary>Controls the sweep found and did not press.</summary>
+        int sweepSkipped;
+
+        /// <summary>Frames in which the phone pile's discs moved.</summary>
+        int pileMovingFrames;
+
+        /// <summary>The level-colour waits for a still view: views, frames and seconds.</summary>
+        (int, int, float) levelColourStillWaits;
+
+        /// <summary>The zoom sweep's setup, as ZoomSweepConfiguration writes it.</summary>
+        string zoomSweepConfiguration;
+
+        /// <summary>The Dev tree found before OpenMachineGates changed it, until it is restored.</summary>
+        (IReadOnlyList<string>, bool)? machineGatesBefore;
+
+        /// <summary>The plinth decoration's id.</summary>
+        internal const string PlinthId = "plinth";
+
+        /// <summary>The ids of the crafted recruits: one a prediction takes over, one that comes later.</summary>
+        internal const string RecruitTakenId = "selftest-recruit-taken", RecruitLateId = "selftest-recruit-late";
+
+        /// <summary>The Finder's bundle, opened to put another app in front.</summary>
+        internal const string FinderPath = "/System/Library/CoreServices/Finder.app";
+
+        /// <summary>The tutorial moment after the win.</summary>
+        internal const string WonPoint = "won";
+
+        /// <summary>A detail line long enough to show over the loading card.</summary>
+        internal const string OverlapLoadingLine = "Loading the plants, the animals and the weather of this place";
+
+        /// <summary>The size suffix of a phone with the taller chip row, and that row's extra height in points (also an hour).</summary>
+        internal const string ChipRowTaller = " taller";
+        internal const float ChipRow = 16f;
+
+        /// <summary>The width of the vegetation shadow comparison's target (its height is VegShadowHeight).</summary>
+        internal const int VegShadowWidth = 1280;
+
+        /// <summary>A strong wind's level, against SwayCalmLevel.</summary>
+        internal const float SwayStrongLevel = 1f;
+
+        /// <summary>The most smear a grass streak may show (of 255), with full ground; also a height in metres.</summary>
+        internal const float GrassStreakMostSmear = 14f, GrassStreakMostSmearFullGround = 18f;
+
+        /// <summary>Waits until the controller sends nothing more, at most seconds of real time, then four frames.</summary>
+        IEnumerator Settle(float seconds)
+        {
+            float until = Time.realtimeSinceStartup + seconds;
+            while (bootstrap.Controller.Session.Pending.Count > 0 && Time.realtimeSinceStartup < until) yield return null;
+            yield return Frames(4);
+        }
+
+        /// <summary>The decorations recorded in a hex of the controller's world, in stored order.</summary>
+        static JObject[] DecorOn(SiteData.Cell cell, SiteController controller) =>
+            Decor.Items(Net.WorldCells.Hex(controller.World, cell.index)).ToArray();
+
+        JObject[] DecorOn(SiteData.Cell cell) => DecorOn(cell, bootstrap.Controller);
+
+        /// <summary>A hex's state in a world.</summary>
+        static JToken HexOf(JToken world, SiteData.Cell cell) => Net.WorldCells.Hex(world, cell.index);
+
+        /// <summary>An interface element by name.</summary>
+        T Q<T>(string name) where T : VisualElement => bootstrap.Interface.InterfaceRoot.Q<T>(name);
+        VisualElement Q(string name) => bootstrap.Interface.InterfaceRoot.Q(name);
+
+        /// <summary>Taps a button with a real touch.</summary>
+        IEnumerator TapButton(VisualElement button) => TapInterface(button, button?.name);
+        IEnumerator TapButton(string name, string what) => TapInterface(InterfaceElement(e => e.name == name), what);
     }
 }

@@ -101,14 +101,14 @@ namespace Torlavex.Play
             yield return Drag(fingerA, fingerA, 0);
             for (var count = 0; count < 8; count++)
             {
-                yield return Frame();
+                yield return Frames();
             }
             var pivot = CameraFloor();
             var ghost = GhostPosition();
             yield return Drag(fingerA, fingerB, 40);
             for (var count = 0; count < 10; count++)
             {
-                yield return Frame();
+                yield return Frames();
             }
             // The distance is 0 when the ghost is missing before or after; the check below also
             // requires ghost.HasValue, so a missing ghost fails instead of passing.
@@ -129,7 +129,7 @@ namespace Torlavex.Play
                 new Vector2(0f, -0.28f * screen.y), GrassStreakSettle);
             for (var count = 0; count < 10; count++)
             {
-                yield return Frame();
+                yield return Frames();
             }
             var pan = CameraFloor() - pivot;
             // Ahead is the pan projected on the yaw's forward direction; a pan of (3, 4) with
@@ -145,7 +145,7 @@ namespace Torlavex.Play
             yield return Drag(fingerB, middle, 30);
             for (var count = 0; count < 20; count++)
             {
-                yield return Frame();
+                yield return Frames();
             }
             Debug.Log($"SelfTest: touch camera, decor film: {frame} frames");
 
@@ -166,7 +166,7 @@ namespace Torlavex.Play
                 new Vector2(0f, -0.3f * screen.y), RibbonPerfCount);
             for (var count = 0; count < 10; count++)
             {
-                yield return Frame();
+                yield return Frames();
             }
             pan = CameraFloor() - pivot;
             ahead = Vector2.Dot(pan, GroundWalk.ForwardOf(orbit.Yaw));
@@ -183,7 +183,7 @@ namespace Torlavex.Play
                 new Vector2(0f, SwayCalmLevel * screen.y), RibbonPerfCount);
             for (var count = 0; count < 20; count++)
             {
-                yield return Frame();
+                yield return Frames();
             }
             // Negating the projection makes backward motion positive, so a 3 m retreat reads 3.
             var retreat = -Vector2.Dot(CameraFloor() - pivot, GroundWalk.ForwardOf(orbit.Yaw));
@@ -301,7 +301,7 @@ namespace Torlavex.Play
             }
             for (var count = 0; count < 25; count++)
             {
-                yield return Frame();
+                yield return Frames();
             }
             const float DesktopLimit = -0.61f;
             Debug.Log($"SelfTest: touch camera, sky: pitch {orbit.Pitch:0.00} (the desktop's limit {DesktopLimit:0.00}, the old touch floor here {oldFloor:0.00}); height {startHeight:0.0} to {orbit.HeightAboveGround:0.0} m (at the orbit's floor {floorHeight:0.0} m); film {frame} frames");
