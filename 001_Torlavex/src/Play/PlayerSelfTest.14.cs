@@ -259,8 +259,8 @@ namespace Torlavex.Play
             // below.
             while (Time.realtimeSinceStartup < until)
             {
-                ended = dead.FelledNow().Where(f => f.instance != null &&
-                        (c.mapped ? c.canopies.Contains(f.plantId) : f.ellipseId.StartsWith(c.plantId, StringComparison.Ordinal))).Select(f => f.ellipseId).ToList();
+                ended = dead.FelledNow().Where(f => f.visual != null &&
+                        (c.mapped ? c.canopies.Contains(f.canopy) : f.id.StartsWith(c.plantId, StringComparison.Ordinal))).Select(f => f.id).ToList();
                 List<int> opened = ended.Select(dead.FallStartFrame).Where(f => f > 0).ToList();
                 if (opened.Count >= want) { start = opened.Max(); break; }
                 yield return null;
@@ -269,7 +269,7 @@ namespace Torlavex.Play
 
             // The copy that falls keeps the level the map drew.
             if (mapHandle is int mapCopy &&
-                dead.FelledNow().FirstOrDefault(f => f.plantId == c.canopies[0]).instance is PlantVisual fallen)
+                dead.FelledNow().FirstOrDefault(f => f.canopy == c.canopies[0]).visual is PlantVisual fallen)
             {
                 yield return Frames(2);
                 var drawn = dead.CopyLevel(mapCopy);
@@ -284,8 +284,8 @@ namespace Torlavex.Play
             // end-of-frame capture before its textures are read and destroyed.
             yield return Frames(HudJobsStopAsksAbove); keep = false; yield return null;
             // The logs are read again after the wait, so the ids match what is felled now.
-            ended = dead.FelledNow().Where(f => f.instance != null &&
-                (c.mapped ? c.canopies.Contains(f.plantId) : f.ellipseId.StartsWith(c.plantId, StringComparison.Ordinal))).Select(f => f.ellipseId).ToList();
+            ended = dead.FelledNow().Where(f => f.visual != null &&
+                (c.mapped ? c.canopies.Contains(f.canopy) : f.id.StartsWith(c.plantId, StringComparison.Ordinal))).Select(f => f.id).ToList();
             Check(look.position == cam.transform.position && look.rotation == cam.transform.rotation,
                 $"{c.name}: the camera stood still");
             if (start > 0)
@@ -305,7 +305,7 @@ namespace Torlavex.Play
             // The visuals are taken before the 7 s wait; an empty list passes the check, since All
             // over nothing is true.
             List<PlantVisual> ending = ended.Select(id =>
-                dead.FelledNow().FirstOrDefault(f => f.ellipseId == id).instance).Where(v => v != null).ToList();
+                dead.FelledNow().FirstOrDefault(f => f.id == id).visual).Where(v => v != null).ToList();
             yield return new WaitForSecondsRealtime(7f);
             Check(ending.All(v => v.RigSinkKept <= 0.01f),
                 $"{c.name}: a log at rest has none of the standing tree's sink");

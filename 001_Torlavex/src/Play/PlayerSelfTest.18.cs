@@ -46,7 +46,7 @@ namespace Torlavex.Play
                 {
                     bootstrap.CameraController.Frame(
                         SiteFrame.ToUnity(cell.x, bootstrap.GroundY(cell.x, cell.z + nudge) + 4f,
-                        cell.z + nudge), 120f, 0.9f);
+                        cell.z + nudge), 120f, 0.9f, bootstrap.CameraController.Yaw);
                     // Thirty frames let the camera settle before the cell is projected to the
                     // screen.
                     yield return Frames(30);
@@ -156,7 +156,7 @@ namespace Torlavex.Play
             // Rest returns the expected rectangles keyed by region name, and the fertilizer box is
             // read from it below.
             var rest = Frame5Layout.Rest(width, height, safe, corner, InterfaceLayout.Tablet,
-                showsDogs: hud.Frame5DogsShownForTest, showsMap: hud.Frame5MapShownForTest);
+                dogs: hud.Frame5DogsShownForTest, map: hud.Frame5MapShownForTest);
             var fertiliser = hud.InterfaceRoot.Q("frame-fertilizer")?.Q<Label>(null, "fr-resource-value");
             Check(fertiliser != null, "the strip holds the fertilizer's amount");
             if (fertiliser != null)
@@ -169,7 +169,7 @@ namespace Torlavex.Play
                 // gives the right edge the widest amount would reach, in root coordinates. It may
                 // pass the box's right edge by at most 1 pt.
                 float widest = fertiliser.worldBound.xMin - screen.xMin
-                    + fertiliser.MeasureTextSize(asked, 0, MeasureMode.Undefined, 0, MeasureMode.Undefined).x;
+                    + fertiliser.MeasureTextSize(asked, 0, VisualElement.MeasureMode.Undefined, 0, VisualElement.MeasureMode.Undefined).x;
                 Check(widest <= rest["fertilizer"].xMax + 1f,
                     $"the fertilizer at its cap, {asked}, ends in its box ({widest}, the box {rest["fertilizer"]})");
             }
@@ -281,7 +281,7 @@ namespace Torlavex.Play
         private void CheckFrame5EverySize()
         {
             // Checks every windowed profile plus two named landscape phones.
-            var sizes = InterfaceLayout.Profiles.Where(p => p.Layout == InterfaceLayout.Kind.Windowed)
+            var sizes = InterfaceLayout.Profiles.Where(p => p.Layout == InterfaceLayout.Kind.Tablet)
                 .Select(p => p.Name).Concat(new[] { "iphone-xs-max-landscape", "iphone15-landscape" }).ToList();
             var landscapeLists = new List<(string, float)>();
             var portraitLists = new List<(string, float)>();
@@ -295,15 +295,15 @@ namespace Torlavex.Play
                     continue;
                 }
                 // A windowed profile counts as a tablet for every layout call that follows.
-                bool tablet = profile.Layout == InterfaceLayout.Kind.Windowed;
+                bool tablet = profile.Layout == InterfaceLayout.Kind.Tablet;
                 bool shieldOnLeft = Frame5Layout.HousingLeftOf(profile);
                 var shape = DisplayShapes.ForModel(profile.Model);
                 // Rest and Verbs are worked out purely from the profile's numbers, so each size is
                 // checked without switching the running interface.
                 var rest = Frame5Layout.Rest(profile.Width, profile.Height, profile.Safe, profile.Corner, tablet,
-                    shape: shape, shieldOnLeft: shieldOnLeft);
+                    display: shape, housingLeft: shieldOnLeft);
                 var withSelection = Frame5Layout.Verbs(profile.Width, profile.Height, profile.Safe,
-                    profile.Corner, tablet, shape: shape, shieldOnLeft: shieldOnLeft);
+                    profile.Corner, tablet, display: shape, housingLeft: shieldOnLeft);
                 var pouchList = Frame5Layout.PouchList(rest, tablet, inSession: false);
                 foreach (var part in Frame5Layout.VerbNames)
                     foreach (var verbName in new[] { part, part + " word" })
@@ -373,7 +373,7 @@ namespace Torlavex.Play
                     // The first pouch row must be at least MinTouch tall and span from the supply
                     // arrow's left edge to the slot arrow's right edge, allowing 0.5 pt
                     // vertically.
-                    Check(pieces.height >= Frame5Layout.MinTouch
+                    Check(pieces.height >= Frame5Layout.Touch
                         && pieces.xMin <= regions["supply arrow"].xMin && pieces.xMax >= regions["slot arrow"].xMax
                         && pieces.yMin <= regions["supply arrow"].yMin - 0.5f && pieces.yMax >= regions["slot arrow"].yMax - 0.5f,
                         $"{name}: {which}: the pouch row holds the supply pill and the slot pill that stands on its left " +
@@ -382,8 +382,8 @@ namespace Torlavex.Play
                     // because TryGetValue guards it.
                     foreach (var piece in new[] { "swatch cell", "name", "count", "supply arrow", "supply touch",
                             "slot arrow", "slot touch" })
-                        Check(regions.TryGetValue(piece, out var rect) && rect.width >= Frame5Layout.MinTouch,
-                            $"{name}: {which}: the pouch row's {piece} stands at least {Frame5Layout.MinTouch} pt ({regions.GetValueOrDefault(piece)})");
+                        Check(regions.TryGetValue(piece, out var rect) && rect.width >= Frame5Layout.Touch,
+                            $"{name}: {which}: the pouch row's {piece} stands at least {Frame5Layout.Touch} pt ({regions.GetValueOrDefault(piece)})");
                     Check(regions["swatch cell"].xMax <= regions["name"].xMin && regions["name"].xMax <= regions["count"].xMin
                         && regions["slot arrow"].xMin >= regions["count"].xMax - 0.01f,
                         $"{name}: {which}: the swatch sits before the name, the name before the count, and both " +

@@ -40,8 +40,8 @@ namespace Torlavex.Play
     /// </summary>
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
-        bool captureDirectoryRead;
-        string captureDirectory;
+        static bool captureDirectoryRead;
+        static string captureDirectory;
 
         /// True once the startup gave up: a fault cancelled it or the load never finished.
         bool LoadGaveUp()
@@ -237,7 +237,7 @@ namespace Torlavex.Play
         {
             // Only the cell is given; the remaining arguments are null or false, so the answer
             // depends on the cell alone.
-            return SiteRules.PlantingBlocker(cell, null, false, null, null);
+            return SiteRules.PlantingBlocker(cell, null, false, null);
         }
 
         /// <summary>The cell with infrastructure nearest the centre, or null.</summary>
@@ -250,6 +250,9 @@ namespace Torlavex.Play
                 .OrderBy(c => c.x * c.x + c.z * c.z)
                 .FirstOrDefault();
         }
+
+        /// <summary>Refusals counted by CountBlocked.</summary>
+        int blockedEvents;
 
         void CountBlocked(Torlavex.World.SiteData.Cell cell, string reason)
         {
@@ -291,7 +294,7 @@ namespace Torlavex.Play
 
             // With nothing selected, the first pouch card keeps Plant on as a brush.
             controller.ClearSelection();
-            controller.RunVerb(Verb.Plant, 0, brush: false, touch: true);
+            controller.RunVerb(Verb.Plant, 0, keepOn: false, click: true);
             yield return Frames(3);
             Check(controller.ActiveBrush == Verb.Plant, $"the first pouch card with nothing selected keeps Plant on as a brush ({controller.ActiveBrush})");
 
@@ -327,7 +330,7 @@ namespace Torlavex.Play
             Check(hud.Toast.Text != GameText.Problem(refusal), $"no toast gives the reason (\"{hud.Toast.Text}\")");
 
             // Fertilizer reaches any hex, so the hover shows no block.
-            controller.RunVerb(Verb.Fertilize, -1, brush: false, touch: true);
+            controller.RunVerb(Verb.Fertilize, -1, keepOn: false, click: true);
             yield return Frames(3);
             // Moves two pixels off the earlier point, still over the hex, so the pointer position
             // changes before the hover is read again.
@@ -399,7 +402,7 @@ namespace Torlavex.Play
                 UnityEngine.Debug.Log(
                     "SelfTest: Fertilize as a tool with nothing selected has no touch way in on the new frame " +
                     "(r1087); it starts by the F key's path.");
-                controller.RunVerb(Verb.Fertilize, -1, brush: false, touch: true);
+                controller.RunVerb(Verb.Fertilize, -1, keepOn: false, click: true);
                 yield return Frames(3);
             }
             else yield return TapInterface(FrameCell("frame-fertilize"), "Fertilize");
@@ -449,7 +452,7 @@ namespace Torlavex.Play
             var camera = bootstrap.CameraController.GetComponent<Camera>();
             var panel = bootstrap.Interface.Panel;
             // For example, a 1280×720 window with no device gives a 2560×1440 capture.
-            int width = device?.PixelWidth ?? Screen.width * 2, height = device?.PixelHeight ?? Screen.height * 2;
+            int width = device is { } d ? Mathf.RoundToInt(d.Width * d.Scale) : Screen.width * 2, height = device is { } e ? Mathf.RoundToInt(e.Height * e.Scale) : Screen.height * 2;
             var scene = new RenderTexture(width, height, 24, RenderTextureFormat.ARGB32) { antiAliasing = 4 };
             // The interface texture has no multisampling, unlike the scene texture.
             var overlay = new RenderTexture(width, height, 24, RenderTextureFormat.ARGB32);

@@ -49,7 +49,7 @@ namespace Torlavex.Play
             DebugInfo.Preference = false;
             // Selecting just this hex makes the strip describe a single hex, so its text starts
             // with "Hex <id> · ".
-            controller.ApplySelection(new[] { area.index }, SiteController.SelectOp.Select);
+            controller.ApplySelection(new[] { area.index }, SiteController.SelectOp.Replace);
             Frame(area, 40f);
             hud.ForceRefresh();
             yield return Frames(5);
@@ -219,7 +219,7 @@ namespace Torlavex.Play
 
             // Several selected: it totals them - poor-soil hexes and the seed
             // plants in the whole selection - and copies one id per line.
-            controller.ApplySelection(HexSelection.Brush(area, 1, bootstrap.Site).Select(c => c.index), SiteController.SelectOp.Select);
+            controller.ApplySelection(HexSelection.Brush(area, 1, bootstrap.Site).Select(c => c.index), SiteController.SelectOp.Replace);
             hud.ForceRefresh();
             yield return Frames(5);
             var selectedCount = controller.Selection.Count;
@@ -258,7 +258,7 @@ namespace Torlavex.Play
 
             // And it goes when the switch goes.
             DebugInfo.Preference = false;
-            controller.ApplySelection(new[] { area.index }, SiteController.SelectOp.Select);
+            controller.ApplySelection(new[] { area.index }, SiteController.SelectOp.Replace);
             hud.ForceRefresh();
             yield return Frames(5);
             Check(!Displayed(hud.DebugInfoButton) && !hud.DebugStripShown, "with the switch off, the (i) and the strip go");
@@ -316,7 +316,7 @@ namespace Torlavex.Play
             }
             Check(hex != null, "found a hex where one wild grass holds several ground-cover slots");
             if (hex == null) yield break;
-            controller.ApplySelection(new[] { hex.index }, SiteController.SelectOp.Select);
+            controller.ApplySelection(new[] { hex.index }, SiteController.SelectOp.Replace);
             hud.ForceRefresh();
             yield return Frames(5);
             var name = controller.Catalog.Name(grass.Species);

@@ -64,13 +64,13 @@ namespace Torlavex.Play
                     // id. If no cell has that tree, this shot is skipped entirely, screenshot
                     // included.
                     var hostCell = bootstrap.Site.CellsByIndex.Values.FirstOrDefault(c =>
-                        SiteRules.Entries(controller.World.Hex(c.index)).Any(e =>
-                            e.rule == "tree" && (string)e.data["id"] == parts[0]));
+                        SiteRules.Entries(WorldCells.Hex(controller.World, c.index)).Any(e =>
+                            e.Kind == "tree" && (string)e.Plant["id"] == parts[0]));
                     Check(hostCell != null, $"the tree {parts[0]} stands in the report's world");
                     if (hostCell == null) continue;
                     // The item numbers already on the cell are kept, so the new plant can be found
                     // afterwards as the one n that is not in this set.
-                    var held = (controller.World.Hex(hostCell.index)?["decor"]?["items"] as JArray)
+                    var held = (WorldCells.Hex(controller.World, hostCell.index)?["decor"]?["items"] as JArray)
                         ?.OfType<JObject>().Select(i => (long)i["n"]).ToHashSet() ?? new HashSet<long>();
                     var accepted = controller.Submit(new JObject
                     {
@@ -89,7 +89,7 @@ namespace Torlavex.Play
                     // Stays null when the place was rejected or no new n appeared, and that skips
                     // both the side shot and the removal below.
                     placed = !accepted ? null
-                        : (controller.World.Hex(hostCell.index)?["decor"]?["items"] as JArray)
+                        : (WorldCells.Hex(controller.World, hostCell.index)?["decor"]?["items"] as JArray)
                             ?.OfType<JObject>().Select(i => (long)i["n"]).Where(n => !held.Contains(n))
                             .Select(n => (long?)n).FirstOrDefault();
                 }
@@ -108,25 +108,25 @@ namespace Torlavex.Play
                 // within 20 m of the eye.
                 foreach (var near in bootstrap.Site.CellsByIndex.Values)
                 {
-                    var items = controller.World.Hex(near.index)?["decor"]?["items"] as JArray;
+                    var items = WorldCells.Hex(controller.World, near.index)?["decor"]?["items"] as JArray;
                     if (items == null) continue;
                     foreach (var item in items.OfType<JObject>())
                     {
                         var tree = (string)item["tree"];
                         if (tree == null) continue;
                         var drawn = view.Decor.DrawnAt(near.index, (long)item["n"]);
-                        if (drawn == null || (drawn.Value.point - eye).magnitude > 20f) continue;
-                        var entry = SiteRules.Entries(controller.World.Hex(near.index))
-                            .Where(e => e.rule == "tree" && (string)e.data["id"] == tree)
+                        if (drawn == null || (drawn.Value.foot - eye).magnitude > 20f) continue;
+                        var entry = SiteRules.Entries(WorldCells.Hex(controller.World, near.index))
+                            .Where(e => e.Kind == "tree" && (string)e.Plant["id"] == tree)
                             .Select(e => e.data).FirstOrDefault();
                         var bound = view.BarkSurfaceOf(tree, out var bark);
                         // Prints "unknown" when no bark is bound or Clearance fails, and otherwise
                         // prints the offset scaled by ShotPanSpeed.
-                        var clearance = bound && bark.Clearance(drawn.Value.point, out var off)
+                        var clearance = bound && bark.Clearance(drawn.Value.foot, out var off)
                             ? $"{off * ShotPanSpeed:0.0} cm" : "unknown";
-                        var stage = bound ? bark.ToStage(drawn.Value.point) : Vector3.zero;
+                        var stage = bound ? bark.ToStage(drawn.Value.foot) : Vector3.zero;
                         Debug.Log($"SelfTest: orchid report view: {item["item"]} n {item["n"]} on {tree} ({entry?["species"]}, growth {entry?["growth"]}, map {(entry?["preExisting"] ?? false)}) "
-                            + $"at {drawn.Value.point}, {(drawn.Value.point - eye).magnitude:0.0} m from the eye; bark {(bound ? "bound" : "none")}, the place lies {clearance} off it, stage point {stage}, per metre {(bound ? bark.PerMeter : 0f):0.000} across {(bound ? bark.PerAcross : 0f):0.000}");
+                            + $"at {drawn.Value.foot}, {(drawn.Value.foot - eye).magnitude:0.0} m from the eye; bark {(bound ? "bound" : "none")}, the place lies {clearance} off it, stage point {stage}, per metre {(bound ? bark.PerMeter : 0f):0.000} across {(bound ? bark.PerAcross : 0f):0.000}");
                     }
                 }
                 // The press only runs on the first shot, before its screenshot is saved.
@@ -145,20 +145,20 @@ namespace Torlavex.Play
                     // takes the level direction from that middle out to the plant.
                     if (seen != null && view.BarkSurfaceOf(places[shot].Split(',')[0], out var surface))
                     {
-                        var stage = surface.ToStage(seen.Value.point);
+                        var stage = surface.ToStage(seen.Value.foot);
                         var at = surface.MiddleAt(stage.y);
                         var mount = surface.Matrix.MultiplyPoint3x4(new Vector3(at.x, stage.y, at.y));
-                        var side = seen.Value.point - mount;
+                        var side = seen.Value.foot - mount;
                         side.y = 0;
                         side.Normalize();
-                        var toward = eye - seen.Value.point;
+                        var toward = eye - seen.Value.foot;
                         toward.y = 0;
                         // Turns that direction 55° about the vertical, and the sign of the cross
                         // product chooses the turn toward the eye's side of the plant.
                         var flank = Quaternion.Euler(0, Vector3.Cross(side, toward).y >= 0 ? 55 : -55, 0) * side;
-                        var point = seen.Value.point + Vector3.up * 0.12f;
-                        var cell = FromUnity(seen.Value.point);
-                        var ground = bootstrap.GroundY(cell.wx, cell.wz) + ClickRiseRatio;
+                        var point = seen.Value.foot + Vector3.up * 0.12f;
+                        var cell = FromUnity(seen.Value.foot);
+                        var ground = bootstrap.GroundY(cell.x, cell.z) + ClickRiseRatio;
                         // The angle down from a point 0.12 above the plant to the ground height
                         // plus ClickRiseRatio, over 0.9 sideways. This matches the 0.9 offset
                         // along the flank used in the framing call below.
@@ -205,7 +205,7 @@ namespace Torlavex.Play
             // For example, yaw 0 gives facing 0 and facingZ −1, which puts the eye at wz + 2.2.
             var facing = -Mathf.Sin(yaw);
             var facingZ = -Mathf.Cos(yaw);
-            var eye = ToUnity(rootCell.wx - facing * 2.2f, center.y, rootCell.wz - facingZ * 2.2f);
+            var eye = ToUnity(rootCell.x - facing * 2.2f, center.y, rootCell.z - facingZ * 2.2f);
             var look = center - eye;
             look.y = 0;
             look.Normalize();
@@ -234,13 +234,13 @@ namespace Torlavex.Play
                 };
                 // Version 0 is sent without a variant field.
                 if (variant > 0) place["variant"] = variant;
-                var accepted = controller.Submit(place).applied;
+                var accepted = controller.Submit(place).sent;
                 var named = count > 1 ? $"{orchid}-v{variant}" : orchid;
                 Check(accepted, $"an orchid version goes on the tree in the report's view ({named}: {controller.LastProblem})");
                 if (!accepted) continue;
                 yield return settled();
                 // After settling, the new plant is taken as the last item in the cell's list.
-                var item = (controller.World.Hex(host.cell.index)?["decor"]?["items"] as JArray)?
+                var item = (WorldCells.Hex(controller.World, host.cell.index)?["decor"]?["items"] as JArray)?
                     .OfType<JObject>().LastOrDefault();
                 if (item == null) continue;
                 var n = (long)item["n"];
@@ -271,7 +271,7 @@ namespace Torlavex.Play
                 {
                     // The near shot frames the drawn point pulled toward the eye by
                     // WallStartMeters, with pitch clamped so it never goes below zero.
-                    bootstrap.CameraController.Frame(drawn.Value.point - look * WallStartMeters, 3f,
+                    bootstrap.CameraController.Frame(drawn.Value.foot - look * WallStartMeters, 3f,
                         Mathf.Max(0, pitch), yaw);
                     yield return Frames(SwayMaskLayer);
                     yield return SaveWindow($"orchid-report-{named}-near");
@@ -317,7 +317,7 @@ namespace Torlavex.Play
             (Cell cell, string treeId)? found = null;
             var best = 0f;
             foreach (var cell in site.CellsByIndex.Values)
-                foreach (var (rule, data) in SiteRules.Entries(controller.World.Hex(cell.index)))
+                foreach (var (rule, data) in SiteRules.Entries(WorldCells.Hex(controller.World, cell.index)))
                 {
                     if (rule != "tree" || (string)data["species"] != species
                         || data["canopyIds"] == null) continue;
@@ -401,6 +401,20 @@ namespace Torlavex.Play
             // Fails when the loop ended on the time limit without a half second of stillness.
             Check(Time.realtimeSinceStartup - stillSince >= restFor,
                 $"the {what} comes to rest before its orchids ({took:0.0} s)");
+        }
+
+        /// <summary>A -orchidReportPlace entry: TREE,ITEM,YAW,UPCM with yaw and up whole numbers.</summary>
+        static bool IsReportPlace(string given)
+        {
+            var parts = given.Split(',');
+            return parts.Length == 4 && int.TryParse(parts[2], out _) && int.TryParse(parts[3], out _);
+        }
+
+        /// <summary>The ground's height under a world point.</summary>
+        float GroundUnder(Vector3 at)
+        {
+            var site = FromUnity(at);
+            return bootstrap.GroundY(site.x, site.z);
         }
     }
 }

@@ -243,7 +243,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
     var chosen = CanvasHex();
     // A hex is selected so that the Deselect button appears; when none is found, the count check
     // below fails.
-    if (chosen is not null) controller.ApplySelection(new[] { chosen.Value.cell.index });
+    if (chosen is not null) controller.ApplySelection(new[] { chosen.Value.cell.index }, SiteController.SelectOp.Replace);
     hud.ForceRefresh();
     yield return Frames(3);
     var deselect = hud.DeselectButton;

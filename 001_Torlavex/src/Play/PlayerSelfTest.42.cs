@@ -227,10 +227,10 @@ namespace Torlavex.Play
             if (cell == null || slot == null) { Check(false, "a hex and a species for the forced rejection"); yield break; }
             // Frames the chosen hex from 4 units above its ground so the click lands on it.
             bootstrap.CameraController.Frame(Torlavex.World.SiteFrame.ToUnity(cell.x,
-                bootstrap.GroundY(cell.x, cell.z) + 4f, cell.z), 120f, 0.9f);
+                bootstrap.GroundY(cell.x, cell.z) + 4f, cell.z), 120f, 0.9f, bootstrap.CameraController.Yaw);
             controller.Deselect();
             // The tree verb is armed with this slot before the click.
-            controller.RunVerb(Verb.Tree, slot.Index, false, false);
+            controller.RunVerb(Verb.Plant, slot.Index, false, false);
             yield return Frames(5);
             // The refusal comes back as a problem; the seed count returns when the failure arrives.
             controller.SendFilterForTest = RefusePlanting;

@@ -167,7 +167,7 @@ namespace Torlavex.Play
 
             // Held, it does.
             InputSystem.QueueStateEvent(this.keyboard, new KeyboardState(Key.W));
-            yield return this.WaitFor(() => rest.State == RestPhase.Standing, 1.5f);
+            yield return WaitFor(() => rest.State == RestPhase.Standing, 1.5f);
             InputSystem.QueueStateEvent(this.keyboard, new KeyboardState());
             this.Check(rest.State == RestPhase.Standing,
                 $"W held stands up ({name}: state {rest.State})");
@@ -175,7 +175,7 @@ namespace Torlavex.Play
             this.Check(rest.BirdsForTest.Item1 == 0, "the birds go when the player stands (" + name + ")");
 
             // The player stands and walks again.
-            yield return this.WaitFor(() => rest.State == RestPhase.Walking, 4f);
+            yield return WaitFor(() => rest.State == RestPhase.Walking, 4f);
             this.Check(rest.State == RestPhase.Walking && camera.enabled,
                 $"back to walking ({name}: state {rest.State}, orbit on {camera.enabled})");
             // Standing must bring the camera back within 0.6 m of where it was before sitting.
@@ -196,7 +196,7 @@ namespace Torlavex.Play
                 this.Check(rest.Active, $"T sits ({name}: state {rest.State})");
                 yield return WaitFor(() => rest.State == RestPhase.Seated, 4f);
                 yield return this.Press(Key.T);
-                yield return this.WaitFor(() => rest.State == RestPhase.Walking, 4f);
+                yield return WaitFor(() => rest.State == RestPhase.Walking, 4f);
                 this.Check(rest.State == RestPhase.Walking, $"T stands up again ({name}: state {rest.State})");
             }
             else
@@ -205,7 +205,7 @@ namespace Torlavex.Play
                 yield return WaitFor(() => rest.State == RestPhase.Seated, 4f);
                 // On touch the same chip is tapped, now labelled Stand.
                 yield return this.TapInterface(hud.RestButtonForTest, "Stand", true, true);
-                yield return this.WaitFor(() => rest.State == RestPhase.Walking, 4f);
+                yield return WaitFor(() => rest.State == RestPhase.Walking, 4f);
                 this.Check(rest.State == RestPhase.Walking, $"the Stand button stands up ({name}: state {rest.State})");
             }
         }
@@ -247,7 +247,7 @@ namespace Torlavex.Play
             InputSystem.QueueStateEvent(this.keyboard, new KeyboardState(Key.V));
             // Any state other than Walking means the sit has begun, and the zoom must already be
             // off at that point.
-            yield return this.WaitFor(() => rest.State != RestPhase.Walking, 2f);
+            yield return WaitFor(() => rest.State != RestPhase.Walking, 2f);
             this.Check(rest.State != RestPhase.Walking,
                 $"T sits down during a view zoom (state {rest.State})");
             this.Check(!orbit.ViewZoomActive,
@@ -266,7 +266,7 @@ namespace Torlavex.Play
             InputSystem.QueueStateEvent(this.keyboard, new KeyboardState());
             yield return Frames(2);
             yield return this.Press(Key.Escape);
-            yield return this.WaitFor(() => rest.State == RestPhase.Walking, 4f);
+            yield return WaitFor(() => rest.State == RestPhase.Walking, 4f);
             this.Check(rest.State == RestPhase.Walking,
                 $"the player stands after the sit that began in a view zoom (state {rest.State})");
             yield return Frames(5);
@@ -320,7 +320,7 @@ namespace Torlavex.Play
                 // Here the desktop stands with Escape, where SitAt uses a held W and T.
                 yield return this.Press(Key.Escape);
             }
-            yield return this.WaitFor(() => rest.State == RestPhase.Walking, 4f);
+            yield return WaitFor(() => rest.State == RestPhase.Walking, 4f);
             this.Check(rest.State == RestPhase.Walking,
                 $"the player stands from the {name} (state {rest.State})");
             yield return Frames(5);
@@ -432,9 +432,9 @@ namespace Torlavex.Play
             }
             // Standing by a held W, as in SitAt, with the release queued right after the wait.
             InputSystem.QueueStateEvent(this.keyboard, new KeyboardState(Key.W));
-            yield return this.WaitFor(() => rest.State == RestPhase.Standing, 1.5f);
+            yield return WaitFor(() => rest.State == RestPhase.Standing, 1.5f);
             InputSystem.QueueStateEvent(this.keyboard, new KeyboardState());
-            yield return this.WaitFor(() => rest.State == RestPhase.Walking, 4f);
+            yield return WaitFor(() => rest.State == RestPhase.Walking, 4f);
 
             // One second standing closes the film before it ends.
             pause = Time.realtimeSinceStartup + 1f;
@@ -484,7 +484,7 @@ namespace Torlavex.Play
             bool crossed = false;
             // The predicate keeps the previous screen position in last, so it can see a crossing
             // between two samples.
-            yield return this.WaitFor(() =>
+            yield return WaitFor(() =>
             {
                 var place = rest.BirdOnScreenForTest;
                 if (BirdAtCentre(place))

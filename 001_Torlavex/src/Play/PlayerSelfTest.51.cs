@@ -250,7 +250,7 @@ namespace Torlavex.Play
             // Takes the first qualifying cell in site order; if none qualifies, the selection is
             // left untouched.
             var cell = bootstrap.Site.cells.FirstOrDefault(c => c.pasture == null && !bootstrap.Site.DrawnAsSurroundings(c)
-                && SiteRules.PostPlacementProblem(c, WorldCells.Hex(World, c.index)) == null);
+                && SiteRules.PostPlacementProblem(c, WorldCells.Hex(World, c.index), null) == null);
             if (cell != null) controller.ApplySelection(new[] { cell.index }, SiteController.SelectOp.Replace);
         }
 
@@ -415,7 +415,7 @@ namespace Torlavex.Play
             else
             {
                 yield return new WaitForSecondsRealtime(WallStartMeters);
-                yield return DragHandle("tray", resize, hud.ResizeTargetForTest("tray"));
+                yield return DragHandle("tray", resize, hud.ResizeTargetForTest("tray"), true);
             }
             yield return Frames(6);
             yield return SitTrayOnce(seat, size + "-tray-largest");
@@ -446,6 +446,9 @@ namespace Torlavex.Play
             }
             yield return Frames(6);
         }
+
+        /// <summary>A window too narrow for the desktop layout (under 480 points on its short side).</summary>
+        const int SitTrayNarrowWidth = 460, SitTrayNarrowHeight = 900;
 
         IEnumerator SitTrayNarrow(Seat seat)
         {

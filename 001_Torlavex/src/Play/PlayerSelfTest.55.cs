@@ -30,6 +30,12 @@ namespace Torlavex.Play
     {
         bool stallRunning;
 
+        /// <summary>The -selfTestStall steps and their sleeps, read once.</summary>
+        Dictionary<string, int> stallSteps;
+
+        /// <summary>The kit record of a staging build, for builds that are not one.</summary>
+        const string TestKitRecord = "{\"id\":\"selftest-kit\",\"staging\":3}";
+
         private IEnumerator StagingOnlyTest()
         {
             // The test's own Mouse and Keyboard are added before anything waits, so later steps
@@ -247,9 +253,9 @@ namespace Torlavex.Play
             var director = bootstrap.Director;
             var site = LaunchArguments.Value("-testStallSite");
             Check(site == StartOverStuckSite, "the run has -testStallSite " + StartOverStuckSite + " (" + (site ?? "none") + ")");
-            Check(director.Current == Mode.Planetary && !director.Traveling, $"the failed load begins on the planetary view ({director.Current})");
+            Check(director.Current == GameDirector.Mode.Globe && !director.Traveling, $"the failed load begins on the planetary view ({director.Current})");
             // Any failed precondition ends the steps once its check has been recorded.
-            if (site != StartOverStuckSite || director.Current != Mode.Planetary || director.Traveling) yield break;
+            if (site != StartOverStuckSite || director.Current != GameDirector.Mode.Globe || director.Traveling) yield break;
             // The site id stands in for the name when the globe data has no project for it.
             var name = director.Globe.Data.ProjectById(StartOverStuckSite)?.name ?? StartOverStuckSite;
             JObject before = null;
@@ -258,7 +264,7 @@ namespace Torlavex.Play
             Check(before != null, "the server has " + name + "'s world (" + StartOverWorldLine(before) + ")");
             if (before == null) yield break;
             yield return ChooseProject(name);
-            yield return WaitFor(() => director.ProblemShown != null && director.Current == Mode.Planetary && bootstrap.Interface?.ProblemTitle != null, 110f);
+            yield return WaitFor(() => director.ProblemShown != null && director.Current == GameDirector.Mode.Globe && bootstrap.Interface?.ProblemTitle != null, 110f);
             Check(director.ProblemKind == SiteProblem.NeverLoaded && bootstrap.Interface?.ProblemTitle != null, $"the stalled load of {name} shows the stuck dialog ({director.ProblemShown ?? "no dialog"}, {director.ProblemKind}, {director.Current})");
             // Waits 20 frames so the positions read below come from a laid-out dialog.
             yield return Frames(20);
@@ -333,7 +339,7 @@ namespace Torlavex.Play
                 after != null && (long?)after["generation"] == result.Generation && (long?)after["editRevision"] == result.EditRevision && (bool?)after["startMapOpen"] == true,
                 $"the server's world of {name} is the new one, with no edit since ({StartOverWorldLine(after)}; start over: generation {result.Generation}, edit revision {result.EditRevision})"
             );
-            Check(director.Current == Mode.Planetary && !director.Traveling, $"nothing entered {name} ({director.Current}, travel {director.Traveling})");
+            Check(director.Current == GameDirector.Mode.Globe && !director.Traveling, $"nothing entered {name} ({director.Current}, travel {director.Traveling})");
         }
 
         private string PlantOneTreeForStartOver(out string species)

@@ -352,7 +352,7 @@ namespace Torlavex.Play
             {
                 set.Add(SurfaceScope.Travel);
             }
-            else if (director != null && director.Current == GameDirector.Mode.Planet)
+            else if (director != null && director.Current == GameDirector.Mode.Globe)
             {
                 set.Add(SurfaceScope.Field);
             }

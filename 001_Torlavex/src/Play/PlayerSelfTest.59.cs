@@ -67,7 +67,7 @@ namespace Torlavex.Play
             camera.Frame(Torlavex.World.SiteFrame.ToUnity(cell.x, bootstrap.GroundY(cell.x, cell.z), cell.z), 40f, 0.9f, camera.Yaw);
             // Selecting the single cell and forcing a refresh lets the hud build its detail frame
             // and Tend control before either is looked for.
-            controller.ApplySelection(new[] { cell.index }, SiteController.SelectOp.Set, true);
+            controller.ApplySelection(new[] { cell.index }, SiteController.SelectOp.Replace, true);
             hud.ForceRefresh();
             yield return cameraRests();
             float before = camera.Distance;

@@ -179,7 +179,7 @@ namespace Torlavex.Play
             // The stamp is the radius-1 brush around start minus pasture cells. Set replaces
             // whatever was selected before.
             var stamp = HexSelection.Brush(start, 1, site).Where(c => c.pasture == null).ToList();
-            controller.ApplySelection(stamp.Select(c => c.index), SiteController.SelectOp.Set);
+            controller.ApplySelection(stamp.Select(c => c.index), SiteController.SelectOp.Replace);
             bootstrap.Interface.ForceRefresh();
             // Waiting past DoubleTapSeconds keeps the coming tap from joining any earlier tap into
             // a double tap.
@@ -206,7 +206,7 @@ namespace Torlavex.Play
 
             // The stamp is selected again because the previous tap narrowed the selection to one
             // hex.
-            controller.ApplySelection(stamp.Select(c => c.index), SiteController.SelectOp.Set);
+            controller.ApplySelection(stamp.Select(c => c.index), SiteController.SelectOp.Replace);
             bootstrap.Interface.ForceRefresh();
             yield return new WaitForSecondsRealtime(touches.DoubleTapSeconds + 0.2f);
 

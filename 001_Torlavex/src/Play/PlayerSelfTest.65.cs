@@ -151,7 +151,7 @@ namespace Torlavex.Play
             if (this.playTouch && Hud.Frame5 && bank != null)
             {
                 yield return this.Act(bank, "Menu", false);
-                yield return this.WaitFor(() =>
+                yield return WaitFor(() =>
                 {
                     var row = this.InterfaceElementAny(e => e.name == "menu-seed-bank");
                     return row != null && Visible(row) && row.worldBound.width > 1f;
@@ -252,7 +252,7 @@ namespace Torlavex.Play
             // The target is called on each poll rather than once, so the element checked is
             // whatever the target returns at that moment; it must exist, be visible, be wider than
             // one point and, when pulses is set, be pulsing.
-            yield return this.WaitFor(() =>
+            yield return WaitFor(() =>
             {
                 var shown = target();
                 return shown != null && (!pulses || Pulsing(shown)) && Visible(shown) && shown.worldBound.width > 1f;
@@ -609,9 +609,9 @@ namespace Torlavex.Play
                     break;
                 }
                 // Hexes unknown to the site, those in the start patch, and those for which
-                // TutorialGuide.HoldsSolderaPlayerPlant is true are passed over.
+                // TutorialGuide.HoldsPlayerPlant is true are passed over.
                 if (!cells.TryGetValue(hex, out var cell) || board.startPatch.Contains(hex)
-                    || TutorialGuide.HoldsSolderaPlayerPlant(controller.World, hex))
+                    || TutorialGuide.HoldsPlayerPlant(controller.World, hex))
                 {
                     continue;
                 }

@@ -38,7 +38,7 @@ namespace Torlavex.Play
             // missing from the site, or that hold no player plant, are skipped.
             foreach (var b in zones.SelectMany(z => z.hexes).Distinct())
             {
-                if (!cells.TryGetValue(b, out var c) || !TutorialGuide.HoldsSolderaPlayerPlant(controller.World, b)) continue;
+                if (!cells.TryGetValue(b, out var c) || !TutorialGuide.HoldsPlayerPlant(controller.World, b)) continue;
                 // Names are normalised to carry the "wild:" prefix, so "clover" and "wild:clover"
                 // both become a single "wild:clover". The ordinal sort keeps the request's species
                 // list in the same order on every run.
@@ -335,7 +335,7 @@ namespace Torlavex.Play
             Check(off.Count == 0, "at the meal view each seedling ring circles its seedling as drawn (" + (off.Count == 0 ? $"{rival.Count} within {DecorFarMostInOneBin} m" : string.Join("; ", off)) + ")");
             // One watcher runs for each seedling, all at once. A seedling counts as eaten when its
             // hex no longer holds a player plant.
-            foreach (var hex in rival) StartCoroutine(SeedlingRingGoes(hex, () => !TutorialGuide.HoldsSolderaPlayerPlant(bootstrap.Controller.World, hex), WatchSeconds, "once the goats ate a young seedling its ring fades out"));
+            foreach (var hex in rival) StartCoroutine(SeedlingRingGoes(hex, () => !TutorialGuide.HoldsPlayerPlant(bootstrap.Controller.World, hex), WatchSeconds, "once the goats ate a young seedling its ring fades out"));
         }
 
         /// <summary>Waits up to <paramref name="wait"/> seconds for <paramref name="gone"/>, then checks the hex's seedling ring fades out and is removed</summary>

@@ -136,8 +136,8 @@ namespace Torlavex.Play
             yield return Act(Pouch(card), $"pouch card {card + 1}");
             // Planting is asynchronous, so the test waits up to 8 seconds and then checks once
             // more, whatever the wait's outcome.
-            yield return WaitFor(() => TutorialGuide.HoldsSolderaPlayerPlant(bootstrap.Controller.World, cell.index), 8);
-            Check(TutorialGuide.HoldsSolderaPlayerPlant(bootstrap.Controller.World, cell.index), $"a pouch card plants the Soldera hex (card {card + 1}, {cell.index})");
+            yield return WaitFor(() => TutorialGuide.HoldsPlayerPlant(bootstrap.Controller.World, cell.index), 8);
+            Check(TutorialGuide.HoldsPlayerPlant(bootstrap.Controller.World, cell.index), $"a pouch card plants the Soldera hex (card {card + 1}, {cell.index})");
         }
         IEnumerator FenceLegPress(SiteData.Cell cell, string what)
         {

@@ -121,7 +121,7 @@ namespace Torlavex.Play
 
             // Away from every control the practice still needs, the card's own
             // dim takes the press; on the action's control it passes through.
-            var raze = ToolButton(Verb.Kill);
+            var raze = ToolButton(Verb.Raze);
             // Raze must be among the elements the open card lets a press through to. The message
             // lists those elements and the line count to show what the card points at instead.
             Check(raze != null && hud.TeachPassesForTest(raze),
@@ -232,8 +232,8 @@ namespace Torlavex.Play
         /// <summary>The buttons a lesson step asks for, as they stand on this window.</summary>
         VisualElement[] TeachUpExpected(int step) => step switch
         {
-            2 => new[] { ToolButton(Verb.Kill) },
-            4 => new[] { ToolButton(Verb.Remove) },
+            2 => new[] { ToolButton(Verb.Raze) },
+            4 => new[] { ToolButton(Verb.Fertilize) },
             _ => new VisualElement[0],
         };
 
@@ -248,7 +248,7 @@ namespace Torlavex.Play
         List<VisualElement> TeachPouchMembers()
         {
             if (!playTouch)
-                return Enumerable.Range(0, 100).Select(i => bootstrap.Interface.PouchCardForTest(i)).TakeWhile(c => c != null).ToList();
+                return Enumerable.Range(0, 100).Select(i => bootstrap.Interface.PouchCardForTest(i)).TakeWhile(c => c != null).ToList<VisualElement>();
             // On touch the members are the elements named with the frame-slot- prefix, in the
             // order InterfaceElements returns them.
             return InterfaceElements(e => e.name != null && e.name.StartsWith("frame-slot-", StringComparison.Ordinal));
@@ -285,7 +285,7 @@ namespace Torlavex.Play
             var count = TutorialGuide.CountYard(controller.ConfirmedWorld ?? controller.World, bootstrap.Site, controller.Tutorial, controller.Catalog);
             // Goals are tried as Razed, Composted, then Sown, so an unmet earlier goal hides later
             // ones. Null means all three are met.
-            foreach (var goal in new[] { TutorialGuide.YardGoal.Razed, TutorialGuide.YardGoal.Composted, TutorialGuide.YardGoal.Sown })
+            foreach (var goal in TutorialGuide.YardGoals)
                 if (!count.Met(goal)) return goal;
             return null;
         }
@@ -513,16 +513,16 @@ namespace Torlavex.Play
             var move = bootstrap.Interface.LessonViewMoveForTest;
             // With no move recorded, or one recorded for a different page, it only logs that the
             // view stayed put and checks nothing.
-            if (move == null || move.Value.page != page)
+            if (move == null || move.Value.Card != page)
             {
                 Debug.Log($"SelfTest: {when}: the paper left the hex in view, and the view did not move.");
                 return;
             }
             // What a window's check prints is the route and its distances, so
             // the way it ended can be settled from its run.
-            Debug.Log($"SelfTest: {when}: the view's move ({move.Value.kind}) went {move.Value.moved:0.0} m to bring the hex out from under the paper, at a zoom of {move.Value.before:0.0} to {move.Value.after:0.0} m.");
+            Debug.Log($"SelfTest: {when}: the view's move ({move.Value.Move}) went {move.Value.Shift:0.0} m to bring the hex out from under the paper, at a zoom of {move.Value.From:0.0} to {move.Value.To:0.0} m.");
             // A pose leaves the camera at the stored view's yaw and pitch.
-            if (move.Value.kind == "pose")
+            if (move.Value.Move == "pose")
             {
                 var camera = bootstrap.CameraController;
                 var view = bootstrap.Interface.PoseViewForTest;
@@ -534,12 +534,12 @@ namespace Torlavex.Play
                 Check(bootstrap.Interface.PoseStepForTest != null && view.HasValue && yaw < 1f && pitch < 1f,
                     $"{when}: the view moved to its stored pose (step {bootstrap.Interface.PoseStepForTest ?? "none"}, yaw diff {yaw:0.0} deg, pitch diff {pitch:0.0} deg)");
             }
-            if (move.Value.kind == "back out")
-                Check(move.Value.after > move.Value.before && move.Value.moved > 0f,
-                    $"{when}: the view backed out from {move.Value.before:0.0} to {move.Value.after:0.0} m and slid {move.Value.moved:0.0} m to bring the hex out from under the paper");
-            if (move.Value.kind == "slide")
-                Check(Mathf.Abs(move.Value.after - move.Value.before) < 0.05f && move.Value.moved > 0f,
-                    $"{when}: the view slid {move.Value.moved:0.0} m sideways at the same zoom to bring the hex out from under the paper (zoom {move.Value.before:0.0} to {move.Value.after:0.0} m)");
+            if (move.Value.Move == "back out")
+                Check(move.Value.To > move.Value.From && move.Value.Shift > 0f,
+                    $"{when}: the view backed out from {move.Value.From:0.0} to {move.Value.To:0.0} m and slid {move.Value.Shift:0.0} m to bring the hex out from under the paper");
+            if (move.Value.Move == "slide")
+                Check(Mathf.Abs(move.Value.To - move.Value.From) < 0.05f && move.Value.Shift > 0f,
+                    $"{when}: the view slid {move.Value.Shift:0.0} m sideways at the same zoom to bring the hex out from under the paper (zoom {move.Value.From:0.0} to {move.Value.To:0.0} m)");
         }
     }
 }

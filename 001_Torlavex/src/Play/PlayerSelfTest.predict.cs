@@ -82,13 +82,13 @@ namespace Torlavex.Play
                 // The old selection is cleared and only the seed's hex is selected, so the C key
                 // collects from that hex alone.
                 controller.Deselect();
-                controller.ApplySelection(new[] { cell.index });
+                controller.ApplySelection(new[] { cell.index }, SiteController.SelectOp.Replace);
                 yield return Frames(3);
                 // The carried total is sampled only after the selection has had three frames to
                 // settle. Both the predicted and the confirmed checks then look for exactly one
                 // more item, for example 4 becoming 5.
                 int totalBefore = ViewModelNow().TotalCarried;
-                yield return TimedJob($"collect ({predictionWord})", JobVerb.collect, PressKey(Key.C),
+                yield return TimedJob($"collect ({predictionWord})", JobVerb.Collect, PressKey(Key.C),
                     () => ViewModelNow().TotalCarried == totalBefore + 1, predict);
                 yield return Confirmed($"collect ({predictionWord})",
                     () => ViewModelNow().TotalCarried == totalBefore + 1, null);
@@ -125,7 +125,7 @@ namespace Torlavex.Play
             // The camera aims four units above the ground at the plant hex, so the clicks made
             // through ScreenOf below land on the visible scene.
             camera.Frame(SiteFrame.ToUnity(plantCell.x, bootstrap.GroundY(plantCell.x, plantCell.z) + 4f, plantCell.z),
-                         WatchSeconds, 0.9f);
+                         WatchSeconds, 0.9f, camera.Yaw);
             yield return Frames(5);
             string predictionWord = predict ? "on" : "off";
 
@@ -136,9 +136,9 @@ namespace Torlavex.Play
             var slot = ViewModelNow().Pouch.FirstOrDefault(s => s.Seeds > 0);
             Check(slot != null, "a pouch species with seeds for the prediction test");
             if (slot == null) yield break;
-            controller.RunVerb(Verb.tree, slot.Index); // the pouch tap's path: verb tapped, slot chosen
+            controller.RunVerb(Verb.Plant, slot.Index); // the pouch tap's path: verb tapped, slot chosen
             yield return Frames(3);
-            Check(controller.ActiveBrush == Verb.tree, $"plant ({predictionWord}): the pouch slot is on as a tool (brush {controller.ActiveBrush})");
+            Check(controller.ActiveBrush == Verb.Plant, $"plant ({predictionWord}): the pouch slot is on as a tool (brush {controller.ActiveBrush})");
             // The seed count is read from the slot object before the tap, and the confirmed check
             // expects it to fall by exactly one.
             int seedsBefore = slot.Seeds;
@@ -146,7 +146,7 @@ namespace Torlavex.Play
             string planted = null;
             // The predicate assigns planted as a side effect. After the wait it holds the first id
             // that appeared on the hex beyond plantsBefore, or null if none did.
-            yield return TimedJob($"plant ({predictionWord})", JobVerb.tree, ClickAt(ScreenOf(plantCell)),
+            yield return TimedJob($"plant ({predictionWord})", JobVerb.Plant, ClickAt(ScreenOf(plantCell)),
                 () => (planted = PlantedThere(plantCell, plantsBefore)) != null, predict);
             // The predicted id is copied before the confirmed check. With predictions on, the
             // authority may report a different id for the same planting.
@@ -180,7 +180,7 @@ namespace Torlavex.Play
             yield return Frames(2);
 
             // --- Fertilize the planted tree ------------------------------------------------------
-            yield return TimedJob($"fertilize ({predictionWord})", JobVerb.fertilize, ClickAt(ScreenOf(plantCell)),
+            yield return TimedJob($"fertilize ({predictionWord})", JobVerb.Fertilize, ClickAt(ScreenOf(plantCell)),
                 () => PlantState(planted)?.establishment is { origin: Origin.planted }, predict);
             // Confirmation also needs a positive boost on the planted establishment. The timed
             // check above only looks for a planted origin.
@@ -216,14 +216,14 @@ namespace Torlavex.Play
                     // The segment key for the two hex indices is what the confirmed check looks up
                     // in the fence cell's plants.
                     string key = SiteRules.SegmentKey(fenceCell.index, neighbor.index);
-                    yield return TimedJob($"fence line ({predictionWord})", JobVerb.fence, ClickAt(ScreenOf(neighbor)),
+                    yield return TimedJob($"fence line ({predictionWord})", JobVerb.Fence, ClickAt(ScreenOf(neighbor)),
                         () => ViewModelNow().Status.Contains("enclosure"), predict);
                     yield return Confirmed($"fence line ({predictionWord})",
                         () => HasAboveGroundFence("wall", CellState(fenceCell)?.plant, key), null);
                     // the fence verb again with both cells selected
                     yield return PressKey(Key.T);
-                    controller.ApplySelection(new[] { fenceCell.index, neighbor.index });
-                    controller.RunVerb(Verb.fence, -1);
+                    controller.ApplySelection(new[] { fenceCell.index, neighbor.index }, SiteController.SelectOp.Replace);
+                    controller.RunVerb(Verb.Fence, -1);
                     yield return WaitFor(() => ViewModelNow().Status.Contains("Topped"), 10f);
                     // Both waits let the second fence action finish, and release anything held,
                     // before the path is cancelled and the selection cleared.
@@ -302,7 +302,7 @@ namespace Torlavex.Play
             // lower their count.
             Check(controller.PendingRaze != null, $"raze ({predictionWord}): R asks first");
             var shown = PlantIds(plantCell);
-            yield return TimedJob("raze everything (" + predictionWord + ")", JobVerb.raze, PressKey(Key.V), () => PlantIds(plantCell).Length < shown.Length, predict);
+            yield return TimedJob("raze everything (" + predictionWord + ")", JobVerb.Raze, PressKey(Key.V), () => PlantIds(plantCell).Length < shown.Length, predict);
             yield return Confirmed("raze everything (" + predictionWord + ")", () => PlantIds(plantCell).Length < shown.Length, null);
             controller.Deselect();
 

@@ -73,7 +73,7 @@ namespace Torlavex.Play
         static bool HoldsInvasive(JObject world, string hex, SpeciesCatalog catalog, string region) =>
             PlantsIn(world, hex).Any(p => Living(p) && StatusOf(catalog, p, region) == "invasive");
 
-        static bool HoldsPlayerPlant(JObject world, string hex) => PlantsIn(world, hex).Any(p => Living(p) && PlayerPlant(p));
+        internal static bool HoldsPlayerPlant(JObject world, string hex) => PlantsIn(world, hex).Any(p => Living(p) && PlayerPlant(p));
 
         static List<string> Strings(JToken array) =>
             (array as JArray)?.Select(t => (string)t).Where(s => s != null).ToList() ?? new List<string>();

@@ -25,6 +25,9 @@ namespace Torlavex.UI
         /// <summary>True while any of the list shows: open, or sliding closed.</summary>
         public bool PouchListOnScreen => fr5ListOpen || fr5ListSliding;
 
+        /// <summary>True once the list's last slide has ended.</summary>
+        public bool PouchListSettled => !fr5ListSliding;
+
         /// <summary>The pouch slot the list assigns to, or null while closed.</summary>
         public string PouchListTarget { get; private set; }
 
