@@ -159,20 +159,20 @@ namespace Torlavex.Play
             return Mathf.Min(Mathf.Min(box.xMin, box.yMin), Mathf.Min(screen.x - box.xMax, screen.y - box.yMax));
         // An overlap at zero distance is returned as its depth, negated, so a box 3 pt into a
         // section reads −3.
-        var reading = FrameClear.Overlap(sections, box, apart: 0);
+        var reading = FrameClear.Overlap(sections, box, gap: 0);
         if (reading != null) return -reading.Value.Item2;
         // Bisection looks for the largest distance that still finds no section, searching between
         // 0 and 256 pt. It relies on overlap growing as the distance grows.
         float low = 0, high = 256f;
         // A box still clear at 256 pt reports 256 without searching, so 256 is the largest value
         // this can return.
-        if (FrameClear.Overlap(sections, box, apart: high) == null) return high;
+        if (FrameClear.Overlap(sections, box, gap: high) == null) return high;
         while (high - low > DecorFarMostInOneBin)
         {
             float mid = (low + high) / 2;
             // Low always stays a clear distance and high always an overlapping one. The result is
             // therefore a lower bound within DecorFarMostInOneBin of the true clearance.
-            if (FrameClear.Overlap(sections, box, apart: mid) == null) low = mid; else high = mid;
+            if (FrameClear.Overlap(sections, box, gap: mid) == null) low = mid; else high = mid;
         }
         return low;
     }

@@ -26,6 +26,37 @@ namespace Torlavex.Play
     {
         string sizedName;
 
+        /// <summary>What a captured frame shows: whether it is black, and whether the card's box
+        /// holds marks (bright and dark pixels both).</summary>
+        public readonly struct FrameLook
+        {
+            public readonly bool Black, CardShows;
+            public readonly int Brightest, CardContrast;
+
+            FrameLook(int brightest, int cardContrast)
+            {
+                Brightest = brightest; CardContrast = cardContrast;
+                Black = brightest < 16; CardShows = cardContrast >= 64;
+            }
+
+            /// <summary>Reads the pixels (rows from the bottom); card is a box in the same pixels, or null.</summary>
+            public static FrameLook Measure(Color32[] pixels, int width, int height, Rect? card)
+            {
+                int brightest = 0, low = 255, high = 0;
+                for (int y = 0; y < height; y++)
+                    for (int x = 0; x < width; x++)
+                    {
+                        Color32 p = pixels[y * width + x];
+                        int v = Mathf.Max(p.r, Mathf.Max(p.g, p.b));
+                        brightest = Mathf.Max(brightest, v);
+                        if (card is Rect box && box.Contains(new Vector2(x, y))) { low = Mathf.Min(low, v); high = Mathf.Max(high, v); }
+                    }
+                return new FrameLook(brightest, Mathf.Max(0, high - low));
+            }
+
+            public override string ToString() => $"brightest {Brightest} of 255, card contrast {CardContrast}";
+        }
+
         /// <summary>The measured look of the loading frame, written by the coroutine that
         /// looks at that frame itself.</summary>
         public static FrameLook? LoadingLook { get; private set; }
@@ -160,6 +191,9 @@ namespace Torlavex.Play
         /// Captures the row once for each entry in LandRowSizes, naming each shot with the size as
         /// a suffix, e.g. land-row-1280x720.
         /// </summary>
+        /// <summary>The look a machine switch draws when on or off (Hud.SwitchMarks.Look).</summary>
+        private static string SwitchGlyph(bool on) => on ? "play" : "outline";
+
         private IEnumerator LandRowAtSizes(Hud hud, string name)
         {
             foreach ((int width, int height) in LandRowSizes)
@@ -275,11 +309,11 @@ namespace Torlavex.Play
             GameDirector director = bootstrap.Director;
             // Waits up to 30 seconds for the globe page, with no cover, no travel and no
             // LoadingScreen object left in the scene.
-            yield return WaitFor(() => director != null && director.Current == Page.Globe
+            yield return WaitFor(() => director != null && director.Current == GameDirector.Mode.Globe
                                        && !director.Cover.Active && !director.Traveling
                                        && Object.FindFirstObjectByType<LoadingScreen>() == null, 30f);
             // After the wait, only the page and the absence of the loading screen are checked.
-            Check(director != null && director.Current == Page.Globe
+            Check(director != null && director.Current == GameDirector.Mode.Globe
                   && Object.FindFirstObjectByType<LoadingScreen>() == null,
                 "the app opens on the planetary view, and the loading screen is gone");
 

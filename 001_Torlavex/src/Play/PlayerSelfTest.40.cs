@@ -20,7 +20,10 @@ namespace Torlavex.Play {
 public sealed partial class PlayerSelfTest : MonoBehaviour {
     int steadyCompared;
 
-    (string, bool) heldToast;
+    (string, bool)? heldToast;
+
+    /// <summary>The overlap checks' tally: states checked and states with overlaps.</summary>
+    int overlapChecks, overlapFailures;
     int steadySkipped;
 
   /// <summary>
@@ -252,6 +255,12 @@ public sealed partial class PlayerSelfTest : MonoBehaviour {
   /// tool moving.
   /// </summary>
   IEnumerator ToolsStill(string where) {
+    // The verbs' tool buttons on show, their boxes, and whether one is still scaling.
+    List<VisualElement> ToolElements() => System.Enum.GetValues(typeof(Verb)).Cast<Verb>().Select(ToolButton)
+      .Where(e => e != null && Visible(e)).Distinct().ToList();
+    string ToolBox(VisualElement e) => e.name + " " + e.worldBound;
+    bool ToolMoving(VisualElement e) => Mathf.Abs(e.resolvedStyle.scale.value.x - 1f) > DecorFarMostChanged
+      || Mathf.Abs(e.resolvedStyle.scale.value.y - 1f) > DecorFarMostChanged;
     float until = Time.realtimeSinceStartup + 2f;
     List<string> last = ToolElements().Select(ToolBox).ToList();
     int still = 0;

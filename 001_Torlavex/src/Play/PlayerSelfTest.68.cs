@@ -338,7 +338,7 @@ namespace Torlavex.Play
         /// The tool button for a verb, found whichever composit is on stage.
         /// </summary>
         VisualElement ToolButton(Verb verb) => playTouch
-            ? InterfaceElementAny(e => e.name == (verb == Verb.Select ? "frame-brush" : "frame-" + verb.ToString().ToLowerInvariant()) && !e.ClassListContains("fr-popup"))
+            ? InterfaceElementAny(e => e.name == (verb == Verb.Brush ? "frame-brush" : "frame-" + verb.ToString().ToLowerInvariant()) && !e.ClassListContains("fr-popup"))
             : bootstrap.Interface.VerbButton(verb);
         /// <summary>
         /// The card's tile name, "-lifted" stripped since the composit lifts the art itself.
