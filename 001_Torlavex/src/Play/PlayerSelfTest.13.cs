@@ -318,14 +318,14 @@ namespace Torlavex.Play
                 var flush = side switch
                 {
                     // This sheet's right edge meets the other's left edge, and the two overlap vertically.
-                    UI.Hud.SheetSide.Left => Mathf.Abs(a.xMax - b.xMin) <= tolerance
+                    UI.Hud.SheetSide.LeftOf => Mathf.Abs(a.xMax - b.xMin) <= tolerance
                         && a.yMin < b.yMax - 1f && a.yMax > b.yMin + 1f,
-                    UI.Hud.SheetSide.Right => Mathf.Abs(a.xMin - b.xMax) <= tolerance
+                    UI.Hud.SheetSide.RightOf => Mathf.Abs(a.xMin - b.xMax) <= tolerance
                         && a.yMin < b.yMax - 1f && a.yMax > b.yMin + 1f,
                     UI.Hud.SheetSide.Above => (Mathf.Abs(a.yMin - b.yMax) <= tolerance || Mathf.Abs(a.yMax - b.yMin) <= tolerance) && sideBySide,
                     // A filter sheet may also reach past the bottom of the other,
                     // down to the foot of its verb.
-                    UI.Hud.SheetSide.Inside => a.xMin >= b.xMin - tolerance && a.xMax <= b.xMax + tolerance
+                    UI.Hud.SheetSide.InBox => a.xMin >= b.xMin - tolerance && a.xMax <= b.xMax + tolerance
                         && (a.yMax <= b.yMax + tolerance
                             && (a.yMin >= b.yMin - tolerance || Mathf.Abs(a.yMax - b.yMax) <= tolerance)
                             || submenu.ClassListContains("fr5-filter") && a.yMin < b.yMax && a.yMax > b.yMax
@@ -334,7 +334,7 @@ namespace Torlavex.Play
                 };
                 if (!flush)
                 {
-                    var side2 = side switch { UI.Hud.SheetSide.Left => "left of", UI.Hud.SheetSide.Right => "right of", UI.Hud.SheetSide.Above => "under or over", UI.Hud.SheetSide.Inside => "inside", _ => "on" };
+                    var side2 = side switch { UI.Hud.SheetSide.LeftOf => "left of", UI.Hud.SheetSide.RightOf => "right of", UI.Hud.SheetSide.Above => "under or over", UI.Hud.SheetSide.InBox => "inside", _ => "on" };
                     // The message prints both world boxes so the gap can be read straight from the
                     // log.
                     problems.Add(("sheet", EdgeName(submenu), $"{EdgeName(submenu)} {a} does not stand flush {side2} {EdgeName(wrap)} {b}"));
@@ -364,6 +364,12 @@ namespace Torlavex.Play
             // then to their C# type name, so every message names something.
             return element.GetClasses().FirstOrDefault(c => c.StartsWith("fr-") || c.EndsWith("-menu")) ?? element.GetType().Name;
         }
+        /// <summary>Edge checks run so far.</summary>
+        int edgeChecks;
+
+        /// <summary>How far, in points, a box may pass the screen's edge before it counts.</summary>
+        const float EdgeSlack = 0.5f;
+
         private void CheckEdges(string where)
         {
             // Skipped entirely without the touch layout, and then edgeChecks is not counted.

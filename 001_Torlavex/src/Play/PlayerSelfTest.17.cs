@@ -142,7 +142,7 @@ namespace Torlavex.Play
             // the reply are used from the result.
             var (sent, _, reply) = ProgressionState.SetDev(Progression
                 .ActiveNodes(record, ProgressionState.Config, record?.On == true)
-                .Concat(MachineGateNodes).Distinct(StringComparer.Ordinal).ToList());
+                .Concat(MachineGateNodes).Distinct(StringComparer.Ordinal).ToList(), record?.DevEnforce == true);
             Check(sent, "the Dev tree takes Compost Heap and Wood Chipper (" + (reply ?? "sent") + ")");
             // MachineGatesOpen is evaluated again after the wait, so the check records the state
             // as it stands when the wait ends.
@@ -190,7 +190,7 @@ namespace Torlavex.Play
             // The routine only runs while Add hexes is closed.
             if (controller.AddHexesOpen) { yield break; }
             yield return Frames(6);
-            Check(!gdb(button()), $"with a queue of {controller.QueueLimit} hex Add hexes hides (operator r1759)");
+            Check(!Displayed(button()), $"with a queue of {controller.QueueLimit} hex Add hexes hides (operator r1759)");
             // Both the toggle and the brush-size step are tried, and BrushSelect must still be
             // false two frames later.
             controller.ToggleAddHexes(); controller.StepBrushSize(); yield return Frames(2);
@@ -201,7 +201,7 @@ namespace Torlavex.Play
             yield return CheckQueueFullSelection();
             yield return OpenRoomyQueue();
             yield return Frames(6);
-            Check(controller.AddHexesOpen && gdb(button()), $"Add hexes shows once the queue grows (limit {controller.QueueLimit}), with no reload");
+            Check(controller.AddHexesOpen && Displayed(button()), $"Add hexes shows once the queue grows (limit {controller.QueueLimit}), with no reload");
         }
 
         /// <summary>
@@ -264,7 +264,7 @@ namespace Torlavex.Play
             {
                 // Add hexes is tapped only when it is off. The check then expects it on with
                 // BrushSize 0, which the message calls 1 hex.
-                if (!bootstrap.Controller.BrushSelect) { yield return Act(ToolButton(Verb.Toggle), "Add hexes"); }
+                if (!bootstrap.Controller.BrushSelect) { yield return Act(ToolButton(Verb.Brush), "Add hexes"); }
                 Check(bootstrap.Controller.BrushSelect && bootstrap.Controller.BrushSize == 0, $"a tap on Add hexes turns it on at 1 hex (on {bootstrap.Controller.BrushSelect}, size {bootstrap.Controller.BrushSize})");
                 foreach (Cell cell in cells) { yield return BrushTap(cell, "hex " + cell.index); }
             }

@@ -214,14 +214,14 @@ namespace Torlavex.Play
                     var askedAt = hud.PlantDisplayRows.ToList();
                     // The tapped row must be picked and must be the only picked row. The index
                     // test guards the lookup when the list holds fewer rows.
-                    Check(i < askedAt.Count && askedAt[i].picked && askedAt.Count(r => r.picked) == 1,
-                        $"a touch near a row's edge picks that row alone ({i}, {where}: {string.Join(",", askedAt.Select(r => r.picked))})");
+                    Check(i < askedAt.Count && askedAt[i].Item3 && askedAt.Count(r => r.Item3) == 1,
+                        $"a touch near a row's edge picks that row alone ({i}, {where}: {string.Join(",", askedAt.Select(r => r.Item3))})");
                     // The row is queried again and tapped at the same point, and this second tap
                     // must leave no row picked.
                     yield return TapInterface(ui.Q<Button>("frame-row-" + i), $"row {i} again", false, false, new Vector2(bound.center.x, y));
                     hud.ForceRefresh();
                     yield return Frames(5);
-                    Check(hud.PlantDisplayRows.All(r => !r.picked), "the same touch unpicks it");
+                    Check(hud.PlantDisplayRows.All(r => !r.Item3), "the same touch unpicks it");
                 }
             }
             var nextPage = ui.Q<Button>("frame-info-next");
@@ -229,15 +229,15 @@ namespace Torlavex.Play
             // missing or hidden next button fails outright, since this selection is expected to
             // span more than one page.
             if (nextPage != null && Frame5Shows(nextPage)) {
-                var first = hud.PlantDisplayRows.First().name;
+                var first = hud.PlantDisplayRows.First().Item2;
                 yield return TapInterface(nextPage, "the next page", false, false);
                 hud.ForceRefresh();
                 yield return Frames(5);
-                Check(hud.PlantDisplayRows.First().name != first, "the next page shows other rows");
+                Check(hud.PlantDisplayRows.First().Item2 != first, "the next page shows other rows");
                 yield return TapInterface(ui.Q<Button>("frame-info-previous"), "the page before", false, false);
                 hud.ForceRefresh();
                 yield return Frames(5);
-                Check(hud.PlantDisplayRows.First().name == first, "the page before shows the first rows again");
+                Check(hud.PlantDisplayRows.First().Item2 == first, "the page before shows the first rows again");
             } else {
                 Check(false, "a list longer than a page shows its page buttons");
             }
@@ -402,5 +402,9 @@ namespace Torlavex.Play
             hud.ForceRefresh();
             yield return Frames(6);
         }
+
+        /// <summary>The width a label's text needs on one line, in points.</summary>
+        static float Fit(TextElement label) =>
+            label.MeasureTextSize(label.text, 0, VisualElement.MeasureMode.Undefined, 0, VisualElement.MeasureMode.Undefined).x;
     }
 }

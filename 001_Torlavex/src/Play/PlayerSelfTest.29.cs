@@ -56,10 +56,10 @@ namespace Torlavex.Play
                 traced = line;
                 // Only back-facing discs with alpha above 0.1 count, for movement and for overlap
                 // alike.
-                var discs = hud.Frame5DiscsForTest.Where(disc => disc.BackFace && disc.AlphaVisible > 0.1f).ToList();
+                var discs = hud.Frame5DiscsForTest.Where(disc => disc.Shown && disc.Opacity > 0.1f).ToList();
                 // Role must be unique among the kept discs, because ToDictionary throws on a
                 // duplicate key.
-                var now = discs.ToDictionary(disc => disc.Role, disc => disc.Centre);
+                var now = discs.ToDictionary(disc => disc.Label, disc => disc.Center);
                 // A frame counts as moving when any role present in both frames shifted by more
                 // than 0.1 units, since 0.01 is the squared limit. A role that appears or vanishes
                 // does not count as movement.
@@ -73,11 +73,11 @@ namespace Torlavex.Play
                         // 10 and 20 with centres 12 apart: 12 − 15 = −3, and a negative value
                         // means closer than that mean. pileClosest keeps the smallest value over
                         // every pair and frame, along with where it happened.
-                        float overlap = Vector2.Distance(discs[i].Centre, discs[j].Centre) - (discs[i].Radius + discs[j].Radius) / 2;
+                        float overlap = Vector2.Distance(discs[i].Center, discs[j].Center) - (discs[i].BandWidth + discs[j].BandWidth) / 2;
                         if (overlap < pileClosest)
                         {
                             pileClosest = overlap;
-                            pileClosestWhere = $"{gds(discs[i])} and {gds(discs[j])} at step {bootstrap.Controller.Tutorial?.Step}, frame {Time.frameCount}";
+                            pileClosestWhere = $"{discs[i].Label} and {discs[j].Label} at step {bootstrap.Controller.Tutorial?.Step}, frame {Time.frameCount}";
                         }
                     }
             }
@@ -109,7 +109,7 @@ namespace Torlavex.Play
             Check(farthest < 0.01f,
                 $"{what}: the outline lies on the ground, at most {farthest:0.000} m from it");
 
-            Color glow = GroundMarks.GlowVertex;
+            Color glow = GroundMarks.Glow;
             // Only the first vertex colour is compared, only its RGB and not its alpha, and each
             // channel must be within 0.01.
             Check(colours.Length > 0
@@ -145,7 +145,8 @@ namespace Torlavex.Play
             string start = controller.Tutorial?.Site?.startHex;
             SiteData.Cell center = start != null && site.CellsByIndex.TryGetValue(start, out SiteData.Cell here)
                 ? here : MiddleCell(site);
-            bootstrap.CameraController.Frame(SiteFrame.ToUnity(center.x, bootstrap.GroundY(center.x, center.z), center.z));
+            bootstrap.CameraController.Frame(SiteFrame.ToUnity(center.x, bootstrap.GroundY(center.x, center.z), center.z),
+                bootstrap.CameraController.Distance, bootstrap.CameraController.Pitch, bootstrap.CameraController.Yaw);
             // Gives the camera 30 frames to move, then waits up to 5 s for the near ground. The
             // test continues either way, with only a log line when the ground is not settled.
             yield return Frames(30);
@@ -199,7 +200,7 @@ namespace Torlavex.Play
             // total hex vertices differ between the two.
             var (ink, drawn, gap, of) = bootstrap.Ground.InkedHexes();
             Debug.Log($"SelfTest: hex hover {label}: the pointer is on {cell.index}, the hovered hex is {hovered ?? "none"}; " +
-                      $"ink written on {gdz(ink)}, drawn on {gdz(drawn)}; {gap} of {of} hex vertices differ on the GPU.");
+                      $"ink written on {HexNames(ink)}, drawn on {HexNames(drawn)}; {gap} of {of} hex vertices differ on the GPU.");
 
             Check(hovered == cell.index,
                 $"hex hover {label}: the hovered hex is the one under the pointer ({hovered ?? "none"}; pointer on {cell.index})");
@@ -213,9 +214,9 @@ namespace Torlavex.Play
             // SetEquals needs an exact match, so a stale ink left on an earlier hex fails just as
             // a missing one does.
             Check(ink.SetEquals(wanted), $"hex hover {label}: the hover ink is written {where} " +
-                                         $"({gdz(ink)}; pointer on {cell.index})");
+                                         $"({HexNames(ink)}; pointer on {cell.index})");
             Check(drawn.SetEquals(wanted), $"hex hover {label}: the GPU draws the hover outline {where} " +
-                                           $"({gdz(drawn)}; pointer on {cell.index})");
+                                           $"({HexNames(drawn)}; pointer on {cell.index})");
             // Any vertex mismatch fails, even when both sets of hexes agree.
             Check(gap == 0, $"hex hover {label}: the GPU holds what the ground wrote ({gap} of {of} hex vertices differ)");
             // Captures only in a windowed run started with -selfTestCaptures. The label becomes
@@ -511,5 +512,8 @@ namespace Torlavex.Play
             bootstrap.Controller.ClearSelection();
             yield return WildRowSlotsTest();
         }
+
+        /// <summary>A set of hexes for a message: their ids, or "no hex".</summary>
+        static string HexNames(IEnumerable<string> hexes) => hexes.Any() ? string.Join(", ", hexes) : "no hex";
     }
 }

@@ -102,7 +102,7 @@ namespace Torlavex.Play
             // Costs nothing in batch runs or without a capture directory, because RestSeatViews
             // returns at once there.
             yield return this.RestSeatViews(rest, name);
-            this.Check(this.bootstrap.Controller.ShortcutContextNow == ShortcutContext.Rest,
+            this.Check(this.bootstrap.Controller.ShortcutContextNow == ShortcutContext.Seated,
                 $"the keys wait while seated ({name}: {this.bootstrap.Controller.ShortcutContextNow})");
 
             // The keys wait while seated: O does nothing.
@@ -585,5 +585,9 @@ namespace Torlavex.Play
             // mode, a screenshot otherwise.
             return Application.isBatchMode ? this.Snapshot(name) : this.ScreenShot(name);
         }
+
+        /// <summary>A bird in front of the camera near the middle of the view (viewport x within 0.1 of 0.5, y in 0.1 to 0.9).</summary>
+        static bool BirdAtCentre(Vector3? place) =>
+            place is Vector3 at && at.z > 0f && Mathf.Abs(at.x - 0.5f) < 0.1f && at.y > 0.1f && at.y < 0.9f;
     }
 }

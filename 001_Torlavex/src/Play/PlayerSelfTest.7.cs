@@ -23,6 +23,12 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        /// <summary>The sweep's tally: known findings, unreachable controls, presses with no reaction, taps sent, retried and dropped.</summary>
+        int sweepKnownCount, sweepUnreachable, sweepNoReaction, sweepTaps, sweepTapRetries, sweepTapsDropped;
+
+        /// <summary>The site the sweep comes back to after each screen, or null.</summary>
+        string sweepSite;
+
         /// <summary>
         /// Puts a swept control back the way it was: clicks toggles back, restores slider values,
         /// relights selections and the pouch, and for a button reopens the screen and checks that

@@ -143,7 +143,7 @@ namespace Torlavex.Play
                 yield return Frames((int)HudJobsStopAsksAbove);
                 // Any backyard state other than Won passes, since the reset only has to undo the
                 // win.
-                Check(!interfaceHud.DialogOpen && TutorialProgress.State(backyard) != TutorialState.Won,
+                Check(!interfaceHud.DialogOpen && TutorialProgress.State(backyard) != TutorialState.Done,
                     $"Reset in the question closes it and resets the new-player state (dialog open {interfaceHud.DialogOpen}, Tutorial 1 {TutorialProgress.State(backyard)})");
             }
             // On the desktop the panel can still be open after the confirm; Dev is pressed only
@@ -305,7 +305,7 @@ namespace Torlavex.Play
             yield return Press(bootstrap.Interface.StartOverDialogForTest?.Q<Button>(null, "start-over-cancel"), "Cancel (the row's question)");
             yield return Frames(5);
             // Cancel must leave the backyard won with no restart pending.
-            Check(bootstrap.Interface.StartOverDialogForTest == null && TutorialProgress.State(backyard) == TutorialState.Won && !TutorialProgress.RestartPending(backyard),
+            Check(bootstrap.Interface.StartOverDialogForTest == null && TutorialProgress.State(backyard) == TutorialState.Done && !TutorialProgress.RestartPending(backyard),
                 $"Cancel closes the question and changes nothing ({TutorialProgress.State(backyard)}, restart {(TutorialProgress.RestartPending(backyard) ? "waits" : "none")})");
             // The second ask passes no capture name, so the menu and question are not saved twice.
             yield return AskRowReset(backyard, "Done ✓", "the won backyard's row, again", suffix, null);
@@ -367,7 +367,7 @@ namespace Torlavex.Play
             yield return LandWithWorld(orchard, "Hoʻohui: Old Orchard's row after its Reset");
             if (!Landed(orchard)) yield break;
             yield return CheckOrchardFresh("Reset on Hoʻohui: Old Orchard's row");
-            yield return ExploreRowReset(orchard, suffix);
+            yield return ExploreRowReset(orchard, suffix, null);
         }
 
         /// <summary>Checks that the orchard starts over: step 1, not won, with its starting wood and
@@ -483,6 +483,9 @@ namespace Torlavex.Play
             yield return Frames(3);
             Check(globe.CardFaceForTest == "projects", how + ": Explore projects slides the card to the project list (face " + globe.CardFaceForTest + ")");
         }
+
+        /// <summary>A card stepped back: drawn fainter than full.</summary>
+        static bool markCardAway(VisualElement card) => card != null && card.resolvedStyle.opacity < 1f;
 
         /// <summary>The planet's card steps back under the question (see <see cref="markCardAway"/>): both
         /// faces.</summary>
