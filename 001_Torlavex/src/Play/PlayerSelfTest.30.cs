@@ -104,7 +104,7 @@ namespace Torlavex.Play
             if (toggle == null) { hud.DevPanelOpen = false; yield break; }
             // The page size is taken before the switch flips, so a later check can show that the
             // strip does not take plant rows away.
-            var rowsBefore = hud.PlantListPage.pageSize;
+            var rowsBefore = hud.PlantListPage.PerPage;
             yield return ClickInterface(toggle);
             // Both panels are closed so nothing covers the action box when its bounds are
             // measured.
@@ -116,7 +116,7 @@ namespace Torlavex.Play
             // A row mentioning " seeds" passes only with a "/" (a capacity such as "3/10 seeds")
             // or when it ends in "no seeds yet", so a bare "3 seeds" fails. Rows without " seeds"
             // always pass.
-            Check(hud.PlantRowsShown.All(r => !r.text.Contains(" seeds") || r.text.Contains("/") || r.text.EndsWith("no seeds yet")),
+            Check(hud.PlantRowsShown.All(r => !r.Text.Contains(" seeds") || r.Text.Contains("/") || r.Text.EndsWith("no seeds yet")),
                 "the plant rows show the seed capacity");
 
             // On: a plain (i) button in the action box's title row, left of the
@@ -158,8 +158,8 @@ namespace Torlavex.Play
                 $"the strip sits just above the toolbar (strip {sb.yMin:0}–{sb.yMax:0}, toolbar top {toolbar.worldBound.yMin:0})");
             Check(Mathf.Abs(sb.xMin - box.worldBound.xMin) <= 1f && Mathf.Abs(sb.xMax - bank.worldBound.xMax) <= 1f,
                 $"it spans from the action box's left edge to the seed bank's right edge ({sb.xMin:0}–{sb.xMax:0}; box {box.worldBound.xMin:0}, seed bank {bank.worldBound.xMax:0})");
-            Check(toolbar.worldBound == toolbarBefore && box.worldBound == boxBefore && hud.PlantListPage.pageSize == rowsBefore,
-                $"the toolbar and the action box do not move or change size, and the plant list keeps its rows ({toolbar.worldBound} / {toolbarBefore}; rows {hud.PlantListPage.pageSize} / {rowsBefore})");
+            Check(toolbar.worldBound == toolbarBefore && box.worldBound == boxBefore && hud.PlantListPage.PerPage == rowsBefore,
+                $"the toolbar and the action box do not move or change size, and the plant list keeps its rows ({toolbar.worldBound} / {toolbarBefore}; rows {hud.PlantListPage.PerPage} / {rowsBefore})");
             var boxText = strip.Query<Label>().ToList().Where(l => Displayed(l) && !string.IsNullOrEmpty(l.text)).ToList();
             Check(boxText.All(l => l.worldBound.xMax <= sb.xMax + 1f), "the strip's text stays inside it");
             Check(!string.IsNullOrEmpty(strip.tooltip), "the strip has a hover");
@@ -322,7 +322,7 @@ namespace Torlavex.Play
             var name = controller.Catalog.Name(grass.Species);
             // Rows are matched by a prefix on the catalog name, so exactly one row must start with
             // it.
-            var rows = hud.PlantRowsShown.Where(r => r.text.StartsWith(name)).Select(r => r.text).ToList();
+            var rows = hud.PlantRowsShown.Where(r => r.Text.StartsWith(name)).Select(r => r.Text).ToList();
             // For a plant holding 3 slots, the row must begin "<name> ×3 - ".
             Check(rows.Count == 1 && rows[0].StartsWith($"{name} ×{grass.Slots} - "),
                 $"its row says how many slots it holds: \"{name} ×{grass.Slots} - …\" ({string.Join(" | ", rows)}; hex {hex.index})");

@@ -80,10 +80,10 @@ namespace Torlavex.Play
             // Seasons may be null; then the weather is recorded as Automatic and no weather is
             // chosen, here or on release.
             var seasons = bootstrap.Seasons;
-            light.weather = seasons != null ? seasons.WeatherChoice : SiteSeasons.SkyChoice.Automatic;
+            light.weather = seasons != null ? seasons.WeatherChoice : SiteSeasons.SkyChoice.World;
             // The weather is switched only when it is not already overcast; release uses the same
             // test, so a run that started overcast keeps its weather untouched.
-            if (seasons != null && light.weather != SiteSeasons.SkyChoice.Overcast) seasons.ChooseWeather(SiteSeasons.SkyChoice.Overcast);
+            if (seasons != null && light.weather != SiteSeasons.SkyChoice.Cloudy) seasons.ChooseWeather(SiteSeasons.SkyChoice.Cloudy);
             // Each setting is read into the record before it is overwritten, so release restores
             // the run's values rather than defaults.
             light.driftHeld = global::VolumetricCloudsURP.VolumetricCloudsPass.DriftHeld;
@@ -128,7 +128,7 @@ namespace Torlavex.Play
             var seasons = bootstrap.Seasons;
             // The weather is chosen back only when the hold could have changed it, i.e. the run's
             // weather was not already overcast.
-            if (seasons != null && light.weather != SiteSeasons.SkyChoice.Overcast) seasons.ChooseWeather(light.weather);
+            if (seasons != null && light.weather != SiteSeasons.SkyChoice.Cloudy) seasons.ChooseWeather(light.weather);
             global::VolumetricCloudsURP.VolumetricCloudsPass.DriftHeld = light.driftHeld;
             ShadowHistory.Enabled = light.shadowHistory;
             SiteLighting.CaptureDay = light.captureDay;
@@ -298,6 +298,9 @@ namespace Torlavex.Play
                     + (stranded.Count > 0 ? " (off: " + string.Join(", ", stranded) + ")" : ""));
             }
         }
+
+        /// <summary>Safe-area checks run so far.</summary>
+        int safeAreaChecks;
 
         /// <summary>Nothing but the allowed exceptions may sit outside the device's safe area; then the edges are checked.</summary>
         void CheckSafeArea(string where)

@@ -326,10 +326,10 @@ namespace Torlavex.Play
                         saved = true;
                         Check(false, $"{state}: a box shows in a round button's corner ({RoundCornerName(r.Button)}, {corner} corner, diff {difference:0.000})");
                     }
-            List<(string Name, float Difference, string Failure)> corners = seen.SelectMany(r => r.Corners).Where(c => c.Failure == null).ToList();
+            List<(string Name, float Difference, string Failure)> corners = seen.SelectMany(r => r.Corners).Where(c => c.Item3 == null).ToList();
             // Skipped corners go into the message with their reasons but neither pass nor fail the
             // check.
-            List<string> skipped = seen.SelectMany(r => r.Corners.Where(c => c.Failure != null).Select(c => $"{RoundCornerName(r.Button)} {c.Name}: {c.Failure}")).ToList();
+            List<string> skipped = seen.SelectMany(r => r.Corners.Where(c => c.Item3 != null).Select(c => $"{RoundCornerName(r.Button)} {c.Item1}: {c.Item3}")).ToList();
             // At least one corner must be compared, or the sweep proved nothing for this state.
             Check(corners.Count > 0, $"{state}: round buttons checked for a box at their corners ({seen.Count} buttons, {corners.Count} corners compared, the largest change {(corners.Count > 0 ? corners.Max(c => c.Difference) : 0f):0.000}, a box over {0.03f}{(skipped.Count > 0 ? $"; {skipped.Count} skipped: {string.Join("; ", skipped)}" : "")})");
             if (saved) RoundCornerSave(capture, state);
@@ -341,6 +341,9 @@ namespace Torlavex.Play
         /// corners; with the class gone again, neither the style nor the sweep finds
         /// one. A proof that finds no box saves its capture for the record.
         /// </summary>
+        /// <summary>The older Add hexes cell's class, whose style draws a box round its cell.</summary>
+        const string RoundCornerOldBrushClass = "fr-brush";
+
         private IEnumerator RoundCornerControl(RoundCornerCapture capture, RoundButton disc, string state)
         {
             List<RoundCornerResult> results = new();

@@ -58,6 +58,13 @@ namespace Torlavex.Play
             if (mowed > 0) Log($"mowed the grass of {mowed} planted hexes");
         }
 
+        /// <summary>Whether a tool on show is still growing in (scaled under full size).</summary>
+        bool TrayToolsGrowing() => System.Enum.GetValues(typeof(Verb)).Cast<Verb>().Select(ToolButton)
+            .Any(e => e != null && Visible(e) && e.resolvedStyle.scale.value.x < 1f - DecorFarMostChanged);
+
+        /// <summary>A screen point inside the camera's pixels and clear of the interface.</summary>
+        bool InView(Vector2 at) => InCameraPixels(at) && !bootstrap.Interface.InterfaceAt(at);
+
         /// <summary>Waits up to 3 s for the tray's opened tools to grow in, then checks the tutorial tools' places at <paramref name="point"/></summary>
         private IEnumerator SolderaTrayChecks(string point)
         {
@@ -70,7 +77,7 @@ namespace Torlavex.Play
             // check fails.
             while (frames < 3 || TrayToolsGrowing() && Time.realtimeSinceStartup < until) { frames++; yield return null; }
             Check(!TrayToolsGrowing(), $"{point}: the tray's tools that opened have grown in within 3 s before its places are read ({frames} frames)");
-            TutorialToolChecks(point, emerald: false);
+            TutorialToolChecks(point, touch: false);
         }
 
         /// <summary>
@@ -200,9 +207,9 @@ namespace Torlavex.Play
             var hud = bootstrap.Interface;
             // Waits up to 3 s for the situation to reach the fence-asking stage with at least one
             // control glowing.
-            yield return WaitFor(() => hud.SolderaSituationForTest.Fence == GameText.FencePart.Ask && hud.PulsingForTest.Count > 0, 3);
+            yield return WaitFor(() => hud.SolderaSituationForTest.Fence == GameText.FencePart.Press && hud.PulsingForTest.Count > 0, 3);
             // The coach line must match the "fence" wording for this layout in the Ask situation.
-            Check(hud.CoachDoForTest == GameText.SolderaDo("fence", new GameText.SolderaSituation { Touch = playTouch, Fence = GameText.FencePart.Ask })
+            Check(hud.CoachDoForTest == GameText.SolderaDo("fence", new GameText.SolderaSituation { Touch = playTouch, Fence = GameText.FencePart.Press })
                 && hud.PulsingForTest.Count > 0,
                 $"with the start hex selected, step 3 names Fence and it glows ({hud.CoachDoForTest}; glowing {string.Join(", ", hud.PulsingForTest)})");
             yield return SaveTutorialCapture("soldera-step-3-fence-press");
@@ -254,7 +261,7 @@ namespace Torlavex.Play
             // could be made.
             var goat = screenSize == null ? 0f : Mathf.Max(screenSize.Value.width, screenSize.Value.height);
             var goatAt = view.WorldToScreenPoint(drawn.Value.center);
-            Check(goatAt.z > 0f && InView(goatAt) && goat >= CameraPixels.height / LevelColourPlantElevation,
+            Check(goatAt.z > 0f && InView((Vector2)goatAt) && goat >= CameraPixels.height / LevelColourPlantElevation,
                 $"at the meal the goat nearest the eaten hex is on screen, clear of the interface, and big enough to see ({animal.Item1}: {goat:0} px, at least {CameraPixels.height / LevelColourPlantElevation:0}; {Vector3.Distance(animal.Item2.transform.position, eatenAt):0.0} m from the hex, at {(Vector2)goatAt:F0})");
             return (hex, animal.Item2);
         }
@@ -323,7 +330,7 @@ namespace Torlavex.Play
             {
                 // The hex's resident that is a player plant supplies the id used to find its drawn
                 // object.
-                var data = SiteRules.Residents(WorldCells.Hex(bootstrap.Controller.World, hex)).FirstOrDefault(TutorialGuide.SolderaPlayerPlant);
+                var data = SiteRules.Residents(WorldCells.Hex(bootstrap.Controller.World, hex)).FirstOrDefault(TutorialGuide.PlayerPlant);
                 var drawn = view?.PlantOf((string?)data?["id"]);
                 if (drawn == null || marks.SeedlingRingSpot(hex) is not Vector2 ring) { off.Add(hex + ": " + (drawn == null ? "no drawn plant" : "no ring")); continue; }
                 // The ring spot is a ground-plane point mapped into Unity space. Only the

@@ -57,7 +57,7 @@ namespace Torlavex.Play
 
         static bool Living(JObject plant) => plant["diedAt"] == null || plant["diedAt"].Type == JTokenType.Null;
 
-        static bool PlayerPlant(JObject plant) =>
+        internal static bool PlayerPlant(JObject plant) =>
             (bool?)plant["preExisting"] != true && plant["establishment"]?["startMap"]?.Type != JTokenType.String;
 
         static string StatusOf(SpeciesCatalog catalog, JObject plant, string region) =>
