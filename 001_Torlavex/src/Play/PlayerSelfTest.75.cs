@@ -25,6 +25,7 @@ namespace Torlavex.Play
         Torlavex.Play.PlayerSelfTest.TutorialClock tutorialClock;
         System.Collections.Generic.Dictionary<string, UnityEngine.Rect> actionPlacesBeforeWin;
         bool tutorialsScaled;
+        const string WonPoint = "after the win";
         string windowFittedTo;
 
         /// <summary>
@@ -133,8 +134,8 @@ namespace Torlavex.Play
                 return found;
             }
             // Each verb is reported as "verb-" plus its lower-cased enum name, so
-            // Verb.CutSurvivors becomes "verb-cutsurvivors".
-            foreach (Verb verb in new[] { Verb.FenceOrHedge, Verb.Raze, Verb.Delete, Verb.Collect, Verb.Fertilize, Verb.Brush, Verb.Deselect, Verb.CutSurvivors, Verb.Jobs })
+            // Verb.Shoo becomes "verb-shoo".
+            foreach (Verb verb in new[] { Verb.Fence, Verb.Raze, Verb.Delete, Verb.Collect, Verb.Fertilize, Verb.Brush, Verb.Shoo, Verb.Move, Verb.Follow })
                 found.Add(("verb-" + verb.ToString().ToLowerInvariant(), hud.VerbButton(verb)));
             // Found by class name in the HUD root rather than through VerbButton.
             found.Add(("verb-deselect", root.Q(null, "verb-deselect")));
@@ -384,7 +385,7 @@ namespace Torlavex.Play
             touchscreen.MakeCurrent();              // the takeover and the taps all ask .current
             // Only the value "tablet" selects the tablet layout and its 1180-point width; any
             // other value gives the phone layout at 852.
-            InterfaceLayout.Force(explicitLayout == "tablet" ? InterfaceLayout.Kind.Tablet : InterfaceLayout.Kind.Touch);
+            InterfaceLayout.Force(explicitLayout == "tablet" ? InterfaceLayout.Kind.Tablet : InterfaceLayout.Kind.Phone);
             tutorialsPoints = explicitLayout == "tablet" ? 1180f : 852f;
             string phone = LaunchArguments.Value("-phoneProfile");
             if (phone != null)

@@ -39,6 +39,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
    /// Height of the middle desktop size, so that size is 1280×720.
    /// </summary>
    const int VegShadowHeight = 720;
+   const int VegShadowWidth = 1280;
 
 /// <summary>
 /// Something is playable when the game lets it happen — not when its look says so.
@@ -190,6 +191,10 @@ IEnumerator FitAndSave(string where, string capture)
 /// should, that the ʻokina and kahakō vowels draw in every weight, and that nothing overflows
 /// at every footprint the game ships for the current kind of player.
 /// </summary>
+// The name of the font asset a label draws in (a bundled one is "typeface-weight"), and whether it is one of typeface id's.
+static string GoverningFamily(TextElement label) => FontOf(label)?.name;
+static bool GovernedIn(string family, string id) => family != null && id != null && family.StartsWith(id + "-");
+
 IEnumerator TypefaceTest()
 {
    Hud @interface = bootstrap.Interface;
@@ -217,7 +222,7 @@ IEnumerator TypefaceTest()
       FontAsset mono = UiFonts.Mono.fontAsset;
       // Labels governed by the Mono asset are code labels and are left out of every face check; if
       // Mono has no font asset, this group is empty.
-      List<TextElement> inMono = labels.Where(label => mono != null && GoverningFontFace(label) == mono).ToList();
+      List<TextElement> inMono = labels.Where(label => mono != null && FontOf(label) == mono).ToList();
       // Labels that have a fixed face must keep that face whichever typeface is picked.
       List<TextElement> inFixed = labels.Except(inMono).Where(label => UiFonts.FixedFaceOf(label) != null).ToList();
       List<TextElement> stray = inFixed.Where(label => !GovernedIn(GoverningFamily(label), UiFonts.FixedFaceOf(label))).ToList();
@@ -271,7 +276,7 @@ IEnumerator TypefaceTest()
       {
          // A portrait tablet is checked at iPad landscape profiles, and any other non-desktop kind
          // at phone profiles.
-         string[] profiles = InterfaceLayout.Current == InterfaceLayout.Kind.TabletPortrait
+         string[] profiles = InterfaceLayout.Current == InterfaceLayout.Kind.Tablet
             ? new[] { "ipad-air-landscape", "ipad-mini-landscape" }
             : new[] { "iphone-xs-max-landscape", "iphone15-landscape", "android-small-landscape" };
          for (int k = 0; k < profiles.Length; k++)

@@ -29,7 +29,7 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
-        (long, long, Torlavex.Live.SiteSeasons.SkyChoice, int?, double?, bool) worldDayKey;
+        (long, long, Torlavex.Live.SiteSeasons.SkyChoice, int?, double?, bool)? worldDayKey;
 
         IEnumerator VegetationShadowsTest()
         {
@@ -456,7 +456,17 @@ namespace Torlavex.Play
 
         List<ZoomPatch> ZoomSweepPatches(Vector2 reportGround, Vector2 outward)
         {
-            SiteData.Site site = bootstrap.Site;
+            // A cell of wild ground cover without rocks or structures.
+            bool zoomSweepGrassTile(SiteData.Cell c) => c.wild != null && c.wild.Count > 0 && (c.infrastructure == null || c.infrastructure.Count == 0) && c.boundary != null && c.boundary.Count >= 3;
+            // The ground's rise across the inner half of a cell.
+            float zoomSweepInnerSlope(SiteData s, SiteData.Cell c)
+            {
+                var heights = c.boundary.Select(p => bootstrap.GroundY((c.x + p.x) / 2f, (c.z + p.z) / 2f)).ToList();
+                return heights.Max() - heights.Min();
+            }
+            ZoomPatch ZoomSweepPatch(string name, string kind, SiteData.Cell c) => c == null ? null
+                : new ZoomPatch { name = name, kind = kind, outline = c.boundary.Select(p => GroundPoint(p.x, p.z)).ToArray(), centre = GroundPoint(c.x, c.z) };
+            SiteData site = bootstrap.Site;
             // Each patch is one cell, chosen by a filter and a ranking. Distance to reportGround
             // is the last tiebreak in most rankings, and FirstOrDefault yields null when no cell
             // qualifies.
@@ -534,7 +544,7 @@ namespace Torlavex.Play
                 // A cell needs a boundary of at least three points to form a polygon.
                 if (kind != null && c.boundary != null && c.boundary.Count >= 3)
                 {
-                    out_.Add((kind, zoomSweepGround(c.x, c.z), c.boundary.Select(p => zoomSweepGround(p.x, p.z)).ToArray()));
+                    out_.Add((kind, GroundPoint(c.x, c.z), c.boundary.Select(p => GroundPoint(p.x, p.z)).ToArray()));
                 }
             }
             // Ground within a kilometre of the report point that no cell
@@ -552,7 +562,7 @@ namespace Torlavex.Play
                         continue;
                     }
                     // Each uncovered point gets a 10 m square outline centred on it.
-                    out_.Add(("outside", zoomSweepGround(at.x, at.y), new[] { zoomSweepGround(at.x - 5f, at.y - 5f), zoomSweepGround(at.x + 5f, at.y - 5f), zoomSweepGround(at.x + 5f, at.y + 5f), zoomSweepGround(at.x - 5f, at.y + 5f) }));
+                    out_.Add(("outside", GroundPoint(at.x, at.y), new[] { GroundPoint(at.x - 5f, at.y - 5f), GroundPoint(at.x + 5f, at.y - 5f), GroundPoint(at.x + 5f, at.y + 5f), GroundPoint(at.x - 5f, at.y + 5f) }));
                 }
             }
             return out_;

@@ -365,7 +365,7 @@ namespace Torlavex.Play
             Debug.Log($"SelfTest: zoom sweep known rows in {zoomSweepConfiguration}: {zoomSweepKnownCounts.GetValueOrDefault(ZoomSweepOutcome.Known)} over the limit within their bounds, "
                 + $"{zoomSweepKnownCounts.GetValueOrDefault(ZoomSweepOutcome.Grew)} grew past them, "
                 + $"{zoomSweepKnownCounts.GetValueOrDefault(ZoomSweepOutcome.Pass)} at or under the limit (lower or remove such a row when its item is fixed), "
-                + $"{ZoomSweepKnown.Count(row => !zoomSweepKnownSeen.Contains(row.Check))} not checked in this run, of {ZoomSweepKnown.Length}.");
+                + $"{ZoomSweepKnown.Count(row => !zoomSweepKnownSeen.Contains(row.key))} not checked in this run, of {ZoomSweepKnown.Length}.");
         }
     }
 }

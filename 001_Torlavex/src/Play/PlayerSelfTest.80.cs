@@ -75,6 +75,9 @@ namespace Torlavex.Play {
         private int zoomSweepWidth = 1920;
         private int zoomSweepHeight = 1080;
         private readonly List<float> zoomSweepLuma = new List<float>();
+        // The configuration the sweep runs in (ZoomSweepConfiguration), and the sky hour it records.
+        private string zoomSweepConfiguration;
+        private float ZoomSweepHour => bootstrap.Lighting != null ? bootstrap.Lighting.hour : 0f;
 
         /// <summary>
         /// Builds the whole report as one JObject and writes it in a single call, so the file holds

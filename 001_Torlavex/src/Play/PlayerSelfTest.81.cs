@@ -300,7 +300,7 @@ namespace Torlavex.Play
         // Galaxy fold profile for the keyboard scroll test.
         static readonly InterfaceLayout.Profile KeyboardFold = new InterfaceLayout.Profile(
             "galaxy-fold-unfolded-landscape", 834.67f, 752f, 3f,
-            default(InterfaceLayout.Insets), InterfaceLayout.Kind.FullScreen, 26f, null
+            default(InterfaceLayout.Insets), InterfaceLayout.Kind.Tablet, 26f, null
         );
 
         // The lab walk's taps, as fractions of the screen.

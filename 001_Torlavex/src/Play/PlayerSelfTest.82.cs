@@ -35,7 +35,7 @@ namespace Torlavex.Play
             // Passes null and false for every argument but the cell, then ranks the returned
             // reason; a null or unrecognised reason falls to 3, so a "road" cell (1) ranks before
             // an "infrastructure" cell (2).
-            return SiteRules.PlantingBlocker(c, null, false, null, null) switch
+            return SiteRules.PlantingBlocker(c, null, false, null, false) switch
             {
                 "not-plantable" => 0,
                 "road" => 1,
@@ -426,7 +426,7 @@ namespace Torlavex.Play
             return new Vector2(x, Screen.height - y);
         }
 
-        private void FrameSpot(Orbit orbit, Vector2 spot, float distance, float pitch, float yaw = 0.4f)
+        private void FrameSpot(SiteCameraController orbit, Vector2 spot, float distance, float pitch, float yaw = 0.4f)
         {
             // Frames a point 4 metres above the ground at the spot; spot.y carries the site z.
             orbit.Frame(SiteFrame.ToUnity(spot.x, bootstrap.GroundY(spot.x, spot.y) + 4f, spot.y), distance, pitch, yaw);

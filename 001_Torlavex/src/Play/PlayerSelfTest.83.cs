@@ -219,13 +219,13 @@ namespace Torlavex.Play
         internal static float gft(Torlavex.World.SiteData.Cell a, Torlavex.World.SiteData.Cell b)
             => (a.x - b.x) * (a.x - b.x) + (a.z - b.z) * (a.z - b.z);
 
-        static float gfu(float x, float z, ref agv a) // lean of the surface at that spot, in degrees, off a finite difference of it
+        static float gfu(float x, float z, SiteBootstrap orbit) // lean of the surface at that spot, in degrees, off a finite difference of it
         {
             const float step = 1f;
             // Halving the difference over two units gives the rise per unit; heights 1 and 2 at
             // x-1 and x+1 give 0.5.
-            var eastSlope = (a.orbit.GroundY(x + step, z) - a.orbit.GroundY(x - step, z)) * 0.5f;
-            var northSlope = (a.orbit.GroundY(x, z + step) - a.orbit.GroundY(x, z - step)) * 0.5f;
+            var eastSlope = (orbit.GroundY(x + step, z) - orbit.GroundY(x - step, z)) * 0.5f;
+            var northSlope = (orbit.GroundY(x, z + step) - orbit.GroundY(x, z - step)) * 0.5f;
             // The gradient's length is the tangent of the steepest lean, so east 0.5 and north 0
             // give atan(0.5), about 26.6 degrees, and flat ground gives 0.
             return Mathf.Atan(Mathf.Sqrt(eastSlope * eastSlope + northSlope * northSlope)) * Mathf.Rad2Deg;
@@ -351,7 +351,7 @@ namespace Torlavex.Play
         /// Takes the larger of this sample's fourth value and the previous sample's, with the first
         /// sample compared against 0, then scales it by ShotPanSpeed.
         /// </summary>
-        static float ggz(int i, ref anv a) => ShotPanSpeed * Mathf.Max(a.samples[i].Item4, i > 0 ? a.samples[i - 1].Item4 : 0f);
+        static float ggz(int i, IList<(float, float, float, float)> samples) => ShotPanSpeed * Mathf.Max(samples[i].Item4, i > 0 ? samples[i - 1].Item4 : 0f);
 
         // The titles of every row a skill sheet shows
         static List<string> ghh(Hud hud) => hud.SkillsPageForTest?.Query<VisualElement>(null, "tt-row").ToList().Select(RowText).ToList() ?? new List<string>();
@@ -386,23 +386,23 @@ namespace Torlavex.Play
             => Enumerable.Range(-span, 2 * span + 1).Select(k => read[((yaw + k) % 360 + 360) % 360] ?? none).Aggregate(most ? float.MinValue : float.MaxValue, (a, b) => most ? Mathf.Max(a, b) : Mathf.Min(a, b));
 
         // Keeps the shell point at this bearing and height if it lands nearer the picked point than the best so far
-        static void gho(float bearing, float y, ref aqq a)
+        static void gho(float bearing, float y, Torlavex.Vegetation.BarkSurface bark, float stageHeight, float reach, Vector3 point, ref float best, ref float bestY, ref float bestBearing)
         {
             var foot = default(Vector3);
             // A height outside 0 to shell.Top, or a Point call that fails, leaves the best match
             // unchanged.
-            if (y < 0f || y > a.shell.Top || !a.shell.Point(bearing, y, ref foot)) return;
+            if (y < 0f || y > bark.Shell.Top || !bark.Shell.Point(bearing, y, out foot)) return;
             // The foot height goes through DrawnFootY with the stage height and reach before the
             // bark's matrix places it.
-            foot.y = DrawnFootY(foot.y, a.stageHeight, a.reach);
-            var gap = (a.bark.Matrix.MultiplyPoint3x4(foot) - a.point).magnitude;
+            foot.y = DrawnFootY(foot.y, stageHeight, reach);
+            var gap = (bark.Matrix.MultiplyPoint3x4(foot) - point).magnitude;
             // Only a strictly smaller gap replaces the best, so among equal gaps the first one
             // tried is kept.
-            if (gap < a.best)
+            if (gap < best)
             {
-                a.best = gap;
-                a.bestY = y;
-                a.bestBearing = bearing;
+                best = gap;
+                bestY = y;
+                bestBearing = bearing;
             }
         }
 

@@ -35,25 +35,25 @@ namespace Torlavex.Play
         /// True only when something is selected and no animal, move, brush-select or active brush
         /// is in play.
         /// </summary>
-        private static bool IsPlainSelection(ref SelectionScope a)
-        { return a.controller.Selection.Count > 0 && a.controller.SelectedAnimal == null && !a.controller.MoveHeld && !a.controller.BrushSelect && !a.controller.ActiveBrush.HasValue; }
+        private static bool IsPlainSelection(SiteController controller)
+        { return controller.Selection.Count > 0 && controller.SelectedAnimal == null && !controller.MoveHeld && !controller.BrushSelect && !controller.ActiveBrush.HasValue; }
 
         // a long press either from the touches or on the camera.
-        private void NoteLongPress(ref LongPressScope a)
+        private void NoteLongPress(Torlavex.Touch.TouchGestures touches, SiteCameraController camera)
         {
             // This only ever sets lastDragLongPressed; nothing in this method clears it, so a long
             // press seen on any frame stays noted.
-            if (a.touches != null && (a.touches.LongPress.HasValue || a.touches.HeldDrag.HasValue || a.touches.HeldDragEnded.HasValue)) { lastDragLongPressed = true; }
-            if (a.camera?.TouchLongPress.HasValue == true) { lastDragLongPressed = true; }
+            if (touches != null && (touches.LongPress.HasValue || touches.HeldDrag.HasValue || touches.HeldDragEnded.HasValue)) { lastDragLongPressed = true; }
+            if (camera?.TouchLongPress.HasValue == true) { lastDragLongPressed = true; }
         }
 
         // the same phase on two fingers placed symmetrically about a center.
-        private void QueuePinch(Vector2 offset, TouchPhase phase, ref PinchScope a)
+        private void QueuePinch(Vector2 offset, TouchPhase phase, Vector2 center)
         {
             // Touch ids 1 and 2 are mirrored through the center, so with center (500, 400) and
             // offset (50, 0) they land at (550, 400) and (450, 400).
-            QueueTouch(new TouchState { touchId = 1, phase = phase, position = a.center + offset, pressure = 1f });
-            QueueTouch(new TouchState { touchId = 2, phase = phase, position = a.center - offset, pressure = 1f });
+            QueueTouch(new TouchState { touchId = 1, phase = phase, position = center + offset, pressure = 1f });
+            QueueTouch(new TouchState { touchId = 2, phase = phase, position = center - offset, pressure = 1f });
         }
 
         /// <summary>
@@ -126,12 +126,12 @@ namespace Torlavex.Play
     /// </summary>
     private bool GiftPending(string id) { return bootstrap.Controller.Tutorial?.GiftPending(id) == true; }
 
-        private static string PopupGeometry(ref PopupScope a)
+        private static string PopupGeometry(VisualElement root)
         {
             const string SEP_STR = ";";
             // className null matches every VisualElement, so the Where does the filtering:
             // elements with the "fr-popup" class or named "frame-coach", in query order.
-            return string.Join(SEP_STR, a.root.Query<VisualElement>(null, className: null).Where(e => e.ClassListContains("fr-popup") || e.name == "frame-coach").ToList().Select(e =>
+            return string.Join(SEP_STR, root.Query<VisualElement>(null, className: null).Where(e => e.ClassListContains("fr-popup") || e.name == "frame-coach").ToList().Select(e =>
                 e.resolvedStyle.display == DisplayStyle.None ? "-" : e.worldBound + "").ToList());
         }
 
@@ -141,7 +141,7 @@ namespace Torlavex.Play
         internal static bool IntroHidden(VisualElement card) { return card.ClassListContains("intro-hidden") && card.resolvedStyle.opacity <= 0.01f; }
 
         // the horizontal distance from the seat's eye to the camera's target.
-        private static float SeatDistance(ref SeatScope a) { return new Vector2(a.seat.Eye.x - a.camera.Target.x, a.seat.Eye.z - a.camera.Target.z).magnitude; }
+        private static float SeatDistance(Seat seat, SiteCameraController camera) { return new Vector2(seat.Eye.x - camera.Target.x, seat.Eye.z - camera.Target.z).magnitude; }
 
         // the horizontal part of a position.
         internal static Vector2 Flat(Vector3 c) { return new Vector2(c.x, c.z); }
@@ -149,26 +149,26 @@ namespace Torlavex.Play
         /// <summary>
         /// Logs the card run that is open, if any, as frames runFrom to frame - 1 with times in
         /// seconds since the step began, then closes it. Calling it with no run open only clears
-        /// a.run.
+        /// run.
         /// </summary>
-        private void EndRun(float at, ref StepScope a)
+        private void EndRun(float at, int step, int runFrom, int frame, float runAt, float stepAt, ref string run)
         {
-            if (a.run != null)
+            if (run != null)
             {
-                Debug.Log(string.Format("SelfTest: the card at step {0}, frames {1} to {2} ({3:0.00} to {4:0.00} s of the step): {5}.", a.step, a.runFrom, a.frame - 1, a.runAt, at - a.stepAt, a.run));
+                Debug.Log(string.Format("SelfTest: the card at step {0}, frames {1} to {2} ({3:0.00} to {4:0.00} s of the step): {5}.", step, runFrom, frame - 1, runAt, at - stepAt, run));
             }
-            a.run = null;
+            run = null;
         }
 
         /// <summary>
         /// Records a pass when no fault was noted for the step; the message shows the fault, or the
         /// given ending when there is none. Steps below 1 record nothing.
         /// </summary>
-        private void CheckStepLine(string ending, ref StepScope a)
+        private void CheckStepLine(string ending, int step)
         {
-            if (a.step >= 1)
+            if (step >= 1)
             {
-                Check(a.fault == null, string.Format("step {0}: once the small card shows, it says the step's line for {1:0} s before any aside of Aunty's, ", a.step, 3f) + "and the instruction stays under an aside (" + (a.fault ?? ending) + ")");
+                Check(fault == null, string.Format("step {0}: once the small card shows, it says the step's line for {1:0} s before any aside of Aunty's, ", step, 3f) + "and the instruction stays under an aside (" + (fault ?? ending) + ")");
             }
         }
 
@@ -244,11 +244,11 @@ namespace Torlavex.Play
 
         private static Vector3 NoHazePerExposure(ZoomSample s) { return s.measure.noHaze / Mathf.Max(s.exposure, 0.0001f); }
 
-        private static string CrossingText(int i, ref PatchScope a)
+        private static string CrossingText(int i, List<ZoomSample> list)
         {
             // Index 0 has no previous patch and reads "nowhere"; otherwise it gives the distances
             // of entries i - 1 and i.
-            return i != 0 ? string.Format("at {0:0} -> {1:0} m", a.list[i - 1].patchDistance, a.list[i].patchDistance) : "nowhere";
+            return i != 0 ? string.Format("at {0:0} -> {1:0} m", list[i - 1].patchDistance, list[i].patchDistance) : "nowhere";
         }
 
         /// <summary>

@@ -156,7 +156,7 @@ namespace Torlavex.Play
             /// </summary>
             internal bool qif(JobHandle h)
             {
-                return h.Verb == JobVerb.Fertilise;
+                return h.Verb == JobVerb.Fertilize;
             }
 
             /// <summary>
@@ -314,7 +314,7 @@ namespace Torlavex.Play
 
             internal bool qjf(JobHandle job)
             {
-                return job.Verb == JobVerb.Remove;
+                return job.Verb == JobVerb.Delete;
             }
 
             /// <summary>
@@ -505,11 +505,11 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// Maps each tuple's object to a 2D point through PlayerSelfTest.gav.
+            /// Maps each tuple's object to a 2D point through PlayerSelfTest.Flat.
             /// </summary>
             internal UnityEngine.Vector2 qlq((string id, UnityEngine.GameObject mote, Newtonsoft.Json.Linq.JObject job) c)
             {
-                return PlayerSelfTest.gav(c.mote);
+                return PlayerSelfTest.Flat(c.mote.transform.position);
             }
 
             /// <summary>
@@ -1168,12 +1168,12 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// The element must be named "decor-swatch-open" and must also pass PlayerSelfTest.gbq.
+            /// The element must be named "decor-swatch-open" and must also pass PlayerSelfTest.gfv.
             /// qrs is identical.
             /// </summary>
             internal bool qri(UnityEngine.UIElements.VisualElement e)
             {
-                return e.name ==  "decor-swatch-open" && PlayerSelfTest.gbq(e);
+                return e.name ==  "decor-swatch-open" && PlayerSelfTest.gfv(e);
             }
 
             internal bool qrj(UnityEngine.UIElements.VisualElement e)
@@ -1202,12 +1202,12 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// Flags a named element that is missing or fails gbq. qrx is the opposite test,
-            /// needing the element to exist and pass gbq.
+            /// Flags a named element that is missing or fails gfv. qrx is the opposite test,
+            /// needing the element to exist and pass gfv.
             /// </summary>
             internal bool qro((string name, UnityEngine.UIElements.VisualElement e) r)
             {
-                return r.e ==  null || !PlayerSelfTest.gbq(r.e);
+                return r.e ==  null || !PlayerSelfTest.gfv(r.e);
             }
 
             internal string qrp((string name, UnityEngine.UIElements.VisualElement e) r)
@@ -1231,7 +1231,7 @@ namespace Torlavex.Play
 
             internal bool qrs(UnityEngine.UIElements.VisualElement e)
             {
-                return e.name ==  "decor-swatch-open" && PlayerSelfTest.gbq(e);
+                return e.name ==  "decor-swatch-open" && PlayerSelfTest.gfv(e);
             }
 
             internal bool qrt(UnityEngine.UIElements.VisualElement e)
@@ -1263,7 +1263,7 @@ namespace Torlavex.Play
 
             internal bool qrx((string name, UnityEngine.UIElements.VisualElement e) r)
             {
-                return r.e !=  null && PlayerSelfTest.gbq(r.e);
+                return r.e !=  null && PlayerSelfTest.gfv(r.e);
             }
 
             internal bool qry((string name, UnityEngine.UIElements.VisualElement e) r)

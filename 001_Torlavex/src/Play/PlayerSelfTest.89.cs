@@ -1007,7 +1007,7 @@ namespace Torlavex.Play
 
             internal bool rlu(GraphicsOption option)
             {
-                return option.Type == GraphicsOption.Kind.Bool;
+                return option.Type == GraphicsOption.Kind.Toggle;
             }
 
             internal bool rlv((GraphicsOption option, Toggle toggle) pair)
@@ -1224,8 +1224,8 @@ namespace Torlavex.Play
 
             internal bool ros(Cell c)
             {
-                // A cell must pass gdy and also SoilValue.BarePlantable. rox applies gdy alone.
-                return PlayerSelfTest.gdy(c) && SoilValue.BarePlantable(c);
+                // A cell must pass gfq and also SoilValue.BarePlantable. rox applies gfq alone.
+                return PlayerSelfTest.gfq(c) && SoilValue.BarePlantable(c);
             }
 
             internal float rou(Cell c)
@@ -1240,7 +1240,7 @@ namespace Torlavex.Play
 
             internal bool rox(Cell c)
             {
-                return PlayerSelfTest.gdy(c);
+                return PlayerSelfTest.gfq(c);
             }
 
             internal bool roy(SpeciesCatalog.Entry e)

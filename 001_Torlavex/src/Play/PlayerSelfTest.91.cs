@@ -315,11 +315,11 @@ namespace Torlavex.Play
 
             /// <summary>
             /// Shaped as a Comparison for List.Sort; only the Vector2 parts go to
-            /// PlayerSelfTest.gij, so the string ids take no part in the order.
+            /// PlayerSelfTest.CompareKeys, so the string ids take no part in the order.
             /// </summary>
             internal int CompareCandidates(System.ValueTuple<string, UnityEngine.Vector2> a, System.ValueTuple<string, UnityEngine.Vector2> b)
             {
-                return PlayerSelfTest.gij(a.Item2, b.Item2);
+                return PlayerSelfTest.CompareKeys(a.Item2, b.Item2);
             }
 
             /// <summary>
@@ -573,7 +573,7 @@ namespace Torlavex.Play
             internal System.Nullable<double> AnchorRate(Newtonsoft.Json.Linq.JObject plant)
             {
                 Torlavex.Net.WorldAnchors.PlantAnchor record = default;
-                if (!Torlavex.Net.WorldAnchors.PlantAnchor.TryRead(plant, ref record))
+                if (!Torlavex.Net.WorldAnchors.PlantAnchor.TryRead(plant, out record))
                 {
                     return null;
                 }
@@ -754,7 +754,7 @@ namespace Torlavex.Play
             /// </summary>
             internal bool BackyardDone1()
             {
-                return Torlavex.Tutorials.TutorialProgress.State("backyard") == Torlavex.Tutorials.TutorialState.Completed;
+                return Torlavex.Tutorials.TutorialProgress.State("backyard") == Torlavex.Tutorials.TutorialState.Done;
             }
 
             internal string NodeId(Torlavex.UI.TechTree.SkillNode n)
@@ -1067,7 +1067,7 @@ namespace Torlavex.Play
 
             internal bool BackyardDone2()
             {
-                return Torlavex.Tutorials.TutorialProgress.State("backyard") == Torlavex.Tutorials.TutorialState.Completed;
+                return Torlavex.Tutorials.TutorialProgress.State("backyard") == Torlavex.Tutorials.TutorialState.Done;
             }
 
             /// <summary>
@@ -1357,11 +1357,11 @@ namespace Torlavex.Play
 
             /// <summary>
             /// Shaped for Aggregate, with the running sum first and the sample second, adding
-            /// PlayerSelfTest.gjs of each sample to the total.
+            /// PlayerSelfTest.NoHazePerExposure of each sample to the total.
             /// </summary>
             internal UnityEngine.Vector3 AddOffset(UnityEngine.Vector3 s, PlayerSelfTest.ZoomSample x)
             {
-                return s + PlayerSelfTest.gjs(x);
+                return s + PlayerSelfTest.NoHazePerExposure(x);
             }
 
             /// <summary>

@@ -194,6 +194,8 @@ namespace Torlavex.UI
 
         /// The scale that fits the profile's width into a window this many pixels wide.
         public static float WindowScale(float screenWidth, Profile profile) => profile.Width > 0f ? screenWidth / profile.Width : 1f;
+        /// Window pixels per device point for the largest window of the device's shape a desk of this size holds.
+        public static float DeviceWindowFit(Profile device, int deskWidth, int deskHeight) => Mathf.Min(deskWidth / device.Width, deskHeight / device.Height);
         public static bool ScaleFits(float scale, float screenWidth, Profile profile) => Mathf.Abs(scale - WindowScale(screenWidth, profile)) < 0.01f;
         /// Whether the launch profile sets the scale (no -uiScale by hand).
         public static bool ProfileSetsScale => LaunchProfile.HasValue && !LaunchArguments.Has("-uiScale");
