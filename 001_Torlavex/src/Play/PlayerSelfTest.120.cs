@@ -25,6 +25,27 @@ namespace Torlavex.Play
         int reachedTop;
         string reachedWhy;
         UnityEngine.Vector3 focus;
+        // The current subject: item n on the host hosts[h], its foot and the way the camera looks along it.
+        long n;
+        string[] hosts;
+        int h;
+        Vector3 foot;
+        Vector3 along;
+        string treeId;
+        Torlavex.Vegetation.BarkSurface bark;
+        int floor;
+        System.Collections.Generic.Dictionary<string, float> drawn = new System.Collections.Generic.Dictionary<string, float>();
+        // The plinth pictures' framing and their scale post, and the point the cells are chosen near.
+        float heading;
+        ScalePost post;
+        Vector2 near;
+        DecorView decor => bootstrap.View.Decor;
+        DecorLooks.Look look => DecorLooks.LookOf(PlinthId);
+
+        // The record of item n in the cell, as the world holds it.
+        JObject Tree(Torlavex.World.SiteData.Cell c, long n) => ItemsOf(c).OfType<JObject>().FirstOrDefault(i => (long?)i["n"] == n);
+        IEnumerator Enter() => Press(Key.Enter);
+        void FrameFocus() => AimAt(focus, TopApproachMeters, 0.42f, heading);
 
         /// <summary>
         /// Runs one height case on the current host: turn Height on, hold a key for a number of

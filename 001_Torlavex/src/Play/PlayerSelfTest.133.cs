@@ -64,6 +64,9 @@ namespace Torlavex.Play
             // The steps below index the first three brushed hexes directly, so the brush of size 1
             // around the open cell must yield at least three.
             var hexes = HexSelection.Brush(open, 1, bootstrap.Site).Take(3).ToList();
+            // Plants one of the species at a random spot in the hex.
+            void RefillHex(SiteData.Cell c, string species) =>
+                view.Submit(new JObject { ["type"] = "plant", ["cell"] = c.index, ["species"] = species, ["placement"] = "random" }, null, true);
 
             // Three hexes carry plants: hex 0 three (two of the first species, one of the second where the pouch has
             // two), hexes 1 and 2 one each.
@@ -86,7 +89,7 @@ namespace Torlavex.Play
             yield return Frames(5);
             // Hex 0 alone becomes the selection, and ForceRefresh rebuilds the rows that the next
             // checks read.
-            view.ApplySelection(new[] { hexes[0].index }, SiteController.SelectOp.Set, sync: true);
+            view.ApplySelection(new[] { hexes[0].index }, SiteController.SelectOp.Replace, sync: true);
             hud.ForceRefresh();
             yield return Frames(5);
 
@@ -94,9 +97,9 @@ namespace Torlavex.Play
             var rows = hud.PlantRowsShown.ToList();
             // A newline in any label marks the multi-part row format. The joined labels go into
             // the message, so a failure shows what was actually drawn.
-            Check(rows.Any(r => r.label != null && r.label.Contains("\n")),
-                "one hex lists its plants as \"Name - Size N (height) - seeds\" (" + string.Join(" | ", rows.Select(r => r.label)) + ")");
-            Check(rows.Any(r => r.label!.EndsWith("no seeds yet")), "a young plant says \"no seeds yet\"");
+            Check(rows.Any(r => r.Text != null && r.Text.Contains("\n")),
+                "one hex lists its plants as \"Name - Size N (height) - seeds\" (" + string.Join(" | ", rows.Select(r => r.Text)) + ")");
+            Check(rows.Any(r => r.Text!.EndsWith("no seeds yet")), "a young plant says \"no seeds yet\"");
 
             // Collect carries the count of what it would take.
             var collect = hud.VerbButton(Verb.Collect);
@@ -112,14 +115,14 @@ namespace Torlavex.Play
             {
                 var brushBefore = view.BrushSize;
                 yield return Press(Key.RightBracket);
-                Check(hud.PlantListPage.page == 1, "] shows the next page of " + gPages0 + " (" + gRows0 + " rows a page)");
+                Check(hud.PlantListPage.Page == 1, "] shows the next page of " + gPages0 + " (" + gRows0 + " rows a page)");
                 yield return Press(Key.LeftBracket);
                 // The bracket keys must leave BrushSize and BrushSelect as they were before the
                 // two presses.
-                Check(hud.PlantListPage.page == 0 && view.BrushSize == brushBefore && !view.BrushSelect,
+                Check(hud.PlantListPage.Page == 0 && view.BrushSize == brushBefore && !view.BrushSelect,
                     "[ goes back, and Add hexes stays as it was");
                 var tempos = new List<double>();
-                var pagesSeen = new List<int> { hud.PlantListPage.rows };
+                var pagesSeen = new List<int> { hud.PlantListPage.PerPage };
                 // Ten alternating turns swing the list between pages 0 and 1: even turns go
                 // forward and odd turns go back. Each turn's cost is recorded, and the rows a page
                 // holds are sampled after five frames.
@@ -128,7 +131,7 @@ namespace Torlavex.Play
                     yield return Press(turn % 2 == 0 ? Key.RightBracket : Key.LeftBracket);
                     tempos.Add(hud.LastPageTurnMs);
                     yield return Frames(5);
-                    pagesSeen.Add(hud.PlantListPage.rows);
+                    pagesSeen.Add(hud.PlantListPage.PerPage);
                 }
                 Check(pagesSeen.Distinct().Count() == 1,
                     "the rows a page holds stay the same over page turns (" + string.Join(", ", pagesSeen) + ")");
@@ -142,34 +145,34 @@ namespace Torlavex.Play
                 Check(true, "the hex's rows fit one page (" + rows.Count + " rows, " + gRows0 + " a page)");
 
             // Picking rows: a click, Shift + click on and off, and a double-click that takes the whole species.
-            yield return ClickInterface(HudView.PlantRow(0));
+            yield return ClickInterface(hud.PlantRowElement(0));
             yield return Frames(3);
-            Check(view.PlantSelection.Count == 1 && hud.PlantRowsShown.Count(r => r.select) == 1, "a click picks one row");
+            Check(view.PlantSelection.Count == 1 && hud.PlantRowsShown.Count(r => r.Selected) == 1, "a click picks one row");
             Check(bootstrap.SelectionMarks.PlantOutlines == 1,
                 "the picked plant has a green outline (" + bootstrap.SelectionMarks.PlantOutlines + ")");
             // The first item of SelectedShown is read as the number of plants the world view draws
             // as picked.
             Check((view.View as WorldView).SelectedShown.Item1 == 1,
                 "the picked plant itself draws picked: a green tint and rim (" + (view.View as WorldView).SelectedShown + ")");
-            yield return WithKey(Key.LeftShift, ClickInterface(HudView.PlantRow(1)));
+            yield return WithKey(Key.LeftShift, ClickInterface(hud.PlantRowElement(1)));
             yield return Frames(3);
             Check(view.PlantSelection.Count == 2, "Shift + click picks one more row");
             // A real-time pause of 0.6 seconds separates successive clicks on rows, so they are
             // not taken for one double-click. The same pause comes before the later clicks on
             // rows.
             yield return new WaitForSecondsRealtime(0.6f);
-            yield return WithKey(Key.LeftShift, ClickInterface(HudView.PlantRow(1)));
+            yield return WithKey(Key.LeftShift, ClickInterface(hud.PlantRowElement(1)));
             yield return Frames(3);
             Check(view.PlantSelection.Count == 1, "Shift + click on a picked row takes it out (" + view.PlantSelection.Count + " picked)");
             yield return new WaitForSecondsRealtime(0.6f);
             // A single click first sets the picks to row 0, and then a double-click follows. The
             // expected count is the number of first-species plants in hex 0: two when the pouch
             // held two species, three when it held one.
-            yield return ClickInterface(HudView.PlantRow(0));
-            yield return ClickInterface(HudView.PlantRow(0), clicks: 2);
+            yield return ClickInterface(hud.PlantRowElement(0));
+            yield return ClickInterface(hud.PlantRowElement(0), clickCount: 2);
             yield return Frames(3);
             int sameSpecies = SiteRules.Residents(Torlavex.Net.WorldCells.Hex(World!, hexes[0].index))
-                .Count(t => JobSchedule.Species(t) == trees[0]);
+                .Count(t => SiteRules.OnlySpeciesKey(t) == trees[0]);
             Check(view.PlantSelection.Count == sameSpecies,
                 "a double-click picks every plant of the species (" + view.PlantSelection.Count + " of " + sameSpecies + ")");
 
@@ -214,7 +217,7 @@ namespace Torlavex.Play
             DebugInfo.Preference = false;
             hud.ForceRefresh();
             yield return Frames(3);
-            Check(hud.PlantRowsShown.All(r => !r.label!.Contains("%") && !r.label.Contains("/")),
+            Check(hud.PlantRowsShown.All(r => !r.Text!.Contains("%") && !r.Text.Contains("/")),
                 "with debug info off the rows show no capacity or percent");
             // Debug info is turned back on straight after the check. The picks are then cleared,
             // and up to 3 seconds are allowed for RazeFilter to report invasive.
@@ -226,7 +229,7 @@ namespace Torlavex.Play
             // A filter that keeps every plant razes nothing, and neither R nor Enter sends it.
             if (view.Catalog.Get(trees[0])?.Status("hawaii") == "native")
             {
-                view.ApplySelection(new[] { hexes[1].index }, SiteController.SelectOp.Set, sync: true);
+                view.ApplySelection(new[] { hexes[1].index }, SiteController.SelectOp.Replace, sync: true);
                 var keeps = RazeConfirmationView.Build(view.Catalog, World,
                     new RazeRequest { Cells = new List<Cell> { hexes[1] } }, "invasive", null);
                 if (keeps != null && !keeps.CanApply)
@@ -247,7 +250,7 @@ namespace Torlavex.Play
             yield return WaitFor(() => view.RazeFilter == "all", 3f);
 
             // Shift + R sends it without the card.
-            view.ApplySelection(new[] { hexes[2].index }, SiteController.SelectOp.Set, sync: true);
+            view.ApplySelection(new[] { hexes[2].index }, SiteController.SelectOp.Replace, sync: true);
             // Shift + R on hex 2 must leave nothing pending. Up to 10 seconds are then allowed for
             // the hex's plants to go.
             yield return WithKey(Key.LeftShift, Press(Key.R));
@@ -256,7 +259,7 @@ namespace Torlavex.Play
             Check(SiteRules.Residents(Torlavex.Net.WorldCells.Hex(World!, hexes[2].index)).Count == 0, "and the hex's plants are gone");
 
             // R asks, and Enter is Yes.
-            view.ApplySelection(new[] { hexes[1].index }, SiteController.SelectOp.Set, sync: true);
+            view.ApplySelection(new[] { hexes[1].index }, SiteController.SelectOp.Replace, sync: true);
             // With the filter set to all, Enter on the confirmation razes the one plant in hex 1.
             yield return Press(Key.R);
             Check(view.PendingRaze != null, "R asks");
@@ -273,17 +276,17 @@ namespace Torlavex.Play
             // hexes are selected.
             yield return WaitFor(() => SiteRules.Residents(Torlavex.Net.WorldCells.Hex(World!, hexes[1].index)).Count > 0
                 && SiteRules.Residents(Torlavex.Net.WorldCells.Hex(World!, hexes[2].index)).Count > 0, 10f);
-            view.ApplySelection(hexes.Select(c => c.index), SiteController.SelectOp.Set, sync: true);
+            view.ApplySelection(hexes.Select(c => c.index), SiteController.SelectOp.Replace, sync: true);
             hud.ForceRefresh();
             yield return Frames(4);
-            Check(view.PlantRowsAreSpecies && hud.PlantRowsShown.Any(r => !r.select && r.label!.Contains("trees / ")),
+            Check(view.PlantRowsAreSpecies && hud.PlantRowsShown.Any(r => !r.Selected && r.Text!.Contains("trees / ")),
                 "several hexes list one row per species with its count ("
-                + string.Join(" | ", hud.PlantRowsShown.Select(r => r.label)) + ")");
+                + string.Join(" | ", hud.PlantRowsShown.Select(r => r.Text)) + ")");
             // FirstOrDefault yields index 0 when no row matches, so a missing species row leads to
             // a click on row 0.
-            var split = hud.PlantRowsShown.Select((r, i) => (r, i)).FirstOrDefault(x => !x.r.select && x.r.label!.Contains("trees / "));
+            var split = hud.PlantRowsShown.Select((r, i) => (r, i)).FirstOrDefault(x => !x.r.Selected && x.r.Text!.Contains("trees / "));
             yield return new WaitForSecondsRealtime(0.6f);
-            yield return ClickInterface(HudView.PlantRow(split.i));
+            yield return ClickInterface(hud.PlantRowElement(split.i));
             yield return Frames(3);
             // The first species grows in all three hexes, so the check expects at least three
             // outlines.
@@ -299,9 +302,9 @@ namespace Torlavex.Play
                 "R, R on a picked species starts a raze job with the species set (" + job?.Record?.ToString(Formatting.None) + ")");
             // Up to 15 seconds are allowed for every hex to lose the species.
             yield return WaitFor(() => hexes.All(c => !SiteRules.Residents(Torlavex.Net.WorldCells.Hex(World!, c.index))
-                .Any(t => JobSchedule.Species(t) == trees[0])), 15f);
+                .Any(t => SiteRules.OnlySpeciesKey(t) == trees[0])), 15f);
             Check(hexes.All(c => !SiteRules.Residents(Torlavex.Net.WorldCells.Hex(World!, c.index))
-                    .Any(t => JobSchedule.Species(t) == trees[0])),
+                    .Any(t => SiteRules.OnlySpeciesKey(t) == trees[0])),
                 "the authority razed that species in every hex, one hex each second");
             hud.ForceRefresh();
             yield return Frames(3);

@@ -426,7 +426,7 @@ namespace Torlavex.Play
             return new Vector2(x, Screen.height - y);
         }
 
-        private void FrameSpot(SiteCameraController orbit, Vector2 spot, float distance, float pitch, float yaw = 0.4f)
+        private void FrameSpot(Torlavex.CameraControl.SiteCameraController orbit, Vector2 spot, float distance, float pitch, float yaw = 0.4f)
         {
             // Frames a point 4 metres above the ground at the spot; spot.y carries the site z.
             orbit.Frame(SiteFrame.ToUnity(spot.x, bootstrap.GroundY(spot.x, spot.y) + 4f, spot.y), distance, pitch, yaw);

@@ -47,15 +47,6 @@ namespace Torlavex.Play
             if (camera?.TouchLongPress.HasValue == true) { lastDragLongPressed = true; }
         }
 
-        // the same phase on two fingers placed symmetrically about a center.
-        private void QueuePinch(Vector2 offset, TouchPhase phase, Vector2 center)
-        {
-            // Touch ids 1 and 2 are mirrored through the center, so with center (500, 400) and
-            // offset (50, 0) they land at (550, 400) and (450, 400).
-            QueueTouch(new TouchState { touchId = 1, phase = phase, position = center + offset, pressure = 1f });
-            QueueTouch(new TouchState { touchId = 2, phase = phase, position = center - offset, pressure = 1f });
-        }
-
         /// <summary>
         /// Describes up to four ancestors of e, starting with its parent and leaving e itself out,
         /// such as " in panel &lt; toolbar", or "" when none qualifies.

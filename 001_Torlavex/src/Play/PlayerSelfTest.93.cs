@@ -44,9 +44,9 @@ namespace Torlavex.Play
             public JobChecks jobs;
 
             /// <summary>
-            /// Passes the cell to CellDistance with center as the second argument.
+            /// Passes the cell to MetresApart with center as the second argument.
             /// </summary>
-            internal float DistanceFromCenter(Cell c) => CellDistance(c, center);
+            internal float DistanceFromCenter(Cell c) => MetresApart(c, center);
         }
 
         private sealed class VerbChecks

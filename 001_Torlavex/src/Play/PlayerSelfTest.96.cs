@@ -178,7 +178,7 @@ namespace Torlavex.Play
                 // its screen position.
                 if (cells.Count > 1)
                 {
-                    controller.ApplySelection(cells.Select(c => c.index).ToList(), SiteController.SelectOp.Set, true);
+                    controller.ApplySelection(cells.Select(c => c.index).ToList(), SiteController.SelectOp.Replace, true);
                 }
                 else if (touch)
                 {
@@ -248,7 +248,7 @@ namespace Torlavex.Play
                 // mention "full"; a null LastProblem counts as not mentioning it.
                 test.Check(controller.ProblemSequence == problems || !(controller.LastProblem?.Contains("full") ?? false), $"raze full: {name}: no line says a store is full (\"{controller.LastProblem}\")");
                 // An empty Set clears the selection so the next case starts with nothing selected.
-                controller.ApplySelection(new List<string>(), SiteController.SelectOp.Set, true);
+                controller.ApplySelection(new List<string>(), SiteController.SelectOp.Replace, true);
                 yield return Frames(4);
             }
         }
