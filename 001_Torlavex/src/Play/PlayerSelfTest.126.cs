@@ -33,6 +33,27 @@ namespace Torlavex.Play
             public Torlavex.UI.Hud hud;
             public bool touch;
             public int razed;
+            // Values the wood and fence test shares with these helpers.
+            public List<SiteData.Cell> kiawe;
+            public HashSet<string> animals;
+            public ICollection<string> removed;
+            public (SiteData.Cell, SiteData.Cell) first;
+            public string want;
+            public long dose;
+            public int fertilizable;
+            public long cap;
+            public int paid;
+            public string fenceSummary;
+            public List<JobHandle> beforeFertilize, before4, before6, jobs6;
+            public JobHandle fertilizeJob, job;
+            public Previews previews;
+            public HashSet<string> ghostOverStanding = new HashSet<string>();
+            public Func<JobHandle, bool> aags;
+
+            // Whether the world is in god mode, as the authority keeps it.
+            internal bool aagu() => GameplayConfig.God(controller.World);
+            // Wood on hand at the current server time, or 0 when the world has no config values.
+            internal long aagv() => GameplayConfig.WorldValues(test.World) is { } values ? Materials.WoodNow(test.World, controller.ServerNowMs, values) : 0;
 
             /// <summary>
             /// Returns no cells when the world has no config values. Otherwise it takes every
@@ -177,9 +198,9 @@ namespace Torlavex.Play
             internal bool aahx() => aaha(Verb.Fence) == want;
             /// <summary>
             /// Caps the dosable count at fertilizable. For example, 250 compost at dose 100 gives 2
-            /// by integer division, so with 5 fertilizable it passes 2 and 5 to gcx.
+            /// by integer division, so with 5 fertilizable it passes 2 and 5 to CountText.
             /// </summary>
-            internal string aahy() => gcx((int)Math.Min(fertilizable, aahg() / dose), fertilizable, "hex", "hexes");
+            internal string aahy() => CountText((int)Math.Min(fertilizable, aahg() / dose), fertilizable, "hex", "hexes");
             internal bool aahz() => aahe(Verb.Plant)?.EffectShort is true;
             internal bool aaia() => aaha(Verb.Plant) == aahy();
             internal (Verb, string) aaib(Verb v) => (v, aahd(v));
@@ -191,7 +212,7 @@ namespace Torlavex.Play
             /// carries the hidden class.
             /// </summary>
             internal bool aaid() => hud.TouchResourcesForTest is not { } card || card.resolvedStyle.visibility == Visibility.Hidden || card.resolvedStyle.display == DisplayStyle.None || card.ClassListContains("hidden");
-            internal bool aaie() => aaic() == "Wood " + gcy(aagv());
+            internal bool aaie() => aaic() == "Wood " + Hud.ResourceText(aagv());
             internal bool aaif(JobHandle j) => !beforeFertilize.Contains(j) && j.Verb == JobVerb.Fertilize;
             internal bool aaig((string, int, float, Vector2) b) => b.Item1 == fertilizeJob.Id;
             /// <summary>

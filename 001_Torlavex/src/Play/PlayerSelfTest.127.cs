@@ -89,7 +89,7 @@ namespace Torlavex.Play
                 // the problem and job record when it did not.
                 yield return WaitFor(() => aagv() > before, 20f);
                 var job = controller.Jobs.Handles.LastOrDefault(j => j.Verb == JobVerb.Raze);
-                Debug.Log($"SelfTest: razed the kiawe in {cell.index}: wood {gcy(before)} → {gcy(aagv())}"
+                Debug.Log($"SelfTest: razed the kiawe in {cell.index}: wood {Hud.ResourceText(before)} → {Hud.ResourceText(aagv())}"
                     + (aagv() > before
                         ? "."
                         : $" (problem {controller.LastProblem ?? "none"}; last raze job {job?.Record?.ToString(Formatting.None) ?? "none"})."));

@@ -23,6 +23,41 @@ namespace Torlavex.Play
             var controller = bootstrap.Controller;
             var hud = bootstrap.Interface;
             var windowed = !Application.isBatchMode;
+            // Open ground a brush may paint.
+            bool Allows(Cell c) => IsOpen(c);
+            // The camera's right, on the site's plane.
+            Vector2 Right() { var r = bootstrap.CameraController.transform.right; return new Vector2(r.x, -r.z); }
+            // Starts a case with nothing selected, the camera over the hex.
+            IEnumerator OpenHere(Cell c)
+            {
+                controller.ClearSelection();
+                Frame(c, SwayPopLimit);
+                yield return Frames(5);
+            }
+            IEnumerator OpenBrush(int size)
+            {
+                controller.SetTouchBrush(size);
+                yield return Frames(3);
+                Check(controller.BrushSelect && controller.BrushSize == size, "the brush opens at size " + size + " (" + controller.BrushSize + ")");
+            }
+            // A stroke from the hex's point on screen, offset by pixels.
+            IEnumerator DragTo(Cell c, Vector2 offset)
+            {
+                var at = ScreenOf(c);
+                yield return Drag(at, at + offset, UnityEngine.InputSystem.LowLevel.MouseButton.Left);
+            }
+            IEnumerator Fence() => ClickInterface(hud.VerbButton(Verb.Fence));
+            // After the brush painted hexes, act stages a fence job around them.
+            IEnumerator StagedLine(string what, IEnumerator act, int hexes)
+            {
+                Check(controller.Selection.Count == hexes, what + ": the brush painted " + hexes + " hexes (" + controller.Selection.Count + ")");
+                int before = controller.Jobs.Handles.Count(h => h.Verb == JobVerb.Fence);
+                yield return act;
+                yield return WaitFor(() => controller.Jobs.Handles.Count(h => h.Verb == JobVerb.Fence) > before, 5f);
+                Check(controller.Jobs.Handles.Count(h => h.Verb == JobVerb.Fence) > before, what + ": a fence line is staged around them");
+                controller.StopBrush();
+                controller.ClearSelection();
+            }
 
             yield return Frames(5);
             var start = OpenArea();
@@ -34,7 +69,7 @@ namespace Torlavex.Play
             {
                 if (origins.Count >= 6 || !Allows(candidate)) continue;
                 if (HexSelection.Brush(candidate, 3, bootstrap.Site).Count(Allows) >= 37 &&
-                    origins.All(other => bootstrap.Site.Distance(candidate, other) >= 7))
+                    origins.All(other => H3Path.GridDistance(candidate.index, other.index) >= 7))
                     origins.Add(candidate);
             }
             Check(origins.Count >= 6, "found six open places for the cases (" + origins.Count + ")");
@@ -73,9 +108,9 @@ namespace Torlavex.Play
             yield return Click(ScreenOf(origins[5]));
             Check(controller.Selection.Count == 1, "a click selects one hex first");
             yield return OpenBrush(1);
-            var beside = origins[5].neighbors.Select(bootstrap.Site.CellFor)
+            var beside = origins[5].neighbors.Select(i => bootstrap.Site.CellsByIndex[i])
                 .OrderByDescending(cell =>
-                    Vector2.SignedAngle(controller.Right, (Vector2)(cell.va - origins[5].va)))
+                    Vector2.SignedAngle(Right(), new Vector2(cell.x - origins[5].x, cell.z - origins[5].z)))
                 .First();
             yield return DragTo(beside, new Vector2(20f, 0f));
             // A stroke that starts on a selected hex adds to the whole

@@ -28,15 +28,19 @@ namespace Torlavex.Play
         {
             var controller = bootstrap.Controller;
             var hud = bootstrap.Interface;
+            Rect Bounds(VisualElement e) => e.worldBound;
+            // The brush's state and which size labels are lit, for the messages.
+            string DisplaySlice(Hud h) => $"brush {(controller.BrushSelect ? "on" : "off")} at size {controller.BrushSize}, button {(h.VerbButton(Verb.Brush)?.ClassListContains("active") == true ? "lit" : "dark")}, sizes lit "
+                + string.Join(" ", h.BrushSizeLabels.Select((l, i) => l.ClassListContains("active") ? i.ToString() : "-"));
             // Clears the selection and refreshes before any bounds are read, so that no earlier
             // tool is lit and the wait lets the panel lay out.
             controller.ClearSelection();
             hud.ForceRefresh();
             yield return Frames(5);
 
-            var brushButton = hud.VerbButton(Verb.Place);
+            var brushButton = hud.VerbButton(Verb.Brush);
             var fenceButton = hud.VerbButton(Verb.Fence);
-            var razeButton = hud.VerbButton(Verb.Destroy);
+            var razeButton = hud.VerbButton(Verb.Delete);
             var deselectButton = hud.InterfaceRoot.Q<Button>(null, "verb-deselect");
             Check(brushButton != null && fenceButton != null && razeButton != null && deselectButton != null,
                 "the Brush, Fence, Delete and Deselect buttons exist");
@@ -46,7 +50,7 @@ namespace Torlavex.Play
             {
                 yield break;
             }
-            Button markingDrain = hud.VerbButton(Verb.Drain);
+            Button markingDrain = hud.VerbButton(Verb.Raze);
             Button markingFertilize = hud.VerbButton(Verb.Fertilize);
             // The minus one point lets neighbouring edges touch or overlap slightly: Fence at xMin
             // 200 against Fertilize at xMax 200.5 still passes, since 200 > 199.5.
