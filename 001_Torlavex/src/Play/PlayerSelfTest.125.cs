@@ -34,6 +34,20 @@ namespace Torlavex.Play
             public bool played;
 
             public bool koaTipped;
+            // The koa (its cell, species and map id), the area the run works near, and the cells already used.
+            public (Cell, string, string) koa;
+            public Cell area;
+            public System.Collections.Generic.HashSet<string> taken = new System.Collections.Generic.HashSet<string>();
+
+            // A free cell, and with neighbours, one whose neighbours are free too.
+            internal bool freeSpot(Cell c, bool neighbours) => c != null && !taken.Contains(c.index)
+                && (!neighbours || new FreeCell { cell = c, run = this }.isFree(c));
+            internal bool mayDie(JObject plant) => FallenTrees.MappedCanDie(plant, JobSchedule.Status(controller.Catalog, (string)plant["species"]));
+            // What the Dev panel's status line says now.
+            internal string statusLine() => hud.DevResultText ?? "";
+            // The plant record with this id in the cell's hex.
+            internal JObject treeNode(Cell c, string id) => SiteRules.Entries(Torlavex.Net.WorldCells.Hex(controller.World, c.index)).FirstOrDefault(e => (string)e.Plant["id"] == id).Plant;
+            internal IEnumerator settle() => Settle();
 
             /// <summary>
             /// Sets koaTipped once the tree with map id koa.Item3 is seen in the Hinge phase;
@@ -48,7 +62,7 @@ namespace Torlavex.Play
 
             /// <summary>
             /// Calling noteTipped first means a Hinge phase on this very poll counts; an untracked
-            /// tree gives a null phase, which matches neither Toppling nor Down, so the result is
+            /// tree gives a null phase, which matches neither Play nor Lay, so the result is
             /// false.
             /// </summary>
             internal bool koaDown()
@@ -56,7 +70,7 @@ namespace Torlavex.Play
                 noteTipped();
                 if (koaTipped) return true;
                 var fall = view.DeadTrees.FallOf(koa.Item3)?.Item1;
-                return fall == DeadTreeView.Fall.Toppling || fall == DeadTreeView.Fall.Down;
+                return fall == DeadTreeView.Fall.Play || fall == DeadTreeView.Fall.Lay;
             }
 
             internal bool koaStill()

@@ -29,6 +29,26 @@ namespace Torlavex.Play
             public bool touch;
             public SiteData site;
 
+            bool uqq() => !controller.CompostOn;
+            // The authority's hex record for a cell.
+            JToken uqk(SiteData.Cell c) => Torlavex.Net.WorldCells.Hex(controller.ConfirmedWorld, c.index);
+            // Open ground holding only wild grass.
+            bool uqr(SiteData.Cell c) => IsOpen(c) && SiteRules.Residents(uqk(c)).Count == 0 && GroundCoverSlots.WildCover(c, uqk(c)).Count > 0;
+            // Plants on a cell, wild grass included.
+            int uql(SiteData.Cell c) => SiteRules.Residents(uqk(c)).Count + GroundCoverSlots.WildCover(c, uqk(c)).Count;
+            bool uqw(SiteData.Cell c) => uql(c) == 0;
+            // Green waste held now, and what the store holds at most, in tenths.
+            long uqi() => GameplayConfig.WorldValues(controller.ConfirmedWorld) is { } values
+                ? Materials.CompostNow(controller.ConfirmedWorld, controller.ServerNowMs, values).clippings : 0;
+            long cap => GameplayConfig.WorldValues(controller.ConfirmedWorld) is { } values && values.TryGetValue("clippings.capTenths", out var most) ? most : 0;
+            bool uqs() => controller.Session.Pending.Count == 0;
+            // Waits until no session work is pending, or the time runs out.
+            IEnumerator uqj(float seconds)
+            {
+                float until = Time.realtimeSinceStartup + seconds;
+                while (!uqs() && Time.realtimeSinceStartup < until) yield return null;
+            }
+
             internal IEnumerator uqp()
             {
                 // The checks below expect the waste to stay once razing starts, so the switch is
@@ -37,9 +57,9 @@ namespace Torlavex.Play
                 yield return WaitFor(uqq, 10f);
                 test.Check(!controller.CompostOn, "raze full: the compost bin is off, so the green waste stays");
 
-                // The start hex is the first cell passing afk.mth.sgk after ordering by
-                // afk.mth.sgl; if none exists, the check fails and the run stops.
-                SiteData.Cell centre = site.cells.Where(afk.mth.sgk).OrderBy<SiteData.Cell, float>(afk.mth.sgl).FirstOrDefault();
+                // The start hex is the first cell passing afk.mth.ros after ordering by
+                // afk.mth.rou; if none exists, the check fails and the run stops.
+                SiteData.Cell centre = site.cells.Where(afk.mth.ros).OrderBy<SiteData.Cell, float>(afk.mth.rou).FirstOrDefault();
                 test.Check(centre != null, "raze full: found an open hex to start from");
                 if (centre == null)
                 {
@@ -263,7 +283,7 @@ namespace Torlavex.Play
             /// One tuple per completed raze item: job id, item index, cell index or null, and the
             /// gge result or null.
             /// </summary>
-            public List<(string, int, string, List<string>)> sounds;
+            public List<(string job, int item, string hex, List<string> residents)> sounds;
 
             /// <summary>
             /// Incremented once per outline flash by urq, whatever cells flashed.

@@ -36,15 +36,15 @@ namespace Torlavex.Play
             cases += 1;
             if (cells.Count == 0 || cells[0] == null)
             { checks.Check(false, name + ": found its hex"); yield break; }
-            GazeAt(cells[0]);
-            yield return LookSettled();
-            yield return GrazesShown(15f);
+            urt(cells[0]);
+            yield return uru();
+            yield return urs(15f);
             yield return checks.Snapshot(string.Format("raze-{0:00}-before", cases));
             // Keyed by cell index, so a cell listed twice makes ToDictionary throw.
             var razedBefore = cells.ToDictionary(c => c.index, c =>
-                Residents(controller.ConfirmedWorld, c));
+                gge(controller.ConfirmedWorld, c));
             var beforeIds = cells.SelectMany(c =>
-                SiteRules.Residents(HexOf(controller.ConfirmedWorld, c))
+                SiteRules.Residents(ggc(controller.ConfirmedWorld, c))
                     .Select(p => (string)p["id"])).ToList();
             var beforeSounds = sounds.Count;
             var beforeProblem = controller.ProblemSequence;
@@ -71,7 +71,7 @@ namespace Torlavex.Play
                 && pending.Any(h => h.RunningAt(controller.ServerNowMs)))
                 yield return null;
             yield return new WaitForSecondsRealtime(3f);
-            yield return GrazesShown(15f);
+            yield return urs(15f);
             yield return checks.Snapshot(string.Format("raze-{0:00}-after", cases));
             // Only sounds added since the count taken before the input belong to this case.
             var newSounds = sounds.Skip(beforeSounds).ToList();
@@ -102,9 +102,9 @@ namespace Torlavex.Play
                 Debug.Log("RAZE-CASE " + name + ": hex " + cell.index + ": before ["
                     + string.Join(", ", razedBefore[cell.index])
                     + "] after ["
-                    + string.Join(", ", Residents(
+                    + string.Join(", ", gge(
                         controller.ConfirmedWorld, cell)) + "] shown ["
-                    + string.Join(", ", Residents(controller.World, cell)) + "]");
+                    + string.Join(", ", gge(controller.World, cell)) + "]");
             foreach (var sound in newSounds)
             {
                 var hex = sound.hex;
@@ -116,19 +116,19 @@ namespace Torlavex.Play
                 // Residents recorded with the sound win over the before-state; with neither, the
                 // hex counts as changed.
                 var before = sound.residents ?? (razedBefore.TryGetValue(hex, out var kept) ? kept : null);
-                var now = Residents(controller.ConfirmedWorld, c);
+                var now = gge(controller.ConfirmedWorld, c);
                 var changed = before == null || !before.SequenceEqual(now);
                 // Silent sounds are collected for the closing sound check and for the summary.
                 if (!changed) silent.Add(name + " " + hex);
                 checks.Check(changed, name + ": the raze sound at " + hex + " (item "
-                    + sound.item + " of " + sound.total + ") came with a change in the authority's world (before ["
+                    + sound.item + " of " + controller.Jobs.Handles.FirstOrDefault(h => h.Id == sound.job)?.Total + ") came with a change in the authority's world (before ["
                     + string.Join(", ", before ?? new List<string>()) + "], after ["
                     + string.Join(", ", now) + "])");
             }
             // An id counts as razed when some cell of the raze no longer lists it in the confirmed
             // world.
             var afterIds = beforeIds.Where(id => cells.Any(c =>
-                SiteRules.Residents(HexOf(controller.ConfirmedWorld, c))
+                SiteRules.Residents(ggc(controller.ConfirmedWorld, c))
                     .All(p => (string)p["id"] != id))).ToList();
             // A razed id still drawn by the view fails the next check.
             var still = afterIds.Where(id => view.PlantOf(id) != null).ToList();
@@ -197,7 +197,7 @@ namespace Torlavex.Play
             // When no such species lives on the hex nothing is picked, but the keys are still
             // pressed.
             if (picked != null)
-                controller.PickPlant(picked, PlantPick.Single);
+                controller.PickPlant(picked, PlantPick.Only);
             yield return Frames(6);
             yield return Keys((Key)PhotoGridWide, (Key)PhotoGridWide);
         }
@@ -236,7 +236,7 @@ namespace Torlavex.Play
                 yield return checks.Click(checks.ScreenOf(cell));
                 yield return new WaitForSecondsRealtime(CloseLookDown);
                 if (controller.Selection.Contains(cell.index)
-                    || controller.ActiveBrush == Verb.Graze)
+                    || controller.ActiveBrush == Verb.Raze)
                     yield break;
                 Debug.Log("SelfTest: raze kinds: the click on " + cell.index + " selected "
                     + string.Join(", ", controller.Selection)
@@ -283,7 +283,7 @@ namespace Torlavex.Play
         /// found.
         /// </summary>
         string ShownResident(SiteData.Cell cell, string species) =>
-            (string)SiteRules.Residents(HexOf(controller.ConfirmedWorld, cell))
+            (string)SiteRules.Residents(ggc(controller.ConfirmedWorld, cell))
                 .FirstOrDefault(p => (string)p["species"] == species
                     && (bool?)p["preExisting"] != true)?["id"];
 
@@ -308,7 +308,7 @@ namespace Torlavex.Play
         List<SiteData.Cell> CellsNear(Func<SiteData.Cell, JToken, bool> match) =>
             site.ProjectCells
                 .Where(c => c.pasture == null && !taken.Contains(c.index)
-                    && match(c, HexOf(controller.ConfirmedWorld, c)))
+                    && match(c, ggc(controller.ConfirmedWorld, c)))
                 .OrderBy(c => (c.x - area.x) * (c.x - area.x) + (c.z - area.z) * (c.z - area.z))
                 .ToList();
         }

@@ -23,7 +23,6 @@ using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
-using Verb = Torlavex.UI.ContextAction.Kind;
 
 namespace Torlavex.Play
 {
@@ -36,6 +35,9 @@ namespace Torlavex.Play
             public Torlavex.UI.Hud hud;
             public Torlavex.World.SiteData.Cell a;
             public string nextTree;
+            // The next tree's confirmed position before the move, and the plant rows shown now.
+            public string nextStood;
+            List<(string Key, string Text, bool Selected)> rows => hud.PlantRowsShown.ToList();
 
             /// <summary>
             /// Pairs each row with its index and keeps rows whose label starts with the catalog
@@ -87,7 +89,7 @@ namespace Torlavex.Play
             {
                 // First throws when no stored entry has this id; a missing position or axis reads
                 // as 0.
-                JToken p = vik(a).First(t => (string)t["id"] == id)["position"];
+                JToken p = SiteRules.Residents(WorldCells.Hex(controller.World, a.index)).First(t => (string)t["id"] == id)["position"];
                 return new Vector2((float?)p?["x"] ?? 0f, (float?)p?["z"] ?? 0f);
             }
 
@@ -143,7 +145,7 @@ namespace Torlavex.Play
                 // Windowed runs click through the pointer at the row's panel centre; otherwise the
                 // click is sent straight to the element, with Shift faked through a queued
                 // keyboard state.
-                if (test.windowed)
+                if (!Application.isBatchMode)
                 {
                     if (shift) yield return test.WithKey(Key.LeftShift, test.Click(test.PanelCenter(element)));
                     else yield return test.Click(test.PanelCenter(element));
@@ -184,7 +186,7 @@ namespace Torlavex.Play
 
             internal bool DevButtonShown() { return owner.DevButtonShown(); }
 
-            internal bool OnPlanet() { return director.Current == GameDirector.AtWhat.Planet && !director.Traveling && !director.Cover.Active; }
+            internal bool OnPlanet() { return director.Current == GameDirector.Mode.Globe && !director.Traveling && !director.Cover.Active; }
 
             internal bool ProblemShown()
             {
@@ -202,7 +204,7 @@ namespace Torlavex.Play
                 return session != null && session.Connected && session.Pending.Count == 0;
             }
 
-            internal bool OnPlanetAgain() { return director.Current == GameDirector.AtWhat.Planet && !director.Traveling && !director.Cover.Active; }
+            internal bool OnPlanetAgain() { return director.Current == GameDirector.Mode.Globe && !director.Traveling && !director.Cover.Active; }
 
             internal bool ProblemShownAgain()
             {
@@ -213,7 +215,7 @@ namespace Torlavex.Play
             /// <summary>
             /// Same planet conditions as OnPlanet, plus no loading step still in progress.
             /// </summary>
-            internal bool Settled() { return director.Current == GameDirector.AtWhat.Planet && !director.Traveling && !director.Cover.Active && LoadingStatus.Step == null; }
+            internal bool Settled() { return director.Current == GameDirector.Mode.Globe && !director.Traveling && !director.Cover.Active && LoadingStatus.Step == null; }
 
             internal bool LandedOrProblem()
             {
@@ -279,7 +281,7 @@ namespace Torlavex.Play
             {
                 // A goat counts as alive when its node has no deathAt and it has a body that is
                 // active in the hierarchy.
-                return view.Goats.Any(g => g.node?["deathAt"] == null && g.body != null && g.body.activeInHierarchy);
+                return view.Goats.Any(g => g.State?["deathAt"] == null && g.Root != null && g.Root.activeInHierarchy);
             }
 
             internal Vector3 TargetOnScreen()
@@ -315,7 +317,7 @@ namespace Torlavex.Play
                     (string id, GameObject body, float size, float extent) gone = view.VanishingGoats.FirstOrDefault(g => g.id == id);
                     if (gone.body == null)
                     {
-                        GameObject live = view.Goats.FirstOrDefault(g => g.id == id).body;
+                        GameObject live = view.Goats.FirstOrDefault(g => g.Id == id).Root;
                         // Until the ghost is seen, start follows the live goat's distance from
                         // eye; after that it stays frozen.
                         if (!ghostSeen && live != null) start = FromEye(live.transform.position);
@@ -325,14 +327,14 @@ namespace Torlavex.Play
                         // Both flags are OR-ed, so one frame is enough to set them and they never
                         // clear.
                         ghostSeen |= gone.body.activeInHierarchy;
-                        ghostInWorld |= view.Goats.Any(g => g.id == id);
+                        ghostInWorld |= view.Goats.Any(g => g.Id == id);
                         // Measures once, on the first frame the extent reaches 0.6: a ray through
                         // a point CloseLookDown above the ghost records extent, distance from eye,
                         // size and whether PickGoat finds the target.
                         if (!atPoint.HasValue && gone.extent >= 0.6f)
                         {
                             var look = unityCamera.ScreenPointToRay(unityCamera.WorldToScreenPoint(gone.body.transform.position + Vector3.up * PlayerSelfTest.CloseLookDown));
-                            atPoint = (gone.extent, FromEye(gone.body.transform.position), gone.size, view.PickGoat(look) == id);
+                            atPoint = (gone.extent, FromEye(gone.body.transform.position), gone.size, view.PickGoat(look, float.MaxValue) == id);
                         }
                     }
                     yield return null;
@@ -399,7 +401,7 @@ namespace Torlavex.Play
                 return controller.Session.Pending.Count == 0 && hexes.All(HasResidents);
             }
 
-            internal bool HasResidents(SiteData.Cell h) { return WorldCells.Hex(vkt.World, h.index).Residents().Count > 0; }
+            internal bool HasResidents(SiteData.Cell h) { return SiteRules.Residents(WorldCells.Hex(vkt.World, h.index)).Count > 0; }
 
             internal bool RazeAll() { return controller.RazeFilter == "all"; }
 
@@ -412,7 +414,7 @@ namespace Torlavex.Play
                 // For each listed verb that has a button, the verb-key label is compared with the
                 // map's hint; a missing label or hint counts as empty, so a button with no label
                 // passes only when the map has no hint.
-                List<string> seen = new[] { Verb.PlantHere, Verb.GrowHere, Verb.CutDown, Verb.Inspect, Verb.PaintTerrain, Verb.BrushSoil, Verb.SmoothSoil, Verb.Stricken }
+                List<string> seen = new[] { Verb.Collect, Verb.Fertilize, Verb.Fence, Verb.Raze, Verb.Shoo, Verb.Move, Verb.Follow, Verb.Delete, Verb.Brush }
                     .Select(v => (v, again: (hud.VerbButton(v)?.Q<Label>("verb-key"))?.text ?? "", hint: controller.ShortcutHint(SiteController.VerbShortcutId(v)) ?? ""))
                     .Where(t => hud.VerbButton(t.v) != null && t.again != t.hint)
                     .Select(t => $"{t.v} shows \"{t.again}\", the map \"{t.hint}\"")
