@@ -38,17 +38,23 @@ namespace Torlavex.Play
                 .FirstOrDefault();
             // Selection names the site can't resolve are skipped; the first resolved cell anchors
             // the distance search below.
-            var brushed = controller.Selection.Select(name => site.Cell(name)).Where(cell => cell != null).ToList();
+            var brushed = controller.Selection.Select(name => site.CellsByIndex.GetValueOrDefault(name)).Where(cell => cell != null).ToList();
             var from = brushed.FirstOrDefault();
             // Candidates sit 30 to 45 m from that anchor, nearest first, with ordinal name order
             // breaking ties so the pick repeats across runs; with no brushed cell the sequence is
             // empty.
             var pair = from == null
                 ? Enumerable.Empty<Cell>()
-                : site.cells.Where(cell => SiteFrame.Dist(cell, from) >= 30f && SiteFrame.Dist(cell, from) <= 45f)
-                .OrderBy(cell => SiteFrame.Dist(cell, from)).ThenBy(cell => cell.name, StringComparer.Ordinal);
+                : site.cells.Where(cell => MetresApart(cell, from) >= 30f && MetresApart(cell, from) <= 45f)
+                .OrderBy(cell => MetresApart(cell, from)).ThenBy(cell => cell.index, StringComparer.Ordinal);
             // Item1 is the chosen far cell and Item2 the hexes fertilized later; requiring at
             // least 4 leaves both halves non-empty.
+            // The free plantable hexes in the ring round a cell.
+            List<Cell> HexGroups(SiteData s, Cell c)
+            {
+                var free = EmptyPlantableCells(int.MaxValue, 0f);
+                return HexSelection.Brush(c, 1, s).Where(free.Contains).ToList();
+            }
             var pick = FirstWithGroup(pair, cell => HexGroups(site, cell), 4);
             var to = pick.Item1;
             var rest = pick.Item2;
@@ -80,27 +86,27 @@ namespace Torlavex.Play
             JobHandle planting = null;
             // The assignment inside the predicate keeps the found job; SameHexes ties it to the
             // brushed cells rather than to any new planting.
-            yield return WaitFor(() => (planting = controller.FindSentJob(job =>
-                    job.verb == JobVerb.Plant && !before.Contains(job) && SameHexes(job, brushed))) != null, 3f);
+            yield return WaitFor(() => (planting = controller.Jobs.Handles.FirstOrDefault(job =>
+                    job.Verb == JobVerb.Plant && !before.Contains(job) && SameHexes(job, brushed))) != null, 3f);
             Check(planting != null, $"the pouch slot starts a planting over the brushed hexes "
                 + $"({label}; {brushed.Count} hexes, {slot.Seeds} seeds of {slot.Species})");
             hud.ForceRefresh();
             yield return Frames(3);
             // The band is checked only while the planting still runs, since a short planting may
             // already be over.
-            if (planting != null && planting.RunningAt(SiteFrame.MsNow()))
+            if (planting != null && planting.RunningAt(controller.ServerNowMs))
                 CheckBand(band, label);
 
             // The first half is fertilized now and the rest later by the tap above the band; with
             // 5 hexes, half is 2, so the later job gets 3.
             int half = rest.Count / 2;
-            controller.ApplySelection(rest.Take(half).Select(cell => cell.name).ToList(), SiteController.SelectOp.Replace, true);
+            controller.ApplySelection(rest.Take(half).Select(cell => cell.index).ToList(), SiteController.SelectOp.Replace, true);
             hud.ForceRefresh();
             yield return Frames(5);
             yield return TapInterface(FrameCell("frame-fertilize"), "Fertilize");
             JobHandle fertilize = null;
-            yield return WaitFor(() => (fertilize = controller.FindSentJob(job =>
-                    job.verb == JobVerb.Fertilize)) != null, 5f);
+            yield return WaitFor(() => (fertilize = controller.Jobs.Handles.FirstOrDefault(job =>
+                    job.Verb == JobVerb.Fertilize)) != null, 5f);
             hud.ForceRefresh();
             yield return Frames(5);
             // The cell shows the verb being worked on the group.
@@ -108,22 +114,22 @@ namespace Torlavex.Play
                 && card.Q<Label>("frame-verb-band").text.Contains("Fertilize"));
             // Running, lit and no Stop × must all hold; the message prints each part so a failure
             // shows which one broke.
-            Check(fertilize != null && fertilize.RunningAt(SiteFrame.MsNow()) && lit != null
+            Check(fertilize != null && fertilize.RunningAt(controller.ServerNowMs) && lit != null
                     && lit.ClassListContains("fr-lit") && FrameCell("frame-fertilize-stop") == null,
                 "while it runs, Fertilize is lit, with no Stop × on it (running "
-                + $"{fertilize?.RunningAt(SiteFrame.MsNow())}, " +
+                + $"{fertilize?.RunningAt(controller.ServerNowMs)}, " +
                 $"lit {lit?.ClassListContains("fr-lit")}, Stop × {FrameCell("frame-fertilize-stop") != null})");
             Check(VerbWordText("frame-fertilize")?.Contains("/") == true, "the lit cell shows done of total");
             CheckBand("frame-fertilize", "Fertilize");
             yield return CloseNewMissionPopUp();
 
-            controller.ApplySelection(rest.Skip(half).Select(cell => cell.name).ToList(), SiteController.SelectOp.Replace, true);
+            controller.ApplySelection(rest.Skip(half).Select(cell => cell.index).ToList(), SiteController.SelectOp.Replace, true);
             hud.ForceRefresh();
             yield return Frames(5);
             var word = VerbWordText("frame-fertilize");
             // Recorded before the tap so the message shows whether the first job was still running
             // when the second was added.
-            bool ranAtTap = fertilize != null && fertilize.RunningAt(SiteFrame.MsNow());
+            bool ranAtTap = fertilize != null && fertilize.RunningAt(controller.ServerNowMs);
             yield return TapAboveBand("frame-fertilize", "Fertilize again, above its band, on the rest of the group");
             // Passes only when a second new Fertilize job exists and the first is uncancelled,
             // meaning the tap added rather than replaced.
@@ -143,8 +149,8 @@ namespace Torlavex.Play
             yield return CloseNewMissionPopUp();
             // Only jobs running now are expected to stop; finished ones have nothing to cancel and
             // stay out of the count.
-            var runningAtCancel = fertilizes.Where(job => job.RunningAt(SiteFrame.MsNow())).ToList();
-            bool plantingRan = planting != null && planting.RunningAt(SiteFrame.MsNow());
+            var runningAtCancel = fertilizes.Where(job => job.RunningAt(controller.ServerNowMs)).ToList();
+            bool plantingRan = planting != null && planting.RunningAt(controller.ServerNowMs);
             var bandsOn = BandOf("frame-fertilize");
             // With no band, the only acceptable state is no running Fertilize job; the wait and
             // check below still need at least one running job.
@@ -158,7 +164,7 @@ namespace Torlavex.Play
                 "the band cancels Fertilize's jobs and no other ("
                 + $"{runningAtCancel.Count(job => job.CancelledAtMs != null)} of {runningAtCancel.Count} running stopped; "
                 + $"the planting stopped {planting?.CancelledAtMs != null}, ran at the tap {plantingRan}, " +
-                $"runs now {planting?.RunningAt(SiteFrame.MsNow())})");
+                $"runs now {planting?.RunningAt(controller.ServerNowMs)})");
             hud.ForceRefresh();
             yield return Frames(3);
             Check(BandOf("frame-fertilize") == null, "Fertilize's band goes once its jobs stopped");
@@ -168,9 +174,9 @@ namespace Torlavex.Play
             var bandOf = BandOf(band);
             // A planting that already ended has nothing to cancel, so this step is logged instead
             // of checked.
-            if (planting == null || !planting.RunningAt(SiteFrame.MsNow()))
+            if (planting == null || !planting.RunningAt(controller.ServerNowMs))
             {
-                Debug.Log($"SelfTest: the planting over the brushed hexes ended before a tap on its band (running {planting?.RunningAt(SiteFrame.MsNow())}).");
+                Debug.Log($"SelfTest: the planting over the brushed hexes ended before a tap on its band (running {planting?.RunningAt(controller.ServerNowMs)}).");
             }
             else
             {
@@ -178,10 +184,13 @@ namespace Torlavex.Play
                 if (bandOf == null) { controller.Deselect(); yield break; }
                 var finishedInFlight = false;
                 var endedBeforeClick = false;
-                // Any resolved session action is passed to job_done.OnWire with the planting, so a
+                // Any resolved session action is passed to OnWire with the planting, so a
                 // finish reported while job.cancel was in flight still counts.
+                // The authority refused the job.cancel of this planting because it had finished.
+                bool OnWire(JObject req, bool ok, string error, JobHandle job) =>
+                    !ok && error == "job-finished" && (string)req?["type"] == "job.cancel" && (string)req["job"] == job?.Id;
                 System.Action<JObject, bool, string> settled = (req, ok, error) =>
-                    { if (job_done.OnWire(req, ok, planting)) finishedInFlight = true; };
+                    { if (OnWire(req, ok, error, planting)) finishedInFlight = true; };
                 // This handler sets the flag on any click of the band, so the wait below ends as
                 // soon as the tap lands.
                 System.Action onEnd = () => endedBeforeClick = true;
@@ -214,7 +223,7 @@ namespace Torlavex.Play
             // The local function re-reads current handles on each call against the same snapshot,
             // so it sees jobs added since the last call.
             List<JobHandle> NewJobs(JobVerb verb) =>
-                controller.Jobs.Handles.Where(job => job.verb == verb && !before.Contains(job)).ToList();
+                controller.Jobs.Handles.Where(job => job.Verb == verb && !before.Contains(job)).ToList();
         }
     }
 }
