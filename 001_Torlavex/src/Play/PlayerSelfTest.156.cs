@@ -194,7 +194,7 @@ namespace Torlavex.Play
 
             // StumpPose is nullable. Its Item1 is used as the stump's top, the point every click
             // and ghost wait over the stump aims at.
-            var stumpPose = view.Decor.StumpPose("terracotta-pot", trunk);
+            var stumpPose = view.Decor.StumpPose("terracotta-pot", trunk, 0, null);
 
             if (!stumpPose.HasValue)
             {
@@ -778,7 +778,7 @@ namespace Torlavex.Play
                     Frame(SiteFrame.ToUnity(bigHex.x, bootstrap.GroundY(bigHex.x, bigHex.z), bigHex.z), 6f, CloseLookDown);
                     yield return WaitFor(() => StumpSeats.Find(bigId, out _), LevelColourPlantElevation);
 
-                    var bigPose = view.Decor.StumpPose("terracotta-pot", bigId);
+                    var bigPose = view.Decor.StumpPose("terracotta-pot", bigId, 0, null);
 
                     if (bigPose.HasValue)
                     {
@@ -839,7 +839,7 @@ namespace Torlavex.Play
                         Frame(SiteFrame.ToUnity(kiaweHex.x, bootstrap.GroundY(kiaweHex.x, kiaweHex.z), kiaweHex.z), 6f, CloseLookDown);
                         yield return WaitFor(() => StumpSeats.Find(kiaweId, out _), LevelColourPlantElevation);
 
-                        var kiawePose = view.Decor.StumpPose("terracotta-pot", kiaweId);
+                        var kiawePose = view.Decor.StumpPose("terracotta-pot", kiaweId, 0, null);
 
                         if (kiawePose.HasValue)
                         {
@@ -942,6 +942,196 @@ namespace Torlavex.Play
             bootstrap.CameraController.Frame(aim, distance, 0.5f, yaw);
             yield return Frames(30);
             yield return SaveWindow(name);
+        }
+            /// <summary>The living kiawe on a hex, or null.</summary>
+        JObject Kiawe(SiteData.Cell c) =>
+            SiteRules.Residents(WorldCells.Hex(bootstrap.Controller.World, c.index)).FirstOrDefault(p => (string)p["species"] == "kiawe");
+
+        /// <summary>The free trunks of a hex at the world's rule time.</summary>
+        List<JObject> Stumps(SiteData.Cell c) =>
+            FallenTrees.FreeTrunks(WorldCells.Hex(bootstrap.Controller.World, c.index), bootstrap.Site.siteId,
+                FallenTrees.RuleTime(bootstrap.Controller.World)).ToList();
+
+        JObject StumpOn(SiteData.Cell c) => Stumps(c).FirstOrDefault();
+
+        bool HasPlants(SiteData.Cell c) => SiteRules.Residents(WorldCells.Hex(bootstrap.Controller.World, c.index)).Any();
+
+        /// <summary>The decorations recorded on a hex.</summary>
+        IEnumerable<JObject> PlacedItems(SiteData.Cell c) =>
+            (WorldCells.Hex(bootstrap.Controller.World, c.index)?["decor"]?["items"] as JArray ?? new JArray()).OfType<JObject>();
+
+        /// <summary>The hex's newest record: the highest n.</summary>
+        JObject LastPlaced(SiteData.Cell c) => PlacedItems(c).OrderBy(i => (long?)i["n"] ?? -1).LastOrDefault();
+
+        static bool Near(Vector3? drawn, Vector3 wanted, float within) =>
+            drawn.HasValue && Vector3.Distance(drawn.Value, wanted) <= within;
+
+        void Frame(Vector3 aim, float distance, float yaw) => bootstrap.CameraController.Frame(aim, distance, 0.5f, yaw);
+
+        Vector2 ScreenOf(Vector3 world)
+        {
+            Vector3 screen = bootstrap.CameraController.GetComponent<Camera>().WorldToScreenPoint(world);
+            return new Vector2(screen.x, screen.y);
+        }
+
+        /// <summary>Points at the spot and waits for the chosen decoration's ghost.</summary>
+        System.Collections.IEnumerator WaitForGhost(Vector3 aim)
+        {
+            yield return MoveMouse(ScreenOf(aim));
+            yield return WaitFor(() => bootstrap.Controller.DecorGhost.HasValue, 5f);
+            yield return Frames(2);
+        }
+
+        /// <summary>Tab switches the decor tool; pressed only when the editing state differs.</summary>
+        System.Collections.IEnumerator MoveMode(bool on)
+        {
+            if (bootstrap.Controller.DecorEditing == on)
+                yield break;
+            yield return Press(Key.Tab);
+            yield return Frames(4);
+        }
+
+        /// <summary>Submits an action that must be refused because the trunk holds an item.</summary>
+        System.Collections.IEnumerator ExpectRefused(JObject action, string what)
+        {
+            var controller = bootstrap.Controller;
+            var before = controller.ProblemSequence;
+            controller.Submit(action, null, false);
+            yield return WaitFor(() => controller.ProblemSequence != before, 15f);
+            Check(controller.LastProblem?.Contains(GameText.Problem("trunk-holds-item")) ?? false,
+                what + " is refused in words (“" + controller.LastProblem + "”)");
+            yield return Settle();
+        }
+
+        void LogMount(string where, SiteData.Cell c, long n)
+        {
+            var mount = bootstrap.View.Decor.MountForTest(c.index, n);
+            Debug.Log($"SelfTest: the orchid {where}: {mount?.Close} close, {mount?.Play} play triangles, leaves {mount?.Leaves}");
+        }
+
+        /// <summary>A point on the item that the camera sees past what it carries, or null.</summary>
+        Vector3? VisiblePartOf(SiteData.Cell c, long n, Vector3 foot)
+        {
+            var root = bootstrap.View.Decor.RootOf(c.index, n);
+            var camera = bootstrap.CameraController.GetComponent<Camera>();
+            if (root == null) return null;
+            for (var up = 0.05f; up <= 0.4f; up += 0.05f)
+                for (var turn = 0; turn < 8; turn++)
+                {
+                    var at = foot + Vector3.up * up + Quaternion.Euler(0f, turn * 45f, 0f) * Vector3.forward * 0.12f;
+                    var from = camera.transform.position;
+                    // The first thing hit on the way must be the item itself, not a child item's root.
+                    if (Physics.Raycast(from, at - from, out var hit, Vector3.Distance(from, at) + 0.05f)
+                        && hit.transform.IsChildOf(root)
+                        && !PlacedItems(c).Any(i => (long?)i["host"] == n
+                            && bootstrap.View.Decor.RootOf(c.index, (long)i["n"]) is { } carried && hit.transform.IsChildOf(carried)))
+                        return hit.point;
+                }
+            return null;
+        }
+
+        /// <summary>Razes the hex, plants the first species it takes, grows it to stage 4 and fells it.</summary>
+        System.Collections.IEnumerator EnsureTreeOn(SiteData.Cell at, string[] speciesList)
+        {
+            var controller = bootstrap.Controller;
+            JObject planted() => SiteRules.Residents(WorldCells.Hex(controller.World, at.index))
+                .FirstOrDefault(p => (string)p["species"] == lookStumpSpecies);
+
+            lookStumpHex = at.index;
+            lookStumpSpecies = null;
+            controller.Submit(new JObject { ["type"] = "raze", ["cell"] = at.index, ["target"] = "all" }, null, true);
+            yield return Settle();
+            foreach (var species in speciesList)
+            {
+                controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = species, ["amount"] = 4 });
+                yield return Settle();
+                var result = controller.Submit(new JObject
+                {
+                    ["type"] = "plant", ["cell"] = at.index, ["species"] = species, ["placement"] = "centered",
+                }, null, true);
+                Debug.Log($"SelfTest: look: planting {species}: {result.Item1} {result.Item3}");
+                if (result.Item1)
+                {
+                    lookStumpSpecies = species;
+                    break;
+                }
+            }
+            yield return Settle();
+            for (var stage = 2; lookStumpSpecies != null && stage <= 4; stage++)
+            {
+                controller.DevAction(new JObject { ["type"] = "debug.grow", ["all"] = false, ["cell"] = at.index });
+                yield return Settle();
+                var next = stage;
+                yield return WaitFor(() => (int?)planted()?["growth"] >= next, 10f);
+            }
+            var tree = planted();
+            if (tree == null)
+                yield break;
+            controller.Submit(new JObject { ["type"] = "raze", ["cell"] = at.index, ["plantId"] = (string)tree["id"] }, null, true);
+            yield return WaitFor(() => LookTree() != null, 15f);
+        }
+
+        /// <summary>The free trunk on the look's stump hex, or null.</summary>
+        JObject LookTree() =>
+            lookStumpHex == null ? null
+                : FallenTrees.FreeTrunks(WorldCells.Hex(bootstrap.Controller.World, lookStumpHex), bootstrap.Site.siteId,
+                    FallenTrees.RuleTime(bootstrap.Controller.World)).FirstOrDefault();
+
+        /// <summary>Places an item for a look; lookPlaced gets its n once it has landed, else null.</summary>
+        System.Collections.IEnumerator PlaceForLook(SiteData.Cell at, string item, JObject fields)
+        {
+            lookPlaced = null;
+            var action = new JObject
+            {
+                ["type"] = "decor.place", ["cell"] = at.index, ["item"] = item, ["palette"] = 0, ["yaw"] = 0,
+            };
+            action.Merge(fields);
+            var result = bootstrap.Controller.Submit(action, null, true);
+            if (!result.Item1)
+            {
+                Debug.Log("SelfTest: look: " + item + " refused, " + result.Item3 + ": " + action.ToString(Formatting.None));
+                yield break;
+            }
+            yield return Settle();
+            var landed = LastPlaced(at);
+            if ((string)landed?["item"] != item)
+            {
+                Debug.Log("SelfTest: look: " + item + " did not land on hex " + at.index + ": " + action.ToString(Formatting.None));
+                yield break;
+            }
+            lookPlaced = (long?)landed["n"];
+        }
+
+        /// <summary>Two photographs of every item shown, one facing it from the middle and one from beside.</summary>
+        System.Collections.IEnumerator PhotographAround(string name, SiteData.Cell at, Vector3 middle, IEnumerable<long> shown)
+        {
+            var (middleX, middleZ) = SiteFrame.FromUnity(middle);
+            foreach (var n in shown)
+            {
+                var found = bootstrap.View.Decor.FootOf(at.index, n);
+                if (!found.HasValue) continue;
+                var (x, z) = SiteFrame.FromUnity(found.Value);
+                var heading = Mathf.Atan2(x - middleX, z - middleZ);
+                var item = (string)PlacedItems(at).FirstOrDefault(i => (long?)i["n"] == n)?["item"];
+                yield return Photograph(name + "-" + item + "-front", found.Value, ClickRiseRatio, heading);
+                yield return Photograph(name + "-" + item + "-beside", found.Value, ClickRiseRatio, heading + BoulderNear);
+            }
+        }
+
+        /// <summary>A prop placed at an offset on the hex, with orchids on it, photographed.</summary>
+        System.Collections.IEnumerator PhotographProp(SiteData.Cell bed, string hostItem, int x, int z, int count, float lookYaw, bool near)
+        {
+            yield return PlaceForLook(bed, hostItem, new JObject { ["x"] = x, ["z"] = z });
+            if (!lookPlaced.HasValue)
+                yield break;
+            var hostN = lookPlaced.Value;
+            for (var spot = 0; spot < count; spot++)
+                yield return PlaceForLook(bed, lookOrchids[spot], new JObject { ["host"] = hostN, ["spot"] = spot });
+            var foot = bootstrap.View.Decor.FootOf(bed.index, hostN)
+                ?? SiteFrame.ToUnity(bed.x + x * 0.01f, bootstrap.GroundY(bed.x, bed.z), bed.z + z * 0.01f);
+            yield return Photograph("decor-hosts-look-2-orchids-on-" + hostItem, foot + Vector3.up * CloseLookDown, 3f, lookYaw);
+            if (near)
+                yield return Photograph("decor-hosts-look-2b-orchids-on-" + hostItem + "-near", foot + Vector3.up * SwayCalmLevel, ClickRiseRatio, lookYaw);
         }
     }
 }

@@ -25,7 +25,7 @@ namespace Torlavex.Play
         System.Collections.IEnumerator FollowTest()
         {
             SiteController ctl = bootstrap.Controller;
-            LevelCameraController camera = bootstrap.CameraController;
+            SiteCameraController camera = bootstrap.CameraController;
             var hud = bootstrap.Interface;
             yield return SetAnimalsFrozen(false, "follow");
             yield return Frames(3);
@@ -360,6 +360,68 @@ namespace Torlavex.Play
             adopted.DrivenId = null;
             yield return Frames(3);
             yield return HighlightBeamIgnoresClicks();
+
+            bool IsBridge(string id) => adopted.RootOf(id)?.name.StartsWith("Bridge") ?? false;
+            // Her scripted walk round the current centre, from t0 on.
+            DogState TestDrive(double now) => WalkAround(center, t0, now);
+            Vector2 CameraCenter() => cam.pixelRect.center;
+            Vector3 BodyCentre() => adopted.BodyCentre(bridge) ?? root.position;
+            // A point's offset from the view's middle, as fractions of the view.
+            Vector2 OffsetOf(Vector3 world)
+            {
+                Vector3 p = cam.WorldToViewportPoint(world);
+                return new Vector2(p.x - 0.5f, p.y - 0.5f);
+            }
+            Vector2 SpinAway() => OffsetOf(BodyCentre());
+            SkinnedMeshRenderer Skin() => root.GetComponentInChildren<SkinnedMeshRenderer>();
+            // The mean of her posed mesh's vertices, in the world.
+            Vector3 VertexMean()
+            {
+                var skin = Skin();
+                if (skin == null) return BodyCentre();
+                skin.BakeMesh(bodyMesh);
+                bodyMesh.GetVertices(bodyVertices);
+                if (bodyVertices.Count == 0) return BodyCentre();
+                var sum = Vector3.zero;
+                foreach (var v in bodyVertices) sum += v;
+                return skin.transform.TransformPoint(sum / bodyVertices.Count);
+            }
+            Vector2 BoundsAway() => OffsetOf(Skin()?.bounds.center ?? BodyCentre());
+            // Waits until the view holds still on her for five frames (at most 5 s), timing it.
+            IEnumerator Settled(string what)
+            {
+                float from = Time.realtimeSinceStartup;
+                int still = 0;
+                settledFrames = 0;
+                var last = (camera.Yaw, camera.Pitch, camera.Distance, SpinAway());
+                while (still < 5 && Time.realtimeSinceStartup - from < 5f)
+                {
+                    yield return null;
+                    settledFrames++;
+                    var now = (camera.Yaw, camera.Pitch, camera.Distance, SpinAway());
+                    still = Mathf.Abs(now.Item1 - last.Item1) < 0.001f && Mathf.Abs(now.Item2 - last.Item2) < 0.001f
+                            && Mathf.Abs(now.Item3 - last.Item3) < 0.01f && (now.Item4 - last.Item4).magnitude < 0.002f ? still + 1 : 0;
+                    last = now;
+                }
+                settledAfter = Time.realtimeSinceStartup - from;
+                if (still < 5) Debug.Log($"SelfTest: the view had not settled {settledAfter:0.0} s after {what}.");
+            }
+        }
+
+        /// <summary>A dog's scripted walk: standing on the east of a 7 m circle about the centre until t0, then trotting round it.</summary>
+        private static DogState WalkAround(Vector2 center, double? t0, double now)
+        {
+            const float radius = 7f, speed = 2f;
+            float angle = t0.HasValue ? (float)System.Math.Max(0.0, now - t0.Value) * speed / radius : 0f;
+            var forward = new Vector2(-Mathf.Sin(angle), Mathf.Cos(angle));
+            return new DogState
+            {
+                position = center + new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * radius,
+                forward = forward,
+                velocity = t0.HasValue ? forward * speed : Vector2.zero,
+                turnRate = t0.HasValue ? speed / radius : 0f,
+                activity = t0.HasValue ? "walk" : "stand",
+            };
         }
 
         /// <summary>An offset from the view's middle, as fractions of the view, read as percentages across and up.</summary>
