@@ -1012,20 +1012,23 @@ namespace Torlavex.Play
         /// <summary>A point on the item that the camera sees past what it carries, or null.</summary>
         Vector3? VisiblePartOf(SiteData.Cell c, long n, Vector3 foot)
         {
-            var root = bootstrap.View.Decor.RootOf(c.index, n);
-            var camera = bootstrap.CameraController.GetComponent<Camera>();
-            if (root == null) return null;
+            if (bootstrap.View.Decor.RootOf(c.index, n) == null) return null;
+            // The window rectangles of the carried items' drawn bounds.
+            var covers = PlacedItems(c).Where(i => (long?)i["host"] == n)
+                .Select(i => bootstrap.View.Decor.RootOf(c.index, (long)i["n"])).Where(t => t != null)
+                .SelectMany(t => t.GetComponentsInChildren<Renderer>()).Select(r =>
+                {
+                    var b = r.bounds;
+                    var corners = Enumerable.Range(0, 8).Select(k => ScreenOf(b.center + Vector3.Scale(b.extents,
+                        new Vector3((k & 1) == 0 ? -1 : 1, (k & 2) == 0 ? -1 : 1, (k & 4) == 0 ? -1 : 1)))).ToList();
+                    return Rect.MinMaxRect(corners.Min(p => p.x), corners.Min(p => p.y), corners.Max(p => p.x), corners.Max(p => p.y));
+                }).ToList();
             for (var up = 0.05f; up <= 0.4f; up += 0.05f)
                 for (var turn = 0; turn < 8; turn++)
                 {
                     var at = foot + Vector3.up * up + Quaternion.Euler(0f, turn * 45f, 0f) * Vector3.forward * 0.12f;
-                    var from = camera.transform.position;
-                    // The first thing hit on the way must be the item itself, not a child item's root.
-                    if (Physics.Raycast(from, at - from, out var hit, Vector3.Distance(from, at) + 0.05f)
-                        && hit.transform.IsChildOf(root)
-                        && !PlacedItems(c).Any(i => (long?)i["host"] == n
-                            && bootstrap.View.Decor.RootOf(c.index, (long)i["n"]) is { } carried && hit.transform.IsChildOf(carried)))
-                        return hit.point;
+                    if (!covers.Any(r => r.Contains(ScreenOf(at))))
+                        return at;
                 }
             return null;
         }

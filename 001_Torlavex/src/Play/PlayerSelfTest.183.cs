@@ -25,7 +25,7 @@ namespace Torlavex.Play
         System.Collections.IEnumerator FollowTest()
         {
             SiteController ctl = bootstrap.Controller;
-            SiteCameraController camera = bootstrap.CameraController;
+            Torlavex.CameraControl.SiteCameraController camera = bootstrap.CameraController;
             var hud = bootstrap.Interface;
             yield return SetAnimalsFrozen(false, "follow");
             yield return Frames(3);

@@ -14,6 +14,7 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.UIElements;
 using Torlavex.Net;
 using Torlavex.Presentation;
 using Torlavex.World;
@@ -30,8 +31,8 @@ namespace Torlavex.Play
 
         private IEnumerator HexFitPlantTest()
         {
-            Torlavex.Presentation.HudInterface hud = bootstrap.Interface;
-            Torlavex.Input.MapController controller = bootstrap.Controller;
+            Torlavex.UI.Hud hud = bootstrap.Interface;
+            SiteController controller = bootstrap.Controller;
 
             // The devices the player's hand needs.
             if (mouse == null)
@@ -47,7 +48,7 @@ namespace Torlavex.Play
             keyboard.MakeCurrent();
             mouse.MakeCurrent();
             // map is only another name for bootstrap, used where the map's state is read.
-            var map = bootstrap;
+            IGraphicsMap map = bootstrap;
 
             // --- Wait for the world, and the map.
             yield return WaitFor(() => bootstrap.View != null, LevelColourPlantElevation);
@@ -213,7 +214,7 @@ namespace Torlavex.Play
             {
                 // The camera frames the look hex before the click, and twenty frames pass so the
                 // view has settled when the hex is clicked.
-                sightCamera.Frame(GroundPoint(lookCell.x, lookCell.z, 4f), 16f, 0.41887903f, 0f);
+                sightCamera.Frame(GroundPoint(lookCell.x, lookCell.z) + Vector3.up * 4f, 16f, 0.41887903f, 0f);
                 yield return Frames(20);
                 yield return ClickHex(lookCell, "the look hex");
                 string[] lookTrees = { "wiliwili", "koaia", "wiliwili", "koaia", "wiliwili" };
@@ -307,6 +308,107 @@ namespace Torlavex.Play
             yield return Snap("hex-fit-close-pair-2-dead-10m", cp.eye, cp.look, 2f, null);
             yield return Snap("hex-fit-close-pair-2-dead-5m", stalledAt, stalledNear, HighlightPeriod, stalledSide);
             yield return Snap("hex-fit-close-pair-2-dead-2m", stalledAt, stalledClose, SwayCalmLevel, stalledSide);
+
+            // The look hex: bare, plantable ground away from the two entries' hexes, nearest the pair first.
+            bool IsLookCandidate(SiteData.Cell c) => c != pairCell && c != crowdCell && SoilValue.BarePlantable(c) && !c.excluded
+                && c.pasture == null && (c.infrastructure == null || c.infrastructure.Count == 0);
+            float LookRank(SiteData.Cell c) => new Vector2(c.x - pairCell.x, c.z - pairCell.z).sqrMagnitude;
+            bool IsOpenForLook(SiteData.Cell c) => Plants(c).Count == 0 && DeadTreeCount(c) == 0;
+        }
+
+        /// <summary>The hex under a catalog entry's camera centre.</summary>
+        SiteData.Cell CatalogCell(GraphicsTest test) => new CellLocator(bootstrap.Site).Find(test.camera.x, test.camera.z);
+
+        /// <summary>Moves the map to the entry at once and waits until it is no longer busy.</summary>
+        IEnumerator PlainPanels(GraphicsTest test)
+        {
+            IGraphicsMap map = bootstrap;
+            map.Show(test, false);
+            yield return WaitFor(() => !map.Busy, 30f);
+            bootstrap.Interface.ForceRefresh();
+            yield return Frames(10);
+        }
+
+        List<JObject> Plants(SiteData.Cell cell) => SiteRules.Residents(WorldCells.Hex(bootstrap.Controller.World, cell.index)).ToList();
+
+        List<JObject> Trees(SiteData.Cell cell) => SiteRules.Entries(WorldCells.Hex(bootstrap.Controller.World, cell.index))
+            .Where(e => e.Kind == "tree").Select(e => e.Plant).ToList();
+
+        /// <summary>A living tree of the hex by id, or null.</summary>
+        JObject TreeInHex(SiteData.Cell cell, string id) => Trees(cell).FirstOrDefault(t => (string)t["id"] == id);
+
+        static bool IsShadeStopped(SiteData.Cell cell, JObject tree) => tree?["suppressedAt"] != null;
+
+        static int Stage(JObject tree) => (int?)tree?["growth"] ?? 0;
+
+        int DeadTreeCount(SiteData.Cell cell) => (WorldCells.Hex(bootstrap.Controller.World, cell.index)?["deadTrees"] as JArray)?.Count ?? 0;
+
+        static (float x, float z) StemAt(SiteData.Cell cell, JObject tree)
+        {
+            var (x, z) = FallenTrees.Base(cell, tree);
+            return ((float)x, (float)z);
+        }
+
+        /// <summary>The hex's plants, species, stage and id, for the log.</summary>
+        string Planted(SiteData.Cell cell) =>
+            string.Join(", ", Plants(cell).Select(p => $"{p["species"]} {p["growth"]} {p["id"]}"));
+
+        /// <summary>
+        /// Looking at the hex along the entry's camera heading: the aim (eye), a stand metres back
+        /// on that side (look; side -1 stands opposite), and the unit right of that view.
+        /// </summary>
+        static ((float x, float z) eye, (float x, float z) look, (float x, float z) right) CameraPose(
+            GraphicsTest test, SiteData.Cell cell, float side, float metres)
+        {
+            float yaw = test.camera.yawDegrees * Mathf.Deg2Rad;
+            float fx = Mathf.Sin(yaw) * side, fz = Mathf.Cos(yaw) * side;
+            return ((cell.x, cell.z), (cell.x - fx * metres, cell.z - fz * metres), (fz, -fx));
+        }
+
+        /// <summary>A player's planting through the pouch card; plantedId gets the new plant, or null.</summary>
+        IEnumerator PlantChosen(SiteData.Cell cell, string species, string what)
+        {
+            var scope = new GardenScope { owner = this, controller = bootstrap.Controller, sightCamera = sightCamera, ownPost = ownPost };
+            yield return scope.PlantThrough(cell, species, what);
+            plantedId = scope.plantedId;
+        }
+
+        /// <summary>A viewport shot standing at stand, looking at aim, with the scale post at post.</summary>
+        IEnumerator Snap(string name, (float x, float z) aim, (float x, float z) stand, float aimHeight, (float x, float z)? post)
+        {
+            var scope = new GardenScope { owner = this, controller = bootstrap.Controller, sightCamera = sightCamera, ownPost = ownPost };
+            yield return scope.HexFitShot(name, aim, stand, aimHeight, post);
+            ownPost = scope.ownPost;
+        }
+
+        /// <summary>
+        /// Grows the hex the given number of stages with Dev's Grow selected; a click that grows
+        /// nothing in 10 s is followed by the test's own debug.grow, and grewByClick turns false.
+        /// </summary>
+        IEnumerator GrownChosen(SiteData.Cell cell, int times, string what)
+        {
+            var controller = bootstrap.Controller;
+            var hud = bootstrap.Interface;
+            for (int i = 0; i < times; i++)
+            {
+                if (controller.Selection.Count != 1 || !controller.Selection.Contains(cell.index))
+                    yield return ClickHex(cell, "hex " + cell.index);
+                int before = Trees(cell).Sum(Stage);
+                if (!hud.DevPanelOpen) yield return ClickInterface(hud.DevToggleForTest);
+                yield return Frames(3);
+                var grow = InterfaceElement(e => e is Button b && b.text == "Grow selected · next stage");
+                if (grow != null) yield return ClickInterface(grow);
+                yield return WaitFor(() => Trees(cell).Sum(Stage) > before, 10f);
+                if (Trees(cell).Sum(Stage) <= before)
+                {
+                    grewByClick = false;
+                    Debug.Log($"SelfTest: hex-fit: {what}: Grow selected grew nothing; the test sends debug.grow.");
+                    controller.DevAction(new JObject { ["type"] = "debug.grow", ["all"] = false, ["cell"] = cell.index });
+                    yield return WaitFor(() => Trees(cell).Sum(Stage) > before, 10f);
+                }
+            }
+            if (hud.DevPanelOpen) yield return ClickInterface(hud.DevToggleForTest);
+            yield return Frames(3);
         }
     }
 }
