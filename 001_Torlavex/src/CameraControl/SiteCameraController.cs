@@ -2441,6 +2441,10 @@ namespace Torlavex.CameraControl {
 
         public bool Guiding { get { return guiding; } }
         public string GuideEnd { get; private set; }
+        /// <summary>The coach's last move: when it began (unscaled), how long it takes, and where to.</summary>
+        public float LastStart { get; private set; } = float.NegativeInfinity;
+        public float LastDuration { get; private set; }
+        public string LastDestination { get; private set; }
 
         /// <summary>
         /// Starts a timed tour to one view. Follows, glides and turns stop. Distance is blended in
@@ -2471,6 +2475,9 @@ namespace Torlavex.CameraControl {
             guideSeconds = Mathf.Max(0.1f, seconds);
             guiding = true;
             GuideEnd = null;
+            LastStart = Time.unscaledTime;
+            LastDuration = guideSeconds;
+            LastDestination = $"{target} at {distance:0} m";
             Debug.Log($"Camera: the coach moves the view {moved:0} m to a distance of {distance:0} m over {guideSeconds:0.0} s.");
         }
 

@@ -33,7 +33,7 @@ namespace Torlavex.Play
             float scale = Mathf.Max(0.01f, input.InterfaceScale());
 
             // The reference frame: the whole Earth, clear of everything.
-            director.CaptureView();
+            director.CaptureView(null);
             var card = hud.LandingCardForTest;
             yield return WaitFor(() => card != null, 5f);
             yield return Frames(HudJobsStopAsksAbove);
@@ -142,7 +142,7 @@ namespace Torlavex.Play
                 // Each try starts from a freshly captured view and five settling frames, and
                 // re-anchors the ground at the same start, since earlier gestures have turned the
                 // Earth.
-                director.CaptureView();
+                director.CaptureView(null);
                 yield return Frames(5);
 
                 GlobeMath.Anchor? flickAt = AnchorAt(fromAt);
@@ -189,7 +189,7 @@ namespace Torlavex.Play
                 break;
             }
 
-            director.CaptureView();
+            director.CaptureView(null);
             yield return Frames(5);
 
             Vector2 upwardFrom = c + new Vector2(SwayCalmLevel, DecorFarMostInOneBin) * r;
@@ -239,8 +239,34 @@ namespace Torlavex.Play
             }
             else Check(false, $"the twist point {FormatPoint(rightFrom)} lies on the Earth");
 
-            director.CaptureView();
+            director.CaptureView(null);
             yield return Frames(5);
+
+            // Page points (y down) to the window (y up), and spans likewise.
+            Vector2 BottomLeftCoachStaysVisible(Vector2 css) => new Vector2(css.x * scale, Screen.height - css.y * scale);
+            Vector2 ScaledSpan(Vector2 css) => new Vector2(css.x * scale, -css.y * scale);
+            bool UnderInterface(Vector2 css) => input.ScreenPointBlocked(BottomLeftCoachStaysVisible(css));
+            // The ground under a page point, or null off the Earth.
+            GlobeMath.Anchor? AnchorAt(Vector2 css) =>
+                GlobeMath.ZoomAnchor(input.EarthNdc(css), director.Globe.Distance, input.Aspect, director.Globe.Orientation);
+            // Where that ground shows now, in viewport units.
+            Vector2 ScreenOf(GlobeMath.Anchor ground)
+            {
+                var projected = input.Project(ground.lat, ground.lon, false);
+                return new Vector2((projected.Item1 + 1f) / 2f * input.ViewportWidth, (1f - projected.Item2) / 2f * input.ViewportHeight);
+            }
+            // Whether a press there lands on the card's own glass, not on one of its buttons.
+            bool OnCardGlass(Vector2 css)
+            {
+                Vector2 screen = BottomLeftCoachStaysVisible(css);
+                for (var e = cardPanel.Pick(UnityEngine.UIElements.RuntimePanelUtils.ScreenToPanel(cardPanel, new Vector2(screen.x, Screen.height - screen.y))); e != null; e = e.parent)
+                {
+                    if (e is UnityEngine.UIElements.Button) return false;
+                    if (e == glassCard) return true;
+                }
+                return false;
+            }
+            static string FormatPoint(Vector2 p) => $"({p.x:0.#}, {p.y:0.#})";
         }
 
         /// <summary>
@@ -284,7 +310,7 @@ namespace Torlavex.Play
                 }
                 else Debug.Log("SelfTest: -solderaGoatFilm saves no film: it needs a window and -selfTestCaptures.");
             }
-            yield return WaitFor(() => TutorialGuide.GoatsOutside(controller.World, site, board).Count > 0, 20f);
+            yield return WaitFor(() => TutorialGuide.GoatsFenced(controller.World, site, board).Count > 0, 20f);
             // Reads ConfirmedWorld when present, else World. No fenced goat is not a failure: it
             // is logged as not run and the watcher is stopped.
             var goats = TutorialGuide.GoatsFenced(controller.ConfirmedWorld ?? controller.World, site, board);

@@ -320,7 +320,7 @@ namespace Torlavex.Play
         }
 
         /// <summary>The goats standing inside a goal patch whose ring is fenced all round.</summary>
-        public static IEnumerable<string> GoatsFenced(JObject world, SiteData site, SiteData.TutorialData board)
+        public static List<string> GoatsFenced(JObject world, SiteData site, SiteData.TutorialData board)
         {
             var ids = new List<string>();
             if (world?["goats"] is not JArray goats || board?.goal?.patches == null) return ids;
