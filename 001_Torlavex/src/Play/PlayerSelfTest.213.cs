@@ -12,8 +12,10 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using Torlavex.Presentation;
 using Torlavex.UI;
+using Torlavex.World;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.UIElements;
 
 namespace Torlavex.Play
@@ -38,7 +40,7 @@ namespace Torlavex.Play
             // Waits up to 10 s for the site, the play page and the player, because every step
             // below reads the pouch view model of a loaded game.
             yield return WaitFor(() =>
-                bootstrap.Site != null && hud.PageName == "play" && bootstrap.Player != null, 10f);
+                bootstrap.Site != null && hud.PageName == "play" && bootstrap.Controller != null, 10f);
             var vm = ViewModelNow();
             var a = vm.Pouch.FirstOrDefault(p => p.Species != null);
             // If a is null, no slot holds a species, so the && stops before a.Species is read; one
@@ -121,6 +123,29 @@ namespace Torlavex.Play
             yield return MenusSnapshot($"menus-pouch-reassigned-{MenusLayout}");
             // Closes the dialogs so later steps start from the plain play page.
             hud.CloseDialogsForTest();
+
+            // A slot on the open list: the page's slot on touch, the dialog's card otherwise.
+            VisualElement Pick(int index) => menusTouch
+                ? FrameCell($"pouch-slot-{index}")
+                : root.Q(null, "inventory-dialog")?.Query<Button>(null, "pouch-card").ToList().ElementAtOrDefault(index);
+            string SpeciesInSlot(int index) => ViewModelNow().Pouch.FirstOrDefault(p => p.Index == index)?.Species;
+            // The species' row button with the given text: its assign row on touch, its row in the list otherwise.
+            Button RowButton(string species, string name, string text) => menusTouch
+                ? FrameCell("pouch-assign-" + species) is Button assign && assign.text == text ? assign : null
+                : root.Query(null, "inventory-row").ToList()
+                    .Where(r => r.Q<Label>(null, "inventory-name")?.text == name)
+                    .Select(r => MenusButton(r, text)).FirstOrDefault(found => found != null);
+            Button AssignButtonFor(string species, string name) => RowButton(species, name, assignLabel);
+            // Presses the Unassign or Assign that the card's row shows for the species.
+            IEnumerator CardSpeakingMenus(string species, string name, string what) =>
+                MenusPress(RowButton(species, name, what.StartsWith("Unassign") ? "Unassign" : assignLabel), what);
+            IEnumerator InspectPage()
+            {
+                hud.ForceRefresh();
+                yield return Frames(5);
+            }
+            void InspectCurrentPage(string when) => Debug.Log($"SelfTest: menus: the pouch {when} (page {hud.PageName}): "
+                + string.Join(", ", ViewModelNow().Pouch.Select(p => $"{p.Index + 1}:{p.Species ?? "empty"}:{p.Seeds}")));
         }
 
         /// <summary>The seed bank: stores seeds, asks before the bin discards them,
@@ -182,8 +207,8 @@ namespace Torlavex.Play
             yield return Frames(5);
             // A row matches through its StoreRow userData when it is the same species and still
             // holds seeds.
-            var row = bank.Query(null, "sb-store-row").ToList().FirstOrDefault(r => r.userData is StoreRow entry
-                && entry.Species == slot.Species && entry.Seeds > 0);
+            var row = bank.Query(null, "sb-store-row").ToList().FirstOrDefault(r => r.name == "sb-store-" + slot.Species
+                && int.TryParse(r.Q<Label>(null, "sb-store-number")?.text, out var seeds) && seeds > 0);
             Check(row != null, $"the Storage station lists {slot.Name}");
             if (row == null) yield break;
             // Called before the bin press, whose result the check below expects to be the Discard
@@ -245,6 +270,15 @@ namespace Torlavex.Play
             yield return BankHoldsStill("after Manage pouch");
             yield return MenusSnapshot($"menus-pouch-back-to-bank-{MenusLayout}");
             hud.CloseDialogsForTest();
+
+            int StoredTotal() => (int)SeedBench.StoredTotal(controller.SeedBank, controller.ServerNowMs);
+            // The bank keeps its place: still on screen, the station shown and the scroll where it was.
+            IEnumerator BankHoldsStill(string when)
+            {
+                yield return Frames(3);
+                Check(OnScreen(bank) && OnScreen(station) && (scroll.scrollOffset - offset).magnitude < 1f,
+                    $"the Seed Bank holds still {when} (scroll {offset.y:0} → {scroll.scrollOffset.y:0})");
+            }
         }
 
         /// <summary>Times the motion path: a Space glide and landing, walking,
@@ -277,6 +311,46 @@ namespace Torlavex.Play
             yield return timed("landing2", Tap(Key.Space));
             Check(camera.Distance < 3.6f,
                 $"the second landing reached eye level (distance {camera.Distance:0.0} m)");
+        }
+
+        /// <summary>Frames the camera over the hex at a tilt (degrees) and distance, and lets it settle.</summary>
+        IEnumerator OpenAt(SiteData.Cell cell, float tilt, float distance)
+        {
+            var camera = bootstrap.CameraController;
+            camera.Frame(SiteFrame.ToUnity(cell.x, bootstrap.GroundY(cell.x, cell.z), cell.z), distance, tilt * Mathf.Deg2Rad, camera.Yaw);
+            yield return Frames(30);
+        }
+
+        /// <summary>A key pressed, after a click at the point if one is given, then the glide it starts played out.</summary>
+        IEnumerator Tap(Key key, Vector2? at = null)
+        {
+            var camera = bootstrap.CameraController;
+            if (at.HasValue) yield return Click(at.Value);
+            yield return Press(key);
+            yield return WaitFor(() => !camera.Gliding && !camera.Landing, 10f);
+            yield return Frames(10);
+        }
+
+        /// <summary>The keys held together for the time, then let go.</summary>
+        IEnumerator PressHeld(float seconds, params Key[] keys)
+        {
+            InputSystem.QueueStateEvent(keyboard, new KeyboardState(keys));
+            yield return new WaitForSecondsRealtime(seconds);
+            InputSystem.QueueStateEvent(keyboard, new KeyboardState());
+            yield return Frames(3);
+        }
+
+        /// <summary>Flight: the wheel drawn back from eye level, rising over the ground.</summary>
+        IEnumerator RaiseOnFoot()
+        {
+            var center = new Vector2(Screen.width * 0.5f, Screen.height * 0.5f);
+            for (int i = 0; i < 60; i++)
+            {
+                InputSystem.QueueStateEvent(mouse, new MouseState { position = center, scroll = new Vector2(0f, -0.5f) });
+                yield return null;
+            }
+            InputSystem.QueueStateEvent(mouse, new MouseState { position = center });
+            yield return Frames(30);
         }
     }
 }
