@@ -27,6 +27,7 @@ namespace Torlavex.Play
         System.Collections.Generic.HashSet<Torlavex.CameraControl.Seat[]> knownSeats;
         int heldFrames;
         float nearGap;
+        bool? nearInView;
 
         /// <summary>
         /// A coroutine with no return value; it reports only through Check, Inconclusive and
@@ -72,6 +73,7 @@ namespace Torlavex.Play
             controller.SetDecorYawForTest(0);
             yield return Frames(3);
 
+            const float Rank = 10f;
             var start = PlayerSpot();
             var pooled = new List<(Vector2 at, float rise)>();
             // Max(a - b, b - a) is |a - b|, so each cell is scored by how far its Manhattan
@@ -229,7 +231,7 @@ namespace Torlavex.Play
                 // rule as the spot search.
                 var down = area != "level" ? Downhill(eyeX, eyeZ) : Vector2.up;
                 var walkStart = eye - down * RestClickWalk;
-                AimAt(SiteFrame.ToUnity(walkStart.x, GroundAt(walkStart.x, walkStart.y), walkStart.y), 6f, 0.95f, yawOf(down));
+                AimAt(SiteFrame.ToUnity(walkStart.x, GroundAt(walkStart.x, walkStart.y), walkStart.y), 6f, 0.95f, WalkInYaw(down));
                 yield return Frames(6);
                 var walkScreen = ToScreen(SiteFrame.ToUnity(walkStart.x, GroundAt(walkStart.x, walkStart.y), walkStart.y));
                 Check(ClearOnScreen(walkScreen), $"{what}: the walk's start is in the window and clear of the interface ({walkScreen})");
@@ -250,7 +252,7 @@ namespace Torlavex.Play
                       $"{what}: the {(restTouch ? "pinch" : "wheel")} brings the eye down to eye level (eye weight {orbit.EyeWeight:0.000}, zoom {orbit.Distance:0.00} m, eye {orbit.HeightAboveGround:0.00} m up)");
                 // Turns only the yaw, keeping target, distance and pitch, so the player faces the
                 // seat before walking.
-                orbit.Frame(orbit.Target, orbit.Distance, orbit.Pitch, yawOf(eye - PlayerSpot()));
+                orbit.Frame(orbit.Target, orbit.Distance, orbit.Pitch, WalkInYaw(eye - PlayerSpot()));
                 yield return Frames(3);
 
                 var startGap = (eye - PlayerSpot()).magnitude;
@@ -408,7 +410,7 @@ namespace Torlavex.Play
                         // terrain.
                         var stand = new Vector2(midX, midZ) - toward * reach;
                         var climb = GroundAt(stand.x, stand.y) - GroundAt(PlayerSpot().x, PlayerSpot().y);
-                        orbit.Frame(SiteFrame.ToUnity(stand.x, orbit.Target.y + climb, stand.y), orbit.Distance, orbit.Pitch, yawOf(toward));
+                        orbit.Frame(SiteFrame.ToUnity(stand.x, orbit.Target.y + climb, stand.y), orbit.Distance, orbit.Pitch, WalkInYaw(toward));
                         yield return Frames(6);
                         yield return Settle();
                         var seatTop = CurrentSeat() is { } shotSeat ? ToScreen(shotSeat.Eye - Vector3.up * 0.7f) : Vector2.zero;
@@ -446,12 +448,12 @@ namespace Torlavex.Play
                 // The gap is measured before turning. Facing away within reach, the seat must not
                 // be near and the chip must be hidden; facing back must bring the prompt back.
                 var awayGap = (CurrentSeat() ?? seat).GroundGap(orbit.Target);
-                orbit.Frame(orbit.Target, orbit.Distance, orbit.Pitch, yawOf(PlayerSpot() - eye));
+                orbit.Frame(orbit.Target, orbit.Distance, orbit.Pitch, WalkInYaw(PlayerSpot() - eye));
                 yield return Frames(4);
                 yield return Settle();
                 Check(awayGap <= RestClickReach && rest.Near?.Id != seatId && !hud.RestChipShownForTest,
                       $"{what}: turned away {awayGap:0.00} m from its footprint, the stump behind the player has no Sit Down (near {rest.Near?.Id ?? "none"}, chip {(hud.RestChipShownForTest ? "shown" : "hidden")})");
-                orbit.Frame(orbit.Target, orbit.Distance, orbit.Pitch, yawOf(eye - PlayerSpot()));
+                orbit.Frame(orbit.Target, orbit.Distance, orbit.Pitch, WalkInYaw(eye - PlayerSpot()));
                 yield return Frames(4);
                 yield return Settle();
                 Check(SitDownShows(), $"{what}: turned back to it, Sit Down shows again (near {rest.Near?.Id ?? "none"})");
@@ -459,6 +461,86 @@ namespace Torlavex.Play
             // Animals are unfrozen only after every spot has been tried; skipping a seat with
             // continue never ends the section early.
             yield return SetAnimalsFrozen(false, "rest click");
+
+            // The section's own helpers.
+            float GroundAt(float x, float z) => bootstrap.GroundY(x, z);
+            Vector2 PlayerSpot() { var (x, z) = SiteFrame.FromUnity(orbit.Target); return new Vector2(x, z); }
+            Vector2 ToScreen(Vector3 world) => camera.WorldToScreenPoint(world);
+            bool InView(Vector3 world) { var v = camera.WorldToViewportPoint(world); return v.z > 0f && v.x >= 0f && v.x <= 1f && v.y >= 0f && v.y <= 1f; }
+            bool ClearOnScreen(Vector2 p) => p.x >= 0f && p.y >= 0f && p.x < Screen.width && p.y < Screen.height && !hud.InterfaceAt(p);
+            // The ground's slope, from samples half a metre either way.
+            Vector2 Slope(float x, float z) => new Vector2(GroundAt(x + 0.5f, z) - GroundAt(x - 0.5f, z), GroundAt(x, z + 0.5f) - GroundAt(x, z - 0.5f));
+            float ClickRise(float x, float z) => Mathf.Atan(Slope(x, z).magnitude) * Mathf.Rad2Deg;
+            Vector2 Downhill(float x, float z) => Slope(x, z).sqrMagnitude > 1e-8f ? -Slope(x, z).normalized : Vector2.up;
+            bool NearClickSpot(Vector2 a, Vector2 b) => (a - b).magnitude < 2f * RestClickWalk;
+            // Something stands on the spot that the feet would climb.
+            bool ClickBlocked(Vector2 at) => orbit.StandFeet(at.x, at.y) - GroundAt(at.x, at.y) > 0.3f;
+            string FeetProblem(Vector2 at)
+            {
+                var over = orbit.StandFeet(at.x, at.y) - GroundAt(at.x, at.y);
+                return over > 0.05f ? $"the feet stand {over:0.00} m over the ground" : null;
+            }
+            // Walks the line in quarter metres; a step of the feet over half a metre stops it.
+            (Vector2 stop, string why) MeasureClickWalk(Vector2 from, Vector2 to)
+            {
+                var last = from;
+                for (var d = 0.25f; d < (to - from).magnitude; d += 0.25f)
+                {
+                    var next = from + (to - from).normalized * d;
+                    var step = Mathf.Abs(orbit.StandFeet(next.x, next.y) - orbit.StandFeet(last.x, last.y));
+                    if (step > 0.5f) return (last, $"a step of {step:0.00} m");
+                    last = next;
+                }
+                return (to, null);
+            }
+            IEnumerator TapButton(string name, string what) => TapInterface(FrameCell(name), what);
+            IEnumerator TapRibbon(string name, string what) => TapInterface(InterfaceElement(e => e.name == name), what);
+            IEnumerator SwitchDecor(bool on)
+            {
+                if (controller.DecorMode != on) controller.SetDecorMode(on);
+                yield return Frames(3);
+                yield return Settle();
+            }
+            IEnumerator AfterPlace()
+            {
+                yield return Frames(4);
+                yield return Settle();
+            }
+            bool IsNewStumpSeats(CameraControl.Seat[] seats) => !knownSeats.Contains(seats);
+            bool StumpSeatsAppeared() => decor.Seats.Any(IsNewStumpSeats);
+            CameraControl.Seat CurrentSeat() => decor.Seats.SelectMany(s => s).FirstOrDefault(s => s.Id == seatId);
+            bool SitDownShows() => hud.RestChipShownForTest && rest.Near?.Id == seatId;
+            // Notes the first seat RestSit names: a rival before this one, or this one's gap.
+            void TrackNear()
+            {
+                if (rest.Near is not { } near || nearInView != null) return;
+                if (near.Id != seatId) { rival ??= near.Id; return; }
+                nearGap = near.GroundGap(orbit.Target);
+                nearInView = InView(near.Eye - Vector3.up * 0.7f);
+            }
+            void CountHeld() { if (SitDownShows()) heldFrames++; }
+            // The share of the stump's outline (its bounds' corners and edge middles) on screen and clear.
+            (float clear, int points) OutlineClear(Transform root)
+            {
+                if (root == null) return (0f, 0);
+                var renderers = root.GetComponentsInChildren<Renderer>();
+                if (renderers.Length == 0) return (0f, 0);
+                var bounds = renderers[0].bounds;
+                foreach (var r in renderers) bounds.Encapsulate(r.bounds);
+                int clear = 0, points = 0;
+                for (var i = -1; i <= 1; i++)
+                    for (var j = -1; j <= 1; j++)
+                        for (var k = -1; k <= 1; k++)
+                        {
+                            if (i == 0 && j == 0 && k == 0) continue;
+                            points++;
+                            var at = bounds.center + Vector3.Scale(bounds.extents, new Vector3(i, j, k));
+                            if (InView(at) && ClearOnScreen(ToScreen(at))) clear++;
+                        }
+                return ((float)clear / points, points);
+            }
+            bool RestSeated() => rest.State == CameraControl.RestPhase.Seated;
+            bool RestStood() => rest.State == CameraControl.RestPhase.Standing;
         }
     }
 }
