@@ -43,7 +43,7 @@ namespace Torlavex.Play
             // Any -touchLayout value other than "tablet" falls back to the phone layout; the same
             // comparison later picks the panel scale.
             InterfaceLayout.Force(layout == "tablet"
-                ? InterfaceLayout.Kind.Tablet : InterfaceLayout.Kind.TouchPhone);
+                ? InterfaceLayout.Kind.Tablet : InterfaceLayout.Kind.Phone);
             // Polls once a frame until the world, interface and controller all exist, or until
             // OfflineStartSeconds of real time have passed, whichever comes first.
             var deadline = Time.realtimeSinceStartup + OfflineStartSeconds;
@@ -128,10 +128,10 @@ namespace Torlavex.Play
             // further down.
             var screened = new (string Name, System.Action Open)[]
             {
-                ("closed", hud.PhoneCaptureClose),
-                ("plant-list", hud.PhoneCaptureShowPlantList),
-                ("pouch", hud.PhoneCaptureShowPouch),
-                ("both", hud.PhoneCaptureShowBoth),
+                ("closed", hud.PhoneCaptureReset),
+                ("plant-list", () => GrabWindow("selected")),
+                ("pouch", () => GrabWindow("pouch-list")),
+                ("both", () => { GrabWindow("selected"); GrabWindow("pouch-list"); }),
             };
             // Touch ids are counted up from 300 before each gesture, so no new touch ever reuses
             // the id of one that has already ended.
@@ -492,6 +492,50 @@ namespace Torlavex.Play
             foreach (var (panel, scale) in panelScales)
                 panel.scale = scale;
             yield return SetAnimalsFrozen(false, "touch stick");
+
+            // The pass's own helpers.
+            bool StickDrawn() => hud.StickDrawnRing() != null;
+            // Puts the HUD into the named capture state.
+            void GrabWindow(string name) => states.Find(s => s.name == name).state?.Invoke();
+            IEnumerator FrameSpot(Vector2 at, float spotYaw, float distance, float pitch)
+            {
+                orbit.Frame(Torlavex.World.SiteFrame.ToUnity(at.x, bootstrap.GroundY(at.x, at.y), at.y), distance, pitch, spotYaw);
+                yield return Frames(10);
+            }
+            // The screen points of a grid, a quarter ring apart.
+            IEnumerable<Vector2> Grid()
+            {
+                var step = DecorFarMostInOneBin * stick.RingPixels;
+                for (var x = step; x < screen.x; x += step)
+                    for (var y = step; y < screen.y; y += step)
+                        yield return new Vector2(x, y);
+            }
+            // How much of the stick's zone the interface covers.
+            string DimmedSlabs()
+            {
+                var zone = Grid().Where(p => p.x < screen.x * TouchStick.ZoneShare).ToList();
+                return $" {zone.Count(p => hud.InterfaceAt(p))} of {zone.Count} points of the zone under the interface";
+            }
+            Vector2? FieldInZone() => Grid().Cast<Vector2?>().FirstOrDefault(p => TouchStick.Takes(p.Value, screen, hud.InterfaceAt));
+            bool ClearOfControls(Vector2 at, out Vector2? control)
+            {
+                control = null;
+                for (var i = 0; i < 16 && control == null; i++)
+                {
+                    var p = at + stick.RingPixels * new Vector2(Mathf.Cos(i * Mathf.PI / 8f), Mathf.Sin(i * Mathf.PI / 8f));
+                    if (hud.InterfaceAt(p)) control = p;
+                }
+                if (control == null && hud.InterfaceAt(at)) control = at;
+                return control == null;
+            }
+            // The open point of the right half nearest the share of the screen.
+            Vector2? OpenField(Vector2 share, Vector2 size)
+            {
+                var want = new Vector2(size.x * (1f - share.x), size.y * share.y);
+                return Grid().Where(p => p.x > size.x * 0.5f && !hud.InterfaceAt(p))
+                    .OrderBy(p => (p - want).sqrMagnitude).Cast<Vector2?>().FirstOrDefault();
+            }
+            Vector2? ControlOnLeft(Vector2 size) => Grid().Where(p => p.x < size.x * 0.5f && hud.InterfaceAt(p)).Cast<Vector2?>().FirstOrDefault();
         }
 
         /// The walker's place on the ground, in site x and z: where the orbit camera stands.
