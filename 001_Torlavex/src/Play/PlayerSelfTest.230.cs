@@ -96,7 +96,7 @@ namespace Torlavex.Play
             // PlacePost hands back the post id through a callback, since a coroutine cannot return
             // a value; the id is matched against fencePosts at the very end.
             yield return PlacePost(id => post = id);
-            yield return Frames();
+            yield return Frames(1);
             yield return SaveTutorialWindow("soldera-gate-pacific-flight" + suffix);
             yield return GlobeButton("the globe button in Pacific Flight");
             // The full list is opened by a call rather than a click, and the panel is then polled
@@ -114,7 +114,7 @@ namespace Torlavex.Play
             if (solderaButton == null) yield break;
             // Waits until the button can take a press, then lets two more frames pass before
             // pressing it.
-            yield return WaitFor(() => Landable(solderaButton), 5f);
+            yield return WaitFor(() => Displayed(solderaButton) && solderaButton.enabledInHierarchy, 5f);
             yield return Frames(2);
             yield return Press(solderaButton, "Pacific Flight: Soldera in the full Tutorials list");
             yield return LandWithWorld("soldera", "Soldera's row in the full Tutorials list");
@@ -132,7 +132,7 @@ namespace Torlavex.Play
             Check(TutorialProgress.State("soldera") != TutorialState.New, "this device records Soldera as started");
             Check(bootstrap.Site?.name == "Soldera",
                 "the place is named Soldera (" + bootstrap.Site?.name + ")");
-            yield return Frames();
+            yield return Frames(1);
             yield return SaveTutorialWindow("soldera-gate-arrive" + suffix);
             yield return GlobeButton("the globe button in Soldera");
             var ordered = data.projects.Select(p => p.id).ToList();
@@ -171,7 +171,7 @@ namespace Torlavex.Play
             hud = bootstrap.Interface;
             yield return WaitFor(() => controller.Tutorial is { IsSoldera: true }, 15f);
             Check(controller.Tutorial is { IsSoldera: true }, "Soldera's pin opens Soldera's world");
-            yield return Frames();
+            yield return Frames(1);
             yield return SaveTutorialWindow("soldera-gate-row" + suffix);
             // The wood switch is only checked on desktop, or on touch when Hud.Frame5 is set; the
             // same condition guards the check after the win.
@@ -216,7 +216,7 @@ namespace Torlavex.Play
             yield return CloseDevPanel();
             Check(hud.TutorialNow is { IsSoldera: true, Won: true },
                 "after Stay here Aunty's card stays, as in the won backyard");
-            yield return Frames();
+            yield return Frames(1);
             yield return SaveTutorialWindow("soldera-gate-won" + suffix);
             // Restart is chosen from the menu and its question answered; the wait that follows
             // only passes on a fresh run at step 1, not won.
@@ -257,7 +257,7 @@ namespace Torlavex.Play
                   car.LastMove is "off screen" or "hex fade",
                 "and parks the Subaru by the truck hex again, out of view or with the hex fade (" +
                 (car?.LastMove ?? "no move") + ")");
-            yield return Frames();
+            yield return Frames(1);
             yield return SaveTutorialWindow("soldera-gate-restarted" + suffix);
             yield return GlobeButton("the globe button after the restart");
             yield return ExploreProjects(director);
@@ -269,7 +269,7 @@ namespace Torlavex.Play
             controller = bootstrap.Controller;
             // The terrain is awaited so the confirmed world read below belongs to the site just
             // loaded.
-            yield return WaitFor(() => controller.Terrain != null, 15f);
+            yield return WaitFor(() => bootstrap.Ground != null, 15f);
             // A missing fencePosts array becomes an empty list, so the post check fails cleanly
             // instead of throwing.
             var posts = (controller.ConfirmedWorld?["fencePosts"] as JArray)?.Select(t => t.ToString()).ToList()
@@ -280,13 +280,13 @@ namespace Torlavex.Play
             Check(FindAnyObjectByType<SolderaEdge>() == null && bootstrap.CameraController.FieldArea == null,
                 "Pacific Flight's own world has no wall of Soldera's and no camera field");
             var subaru = bootstrap.WorldRoot.Find("Infrastructure/Props/PF-subaru");
-            var marker = SiteProps.LoadProps(bootstrap.Site.siteId).Find(p => p.kind == "car");
+            var marker = SiteProps.LoadProps(bootstrap.Site.siteId).Find(p => p.Type == "car");
             // The prop's x and negated z are compared with the car marker's 2D position within 1
             // unit; a prop at (12, 0, -5) matches a marker at (12, 5).
             Check(subaru != null && marker != null &&
                   Vector2.Distance(new Vector2(subaru.position.x, -subaru.position.z), marker.Position) < 1f,
                 "and its Subaru stands at home (" + (subaru == null ? "none" : subaru.position.ToString()) + ")");
-            yield return Frames();
+            yield return Frames(1);
             yield return SaveTutorialCapture("soldera-gate-pacific-flight-after" + suffix);
         }
     }

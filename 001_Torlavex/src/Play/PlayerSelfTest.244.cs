@@ -93,7 +93,7 @@ namespace Torlavex.Play
             // 1. Nothing tied yet: the player picks the tree's line, the strip
             //    offers to tie, and a click on the button ties the ribbon above
             //    the tree, asking for nothing.
-            controller.ApplySelection(new[] { cell.index });
+            controller.ApplySelection(new[] { cell.index }, SiteController.SelectOp.Replace);
             // The hex is selected first so that the tree's line exists in the species list for
             // PickTreeLine to press.
             yield return Frames(10);
@@ -237,7 +237,7 @@ namespace Torlavex.Play
             // The selection holds the tree's hex plus only those neighbours that appear in
             // plantOf, or just the hex when it has no neighbour list; six neighbours with four
             // planted give five hexes.
-            controller.ApplySelection(around);
+            controller.ApplySelection(around, SiteController.SelectOp.Replace);
             yield return Frames(10);
             var firstRow = ViewModelNow().SelectThenAct?.PlantRows.FirstOrDefault();
             // Even with several hexes selected, the named tree's ribbon line must come first and

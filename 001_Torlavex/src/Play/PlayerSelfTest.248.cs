@@ -174,7 +174,7 @@ namespace Torlavex.Play
             vie.Check(controller.Selection.Count == 0, $"land, Esc deselects ({controller.Selection.Count} hexes)");
 
             // The hex view lists the plants on the hex; a click picks one row.
-            controller.ApplySelection(new[] { a.index });
+            controller.ApplySelection(new[] { a.index }, SiteController.SelectOp.Replace);
             hud.ForceRefresh();
             yield return Frames(3);
             var rows = hud.PlantRowsShown.ToList();
@@ -244,7 +244,7 @@ namespace Torlavex.Play
 
             // M moves the picked row's tree: the arrow keys move its preview, a click on another tree's row moves
             // that one instead and puts the first back, and Enter sends one plant.move.
-            controller.ApplySelection(new[] { a.index });
+            controller.ApplySelection(new[] { a.index }, SiteController.SelectOp.Replace);
             hud.ForceRefresh();
             yield return Frames(3);
             yield return Click(beechAt);

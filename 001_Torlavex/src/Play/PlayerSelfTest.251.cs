@@ -38,7 +38,7 @@ namespace Torlavex.Play
             if (getThere == null) yield break;
             Frame(getThere, OfflineStartSeconds);
             yield return Frames(5);
-            controller.ApplySelection(new[] { getThere.index });
+            controller.ApplySelection(new[] { getThere.index }, SiteController.SelectOp.Replace);
             yield return Frames(2);
             // The handles are copied before the click so that only a fence job the click creates
             // is counted, not one that was already queued.
@@ -61,7 +61,7 @@ namespace Torlavex.Play
             // site cell is positive, with each cell keyed as Q * 100000 + R.
             if (grass != null)
             {
-                controller.ApplySelection(new[] { grass.index });
+                controller.ApplySelection(new[] { grass.index }, SiteController.SelectOp.Replace);
                 yield return Frames(2);
                 // The plan is read before the click, so a null Problem means Raze was allowed on
                 // this selection before anything changed.

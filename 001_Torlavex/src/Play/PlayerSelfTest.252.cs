@@ -74,7 +74,7 @@ namespace Torlavex.Play
             // Found by class, not by name, and kept for the whole test so later steps can read its
             // hint and click it.
             Button deselect = hud.InterfaceRoot.Q<Button>(null, "verb-deselect");
-            controller.ApplySelection(new[] { hexes[0].index }, SiteController.SelectOp.Set);
+            controller.ApplySelection(new[] { hexes[0].index }, SiteController.SelectOp.Replace);
             yield return Frames(3);
             PlayerAsked(ShortcutContext.Idle, "one hex selected");
             // A forced refresh and two frames let the key hints redraw before they are read.
@@ -109,7 +109,7 @@ namespace Torlavex.Play
             Check(controller.PendingRaze == null && controller.Selection.Count == 0,
                   $"a click on Deselect cancels the raze and deselects ({controller.Selection.Count} hexes)");
 
-            controller.ApplySelection(new[] { hexes[1].index }, SiteController.SelectOp.Set);
+            controller.ApplySelection(new[] { hexes[1].index }, SiteController.SelectOp.Replace);
             yield return Frames(3);
             yield return Press(Key.R);
             Check(controller.PendingRaze != null, "R asks for the second hex");
@@ -142,7 +142,7 @@ namespace Torlavex.Play
             JObject planted = SiteRules.Residents(WorldCells.Hex(World, hexes[2].index)).FirstOrDefault();
             if (planted != null)
             {
-                controller.ApplySelection(new[] { hexes[2].index }, SiteController.SelectOp.Set);
+                controller.ApplySelection(new[] { hexes[2].index }, SiteController.SelectOp.Replace);
                 controller.PickPlant((string)planted["id"], PlantPick.Select, null);
                 yield return Frames(3);
                 yield return Press(Key.M);
@@ -153,7 +153,7 @@ namespace Torlavex.Play
             else Check(false, "a planted tree for Move");
             // Reselects one hex so the filter menu and dialog checks can prove Esc leaves exactly
             // one hex selected.
-            controller.ApplySelection(new[] { hexes[2].index }, SiteController.SelectOp.Set);
+            controller.ApplySelection(new[] { hexes[2].index }, SiteController.SelectOp.Replace);
             yield return Frames(3);
 
             hud.OpenFilterMenu(Verb.RazeResident, null);
@@ -204,7 +204,7 @@ namespace Torlavex.Play
             //    desktop layout's keys go to the site.
             bool seenInfo = DebugInfo.Preference;
             DebugInfo.Preference = true;
-            controller.ApplySelection(new[] { hexes[0].index }, SiteController.SelectOp.Set);
+            controller.ApplySelection(new[] { hexes[0].index }, SiteController.SelectOp.Replace);
             yield return Frames(3);
             float copiedAt = controller.HexIdsCopiedAt;
             // Command, Shift and C go down in one state event and are all released by the empty

@@ -88,7 +88,7 @@ namespace Torlavex.Play
                 yield return ReturnToWalk();
                 // The selection is set directly through the controller, then the HUD is forced to
                 // refresh so the Deselect button acts on a selection of one.
-                controller.ApplySelection(new[] { target.index }, SiteController.SelectOp.SetThese,
+                controller.ApplySelection(new[] { target.index }, SiteController.SelectOp.Replace,
                                           true);
                 yield return Frames(5);
                 playerHud.ForceRefresh();

@@ -164,13 +164,13 @@ namespace Torlavex.Play
                     camera.Frame(at, SwayPopLimit, 0.75f, yaw);
                     // Replacing with the ring selects it; the call below replaces it with an empty
                     // set, which clears it before the ground shot.
-                    controller.ApplySelection(ringCells.Select(c => c.index), SiteController.SelectOp.Toggle, replace: true);
+                    controller.ApplySelection(ringCells.Select(c => c.index), SiteController.SelectOp.Toggle, true);
                     foreach (var firstLook in new bool[] { true, false })
                     {
                         yield return AwaitPulsingCount(firstLook);
                         yield return Shot($"tlook-{profile}-select-{HourLabel(hour)}-{(firstLook ? "before" : "after")}");
                     }
-                    controller.ApplySelection(new string[0], SiteController.SelectOp.Toggle, replace: true);
+                    controller.ApplySelection(new string[0], SiteController.SelectOp.Toggle, true);
                     yield return Frames(20);
                     yield return Shot($"tlook-{profile}-select-{HourLabel(hour)}-ground");
                 }
