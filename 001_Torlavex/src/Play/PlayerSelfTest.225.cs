@@ -15,7 +15,6 @@ using Torlavex.Packs;
 using Torlavex.UI;
 using Torlavex.World;
 using UnityEngine;
-using UnityEngine.U2D;
 using UnityEngine.UIElements;
 
 namespace Torlavex.Play
@@ -210,6 +209,32 @@ namespace Torlavex.Play
             }
             yield return WaitFor(scope.PlanetMenuClosed, 2f);
             Check(!hud.PageOpen, "Back closes the planet's Menu page");
+        }
+
+        const string PackProblemTitle = "Trees and plants are still loading";
+        const string SurfacesUpdateNotice = "A new version is ready: it takes over at the next start.";
+
+        /// The states PackRetryTest waits on.
+        sealed class PackRetryScope
+        {
+            internal GameDirector director;
+            internal bool UpCore() => director.Current == GameDirector.Mode.Globe && !director.Traveling && director.Globe != null;
+            internal bool UpSite() => director.Current == GameDirector.Mode.Site && !director.Traveling && !director.Cover.Active && director.SiteData != null;
+        }
+
+        /// The states PageSurfaces waits on.
+        sealed class SurfacesScope
+        {
+            internal PlayerSelfTest owner;
+            internal Hud hud;
+            internal GameDirector director;
+            internal bool FieldMenuOpened() => hud.PageOpen;
+            internal bool FieldMenuClosed() => !hud.PageOpen;
+            internal bool FieldMenuReopened() => hud.PageOpen;
+            internal bool RiseStarted() => director.Traveling || director.Current == GameDirector.Mode.Globe;
+            internal bool PlanetMenuOpened() => hud.PageOpen;
+            internal bool PlanetMenuClosed() => !hud.PageOpen;
+            internal bool Shown(string name) => owner.InterfaceElementAny(e => e.name == name && SurfaceShown(e)) != null;
         }
     }
 }
