@@ -2432,6 +2432,10 @@ namespace Torlavex.CameraControl {
             return SiteFrame.ToUnity(x, Mathf.Max(y, floor), z);
         }
 
+        /// <summary>The ground's slope at a site point, in degrees, from samples half a metre either way.</summary>
+        public float SlopeInSequenceForTest(float x, float z) =>
+            Mathf.Atan(new Vector2(GroundY(x + 0.5f, z) - GroundY(x - 0.5f, z), GroundY(x, z + 0.5f) - GroundY(x, z - 0.5f)).magnitude) * Mathf.Rad2Deg;
+
         public float HeightAboveGround {
             get {
                 var (x, z) = SiteFrame.FromUnity(transform.position);

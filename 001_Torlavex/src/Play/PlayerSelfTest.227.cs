@@ -30,6 +30,17 @@ namespace Torlavex.Play
             float lowest = float.PositiveInfinity, underFloor = float.PositiveInfinity;
             bool watching = true;
             Coroutine check = StartCoroutine(HoldAboveTheGround());
+            // Notes each frame how far the camera stands over the drawn ground and its floor.
+            IEnumerator HoldAboveTheGround()
+            {
+                while (watching)
+                {
+                    var eye = orbit.transform.position;
+                    lowest = Mathf.Min(lowest, orbit.HeightAboveGround);
+                    underFloor = Mathf.Min(underFloor, eye.y - orbit.PhotoFloorAt(eye));
+                    yield return null;
+                }
+            }
 
             // This one screen point anchors every drag, pinch and scroll below, so all gestures
             // act on the same spot.

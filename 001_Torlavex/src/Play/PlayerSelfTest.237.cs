@@ -40,6 +40,7 @@ namespace Torlavex.Play
             var controller = bootstrap.Controller;
             var site = bootstrap.Site;
             var hud = bootstrap.Interface;
+            var projectIds = site.ProjectCells.Select(c => c.index).ToHashSet();
             yield return Frames(5);
 
             // The virtual devices are added only when absent, so repeated runs reuse the same
@@ -88,14 +89,14 @@ namespace Torlavex.Play
                 // A radius-2 brush around the candidate, keeping hexes that are plantable, have
                 // surface 1 or carry vegetation; at least four such hexes make a group.
                 var brushed = HexSelection.Brush(candidate, 2, site)
-                    .Where(c => c.plantable == 1 || c.surface == 1 || c.veg != -1).ToList();
+                    .Where(c => c.plantable || c.surface == 1 || c.veg != -1).ToList();
                 if (brushed.Count >= 4)
                 {
                     // Prepend and Distinct put the candidate first and only once, the repeated
                     // filter drops it if it has none of the three marks, and Take(8) caps the
                     // group.
                     groups.Add(brushed.Prepend(candidate).Distinct()
-                        .Where(c => c.plantable == 1 || c.surface == 1 || c.veg != -1)
+                        .Where(c => c.plantable || c.surface == 1 || c.veg != -1)
                         .Take(8).ToList());
                 }
             }
@@ -160,17 +161,17 @@ namespace Torlavex.Play
             yield return Press(Key.Escape);
             yield return Press(Key.Escape);
             // Two Esc presses in a row must leave both jobs running.
-            Check(first.RunningAt(RunNow()) && second.RunningAt(RunNow()), "Esc stops no job");
+            Check(first.RunningAt(controller.ServerNowMs) && second.RunningAt(controller.ServerNowMs), "Esc stops no job");
 
             // Both jobs run to the end.
             yield return Refreshed();
-            yield return WaitFor(() => !controller.Jobs.Handles.Any(job => job.Running), SkyDayTurnSeconds);
+            yield return WaitFor(() => !controller.Jobs.Handles.Any(job => job.RunningAt(controller.ServerNowMs)), SkyDayTurnSeconds);
             yield return Frames(30);
             Check(first.Confirmed && second.Confirmed
                 && first.CancelledAtMs == null && second.CancelledAtMs == null
-                && first.DoneAt(RunNow()) == first.Total && second.DoneAt(RunNow()) == second.Total,
-                $"both collects finish: {first.DoneAt(RunNow())} of {first.Total} and "
-                + $"{second.DoneAt(RunNow())} of {second.Total}");
+                && first.DoneAt(controller.ServerNowMs) == first.Total && second.DoneAt(controller.ServerNowMs) == second.Total,
+                $"both collects finish: {first.DoneAt(controller.ServerNowMs)} of {first.Total} and "
+                + $"{second.DoneAt(controller.ServerNowMs)} of {second.Total}");
 
             // What each group's Collect should have found: a plant's clock and the hex's
             // wild-seed clock at its own collect.
@@ -212,7 +213,7 @@ namespace Torlavex.Play
                 {
                     // A plant whose anchor cannot be read falls through and is always counted as
                     // ripe.
-                    if (WorldAnchors.PlantAnchor.TryRead(p, ref anchor))
+                    if (WorldAnchors.PlantAnchor.TryRead(p, out anchor))
                     {
                         var state = WorldAnchors.Evaluate(ref anchor, point);
                         // A null seed count becomes 0, so it is treated as not ripe and skipped.
@@ -238,7 +239,7 @@ namespace Torlavex.Play
                 }
                 if (ripe.Count > 0)
                 {
-                    problems.Add($"{cell.index}, collected {RunNow() - at} ms ago: {string.Join(", ", ripe)}");
+                    problems.Add($"{cell.index}, collected {controller.ServerNowMs - at} ms ago: {string.Join(", ", ripe)}");
                 }
                 else
                 {
@@ -264,10 +265,10 @@ namespace Torlavex.Play
                 .SelectMany(c => (IEnumerable<JObject>)c.plants)
                 .Select(p => (string)p["id"])
                 .Where(id => id != null));
-            // The raze is requested and then confirmed; its handle carries JobVerb.KickOut.
+            // The raze is requested and then confirmed; its handle carries JobVerb.Raze.
             controller.RequestRaze(razeCells);
             controller.ConfirmRazeJob(true);
-            var raze = controller.Jobs.Handles.LastOrDefault(job => job.Verb == JobVerb.KickOut);
+            var raze = controller.Jobs.Handles.LastOrDefault(job => job.Verb == JobVerb.Raze);
             // The collect runs on the same selection right after the raze; it must start within
             // 100 ms of the raze, since each verb has its own queue.
             controller.RunVerb(Verb.Collect);
@@ -282,11 +283,11 @@ namespace Torlavex.Play
             var problemsBefore = controller.ProblemSequence;
 
             yield return Refreshed();
-            yield return WaitFor(() => !controller.Jobs.Handles.Any(job => job.Running), LevelColourPlantElevation);
+            yield return WaitFor(() => !controller.Jobs.Handles.Any(job => job.RunningAt(controller.ServerNowMs)), LevelColourPlantElevation);
             yield return Frames(30);
             // The collect must complete every hex and record no skipped items.
             Check(tailCollect != null && tailCollect.Record["skipped"] == null
-                && tailCollect.DoneAt(RunNow()) == razeCells.Count,
+                && tailCollect.DoneAt(controller.ServerNowMs) == razeCells.Count,
                 "the collect finds nothing to do, with no skipped item "
                 + $"({tailCollect?.Record["skipped"]?.ToString(Formatting.None) ?? "none"})");
             Check(controller.ProblemSequence == problemsBefore, "and no problem message");
@@ -362,7 +363,7 @@ namespace Torlavex.Play
             // After the refresh the authority's confirmed record must keep the moved start.
             Check(fertilizes[2].Confirmed && fertilizes[2].StartedAtMs == fertilizes[0].Times.QueueEnd(),
                 "the authority's record keeps the third's new start");
-            yield return WaitFor(() => !controller.Jobs.Handles.Any(job => job.Running), 15f);
+            yield return WaitFor(() => !controller.Jobs.Handles.Any(job => job.RunningAt(controller.ServerNowMs)), 15f);
             yield return Frames(30);
             // A surface of 7 or more marks a fertilized hex, and a null surface counts as 0; the
             // stopped group must have none.
@@ -417,7 +418,7 @@ namespace Torlavex.Play
             // After sorting, with 480 frames p50 is index 240, p95 is index (int)(480 × 0.95) =
             // 456, and max is the last.
             frameMs.Sort();
-            var done = queuedJob?.DoneAt(RunNow()) ?? 0;
+            var done = queuedJob?.DoneAt(controller.ServerNowMs) ?? 0;
             Debug.Log($"SelfTest: {perfCount}-hex collect: {done} items in 8 s, frames p50 {frameMs[frameMs.Count / 2]:0.0} ms, "
                 + $"p95 {frameMs[(int)(frameMs.Count * 0.95)]:0.0} ms, max {frameMs[^1]:0.0} ms, "
                 + $"{WorldOverlay.WorldClones - worldCopies} whole-world copies.");
@@ -539,7 +540,7 @@ namespace Torlavex.Play
             // True turns on the ×10 action speed for the probe below.
             ActionSpeed.Preference = true;
             // Up to 50 plantable, vegetated inner hexes nearest the origin.
-            var probe = site.ProjectCells.Where(InnerCell).Where(c => c.plantable == 1 && c.veg != -1)
+            var probe = site.ProjectCells.Where(InnerCell).Where(c => c.plantable && c.veg != -1)
                 .OrderBy(c => c.x * c.x + c.z * c.z).Take(50).Select(c => c.index).ToList();
             var probeStart = Time.realtimeSinceStartupAsDouble;
             var probeJob = controller.StartJob(JobVerb.Collect, probe, new JobOptions { CollectFilter = "all" });
@@ -550,10 +551,10 @@ namespace Torlavex.Play
             var progressSamples = new List<int>();
             // Reads the done count once per frame until the job ends or 20 s pass, so the distinct
             // counts show how finely progress steps.
-            while (probeJob != null && probeJob.RunningAt(RunNow())
+            while (probeJob != null && probeJob.RunningAt(controller.ServerNowMs)
                 && Time.realtimeSinceStartupAsDouble - probeStart < 20)
             {
-                progressSamples.Add(probeJob.DoneAt(RunNow()));
+                progressSamples.Add(probeJob.DoneAt(controller.ServerNowMs));
                 yield return null;
             }
             var probeSeconds = Time.realtimeSinceStartupAsDouble - probeStart;
@@ -564,9 +565,9 @@ namespace Torlavex.Play
             // The authority's record must hold itemMs 100, and every item except the skipped ones
             // must be done.
             Check(probeJob is { Confirmed: true } && (long?)probeJob.Record["itemMs"] == 100L
-                && probeJob.DoneAt(RunNow()) == probeJob.Total - probeJob.Times.SkippedCount,
+                && probeJob.DoneAt(controller.ServerNowMs) == probeJob.Total - probeJob.Times.SkippedCount,
                 "the authority ran it at 100 ms per item: "
-                + $"{probeJob?.DoneAt(RunNow())} of {probeJob?.Total} done");
+                + $"{probeJob?.DoneAt(controller.ServerNowMs)} of {probeJob?.Total} done");
             // With a 1.5 s allowance, 50 items must end within 6.5 s.
             Check(probeJob != null && probeSeconds < probeJob.Total * 0.1 + 1.5,
                 $"it ended in {probeSeconds:0.0} s (expected about {(probeJob?.Total ?? 0) * 0.1:0.0} s)");
@@ -580,6 +581,37 @@ namespace Torlavex.Play
             controller.SetCollectFilter("non-invasive");
             yield return Refreshed();
             ActionSpeed.Preference = restoreRunSpeed;
+
+            // The test's own helpers.
+            // Waits until the authority has answered every request sent so far.
+            IEnumerator Refreshed()
+            {
+                yield return WaitFor(() => controller.Session.Pending.Count == 0, 10f);
+                yield return Frames(2);
+            }
+            // A hex whose six neighbours are all in the project.
+            bool InnerCell(Cell c) => c.neighbors != null && c.neighbors.Count == 6 && c.neighbors.All(projectIds.Contains);
+            void SelectExact(Cell c, float distance) => Frame(c, distance);
+            string QueueLoopText(Verb verb) => hud.LoopOf(verb) is { } l ? $"{verb} loop {l.Done}/{l.Total}, busy {l.Busy}" : $"no {verb} loop";
+            bool SomeActionRuns() => controller.Jobs.Handles.Any(job => job.RunningAt(controller.ServerNowMs));
+            // Every shown job line and count label stands inside its parent and the window.
+            bool NarrowLinesFit(out string problem)
+            {
+                problem = null;
+                var window = new Rect(0f, 0f, Screen.width / hud.Panel.scale, Screen.height / hud.Panel.scale);
+                foreach (var label in hud.InterfaceRoot.Query<Label>().ToList().Where(l => IsShown(l) && l.parent != null
+                             && (l.ClassListContains("verb-count") || l.ClassListContains("job-line"))))
+                {
+                    var box = label.worldBound;
+                    var room = label.parent.worldBound;
+                    if (box.xMin < room.xMin - 1f || box.xMax > room.xMax + 1f || box.xMin < window.xMin - 1f || box.xMax > window.xMax + 1f)
+                    {
+                        problem = $"\"{label.text}\" at {box} outside {room}";
+                        return false;
+                    }
+                }
+                return true;
+            }
         }
     }
 }
