@@ -56,16 +56,16 @@ namespace Torlavex.Play
             var frozen = hud.FreezeForTest;
             // The readout must match the default text exactly, so any change to that wording has
             // to be made here as well.
-            Check(frozen.ToggleElement != null && !frozen.Frozen && frozen.Flipping &&
-                  frozen.Readout == "Off: the animals move." && !string.IsNullOrEmpty(frozen.Tooltip),
-                  $"Freeze animals is off by default, can be used, and has a tooltip ({frozen.Readout})");
+            Check(frozen.toggle != null && !frozen.value && frozen.active &&
+                  frozen.note == "Off: the animals move." && !string.IsNullOrEmpty(frozen.tooltip),
+                  $"Freeze animals is off by default, can be used, and has a tooltip ({frozen.note})");
             yield return Snapshot("animals-freeze-off");
 
             // If the switch is missing, the failed check above already records it, and the click
             // steps are skipped instead of clicking a null element.
-            if (frozen.ToggleElement != null)
+            if (frozen.toggle != null)
             {
-                yield return Activate(frozen.ToggleElement, "Freeze animals");
+                yield return Activate(frozen.toggle, "Freeze animals");
                 yield return WaitFor(() => controller.Session.AnimalsFrozen(), 10f);
                 hud.ForceRefresh();
                 yield return Frames(3);
@@ -73,9 +73,9 @@ namespace Torlavex.Play
                 // The freeze state is read again after each change; the earlier value would still
                 // describe the state from before the click.
                 frozen = hud.FreezeForTest;
-                Check(controller.Session.AnimalsFrozen() && frozen.Frozen &&
-                      frozen.Readout.StartsWith("Frozen:"),
-                      $"a click freezes the animals, and the switch says so ({frozen.Readout})");
+                Check(controller.Session.AnimalsFrozen() && frozen.value &&
+                      frozen.note.StartsWith("Frozen:"),
+                      $"a click freezes the animals, and the switch says so ({frozen.note})");
                 yield return Snapshot("animals-freeze-on");
 
                 // Thaw back, so the animals move again.
@@ -87,8 +87,8 @@ namespace Torlavex.Play
                 yield return Frames(3);
 
                 frozen = hud.FreezeForTest;
-                Check(!controller.Session.AnimalsFrozen() && !frozen.Frozen && frozen.Readout == "Off: the animals move.",
-                      $"a thaw from elsewhere turns the switch off ({frozen.Readout})");
+                Check(!controller.Session.AnimalsFrozen() && !frozen.value && frozen.note == "Off: the animals move.",
+                      $"a thaw from elsewhere turns the switch off ({frozen.note})");
             }
 
             // ── Goats (§20.3) ───────────────────────────────────────────────
@@ -111,14 +111,14 @@ namespace Torlavex.Play
 
             // The readouts are the truth, and they show the defaults before anything is touched.
             var before = hud.GoatsTextsForTest;
-            Check(before.Meals == "200 meals for a kid" &&
-                  before.Starvation == "120 s below empty",
-                  $"it shows the defaults, the kid line and the drain below empty ({before.Meals}; {before.Starvation})");
+            Check(before.meals == "200 meals for a kid" &&
+                  before.starve == "120 s below empty",
+                  $"it shows the defaults, the kid line and the drain below empty ({before.meals}; {before.starve})");
             // Herd may be null, so ?. with ?? false turns that case into a failed check instead of
             // an exception.
-            Check((before.Herd?.StartsWith("herd ") ?? false) &&
-                  before.Herd.Contains("births") && before.Herd.Contains("starved"),
-                  $"it shows the herd, births and deaths ({before.Herd})");
+            Check((before.herd?.StartsWith("herd ") ?? false) &&
+                  before.herd.Contains("births") && before.herd.Contains("starved"),
+                  $"it shows the herd, births and deaths ({before.herd})");
 
             var animalsPanel = Find(e => e.ClassListContains("animals-panel"));
             var devPanel = hud.DevPanelElement;
@@ -132,8 +132,8 @@ namespace Torlavex.Play
             yield return Activate(Find(e => e is Button && e.ClassListContains("goats-step-goats-meals+10")), "meals +10");
 
             // The prediction shows at once, and the world says so next time it arrives.
-            Check(controller.Session.GoatMealsNeeded() == 200 || hud.GoatsTextsForTest.Meals == "210 meals for a kid",
-                  $"the prediction shows the new value at once ({hud.GoatsTextsForTest.Meals})");
+            Check(controller.Session.GoatMealsNeeded() == 200 || hud.GoatsTextsForTest.meals == "210 meals for a kid",
+                  $"the prediction shows the new value at once ({hud.GoatsTextsForTest.meals})");
             // 200 default meals plus the +10 step gives 210, which only appears once the server's
             // world state comes back.
             yield return WaitFor(() => controller.Session.GoatMealsNeeded() == 210, 10f);
@@ -152,9 +152,9 @@ namespace Torlavex.Play
             // is paused or slowed.
             yield return new WaitForSecondsRealtime(CloseLookDown);
             var texts = hud.GoatsTextsForTest;
-            Check(texts.Meals == "210 meals for a kid" && texts.Starvation == "90 s below empty" &&
-                  texts.Status.StartsWith("tuned") && texts.Reach == "Applied to every goat.",
-                  $"the readout follows ({texts.Meals}; {texts.Starvation}; {texts.Status}; {texts.Reach})");
+            Check(texts.meals == "210 meals for a kid" && texts.starve == "90 s below empty" &&
+                  texts.status.StartsWith("tuned") && texts.note == "Applied to every goat.",
+                  $"the readout follows ({texts.meals}; {texts.starve}; {texts.status}; {texts.note})");
 
             // Casting a JToken to int? gives null when the key is missing, so a missing field
             // fails the comparison instead of throwing.
@@ -192,5 +192,14 @@ namespace Torlavex.Play
             hud.AnimalsPanelOpen = false;
             yield return Frames(3);
         }
+    }
+
+    /// <summary>The goats and animals readouts of a session's world, as the self-test reads them.</summary>
+    static class SessionAnimalReads
+    {
+        public static bool AnimalsFrozen(this Torlavex.Net.WorldSession session) => session.World?["animalsFrozen"] is Newtonsoft.Json.Linq.JObject;
+        public static int GoatCount(this Torlavex.Net.WorldSession session) => (session.World?["goats"] as Newtonsoft.Json.Linq.JArray)?.Count ?? 0;
+        public static int GoatMealsNeeded(this Torlavex.Net.WorldSession session) => GoatTuning.Values(session.World).birth;
+        public static int GoatStarvationSeconds(this Torlavex.Net.WorldSession session) => GoatTuning.Values(session.World).starvation;
     }
 }
