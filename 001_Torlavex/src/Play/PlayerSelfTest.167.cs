@@ -432,6 +432,77 @@ namespace Torlavex.Play
                 hud.MusicPanelOpen = false;
                 if (!devWasOpen) hud.DevPanelOpen = false;
             }
+
+            IEnumerator Gate(string name)
+            {
+                hud.ForceRefresh();
+                yield return Frames(3);
+                yield return Snapshot(name + "-" + (touch ? touchLayout : "desktop"));
+            }
+            bool InGroup(string clip, string group) =>
+                clip != null && catalog.groups.FirstOrDefault(g => g.id == group)?.tracks.Any(t => t.clip == clip) == true;
+            IEnumerator WaitForGroup(string group, float seconds) => WaitFor(() => InGroup(music.Playing, group), seconds);
+            IEnumerator WaitForTrack(string clip, float seconds) => WaitFor(() => music.Playing == clip, seconds);
+            string TitleOf(string clip) => catalog.all.FirstOrDefault(t => t.clip == clip)?.title;
+            string RowClip(Button row) => row.name.StartsWith("music-row-") ? row.name.Substring("music-row-".Length) : null;
+            string TrackClip(MusicCatalog.Track track) => track.clip;
+            string RowTitle(Button row) => row.Q<Label>(null, "music-row-title")?.text;
+            Button Row(string clip) => rows.FirstOrDefault(r => RowClip(r) == clip);
+            bool IsPlayingRow(Button row) => row.ClassListContains("music-playing");
+            // Lit: the clip's row marked playing, and no other.
+            bool RowLit(string clip) => rows.All(r => IsPlayingRow(r) == (RowClip(r) == clip));
+            // Playing the track again from its start, not where Previous found it.
+            bool IsAt(MusicCatalog.Track track) => music.Playing == track.clip && music.Elapsed < 3f;
+            bool Resumed() => !choice.Held && music.Playing != null;
+            bool ResumedFollowing() => music.Playing != null;
+            bool TooShortForTouch(Button button) => button.worldBound.height < 44f;
+            string ButtonSize(Button button) => $"{button.text} {button.worldBound.width:0}×{button.worldBound.height:0}";
+            // Wholly within the view's height, half a unit of slack each way.
+            bool WholeIn(VisualElement e, Rect view) => e.worldBound.yMin >= view.yMin - 0.5f && e.worldBound.yMax <= view.yMax + 0.5f;
+            // Settings' Music: checks it shows the switch's state and, if asked, sets it there.
+            IEnumerator PressSettingsMusic(bool shows, bool? set)
+            {
+                if (touch) hud.OpenSettingsPageForTest(); else hud.OpenSettingsForTest();
+                yield return Frames(3);
+                string what = touch ? "the Settings page" : "the Settings dialog", word = shows ? "On" : "Off";
+                VisualElement pressed = null;
+                if (touch)
+                {
+                    VisualElement page = Q("settings-music");
+                    if (page != null) yield return ScrollIntoView(page);
+                    Check(page != null && page.ClassListContains("on") == shows, $"{what}'s Music switch shows {word}, as the Dev switch does");
+                    if (page != null && set.HasValue && set.Value != shows) pressed = page;
+                }
+                else
+                {
+                    VisualElement off = Q("settings-music-off"), on = Q("settings-music-on");
+                    if (off != null) yield return ScrollIntoView(off);
+                    Check(off != null && on != null && on.ClassListContains("active") == shows && off.ClassListContains("active") != shows,
+                        $"{what}'s Music choice shows {word}, as the Dev switch does");
+                    if (off != null && on != null && set.HasValue) pressed = set.Value ? on : off;
+                }
+                if (pressed != null)
+                {
+                    InterfaceClick.Click(pressed, EventModifiers.None, 1);
+                    yield return Frames(2);
+                }
+                if (set.HasValue)
+                    Check(music.On == set.Value, $"{what}'s {(set.Value ? "On" : "Off")} turns the music {(set.Value ? "on" : "off")}");
+                hud.CloseDialogsForTest();
+                yield return Frames(2);
+            }
+            // The Dev panel and its Music pull-out opened again after Settings.
+            IEnumerator BackToMusicPanel(bool check)
+            {
+                if (touch) hud.OpenPhoneDeveloperForTest();
+                else if (!hud.DevPanelOpen) yield return PlayerClick(root.Q<Button>(null, "dev-toggle"), "Dev");
+                yield return Settle();
+                if (!hud.MusicPanelOpen) yield return Press(hud.DevPanelElement.Q<Button>(null, "music-toggle"), "▶ Music");
+                if (check) Check(hud.MusicPanelOpen, "the Music pull-out opens again after Settings");
+            }
         }
+
+        /// <summary>The tracks of the game's music list, once the player has it.</summary>
+        static List<MusicCatalog.Track> Music => MusicPlayer.Current?.Catalog?.all;
     }
 }
