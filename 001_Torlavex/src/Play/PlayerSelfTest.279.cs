@@ -99,9 +99,9 @@ namespace Torlavex.Play
                     });
                     yield return ViewNow();
                     var next = day;
-                    yield return WaitFor(() => Seen() is { } seen && seen.Day >= next, 10f);
+                    yield return WaitFor(() => Seen() >= next, 10f);
                 }
-                var tree = cell.Entries.FirstOrDefault(e => (string)e["species"] == "kiawe");
+                var tree = Kiawe();
                 Check(tree != null && (int?)tree["growth"] >= 4, "the kiawe reached stage 4 (stage " + tree?["growth"] + ")");
                 if (tree == null) { yield break; }
                 controller.Submit(new JObject
@@ -186,7 +186,7 @@ namespace Torlavex.Play
             foreach (var hexIndex in new[] { cell.index }.Concat(cell.neighbors ?? new List<string>()))
             {
                 if (!site.CellsByIndex.TryGetValue(hexIndex, out var hex)) { continue; }
-                if (SiteRules.PlantingBlocker(hex, SpotOf(hex), controller.IsPost(hex.index), trunkSpecies, null) != null) { continue; }
+                if (SiteRules.PlantingBlocker(hex, SpotOf(hex), controller.IsPost(hex.index), trunkSpecies, false) != null) { continue; }
                 controller.SetCapturePlant("wiliwili", hex);
                 yield return Frames(4);
                 if (controller.HoverBlock != null) { refused = hex; break; }
@@ -330,6 +330,68 @@ namespace Torlavex.Play
             yield return ShowPlantRow(trunkId);
             Check(PlantRowIndex(trunkId) >= 0, "the trunk's row is back (" + PlantRowsText() + ")");
             yield return WindowShot("trunk-plant-3-razed");
+
+            // The test's own helpers.
+            JToken SpotOf(SiteData.Cell hex) => Torlavex.Net.WorldCells.Hex(controller.World, hex.index);
+            IEnumerable<JObject> TrunksOf(SiteData.Cell hex) => FallenTrees.FreeTrunks(SpotOf(hex), site.siteId, FallenTrees.RuleTime(controller.World));
+            JObject Kiawe() => SiteRules.Entries(SpotOf(cell)).Select(e => e.Plant).FirstOrDefault(p => (string)p["species"] == "kiawe");
+            // The kiawe's growth stage in the shown world.
+            int Seen() => (int?)Kiawe()?["growth"] ?? 0;
+            // The plant that stands on the trunk, by its host.
+            JObject PlantOnTrunk() => SiteRules.Entries(SpotOf(cell)).Select(e => e.Plant).FirstOrDefault(p => (string)p["hostTrunk"] == trunkId);
+            // Waits until the authority has answered everything sent and the view has caught up.
+            IEnumerator ViewNow()
+            {
+                yield return WaitFor(() => controller.Session.Pending.Count == 0, 10f);
+                yield return Frames(3);
+            }
+            int PlantRowIndex(string id)
+            {
+                var i = 0;
+                foreach (var r in hud.PlantRowsShown) { if (r.Key == id) return i; i++; }
+                return -1;
+            }
+            string PlantRowsText() => string.Join(" | ", hud.PlantRowsShown.Select(r => r.Text));
+            // Turns the plant list to its first page, then on until the plant's row shows.
+            IEnumerator ShowPlantRow(string id)
+            {
+                hud.ForceRefresh();
+                yield return Frames(2);
+                for (var back = 0; back < hud.PlantListPage.Pages; back++) controller.PlantPageStep?.Invoke(-1);
+                yield return Frames(2);
+                for (var page = 1; page < hud.PlantListPage.Pages && PlantRowIndex(id) < 0; page++)
+                {
+                    controller.PlantPageStep?.Invoke(1);
+                    yield return Frames(2);
+                }
+            }
+            IEnumerator ClickRow(VisualElement row) => ClickInterface(row, null, 1);
+            IEnumerator PointAtPouchSlot(int index)
+            {
+                if (windowed) yield return MoveMouse(PanelCenter(hud.PouchCardForTest(index)));
+                controller.PointVerb(Verb.Plant, index);
+                yield return Frames(4);
+            }
+            // The plant ghost stands on the stump's top.
+            bool StumpPreviewShown(out string what)
+            {
+                var foot = FindAnyObjectByType<Previews>()?.VerbGhostFootForTest;
+                what = foot == null ? "no ghost" : $"ghost at {foot}, the stump's top at {stumpTop}";
+                return foot is Vector3 f && stumpTop is Vector3 top && Vector2.Distance(new Vector2(f.x, f.z), new Vector2(top.x, top.z)) < 0.3f;
+            }
+            // A shot of the stump from back metres along the CloseLookDown heading.
+            IEnumerator PreviewShot(string name, float back, float tilt)
+            {
+                if (stumpTop is Vector3 top)
+                {
+                    var (x, z) = SiteFrame.FromUnity(top);
+                    float far = x + Mathf.Sin(CloseLookDown) * back, inward = z + Mathf.Cos(CloseLookDown) * back;
+                    float ground = bootstrap.GroundY(far, inward) + ClickRiseRatio;
+                    bootstrap.CameraController.Frame(SiteFrame.ToUnity(far, ground, inward), 3f, Mathf.Atan2(ground - top.y, back) + tilt, CloseLookDown);
+                    yield return Frames(SwayMaskLayer);
+                }
+                yield return WindowShot(name);
+            }
         }
     }
 }
