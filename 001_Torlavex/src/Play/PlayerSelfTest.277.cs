@@ -74,7 +74,7 @@ namespace Torlavex.Play
             // The slot named Challenger is preferred, else the first slot of kind plant; with
             // neither, the failed check ends the test.
             var slot = pouch.FirstOrDefault(v => v.Name == "Challenger")
-                ?? pouch.FirstOrDefault(v => v.Kind == "plant");
+                ?? pouch.FirstOrDefault(v => v.Species != null && !v.GroundCover);
             Check(slot != null, "a pouch slot holds a species");
             if (slot == null) yield break;
             var species = slot.Species;
@@ -82,7 +82,7 @@ namespace Torlavex.Play
             // Thirty seeds are granted so planting never runs short; the check below only demands
             // ten.
             controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = species, ["amount"] = 30 });
-            yield return WaitFor(() => controller.Pouch.Seeds(species) >= 30, 10);
+            yield return WaitFor(() => ViewModelNow().Pouch.FirstOrDefault(v => v.Species == species)?.Seeds >= 30, 10);
 
             // The slot is looked up again by species in a fresh view model, after the seeding, to
             // read its name and count.
@@ -220,7 +220,7 @@ namespace Torlavex.Play
             Check(planting.All(c => CountAt(c.index, species) == perHex[c.index] + 1)
                 && PlayerPlants() == slotBefore + 3,
                 $"while the slot is on, three taps on three hexes plant exactly three seeds, one in each ({planted}; {slotBefore} → {PlayerPlants()} player plants)");
-            Check(planting.All(c => controller.Field.CellBySetIndex(c.index).Plant?.Species == species),
+            Check(planting.All(c => CountAt(c.index, species) > 0),
                 $"each of the three plants is {species}");
             yield return TapText("slot-on-planted");
 
@@ -241,7 +241,7 @@ namespace Torlavex.Play
             var brushSizes = new (string choice, int size)[] { ("brush-7", 1), ("brush-19", 2) };
             foreach (var (choiceName, size) in brushSizes)
             {
-                yield return HoldInterface(FrameCell("frame-brush"), "Add hexes", () => hud.HoldMenuOpen);
+                yield return HoldInterface(FrameCell("frame-brush"), "Add hexes", () => hud.HoldMenuShown);
                 var choice = Element(v => v.enabledInHierarchy && v is Button button && button.text == choiceName);
                 Check(choice != null,
                     $"holding Add hexes offers each size while the tool is on ({choiceName})");
@@ -256,7 +256,7 @@ namespace Torlavex.Play
                     $"{choiceName} in the hold menu sets the tool's size and keeps the tool on (tool {controller.ActiveBrush}, size {controller.VerbBrushSize}, Add hexes {controller.BrushSelect}, shows \"{BrushSizeShown()}\")");
             }
 
-            yield return HoldInterface(FrameCell("frame-brush"), "Add hexes", () => hud.HoldMenuOpen);
+            yield return HoldInterface(FrameCell("frame-brush"), "Add hexes", () => hud.HoldMenuShown);
             // Off is found the same way as the sizes and must end the tool.
             var off = Element(v => v.enabledInHierarchy && v is Button button && button.text == "Off");
             Check(off != null, "holding Add hexes offers Off while the tool is on");
@@ -374,6 +374,42 @@ namespace Torlavex.Play
                 Check(PlayerPlants() == beforeStep4 && !PlantShown(),
                     $"at step 4, after the tool ends, a tap on the start hex plants nothing ({beforeStep4} → {PlayerPlants()})");
                 yield return ResetControls();
+            }
+
+            // The test's own helpers.
+            // Frames the six hexes again and lets the view settle.
+            IEnumerator LetFieldReset()
+            {
+                var span = chosen.Max(c => (new Vector2(c.x, c.z) - middle).magnitude);
+                camera.Frame(SiteFrame.ToUnity(middle.x, bootstrap.GroundY(middle.x, middle.y) + 4f, middle.y), Mathf.Max(60f, span * 2.2f), 0.9f, 0f);
+                yield return Frames(10);
+            }
+            bool CellDisplayed(SiteData.Cell c) => ScreenOf(c) is var p && p.x > 0f && p.y > 0f && p.x < Screen.width && p.y < Screen.height && !hud.InterfaceAt(p);
+            string chosenState() => string.Join(", ", chosen.Select(c => $"{c.index} at {ScreenOf(c)}{(CellDisplayed(c) ? "" : " hidden")}"));
+            IEnumerable<(string Kind, JObject Plant)> PlantsAt(string index) => SiteRules.Entries(Torlavex.Net.WorldCells.Hex(controller.World, index));
+            int PlayerPlants() => bootstrap.Site.ProjectCells.Sum(c => PlantsAt(c.index).Count(e => (bool?)e.Plant["preExisting"] != true));
+            int CountAt(string index, string kind) => PlantsAt(index).Count(e => (string)e.Plant["species"] == kind);
+            // A numbered shot of the window.
+            IEnumerator TapText(string name) => WindowShot($"touch-tool-{layout}-{++shot:00}-{name}");
+            VisualElement SlotElement() => FrameCell($"frame-slot-{slot.Index}");
+            string toolLineText() => Element(v => v.ClassListContains("fr-tool-line")) is { } toolLineBox
+                ? toolLineBox.Q<Label>()?.text ?? (toolLineBox as TextElement)?.text : null;
+            bool ClearOfControls(Vector2 point) => !hud.InterfaceAt(point);
+            bool PlantShown() => hud.PlantDisplayShown;
+            // Turns the slot on as a tool.
+            IEnumerator ArmSlot(string before)
+            {
+                yield return TapInterface(SlotElement(), $"the {slotName} slot, after {before}");
+                hud.ForceRefresh();
+                yield return Frames(3);
+                Check(controller.ActiveBrush == Verb.Plant, $"after {before}, a tap on the {slotName} slot turns it on as a tool (tool {controller.ActiveBrush})");
+            }
+            IEnumerator ToolEndedBy(string how)
+            {
+                hud.ForceRefresh();
+                yield return Frames(3);
+                Check(controller.ActiveBrush == null && toolLineText() == null,
+                    $"{how} ends the tool and its line (tool {controller.ActiveBrush}, line \"{toolLineText()}\")");
             }
         }
     }
