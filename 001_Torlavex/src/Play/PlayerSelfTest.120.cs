@@ -19,8 +19,6 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
-        // The catalog id of the decor plinth.
-        const string PlinthId = "plinth";
         int reachedLow;
         int reachedTop;
         string reachedWhy;

@@ -25,7 +25,6 @@ namespace Torlavex.Play
         Torlavex.Play.PlayerSelfTest.TutorialClock tutorialClock;
         System.Collections.Generic.Dictionary<string, UnityEngine.Rect> actionPlacesBeforeWin;
         bool tutorialsScaled;
-        const string WonPoint = "after the win";
         string windowFittedTo;
 
         /// <summary>

@@ -39,7 +39,6 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
    /// Height of the middle desktop size, so that size is 1280×720.
    /// </summary>
    const int VegShadowHeight = 720;
-   const int VegShadowWidth = 1280;
 
 /// <summary>
 /// Something is playable when the game lets it happen — not when its look says so.

@@ -27,8 +27,6 @@ namespace Torlavex.Play
 {
 	public sealed partial class PlayerSelfTest : MonoBehaviour
 	{
-		// Tags a dialog size drawn with the taller chip row.
-		const string ChipRowTaller = " taller chips";
 		private sealed partial class SelfTestLambdas
 		{
 			/// <summary>
