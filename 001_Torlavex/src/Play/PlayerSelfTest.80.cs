@@ -75,8 +75,7 @@ namespace Torlavex.Play {
         private int zoomSweepWidth = 1920;
         private int zoomSweepHeight = 1080;
         private readonly List<float> zoomSweepLuma = new List<float>();
-        // The configuration the sweep runs in (ZoomSweepConfiguration), and the sky hour it records.
-        private string zoomSweepConfiguration;
+        // The sky hour the sweep records.
         private float ZoomSweepHour => bootstrap.Lighting != null ? bootstrap.Lighting.hour : 0f;
 
         /// <summary>
