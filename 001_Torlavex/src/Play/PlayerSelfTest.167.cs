@@ -188,6 +188,9 @@ namespace Torlavex.Play
                 // The rows are collected in the scroll view's order, which the next check compares
                 // against the list.
                 List<Button> rows = scroll.Query<Button>(null, "music-row").ToList();
+                Button Row(string clip) => rows.FirstOrDefault(r => RowClip(r) == clip);
+                // Lit: the clip's row marked playing, and no other.
+                bool RowLit(string clip) => rows.All(r => IsPlayingRow(r) == (RowClip(r) == clip));
                 // The comparison is by clip and in order, so a missing, extra or misplaced row
                 // fails it.
                 Check(rows.Select(RowClip).SequenceEqual(tracks.Select(TrackClip)),
@@ -447,10 +450,7 @@ namespace Torlavex.Play
             string RowClip(Button row) => row.name.StartsWith("music-row-") ? row.name.Substring("music-row-".Length) : null;
             string TrackClip(MusicCatalog.Track track) => track.clip;
             string RowTitle(Button row) => row.Q<Label>(null, "music-row-title")?.text;
-            Button Row(string clip) => rows.FirstOrDefault(r => RowClip(r) == clip);
             bool IsPlayingRow(Button row) => row.ClassListContains("music-playing");
-            // Lit: the clip's row marked playing, and no other.
-            bool RowLit(string clip) => rows.All(r => IsPlayingRow(r) == (RowClip(r) == clip));
             // Playing the track again from its start, not where Previous found it.
             bool IsAt(MusicCatalog.Track track) => music.Playing == track.clip && music.Elapsed < 3f;
             bool Resumed() => !choice.Held && music.Playing != null;
