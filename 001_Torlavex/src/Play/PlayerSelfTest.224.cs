@@ -30,6 +30,9 @@ namespace Torlavex.Play
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
         System.Collections.Generic.List<string> razeHexes;
+        UnityEngine.UIElements.Toggle speedSwitch;
+        ProgressLoop loop;
+        long beforeOff;
 
         Torlavex.Live.WorldView swayView;
         string[] swayViews;
@@ -89,9 +92,9 @@ namespace Torlavex.Play
                 + " work to do");
             // Each named view must be "high" or the name of an entry in `SwayClips`.
             Check(swayViews == null || swayViews.All(name => name == "high"
-                || SwayClips.Any(clip => clip.Name == name)),
+                || SwayClips.Any(clip => clip.name == name)),
                 "-orchidSwayViews names only known clips: "
-                    + string.Join(", ", SwayClips.Select(clip => clip.Name)) + ", high");
+                    + string.Join(", ", SwayClips.Select(clip => clip.name)) + ", high");
             // The host tree kind defaults to "kiawe".
             string wood = LaunchArguments.Value("-orchidSwayHost") ?? "kiawe";
             (Cell, string)? mapTree = MapTreeFor(wood, controller, site, swayView);
@@ -107,7 +110,7 @@ namespace Torlavex.Play
             // Every species goes onto the same cell and tree, on the side of the first entry in
             // `OrchidSpots`, one after another.
             foreach (string id in ids)
-                yield return SwayOrchid(id, id, cell, tree, OrchidSpots[0].side, cardClip, cardPop);
+                yield return SwayOrchid(id, id, cell, tree, OrchidSpots[0].d, cardClip, cardPop);
 
             // The high seat is filmed only for clip runs whose view list is absent or includes
             // "high".
@@ -132,11 +135,11 @@ namespace Torlavex.Play
                         ["palette"] = 0, ["tree"] = highTree, ["yaw"] = 35,
                         ["up"] = Mathf.RoundToInt(top * ShotPanSpeed),
                     };
-                    bool placed = controller.Submit(place).ok;
+                    bool placed = controller.Submit(place).sent;
                     Check(placed, $"{ids[0]} goes on {highTree} at {top:0.0} m ({controller.LastProblem})");
                     if (placed)
                     {
-                        yield return WaitForWorld();
+                        yield return RoundTrip();
                         // Takes the last entry in the cell's decor items, so it relies on the
                         // newly placed orchid being appended at the end.
                         JObject item = (WorldCells.Hex(controller.World, highCell.index)?["decor"]?["items"]
@@ -155,7 +158,7 @@ namespace Torlavex.Play
                         Vector3 middle = swayView.Decor.MountForTest(highCell.index, itemId)
                                              ?.Item4.center ?? bark.Matrix.GetColumn(3);
                         Vector3 spot = default, normal = default;
-                        if (!bark.Spot(35f, top, ref spot, ref normal))
+                        if (!bark.Spot(35f, top, out spot, out normal))
                         {
                             Check(false, $"the bark answers at {top} m on {highTree}");
                             yield break;
@@ -173,11 +176,11 @@ namespace Torlavex.Play
                             // `swaySeconds`, so 10 s with the default.
                             yield return SwayClip($"high-{ids[0]}-strong-{label}", SwayStrongLevel,
                                                   swaySeconds * 2f, highCell.index,
-                                                  itemId, () => wind.Set(level, side), middle);
+                                                  itemId, () => SwayFrame(middle, level, 3f, side), middle);
                         }
                         controller.Submit(new JObject { ["type"] = "decor.remove", ["cell"] = highCell.index,
                                                           ["n"] = itemId });
-                        yield return WaitForWorld();
+                        yield return RoundTrip();
                     }
                 }
             }
@@ -348,5 +351,118 @@ namespace Torlavex.Play
             // Restores the saved preference only when the run gets this far.
             ActionSpeed.Preference = preference;
         }
+    
+        /// <summary>
+        /// An orchid put on the tree's bark at yaw 35 and the height, found again by its number,
+        /// filmed in the sway clips and popped as the run asks, then removed.
+        /// </summary>
+        IEnumerator SwayOrchid(string orchidId, string label, Cell cell, string treeId, float up, bool clips, bool pop)
+        {
+            var controller = bootstrap.Controller;
+            Vector3 spot, facing;
+            if (!swayView.BarkSurfaceOf(treeId, out BarkSurface bark) || !bark.Spot(35f, up, out spot, out facing))
+            {
+                Check(false, $"the bark answers at {up} m on {treeId}");
+                yield break;
+            }
+            var place = new JObject
+            {
+                ["type"] = "decor.place", ["cell"] = cell.index, ["item"] = orchidId, ["palette"] = 0,
+                ["tree"] = treeId, ["yaw"] = 35, ["up"] = Mathf.RoundToInt(up * ShotPanSpeed)
+            };
+            bool placed = controller.Submit(place, null, true).sent;
+            Check(placed, $"{orchidId} goes on {treeId} at {up} m ({controller.LastProblem})");
+            if (!placed)
+                yield break;
+            yield return RoundTrip();
+            JObject item = (WorldCells.Hex(controller.World, cell.index)?["decor"]?["items"] as JArray)?.OfType<JObject>().LastOrDefault();
+            if (item == null)
+            {
+                Check(false, orchidId + " is in the world");
+                yield break;
+            }
+            long n = (long)item["n"];
+            yield return Frames(SwayMaskLayer);
+            Vector3 middle = swayView.Decor.MountForTest(cell.index, n)?.Item4.center ?? (Vector3)bark.Matrix.GetColumn(3);
+            Vector3 level = new Vector3(facing.x, 0f, facing.z).normalized;
+            if (clips)
+                foreach (var (name, hold, distance, side) in SwayClips)
+                {
+                    // Without -orchidSwayViews every clip is recorded.
+                    if (swayViews != null && !swayViews.Contains(name))
+                        continue;
+                    yield return SwayClip(label + "-" + name, hold, swaySeconds, cell.index, n,
+                        () => SwayFrame(middle, level, distance, side), middle);
+                }
+            if (pop)
+                yield return SwayPop(orchidId, cell.index, n, middle, level);
+            controller.Submit(new JObject { ["type"] = "decor.remove", ["cell"] = cell.index, ["n"] = n }, null, true);
+            yield return RoundTrip();
+        }
+
+        /// <summary>Up to 10 s for the session's pending requests to come back.</summary>
+        IEnumerator RoundTrip() => WaitFor(() => bootstrap.Controller.Session.Pending.Count == 0, 10f);
+
+        long NowMs() => bootstrap.Controller.ServerNowMs;
+
+        /// <summary>A hex of the field: inside the bounds, not excluded, no pasture or infrastructure.</summary>
+        static bool IsFieldCell(Cell c) => c.boundary != null && !c.excluded && c.pasture == null && c.infrastructure.Count == 0;
+
+        int SeedsIn(Cell c) => SiteRules.CollectByFilter(World, c, "all", bootstrap.Controller.Catalog).Seeds;
+
+        /// <summary>A field hex with residents or wild cover to raze.</summary>
+        bool IsRazeTarget(Cell c) => IsFieldCell(c)
+            && SiteRules.Residents(WorldCells.Hex(World, c.index)).Count + GroundCoverSlots.WildCover(c, WorldCells.Hex(World, c.index)).Count > 0;
+
+        /// <summary>A field hex outside the raze with a seed to collect.</summary>
+        bool IsCollectTarget(Cell c) => IsFieldCell(c) && !razeHexes.Contains(c.index) && SeedsIn(c) >= 1;
+
+        bool SpeedSwitchShown() => bootstrap.Controller.DeveloperToolsEnabled;
+
+        /// <summary>Opens the Dev panel's Gameplay pull-out and clicks Action speed ×10.</summary>
+        IEnumerator ClickSpeedSwitch()
+        {
+            var hud = bootstrap.Interface;
+            hud.DevPanelOpen = true;
+            hud.ForceRefresh();
+            yield return Frames(5);
+            if (!hud.GameplayPanelOpen)
+            {
+                yield return ClickInterface(InterfaceElement(e => e is UnityEngine.UIElements.Button && e.ClassListContains("gameplay-toggle")));
+                yield return Frames(5);
+            }
+            speedSwitch = hud.PullOutForTest("gameplay").Item1?.Q<UnityEngine.UIElements.Toggle>("action-speed-x10");
+            if (speedSwitch == null)
+                yield break;
+            yield return ScrollIntoView(speedSwitch);
+            yield return ClickInterface(speedSwitch);
+        }
+
+        /// <summary>The paces of a job's row in the world, or null.</summary>
+        JArray AuthorityPaces(JobHandle job) =>
+            (bootstrap.Controller.World?["jobs"] as JArray)?.OfType<JObject>().FirstOrDefault(r => (string)r["id"] == job.Id)?["paces"] as JArray;
+
+        JArray AuthorityRazePaces() => AuthorityPaces(raze);
+
+        bool AuthorityPacedOn() => AuthorityPaces(raze) is { Count: > 0 };
+
+        /// <summary>The last pace back at one item a second.</summary>
+        bool AuthorityPacedOff() => AuthorityRazePaces() is { Count: > 0 } paces && (long)paces[paces.Count - 1]["itemMs"] == 1000L;
+
+        bool SecondAfterPaceOn() => NowMs() >= onAt + 1000L;
+
+        bool SecondsAfterPaceOff() => NowMs() >= paceAt + 2200L;
+
+        /// <summary>
+        /// The HUD's Raze loop busy and within 5 items of the job; loop and gap are kept for the
+        /// report.
+        /// </summary>
+        bool RazeLoopFollows() => (loop = bootstrap.Interface.LoopOf(Verb.Raze)) != null && loop.Busy
+            && (gap = Mathf.Abs(loop.Target * raze.Total - raze.DoneAt(NowMs()))) < 5f;
+
+        bool CompostSpedUp() => Materials.CompostSpeed(bootstrap.Controller.Session.World) == 10L;
+
+        /// <summary>The job's items still left at the time before the off click.</summary>
+        int ItemsLeft(JobHandle job) => job != null ? job.Total - job.DoneAt(beforeOff) : 0;
     }
 }
