@@ -163,7 +163,7 @@ namespace Torlavex.Play
                     // the slop and 10 more pixels, then is clamped on screen; the check after it
                     // makes sure the clamp still leaves more than slop + 4 pixels of upward
                     // travel.
-                    var dragTo = OnScreen(dragFrom + Vector2.up * (PixelsPerMetre(sunk) * SwayCalmLevel + slop + 10f));
+                    var dragTo = ClampToScreen(dragFrom + Vector2.up * (PixelsPerMetre(sunk) * SwayCalmLevel + slop + 10f));
                     Check(OnField(dragFrom) && dragTo.y - dragFrom.y > slop + 4f,
                         $"after a reload the drag up starts on the field, with room above it ({dragFrom} to {dragTo}{WhatIsAt(dragFrom)})");
                     yield return Drag(NextInterfaceTouch(), dragFrom, dragTo, 12);
@@ -788,7 +788,7 @@ namespace Torlavex.Play
                     var dragFrom = spotPoint;
                     // Moves the tilt SwayCalmLevel tiltSpans up from the press, enough for the
                     // drawn tilt to differ from the record before the way out is taken.
-                    var dragTo = OnScreen(new Vector2(dragFrom.x, dragFrom.y + SwayCalmLevel * tiltSpan));
+                    var dragTo = ClampToScreen(new Vector2(dragFrom.x, dragFrom.y + SwayCalmLevel * tiltSpan));
                     Check(OnField(dragFrom), $"the drag before {way} starts on the field ({dragFrom}{WhatIsAt(dragFrom)})");
                     Check(controller.DecorHoldsAt(dragFrom), $"the drag before {way} starts on the spotlight ({dragFrom})");
                     yield return Drag(NextInterfaceTouch(), dragFrom, dragTo, 12);
@@ -875,5 +875,107 @@ namespace Torlavex.Play
             // settled.
             yield return DecorHeightDone();
         }
+    
+        /// <summary>Where every run of the Height test ends: the animals move again.</summary>
+        IEnumerator DecorHeightDone()
+        {
+            yield return SetAnimalsFrozen(false, "decor height");
+        }
+
+        /// <summary>Edit on or off, through the tool key (F) or, by touch, the controller's tool.</summary>
+        IEnumerator SetEditMode(bool on)
+        {
+            if (controller.DecorEditing == on) yield break;
+            if (touch) controller.SetDecorTool(on ? DecorTool.Edit : DecorTool.Place);
+            else yield return PressKey(Key.F);
+            hud.ForceRefresh();
+            yield return Frames(3);
+        }
+
+        /// <summary>Up to 15 s (real time) for the authority to answer every edit, then four frames.</summary>
+        IEnumerator SettleDecor()
+        {
+            var until = Time.realtimeSinceStartup + 15f;
+            while (controller.Session.Pending.Count > 0 && Time.realtimeSinceStartup < until) yield return null;
+            if (controller.Session.Pending.Count > 0)
+                Check(false, $"the authority answers each edit within 15 s ({controller.Session.Pending.Count} waiting)");
+            yield return Frames(4);
+        }
+
+        /// <summary>The test's clock moved past the 0.4 s quiet after the last press, so the edit goes out.</summary>
+        IEnumerator AwaitDecorSend()
+        {
+            decorClock += 0.5f;
+            controller.DecorClockForTest = decorClock;
+            yield return Frames(3);
+            yield return SettleDecor();
+        }
+
+        /// <summary>
+        /// Places the item at the first of a few spots around the point whose ghost stands clear,
+        /// and hands back its hex and number once the authority has it. A bench or a spotlight faces
+        /// the camera.
+        /// </summary>
+        IEnumerator PlaceDecor(string id, Vector2 spot, System.Action<(SiteData.Cell, long)> placed)
+        {
+            controller.ChooseDecor(id, 0);
+            controller.SetDecorYawForTest(id == WalkInBenchId || id == "solar-spotlight"
+                ? Mathf.RoundToInt(Mathf.Repeat(Mathf.Atan2(toEye.x, -toEye.y) * Mathf.Rad2Deg, 360f)) % 360 : 0);
+            foreach (var (x, z) in new[] { (0f, 0f), (0.5f, 0f), (-0.5f, 0f), (0f, 0.5f), (0f, -0.5f), (WallStartMeters, WallStartMeters), (-0.8f, -0.8f) })
+            {
+                controller.AimDecorForTest(new Vector2(spot.x + x, spot.y + z));
+                var ghost = controller.DecorGhost;
+                if (!ghost.HasValue || ghost.Value.Item6 != null || ghost.Value.Item7 != null || ghost.Value.Item8 != null)
+                    continue;
+                var before = controller.DecorPlacedForTest;
+                controller.PlaceDecor();
+                if (controller.DecorPlacedForTest != before + 1)
+                    continue;
+                yield return SettleDecor();
+                var cell = ghost.Value.Item1;
+                var found = DecorIn(cell).OfType<JObject>().LastOrDefault(f => (string)f["item"] == id);
+                if (found != null)
+                {
+                    placed((cell, (long)found["n"]));
+                    yield break;
+                }
+            }
+            Check(false, $"a {id} is placed near ({spot.x:0.0}, {spot.y:0.0}) ({controller.LastProblem}; ghost {controller.DecorGhost?.Item6})");
+        }
+
+        /// <summary>H in the state named: Height stays off, and the newest problem says why.</summary>
+        IEnumerator ExpectProblem(string state, string why)
+        {
+            var before = controller.ProblemSequence;
+            yield return PressKey(Key.H);
+            Check(!controller.DecorHeightOn && controller.ProblemSequence > before && controller.LastProblem == why,
+                state + ", H does nothing, and says why (" + controller.LastProblem + ")");
+        }
+
+        /// <summary>A click (a tap by touch) on the decoration selects it, and only it.</summary>
+        IEnumerator SelectDecor((SiteData.Cell, long) at, string what)
+        {
+            var point = fieldCamera.WorldToScreenPoint(DrawnPosition(at) + Vector3.up * 0.05f);
+            var screen = new Vector2(point.x, point.y);
+            var on = point.z > 0 && OnField(screen);
+            if (!on && touch)
+            {
+                yield return FrameClearOfInterface(DrawnPosition(at) + Vector3.up * 0.05f);
+                point = fieldCamera.WorldToScreenPoint(DrawnPosition(at) + Vector3.up * 0.05f);
+                screen = new Vector2(point.x, point.y);
+                on = point.z > 0 && OnField(screen);
+            }
+            Check(on, $"no panel covers the {what}, and it stands in the window ({screen}, {point.z:0.0} m ahead{WhatIsAt(screen)})");
+            if (!on) yield break;
+            if (touch) yield return QuickTap(screen); else yield return Click(screen);
+            yield return Frames(6);
+            hud.ForceRefresh();
+            yield return Frames(3);
+            Check(controller.DecorSelection.Count == 1 && controller.DecorSelection[0].Item1 == at.Item1.index
+                  && controller.DecorSelection[0].Item2 == at.Item2,
+                $"a {(touch ? "tap" : "click")} on the {what} selects it ({string.Join(",", controller.DecorSelection)})");
+        }
+
+        static bool IsOptionDSetButton(UnityEngine.UIElements.VisualElement e) => IsSetButton(e) && Visible(e);
     }
 }
