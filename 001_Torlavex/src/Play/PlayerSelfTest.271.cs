@@ -74,8 +74,8 @@ namespace Torlavex.Play
             // are also in the candidate list and whose BaseNormal.y is within 0.01 of it. For
             // example, Cluster(a, 3), with qualifying neighbours b, c and d, gives [a, b, c]. A
             // shorter list is dropped by the exact-count filters below.
-            List<Cell> Cluster(Cell first, int size) => new[] { first }.Concat(controller.NearbyHexes(first, 1)
-                .Select(other => controller.Sim.World.CellAt(other))
+            List<Cell> Cluster(Cell first, int size) => new[] { first }.Concat((first.neighbors ?? new List<string>())
+                .Select(other => bootstrap.Site.CellsByIndex.TryGetValue(other, out var near) ? near : null)
                 .Where(other => emptyAtCentre.Contains(other) && Mathf.Abs(other.BaseNormal.y - first.BaseNormal.y) < 0.01f)
                 .Take(size - 1)).ToList();
             var pairs = emptyAtCentre.Select(first => Cluster(first, 2)).Where(hexes => hexes.Count == 2).ToList();
@@ -101,7 +101,7 @@ namespace Torlavex.Play
             yield return Shot("tool-on");
             // The slot on: a hold on the first hex plants the species at its centre, and the tool stays on
             yield return Press(NextInterfaceTouch(), ScreenOf(held), WallStartMeters);
-            yield return WaitFor(() => controller.ViewForTest(held).Species == species, 10f);
+            yield return WaitFor(() => ObjectsIn(held).Any(p => (string)p["species"] == species), 10f);
             yield return WaitForObjectSettled();
             var centred = ObjectsIn(held);
             // A centre plant means a distance of at most 1e-6 from the hex centre. The tap check
@@ -112,7 +112,7 @@ namespace Torlavex.Play
             // A tap on the second hex: the tool stays on, and the tap plants at a random place
             var before = WorldTapDiagnostics(ScreenOf(tapped));
             yield return Tap(NextInterfaceTouch(), ScreenOf(tapped));
-            yield return WaitFor(() => controller.ViewForTest(tapped).Species == species, 10f);
+            yield return WaitFor(() => ObjectsIn(tapped).Any(p => (string)p["species"] == species), 10f);
             yield return WaitForObjectSettled();
             var scattered = ObjectsIn(tapped);
             Check(scattered.Count == 1 && Distance(tapped, scattered[0]) > 1e-6, $"a tap on {tapped.index} still plants one {species} at a random place ({DiagnosePlant(tapped)}; before the tap: {before})");
@@ -174,10 +174,10 @@ namespace Torlavex.Play
             // The lambda gives the hold the condition that all three selected hexes show the
             // species.
             yield return HoldInterface(FrameCell($"frame-slot-{slot.Index}"), $"the pouch slot of {species}",
-                () => selectHexes.All(cell => controller.ViewForTest(cell).Species == species));
+                () => selectHexes.All(cell => ObjectsIn(cell).Any(p => (string)p["species"] == species)));
             // Unhooked after the hold so later presses on the slot do not set the flag.
             if (slotCell is Button sameButton) sameButton.clicked -= OnSlotClicked;
-            yield return WaitFor(() => selectHexes.All(cell => controller.ViewForTest(cell).Species == species), 15f);
+            yield return WaitFor(() => selectHexes.All(cell => ObjectsIn(cell).Any(p => (string)p["species"] == species)), 15f);
             yield return WaitForObjectSettled();
             foreach (var cell in selectHexes)
             {
@@ -239,6 +239,46 @@ namespace Torlavex.Play
             // Restores the interface scale saved before the test changed it.
             hud.Panel.scale = savedScale;
             yield return Frames(5);
+
+            // The test's own helpers.
+            bool IsTreeOrShrub(string kind) => kind != null && controller.Catalog.Get(kind) is { } found && !found.isGroundCover;
+            // The plants of a hex on the authority.
+            List<JObject> ObjectsIn(Cell cell) => SiteRules.Entries(Torlavex.Net.WorldCells.Hex(controller.ConfirmedWorld, cell.index)).Select(e => e.Plant).ToList();
+            // How far a plant stands from its hex's centre, in metres.
+            double Distance(Cell cell, JObject plant) =>
+                Math.Sqrt(Math.Pow((double?)plant["position"]?["x"] ?? 0d, 2) + Math.Pow((double?)plant["position"]?["z"] ?? 0d, 2));
+            string DiagnosePlant(Cell cell) => ObjectsIn(cell) is { Count: > 0 } plants
+                ? string.Join("; ", plants.Select(p => $"{p["species"]} {p["id"]} {Distance(cell, p):0.000000} m from the centre"))
+                : "no plant in " + cell.index;
+            IEnumerator WaitForObjectSettled()
+            {
+                yield return WaitFor(() => controller.Session.Pending.Count == 0, 10f);
+                yield return Frames(5);
+            }
+            IEnumerator FrameCells(IEnumerable<Cell> cells, float distance, float pitch)
+            {
+                var x = cells.Average(c => c.x);
+                var z = cells.Average(c => c.z);
+                camera.Frame(Torlavex.World.SiteFrame.ToUnity(x, bootstrap.GroundY(x, z), z), distance, pitch, camera.Yaw);
+                yield return Frames(10);
+            }
+            IEnumerator BringIntoView(IEnumerable<Cell> cells) => FrameCells(cells, 30f, 1.15f);
+            bool InField(Cell cell) => ScreenOf(cell) is var p && p.x > 0f && p.y > 0f && p.x < Screen.width && p.y < Screen.height && !hud.InterfaceAt(p);
+            // Frames each cluster in turn until one shows whole in the field, clear of the controls.
+            IEnumerator ReachHexes(IEnumerable<List<Cell>> clusters, string what)
+            {
+                foreach (var cluster in clusters.Take(10))
+                {
+                    yield return FrameCells(cluster, 11f, 1.15f);
+                    if (cluster.All(InField)) { framed = cluster; break; }
+                }
+                Check(framed != null, $"{what} show in the field, clear of the controls");
+            }
+            string TouchReach() => $"brush {controller.ActiveBrush}, {controller.Selection.Count} hexes, {controller.Session.Pending.Count} pending";
+            bool AnyPlantPlanted() => controller.Jobs.Handles.Any(job => job.Verb == JobVerb.Plant && job.RunningAt(controller.ServerNowMs));
         }
+
+        /// The hexes the last ReachHexes framed.
+        List<Cell> framed;
     }
 }
