@@ -93,7 +93,8 @@ namespace Torlavex.Play
             backTarget = default;
             backDistance = 0f;
             Debug.Log($"SelfTest: the tree stands {TreeOffset(cell, tree).magnitude:0.0} m from the middle of {cell.index} (apothem {Apothem(cell):0.0} m); with the hex framed it shows at {TreeScreen(cell, tree)}.");
-            yield return FrameHex(cell);
+            FrameHex(cell);
+            yield return Frames(5);
             var held = TreeScreen(cell, tree);
             var heldCell = controller.CellAt(held);
             // When no hex lies under the point the pick is skipped and stays null, so the Check
@@ -206,7 +207,8 @@ namespace Torlavex.Play
                         controller.ApplySelection(new[] { cell.index }, SiteController.SelectOp.Replace, true);
                     hud.ForceRefresh();
                     yield return Frames(3);
-                    yield return FrameHex(cell);
+                    FrameHex(cell);
+            yield return Frames(5);
                     yield return Frame5OpenHexInfo("the two trees' rows");
                     var bothRows = hud.PlantDisplayRows.ToList();
                     // Row positions are looked up again, since the second tree's row can shift the
@@ -257,7 +259,7 @@ namespace Torlavex.Play
 
             // a hold on a tree that was here before offers Select similar and says why it cannot move
             var oldTrees = bootstrap.Site.cells.Where(c => c != cell)
-                                               .Select(c => (c, controller.TouchPlantShapes(c)))
+                                               .Select(c => (c, controller.TouchPlantShapes(c).ToList()))
                                                .Where(p => p.Item2.Count == 1 && controller.MoveTreeProblem(p.Item1, p.Item2[0].Item1) != null)
                                                .OrderBy(p => p.Item2[0].Item4)
                                                .Take(5).ToList();
@@ -299,6 +301,62 @@ namespace Torlavex.Play
             controller.Deselect();
             // The interface scale saved at the start is put back.
             hud.Panel.scale = scale;
+
+            // The test's own helpers.
+            IEnumerator CameraAt(SiteData.Cell at, float distance)
+            {
+                camera.Frame(SiteFrame.ToUnity(at.x, bootstrap.GroundY(at.x, at.z), at.z), distance, 0.9f, camera.Yaw);
+                yield return Frames(10);
+            }
+            IEnumerator Capture(string where, string name) => WindowShot($"touch-move-tree-{where}-{++shot:00}-{name}");
+            (string plantId, float x, float z, float height, float half) Shape(SiteData.Cell at, string id) =>
+                controller.TouchPlantShapes(at).FirstOrDefault(p => p.plantId == id);
+            // Where the tree is drawn, and where it stands on the authority, from its hex's middle.
+            Vector2 TreeDrawnOffset(SiteData.Cell at, string id) => new Vector2(Shape(at, id).x - at.x, Shape(at, id).z - at.z);
+            Vector2 TreeOffset(SiteData.Cell at, string id) =>
+                SiteRules.Residents(Torlavex.Net.WorldCells.Hex(controller.ConfirmedWorld, at.index)).FirstOrDefault(p => (string)p["id"] == id)?["position"] is JToken position
+                    ? new Vector2((float?)position["x"] ?? 0f, (float?)position["z"] ?? 0f) : Vector2.zero;
+            Vector2 TreeScreen(SiteData.Cell at, string id) => OnPlant(Shape(at, id).x, Shape(at, id).z, Shape(at, id).height);
+            IEnumerator StartMove(string what)
+            {
+                yield return TapInterface(TestElement("move-tree"), $"Move tree, {what}", true);
+                yield return Frames(5);
+                hud.ForceRefresh();
+                yield return Frames(3);
+                Check(controller.MoveHeld && TestElement("move-confirm") != null && TestElement("move-cancel") != null,
+                      $"{what}: Move tree starts the move with Cancel and Confirm (moving {controller.MovingPlantId ?? "nothing"})");
+            }
+            // Drags the tree half an apothem from its hex's middle, toward the angle.
+            IEnumerator DragTree(SiteData.Cell at, string id, string what, float angle)
+            {
+                backTarget = camera.Target;
+                backDistance = camera.Distance;
+                var before = TreeDrawnOffset(at, id);
+                var reach = Apothem(at) * 0.5f;
+                float toX = at.x + Mathf.Cos(angle) * reach, toZ = at.z + Mathf.Sin(angle) * reach;
+                yield return Drag(1, TreeScreen(at, id), OnPlant(toX, toZ, 0f), 10);
+                yield return Frames(5);
+                var moved = Vector2.Distance(TreeDrawnOffset(at, id), before);
+                if (moved < 0.05f) dragMisses += $" {what}: the drag moved it {moved:0.00} m;";
+                Check(moved >= 0.05f && controller.MoveHeld, $"{what}: a drag moves the tree ({before} → {TreeDrawnOffset(at, id)})");
+            }
+            IEnumerator EndFieldMove(SiteData.Cell at, string id, string what)
+            {
+                var before = ConfirmedPosition(at, id);
+                var sent = controller.PlantMovesSentForTest;
+                yield return TapInterface(TestElement("move-confirm"), $"Confirm, {what}", true);
+                yield return WaitFor(() => !controller.MoveHeld && ConfirmedPosition(at, id) != before, 10f);
+                Check(!controller.MoveHeld && controller.PlantMovesSentForTest == sent + 1 && ConfirmedPosition(at, id) != before,
+                      $"{what}: Confirm sends one plant.move and the tree stands where it was dragged ({before} → {ConfirmedPosition(at, id)};{dragMisses})");
+                camera.Frame(backTarget, backDistance, camera.Pitch, camera.Yaw);
+            }
+            IEnumerator EndRowMove(SiteData.Cell at, string id, string what)
+            {
+                yield return EndFieldMove(at, id, what);
+                hud.ForceRefresh();
+                yield return Frames(3);
+                Check(hud.PlantDisplayShown, $"{what}: the Plant display stays after the move");
+            }
         }
 
         /// <summary>The interface element of that name (a hold-menu action such as move-tree), or null when it is not built.</summary>
