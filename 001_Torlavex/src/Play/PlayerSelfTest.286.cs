@@ -96,8 +96,8 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
             ["item"] = orchid,
             ["palette"] = 0,
             ["tree"] = id,
-            ["yaw"] = OrchidSpots[1].yaw,
-            ["up"] = Mathf.RoundToInt(OrchidSpots[1].up * 100f)
+            ["yaw"] = OrchidSpots[1].angle,
+            ["up"] = Mathf.RoundToInt(OrchidSpots[1].d * 100f)
         }, null, true).Item1;
         Check(accepted, "the " + orchid + " goes on the " + host + " (" + controller.LastProblem + ")");
         yield return WaitAfterPlacing();
@@ -124,7 +124,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         var spotPoint = Vector3.zero;
         var spotNormal = Vector3.zero;
         if (!view.BarkSurfaceOf(id, out var bark)
-            || !bark.Spot((float)OrchidSpots[1].yaw, OrchidSpots[1].up, ref spotPoint, ref spotNormal))
+            || !bark.Spot((float)OrchidSpots[1].angle, OrchidSpots[1].d, out spotPoint, out spotNormal))
         {
             Check(false, "the " + host + " has a bark surface");
             yield return SetAnimalsFrozen(false, "view zoom");
@@ -132,8 +132,8 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         }
         // The plant centre falls back from the mount's bounds to the drawn point, and then to the
         // origin.
-        plantMiddle = view.Decor.MountForTest(mapCell.index, mount)?.Bounds.center
-            ?? view.Decor.DrawnAt(mapCell.index, mount)?.point ?? Vector3.zero;
+        plantMiddle = view.Decor.MountForTest(mapCell.index, mount)?.Leaves.center
+            ?? view.Decor.DrawnAt(mapCell.index, mount)?.foot ?? Vector3.zero;
         plantHeight = view.Decor.DrawnBounds(mapCell.index, mount)?.size.y ?? .45f;
         // Only the horizontal part of the bark normal is kept. For a normal along +z, atan2(0, 1)
         // is 0 and yaw is π; for +x, atan2(1, 0) is π/2 and yaw is π/2.
@@ -392,6 +392,43 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         HoldZoomKey(false);
         yield return WaitFor(ZoomEnded, 6f);
         yield return SetAnimalsFrozen(false, "view zoom");
+
+        // The test's own helpers.
+        IEnumerator WaitAfterPlacing() => WaitFor(() => controller.Session.Pending.Count == 0, 10f);
+        // Stands the orbit off the plant at that distance, facing it, and lets the view settle.
+        IEnumerator Dolly(float distance)
+        {
+            orbit.Frame(plantMiddle, distance, 0.05f, yaw);
+            yield return Frames(frames);
+        }
+        // The lens's pixels to the window's, where the pointer and touches land.
+        Vector2 ToTouch(Vector2 at) => new Vector2(at.x * Screen.width / lens.pixelWidth, at.y * Screen.height / lens.pixelHeight);
+        void PointAt(Vector2 at, float scroll) =>
+            InputSystem.QueueStateEvent(mouse, new MouseState { position = ToTouch(at), scroll = new Vector2(0f, scroll) });
+        float PlantPixelHeight() =>
+            ((Vector2)lens.WorldToScreenPoint(plantMiddle + Vector3.up * plantHeight * 0.5f) - (Vector2)lens.WorldToScreenPoint(plantMiddle - Vector3.up * plantHeight * 0.5f)).magnitude;
+        IEnumerator Record(string what)
+        {
+            Debug.Log($"SelfTest: view zoom {what}: field of view {lens.fieldOfView:0.00}°, power {orbit.ViewZoomPower:0.0}, the plant at {PlantOnScreen()}, {PlantPixelHeight():0} px tall");
+            yield return null;
+        }
+        IEnumerator RecordClip(int count)
+        {
+            for (var i = 0; i < count; i++) yield return SaveWindow($"clip/f{clipFrame++:0000}");
+        }
+        bool ZoomNarrowed() => orbit.ViewZoomPower > 7f;
+        bool ViewCameBack() => !orbit.ViewZoomActive && lens.fieldOfView == restFov;
+        bool RazeAnswered() => controller.PendingRaze == null;
+        bool ZoomActive() => orbit.ViewZoomActive;
+        bool ZoomEnded() => !orbit.ViewZoomActive;
+        // After the release the view eases back to the pose it had before the hold.
+        IEnumerator ReleaseReturns(string what, Vector3 position, Quaternion rotation, float distance)
+        {
+            yield return WaitFor(ViewCameBack, 6f);
+            Check(ViewCameBack() && (lens.transform.position - position).sqrMagnitude < 1e-06f
+                  && Quaternion.Angle(lens.transform.rotation, rotation) < 0.2f && Mathf.Approximately(orbit.Distance, distance),
+                  $"{what}: the release eases the view back ({lens.fieldOfView:0.00}° of {restFov:0.00}°, {Quaternion.Angle(lens.transform.rotation, rotation):0.00}° turned)");
+        }
     }
 
     /// Where the zoomed plant's middle shows in the window, in pixels.
