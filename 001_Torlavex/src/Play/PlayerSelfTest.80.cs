@@ -75,6 +75,8 @@ namespace Torlavex.Play {
         private int zoomSweepWidth = 1920;
         private int zoomSweepHeight = 1080;
         private readonly List<float> zoomSweepLuma = new List<float>();
+        // The sky hour the sweep records.
+        private float ZoomSweepHour => bootstrap.Lighting != null ? bootstrap.Lighting.hour : 0f;
 
         /// <summary>
         /// Builds the whole report as one JObject and writes it in a single call, so the file holds
