@@ -46,7 +46,7 @@ namespace Torlavex.Play
             // want is the origin height the view itself picks; lowest is the pose worked out
             // against the far ground.
             float want = decor.GroundPose(id, x, z, 20).pos.y;
-            float lowest = DecorView.DecorationPose(look, x, z, 20, whole).pos.y;
+            float lowest = DecorView.DecorationPose(look, x, z, 20, whole).Item1.y;
             // cap is NaN without a foundation and only feeds a message.
             float cap = look.Foundation != null ? look.Bury : float.NaN;
             // over is positive when the origin sits above the highest near ground under the
@@ -72,18 +72,18 @@ namespace Torlavex.Play
                         // Each pass poses the item on one sampler and tests its base plane at a 5
                         // by 5 grid over the outline.
                         var placed = DecorView.DecorationPose(look, x, z, 20, height);
-                        var normal = placed.rot * Vector3.up;
+                        var normal = placed.Item2 * Vector3.up;
                         float local = float.MinValue, ground = float.MinValue;
                         for (int column = -2; column <= 2; column++)
                             for (int row = -2; row <= 2; row++)
                             {
                                 // column and row run from -2 to 2, so column/2 runs from -1 to 1
                                 // and the grid spans from -Outline to +Outline around the origin.
-                                var point = placed.pos + leaning * new Vector3(look.Outline.x * column / 2f, 0f, look.Outline.y * row / 2f);
+                                var point = placed.Item1 + leaning * new Vector3(look.Outline.x * column / 2f, 0f, look.Outline.y * row / 2f);
                                 // This is the height of the base plane above the sample point,
-                                // found from the plane through placed.pos with this normal: y0
+                                // found from the plane through placed.Item1 with this normal: y0
                                 // minus (dx·nx + dz·nz)/ny.
-                                float ray = placed.pos.y - ((point.x - placed.pos.x) * normal.x + (point.z - placed.pos.z) * normal.z) / normal.y;
+                                float ray = placed.Item1.y - ((point.x - placed.Item1.x) * normal.x + (point.z - placed.Item1.z) * normal.z) / normal.y;
                                 var (gx, gz) = SiteFrame.FromUnity(point);
                                 // local keeps the highest the base floats over the ground, and
                                 // ground keeps the deepest the ground rises above the base; for

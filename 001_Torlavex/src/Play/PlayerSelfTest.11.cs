@@ -255,10 +255,10 @@ namespace Torlavex.Play
             // pokes past either edge of the button, with 0.5 pt of slack.
             var spilling = buttons.SelectMany(b => b.Query<Label>().ToList()
                     .Where(l => Displayed(l) && l.text.Length > 0
-                        && (GetContentWidth(l) > b.contentRect.width + 0.5f
+                        && (Fit(l) > b.contentRect.width + 0.5f
                             || l.worldBound.xMin < b.worldBound.xMin - 0.5f
                             || l.worldBound.xMax > b.worldBound.xMax + 0.5f))
-                    .Select(l => $"\"{l.text}\" {GetContentWidth(l):0.#} pt in {b.name}'s {b.contentRect.width:0.#} pt"))
+                    .Select(l => $"\"{l.text}\" {Fit(l):0.#} pt in {b.name}'s {b.contentRect.width:0.#} pt"))
                 .ToList();
             var overflowing = buttons.Where(b => b.worldBound.xMin < bar.worldBound.xMin - 0.5f
                     || b.worldBound.xMax > bar.worldBound.xMax + 0.5f)
@@ -299,7 +299,7 @@ namespace Torlavex.Play
             var globe = director.Interface;
             // The card's current screen size is kept so the restore can wait until the layout
             // returns to it.
-            var card0 = globe.CardBoxForTest.screen;
+            var card0 = globe.CardBoxForTest.panelSize;
             var panels = new List<PanelSettings> { globe.Panel, hud.Panel };
             panels.AddRange(globe.OverlayPanels);
             // Each panel's target, scale and clear flag are saved as a tuple before any of them is
@@ -323,11 +323,11 @@ namespace Torlavex.Play
             yield return Frames(10);
             // Readings are taken only once the globe reports the new size, within a wait of 5,
             // then three more frames let the layout settle.
-            yield return WaitFor(() => (globe.CardBoxForTest.screen - screen).magnitude < 1f, 5);
+            yield return WaitFor(() => (globe.CardBoxForTest.panelSize - screen).magnitude < 1f, 5);
             yield return Frames(3);
             // Checked again because WaitFor can end without the condition holding.
-            Check((globe.CardBoxForTest.screen - screen).magnitude < 1f,
-                $"{shape}: the planet lays out {width} × {height} pt ({globe.CardBoxForTest.screen})");
+            Check((globe.CardBoxForTest.panelSize - screen).magnitude < 1f,
+                $"{shape}: the planet lays out {width} × {height} pt ({globe.CardBoxForTest.panelSize})");
             DesktopUpdateCheckBox(globe, shape);
             // Settings are restored before the texture is released, so no panel is left pointing
             // at a destroyed target.
@@ -341,7 +341,7 @@ namespace Torlavex.Play
             Destroy(target);
             hud.ForceRefresh();
             // Waits until the card is back to its original size before the next test runs.
-            yield return WaitFor(() => (globe.CardBoxForTest.screen - card0).magnitude < 1f, 5);
+            yield return WaitFor(() => (globe.CardBoxForTest.panelSize - card0).magnitude < 1f, 5);
             yield return Frames(6);
         }
 

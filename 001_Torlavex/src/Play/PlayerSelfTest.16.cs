@@ -34,7 +34,10 @@ namespace Torlavex.Play
     {
         UnityEngine.Vector3 targetAtFocusGain;
         UnityEngine.Vector3 targetAtFocusLoss;
-        Torlavex.Play.LoadingScreen startupScreen;
+        static Torlavex.Play.LoadingScreen startupScreen;
+
+        /// <summary>How many times the window has gained focus during the focus test.</summary>
+        int focusGains;
 
         /// <summary>
         /// True when the player was launched with -focusTest; OnApplicationFocus does nothing

@@ -57,7 +57,7 @@ namespace Torlavex.Play
             // The plan is rebuilt with the frame's own inputs, including whether the dogs and map
             // are shown, so the Menu rectangle read below is the one the frame laid out.
             var rest = Torlavex.UI.Frame5Layout.Rest(width, height, safe, corner, tablet,
-                dogsShown: hud.Frame5DogsShownForTest, mapShown: hud.Frame5MapShownForTest);
+                dogs: hud.Frame5DogsShownForTest, map: hud.Frame5MapShownForTest);
             // The margin the Menu stands this far of the notch - the tablet's or
             // the phone's.
             float gap = (tablet ? Torlavex.UI.Frame5Layout.Tablet : Torlavex.UI.Frame5Layout.Phone).Margin;
@@ -210,7 +210,7 @@ namespace Torlavex.Play
             // The condition passed along becomes true once the bar has unfolded, which is the sign
             // that the tap took effect.
             yield return TapInterface(words, "the Hex Info bar (" + what + ")",
-                disappears: () => !hud.Frame5HexFoldedForTest);
+                took: () => !hud.Frame5HexFoldedForTest);
             yield return WaitFor(() => !hud.Frame5HexFoldedForTest);
             // A forced refresh followed by six frames lets the unfolded panel finish its layout
             // before the next check reads it.
@@ -230,7 +230,7 @@ namespace Torlavex.Play
             Check(close != null, "the pouch list shows its Close tab (" + what + ")");
             if (close != null)
                 yield return TapInterface(close, "the Close tab (" + what + ")",
-                    disappears: () => !hud.PouchListShown);
+                    took: () => !hud.PouchListShown);
             else hud.ClosePouchListForTest();
             yield return WaitFor(() => !hud.PouchListShown);
             // Being hidden is not enough: the list must also report that it has settled, with a
@@ -258,7 +258,7 @@ namespace Torlavex.Play
             bool tablet = InterfaceLayout.Tablet;
             // The plan this run reads is the one the frame drew with.
             var plan = Torlavex.UI.Frame5Layout.Rest(width, height, safe, corner, tablet,
-                dogsShown: hud.Frame5DogsShownForTest, mapShown: hud.Frame5MapShownForTest);
+                dogs: hud.Frame5DogsShownForTest, map: hud.Frame5MapShownForTest);
             // These names must not appear as keys of the plan, so no space is reserved for the
             // controls hidden on touch.
             foreach (var gone in new[] { "strip", "strip words", "compost arrow", "fertilizer", "compass" })

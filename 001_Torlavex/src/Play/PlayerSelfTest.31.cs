@@ -400,9 +400,9 @@ namespace Torlavex.Play
         {
             // The picker is opened with callbacks that do nothing; only its layout is under test.
             // Choosing Custom makes the address box appear.
-            ServerPicker picker = ServerPicker.Open(ServerPicker.Purpose.Change, bootstrap.Server, _ => { }, () => { });
+            ServerPicker picker = ServerPicker.Open(ServerPicker.Purpose.Settings, bootstrap.Server, _ => { }, () => { });
             yield return Frames(6);
-            picker.Select(ServerPicker.Choice.Custom);
+            picker.Select(ServerPicker.Choice.Lan);
             yield return Frames(6);
             VisualElement root = picker.GetComponent<UIDocument>().rootVisualElement;
             // Several fields share the server-field class, so the first one that is not
@@ -536,6 +536,9 @@ namespace Torlavex.Play
             // reuses it.
             keyboardBand?.RemoveFromHierarchy();
         }
+
+        /// <summary>The lab phone's size in points (iphone17-landscape).</summary>
+        const float LabWalkPhoneWidth = 874f, LabWalkPhoneHeight = 402f;
 
         /// <summary>The lab walk: from the planetary view at the lab phone's
         /// size it taps Menu, Send screenshot and Next as a player would,

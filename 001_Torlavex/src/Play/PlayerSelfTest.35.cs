@@ -642,6 +642,14 @@ namespace Torlavex.Play
             return rect;
         }
 
+        /// <summary>Dev bar clearance readings taken so far.</summary>
+        int menusClearChecks;
+
+        /// <summary>The pull-outs known to reach under the Dev bar (by id prefix), and the work
+        /// items the known overlaps are logged under.</summary>
+        const string MenusClearKnownPullOuts = "pull-out", MenusClearDialogsItem = "the settings dialog under the Dev bar",
+            MenusClearPullOutsItem = "the pull-outs under the Dev bar";
+
         /// <summary>
         /// The Dev bar clearance for one open menu and every other shown surface: each rect must end
         /// above the Dev bar's top and stay inside the root's safe area. On a desktop window a known
@@ -665,7 +673,7 @@ namespace Torlavex.Play
             // The other open surfaces are walked from the registry rather than listed.
             foreach (Surface s in Surfaces.Registered)
                 if (!s.Standing && s.IsOpen && s.Element != null && s.Element != element
-                    && s.Kind is SurfaceKind.Dialog or SurfaceKind.PullOut or SurfaceKind.GuidedCard or SurfaceKind.Popup
+                    && s.Kind is SurfaceKind.Dialog or SurfaceKind.Panel or SurfaceKind.Card or SurfaceKind.Popup
                     && SurfaceShown(s.Element))
                     opens.Add((s.Id, s.Element));
             // A rect may pass the Dev bar's top or the safe area's edge by up to 1.5 points before

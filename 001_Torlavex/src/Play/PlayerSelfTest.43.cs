@@ -330,6 +330,9 @@ namespace Torlavex.Play
         // plan beside the save, so that the find's launch, at the same site, can
         // open the game the way a reopen does and check that the plant is still
         // on its hex and listed there.
+        /// <summary>The plan the plant launch leaves for the find launch, and the name it is kept under once found.</summary>
+        const string ReopenPlanFile = "reopen-test-plan.json", ReopenFoundFile = "reopen-test-found.json";
+
         IEnumerator ReopenTest()
         {
             // The phase comes from -reopenTest; the plan path is the same in both launches, so the
@@ -497,6 +500,9 @@ namespace Torlavex.Play
         // -requestReadStatus its response code too) for up to 2 ms after it is
         // sent, twenty at a time, each batch given up to 10 s to finish. Nine in
         // ten must have been read while running and answered.
+        /// <summary>Requests sent when -requestReadCount names none.</summary>
+        const int RequestReadDefaultCount = 200;
+
         IEnumerator RequestReadTest()
         {
             // A missing, unparsable or non-positive -requestReadCount falls back to
@@ -577,5 +583,16 @@ namespace Torlavex.Play
             Check(replies >= count * 9 / 10, "the authority answers the requests ("
                 + replies + " of " + count + ")");
         }
+
+        /// <summary>The middle reading, or -1 when there is none; sorts the list in place.</summary>
+        static double Median(List<double> list)
+        {
+            list.Sort();
+            return list.Count > 0 ? list[list.Count / 2] : -1;
+        }
+
+        /// <summary>Whether a box lies wholly inside another.</summary>
+        static bool Inside(Rect box, Rect within) =>
+            box.xMin >= within.xMin && box.yMin >= within.yMin && box.xMax <= within.xMax && box.yMax <= within.yMax;
     }
 }

@@ -614,7 +614,7 @@ namespace Torlavex.Play
             }
             // A default tuple has a null name, so a key that is not listed fails the `row.name ==
             // key` test.
-            var row = playerHud.PlantRowsShown.Select((r, i) => (r.name, i)).FirstOrDefault(r => r.name == key);
+            var row = playerHud.PlantRowsShown.Select((r, i) => (name: r.Key, i)).FirstOrDefault(r => r.name == key);
             Check(row.name == key, what + " shows in the plant list");
             if (row.name == key)
             {
@@ -627,7 +627,7 @@ namespace Torlavex.Play
         {
             // The rows are numbered in display order, and that number names the touch frame cell
             // "frame-row-N" that `PressRibbonRow` taps.
-            var row = bootstrap.Interface.PlantDisplayRows.Select((r, i) => (r.name, i)).FirstOrDefault(r => r.name == key);
+            var row = bootstrap.Interface.PlantDisplayRows.Select((r, i) => (name: r.Item1, i)).FirstOrDefault(r => r.name == key);
             return row.name == key ? row.i : -1;
         }
 
@@ -637,9 +637,9 @@ namespace Torlavex.Play
             // `playTouch` chooses the listing, the same way `PressRibbonRow` does.
             if (!playTouch)
             {
-                return bootstrap.Interface.PlantRowsShown.FirstOrDefault().name;
+                return bootstrap.Interface.PlantRowsShown.FirstOrDefault().Key;
             }
-            return bootstrap.Interface.PlantDisplayRows.FirstOrDefault().name;
+            return bootstrap.Interface.PlantDisplayRows.FirstOrDefault().Item1;
         }
 
         // A listed plant's line, whichever of the listing's two forms is showing.
@@ -647,9 +647,9 @@ namespace Torlavex.Play
         {
             if (!playTouch)
             {
-                return bootstrap.Interface.PlantRowsShown.FirstOrDefault(r => r.name == key).text;
+                return bootstrap.Interface.PlantRowsShown.FirstOrDefault(r => r.Key == key).Text;
             }
-            return bootstrap.Interface.PlantDisplayRows.FirstOrDefault(r => r.name == key).text;
+            return bootstrap.Interface.PlantDisplayRows.FirstOrDefault(r => r.Item1 == key).Item2;
         }
     }
 }

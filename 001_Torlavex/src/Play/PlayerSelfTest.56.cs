@@ -30,7 +30,7 @@ namespace Torlavex.Play
     /// </summary>
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
-        (bool touch, bool tablet) sweepLayout;
+        (bool touch, bool tablet)? sweepLayout;
         bool sweepMenu;
 
         /// <summary>
@@ -442,7 +442,7 @@ namespace Torlavex.Play
             {
                 // Every player-sized panel gets the same scale, WeatherHoldSeconds, with record
                 // set to false.
-                root.SetPanelScale(p, WeatherHoldSeconds, record: false);
+                root.SetPanelScale(p, WeatherHoldSeconds, save: false);
             }
             // Two refresh-and-wait rounds, six frames and then four, come before the resized read,
             // so it sees the layout at the new scales.
@@ -458,13 +458,13 @@ namespace Torlavex.Play
             {
                 // Restoring walks the saved dictionary, so each panel gets back exactly the scale
                 // read before the sweep.
-                root.SetPanelScale(kv.Key, kv.Value, record: false);
+                root.SetPanelScale(kv.Key, kv.Value, save: false);
             }
             // When the dev bar had no size of its own before the sweep, its scale is reset, so it
             // ends the sweep without one.
             if (!ownDevBar)
             {
-                root.ResetPanelScale("devbar", record: false);
+                root.ResetPanelScale("devbar", save: false);
             }
             root.ForceRefresh();
             // Six frames after the last refresh let the restored layout settle before the caller
@@ -639,7 +639,7 @@ namespace Torlavex.Play
             // anchored to the frame-collect cell, and on desktop it opens with no anchor.
             if (sweepMenu && !hud.FilterMenuOpen)
             {
-                hud.OpenFilterMenu(Verb.FillBox, InterfaceLayout.Touch ? FrameCell("frame-collect") : null);
+                hud.OpenFilterMenu(Verb.Collect, InterfaceLayout.Touch ? FrameCell("frame-collect") : null);
                 yield return Frames(4);
             }
         }

@@ -510,5 +510,9 @@ namespace Torlavex.Play
             UnityEngine.Color32 colour = pixels.First(p => (p.r >> 3 << 10 | p.g >> 3 << 5 | p.b >> 3) == largest);
             return ((float)bins[largest] / pixels.Length, colour);
         }
+
+        /// <summary>The address of the credits link showing the text (underlined), or null.</summary>
+        static string CreditsLink(string text, List<Button> links) =>
+            links.FirstOrDefault(b => b.text == "<u>" + text + "</u>")?.userData as string;
     }
 }

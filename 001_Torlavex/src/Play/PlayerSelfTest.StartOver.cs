@@ -137,7 +137,7 @@ namespace Torlavex.Play {
             yield return ClickInterface(globe.LoadNoteButtonForTest("load-note-retry"));
             // Loaded means project mode on the same site, the build finished, a session present
             // and no problem shown.
-            yield return WaitForLoad(() => bootstrap.Director.Current == GameDirector.Mode.Project && bootstrap.siteId == "pacific-flight"
+            yield return WaitForLoad(() => bootstrap.Director.Current == GameDirector.Mode.Site && bootstrap.siteId == "pacific-flight"
                 && !bootstrap.Building && bootstrap.Session != null && director.ProblemShown == null);
             Check(Landed(director, "pacific-flight"), "Try again enters " + name + ", and its world shows (" + director.Current
                 + ", " + (director.ProblemShown ?? "no problem") + ")" + LoadEnd);
@@ -313,7 +313,7 @@ namespace Torlavex.Play {
             Check(director.StartOvers == startOversBefore + 1, "the start over finishes within 60 s ("
                 + (Time.realtimeSinceStartup - startMapStart).ToString("0.0") + " s; " + (director.StartOvers - startOversBefore)
                 + " finished; answer " + (answer != null ? answer.Outcome.ToString() : "none")
-                + (answer != null && answer.Outcome != StartOverResult.Kind.Reset ? ": " + answer.PlayerText() : "") + ")");
+                + (answer != null && answer.Outcome != StartOverResult.Kind.Done ? ": " + answer.PlayerText() : "") + ")");
             // Without exactly one finished reset, LastStartOver can't be matched to this request,
             // so the steps stop.
             if (director.StartOvers != startOversBefore + 1) yield break;
@@ -353,5 +353,15 @@ namespace Torlavex.Play {
             // false.
             Check(fresh.StartMapOpen == true, "the authority says the new world may choose its start map (startMapOpen " + (fresh.StartMapOpen?.ToString() ?? "absent") + ")");
         }
+
+        /// <summary>Whether a hex of the world holds a tree of the player's own.</summary>
+        static bool HasOwnTreeAt(JObject world, string hex) =>
+            (WorldCells.Hex(world, hex)?["plants"]?["trees"] as JArray)?.OfType<JObject>().Any(TutorialGuide.PlayerPlant) == true;
+
+        /// <summary>A row's "⋯" and the row both lit as while their menu is open (GlobeHud.SetRowMenuLit), or both unlit.</summary>
+        static bool LitChainOn(VisualElement anchor) =>
+            anchor.ClassListContains(GlobeHud.RowMenuOpenClass) && anchor.parent?.ClassListContains(GlobeHud.RowMenuOpenClass) == true;
+        static bool DarkChainOn(VisualElement anchor) =>
+            !anchor.ClassListContains(GlobeHud.RowMenuOpenClass) && anchor.parent?.ClassListContains(GlobeHud.RowMenuOpenClass) != true;
     }
 }
