@@ -2432,6 +2432,10 @@ namespace Torlavex.CameraControl {
             return SiteFrame.ToUnity(x, Mathf.Max(y, floor), z);
         }
 
+        /// <summary>The ground's slope at a site point, in degrees, from samples half a metre either way.</summary>
+        public float SlopeInSequenceForTest(float x, float z) =>
+            Mathf.Atan(new Vector2(GroundY(x + 0.5f, z) - GroundY(x - 0.5f, z), GroundY(x, z + 0.5f) - GroundY(x, z - 0.5f)).magnitude) * Mathf.Rad2Deg;
+
         public float HeightAboveGround {
             get {
                 var (x, z) = SiteFrame.FromUnity(transform.position);
@@ -2441,6 +2445,10 @@ namespace Torlavex.CameraControl {
 
         public bool Guiding { get { return guiding; } }
         public string GuideEnd { get; private set; }
+        /// <summary>The coach's last move: when it began (unscaled), how long it takes, and where to.</summary>
+        public float LastStart { get; private set; } = float.NegativeInfinity;
+        public float LastDuration { get; private set; }
+        public string LastDestination { get; private set; }
 
         /// <summary>
         /// Starts a timed tour to one view. Follows, glides and turns stop. Distance is blended in
@@ -2471,6 +2479,9 @@ namespace Torlavex.CameraControl {
             guideSeconds = Mathf.Max(0.1f, seconds);
             guiding = true;
             GuideEnd = null;
+            LastStart = Time.unscaledTime;
+            LastDuration = guideSeconds;
+            LastDestination = $"{target} at {distance:0} m";
             Debug.Log($"Camera: the coach moves the view {moved:0} m to a distance of {distance:0} m over {guideSeconds:0.0} s.");
         }
 

@@ -57,7 +57,7 @@ namespace Torlavex.Play
 
         static bool Living(JObject plant) => plant["diedAt"] == null || plant["diedAt"].Type == JTokenType.Null;
 
-        static bool PlayerPlant(JObject plant) =>
+        internal static bool PlayerPlant(JObject plant) =>
             (bool?)plant["preExisting"] != true && plant["establishment"]?["startMap"]?.Type != JTokenType.String;
 
         static string StatusOf(SpeciesCatalog catalog, JObject plant, string region) =>
@@ -73,7 +73,7 @@ namespace Torlavex.Play
         static bool HoldsInvasive(JObject world, string hex, SpeciesCatalog catalog, string region) =>
             PlantsIn(world, hex).Any(p => Living(p) && StatusOf(catalog, p, region) == "invasive");
 
-        static bool HoldsPlayerPlant(JObject world, string hex) => PlantsIn(world, hex).Any(p => Living(p) && PlayerPlant(p));
+        internal static bool HoldsPlayerPlant(JObject world, string hex) => PlantsIn(world, hex).Any(p => Living(p) && PlayerPlant(p));
 
         static List<string> Strings(JToken array) =>
             (array as JArray)?.Select(t => (string)t).Where(s => s != null).ToList() ?? new List<string>();
@@ -320,7 +320,7 @@ namespace Torlavex.Play
         }
 
         /// <summary>The goats standing inside a goal patch whose ring is fenced all round.</summary>
-        public static IEnumerable<string> GoatsFenced(JObject world, SiteData site, SiteData.TutorialData board)
+        public static List<string> GoatsFenced(JObject world, SiteData site, SiteData.TutorialData board)
         {
             var ids = new List<string>();
             if (world?["goats"] is not JArray goats || board?.goal?.patches == null) return ids;
