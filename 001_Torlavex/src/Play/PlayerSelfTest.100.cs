@@ -32,6 +32,9 @@ namespace Torlavex.Play
         private sealed partial class OpenGroundScope
         {
             public Torlavex.UI.Hud hud;
+            public PlayerSelfTest test;
+            // The open spot the moves start from, and the way the camera faces there.
+            public (Vector2 at, float yaw) open;
 
             /// <summary>
             /// Compares the cell's x,z with open.Item1 by straight-line distance, so a cell at
@@ -47,7 +50,7 @@ namespace Torlavex.Play
             /// </summary>
             internal IEnumerator PressAsButton(VisualElement e, string what)
             {
-                return vot.PressButton(e as Button, what);
+                return test.PressButton(e as Button, what);
             }
 
             internal bool SeedBankShown()
@@ -67,11 +70,11 @@ namespace Torlavex.Play
             /// </summary>
             internal IEnumerator ResetToOpen()
             {
-                yield return vot.ResetControls();
+                yield return test.ResetControls();
                 hud.CloseDialogsForTest();
                 hud.ClosePagesForTest();
                 hud.FocusedElement?.Blur();
-                vot.StandAt(open, 3f);
+                test.StandAt(open, 3f);
                 yield return Frames(4);
             }
         }

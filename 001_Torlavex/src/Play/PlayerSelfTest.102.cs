@@ -38,6 +38,20 @@ namespace Torlavex.Play
             public string film;
             public float spreadPx;
 
+            // Starts the film of this part: Idle saves its frames while a clip is taken.
+            internal IEnumerator Footage(string name)
+            {
+                film = name;
+                frame = 0;
+                yield return Idle();
+            }
+
+            // Open field under a screen point: on a hex and under no interface.
+            internal bool Field(Vector2 at) => !hud.InterfaceAt(at) && controller.CellAt(at) != null;
+
+            // Frames a finger takes over a distance in pixels, 8 px a frame.
+            internal static int Ceil(float px) => Mathf.Max(1, Mathf.CeilToInt(Mathf.Abs(px) / 8f));
+
             internal IEnumerator Follow()
             {
                 // Takes the first goat whose object is active and has no deathAt entry, which also

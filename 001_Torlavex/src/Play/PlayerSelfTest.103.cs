@@ -28,6 +28,14 @@ namespace Torlavex.Play {
 
             public Torlavex.Play.JobHandle jobA;
             public Torlavex.Play.JobHandle jobB;
+            // The two hexes planted, what, the jobs that stood before, and the clearance hex B keeps.
+            public PlayerSelfTest test;
+            public SiteData.Cell hexA, hexB;
+            public string species;
+            public HashSet<JobHandle> before;
+            public float clear;
+            // Which cells a ring may grow into.
+            public Func<SiteData.Cell, bool> wjx;
 
             /// <summary>
             /// Takes the last handle that is absent from the `before` snapshot, has the Plant verb
@@ -54,11 +62,11 @@ namespace Torlavex.Play {
             }
 
             /// <summary>
-            /// True only when both cells pass the `wjw.Planted` check for `species`; one planted
+            /// True only when both cells pass the `Planted` check for `species`; one planted
             /// cell is not enough.
             /// </summary>
             internal bool BothPlanted() {
-                return wjw.Planted(hexA, species) && wjw.Planted(hexB, species);
+                return test.Planted(hexA, species) && test.Planted(hexB, species);
             }
         }
 

@@ -52,6 +52,12 @@ namespace Torlavex.Play
         /// A numbered screenshot of the centre run, then a settle and a refreshed HUD.
         /// </summary>
         IEnumerator Snap(string name) { yield return Snapshot($"tcentre-{layout}-{++shot:00}-{name}", device); yield return Frames(HudJobsStopAsksAbove); yield return new WaitForSecondsRealtime(CloseLookDown); hud.ForceRefresh(); yield return Frames(3); }
+        // How far a plant stands from its hex's centre, in metres; NaN when it is not drawn.
+        float OffCentre(Cell cell, string id) => bootstrap.View.PlantExtent(id, null, out Vector3 foot, out _, out _)
+            ? Vector2.Distance(new Vector2(SiteFrame.FromUnity(foot).Item1, SiteFrame.FromUnity(foot).Item2), new Vector2(cell.x, cell.z)) : float.NaN;
+        // The tallest drawn plant in the hex, in metres.
+        float HeightAt(Cell cell) => SiteRules.Residents(WorldCells.Hex(World, cell.index))
+            .Select(p => bootstrap.View.PlantExtent((string)p["id"], null, out _, out float height, out _) ? height : 0f).DefaultIfEmpty(0f).Max();
         string OffCentreLine(Cell cell, JObject p) => $"{p["id"]} {p["species"]} {OffCentre(cell, (string)p["id"]):0.000} m off the centre";
         /// <summary>
         /// Cells and seedlings are paired by index, so seedlings needs an entry for every cell. A
@@ -94,7 +100,7 @@ namespace Torlavex.Play
         /// </summary>
         bool CellOn(string name) => Element(e => e.name == name + "-cell")?.ClassListContains("fr-on") ?? false;
         bool CellDim(string name) => Element(e => e.name == name + "-cell")?.ClassListContains("fr-dim") ?? false;
-        IEnumerator Tap(Cell cell) => TapAt(ScreenOf(cell));
+        IEnumerator Tap(Cell cell) => Tap(NextInterfaceTouch(), ScreenOf(cell));
         IEnumerator FenceShot(string name) => Snapshot("tfence-" + layout + "-" + name, device);
         bool LineMarkShows() => lineMark != null && Frame5Shows(lineMark);
         /// <summary>

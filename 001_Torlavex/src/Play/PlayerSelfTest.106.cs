@@ -29,7 +29,8 @@ namespace Torlavex.Play
         private sealed class PlantedProbe
         {
             public string species;
-            public TreeScope scope;
+            public PlayerSelfTest site;
+            public SiteData.Cell tree;
 
             /// <summary>
             /// Asks the site whether this species is confirmed on the scope's tree, so it can serve
@@ -37,7 +38,7 @@ namespace Torlavex.Play
             /// </summary>
             internal bool Planted()
             {
-                return scope.outer.site.PlantedConfirmed(scope.tree, species);
+                return site.PlantedConfirmed(tree, species);
             }
         }
 
@@ -45,18 +46,20 @@ namespace Torlavex.Play
         private sealed class SpurProbe
         {
             public string spurLine;
-            public SpurScope scope;
+            public PlayerSelfTest site;
+            public SiteController controller;
+            public SiteData.Cell spur;
 
             internal bool SpurShown()
             {
-                return scope.site.Segments().Contains(spurLine);
+                return site.Segments().Contains(spurLine);
             }
 
             internal bool SpurGone()
             {
                 // Both parts must hold: the line is no longer drawn and the spur's index is no
                 // longer a post, so clearing the drawing alone does not count as gone.
-                return !scope.site.Segments().Contains(spurLine) && !scope.controller.IsPost(scope.spur.index);
+                return !site.Segments().Contains(spurLine) && !controller.IsPost(spur.index);
             }
         }
 

@@ -31,10 +31,14 @@ namespace Torlavex.Play
             public Torlavex.UI.Hud hud;
 
             public float bloomTo;
+            public PlayerSelfTest xsk;
+            // Whether the frames are still counted, and the first frames of step 4 and of the bloom.
+            public bool counting;
+            public float? step4At, bloomFrom;
 
             /// <summary>
             /// Runs once per frame while counting is set. From tutorial step 4 on, it stamps
-            /// step4At with the first such frame, and on frames where gin returns true for the
+            /// step4At with the first such frame, and on frames where Pulsing returns true for the
             /// bloom tool button it stamps bloomFrom once and moves bloomTo forward.
             /// </summary>
             internal IEnumerator xst()
@@ -49,7 +53,7 @@ namespace Torlavex.Play
                         // ??= keeps only the first stamp, so later frames never move the start
                         // time.
                         step4At ??= now;
-                        if (gin(xsk.ToolButton(Verb.Bloom)))
+                        if (Pulsing(xsk.ToolButton(Verb.Bloom)))
                         {
                             bloomFrom ??= now;
                             bloomTo = now;

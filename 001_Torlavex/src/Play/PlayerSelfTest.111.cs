@@ -16,7 +16,6 @@ using Torlavex.Vegetation;
 using Torlavex.World;
 using Unity;
 using Unity.Collections;
-using Unity.Jobs;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.Rendering;

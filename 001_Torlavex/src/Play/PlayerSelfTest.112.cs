@@ -30,6 +30,8 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
 {
     private sealed partial class QuitCounter
     {
+        public int quitCalled;
+
         /// <summary>
         /// Adds one to quitCalled on every call; nothing here ever lowers it.
         /// </summary>
@@ -377,13 +379,13 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
                         "The camera turns {0:0}° where it stands (it moves {1:0.00} m): the spot stands at {2}",
                         at * Mathf.Rad2Deg, (camera.transform.position - cam).magnitude, moved)
                     + (alsoSpots.Length > 0 ? "; its other spots " + elsewhere + "." : "."));
-                // Every spot, the target included, must pass gax and lie left of the rows' left
+                // Every spot, the target included, must be on screen (OnScreen) and lie left of the rows' left
                 // edge; each spot gets its own check.
                 foreach (var s in spots)
                 {
                     var corner = ScreenOf(s.x, s.y);
                     test.Check(
-                        PlayerSelfTest.gax(corner) && corner.x < rows.xMin,
+                        PlayerSelfTest.OnScreen(corner) && corner.x < rows.xMin,
                         string.Format(
                             "a touch view turns its spot beside the decor rows (({0:0.00}, {1:0.00}) at {2}, the rows from x {3:0})",
                             s.x, s.y, corner, rows.xMin));
@@ -726,8 +728,8 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
 
         internal bool GroundAt(Vector2 at)                                  {
                 // The checks short-circuit in order, so CellAt runs only for a point that passes
-                // gax, lies inside the camera's pixel rectangle and is not covered by interface.
-                return PlayerSelfTest.gax(at) && camera.pixelRect.Contains(FixedCanvas.Pointer(at))
+                // OnScreen, lies inside the camera's pixel rectangle and is not covered by interface.
+                return PlayerSelfTest.OnScreen(at) && camera.pixelRect.Contains(FixedCanvas.Pointer(at))
                     && !hud.InterfaceAt(at)
                     && controller.CellAt(FixedCanvas.Pointer(at)) != null;
             }

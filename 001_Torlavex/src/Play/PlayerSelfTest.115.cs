@@ -440,6 +440,9 @@ internal IEnumerator DecorFar(string label)
         return heads != null && heads.Count > 0 && heads.All(h => Mathf.Abs(Mathf.DeltaAngle(h.localEulerAngles.x, -tilt)) < 0.5f);
     }
 
+    // A direction's angle over level, in degrees.
+    static float Elevation(Vector3 direction) => Mathf.Asin(Mathf.Clamp(direction.normalized.y, -1f, 1f)) * Mathf.Rad2Deg;
+
     internal void CheckTilt((SiteData.Cell, long) at, int tilt, string state)
     {
         Check(TiltDrawn(at, tilt), $"{state}: the spotlight's head joints stand at the tilt ({tilt} degrees; {TiltText(at)})");

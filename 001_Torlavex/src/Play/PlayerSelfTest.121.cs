@@ -29,9 +29,8 @@ namespace Torlavex.Play
     /// </summary>
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
-        sealed partial class SessionSteps
+        sealed partial class DecorSteps
         {
-            public SiteController controller;
 
             /// <summary>
             /// Polls once per frame until the pending queue is empty or 15 seconds of real time
@@ -48,6 +47,20 @@ namespace Torlavex.Play
                     owner.Check(false, $"the authority answers within 15 s ({controller.Session.Pending.Count} actions waiting)");
                 yield return Frames(4);
             }
+        }
+
+        // The framings of a placed decoration's pictures: from the operator's view, from the slope's low side, and from above.
+        sealed class RestShot
+        {
+            public DecorSteps steps;
+            public (Vector3, float, float, float, Vector3)? operatorView;
+            public (Vector3, float, float, float, Vector3) pose;
+            public Vector3 focus;
+            public float heading;
+
+            internal void FromOperator() => steps.owner.AimAt(pose.Item1, pose.Item2, pose.Item3, pose.Item4);
+            internal void FromLowSide() => steps.owner.AimAt(focus, 6f, .42f, heading);
+            internal void FromAbove() => steps.owner.AimAt(focus, 6f, 1.3f, heading);
         }
 
         sealed class PotFilter
@@ -270,7 +283,7 @@ namespace Torlavex.Play
                 // surface fails the checks that follow.
                 var surface = decor.GroundOver(item.Item1.index, item.Item2) ?? float.NaN;
                 var uprightLow = decor.OverUpright(id, item.Item3, item.Item4) ?? float.NaN;
-                var asked = decor.RestOf(id, item.Item3, item.Item4, 0)?.Asked ?? float.NaN;
+                var asked = look != null ? DecorRest.Rest(look, item.Item3, item.Item4, 0, decor.StandY).Asked : float.NaN;
                 var limit = DecorRest.ToppleDegrees(look);
                 // Distances are scaled by ShotPanSpeed for the log, which is written even when on
                 // is false.
@@ -383,7 +396,7 @@ namespace Torlavex.Play
             /// <summary>Places a decoration with one click at a ground point or on another item, and records where it landed.</summary>
             internal IEnumerator Place(string id, Vector2 at, string what, Vector3? onItem = default, int palette = 0)
             {
-                var match = new PlacedMatch { id = id };
+                var match = new ItemMatch { id = id };
                 placed = null;
                 yield return Ready(false);
                 controller.ChooseDecor(match.id, palette);
@@ -424,7 +437,7 @@ namespace Torlavex.Play
                 yield return Wait();
                 owner.Check(controller.DecorPlacedForTest == before + 1, $"{what}: one click places it");
                 // The last record in the ghost's hex that matches the chosen id is taken.
-                var record = ItemArray(ghost.Item1).OfType<JObject>().LastOrDefault(match.IsPlaced);
+                var record = ItemArray(ghost.Item1).OfType<JObject>().LastOrDefault(match.HasItem);
                 if (record == null)
                 {
                     owner.Check(false, $"{what}: it has its record");

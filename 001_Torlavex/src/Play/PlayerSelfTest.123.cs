@@ -37,6 +37,10 @@ namespace Torlavex.Play
             public SiteController controller;
             public Camera camera;
             public long tableN;
+            public SiteData.Cell chairCell;
+
+            // A world point on the screen, depth dropped.
+            internal Vector2 ScreenPoint(Vector3 world) => camera.WorldToScreenPoint(world);
 
             /// <summary>
             /// Looks up the hex for the item's cell and walks its decor items array; returns null
@@ -85,12 +89,12 @@ namespace Torlavex.Play
             /// </summary>
             internal IEnumerator PointAt(Vector3 world)
             {
-                if (touch && hud.InterfaceAt(zog(world)))
+                if (touch && hud.InterfaceAt(ScreenPoint(world)))
                 {
                     yield return test.FrameClearOfInterface(world);
                 }
 
-                Vector2 screen = zog(world);
+                Vector2 screen = ScreenPoint(world);
                 // Edges count as outside: a point at x = 0 or x = Screen.width fails the check.
                 test.Check(screen.x > 0f && screen.x < Screen.width && screen.y > 0f && screen.y < Screen.height,
                     $"the spot is in the window ({world} at {screen})");
@@ -183,10 +187,10 @@ namespace Torlavex.Play
                 }
                 else
                 {
-                    yield return test.Click(zog(world));
+                    yield return test.Click(ScreenPoint(world));
                 }
 
-                yield return zny();
+                yield return Settle();
             }
 
             internal IEnumerator ClickWorldAfterPause(Vector3 world)
@@ -199,7 +203,7 @@ namespace Torlavex.Play
                 }
                 else
                 {
-                    yield return test.Click(zog(world));
+                    yield return test.Click(ScreenPoint(world));
                 }
 
                 yield return Frames(4);
@@ -222,12 +226,12 @@ namespace Torlavex.Play
             /// </summary>
             internal IEnumerator TapWorld(Vector3 world)
             {
-                if (hud.InterfaceAt(zog(world)))
+                if (hud.InterfaceAt(ScreenPoint(world)))
                 {
                     yield return test.FrameClearOfInterface(world);
                 }
 
-                yield return test.Tap(test.NextInterfaceTouch(), zog(world));
+                yield return test.Tap(test.NextInterfaceTouch(), ScreenPoint(world));
             }
 
             /// <summary>

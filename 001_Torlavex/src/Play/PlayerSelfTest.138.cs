@@ -55,6 +55,8 @@ namespace Torlavex.Play
                 var free = EmptyPlantableCells(int.MaxValue, 0f);
                 return HexSelection.Brush(c, 1, s).Where(free.Contains).ToList();
             }
+            // Whether a job works exactly these hexes.
+            bool SameHexes(JobHandle job, List<Cell> cells) => new HashSet<string>(job.Items).SetEquals(cells.Select(c => c.index));
             var pick = FirstWithGroup(pair, cell => HexGroups(site, cell), 4);
             var to = pick.Item1;
             var rest = pick.Item2;
@@ -145,7 +147,9 @@ namespace Torlavex.Play
                 $"stopped {fertilize != null && fertilize.CancelledAtMs != null}; " +
                 $"the cell read \"{word}\", now \"{VerbWordText("frame-fertilize")}\")");
             yield return CloseNewMissionPopUp();
-            yield return BandPictures("tcancel", () => bootstrap.Clock.VirtualMs, true);
+            // The time until the last of the running new jobs ends.
+            yield return BandPictures("tcancel", () => NewJobs(JobVerb.Fertilize).Append(planting).Where(job => job != null && job.RunningAt(controller.ServerNowMs))
+                .Select(job => JobSchedule.LastCompletionAt(job.Record) - controller.ServerNowMs).DefaultIfEmpty(0L).Max(), true);
             yield return CloseNewMissionPopUp();
             // Only jobs running now are expected to stop; finished ones have nothing to cancel and
             // stay out of the count.

@@ -51,7 +51,7 @@ namespace Torlavex.Play
             }
             // The keyboard is only added while the field is still null, so a second run reuses it.
             if (keyboard == null) keyboard = InputSystem.AddDevice<Keyboard>();
-            CharacterBootstrap creator = bootstrap;
+            ICharacterCreator creator = bootstrap;
             // WaitFor gives up after its timeout; the Check and the early yield break that follow
             // turn a missing world into one reported failure and not a run of null errors.
             yield return WaitFor(() => creator.View?.World != null, OfflineStartSeconds);
@@ -265,7 +265,7 @@ namespace Torlavex.Play
                                         (string Shape, List<string> ClearedCoordinates)? razed,
                                         bool plantsExpected = true)
         {
-            GameController controller = bootstrap.Controller;
+            SiteController controller = bootstrap.Controller;
             Hud hud = bootstrap.Interface;
             float landedAt = Time.unscaledTime;
             /* The authority answering the fresh game is some seconds away. */

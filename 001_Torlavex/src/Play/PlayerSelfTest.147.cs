@@ -48,7 +48,7 @@ namespace Torlavex.Play
                         yield return Frames(4);
                         var asked = hud.TopDialogForTest;
                         Check(asked?.name == "quit-dialog" && asked.Q<Label>(className: "dialog-title")?.text == "Quit Torlavexation?" && quitCalled == 0,
-                            $"Quit Game asks \"Quit Torlavexation?\" before it quits (top: {hud.TopDialogNameForTest()}, quits {quitCalled})");
+                            $"Quit Game asks \"Quit Torlavexation?\" before it quits (top: {hud.TopDialogForTest?.name}, quits {quitCalled})");
                         // Without the question there is nothing to answer, so the remaining
                         // choices are skipped; the Check above has already recorded the failure.
                         if (asked?.name != "quit-dialog") break;
@@ -64,7 +64,7 @@ namespace Torlavex.Play
                         // Closing the question is not enough: the top dialog must be Settings
                         // again, identified by its class.
                         Check(topAfter?.name != "quit-dialog" && (topAfter?.ClassListContains(MenusClearKnownDialog) ?? false) && quitCalled == answer,
-                            $"{choice} closes the quit question to Settings and {(answer == 1 ? "quits" : "keeps the game")} (top: {hud.TopDialogNameForTest()}, quits {quitCalled})");
+                            $"{choice} closes the quit question to Settings and {(answer == 1 ? "quits" : "keeps the game")} (top: {hud.TopDialogForTest?.name}, quits {quitCalled})");
                     }
                 }
                 finally

@@ -39,7 +39,7 @@ namespace Torlavex.Play
             var controller = bootstrap.Controller;
             hud.CloseDialogsForTest();
             hud.DevPanelOpen = false;
-            controller.SetTool(Tool.None);
+            controller.SetTool(Tool.Inspect);
             controller.SelectCell(null);
             var window = FixedCanvas.WindowRect;
             // The state event is only queued here; the input system applies it on a later update,
@@ -116,14 +116,14 @@ namespace Torlavex.Play
                 if ((offset - axis * Mathf.Clamp(Vector2.Dot(offset, axis), 0f, reach)).magnitude >= 4f) continue;
                 var order = new JObject { ["type"] = "raze", ["cell"] = cell.index, ["target"] = "all" };
                 // Only orders that Submit accepts are listed; after the rebuild the log compares
-                // them with those IsRazed confirms.
+                // them with those left without residents.
                 if (controller.Submit(order, null, true).Item1) cleared.Add(cell);
             }
             yield return settled();
-            // The razed hexes are only counted once the controller reports no rebuild pending, or
+            // The razed hexes are only counted once the session has nothing pending, or
             // after OfflineStartSeconds.
-            yield return WaitFor(() => !controller.RebuildPending, OfflineStartSeconds);
-            Debug.Log($"SelfTest: razed {cleared.Count(cell => controller.IsRazed(cell))} of {cleared.Count} "
+            yield return WaitFor(() => controller.Session.Pending.Count == 0, OfflineStartSeconds);
+            Debug.Log($"SelfTest: razed {cleared.Count(cell => SiteRules.Residents(Torlavex.Net.WorldCells.Hex(controller.World, cell.index)).Count == 0)} of {cleared.Count} "
                 + $"hexes between hex {subject.index} and the camera");
         }
 

@@ -162,7 +162,7 @@ namespace Torlavex.Play
             }
             // Leave the site unselected for the next case.
             controller.ApplySelection(new List<string>(),
-                SiteController.SelectOp.Replace, confirmed: true);
+                SiteController.SelectOp.Replace, true);
             yield return Frames(4);
         }
 
@@ -222,7 +222,7 @@ namespace Torlavex.Play
             // All mass hexes are assigned as one confirmed selection, so a single raze covers
             // them.
             controller.ApplySelection(mass.Select(c => c.index).ToList(),
-                SiteController.SelectOp.Replace, confirmed: true);
+                SiteController.SelectOp.Replace, true);
             yield return Frames(6);
             yield return Keys((Key)PhotoGridWide, (Key)PhotoGridWide);
         }

@@ -47,7 +47,7 @@ namespace Torlavex.Play
             + "\", Deselect \""
             + PlayerSelfTest.ggy(deselect, "verb-key")?.text
             + "\", Raze \""
-            + PlayerSelfTest.ggy(hud.VerbButton(Verb.Level), "verb-key")?.text
+            + PlayerSelfTest.ggy(hud.VerbButton(Verb.Raze), "verb-key")?.text
             + "\"";
     }
 
@@ -488,12 +488,12 @@ namespace Torlavex.Play
     {
         // Home counts only when travel has stopped and the cover is no longer active, not just
         // when Current reads Home.
-        return (this.director.Current == Torlavex.Globe.Place.Home && !director.Traveling && !director.Cover.Active);
+        return (this.director.Current == Torlavex.Globe.GameDirector.Mode.Site && !director.Traveling && !director.Cover.Active);
     }
 
     internal bool AtHomeAgain()
     {
-        return (this.director.Current == Torlavex.Globe.Place.Home && !director.Traveling && !director.Cover.Active);
+        return (this.director.Current == Torlavex.Globe.GameDirector.Mode.Site && !director.Traveling && !director.Cover.Active);
     }
     }
     private sealed class LandingScope
