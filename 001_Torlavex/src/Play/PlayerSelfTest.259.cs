@@ -364,6 +364,20 @@ namespace Torlavex.Play
             }
             CapturePage("at the end");
             hud.CloseDialogsForTest();
+
+            // The test's own helpers.
+            bool ServerCaughtUp() => controller.Session.Pending.Count == 0;
+            JObject SeedStore() => controller.SeedBank;
+            JObject SlotOf(string slotId) => (controller.SeedBank?["pouch"] as JArray)?.OfType<JObject>().FirstOrDefault(p => (string)p["id"] == slotId);
+            (string, string, int, bool, bool, bool, bool) StorageRow(string kind) => hud.SeedBankStorageForTest.FirstOrDefault(r => r.Item1 == kind);
+            PlantStatusDot StorageDot(VisualElement bank, string kind) => bank.Q($"sb-store-{kind}")?.Q<PlantStatusDot>();
+            // Logs what the Storage page shows.
+            void CapturePage(string when) => Debug.Log($"SelfTest: Storage {when}: {hud.SeedBankBenchForTest.Item4}; rows "
+                + string.Join("; ", hud.SeedBankStorageForTest.Select(r => $"{r.Item1} {r.Item2} (amount {r.Item3})")));
+            System.Collections.IEnumerator Shot(string name, bool take)
+            {
+                if (take) yield return SaveWindow($"storage-{layout}-{name}");
+            }
         }
 
         /// <summary>The bank's stored seeds of the species, at the server's time.</summary>
