@@ -65,7 +65,7 @@ namespace Torlavex.Play
             // Takes at most two neighbours that are bare, plantable, not excluded, without pasture
             // and without infrastructure. Each is razed and planted with ilima and pili. With
             // fewer matches, fewer neighbours are planted.
-            foreach (var near in cell.neighbors.Select(SiteQuery.Cell).Where(c =>
+            foreach (var near in cell.neighbors.Select(index => site.CellsByIndex.TryGetValue(index, out var near) ? near : null).Where(c =>
                 c != null && SoilValue.BarePlantable(c) && !c.excluded && c.pasture == null
                 && (c.infrastructure == null || c.infrastructure.Count == 0)).Take(2))
             {
@@ -74,7 +74,7 @@ namespace Torlavex.Play
                     controller.Submit(new JObject { ["type"] = "plant", ["cell"] = near.index,
                         ["species"] = name, ["placement"] = "random" });
             }
-            var kiaweBefore = SiteRules.Residents(view.World.CellByIndex(cell.index))
+            var kiaweBefore = SiteRules.Residents(Torlavex.Net.WorldCells.Hex(view.World, cell.index))
                                        .Where(p => (string)p["species"] == "kiawe")
                                        .Select(p => (string)p["id"]).ToHashSet();
             controller.Submit(new JObject { ["type"] = "plant", ["cell"] = cell.index,
@@ -87,10 +87,10 @@ namespace Torlavex.Play
             {
                 controller.DevAction(new JObject { ["type"] = "debug.grow", ["all"] = false, ["cell"] = cell.index });
                 yield return TreesGrow();
-                yield return WaitFor(() => (int?)view.World.CellByIndex(cell.index).trees?.FirstOrDefault(p =>
+                yield return WaitFor(() => (int?)Torlavex.Net.WorldCells.Hex(view.World, cell.index)?["plants"]?["trees"]?.FirstOrDefault(p =>
                     (string)p["species"] == "kiawe")?["growth"] >= pass, 10f);
             }
-            var kiaweNow = view.World.CellByIndex(cell.index).trees?.FirstOrDefault(p =>
+            var kiaweNow = Torlavex.Net.WorldCells.Hex(view.World, cell.index)?["plants"]?["trees"]?.FirstOrDefault(p =>
                 (string)p["species"] == "kiawe");
             // Without a standing kiawe there is nothing for the raze to target.
             if (kiaweNow == null) { Check(false, "stump tree orchid: the kiawe stands"); yield break; }
@@ -275,6 +275,39 @@ namespace Torlavex.Play
                   $"stump tree orchid: every orchid's seat lies on the bark as drawn, within 2 cm ({worstSeat * 100f:0.0} cm, {worstPose})");
             Check(worstDrawn <= 0.02f,
                   $"stump tree orchid: every orchid is drawn on its seat, within 2 cm, once its tree's bark has come in ({worstDrawn * 100f:0.0} cm, {drawnAt})");
+
+            // The steps' own helpers.
+            // Waits until the authority has answered everything sent and the view has caught up.
+            IEnumerator TreesGrow()
+            {
+                yield return WaitFor(() => controller.Session.Pending.Count == 0, 10f);
+                yield return Frames(5);
+            }
+            JToken Hex() => Torlavex.Net.WorldCells.Hex(view.World, cell.index);
+            IEnumerable<JObject> FreeTrunks() => FallenTrees.FreeTrunks(Hex(), site.siteId, FallenTrees.RuleTime(view.World));
+            // The tree that stands on the stump.
+            JObject Tree() => SiteRules.Entries(Hex()).Select(e => e.Plant).FirstOrDefault(p => (string)p["hostTrunk"] == trunk);
+            IEnumerable<JObject> VandasOn(SiteData.Cell at) =>
+                (Torlavex.Net.WorldCells.Hex(view.World, at.index)?["decor"]?["items"] as JArray)?.OfType<JObject>().Where(o => (string)o["item"] == "vanda")
+                ?? Enumerable.Empty<JObject>();
+            // How far the farthest drawn vanda stands from its seat on the bark, and how many are drawn.
+            float FarthestVanda(BarkSurface bark, out int drawn)
+            {
+                drawn = 0;
+                var farthest = 0f;
+                var seat = default(DecorSeat);
+                foreach (var orchid in orchids)
+                {
+                    var root = view.Decor.RootOf(cell.index, (long)orchid["n"]);
+                    if (root == null || !DecorSeats.Find(bark, (int)orchid["yaw"], (int)orchid["up"] * 0.01f, mount, ref seat, 0f)) continue;
+                    drawn++;
+                    farthest = Mathf.Max(farthest, (seat.Position - root.position).magnitude);
+                }
+                return farthest;
+            }
         }
+
+        /// Vandas at or above this height are off the tree's straight trunk.
+        const int VandaStraightCentimetres = 150;
     }
 }
