@@ -39,7 +39,7 @@ namespace Torlavex.Play
             yield return Frames(5);
             // AllConflicts is called a second time only to list the conflicts in the message when
             // the count is not zero.
-            Check(map.AllConflicts().Count == 0, "the shortcut map declares no conflict (" + string.Join("; ", map.AllConflicts()) + ")");
+            Check(AllConflicts().Count == 0, "the shortcut map declares no conflict (" + string.Join("; ", AllConflicts()) + ")");
 
             // 2. A planted tree, and hexes to press it on.
             SiteData.Cell open = OpenArea();
@@ -49,7 +49,7 @@ namespace Torlavex.Play
             // Takes the first non-null species in the pouch whose flora entry has can.plant set to
             // true; the as bool? test treats a missing or non-boolean flag as not plantable.
             var tree = pouch?.OfType<JObject>().Select(s => (string)s["species"]).Where(s => s != null)
-                             .FirstOrDefault(id => World["flora"]?["species"]?[id]?["can"]?["plant"] as bool? == true);
+                             .FirstOrDefault(id => World["flora"]?["species"]?[id]?["can"]?["plant"] is JValue { Type: JTokenType.Boolean } can && (bool)can);
             Check(tree != null, "the pouch has a tree");
             if (tree == null) yield break;
             // Ten seeds is more than the three plantings below need.
@@ -62,11 +62,11 @@ namespace Torlavex.Play
                                                 ["placement"] = "random" });
             // Waits up to 15 seconds for the plant intents to finish, so the hexes hold residents
             // before any raze is tried.
-            yield return WaitFor(() => PendingIntent == null, 15f);
+            yield return WaitFor(() => controller.Session.Pending.Count == 0, 15f);
             controller.SetRazeFilter("all");
             // The interface has to report the all filter before the raze confirmation's hints are
             // read.
-            yield return WaitFor(() => hud.ResidentRaze.Filter == "all", 3f);
+            yield return WaitFor(() => controller.RazeFilter == "all", 3f);
             Frame(open, 3f);
 
             // 3. Esc, R and V around the raze confirmation. Each is checked by what the player is asked.
@@ -76,7 +76,7 @@ namespace Torlavex.Play
             Button deselect = hud.InterfaceRoot.Q<Button>(null, "verb-deselect");
             controller.ApplySelection(new[] { hexes[0].index }, SiteController.SelectOp.Replace);
             yield return Frames(3);
-            PlayerAsked(ShortcutContext.Idle, "one hex selected");
+            PlayerAsked(ShortcutContext.Site, "one hex selected");
             // A forced refresh and two frames let the key hints redraw before they are read.
             hud.ForceRefresh();
             yield return Frames(2);
@@ -84,7 +84,7 @@ namespace Torlavex.Play
 
             yield return Press(Key.R);
             yield return Frames(3);
-            PlayerAsked(ShortcutContext.Resident, "R asks");
+            PlayerAsked(ShortcutContext.RazeConfirm, "R asks");
             hud.ForceRefresh();
             yield return Frames(2);
             Button cancel = hud.InterfaceRoot.Q<Button>("raze-cancel");
@@ -94,7 +94,7 @@ namespace Torlavex.Play
             // Esc and R each show on only one button while the confirmation is up.
             Check(KeyHint(cancel, "verb-key-inline")?.text == "Esc" && KeyHint(yes, "verb-key-inline")?.text == "R"
                   && KeyHint(everything, "verb-key-inline")?.text == "V" && everything?.Q<Label>(null, "verb-inline-label")?.text == "Everything"
-                  && KeyHint(deselect, "verb-key")?.text == "" && KeyHint(hud.VerbButton(Verb.RazeResident), "verb-key")?.text == "",
+                  && KeyHint(deselect, "verb-key")?.text == "" && KeyHint(hud.VerbButton(Verb.Raze), "verb-key")?.text == "",
                   $"in the raze confirmation Esc shows only on Cancel, R only on Yes, Raze, and V on Everything ({CopyOf(hud.InterfaceRoot)})");
 
             // Esc ends only the confirmation: the single selected hex stays selected.
@@ -133,7 +133,7 @@ namespace Torlavex.Play
             // A fence line needs a start hex selected before F.
             SelectFenceStartHex();
             yield return Press(Key.F);
-            PlayerAsked(ShortcutContext.Fence, "the fence line");
+            PlayerAsked(ShortcutContext.FenceLine, "the fence line");
             yield return Press(Key.Escape);
             Check(!controller.PathActive, "Esc ends the fence line");
 
@@ -143,7 +143,7 @@ namespace Torlavex.Play
             if (planted != null)
             {
                 controller.ApplySelection(new[] { hexes[2].index }, SiteController.SelectOp.Replace);
-                controller.PickPlant((string)planted["id"], PlantPick.Select, null);
+                controller.PickPlant((string)planted["id"], PlantPick.Only, null);
                 yield return Frames(3);
                 yield return Press(Key.M);
                 PlayerAsked(ShortcutContext.Move, "Move");
@@ -156,7 +156,7 @@ namespace Torlavex.Play
             controller.ApplySelection(new[] { hexes[2].index }, SiteController.SelectOp.Replace);
             yield return Frames(3);
 
-            hud.OpenFilterMenu(Verb.RazeResident, null);
+            hud.OpenFilterMenu(Verb.Raze, null);
             yield return Frames(3);
             PlayerAsked(ShortcutContext.FilterMenu, "the filter menu");
             yield return Press(Key.Escape);
@@ -172,14 +172,14 @@ namespace Torlavex.Play
 
             // The first pouch card must print 1 outside any mode, and nothing once the fence line
             // is active.
-            Check(PrintedKeyFor(Verb.PlantFromPouch) == "1",
-                  $"the first pouch card shows the map's key, 1 (\"{PrintedKeyFor(Verb.PlantFromPouch)}\")");
+            Check(PrintedKeyFor(Verb.Plant) == "1",
+                  $"the first pouch card shows the map's key, 1 (\"{PrintedKeyFor(Verb.Plant)}\")");
             SelectFenceStartHex();
             yield return Press(Key.F);
             hud.ForceRefresh();
             yield return Frames(2);
-            Check(controller.PathActive && PrintedKeyFor(Verb.PlantFromPouch) == "",
-                  $"in the fence line the pouch card shows no key (\"{PrintedKeyFor(Verb.PlantFromPouch)}\")");
+            Check(controller.PathActive && PrintedKeyFor(Verb.Plant) == "",
+                  $"in the fence line the pouch card shows no key (\"{PrintedKeyFor(Verb.Plant)}\")");
             // Ends the fence line so the shortcut sheet is opened from the site.
             yield return Press(Key.Escape);
 
@@ -192,7 +192,7 @@ namespace Torlavex.Play
 
             // 6. The minus key and 0, on two free hexes.
             var freeHexes = HexSelection.Brush(open, 2, bootstrap.Site)
-                                        .Where(c => PendingIntent == null && !hexes.Any(p => p.index == c.index))
+                                        .Where(c => controller.Session.Pending.Count == 0 && !hexes.Any(p => p.index == c.index))
                                         .Take(2).ToList();
             Check(freeHexes.Count == 2, $"two free hexes for the minus key and 0 ({freeHexes.Count})");
             if (freeHexes.Count == 2)
@@ -220,7 +220,7 @@ namespace Torlavex.Play
             DebugInfo.Preference = seenInfo;
             // After the release the context must be Idle, which shows the chord's keys did not
             // leave a mode behind.
-            Check(controller.ShortcutContextNow == ShortcutContext.Idle,
+            Check(controller.ShortcutContextNow == ShortcutContext.Site,
                   $"the desktop layout's keys go to the site ({controller.ShortcutContextNow})");
 
             // 8. One press, one run.
@@ -228,6 +228,19 @@ namespace Torlavex.Play
             yield return OnePressOneRun(hexes[0]);
             // Leaves the raze filter at invasive once the test ends.
             controller.SetRazeFilter("invasive");
+
+            // The test's own helpers.
+            System.Collections.Generic.List<string> AllConflicts() => System.Enum.GetValues(typeof(ShortcutContext)).Cast<ShortcutContext>()
+                .SelectMany(context => map.Conflicts(context, false).Select(c => $"{c.a} and {c.b} in {context}")).ToList();
+            void PlayerAsked(ShortcutContext context, string what) =>
+                Check(controller.ShortcutContextNow == context, $"{what}: the keys answer {context} ({controller.ShortcutContextNow})");
+            Label KeyHint(VisualElement button, string hintClass) => button?.Q<Label>(null, hintClass);
+            // Every key hint shown, with its button.
+            string CopyOf(VisualElement root) => string.Join(", ", root.Query<Label>().ToList()
+                .Where(l => l.ClassListContains("verb-key") || l.ClassListContains("verb-key-inline"))
+                .Select(l => $"{l.parent?.name}: \"{l.text}\""));
+            // The key the first pouch card prints.
+            string PrintedKeyFor(Verb verb) => hud.PouchCardForTest(0)?.Q<Label>(null, "verb-key")?.text ?? "";
         }
     }
 }
