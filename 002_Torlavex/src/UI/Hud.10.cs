@@ -513,6 +513,107 @@ namespace Torlavex.UI
                     ? TutorialGuide.SolderaGoalCount(confirmed, bootstrap.Site, tutorial, controller.Catalog, tutorial.Site.goal.hexes) : 0;
         }
 
+        // The rest of Soldera's situation: the goats and their meal, the wood, the compost, and
+        // the fence and unfence lessons with the hexes the coach marks.
+        private void SolderaLessons(JObject confirmed, IReadOnlyDictionary<string, long> values, bool economy)
+        {
+            var site = bootstrap.Site;
+            var board = tutorial.Site;
+            string step = tutorial.StepId;
+            int paid = FencePaidLines(values, economy);
+            solderaSituation.Touch = touchActive;
+            solderaSituation.Eaten = tutorial.Eaten;
+            solderaSituation.GoatInside = TutorialGuide.GoatsFenced(confirmed, site, board).Any();
+            solderaSituation.GoatSelected = controller.SelectedAnimal != null;
+            solderaSituation.WoodEnough = paid >= TutorialGuide.SolderaFenceRing(board, 0, site).Count;
+            // The open patch grazed while the fenced one grew.
+            solderaSituation.PatchesCompared = tutorial.OpenPatchPlanted && tutorial.OpenPatchEaten;
+            if (step == "compost" && economy) SolderaCompostNow(confirmed, values);
+            // The guide waits while the goats eat: six seconds from the meal's framing, while the
+            // selection stays as it was.
+            bool hold = !float.IsNaN(solderaMealAt) && Time.unscaledTime - solderaMealAt < 6f
+                && controller.SelectionVersion == solderaSelectionSeen;
+            if (hold != !float.IsNaN(solderaGuideHeldAt))
+            {
+                solderaGuideHeldAt = hold ? Time.unscaledTime : float.NaN;
+                bootstrap.HoldGuide(hold);
+            }
+            List<string> marks = null;
+            if (step == "fence" || step == "wood") SolderaFenceLesson(confirmed, site, board, 0, paid, ref marks);
+            else if (step == "restore" && solderaSituation.AsksSecondFence) SolderaFenceLesson(confirmed, site, board, 1, paid, ref marks);
+            solderaSituation.Unfence = step == "restore" && economy && solderaSituation.PlantsSafe
+                ? UnfenceLesson(solderaSafePosts) : GameText.SolderaUnfence.Select;
+            controller.CoachMarks = marks;
+        }
+
+        // The compost step: fertilizer ready, the open patch to plant, the bin off, the bin
+        // making, or green waste still to gather.
+        private void SolderaCompostNow(JObject world, IReadOnlyDictionary<string, long> values)
+        {
+            var (clippings, fertilizer, makes) = Materials.CompostNow(world, controller.ServerNowMs, values);
+            long need = values.TryGetValue("fertilizer.perHexTenths", out long perHex) ? perHex : 0;
+            long clippingsNeed = values.TryGetValue("compost.fertilizerPerClippingTenths", out long per) && per > 0
+                ? (need * 10 + per - 1) / per : 0;
+            solderaSituation.ClippingsHave = clippings;
+            solderaSituation.ClippingsNeed = clippingsNeed;
+            solderaSituation.FertilizerHave = fertilizer;
+            solderaSituation.FertilizerNeed = need;
+            solderaSituation.Compost = fertilizer >= need ? GameText.SolderaCompost.Fertilize
+                : !tutorial.OpenPatchPlanted ? GameText.SolderaCompost.OpenPatch
+                : clippings < clippingsNeed && makes <= 0 ? GameText.SolderaCompost.Clippings
+                : !Materials.CompostOn(world) ? GameText.SolderaCompost.BinOff
+                : GameText.SolderaCompost.Composting;
+        }
+
+        // Taking a fence down: the job running, or how much of the fence is selected.
+        private GameText.SolderaUnfence UnfenceLesson(ICollection<string> posts)
+        {
+            if (controller.Jobs.Handles.Any(job => job.Verb == JobVerb.Unfence)) return GameText.SolderaUnfence.Running;
+            int picked = controller.Selection.Count(posts.Contains);
+            return picked == 0 ? GameText.SolderaUnfence.Select
+                : touchActive && picked < posts.Count ? GameText.SolderaUnfence.Hold : GameText.SolderaUnfence.Delete;
+        }
+
+        // The orchard's situation, at most every quarter second or at once on a new step.
+        private void OrchardSituationNow()
+        {
+            if (Time.unscaledTime < solderaCheckAt && solderaCheckStep == tutorial.Step) return;
+            solderaCheckAt = Time.unscaledTime + 0.25f;
+            solderaCheckStep = tutorial.Step;
+            var site = bootstrap.Site;
+            var board = tutorial.Site;
+            string step = tutorial.StepId;
+            JObject world = controller.ConfirmedWorld ?? controller.World;
+            IReadOnlyDictionary<string, long> values = GameplayConfig.WorldValues(world);
+            bool economy = values != null && !GameplayConfig.God(world);
+            OrchardWatchGrass(world, site, board, step);
+            var ring = TutorialGuide.SolderaFenceRing(board, 0, site);
+            var zones = OrchardZoneEntries(tutorial, site);
+            var posts = new HashSet<string>((world?["fencePosts"] as JArray ?? new JArray()).Select(p => (string)p).Where(ring.Contains), StringComparer.Ordinal);
+            List<string> marks = null;
+            bool fenceLesson = step == "fence" || step == "wood" || step == "gap";
+            orchardSituation = new GameText.OrchardSituation
+            {
+                Touch = touchActive,
+                Eaten = tutorial.Eaten,
+                GoldLeft = step == "arrive" || step == "compare" ? TutorialGuide.Hexes(tutorial, world, site, controller.Catalog).Count : 0,
+                FenceLesson = fenceLesson,
+                Fence = fenceLesson ? FenceLesson(world, ring, TutorialGuide.SolderaGoalPatch(board, 0), FencePaidLines(values, economy), false, ref marks)
+                    : GameText.FencePart.Select,
+                GoatSelected = controller.SelectedAnimal != null,
+                Unfence = step == "unfence" ? UnfenceLesson(posts) : GameText.SolderaUnfence.Select,
+                NeedsWood = economy && TutorialGuide.SolderaOutOfWood(world, values),
+                Fencing = controller.PathActive || controller.Jobs.Handles.Any(job => job.Verb == JobVerb.Fence),
+                RazeTree = controller.PendingRaze?.TreeFirst == true,
+                GrassWaiting = step == "grass" && !orchardGrassBack,
+                FertilizeLongan = step == "compost" && OrchardFertilizeLongan(world, site, board, values),
+                DoneZones = zones.Count(zone => zone.Done >= zone.Need),
+                TotalZones = zones.Count,
+                NextZoneName = zones.FirstOrDefault(zone => zone.Done < zone.Need).Name,
+            };
+            controller.CoachMarks = marks;
+        }
+
         private void WatchKolohe()
         {
             // Only for unwon Soldera lessons that name both a Kolohe goat and a truck hex.

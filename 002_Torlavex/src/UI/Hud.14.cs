@@ -519,6 +519,13 @@ namespace Torlavex.UI
 
             var standing = SiteRules.FenceLines(world);
             int n = ring.Count;
+            // A post already standing: the loop closes when the line reaches it.
+            var posts = new HashSet<string>((world?["fencePosts"] as JArray ?? new JArray()).Select(p => (string)p), StringComparer.Ordinal);
+            bool fx(string post) => posts.Contains(post);
+            // The post before this one on the ring, so a path of one corner walks the ring's own way.
+            string Hex(string post) => ring.IndexOf(post) is var i && i >= 0 ? ring[(i - 1 + n) % n] : null;
+            // A line between two posts that already stands costs nothing.
+            static bool Available(HashSet<string> lines, string a, string b) => lines.Contains(SiteRules.SegmentKey(a, b));
             // The ring's first corner that passes fx, falling back to its first corner.
             string first = ring.FirstOrDefault(fx) ?? ring[0];
             GameText.FencePart step;

@@ -68,6 +68,15 @@ namespace Torlavex.UI
                 }
                 solderaMovedAt = Time.unscaledTime;
             }
+            // The goats' meal: once they have eaten, the view frames the start patch and the open
+            // patch once, and the time is kept so the guide waits while they eat.
+            void SolderaMealView(ISiteCamera on, Camera seen)
+            {
+                if (!tutorial.Eaten || !float.IsNaN(solderaMealAt) || on.Guiding || seen == null) return;
+                GuideSoldera(Cover(TutorialGuide.SolderaGoalPatch(board, 0).Concat(TutorialGuide.SolderaOpenPatch(board))), poses?.Own("goats"), true);
+                solderaMealAt = Time.unscaledTime;
+                solderaSelectionSeen = controller.SelectionVersion;
+            }
             // Settled means nothing is guiding the camera and the player's last move is more than
             // 2.5 s old; a last move at 10.0 s and a clock at 12.6 s gives settled.
             bool settled = !camera.Guiding && Time.unscaledTime - camera.LastPlayerMoveAt > 2.5f;

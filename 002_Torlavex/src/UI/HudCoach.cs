@@ -468,6 +468,41 @@ namespace Torlavex.UI
             }
         }
 
+        // The lesson's win: its title and words, the score counting up when the server sent one,
+        // Stay here and Leave. Closing it in the lesson opens the field (WinLayout.OnClosed).
+        void OpenTutorialWin()
+        {
+            if (tutorial == null) return;
+            var (title, words) = tutorial.IsOrchard ? (GameText.OrchardWinTitle, GameText.OrchardWinBody)
+                : !tutorial.IsSoldera ? (GameText.TeachWinTitle, GameText.TeachWinBody)
+                : GameText.TeachCard("soldera", "won", touchActive) ?? ("", GameText.TutorialLine("soldera", "won", false));
+            var box = Box(null, "help-dialog", "glass", "tutorial-win-dialog", "win-window");
+            box.name = "win-dialog";
+            var dialog = new Dialog { Box = box, Backdrop = "backdrop-win" };
+            var win = new WinLayout { Box = box, Owner = this, Shown = dialog };
+            dialog.OnClose = win.OnClosed;
+            dialog.Tick = win.Tick;
+            DialogHeader(box, win.Close, null, title);
+            win.Body = DialogBody(box);
+            win.Words = Box(box, "win-words");
+            win.Paragraph = Text(win.Body.contentContainer, words, "dialog-text", "win-paragraph");
+            if (tutorial.Score is { } score)
+            {
+                var panel = Box(win.Body.contentContainer, "score-panel", "win-glass");
+                panel.name = "score-panel";
+                win.Tally = NewScoreTally(panel, score, tutorial.Id);
+            }
+            win.Bank = Text(win.Body.contentContainer, GameText.TutorialSeedBank, "dialog-text", "win-bank");
+            var actions = Box(box, "clear-dialog-actions");
+            var stay = Btn(actions, "Stay here", win.Close, "clear-dialog-button", "tutorial-stay");
+            stay.tooltip = tutorial.IsSoldera ? Tips.SolderaStay : tutorial.IsOrchard ? Tips.OrchardStay : Tips.TutorialStay;
+            dialog.Focus = stay;
+            Btn(actions, "Leave tutorial", win.Leave, "clear-dialog-button", "tutorial-next", "tutorial-travel");
+            box.RegisterCallback<GeometryChangedEvent>(win.OnGeometry);
+            win.Body.RegisterCallback<GeometryChangedEvent>(win.OnBodyGeometry);
+            OpenDialog(dialog, SurfaceScope.Tutorial);
+        }
+
         /// <summary>
         /// Undoes EnterOrchardCapturePreview by restoring the saved coach step and dropping the
         /// toast overrides; it does nothing when no preview is active. The plant tool set for
