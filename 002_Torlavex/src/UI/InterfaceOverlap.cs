@@ -62,7 +62,7 @@ namespace Torlavex.UI
         }
 
         /// <summary>Every pair of items that share more than the slack on both axes, leaving out
-        /// an item and what it holds.</summary>
+        /// an item and what it holds, and what is placed on its parent's contents.</summary>
         public static List<Problem> Find(VisualElement root)
         {
             var items = Items(root);
@@ -71,7 +71,8 @@ namespace Torlavex.UI
                 for (int j = i + 1; j < items.Count; j++)
                 {
                     Item a = items[i], b = items[j];
-                    if (a.Element.Contains(b.Element) || b.Element.Contains(a.Element)) continue;
+                    if (a.Element.Contains(b.Element) || b.Element.Contains(a.Element)
+                        || OnParentOf(a.Element, b.Element) || OnParentOf(b.Element, a.Element)) continue;
                     if (Depth(a.Rect, b.Rect, out _) > Slack) problems.Add(new Problem { A = a, B = b });
                 }
             return problems;
@@ -130,6 +131,10 @@ namespace Torlavex.UI
 
         /// <summary>A short path naming the element and its nearest parent with a class.</summary>
         public static string Describe(VisualElement e) => InterfaceOverflow.Describe(e);
+
+        // An element placed on its parent's contents ("on-parent") may lie over them.
+        static bool OnParentOf(VisualElement a, VisualElement b)
+            => Up(a).Any(e => e.ClassListContains("on-parent") && e.parent != null && e.parent.Contains(b));
 
         static IEnumerable<VisualElement> Up(VisualElement e)
         {
