@@ -26,6 +26,9 @@ namespace Torlavex.Play
         /// <summary>How high a hex's wild cover stands, in metres.</summary>
         const float CoverMeters = 0.6f;
 
+        /// <summary>How far a line may dip under the sampled ground before the ground blocks it, in metres.</summary>
+        const float GroundSlack = 0.05f;
+
         sealed class Subject
         {
             public string Name, Reason;
@@ -140,12 +143,12 @@ namespace Torlavex.Play
             public readonly List<Crown> Crowns = new List<Crown>();
         }
 
-        /// <summary>The ground, cover, structures and crowns within reach of the eye and the points, and around metres more.
-        /// Renderers under leaveOut do not block.</summary>
+        /// <summary>The ground, structures and crowns within reach of the eye and the points, and around metres more;
+        /// cover is the caller's to add. Renderers under leaveOut do not block.</summary>
         public static Sight SightOf(SiteBootstrap bootstrap, Vector3 eye, IReadOnlyList<Vector3> points,
             ICollection<GameObject> leaveOut, float around)
         {
-            var sight = new Sight { GroundY = bootstrap.GroundY, Cover = CoverOf(bootstrap, null, null) };
+            var sight = new Sight { GroundY = bootstrap.GroundY };
             float reach = around + (points ?? Array.Empty<Vector3>()).Select(p => Vector3.Distance(eye, p)).DefaultIfEmpty(0f).Max();
             bool Near(Vector3 at, float size) => new Vector2(at.x - eye.x, at.z - eye.z).magnitude <= reach + size;
             var structures = bootstrap.WorldRoot != null ? bootstrap.WorldRoot.Find("Infrastructure") : null;
@@ -191,7 +194,7 @@ namespace Torlavex.Play
                 var p = viewer + line * (d / length);
                 var (x, z) = SiteFrame.FromUnity(p);
                 float ground = sight.GroundY?.Invoke(x, z) ?? float.NegativeInfinity;
-                if (p.y < ground) return "the ground at " + At(p);
+                if (p.y < ground - GroundSlack) return "the ground at " + At(p);
                 if (sight.Cover != null && p.y < ground + sight.Cover(x, z)) return "the cover at " + At(p);
                 foreach (var block in sight.Blocks)
                     if (block.Box.Contains(p)) return block.Name;
