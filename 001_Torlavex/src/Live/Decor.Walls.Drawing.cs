@@ -301,7 +301,7 @@ namespace Torlavex.Live
                         return (Bounds?)null;
                     });
                     var renderers = new List<(MeshRenderer, int)>();
-                    var pieceMaterial = DryStoneWall.LookMaterial(model.material, profile.Spec.Rocks, antialias: true);
+                    var pieceMaterial = DryStoneWall.LookMaterial(model.material, profile.Spec.Rocks, bend: true);
 
                     var (built, drawn3) = WallBend.Draw(profile.Spec.Id, pieces, table, meshes, pieceMaterial, firstLevel, renderers);
                     built.transform.SetParent(drawn.transform, worldPositionStays: true);
