@@ -77,7 +77,8 @@ namespace Torlavex.Live
         {
             mesh.Clear();
             var species = plant.BakedSpecies;
-            if (species == null || plant.Variant < 0 || plant.Variant >= species.variants.Count) return;
+            if (species == null || plant.Variant < 0 || plant.Variant >= species.variants.Count
+                || species.variants[plant.Variant].stages.Count == 0) return;
             var stage = Mathf.Clamp(Mathf.FloorToInt(plant.PoseNow), 0, species.variants[plant.Variant].stages.Count - 1);
             var radius = plant.FootStemAtStage(stage) * plant.WidthAt(plant.PoseNow);
             // From the collar down past the ground, so no gap shows on a slope.
