@@ -408,8 +408,6 @@ namespace Torlavex.Play
         /// <summary>A hex of the field: inside the bounds, not excluded, no pasture or infrastructure.</summary>
         static bool IsFieldCell(Cell c) => c.boundary != null && !c.excluded && c.pasture == null && c.infrastructure.Count == 0;
 
-        int SeedsIn(Cell c) => SiteRules.CollectByFilter(World, c, "all", bootstrap.Controller.Catalog).Seeds;
-
         /// <summary>A field hex with residents or wild cover to raze.</summary>
         bool IsRazeTarget(Cell c) => IsFieldCell(c)
             && SiteRules.Residents(WorldCells.Hex(World, c.index)).Count + GroundCoverSlots.WildCover(c, WorldCells.Hex(World, c.index)).Count > 0;
