@@ -30,12 +30,12 @@ namespace Torlavex.Play
     /// </summary>
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
-        int seedCountdownRise;
+        double seedCountdownRise;
 
         bool secondPressSeen;
         bool secondFenceSeen;
         int seedCountdownFrames;
-        int seedBarFall;
+        float seedBarFall;
         int lookProblems;
         string lookHex;
 
@@ -114,7 +114,7 @@ namespace Torlavex.Play
             foreach (SiteData.Cell cell in cells.Skip(1).Where(c => !controller.Selection.Contains(c.index))) yield return PressHex(cell, "hex " + cell.index + " (added)", true);
             // On touch, if add-hexes mode was left on, the same button turns it off so later taps
             // replace the selection again.
-            if (playTouch && controller.BrushSelect) yield return Act(ToolButton(Verb.BrushSelect), "Add hexes (off)");
+            if (playTouch && controller.BrushSelect) yield return Act(ToolButton(Verb.Brush), "Add hexes (off)");
             Check(cells.All(c => controller.Selection.Contains(c.index)),
                 $"the player selects the hexes ({cells.Count(c => controller.Selection.Contains(c.index))} of {cells.Count})");
         }

@@ -167,7 +167,7 @@ namespace Torlavex.Play
         /// </summary>
         IEnumerator PressHex(Cell cell, string what, bool shift) {
             // A commit action lifts the brush after itself, so a per-hex chord on it chooses the mode for the click itself: the add-hexes toggle, which holds until it is read.
-            if (playTouch && bootstrap.Controller.AddHexesOpen && shift != bootstrap.Controller.BrushSelect) yield return Act(ToolButton(Verb.Select), shift ? "Add hexes" : "Add hexes (off)");
+            if (playTouch && bootstrap.Controller.AddHexesOpen && shift != bootstrap.Controller.BrushSelect) yield return Act(ToolButton(Verb.Brush), shift ? "Add hexes" : "Add hexes (off)");
             // IntoField brings the cell into view first, and ScreenOf is read after it, so the
             // pixel matches the framed position.
             yield return IntoField(cell, what);

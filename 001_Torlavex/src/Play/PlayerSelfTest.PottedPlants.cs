@@ -449,7 +449,7 @@ namespace Torlavex.Play
                 Check(zero, string.Format("the pouch holds no koaia seeds before the move (plantable {0}, in all {1})",
                     plantable, koaiaSeeds));
                 controller.SetDecorMode(true);
-                controller.SetDecorTool(DecorTool.Move);
+                controller.SetDecorTool(DecorTool.Edit);
                 yield return Frames(4);
 
                 // The pot is selected, not the koaia; the move must carry the hosted plant along

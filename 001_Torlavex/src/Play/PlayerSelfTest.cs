@@ -1314,7 +1314,7 @@ namespace Torlavex.Play
             // frames let the framing take effect before any input is sent.
             camera.Frame(
                 SiteFrame.ToUnity(start.x, bootstrap.GroundY(start.x, start.z) + 4f, start.z),
-                WatchSeconds);
+                WatchSeconds, camera.Pitch, camera.Yaw);
             yield return Frames(5);
 
             // --- The wheel zooms the camera --------------------------------
@@ -1337,7 +1337,7 @@ namespace Torlavex.Play
             // Re-frame near the claimed patch for the steps that follow.
             camera.Frame(
                 SiteFrame.ToUnity(start.x, bootstrap.GroundY(start.x, start.z) + 4f, start.z),
-                WatchSeconds);
+                WatchSeconds, camera.Pitch, camera.Yaw);
             yield return Frames(5);
 
             // BlockedDesktop runs with animals frozen and the camera just re-framed over the start
