@@ -131,7 +131,7 @@ public sealed partial class PlayerSelfTest
             // (4,2), (0,2) give (2,1). On a concave lot this point can fall outside the polygon,
             // which is why Inside is tested next.
             Vector2 centroid = new(area.Polygon.Average(q => q.x), area.Polygon.Average(q => q.y));
-            if (Inside(area.Polygon, centroid) && ClearLot(centroid, area, roads, areas, pads, lines))
+            if (Torlavex.Ground.RockLayout.Inside(area.Polygon, centroid) && ClearLot(centroid, area, roads, areas, pads, lines))
             {
                 onAsphalt = centroid;
                 break;

@@ -393,6 +393,9 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
     return squares > 0 ? (float)Mathf.Max(colours[0], colours[1]) / squares : 0f;
   }
 
+  /// <summary>A pixel too dark to be the world: every channel under 0.05.</summary>
+  static bool Dark(Color pixel) => Mathf.Max(pixel.r, Mathf.Max(pixel.g, pixel.b)) < 0.05f;
+
   // the middle of a piece of the interface, in window pixels
   Vector2 WindowOf(VisualElement element)
   {
@@ -430,8 +433,8 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
 
     Vector2 ScreenOf(Cell cell)
     {
-      // The cell is projected at the aim height above its ground, the same point the pick uses.
-      var world = SiteFrame.ToUnity(cell.x, bootstrap.GroundY(cell.x, cell.z) + CameraActions.PickAimHeight, cell.z);
+      // The cell is projected at its ground, the point the pick's ray meets (SiteController.CellAt).
+      var world = SiteFrame.ToUnity(cell.x, bootstrap.GroundY(cell.x, cell.z), cell.z);
       return RectTransformUtility.WorldToScreenPoint(camera, world);
     }
   }

@@ -129,7 +129,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         yield return CancelQuestion(how);
         // Cancel must leave the tutorial Started with no restart waiting, and neither counter may
         // have moved.
-        Check(TutorialProgress.State(id) == TutorialState.Started && !TutorialProgress.RestartPending(id)
+        Check(TutorialProgress.State(id) == TutorialState.InProgress && !TutorialProgress.RestartPending(id)
             && director.TutorialResets == resets && director.StartOvers == startOvers,
             $"{how}: Cancel changes nothing on the device ({TutorialProgress.State(id)}, restart {(TutorialProgress.RestartPending(id) ? "waits" : "none")}, {director.TutorialResets - resets} resets, {director.StartOvers - startOvers} start overs)");
 
@@ -281,7 +281,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
             $"{how}: nothing entered, and no world start over went to the server ({director.Current}, travel {director.Traveling}, {director.StartOvers - startOvers} start overs)");
         // The device must drop the tutorial's state to None and keep a restart pending. That
         // pending restart is what makes the next visit a fresh start.
-        Check(TutorialProgress.State(id) == TutorialState.None && TutorialProgress.RestartPending(id),
+        Check(TutorialProgress.State(id) == TutorialState.New && TutorialProgress.RestartPending(id),
             $"{how}: the device forgets the tutorial's progress, and its restart waits for the next visit ({TutorialProgress.State(id)}, restart {(TutorialProgress.RestartPending(id) ? "waits" : "none")})");
     }
 

@@ -83,9 +83,9 @@ namespace Torlavex.Play
             // SweepSkips is consulted before SweepSkipNames, and the first matching entry's reason
             // is returned. A skip can match by class or by exact text.
             foreach (var s in SweepSkips)
-                if ((s.Class != null && e.ClassListContains(s.Class)) || (s.Text != null && words == s.Text)) return s.Why;
+                if ((s.tag != null && e.ClassListContains(s.tag)) || (s.open != null && words == s.open)) return s.reason;
             foreach (var s in SweepSkipNames)
-                if (e.name == s.Name || e.parent?.name == s.Name) return s.Why;
+                if (e.name == s.name || e.parent?.name == s.name) return s.reason;
             return null;
         }
         /// <summary>
