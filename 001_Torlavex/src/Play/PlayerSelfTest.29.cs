@@ -30,6 +30,9 @@ namespace Torlavex.Play
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
         bool pileWatched;
+
+        /// <summary>The win's film while it is being recorded, awaited before the score checks.</summary>
+        Coroutine winFilm;
         string pileClosestWhere;
 
         private IEnumerator WatchTutorialPile(Func<bool> until)

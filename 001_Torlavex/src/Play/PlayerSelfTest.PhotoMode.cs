@@ -126,7 +126,7 @@ namespace Torlavex.Play
             }
             // device prefixes every log and Check message: the simulated layout's name, else the
             // raw launch value, or "desktop".
-            device = touch ? InterfaceLayout.Simulated?.Name ?? LaunchArguments.Value("-touchLayout")
+            string device = touch ? InterfaceLayout.Simulated?.Name ?? LaunchArguments.Value("-touchLayout")
                 : "desktop";
             // Thirty frames let the forced layout and the new scales settle before any element
             // bounds are read.

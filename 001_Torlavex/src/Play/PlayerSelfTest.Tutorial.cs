@@ -781,7 +781,7 @@ namespace Torlavex.Play {
                 if (hud.FilterMenuOpen) hud.CloseFilterMenu();
                 // The first goal row must end with "/" and the yard's hex count, for example "/12"
                 // for 12 hexes, and must start with the expected wording.
-                var firstGoal = hud.GoalRowTextForTest(TutorialGuide.YardGoal.Natives);
+                var firstGoal = hud.GoalRowTextForTest(TutorialGuide.YardGoal.Hexes);
                 Check(firstGoal != null && firstGoal.EndsWith($"/{site.yard.Count}"),
                     $"the goal card counts the yard's {site.yard.Count} hexes ({firstGoal})");
                 Check(firstGoal != null && firstGoal.StartsWith("A native plant (reaches size 3) in every yard hex "),

@@ -149,7 +149,7 @@ namespace Torlavex.Play
                     foreach (var cell in pool.Where(c => !used.Contains(c.index)).Take(40))
                     {
                         controller.AimDecorForTest(new Vector2(cell.x, cell.z));
-                        if (controller.DecorGhost is not { } g || g.reason != null || g.target.index != cell.index) continue;
+                        if (controller.DecorGhost is not { } g || g.problem != null || g.cell.index != cell.index) continue;
                         var before = controller.DecorPlacedForTest;
                         controller.PlaceDecor();
                         if (controller.DecorPlacedForTest != before + 1) continue;
@@ -196,10 +196,10 @@ namespace Torlavex.Play
                     if (afterEndpoints && look.ClearFoot && DecorRest.On)
                     {
                         var foot = decor.ClearedFootForTest(at, (long)record["n"]);
-                        Check(foot.HasValue && foot.Value.outline.Count >= 4 && foot.Value.leaf.Count >= 1,
+                        Check(foot.HasValue && foot.Value.Item1.Count >= 4 && foot.Value.Item2.Count >= 1,
                             $"{id} on {where} hands the grass its foot: an outline of " +
-                            $"{(foot.HasValue ? foot.Value.outline.Count : 0)} points, " +
-                            $"{(foot.HasValue ? foot.Value.leaf.Count : 0)} circles");
+                            $"{(foot.HasValue ? foot.Value.Item1.Count : 0)} points, " +
+                            $"{(foot.HasValue ? foot.Value.Item2.Count : 0)} circles");
                     }
                     // With a capture directory the framed views run, and they include the ghost
                     // check for the first two slope items; otherwise only the first item on the

@@ -175,7 +175,8 @@ namespace Torlavex.Play
                     walk.Sample();
                     // Inside latches on the first sample that places the camera within the
                     // footprint ring and never resets.
-                    if (!inside && EyeLevel.Inside(ring, SiteFrame.FromUnity(camera.transform.position))) inside = true;
+                    if (!inside && SiteFrame.FromUnity(camera.transform.position) is var (sx, sz)
+                        && Torlavex.CameraControl.EyeLevel.Inside(ring, new Vector2(sx, sz))) inside = true;
                 });
                 InputSystem.QueueStateEvent(keyboard, default(KeyboardState));
                 yield return Frames(2);
@@ -227,7 +228,7 @@ namespace Torlavex.Play
                 "a failure made by the surfaces check (PlayerSelfTestSurfacesDialogs.cs)", null, null);
             // Waits up to 3 s for planet mode, then 20 frames more, before the first surface
             // check.
-            yield return WaitFor(() => director.UsingPlanetMode, 3f);
+            yield return WaitFor(() => director.Current == Torlavex.Globe.GameDirector.Mode.Globe, 3f);
             yield return Frames(20);
             CheckSurfaceScopes("the rise after a failure", true);
             Check(hud.ProblemTitle != null && !Showing(siteDialog),
@@ -247,5 +248,8 @@ namespace Torlavex.Play
             hud.ClosePagesForTest();
             yield return Frames(6);
         }
+
+        /// <summary>An element on a panel and displayed; a missing one is not showing.</summary>
+        static bool Showing(UnityEngine.UIElements.VisualElement element) => element != null && element.panel != null && Displayed(element);
     }
 }
