@@ -18,7 +18,6 @@ using Torlavex.UI;
 using Torlavex.Vegetation;
 using UnityEngine;
 using UnityEngine.UIElements;
-using static Torlavex.ActionIds;
 using Object = UnityEngine.Object;
 
 namespace Torlavex.Play
@@ -315,20 +314,20 @@ namespace Torlavex.Play
             // the layer or the key would suggest.
             Surface recorded = Surfaces.Registered.FirstOrDefault(s => s.Element == seen.Element);
             if (recorded != null) return recorded.Scope;
-            // With no record, the first director root is always Field, and the other planet roots
-            // are App when their key is in AppSurfaces, else Field. Other layers try AppSurfaces,
+            // With no record, the first director root is always Planet, and the other planet roots
+            // are App when their key is in AppSurfaces, else Planet. Other layers try AppSurfaces,
             // PlanetSurfaces, TutorialSurfaces and FieldSurfaces in that order, mapping to App,
-            // Field, Tutorial and Collect; a key in none of them is Site.
-            if (seen.Layer == "planet") return SurfaceScope.Field;
-            if (seen.Layer.StartsWith("planet")) return AppSurfaces.Contains(seen.Key) ? SurfaceScope.App : SurfaceScope.Field;
+            // Planet, Tutorial and Field; a key in none of them is Site.
+            if (seen.Layer == "planet") return SurfaceScope.Planet;
+            if (seen.Layer.StartsWith("planet")) return AppSurfaces.Contains(seen.Key) ? SurfaceScope.App : SurfaceScope.Planet;
             return AppSurfaces.Contains(seen.Key)
                 ? SurfaceScope.App
                 : PlanetSurfaces.Contains(seen.Key)
-                    ? SurfaceScope.Field
+                    ? SurfaceScope.Planet
                     : TutorialSurfaces.Contains(seen.Key)
                         ? SurfaceScope.Tutorial
                         : FieldSurfaces.Contains(seen.Key)
-                            ? SurfaceScope.Collect
+                            ? SurfaceScope.Field
                             : SurfaceScope.Site;
         }
 
@@ -354,7 +353,7 @@ namespace Torlavex.Play
             }
             else if (director != null && director.Current == GameDirector.Mode.Globe)
             {
-                set.Add(SurfaceScope.Field);
+                set.Add(SurfaceScope.Planet);
             }
             else
             {
@@ -365,7 +364,7 @@ namespace Torlavex.Play
                 // owed at all.
                 if (hud != null && !hud.DialogOpen && !hud.PageOpen)
                 {
-                    set.Add(SurfaceScope.Collect);
+                    set.Add(SurfaceScope.Field);
                 }
                 // The tutorial scope is owed whenever a controller exists and holds a tutorial.
                 if (bootstrap.Controller?.Tutorial != null)

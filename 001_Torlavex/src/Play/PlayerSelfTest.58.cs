@@ -398,6 +398,13 @@ namespace Torlavex.Play
         /// Passing null clears the banner. Nothing happens when the director or its interface is
         /// missing.
         /// </summary>
+        /// <summary>The banner text the surfaces check raises.</summary>
+        const string SurfacesBanner = "Surfaces check: a server banner";
+
+        /// <summary>Whether a scroll view's vertical bar shows (displayed and laid out).</summary>
+        static bool VerticalBarShown(ScrollView scroll) =>
+            scroll.verticalScroller != null && Displayed(scroll.verticalScroller) && scroll.verticalScroller.worldBound.width > 0f;
+
         void SurfacesBannerUp(bool up)
         {
             bootstrap.Director?.Interface?.SetServerBanner(up ? SurfacesBanner : null);
