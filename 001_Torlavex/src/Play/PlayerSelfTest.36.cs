@@ -253,13 +253,13 @@ namespace Torlavex.Play
                 // Underscores in the argument stand for spaces in labels, so "a_b" matches the
                 // label "a b"; List.Find returns a default tuple with a null set when no label
                 // matches.
-                var part = GpuCost.Parts(bootstrap).Find(p => p.label == name.Replace('_', ' '));
-                Check(part.set != null, "-motionTestOff names a GpuCost part (" + name + ")");
-                if (part.set == null) continue;
+                var part = GpuCost.Parts(bootstrap).Find(p => p.Name == name.Replace('_', ' '));
+                Check(part.Set != null, "-motionTestOff names a GpuCost part (" + name + ")");
+                if (part.Set == null) continue;
                 // The part is switched off before any segment is timed, so every segment in this
                 // sweep runs without it.
-                part.set(false);
-                off.Add(part.label);
+                part.Set(false);
+                off.Add(part.Name);
             }
             report["off"] = off;
 

@@ -475,7 +475,7 @@ namespace Torlavex.Play
         /// One placement read on this shape: what passes the window's edge, what covers what,
         /// the planet over the windows, and on a touch layout the safe area and the edges.
         /// </summary>
-        private void CheckSurfaceLayout(string point, string size, string variant)
+        private void CheckSurfaceLayout(string point, string size, string variant = "")
         {
             // The Hud root's box is the window that every menu must stay within.
             Rect window = bootstrap.Interface.InterfaceRoot.worldBound;

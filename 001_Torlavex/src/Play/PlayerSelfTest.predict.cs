@@ -302,8 +302,8 @@ namespace Torlavex.Play
             // lower their count.
             Check(controller.PendingRaze != null, $"raze ({predictionWord}): R asks first");
             var shown = PlantIds(plantCell);
-            yield return TimedJob("raze everything (" + predictionWord + ")", JobVerb.Raze, PressKey(Key.V), () => PlantIds(plantCell).Length < shown.Length, predict);
-            yield return Confirmed("raze everything (" + predictionWord + ")", () => PlantIds(plantCell).Length < shown.Length, null);
+            yield return TimedJob("raze everything (" + predictionWord + ")", JobVerb.Raze, PressKey(Key.V), () => PlantIds(plantCell).Count < shown.Count, predict);
+            yield return Confirmed("raze everything (" + predictionWord + ")", () => PlantIds(plantCell).Count < shown.Count, null);
             controller.Deselect();
 
             // --- Shoo a goat (H) ---------------------------------------------------------------------
