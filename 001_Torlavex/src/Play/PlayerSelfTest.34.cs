@@ -286,6 +286,13 @@ namespace Torlavex.Play
             yield return Frames(3);
         }
 
+        /// <summary>The bank's entry of a species under pouch or carried, or null.</summary>
+        static JObject SeedSlot(JObject bank, string species, string where) =>
+            (bank?[where] as JArray)?.OfType<JObject>().FirstOrDefault(s => (string)s["species"] == species);
+
+        /// <summary>Whether the controller's seed bank is no longer the one read before.</summary>
+        static bool SeedBankChanged(SiteController controller, JObject before) => !ReferenceEquals(controller.SeedBank, before);
+
         /// <summary>Throws away up to the given number of seeds of a species,
         /// dry ones first, from the pouch or else from what is carried.</summary>
         IEnumerator DiscardSeeds(string species, int amount)

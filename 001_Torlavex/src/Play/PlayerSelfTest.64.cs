@@ -31,6 +31,9 @@ namespace Torlavex.Play
 
         int razeAgainFrames;
 
+        /// <summary>The first coach line that asked for Raze again, if any.</summary>
+        string razeAgainShown;
+
         int razePulseFrames;
 
         /// <summary>

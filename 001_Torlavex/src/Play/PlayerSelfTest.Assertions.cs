@@ -15,6 +15,7 @@ using Newtonsoft.Json.Linq;
 using Torlavex.CameraControl;
 using Torlavex.Globe;
 using Torlavex.Net;
+using Torlavex.Presentation;
 using Torlavex.UI;
 using Torlavex.World;
 using UnityEngine;
@@ -115,6 +116,10 @@ namespace Torlavex.Play
                 // Adds one formatted trace line per sample for the report.
                 lines.Add(Trace(time, height, land));
             }
+
+            /// <summary>One report line: the time, the camera's height and the ground's, in metres.</summary>
+            static string Trace(float time, float height, float land) =>
+                string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.000},{1:0.00},{2:0.00}", time, height, land);
         }
 
         private sealed class DecorScope
@@ -675,7 +680,7 @@ namespace Torlavex.Play
             /// <summary>
             /// s must be a key of rest, or the indexer throws.
             /// </summary>
-            internal bool ClearOfStrip(string s) => !Intersects(rest[s], strip);
+            internal bool ClearOfStrip(string s) => !rest[s].Overlaps(strip);
         }
 
         private sealed class NameScope
@@ -823,7 +828,7 @@ namespace Torlavex.Play
             /// Playing requires play mode with no cover shown and no travel under way.
             /// </summary>
             internal bool Playing() =>
-                director.Current == GlobeMode.Play
+                director.Current == GameDirector.Mode.Site
                 && !director.Cover.Active && !director.Traveling;
 
             /// <summary>
@@ -854,7 +859,7 @@ namespace Torlavex.Play
 		internal bool Settled()
 		{
 			// Settled means no scripted flight and a rotation speed below 1e-4 in magnitude.
-			return input.Flight == null && Math.Abs(input.LogVelocity) < 0.0001;
+			return input.Flight == null && System.Math.Abs(input.LogVelocity) < 0.0001;
 		}
 
 		internal void CountClick(Vector2 at)
@@ -987,9 +992,9 @@ namespace Torlavex.Play
             public Vector2 screen;
             public List<string> problems;
 
-            internal bool Alone((string name, Rect box) o) => !named.Any(n => Overlaps(o.box, n.box));
+            internal bool Alone((string name, Rect box) o) => !named.Any(n => o.box.Overlaps(n.box));
 
-            internal bool Crowded((string name, Rect box) o) => named.Any(n => Overlaps(o.box, n.box));
+            internal bool Crowded((string name, Rect box) o) => named.Any(n => o.box.Overlaps(n.box));
 
             /// <summary>
             /// When sections exist, a box within 7 pt of a band is recorded as a problem. With no

@@ -61,7 +61,7 @@ namespace Torlavex.Play
                 return Decor.Items(Net.WorldCells.Hex(controller.World, hex.index)).ToArray();
             }
 
-            long RuleNow() { return RuleTime(controller); }
+            long RuleNow() { return FallenTrees.RuleTime(controller.World); }
 
             IEnumerator WaitApplied() { return DecorApplied(controller); }
 
