@@ -11,6 +11,7 @@
 using System.Collections;
 using Torlavex.CameraControl;
 using Torlavex.UI;
+using Torlavex.World;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
@@ -20,7 +21,7 @@ namespace Torlavex.Play
     public sealed partial class PlayerSelfTest
     {
         CameraControl.SiteCameraController orbit;
-        Rect deviceRect;
+        RectInt deviceRect;
         Vector2 origin;
         Vector2 screen;
         Vector2 middle;
@@ -63,7 +64,7 @@ namespace Torlavex.Play
             yield return SetAnimalsFrozen(true, "touch camera");
             yield return Frames(30);
 
-            device = InterfaceLayout.Simulated?.Name ?? layout;
+            string device = InterfaceLayout.Simulated?.Name ?? layout;
             // In batch mode the device occupies a pixel rectangle inside the window, so origin
             // offsets every gesture position into it.
             deviceRect = BatchDeviceScreen.Active
@@ -98,14 +99,14 @@ namespace Torlavex.Play
                 $"{device}: the field is open where the fingers go ({fingerA}, {fingerB})");
 
             // One finger moves the ghost; the camera does not move.
-            yield return Drag(fingerA, fingerA, 0);
+            yield return Drag(touchId, fingerA, fingerA, 0);
             for (var count = 0; count < 8; count++)
             {
                 yield return Frames();
             }
             var pivot = CameraFloor();
             var ghost = GhostPosition();
-            yield return Drag(fingerA, fingerB, 40);
+            yield return Drag(touchId, fingerA, fingerB, 40);
             for (var count = 0; count < 10; count++)
             {
                 yield return Frames();
@@ -125,7 +126,7 @@ namespace Torlavex.Play
             var pitch = orbit.Pitch;
             pivot = CameraFloor();
             ghost = GhostPosition();
-            yield return TwoFingerDrag(middle + new Vector2(0f, 0.12f * screen.y), spreadPx,
+            yield return TwoFingerPan(middle + new Vector2(0f, 0.12f * screen.y), new Vector2(spreadPx / 2f, 0f),
                 new Vector2(0f, -0.28f * screen.y), GrassStreakSettle);
             for (var count = 0; count < 10; count++)
             {
@@ -142,7 +143,7 @@ namespace Torlavex.Play
                 $"{device}: in decoration mode two fingers drawn down pan forward and do not tilt ({ahead:0.0} m ahead, pitch {pitch:0.00} to {orbit.Pitch:0.00})");
             Check(ghostMoved < 0.05f, $"{device}: two fingers leave the ghost where it stands ({ghostMoved:0.00} m)");
             // frame was reset to zero above, and its running count is logged after each stage.
-            yield return Drag(fingerB, middle, 30);
+            yield return Drag(touchId, fingerB, middle, 30);
             for (var count = 0; count < 20; count++)
             {
                 yield return Frames();
@@ -162,7 +163,7 @@ namespace Torlavex.Play
             // against the start of the stage.
             pitch = orbit.Pitch;
             pivot = CameraFloor();
-            yield return TwoFingerDrag(middle + new Vector2(0f, 0.15f * screen.y), spreadPx,
+            yield return TwoFingerPan(middle + new Vector2(0f, 0.15f * screen.y), new Vector2(spreadPx / 2f, 0f),
                 new Vector2(0f, -0.3f * screen.y), RibbonPerfCount);
             for (var count = 0; count < 10; count++)
             {
@@ -179,7 +180,7 @@ namespace Torlavex.Play
 
             // Two fingers drawn up move it the other way.
             pivot = CameraFloor();
-            yield return TwoFingerDrag(middle - new Vector2(0f, 0.15f * screen.y), spreadPx,
+            yield return TwoFingerPan(middle - new Vector2(0f, 0.15f * screen.y), new Vector2(spreadPx / 2f, 0f),
                 new Vector2(0f, SwayCalmLevel * screen.y), RibbonPerfCount);
             for (var count = 0; count < 20; count++)
             {
@@ -297,7 +298,7 @@ namespace Torlavex.Play
             // −0.609, inside the 0.01 tolerance that the check allows around DesktopLimit.
             for (var count = 0; count < 6 && orbit.Pitch > -0.609f; count++)
             {
-                yield return Drag(new Vector2(column, bottom + 4f), new Vector2(column, top - 4f), 30);
+                yield return Drag(touchId, new Vector2(column, bottom + 4f), new Vector2(column, top - 4f), 30);
             }
             for (var count = 0; count < 25; count++)
             {
@@ -313,6 +314,36 @@ namespace Torlavex.Play
             Check(orbit.HeightAboveGround > floorHeight - 1f && orbit.HeightAboveGround > 10f,
                 $"{device}: looking up keeps the camera on the orbit's floor and never swings it down ({orbit.HeightAboveGround:0.0} m above the ground; {floorHeight:0.0} m at the floor)");
             yield return SetAnimalsFrozen(false, "touch camera");
+        }
+
+        /// <summary>Frames the camera on the grove's spot.</summary>
+        void Place(float distance, float pitch, float yaw) =>
+            orbit.Frame(SiteFrame.ToUnity(spot.x, bootstrap.GroundY(spot.x, spot.y), spot.y), distance, pitch, yaw);
+
+        /// <summary>Starts a stage: names its film and counts its frames from zero.</summary>
+        IEnumerator Step(string name)
+        {
+            film = name;
+            frame = 0;
+            Debug.Log($"SelfTest: touch camera, stage {name}");
+            yield return Frames(2);
+        }
+
+        /// <summary>The end of the two-finger stages: the stage's film is closed and the fingers have settled.</summary>
+        IEnumerator Release()
+        {
+            film = "";
+            yield return Frames(3);
+        }
+
+        /// <summary>The ground point the camera looks at, in site metres.</summary>
+        Vector2 CameraFloor() => FlatXZ(orbit.Target);
+
+        /// <summary>Where the decoration's ghost stands, in site metres, or null while none shows.</summary>
+        Vector2? GhostPosition()
+        {
+            var ghost = bootstrap.View.Decor.GhostShown ? controller.DecorGhost : null;
+            return ghost is { } g ? new Vector2(g.cell.x + g.x / ShotPanSpeed, g.cell.z + g.z / ShotPanSpeed) : null;
         }
     }
 }
