@@ -50,7 +50,7 @@ namespace Torlavex.Play
         }
 
         // The framings of a placed decoration's pictures: from the operator's view, from the slope's low side, and from above.
-        sealed class RestShot
+        sealed class RestFraming
         {
             public DecorSteps steps;
             public (Vector3, float, float, float, Vector3)? operatorView;
@@ -364,7 +364,7 @@ namespace Torlavex.Play
             internal IEnumerator RestPictures(string name, (Cell, long, float, float) item,
                 (Vector3, float, float, float, Vector3)? operatorView = default)
             {
-                var shot = new RestShot { steps = this, operatorView = operatorView };
+                var shot = new RestFraming { steps = this, operatorView = operatorView };
                 // Nothing is shot in batch mode or when no capture directory is set.
                 if (Application.isBatchMode || CaptureDirectory == null) yield break;
                 // The choice is cleared and decoration mode is left, and the pointer is moved near

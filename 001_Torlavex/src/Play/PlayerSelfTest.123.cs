@@ -37,7 +37,7 @@ namespace Torlavex.Play
             public SiteController controller;
             public Camera camera;
             public long tableN;
-            public SiteData.Cell chairCell;
+            public Torlavex.World.SiteData.Cell chairCell;
 
             // A world point on the screen, depth dropped.
             internal Vector2 ScreenPoint(Vector3 world) => camera.WorldToScreenPoint(world);

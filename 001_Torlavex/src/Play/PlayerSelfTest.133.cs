@@ -89,7 +89,7 @@ namespace Torlavex.Play
             yield return Frames(5);
             // Hex 0 alone becomes the selection, and ForceRefresh rebuilds the rows that the next
             // checks read.
-            view.ApplySelection(new[] { hexes[0].index }, SiteController.SelectOp.Replace, sync: true);
+            view.ApplySelection(new[] { hexes[0].index }, SiteController.SelectOp.Replace, true);
             hud.ForceRefresh();
             yield return Frames(5);
 
@@ -229,7 +229,7 @@ namespace Torlavex.Play
             // A filter that keeps every plant razes nothing, and neither R nor Enter sends it.
             if (view.Catalog.Get(trees[0])?.Status("hawaii") == "native")
             {
-                view.ApplySelection(new[] { hexes[1].index }, SiteController.SelectOp.Replace, sync: true);
+                view.ApplySelection(new[] { hexes[1].index }, SiteController.SelectOp.Replace, true);
                 var keeps = RazeConfirmationView.Build(view.Catalog, World,
                     new RazeRequest { Cells = new List<Cell> { hexes[1] } }, "invasive", null);
                 if (keeps != null && !keeps.CanApply)
@@ -250,7 +250,7 @@ namespace Torlavex.Play
             yield return WaitFor(() => view.RazeFilter == "all", 3f);
 
             // Shift + R sends it without the card.
-            view.ApplySelection(new[] { hexes[2].index }, SiteController.SelectOp.Replace, sync: true);
+            view.ApplySelection(new[] { hexes[2].index }, SiteController.SelectOp.Replace, true);
             // Shift + R on hex 2 must leave nothing pending. Up to 10 seconds are then allowed for
             // the hex's plants to go.
             yield return WithKey(Key.LeftShift, Press(Key.R));
@@ -259,7 +259,7 @@ namespace Torlavex.Play
             Check(SiteRules.Residents(Torlavex.Net.WorldCells.Hex(World!, hexes[2].index)).Count == 0, "and the hex's plants are gone");
 
             // R asks, and Enter is Yes.
-            view.ApplySelection(new[] { hexes[1].index }, SiteController.SelectOp.Replace, sync: true);
+            view.ApplySelection(new[] { hexes[1].index }, SiteController.SelectOp.Replace, true);
             // With the filter set to all, Enter on the confirmation razes the one plant in hex 1.
             yield return Press(Key.R);
             Check(view.PendingRaze != null, "R asks");
@@ -276,7 +276,7 @@ namespace Torlavex.Play
             // hexes are selected.
             yield return WaitFor(() => SiteRules.Residents(Torlavex.Net.WorldCells.Hex(World!, hexes[1].index)).Count > 0
                 && SiteRules.Residents(Torlavex.Net.WorldCells.Hex(World!, hexes[2].index)).Count > 0, 10f);
-            view.ApplySelection(hexes.Select(c => c.index), SiteController.SelectOp.Replace, sync: true);
+            view.ApplySelection(hexes.Select(c => c.index), SiteController.SelectOp.Replace, true);
             hud.ForceRefresh();
             yield return Frames(4);
             Check(view.PlantRowsAreSpecies && hud.PlantRowsShown.Any(r => !r.Selected && r.Text!.Contains("trees / ")),

@@ -54,7 +54,7 @@ namespace Torlavex.Play
             ICharacterCreator creator = bootstrap;
             // WaitFor gives up after its timeout; the Check and the early yield break that follow
             // turn a missing world into one reported failure and not a run of null errors.
-            yield return WaitFor(() => creator.View?.World != null, OfflineStartSeconds);
+            yield return WaitFor(() => bootstrap.View?.World != null, OfflineStartSeconds);
             Check(bootstrap.View?.World != null, "world snapshot received");
             if (bootstrap.View?.World == null) yield break;
 

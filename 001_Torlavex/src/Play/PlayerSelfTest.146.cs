@@ -222,7 +222,7 @@ namespace Torlavex.Play
         private IEnumerator CheckServerReport(AuthorityClient client, string id, string kind, string note, string layout,
                                               Action<byte[], JObject> more)
         {
-            var listed = client.GetAccountRouteAsync("dev/reports");
+            var listed = client.GetAccountRouteAsync("dev/reports", System.Threading.CancellationToken.None);
             while (!listed.IsCompleted) yield return null;
             Check(!listed.IsFaulted, "GET /dev/reports answers (" + (listed.Exception?.GetBaseException().Message ?? "yes") + ")");
             if (listed.IsFaulted) yield break;

@@ -32,6 +32,12 @@ namespace Torlavex.Play
             public PlayerSelfTest owner;
             public SiteController controller;
             public Torlavex.UI.Hud hud;
+            // The first raze job, the plants and raze times from before the regrowth, and the fertilize sets.
+            public JobHandle first;
+            public HashSet<string> beforeRaze;
+            public Dictionary<string, long> razedAt;
+            public HashSet<SiteData.Cell> bigSet;
+            public List<SiteData.Cell> tailCells;
 
             internal IEnumerator WaitForQuiet()
             {
@@ -266,7 +272,7 @@ namespace Torlavex.Play
             {
                 // Judges a group by its first cell only, so g must not be empty; that cell counts
                 // as near when it lies within 7 hexes of center.
-                return SiteRules.HexDistance(center, g[0], scene.site, 400) < 8;
+                return H3Path.GridDistance(center.index, g[0].index) < 8;
             }
         }
 
