@@ -29,6 +29,19 @@ namespace Torlavex.Play {
             public SiteController controller;
             public Torlavex.Live.WorldView view;
             public bool touch;
+            // The sky, the area the lights stand in, the gallery placed (id, hex, number), the lights, the beam at rest and where the boulder stands.
+            public SiteLighting lighting;
+            public SiteData.Cell area;
+            public List<(string, string, long)> galleryItems;
+            public DecorLights lights;
+            public (Vector3, Vector3) restBeam;
+            public Vector3 standing;
+
+            // The middle of the samples, the upper one of an even count; 0 with none.
+            static float Median(List<float> values) => values.Count == 0 ? 0f : values.OrderBy(v => v).ElementAt(values.Count / 2);
+            // Frames the camera on the ground at a site point.
+            void FrameAt(float x, float z, float distance, float pitch, float yaw) =>
+                test.bootstrap.CameraController.Frame(SiteFrame.ToUnity(x, test.bootstrap.GroundY(x, z), z), distance, pitch, yaw);
 
             /// <summary>
             /// Disables the camera controller, pulls the near clip plane in to 0.05 so close
@@ -305,11 +318,11 @@ namespace Torlavex.Play {
 
             /// <summary>
             /// Frames the camera, waits RibbonPerfCount frames, then samples GPU and main-thread
-            /// CPU frame times with decor lights off and on. The reported cost is gbv(on) minus
-            /// gbv(off).
+            /// CPU frame times with decor lights off and on. The reported cost is Median(on) minus
+            /// Median(off).
             /// </summary>
             internal IEnumerator MeasureLights(string name, float x, float z, float distance, float pitch) {
-                zcy(x, z, distance, pitch, CloseLookDown);
+                FrameAt(x, z, distance, pitch, CloseLookDown);
                 yield return Frames(RibbonPerfCount);
                 var off = new List<float>();
                 var on = new List<float>();
@@ -336,7 +349,7 @@ namespace Torlavex.Play {
                 // Lights are left on whatever state they had before the measurement.
                 DecorLights.Enabled = true;
                 Debug.Log(string.Format("SelfTest: decor lights GPU {0}: on {1:0.00} ms, off {2:0.00} ms, cost {3:0.00} ms; CPU main thread on {4:0.00} ms, off {5:0.00} ms; {6} lights, radius {7:0.0} m, budget {8}.",
-                    name, gbv(on), gbv(off), gbv(on) - gbv(off), gbv(cpuOn), gbv(cpuOff), lights?.Count, lights?.Radius, DecorLights.Budget));
+                    name, Median(on), Median(off), Median(on) - Median(off), Median(cpuOn), Median(cpuOff), lights?.Count, lights?.Radius, DecorLights.Budget));
             }
 
             /// <summary>
@@ -347,12 +360,12 @@ namespace Torlavex.Play {
             /// not slow.
             /// </summary>
             internal IEnumerator PressNamed(string name, string what) {
-                var match = new blf { name = name };
+                var match = new NamedElement { name = name };
                 if (match.name.Contains("-light-"))
                     yield return test.OpenDecorLights();
                 test.bootstrap.Interface.ForceRefresh();
                 yield return Frames(3);
-                var element = test.InterfaceElement(match.zga);
+                var element = test.InterfaceElement(match.Matches);
                 test.Check(element != null, what + " is there");
                 if (element == null) yield break;
                 if (touch)
@@ -479,8 +492,8 @@ namespace Torlavex.Play {
                 var colours = walk.controller.DecorLightChoice()?.Item2 ?? new int[0];
                 var current = DecorLooks.StripOf(colours)[box];
                 for (var left = (colour - current + HudJobsStopAsksAbove) % HudJobsStopAsksAbove; left > 0; left--) {
-                    yield return zfd(string.Format("light-box-{0}", box));
-                    yield return zfc(CloseLookDown);
+                    yield return walk.PressNamed(string.Format("light-box-{0}", box), string.Format("the colour box {0}", box));
+                    yield return new WaitForSecondsRealtime(CloseLookDown);
                 }
             }
 
@@ -490,10 +503,10 @@ namespace Torlavex.Play {
             /// with count 2 are sent in that order, as a double click would arrive.
             /// </summary>
             internal IEnumerator FillStrip(int box) {
-                var match = new blb { zfj = this, box = box };
-                var element = walk.test.InterfaceElement(match.zfk);
+                var match = new NamedElement { name = string.Format("light-box-{0}", box) };
+                var element = walk.test.InterfaceElement(match.Matches);
                 if (walk.touch) {
-                    walk.controller.FillDecorLightStrip(match.box);
+                    walk.controller.FillDecorLightStrip(box);
                     yield break;
                 }
                 yield return walk.test.MoveMouse(walk.test.PanelCenter(element));

@@ -28,6 +28,18 @@ namespace Torlavex.Play
         {
             public SiteController controller;
             public Torlavex.Live.WorldView view;
+            public PlayerSelfTest test;
+            // The clips to record (null: all of them), and how long each runs.
+            public HashSet<string> wanted;
+            public float seconds;
+
+            // Waits until the authority has answered what was sent, or 15 s pass.
+            internal IEnumerator Answered()
+            {
+                float until = Time.realtimeSinceStartup + 15f;
+                while (controller.Session.Pending.Count > 0 && Time.realtimeSinceStartup < until) yield return null;
+                yield return Frames(2);
+            }
 
             /// <summary>
             /// Stops early, after a failed Check, if the bark gives no spot at yaw 35 and the given
@@ -38,9 +50,9 @@ namespace Torlavex.Play
             {
                 Vector3 spot = default;
                 Vector3 facing = default;
-                if (!this.view.BarkSurfaceOf(treeId, out BarkSurface bark) || !bark.Spot(35f, up, ref spot, ref facing))
+                if (!this.view.BarkSurfaceOf(treeId, out BarkSurface bark) || !bark.Spot(35f, up, out spot, out facing))
                 {
-                    this.acep.Check(false, $"the bark answers at {up} m on {treeId}");
+                    this.test.Check(false, $"the bark answers at {up} m on {treeId}");
                     yield break;
                 }
 
@@ -53,10 +65,10 @@ namespace Torlavex.Play
                     ["tree"] = treeId, ["yaw"] = 35, ["up"] = Mathf.RoundToInt(up * ShotPanSpeed)
                 };
                 bool placed = this.controller.Submit(place, null, true).Item1;
-                this.acep.Check(placed, $"{orchidId} goes on {treeId} at {up} m ({this.controller.LastProblem})");
+                this.test.Check(placed, $"{orchidId} goes on {treeId} at {up} m ({this.controller.LastProblem})");
                 if (!placed)
                     yield break;
-                yield return this.aceq();
+                yield return this.Answered();
 
                 // Takes the last item in the cell's decor list as the one just placed; its n is
                 // the handle used for the mount lookup, the clips, the pop and the removal.
@@ -64,7 +76,7 @@ namespace Torlavex.Play
                     ? items.OfType<JObject>().LastOrDefault() : null;
                 if (item == null)
                 {
-                    this.acep.Check(false, orchidId + " is in the world");
+                    this.test.Check(false, orchidId + " is in the world");
                     yield break;
                 }
                 long n = (long)item["n"];
@@ -86,17 +98,17 @@ namespace Torlavex.Play
                         // it are recorded.
                         if (this.wanted != null && !this.wanted.Contains(name))
                             continue;
-                        yield return this.acep.SwayClip(label + "-" + name, hold, this.seconds, cell.index, n,
-                            () => this.acep.SwayFrame(middle, level, distance, side), middle);
+                        yield return this.test.SwayClip(label + "-" + name, hold, this.seconds, cell.index, n,
+                            () => this.test.SwayFrame(middle, level, distance, side), middle);
                     }
                 }
 
                 if (pop)
-                    yield return this.acep.SwayPop(orchidId, cell.index, n, middle, level);
+                    yield return this.test.SwayPop(orchidId, cell.index, n, middle, level);
 
                 // Removes by the item's n so the tree is left as it was before placement.
                 this.controller.Submit(new JObject { ["type"] = "decor.remove", ["cell"] = cell.index, ["n"] = n }, null, true);
-                yield return this.aceq();
+                yield return this.Answered();
             }
         }
 
@@ -106,6 +118,8 @@ namespace Torlavex.Play
 
             VisualElement History() => this.InterfaceElement(e => e.ClassListContains("seed-bank-accessions"));
             VisualElement Bank() => this.InterfaceElement(e => e.ClassListContains("sb-overlay"));
+            // The accessions the bank holds.
+            int Accessioned(SiteController c) => (c.SeedBank?["accessions"] as JArray)?.Count ?? 0;
 
             // Uses the first pouch slot that names a species; without one the deposits are skipped
             // and the later count check fails.

@@ -32,7 +32,7 @@ namespace Torlavex.Play
             yield return ShowPageRow(addHex);
             yield return TapInterface(addHex, "Add seeds");
             yield return Frames(5);
-            VisualElement menu = AddSeedsMenu();
+            VisualElement menu = hud.AddSeedsMenuForTest;
             Button close = null;
             // Short-circuiting means close is assigned only when the menu was found, and the ×
             // must also sit directly in an element with class dialog-header.
@@ -57,19 +57,19 @@ namespace Torlavex.Play
             yield return Frames(3);
             // Checking PageName shows that the × closed only the menu and did not also leave the
             // page.
-            Check(AddSeedsMenu() == null && hud.PageName == "dev",
+            Check(hud.AddSeedsMenuForTest == null && hud.PageName == "dev",
                 $"× closes Add seeds, and the Dev page stays (page {hud.PageName})");
             // The menu is reopened the same way as the first time, so the Escape close starts from
             // the same state as the × close.
             yield return ShowPageRow(addHex);
             yield return TapInterface(addHex, "Add seeds again");           // the same tap again
             yield return Frames(5);
-            Check(AddSeedsMenu() != null, "Add seeds opens again");
+            Check(hud.AddSeedsMenuForTest != null, "Add seeds opens again");
             // If no keyboard is current, one is added, so Press has a device to act on.
             if (keyboard == null) keyboard = Keyboard.current ?? InputSystem.AddDevice<Keyboard>();
             yield return Press(Key.Escape);                                 // Android's Back is a key, pressed either way (Input System)
             yield return Frames(3);
-            Check(AddSeedsMenu() == null && hud.PageName == "dev",
+            Check(hud.AddSeedsMenuForTest == null && hud.PageName == "dev",
                 $"Esc (Android's Back) closes Add seeds, and the Dev page stays (page {hud.PageName})");
         }
 
@@ -91,7 +91,7 @@ namespace Torlavex.Play
             yield return Frames(5);
             // first is assigned inside the predicate, so the Raze element found during the wait is
             // kept for later steps.
-            yield return WaitFor(() => (first = CurrentFirstRaze()) != null, 3f);
+            yield return WaitFor(() => (first = FrameCell("frame-raze")) != null, 3f);
             Check(cycle.Selection.Contains(hex.index) && first != null,
                 $"a tap on the planted hex selects it, and Raze shows ({cycle.Selection.Count} selected)");
             if (first == null) { cycle.Deselect(); yield break; }
@@ -102,7 +102,7 @@ namespace Torlavex.Play
             bool hexFolded = hud.Frame5HexFoldedForTest;
             yield return TapInterface(first, "Raze");               // the tap arms, and the field marks what goes
             Check(hud.RazeQuestionShown && cycle.PendingRaze != null, "a tap on Raze arms it");
-            Check((first = CurrentFirstRaze()) != null, "armed, Raze still shows");
+            Check((first = FrameCell("frame-raze")) != null, "armed, Raze still shows");
             if (first == null) { cycle.Deselect(); yield break; }
             // armed, Raze's disc answers Yes, Raze in its middle
             Rect razedBox = first.worldBound;
@@ -178,7 +178,7 @@ namespace Torlavex.Play
             // arming expires on its own
             float wait0 = Hud.RazeArmedSeconds;
             Hud.RazeArmedSeconds = 1f;
-            yield return TapInterface(CurrentFirstRaze(), "Raze, to wait");
+            yield return TapInterface(FrameCell("frame-raze"), "Raze, to wait");
             Check(hud.RazeQuestionShown, "Raze arms again");
             // Waits the shortened time plus a quarter second, so 1.25 s in real time.
             yield return new WaitForSecondsRealtime(Hud.RazeArmedSeconds + 0.25f);
@@ -192,10 +192,10 @@ namespace Torlavex.Play
             string filter0 = cycle.AccountRazeFilter;           // restored below
             cycle.SetRazeFilter("all");
             yield return WaitFor(() => hud.FrameRows.FilterRowShown && cycle.RazeFilter == "all", 5f);
-            yield return TapInterface(CurrentFirstRaze(), "Raze, to raze");
+            yield return TapInterface(FrameCell("frame-raze"), "Raze, to raze");
             Check(cycle.PendingRaze != null, "Raze arms, with the filter All");
             // A second tap on the same disc while it is armed is the confirmation.
-            yield return TapInterface(CurrentFirstRaze(), "Yes, Raze (Raze again)", true);
+            yield return TapInterface(FrameCell("frame-raze"), "Yes, Raze (Raze again)", true);
             yield return WaitFor(() => !planted(), 10f);
             Check(!planted(), "a second tap on Raze razes the planting");
             hud.ForceRefresh();
@@ -215,8 +215,8 @@ namespace Torlavex.Play
             Check(planted(), "planted again, for Everything");
             if (planted())
             {
-                yield return WaitFor(() => CurrentFirstRaze() != null, 10f);
-                yield return TapInterface(CurrentFirstRaze(), "Raze, for Everything");
+                yield return WaitFor(() => FrameCell("frame-raze") != null, 10f);
+                yield return TapInterface(FrameCell("frame-raze"), "Raze, for Everything");
                 // Looked up only after arming, because Everything shows in the note only while
                 // Raze is armed.
                 VisualElement everything = Element(e => e is Button && e.name == "frame-raze-all");
@@ -252,7 +252,7 @@ namespace Torlavex.Play
                 if (InterfaceLayout.Find(profile) is InterfaceLayout.Profile p)
                 {
                     p0 = p;
-                    captureW = p0.PixelWidth; captureH = p0.PixelHeight; timing = p0.Name;
+                    captureW = Mathf.RoundToInt(p0.Width * p0.Scale); captureH = Mathf.RoundToInt(p0.Height * p0.Scale); timing = p0.Name;
                 }
                 else Check(false, $"-phoneProfile {profile} is a known profile (UI/InterfaceLayout.cs)");
             }
@@ -299,7 +299,7 @@ namespace Torlavex.Play
                 $"the {span:0.0} s arrival finishes on its own ({director.TravelPhase})");
             LateUpdate();
             yield return Frames(10);
-            Camera survey = bootstrap.SurveyCamera;
+            Camera survey = bootstrap.CameraController.GetComponent<Camera>();
             Check(survey != null, "the site has a camera to capture from");
             // The render uses the profile's pixel size and aspect, and its name carries the timing
             // label.
