@@ -33,6 +33,26 @@ namespace Torlavex.Play
             public Torlavex.UI.Hud hud;
             public bool touch;
             public Torlavex.Live.WorldView view;
+            public Torlavex.Touch.TouchStick stick;
+            public Vector2 stickScreen;
+
+            // The move stick's place: where it rests, or its preferred notch.
+            internal Vector2 StickCentre() => stick.Rest ?? stick.Preferred(stickScreen);
+            // A screen point on open field: on screen, under no interface, over a hex.
+            internal bool FreeAt(Vector2 at) => OnScreen(at) && !hud.InterfaceAt(at) && controller.CellAt(at) != null;
+            // Where the ghost stands on the site, if one is drawn.
+            internal Vector2? GhostAt()
+            {
+                if (view.Decor.GhostForTest is not { } ghost) return null;
+                var (x, z) = SiteFrame.FromUnity(ghost.position);
+                return new Vector2(x, z);
+            }
+            // A picture, only with -selfTestCaptures and a visible window.
+            internal IEnumerator Capture(string name)
+            {
+                if (Application.isBatchMode || !LaunchArguments.Has("-selfTestCaptures")) yield break;
+                yield return test.SaveWindow(name);
+            }
 
             /// <summary>Presses the named interface element, by tap on touch and by click otherwise, with settled
             /// frames on both sides.</summary>
@@ -315,9 +335,9 @@ namespace Torlavex.Play
             {
                 var current = controller.DecorGhost;
                 // Placement is refused when there is no ghost or when any of its sixth, seventh or
-                // first-of-eighth items is set. The sixth item serves as the reason in the
+                // eighth items is set. The sixth item serves as the reason in the
                 // message.
-                if (current == null || current.Value.Item6 != null || current.Value.Item8.Item1 != null || current.Value.Item7 != null)
+                if (current == null || current.Value.Item6 != null || current.Value.Item8 != null || current.Value.Item7 != null)
                 {
                     Expect(false, what + ": the ghost may stand there (" + (controller.DecorGhost?.Item6 ?? "no ghost") + ")");
                     yield break;
@@ -376,7 +396,8 @@ namespace Torlavex.Play
             internal IEnumerator AimBeside(DecorSnap.Piece wall)
             {
                 // Aims 120 cm to the side of the wall, along its yaw turned by 90 degrees.
-                return Aim(wall.X + DirX(wall.Yaw + 90) * 120d, wall.Z + DirZ(wall.Yaw + 90) * 120d, 47);
+                var (x, z) = DecorSnap.At(wall.X, wall.Z, wall.Yaw + 90, 120d, 0d);
+                return Aim(x, z, 47);
             }
 
             internal void Look(double x, double z, float distance, float pitch = 0.5f)
