@@ -30,6 +30,14 @@ namespace Torlavex.Play
             public string plantedId;
             public ScalePost ownPost;
 
+            // The plants and trees the shown world has on a hex.
+            List<(string Kind, JObject Plant)> PlantsOn(SiteData.Cell cell) => SiteRules.Entries(Torlavex.Net.WorldCells.Hex(controller.World, cell.index));
+            // The pouch's species, slot by slot.
+            List<string> PouchSpecies() => (controller.SeedBank?["pouch"] as JArray)?.Select(s => (string)(s as JObject)?["species"]).ToList() ?? new List<string>();
+            string DescribeHex(JObject world, SiteData.Cell cell) => string.Join(", ", gge(world, cell));
+            // A ground point of the site, lifted, in Unity space.
+            Vector3 GroundAt(float x, float z, float lift) => SiteFrame.ToUnity(x, owner.bootstrap.GroundY(x, z) + lift, z);
+
             /// <summary>Plants one seed of <paramref name="species"/> from the pouch on
             /// <paramref name="cell"/> through the player's own gestures, and reports when
             /// the plant shows and whether anything refused it.</summary>
@@ -84,7 +92,7 @@ namespace Torlavex.Play
                 yield return WaitFor(() => Shown() || controller.ProblemSequence != problems, 20f);
                 Debug.Log($"SelfTest: hex-fit: {what}: {species} {(Shown() ? "shows" : "does not show")} {Time.realtimeSinceStartup - clickedAt:0.00} s after the click "
                     + $"(game clock {controller.ServerNowMs - clockAt} ms); soft no {controller.SoftNoCount - softNoBefore}; seeds {seedsBefore} → {owner.SeedsOn(slot)}; "
-                    + $"pending {controller.Session.Pending.Count}; jobs: {JobsText()}.");
+                    + $"pending {controller.Session.Pending.Count}; jobs: {owner.PlantJobsText()}.");
 
                 // Neither outcome happened in time, so the selection, the last job problem and
                 // both world views of the hex are logged before a longer wait for the plant alone.
@@ -96,7 +104,7 @@ namespace Torlavex.Play
                     yield return WaitFor(() => Shown(), OfflineStartSeconds);
                     Debug.Log("SelfTest: hex-fit: " + what + ": "
                         + (Shown() ? $"the {species} showed {Time.realtimeSinceStartup - clickedAt:0.0} s after the click" : "nothing 80 s after the click")
-                        + "; jobs: " + JobsText() + "; shown world: " + DescribeHex(controller.World, cell)
+                        + "; jobs: " + owner.PlantJobsText() + "; shown world: " + DescribeHex(controller.World, cell)
                         + "; authority's world: " + DescribeHex(controller.ConfirmedWorld, cell) + ".");
                 }
 
@@ -125,7 +133,7 @@ namespace Torlavex.Play
                     Debug.Log($"SelfTest: hex-fit: {what}: the {species} was gone from the shown world by {goneAfter:0.00} s after the click, "
                         + (Shown() ? $"and came back {Time.realtimeSinceStartup - clickedAt:0.00} s after it" : $"and did not come back within {Mathf.Max(walkSeconds, 0f) + 3f:0.0} s")
                         + " (tf-0zuoh); "
-                        + $"seeds {seedsBefore} → {owner.SeedsOn(slot)}; jobs: {JobsText()}.");
+                        + $"seeds {seedsBefore} → {owner.SeedsOn(slot)}; jobs: {owner.PlantJobsText()}.");
                     yield return Frames(5);
                 }
 
