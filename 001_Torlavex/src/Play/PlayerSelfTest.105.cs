@@ -26,21 +26,31 @@ namespace Torlavex.Play
             public SiteController controller;
             public Torlavex.UI.Hud hud;
 
+            Cell CellOf(string id) => test.bootstrap.Site.CellsByIndex[id];
+            // Open ground a route, a fence end or the tree may take.
+            bool OpenHex(Cell c) => IsOpen(c) && test.Empty(c);
+            bool OpenStep(string id) => OpenHex(CellOf(id));
+            // A screen point on screen and under no interface.
+            bool Tappable(Vector2 at) => OnScreen(at) && !hud.InterfaceAt(at);
+            bool Answered() => controller.Session.Pending.Count == 0;
+            // A tap on a touch screen, a click otherwise.
+            IEnumerator PressHex(Cell c) => test.playTouch ? test.Tap(test.NextInterfaceTouch(), test.ScreenOf(c)) : test.Click(test.ScreenOf(c));
+
             internal IEnumerator wor()
             {
                 // A tree on the middle hex of a straight route of three or four lines, then a fence
                 // along that route.
                 Cell start = null, end = null, tree = null;
                 List<string> path = null;
-                // Candidate starts come from at most 24 empty plantable cells that also pass wos.
+                // Candidate starts come from at most 24 empty plantable cells that also pass OpenHex.
                 // The first start with a usable route ends the whole search.
-                foreach (Cell s in test.EmptyPlantableCells(24, LevelColourPlantElevation).Where(wos))
+                foreach (Cell s in test.EmptyPlantableCells(24, LevelColourPlantElevation).Where(OpenHex))
                 {
-                    woh(s, WatchSeconds);
+                    test.Frame(s, WatchSeconds);
                     yield return Frames(5);
-                    // A start is skipped unless woi accepts its screen position. The end cell and
+                    // A start is skipped unless Tappable accepts its screen position. The end cell and
                     // the middle hex must pass the same test.
-                    if (!woi(test.ScreenOf(s)))
+                    if (!Tappable(test.ScreenOf(s)))
                     {
                         continue;
                     }
@@ -48,7 +58,7 @@ namespace Torlavex.Play
                     // RibbonPerfCount of them. For example, with s at (0,0), an end at (2,1)
                     // scores 4+1=5 and is tried before one at (3,0), which scores 9.
                     foreach (Cell k in test.bootstrap.Site.cells
-                        .Where(c => c != s && wog(c) && woi(test.ScreenOf(c)))
+                        .Where(c => c != s && OpenHex(c) && Tappable(test.ScreenOf(c)))
                         .OrderBy(c => (c.x - s.x) * (c.x - s.x) + (c.z - s.z) * (c.z - s.z))
                         .Take(RibbonPerfCount))
                     {
@@ -57,11 +67,11 @@ namespace Torlavex.Play
                         // A null Item2 means the leg has no problem. A count of 4 or 5 steps gives
                         // three or four lines. Index 2 is the exact centre of five steps, and the
                         // later of the two inner steps of four.
-                        if (leg.Item2 == null && steps.Count >= 4 && steps.Count <= 5 && steps.All(wot) && wos(wof(steps[2])) && woi(test.ScreenOf(wof(steps[2]))))
+                        if (leg.Item2 == null && steps.Count >= 4 && steps.Count <= 5 && steps.All(OpenStep) && OpenHex(CellOf(steps[2])) && Tappable(test.ScreenOf(CellOf(steps[2]))))
                         {
                             start = s;
                             end = k;
-                            tree = wof(steps[2]);
+                            tree = CellOf(steps[2]);
                             path = steps;
                             break;
                         }
@@ -86,16 +96,16 @@ namespace Torlavex.Play
                 foreach (string species in new string[] { "acacia-koa", "kiawe" })
                 {
                     controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = species, ["amount"] = 3 });
-                    yield return WaitFor(wou, 10f);
+                    yield return WaitFor(Answered, 10f);
                     controller.Submit(new JObject { ["type"] = "plant", ["cell"] = tree.index, ["species"] = species, ["placement"] = "centered" }, null, true);
                     yield return WaitFor(() => test.PlantedConfirmed(tree, species), 10f);
                     if (test.PlantedConfirmed(tree, species))
                     {
-                        // Two single-cell grow actions, each waiting up to 10 seconds for wov.
+                        // Two single-cell grow actions, each waiting up to 10 seconds for Answered.
                         for (int k = 0; k < 2; k++)
                         {
                             controller.DevAction(new JObject { ["type"] = "debug.grow", ["all"] = false, ["cell"] = tree.index });
-                            yield return WaitFor(wov, 10f);
+                            yield return WaitFor(Answered, 10f);
                         }
                         break;
                     }
@@ -110,13 +120,13 @@ namespace Torlavex.Play
                 {
                     yield break;
                 }
-                woh(start, WatchSeconds);
+                test.Frame(start, WatchSeconds);
                 yield return Frames(SwayMaskLayer);
                 // The selection is cleared before the start hex is tapped, so the fence line opens
                 // from start alone.
                 controller.Deselect();
                 yield return Frames(3);
-                yield return woo(start);
+                yield return PressHex(start);
                 hud.ForceRefresh();
                 yield return Frames(3);
                 yield return test.TapInterface(test.FrameCell("frame-fence"), "Fence", true, false, null, null);
@@ -147,7 +157,7 @@ namespace Torlavex.Play
                         lighting.Apply();
                         yield return Frames(SwayMaskLayer);
                     }
-                    yield return woo(end);
+                    yield return PressHex(end);
                     yield return new WaitForSecondsRealtime(1f);
                     hud.ForceRefresh();
                     yield return Frames(3);
@@ -182,7 +192,7 @@ namespace Torlavex.Play
                     // Passes when no toast is up, or when the toast that is up leaves out that
                     // phrase.
                     test.Check(!hud.ToastShown || !hud.Toast.Text.Contains("blocks this fence"), light + ": the toast does not say it again (\"" + (hud.ToastShown ? hud.Toast.Text : "") + "\")");
-                    yield return wop("7-blocked-" + light);
+                    yield return test.Snapshot("7-blocked-" + light);
                 }
                 // The hour is restored before Done, so the final check runs under the original
                 // light.

@@ -51,7 +51,7 @@ namespace Torlavex.Play
                 var aim = new OrchidAim { owner = this };
                 // The count is taken before any input so the final check can require exactly one
                 // new decoration on the kiawe.
-                var placedBefore = ((JContainer)DecorOn(kiawe)).Count;
+                var placedBefore = owner.DecorOn(kiawe).Length;
                 var screen = camera.WorldToScreenPoint(world);
                 var at = new Vector2(screen.x, screen.y);
                 // On touch, a point under the HUD is framed clear of it first, and then projected
@@ -96,8 +96,8 @@ namespace Torlavex.Play
                     yield return SaveShot("decor-6-orchid-aim-" + what);
                 }
 
-                yield return Settle(15f);
-                var placed = LastDecorOn(kiawe);
+                yield return owner.Settle(15f);
+                var placed = owner.DecorOn(kiawe).LastOrDefault();
                 BarkSurface bark;
                 // The bark is hit with the same screen ray, which gives the height in metres that
                 // the test expects the click to produce.
@@ -164,7 +164,7 @@ namespace Torlavex.Play
 
                 // The null-conditional on placed lets this check fail with a message, not an
                 // exception, when no record exists.
-                owner.Check(((JContainer)DecorOn(kiawe)).Count == placedBefore + 1 && (string)placed?["tree"] == kiaweId, string.Format("a {0} on the kiawe's {1} places the orchid ({2} placed, {3})", touch ? "tap" : "click", what, ((JContainer)DecorOn(kiawe)).Count - placedBefore, placed));
+                owner.Check(owner.DecorOn(kiawe).Length == placedBefore + 1 && (string)placed?["tree"] == kiaweId, string.Format("a {0} on the kiawe's {1} places the orchid ({2} placed, {3})", touch ? "tap" : "click", what, owner.DecorOn(kiawe).Length - placedBefore, placed));
             }
 
             /// <summary>
@@ -202,7 +202,7 @@ namespace Torlavex.Play
             /// </summary>
             internal IEnumerator PlaceAt(float x, float z, float dragEast = 0f, bool frames = false)
             {
-                var at = ScreenOf(x, z);
+                var at = PointOnScreen(x, z);
                 owner.Check(at.x > 0f && at.x < UScreen.width && at.y > 0f && at.y < UScreen.height, string.Format("the placement spot is in the window ({0:0.00}, {1:0.00} at {2})", x, z, at));
                 if (touch)
                 {
@@ -236,7 +236,7 @@ namespace Torlavex.Play
                 yield return Frames(3);
                 if (dragEast > 0f)
                 {
-                    var to = ScreenOf(x + dragEast, z);
+                    var to = PointOnScreen(x + dragEast, z);
                     // The pointer moves in 12 even steps along the screen line to the point
                     // dragEast further east; it can capture a frame after each step.
                     for (var step = 1; step <= 12; step++)
@@ -275,7 +275,7 @@ namespace Torlavex.Play
                 }
 
                 yield return Frames(3);
-                yield return Settle(15f);
+                yield return owner.Settle(15f);
                 Debug.Log(string.Format("SelfTest: decor placed {0} so far; last problem \"{1}\"", controller.DecorPlacedForTest, controller.LastProblem));
             }
 
