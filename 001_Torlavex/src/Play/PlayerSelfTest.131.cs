@@ -510,7 +510,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         /// <summary>
         /// Returns 0 when the species has no stored entry.
         /// </summary>
-        internal int Stored() => SiteRules.Stored(controller.SeedBank).TryGetValue(slot.Species, out var n) ? n : 0;
+        internal int Stored() => (int)SeedBench.Stored(controller.SeedBank, slot.Species, controller.ServerNowMs);
         internal bool Settled() => controller.Session.Pending.Count == 0;
         /// <summary>
         /// Needs at least eight more stored than before and an empty pending list.

@@ -33,6 +33,13 @@ namespace Torlavex.Play
             // Our own sandbox, named by this process's id.
             string dir = System.IO.Path.Combine(Application.temporaryCachePath, $"build-ready-test-{System.Diagnostics.Process.GetCurrentProcess().Id}");
             string versions = System.IO.Path.Combine(dir, "versions");
+            // A kit folder in versions, and the data path five levels inside it that the Hud reads as a running copy's.
+            string MakeKit(string name)
+            {
+                string data = System.IO.Path.Combine(versions, name, "a", "b", "c", "d", "e");
+                System.IO.Directory.CreateDirectory(data);
+                return data;
+            }
             // The Hud is pointed at this returned path, so the running copy is read as this kit.
             string running = MakeKit("dev-20261010-running");
                                   // Its return value is not kept; what matters is that a kit with
@@ -85,6 +92,11 @@ namespace Torlavex.Play
             VisualElement bar = root.Q(null, "developer-bar");
             VisualElement toolbar = root.Q(null, "action-dock");
             VisualElement hudBox = root.Q(null, "hud");
+            // A part shows when it stands displayed in the bar.
+            bool Shown(string part) => (bar?.Q(part) ?? bar?.Q(null, part)) is { } e && Displayed(e);
+            // Level 1: the build label behind …, the rest in the bar.
+            bool CompactConsistent() => hud.DevBarLevel == 1 && Shown("dev-toggle") && Shown("feedback-group") && Shown("dev-bar-more")
+                && !Shown("build-identity") && Shown("dev-bar-disclosure");
             // The screenshot suffix is the first whitespace-separated word of size, with × turned
             // into x, followed by the current scale to two decimals. Example: "1280×720 window" at
             // scale 1 gives "1280x720-1.00x" plus the suffix. The scale comes from the hud
@@ -195,6 +207,8 @@ namespace Torlavex.Play
             VisualElement panel = hud.DevPanelElement;
             VisualElement root = hud.InterfaceRoot;
             VisualElement dock = root.Q(null, "dock-row");
+            float DockTop() => dock?.worldBound.yMin ?? float.NaN;
+            string DockState() => dock == null ? "no dock" : $"dock {dock.worldBound}, {dock.resolvedStyle.display}";
             Rect early = default, shown = default;
             float dockTop = 0f;
             int moved = 0, reads = 0;

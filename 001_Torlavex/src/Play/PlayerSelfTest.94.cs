@@ -35,6 +35,24 @@ namespace Torlavex.Play
             public Torlavex.UI.Hud hud;
             public SiteController controller;
             public bool captures;
+            // The flags the steps so far should leave, number to hex.
+            public Dictionary<int, string> expected = new Dictionary<int, string>();
+
+            // Flag n's icon on the map picture, if it shows.
+            VisualElement MarkerAt(int n) => hud.PlanMapPictureForTest?.Q("plan-map-flag-" + n);
+            static string ExpectedFlagText(KeyValuePair<int, string> flag) => flag.Key + "@" + flag.Value;
+            static string FlagText(PlanFlags.Flag flag) => flag.ToString();
+            List<PlanFlags.Flag> WorldFlags() => PlanFlags.Of(controller.World);
+            // A world holds exactly the expected flags.
+            bool Holds(JObject world)
+            {
+                var flags = PlanFlags.Of(world);
+                return flags.Count == expected.Count && flags.All(f => expected.TryGetValue(f.n, out var cell) && cell == f.cell);
+            }
+            bool FlagsMatch() => Holds(controller.World);
+            // The world view stands the expected flags and no other.
+            bool ViewMatches() => test.bootstrap.View?.PlanFlags is { } view && view.Count == expected.Count && expected.Keys.All(n => view.FlagObject(n) != null);
+            bool FlagsSettled() => FlagsMatch() && Holds(controller.ConfirmedWorld) && ViewMatches();
 
             internal bool MarkerShown(int n)
             {
@@ -134,7 +152,7 @@ namespace Torlavex.Play
                 // the layout so that captures from different layouts do not overwrite each other.
                 if (captures)
                 {
-                    yield return test.SaveWindow("planmap-" + layout + "-" + name);
+                    yield return test.SaveWindow("planmap-" + test.layout + "-" + name);
                 }
             }
         }
@@ -255,13 +273,8 @@ namespace Torlavex.Play
 
             internal int StoredCount()
             {
-                int count;
-                // A species missing from the stored table counts as zero, not as an error.
-                if (!SiteRules.Stored(controller.SeedBank).TryGetValue(species, out count))
-                {
-                    return 0;
-                }
-                return count;
+                // A species the bank does not store counts as zero.
+                return (int)SeedBench.Stored(controller.SeedBank, species, controller.ServerNowMs);
             }
 
             internal bool StoredAndSettled()
