@@ -1,7 +1,7 @@
 /*
  * Sets up the player self-test on a live site through nested helpers that share the site
  * controller, the world view and the test area. A typical step submits or triggers an action,
- * waits for the world to settle through zal or WaitFor, then reads the live world back to confirm
+ * waits for the world to settle through Settle or WaitFor, then reads the live world back to confirm
  * what happened. Area holds queries that read back residents, free trunks and cells, plus camera
  * shots, pointer hovering and checks that an action is refused. The small wait classes each carry
  * the values their predicate reads, so a predicate can be handed to a waiter as a method. Looks
@@ -31,24 +31,37 @@ namespace Torlavex.Play
             public Torlavex.World.SiteData site;
             public Torlavex.UI.Hud hud;
             public Torlavex.Live.WorldView view;
+            // The area's hex and the hexes round it.
+            public SiteData.Cell cell;
+            public List<SiteData.Cell> neighbors;
+
+            JToken AreaHex() => WorldCells.Hex(controller.World, cell.index);
+            // The decorations recorded in a hex, in stored order.
+            JObject[] DecorIn(SiteData.Cell at) => Torlavex.Play.Decor.Items(WorldCells.Hex(controller.World, at.index)).ToArray();
+            // The last decoration recorded in a hex.
+            internal JObject LastDecor(SiteData.Cell at) => DecorIn(at).LastOrDefault();
+            Vector2 ScreenPoint(Vector3 world) => test.bootstrap.CameraController.GetComponent<Camera>().WorldToScreenPoint(world);
+            void LookAt(Vector3 subject, float back, float yaw) => test.AimAt(subject, back, CloseLookDown, yaw);
+            // Waits until what was sent is answered.
+            internal IEnumerator Settle() => test.Settle(15f);
 
             /// <summary>
-            /// Returns the first resident of zbl() whose species is kiawe, or null when none
+            /// Returns the first resident of AreaHex() whose species is kiawe, or null when none
             /// matches. KiaweGone and KiaweGrowthWait rely on that null.
             /// </summary>
             internal JObject Kiawe()
-                => SiteRules.Residents(zbl()).FirstOrDefault(p => (string)p["species"] == "kiawe");
+                => SiteRules.Residents(AreaHex()).FirstOrDefault(p => (string)p["species"] == "kiawe");
 
-            internal bool Empty() => !SiteRules.Residents(zbl()).Any();
+            internal bool Empty() => !SiteRules.Residents(AreaHex()).Any();
 
             internal bool KiaweGone() => Kiawe() == null;
 
             /// <summary>
-            /// Takes the first free trunk that FallenTrees reports for zbl() on this site at the
+            /// Takes the first free trunk that FallenTrees reports for AreaHex() on this site at the
             /// rule time read from the world, or null when there is none.
             /// </summary>
             internal JObject FreeTrunk()
-                => FallenTrees.FreeTrunks(zbl(), site.siteId, FallenTrees.RuleTime(controller.World)).FirstOrDefault();
+                => FallenTrees.FreeTrunks(AreaHex(), site.siteId, FallenTrees.RuleTime(controller.World)).FirstOrDefault();
 
             internal bool HasFreeTrunk() => FreeTrunk() != null;
 
@@ -74,7 +87,7 @@ namespace Torlavex.Play
                     float heading = Mathf.Atan2(x - middleX, z - middleZ);
                     // If no entry on the cell has a matching n, item is null and the file name
                     // gets an empty segment, as in "name--front".
-                    string item = (string)zap(at).FirstOrDefault(i => (long?)i["n"] == n)?["item"];
+                    string item = (string)DecorIn(at).FirstOrDefault(i => (long?)i["n"] == n)?["item"];
                     yield return Shot(name + "-" + item + "-front", foot, ClickRiseRatio, heading);
                     // The second shot keeps the same subject and distance but turns the yaw by
                     // BoulderNear.
@@ -103,7 +116,7 @@ namespace Torlavex.Play
 
             internal IEnumerator Hover(Vector3 world)
             {
-                Vector2 p = zar(world);
+                Vector2 p = ScreenPoint(world);
                 // Screen y grows upward, so requiring y above half the height keeps the point in
                 // the upper half of the window.
                 test.Check(p.x > 0f && p.x < Screen.width && p.y > Screen.height * 0.5f && p.y < Screen.height,
@@ -134,7 +147,7 @@ namespace Torlavex.Play
                 yield return new WaitForSecondsRealtime(6f);
                 if (LaunchArguments.Has("-decorPhoneMaps"))
                     test.DecorPhoneMaps();
-                zas(subject, back, yaw);
+                LookAt(subject, back, yaw);
                 // The pointer is parked 20 pixels in from the top-right corner, away from the
                 // framed subject.
                 yield return test.MoveMouse(new Vector2(Screen.width - 20f, Screen.height - 20f));
@@ -170,7 +183,7 @@ namespace Torlavex.Play
                 // A null LastProblem counts as not refused, through the coalescing false.
                 test.Check(controller.LastProblem?.Contains(GameText.Problem("trunk-holds-item")) ?? false,
                     what + " is refused in words (“" + controller.LastProblem + "”)");
-                yield return zal();
+                yield return Settle();
             }
 
             internal IEnumerator Capture(string name)
@@ -245,9 +258,9 @@ namespace Torlavex.Play
                     Debug.Log("SelfTest: look: " + item + " refused, " + result.Item3 + ": " + action.ToString(Formatting.None));
                     yield break;
                 }
-                yield return area.zal();
-                JObject landed = area.zaq(at);
-                // An accepted submit is not enough: the item read back from zaq(at) must match,
+                yield return area.Settle();
+                JObject landed = area.LastDecor(at);
+                // An accepted submit is not enough: the item read back from LastDecor(at) must match,
                 // otherwise placed stays null.
                 if ((string)landed?["item"] != item)
                 {
@@ -313,14 +326,14 @@ namespace Torlavex.Play
                 stumpSpecies = null;
                 // Everything on the cell is razed first, leaving room for the planting.
                 area.controller.Submit(new JObject { ["type"] = "raze", ["cell"] = at.index, ["target"] = "all" }, null, true);
-                yield return area.zal();
+                yield return area.Settle();
                 // Species are tried in order, each after seeding four of it, and the first
                 // accepted planting wins; if none is accepted, stumpSpecies stays null and growing
                 // and felling are skipped.
                 foreach (string species in speciesList)
                 {
                     area.controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = species, ["amount"] = 4 });
-                    yield return area.zal();
+                    yield return area.Settle();
                     var result = area.controller.Submit(new JObject
                     {
                         ["type"] = "plant", ["cell"] = at.index, ["species"] = species, ["placement"] = "centered",
@@ -332,13 +345,13 @@ namespace Torlavex.Play
                         break;
                     }
                 }
-                yield return area.zal();
+                yield return area.Settle();
                 // Three grow steps take the tree through stages 2, 3 and 4, waiting up to ten
                 // seconds for each stage before the next step.
                 for (int stage = 2; stumpSpecies != null && stage <= 4; stage++)
                 {
                     area.controller.DevAction(new JObject { ["type"] = "debug.grow", ["all"] = false, ["cell"] = at.index });
-                    yield return area.zal();
+                    yield return area.Settle();
                     // stage is copied because the loop variable is shared, so each lambda keeps
                     // the stage of its own pass.
                     int next = stage;
