@@ -12,13 +12,15 @@ namespace Torlavex.Play {
 public sealed partial class PlayerSelfTest : UnityEngine.MonoBehaviour {
 private sealed partial class FenceCoachCheck {
     public Torlavex.UI.Hud hud;
+    public Torlavex.Play.SiteController controller;
+    public global::System.Func<bool> done;
 
 /// <summary>
 /// Parsed as done OR (pulse AND fence part None), because &amp;&amp; binds tighter than ||. A
 /// finished step passes whatever the HUD shows.
 /// </summary>
 internal bool FencePulseShown() {
-return this.xoo.done.Invoke() || this.hud.SolderaFencePulseForTest != null && this.hud.SolderaSituationForTest.Fence == Torlavex.Play.GameText.FencePart.None;
+return this.done.Invoke() || this.hud.SolderaFencePulseForTest != null && this.hud.SolderaSituationForTest.Fence == Torlavex.Play.GameText.FencePart.None;
 }
 internal bool OnFenceLine() {
 return this.hud.SolderaSituationForTest.Fence == Torlavex.Play.GameText.FencePart.FenceLine;
@@ -28,7 +30,7 @@ return this.hud.SolderaSituationForTest.Fence == Torlavex.Play.GameText.FencePar
 /// enough.
 /// </summary>
 internal bool FencePulseOrWalk() {
-return this.xoo.done.Invoke() || this.hud.SolderaFencePulseForTest != null || this.hud.SolderaSituationForTest.Fence == Torlavex.Play.GameText.FencePart.Walk;
+return this.done.Invoke() || this.hud.SolderaFencePulseForTest != null || this.hud.SolderaSituationForTest.Fence == Torlavex.Play.GameText.FencePart.Walk;
 }
 }
 /// <summary>
@@ -42,7 +44,7 @@ public PathLegCheck() {
 internal bool LegBuiltOrStopped() {
 // With legs at 2, a third leg gives PathLegsBuilt 3 > 2 and passes. A path that stops being active
 // also passes, so a stopped path does not leave the wait hanging.
-return this.fence.xoo.controller.PathLegsBuilt > this.legs || !this.fence.xoo.controller.PathActive;
+return this.fence.controller.PathLegsBuilt > this.legs || !this.fence.controller.PathActive;
 }
 }
 private sealed class RazeCheck {
@@ -224,7 +226,7 @@ public HexCheck() {
 /// passes once the hex no longer holds the player's plant.
 /// </summary>
 internal bool PlantGone() {
-return !TutorialGuide.HoldsSolderaPlayerPlant(this.rings.test.bootstrap.Controller.World, this.hex);
+return !TutorialGuide.HoldsPlayerPlant(this.rings.test.bootstrap.Controller.World, this.hex);
 }
 }
 private sealed class GoatCheck {
@@ -353,7 +355,7 @@ internal bool Marked(string id) {
 return this.controller.CoachMarks?.Contains(id) ?? false;
 }
 internal bool PlantGone(Torlavex.World.SiteData.Cell c) {
-return !TutorialGuide.HoldsSolderaPlayerPlant(this.controller.World, c.index);
+return !TutorialGuide.HoldsPlayerPlant(this.controller.World, c.index);
 }
 internal bool HasWildCover(Torlavex.World.SiteData.Cell c) {
 return global::Torlavex.Play.GroundCoverSlots.WildCover(c, Torlavex.Net.WorldCells.Hex(this.controller.World, c.index)).Count > 0;
@@ -542,7 +544,7 @@ var growth = p["growth"];
 var anchor = Torlavex.Net.WorldAnchors.PlantAnchor.FromJson((Newtonsoft.Json.Linq.JObject)p["anchor"]);
 // The seed count comes from evaluating the anchor, parsed from JSON and passed by ref, at the
 // server's current time.
-return species + " stage " + growth + " seeds " + global::Torlavex.Net.WorldAnchors.Evaluate(ref anchor, this.test.bootstrap.ServerNow).Seeds;
+return species + " stage " + growth + " seeds " + global::Torlavex.Net.WorldAnchors.Evaluate(ref anchor, (long)this.test.bootstrap.ServerNow).Seeds;
 }
 internal bool StartHexSeedsAgain() {
 return TutorialGuide.PlayerPlantWithSeeds(this.controller.World, this.controller.Tutorial) == this.site.startHex;
