@@ -23,15 +23,19 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        // A number in a report's JSON, NaN when it is missing; and whether a yaw in degrees lies within tolerance of another.
+        static float NumAt(JToken token) => token != null && (token.Type == JTokenType.Float || token.Type == JTokenType.Integer) ? (float)token : float.NaN;
+        static bool YawWithin(float yaw, float target, float tolerance) => Mathf.Abs(Mathf.DeltaAngle(yaw, target)) <= tolerance;
+
         /// <summary>
         /// siteId is the site built behind the planet when the test starts; the final checks
         /// require that same site to be rebuilt after the cancelled entry.
         /// </summary>
         IEnumerator CancelledEntry(string siteId)
         {
-            Bootstrap bootstrap = this.bootstrap;
+            SiteBootstrap bootstrap = this.bootstrap;
             GameDirector director = bootstrap.Director;
-            GlobeController globe = director.Interface;
+            GlobeHud globe = director.Interface;
             Hud hud = bootstrap.Interface;
             // Takes any project other than siteId, putting the one with the preferred name first
             // when it exists; FirstOrDefault yields null when siteId is the only project, and the
@@ -78,7 +82,7 @@ namespace Torlavex.Play
             Check(director.Traveling, $"the entry to {other.name} starts (travel {director.TravelPhase})");
             // The wait ends once bootstrap.siteId names the target and the travel phase reads
             // Landed, or after 90 s; the check that follows needs only the site id.
-            yield return WaitFor(() => bootstrap.siteId == other.id && director.TravelPhase == GameDirector.Travel.Landed, 90f);
+            yield return WaitFor(() => bootstrap.siteId == other.id && director.Current == GameDirector.Mode.Site && !director.Traveling, 90f);
             yield return Frames(4);
             Check(bootstrap.siteId == other.id,
                 $"the build of {other.name} starts under the cover (site {bootstrap.siteId}, travel {director.TravelPhase})");
