@@ -23,6 +23,8 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        Camera wallCamera;
+
         /// <summary>Decor wall on a touch layout (-touchLayout phone or tablet): a long draft, tapped
         /// points, the height strip, grip and handle drags with the loupe, a middle-dot insert, Done,
         /// a T-join onto the built wall and a closed loop.</summary>
@@ -92,7 +94,7 @@ namespace Torlavex.Play
             // assume the controller keeps this same instance and empties it.
             WallDraft draft = controller.DecorWallDraft;
             DecorWallMarks marks = FindFirstObjectByType<DecorWallMarks>();
-            camera = bootstrap.CameraController.GetComponent<Camera>();
+            wallCamera = bootstrap.CameraController.GetComponent<Camera>();
 
             // A zigzag of taps makes a draft longer than 50 m in one go.
             AimAt(GroundPoint(WallDrawAt), 14f, 0.75f, 0.35f);
@@ -523,5 +525,50 @@ namespace Torlavex.Play
             yield return Frames(4);
             yield return EndDecorWallTouch();
         }
+    
+        /// <summary>Every way out once the site has loaded: the animals move and the layout is the device's again.</summary>
+        IEnumerator EndDecorWallTouch()
+        {
+            yield return SetAnimalsFrozen(false, "decor wall touch");
+            InterfaceLayout.Force(null);
+            yield return Frames(3);
+        }
+
+        Vector3 GroundPoint(Vector2 at) => GroundPoint(at.x, at.y);
+
+        /// <summary>The window point over the ground at a site point.</summary>
+        Vector2 ScreenOfGround(Vector2 at)
+        {
+            Vector3 screen = wallCamera.WorldToScreenPoint(GroundPoint(at));
+            return new Vector2(screen.x, screen.y);
+        }
+
+        Vector2? PointScreen(WallDraft.Point point) => bootstrap.Controller.DecorWallScreen(point.At);
+
+        /// <summary>Whether a wall point lies within 40 px of the drag from at to its end.</summary>
+        static bool NearDrag(Vector2 point, Vector2 at, Vector2 end)
+        {
+            Vector2 along = end - at;
+            float t = along.sqrMagnitude > 0f ? Mathf.Clamp01(Vector2.Dot(point - at, along) / along.sqrMagnitude) : 0f;
+            return Vector2.Distance(point, at + along * t) < 40f;
+        }
+
+        /// <summary>The numbered shots of the wall test.</summary>
+        IEnumerator SaveShot() => SaveWindow($"decor-wall-touch-{++shot:00}");
+
+        (Vector3 position, Quaternion rotation) CaptureView()
+        {
+            Transform eye = bootstrap.CameraController.GetComponent<Camera>().transform;
+            return (eye.position, eye.rotation);
+        }
+
+        /// <summary>Metres moved plus a tenth of the degrees turned between two views.</summary>
+        static float ViewMoved((Vector3 position, Quaternion rotation) now, (Vector3 position, Quaternion rotation) before) =>
+            Vector3.Distance(now.position, before.position) + Quaternion.Angle(now.rotation, before.rotation) * 0.1f;
+
+        /// <summary>The built walls that follow a path, over the whole site.</summary>
+        int PathWallCount() => bootstrap.Site.CellsByIndex.Values.Sum(c =>
+            (Torlavex.Net.WorldCells.Hex(bootstrap.Controller.World, c.index)?["decor"]?["items"] as JArray)?
+                .OfType<JObject>().Count(item => item["path"] != null) ?? 0);
     }
 }
