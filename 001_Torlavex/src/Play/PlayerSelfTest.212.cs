@@ -338,5 +338,19 @@ namespace Torlavex.Play
 
         /// <summary>The element is there and drawn.</summary>
         static bool IsShown(VisualElement element) => element != null && Frame5Shows(element);
+
+        /// <summary>The pouch list's Close tab while it shows, or null.</summary>
+        VisualElement CloseTab() => bootstrap.Interface.Frame5PouchCloseForTest;
+
+        static bool IsDisplayed(VisualElement element) => element != null && Displayed(element);
+
+        string PouchSpeciesAt(int index) => ViewModelNow().Pouch.FirstOrDefault(p => p.Index == index)?.Species;
+
+        /// <summary>The player's plants standing on the site.</summary>
+        int PlantedCount() => bootstrap.Site.CellsByIndex.Values.Sum(c =>
+            SiteRules.Residents(Torlavex.Net.WorldCells.Hex(World, c.index)).Count(p => (bool?)p["preExisting"] != true));
+
+        /// <summary>Whether any planting job runs now.</summary>
+        bool PlantingRuns() => bootstrap.Controller.Jobs.Handles.Any(h => h.Verb == JobVerb.Plant && h.RunningAt(bootstrap.Controller.ServerNowMs));
     }
 }
