@@ -87,7 +87,7 @@ namespace Torlavex.Play
                 File.SetLastWriteTimeUtc(brokenPath, DateTime.UtcNow.AddMinutes(-5));   // older than the test tree
                 // Checks the client itself accepts the test config before the upload, and reports
                 // Read's detail text when it does not.
-                Check(GameplayConfig.Read(goodBytes).content != null, $"the test config reads ({GameplayConfig.Read(goodBytes).detail})");
+                Check(GameplayConfig.Read(goodBytes).Config != null, $"the test config reads ({GameplayConfig.Read(goodBytes).Problem})");
                 string goodSha;
                 using (var sha = System.Security.Cryptography.SHA256.Create())
                     goodSha = string.Concat(sha.ComputeHash(goodBytes).Select(b => b.ToString("x2")));
@@ -148,7 +148,7 @@ namespace Torlavex.Play
                     playerPanel.Q<Button>(null, "gameplay-reset") != null && playerPanel.Q<Button>(null, "gameplay-load-file") != null &&
                     playerPanel.Q<Toggle>("god-mode") == null && playerPanel.Q(null, "gameplay-config-list") == null,
                     "Player holds Dev tree…, Add 100 XP, Add 1,000 XP, Reset progression… and Load file…, and not God Mode or the configs");
-                Check(hud.GameplayLinesForTest.line3.StartsWith("Level "), "the level line reads the record (" + hud.GameplayLinesForTest.line3 + ")");
+                Check(hud.GameplayLinesForTest.Level.StartsWith("Level "), "the level line reads the record (" + hud.GameplayLinesForTest.Level + ")");
                 yield return Snapshot("player-pull-out");
 
                 // ── Gameplay — the server's configs, God Mode, Action speed ×10 — and none of Player's controls ──
@@ -168,7 +168,7 @@ namespace Torlavex.Play
                     "its headings: Skill tree, Actions, Dry land, Wildlife, Volunteer sprouts, Config (" + string.Join(", ", gameplayHeadings) + ")");
                 // The server's config list has arrived once the fourth status line starts with
                 // "Authority"; the "✓ " prefix then marks the config in force.
-                yield return WaitFor(() => hud.GameplayLinesForTest.line4.StartsWith("Authority"), 10f);                       // the server's list
+                yield return WaitFor(() => hud.GameplayLinesForTest.ConfigLine.StartsWith("Authority"), 10f);                       // the server's list
                 Check(panel.Query<Button>(null, "gameplay-config").ToList().Any(b => b.text.StartsWith("✓ Default")),
                     "the server's list shows Default, marked as in force (" + string.Join(" | ", panel.Query<Button>(null, "gameplay-config").ToList().Select(b => b.text)) + ")");
                 yield return Snapshot("gameplay-pull-out");
@@ -185,18 +185,18 @@ namespace Torlavex.Play
                     yield return PlayerClick(playerPanel.Query<Button>(null, "gameplay-add-xp").ToList().FirstOrDefault(b => b.text == label), label);
                     yield return WaitFor(() => ProgressionState.Current.Xp == before + step, 10f);
                     Check(ProgressionState.Current.Xp == before + step, $"{label}: the XP goes from {before} to {before + step} ({ProgressionState.Current.Xp})");
-                    yield return WaitFor(() => hud.GameplayLinesForTest.line1.Contains("XP."), 5f);
+                    yield return WaitFor(() => hud.GameplayLinesForTest.Status.Contains("XP."), 5f);
                     // Expects "Added " plus the step formatted N0 with SiteRules.Numbers, so 1000
                     // comes out with no decimals and that culture's grouping, and the error flag
                     // must be clear.
-                    Check(hud.GameplayLinesForTest.line1 == $"Added {step.ToString("N0", SiteRules.Numbers)} XP." && !hud.GameplayLinesForTest.error,
-                        label + ": the status line confirms (" + hud.GameplayLinesForTest.line1 + ")");
+                    Check(hud.GameplayLinesForTest.Status == $"Added {step.ToString("N0", SiteRules.Numbers)} XP." && !hud.GameplayLinesForTest.StatusProblem,
+                        label + ": the status line confirms (" + hud.GameplayLinesForTest.Status + ")");
                     // The Player pull-out's own status text must equal the shared status line.
-                    Check(hud.PlayerStatusForTest == hud.GameplayLinesForTest.line1, label + ": Player's status line says the same (" + hud.PlayerStatusForTest + ")");
+                    Check(hud.PlayerStatusForTest == hud.GameplayLinesForTest.Status, label + ": Player's status line says the same (" + hud.PlayerStatusForTest + ")");
                 }
                 // After both steps the level line must show the total XP formatted the same N0
                 // way.
-                Check(hud.GameplayLinesForTest.line3.Contains(ProgressionState.Current.Xp.ToString("N0", SiteRules.Numbers) + " XP"), $"the level line shows the new XP ({hud.GameplayLinesForTest.line3})");
+                Check(hud.GameplayLinesForTest.Level.Contains(ProgressionState.Current.Xp.ToString("N0", SiteRules.Numbers) + " XP"), $"the level line shows the new XP ({hud.GameplayLinesForTest.Level})");
 
                 // ── God Mode — a round trip, then back ──
                 yield return OpenProgressionPullOut(hud, "gameplay", "▶ Gameplay");
@@ -250,9 +250,9 @@ namespace Torlavex.Play
                     yield return WaitFor(() => ProgressionState.Current.ConfigSha256 == goodSha, 15f);
                     Check(ProgressionState.Current.ConfigSha256 == goodSha, $"the uploaded config is in force ({ProgressionState.Current.ConfigSha256[..8]}, want {goodSha[..8]})");
                     Check(hud.GameplayLoadDialogForTest == null, "the dialog closes after the upload");
-                    yield return WaitFor(() => hud.GameplayLinesForTest.line4.Contains(testName), 10f);
-                    Check(hud.GameplayLinesForTest.line4.Contains(testName), "the config line names it (" + hud.GameplayLinesForTest.line4 + ")");
-                    Check(hud.GameplayLinesForTest.line1?.StartsWith("Config in force") == true, "the status line confirms (" + hud.GameplayLinesForTest.line1 + ")");
+                    yield return WaitFor(() => hud.GameplayLinesForTest.ConfigLine.Contains(testName), 10f);
+                    Check(hud.GameplayLinesForTest.ConfigLine.Contains(testName), "the config line names it (" + hud.GameplayLinesForTest.ConfigLine + ")");
+                    Check(hud.GameplayLinesForTest.Status?.StartsWith("Config in force") == true, "the status line confirms (" + hud.GameplayLinesForTest.Status + ")");
                     Check(ProgressionState.Error == null, "the client reads the chosen config (" + ProgressionState.Error + ")");
 
                     // Back to Default from the Gameplay pull-out's list.
@@ -272,18 +272,18 @@ namespace Torlavex.Play
 
                 // ── Refusals: an unknown skill, then a config the server lacks; the status line shows each in red. ──
                 ProgressionState.Unlock("self-test-no-such-node");
-                yield return WaitFor(() => hud.GameplayLinesForTest.line1.Contains("refused"), 10f);
+                yield return WaitFor(() => hud.GameplayLinesForTest.Status.Contains("refused"), 10f);
                 var refusal = hud.GameplayLinesForTest;
-                Check(refusal.error && refusal.line1.Contains("isn't in the current tree") && refusal.line1.Contains("(node-unknown)"), "a refusal shows in red with its reason (" + refusal.line1 + ")");
+                Check(refusal.StatusProblem && refusal.Status.Contains("isn't in the current tree") && refusal.Status.Contains("(node-unknown)"), "a refusal shows in red with its reason (" + refusal.Status + ")");
                 yield return Snapshot("gameplay-refused");
                 // Goes through the HUD's choose path with a hash and label that the server is
                 // expected to refuse as gameplay-config-missing.
                 hud.ChooseGameplayConfigForTest(new string('0', 64), "Missing tree");
-                yield return WaitFor(() => hud.GameplayLinesForTest.error, 10f);
+                yield return WaitFor(() => hud.GameplayLinesForTest.StatusProblem, 10f);
                 yield return Frames(30);
                 var missing = hud.GameplayLinesForTest;
-                Check(missing.error && missing.line1.StartsWith("Choose Missing tree: not done.") && missing.line1.Contains("(gameplay-config-missing)"),
-                    "a config the server lacks is refused in red (" + missing.line1 + ")");
+                Check(missing.StatusProblem && missing.Status.StartsWith("Choose Missing tree: not done.") && missing.Status.Contains("(gameplay-config-missing)"),
+                    "a config the server lacks is refused in red (" + missing.Status + ")");
                 // A refused choice must leave the record on the default hash.
                 Check(ProgressionState.Current.ConfigSha256 == "dde55bbacc6c24cb43df40e2d97ff5cfc3ecc99420ea0a181cb4e7a43e4c639d", "the config in force stays the default");
 
@@ -312,8 +312,8 @@ namespace Torlavex.Play
                 // Both XP back to 0 and an empty Owned set are required; the wait above only
                 // covers XP.
                 Check(ProgressionState.Current.Xp == 0 && ProgressionState.Current.Owned.Count == 0, $"Reset progression: 0 XP, no bought skills ({ProgressionState.Current.Xp} XP)");
-                yield return WaitFor(() => hud.GameplayLinesForTest.line1.StartsWith("Progression reset"), 5f);
-                Check(hud.GameplayLinesForTest.line1?.StartsWith("Progression reset") == true, "the status line confirms (" + hud.GameplayLinesForTest.line1 + ")");
+                yield return WaitFor(() => hud.GameplayLinesForTest.Status.StartsWith("Progression reset"), 5f);
+                Check(hud.GameplayLinesForTest.Status?.StartsWith("Progression reset") == true, "the status line confirms (" + hud.GameplayLinesForTest.Status + ")");
 
                 // Leaves no dialog open, closes the Dev panel and unfreezes animals under the same
                 // key used at the start, so later tests start from a plain HUD.
