@@ -27,6 +27,8 @@ namespace Torlavex.Live
         public static readonly Color Chicken = Color.white;
 
         public static bool Shown;
+        /// <summary>The name of a marker's light child.</summary>
+        public const string BeamName = "Beam";
 
         /// <summary>
         /// The mesh spans y from 0 to Height, and its V coordinate is Height * v / 5, so the bands
@@ -58,7 +60,7 @@ namespace Torlavex.Live
             // Passing false keeps the local transform, so the marker sits at the parent's origin
             // until the caller places it.
             marker.transform.SetParent(parent, false);
-            var light = new GameObject("Beam");
+            var light = new GameObject(BeamName);
             light.transform.SetParent(marker.transform, false);
             light.AddComponent<MeshFilter>().sharedMesh = beam;
             Configure(light.AddComponent<MeshRenderer>(), material);

@@ -207,6 +207,23 @@ namespace Torlavex.Play
                   "with the checkbox off again, no beam shows");
         }
 
+        /// <summary>The highlight markers of that name standing in the scene, each with its light child.</summary>
+        static List<(Transform, Transform)> HighlightBeams(string name) =>
+            FindObjectsByType<Transform>(FindObjectsSortMode.None)
+                .Where(marker => marker.name == name && marker.gameObject.activeInHierarchy)
+                .Select(marker => (marker, marker.childCount > 0 ? marker.GetChild(0) : null)).ToList();
+
+        static int HighlightCount(string name) => HighlightBeams(name).Count;
+
+        /// <summary>The colour the first such beam is drawn in, or clear when none stands.</summary>
+        static Color HighlightColor(string name) =>
+            HighlightBeams(name).Select(beam => beam.Item1.GetComponentInChildren<MeshRenderer>()?.sharedMaterial)
+                .FirstOrDefault(material => material != null)?.GetColor("_BaseColor") ?? Color.clear;
+
+        /// <summary>A goat's beam stands on the goat's own root.</summary>
+        static bool IsDying((Transform, Transform) beam, HashSet<GameObject> dying) =>
+            beam.Item1.parent != null && dying.Contains(beam.Item1.parent.gameObject);
+
         // Before the tutorial's win, drag the hour by hand, check the clock runs on from the
         // dragged hour, then hand the light back to the tutorial's sky clock.
         IEnumerator HourDragTutorial()
