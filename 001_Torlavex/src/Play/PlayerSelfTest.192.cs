@@ -160,7 +160,7 @@ namespace Torlavex.Play {
             }
 
             // Turn the globe about until a free point inside the outline turns up.
-            spot = new Vector2?[1];
+            var spot = new Vector2?[1];
             // Each offset is applied to this saved orientation, not added to the last one, so the
             // six tries are independent.
             var start = director.Globe.Orientation;
@@ -221,6 +221,62 @@ namespace Torlavex.Play {
             }
             // OnClick is unsubscribed here on the normal path, as at the two early exits.
             input.Clicked -= OnClick;
+
+            void OnClick(Vector2 at) => clicks++;
+            bool PickTaken() => director.Traveling || director.Current == GameDirector.Mode.Site;
+            // Presses the button at from (or the middle), Alt held for an Option drag, slides a tenth
+            // of move a frame and lets go at its end; result[0] gets the globe's turn in radians and
+            // how near its axis lies to the view's.
+            IEnumerator Click(MouseButton button, bool option, Vector2 move, (float, float)[] result, Vector2? from = null)
+            {
+                Vector2 pressAt = from ?? middle;
+                InputSystem.QueueStateEvent(mouse, new MouseState { position = pressAt });
+                yield return Frames(2);
+                Quaternion turnedFrom = director.Globe.Orientation;
+                if (option) InputSystem.QueueStateEvent(keyboard, new KeyboardState(Key.LeftAlt));
+                yield return Frames(2);
+                InputSystem.QueueStateEvent(mouse, new MouseState { position = pressAt }.WithButton(button, true));
+                yield return Frames(2);
+                for (int i = 1; i <= 10; i++)
+                {
+                    InputSystem.QueueStateEvent(mouse, new MouseState { position = pressAt + move * i / 10f }.WithButton(button, true));
+                    yield return null;
+                }
+                InputSystem.QueueStateEvent(mouse, new MouseState { position = pressAt + move });
+                yield return Frames(2);
+                if (option) InputSystem.QueueStateEvent(keyboard, default(KeyboardState));
+                yield return Frames(3);
+                (director.Globe.Orientation * Quaternion.Inverse(turnedFrom)).ToAngleAxis(out float turned, out Vector3 axis);
+                if (turned > 180f) turned = 360f - turned;
+                result[0] = (turned * Mathf.Deg2Rad, Mathf.Abs(Vector3.Dot(axis.normalized, Vector3.forward)));
+            }
+            // The project's outline in window pixels, its visible points only.
+            void RefreshOutline()
+            {
+                outline.Clear();
+                foreach (double[] vertex in project.boundary)
+                {
+                    (float x, float y, bool visible) = input.Project(vertex[0], vertex[1], false);
+                    if (visible) outline.Add(new Vector2((x + 1f) * 0.5f * Screen.width, (y + 1f) * 0.5f * Screen.height));
+                }
+            }
+            // The first point of a 7 × 7 grid inside the outline where the globe takes the pointer, into spot[0].
+            IEnumerator FindFreePoint()
+            {
+                spot[0] = null;
+                RefreshOutline();
+                if (outline.Count < 3) yield break;
+                float x0 = outline.Min(p => p.x), x1 = outline.Max(p => p.x), y0 = outline.Min(p => p.y), y1 = outline.Max(p => p.y);
+                for (int j = 1; j < 8 && !spot[0].HasValue; j++)
+                    for (int i = 1; i < 8 && !spot[0].HasValue; i++)
+                    {
+                        var p = new Vector2(Mathf.Lerp(x0, x1, i / 8f), Mathf.Lerp(y0, y1, j / 8f));
+                        if (!EyeLevel.Inside(outline, p) || director.Interface.PointerOverInterfaceAt(p, false)) continue;
+                        InputSystem.QueueStateEvent(mouse, new MouseState { position = p });
+                        yield return Frames(2);
+                        if (!input.PointerBlocked() && !input.TravelActive()) spot[0] = p;
+                    }
+            }
         }
     }
 }
