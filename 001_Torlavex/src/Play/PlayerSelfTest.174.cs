@@ -203,5 +203,34 @@ namespace Torlavex.Play
             yield return WaitFor(PouchRefilled, 20f);
             Check(!PouchIsEmpty(), "step 8: Collect on the plant with seeds puts seeds in the empty pouch");
         }
+    
+        // ---- The skills page's reads ----
+        static string SkillLabel(Hud hud, string id) => hud.SkillTileForTest(id)?.Q<Label>(null, "tt-name")?.text;
+        static bool IsQueueStep(SkillNode node) => node.Id.StartsWith("qol-queue-", StringComparison.Ordinal);
+        static bool SaysNoBrush(SkillNode node) => !((node.Name ?? "") + " " + (node.Text ?? "")).ToLowerInvariant().Contains("brush");
+        // Each place: the branch, its first tile's layout, the details box's layout, the children's line, on the canvas.
+        static bool SamePlace(List<(string, Rect, Rect, float, bool)> places, (string, Rect, Rect, float, bool) p) =>
+            Mathf.Abs(p.Item2.x - places[0].Item2.x) <= 0.5f && Mathf.Abs(p.Item2.y - places[0].Item2.y) <= 0.5f;
+        static string PlacesText(List<(string, Rect, Rect, float, bool)> places) =>
+            string.Join(", ", places.Select(p => $"{p.Item1} at {p.Item2.x:0.#}, {p.Item2.y:0.#}"));
+        static bool OnCanvas((string, Rect, Rect, float, bool) p) => p.Item5;
+        // Centred between the top (0) and the children's line, at the first branch's height.
+        static bool CentredAtOneHeight(List<(string, Rect, Rect, float, bool)> places, (string, Rect, Rect, float, bool) p, float pixel) =>
+            Mathf.Abs(p.Item2.center.y - p.Item4 / 2f) <= pixel && Mathf.Abs(p.Item2.y - places[0].Item2.y) <= pixel;
+        static string CentredText((string, Rect, Rect, float, bool) p) => $"{p.Item1}: middle {p.Item2.center.y:0.#} of {p.Item4:0.#}";
+        static bool OneDetailsBox(List<(string, Rect, Rect, float, bool)> places, (string, Rect, Rect, float, bool) p, float pixel) =>
+            Mathf.Abs(p.Item3.x - places[0].Item3.x) <= pixel && Mathf.Abs(p.Item3.y - places[0].Item3.y) <= pixel
+            && Mathf.Abs(p.Item3.width - places[0].Item3.width) <= pixel && Mathf.Abs(p.Item3.height - places[0].Item3.height) <= pixel;
+        static string DetailsText((string, Rect, Rect, float, bool) p) => $"{p.Item1}: {p.Item3}";
+        static string SizeText((float, float) size) => $"{size.Item1}×{size.Item2}";
+
+        // ---- The pouch's reads (step 8) ----
+        JObject PouchWorld() => bootstrap.Controller.World;
+        bool PouchIsEmpty() => TutorialGuide.PouchEmpty(PouchWorld(), bootstrap.Controller.Catalog, bootstrap.Site.Region);
+        bool PouchRefilled() => !PouchIsEmpty();
+        int YardHexesToPlant() => TutorialGuide.CountYard(PouchWorld(), bootstrap.Site, bootstrap.Controller.Tutorial, bootstrap.Controller.Catalog).ToPlant;
+        /// <summary>The hex of a plant of the player's that holds seeds, or null.</summary>
+        string PlantWithSeeds() => TutorialGuide.PlayerPlantWithSeeds(PouchWorld(), bootstrap.Controller.Tutorial);
+        bool PlantHoldsSeeds() => PlantWithSeeds() != null;
     }
 }
