@@ -16,6 +16,7 @@ using Torlavex.Live;
 using Torlavex.World;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.UIElements;
 
 namespace Torlavex.Play
@@ -73,7 +74,7 @@ namespace Torlavex.Play
             var marks = FindFirstObjectByType<DecorWallMarks>();
             Check(marks != null, "the wall marks are attached");
             var camera = bootstrap.CameraController.GetComponent<Camera>();
-            AimAt(WorldPointAt(WallDrawAt), horizontalDistance: 14f, arc: 0.75f, pitch: 0.35f);
+            AimAt(GroundPoint(WallDrawAt), distance: 14f, pitch: 0.75f, yaw: 0.35f);
             yield return Frames(20);
             shot = 0;
 
@@ -106,7 +107,7 @@ namespace Torlavex.Play
 
             /// A click adds a first point where it lands; two taps then add sharp corners.
             var firstAt = WallDrawAt + new Vector2(-4f, -4f);
-            yield return Click(ScreenOfWorldPoint(firstAt));
+            yield return Click(ScreenOfGround(firstAt));
             yield return Frames(4);
             // The landed point may differ from the requested world point by less than
             // SwayCalmLevel, because the click goes through a screen projection.
@@ -123,7 +124,7 @@ namespace Torlavex.Play
                 $"the tapped corner is a wall the rules accept ({bootstrap.Controller.DecorWallRefusal})");
             // Hovering the pointer over the drawn corners is what should bring up the segment
             // readout checked next.
-            yield return MoveMouse(ScreenOfWorldPoint(WallDrawAt + new Vector2(-1.5f, -1.5f)));
+            yield return MoveMouse(ScreenOfGround(WallDrawAt + new Vector2(-1.5f, -1.5f)));
             yield return Frames(6);
             /// Shared UI atoms: the wall card's segment readout is a floating pill on desktop.
             var wallSeg = bootstrap.Interface.InterfaceRoot.Q<Label>("wall-seg-readout");
@@ -157,8 +158,8 @@ namespace Torlavex.Play
 
             /// Desktop freehand: a drag draws.
             var drawnBefore = draft.Points.Count;
-            yield return Drag(ScreenOfWorldPoint(WallDrawAt),
-                ScreenOfWorldPoint(WallDrawAt + new Vector2(WeatherHoldSeconds, ClickRiseRatio)));
+            yield return Drag(ScreenOfGround(WallDrawAt),
+                ScreenOfGround(WallDrawAt + new Vector2(WeatherHoldSeconds, ClickRiseRatio)));
             yield return Frames(4);
             Check(draft.Points.Count > drawnBefore,
                 $"a drag draws ({drawnBefore} points, then {draft.Points.Count})");
@@ -217,14 +218,14 @@ namespace Torlavex.Play
 
             /// 16. Done sends one action: the authority keeps the wall, and the wall stays in hand,
             /// with nothing drawn, for the next.
-            AimAt(WorldPointAt(WallDrawAt), horizontalDistance: 5f, arc: 0.45f, pitch: 2.4f);
+            AimAt(GroundPoint(WallDrawAt), distance: 5f, pitch: 0.45f, yaw: 2.4f);
             yield return Frames(20);
             yield return BatchMousePhase();
             var cell = bootstrap.Controller.Site.CellsByIndex.Values
-                .OrderBy(c => Vector3.Distance(c.Center, WallDrawAt)).First();
+                .OrderBy(c => Vector2.Distance(new Vector2(c.x, c.z), WallDrawAt)).First();
             // The count of decor wall cells is taken before Done so the check afterwards can
             // confirm exactly one more.
-            var standingBefore = DecorWallCells();
+            var standingBefore = PathWallCount();
             var actionsBefore = bootstrap.Controller.DecorWallActionsForTest;
             var firstPoint = draft.Points[0].At;
             bootstrap.Controller.DoneDecorWall();
@@ -235,18 +236,18 @@ namespace Torlavex.Play
                 yield return null;
             yield return Frames(30);
             Check(bootstrap.Controller.DecorWallActionsForTest == actionsBefore + 1, "Done sends one action");
-            Check(DecorWallCells() == standingBefore + 1,
-                $"the authority keeps the path wall in its first point's hex ({standingBefore}, then {DecorWallCells()})");
+            Check(PathWallCount() == standingBefore + 1,
+                $"the authority keeps the path wall in its first point's hex ({standingBefore}, then {PathWallCount()})");
             // After a fresh Done the wall tool stays armed with an empty draft; the edit Done
             // further down closes the controls instead.
             Check(bootstrap.Controller.DecorWallInHand && draft.Empty, "the wall stays in hand, with nothing drawn, for the next");
-            AimAt(WorldPointAt(WallDrawAt), horizontalDistance: 9f, arc: GrassStreakRows, pitch: 2f);
+            AimAt(GroundPoint(WallDrawAt), distance: 9f, pitch: GrassStreakRows, yaw: 2f);
             yield return Frames(RibbonPerfCount);
             yield return BatchMousePhase();
 
             /// 17. Edit a placed wall: switch to Reach and select it — its handles show and its points
             /// load from the record.
-            bootstrap.Controller.SetDecorTool(DecorTool.Reach);
+            bootstrap.Controller.SetDecorTool(DecorTool.Edit);
             yield return Frames(4);
             // FirstPathWall supplies the id and instance that selection and the ghost check below
             // use.
@@ -264,7 +265,7 @@ namespace Torlavex.Play
             // should return the drawn point itself.
             Check((draft.Points[0].At - firstPoint).magnitude < 0.02f,
                 $"the loaded first point is where it was drawn ({draft.Points[0].At}, drawn at {firstPoint})");
-            AimAt(WorldPointAt(WallDrawAt), horizontalDistance: 11f, arc: 0.7f, pitch: 0.35f);
+            AimAt(GroundPoint(WallDrawAt), distance: 11f, pitch: 0.7f, yaw: 0.35f);
             yield return Frames(30);
             // Unlike the in-hand draft, a loaded placed wall shows a square handle on every point,
             // including the stroke's smooth ones.
@@ -285,7 +286,7 @@ namespace Torlavex.Play
                 $"a click on a handle selects its point and opens the wall's controls (point {bootstrap.Controller.DecorWallSelectedPoint})");
             // Target is the corner offset by HighlightPeriod in x and -0.6 in y.
             var moveTo = draft.Points[handleOf].At + new Vector2(HighlightPeriod, -0.6f);
-            yield return Drag(handleScreen.Value, ScreenOfWorldPoint(moveTo));
+            yield return Drag(handleScreen.Value, ScreenOfGround(moveTo));
             yield return Frames(4);
             // The point count must not change, so dragging a handle moves that point and never
             // inserts a new one.
@@ -360,5 +361,21 @@ namespace Torlavex.Play
             // Unfreezes the animals frozen at the start, under the same label.
             yield return SetAnimalsFrozen(false, "decor wall draw");
         }
+    
+        /// <summary>Between the phases: the mouse let go where it is, then a numbered shot.</summary>
+        IEnumerator BatchMousePhase()
+        {
+            InputSystem.QueueStateEvent(mouse, new MouseState { position = mouse.position.ReadValue() });
+            yield return Frames(2);
+            yield return SaveWindow($"decor-wall-draw-{++shot:00}");
+        }
+
+        /// <summary>The first placed wall that follows a path: its hex and number.</summary>
+        (string id, long instance)? FirstPathWall() => bootstrap.Site.CellsByIndex.Values
+            .SelectMany(c => ((Torlavex.Net.WorldCells.Hex(bootstrap.Controller.World, c.index)?["decor"]?["items"] as Newtonsoft.Json.Linq.JArray)?
+                .OfType<Newtonsoft.Json.Linq.JObject>() ?? Enumerable.Empty<Newtonsoft.Json.Linq.JObject>())
+                .Where(item => item["path"] != null && item["n"] != null)
+                .Select(item => ((string id, long instance)?)(c.index, (long)item["n"])))
+            .FirstOrDefault();
     }
 }

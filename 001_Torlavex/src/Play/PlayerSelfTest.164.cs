@@ -23,8 +23,6 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
-        Camera wallCamera;
-
         /// <summary>Decor wall on a touch layout (-touchLayout phone or tablet): a long draft, tapped
         /// points, the height strip, grip and handle drags with the loupe, a middle-dot insert, Done,
         /// a T-join onto the built wall and a closed loop.</summary>
@@ -94,7 +92,7 @@ namespace Torlavex.Play
             // assume the controller keeps this same instance and empties it.
             WallDraft draft = controller.DecorWallDraft;
             DecorWallMarks marks = FindFirstObjectByType<DecorWallMarks>();
-            wallCamera = bootstrap.CameraController.GetComponent<Camera>();
+            var camera = bootstrap.CameraController.GetComponent<Camera>();
 
             // A zigzag of taps makes a draft longer than 50 m in one go.
             AimAt(GroundPoint(WallDrawAt), 14f, 0.75f, 0.35f);
@@ -539,7 +537,7 @@ namespace Torlavex.Play
         /// <summary>The window point over the ground at a site point.</summary>
         Vector2 ScreenOfGround(Vector2 at)
         {
-            Vector3 screen = wallCamera.WorldToScreenPoint(GroundPoint(at));
+            Vector3 screen = bootstrap.CameraController.GetComponent<Camera>().WorldToScreenPoint(GroundPoint(at));
             return new Vector2(screen.x, screen.y);
         }
 
