@@ -89,10 +89,10 @@ namespace Torlavex.Play
                     {
                         continue;
                     }
-                    yield return AwaitPlacement();
+                    yield return SettleDecor();
                     // The loop breaks after the first accepted placement even when no entry with
                     // built-point 1 is found, so the check below then fails for that name.
-                    JObject entry = EntriesAt(ghost.Value.Item1).OfType<JObject>().LastOrDefault((JObject foot) => (long)foot["built-point"] == 1);
+                    JObject entry = DecorIn(ghost.Value.Item1).OfType<JObject>().LastOrDefault((JObject foot) => (long)foot["built-point"] == 1);
                     if (entry != null)
                     {
                         placed[name] = (ghost.Value.Item1, (long)entry["n"]);
@@ -108,7 +108,7 @@ namespace Torlavex.Play
                 yield break;
             }
 
-            controller.SetDecorTool(DecorTool.Dig);
+            controller.SetDecorTool(DecorTool.Edit);
             var bench = placed[WalkInBenchId];
             var farBench = placed["garden-bench-2"];
             var patio = placed["flagstone-patio"];
@@ -133,7 +133,7 @@ namespace Torlavex.Play
                 yield return AdjustPiece(spot, tilt);
                 // Reads the stored tilt from the first entry with built-point 1 at the spotlight's
                 // cell. A missing entry or field gives null, which fails the comparison.
-                long? measured = (long?)EntriesAt(spot.Item1).OfType<JObject>()
+                long? measured = (long?)DecorIn(spot.Item1).OfType<JObject>()
                     .FirstOrDefault((JObject foot) => (long?)foot["built-point"] == 1)?["tilt"];
                 Check(measured == tilt, $"the look's spotlight takes each end of the tilt ({tilt} degrees)");
                 // A tilt of -30 is named "down" and 90 "up", which gives names such as
@@ -156,6 +156,31 @@ namespace Torlavex.Play
             // Hands the hour back to the world clock; this is skipped when there is no lighting.
             lighting?.FollowWorldHour();
             controller.SetDecorMode(on: false);
+
+            // Where the piece is drawn: the middle of its bounds.
+            Vector3 PieceCentre((Torlavex.World.SiteData.Cell, long) piece) =>
+                view.Decor.DrawnBounds(piece.Item1.index, piece.Item2)?.center ?? DrawnPosition(piece);
+            // Sets the piece's lift, or its tilt where it tilts, as the Height tool would send it.
+            IEnumerator AdjustPiece((Torlavex.World.SiteData.Cell, long) piece, int value)
+            {
+                controller.SelectDecorForTest(piece.Item1.index, piece.Item2);
+                yield return Frames(3);
+                var key = controller.DecorHeightOffered == SiteController.DecorHeightKind.Tilt ? "tilt" : "lift";
+                controller.Submit(new JObject { ["type"] = "decor.edit", ["cell"] = piece.Item1.index, ["n"] = piece.Item2, [key] = value }, null, true);
+                yield return SettleDecor();
+                controller.SelectDecorForTest(null, 0L);
+                yield return Frames(SwayMaskLayer);
+            }
+            // A picture of the point from the distance, heading and pitch (radians).
+            IEnumerator CaptureLook(string name, Vector3 at, float distance, float yaw, float pitch)
+            {
+                bootstrap.CameraController.Frame(at, distance, pitch, yaw);
+                yield return Frames(SwayMaskLayer);
+                yield return SaveWindow("decor-height-look-" + name);
+            }
+            // The whole look from 8 m at a camera pitch in degrees.
+            IEnumerator CapturePitch(string name, int degrees) =>
+                CaptureLook("pitch-" + name, GroundPoint(area.x, area.z), 8f, CloseLookDown, degrees * Mathf.Deg2Rad);
         }
     }
 }
