@@ -18,7 +18,6 @@ using Torlavex.UI;
 using Torlavex.Vegetation;
 using UnityEngine;
 using UnityEngine.UIElements;
-using static Torlavex.ActionIds;
 using Object = UnityEngine.Object;
 
 namespace Torlavex.Play
@@ -30,7 +29,7 @@ namespace Torlavex.Play
     /// </summary>
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
-        (bool touch, bool tablet) sweepLayout;
+        (bool touch, bool tablet)? sweepLayout;
         bool sweepMenu;
 
         /// <summary>
@@ -315,20 +314,20 @@ namespace Torlavex.Play
             // the layer or the key would suggest.
             Surface recorded = Surfaces.Registered.FirstOrDefault(s => s.Element == seen.Element);
             if (recorded != null) return recorded.Scope;
-            // With no record, the first director root is always Field, and the other planet roots
-            // are App when their key is in AppSurfaces, else Field. Other layers try AppSurfaces,
+            // With no record, the first director root is always Planet, and the other planet roots
+            // are App when their key is in AppSurfaces, else Planet. Other layers try AppSurfaces,
             // PlanetSurfaces, TutorialSurfaces and FieldSurfaces in that order, mapping to App,
-            // Field, Tutorial and Collect; a key in none of them is Site.
-            if (seen.Layer == "planet") return SurfaceScope.Field;
-            if (seen.Layer.StartsWith("planet")) return AppSurfaces.Contains(seen.Key) ? SurfaceScope.App : SurfaceScope.Field;
+            // Planet, Tutorial and Field; a key in none of them is Site.
+            if (seen.Layer == "planet") return SurfaceScope.Planet;
+            if (seen.Layer.StartsWith("planet")) return AppSurfaces.Contains(seen.Key) ? SurfaceScope.App : SurfaceScope.Planet;
             return AppSurfaces.Contains(seen.Key)
                 ? SurfaceScope.App
                 : PlanetSurfaces.Contains(seen.Key)
-                    ? SurfaceScope.Field
+                    ? SurfaceScope.Planet
                     : TutorialSurfaces.Contains(seen.Key)
                         ? SurfaceScope.Tutorial
                         : FieldSurfaces.Contains(seen.Key)
-                            ? SurfaceScope.Collect
+                            ? SurfaceScope.Field
                             : SurfaceScope.Site;
         }
 
@@ -354,7 +353,7 @@ namespace Torlavex.Play
             }
             else if (director != null && director.Current == GameDirector.Mode.Globe)
             {
-                set.Add(SurfaceScope.Field);
+                set.Add(SurfaceScope.Planet);
             }
             else
             {
@@ -365,7 +364,7 @@ namespace Torlavex.Play
                 // owed at all.
                 if (hud != null && !hud.DialogOpen && !hud.PageOpen)
                 {
-                    set.Add(SurfaceScope.Collect);
+                    set.Add(SurfaceScope.Field);
                 }
                 // The tutorial scope is owed whenever a controller exists and holds a tutorial.
                 if (bootstrap.Controller?.Tutorial != null)
@@ -442,7 +441,7 @@ namespace Torlavex.Play
             {
                 // Every player-sized panel gets the same scale, WeatherHoldSeconds, with record
                 // set to false.
-                root.SetPanelScale(p, WeatherHoldSeconds, record: false);
+                root.SetPanelScale(p, WeatherHoldSeconds, save: false);
             }
             // Two refresh-and-wait rounds, six frames and then four, come before the resized read,
             // so it sees the layout at the new scales.
@@ -458,13 +457,13 @@ namespace Torlavex.Play
             {
                 // Restoring walks the saved dictionary, so each panel gets back exactly the scale
                 // read before the sweep.
-                root.SetPanelScale(kv.Key, kv.Value, record: false);
+                root.SetPanelScale(kv.Key, kv.Value, save: false);
             }
             // When the dev bar had no size of its own before the sweep, its scale is reset, so it
             // ends the sweep without one.
             if (!ownDevBar)
             {
-                root.ResetPanelScale("devbar", record: false);
+                root.ResetPanelScale("devbar", save: false);
             }
             root.ForceRefresh();
             // Six frames after the last refresh let the restored layout settle before the caller
@@ -639,7 +638,7 @@ namespace Torlavex.Play
             // anchored to the frame-collect cell, and on desktop it opens with no anchor.
             if (sweepMenu && !hud.FilterMenuOpen)
             {
-                hud.OpenFilterMenu(Verb.FillBox, InterfaceLayout.Touch ? FrameCell("frame-collect") : null);
+                hud.OpenFilterMenu(Verb.Collect, InterfaceLayout.Touch ? FrameCell("frame-collect") : null);
                 yield return Frames(4);
             }
         }
