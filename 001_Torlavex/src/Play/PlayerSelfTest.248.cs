@@ -54,11 +54,8 @@ namespace Torlavex.Play
                 // An unknown species (Plant returns null) falls back to a height of 0 through ??.
                 // A plant with no stages falls back to 0 through DefaultIfEmpty, so Max never
                 // throws on an empty sequence.
-                var height = controller.Catalog.Plant(s)?.Stages.Values
-                    .Select((stage) => Mathf.Max(stage.Scale.X, stage.Scale.Y, stage.Scale.Z))
-                    .DefaultIfEmpty(0f).Max() ?? 0f;
-                return controller.Catalog.IsTreeLargeType(controller.Catalog.Plant(s)?.Type)
-                    || height > 3f;
+                var entry = controller.Catalog.Get(s);
+                return entry != null && (entry.form == "tree" || entry.matureHeightMeters > 3);
             }
             // At least two distinct tree species are needed. trees[0] is the double-seeded species
             // that the checks call the oak, and trees[1] is the second, single-seeded one.
@@ -75,7 +72,7 @@ namespace Torlavex.Play
 
             // The hexes around it.
             bool IsOpenLand(Cell c) // unclaimed land without a plant yet
-                => !c.Water && !c.RoadBed && !controller.Claimed.Contains(c.index) && !c.Plants.Any();
+                => c.plantable && !c.excluded && !c.roadside && vie.PlantsOn(c) == 0;
             // Takes the radius-1 brush around the open cell, drops the first cell of the brush,
             // and keeps only open land. At least three cells must remain to serve as b, c and d.
             var around = HexSelection.Brush(open, 1, vie.bootstrap.Site).Skip(1).Where(IsOpenLand).ToList();
@@ -88,7 +85,7 @@ namespace Torlavex.Play
             // Put two plants of the first species and one of the second on `a` through the game, one of the
             // first on `b` and one of the second on `c`.
             void Seed(Cell cell, string species) =>
-                controller.DevAction(new JObject { ["type"] = "debug.seed", ["cell"] = cell.index, ["species"] = species, ["x"] = cell.X, ["y"] = cell.Y });
+                controller.DevAction(new JObject { ["type"] = "debug.seed", ["cell"] = cell.index, ["species"] = species, ["x"] = cell.x, ["y"] = cell.z });
             Seed(a, trees[0]);
             Seed(a, trees[0]);
             Seed(a, trees[1]);
@@ -96,7 +93,7 @@ namespace Torlavex.Play
             Seed(c, trees[1]);
             // The result of WaitFor is not checked here. If seeding stalls, the later checks on
             // plants and rows report the failure instead.
-            yield return WaitFor(() => a.Plants.Count > 1 && b.Plants.Any() && c.Plants.Any(), 15f);
+            yield return WaitFor(() => vie.PlantsOn(a) > 1 && vie.PlantsOn(b) > 0 && vie.PlantsOn(c) > 0, 15f);
             yield return Frames(10);
             var oak = controller.Catalog.Name(trees[0]);
             // The cells within radius 2 of b that grow the first species. This is the exact hex
@@ -302,6 +299,68 @@ namespace Torlavex.Play
             // Esc drops the picks, then the selection.
             yield return vie.Press(Key.Escape);
             yield return vie.Press(Key.Escape);
+        }
+
+        // SelectCombosTest's helpers.
+        List<JObject> PlantsOf(Cell cell) => SiteRules.Residents(Torlavex.Net.WorldCells.Hex(World, cell.index)).ToList();
+        int PlantsOn(Cell cell) => PlantsOf(cell).Count;
+        bool Grows(Cell cell, string species) => PlantsOf(cell).Any(p => (string)p["species"] == species);
+        // Hex ids and plant ids as one sorted line, so two sets compare as strings.
+        static string Sorted(IEnumerable<string> ids) => string.Join(",", ids.OrderBy(id => id, StringComparer.Ordinal));
+        string Selection() => Sorted(bootstrap.Controller.Selection);
+        static string Tag(params Cell[] cells) => Sorted(cells.Select(c => c.index));
+        string PlantPicks() => Sorted(bootstrap.Controller.PlantSelection);
+        string Picked(params int[] rows) => Sorted(rows.Select(Stand));
+        // The plant behind a row of the hex view.
+        string Stand(int row) => bootstrap.Interface.PlantRowsShown.ElementAt(row).Key;
+        // The index of the nth listed row of a species in the selected hexes' view, or -1.
+        int Row(string species, int nth)
+        {
+            var kinds = bootstrap.Controller.Selection.Where(bootstrap.Site.CellsByIndex.ContainsKey)
+                .SelectMany(i => PlantsOf(bootstrap.Site.CellsByIndex[i])).ToDictionary(p => (string)p["id"], p => (string)p["species"]);
+            var i = 0;
+            foreach (var row in bootstrap.Interface.PlantRowsShown)
+            {
+                if (row.Key != null && kinds.TryGetValue(row.Key, out var kind) && kind == species && nth-- == 0) return i;
+                i++;
+            }
+            return -1;
+        }
+        // Waits past the double-click time, so the next click counts alone.
+        static IEnumerator NextFrame()
+        {
+            yield return new WaitForSecondsRealtime(0.45f);
+        }
+        IEnumerator Click(Cell cell, bool shift = false)
+        {
+            yield return shift ? WithKey(Key.LeftShift, Click(ScreenOf(cell))) : Click(ScreenOf(cell));
+            yield return NextFrame();
+        }
+        IEnumerator DoubleClick(Cell cell, bool shift = false)
+        {
+            IEnumerator Twice() { yield return Click(ScreenOf(cell)); yield return Click(ScreenOf(cell)); }
+            yield return shift ? WithKey(Key.LeftShift, Twice()) : Twice();
+            yield return NextFrame();
+        }
+        // A click on a row of the hex view, through the panel.
+        IEnumerator Click(int row, bool shift = false) =>
+            ClickInterface(bootstrap.Interface.PlantRowElement(row), shift ? EventModifiers.Shift : null, 1);
+        IEnumerator ArrowKeys(string what)
+        {
+            foreach (var key in new[] { Key.RightArrow, Key.RightArrow, Key.UpArrow })
+                yield return Press(key);
+            yield return Frames(3);
+            Debug.Log($"SelfTest: the arrow keys moved {what}.");
+        }
+        // Where the plant is drawn, and where it stands on the authority, in site x and z.
+        Vector2 Shown(string plantId) => bootstrap.View.PlantOf(plantId) is { } plant
+            ? new Vector2(SiteFrame.FromUnity(plant.FootNow).x, SiteFrame.FromUnity(plant.FootNow).z) : Vector2.zero;
+        Vector2 Standing(string plantId)
+        {
+            foreach (var cell in bootstrap.Site.ProjectCells)
+                if (SiteRules.Residents(Torlavex.Net.WorldCells.Hex(bootstrap.Controller.ConfirmedWorld, cell.index)).FirstOrDefault(p => (string)p["id"] == plantId) is { } record)
+                    return new Vector2(cell.x + ((float?)record["position"]?["x"] ?? 0f), cell.z + ((float?)record["position"]?["z"] ?? 0f));
+            return Vector2.zero;
         }
     }
 }
