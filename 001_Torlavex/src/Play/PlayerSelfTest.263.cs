@@ -179,6 +179,18 @@ namespace Torlavex.Play
             browse.cullingMask = browseMask;
         }
 
+        /// The sweep's tallies beside sweepSkipped: controls gone when reopened, that only showed a tooltip, and that reacted.
+        int sweepGone, sweepTooltipOnly, sweepReacted;
+
+        static string SwayChangeText((float distance, int from, int to) change) => $"{change.from}→{change.to} at {change.distance:0.0} m";
+        static int LayerOf(Renderer renderer) => renderer.gameObject.layer;
+        static bool SwayIsCalm((float level, float moves, float width) mark) => mark.level == SwayCalmLevel;
+        static bool SwayIsStrong((float level, float moves, float width) mark) => mark.level == SwayStrongLevel;
+        static float SwayPlantWidth((float level, float moves, float width) mark) => mark.width;
+        // The mean move of the tier change at a wind level.
+        static float SwayMovesAt(float level, List<(float level, float moves, float width)> byLevel) =>
+            byLevel.Where(m => m.level == level).Select(m => m.moves).DefaultIfEmpty(0f).Average();
+
         /// <summary>
         /// Opens a screen, finds one control on it, clicks it and reads whether anything
         /// reacted: its action, its value, the focus or the rest of the interface. A
