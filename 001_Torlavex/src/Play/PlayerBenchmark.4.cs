@@ -117,7 +117,7 @@ namespace Torlavex.Play
 				if (select)
 				{
 					var st = Stopwatch.StartNew();
-					controller.ApplySelection(workset.Select(c => c.index).ToList(), SiteController.SelectOp.Set, true);
+					controller.ApplySelection(workset.Select(c => c.index).ToList(), SiteController.SelectOp.Replace, true);
 					// Both select timings read one stopwatch, so selectFirstFrameMs includes
 					// selectCallMs plus the next frame.
 					result["selectCallMs"] = Math.Round(st.Elapsed.TotalMilliseconds, 1);

@@ -112,9 +112,9 @@ namespace Torlavex.Play
                 }
 
                 DeadTreeView.Fall phase = fall.Value.Item1;
-                return phase == DeadTreeView.Fall.Tipping
-                    || phase == DeadTreeView.Fall.Falling
-                    || phase == DeadTreeView.Fall.Down;
+                return phase == DeadTreeView.Fall.Wait
+                    || phase == DeadTreeView.Fall.Play
+                    || phase == DeadTreeView.Fall.Hinge;
             }
         }
 

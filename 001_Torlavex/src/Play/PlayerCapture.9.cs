@@ -117,8 +117,8 @@ namespace Torlavex.Play
                 string detail = at == FallenTrees.Phase.Dying
                     ? string.Format(" p {0:0.00}", (now - (long)j["diedAt"]) /
                         (double)System.Math.Max(1L, times.BareAt - (long)j["diedAt"]))
-                    : at == FallenTrees.Phase.Standing ? string.Format(" falls in {0:0} s", (times.FallAt - now) / 1000.0)
-                    : at == FallenTrees.Phase.Lying
+                    : at == FallenTrees.Phase.Snag ? string.Format(" falls in {0:0} s", (times.FallAt - now) / 1000.0)
+                    : at == FallenTrees.Phase.Log
                         ? string.Format(" class {0}, age {1:0.0} %", FallenTrees.ClassAt(times, now), FallenTrees.AgeBp(times, now) / 100.0)
                     : "";
                 return FallenTrees.PhaseName(at) + detail + " (view: " +
@@ -475,7 +475,7 @@ namespace Torlavex.Play
                 // Trees already lying before filming are excluded from the closing check for logs
                 // that appeared without a fall.
                 HashSet<string> lyingBefore = new HashSet<string>(this.trees.Where(t =>
-                    this.scene.view.DeadTrees.PhaseOf(t.Item3) == FallenTrees.Phase.Lying).Select(t => t.Item3));
+                    this.scene.view.DeadTrees.PhaseOf(t.Item3) == FallenTrees.Phase.Log).Select(t => t.Item3));
                 // Collects trees whose view ever showed a Play or Hinge fall during the clip.
                 HashSet<string> played = new HashSet<string>();
                 int frames = 0;
@@ -550,7 +550,7 @@ namespace Torlavex.Play
                 // A tree that became lying during the clip without ever showing Play or Hinge
                 // reached the log state with no fall drawn.
                 foreach (ValueTuple<string, Cell, string> t in this.trees.Where(x =>
-                    this.scene.view.DeadTrees.PhaseOf(x.Item3) == FallenTrees.Phase.Lying && !lyingBefore.Contains(x.Item3) && !played.Contains(x.Item3)))
+                    this.scene.view.DeadTrees.PhaseOf(x.Item3) == FallenTrees.Phase.Log && !lyingBefore.Contains(x.Item3) && !played.Contains(x.Item3)))
                 {
                     Debug.LogError("Dead-tree capture: fall clip: " + t.Item1 + " " + t.Item3 +
                         " lies as a log with no fall played: " + this.scene.view.DeadTrees.FallOf(t.Item3) + ".");
@@ -559,12 +559,12 @@ namespace Torlavex.Play
 
             internal bool lgf(ValueTuple<string, Cell, string> t)
             {
-                return this.lfx(t, FallenTrees.Phase.Standing);
+                return this.lfx(t, FallenTrees.Phase.Snag);
             }
 
             internal bool lgg(ValueTuple<string, Cell, string> t)
             {
-                return !this.lfx(t, FallenTrees.Phase.Standing);
+                return !this.lfx(t, FallenTrees.Phase.Snag);
             }
 
             internal bool lgh(ValueTuple<string, Cell, string> t)
@@ -579,12 +579,12 @@ namespace Torlavex.Play
 
             internal bool lgj(ValueTuple<string, Cell, string> t)
             {
-                return !this.lfx(t, FallenTrees.Phase.Lying);
+                return !this.lfx(t, FallenTrees.Phase.Log);
             }
 
             internal bool lgk(ValueTuple<string, Cell, string> t)
             {
-                return this.lfx(t, FallenTrees.Phase.Lying);
+                return this.lfx(t, FallenTrees.Phase.Log);
             }
 
             internal bool lgl(string id)

@@ -301,7 +301,7 @@ namespace Torlavex.Play
                         var watchedFall = trees.FallOf(watched);
                         if (watchedFall.HasValue) {
                             var how = watchedFall.Value.Item1;
-                            if (how == DeadTreeView.Fall.Toppling || how == DeadTreeView.Fall.Falling || how == DeadTreeView.Fall.Hinge)
+                            if (how == DeadTreeView.Fall.Wait || how == DeadTreeView.Fall.Play || how == DeadTreeView.Fall.Hinge)
                                 fallFrame = frame;
                         }
                     }

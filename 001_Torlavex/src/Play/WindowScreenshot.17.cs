@@ -195,7 +195,7 @@ namespace Torlavex.Play
                 .FirstOrDefault(p => (string)p["id"] == trees[0]);
             if (picked != null)
             {
-                controller.PickPlant((string)picked["id"], PlantPick.Replace);
+                controller.PickPlant((string)picked["id"], PlantPick.Only);
             }
             yield return new WaitForSecondsRealtime(OwlLean);
             yield return Frame("03b-plant-picked", $"the same view, one {controller.Catalog.Name(trees[0])} picked: " +
@@ -247,7 +247,7 @@ namespace Torlavex.Play
             yield return new WaitForSecondsRealtime(0.4f);
             // With confirm set, Fertilize starts as a kept brush instead of asking. StopBrush is
             // called before the next verb so the two brushes do not overlap.
-            controller.RunVerb(Verb.Fertilize, -1, confirm: true);
+            controller.RunVerb(Verb.Fertilize, -1, keepOn: true);
             yield return new WaitForSecondsRealtime(0.6f);
             yield return Frame("09b-kept-brush", $"Shift + G: Fertilize kept on as a brush " +
                 $"({controller.ActiveBrush}); its button lit, no row or Stop in the box");
@@ -255,7 +255,7 @@ namespace Torlavex.Play
             yield return new WaitForSecondsRealtime(0.4f);
             // Without confirm, Raze opens its question. CancelRazeConfirmation closes it before
             // the selection and filter change.
-            controller.RunVerb(Verb.Raze, -1, confirm: false);
+            controller.RunVerb(Verb.Raze, -1, keepOn: false);
             yield return new WaitForSecondsRealtime(1.0f);
             yield return Frame("10-raze-confirm", "R: Raze this hex? Razes (the invasive wild grass) and " +
                 "Keeps (the rest); Cancel, Yes, Raze, All the size of the Brush button");
@@ -266,7 +266,7 @@ namespace Torlavex.Play
             controller.ApplySelection(new[] { hex.index }.Concat(brushCells.Select(c => c.index)), SiteController.SelectOp.Replace);
             controller.SetRazeFilter("all");
             yield return new WaitForSecondsRealtime(OwlLean);
-            controller.RunVerb(Verb.Raze, -1, confirm: false);
+            controller.RunVerb(Verb.Raze, -1, keepOn: false);
             FrameFocus(hex, 42f, OwlLean, -1.2f);
             yield return new WaitForSecondsRealtime(0.4f);
             yield return Frame("11-raze-marquee-start", $"R over {controller.Selection.Count} hexes with the " +
@@ -282,7 +282,7 @@ namespace Torlavex.Play
             controller.ApplySelection(
                 brushCells.Where(c => (bool?)c.wilderness == true).Take(1)
                     .Select(c => c.index).DefaultIfEmpty(nearest.Last().index), SiteController.SelectOp.Replace);
-            controller.RunVerb(Verb.Raze, -1, confirm: false);
+            controller.RunVerb(Verb.Raze, -1, keepOn: false);
             yield return new WaitForSecondsRealtime(1.0f);
             yield return Frame("13-raze-nothing", "the filter Only native on a hex without natives: Razes " +
                 "nothing, Yes, Raze is off, All still works");
@@ -296,7 +296,7 @@ namespace Torlavex.Play
             yield return Frame("14-shift-r-before", "before Shift + R: a hex with invasive wild grass");
             // With confirm set, the invasive filter razes at once, so frame 15 shows the result
             // with no question in between.
-            controller.RunVerb(Verb.Raze, -1, confirm: true);
+            controller.RunVerb(Verb.Raze, -1, keepOn: true);
             yield return new WaitForSecondsRealtime(CarryToleranceDb);
             yield return Frame("15-shift-r-after", "Shift + R razed the invasive wild grass at once, " +
                 "with no confirmation");
@@ -307,7 +307,7 @@ namespace Torlavex.Play
                 "hexes: one row per species with its count and seeds");
             // Passing the species id instead of a plant id picks that species across every
             // selected hex.
-            controller.PickPlant(trees[0], PlantPick.Replace);
+            controller.PickPlant(trees[0], PlantPick.Only);
             yield return new WaitForSecondsRealtime(1.0f);
             yield return Frame("21-species-picked", "a click on a species row picks that species in " +
                 "every selected hex: green outlines on each plant");

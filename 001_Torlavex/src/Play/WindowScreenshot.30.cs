@@ -105,7 +105,7 @@ namespace Torlavex.Play {
             // Gives, for example, "hex 17 at -13.3,3.4; trees a,b" for the log.
             log.Add($"hex {hex.index} at {hex.x:0.0},{hex.z:0.0}; trees {string.Join(",", trees)}");
 
-            controller.ApplySelection(new[] { hex.index }, SiteController.SelectOp.Set, true);
+            controller.ApplySelection(new[] { hex.index }, SiteController.SelectOp.Replace, true);
             // Frames the hex at its ground height. The same framing is repeated before the
             // strip-on-site capture.
             camera.Frame(SiteFrame.ToUnity(hex.x, bootstrap.GroundY(hex.x, hex.z), hex.z), 18, 0.62f, -1.2f);
@@ -141,7 +141,7 @@ namespace Torlavex.Play {
 
             // Selects the centre plus every ring cell, so the count in the caption is the ring
             // size plus one when the indices differ.
-            controller.ApplySelection(new[] { hex.index }.Concat(ring.Select(c => c.index)), SiteController.SelectOp.Set, true);
+            controller.ApplySelection(new[] { hex.index }.Concat(ring.Select(c => c.index)), SiteController.SelectOp.Replace, true);
             yield return Idle(OwlLean);
             yield return Capture(output, "03-several-hexes-debug-on",
                 $"{controller.Selection.Count} hexes, the strip open: \"{hud.DebugStripText}\"");
@@ -159,7 +159,7 @@ namespace Torlavex.Play {
 
             // Clears the selection so the Dev panels are captured without the hex panels. Dev is
             // opened before Interface and closed after it.
-            controller.ApplySelection(Array.Empty<string>(), SiteController.SelectOp.Set, true);
+            controller.ApplySelection(Array.Empty<string>(), SiteController.SelectOp.Replace, true);
             hud.DevPanelOpen = true;
             yield return Idle(0.5f);
             hud.InterfacePanelOpen = true;
@@ -227,7 +227,7 @@ namespace Torlavex.Play {
             var director = bootstrap.Director;
             if (director != null) {
                 hud.CloseDialogsForTest();
-                controller.ApplySelection(new[] { hex.index }, SiteController.SelectOp.Set, true);
+                controller.ApplySelection(new[] { hex.index }, SiteController.SelectOp.Replace, true);
                 camera.Frame(SiteFrame.ToUnity(hex.x, bootstrap.GroundY(hex.x, hex.z), hex.z), 18, 0.62f, -1.2f);
                 DebugInfo.Preference = true;
                 yield return Idle(1f);
