@@ -22,8 +22,6 @@ namespace Torlavex.Play
 {
     public sealed partial class WindowScreenshot : MonoBehaviour
     {
-        string hourName;
-
         private IEnumerator Creatures(string folder)
         {
             string output = Path.Combine(folder, "creatures");
@@ -80,8 +78,9 @@ namespace Torlavex.Play
                 Application.Quit(2);
                 yield break;
             }
-            camera.transform.position = focus(focusX - 13f, focusZ - 11f, 1.7f);
-            camera.transform.LookAt(focus(focusX, focusZ, CarryToleranceDb));
+            var run = new RunScope { gameFov = gameFov, bootstrap = bootstrap, camera = camera, shots = shots, output = output, focusX = focusX, focusZ = focusZ };
+            camera.transform.position = run.SitePoint(focusX - 13f, focusZ - 11f, 1.7f);
+            camera.transform.LookAt(run.SitePoint(focusX, focusZ, CarryToleranceDb));
 
             // The wildlife is built a few seconds after the scene loads. Wait
             // for it before asking anything.
@@ -89,7 +88,7 @@ namespace Torlavex.Play
             while ((bootstrap.Living.Creatures == null || bootstrap.Living.Creatures.NearCount == 0)
                    && Time.realtimeSinceStartup < deadline)
                 yield return null;
-            var wildlife = bootstrap.Living.Creatures;
+            var wildlife = run.wildlife = bootstrap.Living.Creatures;
             // Checked again after the loop because it may have ended on the deadline rather than
             // on the wildlife appearing.
             if (wildlife == null || wildlife.NearCount == 0)
@@ -109,7 +108,7 @@ namespace Torlavex.Play
             Debug.Log("Window creatures: meshes " + wildlife.MeshSizes());
 
             // -windowHours gives the hours, "dusk" meaning the dusk grade.
-            hourName = "";
+            run.hourName = "";
             // With no argument the run uses the single hour 11.
             string[] hours = Argument("-windowHours")?.Split(',') ?? new[] { "11" };
 
@@ -120,12 +119,12 @@ namespace Torlavex.Play
                 {
                     if (!float.TryParse(hour, NumberStyles.Float, CultureInfo.InvariantCulture, out float roostHour))
                         continue;
-                    hourName = hour.Trim();
+                    run.hourName = hour.Trim();
                     lighting.hour = roostHour;
                     lighting.Apply();
-                    yield return RoostHour();
+                    yield return run.Roost();
                 }
-                WriteReport();
+                run.WriteCreatures();
                 Debug.Log($"Window creatures: done ({shots.Count} views).");
                 Application.Quit(0);
                 yield break;
@@ -138,7 +137,7 @@ namespace Torlavex.Play
                 lighting.hour = daytime;
                 lighting.Apply();
             }
-            yield return CreatureSheet(camera, wildlife, Path.Combine(output, "sheet"), focus(-13f, 3f, 14f));
+            yield return CreatureSheet(camera, wildlife, Path.Combine(output, "sheet"), run.SitePoint(-13f, 3f, 14f));
             Debug.Log("Window creatures: " + wildlife.SyncCheck());
             // Emptying hours skips the loop below, so the report is still written and the run
             // still exits with code 0.
@@ -148,9 +147,9 @@ namespace Torlavex.Play
 
             foreach (string hour in hours)
             {
-                hourName = hour.Trim();
+                run.hourName = hour.Trim();
                 // "dusk": spin the day until the daylight reaches the dusk grade.
-                if (hourName == "dusk")
+                if (run.hourName == "dusk")
                 {
                     // Steps from 17 h by LoudnessWindow and stops at the first hour whose Daylight
                     // lies strictly between 0.2 and 0.5; if none does, the last hour tried before
@@ -163,53 +162,53 @@ namespace Torlavex.Play
                             break;
                     }
                 }
-                else if (float.TryParse(hourName, NumberStyles.Float, CultureInfo.InvariantCulture, out float when))
+                else if (float.TryParse(run.hourName, NumberStyles.Float, CultureInfo.InvariantCulture, out float when))
                 {
                     lighting.hour = when;
                     lighting.Apply();
                 }
                 else
                     continue;
-                Debug.Log($"Window creatures: hour {hourName} ({lighting.hour:0.00} h, daylight {lighting.Daylight:0.00}).");
+                Debug.Log($"Window creatures: hour {run.hourName} ({lighting.hour:0.00} h, daylight {lighting.Daylight:0.00}).");
                 camera.fieldOfView = gameFov;
 
                 // A view of the tree and its life from eye height.
-                camera.transform.position = focus(-26f, -8f, 1.7f);
-                camera.transform.LookAt(focus(-13f, 3f, CarryToleranceDb));
+                camera.transform.position = run.SitePoint(-26f, -8f, 1.7f);
+                camera.transform.LookAt(run.SitePoint(-13f, 3f, CarryToleranceDb));
                 // Forty frames let the new lighting and framing settle before the shot.
                 for (int i = 0; i < 40; i++) yield return null;
-                yield return Shoot("life-eye", focus(-13f, 3f, CarryToleranceDb), uint.MaxValue);
+                yield return run.Shot("life-eye", run.SitePoint(-13f, 3f, CarryToleranceDb), uint.MaxValue);
 
                 // The ground view, framed by the orbit controller.
-                controller.Frame(focus(-13f, 3f, 0f), 60f, 0.22f, -1.2f);
+                controller.Frame(run.SitePoint(-13f, 3f, 0f), 60f, 0.22f, -1.2f);
                 for (int i = 0; i < 40; i++) yield return null;
-                yield return Shoot("life-ground", focus(-13f, 3f, 0f), uint.MaxValue);
+                yield return run.Shot("life-ground", run.SitePoint(-13f, 3f, 0f), uint.MaxValue);
 
-                camera.transform.position = focus(-20f, -6f, CarryToleranceDb);
-                camera.transform.LookAt(focus(-13f, 3f, CarryToleranceDb));
+                camera.transform.position = run.SitePoint(-20f, -6f, CarryToleranceDb);
+                camera.transform.LookAt(run.SitePoint(-13f, 3f, CarryToleranceDb));
                 for (int i = 0; i < StepsBefore; i++) yield return null;
 
                 // A perched bird; failing that, a bird that lands at the end
                 // of its flight.
-                int perched = SettledSlot(true, 7f, float.MaxValue);
+                int perched = run.FindResting(true, 7f, float.MaxValue);
                 if (perched < 0)
                 {
-                    var (landing, _, landed) = FlightSlot(true, 0f, float.MaxValue);
+                    var (landing, _, landed) = run.FindTakeoff(true, 0f, float.MaxValue);
                     if (landing >= 0)
                     {
                         // Waits until 0.3 s after the landing time so the shot finds the bird
                         // already down.
-                        yield return WaitFor(landed + 0.3f, null);
+                        yield return run.WaitUntil(landed + 0.3f, null);
                         perched = landing;
                     }
                 }
                 if (perched >= 0)
                 {
                     uint birdSalt = wildlife.SpeciesOf(perched);
-                    Vector3 roost = CreaturePosition(perched, wildlife.Time);
+                    Vector3 roost = run.PoseAt(perched, wildlife.Time);
                     // The side is worked out once from the first position and reused by every
                     // staged view, so all of them look at the bird from the same direction.
-                    Vector3 roostFrom = ViewSide(perched, roost);
+                    Vector3 roostFrom = run.AwayFromHome(perched, roost);
 
                     // The perched bird from far to near.
                     (string name, float distance, float height, float cameraFov)[] staged =
@@ -224,26 +223,26 @@ namespace Torlavex.Play
                     {
                         // Each staged entry gives distance, height and field of view; only the
                         // detail view changes the field of view, to PadClearance.
-                        Aim(roost, roostFrom, distance, height, cameraFov);
+                        run.Aim(roost, roostFrom, distance, height, cameraFov);
                         for (int i = 0; i < StepsBefore; i++) yield return null;
-                        yield return Shoot(name, CreaturePosition(perched, wildlife.Time), birdSalt);
+                        yield return run.Shot(name, run.PoseAt(perched, wildlife.Time), birdSalt);
                     }
 
                     // A run over the perch, a shot every 0.12 s of the
                     // wildlife's time.
-                    Aim(roost, roostFrom, 1.6f, 8f, 30f);
+                    run.Aim(roost, roostFrom, 1.6f, 8f, 30f);
                     for (int i = 0; i < 16; i++)
                     {
                         // The target time is taken before the shot, so the wait only covers what
                         // is left of the 0.12 s after Shoot returns.
                         float at = wildlife.Time + 0.12f;
-                        yield return Shoot($"bird-activity-{i:00}", CreaturePosition(perched, wildlife.Time), birdSalt);
-                        yield return WaitFor(at, null);
+                        yield return run.Shot($"bird-activity-{i:00}", run.PoseAt(perched, wildlife.Time), birdSalt);
+                        yield return run.WaitUntil(at, null);
                     }
 
                     // Burst gets a position getter and an empty aim action, so the camera stays
                     // where the activity run left it.
-                    yield return Burst("bird-perched-motion", 90, () => CreaturePosition(perched, wildlife.Time), () => { });
+                    yield return run.Motion("bird-perched-motion", 90, () => run.PoseAt(perched, wildlife.Time), () => { });
 
                     // The same roost at each distance, once as a mesh and once
                     // as an impostor.
@@ -251,14 +250,14 @@ namespace Torlavex.Play
                     {
                         // Aimed once per distance, so the mesh and impostor frames share the same
                         // framing and differ only in the forced mode.
-                        Aim(CreaturePosition(perched, wildlife.Time), roostFrom, distance, PadClearance, gameFov);
+                        run.Aim(run.PoseAt(perched, wildlife.Time), roostFrom, distance, PadClearance, gameFov);
                         foreach (bool forced in new[] { true, false })
                         {
                             wildlife.ForceMesh = forced;
                             // Three frames let the change of ForceMesh show before the shot.
                             for (int i = 0; i < 3; i++)
                                 yield return null;
-                            yield return Shoot(name + "-" + (forced ? "mesh" : "impostor"), CreaturePosition(perched, wildlife.Time), birdSalt);
+                            yield return run.Shot(name + "-" + (forced ? "mesh" : "impostor"), run.PoseAt(perched, wildlife.Time), birdSalt);
                         }
                         // Reset after each distance so no later shot runs with a forced mode.
                         wildlife.ForceMesh = default;
@@ -273,7 +272,7 @@ namespace Torlavex.Play
                 {
                     // A fresh flight is looked up for each distance, so each one may be a
                     // different bird.
-                    var (flyer, start, end) = FlightSlot(true, CarryToleranceDb, float.MaxValue);
+                    var (flyer, start, end) = run.FindTakeoff(true, CarryToleranceDb, float.MaxValue);
                     if (flyer < 0)
                     {
                         Debug.Log($"Window creatures: no bird flight for {name}.");
@@ -283,43 +282,43 @@ namespace Torlavex.Play
                     // Shot 45% of the way in; a flight from 10 s to 12 s is photographed at 10.9
                     // s.
                     float at = start + (end - start) * 0.45f;
-                    Vector3 side = FlightSide(flyer, at);
+                    Vector3 side = run.FlightSide(flyer, at);
                     // The first wait keeps the camera on the bird until just before take-off, and
                     // the second follows it to the chosen moment.
-                    yield return WaitFor(start - CarryToleranceDb, () => Aim(CreaturePosition(flyer, wildlife.Time), side, distance, elevation, 30f));
-                    yield return WaitFor(at, () => Aim(CreaturePosition(flyer, wildlife.Time), side, distance, elevation, 30f));
-                    yield return Shoot(name, CreaturePosition(flyer, wildlife.Time), withBirds);
+                    yield return run.WaitUntil(start - CarryToleranceDb, () => run.Aim(run.PoseAt(flyer, wildlife.Time), side, distance, elevation, 30f));
+                    yield return run.WaitUntil(at, () => run.Aim(run.PoseAt(flyer, wildlife.Time), side, distance, elevation, 30f));
+                    yield return run.Shot(name, run.PoseAt(flyer, wildlife.Time), withBirds);
                     if (name == "bird-flying-close")
                     {
-                        var (again, off2, _) = FlightSlot(true, CarryToleranceDb, float.MaxValue);
+                        var (again, off2, _) = run.FindTakeoff(true, CarryToleranceDb, float.MaxValue);
                         if (again >= 0)
                         {
                             Vector3 side2 = Vector3.zero;
                             // The action refreshes side2 while waiting, so the burst takes the
                             // direction of the bird near take-off rather than the zero vector it
                             // starts as.
-                            yield return WaitFor(off2 - 0.3f, () => side2 = FlightSide(again, wildlife.Time));
-                            yield return Burst("bird-flight-motion", 60, () => CreaturePosition(again, wildlife.Time), () => Aim(CreaturePosition(again, wildlife.Time), side2, distance, elevation, 30f));
+                            yield return run.WaitUntil(off2 - 0.3f, () => side2 = run.FlightSide(again, wildlife.Time));
+                            yield return run.Motion("bird-flight-motion", 60, () => run.PoseAt(again, wildlife.Time), () => run.Aim(run.PoseAt(again, wildlife.Time), side2, distance, elevation, 30f));
                         }
                     }
                 }
 
                 // A settled butterfly, close, as a mesh and as an impostor.
-                int settled = SettledSlot(false, 3f, 1.3f);
+                int settled = run.FindResting(false, 3f, 1.3f);
                 if (settled < 0)
-                    settled = SettledSlot(false, 3f, float.MaxValue);
+                    settled = run.FindResting(false, 3f, float.MaxValue);
                 if (settled >= 0)
                 {
-                    Vector3 rest = CreaturePosition(settled, wildlife.Time);
-                    Aim(rest, ViewSide(settled, rest), 0.6f, 35f, gameFov);
+                    Vector3 rest = run.PoseAt(settled, wildlife.Time);
+                    run.Aim(rest, run.AwayFromHome(settled, rest), 0.6f, 35f, gameFov);
                     for (int i = 0; i < StepsBefore; i++) yield return null;
-                    yield return Shoot("butterfly-settled-close", CreaturePosition(settled, wildlife.Time), wildlife.SpeciesOf(settled));
+                    yield return run.Shot("butterfly-settled-close", run.PoseAt(settled, wildlife.Time), wildlife.SpeciesOf(settled));
                     foreach (bool forced in new[] { true, false })
                     {
                         wildlife.ForceMesh = forced;
                         for (int i = 0; i < 3; i++)
                             yield return null;
-                        yield return Shoot("butterfly-lod-0.6m-" + (forced ? "mesh" : "impostor"), CreaturePosition(settled, wildlife.Time), wildlife.SpeciesOf(settled));
+                        yield return run.Shot("butterfly-lod-0.6m-" + (forced ? "mesh" : "impostor"), run.PoseAt(settled, wildlife.Time), wildlife.SpeciesOf(settled));
                     }
                     wildlife.ForceMesh = default;
                 }
@@ -330,9 +329,9 @@ namespace Torlavex.Play
                 foreach ((string name, float distance, float elevation) in new[] { ("butterfly-flying-close", OwlLean, 25f), ("butterfly-flying-mid", 3f, 25f), ("butterfly-flying-far", 10f, 20f), ("butterfly-flying-far2", 40f, 16f) })
                 {
                     // A flight under the 2.2 limit is tried first, then any flight.
-                    var (flyer, start, end) = FlightSlot(false, 1f, 2.2f);
+                    var (flyer, start, end) = run.FindTakeoff(false, 1f, 2.2f);
                     if (flyer < 0)
-                        (flyer, start, end) = FlightSlot(false, 1f, float.MaxValue);
+                        (flyer, start, end) = run.FindTakeoff(false, 1f, float.MaxValue);
                     if (flyer < 0)
                     {
                         Debug.Log($"Window creatures: no butterfly flight for {name}.");
@@ -341,12 +340,12 @@ namespace Torlavex.Play
                     // Shot 40% of the way in; the view side comes from where the butterfly will be
                     // at that moment, not where it is now.
                     float at = start + (end - start) * 0.4f;
-                    Vector3 side = ViewSide(flyer, CreaturePosition(flyer, at));
-                    yield return WaitFor(start - 1f, () => Aim(CreaturePosition(flyer, wildlife.Time), side, distance, elevation, 30f));
-                    yield return WaitFor(at, () => Aim(CreaturePosition(flyer, wildlife.Time), side, distance, elevation, 30f));
-                    yield return Shoot(name, CreaturePosition(flyer, wildlife.Time), wildlife.SpeciesOf(flyer));
+                    Vector3 side = run.AwayFromHome(flyer, run.PoseAt(flyer, at));
+                    yield return run.WaitUntil(start - 1f, () => run.Aim(run.PoseAt(flyer, wildlife.Time), side, distance, elevation, 30f));
+                    yield return run.WaitUntil(at, () => run.Aim(run.PoseAt(flyer, wildlife.Time), side, distance, elevation, 30f));
+                    yield return run.Shot(name, run.PoseAt(flyer, wildlife.Time), wildlife.SpeciesOf(flyer));
                     if (name == "butterfly-flying-close")
-                        yield return Burst("butterfly-flight-motion", 60, () => CreaturePosition(flyer, wildlife.Time), () => Aim(CreaturePosition(flyer, wildlife.Time), side, distance, elevation, 30f));
+                        yield return run.Motion("butterfly-flight-motion", 60, () => run.PoseAt(flyer, wildlife.Time), () => run.Aim(run.PoseAt(flyer, wildlife.Time), side, distance, elevation, 30f));
                 }
 
                 // The owl, from the side away from the orbit target, followed
@@ -374,31 +373,49 @@ namespace Torlavex.Play
                             yield return null;
                         }
                         // If the owl has gone by now, its position from before the loop is used.
-                        yield return Shoot(name, wildlife.OwlPosition ?? owl, 2u);
+                        yield return run.Shot(name, wildlife.OwlPosition ?? owl, 2u);
                     }
                 }
                 Debug.Log($"Window creatures: {wildlife.SyncCheck()}");
 
                 // The eye view again with only the GPU simulation drawn.
                 camera.fieldOfView = gameFov;
-                camera.transform.position = focus(-26f, -8f, 1.7f);
-                camera.transform.LookAt(focus(-13f, 3f, CarryToleranceDb));
+                camera.transform.position = run.SitePoint(-26f, -8f, 1.7f);
+                camera.transform.LookAt(run.SitePoint(-13f, 3f, CarryToleranceDb));
                 // Switched off right after the shot so later hours and the timing below are taken
                 // with everything drawn.
                 wildlife.GpuOnly = true;
                 for (int i = 0; i < 10; i++)
                     yield return null;
-                yield return Shoot("life-eye-gpu-only", focus(-13f, 3f, CarryToleranceDb), uint.MaxValue);
+                yield return run.Shot("life-eye-gpu-only", run.SitePoint(-13f, 3f, CarryToleranceDb), uint.MaxValue);
                 wildlife.GpuOnly = false;
                 // The mean is reported per hour, alongside the running maximum.
                 var (meanMs, frames) = wildlife.TakeUpdateMean();
-                Debug.Log($"Window creatures: hour {hourName} done. Wildlife update: mean {meanMs:0.000} ms over {frames} frames, max so far {wildlife.UpdateMsMax:0.000} ms, {wildlife.NearCount} near, {wildlife.MeshCount} meshes.");
+                Debug.Log($"Window creatures: hour {run.hourName} done. Wildlife update: mean {meanMs:0.000} ms over {frames} frames, max so far {wildlife.UpdateMsMax:0.000} ms, {wildlife.NearCount} near, {wildlife.MeshCount} meshes.");
             }
-            WriteReport();
+            run.WriteCreatures();
             // Put back so the camera leaves the run with the field of view it had at the start.
             camera.fieldOfView = gameFov;
             Debug.Log($"Window creatures: done ({shots.Count} views).");
             Application.Quit(0);
+        }
+
+        /// The sheet: each kind replayed alone in front of the camera at rest and taking off.
+        private IEnumerator CreatureSheet(Camera camera, Torlavex.Live.Wildlife wildlife, string folder, Vector3 at)
+        {
+            Directory.CreateDirectory(folder);
+            var sheet = new BehaviorScope { camera = camera, wildlife = wildlife, folder = folder, at = at };
+            camera.transform.position = at;
+            camera.transform.rotation = Quaternion.identity;
+            foreach (bool bird in new[] { true, false })
+            {
+                string kind = bird ? "bird" : "butterfly";
+                yield return sheet.Sequence(kind + "-rest", sheet.RestingFor(bird, 3f), 3f, bird ? 2f : 0.6f, true);
+                int index = sheet.TakingOff(bird, out float start);
+                while (index >= 0 && wildlife.Time < start) yield return null;
+                yield return sheet.Sequence(kind + "-takeoff", index, 3f, bird ? 2f : 0.6f, false);
+            }
+            wildlife.SetReview(Array.Empty<Torlavex.Live.Wildlife.NearCreature>());
         }
     }
 }

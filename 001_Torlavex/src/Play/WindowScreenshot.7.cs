@@ -149,6 +149,22 @@ public sealed partial class WindowScreenshot : MonoBehaviour
             camera.transform.LookAt(subject);
         }
 
+        /// Square to the flyer's heading at t, or away from its home when it is not moving.
+        internal Vector3 FlightSide(int flyer, float t)
+        {
+            // Heading is the horizontal change across one LoudnessWindow either side of t. Below 1
+            // mm of movement (1e-06 is 0.001 squared), the direction away from home is used
+            // instead.
+            Vector3 heading = Vector3.ProjectOnPlane(PoseAt(flyer, t + LoudnessWindow) - PoseAt(flyer, t - LoudnessWindow), Vector3.up);
+            if (!(heading.sqrMagnitude > 1e-06f)) return AwayFromHome(flyer, PoseAt(flyer, t));
+            // Crossing up with the heading gives a horizontal vector at right angles to it, so the
+            // camera sees the flyer side-on.
+            return Vector3.Cross(Vector3.up, heading.normalized);
+        }
+
+        /// A site-frame point at height metres over the ground.
+        internal Vector3 SitePoint(float x, float z, float height) => SiteFrame.ToUnity(x, bootstrap.GroundY(x, z) + height, z);
+
         internal float HeightAboveGround(Vector3 p)
         {
             // Ground height is looked up in site coordinates, so the Unity position is converted
@@ -357,19 +373,7 @@ public sealed partial class WindowScreenshot : MonoBehaviour
         public Vector3 side;
         public PerchScope perch;
 
-        /// Square to the flyer's heading at t, or away from its home when it is not moving.
-        internal Vector3 SideAt(float t)
-        {
-            RunScope run = perch.run;
-            // Heading is the horizontal change across one LoudnessWindow either side of t. Below 1
-            // mm of movement (1e-06 is 0.001 squared), the direction away from home is used
-            // instead.
-            Vector3 heading = Vector3.ProjectOnPlane(run.PoseAt(flyer, t + LoudnessWindow) - run.PoseAt(flyer, t - LoudnessWindow), Vector3.up);
-            if (!(heading.sqrMagnitude > 1e-06f)) return run.AwayFromHome(flyer, run.PoseAt(flyer, t));
-            // Crossing up with the heading gives a horizontal vector at right angles to it, so the
-            // camera sees the flyer side-on.
-            return Vector3.Cross(Vector3.up, heading.normalized);
-        }
+        internal Vector3 SideAt(float t) => perch.run.FlightSide(flyer, t);
 
         /// <summary>
         /// The camera follows the flyer's current position while keeping the stored side as a fixed
