@@ -223,6 +223,8 @@ namespace Torlavex.Play {
             input.Clicked -= OnClick;
 
             void OnClick(Vector2 at) => clicks++;
+            // A turn: its angle, and how near its axis lies to the view's (1 is a roll about the middle).
+            static string Describe((float, float) turn) => $"{turn.Item1:0.000} rad, axis {turn.Item2:0.00} along the view";
             bool PickTaken() => director.Traveling || director.Current == GameDirector.Mode.Site;
             // Presses the button at from (or the middle), Alt held for an Option drag, slides a tenth
             // of move a frame and lets go at its end; result[0] gets the globe's turn in radians and
