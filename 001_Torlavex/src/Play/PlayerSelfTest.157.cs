@@ -17,7 +17,6 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
 using Torlavex.World;
-using static Torlavex.Live.LiveConstants;
 using Live = Torlavex.Live;
 
 namespace Torlavex.Play
@@ -83,36 +82,36 @@ namespace Torlavex.Play
             }
             // The post effect is made only for real captures with a capture directory set. It
             // stays null otherwise, which the ?. at the end allows for.
-            var post = ScalePost.Wanted && !Application.isBatchMode && CaptureDirectory != null ? ScalePost.Create(null) : null;
+            post = ScalePost.Wanted && !Application.isBatchMode && CaptureDirectory != null ? ScalePost.Create(null) : null;
             SiteData.Cell open = OpenArea();
-            Vector2 near = new Vector2(open.x, open.z);
+            near = new Vector2(open.x, open.z);
 
             // Each entry holds the cell and the number RootOf uses to find the plinth, followed by
             // two floats that are passed on to LowSideHeading.
             var placed = new List<(SiteData.Cell, long, float, float)>();
-            yield return PlacePlinths(
-                site.ProjectCells.Where(c => IsLevelCandidate(c, near)).OrderBy(c => DistanceFrom(c, near)),
+            yield return PlaceAGrid(
+                site.ProjectCells.Where(IsSteep).OrderBy(Nearest),
                 0, "level ground", placed);
 
             // The level checks run only if exactly one plinth was placed.
             if (placed.Count == 1)
             {
                 var flat = placed[0];
-                yield return LookAtPlinth(flat);
-                var low = MeasurePlinth(flat, "on level ground at its lowest");
+                yield return InPlace(flat);
+                var low = Clearance(flat, "on level ground at its lowest");
                 Check(low.Item4, "on level ground: it stands level");
                 Check(Mathf.Abs(low.Item1 - 0.03f) < 0.01f,
                     string.Format("on level ground: its top stands 3 cm over the highest ground under it ({0:0.0} cm)", low.Item1 * 100f));
-                yield return Photograph("plinth-level-low", flat, 0.1f);
+                yield return Picture("plinth-level-low", flat, 0.1f);
 
-                yield return UseHeightTool(flat, 500);
+                yield return StepHeight(flat, 500);
                 // A missing row, or a row with no "lift" field, reads as 0 through the nullable
                 // cast.
-                long lift = ((long?)DecorRowsOn(flat.Item1).OfType<JObject>().FirstOrDefault(o => IsRowOf(o, flat))?["lift"]).GetValueOrDefault();
+                long lift = ((long?)ItemsOf(flat.Item1).OfType<JObject>().FirstOrDefault(o => IsRowOf(o, flat))?["lift"]).GetValueOrDefault();
                 Check(lift == row.HighestCm,
                     string.Format("the Height tool raises it as far as its row allows, and no further ({0} cm, its highest {1})", lift, row.HighestCm));
-                yield return LookAtPlinth(flat);
-                var high = MeasurePlinth(flat, "on level ground at its highest");
+                yield return InPlace(flat);
+                var high = Clearance(flat, "on level ground at its highest");
                 Check(high.Item4, "raised: it stands level");
                 // The expected 1.2 m is 3 cm of base plus the 117 cm highest lift. The tolerance
                 // is a little looser here than the 1 cm used at the lowest height.
@@ -120,34 +119,34 @@ namespace Torlavex.Play
                     string.Format("raised: its top stands 1.2 m over the highest ground under it ({0:0.0} cm)", high.Item1 * 100f));
                 Check(high.Item3 > 0f,
                     string.Format("raised: its shaft reaches into the ground ({0:0.0} cm under the lowest ground)", high.Item3 * 100f));
-                yield return Photograph("plinth-level-high", flat, 0.2f);
+                yield return Picture("plinth-level-high", flat, 0.2f);
 
-                yield return UseHeightTool(flat, -500);
-                lift = ((long?)DecorRowsOn(flat.Item1).OfType<JObject>().FirstOrDefault(o => IsRowOf(o, flat))?["lift"]).GetValueOrDefault();
+                yield return StepHeight(flat, -500);
+                lift = ((long?)ItemsOf(flat.Item1).OfType<JObject>().FirstOrDefault(o => IsRowOf(o, flat))?["lift"]).GetValueOrDefault();
                 Check(lift == 0L, string.Format("the Height tool takes it back to its lowest and not into the ground (lift {0})", lift));
             }
 
             // Each cell's slope is computed once and kept in a tuple. The bounds are exclusive, so
             // exactly 25 or 45 degrees is left out.
             List<SiteData.Cell> steep = site.ProjectCells
-                .Select(c => (c, SlopeDegrees(c)))
+                .Select(c => (c, SlopeDeg(c.x, c.z)))
                 .Where(c => c.Item2 > 25f && c.Item2 < 45f)
-                .OrderBy(c => DistanceFrom(c.Item1, near))
+                .OrderBy(c => Nearest(c.Item1))
                 .Select(c => c.Item1)
                 .ToList();
             // A failure here is recorded but the test does not stop. With no cells, PlacePlinths
             // adds nothing and the steep block is skipped.
             Check(steep.Count > 0, string.Format("the site has ground of 25 to 45 degrees ({0} hexes)", steep.Count));
             int before = placed.Count;
-            yield return PlacePlinths(steep, 2, "steep ground", placed);
+            yield return PlaceAGrid(steep, 2, "steep ground", placed);
 
             // Success is judged by the count growing by one, because the list already holds the
             // level plinth.
             if (placed.Count == before + 1)
             {
                 var slope = placed[placed.Count - 1];
-                yield return LookAtPlinth(slope);
-                var onSlope = MeasurePlinth(slope, "on steep ground");
+                yield return InPlace(slope);
+                var onSlope = Clearance(slope, "on steep ground");
                 Check(onSlope.Item4, "on steep ground: it stands level");
                 Check(Mathf.Abs(onSlope.Item1 - 0.03f) < 0.01f,
                     string.Format("on steep ground: its top stands 3 cm over the highest ground under it ({0:0.0} cm)", onSlope.Item1 * 100f));
@@ -203,11 +202,11 @@ namespace Torlavex.Play
                 // can be confirmed afterwards.
                 int placedBefore = controller.DecorPlacedForTest;
                 yield return Click(new Vector2(screen.x, screen.y));
-                yield return WaitForPlacement();
+                yield return Settle();
 
                 // LastOrDefault takes the newest pot row on the cell, which ignores any pot placed
                 // there earlier.
-                JObject pot = DecorRowsOn(slope.Item1).OfType<JObject>().LastOrDefault(i => (string)i["item"] == "terracotta-pot");
+                JObject pot = ItemsOf(slope.Item1).OfType<JObject>().LastOrDefault(i => (string)i["item"] == "terracotta-pot");
                 Check(controller.DecorPlacedForTest == placedBefore + 1 && (long?)pot?["on"] == slope.Item2,
                     "one click puts the pot on the plinth (" + pot?.ToString(Formatting.None) + ")");
                 if (pot != null)
@@ -225,7 +224,7 @@ namespace Torlavex.Play
                             "the pot stands upright on the plinth's top");
                     }
                 }
-                yield return Photograph("plinth-slope-pot", slope, 0.15f);
+                yield return Picture("plinth-slope-pot", slope, 0.15f);
             }
 
             // Cleanup undoes the setup: the chosen decor is cleared, decor mode is left, the post
@@ -235,5 +234,8 @@ namespace Torlavex.Play
             post?.Destroy();
             yield return SetAnimalsFrozen(false, "decor plinth");
         }
+    
+        /// <summary>The record of the placed plinth, by its number.</summary>
+        static bool IsRowOf(JObject row, (SiteData.Cell, long, float, float) at) => (long?)row["n"] == at.Item2;
     }
 }
