@@ -200,6 +200,29 @@ namespace Torlavex.Play
 				foreach (var f in kept) f.CopyTo(Path.Combine(shots, "thennow-" + layout + "-photo-" + f.Name), true);
 			}
 			Finish();
+
+			// The test's own helpers.
+			// Scales the panel to the layout chosen.
+			void Relayout()
+			{
+				if (InterfaceLayout.Simulated is { } shape) bootstrap.Interface.Panel.scale = Screen.width / shape.Width;
+				else if (playTouch) bootstrap.Interface.Panel.scale = Screen.width / TouchPoints(InterfaceLayout.Current == InterfaceLayout.Kind.Tablet);
+				bootstrap.Interface.ForceRefresh();
+			}
+			IEnumerator CaptureShot(string name)
+			{
+				if (shots != null) yield return SaveWindow("thennow-" + layout + "-" + name);
+			}
+			// Rises to the globe and travels back to the site, until it has landed.
+			IEnumerator Arrival(string what)
+			{
+				director.ReturnToGlobe();
+				yield return WaitFor(() => director.Current == Torlavex.Globe.GameDirector.Mode.Globe && !director.Traveling, 60f);
+				director.Enter(siteId);
+				yield return WaitFor(() => director.Current == Torlavex.Globe.GameDirector.Mode.Site && !director.Traveling && !director.Cover.Active, 120f);
+				Check(director.Current == Torlavex.Globe.GameDirector.Mode.Site && !director.Traveling, $"the {what} lands on {siteId}");
+				yield return Frames(10);
+			}
 		}
 
 		// Plays one motion segment's action while its frames are collected,
@@ -212,7 +235,7 @@ namespace Torlavex.Play
 			// The row holds one value per motion phase, in the order of the phase names.
 			var row = new double[motionPhases.Names.Count];
 			// The phase of the panels' repaint.
-			var repaint = motionPhases.Names.IndexOf("PostLateUpdate.UIElementsRepaintPanels");
+			var repaint = motionPhases.Names.ToList().IndexOf("PostLateUpdate.UIElementsRepaintPanels");
 			var markers = PerfMarker.All;
 			// The gen-0 collection count at the start lets the collector count collections during
 			// the segment.
@@ -230,9 +253,7 @@ namespace Torlavex.Play
 
 			// Frames collect while the action runs; slow frames that also baked
 			// a tile are counted apart.
-			var collecting = StartCoroutine(CollectFrames(running, devFrames, repaint, markers,
-				() => lastTotal, v => lastTotal = v, spikes, row, frames, gpu, timings, () => baked = GroundClipmap.TilesBaked,
-				() => baked = -1, workTrace, outsideTrace, allocTrace, collections));
+			var collecting = StartCoroutine(CollectFrames());
 			yield return action;
 			running = false;
 			// One more frame lets the action's last frame be collected before the collector is
@@ -257,6 +278,42 @@ namespace Torlavex.Play
 			// The row goes into the caller's array, so every segment of a run ends up in one list.
 			segments.Add(result);
 			Debug.Log("SelfTest: motion segment " + result.ToString(Newtonsoft.Json.Formatting.None));
+
+			// Each frame while the action runs: its time, work, heap growth and GPU time; a slow
+			// frame also gets its phases and markers, and whether it baked a ground tile.
+			IEnumerator CollectFrames()
+			{
+				yield return null;
+				while (running)
+				{
+					var (ms, outside) = motionPhases.TakeLastFrame(row);
+					frames.Add(ms);
+					workTrace.Add(Math.Round(motionPhases.Work(row), 2));
+					outsideTrace.Add(Math.Round(outside, 2));
+					var total = GC.GetTotalMemory(false);
+					allocTrace.Add(Math.Round((total - lastTotal) / 1024.0, 1));
+					lastTotal = total;
+					FrameTimingManager.CaptureFrameTimings();
+					if (FrameTimingManager.GetLatestTimings(1, timings) > 0) gpu.Add(timings[0].gpuFrameTime);
+					var bakedNow = GroundClipmap.TilesBaked != baked;
+					baked = GroundClipmap.TilesBaked;
+					if (bakedNow) bakeFrames++;
+					if (ms > 25)
+					{
+						if (bakedNow) bakedInSpikes++;
+						spikes.Add(new JObject
+						{
+							["frame"] = frames.Count - 1, ["ms"] = Math.Round(ms, 1), ["baked"] = bakedNow,
+							["repaintMs"] = repaint >= 0 ? Math.Round(row[repaint], 2) : 0,
+							["phases"] = motionPhases.SlowestOfLastFrame(4, 1d),
+							["markers"] = string.Join(", ", markers.Where(m => m.LastFrameMs >= 0.5).OrderByDescending(m => m.LastFrameMs).Take(6).Select(m => $"{m.Name} {m.LastFrameMs:0.0}")),
+							["collections"] = GC.CollectionCount(0) - collections,
+						});
+						if (devRecorders != null) devFrames.Add(DevFrame(frames.Count - 1, ms, bakedNow ? "a ground tile baked" : "slow"));
+					}
+					yield return null;
+				}
+			}
 		}
 	}
 }
