@@ -106,7 +106,7 @@ namespace Torlavex.Play
             // the per-target advancement is inside the first second
             yield return new WaitForSecondsRealtime(0.06f);
             var loop = iface.LoopOf(Verb.Raze);
-            Check(loop != null && loop.Busy && loop.Total == 1 && iface.JobBarsShown.Any(b => b.land == two.index),
+            Check(loop != null && loop.Busy && loop.Total == 1 && iface.JobBarsShown.Any(b => b.Item1 == two.index),
                 $"the Raze button loops and a bar shows over the hex ({loop?.Done}/{loop?.Total}; {iface.JobBarsShown.Count} bars)");
             Check(SiteRules.Residents(Net.WorldCells.Hex(World, two.index)).Any(i => (string)i["species"] == picked[0]),
                 "the plant is still there before its second");
@@ -114,7 +114,7 @@ namespace Torlavex.Play
 
             // Polls the site cell's own plant list for up to 5 seconds before the resident count
             // is read again.
-            yield return WaitFor(() => site.Cell(two.index).plants.Count == 0, 5f);
+            yield return WaitFor(() => SiteRules.Residents(Net.WorldCells.Hex(World, two.index)).All(i => (string)i["species"] != picked[0]), 5f);
             yield return WaitJobsEmpty();
             yield return Frames(10);
             var left = SiteRules.Residents(Net.WorldCells.Hex(World, two.index));
@@ -129,8 +129,8 @@ namespace Torlavex.Play
             // Candidate cells have no pasture and no infrastructure and are ordered by world
             // distance from the area. The first one whose territory is wild is taken.
             var wild = site.ProjectCells.Where(c => c.pasture == null && c.infrastructure.Count == 0)
-                .OrderBy(c => Vector2.Distance(controller.WorldOf(c), controller.WorldOf(area)))
-                .FirstOrDefault(c => controller.Site.Territory(c).wild);
+                .OrderBy(c => Vector2.Distance(new Vector2(c.x, c.z), new Vector2(area.x, area.z)))
+                .FirstOrDefault(c => c.wild != null && c.wild.Count > 0);
             Check(wild != null, "found a hex of wild grass with seeds");
             if (wild != null)
             {
@@ -180,11 +180,12 @@ namespace Torlavex.Play
             yield return Frames(3);
 
             // ----- a post deleted on its second -----
-            var wide = HexSelection.Brush(area, 2, site).FirstOrDefault(c => controller.CanPlace("post", c));
+            var removed = (World?["removedCanopyIds"] as JArray)?.Select(id => (string)id).ToHashSet();
+            var wide = HexSelection.Brush(area, 2, site).FirstOrDefault(c => !controller.IsPost(c.index) && SiteRules.PostPlacementProblem(c, Net.WorldCells.Hex(World, c.index), removed) == null);
             // The post is placed by a direct submit rather than through input, on the first cell
             // within radius 2 that accepts one. The stage is skipped when no cell qualifies or the
             // submit is not applied.
-            if (wide != null && controller.Submit(new JObject { ["type"] = "post.add", ["cell"] = wide.index }).applied)
+            if (wide != null && controller.Submit(new JObject { ["type"] = "post.add", ["cell"] = wide.index }).sent)
             {
                 yield return WaitJobsEmpty();
                 controller.ClearFocus();
@@ -212,6 +213,13 @@ namespace Torlavex.Play
             // Restored only after the final Z has cleared any pick.
             ActionSpeed.Preference = oldSpeed;
             yield return WaitJobsEmpty();
+
+            // The test's own helpers.
+            void Plant(SiteData.Cell cell, string species) =>
+                controller.Submit(new JObject { ["type"] = "plant", ["cell"] = cell.index, ["species"] = species, ["placement"] = "random" });
+            // The newest job of the verb that was not there before.
+            JobHandle task(JobVerb verb, HashSet<string> known) => controller.Jobs.Handles.LastOrDefault(job => job.Verb == verb && !known.Contains(job.Id));
+            IEnumerator WaitJobsEmpty() => WaitFor(() => !controller.Jobs.Handles.Any(job => job.RunningAt(controller.ServerNowMs)), 30f);
         }
     }
 }
