@@ -28,6 +28,9 @@ namespace Torlavex.Play
         /// A coroutine: every wait is a nested yield, and a failed precondition reports through
         /// Check and then ends the pass with yield break instead of throwing.
         /// </summary>
+        /// What the test types as the tree's name: the kept name and an emoji no interface font draws.
+        const string RibbonTyped = RibbonTestName + "\U0001F33A";
+
         IEnumerator RibbonTest()
         {
             var controller = bootstrap.Controller;
@@ -112,7 +115,7 @@ namespace Torlavex.Play
             // RibbonStripFits writes the first overlapping element into overlap; it stays null
             // when everything fits, and the message then reads inside.
             string overlap = null;
-            Check(hud.RibbonStripFits(ref overlap), $"“Tie a ribbon” lies inside its box ({overlap ?? "inside"})");
+            Check(hud.RibbonStripFits(out overlap), $"“Tie a ribbon” lies inside its box ({overlap ?? "inside"})");
             CheckRibbonWords("offered", tie?.Q<Label>(classes: "ribbon-tie-label"));
             yield return Proof("1-offered");
             film?.Begin();
@@ -159,7 +162,7 @@ namespace Torlavex.Play
             Check(hud.RibbonNameField?.panel?.focusController?.focusedElement != hud.RibbonNameField,
                 "the name field does not take the focus by itself (no keyboard opens)");
             yield return Frames(5);
-            Check(hud.RibbonStripFits(ref overlap), $"the field, the swatches, Ribbon, Lei and Untie lie inside the strip's box ({overlap ?? "inside"})");
+            Check(hud.RibbonStripFits(out overlap), $"the field, the swatches, Ribbon, Lei and Untie lie inside the strip's box ({overlap ?? "inside"})");
             // The Ribbon, Lei and Untie buttons are found by name under the name field's
             // grandparent, so they must share that container for the wording check.
             CheckRibbonWords("tied", hud.RibbonNameField?.parent?.parent?.Q<Button>("ribbon-style-ribbon"),
@@ -233,7 +236,7 @@ namespace Torlavex.Play
             yield return RibbonIdleCost(ribbons, "one ribbon", 1.5);
             // 6. A selection of the tree's hex and its neighbours shows the
             //    ribbon in the names, and the tree's line picks the tree.
-            var around = cell.neighbors?.Where(n => plantOf.ContainsKey(n)).Append(cell.index).ToList() ?? new List<string> { cell.index };
+            var around = cell.neighbors?.Where(n => SiteRules.Residents(Net.WorldCells.Hex(World, n)).Count > 0).Append(cell.index).ToList() ?? new List<string> { cell.index };
             // The selection holds the tree's hex plus only those neighbours that appear in
             // plantOf, or just the hex when it has no neighbour list; six neighbours with four
             // planted give five hexes.
@@ -286,7 +289,7 @@ namespace Torlavex.Play
             {
                 // Finds the tree's position among the lines currently shown and right-clicks it
                 // there.
-                var row = hud.PlantRowsShown.Select((r, i) => (r.key, i)).FirstOrDefault(r => r.key == plantId).i;
+                var row = hud.PlantRowsShown.Select((r, i) => (r.Key, i)).FirstOrDefault(r => r.Key == plantId).i;
                 hud.RightClickPlantRowForTest(row);
                 yield return Frames(3);
                 Check(hud.FieldMenuOpen && InterfaceElementAny(e => e is Button && e.name == "untie-ribbon"
@@ -297,6 +300,12 @@ namespace Torlavex.Play
             // The ribbon is deliberately left tied, so that a later run in check mode finds it
             // after a reload.
             Debug.Log($"SelfTest: ribbon test leaves {plantId} with its ribbon for -ribbonTest check.");
+
+            // A shot of the window at a step of the test.
+            IEnumerator Proof(string step)
+            {
+                if (CaptureDirectory != null) yield return SaveWindow($"ribbon-{layout}-{step}");
+            }
         }
     }
 }
