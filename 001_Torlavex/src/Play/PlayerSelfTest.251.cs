@@ -56,7 +56,7 @@ namespace Torlavex.Play
             SiteController.FenceAroundOpenForTest = null;
             // Raze: the wild grass in the patch the selection brush fans out
             Torlavex.World.SiteData.Cell grass = HexSelection.Brush(getThere, 3, bootstrap.Site).Skip(19)
-                .FirstOrDefault(c => bootstrap.Site.Flats.EdgeAt(bootstrap.Site.Cell.Q * 100000 + bootstrap.Site.Cell.R, c.Q * 100000 + c.R) > 0);
+                .FirstOrDefault(c => GroundCoverSlots.WildCover(c, Torlavex.Net.WorldCells.Hex(controller.World, c.index)).Count > 0);
             // The cell taken is the first one after the brush's first 19 whose flats edge from the
             // site cell is positive, with each cell keyed as Q * 100000 + R.
             if (grass != null)
@@ -95,17 +95,20 @@ namespace Torlavex.Play
             // back to the standing default for the tests that follow
             controller.SetBrushSize(size);
             yield return Press(Key.V);
+
+            // The wild ground cover slots of the grass hex.
+            int WildSlots() => GroundCoverSlots.WildCover(grass, Torlavex.Net.WorldCells.Hex(controller.World, grass.index)).Count;
         }
 
         // the shoo through the player's own gestures: select a goat, press H, the authority
         // removes it and its ghost fades out and bolts away over 1.3 s
         IEnumerator ShooDesktopTest()
         {
-            ViewReport view = bootstrap.View;
+            var view = bootstrap.View;
             SiteCameraController cameraController = bootstrap.CameraController;
             UnityEngine.Camera unityCamera = cameraController.GetComponent<UnityEngine.Camera>();
             yield return WaitFor(() => view.Report.ReadyCount >= 9, LevelColourPlantElevation);
-            (string GoatId, GameObject GoatShape, JObject) target = view.Goats.FirstOrDefault(g => (string)g.Data["shape"] == "billy");
+            (string GoatId, GameObject GoatShape, JObject) target = view.Goats.FirstOrDefault(g => (string)g.State["shape"] == "billy");
             Check(target.GoatId != null, "found a living goat to shoo");
             if (target.GoatId == null) yield break;
             string id = target.GoatId;
@@ -156,9 +159,9 @@ namespace Torlavex.Play
                 {
                     // The ghost may have been missed by RecordFade, so the current list of
                     // vanishing goats is checked too.
-                    ghostSeen = ghostSeen || view.VanishingGoats.Any(g => g.GoatId == id);
+                    ghostSeen = ghostSeen || view.VanishingGoats.Any(g => g.id == id);
                     Check(ghostSeen, "the shooed goat stays on screen as a ghost instead of vanishing");
-                    Check(!ghostInWorld && !view.Goats.Any(g => g.GoatId == id), "the ghost is not a world goat (it blocks nothing)");
+                    Check(!ghostInWorld && !view.Goats.Any(g => g.Id == id), "the ghost is not a world goat (it blocks nothing)");
                 }
                 if (removed && ghostSeen)
                 {
@@ -173,13 +176,40 @@ namespace Torlavex.Play
                     // The selectability check only runs when a sample exists, since the default
                     // Pickable of false would otherwise pass by itself.
                     if (atPoint.HasValue) Check(!far.Item4, $"the ghost cannot be selected (a pick ray at it {stateAtPoint})");
-                    yield return WaitFor(() => !view.VanishingGoats.Any(g => g.GoatId == id), 3);
-                    Check(!view.VanishingGoats.Any(g => g.GoatId == id), "the ghost is gone after its 1.3 s bolt");
+                    yield return WaitFor(() => !view.VanishingGoats.Any(g => g.id == id), 3);
+                    Check(!view.VanishingGoats.Any(g => g.id == id), "the ghost is gone after its 1.3 s bolt");
                 }
             }
             finally
             {
                 StopCoroutine(tracking);
+            }
+
+            // The test's own helpers.
+            // The screen point a little over the goat's back.
+            Vector3 GoatPickPoint() => unityCamera.WorldToScreenPoint(target.GoatShape.transform.position + Vector3.up * 0.4f);
+            // The drawn goat nearest the point, within that many pixels of it.
+            string GoatAt(Vector3 at, int within) => view.Goats
+                .Select(g => (g.Id, gap: Vector2.Distance(unityCamera.WorldToScreenPoint(g.Root.transform.position + Vector3.up * 0.4f), at)))
+                .Where(g => g.gap <= within).OrderBy(g => g.gap).Select(g => g.Id).FirstOrDefault();
+            // Follows the ghost each frame: how far it stands from the eye, and its state 0.6 s into its bolt.
+            IEnumerator RecordFade()
+            {
+                while (true)
+                {
+                    var ghost = view.VanishingGoats.FirstOrDefault(g => g.id == id);
+                    if (ghost.root != null)
+                    {
+                        ghostSeen = true;
+                        ghostInWorld |= view.Goats.Any(g => g.Id == id);
+                        var distance = Vector3.Distance(eye, ghost.root.transform.position);
+                        if (float.IsNaN(start)) start = distance;
+                        if (atPoint == null && ghost.seconds >= 0.6f)
+                            atPoint = (ghost.seconds, distance, ghost.opacity,
+                                bootstrap.Controller.AnimalAt(unityCamera.WorldToScreenPoint(ghost.root.transform.position + Vector3.up * 0.4f)) == id);
+                    }
+                    yield return null;
+                }
             }
         }
 
@@ -213,12 +243,15 @@ namespace Torlavex.Play
             yield return new WaitForSecondsRealtime(4);
             // If the goat is not drawn, FirstOrDefault returns a default tuple whose GoatShape is
             // null, and the check below reports "not drawn".
-            GameObject goat = bootstrap.View.Goats.FirstOrDefault(g => g.GoatId == id).GoatShape;
+            GameObject goat = bootstrap.View.Goats.FirstOrDefault(g => g.Id == id).Root;
             // The truck point is set at the goat's own height, so only horizontal distance counts.
             bool atTheTruck = goat != null && Vector3.Distance(goat.transform.position, SiteFrame.ToUnity(truck.x, goat.transform.position.y, truck.z)) < FootstepsWalkSeconds;
             Check(atTheTruck, $"Kolohe's goat is drawn by the truck ({(goat == null ? "not drawn" : goat.transform.position.ToString())})");
             yield return SaveTutorialWindow("soldera-step-3-kolohe");
             controller.ClearSelection();
+
+            // The hex Kolohe stands in, in the shown world.
+            string Kolohe() => (string)(controller.World?["goats"] as JArray)?.FirstOrDefault(g => (string)g["id"] == id)?["currentIndex"];
         }
     }
 }
