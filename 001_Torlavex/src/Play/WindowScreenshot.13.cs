@@ -24,33 +24,19 @@ namespace Torlavex.Play;
 
 public sealed partial class WindowScreenshot : MonoBehaviour
 {
-    private sealed partial class Session
+    sealed partial class TastyRun
     {
-        public SiteBootstrap bootstrap;
-        public CameraControl.SiteCameraController camera;
-        public bool touch;
-
-        public System.Collections.Generic.List<Torlavex.World.SiteData.Cell> lastCells;
-
-        public Hud hud;
-        public SiteController controller;
-        public float fps;
-        public MixRecorder recorder;
-        public int rate;
-        public int count;
-        public Vector2 focus;
-
         internal IEnumerator PlayPart(string name, Verb verb, JobVerb jobVerb, List<SiteData.Cell> cells, bool personTap)
         {
             string dir = Path.Combine(output, name);
             Directory.CreateDirectory(dir);
             string kind = Hud.XpKind(jobVerb);
-            long xpEach = XpFor(jobVerb);
+            long xpEach = Xp(jobVerb);
             // Too few cells is only a fault, and the part still runs on what it has; an empty list
             // must stop here, because Average and Max below throw on an empty sequence.
             if (cells.Count < count)
             {
-                Fault($"{name}: {cells.Count} hexes to act on, {count} wanted");
+                Fail($"{name}: {cells.Count} hexes to act on, {count} wanted");
                 if (cells.Count == 0)
                     yield break;
             }
@@ -71,7 +57,7 @@ public sealed partial class WindowScreenshot : MonoBehaviour
                 heading = toFocus.magnitude > 6f ? Mathf.Atan2(focus.x - middle.x, focus.y - middle.y) : landingYaw;
             }
             else
-                heading = ParseHeading(headingArgument, landingYaw);
+                heading = ParseFloat(headingArgument, landingYaw);
             camera.Frame(SiteFrame.ToUnity(middle.x, bootstrap.GroundY(middle.x, middle.y), middle.y), distance, 0.62f, heading);
             yield return new WaitForSecondsRealtime(2.5f);
 
@@ -104,7 +90,7 @@ public sealed partial class WindowScreenshot : MonoBehaviour
             int aheadFrames = 0;
 
             void OnPlantItem(JobHandle job, int index) =>
-                Note($"{name}: item {index} of job {job} ended at {Time.realtimeSinceStartup - start:0.00} s");
+                Log($"{name}: item {index} of job {job} ended at {Time.realtimeSinceStartup - start:0.00} s");
 
             if (verb == Verb.Plant)
                 controller.Jobs.ItemCompleted += OnPlantItem;
@@ -150,9 +136,9 @@ public sealed partial class WindowScreenshot : MonoBehaviour
                     int selectionBefore = controller.SelectionVersion;
                     string jobBefore = controller.PlantClickTarget()?.Id;
                     if (!controller.ApplySelection(new[] { cell.index }, SiteController.SelectOp.Replace, true))
-                        Fault($"{name}: hex {sentAt.Count + 1} {cell.index} could not be selected");
+                        Fail($"{name}: hex {sentAt.Count + 1} {cell.index} could not be selected");
                     if (verb == Verb.Plant)
-                        Note($"{name}: hex {sentAt.Count + 1} selected at {now:0.00} s (selection {selectionBefore} to {controller.SelectionVersion}; the last click's job before: {jobBefore ?? "none"})");
+                        Log($"{name}: hex {sentAt.Count + 1} selected at {now:0.00} s (selection {selectionBefore} to {controller.SelectionVersion}; the last click's job before: {jobBefore ?? "none"})");
                     nextRun = now + tapGap;
                     nextSelect = null;
                 }
@@ -161,16 +147,16 @@ public sealed partial class WindowScreenshot : MonoBehaviour
                     // nextRun is set only by a selection, so this is the same cell that was just
                     // selected.
                     SiteData.Cell cell = cells[sentAt.Count];
-                    int slot = verb == Verb.Plant ? PouchSlot() : -1;
+                    int slot = verb == Verb.Plant ? FirstSeedSlot() : -1;
                     string fedJob = verb == Verb.Plant ? controller.PlantClickTarget()?.Id : null;
                     int softNos = controller.SoftNoCount;
                     controller.RunVerb(verb, slot, false, false);
                     // Raze asks a question first; a second Raze run 0.35 s later answers it.
                     if (verb == Verb.Raze)
                         nextConfirm = now + 0.35f;
-                    Note($"{name}: hex {sentAt.Count + 1} {cell.index} at {now:0.00} s{(slot >= 0 ? $", pouch slot {slot + 1}" : "")}"
+                    Log($"{name}: hex {sentAt.Count + 1} {cell.index} at {now:0.00} s{(slot >= 0 ? $", pouch slot {slot + 1}" : "")}"
                         + (verb == Verb.Plant
-                            ? ", " + (fedJob != null ? "fed job " + fedJob : "a new job") + (controller.SoftNoCount > softNos ? ", a soft no" : "") + "; " + DescribeJobs()
+                            ? ", " + (fedJob != null ? "fed job " + fedJob : "a new job") + (controller.SoftNoCount > softNos ? ", a soft no" : "") + "; " + WalkJobs()
                             : ""));
                     sentAt.Add(now);
                     nextRun = null;
@@ -178,7 +164,7 @@ public sealed partial class WindowScreenshot : MonoBehaviour
                 if (now >= nextConfirm)
                 {
                     if (controller.PendingRaze == null)
-                        Note($"{name}: no raze question to confirm at {now:0.00} s ({controller.LastResult})");
+                        Log($"{name}: no raze question to confirm at {now:0.00} s ({controller.LastResult})");
                     // Runs even when no question is pending; the note above only records that
                     // case.
                     controller.RunVerb(Verb.Raze, -1, false, false);
@@ -296,9 +282,9 @@ public sealed partial class WindowScreenshot : MonoBehaviour
                     {
                         toastChecked = true;
                         var (broken, how) = ToastFit(toast);
-                        Note($"{name}: toast \"{toastText}\" at {now:0.00} s: {how}");
+                        Log($"{name}: toast \"{toastText}\" at {now:0.00} s: {how}");
                         if (broken)
-                            Fault(name + ": the toast \"" + toastText + "\" broke its words (" + how + ")");
+                            Fail(name + ": the toast \"" + toastText + "\" broke its words (" + how + ")");
                     }
                 }
                 if (verb == Verb.Plant)
@@ -318,9 +304,9 @@ public sealed partial class WindowScreenshot : MonoBehaviour
                 // A sent item with no completion after 10 s ends the part early.
                 if (sentAt.Count > endedAt.Count && now - sentAt[sentAt.Count - 1] > 10f)
                 {
-                    Fault($"{name}: no item ended within 10 s of hex {sentAt.Count} ({controller.LastResult})");
+                    Fail($"{name}: no item ended within 10 s of hex {sentAt.Count} ({controller.LastResult})");
                     if (verb == Verb.Plant)
-                        Note(name + ": at the fault: " + DescribeJobs());
+                        Log(name + ": at the fault: " + WalkJobs());
                     break;
                 }
                 // The normal exit comes 2.5 s after the last completion, once no tally wait, tap
@@ -330,7 +316,7 @@ public sealed partial class WindowScreenshot : MonoBehaviour
                     break;
                 if (now > budget + 10f)
                 {
-                    Fault($"{name}: the part ran past {budget + 10f:0} s");
+                    Fail($"{name}: the part ran past {budget + 10f:0} s");
                     break;
                 }
                 bool still = now >= stillAt;
@@ -361,13 +347,13 @@ public sealed partial class WindowScreenshot : MonoBehaviour
                         {
                             late = entry.Element;
                             if (afterPlacement++ < 3)
-                                Note($"{name}: \"{text}\" under {entry.Name}, shown after the stack's placement, at {now:0.00} s (frame {Time.frameCount}), "
+                                Log($"{name}: \"{text}\" under {entry.Name}, shown after the stack's placement, at {now:0.00} s (frame {Time.frameCount}), "
                                     + $"box {box.xMin:0},{box.yMin:0} {box.width:0}x{box.height:0}; not counted once");
                             continue;
                         }
                         // Every covering case is counted, while only the first three get a note.
                         if (underInterface++ < 3)
-                            Note($"{name}: \"{text}\" under the interface at {now:0.00} s (frame {Time.frameCount}), box {box.xMin:0},{box.yMin:0} {box.width:0}x{box.height:0}, "
+                            Log($"{name}: \"{text}\" under the interface at {now:0.00} s (frame {Time.frameCount}), box {box.xMin:0},{box.yMin:0} {box.width:0}x{box.height:0}, "
                                 + $"under {ElementPath(over)} at {over.worldBound.xMin:0},{over.worldBound.yMin:0} {over.worldBound.width:0}x{over.worldBound.height:0}; "
                                 + "stack " + hud.StackForTest?.Describe());
                     }
@@ -385,7 +371,7 @@ public sealed partial class WindowScreenshot : MonoBehaviour
                     {
                         File.WriteAllBytes(Path.Combine(dir, "still.png"), shot.EncodeToPNG());
                         string line = $"{name}: still at {now:0.00} s, \"+N XP\" shown: {string.Join("; ", hud.XpFloatsShown.Select(f => $"{f.Item1} at {f.Item2.x:0},{f.Item2.y:0}"))}";
-                        Note(line + (hud.Toast != null && hud.Toast.Visible ? ", toast \"" + hud.Toast.Text + "\"" : ""));
+                        Log(line + (hud.Toast != null && hud.Toast.Visible ? ", toast \"" + hud.Toast.Text + "\"" : ""));
                         stillAt = null;
                     }
                     // The texture is destroyed once both encodings are written.
@@ -398,7 +384,7 @@ public sealed partial class WindowScreenshot : MonoBehaviour
             if (verb == Verb.Plant)
             {
                 controller.Jobs.ItemCompleted -= OnPlantItem;
-                Note($"{name}: the confirmed world ran ahead of the client's clock by up to {aheadMs} ms, in {aheadFrames} frames; {DescribeJobs()}");
+                Log($"{name}: the confirmed world ran ahead of the client's clock by up to {aheadMs} ms, in {aheadFrames} frames; {WalkJobs()}");
             }
             // The handlers are removed here so that later parts do not keep counting into this
             // part's closures.
@@ -447,7 +433,7 @@ public sealed partial class WindowScreenshot : MonoBehaviour
                 ["xpBefore"] = xpBefore,
                 ["xpAfter"] = ProgressionState.Current?.Xp ?? -1L,
                 ["landTalliesShown"] = landTalliesShown,
-                ["landTallies"] = TalliesJson(hud.LandTalliesForTest),
+                ["landTallies"] = Caption(hud.LandTalliesForTest),
                 ["shots"] = shots,
                 ["sound"] = loudness,
                 ["seconds"] = Math.Round(Time.realtimeSinceStartup - start, 2),
@@ -458,11 +444,11 @@ public sealed partial class WindowScreenshot : MonoBehaviour
                 report["personFeedback"] = personFeedback;
             }
             summary[name] = report;
-            Note(name + ": " + report.ToString(Formatting.None));
+            Log(name + ": " + report.ToString(Formatting.None));
             if (heard.Count != cells.Count)
-                Fault($"{name}: {heard.Count} of {cells.Count} items played their sound");
+                Fail($"{name}: {heard.Count} of {cells.Count} items played their sound");
             if (endedAt.Count != cells.Count)
-                Fault($"{name}: {endedAt.Count} of {cells.Count} items ended");
+                Fail($"{name}: {endedAt.Count} of {cells.Count} items ended");
             for (int i = 0; i < items.Count && i < cells.Count; i++)
             {
                 JObject it = items[i];
@@ -470,9 +456,9 @@ public sealed partial class WindowScreenshot : MonoBehaviour
                 // A missing sound (-1) fails through the first test, because its lag is negative.
                 double lag = (double)it["soundAt"] - (double)it["sentAt"];
                 if ((double)it["soundAt"] < 0d || lag > 0.6)
-                    Fault($"{name}: item {i + 1} sounded {lag:0.00} s after its press, and its bar ended {((double)it["endAt"] - (double)it["sentAt"]):0.00} s after it: the sound belongs at the command");
+                    Fail($"{name}: item {i + 1} sounded {lag:0.00} s after its press, and its bar ended {((double)it["endAt"] - (double)it["sentAt"]):0.00} s after it: the sound belongs at the command");
                 if ((string)it["verb"] != jobVerb.ToString())
-                    Fault($"{name}: item {i + 1} played the sound of {it["verb"] ?? "no job"}, {jobVerb} wanted");
+                    Fail($"{name}: item {i + 1} played the sound of {it["verb"] ?? "no job"}, {jobVerb} wanted");
                 string stem = Tones.JobClipStem(jobVerb);
                 if (stem != null)
                 {
@@ -480,42 +466,42 @@ public sealed partial class WindowScreenshot : MonoBehaviour
                     // The clip must start with the stem followed by a dash; a missing or
                     // non-string clip fails the check.
                     if (clip == null || clip.Type != JTokenType.String || !((string)it["clip"]).StartsWith(stem + "-"))
-                        Fault($"{name}: item {i + 1} asked for the clip {((string)it["clip"] ?? "none")}, one of {stem}-1 to {stem}-3 wanted");
+                        Fail($"{name}: item {i + 1} asked for the clip {((string)it["clip"] ?? "none")}, one of {stem}-1 to {stem}-3 wanted");
                 }
                 // With xpEach of 5, the item needs at least one float whose last text is exactly
                 // "+5 XP".
                 if (xpEach > 0L && (xpShown[i] < 1 || xpText[i] != $"+{xpEach} XP"))
-                    Fault($"{name}: item {i + 1} showed {xpShown[i]} \"+N XP\" ({xpText[i] ?? "none"}), \"+{xpEach} XP\" wanted");
+                    Fail($"{name}: item {i + 1} showed {xpShown[i]} \"+N XP\" ({xpText[i] ?? "none"}), \"+{xpEach} XP\" wanted");
                 if ((double)it["volume"] < 0.5)
-                    Note($"{name}: item {i + 1} played at volume {it["volume"]} ({it["distance"]} m)");
+                    Log($"{name}: item {i + 1} played at volume {it["volume"]} ({it["distance"]} m)");
             }
             if (xpEach <= 0L)
-                Fault(name + ": this world's profile gives " + kind + " no XP, so no \"+N XP\" shows");
+                Fail(name + ": this world's profile gives " + kind + " no XP, so no \"+N XP\" shows");
             if (tallyAfter < tallyBefore + endedAt.Count)
-                Fault($"{name}: the authority's {kind} tally went from {tallyBefore} to {tallyAfter}, {endedAt.Count} more wanted");
+                Fail($"{name}: the authority's {kind} tally went from {tallyBefore} to {tallyAfter}, {endedAt.Count} more wanted");
             // On touch runs the Land Stewardship panel check is skipped; otherwise the panel must
             // have been shown with a line that contains this kind.
             if (!touch && !(landTalliesShown && hud.LandTalliesForTest?.Any(t => t.Contains(kind)) == true))
-                Fault($"{name}: the Land Stewardship panel did not show the tallies (shown {landTalliesShown})");
+                Fail($"{name}: the Land Stewardship panel did not show the tallies (shown {landTalliesShown})");
             // Each expected line is the tally formatted with group separators in the current
             // culture, so 1234 becomes "1,234" followed by the kind's label.
             List<string> skillsWanted = Hud.TallyKinds
                 .Select(k => $"{(ProgressionState.Current?.Tally(k.Item1) ?? 0L):#,##0} {k.Item2}")
                 .ToList();
             if (skillsTallies != null)
-                Note(name + ": Person opened the Skills page: " + string.Join(", ", skillsTallies));
+                Log(name + ": Person opened the Skills page: " + string.Join(", ", skillsTallies));
             // A person tap may open the Skills page or stay silent; raising a toast, or raising
             // feedback without opening anything, is a fault.
             if (personTap && personToast != null)
-                Fault(name + ": the pill's Person showed the toast \"" + personToast + "\"; it says nothing in a tutorial world (r939)");
+                Fail(name + ": the pill's Person showed the toast \"" + personToast + "\"; it says nothing in a tutorial world (r939)");
             if (personTap && skillsTallies == null && personFeedback > 0)
-                Fault($"{name}: the pill's Person raised its feedback {personFeedback} times and opened nothing; below level 2 in a tutorial world it makes no sound (r939)");
+                Fail($"{name}: the pill's Person raised its feedback {personFeedback} times and opened nothing; below level 2 in a tutorial world it makes no sound (r939)");
             if (personTap && skillsTallies != null && !skillsTallies.SequenceEqual(skillsWanted))
-                Fault(name + ": the Skills page showed the tallies " + string.Join(", ", skillsTallies) + ", not " + string.Join(", ", skillsWanted));
+                Fail(name + ": the Skills page showed the tallies " + string.Join(", ", skillsTallies) + ", not " + string.Join(", ", skillsWanted));
             if (personTap && skillsTallies == null)
-                Note(name + ": Person opened nothing, as below level 2 in a tutorial world (r939)");
+                Log(name + ": Person opened nothing, as below level 2 in a tutorial world (r939)");
             if (underInterface > 0)
-                Fault($"{name}: \"+N XP\" stood under the interface in {underInterface} captured frames");
+                Fail($"{name}: \"+N XP\" stood under the interface in {underInterface} captured frames");
             // Remembers which cells this part acted on.
             lastCells = cells;
         }

@@ -65,9 +65,9 @@ namespace Torlavex.Play
             var camera = bootstrap.CameraController;
             // The value is cast to int before clamping. So 5.7 gives 5, 12 gives 8 and 1 gives 2,
             // and 5 is the default passed to Number.
-            var count = Mathf.Clamp((int)Number(Argument("-windowTastyHexes"), 5), 2, 8);
-            var fps = Mathf.Clamp(Number(Argument("-windowTastyFps"), 15), 0f, 30f);
-            var tapGap = Mathf.Clamp(Number(Argument("-windowTastyTapGap"), 0f), 0f, 5f);
+            var count = Mathf.Clamp((int)ParseFloat(Argument("-windowTastyHexes"), 5), 2, 8);
+            var fps = Mathf.Clamp(ParseFloat(Argument("-windowTastyFps"), 15), 0f, 30f);
+            var tapGap = Mathf.Clamp(ParseFloat(Argument("-windowTastyTapGap"), 0f), 0f, 5f);
             // Names are split on commas, trimmed, and empty entries are dropped, so "raze,,plant "
             // yields raze and plant. The list order sets the probe order.
             var parts = (Argument("-windowTastyParts") ?? "raze,plant,fertilize,collect,growth").Split(',').Select(s_ => s_.Trim()).Where(s_ => s_.Length > 0).ToList();
@@ -77,7 +77,7 @@ namespace Torlavex.Play
             var lighting = bootstrap.Lighting;
             // Stops the clock and sets a fixed hour (10.5 by default), so the lighting stays the
             // same across shots.
-            if (lighting != null) { lighting.advanceTime = false; lighting.hour = Number(Argument("-windowTastyHour"), 10.5f); lighting.Apply(); }
+            if (lighting != null) { lighting.advanceTime = false; lighting.hour = ParseFloat(Argument("-windowTastyHour"), 10.5f); lighting.Apply(); }
             var summary = new JObject
             {
                 ["site"] = Argument("-site"), ["hexes"] = count, ["fps"] = fps, ["touch"] = touch,
@@ -90,7 +90,7 @@ namespace Torlavex.Play
             // Taken before any toast has been shown, as a baseline.
             Log("toast measures before any toast: " + ToastMeasures(hud.Toast, "Level 2."));
             var tutorial = site?.tutorial;
-            var tutorialStep = (int)Number(Argument("-windowTastyStep"), 8);
+            var tutorialStep = (int)ParseFloat(Argument("-windowTastyStep"), 8);
             var progressionTutorial = controller.Tutorial;
             // A step of 0 or less leaves the tutorial alone. Otherwise the dev action is sent, the
             // loop waits up to 15 s for the step to arrive, and then waits 2 s more.
@@ -143,68 +143,69 @@ namespace Torlavex.Play
             if (!bootstrap.Controller.SoundOn || !Tones.SoundOn) Fail("the sound did not come on");
             // Yard refs that resolve to no cell are dropped. No tutorial or no yard gives an empty
             // list.
-            var yard = (tutorial?.yard?.Select(ref_ => site.CellAt(ref_)).Where(c_ => c_ != null).ToList()) ?? new List<Cell>();
+            var yard = (tutorial?.yard?.Select(ref_ => site.CellsByIndex.GetValueOrDefault(ref_)).Where(c_ => c_ != null).ToList()) ?? new List<Cell>();
             var fenv = Argument("-captureFocus");
             Vector2 focus;
             // An -captureFocus of exactly two values wins. Otherwise the focus is the yard's mean
             // x and z, so cells at x 2 and 4 and z 0 and 6 give 3,3. Otherwise a fixed point is
             // used.
             if (fenv != null && fenv.Split(',') is { Length: 2 } f)
-                focus = new Vector2(Number(f[0], 0f), Number(f[1], 0f));
+                focus = new Vector2(ParseFloat(f[0], 0f), ParseFloat(f[1], 0f));
             else if (yard.Count > 0)
                 focus = new Vector2(yard.Average(c_ => c_.x), yard.Average(c_ => c_.z));
             else
                 focus = new Vector2(-13.28f, 3.39f);
             Log($"focus {focus.x:0.0},{focus.y:0.0}; {yard.Count} yard hexes");
-            var lastCells = (IList<Cell>)null;
             var usedHexes = new HashSet<string>();
+            var run = new TastyRun { log = log, failures = failures, controller = controller, values = values, site = site, focus = focus, count = count, output = output, landingYaw = landingYaw,
+                camera = camera, bootstrap = bootstrap, hud = hud, recorder = recorder, rate = rate, tapGap = tapGap, fps = fps, summary = summary, touch = touch, usedHexes = usedHexes, yard = yard };
             var probes = new List<(string part, Verb verb, JobVerb job)>();
             // Growth is no probe and runs last through Aim when listed. An unknown name fails, but
             // the other parts still run.
             foreach (var n_ in parts.Where(n_ => n_ != "growth"))
                 switch (n_)
                 {
-                    case "raze": probes.Add((n_, Verb.Raze, JobVerb.Clear)); break;
+                    case "raze": probes.Add((n_, Verb.Raze, JobVerb.Raze)); break;
                     case "plant": probes.Add((n_, Verb.Plant, JobVerb.Plant)); break;
                     case "fertilize": probes.Add((n_, Verb.Fertilize, JobVerb.Fertilize)); break;
-                    case "collect": probes.Add((n_, Verb.Collect, JobVerb.Harvest)); break;
+                    case "collect": probes.Add((n_, Verb.Collect, JobVerb.Collect)); break;
                     default: Fail($"-windowTastyParts: no part {n_}"); break;
                 }
             for (var pn = 0; pn < probes.Count; pn++)
             {
                 var (partName, verb, job) = probes[pn];
-                // Collect, and any run without a yard, starts from BedHexes(50). Other verbs use
+                // Collect, and any run without a yard, starts from run.Near(50f). Other verbs use
                 // yard hexes ordered by how close their height is to the site's surface altitude.
-                var own = verb == Verb.Collect || yard.Count == 0 ? BedHexes(50) : yard.OrderBy(c_ => Math.Abs(c_.y - site.info.surfaceAltitude)).ToList();
-                if (verb == Verb.Collect && lastCells != null)
+                var own = verb == Verb.Collect || yard.Count == 0 ? run.Near(50f) : yard.OrderBy(c_ => Math.Abs(bootstrap.GroundY(c_.x, c_.z))).ToList();
+                if (verb == Verb.Collect && run.lastCells != null)
                 {
                     // Four rounds of growing each earlier hex, each round followed by a settle of
                     // up to 10 s.
                     for (var tries = 0; tries < 4; tries++)
                     {
-                        foreach (var c_ in lastCells)
+                        foreach (var c_ in run.lastCells)
                             controller.DevAction(new JObject { ["type"] = "debug.grow", ["all"] = false, ["cell"] = c_.index });
-                        yield return Settle(10f);
+                        yield return run.Settle(10f);
                     }
                     boss = Time.realtimeSinceStartup;
                     var collectable = 0;
-                    while (Time.realtimeSinceStartup - boss < 240f && (collectable = lastCells.Count(c_ => controller.World["cells"]?[c_.index]?["yields"] is JObject)) < Math.Min(count, lastCells.Count)) yield return new WaitForSecondsRealtime(5f);
+                    while (Time.realtimeSinceStartup - boss < 240f && (collectable = run.lastCells.Count(c_ => controller.World["cells"]?[c_.index]?["yields"] is JObject)) < Math.Min(count, run.lastCells.Count)) yield return new WaitForSecondsRealtime(5f);
                     // Selects the first hex so that PlanVerb can report a problem with collecting
                     // there; the selection is cleared right after logging.
-                    controller.ApplySelection(new[] { lastCells[0].index }, SiteController.SelectOp.Replace, true);
-                    Log($"collect: {collectable} of {lastCells.Count} grown hexes have seeds after {Time.realtimeSinceStartup - boss:0} s" + (collectable < lastCells.Count ? $" (the first: {controller.PlanVerb(Verb.Collect, -1, true).Problem ?? "no problem"})" : ""));
+                    controller.ApplySelection(new[] { run.lastCells[0].index }, SiteController.SelectOp.Replace, true);
+                    Log($"collect: {collectable} of {run.lastCells.Count} grown hexes have seeds after {Time.realtimeSinceStartup - boss:0} s" + (collectable < run.lastCells.Count ? $" (the first: {controller.PlanVerb(Verb.Collect, -1, true).Problem ?? "no problem"})" : ""));
                     controller.Deselect();
                 }
-                // PartHexesFor gives the final hexes, and every index used is gathered in
+                // ActingCells gives the final hexes, and every index used is gathered in
                 // usedHexes.
-                own = PartHexesFor(verb, lastCells, own);
+                own = run.ActingCells(verb, run.lastCells, own);
                 Log($"{partName}: hexes {string.Join(", ", own.Select(c_ => c_.index))}");
                 foreach (var c_ in own) usedHexes.Add(c_.index);
                 // Only the last probe gets the touch flag, and only in a touch layout.
-                yield return Probe(partName, verb, job, own, touch && pn == probes.Count - 1);
-                yield return Settle(10f);
+                yield return run.PlayPart(partName, verb, job, own, touch && pn == probes.Count - 1);
+                yield return run.Settle(10f);
             }
-            if (parts.Contains("growth")) yield return Aim();
+            if (parts.Contains("growth")) yield return run.RunGrowth();
             // Null when nothing failed. The files are written before quitting, so they exist for
             // both outcomes.
             summary["failed"] = failures.Count > 0 ? new JArray(failures) : null;
