@@ -61,7 +61,7 @@ namespace Torlavex.Play
                 return Decor.Items(Net.WorldCells.Hex(controller.World, hex.index)).ToArray();
             }
 
-            long RuleNow() { return RuleTime(controller); }
+            long RuleNow() { return FallenTrees.RuleTime(controller.World); }
 
             IEnumerator WaitApplied() { return DecorApplied(controller); }
 
@@ -449,7 +449,7 @@ namespace Torlavex.Play
                 Check(zero, string.Format("the pouch holds no koaia seeds before the move (plantable {0}, in all {1})",
                     plantable, koaiaSeeds));
                 controller.SetDecorMode(true);
-                controller.SetDecorTool(DecorTool.Move);
+                controller.SetDecorTool(DecorTool.Edit);
                 yield return Frames(4);
 
                 // The pot is selected, not the koaia; the move must carry the hosted plant along
