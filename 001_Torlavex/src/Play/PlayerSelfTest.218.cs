@@ -75,7 +75,7 @@ namespace Torlavex.Play
                     // Farthest-point choice: each untaken hex is scored by its hex distance to the
                     // nearest corner already taken, and the highest score wins.
                     var next = on.Where(c => !corners.Any(o => o.h == c.h))
-                                 .OrderByDescending(c => corners.Min(o => Hex.Distance(o.h, c.h))).FirstOrDefault();
+                                 .OrderByDescending(c => corners.Min(o => Torlavex.World.H3Path.GridDistance(o.h, c.h))).FirstOrDefault();
                     // With no hex left, FirstOrDefault returns a default tuple whose h is null; a
                     // zone showing fewer than three usable hexes ends here and fails the check
                     // below.
@@ -165,7 +165,7 @@ namespace Torlavex.Play
             {
                 yield return ClickHex(cell, $"hex {cell.index} ({what})");
                 // The label numbers cards from 1, while Pouch takes the zero-based index.
-                yield return Act(Pouch(slot.Index), $"pouch card {slot.Index + 1} ({species})", resolve: false);
+                yield return Act(Pouch(slot.Index), $"pouch card {slot.Index + 1} ({species})", worldMayChange: false);
             }
             else
             {
@@ -173,12 +173,12 @@ namespace Torlavex.Play
                 controller.Submit(new JObject
                 {
                     ["type"] = "plant", ["cell"] = cell.index, ["species"] = species, ["placement"] = "centered"
-                }, null, resolve: true);
+                }, null, quiet: true);
             }
             // Checks the local world, not the confirmed one, and reports the controller's last
             // problem on failure.
-            yield return WaitFor(() => TutorialGuide.HoldsSolderaPlayerPlant(controller.World, cell.index), seconds: 10f);
-            Check(TutorialGuide.HoldsSolderaPlayerPlant(controller.World, cell.index), $"{species} is planted at {cell.index} ({what}; problem {controller.LastProblem ?? "none"})");
+            yield return WaitFor(() => TutorialGuide.HoldsPlayerPlant(controller.World, cell.index), seconds: 10f);
+            Check(TutorialGuide.HoldsPlayerPlant(controller.World, cell.index), $"{species} is planted at {cell.index} ({what}; problem {controller.LastProblem ?? "none"})");
         }
 
         // ---- step 10, second lap: a high-density cost run (z4) --------------------
@@ -191,7 +191,7 @@ namespace Torlavex.Play
             Check(trees.Count > 0, "the cost run has a host tree");
             // Exits without further checks when the first tree has no bark surface or no spot at
             // position 35; the spot's centre and facing anchor the distances and the camera.
-            if (trees.Count == 0 || !view.BarkSurfaceOf(trees[0].id, out var barked) || !barked.Spot(position: 35, heightFraction: HighlightPeriod, out var centre, out var facing)) yield break;
+            if (trees.Count == 0 || !view.BarkSurfaceOf(trees[0].id, out var barked) || !barked.Spot(yawDegrees: 35, upMeters: HighlightPeriod, out var centre, out var facing)) yield break;
             var site = bootstrap.Site;
             var cells = new List<(Cell host, string tree, float distance)>();
             // Collects every tree on every site cell that has a bark spot, keyed by its distance
@@ -202,7 +202,7 @@ namespace Torlavex.Play
                     if (kind != "tree" || !view.BarkSurfaceOf((string)entry["id"], out var candidate)) continue;
                     // The cast compares Shell as a plain reference, so any overloaded == on its
                     // type is bypassed.
-                    if ((object)candidate.Shell == null || !candidate.Spot(position: 35, heightFraction: HighlightPeriod, out var point, out _)) continue;
+                    if ((object)candidate.Shell == null || !candidate.Spot(yawDegrees: 35, upMeters: HighlightPeriod, out var point, out _)) continue;
                     cells.Add((c, (string)entry["id"], Vector3.Distance(point, centre)));
                 }
             var reach = cells.OrderBy(c => c.distance).Take(count).ToList(); // every orchid's own cell, the host first
@@ -216,6 +216,15 @@ namespace Torlavex.Play
             // Reads closeAt when called, so each change the zoom loop makes shows up in the next
             // framing.
             void frame() => Look(heading, closeAt, direction: -1);
+            // The camera on the first host's spot from the heading and distance; direction -1 turns it round.
+            void Look(float yaw, float distance, int direction = 1) =>
+                bootstrap.CameraController.Frame(centre, distance, 0.15f, direction < 0 ? yaw + Mathf.PI : yaw);
+            // A clear sky, so each measurement draws the same weather.
+            IEnumerator NeutralWeather()
+            {
+                bootstrap.Seasons?.ChooseWeather(SiteSeasons.SkyChoice.Clear);
+                yield return Frames(10);
+            }
             // Steadies the weather and waits 20 frames; the stage name is not used inside.
             IEnumerator measure(string stage)
             {
@@ -240,7 +249,7 @@ namespace Torlavex.Play
                 // Item1 of the submit result reports acceptance; a refused item is logged and
                 // skipped, which leaves placed shorter than reach and fails the check after the
                 // loop.
-                if (!controller.Submit(submit, null, resolve: true).Item1)
+                if (!controller.Submit(submit, null, quiet: true).Item1)
                 {
                     Debug.Log($"SelfTest: orchid cost: {item} refused on {reach[k].tree}: {controller.LastProblem}");
                     continue;
@@ -286,9 +295,17 @@ namespace Torlavex.Play
             // Removes the items by cell and n, without checking each result; the following
             // measurement shows the cost once they are gone.
             foreach (var (cell, n) in placed)
-                controller.Submit(new JObject { ["type"] = "decor.remove", ["cell"] = cell.index, ["n"] = n }, null, resolve: true);
+                controller.Submit(new JObject { ["type"] = "decor.remove", ["cell"] = cell.index, ["n"] = n }, null, quiet: true);
             yield return settled();
             yield return measure("none again");
         }
+    
+        /// <summary>The Map button of the layout in play, while it shows.</summary>
+        VisualElement MapButtonFor(Torlavex.UI.Hud hud) => playTouch
+            ? (hud.Frame5MapButtonForTest is { } frame && Displayed(frame) ? frame : null)
+            : InterfaceElementAny(e => e is Button && e.ClassListContains("land-map") && Displayed(e));
+
+        /// <summary>Plan map points in reading order: left to right, then top to bottom.</summary>
+        static int ML(Vector2 a, Vector2 b) => a.x != b.x ? a.x.CompareTo(b.x) : a.y.CompareTo(b.y);
     }
 }
