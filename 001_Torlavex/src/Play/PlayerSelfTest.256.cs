@@ -206,6 +206,19 @@ namespace Torlavex.Play
                 }
             }
             yield return ReturnToWalk();
+
+            // The block's reset: keys up, pages and dialogs shut, nothing selected or focused,
+            // the eye standing at the open spot again.
+            IEnumerator ReturnToWalk()
+            {
+                InputSystem.QueueStateEvent(keyboard, default(KeyboardState));
+                playerHud.CloseDialogsForTest();
+                playerHud.FocusedElement?.Blur();
+                controller.ClearSelection();
+                StandAt(open, 3f);
+                yield return Frames(HudJobsStopAsksAbove);
+            }
+            IEnumerator PressMenuItem(VisualElement item, string what) => PressButton(item as UIButton, what);
         }
 
 
