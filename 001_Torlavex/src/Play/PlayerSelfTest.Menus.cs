@@ -5,6 +5,8 @@
  * found, the press and result steps for it are skipped. On touch runs outside the tablet layout,
  * the reset confirmation is first checked at the small phone landscape size before it is pressed.
  */
+using System.Linq;
+
 namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest
@@ -64,6 +66,52 @@ namespace Torlavex.Play
             // before the reset is pressed.
             hud.ForceRefresh();
             yield return Frames(HudJobsStopAsksAbove);    // let the refresh settle
+        }
+
+        /// <summary>Opens the Dev panel's Reset pull-out, where Clear all plants and Reset map stand,
+        /// once the controller sends nothing more.</summary>
+        private System.Collections.IEnumerator MenusEnterJobs(Torlavex.UI.Hud hud, UnityEngine.UIElements.VisualElement root, SiteController controller)
+        {
+            yield return WaitFor(() => controller.Session.Pending.Count == 0, 10f);
+            hud.DevPanelOpen = true;
+            hud.ResetPanelOpen = true;
+            hud.ForceRefresh();
+            yield return WaitFor(() => MenusButton(root, null, "clear-plants") != null, 2f);
+            yield return Frames(5);
+        }
+
+        /// <summary>The open question with this title: its confirming button (the last of its buttons) and
+        /// its first text; null and an empty text when no such question is on top.</summary>
+        private UnityEngine.UIElements.Button MenusQuestion(string title, out string text)
+        {
+            var box = bootstrap.Interface.TopDialogForTest;
+            bool titled = box != null && box.Query<UnityEngine.UIElements.Label>(className: "dialog-title").ToList().Any(l => l.text == title);
+            text = titled ? box.Query<UnityEngine.UIElements.Label>(className: "dialog-text").ToList().FirstOrDefault()?.text ?? "" : "";
+            return titled ? box.Query<UnityEngine.UIElements.Button>().ToList().LastOrDefault(Displayed) : null;
+        }
+
+        /// <summary>Waits for the Dev panel's result line to say what the action did.</summary>
+        private System.Collections.IEnumerator MenusAwaitResult(string result, string what)
+        {
+            var hud = bootstrap.Interface;
+            yield return WaitFor(() => hud.DevResultText?.StartsWith(result) == true, 10f);
+            Check(hud.DevResultText?.StartsWith(result) == true, $"{what}: the Dev panel says {result} ({hud.DevResultText})");
+        }
+
+        /// <summary>Lets the question lay out at the size, then keeps its picture.</summary>
+        private System.Collections.IEnumerator WaitForQuestion(string name)
+        {
+            yield return WaitFor(() => bootstrap.Interface.TopDialogForTest != null, 2f);
+            yield return Frames(HudJobsStopAsksAbove);
+            SaveSized(name);
+        }
+
+        /// <summary>On a panel, displayed, and wholly inside the interface's root.</summary>
+        private bool MenusOnScreen(UnityEngine.UIElements.VisualElement element)
+        {
+            var root = bootstrap.Interface.InterfaceRoot.worldBound;
+            var box = element?.worldBound ?? default;
+            return OnScreen(element) && box.xMin >= root.xMin && box.yMin >= root.yMin && box.xMax <= root.xMax && box.yMax <= root.yMax;
         }
     }
 }
