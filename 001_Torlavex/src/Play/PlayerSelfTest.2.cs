@@ -512,7 +512,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour {
     private void CheckCloseXSize(VisualElement element, string what) {
         bool touch = InterfaceLayout.Touch;
         // Sizes come from the current touch layout and the observed touch rule.
-        var (xSize, xBox) = Hud.CloseXSize(touch, SizeRules.Observed.Touch);
+        var (xSize, xBox) = Hud.CloseXSize(touch, SizeRules.Now.Touch);
         // Only a RoundButton with the way-x class passes; the disc must match within 0.01, and its
         // box within 0.5 each way.
         bool disc = element is RoundButton round && round.ClassListContains("way-x") && Mathf.Abs(round.Diameter - xSize) <= 0.01f

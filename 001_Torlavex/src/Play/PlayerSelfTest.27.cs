@@ -150,7 +150,7 @@ namespace Torlavex.Play
                                 // The limit is ΔE 6 under deuteranopia and 10 under every other
                                 // vision. For example, a distance of 7 passes under deuteranopia
                                 // but is reported under the others.
-                                if (d < (v == ColorVision.Vision.deuteranopia ? 6f : 10f)) problems.Add($"{ids[a]} #{x.Key:x6} and {ids[b]} #{y.Key:x6} look alike under {v} (ΔE {d:0.0})");
+                                if (d < (v == ColorVision.Vision.Deutan ? 6f : 10f)) problems.Add($"{ids[a]} #{x.Key:x6} and {ids[b]} #{y.Key:x6} look alike under {v} (ΔE {d:0.0})");
                             }
                     }
                 // Every styled series needs a legend key. The key's colour and dash are compared

@@ -41,7 +41,7 @@ namespace Torlavex.Play
                 restTouch = true;
                 touchscreen = InputSystem.AddDevice<Touchscreen>();
                 touchscreen.MakeCurrent();
-                InterfaceLayout.Force(device == "tablet" ? InterfaceLayout.Kind.Regular : InterfaceLayout.Kind.Compact);
+                InterfaceLayout.Force(device == "tablet" ? InterfaceLayout.Kind.Tablet : InterfaceLayout.Kind.Phone);
                 float points = device == "tablet" ? 1180f : 852f; // the width the choice was made in
                 // -phoneProfile <id>: rebuild the frame at that device's window width before the world starts.
                 string profile = LaunchArguments.Value("-phoneProfile");
@@ -369,7 +369,7 @@ namespace Torlavex.Play
             {
                 var piece = new JObject { ["type"] = "decor.place", ["cell"] = cell.index, ["item"] = id, ["palette"] = 0, ["x"] = 0, ["z"] = 0, ["yaw"] = yaw };
                 // A rejected cell is not marked used, and the next nearest cell is tried.
-                if (!controller.Submit(piece, null, true).accepted) continue; // a blocked cell or an obstacle
+                if (!controller.Submit(piece, null, true).sent) continue; // a blocked cell or an obstacle
                 used.Add(cell.index);
                 break;
             }

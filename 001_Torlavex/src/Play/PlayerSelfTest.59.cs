@@ -141,7 +141,7 @@ namespace Torlavex.Play
         {
             Hud hud = bootstrap.Interface;
             // While the view is open the controller's T key must be in its Back state.
-            Check(bootstrap.Controller.TKeyNow == SiteController.TKey.Back, $"tend: with the view open, T is Tend ({bootstrap.Controller.TKeyNow})");
+            Check(bootstrap.Controller.TKeyNow == SiteController.TKey.Tend, $"tend: with the view open, T is Tend ({bootstrap.Controller.TKeyNow})");
             yield return TendTooltip("back", "Back (T): close Tend and return to the earlier view");
             yield return PressKey(Key.T);
             yield return WaitFor(() => !hud.TendOpen, seconds: 3f);

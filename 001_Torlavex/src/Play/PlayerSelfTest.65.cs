@@ -105,7 +105,7 @@ namespace Torlavex.Play
             // read of neither pulse nor edge happens on a settled interface.
             controller.ClearSelection();
             yield return new WaitForSecondsRealtime(0.6f);
-            var addButton = this.ToolButton(Verb.Add);
+            var addButton = this.ToolButton(Verb.Brush);
             this.Check(addButton != null && !Pulsing(addButton) && !DirectiveEdge(addButton),
                 "step 6: Add hexes carries no highlight (" + (addButton == null ? "no button" : EdgeText(addButton)) + ")");
             if (this.playTouch)

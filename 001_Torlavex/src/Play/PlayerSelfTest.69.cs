@@ -26,7 +26,6 @@ using Torlavex.Presentation;
 using Torlavex.UI;
 using Torlavex.World;
 using static Torlavex.World.SiteData;
-using static Torlavex.Net.Jsons;
 using MouseButton = UnityEngine.InputSystem.LowLevel.MouseButton;
 
 namespace Torlavex.Play
@@ -146,7 +145,7 @@ namespace Torlavex.Play
             var simulated = InterfaceLayout.Simulated;
             var forced = InterfaceLayout.Forced;
             InterfaceLayout.Simulate(null);
-            InterfaceLayout.Force(InterfaceLayout.Kind.Landscape);
+            InterfaceLayout.Force(InterfaceLayout.Kind.Desktop);
             yield return Frames(6);
             // The factor is 1 when the screen is at least the requested size, otherwise the
             // smaller ratio: a 1920×1080 screen for 900×560 gives 1, and an 800×600 screen gives

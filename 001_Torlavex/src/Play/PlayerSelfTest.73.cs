@@ -461,7 +461,7 @@ namespace Torlavex.Play
             yield return Frames(5);
             var promptKey = bootstrap.Controller.TKeyNow;
             // Where T tends, the chip's button sits instead of the key.
-            var actionWins = !restTouch && promptKey == SiteController.TKey.Action;
+            var actionWins = !restTouch && promptKey == SiteController.TKey.Tend;
             Debug.Log($"SelfTest: {name}: T is {promptKey} here (selection " +
                       $"{string.Join(",", bootstrap.Controller.Selection)}).");
             Check(restTouch || promptKey == SiteController.TKey.Sit || actionWins,
