@@ -110,7 +110,7 @@ namespace Torlavex.Play
             {
                 Name = "Settings",
                 Offered = () => true,
-                Open = () => hud.OpenSettingsForTest(),
+                Open = () => FromHtml(hud.OpenSettingsForTest),
                 Close = () => hud.CloseDialogsForTest(),
                 Element = () =>
                 {
@@ -723,5 +723,15 @@ namespace Torlavex.Play
                 }
             }
         }
+
+        /// <summary>An opener that acts at once: runs the call, then lets one frame pass.</summary>
+        static IEnumerator FromHtml(Action open)
+        {
+            open();
+            yield return null;
+        }
+
+        /// <summary>The Settings music control of this name, wherever the interface shows it.</summary>
+        VisualElement MusicRow(string name) => InterfaceElementAny(e => e.name == name);
     }
 }

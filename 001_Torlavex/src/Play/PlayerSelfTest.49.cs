@@ -366,7 +366,7 @@ namespace Torlavex.Play
                     && World[c.index]?["registeredPerson"] == null
                     && World[c.index]?["registeredHerd"] == null
                     && animals.Contains(c.index) == false
-                    && Neighborhood.All(n => !bootstrap.Site.ProjectsByIndex.TryGetValue(n, out _)
+                    && c.neighbors.All(n => !bootstrap.Site.ProjectCells.Any(p => p.index == n)
                         || World[n]?["registeredPerson"] == null
                         && World[n]?["registeredHerd"] == null
                         && animals.Contains(n) == false));
@@ -396,7 +396,7 @@ namespace Torlavex.Play
         {
             HashSet<string> animals = AnimalCells();
             var fill = HexSelection.Brush(area, 3, bootstrap.Site).Skip(19)
-                .Where(c => Empty(c) && Neighborhood.All(n => animals.Contains(n) == false)).ToList();
+                .Where(c => Empty(c) && c.neighbors.All(n => animals.Contains(n) == false)).ToList();
             // Ordered triples are tried, so up to 18 candidates give 18 × 17 × 16 = 4896 triples,
             // each with up to two route searches; the first triple whose two routes both exist is
             // returned.
@@ -404,9 +404,9 @@ namespace Torlavex.Play
             foreach (Cell b in fill.Where(c => c != a))
             foreach (Cell far in fill.Where(c => c != a && c != b))
                 if (SiteRules.FenceRoute(a, b, bootstrap.Site,
-                        new CellLocator(bootstrap.Site), WorldCells.Of(World), null) != null
+                        new CellLocator(bootstrap.Site), WorldCells.Of(World), null).route != null
                     && SiteRules.FenceRoute(b, far, bootstrap.Site,
-                        new CellLocator(bootstrap.Site), WorldCells.Of(World), null) != null)
+                        new CellLocator(bootstrap.Site), WorldCells.Of(World), null).route != null)
                     return (a, b, far);
             return (null, null, null);
         }
