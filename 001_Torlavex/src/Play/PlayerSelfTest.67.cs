@@ -167,10 +167,10 @@ namespace Torlavex.Play
                 // The flag is set before the waits, so a later call skips this check even if it
                 // fails.
                 secondPressSeen = true;
-                yield return WaitFor(() => hud.SolderaSituationForTest.Fence == GameText.FencePart.LedGrazed && Pulsing(ToolButton(Verb.Fence)), 3);
+                yield return WaitFor(() => hud.SolderaSituationForTest.Fence == GameText.FencePart.Press && Pulsing(ToolButton(Verb.Fence)), 3);
                 // The expected instruction comes from the same GameText function, with the fence
-                // part set to LedGrazed, so the check compares whole strings.
-                string restoreDoWhile = GameText.SolderaDo("restore", new GameText.SolderaSituation { Touch = playTouch, SecondPatchOpen = true, Fence = GameText.FencePart.LedGrazed });
+                // part set to Press, so the check compares whole strings.
+                string restoreDoWhile = GameText.SolderaDo("restore", new GameText.SolderaSituation { Touch = playTouch, SecondPatchOpen = true, Fence = GameText.FencePart.Press });
                 Check(hud.CoachDoForTest == restoreDoWhile && Pulsing(ToolButton(Verb.Fence)),
                     $"step 7: with the start hex selected, the instruction names Fence and it pulses ({hud.CoachDoForTest}; pulsing {Pulsing(ToolButton(Verb.Fence))})");
                 yield return SaveTutorialWindow("soldera-step-7-second-fence-press");
@@ -190,7 +190,7 @@ namespace Torlavex.Play
             yield return WaitFor(() => hud.SolderaSituationForTest.AsksSecondFence, 3);
             if (!hud.SolderaSituationForTest.AsksSecondFence) yield break;
             secondFenceSeen = true;
-            string restoreRestDo = GameText.SolderaDo("restore", new GameText.SolderaSituation { Touch = playTouch, SecondPatchOpen = true, Fence = GameText.FencePart.None });
+            string restoreRestDo = GameText.SolderaDo("restore", new GameText.SolderaSituation { Touch = playTouch, SecondPatchOpen = true, Fence = GameText.FencePart.Select });
             // Fence must not pulse yet: the pulse belongs to the next stage, when the start hex is
             // selected.
             Check(hud.CoachLine == "The goats can still get into the second gold patch. Let's fence it too!" && hud.CoachDoForTest == restoreRestDo && !Pulsing(ToolButton(Verb.Fence)),
@@ -207,7 +207,7 @@ namespace Torlavex.Play
             JObject world = controller.ConfirmedWorld ?? controller.World;
             // Economy and SafeStage 3 are fixed for this step. Unfence is copied from the HUD's
             // current situation rather than worked out from the world.
-            return new GameText.SolderaSituation { Economy = true, SafeStage = 3, PlantsSafe = TutorialGuide.SolderaPlantsSafe(world, bootstrap.Site, controller.Tutorial),
+            return new GameText.SolderaSituation { Economy = true, SafeStage = 3, PlantsSafe = TutorialGuide.SolderaSafeFencePosts(world, bootstrap.Site, controller.Tutorial).Count > 0,
                 NeedWood = TutorialGuide.SolderaOutOfWood(world, GameplayConfig.WorldValues(world)),
                 OldRails = SiteRules.OldLines(world).Count > 0, SecondPatchOpen = TutorialGuide.SolderaSecondPatchOpen(world, bootstrap.Site, controller.Tutorial, controller.Catalog),
                 Unfence = bootstrap.Interface.SolderaSituationForTest.Unfence, Touch = playTouch };

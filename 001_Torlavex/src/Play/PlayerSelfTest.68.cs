@@ -133,8 +133,8 @@ namespace Torlavex.Play
             // hex and are still Locked. Because every survivor is at distance 1, the order is in
             // effect nearest to the site centre first, then by ordinal index, so a given skip
             // picks the same hex from run to run.
-            var neighbour = tutorial.Site.yard.Where(i => bootstrap.Site.CellsByIndex.TryGetValue(i, out var c) && HexMath.Distance(CoachLayerMath.Axial(c), CoachLayerMath.Axial(from)) == 1 && tutorial.Locked(i, null))
-                .Select(i => bootstrap.Site.CellsByIndex[i]).OrderBy(c => HexMath.Distance(CoachLayerMath.Axial(from), CoachLayerMath.Axial(c))).ThenBy(c => HexMath.Distance(bootstrap.Site.CenterCell, CoachLayerMath.Axial(c))).ThenBy(c => c.index, StringComparer.Ordinal).ToList();
+            var neighbour = tutorial.Site.yard.Where(i => bootstrap.Site.CellsByIndex.TryGetValue(i, out var c) && H3Path.GridDistance(c.index, from.index) == 1 && tutorial.Locked(i, null))
+                .Select(i => bootstrap.Site.CellsByIndex[i]).OrderBy(c => H3Path.GridDistance(from.index, c.index)).ThenBy(c => H3Path.GridDistance(MiddleCell(bootstrap.Site).index, c.index)).ThenBy(c => c.index, StringComparer.Ordinal).ToList();
             // The count must exceed skip: a skip of 1 needs at least two closed neighbours.
             Check(neighbour.Count > skip, $"the yard has a closed hex near {from.index} to click ({neighbour.Count} closed, skip {skip})");
             // When there are too few, the check fails and the given hex comes back, so the caller
@@ -142,7 +142,7 @@ namespace Torlavex.Play
             if (neighbour.Count <= skip) return from;
             var pick = neighbour[skip];
             // A pick that does not show clear of the bars is only logged; it is still returned.
-            if (!ShowsClear(pick)) Debug.Log($"SelfTest: no closed yard hex near {from.index} shows clear of the bars ({Screen.width}x{Screen.height}; {from.index} at {ScreenOf(from)}); the player pans to {pick.index}, now at {ScreenOf(pick)}.");
+            if (!InView(ScreenOf(pick))) Debug.Log($"SelfTest: no closed yard hex near {from.index} shows clear of the bars ({Screen.width}x{Screen.height}; {from.index} at {ScreenOf(from)}); the player pans to {pick.index}, now at {ScreenOf(pick)}.");
             return pick;
         }
         /// <summary>
@@ -363,6 +363,6 @@ namespace Torlavex.Play
         /// <summary>
         /// The growth stage of the player's plant in a hex; zero when there is none.
         /// </summary>
-        int StageIn(string hex, string species) => PlayerPlantIn(hex, species) is { } plant ? plant.AdultStage((long)bootstrap.ServerNow) : 0;
+        int StageIn(string hex, string species) => PlayerPlantIn(hex, species) is { } plant ? SoilValue.StageAt(plant, (long)bootstrap.ServerNow) : 0;
     }
 }

@@ -70,7 +70,7 @@ namespace Torlavex.Play
             // The fourth tree takes the remaining ring cell farthest by hex distance from the
             // second, which spreads the four trees apart.
             var fourth = near.Where(c => c != second && c != third)
-                .OrderByDescending(c => HexSelection.Distance(c, second))
+                .OrderByDescending(c => Torlavex.World.H3Path.GridDistance(c.index, second.index))
                 .FirstOrDefault();
 
             // The order fixes each tree's role later: trees[0] is killed and decayed away,
@@ -201,7 +201,7 @@ namespace Torlavex.Play
 
             // A map tree: the buttons stay off and the line says map trees stay.
             var mapTree = site.cells.Where(c => c != area && StayingMapTree(controller, c))
-                .OrderBy(c => HexSelection.Distance(c, area))
+                .OrderBy(c => Torlavex.World.H3Path.GridDistance(c.index, area.index))
                 .FirstOrDefault();
             // The map tree is the nearest cell to the area, other than the area itself, for which
             // StayingMapTree holds. Without one, the step is skipped with a warning.
@@ -390,7 +390,7 @@ namespace Torlavex.Play
             // The map kiawe: Fell now turns it into a dead tree that names its canopy, and its crown goes.
             var mapKiawe = site.cells.Where(c => SiteRules.Entries(WorldCells.Hex(controller.World, c.index))
                     .Any(e => (e.Item2["species"] as JArray)?.Values<string>().Contains("kiawe") == true))
-                .OrderBy(c => HexSelection.Distance(c, area))
+                .OrderBy(c => Torlavex.World.H3Path.GridDistance(c.index, area.index))
                 .FirstOrDefault();
             // The map kiawe is the cell nearest the area whose site rule entries, read from the
             // world's hex, include an entry whose species array contains "kiawe". Without one, the
