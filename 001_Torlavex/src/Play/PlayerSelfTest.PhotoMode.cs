@@ -761,6 +761,19 @@ namespace Torlavex.Play
             End();
         }
 
+        /// <summary>Puts back what the photo test set: the panels' scales, the time-lapse folders and
+        /// interval, the run's photo place, and the film's log.</summary>
+        void End()
+        {
+            foreach (var (panel, scale) in scalesBefore) if (panel != null) panel.scale = scale;
+            TimelapseStore.FolderOverride = prevTimelapseFolder;
+            TimelapseFilm.FolderOverride = prevTimelapseFilmFolder;
+            TimelapseCamera.RunIntervalHours = prevTimelapseInterval;
+            PhotoMode.RunPlace = null;
+            filmTimes?.Dispose();
+            filmTimes = null;
+        }
+
         /// <summary>Lets the real seconds pass (time scale does not stretch them); 0 waits one frame.</summary>
         private IEnumerator Wait(float seconds)
         {
