@@ -378,7 +378,7 @@ namespace Torlavex.Play
             Check(field != null, device + ": Settings shows the player's name");
             if (field == null)
             {
-                hud.CloseAllPagesForTest();
+                hud.ClosePagesForTest();
                 yield break;
             }
             // The field's bounds are taken before the keyboard shows, so the check after closing
@@ -390,7 +390,7 @@ namespace Torlavex.Play
             yield return Frames(6);
             Check(hud.KeyboardLiftForTest == 0f && Vector2.Distance(field.worldBound.position, rest.position) < 1f,
                 $"{device}: the name goes back to its place ({rest.position} → {field.worldBound.position})");
-            hud.CloseAllPagesForTest();
+            hud.ClosePagesForTest();
             yield return Frames(4);
         }
 

@@ -77,7 +77,7 @@ namespace Torlavex.Play
                         ["type"] = "decor.place", ["cell"] = hostCell.index, ["item"] = parts[1],
                         ["palette"] = 0, ["tree"] = parts[0], ["yaw"] = int.Parse(parts[2]),
                         ["up"] = int.Parse(parts[3])
-                    }).applied;
+                    }).sent;
                     Check(accepted, $"{parts[1]} goes on {parts[0]} as the report's record holds it ({controller.LastProblem})");
                     // Waits up to 15 real seconds for the submitted command to leave
                     // Session.Pending, then carries on even if it has not.
@@ -118,7 +118,7 @@ namespace Torlavex.Play
                         if (drawn == null || (drawn.Value.foot - eye).magnitude > 20f) continue;
                         var entry = SiteRules.Entries(WorldCells.Hex(controller.World, near.index))
                             .Where(e => e.Kind == "tree" && (string)e.Plant["id"] == tree)
-                            .Select(e => e.data).FirstOrDefault();
+                            .Select(e => e.Plant).FirstOrDefault();
                         var bound = view.BarkSurfaceOf(tree, out var bark);
                         // Prints "unknown" when no bark is bound or Clearance fails, and otherwise
                         // prints the offset scaled by ShotPanSpeed.

@@ -123,7 +123,7 @@ namespace Torlavex.Play
                 lap.Restart();
                 // These pressed tops are the reference that the settled background answers are
                 // compared against.
-                pressed[i] = controller.OrchidBandOn(treeId, foot, sides[i], stopped: false);
+                pressed[i] = controller.OrchidBandOn(treeId, foot, sides[i], background: false);
                 each[i] = lap.Elapsed.TotalMilliseconds;
             }
             // Cleared again so that the glow's searches cannot reuse what the presses just found.
@@ -134,7 +134,7 @@ namespace Torlavex.Play
             // These first answers are kept as unstopped; the log uses them to show how far a top
             // dropped where the press reports that the plant does not fit higher.
             SiteController.OrchidBand[] unstopped =
-                sides.Select(side => controller.OrchidBandOn(treeId, foot, side, stopped: true)).ToArray();
+                sides.Select(side => controller.OrchidBandOn(treeId, foot, side, background: true)).ToArray();
             // This time covers only starting all twenty searches on the main thread, not their
             // background work.
             TimeSpan took = lap.Elapsed;
@@ -147,7 +147,7 @@ namespace Torlavex.Play
             float seconds = Time.realtimeSinceStartup - start;
             // Asked again once settled, the same sides should now return the finished tops.
             SiteController.OrchidBand[] glowed =
-                sides.Select(side => controller.OrchidBandOn(treeId, foot, side, stopped: true)).ToArray();
+                sides.Select(side => controller.OrchidBandOn(treeId, foot, side, background: true)).ToArray();
             // Each side's top once the searches are back must be the one a press there takes.
             List<string> counts = Enumerable.Range(0, sides.Length)
                 .Where(i => glowed[i].High != pressed[i].High)

@@ -224,7 +224,7 @@ namespace Torlavex.Play {
         /// </summary>
         private int SeedsIn(SiteData.Cell cell, bool wild, string filter) {
             var plan = SiteRules.CollectByFilter(bootstrap.Controller.World, cell, filter, bootstrap.Controller.Catalog);
-            return wild ? plan.Wild.Sum(w => w.Count)
+            return wild ? plan.Wild.Sum(w => w.Seeds)
                 : plan.Planted.Where(p => (bool?) p["preExisting"] == true).Sum(p => (int?) p["seeds"] ?? 0);
         }
 
