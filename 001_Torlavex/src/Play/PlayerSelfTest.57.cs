@@ -527,6 +527,30 @@ namespace Torlavex.Play
                 : new[] { "iphone-xs-max-landscape", "iphone17-pro-max-landscape" })
                   .Select(d => (name: d, device: d, width: 0, height: 0)).ToArray()
             : DesktopDialogSizes;
+        // The visits: each opens its dialog the way a player reaches it.
+        private IEnumerator VisitHelp() => SurfacePress(HelpControl(), "Help");
+        private IEnumerator VisitSettings() => SurfacePress(SettingsControl(), "Settings");
+        private IEnumerator VisitMissions() => SurfacePress(MissionsControl(), "Missions");
+        private IEnumerator VisitStatusColors() => FromSettings("settings-colors", "Plant status colors");
+        private IEnumerator VisitCredits() => FromSettings("settings-open-credits", "Credits");
+        // The shortcut sheet's key: Shift and the slash, the "?".
+        private IEnumerator VisitShortcuts() => WithKey(InputKey.LeftShift, Press(InputKey.Slash));
+        // On touch through the Menu page's row; on the desktop through the Dev bar's feedback button.
+        private IEnumerator VisitFeedback() => playTouch ? FromMenuPage("menu-feedback", "Give feedback")
+            : SurfacePress(Reachable(e => e is Button && e.ClassListContains("feedback-open")), "Give feedback");
+        private IEnumerator VisitClearAll() => FromDevReset("clear-plants", "Clear all plants");
+        private IEnumerator VisitResetMap() => FromDevReset("reset-map", "Reset map");
+        private IEnumerator VisitClearGraph() => FromDevReset("clear-history", "Clear graph history");
+        private IEnumerator VisitResetStepState() => FromDevReset("reset-new-player", "Reset new-player state");
+        private IEnumerator VisitStartChoice()
+        {
+            bootstrap.Interface.OpenStartMapForTest();
+            yield return Frames(4);
+        }
+        // A plant's info button, wherever a plant list shows one.
+        private IEnumerator VisitPlantInfo() =>
+            SurfacePress(Reachable(e => e is Button && e.ClassListContains("plant-info-button")), "the plant info page");
+
         // The site's dialogs, each with the visit that opens it.
         private List<(string name, Func<IEnumerator> visit)> SiteDialogs()
         {
