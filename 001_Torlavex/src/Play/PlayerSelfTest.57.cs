@@ -237,7 +237,7 @@ namespace Torlavex.Play
                 yield return PlayerClick(entry, at + ": the Dev panel's " + name + " entry");
                 yield return Frames(8);
                 Check(hud.PullOutOpenForTest(name), at + ": the " + name + " entry opens its pull-out");
-                var pullOut = hud.PullOutForTest(name).menu;
+                var pullOut = hud.PullOutForTest(name).panel;
                 // Every pull-out carries the × close button: check that it closes.
                 var close = pullOut?.Q<Button>(null, "close-x");
                 Debug.Log($"SelfTest: surfaces: {at}: the {name} pull-out: {hud.MenuFitForTest(pullOut)}");

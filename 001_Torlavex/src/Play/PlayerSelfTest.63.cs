@@ -377,7 +377,7 @@ namespace Torlavex.Play
 			var quietStart = bootstrap.siteId == backyard && bootstrap.Session == null;
 			Check(quietStart, "the start built the backyard behind the planetary view without a world session, as a download app's first start does (site " + bootstrap.siteId + ", session " + SessionState()
 				+ "; an app that carries its packs needs -testCarriedStart " + backyard + ")");
-			Check(TutorialProgress.State(backyard) == TutorialState.NotStarted && !TutorialWelcome.Never, "this run starts with a new device profile: no tutorial started, the welcome window on");
+			Check(TutorialProgress.State(backyard) == TutorialState.New && !TutorialWelcome.Never, "this run starts with a new device profile: no tutorial started, the welcome window on");
 			var layout = InterfaceLayout.Current;
 			Check(layout == InterfaceLayout.Kind.Desktop, "the window has the desktop layout (" + layout + " at " + Screen.width + "×" + Screen.height + "; this test clicks the desktop controls: "
 				+ "open the game with -screen-fullscreen 0 -screen-width 1440 -screen-height 900, as kit-run.sh does)");

@@ -166,7 +166,7 @@ public sealed partial class PlayerSelfTest
         var controller = bootstrap.Controller;
         var hud = bootstrap.Interface;
         var catalog = controller.Catalog;
-        bool isInvasive(JObject plant) => catalog.IsInvasive((string)plant["species"]);
+        bool isInvasive(JObject plant) => catalog.Get((string)plant["species"])?.isInvasive == true;
         // Picks the non-start cell nearest the origin by x²+z² that has an invasive resident with
         // positive seeds. A missing "seeds" value is null and compares false. Cells at (3,4) and
         // (1,1) score 25 and 2, so (1,1) wins.

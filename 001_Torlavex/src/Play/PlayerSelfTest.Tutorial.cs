@@ -235,7 +235,7 @@ namespace Torlavex.Play {
             Check(gifts, $"the backyard's site data and new world carry Aunty's seed gifts" +
                 $" (seedGifts {site.seedGifts != null}, gifts {controller.Tutorial?.Gifts})");
             var startKinds = gifts ? site.seedGifts.start
-                : SiteViewModel.Build(controller).Pouch.Take(5).Select(s => s.Kind).ToList();
+                : SiteViewModel.Build(controller).Pouch.Take(5).Select(s => s.Species).ToList();
             yield return PouchKindsChecks(startKinds, "step 3");
             // The label check uses the third card when there are more than two starting kinds, and
             // the first card otherwise. With 5 kinds it checks startKinds[2], and with 2 kinds it
