@@ -168,7 +168,7 @@ namespace Torlavex.Play
                 bool ShowsPlant() => (other = ConfirmedPlantAnywhere(predictedId)) != null;
                 yield return WaitFor(ShowsPlant, 3f);
                 string seen = other.HasValue
-                    ? $"a {(string)other.Value.plant["species"]} ({(string)((other.Value.plant["establishment"] as JObject)?["origin"])}) in hex {other.Value.cell.index}"
+                    ? $"a {(string)other.Value.Plant["species"]} ({(string)((other.Value.Plant["establishment"] as JObject)?["origin"])}) in hex {other.Value.Cell.index}"
                     : "no plant";
                 Debug.Log($"SelfTest: plant ({predictionWord}): the authority gave the planting {confirmedId}; the prediction's id {predictedId} is {seen}.");
                 Check(ShowsPlant(), $"plant ({predictionWord}): the prediction's id, which the authority gave to another plant, shows that plant or nothing ({predictedId}: {seen})");
@@ -311,8 +311,8 @@ namespace Torlavex.Play
             // Only a goat standing on a hex whose selection kinds include "immaterial" is used. If
             // there is none, the default tuple has a null id and the shoo step is logged as
             // skipped.
-            var goat = view.Goats.FirstOrDefault(g => CellState(CellAt(SiteFrame.ToSite(g.go.transform.position)))?.selectionKinds?.Contains("immaterial") == true);
-            if (goat.id == null) { timingLines.Add($"shoo ({predictionWord}): skipped, no goat"); yield break; }
+            var goat = view.Goats.FirstOrDefault(g => CellState(CellAt(SiteFrame.ToSite(g.Root.transform.position)))?.selectionKinds?.Contains("immaterial") == true);
+            if (goat.Id == null) { timingLines.Add($"shoo ({predictionWord}): skipped, no goat"); yield break; }
             var look = camera.GetComponent<Camera>();
             camera.Frame(goat.go.transform.position, LevelColourPlantElevation, 0.9f);
             yield return Frames(3);
@@ -321,11 +321,11 @@ namespace Torlavex.Play
             var screen = look.WorldToScreenPoint(goat.go.transform.position + goat.go.transform.up * 0.5f * goat.go.transform.localScale.y);
             yield return ClickAt(new Vector2(screen.x, screen.y));
             yield return Frames(3);
-            Check(controller.SelectedAnimal == goat.id, $"shoo ({predictionWord}): a click selects the goat ({controller.SelectedAnimal})");
+            Check(controller.SelectedAnimal == goat.Id, $"shoo ({predictionWord}): a click selects the goat ({controller.SelectedAnimal})");
             // The shoo counts as shown once an "action.charge" event at that exact path exists
             // together with an "action.resolve" event for the same action.
             yield return Timed("shoo (" + predictionWord + ")", PressKey(Key.H), () => events.Any(x => (string)x["type"] == "action.charge" && (string)x["path"] == "/action@0/0/action.charge@0" && events.Any(e => (string)e["type"] == "action.resolve" && (string)e["action"] == (string)x["action"])), predict);
-            yield return Confirmed("shoo (" + predictionWord + ")", () => events.Any(x => (string)x["type"] == "animal.shoo" && x["animal"]?.ToString() == goat.id && (x["heading"] as JObject)?["current"] is JObject current && current.Remove("group") != null && ViewModelNow().Status.Contains("heads")), null);
+            yield return Confirmed("shoo (" + predictionWord + ")", () => events.Any(x => (string)x["type"] == "animal.shoo" && x["animal"]?.ToString() == goat.Id && (x["heading"] as JObject)?["current"] is JObject current && current.Remove("group") != null && ViewModelNow().Status.Contains("heads")), null);
             controller.Deselect();
         }
     }
