@@ -314,11 +314,11 @@ namespace Torlavex.Play
             var goat = view.Goats.FirstOrDefault(g => CellState(CellAt(SiteFrame.ToSite(g.Root.transform.position)))?.selectionKinds?.Contains("immaterial") == true);
             if (goat.Id == null) { timingLines.Add($"shoo ({predictionWord}): skipped, no goat"); yield break; }
             var look = camera.GetComponent<Camera>();
-            camera.Frame(goat.go.transform.position, LevelColourPlantElevation, 0.9f);
+            camera.Frame(goat.Root.transform.position, LevelColourPlantElevation, 0.9f, camera.Yaw);
             yield return Frames(3);
             // The click aims half the goat's scaled height along its up vector, above its pivot,
             // so it lands on the body.
-            var screen = look.WorldToScreenPoint(goat.go.transform.position + goat.go.transform.up * 0.5f * goat.go.transform.localScale.y);
+            var screen = look.WorldToScreenPoint(goat.Root.transform.position + goat.Root.transform.up * 0.5f * goat.Root.transform.localScale.y);
             yield return ClickAt(new Vector2(screen.x, screen.y));
             yield return Frames(3);
             Check(controller.SelectedAnimal == goat.Id, $"shoo ({predictionWord}): a click selects the goat ({controller.SelectedAnimal})");
