@@ -112,7 +112,7 @@ namespace Torlavex.Play
             var camera = bootstrap.CameraController;
 
             // An empty plantable hex to plant and a second one to fence.
-            var cells = EmptyPlantableCells(3, plantSlopeLimit: LevelColourPlantElevation);
+            var cells = EmptyPlantableCells(3, LevelColourPlantElevation);
             // The pass needs three hexes although it uses only two. On a shortfall it fails once
             // and ends the whole pass, so no later action runs.
             if (cells.Count < 3)
@@ -328,5 +328,8 @@ namespace Torlavex.Play
             yield return Confirmed("shoo (" + predictionWord + ")", () => events.Any(x => (string)x["type"] == "animal.shoo" && x["animal"]?.ToString() == goat.Id && (x["heading"] as JObject)?["current"] is JObject current && current.Remove("group") != null && ViewModelNow().Status.Contains("heads")), null);
             controller.Deselect();
         }
+
+        /// <summary>The first plant in the hex that was not there before, or null.</summary>
+        string PlantedThere(SiteData.Cell cell, List<string> before) => PlantIds(cell).FirstOrDefault(id => !before.Contains(id));
     }
 }
