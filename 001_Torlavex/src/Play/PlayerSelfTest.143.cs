@@ -62,6 +62,16 @@ namespace Torlavex.Play
             var shots = 0;
             bool? oneLineAtOpen = null;
             var slug = Regex.Replace(what.ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-');
+            // One tap on a target of the hex tab, which must turn Hex Info's fold over.
+            IEnumerator Toggle(VisualElement target, string label, string state)
+            {
+                var folded = hud.Frame5HexFoldedForTest;
+                yield return TapInterface(target, $"the Hex Info {label} with {state} ({what})", took: () => hud.Frame5HexFoldedForTest != folded);
+                yield return WaitFor(() => hud.Frame5HexFoldedForTest != folded, 3f);
+                hud.ForceRefresh();
+                yield return Frames(6);
+                Check(hud.Frame5HexFoldedForTest != folded, $"{what}: a tap on the Hex Info {label} with {state} {(folded ? "opens" : "folds")} it");
+            }
 
             // Off: each of the hex tab's two targets alone, the words given back to their own fold
             // after each check, so a tap that hid them cannot strand the next target's check.
@@ -85,7 +95,7 @@ namespace Torlavex.Play
                 if (mine == null || !hud.Frame5MissionFoldedForTest) break;    // open: no tab to tap
 
                 yield return TapInterface(mine, $"the toggle of the closed {mission} ({what})",
-                                          wait: () => !hud.Frame5MissionFoldedForTest);
+                                          took: () => !hud.Frame5MissionFoldedForTest);
                 // After the tap's own wait, this waits up to 3 seconds for both halves of the
                 // accordion: Mission open and Hex Info folded. ForceRefresh and six frames then
                 // let the layout settle before the state is read.
@@ -150,7 +160,7 @@ namespace Torlavex.Play
                 {
                     yield return TapInterface(mine,
                                               $"the toggle of the closed {mission} ({what}, as the step found it)",
-                                              wait: () => !hud.Frame5MissionFoldedForTest);
+                                              took: () => !hud.Frame5MissionFoldedForTest);
                     yield return WaitFor(() => !hud.Frame5MissionFoldedForTest, 3f);
                     hud.ForceRefresh();
                     yield return Frames(6);
@@ -227,7 +237,7 @@ namespace Torlavex.Play
                         // The tool line must belong to Plant, be shown, sit inside the menu box's
                         // tree and share the box's foot within half a point.
                         Check(controller.ActiveBrush == Verb.Plant && hud.ToolLineShown != null
-                              && IsDescendant(toolLine, boxElement)
+                              && boxElement.Contains(toolLine)
                               && Mathf.Abs(line.yMax - box.yMax) <= 0.5f,
                               $"the tool line stands in the lower part of the box (tool {controller.ActiveBrush}, "
                               + $"{line}, the box {box})");
@@ -262,7 +272,7 @@ namespace Torlavex.Play
                 // Mission is opened first so that missionWasOpen is true, which lets the checks
                 // around the filter see it fold and then reopen.
                 yield return TapInterface(hud.Frame5TrackerFoldForTest, "the closed Mission bar, before the filter",
-                                          wait: () => !hud.Frame5MissionFoldedForTest);
+                                          took: () => !hud.Frame5MissionFoldedForTest);
                 yield return WaitFor(() => !hud.Frame5MissionFoldedForTest, 3f);
                 yield return Frames(4);
             }
@@ -303,6 +313,9 @@ namespace Torlavex.Play
             // 0.5 + 0.5 = 1. The 0.01 floor keeps the division finite, and a panel with no scale
             // uses 1, giving 1.5.
             var slack = 1f / Mathf.Max(0.01f, ui.panel?.scaledPixelsPerPoint ?? 1f) + 0.5f;
+            // Under the mission box's line, and over none of the top row's discs.
+            bool UnderMissionLine(Rect r) => r.yMin >= missionLine - slack;
+            bool ClearOfTopRow(Rect r) => topDiscs.All(d => !d.Overlaps(new Rect(r.x + slack, r.y + slack, r.width - 2f * slack, r.height - 2f * slack)));
             // The verbs' foot must lie more than half a point below the box's foot, and no higher
             // than the lowest shown verb disc's foot less slack.
             Check(verbFeet.Count > 0 && hud.Frame5VerbFootForTest > box.yMax + 0.5f

@@ -46,7 +46,7 @@ namespace Torlavex.Play
             // matches the size the HUD was laid out for.
             var open = Frame5Layout.Rest(InterfaceLayout.Simulated?.Width ?? root.width, InterfaceLayout.Simulated?.Height ?? root.height,
                 InterfaceLayout.SafeInsets(hud.Panel.scale), InterfaceLayout.CornerRadius(hud.Panel.scale),
-                InterfaceLayout.Tablet, dogsShown: hud.Frame5DogsShownForTest, mapShown: hud.Frame5MapShownForTest);
+                InterfaceLayout.Tablet, dogs: hud.Frame5DogsShownForTest, map: hud.Frame5MapShownForTest);
             // The folded plan is derived from the open plan, so both share the same screen, insets
             // and shown panels.
             var closed = Frame5Layout.StockFolded(open);
@@ -275,7 +275,7 @@ namespace Torlavex.Play
             var root = ui.worldBound;
             var plan = Frame5Layout.Rest(InterfaceLayout.Simulated?.Width ?? root.width, InterfaceLayout.Simulated?.Height ?? root.height,
                 InterfaceLayout.SafeInsets(hud.Panel.scale), InterfaceLayout.CornerRadius(hud.Panel.scale), InterfaceLayout.Tablet,
-                dogsShown: hud.Frame5DogsShownForTest, mapShown: hud.Frame5MapShownForTest);
+                dogs: hud.Frame5DogsShownForTest, map: hud.Frame5MapShownForTest);
             // The ten-slot plan is built from the resting plan, so it shares its screen size,
             // insets and shown panels.
             var ten = Frame5Layout.TenSlots(plan, InterfaceLayout.Tablet);
@@ -336,6 +336,10 @@ namespace Torlavex.Play
             yield return WaitFor(() => hud.Frame5PouchTierForTest == 0, 10f);
             if (!wasGod) yield return GodModeForPouch(false);
         }
+
+        // Two rects in points that agree on every edge within a point and a half.
+        static bool Near(Rect drawn, Rect planned) => Mathf.Abs(drawn.xMin - planned.xMin) < 1.5f && Mathf.Abs(drawn.xMax - planned.xMax) < 1.5f
+            && Mathf.Abs(drawn.yMin - planned.yMin) < 1.5f && Mathf.Abs(drawn.yMax - planned.yMax) < 1.5f;
 
         /// <summary>The element's drawn rect from the interface root's corner, in the points Frame5Layout plans in.</summary>
         private Rect Rect_(VisualElement element)

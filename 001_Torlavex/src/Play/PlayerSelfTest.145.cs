@@ -93,7 +93,7 @@ namespace Torlavex.Play
                     InterfaceLayout.Insets safe = InterfaceLayout.SafeInsets(hud.Panel.scale);
                     Dictionary<string, Rect> restPlan = Frame5Layout.Rest(width, height, safe,
                         InterfaceLayout.CornerRadius(hud.Panel.scale), InterfaceLayout.Tablet,
-                        dogsShown: hud.Frame5DogsShownForTest, mapShown: hud.Frame5MapShownForTest);
+                        dogs: hud.Frame5DogsShownForTest, map: hud.Frame5MapShownForTest);
                     // The rest plan's Turn right place serves as the pile's reference, and twice
                     // the slack is the tolerance, since two measured edges may each be off by one
                     // slack.
@@ -116,7 +116,7 @@ namespace Torlavex.Play
             // reaches it.
             Rect restBtn = Frame5Layout.Rest(width, height, InterfaceLayout.SafeInsets(hud.Panel.scale),
                 InterfaceLayout.CornerRadius(hud.Panel.scale), InterfaceLayout.Tablet,
-                dogsShown: hud.Frame5DogsShownForTest, mapShown: hud.Frame5MapShownForTest)["Turn right"];
+                dogs: hud.Frame5DogsShownForTest, map: hud.Frame5MapShownForTest)["Turn right"];
             // With Fence Around locked, Fence's line mark hides; it is checked unlocked below.
             if (!FenceLineMark.On)
             {
