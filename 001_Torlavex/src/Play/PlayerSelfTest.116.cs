@@ -28,6 +28,12 @@ namespace Torlavex.Play
             public bool touch;
             public Vector2 toEye;
 
+            // Where a placed decoration is drawn, in Unity space.
+            Vector3 DrawnAt((Torlavex.World.SiteData.Cell, long) at) => test.bootstrap.View.Decor.DrawnAt(at.Item1.index, at.Item2)?.Item1 ?? Vector3.zero;
+            // A screen point in the window and under no interface, and what stands there when it is not.
+            bool Reachable(Vector2 screen) => OnScreen(screen) && !hud.InterfaceAt(screen);
+            string Under(Vector2 screen) => hud.InterfaceAt(screen) ? "; " + test.WorldTapDiagnostics(screen) : "";
+
             internal System.Collections.IEnumerator PressInterface(string name, string what)
             {
                 // The refresh and the three-frame wait come before the lookup so the search sees
@@ -49,7 +55,7 @@ namespace Torlavex.Play
                 // Does nothing when no pop-up shows, so it can be called before every selection.
                 if (!hud.NewMissionShown) { yield break; }
                 UnityEngine.Debug.Log("SelfTest: the NEW MISSION pop-up shows; its × closes it.");
-                yield return yxz(touch ? "height-phone-new-mission" : "height-new-mission");
+                yield return test.Snapshot(touch ? "height-phone-new-mission" : "height-new-mission");
                 if (touch)
                 {
                     var close = test.InterfaceElement(delegate (UnityEngine.UIElements.VisualElement e) {
@@ -124,22 +130,22 @@ namespace Torlavex.Play
             {
                 yield return DismissNewMission();
                 // Lifting the point 0.05 m puts it just above the spot. A positive z means the
-                // point lies in front of the camera, and yyj must also accept the screen position
+                // point lies in front of the camera, and Reachable must also accept the screen position
                 // before a click is tried.
-                var height = camera.WorldToScreenPoint(yyn(at) + UnityEngine.Vector3.up * 0.05f);
+                var height = camera.WorldToScreenPoint(DrawnAt(at) + UnityEngine.Vector3.up * 0.05f);
                 var screen = new UnityEngine.Vector2(height.x, height.y);
-                var on = height.z > 0 && yyj(screen);
+                var on = height.z > 0 && Reachable(screen);
                 // Only touch runs get a second try, after test.FrameClearOfInterface; on desktop an
                 // unreachable target fails straight away.
                 if (!on && touch)
                 {
-                    yield return test.FrameClearOfInterface(yyn(at) + UnityEngine.Vector3.up * 0.05f);
-                    height = camera.WorldToScreenPoint(yyn(at) + UnityEngine.Vector3.up * 0.05f);
+                    yield return test.FrameClearOfInterface(DrawnAt(at) + UnityEngine.Vector3.up * 0.05f);
+                    height = camera.WorldToScreenPoint(DrawnAt(at) + UnityEngine.Vector3.up * 0.05f);
                     screen = new UnityEngine.Vector2(height.x, height.y);
-                    on = height.z > 0 && yyj(screen);
+                    on = height.z > 0 && Reachable(screen);
                 }
                 test.Check(on, string.Format("no panel covers the {0}, and it stands in the window ({1}, {2:0.0} m ahead{3})",
-                                             what, screen, height.z, yyi(screen)));
+                                             what, screen, height.z, Under(screen)));
                 if (!on) { yield break; }
                 if (touch) { yield return test.QuickTap(screen); } else { yield return test.Click(screen); }
                 yield return PlayerSelfTest.Frames(6);
@@ -188,7 +194,7 @@ namespace Torlavex.Play
                             var cell = ghost.Value.Item1;
                             // Once the authority has answered, the cell's entries are searched for
                             // the last one whose "o" equals id, and its "n" is read as a long.
-                            var found = yye(cell).OfType<JObject>().LastOrDefault(f => f.Value<string>("o") == id);
+                            var found = test.DecorOn(cell).OfType<JObject>().LastOrDefault(f => f.Value<string>("o") == id);
                             if (found != null)
                             {
                                 placed((cell, (long) found["n"]));

@@ -108,7 +108,7 @@ namespace Torlavex.Play
         private IEnumerator CardPauseChecks(string when)
         {
             Hud presentation = bootstrap.Interface;
-            IGameController controller = bootstrap.Controller;
+            SiteController controller = bootstrap.Controller;
             // The device-side hold is checked first. The authority's pause is awaited next,
             // because it arrives later.
             Check(presentation.TeachHoldsTimeForTest && controller.WorldTimeStands,
@@ -173,11 +173,13 @@ namespace Torlavex.Play
             // Both reasons are reported before this bail-out, since nothing after this point can
             // run without the clock file and the globe.
             if (clockFile == null || !File.Exists(clockFile) || director.Current != GameDirector.Mode.Globe) yield break;
+            // A project's name as the project list shows it.
+            string Specs(string id) => director.Globe.Data.ProjectById(id)?.name ?? id;
             foreach (string id in new[] { "ohia-lani", "pacific-flight" })
             {
                 // Returns to the globe first when the previous site is still open, so that each
                 // project is chosen from the globe.
-                if (director.Current == GameDirector.Mode.Site) { director.ReturnToGlobe(); yield return WaitFor(() => gameDirector.Surface == GameDirector.Mode.Globe, OfflineStartSeconds); }
+                if (director.Current == GameDirector.Mode.Site) { director.ReturnToGlobe(); yield return WaitFor(() => director.Current == GameDirector.Mode.Globe, OfflineStartSeconds); }
                 yield return ChooseProject(Specs(id));
                 yield return WaitForLoad(() => Landed(director, id));
                 Check(Landed(director, id), $"{Specs(id)} opens ({director.ProblemShown ?? "no problem"})");
@@ -186,7 +188,7 @@ namespace Torlavex.Play
                 yield return new WaitForSecondsRealtime(3.0f);
             }
             director.ReturnToGlobe();
-            yield return WaitFor(() => gameDirector.Surface == GameDirector.Mode.Globe, OfflineStartSeconds);
+            yield return WaitFor(() => director.Current == GameDirector.Mode.Globe, OfflineStartSeconds);
             // The file holds an offset in ms as text, and unreadable content counts as 0. For
             // example, "120000" becomes 3720000, and an unreadable file becomes 3600000.
             long before = long.TryParse(File.ReadAllText(clockFile).Trim(), out long offset) ? offset : 0L;
