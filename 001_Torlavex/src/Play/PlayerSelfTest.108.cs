@@ -32,9 +32,12 @@ namespace Torlavex.Play
             public Torlavex.UI.Hud hud;
             public bool windowed;
 
+            // Where a row stands among the plant rows shown, -1 when it is not listed.
+            int RowIndex(string key) => System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(hud.PlantRowsShown, r => r.Key)).IndexOf(key);
+
             /// <summary>
             /// Refreshes the HUD and waits three frames. It then presses the right bracket key at
-            /// most three times, stopping as soon as xbq gives a non-negative result for key. If
+            /// most three times, stopping as soon as RowIndex gives a non-negative result for key. If
             /// key appears after the second press, only two presses happen. If it never appears,
             /// the method ends silently after three presses, so the caller must check the outcome
             /// itself.
@@ -43,7 +46,7 @@ namespace Torlavex.Play
             {
                 hud.ForceRefresh();
                 yield return Frames(3);
-                for (int tries = 0; tries < 3 && xbq(key) < 0; tries++)
+                for (int tries = 0; tries < 3 && RowIndex(key) < 0; tries++)
                 {
                     yield return test.Press(Key.RightBracket);
                 }
@@ -98,9 +101,9 @@ namespace Torlavex.Play
             {
                 // When a stump top is known, the camera is placed back units from it along the
                 // CloseLookDown heading in site coordinates.
-                if (stumpTop.HasValue)
+                if (test.stumpTop.HasValue)
                 {
-                    UnityEngine.Vector3 top = stumpTop.GetValueOrDefault();
+                    UnityEngine.Vector3 top = test.stumpTop.GetValueOrDefault();
                     (float x, float z) = SiteFrame.FromUnity(top);
                     float far = x + UnityEngine.Mathf.Sin(CloseLookDown) * back;
                     float inward = z + UnityEngine.Mathf.Cos(CloseLookDown) * back;
@@ -132,7 +135,7 @@ namespace Torlavex.Play
             /// <summary>
             /// A missing plant or growth field makes the comparison null, which reads as false.
             /// </summary>
-            internal bool Reached() => (int?)area.zay()?["growth"] >= next;
+            internal bool Reached() => (int?)area.Kiawe()?["growth"] >= next;
 
             internal bool ReachedGrowth()
             {
@@ -183,7 +186,7 @@ namespace Torlavex.Play
                     Torlavex.World.SiteData.Cell cell;
                     if (test.bootstrap.Site.CellsByIndex.TryGetValue(hex, out cell))
                     {
-                        string why = SiteRules.PlantingBlocker(cell, controller.World.Hex(hex));
+                        string why = SiteRules.PlantingBlocker(cell, WorldCells.Hex(controller.World, hex));
                         return why == null || why == "occupied";
                     }
 
@@ -234,7 +237,7 @@ namespace Torlavex.Play
             {
                 // Adds the residents of the edge hex to its wild ground cover count, so EdgeEmpty
                 // needs both to be zero.
-                return System.Linq.Enumerable.Count(SiteRules.Residents(controller.World.Hex(edge.index))) + GroundCoverSlots.WildCover(edge, controller.World.Hex(edge.index)).Count;
+                return System.Linq.Enumerable.Count(SiteRules.Residents(WorldCells.Hex(controller.World, edge.index))) + GroundCoverSlots.WildCover(edge, WorldCells.Hex(controller.World, edge.index)).Count;
             }
 
             internal bool EdgeEmpty()

@@ -28,6 +28,12 @@ namespace Torlavex.Play
     {
         private sealed partial class JobChecks
         {
+            public SiteController controller;
+
+            // A hex as the shown world holds it, the seeds a collect there would take, and the server's time.
+            internal Newtonsoft.Json.Linq.JToken SiteOf(Cell c) => Torlavex.Net.WorldCells.Hex(controller.World, c.index);
+            internal int CountAt(Cell c) => SiteRules.CollectByFilter(controller.World, c, "all", controller.Catalog).Seeds;
+            internal long Now() => controller.ServerNowMs;
             /// <summary>
             /// Adds Misses over every row, so an empty array gives 0.
             /// </summary>
@@ -55,7 +61,7 @@ namespace Torlavex.Play
             public CenterChecks around;
 
             /// <summary>
-            /// Harvest needs at least one at CountAt, and Clear needs at least one resident or wild
+            /// Collect needs at least one at CountAt, and Raze needs at least one resident or wild
             /// cover. Fertilize applies unless the site says fertilized is true, and any other verb
             /// always applies.
             /// </summary>
@@ -63,9 +69,9 @@ namespace Torlavex.Play
             {
                 switch (jobVerb)
                 {
-                    case JobVerb.Harvest:
+                    case JobVerb.Collect:
                         return around.jobs.CountAt(c) >= 1;
-                    case JobVerb.Clear:
+                    case JobVerb.Raze:
                         // SiteOf is called once for each count; for example, zero residents and
                         // two wild covers give 2 > 0, so the cell applies.
                         return SiteRules.Residents(around.jobs.SiteOf(c)).Count +
