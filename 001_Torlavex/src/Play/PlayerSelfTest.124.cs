@@ -244,7 +244,7 @@ namespace Torlavex.Play {
         // With a mouse, the camera is framed, a real click is made, and the test requires exactly
         // one selected hex, which must be the area.
         if (this.touch) {
-          this.controller.ApplySelection(new[] { this.area.index });
+          this.controller.ApplySelection(new[] { this.area.index }, SiteController.SelectOp.Replace, true);
           this.controller.SetPlantSelection(new[] { this.koaId });
         } else {
           yield return this.FrameArea();
@@ -312,8 +312,8 @@ namespace Torlavex.Play {
         return c != this.second && c != this.third;
       }
       internal float DistanceToPicked(Torlavex.World.SiteData.Cell c) {
-        // The smaller of the two gcl values, against the second and third picked cells.
-        return Mathf.Min(PlayerSelfTest.gcl(c, this.second), PlayerSelfTest.gcl(c, this.third));
+        // The smaller of the two distances, against the second and third picked cells.
+        return Mathf.Min(PlayerSelfTest.MetresApart(c, this.second), PlayerSelfTest.MetresApart(c, this.third));
       }
       internal bool InCatalog(string id) {
         return this.controller.Catalog?.Get(id) != null;
@@ -432,7 +432,7 @@ namespace Torlavex.Play {
       }
       internal bool KiaweDown() {
         // Down needs both the state's dead-tree entry and the view's phase to agree.
-        return this.DeadTreeOf(this.kiawe.Item1, this.kiawe.Item3) != null && this.view.DeadTrees.PhaseOf(this.kiawe.Item3) == FallenTrees.Phase.Down;
+        return this.DeadTreeOf(this.kiawe.Item1, this.kiawe.Item3) != null && this.view.DeadTrees.PhaseOf(this.kiawe.Item3) == FallenTrees.Phase.Log;
       }
       internal void NoteKiawePlay() {
         // Latches played, so a play seen on any poll is remembered after the fall ends.

@@ -35,7 +35,7 @@ namespace Torlavex.Play
                 && Time.realtimeSinceStartup < until)
                 yield return null;
             Hud hud = bootstrap.Interface;
-            Site site = bootstrap.Site;
+            Torlavex.World.SiteData site = bootstrap.Site;
             // The guard below repeats this condition, so the test stops here when the site,
             // interface or lighting is missing.
             Check(site?.tutorial != null && hud != null && bootstrap.Lighting != null,
@@ -107,7 +107,7 @@ namespace Torlavex.Play
             // missing tutorial into a failed check.
             Check(Tutorial.Of(site, controller.ConfirmedWorld)?.BonusDone("lights") == true,
                 "the world records the lesson as the card shows (training.bonus)");
-            yield return Evidence("bonus-1-card");
+            yield return Snapshot("bonus-1-card");
             yield return CardSettled(hud);
             yield return ClickInterface(next); // Show me
 
@@ -141,7 +141,7 @@ namespace Torlavex.Play
                 if (press == 2)
                     Check(glowing.name == cardControl,
                         $"the glow after Show me starts at the card's control (card {cardControl}, glow on {glowing.name})");
-                yield return Evidence($"bonus-{press}-{glowing.name ?? "control"}");
+                yield return Snapshot($"bonus-{press}-{glowing.name ?? "control"}");
                 yield return ClickInterface(glowing);
                 // Waiting for the target to change keeps the next round from pressing the same
                 // control twice.
@@ -155,7 +155,7 @@ namespace Torlavex.Play
                 $"the pick of the Light tab's first item ({looked}) ends the lesson (picked {controller.DecorItem})");
             // Twenty frames let the pick finish before the evidence shot.
             yield return Frames(20);
-            yield return Evidence("bonus-9-picked");
+            yield return Snapshot("bonus-9-picked");
 
             // a travel back restores the world whole, and the night's card
             // does not open again
@@ -178,7 +178,7 @@ namespace Torlavex.Play
             bootstrap.Lighting.SetHour(21f);
             // Once night has begun to fall, the card must stay shut because the lesson was already
             // won.
-            yield return WaitFor(() => bootstrap.Lighting.NightFactor > 0f, 8f);
+            yield return WaitFor(() => Torlavex.World.SiteLighting.NightWeight(bootstrap.Lighting.hour) > 0f, 8f);
             Check(!hud.BonusCardOpenForTest, "after a travel back at night the card does not open again");
 
             // the second yard: the card opens at night too, until its lesson is won
@@ -211,7 +211,7 @@ namespace Torlavex.Play
                     $"\"No thanks\" ends the lesson and its glow (done {hud.BonusDoneForTest}, leading {hud.BonusLeadingForTest}, pressed {skipPressed}, card open {hud.TeachCardOpenForTest}; glowing: {GlowingNow()})");
                 // The wait lasts until the night factor drops below 0.01, and the lesson record is
                 // checked after it.
-                yield return WaitFor(() => bootstrap.Lighting.NightFactor < 0.01f, 10f);
+                yield return WaitFor(() => Torlavex.World.SiteLighting.NightWeight(bootstrap.Lighting.hour) < 0.01f, 10f);
                 Check(Tutorial.Of(site, controller.ConfirmedWorld)?.BonusDone("lights") == true,
                     "the second yard: the world records the lesson");
             }
@@ -222,7 +222,7 @@ namespace Torlavex.Play
             // Hour 14 is day; the same 0.01 threshold confirms night has gone before the card is
             // checked.
             bootstrap.Lighting.SetHour(14f);
-            yield return WaitFor(() => bootstrap.Lighting.NightFactor < 0.01f, 3f);
+            yield return WaitFor(() => Torlavex.World.SiteLighting.NightWeight(bootstrap.Lighting.hour) < 0.01f, 3f);
             Check(!hud.BonusCardOpenForTest, "by day the bonus card does not open");
             // The touch layout reaches the catalogue through the menu, while the mouse layout has
             // a direct button.
@@ -249,7 +249,7 @@ namespace Torlavex.Play
             hud.CloseDialogsForTest();
             controller.SetDecorMode(false);
             bootstrap.Lighting.SetHour(21f);
-            yield return WaitFor(() => bootstrap.Lighting.NightFactor > 0f, 6f);
+            yield return WaitFor(() => Torlavex.World.SiteLighting.NightWeight(bootstrap.Lighting.hour) > 0f, 6f);
             Check(!hud.BonusCardOpenForTest, "the third yard: the night brings no card");
             // The night flag raised by this test is cleared so it does not carry past the test.
             hud.BonusNightForTest = false;
