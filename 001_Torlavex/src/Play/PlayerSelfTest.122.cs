@@ -33,6 +33,21 @@ namespace Torlavex.Play
             public PlayerSelfTest test;
 
             public SiteController controller;
+            public DecorView decor;
+
+            // The ground, and the height a decoration stands at, at a site point.
+            internal float GroundAt(float x, float z) => test.bootstrap.GroundY(x, z);
+            internal float StandAt(float x, float z) => decor.StandY(x, z);
+            // Puts the camera back on a saved pose: target, distance, pitch and yaw.
+            internal void TakePose((Vector3, float, float, float, Vector3) pose) => test.AimAt(pose.Item1, pose.Item2, pose.Item3, pose.Item4);
+            // A placed decoration's record in the shown world.
+            internal JObject Record(SiteData.Cell cell, long n) => test.DecorOn(cell).FirstOrDefault(i => (long?)i["n"] == n);
+            IEnumerator DecorMode(bool on)
+            {
+                if (controller.DecorMode == on) yield break;
+                controller.SetDecorMode(on);
+                yield return Frames(4);
+            }
 
             // Waits until the authority has answered every pending edit, then lets its echo land.
             internal IEnumerator AwaitAuthority()
@@ -52,11 +67,11 @@ namespace Torlavex.Play
 
             internal IEnumerator SetMode(bool edit)
             {
-                yield return zkj(true);
+                yield return DecorMode(true);
                 // Already in the wanted tool: no key is pressed, so a Tab that toggles can't flip
                 // it the wrong way.
                 if (controller.DecorEditing == edit) yield break;
-                yield return zki(Key.Tab);
+                yield return test.Press(Key.Tab);
                 yield return Frames(4);
                 // One Tab press is expected to switch tools; if it does not, this check records
                 // the failure.
@@ -71,9 +86,9 @@ namespace Torlavex.Play
 
             internal float Sunk(Vector2 p)
             {
-                // Rock top minus the zkm value at the same point; a positive result means the rock
+                // Rock top minus the ground at the same point; a positive result means the rock
                 // stands that far above it.
-                return rockNow.At(p.x, p.y) - test.zkm(p.x, p.y);
+                return rockNow.At(p.x, p.y) - test.GroundAt(p.x, p.y);
             }
         }
 
@@ -119,7 +134,7 @@ namespace Torlavex.Play
             {
                 // Height difference of zku between the point and the pot, as an absolute value, so
                 // both a rise and a drop count.
-                return Mathf.Abs(test.zku(p.x, p.y) - test.zku(pot.Item3, pot.Item4));
+                return Mathf.Abs(test.StandAt(p.x, p.y) - test.StandAt(pot.Item3, pot.Item4));
             }
 
             internal JObject Follow((Cell, JObject) e)
@@ -153,7 +168,7 @@ namespace Torlavex.Play
                     track.test.test.Check(false, when + ": the flower is drawn");
                     return;
                 }
-                JObject placed = track.test.zkt(at.Item1, at.Item2);
+                JObject placed = track.test.Record(at.Item1, at.Item2);
                 // Lean is measured against world up, not against the pot, so a tilted pot doesn't
                 // excuse a tilted flower.
                 float lean = Vector3.Angle(root.up, Vector3.up);
@@ -228,7 +243,7 @@ namespace Torlavex.Play
         private sealed class CameraAims
         {
             /// <summary>
-            /// The saved pose is handed back through zlb, so Restore returns the camera to exactly
+            /// The saved pose is handed back through TakePose, so Restore returns the camera to exactly
             /// where it was captured.
             /// </summary>
             public (Vector3, float, float, float, Vector3) pose;
@@ -239,7 +254,7 @@ namespace Torlavex.Play
 
             internal void Restore()
             {
-                test.zlb(pose);
+                test.TakePose(pose);
             }
 
             internal void AimClose()
