@@ -36,6 +36,9 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
 		public PlayerSelfTest test;
 
 		public SiteController controller;
+		// The plant's glint, and how many times it had played before the action under test.
+		public PlantGlint glint;
+		public int played;
 
 		internal string ShownPlantId()
 		{
@@ -346,6 +349,15 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
 			}
 			return luminance;
 		}
+	}
+
+	// Where a flower's views look from: its drawn box, the ground under it, the way it faces and its tier's size.
+	struct FlowerFrame
+	{
+		public Bounds bounds;
+		public float groundY;
+		public Vector3 front;
+		public float size;
 	}
 
 	sealed class SoilScope
