@@ -28,14 +28,16 @@ namespace Torlavex.Play
             public PlayerSelfTest test;
 
             public Torlavex.World.SiteData site;
+            // A hex's corner radius.
+            public float size;
 
             /// <summary>
             /// A cell counts as an open patch only when it and every cell of its radius-1 brush
-            /// pass IsOpenGround.
+            /// pass IsOpen.
             /// </summary>
             internal bool IsOpenPatch(SiteData.Cell c)
             {
-                return IsOpenGround(c) && HexSelection.Brush(c, 1, site).All(IsOpenGround);
+                return IsOpen(c) && HexSelection.Brush(c, 1, site).All(IsOpen);
             }
 
             /// <summary>
@@ -304,10 +306,13 @@ namespace Torlavex.Play
                 // collectAreas[0] index. A backdrop cell must pass every probe, lie within the
                 // separation bound of the first area, and have at least five wild, visible cells
                 // in its brush.
-                if (collectAreas.All(probe.Accepts) && collectAreas.Count > 0 && Separation(collectAreas[0], probe.c) < 10000f)
+                if (collectAreas.All(probe.Accepts) && collectAreas.Count > 0 && SquaredDistance(collectAreas[0], probe.c) < 10000f)
                     return HexSelection.Brush(probe.c, 1, site).Count(WildInView) >= 5;
                 return false;
             }
+
+            // A hex whose centre shows on screen, clear of the interface.
+            internal bool IsInView(SiteData.Cell h) => OnScreen(owner.ScreenOf(h));
 
             internal bool WildInView(SiteData.Cell h)
             {
@@ -414,7 +419,7 @@ namespace Torlavex.Play
             internal float DistanceToThird(SiteData.Cell c)
             {
                 // Requires at least three collect areas, or the index throws.
-                return Separation(c, collectAreas[2]);
+                return SquaredDistance(c, collectAreas[2]);
             }
 
             internal bool IsNewCollectSinceTen(JobHandle h)
