@@ -47,6 +47,12 @@ namespace Torlavex.Play
             public long reachN;
             public long cutCm;
             public string refused;
+            public int firstYaw, reachYaw;
+
+            // The hex's first plant of a species, the koa itself, and the orchids placed on it.
+            internal JObject Resident(string species) => SiteRules.Residents(WorldCells.Hex(controller.World, cell.index)).FirstOrDefault(p => (string)p["species"] == species);
+            internal JObject Koa() => SiteRules.Residents(WorldCells.Hex(controller.World, cell.index)).FirstOrDefault(p => (string)p["id"] == koaId);
+            JObject[] OnKoa() => test.DecorOn(cell).Where(i => (string)i["tree"] == koaId).ToArray();
 
             /// <summary>
             /// Sweeps every whole-degree yaw from 0 to 359 and is true as soon as vtz holds for one
@@ -120,7 +126,7 @@ namespace Torlavex.Play
 
             internal void vuk()
             {
-                foreach (JObject i in vtn())
+                foreach (JObject i in OnKoa())
                 {
                     // Keys each predicted stump-spot clearance by orchid number; with no "up" the
                     // height falls back to 95% of cutCm in integer arithmetic, e.g. cutCm 130
@@ -158,7 +164,7 @@ namespace Torlavex.Play
             {
                 // The nullable cast lets items without "n" simply fail to match instead of
                 // throwing.
-                return vsz(cell).FirstOrDefault(i =>
+                return test.DecorOn(cell).FirstOrDefault(i =>
                     (long?)i["n"] == n);
             }
 
@@ -275,7 +281,7 @@ namespace Torlavex.Play
             internal IEnumerator vuy()
             {
                 // A koa with no growth value is treated as stage 0.
-                int shown = ((int?)vtp()?["growth"]) ?? 0;
+                int shown = ((int?)Koa()?["growth"]) ?? 0;
                 // The wait is capped at LevelColourPlantElevation seconds of real time.
                 float until = Time.realtimeSinceStartup + LevelColourPlantElevation;
                 int second = 0;
@@ -364,7 +370,7 @@ namespace Torlavex.Play
             {
                 // A missing growth value makes the lifted comparison false, so the wait continues
                 // until the koa is present, at stage `next`, and no requests are pending.
-                return vvj.controller.Session.Pending.Count == 0 && (int?)vvj.vtp()?["growth"] >= next;
+                return vvj.controller.Session.Pending.Count == 0 && (int?)vvj.Koa()?["growth"] >= next;
             }
         }
 
@@ -389,8 +395,8 @@ namespace Torlavex.Play
 
             internal bool vvo()
             {
-                // Targets the "kiawe" resident returned by vtd rather than the koa.
-                return (int?)vvn.vtd("kiawe")?["growth"] >= next;
+                // Targets the "kiawe" resident rather than the koa.
+                return (int?)vvn.Resident("kiawe")?["growth"] >= next;
             }
         }
 
@@ -401,7 +407,7 @@ namespace Torlavex.Play
 
             internal bool vvz()
             {
-                return (int?)vvy.vtp()?["growth"] >= next;
+                return (int?)vvy.Koa()?["growth"] >= next;
             }
         }
 
