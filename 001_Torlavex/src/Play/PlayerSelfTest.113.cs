@@ -97,7 +97,7 @@ namespace Torlavex.Play
                 }
 
                 yield return owner.Settle(15f);
-                var placed = owner.DecorOn(kiawe).LastOrDefault();
+                var placed = System.Linq.Enumerable.LastOrDefault(owner.DecorOn(kiawe));
                 BarkSurface bark;
                 // The bark is hit with the same screen ray, which gives the height in metres that
                 // the test expects the click to produce.

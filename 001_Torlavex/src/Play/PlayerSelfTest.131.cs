@@ -32,6 +32,9 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
     private sealed partial class PageScope
     {
         public Torlavex.UI.Hud hud;
+        // The interface root, and the page the scan measures in.
+        public VisualElement root;
+        public VisualElement page;
 
         /// <summary>
         /// Searches the panel's whole visual tree, not just root's subtree, so elements outside
@@ -282,7 +285,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
                 yield return null;
             }
             SetHour(hour);
-            drawn = test.LevelColourFrame(camera);
+            drawn = test.LevelColourFrame(camera, true);
             // Compares the trace box of the newest full frame with the previous box. Each retry
             // moves the new crop into firstBox, so consecutive frames are compared. After
             // LevelColourSettleMost retries the latest frame is kept even if it still moves.
@@ -294,7 +297,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
                 firstBox = test.LevelColourCrop(drawn, traceBox);
                 yield return null;
                 SetHour(hour);
-                drawn = test.LevelColourFrame(camera);
+                drawn = test.LevelColourFrame(camera, true);
             }
             // A frame is saved only when saving is on and a save name was given.
             if (saving && save != null) test.LevelColourSave(drawn, save);

@@ -271,6 +271,34 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         }
 
         /// <summary>
+        /// Takes one frame: the box alone, or a whole frame it is cut from. Records the box's mean
+        /// light and how many of its pixels changed since the frame before; a settled frame is one
+        /// read after the settle frames.
+        /// </summary>
+        public void Add(Color32[] pixels, bool settled = false)
+        {
+            if (pixels == null) return;
+            var part = pixels.Length == box.width * box.height ? pixels : new Color32[box.width * box.height];
+            if (part != pixels)
+                for (var row = 0; row < box.height; row++)
+                    Array.Copy(pixels, (box.y + row) * frameWidth + box.x, part, row * box.width, box.width);
+            light.Add(part.Length == 0 ? 0f : part.Average(p => (0.2126f * p.r + 0.7152f * p.g + 0.0722f * p.b) / 255f));
+            changed.Add(last == null ? 0 : part.Where((p, i) => p.r != last[i].r || p.g != last[i].g || p.b != last[i].b).Count());
+            last = part;
+        }
+
+        // The last box taken, as a PNG.
+        public void Save(string path)
+        {
+            if (last == null) return;
+            var picture = new Texture2D(box.width, box.height, TextureFormat.RGBA32, false);
+            picture.SetPixels32(last);
+            picture.Apply();
+            File.WriteAllBytes(path, picture.EncodeToPNG());
+            UnityEngine.Object.Destroy(picture);
+        }
+
+        /// <summary>
         /// Prints the light values with four decimals in invariant culture, then the changed
         /// entries, each list separated by spaces.
         /// </summary>
