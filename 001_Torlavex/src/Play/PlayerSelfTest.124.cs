@@ -28,6 +28,11 @@ namespace Torlavex.Play {
 
         public Torlavex.UI.Hud hud;
         public bool touch;
+        // The music playing, and an interface element by name.
+        internal Torlavex.Live.MusicPlayer music => Torlavex.Live.MusicPlayer.Current;
+        VisualElement Named(string name) => test.InterfaceElement(e => e.name == name);
+        // Whether a clip is one of a music group's tracks.
+        internal bool InGroup(string clip, string group) => PlayerSelfTest.gfc(clip, group, music.Catalog);
 
       // Opens the settings as a page on a touch device and as a dialog on a mouse one, and reads the music
       // setting there: the switch on the page, the On/Off choice in the dialog.
@@ -44,7 +49,7 @@ namespace Torlavex.Play {
         var word = shows ? "On" : "Off";
 
         if (touch) {
-          var dev = zwi("settings-music");
+          var dev = Named("settings-music");
           if (dev != null) {
             yield return test.ScrollIntoView(dev);
           }
@@ -60,8 +65,8 @@ namespace Torlavex.Play {
             yield return PlayerSelfTest.Frames(2);
           }
         } else {
-          var off = zwi("settings-music-off");
-          var on = zwi("settings-music-on");
+          var off = Named("settings-music-off");
+          var on = Named("settings-music-on");
           if (off != null) {
             yield return test.ScrollIntoView(off);
           }
@@ -99,7 +104,7 @@ namespace Torlavex.Play {
       /// answer comes from the owner's zwb.
       /// </summary>
       internal bool Plays(string playing) {
-        return this.owner.zwb(playing, this.group);
+        return this.owner.InGroup(playing, this.group);
       }
     }
 
