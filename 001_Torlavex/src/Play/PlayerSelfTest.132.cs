@@ -120,6 +120,8 @@ namespace Torlavex.Play
             VisualElement Bank() => this.InterfaceElement(e => e.ClassListContains("sb-overlay"));
             // The accessions the bank holds.
             int Accessioned(SiteController c) => (c.SeedBank?["accessions"] as JArray)?.Count ?? 0;
+            // The adds to a pouch slot still waiting for the authority.
+            int TotalOf(SiteController c, string slot) => c.Session.Pending.Count(action => (string)action["slotId"] == slot);
 
             // Uses the first pouch slot that names a species; without one the deposits are skipped
             // and the later count check fails.
@@ -160,7 +162,7 @@ namespace Torlavex.Play
             this.Check(behind && hud.DialogOpen && this.InterfaceElement(e => e.ClassListContains("inventory-dialog")) == null,
                 "no other dialog or screen opens");
 
-            yield return this.AtSize(1280, 800, 1f, () => Refresh(controller));
+            yield return this.AtSize(1280, 800, 1f, () => hud.ForceRefresh());
             ScrollView list = modal?.Q<ScrollView>(null, "sb-accession-list");
             // Scroll range is content height minus viewport height; for example, 1400 of content
             // in a 500 viewport leaves 900 to scroll, and zero or less means the list fits.
@@ -171,9 +173,9 @@ namespace Torlavex.Play
             if (list != null) list.scrollOffset = new Vector2(0f, scrollable);
             yield return Frames(4);
             this.Check(list != null && list.scrollOffset.y > 0f, $"the list scrolls ({list?.scrollOffset.y:0})");
-            yield return this.AtSize(1280, 800, 1f, () => Refresh(controller));
+            yield return this.AtSize(1280, 800, 1f, () => hud.ForceRefresh());
             // A narrow, tall size checks that the layout still holds before the close tests.
-            yield return this.AtSize(560, 900, 1f, () => Refresh(controller));
+            yield return this.AtSize(560, 900, 1f, () => hud.ForceRefresh());
 
             // Escape closes the history; the Seed Bank stays open behind it.
             yield return this.Press(Key.Escape);
@@ -188,7 +190,7 @@ namespace Torlavex.Play
                 yield return this.ClickInterface(closeSet);
             yield return Frames(4);
             this.Check(History() == null && Bank() != null, "Close closes the accession history; the Seed Bank stays open");
-            yield return this.AtSize(1280, 800, 1f, () => Refresh(controller));
+            yield return this.AtSize(1280, 800, 1f, () => hud.ForceRefresh());
             // Closes every dialog so later tests start without the bank open.
             hud.CloseDialogsForTest();
         }

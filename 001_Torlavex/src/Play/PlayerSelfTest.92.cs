@@ -38,6 +38,10 @@ namespace Torlavex.Play
             /// Left Shift held until BrushSize equals size. After three tries it stops without
             /// failing, so an unreachable size is left for the caller to notice.
             /// </summary>
+            // The fence segments the world holds, and whether one line of a plan stands among them.
+            HashSet<string> BuiltSegments() => new HashSet<string>((controller.World?["fenceSegments"] as Newtonsoft.Json.Linq.JArray)?.Select(s => (string)s) ?? Enumerable.Empty<string>());
+            bool LineStands((string, string) line) => BuiltSegments().Contains(SiteRules.SegmentKey(line.Item1, line.Item2));
+
             internal IEnumerator SetBrush(int size)
             {
                 if (!controller.BrushSelect)
@@ -48,7 +52,7 @@ namespace Torlavex.Play
 
             internal IEnumerator ClickFence()
             {
-                var button = hud.VerbButton(Verb.Enclose);
+                var button = hud.VerbButton(Verb.Fence);
                 // In windowed mode the button is hit by a pointer click at its panel centre;
                 // otherwise it goes through ClickInterface.
                 if (windowed)
@@ -67,7 +71,7 @@ namespace Torlavex.Play
                 var selection = new HashSet<string>(controller.Selection);
                 // The plan is computed up front so its intents and fence lines can be matched
                 // against the jobs and segments that appear after act.
-                var plan = controller.PlanVerb(Verb.Enclose, -1);
+                var plan = controller.PlanVerb(Verb.Fence, -1);
                 Debug.Log(string.Format("SelfTest: {0}: {1} hexes painted, brush {2}, Fence is {3}; plan \"{4}\" problem \"{5}\", {6} lines to build.", how, painted, controller.BrushSelect ? "on" : "off", controller.FenceVerb, plan.Text, plan.Problem, plan.Intents.Count));
                 // A copy of the current handles; a job counts as started only if it is not in this
                 // set.
@@ -135,7 +139,7 @@ namespace Torlavex.Play
             internal bool Covers(InterfaceOverlap.Item bar)
             {
                 // Only the two rects are compared.
-                return Overlaps(bar.Rect, arrow.Rect);
+                return gfo(bar.Rect, arrow.Rect);
             }
         }
 

@@ -341,6 +341,9 @@ namespace Torlavex.Play
                 return new Vector2(x, z);
             }
 
+            // The camera's yaw that looks along a direction on the site.
+            static float YawToward(Vector2 facing) => Mathf.Atan2(-facing.x, -facing.y);
+
             internal void StandAt(Vector2 at, Vector2 facing)
             {
                 // Puts the camera close in, at distance 3 and 4 units above the ground at the
@@ -463,9 +466,9 @@ namespace Torlavex.Play
 
             internal bool Razeable(SiteData.Cell cell)
             {
-                // A cell is razeable if RazeTargets finds anything on it and the tutorial does not
+                // A cell is razeable if it holds any plant or tree and the tutorial does not
                 // lock raze there; with no tutorial, the lock check passes.
-                return RazeTargets(controller.World, cell).Count > 0
+                return SiteRules.Entries(WorldCells.Hex(controller.World, cell.index)).Count > 0
                     && controller.Tutorial?.Locked(cell.index, "raze") != true;
             }
 
