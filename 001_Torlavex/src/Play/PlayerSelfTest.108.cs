@@ -186,7 +186,7 @@ namespace Torlavex.Play
                     Torlavex.World.SiteData.Cell cell;
                     if (test.bootstrap.Site.CellsByIndex.TryGetValue(hex, out cell))
                     {
-                        string why = SiteRules.PlantingBlocker(cell, WorldCells.Hex(controller.World, hex));
+                        string why = SiteRules.PlantingBlocker(cell, WorldCells.Hex(controller.World, hex), false, null);
                         return why == null || why == "occupied";
                     }
 

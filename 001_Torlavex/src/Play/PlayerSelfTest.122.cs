@@ -100,9 +100,9 @@ namespace Torlavex.Play
             internal bool ClearOfRest(Vector2 p)
             {
                 // Samples the point and four neighbours 0.05 away; every one must leave more than
-                // 2 degrees of margin over the limit, and a missing answer counts as 0.
+                // 2 degrees of margin over the limit; a pot that finds no fit asks 0.
                 return new[] { Vector2.zero, Vector2.left, Vector2.right, Vector2.up, Vector2.down }
-                    .All(d => test.decor.RestAsked("terracotta-pot", p.x + d.x * 0.05f, p.y + d.y * 0.05f).GetValueOrDefault() > limit + 2f);
+                    .All(d => DecorRest.AskedDegrees(DecorLooks.LookOf("terracotta-pot"), p.x + d.x * 0.05f, p.y + d.y * 0.05f, test.decor.StandY) > limit + 2f);
             }
 
             internal bool Exceeds((float, Vector2) s)

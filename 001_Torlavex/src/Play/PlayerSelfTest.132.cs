@@ -121,6 +121,12 @@ namespace Torlavex.Play
             // The accessions the bank holds.
             int Accessioned(SiteController c) => (c.SeedBank?["accessions"] as JArray)?.Count ?? 0;
             // The adds to a pouch slot still waiting for the authority.
+            // Lays the bank out again at the size just set.
+            IEnumerator Refresh()
+            {
+                hud.ForceRefresh();
+                yield return Frames(4);
+            }
             int TotalOf(SiteController c, string slot) => c.Session.Pending.Count(action => (string)action["slotId"] == slot);
 
             // Uses the first pouch slot that names a species; without one the deposits are skipped
@@ -162,7 +168,7 @@ namespace Torlavex.Play
             this.Check(behind && hud.DialogOpen && this.InterfaceElement(e => e.ClassListContains("inventory-dialog")) == null,
                 "no other dialog or screen opens");
 
-            yield return this.AtSize(1280, 800, 1f, () => hud.ForceRefresh());
+            yield return this.AtSize(1280, 800, 1f, Refresh);
             ScrollView list = modal?.Q<ScrollView>(null, "sb-accession-list");
             // Scroll range is content height minus viewport height; for example, 1400 of content
             // in a 500 viewport leaves 900 to scroll, and zero or less means the list fits.
@@ -173,9 +179,9 @@ namespace Torlavex.Play
             if (list != null) list.scrollOffset = new Vector2(0f, scrollable);
             yield return Frames(4);
             this.Check(list != null && list.scrollOffset.y > 0f, $"the list scrolls ({list?.scrollOffset.y:0})");
-            yield return this.AtSize(1280, 800, 1f, () => hud.ForceRefresh());
+            yield return this.AtSize(1280, 800, 1f, Refresh);
             // A narrow, tall size checks that the layout still holds before the close tests.
-            yield return this.AtSize(560, 900, 1f, () => hud.ForceRefresh());
+            yield return this.AtSize(560, 900, 1f, Refresh);
 
             // Escape closes the history; the Seed Bank stays open behind it.
             yield return this.Press(Key.Escape);
@@ -190,7 +196,7 @@ namespace Torlavex.Play
                 yield return this.ClickInterface(closeSet);
             yield return Frames(4);
             this.Check(History() == null && Bank() != null, "Close closes the accession history; the Seed Bank stays open");
-            yield return this.AtSize(1280, 800, 1f, () => hud.ForceRefresh());
+            yield return this.AtSize(1280, 800, 1f, Refresh);
             // Closes every dialog so later tests start without the bank open.
             hud.CloseDialogsForTest();
         }
