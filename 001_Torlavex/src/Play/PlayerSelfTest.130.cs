@@ -150,7 +150,7 @@ namespace Torlavex.Play
             /// </summary>
             internal IEnumerator ClosePages()
             {
-                hud.CloseAllPagesForTest();
+                hud.ClosePagesForTest();
                 hud.CloseDialogsForTest();
                 hud.PhoneCaptureReset();
                 yield return Frames(8);

@@ -204,7 +204,7 @@ namespace Torlavex.Play
             box = boxElement.worldBound;
             // HoldInterface returns once Brush's menu shows; four frames let it lay out before its
             // bounds are measured.
-            yield return HoldInterface(brushHold, "Brush", () => hud.FrameMenuShown == MenuKind.Brush);
+            yield return HoldInterface(brushHold, "Brush", () => hud.HoldMenuShown);
             yield return Frames(4);
             // The menu is looked up by name first, then by the hold-menu class.
             var menu = ui.Q("frame-hold-menu") ?? ui.Query(className: "fr-hold-menu").First();
@@ -257,7 +257,7 @@ namespace Torlavex.Play
                 Check(hud.PlantDisplayShown, "selected: the Plant display shows");
                 // The hold opens the same Brush menu whatever the selection, and the Plant display
                 // stays while that menu stands beside its disc.
-                yield return HoldInterface(brushHold, "Brush", () => hud.FrameMenuShown == MenuKind.Brush);
+                yield return HoldInterface(brushHold, "Brush", () => hud.HoldMenuShown);
                 yield return Frames(4);
                 CheckHexPlusMenu("-frame5Test, a hex selected");
                 Check(hud.PlantDisplayShown,
@@ -284,7 +284,7 @@ namespace Torlavex.Play
             else Debug.Log("SelfTest: the tracker does not show, so the filter's Mission checks are left out");
             // These are the feet of the ring's verb discs that show; the filter may reach down to
             // the lowest of them.
-            var verbFeet = Frame5Layout.VerbNames.Select(n => hud.Frame5Ring.Q<RoundButton>(n))
+            var verbFeet = Frame5Layout.VerbNames.Select(n => ui.Q<RoundButton>("frame-" + n.ToLowerInvariant()))
                                     .Where(d => d != null && Frame5Shows(d))
                                     .Select(d => d.worldBound.yMax).ToList();
             // Raze is held, not tapped, and the hold ends when FilterMenuOpen turns true.

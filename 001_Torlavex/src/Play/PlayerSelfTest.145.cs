@@ -32,6 +32,8 @@ namespace Torlavex.Play
             // It must hold every name in VerbNames, or the lookup below throws.
             Dictionary<string, Rect> verbs = Frame5Layout.Verbs(width, height, InterfaceLayout.SafeInsets(hud.Panel.scale),
                 InterfaceLayout.CornerRadius(hud.Panel.scale), InterfaceLayout.Tablet);
+            // A verb's disc on the ring.
+            RoundButton VerbControl(string verb) => ui.Q<RoundButton>("frame-" + verb.ToLowerInvariant());
             foreach (string verb in Frame5Layout.VerbNames)
             {
                 // At rest, before any selection, neither the verbs nor their backing row may show.
@@ -170,6 +172,8 @@ namespace Torlavex.Play
                 Debug.Log(string.Format("Frame5Gear {0} at {1:0.#} degrees, {2:0.#} pt from the disc's centre (disc {3:0.#} pt, gear touch {4:0.#} pt)", name, angle, offset.magnitude, disc.width, at.width));
                 Check(Mathf.Abs(angle - 315f) <= 3f, $"selected: {name}'s gear stands at 315 degrees on its disc ({angle:0.#})");
                 float gearRadius = place.width / 2f;
+                // The gear's circle overlaps a verb's disc deeper than the slack.
+                bool GearMeets(string verb) => Vector2.Distance(verbs[verb].center, place.center) < verbs[verb].width / 2f + gearRadius - slack;
                 // Candidates are the verbs that GearMeets picks, plus Turn right when the gear's
                 // circle overlaps its rest disc by more than the slack.
                 List<string> candidates = Frame5Layout.VerbNames.Where(GearMeets).ToList();
@@ -232,7 +236,7 @@ namespace Torlavex.Play
                 Debug.Log(string.Format("Frame5Tabs Assign to {0:0.#}, the strip to {1:0.#}", tabAt.xMax - screen.x, stripAt.xMax - screen.x));
                 Check(Frame5Shows(assignTab) && tabAt.xMax <= stripAt.xMax + slack,
                     $"selected: Assign's tab stands over the seeds (its right edge {tabAt.xMax:0.#}, the strip's {stripAt.xMax:0.#})");
-                CheckFrame5TabWord("Assign", assignTab, assignTab.Q(null, "fr5-assign-word"));
+                CheckFrame5TabWord("Assign", assignTab, assignTab.Q(null, "fr5-assign-word"), null);
                 VisualElement decorationsTab = ui.Q("frame-decorations-tab");
                 // The Decorations checks run only when its tab shows.
                 RoundButton decorations = decorationsTab != null && Frame5Shows(decorationsTab) ? ui.Q<RoundButton>("frame-decorations") : null;
