@@ -1239,6 +1239,9 @@ namespace Torlavex.Globe
         // Every panel root the planet interface owns, for tests.
         public IEnumerable<VisualElement> RootsForTest { get { return new[] { root, upperRoot, coverRoot }; } }
 
+        // The cover's Return to orbit button while it shows, for tests.
+        public Button CancelEntryButton { get { return cancel != null && !cancel.ClassListContains("hidden") ? cancel : null; } }
+
         void FocusPrefetch(GlobeData.Project project)
         {
             PackPrefetch.Focus(project.id);

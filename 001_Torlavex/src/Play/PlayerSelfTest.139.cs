@@ -119,7 +119,7 @@ namespace Torlavex.Play
             {
                 Check(false, $"Return to orbit cancels the entry to {other.name} before it lands");
                 director.ReturnToGlobe();
-                yield return WaitFor(() => director.Stable, SwayPopLimit);
+                yield return WaitFor(() => !director.Traveling && !director.Cover.Active, SwayPopLimit);
                 yield break;
             }
             Check(!director.Traveling && director.Current == GameDirector.Mode.Globe,
