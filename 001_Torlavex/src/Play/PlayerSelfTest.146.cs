@@ -30,6 +30,8 @@ namespace Torlavex.Play
         private IEnumerator CheckNoClosedRed(string when)
         {
             var controller = bootstrap.Controller;
+            // A hex the tutorial keeps closed.
+            bool Closed(string hex) => controller.Tutorial?.Locked(hex) == true;
             var feedback = FindAnyObjectByType<BlockedFeedback>();
             Check(feedback != null, when + ": the red fill (BlockedFeedback) is in the scene");
             if (feedback == null) yield break;
@@ -41,11 +43,11 @@ namespace Torlavex.Play
             // This count guards the last check: with no locked hexes nearby, a red fill containing
             // zero locked hexes would pass without proving anything, so the check before it fails
             // in that case.
-            var closed = nearby.Count(cell => controller.IsAreaLocked(cell));
+            var closed = nearby.Count(cell => Closed(cell.index));
             // The red set is copied once, so its count, the logged reasons and the locked count
             // all describe the same snapshot.
             var red = feedback.NearbyBlocked.ToList();
-            var redClosed = red.Count(hex => controller.IsAreaLocked(hex));
+            var redClosed = red.Count(hex => Closed(hex));
             Debug.Log(string.Format("SelfTest: closed red: {0}: {1} of the {2} hexes near the view centre are closed; the red fill ", when, closed, nearby.Count)
                       + string.Format("shows {0} ({1}).", red.Count, red.Count == 0 ? "none" : RedReasons(red)));
             Check(closed > 0, string.Format("{0}: hexes the tutorial keeps closed lie near the view centre ({1} of {2}), so the fill has some to leave out", when, closed, nearby.Count));

@@ -268,7 +268,7 @@ namespace Torlavex.Play
 
             Func<long> woodLeft = () => Materials.Amount(World, "wood");
             Func<string> strip = () => hud.Frame5WoodStripForTest;
-            Func<long> room = () => Materials.Room(World, values, "green-waste");
+            Func<long> room = () => values != null && values.TryGetValue("clippings.capTenths", out var most) ? most - Materials.Amount(World, "clippings") : 0L;
             // Waiting counts only when green-waste room is 0 or less and the switch's tooltip
             // mentions "full".
             Func<bool> waitsFull = () => room() <= 0 && wood.tooltip != null && wood.tooltip.Contains("full");
