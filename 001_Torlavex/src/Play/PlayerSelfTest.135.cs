@@ -102,7 +102,7 @@ namespace Torlavex.Play
                 $"the Decorate control glows while the card shows, with a line to it (control {cardControl}; glowing: {GlowingNow()}; lines {hud.TeachLinesForTest})");
 
             // the world records the lesson as soon as the card shows
-            yield return WaitFor(() => site.tutorial.GivenSeen("bonus-lights"), 10f);
+            yield return WaitFor(() => Tutorial.Of(site, controller.ConfirmedWorld)?.BonusDone("lights") == true, 10f);
             // The lesson is read from the confirmed world, and the comparison with true turns a
             // missing tutorial into a failed check.
             Check(Tutorial.Of(site, controller.ConfirmedWorld)?.BonusDone("lights") == true,
@@ -112,7 +112,7 @@ namespace Torlavex.Play
             yield return ClickInterface(next); // Show me
 
             // "Show me" sends the player into the catalogue
-            yield return WaitFor(() => controller.DecorMode && controller.DecorCatalogueOpen, 5f);
+            yield return WaitFor(() => controller.DecorMode && hud.DecorCatalogueOpen, 5f);
             Check(hud.BonusLeadingForTest, "\"Show me\" leads the glow");
             // The first listed look of the Light group in catalogue order is the item the chain is
             // expected to end on.
