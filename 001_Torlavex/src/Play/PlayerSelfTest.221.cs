@@ -62,6 +62,69 @@ namespace Torlavex.Play
             public int reachedLow;
             public int reachedTop;
             public string reachedWhy;
+
+            /// <summary>The first orchid placed on the run's tree.</summary>
+            internal bool FirstOrchid(JObject item) => (string)item["item"] == "phalaenopsis" && (string)item["tree"] == treeId;
+            /// <summary>An orchid on the run's tree other than the first.</summary>
+            internal bool SecondOrchid(JObject item) => FirstOrchid(item) && (long?)item["n"] != n;
+            /// <summary>The orchid placed under the floor.</summary>
+            internal bool UnderOrchid(JObject item) => FirstOrchid(item) && (long?)item["n"] != n && (int?)item["up"] == under;
+
+            /// <summary>
+            /// One height case on the first orchid: Height on, the key held for the presses, where the
+            /// steps stop and what the status line says, then the commit and the stored record (with
+            /// floorThere the wanted height is the band's bottom at the yaw the record reached).
+            /// </summary>
+            internal IEnumerator StepTo(Key key, int presses, int want, string name, string says, bool floorThere)
+            {
+                var controller = test.bootstrap.Controller;
+                var view = test.bootstrap.View;
+                yield return test.Press(Key.H);
+                test.Check(controller.DecorHeightOn, name + " on the " + host + ": H turns Height on");
+                yield return test.Hold(key, presses);
+                int? shown = controller.DecorHeightShown?.Item2;
+                if (!floorThere)
+                    test.Check(shown == want, name + " on the " + host + ": the steps stop at the " + name + " height (want " + want + " cm, shown " + shown + ")");
+                test.Check(test.StatusLine()?.Contains("up the trunk") ?? false,
+                    name + " on the " + host + ": the status line gives the height on the trunk (" + test.StatusLine() + ")");
+                if (says != null)
+                    test.Check(test.StatusLine()?.Contains(says) ?? false, name + " on the " + host + ": the status line says \"" + says + "\" (" + test.StatusLine() + ")");
+                yield return test.Press(Key.H);
+                yield return test.Press(Key.Enter);
+                yield return Frames(HudJobsStopAsksAbove);
+                if (floorThere)
+                {
+                    var after = test.Tree(cell, n);
+                    int? reached = (int?)after?["yaw"];
+                    want = reached is int g ? controller.OrchidBandForTest(treeId, g, "phalaenopsis", 0, null, 0, 0).Low : -1;
+                    reachedLow = want;
+                    if (reached is int stoppedAt && after != null)
+                    {
+                        var band = controller.OrchidBandForTest(treeId, stoppedAt, "phalaenopsis", 0, (int?)after["up"], (int?)after["out"] ?? 0, (int?)after["yawFine"] ?? 0);
+                        reachedTop = Mathf.Max(band.Low, band.High);
+                        reachedWhy = band.HighWhy;
+                    }
+                    Debug.Log("SelfTest: " + name + " on the " + host + ": the walk down came to " + reached + " degrees, whose bottom is " + want
+                        + " cm (placed at " + yaw + " degrees, whose bottom is " + floor + " cm); the band there goes up to " + reachedTop + " cm (" + reachedWhy + ")");
+                    test.Check(shown == want, name + " on the " + host + ": the steps stop at the bottom of the side they reach (want " + want + " cm, shown " + shown + ")");
+                }
+                var recorded = test.Tree(cell, n)?["up"];
+                test.Check(recorded != null && (int)recorded == want,
+                    name + " on the " + host + ": the authority's record has the " + name + " height (want " + want + ", record " + recorded + ")");
+                if (view.Decor.DrawnAt(cell.index, n) is { } spot)
+                    drawn[name] = spot.Item1.y - foot.y;
+                if (CaptureDirectory != null && !Application.isBatchMode)
+                {
+                    var hud = test.bootstrap.Interface;
+                    hud.SetInterfaceHiddenForTest(true);
+                    if (view.Decor.DrawnAt(cell.index, n) is { } shot)
+                        test.AtEye(shot.Item1, along, 3f, foot.y);
+                    yield return Frames(20);
+                    yield return test.SaveWindow("orchid-height-" + host + "-" + name);
+                    hud.SetInterfaceHiddenForTest(false);
+                    yield return Frames(3);
+                }
+            }
         }
 
         IEnumerator OrchidHeightTest()
@@ -116,7 +179,7 @@ namespace Torlavex.Play
             // first and last give the lowest and highest ground.
             var ring = HexSelection.Brush(open, 3, site)
                 .Except(HexSelection.Brush(open, 2, site))
-                .OrderBy(c => c.Floor).ToList();
+                .OrderBy(c => bootstrap.GroundY(c.x, c.z)).ToList();
             // At most three hosts are tested: the ring's lowest cell, its highest cell, and the
             // open centre.
             var cells = new List<SiteData.Cell> { ring.First(), ring.Last(), open };
@@ -222,7 +285,7 @@ namespace Torlavex.Play
                 yield return Frames(4);
                 hud.ForceRefresh();
                 yield return Frames(3);
-                Check(control.DecorHeightOffered == SiteController.DecorHeightKind.OnTree,
+                Check(control.DecorHeightOffered == SiteController.DecorHeightKind.Up,
                     string.Format("Height offers an orchid's height on its tree ({0})", control.DecorHeightOffered));
 
                 run.drawn = new Dictionary<string, float>();
@@ -297,7 +360,7 @@ namespace Torlavex.Play
                         // height at over, with a status ending in "Max height reached" that does
                         // not name the band's reason.
                         yield return Tap(Key.H);
-                        yield return TapRepeatedly(Key.RightBracket, 3);
+                        yield return PressKeyTimes(Key.RightBracket, 3);
                         Check(control.DecorHeightShown?.Item2 == over
                               && StatusLine()?.EndsWith(" - Max height reached") == true
                               && StatusLine()?.Contains(band.HighWhy) != true,
@@ -305,14 +368,14 @@ namespace Torlavex.Play
                                 hosts[h], over, control.DecorHeightShown?.Item2, StatusLine()));
                         yield return Tap(Key.H);
                         yield return Settle();
-                        Check((long?)DecorRecord(run.cell, n)?["up"] == over,
-                            string.Format("over the limit on the {0}: the record keeps its height (want {1}, record {2})", hosts[h], over, DecorRecord(run.cell, n)?["up"]));
+                        Check((long?)DecorRecord((run.cell, n))?["up"] == over,
+                            string.Format("over the limit on the {0}: the record keeps its height (want {1}, record {2})", hosts[h], over, DecorRecord((run.cell, n))?["up"]));
                         // One [ press must lower the record by exactly one 5 cm step, to over - 5.
                         yield return Tap(Key.LeftBracket);
                         yield return new WaitForSecondsRealtime(1f);
                         yield return Settle();
-                        Check((long?)DecorRecord(run.cell, n)?["up"] == over - 5,
-                            string.Format("over the limit on the {0}: [ lowers it one step (want {1}, record {2})", hosts[h], over - 5, DecorRecord(run.cell, n)?["up"]));
+                        Check((long?)DecorRecord((run.cell, n))?["up"] == over - 5,
+                            string.Format("over the limit on the {0}: [ lowers it one step (want {1}, record {2})", hosts[h], over - 5, DecorRecord((run.cell, n))?["up"]));
                     }
                     else if (second)
                         Check(false, string.Format("over the limit on the {0}: the authority holds the second orchid ({1}, first {2})", hosts[h], record?["n"], run.n));
@@ -341,23 +404,23 @@ namespace Torlavex.Play
                     yield return Frames(4);
                     hud.ForceRefresh();
                     // Three [ presses must leave an orchid already under the floor where it is.
-                    yield return TapRepeatedly(Key.LeftBracket, 3);
+                    yield return PressKeyTimes(Key.LeftBracket, 3);
                     yield return new WaitForSecondsRealtime(1f);
                     yield return Settle();
-                    Check((long?)DecorRecord(run.cell, n)?["up"] == run.under,
-                        string.Format("under the floor on the {0}: [ leaves the orchid where it is (want {1}, record {2})", hosts[h], run.under, DecorRecord(run.cell, n)?["up"]));
+                    Check((long?)DecorRecord((run.cell, n))?["up"] == run.under,
+                        string.Format("under the floor on the {0}: [ leaves the orchid where it is (want {1}, record {2})", hosts[h], run.under, DecorRecord((run.cell, n))?["up"]));
                     yield return Tap(Key.RightBracket);
                     yield return new WaitForSecondsRealtime(1f);
                     yield return Settle();
                     // One ] press must lift it to the floor for the yaw the record holds, falling
                     // back to sideFloor when the record has no yaw.
-                    var recordYaw = (int?)(long?)DecorRecord(run.cell, n)?["yaw"];
+                    var recordYaw = (int?)(long?)DecorRecord((run.cell, n))?["yaw"];
                     var want = recordYaw.HasValue
                         ? control.OrchidBandForTest(run.treeId, recordYaw.Value, "phalaenopsis", 0, null, 0, 0).Low
                         : sideFloor;
-                    Check((long?)DecorRecord(run.cell, n)?["up"] == want,
+                    Check((long?)DecorRecord((run.cell, n))?["up"] == want,
                         string.Format("under the floor on the {0}: ] takes it up to the floor (want {1} at {2} degrees, {3} at the {4} placed; record {5})",
-                            hosts[h], want, recordYaw, sideFloor, sideYaw, DecorRecord(run.cell, n)?["up"]));
+                            hosts[h], want, recordYaw, sideFloor, sideYaw, DecorRecord((run.cell, n))?["up"]));
                 }
                 // Clears the selection so the next host starts with nothing selected.
                 control.SelectDecorForTest(null, 0L);
@@ -380,5 +443,10 @@ namespace Torlavex.Play
             }
             yield return SetAnimalsFrozen(false, "orchid height");
         }
+    
+        /// <summary>The hex's living tree of the species, or null.</summary>
+        JObject TreeOn(SiteData.Cell cell, string species) =>
+            SiteRules.Entries(WorldCells.Hex(bootstrap.Controller.World, cell.index))
+                .Where(e => e.Kind == "tree").Select(e => e.Plant).FirstOrDefault(p => (string)p["species"] == species);
     }
 }
