@@ -85,7 +85,7 @@ namespace Torlavex.Play
             // around the open hex, sorted by distance from the post; the ring's nearest and
             // farthest hexes plus the open hex itself give at most three tree sites.
             var areaHexes = HexSelection.Brush(open, 3, site).Except(HexSelection.Brush(open, 2, site))
-                                        .OrderBy(c => SiteFrame.DistanceFromPost(c, site)).ToList();
+                                        .OrderBy(c => new Vector2(c.x, c.z).magnitude).ToList();
             var trees = new List<Cell> { areaHexes.First(), areaHexes.Last(), open };
             // Hosts named "map-…" are the map's own trees; the others are seeded and planted here.
             string[] planted = hosts.Where(h => !h.StartsWith("map-")).ToArray();
@@ -93,7 +93,7 @@ namespace Torlavex.Play
             // below are submitted.
             foreach (string host in planted)
                 controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = host, ["amount"] = 6 });
-            yield return controller.WaitFlushedAsync();
+            yield return Settle();
             var hosts2 = new List<(string host, Cell cell, string id)>();
             // Planted hosts are matched to tree sites by index, so at most three are planted; with
             // hosts "kiawe,acacia-koa", kiawe goes on the ring hex nearest the post and acacia-koa
@@ -105,7 +105,7 @@ namespace Torlavex.Play
                     ["type"] = "plant", ["cell"] = trees[i].index, ["species"] = planted[i],
                     ["placement"] = "centered"
                 });
-                yield return controller.WaitFlushedAsync();
+                yield return Settle();
             }
             // Runs six rounds of growth on each planted site, each flushed and then followed by
             // four real seconds, so this takes at least 24 seconds; the loop is skipped when
@@ -114,14 +114,14 @@ namespace Torlavex.Play
             {
                 for (int i = 0; i < planted.Length && i < trees.Count; i++) controller.DevAction(new JObject
                 { ["type"] = "debug.grow", ["all"] = false, ["cell"] = trees[i].index });
-                yield return controller.WaitFlushedAsync();
+                yield return Settle();
                 yield return new WaitForSecondsRealtime(4f);
             }
             for (int i = 0; i < planted.Length && i < trees.Count; i++)
             {
                 // A site where no tree of that species is found fails its check and is left out of
                 // the host list, so every later phase works only with hosts that exist.
-                var tree = LocateTree(trees[i], planted[i], controller);
+                var tree = TreeOn(trees[i], planted[i]);
                 Check(tree != null, $"a {planted[i]} grows in hex {trees[i].index}");
                 if (tree != null)
                 {
@@ -172,7 +172,7 @@ namespace Torlavex.Play
             }
             // The scale post exists only when ScalePost.Wanted is set; it is moved beside the
             // orchid for each close view and destroyed after the mount pass.
-            var post = ScalePost.Wanted ? ScalePost.Create() : null;
+            var post = ScalePost.Wanted ? ScalePost.Create(null) : null;
             foreach (var (host, treeCell, treeId) in hosts2)
             {
                 // A host without a bark surface fails one check and is skipped for every orchid.
@@ -200,9 +200,9 @@ namespace Torlavex.Play
                     // Version 0 is placed without a variant field; only the higher versions name
                     // one.
                     if (body > 0) placed["variant"] = body;
-                    var (accepted, _) = controller.Submit(placed);
+                    var (accepted, _, _) = controller.Submit(placed);
                     Check(accepted, $"an orchid version goes on a real trunk ({version} on the {host} at {yaw}°, {up} m: {controller.LastProblem})");
-                    yield return controller.WaitFlushedAsync();
+                    yield return Settle();
                     // A refused placement has nothing to inspect or remove, so the next spot is
                     // tried.
                     if (!accepted) continue;
@@ -222,7 +222,7 @@ namespace Torlavex.Play
                     // Views are taken only when the decor is drawn and the bark yields a spot and
                     // a normal for this yaw and height; in every other case the orchid is still
                     // removed below.
-                    if (drawn.HasValue && bark.Spot((float)yaw, up, ref spot, ref normal))
+                    if (drawn.HasValue && bark.Spot((float)yaw, up, out spot, out normal))
                     {
                         // The normal is flattened onto the horizontal plane, so each view turns
                         // only around the vertical axis; the camera's pitch comes from climb
@@ -300,7 +300,7 @@ namespace Torlavex.Play
                     // Each placement is removed before the next one, which keeps the newest record
                     // on the hex the one just placed.
                     controller.Submit(new JObject { ["type"] = "decor.remove", ["cell"] = treeCell.index, ["n"] = n });
-                    yield return controller.WaitFlushedAsync();
+                    yield return Settle();
                     }
                     }
                 }
@@ -317,14 +317,14 @@ namespace Torlavex.Play
                     ["type"] = "decor.place", ["cell"] = treeCell.index, ["item"] = species[0], ["palette"] = 0,
                     ["tree"] = treeId, ["yaw"] = yaw, ["up"] = Mathf.RoundToInt(up * ShotPanSpeed)
                 };
-                var (accepted, _) = controller.Submit(bloom);
+                var (accepted, _, _) = controller.Submit(bloom);
                 Check(accepted, $"{species[0]} goes on the {host} before it dies ({controller.LastProblem})");
                 if (!accepted) continue;
-                yield return controller.WaitFlushedAsync();
+                yield return Settle();
                 // The highest n on the hex is taken to be the bloom just placed.
                 long n = DecorOn(treeCell, controller).Max(d => (long)d["n"]);
                 controller.DevAction(new JObject { ["type"] = "debug.tree.kill", ["cell"] = treeCell.index, ["plantId"] = treeId });
-                yield return controller.WaitFlushedAsync();
+                yield return Settle();
                 // Both the kill here and the fall below are followed by a real-time wait before
                 // the orchid's state is read.
                 yield return new WaitForSecondsRealtime(2f);
@@ -336,7 +336,7 @@ namespace Torlavex.Play
                 if (dyingHasBark)
                     CheckMount(view, dyingBark, species[0], $"dying {host}", treeCell.index, n, yaw, up, 0, 0);
                 controller.DevAction(new JObject { ["type"] = "debug.tree.fell", ["cell"] = treeCell.index, ["plantId"] = treeId });
-                yield return controller.WaitFlushedAsync();
+                yield return Settle();
                 yield return new WaitForSecondsRealtime(3f);
                 state = view.Decor.StateOf(treeCell.index, n);
                 // After the fall, the record must be gone (null) or marked "fallen"; any other
