@@ -1407,6 +1407,8 @@ namespace Torlavex.CameraControl {
         public bool Gliding { get { return glides.Count > 0; } }
         public string LandingEnd { get; private set; }
         public bool Landing { get { return landing; } }
+        /// <summary>At rest: no glide, landing, guided tour, launch or turn under way.</summary>
+        public bool Settled => !Gliding && !Landing && !Guiding && !Launching && !TurningThirds;
 
         /// <summary>
         /// The end point of all queued glides: the base plus every full move.

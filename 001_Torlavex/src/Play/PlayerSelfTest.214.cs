@@ -17,7 +17,6 @@ using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
-using cakeslice;
 using Torlavex.Presentation;
 using Torlavex.UI;
 using Torlavex.World;
@@ -50,7 +49,7 @@ namespace Torlavex.Play
             // This half tries the same limit through the tool. Each setting gets a few frames
             // before the next, so the controller handles them in order.
             controller.SetDecorMode(true);
-            controller.SetDecorTool(DecorTool.Height);
+            controller.SetDecorTool(DecorTool.Edit);
             yield return Frames(2);
             controller.SelectDecorForTest(at, n);
             yield return Frames(2);
@@ -71,14 +70,18 @@ namespace Torlavex.Play
             // The last check proves that cancelling wrote nothing to the record.
             controller.CancelDecorHeight();
             controller.SelectDecorForTest(null, 0);
-            controller.SetDecorTool(DecorTool.Select);
+            controller.SetDecorTool(DecorTool.Edit);
             yield return Frames(3);
             Check(Mounded(n) == highest, $"Esc leaves the record at its highest ({Mounded(n)})");
+
+            // The record's lift, in whole centimetres.
+            long? Mounded(long item) => (long?)(Torlavex.Net.WorldCells.Hex(controller.World, at)?["decor"]?["items"] as JArray)?
+                .OfType<JObject>().FirstOrDefault(i => (long?)i["n"] == item)?["lift"];
         }
 
         private IEnumerator MouseLookTest()
         {
-            SceneCamera camera = bootstrap.CameraController;
+            Torlavex.CameraControl.SiteCameraController camera = bootstrap.CameraController;
             Hud hud = bootstrap.Interface;
             yield return ResetControls();
             SiteData.Cell at = OpenArea();
@@ -194,14 +197,20 @@ namespace Torlavex.Play
             // Each drag gets its own yaw baseline. The middle drag must turn more than 0.1 rad,
             // and the right drag must land within 0.049 rad of it.
             startYaw = camera.Yaw;
-            yield return MouseLookDrag(MouseButton.Middle, middle, middle + right, 20);
+            yield return MouseLookDrag(MouseButton.Middle, middle, middle + right, 20, null);
             float middleYaw = MouseLookTurn(startYaw, camera.Yaw);
             startYaw = camera.Yaw;
-            yield return MouseLookDrag(MouseButton.Right, middle, middle + right, 20);
+            yield return MouseLookDrag(MouseButton.Right, middle, middle + right, 20, null);
             float rightYaw = MouseLookTurn(startYaw, camera.Yaw);
             Check(middleYaw > 0.1f && Mathf.Abs(rightYaw - middleYaw) < 0.049f,
                 $"a right drag turns as far as a middle drag of the same length ({rightYaw:0.000} and {middleYaw:0.000} rad, {right.x} px)");
             yield return MoveMouse(middle);
+
+            // The filmed overlay's caption for the step now under way (none for null).
+            void Step(string caption)
+            {
+                if (marks != null) marks.Caption = caption;
+            }
         }
 
         private IEnumerator MoveTest()
@@ -221,7 +230,7 @@ namespace Torlavex.Play
             SiteController controller = bootstrap.Controller;
             // The first pouch slot whose species ends in ".tree" and still has a count is chosen.
             // Its Index selects the slot for planting.
-            PouchSlotView tree = ViewModelNow().Pouch.FirstOrDefault(s => s.Species != null && s.Species.EndsWith(".tree") && s.Count > 0);
+            PouchSlotView tree = ViewModelNow().Pouch.FirstOrDefault(s => s.Species != null && s.Species.EndsWith(".tree") && s.Seeds > 0);
             SiteData.Cell cell = EmptyPlantableCells(1).FirstOrDefault();
             Check(tree != null && cell != null, "a tree species with seeds and an empty plantable hex");
             if (tree == null || cell == null) { Finish(); yield break; }
