@@ -78,8 +78,8 @@ namespace Torlavex.Play
                 // Acceptance needs both the submit result and, after settling, the frame appearing
                 // in the hex's list.
                 bool accepted = controller.Submit(PlacementJson(at, frame, 0, 0, 0), null, true).Item1;
-                yield return untilSettled();
-                accepted &= decorList(at).Any(a => (string)a["item"] == frame);
+                yield return Settle();
+                accepted &= DecorItems(at).Any(a => (string)a["item"] == frame);
                 Check(accepted, $"a {frame} stands in its hex (hex {at.index}, {controller.LastProblem})");
                 // Later placements and counts depend on the frame standing, so a failed frame
                 // skips to the next test.
@@ -91,14 +91,14 @@ namespace Torlavex.Play
                     // The submit result is ignored; only what the authority lists after settling
                     // is checked.
                     controller.Submit(PlacementJson(at, id, unitsRight, units, quarterTurns), null, true);
-                    yield return untilSettled();
-                    Check(decorList(at).Any(a => (string)a["item"] == id),
+                    yield return Settle();
+                    Check(DecorItems(at).Any(a => (string)a["item"] == id),
                         $"the authority holds the {id} with the {frame} in hex {frameName} ({controller.LastProblem})");
                 }
                 // The total must be exactly the frame plus the held entries, so the pergola hex
                 // expects 1 + 2 = 3 and any extra accepted item fails.
-                Check(decorList(at).Length == 1 + held.Length,
-                    $"hex {frameName} holds the {frame} and {held.Length} items with it ({decorList(at).Length} items)");
+                Check(DecorItems(at).Length == 1 + held.Length,
+                    $"hex {frameName} holds the {frame} and {held.Length} items with it ({DecorItems(at).Length} items)");
                 // Captures run only with a capture directory and outside batch mode.
                 if (CaptureDirectory == null || Application.isBatchMode) continue;
                 hud.SetInterfaceHiddenForTest(true);
@@ -125,6 +125,21 @@ namespace Torlavex.Play
             }
             // Release the animals once every hex has been tried, whether its checks passed or not.
             yield return SetAnimalsFrozen(false, "under a frame");
+
+            // An item set down at an offset from the hex's middle (right and forward) and a heading.
+            JObject PlacementJson(Torlavex.World.SiteData.Cell cell, string item, int right, int forward, int yaw) => new JObject
+            {
+                ["type"] = "decor.place", ["cell"] = cell.index, ["item"] = item, ["palette"] = 0,
+                ["x"] = right, ["z"] = forward, ["yaw"] = yaw,
+            };
+            // Places an item and checks the authority holds at least that many of it in the hex.
+            IEnumerator decorAt(JObject placement, string what, Torlavex.World.SiteData.Cell cell, int count)
+            {
+                bool sent = controller.Submit(placement, null, true).Item1;
+                yield return Settle();
+                Check(sent && DecorItems(cell).Count(a => (string)a["item"] == (string)placement["item"]) >= count,
+                    $"{what} is placed (hex {cell.index}, {controller.LastProblem})");
+            }
         }
     }
 }
