@@ -37,23 +37,23 @@ namespace Torlavex.Play
             // still handed to WatchDrag.
             var touches = camera?.Touches;
             yield return TouchEvent(id, from, UnityEngine.InputSystem.TouchPhase.Began);
-            WatchDrag(camera, touches);
+            NoteLongPress(touches, camera);
             // Counting from 1 skips repeating the start point, and i/steps reaches 1 on the last
             // step, so the final move lands exactly on the target. With steps 14, each move covers
             // 1/14 of the way. With steps 0, no moves are sent.
             for (int i = 1; i <= steps; i++)
             {
                 yield return TouchEvent(id, Vector2.Lerp(from, to, i / (float)steps), UnityEngine.InputSystem.TouchPhase.Moved);
-                WatchDrag(camera, touches);
+                NoteLongPress(touches, camera);
             }
             // One frame passes so the last move is processed before the lift.
             yield return Frames(1);
-            WatchDrag(camera, touches);
+            NoteLongPress(touches, camera);
             yield return TouchEvent(id, to, UnityEngine.InputSystem.TouchPhase.Ended);
-            WatchDrag(camera, touches);
+            NoteLongPress(touches, camera);
             // Two frames after the lift let the release settle before the caller reads the camera.
             yield return Frames(2);
-            WatchDrag(camera, touches);
+            NoteLongPress(touches, camera);
         }
 
         /// <summary>Drags a panel's resize handle with the mouse: out to the interface's far
@@ -212,5 +212,9 @@ namespace Torlavex.Play
             // The freeze is lifted under the same label it was set with.
             yield return SetAnimalsFrozen(false, "edge sliders");
         }
+    
+        /// <summary>Frames the camera on a ground point of the site from a distance, pitch and heading.</summary>
+        void Rig(Torlavex.CameraControl.SiteCameraController orbit, Vector2 stand, float distance, float pitch, float yaw) =>
+            orbit.Frame(Torlavex.World.SiteFrame.ToUnity(stand.x, bootstrap.GroundY(stand.x, stand.y), stand.y), distance, pitch, yaw);
     }
 }

@@ -215,7 +215,7 @@ namespace Torlavex.Play
                         ["type"] = "decor.place", ["cell"] = cell.index, ["item"] = pot, ["palette"] = 0,
                         ["x"] = 0, ["z"] = 0, ["yaw"] = 0
                     }, null, true);
-                    yield return Settled();
+                    yield return Settle();
                     // The pot's n is read as a long so the flower can name the pot as its host.
                     var placed = DecorIn(cell).FirstOrDefault(d => (string)d["item"] == pot);
                     if (placed == null || !Decor.IsInt(placed["n"], out long potN))
@@ -231,7 +231,7 @@ namespace Torlavex.Play
                         ["type"] = "decor.place", ["cell"] = cell.index, ["item"] = flower, ["palette"] = 0,
                         ["yaw"] = 200, ["host"] = potN, ["spot"] = 0
                     }, null, true);
-                    yield return Settled();
+                    yield return Settle();
 
                     var entry = DecorIn(cell).FirstOrDefault(d => (string)d["item"] == flower);
                     Check(entry != null && controller.ProblemSequence == problems,
@@ -342,5 +342,9 @@ namespace Torlavex.Play
             // Unfreezes the animals that were frozen before any pot was placed.
             yield return SetAnimalsFrozen(false, "flower pots");
         }
+    
+        /// <summary>One row of the flight trace: seconds, eye, ground under it and the height between.</summary>
+        static string SampleCsv(float seconds, float eye, float ground) =>
+            string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.000},{1:0.000},{2:0.000},{3:0.000}", seconds, eye, ground, eye - ground);
     }
 }
