@@ -23,6 +23,12 @@ namespace Torlavex.Play
         bool captures;
         System.Collections.Generic.List<string> reached;
 
+        /// <summary>Notes a pointer going down on the open menu, by the element it lands on.</summary>
+        void Watch(PointerDownEvent e) => reached.Add("down on " + ((e.target as VisualElement)?.name ?? "an unnamed element"));
+
+        /// <summary>Notes a pointer coming up on the open menu.</summary>
+        void Record(PointerUpEvent e) => reached.Add("up on " + ((e.target as VisualElement)?.name ?? "an unnamed element"));
+
         /// <summary>
         /// The coroutine stops early with yield break only when a list or menu is missing, because
         /// every later step reads from it; a failed Check is reported but does not stop the run.

@@ -145,7 +145,7 @@ namespace Torlavex.Play
         /// A tap on Enter must spend nothing on the selected skill; holding Enter
         /// fills the hold bar and unlocks it for one point.
         /// </summary>
-        private IEnumerator EnterHoldUnlock(Hud hud, TechTree.LocalSkillTreeSource source)
+        private IEnumerator EnterHoldUnlock(Hud hud, Torlavex.UI.TechTree.LocalSkillTreeSource source)
         {
             hud.SelectSkillForTest("lumber-sharp-axe");
             yield return Frames(6);
@@ -178,6 +178,16 @@ namespace Torlavex.Play
             Check(fillGrew, "the fill grows while Enter is held");
             Check(source.Progress.Owned.Contains("lumber-sharp-axe") && source.Progress.PointsFree == pointsBefore - 1,
                   string.Format("holding Enter unlocks Sharp Axe ({0} points left)", source.Progress.PointsFree));
+        }
+    
+        /// <summary>The mouse at a window point with no button held.</summary>
+        static MouseState PointerAt(Vector2 point) => new MouseState { position = point };
+
+        /// <summary>The pointer resting at a point for some frames.</summary>
+        IEnumerator HoverPointer(Vector2 point, int frames)
+        {
+            InputSystem.QueueStateEvent(mouse, PointerAt(point));
+            yield return Frames(frames);
         }
     }
 }
