@@ -150,21 +150,21 @@ namespace Torlavex.Play
                 Check(hosts2.Count > 0, "the report's view has a host tree");
                 if (hosts2.Count > 0)
                     yield return OrchidAtReport(report, species, hosts2[0].cell, hosts2[0].id, controller, view,
-                                                controller.WaitFlushedAsync);
+                                                () => Settle());
                 iface.SetInterfaceHiddenForTest(false);
                 yield return SetAnimalsFrozen(false, "orchid mount");
                 yield break;
             }
             if (int.TryParse(LaunchArguments.Value("-orchidCost"), out int placements))
             {
-                yield return OrchidCost(placements, hosts2, species, view, controller, controller.WaitFlushedAsync);
+                yield return OrchidCost(placements, hosts2, species, view, controller, () => Settle());
                 iface.SetInterfaceHiddenForTest(false);
                 yield return SetAnimalsFrozen(false, "orchid mount");
                 yield break;
             }
             if (LaunchArguments.Has("-orchidPalettes"))
             {
-                yield return OrchidPalettes(hosts2, species, view, controller, controller.WaitFlushedAsync,
+                yield return OrchidPalettes(hosts2, species, view, controller, () => Settle(),
                                             c => DecorOn(c, controller));
                 iface.SetInterfaceHiddenForTest(false);
                 yield return SetAnimalsFrozen(false, "orchid mount");
