@@ -386,5 +386,9 @@ namespace Torlavex.Play
             Finish();
         }
 
+    
+        /// <summary>The Load list's card for the datafile of that name, or null.</summary>
+        VisualElement LoadCardFor(string name) => InterfaceElementAny(e => e is Button && e.ClassListContains("datafile-card")
+            && (e.Q<Label>(null, "datafile-name")?.text == name || (e.userData as string)?.EndsWith(name) == true));
     }
 }
