@@ -41,7 +41,7 @@ namespace Torlavex.Play
             if (touch)
             {
                 InterfaceLayout.Force(LaunchArguments.Value("-touchLayout") == "tablet"
-                    ? InterfaceLayout.Kind.Tablet : InterfaceLayout.Kind.Compact);
+                    ? InterfaceLayout.Kind.Tablet : InterfaceLayout.Kind.Phone);
                 // Dividing the window width by TouchPoints makes the panel exactly that many
                 // points wide; a 1080-pixel window with a result of 360 gives a scale of 3.
                 hud.Panel.scale = Screen.width / TouchPoints(LaunchArguments.Value("-touchLayout") == "tablet");
@@ -167,14 +167,14 @@ namespace Torlavex.Play
             if (area == null) yield break;
             // Only companion species that pass SpeciesId.Valid are seeded. Six seeds of each
             // companion and of the koa are granted before anything is planted.
-            var companions = new[] { "ilima", "pili" }.Where(SpeciesId.Valid).ToList();
+            var companions = new[] { "ilima", "pili" }.Where(id => controller.Catalog?.Get(id) != null).ToList();
             foreach (var species in companions.Append("acacia-koa"))
                 controller.DevAction(new JObject {
                     ["type"] = "debug.seed", ["species"] = species, ["amount"] = 6 });
             yield return Wait(15f);
 
             // The ground covers go on a bare neighbouring hex, the koa in the centre.
-            var neighbor = area.neighbors.Select(index => view.World.Cell(index))
+            var neighbor = area.neighbors.Select(index => site.CellsByIndex.TryGetValue(index, out var next) ? next : null)
                 .FirstOrDefault(c => c != null && SoilValue.BarePlantable(c) && !c.excluded &&
                     c.pasture == null && (c.infrastructure is not { Count: > 0 }) &&
                     (c.canopies is not { Count: > 0 }));
@@ -363,6 +363,34 @@ namespace Torlavex.Play
             // coroutine returns.
             hud.PlantsPanelOpen = false;
             yield return Frames(3);
+
+            // The first koa in the area's hex, pre-existing or not.
+            JObject KoaCell() => SiteRules.Entries(Torlavex.Net.WorldCells.Hex(controller.World, area.index))
+                .Where(e => e.Item1 == "tree" && (string)e.Item2["species"] == "acacia-koa").Select(e => e.Item2).FirstOrDefault();
+            string ShownPlantJson() => KoaCell()?.ToString(Newtonsoft.Json.Formatting.None);
+            // Touch selects the hex and the koa straight away; a mouse frames the hex and clicks it.
+            IEnumerator SelectKoa()
+            {
+                if (touch)
+                {
+                    controller.ApplySelection(new[] { area.index }, SiteController.SelectOp.Replace);
+                    controller.SetPlantSelection(new[] { (string)KoaCell()?["id"] });
+                    yield break;
+                }
+                bootstrap.CameraController.Frame(SiteFrame.ToUnity(area.x, bootstrap.GroundY(area.x, area.z) + 3f, area.z), 26f, 0.75f, CloseLookDown);
+                yield return new WaitForSecondsRealtime(0.6f);
+                yield return Click(ScreenOf(area));
+                yield return new WaitForSecondsRealtime(CloseLookDown);
+                Check(controller.Selection.Count == 1 && controller.SelectedCell == area,
+                    $"a click on the koa's hex selects it ({controller.Selection.Count} hexes selected)");
+            }
+            // The Plants pull-out open again over the selection.
+            IEnumerator OpenPlantsPage()
+            {
+                if (!hud.PlantsPanelOpen) hud.PlantsPanelOpen = true;
+                hud.ForceRefresh();
+                yield return Frames(4);
+            }
         }
     }
 }
