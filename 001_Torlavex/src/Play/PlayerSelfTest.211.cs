@@ -43,7 +43,7 @@ namespace Torlavex.Play
             // Two frames let the reset settle before the goal is read as the drag's result.
             yield return Frames(2);
             var dragX = Screen.width * WallStartMeters;
-            yield return DragLook(new Vector2(dragX, 0f), Start: new Vector2(Screen.width * 0.1f, Screen.height * GrassStreakRows));
+            yield return DragLook(new Vector2(dragX, 0f), MouseButton.Left, from: new Vector2(Screen.width * 0.1f, Screen.height * GrassStreakRows));
             // The goal, not Look, is read because Look eases toward the goal over later frames.
             var turned = Mathf.Abs(rest.LookGoalForTest.x);
             // Despite its name this holds the drag length in points: raw pixels on touch,
@@ -62,7 +62,7 @@ namespace Torlavex.Play
             rest.SetLookForTest(Vector2.zero);
             yield return Frames(2);
             var dragScreenY = Screen.height * WallStartMeters;
-            yield return DragLook(new Vector2(0f, dragScreenY), Start: new Vector2(Screen.width * 0.5f, Screen.height * 0.1f));
+            yield return DragLook(new Vector2(0f, dragScreenY), MouseButton.Left, from: new Vector2(Screen.width * 0.5f, Screen.height * 0.1f));
             var tilted = Mathf.Abs(rest.LookGoalForTest.y);
             // Vertical degrees per point; it is only logged, not checked.
             var pitchMeasuredDegrees = tilted / (dragScreenY / scale);
@@ -83,7 +83,7 @@ namespace Torlavex.Play
             for (var k = 0; k < limits.Length; k++)
             {
                 var delta = limits[k];
-                yield return DragLook(delta, Button: MouseButton.Middle);
+                yield return DragLook(delta, button: MouseButton.Middle);
                 // Waits up to 3 s for both the goal and the eased view to reach 79°.
                 yield return WaitFor(() => (rest.LookGoalForTest - Vector2.zero).magnitude >= 79f && rest.Look.magnitude >= 79f, 3f);
                 yield return Frames(2);
@@ -97,7 +97,7 @@ namespace Torlavex.Play
             {
                 var start = new Vector2(Screen.width * (0.1f + 0.2f * i), Screen.height * (0.14f + 0.24f * j));
                 var before = rest.LookGoalForTest;
-                yield return DragLook(new Vector2(SwayPopLimit, 0f), Start: start);
+                yield return DragLook(new Vector2(SwayPopLimit, 0f), MouseButton.Left, from: start);
                 // A start counts as taking no look when the goal's yaw moved less than 0.01°.
                 if (Mathf.Abs(rest.LookGoalForTest.x - before.x) < 0.01f)
                     trimmed.Add($"({start.x:0}, {start.y:0})");
@@ -114,11 +114,11 @@ namespace Torlavex.Play
                 var field = hint + new Vector2(0f, Screen.height * SwayCalmLevel);
                 var goal = rest.LookGoalForTest;
                 // Drags from the field point onto the hint, so the pointer ends over the hint.
-                yield return DragLook(hint - field, Start: field);
+                yield return DragLook(hint - field, MouseButton.Left, from: field);
                 Check(Mathf.Abs(rest.LookGoalForTest.y - goal.y) > 1f,
                     $"a drag from the field keeps looking across the stand hint ({name}: {goal.y:0.0} to {rest.LookGoalForTest.y:0.0})");
                 goal = rest.LookGoalForTest;
-                yield return DragLook(new Vector2(0f, OfflineStartSeconds), Start: hint);
+                yield return DragLook(new Vector2(0f, OfflineStartSeconds), MouseButton.Left, from: hint);
                 Check(rest.LookGoalForTest != goal, $"a drag that starts on the stand hint looks too ({name})");
                 goal = rest.LookGoalForTest;
                 // One scroll state followed by a zero-scroll state, so the scroll applies once;
@@ -136,8 +136,8 @@ namespace Torlavex.Play
                 yield return Frames(2);
                 // A middle-button drag with a Second offset of a fifth of the width, which the
                 // check message calls two fingers side by side.
-                yield return DragLook(new Vector2(0f, -Screen.height * SwayCalmLevel), Button: MouseButton.Middle, Start: new Vector2(Screen.width * CloseLookDown, Screen.height * 0.7f),
-                    Second: new Vector2(Screen.width * 0.2f, 0f));
+                yield return DragLook(new Vector2(0f, -Screen.height * SwayCalmLevel), button: MouseButton.Middle, from: new Vector2(Screen.width * CloseLookDown, Screen.height * 0.7f),
+                    fingerGap: new Vector2(Screen.width * 0.2f, 0f));
                 Check(Mathf.Abs(rest.LookGoalForTest.y) > 1f, $"two fingers side by side tilt the view ({name}: {rest.LookGoalForTest.y:0.0})");
             }
             rest.SetLookForTest(Vector2.zero);
@@ -173,7 +173,7 @@ namespace Torlavex.Play
             bootstrap.Controller.ClearSelection();
             yield return Frames(3);
             // Counter snapshots let only the sounds from this tap be counted.
-            var clicks0 = Tones.Clicks, softClicks0 = Tones.SoftClicks;
+            int clicks0 = Tones.Clicks, softClicks0 = Tones.SoftClicks;
             var via = Application.isBatchMode ? "pointer events" : touch ? "a touch" : "the mouse";
             // Batch mode uses WorldTap.Tap instead of a device press.
             if (Application.isBatchMode)
@@ -188,7 +188,7 @@ namespace Torlavex.Play
             // Waits up to 1 s for the selection to reach the expected hex.
             yield return WaitFor(() => bootstrap.Controller.SelectedCell?.index == cell, 1f);
             yield return Frames(3);
-            var clicks = Tones.Clicks - clicks0, softs = Tones.SoftClicks - softClicks0;
+            int clicks = Tones.Clicks - clicks0, softs = Tones.SoftClicks - softClicks0;
             Debug.Log($"SelfTest: menu clicks world tap selected {bootstrap.Controller.SelectedCell?.index} (want {cell})");
             // The null test stops a missing hex from passing as null equals null.
             Check(cell is not null && bootstrap.Controller.SelectedCell?.index == cell,

@@ -76,7 +76,7 @@ namespace Torlavex.Play
 
             hud.CloseDialogsForTest();
             // One hex is selected before the presses, and the selection is cleared at the end.
-            c.ApplySelection(new[] { hex.index });
+            c.ApplySelection(new[] { hex.index }, SiteController.SelectOp.Replace);
             yield return Frames(3);
 
             // a dialog opens in the frame of the press

@@ -50,7 +50,7 @@ namespace Torlavex.Play
             // The first Spot at bearing 35 also proves the tree has bark at all, before any
             // override is read.
             if (!view.BarkSurfaceOf(barkId, out var surface)
-                || !surface.Spot(35f, HighlightPeriod, ref spot, ref aim))
+                || !surface.Spot(35f, HighlightPeriod, out spot, out aim))
             {
                 Check(false, $"the {stump} has bark");
                 yield break;
@@ -64,7 +64,7 @@ namespace Torlavex.Play
             // A missing or unparsable -orchidPaletteYaw falls back to 35, the same bearing used
             // above.
             var yaw = int.TryParse(LaunchArguments.Value("-orchidPaletteYaw"), out var d) ? d : 35;
-            if (!surface.Spot(yaw, HighlightPeriod, ref spot, ref aim))
+            if (!surface.Spot(yaw, HighlightPeriod, out spot, out aim))
             {
                 Check(false, $"the {stump} has bark at bearing {yaw}");
                 yield break;
