@@ -102,7 +102,7 @@ namespace Torlavex.Play
                     var elapsed = 0f;
                     while (true)
                     {
-                        var part = LabelCalmPath[0].name;
+                        var part = LabelCalmPath[0].kind;
                         var total = Vector2.zero;
                         // Every part that has begun adds its full viewport-scaled offset times its
                         // clamped progress. total is therefore the whole displacement so far, and
@@ -111,7 +111,7 @@ namespace Torlavex.Play
                              i < LabelCalmPath.Length && elapsed >= starts[i];
                              i++)
                         {
-                            part = LabelCalmPath[i].name;
+                            part = LabelCalmPath[i].kind;
                             var t = Mathf.Clamp01((elapsed - starts[i]) / LabelCalmPath[i].seconds);
                             total += new Vector2(LabelCalmPath[i].Item3.x * width,
                                                  LabelCalmPath[i].Item3.y * height) * t;
@@ -135,7 +135,7 @@ namespace Torlavex.Play
                             var completion = LabelCalmPath[i];
                             // A wheel factor of 1 would not zoom, so that part sends no wheel
                             // steps.
-                            if (Mathf.Approximately(completion.wheel, 1f))
+                            if (Mathf.Approximately(completion.zoom, 1f))
                                 continue;
                             // A part is split into about ten wheel steps per second, each scaled
                             // by wheel^(1/steps), so the steps multiply back to exactly wheel. For
@@ -147,7 +147,7 @@ namespace Torlavex.Play
                             // finished.
                             while (wheels[i] < steps && wheels[i] <= t * steps)
                             {
-                                input.Wheel(Mathf.Pow(completion.wheel, 1f / steps), middle);
+                                input.Wheel(Mathf.Pow(completion.zoom, 1f / steps), middle);
                                 wheels[i]++;
                             }
                         }
