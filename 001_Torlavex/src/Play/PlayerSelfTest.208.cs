@@ -231,7 +231,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         // below records any request that failed.
         yield return WaitFor(() => hud.TrendRowsForTest.Count == 6, 75f);
         var rows = hud.TrendRowsForTest;
-        var ids = rows.Select(r => r.Id).ToList();
+        var ids = rows.Select(r => r.id).ToList();
         // Only the first four ids have a fixed order; the rest are only checked for the absence of
         // fences.
         Check(ids.Take(4).SequenceEqual(new[] { "trees", "treeCoveragePercent", "soilQuality", "weedPressure" })
@@ -239,11 +239,11 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
             $"the trends: living trees, hexes with trees, soil quality, weed pressure, no fences ({string.Join(", ", ids)})");
         foreach (var id in new[] { "soilQuality", "weedPressure" })
         {
-            var r = rows.FirstOrDefault(row => row.Id == id);
-            Check(r.Graphed && r.Value != "–", $"the {id} trend has a line and a value ({r.Value})");
+            var r = rows.FirstOrDefault(row => row.id == id);
+            Check(r.hasData && r.value != "–", $"the {id} trend has a line and a value ({r.value})");
         }
         // Weed pressure reads as a number of seeds.
-        var weedText = rows.FirstOrDefault(r => r.Id == "weedPressure").Value;
+        var weedText = rows.FirstOrDefault(r => r.id == "weedPressure").value;
         // Parsing with en-US rules reads the value the same way whatever the device culture is;
         // NumberStyles.Number allows group separators.
         bool weedParsed = double.TryParse(weedText, System.Globalization.NumberStyles.Number,

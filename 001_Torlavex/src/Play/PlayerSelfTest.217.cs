@@ -60,12 +60,12 @@ namespace Torlavex.Play
             for (int step = 0; step < 1000; step++)
             {
                 var xy = SiteFrame.FromUnity(point);
-                if (point.y <= GroundY(xy.x, xy.z)) break;
+                if (point.y <= bootstrap.GroundY(xy.x, xy.z)) break;
                 point = point + ray.direction * 0.01f;
             }
             var spot = SiteFrame.FromUnity(point);
             float spotX = spot.x, spotZ = spot.z;
-            Debug.Log($"SelfTest: foundation: the operator's stump stood near ({spotX:0.00}, {spotZ:0.00}), ground {GroundY(spotX, spotZ):0.00}.");
+            Debug.Log($"SelfTest: foundation: the operator's stump stood near ({spotX:0.00}, {spotZ:0.00}), ground {bootstrap.GroundY(spotX, spotZ):0.00}.");
             int razed = 0;
             // Every project cell except the two listed indices is razed with target "all". The
             // count is of submissions, not of confirmed razes.
@@ -100,11 +100,11 @@ namespace Torlavex.Play
                 controller.AimDecorForTest(aim);
                 // Only a ghost with no Problem is tried, and success means DecorPlacedForTest rose
                 // by exactly one. Host and cell come from that ghost.
-                if (controller.DecorGhost is var ghost && ghost != null && ghost.Value.Problem == null)
+                if (controller.DecorGhost is var ghost && ghost != null && ghost.Value.problem == null)
                 {
                     int before = controller.DecorPlacedForTest;
                     controller.PlaceDecor();
-                    if (controller.DecorPlacedForTest == before + 1) { host = ghost.Value.Cell.index; cell0 = ghost.Value.Cell; break; }
+                    if (controller.DecorPlacedForTest == before + 1) { host = ghost.Value.cell.index; cell0 = ghost.Value.cell; break; }
                 }
             }
             Check(host != null, $"the stump seat placed on the operator's mound (last problem \"{controller.LastProblem}\")");
@@ -114,7 +114,7 @@ namespace Torlavex.Play
             yield return Frames(6);
             // The large item is on the mound: its record, its root, and the
             // actor on it — the height test, restated for a mound.
-            var placed = controller.World.Hex(host)?["decor"]?["items"] as JArray;
+            var placed = Torlavex.Net.WorldCells.Hex(controller.World, host)?["decor"]?["items"] as JArray;
             // Of the stump-seat records on the hex, the last one in the list is taken.
             var rec = placed?.OfType<JObject>().LastOrDefault(i => (string)i["item"] == "stump-seat");
             if (rec == null) { Check(false, "stump-seat on the mound has its record"); yield break; }
@@ -124,7 +124,7 @@ namespace Torlavex.Play
             float tx = cell0.x + (long)rec["x"] / ShotPanSpeed, tz = cell0.z + (long)rec["z"] / ShotPanSpeed;
             // GroundUnder returns the lowest and highest ground under the outline. Their spread,
             // scaled back by ShotPanSpeed, is logged as centimetres.
-            var soh = DecorView.GroundUnder(underLook, tx, tz, Quaternion.Euler(0, 20f, 0), decor.StandY); float gLow = soh.low, gTop = soh.high;
+            var soh = DecorView.GroundUnder(underLook, tx, tz, Quaternion.Euler(0, 20f, 0), decor.StandY); float gLow = soh.Item1, gTop = soh.Item2;
             Debug.Log($"SelfTest: foundation: the operator's mound at {host} ({tx:0.00}, {tz:0.00}): the ground falls {(gTop - gLow) * ShotPanSpeed:0} cm under the stump seat's outline.");
             CheckStand("stump-seat", "mound", host, underLook, imp, tx, tz, decor, after);
 
@@ -157,7 +157,7 @@ namespace Torlavex.Play
                 deadline = Time.realtimeSinceStartup + 15f;
                 while (controller.Session.Pending.Count > 0 && Time.realtimeSinceStartup < deadline) yield return null;
                 yield return Frames(10);
-                var live = controller.World.Hex(host)?["decor"]?["items"] as JArray;
+                var live = Torlavex.Net.WorldCells.Hex(controller.World, host)?["decor"]?["items"] as JArray;
                 // The record is matched on both item and n, so the check reads the same seat even
                 // when others share the hex.
                 var took = live?.OfType<JObject>().FirstOrDefault(i => (string)i["item"] == "stump-seat" && (long?)i["n"] == n);
