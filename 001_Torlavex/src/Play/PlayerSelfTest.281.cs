@@ -56,7 +56,7 @@ namespace Torlavex.Play
             // Ids that the site cannot resolve are dropped, so the count checked below only covers
             // real cells.
             var marked = overlay.TutorialGuideHexes
-                .Select(id => site.Find(id)).Where(c => c != null).ToList();
+                .Select(id => site.CellsByIndex.TryGetValue(id, out var c) ? c : null).Where(c => c != null).ToList();
             Check(marked.Count > 0, $"step 6 marks hexes to raze ({marked.Count})");
             if (marked.Count > 0)
             {
@@ -102,11 +102,11 @@ namespace Torlavex.Play
                             yield return AwaitPulsingCount(false);
                             // Invariant formatting keeps dots as decimal separators in any locale;
                             // a missing ring material logs -1 in place of its values.
-                            Debug.Log(FormattableString.Invariant($"SelfTest: tutorial look diag {HourLabel(hour)} breath {breath:0}: " +
-                                $"sun {lighting.SunElevation:0.0} deg, exposure {lighting.Exposure:0.000} (shader {Shader.GetGlobalFloat("_TorlavexExposure"):0.000}), " +
-                                $"display scale {overlay.DisplayScale:0.000}, day curve {Shader.GetGlobalVector("_TorlavexDayCurve")}, " +
-                                $"night {Shader.GetGlobalFloat("_TorlavexNight"):0.00}, morning {Shader.GetGlobalFloat("_TorlavexMorning"):0.00}, " +
-                                $"twilight {Shader.GetGlobalFloat("_TorlavexTwilight"):0.00}, ring base {(ringStyle != null ? ringStyle.GetVector("_BaseColor").x : -1f):0.000}, " +
+                            Debug.Log(FormattableString.Invariant($"SelfTest: tutorial look diag {HourLabel(hour)} breath {breath:0}: ") + FormattableString.Invariant(
+                                $"sun {lighting.SunElevation:0.0} deg, exposure {lighting.Exposure:0.000} (shader {Shader.GetGlobalFloat("_TorlavexExposure"):0.000}), ") + FormattableString.Invariant(
+                                $"display scale {overlay.DisplayScale:0.000}, day curve {Shader.GetGlobalVector("_TorlavexDayCurve")}, ") + FormattableString.Invariant(
+                                $"night {Shader.GetGlobalFloat("_TorlavexNight"):0.00}, morning {Shader.GetGlobalFloat("_TorlavexMorning"):0.00}, ") + FormattableString.Invariant(
+                                $"twilight {Shader.GetGlobalFloat("_TorlavexTwilight"):0.00}, ring base {(ringStyle != null ? ringStyle.GetVector("_BaseColor").x : -1f):0.000}, ") + FormattableString.Invariant(
                                 $"opacity {(ringStyle != null ? ringStyle.GetFloat("_Opacity") : -1f):0.00}, hidden {(ringStyle != null ? ringStyle.GetFloat("_Hidden") : -1f):0.00}"));
                             yield return Shot($"tlook-{profile}-diag-{HourLabel(hour)}-b{breath:0}");
                         }
@@ -146,7 +146,7 @@ namespace Torlavex.Play
             yield return SettleFrames(8);
             // The yard's hex nearest the fair's.
             var yard = (controller.Tutorial.Site.yard ?? new List<string>())
-                .Select(id => site.Find(id)).Where(c => c != null).ToList();
+                .Select(id => site.CellsByIndex.TryGetValue(id, out var c) ? c : null).Where(c => c != null).ToList();
             // Distance is measured in site x/z from (50, 92); a hex at (53, 96) is 5 away. An
             // empty yard gives null, which the check reports.
             var hex = yard.OrderBy(c => new Vector2(c.x - 50f, c.z - 92f).magnitude).FirstOrDefault();
@@ -185,7 +185,7 @@ namespace Torlavex.Play
             {
                 Check(climate.SunShowers, "tutorial 1 asks for the sun-shower sky");
                 // The day's weather is pinned so every hour of the sky stage sees the same day.
-                climate.TodayForTest = new Weather(true, 900, true);
+                climate.TodayForTest = new Rain.Weather(true, 900, true);
                 // Without a yard hex, the first project cell anchors the framing.
                 var hexAt = hex ?? site.ProjectCells.First();
                 var at = Torlavex.World.SiteFrame.ToUnity(hexAt.x, bootstrap.GroundY(hexAt.x, hexAt.z), hexAt.z);
@@ -211,8 +211,8 @@ namespace Torlavex.Play
                         yield return Frames(SwayMaskLayer);
                         yield return new WaitForSecondsRealtime(0.5f);
                         Debug.Log(FormattableString.Invariant(
-                            $"SelfTest: tutorial look sky {HourLabel(hour)} {(shower ? "before" : "after")}: " +
-                            $"shower {climate.Shower01:0.00}, cover {climate.Cover01:0.00}, shower cover {climate.ShowerCover01:0.00}, " +
+                            $"SelfTest: tutorial look sky {HourLabel(hour)} {(shower ? "before" : "after")}: ") + FormattableString.Invariant(
+                            $"shower {climate.Shower01:0.00}, cover {climate.Cover01:0.00}, shower cover {climate.ShowerCover01:0.00}, ") + FormattableString.Invariant(
                             $"rainbow {climate.Rainbow01:0.00}, sun shower {climate.SunShowerSky}"));
                         // Exact float comparison holds because the loop array holds the same
                         // literal.
@@ -231,6 +231,28 @@ namespace Torlavex.Play
                 // Both climate overrides are cleared so the live calendar takes over again.
                 climate.SunShowersForTest = null;
                 climate.TodayForTest = null;
+            }
+
+            // The test's own helpers.
+            IEnumerator SettleFrames(int count)
+            {
+                yield return WaitFor(() => controller.Session.Pending.Count == 0, 10f);
+                yield return Frames(count);
+            }
+            // Holds the site at that hour, and has the marks rebuilt for its light.
+            void ForceLook(float hour)
+            {
+                lighting.advanceTime = false;
+                lighting.hour = hour;
+                lighting.Apply();
+                overlay.RebuildMarksForTest();
+            }
+            // Lets the marks rebuild and pulse; the first look waits longer, for the light to settle.
+            IEnumerator AwaitPulsingCount(bool firstLook)
+            {
+                yield return Frames(3);
+                yield return WaitFor(() => overlay.TutorialPulsingHexes > 0, firstLook ? 5f : 2f);
+                yield return Frames(firstLook ? 30 : 10);
             }
         }
 
