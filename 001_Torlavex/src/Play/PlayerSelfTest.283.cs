@@ -22,6 +22,14 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        /// <summary>Both fingers of a two-finger gesture at once, touch ids 1 and 2, in one phase.</summary>
+        void TwoFingerGesture(Vector2 first, Vector2 second, TouchPhase phase)
+        {
+            var pressure = phase == TouchPhase.Ended ? 0f : 1f;
+            QueueTouch(new UnityEngine.InputSystem.LowLevel.TouchState { touchId = 1, phase = phase, position = first, pressure = pressure });
+            QueueTouch(new UnityEngine.InputSystem.LowLevel.TouchState { touchId = 2, phase = phase, position = second, pressure = pressure });
+        }
+
         /// <summary>A two finger pan: both fingers go down either side of center, move together by move
         /// over the given steps, and lift.</summary>
         IEnumerator TwoFingerPan(Vector2 center, Vector2 halfSpread, Vector2 move, int steps)
@@ -98,7 +106,7 @@ namespace Torlavex.Play
 
             // Hex A and hex B, both free, two hexes apart.
             var eligible = EmptyPlantableCells(int.MaxValue, 0f).Where(c => !used.Contains(c) && ambient.All(s =>
-                Vector2.Distance(new Vector2(c.x, c.z), new Vector2(s.x, s.z)) > AmbientAnimalClearRadiusM)
+                Vector2.Distance(new Vector2(c.x, c.z), s.Position) > AmbientAnimalClear)
                     && c.biome != BiomeClass.Water && !c.wet).ToList();
             // -touchPairFirst: that hex is tried first as hex A.
             var first = LaunchArguments.Value("-touchPairFirst");
@@ -152,7 +160,7 @@ namespace Torlavex.Play
             // The lambda assigns jobA while polling, so the handle that ends the wait stays
             // available afterwards.
             yield return WaitFor(() => (jobA = controller.Jobs.Handles
-                .FirstOrDefault(h => !before.Contains(h) && h.ClothingSpecies == species && h.CellIndex == hexA.index)) != null, 3f);
+                .FirstOrDefault(h => !before.Contains(h) && h.Plants(species) && h.Items.Contains(hexA.index))) != null, 3f);
             Check(jobA != null, $"the pouch slot starts a planting on hex A ({slotText})");
             // Forcing a refresh makes the band and Stop checks read current interface state.
             hud.ForceRefresh();
@@ -164,7 +172,7 @@ namespace Torlavex.Play
                 $"while A's planting runs, the pouch slot shows its Cancel band and no Stop × ({slotText}; running {jobA?.RunningAt(controller.ServerNowMs)})");
 
             // Hex B is not tapped until the world reports a plantedCount above zero on hex A.
-            yield return WaitFor(() => { var cell = world.CellValue(hexA.index); return cell != null && cell.Value<int>("plantedCount") > 0; }, 3f);
+            yield return WaitFor(() => { var cell = Torlavex.Net.WorldCells.Hex(controller.World, hexA.index); return cell != null && cell.Value<int>("plantedCount") > 0; }, 3f);
 
             yield return new WaitForSecondsRealtime(0.5f);
             var tapB = ScreenOf(hexB);
@@ -185,7 +193,7 @@ namespace Torlavex.Play
             JobHandle? jobB = null;
             // This lookup has no snapshot filter, so any handle for hex B with the species counts.
             yield return WaitFor(() => (jobB = controller.Jobs.Handles
-                .FirstOrDefault(h => h.ClothingSpecies == species && h.CellIndex == hexB.index)) != null, 3f);
+                .FirstOrDefault(h => h.Plants(species) && h.Items.Contains(hexB.index))) != null, 3f);
 
             // The message reports whether B's handle is missing, the same object as A's, or a
             // separate job.
@@ -200,6 +208,11 @@ namespace Torlavex.Play
                 $"both hexes get the species, and neither planting stopped ({species}; A planted {Planted(hexA, species)}, B planted {Planted(hexB, species)})");
             // The scenario ends with nothing selected.
             controller.Deselect();
+
+            // Hex B lies two hexes from hex A, clear of the ambient animals by the clearance.
+            bool CanReach(Cell a, Cell b, float clearance) =>
+                HexSelection.Brush(a, 2, bootstrap.Site).Contains(b) && !HexSelection.Brush(a, 1, bootstrap.Site).Contains(b)
+                && ambient.All(s => Vector2.Distance(new Vector2(b.x, b.z), s.Position) > clearance);
         }
     }
 }
