@@ -61,6 +61,9 @@ namespace Torlavex.Play
             // Three settled frames are folded into the minimum before the caller gets it, together
             // with the window so it can see how the wait ended.
             closest(Mathf.Min(start, DistanceToKeep()), close);
+
+            // How far the feet stand from the seat's keep, across the ground.
+            float DistanceToKeep() => this.seat.GroundGap(camera.Target);
         }
 
         /// <summary>Frames the camera below a lanai's steps and climbs them from the side the
@@ -107,6 +110,18 @@ namespace Torlavex.Play
                 var (restX, restZ) = SiteFrame.FromUnity(rest.transform.position);
                 return Vector2.Distance(new Vector2(restX, restZ), top) < 0.4f;
             }, 6);
+
+            // The steps' own helpers: a floor corner on the ground plane, where the climb starts,
+            // and a walk up the run from a metre and a half to that side of it.
+            static Vector2 Corner(Vector3 corner) => new Vector2(corner.x, corner.z);
+            Vector2 ClimbStart() => climbTo;
+            void ClimbFrom(Vector2 side)
+            {
+                var from = climbTo + side * 1.5f;
+                camera.Frame(SiteFrame.ToUnity(from.x, stand(from.x, from.y), from.y), 3, 0.05f, Mathf.Atan2(-along.x, -along.y));
+                InputSystem.QueueStateEvent(keyboard, new KeyboardState(Key.W));
+            }
+            IEnumerator Until(Func<bool> done, float seconds) => WaitFor(done, seconds);
         }
 
         /// <summary>Watches each step's coaching card every frame while the aside watch runs,
@@ -205,6 +220,9 @@ namespace Torlavex.Play
             }
             // The flag is also cleared when the loop leaves through the win.
             asideWatching = false;
+
+            void EndRun(float at) => this.EndRun(at, step, runFrom, frame, runAt, stepAt, ref run);
+            void EndShowing(string ending) => CheckStepLine(ending, step);
         }
 
         /// <summary>Counts the frames from step eight on that the goal card ticks every yard
