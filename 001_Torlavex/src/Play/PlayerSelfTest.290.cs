@@ -168,6 +168,30 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         // Any area other than "yard" is stored in area2View.
         if (area == "yard") yardView = widenedView; else area2View = widenedView;
         yield return SaveTutorialWindow($"tutorial-widen-{area}");
+
+        // The points the widening fits: each hex's outline at the ground and a point over its middle.
+        List<Vector3> WorldPoints(IReadOnlyList<string> ids)
+        {
+            var points = new List<Vector3>();
+            foreach (var id in ids)
+            {
+                if (id == null || !bootstrap.Site.CellsByIndex.TryGetValue(id, out var cell)) continue;
+                if (cell.boundary != null)
+                    foreach (var p in cell.boundary) points.Add(SiteFrame.ToUnity(p.x, bootstrap.GroundY(p.x, p.z), p.z));
+                points.Add(SiteFrame.ToUnity(cell.x, bootstrap.GroundY(cell.x, cell.z) + 1.5f, cell.z));
+            }
+            return points;
+        }
+        IEnumerable<Vector3> Viewport(IReadOnlyList<string> ids) => WorldPoints(ids).Select(p => camera.GetComponent<Camera>().WorldToViewportPoint(p));
+        // Every point in front of the camera and inside the free part of the view.
+        bool InView(IReadOnlyList<string> ids) => Viewport(ids).All(v => v.z > 0f && Hud.BloomFree.Contains(v));
+        // The share of the free part's width and height that the hexes span.
+        (float, float) Open(IReadOnlyList<string> ids)
+        {
+            var view = Viewport(ids).ToList();
+            if (view.Count == 0) return (0f, 0f);
+            return ((view.Max(v => v.x) - view.Min(v => v.x)) / Hud.BloomFree.width, (view.Max(v => v.y) - view.Min(v => v.y)) / Hud.BloomFree.height);
+        }
     }
 
     /// <summary>
@@ -189,13 +213,11 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         // state.
         controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = spare, ["amount"] = 3 });
         yield return WaitFor(
-            () => OwnState().TryGetValue(spare, out int banked) && banked >= 1, 10);
+            () => SeedBench.Stored(controller.SeedBank, spare, controller.ServerNowMs) >= 1, 10);
         controller.AssignPouch("slot-10", spare);
         // Waits until the slots array has the tray's full length and its tenth entry holds spare.
         yield return WaitFor(
-            () => controller.State.TryGetValue("slots", out var tray) && tray is JArray list
-                && list.Count == Torlavex.PouchTray.Slots
-                && list[9] is JObject tenth && (string)tenth["plant"] == spare, 15);
+            () => ViewModelNow().Pouch.ElementAtOrDefault(9)?.Species == spare, 15);
         // The refresh and the two frames rebuild the cards before the label is queried.
         hud.ForceRefresh();
         yield return Frames(2);
@@ -242,7 +264,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
             yield return Press(key);
             yield return Frames(3);
             Check(controller.DecorMode
-                    && controller.ShortcutContextNow == ShortcutContext.Decorate
+                    && controller.ShortcutContextNow == ShortcutContext.Decor
                     && !controller.Jobs.Handles.Any(handle => !jobsBefore.Contains(handle)),
                 $"{key} opens Decorate and starts no job");
             yield return Press(key);
@@ -280,9 +302,21 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         }
         controller.ApplySelection(new[] { hexes[2].index }, SiteController.SelectOp.Replace);
         // Picking the plant gives M a target to move.
-        controller.PickPlant((string)tree["id"], PlantPick.Replace, null);
+        controller.PickPlant((string)tree["id"], PlantPick.Only, null);
         yield return Frames(3);
         yield return Press(Key.M);
         yield return ActWhen("Move", () => controller.Tool == SiteController.ToolKind.Move);
+
+        // Once the mode is on, 0 must not open Decorate over it; Esc then leaves the mode.
+        IEnumerator ActWhen(string what, System.Func<bool> on)
+        {
+            yield return WaitFor(on, 3);
+            Check(on(), $"{what} is on");
+            yield return Press((Key)GrassStreakSettle);
+            yield return Frames(3);
+            Check(!controller.DecorMode, $"0 in {what} does not open Decorate");
+            yield return Press(Key.Escape);
+            yield return Frames(3);
+        }
     }
 }
