@@ -278,16 +278,16 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         yield return Press(Key.B);
         // Each shortcut is paired with the condition showing it took effect: the spawn picker for
         // B, the fence tool for F.
-        yield return ActWhen("a brush", () => bootstrap.SpawnPicker.Active);
+        yield return ActWhen("a brush", () => controller.BrushSelect);
         SelectFenceStartHex();
         yield return Press(Key.F);
-        yield return ActWhen("a fence line", () => controller.Tool == SiteController.ToolKind.Fence);
+        yield return ActWhen("a fence line", () => controller.PathActive);
 
         controller.ApplySelection(new[] { hexes[0].index }, SiteController.SelectOp.Replace);
         yield return Frames(3);
         // The raze question opens on hexes[0], which was selected above.
         yield return Press((Key)PhotoGridWide);
-        yield return ActWhen("the raze question", () => controller.RazePrompt != null);
+        yield return ActWhen("the raze question", () => controller.PendingRaze != null);
         // The hex still holding residents shows that the press only opened the raze question.
         Check(SiteRules.Residents(WorldCells.Hex(World, hexes[0].index)).Count > 0,
             "0 at the raze question razes nothing");
@@ -305,7 +305,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         controller.PickPlant((string)tree["id"], PlantPick.Only, null);
         yield return Frames(3);
         yield return Press(Key.M);
-        yield return ActWhen("Move", () => controller.Tool == SiteController.ToolKind.Move);
+        yield return ActWhen("Move", () => controller.MoveHeld);
 
         // Once the mode is on, 0 must not open Decorate over it; Esc then leaves the mode.
         IEnumerator ActWhen(string what, System.Func<bool> on)
