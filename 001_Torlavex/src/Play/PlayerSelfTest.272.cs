@@ -5,6 +5,9 @@
  * controller.
  */
 using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Torlavex.World;
 using Torlavex.UI;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -85,6 +88,17 @@ namespace Torlavex.Play
             controller.Deselect();
             bootstrap.Interface.ForceRefresh();
             yield return Frames(3);
+
+            static bool HasSelection(SiteController c) => c.Selection.Count > 0 || c.SelectedAnimal != null;
+            // The selected hexes, then their neighbours.
+            IEnumerable<SiteData.Cell> NearSelection() => controller.Selection
+                .SelectMany(id => bootstrap.Site.CellsByIndex.TryGetValue(id, out var cell) ? (cell.neighbors ?? new List<string>()).Prepend(id) : Enumerable.Empty<string>())
+                .Distinct().Select(id => bootstrap.Site.CellsByIndex.TryGetValue(id, out var cell) ? cell : null).Where(cell => cell != null);
+            // Open ground, clear of plants and of the interface, in or beside the selected hexes.
+            Vector2? DeselectTapPoint() => NearSelection().Select(OpenGroundIn).FirstOrDefault(p => p.HasValue);
+            string DeselectMissDiagnostics() => string.Join("; ", controller.Selection.Take(6)
+                .Where(bootstrap.Site.CellsByIndex.ContainsKey)
+                .Select(id => $"{id} at {ScreenOf(bootstrap.Site.CellsByIndex[id])}, {GroundPointsIn(bootstrap.Site.CellsByIndex[id]).Count()} ground points on screen"));
         }
     }
 }
