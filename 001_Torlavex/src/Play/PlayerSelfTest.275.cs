@@ -256,6 +256,17 @@ namespace Torlavex.Play
             controller.StopFollow();
             controller.Deselect();
             yield return Frames(3);
+
+            // The test's own helpers.
+            // Frames the seeded hex, close enough for taps on it and its rows.
+            void TouchPopupScratch(SiteData.Cell cell) => Frame(cell, 22f);
+            bool RowHoldMenuShown() => hud.HoldMenuShown;
+            bool BrushMenuShown() => hud.HoldMenuShown;
+            bool RazeFilterOpened() => hud.FilterMenuOpen && hud.FilterMenuVerb == Verb.Raze;
+            bool RazeFilterReopened() => RazeFilterOpened();
+            bool IsOpenGroundWithoutPlant(SiteData.Cell cell) => cell.plantable && !cell.excluded
+                && SiteRules.Entries(Torlavex.Net.WorldCells.Hex(controller.World, cell.index)).Count == 0;
+            (SiteData.Cell, Vector2?) WithFingerPoint(SiteData.Cell cell) => (cell, OpenGroundIn(cell));
         }
     }
 }
