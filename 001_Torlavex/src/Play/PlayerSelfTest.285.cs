@@ -30,6 +30,11 @@ namespace Torlavex.Play
         /// </summary>
         IEnumerator ViewStill()
         {
+            static (Vector3 target, float distance, float pitch, float yaw) ViewPose(SiteCameraController view) => (view.Target, view.Distance, view.Pitch, view.Yaw);
+            // The same pose within a millimetre and a ten-thousandth of a radian.
+            static bool SamePose((Vector3 target, float distance, float pitch, float yaw) a, (Vector3 target, float distance, float pitch, float yaw) b) =>
+                (a.target - b.target).sqrMagnitude < 1e-6f && Mathf.Abs(a.distance - b.distance) < 1e-3f
+                && Mathf.Abs(a.pitch - b.pitch) < 1e-4f && Mathf.Abs(Mathf.DeltaAngle(a.yaw * Mathf.Rad2Deg, b.yaw * Mathf.Rad2Deg)) < 1e-4f * Mathf.Rad2Deg;
             var camera = bootstrap.CameraController;
             var start = Time.realtimeSinceStartup;
             // stillSince restarts whenever the pose changes, so the calm time is counted from the
@@ -296,6 +301,15 @@ namespace Torlavex.Play
             // this test touched are left as they were found.
             orbit.TwoFingerHoldSecondsForTest = restSeconds;
             controller.Deselect();
+        }
+
+        /// <summary>Clears the selection and shuts a hold menu left open.</summary>
+        IEnumerator DeselectAndCloseMenu()
+        {
+            bootstrap.Controller.Deselect();
+            if (bootstrap.Interface.HoldMenuShown) bootstrap.Interface.PhoneCaptureReset();
+            bootstrap.Interface.ForceRefresh();
+            yield return Frames(3);
         }
     }
 }
