@@ -32,7 +32,7 @@ namespace Torlavex.Play
             // position. A missing world or pouch gives an empty list, so the check fails and the
             // test stops.
             List<string> cards = pouch?.OfType<JObject>().Select(s => (string)s["species"]).ToList() ?? new List<string>();
-            int card = cards.FindIndex(s => s == ActiveTreeSpecies);
+            int card = cards.FindIndex(s => controller.Catalog.Get(s) is { } entry && (entry.form == "tree" || entry.form == "palm"));
             Check(card >= 0, "the pouch holds a tree (" + string.Join(", ", cards) + ")");
             if (card < 0) yield break;
             string species = cards[card];
@@ -58,8 +58,9 @@ namespace Torlavex.Play
             yield return Act(Pouch(card), string.Format("pouch card {0} ({1})", card + 1, name), false);
             // Planting counts as confirmed only when the site on that hex gains a loose.plant
             // entry. The next line reads it once more, so a 20-second timeout leaves planted null.
-            yield return WaitFor(() => World?["sites"]?.OfType<JObject>().FirstOrDefault(s => HexOf(s) == cell.index)?["loose"]?["plant"] != null, 20f);
-            JToken planted = World?["sites"]?.OfType<JObject>().FirstOrDefault(s => HexOf(s) == cell.index)?["loose"]?["plant"];
+            JObject PlantedNow() => SiteRules.Entries(HexOf(World, cell)).Select(e => e.Plant).FirstOrDefault(p => (string)p["species"] == species);
+            yield return WaitFor(() => PlantedNow() != null, 20f);
+            JToken planted = PlantedNow();
             Check(planted != null, "a click on the " + name + " card plants it in hex " + cell.index + ", and the authority confirms it");
             if (planted == null) yield break;
             yield return Snapshot("reopen-1-planted");
@@ -83,6 +84,7 @@ namespace Torlavex.Play
             Directory.CreateDirectory(DatafileLibrary.Folder);
             File.Copy(source, path);
             // These contents are taken before any load and compared after the repaired load.
+            static string BytesOf(string file) => Convert.ToBase64String(File.ReadAllBytes(file));
             string bytes = BytesOf(path);
             hud.OpenDatafilesForTest();
             yield return Frames(10);
