@@ -107,7 +107,7 @@ namespace Torlavex.Play
                 && !row.Text.Contains(RibbonTestName)
                 && row.Name?.Contains(RibbonTestName) != true,
                 "the tree's line has no mark and no name (" + row?.Text + ")");
-            yield return HoldInterface("1-picked");
+            yield return RibbonShot("1-picked");
 
             if (playTouch)
             {
@@ -124,7 +124,7 @@ namespace Torlavex.Play
                 }
                 Check(hud.HoldMenuShown && HoldFigureSlots() == 0,
                     "the tree's hold menu opens with no ribbon line");
-                yield return HoldInterface("2-menu");
+                yield return RibbonShot("2-menu");
                 hud.CloseHoldMenuForTest();
             }
             else
@@ -140,7 +140,7 @@ namespace Torlavex.Play
                 // Closing any menu that did open keeps it out of the captured frame and the
                 // species-list step.
                 if (hud.FieldMenuOpen) hud.CloseFilterMenu();
-                yield return HoldInterface("2-menu");
+                yield return RibbonShot("2-menu");
             }
             yield return Frames(5);
 
@@ -156,12 +156,18 @@ namespace Torlavex.Play
             Check(mixed != null && mixed.All(r => !r.RibbonRow && r.RibbonColor == null
                 && !r.Text.Contains(RibbonTestName)),
                 $"over {hexes.Count} hexes no line names or marks the tree");
-            yield return HoldInterface("3-species-list");
+            yield return RibbonShot("3-species-list");
 
             // The hidden ribbon must remain in the world so the check run can find it after a
             // restart.
             Check(Ribbons.Of(controller.Session.World, plantId).HasValue,
                 "the world still holds the record");
+
+            // A shot of the window at a step, when captures are asked for.
+            IEnumerator RibbonShot(string step)
+            {
+                if (CaptureDirectory != null) yield return SaveWindow($"ribbon-off-{layout}-{step}");
+            }
         }
     }
 }
