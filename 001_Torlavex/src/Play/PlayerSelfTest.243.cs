@@ -163,6 +163,8 @@ namespace Torlavex.Play
             Check(Ribbons.Of(controller.Session.World, plantId).HasValue,
                 "the world still holds the record");
 
+            // The ribbon lines and strips that show anywhere in the interface.
+            int HoldFigureSlots() => hud.InterfaceRoot.Query<VisualElement>().ToList().Count(e => e.name != null && e.name.StartsWith("ribbon") && Displayed(e));
             // A shot of the window at a step, when captures are asked for.
             IEnumerator RibbonShot(string step)
             {
