@@ -156,6 +156,7 @@ namespace Torlavex.Play
             // The point sits 3 units inside the coin's top-left bound, inside its touch area.
             yield return InterfaceClick(oneCoin, oneCoin.worldBound.min + Vector2.one * 3f, "a corner of the coin's touch area");
 
+            var siteMiddle = new Vector2(bootstrap.Site.ProjectCells.Average(p => p.x), bootstrap.Site.ProjectCells.Average(p => p.z));
             var framed = bootstrap.Site.cells.OrderBy(ArtTestCellOrder).First();
             bootstrap.CameraController.Frame(SiteFrame.ToUnity(framed.x, bootstrap.GroundY(framed.x, framed.z), framed.z),
                 LevelColourPlantElevation, 0.9f, -Mathf.PI / 2f);
@@ -215,6 +216,14 @@ namespace Torlavex.Play
             yield return Frames(6);
             // `Q` returns null once the sheet's element has been removed from the interface root.
             Check(hud.InterfaceRoot.Q("round-sheet") == null, "the sheet goes away");
+
+            // A tap at a panel point of the element, which must reach it.
+            IEnumerator InterfaceClick(VisualElement element, Vector2 panelPoint, string what) => TapInterface(element, what, false, true, panelPoint, null);
+            // Hexes nearest the project's middle first; a field tap wants one with no ambient animal by it.
+            float FromMiddle(Cell c) => (new Vector2(c.x, c.z) - siteMiddle).sqrMagnitude;
+            float ArtTestCellOrder(Cell c) => FromMiddle(c);
+            float FieldTestCellOrder(Cell c) => FromMiddle(c);
+            bool FieldTestCellFilter(Cell c) => c.plantable && !c.excluded && !NearAmbientAnimal(c);
         }
     }
 }
