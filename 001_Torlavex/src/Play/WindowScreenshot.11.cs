@@ -36,6 +36,18 @@ namespace Torlavex.Play
             public Vector2 focus;
             public Wildlife reviewWildlife;
             public int frames;
+            public LodCheckCapture.Walk lodWalk;
+            public DrivePath drive;
+            public float hz, zoomNear, zoomFar, zoomPitch, zoomYaw, panMeters;
+            public List<(string id, GameObject go)> cows;
+            public int leaveFrame;
+            public (Vector3 eye, float yaw) eyePose;
+            public GameObject goat;
+            public Vector3 goatStart;
+            public (string name, float yaw, float pitch, float zoom, float ox, float oy) start;
+
+            /// The drawn ground under a site point, falling back to the site's ground.
+            internal Vector3 GroundAt(float x, float z) => SiteFrame.ToUnity(x, StandingGround(x, z, bootstrap.GroundY), z);
 
             /// <summary>
             /// Checks in a fixed order: lodWalk first, then drive, then the path name, so a set
@@ -100,8 +112,8 @@ namespace Torlavex.Play
                     reviewWildlife.ReviewMode = Wildlife.ReviewDraw.BySize;
                     // Marks for this frame and for the frame before are passed as two matching
                     // arrays.
-                    reviewWildlife.SetReview(new[] { ReviewMark(5, frame, 5, 8, SearchRadius, eye), ReviewMark(9, frame, 3, 4, 300, eye) },
-                                             new[] { ReviewMark(5, frame - 1, 5, 8, SearchRadius, eye), ReviewMark(9, frame - 1, 3, 4, 300, eye) });
+                    reviewWildlife.SetReview(new[] { CrossingCreature(eye, 5, frame, 5, 8, SearchRadius), CrossingCreature(eye, 9, frame, 3, 4, 300) },
+                                             new[] { CrossingCreature(eye, 5, frame - 1, 5, 8, SearchRadius), CrossingCreature(eye, 9, frame - 1, 3, 4, 300) });
                 }
                 else if (path == "walk" || path == "dolly")
                 {
@@ -414,7 +426,7 @@ namespace Torlavex.Play
             {
                 if (plant == null) return (0, null);
                 var anchor = default(Torlavex.Net.WorldAnchors.PlantAnchor);
-                if (!Torlavex.Net.WorldAnchors.PlantAnchor.TryRead(plant, ref anchor))
+                if (!Torlavex.Net.WorldAnchors.PlantAnchor.TryRead(plant, out anchor))
                     return ((int)((double?)plant["growth"] ?? 1d), null);
                 double? growth = Torlavex.Net.WorldAnchors.Evaluate(ref anchor, controller.ServerNowMs).Growth;
                 return ((int)(growth ?? (double?)plant["growth"] ?? 1d), anchor.Rate);
@@ -609,7 +621,7 @@ namespace Torlavex.Play
                     return string.Format("{0}{1}{2} list {3} cursor {4} entries {5}", h.Id, h.Refused ? " refused" : "", h.Confirmed ? " confirmed" : "", walk.List.Count, walk.Cursor, walk.Entries.Count)
                         + " next " + (walk.Busy ? string.Format("{0} ms", walk.NextAt - now) : "none")
                         + (walk.Released ? " released" : "")
-                        + (walk.EndedAt is long ended ? string.Format(" ended {0} ms", ended - now) : "");
+                        + (walk.CancelledAt is long ended ? string.Format(" ended {0} ms", ended - now) : "");
                 }));
             }
 

@@ -128,7 +128,7 @@ namespace Torlavex.Play
             var start = views[viewIndex];
             // Scales a 150 m pan by how far the start view is zoomed relative to
             // ReferenceViews.Site[1]; a start zoom twice that view's gives 300 m.
-            float panMeters = 150f * start.zoom / ReferenceViews.Site[1].zoom;
+            float panMeters = 150f * start.zoom / ReferenceViews.Site[1].Item4;
 
             CameraControl.SiteCameraController controller = bootstrap.CameraController;
             // Reads the first and second values of -windowZoom, with 20 and 1200 as the fallbacks.
@@ -183,7 +183,7 @@ namespace Torlavex.Play
                 Debug.Log($"Window capture: goat path at {goatStart}.");
                 if (motionPath == "goat-eye")
                 {
-                    JObject state = bootstrap.View.Goats.First(g => g.goat == goat).state;
+                    JObject state = bootstrap.View.Goats.First(g => g.Root == goat).State;
                     (float cx, float cz) = SiteFrame.FromUnity(goat.transform.position);
                     float ex = cx + 2.5f, ez = cz;                   // a spot ahead of the goat, on the ground; the fallback if the path is missing
                     float gx = cx, gz = cz;
@@ -221,8 +221,8 @@ namespace Torlavex.Play
                     WorldView cowView = bootstrap.View;
                     // Sorting by id with ordinal comparison picks the same cow on every run,
                     // whatever order the scene lists them in.
-                    if (cowView != null) cows = cowView.Cows.Where(c => c.go != null && c.go.activeInHierarchy)
-                        .Select(c => (c.id, c.go)).OrderBy(c => c.id, StringComparer.Ordinal).ToList();   // the chosen cow, by id, not by scene order
+                    if (cowView != null) cows = cowView.Cows.Where(c => c.Root != null && c.Root.activeInHierarchy)
+                        .Select(c => (id: c.Id, go: c.Root)).OrderBy(c => c.id, StringComparer.Ordinal).ToList();   // the chosen cow, by id, not by scene order
                     if (cows.Count == 0) yield return new WaitForSecondsRealtime(.25f);
                 }
                 if (cows.Count == 0) { Debug.LogError("Window capture: no cow within 60 s (run it on ʻŌhiʻa Lani: WINDOW_SITE=ohia-lani)."); Application.Quit(2); yield break; }
@@ -236,7 +236,10 @@ namespace Torlavex.Play
             // without a message here.
             if (motionPath == "lod-walk" && lodWalk == null) { Application.Quit(2); yield break; }
             drive?.Prepare(bootstrap);
-            Pose(0);
+            var plan = new FramePlan { bootstrap = bootstrap, controller = controller, path = motionPath, focus = focus, reviewWildlife = reviewWildlife, frames = frames,
+                lodWalk = lodWalk, drive = drive, hz = hz, cows = cows, leaveFrame = leaveFrame, eyePose = eyePose, goat = goat, goatStart = goatStart,
+                zoomNear = zoomNear, zoomFar = zoomFar, zoomPitch = zoomPitch, zoomYaw = zoomYaw, start = start, panMeters = panMeters };
+            plan.Frame(0);
             // Sixty rendered frames pass before timing starts, so loading work does not distort
             // the first rows.
             for (int i = 0; i < 60; i++) yield return null;         // let the frame settle before counting
@@ -256,7 +259,7 @@ namespace Torlavex.Play
             var treeBounds = new List<(int, Bounds)>();
             // Tree bounds within 600 of the zoom-out view are gathered once, before the loop, and
             // reprojected every frame.
-            if (trees != null && bootstrap.Vegetation != null) bootstrap.Vegetation.CopyBounds(ZoomOutView(focus.x, focus.y), 600f, treeBounds);
+            if (trees != null && bootstrap.Vegetation != null) bootstrap.Vegetation.CopyBounds(plan.GroundAt(focus.x, focus.y), 600f, treeBounds);
             float sunRate = 0f;                                 // -windowMotionSunRate: the sun's speed as a multiple of the day cycle's
             string rateArg = Argument("-windowMotionSunRate");
             // Left at 0 when the argument is absent, which turns off sun motion and its report; a
@@ -271,7 +274,7 @@ namespace Torlavex.Play
                 // Set before posing, so anything reading MotionFrame during this frame sees the
                 // current index.
                 MotionFrame = f;
-                Pose(f);
+                plan.Frame(f);
                 if (sunRate != 0f)
                 {
                     // The hour follows from the frame's simulated time: with hourBase 6, hz 60, f
@@ -340,7 +343,7 @@ namespace Torlavex.Play
                         // The camera's presence cell, or empty when there is no site controller or
                         // no cell.
                         string playerHex = goatEyeControls != null ? goatEyeControls.PresenceCell ?? "" : "";
-                        Dictionary<string, JObject> goatStates = bootstrap.View.Goats.ToDictionary(g => g.id, g => g.state);
+                        Dictionary<string, JObject> goatStates = bootstrap.View.Goats.ToDictionary(g => g.Id, g => g.State);
                         string presence = (bootstrap.View.World?["presence"] as JObject) is JObject presenceState
                             ? (string)presenceState["cell"] ?? "" : "";
                         double serverNow = bootstrap.ServerNow;
@@ -351,7 +354,7 @@ namespace Torlavex.Play
                             // ignoring height.
                             float eyeMeters = Mathf.Sqrt((drawnX - playerX) * (drawnX - playerX) + (drawnZ - playerZ) * (drawnZ - playerZ));
                             if (eyeMeters > 30f) continue;
-                            goatReport.Append(FormattableString.Invariant($"{f},{Time.realtimeSinceStartupAsDouble - runStart:0.000},{goatId},{sampledX:0.000},{sampledZ:0.000},{drawnX:0.000},{drawnZ:0.000},{(moving ? 1 : 0)},{(attention ? 1 : 0)},{cycles:0.000},{eyeMeters:0.00},{DetailReadback(goatId, "currentIndex")},{playerHex},{presence},{DetailReadback(goatId, "lookedIn")},{LookLeftMs(goatId)},{DetailReadback(goatId, "motionStopReason")}\n"));
+                            goatReport.Append(FormattableString.Invariant($"{f},{Time.realtimeSinceStartupAsDouble - runStart:0.000},{goatId},{sampledX:0.000},{sampledZ:0.000},{drawnX:0.000},{drawnZ:0.000},{(moving ? 1 : 0)},{(attention ? 1 : 0)},{cycles:0.000},{eyeMeters:0.00},{GoatState(goatStates, goatId, "currentIndex")},{playerHex},{presence},{GoatState(goatStates, goatId, "lookedIn")},{GoatLookLeft(goatStates, goatId, serverNow)},{GoatState(goatStates, goatId, "motionStopReason")}\n"));
                         }
                     }
                 }
