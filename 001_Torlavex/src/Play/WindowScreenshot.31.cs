@@ -71,10 +71,10 @@ public sealed partial class WindowScreenshot : MonoBehaviour {
 		yield return new WaitForSecondsRealtime(2f);
 		scene.controller.SetSpecies(species);
 		// The job's area: the hexes nearest the focus that a plant click would take.
-		var near = ActionJobs.OrderByDistance(scene.site.cells.Where(scene.Usable), focus.x, focus.y);
+		var near = ActionJobs.OrderByDistance(scene.site.cells.Where(scene.IsBare), focus.x, focus.y);
 		// The focus moves onto the nearest usable cell that would take planting. If there is none,
 		// the parsed point stays.
-		var picked = near.FirstOrDefault(scene.TakesPlanting);
+		var picked = near.FirstOrDefault(scene.IsClearAround);
 		if (picked != null) {
 			focus = new Vector2(picked.x, picked.z);
 		}
@@ -88,9 +88,9 @@ public sealed partial class WindowScreenshot : MonoBehaviour {
 		// picks no cells.
 		var picture = scene.targets.Select(scene.CellOf).ToList();
 		var center = new Vector2(picture.Average(c => c.x), picture.Average(c => c.z));
-		scene.Aim(center.x, center.y, 34f, 0.72f, -1.2f);
+		scene.Frame(center.x, center.y, 34f, 0.72f, -1.2f);
 		yield return new WaitForSecondsRealtime(2f);
-		yield return scene.Capture("00-before", "the planting area before the job");
+		yield return scene.Shot("00-before", "the planting area before the job");
 		// 1: plant start: the chip lit, the first bars, a STOP.
 		var plantJob = scene.controller.StartJob(JobVerb.Plant, scene.targets, new JobOptions { Species = species });
 		if (plantJob == null) {
@@ -98,36 +98,36 @@ public sealed partial class WindowScreenshot : MonoBehaviour {
 			Application.Quit(3);
 			yield break;
 		}
-		yield return scene.Capture("01-plant-start", "10-hex planting job, the frame of the click: lit pouch card and chip, first bar");
-		// Captures are set by job-time milestones handed to UntilJobMs, not by fixed waits, so
+		yield return scene.Shot("01-plant-start", "10-hex planting job, the frame of the click: lit pouch card and chip, first bar");
+		// Captures are set by job-time milestones handed to WaitUntil, not by fixed waits, so
 		// frames match job progress.
-		yield return scene.UntilJobMs(plantJob, 1400);
-		yield return scene.Capture("02-plant-1s", "item 1 in progress, item 0 planted");
-		yield return scene.UntilJobMs(plantJob, 3600);
-		yield return scene.Capture("03-plant-3s", "3 planted, item 3 in progress");
-		yield return scene.UntilJobMs(plantJob, 5500);
+		yield return scene.WaitUntil(plantJob, 1400);
+		yield return scene.Shot("02-plant-1s", "item 1 in progress, item 0 planted");
+		yield return scene.WaitUntil(plantJob, 3600);
+		yield return scene.Shot("03-plant-3s", "3 planted, item 3 in progress");
+		yield return scene.WaitUntil(plantJob, 5500);
 		// 2: cancel halfway.
 		scene.controller.CancelJobs(JobVerb.Plant);
-		yield return scene.Capture("04-plant-cancelled", "cancelled halfway: 5 of 10 planted, the light is off, no bar");
+		yield return scene.Shot("04-plant-cancelled", "cancelled halfway: 5 of 10 planted, the light is off, no bar");
 		yield return new WaitForSecondsRealtime(3f);
-		yield return scene.Capture("05-plant-after", "3 s later: the authority's world, still 5 plants");
+		yield return scene.Shot("05-plant-after", "3 s later: the authority's world, still 5 plants");
 		// A fence run from the start nearest a point 20 m off the focus.
-		scene.start = ActionJobs.OrderByDistance(scene.site.cells.Where(scene.FenceStartable), focus.x + 20f, focus.y + 20f).First();
+		scene.start = ActionJobs.OrderByDistance(scene.site.cells.Where(scene.IsFreeBare), focus.x + 20f, focus.y + 20f).First();
 		// Averages the positive distances to the start's neighbours and uses 7 if there are none.
 		// For example, 6.8, 7.2 and 0 give 7.0.
-		scene.spacing = scene.start.neighbors.Select(scene.NeighborDistance).Where(d => d > 0f).DefaultIfEmpty(7f).Average();
+		scene.spacing = scene.start.neighbors.Select(scene.DistanceOf).Where(d => d > 0f).DefaultIfEmpty(7f).Average();
 		var removedCanopy = (scene.controller.World["removedCanopyIds"] as JArray)?.Select(id => (string)id).ToHashSet()
 			?? new HashSet<string>();
 		List<string> fence = null;
 		var routesTried = 0;
 		// Tries up to 3000 usable cells, nearest the start first. A route is kept only if it has
 		// no problem, exactly 31 cells (30 segments) and only clear cells.
-		foreach (var target in scene.site.cells.Where(scene.Usable).OrderBy(scene.DistanceFromStart).Take(3000)) {
+		foreach (var target in scene.site.cells.Where(scene.IsBare).OrderBy(scene.RingError).Take(3000)) {
 			routesTried++;
 			var route = SiteRules.FenceRoute(scene.start, target, scene.site, scene.controller.Locator,
 				WorldCells.Of(scene.controller.World), removedCanopy);
 			var cells = route.Item1;
-			if (route.Item2 != null || cells.Count != 31 || !cells.All(scene.IsClear)) {
+			if (route.Item2 != null || cells.Count != 31 || !cells.All(scene.IsNotTarget)) {
 				continue;
 			}
 			fence = cells;
@@ -146,37 +146,37 @@ public sealed partial class WindowScreenshot : MonoBehaviour {
 		var fenceRight = scene.site.CellsByIndex[fence[^1]];
 		var fenceCenter = new Vector2((fenceLeft.x + fenceRight.x) / 2f, (fenceLeft.z + fenceRight.z) / 2f);
 		// The far view scales with spacing. With 7 m that is 30 × 7 × 1.1 = 231.
-		scene.Aim(fenceCenter.x, fenceCenter.y, 30f * scene.spacing * 1.1f, OwlLean, -1.2f);
+		scene.Frame(fenceCenter.x, fenceCenter.y, 30f * scene.spacing * 1.1f, OwlLean, -1.2f);
 		scene.controller.SetTool(Tool.Fence);
 		yield return new WaitForSecondsRealtime(CarryToleranceDb);
 		// 3: fence start: the Fence button lit, the chip, the first bar.
-		var fenceJob = scene.controller.StartJob(JobVerb.Convert, fence);
+		var fenceJob = scene.controller.StartJob(JobVerb.Fence, fence);
 		if (fenceJob == null) {
 			Debug.LogError($"Jobs capture: the fence job did not start: {scene.controller.Jobs.LastProblem}");
 			Application.Quit(5);
 			yield break;
 		}
-		yield return scene.UntilJobMs(fenceJob, 600);
-		yield return scene.Capture("10-fence-start", "30-segment fence job: lit Fence button and chip, the first bar");
-		yield return scene.UntilJobMs(fenceJob, 8500);
-		yield return scene.Capture("11-fence-8s", "8 segments built, one bar over segment 8 (far view)");
+		yield return scene.WaitUntil(fenceJob, 600);
+		yield return scene.Shot("10-fence-start", "30-segment fence job: lit Fence button and chip, the first bar");
+		yield return scene.WaitUntil(fenceJob, 8500);
+		yield return scene.Shot("11-fence-8s", "8 segments built, one bar over segment 8 (far view)");
 		// Near view of the same job: the bar keeps its size on screen.
 		var item = fenceJob.ActiveItem(scene.controller.ServerNowMs) is var active && active.HasValue
 			? active.Value.Item1 : 8;
 		var window = scene.controller.Jobs.ItemPoint(fenceJob, item + 1)
 			?? ((double)fenceCenter.x, (double)fenceCenter.y);
-		scene.Aim((float)window.Item1, (float)window.Item2, 28f, 0.42f, -1.2f);
-		yield return scene.UntilJobMs(fenceJob, 9600);
-		yield return scene.Capture("12-fence-near", "near view of the same job: the bar keeps its size on screen");
+		scene.Frame((float)window.Item1, (float)window.Item2, 28f, 0.42f, -1.2f);
+		yield return scene.WaitUntil(fenceJob, 9600);
+		yield return scene.Shot("12-fence-near", "near view of the same job: the bar keeps its size on screen");
 		// Goes back to the same far view as before the close-up.
-		scene.Aim(fenceCenter.x, fenceCenter.y, 30f * scene.spacing * 1.1f, OwlLean, -1.2f);
-		yield return scene.UntilJobMs(fenceJob, 15500);
-		yield return scene.Capture("13-fence-15s", "15 segments, halfway");
+		scene.Frame(fenceCenter.x, fenceCenter.y, 30f * scene.spacing * 1.1f, OwlLean, -1.2f);
+		yield return scene.WaitUntil(fenceJob, 15500);
+		yield return scene.Shot("13-fence-15s", "15 segments, halfway");
 		// 4: cancel halfway: the bar gone, the Fence button dark, the authority's world unchanged.
-		scene.controller.CancelJobs(JobVerb.Convert);
-		yield return scene.Capture("14-fence-cancelled", "cancelled halfway: 15 segments stay, no more bars, the light is off");
+		scene.controller.CancelJobs(JobVerb.Fence);
+		yield return scene.Shot("14-fence-cancelled", "cancelled halfway: 15 segments stay, no more bars, the light is off");
 		yield return new WaitForSecondsRealtime(3f);
-		yield return scene.Capture("15-fence-after", "3 s later: the authority's world, still 15 segments");
+		yield return scene.Shot("15-fence-after", "3 s later: the authority's world, still 15 segments");
 		// 5: raze: the filter on the panel (default Only invasive), the confirm on the 14 hexes.
 		scene.controller.SetTool(Tool.Raze);
 		// Adds the four canopy cells without pasture or infrastructure nearest the planting centre
@@ -187,23 +187,23 @@ public sealed partial class WindowScreenshot : MonoBehaviour {
 			.Take(4);
 		var scope = picture.Concat(cooked).ToList();
 		scene.controller.RequestRaze(scope, center);
-		scene.Aim(center.x, center.y, 60f, 0.7f, -1.2f);
+		scene.Frame(center.x, center.y, 60f, 0.7f, -1.2f);
 		yield return new WaitForSecondsRealtime(CarryToleranceDb);
-		yield return scene.Capture("20-raze-confirm-invasive", "Raze on 14 hexes with the default filter, Only invasive: razes the kiawe, keeps the natives");
+		yield return scene.Shot("20-raze-confirm-invasive", "Raze on 14 hexes with the default filter, Only invasive: razes the kiawe, keeps the natives");
 		scene.controller.SetRazeFilter("all");
 		yield return new WaitForSecondsRealtime(1f);
-		yield return scene.Capture("21-raze-confirm-all", "the same hexes with the filter All");
+		yield return scene.Shot("21-raze-confirm-all", "the same hexes with the filter All");
 		// The filter goes back to invasive before confirming, so the job uses the default filter
 		// shown in the first frame.
 		scene.controller.SetRazeFilter("invasive");
 		yield return new WaitForSecondsRealtime(1f);
-		scene.controller.ConfirmRazeJob();
+		scene.controller.ConfirmRazeJob(false);
 		// Takes the newest running raze job. If none started, its capture is skipped and the run
 		// still ends with exit code 0.
 		var razeJob = scene.controller.Jobs.Running.LastOrDefault(j => j.Verb == JobVerb.Raze);
 		if (razeJob != null) {
-			yield return scene.UntilJobMs(razeJob, 1500);
-			yield return scene.Capture("22-raze-job", $"OK: a raze job of {razeJob.Total} hexes with the filter, red bars");
+			yield return scene.WaitUntil(razeJob, 1500);
+			yield return scene.Shot("22-raze-job", $"OK: a raze job of {razeJob.Total} hexes with the filter, red bars");
 			scene.controller.CancelJobs(JobVerb.Raze);
 		}
 		File.WriteAllLines(Path.Combine(scene.output, "log.txt"), scene.log);
@@ -211,7 +211,7 @@ public sealed partial class WindowScreenshot : MonoBehaviour {
 	}
 
 	IEnumerator MenusCapture(string folder) {
-		var scene = new MenusScene();
+		var scene = new HudScene();
 		scene.output = Path.Combine(folder, "menus");
 		Directory.CreateDirectory(scene.output);
 		var bootstrap = GetComponent<SiteBootstrap>();
@@ -240,9 +240,9 @@ public sealed partial class WindowScreenshot : MonoBehaviour {
 		}
 		scene.hud = bootstrap.Interface;
 		var pairs = new List<MenuSizingProbe.Pair>();
-		// The probe fills pairs and calls scene.CaptureMenu for its screenshots. It runs to
+		// The probe fills pairs and calls scene.Shot for its screenshots. It runs to
 		// completion before any line is logged.
-		yield return MenuSizingProbe.Run(scene.hud, controller, bootstrap, pairs, scene.CaptureMenu);
+		yield return MenuSizingProbe.Run(scene.hud, controller, bootstrap, pairs, scene.Shot);
 		var log = new List<string>();
 		foreach (var pair in pairs) {
 			// Sizes within 0.5 count as equal. For example, Child 120.3 and Of 120.6 differ by
@@ -253,11 +253,5 @@ public sealed partial class WindowScreenshot : MonoBehaviour {
 		}
 		File.WriteAllLines(Path.Combine(scene.output, "log.txt"), log);
 		Application.Quit(0);
-	}
-
-	private sealed partial class MenusScene {
-		public Torlavex.UI.Hud hud;
-
-		public string output;
 	}
 }
