@@ -84,6 +84,16 @@ namespace Torlavex.Play
 			}
 			bootstrap.CameraController.enabled = false;
 			Camera camera = Camera.main;
+			var scene = new HumpbackScene { bootstrap = bootstrap, output = output, camera = camera };
+			// Hands the sea and the hover back to the game before quitting.
+			void RestoreSettings ()
+			{
+				OceanLife.ForcedEvents = null;
+				OceanLife.ForcedTracks = null;
+				OceanLife.Clock = null;
+				OceanLife.LogShips = false;
+				SiteController.HideHover = false;
+			}
 			float vertical = camera.fieldOfView;
 			// The count must parse and exceed 10, else 540 frames are used, which is 18 s at 30
 			// frames a second.
@@ -128,7 +138,7 @@ namespace Torlavex.Play
 				if ((chosen - wanted).magnitude > 900f) continue; // no mapped place that way
 				// ClearView also returns the viewpoint it settled on, which replaces lanai; its
 				// distance from frontMid is later written as lanaiStepMetres.
-				var view = ClearView (site, HeightAhead, frontMid, chosen, site.seaY, out bool open);
+				var view = ClearView (site, scene.Ground, frontMid, chosen, site.seaY, out bool open);
 				if (spot == Vector2.zero)
 				{
 					spot = chosen; // the fallback when no bearing has a clear view
@@ -161,19 +171,20 @@ namespace Torlavex.Play
 			// The breach is 3.5 s after the seed epoch.
 			double t0 = 1e12;
 			uint seed = 0x00C0FFEEu;
-			var events = new List<Humpbacks.Event> {Event (Humpbacks.Kind.Blow, 0.0, 8f), Event (Humpbacks.Kind.Breach, 3.5, 13f), Event (Humpbacks.Kind.Fluke, 14.0, 9f)};
+			scene.t0 = t0; scene.spot = spot; scene.heading = heading; scene.seed = seed; scene.lanai = lanai; scene.toSea = toSea;
+			var events = new List<Humpbacks.Event> {scene.MakeEvent (Humpbacks.Kind.Blow, 0.0, 8f), scene.MakeEvent (Humpbacks.Kind.Breach, 3.5, 13f), scene.MakeEvent (Humpbacks.Kind.Fluke, 14.0, 9f)};
 			OceanLife.ForcedEvents = events;
 			OceanLife.LogShips = true;
 			// Unit vector at right angles to the sea direction, turned 90° anticlockwise.
-			Vector2 across = new Vector2 (-toSea.y, toSea.x);
-			var second0 = ShipTracks.SecondOfDay (t0);
-			var cargo = OceanTrack ("cargo", CelGoatModelYaw, 30f, 0f, 7000f, 380f, 14f, 1f);
-			SeedTrack (cargo);
-			var tug = OceanTrack ("tug", 38f, 11f, 420f, 11000f, -650f, 8f, -1f);
-			SeedTrack (tug);
+			Vector2 across = scene.across = new Vector2 (-toSea.y, toSea.x);
+			scene.second0 = ShipTracks.SecondOfDay (t0);
+			var cargo = scene.MakeTrack ("cargo", CelGoatModelYaw, 30f, 0f, 7000f, 380f, 14f, 1f);
+			scene.ShiftTrack (cargo);
+			var tug = scene.MakeTrack ("tug", 38f, 11f, 420f, 11000f, -650f, 8f, -1f);
+			scene.ShiftTrack (tug);
 			OceanLife.ForcedTracks = new List<ShipTracks.Track> {cargo, tug};
-			double clock = t0;
-			OceanLife.Clock = Clock;
+			scene.clock = t0;
+			OceanLife.Clock = scene.Now;
 			// Format slots 6 and 7 appear before 2 to 5 in the text; the argument order must still
 			// match the numbers. whaleKm is metres over 1000, so 3120 m prints as 3.12.
 			notes.Add (string.Format (CultureInfo.InvariantCulture, "  \"lanai\": [{0:0.0}, {1:0.0}], \"lanaiStepMetres\": {6:0.0}, \"clearView\": {7}, \"whaleSpot\": [{2:0}, {3:0}], \"whaleKm\": {4:0.00}, \"hour\": {5:0.00}",
@@ -192,14 +203,14 @@ namespace Torlavex.Play
 					// Clock values are in milliseconds from t0: frame 0 is 2.5 s, and frame 539 is
 					// 2500 + 539 × 33.33 ≈ 20467 ms, so the default clip spans the breach at 3.5 s
 					// and the fluke at 14 s.
-					clock = t0 + 2500.0 + frame * (1000.0 / 30.0);
-					Eye2 (eye, target, fov);
+					scene.clock = t0 + 2500.0 + frame * (1000.0 / 30.0);
+					scene.Aim (eye, target, fov);
 					// The 60 settling frames run only before the first frame of each pass, after
 					// the camera has moved.
 					if (frame == 0)
 						for (int settle = 0; settle < 60; settle++)
 							yield return null;
-					yield return Frame (string.Format ("{0}-{1:000}.jpg", clipName, frame));
+					yield return scene.Shot (string.Format ("{0}-{1:000}.jpg", clipName, frame));
 				}
 			}
 			// The delay is the eye-to-whale distance over 343 m/s, the speed of sound; 3000 m
@@ -216,7 +227,7 @@ namespace Torlavex.Play
 			{
 				// Only this site has an entrance viewpoint, at fixed site coordinates, checked for
 				// a clear line to the same whale place.
-				Vector2 entrance = ClearView (site, HeightAhead, new Vector2 (-246f, 124f), spot, site.seaY, out bool entranceOpen);
+				Vector2 entrance = ClearView (site, scene.Ground, new Vector2 (-246f, 124f), spot, site.seaY, out bool entranceOpen);
 				if (!entranceOpen)
 				{
 					Debug.LogError ("Ocean capture: no clear view toward the whale from the entrance (mapped crowns block it).");
@@ -226,11 +237,11 @@ namespace Torlavex.Play
 				}
 				Vector3 entranceEye = SiteFrame.ToUnity (entrance.x, bootstrap.GroundY (entrance.x, entrance.y) + 1.6f, entrance.y);
 				// 5.6 s after t0, which is 2.1 s after the breach starts.
-				clock = t0 + 5600.0;
-				Eye2 (entranceEye, target, vertical);
-				yield return Snap ("entrance.jpg");
-				Eye2 (entranceEye, target, 8f);
-				yield return Snap ("entrance-tele.jpg");
+				scene.clock = t0 + 5600.0;
+				scene.Aim (entranceEye, target, vertical);
+				yield return scene.SettleAndShot ("entrance.jpg");
+				scene.Aim (entranceEye, target, 8f);
+				yield return scene.SettleAndShot ("entrance-tele.jpg");
 				notes.Add (string.Format (CultureInfo.InvariantCulture, "  \"entrance\": [{0:0.0}, {1:0.0}], \"entranceWhaleKm\": {2:0.00}", entrance.x, entrance.y, (spot - entrance).magnitude / 1000f));
 			}
 
@@ -244,10 +255,10 @@ namespace Torlavex.Play
 			(string, double)[] whalePictures = {("breach", 5.6), ("blow", 2.1), ("fluke", 18.0)};
 			foreach (var (kind, at) in whalePictures)
 			{
-				clock = t0 + at * 1000.0;
-				Humpbacks.Event player = events.First (e => e.startMs <= clock);
+				scene.clock = t0 + at * 1000.0;
+				Humpbacks.Event player = events.First (e => e.startMs <= scene.clock);
 				// The pose is taken at the seconds elapsed since the chosen event's start.
-				Humpbacks.Pose (in player, (float)((clock - player.startMs) / 1000.0), out Vector3 place, out Quaternion rotation);
+				Humpbacks.Pose (in player, (float)((scene.clock - player.startMs) / 1000.0), out Vector3 place, out Quaternion rotation);
 				Vector3 dorsalAt = SiteFrame.ToUnity (player.at.x, seaLevel, player.at.y) + place;
 				Vector3 over = rotation * Vector3.right;
 				over.y = 0;
@@ -257,8 +268,8 @@ namespace Torlavex.Play
 				// others 25 m along the whale's flattened right axis; the eye is always 3 m above
 				// the sea.
 				Vector3 side = kind == "fluke" ? beam * 25f : over * 25f;
-				Eye2 (new Vector3 (dorsalAt.x, seaLevel + 3f, dorsalAt.z) + side, dorsalAt + Vector3.up * (kind == "fluke" ? 2f : 0f), vertical);
-				yield return Snap ($"whale-25m-{kind}.jpg");
+				scene.Aim (new Vector3 (dorsalAt.x, seaLevel + 3f, dorsalAt.z) + side, dorsalAt + Vector3.up * (kind == "fluke" ? 2f : 0f), vertical);
+				yield return scene.SettleAndShot ($"whale-25m-{kind}.jpg");
 			}
 			// One ship at a time, 2.5 km out along the look, seen from off its beam.
 			string[] shipKinds = {"tug", "barge", "cargo", "roro", "tanker", "cruise", "fishing", "sail", "motor", "workboat"};
@@ -277,15 +288,15 @@ namespace Torlavex.Play
 				// The whales are cleared, so each ship picture shows that ship alone.
 				OceanLife.ForcedEvents = new List<Humpbacks.Event> ();
 				// 43,200,000 ms is 43,200 s, the middle of the track's 0 to 86400 span.
-				clock = 43_200_000.0;
+				scene.clock = 43_200_000.0;
 				Vector3 bow = SiteFrame.ToUnity (shipDown.x, seaLevel, shipDown.y);
 				// The eye stands at least 25 m off and farther for long hulls.
 				float offBeam = Mathf.Max (25f, shipLength * CarryToleranceDb);
 				// Eye height is the larger of 4 m and 12% of the length, and the aim point the
 				// smaller of 8 m and 6%: a 280 m cruise ship gives a 33.6 m eye and an 8 m aim, a
 				// 38 m tug a 4.56 m eye and a 2.28 m aim.
-				Eye2 (bow - new Vector3 (toSea.x, 0f, -toSea.y) * offBeam + Vector3.up * Mathf.Max (4f, shipLength * 0.12f), bow + Vector3.up * Mathf.Min (8f, shipLength * 0.06f), vertical);
-				yield return Snap ($"ship-{shipKind}.jpg");
+				scene.Aim (bow - new Vector3 (toSea.x, 0f, -toSea.y) * offBeam + Vector3.up * Mathf.Max (4f, shipLength * 0.12f), bow + Vector3.up * Mathf.Min (8f, shipLength * 0.06f), vertical);
+				yield return scene.SettleAndShot ($"ship-{shipKind}.jpg");
 			}
 			if (lighting != null)
 			{
@@ -299,31 +310,31 @@ namespace Torlavex.Play
 
 			// The seaward overview from 900 m up behind the lanai: with everything, without the ocean life, ships only,
 			// the whale only, and once at 13:00.
-			clock = t0 + (3.5 + Humpbacks.BreachImpact + 0.6) * 1000.0;
+			scene.clock = t0 + (3.5 + Humpbacks.BreachImpact + 0.6) * 1000.0;
 			// 300 m back from the viewpoint, away from the sea, and 900 m above sea level, looking
 			// at the whale place.
 			Vector3 overlook = SiteFrame.ToUnity (lanai.x - toSea.x * 300f, seaLevel + 900f, lanai.y - toSea.y * 300f);
-			Eye2 (overlook, whale, vertical);
-			yield return Snap ("overview.jpg");
+			scene.Aim (overlook, whale, vertical);
+			yield return scene.SettleAndShot ("overview.jpg");
 			// Disabling the component leaves the sea empty of whales and ships; it is re-enabled
 			// before the next pictures.
 			ocean.enabled = false;
-			yield return Snap ("overview-off.jpg");
+			yield return scene.SettleAndShot ("overview-off.jpg");
 			ocean.enabled = true;
 			// Empty events with the two tracks give ships only; the next swap, empty tracks with
 			// the events, gives the whale only.
 			OceanLife.ForcedEvents = new List<Humpbacks.Event> ();
-			yield return Snap ("overview-ships.jpg");
+			yield return scene.SettleAndShot ("overview-ships.jpg");
 			OceanLife.ForcedEvents = events;
 			OceanLife.ForcedTracks = new List<ShipTracks.Track> ();
-			yield return Snap ("overview-whale.jpg");
+			yield return scene.SettleAndShot ("overview-whale.jpg");
 			OceanLife.ForcedTracks = new List<ShipTracks.Track> {cargo, tug};
 			if (lighting != null)
 			{
 				lighting.hour = 13f;
 				lighting.Apply ();
 			}
-			yield return Snap ("overview-day.jpg");
+			yield return scene.SettleAndShot ("overview-day.jpg");
 			if (lighting != null)
 			{
 				lighting.hour = whaleHour;
@@ -332,9 +343,9 @@ namespace Torlavex.Play
 
 			// The frame cost: the lanai view at the breach, with the ocean life and without, each timed on the wall clock
 			// over the same number of frames after the same settling.
-			Eye2 (eye, target, vertical);
+			scene.Aim (eye, target, vertical);
 			// Both timed runs hold the clock at the breach's impact moment.
-			clock = t0 + (3.5 + Humpbacks.BreachImpact) * 1000.0;
+			scene.clock = t0 + (3.5 + Humpbacks.BreachImpact) * 1000.0;
 			const int framesEach = 120;
 			var elapsed = new float[2];
 			for (int variant = 0; variant < 2; variant++)
