@@ -31,6 +31,7 @@ namespace Torlavex.Play {
         UnityEngine.Vector2 rowMiddle;
         System.Collections.Generic.Dictionary<string, Newtonsoft.Json.Linq.JObject> dead;
         System.Collections.Generic.HashSet<string> died;
+        System.Collections.Generic.List<string> species;
         System.Collections.Generic.Dictionary<string, (UnityEngine.Vector2 Aim, float GroundAt, bool Joined, float PutDown)> lastAims;
 
 /// <summary>
@@ -75,7 +76,7 @@ namespace Torlavex.Play {
             // A blank list, or a value starting with "-", falls back to three default species.
             // Otherwise entries are split on commas, trimmed, and empty ones dropped: "kiawe,
             // ,wiliwili" gives kiawe and wiliwili.
-            var species = (string.IsNullOrWhiteSpace(speciesList) || speciesList.StartsWith("-") ? "kiawe,wiliwili,acacia-koa" : speciesList)
+            species = (string.IsNullOrWhiteSpace(speciesList) || speciesList.StartsWith("-") ? "kiawe,wiliwili,acacia-koa" : speciesList)
                 .Split(',', StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).ToList();
             // ToList copies the unknown names first, so removing them from species does not change
             // the sequence being enumerated.
@@ -94,7 +95,7 @@ namespace Torlavex.Play {
             // searched; without one, CapturePlace.Headings supplies candidates around the default
             // heading of π.
             var yawSet = Argument("-captureDeadTreesYaw") != null;
-            var yaw = ParseFloat(Argument("-captureDeadTreesYaw"), Mathf.PI);
+            var yaw = Fraction(Argument("-captureDeadTreesYaw"), Mathf.PI);
             // A bare flag with no value, so it is looked up directly in LaunchArguments.All
             // instead of through Argument.
             var closeShots = Array.IndexOf(LaunchArguments.All, "-captureDeadTreesClose") >= 0;
@@ -104,7 +105,7 @@ namespace Torlavex.Play {
             if (lib != null)
             {
                 lib.advanceTime = false;
-                lib.hour = ParseFloat(Argument("-captureDeadTreesHour"), 10.5f);
+                lib.hour = Fraction(Argument("-captureDeadTreesHour"), 10.5f);
                 lib.Apply();
             }
 
@@ -134,7 +135,7 @@ namespace Torlavex.Play {
             // A positive -captureDyingCost starts a cost run. It replaces the species list with
             // that many kiawe, places them on spaced hexes instead of a row, and later ends early
             // through DyingCostRun.
-            int costTrees = (int)ParseFloat(Argument("-captureDyingCost"), 0f);
+            int costTrees = (int)Fraction(Argument("-captureDyingCost"), 0f);
             if (costTrees > 0)
             {
                 species = Enumerable.Repeat("kiawe", costTrees).ToList();
@@ -177,7 +178,7 @@ namespace Torlavex.Play {
                 var open = new List<Vector2>();
                 foreach (var head in headings)
                 {
-                    if (DeadTreesRow(seen, head) != null)
+                    if (TreeRow(seen, head) != null)
                     {
                         open.Add(head);
                     }
@@ -209,7 +210,7 @@ namespace Torlavex.Play {
             // The search kept only positions and headings, so the yaw follows the chosen heading
             // and the row is rebuilt from the chosen place.
             yaw = DeadTreesYaw(foundPlace.Heading);
-            row = DeadTreesRow(foundPlace.Place, foundPlace.Heading);
+            row = TreeRow(foundPlace.Place, foundPlace.Heading);
             if (row == null)
             {
                 Debug.LogError($"Dead-tree capture: found place {foundPlace} lost its plantable row.");
@@ -232,7 +233,7 @@ namespace Torlavex.Play {
                     ["amount"] = several ? 45 : 3,
                 });
             }
-            yield return WaitGone(10f);
+            yield return AwaitDecisions(controller, 10f);
 
             // behind is the negation of the (sin yaw, cos yaw) heading; for the default yaw π it
             // is (0, 1).
@@ -288,19 +289,19 @@ namespace Torlavex.Play {
                     Debug.LogError($"Dead-tree capture: planting {species[t]} in {row[t].index} was not queued: {reason}.");
                 }
             }
-            yield return WaitGone(10f);
+            yield return AwaitDecisions(controller, 10f);
 
             // Gives the world up to 10 s to show every planted tree. Trees still missing after
             // that are logged and left out of trees, so later steps iterate trees and never row.
             giveUpAt = Time.realtimeSinceStartup + 10f;
-            while (Enumerable.Range(0, species.Count).Any(i => controller.Plant(row[i].index, species[i]) == null) &&
+            while (Enumerable.Range(0, species.Count).Any(i => PlantAt(controller.World, row[i].index, species[i]) == null) &&
                    Time.realtimeSinceStartup < giveUpAt)
             {
                 yield return null;
             }
             for (int t = 0; t < species.Count; t++)
             {
-                var planted = controller.Plant(row[t].index, species[t]);
+                var planted = PlantAt(controller.World, row[t].index, species[t]);
                 if (planted != null)
                 {
                     trees.Add((species[t], row[t], (string)planted["id"]));
@@ -355,22 +356,22 @@ namespace Torlavex.Play {
                             ["cell"] = tree.Item2.index,
                             ["target"] = "all",
                         }, null, true);
-                        yield return WaitGone(10f);
+                        yield return AwaitDecisions(controller, 10f);
                         controller.Submit(new JObject {
                             ["type"] = "plant",
                             ["cell"] = tree.Item2.index,
                             ["species"] = tree.Item1,
                             ["placement"] = "centered",
                         }, null, true);
-                        yield return WaitGone(10f);
+                        yield return AwaitDecisions(controller, 10f);
                         float replantBy = Time.realtimeSinceStartup + 10f;
-                        while (controller.Plant(tree.Item2.index, tree.Item1) == null && Time.realtimeSinceStartup < replantBy)
+                        while (PlantAt(controller.World, tree.Item2.index, tree.Item1) == null && Time.realtimeSinceStartup < replantBy)
                         {
                             yield return null;
                         }
                         // tree is a value-tuple copy, so the new id must be written both to the
                         // local and back into trees[t].
-                        var replanted = controller.Plant(tree.Item2.index, tree.Item1);
+                        var replanted = PlantAt(controller.World, tree.Item2.index, tree.Item1);
                         if (replanted == null)
                         {
                             // A failed replant ends the attempts for this tree, and the warning
@@ -402,7 +403,7 @@ namespace Torlavex.Play {
                         ["cell"] = tree.Item2.index,
                     });
                 }
-                yield return WaitGone(10f);
+                yield return AwaitDecisions(controller, 10f);
                 yield return new WaitForSecondsRealtime(1f);
             }
 
@@ -423,7 +424,7 @@ namespace Torlavex.Play {
                 // The stage comes from the world record and the pose from the view, so any
                 // mismatch between the two shows up in the notes.
                 Note($"{tree.Item1} {tree.Item3} in hex {tree.Item2.index} at {tree.Item2.x:0.0},{tree.Item2.z:0.0}, " +
-                    $"stage {(int?)controller.Plant(tree.Item2.index, tree.Item1)?["growth"]}, pose {view.PlantOf(tree.Item3)?.CurrentPose:0.00}");
+                    $"stage {(int?)PlantAt(controller.World, tree.Item2.index, tree.Item1)?["growth"]}, pose {view.PlantOf(tree.Item3)?.CurrentPose:0.00}");
             }
 
             // Only in row mode, with grass rendering on and a locator present. Sample points along
@@ -434,7 +435,7 @@ namespace Torlavex.Play {
                 var extraRaze = new HashSet<string>(StringComparer.Ordinal);
                 foreach (var tree in trees)
                 {
-                    var grown = controller.Plant(tree.Item2.index, tree.Item1);
+                    var grown = PlantAt(controller.World, tree.Item2.index, tree.Item1);
                     if (grown == null)
                     {
                         continue;
@@ -492,7 +493,7 @@ namespace Torlavex.Play {
                     {
                         controller.Submit(new JObject { ["type"] = "raze", ["cell"] = neighbour, ["target"] = "all" }, null, true);
                     }
-                    yield return WaitGone(10f);
+                    yield return AwaitDecisions(controller, 10f);
                     float quietBy = Time.realtimeSinceStartup + 0.5f;
                     while (Time.realtimeSinceStartup < quietBy)
                     {
@@ -532,19 +533,19 @@ namespace Torlavex.Play {
             int shotNo = 1;
             // A positive -captureDyingClip gives a frame rate for a dying clip, which replaces the
             // dying stills.
-            float dyingFor = ParseFloat(Argument("-captureDyingClip"), 0f);
+            float dyingFor = Fraction(Argument("-captureDyingClip"), 0f);
             if (dyingFor > 0f)
             {
                 string clip = Path.Combine(outputDir, "clip");
                 Directory.CreateDirectory(clip);
                 // The clip tree index is clamped into trees, so an out-of-range value picks the
                 // first or last tree.
-                int aboutTree = Mathf.Clamp((int)ParseFloat(Argument("-captureDyingClipTree"), 0f),
+                int aboutTree = Mathf.Clamp((int)Fraction(Argument("-captureDyingClipTree"), 0f),
                     0, trees.Count - 1);
                 // The default distance is the larger of 14 and 1.7 times the tree's height: a 10 m
                 // tree gives 17 m.
                 var (subject, treeMetres, _, heading) = DyingClipFocus(trees[aboutTree]);
-                var distance = ParseFloat(Argument("-captureDyingClipDistance"),
+                var distance = Fraction(Argument("-captureDyingClipDistance"),
                     Mathf.Max(14f, treeMetres * 1.7f));
                 // Under 10 m, the camera stands on the ground that far out along the heading and
                 // looks back at the subject from 3 m, with a default pitch of -0.30. Otherwise it
@@ -555,14 +556,14 @@ namespace Torlavex.Play {
                     var away = (subject - at).normalized;
                     cameraControl.Frame(
                         SiteFrame.ToUnity(at.x, bootstrap.GroundY(at.x, at.y), at.y), 3f,
-                        ParseFloat(Argument("-captureDyingClipPitch"), -0.30f),
+                        Fraction(Argument("-captureDyingClipPitch"), -0.30f),
                         Mathf.Atan2(-away.x, -away.y));
                 }
                 else
                 {
                     cameraControl.Frame(
                         SiteFrame.ToUnity(subject.x, bootstrap.GroundY(subject.x, subject.y) + Mathf.Max(1.5f, treeMetres * 0.45f), subject.y),
-                        distance, ParseFloat(Argument("-captureDyingClipPitch"),
+                        distance, Fraction(Argument("-captureDyingClipPitch"),
                             distance >= AdoptedChaseField ? 0.45f : 0.22f), heading);
                 }
                 // The view is settled before the subject is recorded. A close clip also gets an
@@ -648,7 +649,7 @@ namespace Torlavex.Play {
                 Debug.LogError($"Dead-tree capture: {tree.Item1} {tree.Item3} is not a snag: {FallSeed(tree.Item3)}.");
             }
 
-            float fallFor = ParseFloat(Argument("-captureFallClip"), 0f);
+            float fallFor = Fraction(Argument("-captureFallClip"), 0f);
             if (fallFor > 0f)
             {
                 yield return FallClip(Mathf.Max(1, Mathf.RoundToInt(fallFor)));
@@ -716,7 +717,7 @@ namespace Torlavex.Play {
                 // Fall marks default to 0.6 and 1.6, with 1 as ParseFloat's fallback for an entry
                 // it cannot parse.
                 var fallMarks = (Argument("-captureFallTimes") ?? "0.6,1.6")
-                    .Split(',').Select(m => ParseFloat(m, 1f)).ToList();
+                    .Split(',').Select(m => Fraction(m, 1f)).ToList();
                 for (int p = 0; p < fallMarks.Count; p++)
                 {
                     float at = fallMarks[p];

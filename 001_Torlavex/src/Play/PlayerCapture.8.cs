@@ -43,7 +43,7 @@ namespace Torlavex.Play
             // A null infrastructure or canopies list counts as empty.
             if ((cell.infrastructure?.Count ?? 0) > 0 || (cell.canopies?.Count ?? 0) > 0)
                 return false;
-            return !HubConnected(WorldCells.Hex(controller.World, cell.index));
+            return !(WorldCells.Hex(controller.World, cell.index) is JObject);
         }
 
         // The plantable cell nearest a position, or null. Looks at the

@@ -25,7 +25,7 @@ namespace Torlavex.Play {
 		/// Если коровы нет за 60 с, меряются только другие звери.
 		/// </summary>
 		private IEnumerator CowPoseCapture(string folder) {
-			CowPoseRig rig = new CowPoseRig();
+			CowPoseScene rig = new CowPoseScene();
 			rig.output = Path.Combine(folder, "cow-poses");
 			Directory.CreateDirectory(rig.output);
 			rig.bootstrap = GetComponent<SiteBootstrap>();
@@ -58,6 +58,8 @@ namespace Torlavex.Play {
 			}
 			rig.id = null;
 			rig.root = null;
+			// Cows are taken breed by breed, in the order CowBreed lists them.
+			int PickOrder(string id) => (int)CowLook.Breed(GoatLook.Hash(id));
 			deadline = Time.realtimeSinceStartup + 60f;
 			while (rig.root == null && Time.realtimeSinceStartup < deadline) {
 				// Sorting by id first keeps the choice repeatable: LINQ's OrderBy is stable, so
@@ -117,18 +119,18 @@ namespace Torlavex.Play {
 			rig.lookDistance = 7f;
 			rig.lookHeight = 1.2f;
 			rig.samples = new List<(float, (Vector3, float)[])>();
-			yield return rig.Settle(2f);
-			rig.Look("side", 7f, 1.2f);
-			yield return rig.Settle(2.5f);
-			yield return rig.Shoot("stand-side.jpg");
-			rig.Look("quarter", 6.5f, 1.4f);
-			yield return rig.Settle(CarryToleranceDb);
-			yield return rig.Shoot("stand-quarter.jpg");
+			yield return rig.Hold(2f);
+			rig.Aim("side", 7f, 1.2f);
+			yield return rig.Hold(2.5f);
+			yield return rig.Shot("stand-side.jpg");
+			rig.Aim("quarter", 6.5f, 1.4f);
+			yield return rig.Hold(CarryToleranceDb);
+			yield return rig.Shot("stand-quarter.jpg");
 
 			rig.script.activity = "graze";
-			rig.Look("side", 7f, 1.2f);
-			yield return rig.Settle(3f);
-			yield return rig.Shoot("graze-side.jpg");
+			rig.Aim("side", 7f, 1.2f);
+			yield return rig.Hold(3f);
+			yield return rig.Shot("graze-side.jpg");
 
 			var gaits = new (float Speed, string Activity)[] {
 				(1f, "walk"),
@@ -140,63 +142,63 @@ namespace Torlavex.Play {
 				float speed = gaits[i].Speed;
 				string gait = gaits[i].Activity;
 				rig.script.activity = "walk";
-				rig.script.velocity = rig.Forward() * speed;
-				rig.Look("side", 7f, 1.2f);
+				rig.script.velocity = rig.Heading() * speed;
+				rig.Aim("side", 7f, 1.2f);
 				// The first, unlabelled sample is a warm-up at the new speed. Clearing afterwards
 				// means the report covers only the labelled 4 s window.
-				yield return rig.Sample(CarryToleranceDb, null, 0f);
+				yield return rig.Record(CarryToleranceDb, null, 0f);
 				rig.samples.Clear();
-				yield return rig.Sample(4f, gait, 0.15f);
+				yield return rig.Record(4f, gait, 0.15f);
 				rig.Report(gait, speed);
 				rig.script.velocity = Vector2.zero;
 				rig.script.activity = "stand";
-				yield return rig.Sample(2.5f, null, 0f);
+				yield return rig.Record(2.5f, null, 0f);
 				rig.Report(gait + "-stop", 0f);
-				yield return rig.Shoot(gait + "-stop-side.jpg");
+				yield return rig.Shot(gait + "-stop-side.jpg");
 			}
 
 			// The heading is measured from the map Y axis: a forward of (0,1) gives 0, so the aim
 			// of heading plus a quarter turn asks for a 90° turn.
-			float heading = Mathf.Atan2(rig.Forward().x, rig.Forward().y);
+			float heading = Mathf.Atan2(rig.Heading().x, rig.Heading().y);
 			rig.script.aim = heading + 1.5707964f;
-			yield return rig.Sample(4f, "turn", 0.5f);
+			yield return rig.Record(4f, "turn", 0.5f);
 			rig.Report("turn", 0f);
 			rig.script.aim = null;
-			rig.Look("side", 7f, 1.3f);
-			yield return rig.Settle(1f);
+			rig.Aim("side", 7f, 1.3f);
+			yield return rig.Hold(1f);
 
 			rig.script.activity = "lie";
 			// The lying phase is given 60 s, so the cow stays down through every lying photo.
-			rig.script.activityUntil = rig.NowMs() + 60000d;
-			yield return rig.Sample(8f, "lie-down", 0.5f);
-			yield return rig.Settle(2f);
-			yield return rig.Shoot("lie-side.jpg");
-			rig.Look("quarter", 6f, 1.6f);
-			yield return rig.Settle(CarryToleranceDb);
-			yield return rig.Shoot("lie-quarter.jpg");
-			rig.Look("front", 6f, 1.3f);
-			yield return rig.Settle(CarryToleranceDb);
-			yield return rig.Shoot("lie-front.jpg");
-			rig.Look("back", 6f, 1.6f);
-			yield return rig.Settle(CarryToleranceDb);
-			yield return rig.Shoot("lie-back.jpg");
-			rig.Look("side", 7f, 1.3f);
-			yield return rig.Settle(CarryToleranceDb);
+			rig.script.activityUntil = rig.Now() + 60000d;
+			yield return rig.Record(8f, "lie-down", 0.5f);
+			yield return rig.Hold(2f);
+			yield return rig.Shot("lie-side.jpg");
+			rig.Aim("quarter", 6f, 1.6f);
+			yield return rig.Hold(CarryToleranceDb);
+			yield return rig.Shot("lie-quarter.jpg");
+			rig.Aim("front", 6f, 1.3f);
+			yield return rig.Hold(CarryToleranceDb);
+			yield return rig.Shot("lie-front.jpg");
+			rig.Aim("back", 6f, 1.6f);
+			yield return rig.Hold(CarryToleranceDb);
+			yield return rig.Shot("lie-back.jpg");
+			rig.Aim("side", 7f, 1.3f);
+			yield return rig.Hold(CarryToleranceDb);
 
 			// Shortening the deadline to 5 s ahead starts the get-up. The sampler is stepped by
 			// hand so that the switch to grazing happens on the first frame at or after that
 			// deadline, and only once.
-			rig.script.activityUntil = rig.NowMs() + 5000d;
-			IEnumerator getUp = rig.Sample(10f, "get-up", 0.5f);
+			rig.script.activityUntil = rig.Now() + 5000d;
+			IEnumerator getUp = rig.Record(10f, "get-up", 0.5f);
 			bool grazing = false;
 			while (getUp.MoveNext()) {
-				if (!grazing && rig.NowMs() >= rig.script.activityUntil) {
+				if (!grazing && rig.Now() >= rig.script.activityUntil) {
 					rig.script.activity = "graze";
 					grazing = true;
 				}
 				yield return getUp.Current;
 			}
-			yield return rig.Shoot("after-side.jpg");
+			yield return rig.Shot("after-side.jpg");
 
 			// Camera control, follow and the review script are released before the other animals
 			// are measured, so the cow returns to normal behaviour.

@@ -111,7 +111,7 @@ namespace Torlavex.Play
             lighting.hour = hour;
             lighting.Apply();
 
-            Vector3 ground = Unity.SiteOrigin(at);
+            Vector3 ground = SiteFrame.ToUnity(at.x, bootstrap.GroundY(at.x, at.y), at.y);
             Vector3 sun = SiteLighting.SunDirection(hour);
             (float sx, float sz) = SiteFrame.FromUnity(ground);
             (float nx, float nz) = SiteFrame.FromUnity(ground + new Vector3(sun.x, 0f, sun.z));

@@ -233,10 +233,11 @@ namespace Torlavex.Play
 				var costs = new List<double>();
 				string[] parts = (Argument("-windowRange") ?? "0.25,0.35").Split(',');
 				double width = brush.FullTo - brush.FullFrom;
+				var drag = new BrushDrag { track = track, costs = costs, parts = parts, graphs = new GraphShots { hud = hud, folder = folder, brush = brush } };
 				// Both handles are placed as fractions of the full span: with a span of 0 to 1000
 				// and fractions of 0.25 and 0.35, the window becomes 250 to 350.
-				yield return MoveBrush(brush.FullFrom, brush.FullFrom + width * RangePart(0, 0.25));
-				yield return MoveBrush(brush.FullTo, brush.FullFrom + width * RangePart(1, 0.35));
+				yield return drag.Drag(brush.FullFrom, brush.FullFrom + width * RangePart(0, 0.25));
+				yield return drag.Drag(brush.FullTo, brush.FullFrom + width * RangePart(1, 0.35));
 				yield return Frame("range-zoom");
 				// After sorting, index Count / 2 is the median (index 2 of five values) and the
 				// last entry is the slowest.

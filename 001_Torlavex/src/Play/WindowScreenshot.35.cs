@@ -36,7 +36,7 @@ namespace Torlavex.Play
     {
         private IEnumerator SoilCapture(string folder)
         {
-            var run = new SoilRun();
+            var run = new SoilCheck();
             run.output = Path.Combine(folder, "soil");
             Directory.CreateDirectory(run.output);
             SiteBootstrap boot = GetComponent<SiteBootstrap>();
@@ -121,17 +121,17 @@ namespace Torlavex.Play
             }
             yield return run.Settle(15f);
 
-            run.Clear();
+            run.ClearPlants();
             yield return run.Settle(15f);
 
             // Orders candidate cells by distance from the focus and takes the nearest that
             // qualifies as restored. The bare hex is then the first qualifying cell in the
             // radius-1 brush around it.
-            run.restored = ActionJobs.OrderByDistance(run.site.cells.Where(run.IsCandidate), focus.x, focus.y)
-                .FirstOrDefault(run.IsRestoredCandidate);
+            run.restored = ActionJobs.OrderByDistance(run.site.cells.Where(run.IsBarePlot), focus.x, focus.y)
+                .FirstOrDefault(run.HasBareRing);
             run.bare = run.restored == null
                 ? null
-                : HexSelection.Brush(run.restored, 1, run.site).FirstOrDefault(run.IsBareCandidate);
+                : HexSelection.Brush(run.restored, 1, run.site).FirstOrDefault(run.IsOtherBarePlot);
             // A null bare hex also covers the case of no restored candidate, since bare is left
             // null then; both end with code 3.
             if (run.bare == null)
@@ -144,7 +144,7 @@ namespace Torlavex.Play
             // Takes at most two neighbours, so the loop below reads species[1] and species[2] at
             // most. The count check above guarantees those exist.
             List<SiteData.Cell> neighbours = HexSelection.Brush(run.restored, 1, run.site)
-                .Where(run.IsNeighbourCandidate)
+                .Where(run.IsFreshBarePlot)
                 .Take(2)
                 .ToList();
             run.Plant(run.restored, tree);
@@ -165,15 +165,15 @@ namespace Torlavex.Play
             // The 4 is the denominator shown beside the soil value in the log line.
             run.log.Add(string.Format("after growing a {0} in hex {1} to stage {2}, with {3}: Soil {4}/{5}",
                 tree, run.restored.index, run.Stage(run.restored),
-                string.Join(" and ", neighbours.Select(run.NeighbourLabel)),
-                run.Soil(run.restored), 4));
+                string.Join(" and ", neighbours.Select(run.Occupant)),
+                run.SoilLevel(run.restored), 4));
             // A second clear removes the grown trees. The next log line then records what soil
             // each hex keeps afterwards.
-            run.Clear();
+            run.ClearPlants();
             yield return run.Settle(15f);
 
             run.log.Add(string.Format("after the second clear: {0} Soil {1}/{2} (restored), {3} Soil {4}/{5} (bare)",
-                run.restored.index, run.Soil(run.restored), 4, run.bare.index, run.Soil(run.bare), 4));
+                run.restored.index, run.SoilLevel(run.restored), 4, run.bare.index, run.SoilLevel(run.bare), 4));
             // The same tree goes into both hexes, so only their soil differs between the two
             // shots.
             run.Plant(run.restored, tree);
@@ -213,7 +213,7 @@ namespace Torlavex.Play
             }
             yield return new WaitForSecondsRealtime(OwlLean);
 
-            yield return run.Capture("01-restored",
+            yield return run.Shot("01-restored",
                 run.Describe("restored", run.restored) + "; its neighbour " + run.bare.index + " is bare");
 
             // Switches the selection to the bare hex, keeping the same camera framing for the
@@ -222,7 +222,7 @@ namespace Torlavex.Play
             run.hud.ForceRefresh();
             yield return new WaitForSecondsRealtime(1.2f);
 
-            yield return run.Capture("02-bare", string.Format("{0}, planted with the tree in {1} {2:0} s ago",
+            yield return run.Shot("02-bare", string.Format("{0}, planted with the tree in {1} {2:0} s ago",
                 run.Describe("bare", run.bare), run.restored.index, elapsed));
             // Both photographs are taken, so the run ends with code 0.
             run.Finish(0);
@@ -230,7 +230,7 @@ namespace Torlavex.Play
 
         private IEnumerator SoundsTest(string folder)
         {
-            var run = new SoundsRun();
+            var run = new SoundCheck();
             string output = Path.Combine(folder, "sounds");
             Directory.CreateDirectory(output);
             SiteBootstrap boot = GetComponent<SiteBootstrap>();
@@ -396,7 +396,7 @@ namespace Torlavex.Play
                 yield return new WaitForSecondsRealtime(3f);
 
                 run.ambience.SoundStates(run.states);
-                SoundState playing = run.states.Find(run.IsBedAgain);
+                SoundState playing = run.states.Find(run.IsBedClip);
                 run.Check(!playing.muted && playing.volume > 0.002f,
                     string.Format("{0} plays again (volume {1:0.0000})", run.bed, playing.volume));
             }

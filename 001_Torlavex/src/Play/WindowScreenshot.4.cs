@@ -337,6 +337,9 @@ namespace Torlavex.Play
             return v.ToString(format, CultureInfo.InvariantCulture);
         }
 
+        /// A negative reading was never seen and stays blank.
+        private static string OrBlank(float v) => v >= 0f ? Format(v) : "";
+
         private static JObject FrameTimes(List<float> ms)
         {
             if (ms.Count == 0) return new JObject();

@@ -29,9 +29,9 @@ namespace Torlavex.Play
                     ? new List<string>() : null;
                 foreach (var c in poses)
                 {
-                    var gosling = c.species == FaunaSpeciesId.NeneGosling;
+                    var gosling = c.species == 21u; // the gosling (20 is the nēnē)
                     // Other species are skipped entirely and never count toward samples.
-                    if (!gosling && c.species != FaunaSpeciesId.Nene) continue;
+                    if (!gosling && c.species != 20u) continue;
 
                     var (x, z) = SiteFrame.FromUnity(c.position);
                     var footY = c.position.y;
@@ -103,10 +103,10 @@ namespace Torlavex.Play
                     }
 
                     lines?.Add(Invariant(
-                        $"{(gosling ? "gosling" : "adult")} feet {gap * SearchRadius:0.0} cm " +
-                        $"(exact ground {exactGap * SearchRadius:0.0} cm), slope {slope:0}°, " +
-                        $"ground over a foot point {worstPoint * SearchRadius:0.0} cm " +
-                        $"({behind * SearchRadius:0.0} cm with level feet)"));
+                        $"{(gosling ? "gosling" : "adult")} feet {gap * SearchRadius:0.0} cm ") +
+                        Invariant($"(exact ground {exactGap * SearchRadius:0.0} cm), slope {slope:0}°, ") +
+                        Invariant($"ground over a foot point {worstPoint * SearchRadius:0.0} cm ") +
+                        Invariant($"({behind * SearchRadius:0.0} cm with level feet)"));
                 }
 
                 // Even with poses present, no line is logged if none of them were nēnē.

@@ -337,7 +337,7 @@ namespace Torlavex.Play
 			internal (Vector3, Vector3) GoatPose()
 			{
 				// Frames the goat nearest to anchor.
-				Vector3 goat = GoatPositions().OrderBy(GoatDistance).First();
+				Vector3 goat = GoatHighlights().OrderBy(GoatDistance).First();
 				return (Behind(farEye, goat, 10f, 3f), goat + Vector3.up * 0.4f);
 			}
 
@@ -385,7 +385,7 @@ namespace Torlavex.Play
 						views.Add(string.Format(CultureInfo.InvariantCulture,
 							"  {{\"name\": \"{0}\", \"distance\": {1:0.0}, \"height\": {2:0.0}, \"fov\": {3:0}, \"bridge\": {4}, \"goats\": [{5}], \"chickens\": [{6}]}}",
 							name, Vector3.Distance(eye, aim), eye.y - aim.y, camera.fieldOfView, OnScreen(DogPosition()),
-							string.Join(", ", GoatPositions().Select(OnScreen)),
+							string.Join(", ", GoatHighlights().Select(OnScreen)),
 							string.Join(", ", ChickenPositions().Select(OnScreen))));
 					}
 					UnityEngine.Object.Destroy(shot);
