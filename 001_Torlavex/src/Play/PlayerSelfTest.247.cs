@@ -158,10 +158,13 @@ namespace Torlavex.Play
                 // has a species is taken; with none, species is null and the card case fails
                 // below.
                 var species = SiteViewModel.Build(bootstrap.Controller).Pouch.FirstOrDefault(p => p.Species != null)?.Species;
+                // The species card is the plant sheet; the carried seeds open as the top dialog.
+                VisualElement SpeciesCardRoot() => hud.PlantInfoForTest;
+                VisualElement CarriedBoxForTest() => hud.TopDialogForTest;
                 // Each entry pairs a label with an opener and a getter for the panel's root, so
                 // both panels go through the same checks.
                 foreach (var (what, open, box) in new (string, System.Action, System.Func<VisualElement>)[]
-                    { ("the species card", () => hud.OpenSpeciesCardForTest(species), SpeciesCardRoot),
+                    { ("the species card", () => hud.OpenPlantInfoForTest(species), SpeciesCardRoot),
                       ("Seeds you carry", hud.OpenSeedInventoryForTest, CarriedBoxForTest) })
                 {
                     if (what == "the species card" && species == null) { Check(false, $"{where}: the pouch has a species for the card"); continue; }
