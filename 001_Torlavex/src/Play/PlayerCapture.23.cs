@@ -497,11 +497,11 @@ namespace Torlavex.Play
             // Raze the map kiawe to its trunk.
             controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = "wiliwili", ["amount"] = 4 });
             yield return Wait(10f);
-            // The kiawe is razed by plant id. After MapTrunkStands holds, 8 real seconds pass
+            // The kiawe is razed by plant id. After its trunk stands, 8 real seconds pass
             // before the stump copy is read.
             controller.Submit(new JObject { ["type"] = "raze", ["cell"] = mapCell.index, ["plantId"] = mapId }, null, true);
             yield return Wait(10f);
-            yield return WaitUntil(MapTrunkStands, 15f, "the razed map kiawe's trunk");
+            yield return WaitUntil(() => IsTrunk((mapCell, mapId)), 15f, "the razed map kiawe's trunk");
             yield return new WaitForSecondsRealtime(8f);
             Note(string.Format("map kiawe {0} in hex {1}: razed; free trunks {2}; trunk radius {3} cm", mapId, mapCell.index, FreeTrunks(),
                 FallenTrees.TrunkRadiusCm(TrunkRecord(mapCell, mapId) ?? new JObject(), site)));
@@ -573,7 +573,7 @@ namespace Torlavex.Play
                     yield return Wait(10f);
                     controller.DevAction(new JObject { ["type"] = "debug.tree.fell", ["cell"] = fellCell.index, ["plantId"] = fellId });
                     yield return ClipFrames("fell", 1, 16, 0.25f);
-                    yield return WaitUntil(() => FallPlayedOut(fellCell, fellId), 30f, "the fall played out");
+                    yield return WaitUntil(() => FallPlayedOut(fellId), 30f, "the fall played out");
                     yield return ClipFrames("fell", 17, 1, 0f);
                     Note(string.Concat("pop fell: map crown ", view.DeadTrees.CrownAt(fellId, fellCell.index), "; record ", TrunkRecord(fellCell, fellId)?.ToString(Formatting.None)));
                     Note(string.Concat("pop fell: copy ", Describe(view.DeadTrees.CopyOf(fellId)), "; stump ", Describe(view.DeadTrees.StumpOf(fellId))));
@@ -619,7 +619,7 @@ namespace Torlavex.Play
                         mapId = (string)PlantOn(mapCell, "kiawe")["id"];
                         controller.Submit(new JObject { ["type"] = "raze", ["cell"] = mapCell.index, ["plantId"] = mapId }, null, true);
                         yield return Wait(10f);
-                        yield return WaitUntil(NextMapTrunkStands, 15f, "the next map kiawe's trunk");
+                        yield return WaitUntil(() => IsTrunk((mapCell, mapId)), 15f, "the next map kiawe's trunk");
                         yield return new WaitForSecondsRealtime(8f);
                         // A later trunk's stump copy moves mapFoot; when that copy is missing, the
                         // previous point is kept.
@@ -630,7 +630,7 @@ namespace Torlavex.Play
                         }
                     }
                     first = false;
-                    yield return CaptureRoots(root);
+                    yield return MapScene().ShootRoots(root);
                 }
                 File.WriteAllLines(Path.Combine(outputDir, "trunks.txt"), notes);
                 yield break;
@@ -649,7 +649,7 @@ namespace Torlavex.Play
             // The koaia is razed by its own id, and the trunk record under mapId must outlive it.
             controller.Submit(new JObject { ["type"] = "raze", ["cell"] = mapCell.index, ["plantId"] = (string)PlantOn(mapCell, "koaia")["id"] }, null, true);
             yield return Wait(10f);
-            yield return WaitUntil(KoaiaRazed, 10f, "the koaia razed");
+            yield return WaitUntil(() => PlantOn(mapCell, "koaia") == null, 10f, "the koaia razed");
             yield return new WaitForSecondsRealtime(4f);
             Note(string.Concat("koaia razed: the trunk ", TrunkRecord(mapCell, mapId) != null ? "stays" : "WENT", ", free trunks [", FreeTrunks(), "]"));
             if (TrunkRecord(mapCell, mapId) == null)
@@ -774,7 +774,7 @@ namespace Torlavex.Play
                 }
                 controller.Submit(new JObject { ["type"] = "plant", ["cell"] = galleryCell.index, ["species"] = gallery, ["placement"] = "centered" }, null, true);
                 yield return Wait(10f);
-                yield return WaitUntil(() => Planted(galleryCell, gallery), 10f, string.Concat(gallery, " planted"));
+                yield return WaitUntil(() => PlantOn(galleryCell, gallery) != null, 10f, string.Concat(gallery, " planted"));
                 // Grows stop after 5 rounds or once the plant reports stage 5. A missing plant or
                 // growth field counts as 5, so no grow is sent.
                 for (var grow = 0; grow < 5 && ((int?)PlantOn(galleryCell, gallery)?["growth"] ?? 5) < 5; grow++)
@@ -797,12 +797,12 @@ namespace Torlavex.Play
                     Note(string.Format("the {0} stopped at stage {1}, under {2}: a raze leaves it no stump.", gallery, galleryStage, 4));
                     continue;
                 }
-                // The raze waits for FullyEased, then RazedToTrunk, then 8 real seconds. The stump
+                // The raze waits for GrownTo, then IsTrunk, then 8 real seconds. The stump
                 // copy's position becomes mapFoot, and the frame is named stump- plus the species.
-                yield return WaitUntil(() => FullyEased(galleryId), 30f, string.Concat("the ", gallery, " eased to its size"));
+                yield return WaitUntil(() => GrownTo(galleryId, galleryStage), 30f, string.Concat("the ", gallery, " eased to its size"));
                 controller.Submit(new JObject { ["type"] = "raze", ["cell"] = galleryCell.index, ["plantId"] = galleryId }, null, true);
                 yield return Wait(10f);
-                yield return WaitUntil(() => RazedToTrunk(galleryCell, galleryId), 15f, string.Concat("the razed ", gallery, "'s trunk"));
+                yield return WaitUntil(() => IsTrunk((galleryCell, galleryId)), 15f, string.Concat("the razed ", gallery, "'s trunk"));
                 yield return new WaitForSecondsRealtime(8f);
                 var galleryStump = view.DeadTrees.StumpOf(galleryId);
                 if (galleryStump == null)
@@ -900,7 +900,10 @@ namespace Torlavex.Play
 
         bool NotTrunk((SiteData.Cell cell, string plantId) tree) => !IsTrunk(tree);
         bool MapIsLog() => MapPhase() == FallenTrees.Phase.Log;
-        bool MapFallPlayedOut() => !(view.DeadTrees.FallOf(mapId) is var fall && fall.HasValue && fall.Value.Item1 != DeadTreeView.Fall.Still);
+        bool MapFallPlayedOut() => FallPlayedOut(mapId);
+        bool FallPlayedOut(string id) => !(view.DeadTrees.FallOf(id) is var fall && fall.HasValue && fall.Value.Item1 != DeadTreeView.Fall.Still);
+        /// <summary>Where a drawn copy stands, or none.</summary>
+        static string Describe(PlantVisual copy) => copy == null ? "none" : copy.Position.ToString();
         bool WiliwiliRazed() => PlantOn(mapCell, "wiliwili") == null;
 
         /// <summary>The plant is drawn and its pose has eased to the stage.</summary>
@@ -953,34 +956,17 @@ namespace Torlavex.Play
         }
 
         /// <summary>
-        /// Shoots the map foot from eight views in two lightings: the row's side (toCameraFlat) and
-        /// backlit against the sun; files are map-phase[-backlit]-view.png.
+        /// The map foot's camera scene (PlayerCapture.6's xu) over this capture's fields: ShootMap shoots
+        /// the eight views in two lightings (map-phase[-backlit]-view.png), ShootRoots the roots views.
         /// </summary>
-        IEnumerator CaptureMap(string phase)
+        xu MapScene() => new xu
         {
-            cameraControl.enabled = false;
-            var sun = RenderSettings.sun;
-            var backlit = sun != null ? new Vector3(sun.transform.forward.x, 0f, sun.transform.forward.z).normalized : -toCameraFlat;
-            foreach (var (light, flat) in new[] { ("", toCameraFlat), ("-backlit", backlit) })
-            {
-                foreach (var (name, distance, pitch) in new[]
-                {
-                    ("near", 4.6f, 0.2f), ("wide", 10.3f, 0.46f), ("top", 3.2f, 0.95f), ("play", 32f, 0.6f),
-                    ("high", 3.2f, 1.32f), ("eye", 1.9f, 0.6f), ("eye2", 2.8f, 0.5f), ("normal", 3.45f, 0.52f),
-                })
-                {
-                    var aim = mapFoot + Vector3.up * AdoptedChaseFit;
-                    var back = flat * Mathf.Cos(pitch) + Vector3.up * Mathf.Sin(pitch);
-                    captureCamera.transform.SetPositionAndRotation(aim + back * distance, Quaternion.LookRotation(-back));
-                    yield return SettleView(captureCamera);
-                    var near = captureCamera.nearClipPlane;
-                    if (distance < 3f) captureCamera.nearClipPlane = 0.2f;
-                    RenderTo("map-" + phase + light + "-" + name + ".png");
-                    captureCamera.nearClipPlane = near;
-                }
-            }
-            cameraControl.enabled = true;
-        }
+            owner = this, controller = controller, view = view, site = site, camera = captureCamera, cameraControl = cameraControl,
+            target = captureTarget, readback = captureReadback, width = captureWidth, height = captureHeight, outputDir = outputDir,
+            toCameraFlat = toCameraFlat, mapCell = mapCell, mapId = mapId, mapFoot = mapFoot,
+        };
+
+        IEnumerator CaptureMap(string phase) => MapScene().ShootMap(phase);
 
         /// <summary>Where a pop clip looks: the foot of the hex's kiawe, on the ground.</summary>
         Vector3 PopView(SiteData.Cell c)
