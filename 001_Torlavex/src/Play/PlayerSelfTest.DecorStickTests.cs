@@ -22,29 +22,24 @@ namespace Torlavex.Play
     {
         /// <summary>Places and moves decor with the stick in place, the way the drags do: a tap puts the ghost down,
         /// a drag that starts on it walks it along, and in Move the same drag on a picked-up bench moves the bench.</summary>
-        private sealed partial class bid
+        private sealed partial class DecorCheck
         {
-            public PlayerSelfTest test;
-            public SiteController controller;
-            public Torlavex.UI.Hud hud;
-            public Vector2 stickScreen;
-            public SiteData site;
 
             /// <summary>Taps a frame button, through the option's own tap where the step asks for it; the catalogue
             /// button is left alone while the catalogue is already open.</summary>
             internal IEnumerator ysu(string name, string what)
             {
-                // The catalogue button is skipped only when ysq() is true and the catalogue is
+                // The catalogue button is skipped only when OptionDLayout() is true and the catalogue is
                 // already open; otherwise it is tapped even while open.
-                if (ysq() && name == "frame-decor-catalogue" && hud.DecorCatalogueOpen) yield break;
-                if (ysq() && DecorOptionDStep(name))
+                if (OptionDLayout() && name == "frame-decor-catalogue" && hud.DecorCatalogueOpen) yield break;
+                if (OptionDLayout() && DecorOptionDStep(name))
                 {
-                    // ysv is handed to DecorOptionDTap as the tap to perform, and the yield break
-                    // keeps the plain ysv tap below from firing a second time.
-                    yield return test.DecorOptionDTap(name, what, ysv);
+                    // TapNamed is handed to DecorOptionDTap as the tap to perform, and the yield break
+                    // keeps the plain TapNamed tap below from firing a second time.
+                    yield return test.DecorOptionDTap(name, what, TapNamed);
                     yield break;
                 }
-                yield return ysv(name, what);
+                yield return TapNamed(name, what);
             }
 
             /// <summary>Saves the window as the next numbered decor clip.</summary>
@@ -86,23 +81,23 @@ namespace Torlavex.Play
                 if (controller.DecorEditing)
                     yield return ysu("frame-decor-tool-place", "Place");
                 controller.ChooseDecor(WalkInBenchId, 0);
-                ysa(spot.x, spot.z, 20f, Array.Empty<Vector2>());
+                FrameSpot(spot.x, spot.z, 20f, Array.Empty<Vector2>());
                 yield return shot.yud();
                 yield return PlayerSelfTest.gbb();
 
                 // A failed Check does not end the coroutine; the pattern match on the next line
                 // ends it when no spot was found, so nothing after it runs without a ghost spot.
-                test.Check(shot.yuf().HasValue, $"the stick's zone has field for the ghost, clear of the thumb at {yty()}");
+                test.Check(shot.yuf().HasValue, $"the stick's zone has field for the ghost, clear of the thumb at {StickPlace()}");
                 if (!(shot.yuf() is { } ghost0)) yield break;
                 yield return ysi(ghost0, "the ghost's place in the stick's zone", quick: true);
-                // Four frames pass before ytx() is read, because the check takes ytx() having a
+                // Four frames pass before GhostSpot() is read, because the check takes GhostSpot() having a
                 // value as the sign that the tap placed the ghost.
                 yield return PlayerSelfTest.Frames(4);
-                test.Check(ytx().HasValue, $"a tap in the stick's zone puts the ghost there ({ghost0})");
+                test.Check(GhostSpot().HasValue, $"a tap in the stick's zone puts the ghost there ({ghost0})");
                 yield return shot.yug("place-high");
 
                 // While the colour strip is open no stick shows at all.
-                if (ysr())
+                if (LayoutPlaced())
                 {
                     // Colors… is tapped only when the strip is not already displayed, so the strip
                     // is open before the stick is checked.
@@ -110,13 +105,13 @@ namespace Torlavex.Play
                     if (shown == null || !Displayed(shown))
                         yield return ysu("decor-swatch-open", "Colors…");
                     yield return PlayerSelfTest.gbb();
-                    var beside = ytv();
+                    var beside = StickProblem();
                     Debug.Log(
                         $"SelfTest: decor stick, place-high with the colour strip: shown {stick.Shown}, rests at {stick.Rest?.ToString() ?? "nowhere"}, {beside ?? "clear of the interface"}");
                     // Only the exact string "hidden" passes; a null result, logged as clear of the
                     // interface, fails.
                     test.Check(beside == "hidden", "with the colour strip open no stick shows (" + (beside ?? "shown, clear") + ")");
-                    yield return ysk("decor-stick-place-strip");
+                    yield return test.SaveWindow("decor-stick-place-strip");
                     // The strip is closed before the ghost is tapped and dragged, so the drag
                     // checks below run with it shut.
                     yield return ysm();
@@ -124,7 +119,7 @@ namespace Torlavex.Play
 
                 yield return shot.yud();
                 // The ghost is tapped again only when yud finds a spot after the push; if none is
-                // found, the drag below uses wherever ytx() reports the ghost.
+                // found, the drag below uses wherever GhostSpot() reports the ghost.
                 if (shot.yuf() is { } ghost1)
                 {
                     yield return ysi(ghost1, "the ghost's place in the stick's zone, after the push", quick: true);
@@ -133,19 +128,19 @@ namespace Torlavex.Play
 
                 // A drag that starts on the ghost walks the ghost along under the finger; the stick never takes it
                 // and the camera stands still.
-                if (ytx() is { } ghost)
+                if (GhostSpot() is { } ghost)
                 {
                     // The drag starts at the ghost's world position turned into a screen point by
                     // ysb.
-                    var drag = new bii { yui = shot, from = ysb(ghost.x, ghost.y) };
-                    // Each of the four offsets is mapped through drag.yuj, kept only if ytz
+                    var drag = new bii { yui = shot, from = ScreenOf(ghost.x, ghost.y) };
+                    // Each of the four offsets is mapped through drag.yuj, kept only if GroundAt
                     // accepts it, and the lowest by yuh is taken; if none pass, FirstOrDefault
                     // yields Vector2.zero, which ready treats as no target.
                     var toward = new[] { new Vector2(WallStartMeters, 0.6f), new Vector2(-0.8f, 0.6f), new Vector2(WallStartMeters, -0.6f), new Vector2(-0.8f, -0.6f) }
-                        .Select(drag.yuj).Where(ytz).OrderBy(drag.yui.yuh).FirstOrDefault();
+                        .Select(drag.yuj).Where(GroundAt).OrderBy(drag.yui.yuh).FirstOrDefault();
                     // The drag runs only when it starts left of the zone bound, its start is
-                    // accepted by ytz and a target was found.
-                    var ready = drag.from.x < drag.yui.zone && ytz(drag.from) && toward != Vector2.zero;
+                    // accepted by GroundAt and a target was found.
+                    var ready = drag.from.x < drag.yui.zone && GroundAt(drag.from) && toward != Vector2.zero;
                     test.Check(ready, $"the ghost stands on the field in the stick's zone, with field to drag it to ({drag.from}, the zone to {drag.yui.zone:0} px; to {toward})");
                     if (ready)
                     {
@@ -165,10 +160,10 @@ namespace Torlavex.Play
                         yield return PlayerSelfTest.Frames(4);
                         yield return test.TouchEvent(fling, toward, TouchPhase.Ended);
                         yield return PlayerSelfTest.Frames(6);
-                        var landed = ytx();
+                        var landed = GhostSpot();
                         // With no ghost read back, offFinger is infinite and ghostMoved is 0, so
                         // both parts of the check fail rather than throw.
-                        var offFinger = landed is { } at ? Vector2.Distance(ysb(at.x, at.y), toward) : float.PositiveInfinity;
+                        var offFinger = landed is { } at ? Vector2.Distance(ScreenOf(at.x, at.y), toward) : float.PositiveInfinity;
                         var cameraFar = Vector2.Distance(drag.yui.yuc(), cameraAtStart);
                         var ghostMoved = landed is { } to ? Vector2.Distance(to, ghost) : 0f;
                         Debug.Log($"SelfTest: decor stick, place-high: a drag from the ghost at {drag.from} to {toward} {(sawStick ? "took the stick" : "was not the stick's")}; the ghost moved {ghostMoved:0.00} m and stands {offFinger:0} px from the finger; the camera moved {cameraFar:0.00} m");
@@ -184,9 +179,9 @@ namespace Torlavex.Play
                 // used to find and locate the bench.
                 var placed = controller.DecorGhost?.Item1;
                 yield return ysu("frame-decor-place", "Place");
-                yield return yrv(15f);
+                yield return Settle(15f);
 
-                var previewed = placed != null ? yry(placed) : null;
+                var previewed = placed != null ? LastDecorItem(placed) : null;
                 test.Check((string?)previewed?["item"] == WalkInBenchId, $"Place puts the bench down ({previewed})");
                 if (previewed is null || placed is null) yield break;
                 // benchId pairs the cell index with the item's n value, the same shape compared
@@ -200,17 +195,17 @@ namespace Torlavex.Play
                 yield return ysu("frame-decor-tool-edit", "Edit");
                 // Tapping the bench's screen point in Edit is expected to select it, which the
                 // next check confirms.
-                yield return ytq(ysb(onX, onZ));
+                yield return test.QuickTap(ScreenOf(onX, onZ));
                 test.Check(controller.DecorSelected == benchId, $"a tap selects the bench ({controller.DecorSelected})");
                 yield return ysu("frame-decor-move", "Move");
                 yield return shot.yud();
 
                 // Move: the same drag on the picked-up bench moves the bench, and the camera stands still.
-                var move = new bij { yuk = shot, from = ysb(onX, onZ) };
-                // The same offsets are tried in a different order, and the first one ytz accepts
+                var move = new bij { yuk = shot, from = ScreenOf(onX, onZ) };
+                // The same offsets are tried in a different order, and the first one GroundAt accepts
                 // is taken, with no ranking.
                 var away = new[] { new Vector2(-0.8f, 0.6f), new Vector2(WallStartMeters, 0.6f), new Vector2(-0.8f, -0.6f), new Vector2(WallStartMeters, -0.6f) }
-                    .Select(move.yul).FirstOrDefault(ytz);
+                    .Select(move.yul).FirstOrDefault(GroundAt);
                 var holds = controller.DecorHoldsAt(move.from);
                 // armed also requires DecorMoving and DecorHoldsAt at the start point, so the drag
                 // begins on a bench that is actually picked up.
@@ -237,13 +232,13 @@ namespace Torlavex.Play
                     // Move.
                     if (controller.DecorMoving)
                         yield return ysu(refusal == null ? "frame-decor-place" : "frame-decor-cancel", refusal == null ? "Place" : "Cancel");
-                    yield return yrv(15f);
+                    yield return Settle(15f);
 
                     // The bench is looked up again through the current selection's cell, and its
                     // position is computed as above; a missing selection, cell or item gives null
                     // and a distance of 0, which fails the check.
                     var moved = controller.DecorSelected is { } after
-                        && site.CellsByIndex.TryGetValue(after.Item1, out var owner) && ytp(owner, after.Item2) is { } bench
+                        && site.CellsByIndex.TryGetValue(after.Item1, out var owner) && DecorItem(owner, after.Item2) is { } bench
                             ? new Vector2(owner.x + (long)bench["x"] / ShotPanSpeed, owner.z + (long)bench["z"] / ShotPanSpeed) : (Vector2?)null;
                     var fromMove = moved is { } home ? Vector2.Distance(home, new Vector2(onX, onZ)) : 0f;
                     Debug.Log($"SelfTest: decor stick, move-high: a drag from the bench at {move.from} to {away} {(sawStick ? "took the stick" : "was not the stick's")}; the bench moved {fromMove:0.00} m (refusal {refusal ?? "none"}); the camera moved {cameraFar:0.00} m");
@@ -274,10 +269,21 @@ namespace Torlavex.Play
             internal IEnumerator ysi(Vector2 at, string what, bool quick = true)
             {
                 // The check only records a failure; the tap below still happens.
-                test.Check(gax(at) && !hud.InterfaceAt(at), $"the finger's spot for {what} is on the field ({at}, under {ysc(at)})");
+                test.Check(GroundAt(at) && !hud.InterfaceAt(at), $"the finger's spot for {what} is on the field ({at}, under {ControlAt(at)})");
                 // A quick tap is used by default; otherwise a plain tap on a fresh touch id.
                 if (quick) yield return test.QuickTap(at);
                 else yield return test.Tap(test.NextInterfaceTouch(), at);
+            }
+
+            /// <summary>Taps (or clicks) the interface element of that name, after a refresh.</summary>
+            internal IEnumerator TapNamed(string name, string what)
+            {
+                hud.ForceRefresh();
+                yield return PlayerSelfTest.Frames(3);
+                var element = test.InterfaceElement(e => e.name == name);
+                if (touch) yield return test.TapInterface(element, what);
+                else yield return test.ClickInterface(element, null, 1);
+                yield return PlayerSelfTest.Frames(3);
             }
         }
     }
