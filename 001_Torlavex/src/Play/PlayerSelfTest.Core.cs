@@ -277,13 +277,13 @@ namespace Torlavex.Play
         internal const string FinderPath = "/System/Library/CoreServices/Finder.app";
 
         /// <summary>The tutorial moment after the win.</summary>
-        internal const string WonPoint = "won";
+        internal const string WonPoint = "after the win";
 
         /// <summary>A detail line long enough to show over the loading card.</summary>
         internal const string OverlapLoadingLine = "Loading the plants, the animals and the weather of this place";
 
         /// <summary>The size suffix of a phone with the taller chip row, and that row's extra height in points (also an hour).</summary>
-        internal const string ChipRowTaller = " taller";
+        internal const string ChipRowTaller = " taller chips";
         internal const float ChipRow = 16f;
 
         /// <summary>The width of the vegetation shadow comparison's target (its height is VegShadowHeight).</summary>
