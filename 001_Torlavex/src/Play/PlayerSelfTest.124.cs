@@ -28,6 +28,11 @@ namespace Torlavex.Play {
 
         public Torlavex.UI.Hud hud;
         public bool touch;
+        // The music playing, and an interface element by name.
+        internal Torlavex.Live.MusicPlayer music => Torlavex.Live.MusicPlayer.Current;
+        VisualElement Named(string name) => test.InterfaceElement(e => e.name == name);
+        // Whether a clip is one of a music group's tracks.
+        internal bool InGroup(string clip, string group) => PlayerSelfTest.gfc(clip, group, music.Catalog);
 
       // Opens the settings as a page on a touch device and as a dialog on a mouse one, and reads the music
       // setting there: the switch on the page, the On/Off choice in the dialog.
@@ -44,7 +49,7 @@ namespace Torlavex.Play {
         var word = shows ? "On" : "Off";
 
         if (touch) {
-          var dev = zwi("settings-music");
+          var dev = Named("settings-music");
           if (dev != null) {
             yield return test.ScrollIntoView(dev);
           }
@@ -60,8 +65,8 @@ namespace Torlavex.Play {
             yield return PlayerSelfTest.Frames(2);
           }
         } else {
-          var off = zwi("settings-music-off");
-          var on = zwi("settings-music-on");
+          var off = Named("settings-music-off");
+          var on = Named("settings-music-on");
           if (off != null) {
             yield return test.ScrollIntoView(off);
           }
@@ -99,7 +104,7 @@ namespace Torlavex.Play {
       /// answer comes from the owner's zwb.
       /// </summary>
       internal bool Plays(string playing) {
-        return this.owner.zwb(playing, this.group);
+        return this.owner.InGroup(playing, this.group);
       }
     }
 
@@ -244,7 +249,7 @@ namespace Torlavex.Play {
         // With a mouse, the camera is framed, a real click is made, and the test requires exactly
         // one selected hex, which must be the area.
         if (this.touch) {
-          this.controller.ApplySelection(new[] { this.area.index });
+          this.controller.ApplySelection(new[] { this.area.index }, SiteController.SelectOp.Replace, true);
           this.controller.SetPlantSelection(new[] { this.koaId });
         } else {
           yield return this.FrameArea();
@@ -312,8 +317,8 @@ namespace Torlavex.Play {
         return c != this.second && c != this.third;
       }
       internal float DistanceToPicked(Torlavex.World.SiteData.Cell c) {
-        // The smaller of the two gcl values, against the second and third picked cells.
-        return Mathf.Min(PlayerSelfTest.gcl(c, this.second), PlayerSelfTest.gcl(c, this.third));
+        // The smaller of the two distances, against the second and third picked cells.
+        return Mathf.Min(PlayerSelfTest.MetresApart(c, this.second), PlayerSelfTest.MetresApart(c, this.third));
       }
       internal bool InCatalog(string id) {
         return this.controller.Catalog?.Get(id) != null;
@@ -432,7 +437,7 @@ namespace Torlavex.Play {
       }
       internal bool KiaweDown() {
         // Down needs both the state's dead-tree entry and the view's phase to agree.
-        return this.DeadTreeOf(this.kiawe.Item1, this.kiawe.Item3) != null && this.view.DeadTrees.PhaseOf(this.kiawe.Item3) == FallenTrees.Phase.Down;
+        return this.DeadTreeOf(this.kiawe.Item1, this.kiawe.Item3) != null && this.view.DeadTrees.PhaseOf(this.kiawe.Item3) == FallenTrees.Phase.Log;
       }
       internal void NoteKiawePlay() {
         // Latches played, so a play seen on any poll is remembered after the fall ends.

@@ -32,6 +32,9 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
     private sealed partial class PageScope
     {
         public Torlavex.UI.Hud hud;
+        // The interface root, and the page the scan measures in.
+        public VisualElement root;
+        public VisualElement page;
 
         /// <summary>
         /// Searches the panel's whole visual tree, not just root's subtree, so elements outside
@@ -282,7 +285,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
                 yield return null;
             }
             SetHour(hour);
-            drawn = test.LevelColourFrame(camera);
+            drawn = test.LevelColourFrame(camera, true);
             // Compares the trace box of the newest full frame with the previous box. Each retry
             // moves the new crop into firstBox, so consecutive frames are compared. After
             // LevelColourSettleMost retries the latest frame is kept even if it still moves.
@@ -294,7 +297,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
                 firstBox = test.LevelColourCrop(drawn, traceBox);
                 yield return null;
                 SetHour(hour);
-                drawn = test.LevelColourFrame(camera);
+                drawn = test.LevelColourFrame(camera, true);
             }
             // A frame is saved only when saving is on and a save name was given.
             if (saving && save != null) test.LevelColourSave(drawn, save);
@@ -510,7 +513,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         /// <summary>
         /// Returns 0 when the species has no stored entry.
         /// </summary>
-        internal int Stored() => SiteRules.Stored(controller.SeedBank).TryGetValue(slot.Species, out var n) ? n : 0;
+        internal int Stored() => (int)SeedBench.Stored(controller.SeedBank, slot.Species, controller.ServerNowMs);
         internal bool Settled() => controller.Session.Pending.Count == 0;
         /// <summary>
         /// Needs at least eight more stored than before and an empty pending list.

@@ -28,6 +28,18 @@ namespace Torlavex.Play
         {
             public SiteController controller;
             public Torlavex.Live.WorldView view;
+            public PlayerSelfTest test;
+            // The clips to record (null: all of them), and how long each runs.
+            public HashSet<string> wanted;
+            public float seconds;
+
+            // Waits until the authority has answered what was sent, or 15 s pass.
+            internal IEnumerator Answered()
+            {
+                float until = Time.realtimeSinceStartup + 15f;
+                while (controller.Session.Pending.Count > 0 && Time.realtimeSinceStartup < until) yield return null;
+                yield return Frames(2);
+            }
 
             /// <summary>
             /// Stops early, after a failed Check, if the bark gives no spot at yaw 35 and the given
@@ -38,9 +50,9 @@ namespace Torlavex.Play
             {
                 Vector3 spot = default;
                 Vector3 facing = default;
-                if (!this.view.BarkSurfaceOf(treeId, out BarkSurface bark) || !bark.Spot(35f, up, ref spot, ref facing))
+                if (!this.view.BarkSurfaceOf(treeId, out BarkSurface bark) || !bark.Spot(35f, up, out spot, out facing))
                 {
-                    this.acep.Check(false, $"the bark answers at {up} m on {treeId}");
+                    this.test.Check(false, $"the bark answers at {up} m on {treeId}");
                     yield break;
                 }
 
@@ -53,10 +65,10 @@ namespace Torlavex.Play
                     ["tree"] = treeId, ["yaw"] = 35, ["up"] = Mathf.RoundToInt(up * ShotPanSpeed)
                 };
                 bool placed = this.controller.Submit(place, null, true).Item1;
-                this.acep.Check(placed, $"{orchidId} goes on {treeId} at {up} m ({this.controller.LastProblem})");
+                this.test.Check(placed, $"{orchidId} goes on {treeId} at {up} m ({this.controller.LastProblem})");
                 if (!placed)
                     yield break;
-                yield return this.aceq();
+                yield return this.Answered();
 
                 // Takes the last item in the cell's decor list as the one just placed; its n is
                 // the handle used for the mount lookup, the clips, the pop and the removal.
@@ -64,7 +76,7 @@ namespace Torlavex.Play
                     ? items.OfType<JObject>().LastOrDefault() : null;
                 if (item == null)
                 {
-                    this.acep.Check(false, orchidId + " is in the world");
+                    this.test.Check(false, orchidId + " is in the world");
                     yield break;
                 }
                 long n = (long)item["n"];
@@ -86,17 +98,17 @@ namespace Torlavex.Play
                         // it are recorded.
                         if (this.wanted != null && !this.wanted.Contains(name))
                             continue;
-                        yield return this.acep.SwayClip(label + "-" + name, hold, this.seconds, cell.index, n,
-                            () => this.acep.SwayFrame(middle, level, distance, side), middle);
+                        yield return this.test.SwayClip(label + "-" + name, hold, this.seconds, cell.index, n,
+                            () => this.test.SwayFrame(middle, level, distance, side), middle);
                     }
                 }
 
                 if (pop)
-                    yield return this.acep.SwayPop(orchidId, cell.index, n, middle, level);
+                    yield return this.test.SwayPop(orchidId, cell.index, n, middle, level);
 
                 // Removes by the item's n so the tree is left as it was before placement.
                 this.controller.Submit(new JObject { ["type"] = "decor.remove", ["cell"] = cell.index, ["n"] = n }, null, true);
-                yield return this.aceq();
+                yield return this.Answered();
             }
         }
 
@@ -106,6 +118,16 @@ namespace Torlavex.Play
 
             VisualElement History() => this.InterfaceElement(e => e.ClassListContains("seed-bank-accessions"));
             VisualElement Bank() => this.InterfaceElement(e => e.ClassListContains("sb-overlay"));
+            // The accessions the bank holds.
+            int Accessioned(SiteController c) => (c.SeedBank?["accessions"] as JArray)?.Count ?? 0;
+            // The adds to a pouch slot still waiting for the authority.
+            // Lays the bank out again at the size just set.
+            IEnumerator Refresh()
+            {
+                hud.ForceRefresh();
+                yield return Frames(4);
+            }
+            int TotalOf(SiteController c, string slot) => c.Session.Pending.Count(action => (string)action["slotId"] == slot);
 
             // Uses the first pouch slot that names a species; without one the deposits are skipped
             // and the later count check fails.
@@ -146,7 +168,7 @@ namespace Torlavex.Play
             this.Check(behind && hud.DialogOpen && this.InterfaceElement(e => e.ClassListContains("inventory-dialog")) == null,
                 "no other dialog or screen opens");
 
-            yield return this.AtSize(1280, 800, 1f, () => Refresh(controller));
+            yield return this.AtSize(1280, 800, 1f, Refresh);
             ScrollView list = modal?.Q<ScrollView>(null, "sb-accession-list");
             // Scroll range is content height minus viewport height; for example, 1400 of content
             // in a 500 viewport leaves 900 to scroll, and zero or less means the list fits.
@@ -157,9 +179,9 @@ namespace Torlavex.Play
             if (list != null) list.scrollOffset = new Vector2(0f, scrollable);
             yield return Frames(4);
             this.Check(list != null && list.scrollOffset.y > 0f, $"the list scrolls ({list?.scrollOffset.y:0})");
-            yield return this.AtSize(1280, 800, 1f, () => Refresh(controller));
+            yield return this.AtSize(1280, 800, 1f, Refresh);
             // A narrow, tall size checks that the layout still holds before the close tests.
-            yield return this.AtSize(560, 900, 1f, () => Refresh(controller));
+            yield return this.AtSize(560, 900, 1f, Refresh);
 
             // Escape closes the history; the Seed Bank stays open behind it.
             yield return this.Press(Key.Escape);
@@ -174,7 +196,7 @@ namespace Torlavex.Play
                 yield return this.ClickInterface(closeSet);
             yield return Frames(4);
             this.Check(History() == null && Bank() != null, "Close closes the accession history; the Seed Bank stays open");
-            yield return this.AtSize(1280, 800, 1f, () => Refresh(controller));
+            yield return this.AtSize(1280, 800, 1f, Refresh);
             // Closes every dialog so later tests start without the bank open.
             hud.CloseDialogsForTest();
         }

@@ -32,6 +32,12 @@ namespace Torlavex.Play
             public PlayerSelfTest owner;
             public SiteController controller;
             public Torlavex.UI.Hud hud;
+            // The first raze job, the plants and raze times from before the regrowth, and the fertilize sets.
+            public JobHandle first;
+            public HashSet<string> beforeRaze;
+            public Dictionary<string, long> razedAt;
+            public HashSet<SiteData.Cell> bigSet;
+            public List<SiteData.Cell> tailCells;
 
             internal IEnumerator WaitForQuiet()
             {
@@ -266,7 +272,7 @@ namespace Torlavex.Play
             {
                 // Judges a group by its first cell only, so g must not be empty; that cell counts
                 // as near when it lies within 7 hexes of center.
-                return SiteRules.HexDistance(center, g[0], scene.site, 400) < 8;
+                return H3Path.GridDistance(center.index, g[0].index) < 8;
             }
         }
 
@@ -334,6 +340,9 @@ namespace Torlavex.Play
                 // Converts the camera position back into site x,z, dropping the height.
                 return new Vector2(x, z);
             }
+
+            // The camera's yaw that looks along a direction on the site.
+            static float YawToward(Vector2 facing) => Mathf.Atan2(-facing.x, -facing.y);
 
             internal void StandAt(Vector2 at, Vector2 facing)
             {
@@ -457,9 +466,9 @@ namespace Torlavex.Play
 
             internal bool Razeable(SiteData.Cell cell)
             {
-                // A cell is razeable if RazeTargets finds anything on it and the tutorial does not
+                // A cell is razeable if it holds any plant or tree and the tutorial does not
                 // lock raze there; with no tutorial, the lock check passes.
-                return RazeTargets(controller.World, cell).Count > 0
+                return SiteRules.Entries(WorldCells.Hex(controller.World, cell.index)).Count > 0
                     && controller.Tutorial?.Locked(cell.index, "raze") != true;
             }
 

@@ -235,7 +235,7 @@ namespace Torlavex.Play {
             Check(gifts, $"the backyard's site data and new world carry Aunty's seed gifts" +
                 $" (seedGifts {site.seedGifts != null}, gifts {controller.Tutorial?.Gifts})");
             var startKinds = gifts ? site.seedGifts.start
-                : SiteViewModel.Build(controller).Pouch.Take(5).Select(s => s.Kind).ToList();
+                : SiteViewModel.Build(controller).Pouch.Take(5).Select(s => s.Species).ToList();
             yield return PouchKindsChecks(startKinds, "step 3");
             // The label check uses the third card when there are more than two starting kinds, and
             // the first card otherwise. With 5 kinds it checks startKinds[2], and with 2 kinds it
@@ -781,7 +781,7 @@ namespace Torlavex.Play {
                 if (hud.FilterMenuOpen) hud.CloseFilterMenu();
                 // The first goal row must end with "/" and the yard's hex count, for example "/12"
                 // for 12 hexes, and must start with the expected wording.
-                var firstGoal = hud.GoalRowTextForTest(TutorialGuide.YardGoal.Natives);
+                var firstGoal = hud.GoalRowTextForTest(TutorialGuide.YardGoal.Hexes);
                 Check(firstGoal != null && firstGoal.EndsWith($"/{site.yard.Count}"),
                     $"the goal card counts the yard's {site.yard.Count} hexes ({firstGoal})");
                 Check(firstGoal != null && firstGoal.StartsWith("A native plant (reaches size 3) in every yard hex "),
