@@ -312,7 +312,7 @@ namespace Torlavex.Play
             // menu check is skipped and the log says why.
             if (brush != null && ui.worldBound.Contains(brush.worldBound.center))
             {
-                yield return HoldInterface(brush, "Add hexes", () => hud.HexPlusMenuOpenForTest);
+                yield return HoldInterface(brush, "Add hexes", () => hud.HoldMenuShown);
                 yield return Frames(4);
                 CheckHexPlusMenu("ten slots");
                 yield return Frame5Snapshot("frame5-ten-slots-brush-menu");
