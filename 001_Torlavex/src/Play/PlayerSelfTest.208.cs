@@ -164,7 +164,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
             // the check then passes.
             float longestWord = ((TextElement)toastWords).text.Split(' ')
                 .Where(w => w.Length > 0)
-                .Select(w => UiText.PreferredWidth(toastWords, w))
+                .Select(w => ((TextElement)toastWords).MeasureTextSize(w, 0f, VisualElement.MeasureMode.Undefined, 0f, VisualElement.MeasureMode.Undefined).x)
                 .DefaultIfEmpty(0f).Max();
             // Half a point of slack allows for rounding between layout and measured text widths.
             Check(toastWords.layout.width + 0.5f >= longestWord,
@@ -322,7 +322,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         yield return AtSize(Mathf.RoundToInt(shape.Width), Mathf.RoundToInt(shape.Height), shape.Scale, () =>
         {
             if (hud.LandPlayerForTest == null) return Frames(1);
-            var window = hud.RootElement!.Q(null, "ut-window");
+            var window = hud.InterfaceRoot!.Q(null, "ut-window");
             // A width-to-height ratio of at least 1.2 confirms the window really is landscape.
             Check(window != null && window.layout.width / window.layout.height >= 1.2f
                   && skills != null && Displayed(skills),
@@ -336,5 +336,9 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         // Wound down: no skill source.
         hud.SkillSource = null;
         yield return Frames(4);
-    }
+}
+
+    /// <summary>A resource line that names the resource and shows one value for it.</summary>
+    static bool SingleValueShown(string text, string name) =>
+        text != null && text.StartsWith(name + " ") && text != name + " –" && !text.Substring(name.Length + 1).Contains(' ');
 }
