@@ -336,7 +336,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         // Wound down: no skill source.
         hud.SkillSource = null;
         yield return Frames(4);
-}
+    }
 
     /// <summary>A resource line that names the resource and shows one value for it.</summary>
     static bool SingleValueShown(string text, string name) =>
