@@ -16,12 +16,10 @@ using System.Text;
 using Newtonsoft.Json.Linq;
 using Torlavex.CameraControl;
 using Torlavex.UI;
-using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.InputSystem.Utilities;
-using UnityEngine.UI;
 using UnityEngine.Rendering;
 using UnityEngine.UIElements;
 using Label = UnityEngine.UIElements.Label;
@@ -41,7 +39,7 @@ namespace Torlavex.Play
     /// </summary>
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
-        System.Collections.Generic.List<(float, bool, UnityEngine.Vector3, float)> samples;
+        System.Collections.Generic.List<(float t, bool showing, UnityEngine.Vector3 position, float dt)> samples;
 
         /// <summary>
         /// Shows the shot, then pans on by one way (the arrow key, a right-button drag or a trackpad swipe): the
@@ -57,7 +55,7 @@ namespace Torlavex.Play
             // Frames the camera on the site origin at ground height and centres the mouse, so
             // every shot starts from the same view and no stale pointer position feeds the pan;
             // the 10 frames let both settle before beforeShot is read.
-            controller.Frame(World.SiteFrame.ToUnity(0f, bootstrap.GroundY(0f, 0f), 0f), SwayPopLimit, 0.6f, SwayCalmLevel);
+            controller.Frame(Torlavex.World.SiteFrame.ToUnity(0f, bootstrap.GroundY(0f, 0f), 0f), SwayPopLimit, 0.6f, SwayCalmLevel);
             var mouse = this.mouse;
             var state = default(MouseState);
             state.position = new Vector2(Screen.width * 0.5f, Screen.height * 0.5f);
@@ -78,7 +76,7 @@ namespace Torlavex.Play
                 && !LaunchArguments.Has("-shotPanAll");
             if (guide) { yield return SaveWindow("shot-pan-" + shot.id + "-" + way + "-shot"); yield return Frames(3); }
             var start = Time.realtimeSinceStartup;
-            samples = new List<(float, bool, Vector3, float)>();
+            samples = new List<(float t, bool showing, Vector3 position, float dt)>();
             var moved = -1;
             float? rest = null;
             var restYaw = 0f;
@@ -124,7 +122,7 @@ namespace Torlavex.Play
                     restYaw = controller.Yaw;
                 }
                 samples.Add((Time.realtimeSinceStartup - start, showing, position, Mathf.Min(Time.unscaledDeltaTime, 0.05f)));
-                var (east, north) = World.SiteFrame.FromUnity(controller.Target);
+                var (east, north) = Torlavex.World.SiteFrame.FromUnity(controller.Target);
                 frames.AppendLine(string.Join(",", shot.id, way, counter.ToString(CultureInfo.InvariantCulture),
                     F(samples[samples.Count - 1].t), showing ? "1" : "0", F(position.x), F(position.y), F(position.z),
                     F(controller.Distance), F(controller.Pitch), F(controller.Yaw), F(east), F(north),
@@ -197,11 +195,16 @@ namespace Torlavex.Play
             else Check(Vector3.Distance(afterSecond, afterFirst) > 0.2f, string.Format("{0}: the pan moved the camera on ({1:0.00} m in 2 s)", label,
                 Vector3.Distance(afterSecond, afterFirst)));
             yield return Frames(4);
+
+            // How far the eye may move in a sample's frame: its time at 30 m/s, the most a pan carries it.
+            float PanStepBudget(int i) => samples[i].dt * 30f;
         }
 
         // The surfaces' status lines: follow a dog if the site has one (the Following chip), freeze growth (the
         // growth-frozen badge), give a starting project history up to 20 s, then hold the project-history notice
         // so it shows while the window is saved. Each of the three must show.
+        const string SurfacesProjectNotice = "The project's history is being saved.";
+
         private IEnumerator ShowBandNotices()
         {
             var hud = bootstrap.Interface;
@@ -254,6 +257,8 @@ namespace Torlavex.Play
             Check(hud.GrowthFrozen && Shows(hud, "growth-frozen-badge"),
                 string.Format("the growth-frozen badge shows while growth is frozen (frozen: {0})", hud.GrowthFrozen));
             Check(Shows(hud, "sb-notice"), "the project-history notice shows its message");
+
+            static bool Shows(Hud on, string name) => on.InterfaceRoot.Q(name) is { } element && SurfaceShown(element);
         }
 
         // The Skills page at one screen size: nothing overflows, the branch counts, the portrait and the details
