@@ -34,8 +34,8 @@ namespace Torlavex.Play
             var after = TitleRowPlaces();
             // A button counts as moved only if it still exists afterwards and its squared shift
             // exceeds 2, about 1.4 px; buttons that vanished are not listed.
-            List<string> moved = before.Where(b => after.TryGetValue(b.Item1, out Rect now)
-                                                   && Vector2.SqrMagnitude(now.position - b.Item2.position) > 2f)
+            List<string> moved = before.Where(b => after.FirstOrDefault(a => a.name == b.Item1) is var now && now.name != null
+                                                   && Vector2.SqrMagnitude(now.rect.position - b.Item2.position) > 2f)
                 .Select(b => b.Item1).ToList();
             // Requiring "the (i)" and "▶" in the earlier list keeps an empty capture from passing
             // simply because nothing moved.

@@ -26,7 +26,7 @@ namespace Torlavex.Play
             CameraControl.SiteCameraController camera = bootstrap.CameraController;
             // Returns null rather than throwing when the interface has no root, so the settings
             // checks see a missing element instead of an exception.
-            VisualElement Find(string name) => bootstrap.Interface.Root?.Q(name);
+            VisualElement Find(string name) => bootstrap.Interface.InterfaceRoot?.Q(name);
             // Under the touch layout the whole trackpad sequence is skipped, and none of the later
             // phases run.
             if (InterfaceLayout.Touch)
@@ -153,6 +153,8 @@ namespace Torlavex.Play
                 CameraWindow walkWindow = null;
                 // Ride sends one sideways scroll and counts it only when the pass includes the
                 // slide, and it is passed to During as well as called once before it.
+                // A trackpad's scroll, as the mouse reports it, at the point.
+                void TrackpadScroll(Vector2 at, Vector2 scroll) => InputSystem.QueueStateEvent(mouse, new MouseState { position = at, scroll = scroll });
                 void Ride()
                 {
                     if (!slide) return;

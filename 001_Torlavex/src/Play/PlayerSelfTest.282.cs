@@ -118,7 +118,7 @@ namespace Torlavex.Play
                 // Polls until FreshStart holds, then CheckFreshStart records the result with
                 // asked: false.
                 yield return WaitFor(() => FreshStart(), LevelColourPlantElevation);
-                yield return CheckFreshStart("Start the tutorial after Reset new-player state", asked: false);
+                yield return CheckFreshStart("Start the tutorial after Reset new-player state", false);
                 yield return Frames(RibbonPerfCount);
                 yield return SaveTutorialWindow("tutorial-firstrun-started" + batch);
                 var framing = bootstrap.Framing;

@@ -32,12 +32,12 @@ namespace Torlavex.Play
         IEnumerator WaitQueueIdle(string what)
         {
             var controller = bootstrap.Controller;
-            yield return WaitFor(() => controller.Jobs.FirstRunning == null, 15f);
+            yield return WaitFor(() => !controller.Jobs.Handles.Any(handle => handle.RunningAt(controller.ServerNowMs)), 15f);
             // Lists every handle still running, so a failed check names what held the queue.
             string running = string.Join("; ", controller.Jobs.Handles
-                .Where(handle => handle.Running)
+                .Where(handle => handle.RunningAt(controller.ServerNowMs))
                 .Select(handle => $"{handle.Id} {handle.Verb} live {handle.Live}"));
-            Check(controller.Jobs.FirstRunning == null,
+            Check(!controller.Jobs.Handles.Any(handle => handle.RunningAt(controller.ServerNowMs)),
                 $"{what}: the one-hex queue is free ({running})");
         }
 
