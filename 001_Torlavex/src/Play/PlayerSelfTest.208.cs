@@ -164,7 +164,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
             // the check then passes.
             float longestWord = ((TextElement)toastWords).text.Split(' ')
                 .Where(w => w.Length > 0)
-                .Select(w => UiText.PreferredWidth(toastWords, w))
+                .Select(w => ((TextElement)toastWords).MeasureTextSize(w, 0f, VisualElement.MeasureMode.Undefined, 0f, VisualElement.MeasureMode.Undefined).x)
                 .DefaultIfEmpty(0f).Max();
             // Half a point of slack allows for rounding between layout and measured text widths.
             Check(toastWords.layout.width + 0.5f >= longestWord,
@@ -231,7 +231,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         // below records any request that failed.
         yield return WaitFor(() => hud.TrendRowsForTest.Count == 6, 75f);
         var rows = hud.TrendRowsForTest;
-        var ids = rows.Select(r => r.Id).ToList();
+        var ids = rows.Select(r => r.id).ToList();
         // Only the first four ids have a fixed order; the rest are only checked for the absence of
         // fences.
         Check(ids.Take(4).SequenceEqual(new[] { "trees", "treeCoveragePercent", "soilQuality", "weedPressure" })
@@ -239,11 +239,11 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
             $"the trends: living trees, hexes with trees, soil quality, weed pressure, no fences ({string.Join(", ", ids)})");
         foreach (var id in new[] { "soilQuality", "weedPressure" })
         {
-            var r = rows.FirstOrDefault(row => row.Id == id);
-            Check(r.Graphed && r.Value != "–", $"the {id} trend has a line and a value ({r.Value})");
+            var r = rows.FirstOrDefault(row => row.id == id);
+            Check(r.hasData && r.value != "–", $"the {id} trend has a line and a value ({r.value})");
         }
         // Weed pressure reads as a number of seeds.
-        var weedText = rows.FirstOrDefault(r => r.Id == "weedPressure").Value;
+        var weedText = rows.FirstOrDefault(r => r.id == "weedPressure").value;
         // Parsing with en-US rules reads the value the same way whatever the device culture is;
         // NumberStyles.Number allows group separators.
         bool weedParsed = double.TryParse(weedText, System.Globalization.NumberStyles.Number,
@@ -322,7 +322,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         yield return AtSize(Mathf.RoundToInt(shape.Width), Mathf.RoundToInt(shape.Height), shape.Scale, () =>
         {
             if (hud.LandPlayerForTest == null) return Frames(1);
-            var window = hud.RootElement!.Q(null, "ut-window");
+            var window = hud.InterfaceRoot!.Q(null, "ut-window");
             // A width-to-height ratio of at least 1.2 confirms the window really is landscape.
             Check(window != null && window.layout.width / window.layout.height >= 1.2f
                   && skills != null && Displayed(skills),
@@ -337,4 +337,8 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         hud.SkillSource = null;
         yield return Frames(4);
     }
+
+    /// <summary>A resource line that names the resource and shows one value for it.</summary>
+    static bool SingleValueShown(string text, string name) =>
+        text != null && text.StartsWith(name + " ") && text != name + " –" && !text.Substring(name.Length + 1).Contains(' ');
 }
