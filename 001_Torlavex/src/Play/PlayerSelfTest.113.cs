@@ -22,6 +22,22 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        // The ghost as an orchid's aim finds it: the tree it takes, why it is refused, and whether it shows.
+        private sealed class OrchidAim
+        {
+            public DecorSteps owner;
+            public string ghostTree;
+            public string ghostReason;
+            public bool ghostShown;
+
+            internal void ReadGhost() => (ghostTree, ghostReason, ghostShown) = (owner.controller.DecorGhost?.Item4, owner.controller.DecorGhost?.Item6, owner.view.Decor.GhostShown);
+            // Read once the gesture has made its first step, when the ghost stands under the finger.
+            internal void NoteGesture(int step)
+            {
+                if (step == 1) ReadGhost();
+            }
+        }
+
         private sealed partial class DecorSteps
         {
             public bool touch;
@@ -31,6 +47,27 @@ namespace Torlavex.Play
             public Vector3 kiaweFoot;
             public float kiaweHeight;
             public int dragYaw;
+
+            // What stands under a screen point, for a check's message.
+            string UnderPoint(Vector2 at) => owner.WorldTapDiagnostics(at);
+            // The colour strip serves every layout but touch without option D.
+            bool UsesColourStrip() => !touch || hud.DecorOptionDForTest;
+            static float LookFromYaw(int itemYaw) => ItemYawRadians(itemYaw);
+            // A named control, by tap on touch and by click otherwise.
+            IEnumerator ClickButton(string name, string what)
+            {
+                var element = owner.InterfaceElement(e => e.name == name);
+                if (touch) yield return owner.TapInterface(element, what);
+                else yield return owner.ClickInterface(element);
+                yield return Frames(3);
+            }
+            // Checks that the finger's spot is on the field, then taps it: quick, or a plain tap on a fresh touch.
+            IEnumerator Tap(Vector2 at, string what, bool quick)
+            {
+                owner.Check(OnScreen(at) && !hud.InterfaceAt(at), $"the finger's spot for {what} is on the field ({at}, under {UnderPoint(at)})");
+                if (quick) yield return owner.QuickTap(at);
+                else yield return owner.Tap(owner.NextInterfaceTouch(), at);
+            }
 
             /// <summary>
             /// On touch, null is passed to InterfaceLayout.Force before the animals are unfrozen
