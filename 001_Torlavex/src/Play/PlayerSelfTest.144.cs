@@ -30,6 +30,10 @@ namespace Torlavex.Play
             var handle = hud.Frame5StockHandleForTest;
             var tab = hud.Frame5StockHandleTabForTest;
             var kit = hud.Frame5StockForTest;
+            // The handle's tab and its touch area stand where a plan puts them; and the two, drawn and planned, in words.
+            bool HandleStandsAt(Dictionary<string, Rect> plan) => Near(Rect_(tab), plan["stock handle"]) && Near(Rect_(handle), plan["stock handle touch"]);
+            string Frame5Describe(Dictionary<string, Rect> plan) =>
+                $"the handle {Rect_(tab)}, its touch {Rect_(handle)}; the plan {plan["stock handle"]}, {plan["stock handle touch"]}";
             // The handle and its tab are checked before the early exit so a missing element is
             // reported as a failure rather than silently skipped.
             Check(handle != null && tab != null && Frame5Shows(tab), "the strip's handle shows on its right end (r836)");
@@ -243,6 +247,8 @@ namespace Torlavex.Play
             var hud = bootstrap.Interface;
             var ui = hud.InterfaceRoot;
             var controller = bootstrap.Controller;
+            // The pouch slots that stand, in order, as drawn.
+            List<Rect> Frame5Slots71() => Enumerable.Range(0, 10).Select(i => ui.Q($"frame-slot-{i}")).Where(e => e != null).Select(e => e.worldBound).ToList();
             // The first five slot rectangles are captured before the upgrade so they can be
             // compared afterwards.
             var firstFive = Frame5Slots71();
