@@ -33,6 +33,7 @@ namespace Torlavex.Play
         System.Collections.Generic.List<float> closeShares;
         int closeMissed;
         float closeAcross;
+        float closeSide, closeRise;
 
         // ---- An orchid held as a band on the bark ring ---------------------------------
         // Drags an orchid up a tree's bark along the ring's headings and checks that the
@@ -276,6 +277,86 @@ namespace Torlavex.Play
             // Clears the selection made for the turns; the early exits above come before that
             // selection, so they leave nothing selected.
             controller.SelectDecorForTest(null, 0L);
+
+            // Each step of the gesture: where the ghost stands up the bark (cm), why it stops, and what the press holds.
+            void reach(int step)
+            {
+                if (controller.OrchidHoldNow is { } hold)
+                {
+                    if (hold.Ghost is Vector3 ghost) ups.Add(Mathf.RoundToInt((ghost.y - bark.Matrix.GetColumn(3).y) * 100f));
+                    if (hold.Tree != null) trees.Add(hold.Tree);
+                }
+                if (controller.OrchidStop != null) stops.Add(controller.OrchidStop);
+            }
+            // One clip frame per call and count, the pointer logged beside it.
+            IEnumerator MushroomClip(Vector2? pointer, bool down, int count)
+            {
+                for (var i = 0; i < count; i++)
+                {
+                    yield return SaveWindow($"orchid-clip-{clipFrame:0000}");
+                    clipLog.AppendLine($"{clipFrame}\t{pointer?.x:0}\t{pointer?.y:0}\t{(down ? 1 : 0)}");
+                    clipFrame++;
+                }
+            }
+            // The placed orchid's record, as (yaw degrees, up cm, out mm).
+            string OrchidState()
+            {
+                var record = DecorListAt(view, cell)?.OfType<JObject>().FirstOrDefault(i => (long?)i["n"] == n);
+                return $"({record?["yaw"]}, {record?["up"]}, {record?["out"] ?? 0})";
+            }
+            // How far the drawn pad stands off the bark where the record seats it, along the bark's normal (NaN unmeasured).
+            float PadGap()
+            {
+                var record = DecorListAt(view, cell)?.OfType<JObject>().FirstOrDefault(i => (long?)i["n"] == n);
+                if (record == null || view.Decor.PoseForTest(cell, n) is not { } pose
+                    || !bark.Spot((float?)record["yaw"] ?? 0f, ((float?)record["up"] ?? 0f) / 100f, out var spot, out var normal))
+                    return float.NaN;
+                return Vector3.Dot(pose.Position - spot, normal.normalized);
+            }
+            // A turn has landed once nothing waits on the authority.
+            bool OrchidTurned() => controller.Session.Pending.Count == 0;
+            bool OrchidCallTurned() => controller.Session.Pending.Count == 0;
+            IEnumerator TurnFrames() => Frames(SwayMaskLayer);
+            // The close camera: closeSide degrees round from the drag's facing and closeRise above, near enough to fill the frame.
+            void OrchidClose()
+            {
+                var box = view.Decor.DrawnBounds(cell, n, null);
+                if (!box.HasValue) { closeMissed++; return; }
+                var b = box.Value;
+                closeAcross = b.size.magnitude;
+                var look = Quaternion.Euler(closeRise, facing + closeSide + 180f, 0f) * Vector3.forward;
+                camera.transform.position = b.center - look * Mathf.Max(0.25f, b.extents.magnitude * 2.5f);
+                camera.transform.rotation = Quaternion.LookRotation(look);
+                var corners = Enumerable.Range(0, 8).Select(k => camera.WorldToViewportPoint(b.center + Vector3.Scale(b.extents,
+                    new Vector3((k & 1) == 0 ? -1 : 1, (k & 2) == 0 ? -1 : 1, (k & 4) == 0 ? -1 : 1)))).ToList();
+                closeShares.Add((corners.Max(c => c.x) - corners.Min(c => c.x)) * (corners.Max(c => c.y) - corners.Min(c => c.y)));
+            }
         }
+
+        /// <summary>The decor records of a hex in the view's world.</summary>
+        static JArray DecorListAt(Torlavex.Live.WorldView view, string cell) =>
+            Torlavex.Net.WorldCells.Hex(view.World, cell)?["decor"]?["items"] as JArray;
+
+        /// <summary>A place up the bark, by reflection on the drawn wood's five-argument Spot (heading, height, out).</summary>
+        static bool SpotOnBark(object bark, MethodInfo spot, (float Heading, float Meters, float Top) place, out (Vector3 point, Vector3 normal) pose)
+        {
+            pose = default;
+            if (spot == null) return false;
+            var args = new object[] { place.Heading, place.Meters, place.Top, Vector3.zero, Vector3.zero };
+            if (!(bool)spot.Invoke(bark, args)) return false;
+            pose = ((Vector3)args[3], (Vector3)args[4]);
+            return true;
+        }
+
+        /// <summary>The window point of a place on the bark.</summary>
+        static Vector2 PointerAt(Camera camera, (Vector3 point, Vector3 normal) pose)
+        {
+            Vector3 screen = camera.WorldToScreenPoint(pose.point);
+            return new Vector2(screen.x, screen.y);
+        }
+
+        static float FloatArgument(string name, float fallback) =>
+            float.TryParse(LaunchArguments.Value(name), System.Globalization.NumberStyles.Float,
+                System.Globalization.CultureInfo.InvariantCulture, out var value) ? value : fallback;
     }
 }
