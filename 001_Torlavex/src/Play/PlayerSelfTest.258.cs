@@ -94,6 +94,9 @@ namespace Torlavex.Play
             }
 
             // The authority seeds both species (debug.seed) and the pouch reads them back.
+            // The first species of the catalog with that status in the site's region.
+            string SpeciesOfStatus(string status) => controller.Catalog.Species.FirstOrDefault(e => e.Status(bootstrap.Site.regionId) == status)?.id;
+            string StatusOf(PouchSlotView slot) => slot.Species == null ? null : controller.Catalog.Get(slot.Species)?.Status(bootstrap.Site.regionId);
             var invasive = SpeciesOfStatus("invasive");
             // The non-native species is looked up by the "naturalized" key, the same key the
             // colour checks below use.
@@ -139,7 +142,7 @@ namespace Torlavex.Play
             var updated = ViewModelNow().Pouch;
             // Each slot needs a dot at its own index that carries the same status. Extra cards are
             // caught by the count comparison.
-            bool statuses = updated.Select((slot, index) => index < dots.Count && dots[index] != null && dots[index].Status == slot.Status).All(ok => ok);
+            bool statuses = updated.Select((slot, index) => index < dots.Count && dots[index] != null && dots[index].Status == StatusOf(slot)).All(ok => ok);
             Check(cards.Count == updated.Count && statuses,
                 $"each pouch card has a dot for its species' status in the region {region}");
             List<string> seen = dots.Where(d => d != null && d.Status != null).Select(d => d.Status).Distinct().OrderBy(s => s).ToList();
@@ -150,7 +153,7 @@ namespace Torlavex.Play
                 "each dot's hover says the word (Native, Non-native, Invasive)");
             // Zip stops at the shorter list, so a mismatch in card count is left to the check
             // above.
-            Check(cards.Zip(updated, (card, slot) => card.tooltip == $"{slot.Name}, {PlantStatusColors.Word(slot.Status)}").All(ok => ok),
+            Check(cards.Zip(updated, (card, slot) => card.tooltip == $"{slot.Name}, {PlantStatusColors.Word(StatusOf(slot))}").All(ok => ok),
                 "each pouch card's tooltip says the status too");
             var dot = dots.FirstOrDefault(d => d?.Status != null);
             // The resolved width is the laid-out size, and a positive world width shows the dot is

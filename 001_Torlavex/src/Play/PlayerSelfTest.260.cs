@@ -32,6 +32,9 @@ namespace Torlavex.Play
             // Counted before any submit, so the wait below passes only on a new stored seed:
             // before 3 needs 4 or more.
             int before = Stored(bootstrap.siteId);
+            // The seeds the slot holds now, dry and fresh.
+            int SeedsPulled() => (controller.SeedBank?["pouch"] as JArray)?.OfType<JObject>().FirstOrDefault(s => (string)s["id"] == slotId) is { } now
+                ? ((int?)now["dry"] ?? 0) + ((int?)now["fresh"] ?? 0) : 0;
             // With no seeds pulled, a debug action adds some for the chosen slot and species, and
             // the wait has a 10-second limit.
             if (SeedsPulled() <= 0)
