@@ -189,7 +189,7 @@ namespace Torlavex.Play
             // or any of its descendants.
             var onElement = element is Button ? button == element
                 : pointed != null && (pointed == element || element.Contains(pointed));
-            Check(onElement, $"a finger on {what} picks it (picked {pointed?.GetType().Name} '{pointed?.name}' [{string.Join(" ", pointed?.GetClasses() ?? Array.Empty<string>())}]{(onElement ? "" : DescribePicked(pointed))} at {screen}{(onElement ? "" : $"; {what} at {element.worldBound} pt")})");
+            Check(onElement, $"a finger on {what} picks it (picked {pointed?.GetType().Name} '{pointed?.name}' [{string.Join(" ", pointed?.GetClasses() ?? Array.Empty<string>())}]{(onElement ? "" : "; " + PickChain(pointed, RuntimePanelUtils.ScreenToPanel(panel, new Vector2(screen.x, Screen.height - screen.y))))} at {screen}{(onElement ? "" : $"; {what} at {element.worldBound} pt")})");
             // These four values are taken before the tap, for the world check that follows it.
             var wasSelected = bootstrap.Controller.SelectedCell;
             var wasTarget = bootstrap.CameraController.Target;
