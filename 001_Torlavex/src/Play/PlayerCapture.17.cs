@@ -1,5 +1,5 @@
 /*
- * Drives a scripted camera through fence, goat and wildlife shots as one coroutine, calling Lord
+ * Drives a scripted camera through fence, goat and wildlife shots as one coroutine, calling Shoot
  * with a name after each framing. Each block checks for its subject and logs a line instead of
  * failing when the subject is missing. Waits use real time, game frames or the wildlife clock,
  * depending on what the shot follows. Camera state that a block changes (field of view, the
@@ -25,6 +25,8 @@ namespace Torlavex.Play
             Texture2D readback, int width, int height, string output)
         {
             camera.nearClipPlane = 0.1f;
+            // Session holds the shot and the ground point these views use.
+            var shots = new Session { capture = this, camera = camera, target = target, readback = readback, width = width, height = height, output = output };
 
             // Two eyes on the nearest fence segment: a low look along it, then a close one across it.
             (Vector2, Vector2)? nearest = FenceNearest(view, -34f, 0f);
@@ -44,20 +46,20 @@ namespace Torlavex.Play
                 // With the example above, the camera stands at (-37.2,-2.5), 3.2 out from the
                 // fence and 2.5 back along it, and aims at (-34,3).
                 Vector2 center = middle + across * 3.2f - along * 2.5f;
-                camera.transform.position = Eye(center.x, center.y, 1.5f);
+                camera.transform.position = shots.Above(new Vector2(center.x, center.y), 1.5f);
                 Vector2 aim = middle + along * 3f;
-                camera.transform.LookAt(Eye(aim.x, aim.y, AdoptedChaseFit));
+                camera.transform.LookAt(shots.Above(new Vector2(aim.x, aim.y), AdoptedChaseFit));
                 // Six renders, each followed by a frame, before the shot is named.
                 for (int i = 0; i < 6; i++) { camera.Render(); yield return null; }
-                Lord("eye-fence");
+                shots.Shoot("eye-fence");
 
                 Vector2 near = middle + across * 1.3f - along * 1.2f;
-                camera.transform.position = Eye(near.x, near.y, 1.5f);
+                camera.transform.position = shots.Above(new Vector2(near.x, near.y), 1.5f);
                 // The close view stands 1.3 off the fence and looks back toward the segment's
                 // first end at height 1.
-                camera.transform.LookAt(Eye(from.x, from.y, 1f));
+                camera.transform.LookAt(shots.Above(new Vector2(from.x, from.y), 1f));
                 for (int i = 0; i < 4; i++) { camera.Render(); yield return null; }
-                Lord("eye-fence-close");
+                shots.Shoot("eye-fence-close");
             }
             else Debug.Log("Capture: no fence segment for the fence views.");
 
@@ -68,7 +70,7 @@ namespace Torlavex.Play
                 {
                     Frame(lit, distance, pitch, heading);
                     for (int i = 0; i < 4; i++) { camera.Render(); yield return null; }
-                    Lord(name + "-fence");
+                    shots.Shoot(name + "-fence");
                 }
 
                 // The preview runs only when a controller exists and PreviewCells returns a pair
@@ -88,7 +90,7 @@ namespace Torlavex.Play
                         Vector2 toward = new Vector2(cells.Item2.x - lit.x, cells.Item2.z - lit.y).normalized;
                         Frame(new Vector2(cells.Item1.x, cells.Item1.z), distance, pitch, Mathf.Atan2(toward.x, toward.y));
                         for (int i = 0; i < 4; i++) { camera.Render(); yield return null; }
-                        Lord(name + "-fence-preview");
+                        shots.Shoot(name + "-fence-preview");
                     }
                     controller.SetCaptureFence(null, null);
                 }
@@ -129,7 +131,7 @@ namespace Torlavex.Play
                 {
                     // The goat is reframed before each shot because it keeps moving between them.
                     FrameGoat(walker, 2f, 1.7f);
-                    Lord($"eye-goats-walk-{i}");
+                    shots.Shoot($"eye-goats-walk-{i}");
                     yield return new WaitForSecondsRealtime(0.3f);
                 }
             }
@@ -148,7 +150,7 @@ namespace Torlavex.Play
                 Vector3 eye = camera.transform.position;
                 Vector3 look = walker.transform.position + Vector3.up * 0.45f;
                 camera.transform.LookAt(look);
-                Lord("shoo-0");
+                shots.Shoot("shoo-0");
                 // The view is given the id through ExpectShoo before the shoo is submitted.
                 view.ExpectShoo(new[] { goatId });
                 shooer.Submit(new JObject { ["type"] = "shoo", ["ids"] = new JArray(goatId) }, null, false);
@@ -175,7 +177,7 @@ namespace Torlavex.Play
                         ? Vector3.Lerp(look, ghost.Item2.transform.position + Vector3.up * 0.45f, 0.6f) : look);
                     Debug.Log(string.Format("Capture: shoo {0:0.0} s, ghost {1}.", stamps[i],
                         ghost.Item2 != null ? string.Format("opacity {0:0.00}", ghost.Item3) : "gone"));
-                    Lord($"shoo-{i + 1}");
+                    shots.Shoot($"shoo-{i + 1}");
                 }
             }
 
@@ -197,7 +199,7 @@ namespace Torlavex.Play
                 for (int i = 0; i < 4; i++)
                 {
                     FrameGoat(herd[0], 1.8f, 1.6f);
-                    Lord($"eye-goats-graze-{i}");
+                    shots.Shoot($"eye-goats-graze-{i}");
                     yield return new WaitForSecondsRealtime(1.2f);
                 }
                 Vector3 centroid = Vector3.zero;
@@ -207,16 +209,16 @@ namespace Torlavex.Play
                 (float x, float z) = SiteFrame.FromUnity(centroid);
                 // Stands 6.5 and 3.5 back in site coordinates from the herd's centroid and looks
                 // 0.4 above it.
-                camera.transform.position = Eye(x - 6.5f, z - 3.5f, 1.5f);
+                camera.transform.position = shots.Above(new Vector2(x - 6.5f, z - 3.5f), 1.5f);
                 camera.transform.LookAt(centroid + Vector3.up * 0.4f);
-                Lord("eye-goats-herd");
+                shots.Shoot("eye-goats-herd");
                 foreach ((string name, float distance, float pitch, float heading) in PlayViews)
                 {
                     Frame(new Vector2(x, z), distance, pitch, heading);
                     // One extra frame passes after each framing, before the three renders.
                     yield return null;
                     for (int i = 0; i < 3; i++) { camera.Render(); yield return null; }
-                    Lord(name + "-goats");
+                    shots.Shoot(name + "-goats");
                 }
             }
             else Debug.Log("Capture: no cells for the review goats.");
@@ -227,12 +229,12 @@ namespace Torlavex.Play
                 {
                     Frame(life, distance, pitch, heading);
                     for (int i = 0; i < 4; i++) { camera.Render(); yield return null; }
-                    Lord(name + "-life");
+                    shots.Shoot(name + "-life");
                 }
 
             // Wildlife around the planting.
-            camera.transform.position = Eye(-20f, -6f, 1.5f);
-            camera.transform.LookAt(Eye(-13f, 3f, 1.5f));
+            camera.transform.position = shots.Above(new Vector2(-20f, -6f), 1.5f);
+            camera.transform.LookAt(shots.Above(new Vector2(-13f, 3f), 1.5f));
             // Waits AdoptedChaseFit seconds of real time with the camera facing the planting.
             yield return new WaitForSecondsRealtime(AdoptedChaseFit);
             Wildlife wildlife = bootstrap.Living?.Creatures;
@@ -245,10 +247,10 @@ namespace Torlavex.Play
                     bootstrap.Living.WildlifeSliceMs, bootstrap.Living.WildlifeBuilds));
                 (float focusX, float focusZ) = SiteFrame.FromUnity(focus);
                 Vector2 stand = new Vector2(focusX, focusZ) + new Vector2(-4.5f, -3.5f);
-                camera.transform.position = Eye(stand.x, stand.y, 1.5f);
+                camera.transform.position = shots.Above(new Vector2(stand.x, stand.y), 1.5f);
                 camera.transform.LookAt(focus);
                 for (int i = 0; i < 3; i++) { camera.Render(); yield return null; }
-                Lord("eye-wildlife-0");
+                shots.Shoot("eye-wildlife-0");
 
                 // A resting bird followed through its take-off.
                 int bird = wildlife.FirstNearBird();
@@ -283,9 +285,9 @@ namespace Torlavex.Play
                         for (int i = 0; i < 14; i++)
                         {
                             wildlife.TryPose(bird, wildlife.Time, out WildlifeFlight.Pose pose);
-                            camera.transform.position = Eye(watch.x, watch.y, 1.5f);
+                            camera.transform.position = shots.Above(new Vector2(watch.x, watch.y), 1.5f);
                             camera.transform.LookAt(pose.position);
-                            Lord($"eye-bird-{i}");
+                            shots.Shoot($"eye-bird-{i}");
                             float next = wildlife.Time + 0.4f;
                             while (wildlife.Time < next) yield return null;
                         }
@@ -306,7 +308,7 @@ namespace Torlavex.Play
                     camera.transform.position = butterfly.Item1 + facing * 0.32f + Vector3.up * 0.1f
                         + Vector3.Cross(Vector3.up, facing) * 0.1f;
                     camera.transform.LookAt(butterfly.Item1);
-                    Lord("eye-wildlife-butterfly");
+                    shots.Shoot("eye-wildlife-butterfly");
                 }
                 else Debug.Log("Capture: no butterfly in flight.");
 
@@ -320,7 +322,7 @@ namespace Torlavex.Play
                     camera.fieldOfView = 18f;
                     camera.transform.position = perched.Item1 + facing * 3f + Vector3.up * 0.6f;
                     camera.transform.LookAt(perched.Item1);
-                    Lord("eye-wildlife-bird");
+                    shots.Shoot("eye-wildlife-bird");
                     camera.fieldOfView = fieldOfView;
                 }
                 else Debug.Log("Capture: no perched bird.");
@@ -356,7 +358,7 @@ namespace Torlavex.Play
                         away = away.sqrMagnitude > 0.01f ? away.normalized : Vector3.forward;
                         camera.transform.position = owl + away * 6f + Vector3.down * 1.5f;
                         camera.transform.LookAt(owl);
-                        Lord("eye-wildlife-dusk");
+                        shots.Shoot("eye-wildlife-dusk");
                     }
                     else Debug.Log("Capture: no pueo at dusk.");
                     lighting.hour = hour;
