@@ -136,12 +136,12 @@ namespace Torlavex.Play
             if (species == null) yield break;
             // Grants two seeds of the species so the plant order below has stock.
             controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = species, ["amount"] = 2 });
-            yield return WorldWithSeedAndSoil();
+            yield return Settle();
             // Both orders are sent without waiting. The raze clears the cell first, and the world
             // is awaited only afterwards.
             controller.Submit(new JObject { ["type"] = "raze", ["cell"] = cell.index, ["target"] = "all" }, fireAndDrop: true);
             controller.Submit(new JObject { ["type"] = "plant", ["cell"] = cell.index, ["species"] = species, ["placement"] = "centered" }, fireAndDrop: true);
-            yield return WorldWithSeedAndSoil();
+            yield return Settle();
             yield return WaitFor(() => PlantVisualAt(cell) != null, 10f);
 
             // Eligibility: the player's own planting waits for no glint.
@@ -238,5 +238,14 @@ namespace Torlavex.Play
             // The count is the number of chimes times six variations.
             Debug.Log($"SelfTest: saved {PlantGlintChime.Chimes.Length * 6} chime files.");
         }
+    
+        /// <summary>The id of the player's plant on the hex, or null.</summary>
+        string PlantIdAt(SiteData.Cell cell) => (string)SiteRules.Residents(Torlavex.Net.WorldCells.Hex(World, cell.index))
+            .FirstOrDefault(p => (bool?)p["preExisting"] != true)?["id"];
+
+        /// <summary>The drawn plant of the player's on the hex, or null.</summary>
+        Torlavex.Live.PlantVisual PlantVisualAt(SiteData.Cell cell) => PlantIdAt(cell) is { } id ? bootstrap.View.PlantOf(id) : null;
+
+        SiteData.Cell CellById(string id) => bootstrap.Site.CellsByIndex.TryGetValue(id, out var found) ? found : null;
     }
 }
