@@ -36,12 +36,12 @@ namespace Torlavex.Play
 
             // With no tutorial running, card stays null, so the check below fails and the walk
             // ends at the next line.
-            var card = teaching == null ? null : GameText.TeachCard(teaching.Id, stepId, first: false);
+            var card = teaching == null ? null : GameText.TeachCard(teaching.Id, stepId, false);
             Check(card.HasValue, $"{at}: the step has Aunty's big card (GameText.TeachCard)");
             if (!card.HasValue) yield break;
             // Waits up to 10 seconds for the coach line to move off the step's own line before the
             // card is looked at.
-            yield return WaitFor(() => hud.CoachLine != GameText.TutorialLine(stepId),
+            yield return WaitFor(() => hud.CoachLine != GameText.TutorialLine(stepId, false),
                 seconds: 10f);
             // On step 4 a "sizes" card may open first. Its checks run, then the walk waits up to
             // 15 seconds for it to close before the step's own card is checked.
@@ -67,7 +67,7 @@ namespace Torlavex.Play
             yield return Frames(10);
             var bigCard = hud.TeachCardForTest;
             var bigTitle = bigCard?.Q<Label>("teach-title")?.text;
-            Check(bigTitle == card.Value.Title, $"{at}: the big card's title is the operator's ({bigTitle})");
+            Check(bigTitle == card.Value.Item1, $"{at}: the big card's title is the operator's ({bigTitle})");
             var halos = TeachHalosShown();
             var pulsing = hud.PulsingForTest;
             var lines = hud.TeachLinesForTest;
@@ -174,7 +174,7 @@ namespace Torlavex.Play
                 yield return CardResumeChecks(at);
             if (step == 1)
                 yield return StartZoomChecks(at, cameraZoomWas, goldWideWas);
-            var line = GameText.TutorialLine(stepId);
+            var line = GameText.TutorialLine(stepId, false);
             // The instruction is awaited in real time, so a paused or scaled clock does not
             // stretch the wait.
             var lineDeadline = Time.unscaledTime + 20f;
@@ -239,7 +239,7 @@ namespace Torlavex.Play
                         seconds: 3f);
                     Check(turns.All(DirectiveEdge),
                         $"{at}: after Next the turn buttons carry the halo " +
-                        $"({string.Join("; ", turns.Select(element => $"{element.GetType().Name}, disabled {element.ClassListContains(PlayerHud.ButtonDisabledClass)}"))})");
+                        $"({string.Join("; ", turns.Select(element => $"{element.GetType().Name}, disabled {element.ClassListContains("verb-disabled")}"))})");
                 }
                 else
                 {
@@ -290,7 +290,7 @@ namespace Torlavex.Play
             // pointer click rather than a touch.
             if (step == 2 && info != null)
             {
-                yield return Act(info, "Aunty's (i)", touch: false);
+                yield return ClickInterface(info);
                 yield return WaitFor(() => hud.TeachCardOpenForTest, seconds: 3f);
                 Check(hud.TeachCardOpenForTest, $"{at}: the (i) opens the big card again");
                 if (hud.TeachCardOpenForTest)
@@ -298,13 +298,13 @@ namespace Torlavex.Play
                     yield return Frames(10);
                     var again = hud.TeachCardForTest;
                     var againTitle = again?.Q<Label>("teach-title")?.text;
-                    Check(againTitle == card.Value.Title,
+                    Check(againTitle == card.Value.Item1,
                         $"{at}: the card the (i) opens is the step's ({againTitle})");
                     // If the card has no Next button, a failed check is recorded, and the closing
                     // wait below still runs.
                     var next = hud.TeachCardForTest?.Q<Button>("teach-next");
                     if (next != null)
-                        yield return Act(next, "Next on Aunty's card", touch: false);
+                        yield return ClickInterface(next);
                     else
                         Check(false, $"{at}: the big card has its Next button");
                     yield return WaitFor(() => !hud.TeachShrinkingForTest && !hud.TeachCardOpenForTest,
