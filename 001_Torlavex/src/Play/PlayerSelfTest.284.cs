@@ -69,7 +69,7 @@ namespace Torlavex.Play
                 // Starts from the globe so that T1 includes the landing, then waits until the
                 // director reports OnGlobe.
                 director.ReturnToGlobe();
-                yield return WaitFor(() => director.OnGlobe, LevelColourPlantElevation);
+                yield return WaitFor(() => director.Current == GameDirector.Mode.Globe, LevelColourPlantElevation);
                 var globeHud = director.Interface;
                 uxClicks += 1;
                 // A bare Submit does not add to uxClicks, so the click is counted by hand.
@@ -89,7 +89,7 @@ namespace Torlavex.Play
                     director.Enter("pacific-flight");
                 }
                 // Landing can take a while, so the wait allows up to 90 s before giving up.
-                yield return WaitFor(() => !director.OnGlobe, 90f);
+                yield return WaitFor(() => director.Current != GameDirector.Mode.Globe, 90f);
                 // Scales the interface so its layout matches a screen BatchDesktopPoints units
                 // wide. For example, a 1920-pixel screen with BatchDesktopPoints at 2560 gives a
                 // scale of 0.75.
@@ -196,7 +196,7 @@ namespace Torlavex.Play
             {
                 // Grants two seeds so that the card still has stock after T2 used one.
                 controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = treeSpecies, ["amount"] = 2 });
-                yield return WaitFor(() => controller.Tiles.SeedsOf(treeSpecies) >= 2, 10f);
+                yield return WaitFor(() => ViewModelNow().Pouch.Where(p => p.Species == treeSpecies).Sum(p => p.Seeds) >= 2, 10f);
                 yield return UxButton(UxPouchCard(treePouch));
                 yield return Frames(3);
                 yield return UxShot("card-first");
@@ -247,7 +247,7 @@ namespace Torlavex.Play
                 // the whole box.
                 controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = treeSpecies, ["amount"] = boxSelected.Count + 2 });
             }
-            yield return WaitFor(() => treeSpecies == null || controller.Tiles.SeedsOf(treeSpecies) >= 2, 10f);
+            yield return WaitFor(() => treeSpecies == null || ViewModelNow().Pouch.Where(p => p.Species == treeSpecies).Sum(p => p.Seeds) >= 2, 10f);
             yield return UxButton(UxPouchCard(treePouch));
             yield return Frames(30);
             yield return UxShot("planting");
@@ -271,18 +271,18 @@ namespace Torlavex.Play
             // Pointing at Enclose makes the preview visible for the screenshot, and PlanVerb
             // returns the fence lines it would build. Pointing is cleared again before the real
             // button is pressed.
-            controller.PointVerb(Verb.Enclose, -1);
+            controller.PointVerb(Verb.Fence, -1);
             yield return Frames(5);
-            var fencePlan = controller.PlanVerb(Verb.Enclose, -1);
+            var fencePlan = controller.PlanVerb(Verb.Fence, -1);
             yield return UxShot("fence-preview");
             controller.PointVerb(null, -1);
             UxNote($"preview: {fencePlan.Text} {fencePlan.Problem}");
-            yield return UxButton(hud.VerbButton(Verb.Enclose));
+            yield return UxButton(hud.VerbButton(Verb.Fence));
             yield return Frames(3);
-            yield return WaitFor(() => fencePlan.FenceLines.All(l => GateShutAt(l.Item1, l.Item2)), LevelColourPlantElevation);
+            yield return WaitFor(() => fencePlan.FenceLines.All(l => controller.HasFence(l.Item1, l.Item2)), LevelColourPlantElevation);
             // All() is true for an empty list, so the Count guard keeps a plan with no fence lines
             // from passing.
-            var fencedOk = fencePlan.FenceLines.Count > 0 && fencePlan.FenceLines.All(l => GateShutAt(l.Item1, l.Item2));
+            var fencedOk = fencePlan.FenceLines.Count > 0 && fencePlan.FenceLines.All(l => controller.HasFence(l.Item1, l.Item2));
             yield return UxShot("fence-built");
             UxEnd(fencedOk);
 
@@ -296,7 +296,7 @@ namespace Torlavex.Play
             var (start, middle, end) = PathCells(area);
             if (start != null)
             {
-                yield return UxButton(hud.VerbButton(Verb.Enclose));
+                yield return UxButton(hud.VerbButton(Verb.Fence));
                 yield return UxShot("tool-on");
                 yield return UxClick(ScreenOf(start));
                 yield return MoveMouse(ScreenOf(middle));
@@ -527,7 +527,7 @@ namespace Torlavex.Play
             if (lineStart != null)
             {
                 yield return UxClick(ScreenOf(lineStart));
-                yield return UxButton(hud.VerbButton(Verb.Enclose));
+                yield return UxButton(hud.VerbButton(Verb.Fence));
                 yield return MoveMouse(ScreenOf(lineMiddle));
                 yield return Frames(3);
                 yield return UxShot("fence-line-started");
@@ -554,7 +554,7 @@ namespace Torlavex.Play
             {
                 controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = treeSpecies, ["amount"] = stopCells.Count });
             }
-            yield return WaitFor(() => treeSpecies == null || controller.Tiles.SeedsOf(treeSpecies) >= 2, 10f);
+            yield return WaitFor(() => treeSpecies == null || ViewModelNow().Pouch.Where(p => p.Species == treeSpecies).Sum(p => p.Seeds) >= 2, 10f);
             yield return UxButton(UxPouchCard(treePouch));
             // Waits ClickRiseRatio seconds of real time so the job is still running when the count
             // below is taken.

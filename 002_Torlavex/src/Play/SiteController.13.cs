@@ -193,6 +193,9 @@ namespace Torlavex.Play
             Changed?.Invoke();
         }
 
+        /// <summary>Whether a fence line stands between the two hexes in the shown world.</summary>
+        public bool HasFence(string a, string b) => SiteRules.FenceLines(World).Contains(SiteRules.SegmentKey(a, b));
+
         // The fence lines whose both end posts are selected, while fence line marking is on for the current selection.
         public IReadOnlyList<string> MarkedFenceLines
         {
