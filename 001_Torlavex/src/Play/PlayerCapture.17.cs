@@ -369,9 +369,9 @@ namespace Torlavex.Play
             else Debug.Log("Capture: no wildlife habitat for the wildlife views.");
 
             // The grass push capture runs only when the launch arguments contain
-            // "-captureGrassPush", and Lord and Note are passed to it.
+            // "-captureGrassPush", and Shoot and Note are passed to it.
             if (Torlavex.LaunchArguments.Has("-captureGrassPush"))
-                yield return CaptureGrassPush(view, camera, Lord, Note);
+                yield return CaptureGrassPush(view, camera, shots.Shoot, Note);
 
             // The near clip plane is set to 2 after the last shot.
             camera.nearClipPlane = 2f;

@@ -599,7 +599,7 @@ namespace Torlavex.Play
                 wildlife.Hidden = false;
                 var screen = camera.WorldToScreenPoint(target);
                 float scale = shown.width / (float)Mathf.Max(1, camera.pixelWidth);
-                bestScore = VisibilityScore(shown, empty, new Vector2(screen.x * scale, screen.y * scale), 14);
+                bestScore = Difference(shown, empty, new Vector2(screen.x * scale, screen.y * scale), 14);
                 Destroy(shown);
                 Destroy(empty);
             }
@@ -659,16 +659,16 @@ namespace Torlavex.Play
             internal (PlantIndex.Plant Plant, float Height)? Nearest(Vector3 look, float within)
             {
                 return living.PueoTrees
-                    .Where(t => WindowScreenshot.FlatDistance(WindowScreenshot.TreeTop(t), look) < within && living.PueoSeated(t.Plant))
-                    .OrderBy(t => WindowScreenshot.FlatDistance(WindowScreenshot.TreeTop(t), look))
-                    .ThenBy(t => t.Plant.Id, StringComparer.Ordinal)
+                    .Where(t => WindowScreenshot.FlatDistance(WindowScreenshot.TreePosition(t), look) < within && living.PueoSeated(t.Item1))
+                    .OrderBy(t => WindowScreenshot.FlatDistance(WindowScreenshot.TreePosition(t), look))
+                    .ThenBy(t => t.Item1.Id, StringComparer.Ordinal)
                     .Cast<(PlantIndex.Plant Plant, float Height)?>()
                     .FirstOrDefault();
             }
 
             internal float DistanceToA((PlantIndex.Plant Plant, float Height) t)
             {
-                return WindowScreenshot.FlatDistance(WindowScreenshot.TreeTop(t), placeA);
+                return WindowScreenshot.FlatDistance(WindowScreenshot.TreePosition(t), placeA);
             }
 
             /// <summary>
@@ -697,7 +697,7 @@ namespace Torlavex.Play
                 }
 
                 want = expected.Value;
-                var at = WindowScreenshot.TreeTop(want);
+                var at = WindowScreenshot.TreePosition(want);
                 float ground = bootstrap.GroundY(want.Plant.WorldX, want.Plant.WorldZ);
                 result["expected"] = new JObject
                 {

@@ -84,7 +84,7 @@ namespace Torlavex.Play
                 return walk;
             }
 
-            private List<(string, JObject)> Entries(string hex)
+            internal List<(string, JObject)> Entries(string hex)
             {
                 return SiteRules.Entries(WorldCells.Hex(controller.World, hex));
             }
@@ -242,8 +242,9 @@ namespace Torlavex.Play
                 if (Reward("grow3") <= 0L || Reward("grow5") <= 0L)
                     Fail("growth: this world's profile gives xp.grow3 or xp.grow5 no XP, so no \"+N XP\" shows");
                 // The toasts still run after that Fail, passing whatever reward was read, possibly 0.
-                yield return headline(3, "growth-xp-size3", Reward("grow3"));
-                yield return headline(5, "growth-xp-size5", Reward("grow5"));
+                var grow = new dvk { species = best, cell = pick, dir = dir, part = part, run = this };
+                yield return grow.GrowAndWatchXp(3, "growth-xp-size3", Reward("grow3"));
+                yield return grow.GrowAndWatchXp(5, "growth-xp-size5", Reward("grow5"));
             }
         }
     }

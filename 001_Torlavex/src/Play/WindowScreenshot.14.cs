@@ -43,7 +43,7 @@ namespace Torlavex.Play
             public float start;
             public int completions;
             public string kind;
-            public WindowScreenshot.dvb aqmo;
+            public TastyRun aqmo;
             /// <summary>
             /// Caches the aqmu delegate, so aqmt builds it once and reuses it on later calls.
             /// </summary>
@@ -60,7 +60,7 @@ namespace Torlavex.Play
 
             public void aqmr(Torlavex.Play.JobHandle handle, int index)
             {
-                aqmo.aqkw(string.Format("{0}: item of job {1} (place {2}) at {3:0.00} s", name, handle.Id, index, Time.realtimeSinceStartup - start));
+                aqmo.Log(string.Format("{0}: item of job {1} (place {2}) at {3:0.00} s", name, handle.Id, index, Time.realtimeSinceStartup - start));
             }
 
             public void aqms(Torlavex.Play.JobHandle handle, int index)
@@ -85,7 +85,7 @@ namespace Torlavex.Play
         }
 
         /// <summary>
-        /// Carries one plant's species, cell, output folder and the JSON part that aqmy fills with
+        /// Carries one plant's species, cell, output folder and the JSON part that GrowAndWatchXp fills with
         /// one entry per frame.
         /// </summary>
         private sealed class dvk
@@ -94,37 +94,37 @@ namespace Torlavex.Play
             public SiteData.Cell cell;
             public string dir;
             public JObject part;
-            public WindowScreenshot.dvb aqmv;
+            public TastyRun run;
 
             /// <summary> The cell's growing plant of the species, if any. </summary>
-            public JObject aqmw(string hex)
+            public JObject GrowingPlant(string hex)
             {
-                return aqmv.aqll(hex).Select(e => e.Item2)
+                return run.Entries(hex).Select(e => e.Item2)
                     .FirstOrDefault(p => (string)p["species"] == species && Progression.GrowthXpPlant(p, "native"));
             }
 
             /// <summary>
             /// Grows the plant to the wanted stage with up to four Dev › Grow actions. It then
             /// watches the HUD's XP floats, saves one PNG, stores the counts in part[frame] and
-            /// reports any mismatch through aqkx.
+            /// reports any mismatch through Fail.
             /// </summary>
-            public IEnumerator aqmy(int stage, string frame, long xp)
+            public IEnumerator GrowAndWatchXp(int stage, string frame, long xp)
             {
-                // Stops early once gmd of the plant reaches the stage; a null plant from aqmw
-                // still goes through gmd on every check.
-                for (int grow = 0; grow < 4 && WindowScreenshot.gmd(aqmw(cell.index)) < stage; grow++)
+                // Stops early once Growth of the plant reaches the stage; a null plant from GrowingPlant
+                // still goes through Growth on every check.
+                for (int grow = 0; grow < 4 && Growth(GrowingPlant(cell.index)) < stage; grow++)
                 {
-                    int before = WindowScreenshot.gmd(aqmw(cell.index));
-                    aqmv.controller.DevAction(new JObject { ["type"] = "debug.grow", ["all"] = false, ["cell"] = cell.index });
-                    yield return aqmv.aqky(10f);
-                    // After aqky, polls for up to three seconds until gmd's value moves off its
+                    int before = Growth(GrowingPlant(cell.index));
+                    run.controller.DevAction(new JObject { ["type"] = "debug.grow", ["all"] = false, ["cell"] = cell.index });
+                    yield return run.Settle(10f);
+                    // After Settle, polls for up to three seconds until Growth's value moves off its
                     // value before this grow, so the next grow starts from an updated world.
                     float until = Time.realtimeSinceStartup + 3f;
-                    while (WindowScreenshot.gmd(aqmw(cell.index)) == before && Time.realtimeSinceStartup < until)
+                    while (Growth(GrowingPlant(cell.index)) == before && Time.realtimeSinceStartup < until)
                         yield return null;
                 }
 
-                int reached = WindowScreenshot.gmd(aqmw(cell.index));
+                int reached = Growth(GrowingPlant(cell.index));
                 int white = 0, gold = 0, whiteBefore = 0, goldBefore = 0;
                 string riseText = null;
                 float? firstAt = null;
@@ -140,16 +140,16 @@ namespace Torlavex.Play
                     int whiteNow = 0, goldNow = 0;
                     // Walks only the indices present in both lists, so a length mismatch between
                     // them can't index past either one.
-                    for (int h = 0; h < aqmv.hud.XpFloatsShown.Count && h < aqmv.hud.XpFloatsGoldShown.Count; h++)
+                    for (int h = 0; h < run.hud.XpFloatsShown.Count && h < run.hud.XpFloatsGoldShown.Count; h++)
                     {
-                        if (aqmv.hud.XpFloatsGoldShown[h])
+                        if (run.hud.XpFloatsGoldShown[h])
                             goldNow++;
                         else
                             whiteNow++;
                         // Keeps the text of the first float ever seen, which is then checked
                         // against the expected "+N XP".
                         if (riseText == null)
-                            riseText = aqmv.hud.XpFloatsShown[h].Item1;
+                            riseText = run.hud.XpFloatsShown[h].Item1;
                     }
                     // Counts only increases in visible floats as new ones, so a float that stays
                     // on screen is counted once. For example, white counts 0, 1, 1, 0, 1 across
@@ -171,9 +171,9 @@ namespace Torlavex.Play
                         File.WriteAllBytes(Path.Combine(dir, frame + ".png"), shot.EncodeToPNG());
                         // The log lists each shown float's text, a " gold" mark when its flag is
                         // set, and its position rounded to whole units.
-                        aqmv.aqkw(string.Format("growth: {0} ({1}x{2}), \"+N XP\" shown: ", frame, shot.width, shot.height)
-                            + string.Join("; ", aqmv.hud.XpFloatsShown.Select((f, k) => string.Format("{0}{1} at {2:0},{3:0}",
-                                f.Item1, k < aqmv.hud.XpFloatsGoldShown.Count && aqmv.hud.XpFloatsGoldShown[k] ? " gold" : "", f.Item2.x, f.Item2.y))));
+                        run.Log(string.Format("growth: {0} ({1}x{2}), \"+N XP\" shown: ", frame, shot.width, shot.height)
+                            + string.Join("; ", run.hud.XpFloatsShown.Select((f, k) => string.Format("{0}{1} at {2:0},{3:0}",
+                                f.Item1, k < run.hud.XpFloatsGoldShown.Count && run.hud.XpFloatsGoldShown[k] ? " gold" : "", f.Item2.x, f.Item2.y))));
                         // The captured texture is destroyed right after encoding, so one texture
                         // per saved frame is not left behind.
                         UnityEngine.Object.Destroy(shot);
@@ -192,19 +192,19 @@ namespace Torlavex.Play
                     ["saved"] = saved,
                     ["seconds"] = firstAt.HasValue ? Math.Round((double)(firstAt.Value - start), 2) : -1d,
                 };
-                aqmv.aqkw("growth: " + frame + ": " + part[frame].ToString(Formatting.None));
+                run.Log("growth: " + frame + ": " + part[frame].ToString(Formatting.None));
                 if (reached < stage)
-                    aqmv.aqkx(string.Format("growth: Dev › Grow raised {0} in {1} to stage {2}, {3} wanted", species, cell.index, reached, stage));
+                    run.Fail(string.Format("growth: Dev › Grow raised {0} in {1} to stage {2}, {3} wanted", species, cell.index, reached, stage));
                 if (white != (last ? 0 : 1) || gold != (last ? 1 : 0))
-                    aqmv.aqkx(string.Format("growth: stage {0} showed {1} white and {2} gold \"+N XP\", {3} wanted",
+                    run.Fail(string.Format("growth: stage {0} showed {1} white and {2} gold \"+N XP\", {3} wanted",
                         stage, white, gold, last ? "0 white and 1 gold" : "1 white and 0 gold"));
                 // Compares the first float's text with the xp given; for example, xp 25 expects
                 // "+25 XP". A stage with no float skips this check and is reported through the
                 // missing-capture message.
                 if (riseText != null && riseText != string.Format("+{0} XP", xp))
-                    aqmv.aqkx(string.Format("growth: stage {0} showed \"{1}\", \"+{2} XP\" wanted", stage, riseText, xp));
+                    run.Fail(string.Format("growth: stage {0} showed \"{1}\", \"+{2} XP\" wanted", stage, riseText, xp));
                 if (!saved)
-                    aqmv.aqkx("growth: no " + frame + " capture: no \"+N XP\" showed");
+                    run.Fail("growth: no " + frame + " capture: no \"+N XP\" showed");
             }
         }
 
