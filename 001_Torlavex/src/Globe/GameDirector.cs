@@ -2366,7 +2366,7 @@ namespace Torlavex.Globe
         /// frame is within 1% of the controller's frame distance. Without one, the default start
         /// view is restored.
         /// </summary>
-        public void CaptureView(GlobeMath.Frame? frame)
+        public void CaptureView(GlobeMath.Frame? frame = null)
         {
             GlobeInput.Interrupt();
             if (frame is { } shot)

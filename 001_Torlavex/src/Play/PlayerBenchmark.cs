@@ -210,7 +210,7 @@ namespace Torlavex.Play
                 {
                     ["nearLimit"] = VegetationOcclusion.BuildNearLimit,
                     ["depth"] = $"{VegetationOcclusion.DepthSize.x}x{VegetationOcclusion.DepthSize.y}",
-                    ["vegetationTriangles"] = drawn.triangles,
+                    ["vegetationTriangles"] = drawn.main,
                     ["syncedMs"] = CeilingMedian(synced)
                 };
                 // Without counts the entry keeps its timing and triangle count and adds an error,
@@ -255,7 +255,7 @@ namespace Torlavex.Play
                     $"an exact test would hide {Hidden(sum[5], sum[1])}, " +
                     $"{sum[7]} more triangles ({Hidden(sum[7], sum[1])}, {sum[6]} copies), " +
                     $"a finer one {Hidden(sum[9], sum[1])}; " +
-                    $"{drawn.triangles} vegetation triangles drawn.");
+                    $"{drawn.main} vegetation triangles drawn.");
             }
             // Restored only after all three settings have run.
             VegetationOcclusion.NearLimitOverride = savedNear;
@@ -280,6 +280,9 @@ namespace Torlavex.Play
             into["fineHiddenCopies"] = totals[at + 8];
             into["fineHiddenTriangles"] = totals[at + 9];
         }
+
+        /// <summary>Part of whole as a percentage, for the ceiling log line.</summary>
+        static string Hidden(long part, long whole) => whole > 0 ? $"{100.0 * part / whole:0.#}%" : "0%";
 
         /// <summary>
         /// Upper median of a copy, so the caller's order is kept; NaN for no samples. With 16
@@ -350,14 +353,14 @@ namespace Torlavex.Play
                     // Counts are taken from two frames after the last change, so they describe the
                     // settled loads.
                     JObject entry = ClusterJson(VegetationRenderer.ClusterTotals(since + 2, out int frame));
-                    entry["vegetationTriangles"] = drawn.triangles;
+                    entry["vegetationTriangles"] = drawn.main;
                     entry["frame"] = frame;
                     entry["sweepFrames"] = frames;
                     // False means the round ended at 240 frames with near levels still changing.
                     entry["nearLevelsSettled"] = still >= 8;
                     into[name] = entry;
                     Debug.Log($"Plant clusters: {viewName} {name}: {ClusterLine(entry)}; " +
-                        $"{drawn.triangles} vegetation triangles drawn; {frames} frames, near levels " +
+                        $"{drawn.main} vegetation triangles drawn; {frames} frames, near levels " +
                         (still >= 8 ? "settled" : "still loading") + ".");
                 }
             }

@@ -288,6 +288,7 @@ namespace Torlavex.Vegetation
 
 		/// <summary>Copies in use: handles handed out minus those freed.</summary>
 		public int InstanceCount => instanceCount - freeSlots.Count;
+		public int PrototypeCount => prototypeList.Count;
 
 		void Awake()
 		{
