@@ -1,4 +1,7 @@
 using Torlavex.Globe;
+using Torlavex.Live;
+using Torlavex.Play;
+using Torlavex.World;
 using Xunit;
 
 namespace Torlavex.Tests
@@ -14,6 +17,23 @@ namespace Torlavex.Tests
             var playable = globe.projects.FindAll(p => p.playable);
             Assert.True(playable.Count >= 2);
             Assert.NotNull(globe.ProjectById(globe.defaultProject));
+        }
+
+        // What the start reads of a site before play: the project's map (SiteData.LoadProject) and
+        // its species catalogue (PlantEcology, SpeciesCatalog), which must know the site's species.
+        [Theory]
+        [InlineData("pacific-flight")]
+        [InlineData("ohia-lani")]
+        public void A_playable_site_loads_with_its_species_catalogue(string project)
+        {
+            Assert.True(GlobeData.Load().ProjectById(project).playable);
+            var site = SiteData.LoadProject(project);
+            Assert.Equal(project, site.siteId);
+            Assert.Equal("pac-flight-272", site.WorldRulesetVersion);
+            Assert.False(string.IsNullOrEmpty(site.WorldSiteDataSha256));
+            Assert.NotNull(new PlantEcology(site));
+            var catalog = new SpeciesCatalog(site);
+            Assert.All(site.species, species => Assert.True(catalog.Has(species.id), species.id));
         }
 
         [Fact]
