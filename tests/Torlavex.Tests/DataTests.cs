@@ -31,7 +31,7 @@ namespace Torlavex.Tests
             Assert.Equal(project, site.siteId);
             Assert.Equal("pac-flight-272", site.WorldRulesetVersion);
             Assert.False(string.IsNullOrEmpty(site.WorldSiteDataSha256));
-            Assert.NotNull(new PlantEcology(site));
+            _ = new PlantEcology(site);   // what play attaches with; throws on a catalogue it cannot read
             var catalog = new SpeciesCatalog(site);
             Assert.All(site.species, species => Assert.True(catalog.Has(species.id), species.id));
         }
