@@ -64,7 +64,7 @@ namespace Torlavex.Play
             // Checks that the finger's spot is on the field, then taps it: quick, or a plain tap on a fresh touch.
             IEnumerator Tap(Vector2 at, string what, bool quick)
             {
-                owner.Check(OnScreen(at) && !hud.InterfaceAt(at), $"the finger's spot for {what} is on the field ({at}, under {UnderPoint(at)})");
+                owner.Check(PlayerSelfTest.OnScreen(at) && !hud.InterfaceAt(at), $"the finger's spot for {what} is on the field ({at}, under {UnderPoint(at)})");
                 if (quick) yield return owner.QuickTap(at);
                 else yield return owner.Tap(owner.NextInterfaceTouch(), at);
             }
