@@ -185,6 +185,24 @@ namespace Torlavex.Play
             }
         }
 
+        // The jobs AnyJob counts: running now, of the verb when one is given.
+        private sealed class JobFilter
+        {
+            public CollectScope scope;
+            public JobVerb? verb;
+
+            internal bool Matches(JobHandle h) => (verb == null || h.Verb == verb) && h.RunningAt(scope.Now());
+        }
+
+        // A hex's point on screen, and how far other hexes stand from it there.
+        private sealed class ScreenTarget
+        {
+            public CollectScope scope;
+            public Vector2 screen;
+
+            internal float Reach(SiteData.Cell c) => Vector2.Distance(scope.owner.ScreenOf(c), screen);
+        }
+
         private sealed partial class CollectScope
         {
             public SiteController controller;
@@ -257,7 +275,7 @@ namespace Torlavex.Play
                 // are joined with " / ".
                 foreach (string kind in new[] { "action-line", "action-line-one" })
                     foreach (Label label in hud.InterfaceRoot.Query<Label>(className: kind).ToList())
-                        if (IsVisibleLabel(label))
+                        if (Displayed(label))
                             if (Ancestors(label).Any(a => a.ClassListContains("action-options")) &&
                                 !string.IsNullOrWhiteSpace(label.text))
                                 lines.Add(label.text);
