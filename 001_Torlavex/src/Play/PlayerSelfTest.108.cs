@@ -474,7 +474,7 @@ namespace Torlavex.Play
 
             internal bool ToolPulsing()
             {
-                return PlayerSelfTest.Pulsing(test.ToolButton(Verb.Rake));
+                return PlayerSelfTest.Pulsing(test.ToolButton(Verb.Raze));
             }
 
             internal bool YardGoalsTicked()
