@@ -31,6 +31,8 @@ namespace Torlavex.Play {
         // The music playing, and an interface element by name.
         internal Torlavex.Live.MusicPlayer music => Torlavex.Live.MusicPlayer.Current;
         VisualElement Named(string name) => test.InterfaceElement(e => e.name == name);
+        // A track's row in the music list.
+        internal VisualElement RowOf(string clip) => Named("music-row-" + clip);
         // Whether a clip is one of a music group's tracks.
         internal bool InGroup(string clip, string group) => PlayerSelfTest.gfc(clip, group, music.Catalog);
 
@@ -131,7 +133,7 @@ namespace Torlavex.Play {
       internal bool OnlyPlaying(string clip) {
         // True when every row carries "music-playing" exactly when it is the same object zwk
         // returns for clip. If zwk gives null, no row may be marked.
-        return this.rows.All(r => r.ClassListContains("music-playing") == ((object)r == (object)this.owner.zwk(clip)));
+        return this.rows.All(r => r.ClassListContains("music-playing") == ((object)r == (object)this.owner.RowOf(clip)));
       }
       internal bool IsAfternoon(Torlavex.Live.MusicCatalog.Track t) {
         return t.clip == this.afternoon;
