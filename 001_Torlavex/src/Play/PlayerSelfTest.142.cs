@@ -100,9 +100,9 @@ namespace Torlavex.Play
             // The screenshot suffix is the first whitespace-separated word of size, with × turned
             // into x, followed by the current scale to two decimals. Example: "1280×720 window" at
             // scale 1 gives "1280x720-1.00x" plus the suffix. The scale comes from the hud
-            // element's resolved scale, or FontSizeScale when that element is absent.
+            // element's resolved scale, or the toolbar's shown scale when that element is absent.
             void Mark(string suffix) { shotSuffix =
-                $"{size.Split()[0].Replace("×", "x")}-{(hudBox != null ? hudBox.resolvedStyle.scale.value.x : hud.FontSizeScale):0.00}x{suffix}"; }
+                $"{size.Split()[0].Replace("×", "x")}-{(hudBox != null ? hudBox.resolvedStyle.scale.value.x : hud.ShownPanelScale("tray")):0.00}x{suffix}"; }
             Mark("");
             string[] parts = { "dev-toggle", "build-identity", "feedback-group", "dev-bar-disclosure", "performance-chip", "altitude-chip", "features-chip" };
             // compact is three-way: false runs the full-width and scale checks, true runs the
