@@ -608,7 +608,7 @@ namespace Torlavex.Play
                 Check(slot >= 0, what + " shows in the Plant display");
                 if (slot >= 0)
                 {
-                    yield return Act(FrameCell($"frame-row-{slot}"), what, goesThere: goesThere);
+                    yield return Act(FrameCell($"frame-row-{slot}"), what, worldMayChange: goesThere);
                 }
                 yield break;
             }
@@ -618,7 +618,7 @@ namespace Torlavex.Play
             Check(row.name == key, what + " shows in the plant list");
             if (row.name == key)
             {
-                yield return Act(playerHud.PlantRowElement(row.i), what, goesThere: goesThere);
+                yield return Act(playerHud.PlantRowElement(row.i), what, worldMayChange: goesThere);
             }
         }
 

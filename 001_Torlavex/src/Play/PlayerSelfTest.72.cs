@@ -547,7 +547,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         if (question == null) { yield break; }
         // The inset check runs only on the touch frame.
         if (OnTouchFrame) { CheckQuestionInset(question, $"{how}: the restart question"); }
-        yield return Act(question.Q<Button>("tutorial-restart"), "Restart (the question)", push: true);
+        yield return Act(question.Q<Button>("tutorial-restart"), "Restart (the question)", worldMayChange: true);
         yield return Frames(5);
     }
 
