@@ -28,7 +28,7 @@ namespace Torlavex.Play
     {
         /// <summary>every ribbon tree on the site outside pastures and tutorial-locked hexes: the cell,
         /// its id, and whether it was not there from the start</summary>
-        IEnumerable<(Cell cell, string species, bool preExisting)> RibbonTreesWithKind()
+        IEnumerable<(Cell cell, string plantId, bool planted)> RibbonTreesWithKind()
         {
             var view = bootstrap.View;
             var controller = bootstrap.Controller;
