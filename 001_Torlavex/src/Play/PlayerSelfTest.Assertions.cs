@@ -28,9 +28,13 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest
     {
-        private sealed partial class btk
+        /// <summary>A held W watched for a launch: the camera's launch and highest height seen.</summary>
+        private sealed class LaunchWatch
         {
-            public bool released;
+            public PlayerSelfTest test;
+            public SiteCameraController camera;
+            public bool released, launched;
+            public float highest;
 
             /// <summary>
             /// Every call raises launched and highest to the extremes seen so far. The key press is
@@ -45,13 +49,13 @@ namespace Torlavex.Play
                     released = true;
                     // The -1 time is the Input System's default, leaving the event to be stamped
                     // when it is queued.
-                    InputSystem.QueueStateEvent((InputDevice)aalo.aalh.keyboard,
+                    InputSystem.QueueStateEvent((InputDevice)test.keyboard,
                         new KeyboardState(Key.W), -1d);
                 }
                 // The OR keeps a launch seen on any earlier call recorded, even after the camera's
                 // Launching flag turns false again.
-                launched |= aalo.camera.Launching;
-                highest = Mathf.Max(highest, aalo.camera.HeightAboveGround);
+                launched |= camera.Launching;
+                highest = Mathf.Max(highest, camera.HeightAboveGround);
             }
         }
 
@@ -666,14 +670,14 @@ namespace Torlavex.Play
             /// of tolerance on every side. Each rect that strays records its own failed check,
             /// naming the layout case, the profile's size and the state.
             /// </summary>
-            internal void CheckInsideScreen(string state, Dictionary<string, Rect> places, ref bup run, ref buq layoutCase)
+            internal void CheckInsideScreen(string state, Dictionary<string, Rect> places, PlayerSelfTest test, string layoutCase)
             {
                 foreach (var (who, at) in places)
                 {
                     if (at.xMin < -0.01f || at.yMin < -0.01f
                         || at.xMax > screen.xMax + 0.01f || at.yMax > screen.yMax + 0.01f)
-                        run.aapv.Check(false,
-                            $"{layoutCase.name}: {who} stands inside the {profile.Width}×{profile.Height} screen, {state} ({at})");
+                        test.Check(false,
+                            $"{layoutCase}: {who} stands inside the {profile.Width}×{profile.Height} screen, {state} ({at})");
                 }
             }
 
