@@ -357,6 +357,14 @@ namespace Torlavex.Play
             }
             return element.worldBound.width > 0.5f && element.worldBound.height > 0.5f;
         }
+        /// <summary>How far a box's edge stands past the screen's side on that edge's side: the
+        /// box's centre tells which side, and the edge's own axis which pair of sides.</summary>
+        private static float ViewEdgeAt(float edge, float centre, Rect box, Rect screen)
+        {
+            bool across = edge == box.xMin || edge == box.xMax;
+            return edge < centre ? (across ? screen.xMin : screen.yMin) - edge : edge - (across ? screen.xMax : screen.yMax);
+        }
+
         private static string EdgeName(VisualElement element)
         {
             if (!string.IsNullOrEmpty(element.name)) return element.name;
