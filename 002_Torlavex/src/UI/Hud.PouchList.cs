@@ -19,6 +19,9 @@ namespace Torlavex.UI
         /// <summary>The list's sorts, by fr5ListSortIndex: pouch slots first, then name, seeds or kind.</summary>
         static readonly string[] PouchListSorts = { "Slots first", "Name", "Seeds", "Kind" };
 
+        /// <summary>How many sorts the list's Sort steps through.</summary>
+        public int PouchListSortOrders => PouchListSorts.Length;
+
         /// <summary>True while the list is open for a slot (also while it is rising).</summary>
         public bool PouchListShown => fr5ListOpen;
 
