@@ -140,12 +140,12 @@ namespace Torlavex.Play
             if (flat && Frame5Shows(header))
             {
                 float names = hud.PouchListNamesWidthForTest;
-                // The profile argument is true when a frame-slot-9 element exists in the root.
+                // The ten-slot argument is true when a frame-slot-9 element exists in the root.
                 Rect box = Frame5Layout.PouchListBox(Frame5RestNow(), InterfaceLayout.Tablet,
-                    profile: root.Q("frame-slot-9") != null);
+                    tenSlots: root.Q("frame-slot-9") != null);
                 Rect expect = Frame5Layout.PouchList(Frame5RestNow(), InterfaceLayout.Tablet,
-                    profile: root.Q("frame-slot-9") != null,
-                    namesWidth: names);
+                    tenSlots: root.Q("frame-slot-9") != null,
+                    name: names);
                 // The width a panel needs for the widest name. The list must fit both this and the
                 // whole box.
                 float cap = Frame5Layout.ListPanelWidth(names, InterfaceLayout.Tablet);

@@ -22,6 +22,9 @@ namespace Torlavex.UI
         /// <summary>How many sorts the list's Sort steps through.</summary>
         public int PouchListSortOrders => PouchListSorts.Length;
 
+        /// <summary>The width the list's widest name needs, as last measured (NaN before).</summary>
+        public float PouchListNamesWidthForTest => fr5ListNamesWidth;
+
         /// <summary>True while the list is open for a slot (also while it is rising).</summary>
         public bool PouchListShown => fr5ListOpen;
 
