@@ -386,7 +386,10 @@ namespace Torlavex.Play
                 return;
             }
             // With no canopies the list is empty, so no point can be hidden.
-            List<CrownSight.Crown> crowns = bootstrap.Canopies?.DrawnCrowns(bootstrap.GroundY) ?? new List<CrownSight.Crown>();
+            // The drawn crowns: the site's charted canopies less those the map has taken out.
+            var canopies = bootstrap.Canopies;
+            List<CrownSight.Crown> crowns = canopies == null ? new List<CrownSight.Crown>()
+                : CrownSight.Crowns(bootstrap.Site, bootstrap.Site.mappedCanopies?.Where(c => canopies.IsRemoved(c.id)).Select(c => c.id).ToList(), bootstrap.GroundY);
             Vector3 eye = view.transform.position;
             int shown = 0;
             var hidden = new List<string>();
