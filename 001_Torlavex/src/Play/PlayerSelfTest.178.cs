@@ -22,6 +22,11 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        /// <summary>The field's framing for this device, worked out once.</summary>
+        Torlavex.CameraControl.SiteCameraFraming.Framing? fieldFraming;
+        /// <summary>The longest main-thread part a field redraw may take, in milliseconds.</summary>
+        const double FieldRedrawFrameMs = 250d;
+
         #region The new world's field opens
 
         private IEnumerator FieldOpenTest()
@@ -119,11 +124,11 @@ namespace Torlavex.Play
             if (bootstrap.LastFieldRedraw is { } moved)
             {
                 Debug.Log($"SelfTest: field: redraw in play on {layoutName}: "
-                    + $"workers {moved.Worker:0} ms, {moved.Frames} frames, the longest "
-                    + $"{moved.Peak:0.0} ms ({moved.Handoff}), {moved.Longest:0} ms in all.");
-                Check(moved.Peak < 250d,
+                    + $"workers {moved.firstClosedAt:0} ms, {moved.framesClosed} frames, the longest "
+                    + $"{moved.redrawAt:0.0} ms ({moved.detectedVia}), {moved.seconds:0} ms in all.");
+                Check(moved.redrawAt < 250d,
                     $"the redraw's longest main-thread part is under {FieldRedrawFrameMs:0} ms "
-                    + $"({moved.Peak:0.0} ms, {moved.Handoff})");
+                    + $"({moved.redrawAt:0.0} ms, {moved.detectedVia})");
             }
 
             yield return Frames(RibbonPerfCount);
@@ -176,7 +181,7 @@ namespace Torlavex.Play
             // Picks the plantable cell outside StepHexIndices that has a boundary point within
             // GateFieldCellMeters of the origin on the ground plane, preferring the cell whose
             // nearest point is closest.
-            var board = yard.cells.Where(cell => cell.cellKind == cellPlantable && !StepHexIndices.Contains(yard.cells.IndexOf(cell))
+            var board = yard.cells.Where(cell => cell.plantable && !StepHexIndices.Contains(yard.cells.IndexOf(cell))
                 && cell.boundary.Any(point => new Vector2(point.x, point.z).magnitude < GateFieldCellMeters))
                 .OrderBy(cell => cell.boundary.Min(point => new Vector2(point.x, point.z).magnitude)).FirstOrDefault();
             Check(board != null, "a plantable field hex lies by the west gate");
