@@ -35,8 +35,8 @@ namespace Torlavex.Play
                 touchscreen = InputSystem.AddDevice<UnityEngine.InputSystem.Touchscreen>();
                 touchscreen.MakeCurrent();
                 InterfaceLayout.Force(touchLayout == "tablet"
-                    ? InterfaceLayout.Kind.TabletPortrait
-                    : InterfaceLayout.Kind.PhonePortrait);
+                    ? InterfaceLayout.Kind.Tablet
+                    : InterfaceLayout.Kind.Phone);
             }
             // Polls once per frame until the view's world, the interface and the controller all
             // exist, or until OfflineStartSeconds of real time pass, so a site that never loads
@@ -86,7 +86,7 @@ namespace Torlavex.Play
             // Walks all cells from nearest to farthest from the camera target and takes the first
             // that offers a Weed job now; squared distance orders them the same as distance.
             foreach (var candidate in site.CellsByIndex.Values.OrderBy(cell =>
-                         UnityEngine.Vector3.SqrMagnitude(cell.center - middle)))
+                         UnityEngine.Vector3.SqrMagnitude(Torlavex.World.SiteFrame.ToUnity(cell.x, middle.y, cell.z) - middle)))
             {
                 if (TargetsNow(candidate).Any(t => t.Verb == JobVerb.Weed))
                 {
@@ -97,6 +97,9 @@ namespace Torlavex.Play
 
             UnityEngine.Debug.Log($"SelfTest: tend: the weed hex is {weedHex?.index ?? "none"}.");
             Check(weedHex != null, "tend: a hex of this world has invasive grass to weed");
+            // A shot of the Tend view at a step, and the hex detail once the view has come to rest.
+            System.Collections.IEnumerator TendDevice(string shot) => SaveWindow($"tend-{name}-{shot}");
+            System.Collections.IEnumerator ShowDetail() { hud.ForceRefresh(); yield return ViewStill(); }
             if (weedHex != null)
             {
                 yield return TendWeed(weedHex, touch, TendDevice, ShowDetail);
@@ -218,7 +221,7 @@ namespace Torlavex.Play
                     break;
                 }
 
-                yield return WaitFor(() => !controller.Busy, LevelColourPlantElevation);
+                yield return WaitFor(() => controller.Session.Pending.Count == 0, LevelColourPlantElevation);
             }
 
             UnityEngine.Debug.Log(
@@ -226,13 +229,13 @@ namespace Torlavex.Play
                 $"{string.Join(", ", species)}; step {Step()}, " +
                 $"won {Won()}.");
 
-            bool Idle() => !controller.Busy;
+            bool Idle() => controller.Session.Pending.Count == 0;
             // Reads the stage number only from a Won stage; any other stage, or no chapel, counts
             // as 0.
-            int Step() => controller.Chapel?.Stage is Chapel.Won won ? won.Stage : 0;
-            bool Won() => controller.Chapel?.Stage is Chapel.Won;
+            int Step() => controller.Tutorial is { Won: true } won ? won.Step : 0;
+            bool Won() => controller.Tutorial?.Won == true;
             // Counts yard hexes whose planned cell has a flora species set.
-            int Planted() => yard.Count(index => controller.Plan.cells[index].flora.species != null);
+            int Planted() => yard.Count(index => SiteRules.Residents(Torlavex.Net.WorldCells.Hex(World, index)).Count > 0);
         }
     }
 }
