@@ -126,7 +126,7 @@ namespace Torlavex.Play
             }
             // device prefixes every log and Check message: the simulated layout's name, else the
             // raw launch value, or "desktop".
-            device = touch ? InterfaceLayout.Simulated?.Name ?? LaunchArguments.Value("-touchLayout")
+            string device = touch ? InterfaceLayout.Simulated?.Name ?? LaunchArguments.Value("-touchLayout")
                 : "desktop";
             // Thirty frames let the forced layout and the new scales settle before any element
             // bounds are read.
@@ -759,6 +759,19 @@ namespace Torlavex.Play
             // End is reached on every path that gets this far, including when no time-lapse cell
             // was recorded.
             End();
+        }
+
+        /// <summary>Puts back what the photo test set: the panels' scales, the time-lapse folders and
+        /// interval, the run's photo place, and the film's log.</summary>
+        void End()
+        {
+            foreach (var (panel, scale) in scalesBefore) if (panel != null) panel.scale = scale;
+            TimelapseStore.FolderOverride = prevTimelapseFolder;
+            TimelapseFilm.FolderOverride = prevTimelapseFilmFolder;
+            TimelapseCamera.RunIntervalHours = prevTimelapseInterval;
+            PhotoMode.RunPlace = null;
+            filmTimes?.Dispose();
+            filmTimes = null;
         }
 
         /// <summary>Lets the real seconds pass (time scale does not stretch them); 0 waits one frame.</summary>
