@@ -45,7 +45,7 @@ namespace Torlavex.Play
             Check(turns.All(HaloOnTop), $"step {step}: both turn buttons carry the halo in the halo layer ({TurnHaloText(turns)})");
             // turns[1] is passed as a lambda, so the highlight reads the button when it runs; the
             // null guard below stops the press if that button was not found.
-            yield return HighlightOn("turn-" + stepId, () => turns[1]);
+            yield return HighlightOn("turn-" + stepId, () => turns[1], 0);
             if (turns[1] == null) yield break;
             yield return Act(turns[1], "Turn right");
             // Waits one HighlightPeriod of real time, so the halo is read after the press has had
@@ -62,7 +62,7 @@ namespace Torlavex.Play
             // different outcome.
             Check(turns.All(HaloOnTop) && controller.Tutorial?.Step == step,
                 $"step {step}: after a press on Turn right both turn buttons still carry the halo ({TurnHaloText(turns)}; step {controller.Tutorial?.Step})");
-            yield return HighlightOn("turn-" + stepId + "-pressed", () => turns[0]);
+            yield return HighlightOn("turn-" + stepId + "-pressed", () => turns[0], 0);
         }
 
         System.Collections.IEnumerator TutorialCompletionChecks(SiteData.TutorialData site)
