@@ -167,7 +167,7 @@ namespace Torlavex.Play
 
             // Shift + click: add one hex; again removes it; again adds it back.
             var extra = HexSelection.Brush(area, 3, bootstrap.Site).Where(c => !controller.Selection.Contains(c.index))
-                .OrderByDescending(c => Vector3.Distance(c.position, controller.Site.HexSurface(area.index)))
+                .OrderByDescending(c => Vector2.Distance(new Vector2(c.x, c.z), new Vector2(area.x, area.z)))
                 .First();
             var extraAt = ScreenOf(extra);
             // WithKey holds the given key down while the inner click routine runs, which turns the
@@ -189,8 +189,8 @@ namespace Torlavex.Play
             // Selection holds cell indices; they are mapped back to cells, and the one nearest the
             // area becomes the target for the Option-label checks.
             var selectedHex = controller.Selection
-                .Select(name => controller.Site.CellByIndex(name))
-                .OrderBy(c => Vector3.Distance(c.position, controller.Site.HexSurface(area.index)))
+                .Select(name => controller.Site.CellsByIndex[name])
+                .OrderBy(c => Vector2.Distance(new Vector2(c.x, c.z), new Vector2(area.x, area.z)))
                 .First();
             // Three cases, all with Option held: over an unselected hex, over a selected hex, and
             // over a selected hex during a right drag. Only the middle case expects the label to
@@ -397,7 +397,7 @@ namespace Torlavex.Play
                 // one selected hex, and two or more need at least two. Every selected hex must
                 // hold the species.
                 Check(controller.Selection.Count >= Math.Min(plan.Targets.Count, 2)
-                    && controller.Selection.All(index => Planted(controller.Site.CellByIndex(index), species)),
+                    && controller.Selection.All(index => Planted(controller.Site.CellsByIndex[index], species)),
                     $"a double-click on a plant selects the hexes nearby that hold its species ({controller.Selection.Count} hexes; presses {DoubleClickGap:0.00} s apart)");
                 // When plant rows stand for species, the species itself has to be picked;
                 // otherwise any picked row is enough.
@@ -496,7 +496,7 @@ namespace Torlavex.Play
             // leaves brushCell null and skips the brush click below.
             var brushCell = HexSelection.Brush(area, 2, bootstrap.Site).FirstOrDefault(c => brushEntry != null && !Planted(c, species));
             yield return WithKey(Key.LeftShift, Press(plantKey));
-            Check(controller.ActiveBrush == Verb.Plant && controller.Tool == Tool.Brush, $"Shift + {slot + 1} keeps Plant on as a brush");
+            Check(controller.ActiveBrush == Verb.Plant && controller.Tool == Tool.Plant, $"Shift + {slot + 1} keeps Plant on as a brush");
             Check(SiteViewModel.Build(controller).SelectThenAct.Cursor == "crosshair", "the pointer shows the crosshair while the brush is on");
             if (brushCell != null)
             {
@@ -536,7 +536,7 @@ namespace Torlavex.Play
             }
             yield return Snapshot("select-10-brush-on");
             yield return Press(Key.Escape);
-            Check(!controller.ActiveBrush.HasValue && controller.Tool == Tool.None, "Esc turns the brush off");
+            Check(!controller.ActiveBrush.HasValue && controller.Tool == Tool.Inspect, "Esc turns the brush off");
 
             // Fence on one hex, around it, and around two hexes.
             var fenceHex = FenceAreaNear(area);
@@ -699,7 +699,7 @@ namespace Torlavex.Play
                 // Item1 of PathLeg is the list of lines between the two corners; the wait makes
                 // sure they stand before the line is redrawn in reverse.
                 var standingRoute = controller.PathLeg(middle, end).Item1;
-                yield return WaitFor(() => standingRoute.All(line => controller.HasFence(line.Item1, line.Item2)), 15f);
+                yield return WaitFor(() => standingRoute.Zip(standingRoute.Skip(1), (a, b) => (a, b)).All(line => controller.HasFence(line.a, line.b)), 15f);
 
                 // The same line again, in reverse, builds nothing.
                 var segmentsStanding = Segments().Count;
@@ -824,7 +824,7 @@ namespace Torlavex.Play
             // species.
             var besideHex = plantCells.SelectMany(c => c.neighbors).Distinct()
                 .Where(index => !plantCells.Any(c => c.index == index))
-                .Select(index => controller.Site.CellByIndex(index))
+                .Select(index => controller.Site.CellsByIndex[index])
                 .FirstOrDefault(c => c != null && !Planted(c, species));
             if (besideHex != null)
             {
@@ -849,10 +849,10 @@ namespace Torlavex.Play
             }
             // The ids of the species' plants are taken before the raze, so Razed can check each
             // one is gone even if other plants remain.
-            var razeIds = plantCells.SelectMany(c => controller.PlantsAt(c.index))
+            var razeIds = plantCells.SelectMany(c => SiteRules.Residents(Torlavex.Net.WorldCells.Hex(controller.World, c.index)))
                 .Where(p => (string)p["species"] == species)
                 .Select(p => (string)p["id"]).ToHashSet();
-            bool Razed() => !plantCells.SelectMany(c => controller.PlantsAt(c.index)).Any(p => razeIds.Contains((string)p["id"]));
+            bool Razed() => !plantCells.SelectMany(c => SiteRules.Residents(Torlavex.Net.WorldCells.Hex(controller.World, c.index))).Any(p => razeIds.Contains((string)p["id"]));
             yield return Press(Key.R);
             yield return Frames(3);
             razeAll = InterfaceElement(e => e is Button button && button.name == "raze-all");
@@ -876,7 +876,7 @@ namespace Torlavex.Play
             controller.ClearSelection();
             // G with nothing selected turns Fertilize on as a tool instead of running it.
             yield return Press(Key.G);
-            Check(controller.ActiveBrush == Verb.Fertilize && controller.Tool == Tool.Verb,
+            Check(controller.ActiveBrush == Verb.Fertilize && controller.Tool == Tool.Fertilizer,
                 $"a verb chosen with nothing selected stays on as a tool (\"{controller.LastResult}\")");
             Check(SiteViewModel.Build(controller).SelectThenAct.PointerLabel?.StartsWith("Fertilize") ?? false, "the pointer label names the tool");
             yield return Press(Key.G);
