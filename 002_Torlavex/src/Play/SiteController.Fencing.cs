@@ -21,7 +21,7 @@ namespace Torlavex.Play
         public bool FenceAroundOpen => World != null && (GameplayConfig.God(World) || GameplayConfig.Learned(World, FenceEntry.SkillNode));
 
         /// <summary>What a fence press means now: around the selection when that is open, nothing holds it back and hexes are selected; else a line.</summary>
-        Verb FenceVerbFor(bool keepOn) => FenceEntry.TapVerb(keepOn, selection.Count, FenceLine || PathActive, FenceAroundOpen);
+        public Verb FenceVerbFor(bool keepOn) => FenceEntry.TapVerb(keepOn, selection.Count, FenceLine || PathActive, FenceAroundOpen);
 
         /// <summary>The concrete verb the generic Fence button stands for.</summary>
         public Verb FenceVerb => FenceVerbFor(false);
