@@ -54,38 +54,41 @@ namespace Torlavex.Play
             SiteController controller = bootstrap.Controller;
             // Every later label read and RunVerb call uses this slot's Index, so all counts refer
             // to the same card.
-            PouchSlotView slot = ViewModelNow().Pouch.FirstOrDefault(p => p.Species == smoke.tree);
+            PouchSlotView slot = ViewModelNow().Pouch.FirstOrDefault(p => p.Species != null && controller.Catalog.Get(p.Species) is { } kind && (kind.form == "tree" || kind.form == "palm"));
+            // An open hex: plantable, not cut out, and holding no plant yet.
+            bool PlantableEmpty(Cell c) => c.plantable && !c.excluded && SiteRules.Residents(Torlavex.Net.WorldCells.Hex(controller.World, c.index)).Count == 0;
             Check(slot != null, "a tree species in the pouch");
             if (slot == null) { Finish(); yield break; }
             // seeds from the dev seed panel, because then the test watches the same count the panel shows
             controller.DevAction(new JObject{["type"] = "debug.seed", ["species"] = slot.Species, ["amount"] = 20});
             // At least ten seeds covers the seven plantings that follow, since refused clicks on
             // the occupied hex take none.
-            yield return WaitFor(() => { PouchSlotView p = ViewModelNow().Pouch.FirstOrDefault(x => x.Species == slot.Species); return p?.Pending != true && p?.SeedCount >= 10; }, 10f);
+            yield return WaitFor(() => { PouchSlotView p = ViewModelNow().Pouch.FirstOrDefault(x => x.Species == slot.Species); return p?.Seeds >= 10; }, 10f);
 
             // an empty plantable hex closest to the middle of the site, and its six neighbours
             HashSet<string> goats = new HashSet<string>(bootstrap.View.Goats.Select(g => (string)g.Item3?["currentIndex"]));
             // The landmark is the cell nearest the site origin by squared distance; for example, a
             // cell at (1, 2) scores 5 and beats one at (3, 0), which scores 9.
-            Cell landmark = bootstrap.Site.cells.Where(c => HexOrder.IsPlantableFor(c) && !goats.Contains(c.index))
+            Cell landmark = bootstrap.Site.cells.Where(c => PlantableEmpty(c) && !goats.Contains(c.index))
                 .OrderBy(c => c.x * c.x + c.z * c.z).FirstOrDefault();
             List<Cell> targets = landmark == null ? new List<Cell>()
-                : landmark.neighbors.Select(id => bootstrap.Site.Find(id)).Prepend(landmark).ToList();
+                : landmark.neighbors.Select(id => (bootstrap.Site.CellsByIndex.TryGetValue(id, out var near) ? near : null)).Prepend(landmark).ToList();
             // Seven means the landmark plus six neighbours, and a landmark on the site's edge has
             // fewer.
             Check(targets.Count == 7, $"seven empty plantable hexes next to each other ({(landmark == null ? "none on this site" : landmark.index)})");
             if (targets.Count < 7) { Finish(); yield break; }
             // Framing two units above the ground at the landmark keeps all seven hexes on screen
             // for ScreenOf.
-            bootstrap.CameraController.Frame(SiteFrame.ToUnity(landmark.x, bootstrap.GroundY(landmark.x, landmark.z) + 2f, landmark.z));
+            bootstrap.CameraController.Frame(SiteFrame.ToUnity(landmark.x, bootstrap.GroundY(landmark.x, landmark.z) + 2f, landmark.z),
+                bootstrap.CameraController.Distance, bootstrap.CameraController.Pitch, bootstrap.CameraController.Yaw);
 
             yield return Frames(5);
             // Deselecting first means RunVerb turns the slot on as a brush from an empty
             // selection.
             controller.Deselect();
-            controller.RunVerb(Verb.PlantSmall, slot.Index, false, false);
+            controller.RunVerb(Verb.Plant, slot.Index, false, false);
             yield return Frames(10);
-            Check(controller.ActiveBrush == Verb.PlantSmall, $"the pouch slot is on as a tool (brush {controller.ActiveBrush})");
+            Check(controller.ActiveBrush == Verb.Plant, $"the pouch slot is on as a tool (brush {controller.ActiveBrush})");
 
             // The sampler reads and writes these locals directly, and sampling stays true until
             // the stroke phase is over.
@@ -124,7 +127,7 @@ namespace Torlavex.Play
             StartCoroutine(SampleCard());
             // The baseline is read from the confirmed world, not from the card, so it is the count
             // the authority holds.
-            int before = SiteRules.SeedCount(controller.ConfirmedWorld?["seedBank"] as JObject, slot.Species);
+            int before = SiteRules.SeedCount(controller.ConfirmedWorld?["seedBank"] as JObject, slot.Species, controller.ServerNowMs, SiteRules.FreshHalfLife(controller.ConfirmedWorld));
 
             yield return SaveDock("pouch-0-before");
             int clicked = 0;
@@ -145,9 +148,9 @@ namespace Torlavex.Play
             Check(clicked == 5, $"each of five quick plantings starts its job in the frame of its click ({clicked} of 5; {stillPending} still waited for the authority after the last click)");
             // Only commands of type site.action are waited for; commands of other types may still
             // be pending.
-            yield return WaitFor(() => !controller.Session.Pending.Any(o => o.Str("type") == "site.action"), 15f);
+            yield return WaitFor(() => !controller.Session.Pending.Any(o => (string)o["type"] == "site.action"), 15f);
 
-            int after = SiteRules.SeedCount(controller.ConfirmedWorld?["seedBank"] as JObject, slot.Species);
+            int after = SiteRules.SeedCount(controller.ConfirmedWorld?["seedBank"] as JObject, slot.Species, controller.ServerNowMs, SiteRules.FreshHalfLife(controller.ConfirmedWorld));
             // Five confirmed plantings must take exactly five seeds, for example 20 → 15, with the
             // card showing "15".
             Check(after == before - 5 && PouchLabel(slot.Index) == after.ToString(), $"the authority confirms five plantings, and the card shows its count ({before} → {after}, card {PouchLabel(slot.Index)})");
@@ -169,8 +172,8 @@ namespace Torlavex.Play
                 yield return Frames(4);
                 controller.SendFilterForTest = null;
             }
-            yield return WaitFor(() => !controller.Session.Pending.Any(o => o.Str("type") == "site.action"), 15f);
-            int afterRefusal = SiteRules.SeedCount(controller.ConfirmedWorld?["seedBank"] as JObject, slot.Species);
+            yield return WaitFor(() => !controller.Session.Pending.Any(o => (string)o["type"] == "site.action"), 15f);
+            int afterRefusal = SiteRules.SeedCount(controller.ConfirmedWorld?["seedBank"] as JObject, slot.Species, controller.ServerNowMs, SiteRules.FreshHalfLife(controller.ConfirmedWorld));
             // The accepted planting takes one seed and the refused one gets its seed back, so 15
             // should become 14.
             Check(afterRefusal == before2 - 1 && PouchLabel(slot.Index) == afterRefusal.ToString(), $"a refused planting returns its seed and the other keeps its own ({before2} → {afterRefusal}, card {PouchLabel(slot.Index)})");
@@ -195,13 +198,13 @@ namespace Torlavex.Play
             // to its own message, and the toast must show that same text.
             Check(blockedReason != null && GameText.Problem(blockedReason) != GameText.Problem("no-such-reason") && bootstrap.Interface.Toast?.Text == GameText.Problem(blockedReason),
                 $"a planting the earlier ones make impossible is refused at the click, and the toast says why ({blockedReason ?? "not refused"}: \"{bootstrap.Interface.Toast?.Text}\")");
-            yield return WaitFor(() => !controller.Session.Pending.Any(cmd => cmd.Str("type") == "site.action"), 10f);
+            yield return WaitFor(() => !controller.Session.Pending.Any(cmd => (string)cmd["type"] == "site.action"), 10f);
             // An unchanged sequence means the authority refused nothing, so the blocked clicks
             // never produced a refused command.
             Check(controller.ProblemSequence == problemDuringOptions, $"the authority refused none of them ({controller.LastProblem})");
             // a free hex near the full one for the stroke, away from the seedlings
-            Cell strokeEnd = full.neighbors.Select(id => bootstrap.Site.Find(id)).SelectMany(c => c?.neighbors ?? new List<string>()).Select(id => bootstrap.Site.Find(id))
-                .FirstOrDefault(c => c != null && c.index != full.index && HexOrder.IsPlantableFor(c) && !full.neighbors.Contains(c.index));
+            Cell strokeEnd = full.neighbors.Select(id => (bootstrap.Site.CellsByIndex.TryGetValue(id, out var near) ? near : null)).SelectMany(c => c?.neighbors ?? new List<string>()).Select(id => (bootstrap.Site.CellsByIndex.TryGetValue(id, out var near) ? near : null))
+                .FirstOrDefault(c => c != null && c.index != full.index && PlantableEmpty(c) && !full.neighbors.Contains(c.index));
             if (strokeEnd != null)
             {
                 yield return Drag(ScreenOf(full), ScreenOf(strokeEnd));
@@ -209,7 +212,7 @@ namespace Torlavex.Play
                 List<string> placed = bootstrap.Interface.HexNotesShown.Select(n => n.Item1).ToList();
                 // A note counts as being at the hex when it lies within 20 screen pixels of the
                 // full hex's projected position.
-                Func<SiteController.HexNote, bool> atTheFullHex = n => Vector2.Distance(n.place, ScreenOf(full)) <= 20f;
+                Func<SiteController.HexNote, bool> atTheFullHex = n => Vector2.Distance(ScreenOf((float)n.X, (float)n.Z), ScreenOf(full)) <= 20f;
                 Check(placed.Count > 0 && controller.HexNotes.Any(atTheFullHex), $"the stroke shows why it left the full hex, at the hex ({string.Join("; ", placed)})");
                 yield return SaveDock("pouch-5-hex-note");
                 // Waiting for the notes to clear keeps them out of the phases and screenshots that
@@ -264,7 +267,7 @@ namespace Torlavex.Play
             yield return Frames(10);
             // Seed counts are taken before the switch, so the check afterwards can show that
             // shrinking the pouch keeps them.
-            Dictionary<string, int> seedsBefore = extraSpecies.ToDictionary(id => id, id => SiteRules.SeedCount(controller.ConfirmedWorld?["seedBank"] as JObject, id));
+            Dictionary<string, int> seedsBefore = extraSpecies.ToDictionary(id => id, id => SiteRules.SeedCount(controller.ConfirmedWorld?["seedBank"] as JObject, id, controller.ServerNowMs, SiteRules.FreshHalfLife(controller.ConfirmedWorld)));
             // The button is found by the label PouchToggleLabel(true) gives, which is the text
             // shown while the pouch has ten slots.
             Button toggle = hud.InterfaceRoot.Query<Button>(null, "dev-button").Where(b => b.text == Hud.PouchToggleLabel(true)).First();
@@ -278,8 +281,8 @@ namespace Torlavex.Play
             yield return Frames(10);
             List<Button> fullCards = bootstrap.Interface.InterfaceRoot.Query<Button>(null, "pouch-card").ToList();
             Check(ViewModelNow().Pouch.Count == 5 && fullCards.Count == 5 && fullCards.All(card => !card.ClassListContains("pouch-card-small")), $"the toggle returns the pouch to 5 full-size cards ({fullCards.Count})");
-            Check(extraSpecies.All(id => SiteRules.SeedCount(controller.ConfirmedWorld?["seedBank"] as JObject, id) == seedsBefore[id]),
-                $"the seeds of slots 6 and 7 stay with the player ({string.Join(", ", extraSpecies.Select(id => id + ": " + SiteRules.SeedCount(controller.ConfirmedWorld?["seedBank"] as JObject, id)))})");
+            Check(extraSpecies.All(id => SiteRules.SeedCount(controller.ConfirmedWorld?["seedBank"] as JObject, id, controller.ServerNowMs, SiteRules.FreshHalfLife(controller.ConfirmedWorld)) == seedsBefore[id]),
+                $"the seeds of slots 6 and 7 stay with the player ({string.Join(", ", extraSpecies.Select(id => id + ": " + SiteRules.SeedCount(controller.ConfirmedWorld?["seedBank"] as JObject, id, controller.ServerNowMs, SiteRules.FreshHalfLife(controller.ConfirmedWorld))))})");
             string status = hud.PouchStatusForTest;
             Check(status != null && status.Contains("Other seeds") && extraSpecies.All(id => status.Contains(id)), $"the status line names the species that moved (\"{status}\")");
             // The same button instance must now carry the label for five slots.
