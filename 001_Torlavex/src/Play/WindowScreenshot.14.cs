@@ -326,60 +326,10 @@ namespace Torlavex.Play
             }
         }
 
-        private sealed partial class dvr
+        private sealed partial class TimberRun
         {
-            /// <summary>
-            /// Collects every line passed to aqnp, alongside the Unity console copy.
-            /// </summary>
-            public    List<string>         log;
-            public    DogSchedule          herDay;
-            public    SiteController       controller;
-            public    SiteData             site;
-            /// <summary>
-            /// Cell indices already taken, which aqnw and aqoe use to keep two plants off the same
-            /// cell.
-            /// </summary>
-            public    HashSet<string>      used;
-            /// <summary>
-            /// chosen, ids and roles run in parallel by plant number i, and the per-plant checks
-            /// below read all three at the same index.
-            /// </summary>
-            public    List<SiteData.Cell>  chosen;
-            public    List<string>         ids;
-            public    WorldView            view;
-            public    List<(string, bool, string)> roles;
-            public    string output;
-            public    bool bridgeRun;
-            public    SiteCameraController camera;
-            public    SiteBootstrap        bootstrap;
-            public    WindowScreenshot     aqnk;
-            public    DeadTreeView         trees;
-            public    TimberEffects        effects;
-            public    MixRecorder          recorder;
-            public    int                  rate;
-            public    float                fps;
-            public    JObject              summary;
-
-            public Vector2 focus;
-
-            public double?                    flatRest;
-
-            /// <summary>
-            /// Plant number that aqou leaves out of the "mass" plants.
-            /// </summary>
-            public int single;
-            public Func<string, bool>                   aqnl;
-            public Func<string, SiteData.Cell>          aqnm;
-            public Func<SiteData.Cell, bool>            aqnn;
-            public Func<SiteData.Cell, bool>            aqno;
-            public void aqnp(string line)
-            {
-                log.Add(line);
-                Debug.Log("Timber capture: " + line);
-            }
-
             /// <summary> Whether the script has her lying down at a time. </summary>
-            public bool aqnq(double t)
+            internal bool IsFlatAt(double t)
             {
                 var d = herDay.Sample(t);
                 // Lying down requires the LieSide pose at a weight above 0.9, so a pose only
@@ -387,17 +337,7 @@ namespace Torlavex.Play
                 return d.pose == DogPose.LieSide && d.poseWeight > 0.9f;
             }
 
-            /// <summary> Up to ten seconds of the drains running empty off. </summary>
-            public IEnumerator aqnr(float seconds = 10f)
-            {
-                var until = Time.realtimeSinceStartup + seconds;
-                // Returns as soon as the session has no pending items, or after the given seconds
-                // even if some remain.
-                while (controller.Session.Pending.Count > 0 && Time.realtimeSinceStartup < until)
-                    yield return null;
-            }
-
-            public bool aqns(SiteData.Cell cell)
+            internal bool IsOpenHex(SiteData.Cell cell)
             {
                 // A cell qualifies only when it is bare plantable soil, not excluded,
                 // pasture-free, with no infrastructure or canopy, no hex entry in the world, and
@@ -410,66 +350,56 @@ namespace Torlavex.Play
                     && !CrownSpace.InsideExclusion(Decor.PavedCell(controller.World, site, cell, null), 0, 0);
             }
 
-            public bool aqnt(string n)
+            internal bool IsOpenNeighbor(string n)
             {
-                return site.CellsByIndex.TryGetValue(n, out var cell) && aqns(cell);
+                return site.CellsByIndex.TryGetValue(n, out var cell) && IsOpenHex(cell);
             }
 
-            public bool aqnu(string id)
+            internal bool CanHoldHelper(SiteData.Cell c)
             {
-                return controller.Catalog?.Get(id) != null;
-            }
-
-            public SiteData.Cell aqnv(string n)
-            {
-                return site.CellsByIndex.TryGetValue(n, out var cell) ? cell : null;
-            }
-
-            public bool aqnw(SiteData.Cell c)
-            {
-                // Adds to aqns the rules that the cell exists and is not already in used.
-                return c != null && aqns(c) && !used.Contains(c.index);
+                // Adds to IsOpenHex the rules that the cell exists and is not already in used.
+                return c != null && IsOpenHex(c) && !used.Contains(c.index);
             }
 
             /// <summary> The world's one tree at a cell, as the half of its entry the system keeps. </summary>
-            public JObject aqnx(string hex)
+            internal JObject TreeAt(string hex)
             {
                 // Takes the first "tree" entry of the cell's hex, or null when there is none.
                 return SiteRules.Entries(Net.WorldCells.Hex(controller.World, hex))
                     .Where(e => e.Item1 == "tree").Select(e => e.Item2).FirstOrDefault();
             }
 
-            public bool aqny(SiteData.Cell c)
+            internal bool IsTreeless(SiteData.Cell c)
             {
-                return aqnx(c.index) == null;
+                return TreeAt(c.index) == null;
             }
 
-            public string aqnz(SiteData.Cell c)
+            internal string TreeIdAt(SiteData.Cell c)
             {
-                return (string)aqnx(c.index)?["id"];
+                return (string)TreeAt(c.index)?["id"];
             }
 
-            public int aqoa(int i)
+            internal int TreeGrowth(int i)
             {
                 // Reads the tree's growth at plant i's cell, and falls back to 1 when there is no
                 // tree or no growth value.
-                return (int?)aqnx(chosen[i].index)?["growth"] ?? 1;
+                return (int?)TreeAt(chosen[i].index)?["growth"] ?? 1;
             }
 
-            public bool aqob(int i)
+            internal bool HasSettled(int i)
             {
                 // Settled once the view's plant pose reaches growth minus one, within a small
                 // tolerance, and has stopped moving; for example, growth 4 needs a pose of at
                 // least 2.999.
-                return ids[i] != null && view.PlantOf(ids[i]) is { } v && v.CurrentPose >= aqoa(i) - 1.001f && !v.Moving;
+                return ids[i] != null && view.PlantOf(ids[i]) is { } v && v.CurrentPose >= TreeGrowth(i) - 1.001f && !v.Moving;
             }
 
-            public bool aqoc(int i)
+            internal bool IsGrownRole(int i)
             {
-                return roles[i].Item2 && aqoa(i) >= 4;
+                return roles[i].Item2 && TreeGrowth(i) >= 4;
             }
 
-            public JObject aqod(string hex)
+            internal JObject PlotAt(string hex)
             {
                 // Picks the first pre-existing kiawe tree of growth 4 or more at the hex.
                 return SiteRules.Entries(Net.WorldCells.Hex(controller.World, hex))
@@ -478,27 +408,22 @@ namespace Torlavex.Play
                     .Select(e => e.Item2).FirstOrDefault();
             }
 
-            public bool aqoe(SiteData.Cell c)
+            internal bool IsMapCell(SiteData.Cell c)
             {
                 return c.canopies?.Count > 0 && !used.Contains(c.index);
             }
 
-            public bool aqof(SiteData.Cell c)
+            internal bool IsBigMapKiawe(SiteData.Cell c)
             {
-                return aqod(c.index) != null;
+                return PlotAt(c.index) != null;
             }
 
-            public bool aqoh(int i)
+            internal bool CanTake(int i)
             {
                 return ids[i] != null && roles[i].Item1 != "kiawe";
             }
 
-            public bool aqoi(int i)
-            {
-                return ids[i] != null;
-            }
-
-            public SiteData.Cell aqoj(int i)
+            internal SiteData.Cell ChosenCell(int i)
             {
                 return chosen[i];
             }
@@ -508,7 +433,7 @@ namespace Torlavex.Play
             /// whose sight line passes farthest from any other crown. Crowns of chosen plants other
             /// than self and of canopy cells only count within reach plus 10 m.
             /// </summary>
-            public float aqok(Vector2 target, float reach, int self)
+            internal float Yaw(Vector2 target, float reach, int self)
             {
                 var crowns = chosen.Where((c, k) => k != self)
                     .Select(c => new Vector2((float)c.x, (float)c.z))
@@ -539,7 +464,7 @@ namespace Torlavex.Play
                     // the first heading, -π, wins.
                     if (depth > bestDepth + 0.01f) { bestDepth = depth; best = yaw; }
                 }
-                aqnp(bestDepth == float.MaxValue
+                Log(bestDepth == float.MaxValue
                     ? string.Format("single: camera heading {0:0.00} rad, no tree in the line of sight", best)
                     : string.Format("single: camera heading {0:0.00} rad, nearest tree {1:0.0} m from the line of sight", best, bestDepth));
                 return best;
@@ -550,52 +475,57 @@ namespace Torlavex.Play
             /// gap between neighbouring plants. Trees are the chosen cells not in the list, plus
             /// canopy cells.
             /// </summary>
-            public (float yaw, float distance) aqol(List<SiteData.Cell> cells, Vector2 middle, float most, float pitch)
+            internal (float yaw, float distance) Useful(List<SiteData.Cell> cells, Vector2 middle, float most, float pitch)
             {
                 const int steps = 32;
-                var shared = new dvx();
                 // The eye's horizontal distance from middle at the given pitch; for example, most
                 // 30 at pitch 0 gives 30.
                 float flat = most * Mathf.Cos(pitch);
-                shared.trees = chosen.Except(cells).Select(c => new Vector2((float)c.x, (float)c.z))
+                var crowns = chosen.Except(cells).Select(c => new Vector2((float)c.x, (float)c.z))
                     .Concat(site.cells.Where(c => c.canopies?.Count > 0).Select(c => new Vector2((float)c.x, (float)c.z))).ToList();
                 float best = -1.2f, bestGap = -1;
                 float atDistance = most * 1.33f;
                 for (int f = 0; f < steps; f++)
                 {
-                    var heading = new dvz();
-                    heading.aqpp = shared;
-                    heading.yaw = -Mathf.PI + f * Mathf.PI * 2 / steps;
-                    heading.eye = middle + new Vector2(Mathf.Sin(heading.yaw), Mathf.Cos(heading.yaw)) * flat;
-                    // Skips a heading when aqpq holds for any of the cells.
-                    if (cells.Any(heading.aqpq))
+                    float yaw = -Mathf.PI + f * Mathf.PI * 2 / steps;
+                    var eye = middle + new Vector2(Mathf.Sin(yaw), Mathf.Cos(yaw)) * flat;
+                    // Skips a heading when another crown stands within 3 m of the sight line to
+                    // any of the cells, short of its last 4 m (as in Yaw).
+                    if (cells.Any(c => Blocked(eye, new Vector2((float)c.x, (float)c.z))))
                         continue;
-                    var depths = cells.Select(heading.aqpr).OrderBy(x => x).ToList();
+                    // A cell's depth is how far it lies from the eye along the view to middle.
+                    var depths = cells.Select(c => Vector2.Dot(new Vector2((float)c.x, (float)c.z) - eye, (middle - eye).normalized)).OrderBy(x => x).ToList();
                     // Takes the smallest gap between depths in sorted order; for example, depths
                     // 5, 12 and 20 give gaps 7 and 8, so the gap is 7. A single cell gives 0.
                     float gap = depths.Zip(depths.Skip(1), (a, b) => b - a).DefaultIfEmpty(0).Min();
                     // Distance is sized to the depth spread plus 10 m; in the example, 15 + 10 =
                     // 25.
-                    if (gap > bestGap + 0.01f) { bestGap = gap; best = heading.yaw; atDistance = depths[depths.Count - 1] - depths[0] + 10; }
+                    if (gap > bestGap + 0.01f) { bestGap = gap; best = yaw; atDistance = depths[depths.Count - 1] - depths[0] + 10; }
                 }
+
+                bool Blocked(Vector2 eye, Vector2 at) => crowns.Any(crown =>
+                {
+                    float t = Mathf.Clamp01(Vector2.Dot(crown - eye, at - eye) / (at - eye).sqrMagnitude);
+                    return t * (at - eye).magnitude <= (at - eye).magnitude - 4 && ((eye + (at - eye) * t) - crown).magnitude < 3f;
+                });
                 // Scales back by 1.33 and keeps the result between 14 and most; 25 gives about
                 // 18.8 m. If every heading was skipped, this starts from most × 1.33 and yaw stays
                 // at -1.2.
                 float distance = Mathf.Clamp(atDistance / 1.33f, 14, most);
-                aqnp($"beside: camera heading {best:0.00} rad at {distance:0} m, {bestGap:0.0} m between plants across the frame");
+                Log($"beside: camera heading {best:0.00} rad at {distance:0} m, {bestGap:0.0} m between plants across the frame");
                 return (best, distance);
             }
 
             /// <summary> Framed on the dog, if she is being scripted. </summary>
-            public Vector2 aqon()
+            internal Vector2 BridgeAt()
             {
                 // Falls back to focus whenever there is no active animal scene.
                 return SiteAnimals.Active?.Scene?.Dog.position ?? focus;
             }
 
-            public bool aqoo(int i)
+            internal bool IsBigMass(int i)
             {
-                return roles[i].Item3 == "mass" && aqoa(i) >= 4;
+                return roles[i].Item3 == "mass" && TreeGrowth(i) >= 4;
             }
 
             /// <summary>
@@ -603,45 +533,22 @@ namespace Torlavex.Play
             /// atLeastThuds. A missing thud count passes that test, while a missing bark count
             /// fails it; otherwise it returns a message with both counts.
             /// </summary>
-            public string aqop(string part, int barks, int atLeastThuds)
+            internal string BarkFailure(string part, int barks, int atLeastThuds)
             {
                 var p = summary[part] as JObject;
                 return !((int?)p?["bridgeThuds"] < atLeastThuds) && (int?)p?["bridgeBarks"] == barks
                     ? null : $"{part}: {p?["bridgeThuds"]} thuds and {p?["bridgeBarks"]} barks, {atLeastThuds} and {barks} wanted";
             }
 
-            public bool aqoq(int i)
+            internal bool IsPlantedBeside(int i)
             {
                 return roles[i].Item3 == "beside" && ids[i] != null;
             }
 
             /// <summary>
-            /// Returns the first plant number that dvt's aqph accepts for the part and size flag,
-            /// or -1 when none does.
-            /// </summary>
-            public int aqor(string part, bool bigOnly = true)
-            {
-                var pick = new dvt();
-                pick.aqpg = this;
-                pick.part = part;
-                pick.bigOnly = bigOnly;
-                return Enumerable.Range(0, ids.Count).Where(pick.aqph).DefaultIfEmpty(-1).First();
-            }
-
-            public bool aqos(int i)
-            {
-                return roles[i].Item3 == "mass" && aqoa(i) >= 4;
-            }
-
-            public bool aqot(int i)
-            {
-                return roles[i].Item3 == "beside";
-            }
-
-            /// <summary>
             /// Selects "mass" plants other than the one numbered single.
             /// </summary>
-            public bool aqou(int i)
+            internal bool IsMassButSingle(int i)
             {
                 return i != single && roles[i].Item3 == "mass";
             }

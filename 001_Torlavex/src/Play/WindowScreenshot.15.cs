@@ -1,7 +1,7 @@
 /*
  * Judges timber-fall sound captures and runs the bark sequence that produces them. Each check
  * reads one part's entry from the shared summary JObject and returns a one-line failure reason, or
- * null when the part passes. RunBarkParts is a coroutine. It hooks a dwa watcher to trees.Crashed,
+ * null when the part passes. RunBarkParts is a coroutine. It hooks a crash watcher to trees.Crashed,
  * moves the site clock to the rest flat when one is set, and runs the bark parts in a fixed order.
  * It then picks the first failure, writes summary.json and log.txt to output, and quits with 1 or
  * 0. The summary, ids, roles, trees, log and flatRest are fields shared with the rest of the
@@ -19,7 +19,7 @@ namespace Torlavex.Play
 {
     public sealed partial class WindowScreenshot : MonoBehaviour
     {
-        private sealed partial class dvr
+        private sealed partial class TimberRun
         {
             /// <summary>
             /// Checks run in a fixed order and the first one that fails gives the message. A
@@ -73,6 +73,9 @@ namespace Torlavex.Play
                 }
                 return null;
             }
+
+            /// <summary>The mass part is a raze, judged like any other.</summary>
+            internal string MassFailure() => CheckPart("mass", true);
 
             internal bool IsTrunkForm(string id)
             {
@@ -143,11 +146,11 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// True only for a trunk-form role id whose aqoa value is not below 4.
+            /// True only for a trunk-form role id whose TreeGrowth value is not below 4.
             /// </summary>
             internal bool IsGrownTrunk(int i)
             {
-                return IsTrunkForm(roles[i].Item1) && !(aqoa(i) < 4);
+                return IsTrunkForm(roles[i].Item1) && !(TreeGrowth(i) < 4);
             }
 
             internal bool IsNotTrunk(int i)
@@ -157,16 +160,36 @@ namespace Torlavex.Play
 
             internal IEnumerator RunBarkParts()
             {
-                var watch = new dwa();
-                watch.aqps = this;
-                watch.lastCrash = Time.realtimeSinceStartup;
-                watch.crashTimes = new List<float>();
+                float lastCrash = Time.realtimeSinceStartup;
+                var crashTimes = new List<float>();
+                List<int> bigTrees;
+                // Notes the time of every crash.
+                void OnCrash(string id, Vector3 strike, Vector3 middle, float size)
+                {
+                    lastCrash = Time.realtimeSinceStartup;
+                    crashTimes.Add(lastCrash);
+                }
+                // Waits until seconds have passed since the last crash, so each part starts quiet.
+                IEnumerator QuietFor(float seconds)
+                {
+                    while (Time.realtimeSinceStartup - lastCrash < seconds)
+                        yield return null;
+                }
+                // Takes the next big tree off the list.
+                int NextBigTree()
+                {
+                    int tree = bigTrees[0];
+                    bigTrees.RemoveAt(0);
+                    return tree;
+                }
+                // Seconds from crash k to the latest crash.
+                float SinceCrash(int k) => crashTimes[crashTimes.Count - 1] - crashTimes[k];
                 // The watcher stays subscribed for the whole run and is removed before the files
                 // are written, so later crashes no longer reach it.
-                trees.Crashed += watch.aqpt;
-                // Big trees are the "mass" roles with aqoa not below 4; fewer than five skips
+                trees.Crashed += OnCrash;
+                // Big trees are the "mass" roles with TreeGrowth not below 4; fewer than five skips
                 // every part, but the files are still written and the exit code is 1.
-                watch.bigTrees = Enumerable.Range(0, ids.Count).Where(i => roles[i].Item3 == "mass" && !(aqoa(i) < 4)).ToList();
+                bigTrees = Enumerable.Range(0, ids.Count).Where(i => roles[i].Item3 == "mass" && !(TreeGrowth(i) < 4)).ToList();
                 string failed = null;
                 // With the flag, a missing or already passed rest time fails; if
                 // SiteAnimals.Active is null, the comparison is false and a set flatRest passes.
@@ -175,9 +198,9 @@ namespace Torlavex.Play
                 {
                     failed = "no rest flat on her side ahead: the flag needs no -captureFocus";
                 }
-                if (watch.bigTrees.Count < 5)
+                if (bigTrees.Count < 5)
                 {
-                    failed = string.Format("{0} big trees, 5 wanted", watch.bigTrees.Count);
+                    failed = string.Format("{0} big trees, 5 wanted", bigTrees.Count);
                 }
                 else
                 {
@@ -187,7 +210,7 @@ namespace Torlavex.Play
                         var animals = SiteAnimals.Active;
                         if (animals != null)
                         {
-                            aqnp(string.Format("Bridge's clock moves on {0:0} s, to her rest flat on her side", rest - animals.Now));
+                            Log(string.Format("Bridge's clock moves on {0:0} s, to her rest flat on her side", rest - animals.Now));
                             // The clock only moves forward: with rest at 500 and Now at 380, the
                             // offset grows by 120 s, while a past rest is only logged.
                             if (rest > animals.Now)
@@ -198,39 +221,39 @@ namespace Torlavex.Play
                         }
                     }
 
-                    var oneTree = watch.aqpv();
-                    aqnp(string.Format("Bridge at {0:0.0},{1:0.0}", aqon().x, aqon().y));
-                    yield return aqog("bark-one", new List<int> { oneTree }, 30f, 0.3f, 13f, false);
+                    var oneTree = NextBigTree();
+                    Log(string.Format("Bridge at {0:0.0},{1:0.0}", BridgeAt().x, BridgeAt().y));
+                    yield return RecordPart("bark-one", new List<int> { oneTree }, 30f, 0.3f, 13f, false);
 
                     // The restart and again trees are picked before the run starts, each by its
-                    // own aqpv call, in this order.
-                    var restartTree = watch.aqpv();
-                    var againTree = watch.aqpv();
-                    yield return watch.aqpu(65f);
-                    yield return aqog("bark-run", watch.bigTrees, 60f, 0.4f, watch.bigTrees.Count + 14f, false);
-                    yield return watch.aqpu(47f);
-                    yield return aqog("bark-restart", new List<int> { restartTree }, 30f, 0.3f, 13f, false);
+                    // own NextBigTree call, in this order.
+                    var restartTree = NextBigTree();
+                    var againTree = NextBigTree();
+                    yield return QuietFor(65f);
+                    yield return RecordPart("bark-run", bigTrees, 60f, 0.4f, bigTrees.Count + 14f, false);
+                    yield return QuietFor(47f);
+                    yield return RecordPart("bark-restart", new List<int> { restartTree }, 30f, 0.3f, 13f, false);
 
                     // Judged on crashTimes as they stand after bark-restart. It fails with fewer
-                    // than three entries, when aqpw(Count - 2) is 60 or more, or when aqpw(1) is
-                    // 60 or less; with fewer than three, aqpw is skipped and the message shows 0
+                    // than three entries, when SinceCrash(Count - 2) is 60 or more, or when SinceCrash(1) is
+                    // 60 or less; with fewer than three, SinceCrash is skipped and the message shows 0
                     // for both.
                     const float restartGap = 60f;
-                    var restartFailed = watch.crashTimes.Count < 3 || watch.aqpw(watch.crashTimes.Count - 2) >= restartGap || watch.aqpw(1) <= restartGap
+                    var restartFailed = crashTimes.Count < 3 || SinceCrash(crashTimes.Count - 2) >= restartGap || SinceCrash(1) <= restartGap
                         ? string.Format("bark-restart proves nothing: {0} crashes, {1:0.0} s after the run's last, {2:0.0} s after its first",
-                            watch.crashTimes.Count,
-                            watch.crashTimes.Count < 3 ? 0f : watch.aqpw(watch.crashTimes.Count - 2),
-                            watch.crashTimes.Count < 3 ? 0f : watch.aqpw(1))
+                            crashTimes.Count,
+                            crashTimes.Count < 3 ? 0f : SinceCrash(crashTimes.Count - 2),
+                            crashTimes.Count < 3 ? 0f : SinceCrash(1))
                         : null;
-                    yield return watch.aqpu(65f);
-                    yield return aqog("bark-again", new List<int> { againTree }, 30f, 0.3f, 13f, false);
+                    yield return QuietFor(65f);
+                    yield return RecordPart("bark-again", new List<int> { againTree }, 30f, 0.3f, 13f, false);
 
                     var shrubs = Enumerable.Range(0, ids.Count).Where(i => roles[i].Item3 == "beside" && ids[i] != null).ToList();
                     string shrubFailed = null;
                     if (shrubs.Count > 0)
                     {
-                        yield return watch.aqpu(65f);
-                        yield return aqog("bark-shrub", shrubs, 30f, 0.3f, 13f, false);
+                        yield return QuietFor(65f);
+                        yield return RecordPart("bark-shrub", shrubs, 30f, 0.3f, 13f, false);
                         var shrub = summary["bark-shrub"] as JObject;
                         // A missing bark-shrub entry fails here: its crash count casts to null and
                         // passes, but null != 0 is true for the thud count.
@@ -243,11 +266,11 @@ namespace Torlavex.Play
                     {
                         // Only the first failure in this order is reported, and an earlier flag or
                         // big-tree failure is kept as it is.
-                        failed = restartFailed ?? aqop("bark-one", 1, 1) ?? aqop("bark-run", 1, 2) ?? aqop("bark-restart", 0, 1) ?? aqop("bark-again", 1, 1) ?? shrubFailed;
+                        failed = restartFailed ?? BarkFailure("bark-one", 1, 1) ?? BarkFailure("bark-run", 1, 2) ?? BarkFailure("bark-restart", 0, 1) ?? BarkFailure("bark-again", 1, 1) ?? shrubFailed;
                     }
                 }
 
-                trees.Crashed -= watch.aqpt;
+                trees.Crashed -= OnCrash;
                 // The summary and log are written on pass and fail alike, with the failure reason
                 // stored in the summary.
                 summary["failed"] = failed;
@@ -261,7 +284,7 @@ namespace Torlavex.Play
                     // failed run from logging done and quitting with 0.
                     yield break;
                 }
-                aqnp("done");
+                Log("done");
                 Application.Quit(0);
             }
         }

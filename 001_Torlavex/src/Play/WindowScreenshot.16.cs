@@ -16,6 +16,7 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Torlavex.Net;
 using UnityEngine;
 using Torlavex.Live;
 using Torlavex.UI;
@@ -160,7 +161,7 @@ namespace Torlavex.Play
                 if (name == "beside") {
                     var adjust = Argument("-windowTimberBesideHeading");
                     if (adjust == null) { (yaw, distance) = Useful(cells, mid, distance, pitch); }
-                    else { yaw = Dbl(adjust, -1.2f); }
+                    else { yaw = ParseFloat(adjust, -1.2f); }
                 }
 
                 // The aim point is placed on the ground height at the look position.
@@ -216,7 +217,7 @@ namespace Torlavex.Play
                 // gone and crashed checks.
                 var watched = ids[which[0]];
                 var watchedCanopy = roles[which[0]].Item3 == "mapped"
-                    ? (string)CellInfo(chosen[which[0]].index)?["canopyIds"]?[0]
+                    ? (string)WorldCells.Hex(controller.World, chosen[which[0]].index)?["canopyIds"]?[0]
                     : null;
 
                 while (Time.realtimeSinceStartup - start < settle + seconds) {
@@ -347,12 +348,12 @@ namespace Torlavex.Play
                 // The offset columns stay empty unless both touch and crash were seen. Touch at
                 // 4.20 s and crash at 4.35 s give 150 ms.
                 File.WriteAllLines(Path.Combine(dir, "falls.csv"), new[] { "id,touchSeconds,touchFrame,crashSeconds,crashFrame,offsetMs,offsetFrames,riseM" }.Concat(drawn.Select(e =>
-                    string.Format("{0},{1},{2},{3},{4},", e.Key, Num(e.Value.touchAt), e.Value.touchFrame, Num(e.Value.crashAt), e.Value.crashFrame)
+                    string.Format("{0},{1},{2},{3},{4},", e.Key, OrBlank(e.Value.touchAt), e.Value.touchFrame, OrBlank(e.Value.crashAt), e.Value.crashFrame)
                     + (e.Value.touchAt >= 0f && e.Value.crashAt >= 0f ? ((e.Value.crashAt - e.Value.touchAt) * 1000f).ToString("0", CultureInfo.InvariantCulture) : "")
                     + ","
                     + (e.Value.touchFrame >= 0 && e.Value.crashFrame >= 0 ? (e.Value.crashFrame - e.Value.touchFrame).ToString(CultureInfo.InvariantCulture) : "")
                     + ","
-                    + Num(e.Value.rise))));
+                    + OrBlank(e.Value.rise))));
 
                 var samples = recorder?.End();
                 int channels = recorder?.Channels ?? 2;
@@ -367,9 +368,9 @@ namespace Torlavex.Play
 
                 var result = new JObject {
                     ["hexes"] = cells.Count,
-                    ["before"] = Stats(before),
-                    ["during"] = Stats(during),
-                    ["fellMs"] = Stats(fellMs),
+                    ["before"] = FrameStats(before),
+                    ["during"] = FrameStats(during),
+                    ["fellMs"] = FrameStats(fellMs),
                     ["fell"] = trees.FelledTotal - felledAtStart,
                     ["capped"] = trees.FellsCapped - cappedAtStart
                 };

@@ -182,7 +182,8 @@ namespace Torlavex.Play
             // that pass every filter are kept in distance order.
             foreach (var cell in ActionJobs.OrderByDistance(run.site.cells.Where(run.IsOpenHex), run.focus.x, run.focus.y).Take(3000))
             {
-                var candidate = new CellCandidate { cell = cell };
+                // A tree keeps clear of another when neither stands in or beside the other's hex.
+                bool TooNear(Cell other) => other == cell || cell.neighbors.Contains(other.index);
                 if (run.chosen.Count == needed)
                 {
                     break;
@@ -195,14 +196,14 @@ namespace Torlavex.Play
                 }
                 // Every candidate must keep clear of the main-block trees already chosen; beside
                 // trees are not tested here.
-                if (run.chosen.Take(Mathf.Min(besideStart, run.chosen.Count)).Any(candidate.TooNearTree))
+                if (run.chosen.Take(Mathf.Min(besideStart, run.chosen.Count)).Any(TooNear))
                 {
                     continue;
                 }
                 // Once the beside block has begun, a new beside cell must keep clear of the other
                 // beside cells. It must also lie within 16 units of the first beside cell, since
                 // 256 is 16 squared.
-                if (run.chosen.Count > besideStart && (run.chosen.Skip(besideStart).Any(candidate.TooNearBeside) || candidate.SquaredDistanceTo(run.chosen[besideStart]) > 256f))
+                if (run.chosen.Count > besideStart && (run.chosen.Skip(besideStart).Any(TooNear) || (new Vector2(cell.x, cell.z) - new Vector2(run.chosen[besideStart].x, run.chosen[besideStart].z)).sqrMagnitude > 256f))
                 {
                     continue;
                 }
@@ -414,7 +415,7 @@ namespace Torlavex.Play
             {
                 // A bridge run records only its own part and stops here. It writes no summary or
                 // log file and does not quit from this method.
-                yield return run.RecordBridge();
+                yield return run.RunBarkParts();
                 yield break;
             }
 
@@ -481,13 +482,13 @@ namespace Torlavex.Play
                 // The first non-null result in this chain becomes the failure. Checks are ordered
                 // single, main felling, young, mass, second species, beside and mapped, so later
                 // problems are hidden by earlier ones.
-                failure = run.SnapFailure("single", true, speciesIds[0])
-                    ?? run.SnapFailure($"fell-{speciesIds[0]}", false, speciesIds[0])
+                failure = run.CheckPartFor("single", true, speciesIds[0])
+                    ?? run.CheckPartFor($"fell-{speciesIds[0]}", false, speciesIds[0])
                     ?? (youngSnaps < 1 ? "young: the razed young tree made no snap" : null)
                     ?? run.MassFailure()
-                    ?? (farSpecies == null ? null : run.SnapFailure($"single-{farSpecies}", true, farSpecies) ?? run.SnapFailure($"fell-{farSpecies}", false, farSpecies))
-                    ?? (beside.Count > 0 ? run.PartFailure("beside", true, planted.Count(run.CountsAsGrown), planted.Count(run.CountsAsYoung)) : null)
-                    ?? (mapped != null ? run.PartFailure("mapped", true, 1, 0) : null);
+                    ?? (farSpecies == null ? null : run.CheckPartFor($"single-{farSpecies}", true, farSpecies) ?? run.CheckPartFor($"fell-{farSpecies}", false, farSpecies))
+                    ?? (beside.Count > 0 ? run.CheckPart("beside", true, planted.Count(run.IsGrownTrunk), planted.Count(run.IsNotTrunk)) : null)
+                    ?? (mapped != null ? run.CheckPart("mapped", true, 1, 0) : null);
             }
             else
             {
