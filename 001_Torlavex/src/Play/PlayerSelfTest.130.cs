@@ -488,7 +488,7 @@ namespace Torlavex.Play
                         140f, 0.95f, -1.2f);
                     yield return Frames(20);
                     target.screen = owner.ScreenOf(center);
-                    reach = HexSelection.Brush(center, size, site).Max(target.ReachAgain) * 0.75f + 4f;
+                    reach = HexSelection.Brush(center, size, site).Max(target.Reach) * 0.75f + 4f;
                 }
                 // Clears the old selection and waits, including the CloseLookDown delay in real
                 // time, so the drag starts a fresh selection from a still camera.
