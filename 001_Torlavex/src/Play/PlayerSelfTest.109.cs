@@ -465,9 +465,9 @@ internal bool BloomStarted() {
 return this.bloomFrom != null;
 }
 internal global::System.Collections.Generic.List<double?> StartHexRates() {
-// Filters the start hex's residents with afk.pwg and maps them through afk.pwh, creating each
-// delegate once and keeping it in a static field.
-return global::System.Linq.Enumerable.ToList(global::System.Linq.Enumerable.Select(global::System.Linq.Enumerable.Where(SiteRules.Residents(Torlavex.Net.WorldCells.Hex(this.controller.World, this.site.startHex)), PlayerSelfTest.afk.pwg ?? (PlayerSelfTest.afk.pwg = PlayerSelfTest.afk.mth.tkx)), PlayerSelfTest.afk.pwh ?? (PlayerSelfTest.afk.pwh = PlayerSelfTest.afk.mth.tky)));
+// The anchor rates of the start hex's residents that were not there before the run.
+var pick = new PlayerSelfTest.Selectors();
+return global::System.Linq.Enumerable.ToList(global::System.Linq.Enumerable.Select(global::System.Linq.Enumerable.Where(SiteRules.Residents(Torlavex.Net.WorldCells.Hex(this.controller.World, this.site.startHex)), pick.IsPlanted3), pick.AnchorRate));
 }
 internal bool StartHexStill() {
 var rates = this.StartHexRates();
