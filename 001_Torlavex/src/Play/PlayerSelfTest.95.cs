@@ -38,6 +38,14 @@ namespace Torlavex.Play
             public Dictionary<string, long> razedAt;
             public HashSet<SiteData.Cell> bigSet;
             public List<SiteData.Cell> tailCells;
+            HashSet<string> projectIds;
+
+            // An inner hex: all six neighbours are the project's.
+            internal bool IsSweepCandidate(SiteData.Cell c)
+            {
+                projectIds ??= new HashSet<string>(site.ProjectCells.Select(p => p.index));
+                return c.neighbors != null && c.neighbors.Count == 6 && c.neighbors.All(projectIds.Contains);
+            }
 
             internal IEnumerator WaitForQuiet()
             {
