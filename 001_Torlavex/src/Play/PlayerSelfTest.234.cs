@@ -212,7 +212,7 @@ namespace Torlavex.Play
                 List<string> placed = bootstrap.Interface.HexNotesShown.Select(n => n.Item1).ToList();
                 // A note counts as being at the hex when it lies within 20 screen pixels of the
                 // full hex's projected position.
-                Func<SiteController.HexNote, bool> atTheFullHex = n => Vector2.Distance(ScreenOf((float)n.X, (float)n.Z), ScreenOf(full)) <= 20f;
+                Func<SiteController.HexNote, bool> atTheFullHex = n => Vector2.Distance(ScreenOf(SiteFrame.ToUnity((float)n.X, bootstrap.GroundY((float)n.X, (float)n.Z), (float)n.Z)), ScreenOf(full)) <= 20f;
                 Check(placed.Count > 0 && controller.HexNotes.Any(atTheFullHex), $"the stroke shows why it left the full hex, at the hex ({string.Join("; ", placed)})");
                 yield return SaveDock("pouch-5-hex-note");
                 // Waiting for the notes to clear keeps them out of the phases and screenshots that
