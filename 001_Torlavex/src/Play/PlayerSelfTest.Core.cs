@@ -246,6 +246,7 @@ namespace Torlavex.Play
 
         /// <summary>The device the Skills page's shares were measured on.</summary>
         internal const string SkillsSharesDevice = "ipad-mini-landscape";
+
         /// <summary>The overflow sweeps' tally: states checked and states with problems.</summary>
         int overflowChecks, overflowFailures;
 
