@@ -30,7 +30,7 @@ namespace Torlavex.Play
 		/// </summary>
 		private IEnumerator PlantInfoShadeLine(Func<string, IEnumerator> shot)
 		{
-			TorlavexBootstrap bootstrap = this.bootstrap;
+			SiteBootstrap bootstrap = this.bootstrap;
 			SiteController controller = bootstrap.Controller;
 			Hud hud = bootstrap.Interface;
 			// Step a tutorial that is still running to its end.
@@ -66,7 +66,7 @@ namespace Torlavex.Play
 			}
 			Check(!hud.DialogOpen, "the win's dialogs are closed");
 			yield return Frames(SwayMaskLayer);
-			Site world = bootstrap.Site;
+			SiteData world = bootstrap.Site;
 			IEnumerable<string> yard = controller.Tutorial.Site.yard;
 			controller.Deselect();
 			if (!playTouch && hud.CoachCardForTest is { } visibleCard)
@@ -82,7 +82,7 @@ namespace Torlavex.Play
 				Hud.ShadeCoverName(controller.Catalog, ViewModelNow().Carried, ViewModelNow().Pouch));
 			// The canopy species the catalogue knows, seeded and then planted across the yard.
 			List<string> canopy = new[] { "wiliwili", "koaia", "aalii" }
-				.Where(s => controller.Catalog.Plants?.Raw(s) != null).ToList();
+				.Where(s => controller.Catalog.Has(s)).ToList();
 			foreach (var sp in canopy)
 			{
 				controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = sp, ["amount"] = 40 });
