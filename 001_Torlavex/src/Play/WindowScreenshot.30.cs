@@ -295,6 +295,9 @@ namespace Torlavex.Play {
             bool Unassigned() => PouchSlots().First(IsSelectedSlot).Species == null;
             bool Reassigned() => PouchSlots().First(IsSelectedSlot).Species == slot.Species;
             bool OnGlobe() => director.Current == Torlavex.Globe.GameDirector.Mode.Globe;
+            // The pouch card and the inventory row's button, as InterfaceShots finds them.
+            Button PouchSlotButton(int index) => new InterfaceShots { controller = controller, hud = hud }.PouchCard(index);
+            Button SpeciesRowButton(string species) => new InterfaceShots { controller = controller, hud = hud }.InventoryButton(species);
         }
     }
 }

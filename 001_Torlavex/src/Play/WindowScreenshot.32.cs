@@ -96,6 +96,7 @@ var lighting = boot.Lighting;
 lighting.advanceTime = false;
 boot.CameraController.enabled = false;
 var look = new Vector3(0f, boot.GroundY(0f, 0f), 0f);
+var scene = new MoonScene { place = place, camera = camera, output = output };
 var rows = new List<string> { "date,hour,elongation,illuminated,moonAzimuth,moonElevation,sunElevation,lightAzimuth,lightElevation,lightIntensity" };
 foreach (var time in times)
 {
@@ -129,24 +130,24 @@ foreach (var time in times)
 		string view = saved[index];
 		if (view.Trim() == "moon")
 		{
-			yield return MoonShot(camera, output, look + Vector3.up * 40f, moon, "moon-" + label, 60);
+			yield return scene.Shot(look + Vector3.up * 40f, moon, "moon-" + label, 60);
 		}
 		else if (view.Trim() == "land")
 		{
 			// Passes the moon's elevation less 13°, kept within 1 to 70, so a moon at 30° gives
 			// 17.
-			yield return MoonShot(camera, output, look + Vector3.up * 14f, ForwardFromSun(moon, Mathf.Clamp(elevation - 13f, 1f, 70f)), "land-" + label, 60);
+			yield return scene.Shot(look + Vector3.up * 14f, Pitched(moon, Mathf.Clamp(elevation - 13f, 1f, 70f)), "land-" + label, 60);
 		}
 		else if (view.Trim() == "camera")
 		{
 			// Aims horizontally from X,Z toward TX,TZ and passes PITCH negated.
-			yield return MoonShot(camera, output, new Vector3(place[0], place[1], place[2]), ForwardFromSun(new Vector3(place[3] - place[0], 0f, place[4] - place[2]), -place[5]), "camera-" + label, 60);
+			yield return scene.Shot(new Vector3(place[0], place[1], place[2]), Pitched(new Vector3(place[3] - place[0], 0f, place[4] - place[2]), -place[5]), "camera-" + label, 60);
 		}
 		else if (view.Trim() == "toward")
 		{
 			// Same offset from the moon's elevation as the land view, but allowed down to -8° from
 			// the camera position.
-			yield return MoonShot(camera, output, new Vector3(place[0], place[1], place[2]), ForwardFromSun(moon, Mathf.Clamp(elevation - 13f, -8f, 70f)), "toward-" + label, 60);
+			yield return scene.Shot(new Vector3(place[0], place[1], place[2]), Pitched(moon, Mathf.Clamp(elevation - 13f, -8f, 70f)), "toward-" + label, 60);
 		}
 		else continue;
 	}
@@ -154,7 +155,7 @@ foreach (var time in times)
 	for (int frame = 0; frame < frames; frame++)
 	{
 		yield return new WaitForSecondsRealtime(4f);
-		yield return MoonShot(camera, output, look + Vector3.up * 40f, moon, "clouds-" + label + "-" + frame, 8);
+		yield return scene.Shot(look + Vector3.up * 40f, moon, "clouds-" + label + "-" + frame, 8);
 	}
 }
 // The table is written only after every shot, so a run that stops earlier leaves no CSV.

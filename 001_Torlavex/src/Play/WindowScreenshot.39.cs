@@ -61,6 +61,7 @@ namespace Torlavex.Play
             float originNorth = float.Parse(placing[1], CultureInfo.InvariantCulture);
             string[] hours = (Argument("-windowHours") ?? "12").Split(',');
             CameraControl.SiteCameraController controller = bootstrap.CameraController;
+            var shots = new TreeShots { bootstrap = bootstrap, controller = controller, output = output };
             foreach (string tree in shown)
             {
                 string species = tree;
@@ -81,7 +82,7 @@ namespace Torlavex.Play
                     v => v.stages[v.stages.Count - 1]).ToList();
                 // The ring's radius grows with the widest mature crown.
                 float reach = Mathf.Max(3f, 1.7f * mature.Max(m => m.crownRadius));
-                Vector3 ground = SamplePoint(originEast, originNorth);
+                Vector3 ground = shots.GroundAt(originEast, originNorth);
                 // Pick 0 stands at the capture point. Picks 1 to 6 lie on the ring 60 degrees
                 // apart, starting 0.3 radians round, cycle through the variants and are each
                 // turned a further 47 degrees.
@@ -96,7 +97,7 @@ namespace Torlavex.Play
                     // its species is photographed.
                     planted.Add(bootstrap.Vegetation.Add(asset, variant,
                         asset.variants[variant].stages.Count - 1,
-                        Matrix4x4.TRS(SamplePoint(east, north),
+                        Matrix4x4.TRS(shots.GroundAt(east, north),
                             Quaternion.Euler(0f, 47 * pick, 0f), Vector3.one),
                         0.17f * pick + LoudnessWindow));
                 }
@@ -125,18 +126,18 @@ namespace Torlavex.Play
                     // looks at a height above the ground sampled at the capture point; the four
                     // views are yielded one after another.
                     Vector2 step = new Vector2(originEast, originNorth) + outward * 2.5f + across * 0.4f;
-                    yield return Shoot(species + "-base-h" + stamp, step.x, step.y, ground + Vector3.up * 0.35f);
+                    yield return shots.Shot(species + "-base-h" + stamp, step.x, step.y, ground + Vector3.up * 0.35f);
                     step = new Vector2(originEast, originNorth) + outward * 1.2f - across * 0.2f;
-                    yield return Shoot(species + "-bark-h" + stamp, step.x, step.y, ground + Vector3.up * 1.2f);
+                    yield return shots.Shot(species + "-bark-h" + stamp, step.x, step.y, ground + Vector3.up * 1.2f);
                     // The fork view aims at 30% of the first variant's mature height, held between
                     // 1.8 and 3.5: a 10-unit tree gives 3, and a 4-unit tree gives 1.8.
                     step = new Vector2(originEast, originNorth) + outward * 1.8f + across * 0.3f;
-                    yield return Shoot(species + "-fork-h" + stamp, step.x, step.y,
+                    yield return shots.Shot(species + "-fork-h" + stamp, step.x, step.y,
                         ground + Vector3.up * Mathf.Clamp(grownHeight * 0.3f, 1.8f, 3.5f));
                     // The grove view scales its offset with reach, and its target is drawn back
                     // along across by 30% of reach.
                     step = new Vector2(originEast, originNorth) + outward * reach * 0.55f + across * reach * 0.5f;
-                    yield return Shoot(species + "-grove-h" + stamp, step.x, step.y,
+                    yield return shots.Shot(species + "-grove-h" + stamp, step.x, step.y,
                         ground + Vector3.up * CarryToleranceDb - SiteFrame.ToUnity(across.x, 0f, across.y) * reach * 0.3f);
                 }
                 // Removing every planted id leaves the site as it was before this species; five
