@@ -57,35 +57,35 @@ namespace Torlavex.Play
                 {
                     // Each entry pairs a test of whether this build offers the menu with the calls
                     // that open and close it and a lookup of its element, none of which run until
-                    // a caller invokes them.
+                    // a caller invokes them. The closes go through the surface's own Close.
                     Name = "the capture menu",
-                    Offered = () => hud.DevMenu.CaptureBodyForTest != null,
-                    Open = () => hud.OpenCaptureMenuForTest(),
-                    Close = () => hud.DevMenu.CloseCaptureListForTest(),
-                    Element = () => hud.DevMenu.CaptureMenuElementForTest,
+                    Offered = () => DevSurface("capture-menu") != null,
+                    Open = () => FromHtml(() => hud.OpenCaptureMenuForTest(true)),
+                    Close = () => DevSurface("capture-menu")?.Close?.Invoke(),
+                    Element = () => DevSurface("capture-menu")?.Element,
                 },
                 new ClearMenu
                 {
                     Name = "the Dev bar's … panel",
-                    Offered = () => hud.DevMenuBuildForTest,
-                    Open = () => hud.OpenMoreMenuForTest(),
-                    Close = () => hud.CloseMoreMenuForTest(),
-                    Element = () => hud.DevMenu.PopoutMenuElementForTest,
+                    Offered = () => bootstrap.Controller.DeveloperToolsEnabled,
+                    Open = () => FromHtml(() => hud.OpenDevBarMoreForTest(true)),
+                    Close = () => hud.OpenDevBarMoreForTest(false),
+                    Element = () => hud.DevBarMorePanelForTest,
                 },
                 new ClearMenu
                 {
                     Name = "the debug messages",
-                    Offered = () => hud.DevMenuBuildForTest,
-                    Open = () => hud.OpenDebugMenuForTest(),
-                    Close = () => hud.CloseDebugMenuForTest(),
-                    Element = () => hud.DevMenu.DebugMenuElementForTest,
+                    Offered = () => bootstrap.Controller.DeveloperToolsEnabled,
+                    Open = () => FromHtml(() => InterfaceClick.Click(hud.DebugToggleForTest)),
+                    Close = () => DevSurface("debug-messages-panel")?.Close?.Invoke(),
+                    Element = () => hud.DebugMessagesPanelForTest,
                 },
                 new ClearMenu
                 {
                     Name = "the Dev panel",
-                    Offered = () => hud.DevMenuBuildForTest,
-                    Open = () => hud.OpenDevPanelMenuForTest(),
-                    Close = () => hud.CloseDevMenuForTest(),
+                    Offered = () => bootstrap.Controller.DeveloperToolsEnabled,
+                    Open = () => FromHtml(() => hud.DevPanelOpen = true),
+                    Close = () => hud.DevPanelOpen = false,
                     // The panel is a registered surface, and everything
                     // that asks a registered surface "is anything open?"
                     // must see it.
@@ -94,14 +94,15 @@ namespace Torlavex.Play
                 },
             };
             // Each pass of a C# foreach has its own pullOut variable, so every closure keeps its
-            // own pull-out name rather than the last one in the list.
+            // own pull-out name rather than the last one in the list. A pull-out opens from its
+            // toggle in the Dev panel.
             foreach (var pullOut in PullOutNames) all.Add(new ClearMenu
             {
                 Name = "the Dev panel's " + pullOut + " pull-out",
-                Offered = () => hud.DevMenuBuildForTest,
-                Open = () => hud.OpenDevPullOutForTest(pullOut),
-                Close = () => hud.CloseDevPullOutForTest(pullOut),
-                Element = () => hud.DevMenu.PullOutMenuElementForTest(pullOut),
+                Offered = () => bootstrap.Controller.DeveloperToolsEnabled,
+                Open = () => FromHtml(() => { hud.DevPanelOpen = true; InterfaceClick.Click(hud.PullOutToggleForTest(pullOut)); }),
+                Close = () => DevSurface("pull-out-" + pullOut)?.Close?.Invoke(),
+                Element = () => hud.PullOutForTest(pullOut).panel,
             });
             // Settings last, after the Dev menu's entries open on top of
             // it. What is open is what the game registered as open: the
@@ -166,15 +167,16 @@ namespace Torlavex.Play
                     Close = globe.ClosePickerForCapture,
                     // The surface's element, from any mode — the dialog is
                     // shared.
-                    Element = () => globe.CapturePickerElementForTest ??
+                    Element = () => globe.PickerForTest ??
                         Surfaces.Registered
                             .FirstOrDefault(s => s.Id == "globe-project-list")?.Element,
                 },
                 new ClearMenu
                 {
                     Name = "a row's ⋯ menu",
-                    Offered = () => globe.PickerRowCountForTest > 0,
-                    Open = () => FromHtml(() => globe.OpenRowMenuForTest()),
+                    Offered = () => globe.PickerRowsForTest.Count > 0,
+                    Open = () => FromHtml(() => InterfaceClick.Click(globe.PickerForTest.Query<Button>().ToList()
+                        .FirstOrDefault(b => b.name?.StartsWith("picker-more-") == true))),
                     Close = globe.ClosePickerForCapture,
                     Element = () => Surfaces.Registered
                         .FirstOrDefault(s => s.Id == "picker-menu" && s.IsOpen)?.Element,
@@ -733,5 +735,8 @@ namespace Torlavex.Play
 
         /// <summary>The Settings music control of this name, wherever the interface shows it.</summary>
         VisualElement MusicRow(string name) => InterfaceElementAny(e => e.name == name);
+
+        /// <summary>A surface the interface registered, by its id; null when it has none.</summary>
+        static Surface DevSurface(string id) => Surfaces.Registered.FirstOrDefault(s => s.Id == id);
     }
 }
