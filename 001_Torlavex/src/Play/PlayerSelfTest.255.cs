@@ -355,8 +355,8 @@ namespace Torlavex.Play
 			hud.SelectSkillForTest("fence-mend-1");
 			// Each AtSize call resizes the window, opens the page on fence-mend-1, and runs the
 			// given measurement at that size.
-			yield return AtSize(1000, 640, 1f, () => SkillMeasure(1000, 640));
-			yield return AtSize(800, PileTraceLines, 1f, () => SkillMeasure(800, PileTraceLines));
+			yield return AtSize(1000, 640, 1f, () => SkillsDetailsAtSize("desktop-1000x640"));
+			yield return AtSize(800, PileTraceLines, 1f, () => SkillsAtSize($"desktop-800x{PileTraceLines}"));
 			hud.CloseDialogsForTest();
 			yield return Frames(4);
 
@@ -402,7 +402,7 @@ namespace Torlavex.Play
 
 			hud.OpenSkills(false);
 			hud.SelectSkillForTest("qol-queue-7");
-			yield return AtSize(1760, 1000, 1f, () => SkillMeasure(1760, 1000));
+			yield return AtSize(1760, 1000, 1f, () => SkillsAtSize("desktop-1760x1000"));
 			hud.CloseDialogsForTest();
 			yield return Frames(4);
 
@@ -417,7 +417,7 @@ namespace Torlavex.Play
 				// The expected scale is read inside each pass, and the lambda captures that pass's
 				// copy along with its size and skill.
 				var want = Hud.DesktopPageScale;
-				yield return AtSize(w, h, 1f, () => SkillsProfile(w + " x " + h + ", " + skill, want));
+				yield return AtSize(w, h, 1f, () => SkillsProfile(w, h, skill, want));
 				hud.CloseDialogsForTest();
 				yield return Frames(4);
 			}
@@ -429,7 +429,7 @@ namespace Torlavex.Play
 			{
 				hud.OpenSkills(false);
 				hud.SelectSkillForTest("fence-mend-1");
-				yield return AtSize(w, h, 1f, () => SkillMeasure(w, h));
+				yield return AtSize(w, h, 1f, () => SkillShares(w, h));
 				hud.CloseDialogsForTest();
 				yield return Frames(4);
 			}
@@ -443,7 +443,7 @@ namespace Torlavex.Play
 			{
 				hud.OpenSkills(false);
 				hud.SelectSkillForTest("fence-mend-1");
-				yield return AtSize(w, h, scale, () => SkillMeasure(w, h, scale == 2f));
+				yield return AtSize(w, h, scale, () => RetinaShares(w, h, scale));
 				hud.CloseDialogsForTest();
 				yield return Frames(4);
 			}
@@ -460,7 +460,7 @@ namespace Torlavex.Play
 				hud.OpenSkills(false);
 				hud.SelectSkillForTest("fence-mend-1");
 				yield return AtSize(Mathf.RoundToInt(profile.Width), Mathf.RoundToInt(profile.Height), profile.Scale,
-					() => SkillMeasure(name));
+					() => SkillsOnDevice(name));
 				hud.CloseDialogsForTest();
 				// Clearing the simulation after each profile means the next profile, and
 				// everything after the loop, starts from the real window.
@@ -472,6 +472,67 @@ namespace Torlavex.Play
 
 			// The handler is removed at the normal end as well, matching the early exit above.
 			hud.SkillsBadgeChanged -= changed;
+
+			// The measurements each size runs.
+			// The smallest words at a desktop size, under "WxH"; at 900 wide the deepest
+			// Efficiency tile must also scroll into clear view.
+			IEnumerator SkillLargestWords(string key, Dictionary<string, (float height, string skill, float scale)> into)
+			{
+				yield return Frames(10);
+				into[key] = (SmallestSkillsWords(hud, out var words), words, hud.SkillsScaleForTest);
+				if (key != "900x500") yield break;
+				SaveSized("skills-desktop-900x500-smallest-words");
+				hud.SelectSkillForTest("qol-start");
+				yield return Frames(6);
+				var scroll = hud.SkillsPageForTest?.Q<ScrollView>(null, "tt-tree");
+				var deep = hud.SkillTileForTest("qol-brush-7");
+				if (scroll == null || deep == null) { Check(false, "at 900 x 500 the Skills tree scroll view and qol-brush-7 tile exist"); yield break; }
+				// From the far corner, so ScrollTo has to move the view back to reach the tile.
+				scroll.scrollOffset = new Vector2(scroll.horizontalScroller.highValue, scroll.verticalScroller.highValue);
+				yield return Frames(6);
+				scroll.ScrollTo(deep);
+				yield return Frames(6);
+				var viewport = scroll.contentViewport.worldBound;
+				var bound = deep.worldBound;
+				var info = hud.SkillsPageForTest?.Q(name: "skills-info")?.worldBound ?? default;
+				bool inView = bound.width > 0 && bound.xMin >= viewport.xMin - 1 && bound.xMax <= viewport.xMax + 1
+					&& bound.yMin >= viewport.yMin - 1 && bound.yMax <= viewport.yMax + 1;
+				Check(inView && !bound.Overlaps(info) && deep.enabledInHierarchy,
+					$"at 900 x 500 the deepest Efficiency skill scrolls into clear view (tile {bound}, viewport {viewport}, info {info})");
+			}
+			// The page at a profile's size, and the shared desktop page scale.
+			IEnumerator SkillsProfile(int w, int h, string skill, float want)
+			{
+				yield return SkillsAtSize($"desktop-{w}x{h}-{skill.Split('-')[0]}");
+				Check(Mathf.Abs(hud.SkillsScaleForTest - want) < 0.01f,
+					$"the desktop Skills page uses the shared desktop page scale ({w} x {h}: {hud.SkillsScaleForTest:0.###}, want {want:0.###})");
+			}
+			IEnumerator SkillShares(int w, int h)
+			{
+				yield return Frames(10);
+				MeasureSkillsShares($"desktop-{w}x{h}");
+				SaveSized($"skills-desktop-{w}x{h}-shares");
+				hud.SelectSkillForTest("lumber-yield-1");
+				yield return SkillsDetailsEverySkill($"desktop-{w}x{h}", false);
+			}
+			IEnumerator RetinaShares(int w, int h, float scale)
+			{
+				yield return Frames(10);
+				MeasureSkillsShares($"desktop-retina-{w}x{h}@{scale:0.#}");
+				SaveSized($"skills-desktop-retina-{w}x{h}-shares");
+			}
+			// A device profile: its shares when it is the shares device, then the details run for
+			// an iPhone and the plain page run for the rest.
+			IEnumerator SkillsOnDevice(string device)
+			{
+				if (device == SkillsSharesDevice)
+				{
+					yield return Frames(10);
+					MeasureSkillsShares(device);
+				}
+				yield return device.StartsWith("iphone", StringComparison.Ordinal) ? SkillsDetailsAtSize(device) : SkillsAtSize(device);
+				yield return SkillsDetailsEverySkill(device, true);
+			}
 		}
 	}
 }
