@@ -164,7 +164,7 @@ namespace Torlavex.Play
                 "the world still holds the record");
 
             // The ribbon lines and strips that show anywhere in the interface.
-            int HoldFigureSlots() => hud.InterfaceRoot.Query<VisualElement>().ToList().Count(e => e.name != null && e.name.StartsWith("ribbon") && Displayed(e));
+            int HoldFigureSlots() => hud.InterfaceRoot.Query<UnityEngine.UIElements.VisualElement>().ToList().Count(e => e.name != null && e.name.StartsWith("ribbon") && Displayed(e));
             // A shot of the window at a step, when captures are asked for.
             IEnumerator RibbonShot(string step)
             {
