@@ -101,8 +101,8 @@ namespace Torlavex.Play
          // transform reflects that view at once; the Hour field is not used.
          void View((string, float, float, float, float, float) v)
          {
-            controller.SetHeading(v.Item2);
-            controller.SetPitch(v.Item3);
+            controller.Yaw = v.Item2;
+            controller.Pitch = v.Item3;
             WorldSettings.Instance.WorldDate.SetCoordinateLocation(v.Item4, v.Item5);
             WeatherController.Instance.ForceUpdate();
             VegetationRenderer.QueueAll(main);

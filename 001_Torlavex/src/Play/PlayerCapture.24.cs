@@ -28,6 +28,8 @@ namespace Torlavex.Play
         private IEnumerator CaptureYardChickens(Camera camera, Action<string> save)
         {
             var animals = bootstrap.Animals;
+            // The ground the animals stand on.
+            var ground = DrawnGround.Standing(bootstrap.GroundY);
             var flock = animals?.Flock;
             // Only flock indices for which `UsesLive` holds are filmed. A missing `Animals` or
             // `Flock` gives an empty list, and the whole capture is skipped.
@@ -61,7 +63,7 @@ namespace Torlavex.Play
                     Debug.LogWarning($"Capture: yard-shot-{id} skipped: the site has no shot '{id}'.");
                     continue;
                 }
-                var (position, rotation) = SiteShots.Pose(shot, (x, y) => animals.Terrain.Ground(x, y));
+                var (position, rotation) = SiteShots.Pose(shot, (x, y) => ground(x, y));
                 camera.transform.SetPositionAndRotation(position, rotation);
                 // The shot stores a horizontal angle, but Unity's camera takes a vertical one, so
                 // it is converted with the current aspect ratio.
@@ -138,7 +140,7 @@ namespace Torlavex.Play
                         if (a.kind != ChickenFlock.Kind.Walk || b.kind != ChickenFlock.Kind.Walk
                             || Vector2.Distance(a.from, a.to) < 0.4f || Vector2.Distance(b.from, b.to) < 0.4f)
                             continue;
-                        if ((live.Along(a.from, b.to) & 2) != 0 && live.Along(a.from, a.to) == 0 && live.Along(b.from, b.to) == 0)
+                        if ((live.Along(a.from, b.to, ChickenFlock.Clearance) & 2) != 0 && live.Along(a.from, a.to, ChickenFlock.Clearance) == 0 && live.Along(b.from, b.to, ChickenFlock.Clearance) == 0)
                             round = (chicken, a, b);
                     }
                     if (round != null)
@@ -264,7 +266,7 @@ namespace Torlavex.Play
                 // heading.
                 void PlaceClose(float sideways, float up, float ahead)
                 {
-                    var target = drawn.transform.position;
+                    var target = drawn.Root.transform.position;
                     var along = SiteFrame.ToUnity(heading.x, 0f, heading.y).normalized;
                     camera.transform.position = target + flightAcross * sideways + along * ahead + Vector3.up * up;
                     camera.transform.LookAt(target);
@@ -275,7 +277,7 @@ namespace Torlavex.Play
 
             // Maps a site point (x, y) to Unity space at ground height plus `up`. The site's
             // second coordinate is passed as Unity's third.
-            Vector3 Lifted(Vector2 site, float up) => SiteFrame.ToUnity(site.x, animals.Terrain.Ground(site.x, site.y) + up, site.y);
+            Vector3 Lifted(Vector2 site, float up) => SiteFrame.ToUnity(site.x, ground(site.x, site.y) + up, site.y);
 
             // Uses `ManualClock.Value`, so it relies on `JumpTo` having set the clock first, as
             // every caller does.

@@ -143,8 +143,8 @@ namespace Torlavex.Play
                         // the comma separators. The render scale column is blank-safe: it reads 1
                         // when no URP asset is active.
                         csv.Append(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3},{4},{5},{6},{7}\n",
-                            viewName, sizeName, width, height, style, (pipeline != null ? pipeline.renderScale : 1f).ToString("0.000", CultureInfo.InvariantCulture), FormatMs(median), FormatMs(p90)));
-                        Debug.Log("Captured " + viewName + "-" + style + "-" + sizeName + ": synced render median " + FormatMs(median) + " ms, 90th percentile " + FormatMs(p90) + " ms.");
+                            viewName, sizeName, width, height, style, (pipeline != null ? pipeline.renderScale : 1f).ToString("0.000", CultureInfo.InvariantCulture), TwoPlaces(median), TwoPlaces(p90)));
+                        Debug.Log("Captured " + viewName + "-" + style + "-" + sizeName + ": synced render median " + TwoPlaces(median) + " ms, 90th percentile " + TwoPlaces(p90) + " ms.");
                     }
                     // After a shot has been shown, the shot view is left and the controller is
                     // disabled before the next pose.

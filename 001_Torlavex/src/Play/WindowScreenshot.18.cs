@@ -164,7 +164,7 @@ namespace Torlavex.Play
                         log.Add($"frame {frame} ({t:0.00} s): {moment.Creature.Id} starts toward"
                             + $" plant {moment.Plant} in area {moment.Area}: from {plan.from}"
                             + $" ({Vector3.Distance(plan.from, plan.perch):0.0} m out, on screen"
-                            + $" {FirstArrivals.InView(camera, plan.from)}), perch {plan.perch}"
+                            + $" {FirstArrivals.InView(camera, plan.from, 0f)}), perch {plan.perch}"
                             + $" (in the middle box {FirstArrivals.InBox(camera, plan.perch)}),"
                             + $" flights {plan.flightIn:0.0} s in and {plan.flightOut:0.0} s out,"
                             + $" stay {plan.linger:0} s");
@@ -246,6 +246,7 @@ namespace Torlavex.Play
                 yield break;
             }
             Hud hud = bootstrap.Interface;
+            var shots = new CalendarShots { output = output, hud = hud };
             if (bootstrap.Lighting != null)
             {
                 // Only the first of the comma-separated -windowHours is used; with the argument
@@ -273,7 +274,7 @@ namespace Torlavex.Play
             File.WriteAllText(Path.Combine(output, "log.txt"), words + "\n");
             if (InterfaceLayout.Touch)
             {
-                yield return Frame("phone");
+                yield return shots.Shot("phone");
                 VisualElement trigger = hud.TouchCalendarForTest;
                 if (trigger == null || Mouse.current == null)
                 {
@@ -283,8 +284,8 @@ namespace Torlavex.Play
                 }
                 // The chip's screen position is taken before the hover so the tap lands in the
                 // same place.
-                Vector2 press = OnScreen(trigger);
-                yield return Hover(trigger, 3);
+                Vector2 press = shots.ScreenPoint(trigger);
+                yield return shots.Hover(trigger, 3);
                 // Press and release are queued as mouse state events one frame apart at the same
                 // position, then fifteen frames pass so the tap's result is drawn before the
                 // picture.
@@ -295,11 +296,11 @@ namespace Torlavex.Play
                 InputSystem.QueueStateEvent(Mouse.current, at.WithButton(
                     MouseButton.Left, false));
                 for (int frame = 0; frame < 15; frame++) yield return null;
-                yield return Frame("phone-pressed");
+                yield return shots.Shot("phone-pressed");
             }
             else
             {
-                yield return Frame("desktop");
+                yield return shots.Shot("desktop");
                 // The top bar's month is looked up by the element name "calendar-month".
                 Label word = hud.InterfaceRoot.Q<Label>(
                     "calendar-month");
@@ -309,8 +310,8 @@ namespace Torlavex.Play
                     Application.Quit(2);
                     yield break;
                 }
-                yield return Hover(word, 90);
-                yield return Frame("desktop-hover");
+                yield return shots.Hover(word, 90);
+                yield return shots.Shot("desktop-hover");
             }
             Debug.Log("Window capture: calendar done.");
             // Reaching this point means both pictures of the chosen layout were taken, so the run
