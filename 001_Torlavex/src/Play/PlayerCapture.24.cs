@@ -219,7 +219,7 @@ namespace Torlavex.Play
                 {
                     foreach (var side in new[] { 1f, -1f })
                     {
-                        var visible = watch.Count(p => live.Along(p + across * side * distance, p) == 0);
+                        var visible = watch.Count(p => live.Along(p + across * side * distance, p, 0f) == 0);
                         if (visible > clear)
                         {
                             closeSide = side;
