@@ -262,7 +262,7 @@ namespace Torlavex.Play
         /// the plant-count check; every other check still runs.
         /// </summary>
         private IEnumerator CheckAsLeft(YardAsLeft left, string how,
-                                        (string Shape, List<string> ClearedCoordinates)? razed,
+                                        (string Shape, List<string> ClearedCoordinates)? razed = null,
                                         bool plantsExpected = true)
         {
             SiteController controller = bootstrap.Controller;
