@@ -48,7 +48,7 @@ namespace Torlavex.Play
             string diagnostic = null;
             // Open fills diagnostic through the ref when it has something to report; while
             // diagnostic stays null the message shows "ok".
-            var opened = WorldCache.Open(key, ref diagnostic);
+            var opened = WorldCache.Open(key, out diagnostic);
             Check(opened != null, $"{what}: the cache file opens ({diagnostic ?? "ok"})");
             if (opened == null)
             {
@@ -63,7 +63,7 @@ namespace Torlavex.Play
             // The load runs on the thread pool so frames keep running; a false result means the
             // file's leaves did not give its root.
             var load = Task.Run(() => opened.LoadInto(loaded, revision));
-            yield return new WaitUntil(() => load.IsTerminated());
+            yield return new WaitUntil(() => load.IsCompleted);
             Check(!load.IsFaulted && load.Result, $"{what}: the file's leaves give its root ({(load.IsFaulted ? load.Exception?.GetBaseException().Message : "")})");
             if (load.IsFaulted || !load.Result)
             {
@@ -79,7 +79,7 @@ namespace Torlavex.Play
             try
             {
                 var first = gate.GetSnapshotAsync(session.Stopping);
-                yield return new WaitUntil(() => first.IsTerminated());
+                yield return new WaitUntil(() => first.IsCompleted);
                 if (first.IsFaulted)
                 {
                     Check(false, $"{what}: the first request: {first.Exception?.GetBaseException().Message}");
@@ -92,7 +92,7 @@ namespace Torlavex.Play
                 if (loaded.NeedsBucketResume) // the log cannot reach its stamp: the next request is the POST
                 {
                     var bucket = gate.PostBucketResumeAsync(session.Stopping);
-                    yield return new WaitUntil(() => bucket.IsTerminated());
+                    yield return new WaitUntil(() => bucket.IsCompleted);
                     if (bucket.IsFaulted)
                     {
                         Check(false, $"{what}: POST /world-sync/resume: {bucket.Exception?.GetBaseException().Message}");
@@ -132,7 +132,7 @@ namespace Torlavex.Play
                 for (var attempt = 0; attempt < HudJobsStopAsksAbove && !caught; attempt++)
                 {
                     var snapshot = session.Client.RequestAsync("GET", "snapshot", null, session.Stopping);
-                    yield return new WaitUntil(() => snapshot.IsTerminated());
+                    yield return new WaitUntil(() => snapshot.IsCompleted);
                     if (snapshot.IsFaulted)
                     {
                         Check(false, $"{what}: a full snapshot: {snapshot.Exception?.GetBaseException().Message}");
@@ -153,7 +153,7 @@ namespace Torlavex.Play
                     for (var request = 0; request < HudJobsStopAsksAbove && loaded.Revision < target; request++)
                     {
                         var poll = gate.GetSnapshotAsync(session.Stopping);
-                        yield return new WaitUntil(() => poll.IsTerminated());
+                        yield return new WaitUntil(() => poll.IsCompleted);
                         if (poll.IsFaulted)
                         {
                             break;
