@@ -62,7 +62,7 @@ namespace Torlavex.Play
             var loaded = new WorldSyncStore();
             // The load runs on the thread pool so frames keep running; a false result means the
             // file's leaves did not give its root.
-            var load = Task.Run(() => opened.LoadInto(loaded, revision));
+            var load = Task.Run(() => loaded.TakeLeaves(new WorldSyncStore.SavedState(revision, stamp.Generation, stamp.Root, stamp.StepAt, stamp.SimulatedAt), opened.Leaves(), null));
             yield return new WaitUntil(() => load.IsCompleted);
             Check(!load.IsFaulted && load.Result, $"{what}: the file's leaves give its root ({(load.IsFaulted ? load.Exception?.GetBaseException().Message : "")})");
             if (load.IsFaulted || !load.Result)
