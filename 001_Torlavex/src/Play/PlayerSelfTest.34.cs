@@ -490,6 +490,10 @@ namespace Torlavex.Play
             controller.Deselect();
         }
 
+        /// <summary>A hex a path may take: empty, not one to avoid, with no animal on it.</summary>
+        bool OpenCell(SiteData.Cell cell, ICollection<string> avoid, ICollection<string> animals) =>
+            cell != null && Empty(cell) && !avoid.Contains(cell.index) && !animals.Contains(cell.index);
+
         /// <summary>A path of open hexes from the start, each step to the
         /// first open neighbour by id, or null when the start is not open or
         /// the path runs out of open neighbours.</summary>
