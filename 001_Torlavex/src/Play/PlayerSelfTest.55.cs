@@ -227,7 +227,7 @@ namespace Torlavex.Play
             // Asks the authority for the site's world through a client built for this snapshot
             // alone.
             var client = new AuthorityClient(bootstrap.AuthorityConfigFor(site), null);
-            var request = client.World();
+            var request = client.GetSnapshotAsync(System.Threading.CancellationToken.None);
             var asked = Time.realtimeSinceStartup;
             // Polls the task once per frame until it completes or LevelColourPlantElevation
             // seconds pass.
