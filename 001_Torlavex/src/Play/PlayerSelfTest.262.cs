@@ -68,7 +68,7 @@ namespace Torlavex.Play
             yield return SaveWindow("surfaces-rise");
             // A non-null CurrentRect is taken as arrival on the planet. The wait is capped at
             // SwayPopLimit, and the checks after it run either way.
-            yield return WaitFor(() => director.CurrentRect != null, SwayPopLimit);
+            yield return WaitFor(() => director.Current == Torlavex.Globe.GameDirector.Mode.Globe && !director.Traveling, SwayPopLimit);
             yield return Frames(30);
             CheckSurfaceScopes("site → planet", true);
             yield return SaveWindow("surfaces-planet-after-rise");
@@ -122,7 +122,7 @@ namespace Torlavex.Play
                     yield return PressDuringRise();
                 }
                 else Check(false, $"a Seed bank to press during the rise (travel {director.TravelPhase})");
-                yield return WaitFor(() => director.CurrentRect != null, SwayPopLimit);
+                yield return WaitFor(() => director.Current == Torlavex.Globe.GameDirector.Mode.Globe && !director.Traveling, SwayPopLimit);
                 yield return Frames(30);
                 CheckSurfaceScopes("site → planet after presses in the rise", true);
                 yield return SaveWindow("surfaces-planet-after-press");
@@ -168,7 +168,7 @@ namespace Torlavex.Play
                 yield return DialogsFit(SiteDialogs());
 
             if (playTouch && director.Current == Torlavex.Globe.GameDirector.Mode.Site)
-                yield return PageSurfaces(director, hud, () => director.CurrentRect != null);
+                yield return PageSurfaces(director, hud, () => director.Current == Torlavex.Globe.GameDirector.Mode.Globe && !director.Traveling);
 
             // Band notices and the banner are taken down before the summary, which logs the
             // finding counts and then every line of Surfaces.Log.

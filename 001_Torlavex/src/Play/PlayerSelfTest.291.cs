@@ -31,7 +31,7 @@ namespace Torlavex.Play
 			// Each KeyboardState replaces the whole keyboard state, so this event holds only V and
 			// releases every other key.
 			InputSystem.QueueStateEvent(keyboard, new KeyboardState(Key.V));
-			yield return WaitFor(() => orbit.Zooming && orbit.ZoomTransition >= 1f - 1e-3f, 6f);
+			yield return WaitFor(() => orbit.ViewZoomActive && orbit.ViewZoomPower >= CameraControl.ViewZoom.DefaultPower - 1e-3f, 6f);
 			yield return Frames(10);
 			float zoomedFov = orbit.GetComponent<Camera>().fieldOfView;
 			Check(orbit.ViewZoomPower > 4f, $"holding V zooms the view (power {orbit.ViewZoomPower:0.0}, field of view {zoomedFov:0.0}°, {restFov:0.0}° at rest)");
