@@ -26,10 +26,10 @@ namespace Torlavex.Play
         {
             GameDirector director = bootstrap.Director;
             Check(LaunchArguments.Has("-startMapChoice"), "the run has -startMapChoice");
-            Check(director.Current == GlobeView.Planet && !director.Traveling, $"the start map step begins on the planetary view ({director.Current})");
+            Check(director.Current == GameDirector.Mode.Globe && !director.Traveling, $"the start map step begins on the planetary view ({director.Current})");
             // The Checks above only record results, so this guard is what stops the run, since
             // every later step assumes the flag and a settled planet view.
-            if (!LaunchArguments.Has("-startMapChoice") || director.Current != GlobeView.Planet || director.Traveling)
+            if (!LaunchArguments.Has("-startMapChoice") || director.Current != GameDirector.Mode.Globe || director.Traveling)
                 yield break;
             // Uses the id as the display name when the project is unknown or has no name.
             string name = director.Globe.Data.ProjectById("ohia-lani")?.name ?? "ohia-lani";
@@ -56,7 +56,7 @@ namespace Torlavex.Play
 
             // No new map here: the offer to make one waits until the rebuilt world arrives.
             yield return ChooseProject(name);
-            yield return WaitForLoad(() => Landed(director, "ohia-lani") && bootstrap.Session != null && !bootstrap.Loading && !director.Traveling && bootstrap.Interface != null && !bootstrap.Interface.LoadTraceVisible);
+            yield return WaitForLoad(() => Landed(director, "ohia-lani") && bootstrap.Session != null && LoadingStatus.Step == null && !director.Traveling && bootstrap.Interface != null && !bootstrap.Interface.LoadTraceVisible);
             Check(Landed(director, "ohia-lani"), $"{name}'s world shows ({director.Current}, {bootstrap.Interface?.ProblemTitle ?? "no problem"}){LoadEnd}");
             if (!Landed(director, "ohia-lani")) yield break;
             WorldSession session = bootstrap.Session;
