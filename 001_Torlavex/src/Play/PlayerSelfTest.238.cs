@@ -25,19 +25,21 @@ namespace Torlavex.Play
             // The centroid is the mean of the nearby cells, so cells (0,0) and (2,0) give (1,0);
             // an empty list makes Average throw.
             var origin = new Vector2(near.Average(c => c.x),
-                near.Average(c => c.y));      // the site's own centroid - where its line swings from
+                near.Average(c => c.z));      // the site's own centroid - where its line swings from
             var board2 = board.kiawe;
             // Repeated cells are dropped, and any cell matching an entry's willow is skipped.
             // SignedAngle runs from -180 to 180, so a cell below the centre (-90) comes before one
             // above it (90). Ordinal index order breaks ties.
-            var kiawes = board2.Select(t => t.mat).Distinct()
+            var kiawes = board2.Select(t => site.CellsByIndex[t.cell]).Distinct()
                 .Where(c => !board2.Any(b2 => b2.willow == c.index))
                 .OrderBy(c => Vector2.SignedAngle(Vector2.right, c.pos - origin))
                 .ThenBy(c => c.index, System.StringComparer.Ordinal).ToList();
+            // The wood on hand now, in tenths.
+            long Wood() => Materials.WoodNow(controller.World, controller.ServerNowMs, GameplayConfig.WorldValues(controller.World));
             foreach (var cell in kiawes)
             {
                 if (enough()) break;
-                float before = controller.GetWood();
+                long before = Wood();
                 yield return FramePatch(new List<Cell> { cell });
                 yield return WaitQueueIdle("step 4, before the raze of kiawe " + cell.index);  // a raze takes while — never queued behind one
                 yield return ClickHex(cell, "a kiawe of the board");
@@ -47,9 +49,9 @@ namespace Torlavex.Play
                 // the Busy wait and the log still run.
                 if (controller.PendingRaze != null)
                     yield return Act(RazeYes(), "Yes, Raze");
-                yield return WaitFor(() => !controller.Busy, 10f);
-                Debug.Log("SelfTest: the kiawe at " + cell.index + " gave " + Materials.Tenths(controller.GetWood() - before) +
-                          " wood; the world holds " + Materials.Tenths(controller.GetWood()) + ".");
+                yield return WaitFor(() => controller.Session.Pending.Count == 0, 10f);
+                Debug.Log("SelfTest: the kiawe at " + cell.index + " gave " + Materials.Tenths(Wood() - before) +
+                          " wood; the world holds " + Materials.Tenths(Wood()) + ".");
             }
             yield break;
         }

@@ -56,7 +56,7 @@ namespace Torlavex.Play
             if (bootstrap.View?.World == null) yield break;
             // Starts only once the controller is idle, has a hex and a session world, and map
             // painting is ready, giving up after 10 seconds.
-            yield return WaitFor(() => !controller.Busy && controller.Hex != null
+            yield return WaitFor(() => controller.Session.Pending.Count == 0 && controller.Hex != null
                 && controller.Session.World != null && bootstrap.View != null
                 && controller.MapPaint.CanPaint, 10f);
             // Thirty more frames let the site finish drawing before the ribbon view is looked up.
