@@ -145,7 +145,7 @@ namespace Torlavex.Play
                 {
                     feetPeak = y - feetStart;
                 }
-                float num = cam.eye.position.y - start;
+                float num = cam.GetComponent<Camera>().transform.position.y - start;
                 if (num > eyePeak)
                 {
                     eyePeak = num;
@@ -167,6 +167,18 @@ namespace Torlavex.Play
             // A second window with no per-frame check runs before filming stops.
             yield return During(new CameraWindow(0.9f), null);
             frames?.End();
+        }
+
+        /// ProfilePower's sums: each phase's and marker's ms over the frames counted.
+        private sealed class PowerTotals
+        {
+            internal double[] phases, markerMs;
+            internal int frames;
+            internal (string name, double ms) PhaseRow(string name, int i) => (name, phases[i] / frames);
+            internal (string name, double ms) MarkerRow(PerfMarker marker, int i) => (marker.Name, markerMs[i] / frames);
+            // The rows of 0.05 ms a frame or more, slowest first, as "name 1.23".
+            internal string Summary(IEnumerable<(string name, double ms)> rows) =>
+                string.Join(", ", rows.Where(r => r.ms >= 0.05).OrderByDescending(r => r.ms).Select(r => System.FormattableString.Invariant($"{r.name} {r.ms:0.00}")));
         }
 
         // Times the frames for the given seconds and logs the ms a frame by subsystem and by marker.
