@@ -51,7 +51,7 @@ namespace Torlavex.Play
             // takes the last one and keeps its species in before, to be put back later.
             var slot = view.Pouch.FirstOrDefault(p => p.Species == null) ?? view.Pouch.LastOrDefault();
             // Only a carried seed can be assigned, and the first one found is the species tested.
-            var species = view.Carried.FirstOrDefault(c => c.Kind == CarryKind.Seed)?.Species;
+            var species = view.Carried.FirstOrDefault(c => c.Species != null && c.Seeds > 0)?.Species;
             Check(slot != null && species != null, $"the Seed pouch page has a slot and a species to assign ({slot?.SlotId}, {species})");
             // Dialogs are closed before leaving so later steps start with no page open.
             if (slot == null || species == null) { ui.CloseDialogsForTest(); yield break; }
@@ -87,7 +87,7 @@ namespace Torlavex.Play
             // Puts the slot's earlier species back through the controller rather than by taps, so
             // a full pouch is left as it was; an empty slot has a null before and nothing is
             // restored.
-            if (before != null) { controller.AssignPouch(slot.SlotId, before); yield return WaitFor(() => controller.Tutorial.PouchSlot(slot.SlotId) == before, 10f); }
+            if (before != null) { controller.AssignPouch(slot.SlotId, before); yield return WaitFor(() => ViewModelNow().Pouch.FirstOrDefault(p => p.SlotId == slot.SlotId)?.Species == before, 10f); }
 
             yield return TapInterface(Element(e => e is Button && e.name == "page-back"), "Back on the Seed pouch page");
             yield return Frames(3);
