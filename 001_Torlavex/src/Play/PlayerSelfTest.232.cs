@@ -64,7 +64,7 @@ namespace Torlavex.Play
             foreach (var seed in picked.Select(p => p.species).Distinct().Concat(fillers))
                 controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = seed, ["amount"] = 3 * picked.Count + 6 });
             yield return new WaitForSecondsRealtime(2f);
-            yield return WaitFor(() => controller.CanPlay, 15f);
+            yield return WaitFor(() => controller.Session.Pending.Count == 0, 15f);
 
             // Tree cells start in the used set, so filler plants never land on a tree's cell, and
             // no neighbor is filled twice.
@@ -90,7 +90,7 @@ namespace Torlavex.Play
             {
                 foreach (var (_, cell) in picked)
                     controller.DevAction(new JObject { ["type"] = "debug.grow", ["all"] = false, ["cell"] = cell.index });
-                yield return WaitFor(() => controller.CanPlay, 20f);
+                yield return WaitFor(() => controller.Session.Pending.Count == 0, 20f);
                 yield return new WaitForSecondsRealtime(1f);
             }
             // A plant missing from World counts as growth 0.
