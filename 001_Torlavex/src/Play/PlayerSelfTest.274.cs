@@ -286,7 +286,7 @@ namespace Torlavex.Play
             {
                 // a folded box is unfolded through the Mission bar first
                 yield return TapInterface(hud.Frame5TrackerFoldForTest, "the Mission bar", false, false, null,
-                        () => hud.Frame5DetailShown);
+                        () => !hud.Frame5MissionFoldedForTest);
                 // Waits up to three seconds for the fold animation to end and the tracker to hide
                 // before the chip is tapped.
                 yield return WaitFor(() => !hud.Frame5TrackerFoldAnimating && !hud.Frame5TrackerShown, 3f);
