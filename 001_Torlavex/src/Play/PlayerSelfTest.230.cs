@@ -96,7 +96,7 @@ namespace Torlavex.Play
             // PlacePost hands back the post id through a callback, since a coroutine cannot return
             // a value; the id is matched against fencePosts at the very end.
             yield return PlacePost(id => post = id);
-            yield return Frames(1);
+            yield return Frames();
             yield return SaveTutorialWindow("soldera-gate-pacific-flight" + suffix);
             yield return GlobeButton("the globe button in Pacific Flight");
             // The full list is opened by a call rather than a click, and the panel is then polled
@@ -132,7 +132,7 @@ namespace Torlavex.Play
             Check(TutorialProgress.State("soldera") != TutorialState.New, "this device records Soldera as started");
             Check(bootstrap.Site?.name == "Soldera",
                 "the place is named Soldera (" + bootstrap.Site?.name + ")");
-            yield return Frames(1);
+            yield return Frames();
             yield return SaveTutorialWindow("soldera-gate-arrive" + suffix);
             yield return GlobeButton("the globe button in Soldera");
             var ordered = data.projects.Select(p => p.id).ToList();
@@ -171,7 +171,7 @@ namespace Torlavex.Play
             hud = bootstrap.Interface;
             yield return WaitFor(() => controller.Tutorial is { IsSoldera: true }, 15f);
             Check(controller.Tutorial is { IsSoldera: true }, "Soldera's pin opens Soldera's world");
-            yield return Frames(1);
+            yield return Frames();
             yield return SaveTutorialWindow("soldera-gate-row" + suffix);
             // The wood switch is only checked on desktop, or on touch when Hud.Frame5 is set; the
             // same condition guards the check after the win.
@@ -216,7 +216,7 @@ namespace Torlavex.Play
             yield return CloseDevPanel();
             Check(hud.TutorialNow is { IsSoldera: true, Won: true },
                 "after Stay here Aunty's card stays, as in the won backyard");
-            yield return Frames(1);
+            yield return Frames();
             yield return SaveTutorialWindow("soldera-gate-won" + suffix);
             // Restart is chosen from the menu and its question answered; the wait that follows
             // only passes on a fresh run at step 1, not won.
@@ -257,7 +257,7 @@ namespace Torlavex.Play
                   car.LastMove is "off screen" or "hex fade",
                 "and parks the Subaru by the truck hex again, out of view or with the hex fade (" +
                 (car?.LastMove ?? "no move") + ")");
-            yield return Frames(1);
+            yield return Frames();
             yield return SaveTutorialWindow("soldera-gate-restarted" + suffix);
             yield return GlobeButton("the globe button after the restart");
             yield return ExploreProjects(director);
@@ -286,7 +286,7 @@ namespace Torlavex.Play
             Check(subaru != null && marker != null &&
                   Vector2.Distance(new Vector2(subaru.position.x, -subaru.position.z), marker.Position) < 1f,
                 "and its Subaru stands at home (" + (subaru == null ? "none" : subaru.position.ToString()) + ")");
-            yield return Frames(1);
+            yield return Frames();
             yield return SaveTutorialCapture("soldera-gate-pacific-flight-after" + suffix);
         }
     }
