@@ -493,7 +493,6 @@ namespace Torlavex.Play
                 }
                 return (to, null);
             }
-            IEnumerator TapButton(string name, string what) => TapInterface(FrameCell(name), what);
             IEnumerator TapRibbon(string name, string what) => TapInterface(InterfaceElement(e => e.name == name), what);
             IEnumerator SwitchDecor(bool on)
             {
