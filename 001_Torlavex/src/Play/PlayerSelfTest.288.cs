@@ -264,8 +264,8 @@ namespace Torlavex.Play
             bool IsGroundCover(string species) => controller.Catalog.Get(species)?.isGroundCover == true;
             bool IsTree(string species) => controller.Catalog.Get(species) is { } entry && (entry.form == "tree" || entry.form == "palm");
             static int JobsFor(SiteController c) => c.Jobs.Handles.Count;
-            // Hexes apart: metres between the middles over the distance of two neighbours.
-            float Distance(SiteData.Cell a, SiteData.Cell b) => Vector2.Distance(new Vector2(a.x, a.z), new Vector2(b.x, b.z)) / (2f * Apothem(a));
+            // Hexes apart on the grid.
+            int Distance(SiteData.Cell a, SiteData.Cell b) => Torlavex.World.H3Path.GridDistance(a.index, b.index);
 
             // Each frame, a rise in a cell's count over its last seen value appends that cell
             // once, so two plants on one hex in one frame count once. Hexes that rise in the same
