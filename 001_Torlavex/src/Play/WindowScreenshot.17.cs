@@ -89,8 +89,8 @@ namespace Torlavex.Play
             List<string> seeds = (pouch == null ? null : pouch
                 .OfType<JObject>().Select(slot => (string)slot["species"]).Where(s => s != null).ToList())
                 ?? new List<string>();
-            List<string> trees = seeds.Where(ActionJobs.Trees.Contains).ToList();
-            List<string> covers = seeds.Where(c => !ActionJobs.Trees.Contains(c)).ToList();
+            List<string> trees = seeds.Where(TreeIds.Contains).ToList();
+            List<string> covers = seeds.Where(c => !TreeIds.Contains(c)).ToList();
             foreach (string species in seeds)
             {
                 // Every pouch species gets 60 seeds. This happens before any Plant call, which
@@ -140,7 +140,7 @@ namespace Torlavex.Play
             }
             // Growing waits until the planted residents show on the hex, or until the 15 s wait
             // runs out.
-            yield return WaitFor(() => SiteRules.Residents(hex).Any(), 15f);
+            yield return WaitFor(() => SiteRules.Residents(Torlavex.Net.WorldCells.Hex(controller.World, hex.index)).Any(), 15f);
             // Three grow rounds are run, each over the focus hex and every brush cell. After each
             // round the script waits for a grass entry under the hex index in the world.
             for (int i = 0; i < 3; i++)
@@ -191,7 +191,7 @@ namespace Torlavex.Play
             yield return Frame("03a-nothing-picked", "close view, nothing picked: every plant draws as usual");
             // A resident whose id equals the first tree's species is picked as a single plant.
             // When none matches, nothing is picked and the frame is still taken.
-            JObject picked = SiteRules.Residents(hex)
+            JObject picked = SiteRules.Residents(Torlavex.Net.WorldCells.Hex(controller.World, hex.index))
                 .FirstOrDefault(p => (string)p["id"] == trees[0]);
             if (picked != null)
             {
@@ -200,8 +200,8 @@ namespace Torlavex.Play
             yield return new WaitForSecondsRealtime(OwlLean);
             yield return Frame("03b-plant-picked", $"the same view, one {controller.Catalog.Name(trees[0])} picked: " +
                 "its row lights and the plant itself is tinted green with a rim; the other plants are not");
-            List<string> picks = SiteRules.Residents(hex)
-                .Where(p => Torlavex.Visual.Plants.IsWildGrass((string)p["id"]))
+            List<string> picks = SiteRules.Residents(Torlavex.Net.WorldCells.Hex(controller.World, hex.index))
+                .Where(p => GroundCoverSlots.IsWildId((string)p["id"]))
                 .Select(p => (string)p["id"]).ToList();
             // The selection is every wild-grass resident plus a "wild:" entry built from the hex's
             // first wild-fill value.

@@ -72,7 +72,7 @@ public sealed partial class WindowScreenshot : MonoBehaviour
 
         // Select a plantable hex and frame it so the action grid is filled
         var cell = bootstrap.Site.cells
-            .Where(c => c != null && c.plants > 0 && c.flooded == 0)
+            .Where(c => c != null && c.plantable)
             .OrderBy(c => Mathf.Abs(SiteFrame.ToUnity(c.x, 0f, c.z).magnitude - 30f))
             .FirstOrDefault();
         if (cell == null)
@@ -94,7 +94,7 @@ public sealed partial class WindowScreenshot : MonoBehaviour
             Application.Quit(3);
             yield break;
         }
-        yield return Shoot(output, hud, "grid");
+        yield return Shot(output, "grid");
         var gridBounds = grid.worldBound;
         var scale = hud.Panel.scale;
         // worldBound is in layout units, so multiplying by the panel scale gives screenshot
@@ -144,7 +144,7 @@ public sealed partial class WindowScreenshot : MonoBehaviour
             var bounds = holder.worldBound;
             reports.Add($"sheet row {label}: x {bounds.x * scale:0} y {bounds.y * scale:0} w {bounds.width * scale:0} h {bounds.height * scale:0} (pixels in sheet.png)");
         }
-        yield return Shoot(output, hud, "sheet");
+        yield return Shot(output, "sheet");
 
         // The sheet hangs from the panel root rather than the grid, so it has to be removed here
         // to stay out of the cost frames.
@@ -186,7 +186,7 @@ public sealed partial class WindowScreenshot : MonoBehaviour
                     yield return null;
                     // After each yielded frame, the timer fills samples with one value per phase
                     // name, and those values are summed into totals.
-                    frameMs += timer.TakeLastFrame(samples).Ms;
+                    frameMs += timer.TakeLastFrame(samples).Item1;
                     for (var p = 0; p < samples.Length; p++)
                         totals[p] += samples[p];
                     drawCallSum += drawCalls.LastValue;
@@ -198,13 +198,13 @@ public sealed partial class WindowScreenshot : MonoBehaviour
                 var state_entry = rounds[state] as JObject ?? new JObject { ["rounds"] = 0 };
                 state_entry["rounds"] = (int)state_entry["rounds"] + 1;
                 var entry = state_entry;
-                Accumulate(entry, "frameMs", frameMs);
-                Accumulate(entry, "drawCalls", drawCallSum);
-                Accumulate(entry, "setPassCalls", setPassSum);
-                Accumulate(entry, "triangles", triangleSum);
+                AddAverage(entry, "frameMs", frameMs);
+                AddAverage(entry, "drawCalls", drawCallSum);
+                AddAverage(entry, "setPassCalls", setPassSum);
+                AddAverage(entry, "triangles", triangleSum);
                 for (var p = 0; p < totals.Length; p++)
                     if (totals[p] / 240d > 0.005 || timer.Names[p].Contains("UIElements") || timer.Names[p].Contains("UIR"))
-                        Accumulate(entry, "ms " + timer.Names[p], totals[p]);
+                        AddAverage(entry, "ms " + timer.Names[p], totals[p]);
                 rounds[state] = entry;
             }
         }

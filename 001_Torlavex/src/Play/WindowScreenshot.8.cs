@@ -1,6 +1,6 @@
 /*
  * Camera, logging and setup helpers nested in WindowScreenshot, each holding public fields that
- * the capture coroutines fill in before calling its methods. DecorShots frames a point from two
+ * the capture coroutines fill in before calling its methods. PlacementScope frames a point from two
  * headings and saves one PNG per heading. DogWalkShots builds JSON dog rows, advances a manual or
  * millisecond clock every frame and keeps the camera on the dog's head. EventShots aims at a
  * wildlife event, and PortraitShots follows an animal and logs the portrait's layout per
@@ -26,10 +26,8 @@ namespace Torlavex.Play
 {
     public sealed partial class WindowScreenshot : MonoBehaviour
     {
-        private sealed partial class DecorShots
+        private sealed partial class PlacementScope
         {
-            public CameraControl.SiteCameraController camera;
-
             /// <summary>
             /// Returns the name of the placed item closest to the body, ranked by the squared
             /// distance between its position and the body's Nearest point to it. First throws when
@@ -118,7 +116,7 @@ namespace Torlavex.Play
         private sealed class ChickenSlot
         {
             public Torlavex.Live.ChickenState c;
-            public Torlavex.Play.WindowScreenshot.DecorShots shots;
+            public Torlavex.Play.WindowScreenshot.PlacementScope shots;
             public ChickenSlot()
             {
             }
@@ -135,7 +133,7 @@ namespace Torlavex.Play
             {
                 // Tests the spot offset from the chicken by the tuple's Vector2; the string and
                 // int parts are not read here.
-                return shots.IsOpenAt(c.position + s.Item2);
+                return shots.IsFree(c.position + s.Item2);
             }
         }
 
@@ -191,12 +189,12 @@ namespace Torlavex.Play
             /// <summary>
             /// Per-frame step for the bridge shot. It advances the animals' manual clock by
             /// unscaled time, so the clock moves even when Time.timeScale is zero. It then reframes
-            /// at ChaseDistance(t) and returns the head position and the panting value.
+            /// at MetersAt(t) and returns the head position and the panting value.
             /// </summary>
             internal System.ValueTuple<UnityEngine.Vector3, float> StepBridge(float t)
             {
                 animals.ManualClock = animals.ManualClock + UnityEngine.Time.unscaledDeltaTime;
-                FrameHead(animals.Dog.HeadPosition, Torlavex.Play.WindowScreenshot.ChaseDistance(t), bridgeYaw);
+                FrameHead(animals.Dog.HeadPosition, Torlavex.Play.WindowScreenshot.MetersAt(t), bridgeYaw);
                 return (animals.Dog.HeadPosition, animals.Dog.Panting);
             }
 
@@ -654,7 +652,7 @@ namespace Torlavex.Play
                 {
                     ["type"] = "plant", ["cell"] = cell.index,
                     ["species"] = trees[next++ % trees.Count], ["placement"] = "centered",
-                }, null, authoritySettled: true);
+                }, null, true);
             }
 
             internal System.Collections.IEnumerator GrowAll()
