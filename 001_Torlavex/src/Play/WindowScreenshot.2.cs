@@ -35,26 +35,17 @@ public sealed partial class WindowScreenshot : MonoBehaviour {
     /// stands in the way, and says whether one was found.
     private static Vector2 ClearView(SiteData site, Func<float, float, float> ground, Vector2 from,
             Vector2 target, float seaY, out bool clear) {
-        // Each crown is the tuple (trunk, reach, height): reach is at least 0.32 of tree height
-        // and height is at least 2 m. For example, a tree 20 m tall with a 4 m crown gives reach
-        // max(4, 6.4) = 6.4 and height max(11, 2) = 11.
-        List<(Vector2 trunk, float reach, float height)> crowns = new List<(Vector2, float, float)>();
-        // Either canopy list may be null and is then skipped, so a site with neither list passes
-        // an empty crown list to FindTrail.Seen.
-        if (site.mappedCanopies != null) {
-            foreach (SiteData.MappedCanopy canopy in site.mappedCanopies)
-                crowns.Add((new Vector2(canopy.x, canopy.z), Mathf.Max(canopy.crownMeters, canopy.heightMeters * 0.32f),
-                        Mathf.Max(canopy.heightMeters * 0.55f, 2f)));
-        }
-        if (site.contextCanopies != null) {
-            foreach (SiteData.MappedCanopy canopy in site.contextCanopies)
-                crowns.Add((new Vector2(canopy.x, canopy.z), Mathf.Max(canopy.crownMeters, canopy.heightMeters * 0.32f),
-                        Mathf.Max(canopy.heightMeters * 0.55f, 2f)));
-        }
-        // The two tangents are the slopes Seen is given: tan 6° is about 0.105 across the line and
+        // The crowns within 520 m of the eye, each with its foot, its reach and the height of its
+        // top, as SeaSight gathers them; either canopy list may be null and is then skipped.
+        var sight = new SeaSight { from = from, ground = ground, target = target, seaY = seaY };
+        sight.crowns = (site.mappedCanopies ?? new List<SiteData.MappedCanopy>())
+            .Concat(site.contextCanopies ?? new List<SiteData.MappedCanopy>())
+            .Where(sight.IsNear).Select(sight.Crown).ToList();
+        // The two tangents are the slopes SeesSea is given: tan 6° is about 0.105 across the line and
         // tan 2.5° is about 0.044 below it.
         const float halfOfAngle = 6f * Mathf.Deg2Rad;
-        float across = Mathf.Tan(halfOfAngle), below = Mathf.Tan(2.5f * Mathf.Deg2Rad);
+        sight.across = Mathf.Tan(halfOfAngle);
+        sight.below = Mathf.Tan(2.5f * Mathf.Deg2Rad);
         Vector2 along = (target - from).normalized;
         // aside is along turned a quarter turn clockwise; for example along (1, 0) gives aside (0,
         // -1), so positive offsets lie to the right of the line. If target equals from, along is
@@ -66,7 +57,7 @@ public sealed partial class WindowScreenshot : MonoBehaviour {
         for (float step = 0f; step <= 90f; step += 3f)      // nearest first, so a clear view stays near
             foreach (float offset in new[] { 0f, 5f, -5f, 10f, -10f, 15f, -15f }) {
                 Vector2 candidate = from + along * step + aside * offset;
-                if (FindTrail.Seen(from, target, candidate, crowns, across, below, ground, seaY)) {
+                if (sight.SeesSea(candidate)) {
                     clear = true;
                     return candidate;
                 }
@@ -463,7 +454,7 @@ public sealed partial class WindowScreenshot : MonoBehaviour {
                         // Invariant formatting keeps dots as decimal points in the CSV whatever
                         // the machine's culture.
                         travelLog.Append(FormattableString.Invariant(
-                            $"{travelFrame},{Time.realtimeSinceStartup - travelStart:0.000}," +
+                            $"{travelFrame},{Time.realtimeSinceStartup - travelStart:0.000},") + FormattableString.Invariant(
                             $"{bootstrap.Director.TravelPhase},{part},{at.x:0.00},{at.y:0.00},{at.z:0.00}\n"));
                     }
                 }
