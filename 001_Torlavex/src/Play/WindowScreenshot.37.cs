@@ -51,8 +51,8 @@ namespace Torlavex.Play
             // controller on every call, so the last successful check leaves it set for the raze.
             bool SiteUp()
             {
-                controller = bootstrap.CameraController;
-                return controller && bootstrap.SiteReady;
+                controller = bootstrap.Controller;
+                return controller && bootstrap.View?.World != null;
             }
 
             // Polls once per frame for at most 90 real seconds, so time scale or paused simulation
@@ -94,7 +94,7 @@ namespace Torlavex.Play
                 yield break;
             }
 
-            bootstrap.ShowGraphicsTest(test);
+            bootstrap.ShowGraphicsTest(test, false);
             // Null goat or chicken lists count as zero wanted, so a test with only one kind still
             // passes the standing check.
             var wantGoats = test.animals.goats?.Count ?? 0;
@@ -179,11 +179,11 @@ namespace Torlavex.Play
                 }
 
                 // A missing z falls back to 0.6, and an unparsable part falls back to its default
-                // through GetFloat.
+                // through ParseFloat.
                 var at = (Argument("-windowTimberDogAt") ?? "128.6,0.6").Split(',');
                 var dogPlace = new Vector2(
-                    GetFloat(at[0], 128.6f),
-                    GetFloat(at.Length > 1 ? at[1] : null, 0.6f));
+                    ParseFloat(at[0], 128.6f),
+                    ParseFloat(at.Length > 1 ? at[1] : null, 0.6f));
 
                 // Polls for up to 20 real seconds for a drawn dog whose id was not in the set
                 // taken before adopting; FirstOrDefault on the tuples yields a default tuple whose
@@ -204,7 +204,7 @@ namespace Torlavex.Play
                 // The Drive callback returns the same fixed state every time it is asked, so the
                 // dog stays at dogPlace with zero heading and zero velocity for the whole run.
                 view.AdoptedDogs.DrivenId = dogId;
-                view.AdoptedDogs.Drive = _ => new DogState(dogId, dogBreed, dogPlace, 0f, Vector2.zero);
+                view.AdoptedDogs.Drive = _ => new DogState { position = dogPlace, forward = Vector2.up, velocity = Vector2.zero };
                 // Four seconds let the driven dog reach her place before her transform is added as
                 // the last watched animal.
                 yield return new WaitForSecondsRealtime(4f);
@@ -217,8 +217,8 @@ namespace Torlavex.Play
             var watched = animals.Count;
             // A non-positive fps turns pictures off, since the shot branch needs fps above zero;
             // the recording window is clamped to 5 to 120 s, default 45.
-            var fps = Mathf.Max(0f, GetFloat(Argument("-windowTimberFps"), 15f));
-            var wanted = Mathf.Clamp(GetFloat(Argument("-windowTimberSeconds"), 45f), 5f, 120f);
+            var fps = Mathf.Max(0f, ParseFloat(Argument("-windowTimberFps"), 15f));
+            var wanted = Mathf.Clamp(ParseFloat(Argument("-windowTimberSeconds"), 45f), 5f, 120f);
             var reaction = AnimalStartle.On;
             // Sound is turned on before waiting for the ambience, so calls during the fall can
             // reach its log.
@@ -307,7 +307,7 @@ namespace Torlavex.Play
                 // chosen cell and its x and z as the point.
                 if (!settled && since >= settleSeconds)
                 {
-                    controller.SetTool(Tool.Tree);
+                    controller.SetTool(Tool.Raze);
                     controller.RequestRaze(new[] { tree }, new Vector2(tree.x, tree.z));
                     // The confirmation the raze asks for is answered at once:
                     // the player's Yes.
@@ -325,11 +325,11 @@ namespace Torlavex.Play
                     if (animals[a].root == null) continue;
                     var position = animals[a].root.position;
                     var yaw = animals[a].root.eulerAngles.y;
-                    animals_.Add($"{frame},{Invariant(since, "0.000")}," +
-                                 $"{Invariant(tSinceCrash, "0.000")}," +
-                                 $"{animals[a].name},{Invariant(position.x, "0.000")}," +
-                                 $"{Invariant(position.y, "0.000")},{Invariant(position.z, "0.000")}," +
-                                 $"{Invariant(yaw, "0.0")}");
+                    animals_.Add($"{frame},{Format(since, "0.000")}," +
+                                 $"{Format(tSinceCrash, "0.000")}," +
+                                 $"{animals[a].name},{Format(position.x, "0.000")}," +
+                                 $"{Format(position.y, "0.000")},{Format(position.z, "0.000")}," +
+                                 $"{Format(yaw, "0.0")}");
 
                     // The start values are taken only once, on the first post-crash frame, because
                     // startTaken is set after all animals are seen.
@@ -428,7 +428,7 @@ namespace Torlavex.Play
                     var path = Path.Combine(shots, $"{firstShot:0000}.jpg");
                     writing.Add(Task.Run(() =>
                         File.WriteAllBytes(path, ImageConversion.EncodeArrayToJPG(pixels, format, width, height))));
-                    frames_.Add($"{firstShot},{Invariant(since, "0.000")}");
+                    frames_.Add($"{firstShot},{Format(since, "0.000")}");
                     firstShot++;
                 }
                 else yield return null;
