@@ -109,7 +109,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
             // site has 40 cells or fewer.
             var origin = bootstrap.Site.cells
                 .OrderBy(c => c.x * c.x + c.z * c.z).Skip(40).First();
-            camera.Frame(HexMath.Center(origin.x, origin.z), 420f, 0.6f, CloseLookDown);
+            camera.Frame(SiteFrame.ToUnity(origin.x, bootstrap.GroundY(origin.x, origin.z), origin.z), 420f, 0.6f, CloseLookDown);
             yield return Frames(90);
 
             // To either side of the direction the person is facing, in this world's units.
