@@ -36,13 +36,13 @@ namespace Torlavex.Play
             var savedAdvance = sun != null && sun.advanceTime;
             // Sorting by squared distance from the origin makes grass and soil the qualifying
             // cells nearest the origin.
-            var ground = site.ProjectCells.Where(Filed).OrderBy(c => c.x * c.x + c.z * c.z).ToList();
-            var grass = ground.FirstOrDefault(c => herbage.Contains(c.ContentOwnerId));
-            var soil = ground.FirstOrDefault(c => !herbage.Contains(c.ContentOwnerId));
+            var ground = site.ProjectCells.Where(IsFieldCell).OrderBy(c => c.x * c.x + c.z * c.z).ToList();
+            var grass = ground.FirstOrDefault(c => (c.canopies?.Any(herbage.Contains) ?? false));
+            var soil = ground.FirstOrDefault(c => !(c.canopies?.Any(herbage.Contains) ?? false));
             // The forest place needs at least two ForestFloor neighbours. The most such neighbours
             // wins, and on a tie a cell that is itself ForestFloor wins.
-            var forestPatch = site.ProjectCells.Where(c => !herbage.Contains(c.ContentOwnerId) && site.NeighbourCells(c).Count(n => n.material == Material.ForestFloor) >= 2)
-                .OrderByDescending(c => site.NeighbourCells(c).Count(n => n.material == Material.ForestFloor)).ThenByDescending(c => c.material == Material.ForestFloor).FirstOrDefault();
+            var forestPatch = site.ProjectCells.Where(c => !(c.canopies?.Any(herbage.Contains) ?? false) && (c.neighbors ?? new List<string>()).Where(site.CellsByIndex.ContainsKey).Select(n => site.CellsByIndex[n]).Count(n => n.material == Material.ForestFloor) >= 2)
+                .OrderByDescending(c => (c.neighbors ?? new List<string>()).Where(site.CellsByIndex.ContainsKey).Select(n => site.CellsByIndex[n]).Count(n => n.material == Material.ForestFloor)).ThenByDescending(c => c.material == Material.ForestFloor).FirstOrDefault();
             Check(grass != null && soil != null && forestPatch != null, $"found grass, soil and forest places ({grass?.index}, {soil?.index}, {forestPatch?.index})");
             // Returning here is harmless, because neither the lighting nor the speed preference
             // has been changed yet.
@@ -52,14 +52,14 @@ namespace Torlavex.Play
             // Of the non-grass cells within radius 1, sorted by distance from the origin, every
             // second one is kept, along with the soil cell. These are the only cells left standing
             // for later Raze jobs.
-            var keep = HexSelection.Brush(soil, 1, site).Where(c => !herbage.Contains(c.ContentOwnerId)).OrderBy(c => c.x * c.x + c.z * c.z).Where((c, i) => i % 2 == 0).Append(soil).ToHashSet();
+            var keep = HexSelection.Brush(soil, 1, site).Where(c => !(c.canopies?.Any(herbage.Contains) ?? false)).OrderBy(c => c.x * c.x + c.z * c.z).Where((c, i) => i % 2 == 0).Append(soil).ToHashSet();
             // Everything within radius 3 that is not kept is razed, so the kept cells stand
             // isolated.
             var sterile = HexSelection.Brush(soil, 3, site).Where(c => !keep.Contains(c)).Select(c => c.index).ToList();
             var sterileJob = controller.StartJob(JobVerb.Raze, sterile, new JobOptions { RazeFilter = "all", Clear = true }, false);
             Check(sterileJob != null, $"a clear of the {sterile.Count} hexes around the soil place starts");
-            yield return WaitFor(() => sterileJob.TotalCubicMetres > 0, 20f);
-            yield return bootstrap.TimeForSettle();
+            yield return WaitFor(() => sterileJob.Confirmed && sterileJob.Total > 0, 20f);
+            yield return Settle();
 
             ActionSpeed.Preference = false;
             yield return new WaitForSecondsRealtime(HighlightPeriod);
@@ -86,8 +86,8 @@ namespace Torlavex.Play
                 // Each filed cell is offered alone and paired with its first neighbour. The stable
                 // OrderBy puts selections with the fewest kept cells first and keeps nearest-first
                 // order among equals.
-                var candidates = region.Where(Filed)
-                    .SelectMany(c => new[] { new[] { c }, new[] { c, site.NeighbourCells(c).First() } })
+                var candidates = region.Where(IsFieldCell)
+                    .SelectMany(c => new[] { new[] { c }, new[] { c, (c.neighbors ?? new List<string>()).Where(site.CellsByIndex.ContainsKey).Select(n => site.CellsByIndex[n]).First() } })
                     .OrderBy(r => r.Count(c => keep.Contains(c))).Take(40).ToList();
                 foreach (var (timeName, hour) in times)
                 {
@@ -166,10 +166,12 @@ namespace Torlavex.Play
                             continue;
                         }
                         // Only multi-hex jobs wait, for up to 4 seconds, until progress begins.
-                        if (job.Total >= 2) yield return WaitFor(() => job.Done > 0, 4f);
+                        if (job.Total >= 2) yield return WaitFor(() => job.DoneAt(controller.ServerNowMs) > 0, 4f);
                         yield return new WaitForSecondsRealtime(job.Total >= 2 ? 0.35f : 0.5f);
 
                         var loop = interfaceHud.LoopOf(choice);
+                        // A bar that shows.
+                        static bool IsRunningBar(VisualElement e) => e.resolvedStyle.display == DisplayStyle.Flex && !e.ClassListContains("hidden");
                         var bars = interfaceHud.InterfaceRoot.Query(className: "job-bar").Where(IsRunningBar).ToList();
                         // A bar is matched to this job by its userData holding the verb name.
                         var bar = bars.FirstOrDefault(c => c.userData is string verb && verb == ActionJobs.VerbName(jobVerb));
@@ -189,7 +191,7 @@ namespace Torlavex.Play
                         // cannot pick up this job's bar.
                         controller.CancelJobs(jobVerb);
                         yield return Frames(3);
-                        yield return bootstrap.TimeForSettle();
+                        yield return Settle();
                         yield return new WaitForSecondsRealtime(BoulderNear);
                     }
                 }
@@ -200,7 +202,7 @@ namespace Torlavex.Play
             // before the run is put back.
             if (sun != null) { sun.hour = savedHour; sun.advanceTime = savedAdvance; sun.Apply(); }
             ActionSpeed.Preference = actionClock;
-            yield return bootstrap.TimeForSettle();
+            yield return Settle();
         }
     }
 }
