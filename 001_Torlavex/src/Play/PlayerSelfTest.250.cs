@@ -45,8 +45,8 @@ namespace Torlavex.Play
 
             // A change must be waiting when the server goes, or there is nothing to wait for.
             yield return ChooseProject("Pacific Flight");
-            yield return WaitForLoad(() => environment.Root != null &&
-                bootstrap.VegetationManager != null && bootstrap.VegetationManager.HasState);
+            yield return WaitForLoad(() => bootstrap.WorldRoot != null &&
+                bootstrap.Vegetation != null && bootstrap.View?.World != null);
             Check(Landed(director, "pacific-flight"),
                 $"Pacific Flight opens with the server ({director.ProblemShown ?? "no problem"})");
             // Without a landed site there is no session to drop and no change to queue, so the run
@@ -90,7 +90,7 @@ namespace Torlavex.Play
             // Three or more unanswered attempts is taken as the session having noticed the server
             // is gone before the next site is picked.
             yield return WaitFor(() =>
-                bootstrap.Session != null && bootstrap.Session.AttemptsSinceLastAnswer >= 3,
+                bootstrap.Session != null && !bootstrap.Session.Connected,
                 OfflineStartSeconds);
 
             // Another site is picked: refused, with a dialog saying what is in the way and
@@ -135,7 +135,7 @@ namespace Torlavex.Play
 
             // Off again, and the site is picked once more.
             yield return WaitFor(() =>
-                bootstrap.Session != null && bootstrap.Session.AttemptsSinceLastAnswer >= 3,
+                bootstrap.Session != null && !bootstrap.Session.Connected,
                 OfflineStartSeconds);
             // The same silent address as before, so the later checks compare against one
             // unreachable endpoint throughout.
@@ -182,7 +182,7 @@ namespace Torlavex.Play
             yield return DialogButtonsWork(configured);
 
             yield return WaitFor(() =>
-                bootstrap.Session != null && bootstrap.Session.AttemptsSinceLastAnswer >= 3,
+                bootstrap.Session != null && !bootstrap.Session.Connected,
                 OfflineStartSeconds);
             shown = problemDialog?.ProblemsShown ?? 0;
             yield return ChooseProject("Pacific Flight");
