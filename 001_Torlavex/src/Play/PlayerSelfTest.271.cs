@@ -48,7 +48,7 @@ namespace Torlavex.Play
             controller.Deselect();
             yield return Frames(3);
             // A touch row shows one pouch slot, so the acceptance is the same as for the mouse
-            var touchSlots = ViewModelNow().Pouch.Where(slot => slot.Row > 0).ToList();
+            var touchSlots = ViewModelNow().Pouch.Where(slot => FrameCell($"frame-slot-{slot.Index}") != null).ToList();
             var slot = touchSlots.FirstOrDefault(item => IsTreeOrShrub(item.Species))
                 ?? touchSlots.FirstOrDefault(item => IsTreeOrShrub(item.Species));
             Check(slot != null, $"a pouch slot on the touch rows holds a tree or shrub ({slot?.Species ?? "none"})");
@@ -69,14 +69,15 @@ namespace Torlavex.Play
                 $"the {species} slot holds seeds for every step ({ViewModelNow().Pouch.First(item => item.Index == slot.Index).Seeds})");
             // Empty hexes that take it at the centre: two side by side, and three
             var emptyAtCentre = EmptyPlantableCells(8, LevelColourPlantElevation).Where(cell =>
-                controller.SpeciesAvailableAt(species, cell) && controller.PlantingAtCentre(cell)).ToList();
+                SiteRules.PlantingBlocker(cell, Torlavex.Net.WorldCells.Hex(controller.World, cell.index), controller.IsPost(cell.index), entry) == null
+                && SiteRules.PlantPositionInside(cell, 0, 0)).ToList();
             // Returns the first hex plus up to size minus one neighbours in the first ring that
             // are also in the candidate list and whose BaseNormal.y is within 0.01 of it. For
             // example, Cluster(a, 3), with qualifying neighbours b, c and d, gives [a, b, c]. A
             // shorter list is dropped by the exact-count filters below.
             List<Cell> Cluster(Cell first, int size) => new[] { first }.Concat((first.neighbors ?? new List<string>())
                 .Select(other => bootstrap.Site.CellsByIndex.TryGetValue(other, out var near) ? near : null)
-                .Where(other => emptyAtCentre.Contains(other) && Mathf.Abs(other.BaseNormal.y - first.BaseNormal.y) < 0.01f)
+                .Where(other => emptyAtCentre.Contains(other) && Mathf.Abs(NormalY(other) - NormalY(first)) < 0.01f)
                 .Take(size - 1)).ToList();
             var pairs = emptyAtCentre.Select(first => Cluster(first, 2)).Where(hexes => hexes.Count == 2).ToList();
             var triples = emptyAtCentre.Select(first => Cluster(first, 3)).Where(hexes => hexes.Count == 3).ToList();
@@ -241,6 +242,9 @@ namespace Torlavex.Play
             yield return Frames(5);
 
             // The test's own helpers.
+            // The up part of the ground's normal at a hex's middle, from samples half a metre either way.
+            float NormalY(Cell c) => 1f / Mathf.Sqrt(1f + Mathf.Pow(bootstrap.GroundY(c.x + 0.5f, c.z) - bootstrap.GroundY(c.x - 0.5f, c.z), 2)
+                + Mathf.Pow(bootstrap.GroundY(c.x, c.z + 0.5f) - bootstrap.GroundY(c.x, c.z - 0.5f), 2));
             bool IsTreeOrShrub(string kind) => kind != null && controller.Catalog.Get(kind) is { } found && !found.isGroundCover;
             // The plants of a hex on the authority.
             List<JObject> ObjectsIn(Cell cell) => SiteRules.Entries(Torlavex.Net.WorldCells.Hex(controller.ConfirmedWorld, cell.index)).Select(e => e.Plant).ToList();

@@ -47,7 +47,7 @@ namespace Torlavex.Play
             // Only species without a bundle are candidates. Slot index 1 is preferred and the
             // first candidate is the fallback. An empty list gives null, which Check reports
             // before the test ends.
-            var pouchSpecies = ViewModelNow().Pouch.Where(p => !p.HasBundle).ToList();
+            var pouchSpecies = ViewModelNow().Pouch.Where(p => p.Species != null && !p.GroundCover).ToList();
             var pouch = pouchSpecies.FirstOrDefault(p => p.Index == 1) ?? pouchSpecies.FirstOrDefault();
             // Of up to 8 empty plantable hexes, it keeps the first whose screen point picks that
             // same hex, so a tap there selects it and not a neighbour or nothing.

@@ -100,7 +100,7 @@ namespace Torlavex.Play
             // with a kept cell at (0,0), one at (200,100) is skipped and one at (220,0) is kept.
             var center = new Vector2(candidates.Average(c => c.x), candidates.Average(c => c.z));
             var chosen = new List<SiteData.Cell>();
-            foreach (var cell in candidates.Where(c => c.WaterFraction < 0.25f)
+            foreach (var cell in candidates.Where(c => c.plantable && !c.excluded)
                 .OrderBy(c => (new Vector2(c.x, c.z) - center).sqrMagnitude))
             {
                 if (chosen.Any(other => Mathf.Abs(other.x - cell.x) <= 215
@@ -282,7 +282,7 @@ namespace Torlavex.Play
             // col 6, row 5 on a 1200×1000 screen tests (600, 500).
             Vector2? offMap = null;
             foreach (var cell in bootstrap.Site.cells
-                .Where(c => c.ProjectFraction > 0f && c.Ocean < 0.2f)
+                .Where(c => c.plantable && !c.excluded)
                 .OrderBy(c => (new Vector2(c.x, c.z) - middle).sqrMagnitude).Take(12))
             {
                 camera.Frame(SiteFrame.ToUnity(cell.x,

@@ -107,7 +107,7 @@ namespace Torlavex.Play
             // Hex A and hex B, both free, two hexes apart.
             var eligible = EmptyPlantableCells(int.MaxValue, 0f).Where(c => !used.Contains(c) && ambient.All(s =>
                 Vector2.Distance(new Vector2(c.x, c.z), s.Position) > AmbientAnimalClear)
-                    && c.biome != BiomeClass.Water && !c.wet).ToList();
+                    && c.plantable).ToList();
             // -touchPairFirst: that hex is tried first as hex A.
             var first = LaunchArguments.Value("-touchPairFirst");
             if (first != null)
