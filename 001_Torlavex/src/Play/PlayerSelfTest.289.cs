@@ -93,7 +93,7 @@ namespace Torlavex.Play
                 stand(climbTo.x, climbTo.y), climbTo.y), 3, 0.05f,
                 Mathf.Atan2(-along.x, -along.y));
             yield return Frames(3);
-            yield return Until(() => camera.FrameActiveForTest, 8);
+            yield return Until(() => camera.Settled, 8);
             // If the rest already sits at this seat, there is nothing left to climb.
             if (rest.Near == this.seat) yield break;
             var (fromX, fromZ) = SiteFrame.FromUnity(this.seat.Eye);
