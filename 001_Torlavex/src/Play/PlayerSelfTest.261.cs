@@ -104,11 +104,9 @@ namespace Torlavex.Play
             if (trunk == null) yield break;
             // The camera drops over the cell at ground height. The wait then needs the shot to be
             // active and settled with a next tilt of about zero before the stump is looked up.
-            yield return cam.DropShot(SiteFrame.ToUnity(cell.x, bootstrap.GroundY(cell.x, cell.z), cell.z),
+            yield return DropShot(SiteFrame.ToUnity(cell.x, bootstrap.GroundY(cell.x, cell.z), cell.z),
                                       6f, CloseLookDown, 0f);
-            yield return WaitFor(() => cam.Current.ShotActive && cam.Current.ShotSettled
-                                       && Mathf.Approximately(cam.Current.ShotNextTiltDegrees(), 0f),
-                                 LevelColourPlantElevation);
+            yield return WaitFor(() => cam.Settled, LevelColourPlantElevation);
             // The stump's seat supplies the radius and height that are logged and the top point
             // that later camera shots aim at.
             if (!StumpSeats.Find(trunk, out var stumpSeats))
@@ -253,10 +251,10 @@ namespace Torlavex.Play
                 // third argument, and the pose is held again after each drop because drops yield
                 // frames.
                 var look = stumpSeats.Top + Vector3.up * 0.6f;
-                yield return cam.DropShot(look, 3.3f, CloseLookDown, 0f);
+                yield return DropShot(look, 3.3f, CloseLookDown, 0f);
                 plant.HoldPose(pose);
                 yield return Shot($"stump-tree-orchid-pose{pose:0.0}-a");
-                yield return cam.DropShot(look, 3.3f, WeatherHoldSeconds, 0f);
+                yield return DropShot(look, 3.3f, WeatherHoldSeconds, 0f);
                 plant.HoldPose(pose);
                 yield return Shot($"stump-tree-orchid-pose{pose:0.0}-b");
             }
@@ -277,6 +275,13 @@ namespace Torlavex.Play
                   $"stump tree orchid: every orchid is drawn on its seat, within 2 cm, once its tree's bark has come in ({worstDrawn * 100f:0.0} cm, {drawnAt})");
 
             // The steps' own helpers.
+            // Drops the camera onto a look at the point and lets it settle there.
+            IEnumerator DropShot(Vector3 at, float distance, float pitch, float yaw)
+            {
+                cam.Frame(at, distance, pitch, yaw);
+                yield return Frames(3);
+                yield return WaitFor(() => cam.Settled, 5f);
+            }
             // Waits until the authority has answered everything sent and the view has caught up.
             IEnumerator TreesGrow()
             {
