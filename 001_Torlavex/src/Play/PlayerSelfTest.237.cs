@@ -89,14 +89,14 @@ namespace Torlavex.Play
                 // A radius-2 brush around the candidate, keeping hexes that are plantable, have
                 // surface 1 or carry vegetation; at least four such hexes make a group.
                 var brushed = HexSelection.Brush(candidate, 2, site)
-                    .Where(c => c.plantable || c.surface == 1 || c.veg != -1).ToList();
+                    .Where(c => c.plantable || c.surface == 1 || HasVeg(c)).ToList();
                 if (brushed.Count >= 4)
                 {
                     // Prepend and Distinct put the candidate first and only once, the repeated
                     // filter drops it if it has none of the three marks, and Take(8) caps the
                     // group.
                     groups.Add(brushed.Prepend(candidate).Distinct()
-                        .Where(c => c.plantable || c.surface == 1 || c.veg != -1)
+                        .Where(c => c.plantable || c.surface == 1 || HasVeg(c))
                         .Take(8).ToList());
                 }
             }
@@ -262,7 +262,7 @@ namespace Torlavex.Play
             // Plant ids present before the raze; any of them still present afterwards means the
             // raze left a plant behind.
             var razedBefore = new HashSet<string>(razeCells
-                .SelectMany(c => (IEnumerable<JObject>)c.plants)
+                .SelectMany(c => PlantsOf(c))
                 .Select(p => (string)p["id"])
                 .Where(id => id != null));
             // The raze is requested and then confirmed; its handle carries JobVerb.Raze.
@@ -299,7 +299,7 @@ namespace Torlavex.Play
             {
                 razedAt[razedItems[i]] = raze.Times.CompletesAt(i);
             }
-            var plantsNow = razeCells.SelectMany(c => ((IEnumerable<JObject>)c.plants).Select(p => (c, p)))
+            var plantsNow = razeCells.SelectMany(c => (PlantsOf(c)).Select(p => (c, p)))
                 .ToList();
             var keptSeeds = plantsNow
                 .Where(item => (string)item.p["id"] is { } id && razedBefore.Contains(id))
@@ -367,8 +367,8 @@ namespace Torlavex.Play
             yield return Frames(30);
             // A surface of 7 or more marks a fertilized hex, and a null surface counts as 0; the
             // stopped group must have none.
-            Check(marked[0].All(c => (c.surface ?? 0) >= 7) && marked[2].All(c => (c.surface ?? 0) >= 7)
-                && !marked[1].Any(c => (c.surface ?? 0) >= 7),
+            Check(marked[0].All(c => Fertilized(c)) && marked[2].All(c => Fertilized(c))
+                && !marked[1].Any(c => Fertilized(c)),
                 "the first and third groups are fertilized; the stopped one is not");
 
             // A large selection: a small collect goes first, and a Collect of the whole
@@ -378,7 +378,7 @@ namespace Torlavex.Play
             var bigSet = new HashSet<Cell>(big);
             // Two vegetated hexes outside the big set get a small collect first, so the big
             // collect queues behind it.
-            var small = site.ProjectCells.Where(c => !bigSet.Contains(c) && InnerCell(c) && c.veg != -1)
+            var small = site.ProjectCells.Where(c => !bigSet.Contains(c) && InnerCell(c) && HasVeg(c))
                 .Take(2).Select(c => c.index).ToList();
             var ahead = controller.StartJob(JobVerb.Collect, small, new JobOptions { CollectFilter = "all" });
             SelectExact(big[0], 300f);
@@ -440,7 +440,7 @@ namespace Torlavex.Play
             yield return Snapshot("queue-04-one-action");
 
             // Fertilize beside it: its own queue, three jobs one after another.
-            var tailCells = big.Skip(3).Where(c => c.veg == -1 && (c.surface ?? 0) < 7)
+            var tailCells = big.Skip(3).Where(c => !HasVeg(c) && !Fertilized(c))
                 .Take(tailCount).ToList();
             Check(tailCells.Count == tailCount, $"{tailCount} unfertilized hexes for the fertilizes ({tailCells.Count})");
             // Slices 0–19, 20–39 and 40–59 become three fertilize jobs; on a short list no jobs
@@ -540,7 +540,7 @@ namespace Torlavex.Play
             // True turns on the ×10 action speed for the probe below.
             ActionSpeed.Preference = true;
             // Up to 50 plantable, vegetated inner hexes nearest the origin.
-            var probe = site.ProjectCells.Where(InnerCell).Where(c => c.plantable && c.veg != -1)
+            var probe = site.ProjectCells.Where(InnerCell).Where(c => c.plantable && HasVeg(c))
                 .OrderBy(c => c.x * c.x + c.z * c.z).Take(50).Select(c => c.index).ToList();
             var probeStart = Time.realtimeSinceStartupAsDouble;
             var probeJob = controller.StartJob(JobVerb.Collect, probe, new JobOptions { CollectFilter = "all" });
@@ -583,6 +583,10 @@ namespace Torlavex.Play
             ActionSpeed.Preference = restoreRunSpeed;
 
             // The test's own helpers.
+            // A hex with plants or wild cover on it, and a fertilized one, in the shown world.
+            bool HasVeg(Cell c) => SiteRules.Entries(Torlavex.Net.WorldCells.Hex(World, c.index)).Count > 0
+                || GroundCoverSlots.WildCover(c, Torlavex.Net.WorldCells.Hex(World, c.index)).Count > 0;
+            bool Fertilized(Cell c) => Torlavex.Net.WorldCells.Hex(World, c.index)?["fertilized"] is JValue { Type: JTokenType.Boolean } done && (bool)done;
             // Waits until the authority has answered every request sent so far.
             IEnumerator Refreshed()
             {
