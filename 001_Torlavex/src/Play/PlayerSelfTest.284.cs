@@ -342,7 +342,7 @@ namespace Torlavex.Play
             UxBegin("T7", "Raze invasive wild grass in an area");
             // The hex nearest the area, by grid distance in x plus z, among those where Has(11) is
             // true.
-            var grassCell = bootstrap.Site.ProjectCells.Where(c => c.Has(11))
+            var grassCell = bootstrap.Site.ProjectCells.Where(c => GroundCoverSlots.WildCover(c, Torlavex.Net.WorldCells.Hex(World, c.index)).Count > 0)
                 .OrderBy(c => Mathf.Abs(c.x - area.x) + Mathf.Abs(c.z - area.z)).FirstOrDefault();
             if (grassCell != null)
             {
@@ -350,7 +350,7 @@ namespace Torlavex.Play
                 // Counts the raze hexes that still satisfy Has(11). razeCells is only set after
                 // the drag, and the lambda sees that value because it captures the variable
                 // itself.
-                Func<int> wildCount = () => razeCells.Count(c => c != null && c.Has(11));
+                Func<int> wildCount = () => razeCells.Count(c => c != null && GroundCoverSlots.WildCover(c, Torlavex.Net.WorldCells.Hex(World, c.index)).Count > 0);
                 UxFrame(grassCell, 70f);
                 yield return Frames(10);
                 controller.ClearSelection();
@@ -584,7 +584,7 @@ namespace Torlavex.Play
             // T6 — collect seeds from a plant with Collect in the action bar.
             UxBegin("T6", "Collect seeds from a plant");
             // A plant is ripe when the tiles hold a positive seed count under its index.
-            Func<Cell, bool> isRipe = c => controller.Tiles.Held.TryGetValue(c.index, out var held) && held > 0;
+            Func<Cell, bool> isRipe = c => CollectableSeeds(c) > 0;
             var ripe = (seedCells ?? new List<Cell>()).FirstOrDefault(isRipe);
             // The assignment inside the lambda updates ripe on every poll, for up to 240 s, so it
             // holds the first ripe plant found.
