@@ -81,16 +81,14 @@ namespace Torlavex.Play
             Check(site.edge.Count > 0, $"the site names its edge hexes ({site.edge.Count})");
             // A hex counts as open when at least one tutorial verb is denied there with exactly
             // the "tut.locked.mode" message and not some other message.
-            bool openToPlanting(string key) => controller.World is {} world && controller.Tutorial is {} tutorial
-                && TutorialGuide.Verbs.Any(verb => GameController.VerbDeniedMessage(verb,
-                    world.cellByIndex[key], world.sites, tutorial)
-                    == TutorialGuide.LockedMessage("tut.locked.mode"));
+            bool openToPlanting(string key) => controller.World != null && controller.Tutorial is {} tutorial
+                && !tutorial.Locked(key, "plant");
             // Waits up to 10 seconds until Raze is unlocked and every edge and yard hex lies
             // inside the world's sites.
-            yield return WaitFor(() => controller.World is {} world && controller.Tutorial is {} tutorial
+            yield return WaitFor(() => controller.World != null && controller.Tutorial is {} tutorial
                 && tutorial.Unlocked(Verb.Raze)
-                && site.edge.All(key => GameController.InSites(world.cellByIndex[key], world.sites))
-                && site.yard.All(key => GameController.InSites(world.cellByIndex[key], world.sites)), 10);
+                && site.edge.All(bootstrap.Site.CellsByIndex.ContainsKey)
+                && site.yard.All(bootstrap.Site.CellsByIndex.ContainsKey), 10);
             Check(site.edge.All(openToPlanting),
                 $"after the win the edge hexes open to planting ({site.edge.Count(openToPlanting)} of {site.edge.Count})");
             yield return SelectForVerbsAfterWin(site);
@@ -133,7 +131,7 @@ namespace Torlavex.Play
             // and the raze must bring that to 0.
             int edgeGrowth() => PlayerPlantsIn(edge.index)
                 + (controller.World is {} world
-                    && world.vegByCell.GetValueOrDefault(edge, VegStage.Bare) == VegStage.Wild ? 1 : 0);
+                    && GroundCoverSlots.WildCover(edge, Torlavex.Net.WorldCells.Hex(world, edge.index)).Count > 0 ? 1 : 0);
             var growthAtStart = edgeGrowth();
             yield return Act(ToolButton(Verb.Raze), "Raze");
             yield return Frames(3);
@@ -163,7 +161,7 @@ namespace Torlavex.Play
             if (planted != null)
             {
                 yield return ClickHex(planted, "a planted yard hex");
-                string describeRows() => string.Join(", ", TutorialGuide.YardGoals.Select(row => row.Text));
+                string describeRows() => string.Join(", ", TutorialGuide.YardGoals.Select(row => row.ToString()));
                 // Touch play presses the Raze button and keyboard play presses R; both still
                 // expect no confirmation, because skip is still checked.
                 if (playTouch) { yield return Act(ToolButton(Verb.Raze), "Raze"); }
