@@ -28,13 +28,6 @@ namespace Torlavex.Play
 {
     public sealed partial class WindowScreenshot : MonoBehaviour
     {
-        string _output;
-        UnityEngine.Camera _camera;
-        Torlavex.Live.Wildlife _wildlife;
-        System.Text.StringBuilder _views;
-        bool _first;
-        float _bestScore;
-
         /// <summary>Foot trails of the other creatures: the dog driven east from where it
         /// stands, then the first goat still on its wander.</summary>
         IEnumerator OtherWalkSlip(WorldView view, SiteController controller, List<string> log)
@@ -42,6 +35,7 @@ namespace Torlavex.Play
             // animals may be null, so the dog branch checks it with ?. before touching Dog.
             var animals = SiteAnimals.Active;
             var trails = new List<(Vector3 sole, bool stance)[]>();
+            var report = new GoatTrails { trails = trails, log = log };
             if (animals?.Dog != null && animals.Dog.Root.activeInHierarchy)
             {
                 // Walk east from the dog's current position.
@@ -65,7 +59,7 @@ namespace Torlavex.Play
                 }
                 // Clearing Drive hands the dog back to its normal behaviour before the capture.
                 animals.Drive = null;
-                Capture("bridge-walk");
+                report.Report("bridge-walk");
             }
             else log.Add("  {\"slip\": \"bridge-walk\", \"skipped\": \"no Bridge on this site\"}");
             // A goat on the wander (travelling, not resting): foot trail across the walk.
@@ -105,7 +99,7 @@ namespace Torlavex.Play
                 // A goat destroyed during the watch compares equal to null in Unity, so its walked
                 // distance is reported as zero.
                 var walked = goat != null ? Vector3.Distance(start, goat.transform.position) : 0f;
-                Capture($"goat-walk ({id}, {walked:0.0} m in {elapsed:0.0} s)");
+                report.Report($"goat-walk ({id}, {walked:0.0} m in {elapsed:0.0} s)");
             }
             else log.Add("  {\"slip\": \"goat-walk\", \"skipped\": \"no goat with 6 s of its walk left within 40 s\"}");
         }
@@ -115,8 +109,9 @@ namespace Torlavex.Play
         /// at a list of distances.</summary>
         IEnumerator OperatorViews(string folder)
         {
-            _output = Path.Combine(folder, "operator"); Directory.CreateDirectory(_output);
             var bootstrap = GetComponent<SiteBootstrap>();
+            var scene = new WildlifeScene { bootstrap = bootstrap, output = Path.Combine(folder, "operator") };
+            Directory.CreateDirectory(scene.output);
             // Each failure quits with its own exit code: 2 for missing site parts, 3 for missing
             // wildlife and 0 on success.
             if (bootstrap == null || bootstrap.CameraController == null || bootstrap.Lighting == null
@@ -125,32 +120,32 @@ namespace Torlavex.Play
             foreach (var doc in FindObjectsByType<UIDocument>(FindObjectsSortMode.None))
                 if (doc.rootVisualElement != null) doc.rootVisualElement.style.display = DisplayStyle.None;
             var controller = bootstrap.CameraController; var lighting = bootstrap.Lighting;
-            _camera = controller.GetComponent<Camera>() ?? Camera.main;
+            scene.camera = controller.GetComponent<Camera>() ?? Camera.main;
             // The camera controller is switched off so that only this routine places the camera,
             // and lighting stops advancing so all shots share one hour.
             controller.enabled = false;
-            _camera.nearClipPlane = 0.03f; _camera.fieldOfView = 42f;
+            scene.camera.nearClipPlane = 0.03f; scene.camera.fieldOfView = 42f;
             lighting.advanceTime = false;
             // Only the first comma-separated value of -windowHours is used, so "14.5,18" sets hour
             // 14.5; a value that fails to parse leaves the lighting as it was.
             if (float.TryParse((Argument("-windowHours") ?? "11").Split(',')[0], NumberStyles.Float,
                 CultureInfo.InvariantCulture, out var wHour)) { lighting.hour = wHour; lighting.Apply(); }
-            _camera.transform.position = Xz(-25.28f, -4.61f, 1.7f);
-            _camera.transform.LookAt(Xz(-13.28f, 3.39f, CarryToleranceDb));
+            scene.camera.transform.position = scene.AboveGround(-25.28f, -4.61f, 1.7f);
+            scene.camera.transform.LookAt(scene.AboveGround(-13.28f, 3.39f, CarryToleranceDb));
             var deadline0 = Time.realtimeSinceStartup + 60f;
             // The wait lasts up to 60 s of real time for at least one nearby creature; after a
             // timeout only a null Creatures aborts the run.
             while ((bootstrap.Living.Creatures == null || bootstrap.Living.Creatures.NearCount == 0)
                 && Time.realtimeSinceStartup < deadline0) yield return null;
-            _wildlife = bootstrap.Living.Creatures;
-            if (_wildlife == null) { Debug.LogError("Operator views: no wildlife."); Application.Quit(3); yield break; }
+            scene.wildlife = bootstrap.Living.Creatures;
+            if (scene.wildlife == null) { Debug.LogError("Operator views: no wildlife."); Application.Quit(3); yield break; }
             yield return new WaitForSecondsRealtime(8f);
             // The handler stays subscribed for every shot and is removed just before the index is
             // written.
-            RenderPipelineManager.beginCameraRendering += BindFixedTimeNormals;
-            // The JSON array opened here is closed with "\n]\n" at the end, and _first is reset
+            RenderPipelineManager.beginCameraRendering += CalmWind;
+            // The JSON array opened here is closed with "\n]\n" at the end, and scene.first is reset
             // together with it.
-            _views = new StringBuilder("[\n"); _first = true;
+            scene.views = new StringBuilder("[\n"); scene.first = true;
             // Four wide views from 18 m around the site centre.
             var orbits = new[] { 200f, 290f, 20f, 110f };
             for (int orbit = 0; orbit < orbits.Length; orbit++)
@@ -158,8 +153,8 @@ namespace Torlavex.Play
                 var yaw = orbits[orbit] * Mathf.Deg2Rad;
                 // The yaw in degrees puts the camera 18 m from the centre; 200° gives roughly
                 // (-30.19, -2.77) in site x and z, at a height of 1.7.
-                _camera.transform.position = Xz(-13.28f + Mathf.Cos(yaw) * 18f, 3.39f + Mathf.Sin(yaw) * 18f, 1.7f);
-                _camera.transform.LookAt(Xz(-13.28f, 3.39f, 1.6f));
+                scene.camera.transform.position = scene.AboveGround(-13.28f + Mathf.Cos(yaw) * 18f, 3.39f + Mathf.Sin(yaw) * 18f, 1.7f);
+                scene.camera.transform.LookAt(scene.AboveGround(-13.28f, 3.39f, 1.6f));
                 // Forty frames pass at each new position before any shot is taken.
                 for (int t = 0; t < 40; t++)
                 {
@@ -169,11 +164,11 @@ namespace Torlavex.Play
                 {
                     // Three shots are taken per orbit, 1.2 s of real time apart, and named
                     // wide-orbit-try.
-                    yield return Shoot($"wide-{orbit}-{try_}", Xz(-13.28f, 3.39f, 1.6f), 0xFFFFFFFF, 0f);
+                    yield return scene.Shot($"wide-{orbit}-{try_}", scene.AboveGround(-13.28f, 3.39f, 1.6f), 0xFFFFFFFF, 0f);
                     yield return new WaitForSecondsRealtime(1.2f);
                 }
             }
-            _bestScore = 0f;
+            scene.bestScore = 0f;
             var heights = new[] { 1.6f, 2.4f };
             // When the flag is true, only birds pass the species check below and they are shot at
             // four distances; when it is false, only non-birds pass and they are shot at three.
@@ -187,35 +182,35 @@ namespace Torlavex.Play
                 for (int scan = 0; scan < 60 && rejected.Count < 4; scan++)
                 {
                     int creature = -1;
-                    for (int n = 0; n < _wildlife.NearCount && creature < 0; n++)
+                    for (int n = 0; n < scene.wildlife.NearCount && creature < 0; n++)
                     {
-                        var index = _wildlife.NearIndex(n);
+                        var index = scene.wildlife.NearIndex(n);
                         // A candidate must not have been tried before, must match the species
                         // flag, must have a pose now and must lie within 3.5 ground distance.
-                        if (rejected.Contains(index) || WildlifeFlight.IsBird(_wildlife.SpeciesOf(index)) != resting
-                            || !_wildlife.TryPose(index, _wildlife.Time, out var pose) || GroundDistance(pose.position) > 3.5f) continue;
+                        if (rejected.Contains(index) || WildlifeFlight.IsBird(scene.wildlife.SpeciesOf(index)) != resting
+                            || !scene.wildlife.TryPose(index, scene.wildlife.Time, out var pose) || scene.HeightAboveGround(pose.position) > 3.5f) continue;
                         // A creature held in a resting pose for five seconds, not halted for a
                         // frame.
                         bool held = true;
                         // Fifty samples at 0.1 s steps over the next five seconds must all report
                         // resting.
-                        for (var sample = _wildlife.Time; sample < _wildlife.Time + 5f && held; sample += 0.1f)
-                            held = _wildlife.TryPose(index, sample, out var ahead) && ahead.resting;
+                        for (var sample = scene.wildlife.Time; sample < scene.wildlife.Time + 5f && held; sample += 0.1f)
+                            held = scene.wildlife.TryPose(index, sample, out var ahead) && ahead.resting;
                         if (held) creature = index;
                     }
                     if (creature < 0) { yield return new WaitForSecondsRealtime(0.5f); continue; }
                     // A candidate goes on the list as soon as it is picked, whether or not it ends
                     // up chosen, so it is never probed twice.
                     rejected.Add(creature);
-                    _wildlife.TryPose(creature, _wildlife.Time, out var target);
+                    scene.wildlife.TryPose(creature, scene.wildlife.Time, out var target);
                     for (int turn = 0; turn < 6; turn++)
                         foreach (var height in heights)
                         {
-                            yield return Probe(target.position, 6f, turn / 6f * Mathf.PI * 2f, height);
+                            yield return scene.Score(target.position, 6f, turn / 6f * Mathf.PI * 2f, height);
                             // After each of the 12 probes at 6 m, chosenDistance holds the highest
-                            // _bestScore read so far and chosen the creature that gave it; because
+                            // scene.bestScore read so far and chosen the creature that gave it; because
                             // it starts at -1, the first probe always sets chosen.
-                            if (_bestScore > chosenDistance) { chosenDistance = _bestScore; chosen = creature; }
+                            if (scene.bestScore > chosenDistance) { chosenDistance = scene.bestScore; chosen = creature; }
                         }
                 }
                 // With no candidate found, this kind gets no near shots and the loop moves on to
@@ -224,15 +219,15 @@ namespace Torlavex.Play
                 foreach (var distance in kinds)
                 {
                     // Re-pin the pose: a perched bird may resume flight between sweeps.
-                    if (!_wildlife.TryPose(chosen, _wildlife.Time + CarryToleranceDb, out var still) || !still.resting)
+                    if (!scene.wildlife.TryPose(chosen, scene.wildlife.Time + CarryToleranceDb, out var still) || !still.resting)
                     {
-                        var replacement = FindPinned(resting, 3f, chosen);
+                        var replacement = scene.FindResting(resting, 3f, chosen);
                         // When the chosen creature stops resting and FindPinned returns no
                         // replacement, the remaining distances for this kind are skipped.
                         if (replacement < 0) break;
                         chosen = replacement;
                     }
-                    _wildlife.TryPose(chosen, _wildlife.Time, out var pose);
+                    scene.wildlife.TryPose(chosen, scene.wildlife.Time, out var pose);
                     var center = pose.position;
                     var bestScore = -1f; var bestYaw = 0f; var bestHeight = 1.6f;
                     // Twelve turns at two heights give 24 probes; the highest score sets the yaw
@@ -241,27 +236,27 @@ namespace Torlavex.Play
                         foreach (var height in heights)
                         {
                             var yaw = turn / PadClearance * Mathf.PI * 2f;
-                            yield return Probe(center, distance, yaw, height);
-                            if (_bestScore > bestScore) { bestScore = _bestScore; bestYaw = yaw; bestHeight = height; }
+                            yield return scene.Score(center, distance, yaw, height);
+                            if (scene.bestScore > bestScore) { bestScore = scene.bestScore; bestYaw = yaw; bestHeight = height; }
                         }
                     var (px, pz) = SiteFrame.FromUnity(center);
                     // The best yaw and distance are applied in site x and z around the creature,
-                    // and Xz converts them back to a world position at the best height.
-                    _camera.transform.position = Xz(px + Mathf.Cos(bestYaw) * distance, pz + Mathf.Sin(bestYaw) * distance, bestHeight);
-                    _camera.transform.LookAt(center);
+                    // and AboveGround converts them back to a world position at the best height.
+                    scene.camera.transform.position = scene.AboveGround(px + Mathf.Cos(bestYaw) * distance, pz + Mathf.Sin(bestYaw) * distance, bestHeight);
+                    scene.camera.transform.LookAt(center);
                     for (var frame = 0; frame < 3; frame++)
                         yield return null;
                     // The pose is read again after three frames so the shot aims at where the
                     // creature is now; its name reads like near-bird-10m.
-                    _wildlife.TryPose(chosen, _wildlife.Time, out pose);
-                    yield return Shoot($"near-{(resting ? "bird" : "butterfly")}-{distance:0}m", pose.position,
-                        _wildlife.SpeciesOf(chosen), bestScore);
+                    scene.wildlife.TryPose(chosen, scene.wildlife.Time, out pose);
+                    yield return scene.Shot($"near-{(resting ? "bird" : "butterfly")}-{distance:0}m", pose.position,
+                        scene.wildlife.SpeciesOf(chosen), bestScore);
                 }
             }
-            RenderPipelineManager.beginCameraRendering -= BindFixedTimeNormals;
+            RenderPipelineManager.beginCameraRendering -= CalmWind;
             // The array is closed and views.json is written only after every shot, so an early
             // quit leaves no index.
-            File.WriteAllText(Path.Combine(_output, "views.json"), _views.Append("\n]\n").ToString());
+            File.WriteAllText(Path.Combine(scene.output, "views.json"), scene.views.Append("\n]\n").ToString());
             Debug.Log("Operator views: done.");
             Application.Quit(0);
         }
