@@ -32,6 +32,7 @@ namespace Torlavex.Play
         {
             var output = Path.Combine(folder, "credits");
             Directory.CreateDirectory(output);
+            var shots = new CreditsScope { output = output };
             var bootstrap = GetComponent<SiteBootstrap>();
             // Waits up to 60 seconds for both the interface and the view's world, but only a
             // missing interface aborts, so the run goes on if the world alone never loaded.
@@ -68,7 +69,7 @@ namespace Torlavex.Play
                 scroll.contentContainer.layout.height - scroll.contentViewport.layout.height);
             Debug.Log($"Window capture: Credits panel with {scroll.Query<VisualElement>(null, "credits-entry").ToList().Count} entries, {extent:0} pt to scroll.");
 
-            yield return Capture(output, "credits-top");
+            yield return shots.Shot("credits-top");
             foreach (var (name, fraction) in new[]
                      {
                          ("credits-models", 0.12f), ("credits-sounds", 0.45f), ("credits-end", 1f)
@@ -79,7 +80,7 @@ namespace Torlavex.Play
                 scroll.scrollOffset = new Vector2(0, extent * fraction);
                 for (int i = 0; i < 6; i++)
                     yield return null;
-                yield return Capture(output, name);
+                yield return shots.Shot(name);
             }
 
             home.CloseDialogsForTest();
@@ -92,20 +93,20 @@ namespace Torlavex.Play
                 // Waits until the director reports the globe, its cover is inactive and no travel
                 // is running; after 30 seconds it stops waiting and captures whatever is shown,
                 // after a further three-second pause.
-                while (director.Current != LocationKind.Globe || director.Cover.Active || director.Traveling)
+                while (director.Current != Torlavex.Globe.GameDirector.Mode.Globe || director.Cover.Active || director.Traveling)
                 {
                     if (Time.realtimeSinceStartup >= timeout)
                         break;
                     yield return null;
                 }
                 yield return new WaitForSecondsRealtime(3);
-                yield return Capture(output, "globe-no-credit-line");
+                yield return shots.Shot("globe-no-credit-line");
                 // The panel is reopened over the globe for the last shot and is still open when
                 // the application quits.
                 home.OpenCreditsFromOutside();
                 for (int i = 0; i < StepsBefore; i++)
                     yield return null;
-                yield return Capture(output, "globe-credits");
+                yield return shots.Shot("globe-credits");
             }
             Application.Quit(0);
         }
@@ -129,6 +130,9 @@ namespace Torlavex.Play
                 Application.Quit(2);
                 yield break;
             }
+            // The placing, shooting and perch checks of PlacementScope.
+            var decor = new PlacementScope { site = bootstrap.Site, bootstrap = bootstrap, camera = camera, output = output,
+                placed = new List<(string, Vector2)>(), living = bootstrap.Living };
 
             // With -windowHideInterface the hover display and every UIDocument root are hidden, so
             // the shots show only the world.
@@ -175,18 +179,19 @@ namespace Torlavex.Play
                     continue;
                 // Ask for company at first, and settle for less as time goes on.
                 float waited = Time.realtimeSinceStartup - started;
-                // After 45 seconds of waiting the threshold is 1, so the chicken's IsCompanion
+                // After 45 seconds of waiting the threshold is 1, so the chicken's IsNeighbor
                 // count less one must be at least 1; after 60 seconds any chicken passing the
                 // other tests will do.
                 int company = waited < 30f ? 2 : waited < 60f ? 1 : 0;
                 for (int k = 0; k < chickens.Length && chosen < 0; k++)
                 {
                     var chicken = chickens[k];
+                    var slot = new ChickenSlot { c = chicken, shots = decor };
                     // The chicken must be on foot (not perched, flapping, away or on a wall) and
-                    // every one of the four items must pass ItemFits at its offset from it.
+                    // every one of the four items must pass FitsOffset at its offset from it.
                     if (!chicken.perched && !chicken.flapping && !chicken.away && !chicken.wall
-                        && chickens.Count(other => IsCompanion(site, chicken, other)) - 1 >= company
-                        && items.All(item => ItemFits(site, chicken, item)))
+                        && chickens.Count(slot.IsNeighbor) - 1 >= company
+                        && items.All(item => slot.FitsOffset(item)))
                         chosen = k;
                 }
             }
@@ -197,13 +202,13 @@ namespace Torlavex.Play
                 yield break;
             }
 
-            var scene = bootstrap.Animals.Scene;
+            var scene = decor.scene = bootstrap.Animals.Scene;
             Vector2 spot = scene.Chickens[chosen].position;
-            var placed = new List<(string, Vector2)>();
+            var placed = decor.placed;
             foreach (var (item, offset, yaw) in items)
             {
                 Vector2 at = spot + offset;
-                var cell = CellAt(site, at);
+                var cell = decor.NearestCell(at);
                 placed.Add((item, at));
                 var place = new JObject();
                 place["type"] = "decor.place";
@@ -242,7 +247,7 @@ namespace Torlavex.Play
             ChickenPerchVisits.CheckOverride = 4;
             // The camera is framed on a point 0.4 above the ground at the chosen spot, and every
             // perch shot is given this same point.
-            var frameAt = SiteFrame.ToUnity(spot.x, bootstrap.GroundY(spot.x, spot.y) + 0.4f, spot.y);
+            var frameAt = decor.frameAt = SiteFrame.ToUnity(spot.x, bootstrap.GroundY(spot.x, spot.y) + 0.4f, spot.y);
             camera.Frame(frameAt, 7f, 0.5f, 0.6f);
 
             // The shots set is both the report's list of names and the guard that keeps each name
@@ -270,7 +275,7 @@ namespace Torlavex.Play
                         continue;
                     framesInside++;
                     if (before && shots.Add("chicken-inside"))
-                        yield return PerchShot(camera, frameAt, output, "chicken-inside",
+                        yield return decor.ShootPair("chicken-inside",
                             SiteFrame.ToUnity(chicken.position.x,
                                 bootstrap.GroundY(chicken.position.x, chicken.position.y) + 0.25f,
                                 chicken.position.y), 2.4f);
@@ -288,7 +293,7 @@ namespace Torlavex.Play
 
                 // Perches of items a chicken was already photographed on stay closed to the others.
                 foreach (var body in space.Bodies)
-                    if (shots.Contains("chicken-" + BodyName(placed, body)))
+                    if (shots.Contains("chicken-" + decor.NearestPlaced(body)))
                         foreach (var perch in body.Perches)
                             perch.Taken = true;
 
@@ -297,14 +302,14 @@ namespace Torlavex.Play
                     var perch = scene.Visits.On(k);
                     // shots.Add rejects a name already present, so each item gets one chicken
                     // shot, from the first chicken found on it.
-                    if (perch == null || !shots.Add("chicken-" + BodyName(placed, perch.Owner)))
+                    if (perch == null || !shots.Add("chicken-" + decor.NearestPlaced(perch.Owner)))
                         continue;
                     // Waits CarryToleranceDb seconds of real time before the shot, with the name
                     // already recorded even if the chicken leaves meanwhile.
                     float settle = Time.realtimeSinceStartup + CarryToleranceDb;
                     while (Time.realtimeSinceStartup < settle)
                         yield return null;
-                    yield return PerchShot(camera, frameAt, output, "chicken-on-" + BodyName(placed, perch.Owner),
+                    yield return decor.ShootPair("chicken-on-" + decor.NearestPlaced(perch.Owner),
                         perch.Top + Vector3.up * 0.2f, 2.4f);
                 }
 
@@ -312,22 +317,22 @@ namespace Torlavex.Play
                 // collection may change across those frames.
                 foreach (var body in space.Bodies.ToList())
                 {
-                    if (shots.Contains("bird-" + BodyName(placed, body)))
+                    if (shots.Contains("bird-" + decor.NearestPlaced(body)))
                         continue;
                     foreach (var perch in body.Perches)
                     {
                         // The bird is looked up again after a 0.4-second pause, so only a bird
                         // still on the perch is photographed.
-                        if (!BirdOn(living, perch).HasValue)
+                        if (!decor.RestingBirdAt(perch).HasValue)
                             continue;
                         float settle = Time.realtimeSinceStartup + 0.4f;
                         while (Time.realtimeSinceStartup < settle)
                             yield return null;
-                        var bird = BirdOn(living, perch);
+                        var bird = decor.RestingBirdAt(perch);
                         if (bird.HasValue)
                         {
-                            shots.Add("bird-" + BodyName(placed, body));
-                            yield return PerchShot(camera, frameAt, output, "bird-on-" + BodyName(placed, body),
+                            shots.Add("bird-" + decor.NearestPlaced(body));
+                            yield return decor.ShootPair("bird-on-" + decor.NearestPlaced(body),
                                 bird.Value + Vector3.up * FlatEnough, 1.3f);
                             // One bird shot per item is enough, so the remaining perches of this
                             // body are skipped.
@@ -356,6 +361,9 @@ namespace Torlavex.Play
             ChickenPerchVisits.ChanceOverride = null;
             ChickenPerchVisits.CheckOverride = null;
             Application.Quit(0);
+
+            bool IsChickenPerch(string shot) => shot.StartsWith("chicken-");
+            bool IsBirdPerch(string shot) => shot.StartsWith("bird-");
         }
     }
 }
