@@ -22,19 +22,6 @@ namespace Torlavex.Play
     /// </summary>
     public sealed partial class WindowScreenshot
     {
-        UnityEngine.Vector2 from;
-        UnityEngine.Vector2 to;
-
-        float bridgeYaw;
-        string breed;
-        Torlavex.Play.CapturePlace.Found place;
-        Torlavex.World.SiteData site;
-        Torlavex.Live.AdoptedDogs dogs;
-        double arrives;
-        int clock;
-        bool standing;
-        float adoptedYaw;
-
         /// <summary>
         /// Records Bridge and then an adopted dog, and checks that each pants aloud only with its mouth open.
         /// </summary>
@@ -96,6 +83,8 @@ namespace Torlavex.Play
             // The old field of view is kept so it can be restored once both segments are done.
             var fov = Camera.main != null ? Camera.main.fieldOfView : 60f;
             if (Camera.main != null) { Camera.main.fieldOfView = 35f; }
+            // The walk's state and its steps live in DogWalkShots.
+            var walk = new DogWalkShots { bootstrap = schedule, animals = animals };
             // Bridge: two seconds after her next chase ends.
             animals.Drive = null;
             // A manual clock already set takes precedence over the live time when looking for the
@@ -112,19 +101,19 @@ namespace Torlavex.Play
             // `ChaseAt` returns that chase.
             var chase = animals.Schedule.ChaseAt(nextChase.Value + 0.01);
             animals.ManualClock = chase.end + 2;
-            bridgeYaw = -2.2f;
+            walk.bridgeYaw = -2.2f;
             float chased = 0;
             // The manual clock moves forward by real frame time for six seconds while the camera
             // follows at 3 m. Recording therefore starts about eight seconds after the chase ends.
             while (chased < 6f)
             {
                 animals.ManualClock += Time.unscaledDeltaTime;
-                PlaceDog(animals.Dog.HeadPosition, 3f, bridgeYaw);
+                walk.FrameHead(animals.Dog.HeadPosition, 3f, walk.bridgeYaw);
                 yield return null;
                 chased += Time.unscaledDeltaTime;
             }
             var bridge = new Segment("bridge", NaturalFrame);
-            yield return Record(bridge, pantFolder, recorder, ambience, sampleRate, BridgePose);
+            yield return Record(bridge, pantFolder, recorder, ambience, sampleRate, walk.StepBridge);
             manifest.Append(bridge.Json()).Append(",\n");
             // A Bridge failure is logged here, but the run goes on so the adopted dog is still
             // recorded.
@@ -136,17 +125,17 @@ namespace Torlavex.Play
             // The adopted dog: the first breed the model library carries.
             animals.ManualClock = null;
             var models = ModelLibrary.Load();
-            breed = null;
+            walk.breed = null;
             // The list is tried in order, and the first breed whose model loads is used.
             foreach (var name in new[] { "beagle", "labrador-retriever", "border-collie", "golden-retriever" })
             {
                 if (models != null && models.Animal(SiteAnimals.BreedModel(name)) != null)
                 {
-                    breed = name;
+                    walk.breed = name;
                     break;
                 }
             }
-            if (breed == null)
+            if (walk.breed == null)
             {
                 Debug.LogError("Window dog pant: the model library has no breed model (dog-beagle, dog-labrador-retriever, …).");
                 Application.Quit(2);
@@ -154,7 +143,7 @@ namespace Torlavex.Play
             }
             // `place` is cleared first so only the callback of this search can set it. A null
             // afterwards means no clear place was found.
-            place = null;
+            walk.place = null;
             yield return CapturePlace.Find(schedule, new CapturePlace.Subject
             {
                 Name = "the trotting dog",
@@ -162,8 +151,8 @@ namespace Torlavex.Play
                 Ahead = 21f,
                 Heights = new[] { 0.3f, 0.6f },
                 Clearance = OwlLean
-            }, new[] { new CapturePlace.View("side", 3f, 0f, 0.6f, false, float.NegativeInfinity, float.PositiveInfinity) }, new Vector2(1f, 0f), found => place = found, null);
-            if (place == null)
+            }, new[] { new CapturePlace.View("side", 3f, 0f, 0.6f, false, float.NegativeInfinity, float.PositiveInfinity) }, new Vector2(1f, 0f), walk.SetPlace, null);
+            if (walk.place == null)
             {
                 Debug.LogError("Window dog pant: no clear place for the trot.");
                 Application.Quit(2);
@@ -173,37 +162,36 @@ namespace Torlavex.Play
             // 8.5 animal-seconds.
             const double WalkAnimalSeconds = 8.5d;
             const float WalkMetres = 21f;
-            site = schedule.Site;
+            walk.site = schedule.Site;
             // Both ends of the walk come from the place's own frame, 0 m and 21 m along it, and
             // each has its ground yaw.
-            from = place.At(0f);
-            to = place.At(WalkMetres);
-            home = GroundYaw(from);
-            end = GroundYaw(to);
+            walk.from = walk.place.At(0f);
+            walk.to = walk.place.At(WalkMetres);
+            walk.home = walk.NearestCell(walk.from);
+            walk.end = walk.NearestCell(walk.to);
             var dogRoot = new GameObject("Dog pant capture");
-            dogs = new AdoptedDogs(dogRoot.transform, site, schedule.GroundY, models, null);
+            walk.dogs = new AdoptedDogs(dogRoot.transform, walk.site, schedule.GroundY, models, null);
             // `arrives` is in milliseconds, so 8.5 animal-seconds gives 8500.
-            arrives = WalkAnimalSeconds * 1000d;
-            dogs.Apply(AdoptedProfile());
-            clock = 0;
-            standing = false;
+            walk.arrives = WalkAnimalSeconds * 1000d;
+            walk.dogs.Apply(walk.WalkingDogs());
+            walk.clock = 0;
+            walk.standing = false;
             // Atan2 of the heading's y over x gives the yaw in radians, and the camera keeps it at
             // 3 m from the dog.
-            adoptedYaw = Mathf.Atan2(place.Heading.y, place.Heading.x);
+            walk.adoptedYaw = Mathf.Atan2(walk.place.Heading.y, walk.place.Heading.x);
             float adopted = 0;
             while (adopted < 1.2f)
             {
-                Advance();
-                PlaceDog(AdoptedDogPosition(), 3f, adoptedYaw);
+                walk.StepAdoptedFramed(adopted);
                 yield return null;
                 adopted += Time.unscaledDeltaTime;
             }
             // The segment covers the rest of the walk plus ten seconds. For example, with `clock`
             // at 1200 after the warm-up, it lasts (8500 − 1200) / 1000 + 10 = 17.3.
-            var adoptedSegment = new Segment("adopted", (float)(arrives - clock) / 1000f + 10f);
-            yield return Record(adoptedSegment, pantFolder, recorder, ambience, sampleRate, AdoptedPose);
+            var adoptedSegment = new Segment("adopted", (float)(walk.arrives - walk.clock) / 1000f + 10f);
+            yield return Record(adoptedSegment, pantFolder, recorder, ambience, sampleRate, walk.StepAdoptedFramed);
             manifest.Append(adoptedSegment.Json()).Append("\n ],\n");
-            manifest.Append(FormattableString.Invariant($" \"breed\": \"{breed}\",\n \"place\": \"{place}\"\n}}\n"));
+            manifest.Append(FormattableString.Invariant($" \"breed\": \"{walk.breed}\",\n \"place\": \"{walk.place}\"\n}}\n"));
             // The manifest is written before the checks, so it exists on a fail as well.
             File.WriteAllText(Path.Combine(pantFolder, "pant.json"), manifest.ToString());
             if (adoptedSegment.PantedAt(3f) == 0)
@@ -225,7 +213,7 @@ namespace Torlavex.Play
             }
             // The adopted dogs and their root are destroyed, and the camera is restored before
             // quitting.
-            dogs.Destroy();
+            walk.dogs.Destroy();
             UnityEngine.Object.Destroy(dogRoot);
             schedule.CameraController.enabled = true;
             if (Camera.main != null) { Camera.main.fieldOfView = fov; }
