@@ -100,8 +100,8 @@ namespace Torlavex.Play
             const float owlScanAhead = 60f;
             for (int i = 0; i < wildlife.CreatureCount; i++)
             {
-                // Only creatures whose species passes bestAtFlock are scanned.
-                if (!bestAtFlock(wildlife.SpeciesOf(i))) continue;
+                // Only creatures whose species passes IsFlockSpecies are scanned.
+                if (!IsFlockSpecies(wildlife.SpeciesOf(i))) continue;
                 bool grounded = false;
                 // Poses are sampled every 0.1 s from 2 s ahead, to 60 s ahead when coordinates
                 // were given or 40 s otherwise; the first failed pose ends the scan for that
@@ -115,9 +115,9 @@ namespace Torlavex.Play
                     bool landing = flying.resting && !grounded && time > t0 + 2.05f;
                     grounded = flying.resting;
                     if (!landing) continue;
-                    // A landing more than 0.5 above groundUnder is discarded; for example, y 12.8
+                    // A landing more than 0.5 above GroundUnder is discarded; for example, y 12.8
                     // over ground at 12.1 is skipped.
-                    if (flying.position.y - groundUnder(flying.position, in site) > 0.5f) continue;   // landed above the ground
+                    if (flying.position.y - GroundUnder(flying.position, site.GroundY) > 0.5f) continue;   // landed above the ground
                     // Follow the walk after landing.
                     candidate.Clear();
                     float candidateLow = float.MinValue;                       // the deepest the feet go below the drawn ground
@@ -129,7 +129,7 @@ namespace Torlavex.Play
                     {
                         if (!wildlife.TryPose(i, step, out var ground) || !ground.resting) break;
                         candidate.Add(ground.position);
-                        float under = groundUnder(ground.position, in site);
+                        float under = GroundUnder(ground.position, site.GroundY);
                         // under minus y is positive when the feet are below the drawn ground, so
                         // the maximum is the deepest sink, while lowest and highest track the
                         // range of ground height along the walk.
@@ -194,10 +194,10 @@ namespace Torlavex.Play
             Vector3 stand = feet + side * 3f;
             Vector3 otherSide = feet - side * 3f;
             // the side where the ground is lower
-            stand = groundUnder(stand, in site) <= groundUnder(otherSide, in site) ? stand : otherSide;
+            stand = GroundUnder(stand, site.GroundY) <= GroundUnder(otherSide, site.GroundY) ? stand : otherSide;
             // The two spots are compared by ground height first; the chosen one is then lifted to
             // its ground height plus OwlLean.
-            stand.y = groundUnder(stand, in site) + OwlLean;
+            stand.y = GroundUnder(stand, site.GroundY) + OwlLean;
             // The camera aims 8 cm above the mean foot position.
             Vector3 look = feet + Vector3.up * 0.08f;
             cam.transform.SetPositionAndRotation(stand, Quaternion.LookRotation(look - stand, Vector3.up));
@@ -216,7 +216,7 @@ namespace Torlavex.Play
                 // Waiting for the end of the frame lets CanvasShot read a fully rendered frame.
                 yield return new WaitForEndOfFrame();
                 wildlife.TryPose(bestOwl, wildlife.Time, out WildlifeFlight.Pose pose);
-                float drawnHere = groundUnder(pose.position, in site);
+                float drawnHere = GroundUnder(pose.position, site.GroundY);
                 (float x, float z) = SiteFrame.FromUnity(pose.position);
                 // deepest counts only resting samples, so frames in flight cannot raise it; if no
                 // recorded frame rests, it stays float.MinValue in the final log.
@@ -290,20 +290,21 @@ namespace Torlavex.Play
             var documents = UnityEngine.Object.FindObjectsByType<UIDocument>(FindObjectsSortMode.None)
                 .Where(d => d.rootVisualElement != null).ToList();
             List<string> views = new List<string>();
+            var shots = new HighlightShots { documents = documents, animals = animals, hud = hud, camera = cam, output = output, views = views, bootstrap = bootstrap };
 
-            var twinMarks = LoadTwinMarks();
+            var twinMarks = GoatHighlights();
             // everyone joins the goat marks, the chicken points and the dog's center, and every
             // far view must fit it. anchor is the midpoint of the flock center and the dog.
-            List<Vector3> everyone = twinMarks.Concat(ChickenPoints()).Append(BridgeCenter()).ToList();
-            Vector3 anchor = (CenterOf(ChickenPoints()) + BridgeCenter()) / 2f;
-            Vector3 cluster = CenterOf(everyone);
+            List<Vector3> everyone = twinMarks.Concat(shots.ChickenPositions()).Append(shots.DogPosition()).ToList();
+            Vector3 anchor = (Centroid(shots.ChickenPositions()) + shots.DogPosition()) / 2f;
+            Vector3 cluster = Centroid(everyone);
             Debug.Log(string.Format(CultureInfo.InvariantCulture,
                 "Highlight capture: {0} goats ({1:0}–{2:0} m from Bridge and the flock), Bridge {3:0} m from the middle of the {4} chickens.",
                 twinMarks.Count,
                 twinMarks.Count > 0 ? twinMarks.Min(p => Vector3.Distance(p, anchor)) : 0f,
                 twinMarks.Count > 0 ? twinMarks.Max(p => Vector3.Distance(p, anchor)) : 0f,
-                Vector3.Distance(BridgeCenter(), CenterOf(ChickenPoints())),
-                ChickenPoints().Count));
+                Vector3.Distance(shots.DogPosition(), Centroid(shots.ChickenPositions())),
+                shots.ChickenPositions().Count));
 
             // The far view circles Bridge and the flock 145 metres out and takes the narrowest
             // field of view that holds every animal.
@@ -330,7 +331,7 @@ namespace Torlavex.Play
                     for (float view = 40f; view < farView; view += 5f)
                     {
                         cam.fieldOfView = view;
-                        if (everyone.All(p => BirdHint(cam, p)))
+                        if (everyone.All(shots.InView))
                         { farView = view; farEye = candidate; farAim = aim; break; }
                     }
                 }
@@ -352,29 +353,30 @@ namespace Torlavex.Play
 
             // Both far shots share the same eye and aim and differ only in the last WindowView
             // argument.
-            yield return WindowView("far", () => (farEye, farAim), true);
-            yield return WindowView("far-plain", () => (farEye, farAim), false);
+            shots.anchor = anchor; shots.farEye = farEye; shots.farAim = farAim;
+            yield return shots.Capture("far", () => (farEye, farAim), true);
+            yield return shots.Capture("far-plain", () => (farEye, farAim), false);
 
             // A close view on Bridge.
             cam.fieldOfView = 42f;
             // Close views use a 42° field of view, set once before the dog's view and kept for the
             // chickens and goats.
-            yield return WindowView("bridge", () => CloseView(0, anchor + Vector3.left * 9f + Vector3.forward * 11f, Vector3.right, Vector3.left), false);
+            yield return shots.Capture("bridge", shots.DogPose, false);
 
             // A close view on the chickens.
-            yield return WindowView("chickens", () => CloseView(2, anchor + new Vector3(6f, 3f, 9f), new Vector3(6f, 0f, 1f), Vector3.up), false);
+            yield return shots.Capture("chickens", shots.ChickenPose, false);
 
             // The goats, when their marks loaded.
             if (twinMarks.Count > 0)
-                yield return WindowView("goat", () =>
+                yield return shots.Capture("goat", () =>
                 {
                     // The goat view turns on the animal highlight inside its own placement
                     // callback, and it stays on until after views.json is written.
                     hud.SetHighlightAnimalsForTest(true);
-                    Vector3 flock = CenterOf(ChickenPoints());
+                    Vector3 flock = Centroid(shots.ChickenPositions());
                     Vector3 eye = anchor;
                     // The eye orbits 2.5 m around anchor, 11 above the ground, looking at the
-                    // flock center. The first position where every goat mark passes BirdHint is
+                    // flock center. The first position where every goat mark passes InView is
                     // kept; if none passes, the last one tried, at 345°, is used.
                     for (int orbit = 0; orbit < 24; orbit++)   // every 15° of the full circle
                     {
@@ -384,7 +386,7 @@ namespace Torlavex.Play
                         eye.y = bootstrap.GroundY(offEast, offNorth) + 11f;
                         cam.transform.position = eye;
                         cam.transform.LookAt(flock);
-                        if (twinMarks.All(p => BirdHint(cam, p))) break;
+                        if (twinMarks.All(shots.InView)) break;
                     }
                     return (eye, flock);
                 }, false);
