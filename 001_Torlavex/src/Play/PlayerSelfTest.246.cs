@@ -35,7 +35,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         {
             yield return RoundCornerRead(capture, 3);
             var before = capture.Pixels;
-            var buttonOf = buttons.ToDictionary(b => b, RoundCornerMarks);
+            var buttonOf = buttons.ToDictionary(b => b, b => RoundCornerMarks(b, b.Query<VisualElement>().ToList()).ToList());
             var hidden = new Dictionary<RoundButton, Color32[]>();
 
             // Hide only the panel that holds them — every other round button might be the one
@@ -135,6 +135,20 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
             yield return ScriptedPath("flight", walks: 240, (step) =>
                 (start + new Vector2(-heading.y, heading.x) * Mathf.Pow(0.82f, step),
                  (float)Math.Tan(Math.Min(step, 120 - step) * Math.PI / 60.0 * 0.8), 0f));
+
+            // Moves the view's target along the path a step a frame, the second value lifting it
+            // over the ground and the third turning the view, and keeps each frame in the directory.
+            IEnumerator ScriptedPath(string name, int walks, Func<int, (Vector2 at, float lift, float turn)> path)
+            {
+                System.IO.Directory.CreateDirectory(System.IO.Path.Combine(directory, name));
+                for (var step = 0; step < walks; step++)
+                {
+                    var (at, lift, turn) = path(step);
+                    camera.Frame(SiteFrame.ToUnity(at.x, bootstrap.GroundY(at.x, at.y) + lift, at.y), camera.Distance, camera.Pitch, camera.Yaw + turn);
+                    yield return null;
+                    yield return SaveWindow(System.IO.Path.Combine(name, $"f{step:0000}"));
+                }
+            }
         }
 
         // A seat whose piece stands on a lift raises it and its eye together: a camera frames
