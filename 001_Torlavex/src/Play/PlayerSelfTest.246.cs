@@ -160,7 +160,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
             // Cell a with n 2 gives the key a/2-0. SeatAt reads it afresh on each call, so the
             // values before and after the lift can be compared.
             var key = string.Format("{0}/{1}-0", cell, n);
-            Vector3? SeatAt() => platform.Session.Seats.TryGetValue(key, out var p) ? p.eye : null;
+            Vector3? SeatAt() => decor.Seats.SelectMany(s => s).FirstOrDefault(s => s.Id == key)?.Eye;
 
             var seat = SeatAt();
             var root = decor.RootOf(cell, n);
@@ -172,7 +172,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
             const float grace = 15f;
 
             var tool = platform.DecorToolNow;
-            platform.SetDecorTool(DecorTool.BuildUp);
+            platform.SetDecorTool(DecorTool.Edit);
             platform.SelectDecorForTest(cell, n);
             yield return Frames(3);
             platform.StartDecorHeight();
