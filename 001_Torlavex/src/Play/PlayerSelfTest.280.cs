@@ -124,7 +124,7 @@ namespace Torlavex.Play
                 && TutorialGuide.PlayerPlantCells(world, tutorial).Except(TutorialGuide.YardCells(world, tutorial)).Single().cx == 0, 3);
             // Takes the edge hex with the smallest dist; First throws when the site names no edge
             // hex, which the earlier count check only reports.
-            var edge = site.edge.Select(key => controller.World.cellByIndex[key]).OrderBy(cell => cell.dist).First();
+            var edge = site.edge.Select(key => bootstrap.Site.CellsByIndex[key]).OrderBy(cell => Torlavex.World.H3Path.GridDistance(site.startHex, cell.index)).First();
             yield return ClickHex(edge, "an edge hex");
             // edgeGrowth counts the player plants in the hex, plus 1 if its stage is Wild; a hex
             // missing from vegByCell counts as Bare. For example, two plants on a wild hex give 3,
@@ -154,9 +154,9 @@ namespace Torlavex.Play
 
             // Razing a planted yard hex after the win keeps every goal row ticked.
             var planted = site.yard
-                .Select(key => controller.World.cellByIndex[key])
+                .Select(key => bootstrap.Site.CellsByIndex[key])
                 .Where(cell => PlayerPlantsIn(cell.index) > 0)
-                .OrderBy(cell => cell.dist).FirstOrDefault();
+                .OrderBy(cell => Torlavex.World.H3Path.GridDistance(site.startHex, cell.index)).FirstOrDefault();
             Check(planted != null, "a planted yard hex to raze");
             if (planted != null)
             {
