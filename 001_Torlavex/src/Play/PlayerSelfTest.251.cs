@@ -107,7 +107,7 @@ namespace Torlavex.Play
             var view = bootstrap.View;
             SiteCameraController cameraController = bootstrap.CameraController;
             UnityEngine.Camera unityCamera = cameraController.GetComponent<UnityEngine.Camera>();
-            yield return WaitFor(() => view.Report.ReadyCount >= 9, LevelColourPlantElevation);
+            yield return WaitFor(() => view.GoatsDrawn().Count() >= 9, LevelColourPlantElevation);
             (string GoatId, GameObject GoatShape, JObject) target = view.Goats.FirstOrDefault(g => (string)g.State["shape"] == "billy");
             Check(target.GoatId != null, "found a living goat to shoo");
             if (target.GoatId == null) yield break;
