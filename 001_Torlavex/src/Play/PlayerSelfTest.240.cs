@@ -116,7 +116,7 @@ namespace Torlavex.Play
             if (touch)
             {
                 yield return Press(Find(e => e.name == "report-next"), "Next");
-                yield return WaitFor(() => hud.ReportStepTwo, 3f);
+                yield return WaitFor(() => hud.ReportStepForTest == 2, 3f);
                 yield return Frames(4);
                 CheckReportDialogOnScreen("the send dialog (Step 2)");
                 yield return SaveReportWindow("report-" + layout + "-screenshot-dialog");
@@ -124,11 +124,11 @@ namespace Torlavex.Play
                 // expected to survive the trip back to Step 1 and forward.
                 hud.ReportNoteField.value = shotNote;
                 yield return Press(Find(e => e.name == "report-thumb"), "Step 2 thumbnail");
-                yield return WaitFor(() => !hud.ReportStepTwo && hud.ReportShowsInterface, 3f);
+                yield return WaitFor(() => hud.ReportStepForTest != 2 && hud.ReportShowsInterface, 3f);
                 yield return Press(Find(e => e.name == "report-next"), "Next again");
                 // Waiting also ends on ReportProblem, so a failed step does not hold the test for
                 // the full three seconds.
-                yield return WaitFor(() => hud.ReportStepTwo || hud.ReportProblem != null, 3f);
+                yield return WaitFor(() => hud.ReportStepForTest == 2 || hud.LastReportProblem != null, 3f);
                 Check(hud.ReportNoteField.value == shotNote && !hud.ReportShowsInterface,
                     "returning to Step 1 and forward keeps the note and Game only choice");
             }
@@ -149,8 +149,17 @@ namespace Torlavex.Play
             if (shotId == null) yield break;
             // The callback gets the stored bytes. The PNG must decode to exactly the HUD's window
             // width and height.
+            // A PNG's size, from its header's width and height (big-endian, at bytes 16 and 20).
+            static bool PngSize(byte[] png, out int width, out int height)
+            {
+                width = height = 0;
+                if (png == null || png.Length < 24 || png[1] != (byte)'P' || png[2] != (byte)'N' || png[3] != (byte)'G') return false;
+                width = png[16] << 24 | png[17] << 16 | png[18] << 8 | png[19];
+                height = png[20] << 24 | png[21] << 16 | png[22] << 8 | png[23];
+                return true;
+            }
             yield return CheckServerReport(client, shotId, "screenshot", "Self-test screenshot (" + layout + ")", layout,
-                (img, _) => Check(PngSize(img, out var sw, out var sh) && sw == bootstrap.Interface.WindowWidth && sh == bootstrap.Interface.WindowHeight,
+                (img, _) => Check(PngSize(img, out var sw, out var sh) && sw == Screen.width && sh == Screen.height,
                     "the stored picture decodes and is the screen's size (" + sw + "×" + sh + ")"));
             if (touch)
             {
@@ -218,7 +227,7 @@ namespace Torlavex.Play
             if (touch)
             {
                 yield return Press(Find(e => e.name == "report-next"), "Next");
-                yield return WaitFor(() => hud.ReportStepTwo, 3f);
+                yield return WaitFor(() => hud.ReportStepForTest == 2, 3f);
                 yield return Frames(4);
                 CheckReportDialogOnScreen("the clip dialog (Step 2)");
             }
