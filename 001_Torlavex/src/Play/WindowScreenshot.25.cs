@@ -66,6 +66,7 @@ namespace Torlavex.Play
                     + $"{(ForestFloor.DetailOn ? "on" : "off")}, "
                     + $"style {ArtStyle.Current.Id}, {Screen.width}x{Screen.height}",
             };
+            var shots = new ForestFloorShots { output = output, log = log, controller = controller, site = site, bootstrap = bootstrap };
             // Hover highlights and every UI Toolkit root are hidden, so the screenshots show only
             // the scene.
             SiteController.HideHover = true;
@@ -93,15 +94,14 @@ namespace Torlavex.Play
             var trees = (controller.World["seedBank"]["pouch"] as JArray)
                 ?.OfType<JObject>()
                 .Select(stock => stock["species"]?.ToString())
-                .Where(species => species != null
-                    && controller.Catalog.Species.TryGetValue(species, out var spec)
-                    && spec != null && spec.Native && !spec.Invasive)
+                .Where(shots.IsNativeTree)
                 .Distinct()
                 .ToList() ?? new();
+            shots.trees = trees;
             if (trees.Count == 0)
             {
                 log.Add("the pouch has no native tree");
-                SubmitReport(3);
+                shots.Finish(3);
                 yield break;
             }
             foreach (var species in trees)
@@ -111,24 +111,21 @@ namespace Torlavex.Play
                     ["species"] = species,
                     ["amount"] = 40,
                 });
-            yield return WaitForReady(15f);
+            yield return shots.Settle(15f);
             // Open hexes are scanned nearest to the focus first. The first one with at least 30
-            // open hexes in Ring(cell, 3) becomes the centre.
-            var centre = site.cells
-                .Where(Open)
-                .OrderByDistance(focus.x, focus.y)
-                .FirstOrDefault(cell => Ring(cell, 3)
-                    .Count(other => Open(other) == true) >= 30);
+            // open hexes in the radius-3 brush (HasBarePatch) becomes the centre.
+            var centre = ActionJobs.OrderByDistance(site.cells.Where(shots.IsBare), focus.x, focus.y)
+                .FirstOrDefault(shots.HasBarePatch);
             if (centre == null)
             {
                 log.Add("no open hex with 30 open hexes within 3 rings");
-                SubmitReport(3);
+                shots.Finish(3);
                 yield break;
             }
             // Inner holds the open hexes in brush radius 2. Outer holds the radius-3 brush minus
             // inner, so no hex is planted twice.
-            var inner = HexSelection.Brush(centre, 2, site).Where(Open).ToList();
-            var outer = HexSelection.Brush(centre, 3, site).Where(Open)
+            var inner = HexSelection.Brush(centre, 2, site).Where(shots.IsBare).ToList();
+            var outer = HexSelection.Brush(centre, 3, site).Where(shots.IsBare)
                 .Except(inner).ToList();
             int next = 0;
             // Invasive plants are cleared on both sets before any planting.
@@ -139,17 +136,17 @@ namespace Torlavex.Play
                     ["cell"] = cell.index,
                     ["target"] = "filter",
                     ["filter"] = "invasive",
-                }, raw: true);
-            yield return WaitForReady(15f);
+                }, null, true);
+            yield return shots.Settle(15f);
             foreach (var cell in inner)
-                PlantCell(cell);
-            yield return WaitForReady(15f);
+                shots.Plant(cell);
+            yield return shots.Settle(15f);
             yield return WaitForTick();
             yield return WaitForTick();
             // Outer hexes are planted only after the inner ones have had two ticks.
             foreach (var cell in outer)
-                PlantCell(cell);
-            yield return WaitForReady(15f);
+                shots.Plant(cell);
+            yield return shots.Settle(15f);
             yield return WaitForTick();
             yield return WaitForTick();
             yield return new WaitForSecondsRealtime(25f); // whole birth intervals
@@ -157,7 +154,7 @@ namespace Torlavex.Play
                 + $"species {string.Join(", ", trees)}");
             log.Add($"inner {inner.Count} hexes: {Indices(inner)}");
             log.Add($"outer {outer.Count} hexes: {Indices(outer)}");
-            Vector3 target = SiteFrame.ToUnity(centre.x,
+            Vector3 target = shots.target = SiteFrame.ToUnity(centre.x,
                 bootstrap.GroundY(centre.x, centre.z), centre.z);
             // Each framing's altitude is reduced by RigGeometry.CameraBackEdge before it is passed
             // to Focus.
@@ -183,7 +180,7 @@ namespace Torlavex.Play
                 // "8h-close".
                 string hourTag = hour.ToString("0.#", CultureInfo.InvariantCulture);
                 foreach (var framing in framings)
-                    yield return FramedShot(framing,
+                    yield return shots.FrameAndCapture(framing,
                         $"{hourTag}h-{framing.Name}");
             }
             // Style shots use the first hour again when it parses. The starting style is skipped
@@ -204,36 +201,21 @@ namespace Torlavex.Play
                 ArtStyle.Set(styleIndex);
                 yield return new WaitForSecondsRealtime(2f); // bundles load off disk
                 foreach (var framing in framings)
-                    yield return FramedShot(framing,
+                    yield return shots.FrameAndCapture(framing,
                         $"style-{ArtStyle.Current.Id}-{framing.Name}");
             }
             ArtStyle.Set(startStyle);
-            SubmitReport(0);
+            shots.Finish(0);
 
-            IEnumerator FramedShot(
-                (string Name, float Altitude, float Zoom, float Yaw) framing,
-                string stem)
+            // One world tick of the job schedule.
+            IEnumerator WaitForTick()
             {
-                var camera = bootstrap.CameraController;
-                // Only the "top" framing passes 5 as Focus's second argument; all the others pass
-                // 0.
-                camera.Focus(target, framing.Name == "top" ? 5f : 0f,
-                    framing.Altitude - RigGeometry.CameraBackEdge,
-                    framing.Zoom, framing.Yaw);
-                // The close framing skips the settle time and only yields one frame. The others
-                // wait one real second.
-                yield return new WaitForSecondsRealtime(framing.Name == "close" ? 0.0f : 1.0f);
-                Directory.CreateDirectory(output);
-                var path = Path.Combine(output, stem + ".png");
-                // Unity writes the screenshot after the frame renders. The 0.3-second pause lets
-                // the file be written before the camera moves again.
-                ScreenCapture.CaptureScreenshot(path);
-                // Each log line records the stem, altitude, yaw and the tilt the camera reports,
-                // to three decimals.
-                log.Add($"{stem}: camera alt {framing.Altitude} yaw {framing.Yaw} "
-                    + $"tilt {camera.Tilt:0.000}");
-                yield return new WaitForSecondsRealtime(0.3f);
+                long at = controller.ServerNowMs + JobSchedule.TickMs;
+                while (controller.ServerNowMs < at)
+                    yield return null;
             }
+
+            string Indices(List<SiteData.Cell> cells) => string.Join(" ", cells.Select(c => c.index));
         }
     }
 }
