@@ -57,6 +57,8 @@ namespace Torlavex.Play
             var hud = bootstrap.Interface;
             var controller = bootstrap.Controller;
             var cameraController = bootstrap.CameraController;
+            // The world rows, the follow and the shots with their log lines, as PortraitShots holds them.
+            var shots = new PortraitShots { controller = controller, bootstrap = bootstrap, hud = hud, output = output, log = new List<string>(), cameraController = cameraController };
             SiteController.HideHover = true;
             var lighting = bootstrap.Lighting;
             if (lighting != null)
@@ -71,8 +73,7 @@ namespace Torlavex.Play
                 lighting.Apply();
             }
             var animals = SiteAnimals.Active;
-            var goats0 = CommandConsole.Scripting.Value<JArray>(
-                SiteRuntime.Snapshot(controller, cameraController), "goats");
+            var goats0 = shots.Rows("goats");
             // Goats are added only on the "pacific-flight" site. Three add actions are sent, the
             // snapshot is polled each frame for up to 15 seconds, and then a fixed 3-second wait
             // runs whether or not goats appeared.
@@ -83,8 +84,7 @@ namespace Torlavex.Play
                 var goatsBy = Time.realtimeSinceStartup + 15f;
                 while (true)
                 {
-                    goats0 = CommandConsole.Scripting.Value<JArray>(
-                        SiteRuntime.Snapshot(controller, cameraController), "goats");
+                    goats0 = shots.Rows("goats");
                     if ((goats0 != null && goats0.Count > 0)
                         || Time.realtimeSinceStartup >= goatsBy) break;
                     yield return null;
@@ -92,7 +92,7 @@ namespace Torlavex.Play
                 yield return new WaitForSecondsRealtime(3f);
             }
             // Kind becomes the file-name prefix, and Selection is the string passed to
-            // SelectAnimal and CanvasFrames.
+            // SelectAnimal and Follow.
             var animals0 = new List<(string Kind, string Selection)>();
             if (animals?.Dog != null && animals.Dog.Root.activeInHierarchy)
                 animals0.Add(("bridge", "bridge"));
@@ -105,34 +105,34 @@ namespace Torlavex.Play
                         animals0.Add(("chicken", $"chicken:{index}"));
                         break;
                     }
-            // NameForKind returning null skips that kind entirely.
-            var goatSelection = NameForKind("goats");
+            // FirstShownPest returning null skips that kind entirely.
+            var goatSelection = shots.FirstShownPest("goats");
             if (goatSelection != null) animals0.Add(("goat", goatSelection));
-            var cowSelection = NameForKind("cows");
+            var cowSelection = shots.FirstShownPest("cows");
             if (cowSelection != null) animals0.Add(("cow", cowSelection));
             Debug.Log("Follow portrait capture: "
                 + string.Join(", ", animals0.Select(step => $"{step.Kind} ({step.Selection})"))
                 + " on " + bootstrap.Site?.siteId + ".");
-            var log = new List<string>();
+            var log = shots.log;
             // The earlier preference is kept here and put back just before the report is written.
             var showingPanelCost = DebugInfo.Preference;
             DebugInfo.Preference = true;
             // Only the first entry is selected through SelectAnimal and saved as "-selected". The
-            // later loops reach the others only through CanvasFrames.
+            // later loops reach the others only through Follow.
             if (animals0.Count > 0)
             {
                 controller.SelectAnimal(animals0[0].Selection);
                 yield return new WaitForSecondsRealtime(1f);
-                yield return SaveShot(animals0[0].Kind + "-selected.png");
+                yield return shots.Shoot(animals0[0].Kind + "-selected.png");
             }
             foreach (var step in animals0)
             {
-                // Close and far shots call CanvasFrames with the same selection but different
+                // Close and far shots call Follow with the same selection but different
                 // numeric arguments (14 and 0.55 against 420 and 0.9).
-                yield return CanvasFrames(step.Selection, 14f, 0.55f);
-                yield return SaveShot(step.Kind + "-close.png");
-                yield return CanvasFrames(step.Selection, 420f, 0.9f);
-                yield return SaveShot(step.Kind + "-far.png");
+                yield return shots.Follow(step.Selection, 14f, 0.55f);
+                yield return shots.Shoot(step.Kind + "-close.png");
+                yield return shots.Follow(step.Selection, 420f, 0.9f);
+                yield return shots.Shoot(step.Kind + "-far.png");
             }
             // The panel scale follows screen width, so an 1800-pixel-wide screen gives scale 2.
             // The old value is restored after the narrow shots.
@@ -140,8 +140,8 @@ namespace Torlavex.Play
             hud.Panel.scale = Screen.width / 900f;
             foreach (var step in animals0)
             {
-                yield return CanvasFrames(step.Selection, 14f, 0.55f);
-                yield return SaveShot(step.Kind + "-narrow.png");
+                yield return shots.Follow(step.Selection, 14f, 0.55f);
+                yield return shots.Shoot(step.Kind + "-narrow.png");
             }
             hud.Panel.scale = base0;
             yield return new WaitForSecondsRealtime(0.5f);
@@ -150,24 +150,10 @@ namespace Torlavex.Play
                 var (east, north) = Torlavex.World.SiteFrame.FromUnity(animals.Dog.Root.transform.position);
                 var center = new Vector2(east, north);
                 var t0 = animals.Now;
-                // Drive replaces the dog's state with a point on a 50-unit circle round its start
-                // in east/north coordinates. The angle grows by 3 × π/6 for each 3600 of elapsed
-                // time: after 1200 it is π/6. Each point is put onto the terrain by
-                // TerrainMap.Sample. Facing is time / 2, and speed stays at 3.
-                animals.Drive = time =>
-                {
-                    var turn = (time - t0) * 3.0 / 3600.0 * (Math.PI * 2.0 / 12.0);
-                    var offset = center + 50f * new Vector2(
-                        (float)Math.Cos(turn), (float)Math.Sin(turn));
-                    var position = TerrainMap.Sample(offset.x, offset.y, time);
-                    return new DogState
-                    {
-                        Position = position,
-                        Facing = (float)(5.0 * time) / 10f,
-                        Speed = 3f,
-                    };
-                };
-                yield return CanvasFrames("bridge", PadClearance, 0.5f);
+                // Drive replaces the dog's state with a walk round a circle about her start
+                // (ReviewCircle).
+                animals.Drive = new ReviewCircle { t0 = t0, center = center }.StateAt;
+                yield return shots.Follow("bridge", PadClearance, 0.5f);
                 // Each frame waits for WaitForEndOfFrame before CanvasShot reads it. The texture
                 // is destroyed right after JPEG encoding, and the yield moves to the next frame so
                 // the twelve images differ.
@@ -190,7 +176,7 @@ namespace Torlavex.Play
             // exists.
             if (animals?.Dog != null && LaunchArguments.Has("-windowPortraitCost"))
             {
-                yield return CanvasFrames("bridge", 14f, 0.55f);
+                yield return shots.Follow("bridge", 14f, 0.55f);
                 const int PortraitCostFrames = 40;
                 var timings = new FrameTiming[1];
                 var samples = new Dictionary<bool, List<(double Gpu, double Cpu)>>
