@@ -1,6 +1,6 @@
   /*
    * Runs one scripted capture of a site's wildlife event, or of that event's hint sign, and ends
-   * the run through Done with exit code 0, 2 or 3. EventCapture first waits for a connected site.
+   * the run through Finish with exit code 0, 2 or 3. EventCapture first waits for a connected site.
    * It then pins the hour, picks the framing from launch arguments or per-kind defaults, and
    * points the camera. It can trigger the event through the Hud or force its hint before it starts
    * recording. Each frame after that is written as a numbered JPEG while a log collects event
@@ -35,12 +35,6 @@
       /// </summary>
       public sealed partial class WindowScreenshot : MonoBehaviour
       {
-          UnityEngine.Vector2 focus;
-          float distance;
-          bool yawAsked;
-          bool keepInterface;
-          string framedWhat;
-          System.Collections.Generic.List<float> frameTimes;
 
           /// <summary>
           /// Writes into folder/event, which is created if it does not exist yet. Code 2 means the
@@ -53,11 +47,13 @@
               System.IO.Directory.CreateDirectory(eventOut);
               var bootstrap = GetComponent<SiteBootstrap>();
               var log = new List<string>();
+              // The framing, the log and the finish, as EventShots holds them.
+              var shots = new EventShots { log = log, output = eventOut, bootstrap = bootstrap };
               // The two switches are checked before any waiting, so a wrong command line ends at
               // once with code 2.
               if (LaunchArguments.Has("-windowEventHint") && LaunchArguments.Has("-windowEventForce"))
               {
-                  Done("-windowEventHint and -windowEventForce do not go together: -windowEventForce plays the event, -windowEventHint shows its hint sign; pass one", 2);
+                  shots.Finish(2, "-windowEventHint and -windowEventForce do not go together: -windowEventForce plays the event, -windowEventHint shows its hint sign; pass one");
                   yield break;
               }
   
@@ -74,17 +70,19 @@
               var events = bootstrap?.Living?.Events;
               if (events == null)
               {
-                  Done("no connected site with wildlife events", 2);
+                  shots.Finish(2, "no connected site with wildlife events");
                   yield break;
               }
   
               // For example, "nene" gives nene=true and blues=false, "pueo" gives both false, and
               // "blues" or an unknown word gives blues=true.
               bool nene = which == "nene", blues = which != "pueo" && !nene;
+              shots.nene = nene;
+              shots.blues = blues;
               bool hint = LaunchArguments.Has("-windowEventHint");
               if (hint && nene)
               {
-                  Done("the nēnē has no hint sign yet", 2);
+                  shots.Finish(2, "the nēnē has no hint sign yet");
                   yield break;
               }
   
@@ -93,7 +91,7 @@
               var watched = events.Events.FirstOrDefault(e => e.Kind == (blues ? WildlifeEvents.Kind.BlueSwarm : nene ? WildlifeEvents.Kind.Goslings : WildlifeEvents.Kind.SkyDance));
               if (watched == null)
               {
-                  Done("this site has no " + which + " event", 2);
+                  shots.Finish(2, "this site has no " + which + " event");
                   yield break;
               }
   
@@ -115,37 +113,37 @@
               // The focus is taken only when -captureFocus has exactly two comma-separated numbers
               // that parse in invariant culture. Anything else falls back to the built-in default
               // point.
-              focus = split is { Length: 2 } && float.TryParse(split[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float focusX) && float.TryParse(split[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float focusY)
+              shots.focus = split is { Length: 2 } && float.TryParse(split[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float focusX) && float.TryParse(split[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float focusY)
                   ? new Vector2(focusX, focusY) : new Vector2(36.5f, 11.7f);
               // Despite its name, frames holds seconds of capture. The defaults are 40 s for the
               // blues' hint, 20 s for the pueo's hint, 70 s for the blues, 80 s for the nēnē and
               // 55 s for the pueo.
               float frames = float.TryParse(Argument("-windowEventSeconds"), NumberStyles.Float, CultureInfo.InvariantCulture, out float secondsValue)
                   ? secondsValue : hint ? (blues ? 40f : 20f) : blues ? 70f : nene ? 80f : 55f;
-              distance = float.TryParse(Argument("-windowEventDistance"), NumberStyles.Float, CultureInfo.InvariantCulture, out float distanceValue)
+              shots.distance = float.TryParse(Argument("-windowEventDistance"), NumberStyles.Float, CultureInfo.InvariantCulture, out float distanceValue)
                   ? distanceValue : blues ? 6.6f : nene ? 11f : 70f;
               bool force = LaunchArguments.Has("-windowEventForce");
   
               // The focus is a site-plane pair. Its ground height is looked up there, so the aim
               // sits on the ground before lift raises it.
-              Vector3 aim = SiteFrame.ToUnity(focus.x, bootstrap.GroundY(focus.x, focus.y), focus.y);
-              lift = FloatArgument("-windowEventLift", blues ? 3f : nene ? 0.3f : 0f);
+              Vector3 aim = SiteFrame.ToUnity(shots.focus.x, bootstrap.GroundY(shots.focus.x, shots.focus.y), shots.focus.y);
+              shots.lift = ParseFloat(Argument("-windowEventLift"), blues ? 3f : nene ? 0.3f : 0f);
   
-              pitch = FloatArgument("-windowEventPitch", blues ? 0.15f : nene ? 0.2f : 0.12f);
+              shots.pitch = ParseFloat(Argument("-windowEventPitch"), blues ? 0.15f : nene ? 0.2f : 0.12f);
               // yawAsked records whether the yaw was given explicitly. Later, a forced nēnē family
               // uses its own heading only when no yaw was asked.
-              yawAsked = Argument("-windowEventYaw") != null;
-              yaw = FloatArgument("-windowEventYaw", 0.6f);
-              keepInterface = LaunchArguments.Has("-keepInterface");
+              shots.yawAsked = Argument("-windowEventYaw") != null;
+              shots.yaw = ParseFloat(Argument("-windowEventYaw"), 0.6f);
+              shots.keepInterface = LaunchArguments.Has("-keepInterface");
               string seenSubject = nene ? "the nēnē family" : blues ? (hint ? "the sign's blue" : "the blues") : "the pueo";
               // For the nēnē, the subject is checked at three eye heights above each drawn bird.
               // The other kinds use ShotRecord.PointOnly.
               IReadOnlyList<float> eyesHeights = nene ? new[] { 0f, 0.3f, 0.6f } : ShotRecord.PointOnly;
-              framed = aim + Vector3.up * lift;
-              framedWhat = "the focus";
+              shots.framed = aim + Vector3.up * shots.lift;
+              shots.framedWhat = "the focus";
               // The camera is pointed here, and the 6 s real-time wait below gives the site time
               // to settle before FrameAim refines the view.
-              PointAt(yaw);
+              shots.FrameToward(shots.yaw);
               // Stop runs only when the event is not forced, and it is given the site's creatures.
               events.Forget();
               if (!force) events.Stop(bootstrap.Living.Creatures);
@@ -153,11 +151,11 @@
               yield return new WaitForSecondsRealtime(6f);
   
               // When the framing turns the camera, wait three frames and then up to 10 s for the near ground at the new heading.
-              float yawBefore = yaw;
+              float yawBefore = shots.yaw;
               // FrameAim may change yaw. The new heading is compared with the old one in degrees,
               // so a turn of more than 1° waits for the near ground at the new stand.
-              FrameAim(framed, yaw, framedWhat);
-              if (Mathf.Abs(Mathf.DeltaAngle(yaw * Mathf.Rad2Deg, yawBefore * Mathf.Rad2Deg)) > 1f)
+              shots.Aim(shots.framed, shots.yaw, shots.framedWhat);
+              if (Mathf.Abs(Mathf.DeltaAngle(shots.yaw * Mathf.Rad2Deg, yawBefore * Mathf.Rad2Deg)) > 1f)
               {
                   float gaveGround = Time.realtimeSinceStartup;
                   // Three frames pass first, and only then is NearGround.Settled polled. That way
@@ -172,14 +170,13 @@
   
               // Without lighting, daylight counts as 1 for the phase in the log line.
               float daylight = bootstrap.Lighting != null ? bootstrap.Lighting.Daylight : 1f;
-              // The logged hex is the site cell with the lowest HeightAt(0, 0). The same cell
-              // index is passed to EvaluateAt below.
-              var site = bootstrap.Site.cells.OrderBy(c => c.HeightAt(0f, 0f)).First();
+              // The logged hex is the site cell nearest the focus.
+              var site = bootstrap.Site.cells.OrderBy(shots.FocusDistanceSq).First();
               log.Add($"site {bootstrap.Site.siteId}, event {watched.Id}, {(hint ? "its hint sign, the hint state forced" : force ? "forced (Dev › Gameplay › Trigger event…)" : "on its own")}, "
-                  + $"focus {focus.x:0.0},{focus.y:0.0} (hex {site.index}), distance {distance:0} m, hour {hour:0.00}, phase {FirstArrivals.Phase(daylight, hour)}, "
+                  + $"focus {shots.focus.x:0.0},{shots.focus.y:0.0} (hex {site.index}), distance {shots.distance:0} m, hour {hour:0.00}, phase {FirstArrivals.Phase(daylight, hour)}, "
                   + $"wind {SiteWind.Current} (pinned {SiteWind.Pinned?.ToString("0.00") ?? "no"}), "
                   + $"window {Screen.width}x{Screen.height}, tier {QualityTier.Current}, quality {QualitySettings.names[QualitySettings.GetQualityLevel()]}");
-              LogView();
+              shots.LogCamera();
               log.Add($"event state at the focus: {events.EvaluateAt(watched.Id, site.index)} (0 none, 1 hint, 2 ready); enclosed hexes {events.EnclosedCount} in {events.EnclosureMs:0.00} ms");
   
               // Force: trigger the event the way the interface does and frame its spot (for the nēnē, the family's grass).
@@ -191,7 +188,7 @@
                   var home = FindAnyObjectByType<Hud>();
                   if (home == null)
                   {
-                      Done("no interface to press Trigger event… in", 2);
+                      shots.Finish(2, "no interface to press Trigger event… in");
                       yield break;
                   }
                   home.TriggerEvent(watched.Id);
@@ -203,11 +200,11 @@
                       bool family = flown.Kind == WildlifeEvents.Kind.Goslings;
                       Vector3 spot = family ? flown.Family.graze : flown.Spot;
                       // Without -windowEventYaw the family is seen along its way from the shelter to the grass.
-                      float subjectYaw = yaw;
+                      float subjectYaw = shots.yaw;
                       // This heading points from the shelter to the grass. For example, shelter
                       // (0,0) and grass (3,4) give dx=3 and dy=4, so the yaw is Atan2(-4, 3) ≈
                       // -0.93 rad. Pairs less than 0.1 apart keep the current yaw.
-                      if (family && !yawAsked)
+                      if (family && !shots.yawAsked)
                       {
                           var steps = SiteFrame.FromUnity(flown.Family.shelter);
                           var grazeSteps = SiteFrame.FromUnity(flown.Family.graze);
@@ -215,8 +212,8 @@
                           if (dx * dx + dy * dy > 0.01f)
                               subjectYaw = Mathf.Atan2(-dy, dx);
                       }
-                      FrameAim(spot + Vector3.up * lift, subjectYaw, family ? "the family's grass after Trigger event…" : "the event's spot after Trigger event…");
-                      LogView();
+                      shots.Aim(spot + Vector3.up * shots.lift, subjectYaw, family ? "the family's grass after Trigger event…" : "the event's spot after Trigger event…");
+                      shots.LogCamera();
                   }
               }
               if (hint)
@@ -227,7 +224,7 @@
                   string refused = events.ForceHint(watched.Id);
                   if (refused != null)
                   {
-                      Done(refused, 2);
+                      shots.Finish(2, refused);
                       yield break;
                   }
               }
@@ -241,7 +238,7 @@
               float? firstAppearance = null;
               double slowestCheck = 0;
               int runAtStart = events.Evaluations;
-              frameTimes = new List<float>();
+              shots.frameTimes = new List<float>();
               float lastTick = Time.realtimeSinceStartup;
               int sounds = 0;
               string missReported = null;
@@ -250,8 +247,8 @@
               var seenCamera = Camera.main;
   
               var groundListen = new NeneGround((x, z) => bootstrap.GroundY(x, z));
-              var hidden = keepInterface ? null : new ShotRecord.InterfaceHidden();
-              log.Add(keepInterface ? "the frames keep the interface (-keepInterface)" : "the frames hide the interface (-keepInterface keeps it)");
+              var hidden = shots.keepInterface ? null : new ShotRecord.InterfaceHidden();
+              log.Add(shots.keepInterface ? "the frames keep the interface (-keepInterface)" : "the frames hide the interface (-keepInterface keeps it)");
               List<Vector3> drawn = new List<Vector3>();
               float now = 0f;
               // now moves by LoudnessWindow per recorded frame, so the length counts recorded
@@ -264,15 +261,15 @@
                   float took = Time.realtimeSinceStartup;
                   // The real milliseconds between shots include the JPEG encode and write, and
                   // they feed the median and p95 in the summary.
-                  frameTimes.Add((took - lastTick) * 1000f);
+                  shots.frameTimes.Add((took - lastTick) * 1000f);
                   lastTick = took;
                   drawn.Clear();
                   foreach (var creature in events.EventPoses) drawn.Add(creature.position);
                   // When any event creature is drawn, their positions become the subject.
                   // Otherwise, the framed point alone stands in, and the label says that none were
                   // drawn.
-                  if (drawn.Count > 0) ShotRecord.SetSubject($"{seenSubject} ({drawn.Count} drawn)", drawn, distance, null, keepInterface, eyesHeights, framed);
-                  else { var at = SiteFrame.FromUnity(framed); ShotRecord.SetSubject($"{framedWhat} at {at.Item1:0.0},{at.Item2:0.0} ({seenSubject}: none drawn)", new[] { framed }, distance, null, keepInterface, ShotRecord.PointOnly, framed); }
+                  if (drawn.Count > 0) ShotRecord.SetSubject($"{seenSubject} ({drawn.Count} drawn)", drawn, shots.distance, null, shots.keepInterface, eyesHeights, shots.framed);
+                  else { var at = SiteFrame.FromUnity(shots.framed); ShotRecord.SetSubject($"{shots.framedWhat} at {at.Item1:0.0},{at.Item2:0.0} ({seenSubject}: none drawn)", new[] { shots.framed }, shots.distance, null, shots.keepInterface, ShotRecord.PointOnly, shots.framed); }
                   var shot = CanvasShot();
                   // Files are named frame-0000.jpg, frame-0001.jpg and so on at JPEG quality 88.
                   // The texture is destroyed right after so that frames do not pile up in memory.
@@ -304,8 +301,8 @@
                               // When the sign has a spot, the view is reframed on its crown, and
                               // the reframed view is logged.
                               ShotRecord.RecordSaved();
-                              FrameAim(sign.Spot, yaw, "the sign's crown");
-                              LogView();
+                              shots.Aim(sign.Spot, shots.yaw, "the sign's crown");
+                              shots.LogCamera();
                               log.Add($"frame {recorded} ({now:0.00} s): the sign starts in area {sign.Area ?? "-"}: one blue round a crown at {sign.Spot}, loops of {sign.Circle.radius:0.00} m radius, "
                                   + $"{EventFlight.CircleLoopSeconds(sign.Circle):0.0} s each, {EventFlight.CircleLength(sign.Circle):0.0} s in all");
                           }
@@ -369,12 +366,12 @@
               ShotRecord.ClearSubject();
               hidden?.Dispose();
               // frameTimes is sorted here, before the percentile reads in the summary line below.
-              frameTimes.Sort();
+              shots.frameTimes.Sort();
               log.Add($"frames: {recorded}; area runs during the capture: {events.Evaluations - runAtStart}; slowest check {slowestCheck:0.000} ms "
                   + $"(plant index {events.SlowestIndexMs:0.000}, area run {events.SlowestRunMs:0.000} of which next stage times {events.SlowestNextMs:0.000}, plan {events.SlowestPlanMs:0.000}); slowest event frame {events.SlowestFrameMs:0.000} ms; "
                   + $"since the load: slowest check frame {events.SlowestCheckMs:0.000} ms, slowest area-run frame {events.SlowestSliceMs:0.000} ms (slice {events.SliceMs:0.0} ms), "
                   + $"a run over at most {events.MostRunFrames} frames; effect sounds left out {Ambience.Current?.EffectsLeftOut ?? 0}; "
-                  + $"frame time (real, with the JPEG writes) median {FrameTimePercentile(0.5f):0.0} ms, p95 {FrameTimePercentile(0.95f):0.0} ms; plays {watched.Plays}");
+                  + $"frame time (real, with the JPEG writes) median {shots.FrameTimeAt(0.5f):0.0} ms, p95 {shots.FrameTimeAt(0.95f):0.0} ms; plays {watched.Plays}");
               // The nēnē ground record is summarised once, after every frame has been added to it.
               if (nene) log.Add(groundListen.Summary());
   
@@ -383,15 +380,15 @@
                   // The null call pairs with ForceHint(watched.Id) before the loop. A run with no
                   // sign ends with code 3.
                   events.ForceHint(null);
-                  Done(firstCircle == null
+                  shots.Finish(firstCircle == null ? 3 : 0, firstCircle == null
                       ? "no hint sign showed (is it the event's phase and weather?)"
-                      : "done", firstCircle == null ? 3 : 0);
+                      : "done");
                   yield break;
               }
               // A run in which no play was ever seen ends with code 3, and otherwise with 0.
-              Done(firstAppearance == null
+              shots.Finish(firstAppearance == null ? 3 : 0, firstAppearance == null
                   ? "no event started (is the land ready at the focus and in view?)"
-                  : "done", firstAppearance == null ? 3 : 0);
+                  : "done");
           }
       }
   }
