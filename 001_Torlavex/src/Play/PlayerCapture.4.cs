@@ -234,7 +234,7 @@ namespace Torlavex.Play
         /// Each entry holds a name, an east/north camera position, a height, an east/north look-at
         /// point and a time-of-day value.
         /// </summary>
-        private static readonly (string name, float east, float north, float height, float lookEast, float lookNorth, float timeOfDay)[] PhotoViews =
+        private static readonly (string name, float x, float z, float eye, float subjectX, float subjectZ, float subjectEye)[] PhotoViews =
         {
             ("photo1-satellite-oblique", -166, 55, 180, -40, 55, 0), ("photo4-solar-drone", -45, 100, 40, -5, 25, 0),
             ("photo7-solar-ground", -28, 70, 1.7f, -40, 40, 0.5f),

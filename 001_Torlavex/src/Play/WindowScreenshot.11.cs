@@ -44,7 +44,7 @@ namespace Torlavex.Play
             public (Vector3 eye, float yaw) eyePose;
             public GameObject goat;
             public Vector3 goatStart;
-            public (string name, float yaw, float pitch, float zoom, float ox, float oy) start;
+            public (string name, float x, float z, float distance, float pitch, float yaw) start;
 
             /// The drawn ground under a site point, falling back to the site's ground.
             internal Vector3 GroundAt(float x, float z) => SiteFrame.ToUnity(x, StandingGround(x, z, bootstrap.GroundY), z);

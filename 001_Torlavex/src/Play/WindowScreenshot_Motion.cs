@@ -116,7 +116,7 @@ namespace Torlavex.Play
             string viewName = Argument("-windowMotionView") ?? "mid";
             // The named view must exist in the combined list for every path, not only the default
             // one, or the run stops below.
-            List<(string name, float yaw, float pitch, float zoom, float ox, float oy)> views = ReferenceViews.WithFocus(Argument("-captureFocus"));
+            List<(string name, float x, float z, float distance, float pitch, float yaw)> views = ReferenceViews.WithFocus(Argument("-captureFocus"));
             views.AddRange(ReferenceViews.ParseViews(Argument("-captureViewsAt")));
             int viewIndex = views.FindIndex(v => v.name == viewName);
             if (viewIndex < 0)
@@ -128,7 +128,7 @@ namespace Torlavex.Play
             var start = views[viewIndex];
             // Scales a 150 m pan by how far the start view is zoomed relative to
             // ReferenceViews.Site[1]; a start zoom twice that view's gives 300 m.
-            float panMeters = 150f * start.zoom / ReferenceViews.Site[1].Item4;
+            float panMeters = 150f * start.distance / ReferenceViews.Site[1].Item4;
 
             CameraControl.SiteCameraController controller = bootstrap.CameraController;
             // Reads the first and second values of -windowZoom, with 20 and 1200 as the fallbacks.
@@ -284,8 +284,8 @@ namespace Torlavex.Play
                     Vector3 sun = PhysicallyBasedSkyOverrides.mainLightColor;
                     sunReport.Append(FormattableString.Invariant($"{f},{lighting.hour:0.000000},{lighting.Exposure:0.000000},{lighting.Meter:0.000000},{sun.x:0.00000},{sun.y:0.00000},{sun.z:0.00000},{RenderSettings.ambientProbe[1, 0]:0.000000}\n"));
                 }
-                // Runs on that single frame only, using the start view's yaw and pitch.
-                if (f == shooCowAt) ShooNearestCow(bootstrap, start.yaw, start.pitch);  // -windowShooCowAt: scare the nearest cow away
+                // Runs on that single frame only, using the start view's x and z.
+                if (f == shooCowAt) ShooNearestCow(bootstrap, start.x, start.z);  // -windowShooCowAt: scare the nearest cow away
                 if (Array.IndexOf(dumpFrames, f.ToString(CultureInfo.InvariantCulture)) >= 0)
                     Torlavex.Vegetation.VegetationOcclusion.RequestDump(Path.Combine("motion", $"hiz-{f:0000}"));
                 // Waiting for the end of the frame makes the readback below see this frame fully
