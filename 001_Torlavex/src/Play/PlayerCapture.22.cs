@@ -55,6 +55,8 @@ namespace Torlavex.Play
             settleFrames = settleFrames > 1 ? settleFrames : 0;
             // The target sits 0.3 above the ground height at X,Z.
             var point = SiteFrame.ToUnity(x, bootstrap.GroundY(x, z) + 0.3f, z);
+            // The renders, saves, fades and settles of ShadeShot.
+            var shots = new ShadeShot { camera = camera, point = point, target = target, readback = readback, width = width, height = height, output = output, name = name, shade = shade, frames = settleFrames };
             // The ray is rebuilt on every call from the camera through the point's current
             // viewport position, so it still hits the point if the camera moves between polls.
             Func<Ray> ray = () => camera.ViewportPointToRay(camera.WorldToViewportPoint(point));
@@ -95,12 +97,12 @@ namespace Torlavex.Play
                 // First the fade begins, then it has settled: the test compares them.
                 if (settleFrames > 0)
                 {
-                    yield return CaptureShadeFade(name, "in", settleFrames, camera, target, readback, width, height, output);
+                    yield return shots.Fade("in");
                 }
                 // The settled hovered state is shot after any fade-in frames.
-                yield return SettleShade(shade, settleFrames, true);
-                RenderShot(camera, target, readback, width, height);
-                SaveShot(readback, output, name + "-hover.png");
+                yield return shots.Await(true);
+                shots.Render();
+                shots.Save(name + "-hover.png");
                 Debug.Log($"Captured {name}-hover ({shade.Count} targets, fade {shade.Strongest:0.00})");
                 if (ShadeView.On && shade.Count == 0)
                 {
@@ -113,12 +115,12 @@ namespace Torlavex.Play
                 // leaving.
                 if (settleFrames > 0)
                 {
-                    yield return CaptureShadeFade(name, "out", settleFrames, camera, target, readback, width, height, output);
+                    yield return shots.Fade("out");
                 }
                 // Reset before the final settle, so the check below runs at the view's normal
                 // pace.
                 ShadeView.CaptureStep = 0f;
-                yield return SettleShade(shade, settleFrames, false);
+                yield return shots.Await(false);
                 if (shade.Count > 0)
                 {
                     Debug.LogError($"Shade capture: {name}: {shade.Count} targets stay after the hover ended.");
@@ -138,9 +140,9 @@ namespace Torlavex.Play
                 {
                     Debug.LogError($"Shade capture: {name}: the click selected no hex.");
                 }
-                yield return SettleShade(shade, settleFrames, true);
-                RenderShot(camera, target, readback, width, height);
-                SaveShot(readback, output, name + "-select.png");
+                yield return shots.Await(true);
+                shots.Render();
+                shots.Save(name + "-select.png");
                 Debug.Log($"Captured {name}-select ({shade.Count} targets, fade {shade.Strongest:0.00})");
                 if (ShadeView.On && shade.Count == 0)
                 {
@@ -149,7 +151,7 @@ namespace Torlavex.Play
                 // Clearing the selection must leave no targets once settled, just as ending the
                 // hover did.
                 controller.ClearSelection();
-                yield return SettleShade(shade, settleFrames, false);
+                yield return shots.Await(false);
                 if (shade.Count > 0)
                 {
                     Debug.LogError($"Shade capture: {name}: {shade.Count} targets stay after the selection ended.");
