@@ -31,6 +31,11 @@ namespace Torlavex.Play
             public Camera camera;
             public SiteController controller;
             public Torlavex.Live.WorldView view;
+            public RenderTexture target;
+            public Texture2D readback;
+            public int width, height;
+            public string outputDir;
+            public CameraControl.SiteCameraController cameraControl;
 
             /// <summary>
             /// Order matters here: both render queues are filled before camera.Render, and target
@@ -100,7 +105,7 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// Only the Tipping, Falling and Down phases count as falling. A tree with no recorded
+            /// Only the Wait, Play and Hinge phases (toppling, falling, on its hinge) count as falling. A tree with no recorded
             /// fall, or in any other phase, returns false.
             /// </summary>
             internal bool IsFalling((SiteData.Cell, string, string, float, float, float) t)
