@@ -61,7 +61,7 @@ namespace Torlavex.Play
             }
             var views = new (string name, System.Action begin)[]
             {
-                ("globe-start", () => director.CaptureView()),
+                ("globe-start", () => director.CaptureView(null)),
                 ("globe-hawaii", () => director.CaptureView(director.GlobeInput.StateFrame())),
                 ("globe-pacific-flight", () => director.CaptureView(new GlobeMath.Frame
                     { lat = 20.1306871, lon = -155.881243, meters = 20000 })),
