@@ -55,13 +55,13 @@ namespace Torlavex.Play
             // A countText starting with "-" is read as the next flag rather than a count, so it is
             // passed as null. Math.Max keeps at least one tree, which also guarantees selected[0]
             // exists further down.
-            var count = Math.Max(1, (int)LayerArgs(countText != null && !countText.StartsWith("-") ? countText : null, 4f));
-            var fps = Mathf.Clamp(LayerArgs(Argument("-captureFellFps"), 12f), 1f, 60f);
+            var count = Math.Max(1, (int)Fraction(countText != null && !countText.StartsWith("-") ? countText : null, 4f));
+            var fps = Mathf.Clamp(Fraction(Argument("-captureFellFps"), 12f), 1f, 60f);
             var lighting = bootstrap.Lighting;
             if (lighting != null)
             {
                 lighting.advanceTime = false;
-                lighting.hour = LayerArgs(Argument("-captureDeadTreesHour"), 10.5f);
+                lighting.hour = Fraction(Argument("-captureDeadTreesHour"), 10.5f);
                 lighting.Apply();
             }
             outputDir = Path.Combine(output, "dead-trees");

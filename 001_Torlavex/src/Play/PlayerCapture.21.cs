@@ -226,13 +226,13 @@ namespace Torlavex.Play
             }
 
             // Settable so a look can be walked round without rebuilding the capture.
-            float yaw = FloatDefault(Argument("-captureGrowthYaw"), Mathf.PI);
+            float yaw = Fraction(Argument("-captureGrowthYaw"), Mathf.PI);
             SiteLighting lighting = bootstrap.Lighting;
             if (lighting != null)
             {
                 // Time of day is frozen so that every frame of the run shares one light.
                 lighting.advanceTime = false;
-                lighting.hour = FloatDefault(Argument("-captureGrowthHour"), 10.5f);
+                lighting.hour = Fraction(Argument("-captureGrowthHour"), 10.5f);
                 lighting.Apply();
             }
 
@@ -241,7 +241,7 @@ namespace Torlavex.Play
             // With two parts, each coordinate goes through FloatDefault on its own; any other
             // count uses the default point whole.
             Vector2 geographic = focusParts != null && focusParts.Length == 2
-                ? new Vector2(FloatDefault(focusParts[0], -13.28f), FloatDefault(focusParts[1], 3.39f))
+                ? new Vector2(Fraction(focusParts[0], -13.28f), Fraction(focusParts[1], 3.39f))
                 : new Vector2(-13.28f, 3.39f);
             string outputDir = Path.Combine(output, "growth-looks");
             Directory.CreateDirectory(outputDir);
@@ -340,11 +340,11 @@ namespace Torlavex.Play
 
             // Four hexes in a line across the view, a spacing apart.
             Vector2 across = new Vector2(Mathf.Cos(yaw), Mathf.Sin(yaw));
-            float spacing = Mathf.Clamp(FloatDefault(Argument("-captureGrowthSpacing"), 12f), 6f, 40f);
+            float spacing = Mathf.Clamp(Fraction(Argument("-captureGrowthSpacing"), 12f), 6f, 40f);
             // Stage is truncated to an integer before clamping, so 3.9 becomes 3 and anything past
             // 5 becomes 5.
-            int stage = Mathf.Clamp((int)FloatDefault(Argument("-captureGrowthStage"), 3f), 1, 5);
-            float near = Mathf.Clamp(FloatDefault(Argument("-captureGrowthNear"), 10f), 4f, 60f);
+            int stage = Mathf.Clamp((int)Fraction(Argument("-captureGrowthStage"), 3f), 1, 5);
+            float near = Mathf.Clamp(Fraction(Argument("-captureGrowthNear"), 10f), 4f, 60f);
             List<Cell> row = null;
             // At most the 400 grassy bare hexes nearest the focus are tried as row starts, nearest
             // first.
