@@ -408,11 +408,11 @@ namespace Torlavex.Play
             {
                 // The eye and subject heights are both added to the ground under their own points,
                 // so views stay correct on sloping ground.
-                camera.transform.position = SiteFrame.ToUnity(view.x,
-                    bootstrap.GroundY(view.x, view.z) + view.eye, view.z);
-                camera.transform.LookAt(SiteFrame.ToUnity(view.subjectX,
-                    bootstrap.GroundY(view.subjectX, view.subjectZ) + view.subjectEye,
-                    view.subjectZ));
+                camera.transform.position = SiteFrame.ToUnity(view.east,
+                    bootstrap.GroundY(view.east, view.north) + view.height, view.north);
+                camera.transform.LookAt(SiteFrame.ToUnity(view.lookEast,
+                    bootstrap.GroundY(view.lookEast, view.lookNorth) + view.timeOfDay,
+                    view.lookNorth));
                 ResetTemporalHistory(camera);
                 for (int settle = 0; settle < 6; settle++)
                 {
@@ -461,8 +461,8 @@ namespace Torlavex.Play
         {
             // List.Find returns the default view when nothing matches, and its null name is what
             // the check below detects.
-            var view = ReferenceViews.All(Argument("-captureFocus"))
-                .Find(v => v.name == viewName);
+            (string name, float x, float z, float distance, float pitch, float yaw) view = ReferenceViews.All(Argument("-captureFocus"))
+                .Find(v => v.Item1 == viewName);
             if (view.name == null)
             {
                 UnityEngine.Debug.Log($"Capture: no view named {viewName}.");
@@ -473,7 +473,7 @@ namespace Torlavex.Play
             // view's own yaw, pitch and height.
             controller.Frame(SiteFrame.ToUnity(
                 view.x, bootstrap.GroundY(view.x, view.z) + 4f, view.z),
-                view.yaw, view.pitch, view.height);
+                view.distance, view.pitch, view.yaw);
             // the cycle drives the clock itself
             lighting.advanceTime = false;
             Color32[] previous = null;
@@ -687,7 +687,7 @@ namespace Torlavex.Play
                 (0.45f, 0.95f, 7f, 0.80f, 800f, 2000f),
                 (0.30f, 0.90f, 4.5f, 0.75f, 600f, 1800f),
             };
-            var view = ReferenceViews.Site.First(v => v.name == "horizon");
+            (string name, float x, float z, float distance, float pitch, float yaw) view = ReferenceViews.Site.First(v => v.Item1 == "horizon");
             for (int i = 0; i < variants.Length; i++)
             {
                 var v = variants[i];
@@ -704,7 +704,7 @@ namespace Torlavex.Play
                 // rather than the view's own, so the images differ only in the clouds.
                 controller.Frame(
                     SiteFrame.ToUnity(view.x, bootstrap.GroundY(view.x, view.z) + 4f, view.z),
-                    view.yaw, -0.08f, view.height);
+                    view.distance, -0.08f, view.yaw);
                 ResetTemporalHistory(camera);
                 // Twenty-four frames let the volumetric clouds' temporal accumulation settle after
                 // the history reset, before the final render that is read back.
