@@ -59,15 +59,15 @@ namespace Torlavex.Play
                     clipFrame = 0;
                 }
                 controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = seed, ["amount"] = 4 });
-                yield return Settle(10f);
+                yield return owner.Wait(10f);
                 yield return AwaitSeedling(seed);
 
                 // A missing plant record for this seed on the map cell means seeding failed, and
                 // nothing after this point can run without its id.
-                string id = (string)PlantOf(mapCell, seed)?["id"];
+                string id = (string)owner.PlantOn(mapCell, seed)?["id"];
                 if (id == null)
                 {
-                    Fail(seed + " did not take on the trunk.");
+                    owner.Fail(seed + " did not take on the trunk.");
                     yield break;
                 }
 
@@ -89,13 +89,13 @@ namespace Torlavex.Play
                         controller.Submit(new JObject { ["type"] = "plant", ["cell"] = cell.index, ["species"] = helper, ["placement"] = "random" }, null, true);
                     }
                 }
-                yield return Settle(10f);
+                yield return owner.Wait(10f);
 
                 // The foot height at stage one is the baseline that every later foot check
                 // compares against.
                 float foot = view.PlantOf(id)?.Position.y ?? float.NaN;
-                Note(string.Format("{0} {1} on trunk {2}: foot {3:0.000} m over the stump's foot, cut {4:0.00} m",
-                    seed, id, mapId, foot - mapFoot.y, DeadTreeView.StumpHeight(TrunkOf(mapCell, mapId), site)));
+                owner.Note(string.Format("{0} {1} on trunk {2}: foot {3:0.000} m over the stump's foot, cut {4:0.00} m",
+                    seed, id, mapId, foot - mapFoot.y, DeadTreeView.StumpHeight(owner.TrunkRecord(mapCell, mapId), site)));
                 yield return Snap(seed + "-size-1");
 
                 bool outgrew = false;
@@ -103,19 +103,19 @@ namespace Torlavex.Play
                 // At most six grow actions are tried, and stage five ends the loop early.
                 for (int grow = 1; grow <= 6; grow++)
                 {
-                    int before = (int?)PlantOf(mapCell, seed)?["growth"] ?? 0;
+                    int before = (int?)owner.PlantOn(mapCell, seed)?["growth"] ?? 0;
                     controller.DevAction(new JObject { ["type"] = "debug.grow", ["all"] = false, ["cell"] = mapCell.index });
-                    yield return Settle(10f);
+                    yield return owner.Wait(10f);
                     yield return new WaitForSecondsRealtime(1.5f);
 
-                    JObject grown = PlantOf(mapCell, seed);
+                    JObject grown = owner.PlantOn(mapCell, seed);
                     int stage = (int?)grown?["growth"] ?? 0;
                     // When a grow leaves the stage unchanged, the loop keeps trying below stage
                     // five and stops at five or above; for example, a plant stuck at stage 3 uses
                     // the next grow, while one stuck at 5 ends the loop.
                     if (stage == before)
                     {
-                        Note(string.Format("{0} stays at stage {1} after grow {2}", seed, stage, grow));
+                        owner.Note(string.Format("{0} stays at stage {1} after grow {2}", seed, stage, grow));
                         if (stage < 5)
                         {
                             continue;
@@ -136,7 +136,7 @@ namespace Torlavex.Play
                     }
                     // The pose is compared against stage minus one with a small tolerance, so
                     // stage 3 counts as reached at a pose of 1.999 or more.
-                    yield return WaitFor(() =>
+                    yield return owner.WaitUntil(() =>
                     {
                         PlantVisual eased = view.PlantOf(id);
                         return eased == null || eased.CurrentPose >= stage - 1.001f;
@@ -145,7 +145,7 @@ namespace Torlavex.Play
                     PlantVisual plant = view.PlantOf(id);
                     if (plant != null && Mathf.Abs(plant.Position.y - foot) > 0.001f)
                     {
-                        Fail(string.Format("{0}'s foot moved {1:0.000} m at stage {2}.", seed, plant.Position.y - foot, stage));
+                        owner.Fail(string.Format("{0}'s foot moved {1:0.000} m at stage {2}.", seed, plant.Position.y - foot, stage));
                     }
                     // A null hostTrunk, or no record at all, counts as the plant being off the
                     // trunk.
@@ -154,7 +154,7 @@ namespace Torlavex.Play
                     PlantVisual stump = view.DeadTrees.StumpOf(mapId);
                     if (stump == null)
                     {
-                        Fail(string.Format("{0}'s stump went at stage {1}.", seed, stage));
+                        owner.Fail(string.Format("{0}'s stump went at stage {1}.", seed, stage));
                     }
                     else
                     {
@@ -167,12 +167,12 @@ namespace Torlavex.Play
                         }
                         if (Mathf.Abs(stump.Position.y + stump.StumpHeight - stumpTop.Value) > 0.001f)
                         {
-                            Fail(string.Format("{0}'s stump's top moved {1:0.000} m at stage {2}.",
+                            owner.Fail(string.Format("{0}'s stump's top moved {1:0.000} m at stage {2}.",
                                 seed, stump.Position.y + stump.StumpHeight - stumpTop.Value, stage));
                         }
                     }
 
-                    Note(string.Format("{0} stage {1}: stem {2} cm, drawn {3:0.00} m, foot {4:0.000}, hostTrunk {5}, footCm {6}, supersededTrunk {7}",
+                    owner.Note(string.Format("{0} stage {1}: stem {2} cm, drawn {3:0.00} m, foot {4:0.000}, hostTrunk {5}, footCm {6}, supersededTrunk {7}",
                         seed,
                         stage,
                         grown != null ? FallenTrees.StemRadiusCm(grown, stage, site) : 0L,
@@ -189,7 +189,7 @@ namespace Torlavex.Play
                     if (offTrunk && !outgrew)
                     {
                         outgrew = true;
-                        Note(string.Format("{0} outgrew its stump at stage {1}", seed, stage));
+                        owner.Note(string.Format("{0} outgrew its stump at stage {1}", seed, stage));
                         yield return new WaitForSecondsRealtime(20f);
                         yield return Snap(seed + "-past-20s");
                         yield return new WaitForSecondsRealtime(22f);
@@ -198,16 +198,16 @@ namespace Torlavex.Play
                         PlantVisual after = view.PlantOf(id);
                         if (after != null && Mathf.Abs(after.Position.y - foot) > 0.001f)
                         {
-                            Fail(seed + "'s foot moved after it outgrew the stump.");
+                            owner.Fail(seed + "'s foot moved after it outgrew the stump.");
                         }
                         PlantVisual stumpAfter = view.DeadTrees.StumpOf(mapId);
                         if (stumpAfter == null)
                         {
-                            Fail(seed + "'s stump went after it outgrew it.");
+                            owner.Fail(seed + "'s stump went after it outgrew it.");
                         }
                         else if (Mathf.Abs(stumpAfter.Position.y + stumpAfter.StumpHeight - stumpTop.Value) > 0.001f)
                         {
-                            Fail(seed + "'s stump's top moved after it outgrew it.");
+                            owner.Fail(seed + "'s stump's top moved after it outgrew it.");
                         }
                     }
 
@@ -219,19 +219,19 @@ namespace Torlavex.Play
 
                 if (!outgrew)
                 {
-                    Note(seed + " never superseded the trunk: it stays on it for life.");
+                    owner.Note(seed + " never superseded the trunk: it stays on it for life.");
                 }
                 clipFolder = null;
                 // Razes only this plant by its id, leaving the helpers on the neighbouring cells
                 // in place.
                 controller.Submit(new JObject { ["type"] = "raze", ["cell"] = mapCell.index, ["plantId"] = id }, null, true);
-                yield return Settle(10f);
-                yield return WaitFor(() => PlantOf(mapCell, seed) == null, 10f, seed + " razed");
+                yield return owner.Wait(10f);
+                yield return owner.WaitUntil(() => owner.PlantOn(mapCell, seed) == null, 10f, seed + " razed");
                 yield return new WaitForSecondsRealtime(8f);
 
                 // After razing, a trunk record is looked up under the plant's own id.
-                JObject record = TrunkOf(mapCell, id);
-                Note(string.Format("{0} razed: record {1} {2}, footCm {3}, its top {4:0.00} m",
+                JObject record = owner.TrunkRecord(mapCell, id);
+                owner.Note(string.Format("{0} razed: record {1} {2}, footCm {3}, its top {4:0.00} m",
                     seed, record?["species"], record?["id"], record?["footCm"],
                     record != null ? Stumps.Top(record, site) : float.NaN));
                 // A plant that never left the trunk ends here without needing a trunk record.
@@ -241,10 +241,28 @@ namespace Torlavex.Play
                 }
                 if (record == null)
                 {
-                    Fail("razing " + seed + " left no trunk.");
+                    owner.Fail("razing " + seed + " left no trunk.");
                 }
                 yield return Snap(seed + "-new-trunk");
             }
+
+            IEnumerator AwaitSeedling(string seed) =>
+                owner.WaitUntil(() => owner.PlantOn(mapCell, seed) != null, 30f, seed + " seeded on the trunk");
+
+            IEnumerator WaitQuietly(System.Func<bool> done, float seconds)
+            {
+                float until = Time.realtimeSinceStartup + seconds;
+                while (!done() && Time.realtimeSinceStartup < until)
+                    yield return null;
+            }
+
+            IEnumerator Snap(string name)
+            {
+                yield return SettleView(camera);
+                owner.RenderTo("trunks-" + name + ".png");
+            }
+
+            void ShootPhase(string name, string phase) => owner.RenderTo("trunks-" + phase + "-" + name + ".png");
 
             internal IEnumerator RowShots(string phase)
             {
