@@ -480,7 +480,7 @@ namespace Torlavex.Play
             internal bool YardGoalsTicked()
             {
                 // Both the Low and Bare yard goals must be ticked.
-                return hud.GoalTickedForTest(TutorialGuide.YardGoal.Low) && hud.GoalTickedForTest(TutorialGuide.YardGoal.Bare);
+                return hud.GoalTickedForTest(TutorialGuide.YardGoal.Hexes) && hud.GoalTickedForTest(TutorialGuide.YardGoal.Species);
             }
         }
 
@@ -542,7 +542,7 @@ namespace Torlavex.Play
                 TutorialGuide.YardGoal? goal = checks.hud.MarkedGoalForTest;
                 // Requires the HUD to mark the Low goal and the guides to equal the bare hexes
                 // exactly.
-                return goal.GetValueOrDefault() == TutorialGuide.YardGoal.Low && goal.HasValue && checks.GuidesExactly(bare.ToArray());
+                return goal.GetValueOrDefault() == TutorialGuide.YardGoal.Hexes && goal.HasValue && checks.GuidesExactly(bare.ToArray());
             }
 
             internal bool WeedyMarked()
@@ -550,7 +550,7 @@ namespace Torlavex.Play
                 TutorialGuide.YardGoal? goal = checks.hud.MarkedGoalForTest;
                 // Compares only the number of guides with the weedy list, not which hexes they
                 // are.
-                return goal.GetValueOrDefault() == TutorialGuide.YardGoal.Weedy && goal.HasValue && checks.marks.TutorialGuideHexes.Count == weedy.Count;
+                return goal.GetValueOrDefault() == TutorialGuide.YardGoal.Invasive && goal.HasValue && checks.marks.TutorialGuideHexes.Count == weedy.Count;
             }
         }
 

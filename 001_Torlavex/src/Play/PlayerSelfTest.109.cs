@@ -20,17 +20,17 @@ private sealed partial class FenceCoachCheck {
 /// finished step passes whatever the HUD shows.
 /// </summary>
 internal bool FencePulseShown() {
-return this.done.Invoke() || this.hud.SolderaFencePulseForTest != null && this.hud.SolderaSituationForTest.Fence == Torlavex.Play.GameText.FencePart.None;
+return this.done.Invoke() || this.hud.SolderaFencePulseForTest != null && this.hud.SolderaSituationForTest.Fence == Torlavex.Play.GameText.FencePart.Select;
 }
 internal bool OnFenceLine() {
-return this.hud.SolderaSituationForTest.Fence == Torlavex.Play.GameText.FencePart.FenceLine;
+return this.hud.SolderaSituationForTest.Fence == Torlavex.Play.GameText.FencePart.Running;
 }
 /// <summary>
 /// Looser than FencePulseShown: any one of done, a pulse existing, or the fence part being Walk is
 /// enough.
 /// </summary>
 internal bool FencePulseOrWalk() {
-return this.done.Invoke() || this.hud.SolderaFencePulseForTest != null || this.hud.SolderaSituationForTest.Fence == Torlavex.Play.GameText.FencePart.Walk;
+return this.done.Invoke() || this.hud.SolderaFencePulseForTest != null || this.hud.SolderaSituationForTest.Fence == Torlavex.Play.GameText.FencePart.Leg1;
 }
 }
 /// <summary>

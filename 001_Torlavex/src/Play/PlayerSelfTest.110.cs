@@ -53,7 +53,7 @@ namespace Torlavex.Play
                         // ??= keeps only the first stamp, so later frames never move the start
                         // time.
                         step4At ??= now;
-                        if (Pulsing(xsk.ToolButton(Verb.Bloom)))
+                        if (Pulsing(xsk.ToolButton(Verb.Plant)))
                         {
                             bloomFrom ??= now;
                             bloomTo = now;

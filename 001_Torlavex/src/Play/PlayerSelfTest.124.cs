@@ -463,7 +463,7 @@ namespace Torlavex.Play {
         return this.view.DeadTrees.FallOf(this.kiawe.Item3)?.Item1 == DeadTreeView.Fall.Still;
       }
       internal bool KiaweSwitched() {
-        return this.view.DeadTrees.PhaseOf(this.kiawe.Item3) == FallenTrees.Phase.Switch;
+        return this.view.DeadTrees.PhaseOf(this.kiawe.Item3) == FallenTrees.Phase.Log;
       }
       internal bool KiaweGone() {
         // Gone when no dead-tree entry with the kiawe's id is left in its hex.

@@ -398,7 +398,7 @@ namespace Torlavex.Play
 
             internal bool IsNewCompost(JobHandle h)
             {
-                return !beforeOne.Contains(h.Id) && h.Verb == JobVerb.Compost;
+                return !beforeOne.Contains(h.Id) && h.Verb == JobVerb.Fertilize;
             }
 
             internal bool OneJobSettled()

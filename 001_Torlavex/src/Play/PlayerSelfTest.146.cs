@@ -153,7 +153,7 @@ namespace Torlavex.Play
             var coin = ui.Q("frame-launch-coin");
             // Missing or hidden tool buttons are dropped, so only verbs visible on screen count as
             // targets.
-            var verbs = new[] { Verb.Flowers, Verb.Land, Verb.Fruit }.Select(ToolButton)
+            var verbs = new[] { Verb.Plant, Verb.Raze, Verb.Collect }.Select(ToolButton)
                 .Where(v => v != null && !v.ClassListContains("hidden")).ToList();
 
             string RowOverVerb()

@@ -291,7 +291,7 @@ namespace Torlavex.Play
             // PlayableCount(false) serves as the closed count that the open field must exceed.
             FieldChecks(site, site.PlayableCount(false), rocks, "after the travel");
             if (bootstrap.LastFieldRedraw is var redraw && redraw != null)
-                Debug.Log($"SelfTest: field: redraw at load: workers {redraw.Value.WorkersMilliseconds:0} ms, {redraw.Value.Frames} frames, the longest {redraw.Value.Longest:0.0} ms ({redraw.Value.LongestStage}).");
+                Debug.Log($"SelfTest: field: redraw at load: workers {redraw.Value.firstClosedAt:0} ms, {redraw.Value.framesClosed} frames, the longest {redraw.Value.redrawAt:0.0} ms ({redraw.Value.detectedVia}).");
         }
 
         /// <summary>

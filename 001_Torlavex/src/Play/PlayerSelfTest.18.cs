@@ -304,7 +304,7 @@ namespace Torlavex.Play
                     display: shape, housingLeft: shieldOnLeft);
                 var withSelection = Frame5Layout.Verbs(profile.Width, profile.Height, profile.Safe,
                     profile.Corner, tablet, display: shape, housingLeft: shieldOnLeft);
-                var pouchList = Frame5Layout.PouchList(rest, tablet, inSession: false);
+                var pouchList = Frame5Layout.PouchList(rest, tablet, false);
                 foreach (var part in Frame5Layout.VerbNames)
                     foreach (var verbName in new[] { part, part + " word" })
                     foreach (var other in new[] { "Assign", "Assign touch", "Decorations", "Decorations touch",

@@ -226,9 +226,9 @@ namespace Torlavex.Play
             // fertilized. The order is gaf first, then squared distance from the site origin, and
             // the result is null when no cell qualifies.
             return bootstrap.Site.ProjectCells
-                .Where(c => c.pasture == null && c.canopies.Count == 0 && Empty(c) && !goats.Contains(c.index) && gaf(c) < 3
+                .Where(c => c.pasture == null && c.canopies.Count == 0 && Empty(c) && !goats.Contains(c.index) && PlantingBlockerRank(c) < 3
                     && (bool?)WorldCells.Hex(World, c.index)?["fertilized"] != true)
-                .OrderBy(gaf).ThenBy(c => c.x * c.x + c.z * c.z)
+                .OrderBy(PlantingBlockerRank).ThenBy(c => c.x * c.x + c.z * c.z)
                 .FirstOrDefault();
         }
 

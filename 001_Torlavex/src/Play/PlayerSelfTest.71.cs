@@ -103,19 +103,19 @@ namespace Torlavex.Play
                 // The Dev and Reset toggles are pressed only when their panels are closed, since
                 // pressing an open toggle would close it again.
                 if (!interfaceHud.DevPanelOpen)
-                    yield return Act(InterfaceElementAny(element => element is Button && element.ClassListContains("dev-toggle")), "Dev", checkResult: false);
+                    yield return Act(InterfaceElementAny(element => element is Button && element.ClassListContains("dev-toggle")), "Dev", worldMayChange: true);
                 if (!interfaceHud.ResetPanelOpen)
-                    yield return Act(InterfaceElementAny(element => element is Button && element.ClassListContains("reset-toggle")), "▶ Reset", checkResult: false);
+                    yield return Act(InterfaceElementAny(element => element is Button && element.ClassListContains("reset-toggle")), "▶ Reset", worldMayChange: true);
                 // Waits five frames after the reset panel opens before its reset button is
                 // searched for.
                 yield return Frames(5);
-                yield return Act(InterfaceElementAny(element => element is Button && element.ClassListContains("reset-new-player")), "Reset new-player state", checkResult: false);
+                yield return Act(InterfaceElementAny(element => element is Button && element.ClassListContains("reset-new-player")), "Reset new-player state", worldMayChange: true);
             }
             else
             {
                 // On touch the menu, its Dev row and the reset row are tapped in turn, with a
                 // short frame wait after each.
-                yield return Act(FrameCell("frame-menu"), "Menu", checkResult: false);
+                yield return Act(FrameCell("frame-menu"), "Menu", worldMayChange: true);
                 yield return Frames(5);
                 yield return TapMenuRow("menu-dev", "Dev");
                 yield return Frames(5);
@@ -152,7 +152,7 @@ namespace Torlavex.Play
             {
                 // The panel is still open on the desktop: Dev closes it.
                 var devToggle = InterfaceElement(element => element is Button && element.ClassListContains("dev-toggle") && OnScreen(element));
-                if (devToggle != null) yield return Act(devToggle, "Dev (closes the panel)", checkResult: false);
+                if (devToggle != null) yield return Act(devToggle, "Dev (closes the panel)", worldMayChange: true);
             }
             // The flag is set to closed even when no toggle was pressed, so later steps start with
             // the panel marked closed.
@@ -199,9 +199,9 @@ namespace Torlavex.Play
                 Debug.Log($"SelfTest: leaving the tutorial: the site's glint played {yardGlint.Played} (last volunteer {yardGlint.LastVolunteer ?? "none"}).");
             }
             // Aunty's menu, then Leave tutorial, back to the globe.
-            yield return Act(InterfaceElement(element => element.name == (playTouch ? "frame-coach-menu" : "coach-menu")), "Aunty's menu", checkResult: false);
+            yield return Act(InterfaceElement(element => element.name == (playTouch ? "frame-coach-menu" : "coach-menu")), "Aunty's menu", worldMayChange: true);
             yield return Frames(5);
-            yield return Act(InterfaceElementAny(element => element is Button && element.ClassListContains("coach-leave")), "Leave tutorial", checkResult: false);
+            yield return Act(InterfaceElementAny(element => element is Button && element.ClassListContains("coach-leave")), "Leave tutorial", worldMayChange: true);
             yield return BackOnGlobe("Leave tutorial");
         }
 

@@ -175,7 +175,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
             if (!Landed(id)) { yield break; }
             yield return TutorialsPanelScale($"{name}'s site interface");
             yield return WaitFor(() => FreshStart(), 30f);
-            CheckFreshStart($"{how}, after its Reset", tutorialLine: true);
+            yield return CheckFreshStart($"{how}, after its Reset", true);
             // The bank is checked only once the controller no longer reports a pending restart, so
             // the count reflects the finished restart.
             yield return WaitFor(() => bootstrap.Controller.RestartPendingId == null, 10f);
@@ -528,7 +528,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         // Waits a real second first, so the checks test that the fresh start still holds a second
         // later.
         yield return new WaitForSecondsRealtime(1f);
-        yield return CheckFreshStart(how, tutorialLine: true);
+        yield return CheckFreshStart(how, true);
         // A restart must also clear the selection left over from the old run.
         int held = bootstrap.Controller.Selection.Count;
         Check(held == 0, $"{how}: nothing stays selected from the old run ({held})");

@@ -271,7 +271,7 @@ namespace Torlavex.Play
 
 			internal bool IsDualTarget(TendTargets.Target t)
 			{
-				return t.Verb == JobVerb.Dual;
+				return t.Verb == JobVerb.Weed;
 			}
 
 			internal bool IsHexDetailFrame(VisualElement e)
@@ -1278,7 +1278,7 @@ namespace Torlavex.Play
 
 			internal bool IsCultivateJob(JobHandle h)
 			{
-				return h.Verb == JobVerb.Cultivate;
+				return h.Verb == JobVerb.Weed;
 			}
 
 			internal string JobIdOf2(JobHandle h)

@@ -38,6 +38,8 @@ namespace Torlavex.Play
             /// Adds Misses over every row, so an empty array gives 0.
             /// </summary>
             internal int Bite(Cell[] rows) => rows.Sum(Misses);
+            /// <summary>1 for a row where a collect would take no seeds.</summary>
+            internal int Misses(Cell c) => CountAt(c) == 0 ? 1 : 0;
         }
 
         /// <summary>
@@ -183,6 +185,12 @@ namespace Torlavex.Play
             internal bool HasTimelapseRecord() => test.TimelapseRecord(timelapseCell) != null;
 
             internal bool PhotoExitSettled() => !orbit.PhotoExitGliding;
+
+            /// <summary>Names the step and saves the window under it.</summary>
+            internal IEnumerator Snap(string name) { SetStep(name); yield return test.SaveWindow($"photo-{device}-{name}"); }
+
+            /// <summary>Picks the run's folder again in Save to.</summary>
+            internal IEnumerator ResetSaveTo() { hud.ChoosePhotoSaveToForTest(Path.GetFileName(scratch)); yield return Frames(3); }
 
             internal void Restore()
             {

@@ -319,6 +319,19 @@ namespace Torlavex.Play
             return Materials.WoodNow(world, now, values) < cost;
         }
 
+        /// <summary>The goal patches' hexes whose ring is fenced all round.</summary>
+        public static List<string> PlantingFenced(JObject world, SiteData site, SiteData.TutorialData board) =>
+            world == null || board?.goal?.patches == null ? new List<string>()
+                : Enumerable.Range(0, board.goal.patches.Length).Where(p => SolderaFenceRing(board, p, site) is { Count: >= 3 } ring && Closed(world, ring))
+                    .SelectMany(p => SolderaGoalPatch(board, p)).Distinct().ToList();
+
+        /// <summary>Those of the hexes that hold a fence post.</summary>
+        public static List<string> Fenced(JObject world, SiteData site, IEnumerable<string> hexes)
+        {
+            var posts = new HashSet<string>(Strings(world?["fencePosts"]), StringComparer.Ordinal);
+            return hexes.Where(posts.Contains).ToList();
+        }
+
         /// <summary>The goats standing inside a goal patch whose ring is fenced all round.</summary>
         public static List<string> GoatsFenced(JObject world, SiteData site, SiteData.TutorialData board)
         {
