@@ -141,7 +141,7 @@ namespace Torlavex.Play
             {
                 // The cast gives null when xbn returns null or the growth entry is missing or
                 // null.
-                int? growth = (int?)outer.xbn()?["growth"];
+                int? growth = (int?)area.Kiawe()?["growth"];
                 // A missing growth never counts as reached, even when next is zero or below. With
                 // next 3, a growth of 2 gives false and a growth of 3 gives true.
                 return growth.GetValueOrDefault() >= next && growth.HasValue;

@@ -503,9 +503,9 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         internal string PictureProblem()                                  {
                 if (!LayoutPlaced())
                 {
-                    return PlayerSelfTest.gaz(test.InterfaceElement(e => e.name == "decor-colour-picture"));
+                    return PlayerSelfTest.PictureName(test.InterfaceElement(e => e.name == "decor-colour-picture"));
                 }
-                return PlayerSelfTest.gaz(ItemPicture());
+                return PlayerSelfTest.PictureName(ItemPicture());
             }
 
         internal bool OptionDLayout()                                  {

@@ -347,7 +347,7 @@ internal IEnumerator DecorFar(string label)
 
     internal IEnumerator ChooseStep(string n, string w)
     {
-        return Choose(n, w);
+        return PressDecorButton(n, w);
     }
 
     internal Vector3 DrawnPosition((SiteData.Cell, long) at)

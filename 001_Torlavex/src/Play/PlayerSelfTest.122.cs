@@ -544,7 +544,7 @@ namespace Torlavex.Play
 
             internal IEnumerator Capture(string n, string w)
             {
-                return zob(n, w);
+                return owner.WindowShot($"{n}-{w}");
             }
 
             internal string StatusText()

@@ -32,6 +32,8 @@ namespace Torlavex.Play
 
             // The plants and trees the shown world has on a hex.
             List<(string Kind, JObject Plant)> PlantsOn(SiteData.Cell cell) => SiteRules.Entries(Torlavex.Net.WorldCells.Hex(controller.World, cell.index));
+            // The hex's plant records, which carry its seeds.
+            internal IEnumerable<JObject> SeedRecords(SiteData.Cell cell) => PlantsOn(cell).Select(e => e.Plant);
             // The pouch's species, slot by slot.
             List<string> PouchSpecies() => (controller.SeedBank?["pouch"] as JArray)?.Select(s => (string)(s as JObject)?["species"]).ToList() ?? new List<string>();
             string DescribeHex(JObject world, SiteData.Cell cell) => string.Join(", ", gge(world, cell));
@@ -255,6 +257,8 @@ namespace Torlavex.Play
             public HexScope hex;
 
             internal bool Changed() => hex.scope.SeedRecords(hex.cell).Sum(SeedCount) != before;
+            // The seeds a plant record holds; none when the field is missing.
+            static int SeedCount(JObject plant) => (int)((long?)plant["seeds"] ?? 0);
         }
 
         private sealed class StemPairs
@@ -365,7 +369,7 @@ namespace Torlavex.Play
             /// </summary>
             internal bool NearCenter(SiteData.Cell c)
             {
-                if (IsGroundHex(c))
+                if (IsFreeGround(c))
                 {
                     return (new Vector2(c.x, c.z) - center).sqrMagnitude < 62500f;
                 }
@@ -385,7 +389,7 @@ namespace Torlavex.Play
             /// </summary>
             internal bool Plantable(SiteData.Cell c, SpeciesCatalog.Entry species)
             {
-                if (IsGroundHex(c) && SoilValue.BarePlantable(c))
+                if (IsFreeGround(c) && SoilValue.BarePlantable(c))
                 {
                     var exclusions = c.exclusions;
                     if (exclusions == null || exclusions.Count <= 0)

@@ -365,6 +365,14 @@ namespace Torlavex.Play
             return edge < centre ? (across ? screen.xMin : screen.yMin) - edge : edge - (across ? screen.xMax : screen.yMax);
         }
 
+        /// <summary>Whether the element draws an edge of its own: a border or a background.</summary>
+        private static bool IsEdged(VisualElement element)
+        {
+            var style = element.resolvedStyle;
+            return style.borderTopWidth > 0f || style.borderBottomWidth > 0f || style.borderLeftWidth > 0f || style.borderRightWidth > 0f
+                || style.backgroundColor.a > 0f || style.backgroundImage.texture != null;
+        }
+
         private static string EdgeName(VisualElement element)
         {
             if (!string.IsNullOrEmpty(element.name)) return element.name;

@@ -203,6 +203,14 @@ namespace Torlavex.Play
             internal float Reach(SiteData.Cell c) => Vector2.Distance(scope.owner.ScreenOf(c), screen);
         }
 
+        /// <summary>A backdrop candidate: it passes for each collect area it is not.</summary>
+        private sealed class CellProbe
+        {
+            public SiteData.Cell c;
+
+            internal bool Accepts(SiteData.Cell area) => area.index != c.index;
+        }
+
         private sealed partial class CollectScope
         {
             public SiteController controller;

@@ -330,6 +330,17 @@ namespace Torlavex.Play
             return false;
         }
 
+        /// <summary>True for the new frame's elements: it or an ancestor carries an fr5- class.</summary>
+        static bool OnTheFrame5(VisualElement element)
+        {
+            for (var current = element; current != null; current = current.parent)
+                if (current.GetClasses().Any(c => c.StartsWith("fr5-"))) return true;
+            return false;
+        }
+
+        /// <summary>The new frame's elements on the right half of the interface.</summary>
+        bool OnTheFrame5Right(VisualElement element) => OnTheFrame5(element) && element.worldBound.center.x > bootstrap.Interface.InterfaceRoot.worldBound.center.x;
+
         /// <summary>What sits outside the screen's safe area, measured against the safe area itself and against versions of it with some of its cuts let go to the screen's edge, for the elements allowed to reach past those cuts.</summary>
         List<string> SafeAreaProblems(out Rect area)
         {
