@@ -495,6 +495,11 @@ namespace Torlavex.Play
             return lumaOf[shot] = luma;
         }
 
+        /// <summary>How far a stand keeps clear of the listed canopies' footprints, in metres.</summary>
+        private static float Rise(MappedCanopies map, List<string> canopies, Vector2 at) =>
+            canopies.Select(map.FootprintOf).Where(f => f.HasValue)
+                .Select(f => Vector2.Distance(at, new Vector2(f.Value.X, f.Value.Z)) - f.Value.Radius).DefaultIfEmpty(float.MaxValue).Min();
+
         /// <summary>
         /// A place to stand a given distance to one side of the crown, off the fall's
         /// bearing, and its yaw as seen from the crown.

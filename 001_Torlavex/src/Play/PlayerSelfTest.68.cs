@@ -53,6 +53,9 @@ namespace Torlavex.Play
             var slot = SiteViewModel.Build(controller).Pouch.Find(p => p.Index == index);
             // The ledger lines for the shown world and for ConfirmedWorld sit side by side, so one
             // log line can compare them.
+            // The slot's record in one world: its species and its dry and fresh seeds.
+            string LedgerLine(string label, JObject world) => (world?["seedBank"]?["pouch"] as JArray)?.ElementAtOrDefault(index) is JObject held
+                ? $"{label}: {held["species"]} dry {held["dry"]} fresh {held["fresh"]}" : label + ": no slot";
             return $"the card shows {slot?.Seeds.ToString() ?? "-"} seeds of its species, {slot?.SlotSeeds.ToString() ?? "-"} in its slot; server now {now}; " + LedgerLine("shown", controller.World) + "; " + LedgerLine("confirmed", controller.ConfirmedWorld);
         }
         /// <summary>

@@ -1571,5 +1571,55 @@ namespace Torlavex.Play
 
             Finish();
         }
+
+        /// <summary>The touch controls: each -touch… flag runs its own test on the touch layout,
+        /// and -touchTest alone runs the panels, graphs, overflow, mass actions and reset in turn.</summary>
+        IEnumerator TouchTest()
+        {
+            playTouch = true;
+            yield return TouchLayoutForTutorials();
+            bool tablet = InterfaceLayout.Tablet;
+            if (LaunchArguments.Has("-touchFenceCostTest")) yield return FenceCostTest();
+            else if (LaunchArguments.Has("-touchRazeFullTest")) yield return RazeFullTest(true);
+            else if (LaunchArguments.Has("-touchToolTest")) yield return TouchToolTest(tablet);
+            else if (LaunchArguments.Has("-touchMoveTest")) yield return TouchMoveTreeTest(tablet);
+            else if (LaunchArguments.Has("-touchCentreTest")) yield return TouchCentrePlantTest(tablet);
+            else if (LaunchArguments.Has("-touchFenceTest")) yield return FenceRunDelete(true);
+            else if (LaunchArguments.Has("-touchSlowFrameTest"))
+            {
+                // Bare hexes nearest the centre, each framed close before its tap.
+                var cells = bootstrap.Site.ProjectCells.Where(c => SoilValue.BarePlantable(c) && Empty(c))
+                    .OrderBy(c => c.x * c.x + c.z * c.z).Take(3).ToList();
+                Check(cells.Count > 0, $"the site has bare hexes to tap ({cells.Count})");
+                yield return SlowFrameTapChecks(cells, c => Frame(c, 22f));
+            }
+            else
+            {
+                yield return TouchPanelsTest();
+                yield return TouchGraphTest(tablet);
+                yield return TouchOverflowSweep(tablet);
+                yield return TouchMassActions();
+                yield return TouchResetNewPlayerTest();
+            }
+            Finish();
+        }
+
+        /// <summary>The on-screen keyboard: on a real device a person taps the note; with a
+        /// simulated device each text box is given a keyboard of that device's height.</summary>
+        IEnumerator KeyboardTest()
+        {
+            var hud = bootstrap.Interface;
+            if (InterfaceLayout.Simulated is not InterfaceLayout.Profile device)
+            {
+                yield return KeyboardRealSteps(hud);
+                yield break;
+            }
+            float height = KeyboardHeightFor(device);
+            yield return KeyboardFeedbackSteps(hud, device.Name, height);
+            yield return KeyboardReportSteps(hud, device.Name, height, false);
+            yield return KeyboardReportSteps(hud, device.Name, height, true);
+            yield return KeyboardSettingsSteps(hud, device.Name, height);
+            yield return KeyboardPickerSteps(device.Name, height);
+        }
     }
 }
