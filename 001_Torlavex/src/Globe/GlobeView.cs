@@ -511,6 +511,8 @@ namespace Torlavex.Globe
 
 		/// <summary>Background reads of the activated layers (null when idle or already resident).</summary>
 		readonly TextureLoad[] loads = new TextureLoad[MaxLayers];
+		/// Whether a detail layer is still being read in the background.
+		public bool Loading => loads.Any(load => load != null);
 
 		// Which regional site's content this globe should show: of the sites whose region reaches the
 		// view, the nearest one, ties broken by name so the match is deterministic.

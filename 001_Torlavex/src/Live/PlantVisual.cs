@@ -1791,6 +1791,9 @@ namespace Torlavex.Live
             => presenceMoving || !Mathf.Approximately(pose, targetPose)
                 || !Mathf.Approximately(bloom, targetBloom) || !shy.Equals(shyGoal);
 
+        /// How far the plant's first copy has faded in, 0 to 1.
+        public float Alpha => copies.Count > 0 ? copies[0].presence : 0f;
+
         public Vector3 Position { get; private set; }
 
         public bool Gone { get; private set; }

@@ -229,7 +229,7 @@ namespace Torlavex.Play
             yield return CollectOutsideTheOpenArea("outside-early", false, false);
             // The button of pouch slot 1 being displayed is the sign that the interface has come
             // back after Collect; the wait allows ten seconds.
-            yield return WaitFor(() => Displayed(Q<Button>(R(HudRegistry.ElementNames.PouchSlot(1)))), 10f);
+            yield return WaitFor(() => Displayed(Q<Button>("pouch-slot-1")), 10f);
             // Only kinds new since before Collect count as banked, so kinds already in Other seeds
             // cannot pass the check: before {a}, after {a,b} gives {b}.
             var banked = OtherSeedKinds().Except(kindsBefore).ToList();

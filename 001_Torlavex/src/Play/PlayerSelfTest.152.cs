@@ -49,7 +49,7 @@ namespace Torlavex.Play
             travelInput.SetMeters(GlobeMath.RadiusToMeters(3.15f));
             yield return Frames(40);
             var landing = director.Interface.LandingCardForTest;
-            yield return WaitFor(() => landing != null && landing.activeSelf, 5f);
+            yield return WaitFor(() => landing != null && Displayed(landing), 5f);
             yield return Frames(HudJobsStopAsksAbove);
             CheckNoCreditText("the planetary view", null);
             yield return ScreenPicture("credits-1-planet");

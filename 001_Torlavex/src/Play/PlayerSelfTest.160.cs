@@ -245,7 +245,7 @@ namespace Torlavex.Play
                 }
                 else
                 {
-                    Check(SameBox(confirm, heightLight) && SameBox(cancel, heightLightRemove), $"{size}: Set stands in Move's place and Cancel in Remove's (Set {confirm}, Move {heightLight}; Cancel {cancel}, Remove {heightLightRemove})");
+                    Check(SameRect(confirm, heightLight) && SameRect(cancel, heightLightRemove), $"{size}: Set stands in Move's place and Cancel in Remove's (Set {confirm}, Move {heightLight}; Cancel {cancel}, Remove {heightLightRemove})");
                 }
                 Check(InterfaceElement(line => line.name == "frame-decor-lift") == null && InterfaceElement(line => line.name == "frame-decor-remove-pick") == null, $"{size}: Move and Remove give way while Height is on");
             }

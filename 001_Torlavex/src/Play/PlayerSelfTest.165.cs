@@ -29,7 +29,7 @@ namespace Torlavex.Play
         private IEnumerator DesktopOverflowSweep()
         {
             Hud hud = bootstrap.Interface;
-            LauncherCell cell = LayoutCell();
+            string cell = LayoutCell();
             // The counters are recorded first so the log reports only this sweep: if
             // overflowChecks goes from 40 to 58, the log says 18 states.
             int checks = overflowChecks;
@@ -45,11 +45,11 @@ namespace Torlavex.Play
                 // This is the layout the size would pick unaided. Only non-Campaign kinds are
                 // forced, and only forced kinds are undone below.
                 var kind = InterfaceLayout.ChooseFor(width, height, float.PositiveInfinity, false);
-                if (kind != InterfaceLayout.Kind.Campaign) InterfaceLayout.Force(kind);
+                if (kind != InterfaceLayout.Kind.Desktop) InterfaceLayout.Force(kind);
                 yield return Frames(6);
                 yield return AtSize(width, height, 1f, () => Frames(6));
                 // Campaign was never forced, so there is no capture or force to undo.
-                if (kind == InterfaceLayout.Kind.Campaign) continue;
+                if (kind == InterfaceLayout.Kind.Desktop) continue;
                 hud.PhoneCaptureReset();
                 // The force is cleared so the next size starts from its own choice, not the last
                 // forced kind.
@@ -108,6 +108,8 @@ namespace Torlavex.Play
             // offer 42.
             int own = BuildInfo.Staging.GetValueOrDefault();
             SetLaunch(false);
+            // A platform's entry: the offered build.
+            JObject Marker() => new JObject { ["version"] = "dev-20261127-c71c418f", ["staging"] = own + 1, ["commit"] = "c71c418f0653a9dd913f6196c0fe47fa00cca294" };
             // Resetting all three checkers means the Pending checks below reflect only this reply.
             UpdateCheck.ResetForTest();
             ServerVersionNotice.ResetForTest();

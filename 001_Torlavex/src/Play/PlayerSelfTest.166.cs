@@ -24,6 +24,7 @@ namespace Torlavex.Play
     private IEnumerator DevGroupsTest()
     {
       var hud = bootstrap.Interface;
+      Button TreeStepButton(string action) => hud.InterfaceRoot.Q<Button>(className: "plants-tree-" + action);
       var controller = bootstrap.Controller;
       var panelElement = hud.DevPanelElement;
       // Computed once and used only in the all-pull-outs step, to decide whether the Animals
@@ -159,7 +160,7 @@ namespace Torlavex.Play
             $"it holds Reset panel sizes and the pouch toggle, labelled by what it does ({resetPouch?.text})");
       Check(interfacePanel.Q<Toggle>("action-speed-x10") == null,
             "Interface no longer holds Action speed ×10: it is in Gameplay");
-      CheckPullOutFits("Interface", interfacePanel);
+      CheckInside(interfacePanel, "Interface");
 
       // Any of these switches that is found is named in the message.
       var engineering = new[] { "selection-counts-at-once", "selection-outline-at-once",
@@ -227,7 +228,7 @@ namespace Torlavex.Play
         expectedResets.Add("Reset new-player state…");
         Check(resetButtons.SequenceEqual(expectedResets),
               $"it holds the clear and reset actions ({string.Join(" | ", resetButtons)})");
-        CheckPullOutFits("Reset", resetContent);
+        CheckInside(resetContent, "Reset");
 
         // This only opens the confirmation; CloseDialogsForTest dismisses it without confirming.
         yield return Activate(resetContent.Q<Button>(className: "clear-fences"), "Clear all fences…");

@@ -46,6 +46,8 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         InterfaceLayout.Kind? kind = InterfaceLayout.Forced;
         bool ownDevBar = hud.DevBarOwnSize;
         var devBar = hud.PanelScaleOf("devbar");
+        // Puts the dev bar back at the scale it had, when it had one of its own.
+        static void Ensure(Hud hud, bool own, float scale) { if (own) hud.SetPanelScale("devbar", scale, false); else hud.ResetPanelScale("devbar", false); }
 
         (int width, int height)[] targets = DevSurfaceSizes;
         for (int index = 0; index < targets.Length; index++)
@@ -58,9 +60,9 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
                 InterfaceLayout.Simulate(null);
                 // ownSized takes the config's values away for the measured
                 // rect, so it has to come back for every resize
-                InterfaceLayout.Force(InterfaceLayout.Kind.OwnSized);
+                InterfaceLayout.Force(InterfaceLayout.Kind.Desktop);
                 if (largest)
-                    hud.SetPanelScale("devbar", WeatherHoldSeconds, persist: false);
+                    hud.SetPanelScale("devbar", WeatherHoldSeconds, save: false);
                 else
                     Ensure(hud, ownDevBar, devBar);
                 hud.ForceRefresh();

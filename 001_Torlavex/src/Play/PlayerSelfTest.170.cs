@@ -21,6 +21,8 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        // The widest label a kit can give: the largest staging number it takes.
+        static readonly string LongestKitLabel = KitLabel.Parse(new JObject { ["staging"] = 999999 }, "dev").Label;
 
         /// <summary>
         /// Nearly every step acts and then yields before it reads the interface back, so a new step
