@@ -34,7 +34,7 @@ private IEnumerator FailureTest() {
 	List<Button> buttons=null;
 	// Re-read on every call, so each check sees the current Hud rather than one taken at the
 	// start.
-	Hud Dialog()=> bootstrap.Hud;
+	Hud Dialog()=> bootstrap.Interface;
 	// Reads buttons, which stays null until the dialog's buttons are queried, so this must not run
 	// before then; with no match it returns null, and the is {} tests below skip that step.
 	Button DialogButton(string text)=> buttons.FirstOrDefault(b=> b.text==text);
@@ -157,8 +157,8 @@ private IEnumerator FailureTest() {
 		string gap;
 		switch(VersionGap.Compare(appRuleset,"pac-flight-272"))
 		{
-		case VersionGap.Direction.Behind:gap="older than the world server";break;
-		case VersionGap.Direction.Ahead:gap="newer than the world server";break;
+		case VersionGap.Direction.AppOlder:gap="older than the world server";break;
+		case VersionGap.Direction.AppNewer:gap="newer than the world server";break;
 		default:gap="different versions of the game rules";break;
 		}
 		Check(details.Contains(gap) && details.Contains($"plays ruleset {appRuleset}") && details.Contains("the world server plays pac-flight-272"),$"the dialog says the app is {gap}, with both rulesets");

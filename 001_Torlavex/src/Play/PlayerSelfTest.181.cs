@@ -221,7 +221,7 @@ public sealed partial class PlayerSelfTest
 			// pressed Collect.
 			compare.chosen = planted.Take(2).Select(p => (p.Item1.index, p.Item2)).ToList();
 			var third = (planted[2].Item1.index, planted[2].Item2);
-			compare.controller.SetDecorTool(DecorTool.Remove);
+			compare.controller.SetDecorTool(DecorTool.Edit);
 			compare.controller.SelectDecorManyForTest(compare.chosen);
 			ui.ForceRefresh();
 			yield return Frames(4);

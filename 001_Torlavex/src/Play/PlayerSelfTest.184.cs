@@ -36,7 +36,7 @@ namespace Torlavex.Play {
       if (reset == null) yield break;
       Check(reset.enabledInHierarchy,
         $"Reset map to default… is enabled (site {hud.SiteMode}, traveling {bootstrap.Director?.Traveling}, connected {controller.Session?.Connected})");
-      yield return WaitFor(() => hud.DevConnected, 5);
+      yield return WaitFor(() => controller.Session?.Connected == true, 5);
       // DeepClone detaches the pouch, so the later DeepEquals compares against the state before
       // the click and not a live token.
       var pouchBefore = controller.SeedBank?["pouch"]?.DeepClone();

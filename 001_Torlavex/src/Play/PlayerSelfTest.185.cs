@@ -45,7 +45,7 @@ namespace Torlavex.Play
             // Leaving here without a world still restores the god flag first, as the economy exit
             // below does.
             if (bootstrap.View?.World == null) { if (god) ProgressionState.SetGod(true); yield break; }
-            yield return WaitFor(() => GameplayConfig.God(bootstrap.World), 15f);
+            yield return WaitFor(() => GameplayConfig.God(World), 15f);
             Check(!GameplayConfig.God(World), "the world plays the economy (start the authority with dev-authority.mjs start --features progression)");
             if (GameplayConfig.God(World)) { if (god) ProgressionState.SetGod(true); yield break; }
             // Thirty frames pass before the switch classes are read, so they are read from a
@@ -79,8 +79,8 @@ namespace Torlavex.Play
                 foreach (var entry in wanted)
                     controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = entry.id, ["amount"] = 8 });
                 // Polls for up to 10 s until every wanted species has an allotment.
-                yield return WaitFor(() => wanted.All(entry => controller.FindAllotment(entry.id) is not null), 10f);
-                Check(wanted.All(entry => controller.FindAllotment(entry.id) is not null), $"-frame5Seeds gave seeds of all {wanted.Count} species");
+                yield return WaitFor(() => wanted.All(entry => SiteViewModel.Build(controller).Pouch.Any(slot => slot.Species == entry.id)), 10f);
+                Check(wanted.All(entry => SiteViewModel.Build(controller).Pouch.Any(slot => slot.Species == entry.id)), $"-frame5Seeds gave seeds of all {wanted.Count} species");
             }
             // Capture is reset and the HUD is forced to refresh, so the box, corner and edge
             // checks below read a fresh arrangement rather than one left from earlier steps.
@@ -211,7 +211,7 @@ namespace Torlavex.Play
                 // The state is kept so both taps are judged against the start; the second tap only
                 // waits for the old state to return and records no check.
                 bool binWas = bootstrap.Controller.CompostOn;
-                yield return TapInterface(binButton, "the compost arrow, below the strip", at: binPoint);
+                yield return TapInterface(binButton, "the compost arrow, below the strip", panelPoint: binPoint);
                 yield return WaitFor(() => bootstrap.Controller.CompostOn != binWas, 5f);
                 Check(bootstrap.Controller.CompostOn != binWas, "a tap there turns the compost bin");
                 yield return TapInterface(binButton, "the compost arrow again");
@@ -220,7 +220,7 @@ namespace Torlavex.Play
             // Assign opens the pouch list and the Close tab closes it; Assign and Brush hide
             // while the list shows
             var assign = hud.Frame5AssignForTest;
-            CheckFrame5PouchStrip("rest", plannedRow: 5);
+            CheckFrame5PouchStrip("rest", slots: 5);
             yield return TapInterface(assign, "Assign");
             // Assign must hide first, then six frames pass before the list itself is awaited.
             yield return WaitFor(() => !PlayerSelfTest.Frame5Shows(assign), 3f);
@@ -239,7 +239,7 @@ namespace Torlavex.Play
                 InterfaceLayout.Simulated?.Height ?? hud.InterfaceRoot.worldBound.height,
                 InterfaceLayout.SafeInsets(hud.Panel.scale), InterfaceLayout.CornerRadius(hud.Panel.scale),
                 InterfaceLayout.Tablet, dogs: hud.Frame5DogsShownForTest, map: hud.Frame5MapShownForTest),
-                InterfaceLayout.Tablet);
+                InterfaceLayout.Tablet, hud.InterfaceRoot.Q("frame-slot-9") != null);
             // Left edge and bottom must match within ClickRiseRatio, while the top is only kept
             // from rising above the plan's top, so a shorter list still passes.
             Check(Mathf.Abs(listBox.x - planList.x) <= ClickRiseRatio && Mathf.Abs(listBox.yMax - planList.yMax) <= ClickRiseRatio && listBox.yMin >= planList.yMin - ClickRiseRatio,

@@ -130,7 +130,7 @@ namespace Torlavex.Play {
 				}
 				var before = option.Get();
 				float wanted;
-				if (option.Type == GraphicsOption.Kind.Switch) {
+				if (option.Type == GraphicsOption.Kind.Toggle) {
 					// Get is read as on above 0.5, so the switch is flipped by a real pointer
 					// click.
 					wanted = before > 0.5f ? 0f : 1f;
@@ -148,7 +148,7 @@ namespace Torlavex.Play {
 					slider.value = wanted;
 				}
 				yield return Frames(3);
-				var unit = option.Applies == GraphicsOption.Effect.NextSiteLoad ? " (stored for the next site load)" : " at once";
+				var unit = option.Applies == GraphicsOption.Effect.NextSite ? " (stored for the next site load)" : " at once";
 				var after2 = option.Get();
 				// The tolerance is half a step, never below 0.01; a step of 0.25 allows 0.125.
 				Check(Mathf.Abs(after2 - wanted) <= Mathf.Max(0.01f, option.Step / 2),
@@ -170,7 +170,7 @@ namespace Torlavex.Play {
 			Check(clicked, "the pointer reaches Restore defaults");
 			yield return Frames(3);
 			// Every switch without a WhyUnavailable reason must read off after the restore.
-			var leftOn = GraphicsOptions.All.Where(o => o.Type == GraphicsOption.Kind.Switch && o.WhyUnavailable is null && o.Get() > 0.5f).Select(o => o.Id).ToList();
+			var leftOn = GraphicsOptions.All.Where(o => o.Type == GraphicsOption.Kind.Toggle && o.WhyUnavailable is null && o.Get() > 0.5f).Select(o => o.Id).ToList();
 			Check(leftOn.Count == 0, $"Restore defaults returns every switch to the game's default ({GraphicsOptions.All.Count(o => o.WhyUnavailable is null)} switches; wrong: {string.Join(", ", leftOn)})");
 			// With no lighting object this check passes; otherwise both the hour and whether time
 			// advances must match the defaults.

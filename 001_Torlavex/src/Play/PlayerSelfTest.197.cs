@@ -253,7 +253,7 @@ namespace Torlavex.Play
                     yield return PlayerClick(hud.WeatherCellForTest("graphics-weather-world"), "the World cell");
                     // Choosing World restores the Follow choice, so later steps run under the
                     // world's own weather.
-                    Check(seasons.WeatherChoice == SiteSeasons.SkyChoice.Follow, "the World cell goes back to the world's weather");
+                    Check(seasons.WeatherChoice == SiteSeasons.SkyChoice.World, "the World cell goes back to the world's weather");
                 }
 
                 // Opened again, the Dev panel stands left of the pull-out.
