@@ -697,7 +697,7 @@ namespace Torlavex.Play
             }
 
             // --- Space with a hex selected goes to it ---
-            float FromOpen(SiteData.Cell cell) => Vector2.Distance(CellCenter(cell), open.Item1);
+            float FromOpen(SiteData.Cell cell) => Vector2.Distance(new Vector2(cell.x, cell.z), open.Item1);
             // Picks the nearest cell without a pasture whose centre lies more than 3 m from the
             // open spot, so selecting it gives Space somewhere to go.
             SiteData.Cell second = bootstrap.Site.cells

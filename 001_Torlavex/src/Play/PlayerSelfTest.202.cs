@@ -123,7 +123,7 @@ namespace Torlavex.Play
                 // before part and an after part.
                 before = recorder.Written;
                 var chimes = glint.Sounded;
-                glint.Play(at);
+                glint.Play(at, null);
                 // The Sounded counter must rise by exactly one, which shows that Play gave the
                 // chime a voice.
                 Check(glint.Sounded == chimes + 1,
@@ -236,6 +236,18 @@ namespace Torlavex.Play
                 RenderPipelineManager.beginCameraRendering -= me.HoldEye;
                 for (var i = 0; i < documents.Count; i++)
                     documents[i].rootVisualElement.style.display = styles[i];
+            }
+        }
+
+        /// <summary>Holds the view's eye at the given stand for every render of it.</summary>
+        private sealed class HeldPictureController
+        {
+            public Vector3? stand;
+            public Transform eye;
+
+            internal void HoldEye(ScriptableRenderContext context, Camera rendered)
+            {
+                if (stand is { } at && rendered.transform == eye) eye.position = at;
             }
         }
     }

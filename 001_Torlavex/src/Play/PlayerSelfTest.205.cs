@@ -111,7 +111,7 @@ namespace Torlavex.Play
             // Server pickers are opened with do-nothing callbacks and destroyed directly rather
             // than through Back. The six frames let the destroyed object leave before the next one
             // opens.
-            foreach (var purpose in new[] { ServerPicker.Purpose.Connect, ServerPicker.Purpose.Host })
+            foreach (var purpose in new[] { ServerPicker.Purpose.FirstLaunch, ServerPicker.Purpose.Settings })
             {
                 var picker = ServerPicker.Open(purpose, null, _ => { }, () => { });
                 yield return Frames(15);
@@ -122,8 +122,13 @@ namespace Torlavex.Play
 
             // These local functions capture hud and layout, so every shot in this test carries the
             // same layout label.
-            IEnumerator Shot(string name) => InstructionShot(hud, layout, name);
-            IEnumerator Back() => BackToField(hud);
+            IEnumerator Shot(string name) => SaveWindow($"instructions-{layout}-{name}");
+            // Closes whatever is open and gives the field a few frames back.
+            IEnumerator Back()
+            {
+                hud.CloseDialogsForTest();
+                yield return Frames(6);
+            }
             bool Shows(string name) => hud.InterfaceRoot?.Q(name) is VisualElement element && Displayed(element);
         }
 

@@ -58,7 +58,7 @@ namespace Torlavex.Play
             yield return WaitFor(() => hud.TeachCardForTest != null, 2f);
             // With no card, this is a zero Rect, which only appears in the message.
             Rect paperAfter = hud.TeachCardForTest?.worldBound ?? default;
-            int reaching = LessonGapsClearOfCardCount();
+            int reaching = hud.TeachGapsForTest.Count(gap => !gap.Overlaps(paperAfter));
             // Both are needed: at least one line drawn, and at least one gap that lies clear of
             // the card.
             Check(
@@ -292,6 +292,16 @@ namespace Torlavex.Play
             Application.targetFrameRate = savedRate;
             QualitySettings.vSyncCount = savedVsync;
             yield return SetAnimalsFrozen(false, "level colour");
+        }
+
+        /// <summary>Sets the camera on the copy's centre from the given side and distance, with the field of view
+        /// it had and a near clip of 5% of the distance.</summary>
+        static void AimAtLevelColourCopy(Camera camera, float fov, float nearClip, LodCheckCapture.Placed copy, float distance, Vector3 from)
+        {
+            Vector3 eye = copy.center + from.normalized * distance;
+            camera.fieldOfView = fov;
+            camera.nearClipPlane = Mathf.Clamp(distance * 0.05f, 0.02f, nearClip);
+            camera.transform.SetPositionAndRotation(eye, Quaternion.LookRotation(copy.center - eye, Vector3.up));
         }
     }
 }
