@@ -165,7 +165,7 @@ namespace Torlavex.Play
                         var copy = LodCheckCapture.Add(bootstrap, plant, place, age);
                         // This local function captures this copy, along with the saved field of
                         // view and near clip, for use by LevelColourViews.
-                        void Aim(float distance, Vector3 from) => AimAtLevelColourCopy(camera, fov, nearClip, copy, distance, from);
+                        void Aim(float distance, Vector3 from) => new LodAim { copy = copy, lens = new LodLens { camera = camera, fov = fov, nearClip = nearClip } }.Aim(distance, from);
 
                         int levels = plant.variants[copy.variant].stages[copy.stage].lods.Count;
                         // Only stages before the last get a suffix. With 4 stages, index 1 becomes
@@ -294,14 +294,5 @@ namespace Torlavex.Play
             yield return SetAnimalsFrozen(false, "level colour");
         }
 
-        /// <summary>Sets the camera on the copy's centre from the given side and distance, with the field of view
-        /// it had and a near clip of 5% of the distance.</summary>
-        static void AimAtLevelColourCopy(Camera camera, float fov, float nearClip, LodCheckCapture.Placed copy, float distance, Vector3 from)
-        {
-            Vector3 eye = copy.center + from.normalized * distance;
-            camera.fieldOfView = fov;
-            camera.nearClipPlane = Mathf.Clamp(distance * 0.05f, 0.02f, nearClip);
-            camera.transform.SetPositionAndRotation(eye, Quaternion.LookRotation(copy.center - eye, Vector3.up));
-        }
     }
 }

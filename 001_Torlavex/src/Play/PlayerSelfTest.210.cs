@@ -43,19 +43,19 @@ namespace Torlavex.Play
             }
 
             bool frameLog = LaunchArguments.Has("-levelColourFrames"), saving = LaunchArguments.Has("-selfTestCaptures") && !frameLog;
-            RectInt traceBox = default;
-            Color32[] drawn = null;
+            // The hour, the isolation of the subject's group and the settled drawings, with the traced box and the last drawing.
+            var shot = new LevelColourShot { keepGroup = keepGroup, test = this, frameLog = frameLog, row = row, camera = camera, saving = saving };
             var span = radius > 0f ? radius : bounds.extents.magnitude;
             // Sets the distance at which the subject's span fills switchSize / margin of the half
             // view. With a span of 2 m, a 60° field of view (tan 30° ≈ 0.577), switchSize 0.1 and
             // margin 1, the distance is 2 / 0.0577 ≈ 34.6 m.
             float distance = span / (Mathf.Tan(camera.fieldOfView * 0.5f * Mathf.Deg2Rad) * switchSize / row.margin);
-            ToggleAvailable(true);
+            shot.Isolate(true);
             var hours = row.hours ?? LevelColourHours;
             for (int i = 0; i < hours.Length; i++)
             {
                 var hour = hours[i];
-                DialHour(hour);
+                shot.SetHour(hour);
                 // Negating the sun's forward gives the direction toward the sun, and flatSun is
                 // its horizontal part. With the sun straight overhead it normalizes to zero.
                 var worldDown = -RenderSettings.sun.transform.forward;
@@ -92,7 +92,7 @@ namespace Torlavex.Play
                         yield return ExposureSettle.Until(camera, bootstrap.Lighting);
                         // The trace box is taken after the exposure settles, so the warm-up reads
                         // only this region of the settled view.
-                        traceBox = LevelColourBox(camera, bounds);
+                        shot.traceBox = LevelColourBox(camera, bounds);
                         // The warm-up forces the finer level and runs frames until the image stops
                         // moving, so later passes do not measure a view that is still streaming in
                         // or fading.
@@ -118,9 +118,9 @@ namespace Torlavex.Play
                             // LevelColourStillSeconds seconds without movement.
                             for (; at < LevelColourSettleMost && !held; at++)
                             {
-                                DialHour(hour);
+                                shot.SetHour(hour);
                                 bool read = frameLog || at % LevelColourStillEvery == 0;
-                                var image = LevelColourFrame(camera, read, traceBox);
+                                var image = LevelColourFrame(camera, read, shot.traceBox);
                                 if (read && (still == null || LevelColourMoved(image, still)))
                                 {
                                     still = image;
@@ -159,14 +159,14 @@ namespace Torlavex.Play
                         // Passes run in a fixed order: finer, coarser, finer again, then finer
                         // with false, which serves as the ground for the mask and for every mean.
                         // The repeat pass is tagged only when frames are logged.
-                        yield return LevelColourSettled(row.finer, true, hour, tag + "-finer", view + " finer", row.warmUp ? 1 : 0);
-                        finer = drawn;
-                        yield return LevelColourSettled(row.coarser, true, hour, tag + "-coarser", view + " coarser", 0);
-                        coarser = drawn;
-                        yield return LevelColourSettled(row.finer, true, hour, frameLog ? tag + "-again" : null, view + " again", 0);
-                        again = drawn;
-                        yield return LevelColourSettled(row.finer, false, hour, tag + "-ground", view + " ground", 0);
-                        ground = drawn;
+                        yield return shot.Shoot(row.finer, true, hour, tag + "-finer", view + " finer", row.warmUp ? 1 : 0);
+                        finer = shot.drawn;
+                        yield return shot.Shoot(row.coarser, true, hour, tag + "-coarser", view + " coarser", 0);
+                        coarser = shot.drawn;
+                        yield return shot.Shoot(row.finer, true, hour, frameLog ? tag + "-again" : null, view + " again", 0);
+                        again = shot.drawn;
+                        yield return shot.Shoot(row.finer, false, hour, tag + "-ground", view + " ground", 0);
+                        ground = shot.drawn;
 
                         probe = null;
                         // Leaf cards are collected only when the row asks for the leaf-optics
@@ -187,8 +187,8 @@ namespace Torlavex.Play
                             {
                                 card.material.SetFloat("_LeafPart", 0f);
                             }
-                            yield return LevelColourSettled(row.coarser, true, hour, tag + "-probe", null, 0);
-                            probe = drawn;
+                            yield return shot.Shoot(row.coarser, true, hour, tag + "-probe", null, 0);
+                            probe = shot.drawn;
                             foreach (var (material, leafPart) in leafCards)
                             {
                                 material.SetFloat("_LeafPart", leafPart);
@@ -202,8 +202,8 @@ namespace Torlavex.Play
                         if (row.coarse == "card" && Shader.GetGlobalFloat(FlowerCopies.CardSpreadOffId) < 0.5f)
                         {
                             Shader.SetGlobalFloat(FlowerCopies.CardSpreadOffId, 1f);
-                            yield return LevelColourSettled(row.coarser, true, hour, tag + "-onesurface", null, 0);
-                            oneSurface = drawn;
+                            yield return shot.Shoot(row.coarser, true, hour, tag + "-onesurface", null, 0);
+                            oneSurface = shot.drawn;
                             Shader.SetGlobalFloat(FlowerCopies.CardSpreadOffId, 0f);
                         }
 
@@ -341,7 +341,7 @@ namespace Torlavex.Play
             }
 
             // Ends the forced-hour mode and hands lighting back to the world hour.
-            ToggleAvailable(false);
+            shot.Isolate(false);
             bootstrap.Lighting?.FollowWorldHour();
         }
 
@@ -353,6 +353,18 @@ namespace Torlavex.Play
             try
             {
                 var setPass = Unity.Profiling.ProfilerRecorder.StartNew(Unity.Profiling.ProfilerCategory.Render, "SetPass Calls Count", 1, Unity.Profiling.ProfilerRecorderOptions.SumAllSamplesInFrame | Unity.Profiling.ProfilerRecorderOptions.WrapAroundWhenCapacityReached);
+                // Logs the mean draw and set-pass calls of thirty frames.
+                IEnumerator ShadowPass(string what)
+                {
+                    long calls = 0, passes = 0;
+                    for (int frame = 0; frame < 30; frame++)
+                    {
+                        yield return null;
+                        calls += drawCalls.LastValue;
+                        passes += setPass.LastValue;
+                    }
+                    Debug.Log($"SelfTest: round art {what}: {calls / 30} draw calls, {passes / 30} set-pass calls a frame");
+                }
                 try
                 {
                     var root = bootstrap.Interface.InterfaceRoot;
