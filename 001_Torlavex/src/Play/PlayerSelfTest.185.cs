@@ -79,8 +79,8 @@ namespace Torlavex.Play
                 foreach (var entry in wanted)
                     controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = entry.id, ["amount"] = 8 });
                 // Polls for up to 10 s until every wanted species has an allotment.
-                yield return WaitFor(() => wanted.All(entry => SiteViewModel.Build(controller).Pouch.Any(slot => slot.Species == entry.id)), 10f);
-                Check(wanted.All(entry => SiteViewModel.Build(controller).Pouch.Any(slot => slot.Species == entry.id)), $"-frame5Seeds gave seeds of all {wanted.Count} species");
+                yield return WaitFor(() => wanted.All(entry => Torlavex.Presentation.SiteViewModel.Build(controller).Pouch.Any(slot => slot.Species == entry.id)), 10f);
+                Check(wanted.All(entry => Torlavex.Presentation.SiteViewModel.Build(controller).Pouch.Any(slot => slot.Species == entry.id)), $"-frame5Seeds gave seeds of all {wanted.Count} species");
             }
             // Capture is reset and the HUD is forced to refresh, so the box, corner and edge
             // checks below read a fresh arrangement rather than one left from earlier steps.

@@ -268,7 +268,7 @@ namespace Torlavex.Play
         // walking into the placed gazebo from the path and from behind, then its roof
         private IEnumerator GazeboTest()
         {
-            var walk = new GazeboWalk();
+            var walk = new RoomWalk();
             walk.camera = bootstrap.CameraController;
             yield return AwaitPlacedGazebo();
 
@@ -285,15 +285,15 @@ namespace Torlavex.Play
             var design = PropDesigns.OctagonGazebo;
             // An obstacle blocking the middle of the floor would stop the walk short and spoil the
             // distance checks below.
-            Check(!walk.camera.Obstacles.Any(walk.BlocksMiddle), "nothing blocks the eye-level camera in the middle of the gazebo's floor");
+            Check(!walk.camera.Obstacles.Any(walk.EnclosesCentre), "nothing blocks the eye-level camera in the middle of the gazebo's floor");
             // stand gives the eye-level standing height at an x, z point, and is used below to
             // measure the floor's height.
             walk.stand = walk.camera.StandFeet;
 
             foreach (bool fromPath in new[] { true, false })
             {
-                var pass = new WalkPass();
-                pass.walk = walk;
+                var pass = new FloorSamples();
+                pass.room = walk;
                 // The front pass starts 4.5 m out along the facing and the back pass 4 m behind
                 // it, both turned toward the centre and framed 4 m above the ground.
                 Vector2 start = walk.centre + facing * (fromPath ? 4.5f : -4f);
@@ -309,12 +309,12 @@ namespace Torlavex.Play
                 pass.onFloor = 0;
                 var window = new CameraWindow(2f);
                 InputSystem.QueueStateEvent(keyboard, new KeyboardState(Key.W));
-                yield return During(window, pass.TrackWalk);
+                yield return During(window, pass.Sample);
 
                 InputSystem.QueueStateEvent(keyboard, default(KeyboardState));
                 yield return Frames(3);
 
-                float ended = Vector2.Distance(walk.FootAt(), walk.centre);
+                float ended = Vector2.Distance(walk.CameraAt(), walk.centre);
                 // The floor's height is the standing height at the centre minus the ground height
                 // there; it should match the design's FloorHeight.
                 float floor = walk.stand(walk.centre.x, walk.centre.y) - bootstrap.GroundY(walk.centre.x, walk.centre.y);
@@ -380,7 +380,7 @@ namespace Torlavex.Play
 
             public Vector2 facing;
 
-            public List<Vector2> floorRing;
+            public Vector2[] floorRing;
 
             public EyeLevel.Roof roof;
 
@@ -395,6 +395,79 @@ namespace Torlavex.Play
             /// otherwise.
             /// </summary>
             public string tag;
+
+            internal string Tagged(string text) => tag + text;
+
+            internal float FromCentre(Vector2 p) => Vector2.Distance(p, centre);
+
+            // A floor corner on the ground, as a walk floor takes it: site x, height, site z.
+            internal Vector3 FloorPoint(Vector2 p) => new Vector3(p.x, owner.bootstrap.GroundY(p.x, p.y), p.y);
+
+            internal void PlaceAt(Vector2 at, Vector2 toward, float distance, float pitch) =>
+                camera.Frame(SiteFrame.ToUnity(at.x, owner.bootstrap.GroundY(at.x, at.y) + 4f, at.y), distance, pitch, gga(toward));
+
+            // One notch of the wheel out, at the parked mouse.
+            internal void WheelOut() => InputSystem.QueueStateEvent(owner.mouse, new MouseState { position = mouseAt, scroll = new Vector2(0f, -1f) });
+
+            Vector2 At() => owner.FlatXZ(camera.transform.position);
+
+            // How far the eye is into the roof over it (negative below), or null outside it.
+            internal float? IntoRoof() => camera.RoofOver() is { } over ? camera.transform.position.y - over.Underside(At()) : null;
+
+            /// <summary>
+            /// The jump in the entrance, the wheel inside and the walk in through the entrance, each
+            /// measured into scenes; filmed into the capture folder when film is set.
+            /// </summary>
+            internal IEnumerator PlayScenes(GazeboScenes scenes, bool film)
+            {
+                var frames = film ? new FilmFrames(owner, CaptureDirectory, before ? "gazebo-before" : "gazebo-after") : null;
+                frames?.Begin();
+                float rim = roof.Ring.Max(FromCentre);
+                Vector2 entrance = centre + facing * (rim - 0.3f);
+                PlaceAt(entrance, centre - entrance, 3f, 0.04f);
+                yield return Frames(6);
+                float rest = camera.transform.position.y;
+                scenes.JumpRoom = roof.Underside(At()) - rest;
+                InputSystem.QueueStateEvent(owner.keyboard, new KeyboardState(Key.Space));
+                var window = new CameraWindow(1.2f);
+                yield return During(window, () =>
+                {
+                    InputSystem.QueueStateEvent(owner.keyboard, default(KeyboardState));
+                    scenes.JumpLift = Mathf.Max(scenes.JumpLift, camera.transform.position.y - rest);
+                    if (IntoRoof() is float into) { scenes.JumpFrames++; scenes.JumpWorst = Mathf.Max(scenes.JumpWorst, into); }
+                });
+                scenes.JumpSlow = window.TooSlow;
+
+                PlaceAt(centre, facing, 3f, 0.04f);
+                yield return Frames(6);
+                window = new CameraWindow(2f);
+                yield return During(window, () =>
+                {
+                    WheelOut();
+                    if (IntoRoof() is float into) { scenes.ZoomFrames++; scenes.ZoomWorst = Mathf.Max(scenes.ZoomWorst, into); }
+                });
+                InputSystem.QueueStateEvent(owner.mouse, new MouseState { position = mouseAt });
+                scenes.ZoomDistance = camera.Distance;
+                scenes.ZoomSlow = window.TooSlow;
+
+                Vector2 start = centre + facing * (rim + 3f);
+                PlaceAt(start, centre - start, 3f, 0.04f);
+                yield return Frames(6);
+                int heard = footsteps != null ? footsteps.Counts.Sum() : 0;
+                InputSystem.QueueStateEvent(owner.keyboard, new KeyboardState(Key.W));
+                window = new CameraWindow(2.5f);
+                yield return During(window, () =>
+                {
+                    int now = footsteps != null ? footsteps.Counts.Sum() : 0;
+                    if (now > heard && footsteps.Last is { } last)
+                        scenes.Steps.Add((last.Item2, EyeLevel.Inside(floorRing, last.Item1.Point)));
+                    heard = now;
+                });
+                InputSystem.QueueStateEvent(owner.keyboard, default(KeyboardState));
+                scenes.WalkSlow = window.TooSlow;
+                yield return Frames(6);
+                frames?.End();
+            }
         }
 
         private sealed partial class MiddleJump
@@ -407,6 +480,19 @@ namespace Torlavex.Play
             public float lift;
 
             public bool released;
+
+            // Lets go of Space once the jump is queued, and keeps the highest rise of the feet over the floor.
+            internal void TrackJump()
+            {
+                if (!released)
+                {
+                    InputSystem.QueueStateEvent(run.owner.keyboard, default(KeyboardState));
+                    released = true;
+                }
+                var walk = run.camera.Walk;
+                var (x, z) = SiteFrame.FromUnity(run.camera.transform.position);
+                if (walk.Airborne) lift = Mathf.Max(lift, walk.Feet - run.camera.StandFeet(x, z));
+            }
         }
 
         private sealed partial class EntranceRun
@@ -442,43 +528,27 @@ namespace Torlavex.Play
             public int jerks;
 
             public bool jumped;
-        }
 
-        private sealed partial class GazeboWalk
-        {
-            public CameraControl.SiteCameraController camera;
-
-            public Vector2 centre;
-
-            /// <summary>
-            /// Takes x and z and returns the height at which the eye-level camera stands there.
-            /// </summary>
-            public System.Func<float, float, float> stand;
-        }
-
-        private sealed partial class WalkPass
-        {
-            public GazeboWalk walk;
-
-            public CameraTrack track;
-
-            /// <summary>
-            /// The nearest distance to the gazebo's middle reached during the pass.
-            /// </summary>
-            public float closest;
-
-            /// <summary>
-            /// The lowest and highest eye heights above the floor, counted only on floor frames.
-            /// </summary>
-            public float lowest;
-
-            public float highest;
-
-            /// <summary>
-            /// The number of frames spent on the floor; the eye-height range means nothing if it is
-            /// zero.
-            /// </summary>
-            public int onFloor;
+            // Jumps once the run reaches the roof's rim, and counts the head's steps and how far it goes into the roof.
+            internal void TrackRunningJump()
+            {
+                var (x, z) = SiteFrame.FromUnity(run.camera.transform.position);
+                if (!jumped && run.FromCentre(new Vector2(x, z)) < rim)
+                {
+                    InputSystem.QueueStateEvent(run.owner.keyboard, new KeyboardState(Key.W, Key.Space));
+                    jumped = true;
+                }
+                float y = run.camera.transform.position.y;
+                float step = Mathf.Abs(y - lastY);
+                worstStep = Mathf.Max(worstStep, step);
+                if (step > 0.25f) jerks++;
+                lastY = y;
+                if (run.IntoRoof() is float into)
+                {
+                    measured++;
+                    worstInto = Mathf.Max(worstInto, into);
+                }
+            }
         }
     }
 }
