@@ -127,7 +127,7 @@ namespace Torlavex.Play
                 if (palette != null)
                 {
                     Check(view.Decor.SprayMaterialsForTest(cell.index, n)
-                            .Any(m => m != null && m.GetColor("_TipColor") == palette[0]),
+                            .Any(m => m != null && m.GetColor("_TipColor") == palette.Petal?.Base),
                         $"{species0} palette {p} draws its own colours");
                 }
                 // The far dot takes the palette's first colour.
