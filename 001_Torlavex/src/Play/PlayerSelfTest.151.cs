@@ -144,6 +144,15 @@ namespace Torlavex.Play {
         IEnumerator CowsTest()
         {
             var t = new WalkerBookkeeping(bootstrap);
+            Vector2 Planar(GameObject cow) => FlatXZ(cow.transform.position);
+            // The herd's pictures, framed on its middle; only with a capture folder.
+            IEnumerator ProtectedReads(string name, float distance, float pitch)
+            {
+                if (CaptureDirectory == null) yield break;
+                t.Frame(distance, pitch);
+                yield return Frames(20);
+                yield return SaveWindow(name);
+            }
             var controller = bootstrap.Controller;
             // The authority's site, and the authority allows the action: not the screen's word for it
             if (!(World?["cows"] is Newtonsoft.Json.Linq.JArray)) { Check(false, "cows: this site has a herd (run with -site ohia-lani)"); yield break; }
@@ -153,7 +162,7 @@ namespace Torlavex.Play {
             // The wait below allows up to 15 s for at least 24 cows to have game objects; fewer
             // ends the test after the check.
             controller.DevAction(new Newtonsoft.Json.Linq.JObject { ["type"] = "debug.cows.gather", ["count"] = 24 });
-            yield return WaitFor(() => bootstrap.View.Cows.Count(c => c.go != null) >= 24, 15f);
+            yield return WaitFor(() => bootstrap.View.Cows.Count(c => c.Root != null) >= 24, 15f);
             var drawn = bootstrap.View.Cows.ToList();
             Check(drawn.Count >= 24, $"cows: the authority packed {24} cows together ({drawn.Count} drawn)");
             if (drawn.Count < 24) yield break;
@@ -161,7 +170,7 @@ namespace Torlavex.Play {
             float packed = Time.realtimeSinceStartup;
             while (Time.realtimeSinceStartup - packed < 3f) yield return null;
             // Start positions keyed by cow id; ToDictionary throws if two drawn cows share an id.
-            var start = drawn.ToDictionary(c => c.id, c => Planar(c.go));
+            var start = drawn.ToDictionary(c => c.Id, c => Planar(c.Root));
             // Centroid of the start positions: cows at (0,0), (3,0) and (0,3) give (1,1).
             t.middle = start.Values.Aggregate(Vector2.zero, (sum, p) => sum + p) / start.Count;
             yield return ProtectedReads("cows-packed-near", 22f, 0.45f);
@@ -176,16 +185,16 @@ namespace Torlavex.Play {
             bool whileDrawn = false;
             // Real time is used, so the watch is unaffected by Time.timeScale.
             while (Time.realtimeSinceStartup - watching < WatchSeconds) {
-                var active = bootstrap.View.Cows.Where(c => c.go != null && c.go.activeInHierarchy).ToList();
+                var active = bootstrap.View.Cows.Where(c => c.Root != null && c.Root.activeInHierarchy).ToList();
                 // Each unordered pair is checked once per frame: 24 active cows give 276 pairs.
                 for (int n = 0; n < active.Count; n++) for (int m = n + 1; m < active.Count; m++) {
-                    var u = active[n].go.transform; var v = active[m].go.transform;
+                    var u = active[n].Root.transform; var v = active[m].Root.transform;
                     // distance is centre to centre on the ground plane; gap comes from
                     // CowBody.Gap, and the final check treats a gap of zero or less as an overlap.
-                    float distance = (Planar(active[n].go) - Planar(active[m].go)).magnitude;
+                    float distance = (Planar(active[n].Root) - Planar(active[m].Root)).magnitude;
                     float gap = Torlavex.Live.CowBody.Gap(u, v);
-                    if (distance < closest) { closest = distance; closestPair = $"{active[n].id} and {active[m].id} at {Time.realtimeSinceStartup - watching:0.0} s"; }
-                    if (gap < narrowest) { narrowest = gap; narrowestPair = $"{active[n].id} and {active[m].id} at {Time.realtimeSinceStartup - watching:0.0} s"; }
+                    if (distance < closest) { closest = distance; closestPair = $"{active[n].Id} and {active[m].Id} at {Time.realtimeSinceStartup - watching:0.0} s"; }
+                    if (gap < narrowest) { narrowest = gap; narrowestPair = $"{active[n].Id} and {active[m].Id} at {Time.realtimeSinceStartup - watching:0.0} s"; }
                 }
                 frames++;
                 // Collects the distinct ids of the motion objects the world reports on cows, so a
@@ -199,7 +208,7 @@ namespace Torlavex.Play {
             }
             // Counts only cows that are still drawn, were present at the start, and ended more
             // than 2 m from where they began.
-            int moved = bootstrap.View.Cows.Count(c => c.go != null && start.TryGetValue(c.id, out var origin) && (Planar(c.go) - origin).magnitude > 2);
+            int moved = bootstrap.View.Cows.Count(c => c.Root != null && start.TryGetValue(c.Id, out var origin) && (Planar(c.Root) - origin).magnitude > 2);
             Debug.Log($"SelfTest: cows: {frames} frames over {WatchSeconds:0} s; closest drawn pair {closest:0.000} m ({closestPair}); smallest body gap {narrowest:0.000} m ({narrowestPair}); {moved} of {drawn.Count} moved more than 2 m; {walking.Count} walk(s)");
             Check(closest >= 2.9f, $"cows: no two drawn cows came closer than {2.9f:0.0} m (closest {closest:0.000} m: {closestPair})");
             Check(narrowest > 0, $"cows: no two cow bodies overlapped (smallest gap {narrowest:0.000} m: {narrowestPair})");
@@ -208,6 +217,90 @@ namespace Torlavex.Play {
             // the herd was packed.
             yield return ProtectedReads("cows-120s-near", 22f, 0.45f);
             yield return ProtectedReads("cows-120s-above", 45f, BoulderNear);
+        }
+
+        /// <summary>The herd's middle, and the camera framed on it.</summary>
+        private sealed class WalkerBookkeeping
+        {
+            readonly SiteBootstrap bootstrap;
+            public Vector2 middle;
+
+            public WalkerBookkeeping(SiteBootstrap bootstrap) { this.bootstrap = bootstrap; }
+
+            internal void Frame(float distance, float pitch)
+            {
+                var camera = bootstrap.CameraController;
+                camera.Frame(SiteFrame.ToUnity(middle.x, bootstrap.GroundY(middle.x, middle.y), middle.y), distance, pitch, camera.Yaw);
+            }
+        }
+
+        /// <summary>
+        /// Traces the camera's yaw every frame from TraceReset until Finish, as (yaw in degrees,
+        /// seconds since the reset, a turn running), and reads the turns out of the trace.
+        /// </summary>
+        private sealed class CornerTurnBookkeeping
+        {
+            readonly SiteBootstrap bootstrap;
+            public List<(float, float, bool)> trace;
+            public bool tracing;
+            float began;
+
+            public CornerTurnBookkeeping(SiteBootstrap bootstrap) { this.bootstrap = bootstrap; }
+
+            internal void TraceReset()
+            {
+                trace.Clear();
+                began = Time.realtimeSinceStartup;
+                if (!tracing) bootstrap.StartCoroutine(Trace());
+                tracing = true;
+            }
+
+            IEnumerator Trace()
+            {
+                var camera = bootstrap.CameraController;
+                while (tracing)
+                {
+                    trace.Add((camera.Yaw * Mathf.Rad2Deg, Time.realtimeSinceStartup - began, camera.TurningThirds));
+                    yield return null;
+                }
+            }
+
+            // Waits for the turn to end, five seconds at most, then three frames more, and stops the trace.
+            internal IEnumerator Finish()
+            {
+                float until = Time.realtimeSinceStartup + 5f;
+                while (bootstrap.CameraController.TurningThirds && Time.realtimeSinceStartup < until) yield return null;
+                yield return Frames(3);
+                tracing = false;
+            }
+
+            /// <summary>
+            /// Frames that moved, the largest step of one frame, the degrees moved against sign,
+            /// and how many separate runs of moving frames there were.
+            /// </summary>
+            internal (int frames, float worst, float direction, int turns) TurnSpan(int sign)
+            {
+                int frames = 0, turns = 0;
+                float worst = 0f, direction = 0f;
+                bool moving = false;
+                for (int i = 1; i < trace.Count; i++)
+                {
+                    float step = Mathf.DeltaAngle(trace[i - 1].Item1, trace[i].Item1);
+                    bool moved = Mathf.Abs(step) > 0.001f;
+                    if (moved)
+                    {
+                        frames++;
+                        worst = Mathf.Max(worst, Mathf.Abs(step));
+                        if (step * sign < 0f) direction += Mathf.Abs(step);
+                        if (!moving) turns++;
+                    }
+                    moving = moved;
+                }
+                return (frames, worst, direction, turns);
+            }
+
+            internal string Describe() => trace.Count == 0 ? "nothing traced"
+                : $"{trace.Count} frames over {trace[trace.Count - 1].Item2:0.00} s, yaw {trace[0].Item1:0.0}° → {trace[trace.Count - 1].Item1:0.0}°, turning in {trace.Count(f => f.Item3)}";
         }
     }
 }
