@@ -35,6 +35,13 @@ namespace Torlavex.Play
             // Each entry is a label, an optional profile name and a width and height; a profile
             // name takes precedence and the numbers are then unused.
             var sizes = DialogSizes();
+            // The dialog drawn at the size, then checked against it.
+            IEnumerator DialogFitsAt(VisualElement dialog, Torlavex.UI.Hud shown, string at, string label)
+            {
+                shown.ForceRefresh();
+                yield return Frames(3);
+                CheckDialogFits(dialog, at, label);
+            }
             // On a touch platform that is not forced to the tablet layout, a whole-window dialog
             // is also drawn at the phone sizes, once with a taller chip row and once without.
             if (playTouch && Torlavex.LaunchArguments.Value("-touchLayout") != "tablet"
@@ -256,26 +263,26 @@ namespace Torlavex.Play
             var deselect = root.Q<Button>("verb-deselect");
             Check(deselect != null && deselect.Q<Label>(null, "verb-key")?.text == "Esc",
                   "Deselect shows Esc");
-            yield return Press(deselect);
+            yield return Press(deselect, "Deselect");
             Check(controller.Selection.Count == 0,
                   "Deselect empties the selection without Esc");
-            yield return Press(hud.VerbButton(Verb.BrushSelect));
+            yield return Press(hud.VerbButton(Verb.Brush), "Add hexes");
             Check(controller.BrushSelect, "the Add hexes button turns Add hexes on");
             // The size is saved so the second press can be shown to turn the brush off without
             // resetting it.
             var size = controller.BrushSize;
-            yield return Press(hud.VerbButton(Verb.BrushSelect));
+            yield return Press(hud.VerbButton(Verb.Brush), "Add hexes");
             Check(!controller.BrushSelect && controller.BrushSize == size,
                   "the Add hexes button again turns it off, as B does, and keeps the size (" + size + " → "
                   + controller.BrushSize + ")");
             // The third press leaves the brush on, so that the Deselect below can be shown to end
             // it.
-            yield return Press(hud.VerbButton(Verb.BrushSelect));
+            yield return Press(hud.VerbButton(Verb.Brush), "Add hexes");
             Check(controller.BrushSelect, "a third click turns it on again");
             Check(root.Q<Button>("mode-size") == null && root.Q<Button>("brush-toggle") == null
                   && root.Q<Button>("mode-cancel") == null, "the action box has no brush row, sizes or Stop");
             yield return Snapshot("discover-04-brush-buttons");
-            yield return Press(root.Q<Button>("verb-deselect"));
+            yield return Press(root.Q<Button>("verb-deselect"), "Deselect");
             Check(!controller.BrushSelect, "Deselect ends Add hexes without Esc");
 
             // The fence line, its Done and Undo, and a right-click-free way to leave the line.
@@ -284,13 +291,13 @@ namespace Torlavex.Play
             // expects.
             controller.ApplySelection(new[] { area.index }, SiteController.SelectOp.Replace, true);
             yield return Frames(2);
-            yield return Press(hud.VerbButton(Verb.Fence));
+            yield return Press(hud.VerbButton(Verb.Fence), "Fence");
             Check(controller.PathActive, "the Fence button with one hex selected starts fencing (\""
                                          + controller.LastProblem + "\")");
             Check(root.Q<Button>("mode-done") != null && root.Q<Button>("mode-undo") != null
                   && root.Q<Button>("mode-build") == null, "the fence line shows Done and Undo, and no Build button");
             yield return Snapshot("discover-05-fence-line-buttons");
-            yield return Press(root.Q<Button>("mode-done"));
+            yield return Press(root.Q<Button>("mode-done"), "Done");
             Check(!controller.PathActive, "Done ends the fence line without a right click");
             SiteController.FenceAroundOpenForTest = null;
 
@@ -306,7 +313,7 @@ namespace Torlavex.Play
                       && root.Q<Button>("verb-deselect") != null,
                       $"a clicked hex's plants show as rows in the action box ({hud.PlantRowsShown.Count()} rows)");
                 yield return Snapshot("discover-07-plant-rows");
-                yield return Press(root.Q<Button>("verb-deselect"));
+                yield return Press(root.Q<Button>("verb-deselect"), "Deselect");
                 Check(controller.Focus == null && controller.Selection.Count == 0, "Deselect empties the selection");
             }
             // Leaves no selection behind for whatever step runs next.
