@@ -103,8 +103,8 @@ namespace Torlavex.Play
          {
             controller.Yaw = v.Item2;
             controller.Pitch = v.Item3;
-            WorldSettings.Instance.WorldDate.SetCoordinateLocation(v.Item4, v.Item5);
-            WeatherController.Instance.ForceUpdate();
+            controller.Target = SiteFrame.ToUnity(v.Item4, bootstrap.GroundY(v.Item4, v.Item5), v.Item5);
+            bootstrap.Lighting?.Apply();
             VegetationRenderer.QueueAll(main);
             main.Render();
          }

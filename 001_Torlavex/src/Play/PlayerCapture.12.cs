@@ -152,6 +152,7 @@ namespace Torlavex.Play
                 // The first sample is dropped, and at least two remain for the report. The p95
                 // index truncates: with 20 samples it is index 19, the same as the max, and with
                 // 40 samples it is index 38.
+                var timber = scene.capture.bootstrap.GetComponentInChildren<TimberEffects>();
                 if (frameMs.Count > 2)
                 {
                     frameMs.RemoveAt(0);

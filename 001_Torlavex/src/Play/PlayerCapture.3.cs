@@ -226,7 +226,7 @@ namespace Torlavex.Play
             { Debug.LogError($"Shot list {source}: a -uiCheck run needs -playerName, such as -playerName \"Test Player\": without it the player is named after this host's account, and the UI checker's pictures would show it. Quitting with exit code 64."); result(64); yield break; }
             // These names are read once, and every shot's state steps are checked against them.
             var phoneStates = hud.PhoneCaptureStates().Select(s => s.name).ToList();
-            var localStates = hud.CaptureStates(null).Select(s => s.id).ToList();
+            var localStates = hud.CaptureStates(null).Select(s => s.name).ToList();
             var globeStates = globe != null ? ShotList.GlobeStates : Array.Empty<string>();
             var profile = default(InterfaceLayout.Profile?);
             // The whole list is checked before the first shot runs, so a bad layout, state or key

@@ -161,6 +161,15 @@ namespace Torlavex.UI
             Safe = new Rect(0, 0, width, height),
         };
 
+        /// <summary>The viewport of a device profile: its points times its scale, the safe area inside its insets.</summary>
+        public static Viewport ForProfile(InterfaceLayout.Profile p) => new Viewport
+        {
+            Width = Mathf.RoundToInt(p.Width * p.Scale),
+            Height = Mathf.RoundToInt(p.Height * p.Scale),
+            Scale = p.Scale,
+            Safe = Px(new Rect(p.Safe.Left, p.Safe.Top, p.Width - p.Safe.Left - p.Safe.Right, p.Height - p.Safe.Top - p.Safe.Bottom), p.Scale),
+        };
+
         static Rect Px(Rect points, float scale) =>
             new Rect(points.x * scale, points.y * scale, points.width * scale, points.height * scale);
 
