@@ -45,7 +45,7 @@ namespace Torlavex.Play
         sealed class BehindCell
         {
             public SiteData.Cell cell;
-            public Tour tour;
+            public CaptureRun tour;
 
             /// <summary>
             /// Dot product of the offset from the chosen cell with tour.behind, whose y component
@@ -343,7 +343,7 @@ namespace Torlavex.Play
             // Films a chicken from the first clear angle around her and logs how she stands on the ground.
             internal IEnumerator FilmChicken(int i, string name, float distance)
             {
-                ChickenShot shot = default(ChickenShot);
+                (float distance, Transform bird, Vector3 forward, float size) shot = default;
                 shot.distance = distance;
                 // Half a second of clock over 15 rendered frames lets the chicken move and settle
                 // before her transform is read.
@@ -354,13 +354,13 @@ namespace Torlavex.Play
                 shot.forward = Vector3.ProjectOnPlane(shot.bird.forward, Vector3.up).normalized;
                 shot.size = animals.Chickens[i].Look.Size;
                 // The 75° placement is the fallback when none of the tried angles is clear.
-                Vector3 from = ShotFrom(75f, ref shot);
+                Vector3 from = Sun(75f, shot.bird, shot.forward, shot.distance, shot.size);
                 // Angles are tried in this order and the first clear one wins.
                 foreach (float angle in new float[] { 75f, -75f, 120f, -120f, AdoptedChaseFov, -35f })
                 {
-                    if (ShotIsClear(ShotFrom(angle, ref shot), ref shot))
+                    if (Clear(Sun(angle, shot.bird, shot.forward, shot.distance, shot.size), shot.bird))
                     {
-                        from = ShotFrom(angle, ref shot);
+                        from = Sun(angle, shot.bird, shot.forward, shot.distance, shot.size);
                         break;
                     }
                 }

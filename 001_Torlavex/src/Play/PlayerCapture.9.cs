@@ -14,6 +14,7 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Torlavex.Live;
+using Torlavex.Net;
 using Torlavex.Vegetation;
 using Torlavex.World;
 using UnityEngine;
@@ -516,7 +517,7 @@ namespace Torlavex.Play
                         this.scene.readback.EncodeToJPG(92));
                     // Marks the frame count at which the filmed tree first shows Scattered or
                     // Settle.
-                    if (stillAt < 0 && this.scene.view.DeadTrees.FallOf(tree.Item3)?.Item1 is Live.DeadTreeView.Fall.Scattered or Live.DeadTreeView.Fall.Settle)
+                    if (stillAt < 0 && this.scene.view.DeadTrees.FallOf(tree.Item3)?.Item1 is Live.DeadTreeView.Fall.Still or Live.DeadTreeView.Fall.Lay)
                     {
                         stillAt = frames;
                     }
@@ -609,7 +610,7 @@ namespace Torlavex.Play
             /// </summary>
             internal bool lgo(ValueTuple<string, Cell, string> t)
             {
-                return !this.lgl(t.Item3) || this.scene.view.DeadTrees.PhaseOf(t.Item3) == FallenTrees.Phase.Down;
+                return !this.lgl(t.Item3) || this.scene.view.DeadTrees.PhaseOf(t.Item3) == FallenTrees.Phase.Log;
             }
 
             internal bool lgp(ValueTuple<string, Cell, string> t)
@@ -624,7 +625,7 @@ namespace Torlavex.Play
             internal bool lgq(ValueTuple<string, Cell, string> t)
             {
                 return this.RecordOf(t.Item3) == null ||
-                    (this.scene.view.DeadTrees.PhaseOf(t.Item3) ?? FallenTrees.Phase.Hinging) == FallenTrees.Phase.Hinging;
+                    (this.scene.view.DeadTrees.PhaseOf(t.Item3) ?? FallenTrees.Phase.Snag) == FallenTrees.Phase.Snag;
             }
         }
     }
