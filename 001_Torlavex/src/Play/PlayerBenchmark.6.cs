@@ -604,8 +604,8 @@ namespace Torlavex.Play {
                         part.Item2(true);
                         compared = new JObject {
                             ["variant"] = comparePart,
-                            ["control"] = Averaged(control, control2),
-                            ["variantDifference"] = Averaged(frames_ > 0 ? control2 : control, variant)
+                            ["control"] = ImageDifference(control, control2),
+                            ["variantDifference"] = ImageDifference(frames_ > 0 ? control2 : control, variant)
                         };
                         control = null;
                         control2 = null;
@@ -778,6 +778,24 @@ namespace Torlavex.Play {
             // A device run hands the written report on before the application quits with code 0.
             if (DeviceRun.Active) yield return DeviceRun.Finish(bootstrap, directory, "benchmark.json");
             Application.Quit(0);
+        }
+
+        /// <summary>The fastest of the GPU times, or NaN when there are none.</summary>
+        static double Fastest(List<double> values) => values.Count > 0 ? values.Min() : double.NaN;
+
+        /// <summary>Renders the view once more and reads the whole target back, for ImageDifference.</summary>
+        static Color32[] Comparison(string label, (string name, float x, float z, float distance, float pitch, float yaw) view,
+            Camera camera, RenderTexture target)
+        {
+            Surroundings.QueueAll();
+            camera.Render();
+            var image = new Texture2D(target.width, target.height, TextureFormat.RGB24, false);
+            RenderTexture.active = target;
+            image.ReadPixels(new Rect(0, 0, target.width, target.height), 0, 0);
+            image.Apply();
+            var pixels = image.GetPixels32();
+            Destroy(image);
+            return pixels;
         }
     }
 }
