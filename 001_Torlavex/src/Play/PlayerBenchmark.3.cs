@@ -38,6 +38,13 @@ namespace Torlavex.Play
             var center = new Vector2(3695f, 1240f);
             float phaseStart = Time.realtimeSinceStartup;
             var camera = FindAnyObjectByType<SiteCameraController>();
+            var ordered = ActionJobs.OrderByDistance(bootstrap.Site.cells, center.x, center.y).Select(c => c.index).ToList();
+            var shots = Array.IndexOf(LaunchArguments.All, "-benchmarkJobShots") >= 0;
+            var phaseTimer = PhaseTimer.Install(true);
+            var gcAllocated = ProfilerRecorder.StartNew(ProfilerCategory.Memory, "GC Allocated In Frame");
+            var gcCount = ProfilerRecorder.StartNew(ProfilerCategory.Memory, "GC Collect Count");
+            // A slow turn about the framed point each frame.
+            void Fly() => camera.Yaw += 0.2f * Time.unscaledDeltaTime;
 
             IEnumerator Capture(string name)
             {
@@ -243,6 +250,7 @@ namespace Torlavex.Play
                 if (check != null) into[name]["items"] = check.Report();
             }
 
+            phaseTimer.Uninstall(); gcAllocated.Dispose(); gcCount.Dispose();
             yield break;
         }
     }
