@@ -93,6 +93,25 @@ namespace Torlavex.Play
             private int completed, confirmed, matched, flickers;
             private Newtonsoft.Json.Linq.JObject lastShown;
             private bool seeds;
+            /// <summary>
+            /// Milliseconds items were shown after their completion time: the worst, the worst change
+            /// from one item to the next, and the worst mean over the items of half a second.
+            /// </summary>
+            public long Deadline, Worst, HalfSecondWorst;
+            private long? lastLate;
+            private readonly System.Collections.Generic.Queue<(float At, long Late)> recent =
+                new System.Collections.Generic.Queue<(float At, long Late)>();
+
+            private void Late( long ms )
+            {
+                Deadline = System.Math.Max( Deadline, ms );
+                if( lastLate.HasValue ) Worst = System.Math.Max( Worst, System.Math.Abs( ms - lastLate.Value ) );
+                lastLate = ms;
+                float now = UnityEngine.Time.realtimeSinceStartup;
+                recent.Enqueue( (now, ms) );
+                while( recent.Peek().At < now - 0.5f ) recent.Dequeue();
+                HalfSecondWorst = System.Math.Max( HalfSecondWorst, (long)recent.Average( r => r.Late ) );
+            }
 
             /// <summary>
             /// One item is queued per call. The item's hex is the first one ItemHexes yields, and
@@ -150,7 +169,7 @@ namespace Torlavex.Play
                     var item = waiting[i];
                     // An item's first frame only records the prediction, even if the authority is
                     // already past its completion time. Settling starts on the following frame.
-                    if( item.Predicted == null ) { item.Predicted = Summary( viewed, site, item.Hex ); continue; }
+                    if( item.Predicted == null ) { Late( controller.ServerNowMs - item.At ); item.Predicted = Summary( viewed, site, item.Hex ); continue; }
                     if( authorityAt >= item.At )
                     {
                         ++confirmed;

@@ -87,7 +87,7 @@ namespace Torlavex.Play
 			var focus = at != null && at.Length == 2 && float.TryParse(at[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var fx) && float.TryParse(at[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var fz)
 				? new Vector2(fx, fz)
 				: DensestPoint(controller.World, jobSite);
-			var hotFirst = ActionJobs.OrderByDistance(jobSite.cells.Where(c => !c.ocean), focus.x, focus.y);
+			var hotFirst = ActionJobs.OrderByDistance(jobSite.cells.Where(c => c.plantable), focus.x, focus.y);
 			// If the site has fewer non-ocean cells than requested, the workset is smaller, and
 			// "hexes" records the real count.
 			var workset = hotFirst.Take(hexes).ToList();
@@ -229,6 +229,15 @@ namespace Torlavex.Play
 					// one.
 					if (shots) phases["slowestFrameMs"] = Math.Round(slowest, 1);
 
+					// Where the view ray from p along f comes down to the given height; false when it never does.
+					static bool TryAnchor(Vector3 p, Vector3 f, float height, out Vector3 anchor)
+					{
+						anchor = p;
+						if (f.y >= -0.001f || p.y <= height) return false;
+						anchor = p + f * ((height - p.y) / f.y);
+						return true;
+					}
+
 					// Camera view state.
 					void SampleShot()
 					{
@@ -238,7 +247,8 @@ namespace Torlavex.Play
 							var f = camera.transform.forward;
 							// Ground height under the camera plus clearance; terrainY subtracts
 							// the clearance back out.
-							float overTerrain = controller.World.HeightAt(p.x, p.z) + camera.clearance;
+							var (px, pz) = SiteFrame.FromUnity(p);
+							float overTerrain = bootstrap.GroundY(px, pz) + CameraControl.EyeLevel.MinClearance;
 							float clear = float.NaN;
 							// If no anchor is found, clear stays NaN.
 							if (TryAnchor(p, f, overTerrain, out var anchor))
@@ -253,10 +263,10 @@ namespace Torlavex.Play
 							{
 								["t"] = Math.Round(timer.Elapsed.TotalSeconds, 1),
 								["frameMs"] = Math.Round(Time.unscaledDeltaTime * 1000f, 1),
-								["pitch"] = Math.Round(camera.pitch, 1),
+								["pitch"] = Math.Round(camera.Pitch, 1),
 								["upCos"] = Math.Round(camera.transform.up.y, 2),
 								["camY"] = Math.Round(p.y, 1),
-								["terrainY"] = Math.Round(overTerrain - camera.clearance, 1),
+								["terrainY"] = Math.Round(overTerrain - CameraControl.EyeLevel.MinClearance, 1),
 								["clear"] = Math.Round(clear, 1),
 							});
 							// The slowest frame counts only sampled frames, not every frame of the
