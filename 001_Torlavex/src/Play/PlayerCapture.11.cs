@@ -31,6 +31,12 @@ namespace Torlavex.Play
             public Camera camera;
             public SiteController controller;
             public Torlavex.Live.WorldView view;
+            public SiteCameraController cameraControl;
+            public RenderTexture target;
+            public Texture2D readback;
+            public int width;
+            public int height;
+            public string outputDir;
 
             /// <summary>
             /// Order matters here: both render queues are filled before camera.Render, and target

@@ -56,7 +56,7 @@ namespace Torlavex.Play
             float seconds = numbers[0];
             // One ExposeCell carries the camera, target, readback, size and output for every shot
             // and event read in this run.
-            ExposeCell evidence = new ExposeCell { view = view, camera = camera, target = target, readback = readback, width = width, height = height, output = output, site = this };
+            FenceWearCapture evidence = new FenceWearCapture { view = view, camera = camera, target = target, readback = readback, width = width, height = height, output = output, capture = this };
             (float ex, float ez, float lx, float lz) = (numbers[1], numbers[2], numbers[3], numbers[4]);
             // The eye stands 1.6 above the ground under it, and it looks at a point
             // AdoptedChaseFit above the ground under the look position, both converted from the
@@ -66,14 +66,14 @@ namespace Torlavex.Play
 
             // The frame records for this run start empty before the first shot.
             evidence.frames = new JArray();
-            yield return evidence.Expose("fence-1-before");
+            yield return evidence.Shoot("fence-1-before");
 
             // The segments already worn out when the wait begins: only one that
             // breaks after this counts.
             HashSet<string> before = new HashSet<string>(
-                evidence.Event("brokenFenceSegments").OfType<JObject>().Select(entry => (string)entry["key"]));
+                evidence.List("brokenFenceSegments").OfType<JObject>().Select(entry => (string)entry["key"]));
             // The standing count is only logged; nothing below depends on it.
-            Debug.Log($"Capture: waiting up to {seconds:0} s for a fence segment to wear out ({evidence.Event("fenceSegments").Count} stand).");
+            Debug.Log($"Capture: waiting up to {seconds:0} s for a fence segment to wear out ({evidence.List("fenceSegments").Count} stand).");
 
             // The wait is measured in real time, so it ends after the given seconds even if frames
             // are slow.
@@ -83,11 +83,11 @@ namespace Torlavex.Play
             {
                 // Events() runs before every read of the broken list, so each frame's check
                 // follows the latest poll.
-                evidence.Events();
+                evidence.Render();
                 // A segment qualifies only if its key was not already broken when the wait began
                 // and Standing still reports it true; the first such entry wins.
-                worn = evidence.Event("brokenFenceSegments").OfType<JObject>()
-                    .FirstOrDefault(entry => !before.Contains((string)entry["key"]) && evidence.Standing((string)entry["key"]));
+                worn = evidence.List("brokenFenceSegments").OfType<JObject>()
+                    .FirstOrDefault(entry => !before.Contains((string)entry["key"]) && evidence.IsStanding((string)entry["key"]));
                 if (worn == null)
                     yield return null;
             }
@@ -96,7 +96,7 @@ namespace Torlavex.Play
                 Debug.LogError($"Capture: no fence segment wore out within {seconds:0} s.");
                 // The failure is recorded with no segment key and reason "no-wear", then the
                 // application exits with code 3.
-                evidence.Finish(null, "no-wear");
+                evidence.WriteResult(null, "no-wear");
                 Application.Quit(3);
                 yield break;
             }
@@ -115,10 +115,10 @@ namespace Torlavex.Play
             {
                 // Events keep being polled through the server-time wait, so the lists are current
                 // when the worn shot is taken.
-                evidence.Events();
+                evidence.Render();
                 yield return null;
             }
-            yield return evidence.Expose("fence-2-worn");
+            yield return evidence.Shoot("fence-2-worn");
 
             // The mend needs exactly two posts, both found among this site's cells, and a site
             // controller; otherwise the run ends as "no-mend" with exit code 3.
@@ -128,7 +128,7 @@ namespace Torlavex.Play
                 || bootstrap.Controller == null)
             {
                 Debug.LogError($"Capture: cannot mend {legs}: its posts are not on this site, or there is no site controller.");
-                evidence.Finish(legs, "no-mend");
+                evidence.WriteResult(legs, "no-mend");
                 Application.Quit(3);
                 yield break;
             }
@@ -145,23 +145,23 @@ namespace Torlavex.Play
             float deadlineMs = Time.realtimeSinceStartup + 60f;
             // The segment counts as mended only when it is standing and its key no longer appears
             // among the broken segments.
-            while ((!evidence.Standing(legs) || evidence.Event("brokenFenceSegments").OfType<JObject>().Any(entry => (string)entry["key"] == legs)) && Time.realtimeSinceStartup < deadlineMs)
+            while ((!evidence.IsStanding(legs) || evidence.List("brokenFenceSegments").OfType<JObject>().Any(entry => (string)entry["key"] == legs)) && Time.realtimeSinceStartup < deadlineMs)
             {
-                evidence.Events();
+                evidence.Render();
                 yield return null;
             }
             // The same test is repeated because the loop above also ends when the deadline passes.
-            if (!evidence.Standing(legs) || evidence.Event("brokenFenceSegments").OfType<JObject>().Any(entry => (string)entry["key"] == legs))
+            if (!evidence.IsStanding(legs) || evidence.List("brokenFenceSegments").OfType<JObject>().Any(entry => (string)entry["key"] == legs))
             {
                 Debug.LogError($"Capture: {legs} did not stand again within 60 s of the Fence tool's leg.");
-                evidence.Finish(legs, "no-mend");
+                evidence.WriteResult(legs, "no-mend");
                 Application.Quit(3);
                 yield break;
             }
-            yield return evidence.Expose("fence-3-mended");
+            yield return evidence.Shoot("fence-3-mended");
 
             // Success is recorded under the segment key with reason "mended".
-            evidence.Finish(legs, "mended");
+            evidence.WriteResult(legs, "mended");
             Debug.Log($"Captured the wear and mend of {legs}");
         }
 
@@ -371,7 +371,7 @@ namespace Torlavex.Play
                 float along = (float)((at.Done ? (double)distances[distances.Count - 1] : at.Distance.GetValueOrDefault()) - over);
 
                 // Phases are taken in order, each once along reaches its distance.
-                if (along >= JumpPhases[next].distance)
+                if (along >= JumpPhases[next].progress)
                 {
                     // The pixels read are those just rendered by camera.Render this frame.
                     RenderTexture.active = target;
@@ -382,7 +382,7 @@ namespace Torlavex.Play
                     // Phases passed within the same frame are logged and skipped: if along reaches
                     // two phase distances at once, the first is logged and the frame takes the
                     // second's name.
-                    while (next + 1 < JumpPhases.Length && along >= JumpPhases[next + 1].distance)
+                    while (next + 1 < JumpPhases.Length && along >= JumpPhases[next + 1].progress)
                         Debug.Log($"Capture: {JumpPhases[next++].name} passed within one frame.");
                     // NearGround.Settled is recorded with each frame at the moment it was read.
                     frames.Add((JumpPhases[next].name, readback.GetRawTextureData<byte>().ToArray(), along, lift, NearGround.Settled));
@@ -429,6 +429,32 @@ namespace Torlavex.Play
             // Fewer frames than phases remain when the goat left its route, the cutoff passed, the
             // route finished early or phases passed within one frame.
             Debug.Log($"Captured the jump of {id}: {frames.Count} of {JumpPhases.Length} phases");
+        }
+
+        /// <summary>Stands the eye 1.6 m over the ground and looks at the look point AdoptedChaseFit over it.</summary>
+        void Pose((Vector2 eye, Vector2 look) at, Camera camera)
+        {
+            camera.transform.position = SiteFrame.ToUnity(at.eye.x, bootstrap.GroundY(at.eye.x, at.eye.y) + 1.6f, at.eye.y);
+            camera.transform.LookAt(SiteFrame.ToUnity(at.look.x, bootstrap.GroundY(at.look.x, at.look.y) + AdoptedChaseFit, at.look.y));
+        }
+
+        /// <summary>A route point, [x, z], as a site position.</summary>
+        static Vector2 JumpPoint(JArray points, int i) => new Vector2((float)points[i][0], (float)points[i][1]);
+
+        /// <summary>Frames the goat's head from 1.5 m before it and writes call-NAME.png.</summary>
+        static void ShootCall(string name, WorldView view, Camera camera, RenderTexture target, Texture2D readback,
+            int width, int height, string output, string id, GameObject goat)
+        {
+            var head = goat.transform.position + Vector3.up * 0.6f;
+            camera.transform.position = head + goat.transform.forward * 1.5f;
+            camera.transform.LookAt(head);
+            Surroundings.QueueAll();
+            VegetationRenderer.QueueAll();
+            camera.Render();
+            RenderTexture.active = target;
+            readback.ReadPixels(new Rect(0, 0, width, height), 0, 0);
+            readback.Apply();
+            File.WriteAllBytes(Path.Combine(output, $"call-{name}.png"), readback.EncodeToPNG());
         }
     }
 }
