@@ -39,7 +39,7 @@ namespace Torlavex.Play
                 yield break;
             }
             ModelLibrary.AnimalModel henModel = ModelLibrary.Load().Animal("pf-chicken") ?? throw new InvalidOperationException("The model library has no 'pf-chicken'. Run unity/tools/gb.sh setup.");
-            DrawnGround ground = DrawnGround.Standing(bootstrap.GroundY);
+            Func<float, float, float> ground = DrawnGround.Standing(bootstrap.GroundY);
 
             // A red-brown hen if the flock has one, else any hen, else the second bird.
             int identity = -1;
@@ -83,12 +83,12 @@ namespace Torlavex.Play
                 MaxRise = 0.1f,
             }, new[]
             {
-                new CapturePlace.View("walk-side",  heading: 1f,    side: 0f,    height: 0.26f, lookHigh: false, ahead: -walkDistance * 0.5f,   beside: walkDistance * 0.5f),
-                new CapturePlace.View("walk-front", heading: 0f,    side: 0.15f, height: 0.26f, lookHigh: true,  ahead: -(walkDistance + 0.9f), beside: 0f),
-                new CapturePlace.View("peck",       heading: 1.1f,  side: 0.75f, height: 0.24f, lookHigh: true,  ahead: 0f,    beside: 0f),
-                new CapturePlace.View("scratch",    heading: 1.35f, side: 0.15f, height: 0.2f,  lookHigh: true,  ahead: 0f,    beside: 0f),
-                new CapturePlace.View("run",        heading: 1.6f,  side: 0f,    height: 0.25f, lookHigh: false, ahead: -4f,   beside: 2f),
-                new CapturePlace.View("look",       heading: 0.5f,  side: 0.85f, height: 0.22f, lookHigh: true,  ahead: 0f,    beside: 0f),
+                new CapturePlace.View("walk-side",  1.6f,  0f,   0.26f),
+                new CapturePlace.View("walk-front", 0.15f, 1.6f, 0.26f),
+                new CapturePlace.View("peck",       0.9f,  0f,   0.24f),
+                new CapturePlace.View("scratch",    0.9f,  0f,   0.2f),
+                new CapturePlace.View("run",        2f,    0f,   0.25f),
+                new CapturePlace.View("look",       1f,    0f,   0.22f),
             },
             new Vector2(1f, 0f), found => place = found, null);
             if (place == null) yield break;
@@ -127,7 +127,7 @@ namespace Torlavex.Play
             float walkTime = 2.6f;
             (string move, List<ChickenState> track, Func<Vector3, Vector3> frameFrom, Func<Vector3, Vector3> frameTo)[] sequences =
             {
-                ("walk-side", RunChickenSequence(spot - east * walkDistance * 0.5f, east, new[]
+                ("walk-side", Perimeter(spot - east * walkDistance * 0.5f, east, new[]
                     {
                         (0.6f, HenAct.Stand, 0f, 0f, 0f),
                         (walkTime, HenAct.Walk, 0.42f, 0f, 0f),
@@ -135,7 +135,7 @@ namespace Torlavex.Play
                     }),
                     hen3 => hen3 + side * 1.6f + Vector3.up * 0.26f,
                     hen3 => hen3 + Vector3.up * 0.18f),
-                ("walk-front", RunChickenSequence(spot - east * (walkDistance + 0.9f), east, new[]
+                ("walk-front", Perimeter(spot - east * (walkDistance + 0.9f), east, new[]
                     {
                         (0.5f, HenAct.Stand, 0f, 0f, 0f),
                         (2.4f, HenAct.Walk, 0.42f, 0f, 0f),
@@ -144,7 +144,7 @@ namespace Torlavex.Play
                     }),
                     hen3 => hen3 + SiteFrame.ToUnity(east.x, 0f, east.y) * 1.6f + side * 0.15f + Vector3.up * 0.26f,
                     hen3 => hen3 + Vector3.up * 0.2f),
-                ("peck", RunChickenSequence(spot, east, new[]
+                ("peck", Perimeter(spot, east, new[]
                     {
                         (0.4f, HenAct.Stand, 0f, 0f, 0f),
                         (2.4f, HenAct.Peck, 0f, 0f, 0f),
@@ -152,7 +152,7 @@ namespace Torlavex.Play
                     }),
                     hen3 => hen3 + side * 0.9f + Vector3.up * 0.24f,
                     hen3 => hen3 + side * 0.05f + Vector3.up * 0.1f),
-                ("scratch", RunChickenSequence(spot, east, new[]
+                ("scratch", Perimeter(spot, east, new[]
                     {
                         (0.4f, HenAct.Stand, 0f, 0f, 0f),
                         (5.2f, HenAct.Scratch, 0f, 0f, 0f),
@@ -160,7 +160,7 @@ namespace Torlavex.Play
                     }),
                     hen3 => hen3 + side * 0.9f + Vector3.up * 0.2f,
                     hen3 => hen3 + side * 0.05f + Vector3.up * 0.08f),
-                ("run", RunChickenSequence(spot - east * 4f, east, new[]
+                ("run", Perimeter(spot - east * 4f, east, new[]
                     {
                         (0.6f, HenAct.Walk, 0.42f, 0f, 0f),
                         (1.4f, HenAct.Run, 3.2f, 0f, 0f),
@@ -169,7 +169,7 @@ namespace Torlavex.Play
                     }),
                     hen3 => hen3 + side * 2f + Vector3.up * 0.25f,
                     hen3 => hen3 + Vector3.up * 0.2f),
-                ("look", RunChickenSequence(spot, east, new[]
+                ("look", Perimeter(spot, east, new[]
                     {
                         (2.4f, HenAct.Stand, 0f, 0f, 0f),
                         (2.4f, HenAct.Alert, 0f, 0f, 0f),
@@ -203,7 +203,7 @@ namespace Torlavex.Play
                     // A second on the first state so every sequence starts settled.
                     for (int settle = 0; settle < 60; settle++)
                     {
-                        hen.Update(track[0], 1f / 60f);
+                        hen.Update(track[0], 1f / 60f, null, 0f);
                     }
                     // These baselines come from the settled pose: standingToe is each toe's
                     // resting height above ground, and tips, wasStanding, headPosition and
@@ -242,7 +242,7 @@ namespace Torlavex.Play
                         for (int at = 0; at < step; at++)
                         {
                             ChickenState state = track[draw * step + at];
-                            hen.Update(state, 1f / 60f);
+                            hen.Update(state, 1f / 60f, null, 0f);
                             for (int foot = 0; foot < 2; foot++)
                             {
                                 Vector3 tip = hen.ToeTip(foot);
