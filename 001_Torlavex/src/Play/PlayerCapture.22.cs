@@ -185,10 +185,11 @@ namespace Torlavex.Play
             // than 3 hexes away from all of them.
             var crowned = site.cells.Where(c => CarriesAConiferCrown(c.index, world)).ToList();
             // A flat open hex, so nothing but the sun frame can turn the stump.
-            var open = site.cells.Where(c => !c.isWater
-                && Math.Abs(c.x) + Math.Abs(c.z) + Math.Abs(c.y - c.z) <= 2 * (site.radius / 3)
-                && !crowned.Any(q => HexCell.Distance(q, c) <= 3))
-                .OrderByDescending(c => c.y);
+            var reach = site.cells.Max(c => new Vector2(c.x, c.z).magnitude);
+            var open = site.cells.Where(c => c.plantable
+                && new Vector2(c.x, c.z).magnitude <= 2 * (reach / 3)
+                && !crowned.Any(q => H3Path.GridDistance(q.index, c.index) <= 3))
+                .OrderByDescending(c => bootstrap.GroundY(c.x, c.z));
             var cell = open.FirstOrDefault();
             if (cell == null)
             {
@@ -315,6 +316,63 @@ namespace Torlavex.Play
                 }
                 control.enabled = parkedCamera;
             }
+        }
+
+        /// <summary>Whether a tree stands in the hex, whose crown could shade a gallery stump.</summary>
+        static bool CarriesAConiferCrown(string index, Newtonsoft.Json.Linq.JObject world) =>
+            SiteRules.Entries(Net.WorldCells.Hex(world, index)).Any(e => e.Item1 == "tree");
+
+        /// <summary>Renders the camera with both queues fed and reads the target back.</summary>
+        static void RenderShot(Camera camera, RenderTexture target, Texture2D readback, int width, int height)
+        {
+            Surroundings.QueueAll();
+            VegetationRenderer.QueueAll(null);
+            camera.Render();
+            RenderTexture.active = target;
+            readback.ReadPixels(new Rect(0, 0, width, height), 0, 0);
+            readback.Apply();
+        }
+
+        static void SaveShot(Texture2D readback, string output, string file) =>
+            File.WriteAllBytes(Path.Combine(output, file), readback.EncodeToPNG());
+
+        /// <summary>
+        /// Waits at least two frames (or frames), then until the shade has settled: every target fully
+        /// in when present, none left otherwise; at most 2 s of real time.
+        /// </summary>
+        static IEnumerator SettleShade(ShadeView shade, int frames, bool present)
+        {
+            for (var i = 0; i < Math.Max(frames, 2); i++) yield return null;
+            var until = Time.realtimeSinceStartup + 2f;
+            while (!(present ? shade.Settled : shade.Count == 0) && Time.realtimeSinceStartup < until) yield return null;
+        }
+
+        /// <summary>Shoots each of frames frames of a fade as NAME-fade-PHASE-NN.png.</summary>
+        static IEnumerator CaptureShadeFade(string name, string phase, int frames, Camera camera, RenderTexture target,
+            Texture2D readback, int width, int height, string output)
+        {
+            for (var i = 0; i < frames; i++)
+            {
+                RenderShot(camera, target, readback, width, height);
+                SaveShot(readback, output, $"{name}-fade-{phase}-{i:00}.png");
+                yield return null;
+            }
+        }
+
+        /// <summary>
+        /// Stands the camera back along flat, tilted up by tilt radians, so size metres fill the frame
+        /// height with the aim at centre of it, and saves NAME.png.
+        /// </summary>
+        static IEnumerator CaptureStumpPhoto(string name, float size, float centre, Vector3 aim, Vector3 flat, float tilt,
+            string outputDir, Camera camera, RenderTexture target, Texture2D readback, int width, int height)
+        {
+            var distance = size / (2f * Mathf.Tan(camera.fieldOfView * 0.5f * Mathf.Deg2Rad));
+            var back = (flat * Mathf.Cos(tilt) + Vector3.up * Mathf.Sin(tilt)).normalized;
+            var middle = aim + Vector3.up * ((centre - 0.5f) * size);
+            camera.transform.SetPositionAndRotation(middle + back * distance, Quaternion.LookRotation(-back));
+            yield return SettleView(camera);
+            RenderShot(camera, target, readback, width, height);
+            SaveShot(readback, outputDir, name + ".png");
         }
     }
 }
