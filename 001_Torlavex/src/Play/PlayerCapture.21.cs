@@ -26,6 +26,9 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerCapture : MonoBehaviour
     {
+        /// <summary>A hex the site lists wild cover on.</summary>
+        static bool WildGrass(Cell cell) => cell.wild != null && cell.wild.Count > 0;
+
         /// <summary>Grass push check: a goat walks across an open wild-grass hex on the server clock.
         /// While it walks, a still eye view is held and saved fifty times as the tiny JPEG. Four frames
         /// that follow the goat come next, then a ground-level view and a near view behind it.
@@ -63,7 +66,7 @@ namespace Torlavex.Play
                 // not grassy and rules the candidate out.
                 if (!WildGrass(candidate)
                     || (wildCover != null && Mathf.Floor(wildCover[index].w + 0.0001f) < 3f)
-                    || candidate.neighbors.Exists(id => !(site.Hex(site.IndexOf(id)) is Cell neighbor && WildGrass(neighbor))))
+                    || candidate.neighbors.Exists(id => !(site.CellsByIndex.TryGetValue(id, out Cell neighbor) && WildGrass(neighbor))))
                 {
                     continue;
                 }
@@ -89,7 +92,7 @@ namespace Torlavex.Play
             // ServerNow counts milliseconds, as WalkClock's seconds × 1000 shows. The goat departs
             // 1.5 s after now, which leaves time to pose the camera before it moves.
             double departAt = bootstrap.ServerNow + 1500.0;
-            GoatPopulationView.WalkingGoat walker = view.AddWalkingReviewGoat(
+            GameObject walker = view.AddWalkingReviewGoat(
                 cell.index, middle - along * 7f, middle + along * 7f, departAt, 0.7f, "walk");
             if (walker == null)
             {
@@ -148,7 +151,7 @@ namespace Torlavex.Play
                 // Posed again because WalkClock may return without running hold() when its time
                 // has already passed.
                 EyeView();
-                EyeShot($"eye-push-clip-{look:000}", saveJpeg);
+                saveJpeg($"eye-push-clip-{look:000}");
                 // One frame between clips, so two saves never fall in the same frame.
                 yield return null;
             }
@@ -160,7 +163,7 @@ namespace Torlavex.Play
                 yield return WalkClock(14.2 + look * 0.3, () => FrameGoat(walker, 2f, 1.7f));
 
                 FrameGoat(walker, 2f, 1.7f);
-                EyeShot($"eye-push-walk-{look}", save);
+                save($"eye-push-walk-{look}");
             }
 
             yield return WalkClock(16.0, () => GroundView(60f, 0.22f));
@@ -226,13 +229,13 @@ namespace Torlavex.Play
             }
 
             // Settable so a look can be walked round without rebuilding the capture.
-            float yaw = FloatDefault(Argument("-captureGrowthYaw"), Mathf.PI);
+            float yaw = Fraction(Argument("-captureGrowthYaw"), Mathf.PI);
             SiteLighting lighting = bootstrap.Lighting;
             if (lighting != null)
             {
                 // Time of day is frozen so that every frame of the run shares one light.
                 lighting.advanceTime = false;
-                lighting.hour = FloatDefault(Argument("-captureGrowthHour"), 10.5f);
+                lighting.hour = Fraction(Argument("-captureGrowthHour"), 10.5f);
                 lighting.Apply();
             }
 
@@ -241,14 +244,14 @@ namespace Torlavex.Play
             // With two parts, each coordinate goes through FloatDefault on its own; any other
             // count uses the default point whole.
             Vector2 geographic = focusParts != null && focusParts.Length == 2
-                ? new Vector2(FloatDefault(focusParts[0], -13.28f), FloatDefault(focusParts[1], 3.39f))
+                ? new Vector2(Fraction(focusParts[0], -13.28f), Fraction(focusParts[1], 3.39f))
                 : new Vector2(-13.28f, 3.39f);
             string outputDir = Path.Combine(output, "growth-looks");
             Directory.CreateDirectory(outputDir);
             List<string> notes = new List<string>();
 
             // A grassy hex that can still be planted and stands bare.
-            bool GrassyBare(Cell cell) => WildGrass(cell) && CaptureHex(site, cell);
+            bool GrassyBare(Cell cell) => WildGrass(cell) && CanPlant(cell);
 
             // The grassy bare hex nearest to a point, within the given radius.
             Cell NearestGrassyBareHex(float x, float z, float radius)
@@ -289,7 +292,7 @@ namespace Torlavex.Play
             }
 
             // The species' plant in a hex, as the world reports it.
-            JToken PlantIn(int cellIndex) => WorldCells.Hex(controller.World, cellIndex)?["plants"]?
+            JToken PlantIn(string cellIndex) => WorldCells.Hex(controller.World, cellIndex)?["plants"]?
                 .FirstOrDefault(planted => (string)planted["species"] == species);
 
             void Note(string line)
@@ -318,7 +321,7 @@ namespace Torlavex.Play
             {
                 // Two frames pass before the caller's Shot, so the framed look is in place when
                 // the camera renders.
-                cameraControl.FrameCaptureLook(at, aim, distance, pitch, yaw);
+                cameraControl.Frame(SiteFrame.ToUnity(at.x, bootstrap.GroundY(at.x, at.y) + aim, at.y), distance, pitch, yaw);
                 yield return null;
                 yield return null;
             }
@@ -340,11 +343,11 @@ namespace Torlavex.Play
 
             // Four hexes in a line across the view, a spacing apart.
             Vector2 across = new Vector2(Mathf.Cos(yaw), Mathf.Sin(yaw));
-            float spacing = Mathf.Clamp(FloatDefault(Argument("-captureGrowthSpacing"), 12f), 6f, 40f);
+            float spacing = Mathf.Clamp(Fraction(Argument("-captureGrowthSpacing"), 12f), 6f, 40f);
             // Stage is truncated to an integer before clamping, so 3.9 becomes 3 and anything past
             // 5 becomes 5.
-            int stage = Mathf.Clamp((int)FloatDefault(Argument("-captureGrowthStage"), 3f), 1, 5);
-            float near = Mathf.Clamp(FloatDefault(Argument("-captureGrowthNear"), 10f), 4f, 60f);
+            int stage = Mathf.Clamp((int)Fraction(Argument("-captureGrowthStage"), 3f), 1, 5);
+            float near = Mathf.Clamp(Fraction(Argument("-captureGrowthNear"), 10f), 4f, 60f);
             List<Cell> row = null;
             // At most the 400 grassy bare hexes nearest the focus are tried as row starts, nearest
             // first.
@@ -412,7 +415,7 @@ namespace Torlavex.Play
                 Cell cell = row[position];
                 // The neighbour outside the row whose offset points furthest along the behind
                 // direction.
-                Cell back = cell.neighbors.Select(id => site.Hex(site.IndexOf(id)))
+                Cell back = cell.neighbors.Select(id => site.CellsByIndex.TryGetValue(id, out Cell found) ? found : null)
                     .Where(neighbor => neighbor != null && !row.Contains(neighbor))
                     .OrderByDescending(neighbor => Vector2.Dot(new Vector2(neighbor.x - cell.x, neighbor.z - cell.z), behind))
                     .FirstOrDefault();
