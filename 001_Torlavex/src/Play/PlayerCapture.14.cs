@@ -81,7 +81,7 @@ namespace Torlavex.Play
                             var wall = (s.marks & ChickenFlock.Marks.Wall) != 0;
 
                             // A flight up: a rising flutter, followed by a stretch on the wall.
-                            if (wallin == null && wall && visits[k - 1].kind == ChickenFlock.Kind.Flutter && visits[k - 1].toHeight > 0.5f)
+                            if (wallin == null && wall && visits[k - 1].kind == ChickenFlock.Kind.Flutter && visits[k - 1].lift > 0.5f)
                                 wallin = (i, visits[k - 1], s);
 
                             // Sitting on the wall for at least twelve seconds.
@@ -173,7 +173,7 @@ namespace Torlavex.Play
                 // start, so the first wall crow and first ground crow are the earliest over all
                 // roosters.
                 var calm = RoosterVoice.Activity(10.5f); // the daytime pace
-                var recorded = Enumerable.Range(0, crows.Roosters.Length).SelectMany(r => crows.Record(r, repertoire: calm)).OrderBy(c => c.start).ToList();
+                var recorded = Enumerable.Range(0, crows.Roosters.Length).SelectMany(r => crows.Between(r, start, start + 6 * 3600, calm)).OrderBy(c => c.start).ToList();
                 // Casting to Crow? lets FirstOrDefault give null when nothing matches, rather than
                 // a default Crow.
                 var wallCrow = recorded.Where(OnWall).Cast<Crow?>().FirstOrDefault();
@@ -345,6 +345,56 @@ namespace Torlavex.Play
             }
             // Ends in daylight whichever scenes ran, since the night scenes left the hour at 22.
             hour(10.5f);
+
+            // An offset the distance out along a flat direction and the height up.
+            Vector3 FlatFrom(Vector2 flat, float distance, float height) =>
+                SiteFrame.ToUnity(flat.normalized.x * distance, height, flat.normalized.y * distance);
+            float WallTop(float x, float z) => bootstrap.GroundY(x, z);
+            AmbientAnimalsConfig.WallSpot NearestSpot(Vector2 at) => spots.OrderBy(w => (w.wall - at).sqrMagnitude).First();
+            bool OnWall(Crow crow) => (flock.SegmentAt(crow.chicken, crow.start).marks & ChickenFlock.Marks.Wall) != 0;
+            bool OnGround(Crow crow) => !OnWall(crow) && flock.SegmentAt(crow.chicken, crow.start).lift <= 0f;
+            // A still camera 3 m off the wall on the side asked (+1 outside, -1 inside), 1.5 m along it, 1.2 m up.
+            (Vector3 from, Vector3 to) HonestCamera(AmbientAnimalsConfig.WallSpot spot, int side)
+            {
+                var at = From(spot.wall + (spot.outside - spot.wall).normalized * (3f * side) + spot.along * 1.5f, 1.2f);
+                return (at, at);
+            }
+            // Pins the animal clock at t and lets a frame draw it.
+            IEnumerator SeekClock(double t)
+            {
+                animals.ManualClock = t;
+                yield return null;
+            }
+            // Runs the pinned clock on by seconds over frames rendered frames.
+            IEnumerator Settle(double seconds, int frames)
+            {
+                for (var i = 0; i < frames; i++)
+                {
+                    animals.ManualClock = (animals.ManualClock ?? animals.Now) + seconds / frames;
+                    camera.Render();
+                    yield return null;
+                }
+            }
+            // Frames from..to of the animal clock, step apart, named NAME-NNN: the camera at the
+            // subject plus offset, or moving from one place to the other, looking at the subject.
+            IEnumerator OrbiterClip(string name, double from, double to, double step, Func<Vector3> subject, Vector3 offset,
+                Vector3? first, Vector3? last)
+            {
+                var frame = 0;
+                for (var t = from; t <= to; t += step)
+                {
+                    yield return SeekClock(t);
+                    var bird = subject();
+                    var share = (float)((t - from) / Math.Max(to - from, 1e-6));
+                    camera.transform.position = first.HasValue ? Vector3.Lerp(first.Value, last ?? first.Value, share) : bird + offset;
+                    camera.transform.LookAt(bird);
+                    save($"{name}-{frame++:000}");
+                }
+            }
         }
+
+        // Where a chicken is drawn, and a point the given height over the ground.
+        Vector3 From(int chicken) => bootstrap.Animals.Chickens[chicken].Root.transform.position;
+        Vector3 From(Vector2 flat, float height) => SiteFrame.ToUnity(flat.x, bootstrap.GroundY(flat.x, flat.y) + height, flat.y);
     }
 }
