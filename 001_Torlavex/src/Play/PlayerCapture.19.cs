@@ -55,13 +55,13 @@ namespace Torlavex.Play
             // A countText starting with "-" is read as the next flag rather than a count, so it is
             // passed as null. Math.Max keeps at least one tree, which also guarantees selected[0]
             // exists further down.
-            var count = Math.Max(1, (int)LayerArgs(countText != null && !countText.StartsWith("-") ? countText : null, 4f));
-            var fps = Mathf.Clamp(LayerArgs(Argument("-captureFellFps"), 12f), 1f, 60f);
+            var count = Math.Max(1, (int)Fraction(countText != null && !countText.StartsWith("-") ? countText : null, 4f));
+            var fps = Mathf.Clamp(Fraction(Argument("-captureFellFps"), 12f), 1f, 60f);
             var lighting = bootstrap.Lighting;
             if (lighting != null)
             {
                 lighting.advanceTime = false;
-                lighting.hour = LayerArgs(Argument("-captureDeadTreesHour"), 10.5f);
+                lighting.hour = Fraction(Argument("-captureDeadTreesHour"), 10.5f);
                 lighting.Apply();
             }
             outputDir = Path.Combine(output, "dead-trees");
@@ -296,6 +296,57 @@ namespace Torlavex.Play
             // The notes file is written only when the routine reaches its end; any early exit
             // above leaves no file.
             File.WriteAllLines(Path.Combine(outputDir, "fell-mapped.txt"), notes);
+
+            void Line(string line)
+            {
+                notes.Add(line);
+                Debug.Log("Fell capture: " + line);
+            }
+            // Rise per metre of the ground, by central differences over 8 m.
+            float SlopeAt(float x, float z)
+            {
+                float ex = (bootstrap.GroundY(x + 4f, z) - bootstrap.GroundY(x - 4f, z)) / 8f;
+                float ez = (bootstrap.GroundY(x, z + 4f) - bootstrap.GroundY(x, z - 4f)) / 8f;
+                return Mathf.Sqrt(ex * ex + ez * ez);
+            }
+            JObject DeadRecord(string hex, string id) =>
+                FallenTrees.DeadTrees(WorldCells.Hex(controller.World, hex)).FirstOrDefault(p => (string)p["id"] == id);
+            bool LacksDeadRecord((SiteData.Cell cell, string plantId, string canopyId, float x, float z, float slope) t) =>
+                DeadRecord(t.cell.index, t.plantId) == null;
+            bool NotAtRest((SiteData.Cell cell, string plantId, string canopyId, float x, float z, float slope) t) =>
+                view.DeadTrees.FallOf(t.plantId) is { } fall && fall.Item1 != DeadTreeView.Fall.Still;
+            // A yaw that looks across the tree's fall line, so the fall is seen side on.
+            float HeadingOf(string plantId)
+            {
+                var (dx, dz) = FallenTrees.Direction(FallenTrees.Bearing(plantId));
+                return Mathf.Atan2(-(float)dz, (float)dx);
+            }
+            IEnumerator WaitSeconds(float seconds)
+            {
+                yield return new WaitForSecondsRealtime(seconds);
+            }
+            IEnumerator FrameAt(Vector2 at, float lift, float distance, float pitch, float yaw)
+            {
+                cameraControl.Frame(SiteFrame.ToUnity(at.x, bootstrap.GroundY(at.x, at.y) + lift, at.y), distance, pitch, yaw);
+                yield return SettleView(camera);
+            }
+            // Stands at the point on the ground and looks along toward, pitched down.
+            IEnumerator LookFrom(Vector2 stand, Vector2 toward, float pitch)
+            {
+                cameraControl.Frame(SiteFrame.ToUnity(stand.x, bootstrap.GroundY(stand.x, stand.y), stand.y), 3f, pitch,
+                    Mathf.Atan2(-toward.x, -toward.y));
+                yield return SettleView(camera);
+            }
+            void Shot(string name)
+            {
+                Surroundings.QueueAll();
+                VegetationRenderer.QueueAll(null);
+                camera.Render();
+                RenderTexture.active = target;
+                readback.ReadPixels(new Rect(0, 0, width, height), 0, 0);
+                readback.Apply();
+                File.WriteAllBytes(Path.Combine(outputDir, name + ".png"), readback.EncodeToPNG());
+            }
         }
     }
 }
