@@ -80,7 +80,7 @@ namespace Torlavex.Play {
                 .Split(',', StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).ToList();
             // ToList copies the unknown names first, so removing them from species does not change
             // the sequence being enumerated.
-            foreach (var bad in species.Where(s => !SpeciesCatalog.Defined(s)).ToList())
+            foreach (var bad in species.Where(s => !controller.Catalog.Has(s)).ToList())
             {
                 Debug.LogError($"Dead-tree capture: the catalog has no species {bad}.");
                 species.Remove(bad);
@@ -127,6 +127,37 @@ namespace Torlavex.Play {
 
             List<Cell> row = null;
             CapturePlace.Found foundPlace = null;
+            // A tree whose drawn pose has reached its stage (one without a drawing counts as grown).
+            bool IsGrown((string, Cell, string) t)
+            {
+                var plant = view.PlantOf(t.Item3);
+                if (plant == null) return true;
+                var growth = (int?)PlantAt(controller.World, t.Item2.index, t.Item1)?["growth"];
+                return plant.CurrentPose >= (growth ?? 1) - 1.001f;
+            }
+            // Keeps the hex under the point when wild fill grows there and it is not a row hex.
+            void RecordOwnedLine(float x, float z, SiteController owner, ref HashSet<string> into)
+            {
+                var under = owner.Locator.Find(x, z);
+                if (under != null && (under.wildFill?.Count ?? 0) > 0 && !row.Contains(under)) into.Add(under.index);
+            }
+            // The shares of a comma list; an entry that is no number is logged and left out.
+            List<double> ParseFractions(string text, string flag)
+            {
+                var shares = new List<double>();
+                foreach (var part in text.Split(',', StringSplitOptions.RemoveEmptyEntries))
+                    if (double.TryParse(part.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var share)) shares.Add(share);
+                    else Debug.LogError($"Dead-tree capture: {flag} {part}: not a number.");
+                return shares;
+            }
+            // When the share of a snag's standing time has passed: from bare to fall.
+            long SnagShareAt(FallenTrees.Times times, double share) => times.BareAt + (long)(share * (times.FallAt - times.BareAt));
+            // The dying clip's subject: the tree's hex, its drawn height, the ground there and the run's heading.
+            (Vector2 subject, float treeMetres, float ground, float heading) DyingClipFocus((string, Cell, string) t)
+            {
+                var at = new Vector2(t.Item2.x, t.Item2.z);
+                return (at, view.PlantOf(t.Item3)?.DrawnHeight ?? 0f, bootstrap.GroundY(at.x, at.y), yaw);
+            }
 
             // The finally block clears the ShotRecord subject and place on every yield break
             // inside and on normal completion.
@@ -511,6 +542,16 @@ namespace Torlavex.Play {
             rowMiddle = new Vector2(
                 trees.Average(x => x.Item2.x),
                 trees.Average(x => x.Item2.z));
+            // The dead-tree closure (PlayerCapture.9) keeps the records and judges the phases.
+            var run = new aad
+            {
+                scene = new DeadTreeScene
+                {
+                    owner = this, controller = controller, site = site, view = view, camera = camera, cameraControl = cameraControl,
+                    target = target, readback = readback, width = width, height = height, outputDir = outputDir, yaw = yaw, notes = notes,
+                },
+                trees = trees, died = died, dead = dead,
+            };
             yield return Shoot("00-living");
             // Sends debug.tree.kill to every tree and waits until each IsDying.
             yield return WaitGone("debug.tree.kill", _ => true, IsDying, "dying");
@@ -777,6 +818,44 @@ namespace Torlavex.Play {
             yield return WaitGone("debug.tree.decay", GoneTarget, IsGone, "gone");
             yield return Shoot($"{shotNo:00}-gone");
             File.WriteAllLines(Path.Combine(outputDir, "dead-trees.txt"), notes);
+
+            // The row from the play view and from afar, each a still of the phase, its triangles noted.
+            IEnumerator Shoot(string phase)
+            {
+                var triangles = new List<string>();
+                foreach (var (name, distance, pitch) in new[] { ("play", 32f, 0.6f), ("far", 90f, 0.45f) })
+                {
+                    cameraControl.Frame(SiteFrame.ToUnity(rowMiddle.x, bootstrap.GroundY(rowMiddle.x, rowMiddle.y) + 2f, rowMiddle.y), distance, pitch, yaw);
+                    yield return SettleView(camera);
+                    run.lfu(name, phase, triangles);
+                }
+                Note(phase + " triangles (living/dead): " + string.Join(", ", triangles));
+            }
+            IEnumerator WaitGone(string type, Func<(string, Cell, string), bool> need, Func<(string, Cell, string), bool> done, string what) =>
+                run.lfw(type, need, done, what);
+            IEnumerator DyingCostRun(List<(string, Cell, string)> cluster, long killedAt) => run.lfq(cluster, killedAt);
+            IEnumerator FallClip(int fps) => run.lge(fps);
+            string FallSeed(string id) => run.lfp(id);
+            bool IsDying((string, Cell, string) t) => run.lfz(t);
+            bool HasDied((string, Cell, string) t) => run.lga(t);
+            long DiedAt((string, Cell, string) t) => run.lgb(t);
+            long StandingFor((string, Cell, string) t) => run.lgd(t);
+            bool IsSnag((string, Cell, string) t) => run.lgf(t);
+            bool IsStanding((string, Cell, string) t) => run.lgf(t);
+            FallenTrees.Times FallTimes((string, Cell, string) t) => run.lgi(t);
+            bool FellTarget((string, Cell, string) t) => run.lgj(t);
+            bool HasFallen((string, Cell, string) t) => run.lgk(t);
+            bool HasTrunk((string, Cell, string) t) => run.lgm(t);
+            bool FallsAsLog((string, Cell, string) t) => FallMotions.HasRig(t.Item1);
+            bool FallNotStarted((string, Cell, string) t) => view.DeadTrees.FallOf(t.Item3) is not { } fall || fall.Item1 is DeadTreeView.Fall.None or DeadTreeView.Fall.Wait;
+            bool FallShort((string, Cell, string) t, float at) => view.DeadTrees.FallOf(t.Item3) is { } fall && fall.Item1 == DeadTreeView.Fall.Play && fall.Item2 < at;
+            bool FallMoving((string, Cell, string) t) => view.DeadTrees.FallOf(t.Item3) is { } fall && fall.Item1 != DeadTreeView.Fall.Still;
+            bool LogBelow((string, Cell, string) t, int logClass) => run.lfx(t, FallenTrees.Phase.Log) && run.lfy(t.Item3) < logClass;
+            bool LogReached((string, Cell, string) t, int logClass) => !run.lfx(t, FallenTrees.Phase.Log) || run.lfy(t.Item3) >= logClass;
+            bool IsTrunk((string, Cell, string) t) => !run.lgm(t) || run.lfx(t, FallenTrees.Phase.Trunk);
+            bool TrunkTarget((string, Cell, string) t) => !IsTrunk(t);
+            bool GoneTarget((string, Cell, string) t) => run.lgp(t);
+            bool IsGone((string, Cell, string) t) => !run.lgp(t);
             }
             finally
             {
