@@ -77,6 +77,14 @@ namespace Torlavex.Play
             var view = bootstrap.View;
 
             // From here on, every exit yields Restore, which the early exit above does not.
+            // Restore gives back the layout and the animals.
+            IEnumerator Restore()
+            {
+                if (touch) InterfaceLayout.Force(null);
+                yield return SetAnimalsFrozen(false, "decor showcase");
+            }
+            void AimCamera(float x, float z, float distance, float pitch) =>
+                bootstrap.CameraController.Frame(SiteFrame.ToUnity(x, bootstrap.GroundY(x, z), z), distance, pitch, bootstrap.CameraController.Yaw);
             yield return SetAnimalsFrozen(true, "decor showcase");
 
             Debug.Log($"SelfTest: decor showcase on {site.siteId}, "
@@ -122,6 +130,9 @@ namespace Torlavex.Play
             // so the catalogue can never end up with a tile nothing exercised.
             VisualElement documentRoot = bootstrap.Interface.GetComponent<UIDocument>()
                 .rootVisualElement;
+            // The catalogue's tile buttons, as a player sees them.
+            List<Button> DecorTiles() => documentRoot.Query<VisualElement>(className: "decor-tile").ToList()
+                .Select(tile => tile.Q<Button>()).Where(button => button != null).ToList();
             int catalogueTiles = 0;
             List<string> untiled = new List<string>();
             int shotN = 0;
@@ -137,7 +148,7 @@ namespace Torlavex.Play
                 // empty string) and its text is neither USE nor FILL; its text is what gets
                 // listed. For example, a tile with no item reading Stone Arch lands in untiled,
                 // while one reading USE does not.
-                untiled.AddRange(tiles.Select(tile => (tile.AttachedTileItem() ?? "",
+                untiled.AddRange(tiles.Select(tile => (AttachedTileItem(tile) ?? "",
                         tile.text ?? ""))
                     .Where(t => t.Item1 == ""
                                 && t.Item2 != "USE" && t.Item2 != "FILL")
@@ -153,7 +164,7 @@ namespace Torlavex.Play
             yield return Press(InterfaceElement(v => v.name == "node-Seating"),
                 "the Seating tab");
             yield return Press(InterfaceElement(v => v is Button tile
-                                                     && tile.AttachedTileItem() == WalkInBenchId),
+                                                     && AttachedTileItem(tile) == WalkInBenchId),
                 "the garden bench tile");
             // On a touch page choosing a tile must close the catalogue, on desktop it must stay
             // open, so the open flag is compared with !touch; either way the controller must now
@@ -240,7 +251,7 @@ namespace Torlavex.Play
                                             {
                                                 JArray c when c.Count > 0
                                                     => (string)c[0],
-                                                JArray => BenchItem,
+                                                JArray => WalkInBenchId,
                                                 _ => (string)entry?["c"],
                                             })
                                             && entry?["p"] is not JArray);
@@ -256,7 +267,7 @@ namespace Torlavex.Play
             yield return Frames(SwayMaskLayer);
 
             List<string> drawn = addedRecords
-                .Where(added => view.HasDecorModel(added.Item1, added.Item2))
+                .Where(added => view.Decor.DrawnAt(added.Item1, added.Item2).HasValue)
                 .Select(added => added.Item3)
                 .ToList();
             // Passes only when every showcase item produced a record and every record has a model
@@ -289,6 +300,25 @@ namespace Torlavex.Play
 
             // The normal end also goes through Restore, like the -decorAll and no-yard exits.
             yield return Restore();
+        }
+
+        // The item a catalogue tile button chooses, from its tile's key.
+        static string AttachedTileItem(Button tile) => (tile.parent?.userData as Hud.DecorTileKey?)?.Item;
+
+        /// <summary>With -decorAll: every listed item is chosen and placed on the yard in turn,
+        /// each checked by the placed count.</summary>
+        private IEnumerator DecorEveryItem(SiteData.Cell yard)
+        {
+            var controller = bootstrap.Controller;
+            foreach (Torlavex.Live.DecorLooks.Look look in Torlavex.Live.DecorLooks.Ordered.Where(Torlavex.Live.DecorLooks.Listed))
+            {
+                controller.ChooseDecor(look.Id, -1);
+                controller.AimDecorForTest(new Vector2(yard.x, yard.z));
+                int before = controller.DecorPlacedForTest;
+                controller.PlaceDecor();
+                Check(controller.DecorPlacedForTest == before + 1, $"{look.Id} is placed ({controller.LastProblem})");
+                yield return Settle(15f);
+            }
         }
     }
 }
