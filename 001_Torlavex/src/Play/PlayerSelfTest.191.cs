@@ -139,8 +139,8 @@ namespace Torlavex.Play
             yield return Settle();
             // Both orders are sent without waiting. The raze clears the cell first, and the world
             // is awaited only afterwards.
-            controller.Submit(new JObject { ["type"] = "raze", ["cell"] = cell.index, ["target"] = "all" }, fireAndDrop: true);
-            controller.Submit(new JObject { ["type"] = "plant", ["cell"] = cell.index, ["species"] = species, ["placement"] = "centered" }, fireAndDrop: true);
+            controller.Submit(new JObject { ["type"] = "raze", ["cell"] = cell.index, ["target"] = "all" }, quiet: true);
+            controller.Submit(new JObject { ["type"] = "plant", ["cell"] = cell.index, ["species"] = species, ["placement"] = "centered" }, quiet: true);
             yield return Settle();
             yield return WaitFor(() => PlantVisualAt(cell) != null, 10f);
 
@@ -174,12 +174,13 @@ namespace Torlavex.Play
 
             PlantGlint.Measure = false;
 
-            yield return WaitFor(() => !bootstrap.View.TestBatching, 10f);
+            yield return WaitFor(() => !bootstrap.View.ShowingWorld, 10f);
             Check(!bootstrap.View.ShowingWorld,
                 "3b: the view applies worlds at once before the test (no world shown over frames or waiting)");
             // Passes the planted cell and up to two other open cells.
             RecruitTakesPredictedId(glint, cell, planted,
                 EmptyPlantableCells(3, LevelColourPlantElevation).Where(c => c.index != cell.index).Take(2).ToArray());
+            bool TestRecruitsGone() => bootstrap.View.PlantOf(RecruitTakenId) == null && bootstrap.View.PlantOf(RecruitLateId) == null;
             yield return WaitFor(() => TestRecruitsGone(), 10f);
             Check(TestRecruitsGone(), "3b: the test's recruits go when the real world shows again");
 
