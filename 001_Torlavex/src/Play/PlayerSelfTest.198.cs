@@ -188,7 +188,7 @@ namespace Torlavex.Play
             float lower = shot.width * shot.height * GrassStreakRows;
             Check(grassPixels > lower * SwayCalmLevel, string.Format("grass covers the lower part of the view ({0} of {1:0} pixels)", grassPixels, lower));
             // Full ground uses its own smear limit.
-            float limit = GroundFull.On ? GrassStreakMostSmearFullGround : GrassStreakMostSmear;
+            float limit = !GroundMobileLod.On ? GrassStreakMostSmearFullGround : GrassStreakMostSmear;
             Check(afterSmear <= limit, string.Format(CultureInfo.InvariantCulture,
                 "walking through grass under TAA, the blades do not smear (smear {0:0.00}, limit {1:0.00})", afterSmear, limit));
             // This guards against a score too weak to tell the passes apart. For example, an
@@ -306,6 +306,45 @@ namespace Torlavex.Play
             yield return settled();
 
             yield return run.MeasureFrames("none again");
+        }
+
+        /// <summary>The cost run's hexes around its centre: which are offered, planted, grown and
+        /// blooming, and the frame cost measured while it runs.</summary>
+        private sealed class FlowerCostRun
+        {
+            public PlayerSelfTest test;
+            public SiteData.Cell centre;
+            public SiteController controller;
+            public SiteData site;
+            public Torlavex.Live.WorldView view;
+            public Vector3 at;
+            public (int, int)[] spots;
+
+            JToken HexOf(SiteData.Cell c) => WorldCells.Hex(controller.World, c.index);
+
+            JObject Ilima(SiteData.Cell c) => SiteRules.Residents(HexOf(c)).FirstOrDefault(p => (string)p["species"] == "ilima");
+
+            // A hex the run may use: plantable, in no pasture and excluded from nothing.
+            internal bool Offered(SiteData.Cell c) => c.plantable && c.pasture == null && !c.excluded;
+
+            internal float DistanceFromCentre(SiteData.Cell c) => Vector2.Distance(new Vector2(c.x, c.z), new Vector2(centre.x, centre.z));
+
+            internal bool NeedsPlanting(SiteData.Cell c) => Ilima(c) == null;
+
+            // Growth runs from stage 1 to 5.
+            internal bool NeedsGrowth(SiteData.Cell c) => ((int?)Ilima(c)?["growth"] ?? 1) < 5;
+
+            internal bool StillGrowing(SiteData.Cell c) => Ilima(c) != null && NeedsGrowth(c);
+
+            internal int SoilLevel(SiteData.Cell c) => SoilValue.Level(controller.World, site, controller.Catalog, c.index, controller.ServerNowMs);
+
+            internal bool HasSoilFour(SiteData.Cell c) => SoilLevel(c) == 4;
+
+            internal string Soil(SiteData.Cell c) => c.index + " soil " + SoilLevel(c);
+
+            internal bool SuperBlooms((SiteData.Cell cell, long n) placed) => view.Decor.StateOf(placed.cell.index, placed.n) == "superBloom";
+
+            internal IEnumerator MeasureFrames(string label) => GroundFlowerCost(label);
         }
     }
 }
