@@ -1228,6 +1228,10 @@ namespace Torlavex.Globe
             return rowMenu.Q<Toggle>("intro-" + siteId);
         }
 
+        /// Each shown label's place against its pin's anchor, by project id, for tests.
+        public Dictionary<string, Vector2> LabelPositions() => labels.Where(l => l.id != null)
+            .ToDictionary(l => l.id, l => (pins.FirstOrDefault(m => m.project.id == l.id)?.labelPosition ?? l.rect.position) - l.anchor);
+
         public bool MarkersSettledForTest
         {
             // False with no groups at all, so an empty globe never reads as settled.

@@ -41,7 +41,7 @@ namespace Torlavex.Play
                         "the planet view shows");
                     var hud = director.Interface;
                     var input = director.GlobeInput;
-                    yield return WaitFor(() => hud.ZoomCaptureReady, 10f);
+                    yield return WaitFor(() => hud.MarkersSettledForTest, 10f);
                     // The picker is closed so it is not on screen while labels are read and frames
                     // are captured.
                     if (hud.PickerShown) hud.ClosePickerForCapture();
@@ -54,8 +54,8 @@ namespace Torlavex.Play
                     // 0.001), so that camera motion from FrameProjects is not counted as label
                     // drift.
                     yield return WaitFor(
-                        () => director.Globe.Distance < 0.001f && director.Globe.Fly == null, 20f);
-                    yield return WaitFor(() => hud.PinCount >= 2, 5f);
+                        () => director.Globe.Distance < 0.001f && director.GlobeInput.Flight == null, 20f);
+                    yield return WaitFor(() => projects.Count(p => hud.PinForTest(p.id) != null) >= 2, 5f);
                     // One real second lets the labels settle, so the starting positions read below
                     // are stable.
                     yield return new WaitForSecondsRealtime(1f);
@@ -199,10 +199,10 @@ namespace Torlavex.Play
                     }
                     if (capture != null)
                         File.WriteAllLines(Path.Combine(capture, "label-calm-times.csv"), times);
-                    Debug.Log($"SelfTest: Label movement: {Ft(moved)} pt over {frames} frames");
-                    Debug.Log($"SelfTest: label calm: {tagFrames} tag frames; by part {string.Join(", ", movedIn.Select(p => $"{p.Key} {Ft(p.Value)}"))}; by tag {string.Join(", ", movedBy.Select(t => $"{t.Key} {Ft(t.Value)}"))}; most in one frame {worst.f:0.0} pt ({worst.t}, frame {worst.frame}); distance at the end {director.Globe.Distance:0.0000}.");
+                    Debug.Log($"SelfTest: Label movement: {Num(moved)} pt over {frames} frames");
+                    Debug.Log($"SelfTest: label calm: {tagFrames} tag frames; by part {string.Join(", ", movedIn.Select(p => $"{p.Key} {Num(p.Value)}"))}; by tag {string.Join(", ", movedBy.Select(t => $"{t.Key} {Num(t.Value)}"))}; most in one frame {worst.f:0.0} pt ({worst.t}, frame {worst.frame}); distance at the end {director.Globe.Distance:0.0000}.");
                     Check(moved <= LabelCalmLimit,
-                        $"the tags move {Ft(moved)} pt against their pins over the pan and zoom, {Ft(LabelCalmLimit)} at most");
+                        $"the tags move {Num(moved)} pt against their pins over the pan and zoom, {Num(LabelCalmLimit)} at most");
                 }
             }
         }
