@@ -28,21 +28,24 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerCapture : MonoBehaviour
     {
-        private sealed partial class ado
+        private sealed partial class ShotSession
         {
-            public PlayerCapture owner;
-
-            public SiteController controller;
-            public Torlavex.UI.Hud hud;
+            /// <summary>Closes the startup screen and any open character or dog lab stage.</summary>
+            internal void CloseStages()
+            {
+                DropStartup();
+                ((ICharacterLab)owner.bootstrap).CloseLabStage();
+                ((IDogLab)owner.bootstrap).CloseDogStage();
+            }
 
             /// <summary>
-            /// Runs lrm with the site-mode, no-travel, no-cover condition for up to the given
+            /// Runs WaitFor with the site-mode, no-travel, no-cover condition for up to the given
             /// seconds and stops if waited is false afterwards. Otherwise it pauses 2 s, disables
-            /// the bootstrap's camera controller, and only then calls lrd and lre.
+            /// the bootstrap's camera controller, and only then aims the camera and attaches the panels again.
             /// </summary>
-            internal IEnumerator lrn(float seconds)
+            internal IEnumerator WaitForLanding(float seconds)
             {
-                yield return lrm(() => director.Current == GameDirector.Mode.Site && !director.Traveling && !director.Cover.Active, seconds);
+                yield return WaitFor(() => director.Current == GameDirector.Mode.Site && !director.Traveling && !director.Cover.Active, seconds);
                 if (!waited)
                     yield break;
                 // Measured in real time, so a paused or scaled game clock neither stretches nor
@@ -52,17 +55,17 @@ namespace Torlavex.Play
                     yield return null;
                 controller = owner.bootstrap.CameraController;
                 controller.enabled = false;
-                lrd();
-                lre();
+                AimCamera();
+                AttachPanels();
             }
 
             /// <summary>
             /// Does nothing when already in planet mode; a capture reset goes to the HUD only for
             /// non-desktop shots, before the planet view is shown.
             /// </summary>
-            internal void lrp()
+            internal void ShowGlobe()
             {
-                if (director.Current == GameDirector.Mode.Planet)
+                if (director.Current == GameDirector.Mode.Globe)
                     return;
                 if (!shot.Desktop)
                     hud.PhoneCaptureReset();
@@ -75,7 +78,7 @@ namespace Torlavex.Play
             /// root. The first View value goes to EyeToward and SetSubject, and the second and
             /// third go to both EyeToward and FrameEye.
             /// </summary>
-            internal bool lrq(ShotList.Step at)
+            internal bool FrameDog(ShotList.Step at)
             {
                 WorldView view = owner.bootstrap.View;
                 AdoptedDogs dogs = view is null ? null : view.AdoptedDogs;
@@ -97,7 +100,7 @@ namespace Torlavex.Play
                 return true;
             }
 
-            internal bool lrr()
+            internal bool CoverPictureSettled()
             {
                 // Since && binds tighter than ||, this is true either while the cover loads with a
                 // settled picture, or when the cover is neither active nor loading.
@@ -114,7 +117,7 @@ namespace Torlavex.Play
         private sealed class ads
         {
             public ShotList.Step step;
-            public ado lry;
+            public ShotSession lry;
 
             internal bool lrz()
             {
@@ -184,8 +187,24 @@ namespace Torlavex.Play
         private IEnumerator CaptureAdoptedChase(string argument, Camera camera, RenderTexture target, Texture2D readback,
             int width, int height, string output)
         {
-            var chase = new ze();
-            chase.camera = camera;
+            // The chase spot, the episode filmed, the chasing dog and its chicken.
+            Vector2 chaseSpot;
+            Vector3 spot = default;
+            AdoptedDogChases.Episode episode;
+            GameObject dogRoot;
+            Transform chicken = null;
+            // A chicken near enough the chase spot to be one of its sight lines.
+            bool NearSpot(Vector3 at) => Vector3.Distance(at, spot) <= AdoptedChasePitch;
+            string DogLine((string id, GameObject root, DogState state) dog) =>
+                $"{dog.id} {dog.state.action} at {dog.state.position.x:0.0},{dog.state.position.y:0.0}";
+            bool Chasing((string id, GameObject root, DogState state) dog) => GoatMotion.IdHash(dog.id) == episode.dog;
+            // The distance that holds two subjects this far apart in the chase's field of view.
+            float Reach(float apart) =>
+                Mathf.Clamp(apart * 0.5f / Mathf.Tan(AdoptedChaseFov * 0.5f * Mathf.Deg2Rad) / AdoptedChaseFit, 8f, AdoptedChaseFar);
+            // Where the film aims: between the dog and its chicken, or at the dog.
+            Vector3 Aim() => chicken != null ? (dogRoot.transform.position + chicken.position) * 0.5f : dogRoot.transform.position;
+            // How far the dog is from its chicken; -1 without one.
+            float Apart() => chicken != null ? Vector3.Distance(dogRoot.transform.position, chicken.position) : -1f;
             // The argument is the wait limit in seconds of the animals' clock; "300" gives 300,
             // while "-5", "0" or unparsable text gives 900.
             double limit = double.TryParse(argument, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsed) && parsed > 0d
@@ -223,27 +242,27 @@ namespace Torlavex.Play
 
             animals.ManualClock = null;
             AdoptedDogChases chases = animals.AdoptedChases;
-            Vector3 flat = Vector3.ProjectOnPlane(chase.camera.transform.forward, Vector3.up);
+            Vector3 flat = Vector3.ProjectOnPlane(camera.transform.forward, Vector3.up);
             // Falls back to world forward when the camera looks almost straight up or down, since
             // the flattened vector is then near zero (squared length at or below 0.0001).
             Vector3 playerForward = flat.sqrMagnitude > 0.0001f ? flat.normalized : Vector3.forward;
-            chase.chaseSpot = animals.Config.byId[animals.Config.chaseFrom].point;
+            chaseSpot = animals.Config.byId[animals.Config.chaseFrom].point;
             // The config point's x and y are the site's x and z; the height comes from the ground.
-            chase.spot = SiteFrame.ToUnity(chase.chaseSpot.x, bootstrap.GroundY(chase.chaseSpot.x, chase.chaseSpot.y), chase.chaseSpot.y);
-            var sights = new List<Vector3> { chase.spot };
-            sights.AddRange(animals.Chickens.Select(c => c.Root.transform.position).Where(chase.las));
-            (Vector3 heading, int hidden) = AdoptedChaseHeading(playerForward, chase.spot, sights, 8f);
+            spot = SiteFrame.ToUnity(chaseSpot.x, bootstrap.GroundY(chaseSpot.x, chaseSpot.y), chaseSpot.y);
+            var sights = new List<Vector3> { spot };
+            sights.AddRange(animals.Chickens.Select(c => c.Root.transform.position).Where(NearSpot));
+            (Vector3 heading, int hidden) = AdoptedChaseHeading(playerForward, spot, sights, 8f);
             Debug.Log(string.Format("Capture: -captureAdoptedChase stands {0:0} degrees round from the player's view; {1} of {2} sight lines to the chase spot and its chickens hidden.",
                 Vector3.SignedAngle(-playerForward, Vector3.ProjectOnPlane(heading, Vector3.up), Vector3.up), hidden, sights.Count));
-            Vector3 centre = chase.spot;
+            Vector3 centre = spot;
             float distance = 8f;
-            float fov = chase.camera.fieldOfView;
+            float fov = camera.fieldOfView;
             // The player's field of view is kept in fov and put back on every exit after this
             // point.
-            chase.camera.fieldOfView = AdoptedChaseFov;
-            chase.camera.transform.position = centre + heading * distance;
-            chase.camera.transform.LookAt(centre);
-            yield return SettleView(chase.camera);
+            camera.fieldOfView = AdoptedChaseFov;
+            camera.transform.position = centre + heading * distance;
+            camera.transform.LookAt(centre);
+            yield return SettleView(camera);
 
             double mean = chases.Mean;
             // Mean is set to 10 only for the wait and restored right after it.
@@ -252,7 +271,7 @@ namespace Torlavex.Play
             // The last episode at the start is remembered so that an episode already in the list
             // is never taken; comparison is by reference.
             AdoptedDogChases.Episode before = chases.Episodes.Count > 0 ? chases.Episodes[chases.Episodes.Count - 1] : null;
-            chase.episode = null;
+            episode = null;
             // Waiting progress is logged every 60 s of the animals' clock.
             double nextReport = waitStart + 60d;
             while (animals.Now - waitStart < limit)
@@ -260,51 +279,51 @@ namespace Torlavex.Play
                 AdoptedDogChases.Episode latest = chases.Episodes.Count > 0 ? chases.Episodes[chases.Episodes.Count - 1] : null;
                 if (latest != null && !ReferenceEquals(latest, before) && latest.chase != null)
                 {
-                    chase.episode = latest;
+                    episode = latest;
                     break;
                 }
                 if (animals.Now >= nextReport)
                 {
                     nextReport += 60d;
-                    string states = string.Join("; ", dogs.Dogs.Select(chase.lau));
+                    string states = string.Join("; ", dogs.Dogs.Select(DogLine));
                     Debug.Log(string.Format("Capture: -captureAdoptedChase waiting {0:0} s: {1}.", animals.Now - waitStart, states));
                 }
                 yield return null;
             }
             chases.Mean = mean;
-            if (chase.episode == null)
+            if (episode == null)
             {
-                chase.camera.fieldOfView = fov;
+                camera.fieldOfView = fov;
                 Debug.LogError(string.Format("Capture: -captureAdoptedChase saw no chase in {0:0} s of the clock (a chase needs a dog resting awake within {1:0} m of the chase spot and a chicken in the field).",
                     limit, AdoptedChasePitch));
                 yield break;
             }
 
-            DogSchedule.Chase run = chase.episode.chase;
-            (string, GameObject, DogState) chaser = dogs.Dogs.FirstOrDefault(chase.lav);
+            DogSchedule.Chase run = episode.chase;
+            (string, GameObject, DogState) chaser = dogs.Dogs.FirstOrDefault(Chasing);
             string dogId = chaser.Item1;
-            chase.dogRoot = chaser.Item2;
+            dogRoot = chaser.Item2;
             // A negative or out-of-range target leaves chicken null, and the film then frames the
             // dog alone.
-            chase.chicken = run.sim.Target >= 0 && run.sim.Target < animals.Chickens.Count
+            chicken = run.sim.Target >= 0 && run.sim.Target < animals.Chickens.Count
                 ? animals.Chickens[run.sim.Target].Root.transform
                 : null;
             Debug.Log(string.Format("Capture: -captureAdoptedChase: {0} sets off at {1:0.0} s (clock), gallops at {2:0.0} s for {3:0.0} s, caught at {4:0.0} s, chicken {5}; episode ends at {6:0.0} s.",
-                dogId, chase.episode.start, run.start, run.end - run.start, run.sim.CatchTime, run.sim.Target, chase.episode.end));
-            if (chase.dogRoot == null)
+                dogId, episode.start, run.start, run.end - run.start, run.sim.CatchTime, run.sim.Target, episode.end));
+            if (dogRoot == null)
             {
-                chase.camera.fieldOfView = fov;
+                camera.fieldOfView = fov;
                 Debug.LogError("Capture: -captureAdoptedChase: the chasing dog " + dogId + " is not drawn.");
                 yield break;
             }
 
             // Turns only when more than 12 s remain before filming starts: a gallop at 100 s seen
             // at 80 s leaves 100 - 2.5 - 80 = 17.5 s, so the view turns.
-            if (chase.chicken != null && run.start - 2.5 - animals.Now > 12d)
+            if (chicken != null && run.start - 2.5 - animals.Now > 12d)
             {
-                var pair = new List<Vector3> { chase.spot, chase.chicken.position };
-                float reach = chase.lay(Vector3.Distance(chase.spot, chase.chicken.position));
-                Vector3 toChicken = Vector3.ProjectOnPlane(chase.chicken.position - chase.spot, Vector3.up);
+                var pair = new List<Vector3> { spot, chicken.position };
+                float reach = Reach(Vector3.Distance(spot, chicken.position));
+                Vector3 toChicken = Vector3.ProjectOnPlane(chicken.position - spot, Vector3.up);
                 // Horizontal perpendicular to the spot-to-chicken line, flipped onto the player's
                 // side. It falls back to the player's forward when the chicken stands straight
                 // above the spot.
@@ -312,15 +331,15 @@ namespace Torlavex.Play
                 if (Vector3.Dot(across, playerForward) < 0f)
                     across = -across;
                 // The view now centres on the midpoint between spot and chicken, at the distance
-                // lay gives for their separation.
-                centre = (chase.spot + chase.chicken.position) * 0.5f;
+                // Reach gives for their separation.
+                centre = (spot + chicken.position) * 0.5f;
                 (heading, hidden) = AdoptedChaseHeading(across, centre, pair, reach);
                 Debug.Log(string.Format("Capture: -captureAdoptedChase turns to {0:0} degrees from the player's view, across the chase to chicken {1} {2:0.0} m away; {3} of 2 sight lines hidden.",
                     Vector3.SignedAngle(-playerForward, Vector3.ProjectOnPlane(heading, Vector3.up), Vector3.up), run.sim.Target, toChicken.magnitude, hidden));
                 distance = reach;
-                chase.camera.transform.position = centre + heading * distance;
-                chase.camera.transform.LookAt(centre);
-                yield return SettleView(chase.camera);
+                camera.transform.position = centre + heading * distance;
+                camera.transform.LookAt(centre);
+                yield return SettleView(camera);
             }
             else
             {
@@ -350,31 +369,31 @@ namespace Torlavex.Play
                     yield return null;
                 yield return new WaitForEndOfFrame();
 
-                // The centre moves halfway toward chase.law() each frame, smoothing the camera's
+                // The centre moves halfway toward Aim() each frame, smoothing the camera's
                 // track.
-                centre = Vector3.Lerp(centre, chase.law(), 0.5f);
-                Vector3[] subjects = chase.chicken != null
-                    ? new[] { chase.dogRoot.transform.position, chase.chicken.position }
-                    : new[] { chase.dogRoot.transform.position };
+                centre = Vector3.Lerp(centre, Aim(), 0.5f);
+                Vector3[] subjects = chicken != null
+                    ? new[] { dogRoot.transform.position, chicken.position }
+                    : new[] { dogRoot.transform.position };
                 // Spread is the largest offset of any subject from the viewport centre, scaled so
                 // the centre gives 0 and the edge 1; viewport x 0.9 gives 0.8.
                 float spread = 0f;
                 foreach (Vector3 subject in subjects)
                 {
-                    Vector3 viewport = chase.camera.WorldToViewportPoint(subject);
+                    Vector3 viewport = camera.WorldToViewportPoint(subject);
                     spread = Mathf.Max(spread, Mathf.Abs(viewport.x - 0.5f) / 0.5f, Mathf.Abs(viewport.y - 0.5f) / 0.5f);
                 }
                 // Aims for distance × spread / AdoptedChaseFit, clamped between 8 and
                 // AdoptedChaseFar, and moves 40% of the way there. With a fit of 0.5, distance 10
                 // and spread 0.8, the aim is 16 and the new distance is 12.4.
                 distance = Mathf.Lerp(distance, Mathf.Clamp(distance * spread / AdoptedChaseFit, 8f, AdoptedChaseFar), 0.4f);
-                chase.camera.transform.position = centre + heading * distance;
-                chase.camera.transform.LookAt(centre);
+                camera.transform.position = centre + heading * distance;
+                camera.transform.LookAt(centre);
                 // Surroundings and vegetation are queued before the explicit Render so they appear
                 // in this frame's image.
                 Surroundings.QueueAll();
-                VegetationRenderer.QueueAll(chase.camera);
-                chase.camera.Render();
+                VegetationRenderer.QueueAll(camera);
+                camera.Render();
                 RenderTexture.active = target;
                 // ReadPixels reads from the active render texture, which is why target is made
                 // active first.
@@ -386,7 +405,7 @@ namespace Torlavex.Play
 
                 // The blocker is checked after rendering, from the camera's final position to each
                 // subject.
-                string blocker = AdoptedChaseBlocker(chase.camera.transform.position, subjects);
+                string blocker = AdoptedChaseBlocker(camera.transform.position, subjects);
                 if (blocker != null)
                     blocked++;
                 // A comma separates entries, so the frames array holds no trailing or leading
@@ -395,16 +414,16 @@ namespace Torlavex.Play
                     json.Append(',');
                 json.Append("{\"t\":").Append((animals.Now - filmStart).ToString("0.000", CultureInfo.InvariantCulture))
                     .Append(",\"settled\":").Append(NearGround.Settled ? "true" : "false")
-                    .Append(",\"apart\":").Append(chase.lax().ToString("0.0", CultureInfo.InvariantCulture))
+                    .Append(",\"apart\":").Append(Apart().ToString("0.0", CultureInfo.InvariantCulture))
                     .Append(",\"distance\":").Append(distance.ToString("0.0", CultureInfo.InvariantCulture))
-                    .Append(",\"dog\":").Append(AdoptedChaseOnScreen(chase.camera, chase.dogRoot.transform.position))
-                    .Append(",\"chicken\":").Append(chase.chicken != null ? AdoptedChaseOnScreen(chase.camera, chase.chicken.position) : "null")
+                    .Append(",\"dog\":").Append(AdoptedChaseOnScreen(camera, dogRoot.transform.position))
+                    .Append(",\"chicken\":").Append(chicken != null ? AdoptedChaseOnScreen(camera, chicken.position) : "null")
                     .Append(",\"hidden\":").Append(blocker == null ? "null" : "\"" + blocker.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"")
                     .Append('}');
                 frames++;
             }
 
-            chase.camera.fieldOfView = fov;
+            camera.fieldOfView = fov;
             // The JSON is written even with no frames, in which case its frames array is empty.
             File.WriteAllText(Path.Combine(output, "adopted-chase.json"), json.Append("]}").ToString());
             if (frames == 0)

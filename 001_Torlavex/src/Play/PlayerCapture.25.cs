@@ -29,7 +29,7 @@ using UnityEngine.UIElements;
 namespace Torlavex.Play {
 	public sealed partial class PlayerCapture : MonoBehaviour {
 		IEnumerator RunShot(ShotList.Shot shot, string source, Camera camera, string output, Action<string> fail) {
-			ShotRun run = new ShotRun();
+			ShotSession run = new ShotSession();
 			run.camera = camera;
 			run.owner = this;
 			run.shot = shot;
@@ -61,9 +61,9 @@ namespace Torlavex.Play {
 			run.readback = new Texture2D(run.width, run.height, TextureFormat.RGB24, false);
 			run.interfaceTarget = new RenderTexture(run.width, run.height, 24, RenderTextureFormat.ARGB32);
 			run.interfaceReadback = new Texture2D(run.width, run.height, TextureFormat.RGBA32, false);
-			run.PrepareCamera();
+			run.AimCamera();
 			run.panels = new List<PanelSettings>();
-			run.RoutePanels();
+			run.AttachPanels();
 			// Startup screen, cell and states begin empty for each shot; later state, send and
 			// save steps read them.
 			run.startup = null;
@@ -123,7 +123,7 @@ namespace Torlavex.Play {
 			// A failed travel skips every step, but the cleanup after the loop still runs.
 			if (ready) {
 				// Any text SiteProblem returns fails the whole shot before its first step.
-				string harness = run.SiteProblem(true);
+				string harness = run.SelectCell(true);
 				if (harness != null) {
 					fail(string.Format("{0}: {1}", run.shot, harness));
 				} else {
@@ -218,12 +218,12 @@ namespace Torlavex.Play {
 								// Tool card states keep the current framing. Other states frame
 								// "hex" when listed as near states and "overview" when not.
 								if (!step.Value.StartsWith("toolcard-", StringComparison.Ordinal)) {
-									run.FrameView(ShotList.NearStates.Contains(step.Value) ? "hex" : "overview", null);
+									run.Frame(ShotList.NearStates.Contains(step.Value) ? "hex" : "overview", null);
 								}
 								// The state's action is looked up by its name in run.states, then
 								// the run dwells for that state.
 								run.states[step.Value]();
-								yield return run.Dwell(step.Value);
+								yield return run.Settle(step.Value);
 							}
 							break;
 						case "press":
@@ -255,7 +255,7 @@ namespace Torlavex.Play {
 									pressPanel.visualTree.SendEvent(move);
 								}
 							}
-							yield return run.Dwell(step.Value);
+							yield return run.Settle(step.Value);
 							break;
 						// Starts a travel without waiting for it; a later waitFor step waits for
 						// the cover or the landing, and the cleanup waits for any travel still
@@ -332,7 +332,7 @@ namespace Torlavex.Play {
 								ShotRecord.SetSubject(key, ringCentres, view.distance, null, false, null, at);
 							} else {
 								ShotRecord.ClearSubject();
-								run.FrameView(step.Value, step.View);
+								run.Frame(step.Value, step.View);
 							}
 							for (int sgI = 0; sgI < 4; sgI++) {
 								run.camera.Render();
@@ -367,16 +367,14 @@ namespace Torlavex.Play {
 								case "cover":
 									// Waits until the travel cover's amount reaches the step's
 									// Number, or until the step's Timeout runs out.
-									yield return run.WaitUntil(() => run.director.Cover.Amount >= step.Number, step.Timeout);
+									yield return run.WaitFor(() => run.director.Cover.Amount >= step.Number, step.Timeout);
 									if (!run.waited) {
 										missed = string.Format("the travel cover stood at {0:0.00} of {1:0.00} after {2:0} s (phase {3})",
 											run.director.Cover.Amount, step.Number, step.Timeout, run.director.TravelPhase);
 									}
 									break;
 								case "cover-picture":
-									yield return run.WaitUntil(() => run.director.Cover != null
-										&& run.director.Cover.Backer.resolvedStyle.opacity > 0.5f
-										&& run.director.Cover.Picture.image != null, step.Timeout);
+									yield return run.WaitFor(run.CoverPictureSettled, step.Timeout);
 									// CoverLoading is checked before the wait's result, so the
 									// step misses when the site loaded before the picture faded
 									// in, even if the picture did appear.
@@ -393,14 +391,14 @@ namespace Torlavex.Play {
 									} else {
 										// A landing counts only when SiteProblem(false) also
 										// returns null.
-										string landedProblem = run.SiteProblem(false);
+										string landedProblem = run.SelectCell(false);
 										if (landedProblem != null) {
 											missed = landedProblem;
 										}
 									}
 									break;
 								case "element":
-									yield return run.WaitUntil(() => FindElement(step.Name) != null, step.Timeout);
+									yield return run.WaitFor(() => FindElement(step.Name) != null, step.Timeout);
 									if (!run.waited) {
 										missed = string.Format("no element named {0} showed within {1:0} s", step.Name, step.Timeout);
 									}
@@ -410,7 +408,7 @@ namespace Torlavex.Play {
 									yield return new WaitForSecondsRealtime(step.Number);
 									break;
 								case "text":
-									yield return run.WaitUntil(() => FindText(step.Phrase) != null, step.Timeout);
+									yield return run.WaitFor(() => FindText(step.Phrase) != null, step.Timeout);
 									if (!run.waited) {
 										missed = string.Format("no text with \"{0}\" showed on any panel within {1:0} s", step.Phrase, step.Timeout);
 									} else {
@@ -482,7 +480,7 @@ namespace Torlavex.Play {
 								} else {
 									// Only the verdict whose id matches the one Submit returned
 									// ends the wait; verdicts for other actions are ignored.
-									yield return run.WaitUntil(() => answers.Exists(answer => answer.id == id), step.Timeout);
+									yield return run.WaitFor(() => answers.Exists(answer => answer.id == id), step.Timeout);
 									if (!run.waited) {
 										sendNote = string.Format("no answer from the authority within {0:0} s", step.Timeout);
 									} else {
@@ -508,7 +506,7 @@ namespace Torlavex.Play {
 							if (sendRevision >= 0L) {
 								// A world without a revision gives null, and the comparison stays
 								// false until one arrives.
-								yield return run.WaitUntil(() => (long?)session.World["revision"] >= sendRevision, step.Timeout);
+								yield return run.WaitFor(() => (long?)session.World["revision"] >= sendRevision, step.Timeout);
 								if (!run.waited) {
 									fail(string.Format("{0}, {1}: the authority took it, but no world of revision {2} came within {3:0} s",
 										run.shot, step, sendRevision, step.Timeout));
@@ -518,7 +516,7 @@ namespace Torlavex.Play {
 							}
 							Debug.Log(string.Format("Shot list: {0}, {1}: the authority took {2} (revision {3}).",
 								run.shot, step, action.ToString(Formatting.None), sendRevision));
-							yield return run.Dwell(step.Value);
+							yield return run.Settle(step.Value);
 							break;
 						case "click":
 							// Picks the first adopted dog that has a drawn body. With no dogs
@@ -550,7 +548,7 @@ namespace Torlavex.Play {
 								failed = true;
 								break;
 							}
-							yield return run.Dwell(step.Value);
+							yield return run.Settle(step.Value);
 							if (bootstrap.Controller.SelectedAnimal != name) {
 								fail(string.Format("{0}, {1}: {2} was selected, but after the interface settled {3} is",
 									run.shot, step, name, bootstrap.Controller.SelectedAnimal ?? "no animal"));
@@ -601,7 +599,7 @@ namespace Torlavex.Play {
 							for (int released = 0; released < 2; released++) {
 								yield return null;
 							}
-							yield return run.Dwell(step.Value);
+							yield return run.Settle(step.Value);
 							break;
 						case "lab":
 							if (step.Value == "character") {
@@ -917,7 +915,7 @@ namespace Torlavex.Play {
 								}
 								// Whether the element shows whole is judged from its pixels, after
 								// two rendered frames.
-								string blocked = ShotListShows.WhyNotShown(shown, run.PixelsOf(shown));
+								string blocked = ShotListShows.WhyNotShown(shown, run.PanelsAbove(shown));
 								if (blocked != null) {
 									fail(string.Format("{0}, {1}: the picture does not show {2} whole{3}: {4}",
 										run.shot, step, step.Shows, moved, blocked));
@@ -930,7 +928,7 @@ namespace Torlavex.Play {
 							if (mutation != null) {
 								// A temporary change for the picture, measured before and after, then put back.
 								UiCheckMutation change = new UiCheckMutation(mutation);
-								List<VisualElement> roots = run.PanelRoots();
+								List<VisualElement> roots = run.Roots();
 								VisualElement changed = change.Find(roots);
 								if (changed == null) {
 									fail(string.Format("{0}, {1}: no element {2} shows on any panel to change",
@@ -958,7 +956,7 @@ namespace Torlavex.Play {
 								track["element"] = UiCheckExport.Path(changed);
 								track["before"] = before;
 								track["after"] = UiCheckMutation.Measure(changed, presentX, presentY);
-								run.Save(step.Value, track);
+								run.Capture(step.Value, track);
 								// The change is reverted only after the picture is saved, then two
 								// frames render the restored interface.
 								change.Revert();
@@ -969,7 +967,7 @@ namespace Torlavex.Play {
 								Debug.Log(string.Format("Shot list: {0}, {1}: changed {2} for the picture, then put it back.",
 									run.shot, step, mutation));
 							} else {
-								run.Save(step.Value, null);
+								run.Capture(step.Value, null);
 							}
 							break;
 						}
@@ -990,7 +988,7 @@ namespace Torlavex.Play {
 			}
 			// Waits up to 180 s for any travel still running to end before the view is restored.
 			if (run.director != null && run.director.Traveling) {
-				yield return run.WaitUntil(() => !run.director.Traveling, 180f);
+				yield return run.WaitFor(() => !run.director.Traveling, 180f);
 			}
 			run.director?.Interface.ClosePickerForCapture();
 			// The bootstrap's current interface is used when it is a Hud, so the reset below

@@ -42,6 +42,9 @@ namespace Torlavex.UI
             public override string ToString() => Name;
             /// Wider than tall.
             public bool Landscape => Width >= Height;
+            /// The screen in physical pixels: points times scale.
+            public int PixelWidth => UnityEngine.Mathf.RoundToInt(Width * Scale);
+            public int PixelHeight => UnityEngine.Mathf.RoundToInt(Height * Scale);
         }
 
         /// The known devices, landscape, in points.

@@ -164,8 +164,8 @@ namespace Torlavex.UI
         /// <summary>The viewport of a device profile: its points times its scale, the safe area inside its insets.</summary>
         public static Viewport ForProfile(InterfaceLayout.Profile p) => new Viewport
         {
-            Width = Mathf.RoundToInt(p.Width * p.Scale),
-            Height = Mathf.RoundToInt(p.Height * p.Scale),
+            Width = p.PixelWidth,
+            Height = p.PixelHeight,
             Scale = p.Scale,
             Safe = Px(new Rect(p.Safe.Left, p.Safe.Top, p.Width - p.Safe.Left - p.Safe.Right, p.Height - p.Safe.Top - p.Safe.Bottom), p.Scale),
         };
