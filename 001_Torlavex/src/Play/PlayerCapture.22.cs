@@ -58,6 +58,9 @@ namespace Torlavex.Play
             // The ray is rebuilt on every call from the camera through the point's current
             // viewport position, so it still hits the point if the camera moves between polls.
             Func<Ray> ray = () => camera.ViewportPointToRay(camera.WorldToViewportPoint(point));
+            // The shade closure (PlayerCapture.12) renders, saves, films the fades and awaits the targets.
+            var shot = new ShadeShot { camera = camera, point = point, target = target, readback = readback, width = width, height = height,
+                output = output, name = name, shade = shade, frames = settleFrames };
             if (!ShadeView.On)
             {
                 Debug.Log($"Shade capture: {name}: the shade view is off (-shadeView on turns it on), so these shots are before pictures.");
@@ -95,12 +98,12 @@ namespace Torlavex.Play
                 // First the fade begins, then it has settled: the test compares them.
                 if (settleFrames > 0)
                 {
-                    yield return CaptureShadeFade(name, "in", settleFrames, camera, target, readback, width, height, output);
+                    yield return shot.Fade("in");
                 }
                 // The settled hovered state is shot after any fade-in frames.
-                yield return SettleShade(shade, settleFrames, true);
-                RenderShot(camera, target, readback, width, height);
-                SaveShot(readback, output, name + "-hover.png");
+                yield return shot.Await(true);
+                shot.Render();
+                shot.Save(name + "-hover.png");
                 Debug.Log($"Captured {name}-hover ({shade.Count} targets, fade {shade.Strongest:0.00})");
                 if (ShadeView.On && shade.Count == 0)
                 {
@@ -113,12 +116,12 @@ namespace Torlavex.Play
                 // leaving.
                 if (settleFrames > 0)
                 {
-                    yield return CaptureShadeFade(name, "out", settleFrames, camera, target, readback, width, height, output);
+                    yield return shot.Fade("out");
                 }
                 // Reset before the final settle, so the check below runs at the view's normal
                 // pace.
                 ShadeView.CaptureStep = 0f;
-                yield return SettleShade(shade, settleFrames, false);
+                yield return shot.Await(false);
                 if (shade.Count > 0)
                 {
                     Debug.LogError($"Shade capture: {name}: {shade.Count} targets stay after the hover ended.");
@@ -138,9 +141,9 @@ namespace Torlavex.Play
                 {
                     Debug.LogError($"Shade capture: {name}: the click selected no hex.");
                 }
-                yield return SettleShade(shade, settleFrames, true);
-                RenderShot(camera, target, readback, width, height);
-                SaveShot(readback, output, name + "-select.png");
+                yield return shot.Await(true);
+                shot.Render();
+                shot.Save(name + "-select.png");
                 Debug.Log($"Captured {name}-select ({shade.Count} targets, fade {shade.Strongest:0.00})");
                 if (ShadeView.On && shade.Count == 0)
                 {
@@ -149,7 +152,7 @@ namespace Torlavex.Play
                 // Clearing the selection must leave no targets once settled, just as ending the
                 // hover did.
                 controller.ClearSelection();
-                yield return SettleShade(shade, settleFrames, false);
+                yield return shot.Await(false);
                 if (shade.Count > 0)
                 {
                     Debug.LogError($"Shade capture: {name}: {shade.Count} targets stay after the selection ended.");
@@ -322,43 +325,6 @@ namespace Torlavex.Play
         static bool CarriesAConiferCrown(string index, Newtonsoft.Json.Linq.JObject world) =>
             SiteRules.Entries(Net.WorldCells.Hex(world, index)).Any(e => e.Item1 == "tree");
 
-        /// <summary>Renders the camera with both queues fed and reads the target back.</summary>
-        static void RenderShot(Camera camera, RenderTexture target, Texture2D readback, int width, int height)
-        {
-            Surroundings.QueueAll();
-            VegetationRenderer.QueueAll(null);
-            camera.Render();
-            RenderTexture.active = target;
-            readback.ReadPixels(new Rect(0, 0, width, height), 0, 0);
-            readback.Apply();
-        }
-
-        static void SaveShot(Texture2D readback, string output, string file) =>
-            File.WriteAllBytes(Path.Combine(output, file), readback.EncodeToPNG());
-
-        /// <summary>
-        /// Waits at least two frames (or frames), then until the shade has settled: every target fully
-        /// in when present, none left otherwise; at most 2 s of real time.
-        /// </summary>
-        static IEnumerator SettleShade(ShadeView shade, int frames, bool present)
-        {
-            for (var i = 0; i < Math.Max(frames, 2); i++) yield return null;
-            var until = Time.realtimeSinceStartup + 2f;
-            while (!(present ? shade.Settled : shade.Count == 0) && Time.realtimeSinceStartup < until) yield return null;
-        }
-
-        /// <summary>Shoots each of frames frames of a fade as NAME-fade-PHASE-NN.png.</summary>
-        static IEnumerator CaptureShadeFade(string name, string phase, int frames, Camera camera, RenderTexture target,
-            Texture2D readback, int width, int height, string output)
-        {
-            for (var i = 0; i < frames; i++)
-            {
-                RenderShot(camera, target, readback, width, height);
-                SaveShot(readback, output, $"{name}-fade-{phase}-{i:00}.png");
-                yield return null;
-            }
-        }
-
         /// <summary>
         /// Stands the camera back along flat, tilted up by tilt radians, so size metres fill the frame
         /// height with the aim at centre of it, and saves NAME.png.
@@ -371,8 +337,13 @@ namespace Torlavex.Play
             var middle = aim + Vector3.up * ((centre - 0.5f) * size);
             camera.transform.SetPositionAndRotation(middle + back * distance, Quaternion.LookRotation(-back));
             yield return SettleView(camera);
-            RenderShot(camera, target, readback, width, height);
-            SaveShot(readback, outputDir, name + ".png");
+            Surroundings.QueueAll();
+            VegetationRenderer.QueueAll(null);
+            camera.Render();
+            RenderTexture.active = target;
+            readback.ReadPixels(new Rect(0, 0, width, height), 0, 0);
+            readback.Apply();
+            File.WriteAllBytes(Path.Combine(outputDir, name + ".png"), readback.EncodeToPNG());
         }
     }
 }
