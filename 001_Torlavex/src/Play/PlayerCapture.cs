@@ -408,11 +408,11 @@ namespace Torlavex.Play
             {
                 // The eye and subject heights are both added to the ground under their own points,
                 // so views stay correct on sloping ground.
-                camera.transform.position = SiteFrame.ToUnity(view.east,
-                    bootstrap.GroundY(view.east, view.north) + view.height, view.north);
-                camera.transform.LookAt(SiteFrame.ToUnity(view.lookEast,
-                    bootstrap.GroundY(view.lookEast, view.lookNorth) + view.timeOfDay,
-                    view.lookNorth));
+                camera.transform.position = SiteFrame.ToUnity(view.x,
+                    bootstrap.GroundY(view.x, view.z) + view.eye, view.z);
+                camera.transform.LookAt(SiteFrame.ToUnity(view.subjectX,
+                    bootstrap.GroundY(view.subjectX, view.subjectZ) + view.subjectEye,
+                    view.subjectZ));
                 ResetTemporalHistory(camera);
                 for (int settle = 0; settle < 6; settle++)
                 {
