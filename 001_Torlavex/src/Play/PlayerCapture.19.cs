@@ -67,6 +67,9 @@ namespace Torlavex.Play
             outputDir = Path.Combine(output, "dead-trees");
             Directory.CreateDirectory(Path.Combine(outputDir, "fell-clip"));
             notes = new List<string>();
+            // The fell capture's closure (PlayerCapture.11) shoots, frames and reads the dead records.
+            var scene = new acp { owner = this, camera = camera, controller = controller, view = view, target = target, readback = readback,
+                width = width, height = height, outputDir = outputDir, cameraControl = cameraControl };
 
             // Canopies with a null id are dropped because ToDictionary cannot take a null key. A
             // duplicate id would make it throw.
@@ -111,8 +114,8 @@ namespace Torlavex.Play
             // All standing shots are taken before any fell request is sent.
             for (var index = 0; index < selected.Count; index++)
             {
-                yield return FrameAt(new Vector2(selected[index].x, selected[index].z), 3f, 24f, 0.3f, HeadingOf(selected[index].plantId));
-                Shot($"fell-{index}-standing");
+                yield return scene.Frame(new Vector2(selected[index].x, selected[index].z), 3f, 24f, 0.3f, HeadingOf(selected[index].plantId));
+                scene.Capture($"fell-{index}-standing");
             }
             foreach (var t in selected)
             {
@@ -122,13 +125,13 @@ namespace Torlavex.Play
             }
             yield return WaitSeconds(10f);
             deadline = Time.realtimeSinceStartup + 15f;
-            while (selected.Any(LacksDeadRecord) && Time.realtimeSinceStartup < deadline)
+            while (selected.Any(scene.IsGone) && Time.realtimeSinceStartup < deadline)
             {
                 yield return null;
             }
             foreach (var t in selected)
             {
-                var record = DeadRecord(t.cell.index, t.plantId);
+                var record = scene.DeadTree(t.cell.index, t.plantId);
                 if (record != null)
                 {
                     Line(t.plantId + " dead record: " + record.ToString(Formatting.None));
@@ -142,7 +145,7 @@ namespace Torlavex.Play
             }
 
             var first = selected[0];
-            var firstRecord = DeadRecord(first.cell.index, first.plantId);
+            var firstRecord = scene.DeadTree(first.cell.index, first.plantId);
             if (firstRecord != null)
             {
                 var basePoint = FallenTrees.Base(first.cell, firstRecord);
@@ -197,7 +200,7 @@ namespace Torlavex.Play
                     // A null lean is written as -1.0, using the invariant culture so the decimal
                     // point does not depend on the machine locale.
                     leans.Add((view.DeadTrees.LeanOf(first.plantId) ?? -1f).ToString("0.0", CultureInfo.InvariantCulture));
-                    Shot($"fell-clip/frame-{frame:000}");
+                    scene.Capture($"fell-clip/frame-{frame:000}");
                     view.DeadTrees.HoldFalls = false;
                     // On leaving Play, the last saved frame shows the fall's new state and frame
                     // is not advanced, which is why the count below adds one.
@@ -214,14 +217,14 @@ namespace Torlavex.Play
             deadline = Time.realtimeSinceStartup + 60f;
             // All logs get up to 60 s to settle before the rest shots start. A log still moving is
             // reported but shot anyway.
-            while (selected.Any(NotAtRest) && Time.realtimeSinceStartup < deadline)
+            while (selected.Any(scene.IsFalling) && Time.realtimeSinceStartup < deadline)
             {
                 yield return null;
             }
             for (var index = 0; index < selected.Count; index++)
             {
                 var tree = selected[index];
-                var record = DeadRecord(tree.cell.index, tree.plantId);
+                var record = scene.DeadTree(tree.cell.index, tree.plantId);
                 var rest = view.DeadTrees.FallOf(tree.plantId);
                 Line($"{tree.plantId} rest: {rest}");
                 if (rest?.Item1 != DeadTreeView.Fall.Still)
@@ -236,8 +239,8 @@ namespace Torlavex.Play
                 var length = FallenTrees.LengthCm(record, site) / 100f;
                 var direction = FallenTrees.Direction(FallenTrees.Bearing(tree.plantId));
                 var middle = FallenTrees.PointAt(basePoint, direction, (long)(length * 50f));
-                yield return FrameAt(new Vector2((float)middle.Item1, (float)middle.Item2), 0.6f, Mathf.Max(12f, length * 1.3f), 0.35f, HeadingOf(tree.plantId));
-                Shot($"fell-{index}-rest-near");
+                yield return scene.Frame(new Vector2((float)middle.Item1, (float)middle.Item2), 0.6f, Mathf.Max(12f, length * 1.3f), 0.35f, HeadingOf(tree.plantId));
+                scene.Capture($"fell-{index}-rest-near");
                 var root = new Vector2((float)basePoint.Item1, (float)basePoint.Item2);
                 var along = new Vector2(direction.Item1, direction.Item2).normalized;
                 // The "side" turn is the "base" turn plus a quarter turn (0.6 + π/2), so the two
@@ -250,11 +253,11 @@ namespace Torlavex.Play
                     var toward = new Vector2(-along.x * Mathf.Cos(turn) + along.y * Mathf.Sin(turn), -along.y * Mathf.Cos(turn) - along.x * Mathf.Sin(turn));
                     // The camera stands 4 m out and looks back at the root, pitched down by
                     // atan2(1.1, 4), about 15°.
-                    yield return LookFrom(root + 4f * toward, -toward, Mathf.Atan2(1.1f, 4f));
-                    Shot($"fell-{index}-rest-{side}");
+                    yield return scene.Stand(root + 4f * toward, -toward, Mathf.Atan2(1.1f, 4f));
+                    scene.Capture($"fell-{index}-rest-{side}");
                 }
-                yield return FrameAt(root, 0.3f, 6f, 0.85f, Mathf.Atan2(-along.x, -along.y));
-                Shot($"fell-{index}-rest-top");
+                yield return scene.Frame(root, 0.3f, 6f, 0.85f, Mathf.Atan2(-along.x, -along.y));
+                scene.Capture($"fell-{index}-rest-top");
                 var (parts, pieces) = view.DeadTrees.PartsOf(tree.plantId);
                 if (parts != null)
                 {
@@ -279,19 +282,19 @@ namespace Torlavex.Play
                 // disappear.
                 yield return WaitSeconds(10f);
                 var razeDeadline = Time.realtimeSinceStartup + 10f;
-                while (DeadRecord(tree.cell.index, tree.plantId) != null && Time.realtimeSinceStartup < razeDeadline)
+                while (scene.DeadTree(tree.cell.index, tree.plantId) != null && Time.realtimeSinceStartup < razeDeadline)
                 {
                     yield return null;
                 }
-                if (DeadRecord(tree.cell.index, tree.plantId) != null)
+                if (scene.DeadTree(tree.cell.index, tree.plantId) != null)
                 {
                     Debug.LogError("Fell capture: the raze of " + tree.plantId + "'s log in " + tree.cell.index + " left it.");
                 }
                 Line($"{tree.plantId} razed: wood {wood:0} to {((double?)controller.World?["materials"]?["wood"]).GetValueOrDefault():0} tenths");
                 // The razed shot reuses the rest-near framing, so the two pictures of the spot can
                 // be compared.
-                yield return FrameAt(new Vector2((float)middle.Item1, (float)middle.Item2), 0.6f, Mathf.Max(12f, length * 1.3f), 0.35f, HeadingOf(tree.plantId));
-                Shot($"fell-{index}-razed");
+                yield return scene.Frame(new Vector2((float)middle.Item1, (float)middle.Item2), 0.6f, Mathf.Max(12f, length * 1.3f), 0.35f, HeadingOf(tree.plantId));
+                scene.Capture($"fell-{index}-razed");
             }
             // The notes file is written only when the routine reaches its end; any early exit
             // above leaves no file.
@@ -309,12 +312,6 @@ namespace Torlavex.Play
                 float ez = (bootstrap.GroundY(x, z + 4f) - bootstrap.GroundY(x, z - 4f)) / 8f;
                 return Mathf.Sqrt(ex * ex + ez * ez);
             }
-            JObject DeadRecord(string hex, string id) =>
-                FallenTrees.DeadTrees(WorldCells.Hex(controller.World, hex)).FirstOrDefault(p => (string)p["id"] == id);
-            bool LacksDeadRecord((SiteData.Cell cell, string plantId, string canopyId, float x, float z, float slope) t) =>
-                DeadRecord(t.cell.index, t.plantId) == null;
-            bool NotAtRest((SiteData.Cell cell, string plantId, string canopyId, float x, float z, float slope) t) =>
-                view.DeadTrees.FallOf(t.plantId) is { } fall && fall.Item1 != DeadTreeView.Fall.Still;
             // A yaw that looks across the tree's fall line, so the fall is seen side on.
             float HeadingOf(string plantId)
             {
@@ -324,28 +321,6 @@ namespace Torlavex.Play
             IEnumerator WaitSeconds(float seconds)
             {
                 yield return new WaitForSecondsRealtime(seconds);
-            }
-            IEnumerator FrameAt(Vector2 at, float lift, float distance, float pitch, float yaw)
-            {
-                cameraControl.Frame(SiteFrame.ToUnity(at.x, bootstrap.GroundY(at.x, at.y) + lift, at.y), distance, pitch, yaw);
-                yield return SettleView(camera);
-            }
-            // Stands at the point on the ground and looks along toward, pitched down.
-            IEnumerator LookFrom(Vector2 stand, Vector2 toward, float pitch)
-            {
-                cameraControl.Frame(SiteFrame.ToUnity(stand.x, bootstrap.GroundY(stand.x, stand.y), stand.y), 3f, pitch,
-                    Mathf.Atan2(-toward.x, -toward.y));
-                yield return SettleView(camera);
-            }
-            void Shot(string name)
-            {
-                Surroundings.QueueAll();
-                VegetationRenderer.QueueAll(null);
-                camera.Render();
-                RenderTexture.active = target;
-                readback.ReadPixels(new Rect(0, 0, width, height), 0, 0);
-                readback.Apply();
-                File.WriteAllBytes(Path.Combine(outputDir, name + ".png"), readback.EncodeToPNG());
             }
         }
     }
