@@ -976,24 +976,11 @@ namespace Torlavex.Play
             return SiteFrame.ToUnity(at.x, bootstrap.GroundY(at.x, at.y), at.y);
         }
 
-        /// <summary>Places the capture camera 5 m back from the foot along a 0.35 rad tilt; the camera control stays off for the clip.</summary>
-        IEnumerator MoveCamera(Vector3 foot)
-        {
-            cameraControl.enabled = false;
-            var back = toCameraFlat * Mathf.Cos(0.35f) + Vector3.up * Mathf.Sin(0.35f);
-            captureCamera.transform.SetPositionAndRotation(foot + Vector3.up * 0.5f + back * 5f, Quaternion.LookRotation(-back));
-            yield return SettleView(captureCamera);
-        }
+        /// <summary>Places the capture camera 5 m back from the foot along a 0.35 rad tilt (the xu scene's FlyToFoot).</summary>
+        IEnumerator MoveCamera(Vector3 foot) => MapScene().FlyToFoot(foot);
 
-        /// <summary>Shoots count frames from the camera's pose, gap real seconds apart, as pop-name-NN.png from number from.</summary>
-        IEnumerator ClipFrames(string name, int from, int count, float gap)
-        {
-            for (var i = from; i < from + count; i++)
-            {
-                RenderTo($"pop-{name}-{i:00}.png");
-                yield return new WaitForSecondsRealtime(gap);
-            }
-        }
+        /// <summary>Shoots count frames from the camera's pose, gap real seconds apart, as pop-name-NN.png (the xu scene's ShootPops).</summary>
+        IEnumerator ClipFrames(string name, int from, int count, float gap) => MapScene().ShootPops(name, from, count, gap);
 
         /// <summary>Plants the seed on the map kiawe's trunk, then waits for it to stand there.</summary>
         IEnumerator PlantOnStump(string seed)
