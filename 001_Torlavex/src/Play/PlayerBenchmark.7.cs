@@ -101,10 +101,8 @@ namespace Torlavex.Play
          // transform reflects that view at once; the Hour field is not used.
          void View((string, float, float, float, float, float) v)
          {
-            controller.Yaw = v.Item2;
-            controller.Pitch = v.Item3;
-            controller.Target = SiteFrame.ToUnity(v.Item4, bootstrap.GroundY(v.Item4, v.Item5), v.Item5);
-            bootstrap.Lighting?.Apply();
+            // Views() holds (name, x, z, distance, pitch, yaw): framed as the benchmark frames a view.
+            controller.Frame(SiteFrame.ToUnity(v.Item2, bootstrap.GroundY(v.Item2, v.Item3) + 4f, v.Item3), v.Item4, v.Item5, v.Item6);
             VegetationRenderer.QueueAll(main);
             main.Render();
          }
