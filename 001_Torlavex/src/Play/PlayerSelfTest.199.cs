@@ -51,7 +51,7 @@ namespace Torlavex.Play {
                     .Select(item => item["n"].ToObject<long>()).DefaultIfEmpty(-1L).Max();
                 if (n < 0L) {
                     UnityEngine.Debug.Log("SelfTest: level colour, " +
-                        $"the soil-4 hex holds {Describe(DecorOn(soil4))}");
+                        $"the soil-4 hex holds {gep(DecorOn(soil4))}");
                     Check(false, id + " stayed in the soil-4 hex"); continue; }
                 // The scene's clear removes the flower and waits for settling only when the
                 // removal is accepted, and changed reads the drawn state of the same record.
@@ -98,7 +98,7 @@ namespace Torlavex.Play {
             UnityEngine.Debug.Log($"SelfTest: sun at {UnityEngine.Mathf.Asin(sunForward.y) * UnityEngine.Mathf.Rad2Deg:0} degrees above the horizon; the camera stands on bearing {lit}");
             // The scale post exists only when wanted and is destroyed at the end through the
             // null-conditional call.
-            var post = ScalePost.Wanted ? ScalePost.Create() : null;
+            var post = ScalePost.Wanted ? ScalePost.Create(null) : null;
             // ToList reads the tree entries before the raze below, so their ids stay known for the
             // decay steps.
             var mine = new[] { soil4, soil3 }.SelectMany(c =>
@@ -116,6 +116,8 @@ namespace Torlavex.Play {
                     controller.DevAction(new JObject { ["type"] = "debug.tree.decay", ["cell"] = c.index, ["plantId" ] = kind });
                 yield return settled();
             }
+            // The hex's soil level as the world holds it now.
+            int Fate(Torlavex.World.SiteData.Cell c) => SoilValue.Level(controller.World, bootstrap.Site, controller.Catalog, c.index, controller.ServerNowMs);
             yield return File(soil4);
             yield return File(soil3);
             yield return new WaitForSecondsRealtime(SkyDayTurnSeconds);
@@ -210,5 +212,11 @@ namespace Torlavex.Play {
             } else Check(false, "the orchid's koa has a bark surface");
             post?.Destroy();
         }
+
+        // Clears the hex of every decoration but keep (none with -1), as the soil-4 hex is cleared.
+        IEnumerator ClearHex(Torlavex.World.SiteData.Cell cell, long keep, Func<IEnumerator> settled) =>
+            new SoilHex { controller = bootstrap.Controller, soil4 = cell, settled = settled, view = bootstrap.View }.ClearOthers(keep);
+
+        static IEnumerator Noop() { yield break; }
     }
 }
