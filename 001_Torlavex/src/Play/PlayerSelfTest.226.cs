@@ -39,10 +39,12 @@ namespace Torlavex.Play
             var ground = site.ProjectCells.Where(IsFieldCell).OrderBy(c => c.x * c.x + c.z * c.z).ToList();
             var grass = ground.FirstOrDefault(c => (c.canopies?.Any(herbage.Contains) ?? false));
             var soil = ground.FirstOrDefault(c => !(c.canopies?.Any(herbage.Contains) ?? false));
+            // forest floor: ground under a standing (not removed) canopy
+            bool ForestFloor(SiteData.Cell c) => c.canopies?.Any(id => !herbage.Contains(id)) ?? false;
             // The forest place needs at least two ForestFloor neighbours. The most such neighbours
             // wins, and on a tie a cell that is itself ForestFloor wins.
-            var forestPatch = site.ProjectCells.Where(c => !(c.canopies?.Any(herbage.Contains) ?? false) && (c.neighbors ?? new List<string>()).Where(site.CellsByIndex.ContainsKey).Select(n => site.CellsByIndex[n]).Count(n => n.material == Material.ForestFloor) >= 2)
-                .OrderByDescending(c => (c.neighbors ?? new List<string>()).Where(site.CellsByIndex.ContainsKey).Select(n => site.CellsByIndex[n]).Count(n => n.material == Material.ForestFloor)).ThenByDescending(c => c.material == Material.ForestFloor).FirstOrDefault();
+            var forestPatch = site.ProjectCells.Where(c => !(c.canopies?.Any(herbage.Contains) ?? false) && (c.neighbors ?? new List<string>()).Where(site.CellsByIndex.ContainsKey).Select(n => site.CellsByIndex[n]).Count(ForestFloor) >= 2)
+                .OrderByDescending(c => (c.neighbors ?? new List<string>()).Where(site.CellsByIndex.ContainsKey).Select(n => site.CellsByIndex[n]).Count(ForestFloor)).ThenByDescending(ForestFloor).FirstOrDefault();
             Check(grass != null && soil != null && forestPatch != null, $"found grass, soil and forest places ({grass?.index}, {soil?.index}, {forestPatch?.index})");
             // Returning here is harmless, because neither the lighting nor the speed preference
             // has been changed yet.
@@ -70,7 +72,7 @@ namespace Torlavex.Play
             var subjects = new[] { ("grass", grass), ("soil", soil), ("forest", forestPatch) };
             var actions = new[]
             {
-                (JobVerb.Collect, Verb.Collect), (JobVerb.Chop, Verb.Chop), (JobVerb.Move, Verb.Move), (JobVerb.Raze, Verb.Raze)
+                (JobVerb.Collect, Verb.Collect), (JobVerb.Fertilize, Verb.Fertilize), (JobVerb.Fence, Verb.Fence), (JobVerb.Raze, Verb.Raze)
             };
             var captured = 0;
             foreach (var (subjectName, subject) in subjects)
@@ -150,7 +152,7 @@ namespace Torlavex.Play
                         // Up to eight adjacent pairs are tried first, then single cells. Move uses
                         // the prepared pair or single candidates instead. At most 24 selections
                         // are tried, and the first job that starts is used.
-                        var selections = jobVerb != JobVerb.Move
+                        var selections = jobVerb != JobVerb.Fence
                             ? workable.Zip(workable.Skip(1), (a, b) => new List<string> { a.index, b.index }).Take(8)
                                 .Concat(workable.Select(c => new List<string> { c.index })).ToList()
                             : candidates.Select(r => r.Select(c => c.index).ToList()).ToList();

@@ -27,6 +27,11 @@ namespace Torlavex.Play
             JObject PlantAt(string index, string species) =>
                 World?["plants"]?.Children<JObject>().FirstOrDefault(p => (string)p["cell"] == index && (string)p["species"] == species);
 
+            // True for a cell with no planted cell within `apart` metres of it.
+            System.Func<string, bool> NoPlantNear(float apart) => index => !(World?["plants"]?.Children<JObject>().Any(p =>
+                site.CellsByIndex.TryGetValue((string)p["cell"] ?? "", out var at) && site.CellsByIndex[index] is var c
+                && (at.x - c.x) * (at.x - c.x) + (at.z - c.z) * (at.z - c.z) < apart * apart) ?? false);
+
             // Candidates leave out cells tried in earlier rounds and are capped at 4000.
             var land = ActionJobs.OrderByDistance(site.cells.Where(c => !tried.Contains(c)), 0, 0)
                 .Take(4000)
@@ -44,7 +49,7 @@ namespace Torlavex.Play
                     var apart = 22f + 14f * round;
                     // Takes the first candidate with no plant within the spacing, a height of at
                     // most 8, and a position off the outermost ring of rows and columns.
-                    var open = land.FirstOrDefault(c => NoPlantNear(apart)(c.index) && c.height <= 8f && c.col >= 1 && c.col <= site.cols - 2 && c.row >= 1 && c.row <= site.rows - 2);
+                    var open = land.FirstOrDefault(c => NoPlantNear(apart)(c.index) && bootstrap.GroundY(c.x, c.z) <= 8f && (c.neighbors?.Count(site.CellsByIndex.ContainsKey) ?? 0) >= 6);
                     if (open == null)
                     {
                         Check(false, $"open land for a planted {species}");

@@ -108,7 +108,7 @@ namespace Torlavex.Play
             if (rows == null) { yield break; }
             // Starts from front row 0, so the rest boxes measured next belong to the unswapped
             // layout whatever an earlier step left.
-            if (rows.Front != 0) { rows.Swap(forward: false); }
+            if (rows.Front != 0) { rows.Swap(animate: false); }
             yield return Frames(3);
             // rest holds the ten slot boxes at rest: indices 0 to 4 for the front row, 5 to 9 for
             // the back row.
@@ -209,7 +209,7 @@ namespace Torlavex.Play
                     Debug.Log($"SelfTest: ten slots: frames were slow during the swap (longest {maxStep * 1000f:0} ms; slot 6 in {heights.Count} heights, least {least:0.#} of {rest[5].height:0.#}); retrying once at {scale:0}x duration.");
                     // Brings row 0 back to the front so the retry swaps in the same direction as
                     // the first tap.
-                    rows.Swap(forward: false);
+                    rows.Swap(animate: false);
                     yield return Frames(2);
                     var (flip, stagger) = (Torlavex.UI.PouchRows.FlipSeconds, Torlavex.UI.PouchRows.StaggerSeconds);
                     Torlavex.UI.PouchRows.FlipSeconds = flip * scale;

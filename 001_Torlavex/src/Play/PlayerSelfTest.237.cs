@@ -89,14 +89,14 @@ namespace Torlavex.Play
                 // A radius-2 brush around the candidate, keeping hexes that are plantable, have
                 // surface 1 or carry vegetation; at least four such hexes make a group.
                 var brushed = HexSelection.Brush(candidate, 2, site)
-                    .Where(c => c.plantable || c.surface == 1 || HasVeg(c)).ToList();
+                    .Where(c => c.plantable || c.soil == 1 || HasVeg(c)).ToList();
                 if (brushed.Count >= 4)
                 {
                     // Prepend and Distinct put the candidate first and only once, the repeated
                     // filter drops it if it has none of the three marks, and Take(8) caps the
                     // group.
                     groups.Add(brushed.Prepend(candidate).Distinct()
-                        .Where(c => c.plantable || c.surface == 1 || HasVeg(c))
+                        .Where(c => c.plantable || c.soil == 1 || HasVeg(c))
                         .Take(8).ToList());
                 }
             }

@@ -31,8 +31,8 @@ namespace Torlavex.Play
             // SignedAngle runs from -180 to 180, so a cell below the centre (-90) comes before one
             // above it (90). Ordinal index order breaks ties.
             var kiawes = board2.Select(t => site.CellsByIndex[t.cell]).Distinct()
-                .Where(c => !board2.Any(b2 => b2.willow == c.index))
-                .OrderBy(c => Vector2.SignedAngle(Vector2.right, c.pos - origin))
+                .Where(c => !board2.Any(b2 => b2.species != "kiawe" && b2.cell == c.index))
+                .OrderBy(c => Vector2.SignedAngle(Vector2.right, new Vector2(c.x, c.z) - origin))
                 .ThenBy(c => c.index, System.StringComparer.Ordinal).ToList();
             // The wood on hand now, in tenths.
             long Wood() => Materials.WoodNow(controller.World, controller.ServerNowMs, GameplayConfig.WorldValues(controller.World));

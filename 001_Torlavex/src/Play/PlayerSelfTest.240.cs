@@ -247,14 +247,19 @@ namespace Torlavex.Play
             yield return CheckServerReport(client, clipId, "clip", "Self-test clip (" + layout + ")", layout,
                 (buf, meta) =>
                 {
-                    bool parsed = WebP.TryReadAnimationHeader(buf, out var w, out var h, out var duration, out var frames);
+                    // The movie's header, read by the product's own reader; the clip's own figures are in the report.
+                    var clip = meta["metadata"]?["clip"];
+                    MovWriter.Summary movie = default;
+                    bool parsed;
+                    try { movie = MovWriter.Read(buf); parsed = true; } catch (Exception) { parsed = false; }
+                    var (w, h, duration, frames) = (movie.Width, movie.Height, movie.DurationMs, movie.Frames);
                     // durationText is used only in the message. When the header cannot be read,
                     // the message says so instead of printing a meaningless duration.
-                    string durationText = parsed ? $"{duration} ms per exact frame" : "not an animated WebP";
-                    Check(parsed && duration == ClipRecorder.PlaybackTimingMilliseconds
-                            && frames == expected.frames && w == expected.width && h == expected.height,
-                        $"the clip is stored as {API.ReportLimits.ClipFormat} at the fixed playback timing, size and frame count " +
-                        $"({w}×{h}, {durationText}, {frames}/{expected.frames} frames)");
+                    string durationText = parsed ? $"{duration} ms in all" : "not a movie";
+                    Check(parsed && Math.Abs(duration - ((double?)clip?["seconds"] ?? 0) * 1000) <= 1000 / ClipRecorder.Fps
+                            && frames == ((int?)clip?["frames"] ?? -1) && w == expected.x && h == expected.y,
+                        $"the clip is stored as {movie.Codec} at the playback timing it recorded, size and frame count " +
+                        $"({w}×{h}, {durationText}, {frames}/{clip?["frames"]} frames)");
                 });
 
             // The shortcut and Cancel checks below run on the desktop only.

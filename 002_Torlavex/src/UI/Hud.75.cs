@@ -272,6 +272,7 @@ namespace Torlavex.UI
         /// </summary>
         /// <summary>Whether a pouch slot sits in the back row of a two-row pouch.</summary>
         bool SlotBehind(int index) => frPouchRows != null && frPouchRows.Behind(index);
+        public PouchRows PouchRowsForTest => frPouchRows;
 
         /// <summary>Brings the back row of a two-row pouch to the front.</summary>
         void SwapPouchRows()
