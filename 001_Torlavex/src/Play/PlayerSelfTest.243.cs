@@ -37,7 +37,7 @@ namespace Torlavex.Play
             // Check only records the result, so this explicit break is what stops the run before
             // later code dereferences View.World.
             if (bootstrap.View?.World == null) yield break;
-            yield return WaitFor(() => SiteRenderer.SitePickLayerFor(DigSiteId) != null, 10f);
+            yield return WaitFor(() => controller.CellAt(new Vector2(Screen.width / 2f, Screen.height / 2f)) != null, 10f);
             yield return Frames(SwayMaskLayer);
             Check(!SiteController.RibbonsOn, "the ribbon switch is off");
             Check(bootstrap.View.GetComponent<RibbonView>() == null,
@@ -102,7 +102,7 @@ namespace Torlavex.Play
             // The row is matched on the controller's RibbonRow index; if none matches, row is null
             // and the check fails without throwing, since the message reads row?.Text.
             var row = tabled?.PlantRows.FirstOrDefault(
-                r => r.Index == controller.RibbonRow);
+                r => r.Key == plantId);
             Check(row != null && row.RibbonColor == null
                 && !row.Text.Contains(RibbonTestName)
                 && row.Name?.Contains(RibbonTestName) != true,
@@ -146,7 +146,7 @@ namespace Torlavex.Play
 
             //  A selection of the hex and its visited neighbours shows a
             // species list in which no line names or marks the tree.
-            var hexes = cell.neighbors?.Where(h => controller.Notebook.Visited.Contains(h))
+            var hexes = cell.neighbors?.Where(h => bootstrap.Site.CellsByIndex.ContainsKey(h))
                 .Append(cell.index).ToList() ?? new List<string> { cell.index };
             controller.ApplySelection(hexes, SiteController.SelectOp.Replace, true);
             yield return Frames(10);

@@ -56,9 +56,9 @@ namespace Torlavex.Play
             if (bootstrap.View?.World == null) yield break;
             // Starts only once the controller is idle, has a hex and a session world, and map
             // painting is ready, giving up after 10 seconds.
-            yield return WaitFor(() => controller.Session.Pending.Count == 0 && controller.Hex != null
+            yield return WaitFor(() => controller.Session.Pending.Count == 0 && controller.Site != null
                 && controller.Session.World != null && bootstrap.View != null
-                && controller.MapPaint.CanPaint, 10f);
+                && bootstrap.View.Cells != null, 10f);
             // Thirty more frames let the site finish drawing before the ribbon view is looked up.
             yield return Frames(30);
             // The ribbons: the site draws them next to the plants, the strip

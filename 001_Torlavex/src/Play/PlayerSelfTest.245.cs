@@ -163,7 +163,7 @@ namespace Torlavex.Play
             yield return Frames(6);
 
             // the art between two discs catches the finger, also on its rise above the row
-            var art = rowsUnderTest[^1].GapTiles[1];
+            var art = rowsUnderTest[^1].Query(className: "round-leaf").ToList()[1];
             var artPoint = PanelCenter(art);
             var panel = art.panel;
             // The y of `PanelCenter` is flipped against `Screen.height` before conversion, because

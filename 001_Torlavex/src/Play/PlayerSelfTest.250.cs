@@ -191,7 +191,7 @@ namespace Torlavex.Play
             yield return WaitForLoad(() =>
                 Landed(director, "pacific-flight") ||
                 (problemDialog != null && problemDialog.ProblemsShown > shown &&
-                 problemDialog.Action == "continue-offline"));
+                 director.ProblemKind == SiteProblem.Unreachable));
             Debug.Log($"SelfTest: Pacific Flight with the server away: " +
                 $"{(Landed(director, "pacific-flight") ? "landed on its stored world" : $"dialog {problemDialog?.ProblemTitle ?? "none"}")}.");
             if (Landed(director, "pacific-flight"))

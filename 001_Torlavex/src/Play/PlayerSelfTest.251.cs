@@ -165,7 +165,7 @@ namespace Torlavex.Play
                 }
                 if (removed && ghostSeen)
                 {
-                    yield return WaitFor(() => view.SelectionPose != null, 3);
+                    yield return WaitFor(() => atPoint.HasValue, 3);
                     // the ghost bolts away from the camera and fades out over its 1.3 s
                     (float, float, float, bool) far = atPoint ?? (0f, float.NaN, float.NaN, false);
                     string stateAtPoint = atPoint.HasValue ? $"after {far.Item1:0.00} s of its bolt" : "never sampled at 0.6 s of its bolt";

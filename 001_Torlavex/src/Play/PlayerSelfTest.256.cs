@@ -69,9 +69,8 @@ namespace Torlavex.Play
 
             // Select a hex, then clear it with the Deselect button.
             var target = bootstrap.Site.cells.Where(c => c.pasture == null)
-                                   .OrderBy(c => (c.worldPos - Sim.Fixed32.CenterSmallToLarge)
-                                                 .sqrMagnitude)
-                                   .FirstOrDefault(c => bootstrap.Earth.valveValue(c.index) == -1);
+                                   .OrderBy(c => new Vector2(c.x, c.z).sqrMagnitude)
+                                   .FirstOrDefault(c => c.soil == -1);
             // target is the nearest hex to Sim.Fixed32.CenterSmallToLarge, by squared distance,
             // that has no pasture and whose valveValue is -1. When no hex qualifies it is null,
             // and the desktop branch fails the check without clicking.

@@ -56,7 +56,7 @@ namespace Torlavex.Play
 
             // No new map here: the offer to make one waits until the rebuilt world arrives.
             yield return ChooseProject(name);
-            yield return WaitForLoad(() => Landed(director, "ohia-lani") && bootstrap.Session != null && LoadingStatus.Step == null && !director.Traveling && bootstrap.Interface != null && !bootstrap.Interface.LoadTraceVisible);
+            yield return WaitForLoad(() => Landed(director, "ohia-lani") && bootstrap.Session != null && LoadingStatus.Step == null && !director.Traveling && bootstrap.Interface != null && FindAnyObjectByType<LoadingScreen>() == null);
             Check(Landed(director, "ohia-lani"), $"{name}'s world shows ({director.Current}, {bootstrap.Interface?.ProblemTitle ?? "no problem"}){LoadEnd}");
             if (!Landed(director, "ohia-lani")) yield break;
             WorldSession session = bootstrap.Session;

@@ -291,7 +291,7 @@ namespace Torlavex.Play
             Check(refused.Count == 0, "the authority takes debug.flowers for each flower (refused: " + string.Join("; ", refused) + ")");
             // The total is cast to int before comparing, so 499.6 counts as 499 and is short of
             // 500.
-            var short_ = Decor.Entries.Where(e => e.IsFlower && ((int)TotalFlora(controller.Session.Save.World, e.Id) < amount)).Select(e => e.Id).ToList();
+            var short_ = Decor.Entries.Where(e => e.IsFlower && ((int)Decor.Stock(controller.Session.World, e.Id) < amount)).Select(e => e.Id).ToList();
             Check(short_.Count == 0, $"the store holds {amount} of each flower for the test (debug.flowers; short: {string.Join(", ", short_)})");
         }
     }

@@ -117,17 +117,10 @@ namespace Torlavex.Play
                 }
             // When nothing changed, the method ends at once with no wait and no check.
             if (!changed) yield break;
-            yield return WaitFor(() =>
-            {
-                // Only the first snapshot entry is watched. The wait ends once the pocket room has
-                // a standing item from that source that is no longer in a step, with a matching
-                // basename when a species is set, or after 5 seconds.
-                var room = bootstrap.CameraController.PocketRoom;
-                var item = room != null ? room.Active.FirstOrDefault(i => i.Phase == PocketItem.Step.Standing
-                    && i.Source != null && i.Source.id == before[0].Item1
-                    && (before[0].Item2 == null || i.Basename == before[0].Item2)) : null;
-                return item != null && !item.InStep;
-            }, 5f);
+            // Only the first snapshot entry is watched. The wait ends once the pouch holds that
+            // slot again, with its species when one is set, or after 5 seconds.
+            yield return WaitFor(() => SweepPouch().Any(s => s.Item1 == before[0].Item1
+                && (before[0].Item2 == null || s.Item2 == before[0].Item2)), 5f);
             var restored = SweepPouch();
             // Every non-null snapshot pair must be back in the pouch; extra entries do not fail
             // the check. The message lists both sides as id=species.

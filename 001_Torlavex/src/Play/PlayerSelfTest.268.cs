@@ -49,7 +49,7 @@ namespace Torlavex.Play
             // A species can be both qualified and favourable, so the same species may be planted
             // on this hex twice.
             var plantable = seeded.Where(s => SiteRules.PlantingBlocker(area, Net.WorldCells.Hex(World, area.index), controller.IsPost(area.index), controller.Catalog.Get(s)) == null).ToList();
-            var favourable = seeded.Where(s => SiteRules.IsFavourable(site, area, s)).ToList();
+            var favourable = seeded.Where(s => controller.Catalog.Get(s)?.Status(site.Region) == "native").ToList();
             // Every seeded species gets 30 seeds, so the plantings below do not run the bank dry.
             foreach (var seed in seeded)
                 controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = seed, ["amount"] = 30 });

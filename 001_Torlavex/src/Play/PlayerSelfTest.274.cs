@@ -289,7 +289,7 @@ namespace Torlavex.Play
                         () => !hud.Frame5MissionFoldedForTest);
                 // Waits up to three seconds for the fold animation to end and the tracker to hide
                 // before the chip is tapped.
-                yield return WaitFor(() => !hud.Frame5TrackerFoldAnimating && !hud.Frame5TrackerShown, 3f);
+                yield return WaitFor(() => !hud.Frame5AccordionDueForTest && !hud.Frame5TrackerShown, 3f);
                 yield return Frames(5);
             }
             // The same tap is expected to open the Missions page whether frameChip is the chip or
@@ -456,7 +456,7 @@ namespace Torlavex.Play
             Check(hud.FeedbackOpen, "Menu › Give feedback opens the feedback dialog");
             yield return Snapshot("touch-feedback-" + (TabletLayoutNow ? "tablet" : "phone"));
             // Waits up to ten seconds for the pending capture to finish before its path is read.
-            yield return WaitFor(() => hud.FeedbackShotPending == null, 10f);
+            yield return WaitFor(() => !hud.FeedbackShotPendingForTest, 10f);
             var shotPath = hud.LastFeedbackShot;
             Check(shotPath != shotBefore && hud.FeedbackAttachments.Contains(shotPath) && File.Exists(shotPath),
                     $"Give feedback attaches a screenshot of the game ({shotPath})");

@@ -117,11 +117,14 @@ namespace Torlavex.Play
             Check(!hud.FilterMenuOpen, "× closes the filter menu");
             if (Hud.Frame5) yield return TapSelectionClose();
             // Sets the raze filter to "all" directly, then waits up to 3 seconds until exactly one
-            // player-plant cell lies outside the yard and that cell has cx 0.
+            // player-plant cell lies outside the yard and that cell is the start hex.
             controller.SetRazeFilter("all");
+            // The player-plant cells outside the yard, by hex index.
+            List<string> PlantedOutsideYard(Tutorial tutorial, JObject world) => bootstrap.Site.cells.Select(c => c.index)
+                .Where(hex => TutorialGuide.HoldsPlayerPlant(world, hex)).Except(tutorial.Site.yard).ToList();
             yield return WaitFor(() => controller.Tutorial is {} tutorial && controller.World is {} world
-                && TutorialGuide.PlayerPlantCells(world, tutorial).Except(TutorialGuide.YardCells(world, tutorial)).Count() == 1
-                && TutorialGuide.PlayerPlantCells(world, tutorial).Except(TutorialGuide.YardCells(world, tutorial)).Single().cx == 0, 3);
+                && PlantedOutsideYard(tutorial, world).Count == 1
+                && PlantedOutsideYard(tutorial, world).Single() == site.startHex, 3);
             // Takes the edge hex with the smallest dist; First throws when the site names no edge
             // hex, which the earlier count check only reports.
             var edge = site.edge.Select(key => bootstrap.Site.CellsByIndex[key]).OrderBy(cell => Torlavex.World.H3Path.GridDistance(site.startHex, cell.index)).First();

@@ -117,6 +117,10 @@ namespace Torlavex.UI {
         /// </summary>
         public float CoachAsideUntilForTest => coachExtra == null || !coachExtraShown ? 0f : coachExtraUntil;
         public string CoachAsideForTest => coachExtra;
+        /// <summary>When the aside with these words showed: seconds after the step line came back, and the
+        /// instruction under it. Null until it shows.</summary>
+        public (float, string)? AsideWhenItShowedForTest(string line) => coachExtra == line && coachExtraShown && stepLineSince is float since
+            ? (coachExtraUntil - 10f - since, coachTip?.text) : null;
         public void SayForTest(string line) => Say(line);
         public void ShowCoachForTest() {
             // Clearing the arrangement makes it rebuild with the chip unfolded and the hex panel

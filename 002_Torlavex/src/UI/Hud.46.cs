@@ -74,6 +74,8 @@ namespace Torlavex.UI
         public bool Frame5MissionFoldedForTest => !Frame5MissionShowsOpen;
         public bool Frame5HexFoldedForTest => !Frame5HexShowsOpen;
         public VisualElement Frame5TrackerFoldForTest => fr5TrackerBar;
+        /// <summary>A fold or unfold asked for and not yet laid out.</summary>
+        public bool Frame5AccordionDueForTest => fr5AccordionDue;
         /// <summary>
         /// In the tutorial the coach bar stands in only while it lacks the "hidden" class;
         /// otherwise this is null.

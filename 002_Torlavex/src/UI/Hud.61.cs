@@ -135,6 +135,7 @@ namespace Torlavex.UI
 
         /// <summary>Path of the screenshot captured with the current feedback, null when none was.</summary>
         public string LastFeedbackShot { get; private set; }
+        public bool FeedbackShotPendingForTest => feedbackShooting;
         /// <summary>Whether any page was open the last time a feedback screenshot was started.</summary>
         public bool FeedbackShotHadPage { get; private set; }
 
