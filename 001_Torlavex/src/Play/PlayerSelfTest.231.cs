@@ -55,7 +55,7 @@ namespace Torlavex.Play
 			{
 				yield break;
 			}
-			yield return WaitFor(() => yardBegun.Site.State == Site.Phase.Playing, LevelColourPlantElevation);
+			yield return WaitFor(() => !yardBegun.Paused, LevelColourPlantElevation);
 			Check(hud.WinShownForTest, "the win is shown");
 			// The loop ends as soon as no dialog is open and gives up after five tries, so a
 			// dialog that keeps reopening cannot stall the test.
@@ -87,9 +87,16 @@ namespace Torlavex.Play
 			{
 				controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = sp, ["amount"] = 40 });
 			}
+			// A hex's standing trees and the player's plant in it, read from the world.
+			int TreesIn(string index) => SiteRules.Entries(Net.WorldCells.Hex(controller.World, index)).Count(e => e.Kind == "tree");
+			JObject PlantIn(string index) => SiteRules.Residents(Net.WorldCells.Hex(controller.World, index)).FirstOrDefault(TutorialGuide.PlayerPlant);
+			// How far the plant has grown (0-1), and the share of it under crowns that shade it.
+			double Growth(JObject plant) => Net.WorldAnchors.GrowthAgeAt(plant, Net.WorldAnchors.StepTime(controller.World)) / 260.0;
+			double ShadesBelow(string index, JObject plant) => ForestShade.Of(controller.World, world, controller.Catalog, index, plant,
+				Net.WorldAnchors.StepTime(controller.World)).shadeEighths / 8.0;
 			// Waits up to 10 seconds until at least one yard hex holds 12 or more trees.
-			yield return WaitFor(() => yard.Any(i => world.CellsByIndex[i].Trees.size >= 12), 10f);
-			List<string> planted = yard.Where(hex => world.CellsByIndex[hex].Plant == null).ToList();
+			yield return WaitFor(() => yard.Any(i => TreesIn(i) >= 12), 10f);
+			List<string> planted = yard.Where(hex => PlantIn(hex) == null).ToList();
 			// Species go round-robin: with all three kept, hexes 0, 1, 2, 3 get wiliwili, koaia,
 			// aalii, wiliwili.
 			for (int k = 0; k < planted.Count; k++)
@@ -99,13 +106,13 @@ namespace Torlavex.Play
 					["type"] = "plant", ["cell"] = planted[k], ["species"] = canopy[k % canopy.Count], ["placement"] = "random"
 				}, null, true);
 			}
-			yield return WaitFor(() => yard.Any(hex => world.CellsByIndex[hex].Plant != null), 20f);
+			yield return WaitFor(() => yard.Any(hex => PlantIn(hex) != null), 20f);
 			// Four grow rounds, each waiting until the fullest yard hex reaches 100 trees and then
 			// holding for WeatherHoldSeconds of real time.
 			for (int t = 0; t < 4; t++)
 			{
 				controller.DevAction(new JObject { ["type"] = "debug.grow", ["all"] = true });
-				yield return WaitFor(() => yard.Max(i => world.CellsByIndex[i].Trees.size) >= 100, 10f);
+				yield return WaitFor(() => yard.Max(i => TreesIn(i)) >= 100, 10f);
 				yield return new WaitForSecondsRealtime(WeatherHoldSeconds);
 			}
 			// Look for a yard hex whose seedling a crown stops: the hexes with the most
@@ -115,13 +122,13 @@ namespace Torlavex.Play
 			// A hex counts when its plant has grown to at least 0.55, at least a quarter of its
 			// spots lie under a stopping crown, and an info line mentions shade.
 			bool shows(string index) =>
-				world.CellsByIndex[index] is var c && c.Plant != null
-				                                   && c.Plant.style.growth >= 0.55
-				                                   && c.Plant.style.shadesBelow >= 0.25
-				                                   && hud.HexInfoLines(world, c).Any(l => l.Text.Contains("shade"));
-			double shadedShare(string index) => world.CellsByIndex[index].Plant?.style.shadesBelow ?? 0;
+				PlantIn(index) is { } plant
+				                                   && Growth(plant) >= 0.55
+				                                   && ShadesBelow(index, plant) >= 0.25
+				                                   && hud.StoppedTreeInForTest(index);
+			double shadedShare(string index) => PlantIn(index) is { } plant ? ShadesBelow(index, plant) : 0;
 			// The ordinal tie-break keeps the search order the same from run to run.
-			List<string> byTrees = yard.OrderByDescending(hex => world.CellsByIndex[hex].Trees.size)
+			List<string> byTrees = yard.OrderByDescending(hex => TreesIn(hex))
 				.ThenBy(hex => hex, StringComparer.Ordinal).ToList();
 			string yardHex = yard.FirstOrDefault(shows);
 			int seedlings = 0;
@@ -133,7 +140,7 @@ namespace Torlavex.Play
 					break;
 				}
 				controller.Submit(new JObject { ["type"] = "raze", ["cell"] = hex, ["target"] = "all" }, null, true);
-				yield return WaitFor(() => world.CellsByIndex[hex] is { Trees: { size: <= 0 }, Plant: null }, 10f);
+				yield return WaitFor(() => TreesIn(hex) <= 0 && PlantIn(hex) == null, 10f);
 				double shaded = shadedShare(hex);
 				// Up to three seedlings per hex, only while more than 15% of it is shaded and no
 				// hex has been found yet.
@@ -146,9 +153,9 @@ namespace Torlavex.Play
 					}, null, true);
 					// Waits for 12 trees and either no plant or a plant that is at least a quarter
 					// shaded.
-					yield return WaitFor(() => world.CellsByIndex[hex].Trees.size >= 12
-					                           && (world.CellsByIndex[hex].Plant is null
-					                               || world.CellsByIndex[hex].Plant.style.shadesBelow >= 0.25), 10f);
+					yield return WaitFor(() => TreesIn(hex) >= 12
+					                           && (PlantIn(hex) is not { } plant
+					                               || ShadesBelow(hex, plant) >= 0.25), 10f);
 					yield return Frames(3);
 					if (shows(hex))
 					{
@@ -157,7 +164,7 @@ namespace Torlavex.Play
 					}
 					// Razes the hex again so the next attempt starts from an empty hex.
 					controller.Submit(new JObject { ["type"] = "raze", ["cell"] = hex, ["target"] = "all" }, null, true);
-					yield return WaitFor(() => world.CellsByIndex[hex] is { Trees: { size: <= 0 }, Plant: null }, 10f);
+					yield return WaitFor(() => TreesIn(hex) <= 0 && PlantIn(hex) == null, 10f);
 				}
 				Debug.Log(string.Format(
 					"SelfTest: plant info: {0}: {1:P0} of its spots under a crown that stops a seedling{2}.",
@@ -178,8 +185,7 @@ namespace Torlavex.Play
 			Debug.Log("SelfTest: plant info: the player selects " + yardCell.index + ".");
 			yield return ClickHex(yardCell, "yard hex " + yardCell.index + ", with a stopped tree");
 			Check(controller.Selection.Contains(yardCell.index)
-			      && controller.Selection.Any(index => hud.HexInfoLines(world, world.CellsByIndex[index])
-				      .Any(l => l.Text.Contains("shade"))),
+			      && controller.Selection.Any(index => hud.StoppedTreeInForTest(index)),
 				"the selected hex " + yardCell.index + " shows a stopped tree");
 			// Waits up to 5 seconds for the exact expected text.
 			yield return WaitFor(() => hud.CoachLine == expected, 5f);

@@ -355,6 +355,7 @@ namespace Torlavex.UI {
             SayOnce(ShadeLineKey, GameText.TutorialShade(ShadeCoverToSuggest()));
         }
 
+        public bool StoppedTreeInForTest(string index) => controller.World is { } world && StoppedTreeIn(world, index);
         // True when a player-grown tree in the cell is suppressed or has no shade allowance left.
         private bool StoppedTreeIn(JObject world, string index) {
             // Trees in the tutorial's own plots don't count.
