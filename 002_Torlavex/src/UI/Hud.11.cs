@@ -117,6 +117,10 @@ namespace Torlavex.UI {
         /// </summary>
         public float CoachAsideUntilForTest => coachExtra == null || !coachExtraShown ? 0f : coachExtraUntil;
         public string CoachAsideForTest => coachExtra;
+        /// <summary>When the aside with these words showed: seconds after the step line came back, and the
+        /// instruction under it. Null until it shows.</summary>
+        public (float, string)? AsideWhenItShowedForTest(string line) => coachExtra == line && coachExtraShown && stepLineSince is float since
+            ? (coachExtraUntil - 10f - since, coachTip?.text) : null;
         public void SayForTest(string line) => Say(line);
         public void ShowCoachForTest() {
             // Clearing the arrangement makes it rebuild with the chip unfolded and the hex panel
@@ -351,6 +355,7 @@ namespace Torlavex.UI {
             SayOnce(ShadeLineKey, GameText.TutorialShade(ShadeCoverToSuggest()));
         }
 
+        public bool StoppedTreeInForTest(string index) => controller.World is { } world && StoppedTreeIn(world, index);
         // True when a player-grown tree in the cell is suppressed or has no shade allowance left.
         private bool StoppedTreeIn(JObject world, string index) {
             // Trees in the tutorial's own plots don't count.
