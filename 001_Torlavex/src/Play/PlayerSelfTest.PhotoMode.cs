@@ -220,8 +220,10 @@ namespace Torlavex.Play
                 // Prefers the photo-suitable cell nearest the origin, using squared distance,
                 // which orders cells the same way as true distance. If no cell qualifies, the
                 // first cell by PhotoCellOrder is used.
-                var cell = cells.Where(IsPhotoCell).OrderBy(c => c.x * c.x + c.z * c.z).FirstOrDefault()
-                    ?? cells.OrderBy(PhotoCellOrder).First();
+                // The photo checks' cell rules: flat and open, else the best slope-and-distance score.
+                var rules = new PhotoChecks { orbit = orbit };
+                var cell = cells.Where(rules.FlatOpenCell).OrderBy(c => c.x * c.x + c.z * c.z).FirstOrDefault()
+                    ?? cells.OrderBy(rules.SiteScore).First();
                 var ground = orbit.GroundY(cell.x, cell.z);
                 // Each slope is a central difference of ground heights four units either side of
                 // the cell. For example, heights of 1 at x+4 and 3 at x-4 give slopeX = -2.

@@ -18,6 +18,13 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest
     {
+        /// <summary>The selected skill's value rows as read on the page: "label before → after".</summary>
+        private static List<string> SkillDetailRows(Hud hud) =>
+            hud.SkillsPageForTest?.Query<VisualElement>(className: "tt-row").ToList()
+                .Select(row => row.Q<Label>(className: "tt-row-label")?.text + " "
+                    + string.Join(" → ", row.Query<Label>(className: "tt-row-number").ToList().Select(l => l.text)))
+                .ToList() ?? new List<string>();
+
         /// <summary>
         /// Runs the base skills-page pass at this size first, then pins a chained skill, two other
         /// display kinds, a learned skill and the longest-named tile, taking an overflow check and
@@ -37,7 +44,7 @@ namespace Torlavex.Play
             // Six frames give the selection time to rebuild and lay out the details box before its
             // rows are read.
             yield return Frames(6);
-            var rows = SkillDetailRows(ref hud);
+            var rows = SkillDetailRows(hud);
             Check(!owned.Contains("seeds-pouch-size-1") && rows.Contains("Seeds in each pouch 40 → 80"),
                 $"Deep Pouches shows its values where the player reaches it ({name}: {string.Join(" | ", rows)})");
             CheckOverflow($"Skills page, {name}, Deep Pouches");
@@ -50,7 +57,7 @@ namespace Torlavex.Play
             {
                 hud.SelectSkillForTest(id);
                 yield return Frames(6);
-                rows = SkillDetailRows(ref hud);
+                rows = SkillDetailRows(hud);
                 // Both conditions must hold: the named row is present, and no row starts with the
                 // seeds-share wording, which is compared ordinally so culture rules cannot change
                 // the match.
