@@ -534,6 +534,9 @@ namespace Torlavex.Play
                       + $" {overflowFailures - failures} with problems.");
         }
 
+        /// <summary>The states that show the pouch's species names: the plant row, the species picker and the Seed Bank.</summary>
+        static bool ShowsLongNames((string name, System.Action state) s) => s.name == "plant" || s.name == "species-picker" || s.name == "seedbank";
+
         /// <summary>
         /// Goes through the ordinary states, then the states that show long names with LongNames in
         /// force, and restores names before the last pages.

@@ -231,7 +231,7 @@ namespace Torlavex.Play
             if (!happened)
                 Debug.Log("SelfTest: the first patch's plants: " + string.Join(", ", firstPatch.Select(c => c.index + " " + string.Join("/", SiteRules.Residents(WorldCells.Hex(controller.ConfirmedWorld, c.index)).Select(plant => $"{plant["species"]} stage {plant["stage"]} cap {plant["birthStageCap"]}")))) + ".");
             Check(happened, $"step 7 teaches taking the first fence down once a safe plant stands in each of its gold hexes (economy {hud.SolderaSituationForTest.Economy}, plants safe {hud.SolderaSituationForTest.PlantsSafe})");
-            if (happened) yield return UnfenceLesson(firstPatch);
+            if (happened) yield return FirstFenceComesDown(firstPatch);
         }
         /// <summary>Adds seeds to every pouch slot that holds a species, through the dev action debug.seeds.add.</summary>
         void AddPouchSeeds()

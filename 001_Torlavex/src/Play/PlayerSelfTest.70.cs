@@ -293,6 +293,18 @@ namespace Torlavex.Play {
                 .Query<VisualElement>().Where(e =>
                     match(e) && e.worldBound.width > 1 && e.worldBound.height > 1 && Visible(e)).ToList();
 
+        /// <summary>Taps a hex beside the gold one, on screen and not gold itself, so the gold tap
+        /// starts from another selection; nothing when no such hex shows.</summary>
+        IEnumerator SelectBesideGold(SiteData.Cell cell, string what)
+        {
+            var controller = bootstrap.Controller;
+            var beside = cell.neighbors.Select(i => bootstrap.Site.CellsByIndex.TryGetValue(i, out var c) ? c : null)
+                .FirstOrDefault(c => c != null && !controller.GuideShown.Contains(c.index) && InCameraPixels(ScreenOf(c)));
+            if (beside == null) { Debug.Log($"SelfTest: no hex beside {what} shows on screen; the gold tap starts from the selection as it is."); yield break; }
+            yield return Tap(NextInterfaceTouch(), ScreenOf(beside));
+            yield return WaitFor(() => controller.Selection.Contains(beside.index), 2f);
+        }
+
         private void TutorialGuideChecks(string point, ref IEnumerator checks) =>
             checks = GuideChecksAt(point);
 

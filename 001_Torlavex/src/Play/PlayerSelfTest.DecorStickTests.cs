@@ -83,7 +83,7 @@ namespace Torlavex.Play
                 controller.ChooseDecor(WalkInBenchId, 0);
                 FrameSpot(spot.x, spot.z, 20f, Array.Empty<Vector2>());
                 yield return shot.yud();
-                yield return PlayerSelfTest.gbb();
+                yield return PlayerSelfTest.SettleShort();
 
                 // A failed Check does not end the coroutine; the pattern match on the next line
                 // ends it when no spot was found, so nothing after it runs without a ghost spot.
@@ -104,7 +104,7 @@ namespace Torlavex.Play
                     var shown = test.InterfaceElement(e => e.name == "decor-colour-strip");
                     if (shown == null || !Displayed(shown))
                         yield return ysu("decor-swatch-open", "Colors…");
-                    yield return PlayerSelfTest.gbb();
+                    yield return PlayerSelfTest.SettleShort();
                     var beside = StickProblem();
                     Debug.Log(
                         $"SelfTest: decor stick, place-high with the colour strip: shown {stick.Shown}, rests at {stick.Rest?.ToString() ?? "nowhere"}, {beside ?? "clear of the interface"}");

@@ -107,7 +107,7 @@ namespace Torlavex.Play
                 // -side*direction points from the start side back toward the axis.
                 if (direction > 0f && !sprint)
                 {
-                    camera.Frame(camera.Target, 3f, 0.04f, Heading(-side * direction));
+                    camera.Frame(camera.Target, 3f, 0.04f, Heading(Vector3.zero, new Vector3(-side.x * direction, 0f, -side.y * direction)));
                     yield return Frames(3);
                     yield return Snapshot("eye-rail-contact");
                 }
