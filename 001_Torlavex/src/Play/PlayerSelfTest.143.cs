@@ -202,6 +202,13 @@ namespace Torlavex.Play
             }
             var boxElement = ui.Q("frame5-menu-box");
             box = boxElement.worldBound;
+            // A menu on the box takes the box's width: its left and right edges within half a point.
+            void MenuSitsOnItsBox(string what, VisualElement menu)
+            {
+                var menuBox = menu?.worldBound ?? default;
+                Check(menu != null && Mathf.Abs(menuBox.xMin - box.xMin) <= 0.5f && Mathf.Abs(menuBox.xMax - box.xMax) <= 0.5f,
+                    $"{what} stands on the box ({menuBox}, the box {box})");
+            }
             // HoldInterface returns once Brush's menu shows; four frames let it lay out before its
             // bounds are measured.
             yield return HoldInterface(brushHold, "Brush", () => hud.HoldMenuShown);

@@ -38,16 +38,17 @@ namespace Torlavex.Play
             }
             else
             {
-                list.Add(("the Tutorials list", w.TutorialsList));
+                list.Add(("the Tutorials list", () => RunNow(w.bootstrap.Interface.OpenTutorialsForTest)));
             }
-            list.Add(("the welcome window", w.WelcomeWindow));
+            list.Add(("the welcome window", () => RunNow(w.bootstrap.Interface.OpenWelcomeForTest)));
             string longest = w.bootstrap.Director?.Globe?.Data?.projects?
                 .Where(p => p.playable).OrderByDescending(p => p.name.Length).FirstOrDefault()?.name
                 ?? "Pacific Flight";
-            list.Add(("the start-over question", w.DiscardQuestion));
+            // The questions are opened with the longest names they can carry.
+            list.Add(("the start-over question", () => RunNow(() => w.bootstrap.Interface.OpenStartOverForTest(longest))));
             string longestTutorial = Torlavex.Tutorials.TutorialCatalog.All
                 .OrderByDescending(t => t.Title.Length).First().Title;
-            list.Add(("the tutorial reset question", w.TutorialResetQuestion));
+            list.Add(("the tutorial reset question", () => RunNow(() => w.bootstrap.Interface.AskTutorialReset(longestTutorial, () => { }, SurfaceScope.Planet))));
             return list;
         }
 
