@@ -246,10 +246,10 @@ namespace Torlavex.Play
             controller.RunVerb(Verb.Plant, tree.Index, false, false);
             yield return Frames(3);
             yield return ClickAt(ScreenOf(cell));
-            NodeData planted = null;
+            string planted = null;
             // The lambda assigns planted as it polls, so the found node is kept for the checks and
             // moves that follow.
-            yield return WaitFor(() => (planted = ViewModelNow().Nodes.FirstOrDefault(n => n.Cell == cell.index)) != null);
+            yield return WaitFor(() => (planted = PlantIdAt(cell)) != null);
             Check(planted != null, $"a click planted {tree.Species} in {cell.index} (brush {controller.ActiveBrush})");
             if (planted == null) { Finish(); yield break; }
             // The brush is stopped before the hex is clicked again, so that click is not handled
