@@ -138,7 +138,7 @@ namespace Torlavex.Play
                 yield return Frames(2);
                 // The hud is refreshed first so its visibility reflects Edit: the Place button
                 // shows and the Edit button is hidden.
-                Check(hud.Visible("decor-tool-place") && !hud.Visible("decor-tool-edit"), "in Edit, F shows on Place");
+                Check(InterfaceElement(e => e.name == "decor-tool-place") != null && InterfaceElement(e => e.name == "decor-tool-edit") == null, "in Edit, F shows on Place");
             }
             yield return Press(Key.Tab);
             Check(!controller.DecorEditing, "Tab goes back to Place");
@@ -153,7 +153,7 @@ namespace Torlavex.Play
                 {
                     InterfaceLayout.Profile trayProfile = InterfaceLayout.Find(trayName).Value;
                     yield return AtSize(Mathf.RoundToInt(trayProfile.Width), Mathf.RoundToInt(trayProfile.Height), trayProfile.Scale,
-                        () => AllHosted(), () => controller.SetDecorMode(false), () => InterfaceLayout.Force(trayKind));
+                        () => DecorTrayAtSize(trayName, touch, placed), () => controller.SetDecorMode(false), () => InterfaceLayout.Force(trayKind));
                 }
             }
             (int width, int height)[] sizes = InterfaceLayout.LaunchProfile.HasValue ? new (int, int)[0]
@@ -162,7 +162,7 @@ namespace Torlavex.Play
                 : layout != "tablet" ? new[] { (667, 375), (852, 393), (932, 430), (800, 360) }
                 : new[] { (1024, 768), (1180, 820), (1133, 744), (1366, 1024) };
             foreach ((int width, int height) in sizes)
-                yield return AtSize(width, height, 1f, () => AllHosted());
+                yield return AtSize(width, height, 1f, () => DecorTrayAtSize($"{width}x{height}", touch, placed));
             controller.SetDecorMode(false);
             yield return Frames(2);
             if (touch) InterfaceLayout.Force(null);

@@ -71,7 +71,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
                 // The scale never goes above 1. For example, a 1920x1080 screen showing 2560x1440
                 // gets min(0.75, 0.75) = 0.75.
                 float scale = Mathf.Min(1f, Mathf.Min((float)Screen.width / width, (float)Screen.height / height));
-                yield return AtSize(width, height, scale, () => DevSurfaceAt(width, height, largest));
+                yield return AtSize(width, height, scale, () => DevSurfacesAtSize($"{width}x{height}", largest));
             }
         }
         // The restore runs only when every pass has finished.
