@@ -624,6 +624,8 @@ namespace Torlavex.Live
 
         /// <summary>One set decoration's head transforms, on their tilt pivots — empty for unknown
         /// cells.</summary>
+        /// The items drawn on a stump, as (cell, n), for tests.
+        public IEnumerable<(string, long)> NodesOnForTest(string stump) => items.Values.Where(item => item.Stump == stump).Select(item => (item.Cell, item.N));
         public IReadOnlyList<Transform> HeadsForTest(string cell, long n) => items.TryGetValue(Key(cell, n), out Item item) ? item.Heads : Array.Empty<Transform>();
     }
 }
