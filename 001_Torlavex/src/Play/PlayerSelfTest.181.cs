@@ -26,7 +26,7 @@ public sealed partial class PlayerSelfTest
 	{
 		// The helpers on `compare` read its controller and site fields, so those are filled in
 		// before the first helper call.
-		var compare = StockCompare();
+		var compare = new StockCompare(this);
 		var offlineAt = Time.realtimeSinceStartup + OfflineStartSeconds;
 		// Polls once per frame for at most OfflineStartSeconds of real time, so a site that never
 		// loads fails the check below instead of hanging the run.
@@ -311,6 +311,56 @@ public sealed partial class PlayerSelfTest
 		// paths leave decor mode and unfreeze the animals.
 		compare.controller.SetDecorMode(false);
 		yield return SetAnimalsFrozen(false, "flower supply");
+	}
+
+	/// <summary>
+	/// The flower supply's readings: the pua-kala stock, the bar's count, a hex's records, and
+	/// whether the chosen flowers have something to collect at the rule time.
+	/// </summary>
+	private sealed class StockCompare
+	{
+		readonly PlayerSelfTest test;
+		public SiteController controller;
+		public World.SiteData site;
+		public string collectName;
+		public System.Collections.Generic.List<(string, long)> chosen;
+
+		public StockCompare(PlayerSelfTest test) { this.test = test; }
+
+		internal long stock() => Decor.Stock(controller.World, "pua-kala");
+
+		// The count on the bar's item, while it shows.
+		internal Label bar() => test.bootstrap.Interface.InterfaceRoot.Q<Label>(controller.TouchLayout ? "frame-decor-item-count" : "decor-item-count")
+			is { } count && Displayed(count) ? count : null;
+
+		internal JObject[] placements(World.SiteData.Cell cell) =>
+			(Net.WorldCells.Hex(controller.World, cell.index)?["decor"]?["items"] as JArray)?.OfType<JObject>().ToArray() ?? new JObject[0];
+
+		// Waits for the sent actions to be answered, 15 s at most.
+		internal System.Collections.IEnumerator waitAction()
+		{
+			var until = Time.realtimeSinceStartup + 15f;
+			while (controller.Session.Pending.Count > 0 && Time.realtimeSinceStartup < until) yield return null;
+			yield return Frames(2);
+		}
+
+		internal VisualElement collectWell() => test.bootstrap.Interface.InterfaceRoot.Q(collectName);
+
+		// Why the flower has nothing to collect now (null when it has), and what it would give.
+		internal (string, long) keyState((string, long) key)
+		{
+			var world = controller.World;
+			var time = FallenTrees.RuleTime(world);
+			return Decor.Collect(Net.WorldCells.Hex(world, key.Item1), key.Item1, key.Item2, time,
+				() => SoilValue.Level(world, site, controller.Catalog, key.Item1, time), site.siteId, Decor.Lives(world, key.Item1));
+		}
+
+		internal string state() => chosen.Select(key => keyState(key).Item1).FirstOrDefault(code => code != null);
+
+		// Collected this season: nothing more until the next.
+		internal bool advanceKey((string, long) key) => keyState(key).Item1 == "decor-nothing-to-collect";
+
+		internal string describeKey((string, long) key) => $"{key.Item1} n {key.Item2}: {keyState(key).Item1 ?? "ready"}";
 	}
 }
 }
