@@ -276,5 +276,9 @@ namespace Torlavex.Play
             bootstrap.Interface.ForceRefresh();
             yield return Frames(6);
         }
+
+        // Buttons per row, top to bottom: the buttons grouped by the middle of their height.
+        static System.Collections.Generic.List<int> Cells(System.Collections.Generic.IEnumerable<VisualElement> buttons) => buttons
+            .GroupBy(b => Mathf.RoundToInt(b.worldBound.center.y)).OrderBy(row => row.Key).Select(row => row.Count()).ToList();
     }
 }
