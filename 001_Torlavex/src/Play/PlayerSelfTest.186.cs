@@ -60,6 +60,10 @@ namespace Torlavex.Play
             // pt, while scale 0 gives ClickRiseRatio + 10 pt.
             var tolerance = ClickRiseRatio + 1f / Mathf.Max(0.1f, hud.Panel.scale);
             var corner = InterfaceLayout.CornerRadius(hud.Panel.scale);
+            // A side's inset widened where the screen's rounded corner still reaches at `along` from
+            // the other side, plus pad.
+            float Wht(float side, float along, float pad) =>
+                Mathf.Max(side, along < corner ? corner - Mathf.Sqrt(corner * corner - (corner - along) * (corner - along)) : 0f) + pad;
 
             // Globe sits at the top-left (below the status bar on the ends with one), Menu at the
             // top-right.
@@ -280,5 +284,9 @@ namespace Torlavex.Play
         // Buttons per row, top to bottom: the buttons grouped by the middle of their height.
         static System.Collections.Generic.List<int> Cells(System.Collections.Generic.IEnumerable<VisualElement> buttons) => buttons
             .GroupBy(b => Mathf.RoundToInt(b.worldBound.center.y)).OrderBy(row => row.Key).Select(row => row.Count()).ToList();
+
+        // What a button's finger size is measured on: its frame cell when it stands in one.
+        static VisualElement Control(VisualElement button) =>
+            button.parent is { } cell && cell.name != null && cell.name.EndsWith("-cell") ? cell : button;
     }
 }
