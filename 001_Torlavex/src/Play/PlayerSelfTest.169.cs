@@ -46,6 +46,8 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         InterfaceLayout.Kind? kind = InterfaceLayout.Forced;
         bool ownDevBar = hud.DevBarOwnSize;
         var devBar = hud.PanelScaleOf("devbar");
+        // Puts the dev bar back at the scale it had, when it had one of its own.
+        static void Ensure(Hud hud, bool own, float scale) { if (own) hud.SetPanelScale("devbar", scale, false); else hud.ResetPanelScale("devbar", false); }
 
         (int width, int height)[] targets = DevSurfaceSizes;
         for (int index = 0; index < targets.Length; index++)
@@ -58,9 +60,9 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
                 InterfaceLayout.Simulate(null);
                 // ownSized takes the config's values away for the measured
                 // rect, so it has to come back for every resize
-                InterfaceLayout.Force(InterfaceLayout.Kind.OwnSized);
+                InterfaceLayout.Force(InterfaceLayout.Kind.Desktop);
                 if (largest)
-                    hud.SetPanelScale("devbar", WeatherHoldSeconds, persist: false);
+                    hud.SetPanelScale("devbar", WeatherHoldSeconds, save: false);
                 else
                     Ensure(hud, ownDevBar, devBar);
                 hud.ForceRefresh();
@@ -69,7 +71,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
                 // The scale never goes above 1. For example, a 1920x1080 screen showing 2560x1440
                 // gets min(0.75, 0.75) = 0.75.
                 float scale = Mathf.Min(1f, Mathf.Min((float)Screen.width / width, (float)Screen.height / height));
-                yield return AtSize(width, height, scale, () => DevSurfaceAt(width, height, largest));
+                yield return AtSize(width, height, scale, () => DevSurfacesAtSize($"{width}x{height}", largest));
             }
         }
         // The restore runs only when every pass has finished.

@@ -58,7 +58,7 @@ namespace Torlavex.Play
             yield return WaitFor(() => hud.TeachCardForTest != null, 2f);
             // With no card, this is a zero Rect, which only appears in the message.
             Rect paperAfter = hud.TeachCardForTest?.worldBound ?? default;
-            int reaching = LessonGapsClearOfCardCount();
+            int reaching = hud.TeachGapsForTest.Count(gap => !gap.Overlaps(paperAfter));
             // Both are needed: at least one line drawn, and at least one gap that lies clear of
             // the card.
             Check(
@@ -165,7 +165,7 @@ namespace Torlavex.Play
                         var copy = LodCheckCapture.Add(bootstrap, plant, place, age);
                         // This local function captures this copy, along with the saved field of
                         // view and near clip, for use by LevelColourViews.
-                        void Aim(float distance, Vector3 from) => AimAtLevelColourCopy(camera, fov, nearClip, copy, distance, from);
+                        void Aim(float distance, Vector3 from) => new LodAim { copy = copy, lens = new LodLens { camera = camera, fov = fov, nearClip = nearClip } }.Aim(distance, from);
 
                         int levels = plant.variants[copy.variant].stages[copy.stage].lods.Count;
                         // Only stages before the last get a suffix. With 4 stages, index 1 becomes
@@ -293,5 +293,6 @@ namespace Torlavex.Play
             QualitySettings.vSyncCount = savedVsync;
             yield return SetAnimalsFrozen(false, "level colour");
         }
+
     }
 }
