@@ -324,43 +324,6 @@ namespace Torlavex.Play
         static bool CarriesAConiferCrown(string index, Newtonsoft.Json.Linq.JObject world) =>
             SiteRules.Entries(Net.WorldCells.Hex(world, index)).Any(e => e.Item1 == "tree");
 
-        /// <summary>Renders the camera with both queues fed and reads the target back.</summary>
-        static void RenderShot(Camera camera, RenderTexture target, Texture2D readback, int width, int height)
-        {
-            Surroundings.QueueAll();
-            VegetationRenderer.QueueAll(null);
-            camera.Render();
-            RenderTexture.active = target;
-            readback.ReadPixels(new Rect(0, 0, width, height), 0, 0);
-            readback.Apply();
-        }
-
-        static void SaveShot(Texture2D readback, string output, string file) =>
-            File.WriteAllBytes(Path.Combine(output, file), readback.EncodeToPNG());
-
-        /// <summary>
-        /// Waits at least two frames (or frames), then until the shade has settled: every target fully
-        /// in when present, none left otherwise; at most 2 s of real time.
-        /// </summary>
-        static IEnumerator SettleShade(ShadeView shade, int frames, bool present)
-        {
-            for (var i = 0; i < Math.Max(frames, 2); i++) yield return null;
-            var until = Time.realtimeSinceStartup + 2f;
-            while (!(present ? shade.Settled : shade.Count == 0) && Time.realtimeSinceStartup < until) yield return null;
-        }
-
-        /// <summary>Shoots each of frames frames of a fade as NAME-fade-PHASE-NN.png.</summary>
-        static IEnumerator CaptureShadeFade(string name, string phase, int frames, Camera camera, RenderTexture target,
-            Texture2D readback, int width, int height, string output)
-        {
-            for (var i = 0; i < frames; i++)
-            {
-                RenderShot(camera, target, readback, width, height);
-                SaveShot(readback, output, $"{name}-fade-{phase}-{i:00}.png");
-                yield return null;
-            }
-        }
-
         /// <summary>
         /// Stands the camera back along flat, tilted up by tilt radians, so size metres fill the frame
         /// height with the aim at centre of it, and saves NAME.png.
@@ -373,8 +336,13 @@ namespace Torlavex.Play
             var middle = aim + Vector3.up * ((centre - 0.5f) * size);
             camera.transform.SetPositionAndRotation(middle + back * distance, Quaternion.LookRotation(-back));
             yield return SettleView(camera);
-            RenderShot(camera, target, readback, width, height);
-            SaveShot(readback, outputDir, name + ".png");
+            Surroundings.QueueAll();
+            VegetationRenderer.QueueAll(null);
+            camera.Render();
+            RenderTexture.active = target;
+            readback.ReadPixels(new Rect(0, 0, width, height), 0, 0);
+            readback.Apply();
+            File.WriteAllBytes(Path.Combine(outputDir, name + ".png"), readback.EncodeToPNG());
         }
     }
 }

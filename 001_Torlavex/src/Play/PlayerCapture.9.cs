@@ -13,8 +13,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
-using Torlavex.Live;
 using Torlavex.Net;
+using Torlavex.Live;
 using Torlavex.Vegetation;
 using Torlavex.World;
 using UnityEngine;
@@ -515,9 +515,9 @@ namespace Torlavex.Play
                     // frame-00000.jpg.
                     File.WriteAllBytes(Path.Combine(clipDir, string.Format("frame-{0:00000}.jpg", frames++)),
                         this.scene.readback.EncodeToJPG(92));
-                    // Marks the frame count at which the filmed tree first shows Scattered or
-                    // Settle.
-                    if (stillAt < 0 && this.scene.view.DeadTrees.FallOf(tree.Item3)?.Item1 is Live.DeadTreeView.Fall.Still or Live.DeadTreeView.Fall.Lay)
+                    // Marks the frame count at which the filmed tree first comes to rest (Rest or
+                    // Still).
+                    if (stillAt < 0 && this.scene.view.DeadTrees.FallOf(tree.Item3)?.Item1 is Live.DeadTreeView.Fall.Rest or Live.DeadTreeView.Fall.Still)
                     {
                         stillAt = frames;
                     }
