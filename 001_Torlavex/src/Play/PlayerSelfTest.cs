@@ -1621,5 +1621,29 @@ namespace Torlavex.Play
             yield return KeyboardSettingsSteps(hud, device.Name, height);
             yield return KeyboardPickerSteps(device.Name, height);
         }
+
+        /// <summary>Presses every control once, screen by screen (the site, Settings, the Seed Bank's
+        /// three stations and a planted hex's selection), by touch under -touchLayout, then reports
+        /// the tallies and fails on each control that did nothing or left the site.</summary>
+        IEnumerator ClickSweepTest()
+        {
+            var hud = SweepHud;
+            sweepTouch = LaunchArguments.Value("-touchLayout") != null;
+            sweepSite = bootstrap.siteId;
+            yield return SweepLayout();
+            var seen = new HashSet<string>();
+            yield return SweepScreen("the site", null, seen);
+            yield return SweepScreen("Settings", () => RunNow(hud.OpenSettingsForTest), seen);
+            for (int i = 0; i < 3; i++)
+            {
+                int station = i;
+                yield return SweepScreen($"the Seed Bank, station {station + 1}", () => OpenStation(hud, station), seen);
+            }
+            if (PlantedCell() is { } planted)
+                yield return SweepScreen("a planted hex", () => RunNow(() => bootstrap.Controller.ApplySelection(new[] { planted.index }, SiteController.SelectOp.Replace)), seen);
+            yield return CheckSendClipAfterSlowScreenshot();
+            Debug.Log($"SelfTest: sweep: {seen.Count} controls; {sweepReacted} reacted, {sweepTooltipOnly} only showed a tooltip, {sweepGone} gone when reopened, {sweepSkipped} skipped, {sweepKnownCount} known, {sweepUnreachable} unreachable, {sweepNoReaction} without a reaction; {sweepTaps} taps ({sweepTapRetries} retried, {sweepTapsDropped} dropped).");
+            Check(sweepFailures.Count == 0, $"every swept control reacts and keeps the site ({sweepFailures.Count}: {string.Join(" | ", sweepFailures.Take(8))})");
+        }
     }
 }
