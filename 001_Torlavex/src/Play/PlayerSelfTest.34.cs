@@ -251,6 +251,48 @@ namespace Torlavex.Play
             ActionSpeed.Preference = speedAtStart;
         }
 
+        /// <summary>A fence run across four open hexes, then the run boxed with a drag (a held finger
+        /// on touch) and deleted at once: one delete job takes every post of the run.</summary>
+        IEnumerator FenceRunDelete(bool touch)
+        {
+            var controller = bootstrap.Controller;
+            var cells = bootstrap.Site.CellsByIndex;
+            controller.Deselect();
+            var area = OpenArea();
+            var run = area == null ? null : OpenPath(area, 4, new HashSet<string>());
+            Check(run != null, "mass delete: four open hexes in a row for a fence run");
+            if (run == null) yield break;
+            yield return OrchardFence(run, "the mass delete's fence run");
+            var posts = run.Where(controller.IsPost).ToList();
+            Check(posts.Count >= 2, $"mass delete: the fence run stands ({posts.Count} posts on {run.Count} hexes)");
+            if (posts.Count < 2) yield break;
+
+            // The box takes in the run's hexes on screen, with a margin.
+            FrameOver(cells[run[1]], 60f);
+            yield return Frames(20);
+            yield return new WaitForSecondsRealtime(0.6f);
+            List<Vector2> points = run.Select(id => ScreenOf(cells[id])).ToList();
+            Vector2 from = points.Aggregate(Vector2.Min) - new Vector2(24f, 24f);
+            Vector2 to = points.Aggregate(Vector2.Max) + new Vector2(24f, 24f);
+            if (touch)
+                yield return HoldDrag(NextInterfaceTouch(), from, to, 0.8f, 12);
+            else
+                yield return Drag(from, to, UnityEngine.InputSystem.LowLevel.MouseButton.Left, true, null);
+            yield return Frames(5);
+
+            var before = new HashSet<JobHandle>(controller.Jobs.Handles);
+            yield return Act(ToolButton(Verb.Delete), "Delete, on the boxed run", true);
+            yield return Frames(3);
+            JobHandle job = controller.Jobs.Handles.FirstOrDefault(h => !before.Contains(h) && h.Verb == JobVerb.Delete);
+            Check(job != null && job.Total >= posts.Count,
+                $"mass delete: one delete job takes the run's {posts.Count} posts ({job?.Total ?? 0} items; selected {controller.Selection.Count}; problem \"{controller.LastProblem}\")");
+            yield return WaitFor(() => posts.All(id => !controller.IsPost(id)), posts.Count * 2f + 10f);
+            Check(posts.All(id => !controller.IsPost(id)),
+                $"mass delete: the run's posts are gone ({string.Join(",", posts.Where(controller.IsPost))} left)");
+            yield return Snapshot(touch ? "mass-touch-delete" : "mass-delete");
+            controller.Deselect();
+        }
+
         void FrameOver(SiteData.Cell cell, float distance)
         {
             // The camera aims at a point 4 units above the ground height at the cell's x and z.
