@@ -160,6 +160,17 @@ namespace Torlavex.Play
                 owner.Check(controller.DecorMode == decorate, $"O turns decoration mode {(decorate ? "on" : "off")}");
             }
 
+            /// <summary>Waits for the session to settle, then sets the decoration tool: Edit when editing, else Place.</summary>
+            internal IEnumerator Ready(bool editing)
+            {
+                yield return WaitFor(() => controller.Session.Pending.Count == 0, 10f);
+                if (controller.DecorEditing != editing)
+                {
+                    controller.SetDecorTool(editing ? DecorTool.Edit : DecorTool.Place);
+                    yield return Frames(2);
+                }
+            }
+
             internal void LightAt(float hour)
             {
                 // Without a lighting component this does nothing.

@@ -469,6 +469,14 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
 			test.AtEye(frame.bounds.center, Quaternion.Euler(0f, side, 0f) * frame.front, metres, frame.groundY);
 		}
 
+		/// <summary>How far away the item's tier size fills the given share of the view's height,
+		/// the share a level of detail switches at.</summary>
+		internal float TierDistance(float share, ref FlowerFrame frame)
+		{
+			float fov = test.bootstrap.CameraController.GetComponent<Camera>().fieldOfView;
+			return frame.size / (2f * share * Mathf.Tan(fov * 0.5f * Mathf.Deg2Rad));
+		}
+
 		internal bool HasVersions(string id)
 		{
 			// Counts as having versions when VersionsHeld has the id or the view reports at least
