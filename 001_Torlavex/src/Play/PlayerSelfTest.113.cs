@@ -332,6 +332,12 @@ namespace Torlavex.Play
                 yield return Frames(4);
             }
 
+            /// <summary>Drag frames saved so far; the next one takes this number.</summary>
+            int dragFrame;
+
+            /// <summary>Saves the window as the next numbered frame of a drag.</summary>
+            internal IEnumerator CaptureFrame() => owner.SaveWindow($"decor-drag-{dragFrame++:000}");
+
             /// <summary>
             /// The HUD is refreshed and given three frames before the window is saved, so the
             /// picture shows the current interface.

@@ -36,6 +36,8 @@ namespace Torlavex.Play
             public Torlavex.Touch.TouchStick stick;
             public Vector2 stickScreen;
 
+            // The phone's narrow layout, where the tab row may run past the window's sides.
+            internal bool Narrow() => touch && !Torlavex.UI.InterfaceLayout.Tablet;
             // The move stick's place: where it rests, or its preferred notch.
             internal Vector2 StickCentre() => stick.Rest ?? stick.Preferred(stickScreen);
             // A screen point on open field: on screen, under no interface, over a hex.
@@ -505,6 +507,9 @@ namespace Torlavex.Play
                     yield return null;
                 yield return Frames(4);
             }
+
+            /// <summary>The report's pictures are lit at noon.</summary>
+            const float ReportHour = 12f;
 
             internal void SetReportHour()
             {
