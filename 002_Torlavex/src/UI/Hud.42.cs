@@ -226,6 +226,10 @@ namespace Torlavex.UI
         public Button Frame5WoodSwitchForTest { get { return fr5WoodSwitch; } }
         public VisualElement Frame5CompostPillForTest { get { return fr5CompostPill; } }
         public VisualElement Frame5WoodPillForTest { get { return fr5WoodPill; } }
+        /// <summary>The wood row's number on the stock strip (its first row), null without one.</summary>
+        public string Frame5WoodStripForTest => fr5StockItems.Count > 0 ? fr5StockItems[0].Item2.text : null;
+        /// <summary>The pouch's tier: 1 once it holds more than five slots, else 0.</summary>
+        public int Frame5PouchTierForTest => (current ?? ViewModel()).Pouch.Count > 5 ? 1 : 0;
         /// <summary>
         /// Null when the marks object is absent.
         /// </summary>
