@@ -83,6 +83,29 @@ namespace Torlavex.Play
             int screenH = BatchDeviceScreen.Active ? BatchDeviceScreen.PixelRect.height : Screen.height;
             var screenMid = devOrigin + new Vector2(screenW * 0.5f, screenH * GrassStreakRows);
             bool film = LaunchArguments.Has("-gestureIntroFilm") && CaptureDirectory != null;
+            // A band in device pixels (y up) as the lesson's canvas draws it, in points from the top.
+            Rect devDevice(Rect pixels) => pixels.width <= 0f ? Rect.zero : Rect.MinMaxRect(
+                (pixels.xMin - devOrigin.x) / ppp, (screenH - (pixels.yMax - devOrigin.y)) / ppp,
+                (pixels.xMax - devOrigin.x) / ppp, (screenH - (pixels.yMin - devOrigin.y)) / ppp);
+            // The longest stretch of the band at x that no interface covers, as (low, high) pixels.
+            (float, float) freeSpotInBand(Rect band, float x)
+            {
+                float bestLo = band.yMin, bestHi = band.yMin, runLo = float.NaN;
+                for (float y = band.yMin + 2f; y <= band.yMax - 2f; y += 2f)
+                {
+                    bool free = !hud.InterfaceAt(new Vector2(x, y));
+                    if (free && float.IsNaN(runLo)) runLo = y;
+                    if (!float.IsNaN(runLo) && (!free || y + 2f > band.yMax - 2f))
+                    {
+                        float hi = free ? y : y - 2f;
+                        if (hi - runLo > bestHi - bestLo) { bestLo = runLo; bestHi = hi; }
+                        runLo = float.NaN;
+                    }
+                }
+                return (bestLo, bestHi);
+            }
+            // An edge slide: one finger dragged along the band.
+            IEnumerator slideVertical(int finger, Vector2 from, Vector2 to) => Drag(finger, from, to, 14);
             if (film) Directory.CreateDirectory(Path.Combine(CaptureDirectory, "film"));
 
             yield return new WaitForSecondsRealtime(GestureCaptureSettleSeconds);
