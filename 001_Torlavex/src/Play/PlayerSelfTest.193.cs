@@ -294,5 +294,58 @@ namespace Torlavex.Play
             Debug.Log("SelfTest: safe area of the planetary view: " + states
                 + " states checked.");
         }
+
+        /// <summary>The planet view's states the safe-area sweep visits, each opened as its
+        /// control opens it.</summary>
+        private sealed class SweepScope
+        {
+            public GameDirector director;
+            public GlobeHud globe;
+
+            GlobeData.Project First => director.Globe.Data.projects.FirstOrDefault();
+
+            internal void ClickStart() => globe.ClosePickerForCapture();
+
+            internal void ClickHawaii() =>
+                director.FrameProjects(director.Globe.Data.projects.Where(p => p.region == "hawaii-island").ToList());
+
+            internal void ClickProjectList() => globe.OpenPickerForCapture();
+
+            internal void ClickRowMenu()
+            {
+                globe.OpenPickerForCapture();
+                if (First is { } project) globe.OpenRowMenuForCapture(project.id);
+            }
+
+            internal void ClickTutorials() => globe.OpenTutorialsCardForCapture();
+
+            // The landing card with its load note.
+            internal void ClickLoadNote()
+            {
+                globe.ClosePickerForCapture();
+                if (First is { } project) globe.SetLoadNoteForTest(project.id);
+            }
+        }
+
+        /// <summary>The screen a box must stand whole inside.</summary>
+        private struct ScreenScope
+        {
+            public Rect screen;
+        }
+
+        // Inside with half a point of slack for layout rounding.
+        static bool IsInside(Rect inner, Rect outer) =>
+            inner.xMin >= outer.xMin - 0.5f && inner.yMin >= outer.yMin - 0.5f
+            && inner.xMax <= outer.xMax + 0.5f && inner.yMax <= outer.yMax + 0.5f;
+
+        static bool IsWholeOnScreen(VisualElement element, ref ScreenScope scope) => IsInside(element.worldBound, scope.screen);
+
+        // The project markers ride the globe, not the screen: they may pass the safe area.
+        static bool IgnoredBySafeArea(VisualElement element)
+        {
+            for (var at = element; at != null; at = at.parent)
+                if (at.ClassListContains("project-navigation")) return true;
+            return false;
+        }
     }
 }
