@@ -58,7 +58,7 @@ namespace Torlavex.Play
             bool ownedHeld = false;
             // Combining onto a null during yields just this latch, so during is never null from
             // here on. Once ownedHeld is set, no later step clears it.
-            during += step => { if (controller.Session.OwnedHeld) ownedHeld = true; };
+            during += step => { if (controller.OrchidHoldNow is { Pressed: true }) ownedHeld = true; };
             if (touch)
             {
                 // The touches, not the mouse: a drag the mouse path makes passes in every mode
