@@ -27,6 +27,7 @@ namespace Torlavex.Play {
             // First throws when no row has the family "ground flower", so the table must hold that
             // row.
             var row = LevelColourRows.First(r => r.family == "ground flower");
+            var soilHex = new SoilHex { controller = controller, soil4 = soil4, settled = settled, view = view, row = row };
             UnityEngine.Debug.Log("SelfTest: level colour, " +
                 $"{row.family}s: {string.Join(", ", flowers)}");
             // The light is held across the whole loop and released only after the last flower,
@@ -35,7 +36,7 @@ namespace Torlavex.Play {
             yield return HoldLevelColourLight(light);
             var tally = new LevelColourTally();
             foreach (var id in flowers) {
-                yield return ClearHex(soil4, -1L, settled);
+                yield return soilHex.ClearOthers(-1L);
                 // Submit returns a tuple whose first item is success; LastProblem is put in the
                 // check message so a refusal shows its reason.
                 bool placed = controller.Submit(new JObject {
@@ -64,8 +65,8 @@ namespace Torlavex.Play {
                 yield return WaitFor(() => view.Decor.DrawnBounds(soil4.index, n) != null, LevelColourPlantElevation);
                 // The view is read only once the flower has drawn bounds and the light value is no
                 // longer zero; the value must then be positive to pass.
-                yield return WaitFor(() => bootstrap.Environment.LightByAngle != 0f, 10f);
-                float lightSwitch = bootstrap.Environment.LightByAngle;
+                yield return WaitFor(soilHex.HasSwitchSize, 10f);
+                float lightSwitch = soilHex.SwitchSize();
                 Check(lightSwitch > 0f, $"{id}'s parts have a {row.coarse} switch ({lightSwitch:0.####})");
                 // Views are taken only when the flower is drawn and the switch is positive;
                 // otherwise a single failing check is recorded.
@@ -212,10 +213,6 @@ namespace Torlavex.Play {
             } else Check(false, "the orchid's koa has a bark surface");
             post?.Destroy();
         }
-
-        // Clears the hex of every decoration but keep (none with -1), as the soil-4 hex is cleared.
-        IEnumerator ClearHex(Torlavex.World.SiteData.Cell cell, long keep, Func<IEnumerator> settled) =>
-            new SoilHex { controller = bootstrap.Controller, soil4 = cell, settled = settled, view = bootstrap.View }.ClearOthers(keep);
 
         static IEnumerator Noop() { yield break; }
     }
