@@ -248,7 +248,7 @@ namespace Torlavex.Play
             var globe = director.Interface;
             // The wait lasts up to ten seconds for biomes to load; no check follows, so the test
             // goes on even if none arrive.
-            yield return WaitFor(() => globe.Biomes.Length > 0, 10f);
+            yield return WaitFor(() => director.Globe.Data != null && !director.Globe.Loading, 10f);
             var welcome = bootstrap.Interface == null ? null : bootstrap.Interface.WelcomeForTest;
             var welcomeLater = welcome == null ? null : welcome.Q<Button>(null, "welcome-later");
             // The welcome window would cover the frame, so Not now is clicked and five frames pass
