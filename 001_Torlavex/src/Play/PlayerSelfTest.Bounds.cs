@@ -41,7 +41,7 @@ namespace Torlavex.Play
 
             // Waits up to 20 seconds for a connected tutorial with no running jobs, so the restart
             // begins from an idle controller.
-            yield return WaitFor(() => controller.Tutorial != null && !controller.Disconnected
+            yield return WaitFor(() => controller.Tutorial != null && controller.Session.Connected
                     && controller.Jobs.Running.Count == 0, 20f);
 
             hud.StartTutorialOver();
@@ -53,22 +53,31 @@ namespace Torlavex.Play
             // The coroutine ends here on a missing or non-Soldera tutorial, since everything after it
             // reads soldera.
             if (soldera == null || !soldera.IsSoldera) yield break;
-            yield return WaitFor(() => HudReady() && Interactible(PanelButton(0))
-                    && Interactible(ToolButton(Verb.Raze)), 10f);
+            // The HUD is up with no dialog over it.
+            bool HudReady() => hud.InterfaceRoot?.panel != null && !hud.DialogOpen;
+            yield return WaitFor(() => HudReady() && Interactable(Pouch(0))
+                    && Interactable(ToolButton(Verb.Raze)), 10f);
 
-            SiteLayer site = bootstrap.Site;
-            TutorialSite board = soldera.Site;
+            SiteData site = bootstrap.Site;
+            SiteData.TutorialData board = soldera.Site;
+            SiteData.Cell CellOf(string index) => site.CellsByIndex.TryGetValue(index ?? "", out var c) ? c : null;
+            // Open: the tutorial lets the hex be razed.
+            bool Encloses(SiteData.Cell c) => c != null && !soldera.Locked(c.index, "raze");
+            // A hex's plants in the shown world; a tree, and wild grass, among them.
+            List<(string Kind, Newtonsoft.Json.Linq.JObject Plant)> PlantsOf(SiteData.Cell c) => SiteRules.Entries(Torlavex.Net.WorldCells.Hex(controller.World, c.index));
+            bool Treed(SiteData.Cell c) => PlantsOf(c).Any(p => p.Kind == "tree");
+            bool Grassed(SiteData.Cell c) => WildIn(controller.World, c) > 0;
             // An edge hex is an area cell with at least one neighbour the board does not enclose.
             // Sorting by canopy and then by index makes the pick repeat across runs: with equal
             // canopy, "a10" comes before "a2" under ordinal comparison, because '1' sorts before
             // '2'.
-            SiteData.Cell boundary = board.area.Select(site.Cell)
-                .Where(c => c != null && c.neighbors.Any(n => !board.Encloses(site.Cell(n))))
-                .OrderBy(c => c.canopy)
+            SiteData.Cell boundary = board.area.Select(CellOf)
+                .Where(c => c != null && c.neighbors.Any(n => !Encloses(CellOf(n))))
+                .OrderBy(c => c.canopies?.Count ?? 0)
                 .ThenBy(c => c.index, System.StringComparer.Ordinal)
                 .FirstOrDefault();
             Check(boundary != null,
-                $"Soldera has an edge hex whose wild grass grows on the ring beside it ({boundary?.index ?? "none"}, {(boundary == null ? "" : string.Join(" ", boundary.plants.Select(p => p.shape)))})");
+                $"Soldera has an edge hex whose wild grass grows on the ring beside it ({boundary?.index ?? "none"}, {(boundary == null ? "" : string.Join(" ", PlantsOf(boundary).Select(p => p.Kind)))})");
             if (boundary == null) yield break;
 
             yield return FrameAround(boundary, 45f);
@@ -82,7 +91,7 @@ namespace Torlavex.Play
             List<string> similar = controller.Selection.ToList();
             // Only ids inside board.area that the board does not enclose count as closed, so hexes
             // beyond the area never add to similarClosed.
-            int similarClosed = similar.Count(i => board.area.Contains(i) && !board.Encloses(site.Cell(i)));
+            int similarClosed = similar.Count(i => board.area.Contains(i) && !Encloses(CellOf(i)));
             Debug.Log($"SelfTest: select similar from {boundary.index} selected {similar.Count} hexes, {similarClosed} of them closed.");
             Check(similar.Contains(boundary.index) && similar.Count > 1,
                 $"select similar selects the start hex and the hexes like it ({similar.Count})");
@@ -92,53 +101,52 @@ namespace Torlavex.Play
 
             // The edge hex and up to two open hexes beside it that carry plants or grass, and
             // up to three closed hexes beside it that do.
-            List<SiteData.Cell> openTargets = boundary.neighbors.Where(n => board.area.Contains(n)).Select(site.Cell)
-                .Where(c => c != null && board.Encloses(c)
-                    && (c.flower != null || c.fruits.Count > 0 || (c.lawn != null && c.lawn.pct >= 10f)))
+            List<SiteData.Cell> openTargets = boundary.neighbors.Where(n => board.area.Contains(n)).Select(CellOf)
+                .Where(c => c != null && Encloses(c)
+                    && (Treed(c) || Grassed(c)))
                 .Take(2).Prepend(boundary).ToList();
-            // Uses the same plants-or-grass test as openTargets (a flower, any fruit, or lawn at
-            // 10 percent or more), with Encloses negated. It takes at most three hexes, in
+            // Uses the same plants-or-grass test as openTargets (a tree or wild grass), with Encloses negated. It takes at most three hexes, in
             // neighbour order.
-            List<SiteData.Cell> closedTargets = boundary.neighbors.Where(n => board.area.Contains(n)).Select(site.Cell)
-                .Where(c => c != null && !board.Encloses(c)
-                        && (c.flower != null || c.fruits.Count > 0 || (c.lawn != null && c.lawn.pct >= 10f)))
+            List<SiteData.Cell> closedTargets = boundary.neighbors.Where(n => board.area.Contains(n)).Select(CellOf)
+                .Where(c => c != null && !Encloses(c)
+                        && (Treed(c) || Grassed(c)))
                 .Take(3).ToList();
-            // And up to two closed hexes a ring further out that hold only small plants.
+            // And up to two closed hexes a ring further out that hold only ground cover.
             IEnumerable<SiteData.Cell> fartherTargets = closedTargets
                 .SelectMany(c => c.neighbors).Distinct()
-                .Where(n => board.area.Contains(n)).Select(site.Cell)
-                .Where(c => c != null && !board.Encloses(c) && c.flower == null && c.fruits.Count == 0
-                        && (c.lawn == null || c.lawn.pct < 10f) && c.plants.Count > 0 && c.plants.All(p => p.diameter < 0.3f))
+                .Where(n => board.area.Contains(n)).Select(CellOf)
+                .Where(c => c != null && !Encloses(c) && !Treed(c)
+                        && !Grassed(c) && PlantsOf(c).Count > 0)
                 .OrderBy(c => c.index, System.StringComparer.Ordinal).Take(2);
-            // The farther hexes have no flower, no fruit and lawn under 10 percent, so they can
+            // The farther hexes have no tree and no wild grass, so they can
             // never repeat a hex already in closedTargets. This keeps the keys unique for
             // ToDictionary below.
             closedTargets.AddRange(fartherTargets);
             // Farther hexes pass the plants-or-grass part of this check through plants.Count
             // alone.
-            Check(closedTargets.Count >= 2 && closedTargets.All(c => c.plants.Count > 0 || (c.lawn != null && c.lawn.pct >= 10f)),
+            Check(closedTargets.Count >= 2 && closedTargets.All(c => PlantsOf(c).Count > 0 || Grassed(c)),
                 $"closed hexes with plants or grass beside Soldera ({closedTargets.Count})");
             // Item1 is the shown plant count and Item2 is WildIn in the confirmed world; later
             // checks compare against each separately.
-            Dictionary<string, (int, int)> before = closedTargets.ToDictionary(c => c.index, c => (c.plants.Count, WildIn(controller.ConfirmedWorld, c)));
+            Dictionary<string, (int, int)> before = closedTargets.ToDictionary(c => c.index, c => (PlantsOf(c).Count, WildIn(controller.ConfirmedWorld, c)));
             int treesBefore = RemovedCanopies(controller.ConfirmedWorld);
 
             yield return SelectCells(openTargets.Concat(closedTargets).ToList());
             // Every closed target should be in the selection, because the raze question, not the
             // selection, is what must leave them out.
-            int selectedClosed = controller.Selection.Count(i => board.area.Contains(i) && !board.Encloses(site.Cell(i)));
+            int selectedClosed = controller.Selection.Count(i => board.area.Contains(i) && !Encloses(CellOf(i)));
             Check(selectedClosed == closedTargets.Count,
                 $"Shift-clicks (Brush taps) can still take closed hexes into the selection, to look at them ({selectedClosed})");
-            yield return Act(ToolButton(Verb.Raze), "Raze (open and closed hexes)", keep: false);
+            yield return Act(ToolButton(Verb.Raze), "Raze (open and closed hexes)");
             yield return WaitFor(() => controller.PendingRaze != null, 3f);
             // If no question appears within 3 seconds, asked is empty and the check below fails
             // instead of throwing.
             List<string> asked = controller.PendingRaze?.Cells.Select(c => c.index).ToList() ?? new List<string>();
-            Check(asked.Count > 0 && asked.All(i => board.area.Contains(i) && board.Encloses(site.Cell(i))),
-                $"the raze question asks only about open hexes ({asked.Count(i => board.area.Contains(i) && !board.Encloses(site.Cell(i)))} closed of {asked.Count})");
+            Check(asked.Count > 0 && asked.All(i => board.area.Contains(i) && Encloses(CellOf(i))),
+                $"the raze question asks only about open hexes ({asked.Count(i => board.area.Contains(i) && !Encloses(CellOf(i)))} closed of {asked.Count})");
             // The plan is read only for its text, which must name the closed hexes as not open
             // yet.
-            VerbPlan plan = controller.PlanVerb(Verb.Raze, -1, bypassCheck: true);
+            VerbPlan plan = controller.PlanVerb(Verb.Raze, -1, dryRun: true);
             Check(plan.Text?.Contains("not open yet") ?? false,
                 $"the raze question says the closed hexes are not open yet ({plan.Text})");
             yield return SaveTutorialCapture("select-bounds-soldera-raze-question");
@@ -147,7 +155,7 @@ namespace Torlavex.Play
             // The question is answered only if it is still pending. RazeYes is the fallback when
             // no "raze-all" button exists.
             if (controller.PendingRaze != null)
-                yield return Act(all ?? RazeYes(), "Raze everything", keep: false);
+                yield return Act(all ?? RazeYes(), "Raze everything");
             // The timeout grows by one second per target: 3 open and 4 closed targets give 27
             // seconds.
             yield return WaitFor(() => controller.Jobs.Running.Count == 0,
@@ -161,7 +169,7 @@ namespace Torlavex.Play
             List<SiteData.Cell> changed = closedTargets.Where(c => WildIn(controller.ConfirmedWorld, c) < before[c.index].Item2).ToList();
             Check(changed.Count == 0,
                 $"every closed hex still holds its plants and grass, in the authority's world ({string.Join(", ", changed.Select(c => c.index))})");
-            List<SiteData.Cell> shown = closedTargets.Where(c => c.plants.Count < before[c.index].Item1).ToList();
+            List<SiteData.Cell> shown = closedTargets.Where(c => PlantsOf(c).Count < before[c.index].Item1).ToList();
             Check(shown.Count == 0,
                 $"and in the shown world ({string.Join(", ", shown.Select(c => c.index))})");
             Check(RemovedCanopies(controller.ConfirmedWorld) == treesBefore,
@@ -176,13 +184,13 @@ namespace Torlavex.Play
 
             // The player razes the closed hex itself this time: a tap on one is not sent to
             // be razed, and Raze being on as a tool is not a selection of it.
-            SiteData.Cell target = closedTargets.FirstOrDefault(c => (c.flower != null && SpeciesCatalog.Get(c.flower)?.perennial != true) || c.fruits.Count > 0);
-            // Needs a hex with fruit or a non-perennial flower. A hex holding only lawn or only
-            // small plants never qualifies, so farther targets are never picked.
+            SiteData.Cell target = closedTargets.FirstOrDefault(Treed);
+            // Needs a hex with a tree. A hex holding only grass or only ground cover never
+            // qualifies, so farther targets are never picked.
             Check(target != null, "a closed hex is left for Raze as a tool");
             if (target == null) yield break;
             int tolls = WildIn(controller.ConfirmedWorld, target);
-            yield return Act(ToolButton(Verb.Raze), "Raze (nothing selected: Raze stays on as a tool)", keep: false);
+            yield return Act(ToolButton(Verb.Raze), "Raze (nothing selected: Raze stays on as a tool)");
             yield return Frames(5);
             string refused = null;
             // The handler is attached before the field is framed and tapped, and it is removed
@@ -224,16 +232,13 @@ namespace Torlavex.Play
             Check(WildIn(controller.ConfirmedWorld, target) >= tolls,
                 $"the closed hex keeps its grass ({tolls} → {WildIn(controller.ConfirmedWorld, target)})");
             // A second press of Raze turns the tool off.
-            yield return Act(ToolButton(Verb.Raze), "Raze again (puts the tool away)", keep: false);
+            yield return Act(ToolButton(Verb.Raze), "Raze again (puts the tool away)");
             // The selection left by the tap is cleared, so nothing is there to raze.
             controller.Deselect();
             yield return Frames(3);
 
-            // A perennial flower does not stop a hex counting as cleared, and lawn under 10
-            // percent counts as none. A hex with a perennial flower, no fruit and 5 percent lawn
-            // is cleared.
-            bool Cleared(SiteData.Cell c) => !(c.flower != null && SpeciesCatalog.Get(c.flower)?.perennial != true) && c.fruits.Count == 0
-                && (c.lawn == null || c.lawn.pct < 10f);
+            // Cleared: no tree and no wild grass left in the shown world.
+            bool Cleared(SiteData.Cell c) => !Treed(c) && !Grassed(c);
 
             // Keeps the last reason received, so a later refusal replaces an earlier one.
             void RecordRefusal(SiteData.Cell cell, string reason) => refused = reason;
