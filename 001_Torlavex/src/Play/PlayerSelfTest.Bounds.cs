@@ -61,8 +61,8 @@ namespace Torlavex.Play
             SiteData site = bootstrap.Site;
             SiteData.TutorialData board = soldera.Site;
             SiteData.Cell CellOf(string index) => site.CellsByIndex.TryGetValue(index ?? "", out var c) ? c : null;
-            // Open: the tutorial lets the hex be razed.
-            bool Encloses(SiteData.Cell c) => c != null && !soldera.Locked(c.index, "raze");
+            // Open: the tutorial does not keep the hex closed.
+            bool Encloses(SiteData.Cell c) => c != null && !soldera.Closed(c.index);
             // A hex's plants in the shown world; a tree, and wild grass, among them.
             List<(string Kind, Newtonsoft.Json.Linq.JObject Plant)> PlantsOf(SiteData.Cell c) => SiteRules.Entries(Torlavex.Net.WorldCells.Hex(controller.World, c.index));
             bool Treed(SiteData.Cell c) => PlantsOf(c).Any(p => p.Kind == "tree");
@@ -242,6 +242,36 @@ namespace Torlavex.Play
 
             // Keeps the last reason received, so a later refusal replaces an earlier one.
             void RecordRefusal(SiteData.Cell cell, string reason) => refused = reason;
+        }
+
+        /// <summary>
+        /// Off the tutorial's side: select similar from a hex beside a post, inside a drawn fence,
+        /// takes no hex from outside that fence.
+        /// </summary>
+        private IEnumerator FenceSelectBounds()
+        {
+            SiteController controller = bootstrap.Controller;
+            SiteData site = bootstrap.Site;
+            yield return WaitFor(() => controller.World != null, 20f);
+            var posts = ((controller.World?["fencePosts"] as Newtonsoft.Json.Linq.JArray)?.Select(p => (string)p) ?? Enumerable.Empty<string>()).ToList();
+            var segments = ((controller.World?["fenceSegments"] as Newtonsoft.Json.Linq.JArray)?.Select(k => (string)k) ?? Enumerable.Empty<string>()).ToList();
+            // The first hex beside a post, in index order, that lies inside a closed fence.
+            SiteData.Cell start = posts.Where(site.CellsByIndex.ContainsKey).SelectMany(p => site.CellsByIndex[p].neighbors ?? new List<string>())
+                .Distinct().Where(site.CellsByIndex.ContainsKey).Select(n => site.CellsByIndex[n])
+                .OrderBy(c => c.index, System.StringComparer.Ordinal)
+                .FirstOrDefault(c => HexSelection.FencedArea(c, posts, segments, site) != null);
+            Check(start != null, $"the site has a hex inside a drawn fence ({start?.index ?? "none"}, {posts.Count} posts)");
+            if (start == null) yield break;
+            var inside = HexSelection.FencedArea(start, posts, segments, site);
+            yield return FrameAround(start, 45f);
+            controller.Deselect();
+            yield return Frames(2);
+            yield return SelectSimilarAt(start, "a hex inside a fence");
+            List<string> similar = controller.Selection.ToList();
+            int outside = similar.Count(i => !site.CellsByIndex.TryGetValue(i, out var c) || !inside(c));
+            Check(similar.Contains(start.index) && outside == 0,
+                $"select similar from a fenced hex stays inside its fence ({outside} of {similar.Count} outside)");
+            yield return SaveTutorialCapture("select-bounds-fence-similar");
         }
     }
 }
