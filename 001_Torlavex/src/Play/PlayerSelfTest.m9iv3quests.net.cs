@@ -25,6 +25,10 @@ namespace Torlavex.Play
         // With the economy on (progression on, God Mode off), raze everything with the filter "all",
         // then restore the raze filter and confirmation setting and check the compost bin is as it was.
 
+        // The raze-full walk itself, with the compost bin off (PlayerSelfTest.96).
+        private IEnumerator RazeFullLoop(bool touch) =>
+            new ajk { test = this, controller = bootstrap.Controller, touch = touch, site = bootstrap.Site }.uqp();
+
         private IEnumerator RazeFullTest(bool touch)
         {
             var controller = bootstrap.Controller;
@@ -45,7 +49,7 @@ namespace Torlavex.Play
 
             // Continues once the session is ready, or at once when there is no connection, waiting
             // at most LevelColourPlantElevation.
-            yield return WaitFor(() => !bootstrap.Session.Connected || bootstrap.Session.Ready,
+            yield return WaitFor(() => !bootstrap.Session.Connected || bootstrap.Session.World != null,
                 LevelColourPlantElevation);
 
             Check(view?.World != null, "raze full: world snapshot received");
@@ -90,8 +94,7 @@ namespace Torlavex.Play
 
             // Waits up to 5 s for the "all" compost view to produce more than zero from
             // cut-and-collect clippings.
-            yield return WaitFor(() => controller.CompostView("all").Produce(
-                new[] { bootstrap.Backyard.Config.ClippingCutAndCollect }) > 0, 5f);
+            yield return WaitFor(() => Torlavex.Presentation.MaterialsView.Read(World, controller.ServerNowMs).CompostGainTenths > 0, 5f);
 
             // The restore callback runs after RazeFullLoop ends, so the earlier filter and
             // confirmation setting come back on both the normal and the guarded path.
