@@ -28,39 +28,20 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
-        private sealed partial class aqc
+        private sealed partial class StumpScope
         {
-            public PlayerSelfTest test;
-            public SiteController controller;
-            public Torlavex.Live.WorldView view;
-            public SiteData.Cell cell;
-            public string koaId;
-            public StumpSeats.Seat seat;
-            public List<long> rim;
-            public Dictionary<long, Vector3> before;
-            public Dictionary<long, Vector3> last;
-            public Dictionary<long, float?> foreseen;
-            public float?[] side;
-            public float?[] top;
-            public int reachSpan;
-            public long firstN;
-            public long reachN;
-            public long cutCm;
-            public string refused;
-            public int firstYaw, reachYaw;
-
             // The hex's first plant of a species, the koa itself, and the orchids placed on it.
             internal JObject Resident(string species) => SiteRules.Residents(WorldCells.Hex(controller.World, cell.index)).FirstOrDefault(p => (string)p["species"] == species);
             internal JObject Koa() => SiteRules.Residents(WorldCells.Hex(controller.World, cell.index)).FirstOrDefault(p => (string)p["id"] == koaId);
             JObject[] OnKoa() => test.DecorOn(cell).Where(i => (string)i["tree"] == koaId).ToArray();
 
             /// <summary>
-            /// Sweeps every whole-degree yaw from 0 to 359 and is true as soon as vtz holds for one
+            /// Sweeps every whole-degree yaw from 0 to 359 and is true as soon as ReachFits holds for one
             /// of them at the given span.
             /// </summary>
             internal bool vua(int span)
             {
-                return Enumerable.Range(0, 360).Any(yaw => vtz(yaw, span));
+                return Enumerable.Range(0, 360).Any(yaw => ReachFits(yaw, span));
             }
 
             /// <summary>
@@ -68,14 +49,14 @@ namespace Torlavex.Play
             /// </summary>
             internal bool vub(int span)
             {
-                return Enumerable.Range(0, 360).Any(yaw => vtz(yaw, span));
+                return Enumerable.Range(0, 360).Any(yaw => ReachFits(yaw, span));
             }
 
             internal bool vuc(int yaw)
             {
-                // A reachSpan of zero or below short-circuits to false, so vtz is only asked once
+                // A reachSpan of zero or below short-circuits to false, so ReachFits is only asked once
                 // a positive reach span is known.
-                return reachSpan > 0 && vtz(yaw, reachSpan);
+                return reachSpan > 0 && ReachFits(yaw, reachSpan);
             }
 
             internal float vud(int yaw)
@@ -85,9 +66,9 @@ namespace Torlavex.Play
 
             internal bool vue(int yaw)
             {
-                // Hands vty the candidate yaw together with the two yaws already remembered,
+                // Hands FarFromAll the candidate yaw together with the two yaws already remembered,
                 // firstYaw and reachYaw.
-                return vty(yaw, new[] { firstYaw, reachYaw });
+                return FarFromAll(yaw, new[] { firstYaw, reachYaw });
             }
 
             internal float vuf(int yaw)
@@ -133,7 +114,7 @@ namespace Torlavex.Play
                     // gives 12350 / 100 = 123.
                     foreseen[(long)i["n"]] =
                         view.Decor.StumpSpotClearanceForTest(trunk, koaId, (int)i["yaw"],
-                            vts((int?)i["up"] ?? (int)(cutCm * 95L / 100L)));
+                            Below((int?)i["up"] ?? (int)(cutCm * 95L / 100L)));
                 }
             }
 
@@ -364,7 +345,7 @@ namespace Torlavex.Play
         private sealed class aqf
         {
             public int next;
-            public aqc vvj;
+            public StumpScope vvj;
 
             internal bool vvk()
             {
@@ -391,7 +372,7 @@ namespace Torlavex.Play
         private sealed class aqh
         {
             public int next;
-            public aqc vvn;
+            public StumpScope vvn;
 
             internal bool vvo()
             {
@@ -403,7 +384,7 @@ namespace Torlavex.Play
         private sealed class aqn
         {
             public int next;
-            public aqc vvy;
+            public StumpScope vvy;
 
             internal bool vvz()
             {
