@@ -39,6 +39,7 @@ namespace Torlavex.Play
         {
             var controller = bootstrap.Controller;
             var seedCells = this.seedCells;
+            controller.Session.ActionResolved += RecordEvent;
 
             // --- Each action twice: the shell off, then on, both ending confirmed ------------------
             foreach (bool predict in new[] { false, true })
@@ -51,7 +52,7 @@ namespace Torlavex.Play
                 // This lets whatever the pass still holds in the session drain before the next
                 // setting starts. Otherwise a held action from the "off" pass could resolve during
                 // the "on" pass and skew its checks.
-                yield return WaitFor(() => !controller.Session.HasHeld, 10f);
+                yield return WaitFor(() => controller.Session.Pending.Count == 0, 10f);
                 yield return Frames(10);
             }
 
@@ -69,7 +70,7 @@ namespace Torlavex.Play
                 // list or cell state compares as not ready, through the lifted int? comparison and
                 // the "== true".
                 bool SeedReady() => (cell = seedCells.FirstOrDefault(c =>
-                    CellState(c)?.plant?.Any(p => (int?)p.Value["seeds"] > 0) == true)) != null;
+                    SiteRules.Residents(CellState(c)).Any(p => (int?)p["seeds"] > 0))) != null;
                 yield return WaitFor(SeedReady, 360f);
                 // SeedReady is called again rather than trusting the wait. A timed-out wait leaves
                 // the test to fail, and a successful call refreshes the captured cell from the
@@ -100,6 +101,7 @@ namespace Torlavex.Play
             yield return ForcedRejection();
             // The overlay cost comes from the last prediction the controller applied, here the one
             // made by ForcedRejection.
+            controller.Session.ActionResolved -= RecordEvent;
             timingLines.Add($"copying the world and applying one prediction: {controller.Overlay.LastMilliseconds:0.00} ms");
             Debug.Log("SelfTest: click-to-visible timings (frames after the input frame; 0 = the same frame):\n  "
                 + string.Join("\n  ", timingLines));
@@ -176,16 +178,16 @@ namespace Torlavex.Play
             // The authority's id is preferred. The prediction's id is used only when no
             // confirmation arrived, and the move step is skipped when both are null.
             planted = confirmedId ?? predictedId;
-            controller.RunVerb(Verb.select); // the tool's tap off
+            controller.StopBrush(); // the tool's tap off
             yield return Frames(2);
 
             // --- Fertilize the planted tree ------------------------------------------------------
             yield return TimedJob($"fertilize ({predictionWord})", JobVerb.Fertilize, ClickAt(ScreenOf(plantCell)),
-                () => PlantState(planted)?.establishment is { origin: Origin.planted }, predict);
+                () => (string)PlantState(plantCell, planted)?["establishment"]?["origin"] == "player", predict);
             // Confirmation also needs a positive boost on the planted establishment. The timed
             // check above only looks for a planted origin.
             yield return Confirmed($"fertilize ({predictionWord})",
-                () => PlantState(planted)?.establishment is { origin: Origin.planted, boost: > 0 }, null);
+                () => (string)PlantState(plantCell, planted)?["establishment"]?["origin"] == "player" && (bool?)CellState(plantCell)?["fertilized"] == true, null);
 
             // --- Fence post (F), then a line to a neighbour -----------------------------------------
             controller.Deselect();
@@ -199,35 +201,35 @@ namespace Torlavex.Play
                 // and not on an animal.
                 yield return WaitFor(() => controller.SelectedAnimal == null && controller.SelectedCell?.index == fenceCell.index, 2f);
                 yield return Timed($"fence post ({predictionWord})", PressKey(Key.F),
-                    () => controller.Frame.StatusLeft.Contains("Fenced to the animals"), predict);
+                    () => (controller.LastResult ?? "").Contains("Fenced to the animals"), predict);
                 yield return Confirmed($"fence post ({predictionWord})",
-                    () => HasAboveGroundFence("post", CellState(fenceCell)), null);
+                    () => (controller.ConfirmedWorld?["fencePosts"] as JArray)?.Any(p => (string)p == fenceCell.index) == true, null);
 
                 var animals = AnimalCells();
                 // The neighbour must exist, have no slope flags, have either no level part or only
                 // elevation flags inside LevelColourPlantElevation, not hold exactly one plant,
                 // and hold exactly one animal.
                 var neighbor = fenceCell.neighbors.Select(CellAt).FirstOrDefault(c => c != null
-                    && controller.Plant.PlantSlopeFlags(c) == 0 && (!PartOfLevel(c) || (controller.Plant.PlantElevationFlags(c) & ~LevelColourPlantElevation) == 0)
-                    && CellState(c)?.plant.Count != 1
-                    && animals.Count(a => a.cell.x == c.x && a.cell.z == c.z) == 1);
+                    && c.plantable
+                    && SiteRules.Residents(CellState(c)).Count != 1
+                    && animals.Count(a => a == c.index) == 1);
                 if (neighbor != null)
                 {
                     // The segment key for the two hex indices is what the confirmed check looks up
                     // in the fence cell's plants.
                     string key = SiteRules.SegmentKey(fenceCell.index, neighbor.index);
                     yield return TimedJob($"fence line ({predictionWord})", JobVerb.Fence, ClickAt(ScreenOf(neighbor)),
-                        () => ViewModelNow().Status.Contains("enclosure"), predict);
+                        () => (controller.LastResult ?? "").Contains("enclosure"), predict);
                     yield return Confirmed($"fence line ({predictionWord})",
-                        () => HasAboveGroundFence("wall", CellState(fenceCell)?.plant, key), null);
+                        () => SiteRules.FenceLines(controller.ConfirmedWorld).Contains(key), null);
                     // the fence verb again with both cells selected
                     yield return PressKey(Key.T);
                     controller.ApplySelection(new[] { fenceCell.index, neighbor.index }, SiteController.SelectOp.Replace);
                     controller.RunVerb(Verb.Fence, -1);
-                    yield return WaitFor(() => ViewModelNow().Status.Contains("Topped"), 10f);
+                    yield return WaitFor(() => (controller.LastResult ?? "").Contains("Topped"), 10f);
                     // Both waits let the second fence action finish, and release anything held,
                     // before the path is cancelled and the selection cleared.
-                    yield return WaitFor(() => !controller.Session.HasHeld, 10f);
+                    yield return WaitFor(() => controller.Session.Pending.Count == 0, 10f);
                 }
                 controller.CancelPath();
                 controller.Deselect();
@@ -259,7 +261,7 @@ namespace Torlavex.Play
                 // the confirmed check.
                 void ReportMove(JObject json, bool applied, string problem) { if (json["type"] is JValue { Value: "plant.move" })
                 {
-                    moveResults.Add(applied ? $"plant.move applied ({PathRoot.Describe(json["path"])})" : $"plant.move rejected: {problem}");
+                    moveResults.Add(applied ? $"plant.move applied ({json["position"]?.ToString(Newtonsoft.Json.Formatting.None)})" : $"plant.move rejected: {problem}");
                 } }
                 controller.Session.ActionResolved += ReportMove;
                 // nudge toward the direction with the most room
@@ -283,7 +285,7 @@ namespace Torlavex.Play
                     // A move counts once the shown tree is more than 0.2 m from its start.
                     // Confirmation also needs the plant's state to carry a position.
                     return transform != null && Vector3.Distance(transform.position, before) > 0.2f
-                        && HasPosition(PlantState(planted));
+                        && ConfirmedPlantAnywhere(planted)?.Plant["position"] != null;
                 }, null);
                 controller.Session.ActionResolved -= ReportMove;
                 Debug.Log($"SelfTest: move tree ({predictionWord}): {taken.Item1} (room {room:0.00} m); the authority answered {(moveResults.Count != 0 ? string.Join("; ", moveResults) : "no plant.move")}; shown moved {(bootstrap.View.PlantTransform(planted) is { } moved ? Vector3.Distance(moved.position, before) : -1f):0.00} m.");
@@ -293,7 +295,7 @@ namespace Torlavex.Play
             // The hex is reselected by a click because the move and fence steps may have left a
             // different selection or none at all.
             yield return ClickAt(ScreenOf(plantCell));
-            yield return WaitFor(() => controller.ViewModel.Selection != null, 2f);
+            yield return WaitFor(() => ViewModelNow().Selection != null, 2f);
 
             // --- Raze everything on the hex: R asks first; V razes ----------------------------------
             yield return PressKey(Key.R);
@@ -311,7 +313,7 @@ namespace Torlavex.Play
             // Only a goat standing on a hex whose selection kinds include "immaterial" is used. If
             // there is none, the default tuple has a null id and the shoo step is logged as
             // skipped.
-            var goat = view.Goats.FirstOrDefault(g => CellState(CellAt(SiteFrame.ToSite(g.Root.transform.position)))?.selectionKinds?.Contains("immaterial") == true);
+            var goat = view.Goats.FirstOrDefault(g => (CellState(CellAt((string)g.State?["currentIndex"]))?["selectionKinds"] as JArray)?.Any(k => (string)k == "immaterial") == true);
             if (goat.Id == null) { timingLines.Add($"shoo ({predictionWord}): skipped, no goat"); yield break; }
             var look = camera.GetComponent<Camera>();
             camera.Frame(goat.Root.transform.position, LevelColourPlantElevation, 0.9f, camera.Yaw);
@@ -325,11 +327,21 @@ namespace Torlavex.Play
             // The shoo counts as shown once an "action.charge" event at that exact path exists
             // together with an "action.resolve" event for the same action.
             yield return Timed("shoo (" + predictionWord + ")", PressKey(Key.H), () => events.Any(x => (string)x["type"] == "action.charge" && (string)x["path"] == "/action@0/0/action.charge@0" && events.Any(e => (string)e["type"] == "action.resolve" && (string)e["action"] == (string)x["action"])), predict);
-            yield return Confirmed("shoo (" + predictionWord + ")", () => events.Any(x => (string)x["type"] == "animal.shoo" && x["animal"]?.ToString() == goat.Id && (x["heading"] as JObject)?["current"] is JObject current && current.Remove("group") != null && ViewModelNow().Status.Contains("heads")), null);
+            yield return Confirmed("shoo (" + predictionWord + ")", () => events.Any(x => (string)x["type"] == "animal.shoo" && x["animal"]?.ToString() == goat.Id && (x["heading"] as JObject)?["current"] is JObject current && current.Remove("group") != null && (controller.LastResult ?? "").Contains("heads")), null);
             controller.Deselect();
         }
 
         /// <summary>The first plant in the hex that was not there before, or null.</summary>
         string PlantedThere(SiteData.Cell cell, List<string> before) => PlantIds(cell).FirstOrDefault(id => !before.Contains(id));
+
+        /// <summary>The authority's answers the shoo step reads, recorded as the session resolves them.</summary>
+        private readonly List<JObject> events = new List<JObject>();
+        void RecordEvent(JObject json, bool applied, string problem) => events.Add(json);
+
+        /// <summary>A hex's state as the screen has it, predictions included; null for no hex.</summary>
+        JToken CellState(SiteData.Cell cell) => cell == null ? null : Net.WorldCells.Hex(bootstrap.Controller.World, cell.index);
+
+        /// <summary>A plant of the hex by id, as the screen has it, or null.</summary>
+        JObject PlantState(SiteData.Cell cell, string id) => SiteRules.Residents(CellState(cell)).FirstOrDefault(p => (string)p["id"] == id);
     }
 }
