@@ -1,6 +1,6 @@
 /*
  * Runs player-side self-test checks, mostly on footstep sounds. SurfaceChecks moves a probe
- * transform (foot) over sample spots of each ground kind and compares Footsteps.SurfaceBelow with
+ * point (foot) over sample spots of each ground kind and compares the surface heard below it with
  * the expected surface. SurfaceWalk uses WalkSpot and AlongSurface to find a long enough stretch,
  * holds W for one second and compares the footfall counts from before and after. WallApproach and
  * TopApproach search the camera's obstacles for an edge the walk can reach or step onto, FaceWall
@@ -37,9 +37,9 @@ public sealed partial class PlayerSelfTest
     {
         SiteController controller = bootstrap.Controller;
         SiteData site = bootstrap.Site;
-        IReadOnlyList<Footbridge> bridges = SiteGardenFeatures.LoadFootbridges(site.siteId);
+        IReadOnlyList<SiteGardenFeatures.Footbridge> bridges = SiteGardenFeatures.LoadFootbridges(site.siteId);
         RockField rocks = RockField.Active;
-        DrawnGround walk = DrawnGround.Walk;
+        WalkSurfaces walk = DrawnGround.Walk;
 
         // A grid of points around every hex's centre, so a road through any
         // hex shows up.
@@ -61,13 +61,13 @@ public sealed partial class PlayerSelfTest
             Vector2 spot = point.Value;
             // Site points are kept as (x, z) in a Vector2, so spot.y goes in as the third
             // coordinate, and the ground height fills the middle one.
-            foot.position = SiteFrame.ToUnity(spot.x, bootstrap.GroundY(spot.x, spot.y) + 0.05f, spot.y);
-            return footsteps.SurfaceBelow == surface;
+            foot = SiteFrame.ToUnity(spot.x, bootstrap.GroundY(spot.x, spot.y) + 0.05f, spot.y);
+            return SurfaceBelow(footsteps) == surface;
         }
 
         // Takes the first grid point where the drawn walk reports a road. The cast to Vector2?
         // lets FirstOrDefault give null, rather than a zero vector, when no point lies on a road.
-        Check(OnFoot(points.Cast<Vector2?>().FirstOrDefault(p => walk.RoadAt(p!.Value.x, p.Value.y) != null), Footsteps.Surface.Path),
+        Check(OnFoot(points.Cast<Vector2?>().FirstOrDefault(p => walk.Top(p!.Value.x, p.Value.y) != null), Footsteps.Surface.Path),
             "a road");
         // The midpoint of the first footbridge's two ends is taken as a spot on its deck. A site
         // with no bridges gives null, and the check fails.
@@ -182,7 +182,7 @@ public sealed partial class PlayerSelfTest
     /// <summary>
     /// Builds the probe that WalkSpot calls with a start spot and a direction. It casts forward in
     /// 0.1 m steps for the first spot on the surface, then keeps walking in 0.1 m steps until the
-    /// surface ends. It succeeds only if faceYaw.Travelled grew by at least 0.8 between entering
+    /// surface ends. It succeeds only if the foot went at least 0.8 m between entering
     /// and leaving. Walking past the limit without leaving the surface, or leaving too soon, drops
     /// that entry, and the cast moves on.
     /// </summary>
@@ -192,22 +192,22 @@ public sealed partial class PlayerSelfTest
         {
             // For example, a 1.5 m stride casts 3.9 m. Strides of about 1.93 m or longer are
             // capped at 5 m.
-            float cast = Mathf.Min(5f, footsteps.StrideLength * 2.6f);
+            float cast = Mathf.Min(5f, GroundWalk.StepLength(EyeLevel.RunSpeed) * 2.6f);
             for (float step = 0.1f; step <= cast; step += 0.1f)
             {
                 Vector2 spot = from + direction * step;
-                foot.position = SiteFrame.ToUnity(spot.x, bootstrap.GroundY(spot.x, spot.y) + 0.05f, spot.y);
-                if (footsteps.SurfaceBelow != surface) continue;
-                float run = faceYaw.Travelled;
+                foot = SiteFrame.ToUnity(spot.x, bootstrap.GroundY(spot.x, spot.y) + 0.05f, spot.y);
+                if (SurfaceBelow(footsteps) != surface) continue;
+                Vector2 run = spot;
                 bool planted = false;
                 // With meters at 4.5 the walk-on limit is 14.5 m.
                 for (float walked = 0.1f; walked <= meters * 3 + 1f && !planted; walked += 0.1f)
                 {
                     Vector2 at = spot + direction * walked;
-                    foot.position = SiteFrame.ToUnity(at.x, bootstrap.GroundY(at.x, at.y) + 0.05f, at.y);
-                    if (footsteps.SurfaceBelow != surface)
+                    foot = SiteFrame.ToUnity(at.x, bootstrap.GroundY(at.x, at.y) + 0.05f, at.y);
+                    if (SurfaceBelow(footsteps) != surface)
                     {
-                        if (faceYaw.Travelled - run >= 0.8f) return true;
+                        if (Vector2.Distance(at, run) >= 0.8f) return true;
                         planted = true;
                     }
                 }
@@ -579,5 +579,55 @@ public sealed partial class PlayerSelfTest
             Time.captureFramerate = saved;
         }
     }
+
+    /// <summary>The surface the footsteps hear a step on where the foot stands.</summary>
+    Footsteps.Surface SurfaceBelow(Footsteps footsteps)
+    {
+        (float x, float z) = SiteFrame.FromUnity(foot);
+        return footsteps.SurfaceAt(new Footfall(Footfall.Kinds.Step, new Vector2(x, z), foot.y, 0f, 0f, 0, false, false, 0f));
+    }
+
+    /// <summary>Over a step the walk climbs onto.</summary>
+    bool OverStep(Vector2 p) => bootstrap.CameraController.Obstacles.Any(o => o.Step && EyeLevel.Inside(o.Ring, p));
+
+    /// <summary>On ground washed bare to rock, which a step hears as rock.</summary>
+    bool SlipsOnRocks(Vector2 p) => WashField.Current.At(p.x, p.y) > 0.5f;
+
+    /// <summary>On a built thing's footing that the walk stands on.</summary>
+    bool OnFoundation(Vector2 p) => bootstrap.CameraController.Obstacles.Any(o => !o.Step && o.Standable && EyeLevel.Inside(o.Ring, p));
+
+    /// <summary>
+    /// A spot on the centre line of a picked road (on its first rut with rut), clear of everything
+    /// else; null when none is.
+    /// </summary>
+    Vector2? RoadSpot(List<SiteRoad> roads, List<SiteGroundArea> areas, List<SitePad> pads,
+        Dictionary<SiteRoad, List<Vector2>> lines, Func<SiteRoad, bool> pick, bool rut)
+    {
+        foreach (SiteRoad road in roads.Where(pick))
+        {
+            List<Vector2> line = lines[road];
+            for (int i = 1; i < line.Count; i++)
+            {
+                Vector2 along = (line[i] - line[i - 1]).normalized;
+                Vector2 spot = line[i] + new Vector2(-along.y, along.x) * (rut ? road.Strips()[0].offset : 0f);
+                if (Clear(spot, null, road, roads, areas, pads, lines)) return spot;
+            }
+        }
+        return null;
+    }
+
+    /// <summary>Nothing else of the garden is on the lot's spot.</summary>
+    bool ClearLot(Vector2 spot, SiteGroundArea lot, List<SiteRoad> roads, List<SiteGroundArea> areas,
+        List<SitePad> pads, Dictionary<SiteRoad, List<Vector2>> lines) => Clear(spot, lot, null, roads, areas, pads, lines);
+
+    /// <summary>
+    /// No other road, area or pad is on the spot, and no step, washed rock or footing.
+    /// </summary>
+    bool Clear(Vector2 spot, SiteGroundArea area, SiteRoad road, List<SiteRoad> roads, List<SiteGroundArea> areas,
+        List<SitePad> pads, Dictionary<SiteRoad, List<Vector2>> lines)
+        => !roads.Any(r => r != road && DistanceToLine(lines[r], spot) <= r.Width / 2f + 0.5f)
+           && !areas.Any(a => a != area && a.Polygon is { Count: >= 3 } && Torlavex.Ground.RockLayout.Inside(a.Polygon, spot))
+           && !pads.Any(p => p.Outline is { Count: >= 3 } && Torlavex.Ground.RockLayout.Inside(p.Outline, spot))
+           && !OverStep(spot) && !SlipsOnRocks(spot) && !OnFoundation(spot);
 }
 }
