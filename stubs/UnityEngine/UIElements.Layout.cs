@@ -226,10 +226,18 @@ namespace UnityEngine.UIElements
 
         static bool IsSet(StyleLength v) => v.keyword == StyleKeyword.Undefined && !v.value.IsAuto();
 
+        bool m_Measuring; // a child sized by its parent, which measures its children, would loop
+
         Vector2 Intrinsic()
         {
-            var m = DoMeasure(float.NaN, MeasureMode.Undefined, float.NaN, MeasureMode.Undefined);
-            return new Vector2(float.IsNaN(m.x) ? 0 : m.x, float.IsNaN(m.y) ? 0 : m.y);
+            if (m_Measuring) return Vector2.zero;
+            m_Measuring = true;
+            try
+            {
+                var m = DoMeasure(float.NaN, MeasureMode.Undefined, float.NaN, MeasureMode.Undefined);
+                return new Vector2(float.IsNaN(m.x) ? 0 : m.x, float.IsNaN(m.y) ? 0 : m.y);
+            }
+            finally { m_Measuring = false; }
         }
 
         public Rect contentRect
