@@ -450,6 +450,12 @@ namespace UnityEngine
                 wanted.GetProperty("text")?.SetValue(sheet, File.ReadAllText(file));
                 return sheet;
             }
+            if (ext == ".mat" && wanted.IsAssignableFrom(typeof(Material)))
+            {
+                // A material file as a blank material of the shader its "shader:" line names.
+                var line = File.ReadLines(file).FirstOrDefault(l => l.TrimStart().StartsWith("shader:"));
+                return new Material(Shader.Find(line?.Substring(line.IndexOf(':') + 1).Trim()));
+            }
             if (imageExtensions.Contains(ext))
             {
                 var texture = typeof(Object).Assembly.GetType("UnityEngine.Texture2D");
