@@ -15,7 +15,7 @@ namespace Torlavex.Play
         public string Kind;
         public SiteData.Cell Cell;
         /// <summary>The picked animals' ids (Kind "animals").</summary>
-        public List<string> Animals;
+        public List<string> Animals = new List<string>();
         /// <summary>The ambient creature's id (Kind "ambient").</summary>
         public string AmbientId;
         /// <summary>The plant record's id and species (Kind "plant").</summary>
