@@ -318,6 +318,23 @@ namespace Torlavex.Play
 			// The rows, the reason the loop stopped and the CSV path are handed on for the checks.
 			TrackpadOsCheck(rows, why, Path.Combine(folder, "trackpad-os.csv"));
 		}
+		/// <summary>Writes the frames to the CSV, then checks that the script's scroll reached the
+		/// focused game and moved the view: its target or its zoom changed.</summary>
+		void TrackpadOsCheck(List<TrackpadOsFrame> rows, string why, string csv)
+		{
+			File.WriteAllLines(csv, rows.Select(r => string.Join(",", Num(r.Seconds, "0.000"), Num(r.Scroll.x), Num(r.Scroll.y),
+				r.Command, r.Alt, r.Focused, r.NativeMouse, Num(r.Target.x), Num(r.Target.y), Num(r.Zoom)))
+				.Prepend("seconds,scrollX,scrollY,command,alt,focused,nativeMouse,targetX,targetZ,zoom"));
+			var scrolled = rows.Where(r => r.Scroll.sqrMagnitude > 1e-8f).ToList();
+			Debug.Log("TrackpadOs: " + rows.Count + " frames, " + scrolled.Count + " with scroll; stopped as " + why + "; " + csv);
+			Check(scrolled.Count > 0 && scrolled.All(r => r.Focused),
+				$"the trackpad's scroll reaches the focused game ({scrolled.Count} of {rows.Count} frames; {why})");
+			var first = rows.FirstOrDefault();
+			var end = rows.LastOrDefault();
+			Check(rows.Count > 1 && (Vector2.Distance(first.Target, end.Target) > 0.01f || Mathf.Abs(first.Zoom - end.Zoom) > 0.01f),
+				$"the trackpad's scroll moves the view ({first.Target} to {end.Target}, zoom {first.Zoom:0.0} to {end.Zoom:0.0})");
+		}
+
 		void TimeOfDayChecks(string point)
 		{
 			var lighting = bootstrap.Lighting;
