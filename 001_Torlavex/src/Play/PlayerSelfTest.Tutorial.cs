@@ -59,7 +59,7 @@ namespace Torlavex.Play {
             glintsLeft.Clear();
             // Waits up to 20 s for the controller to declare a step before Tutorial is read.
             // Without this wait, Tutorial could still be absent or hold the old step.
-            yield return WaitFor(() => controller.StepDeclared, 20f);
+            yield return WaitFor(() => controller.Tutorial != null && controller.RestartPendingId == null, 20f);
 
             // Step 1.
             var tutorial = controller.Tutorial;
@@ -974,6 +974,29 @@ namespace Torlavex.Play {
                 $"after Restart this device records the tutorial in progress again ({TutorialProgress.State("backyard")})");
             // Closes the playthrough with the overlap summary gathered during the run.
             OverlapSummary();
+        }
+
+        /// <summary>Finishes the yard as a player would: the yard hexes outside the step hexes that hold
+        /// no player plant are planted from the pouch cards in turn, then the yard is grown with Dev's
+        /// grow until its goals are met, for at most a minute.</summary>
+        IEnumerator FinishYard(SiteData.TutorialData site, HashSet<string> stepHexes)
+        {
+            var controller = bootstrap.Controller;
+            int cards = Mathf.Max(1, SiteViewModel.Build(controller).Pouch.Count(p => p.Species != null));
+            var open = site.yard.Where(h => !stepHexes.Contains(h) && PlayerPlantsIn(h) == 0)
+                .Select(h => bootstrap.Site.CellsByIndex[h]).ToList();
+            for (int i = 0; i < open.Count; i++)
+                yield return PlantHex(open[i], i % cards);
+            bool Met() => TutorialGuide.CountYard(controller.World, bootstrap.Site, controller.Tutorial, controller.Catalog) is var yard
+                && TutorialGuide.YardGoals.All(yard.Met);
+            float until = Time.realtimeSinceStartup + 60f;
+            while (!Met() && Time.realtimeSinceStartup < until)
+            {
+                foreach (var hex in site.yard)
+                    controller.DevAction(new JObject { ["type"] = "debug.grow", ["all"] = false, ["cell"] = hex });
+                yield return new WaitForSecondsRealtime(2f);
+            }
+            Check(Met(), "step 8: the yard meets its goals, a native of the goal's size in every hex, the species and no weeds");
         }
     }
 }
