@@ -144,20 +144,19 @@ namespace Torlavex.Play
         }
 
         /// <summary>
-        /// Waits until the HUD is targeting plant cells and lists this hex as plantable, and lets
-        /// the walk end before any input is sent.
+        /// Waits until the tutorial's guide marks this hex for planting, and lets the walk end
+        /// before any input is sent.
         /// </summary>
         private IEnumerator OrchardPlant(Cell cell, string species, string what)
         {
             var controller = bootstrap.Controller;
-            yield return WaitFor(() => HudCardTargetingPlantsCells(bootstrap.Interface) && bootstrap.Interface.PlantableCellsForTest().Contains(cell.index), seconds: 5f);
+            yield return WaitFor(() => controller.Tutorial != null && TutorialGuide.Hexes(controller.Tutorial, controller.World, bootstrap.Site, controller.Catalog).Contains(cell.index), seconds: 5f);
             yield return OrchardEndWalk($"{what}, before planting hex {cell.index}");
 
             // A click on the hex, then the pouch's card for the species; without
             // such a card, a plant submit at that hex.
-            PouchSlotView card() => bootstrap.Interface.TradeDetailsForTest().FirstOrDefault(d =>
-                d.Species == species && d.TotalSeeds > 0 &&
-                d.PlantingSource == TutorialGuide.PlayerPouchId && d.PlantAction != null)?.View;
+            PouchSlotView card() => ViewModelNow().Pouch.FirstOrDefault(d =>
+                d.Species == species && d.Seeds > 0 && !d.Unnamed);
 
             // card() searches again on every call; here it is called once, before any click.
             var slot = card();
