@@ -240,8 +240,9 @@ namespace Torlavex.Play
             }
             yield return WaitFor(() => FindVisible("decor-tab-Light") != null, 5f);
             yield return ClickInterface(FindVisible("decor-tab-Light"));
-            // The record is checked only after the catalogue reports Light as its current group.
-            yield return WaitFor(() => bootstrap.DecorCatalogue?.CurrentGroup == "Light", 10f);
+            // The record is checked only after the catalogue marks Light as its current tab.
+            yield return WaitFor(() => FindVisible("decor-tab-Light") is { } lightTab
+                && (lightTab.ClassListContains("decor-tab-on") || lightTab.ClassListContains("fr5-decor-sheet-tab-on")), 10f);
             Check(Tutorial.Of(site, controller.ConfirmedWorld)?.BonusDone("lights") == true,
                 "the Light tab opened by day after the win records the lesson");
 
