@@ -39,10 +39,7 @@ public sealed partial class PlayerSelfTest
         // pick counts only when its real cell differs from the start hex. Site plants get up to
         // 150 s to grow seeds, while a wild pick gets 5.
         yield return WaitFor(
-            () => !wild && (target = PopulationPlan.ShelterPlantCell(startHex, World, controller.TreeRoots, pickFilter)) != null
-                || wild && PopulationPlan.PickSomething(PopulationPlan.PlantPickLayers(World),
-                    PopulationPlan.MayPick, World, controller.TreeRoots).Cell is { } someCell
-                    && RealCellOf(someCell) is { } someReal && someReal != startHex && (target = someReal) != null,
+            () => (target = SeedingCellOutside(startHex, wild, pickFilter)) != null,
             wild ? 5 : 150);
         Check(target != null, (wild ? "a wild plant" : "a site plant (kī, mango)")
             + " outside the open area holds seeds" + (playTouch ? "" : ", on screen"));
@@ -128,7 +125,7 @@ public sealed partial class PlayerSelfTest
         // Waits at most 8 s for a new problem or an apply error and continues either way; the
         // checks below judge the outcome.
         yield return WaitFor(() => controller.ProblemSequence > problems
-            || !string.IsNullOrEmpty(controller.ApplyError), 8);
+            || !string.IsNullOrEmpty(controller.Session.FatalError), 8);
         yield return Frames(HudJobsStopAsksAbove);
         yield return SaveTutorialWindow($"tutorial-collect-{name}");
         // Passes when the message is not "Not open yet", or when no new problem was raised since
@@ -156,6 +153,33 @@ public sealed partial class PlayerSelfTest
         // get the follow-up collect.
         if (emptyForDefault & wild)
             yield return CollectRightAfterAll(name, target, assignFirst);
+    }
+
+    /// <summary>The hex nearest the start hex, other than it, whose site plants (wild: wild plants)
+    ///          hold seeds the filter takes; null when none does.</summary>
+    private SiteData.Cell SeedingCellOutside(SiteData.Cell start, bool wild, string filter)
+        => bootstrap.Site.cells.Where(c => c != start && SeedsIn(c, wild, filter) > 0)
+            .OrderBy(c => (c.x - start.x) * (c.x - start.x) + (c.z - start.z) * (c.z - start.z)).FirstOrDefault();
+
+    /// <summary>Collects the wild plants' seeds again right after picking All in the filter
+    ///          menu, then puts the default filter back.</summary>
+    private IEnumerator CollectRightAfterAll(string name, SiteData.Cell target, bool assignFirst)
+    {
+        var controller = bootstrap.Controller;
+        string check = $"Collect right after picking All takes the wild seeds ({name})";
+        int before = SeedsIn(target, true, "all");
+        if (before == 0) { Skip(check, "the wild plants hold no seeds again yet"); yield break; }
+        if (assignFirst)
+            yield return RoomInLastPouch(target, true);
+        yield return OpenCollectFilter();
+        yield return Act(InterfaceElementAny(e => e.name == "collect-filter-all"), "All (the Collect filter)");
+        if (!controller.Selection.Contains(target.index))
+            yield return ClickHex(target, "the wild plants' hex");
+        yield return Act(ToolButton(Verb.Collect), "Collect");
+        yield return WaitFor(() => SeedsIn(target, true, "all") < before, 8);
+        yield return SaveTutorialWindow($"tutorial-collect-{name}-right-after-all");
+        Check(SeedsIn(target, true, "all") < before, $"{check}: {before} → {SeedsIn(target, true, "all")}");
+        controller.SetCollectFilter("non-invasive");
     }
 
     /// <summary>Picks a seeding invasive plant from the plant display and checks
