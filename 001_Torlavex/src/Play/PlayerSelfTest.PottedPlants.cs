@@ -45,13 +45,12 @@ namespace Torlavex.Play
             WorldView view = null;
             (string pot, string plant, SiteData.Cell cell, long potN, long plantN) moving;
 
-            // Reads the species' seed count from the world's species entry; a missing entry or a
-            // missing or null "seeds" field counts as 0, so an unknown species simply reads as
-            // empty.
+            // Reads the species' seed count from the world's seed bank; a missing bank or species
+            // counts as 0, so an unknown species simply reads as empty.
             int Seeds(string species)
             {
-                return Net.WorldCells.SpeciesEntry(controller.World, species)?["seeds"]
-                    ?.Value<int?>() ?? 0;
+                return SiteRules.SeedCount(controller.SeedBank, species, controller.ServerNowMs,
+                    SiteRules.FreshHalfLife(controller.World));
             }
 
             // Snapshots the decorations of a hex from the authority's world into an array, so
@@ -71,12 +70,12 @@ namespace Torlavex.Play
             // exactly.
             bool InCatalog(string specimen)
             {
-                return Decor.Entries.Any(entry => entry.Kind == "pot" && entry.Specimen == specimen);
+                return Decor.Entries.Any(entry => entry.Kind == "pot" && entry.Id == specimen);
             }
 
             bool IsSpecies(string species)
             {
-                return Net.WorldCells.SpeciesEntry(controller.World, species) != null;
+                return controller.Catalog.Get(species) != null;
             }
 
             // Waits on every tree and every surveyed species reaching at least 2 seeds; trees are
@@ -162,7 +161,7 @@ namespace Torlavex.Play
             // Collected only to show the catalog's actual pot names in the check message when one
             // of the three expected pots is missing.
             catalogPots = Decor.Entries
-                .Where(entry => entry.Kind == "pot").Select(entry => entry.Specimen).ToArray();
+                .Where(entry => entry.Kind == "pot").Select(entry => entry.Id).ToArray();
             Check(pots.All(InCatalog), "the catalog has the three pots ("
                 + string.Join(", ", catalogPots) + ")");
             Check(Decor.Entries.Any(entry => entry.Kind == "flower")
@@ -170,7 +169,7 @@ namespace Torlavex.Play
 
             // The species whose pot cap is 2; those that are not among the trees are
             // surveyed too.
-            capTwo = Decor.Entries.FirstOrDefault(entry => entry.Specimen == "potted-plant")?.StageCaps
+            capTwo = Decor.Entries.FirstOrDefault(entry => entry.Id == "potted-plant")?.StageCaps
                 ?.Where(cap => cap.Value == 2)
                 .Select(cap => cap.Key).OrderBy(species => species, StringComparer.Ordinal).ToArray()
                 ?? new string[0];
@@ -521,5 +520,17 @@ namespace Torlavex.Play
             // here or at the early exit above.
             yield return SetAnimalsFrozen(false, "potted plants");
         }
+
+        /// <summary>Up to 15 s (real time) for the authority to answer the edits sent, then four frames.</summary>
+        IEnumerator DecorApplied(SiteController controller)
+        {
+            float until = Time.realtimeSinceStartup + 15f;
+            while (controller.Session.Pending.Count > 0 && Time.realtimeSinceStartup < until) yield return null;
+            yield return Frames(4);
+        }
+
+        /// <summary>The height the view draws a placed plant at, 0 when it draws none.</summary>
+        float PlantDrawnHeight(WorldView view, string index, long n)
+            => view.Decor.PlantExtentOf(index, n, out _, out float height) ? height : 0f;
     }
 }
