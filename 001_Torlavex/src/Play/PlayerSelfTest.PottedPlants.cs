@@ -45,12 +45,11 @@ namespace Torlavex.Play
             WorldView view = null;
             (string pot, string plant, SiteData.Cell cell, long potN, long plantN) moving;
 
-            // Reads the species' seed count from the world's seed bank; a missing bank or species
-            // counts as 0, so an unknown species simply reads as empty.
+            // Reads the species' seed count from the seed bank; an unknown species simply reads
+            // as empty.
             int Seeds(string species)
             {
-                return SiteRules.SeedCount(controller.SeedBank, species, controller.ServerNowMs,
-                    SiteRules.FreshHalfLife(controller.World));
+                return SiteRules.SeedCount(controller.SeedBank, species, 0L, 0L);
             }
 
             // Snapshots the decorations of a hex from the authority's world into an array, so
@@ -62,9 +61,14 @@ namespace Torlavex.Play
 
             long RuleNow() { return FallenTrees.RuleTime(controller.World); }
 
-            IEnumerator WaitApplied() { return DecorApplied(controller); }
+            // Every action answered (up to 10 s), then two frames for the view.
+            IEnumerator WaitApplied()
+            {
+                yield return WaitFor(() => controller.Session.Pending.Count == 0, 10f);
+                yield return Frames(2);
+            }
 
-            float DrawnHeight(string index, long n) { return PlantDrawnHeight(view, index, n); }
+            float DrawnHeight(string index, long n) { return view.Decor.PlantExtentOf(index, n, out _, out var height) ? height : 0f; }
 
             // True only for a catalog entry whose kind is "pot" and whose specimen matches
             // exactly.
@@ -75,7 +79,7 @@ namespace Torlavex.Play
 
             bool IsSpecies(string species)
             {
-                return controller.Catalog.Get(species) != null;
+                return controller.Catalog.Has(species);
             }
 
             // Waits on every tree and every surveyed species reaching at least 2 seeds; trees are
@@ -520,17 +524,5 @@ namespace Torlavex.Play
             // here or at the early exit above.
             yield return SetAnimalsFrozen(false, "potted plants");
         }
-
-        /// <summary>Up to 15 s (real time) for the authority to answer the edits sent, then four frames.</summary>
-        IEnumerator DecorApplied(SiteController controller)
-        {
-            float until = Time.realtimeSinceStartup + 15f;
-            while (controller.Session.Pending.Count > 0 && Time.realtimeSinceStartup < until) yield return null;
-            yield return Frames(4);
-        }
-
-        /// <summary>The height the view draws a placed plant at, 0 when it draws none.</summary>
-        float PlantDrawnHeight(WorldView view, string index, long n)
-            => view.Decor.PlantExtentOf(index, n, out _, out float height) ? height : 0f;
     }
 }
