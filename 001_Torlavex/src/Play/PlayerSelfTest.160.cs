@@ -169,7 +169,7 @@ namespace Torlavex.Play
             // One shot per look that is BelowNight and not explicitly placed, labelled with its
             // id.
             var decorLights = from look in DecorLooks.Ordered
-                              where look.BelowNight && look.Placement != Placement.Explicit
+                              where DecorLooks.Listed(look)
                               select look;
             foreach (var look in decorLights)
             {

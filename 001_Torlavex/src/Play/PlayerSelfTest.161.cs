@@ -73,15 +73,15 @@ namespace Torlavex.Play
                 yield return SetAnimalsFrozen(false, "decor tray");
                 yield break;
             }
-            // Sorts the brush cells in ascending order of ry times Hex.Side minus rx times half of
-            // Hex.Width. For equal ry, a larger rx therefore comes first.
-            List<SiteData.Cell> cells = HexSelection.Brush(area, 3, site).OrderBy(sample => sample.ry * Hex.Side -
-                sample.rx * Hex.Width * 0.5f).ToList();
-            string stone = Catalog.Values.First(entry => entry.Tags.Contains("seat")).Id;
+            // Sorts the brush cells in ascending order of z minus half of x. For equal z, a larger
+            // x therefore comes first.
+            List<SiteData.Cell> cells = HexSelection.Brush(area, 3, site).OrderBy(sample => sample.z -
+                sample.x * 0.5f).ToList();
+            string stone = Live.DecorLooks.Ordered.First(entry => entry.Seats.Count > 0 && Live.DecorLooks.Listed(entry)).Id;
             // OrderBy is stable, so ties on name length keep catalog order. If this picks the same
             // entry as stone, placed ends with fewer than five keys and the test stops at the
             // count check.
-            string seatLike = Catalog.Values.Where(entry => entry.Tags.Contains("seat"))
+            string seatLike = Live.DecorLooks.Ordered.Where(entry => entry.Seats.Count > 0 && Live.DecorLooks.Listed(entry))
                 .OrderBy(entry => entry.Name.Length).First().Id;
             yield return StockFlowers(controller, 5);
             Dictionary<string, (string cell, long n)> placed = new Dictionary<string, (string, long)>();

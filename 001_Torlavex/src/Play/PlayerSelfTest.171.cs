@@ -236,10 +236,10 @@ namespace Torlavex.Play
 
             controller.ClearSelection();
             // The neighbour is the first cell Brush gives around area that is not area itself and
-            // has blocks above zero. If there is none, only one hex gets clicked and the
+            // is plantable. If there is none, only one hex gets clicked and the
             // count-of-two check fails.
             var neighbour = HexSelection.Brush(area, 1, bootstrap.Site)
-                .FirstOrDefault(c => c.index != area.index && c.blocks > 0);
+                .FirstOrDefault(c => c.index != area.index && c.plantable);
             yield return Single(ScreenOf(area));
             if (neighbour != null)
             {
@@ -302,7 +302,7 @@ namespace Torlavex.Play
             SiteController.FenceAroundOpenForTest = null;
 
             // A hex's plants, as rows in the action box, then let go by Deselect.
-            var treeArea = bootstrap.Site.cells.FirstOrDefault(c => c.kind == 2);
+            var treeArea = bootstrap.Site.cells.FirstOrDefault(c => SiteRules.Residents(WorldCells.Hex(World, c.index)).Count > 0);
             if (treeArea != null)
             {
                 Frame(treeArea, OfflineStartSeconds);
