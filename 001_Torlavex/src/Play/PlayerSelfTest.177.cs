@@ -82,9 +82,9 @@ namespace Torlavex.Play
             Check(hud.FeedbackOpen && hud.FeedbackTextField.value
                     == "Self-test feedback: the goats walked through the fence near the barn.\nSecond line."
                 && hud.FeedbackAttachments.Count == 1, "opening again restores the text and the attachment");
-            // Waits up to 2 seconds for FeedbackInspector.Capturing before the what-is-sent list
-            // is opened.
-            yield return WaitFor(() => FeedbackInspector.Capturing, 2f);
+            // Waits up to 2 seconds for the feedback screenshot to finish before the what-is-sent
+            // list is opened.
+            yield return WaitFor(() => !hud.FeedbackShotPendingForTest, 2f);
             // What the reporter would see.
             yield return Activate(Find(e => e is Button b && b.text == "Show what is sent"), "Show what is sent");
             // Show, three frames, Hide, then Show again: the detail labels read below are those
