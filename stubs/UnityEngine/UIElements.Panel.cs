@@ -40,18 +40,21 @@ namespace UnityEngine.UIElements
         public float scaledPixelsPerPoint => settings != null ? settings.ScaleFactor() : 1f;
         public void Dispose() { All.Remove(this); }
 
-        public VisualElement Pick(Vector2 point) => PickIn(m_Root, point, null);
+        public VisualElement Pick(Vector2 point) => PickIn(m_Root, AboveRoot(point), null);
+
+        // The point in the space of the root's parent, where PickIn starts.
+        Vector2 AboveRoot(Vector2 point) => m_Root.hierarchy.parent is { } up ? up.WorldToLocal(point) : point;
 
         public VisualElement PickAll(Vector2 point, List<VisualElement> picked)
         {
             picked?.Clear();
-            return PickIn(m_Root, point, picked);
+            return PickIn(m_Root, AboveRoot(point), picked);
         }
 
         static VisualElement PickIn(VisualElement e, Vector2 point, List<VisualElement> all)
         {
             if (e.style.display.keyword == StyleKeyword.Undefined && e.style.display.value == DisplayStyle.None) return null;
-            var local = e.WorldToLocal(point);
+            var local = e.FromParent(point);   // the point in the parent's space, taken down one level
             bool inside = e.ContainsPoint(local);
             if (!inside && e.style.overflow.keyword == StyleKeyword.Undefined && e.style.overflow.value == Overflow.Hidden) return null;
             bool self = inside && e.pickingMode == PickingMode.Position && e.visible;
@@ -60,7 +63,7 @@ namespace UnityEngine.UIElements
             var kids = e.ChildList;
             for (int i = kids.Count - 1; i >= 0; i--)
             {
-                var hit = PickIn(kids[i], point, all);
+                var hit = PickIn(kids[i], local, all);
                 if (hit != null && found == null) { found = hit; if (all == null) break; }
             }
             return found ?? (self ? e : null);
