@@ -154,11 +154,11 @@ namespace Torlavex.Play
                 Directory.CreateDirectory(dir);
                 JObject part = new JObject();
                 summary["growth"] = part;
-                // Rank 0 means the first stage is instant, 1 means it takes at most ten minutes
-                // (600000 ms), and 2 covers slower species or ones without stages; ties are broken by
+                // Rank 0 means a stage is instant, 1 means it takes at most ten minutes (600000 ms;
+                // Decor.StageMs times the species' stageTimeMultiplier), and 2 covers slower species; ties are broken by
                 // ordinal id. A null catalog also leaves native null.
                 SpeciesCatalog.Entry native = controller.Catalog?.Species.Where(e => e.Status(site.Region) == "native")
-                     .OrderBy(e => e.Stages.Length > 0 && e.Stages[0].GrowthMs == 0 ? 0 : e.Stages.Length > 0 && e.Stages[0].GrowthMs <= 10 * 60_000L ? 1 : 2)
+                     .OrderBy(e => (long)(Decor.StageMs * (e.stageTimeMultiplier ?? 1)) is long stageMs && stageMs == 0 ? 0 : stageMs <= 10 * 60_000L ? 1 : 2)
                      .ThenBy(e => e.id, StringComparer.Ordinal)
                      .FirstOrDefault();
                 if (native == null)

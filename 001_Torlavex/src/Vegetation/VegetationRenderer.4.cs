@@ -521,6 +521,19 @@ namespace Torlavex.Vegetation
             return true;
         }
         /// <summary>
+        /// Each placed copy whose foot lies within <paramref name="reach"/> of <paramref name="near"/>
+        /// (XZ), with the box of its extent, added to <paramref name="into"/>.
+        /// </summary>
+        public void CopyBounds(Vector3 near, float reach, List<(int, Bounds)> into)
+        {
+            for (int handle = 0; handle < instanceCount && handle < owner.Count; handle++)
+            {
+                if (!CopyExtent(handle, out var foot, out var height, out var radius)) continue;
+                if (new Vector2(foot.x - near.x, foot.z - near.z).sqrMagnitude > reach * reach) continue;
+                into.Add((handle, new Bounds(foot + 0.5f * height * Vector3.up, new Vector3(2f * radius, height, 2f * radius))));
+            }
+        }
+        /// <summary>
         /// Every placed crown within <paramref name="reach"/> of <paramref name="near"/>.
         /// </summary>
         public void CrownsNear(Vector3 near, float reach, Action<string, Vector3, Vector3> found)
