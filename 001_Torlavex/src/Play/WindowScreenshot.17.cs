@@ -98,11 +98,11 @@ namespace Torlavex.Play
                 controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = species, ["amount"] = 60 });
             }
             yield return new WaitForSecondsRealtime(2f);
-            // Wilderness cells are left out. The first cell with wild fill wins; otherwise the
+            // Wilderness (unplantable) cells are left out. The first cell with wild fill wins; otherwise the
             // nearest cell with an index is used. Here nearest is non-empty whenever hex is found,
             // which later code depends on.
             List<Cell> nearest = ActionJobs.OrderByDistance(
-                site.cells.Where(c => (bool?)c.wilderness != true), focusWorld.x, focusWorld.y).ToList();
+                site.cells.Where(c => (bool?)!c.plantable != true), focusWorld.x, focusWorld.y).ToList();
             Cell hex = nearest.FirstOrDefault(c => (c.wildFill?.Count ?? 0) > 0)
                 ?? nearest.FirstOrDefault(c => c.index != null);
             if (hex == null || trees.Count == 0)
@@ -126,7 +126,7 @@ namespace Torlavex.Play
                 Plant(hex, cover);
             }
             List<Cell> brushCells = HexSelection.Brush(hex, 2, site)
-                .Where(c => c != hex && (bool?)c.wilderness != true).ToList();
+                .Where(c => c != hex && (bool?)!c.plantable != true).ToList();
             // Trees go to the cells in turn. With three trees, cells 0 to 3 get trees 0, 1, 2 and
             // 0. Every third cell (i = 0, 3, 6) also gets a cover; with two covers those are
             // covers 0, 1 and 0.
@@ -280,7 +280,7 @@ namespace Torlavex.Play
             // If no brush cell qualifies, the open cell farthest from the focus point is selected
             // instead.
             controller.ApplySelection(
-                brushCells.Where(c => (bool?)c.wilderness == true).Take(1)
+                brushCells.Where(c => (bool?)!c.plantable == true).Take(1)
                     .Select(c => c.index).DefaultIfEmpty(nearest.Last().index), SiteController.SelectOp.Replace);
             controller.RunVerb(Verb.Raze, -1, keepOn: false);
             yield return new WaitForSecondsRealtime(1.0f);
@@ -319,7 +319,7 @@ namespace Torlavex.Play
             // such goat, a log line takes the place of frame 30.
             string goatHex = ((controller.World["goats"] as JArray)?.OfType<JObject>()
                 .Select(g => (string)g["currentIndex"]).FirstOrDefault(h => h != null
-                    && site.CellsByIndex.TryGetValue(h, out Cell c) && (bool?)c.wilderness != true));
+                    && site.CellsByIndex.TryGetValue(h, out Cell c) && (bool?)!c.plantable != true));
             if (goatHex == null)
             {
                 log.Add("30-animal-row: no goat on the site");
