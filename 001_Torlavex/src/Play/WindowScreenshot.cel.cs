@@ -29,7 +29,7 @@ namespace Torlavex.Play
         // Quits 0 with the real goat placed, 3 without it, 2 when anything is missing.
         private IEnumerator CelFigureCapture(string folder)
         {
-            var fx = new CelFixture { output = Path.Combine(folder, "cel-figure") };
+            var fx = new CelScene { output = Path.Combine(folder, "cel-figure") };
             Directory.CreateDirectory(fx.output);
             fx.bootstrap = GetComponent<SiteBootstrap>();
             // Polls once per frame for up to 60 s of real time; the checks below tell a timeout
@@ -81,7 +81,7 @@ namespace Torlavex.Play
             // every hour even as the sun moves.
             var hour = float.TryParse((Argument("-windowHours") ?? "11").Split(',')[0],
                 NumberStyles.Float, CultureInfo.InvariantCulture, out var first) ? first : 11f;
-            var facing0 = fx.Sun(hour);
+            var facing0 = fx.MapSun(hour);
             // The sun direction rotated a quarter turn: with Sun giving (1,0), facing is (0,1) and
             // ups below is (-1,0), the opposite of that sun.
             fx.facing = new Vector2(-facing0.y, facing0.x); // the stand goat's flank faces the sun
@@ -128,16 +128,16 @@ namespace Torlavex.Play
                 light.hour = frameHour;
                 light.Apply();
                 fx.walking = false;
-                var sunAt = fx.Sun(frameHour);
+                var sunAt = fx.MapSun(frameHour);
                 var faceAt = sunAt + fx.facing * OwlLean;
-                var blend = Blend(faceAt, sunAt);
+                var blend = WindAcross(faceAt, sunAt);
                 // The cartoon goat stands 1.4 out along the blend and the camera looks at the
                 // midpoint 0.7 out, keeping both goats in frame.
                 fx.celAt = fx.at + blend * 1.4f;
                 var stillLook = fx.at + blend * 0.7f;
-                fx.Still(stillLook, faceAt, 3.2f, 1.1f, 0.55f);
-                yield return fx.Frame(2.5f);
-                yield return fx.Capture(frame + "-close");
+                fx.Look(stillLook, faceAt, 3.2f, 1.1f, 0.55f);
+                yield return fx.HoldFor(2.5f);
+                yield return fx.Shot(frame + "-close");
                 foreach (var (sun, sky, band) in bands)
                 {
                     // _Band is read and set on the first material only, while both gains are set
@@ -148,10 +148,10 @@ namespace Torlavex.Play
                         sky: m.GetFloat("_SkyGain"))).ToArray();
                     foreach (var m in models.celGoatMaterials) { m.SetFloat("_SunGain", sun); m.SetFloat("_SkyGain", sky); }
                     if (!float.IsNaN(band)) material.SetFloat("_Band", band);
-                    yield return fx.Frame(0.3f);
+                    yield return fx.HoldFor(0.3f);
                     // Sun 0.6, sky 0.3 and band 0.5 at 11 give
                     // "11h0-close-gains-0.6-0.3-band-0.5"; without a band the suffix is dropped.
-                    yield return fx.Capture(string.Format(CultureInfo.InvariantCulture,
+                    yield return fx.Shot(string.Format(CultureInfo.InvariantCulture,
                         "{0}-close-gains-{1:0.##}-{2:0.##}{3}", frame, sun, sky,
                         float.IsNaN(band) ? "" : string.Format(CultureInfo.InvariantCulture, "-band-{0:0.##}", band)));
                     // Each set is undone before the next, so every gains shot varies from the same
@@ -160,15 +160,15 @@ namespace Torlavex.Play
                     { models.celGoatMaterials[s].SetFloat("_SunGain", keptGains[s].sun); models.celGoatMaterials[s].SetFloat("_SkyGain", keptGains[s].sky); }
                     material.SetFloat("_Band", keptBand);
                 }
-                fx.Still(stillLook, faceAt, 8f, 1.7f, 0.5f);
-                yield return fx.Frame(CarryToleranceDb);
-                yield return fx.Capture(frame + "-near");
-                fx.Still(stillLook, faceAt, 60f * Mathf.Cos(0.22f), 0f, 0.5f);
+                fx.Look(stillLook, faceAt, 8f, 1.7f, 0.5f);
+                yield return fx.HoldFor(CarryToleranceDb);
+                yield return fx.Shot(frame + "-near");
+                fx.Look(stillLook, faceAt, 60f * Mathf.Cos(0.22f), 0f, 0.5f);
                 // With 60 m at 0.22 rad, the horizontal distance is about 58.5 m and the lift
                 // about 13.1 m + 1 m. The lift is added after Still, so this order must stay.
                 fx.eye = fx.eye + Vector3.up * (60f * Mathf.Sin(0.22f) + 1f);
-                yield return fx.Frame(2.5f);
-                yield return fx.Capture(frame + "-play");
+                yield return fx.HoldFor(2.5f);
+                yield return fx.Shot(frame + "-play");
                 // The walk starts 3 m behind the stand goat. The cartoon walker starts 1.4 m to
                 // the side and 1.2 m ahead of that point.
                 away = fx.at - fx.facing * 3f;
@@ -185,7 +185,7 @@ namespace Torlavex.Play
                 // Movement is counted from 0.3 s ahead so the walkers are set up before the
                 // distance starts growing.
                 fx.walkStart = Time.time + 0.3f;
-                yield return fx.Frame(1.8f);
+                yield return fx.HoldFor(1.8f);
                 for (var n = 0; n < 4; n++)
                 {
                     // Distance walked so far: 2.1 s after walkStart gives 1.26 m, and the camera
@@ -193,15 +193,15 @@ namespace Torlavex.Play
                     var head = Mathf.Max(0f, Time.time - fx.walkStart) * 0.6f; // WalkingGoat.speed
                     // Picks whichever side the sun lights, so the walking flank is never in
                     // shadow.
-                    var side = Vector2.Dot(fx.Sun(frameHour), ups) >= 0f ? ups : -ups;
-                    fx.Still(away + fx.facing * (head + 0.6f) + ups * 0.7f, side, 4.5f, 1.2f, 0.5f);
-                    yield return fx.Capture($"{frame}-walk-{n}");
+                    var side = Vector2.Dot(fx.MapSun(frameHour), ups) >= 0f ? ups : -ups;
+                    fx.Look(away + fx.facing * (head + 0.6f) + ups * 0.7f, side, 4.5f, 1.2f, 0.5f);
+                    yield return fx.Shot($"{frame}-walk-{n}");
                     // Between frames the fixture ticks every frame for 0.25 s of real time, so the
                     // walk keeps moving while the camera is idle.
                     var until = Time.realtimeSinceStartup + 0.25f;
                     while (Time.realtimeSinceStartup < until)
                     {
-                        fx.Tick();
+                        fx.Place(); fx.Aim();
                         yield return null;
                     }
                 }
@@ -227,7 +227,7 @@ namespace Torlavex.Play
         // frame by frame with every sound and the time of each press.
         private IEnumerator ClicksFilm(string folder)
         {
-            var fx = new ClicksFixture { dir = Path.Combine(folder, "clicks") };
+            var fx = new WindowClick { dir = Path.Combine(folder, "clicks") };
             Directory.CreateDirectory(fx.dir);
             var bootstrap = GetComponent<SiteBootstrap>();
             var hud = FindAnyObjectByType<Hud>();
@@ -264,8 +264,8 @@ namespace Torlavex.Play
             var filming = StartCoroutine(fx.Film());
             fx.failed = 0;
             var interfaceRoot = hud.InterfaceRoot;
-            yield return fx.Click(Lookup(r => r.Q<Button>(className: "settings-gear"), interfaceRoot), "the Settings gear");
-            yield return fx.Click(Lookup(r => r.Q<Button>(className: "settings-dialog__close"), interfaceRoot), "the Settings dialog's ×");
+            yield return fx.Press(Finder(r => r.Q<Button>(className: "settings-gear"), interfaceRoot), "the Settings gear");
+            yield return fx.Press(Finder(r => r.Q<Button>(className: "settings-dialog__close"), interfaceRoot), "the Settings dialog's ×");
             yield return new WaitForSecondsRealtime(CarryToleranceDb);
             var centre = new Vector2(Screen.width * 0.5f, Screen.height * 0.5f);
             // Looks for a field point near the screen centre with no interface on top of it; if
@@ -293,21 +293,21 @@ namespace Torlavex.Play
             // way; a timeout is checked next.
             director.ReturnToGlobe();
             var t = 0f;
-            while ((director.Current != GlobeStage.Globe || director.Traveling) && t < 40f)
+            while ((director.Current != GameDirector.Mode.Globe || director.Traveling) && t < 40f)
             {
                 t += Time.unscaledDeltaTime;
                 yield return null;
             }
             // Taken after arrival, because the globe clicks look their elements up through it.
             fx.globe = director.Interface;
-            if (director.Current != GlobeStage.Globe)
+            if (director.Current != GameDirector.Mode.Globe)
             {
                 fx.failed++;
                 Debug.LogError("Window clicks: FAIL the site did not return to the planetary view");
             }
             else
             {
-                yield return fx.Click(fx.ExploreProjects, "Explore projects");
+                yield return fx.Press(fx.Explore, "Explore projects");
                 var introId = director.IntroId("ohia-lani");
                 // The intro state is read before the switch is pressed twice. The finally block
                 // then sets the wish from that state, so the saved preference ends as it was
@@ -315,15 +315,15 @@ namespace Torlavex.Play
                 var introSeen = ArrivalCamera.IntroSeen(introId);
                 try
                 {
-                    yield return fx.Click(fx.RowMenu, "a project row's \"⋯\"");
-                    yield return fx.Click(fx.IntroSwitch, "the row's Intro switch");
-                    yield return fx.Click(fx.IntroSwitchBack, "the Intro switch, back");
+                    yield return fx.Press(fx.RowMore, "a project row's \"⋯\"");
+                    yield return fx.Press(fx.PickerIntro, "the row's Intro switch");
+                    yield return fx.Press(fx.PickerIntro, "the Intro switch, back");
                 }
                 finally
                 {
                     ArrivalCamera.SetIntroWanted(introId, !introSeen);
                 }
-                yield return fx.Click(fx.ProjectListBack, "the project list's Back");
+                yield return fx.Press(fx.ListBack, "the project list's Back");
             }
             // The 2 s tail lets the last sound finish before filming stops; yielding the coroutine
             // waits for Film to end.
