@@ -535,6 +535,48 @@ namespace Torlavex.Play
         }
     }
 
+    // The cel figure's own instance name, so it is told apart from the realistic goats'.
+    static void CelModel(GameObject model) => model.name = "cel-goat-model";
+
+    // The cel shader's eye point uniform and how far above the figure's feet its middle sits.
+    const string CelGoatEyeUniform = "_CelEye";
+    const float CelMiddleLift = 0.45f;
+
+    /// <summary>
+    /// Feeds one vector uniform of every renderer under a model each frame: the model's position
+    /// lifted by lift, with w the ground surface's height below it (the point's own without one).
+    /// </summary>
+    private sealed class ChannelUniform
+    {
+        readonly string uniform;
+        readonly Vector3 lift;
+        readonly TriangleSurface ground;
+        readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
+        public ChannelUniform(string uniform, Vector3 lift, TriangleSurface ground)
+        {
+            this.uniform = uniform; this.lift = lift; this.ground = ground;
+        }
+        public void Attach(GameObject model) => model.AddComponent<ChannelFeed>().channel = this;
+        internal void Feed(GameObject model)
+        {
+            Vector3 point = model.transform.position + this.lift;
+            var (x, z) = SiteFrame.FromUnity(point);
+            float below = this.ground?.SampleNear(x, z) ?? point.y;
+            foreach (Renderer renderer in model.GetComponentsInChildren<Renderer>())
+            {
+                renderer.GetPropertyBlock(this.block);
+                this.block.SetVector(this.uniform, new Vector4(point.x, point.y, point.z, below));
+                renderer.SetPropertyBlock(this.block);
+            }
+        }
+    }
+
+    private sealed class ChannelFeed : MonoBehaviour
+    {
+        public ChannelUniform channel;
+        void LateUpdate() => this.channel?.Feed(this.gameObject);
+    }
+
     sealed class CreatureShot
     {
         /// <summary>
