@@ -111,6 +111,135 @@ namespace Torlavex.Play
             Application.Quit(0);
         }
 
+        // rock-perch/: waits up to 120 s for a chicken perched on a shown rock, frames it close and
+        // shoots it, then writes rock-perch.json with the heights behind its footing
+        // (SiteAnimals.RockPerchProbe). Quits 0 with a probe, 2 without one.
+        private IEnumerator RockPerchCapture(string folder)
+        {
+            var bootstrap = GetComponent<SiteBootstrap>();
+            var output = Path.Combine(folder, "rock-perch");
+            Directory.CreateDirectory(output);
+            var animals = bootstrap != null ? bootstrap.Animals : null;
+            List<(string, double)> probe = null;
+            int chosen = -1;
+            float deadline = Time.realtimeSinceStartup + 120f;
+            while (probe == null && Time.realtimeSinceStartup < deadline)
+            {
+                yield return new WaitForSecondsRealtime(0.25f);
+                var chickens = animals?.Scene?.Chickens;
+                for (int k = 0; chickens != null && k < chickens.Length && probe == null; k++)
+                    if (chickens[k].perched && (probe = animals.RockPerchProbe(k)) != null) chosen = k;
+            }
+            if (probe == null || bootstrap.CameraController == null)
+            {
+                Debug.LogError("Rock perch capture: no chicken perched on a rock after 120 s.");
+                Application.Quit(2);
+                yield break;
+            }
+            var state = animals.Scene.Chickens[chosen];
+            bootstrap.CameraController.Frame(SiteFrame.ToUnity(state.position.x, state.height, state.position.y), 4f, 0.35f, -1.2f);
+            for (int i = 0; i < StepsBefore; i++) yield return null;
+            yield return new WaitForEndOfFrame();
+            SaveShot(output, "rock-perch.png");
+            // NaN heights (a foot not standing, no drawn surface) are written as null.
+            var report = new JObject { ["chicken"] = chosen };
+            foreach (var (name, value) in probe)
+                report[name] = double.IsNaN(value) ? JValue.CreateNull() : new JValue(System.Math.Round(value, 3));
+            File.WriteAllText(Path.Combine(output, "rock-perch.json"), report.ToString());
+            Application.Quit(0);
+        }
+
+        // pueo-perch/: what the Dev "Pueo perch now" button does (the pueo flies to the seated tree
+        // nearest the view and sits there), with the view gliding to the tree. The hour, daylight
+        // and wildlife time are stamped when the visit starts, when the owl lands (with a shot) and
+        // when it leaves, in pueo-perch.json. Quits 0 when it landed on the tree, 1 when not, 2
+        // when there is no tree to sit on.
+        private IEnumerator PueoPerchCapture(string folder)
+        {
+            var bootstrap = GetComponent<SiteBootstrap>();
+            var output = Path.Combine(folder, "pueo-perch");
+            Directory.CreateDirectory(output);
+            float deadline = Time.realtimeSinceStartup + 90f;
+            while ((bootstrap?.Living?.WildlifeBuilds ?? 0) == 0 && Time.realtimeSinceStartup < deadline)
+                yield return null;
+            var living = bootstrap?.Living;
+            var pick = living != null && bootstrap.Lighting != null && bootstrap.CameraController != null ? living.PueoPerchNow() : null;
+            if (pick == null)
+            {
+                Debug.LogError("Pueo perch: no site, lighting, camera or tree to sit on after 90 s.");
+                Application.Quit(2);
+                yield break;
+            }
+            var pueo = new PueoInfo { named = pick.Value.plant.Id, info = new JObject(), lighting = bootstrap.Lighting, wildlife = living.Creatures };
+            pueo.info["tree"] = pueo.named;
+            pueo.info["height"] = living.PueoTrees.Where(pueo.IsNamed).Select(t => t.height).FirstOrDefault();
+            bootstrap.CameraController.GlideTo(new Vector2(pick.Value.plant.WorldX, pick.Value.plant.WorldZ));
+            pueo.Stamp("start");
+            bool landed = false;
+            deadline = Time.realtimeSinceStartup + 60f + bootstrap.Dev.PueoDevSit;
+            while (Time.realtimeSinceStartup < deadline)
+            {
+                var visit = pueo.wildlife.OwlVisit;
+                // The visit is over once it is cleared or its end has passed.
+                if (landed && (!visit.HasValue || pueo.wildlife.Time > visit.Value.end))
+                {
+                    pueo.Stamp("left");
+                    break;
+                }
+                if (!landed && visit.HasValue && pueo.wildlife.Time > visit.Value.Landed && living.PueoVisitId == pueo.named)
+                {
+                    landed = true;
+                    pueo.Stamp("landed");
+                    yield return new WaitForEndOfFrame();
+                    SaveShot(output, "pueo-perch-landed.png");
+                }
+                yield return null;
+            }
+            pueo.info["landed"] = landed;
+            File.WriteAllText(Path.Combine(output, "pueo-perch.json"), pueo.info.ToString());
+            Application.Quit(landed ? 0 : 1);
+        }
+
+        // pueo-nearest/: frames the view at two places (where it starts, A, and by the seated tree
+        // farthest from A, B), forces a pueo visit at each as "Pueo perch now" does, and checks that
+        // the owl sits on the seated tree nearest the view (PueoScene.Check). Writes
+        // pueo-nearest.json; quits 0 when every check passes, 1 when one fails, 2 without trees.
+        private IEnumerator PueoNearestCapture(string folder)
+        {
+            var bootstrap = GetComponent<SiteBootstrap>();
+            var scene = new PueoScene { bootstrap = bootstrap, output = Path.Combine(folder, "pueo-nearest"),
+                results = new JArray(), passed = true, yaw = -1.2f };
+            Directory.CreateDirectory(scene.output);
+            float deadline = Time.realtimeSinceStartup + 90f;
+            while ((bootstrap?.Living?.WildlifeBuilds ?? 0) == 0 && Time.realtimeSinceStartup < deadline)
+                yield return null;
+            scene.living = bootstrap?.Living;
+            scene.controller = bootstrap?.CameraController;
+            if (scene.living == null || scene.controller == null || SeatedPueo(scene.living) == 0)
+            {
+                Debug.LogError("Pueo nearest: no site, camera or seated pueo tree after 90 s.");
+                Application.Quit(2);
+                yield break;
+            }
+            scene.wildlife = scene.living.Creatures;
+            scene.placeA = scene.controller.Target;
+            scene.byDistanceToA = scene.DistanceToA;
+            var far = scene.living.PueoTrees.Where(t => scene.living.PueoSeated(t.plant)).OrderByDescending(scene.byDistanceToA).First();
+            foreach (var (label, place) in new[] { ("A", scene.placeA), ("B", TreePosition(far)) })
+            {
+                var (x, z) = SiteFrame.FromUnity(place);
+                scene.controller.Frame(SiteFrame.ToUnity(x, bootstrap.GroundY(x, z), z), 40f, 0.5f, scene.yaw);
+                yield return null;
+                var look = scene.controller.Target;
+                var expected = scene.Nearest(look, 70f);
+                scene.living.PueoPerchNow();
+                yield return scene.Check("nearest", label, look, expected);
+            }
+            File.WriteAllText(Path.Combine(scene.output, "pueo-nearest.json"),
+                new JObject { ["passed"] = scene.passed, ["results"] = scene.results }.ToString());
+            Application.Quit(scene.passed ? 0 : 1);
+        }
+
         /// <summary>
         /// Places four decor items beside a chicken standing on open ground, then photographs the
         /// chickens and birds that perch on them and writes a summary of what was seen.
