@@ -44,7 +44,7 @@ namespace Torlavex.Play
             if (keyboard == null) keyboard = InputSystem.AddDevice<Keyboard>();
             // Waits until the controller is Dynamic and a world snapshot has arrived, bounded by
             // LevelColourPlantElevation.
-            yield return WaitFor(() => controller.Dynamic && view.World != null, LevelColourPlantElevation);
+            yield return WaitFor(() => controller.SiteActive && view.World != null, LevelColourPlantElevation);
             Check(view?.World != null && view.DeadTrees != null, "world snapshot received, with the dead-tree view");
             // Almost every later step reads both the snapshot and view.DeadTrees, so the step ends
             // here without them. The Check above has already recorded the failure.
@@ -85,7 +85,7 @@ namespace Torlavex.Play
             };
             // Only covers present in the site's resources are used; if neither is there, the list
             // is empty and no neighbour gets covers planted.
-            var covers = new[] { "ilima", "pili" }.Where(s => site.resources.ContainsKey(s)).ToList();
+            var covers = new[] { "ilima", "pili" }.Where(s => controller.Catalog.Get(s) != null).ToList();
             // Every tree species and every available cover gets a debug.seed of amount 6 before
             // any plant order is submitted. The 15-second wait then lets the simulation take them
             // in.
@@ -100,7 +100,7 @@ namespace Torlavex.Play
             {
                 // A cleared neighbour gets the ground covers.
                 var close = cell.neighbors.Select(i => site.cells.FirstOrDefault(c => c.index == i))
-                    .FirstOrDefault(c => c != null && c.vegetated && !taken.Contains(c.index));
+                    .FirstOrDefault(c => c != null && c.plantable && !taken.Contains(c.index));
                 if (close != null)
                 {
                     taken.Add(close.index);
