@@ -45,13 +45,11 @@ namespace Torlavex.Play
             WorldView view = null;
             (string pot, string plant, SiteData.Cell cell, long potN, long plantN) moving;
 
-            // Reads the species' seed count from the world's species entry; a missing entry or a
-            // missing or null "seeds" field counts as 0, so an unknown species simply reads as
-            // empty.
+            // Reads the seeds of the species the bank holds to plant; an unknown species simply
+            // reads as empty.
             int Seeds(string species)
             {
-                return Net.WorldCells.SpeciesEntry(controller.World, species)?["seeds"]
-                    ?.Value<int?>() ?? 0;
+                return (int)JobSchedule.PlantableSeeds(controller.SeedBank, species, 0, 0);
             }
 
             // Snapshots the decorations of a hex from the authority's world into an array, so
@@ -63,20 +61,22 @@ namespace Torlavex.Play
 
             long RuleNow() { return FallenTrees.RuleTime(controller.World); }
 
-            IEnumerator WaitApplied() { return DecorApplied(controller); }
+            // The decoration actions are applied once the session has nothing pending.
+            IEnumerator WaitApplied() { return WaitFor(() => controller.Session.Pending.Count == 0, 10f); }
 
-            float DrawnHeight(string index, long n) { return PlantDrawnHeight(view, index, n); }
+            // The drawn height of item n, 0 while it is not drawn.
+            float DrawnHeight(string index, long n) { return view.Decor.DrawnBounds(index, n) is { } drawn ? drawn.size.y : 0f; }
 
             // True only for a catalog entry whose kind is "pot" and whose specimen matches
             // exactly.
             bool InCatalog(string specimen)
             {
-                return Decor.Entries.Any(entry => entry.Kind == "pot" && entry.Specimen == specimen);
+                return Decor.Entries.Any(entry => entry.Kind == "pot" && entry.Id == specimen);
             }
 
             bool IsSpecies(string species)
             {
-                return Net.WorldCells.SpeciesEntry(controller.World, species) != null;
+                return controller.Catalog.Get(species) != null;
             }
 
             // Waits on every tree and every surveyed species reaching at least 2 seeds; trees are
@@ -162,7 +162,7 @@ namespace Torlavex.Play
             // Collected only to show the catalog's actual pot names in the check message when one
             // of the three expected pots is missing.
             catalogPots = Decor.Entries
-                .Where(entry => entry.Kind == "pot").Select(entry => entry.Specimen).ToArray();
+                .Where(entry => entry.Kind == "pot").Select(entry => entry.Id).ToArray();
             Check(pots.All(InCatalog), "the catalog has the three pots ("
                 + string.Join(", ", catalogPots) + ")");
             Check(Decor.Entries.Any(entry => entry.Kind == "flower")
@@ -170,7 +170,7 @@ namespace Torlavex.Play
 
             // The species whose pot cap is 2; those that are not among the trees are
             // surveyed too.
-            capTwo = Decor.Entries.FirstOrDefault(entry => entry.Specimen == "potted-plant")?.StageCaps
+            capTwo = Decor.Entries.FirstOrDefault(entry => entry.Id == "potted-plant")?.StageCaps
                 ?.Where(cap => cap.Value == 2)
                 .Select(cap => cap.Key).OrderBy(species => species, StringComparer.Ordinal).ToArray()
                 ?? new string[0];
