@@ -42,7 +42,7 @@ namespace Torlavex.Play
         /// </summary>
         private static float DrawnBarkGap(BarkSurface bark, float stageHeight, float reach, Vector3 point)
         {
-            BarkShellData shell = bark.Shell;
+            BarkShell shell = bark.Shell;
             float rowStep = shell.rowStep / 4f;
             float angleStep = Mathf.PI * 2f / 96f;
             float best = float.PositiveInfinity, bestY = 0, bestBearing = 0;
@@ -68,18 +68,17 @@ namespace Torlavex.Play
             return best;
 
             // A sample is skipped, leaving best unchanged, when it lies outside 0 to stageHeight,
-            // where the shell's radius is not positive, or where GrowthAtLocal finds no growth.
+            // where the shell's radius is not positive, or where the bark gives no spot.
             void Visit(float x, float y)
             {
-                if (y < 0 || y > stageHeight || BarkShell.Radius(shell, x, y) <= 0 || !bark.GrowthAtLocal(x, y, out Vector3 at, out float dist))
+                if (y < 0 || y > stageHeight || !shell.Radius(x, y, out float radius) || radius <= 0 || !bark.SpotAt(x, y, out Vector3 at, out Vector3 normal))
                 {
                     return;
                 }
                 // The gap is measured across the surface. The offset to the sample is projected
-                // onto the plane whose normal points from the bark's origin out through the
-                // sample, so depth along that normal does not count. A zero dist falls back to
-                // world up as the normal.
-                float gap = (Vector3.ProjectOnPlane(point - at, dist == 0 ? Vector3.up : (at - bark.transform.position).normalized)).magnitude - reach;
+                // onto the plane of the bark's outward normal there, so depth along that normal
+                // does not count. A zero normal falls back to world up.
+                float gap = (Vector3.ProjectOnPlane(point - at, normal == Vector3.zero ? Vector3.up : normal)).magnitude - reach;
                 if (gap < best)
                 {
                     (best, bestY, bestBearing) = (gap, y, x);
