@@ -246,6 +246,42 @@ namespace Torlavex.Play
             // The play view's grid from before entry is passed to the first exit, which checks
             // against it.
             var gridBefore = PlayViewGrid(lens);
+
+            // The photo lens zoomed to a field of view, then a moment to settle.
+            IEnumerator ZoomTo(float fov)
+            {
+                orbit.PhotoLens = fov;
+                yield return Wait(0.5f);
+            }
+
+            // The Photo Mode box's own checks (layout, grid, Save to, the strip), run by the
+            // photo checks on this run's state; the film's frame count carries over.
+            IEnumerator PhotoPanelStep()
+            {
+                var checks = new PhotoChecks { test = this, touch = touch, hud = hud, root = root, device = device, scratch = scratch,
+                    orbit = orbit, lens = lens, filming = filming, filmTimes = filmTimes, filmFrame = filmFrame, filmStart = filmStart, step = step };
+                yield return checks.CheckPhotoBox();
+                filmFrame = checks.filmFrame;
+            }
+
+            // Leaves Photo Mode by a tap on Exit, a click on it or Esc, checks the interface is
+            // back and, when asked, that the view shows the scene it showed before entry.
+            IEnumerator ExitPhotoMode(string how, string shot, bool checkGrid, float[] before)
+            {
+                step = shot;
+                var exit = root.Q("photo-exit");
+                if (how == "Esc") yield return Press(Key.Escape);
+                else if (touch) yield return TapInterface(exit, device + ": " + how, true);
+                else yield return ClickInterface(exit);
+                yield return WaitFor(() => !PhotoMode.Active && !orbit.PhotoExitGliding, 5f);
+                Check(!PhotoMode.Active, $"{device}: {how} leaves Photo Mode");
+                yield return Shot(shot);
+                if (checkGrid && before != null)
+                {
+                    float alike = Correlation(before, PlayViewGrid(lens));
+                    Check(alike > 0.9f, $"{device}: after {how} the view shows the scene from before Photo Mode (likeness {alike:0.00})");
+                }
+            }
             skyLighting = bootstrap.Lighting;
             // True only when the lighting has seasons and they are live. A null lighting or null
             // seasons gives false.
