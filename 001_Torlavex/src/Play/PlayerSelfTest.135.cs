@@ -241,7 +241,7 @@ namespace Torlavex.Play
             yield return WaitFor(() => FindVisible("decor-tab-Light") != null, 5f);
             yield return ClickInterface(FindVisible("decor-tab-Light"));
             // The record is checked only after the catalogue reports Light as its current group.
-            yield return WaitFor(() => bootstrap.DecorCatalogue?.CurrentGroup == "Light", 10f);
+            yield return WaitFor(() => bootstrap.Interface.DecorGroupForTest == "Light", 10f);
             Check(Tutorial.Of(site, controller.ConfirmedWorld)?.BonusDone("lights") == true,
                 "the Light tab opened by day after the win records the lesson");
 

@@ -430,6 +430,8 @@ namespace Torlavex.UI
         }
         /// <summary>Closes it again.</summary>
         public void CloseDecorCatalogueForTest() => CloseDecorCatalogue();
+        /// <summary>The group the open catalogue shows, the page's before the strip's; null when closed.</summary>
+        public string DecorGroupForTest => DecorCatalogueOpen ? (decorPageView ?? decorStripView)?.Group : null;
         /// <summary>The capture harness's shortcut onto decor work: Decor
         /// mode with the strip asked open.</summary>
         private void EnterDecorForCapture()
