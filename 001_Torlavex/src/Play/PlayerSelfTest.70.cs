@@ -305,6 +305,11 @@ namespace Torlavex.Play {
             yield return WaitFor(() => controller.Selection.Contains(beside.index), 2f);
         }
 
+        /// <summary>The guide checks a point takes: Soldera's tray grows its tools in before their
+        /// places are read; other tutorials have none.</summary>
+        private IEnumerator GuideChecksAt(string point) =>
+            bootstrap.Controller.Tutorial is { IsSoldera: true } ? SolderaTrayChecks(point) : null;
+
         private void TutorialGuideChecks(string point, ref IEnumerator checks) =>
             checks = GuideChecksAt(point);
 
