@@ -40,6 +40,15 @@ namespace Torlavex.Play
             // Each sampled frame appends a row and then increments index, so index ends equal to
             // the row count that is logged at the end.
             StringBuilder poses = new StringBuilder("frame,x,y,z,unscaledDt\n");
+            // The target's pixels as the next numbered PNG in the folder.
+            void Save()
+            {
+                RenderTexture previous = RenderTexture.active;
+                RenderTexture.active = target;
+                pixels.ReadPixels(new Rect(0f, 0f, 640f, 360f), 0, 0);
+                RenderTexture.active = previous;
+                File.WriteAllBytes(Path.Combine(folder, $"{name}-{index:0000}.png"), pixels.EncodeToPNG());
+            }
             Coroutine sampler = StartCoroutine(CameraCaptureUntil(
                 () => target, () => running, () => Save(), SampleEvery, name,
                 (unscaled, dt) => { poses.Append($"{index},{unscaled.x},{unscaled.y},{unscaled.z},{dt.ToString(FloatFormat, Numerals)}\n"); ++index; }));
@@ -53,6 +62,32 @@ namespace Torlavex.Play
             File.WriteAllText(Path.Combine(folder, "poses.csv"), poses.ToString());
             target.Release(); Destroy(pixels);
             Debug.Log($"SelfTest: saved {index} motion frames in {folder}.");
+        }
+
+        /// <summary>Seconds between motion samples: 0 samples every frame.</summary>
+        const float SampleEvery = 0f;
+        /// <summary>How the pose log writes its times: plain and culture-free.</summary>
+        const string FloatFormat = "0.#####";
+        static readonly System.Globalization.CultureInfo Numerals = System.Globalization.CultureInfo.InvariantCulture;
+
+        /// <summary>While running holds, renders the app's camera into the target every `every`
+        /// seconds of real time, saves it and logs the camera's position with the frame's
+        /// unscaled time.</summary>
+        private IEnumerator CameraCaptureUntil(Func<RenderTexture> target, Func<bool> running, Action save,
+            float every, string name, Action<Vector3, float> log)
+        {
+            Camera camera = bootstrap.CameraController.GetComponent<Camera>();
+            Debug.Log($"SelfTest: sampling the camera for {name}.");
+            while (running())
+            {
+                RenderTexture shown = camera.targetTexture;
+                camera.targetTexture = target();
+                camera.Render();
+                camera.targetTexture = shown;
+                save();
+                log(camera.transform.position, Time.unscaledDeltaTime);
+                yield return every > 0f ? new WaitForSecondsRealtime(every) : null;
+            }
         }
 
         // ----- Aunty's car goes home at the win -----
