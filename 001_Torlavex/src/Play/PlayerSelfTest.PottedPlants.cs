@@ -45,11 +45,11 @@ namespace Torlavex.Play
             WorldView view = null;
             (string pot, string plant, SiteData.Cell cell, long potN, long plantN) moving;
 
-            // Reads the species' seed count from the seed bank; an unknown species simply reads
-            // as empty.
+            // Reads the seeds of the species the bank holds to plant; an unknown species simply
+            // reads as empty.
             int Seeds(string species)
             {
-                return SiteRules.SeedCount(controller.SeedBank, species, 0L, 0L);
+                return (int)JobSchedule.PlantableSeeds(controller.SeedBank, species, 0, 0);
             }
 
             // Snapshots the decorations of a hex from the authority's world into an array, so
@@ -61,14 +61,11 @@ namespace Torlavex.Play
 
             long RuleNow() { return FallenTrees.RuleTime(controller.World); }
 
-            // Every action answered (up to 10 s), then two frames for the view.
-            IEnumerator WaitApplied()
-            {
-                yield return WaitFor(() => controller.Session.Pending.Count == 0, 10f);
-                yield return Frames(2);
-            }
+            // The decoration actions are applied once the session has nothing pending.
+            IEnumerator WaitApplied() { return WaitFor(() => controller.Session.Pending.Count == 0, 10f); }
 
-            float DrawnHeight(string index, long n) { return view.Decor.PlantExtentOf(index, n, out _, out var height) ? height : 0f; }
+            // The drawn height of item n, 0 while it is not drawn.
+            float DrawnHeight(string index, long n) { return view.Decor.DrawnBounds(index, n) is { } drawn ? drawn.size.y : 0f; }
 
             // True only for a catalog entry whose kind is "pot" and whose specimen matches
             // exactly.
@@ -79,7 +76,7 @@ namespace Torlavex.Play
 
             bool IsSpecies(string species)
             {
-                return controller.Catalog.Has(species);
+                return controller.Catalog.Get(species) != null;
             }
 
             // Waits on every tree and every surveyed species reaching at least 2 seeds; trees are
