@@ -42,7 +42,7 @@ namespace Torlavex.Play
         /// </summary>
         private static float DrawnBarkGap(BarkSurface bark, float stageHeight, float reach, Vector3 point)
         {
-            BarkShellData shell = bark.Shell;
+            BarkShell shell = bark.Shell;
             float rowStep = shell.rowStep / 4f;
             float angleStep = Mathf.PI * 2f / 96f;
             float best = float.PositiveInfinity, bestY = 0, bestBearing = 0;
@@ -68,10 +68,10 @@ namespace Torlavex.Play
             return best;
 
             // A sample is skipped, leaving best unchanged, when it lies outside 0 to stageHeight,
-            // where the shell's radius is not positive, or where GrowthAtLocal finds no growth.
+            // where the bark's radius is not positive, or where SpotAt finds no bark.
             void Visit(float x, float y)
             {
-                if (y < 0 || y > stageHeight || BarkShell.Radius(shell, x, y) <= 0 || !bark.GrowthAtLocal(x, y, out Vector3 at, out float dist))
+                if (y < 0 || y > stageHeight || !bark.Reach(x, y, out float dist) || dist <= 0 || !bark.SpotAt(x, y, out Vector3 at, out _))
                 {
                     return;
                 }
@@ -79,7 +79,7 @@ namespace Torlavex.Play
                 // onto the plane whose normal points from the bark's origin out through the
                 // sample, so depth along that normal does not count. A zero dist falls back to
                 // world up as the normal.
-                float gap = (Vector3.ProjectOnPlane(point - at, dist == 0 ? Vector3.up : (at - bark.transform.position).normalized)).magnitude - reach;
+                float gap = (Vector3.ProjectOnPlane(point - at, dist == 0 ? Vector3.up : (at - bark.Matrix.MultiplyPoint3x4(Vector3.zero)).normalized)).magnitude - reach;
                 if (gap < best)
                 {
                     (best, bestY, bestBearing) = (gap, y, x);
