@@ -181,6 +181,8 @@ namespace Torlavex.Play
                 // less than the sum of the radii minus the slack.
                 if (Vector2.Distance(restBtn.center, place.center) < restBtn.width / 2f + gearRadius - slack)
                     candidates.Add("Turn right");
+                // The product's rule for the discs this gear may lie on.
+                bool GearMayLieOn(string other) => Frame5Layout.GearMayMeet(name, other, place.center, other == "Turn right" ? restBtn : verbs[other]);
                 List<string> onto = candidates.Where(GearMayLieOn).ToList();
                 // Any met disc that GearMayLieOn does not allow is a fault.
                 List<string> missed = candidates.Except(onto).ToList();
