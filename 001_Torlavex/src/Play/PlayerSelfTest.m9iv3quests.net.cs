@@ -105,15 +105,14 @@ namespace Torlavex.Play
                     if (skipBefore) controller.SetRazeSkipsConfirmation(true);
                 });
 
-            // Each removed placement is keyed as part/x,y with three decimals; the wait lasts up
-            // to 10 s while any matching one is absent from both the site and deck placements.
-            yield return WaitFor(() => !ProgressionState.Current.Early.RemovedPlacements.Any(removed =>
+            // Each removed canopy is keyed by its id; the wait lasts up to 10 s while any matching
+            // one is absent from both the site's mapped and context canopies.
+            yield return WaitFor(() => !((World?["removedCanopyIds"] as JArray) ?? new JArray()).Select(id => (string)id).Any(removed =>
                 {
-                    if (!"all".Contains(removed.part + "/" + removed.position.x.ToString("0.000") + "," +
-                                        removed.position.y.ToString("0.000")))
+                    if (!"all".Contains(removed))
                         return false;
-                    return !(controller.SiteState.placements.Any(placement => placement.part == removed.part && placement.position == removed.position) ||
-                             controller.DeckState.placements.Any(placement => placement.part == removed.part && placement.position == removed.position));
+                    return !(site.mappedCanopies?.Any(canopy => canopy.id == removed) == true ||
+                             site.contextCanopies?.Any(canopy => canopy.id == removed) == true);
                 }), 10f);
             Check(controller.CompostOn == compostBefore,
                 $"raze full: the compost bin is back as it was (on {controller.CompostOn})");
