@@ -34,6 +34,7 @@ namespace Torlavex.Play
         {
             /// <summary>The raze-clip capture these clips shoot and report through.</summary>
             public RazeClipCapture scene;
+            public TimberEffects timber;
 
             /// <summary>
             /// Coroutine that does nothing unless the scene wants this clip name. It needs a

@@ -161,6 +161,16 @@ namespace Torlavex.UI
             Safe = new Rect(0, 0, width, height),
         };
 
+        /// <summary>The viewport of a device profile: its screen in physical pixels, usable inside its insets.</summary>
+        public static Viewport ForProfile(InterfaceLayout.Profile profile) => new Viewport
+        {
+            Width = Mathf.RoundToInt(profile.Width * profile.Scale),
+            Height = Mathf.RoundToInt(profile.Height * profile.Scale),
+            Scale = profile.Scale,
+            Safe = Px(new Rect(profile.Safe.Left, profile.Safe.Top, profile.Width - profile.Safe.Left - profile.Safe.Right,
+                profile.Height - profile.Safe.Top - profile.Safe.Bottom), profile.Scale),
+        };
+
         static Rect Px(Rect points, float scale) =>
             new Rect(points.x * scale, points.y * scale, points.width * scale, points.height * scale);
 
