@@ -41,24 +41,6 @@ namespace Torlavex.Play
             }
         }
 
-        // How far a cell lies behind the chosen one, along the tour's behind direction.
-        sealed class BehindCell
-        {
-            public SiteData.Cell cell;
-            public Tour tour;
-
-            /// <summary>
-            /// Dot product of the offset from the chosen cell with tour.behind, whose y component
-            /// pairs with the cell's z. With behind (1, 0), a chosen cell at x 10 and a candidate
-            /// at x 13 gives 3, and negative results lie ahead. The result is in metres only if
-            /// behind has unit length.
-            /// </summary>
-            internal float Behind(SiteData.Cell c)
-            {
-                return (c.x - cell.x) * tour.behind.x + (c.z - cell.z) * tour.behind.y;
-            }
-        }
-
         /// <summary>
         /// Per-run capture context passed between the capture coroutines. The found spots start
         /// null and are filled in by the search callbacks.
