@@ -610,7 +610,7 @@ public sealed partial class PlayerSelfTest
             {
                 Vector2 along = (line[i] - line[i - 1]).normalized;
                 Vector2 spot = line[i] + new Vector2(-along.y, along.x) * (rut ? road.Strips()[0].offset : 0f);
-                if (Clear(spot, null, road, roads, areas, pads, lines)) return spot;
+                if (GroundClear(spot, null, road, roads, areas, pads, lines)) return spot;
             }
         }
         return null;
@@ -618,12 +618,12 @@ public sealed partial class PlayerSelfTest
 
     /// <summary>Nothing else of the garden is on the lot's spot.</summary>
     bool ClearLot(Vector2 spot, SiteGroundArea lot, List<SiteRoad> roads, List<SiteGroundArea> areas,
-        List<SitePad> pads, Dictionary<SiteRoad, List<Vector2>> lines) => Clear(spot, lot, null, roads, areas, pads, lines);
+        List<SitePad> pads, Dictionary<SiteRoad, List<Vector2>> lines) => GroundClear(spot, lot, null, roads, areas, pads, lines);
 
     /// <summary>
     /// No other road, area or pad is on the spot, and no step, washed rock or footing.
     /// </summary>
-    bool Clear(Vector2 spot, SiteGroundArea area, SiteRoad road, List<SiteRoad> roads, List<SiteGroundArea> areas,
+    bool GroundClear(Vector2 spot, SiteGroundArea area, SiteRoad road, List<SiteRoad> roads, List<SiteGroundArea> areas,
         List<SitePad> pads, Dictionary<SiteRoad, List<Vector2>> lines)
         => !roads.Any(r => r != road && DistanceToLine(lines[r], spot) <= r.Width / 2f + 0.5f)
            && !areas.Any(a => a != area && a.Polygon is { Count: >= 3 } && Torlavex.Ground.RockLayout.Inside(a.Polygon, spot))
