@@ -275,6 +275,7 @@ namespace Torlavex.Play
                 else yield return ClickInterface(exit);
                 yield return WaitFor(() => !PhotoMode.Active && !orbit.PhotoExitGliding, 5f);
                 Check(!PhotoMode.Active, $"{device}: {how} leaves Photo Mode");
+                Check(Time.timeScale == timeScaleBefore, $"{device}: scaled time runs again after {how} ({Time.timeScale}, was {timeScaleBefore})");
                 yield return Shot(shot);
                 if (checkGrid && before != null)
                 {
@@ -422,44 +423,6 @@ namespace Torlavex.Play
             var takePhoto = root.Q("photo-take");
             Check(takePhoto != null && takePhoto.resolvedStyle.display == DisplayStyle.Flex
                 && takePhoto.worldBound.width > 0f, $"{device}: Take Photo is shown");
-
-            // The Photo Mode box: layout, grid switch, entry line, Save to, the strip and back.
-            IEnumerator PhotoPanelStep()
-            {
-                var box = new PhotoChecks { test = this, touch = touch, hud = hud, root = root, device = device,
-                    scratch = scratch, orbit = orbit, lens = lens, filming = filming, filmTimes = filmTimes,
-                    filmFrame = filmFrame, filmStart = filmStart, step = step };
-                yield return box.CheckPhotoBox();
-                filmFrame = box.filmFrame;
-                step = box.step;
-            }
-
-            // Photo Mode's lens to a field of view, as its Lens slider sets it.
-            IEnumerator ZoomTo(float fieldOfView)
-            {
-                PhotoMode.Host.Lens = fieldOfView;
-                yield return Wait(0.3f);
-            }
-
-            // Leaves Photo Mode by the route named, then checks play is back: the mode off, scaled
-            // time and the lens as before it, and with compare the play view against its grid.
-            IEnumerator ExitPhotoMode(string how, string shot, bool compare, float[] grid)
-            {
-                step = "exit";
-                if (how == "Esc") yield return Press(Key.Escape);
-                else if (touch) yield return TapInterface(root.Q("photo-exit"), $"{device}: Exit");
-                else yield return ClickInterface(root.Q("photo-exit"));
-                yield return WaitFor(() => !PhotoMode.Active && !orbit.PhotoExitGliding, 5f);
-                yield return Shot(shot);
-                Check(!PhotoMode.Active, $"{device}: {how} leaves Photo Mode");
-                Check(Time.timeScale == timeScaleBefore, $"{device}: scaled time runs again after {how} ({Time.timeScale}, was {timeScaleBefore})");
-                Check(Mathf.Abs(lens.fieldOfView - fovBefore) < 0.5f, $"{device}: the lens is back after {how} ({lens.fieldOfView:0.0}, was {fovBefore:0.0})");
-                if (compare)
-                {
-                    float match = Correlation(grid, PlayViewGrid(lens));
-                    Check(match > 0.8f, $"{device}: the play view after {how} matches the one before Photo Mode (correlation {match:0.00})");
-                }
-            }
 
             yield return PhotoPanelStep();
             yield return ZoomTo(fovBefore > 35f ? SkyDayTurnSeconds : 55f);
