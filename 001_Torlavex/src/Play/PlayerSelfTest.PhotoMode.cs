@@ -275,6 +275,7 @@ namespace Torlavex.Play
                 else yield return ClickInterface(exit);
                 yield return WaitFor(() => !PhotoMode.Active && !orbit.PhotoExitGliding, 5f);
                 Check(!PhotoMode.Active, $"{device}: {how} leaves Photo Mode");
+                Check(Time.timeScale == timeScaleBefore, $"{device}: scaled time runs again after {how} ({Time.timeScale}, was {timeScaleBefore})");
                 yield return Shot(shot);
                 if (checkGrid && before != null)
                 {

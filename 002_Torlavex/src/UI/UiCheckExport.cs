@@ -161,13 +161,14 @@ namespace Torlavex.UI
             Safe = new Rect(0, 0, width, height),
         };
 
-        /// <summary>The viewport of a device profile: its points times its scale, the safe area inside its insets.</summary>
-        public static Viewport ForProfile(InterfaceLayout.Profile p) => new Viewport
+        /// <summary>The viewport of a device profile: its screen in physical pixels, usable inside its insets.</summary>
+        public static Viewport ForProfile(InterfaceLayout.Profile profile) => new Viewport
         {
-            Width = p.PixelWidth,
-            Height = p.PixelHeight,
-            Scale = p.Scale,
-            Safe = Px(new Rect(p.Safe.Left, p.Safe.Top, p.Width - p.Safe.Left - p.Safe.Right, p.Height - p.Safe.Top - p.Safe.Bottom), p.Scale),
+            Width = Mathf.RoundToInt(profile.Width * profile.Scale),
+            Height = Mathf.RoundToInt(profile.Height * profile.Scale),
+            Scale = profile.Scale,
+            Safe = Px(new Rect(profile.Safe.Left, profile.Safe.Top, profile.Width - profile.Safe.Left - profile.Safe.Right,
+                profile.Height - profile.Safe.Top - profile.Safe.Bottom), profile.Scale),
         };
 
         static Rect Px(Rect points, float scale) =>
