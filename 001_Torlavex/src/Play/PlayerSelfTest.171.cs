@@ -302,7 +302,7 @@ namespace Torlavex.Play
             SiteController.FenceAroundOpenForTest = null;
 
             // A hex's plants, as rows in the action box, then let go by Deselect.
-            var treeArea = bootstrap.Site.cells.FirstOrDefault(c => SiteRules.Residents(WorldCells.Hex(World, c.index)).Count > 0);
+            var treeArea = bootstrap.Site.cells.FirstOrDefault(c => SiteRules.Residents(Net.WorldCells.Hex(World, c.index)).Count > 0);
             if (treeArea != null)
             {
                 Frame(treeArea, OfflineStartSeconds);

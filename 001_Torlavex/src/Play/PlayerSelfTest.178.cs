@@ -178,10 +178,10 @@ namespace Torlavex.Play
                 yield break;
             }
             var outward = gate.Position.normalized;
-            // Picks the plantable cell outside StepHexIndices that has a boundary point within
-            // GateFieldCellMeters of the origin on the ground plane, preferring the cell whose
-            // nearest point is closest.
-            var board = yard.cells.Where(cell => cell.plantable && !StepHexIndices.Contains(yard.cells.IndexOf(cell))
+            // Picks the plantable cell outside the tutorial's step hexes that has a boundary point
+            // within GateFieldCellMeters of the origin on the ground plane, preferring the cell
+            // whose nearest point is closest.
+            var board = yard.cells.Where(cell => cell.plantable && yard.tutorial?.steps.Contains(cell.index) != true
                 && cell.boundary.Any(point => new Vector2(point.x, point.z).magnitude < GateFieldCellMeters))
                 .OrderBy(cell => cell.boundary.Min(point => new Vector2(point.x, point.z).magnitude)).FirstOrDefault();
             Check(board != null, "a plantable field hex lies by the west gate");
@@ -208,6 +208,18 @@ namespace Torlavex.Play
 
         #region Filters
 
+        /// <summary>How near the origin a field hex's corner must lie for the gate shots, in metres.</summary>
+        internal const float GateFieldCellMeters = 30f;
+
+        /// <summary>A tap on the gear on a verb's button: the frame hex's gear on touch.</summary>
+        IEnumerator BodyGear(Verb verb)
+        {
+            string gear = verb.ToString().ToLowerInvariant() + "-filter-gear";
+            return TapInterface(playTouch ? InterfaceElementAny(e => e.name == gear && e.parent != null
+                    && (e.parent.ClassListContains("fr-cell") || e.parent is RoundButton))
+                : bootstrap.Interface.VerbButton(verb)?.Q(className: "verb-gear"), $"{verb}'s gear");
+        }
+
         /// <summary>
         /// For each verb it checks that a gear tap opens the menu without starting the tool. It
         /// then checks that the default is lit, that another choice applies and closes the menu,
@@ -224,14 +236,11 @@ namespace Torlavex.Play
             controller.Deselect();
             controller.SetCollectFilter("non-invasive");
             controller.SetRazeFilter("invasive");
-            // Waits up to 5 seconds for the court screen and its sights page; nothing is checked
-            // if the wait times out.
-            yield return WaitFor(() => hud.ActiveScreen == SiteScreen.Court
-                && hud.SightsPage != null
-                && hud.ActiveSubject.DockHtml.Contains("S seen", StringComparison.Ordinal)
-                && hud.DockNotice?.Contains("Collect - changes to remove the plants Invasive",
-                    StringComparison.Ordinal) != true
-                && (hud.Showing != null || !ReferenceEquals(hud.ActiveSubject, hud.Sights)), 5f);
+            // Waits up to 5 seconds for the site with no page over it and no Collect filter
+            // notice; nothing is checked if the wait times out.
+            yield return WaitFor(() => !hud.PageOpen
+                && controller.LastNotice?.Contains("Collect - changes to remove the plants Invasive",
+                    StringComparison.Ordinal) != true, 5f);
 
             // In 3D frame mode a hex is selected first, and the second opening uses HoldHex
             // instead of the gear.
@@ -250,6 +259,9 @@ namespace Torlavex.Play
             foreach (var (verb, prefix, fallback) in cases)
             {
                 var name = verb.ToString();
+                // A hold on the verb's frame hex, which opens its filter.
+                IEnumerator HoldHex() => HoldInterface(FrameCell("frame-" + name.ToLowerInvariant()),
+                    $"a hold on {name}", () => hud.FilterMenuOpen);
                 IEnumerator Open(bool hold) => hold ? HoldHex() : BodyGear(verb);
                 yield return Open(false);
                 Check(hud.FilterMenuOpen && hud.FilterMenuVerb == verb
