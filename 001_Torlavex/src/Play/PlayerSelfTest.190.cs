@@ -106,6 +106,16 @@ namespace Torlavex.Play
             }
             // An edge slide: one finger dragged along the band.
             IEnumerator slideVertical(int finger, Vector2 from, Vector2 to) => Drag(finger, from, to, 14);
+            // Films the edge step's card coming in when -gestureIntroFilm is given (film/), one
+            // frame per shot; otherwise just lets those frames pass.
+            IEnumerator OpenMapBesideBrowser()
+            {
+                for (int f = 0; f < GestureEdgeSettleFrames; f++)
+                    yield return film ? SaveWindow($"film/{layoutTag}-{hud.GestureIntroStepForTest}-{f:000}") : null;
+            }
+            // One empty touch frame, so the camera works out its edge bands for the screen now.
+            void refreshBands() => orbit.TouchFrameForTest(System.Array.Empty<Touch.TouchPoint>(), Time.unscaledTime, 0f,
+                new Rect(devOrigin.x, devOrigin.y, screenW, screenH));
             if (film) Directory.CreateDirectory(Path.Combine(CaptureDirectory, "film"));
 
             yield return new WaitForSecondsRealtime(GestureCaptureSettleSeconds);

@@ -127,11 +127,9 @@ namespace Torlavex.Play
             // The chime end to end.
             yield return HeardChime(controller, glint, viewSpot);
 
-            // A native species the catalogue offers that grows in this site's rain.
+            // A native species the site's catalogue offers.
             string species = new[] { "acacia-koa", "ilima", "pili" }
-                .FirstOrDefault(s => bootstrap.View.Catalog.TryGetValue(s, out var d) &&
-                                     ((JObject)d).Value<bool>("native") &&
-                                     ((JObject)d).Value<JObject>("bed_mult").Value<int>(bootstrap.View.Rain.Value<string>()) > 0);
+                .FirstOrDefault(s => controller.Catalog?.Get(s)?.Status() == "native");
             Check(species != null, "the catalog has a native tree or ground cover to plant");
             if (species == null) yield break;
             // Grants two seeds of the species so the plant order below has stock.
@@ -169,8 +167,8 @@ namespace Torlavex.Play
                 $"the glint plays at the volunteer ({glint.LastAt} against {nearby.Position})");
             Check(PlantGlint.Session.Greeted == greetedBefore + 1,
                 $"it counts for the session ({PlantGlint.Session.Greeted} of {5})");
-            // ForgetGone is polled as the wait's condition until it reports true.
-            yield return WaitFor(() => glint.ForgetGone(), 5f);
+            // Waits until the greeted volunteer no longer waits for a glint.
+            yield return WaitFor(() => !glint.WaitsFor(planted), 5f);
 
             PlantGlint.Measure = false;
 
