@@ -108,12 +108,12 @@ namespace Torlavex.Play
             // None of the engineering switches stays in the panel, and none are
             // listed among the restart rows' reasons.
             string[] movedOut = { "Ground bounce light", "Ambient occlusion", "Quality tier", "Sun shadows", "Separate cull passes", "Follow portrait", "Vertical sync", "Far land and sea" };
-            // A switch counts as stayed if a pull-out label starts with its name, or if
-            // RestartRowTooltip, given the name plus a full stop, returns text. A null delegate or
-            // a null result counts as empty.
+            // A switch counts as stayed if a pull-out label starts with its name, or if a restart
+            // row's tooltip lists the name plus a full stop among its reasons.
             var stayed = movedOut.Where(text =>
                 panel.Query<Label>().Where(l => l.text == text || l.text.StartsWith(text)).First() != null ||
-                (hud.RestartRowTooltip?.Invoke(text + ".") ?? string.Empty).Length > 0).ToList();
+                panel.Query<VisualElement>(className: "graphics-restart-row").ToList()
+                    .Any(row => row.tooltip?.Contains(text + ".") == true)).ToList();
             Check(stayed.Count == 0, "it holds none of the engineering switches, which are launch arguments now (" + string.Join(", ", stayed) + ")");
 
             // The wind switch turns off from the pull-out, pinning the wind, and

@@ -27,6 +27,9 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        /// <summary>Frames of the walk through the grass: half a second at 60 a second, 2 m.</summary>
+        internal const int GrassStreakFrames = 30;
+
         private IEnumerator GrassStreakTest()
         {
             StreakScope shot = new StreakScope { test = this };
