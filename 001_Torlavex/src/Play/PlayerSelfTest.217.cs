@@ -41,6 +41,9 @@ namespace Torlavex.Play
                 ("report", 21.36f, null, new Vector3(-164.95f, -7.82f, -2.75f)),
                 ("above", 23.27f, null, new Vector3(-166.77f, -8.33f, -7.42f)),
             };
+            // Orbits the camera's current target: yaw and pitch in degrees, distance in metres.
+            void Look(float yaw, float pitch, float distance) => bootstrap.CameraController.Frame(
+                bootstrap.CameraController.Target, distance, pitch * Mathf.Deg2Rad, yaw * Mathf.Deg2Rad);
             // Elements of a value-tuple array are variables, so each aim field can be filled in
             // place after the literal.
             views[0].aim = () => Look(148f, 10.54f, 1.2f);
