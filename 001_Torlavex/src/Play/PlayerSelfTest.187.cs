@@ -9,6 +9,7 @@ using System.Collections;
 using Newtonsoft.Json;
 using Torlavex.Globe;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.UIElements;
 using UnityEngine;
 
@@ -16,6 +17,28 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        /// <summary>The markers have stopped moving, and each of the two projects the globe data
+        /// holds has its dot.</summary>
+        private static bool PinsAtTheirPoints(GameDirector director, GlobeData.Project a, GlobeData.Project b, out string why)
+        {
+            var missing = new[] { a, b }.Where(p => director.Globe.Data.ProjectById(p.id) != null
+                && director.Interface.DotForTest(p.id) == null).Select(p => p.name).ToList();
+            why = !director.Interface.MarkersSettledForTest ? "the markers still move"
+                : missing.Count > 0 ? "no dot for " + string.Join(", ", missing) : null;
+            return why == null;
+        }
+
+        /// <summary>Both pins show apart from each other; a project the globe data lacks needs no pin.</summary>
+        private static bool MarkersSeparate(GameDirector director, GlobeData.Project a, GlobeData.Project b, out string why)
+        {
+            var pinA = director.Interface.PinForTest(a.id);
+            var pinB = director.Interface.PinForTest(b.id);
+            bool apart = pinA != null && Visible(pinA) && (director.Globe.Data.ProjectById(b.id) == null
+                || pinB != null && Visible(pinB) && !pinA.worldBound.Overlaps(pinB.worldBound));
+            why = apart ? null : $"{a.name} at {pinA?.worldBound}, {b.name} at {pinB?.worldBound}";
+            return apart;
+        }
+
         /// <summary>
         /// The how text is added to every check message, so that runs with different project lists
         /// can be told apart.
@@ -31,17 +54,16 @@ namespace Torlavex.Play
             // This is recorded before any clicking. If Soldera is not in the globe data, the walk
             // ends after checking that no Soldera pin exists.
             var started = director.Globe.Data.ProjectById(soldera.id) != null;
-            var input = director.GlobeInput;
 
             // Click the cluster marker until the two points' markers separate, up to five times.
             for (var pass = 0; pass < 5 && !MarkersSeparate(director, pacific, soldera, out _); pass++)
             {
                 // The markers are described again on every pass, because each click zooms the view
                 // and can regroup them.
-                var shown = director.Interface.DescribeMarkers();
-                // The marker to press is chosen from that description and from Pacific Flight's
-                // screen x position.
-                var clicked = ClickableMarker(shown, input.ToScreen(PacificFlight.Point).x);
+                var shown = string.Join(", ", new[] { pacific, soldera }.Select(p =>
+                    p.name + " under " + (director.Interface.GroupButtonForTest(p.id)?.text ?? "no cluster")));
+                // The marker to press is the cluster button standing for Pacific Flight's group.
+                var clicked = director.Interface.GroupButtonForTest(pacific.id);
                 if (clicked == null)
                 {
                     Check(false, how + ": a marker for " + shown + " shows on the planet view to click");
