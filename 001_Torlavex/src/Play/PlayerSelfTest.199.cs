@@ -100,6 +100,57 @@ namespace Torlavex.Play {
             // The scale post exists only when wanted and is destroyed at the end through the
             // null-conditional call.
             var post = ScalePost.Wanted ? ScalePost.Create(null) : null;
+            // Frames a hex and, with a capture directory, files a picture of it.
+            IEnumerator File(Torlavex.World.SiteData.Cell c) {
+                Frame(c, 30f);
+                yield return Frames(SwayMaskLayer);
+                if (CaptureDirectory != null) yield return SaveWindow($"ground-flower-sun-hex-{c.index}");
+            }
+            // The bark of the first tree on the hex nearest a point that the view gives a bark
+            // surface for, or null.
+            Torlavex.Vegetation.BarkSurface? BarkSurface(Vector3 point) {
+                var (x, z) = Torlavex.World.SiteFrame.FromUnity(point);
+                var near = bootstrap.Site.cells.OrderBy(c => (c.x - x) * (c.x - x) + (c.z - z) * (c.z - z)).FirstOrDefault();
+                if (near == null) return null;
+                foreach (var e in SiteRules.Entries(WorldCells.Hex(controller.World, near.index)).Where(e => e.Item1 == "tree"))
+                    if (view.BarkSurfaceOf((string)e.Item2["id"], out var bark)) return bark;
+                return null;
+            }
+            // How far the drawn element's yaw turns from the camera's bearing, in degrees.
+            float? ElementLightAngle(string cell, long n) =>
+                view.Decor.DrawnAt(cell, n) is { } drawn ? Mathf.DeltaAngle(drawn.yaw, lit) : null;
+            // Pictures the subject from the camera's bearing and from the far side, standing back
+            // to take in its bounds, and logs the bark it sits on and its light angle.
+            IEnumerator SunViews(string model, Bounds? bounds, Vector3 at, Torlavex.Vegetation.BarkSurface? bark, float? angle) {
+                float reach = bounds is Bounds b ? Mathf.Max(1f, b.size.magnitude * 2f) : 2f;
+                UnityEngine.Debug.Log($"SelfTest: sun views of {model} at {at}" + (bark.HasValue ? ", on bark" : "")
+                    + (angle is float a ? $", turned {a:0} degrees from the light" : ""));
+                foreach (var (side, yaw) in new[] { ("lit", lit), ("shade", lit + 180) }) {
+                    AimAt(at, reach, yaw * Mathf.Deg2Rad);
+                    yield return Frames(SwayMaskLayer);
+                    if (CaptureDirectory != null) yield return SaveWindow($"ground-flower-sun-{model}-{side}");
+                }
+            }
+            // Every version of a flower in one row along the sun line on the hex, 30 cm apart,
+            // pictured together and then taken away.
+            IEnumerator VersionSteps(string id, Torlavex.World.SiteData.Cell c, Vector3 line, Func<IEnumerator> settle) {
+                var placedNs = new List<long>();
+                for (int v = 0; v < view.Decor.FlowerVersions(id); v++) {
+                    var arg = new JObject { ["type"] = "decor.place", ["cell"] = c.index, ["item"] = id, ["palette"] = 0,
+                        ["x"] = -140 + Mathf.RoundToInt(line.x * 30 * v), ["z"] = 90 - Mathf.RoundToInt(line.z * 30 * v),
+                        ["yaw"] = (lit + 180) % 360 };
+                    if (v > 0) arg["variant"] = v;
+                    bool placed = controller.Submit(arg).Item1;
+                    Check(placed, $"{id} version {v} goes in the row ({controller.LastProblem})");
+                    if (!placed) continue;
+                    yield return settle();
+                    placedNs.Add(DecorOn(c).Max(item => item["n"].ToObject<long>()));
+                }
+                yield return File(c);
+                foreach (long n in placedNs)
+                    controller.Submit(new JObject { ["type"] = "decor.remove", ["cell"] = c.index, ["n"] = n });
+                yield return settle();
+            }
             // ToList reads the tree entries before the raze below, so their ids stay known for the
             // decay steps.
             var mine = new[] { soil4, soil3 }.SelectMany(c =>
