@@ -188,9 +188,22 @@ namespace UnityEngine.UIElements
             return new Vector2(Screen.width / scale, Screen.height / scale);
         }
 
+        // Layouts kept while a read-only pass (picking) runs; none is kept while measuring.
+        internal static Dictionary<VisualElement, Rect> s_LayoutCache;
+        static int s_Measuring;
+
         public Rect layout
         {
             get
+            {
+                if (s_LayoutCache == null || s_Measuring > 0) return ComputeLayout();
+                if (!s_LayoutCache.TryGetValue(this, out var known)) s_LayoutCache[this] = known = ComputeLayout();
+                return known;
+            }
+        }
+
+        Rect ComputeLayout()
+        {
             {
                 if (m_HierarchyParent == null)
                 {
@@ -231,13 +244,13 @@ namespace UnityEngine.UIElements
         Vector2 Intrinsic()
         {
             if (m_Measuring) return Vector2.zero;
-            m_Measuring = true;
+            m_Measuring = true; s_Measuring++;
             try
             {
                 var m = DoMeasure(float.NaN, MeasureMode.Undefined, float.NaN, MeasureMode.Undefined);
                 return new Vector2(float.IsNaN(m.x) ? 0 : m.x, float.IsNaN(m.y) ? 0 : m.y);
             }
-            finally { m_Measuring = false; }
+            finally { m_Measuring = false; s_Measuring--; }
         }
 
         public Rect contentRect

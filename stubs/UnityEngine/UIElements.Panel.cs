@@ -40,7 +40,15 @@ namespace UnityEngine.UIElements
         public float scaledPixelsPerPoint => settings != null ? settings.ScaleFactor() : 1f;
         public void Dispose() { All.Remove(this); }
 
-        public VisualElement Pick(Vector2 point) => PickIn(m_Root, AboveRoot(point), null);
+        public VisualElement Pick(Vector2 point) => Picking(() => PickIn(m_Root, AboveRoot(point), null));
+
+        // Picking changes nothing, so each element's layout is worked out once per pick.
+        static VisualElement Picking(System.Func<VisualElement> pick)
+        {
+            if (VisualElement.s_LayoutCache != null) return pick();
+            VisualElement.s_LayoutCache = new Dictionary<VisualElement, Rect>();
+            try { return pick(); } finally { VisualElement.s_LayoutCache = null; }
+        }
 
         // The point in the space of the root's parent, where PickIn starts.
         Vector2 AboveRoot(Vector2 point) => m_Root.hierarchy.parent is { } up ? up.WorldToLocal(point) : point;
@@ -48,7 +56,7 @@ namespace UnityEngine.UIElements
         public VisualElement PickAll(Vector2 point, List<VisualElement> picked)
         {
             picked?.Clear();
-            return PickIn(m_Root, AboveRoot(point), picked);
+            return Picking(() => PickIn(m_Root, AboveRoot(point), picked));
         }
 
         static VisualElement PickIn(VisualElement e, Vector2 point, List<VisualElement> all)
