@@ -41,6 +41,24 @@ namespace Torlavex.Play
             }
         }
 
+        // How far a cell lies behind the chosen one, along the tour's behind direction.
+        sealed class BehindCell
+        {
+            public SiteData.Cell cell;
+            public CaptureRun tour;
+
+            /// <summary>
+            /// Dot product of the offset from the chosen cell with tour.behind, whose y component
+            /// pairs with the cell's z. With behind (1, 0), a chosen cell at x 10 and a candidate
+            /// at x 13 gives 3, and negative results lie ahead. The result is in metres only if
+            /// behind has unit length.
+            /// </summary>
+            internal float Behind(SiteData.Cell c)
+            {
+                return (c.x - cell.x) * tour.behind.x + (c.z - cell.z) * tour.behind.y;
+            }
+        }
+
         /// <summary>
         /// Per-run capture context passed between the capture coroutines. The found spots start
         /// null and are filled in by the search callbacks.
@@ -325,7 +343,7 @@ namespace Torlavex.Play
             // Films a chicken from the first clear angle around her and logs how she stands on the ground.
             internal IEnumerator FilmChicken(int i, string name, float distance)
             {
-                ChickenShot shot = default(ChickenShot);
+                (float distance, Transform bird, Vector3 forward, float size) shot = default;
                 shot.distance = distance;
                 // Half a second of clock over 15 rendered frames lets the chicken move and settle
                 // before her transform is read.
@@ -336,13 +354,13 @@ namespace Torlavex.Play
                 shot.forward = Vector3.ProjectOnPlane(shot.bird.forward, Vector3.up).normalized;
                 shot.size = animals.Chickens[i].Look.Size;
                 // The 75° placement is the fallback when none of the tried angles is clear.
-                Vector3 from = ShotFrom(75f, ref shot);
+                Vector3 from = Sun(75f, shot.bird, shot.forward, shot.distance, shot.size);
                 // Angles are tried in this order and the first clear one wins.
                 foreach (float angle in new float[] { 75f, -75f, 120f, -120f, AdoptedChaseFov, -35f })
                 {
-                    if (ShotIsClear(ShotFrom(angle, ref shot), ref shot))
+                    if (Clear(Sun(angle, shot.bird, shot.forward, shot.distance, shot.size), shot.bird))
                     {
-                        from = ShotFrom(angle, ref shot);
+                        from = Sun(angle, shot.bird, shot.forward, shot.distance, shot.size);
                         break;
                     }
                 }
