@@ -113,7 +113,8 @@ namespace Torlavex.Play
             int channels;
             try
             {
-                yield return WaitFor(() => controller.IsSearching, 10f);
+                // The room's sound beds start once the sound is on.
+                yield return WaitFor(() => Ambience.Current?.Playing == true, 10f);
                 yield return new WaitForSecondsRealtime(4f);
                 // The buffer holds rate × 2 × 4 samples, for example 384000 at 48000 Hz, which is
                 // longer than the 0.6 s plus 2.2 s recorded.
@@ -139,7 +140,7 @@ namespace Torlavex.Play
             }
             // The chime's report is what it clears over the rest of the room's noise rather than an
             // absolute level: the loudest high sound after it against the loudest before it.
-            yield return WaitFor(() => !controller.IsSearching, 5f);
+            yield return WaitFor(() => Ambience.Current?.Playing != true, 5f);
             if (heard.Length == 0)
             {
                 // Unity's batchmode runs no audio thread, so nothing writes through a mix tap
