@@ -25,6 +25,42 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        /// <summary>Reads a flying camera against the ground, for FlightLevel.</summary>
+        private static class CameraRig
+        {
+            /// <summary>The eye's height, the ground under it, and the orbit target on the ground
+            /// plane (site x, z).</summary>
+            internal static void GroundAt(SiteCameraController camera, out float eye, out float ground, out Vector2 track)
+            {
+                Vector3 at = camera.transform.position;
+                var (x, z) = SiteFrame.FromUnity(at);
+                eye = at.y;
+                ground = camera.GroundY(x, z);
+                var (tx, tz) = SiteFrame.FromUnity(camera.Target);
+                track = new Vector2(tx, tz);
+            }
+
+            /// <summary>The ground this many metres ahead of the eye, along its flattened facing.</summary>
+            internal static float GroundAt(SiteCameraController camera, float ahead)
+            {
+                Vector3 facing = camera.transform.forward;
+                Vector3 at = camera.transform.position + new Vector3(facing.x, 0f, facing.z).normalized * ahead;
+                var (x, z) = SiteFrame.FromUnity(at);
+                return camera.GroundY(x, z);
+            }
+
+            /// <summary>How fast, in metres a second, the lift may lag behind rising land: the
+            /// drift along the azimuth per metre of focus height, at the speed camera time runs.</summary>
+            internal static float ClearanceRate(float azimuth, float focusHeight, float speed, Vector2 moved) =>
+                speed * Mathf.Abs(Vector2.Dot(moved, new Vector2(Mathf.Sin(azimuth), Mathf.Cos(azimuth))))
+                / Mathf.Max(1f, Mathf.Abs(focusHeight));
+
+            /// <summary>The closest approach to the land so far, forgiving a dip of up to step
+            /// while the lift catches up.</summary>
+            internal static void TightenLand(ref float tight, float height, float step) =>
+                tight = Mathf.Min(tight, height + step);
+        }
+
         /// <summary>
         /// Yields until the flight and the check are done, and reports either one Check or one
         /// Inconclusive. When trace is given and CaptureDirectory is set, it also writes the
@@ -68,7 +104,7 @@ namespace Torlavex.Play
                 CameraRig.GroundAt(camera, out var eye, out var ground, out var track);
                 // before is never reassigned, so track - before is the displacement since the
                 // start of the flight, not the movement in this frame.
-                var rate = CameraRig.ClearanceRate(camera.Azimuth, camera.FocusHeight, window.Speed, track - before);
+                var rate = CameraRig.ClearanceRate(camera.Yaw, camera.Target.y, window.Speed, track - before);
                 CameraRig.TightenLand(ref tight, eye - ground, rate * Time.deltaTime);
                 // sink is the largest single-frame drop, not the total drop. For example, eye
                 // 10.00 then 9.97 gives 0.03, which must stay under 0.05.

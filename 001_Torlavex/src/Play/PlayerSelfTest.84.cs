@@ -306,6 +306,8 @@ namespace Torlavex.Play
             public float FrameEnd => Elapsed + pending;
             public int Frames { get; private set; }
             public bool TooSlow { get; private set; }
+            // Camera seconds per wall-clock second so far.
+            public float Speed => wall > 0f ? Elapsed / wall : 1f;
             private readonly float began = Time.realtimeSinceStartup;
             private float pending = Mathf.Min(Time.unscaledDeltaTime, 0.05f);
 
