@@ -111,6 +111,9 @@ namespace Torlavex.Play
         }
         // The columns are the elements FrameClearBelow accepts, and the intersections are those
         // FrameClearIntersects accepts. The same element may fall in both lists.
+        // An element alone stands clear of every named shape; one that meets a shape lies inside it.
+        bool FrameClearBelow(Rect box) => !named.Any(n => box.Overlaps(n.box));
+        bool FrameClearIntersects(Rect box) => named.Any(n => box.Overlaps(n.box));
         var columns = found.Where(c => FrameClearBelow(c.box)).ToList();
         var intersections = found.Where(c => FrameClearIntersects(c.box)).ToList();
         var problems = new List<string>();
