@@ -1578,6 +1578,8 @@ namespace Torlavex.Play
         {
             playTouch = true;
             yield return TouchLayoutForTutorials();
+            // The taps need a touchscreen even when no -touchLayout brought one.
+            if (touchscreen == null) { touchscreen = InputSystem.AddDevice<Touchscreen>(); touchscreen.MakeCurrent(); }
             bool tablet = InterfaceLayout.Tablet;
             if (LaunchArguments.Has("-touchFenceCostTest")) yield return FenceCostTest();
             else if (LaunchArguments.Has("-touchRazeFullTest")) yield return RazeFullTest(true);
