@@ -1647,5 +1647,25 @@ namespace Torlavex.Play
             Debug.Log($"SelfTest: sweep: {seen.Count} controls; {sweepReacted} reacted, {sweepTooltipOnly} only showed a tooltip, {sweepGone} gone when reopened, {sweepSkipped} skipped, {sweepKnownCount} known, {sweepUnreachable} unreachable, {sweepNoReaction} without a reaction; {sweepTaps} taps ({sweepTapRetries} retried, {sweepTapsDropped} dropped).");
             Check(sweepFailures.Count == 0, $"every swept control reacts and keeps the site ({sweepFailures.Count}: {string.Join(" | ", sweepFailures.Take(8))})");
         }
+
+        /// <summary>The graphics test map reached from Dev, by taps under -touchLayout and clicks
+        /// otherwise: it loads with its panel, and the panel's buttons are large enough and stay in
+        /// the safe area.</summary>
+        IEnumerator GraphicsMapTest()
+        {
+            var hud = bootstrap.Interface;
+            bool touch = LaunchArguments.Value("-touchLayout") != null;
+            if (touch) { playTouch = true; yield return TouchLayoutForTutorials(); }
+            else { mouse ??= InputSystem.AddDevice<Mouse>(); mouse.MakeCurrent(); }
+            IGraphicsMap map = bootstrap;
+            yield return WaitFor(() => bootstrap.View?.World != null, LevelColourPlantElevation);
+            yield return OpenGraphicsMapFromDev(touch);
+            yield return WaitFor(() => map.OnMap && hud.GraphicsMapPanelShown, 90f);
+            yield return Frames(10);
+            Check(map.OnMap && hud.GraphicsMapPanelShown, "Dev › Graphics › Test maps › Graphics test map opens the map with its panel");
+            if (!map.OnMap) yield break;
+            CheckGraphicsMapButtons(touch ? "the touch layout" : "the desktop");
+            yield return SaveWindow("graphics-map-" + (touch ? "touch" : "desktop"));
+        }
     }
 }
