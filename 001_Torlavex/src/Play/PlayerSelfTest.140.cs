@@ -26,6 +26,36 @@ namespace Torlavex.Play
     {
         // ----- motion frames from the app's own camera -----
 
+        /// <summary>Real seconds between the sampler's frames: thirty a second.</summary>
+        const float SampleEvery = 1f / 30f;
+        /// <summary>How the sampler's frame times are written, whatever the device's culture.</summary>
+        const string FloatFormat = "0.0000";
+        static readonly System.Globalization.CultureInfo Numerals = System.Globalization.CultureInfo.InvariantCulture;
+
+        /// <summary>While running holds, renders the app's camera into the target every so many real
+        /// seconds, saves it, and reports the camera's position and the frame's unscaled time.</summary>
+        private IEnumerator CameraCaptureUntil(Func<RenderTexture> target, Func<bool> running, Action save, float every,
+            string name, Action<Vector3, float> sample)
+        {
+            var camera = bootstrap.CameraController.GetComponent<Camera>();
+            Debug.Log($"SelfTest: {name}: sampling the camera every {every:0.000} s.");
+            float next = 0f;
+            while (running())
+            {
+                if (Time.realtimeSinceStartup >= next)
+                {
+                    next = Time.realtimeSinceStartup + every;
+                    var was = camera.targetTexture;
+                    camera.targetTexture = target();
+                    camera.Render();
+                    camera.targetTexture = was;
+                    save();
+                    sample(camera.transform.position, Time.unscaledDeltaTime);
+                }
+                yield return null;
+            }
+        }
+
         /// <summary>Runs an action while a sampler records the app's camera into 640×360 frames, then writes
         /// the logged poses beside them.</summary>
         private IEnumerator Captured(string name, IEnumerator action, string folder)
@@ -40,6 +70,15 @@ namespace Torlavex.Play
             // Each sampled frame appends a row and then increments index, so index ends equal to
             // the row count that is logged at the end.
             StringBuilder poses = new StringBuilder("frame,x,y,z,unscaledDt\n");
+            // Reads the rendered frame and writes it as the picture of the row about to be logged.
+            void Save()
+            {
+                RenderTexture.active = target;
+                pixels.ReadPixels(new Rect(0f, 0f, 640f, 360f), 0, 0);
+                pixels.Apply();
+                RenderTexture.active = null;
+                File.WriteAllBytes(Path.Combine(folder, $"frame-{index:00000}.png"), pixels.EncodeToPNG());
+            }
             Coroutine sampler = StartCoroutine(CameraCaptureUntil(
                 () => target, () => running, () => Save(), SampleEvery, name,
                 (unscaled, dt) => { poses.Append($"{index},{unscaled.x},{unscaled.y},{unscaled.z},{dt.ToString(FloatFormat, Numerals)}\n"); ++index; }));
