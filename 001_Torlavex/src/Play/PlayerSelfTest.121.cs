@@ -471,5 +471,49 @@ namespace Torlavex.Play
                 yield return Frames(6);
             }
         }
+        /// <summary>Places an item (-decorRestItem, the bench by default) by click on a gentle, a steep and a rocky
+        /// slope near the open area, and checks that each rests as its ground asks.</summary>
+        IEnumerator DecorRestTest()
+        {
+            yield return WaitFor(() => bootstrap.View?.World != null && bootstrap.Interface != null && bootstrap.Controller != null, OfflineStartSeconds);
+            Check(bootstrap.Controller != null && bootstrap.View?.World != null, "the site and its interface loaded");
+            if (bootstrap.Controller == null || bootstrap.View?.World == null) yield break;
+            var open = OpenArea();
+            Check(open != null, "rest: found an open area");
+            if (open == null) yield break;
+            var steps = new DecorSteps
+            {
+                controller = bootstrap.Controller, owner = this, hud = bootstrap.Interface, decor = bootstrap.View.Decor,
+                camera = bootstrap.CameraController.GetComponent<Camera>(), used = new List<Vector2>(), on = true,
+                home = new Vector2(open.x, open.z),
+            };
+            string id = LaunchArguments.Value("-decorRestItem") ?? WalkInBenchId;
+            yield return SetAnimalsFrozen(true, "decor rest");
+            yield return steps.ToLook(true);
+            var slopes = new (string name, System.Func<Cell, float> near, System.Func<Vector2, bool> fits)[]
+            {
+                ("gentle", steps.HexDistance, steps.OnGentleSlope), ("steep", steps.SteepHexDistance, steps.OnSteepSlope),
+                ("rock", steps.RockHexDistance, steps.OnRockSlope),
+            };
+            foreach (var (name, near, fits) in slopes)
+            {
+                // Five points across each of the nearest hexes.
+                var points = bootstrap.Site.CellsByIndex.Values.OrderBy(near).Take(80)
+                    .SelectMany(c => new[] { (0f, 0f), (-.5f, 0f), (.5f, 0f), (0f, -.5f), (0f, .5f) }
+                        .Select(d => new Vector2(c.x + d.Item1, c.z + d.Item2)))
+                    .Where(fits);
+                var spot = steps.FirstClear(id, points, 1.5f);
+                Check(spot.HasValue, $"rest: a clear {name} slope for the {id} near the open area");
+                if (!spot.HasValue) continue;
+                steps.AimAt(spot.Value.x, spot.Value.y);
+                yield return Frames(4);
+                yield return steps.Place(id, spot.Value, $"the {id} on the {name} slope");
+                if (steps.placed is not { } item) continue;
+                steps.ExpectRest($"the {id} on the {name} slope", id, item);
+                yield return steps.RestPictures(name, item);
+            }
+            yield return steps.ToLook(false);
+            yield return SetAnimalsFrozen(false, "decor rest");
+        }
     }
 }

@@ -19,6 +19,36 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        /// <summary>The ground flowers (-groundFlowers, else every one in the catalog): their frame cost
+        /// with -groundFlowerCost N, else their look under the level colour, in the sun, and their wilt on bare soil.</summary>
+        IEnumerator GroundFlowerTest()
+        {
+            yield return WaitFor(() => bootstrap.View?.World != null && bootstrap.Interface != null && bootstrap.Controller != null, OfflineStartSeconds);
+            Check(bootstrap.Controller != null && bootstrap.View?.World != null, "the site and its interface loaded");
+            if (bootstrap.Controller == null || bootstrap.View?.World == null) yield break;
+            var flowers = LaunchArguments.Value("-groundFlowers")?.Split(',') ?? GroundFlowerIds().ToArray();
+            var cells = bootstrap.Site.CellsByIndex.Values.Where(c => c.plantable).ToList();
+            var soil4 = cells.FirstOrDefault(c => c.soil >= 4);
+            var soil3 = cells.FirstOrDefault(c => c.soil == 3);
+            var host = cells.FirstOrDefault(c => c.soil >= 4 && c != soil4);
+            var bare = cells.FirstOrDefault(c => c.soil >= 0 && c.soil < 3);
+            Check(flowers.Length > 0 && soil4 != null && soil3 != null && host != null && bare != null,
+                $"ground flowers: {flowers.Length} flowers, and the site has soil-4, soil-3 and bare hexes");
+            if (flowers.Length == 0 || soil4 == null || soil3 == null || host == null || bare == null) yield break;
+            yield return SetAnimalsFrozen(true, "ground flowers");
+            yield return StockFlowers(bootstrap.Controller);
+            Func<IEnumerator> settled = () => Settle(15f);
+            if (int.TryParse(LaunchArguments.Value("-groundFlowerCost"), out var count))
+                yield return GroundFlowerCost(count, flowers, soil4, settled);
+            else
+            {
+                yield return GroundFlowerLevelColour(flowers, soil4, settled);
+                yield return GroundFlowerSun(flowers, soil4, soil3, host, settled);
+                yield return GroundFlowerWilt(flowers, bare, settled, DecorOn, c => c.soil);
+            }
+            yield return SetAnimalsFrozen(false, "ground flowers");
+        }
+
         /// <summary>Razes a bare hex and plants the given flowers in a row across it. Each one must
         /// wilt on bare soil. The camera frames the row and holds while the flowers fade. Afterwards
         /// every flower must be gone and no longer stand for the rules. Raze All then runs again,

@@ -333,6 +333,48 @@ namespace Torlavex.Play
             }
         }
 
+        /// <summary>Drags an orchid up a map tree's bark (-orchidDragHost, kiawe by default) through its band on the first spot's side.</summary>
+        IEnumerator OrchidDragTest()
+        {
+            float deadline = Time.realtimeSinceStartup + OfflineStartSeconds;
+            while ((bootstrap.View?.World == null || bootstrap.Interface == null || bootstrap.Controller == null)
+                   && Time.realtimeSinceStartup < deadline) yield return null;
+            Check(bootstrap.Interface != null && bootstrap.View?.World != null, "the site and its interface loaded");
+            if (bootstrap.Interface == null || bootstrap.View?.World == null) yield break;
+            var controller = bootstrap.Controller;
+            var view = bootstrap.View;
+            var camera = bootstrap.CameraController.GetComponent<Camera>();
+            yield return SetAnimalsFrozen(true, "orchid drag");
+            yield return StockFlowers(controller);
+            string item = LaunchArguments.Value("-orchidSpecies")?.Split(',')[0] ?? OrchidIds[0];
+            string wood = LaunchArguments.Value("-orchidDragHost") ?? "kiawe";
+            var mapTree = MapTreeFor(wood, controller, bootstrap.Site, view);
+            BarkSurface bark = default;
+            bool barked = mapTree.HasValue && view.BarkSurfaceOf(mapTree.Value.treeId, out bark);
+            Check(barked, $"orchid drag: the map holds a {wood} with bark");
+            if (barked)
+            {
+                var (cell, tree) = mapTree.Value;
+                int facing = OrchidSpots[0].angle;
+                var band = controller.OrchidBandForTest(tree, facing, item);
+                Check(!band.Empty, $"orchid drag: the {wood} has a band at {facing} degrees ({band.Low} to {band.High} cm)");
+                if (!band.Empty && bark.Spot(facing, band.Low / 100f, out Vector3 low, out _))
+                {
+                    AimAt(low, 4f, 0.3f, facing * Mathf.Deg2Rad);
+                    yield return Frames(10);
+                    bootstrap.Interface.SetInterfaceHiddenForTest(false);
+                    controller.SetDecorMode(true);
+                    controller.ChooseDecor(item);
+                    bootstrap.Interface.CloseDecorCatalogueForTest();
+                    yield return Frames(10);
+                    yield return OrchidDragRing($"{item} on {tree}", cell.index, tree, bark, camera, facing,
+                        band.Low, band.High, band.HighWhy, band.Low, item, 0);
+                    controller.SetDecorMode(false);
+                }
+            }
+            yield return SetAnimalsFrozen(false, "orchid drag");
+        }
+
         /// <summary>The decor records of a hex in the view's world.</summary>
         static JArray DecorListAt(Torlavex.Live.WorldView view, string cell) =>
             Torlavex.Net.WorldCells.Hex(view.World, cell)?["decor"]?["items"] as JArray;

@@ -380,6 +380,47 @@ namespace Torlavex.Play
             yield return tap("decor-tile-" + item, "the item's tile, for " + what);
         }
 
+        /// <summary>Sets flowers in the open area and renders them from ever farther off, with their
+        /// dots and without: the dots must change only a few pixels, and must draw somewhere.</summary>
+        IEnumerator DecorFarDots()
+        {
+            yield return WaitFor(() => bootstrap.View?.World != null && bootstrap.Interface != null && bootstrap.Controller != null, OfflineStartSeconds);
+            Check(bootstrap.Controller != null && bootstrap.View?.World != null, "the site and its interface loaded");
+            if (bootstrap.Controller == null || bootstrap.View?.World == null) yield break;
+            var controller = bootstrap.Controller;
+            var open = OpenArea();
+            Check(open != null, "far dots: found an open area");
+            if (open == null) yield break;
+            yield return SetAnimalsFrozen(true, "far dots");
+            yield return StockFlowers(controller);
+            bootstrap.Interface.SetInterfaceHiddenForTest(true);
+            controller.Submit(new Newtonsoft.Json.Linq.JObject { ["type"] = "raze", ["cell"] = open.index, ["target"] = "all" }, null);
+            yield return Settle(15f);
+            var flowers = (LaunchArguments.Value("-groundFlowers")?.Split(',') ?? GroundFlowerIds().ToArray()).Take(3).ToArray();
+            for (int i = 0; i < flowers.Length; i++)
+            {
+                controller.Submit(new Newtonsoft.Json.Linq.JObject { ["type"] = "decor.place", ["cell"] = open.index, ["item"] = flowers[i],
+                    ["palette"] = 0, ["x"] = (i - 1) * 110, ["z"] = 0, ["yaw"] = 0 });
+                yield return Settle(15f);
+            }
+            var dots = DecorOn(open).Where(j => j["n"] != null)
+                .SelectMany(j => bootstrap.View.Decor.DotsOf(open.index, (long)j["n"])).Where(d => d != null).ToList();
+            Check(dots.Count > 0, $"far dots: the flowers set in hex {open.index} have dots ({dots.Count})");
+            if (dots.Count > 0)
+            {
+                var pass = new DecorFarPass { owner = this, camera = bootstrap.CameraController.GetComponent<Camera>(), dots = dots, saving = CaptureDirectory != null };
+                var at = Torlavex.World.SiteFrame.ToUnity(open.x, bootstrap.GroundY(open.x, open.z), open.z);
+                foreach (var metres in new[] { 30f, 60f, 120f })
+                {
+                    AimAt(at, metres, 0.35f, 0f);
+                    yield return pass.DecorFar($"{metres:0} m");
+                }
+                Check(pass.dotsDrew, "far dots: the dots draw at some distance");
+            }
+            bootstrap.Interface.SetInterfaceHiddenForTest(false);
+            yield return SetAnimalsFrozen(false, "far dots");
+        }
+
         // The camera rendered off screen at the frame's size and read back, saved as a
         // PNG under the given name where a capture directory is set.
         UnityEngine.Color32[] DecorFarFrame(Camera camera, string save)
