@@ -72,6 +72,57 @@ namespace Torlavex.Play
             Check(unplayed.Count == 0 && problem == "", "every " + group + " track plays at its level, one after another: " + string.Join(", ", played) + (unplayed.Count > 0 ? "; not heard: " + string.Join(", ", unplayed) : "") + problem);
         }
 
+        /// <summary>-musicTutorialTest: arriving at a tutorial's step 1 starts its opening, which plays its songs in
+        /// order once and then gives way to the hour's group; its win plays its own song until it ends.</summary>
+        private IEnumerator MusicTutorialTest()
+        {
+            var music = MusicPlayer.Current;
+            if (!MusicPlayer.Available || music == null)
+            {
+                Check(false, "-musicTutorialTest needs the music player with the game's list (Resources/Music/music.json)");
+                yield break;
+            }
+            var catalog = music.Catalog;
+            Check(catalog.tutorials.Count > 0, $"the music list has tutorial music ({catalog.tutorials.Count})");
+            foreach (var tutorial in catalog.tutorials)
+            {
+                var route = new MusicRoute(catalog);
+                var place = new MusicRoute.Place { site = "self-test", tutorial = tutorial.id, step = 1 };
+                var started = route.See(place);
+                if (tutorial.opening != null)
+                {
+                    Check(started && route.Opening == tutorial && !route.See(place),
+                        $"{tutorial.id}: arriving at step 1 starts its opening once");
+                    var heard = new List<string>();
+                    MusicCatalog.Track playing = null;
+                    // One turn more than the opening has songs, so a repeat would show.
+                    for (var turn = 0; turn <= tutorial.opening.tracks.Count && route.Group(9f, false, playing) == tutorial.opening; turn++)
+                    {
+                        playing = route.Pick(tutorial.opening);
+                        if (playing == null) break;
+                        route.Began(playing, tutorial.opening);
+                        heard.Add(playing.clip);
+                        route.Ended();
+                    }
+                    var wanted = tutorial.opening.tracks.Select(t => t.clip).ToList();
+                    Check(heard.SequenceEqual(wanted), $"{tutorial.id}: its opening plays its songs in order ({string.Join(", ", heard)}; wanted {string.Join(", ", wanted)})");
+                    Check(route.Group(9f, false) == catalog.GroupAt(9f),
+                        $"{tutorial.id}: after the opening the hour's group plays ({route.Group(9f, false)?.id})");
+                }
+                if (tutorial.win != null && tutorial.win.tracks.Count > 0)
+                {
+                    var win = route.StartWin(tutorial.id);
+                    Check(win == tutorial && route.Group(9f, false) == tutorial.win && route.Pick(tutorial.win) == tutorial.win.tracks[0],
+                        $"{tutorial.id}: its win plays its own song ({route.Group(9f, false)?.id})");
+                    route.Began(tutorial.win.tracks[0], tutorial.win);
+                    route.Ended();
+                    Check(route.WinOver == tutorial.id && route.Group(9f, false) == catalog.GroupAt(9f),
+                        $"{tutorial.id}: once the win's song ends, the hour's group plays again");
+                }
+                yield return null;
+            }
+        }
+
         /// <summary>-musicTest: at four hours of the game day the hour's group plays, the track heard plays on when
         /// the hour changes, and every group's tracks play in turn at their level; the mix is recorded at each hour
         /// (written as music/&lt;hh&gt;.wav in a -captureScreenshots run) and measured with and without the music;

@@ -125,6 +125,58 @@ namespace Torlavex.Play
                 $"{what}: one outline around the selection ({marks.OutlineEdges} edges)");
         }
 
+        // The selection marks of one hex and of a brush of hexes, and the glow's settings.
+        private IEnumerator HexGlowTest()
+        {
+            SiteController controller = bootstrap.Controller;
+            SiteData site = bootstrap.Site;
+            SelectionOverlay marks = bootstrap.SelectionMarks;
+            Check(controller != null && site != null && marks != null, "the site has its controller and selection marks");
+            if (controller == null || site == null || marks == null) yield break;
+            SiteData.Cell center = MiddleCell(site);
+            bootstrap.CameraController.Frame(SiteFrame.ToUnity(center.x, bootstrap.GroundY(center.x, center.z), center.z),
+                bootstrap.CameraController.Distance, bootstrap.CameraController.Pitch, bootstrap.CameraController.Yaw);
+            yield return Frames(30);
+            controller.SelectCell(center);
+            yield return Frames(10);
+            CheckMarks("one hex", 1);
+            foreach (var (name, atDesired) in HexGlowLegacy)
+                Check(Mathf.Abs(marks.MarkFloat(name) - atDesired) < 0.001f, $"hex glow: {name} is {atDesired} ({marks.MarkFloat(name)})");
+            var brush = HexSelection.Brush(center, 2, site).ToList();
+            controller.ApplySelection(brush.Select(c => c.index), SiteController.SelectOp.Replace);
+            yield return Frames(10);
+            CheckMarks($"{brush.Count} hexes", brush.Count);
+            controller.ClearSelection();
+            controller.SelectCell(null);
+            yield return Frames(2);
+        }
+
+        // A finger's tap on a hex selects that hex, with its marks.
+        private IEnumerator HexTouchTest()
+        {
+            SiteController controller = bootstrap.Controller;
+            SiteData site = bootstrap.Site;
+            Check(controller != null && site != null && bootstrap.SelectionMarks != null, "the site has its controller and selection marks");
+            if (controller == null || site == null || bootstrap.SelectionMarks == null) yield break;
+            SiteData.Cell center = MiddleCell(site);
+            bootstrap.CameraController.Frame(SiteFrame.ToUnity(center.x, bootstrap.GroundY(center.x, center.z), center.z),
+                bootstrap.CameraController.Distance, bootstrap.CameraController.Pitch, bootstrap.CameraController.Yaw);
+            yield return Frames(30);
+            var ring = HexSelection.Brush(center, 1, site).Where(HoverOnScreen).ToList();
+            Check(ring.Count >= 4, $"hex touch: at least 4 hexes around the middle hex are on screen ({ring.Count} around {center.index})");
+            if (ring.Count < 4) yield break;
+            foreach (SiteData.Cell cell in ring.Take(4))
+            {
+                yield return Tap(cell);
+                yield return Frames(10);
+                Check(ReferenceEquals(controller.SelectedCell, cell) || controller.Selection.Contains(cell.index),
+                    $"hex touch: the tap selects the hex under the finger ({cell.index}; selected {controller.SelectedCell?.index}, {controller.Selection.Count} in the selection)");
+                CheckMarks($"hex touch on {cell.index}", 1);
+            }
+            controller.SelectCell(null);
+            yield return Frames(2);
+        }
+
         // ---------------------------------------------------------------------
         // The hex under the mouse gets the hover ink. Move the mouse over the
         // hexes around the middle hex, click one to select it, and check the
