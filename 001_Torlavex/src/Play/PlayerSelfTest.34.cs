@@ -235,6 +235,14 @@ namespace Torlavex.Play
             ActionSpeed.Preference = speedAtStart;
         }
 
+        /// <summary>The desktop pass's actions: the action box of planted hexes, then mass plant
+        /// and mass delete.</summary>
+        IEnumerator ActionsTest()
+        {
+            yield return ActionBoxTest();
+            yield return MassActionsTest();
+        }
+
         /// <summary>Mass plant and mass delete on a touchscreen, the box drawn
         /// with a finger after a hold.</summary>
         IEnumerator TouchMassActions()

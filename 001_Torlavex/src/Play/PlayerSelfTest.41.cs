@@ -24,6 +24,29 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        /// <summary>Opens each of the site's dialogs in turn and checks that nothing outside it
+        /// (no overlay, label or badge) paints over the dialog layer.</summary>
+        private IEnumerator OverlaysUnderDialogsTest()
+        {
+            foreach (var (name, visit) in SiteDialogs())
+            {
+                var hud = bootstrap.Interface;
+                hud.CloseDialogsForTest();
+                yield return Frames(4);
+                dialogSkipped = false;
+                yield return visit();
+                if (dialogSkipped) continue;
+                yield return WaitFor(() => hud.TopDialogForTest != null, 5f);
+                yield return Frames(4);
+                Check(hud.TopDialogForTest != null, name + " opens a dialog");
+                if (hud.TopDialogForTest == null) continue;
+                var over = DrawnOverDialog(hud.InterfaceRoot);
+                Check(over.Count == 0, $"{name}: nothing draws over the dialog ({(over.Count == 0 ? "none" : string.Join(", ", over))})");
+            }
+            bootstrap.Interface.CloseDialogsForTest();
+            yield return Frames(6);
+        }
+
         /// <summary>
         /// True when the element draws something of its own: non-empty text, a background colour
         /// above 0.02 alpha, a background texture or vector image, or a visible top border. Only

@@ -81,6 +81,31 @@ namespace Torlavex.Play
             yield return Frames(6);
         }
 
+        /// <summary>The Seed Bank's Processing station: Process all sends the filled rows to the
+        /// bench, and the bank's processing list takes them.</summary>
+        IEnumerator ProcessAllTest()
+        {
+            var hud = bootstrap.Interface;
+            hud.OpenSeedBankForTest();
+            yield return Frames(10);
+            var tab = InterfaceElement(e => e is Button && e.ClassListContains("sb-station")
+                && e.Q<Label>(null, "sb-station-label")?.text?.StartsWith("Processing") == true);
+            Check(tab != null, "the Seed Bank has its Processing tab");
+            if (tab != null) yield return ClickInterface(tab);
+            yield return Frames(6);
+            var button = InterfaceElement(e => e.name == "seed-bank-process-all");
+            Check(button != null && button.enabledInHierarchy, "Process all is shown and enabled (fresh seeds on the bench)");
+            if (button == null || !button.enabledInHierarchy) yield break;
+            int before = (bootstrap.Controller.SeedBank?["processing"] as JArray)?.Count ?? 0;
+            yield return ClickInterface(button);
+            yield return WaitFor(() => ((bootstrap.Controller.SeedBank?["processing"] as JArray)?.Count ?? 0) > before, 10f);
+            int after = (bootstrap.Controller.SeedBank?["processing"] as JArray)?.Count ?? 0;
+            Check(after > before, $"Process all starts processing jobs ({before} → {after})");
+            yield return Frames(4);
+            Check(button.Q<Label>(null, "sb-process-label")?.text == "Processing…",
+                $"the button reads Processing… ({button.Q<Label>(null, "sb-process-label")?.text})");
+        }
+
         // The latest shown drawing of the mobile gazebo on this site: where its
         // walk is and the direction it faces, and its floor and roof.
         (Vector2 at, Vector2 facing, DecorWalk.Parts walk)? PlacedGazebo()

@@ -863,7 +863,7 @@ namespace Torlavex.Play
             }
             if (LaunchArguments.Has("-fenceDeleteTest"))
             {
-                yield return WithAnimalsFrozen("fence delete", FenceDeleteTest());
+                yield return WithAnimalsFrozen("fence delete", FenceRunDelete(false));
                 Finish();
                 yield break;
             }
