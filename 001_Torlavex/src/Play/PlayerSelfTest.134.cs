@@ -22,6 +22,33 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        /// <summary>On the backyard, a hex planted for the test is taken through Raze: armed,
+        /// cancelled, expired, confirmed, then planted again and cleared by Everything.</summary>
+        private IEnumerator RazeBackyardTest()
+        {
+            var controller = bootstrap.Controller;
+            touchscreen ??= InputSystem.AddDevice<Touchscreen>();
+            yield return WaitFor(() => bootstrap.View?.World != null && controller.Session?.Connected == true, 30f);
+            Check(bootstrap.siteId == "backyard", $"the test runs on the backyard (-site backyard; this is {bootstrap.siteId})");
+            Check(bootstrap.View?.World != null, "world snapshot received");
+            if (bootstrap.View?.World == null) yield break;
+            var hex = EmptyPlantableCells(1).FirstOrDefault();
+            Check(hex != null, "an empty plantable hex in the backyard");
+            if (hex == null) yield break;
+            bool Planted() => PlayerPlantsIn(hex.index) > 0;
+            IEnumerator Plant()
+            {
+                controller.DevAction(new Newtonsoft.Json.Linq.JObject { ["type"] = "debug.seed", ["species"] = "ilima", ["amount"] = 2 });
+                yield return WaitFor(() => controller.Session.Pending.Count == 0, 10f);
+                controller.Submit(new Newtonsoft.Json.Linq.JObject { ["type"] = "plant", ["cell"] = hex.index, ["species"] = "ilima", ["placement"] = "centered" }, null, true);
+                yield return WaitFor(Planted, 10f);
+            }
+            yield return Plant();
+            Check(Planted(), $"an ʻilima planted in {hex.index} to raze");
+            if (!Planted()) yield break;
+            yield return ArmedRazeSteps(hex, Planted, Plant);
+        }
+
         private IEnumerator AddSeedsCloses()
         {
             Hud hud = bootstrap.Interface;

@@ -25,6 +25,22 @@ namespace Torlavex.Play
     /// </summary>
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        /// <summary>Aunty's card brings the view back to her focus hexes from the far side of the
+        /// site.</summary>
+        private IEnumerator ComeBackTest()
+        {
+            var hud = bootstrap.Interface;
+            var site = bootstrap.Site;
+            yield return WaitFor(() => hud.FocusHexesForTest.Count > 0, 10f);
+            var cells = hud.FocusHexesForTest.Where(site.CellsByIndex.ContainsKey).Select(h => site.CellsByIndex[h]).ToList();
+            Check(cells.Count > 0, $"the guide has focus hexes to come back to ({cells.Count})");
+            if (cells.Count == 0) yield break;
+            float cx = cells.Average(c => c.x), cz = cells.Average(c => c.z);
+            var far = site.cells.OrderByDescending(c => (c.x - cx) * (c.x - cx) + (c.z - cz) * (c.z - cz)).First();
+            var away = SiteFrame.ToUnity(far.x, bootstrap.GroundY(far.x, far.z) + 4f, far.z);
+            yield return CoachCardReturnChecks("come back", cells, away, bootstrap.CameraController.Yaw);
+        }
+
         // Aunty's card brings the view back: framed away from the focus hexes, a click (a tap on touch)
         // on her card starts one move back to them, opens no menu and leaves the selection alone; her
         // menu button then opens her menu and its Close shuts it.

@@ -32,6 +32,27 @@ namespace Torlavex.Play
     // Drives the player through its features against real input.
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        /// <summary>The player kept behind another app from the start: the site loads hidden, runs
+        /// throttled, and lets go of the cap once it is in front again. Ends the run itself.</summary>
+        private IEnumerator HiddenTest()
+        {
+            Check(!Application.isBatchMode, "the hidden test needs a real window (gb.sh self-test with WINDOWED=1)");
+            if (Application.isBatchMode) { Finish(); yield break; }
+            Check(Application.runInBackground, "the player runs in the background");
+            yield return LoadWhileAway("the hidden site's load", () => bootstrap.View?.World != null && LoadingStatus.Step == null);
+            int frames = Time.frameCount;
+            float started = Time.realtimeSinceStartup;
+            yield return new WaitForSecondsRealtime(3f);
+            float rate = (Time.frameCount - frames) / (Time.realtimeSinceStartup - started);
+            Check(!Application.isFocused && FramePacing.Throttled && rate > 5f && rate < 26f,
+                $"hidden, the game keeps running at a low rate ({rate:0.0} fps, throttled {FramePacing.Throttled}, focused {Application.isFocused})");
+            MakeActive(AppPath);
+            yield return WaitFor(() => Application.isFocused, 15f);
+            yield return Frames(HudJobsStopAsksAbove);
+            Check(Application.isFocused && !FramePacing.Throttled, $"shown again, the frame cap ends (throttled {FramePacing.Throttled})");
+            Finish();
+        }
+
         UnityEngine.Vector3 targetAtFocusGain;
         UnityEngine.Vector3 targetAtFocusLoss;
         static Torlavex.Play.LoadingScreen startupScreen;

@@ -25,6 +25,30 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        /// <summary>A tree planted on an open hex: a click selects the hex, and the tree's line in
+        /// the plant listing picks it.</summary>
+        private IEnumerator PlantPickTest()
+        {
+            var controller = bootstrap.Controller;
+            mouse ??= UnityEngine.InputSystem.InputSystem.AddDevice<UnityEngine.InputSystem.Mouse>();
+            var cell = EmptyPlantableCells(1).FirstOrDefault();
+            Check(cell != null, "found an empty plantable hex");
+            if (cell == null) yield break;
+            controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = "koa", ["amount"] = 2 });
+            yield return WaitFor(() => controller.Session.Pending.Count == 0, 10f);
+            controller.Submit(new JObject { ["type"] = "plant", ["cell"] = cell.index, ["species"] = "koa", ["placement"] = "centered" }, null, true);
+            string Koa() => (string)SiteRules.Residents(Torlavex.Net.WorldCells.Hex(controller.World, cell.index))
+                .FirstOrDefault(p => (string)p["species"] == "koa" && (bool?)p["preExisting"] != true)?["id"];
+            yield return WaitFor(() => Koa() != null, 10f);
+            Check(Koa() != null, $"a koa planted in {cell.index}");
+            if (Koa() == null) yield break;
+            controller.Deselect();
+            yield return Click(ScreenOf(cell));
+            yield return Frames(5);
+            Check(controller.Selection.Contains(cell.index), $"a click selects the planted hex ({string.Join(",", controller.Selection)})");
+            yield return PickTreeLine(Koa());
+        }
+
         /// <summary>
         /// Taps Sit Down and checks that the selection survives it, allowing only for hexes a
         /// tutorial step removed during the tap.
