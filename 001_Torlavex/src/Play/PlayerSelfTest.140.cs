@@ -26,6 +26,36 @@ namespace Torlavex.Play
     {
         // ----- motion frames from the app's own camera -----
 
+        /// <summary>Real seconds between the sampler's frames: thirty a second.</summary>
+        const float SampleEvery = 1f / 30f;
+        /// <summary>How the sampler's frame times are written, whatever the device's culture.</summary>
+        const string FloatFormat = "0.0000";
+        static readonly System.Globalization.CultureInfo Numerals = System.Globalization.CultureInfo.InvariantCulture;
+
+        /// <summary>While running holds, renders the app's camera into the target every so many real
+        /// seconds, saves it, and reports the camera's position and the frame's unscaled time.</summary>
+        private IEnumerator CameraCaptureUntil(Func<RenderTexture> target, Func<bool> running, Action save, float every,
+            string name, Action<Vector3, float> sample)
+        {
+            var camera = bootstrap.CameraController.GetComponent<Camera>();
+            Debug.Log($"SelfTest: {name}: sampling the camera every {every:0.000} s.");
+            float next = 0f;
+            while (running())
+            {
+                if (Time.realtimeSinceStartup >= next)
+                {
+                    next = Time.realtimeSinceStartup + every;
+                    var was = camera.targetTexture;
+                    camera.targetTexture = target();
+                    camera.Render();
+                    camera.targetTexture = was;
+                    save();
+                    sample(camera.transform.position, Time.unscaledDeltaTime);
+                }
+                yield return null;
+            }
+        }
+
         /// <summary>Runs an action while a sampler records the app's camera into 640×360 frames, then writes
         /// the logged poses beside them.</summary>
         private IEnumerator Captured(string name, IEnumerator action, string folder)
@@ -40,14 +70,14 @@ namespace Torlavex.Play
             // Each sampled frame appends a row and then increments index, so index ends equal to
             // the row count that is logged at the end.
             StringBuilder poses = new StringBuilder("frame,x,y,z,unscaledDt\n");
-            // The target's pixels as the next numbered PNG in the folder.
+            // Reads the rendered frame and writes it as the picture of the row about to be logged.
             void Save()
             {
-                RenderTexture previous = RenderTexture.active;
                 RenderTexture.active = target;
                 pixels.ReadPixels(new Rect(0f, 0f, 640f, 360f), 0, 0);
-                RenderTexture.active = previous;
-                File.WriteAllBytes(Path.Combine(folder, $"{name}-{index:0000}.png"), pixels.EncodeToPNG());
+                pixels.Apply();
+                RenderTexture.active = null;
+                File.WriteAllBytes(Path.Combine(folder, $"frame-{index:00000}.png"), pixels.EncodeToPNG());
             }
             Coroutine sampler = StartCoroutine(CameraCaptureUntil(
                 () => target, () => running, () => Save(), SampleEvery, name,
@@ -62,32 +92,6 @@ namespace Torlavex.Play
             File.WriteAllText(Path.Combine(folder, "poses.csv"), poses.ToString());
             target.Release(); Destroy(pixels);
             Debug.Log($"SelfTest: saved {index} motion frames in {folder}.");
-        }
-
-        /// <summary>Seconds between motion samples: 0 samples every frame.</summary>
-        const float SampleEvery = 0f;
-        /// <summary>How the pose log writes its times: plain and culture-free.</summary>
-        const string FloatFormat = "0.#####";
-        static readonly System.Globalization.CultureInfo Numerals = System.Globalization.CultureInfo.InvariantCulture;
-
-        /// <summary>While running holds, renders the app's camera into the target every `every`
-        /// seconds of real time, saves it and logs the camera's position with the frame's
-        /// unscaled time.</summary>
-        private IEnumerator CameraCaptureUntil(Func<RenderTexture> target, Func<bool> running, Action save,
-            float every, string name, Action<Vector3, float> log)
-        {
-            Camera camera = bootstrap.CameraController.GetComponent<Camera>();
-            Debug.Log($"SelfTest: sampling the camera for {name}.");
-            while (running())
-            {
-                RenderTexture shown = camera.targetTexture;
-                camera.targetTexture = target();
-                camera.Render();
-                camera.targetTexture = shown;
-                save();
-                log(camera.transform.position, Time.unscaledDeltaTime);
-                yield return every > 0f ? new WaitForSecondsRealtime(every) : null;
-            }
         }
 
         // ----- Aunty's car goes home at the win -----
