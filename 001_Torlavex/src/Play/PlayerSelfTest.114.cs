@@ -287,6 +287,51 @@ namespace Torlavex.Play
             }
         }
 
+        /// <summary>-decorConnectTest: a wall set at a wall's free end joins it, leaving the pair two free ends and
+        /// showing the join's marks. With the value "off" snap counts as off and the steps are only logged.</summary>
+        IEnumerator DecorConnectTest()
+        {
+            yield return WaitFor(() => bootstrap.View?.World != null && bootstrap.Interface != null && bootstrap.Controller != null, OfflineStartSeconds);
+            Check(bootstrap.Controller != null && bootstrap.View?.World != null, "the site and its interface loaded");
+            if (bootstrap.Controller == null || bootstrap.View?.World == null) yield break;
+            var controller = bootstrap.Controller;
+            var open = OpenArea();
+            Check(open != null && Decor.Catalog.TryGetValue(ConnectWallId, out _) && DecorLooks.LookOf(ConnectWallId) != null,
+                $"decor connect: an open area, and the {ConnectWallId} has a catalog row and a look");
+            if (open == null || !Decor.Catalog.TryGetValue(ConnectWallId, out var entry) || DecorLooks.LookOf(ConnectWallId) == null) yield break;
+            var scope = new DecorConnect
+            {
+                snapOn = LaunchArguments.Value("-decorConnectTest") != "off", test = this, controller = controller,
+                walls = new List<DecorSnap.Piece>(), entry = entry, look = DecorLooks.LookOf(ConnectWallId),
+                marks = FindAnyObjectByType<DecorJoinMarks>(), decor = bootstrap.View.Decor,
+            };
+            yield return SetAnimalsFrozen(true, "decor connect");
+            controller.SetDecorMode(true);
+            controller.ChooseDecor(ConnectWallId, 0);
+            yield return Frames(10);
+            double x = open.x * 100d, z = open.z * 100d;
+            scope.Look(x, z, 15f, 0.9f);
+            yield return Frames(10);
+            yield return scope.Aim(x, z, 0);
+            yield return scope.Place("the first wall");
+            if (scope.walls.Count == 1)
+            {
+                var end = scope.EndOf(scope.walls[0], scope.walls[0].Yaw);
+                scope.Expect(end.HasValue, "the first wall has a free end along its turn");
+                if (end is { } free)
+                {
+                    yield return scope.Aim(free.X, free.Z, free.Angle);
+                    yield return scope.Place("the second wall, at the first's end");
+                    var ends = DecorSnap.FreeEnds(scope.walls).Count;
+                    scope.Expect(scope.walls.Count == 2 && ends == 2, $"the two walls join: {ends} free ends are left");
+                    scope.Expect(scope.JoinTicks() > 0, $"the join shows its marks ({scope.JoinTicks()} ticks)");
+                    yield return SaveWindow("decor-connect");
+                }
+            }
+            controller.SetDecorMode(false);
+            yield return SetAnimalsFrozen(false, "decor connect");
+        }
+
         sealed class DecorConnect
         {
             public bool snapOn;
