@@ -349,5 +349,51 @@ namespace Torlavex.Play
                 yield return owner.SaveWindow(name);
             }
         }
+        /// <summary>-orchidPlaceTest: an orchid aimed at each of the kiawe's bark spots (OrchidSpots) by pointer, or by
+        /// finger with -touchLayout phone or tablet, is placed on the kiawe there.</summary>
+        IEnumerator OrchidPlaceTest()
+        {
+            string layout = LaunchArguments.Value("-touchLayout");
+            bool touch = layout == "tablet" || layout == "phone";
+            mouse = InputSystem.AddDevice<Mouse>();
+            mouse.MakeCurrent();
+            if (touch)
+            {
+                touchscreen = InputSystem.AddDevice<Touchscreen>();
+                touchscreen.MakeCurrent();
+                InterfaceLayout.Force(layout == "tablet" ? InterfaceLayout.Kind.Tablet : InterfaceLayout.Kind.Phone);
+            }
+            yield return WaitFor(() => bootstrap.View?.World != null && bootstrap.Interface != null && bootstrap.Controller != null, OfflineStartSeconds);
+            Check(bootstrap.Controller != null && bootstrap.View?.World != null, "the site and its interface loaded");
+            if (bootstrap.Controller == null || bootstrap.View?.World == null) { if (touch) InterfaceLayout.Force(null); yield break; }
+            var controller = bootstrap.Controller;
+            var view = bootstrap.View;
+            yield return SetAnimalsFrozen(true, "decor");
+            var steps = new DecorSteps
+            {
+                controller = controller, owner = this, hud = bootstrap.Interface, decor = view.Decor, view = view,
+                camera = bootstrap.CameraController.GetComponent<Camera>(), used = new System.Collections.Generic.List<Vector2>(), touch = touch,
+            };
+            var tree = MapTreeFor("kiawe", controller, bootstrap.Site, view);
+            BarkSurface bark = default;
+            bool found = tree.HasValue && view.BarkSurfaceOf(tree.Value.treeId, out bark)
+                && view.PlantExtent(tree.Value.treeId, null, out steps.kiaweFoot, out steps.kiaweHeight, out _);
+            Check(found, "orchid place: the map holds a kiawe with bark");
+            if (found)
+            {
+                (steps.kiawe, steps.kiaweId) = tree.Value;
+                yield return StockFlowers(controller);
+                controller.SetDecorMode(true);
+                controller.ChooseDecor(LaunchArguments.Value("-orchidSpecies")?.Split(',')[0] ?? OrchidIds[0]);
+                bootstrap.CameraController.Frame(steps.kiaweFoot + Vector3.up * steps.kiaweHeight * 0.45f, LevelColourPlantElevation, 0.1f, CloseLookDown);
+                yield return Frames(20);
+                foreach (var (angle, d) in OrchidSpots)
+                    if (bark.Spot(angle, d, out Vector3 point, out _))
+                        yield return steps.PlaceOrchidAt(point, $"bark at {angle} degrees, {d:0.0} m up");
+                    else Check(false, $"orchid place: the kiawe's bark has a spot at {angle} degrees, {d:0.0} m up");
+                controller.SetDecorMode(false);
+            }
+            yield return steps.EndDecor();
+        }
     }
 }
