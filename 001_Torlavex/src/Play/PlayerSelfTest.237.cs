@@ -29,6 +29,36 @@ namespace Torlavex.Play
         /// Yields frames while it works, so the checks run across real frames and authority
         /// refreshes; a failed precondition ends the coroutine early with yield break.
         /// </summary>
+        /// <summary>-jobLinesTest: a fertilize job's count shows on its verb button, and every job line and count
+        /// label stays inside the window.</summary>
+        private IEnumerator JobLinesTest()
+        {
+            var controller = bootstrap.Controller;
+            var hud = bootstrap.Interface;
+            var site = bootstrap.Site;
+            Check(controller != null && hud != null && site != null, "the site and its interface loaded");
+            if (controller == null || hud == null || site == null) yield break;
+            if (controller.CancelAllJobs() > 0) yield return WaitFor(() => controller.Jobs.Handles.Count == 0, 10f);
+            var cells = site.ProjectCells.Where(c => c.plantable).Take(6).Select(c => c.index).ToList();
+            var job = cells.Count > 0 ? controller.StartJob(JobVerb.Fertilize, cells) : null;
+            Check(job != null, $"job lines: a fertilize job starts on {cells.Count} hexes");
+            if (job == null) yield break;
+            yield return Frames(20);
+            var loop = hud.LoopOf(Verb.Fertilize);
+            var count = hud.VerbButton(Verb.Fertilize)?.Q<Label>(null, "verb-count");
+            Check(loop is { Busy: true } && loop.Total == job.Total && count != null && count.text.EndsWith($"/{job.Total}"),
+                $"job lines: the Fertilize button counts its job ({count?.text}, {job.Total} items)");
+            var window = new Rect(0f, 0f, Screen.width / hud.Panel.scale, Screen.height / hud.Panel.scale);
+            var outside = hud.InterfaceRoot.Query<Label>().ToList()
+                .Where(l => IsShown(l) && (l.ClassListContains("verb-count") || l.ClassListContains("job-line"))
+                    && (l.worldBound.xMin < window.xMin - 1f || l.worldBound.xMax > window.xMax + 1f))
+                .Select(l => $"\"{l.text}\" at {l.worldBound}").ToList();
+            Check(outside.Count == 0, $"job lines: every job line and count stays in the window ({string.Join("; ", outside)})");
+            yield return Snapshot("job-lines");
+            controller.CancelAllJobs();
+            yield return WaitFor(() => controller.Jobs.Handles.Count == 0, 10f);
+        }
+
         private IEnumerator QueueTest()
         {
             // Size of the large selection, and also the item total the big collect and the
