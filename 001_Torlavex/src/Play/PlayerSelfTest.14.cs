@@ -27,6 +27,63 @@ namespace Torlavex.Play
     /// </summary>
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        /// <summary>The site's mapped trees that fall, nearest the centre first, as shift cases.</summary>
+        private List<ShiftCase> MappedShiftCases(int count)
+        {
+            var world = bootstrap.Controller.World;
+            return ActionJobs.OrderByDistance(bootstrap.Site.cells.Where(c => c.canopies != null && c.canopies.Count > 0), 0, 0)
+                .SelectMany(c => SiteRules.Entries(WorldCells.Hex(world, c.index))
+                    .Where(e => e.Kind == "tree" && (bool?)e.Plant["preExisting"] == true && e.Plant["canopyIds"] is JArray
+                        && DeadTreeView.Fells((string)e.Plant["species"], (int?)e.Plant["growth"] ?? 1))
+                    .Select(e => new ShiftCase
+                    {
+                        name = $"mapped-{(string)e.Plant["species"]}-{c.index}", species = (string)e.Plant["species"],
+                        plantId = (string)e.Plant["id"], cell = c, mapped = true,
+                        canopies = e.Plant["canopyIds"].Select(id => (string)id).ToList()
+                    }))
+                .Take(count).ToList();
+        }
+
+        /// <summary>How a fall moves on a still camera: mapped trees, and trees planted for the test
+        /// (-fallShiftPlant species or cell:species, comma-separated), razed one by one.</summary>
+        private IEnumerator FallShiftTest()
+        {
+            var controller = bootstrap.Controller;
+            mouse ??= UnityEngine.InputSystem.InputSystem.AddDevice<UnityEngine.InputSystem.Mouse>();
+            var cases = MappedShiftCases(3);
+            var wanted = (LaunchArguments.Value("-fallShiftPlant") ?? "").Split(',').Select(s => s.Trim()).Where(s => s.Length > 0)
+                .Select(s => s.Split(':')).Select(p => p.Length == 2 ? (p[1], p[0]) : (p[0], (string)null))
+                .Where(w => controller.Catalog.Has(w.Item1)).ToList();
+            yield return PlantForShift(wanted, cases, controller, bootstrap.Site, controller.Catalog);
+            Check(cases.Count > 0, $"trees to fell ({string.Join(", ", cases.Select(c => c.name))})");
+            var csv = new StringBuilder();
+            string folder = LaunchArguments.Has("-selfTestCaptures") && !Application.isBatchMode
+                ? Path.Combine(Application.temporaryCachePath, $"fall-shift-{System.Diagnostics.Process.GetCurrentProcess().Id}") : null;
+            foreach (var c in cases)
+                yield return ShiftOne(c, csv, folder);
+            Debug.Log("SelfTest: fall shift:\n" + csv);
+            if (folder != null) { Directory.CreateDirectory(folder); File.WriteAllText(Path.Combine(folder, "shift.csv"), csv.ToString()); }
+        }
+
+        /// <summary>The frame times around a mapped tree's fall: two seconds before the raze's Yes
+        /// against the fall's first fifteen.</summary>
+        private IEnumerator FallTrueTest()
+        {
+            mouse ??= UnityEngine.InputSystem.InputSystem.AddDevice<UnityEngine.InputSystem.Mouse>();
+            var c = MappedShiftCases(1).FirstOrDefault();
+            Check(c.cell != null, "a mapped tree that falls");
+            if (c.cell == null) yield break;
+            yield return AskToRaze(c.cell, c.plantId);
+            using var fallFrames = new FallFrames();
+            StartCoroutine(fallFrames.Run());
+            yield return new WaitForSecondsRealtime(2.5f);
+            fallFrames.Mark();
+            yield return ClickRazeYes(c.name);
+            yield return new WaitForSecondsRealtime(15.5f);
+            fallFrames.Stop();
+            FallFramesCheck(fallFrames, c.cell.index, false);
+        }
+
         /// <summary>
         /// Plants the wanted factors in up to three rounds, each one retrying what the
         /// round before missed. Whatever still did not take is reported as not grown
