@@ -301,6 +301,34 @@ namespace Torlavex.Play
             controller.Deselect();
         }
 
+        /// <summary>A fence run across four open hexes loses its second post to Delete, and fencing
+        /// the run's first three hexes again mends the gap.</summary>
+        IEnumerator FenceMendTest()
+        {
+            var controller = bootstrap.Controller;
+            controller.Deselect();
+            var area = OpenArea();
+            var run = area == null ? null : OpenPath(area, 4, new HashSet<string>());
+            Check(run != null, "fence mend: four open hexes in a row for a fence run");
+            if (run == null) yield break;
+            yield return OrchardFence(run, "the fence to mend");
+            Check(run.All(controller.IsPost), $"fence mend: the run stands ({run.Count(controller.IsPost)} posts on {run.Count} hexes)");
+            if (!controller.IsPost(run[1])) yield break;
+            FrameOver(bootstrap.Site.CellsByIndex[run[1]], 60f);
+            yield return Frames(20);
+            controller.ApplySelection(new List<string> { run[1] }, SiteController.SelectOp.Replace, true);
+            yield return Frames(5);
+            yield return Act(ToolButton(Verb.Delete), "Delete, on the run's second post", true);
+            yield return WaitFor(() => !controller.IsPost(run[1]), 20f);
+            Check(!controller.IsPost(run[1]) && controller.IsPost(run[0]) && controller.IsPost(run[2]),
+                $"fence mend: Delete takes the second post alone ({string.Join(",", run.Where(controller.IsPost))} stand)");
+            controller.Deselect();
+            yield return OrchardFence(run.Take(3).ToList(), "the mend across the gap");
+            yield return WaitFor(() => run.All(controller.IsPost), 20f);
+            Check(run.All(controller.IsPost), $"fence mend: fencing across the gap mends the run ({string.Join(",", run.Where(controller.IsPost))} of {string.Join(",", run)}; problem \"{controller.LastProblem}\")");
+            controller.Deselect();
+        }
+
         void FrameOver(SiteData.Cell cell, float distance)
         {
             // The camera aims at a point 4 units above the ground height at the cell's x and z.
