@@ -88,6 +88,34 @@ namespace Torlavex.Play
         }
 
         /// <summary>
+        /// -decorPlinthTest walk: a plinth placed near the camera is a seat, and a walk up to it lets the rest take it.
+        /// </summary>
+        private IEnumerator DecorPlinthWalkTest()
+        {
+            yield return RestStart();
+            if (bootstrap.View?.World == null) yield break;
+            var rest = (RestSit)bootstrap.Interface.Rest;
+            Check(rest != null, "the camera can sit (RestSit)");
+            if (rest == null) yield break;
+            yield return SetAnimalsFrozen(true, "decor plinth");
+            Seat plinth = null;
+            yield return PlaceSeat(PlinthId, 20, new HashSet<string>(), found => plinth = found);
+            Check(plinth != null, "the placed plinth is a seat");
+            if (plinth != null)
+            {
+                var closest = float.PositiveInfinity;
+                CameraWindow walk = null;
+                yield return WalkUp(plinth, 380, 7f, (found, window) => { closest = found; walk = window; });
+                var verdict = $"a walk reaches the plinth (closest {closest:0.00} m, near {rest.Near?.Id ?? "none"}; {walk})";
+                if (!ReferenceEquals(rest.Near, plinth) && (walk?.TooSlow ?? false)) Inconclusive(verdict, walk.Why);
+                else Check(ReferenceEquals(rest.Near, plinth), verdict);
+            }
+            yield return SetAnimalsFrozen(false, "decor plinth");
+            restTouch = false;
+            if (LaunchArguments.Value("-touchLayout") != null) InterfaceLayout.Force(null);
+        }
+
+        /// <summary>
         /// -restTest: walk the site's rest spots — the backyard's lanai seats, or seats placed on the cells nearest the camera — and sit on each.
         /// </summary>
         private IEnumerator RestTest()
