@@ -235,6 +235,14 @@ namespace Torlavex.Play
             ActionSpeed.Preference = speedAtStart;
         }
 
+        /// <summary>The desktop pass's actions: the action box of planted hexes, then mass plant
+        /// and mass delete.</summary>
+        IEnumerator ActionsTest()
+        {
+            yield return ActionBoxTest();
+            yield return MassActionsTest();
+        }
+
         /// <summary>Mass plant and mass delete on a touchscreen, the box drawn
         /// with a finger after a hold.</summary>
         IEnumerator TouchMassActions()
@@ -290,6 +298,34 @@ namespace Torlavex.Play
             Check(posts.All(id => !controller.IsPost(id)),
                 $"mass delete: the run's posts are gone ({string.Join(",", posts.Where(controller.IsPost))} left)");
             yield return Snapshot(touch ? "mass-touch-delete" : "mass-delete");
+            controller.Deselect();
+        }
+
+        /// <summary>A fence run across four open hexes loses its second post to Delete, and fencing
+        /// the run's first three hexes again mends the gap.</summary>
+        IEnumerator FenceMendTest()
+        {
+            var controller = bootstrap.Controller;
+            controller.Deselect();
+            var area = OpenArea();
+            var run = area == null ? null : OpenPath(area, 4, new HashSet<string>());
+            Check(run != null, "fence mend: four open hexes in a row for a fence run");
+            if (run == null) yield break;
+            yield return OrchardFence(run, "the fence to mend");
+            Check(run.All(controller.IsPost), $"fence mend: the run stands ({run.Count(controller.IsPost)} posts on {run.Count} hexes)");
+            if (!controller.IsPost(run[1])) yield break;
+            FrameOver(bootstrap.Site.CellsByIndex[run[1]], 60f);
+            yield return Frames(20);
+            controller.ApplySelection(new List<string> { run[1] }, SiteController.SelectOp.Replace, true);
+            yield return Frames(5);
+            yield return Act(ToolButton(Verb.Delete), "Delete, on the run's second post", true);
+            yield return WaitFor(() => !controller.IsPost(run[1]), 20f);
+            Check(!controller.IsPost(run[1]) && controller.IsPost(run[0]) && controller.IsPost(run[2]),
+                $"fence mend: Delete takes the second post alone ({string.Join(",", run.Where(controller.IsPost))} stand)");
+            controller.Deselect();
+            yield return OrchardFence(run.Take(3).ToList(), "the mend across the gap");
+            yield return WaitFor(() => run.All(controller.IsPost), 20f);
+            Check(run.All(controller.IsPost), $"fence mend: fencing across the gap mends the run ({string.Join(",", run.Where(controller.IsPost))} of {string.Join(",", run)}; problem \"{controller.LastProblem}\")");
             controller.Deselect();
         }
 
