@@ -29,6 +29,39 @@ namespace Torlavex.Play
     /// <summary>The player self-test: the tutorial's highlight checks, and the orchard helpers the scenarios play with.</summary>
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        /// <summary>The orchard's tutorial played through its helpers, in play order: wood from the
+        /// board's trees, the area fenced, the start hex razed, flags on the plan map, the first
+        /// block's zones planted and mowed, then the win.</summary>
+        private IEnumerator TutorialOrchardTest()
+        {
+            var controller = this.bootstrap.Controller;
+            var site = this.bootstrap.Site;
+            var board = site.tutorial;
+            var cells = site.CellsByIndex;
+            if (this.mouse == null) this.mouse = UnityEngine.InputSystem.InputSystem.AddDevice<UnityEngine.InputSystem.Mouse>();
+            if (this.keyboard == null) this.keyboard = UnityEngine.InputSystem.InputSystem.AddDevice<UnityEngine.InputSystem.Keyboard>();
+            yield return WaitFor(() => controller.Tutorial != null, 20f);
+            this.Check(controller.Tutorial != null && controller.DeveloperToolsEnabled,
+                "the orchard's tutorial runs, with developer actions (step " + controller.Tutorial?.Step + ")");
+            if (controller.Tutorial == null || !controller.DeveloperToolsEnabled) yield break;
+            foreach (var id in board.woodTrees.Where(cells.ContainsKey))
+                yield return this.OrchardRazeForWood(cells[id], "the fence's wood");
+            yield return this.OrchardFence(board.area.Concat(board.area.Take(1)).ToList(), "the orchard's fence");
+            if (board.startHex != null && cells.TryGetValue(board.startHex, out var start))
+                yield return this.OrchardRazeAll(start, "the start hex");
+            var zones = site.planZones?.First ?? new List<PlanZone>();
+            this.Check(zones.Count > 0, "the orchard has first-block planting zones (" + zones.Count + ")");
+            if (zones.Count > 0) yield return this.OrchardPlaceFlags(zones[0]);
+            int ShortOf(PlanZone zone) => (zone.need ?? 0) - zone.hexes.Count(h => TutorialGuide.HoldsPlayerPlant(controller.World, h));
+            foreach (var zone in zones)
+                yield return this.OrchardPlantZone(zone, ShortOf);
+            yield return this.OrchardMow(zones);
+            yield return this.OrchardEndWalk("the orchard's end");
+            yield return WaitFor(() => controller.Tutorial == null || controller.Tutorial.Won, 30f);
+            this.Check(controller.Tutorial == null || controller.Tutorial.Won,
+                "the orchard's tutorial is won (step " + controller.Tutorial?.Step + ", zones short " + string.Join(", ", zones.Select(ShortOf)) + ")");
+        }
+
         bool razeQuestionCaptured;
 
         /// <summary>The tutorial's highlights, played out on the backyard: the verb, the pouch and the bank carry what

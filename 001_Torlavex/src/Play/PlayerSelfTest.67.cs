@@ -30,6 +30,38 @@ namespace Torlavex.Play
     /// </summary>
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        /// <summary>Soldera's tutorial played through its helpers, in play order: the tray, the first
+        /// gold patch planted and fenced, its plants grown safe and its fence taken down (step 7),
+        /// the second patch fenced, the kiawe razed for wood, then the win.</summary>
+        IEnumerator TutorialSolderaTest()
+        {
+            SiteController controller = bootstrap.Controller;
+            SiteData.TutorialData board = bootstrap.Site.tutorial;
+            var cells = bootstrap.Site.CellsByIndex;
+            mouse ??= UnityEngine.InputSystem.InputSystem.AddDevice<UnityEngine.InputSystem.Mouse>();
+            keyboard ??= UnityEngine.InputSystem.InputSystem.AddDevice<UnityEngine.InputSystem.Keyboard>();
+            yield return WaitFor(() => controller.Tutorial != null, 20f);
+            Check(controller.Tutorial is { IsSoldera: true } && controller.DeveloperToolsEnabled,
+                $"Soldera's tutorial runs, with developer actions (step {controller.Tutorial?.Step})");
+            if (controller.Tutorial is not { IsSoldera: true } || !controller.DeveloperToolsEnabled) yield break;
+            yield return SolderaTrayChecks("the start");
+            List<List<SiteData.Cell>> patches = (board.goal.patches ?? new string[0][])
+                .Select(p => p.Where(cells.ContainsKey).Select(h => cells[h]).ToList()).ToList();
+            Check(patches.Count >= 2 && patches.All(p => p.Count > 0), $"Soldera has two gold patches ({patches.Count})");
+            if (patches.Count < 2 || patches.Any(p => p.Count == 0)) yield break;
+            List<SiteData.Cell> first = patches[0];
+            yield return FramePatch(first);
+            for (int i = 0; i < first.Count; i++) yield return SolderaPlant(first[i], i);
+            yield return OrchardFence(first.Concat(first.Take(1)).Select(c => c.index).ToList(), "the first gold patch");
+            yield return SecondFenceAsked(() => FirstFenceComesDown(first), patches[1]);
+            yield return SecondFencePress();
+            yield return OrchardFence(patches[1].Concat(patches[1].Take(1)).Select(c => c.index).ToList(), "the second gold patch");
+            List<SiteData.Cell> kiawe = board.kiawe.Where(k => cells.ContainsKey(k.cell)).Select(k => cells[k.cell]).ToList();
+            yield return RazeKiawe(kiawe, board, () => controller.Tutorial == null || controller.Tutorial.Won);
+            yield return WaitFor(() => controller.Tutorial == null || controller.Tutorial.Won, 30f);
+            Check(controller.Tutorial == null || controller.Tutorial.Won, $"Soldera's tutorial is won (step {controller.Tutorial?.Step})");
+        }
+
         double seedCountdownRise;
 
         bool secondPressSeen;
