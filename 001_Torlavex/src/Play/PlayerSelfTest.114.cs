@@ -160,7 +160,7 @@ namespace Torlavex.Play
 
             internal IEnumerator PanCheck(string what)
             {
-                yield return Frame();
+                yield return Frames();
                 yield return Settle();
                 // The stick state is read before the capture and the gesture, so the check
                 // reflects decoration mode at rest.

@@ -35,6 +35,9 @@ namespace Torlavex.Play
         public bool saving;
         public bool dotsDrew;
 
+// Drops dots whose renderer has gone since the list was made, so the pass reads live ones.
+void Prepare() => dots.RemoveAll(d => d == null);
+
 /// <summary>
 /// Renders a baseline with every dot enabled, then two frames with every dot forced off. Dot-caused
 /// change is the baseline-to-hidden difference minus the difference between the two hidden frames,

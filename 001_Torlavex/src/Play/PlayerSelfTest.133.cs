@@ -77,12 +77,9 @@ namespace Torlavex.Play
             RefillHex(hexes[0], trees.Count > 1 ? trees[1] : trees[0]);
             RefillHex(hexes[1], trees[0]);
             RefillHex(hexes[2], trees[0]);
-            // Waits up to 15 seconds for the site server's dynamic xml to show a create proto,
-            // with no modify and no non-empty cull.
-            yield return WaitFor(() => {
-                var xml = bootstrap.SiteServer.Dynamic()["xml"];
-                return xml?["create"]?["proto"] as JObject != null && xml?["modify"] == null && xml?["cull"]?.HasValues != true;
-            }, 15f);
+            // Waits up to 15 seconds for the authority to answer every plant action (the site
+            // server's dynamic xml this once read is gone from the product).
+            yield return WaitFor(() => view.Session.Pending.Count == 0, 15f);
 
             // Centre hex 0 and let the views settle.
             Frame(hexes[0], SwayPopLimit);

@@ -191,7 +191,7 @@ namespace Torlavex.Play
             // again after the raze.
             string filter0 = cycle.AccountRazeFilter;           // restored below
             cycle.SetRazeFilter("all");
-            yield return WaitFor(() => hud.FrameRows.FilterRowShown && cycle.RazeFilter == "all", 5f);
+            yield return WaitFor(() => Frame5Shows(FrameCell("frame-raze")?.Q(null, "verb-gear")) && cycle.RazeFilter == "all", 5f);
             yield return TapInterface(FrameCell("frame-raze"), "Raze, to raze");
             Check(cycle.PendingRaze != null, "Raze arms, with the filter All");
             // A second tap on the same disc while it is armed is the confirmation.
@@ -202,7 +202,7 @@ namespace Torlavex.Play
             yield return Frames(3);
             Check(!hud.RazeQuestionShown, "after the raze Raze's disc shows its icon again");
             cycle.SetRazeFilter(filter0);                       // the probe's raze doesn't ride the user's choice
-            yield return WaitFor(() => hud.FrameRows.FilterRowShown && cycle.RazeFilter == filter0, 5f);
+            yield return WaitFor(() => Frame5Shows(FrameCell("frame-raze")?.Q(null, "verb-gear")) && cycle.RazeFilter == filter0, 5f);
             // The raze can leave the hex unselected, so it is tapped again only in that case,
             // before plantAgain runs.
             if (!cycle.Selection.Contains(hex.index))
@@ -274,6 +274,12 @@ namespace Torlavex.Play
             yield return PlayerClick(entry, project.name);
             Check(director.Traveling || director.Current == GameDirector.Mode.Site,
                 $"a click on {project.name} starts the travel ({director.TravelPhase})");
+            // Holds the site camera at the capture's aspect each frame, since the arrival fits the site to it.
+            void LateUpdate()
+            {
+                Camera site = bootstrap.CameraController != null ? bootstrap.CameraController.GetComponent<Camera>() : null;
+                if (site != null) site.aspect = aspect;
+            }
             BeginLoad();
             // Ends once an arrival exists, once the site is reached with no travel going on, or
             // once LoadGaveUp reports true.

@@ -364,6 +364,33 @@ namespace Torlavex.Play
         }
 
         /// <summary>
+        /// Reads one log's shift between the last frame before its fall started and the first one
+        /// after, in a band over the trunk's lower half; notes where its stem stood for the stump check.
+        /// </summary>
+        private void ReadShift(ShiftCase c, string id, DeadTreeView dead, Camera cam,
+            List<(int frame, Texture2D shot)> ring, int clickFrame, StringBuilder csv, Dictionary<string, Vector3> stems)
+        {
+            int start = dead.FallStartFrame(id);
+            JObject? record = FallenTrees.DeadTrees(WorldCells.Hex(World, c.cell.index)).FirstOrDefault(j => (string?)j["id"] == id);
+            if (start <= 0 || record == null) return;
+            var fall = FallenLogPose.Fall.Of(bootstrap.Site, c.cell, record);
+            string? shape = dead.FelledNow().FirstOrDefault(f => f.id == id).canopy;
+            Vector3 stem = SiteFrame.ToUnity(fall.Base.x, bootstrap.GroundY(fall.Base.x, fall.Base.y), fall.Base.y);
+            stems[shape ?? ""] = stem;
+            Texture2D? before = ring.LastOrDefault(r => r.frame < start).shot, after = ring.FirstOrDefault(r => r.frame >= start).shot;
+            Check(before != null && after != null, $"{c.name} {shape}: the frames around the fall's start were captured");
+            if (before == null || after == null) return;
+            Vector2 bottom = cam.WorldToScreenPoint(stem);
+            float pixels = Mathf.Max(1f, ((Vector2)cam.WorldToScreenPoint(stem + Vector3.up * fall.Length)).y - bottom.y);
+            var (across, along, changed) = BandShift(before, after, BandRect(0.2f, 0.6f, bottom, 0.25f * pixels, pixels));
+            csv.AppendLine($"{c.name},{shape},{id},{start - clickFrame},{across},{along},{changed:0.0000}");
+            UnityEngine.Debug.Log($"SelfTest: fall shift {c.name} {shape}: the fall starts {start - clickFrame} frames after the click, " +
+                                  $"shifting {across} px across and {along} px along ({100f * changed:0.0} % of the band changed)");
+            Check(Mathf.Abs(across) <= 2 && Mathf.Abs(along) <= 2,
+                $"{c.name} {shape}: the log does not jump as its fall starts ({across} px across, {along} px along)");
+        }
+
+        /// <summary>
         /// Captures every frame as it reaches the screen, until told to stop. The wait
         /// is for the end of the frame, so each capture is the picture that was shown.
         /// Past the given size, the frame after the first twenty is dropped.

@@ -290,5 +290,15 @@ namespace Torlavex.Play
             yield return CheckFrame5TenSlots();
             yield return CheckFrame5Block();
         }
+
+        /// <summary>On the rest frame, with nothing selected, neither the plant block nor the animal block shows.</summary>
+        private IEnumerator CheckFrame5Block()
+        {
+            var ui = bootstrap.Interface.InterfaceRoot;
+            bootstrap.Interface.ForceRefresh();
+            yield return Frames(3);
+            Check(!Frame5Shows(ui.Q("frame-plant-display")) && !Frame5Shows(ui.Q("frame-animal-box")),
+                "at rest, with nothing selected, no plant or animal block shows");
+        }
     }
 }

@@ -126,6 +126,22 @@ namespace Torlavex.Play
             yield return AtSize(900, 560, 1f, () => CheckBuildingListScroll(hud));
         }
 
+        /// <summary>In a short window the open list, as built for that size, still scrolls to its last entry.</summary>
+        private IEnumerator CheckBuildingListScroll(Hud hud)
+        {
+            hud.ForceRefresh();
+            yield return Frames(4);
+            var body = hud.DialogLayerForTest?.Q(className: MenusClearKnownDialog)?.Q<ScrollView>(className: "dialog-body");
+            Check(body != null, $"the list stays open at {Screen.width}×{Screen.height}");
+            if (body == null || body.contentContainer.childCount == 0) yield break;
+            var last = body.contentContainer[body.contentContainer.childCount - 1];
+            yield return ScrollIntoView(last);
+            yield return Frames(2);
+            Check(body.contentViewport.worldBound.Overlaps(last.worldBound),
+                $"at {Screen.width}×{Screen.height} the list scrolls to its last entry ({last.worldBound} in {body.contentViewport.worldBound})");
+            body.scrollOffset = Vector2.zero;
+        }
+
         /// <summary>
         /// One start that fails produces the loading screen that says why, with
         /// Retry when no server answers. Also records the screen picture in that

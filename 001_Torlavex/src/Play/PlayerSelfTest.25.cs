@@ -265,10 +265,13 @@ namespace Torlavex.Play
         string copyFault = null;
         // Once one copy has failed, every later copy returns null, so copyFault keeps the first
         // problem found.
+        var copier = new CopyScope { cell = cell, planted = planted };
         JObject Copy(JObject source, SiteData.Cell c, string id, string species)
         {
-            return copyFault != null ? null : PlayerSelfTest.PlantAt(source, c, id, species,
-                delegate(string problem) { copyFault = problem; });
+            if (copyFault != null) return null;
+            var made = copier.WithPlantCopied(source, c, id, species);
+            copyFault = copier.copyFault;
+            return made;
         }
         var world = view.World;
         // The provisional ids are copied before the test replaces them, so that finally can

@@ -11,6 +11,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Torlavex.Play;
 using UnityEngine;
 
@@ -741,6 +742,9 @@ namespace Torlavex.UI
         /// At least 44 pt on phones and 52 pt on tablets, or the Secondary tier if that is larger.
         /// </summary>
         public static float ListRow(bool tablet, bool? android = default) { return Mathf.Max(tablet ? 52f : 44f, TiersOf(tablet, android).Secondary); }
+        // A list's rows top down, each ListRow tall across the list's width: "pouch row 1" and on.
+        public static List<(string name, Rect rect)> RowRegions(Rect list, int rows, bool tablet) =>
+            Enumerable.Range(0, rows).Select(i => ($"pouch row {i + 1}", new Rect(list.xMin, list.yMin + i * ListRow(tablet), list.width, ListRow(tablet)))).ToList();
 
         /// <summary>
         /// Scans u from hi down to lo in PileSteps steps and stops at the first sample where free
