@@ -369,7 +369,7 @@ namespace Torlavex.Play
                 .FirstOrDefault(box => box != null && InterfaceOverflow.IsVisible(box)) ?? root;
             // Keeps the overlaps InterfaceOverlap.Find reports under the anchor, minus any where
             // InSeedBank holds for either element; the message names the first four.
-            var overlaps = InterfaceOverlap.Find(anchor).Where(overlap => !InSeedBank(overlap.A) && !InSeedBank(overlap.B)).ToList();
+            var overlaps = InterfaceOverlap.Find(anchor).Where(overlap => !UiFonts.InSeedBank(overlap.A.Element) && !UiFonts.InSeedBank(overlap.B.Element)).ToList();
             Check(overlaps.Count == 0, $"{when}: nothing in the Seed Bank overlaps ({string.Join(" | ", overlaps.Take(4))})");
         }
 

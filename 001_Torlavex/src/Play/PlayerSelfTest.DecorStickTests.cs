@@ -68,9 +68,9 @@ namespace Torlavex.Play
             {
                 // Both drags share this shot; zone is an x bound in pixels, and a drag start
                 // counts as inside the stick's zone only when its x is below it.
-                var shot = new bih
+                var shot = new FieldPan
                 {
-                    yub = this,
+                    scope = new DecorTour { test = test, controller = controller, hud = hud, touch = touch, view = view, stick = stick, stickScreen = stickScreen },
                     orbit = test.bootstrap.CameraController,
                     reach = WallStartMeters * stick.RingPixels,
                     zone = stickScreen.x * CloseLookDown,
@@ -82,19 +82,19 @@ namespace Torlavex.Play
                     yield return ysu("frame-decor-tool-place", "Place");
                 controller.ChooseDecor(WalkInBenchId, 0);
                 FrameSpot(spot.x, spot.z, 20f, Array.Empty<Vector2>());
-                yield return shot.yud();
+                yield return shot.Settle();
                 yield return PlayerSelfTest.SettleShort();
 
                 // A failed Check does not end the coroutine; the pattern match on the next line
                 // ends it when no spot was found, so nothing after it runs without a ghost spot.
-                test.Check(shot.yuf().HasValue, $"the stick's zone has field for the ghost, clear of the thumb at {StickPlace()}");
-                if (!(shot.yuf() is { } ghost0)) yield break;
+                test.Check(shot.FreeSpot().HasValue, $"the stick's zone has field for the ghost, clear of the thumb at {StickPlace()}");
+                if (!(shot.FreeSpot() is { } ghost0)) yield break;
                 yield return ysi(ghost0, "the ghost's place in the stick's zone", quick: true);
                 // Four frames pass before GhostSpot() is read, because the check takes GhostSpot() having a
                 // value as the sign that the tap placed the ghost.
                 yield return PlayerSelfTest.Frames(4);
                 test.Check(GhostSpot().HasValue, $"a tap in the stick's zone puts the ghost there ({ghost0})");
-                yield return shot.yug("place-high");
+                yield return shot.PanCheck("place-high");
 
                 // While the colour strip is open no stick shows at all.
                 if (LayoutPlaced())
@@ -117,10 +117,10 @@ namespace Torlavex.Play
                     yield return ysm();
                 }
 
-                yield return shot.yud();
-                // The ghost is tapped again only when yud finds a spot after the push; if none is
+                yield return shot.Settle();
+                // The ghost is tapped again only when FreeSpot finds a spot after the push; if none is
                 // found, the drag below uses wherever GhostSpot() reports the ghost.
-                if (shot.yuf() is { } ghost1)
+                if (shot.FreeSpot() is { } ghost1)
                 {
                     yield return ysi(ghost1, "the ghost's place in the stick's zone, after the push", quick: true);
                     yield return PlayerSelfTest.Frames(4);
@@ -132,21 +132,21 @@ namespace Torlavex.Play
                 {
                     // The drag starts at the ghost's world position turned into a screen point by
                     // ysb.
-                    var drag = new bii { yui = shot, from = ScreenOf(ghost.x, ghost.y) };
-                    // Each of the four offsets is mapped through drag.yuj, kept only if GroundAt
-                    // accepts it, and the lowest by yuh is taken; if none pass, FirstOrDefault
+                    var drag = new ShortStroke { pan = shot, from = ScreenOf(ghost.x, ghost.y) };
+                    // Each of the four offsets is mapped through drag.Along, kept only if GroundAt
+                    // accepts it, and the lowest by Side is taken; if none pass, FirstOrDefault
                     // yields Vector2.zero, which ready treats as no target.
                     var toward = new[] { new Vector2(WallStartMeters, 0.6f), new Vector2(-0.8f, 0.6f), new Vector2(WallStartMeters, -0.6f), new Vector2(-0.8f, -0.6f) }
-                        .Select(drag.yuj).Where(GroundAt).OrderBy(drag.yui.yuh).FirstOrDefault();
+                        .Select(drag.Along).Where(GroundAt).OrderBy(drag.pan.Side).FirstOrDefault();
                     // The drag runs only when it starts left of the zone bound, its start is
                     // accepted by GroundAt and a target was found.
-                    var ready = drag.from.x < drag.yui.zone && GroundAt(drag.from) && toward != Vector2.zero;
-                    test.Check(ready, $"the ghost stands on the field in the stick's zone, with field to drag it to ({drag.from}, the zone to {drag.yui.zone:0} px; to {toward})");
+                    var ready = drag.from.x < drag.pan.zone && GroundAt(drag.from) && toward != Vector2.zero;
+                    test.Check(ready, $"the ghost stands on the field in the stick's zone, with field to drag it to ({drag.from}, the zone to {drag.pan.zone:0} px; to {toward})");
                     if (ready)
                     {
                         // A fresh touch id keeps this drag apart from the earlier taps.
                         int fling = test.NextInterfaceTouch();
-                        var cameraAtStart = drag.yui.yuc();
+                        var cameraAtStart = drag.pan.Ground();
                         var sawStick = false;
                         yield return test.TouchEvent(fling, drag.from, TouchPhase.Began);
                         // The eight Moved events land at fractions i/8 of the way, the fourth at
@@ -164,7 +164,7 @@ namespace Torlavex.Play
                         // With no ghost read back, offFinger is infinite and ghostMoved is 0, so
                         // both parts of the check fail rather than throw.
                         var offFinger = landed is { } at ? Vector2.Distance(ScreenOf(at.x, at.y), toward) : float.PositiveInfinity;
-                        var cameraFar = Vector2.Distance(drag.yui.yuc(), cameraAtStart);
+                        var cameraFar = Vector2.Distance(drag.pan.Ground(), cameraAtStart);
                         var ghostMoved = landed is { } to ? Vector2.Distance(to, ghost) : 0f;
                         Debug.Log($"SelfTest: decor stick, place-high: a drag from the ghost at {drag.from} to {toward} {(sawStick ? "took the stick" : "was not the stick's")}; the ghost moved {ghostMoved:0.00} m and stands {offFinger:0} px from the finger; the camera moved {cameraFar:0.00} m");
                         // Passing needs no stick, a ghost moved over 0.2 m and ending within half
@@ -198,23 +198,23 @@ namespace Torlavex.Play
                 yield return test.QuickTap(ScreenOf(onX, onZ));
                 test.Check(controller.DecorSelected == benchId, $"a tap selects the bench ({controller.DecorSelected})");
                 yield return ysu("frame-decor-move", "Move");
-                yield return shot.yud();
+                yield return shot.Settle();
 
                 // Move: the same drag on the picked-up bench moves the bench, and the camera stands still.
-                var move = new bij { yuk = shot, from = ScreenOf(onX, onZ) };
+                var move = new FullStroke { pan = shot, from = ScreenOf(onX, onZ) };
                 // The same offsets are tried in a different order, and the first one GroundAt accepts
                 // is taken, with no ranking.
                 var away = new[] { new Vector2(-0.8f, 0.6f), new Vector2(WallStartMeters, 0.6f), new Vector2(-0.8f, -0.6f), new Vector2(WallStartMeters, -0.6f) }
-                    .Select(move.yul).FirstOrDefault(GroundAt);
+                    .Select(move.Along).FirstOrDefault(GroundAt);
                 var holds = controller.DecorHoldsAt(move.from);
                 // armed also requires DecorMoving and DecorHoldsAt at the start point, so the drag
                 // begins on a bench that is actually picked up.
-                var armed = controller.DecorMoving && move.from.x < move.yuk.zone && holds && away != Vector2.zero;
-                test.Check(armed, $"Move picks the bench up in the stick's zone, with field to drag it to (moving {controller.DecorMoving}; at {move.from}, the zone to {move.yuk.zone:0} px, on the moving items {holds}; to {away})");
+                var armed = controller.DecorMoving && move.from.x < move.pan.zone && holds && away != Vector2.zero;
+                test.Check(armed, $"Move picks the bench up in the stick's zone, with field to drag it to (moving {controller.DecorMoving}; at {move.from}, the zone to {move.pan.zone:0} px, on the moving items {holds}; to {away})");
                 if (armed)
                 {
                     int fling = test.NextInterfaceTouch();
-                    var cameraAtStart = move.yuk.yuc();
+                    var cameraAtStart = move.pan.Ground();
                     var sawStick = false;
                     yield return test.TouchEvent(fling, move.from, TouchPhase.Began);
                     for (int i = 1; i <= 8; i++)
@@ -225,7 +225,7 @@ namespace Torlavex.Play
                     yield return PlayerSelfTest.Frames(4);
                     yield return test.TouchEvent(fling, away, TouchPhase.Ended);
                     yield return PlayerSelfTest.Frames(6);
-                    var cameraFar = Vector2.Distance(move.yuk.yuc(), cameraAtStart);
+                    var cameraFar = Vector2.Distance(move.pan.Ground(), cameraAtStart);
                     var refusal = controller.DecorMoveRefusal;
                     // If Move is still active after the drag, it is confirmed with Place when
                     // there is no refusal and with Cancel otherwise, so the test always leaves
@@ -255,14 +255,14 @@ namespace Torlavex.Play
                 // the bench's current id.
                 if (controller.DecorSelected is { } reselected)
                     benchId = reselected;
-                yield return shot.yug("edit-high");
+                yield return shot.PanCheck("edit-high");
                 test.Check(controller.DecorSelected == benchId, $"the pan keeps the bench selected ({controller.DecorSelected})");
                 // The camera is framed on the spot half a metre above the ground before the closer
                 // shots are taken.
                 shot.orbit.Frame(SiteFrame.ToUnity(spot.x, test.bootstrap.GroundY(spot.x, spot.z) + 0.5f, spot.z), 3f, 0.04f, CloseLookDown);
-                yield return shot.yug("edit-eye");
+                yield return shot.PanCheck("edit-eye");
                 yield return ysu("frame-decor-tool-place", "Place");
-                yield return shot.yug("place-eye");
+                yield return shot.PanCheck("place-eye");
             }
 
             /// <summary>Checks that the finger's spot is on the field and not under the interface, then taps it.</summary>

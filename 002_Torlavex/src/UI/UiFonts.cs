@@ -406,7 +406,7 @@ namespace Torlavex.UI
             return false;
         }
 
-        private static bool InSeedBank(VisualElement element)
+        internal static bool InSeedBank(VisualElement element)
         {
             // Starts at the parent, so the dialog element itself is not counted.
             for (var at = element.parent; at != null; at = at.parent)
