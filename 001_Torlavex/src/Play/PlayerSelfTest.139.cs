@@ -278,14 +278,13 @@ namespace Torlavex.Play
             yield return CheckServerReport(client, screenshotId, "screenshot", $"Self-test panel screenshot ({layout})", layout,
                 (picture, body) =>
                 {
-                    // The yaw must lie within 0.1° of -17.6°. The device platform must equal
-                    // client.Platform, or be empty when that is null.
+                    // The yaw must lie within 0.1° of -17.6°. The report carries the platform and
+                    // the device model as FeedbackMetadata writes them.
                     Check(PlayerSelfTest.YawWithin(PlayerSelfTest.NumAt(body["playerYaw"]), -17.6f, 0.1f),
                         $"the report's camera notebook carries the scene's own north (-17.6°, {body["playerYaw"]}°)");
-                    Check(body["device"]?.Type == JTokenType.Object
-                        && body["device"].Value<string>("platform") == (client.Platform ?? "")
-                        && body["device"].Value<string>("elementId") == hud.DeviceElementId,
-                        $"the report's device notebook carries the platform and element id ({body["device"]})");
+                    Check((string)body["platform"] == Application.platform.ToString()
+                        && (string)body["device"] == SystemInfo.deviceModel,
+                        $"the report's device notebook carries the platform and device ({body["platform"]}, {body["device"]})");
                 });
             yield return Press(FrameCell("frame-record"), "the capture panel's Record");
             yield return WaitFor(() => ClipRecorder.Recording, 3f);
