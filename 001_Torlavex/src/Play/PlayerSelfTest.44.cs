@@ -116,6 +116,75 @@ namespace Torlavex.Play
         }
 
         /// <summary>
+        /// -decorWalkInTest [ids]: each walk-in shell (the gazebo and the hale by default) placed near the camera is
+        /// walked into with the forward key, from 4 m out on a side whose straight way in keeps clear of its walls.
+        /// </summary>
+        private IEnumerator DecorWalkInTest()
+        {
+            yield return RestStart();
+            if (bootstrap.View?.World == null) yield break;
+            var controller = bootstrap.Controller;
+            var decor = bootstrap.View.Decor;
+            SiteCameraController camera = bootstrap.CameraController;
+            yield return SetAnimalsFrozen(true, "walk-in");
+            var used = new HashSet<string>();
+            foreach (var id in LaunchArguments.Value("-decorWalkInTest")?.Split(',') ?? new[] { "gazebo", "hale" })
+            {
+                (float tx, float tz) = SiteFrame.FromUnity(camera.Target);
+                DecorWalk.Parts parts = null;
+                // The nearest unused cell that takes it, as PlaceSeat does.
+                foreach (var cell in bootstrap.Site.cells.Where(c => !used.Contains(c.index))
+                             .OrderBy(c => (c.x - tx) * (c.x - tx) + (c.z - tz) * (c.z - tz)).Take(RibbonPerfCount))
+                {
+                    var piece = new JObject { ["type"] = "decor.place", ["cell"] = cell.index, ["item"] = id, ["palette"] = 0, ["x"] = 0, ["z"] = 0, ["yaw"] = 0 };
+                    if (!controller.Submit(piece, null, true).sent) continue;
+                    used.Add(cell.index);
+                    yield return Settle(15f);
+                    yield return Frames(10);
+                    var placed = DecorOn(cell).LastOrDefault(i => (string)i["item"] == id);
+                    if (placed != null) parts = decor.WalkOf(cell.index, (long)placed["n"]);
+                    break;
+                }
+                Check(parts?.Floor != null, $"walk-in: the {id} placed near the camera has a floor to walk on");
+                if (parts?.Floor == null) continue;
+                // The floor's own blocker shares its ring; every other ring is a wall.
+                var walls = parts.Obstacles.Where(o => !ReferenceEquals(o.Ring, parts.Floor)).Select(o => o.Ring).ToList();
+                var centre = new Vector2(parts.Floor.Average(p => p.x), parts.Floor.Average(p => p.y));
+                Vector2? start = null;
+                for (int k = 0; k < 16 && start == null; k++)
+                {
+                    var from = centre + new Vector2(Mathf.Sin(k * Mathf.PI / 8f), Mathf.Cos(k * Mathf.PI / 8f)) * 4f;
+                    if (Enumerable.Range(0, 41).All(step => walls.All(w => WalkInGap(w, Vector2.Lerp(from, centre, step / 40f)) > 0.3f)))
+                        start = from;
+                }
+                Check(start.HasValue, $"walk-in: the {id} has an open side ({walls.Count} walls)");
+                if (!start.HasValue) continue;
+                Func<float, float, float> standY = camera.StandY ?? bootstrap.GroundY;
+                var s0 = start.Value;
+                camera.Frame(SiteFrame.ToUnity(s0.x, standY(s0.x, s0.y), s0.y), 3f, 0.05f, WalkInYaw(centre - s0));
+                yield return Frames(6);
+                InputSystem.QueueStateEvent(keyboard, new UnityEngine.InputSystem.LowLevel.KeyboardState(Key.W));
+                var inside = false;
+                var closest = float.MaxValue;
+                for (int frame = 0; frame < 600 && !inside; frame++)
+                {
+                    yield return null;
+                    (float x, float z) = SiteFrame.FromUnity(camera.Target);
+                    var at = new Vector2(x, z);
+                    if (walls.Count > 0) closest = Mathf.Min(closest, walls.Min(w => WalkInGap(w, at)));
+                    inside = EyeLevel.Inside(parts.Floor, at);
+                }
+                InputSystem.QueueStateEvent(keyboard, default(UnityEngine.InputSystem.LowLevel.KeyboardState));
+                yield return Frames(3);
+                Check(inside, $"walk-in: a walk from its open side goes into the {id} (closest to a wall {closest:0.00} m)");
+                yield return WalkInPicture("walk-in-" + id, 0.05f);
+            }
+            yield return SetAnimalsFrozen(false, "walk-in");
+            restTouch = false;
+            if (LaunchArguments.Value("-touchLayout") != null) InterfaceLayout.Force(null);
+        }
+
+        /// <summary>
         /// -restTest: walk the site's rest spots — the backyard's lanai seats, or seats placed on the cells nearest the camera — and sit on each.
         /// </summary>
         private IEnumerator RestTest()
