@@ -24,6 +24,69 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
+        /// <summary>-decorStackTest: a picnic table placed in the open area, and a pot placed on its top, which the
+        /// world records as standing on the table. By finger with -touchLayout phone or tablet.</summary>
+        private IEnumerator DecorStackTest()
+        {
+            string layout = LaunchArguments.Value("-touchLayout");
+            bool touch = layout == "tablet" || layout == "phone";
+            mouse ??= InputSystem.AddDevice<Mouse>();
+            keyboard ??= InputSystem.AddDevice<Keyboard>();
+            mouse.MakeCurrent();
+            keyboard.MakeCurrent();
+            if (touch)
+            {
+                touchscreen = InputSystem.AddDevice<Touchscreen>();
+                touchscreen.MakeCurrent();
+                InterfaceLayout.Force(layout == "tablet" ? InterfaceLayout.Kind.Tablet : InterfaceLayout.Kind.Phone);
+            }
+            yield return WaitFor(() => bootstrap.View?.World != null && bootstrap.Interface != null && bootstrap.Controller != null, OfflineStartSeconds);
+            Check(bootstrap.Controller != null && bootstrap.View?.World != null, "the site and its interface loaded");
+            if (bootstrap.Controller == null || bootstrap.View?.World == null) { if (touch) InterfaceLayout.Force(null); yield break; }
+            var controller = bootstrap.Controller;
+            var decor = bootstrap.View.Decor;
+            var scope = new DecorStackScope
+            {
+                test = this, touch = touch, hud = bootstrap.Interface, controller = controller,
+                camera = bootstrap.CameraController.GetComponent<Camera>(),
+            };
+            yield return SetAnimalsFrozen(true, "decor stack");
+            var open = OpenArea();
+            Check(open != null, "decor stack: found an open area");
+            if (open != null)
+            {
+                var at = Torlavex.World.SiteFrame.ToUnity(open.x, bootstrap.GroundY(open.x, open.z), open.z);
+                AimAt(at, 6f, 0.9f, 0f);
+                controller.SetDecorMode(true);
+                yield return Frames(10);
+                yield return scope.SetEditing(false);
+                controller.ChooseDecor("picnic-table", 0);
+                controller.SetDecorYawForTest(0);
+                yield return scope.PointAt(at);
+                var cell = controller.DecorGhost?.Item1 ?? open;
+                yield return scope.PlaceAt(at);
+                var table = DecorOn(cell).LastOrDefault(i => (string)i["item"] == "picnic-table");
+                Check(table != null, $"decor stack: the picnic table is placed in hex {cell.index}");
+                var bounds = table != null ? decor.DrawnBounds(cell.index, (long)table["n"]) : null;
+                Check(table == null || bounds.HasValue, "decor stack: the picnic table is drawn");
+                if (bounds is { } box)
+                {
+                    scope.tableN = (long)table["n"];
+                    var top = new Vector3(box.center.x, box.max.y, box.center.z);
+                    controller.ChooseDecor("terracotta-pot", 0);
+                    yield return scope.PointAt(top);
+                    Check(controller.DecorGhost is { } ghost && ghost.Item6 == null && ghost.Item8 == scope.tableN,
+                        $"decor stack: the pot's ghost stands on the table ({controller.DecorGhost?.Item6}, on {controller.DecorGhost?.Item8})");
+                    yield return scope.PlaceAt(top);
+                    var pot = DecorOn(cell).LastOrDefault(i => (string)i["item"] == "terracotta-pot");
+                    Check(pot != null && scope.IsOnTable(pot), $"decor stack: the pot stands on the table ({pot?.ToString(Newtonsoft.Json.Formatting.None)})");
+                    yield return scope.Capture("decor-stack", top, 0.5f);
+                }
+                controller.SetDecorMode(false);
+            }
+            yield return scope.Restore();
+        }
+
         /// <summary>
         /// The decor stack run's shared state: finding placed items, pointing at
         /// and tapping spots and interface buttons, switching the edit tool and
