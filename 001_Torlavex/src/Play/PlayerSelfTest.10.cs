@@ -283,6 +283,59 @@ namespace Torlavex.Play
             }
         }
 
+        /// <summary>The decoration light steps: the lights page's first box, its all, words and test controls, a box stepped down and one held, each edit answered, then a short clip.</summary>
+        IEnumerator DecorLightsSteps()
+        {
+            // Same devices and layout as the height steps.
+            var layout = LaunchArguments.Value("-touchLayout");
+            touch = layout == "tablet" || layout == "phone";
+            mouse = UnityEngine.InputSystem.InputSystem.AddDevice<UnityEngine.InputSystem.Mouse>();
+            keyboard = UnityEngine.InputSystem.InputSystem.AddDevice<UnityEngine.InputSystem.Keyboard>();
+            mouse.MakeCurrent();
+            keyboard.MakeCurrent();
+            if (touch)
+            {
+                touchscreen = UnityEngine.InputSystem.InputSystem.AddDevice<UnityEngine.InputSystem.Touchscreen>();
+                touchscreen.MakeCurrent();
+                InterfaceLayout.Force(layout == "tablet" ? InterfaceLayout.Kind.Tablet : InterfaceLayout.Kind.Phone);
+            }
+            var until = Time.realtimeSinceStartup + OfflineStartSeconds;
+            while ((bootstrap.View?.World == null || bootstrap.Interface == null
+                    || bootstrap.Controller == null) && Time.realtimeSinceStartup < until) yield return null;
+            Check(bootstrap.Interface != null && bootstrap.View?.World != null, "the site and its interface loaded");
+            if (bootstrap.Interface == null || bootstrap.View?.World == null) yield break;
+
+            hud = bootstrap.Interface;
+            controller = bootstrap.Controller;
+            view = bootstrap.View;
+            prefix = touch ? "frame-decor" : "decor";
+            var suite = new SuiteScope { owner = this, controller = controller, touch = touch };
+            var clip = new ClipScope { scope = suite, clipPrefix = prefix, hud = hud };
+            var boxes = new LightBoxScope { scope = suite, prefix = prefix };
+            var keys = new KeyScope { owner = this, controller = controller, hud = hud, view = view };
+
+            // The page opens on its first box.
+            yield return OpenDecorLights();
+            hud.ForceRefresh();
+            yield return Frames(3);
+            Check(InterfaceElement(boxes.IsFirstBox) != null, "the lights page shows its first box");
+            // Its controls, each answered by the authority before the next.
+            foreach (var name in new[] { "light-all", "light-words", "light-test" })
+            {
+                yield return clip.TapLight(name);
+                yield return keys.WaitForAuthority();
+            }
+            // One box stepped down, one held until the world changes.
+            var before = suite.WorldJson();
+            yield return boxes.StepBoxDown(0);
+            yield return keys.WaitForAuthority();
+            yield return boxes.HoldBox(1);
+            yield return keys.WaitForAuthority();
+            Check(suite.WorldJson() != before, "stepping and holding the light boxes edits the world");
+            Debug.Log("SelfTest: decor lights: boxes with the cursor: " + string.Join(", ", boxes.CursorBoxes()));
+            yield return clip.ClipWindow(2f);
+        }
+
         /// <summary>-decorPhoneMaps: draws every decoration's mipmapped maps from copies that skip their largest levels, as a phone would.</summary>
         void DecorPhoneMaps()
         {

@@ -196,6 +196,28 @@ namespace Torlavex.Play
             yield return WaitFor(() => controller.Session.Pending.Count == 0, 10f);
         }
 
+        // The raze kinds cases: the closure ajo holds their state, listens to the
+        // raze items and outline flashes while they run, and lets go after.
+        IEnumerator RazeKindsCases()
+        {
+            var run = new ajo
+            {
+                checks = this, controller = bootstrap.Controller, site = bootstrap.Site, view = bootstrap.View,
+                sounds = new List<(string, int, string, List<string>)>(), silent = new List<string>(),
+                taken = new HashSet<string>(), plan = new List<(SiteData.Cell, string, int)>(),
+            };
+            run.controller.OutlineFlash += run.urq;
+            run.controller.Jobs.ItemCompleted += run.urp;
+            try
+            {
+                yield return run.Cases();
+            }
+            finally
+            {
+                run.urr();
+            }
+        }
+
         // A body that yields and so cannot sit in a catch around the yields, with
         // its cleanup run whether the run stops at a check or ends.
         static IEnumerator GuardedFinally(IEnumerator body, Action after)

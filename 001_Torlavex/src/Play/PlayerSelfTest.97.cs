@@ -262,6 +262,59 @@ namespace Torlavex.Play
         SiteData.Cell RingCell(int i) => ring[i * 3 % ring.Count];
 
         /// <summary>
+        /// Plants the ring round a bare area hex by plan, then runs the cases in turn: the
+        /// operator's on mixed, a pick, the kiawe on mixed2 and the mass raze.
+        /// </summary>
+        internal IEnumerator Cases()
+        {
+            var empty = checks.EmptyPlantableCells(int.MaxValue, 0f);
+            area = empty.FirstOrDefault();
+            checks.Check(area != null, "raze kinds: found a bare hex to plant around");
+            if (area == null) yield break;
+            taken.Add(area.index);
+            // Ten cells, so RingCell steps through each of them once.
+            ring = CellsNear((c, hex) => FreeCell(c) && empty.Contains(c) && !SiteRules.Residents(hex).Any()).Take(10).ToList();
+            checks.Check(ring.Count == 10, "raze kinds: ten bare hexes round the area (" + ring.Count + ")");
+            if (ring.Count < 10) yield break;
+            taken.UnionWith(ring.Select(c => c.index));
+            mixed = RingCell(0);
+            mixed2 = RingCell(1);
+            var pick = RingCell(2);
+            mass = Enumerable.Range(3, 3).Select(RingCell).Where(Permitting).ToList();
+            plan.Add((mixed, "acacia-koa", 0));
+            plan.Add((mixed, "ilima", 0));
+            plan.Add((mixed2, "kiawe", 1));
+            plan.Add((mixed2, "ilima", 1));
+            plan.Add((pick, "kiawe", 2));
+            plan.Add((pick, "ilima", 2));
+            plan.AddRange(mass.Select((c, i) => (c, "ilima", 3 + i)));
+            foreach (var species in plan.Select(e => e.Item2).Distinct())
+                controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = species, ["amount"] = plan.Count });
+            yield return urs(15f);
+            // The first plant of a hex stands centred, the next at a random spot.
+            foreach (var entry in plan)
+                controller.Submit(new JObject
+                {
+                    ["type"] = "plant", ["cell"] = entry.Item1.index, ["species"] = entry.Item2,
+                    ["placement"] = plan.First(e => e.Item1 == entry.Item1).Item2 == entry.Item2 ? "centered" : "random",
+                }, null, true);
+            yield return urs(15f);
+            yield return WaitFor(() => plan.All(e => ShownResident(e.Item1, e.Item2) != null), 20f);
+            checks.Check(plan.All(e => ShownResident(e.Item1, e.Item2) != null), "raze kinds: every planned plant stands ("
+                + string.Join(", ", plan.Where(e => ShownResident(e.Item1, e.Item2) == null).Select(e => e.Item1.index + " " + e.Item2)) + " missing)");
+            yield return WaitFor(PlanSettled, 10f);
+            koaInMixed = ShownResident(mixed, "acacia-koa");
+            kiawe2 = ShownResident(mixed2, "kiawe");
+
+            yield return Raze("the operator's case", new[] { mixed }, OperatorCase(), true);
+            Debug.Log("RAZE-CASE the operator's case: the question read “" + mixedQuestion + "” (razes “" + mixedRazes + "”)");
+            yield return Raze("a picked kiawe", new[] { pick }, PickCase(pick, "kiawe"), true);
+            yield return Raze("a kiawe by selection", new[] { mixed2 }, KiaweCase(), true);
+            yield return Raze("the mass raze", mass, MassCase(), true);
+            checks.Check(silent.Count == 0, "raze kinds: every raze sound came with a result (" + cases + " cases; silent: " + string.Join(", ", silent) + ")");
+        }
+
+        /// <summary>
         /// Null when the site has no cell of that index.
         /// </summary>
         SiteData.Cell CellNamed(string n) =>
