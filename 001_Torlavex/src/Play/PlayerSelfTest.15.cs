@@ -223,6 +223,47 @@ namespace Torlavex.Play
         }
 
         /// <summary>
+        /// Paints one fence leg between two field hexes: the wood it costs is fence.buildWood per new line,
+        /// FenceWood counts that wood spent once the leg is queued, and FenceWoodFree drops by it.
+        /// </summary>
+        private IEnumerator FenceCostChecks()
+        {
+            var controller = bootstrap.Controller;
+            var site = bootstrap.Site;
+            long perLine = GameplayConfig.WorldValues(World)?["fence.buildWood"] ?? 0L;
+            Check(perLine > 0, $"a fence line costs wood ({perLine})");
+            var area = site.cells.FirstOrDefault(c => site.InField(c) && c.plantable);
+            var (a, b, _) = area != null ? PathCells(area) : (null, null, null);
+            Check(a != null, $"there is room for a fence leg near {area?.index}");
+            if (a == null) yield break;
+            var route = SiteRules.FenceRoute(a, b, site, new CellLocator(site), Torlavex.Net.WorldCells.Of(World), null).route;
+            var standing = SiteRules.FenceLines(World);
+            long need = route.Zip(route.Skip(1), SiteRules.SegmentKey).Distinct().Count(key => !standing.Contains(key)) * perLine;
+            yield return WaitFor(() => controller.Session.Pending.Count == 0, 10f);
+            Check(controller.FenceWoodFree() >= need, $"the free wood pays for the leg ({Materials.Tenths(controller.FenceWoodFree())} of {Materials.Tenths(need)})");
+            if (controller.FenceWoodFree() < need) yield break;
+            long spentBefore = SiteController.FenceWood(World, controller.Jobs.Handles, controller.ServerNowMs).Spent;
+            long freeBefore = controller.FenceWoodFree();
+            // One hex selected opens the fence line instead of fencing around it.
+            SiteController.FenceAroundOpenForTest = false;
+            controller.ClearSelection();
+            yield return ClickHex(a, "the fence leg's start " + a.index);
+            yield return Act(ToolButton(Verb.Fence), "Fence");
+            yield return WaitFor(() => controller.PathActive, 3f);
+            Check(controller.PathActive, $"Fence starts a fence line at {a.index} (problem {controller.LastProblem ?? "none"})");
+            if (!controller.PathActive) yield break;
+            int legs = controller.PathLegsBuilt;
+            yield return FenceLegPress(b, "the fence leg's end " + b.index);
+            yield return WaitFor(() => controller.PathLegsBuilt > legs, 3f);
+            long spent = SiteController.FenceWood(World, controller.Jobs.Handles, controller.ServerNowMs).Spent - spentBefore;
+            long dropped = freeBefore - controller.FenceWoodFree();
+            Check(controller.PathLegsBuilt > legs, $"the fence leg {a.index} → {b.index} is building ({controller.LastProblem ?? "no problem"})");
+            Check(spent == need, $"the leg's wood is what the controller reports spent ({Materials.Tenths(need)} wood for {route.Count - 1} lines; spent {Materials.Tenths(spent)})");
+            Check(dropped == need, $"the free wood drops by the leg's cost ({Materials.Tenths(freeBefore)} → {Materials.Tenths(controller.FenceWoodFree())})");
+            for (int i = 0; i < 3 && controller.PathActive; i++) yield return Press(Key.Escape);
+        }
+
+        /// <summary>
         /// Checks a site's open field: the drawn hexes, the camera's bounds, the gates, the walk through the back gate and the rocks.
         /// </summary>
         private void FieldChecks(SiteData site, int closedCount, bool rocks, string when)
