@@ -404,6 +404,89 @@ namespace Torlavex.Play
             yield return SetAnimalsFrozen(false, "stump plant");
         }
 
+        /// <summary>
+        /// Razes a grown kiawe to a stump, hangs orchids on the stump's rim, plants a koaia on the stump and
+        /// grows it stage by stage, checking that the rim orchids stay drawn and are pushed out, never in.
+        /// </summary>
+        private IEnumerator StumpPlantSteps()
+        {
+            var until = Time.realtimeSinceStartup + OfflineStartSeconds;
+            while ((bootstrap.View?.World == null || bootstrap.Interface == null || bootstrap.Controller == null) && Time.realtimeSinceStartup < until) yield return null;
+            Check(bootstrap.Interface != null && bootstrap.View?.World != null, "stump plant: the site loaded");
+            if (bootstrap.Interface == null || bootstrap.View?.World == null) yield break;
+            var s = new StumpScope
+            {
+                test = this, controller = bootstrap.Controller, camera = Camera.main, cam = bootstrap.CameraController,
+                site = bootstrap.Site, view = bootstrap.View, foreseen = new Dictionary<long, float?>(), rim = new List<long>(),
+                before = new Dictionary<long, Vector3>(), last = new Dictionary<long, Vector3>()
+            };
+            var controller = s.controller;
+            mouse = InputSystem.AddDevice<Mouse>();
+            keyboard = InputSystem.AddDevice<Keyboard>();
+            mouse.MakeCurrent();
+            keyboard.MakeCurrent();
+            yield return SetAnimalsFrozen(true, "stump plant");
+            s.cell = OpenArea();
+            Check(s.cell != null, "stump plant: found an open area");
+            if (s.cell == null) yield break;
+            foreach (var name in new[] { "kiawe", "koaia" })
+                controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = name, ["amount"] = 4 });
+            yield return s.Settle();
+            // The kiawe: planted, grown to stage 4, then razed to leave its stump.
+            s.kiaweBefore = SiteRules.Residents(s.HexOf(s.cell)).Where(p => (string)p["species"] == "kiawe").Select(p => (string)p["id"]).ToHashSet();
+            controller.Submit(new JObject { ["type"] = "plant", ["cell"] = s.cell.index, ["species"] = "kiawe", ["placement"] = "random" });
+            yield return s.Settle();
+            for (var pass = 2; pass <= 4; pass++)
+            {
+                controller.DevAction(new JObject { ["type"] = "debug.grow", ["all"] = false, ["cell"] = s.cell.index });
+                yield return s.Settle();
+                yield return WaitFor(() => (int?)s.NewResident("kiawe")?["growth"] >= pass, 10f);
+            }
+            var kiawe = s.NewResident("kiawe");
+            Check(kiawe != null, "stump plant: the kiawe stands");
+            if (kiawe == null) yield break;
+            controller.Submit(new JObject { ["type"] = "raze", ["cell"] = s.cell.index, ["plantId"] = (string)kiawe["id"] });
+            yield return WaitFor(s.HasFreeTrunk, 15f);
+            var stump = s.FreeTrunks().FirstOrDefault();
+            s.trunk = (string)stump?["id"];
+            Check(s.trunk != null, "stump plant: the raze left a free trunk");
+            if (s.trunk == null) yield break;
+            yield return WaitFor(s.SeatFound, LevelColourPlantElevation);
+            Check(Torlavex.Live.StumpSeats.Find(s.trunk, out s.seat), "stump plant: the stump is drawn, with a seat");
+            if (s.seat == null) yield break;
+            s.cutCm = (int)Torlavex.Live.Stumps.CutCm(stump, s.site);
+            // Three orchids on the rim, a tenth below the cut.
+            s.firstUp = s.cutCm * 90 / 100;
+            foreach (var yaw in new[] { 0, 120, 240 })
+                controller.Submit(new JObject { ["type"] = "decor.place", ["cell"] = s.cell.index, ["item"] = "cattleya", ["palette"] = 0, ["stump"] = s.trunk, ["yaw"] = yaw, ["up"] = s.firstUp });
+            yield return s.Settle();
+            yield return s.FrameFrom(s.seat.Top, 3f, 0f);
+            s.rim = s.RimItems().Select(i => (long)i["n"]).ToList();
+            Check(s.rim.Count == 3, $"stump plant: three orchids ride the stump's rim ({s.rim.Count})");
+            if (s.rim.Count == 0) yield break;
+            foreach (var n in s.rim) s.before[n] = s.last[n] = s.vur(n);
+            yield return s.vsv("stump-plant-1-rim");
+            // The koaia on the stump; the rim orchids must stay where they were.
+            yield return PlantOnStump(s.cell, s.trunk, "koaia");
+            yield return WaitFor(s.KoaiaPlaced, 15f);
+            s.koaId = (string)s.Koaia()?["id"];
+            Check(s.koaId != null, "stump plant: a koaia stands on the stump");
+            if (s.koaId == null) yield break;
+            yield return s.vup("planted", 0.02f);
+            // Each stage: grow, let the pose catch up, then the orchids may only move out.
+            for (var pass = 2; pass <= 4; pass++)
+            {
+                var grown = new aqf { next = pass, vvj = s };
+                controller.DevAction(new JObject { ["type"] = "debug.grow", ["all"] = false, ["cell"] = s.cell.index });
+                yield return WaitFor(grown.vvk, 10f);
+                Check(grown.vvk(), $"stump plant: the koaia grew to stage {pass} ({(int?)s.Koa()?["growth"]})");
+                yield return s.vuy();
+                yield return s.vup($"stage {pass}", 0f);
+            }
+            foreach (var n in s.rim) Debug.Log("SelfTest: stump plant: " + s.vuz(n));
+            yield return s.vsv("stump-plant-2-grown");
+        }
+
         private IEnumerator StumpTreeOrchidTest()
         {
             yield return StumpTreeOrchidSteps();
