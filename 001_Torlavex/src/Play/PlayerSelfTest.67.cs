@@ -263,7 +263,20 @@ namespace Torlavex.Play
             if (!happened)
                 Debug.Log("SelfTest: the first patch's plants: " + string.Join(", ", firstPatch.Select(c => c.index + " " + string.Join("/", SiteRules.Residents(WorldCells.Hex(controller.ConfirmedWorld, c.index)).Select(plant => $"{plant["species"]} stage {plant["stage"]} cap {plant["birthStageCap"]}")))) + ".");
             Check(happened, $"step 7 teaches taking the first fence down once a safe plant stands in each of its gold hexes (economy {hud.SolderaSituationForTest.Economy}, plants safe {hud.SolderaSituationForTest.PlantsSafe})");
-            if (happened) yield return FirstFenceComesDown(firstPatch);
+            if (happened) yield return UnfenceLesson(firstPatch);
+        }
+        /// <summary>Step 7's lesson: the first patch's fence is selected and deleted, and its posts come down.</summary>
+        IEnumerator UnfenceLesson(List<SiteData.Cell> firstPatch)
+        {
+            SiteController controller = bootstrap.Controller;
+            List<string> posts = firstPatch.Select(c => c.index).Where(controller.IsPost).ToList();
+            Check(posts.Count > 0, $"step 7: the first patch's fence stands ({posts.Count} posts)");
+            if (posts.Count == 0) yield break;
+            controller.ApplySelection(posts, SiteController.SelectOp.Replace, false);
+            yield return Frames(3);
+            yield return Act(ToolButton(Verb.Delete), "Delete, on the first patch's fence", true);
+            yield return WaitFor(() => posts.All(id => !controller.IsPost(id)), posts.Count * 2f + 10f);
+            Check(posts.All(id => !controller.IsPost(id)), $"step 7: the first fence comes down ({string.Join(",", posts.Where(controller.IsPost))} left)");
         }
         /// <summary>Adds seeds to every pouch slot that holds a species, through the dev action debug.seeds.add.</summary>
         void AddPouchSeeds()
