@@ -186,6 +186,8 @@ namespace Torlavex
                 {
                     firstWorldSeen = true;
                     ApplyWorldState(state);
+                    // The world names the species the site's travel downloads next (PackTravel's detail).
+                    PackTravel.WorldArrived(sessionSite, state);
                 }
             };
             session.StatusChanged += line => Status = line;

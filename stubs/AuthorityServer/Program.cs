@@ -64,7 +64,7 @@ app.MapGet("/health", () => Reply(new JObject
     ["standIn"] = true,
 }));
 
-app.MapGet("/auth-config", () => Reply(new JObject { ["mode"] = "development" }));
+app.MapGet("/auth-config", () => Reply(new JObject { ["mode"] = "development", ["packHosts"] = new JArray(PackHost.Path) }));
 
 app.MapPost("/session", async (HttpRequest request) =>
 {
@@ -191,6 +191,8 @@ app.MapGet("/dev/worlds", () =>
             }))
         });
 });
+
+PackHost.Map(app, generated);
 
 app.MapFallback((HttpContext context) =>
     Reply(Error($"{context.Request.Method} {context.Request.Path} is not served by this stand-in.", "not-found"), 404));

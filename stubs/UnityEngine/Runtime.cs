@@ -538,18 +538,31 @@ namespace UnityEngine
         public static readonly BuildCompression LZMA = new BuildCompression { kind = "LZMA" };
     }
 
-    // Unity's bundle format is not read by the stand-in: a bundle file opens as null, as a damaged file does.
+    // Unity's bundle format is not read by the stand-in: a bundle file here is text, one asset path a line
+    // ('#' starts a comment), and the bundle holds a blank placeholder of each asset it lists and nothing
+    // else. A file that cannot be read opens as null, as a missing or damaged file does in Unity.
     public sealed class AssetBundle : Object
     {
+        readonly HashSet<string> assets = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         AssetBundle() { }
-        public static AssetBundle LoadFromFile(string path) => null;
+        public static AssetBundle LoadFromFile(string path)
+        {
+            try
+            {
+                var bundle = new AssetBundle { name = Path.GetFileNameWithoutExtension(path) };
+                foreach (var line in File.ReadAllLines(path))
+                    if (line.Trim() is { Length: > 0 } asset && !asset.StartsWith("#")) bundle.assets.Add(asset);
+                return bundle;
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ArgumentException) { return null; }
+        }
         public static AssetBundleCreateRequest LoadFromFileAsync(string path)
         {
-            var request = new AssetBundleCreateRequest();
+            var request = new AssetBundleCreateRequest { bundle = LoadFromFile(path) };
             request.Finish();
             return request;
         }
-        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => Enumerable.Empty<AssetBundle>();
+        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => Object.AllLive().OfType<AssetBundle>();
         public static AssetBundleRecompressOperation RecompressAssetBundleAsync(string inputBundlePath, string outputBundlePath, BuildCompression method, uint expectedCRC = 0, ThreadPriority priority = ThreadPriority.Low)
         {
             var operation = new AssetBundleRecompressOperation();
@@ -562,18 +575,29 @@ namespace UnityEngine
             operation.Finish();
             return operation;
         }
-        public Object LoadAsset(string name, Type type) => null;
-        public T LoadAsset<T>(string name) where T : Object => null;
+        // A listed asset, asked for by its path or its file name, as a blank object of the type asked for.
+        public Object LoadAsset(string name, Type type)
+        {
+            if (name == null || !assets.Any(a => a.Equals(name, StringComparison.OrdinalIgnoreCase)
+                    || Path.GetFileNameWithoutExtension(a).Equals(name, StringComparison.OrdinalIgnoreCase))) return null;
+            if (type == typeof(Object) || type.IsAbstract || typeof(GameObject).IsAssignableFrom(type) || typeof(Component).IsAssignableFrom(type)) return null;
+            if (typeof(ScriptableObject).IsAssignableFrom(type)) return ScriptableObject.CreateInstance(type);
+            if (type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null) return null;
+            var blank = (Object)Activator.CreateInstance(type, true);
+            blank.name = Path.GetFileNameWithoutExtension(name);
+            return blank;
+        }
+        public T LoadAsset<T>(string name) where T : Object => LoadAsset(name, typeof(T)) as T;
         public AssetBundleRequest LoadAssetAsync(string name, Type type)
         {
-            var request = new AssetBundleRequest();
+            var request = new AssetBundleRequest { loaded = LoadAsset(name, type) };
             request.Finish();
             return request;
         }
         public void Unload(bool unloadAllLoadedObjects) => EngineLoop.DestroyNow(this);
     }
 
-    public class AssetBundleCreateRequest : AsyncOperation { public AssetBundle assetBundle => null; }
+    public class AssetBundleCreateRequest : AsyncOperation { internal AssetBundle bundle; public AssetBundle assetBundle => bundle; }
     public class AssetBundleRequest : ResourceRequest { public Object[] allAssets => loaded != null ? new[] { loaded } : new Object[0]; }
     public class AssetBundleRecompressOperation : AsyncOperation
     {
