@@ -1,0 +1,78 @@
+using System.Linq;
+using Torlavex.Live;
+using Torlavex.Play;
+using Torlavex.Tutorials;
+using Torlavex.World;
+using Torlavex.UI;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+
+namespace Torlavex.Tests
+{
+    // The resources the jobs read (Assets/Resources), each group through the game's own reader.
+    public class ResourceTests
+    {
+        // Decor/looks.json holds both readers' parts: the rules (Decor.Read) and the looks (DecorLooks).
+        // The decorate screen offers the listed looks; the product's own ids must be among them.
+        [Fact]
+        public void The_decor_catalogue_lists_every_look_with_its_rules_and_the_items_the_game_names()
+        {
+            Assert.Equal(Decor.Entries.Count, DecorLooks.Ordered.Count);
+            Assert.All(DecorLooks.Ordered, look => Assert.True(DecorLooks.Listed(look), look.Id));
+            Assert.Equal(DecorLooks.Ordered.Count, DecorLooks.ListedCount);
+            foreach (var id in new[] { "bench", DecorWall.Item, Decor.CameraItem, HungLights.Item, "picnic-table", "gazebo", "plinth", "terracotta-pot", "phalaenopsis" })
+                Assert.True(Decor.Catalog.ContainsKey(id) && DecorLooks.Looks.ContainsKey(id), id);
+            Assert.Equal(Decor.LightColors, DecorLooks.LightColors.Count);
+            Assert.All(Decor.Entries.Where(e => e.Light != null), e => Assert.NotNull(DecorLooks.LookOf(e.Id).Light));
+        }
+
+        // The skills page's tree without a world (Hud.LocalSkillSource) is the default config's tree.
+        [Fact]
+        public void The_default_skill_tree_loads_with_the_default_configs_skills()
+        {
+            var source = Hud.LocalSkillSource();
+            Assert.Null(source.Error);
+            Assert.Equal(GameplayConfig.DefaultConfig.Nodes.Select(n => n.Id), source.Tree.Nodes.Select(n => n.Id));
+            Assert.All(source.Tree.Nodes, node => Assert.Contains(source.Tree.Branches, b => b.Id == node.Branch));
+            Assert.All(Progression.TutorialNodes, id => Assert.True(source.Tree.ById.ContainsKey(id), id));
+        }
+
+        [Fact]
+        public void The_credits_have_both_sections()
+        {
+            var credits = Credits.Load();
+            Assert.NotNull(credits);
+            Assert.NotEmpty(credits.Section("assets"));
+            Assert.NotEmpty(credits.Section("software"));
+            Assert.All(credits.Groups.SelectMany(g => g.Entries), e => Assert.NotNull(e.License));
+        }
+
+        // A phone or tablet picks its profile by DeliveryProfile's rule; -touchLayout adds the Frame 5 sheets.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void A_mobile_device_resolves_its_delivery_profile_and_the_touch_sheets_load(bool tablet)
+        {
+            string name = DeliveryProfile.Choose(true, tablet, MemoryTier.Tier.Phone6GB, n => DeliveryProfiles.ReadResource(n) != null);
+            var profile = DeliveryProfiles.Resolve(name, DeliveryProfiles.ReadResource);
+            Assert.Equal(tablet ? "ipad" : "phone-3d", name);
+            Assert.Equal(30, DeliveryProfiles.Int(profile, "frame.targetFps"));
+            Assert.True(DeliveryProfiles.Int(profile, "memory.aimMiB") > 0);
+            Assert.NotNull(Resources.Load<StyleSheet>("UI/Frame5"));
+            Assert.NotNull(Resources.Load<StyleSheet>("UI/Glass"));
+        }
+
+        // Music and nature sounds: the catalogues parse, every clip they name loads, each tutorial has its music.
+        [Fact]
+        public void Music_and_ambience_load_with_every_clip_they_name()
+        {
+            var music = MusicCatalog.Parse(Resources.Load<TextAsset>(MusicPlayer.CatalogResource).text);
+            Assert.All(music.all, track => Assert.NotNull(Resources.Load<AudioClip>("Music/" + track.clip)));
+            Assert.NotNull(music.globe);
+            Assert.All(TutorialCatalog.All, t => Assert.NotNull(music.TutorialOf(t.Id)?.opening));
+            var ambience = AmbienceCatalog.Parse(Resources.Load<TextAsset>("Ambience/ambience").text);
+            Assert.Empty(ambience.Problems(clip => Resources.Load<AudioClip>("Ambience/" + clip) != null));
+        }
+    }
+}
