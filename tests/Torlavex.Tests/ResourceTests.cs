@@ -1,4 +1,6 @@
 using System.Linq;
+using Torlavex.CameraControl;
+using Torlavex.Character;
 using Torlavex.Live;
 using Torlavex.Play;
 using Torlavex.Tutorials;
@@ -73,6 +75,29 @@ namespace Torlavex.Tests
             Assert.All(TutorialCatalog.All, t => Assert.NotNull(music.TutorialOf(t.Id)?.opening));
             var ambience = AmbienceCatalog.Parse(Resources.Load<TextAsset>("Ambience/ambience").text);
             Assert.Empty(ambience.Problems(clip => Resources.Load<AudioClip>("Ambience/" + clip) != null));
+        }
+
+        // Then and now returns to each site's photo spot; the shot list (shots panel, captures) reads SiteShots.
+        [Theory]
+        [InlineData("pacific-flight")]
+        [InlineData("ohia-lani")]
+        public void Each_site_has_its_photo_spot_and_its_shots(string site)
+        {
+            Assert.NotNull(ThenNow.PhotoSpot(site));
+            Assert.NotEmpty(SiteShots.Load(site).shots);
+        }
+
+        // The character creator's catalogue and the cast, as the lab and the creator load them.
+        [Fact]
+        public void The_character_creator_and_the_cast_load()
+        {
+            var creator = CharacterStage.LoadCatalog();
+            Assert.Equal(new[] { "female", "male" }, creator.Sexes);
+            Assert.Contains(creator.Hairstyles, s => s.Key == CharacterRecord.DefaultHairstyle("female"));
+            Assert.Contains(creator.Hairstyles, s => s.Key == CharacterRecord.DefaultHairstyle("male"));
+            Assert.Equal(9, creator.SkinTones.Count);
+            Assert.NotNull(creator.FeatureOf("skin"));
+            Assert.NotNull(CastCharacterRig.LoadCatalog().FindMemberExact(1));
         }
     }
 }
