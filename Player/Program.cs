@@ -1,5 +1,5 @@
 // The start of Torlavex on the engine stand-in (stubs/UnityEngine): it does what a Unity player does
-// with the game's scene. It creates what the scene holds -- a camera tagged MainCamera, and one
+// with the game's scene. It creates what the scene holds -- a camera tagged MainCamera with its audio listener, and one
 // GameObject with SiteBootstrap whose serialized fields are set as the scene sets them, its
 // materials blank -- then runs frames until the game quits and exits with the game's exit code.
 // The launch arguments are this program's command line, which the game reads itself
@@ -11,6 +11,7 @@ EngineLoop.Boot(() =>
 {
     var camera = new GameObject("Main Camera") { tag = "MainCamera" };
     camera.AddComponent<Camera>();
+    camera.AddComponent<AudioListener>();
 
     // Created inactive so that Awake runs only once the fields below hold the scene's values.
     var host = new GameObject("Site");

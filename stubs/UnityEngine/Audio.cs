@@ -1,6 +1,8 @@
 // Stands in for Unity: audio (AudioSource, AudioClip, AudioListener, filters, settings). Not the engine; only what Torlavex calls.
 // Clips keep their sample data; playing and stopping change state only, nothing is heard.
 using System;
+using System.IO;
+using System.Text;
 
 namespace UnityEngine
 {
@@ -49,6 +51,43 @@ namespace UnityEngine
         {
             loadState = AudioDataLoadState.Loaded;
             return true;
+        }
+
+        // A clip read from a file, with the channels, rate and length its header gives: WAV (the fmt and
+        // data chunks) or Ogg Vorbis (the identification header and the last page's sample position).
+        // The samples are not decoded. Another format gives a clip of no length.
+        internal static AudioClip FromFile(string file)
+        {
+            var b = File.ReadAllBytes(file);
+            var clip = new AudioClip();
+            string Tag(int at) => at + 4 <= b.Length ? Encoding.ASCII.GetString(b, at, 4) : "";
+            if (Tag(0) == "RIFF" && Tag(8) == "WAVE")
+            {
+                int blockAlign = 0;
+                long dataSize = 0;
+                for (long at = 12; at + 8 <= b.Length;)
+                {
+                    var size = BitConverter.ToUInt32(b, (int)at + 4);
+                    if (Tag((int)at) == "fmt " && at + 22 <= b.Length)
+                    {
+                        clip.channels = BitConverter.ToInt16(b, (int)at + 10);
+                        clip.frequency = BitConverter.ToInt32(b, (int)at + 12);
+                        blockAlign = BitConverter.ToInt16(b, (int)at + 20);
+                    }
+                    else if (Tag((int)at) == "data") dataSize = Math.Min(size, b.Length - at - 8);
+                    at += 8 + size + (size & 1);
+                }
+                if (blockAlign > 0) clip.samples = (int)(dataSize / blockAlign);
+            }
+            else if (Tag(0) == "OggS" && b.Length > 27 && 27 + b[26] + 16 <= b.Length && Encoding.ASCII.GetString(b, 27 + b[26] + 1, 6) == "vorbis")
+            {
+                var header = 27 + b[26];
+                clip.channels = b[header + 11];
+                clip.frequency = BitConverter.ToInt32(b, header + 12);
+                for (var at = b.Length - 14; at >= 0; at--)
+                    if (Tag(at) == "OggS") { clip.samples = (int)BitConverter.ToInt64(b, at + 6); break; }
+            }
+            return clip;
         }
     }
 

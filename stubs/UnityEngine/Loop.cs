@@ -97,6 +97,7 @@ namespace UnityEngine
             RunStarts();
             foreach (var b in Snapshot()) if (b.started && b.live && b.lateUpdate != null) Safe(b.lateUpdate);
             Application.BeforeRender();
+            Rendering.RenderPipelineManager.RenderFrame();
             ResumeCoroutines(true);
             RunDestroys(false);
             Time.lastFrameMs = (Time.realtimeSinceStartupAsDouble - began) * 1000.0;

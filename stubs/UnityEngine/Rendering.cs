@@ -1,6 +1,7 @@
 // Stands in for Unity: drawing entry points, render and quality settings, command buffers and the render pipeline hooks. Not the engine; only what Torlavex calls. Nothing is drawn: draws, blits and command buffers do nothing, pipeline events never fire; settings keep what is set.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Unity.Collections;
 using UnityEngine.Experimental.Rendering;
 using UnityEngine.Rendering;
@@ -430,6 +431,28 @@ namespace UnityEngine.Rendering
         public static event Action activeRenderPipelineTypeChanged;
         public static event Action activeRenderPipelineCreated;
         public static event Action activeRenderPipelineDisposed;
+
+        // The render loop's events for one frame: the context around every active camera, by depth, each
+        // camera's begin and end in turn. Nothing is drawn; a handler that throws is logged and the rest still run.
+        internal static void RenderFrame()
+        {
+            var cameras = Camera.allCameras.OrderBy(c => c.depth).ToList();
+            var context = new ScriptableRenderContext();
+            Raise(beginContextRendering, h => h(context, cameras));
+            foreach (var camera in cameras)
+            {
+                Raise(beginCameraRendering, h => h(context, camera));
+                Raise(endCameraRendering, h => h(context, camera));
+            }
+            Raise(endContextRendering, h => h(context, cameras));
+        }
+
+        static void Raise<T>(T handlers, Action<T> call) where T : Delegate
+        {
+            if (handlers == null) return;
+            foreach (T handler in handlers.GetInvocationList())
+                try { call(handler); } catch (Exception e) { Debug.LogException(e); }
+        }
     }
 
     public struct ScriptableRenderContext : IEquatable<ScriptableRenderContext>

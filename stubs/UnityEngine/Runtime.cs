@@ -103,7 +103,7 @@ namespace UnityEngine
 
         public static string dataPath => data ??= FindAssets();
         public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-        public static string persistentDataPath { get { MakeRunFolder(); return persistent; } }
+        public static string persistentDataPath { get { MakePersistentFolder(); return persistent; } }
         public static string temporaryCachePath { get { MakeRunFolder(); return cache; } }
         public static string consoleLogPath => "";
         public static string absoluteURL => "";
@@ -159,13 +159,23 @@ namespace UnityEngine
             return Path.Combine(AppContext.BaseDirectory, "Assets");
         }
 
-        static void MakeRunFolder()
+        // One folder per user and product, where Unity's Linux player keeps it: $XDG_CONFIG_HOME/unity3d (else
+        // ~/.config/unity3d), then the company and product names. It outlives the run, as the game expects.
+        static void MakePersistentFolder()
         {
             if (persistent != null) return;
+            var config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            if (string.IsNullOrEmpty(config)) config = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config");
+            var folder = Path.Combine(config, "unity3d", companyName, productName);
+            Directory.CreateDirectory(folder);
+            persistent = folder;
+        }
+
+        static void MakeRunFolder()
+        {
+            if (cache != null) return;
             var run = Path.Combine(Path.GetTempPath(), $"torlavex-{Process.GetCurrentProcess().Id}-{Guid.NewGuid():N}".Substring(0, 30));
-            persistent = Path.Combine(run, "persistent");
             cache = Path.Combine(run, "cache");
-            Directory.CreateDirectory(persistent);
             Directory.CreateDirectory(cache);
         }
     }
@@ -415,6 +425,7 @@ namespace UnityEngine
         static readonly Dictionary<(string, Type), Object> cache = new Dictionary<(string, Type), Object>();
         static readonly string[] textExtensions = { ".txt", ".json", ".bytes", ".csv", ".xml", ".html", ".htm", ".yaml", ".md", ".fnt", ".tsv" };
         static readonly string[] imageExtensions = { ".png", ".jpg", ".jpeg" };
+        static readonly string[] audioExtensions = { ".wav", ".ogg", ".mp3", ".aif", ".aiff" };
 
         internal static void ClearCache() { lock (cache) cache.Clear(); }
 
@@ -456,6 +467,7 @@ namespace UnityEngine
                 var line = File.ReadLines(file).FirstOrDefault(l => l.TrimStart().StartsWith("shader:"));
                 return new Material(Shader.Find(line?.Substring(line.IndexOf(':') + 1).Trim()));
             }
+            if (audioExtensions.Contains(ext) && wanted.IsAssignableFrom(typeof(AudioClip))) return AudioClip.FromFile(file);
             if (imageExtensions.Contains(ext))
             {
                 var texture = typeof(Object).Assembly.GetType("UnityEngine.Texture2D");

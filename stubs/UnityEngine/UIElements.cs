@@ -300,6 +300,8 @@ namespace UnityEngine.UIElements
         public IStyle style => m_Style;
         public IResolvedStyle resolvedStyle => m_Resolved ??= new ResolvedStyle(this);
         public ICustomStyle customStyle => EmptyCustomStyle.Instance;
+        // Unity's non-public clip test (the game finds it by reflection); the stand-in knows only the inline overflow.
+        internal bool ShouldClip() => style.overflow.keyword == StyleKeyword.Undefined && style.overflow.value != Overflow.Visible;
         public VisualElementStyleSheetSet styleSheets => m_StyleSheets ??= new VisualElementStyleSheetSet(this);
         public IVisualElementScheduler schedule => m_Scheduler ??= new Scheduler.ElementScheduler(this);
         public Action<MeshGenerationContext> generateVisualContent { get; set; }
