@@ -22,7 +22,7 @@ namespace Torlavex.Tests
             string output = Path.Combine(Path.GetTempPath(), "torlavex-start-" + Guid.NewGuid().ToString("N"));
             string player = typeof(StartTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "Player").Value;
             using var game = Process.Start(new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-                { ArgumentList = { player, "-authority", server.Url, "-site", "pacific-flight", "-loadBenchmark", output }, UseShellExecute = false });
+                { ArgumentList = { player, "-authority", server.Url, "-site", "pacific-flight", "-loadBenchmark", output }, UseShellExecute = false, Environment = { ["XDG_CONFIG_HOME"] = output } });
             if (!game.WaitForExit(180_000)) game.Kill(true);
             Assert.Equal(0, game.ExitCode);
             // The benchmark's own site check ends the run with code 4 when no world arrived or the site is not shown.

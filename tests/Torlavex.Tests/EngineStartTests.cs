@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace Torlavex.Tests
+{
+    // What the game gets from its engine and its start, as a player meets it through Player against the
+    // authority stand-in: Photo Mode saves a picture, a start cut off mid-load is caught by the next start,
+    // and the music plays its list through, each track for the length of its clip. Each run keeps its
+    // per-user folder under a folder of its own (XDG_CONFIG_HOME, which Unity's Linux player reads).
+    public sealed class EngineStartTests : IClassFixture<AuthorityTests.Server>
+    {
+        static readonly string Player = typeof(EngineStartTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "Player").Value;
+        readonly AuthorityTests.Server server;
+
+        public EngineStartTests(AuthorityTests.Server server) => this.server = server;
+
+        static string NewFolder(string what)
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "torlavex-" + what + "-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        // Runs the game until `until` holds after a line of its output, it exits, or the time is up, then
+        // ends it; returns each line with the seconds since the start.
+        List<(double at, string line)> Play(string home, Func<string, bool> until, int seconds, string assets, params string[] arguments)
+        {
+            var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var argument in new[] { Player, "-authority", server.Url }.Concat(arguments)) start.ArgumentList.Add(argument);
+            start.Environment["XDG_CONFIG_HOME"] = home;
+            if (assets != null) start.Environment["TORLAVEX_ASSETS"] = assets;
+            var lines = new List<(double, string)>();
+            var clock = Stopwatch.StartNew();
+            using var game = Process.Start(start);
+            game.ErrorDataReceived += (_, _) => { };
+            game.BeginErrorReadLine();
+            using var deadline = new Timer(_ => { try { game.Kill(true); } catch (InvalidOperationException) { } }, null, seconds * 1000, Timeout.Infinite);
+            for (string line; (line = game.StandardOutput.ReadLine()) != null;)
+            {
+                lines.Add((clock.Elapsed.TotalSeconds, line));
+                if (until(line)) break;
+            }
+            if (!game.HasExited) game.Kill(true);
+            game.WaitForExit();
+            return lines;
+        }
+
+        [Fact]
+        public void Photo_mode_saves_the_picture_that_Enter_takes()
+        {
+            var captures = NewFolder("photos");
+            var lines = Play(NewFolder("home"), line => line.Contains("Enter takes a photo"), 300, null,
+                "-selfTest", "-photoModeTest", "-photoMode", "-selfTestCaptures", captures);
+            Assert.Contains(lines, l => l.line.StartsWith("SelfTest PASS: desktop: Enter takes a photo"));
+            Assert.NotEmpty(Directory.GetFiles(captures, "*.jpg", SearchOption.AllDirectories));
+        }
+
+        [Fact]
+        public void A_start_cut_off_while_loading_makes_the_next_start_a_safe_one()
+        {
+            var home = NewFolder("home");
+            var marker = Path.Combine(home, "unity3d", "Torlavex", "Torlavex", LoadMarker.FileName);
+            Play(home, _ => File.Exists(marker), 120, null);
+            Assert.True(File.Exists(marker), "the first start marks its load");
+            var lines = Play(home, line => line.StartsWith("Safe start: pacific-flight"), 120, null);
+            Assert.Contains(lines, l => l.line == "Safe start: pacific-flight did not finish loading last time; the start builds it without its world.");
+        }
+
+        [Fact]
+        public void The_music_plays_each_track_of_its_list_for_its_clips_length()
+        {
+            // The game's own assets, with a music list of three silent three-second clips.
+            var assets = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Player), "..", "..", "..", "..", "Assets"));
+            var copy = Path.Combine(NewFolder("assets"), "Assets");
+            var music = Path.Combine(copy, "Resources", "Music");
+            Directory.CreateDirectory(music);
+            Directory.CreateSymbolicLink(Path.Combine(copy, "StreamingAssets"), Path.Combine(assets, "StreamingAssets"));
+            foreach (var entry in Directory.GetFileSystemEntries(Path.Combine(assets, "Resources")).Where(e => Path.GetFileName(e) != "Music"))
+                File.CreateSymbolicLink(Path.Combine(copy, "Resources", Path.GetFileName(entry)), entry);
+            const int rate = 8000, seconds = 3;
+            foreach (var clip in new[] { "one", "two", "three" })
+            {
+                using var wave = new BinaryWriter(File.Create(Path.Combine(music, clip + ".wav")));
+                wave.Write(Encoding.ASCII.GetBytes("RIFF")); wave.Write(36 + rate * seconds * 2); wave.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+                wave.Write(16); wave.Write((short)1); wave.Write((short)1); wave.Write(rate); wave.Write(rate * 2); wave.Write((short)2); wave.Write((short)16);
+                wave.Write(Encoding.ASCII.GetBytes("data")); wave.Write(rate * seconds * 2); wave.Write(new byte[rate * seconds * 2]);
+            }
+            File.WriteAllText(Path.Combine(music, "music.json"),
+                "{\"groups\":[{\"id\":\"day\",\"from\":0,\"tracks\":[{\"clip\":\"one\"},{\"clip\":\"two\"},{\"clip\":\"three\"}]}]}");
+
+            var started = 0;
+            var plays = Play(NewFolder("home"), line => line.StartsWith("Music: day plays ") && ++started == 4, 120, copy)
+                .Where(l => l.line.StartsWith("Music: day plays ")).ToList();
+            Assert.Equal(4, plays.Count);
+            Assert.Equal(3, plays.Take(3).Select(p => p.line.Split(' ')[3]).Distinct().Count());
+            for (var i = 1; i < plays.Count; i++)
+                Assert.True(plays[i].at - plays[i - 1].at > seconds - 0.5, $"{plays[i - 1].line} lasted {plays[i].at - plays[i - 1].at:0.0} s");
+        }
+    }
+}
