@@ -21,6 +21,11 @@ namespace Torlavex.Tests
 
         public EngineStartTests(AuthorityTests.Server server) => this.server = server;
 
+        // The tests that run the game in this process keep its per-user folder in a folder of this run,
+        // not in the user's home.
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void KeepTheUserFolderApart() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", NewFolder("home"));
+
         static string NewFolder(string what)
         {
             var folder = Path.Combine(Path.GetTempPath(), "torlavex-" + what + "-" + Guid.NewGuid().ToString("N"));
