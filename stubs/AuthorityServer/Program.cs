@@ -2,24 +2,39 @@
 // enough of it for the game's client (002_Torlavex/src/Net: AuthorityClient, WorldSession,
 // ServerCheck) to make a session, read its world and have its actions judged.
 //
-//     dotnet run --project stubs/AuthorityServer -- --urls http://127.0.0.1:7781
+//     dotnet run --project stubs/AuthorityServer -- --urls http://127.0.0.1:7781 [--data DIR]
 //
 // Routes answer at / and under /api/ (health, auth-config, session, settings, features, snapshot,
-// actions, offline, dev/worlds); every reply is a JSON object, errors too ({error, code}).
+// actions, offline, dev/worlds, world/start-over, history/start, history, datafile, debug/reset,
+// debug/graphics-map, gameplay-configs, dev/errors, dev/perf, dev/load, dev/reports, feedback);
+// every reply is a JSON object, errors too ({error, code}).
 // Development sign-in only: POST session hands out a 64-hex token, and the world routes answer
-// 401 to any other. One world per (namespace, site), kept in memory for the run, seeded from the
-// site's Assets/StreamingAssets/Torlavex/Generated/<site>/site.json; its revision rises with each
-// accepted action. Actions are judged by the game's own rules (Rules.cs); no ecology runs, no
-// world-sync block is sent (the client then shows the world as sent), nothing is saved.
+// 401 to any other. One world per (namespace, site), seeded from the site's
+// Assets/StreamingAssets/Torlavex/Generated/<site>/site.json (Seed.World below); its revision rises
+// with each accepted action. Actions are judged by the game's own rules (Rules.cs); no ecology runs,
+// no world-sync block is sent (the client then shows the world as sent). With `wait`, a snapshot is
+// held until the world changes or the wait ends.
+// The folder DIR (default: a new folder under the temp dir, named on the first line of the log)
+// keeps what the game sends (dev/errors, dev/perf, dev/load, dev/reports, feedback), uploaded
+// gameplay configs (gameplay-configs/<sha256>.json), world backups (backups/) and the worlds
+// themselves (dev/worlds/), so that a stand-in restarted on the same folder still holds them.
+// For the action handlers: the world document keeps world["progression"] (the record
+// Play/Progression.cs parses, sent as the reply's `progression`), world["training"], world["dogs"]
+// and world["jobs"]; Seed.World(directory, revision, now) and Seed.Progression(revision) build them
+// anew (for resets).
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Torlavex.Play;
+using Torlavex.World;
 
 const string Ruleset = "pac-flight-272";
 const int Protocol = 1;
 const string DefaultNamespace = "unity/dev";
 const string DefaultSite = "pacific-flight";
+const long DatafileMaxBytes = 64L * 1024 * 1024;
+const int LongestWaitMs = 30000;
 
 string serverId = RandomNumberGenerator.GetHexString(32, lowercase: true);
 // A restarted stand-in holds freshly seeded worlds: a higher generation tells the client so.
@@ -29,11 +44,24 @@ var gate = new object();
 var sessions = new Dictionary<string, string>(StringComparer.Ordinal);      // token -> userId
 var settings = new Dictionary<string, JObject>(StringComparer.Ordinal);     // userId -> settings
 var worlds = new Dictionary<(string Namespace, string Site), World>();
+// The capabilities of this development server, sent with every world reply.
+var capabilities = new JObject
+{
+    ["debug"] = true, ["datafiles"] = true, ["datafileExport"] = true, ["datafileMaxBytes"] = DatafileMaxBytes,
+    ["debugResets"] = true, ["longPoll"] = 1, ["offlineReplay"] = 1, ["worldStartOver"] = true,
+};
 
 var builder = WebApplication.CreateBuilder(args);
 // Without --urls: this computer's address the game's server picker offers.
 if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls("http://127.0.0.1:7781");
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
+string data = Path.GetFullPath(builder.Configuration["data"] ?? Path.Combine(Path.GetTempPath(), "torlavex-authority-" + Environment.ProcessId));
+Directory.CreateDirectory(data);
+Console.WriteLine("World authority stand-in: its files are in " + data);
+LoadWorlds();
+// Owners of the worlds read back from the folder: a first session is theirs (see POST session).
+var savedOwners = worlds.Values.Select(world => world.Owner).Where(owner => owner != null).Distinct().ToList();
+
 var app = builder.Build();
 app.UsePathBase("/api");
 app.UseRouting();   // after the path base, so /api/health routes as /health
@@ -42,7 +70,7 @@ app.Use(async (context, next) =>
 {
     try { await next(context); }
     catch (BadRequest bad) { await Write(context, 400, Error(bad.Message, "bad-request")); }
-    catch (Exception e) when (!context.Response.HasStarted)
+    catch (Exception e) when (!context.Response.HasStarted && !context.RequestAborted.IsCancellationRequested)
     {
         Console.Error.WriteLine(e);
         await Write(context, 500, Error(e.GetType().Name + ": " + e.Message, "server-error"));
@@ -62,6 +90,11 @@ app.MapGet("/health", () => Reply(new JObject
     ["rulesetVersion"] = Ruleset,
     ["protocolVersion"] = Protocol,
     ["standIn"] = true,
+    ["debugEnabled"] = true,
+    ["datafilesEnabled"] = true,
+    ["datafileExportEnabled"] = true,
+    ["datafileMaxBytes"] = DatafileMaxBytes,
+    ["worldStartOver"] = true,
 }));
 
 app.MapGet("/auth-config", () => Reply(new JObject { ["mode"] = "development" }));
@@ -73,10 +106,17 @@ app.MapPost("/session", async (HttpRequest request) =>
     string token = RandomNumberGenerator.GetHexString(64, lowercase: true);
     lock (gate)
     {
+        // A stand-in restarted on a folder of saved worlds, asked for a first session it cannot
+        // place: the worlds of its one owner are that session's; with several owners it can't
+        // tell whose the player is (the client then lists them from GET dev/worlds).
+        bool saved = false;
+        if (owner == null && sessions.Count == 0 && savedOwners.Count > 1)
+            return Reply(Error($"This server holds the saved worlds of {savedOwners.Count} owners and can't tell which are yours.", "existing-worlds"), 409);
+        if (owner == null && sessions.Count == 0 && savedOwners.Count == 1) { owner = savedOwners[0]; saved = true; }
         string userId = owner ?? "dev-" + RandomNumberGenerator.GetHexString(16, lowercase: true);
         sessions[token] = userId;
         var reply = new JObject { ["token"] = token, ["userId"] = userId };
-        if (owner != null) reply["savedOwner"] = worlds.Values.Any(world => world.Owner == owner);
+        if (owner != null) reply["savedOwner"] = saved || worlds.Values.Any(world => world.Owner == owner);
         return Reply(reply);
     }
 });
@@ -108,18 +148,23 @@ app.MapPost("/features", async (HttpRequest request) =>
     return Reply(new JObject { ["features"] = new JObject(), ["faults"] = new JArray() });
 });
 
-app.MapGet("/snapshot", (HttpRequest request) =>
+// With `wait` (ms), the request is held until the world changes after it arrived, or the wait
+// ends; a request the client aborts meanwhile is dropped.
+app.MapGet("/snapshot", async (HttpContext context) =>
 {
+    var request = context.Request;
+    Task changed;
     lock (gate)
     {
         if (UserOf(request) is not string user) return Unknown();
         if (WorldOf(request, user) is not World world) return NoSite(request);
-        var reply = Envelope(world);
-        string client = request.Query["client"];
-        if (!string.IsNullOrEmpty(client))
-            reply["clientSequence"] = world.Streams.TryGetValue(client, out long last) ? last : 0;
-        return Reply(reply);
+        if (!int.TryParse(request.Query["wait"], out int wait) || wait <= 0) return Reply(Snapshot(world, request));
+        changed = Task.WhenAny(world.Changed.Task, Task.Delay(Math.Min(wait, LongestWaitMs), context.RequestAborted));
     }
+    await changed;
+    if (context.RequestAborted.IsCancellationRequested) return Results.Empty;
+    lock (gate)
+        return Reply(Snapshot(WorldOf(request, UserOf(request)), request));
 });
 
 app.MapPost("/actions", async (HttpRequest request) =>
@@ -136,43 +181,40 @@ app.MapPost("/actions", async (HttpRequest request) =>
         var ordered = actions.Select((action, at) => (action: action as JObject, at))
             .OrderBy(entry => (long?)entry.action?["sequence"] ?? long.MaxValue).ThenBy(entry => entry.at);
         long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        long before = world.Revision;
         foreach (var (action, _) in ordered)
-        {
-            string id = action?["id"]?.Type == JTokenType.String ? (string)action["id"] : null;
-            if (id != null && world.Results.TryGetValue(id, out var earlier)) { results.Add(earlier.DeepClone()); continue; }
-            string reason;
-            if (id == null || action["type"]?.Type != JTokenType.String) reason = "invalid-action";
-            else
-            {
-                // The rules may write before they refuse, so they judge a copy.
-                var trial = (JObject)world.Document.DeepClone();
-                reason = Rules.Apply(trial, action, world.Directory, now);
-                if (reason == null)
-                {
-                    trial["revision"] = ++world.Revision;
-                    world.Document = trial;
-                }
-            }
-            var result = new JObject { ["id"] = id, ["accepted"] = reason == null, ["revision"] = world.Revision };
-            if (reason != null) result["reason"] = reason;
-            if (id != null) world.Results[id] = result;
-            if ((long?)action?["sequence"] is long sequence)
-                world.Streams[clientId] = Math.Max(sequence, world.Streams.GetValueOrDefault(clientId));
-            results.Add(result.DeepClone());
-        }
-        world.SavedAt = DateTimeOffset.UtcNow;
+            results.Add(Judge(world, action, clientId, now));
+        if (world.Revision != before) Changed(world);
         var reply = Envelope(world);
         reply["results"] = results;
         return Reply(reply);
     }
 });
 
-// No offline replay here: 404, and the client sends its offline taps as ordinary batches.
-app.MapPost("/offline", (HttpRequest request) =>
+// Offline play replayed: the commands in their order through the same judging as a batch. No
+// ecology runs here, so there are no steps to replay between them.
+app.MapPost("/offline", async (HttpRequest request) =>
 {
+    var body = await Body(request);
+    string clientId = body["clientId"]?.Type == JTokenType.String ? (string)body["clientId"] : "";
     lock (gate)
-        if (UserOf(request) == null) return Unknown();
-    return Reply(Error("This stand-in does not replay offline play; send the actions as batches.", "no-offline-replay"), 404);
+    {
+        if (UserOf(request) is not string user) return Unknown();
+        if (body["commands"] is not JArray commands) throw new BadRequest("The body has no commands array.");
+        if (WorldOf(request, user) is not World world) return NoSite(request);
+        if ((long?)body["generation"] is long sent && sent != 0 && sent != world.Generation)
+            return Reply(Error("The world was replaced while you were offline.", "world-replaced"), 409);
+        var results = new JArray();
+        long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        long before = world.Revision;
+        foreach (var command in commands.OfType<JObject>())
+            results.Add(Judge(world, command["action"] as JObject, clientId, now));
+        if (world.Revision != before) Changed(world);
+        var reply = Envelope(world);
+        reply["results"] = results;
+        reply["replay"] = new JObject { ["exact"] = true, ["steps"] = 0 };
+        return Reply(reply);
+    }
 });
 
 app.MapGet("/dev/worlds", () =>
@@ -183,13 +225,275 @@ app.MapGet("/dev/worlds", () =>
             ["worlds"] = new JArray(worlds.Values.Select(world => new JObject
             {
                 ["owner"] = world.Owner,
-                ["file"] = null,
-                ["savedAt"] = world.SavedAt.ToString("o"),
+                ["file"] = WorldFile(world),
+                ["savedAt"] = world.SavedAt.ToUnixTimeMilliseconds(),
                 ["plants"] = Plants(world.Document),
                 ["site"] = world.Site,
                 ["namespace"] = world.Namespace,
             }))
         });
+});
+
+// The site's world seeded anew, the old one kept as a backup; the same requestId answers again.
+app.MapPost("/world/start-over", async (HttpRequest request) =>
+{
+    var body = await Body(request);
+    string requestId = (string)body["requestId"];
+    lock (gate)
+    {
+        if (UserOf(request) == null) return Unknown();
+        string ns = Query(request, "world", DefaultNamespace), site = Query(request, "site", (string)body["site"] ?? DefaultSite);
+        if (!worlds.TryGetValue((ns, site), out var world))
+            return Reply(Error($"There is no saved world of {site} in {ns} to start over.", "no-saved-world"), 404);
+        if (requestId != null && world.StartOvers.TryGetValue(requestId, out var earlier))
+        {
+            var again = (JObject)earlier.DeepClone();
+            again["replayed"] = true;
+            return Reply(again);
+        }
+        string backupId = Renew(world);
+        var reply = new JObject
+        {
+            ["site"] = site,
+            ["generation"] = world.Generation,
+            ["editRevision"] = world.EditRevision,
+            ["backupId"] = backupId,
+            ["keptUntil"] = DateTimeOffset.UtcNow.AddDays(30).ToString("o"),
+            ["replayed"] = false,
+        };
+        if (requestId != null) world.StartOvers[requestId] = reply;
+        return Reply(reply);
+    }
+});
+
+app.MapPost("/history/start", async (HttpRequest request) =>
+{
+    await Body(request);
+    lock (gate)
+    {
+        if (UserOf(request) is not string user) return Unknown();
+        if (WorldOf(request, user) is not World world) return NoSite(request);
+        if (world.HistoryStartedAt == null)
+        {
+            world.HistoryStartedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            Sample(world);
+        }
+        return Reply(new JObject { ["siteId"] = world.Site, ["userId"] = user, ["startedAt"] = world.HistoryStartedAt });
+    }
+});
+
+// The history in the columns format Presentation/HistoryCache.cs reads: per metric, the first
+// time absolute and the rest as differences, with the values as they were.
+app.MapGet("/history", (HttpRequest request) =>
+{
+    lock (gate)
+    {
+        if (UserOf(request) is not string user) return Unknown();
+        if (WorldOf(request, user) is not World world) return NoSite(request);
+        if (world.HistoryStartedAt == null)
+            return Reply(Error("This project's history has not started (POST history/start).", "history-not-started"), 404);
+        long? from = long.TryParse(request.Query["from"], out long f) ? f : null;
+        long? to = long.TryParse(request.Query["to"], out long t) ? t : null;
+        long? after = long.TryParse(request.Query["after"], out long a) ? a : null;
+        int maxPoints = int.TryParse(request.Query["maxPoints"], out int m) && m > 0 ? m : 1000;
+        var points = world.History.Where(p => (from == null || p.At >= from) && (to == null || p.At <= to) && (after == null || p.At >= after)).ToList();
+        // Over maxPoints, every k-th sample is kept, and the last.
+        int stride = (points.Count + maxPoints - 1) / maxPoints;
+        if (stride > 1) points = points.Where((p, index) => index % stride == 0 || index == points.Count - 1).ToList();
+        var current = world.History[^1];
+        string wanted = request.Query["metrics"];
+        var ids = string.IsNullOrEmpty(wanted) ? current.Values.Properties().Select(p => p.Name) : wanted.Split(',').Where(id => current.Values[id] != null);
+        var series = new JArray();
+        foreach (var id in ids)
+        {
+            var at = new JArray();
+            var value = new JArray();
+            long last = 0;
+            foreach (var point in points)
+            {
+                at.Add(at.Count == 0 ? point.At : point.At - last);
+                last = point.At;
+                value.Add(point.Values[id]);
+            }
+            series.Add(new JObject { ["id"] = id, ["firstAt"] = world.HistoryStartedAt, ["at"] = at, ["value"] = value, ["breaks"] = new JArray() });
+        }
+        return Reply(new JObject
+        {
+            ["siteId"] = world.Site,
+            ["userId"] = user,
+            ["user"] = user,
+            ["scope"] = (string)request.Query["scope"] ?? "project",
+            ["startedAt"] = world.HistoryStartedAt,
+            ["lastAt"] = current.At,
+            ["resolutionMs"] = 1000,
+            ["availableMetrics"] = new JArray(current.Values.Properties().Select(p => p.Name)),
+            ["discontinuitiesDownsampled"] = false,
+            ["current"] = new JObject { ["at"] = current.At, ["values"] = current.Values.DeepClone() },
+            ["series"] = series,
+        });
+    }
+});
+
+// The whole world as a developer datafile, and a datafile loaded as the world (the old one kept
+// as a backup).
+app.MapGet("/datafile", (HttpRequest request) =>
+{
+    lock (gate)
+    {
+        if (UserOf(request) is not string user) return Unknown();
+        if (WorldOf(request, user) is not World world) return NoSite(request);
+        return Reply(new JObject
+        {
+            ["kind"] = "world-datafile",
+            ["version"] = 1,
+            ["siteId"] = world.Site,
+            ["savedAt"] = DateTimeOffset.UtcNow.ToString("o"),
+            ["producer"] = new JObject { ["name"] = "authority stand-in", ["version"] = Ruleset },
+            ["world"] = world.Document.DeepClone(),
+        });
+    }
+});
+
+app.MapPost("/datafile", async (HttpRequest request) =>
+{
+    var body = await Body(request);
+    lock (gate)
+    {
+        if (UserOf(request) is not string user) return Unknown();
+        if (WorldOf(request, user) is not World world) return NoSite(request);
+        if (body["datafile"]?["world"] is not JObject loaded) throw new BadRequest("The datafile has no world object.");
+        if ((string)loaded["siteId"] is string other && other != world.Site)
+            return Reply(Error($"The datafile is a world of {other}, not of {world.Site}.", "datafile-wrong-site"), 409);
+        string backupId = Backup(world);
+        var document = (JObject)loaded.DeepClone();
+        document["siteId"] = world.Site;
+        document["revision"] = ++world.Revision;
+        world.Document = document;
+        world.EditRevision++;
+        world.StartMapOpen = false;
+        Changed(world);
+        var reply = Envelope(world);
+        reply["backupId"] = backupId;
+        return Reply(reply);
+    }
+});
+
+// Dev › Reset: the project's world seeded anew, its history cleared, or (regional targets) the
+// region's seed store; each with a backup of the world.
+app.MapPost("/debug/reset", async (HttpRequest request) =>
+{
+    var body = await Body(request);
+    string target = (string)body["target"];
+    lock (gate)
+    {
+        if (UserOf(request) is not string user) return Unknown();
+        if (WorldOf(request, user) is not World world) return NoSite(request);
+        string backupId;
+        switch (target)
+        {
+            case "project": backupId = Renew(world); break;
+            case "project-history":
+                backupId = Backup(world);
+                world.History.Clear();
+                world.HistoryStartedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                Sample(world);
+                break;
+            case "region":
+                backupId = Backup(world);
+                if (world.Document["seedBank"] is JObject bank && bank.Remove("regional")) Bump(world);
+                break;
+            case "regional-history": backupId = Backup(world); break;
+            default: throw new BadRequest("Unknown reset target: " + target);
+        }
+        var reply = Envelope(world);
+        reply["target"] = target;
+        reply["backupId"] = backupId;
+        return Reply(reply);
+    }
+});
+
+// The graphics test map: a world under the map's own namespace (made on first use like any
+// other) and its tests. The game keeps no test list of its own, so the map offers one view of
+// the site from above its start cell.
+app.MapPost("/debug/graphics-map", async (HttpRequest request) =>
+{
+    await Body(request);
+    lock (gate)
+    {
+        if (UserOf(request) is not string user) return Unknown();
+        if (!GraphicsTests.IsMapNamespace(Query(request, "world", "")))
+            return Reply(Error("The graphics test map lives in a graphics-tests namespace.", "not-a-map-namespace"), 400);
+        if (WorldOf(request, user) is not World world) return NoSite(request);
+        var site = Rules.SiteOf(world.Directory);
+        var (x, z) = site.About(site.startCell ?? "") ?? (0f, 0f);
+        var tests = new JArray
+        {
+            new JObject
+            {
+                ["id"] = "site-overview",
+                ["title"] = "The site from above its start",
+                ["camera"] = new JObject { ["x"] = x, ["z"] = z, ["distance"] = 60, ["pitchDegrees"] = 45, ["yawDegrees"] = 0 },
+                ["hour"] = 15,
+                ["weather"] = "clear",
+            },
+        };
+        return Reply(new JObject { ["tests"] = tests, ["refused"] = new JArray(), ["siteId"] = world.Site });
+    }
+});
+
+// Gameplay configs uploaded from Dev › Gameplay: each kept as <data>/gameplay-configs/<sha256>.json.
+app.MapGet("/gameplay-configs", (HttpRequest request) =>
+{
+    lock (gate)
+        if (UserOf(request) == null) return Unknown();
+    string folder = Path.Combine(data, "gameplay-configs");
+    var configs = new JArray();
+    if (Directory.Exists(folder))
+        foreach (var file in new DirectoryInfo(folder).GetFiles("*.json").OrderBy(file => file.LastWriteTimeUtc))
+        {
+            string sha = Path.GetFileNameWithoutExtension(file.Name);
+            configs.Add(new JObject
+            {
+                ["sha256"] = sha,
+                ["name"] = sha[..Math.Min(8, sha.Length)],
+                ["savedAt"] = file.LastWriteTimeUtc.ToString("o"),
+                ["hidden"] = false,
+                ["readable"] = GameplayConfig.Register(sha, File.ReadAllBytes(file.FullName)) == null,
+            });
+        }
+    return Reply(new JObject { ["configs"] = configs, ["defaultSha256"] = GameplayConfig.DefaultConfigSha256 });
+});
+
+app.MapPut("/gameplay-configs", async (HttpRequest request) =>
+{
+    byte[] bytes = await Bytes(request);
+    lock (gate)
+        if (UserOf(request) == null) return Unknown();
+    string sha = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
+    if (GameplayConfig.Register(sha, bytes) is string problem)
+        return Reply(Error("This gameplay config can't be read: " + problem, "config-invalid"), 400);
+    Directory.CreateDirectory(Path.Combine(data, "gameplay-configs"));
+    File.WriteAllBytes(Path.Combine(data, "gameplay-configs", sha + ".json"), bytes);
+    return Reply(new JObject { ["sha256"] = sha });
+});
+
+// What the game reports, each kept as a file in the stand-in's folder; the reply names its id.
+app.MapPost("/dev/errors", async (HttpRequest request) => Reply(new JObject { ["id"] = Keep("dev/errors", ".json", await Bytes(request)) }));
+app.MapPost("/dev/load", async (HttpRequest request) => Reply(new JObject { ["id"] = Keep("dev/load", ".json", await Bytes(request)) }));
+app.MapPost("/dev/perf", async (HttpRequest request) => Reply(new JObject
+{
+    ["id"] = Keep("dev/perf", ".json", await Bytes(request)), ["features"] = new JObject(), ["faults"] = new JArray(),
+}));
+app.MapPost("/feedback", async (HttpRequest request) => Reply(new JObject { ["id"] = Keep("feedback", ".gz", await Bytes(request)) }));
+app.MapPost("/dev/reports", async (HttpRequest request) => Reply(new JObject { ["id"] = Keep("dev/reports", ".gz", await Bytes(request)) }));
+app.MapGet("/feedback", () => Reply(new JObject { ["folder"] = Path.Combine(data, "feedback") }));
+app.MapGet("/dev/reports", () =>
+{
+    string folder = Path.Combine(data, "dev", "reports");
+    var reports = Directory.Exists(folder)
+        ? new JArray(Directory.GetFiles(folder).Select(file => new JObject { ["id"] = Path.GetFileNameWithoutExtension(file), ["file"] = file }))
+        : new JArray();
+    return Reply(new JObject { ["folder"] = folder, ["reports"] = reports });
 });
 
 app.MapFallback((HttpContext context) =>
@@ -203,11 +507,165 @@ app.Run();
 JObject Envelope(World world) => new JObject
 {
     ["siteId"] = world.Site,
-    ["generation"] = generation,
+    ["generation"] = world.Generation,
     ["serverTime"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
     ["rulesetVersion"] = Ruleset,
+    ["editRevision"] = world.EditRevision,
+    ["startMapOpen"] = world.StartMapOpen,
+    ["capabilities"] = capabilities.DeepClone(),
+    ["progression"] = world.Document["progression"]?.DeepClone(),
     ["world"] = world.Document.DeepClone(),
 };
+
+// The snapshot reply: the envelope, and the stream's last sequence when the client asks.
+JObject Snapshot(World world, HttpRequest request)
+{
+    var reply = Envelope(world);
+    string client = request.Query["client"];
+    if (!string.IsNullOrEmpty(client))
+        reply["clientSequence"] = world.Streams.TryGetValue(client, out long last) ? last : 0;
+    return reply;
+}
+
+// One action judged against the world: a copy of it goes through the rules and replaces the
+// world when they accept. An id already seen gets its first answer again.
+JObject Judge(World world, JObject action, string clientId, long now)
+{
+    string id = action?["id"]?.Type == JTokenType.String ? (string)action["id"] : null;
+    if (id != null && world.Results.TryGetValue(id, out var earlier)) return (JObject)earlier.DeepClone();
+    string reason;
+    if (id == null || action["type"]?.Type != JTokenType.String) reason = "invalid-action";
+    else
+    {
+        // The rules may write before they refuse, so they judge a copy.
+        var trial = (JObject)world.Document.DeepClone();
+        reason = Rules.Apply(trial, action, world.Directory, now);
+        if (reason == null)
+        {
+            trial["revision"] = ++world.Revision;
+            world.Document = trial;
+            // Housekeeping is no edit of the world.
+            if ((string)action["type"] is not ("presence" or "goat.report" or "seed.events.ack"))
+            {
+                world.EditRevision++;
+                world.StartMapOpen = false;
+            }
+        }
+    }
+    var result = new JObject { ["id"] = id, ["accepted"] = reason == null, ["revision"] = world.Revision };
+    if (reason != null) result["reason"] = reason;
+    if (id != null) world.Results[id] = result;
+    if ((long?)action?["sequence"] is long sequence)
+        world.Streams[clientId] = Math.Max(sequence, world.Streams.GetValueOrDefault(clientId));
+    return (JObject)result.DeepClone();
+}
+
+// After each accepted change: the world saved, a history sample taken, held snapshots answered.
+void Changed(World world)
+{
+    world.SavedAt = DateTimeOffset.UtcNow;
+    if (world.HistoryStartedAt != null) Sample(world);
+    Save(world);
+    var waiting = world.Changed;
+    world.Changed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+    waiting.TrySetResult();
+}
+
+void Bump(World world)
+{
+    world.Document["revision"] = ++world.Revision;
+    Changed(world);
+}
+
+// The world's own counts, one history sample.
+void Sample(World world)
+{
+    var doc = world.Document;
+    var cells = (doc["cells"] as JObject)?.Properties().Select(cell => cell.Value as JObject).Where(cell => cell != null).ToList() ?? new List<JObject>();
+    var trees = cells.SelectMany(cell => (cell["plants"]?["trees"] as JArray)?.OfType<JObject>() ?? Enumerable.Empty<JObject>())
+        .Where(tree => tree["diedAt"] == null).ToList();
+    var covers = cells.SelectMany(cell => (cell["plants"]?["groundCovers"] as JArray)?.OfType<JObject>() ?? Enumerable.Empty<JObject>());
+    int siteCells = Rules.SiteOf(world.Directory).cells?.Count ?? 0;
+    int treeCells = cells.Count(cell => (cell["plants"]?["trees"] as JArray)?.Count > 0);
+    world.History.Add((DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), new JObject
+    {
+        ["trees"] = trees.Count,
+        ["treeCoveragePercent"] = siteCells == 0 ? 0 : Math.Round(100.0 * treeCells / siteCells, 1),
+        ["goats"] = (doc["goats"] as JArray)?.Count(goat => goat["deathAt"] == null) ?? 0,
+        ["cows"] = (doc["cows"] as JArray)?.Count ?? 0,
+        ["fences"] = (doc["fenceSegments"] as JArray)?.Count ?? 0,
+        ["playerPlanted"] = trees.Concat(covers).Count(plant => (string)plant["establishment"]?["origin"] == "player"),
+    }));
+}
+
+// The world seeded anew under a new generation, the old one kept as a backup; the backup's id.
+string Renew(World world)
+{
+    string backupId = Backup(world);
+    world.Generation = Math.Max(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), world.Generation + 1);
+    world.Document = Seed.World(world.Directory, ++world.Revision, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+    world.EditRevision = 0;
+    world.StartMapOpen = StartMaps(world.Directory);
+    world.Results.Clear();
+    Changed(world);
+    return backupId;
+}
+
+string Backup(World world)
+{
+    string id = "backup-" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + "-" + RandomNumberGenerator.GetHexString(8, lowercase: true);
+    Directory.CreateDirectory(Path.Combine(data, "backups"));
+    File.WriteAllText(Path.Combine(data, "backups", id + ".json"), world.Document.ToString(Formatting.None));
+    return id;
+}
+
+// A file the game sent, kept under the folder's route; its id.
+string Keep(string route, string extension, byte[] bytes)
+{
+    string id = DateTimeOffset.UtcNow.ToString("yyyyMMdd-HHmmss") + "-" + RandomNumberGenerator.GetHexString(8, lowercase: true);
+    string folder = Path.Combine(data, route);
+    Directory.CreateDirectory(folder);
+    File.WriteAllBytes(Path.Combine(folder, id + extension), bytes);
+    return id;
+}
+
+string WorldFile(World world) =>
+    Path.Combine(data, "dev", "worlds", Uri.EscapeDataString(world.Namespace) + "~" + Uri.EscapeDataString(world.Site) + ".json");
+
+void Save(World world)
+{
+    string file = WorldFile(world);
+    Directory.CreateDirectory(Path.GetDirectoryName(file));
+    var saved = new JObject
+    {
+        ["namespace"] = world.Namespace, ["site"] = world.Site, ["owner"] = world.Owner,
+        ["generation"] = world.Generation, ["editRevision"] = world.EditRevision, ["startMapOpen"] = world.StartMapOpen,
+        ["savedAt"] = world.SavedAt.ToUnixTimeMilliseconds(), ["world"] = world.Document,
+    };
+    File.WriteAllText(file + ".tmp", saved.ToString(Formatting.None));
+    File.Move(file + ".tmp", file, true);
+}
+
+// The worlds a stand-in on this folder saved before.
+void LoadWorlds()
+{
+    string folder = Path.Combine(data, "dev", "worlds");
+    if (!Directory.Exists(folder)) return;
+    foreach (string file in Directory.GetFiles(folder, "*.json"))
+    {
+        var saved = Parse(File.ReadAllText(file));
+        string site = (string)saved["site"], directory = Path.Combine(generated, site ?? "");
+        if (saved["world"] is not JObject document || !File.Exists(Path.Combine(directory, "site.json"))) continue;
+        worlds[((string)saved["namespace"], site)] = new World
+        {
+            Namespace = (string)saved["namespace"], Site = site, Directory = directory, Owner = (string)saved["owner"],
+            Document = document, Revision = (long?)document["revision"] ?? 1,
+            Generation = (long?)saved["generation"] ?? generation, EditRevision = (long?)saved["editRevision"] ?? 0,
+            StartMapOpen = (bool?)saved["startMapOpen"] ?? false,
+            SavedAt = DateTimeOffset.FromUnixTimeMilliseconds((long?)saved["savedAt"] ?? 0),
+        };
+    }
+}
 
 // The user of the request's bearer token, null for none or an unknown one.
 string UserOf(HttpRequest request)
@@ -220,55 +678,34 @@ string UserOf(HttpRequest request)
 JObject SettingsOf(string user) =>
     settings.TryGetValue(user, out var stored) ? stored : settings[user] = new JObject();
 
+static string Query(HttpRequest request, string name, string otherwise)
+{
+    string value = request.Query[name];
+    return string.IsNullOrEmpty(value) ? otherwise : value;
+}
+
 // The world of the request's query (world=<namespace>&site=<site>), made on first use; null when
 // the site has no site.json here.
 World WorldOf(HttpRequest request, string user)
 {
-    string ns = request.Query["world"];
-    string site = request.Query["site"];
-    if (string.IsNullOrEmpty(ns)) ns = DefaultNamespace;
-    if (string.IsNullOrEmpty(site)) site = DefaultSite;
+    string ns = Query(request, "world", DefaultNamespace);
+    string site = Query(request, "site", DefaultSite);
     if (worlds.TryGetValue((ns, site), out var world)) return world;
     if (site.Contains('/') || site.Contains('\\') || site.StartsWith('.')) return null;
     string directory = Path.Combine(generated, site);
-    string file = Path.Combine(directory, "site.json");
-    if (!File.Exists(file)) return null;
+    if (!File.Exists(Path.Combine(directory, "site.json"))) return null;
     world = new World
     {
-        Namespace = ns, Site = site, Directory = directory, Owner = user, Revision = 1,
-        SavedAt = DateTimeOffset.UtcNow,
-        Document = Seed(Parse(File.ReadAllText(file)), 1),
+        Namespace = ns, Site = site, Directory = directory, Owner = user, Revision = 1, Generation = generation,
+        SavedAt = DateTimeOffset.UtcNow, StartMapOpen = StartMaps(directory),
+        Document = Seed.World(directory, 1, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()),
     };
     worlds[(ns, site)] = world;
+    Save(world);
     return world;
 }
 
-// A new world for the site. The game has no function that builds one from SiteData (its worlds
-// come from the server), so this is the plainest document its readers take: the schema field
-// (revision) and the site id the bootstrap checks, no cell state yet, no goats (site.json has
-// "goats": false here), plant ids from 1, empty fences, and a version-2 seed bank carrying a few
-// dry seeds of each site species, so that planting has seeds to spend. No "gameplay" object:
-// the rules then read the default ("god") configuration.
-static JObject Seed(JObject site, long revision)
-{
-    string siteId = (string)site["siteId"];
-    var carried = new JArray();
-    foreach (var species in (site["species"] as JArray ?? new JArray()).OfType<JObject>())
-        if (species["id"]?.Type == JTokenType.String)
-            carried.Add(new JObject { ["species"] = (string)species["id"], ["fresh"] = 0, ["dry"] = 10 });
-    return new JObject
-    {
-        ["revision"] = revision,
-        ["siteId"] = siteId,
-        ["cells"] = new JObject(),
-        ["goats"] = new JArray(),
-        ["nextPlantId"] = 1,
-        ["randomSeed"] = BitConverter.ToUInt32(SHA256.HashData(Encoding.UTF8.GetBytes(siteId ?? ""))),
-        ["seedBank"] = new JObject { ["version"] = 2, ["carried"] = carried },
-        ["fencePosts"] = new JArray(),
-        ["fenceSegments"] = new JArray(),
-    };
-}
+static bool StartMaps(string directory) => Rules.SiteOf(directory).startMaps is { Count: > 0 };
 
 static int Plants(JObject world) =>
     (world["cells"] as JObject)?.Properties().Sum(cell =>
@@ -307,6 +744,14 @@ static async Task<JObject> Body(HttpRequest request)
     catch (JsonException e) { throw new BadRequest("The body is not a JSON object: " + e.Message); }
 }
 
+// The request's body as sent (feedback and capture packages are gzip).
+static async Task<byte[]> Bytes(HttpRequest request)
+{
+    using var copy = new MemoryStream();
+    await request.Body.CopyToAsync(copy);
+    return copy.ToArray();
+}
+
 // The repository's Assets folder: the first one walking up from the app's base directory.
 static string FindAssets()
 {
@@ -317,14 +762,118 @@ static string FindAssets()
     throw new DirectoryNotFoundException("No Assets/StreamingAssets folder above " + AppContext.BaseDirectory);
 }
 
+// A new world for a site, each part shaped as the game's readers read it. The game has no
+// function that builds one from SiteData (its worlds come from the server), so this is the
+// plainest document they take: the schema field (revision) and the site id the bootstrap checks,
+// plant ids from 1, empty fences, the site's mapped canopies as pre-existing trees, goats at the
+// entrances the game's own rule offers where the site has goats, a version-2 seed bank whose
+// pouch holds the site's species (trees first) and the rest carried, ten dry seeds of each, the
+// game's own calendar, the tutorial's training where the site has one, no dogs and no jobs, and
+// the progression record. No "gameplay" object: the rules then read the default ("god") config.
+static class Seed
+{
+    const int PouchSlots = 5;
+    const int Seeds = 10;
+
+    public static JObject World(string directory, long revision, long now)
+    {
+        var site = Rules.SiteOf(directory);
+        string siteId = site.siteId;
+        var species = (site.species ?? new List<SiteData.SpeciesEntry>()).Where(entry => entry.id != null)
+            .OrderBy(entry => entry.isGroundCover).ToList();
+        var pouch = new JArray();
+        var carried = new JArray();
+        foreach (var entry in species)
+        {
+            if (pouch.Count < PouchSlots)
+                pouch.Add(new JObject { ["id"] = "slot-" + (pouch.Count + 1), ["species"] = entry.id, ["fresh"] = 0, ["dry"] = Seeds });
+            else carried.Add(new JObject { ["species"] = entry.id, ["fresh"] = 0, ["dry"] = Seeds });
+        }
+        while (pouch.Count < PouchSlots)
+            pouch.Add(new JObject { ["id"] = "slot-" + (pouch.Count + 1), ["species"] = null, ["fresh"] = 0, ["dry"] = 0 });
+
+        long nextPlantId = 1;
+        var cells = new JObject();
+        foreach (var canopy in site.mappedCanopies ?? new List<SiteData.MappedCanopy>())
+        {
+            if (canopy.h3Index == null || canopy.speciesId == null) continue;
+            if (cells[canopy.h3Index] is not JObject cell)
+                cells[canopy.h3Index] = cell = new JObject { ["plants"] = new JObject { ["trees"] = new JArray(), ["groundCovers"] = new JArray() } };
+            ((JArray)cell["plants"]["trees"]).Add(new JObject
+            {
+                ["id"] = "plant-" + nextPlantId++,
+                ["species"] = canopy.speciesId,
+                ["growth"] = 5,
+                ["preExisting"] = true,
+                ["canopyIds"] = new JArray(canopy.id),
+                ["position"] = new JObject { ["x"] = canopy.x, ["z"] = canopy.z },
+                ["establishment"] = new JObject { ["version"] = 1, ["origin"] = "map" },
+            });
+        }
+
+        var calendar = Calendar.New(now, site.center?.lon ?? 0);
+        var world = new JObject
+        {
+            ["revision"] = revision,
+            ["siteId"] = siteId,
+            ["cells"] = cells,
+            ["goats"] = new JArray(),
+            ["nextPlantId"] = nextPlantId,
+            ["randomSeed"] = BitConverter.ToUInt32(SHA256.HashData(Encoding.UTF8.GetBytes(siteId ?? ""))),
+            ["seedBank"] = new JObject { ["version"] = 2, ["pouch"] = pouch, ["carried"] = carried },
+            ["fencePosts"] = new JArray(),
+            ["fenceSegments"] = new JArray(),
+            ["calendar"] = new JObject { ["day"] = calendar.Day, ["at"] = calendar.At },
+            ["simulatedAt"] = now,
+            ["nextEcologyAt"] = now + Torlavex.Net.WorldAnchors.StepMs,
+            ["dogs"] = new JArray(),
+            ["jobs"] = new JArray(),
+            ["progression"] = Progression(1),
+        };
+        if (site.tutorial?.id != null)
+            world["training"] = new JObject { ["tutorial"] = site.tutorial.id, ["step"] = 1, ["startedAt"] = now };
+        // Goats where the site has goat pens: one at each of the first two entrances the game's
+        // own rule opens to them.
+        if (site.goats)
+        {
+            var goats = (JArray)world["goats"];
+            foreach (var entrance in Tutorial.OpenGoatEntrances(world, site).Take(2))
+                goats.Add(new JObject { ["id"] = "goat-" + (goats.Count + 1), ["currentIndex"] = entrance.index, ["nextIndex"] = entrance.index });
+        }
+        return world;
+    }
+
+    // The progression record as Play/Progression.cs parses it: no Xp, nothing bought, the default
+    // gameplay config, progression on.
+    public static JObject Progression(long revision) => new JObject
+    {
+        ["revision"] = revision,
+        ["xp"] = 0,
+        ["owned"] = new JArray(),
+        ["god"] = false,
+        ["on"] = true,
+        ["configSha256"] = GameplayConfig.DefaultConfigSha256,
+        ["internships"] = new JObject(),
+        ["tallies"] = new JObject(),
+        ["levelFloor"] = 1,
+        ["key"] = RandomNumberGenerator.GetHexString(32, lowercase: true),
+    };
+}
+
 sealed class World
 {
     public string Namespace, Site, Directory, Owner;
     public JObject Document;
-    public long Revision;
+    public long Revision, Generation, EditRevision;
+    public bool StartMapOpen;
     public DateTimeOffset SavedAt;
+    public long? HistoryStartedAt;
+    public readonly List<(long At, JObject Values)> History = new();
+    // Completed (and replaced) at each change: what a held snapshot waits for.
+    public TaskCompletionSource Changed = new(TaskCreationOptions.RunContinuationsAsynchronously);
     public readonly Dictionary<string, JObject> Results = new(StringComparer.Ordinal);   // action id -> result
     public readonly Dictionary<string, long> Streams = new(StringComparer.Ordinal);      // clientId -> last sequence
+    public readonly Dictionary<string, JObject> StartOvers = new(StringComparer.Ordinal); // requestId -> reply
 }
 
 sealed class BadRequest(string message) : Exception(message);

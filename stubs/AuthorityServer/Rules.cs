@@ -1,25 +1,18 @@
 // The stand-in's one call into the game's rules: Torlavex.Play.Prediction.Apply, the same code the
 // client predicts with (002_Torlavex/src/Play/Prediction.cs and what it calls), never a copy.
-// It is compiled in with PREDICTION, which the project defines once Game/LeftOut.props no longer
-// leaves Prediction.cs out of the game's build; until then every action is refused, saying so.
 using System.Collections.Concurrent;
 using Newtonsoft.Json.Linq;
-#if PREDICTION
 using Torlavex.Play;
 using Torlavex.World;
-#endif
 
 static class Rules
 {
-    public const string NotInBuild = "The rules are not in this build yet.";
-
     /// <summary>
     /// Judges one action against the world, writing the change into it when the rules accept it.
     /// Returns null when accepted, else the rule's reason (the world may then hold partial writes).
     /// </summary>
     public static string Apply(JObject world, JObject action, string siteDirectory, long nowMs)
     {
-#if PREDICTION
         var site = sites.GetOrAdd(siteDirectory, directory => new Lazy<Site>(() => new Site(directory))).Value;
         // The context as the client builds it (SiteController.PredictionContext): the site, its
         // species catalogue and cell locator, the server's clock; no reserved seeds (no jobs here),
@@ -34,12 +27,12 @@ static class Rules
             JobItem = false,
         };
         return Prediction.Apply(world, action, context).Reason;
-#else
-        return NotInBuild;
-#endif
     }
 
-#if PREDICTION
+    /// <summary>The site's data as the game reads it (SiteData.Load), read once per folder.</summary>
+    public static SiteData SiteOf(string siteDirectory) =>
+        sites.GetOrAdd(siteDirectory, directory => new Lazy<Site>(() => new Site(directory))).Value.Data;
+
     sealed class Site
     {
         public readonly SiteData Data;
@@ -55,5 +48,4 @@ static class Rules
     }
 
     static readonly ConcurrentDictionary<string, Lazy<Site>> sites = new(StringComparer.Ordinal);
-#endif
 }
