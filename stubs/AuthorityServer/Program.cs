@@ -313,7 +313,7 @@ app.MapGet("/history", (HttpRequest request) =>
             {
                 at.Add(at.Count == 0 ? point.At : point.At - last);
                 last = point.At;
-                value.Add(point.Values[id]);
+                value.Add(point.Values[id] ?? 0);
             }
             series.Add(new JObject { ["id"] = id, ["firstAt"] = world.HistoryStartedAt, ["at"] = at, ["value"] = value, ["breaks"] = new JArray() });
         }
@@ -577,25 +577,59 @@ void Bump(World world)
     Changed(world);
 }
 
-// The world's own counts, one history sample.
+// The world's own counts, one history sample: the metrics the Graphs and Seed Bank trends ask for
+// (Hud.48, Hud.87), each plant's status as the game's species catalogue gives it.
 void Sample(World world)
 {
     var doc = world.Document;
+    var site = Rules.SiteOf(world.Directory);
+    var catalog = Rules.CatalogOf(world.Directory);
+    var values = new JObject();
+    void Add(string id, int n = 1) => values[id] = ((int?)values[id] ?? 0) + n;
+    foreach (var kind in new[] { "woody", "groundCover", "grass" })
+        foreach (var status in new[] { "native", "naturalized", "invasive" })
+            values[kind + ":" + status] = 0;
+    foreach (var id in new[] { "trees", "playerPlanted", "naturallyPlanted", "selfSown:native" }) values[id] = 0;
     var cells = (doc["cells"] as JObject)?.Properties().Select(cell => cell.Value as JObject).Where(cell => cell != null).ToList() ?? new List<JObject>();
-    var trees = cells.SelectMany(cell => (cell["plants"]?["trees"] as JArray)?.OfType<JObject>() ?? Enumerable.Empty<JObject>())
-        .Where(tree => tree["diedAt"] == null).ToList();
-    var covers = cells.SelectMany(cell => (cell["plants"]?["groundCovers"] as JArray)?.OfType<JObject>() ?? Enumerable.Empty<JObject>());
-    int siteCells = Rules.SiteOf(world.Directory).cells?.Count ?? 0;
-    int treeCells = cells.Count(cell => (cell["plants"]?["trees"] as JArray)?.Count > 0);
-    world.History.Add((DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), new JObject
+    var natives = new HashSet<string>(StringComparer.Ordinal);
+    int treeCells = 0;
+    foreach (var cell in cells)
     {
-        ["trees"] = trees.Count,
-        ["treeCoveragePercent"] = siteCells == 0 ? 0 : Math.Round(100.0 * treeCells / siteCells, 1),
-        ["goats"] = (doc["goats"] as JArray)?.Count(goat => goat["deathAt"] == null) ?? 0,
-        ["cows"] = (doc["cows"] as JArray)?.Count ?? 0,
-        ["fences"] = (doc["fenceSegments"] as JArray)?.Count ?? 0,
-        ["playerPlanted"] = trees.Concat(covers).Count(plant => (string)plant["establishment"]?["origin"] == "player"),
-    }));
+        bool hasTree = false;
+        foreach (var (list, tree) in new[] { ("trees", true), ("groundCovers", false) })
+            foreach (var plant in (cell["plants"]?[list] as JArray)?.OfType<JObject>() ?? Enumerable.Empty<JObject>())
+            {
+                if (plant["diedAt"] != null) continue;
+                string species = (string)plant["species"] ?? "";
+                var entry = catalog.Get(species);
+                string status = (string)plant["regionStatus"] ?? entry?.Status(site.Region) ?? "native";
+                string origin = (string)plant["establishment"]?["origin"];
+                if (status == "native") natives.Add(species);
+                if (tree) { hasTree = true; Add("trees"); Add("woody:" + status); Add("plantedSpecies:" + species); }
+                else
+                {
+                    Add("groundCover:" + status);
+                    Add("coverSpecies:" + species);
+                    if (entry?.form is "bunchgrass" or "stoloniferous-grass") Add("grass:" + status);
+                }
+                if (origin == "player") { Add("playerPlanted"); Add("playerSpecies:" + species); }
+                if (origin == "natural")
+                {
+                    Add("naturallyPlanted");
+                    Add("naturalSpecies:" + species);
+                    if (status == "native") Add("selfSown:native");
+                }
+            }
+        if (hasTree) treeCells++;
+    }
+    int siteCells = site.cells?.Count ?? 0;
+    values["nativeSpecies"] = natives.Count;
+    values["coverSlots"] = siteCells * 3;
+    values["treeCoveragePercent"] = siteCells == 0 ? 0 : Math.Round(100.0 * treeCells / siteCells, 1);
+    values["goats"] = (doc["goats"] as JArray)?.Count(goat => goat["deathAt"] == null) ?? 0;
+    values["cows"] = (doc["cows"] as JArray)?.Count ?? 0;
+    values["fences"] = (doc["fenceSegments"] as JArray)?.Count ?? 0;
+    world.History.Add((DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), values));
 }
 
 // The world seeded anew under a new generation, the old one kept as a backup; the backup's id.

@@ -33,6 +33,10 @@ static class Rules
     public static SiteData SiteOf(string siteDirectory) =>
         sites.GetOrAdd(siteDirectory, directory => new Lazy<Site>(() => new Site(directory))).Value.Data;
 
+    /// <summary>The site's species catalogue as the game builds it (SpeciesCatalog).</summary>
+    public static SpeciesCatalog CatalogOf(string siteDirectory) =>
+        sites.GetOrAdd(siteDirectory, directory => new Lazy<Site>(() => new Site(directory))).Value.Catalog;
+
     sealed class Site
     {
         public readonly SiteData Data;
