@@ -344,7 +344,7 @@ app.MapGet("/datafile", (HttpRequest request) =>
         if (WorldOf(request, user) is not World world) return NoSite(request);
         return Reply(new JObject
         {
-            ["kind"] = "world-datafile",
+            ["format"] = "torlavex-world-datafile",
             ["version"] = 1,
             ["siteId"] = world.Site,
             ["savedAt"] = DateTimeOffset.UtcNow.ToString("o"),
@@ -445,36 +445,40 @@ app.MapPost("/debug/graphics-map", async (HttpRequest request) =>
 app.MapGet("/gameplay-configs", (HttpRequest request) =>
 {
     lock (gate)
+    {
         if (UserOf(request) == null) return Unknown();
-    string folder = Path.Combine(data, "gameplay-configs");
-    var configs = new JArray();
-    if (Directory.Exists(folder))
-        foreach (var file in new DirectoryInfo(folder).GetFiles("*.json").OrderBy(file => file.LastWriteTimeUtc))
-        {
-            string sha = Path.GetFileNameWithoutExtension(file.Name);
-            configs.Add(new JObject
+        string folder = Path.Combine(data, "gameplay-configs");
+        var configs = new JArray();
+        if (Directory.Exists(folder))
+            foreach (var file in new DirectoryInfo(folder).GetFiles("*.json").OrderBy(file => file.LastWriteTimeUtc))
             {
-                ["sha256"] = sha,
-                ["name"] = sha[..Math.Min(8, sha.Length)],
-                ["savedAt"] = file.LastWriteTimeUtc.ToString("o"),
-                ["hidden"] = false,
-                ["readable"] = GameplayConfig.Register(sha, File.ReadAllBytes(file.FullName)) == null,
-            });
-        }
-    return Reply(new JObject { ["configs"] = configs, ["defaultSha256"] = GameplayConfig.DefaultConfigSha256 });
+                string sha = Path.GetFileNameWithoutExtension(file.Name);
+                configs.Add(new JObject
+                {
+                    ["sha256"] = sha,
+                    ["name"] = sha[..Math.Min(8, sha.Length)],
+                    ["savedAt"] = file.LastWriteTimeUtc.ToString("o"),
+                    ["hidden"] = false,
+                    ["readable"] = GameplayConfig.Register(sha, File.ReadAllBytes(file.FullName)) == null,
+                });
+            }
+        return Reply(new JObject { ["configs"] = configs, ["defaultSha256"] = GameplayConfig.DefaultConfigSha256 });
+    }
 });
 
 app.MapPut("/gameplay-configs", async (HttpRequest request) =>
 {
     byte[] bytes = await Bytes(request);
     lock (gate)
+    {
         if (UserOf(request) == null) return Unknown();
-    string sha = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
-    if (GameplayConfig.Register(sha, bytes) is string problem)
-        return Reply(Error("This gameplay config can't be read: " + problem, "config-invalid"), 400);
-    Directory.CreateDirectory(Path.Combine(data, "gameplay-configs"));
-    File.WriteAllBytes(Path.Combine(data, "gameplay-configs", sha + ".json"), bytes);
-    return Reply(new JObject { ["sha256"] = sha });
+        string sha = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
+        if (GameplayConfig.Register(sha, bytes) is string problem)
+            return Reply(Error("This gameplay config can't be read: " + problem, "config-invalid"), 400);
+        Directory.CreateDirectory(Path.Combine(data, "gameplay-configs"));
+        File.WriteAllBytes(Path.Combine(data, "gameplay-configs", sha + ".json"), bytes);
+        return Reply(new JObject { ["sha256"] = sha });
+    }
 });
 
 // What the game reports, each kept as a file in the stand-in's folder; the reply names its id.

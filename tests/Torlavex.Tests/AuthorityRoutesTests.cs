@@ -140,7 +140,10 @@ namespace Torlavex.Tests
         public void The_dev_routes_answer_what_their_readers_take()
         {
             var client = session.Client;
-            var datafile = Wait(client.RequestAsync("GET", "datafile", null, CancellationToken.None));
+            // Saved as the Dev panel saves it, and read back as it loads it.
+            string saved = DatafileLibrary.Write(Path.Combine(server.Data + "-outbox", "datafiles"),
+                Wait(client.RequestAsync("GET", "datafile", null, CancellationToken.None)), "test", Site, site.name);
+            var datafile = DatafileLibrary.Load(saved);
             var snapshot = Wait(session.RefreshAsync());
             var loaded = Wait(client.RequestAsync("POST", "datafile", DatafileRepairReport.ImportPayload(datafile, snapshot, Guid.NewGuid().ToString(), false), CancellationToken.None));
             Assert.True(File.Exists(Path.Combine(server.Data, "backups", (string)loaded["backupId"] + ".json")));
