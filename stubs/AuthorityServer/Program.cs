@@ -37,7 +37,8 @@ const long DatafileMaxBytes = 64L * 1024 * 1024;
 const int LongestWaitMs = 30000;
 
 string serverId = RandomNumberGenerator.GetHexString(32, lowercase: true);
-// A restarted stand-in holds freshly seeded worlds: a higher generation tells the client so.
+// The generation of the worlds this run seeds: a world a restarted stand-in seeds anew has a
+// higher one, which tells the client so.
 long generation = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 string generated = Path.Combine(FindAssets(), "StreamingAssets", "Torlavex", "Generated");
 var gate = new object();
@@ -55,6 +56,8 @@ var builder = WebApplication.CreateBuilder(args);
 // Without --urls: this computer's address the game's server picker offers.
 if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls("http://127.0.0.1:7781");
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
+// Datafiles (up to datafileMaxBytes) and feedback packages come in whole.
+builder.WebHost.ConfigureKestrel(options => options.Limits.MaxRequestBodySize = null);
 string data = Path.GetFullPath(builder.Configuration["data"] ?? Path.Combine(Path.GetTempPath(), "torlavex-authority-" + Environment.ProcessId));
 Directory.CreateDirectory(data);
 Console.WriteLine("World authority stand-in: its files are in " + data);
