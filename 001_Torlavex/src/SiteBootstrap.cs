@@ -626,6 +626,7 @@ namespace Torlavex
             else if (PlayerBenchmark.Requested)    PlayerBenchmark.Attach(this);
             if (Flythrough.Requested)         Flythrough.Attach(this);
             if (LoadBenchmark.Requested)      LoadBenchmark.Attach(this);
+            if (Grass.GrassBenchmark.Requested) Grass.GrassBenchmark.Attach(this, grassRenderer);
             // Attaches to this game object, unlike the checks above, which receive the bootstrap
             // itself.
             if (WindowScreenshot.Requested)   WindowScreenshot.Attach(gameObject);

@@ -50,7 +50,7 @@ namespace Torlavex.Play
         /// True whenever LaunchArguments.Value returns anything other than null for -flythrough, so
         /// the flag needs no value.
         /// </summary>
-        public static bool Requested => LaunchArguments.Value("-flythrough") != null;
+        public static bool Requested => LaunchArguments.Has("-flythrough");
 
         // Render one frame offscreen and read one pixel back, so the GPU actually
         // draws the scene.
@@ -151,6 +151,72 @@ namespace Torlavex.Play
             // wrapping, so the key values alone decide which way the camera turns.
             return (Sample(k => k.x), Sample(k => k.z), Mathf.Exp(Sample(k => Mathf.Log(k.height))),
                 Sample(k => k.pitch), Sample(k => k.yaw));
+        }
+
+        // Waits for the site, then flies the path -flythroughPasses times (default 2) over -flythroughSeconds each
+        // (default 60), one row per frame; writes the frames, phases and timings of each pass and flythrough.json to
+        // -flythroughOut (default the "flythrough" output folder), and quits.
+        System.Collections.IEnumerator Start()
+        {
+            var output = ShotRecord.PictureFolder("-flythroughOut") ?? LaunchArguments.OutputFolder("flythrough");
+            System.IO.Directory.CreateDirectory(output);
+            QualitySettings.vSyncCount = 0;
+            Application.targetFrameRate = -1;
+            var deadline = Time.realtimeSinceStartup + 30f;
+            while ((bootstrap.View?.World == null || bootstrap.CameraController == null) && Time.realtimeSinceStartup < deadline) yield return null;
+            yield return new WaitForSecondsRealtime(3f);
+            var controller = bootstrap.CameraController;
+            float seconds = Mathf.Max(1f, Number("-flythroughSeconds", 60f)), passes = Mathf.Max(1f, Number("-flythroughPasses", 2f));
+            offscreen = new RenderTexture(Screen.width, Screen.height, 24, RenderTextureFormat.ARGB32);
+            pixel = new Texture2D(1, 1, TextureFormat.RGBA32, false);
+            var recorders = new System.Collections.Generic.List<Recorder>();
+            AddEngineRecorders(recorders, new System.Collections.Generic.HashSet<string>());
+            var names = recorders.Select(r => r.name).ToList();
+            var loop = names.IndexOf("PlayerLoop");
+            var report = new JObject { ["site"] = bootstrap.Site?.siteId, ["device"] = SystemInfo.deviceModel, ["seconds"] = seconds, ["passes"] = new JArray() };
+            for (var pass = 0; pass < passes; pass++)
+            {
+                var rows = new System.Collections.Generic.List<Row>();
+                var markers = new System.Collections.Generic.List<double>();
+                var frameTimings = new System.Collections.Generic.List<FrameTiming>();
+                var outside = new System.Collections.Generic.List<double>();
+                var heap = new System.Collections.Generic.List<double>();
+                var timing = new FrameTiming[1];
+                var collections = GC.CollectionCount(0);
+                var counted = collections;
+                double start = Time.realtimeSinceStartupAsDouble, last = start;
+                var allocated = GC.GetAllocatedBytesForCurrentThread();
+                renderThisFrame = true;
+                for (var t = 0.0; t <= seconds; t = Time.realtimeSinceStartupAsDouble - start)
+                {
+                    var pose = PoseAt((float)(t / seconds));
+                    controller.Frame(SiteFrame.ToUnity(pose.x, bootstrap.GroundY(pose.x, pose.z), pose.z), pose.height, pose.pitch, pose.yaw);
+                    yield return null;
+                    var now = Time.realtimeSinceStartupAsDouble;
+                    var bytes = GC.GetAllocatedBytesForCurrentThread();
+                    rows.Add(new Row { t = (float)t, dt = (now - last) * 1000.0, gcBytes = bytes - allocated, gcCount = GC.CollectionCount(0) - counted, pose = new Vector3(pose.x, pose.z, pose.height) });
+                    markers.AddRange(recorders.Select(r => r.recorder.LastValue / 1e6));
+                    outside.Add(loop >= 0 ? Math.Max(0, rows[^1].dt - markers[markers.Count - names.Count + loop]) : 0);
+                    heap.Add(GC.GetTotalMemory(false) / (1024.0 * 1024.0));
+                    FrameTimingManager.CaptureFrameTimings();
+                    if (FrameTimingManager.GetLatestTimings(1, timing) > 0) frameTimings.Add(timing[0]);
+                    last = now;
+                    allocated = bytes;
+                    counted = GC.CollectionCount(0);
+                }
+                renderThisFrame = false;
+                var suffix = "-" + (pass + 1);
+                WriteFrames(System.IO.Path.Combine(output, "flythrough-frames" + suffix + ".csv"), rows, markers.ToArray(), names);
+                WritePhases(System.IO.Path.Combine(output, "flythrough-phases" + suffix + ".csv"), rows, markers.ToArray(), names, outside.ToArray(), heap.ToArray());
+                WriteTimings(System.IO.Path.Combine(output, "flythrough-timings" + suffix + ".csv"), frameTimings);
+                var passReport = PassReport(pass, rows, markers.ToArray(), frameTimings, names, GC.CollectionCount(0) - collections, rows.Select(r => r.dt).ToArray());
+                passReport["stalls"] = Stalls(rows, markers.ToArray(), names.Count, names, outside.ToArray(), heap.ToArray());
+                ((JArray)report["passes"]).Add(passReport);
+            }
+            foreach (var r in recorders) r.recorder.Dispose();
+            System.IO.File.WriteAllText(System.IO.Path.Combine(output, "flythrough.json"), report.ToString(Formatting.Indented));
+            Debug.Log("Flythrough: done, " + passes + " passes of " + seconds + " s; the report is in " + output + ".");
+            Application.Quit(0);
         }
 
         void LateUpdate()

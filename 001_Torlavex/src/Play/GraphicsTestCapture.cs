@@ -49,6 +49,7 @@ namespace Torlavex.Play
 			var code = 1;
 			yield return Run(bootstrap, output, Screen.width, Screen.height, result => code = result);
 			Debug.Log($"Graphics tests: done with exit code {code}; the pictures are in {output}.");
+			Application.Quit(code);
 		}
 
 		/// <summary>Waits for the world and opens the graphics test map, then captures each chosen test at

@@ -72,6 +72,85 @@ namespace Torlavex.Play
         public static void Attach(SiteBootstrap bootstrap) =>
             bootstrap.gameObject.AddComponent<PlayerCapture>().bootstrap = bootstrap;
 
+        /// <summary>Waits for the site, runs the capture the options name (a shot list, styles, phone states, or one
+        /// of the scenes below), or else shoots the reference views with views.json beside them; then quits with the
+        /// run's exit code.</summary>
+        IEnumerator Start()
+        {
+            string output = ShotRecord.PictureFolder("-captureViews");
+            Directory.CreateDirectory(output);
+            float deadline = Time.realtimeSinceStartup + 60f;
+            while ((bootstrap.View?.World == null || bootstrap.Building || bootstrap.CameraController == null) && Time.realtimeSinceStartup < deadline)
+                yield return null;
+            if (bootstrap.View?.World == null || bootstrap.CameraController == null)
+            {
+                Debug.LogError($"Capture: no world at {bootstrap.siteId} within 60 s. {bootstrap.ConnectionError}");
+                Application.Quit(1); yield break;
+            }
+            int code = 0, width = int.Parse(Argument("-captureWidth") ?? "1920"), height = int.Parse(Argument("-captureHeight") ?? "1080");
+            var camera = Camera.main;
+            var controller = bootstrap.CameraController;
+            var view = bootstrap.View;
+            var target = new RenderTexture(width, height, 24, RenderTextureFormat.ARGB32);
+            var readback = new Texture2D(width, height, TextureFormat.RGB24, false);
+            camera.targetTexture = HdrCapture.For(target);
+            camera.aspect = (float)width / height;
+            Action<string, bool> write = (name, jpeg) =>
+            {
+                camera.Render();
+                RenderTexture.active = target;
+                readback.ReadPixels(new Rect(0, 0, width, height), 0, 0);
+                readback.Apply();
+                File.WriteAllBytes(Path.Combine(output, name + (jpeg ? ".jpg" : ".png")), jpeg ? readback.EncodeToJPG(95) : readback.EncodeToPNG());
+            };
+            Action<string> save = name => write(name, false);
+            string dog = Argument("-captureDog");
+            if (Argument("-shotList") is string list) yield return RunShotFile(list, camera, output, result => code = result);
+            else if (Argument("-capturePhone") is string phones) yield return CapturePhone(phones, Argument("-capturePhoneAt") ?? "none", camera, output, result => code = result);
+            else if (Argument("-captureStyles") is string styles) yield return CaptureStyles(styles, camera, output);
+            else if (dog == "ambientlife") yield return CaptureAmbientLife(camera, save, hour => bootstrap.Lighting?.SetHour(hour));
+            else if (dog == "chickenwalk") yield return CaptureChickenWalk(camera, save);
+            else if (dog == "yardchickens") yield return CaptureYardChickens(camera, save);
+            else if (Argument("-captureAdoptedChase") is string chase) yield return CaptureAdoptedChase(chase, camera, target, readback, width, height, output);
+            else if (Argument("-captureBuildings") is string buildings) yield return CaptureBuildings(buildings, controller, camera, target, readback, width, height, output);
+            else if (Argument("-captureCelestial") is string hourText) yield return CaptureCelestial(bootstrap.Lighting, camera, target, readback, width, height, output, hourText);
+            else if (Argument("-captureDayCycle") is string cycle) yield return CaptureDayCycle(cycle, controller, camera, target, readback, width, height, output);
+            else if (Argument("-captureDeadTrees") is string dead) yield return CaptureDeadTrees(dead, camera, target, readback, width, height, output);
+            else if (Argument("-captureFellMapped") is string fell) yield return CaptureFellMapped(fell, camera, target, readback, width, height, output);
+            else if (Argument("-captureFenceWear") is string wear) yield return CaptureFenceWear(view, camera, target, readback, width, height, output, wear);
+            else if (Argument("-captureGoatJump") is string jump) yield return CaptureGoatJump(view, camera, target, readback, width, height, output, jump);
+            else if (Argument("-captureGrowthLooks") is string growth) yield return CaptureGrowthLooks(growth, camera, target, readback, width, height, output);
+            else if (Argument("-captureShade") is string at) yield return CaptureShade("shade", at, camera, target, readback, width, height, output);
+            else if (Argument("-captureStumpGallery") is string stumps) yield return CaptureStumpGallery(stumps, camera, target, readback, width, height, output);
+            else if (CommandLine.Has("-captureGrassPush")) yield return CaptureGrassPush(view, camera, save, name => write(name, true));
+            else if (CommandLine.Has("-captureGoatCall")) yield return CaptureGoatCall(view, camera, target, readback, width, height, output);
+            else if (CommandLine.Has("-captureGoats")) yield return CaptureGoats(view, camera, target, readback, width, height, output);
+            else if (CommandLine.Has("-captureCreatures")) yield return CaptureCreatures(view, camera, target, readback, width, height, output);
+            else if (CommandLine.Has("-captureTrunks")) yield return CaptureTrunks(camera, target, readback, width, height, output);
+            else if (CommandLine.Has("-captureClouds")) yield return CaptureCloudVariants(controller, camera, target, readback, width, height, output);
+            else if (CommandLine.Has("-captureGlobe")) yield return CaptureGlobe(bootstrap.Director, camera, target, readback, width, height, output);
+            else if (CommandLine.Has("-captureSitePhotos")) yield return CaptureSitePhotos(camera, target, readback, width, height, output);
+            else if (CommandLine.Has("-capturePhotoViews")) yield return CapturePhotoViews(camera, target, readback, width, height, output);
+            else
+            {
+                var views = new JArray();
+                foreach (var (name, x, z, distance, pitch, yaw) in ReferenceViews.All(Argument("-captureFocus"), Argument("-captureOnly")))
+                {
+                    controller.Frame(SiteFrame.ToUnity(x, bootstrap.GroundY(x, z) + 4f, z), distance, pitch, yaw);
+                    yield return SettleView(camera);
+                    save(name);
+                    views.Add(ViewRecord(name, camera, width, height, bootstrap));
+                    Debug.Log($"Captured {name}");
+                }
+                File.WriteAllText(Path.Combine(output, "views.json"), new JObject { ["views"] = views, ["ground"] = GroundHeights(bootstrap) }.ToString());
+            }
+            RenderTexture.active = null;
+            camera.targetTexture = null;
+            camera.ResetAspect();
+            Debug.Log($"Capture: done with exit code {code}; the pictures are in {output}.");
+            Application.Quit(code);
+        }
+
         /// <summary>How long the download phase may wait for the site's casts to
         /// finish packing.</summary>
         public const float CastPackWaitSeconds = 300f;

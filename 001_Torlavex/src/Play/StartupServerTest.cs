@@ -83,6 +83,26 @@ namespace Torlavex.Play
             DontDestroyOnLoad(test.gameObject);
         }
 
+        /// <summary>Waits for the loading screen to give up on the stored server, checks the failed screen, opens the
+        /// choice of another server and checks it again, then reports.</summary>
+        private IEnumerator Start()
+        {
+            shots = LaunchArguments.Value("-selfTestCaptures");
+            device = InterfaceLayout.LaunchProfile?.Name ?? device;
+            LoadingScreen screen = null;
+            yield return Wait(() => (screen = FindFirstObjectByType<LoadingScreen>())?.Failure != null, LoadingScreen.StuckSeconds + 40f);
+            if (screen?.Failure == null) { Finish("the loading screen never says that the stored server " + DeadServer + " cannot be reached"); yield break; }
+            Log("the loading screen says: " + screen.Failure.Replace('\n', '|'));
+            scale = screen.Panel != null ? screen.Panel.scale : 1f;
+            safe = InterfaceLayout.SafeInsets(scale);
+            yield return Show("failed");
+            CheckLayout(screen, "failed");
+            yield return Click(screen.ActionButton(LoadingScreen.ChooseServerText), "\"" + LoadingScreen.ChooseServerText + "\"");
+            yield return Show("choose-server");
+            CheckLayout(screen, "choose-server");
+            Finish(null);
+        }
+
         /// <summary>Asks the server the way a phone does: the probe a player waits on at the door.</summary>
         public static IEnumerator AskServer(AuthorityConfig config)
         {
