@@ -118,6 +118,7 @@ namespace Torlavex
             using (PerfMarkers.Load("WorldView").Auto())
                 View.Initialize(Site, models, Canopies, Ground, GroundY, () => ServerNow, structureMaterial, ghostMaterial,
                     Vegetation, Settled(restoration), Settled(forestFloor));
+            if (Play.SiteController.RibbonsOn) viewObject.AddComponent<RibbonView>().Initialize(View);
             steps.Mark("world view");
 
             LoadingStatus.Set("Placing the camera");

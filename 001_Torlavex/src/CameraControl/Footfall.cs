@@ -42,6 +42,6 @@ namespace Torlavex.CameraControl
         public Vector2 Flat => Point;
 
         /// <summary>The foot's position in Unity space.</summary>
-        public Vector3 Unity => new Vector3(Point.x, Height, Point.y);
+        public Vector3 Unity => Torlavex.World.SiteFrame.ToUnity(Point.x, Height, Point.y);
     }
 }

@@ -90,7 +90,9 @@ namespace Torlavex.Play
             shots = LaunchArguments.Value("-selfTestCaptures");
             device = InterfaceLayout.LaunchProfile?.Name ?? device;
             LoadingScreen screen = null;
-            yield return Wait(() => (screen = FindFirstObjectByType<LoadingScreen>())?.Failure != null, LoadingScreen.StuckSeconds + 40f);
+            // The screen comes up with the start; it ends either failed or gone with the start's end.
+            yield return Wait(() => FindFirstObjectByType<LoadingScreen>() != null, 10f);
+            yield return Wait(() => (screen = FindFirstObjectByType<LoadingScreen>()) == null || screen.Failure != null, LoadingScreen.StuckSeconds + 40f);
             if (screen?.Failure == null) { Finish("the loading screen never says that the stored server " + DeadServer + " cannot be reached"); yield break; }
             Log("the loading screen says: " + screen.Failure.Replace('\n', '|'));
             scale = screen.Panel != null ? screen.Panel.scale : 1f;

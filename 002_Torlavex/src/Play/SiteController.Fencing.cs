@@ -26,8 +26,8 @@ namespace Torlavex.Play
         /// <summary>The concrete verb the generic Fence button stands for.</summary>
         public Verb FenceVerb => FenceVerbFor(false);
 
-        /// <summary>Whether a verb press takes up a brush (a verb brush is already in hand) rather than acting on the selection.</summary>
-        public bool BrushVerbIsTool => ActiveBrush.HasValue;
+        /// <summary>Whether a verb press takes up a brush (a verb brush is already in hand, or nothing is selected) rather than acting on the selection.</summary>
+        public bool BrushVerbIsTool => ActiveBrush.HasValue || selection.Count == 0;
 
         /// <summary>
         /// The broken lines Fence would mend first, as flat (post, peer) pairs: every line a selected

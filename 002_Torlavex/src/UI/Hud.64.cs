@@ -450,7 +450,7 @@ namespace Torlavex.UI
 		// The accession history: a modal layer inside the dialog box, closed by a click on its backdrop.
 		void BuildAccessionModal(VisualElement parent)
 		{
-			sbAccessionLayer = Box(parent, "sb-modal-layer", "hidden");
+			sbAccessionLayer = Box(parent, "sb-modal-layer", "seed-bank-accessions", "hidden");
 			sbAccessionLayer.name = "seed-bank-accessions";
 			// Only a press on the layer itself closes the modal; presses inside the modal have a
 			// different target.

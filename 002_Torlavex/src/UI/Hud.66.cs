@@ -261,6 +261,7 @@ namespace Torlavex.UI
             sbSort.RegisterValueChangedCallback(_ => RefreshSeedBank());
             sbStorageTools.Add(sbSort);
             Box(sbStorageTools, "sb-store-tools-space");
+            Btn(sbStorageTools, "See all accessions", OpenAccessionHistory, "sb-manage-button").name = "seed-bank-see-accessions";
             // The button gets empty text; its visible label is a separate text child, so the label
             // can carry its own classes.
             sbWithdrawSelected = Btn(sbStorageTools, "", WithdrawSelected, "sb-process-all",
