@@ -483,7 +483,9 @@ namespace Torlavex
             if (connect && (startOnGlobe || reopensTutorial)) BeginStartMarker();          // tf-m9qcdr: behind the whole start, world build included
             // Guarded stores the first exception in failure and ends the build there instead of
             // throwing out of the coroutine.
-            yield return Guarded(BuildSteps(null, connect), error => failure = error);
+            // The startup server test asks the stored server first, as a phone does at the door.
+            if (StartupServerTest.Requested && connect) yield return Guarded(StartupServerTest.AskServer(AuthorityConfigForChecks()), error => failure = error);
+            if (failure == null) yield return Guarded(BuildSteps(null, connect), error => failure = error);
             // Cleared on both paths, so a failed build does not leave the flag set.
             buildingBehindGlobe = false;
             if (failure == null) StartupTimeline.Mark("site built");

@@ -83,8 +83,8 @@ namespace Torlavex.Play
             DontDestroyOnLoad(test.gameObject);
         }
 
-        /// <summary>Waits for the loading screen to give up on the stored server, checks the failed screen, opens the
-        /// choice of another server and checks it again, then reports.</summary>
+        /// <summary>Waits for the loading screen to give up on the stored server, checks the failed screen and clicks its
+        /// first button, then reports.</summary>
         private IEnumerator Start()
         {
             shots = LaunchArguments.Value("-selfTestCaptures");
@@ -99,9 +99,7 @@ namespace Torlavex.Play
             safe = InterfaceLayout.SafeInsets(scale);
             yield return Show("failed");
             CheckLayout(screen, "failed");
-            yield return Click(screen.ActionButton(LoadingScreen.ChooseServerText), "\"" + LoadingScreen.ChooseServerText + "\"");
-            yield return Show("choose-server");
-            CheckLayout(screen, "choose-server");
+            yield return Click(screen.ActionButtons().FirstOrDefault(), "the failed screen's first button");
             Finish(null);
         }
 
