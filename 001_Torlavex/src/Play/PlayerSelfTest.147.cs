@@ -29,7 +29,7 @@ namespace Torlavex.Play
             // One Settings open, checked from the game's point of view: the desktop
             // Quit Game button, the question it asks before quitting, and the mouse
             // wheel doing what a real wheel turn does.
-            var quit = InterfaceElement(element => element.name == "desktop-quit") as Button;
+            var quit = InterfaceElement(element => element.name == "settings-quit") as Button;
             Check(quit != null && quit.text == "Quit Game", "desktop Settings has a Quit Game button (" + (quit?.text ?? "none") + ")");
             if (quit != null)
             {

@@ -63,9 +63,9 @@ namespace Torlavex.Play
             // Called on every pass, because each zoom step moves the globe and the camera.
             Vector2 ProjectOnScreen()
             {
-                var world = director.Globe.transform.TransformPoint(
-                    GlobeMath.LatLonToSphere(credited.center.lat, credited.center.lon, 1d));
-                return Camera.main.WorldToScreenPoint(world);
+                // The globe turns its Earth group, so the aim comes from the globe's own projection, in pixels.
+                var (x, y, _) = director.GlobeInput.Project(credited.center.lat, credited.center.lon, false);
+                return new Vector2((x + 1f) * 0.5f * Screen.width, (y + 1f) * 0.5f * Screen.height);
             }
 
             // Zoom in on the project until the entry starts, then follow it down to the site.

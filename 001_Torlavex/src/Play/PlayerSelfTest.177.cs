@@ -156,10 +156,10 @@ namespace Torlavex.Play
         IEnumerator FertilizeOnce(string label)
         {
             var session = bootstrap.Session;
-            // The bool? cast treats a missing hex or missing flag as not fertilized; ordinal order
-            // of the index makes the same hex the pick each time.
+            // A hex the rules let fertilize (planted, not fertilized yet); ordinal order of the index
+            // makes the same hex the pick each time.
             var cell = bootstrap.Site.cells
-                .Where(c => (bool?)WorldCells.Hex(World, c.index)?["fertilized"] != true)
+                .Where(c => SiteRules.FertilizeBlocker(c, WorldCells.Hex(World, c.index)) == null)
                 .OrderBy(c => c.index, StringComparer.Ordinal)
                 .FirstOrDefault();
             if (cell == null)

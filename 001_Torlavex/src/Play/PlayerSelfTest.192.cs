@@ -36,7 +36,7 @@ namespace Torlavex.Play {
             director.ReturnToGlobe();
             // WaitFor gives up after 30 seconds, so the Check below is what records a failure to
             // reach the globe.
-            yield return WaitFor(() => director.Current == GameDirector.Mode.Globe, 30f);
+            yield return WaitFor(() => director.Current == GameDirector.Mode.Globe && !director.Traveling && !director.Cover.Active, 30f);
             Check(director.Current == GameDirector.Mode.Globe, "the globe button returns to the planetary view");
 
             var input = director.GlobeInput;

@@ -39,7 +39,7 @@ namespace Torlavex.Play
             Check(controller != null && hud != null && site != null, "the site and its interface loaded");
             if (controller == null || hud == null || site == null) yield break;
             if (controller.CancelAllJobs() > 0) yield return WaitFor(() => controller.Jobs.Handles.Count == 0, 10f);
-            var cells = site.ProjectCells.Where(c => c.plantable).Take(6).Select(c => c.index).ToList();
+            var cells = site.ProjectCells.Where(c => SiteRules.FertilizeBlocker(c, WorldCells.Hex(controller.World, c.index)) == null).Take(6).Select(c => c.index).ToList();
             var job = cells.Count > 0 ? controller.StartJob(JobVerb.Fertilize, cells) : null;
             Check(job != null, $"job lines: a fertilize job starts on {cells.Count} hexes");
             if (job == null) yield break;

@@ -36,8 +36,8 @@ namespace Torlavex.Play
         System.Collections.IEnumerator CapturesSteps(Hud hud, Func<string> opened)
         {
             var root = hud.InterfaceRoot;
-            var bar = root.Q("developer-bar");
-            var group = root.Q("feedback-group");
+            var bar = root.Q(className: "developer-bar");
+            var group = root.Q(className: "feedback-group");
 
             // Without the bar or the group there is nothing to position the menu against, so the
             // run stops at the next line if either is missing.

@@ -34,7 +34,7 @@ namespace Torlavex.Play
         Dictionary<string, int> stallSteps;
 
         /// <summary>The kit record of a staging build, for builds that are not one.</summary>
-        const string TestKitRecord = "{\"id\":\"selftest-kit\",\"staging\":3}";
+        const string TestKitRecord = "{\"id\":\"selftest-kit\",\"staging\":4,\"date\":\"2026-10-07\",\"commit\":\"daef0b8dbdf75e6410a703bb96dfd95ee9e0738a\"}";
 
         private IEnumerator StagingOnlyTest()
         {
@@ -227,7 +227,9 @@ namespace Torlavex.Play
             // Asks the authority for the site's world through a client built for this snapshot
             // alone.
             var client = new AuthorityClient(bootstrap.AuthorityConfigFor(site), null);
-            var request = client.GetSnapshotAsync(System.Threading.CancellationToken.None);
+            // A fresh client has no session until it asks for one.
+            var request = System.Threading.Tasks.TaskExtensions.Unwrap(client.EnsureSessionAsync(System.Threading.CancellationToken.None)
+                .ContinueWith(_ => client.GetSnapshotAsync(System.Threading.CancellationToken.None)));
             var asked = Time.realtimeSinceStartup;
             // Polls the task once per frame until it completes or LevelColourPlantElevation
             // seconds pass.
