@@ -307,6 +307,8 @@ namespace Torlavex.Play
             };
             yield return SetAnimalsFrozen(true, "decor connect");
             controller.SetDecorMode(true);
+            // Single wall pieces, not the drawn wall the low stone wall otherwise takes up.
+            controller.DecorWallPiecesForTest = true;
             controller.ChooseDecor(ConnectWallId, 0);
             yield return Frames(10);
             double x = open.x * 100d, z = open.z * 100d;
@@ -328,6 +330,7 @@ namespace Torlavex.Play
                     yield return SaveWindow("decor-connect");
                 }
             }
+            controller.DecorWallPiecesForTest = false;
             controller.SetDecorMode(false);
             yield return SetAnimalsFrozen(false, "decor connect");
         }

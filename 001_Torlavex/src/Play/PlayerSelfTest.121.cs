@@ -475,6 +475,10 @@ namespace Torlavex.Play
         /// slope near the open area, and checks that each rests as its ground asks.</summary>
         IEnumerator DecorRestTest()
         {
+            mouse ??= InputSystem.AddDevice<Mouse>();
+            keyboard ??= InputSystem.AddDevice<Keyboard>();
+            mouse.MakeCurrent();
+            keyboard.MakeCurrent();
             yield return WaitFor(() => bootstrap.View?.World != null && bootstrap.Interface != null && bootstrap.Controller != null, OfflineStartSeconds);
             Check(bootstrap.Controller != null && bootstrap.View?.World != null, "the site and its interface loaded");
             if (bootstrap.Controller == null || bootstrap.View?.World == null) yield break;

@@ -228,9 +228,9 @@ namespace Torlavex.Play
             yield return SetAnimalsFrozen(true, "move tree");
             yield return Frames(30);
             SiteController controller = bootstrap.Controller;
-            // The first pouch slot whose species ends in ".tree" and still has a count is chosen.
+            // The first pouch slot whose catalogue form is a tree and still has a count is chosen.
             // Its Index selects the slot for planting.
-            PouchSlotView tree = ViewModelNow().Pouch.FirstOrDefault(s => s.Species != null && s.Species.EndsWith(".tree") && s.Seeds > 0);
+            PouchSlotView tree = ViewModelNow().Pouch.FirstOrDefault(s => s.Species != null && controller.Catalog.Get(s.Species)?.form == "tree" && s.Seeds > 0);
             SiteData.Cell cell = EmptyPlantableCells(1).FirstOrDefault();
             Check(tree != null && cell != null, "a tree species with seeds and an empty plantable hex");
             if (tree == null || cell == null) { Finish(); yield break; }

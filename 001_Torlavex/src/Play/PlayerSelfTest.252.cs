@@ -46,10 +46,9 @@ namespace Torlavex.Play
             Check(open != null, "found an open area");
             if (open == null) yield break;
             var pouch = World?["seedBank"]?["pouch"] as JArray;
-            // Takes the first non-null species in the pouch whose flora entry has can.plant set to
-            // true; the as bool? test treats a missing or non-boolean flag as not plantable.
+            // Takes the first non-null species in the pouch whose catalogue entry is a tree or a palm.
             var tree = pouch?.OfType<JObject>().Select(s => (string)s["species"]).Where(s => s != null)
-                             .FirstOrDefault(id => World["flora"]?["species"]?[id]?["can"]?["plant"] is JValue { Type: JTokenType.Boolean } can && (bool)can);
+                             .FirstOrDefault(id => controller.Catalog.Get(id) is { } kind && (kind.form == "tree" || kind.form == "palm"));
             Check(tree != null, "the pouch has a tree");
             if (tree == null) yield break;
             // Ten seeds is more than the three plantings below need.

@@ -70,9 +70,9 @@ namespace Torlavex.Play
             // Select a hex, then clear it with the Deselect button.
             var target = bootstrap.Site.cells.Where(c => c.pasture == null)
                                    .OrderBy(c => new Vector2(c.x, c.z).sqrMagnitude)
-                                   .FirstOrDefault(c => c.soil == -1);
-            // target is the nearest hex to Sim.Fixed32.CenterSmallToLarge, by squared distance,
-            // that has no pasture and whose valveValue is -1. When no hex qualifies it is null,
+                                   .FirstOrDefault(c => c.plantable);
+            // target is the plantable hex nearest the site's origin, by squared distance, that has
+            // no pasture. When no hex qualifies it is null,
             // and the desktop branch fails the check without clicking.
             if (spaceTouch)
             {

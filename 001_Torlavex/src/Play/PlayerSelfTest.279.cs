@@ -27,7 +27,8 @@ namespace Torlavex.Play
         /// </summary>
         private IEnumerator TrunkPlantTest()
         {
-            var controller = bootstrap.Controller;
+            // The field, which Plantable reads through Buildable.
+            controller = bootstrap.Controller;
             var hud = bootstrap.Interface;
             var site = bootstrap.Site;
             // Batch mode fires pointer events straight at the rows; a real window drives the

@@ -67,7 +67,7 @@ public sealed partial class PlayerSelfTest
 
         // Takes the first grid point where the drawn walk reports a road. The cast to Vector2?
         // lets FirstOrDefault give null, rather than a zero vector, when no point lies on a road.
-        Check(OnFoot(points.Cast<Vector2?>().FirstOrDefault(p => walk.Top(p!.Value.x, p.Value.y) != null), Footsteps.Surface.Path),
+        Check(OnFoot(points.Cast<Vector2?>().FirstOrDefault(p => walk?.Top(p!.Value.x, p.Value.y) != null), Footsteps.Surface.Path),
             "a road");
         // The midpoint of the first footbridge's two ends is taken as a spot on its deck. A site
         // with no bridges gives null, and the check fails.

@@ -137,7 +137,7 @@ namespace Torlavex.Play
             bootstrap.CameraController.Frame(SiteFrame.ToUnity(center.x, bootstrap.GroundY(center.x, center.z), center.z),
                 bootstrap.CameraController.Distance, bootstrap.CameraController.Pitch, bootstrap.CameraController.Yaw);
             yield return Frames(30);
-            controller.SelectCell(center);
+            controller.ApplySelection(new[] { center.index }, SiteController.SelectOp.Replace);
             yield return Frames(10);
             CheckMarks("one hex", 1);
             foreach (var (name, atDesired) in HexGlowLegacy)
@@ -154,6 +154,7 @@ namespace Torlavex.Play
         // A finger's tap on a hex selects that hex, with its marks.
         private IEnumerator HexTouchTest()
         {
+            touchscreen ??= InputSystem.AddDevice<Touchscreen>();
             SiteController controller = bootstrap.Controller;
             SiteData site = bootstrap.Site;
             Check(controller != null && site != null && bootstrap.SelectionMarks != null, "the site has its controller and selection marks");

@@ -34,11 +34,11 @@ namespace Torlavex.Play
             var cell = EmptyPlantableCells(1).FirstOrDefault();
             Check(cell != null, "found an empty plantable hex");
             if (cell == null) yield break;
-            controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = "koa", ["amount"] = 2 });
+            controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = "koaia", ["amount"] = 2 });
             yield return WaitFor(() => controller.Session.Pending.Count == 0, 10f);
-            controller.Submit(new JObject { ["type"] = "plant", ["cell"] = cell.index, ["species"] = "koa", ["placement"] = "centered" }, null, true);
+            controller.Submit(new JObject { ["type"] = "plant", ["cell"] = cell.index, ["species"] = "koaia", ["placement"] = "centered" }, null, true);
             string Koa() => (string)SiteRules.Residents(Torlavex.Net.WorldCells.Hex(controller.World, cell.index))
-                .FirstOrDefault(p => (string)p["species"] == "koa" && (bool?)p["preExisting"] != true)?["id"];
+                .FirstOrDefault(p => (string)p["species"] == "koaia" && (bool?)p["preExisting"] != true)?["id"];
             yield return WaitFor(() => Koa() != null, 10f);
             Check(Koa() != null, $"a koa planted in {cell.index}");
             if (Koa() == null) yield break;

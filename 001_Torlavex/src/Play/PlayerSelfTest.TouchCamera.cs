@@ -59,6 +59,7 @@ namespace Torlavex.Play
             hud = bootstrap.Interface;
             controller = bootstrap.Controller;
             orbit = bootstrap.CameraController;
+            fieldCamera = orbit.GetComponent<Camera>();
             // Every later exit, the batch-phone break and the normal end, unfreezes the animals
             // again with the same label.
             yield return SetAnimalsFrozen(true, "touch camera");
