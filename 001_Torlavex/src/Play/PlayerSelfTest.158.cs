@@ -140,7 +140,7 @@ namespace Torlavex.Play
             // while each press yields frames in between.
             foreach (string group in hud.DecorCatalogueGroups.ToList())
             {
-                yield return Press(InterfaceElement(v => v.name == $"node-{group}"),
+                yield return Press(InterfaceElement(v => v.name == $"decor-tab-{group}"),
                     $"the {group} tab");
                 List<Button> tiles = DecorTiles();
                 catalogueTiles += tiles.Count;
@@ -161,7 +161,7 @@ namespace Torlavex.Play
                 $"every listed item has a tile with its picture ({catalogueTiles} tiles, "
                 + $"{hud.DecorTileCount} listed; {string.Join(", ", untiled)})");
 
-            yield return Press(InterfaceElement(v => v.name == "node-Seating"),
+            yield return Press(InterfaceElement(v => v.name == "decor-tab-Seating"),
                 "the Seating tab");
             yield return Press(InterfaceElement(v => v is Button tile
                                                      && AttachedTileItem(tile) == WalkInBenchId),
@@ -241,20 +241,9 @@ namespace Torlavex.Play
 
                 JToken hex = WorldCells.Hex(controller.World, seenTile);
                 JToken decor = hex?["decor"]?["items"];
-                // Takes the last entry in the hex's decor items whose c names this id and which
-                // has neither an h nor a p array. c may be a plain string or an array whose first
-                // element is the id; an empty array is read as BenchItem. For example, c of
-                // ["lamp", 2] matches id lamp, and c of [] matches only when id is BenchItem.
+                // Takes the last entry in the hex's decor items whose item names this id.
                 JObject placedRecord = (decor as JArray)?.OfType<JObject>()
-                    .LastOrDefault(entry => entry?["h"] is not JArray
-                                            && id == (entry?["c"] switch
-                                            {
-                                                JArray c when c.Count > 0
-                                                    => (string)c[0],
-                                                JArray => WalkInBenchId,
-                                                _ => (string)entry?["c"],
-                                            })
-                                            && entry?["p"] is not JArray);
+                    .LastOrDefault(entry => (string)entry?["item"] == id);
                 Check(placed && placedRecord != null,
                     $"{id} is placed in palette {palette} ({problem ?? (placed ? "sent" : "not sent")}, "
                     + $"{(placedRecord != null ? "in its hex" : "no record")})");

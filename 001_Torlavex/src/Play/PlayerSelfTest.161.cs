@@ -111,7 +111,7 @@ namespace Torlavex.Play
                 {
                     JToken envelope = Net.WorldCells.Hex((JToken)controller.World, cell.index);
                     JArray items = ((envelope?["decor"])?["items"]) as JArray;
-                    JObject record = items?.OfType<JObject>().LastOrDefault(value => (string)value["id"] == id);
+                    JObject record = items?.OfType<JObject>().LastOrDefault(value => (string)value["item"] == id);
                     if (record != null) placed[id] = (cell.index, (long)record["n"]);
                 }
                 Check(placed.ContainsKey(id), id + " is placed (" + controller.LastProblem + ")");

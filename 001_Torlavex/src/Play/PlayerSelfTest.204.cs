@@ -37,11 +37,11 @@ namespace Torlavex.Play
             Check(Find(element => element is Toggle
                                   && ((Toggle)element).text == "Highlight goats") == null,
                   "the Dev panel has no separate Highlight goats checkbox");
-            // The Toggle used is the first one under the matched element's parent, which may be
-            // the matched Toggle itself; a missing match or parent leaves null through the
+            // The checkbox is an unlabeled Toggle beside its Label, so the Toggle used is the first
+            // one under the Label's parent; a missing match or parent leaves null through the
             // null-conditional operators.
-            Toggle highlightAnimals = Find(element => element is Toggle
-                                                       && ((Toggle)element).text == "Highlight animals")
+            Toggle highlightAnimals = Find(element => element is Label
+                                                       && ((Label)element).text == "Highlight animals")
                 ?.parent?.Q<Toggle>();
             Check(highlightAnimals != null, "the Dev panel has a Highlight animals checkbox");
             // Every later step needs the checkbox, so after the failed check the coroutine ends.

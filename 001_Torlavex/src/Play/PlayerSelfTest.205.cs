@@ -129,7 +129,7 @@ namespace Torlavex.Play
                 hud.CloseDialogsForTest();
                 yield return Frames(6);
             }
-            bool Shows(string name) => hud.InterfaceRoot?.Q(name) is VisualElement element && Displayed(element);
+            bool Shows(string className) => hud.InterfaceRoot?.Q(className: className) is VisualElement element && Displayed(element);
         }
 
         /// <summary>Waits until the panels keep their places for five frames in a row, two seconds at most.</summary>

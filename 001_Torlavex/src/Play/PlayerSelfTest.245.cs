@@ -101,6 +101,8 @@ namespace Torlavex.Play
         {
             var hud = bootstrap.Interface;
             yield return TouchLayoutForTutorials();
+            // Its taps go through a touchscreen, which the layout adds only under -touchLayout.
+            touchscreen ??= UnityEngine.InputSystem.InputSystem.AddDevice<UnityEngine.InputSystem.Touchscreen>();
             // The deadline is in real-time seconds, so it keeps counting while game time is scaled
             // or paused.
             float deadline = Time.realtimeSinceStartup + LevelColourPlantElevation;

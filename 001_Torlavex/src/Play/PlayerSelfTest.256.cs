@@ -303,7 +303,7 @@ namespace Torlavex.Play
             // the HUD must record a first-launch hold instead of showing the notice.
             SetLaunch(true);
             JObject launched = PageKit(staging + 1, "1111111122222222333333334444444455555555");
-            string launchedNotice = $"Staging version {staging + 1} is available. Download it from staging.example.";
+            string launchedNotice = $"Staging version {staging + 1} is available. Download it from {UpdateCheck.PageName}.";
             UpdateCheck.Accept(launched);
             ServerVersionNotice.ResetForTest();
             ServerVersionNotice.Accept(launched, null);

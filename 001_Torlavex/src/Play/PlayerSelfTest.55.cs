@@ -106,7 +106,7 @@ namespace Torlavex.Play
             // The page is always one version ahead of the build: staging 3 gives a page for
             // version 4, whose text names version 4. A build with no staging number counts as 0.
             // The launch is marked as a later one before the page is accepted.
-            DesktopUpdate.PlatformForTest = RuntimePlatform.Android; int staging = BuildInfo.Staging ?? 0; SetLaunch(first: false); var page = PageKit(staging + 1, "1111111122222222333333334444444455555555"); string expected = "Staging version " + (staging + 1) + " is available. Download it from staging.cylenex-game.com.";
+            DesktopUpdate.PlatformForTest = RuntimePlatform.Android; int staging = BuildInfo.Staging ?? 0; SetLaunch(first: false); var page = PageKit(staging + 1, "1111111122222222333333334444444455555555"); string expected = "Staging version " + (staging + 1) + " is available. Download it from " + UpdateCheck.PageName + ".";
             // Both notice sources are reset and given the same page. The check after Not now
             // expects neither of them to leave a notice due.
             UpdateCheck.ResetForTest(); UpdateCheck.Accept(page); ServerVersionNotice.ResetForTest(); ServerVersionNotice.Accept(page, null);
