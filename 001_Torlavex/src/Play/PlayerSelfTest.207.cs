@@ -50,11 +50,9 @@ namespace Torlavex.Play
                     Check(bigIsland.Count >= 4,
                         $"the Big Island has its projects ({string.Join(", ", bigIsland.Select(p => p.id))})");
                     director.FrameProjects(bigIsland);
-                    // Waits until the framing flight has ended (Fly is null and Distance is below
-                    // 0.001), so that camera motion from FrameProjects is not counted as label
-                    // drift.
-                    yield return WaitFor(
-                        () => director.Globe.Distance < 0.001f && director.GlobeInput.Flight == null, 20f);
+                    // Waits until the framing flight has ended (Flight is null), so that camera motion
+                    // from FrameProjects is not counted as label drift.
+                    yield return WaitFor(() => director.GlobeInput.Flight == null, 20f);
                     yield return WaitFor(() => projects.Count(p => hud.PinForTest(p.id) != null) >= 2, 5f);
                     // One real second lets the labels settle, so the starting positions read below
                     // are stable.
