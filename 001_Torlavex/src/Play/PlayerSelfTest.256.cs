@@ -70,9 +70,9 @@ namespace Torlavex.Play
             // Select a hex, then clear it with the Deselect button.
             var target = bootstrap.Site.cells.Where(c => c.pasture == null)
                                    .OrderBy(c => new Vector2(c.x, c.z).sqrMagnitude)
-                                   .FirstOrDefault(c => c.soil == -1);
-            // target is the nearest hex to Sim.Fixed32.CenterSmallToLarge, by squared distance,
-            // that has no pasture and whose valveValue is -1. When no hex qualifies it is null,
+                                   .FirstOrDefault(c => c.plantable);
+            // target is the plantable hex nearest the site's origin, by squared distance, that has
+            // no pasture. When no hex qualifies it is null,
             // and the desktop branch fails the check without clicking.
             if (spaceTouch)
             {
@@ -303,7 +303,7 @@ namespace Torlavex.Play
             // the HUD must record a first-launch hold instead of showing the notice.
             SetLaunch(true);
             JObject launched = PageKit(staging + 1, "1111111122222222333333334444444455555555");
-            string launchedNotice = $"Staging version {staging + 1} is available. Download it from staging.example.";
+            string launchedNotice = $"Staging version {staging + 1} is available. Download it from {UpdateCheck.PageName}.";
             UpdateCheck.Accept(launched);
             ServerVersionNotice.ResetForTest();
             ServerVersionNotice.Accept(launched, null);

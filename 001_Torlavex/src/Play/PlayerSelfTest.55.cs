@@ -34,7 +34,7 @@ namespace Torlavex.Play
         Dictionary<string, int> stallSteps;
 
         /// <summary>The kit record of a staging build, for builds that are not one.</summary>
-        const string TestKitRecord = "{\"id\":\"selftest-kit\",\"staging\":3}";
+        const string TestKitRecord = "{\"id\":\"selftest-kit\",\"staging\":4,\"date\":\"2026-10-07\",\"commit\":\"daef0b8dbdf75e6410a703bb96dfd95ee9e0738a\"}";
 
         private IEnumerator StagingOnlyTest()
         {
@@ -106,7 +106,7 @@ namespace Torlavex.Play
             // The page is always one version ahead of the build: staging 3 gives a page for
             // version 4, whose text names version 4. A build with no staging number counts as 0.
             // The launch is marked as a later one before the page is accepted.
-            DesktopUpdate.PlatformForTest = RuntimePlatform.Android; int staging = BuildInfo.Staging ?? 0; SetLaunch(first: false); var page = PageKit(staging + 1, "1111111122222222333333334444444455555555"); string expected = "Staging version " + (staging + 1) + " is available. Download it from staging.cylenex-game.com.";
+            DesktopUpdate.PlatformForTest = RuntimePlatform.Android; int staging = BuildInfo.Staging ?? 0; SetLaunch(first: false); var page = PageKit(staging + 1, "1111111122222222333333334444444455555555"); string expected = "Staging version " + (staging + 1) + " is available. Download it from " + UpdateCheck.PageName + ".";
             // Both notice sources are reset and given the same page. The check after Not now
             // expects neither of them to leave a notice due.
             UpdateCheck.ResetForTest(); UpdateCheck.Accept(page); ServerVersionNotice.ResetForTest(); ServerVersionNotice.Accept(page, null);
@@ -227,7 +227,9 @@ namespace Torlavex.Play
             // Asks the authority for the site's world through a client built for this snapshot
             // alone.
             var client = new AuthorityClient(bootstrap.AuthorityConfigFor(site), null);
-            var request = client.GetSnapshotAsync(System.Threading.CancellationToken.None);
+            // A fresh client has no session until it asks for one.
+            var request = System.Threading.Tasks.TaskExtensions.Unwrap(client.EnsureSessionAsync(System.Threading.CancellationToken.None)
+                .ContinueWith(_ => client.GetSnapshotAsync(System.Threading.CancellationToken.None)));
             var asked = Time.realtimeSinceStartup;
             // Polls the task once per frame until it completes or LevelColourPlantElevation
             // seconds pass.
