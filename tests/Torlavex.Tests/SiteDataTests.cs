@@ -1,0 +1,107 @@
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Torlavex.CameraControl;
+using Torlavex.Globe;
+using Torlavex.Play;
+using Torlavex.Tutorials;
+using Torlavex.World;
+using Xunit;
+
+namespace Torlavex.Tests
+{
+    // The sites' data (Generated/<site>, Generated/projects, globe.json, SiteOverrides), through the
+    // game's own readers.
+    public class SiteDataTests
+    {
+        // A planted tree stands only where the site gives its species' crown (crownSpecies):
+        // Prediction.Apply plans it through CrownSpace and writes the tree record.
+        [Theory]
+        [InlineData("pacific-flight")]
+        [InlineData("ohia-lani")]
+        public void A_tree_planted_on_a_playable_site_stands(string siteId)
+        {
+            var site = SiteData.LoadProject(siteId);
+            var catalog = new SpeciesCatalog(site);
+            var context = new Prediction.Context { Site = site, Catalog = catalog, Locator = CellLocator.For(site), NowMs = 1765843200000 };
+            var trees = catalog.Species.Where(s => !s.isGroundCover).Select(s => s.id).ToList();
+            Assert.Contains("acacia-koa", trees);
+            foreach (var species in trees)
+            {
+                var world = new JObject
+                {
+                    ["revision"] = 1, ["siteId"] = siteId, ["cells"] = new JObject(), ["nextPlantId"] = 1,
+                    ["seedBank"] = new JObject { ["version"] = 2, ["carried"] = new JArray(new JObject { ["species"] = species, ["fresh"] = 0, ["dry"] = 3 }) },
+                    ["fencePosts"] = new JArray(), ["fenceSegments"] = new JArray(),
+                };
+                var action = new JObject { ["type"] = "plant", ["cell"] = site.startCell, ["species"] = species, ["placement"] = "centered" };
+                var result = Prediction.Apply(world, action, context);
+                Assert.Null(result.Reason);
+                Assert.False(result.SeedOnly, species + " only spent its seed");
+                Assert.Contains(world["cells"][site.startCell]["plants"]["trees"], tree => (string)tree["species"] == species);
+            }
+        }
+
+        // The site is several rings wider than the 19 cells, its camera frames the cells and their
+        // trees from past 100 m, its ground rises and falls, and its soils run from rock to restored.
+        [Theory]
+        [InlineData("pacific-flight")]
+        [InlineData("ohia-lani")]
+        public void A_playable_site_is_large_enough_to_play(string siteId)
+        {
+            var site = SiteData.LoadProject(siteId);
+            var start = site.CellsByIndex[site.startCell];
+            Assert.True(site.cells.Count > 100);
+            Assert.All(start.neighbors.SelectMany(n => site.CellsByIndex[n].neighbors), id => Assert.True(site.CellsByIndex.ContainsKey(id)));
+            Assert.True(SiteCameraFraming.Compute(site, null, 16f / 9f, 60f).MaxDistance > 100f);
+            var soils = site.cells.Select(c => c.soil).ToHashSet();
+            Assert.Superset(new[] { SoilValue.Rock, SoilValue.Compacted, SoilValue.Bare, 3, SoilValue.Restored }.ToHashSet(), soils);
+            Assert.NotEmpty(site.mappedCanopies);
+            Assert.All(site.mappedCanopies, c => Assert.Contains(c.id, site.CellsByIndex[c.h3Index].canopies));
+
+            var ground = GroundBuilder.Export.Read(site);
+            var positions = ground.Read<float>("field.position");
+            var heights = Enumerable.Range(0, positions.Length / 3).Select(v => positions[v * 3 + 1]).ToList();
+            Assert.True(heights.Max() - heights.Min() > 1f);
+            Assert.Equal(site.cells.Count, ((JArray)ground.Header["cells"]).Count);
+        }
+
+        // Each tutorial's site loads through SiteData.LoadProject with its tutorial block, which the
+        // game's Tutorial reads once the world is in training; the globe lists its project.
+        [Theory]
+        [InlineData("backyard", "backyard")]
+        [InlineData("orchard", "orchard")]
+        [InlineData("soldera", "pacific-flight")]
+        public void A_tutorial_site_loads_with_its_tutorial(string tutorialId, string map)
+        {
+            var info = TutorialCatalog.Find(tutorialId);
+            var site = SiteData.LoadProject(info.SiteId);
+            Assert.Equal(map, site.siteId);
+            Assert.Equal(tutorialId, site.tutorial.id);
+            Assert.True(site.CellsByIndex.ContainsKey(site.tutorial.startHex));
+            var world = new JObject { ["training"] = new JObject { ["tutorial"] = tutorialId, ["step"] = 1 } };
+            var tutorial = Tutorial.Of(site, world);
+            Assert.Equal(info.Steps, tutorial.StepCount);
+            Assert.False(tutorial.Locked(site.tutorial.startHex, "plant"));
+            var project = GlobeData.Load().FileProjectById(info.SiteId);
+            Assert.Equal(map, project.map);
+        }
+
+        // The catalogue holds the species the game names by id, and one naturalized species.
+        [Fact]
+        public void The_catalogue_holds_the_named_species_and_a_naturalized_one()
+        {
+            var catalog = new SpeciesCatalog(SiteData.LoadProject("pacific-flight"));
+            foreach (var id in new[] { "acacia-koa", "ilima", "wiliwili", "aalii", "metrosideros-polymorpha" })
+                Assert.Equal("native", catalog.Get(id).Status());
+            Assert.Contains(catalog.Species, s => s.Status() == "naturalized");
+        }
+
+        // The site overrides hold a footbridge and the field goats' paddock.
+        [Fact]
+        public void The_site_overrides_load()
+        {
+            Assert.NotEmpty(SiteGardenFeatures.LoadFootbridges("pacific-flight"));
+            Assert.True(Torlavex.Live.PastureGoats.Load("pacific-flight").Count > 0);
+        }
+    }
+}
