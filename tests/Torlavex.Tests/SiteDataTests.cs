@@ -69,7 +69,7 @@ namespace Torlavex.Tests
         // game's Tutorial reads once the world is in training; the globe lists its project.
         [Theory]
         [InlineData("backyard", "backyard")]
-        [InlineData("orchard", "orchard")]
+        [InlineData("orchard", "hoohui")]
         [InlineData("soldera", "pacific-flight")]
         public void A_tutorial_site_loads_with_its_tutorial(string tutorialId, string map)
         {
