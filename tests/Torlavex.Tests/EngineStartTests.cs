@@ -16,7 +16,6 @@ namespace Torlavex.Tests
     // per-user folder under a folder of its own (XDG_CONFIG_HOME, which Unity's Linux player reads).
     public sealed class EngineStartTests : IClassFixture<AuthorityTests.Server>
     {
-        static readonly string Player = typeof(EngineStartTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "Player").Value;
         readonly AuthorityTests.Server server;
 
         public EngineStartTests(AuthorityTests.Server server) => this.server = server;
@@ -26,37 +25,13 @@ namespace Torlavex.Tests
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void KeepTheUserFolderApart() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", NewFolder("home"));
 
-        static string NewFolder(string what)
-        {
-            var folder = Path.Combine(Path.GetTempPath(), "torlavex-" + what + "-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
+        static string NewFolder(string what) => Game.NewFolder(what);
 
         // Runs the game until `until` holds after a line of its output, it exits, or the time is up, then
         // ends it; returns each line with the seconds since the start.
-        List<(double at, string line)> Play(string home, Func<string, bool> until, int seconds, string assets, params string[] arguments)
-        {
-            var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var argument in new[] { Player, "-authority", server.Url }.Concat(arguments)) start.ArgumentList.Add(argument);
-            start.Environment["XDG_CONFIG_HOME"] = home;
-            if (assets != null) start.Environment["TORLAVEX_ASSETS"] = assets;
-            var lines = new List<(double, string)>();
-            var clock = Stopwatch.StartNew();
-            using var game = Process.Start(start);
-            game.ErrorDataReceived += (_, _) => { };
-            game.BeginErrorReadLine();
-            using var deadline = new Timer(_ => { try { game.Kill(true); } catch (InvalidOperationException) { } }, null, seconds * 1000, Timeout.Infinite);
-            for (string line; (line = game.StandardOutput.ReadLine()) != null;)
-            {
-                lines.Add((clock.Elapsed.TotalSeconds, line));
-                if (until(line)) break;
-            }
-            if (!game.HasExited) game.Kill(true);
-            game.WaitForExit();
-            return lines;
-        }
+        List<(double at, string line)> Play(string home, Func<string, bool> until, int seconds, string assets, params string[] arguments) =>
+            Game.Play(new[] { "-authority", server.Url }.Concat(arguments).ToArray(), until, seconds, home,
+                assets == null ? null : new Dictionary<string, string> { ["TORLAVEX_ASSETS"] = assets }).Lines;
 
         [Fact]
         public void Photo_mode_saves_the_picture_that_Enter_takes()
@@ -83,7 +58,7 @@ namespace Torlavex.Tests
         public void The_music_plays_each_track_of_its_list_for_its_clips_length()
         {
             // The game's own assets, with a music list of three silent three-second clips.
-            var assets = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Player), "..", "..", "..", "..", "Assets"));
+            var assets = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Game.Player), "..", "..", "..", "..", "Assets"));
             var copy = Path.Combine(NewFolder("assets"), "Assets");
             var music = Path.Combine(copy, "Resources", "Music");
             Directory.CreateDirectory(music);

@@ -23,19 +23,9 @@ namespace Torlavex.Tests
         // Runs Player to its own end (killed after the limit) and returns its exit code and standard output.
         static (int code, string log) Play(params string[] args)
         {
-            string player = typeof(ModeTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "Player").Value;
-            var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
-            start.ArgumentList.Add(player);
-            foreach (var arg in args) start.ArgumentList.Add(arg);
-            var log = new StringBuilder();
-            using var game = Process.Start(start);
-            game.OutputDataReceived += (_, line) => { lock (log) log.AppendLine(line.Data); };
-            game.BeginOutputReadLine();
-            bool ended = game.WaitForExit(240_000);
-            if (!ended) game.Kill(true);
-            game.WaitForExit();
-            Assert.True(ended, "the mode did not end by itself: " + string.Join(" ", args));
-            lock (log) return (game.ExitCode, log.ToString());
+            var run = Game.Play(args);
+            Assert.True(run.ExitCode.HasValue, "the mode did not end by itself: " + string.Join(" ", args));
+            return (run.ExitCode.Value, run.Log);
         }
 
         [Fact]
@@ -66,8 +56,8 @@ namespace Torlavex.Tests
         {
             string output = Folder("graphics");
             var (code, _) = Play("-authority", server.Url, "-site", "pacific-flight", "-graphicsTest", "all", "-graphicsTestOut", output);
-            // 0 with every picture saved; 1 while the authority serves no test map.
-            Assert.Equal(File.Exists(Path.Combine(output, "views.json")) ? 0 : 1, code);
+            Assert.Equal(0, code);
+            Assert.True(File.Exists(Path.Combine(output, "views.json")));
         }
 
         [Fact]
