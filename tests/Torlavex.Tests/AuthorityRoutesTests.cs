@@ -133,7 +133,8 @@ namespace Torlavex.Tests
             Assert.True(Wait(session.Client.StartOverAsync(Site, CancellationToken.None, "start-over-test")).Replayed);
             Wait(session.RefreshAsync());
             Assert.Equal(result.Generation, session.Generation);
-            Assert.Empty((JObject)session.World["cells"]);
+            // The site's own seeded world again: the pili planted before is gone.
+            Assert.Null(session.World["cells"]?["8d5d101856ac57f"]?["plants"]?["groundCovers"]);
         }
 
         [Fact]
