@@ -114,6 +114,7 @@ app.MapGet("/snapshot", (HttpRequest request) =>
     {
         if (UserOf(request) is not string user) return Unknown();
         if (WorldOf(request, user) is not World world) return NoSite(request);
+        Tick(world, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
         var reply = Envelope(world);
         string client = request.Query["client"];
         if (!string.IsNullOrEmpty(client))
@@ -136,6 +137,7 @@ app.MapPost("/actions", async (HttpRequest request) =>
         var ordered = actions.Select((action, at) => (action: action as JObject, at))
             .OrderBy(entry => (long?)entry.action?["sequence"] ?? long.MaxValue).ThenBy(entry => entry.at);
         long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        Tick(world, now);
         foreach (var (action, _) in ordered)
         {
             string id = action?["id"]?.Type == JTokenType.String ? (string)action["id"] : null;
@@ -208,6 +210,12 @@ JObject Envelope(World world) => new JObject
     ["rulesetVersion"] = Ruleset,
     ["world"] = world.Document.DeepClone(),
 };
+
+// Job items falling due up to now land in the world (Rules.Tick), a new revision when they did.
+void Tick(World world, long now)
+{
+    if (Rules.Tick(world.Document, world.Directory, now)) world.Document["revision"] = ++world.Revision;
+}
 
 // The user of the request's bearer token, null for none or an unknown one.
 string UserOf(HttpRequest request)

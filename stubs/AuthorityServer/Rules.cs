@@ -20,11 +20,33 @@ static class Rules
     public static string Apply(JObject world, JObject action, string siteDirectory, long nowMs)
     {
 #if PREDICTION
+        var context = Context(siteDirectory, nowMs);
+        // Types Prediction does not know: jobs, pouch, dogs, progression, tutorials, Dev (Actions.cs).
+        if (Actions.TryApply(world, action, context, siteDirectory, out string reason)) return reason;
+        return Prediction.Apply(world, action, context).Reason;
+#else
+        return NotInBuild;
+#endif
+    }
+
+    /// <summary>Runs the job book up to now (Jobs.Tick); true when the world changed.</summary>
+    public static bool Tick(JObject world, string siteDirectory, long nowMs)
+    {
+#if PREDICTION
+        return Jobs.Tick(world, Context(siteDirectory, nowMs), nowMs);
+#else
+        return false;
+#endif
+    }
+
+#if PREDICTION
+    static Prediction.Context Context(string siteDirectory, long nowMs)
+    {
         var site = sites.GetOrAdd(siteDirectory, directory => new Lazy<Site>(() => new Site(directory))).Value;
         // The context as the client builds it (SiteController.PredictionContext): the site, its
-        // species catalogue and cell locator, the server's clock; no reserved seeds (no jobs here),
-        // and not a queued job's item.
-        var context = new Prediction.Context
+        // species catalogue and cell locator, the server's clock; no reserved seeds (only plant
+        // verb jobs reserve, and plantings are walks), and not a queued job's item.
+        return new Prediction.Context
         {
             Site = site.Data,
             Catalog = site.Catalog,
@@ -33,13 +55,8 @@ static class Rules
             ReservedSeeds = null,
             JobItem = false,
         };
-        return Prediction.Apply(world, action, context).Reason;
-#else
-        return NotInBuild;
-#endif
     }
 
-#if PREDICTION
     sealed class Site
     {
         public readonly SiteData Data;

@@ -1,0 +1,278 @@
+// Stand-in of the world authority's handlers for the action types Prediction.Apply does not know
+// (../shared/gaps/authority.md §3.3): jobs (Jobs.cs), the seed pouch, presence, resets and start
+// maps, dogs, progression, tutorials and the Dev panel's actions. Each writes the plainest change
+// its reader reads back (the reader's file:line beside it), calling the client's own code where
+// it holds the rule. Rules.Apply asks here first and falls to Prediction.Apply for the rest.
+using System.Collections.Concurrent;
+using Newtonsoft.Json.Linq;
+using Torlavex.Play;
+using Torlavex.UI;
+
+static class Actions
+{
+    delegate string Handler(JObject world, JObject action, Prediction.Context context, long now);
+
+    // Each world as first seeded, per site: what `reset` brings back.
+    static readonly ConcurrentDictionary<string, JObject> seeded = new(StringComparer.Ordinal);
+
+    /// <summary>True when the type is one of these; reason is then null (accepted) or the refusal.</summary>
+    public static bool TryApply(JObject world, JObject action, Prediction.Context context, string siteDirectory, out string reason)
+    {
+        if ((long?)world["revision"] == 1) seeded.TryAdd(siteDirectory, (JObject)world.DeepClone());
+        reason = null;
+        string type = (string)action["type"];
+        long now = (long)context.NowMs;
+        if (type == "reset") { reason = Reset(world, action, siteDirectory); return true; }
+        if (!handlers.TryGetValue(type, out var handler)) return false;
+        reason = handler(world, action, context, now);
+        return true;
+    }
+
+    static readonly Dictionary<string, Handler> handlers = new(StringComparer.Ordinal)
+    {
+        ["job.start"] = Jobs.Apply, ["job.cancel"] = Jobs.Apply, ["job.add"] = Jobs.Apply, ["job.release"] = Jobs.Apply, ["jobs.pace"] = Jobs.Apply,
+        // The Fertilize verb on a selection (Play/SiteController.21.cs:451): Prediction's fertilize on that cell.
+        ["placeFertilizer"] = (world, action, context, now) =>
+            Prediction.Apply(world, new JObject { ["type"] = "fertilize", ["cell"] = action["hexIndex"] }, context).Reason,
+        // Housekeeping with nothing read back (Play/SiteController.2.cs:578-600, Live/WorldView.8.cs:42-55).
+        ["presence"] = (world, action, context, now) => null,
+        ["rest"] = (world, action, context, now) => null,
+        ["goat.report"] = (world, action, context, now) => null,
+        // world.startMap (UI/Hud.OverlayLayout.cs:644).
+        ["start-map.choose"] = (world, action, context, now) =>
+            action["map"] is JValue { Type: JTokenType.String } map ? Set(world, "startMap", map) : "invalid-action",
+
+        // Seed pouch and bank: seedBank.pouch[{id, species, fresh, dry}] (Presentation/SiteViewModel.cs:196-225).
+        ["seed.pouch.assign"] = (world, action, context, now) =>
+            context.Catalog.Get((string)action["species"]) == null ? "unknown-species"
+            : Slot(world, action) is JObject slot ? Set(slot, "species", (string)action["species"]) : "invalid-action",
+        ["seed.pouch.clear"] = (world, action, context, now) =>
+            Slot(world, action) is JObject slot ? Set(slot, "species", JValue.CreateNull()) : "invalid-action",
+        // seedBank.acknowledgedEventId (Play/SiteController.2.cs:86-95).
+        ["seed.events.ack"] = (world, action, context, now) => Set(Bank(world), "acknowledgedEventId", action["throughEventId"]),
+        // Five more slots, slot-6..slot-10, or back to five (UI/Hud.25.cs:195-208, read UI/Hud.26.cs:131-133).
+        ["debug.pouch.upgrade"] = (world, action, context, now) =>
+        {
+            var pouch = Pouch(world);
+            for (int n = pouch.Count + 1; n <= 10; n++) pouch.Add(new JObject { ["id"] = "slot-" + n, ["species"] = null, ["fresh"] = 0, ["dry"] = 0 });
+            return null;
+        },
+        ["debug.pouch.downgrade"] = (world, action, context, now) =>
+        {
+            var pouch = Pouch(world);
+            while (pouch.Count > 5) pouch.RemoveAt(pouch.Count - 1);
+            return null;
+        },
+        // Five dry seeds into the slot ("Adding 5 … seeds", UI/Hud.25.cs:243-251; read SiteRules.SeedCount).
+        ["debug.seeds.add"] = (world, action, context, now) =>
+        {
+            if (Slot(world, action) is not JObject slot || context.Catalog.Get((string)action["species"]) == null) return "invalid-action";
+            slot["species"] = (string)action["species"];
+            slot["dry"] = ((long?)slot["dry"] ?? 0) + 5;
+            return null;
+        },
+        // {species, amount} dry seeds carried (UI/Hud.45.cs:254-257).
+        ["debug.seed"] = (world, action, context, now) =>
+        {
+            string species = (string)action["species"];
+            if (context.Catalog.Get(species) == null || (long?)action["amount"] is not long amount || amount < 1) return "invalid-action";
+            var bank = Bank(world);
+            var stock = SiteRules.CarriedStocks(bank).FirstOrDefault(row => (string)row["species"] == species);
+            if (stock == null) ((JArray)(bank["carried"] ??= new JArray())).Add(stock = new JObject { ["species"] = species, ["fresh"] = 0, ["dry"] = 0 });
+            stock["dry"] = ((long?)stock["dry"] ?? 0) + amount;
+            return null;
+        },
+
+        // Dogs: world.dogs[{id, breed, name}] (UI/Hud.37.cs:79, :89; 001 Live/AdoptedDogs.cs:238-);
+        // names and breeds by the client's DogAdoption (UI/DogAdoption.cs).
+        ["dogs.adopt"] = (world, action, context, now) =>
+        {
+            var data = DogAdoption.Load();
+            string name = DogAdoption.Name((string)action["name"]), breed = (string)action["breed"];
+            var dogs = world["dogs"] as JArray ?? (JArray)(world["dogs"] = new JArray());
+            if (name == null) return "dogs-name";
+            if (string.IsNullOrEmpty(breed) || data.Breeds.Count > 0 && !data.Breeds.Any(b => b.Id == breed)) return "invalid-action";
+            if (data.MaxDogs > 0 && dogs.Count >= DogAdoption.Cap(data)) return "invalid-action";
+            long next = (long?)world["nextDogId"] ?? 1;
+            world["nextDogId"] = next + 1;
+            dogs.Add(new JObject { ["id"] = "dog-" + next, ["breed"] = breed, ["name"] = name, ["adoptedAt"] = now });
+            return null;
+        },
+        ["dogs.dismiss"] = (world, action, context, now) =>
+            (world["dogs"] as JArray)?.FirstOrDefault(dog => (string)dog["id"] == (string)action["id"]) is JToken dog
+                ? Removed(dog) : "invalid-action",
+
+        // Progression: the record in world.progression as Play/Progression.cs:79-100 parses it.
+        ["progression.unlock"] = (world, action, context, now) =>
+        {
+            var json = Progress(world);
+            var record = ProgressionRecord.FromJson(json);
+            string node = (string)action["node"];
+            var config = GameplayConfig.ConfigOf(record.ConfigSha256) ?? GameplayConfig.DefaultConfig;
+            if (Progression.UnlockProblem(record, config, node, record.On) is string problem) return problem;
+            ((JArray)(json["owned"] ??= new JArray())).Add(node);
+            return Bump(json);
+        },
+        ["progression.god"] = (world, action, context, now) =>
+            action["on"] is JValue { Type: JTokenType.Boolean } on ? Bump(Progress(world), "god", on) : "invalid-action",
+        ["progression.dev"] = (world, action, context, now) =>
+        {
+            var json = Progress(world);
+            if (action["nodes"] is not JArray nodes) { json.Remove("dev"); return Bump(json); }
+            var config = GameplayConfig.ConfigOf(ProgressionRecord.FromJson(json).ConfigSha256) ?? GameplayConfig.DefaultConfig;
+            bool enforce = (bool?)action["enforce"] ?? false;
+            if (Progression.DevTreeProblem(config, nodes.Select(id => (string)id).ToList(), enforce) is string problem) return problem;
+            return Bump(json, "dev", new JObject { ["nodes"] = nodes, ["enforce"] = enforce });
+        },
+        ["progression.config"] = (world, action, context, now) =>
+        {
+            string sha = (string)action["sha256"];
+            if (sha != null && GameplayConfig.ConfigOf(sha) == null) return "invalid-action";
+            var json = Progress(world);
+            json.Remove("configSha256");
+            return sha == null ? Bump(json) : Bump(json, "configSha256", sha);
+        },
+        // Xp 0, nothing owned, no dev tree; config and god kept (UI/Hud.30.cs:138-140, :153-154).
+        ["progression.reset"] = (world, action, context, now) =>
+        {
+            var json = Progress(world);
+            json["xp"] = 0; json["owned"] = new JArray(); json.Remove("dev");
+            return Bump(json);
+        },
+        ["debug.xp.add"] = (world, action, context, now) =>
+            (long?)action["xp"] is long xp ? Bump(Progress(world), "xp", Math.Max(0, (long)Progress(world)["xp"] + xp)) : "invalid-action",
+
+        // Tutorials: world.training as Play/Tutorial.cs:448-503 reads it.
+        ["tutorial.ack"] = (world, action, context, now) =>
+            Training(world) is JObject t && (int?)action["step"] == ((int?)t["step"] ?? 1) ? Set(t, "step", ((int?)t["step"] ?? 1) + 1) : "invalid-action",
+        ["tutorial.bonus"] = (world, action, context, now) =>
+        {
+            if (Training(world) is not JObject t || (string)action["lesson"] is not string lesson) return "invalid-action";
+            var bonus = t["bonus"] as JArray ?? (JArray)(t["bonus"] = new JArray());
+            if (!bonus.Any(done => (string)done == lesson)) bonus.Add(lesson);
+            return null;
+        },
+        ["tutorial.openField"] = (world, action, context, now) => Training(world) is JObject t ? Set(t, "field", "open") : "invalid-action",
+        ["tutorial.pause"] = (world, action, context, now) =>
+        {
+            if (Training(world) is not JObject t) return "invalid-action";
+            if ((bool?)action["paused"] == true) t["pausedAt"] = now; else t.Remove("pausedAt");
+            return null;
+        },
+        // A fresh training of this site's tutorial (Play/SiteController.2.cs:136-144).
+        ["tutorial.restart"] = (world, action, context, now) => context.Site?.tutorial == null ? "invalid-action"
+            : Set(world, "training", new JObject { ["tutorial"] = context.Site.tutorial.id, ["step"] = 1, ["startedAt"] = now }),
+        ["debug.tutorial.step"] = (world, action, context, now) =>
+            (int?)action["step"] is int step && step >= 1
+                ? Set(Training(world) ?? (JObject)(world["training"] = new JObject { ["tutorial"] = context.Site?.tutorial?.id }), "step", step)
+                : "invalid-action",
+
+        // Dev panel (../shared/gaps/authority.md §3.3.9).
+        // One growth stage on (stages 1-5, Play/SiteRules.cs:525-531), in one cell or all.
+        ["debug.grow"] = (world, action, context, now) =>
+        {
+            string only = (bool?)action["all"] == true ? null : (string)action["cell"];
+            foreach (var plant in Plants(world, only)) plant["growth"] = Math.Min(5, ((int?)plant["growth"] ?? 1) + 1);
+            return null;
+        },
+        // world.growthFrozen / world.animalsFrozen objects (UI/Hud.50.cs:190, UI/Hud.26.cs:657).
+        ["debug.growth.freeze"] = (world, action, context, now) => Flag(world, "growthFrozen", (bool?)action["frozen"], new JObject { ["since"] = now }),
+        ["debug.animals.freeze"] = (world, action, context, now) => Flag(world, "animalsFrozen", (bool?)action["frozen"], new JObject { ["since"] = now }),
+        // world.drought (UI/Hud.29.cs:430).
+        ["debug.drought"] = (world, action, context, now) => Flag(world, "drought", (bool?)action["on"], true),
+        // world.treeDecayRate, 10 or 1 (Play/FallenTrees.cs:218-219).
+        ["debug.tree.decayRate"] = (world, action, context, now) =>
+            (long?)action["rate"] is long rate && (rate == 1 || rate == 10) ? Set(world, "treeDecayRate", rate) : "invalid-action",
+        // A tree's diedAt and decay as Play/FallenTrees.cs:213-276 reads them (messages UI/Hud.32.cs:476-494).
+        ["debug.tree.kill"] = (world, action, context, now) => Tree(world, action) is JObject plant && plant["diedAt"] == null
+            ? Died(plant, now, FallenTrees.WorldDecayRate(world)) : "invalid-action",
+        ["debug.tree.fell"] = (world, action, context, now) =>
+        {
+            if (Tree(world, action) is not JObject plant) return "invalid-action";
+            long rate = plant["diedAt"] == null ? FallenTrees.WorldDecayRate(world) : FallenTrees.DecayRateOf(plant);
+            var times = FallenTrees.TimesOf((string)plant["species"], 0, context.Site.siteId, rate, FallenTrees.LeavesTrunk(plant));
+            return Died(plant, now - times.FallAt, rate);
+        },
+        // The next decay class; a stump goes.
+        ["debug.tree.decay"] = (world, action, context, now) =>
+        {
+            if (Tree(world, action) is not JObject plant || plant["diedAt"] == null) return "invalid-action";
+            if (FallenTrees.RazedAtOf(plant) != null) return Removed(plant);
+            var times = FallenTrees.TimesOf(plant, context.Site.siteId);
+            int from = FallenTrees.ClassAt(times, now);
+            long diedAt = (long)plant["diedAt"], step = Math.Max(1000, times.FallAt / 10);
+            for (int i = 0; i < 1000 && FallenTrees.ClassAt(FallenTrees.TimesOf(plant, context.Site.siteId), now) == from; i++)
+                plant["diedAt"] = diedAt -= step;
+            return null;
+        },
+        // Plants (all, or the player's: establishment.origin "player", Play/Prediction.cs:378) and fences (UI/Hud.26.cs:460-465).
+        ["debug.clear.plants"] = (world, action, context, now) =>
+        {
+            bool all = (string)action["scope"] == "all";
+            foreach (var plant in Plants(world, null).Where(p => all || (string)p["establishment"]?["origin"] == "player").ToList()) plant.Remove();
+            return null;
+        },
+        ["debug.clear.fences"] = (world, action, context, now) =>
+        {
+            world["fencePosts"] = new JArray(); world["fenceSegments"] = new JArray(); world.Remove("brokenFenceSegments");
+            return null;
+        },
+    };
+
+    // ---- small helpers ----
+
+    static string Set(JObject target, string name, JToken value) { target[name] = value; return null; }
+    static string Removed(JToken token) { token.Remove(); return null; }
+    static string Flag(JObject world, string name, bool? on, JToken value)
+    {
+        if (on == null) return "invalid-action";
+        if (on == true) world[name] = value; else world.Remove(name);
+        return null;
+    }
+
+    static JObject Bank(JObject world) => world["seedBank"] as JObject ?? (JObject)(world["seedBank"] = new JObject { ["version"] = 2 });
+    static JArray Pouch(JObject world) => Bank(world)["pouch"] as JArray ?? (JArray)(Bank(world)["pouch"] = new JArray());
+    static JObject Slot(JObject world, JObject action) =>
+        Pouch(world).OfType<JObject>().FirstOrDefault(slot => (string)slot["id"] == (string)action["slotId"]);
+
+    // The progression record, made in the shape Progression.cs:79-100 parses when the world has none yet.
+    static JObject Progress(JObject world) => world["progression"] as JObject
+        ?? (JObject)(world["progression"] = new JObject { ["revision"] = 1, ["xp"] = 0, ["owned"] = new JArray(), ["god"] = false, ["on"] = true });
+    static string Bump(JObject record, string name = null, JToken value = null)
+    {
+        if (name != null) record[name] = value;
+        record["revision"] = ((long?)record["revision"] ?? 0) + 1;
+        return null;
+    }
+
+    static JObject Training(JObject world) => world["training"] as JObject;
+
+    // Living and dead plant records, of one cell or every cell.
+    static IEnumerable<JObject> Plants(JObject world, string cell) =>
+        ((world["cells"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
+            .Where(property => cell == null || property.Name == cell)
+            .SelectMany(property => new[] { "trees", "groundCovers" }.SelectMany(kind =>
+                (property.Value["plants"]?[kind] as JArray)?.OfType<JObject>() ?? Enumerable.Empty<JObject>()));
+
+    static JObject Tree(JObject world, JObject action) =>
+        Plants(world, (string)action["cell"] ?? "").FirstOrDefault(plant => (string)plant["id"] == (string)action["plantId"]);
+
+    static string Died(JObject plant, long diedAt, long rate)
+    {
+        plant["diedAt"] = diedAt;
+        if (rate == FallenTrees.DevDecayRate) plant["decayRate"] = rate;
+        return null;
+    }
+
+    // reset {startMap?} (UI/Hud.26.cs:474-535): the world as first seeded, its progression and
+    // revision kept; the start map chosen, when one is named.
+    static string Reset(JObject world, JObject action, string siteDirectory)
+    {
+        if (!seeded.TryGetValue(siteDirectory, out var seed)) return "invalid-action";
+        var keep = new[] { "revision", "progression" };
+        foreach (var property in world.Properties().Where(p => !keep.Contains(p.Name)).ToList()) property.Remove();
+        foreach (var property in seed.Properties().Where(p => !keep.Contains(p.Name))) world[property.Name] = property.Value.DeepClone();
+        if (action["startMap"] is JValue { Type: JTokenType.String } map) world["startMap"] = map;
+        return null;
+    }
+}
