@@ -83,7 +83,7 @@ static class Actions
             return null;
         },
 
-        // Dogs: world.dogs[{id, breed, name}] (UI/Hud.37.cs:79, :89; 001 Live/AdoptedDogs.cs:238-);
+        // Dogs: world.dogs[{id, breed, name}]; dogs.dismiss names its dog {dog} (Play/ISiteHost.cs:117) (UI/Hud.37.cs:79, :89; 001 Live/AdoptedDogs.cs:238-);
         // names and breeds by the client's DogAdoption (UI/DogAdoption.cs).
         ["dogs.adopt"] = (world, action, context, now) =>
         {
@@ -99,7 +99,7 @@ static class Actions
             return null;
         },
         ["dogs.dismiss"] = (world, action, context, now) =>
-            (world["dogs"] as JArray)?.FirstOrDefault(dog => (string)dog["id"] == (string)action["id"]) is JToken dog
+            (world["dogs"] as JArray)?.FirstOrDefault(dog => (string)dog["id"] == (string)action["dog"]) is JToken dog
                 ? Removed(dog) : "invalid-action",
 
         // Progression: the record in world.progression as Play/Progression.cs:79-100 parses it.

@@ -114,7 +114,7 @@ namespace Torlavex.Play
         (string id, string reason) DismissDog(string dogId)
         {
             View?.ExpectDismiss(dogId);
-            return Session?.Submit(new Newtonsoft.Json.Linq.JObject { ["type"] = "dogs.dismiss", ["id"] = dogId }) ?? (null, "not-connected");
+            return Session?.Submit(new Newtonsoft.Json.Linq.JObject { ["type"] = "dogs.dismiss", ["dog"] = dogId }) ?? (null, "not-connected");
         }
 
         /// <summary>The same for an animal named by its whole id.</summary>

@@ -1,0 +1,202 @@
+using System;
+using System.Linq;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Torlavex.Net;
+using Torlavex.Play;
+using Torlavex.UI;
+using Torlavex.World;
+using UnityEngine;
+using Xunit;
+
+namespace Torlavex.Tests
+{
+    // The action types the world authority stand-in applies beside Prediction's (its Actions.cs and
+    // Jobs.cs), one family a test, through the game's own WorldSession; each test has a world of
+    // its own (its namespace) on one shared stand-in.
+    public sealed class AuthorityActionTests : IClassFixture<AuthorityTests.Server>, IDisposable
+    {
+        const string Site = "pacific-flight";
+        const string Centre = "8d5d101856ac43f", Grassy = "8d5d101856ac47f", Beside = "8d5d101856ac4bf";
+        readonly AuthorityTests.Server server;
+        readonly SiteData site = SiteData.LoadProject(Site);
+        WorldSession session;
+        string lastId;
+
+        public AuthorityActionTests(AuthorityTests.Server server)
+        {
+            this.server = server;
+            EngineLoop.Boot(null, typeof(WorldSession).Assembly);
+        }
+
+        public void Dispose()
+        {
+            session?.Dispose();
+            EngineLoop.Reset();
+        }
+
+        [Fact]
+        public void A_planting_walk_then_a_raze_end_in_the_world()
+        {
+            Open("test/walk-raze");
+            string walk = Accept(new JObject { ["type"] = "job.start", ["verb"] = "plant", ["targetsCode"] = Code(Centre, Beside), ["species"] = "pili",
+                ["placement"] = "random", ["startAt"] = Now, ["itemMs"] = 100 });
+            Until(() => Covers(Centre).Length == 1 && Covers(Beside).Length == 1);
+            Accept(new JObject { ["type"] = "job.start", ["verb"] = "raze", ["targetsCode"] = Code(Centre), ["filter"] = "all",
+                ["startAt"] = Now, ["itemMs"] = 100 });
+            Until(() => Covers(Centre).Length == 0);
+            Assert.Single(Covers(Beside));
+            Accept(new JObject { ["type"] = "job.release", ["job"] = walk });
+            Assert.Equal(JTokenType.Boolean, Job(walk)["released"].Type);
+            Assert.True((bool)Job(walk)["released"]);
+        }
+
+        [Fact]
+        public void A_weed_ends_in_the_world_a_fence_without_wood_ends_short_and_a_cancel_stops_a_queued_job()
+        {
+            Open("test/fence-weed");
+            Accept(new JObject { ["type"] = "job.start", ["verb"] = "weed", ["targets"] = new JArray(Grassy),
+                ["slot"] = GroundCoverSlots.WildSlotId("megathyrsus-maximus", 0), ["startAt"] = Now, ["itemMs"] = 100 });
+            string fence = Accept(new JObject { ["type"] = "job.start", ["verb"] = "fence", ["targetsCode"] = Code(Beside, Centre, Grassy),
+                ["startAt"] = Now, ["itemMs"] = 100 });
+            Until(() => Job(fence)?["cancelledAt"] != null);
+            Assert.Equal(("not-enough-wood", 0), ((string)Job(fence)["skipped"][0]["reason"], (int)Job(fence)["skipped"][0]["item"]));
+            Assert.Empty((JArray)session.World["fenceSegments"]);
+            Until(() => session.World["cells"]?[Grassy]?["weeded"] is JArray { Count: 1 });
+            string later = Accept(new JObject { ["type"] = "job.start", ["verb"] = "fence", ["targetsCode"] = Code(Centre, Beside),
+                ["startAt"] = Now + 60000 });
+            Accept(new JObject { ["type"] = "job.cancel", ["job"] = later });
+            Assert.NotNull(Job(later)?["cancelledAt"]);
+        }
+
+        [Fact]
+        public void The_pouch_takes_slots_species_and_seeds()
+        {
+            Open("test/pouch");
+            Accept(new JObject { ["type"] = "debug.pouch.upgrade" });
+            Assert.Equal(10, Pouch().Count);
+            Accept(new JObject { ["type"] = "seed.pouch.assign", ["slotId"] = "slot-7", ["species"] = "pili" });
+            Accept(new JObject { ["type"] = "debug.seeds.add", ["slotId"] = "slot-7", ["species"] = "pili" });
+            Assert.Equal(5, (int)Pouch()[6]["dry"]);
+            Assert.Equal((false, "unknown-species"), Submit(new JObject { ["type"] = "seed.pouch.assign", ["slotId"] = "slot-1", ["species"] = "oak" }));
+            Accept(new JObject { ["type"] = "seed.pouch.clear", ["slotId"] = "slot-7" });
+            Accept(new JObject { ["type"] = "debug.pouch.downgrade" });
+            Assert.Equal(5, Pouch().Count);
+            Assert.Equal(JTokenType.Null, Pouch()[0]["species"].Type);
+        }
+
+        [Fact]
+        public void A_dog_is_adopted_by_a_valid_name_and_dismissed()
+        {
+            Open("test/dogs");
+            Assert.Equal((false, "dogs-name"), Submit(new JObject { ["type"] = "dogs.adopt", ["breed"] = Breed(), ["name"] = "  " }));
+            Accept(new JObject { ["type"] = "dogs.adopt", ["breed"] = Breed(), ["name"] = "Poki" });
+            var dog = (JObject)((JArray)session.World["dogs"]).Single();
+            Assert.Equal("Poki", (string)dog["name"]);
+            Accept(new JObject { ["type"] = "dogs.dismiss", ["dog"] = dog["id"] });
+            Assert.Empty((JArray)session.World["dogs"]);
+        }
+
+        [Fact]
+        public void A_skill_is_learned_with_the_points_the_rules_count_and_a_reset_takes_it_back()
+        {
+            Open("test/progression");
+            Accept(new JObject { ["type"] = "progression.unlock", ["node"] = "planting-quick-1" });
+            Assert.Equal((false, "points-short"), Submit(new JObject { ["type"] = "progression.unlock", ["node"] = "planting-spreading" }));
+            Accept(new JObject { ["type"] = "debug.xp.add", ["xp"] = 100 });
+            Accept(new JObject { ["type"] = "progression.unlock", ["node"] = "planting-spreading" });
+            var record = ProgressionRecord.FromJson((JObject)session.World["progression"]);
+            Assert.Equal(new[] { "planting-quick-1", "planting-spreading" }, record.Owned);
+            Accept(new JObject { ["type"] = "progression.reset" });
+            Assert.Empty(ProgressionRecord.FromJson((JObject)session.World["progression"]).Owned);
+        }
+
+        [Fact]
+        public void The_training_steps_on_pauses_and_keeps_its_bonus_lessons()
+        {
+            Open("test/training");
+            Accept(new JObject { ["type"] = "debug.tutorial.step", ["step"] = 3 });
+            Assert.Equal((false, "invalid-action"), Submit(new JObject { ["type"] = "tutorial.ack", ["step"] = 2 }));
+            Accept(new JObject { ["type"] = "tutorial.ack", ["step"] = 3 });
+            Accept(new JObject { ["type"] = "tutorial.pause", ["paused"] = true });
+            Accept(new JObject { ["type"] = "tutorial.bonus", ["lesson"] = "mulch" });
+            Accept(new JObject { ["type"] = "tutorial.openField" });
+            var training = (JObject)session.World["training"];
+            Assert.Equal(4, (int)training["step"]);
+            Assert.NotNull(training["pausedAt"]);
+            Assert.Equal("open", (string)training["field"]);
+            Assert.Equal("mulch", (string)training["bonus"][0]);
+        }
+
+        [Fact]
+        public void The_dev_actions_change_the_world_and_a_reset_brings_the_seeded_world_back()
+        {
+            Open("test/dev");
+            Accept(new JObject { ["type"] = "debug.animals.freeze", ["frozen"] = true });
+            Accept(new JObject { ["type"] = "debug.growth.freeze", ["frozen"] = true });
+            Accept(new JObject { ["type"] = "debug.seed", ["species"] = "koaia", ["amount"] = 5 });
+            Assert.IsType<JObject>(session.World["animalsFrozen"]);
+            Assert.IsType<JObject>(session.World["growthFrozen"]);
+            Assert.Equal(15, SiteRules.SeedCount((JObject)session.World["seedBank"], "koaia", 0, 0));
+            Accept(new JObject { ["type"] = "plant", ["cell"] = Centre, ["species"] = "pili", ["placement"] = "random" });
+            Accept(new JObject { ["type"] = "debug.grow", ["all"] = true });
+            Assert.Equal(2, (int)session.World["cells"][Centre]["plants"]["groundCovers"][0]["growth"]);
+            Accept(new JObject { ["type"] = "debug.animals.freeze", ["frozen"] = false });
+            Assert.Null(session.World["animalsFrozen"]);
+            Accept(new JObject { ["type"] = "reset" });
+            Assert.Null(session.World["growthFrozen"]);
+            Assert.Null(session.World["cells"][Centre]);
+        }
+
+        // ---- through the session ----
+
+        void Open(string worldNamespace)
+        {
+            var config = new AuthorityConfig { BaseUrl = server.Url, SiteId = Site, WorldNamespace = worldNamespace };
+            session = new WorldSession(new AuthorityClient(config, null), Site, site.WorldSiteDataSha256, "pac-flight-272");
+            var started = session.StartAsync();
+            Until(() => started.IsCompleted && (started.IsFaulted || session.World != null || session.FatalError != null));
+            Assert.Null(started.Exception);
+            Assert.Null(session.FatalError);
+        }
+
+        // Submits an action and runs frames until the authority has answered and the session holds
+        // the world of that answer.
+        (bool, string) Submit(JObject action)
+        {
+            (bool, string)? outcome = null;
+            var (id, refused) = session.Submit(action);
+            Assert.Null(refused);
+            lastId = id;
+            session.ActionResolved += (resolved, accepted, reason) => { if ((string)resolved["id"] == id) outcome = (accepted, reason); };
+            Until(() => outcome != null && (long)session.World["revision"] >= session.LastResultRevision);
+            return outcome.Value;
+        }
+
+        // Submits an action the authority must accept; the action's id (a job's id).
+        string Accept(JObject action)
+        {
+            var (accepted, reason) = Submit(action);
+            Assert.True(accepted, (string)action["type"] + ": " + reason);
+            return lastId;
+        }
+
+        long Now => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        string Code(params string[] hexes) => HexCodes.Encode(hexes, HexCodes.TableOf(site));
+        JArray Pouch() => (JArray)session.World["seedBank"]["pouch"];
+        JObject Job(string id) => (session.World["jobs"] as JArray)?.OfType<JObject>().FirstOrDefault(job => (string)job["id"] == id);
+        JObject[] Covers(string cell) => (session.World["cells"]?[cell]?["plants"]?["groundCovers"] as JArray)?.OfType<JObject>().ToArray() ?? Array.Empty<JObject>();
+        static string Breed() => DogAdoption.Load().Breeds.FirstOrDefault()?.Id ?? "poi";
+
+        static void Until(Func<bool> done)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (!done())
+            {
+                Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the world authority.");
+                EngineLoop.Step();
+                Thread.Sleep(5);
+            }
+        }
+    }
+}
