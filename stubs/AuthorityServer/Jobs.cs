@@ -167,14 +167,20 @@ static class Jobs
     /// actions (JobSchedule.ItemActions, as ActionJobs.PredictedItems lists them) through
     /// Prediction.Apply with JobItem = true; a refused item is recorded in the job's skipped ranges,
     /// a shortage ending the job (JobSchedule.ShortageEnd). Walks beat through WalkJobs.Beat.
-    /// Records over for JobSchedule.LingerMs leave the book. True when the world changed.
+    /// Records over for JobSchedule.LingerMs leave the book. True when the world changed; its
+    /// simulatedAt then moves to now.
     /// </summary>
     public static bool Tick(JObject world, Prediction.Context context, long now)
     {
         if (world["jobs"] is not JArray { Count: > 0 } records) return false;
         var jobs = Book(world, context, now);
+        long since = (long?)world["simulatedAt"] ?? long.MinValue;
+        // Changed when an item settles, a job ends, a walk beats or a record leaves the book.
+        bool changed = records.OfType<JObject>().Any(record => !WalkJobs.IsWalk(record)
+            && JobSchedule.EndsAt(record) is long end && end > since && end <= now);
         foreach (var item in jobs.PredictedItems(world, now))
         {
+            changed = true;
             string id = item.Key.Substring(0, item.Key.LastIndexOf('#'));
             int index = int.Parse(item.Key.Substring(id.Length + 1));
             var record = Record(world, id);
@@ -199,17 +205,20 @@ static class Jobs
                 WalkJobs.Beat(state, at, species => jobs.UnreservedSeeds(world, species, at),
                     (hex, entry) => Judge(world, ActionJobs.PlantAction(hex, entry), stepContext), null, null);
             }
-            record.Replace(WalkJobs.ToRecord((string)record["id"], state, table));
+            var beaten = WalkJobs.ToRecord((string)record["id"], state, table);
+            if (JToken.DeepEquals(record, beaten)) continue;
+            record.Replace(beaten);
+            changed = true;
         }
         foreach (var record in records.OfType<JObject>().ToList())
         {
             long over = WalkJobs.FromRecord(record, table) is { } walk
                 ? walk.Live ? long.MaxValue : walk.CancelledAt ?? walk.NextAt
                 : JobSchedule.EndsAt(record);
-            if (over <= now - JobSchedule.LingerMs) record.Remove();
+            if (over <= now - JobSchedule.LingerMs) { record.Remove(); changed = true; }
         }
-        world["simulatedAt"] = now;
-        return true;
+        if (changed) world["simulatedAt"] = now;
+        return changed;
     }
 
     // One action judged on a copy of the world, written in only when accepted.
