@@ -205,6 +205,33 @@ static class Actions
                 plant["diedAt"] = diedAt -= step;
             return null;
         },
+        // A goat at the first open border entrance, by the client's own rule (Play/Tutorial.cs:247);
+        // goats as UI/Hud.26.cs:598 and the live view read world.goats.
+        ["debug.goat.add"] = (world, action, context, now) =>
+        {
+            if (!context.Site.goats) return "goats-disabled";
+            if (Tutorial.OpenGoatEntrances(world, context.Site).FirstOrDefault() is not { } entrance) return "no-empty-goat-entrance";
+            var goats = world["goats"] as JArray ?? (JArray)(world["goats"] = new JArray());
+            goats.Add(new JObject { ["id"] = "goat-" + Next(goats, "goat-"), ["currentIndex"] = entrance.index, ["nextIndex"] = entrance.index });
+            return null;
+        },
+        // {count} cows packed on the site's start cell, for a site with a herd (001 Play/PlayerSelfTest.151.cs:158-165).
+        ["debug.cows.gather"] = (world, action, context, now) =>
+        {
+            if (world["cows"] is not JArray cows || (int?)action["count"] is not int count || count < 1) return "invalid-action";
+            foreach (var cow in cows.OfType<JObject>()) { cow["currentIndex"] = context.Site.startCell; cow["nextIndex"] = context.Site.startCell; }
+            while (cows.Count < count)
+                cows.Add(new JObject { ["id"] = "cow-" + Next(cows, "cow-"), ["currentIndex"] = context.Site.startCell, ["nextIndex"] = context.Site.startCell });
+            return null;
+        },
+        // {item, amount} flowers into the store, by Decor.AddStock (Play/Decor.3.cs:390; read Decor.Stock).
+        ["debug.flowers"] = (world, action, context, now) =>
+        {
+            string item = (string)action["item"];
+            if (!Decor.Entries.Any(entry => entry.Id == item && entry.IsFlower) || (long?)action["amount"] is not long amount) return "invalid-action";
+            Decor.AddStock(world, item, amount);
+            return null;
+        },
         // Plants (all, or the player's: establishment.origin "player", Play/Prediction.cs:378) and fences (UI/Hud.26.cs:460-465).
         ["debug.clear.plants"] = (world, action, context, now) =>
         {
@@ -244,6 +271,11 @@ static class Actions
         record["revision"] = ((long?)record["revision"] ?? 0) + 1;
         return null;
     }
+
+    // The next number after the highest "prefix<n>" id of a list.
+    static long Next(JArray list, string prefix) =>
+        list.Select(row => (string)row["id"]).Where(id => id != null && id.StartsWith(prefix))
+            .Select(id => long.TryParse(id.Substring(prefix.Length), out long n) ? n : 0).DefaultIfEmpty(0).Max() + 1;
 
     static JObject Training(JObject world) => world["training"] as JObject;
 

@@ -94,8 +94,18 @@ static class Jobs
         try { handle = jobs.Start(verb.Value, targets, options); }
         catch (ArgumentException) { return "invalid-job"; }
         if (handle == null) return jobs.LastReason ?? "invalid-job";
-        Records(world).Add(handle.Record.DeepClone());
-        world["simulatedAt"] ??= now;
+        var record = (JObject)handle.Record.DeepClone();
+        // A verb job starts at the client's startAt as the schedule takes it, behind its queue.
+        if (!handle.IsWalk)
+            record["startedAt"] = JobSchedule.QueuedStartTime(Records(world).OfType<JObject>().Where(job => !WalkJobs.IsWalk(job)),
+                (string)record["verb"], (long?)action["startAt"], now);
+        Records(world).Add(record);
+        // A start may lie up to an item back: what it settles by the world's simulatedAt is due at once.
+        if ((long?)world["simulatedAt"] is not long simulated) world["simulatedAt"] = now;
+        else if (!handle.IsWalk)
+            foreach (var (_, index, at) in JobSchedule.DueItems(new[] { record }, long.MinValue, simulated))
+                foreach (var itemAction in JobSchedule.ItemActions(record, index, context.Site))
+                    Item(world, jobs, record, index, itemAction, at, context);
         return null;
     }
 
@@ -182,15 +192,8 @@ static class Jobs
         {
             changed = true;
             string id = item.Key.Substring(0, item.Key.LastIndexOf('#'));
-            int index = int.Parse(item.Key.Substring(id.Length + 1));
-            var record = Record(world, id);
-            if (record == null || !JobSchedule.ItemHappens(record, index) || JobSchedule.ItemSkipped(record, index)) continue;
-            var itemContext = new Prediction.Context
-            {
-                Site = context.Site, Catalog = context.Catalog, Locator = context.Locator,
-                NowMs = item.CompletesAt, JobItem = true, ReservedSeeds = species => jobs.Reserved(species, item.CompletesAt),
-            };
-            if (Judge(world, item.Action, itemContext) is string reason) Skip(record, index, reason, item.CompletesAt);
+            if (Record(world, id) is JObject record)
+                Item(world, jobs, record, int.Parse(item.Key.Substring(id.Length + 1)), item.Action, item.CompletesAt, context);
         }
         var table = HexCodes.TableOf(context.Site);
         foreach (var record in records.OfType<JObject>().Where(WalkJobs.IsWalk).ToList())
@@ -219,6 +222,19 @@ static class Jobs
         }
         if (changed) world["simulatedAt"] = now;
         return changed;
+    }
+
+    // One action of a job's item, judged at the item's time with JobItem = true and the seeds the
+    // jobs reserve; a refusal is recorded as a skip.
+    static void Item(JObject world, ActionJobs jobs, JObject record, int index, JObject action, long at, Prediction.Context context)
+    {
+        if (!JobSchedule.ItemHappens(record, index) || JobSchedule.ItemSkipped(record, index)) return;
+        var itemContext = new Prediction.Context
+        {
+            Site = context.Site, Catalog = context.Catalog, Locator = context.Locator,
+            NowMs = at, JobItem = true, ReservedSeeds = species => jobs.Reserved(species, at),
+        };
+        if (Judge(world, action, itemContext) is string reason) Skip(record, index, reason, at);
     }
 
     // One action judged on a copy of the world, written in only when accepted.
