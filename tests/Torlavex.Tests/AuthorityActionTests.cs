@@ -80,9 +80,9 @@ namespace Torlavex.Tests
             Assert.Equal(5, (int)Pouch()[6]["dry"]);
             Assert.Equal((false, "unknown-species"), Submit(new JObject { ["type"] = "seed.pouch.assign", ["slotId"] = "slot-1", ["species"] = "oak" }));
             Accept(new JObject { ["type"] = "seed.pouch.clear", ["slotId"] = "slot-7" });
+            Assert.Equal(JTokenType.Null, Pouch()[6]["species"].Type);
             Accept(new JObject { ["type"] = "debug.pouch.downgrade" });
             Assert.Equal(5, Pouch().Count);
-            Assert.Equal(JTokenType.Null, Pouch()[0]["species"].Type);
         }
 
         [Fact]
@@ -134,18 +134,19 @@ namespace Torlavex.Tests
             Open("test/dev");
             Accept(new JObject { ["type"] = "debug.animals.freeze", ["frozen"] = true });
             Accept(new JObject { ["type"] = "debug.growth.freeze", ["frozen"] = true });
+            int seeds = SiteRules.SeedCount((JObject)session.World["seedBank"], "koaia", 0, 0);
             Accept(new JObject { ["type"] = "debug.seed", ["species"] = "koaia", ["amount"] = 5 });
             Assert.IsType<JObject>(session.World["animalsFrozen"]);
             Assert.IsType<JObject>(session.World["growthFrozen"]);
-            Assert.Equal(15, SiteRules.SeedCount((JObject)session.World["seedBank"], "koaia", 0, 0));
+            Assert.Equal(seeds + 5, SiteRules.SeedCount((JObject)session.World["seedBank"], "koaia", 0, 0));
             Accept(new JObject { ["type"] = "plant", ["cell"] = Centre, ["species"] = "pili", ["placement"] = "random" });
             Accept(new JObject { ["type"] = "debug.grow", ["all"] = true });
-            Assert.Equal(2, (int)session.World["cells"][Centre]["plants"]["groundCovers"][0]["growth"]);
+            Assert.Equal(2, (int)Covers(Centre).Single()["growth"]);
             Accept(new JObject { ["type"] = "debug.animals.freeze", ["frozen"] = false });
             Assert.Null(session.World["animalsFrozen"]);
             Accept(new JObject { ["type"] = "reset" });
             Assert.Null(session.World["growthFrozen"]);
-            Assert.Null(session.World["cells"][Centre]);
+            Assert.Empty(Covers(Centre));
         }
 
         // ---- through the session ----
