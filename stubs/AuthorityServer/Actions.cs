@@ -129,8 +129,11 @@ static class Actions
             string sha = (string)action["sha256"];
             if (sha != null && GameplayConfig.ConfigOf(sha) == null) return "invalid-action";
             var json = Progress(world);
-            json.Remove("configSha256");
-            return sha == null ? Bump(json) : Bump(json, "configSha256", sha);
+            json.Remove("configSha256"); json.Remove("configBase64");
+            if (sha == null) return Bump(json);
+            // The bytes ride along for a client that does not know the config yet (Play/Progression.cs:472-490).
+            json["configBase64"] = Convert.ToBase64String(GameplayConfig.ConfigBytesOf(sha));
+            return Bump(json, "configSha256", sha);
         },
         // Xp 0, nothing owned, no dev tree; config and god kept (UI/Hud.30.cs:138-140, :153-154).
         ["progression.reset"] = (world, action, context, now) =>
