@@ -91,8 +91,11 @@ static class Actions
             string name = DogAdoption.Name((string)action["name"]), breed = (string)action["breed"];
             var dogs = world["dogs"] as JArray ?? (JArray)(world["dogs"] = new JArray());
             if (name == null) return "dogs-name";
-            if (string.IsNullOrEmpty(breed) || data.Breeds.Count > 0 && !data.Breeds.Any(b => b.Id == breed)) return "invalid-action";
-            if (data.MaxDogs > 0 && dogs.Count >= DogAdoption.Cap(data)) return "invalid-action";
+            long? tier = DogTier(world);
+            if (tier == 0) return "dogs-locked";
+            if (string.IsNullOrEmpty(breed) || data.Breeds.Count > 0
+                && !(tier is long open ? DogAdoption.Open(data, open) : data.Breeds).Any(b => b.Id == breed)) return "dogs-breed";
+            if (data.MaxDogs > 0 && dogs.Count >= DogAdoption.Cap(data)) return "dogs-full";
             long next = (long?)world["nextDogId"] ?? 1;
             world["nextDogId"] = next + 1;
             dogs.Add(new JObject { ["id"] = "dog-" + next, ["breed"] = breed, ["name"] = name, ["adoptedAt"] = now });
@@ -100,7 +103,7 @@ static class Actions
         },
         ["dogs.dismiss"] = (world, action, context, now) =>
             (world["dogs"] as JArray)?.FirstOrDefault(dog => (string)dog["id"] == (string)action["dog"]) is JToken dog
-                ? Removed(dog) : "invalid-action",
+                ? Removed(dog) : "dogs-unknown",
 
         // Progression: the record in world.progression as Play/Progression.cs:79-100 parses it.
         ["progression.unlock"] = (world, action, context, now) =>
@@ -279,6 +282,18 @@ static class Actions
     static long Next(JArray list, string prefix) =>
         list.Select(row => (string)row["id"]).Where(id => id != null && id.StartsWith(prefix))
             .Select(id => long.TryParse(id.Substring(prefix.Length), out long n) ? n : 0).DefaultIfEmpty(0).Max() + 1;
+
+    // The breed tier the player's skills give (UI/Hud.37.cs:54-66): the dogs.breedTier constant
+    // over the progression record's active skills (GameplayConfig.EffectiveValues); null without a record.
+    static long? DogTier(JObject world)
+    {
+        if (world["progression"] is not JObject json) return null;
+        var record = ProgressionRecord.FromJson(json);
+        var config = GameplayConfig.ConfigOf(record.ConfigSha256) ?? GameplayConfig.DefaultConfig;
+        var values = GameplayConfig.EffectiveValues(GameplayConfig.TheCatalog, config, GameplayConfig.DefaultConfig, record.God,
+            Progression.ActiveNodes(record, config, record.On));
+        return values.TryGetValue(DogAdoption.TierConstant, out long tier) ? tier : null;
+    }
 
     static JObject Training(JObject world) => world["training"] as JObject;
 

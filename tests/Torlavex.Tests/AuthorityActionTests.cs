@@ -86,15 +86,17 @@ namespace Torlavex.Tests
         }
 
         [Fact]
-        public void A_dog_is_adopted_by_a_valid_name_and_dismissed()
+        public void A_dog_is_adopted_by_a_valid_name_and_dismissed_once()
         {
             Open("test/dogs");
+            Accept(new JObject { ["type"] = "progression.god", ["on"] = true });
             Assert.Equal((false, "dogs-name"), Submit(new JObject { ["type"] = "dogs.adopt", ["breed"] = Breed(), ["name"] = "  " }));
             Accept(new JObject { ["type"] = "dogs.adopt", ["breed"] = Breed(), ["name"] = "Poki" });
             var dog = (JObject)((JArray)session.World["dogs"]).Single();
             Assert.Equal("Poki", (string)dog["name"]);
             Accept(new JObject { ["type"] = "dogs.dismiss", ["dog"] = dog["id"] });
             Assert.Empty((JArray)session.World["dogs"]);
+            Assert.Equal((false, "dogs-unknown"), Submit(new JObject { ["type"] = "dogs.dismiss", ["dog"] = dog["id"] }));
         }
 
         [Fact]
