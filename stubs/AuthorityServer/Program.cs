@@ -161,13 +161,20 @@ app.MapGet("/snapshot", async (HttpContext context) =>
     {
         if (UserOf(request) is not string user) return Unknown();
         if (WorldOf(request, user) is not World world) return NoSite(request);
+        Tick(world, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
         if (!int.TryParse(request.Query["wait"], out int wait) || wait <= 0) return Reply(Snapshot(world, request));
+        // While jobs are in the book, their items fall due as time passes: hold no longer than a poll.
+        if (world.Document["jobs"] is JArray { Count: > 0 }) wait = Math.Min(wait, 500);
         changed = Task.WhenAny(world.Changed.Task, Task.Delay(Math.Min(wait, LongestWaitMs), context.RequestAborted));
     }
     await changed;
     if (context.RequestAborted.IsCancellationRequested) return Results.Empty;
     lock (gate)
-        return Reply(Snapshot(WorldOf(request, UserOf(request)), request));
+    {
+        var world = WorldOf(request, UserOf(request));
+        Tick(world, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+        return Reply(Snapshot(world, request));
+    }
 });
 
 app.MapPost("/actions", async (HttpRequest request) =>
@@ -184,6 +191,7 @@ app.MapPost("/actions", async (HttpRequest request) =>
         var ordered = actions.Select((action, at) => (action: action as JObject, at))
             .OrderBy(entry => (long?)entry.action?["sequence"] ?? long.MaxValue).ThenBy(entry => entry.at);
         long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        Tick(world, now);
         long before = world.Revision;
         foreach (var (action, _) in ordered)
             results.Add(Judge(world, action, clientId, now));
@@ -566,6 +574,12 @@ JObject Judge(World world, JObject action, string clientId, long now)
     if ((long?)action?["sequence"] is long sequence)
         world.Streams[clientId] = Math.Max(sequence, world.Streams.GetValueOrDefault(clientId));
     return (JObject)result.DeepClone();
+}
+
+// Job items falling due up to now land in the world (Rules.Tick), a new revision when they did.
+void Tick(World world, long now)
+{
+    if (Rules.Tick(world.Document, world.Directory, now)) Bump(world);
 }
 
 // After each accepted change: the world saved, a history sample taken, held snapshots answered.
