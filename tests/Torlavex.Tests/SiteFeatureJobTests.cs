@@ -1,6 +1,13 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Torlavex.Net;
+using Torlavex.Play;
+using Torlavex.UI;
+using Torlavex.World;
+using UnityEngine;
 using Xunit;
 
 namespace Torlavex.Tests
@@ -76,6 +83,100 @@ namespace Torlavex.Tests
         {
             var run = Play("selecting the start hex ends step 1", null, "-site", "backyard", "-selfTest", "-tutorialPlayTest");
             Passed(run, "Restart gives step 1", "Aunty's card shows in the tutorial world", "selecting the start hex ends step 1");
+        }
+    }
+
+    // The rules under the site's features that a player run does not reach under the engine stand-in (their
+    // dialogs are pressed by pointer): the plan map's flags and the starting map's offer, judged by the
+    // authority stand-in with the game's rules, through the game's own WorldSession; each test has a world of
+    // its own (its namespace) on the shared stand-in.
+    public sealed class SiteFeatureRuleTests : IClassFixture<AuthorityTests.Server>, IDisposable
+    {
+        const string Site = "pacific-flight";
+        const string Centre = "8d5d101856ac43f", Beside = "8d5d101856ac4bf", Grassy = "8d5d101856ac47f";
+        readonly AuthorityTests.Server server;
+        readonly SiteData site = SiteData.LoadProject(Site);
+        WorldSession session;
+
+        public SiteFeatureRuleTests(AuthorityTests.Server server)
+        {
+            this.server = server;
+            EngineLoop.Boot(null, typeof(WorldSession).Assembly);
+        }
+
+        public void Dispose()
+        {
+            session?.Dispose();
+            EngineLoop.Reset();
+        }
+
+        [Fact]
+        public void Plan_map_flags_are_placed_moved_refused_on_a_taken_or_unknown_hex_and_taken_down()
+        {
+            Open("t4/flags");
+            Assert.Equal((true, null), Submit(PlanFlags.Place(1, Centre)));
+            Assert.Equal((true, null), Submit(PlanFlags.Place(2, Beside)));
+            Assert.Equal((false, "hex-flagged"), Submit(PlanFlags.Place(2, Centre)));
+            Assert.Equal((false, "no-hex"), Submit(PlanFlags.Place(3, "8d5d1000bc739bf")));
+            Assert.Equal((false, "flag-number"), Submit(PlanFlags.Place(PlanFlags.Max + 1, Grassy)));
+            // A press on another hex with flag 1 moves it there.
+            Assert.Equal((true, null), Submit(PlanFlags.Place(1, Grassy)));
+            Assert.Equal((true, null), Submit(PlanFlags.Remove(2)));
+            Assert.Equal((false, "no-flag"), Submit(PlanFlags.Remove(2)));
+            Assert.Equal(new[] { new PlanFlags.Flag(1, Grassy) }, PlanFlags.Of(session.World));
+        }
+
+        [Fact]
+        public void A_new_world_offers_its_starting_maps_until_one_is_chosen_or_the_first_edit()
+        {
+            Open("t4/start-map-chosen");
+            Assert.True(Offered(), "a new world of a site with starting maps offers them");
+            Assert.Equal((true, null), Submit(new JObject { ["type"] = "start-map.choose", ["map"] = site.startMaps[1].id }));
+            Assert.Equal(site.startMaps[1].id, (string)session.World["startMap"]);
+            Assert.False(Offered(), "a chosen map closes the offer");
+            session.Dispose();
+
+            Open("t4/start-map-edited");
+            Assert.True(Offered());
+            Assert.Equal((true, null), Submit(new JObject { ["type"] = "plant", ["cell"] = Centre, ["species"] = "pili", ["placement"] = "random" }));
+            Assert.False(Offered(), "the first edit closes the offer");
+            Assert.Null(session.World["startMap"]);
+        }
+
+        // The dialog's own rule (Hud.TickStartMapChoice) over what the session holds.
+        bool Offered() => Hud.StartMapChoiceOpen(session.StartMapOpen, session.Generation, session.EditRevision, session.World["startMap"] != null);
+
+        void Open(string worldNamespace)
+        {
+            var config = new AuthorityConfig { BaseUrl = server.Url, SiteId = Site, WorldNamespace = worldNamespace };
+            session = new WorldSession(new AuthorityClient(config, null), Site, site.WorldSiteDataSha256, "pac-flight-272");
+            var started = session.StartAsync();
+            Until(() => started.IsCompleted && (started.IsFaulted || session.World != null || session.FatalError != null));
+            Assert.Null(started.Exception);
+            Assert.Null(session.FatalError);
+        }
+
+        // Submits an action and runs frames until the authority has answered and the session holds the world of
+        // that answer.
+        (bool, string) Submit(JObject action)
+        {
+            (bool, string)? outcome = null;
+            var (id, refused) = session.Submit(action);
+            Assert.Null(refused);
+            session.ActionResolved += (resolved, accepted, reason) => { if ((string)resolved["id"] == id) outcome = (accepted, reason); };
+            Until(() => outcome != null && (long)session.World["revision"] >= session.LastResultRevision);
+            return outcome.Value;
+        }
+
+        static void Until(Func<bool> done)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (!done())
+            {
+                Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the world authority.");
+                EngineLoop.Step();
+                Thread.Sleep(5);
+            }
         }
     }
 }
