@@ -50,6 +50,24 @@ namespace Torlavex.Tests
                 "after Koa's adoption the button says \"1/");
         }
 
+        // One run of the skills flag to its own end, whose closing checks read the mission card too.
+        // (The facts of a class run one after another, so the first of the two runs it.)
+        static Game skillsRun;
+        Game SkillsRun() => skillsRun ??= Game.Play(new[] { "-authority", server.Url, "-site", "pacific-flight", "-selfTest", "-skillsTest" });
+
+        [Fact]
+        public void K_opens_the_Skills_page_on_the_default_skill_tree()
+        {
+            Passed(SkillsRun(), "K opens the Skills page at the start's window", "the local skill tree loads from the default config", "K opens the Skills page");
+        }
+
+        [Fact]
+        public void The_mission_card_shows_the_worlds_current_mission_of_the_six()
+        {
+            Passed(SkillsRun(), "the mission card holds only the mission, no status line (2 texts: Mission | Plant a native species)",
+                "the mission card's bar shows the missions done and the current one (0 done, 0 now, of 6; step 0;");
+        }
+
         [Fact]
         public void The_statistics_start_the_projects_history_and_draw_its_charts()
         {
@@ -141,6 +159,20 @@ namespace Torlavex.Tests
             Assert.Equal((true, null), Submit(new JObject { ["type"] = "plant", ["cell"] = Centre, ["species"] = "pili", ["placement"] = "random" }));
             Assert.False(Offered(), "the first edit closes the offer");
             Assert.Null(session.World["startMap"]);
+        }
+
+        [Fact]
+        public void A_ribbon_is_tied_on_a_tree_kept_by_the_authority_refused_off_a_tree_and_untied()
+        {
+            Open("t4/ribbons");
+            var (cell, tree) = WorldCells.Of(session.World).SelectMany(pair => ((pair.Value?["plants"]?["trees"] as JArray)?.OfType<JObject>()
+                ?? Enumerable.Empty<JObject>()).Select(plant => (cell: pair.Key, id: (string)plant["id"]))).First();
+            var ribbon = new Ribbons.Ribbon("blue", "lei", "Makana");
+            Assert.Equal((true, null), Submit(Ribbons.Action(cell, tree, ribbon)));
+            Assert.Equal(ribbon, Ribbons.Of(session.World, tree));
+            Assert.Equal((false, "ribbon-no-plant"), Submit(Ribbons.Action(cell, "no-such-plant", ribbon)));
+            Assert.Equal((true, null), Submit(Ribbons.Action(cell, tree, null)));
+            Assert.Null(Ribbons.Of(session.World, tree));
         }
 
         // The dialog's own rule (Hud.TickStartMapChoice) over what the session holds.
