@@ -105,9 +105,9 @@ namespace Torlavex.Tests
     }
 
     // The rules under the site's features that a player run does not reach under the engine stand-in (their
-    // dialogs are pressed by pointer): the plan map's flags and the starting map's offer, judged by the
-    // authority stand-in with the game's rules, through the game's own WorldSession; each test has a world of
-    // its own (its namespace) on the shared stand-in.
+    // dialogs are pressed by pointer, their trees are not drawn): the plan map's flags, the starting map's offer,
+    // the mission steps and the ribbons, judged by the authority stand-in with the game's rules, through the
+    // game's own WorldSession; each test has a world of its own (its namespace) on the shared stand-in.
     public sealed class SiteFeatureRuleTests : IClassFixture<AuthorityTests.Server>, IDisposable
     {
         const string Site = "pacific-flight";
@@ -173,6 +173,27 @@ namespace Torlavex.Tests
             Assert.Equal((false, "ribbon-no-plant"), Submit(Ribbons.Action(cell, "no-such-plant", ribbon)));
             Assert.Equal((true, null), Submit(Ribbons.Action(cell, tree, null)));
             Assert.Null(Ribbons.Of(session.World, tree));
+        }
+
+        // The mission step (Hud.34's card and dialog) as the game's rule reads it off the authority's world.
+        [Fact]
+        public void The_missions_skip_to_the_fence_step_once_a_fence_closes_and_on_to_the_planting_in_it()
+        {
+            Open("t4/missions");
+            Assert.Equal(0, SiteRules.MissionStep(session.World, site));
+            // The wood for three fence lines, from razing three of the site's mapped trees.
+            foreach (var cell in WorldCells.Of(session.World).Where(pair => (pair.Value?["plants"]?["trees"] as JArray)?.Count > 0).Select(pair => pair.Key).Take(3).ToList())
+                Assert.Equal((true, null), Submit(new JObject { ["type"] = "raze", ["cell"] = cell, ["filter"] = "all" }));
+            // A third hex beside both: the three fence lines close a loop.
+            var (centre, beside) = (site.CellsByIndex[Centre], site.CellsByIndex[Beside]);
+            float Apart(SiteData.Cell a, SiteData.Cell b) => Mathf.Sqrt((a.x - b.x) * (a.x - b.x) + (a.z - b.z) * (a.z - b.z));
+            float step = Apart(centre, beside);
+            var third = site.CellsByIndex.Values.First(c => c != beside && Math.Abs(Apart(c, centre) - step) < 0.1f * step && Math.Abs(Apart(c, beside) - step) < 0.1f * step).index;
+            foreach (var (from, to) in new[] { (Centre, Beside), (Beside, third), (third, Centre) })
+                Assert.Equal((true, null), Submit(new JObject { ["type"] = "fence.connect", ["from"] = from, ["to"] = to }));
+            Assert.Equal(3, SiteRules.MissionStep(session.World, site));
+            Assert.Equal((true, null), Submit(new JObject { ["type"] = "plant", ["cell"] = Grassy, ["species"] = "pili", ["placement"] = "random" }));
+            Assert.Equal(4, SiteRules.MissionStep(session.World, site));
         }
 
         // The dialog's own rule (Hud.TickStartMapChoice) over what the session holds.
