@@ -1,0 +1,207 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Torlavex.Tests
+{
+    // The site's gameplay jobs (jobs.md C, 19-31) as a player plays them: Player against the authority stand-in
+    // with the game's own self-test harness (-selfTest -<flag>), which presses the job's keys and buttons; each test
+    // asserts the checks that state the job's result in the world the authority sent back. A run stops at the
+    // job's last result check; each flag gets a world of its own (-world), and a run two jobs share is played once.
+    public sealed class SitePlayJobTests : IClassFixture<SitePlayJobTests.Runs>
+    {
+        readonly Runs runs;
+
+        public SitePlayJobTests(Runs runs) => this.runs = runs;
+
+        [Fact]
+        public void Select_hexes_box_drag_shift_click_brush_and_esc()
+        {
+            var run = runs.Play("selectTest", "the authority planted them all");
+            Passed(run, "a left drag box-selects hexes", "Shift + click selects one more hex", "Option + click removes it",
+                "Shift + B steps the size to 7 hexes", "a stroke paints hexes into the selection", "Esc again clears the selection",
+                "a double-click selects connected similar hexes");
+        }
+
+        [Fact]
+        public void Plant_key_1_plants_the_selection_as_a_job_the_authority_carries_out()
+        {
+            var run = runs.Play("selectTest", "the authority planted them all");
+            Passed(run, "1 starts a planting job on every eligible hex", "the authority planted them all, one each second");
+        }
+
+        [Fact]
+        public void Raze_R_on_a_selected_kiawe_takes_it_out_of_the_authoritys_world()
+        {
+            var run = runs.Play("razeKindsTest", "a kiawe by selection: the raze sounded");
+            Passed(run, "a kiawe by selection: the raze sound at", "a kiawe by selection: every razed plant left the view (1 razed");
+            Assert.Contains(run.Lines, l => l.line.StartsWith("SelfTest PASS: a kiawe by selection: the raze sound at") && l.line.Contains("came with a change in the authority's world"));
+        }
+
+        [Fact]
+        public void Move_M_then_M_moves_a_planted_tree_in_the_authoritys_world()
+        {
+            var run = runs.Play("moveTest", "the authority moved the tree with the pointer elsewhere");
+            Passed(run, "a click planted koaia", "M starts a move after a click on its hex", "the authority moved the tree after a click on its hex",
+                "the authority moved the tree with the pointer elsewhere");
+        }
+
+        static void Passed(Game run, params string[] checks)
+        {
+            foreach (var check in checks)
+                Assert.True(run.Passed(check), "no PASS of \"" + check + "\"; the run's failures:\n" +
+                    string.Join("\n", run.Lines.Select(l => l.line).Where(l => l.StartsWith("Error: SelfTest FAIL") || l.Contains("Exception")).Take(20)));
+        }
+
+        // The authority stand-in and the runs played against it, each flag once, in a world of its own.
+        public sealed class Runs : IDisposable
+        {
+            readonly AuthorityTests.Server server = new();
+            readonly ConcurrentDictionary<string, Lazy<Game>> played = new();
+
+            /// <summary>Plays -selfTest -flag until the check `last` has passed or failed.</summary>
+            public Game Play(string flag, string last, string site = "pacific-flight") =>
+                played.GetOrAdd(flag, _ => new Lazy<Game>(() => Game.Play(
+                    new[] { "-authority", server.Url, "-world", "test/" + flag, "-site", site, "-selfTest", "-" + flag },
+                    line => line.StartsWith("SelfTest PASS: " + last) || line.StartsWith("Error: SelfTest FAIL: " + last), 300))).Value;
+
+            public void Dispose() => server.Dispose();
+        }
+    }
+}
+
+namespace Torlavex.Tests
+{
+    // The rules the site jobs rest on, as the game's own WorldSession sends the jobs' actions to the authority
+    // stand-in (which judges them with the game's Prediction): what a raze gives, what a fence, a move and the tend
+    // tools take, and the reason a refusal brings back. Each test has a world of its own on one shared stand-in.
+    public sealed class SitePlayRuleTests : IClassFixture<AuthorityTests.Server>, IDisposable
+    {
+        const string Site = "pacific-flight";
+        const string Centre = "8d5d101856ac43f", Grassy = "8d5d101856ac47f", Beside = "8d5d101856ac4bf";
+        readonly AuthorityTests.Server server;
+        readonly Torlavex.World.SiteData site = Torlavex.World.SiteData.LoadProject(Site);
+        Torlavex.Net.WorldSession session;
+
+        public SitePlayRuleTests(AuthorityTests.Server server)
+        {
+            this.server = server;
+            UnityEngine.EngineLoop.Boot(null, typeof(Torlavex.Net.WorldSession).Assembly);
+        }
+
+        public void Dispose()
+        {
+            session?.Dispose();
+            UnityEngine.EngineLoop.Reset();
+        }
+
+        [Fact]
+        public void A_fence_line_waits_for_wood_and_a_razed_mapped_tree_gives_the_wood_it_costs()
+        {
+            Open("rules/wood");
+            var fence = new JObject { ["type"] = "fence.connect", ["from"] = Centre, ["to"] = Beside };
+            Assert.Equal((false, "not-enough-wood"), Submit((JObject)fence.DeepClone()));
+            var (cell, tree) = MappedTree();
+            Assert.Equal((true, null), Submit(new JObject { ["type"] = "raze", ["cell"] = cell, ["plantId"] = tree }));
+            Assert.DoesNotContain(Trees(cell), plant => (string)plant["id"] == tree);
+            Assert.True(Wood() > 0, "a razed tree gives wood");
+            long before = Wood();
+            Assert.Equal((true, null), Submit((JObject)fence.DeepClone()));
+            Assert.NotEmpty((JArray)session.World["fenceSegments"]);
+            Assert.True(Wood() < before, "the fence line took its wood (" + before + " → " + Wood() + ")");
+            Assert.Equal((false, "fence-exists"), Submit((JObject)fence.DeepClone()));
+        }
+
+        [Fact]
+        public void Only_a_planted_tree_moves_and_only_inside_its_hex()
+        {
+            Open("rules/move");
+            var (mappedCell, mapped) = MappedTree();
+            var (x, z) = (site.cells.First(c => c.index == mappedCell).x, site.cells.First(c => c.index == mappedCell).z);
+            Assert.Equal((false, "mapped-tree-immovable"), Submit(Move(mappedCell, mapped, x, z)));
+            Assert.Equal((true, null), Submit(new JObject { ["type"] = "plant", ["cell"] = Centre, ["species"] = "pili", ["placement"] = "random" }));
+            string cover = (string)Covers(Centre).Single()["id"];
+            var centre = site.cells.First(c => c.index == Centre);
+            Assert.Equal((false, "tree-required"), Submit(Move(Centre, cover, centre.x, centre.z)));
+            Assert.Equal((false, "outside-play-area"), Submit(Move("8d5d1018500000f", cover, 0, 0)));
+        }
+
+        [Fact]
+        public void The_tend_tools_guard_a_tree_only_and_mulch_and_fertilize_take_their_materials()
+        {
+            Open("rules/tend");
+            Assert.Equal((true, null), Submit(new JObject { ["type"] = "plant", ["cell"] = Centre, ["species"] = "pili", ["placement"] = "random" }));
+            string cover = (string)Covers(Centre).Single()["id"];
+            Assert.Equal("guard-tree-only", Skipped(new JObject { ["verb"] = "guard", ["targets"] = new JArray(Centre), ["plant"] = cover }));
+            Assert.Equal("not-enough-clippings", Skipped(new JObject { ["verb"] = "mulch", ["targets"] = new JArray(Grassy) }));
+            Assert.Equal((false, "plant-required"), Submit(new JObject { ["type"] = "fertilize", ["cell"] = Beside }));
+            Assert.Equal((false, "not-enough-fertilizer"), Submit(new JObject { ["type"] = "fertilize", ["cell"] = Centre }));
+            Assert.NotEqual(true, (bool?)session.World["cells"][Centre]["fertilized"]);
+        }
+
+        // ---- through the session, as AuthorityActionTests opens and submits ----
+
+        void Open(string worldNamespace)
+        {
+            var config = new Torlavex.Net.AuthorityConfig { BaseUrl = server.Url, SiteId = Site, WorldNamespace = worldNamespace };
+            session = new Torlavex.Net.WorldSession(new Torlavex.Net.AuthorityClient(config, null), Site, site.WorldSiteDataSha256, "pac-flight-272");
+            var started = session.StartAsync();
+            Until(() => started.IsCompleted && (started.IsFaulted || session.World != null || session.FatalError != null));
+            Assert.Null(started.Exception);
+            Assert.Null(session.FatalError);
+        }
+
+        (bool, string) Submit(JObject action)
+        {
+            (bool, string)? outcome = null;
+            var (id, refused) = session.Submit(action);
+            Assert.Null(refused);
+            session.ActionResolved += (resolved, accepted, reason) => { if ((string)resolved["id"] == id) outcome = (accepted, reason); };
+            Until(() => outcome != null && (long)session.World["revision"] >= session.LastResultRevision);
+            return outcome.Value;
+        }
+
+        // A tend tool runs only as a job: starts one on a single hex and gives the reason the job (as the
+        // client's ActionJobs starts it) or its item was refused.
+        string Skipped(JObject job)
+        {
+            job["type"] = "job.start";
+            job["startAt"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            job["itemMs"] = 100;
+            var (accepted, reason) = Submit(job);
+            if (!accepted) return reason;
+            JObject Record() => (session.World["jobs"] as JArray)?.OfType<JObject>().LastOrDefault(record => (string)record["verb"] == (string)job["verb"]);
+            Until(() => Record()?["skipped"] is JArray { Count: > 0 });
+            return (string)Record()["skipped"][0]["reason"];
+        }
+
+        static JObject Move(string cell, string plant, double x, double z) =>
+            new JObject { ["type"] = "plant.move", ["cell"] = cell, ["plantId"] = plant, ["position"] = new JObject { ["x"] = x, ["z"] = z } };
+
+        long Wood() => Torlavex.Play.Materials.WoodNow(session.World, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+            Torlavex.Play.GameplayConfig.WorldValues(session.World));
+
+        // A tree the site maps, standing in the seeded world: its hex and id.
+        (string cell, string id) MappedTree() => ((JObject)session.World["cells"]).Properties()
+            .SelectMany(cell => Trees(cell.Name).Where(tree => (bool?)tree["preExisting"] == true).Select(tree => (cell.Name, (string)tree["id"])))
+            .First();
+
+        JObject[] Trees(string cell) => Plants(cell, "trees");
+        JObject[] Covers(string cell) => Plants(cell, "groundCovers");
+        JObject[] Plants(string cell, string list) =>
+            (session.World["cells"]?[cell]?["plants"]?[list] as JArray)?.OfType<JObject>().ToArray() ?? Array.Empty<JObject>();
+
+        static void Until(Func<bool> done)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (!done())
+            {
+                Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the world authority.");
+                UnityEngine.EngineLoop.Step();
+                System.Threading.Thread.Sleep(10);
+            }
+        }
+    }
+}
