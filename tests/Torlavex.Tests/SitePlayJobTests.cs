@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -16,11 +17,13 @@ namespace Torlavex.Tests
 
         public SitePlayJobTests(Runs runs) => this.runs = runs;
 
+        // One selectTest run (in a world with wood) plays select, plant, the job queue and fencing.
+        Game Select() => runs.Play("selectTest", "F again builds nothing: the fence stands", wood: true);
+
         [Fact]
         public void Select_hexes_box_drag_shift_click_brush_and_esc()
         {
-            var run = runs.Play("selectTest", "the authority planted them all");
-            Passed(run, "a left drag box-selects hexes", "Shift + click selects one more hex", "Option + click removes it",
+            Passed(Select(), "a left drag box-selects hexes", "Shift + click selects one more hex", "Option + click removes it",
                 "Shift + B steps the size to 7 hexes", "a stroke paints hexes into the selection", "Esc again clears the selection",
                 "a double-click selects connected similar hexes");
         }
@@ -28,14 +31,26 @@ namespace Torlavex.Tests
         [Fact]
         public void Plant_key_1_plants_the_selection_as_a_job_the_authority_carries_out()
         {
-            var run = runs.Play("selectTest", "the authority planted them all");
-            Passed(run, "1 starts a planting job on every eligible hex", "the authority planted them all, one each second");
+            Passed(Select(), "1 starts a planting job on every eligible hex", "the authority planted them all, one each second");
+        }
+
+        [Fact]
+        public void Job_queue_a_planting_job_runs_an_item_a_second_and_a_stop_cancels_it()
+        {
+            Passed(Select(), "hexes starts at once, as a job of one hex each second", "the pouch card's progress loop shows the planting",
+                "a stop ends it");
+        }
+
+        [Fact]
+        public void Fencing_F_builds_a_closed_fence_around_the_selected_hex()
+        {
+            Passed(Select(), "F builds the closed fence around one hex", "the fence is a closed loop", "F again builds nothing: the fence stands");
         }
 
         [Fact]
         public void Raze_R_on_a_selected_kiawe_takes_it_out_of_the_authoritys_world()
         {
-            var run = runs.Play("razeKindsTest", "a kiawe by selection: the raze sounded");
+            var run = runs.Play("razeKindsTest", "a kiawe by selection: the raze sounded (");
             Passed(run, "a kiawe by selection: the raze sound at", "a kiawe by selection: every razed plant left the view (1 razed");
             Assert.Contains(run.Lines, l => l.line.StartsWith("SelfTest PASS: a kiawe by selection: the raze sound at") && l.line.Contains("came with a change in the authority's world"));
         }
@@ -51,8 +66,9 @@ namespace Torlavex.Tests
         static void Passed(Game run, params string[] checks)
         {
             foreach (var check in checks)
-                Assert.True(run.Passed(check), "no PASS of \"" + check + "\"; the run's failures:\n" +
-                    string.Join("\n", run.Lines.Select(l => l.line).Where(l => l.StartsWith("Error: SelfTest FAIL") || l.Contains("Exception")).Take(20)));
+                Assert.True(run.Lines.Any(l => l.line.StartsWith("SelfTest PASS: ") && l.line.Contains(check)), "no PASS of \"" + check + "\"; the run's failures:\n" +
+                    string.Join("\n", run.Lines.Select(l => l.line).Where(l => l.StartsWith("Error report:") && l.Contains("SelfTest FAIL"))
+                        .Select(l => l.Substring(l.IndexOf("SelfTest FAIL")).Split("\",")[0]).Take(20)));
         }
 
         // The authority stand-in and the runs played against it, each flag once, in a world of its own.
@@ -61,11 +77,15 @@ namespace Torlavex.Tests
             readonly AuthorityTests.Server server = new();
             readonly ConcurrentDictionary<string, Lazy<Game>> played = new();
 
-            /// <summary>Plays -selfTest -flag until the check `last` has passed or failed.</summary>
-            public Game Play(string flag, string last, string site = "pacific-flight") =>
-                played.GetOrAdd(flag, _ => new Lazy<Game>(() => Game.Play(
-                    new[] { "-authority", server.Url, "-world", "test/" + flag, "-site", site, "-selfTest", "-" + flag },
-                    line => line.StartsWith("SelfTest PASS: " + last) || line.StartsWith("Error: SelfTest FAIL: " + last), 300))).Value;
+            /// <summary>Plays -selfTest -flag until the check `last` has passed or failed; with `wood`, in a world whose
+            /// mapped trees were razed first (a new world has no wood, and fences take it).</summary>
+            public Game Play(string flag, string last, bool wood = false) =>
+                played.GetOrAdd(flag, _ => new Lazy<Game>(() =>
+                {
+                    if (wood) SitePlayRuleTests.RazeMappedTrees(server.Url, "test/" + flag);
+                    return Game.Play(new[] { "-authority", server.Url, "-world", "test/" + flag, "-site", "pacific-flight", "-selfTest", "-" + flag },
+                        line => line.StartsWith("SelfTest PASS: " + last) || line.Contains("\"message\":\"SelfTest FAIL: " + last), 300);
+                })).Value;
 
             public void Dispose() => server.Dispose();
         }
@@ -81,13 +101,13 @@ namespace Torlavex.Tests
     {
         const string Site = "pacific-flight";
         const string Centre = "8d5d101856ac43f", Grassy = "8d5d101856ac47f", Beside = "8d5d101856ac4bf";
-        readonly AuthorityTests.Server server;
+        readonly string url;
         readonly Torlavex.World.SiteData site = Torlavex.World.SiteData.LoadProject(Site);
         Torlavex.Net.WorldSession session;
 
         public SitePlayRuleTests(AuthorityTests.Server server)
         {
-            this.server = server;
+            url = server.Url;
             UnityEngine.EngineLoop.Boot(null, typeof(Torlavex.Net.WorldSession).Assembly);
         }
 
@@ -145,7 +165,7 @@ namespace Torlavex.Tests
 
         void Open(string worldNamespace)
         {
-            var config = new Torlavex.Net.AuthorityConfig { BaseUrl = server.Url, SiteId = Site, WorldNamespace = worldNamespace };
+            var config = new Torlavex.Net.AuthorityConfig { BaseUrl = url, SiteId = Site, WorldNamespace = worldNamespace };
             session = new Torlavex.Net.WorldSession(new Torlavex.Net.AuthorityClient(config, null), Site, site.WorldSiteDataSha256, "pac-flight-272");
             var started = session.StartAsync();
             Until(() => started.IsCompleted && (started.IsFaulted || session.World != null || session.FatalError != null));
@@ -183,10 +203,28 @@ namespace Torlavex.Tests
         long Wood() => Torlavex.Play.Materials.WoodNow(session.World, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             Torlavex.Play.GameplayConfig.WorldValues(session.World));
 
+        /// <summary>Gives a world the wood its fences take, as a player gets it: every tree the site maps, razed.</summary>
+        public static void RazeMappedTrees(string url, string worldNamespace)
+        {
+            UnityEngine.EngineLoop.Boot(null, typeof(Torlavex.Net.WorldSession).Assembly);
+            var rules = new SitePlayRuleTests(url);
+            try
+            {
+                rules.Open(worldNamespace);
+                foreach (var (cell, id) in rules.MappedTrees().ToList())
+                    Assert.Equal((true, null), rules.Submit(new JObject { ["type"] = "raze", ["cell"] = cell, ["plantId"] = id }));
+                Assert.True(rules.Wood() > 0);
+            }
+            finally { rules.Dispose(); }
+        }
+
+        SitePlayRuleTests(string url) => this.url = url;
+
         // A tree the site maps, standing in the seeded world: its hex and id.
-        (string cell, string id) MappedTree() => ((JObject)session.World["cells"]).Properties()
-            .SelectMany(cell => Trees(cell.Name).Where(tree => (bool?)tree["preExisting"] == true).Select(tree => (cell.Name, (string)tree["id"])))
-            .First();
+        (string cell, string id) MappedTree() => MappedTrees().First();
+
+        IEnumerable<(string cell, string id)> MappedTrees() => ((JObject)session.World["cells"]).Properties()
+            .SelectMany(cell => Trees(cell.Name).Where(tree => (bool?)tree["preExisting"] == true).Select(tree => (cell.Name, (string)tree["id"])));
 
         JObject[] Trees(string cell) => Plants(cell, "trees");
         JObject[] Covers(string cell) => Plants(cell, "groundCovers");
