@@ -161,6 +161,32 @@ namespace Torlavex.Tests
             Assert.NotEqual(true, (bool?)session.World["cells"][Centre]["fertilized"]);
         }
 
+        [Fact]
+        public void A_goat_keeps_a_fence_post_off_its_hex_until_it_is_shooed()
+        {
+            Open("rules/goats");
+            foreach (var (cell, id) in MappedTrees().ToList())
+                Assert.Equal((true, null), Submit(new JObject { ["type"] = "raze", ["cell"] = cell, ["plantId"] = id }));
+            var goat = ((JArray)session.World["goats"]).OfType<JObject>().First();
+            string at = (string)goat["currentIndex"];
+            var post = new JObject { ["type"] = "fence.connect", ["from"] = at, ["to"] = at };
+            Assert.Equal((false, "goat-occupies-hex"), Submit((JObject)post.DeepClone()));
+            Assert.Equal((false, "invalid-goats"), Submit(new JObject { ["type"] = "shoo", ["ids"] = goat["id"] }));
+            Assert.Equal((true, null), Submit(new JObject { ["type"] = "shoo", ["ids"] = new JArray(goat["id"]) }));
+            Assert.DoesNotContain(((JArray)session.World["goats"]).OfType<JObject>(), other => (string)other["id"] == (string)goat["id"]);
+            Assert.Equal((true, null), Submit((JObject)post.DeepClone()));
+            Assert.Contains(at, ((JArray)session.World["fencePosts"]).Select(id => (string)id));
+        }
+
+        [Fact]
+        public void Seeds_are_collected_only_from_a_plant_that_has_them()
+        {
+            Open("rules/seeds");
+            Assert.Equal((true, null), Submit(new JObject { ["type"] = "plant", ["cell"] = Centre, ["species"] = "pili", ["placement"] = "random" }));
+            string cover = (string)Covers(Centre).Single()["id"];
+            Assert.Equal((false, "no-seeds-to-collect"), Submit(new JObject { ["type"] = "seed.collect", ["cell"] = Centre, ["plantId"] = cover }));
+        }
+
         // ---- through the session, as AuthorityActionTests opens and submits ----
 
         void Open(string worldNamespace)
