@@ -51,8 +51,9 @@ namespace Torlavex.Tests
         public void Raze_R_on_a_selected_kiawe_takes_it_out_of_the_authoritys_world()
         {
             var run = runs.Play("razeKindsTest", "a kiawe by selection: the raze sounded (");
-            Passed(run, "a kiawe by selection: the raze sound at", "a kiawe by selection: every razed plant left the view (1 razed");
-            Assert.Contains(run.Lines, l => l.line.StartsWith("SelfTest PASS: a kiawe by selection: the raze sound at") && l.line.Contains("came with a change in the authority's world"));
+            Passed(run, "a kiawe by selection: every razed plant left the view (1 razed");
+            Assert.Contains(run.Lines, l => l.line.StartsWith("SelfTest PASS: a kiawe by selection: the raze sound at")
+                && l.line.Contains("came with a change in the authority's world"));
         }
 
         [Fact]
