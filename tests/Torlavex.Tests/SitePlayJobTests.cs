@@ -180,6 +180,26 @@ namespace Torlavex.Tests
         }
 
         [Fact]
+        public void The_chipper_turns_wood_into_clippings_and_the_compost_bin_those_into_fertilizer()
+        {
+            Open("rules/materials");
+            foreach (var (cell, id) in MappedTrees().ToList())
+                Assert.Equal((true, null), Submit(new JObject { ["type"] = "raze", ["cell"] = cell, ["plantId"] = id }));
+            long wood = Wood();
+            Assert.Equal((false, "invalid-chipper"), Submit(new JObject { ["type"] = "chipper.set", ["on"] = "yes" }));
+            Assert.Equal((true, null), Submit(new JObject { ["type"] = "chipper.set", ["on"] = true }));
+            Assert.Equal((true, null), Submit(new JObject { ["type"] = "compost.set", ["on"] = true }));
+            // The world as the authority sent it back, read ten minutes on with the game's own Materials.
+            var later = Torlavex.Play.Materials.Now(session.World, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 600_000,
+                Torlavex.Play.GameplayConfig.WorldValues(session.World));
+            Assert.True(later.wood < wood && later.chips > 0, $"the chipper takes wood ({wood} → {later.wood}, {later.chips} chips)");
+            Assert.True(later.fertilizer > 0 && later.makes > 0, $"the bin makes fertilizer ({later.fertilizer}, {later.makes} makes)");
+            Assert.Equal((true, null), Submit(new JObject { ["type"] = "chipper.set", ["on"] = false }));
+            Assert.Equal(Wood(), Torlavex.Play.Materials.Now(session.World, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 600_000,
+                Torlavex.Play.GameplayConfig.WorldValues(session.World)).wood);
+        }
+
+        [Fact]
         public void Seeds_are_collected_only_from_a_plant_that_has_them()
         {
             Open("rules/seeds");
