@@ -103,9 +103,11 @@ namespace Torlavex.Tests
         public void A_skill_is_learned_with_the_points_the_rules_count_and_a_reset_takes_it_back()
         {
             Open("test/progression");
+            Assert.Equal((false, "points-short"), Submit(new JObject { ["type"] = "progression.unlock", ["node"] = "planting-quick-1" }));
+            Accept(new JObject { ["type"] = "debug.xp.add", ["xp"] = 100 });
             Accept(new JObject { ["type"] = "progression.unlock", ["node"] = "planting-quick-1" });
             Assert.Equal((false, "points-short"), Submit(new JObject { ["type"] = "progression.unlock", ["node"] = "planting-spreading" }));
-            Accept(new JObject { ["type"] = "debug.xp.add", ["xp"] = 100 });
+            Accept(new JObject { ["type"] = "debug.xp.add", ["xp"] = 150 });
             Accept(new JObject { ["type"] = "progression.unlock", ["node"] = "planting-spreading" });
             var record = ProgressionRecord.FromJson((JObject)session.World["progression"]);
             Assert.Equal(new[] { "planting-quick-1", "planting-spreading" }, record.Owned);

@@ -36,6 +36,7 @@ namespace Torlavex.Tests
             var source = Hud.LocalSkillSource();
             Assert.Null(source.Error);
             Assert.Equal(GameplayConfig.DefaultConfig.Nodes.Select(n => n.Id), source.Tree.Nodes.Select(n => n.Id));
+            Assert.Equal(GameplayConfig.DefaultConfig.LevelXp, source.Tree.LevelXp);
             Assert.All(source.Tree.Nodes, node => Assert.Contains(source.Tree.Branches, b => b.Id == node.Branch));
             Assert.All(Progression.TutorialNodes.Append(DogAdoption.DogOwnerNode), id => Assert.True(source.Tree.ById.ContainsKey(id), id));
         }
