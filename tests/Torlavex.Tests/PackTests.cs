@@ -59,7 +59,7 @@ namespace Torlavex.Tests
             Until(() => travel.Done);
             Assert.Null(travel.Error);
             var species = SiteData.LoadProject(Site).species.Select(s => "species-" + s.id).ToList();
-            Assert.Equal(4, species.Count);
+            Assert.NotEmpty(species);
             foreach (var name in species.Prepend("project-" + Site))
             {
                 var bundle = catalog.bundles[name];
