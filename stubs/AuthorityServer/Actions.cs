@@ -213,16 +213,16 @@ static class Actions
             if (!context.Site.goats) return "goats-disabled";
             if (Tutorial.OpenGoatEntrances(world, context.Site).FirstOrDefault() is not { } entrance) return "no-empty-goat-entrance";
             var goats = world["goats"] as JArray ?? (JArray)(world["goats"] = new JArray());
-            goats.Add(new JObject { ["id"] = "goat-" + Next(goats, "goat-"), ["currentIndex"] = entrance.index, ["nextIndex"] = entrance.index });
+            goats.Add(new JObject { ["id"] = "goat-" + Next(goats, "goat-"), ["currentIndex"] = entrance.index, ["nextIndex"] = null });
             return null;
         },
         // {count} cows packed on the site's start cell, for a site with a herd (001 Play/PlayerSelfTest.151.cs:158-165).
         ["debug.cows.gather"] = (world, action, context, now) =>
         {
             if (world["cows"] is not JArray cows || (int?)action["count"] is not int count || count < 1) return "invalid-action";
-            foreach (var cow in cows.OfType<JObject>()) { cow["currentIndex"] = context.Site.startCell; cow["nextIndex"] = context.Site.startCell; }
+            foreach (var cow in cows.OfType<JObject>()) { cow["currentIndex"] = context.Site.startCell; cow["nextIndex"] = null; }
             while (cows.Count < count)
-                cows.Add(new JObject { ["id"] = "cow-" + Next(cows, "cow-"), ["currentIndex"] = context.Site.startCell, ["nextIndex"] = context.Site.startCell });
+                cows.Add(new JObject { ["id"] = "cow-" + Next(cows, "cow-"), ["currentIndex"] = context.Site.startCell, ["nextIndex"] = null });
             return null;
         },
         // {item, amount} flowers into the store, by Decor.AddStock (Play/Decor.3.cs:390; read Decor.Stock).

@@ -10,7 +10,8 @@
 // every reply is a JSON object, errors too ({error, code}).
 // Development sign-in only: POST session hands out a 64-hex token, and the world routes answer
 // 401 to any other. One world per (namespace, site), seeded from the site's
-// Assets/StreamingAssets/Torlavex/Generated/<site>/site.json (Seed.World below); its revision rises
+// Assets/StreamingAssets/Torlavex/Generated/<site>/site.json, or a project's (projects/<site>.json)
+// over its map's, as SiteData.LoadProject reads them (Seed.World below); its revision rises
 // with each accepted action. Actions are judged by the game's own rules (Rules.cs); no ecology runs,
 // no world-sync block is sent (the client then shows the world as sent). With `wait`, a snapshot is
 // held until the world changes or the wait ends.
@@ -741,7 +742,7 @@ static string Query(HttpRequest request, string name, string otherwise)
 }
 
 // The world of the request's query (world=<namespace>&site=<site>), made on first use; null when
-// the site has no site.json here.
+// the site, or the map a project names (SiteProject.MapOf), has no site.json here.
 World WorldOf(HttpRequest request, string user)
 {
     string ns = Query(request, "world", DefaultNamespace);
@@ -749,7 +750,7 @@ World WorldOf(HttpRequest request, string user)
     if (worlds.TryGetValue((ns, site), out var world)) return world;
     if (site.Contains('/') || site.Contains('\\') || site.StartsWith('.')) return null;
     string directory = Path.Combine(generated, site);
-    if (!File.Exists(Path.Combine(directory, "site.json"))) return null;
+    if (!File.Exists(Path.Combine(generated, SiteProject.MapOf(site), "site.json"))) return null;
     world = new World
     {
         Namespace = ns, Site = site, Directory = directory, Owner = user, Revision = 1, Generation = generation,
@@ -822,7 +823,8 @@ static string FindAssets()
 // function that builds one from SiteData (its worlds come from the server), so this is the
 // plainest document they take: the schema field (revision) and the site id the bootstrap checks,
 // plant ids from 1, empty fences, the site's mapped canopies as pre-existing trees, goats at the
-// entrances the game's own rule offers where the site has goats, a version-2 seed bank whose
+// entrances the game's own rule offers where the site has goats, a cow on each cell of its cow
+// paddock where it has one, a version-2 seed bank whose
 // pouch holds the site's species (trees first) and the rest carried, ten dry seeds of each, the
 // game's own calendar, the tutorial's training where the site has one, no dogs and no jobs, and
 // the progression record. No "gameplay" object: the rules then read the default ("god") config.
@@ -834,7 +836,7 @@ static class Seed
     public static JObject World(string directory, long revision, long now)
     {
         var site = Rules.SiteOf(directory);
-        string siteId = site.siteId;
+        string siteId = site.ProjectId;
         var species = (site.species ?? new List<SiteData.SpeciesEntry>()).Where(entry => entry.id != null)
             .OrderBy(entry => entry.isGroundCover).ToList();
         var pouch = new JArray();
@@ -894,8 +896,13 @@ static class Seed
         {
             var goats = (JArray)world["goats"];
             foreach (var entrance in Tutorial.OpenGoatEntrances(world, site).Take(2))
-                goats.Add(new JObject { ["id"] = "goat-" + (goats.Count + 1), ["currentIndex"] = entrance.index, ["nextIndex"] = entrance.index });
+                goats.Add(new JObject { ["id"] = "goat-" + (goats.Count + 1), ["currentIndex"] = entrance.index, ["nextIndex"] = null });
         }
+        // Cows where the site has a cow paddock (cells whose pasture is "cows"): one on each of its
+        // cells, at rest in the goats' shape (a null nextIndex: GoatMotion, by which Herd places them).
+        var paddock = site.cells.Where(cell => cell.pasture == "cows").ToList();
+        if (paddock.Count > 0)
+            world["cows"] = new JArray(paddock.Select((cell, n) => new JObject { ["id"] = "cow-" + (n + 1), ["currentIndex"] = cell.index, ["nextIndex"] = null }));
         return world;
     }
 

@@ -40,7 +40,8 @@ static class Rules
         };
     }
 
-    /// <summary>The site's data as the game reads it (SiteData.Load), read once per folder.</summary>
+    /// <summary>The site's data as the game reads it (SiteData.LoadProject of the folder's name: a
+    /// project's tutorial and name over its map), read once per folder.</summary>
     public static SiteData SiteOf(string siteDirectory) =>
         sites.GetOrAdd(siteDirectory, directory => new Lazy<Site>(() => new Site(directory))).Value.Data;
 
@@ -56,7 +57,7 @@ static class Rules
 
         public Site(string directory)
         {
-            Data = SiteData.Load(directory);
+            Data = SiteData.LoadProject(Path.GetFileName(directory));
             Catalog = new SpeciesCatalog(Data);
             Locator = CellLocator.For(Data);
         }

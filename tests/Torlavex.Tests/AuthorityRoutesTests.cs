@@ -198,10 +198,31 @@ namespace Torlavex.Tests
             Assert.Equal(SiteProblem.SavedWorldsHere, AuthorityClient.ProblemFor(refusal.Status, (string)refusal.Reply?["code"]));
         }
 
-        WorldSession Open(string url, string worldNamespace = "unity/dev", string owner = null)
+        [Fact]
+        public void A_project_over_another_sites_map_opens_as_its_own_world_at_its_tutorials_first_step()
         {
-            var config = new AuthorityConfig { BaseUrl = url, SiteId = Site, WorldNamespace = worldNamespace, ReattachOwner = owner };
-            var opened = new WorldSession(new AuthorityClient(config, new WorldSyncStore()), Site, site.WorldSiteDataSha256, "pac-flight-272");
+            var soldera = SiteData.LoadProject("soldera");
+            Assert.NotEqual("soldera", soldera.siteId);
+            using var opened = Open(server.Url, "unity/projects", of: soldera);
+            Assert.Equal(1, Tutorial.Of(soldera, opened.World)?.Step);
+        }
+
+        [Fact]
+        public void A_site_with_a_cow_paddock_opens_with_its_cows_standing_in_it()
+        {
+            var ohia = SiteData.LoadProject("ohia-lani");
+            using var opened = Open(server.Url, "unity/cows", of: ohia);
+            var cows = ((JArray)opened.World["cows"]).OfType<JObject>().ToList();
+            Assert.NotEmpty(cows);
+            Assert.All(cows, cow => Assert.Equal("cows", ohia.CellsByIndex[Torlavex.Live.GoatMotion.CurrentHex(cow, opened.ServerNowMs)].pasture));
+            Assert.Null(session.World["cows"]);
+        }
+
+        WorldSession Open(string url, string worldNamespace = "unity/dev", string owner = null, SiteData of = null)
+        {
+            of ??= site;
+            var config = new AuthorityConfig { BaseUrl = url, SiteId = of.ProjectId, WorldNamespace = worldNamespace, ReattachOwner = owner };
+            var opened = new WorldSession(new AuthorityClient(config, new WorldSyncStore()), of.ProjectId, of.WorldSiteDataSha256, "pac-flight-272");
             var started = opened.StartAsync();
             Until(() => started.IsCompleted && (started.IsFaulted || opened.World != null || opened.FatalError != null));
             Assert.Null(started.Exception);
