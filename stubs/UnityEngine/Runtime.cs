@@ -476,9 +476,33 @@ namespace UnityEngine
                 return (Object)Activator.CreateInstance(wanted.IsAbstract || wanted == typeof(Object) ? texture : wanted, width, height);
             }
             if (wanted == typeof(Object) || wanted.IsAbstract || typeof(GameObject).IsAssignableFrom(wanted) || typeof(Component).IsAssignableFrom(wanted)) return null;
-            if (typeof(ScriptableObject).IsAssignableFrom(wanted)) return ScriptableObject.CreateInstance(wanted);
+            if (typeof(ScriptableObject).IsAssignableFrom(wanted))
+            {
+                var asset = ScriptableObject.CreateInstance(wanted);
+                if (ext == ".asset") Json.Fill(asset, AssetFields(file));
+                return asset;
+            }
             if (wanted.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null) return null;
             return (Object)Activator.CreateInstance(wanted, true);
+        }
+
+        // The serialized fields of an .asset file as Unity writes them: "  name: value" under the
+        // object, a list as "  - item" lines after "  name:", a reference as {fileID: 0} (missing: null).
+        static Dictionary<string, object> AssetFields(string file)
+        {
+            var fields = new Dictionary<string, object>();
+            List<object> list = null;
+            object value(string text) => text.StartsWith("{fileID:") ? null : text == "[]" ? new List<object>() : text;
+            foreach (var line in File.ReadLines(file))
+            {
+                if (line.StartsWith("  - ") && list != null) { list.Add(value(line.Substring(4).Trim())); continue; }
+                list = null;
+                int colon = line.IndexOf(':');
+                if (!line.StartsWith("  ") || line.StartsWith("   ") || colon < 0) continue;
+                string name = line.Substring(2, colon - 2), text = line.Substring(colon + 1).Trim();
+                fields[name] = text.Length == 0 ? list = new List<object>() : value(text);
+            }
+            return fields;
         }
 
         static (int, int) ImageSize(string file)

@@ -87,6 +87,18 @@ namespace Torlavex.Tests
             Assert.NotEmpty(SiteShots.Load(site).shots);
         }
 
+        // The placeholder model library holds a kiawe version as a real one does (missing art), so a
+        // mapped kiawe picks it and stands with no model, as every species without its model does.
+        [Fact]
+        public void A_mapped_kiawe_builds_with_the_placeholder_model_library()
+        {
+            var site = SiteData.LoadProject("pacific-flight");
+            var kiawe = new SiteData.MappedCanopy { id = "kiawe-1", h3Index = site.startCell, speciesId = "kiawe", hash = -7.9, crownDiameterMeters = 8, heightMeters = 6 };
+            site.mappedCanopies = new System.Collections.Generic.List<SiteData.MappedCanopy> { kiawe };
+            var canopies = MappedCanopies.Build(site, ModelLibrary.Load(), (x, z) => 0f, null);
+            Assert.Equal(0, canopies.KiaweVariant(kiawe.id));
+        }
+
         // The character creator's catalogue and the cast, as the lab and the creator load them.
         [Fact]
         public void The_character_creator_and_the_cast_load()
