@@ -10,8 +10,7 @@
 // every reply is a JSON object, errors too ({error, code}).
 // Development sign-in only: POST session hands out a 64-hex token, and the world routes answer
 // 401 to any other. One world per (namespace, site), seeded from the site's
-// Assets/StreamingAssets/Torlavex/Generated/<site>/site.json, or a project's (projects/<site>.json)
-// over its map's, as SiteData.LoadProject reads them (Seed.World below); its revision rises
+// Assets/StreamingAssets/Torlavex/Generated/<site>/site.json (Seed.World below); its revision rises
 // with each accepted action. Actions are judged by the game's own rules (Rules.cs); no ecology runs,
 // no world-sync block is sent (the client then shows the world as sent). With `wait`, a snapshot is
 // held until the world changes or the wait ends.
