@@ -192,7 +192,7 @@ namespace Torlavex
                 using var deadline = new System.Threading.CancellationTokenSource(System.TimeSpan.FromSeconds(RequestSeconds));
                 if (PostForTest != null) await PostForTest(target, Route, report, deadline.Token);
                 else await target.PostAccountJsonAsync(Route, report, deadline.Token);
-                queue.Clear();
+                queue.Remove(report);
                 Sent++;
                 failures = 0;
                 LastProblem = null;
