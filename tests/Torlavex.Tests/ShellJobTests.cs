@@ -59,7 +59,9 @@ namespace Torlavex.Tests
                 _ => Directory.GetFiles(errors).Count(f => !before.Contains(f)) >= 2, 120);
             var reports = Directory.GetFiles(errors).Where(f => !before.Contains(f)).Select(f => JObject.Parse(File.ReadAllText(f))).ToList();
             Assert.True(reports.Count >= 2, $"{reports.Count} reports arrived");
-            var logged = run.Lines.Select(l => l.line).Where(l => l.StartsWith("Error: ")).Select(l => l.Substring("Error: ".Length)).ToHashSet();
+            // Each is a report the run made of an error it logged (the game prints each report it makes).
+            var logged = run.Lines.Select(l => l.line).Where(l => l.StartsWith("Error report: {"))
+                .Select(l => (string)JObject.Parse(l.Substring("Error report: ".Length))["message"]).ToHashSet();
             foreach (var report in reports)
             {
                 Assert.Equal("LinuxPlayer", (string)report["platform"]);
