@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Torlavex.Net;
@@ -31,6 +32,33 @@ namespace Torlavex.Tests
             Assert.True(run.Passed("the startup screen's title is the opening title (Loading…)"));
             // The welcome site is built behind the globe, with its world from the authority.
             Assert.Contains(run.Lines, l => l.line.Contains("first world snapshot applied"));
+        }
+
+        [Fact]
+        public void A_start_while_a_tutorial_is_in_progress_reopens_its_site_instead_of_the_globe()
+        {
+            // The device holds the backyard's pack, as after the player travelled there (the pack cache keeps a bundle by its hash).
+            var assets = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Game.Player), "..", "..", "..", "..", "Assets"));
+            var bundle = File.ReadAllBytes(Path.Combine(assets, "StreamingAssets", "Torlavex", "Generated", "packs", "LinuxPlayer", "project-backyard.bundle"));
+            var cache = Game.NewFolder("packs");
+            var bundles = Directory.CreateDirectory(Path.Combine(cache, "LinuxPlayer", "bundles")).FullName;
+            File.WriteAllBytes(Path.Combine(bundles, Convert.ToHexStringLower(SHA256.HashData(bundle)) + ".bundle"), bundle);
+            // -testTutorialReopen records the backyard's tutorial as started on this device before the start decides.
+            var run = Game.Play(new[] { "-authority", server.Url, "-selfTest", "-tutorialReopenTest", "-testTutorialReopen", "backyard", "-packCache", cache },
+                line => line.Contains("the reopen opened the backyard without a travel"), 240);
+            Assert.Contains(run.Lines, l => l.line.StartsWith("Reopen: the app closed in backyard"));
+            Assert.True(run.Passed("the reopen opened the backyard, not the planetary view (site backyard, view Site)"), run.Log);
+            Assert.True(run.Passed("the reopen opened the backyard without a travel"));
+        }
+
+        [Fact]
+        public void The_mobile_quality_tier_paces_frames_by_the_power_budget()
+        {
+            var run = Game.Play(new[] { "-authority", server.Url, "-site", "pacific-flight", "-quality", "mobile", "-selfTest", "-powerTest", "-powerTestSeconds", "5" },
+                line => line.Contains("field, high view: the frame-rate cap applies"), 240);
+            Assert.Contains(run.Lines, l => l.line.StartsWith("Quality tier: mobile"));
+            Assert.True(run.Passed("the power budget paces frames (the mobile tier: -quality mobile)"), run.Log);
+            Assert.True(run.Passed("field, high view: the frame-rate cap applies"));
         }
 
         [Fact]
