@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -62,6 +64,34 @@ namespace Torlavex.Tests
         }
 
         [Fact]
+        public void A_start_whose_server_does_not_answer_opens_the_server_picker_which_closes_once_the_server_answers()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string url = $"http://{IPAddress.Loopback}:{((IPEndPoint)probe.LocalEndpoint).Port}";
+            probe.Stop();
+            Process late = null;
+            try
+            {
+                var run = Game.Play(new[] { "-authority", url }, line =>
+                {
+                    // The world server comes up once the picker is open.
+                    if (line.StartsWith("Server picker: open") && late == null)
+                        late = Process.Start(new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+                            { ArgumentList = { AuthorityServer, "--urls", url }, UseShellExecute = false });
+                    return line.StartsWith("Server picker: the world server answers now");
+                }, 180);
+                Assert.Contains(run.Lines, l => l.line.StartsWith("Warning: Server picker: The world server on this computer does not answer."));
+                Assert.Contains(run.Lines, l => l.line == "Server picker: the world server answers now; closing the picker that opened for it.");
+            }
+            finally
+            {
+                if (late != null && !late.HasExited) late.Kill(true);
+                late?.Dispose();
+            }
+        }
+
+        [Fact]
         public void A_start_that_cannot_draw_opens_again_with_lighter_graphics_then_shows_the_message()
         {
             var home = Game.NewFolder("home");
@@ -107,6 +137,8 @@ namespace Torlavex.Tests
             Assert.True(run.Passed("Not now closes the notice"));
             Assert.True(run.Passed("the notice does not come back in the same launch"));
         }
+
+        static readonly string AuthorityServer = typeof(ShellJobTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "AuthorityServer").Value;
 
         // The folder where the stand-in keeps what the game sends (it names it in its feedback answer).
         string ServerFolder()
