@@ -92,6 +92,20 @@ namespace Torlavex.Tests
         }
 
         [Fact]
+        public void A_site_that_cannot_be_built_from_its_files_fails_the_start_with_the_build_message_and_no_server_choice()
+        {
+            var run = Game.Play(new[] { "-authority", server.Url, "-site", "no-such-site" },
+                line => line.StartsWith("Error report: {") && line.Contains("Startup failed"), 120);
+            // The failed screen's text, as the game reports the error it logged.
+            var failure = run.Lines.Select(l => l.line).Where(l => l.StartsWith("Error report: {") && l.Contains("Startup failed"))
+                .Select(l => (string)JObject.Parse(l.Substring("Error report: ".Length))["message"]).FirstOrDefault();
+            Assert.NotNull(failure);
+            Assert.StartsWith("Startup failed: Torlavexation could not start. The app could not build no-such-site from its files (step \"Reading the site\"). Update or reinstall the app.", failure);
+            Assert.Contains("Details: FileNotFoundException: Site data is missing", failure);
+            Assert.EndsWith("Server choice: None.", failure);
+        }
+
+        [Fact]
         public void A_start_that_cannot_draw_opens_again_with_lighter_graphics_then_shows_the_message()
         {
             var home = Game.NewFolder("home");
