@@ -36,6 +36,7 @@ namespace Torlavex.Tests
             var source = Hud.LocalSkillSource();
             Assert.Null(source.Error);
             Assert.Equal(GameplayConfig.DefaultConfig.Nodes.Select(n => n.Id), source.Tree.Nodes.Select(n => n.Id));
+            Assert.Equal(GameplayConfig.DefaultConfig.LevelXp, source.Tree.LevelXp);
             Assert.All(source.Tree.Nodes, node => Assert.Contains(source.Tree.Branches, b => b.Id == node.Branch));
             Assert.All(Progression.TutorialNodes.Append(DogAdoption.DogOwnerNode), id => Assert.True(source.Tree.ById.ContainsKey(id), id));
         }
@@ -85,6 +86,18 @@ namespace Torlavex.Tests
         {
             Assert.NotNull(ThenNow.PhotoSpot(site));
             Assert.NotEmpty(SiteShots.Load(site).shots);
+        }
+
+        // The placeholder model library holds a kiawe version as a real one does (missing art), so a
+        // mapped kiawe picks it and stands with no model, as every species without its model does.
+        [Fact]
+        public void A_mapped_kiawe_builds_with_the_placeholder_model_library()
+        {
+            var site = SiteData.LoadProject("pacific-flight");
+            var kiawe = new SiteData.MappedCanopy { id = "kiawe-1", h3Index = site.startCell, speciesId = "kiawe", hash = -7.9, crownDiameterMeters = 8, heightMeters = 6 };
+            site.mappedCanopies = new System.Collections.Generic.List<SiteData.MappedCanopy> { kiawe };
+            var canopies = MappedCanopies.Build(site, ModelLibrary.Load(), (x, z) => 0f, null);
+            Assert.Equal(0, canopies.KiaweVariant(kiawe.id));
         }
 
         // The character creator's catalogue and the cast, as the lab and the creator load them.
