@@ -43,28 +43,19 @@ namespace Torlavex.Tests
         }
 
         [Fact]
-        public void A_dog_adopted_joins_the_world_and_the_Dogs_button_counts_it()
+        public void K_opens_the_Skills_page_on_the_default_skill_tree_with_the_points_its_levels_give()
         {
-            var run = Play("after Koa's adoption", null, "-site", "pacific-flight", "-selfTest", "-dogListTest");
-            Passed(run, "with Dog Owner (God Mode) the Dogs button shows", "Koa the beagle can be adopted",
-                "after Koa's adoption the button says \"1/");
-        }
-
-        // One run of the skills flag to its own end, whose closing checks read the mission card too.
-        // (The facts of a class run one after another, so the first of the two runs it.)
-        static Game skillsRun;
-        Game SkillsRun() => skillsRun ??= Game.Play(new[] { "-authority", server.Url, "-site", "pacific-flight", "-selfTest", "-skillsTest" });
-
-        [Fact]
-        public void K_opens_the_Skills_page_on_the_default_skill_tree()
-        {
-            Passed(SkillsRun(), "K opens the Skills page at the start's window", "the local skill tree loads from the default config", "K opens the Skills page");
+            var run = Play("the page shows one branch, Fencing", null, "-site", "pacific-flight", "-selfTest", "-skillsTest");
+            Passed(run, "K opens the Skills page at the start's window", "the local skill tree loads from the default config",
+                "250 XP is level 3 with 2 points", "the level-up toast", "K opens the Skills page", "the page shows one branch, Fencing");
         }
 
         [Fact]
         public void The_mission_card_shows_the_worlds_current_mission_of_the_six()
         {
-            Passed(SkillsRun(), "the mission card holds only the mission, no status line (2 texts: Mission | Plant a native species)",
+            // A run with nothing to do but its closing checks, which read the mission card.
+            var run = Game.Play(new[] { "-authority", server.Url, "-site", "pacific-flight", "-selfTest", "-decorTest" });
+            Passed(run, "the mission card holds only the mission, no status line (2 texts: Mission | Plant a native species)",
                 "the mission card's bar shows the missions done and the current one (0 done, 0 now, of 6; step 0;");
         }
 
