@@ -67,10 +67,12 @@ namespace Torlavex.Tests
         }
 
         [Fact]
-        public void A_time_lapse_camera_placed_from_Photo_Mode_saves_its_first_frame()
+        public void A_time_lapse_camera_placed_from_Photo_Mode_is_kept_by_the_authority_and_saves_its_first_frame()
         {
-            var run = Play("desktop: Confirm says", null, "-site", "pacific-flight", "-selfTest", "-photoModeTest", "-photoMode");
+            var run = Play("desktop: scaled time runs again after Esc", null, "-site", "pacific-flight", "-selfTest", "-photoModeTest", "-photoMode");
             Passed(run, "desktop: Time-lapse asks for a position (placing)", "desktop: Confirm says \"Camera is set.\"");
+            // The camera is a decoration the authority keeps.
+            Assert.DoesNotContain(run.Lines, l => l.line.StartsWith("SiteController: the authority refused decor.place"));
             const string saved = "TimelapseRecorder: saved first frame ";
             var frame = run.Lines.Select(l => l.line).LastOrDefault(l => l.StartsWith(saved));
             Assert.NotNull(frame);
