@@ -113,7 +113,9 @@ namespace Torlavex.UI.TechTree
                     if (c.Value?["base"] is JValue bv)
                         d.Bases[c.Key] = (long)bv;
 
-            if (doc["tables"] is JObject tables)
+            // A skill-tree file holds its tables under `tables`; a gameplay config (the progression
+            // record's config bytes, Play/GameplayConfig.cs) at its top level.
+            if ((doc["tables"] ?? doc) is JObject tables)
             {
                 // Each table present replaces its default whole; a missing one keeps the default.
                 if (tables["levelXp"] is JArray xp) d.LevelXp = xp.Select(v => (long)v).ToArray();
@@ -228,8 +230,17 @@ namespace Torlavex.UI.TechTree
         /// </summary>
         public override string ToString() => Label + ": " + Before + " → " + After;
 
-        /// <summary>The before and after texts, for either side of a drawn arrow.</summary>
-        public (string Before, string After) Sides => (Before, After);
+        /// <summary>The before and after texts, for either side of a drawn arrow; a unit both
+        /// share is written once, after the arrow ("5 → 4 wood", "1 → 1.5 h").</summary>
+        public (string Before, string After) Sides
+        {
+            get
+            {
+                int space = Before?.IndexOf(' ') ?? -1;
+                return space > 0 && After != null && After.EndsWith(Before.Substring(space), StringComparison.Ordinal)
+                    ? (Before.Substring(0, space), After) : (Before, After);
+            }
+        }
 
         public string Change
         {
