@@ -5,6 +5,7 @@ using Newtonsoft.Json.Linq;
 using Torlavex.Net;
 using Torlavex.Play;
 using Torlavex.UI;
+using Torlavex.UI.TechTree;
 using Torlavex.World;
 using UnityEngine;
 using Xunit;
@@ -89,7 +90,10 @@ namespace Torlavex.Tests
         public void A_dog_is_adopted_by_a_valid_name_and_dismissed_once()
         {
             Open("test/dogs");
+            // No breed without Dog Owner's tier; God Mode's opens them all but Bridge's (tier 0).
+            Assert.Equal((false, "dogs-locked"), Submit(new JObject { ["type"] = "dogs.adopt", ["breed"] = Breed(), ["name"] = "Poki" }));
             Accept(new JObject { ["type"] = "progression.god", ["on"] = true });
+            Assert.Equal((false, "dogs-breed"), Submit(new JObject { ["type"] = "dogs.adopt", ["breed"] = "bridge", ["name"] = "Poki" }));
             Assert.Equal((false, "dogs-name"), Submit(new JObject { ["type"] = "dogs.adopt", ["breed"] = Breed(), ["name"] = "  " }));
             Accept(new JObject { ["type"] = "dogs.adopt", ["breed"] = Breed(), ["name"] = "Poki" });
             var dog = (JObject)((JArray)session.World["dogs"]).Single();
@@ -108,6 +112,9 @@ namespace Torlavex.Tests
             Accept(new JObject { ["type"] = "progression.unlock", ["node"] = "planting-quick-1" });
             Assert.Equal((false, "points-short"), Submit(new JObject { ["type"] = "progression.unlock", ["node"] = "planting-spreading" }));
             Accept(new JObject { ["type"] = "debug.xp.add", ["xp"] = 150 });
+            // The skills page reads the record's config with the config's own level table.
+            using (var page = new ProgressionSkillSource())
+                Assert.Equal(GameplayConfig.DefaultConfig.LevelXp, page.Tree.LevelXp);
             Accept(new JObject { ["type"] = "progression.unlock", ["node"] = "planting-spreading" });
             var record = ProgressionRecord.FromJson((JObject)session.World["progression"]);
             Assert.Equal(new[] { "planting-quick-1", "planting-spreading" }, record.Owned);

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Torlavex.CameraControl;
 using Torlavex.Character;
@@ -6,6 +7,7 @@ using Torlavex.Play;
 using Torlavex.Tutorials;
 using Torlavex.World;
 using Torlavex.UI;
+using Torlavex.UI.TechTree;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
@@ -39,6 +41,23 @@ namespace Torlavex.Tests
             Assert.Equal(GameplayConfig.DefaultConfig.LevelXp, source.Tree.LevelXp);
             Assert.All(source.Tree.Nodes, node => Assert.Contains(source.Tree.Branches, b => b.Id == node.Branch));
             Assert.All(Progression.TutorialNodes.Append(DogAdoption.DogOwnerNode), id => Assert.True(source.Tree.ById.ContainsKey(id), id));
+            // A value row writes the unit both sides share once, after the arrow, as the page's callers read it.
+            Assert.Contains("5 → 4 wood", SkillRules.Rows(source.Tree, new HashSet<string>(), source.Tree.ById["fence-thrift-1"]).Select(r => r.Change));
+        }
+
+        // Gameplay/dog-breeds.json through DogAdoption: Dog Owner's tier (the skills page's own sum) opens
+        // breeds, the breeds the code names are there, and Bridge's breed is offered at no tier.
+        [Fact]
+        public void The_dog_breeds_open_at_Dog_Owners_tier_and_Bridges_breed_is_never_offered()
+        {
+            var data = DogAdoption.Load();
+            var tree = Hud.LocalSkillSource().Tree;
+            long tier = SkillRules.Effective(tree, DogAdoption.TierConstant, new HashSet<string> { DogAdoption.DogOwnerNode });
+            Assert.True(DogAdoption.Cap(data) > 0);
+            Assert.NotEmpty(DogAdoption.Open(data, tier));
+            Assert.All(SiteAnimals.ReviewBreeds, id => Assert.Contains(data.Breeds, b => b.Id == id));
+            var bridge = Assert.Single(data.Breeds, b => b.Model == SiteAnimals.DogModel);
+            Assert.DoesNotContain(DogAdoption.Open(data, long.MaxValue), b => b.Id == bridge.Id);
         }
 
         [Fact]
