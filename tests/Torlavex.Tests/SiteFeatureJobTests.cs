@@ -37,7 +37,7 @@ namespace Torlavex.Tests
         [Fact]
         public void Decorate_places_a_picnic_table_that_the_authority_keeps_in_its_hex()
         {
-            // O (decorate mode), the catalogue's picnic table in hand, a click in the field.
+            // Decorate mode (what O turns on), the catalogue's picnic table in hand, a click in the field.
             var run = Play("decor stack: the picnic table is placed", null, "-site", "pacific-flight", "-selfTest", "-decorStackTest");
             Passed(run, "decor stack: the picnic table is placed in hex");
         }
