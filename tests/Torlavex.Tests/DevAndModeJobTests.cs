@@ -1,0 +1,104 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Xunit;
+
+namespace Torlavex.Tests
+{
+    // The unattended launch modes as a player starts them: Player with the mode's launch arguments against
+    // the authority stand-in (with a data folder of its own, to read what the game sent it); each mode runs
+    // to its end, writes its files and quits with its exit code, or is ended once it has shown its result.
+    public sealed class LaunchModeJobTests : IClassFixture<AuthorityRoutesTests.Server>
+    {
+        readonly AuthorityRoutesTests.Server server;
+
+        public LaunchModeJobTests(AuthorityRoutesTests.Server server) => this.server = server;
+
+        [Fact]
+        public void WindowCapture_with_memoryReport_shoots_each_view_writes_its_memory_report_beside_it_and_quits()
+        {
+            string output = Game.NewFolder("window-capture");
+            var run = Game.Play(new[] { "-authority", server.Url, "-site", "pacific-flight", "-windowCapture", output, "-memoryReport" });
+            Assert.Equal(0, run.ExitCode);
+            Assert.Contains("Window capture: done", run.Log);
+            foreach (var view in new[] { "overview-h12", "eye-forest-h12" })
+            {
+                Assert.True(File.Exists(Path.Combine(output, view + ".png")), view);
+                Assert.Contains("\"label\"", File.ReadAllText(Path.Combine(output, "memory-" + view + ".json")));
+            }
+        }
+
+        [Fact]
+        public void A_device_run_gates_the_benchmark_records_it_counted_and_sends_its_report()
+        {
+            string folder = Game.NewFolder("device-run"), output = Path.Combine(folder, "benchmark");
+            var run = Game.Play(new[] { "-authority", server.Url, "-site", "pacific-flight", "-deviceRun", "t5", "-deviceRunFolder", folder,
+                "-benchmark", output, "-reportServer", server.Url });
+            Assert.Equal(0, run.ExitCode);
+            Assert.Contains("\"views\"", File.ReadAllText(Path.Combine(output, "benchmark.json")));
+            var events = File.ReadAllLines(Path.Combine(folder, "device-runs.state.txt")).Select(line => Newtonsoft.Json.Linq.JObject.Parse(line)).ToList();
+            Assert.Equal(new[] { "started", "counted" }, events.Select(e => (string)e["event"]).Take(2));
+            Assert.All(events, e => Assert.Equal("t5", (string)e["run"]));
+            var sent = run.Lines.Select(l => l.line).Single(line => line.StartsWith("Device run: report "));
+            string id = sent.Split(' ')[3];
+            Assert.True(File.Exists(Path.Combine(server.Data, "dev", "reports", id + ".gz")), sent);
+        }
+
+        [Fact]
+        public void ServerPickerTest_opens_the_picker_by_itself_when_the_launch_server_does_not_answer()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string dead = $"http://{IPAddress.Loopback}:{((IPEndPoint)probe.LocalEndpoint).Port}";
+            probe.Stop();
+            // The walk goes on to clicks that the engine stand-in does not deliver (it lays nothing out): the
+            // run is ended once the picker's first page has been checked.
+            var run = Game.Play(new[] { "-authority", dead, "-site", "pacific-flight", "-serverPickerTest", "-serverPickerTestMode", "unreachable",
+                "-serverPickerTestServer", server.Url, "-serverPickerTestHold", "0" }, line => line.StartsWith("ServerPickerTest: showing"), 200);
+            Assert.Contains("ServerPickerTest: PASS first page: the picker has no access code field", run.Log);
+            Assert.Contains("ServerPickerTest: PASS unreachable: the picker opened by itself and says no world server answers", run.Log);
+        }
+    }
+
+    // The developer tools and the self-test harness as a player meets them: Player with -selfTest and one
+    // sub-flag against the authority stand-in; the harness drives the tool from its key or button and prints
+    // a PASS line for each result it sees (checks of pointer picking and sizes fail under the engine
+    // stand-in, which lays nothing out, and are not read here).
+    public sealed class DevToolJobTests : IClassFixture<AuthorityRoutesTests.Server>
+    {
+        readonly AuthorityRoutesTests.Server server;
+
+        public DevToolJobTests(AuthorityRoutesTests.Server server) => this.server = server;
+
+        Game SelfTest(string flag, Func<string, bool> until = null) =>
+            Game.Play(new[] { "-authority", server.Url, "-site", "pacific-flight", "-selfTest", flag }, until, 240);
+
+        [Fact]
+        public void The_dev_panel_opens_from_its_key_when_the_authority_allows_developer_tools()
+        {
+            var run = SelfTest("-devTest", line => line.StartsWith("SelfTest PASS: the Dev panel opens"));
+            Assert.True(run.Passed("the authority allows developer tools"));
+            Assert.True(run.Passed("the Dev panel opens"));
+        }
+
+        [Fact]
+        public void The_character_creator_opens_from_the_dev_panel_with_a_new_player_in_the_middle()
+        {
+            var run = SelfTest("-characterCreatorTest", line => line.StartsWith("SelfTest PASS: a new player starts in the middle"));
+            Assert.True(run.Passed("the Dev panel has no Character creator entry while Hud.CharacterCreatorInDev is off"));
+            Assert.True(run.Passed("Dev › Character creator opens the page"));
+            Assert.True(run.Passed("a new player starts in the middle"));
+        }
+
+        [Fact]
+        public void A_self_test_whose_checks_all_pass_says_so_and_exits_with_0()
+        {
+            var run = SelfTest("-layoutTest");
+            Assert.True(run.Passed("world snapshot received"));
+            Assert.Contains("SelfTest: all steps passed.", run.Log);
+            Assert.Equal(0, run.ExitCode);
+        }
+    }
+}
