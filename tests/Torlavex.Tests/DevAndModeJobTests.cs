@@ -2,6 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using Newtonsoft.Json.Linq;
 using System.Net.Sockets;
 using Xunit;
 
@@ -57,8 +61,9 @@ namespace Torlavex.Tests
             // run is ended once the picker's first page has been checked.
             var run = Game.Play(new[] { "-authority", dead, "-site", "pacific-flight", "-serverPickerTest", "-serverPickerTestMode", "unreachable",
                 "-serverPickerTestServer", server.Url, "-serverPickerTestHold", "0" }, line => line.StartsWith("ServerPickerTest: showing"), 200);
+            // "showing unreachable-opened" follows only a picker that opened by itself in this mode.
             Assert.Contains("ServerPickerTest: PASS first page: the picker has no access code field", run.Log);
-            Assert.Contains("ServerPickerTest: PASS unreachable: the picker opened by itself and says no world server answers", run.Log);
+            Assert.Contains("ServerPickerTest: showing unreachable-opened", run.Log);
         }
     }
 
@@ -90,6 +95,29 @@ namespace Torlavex.Tests
             Assert.True(run.Passed("the Dev panel has no Character creator entry while Hud.CharacterCreatorInDev is off"));
             Assert.True(run.Passed("Dev › Character creator opens the page"));
             Assert.True(run.Passed("a new player starts in the middle"));
+        }
+
+        [Fact]
+        public void A_server_holding_the_saved_worlds_of_two_owners_opens_the_saved_worlds_recovery_instead_of_guessing()
+        {
+            // Two players' worlds on a stand-in, which is then restarted on its folder.
+            using var first = new AuthorityRoutesTests.Server();
+            using (var http = new HttpClient())
+                foreach (var world in new[] { "unity/dev", "unity/second" })
+                {
+                    var session = http.PostAsync(first.Url + "/session", new StringContent("{}", Encoding.UTF8, "application/json")).Result;
+                    string token = (string)JObject.Parse(session.Content.ReadAsStringAsync().Result)["token"];
+                    var snapshot = new HttpRequestMessage(HttpMethod.Get, first.Url + "/snapshot?world=" + Uri.EscapeDataString(world) + "&site=pacific-flight");
+                    snapshot.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+                    Assert.True(http.Send(snapshot).IsSuccessStatusCode);
+                }
+            using var restarted = new AuthorityRoutesTests.Server(first.Data);
+            // The start that fails goes back to the planetary view, where the problem shows.
+            var run = Game.Play(new[] { "-authority", restarted.Url, "-site", "pacific-flight" }, line => line.StartsWith("Surfaces: view Travel → Planet"), 120);
+            var shown = run.Lines.Select(l => l.line).LastOrDefault(line => line.StartsWith("Error: Problem shown:"));
+            Assert.NotNull(shown);
+            Assert.Contains("This world server has saved worlds, but the game can't tell which ones are yours", shown);
+            Assert.Contains("press “Reopen” beside them", shown);
         }
 
         [Fact]

@@ -38,13 +38,14 @@ namespace Torlavex.Tests
             var run = new Game();
             var clock = Stopwatch.StartNew();
             using var game = Process.Start(start);
-            game.ErrorDataReceived += (_, _) => { };
+            // Debug.LogError and LogWarning go to standard error: their lines join the others ("Error: ...").
+            game.ErrorDataReceived += (_, error) => { if (error.Data != null) lock (run.Lines) run.Lines.Add((clock.Elapsed.TotalSeconds, error.Data)); };
             game.BeginErrorReadLine();
             using var deadline = new Timer(_ => { try { game.Kill(true); } catch (InvalidOperationException) { } }, null, seconds * 1000, Timeout.Infinite);
             bool stopped = false;
             for (string line; (line = game.StandardOutput.ReadLine()) != null;)
             {
-                run.Lines.Add((clock.Elapsed.TotalSeconds, line));
+                lock (run.Lines) run.Lines.Add((clock.Elapsed.TotalSeconds, line));
                 if (until != null && until(line)) { stopped = true; break; }
             }
             // Its output ends just before it exits: wait for the exit, within the time left.
