@@ -38,8 +38,8 @@ namespace Torlavex.Tests
             var run = new Game();
             var clock = Stopwatch.StartNew();
             using var game = Process.Start(start);
-            // Debug.LogError and LogWarning go to standard error: their lines join the others ("Error: ...").
-            game.ErrorDataReceived += (_, error) => { if (error.Data != null) lock (run.Lines) run.Lines.Add((clock.Elapsed.TotalSeconds, error.Data)); };
+            // The game's errors (Debug.LogError, a self-test's FAIL lines) come on standard error.
+            game.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (run.Lines) run.Lines.Add((clock.Elapsed.TotalSeconds, e.Data)); };
             game.BeginErrorReadLine();
             using var deadline = new Timer(_ => { try { game.Kill(true); } catch (InvalidOperationException) { } }, null, seconds * 1000, Timeout.Infinite);
             bool stopped = false;
