@@ -21,10 +21,15 @@ namespace Torlavex.Tests
         public LaunchModeJobTests(AuthorityRoutesTests.Server server) => this.server = server;
 
         [Fact]
-        public void WindowCapture_with_memoryReport_shoots_each_view_writes_its_memory_report_beside_it_and_quits()
+        public void WindowCapture_shoots_each_view_and_quits_with_the_memory_report_beside_each_and_the_perf_report_sent()
         {
-            string output = Game.NewFolder("window-capture");
-            var run = Game.Play(new[] { "-authority", server.Url, "-site", "pacific-flight", "-windowCapture", output, "-memoryReport" });
+            // The instruments (-memoryReport, -perfLog and its report every -perfReportSeconds, 20 at the least)
+            // ride along: the capture writes a memory report beside each view, the perf report goes to dev/perf.
+            string output = Game.NewFolder("window-capture"), perf = Path.Combine(server.Data, "dev", "perf");
+            string[] Reports() => Directory.Exists(perf) ? Directory.GetFiles(perf) : new string[0];
+            var before = Reports();
+            var run = Game.Play(new[] { "-authority", server.Url, "-site", "pacific-flight", "-windowCapture", output,
+                "-memoryReport", "-perfLog", "-perfReportSeconds", "20" });
             Assert.Equal(0, run.ExitCode);
             Assert.Contains("Window capture: done", run.Log);
             foreach (var view in new[] { "overview-h12", "eye-forest-h12" })
@@ -32,6 +37,8 @@ namespace Torlavex.Tests
                 Assert.True(File.Exists(Path.Combine(output, view + ".png")), view);
                 Assert.Contains("\"label\"", File.ReadAllText(Path.Combine(output, "memory-" + view + ".json")));
             }
+            Assert.Contains(run.Lines, l => l.line.StartsWith("Performance: "));
+            Assert.Contains(Reports().Except(before), file => JObject.Parse(File.ReadAllText(file))["fps"] != null);
         }
 
         [Fact]
