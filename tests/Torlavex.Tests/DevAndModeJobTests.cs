@@ -46,7 +46,7 @@ namespace Torlavex.Tests
         {
             string folder = Game.NewFolder("device-run"), output = Path.Combine(folder, "benchmark");
             var run = Game.Play(new[] { "-authority", server.Url, "-site", "pacific-flight", "-deviceRun", "t5", "-deviceRunFolder", folder,
-                "-benchmark", output, "-reportServer", server.Url });
+                "-benchmark", output, "-benchmarkViews", "overview,top", "-benchmarkFrames", "30", "-reportServer", server.Url });
             Assert.Equal(0, run.ExitCode);
             Assert.Contains("\"views\"", File.ReadAllText(Path.Combine(output, "benchmark.json")));
             var events = File.ReadAllLines(Path.Combine(folder, "device-runs.state.txt")).Select(line => Newtonsoft.Json.Linq.JObject.Parse(line)).ToList();
