@@ -58,6 +58,17 @@ namespace Torlavex.Tests
         }
 
         [Fact]
+        public void A_device_run_that_cannot_record_its_start_quits_with_1_before_measuring()
+        {
+            string folder = Path.Combine(Game.NewFolder("device-run"), "not-there"), output = Path.Combine(folder, "..", "benchmark");
+            var run = Game.Play(new[] { "-authority", server.Url, "-site", "pacific-flight", "-deviceRun", "t5", "-deviceRunFolder", folder,
+                "-benchmark", output, "-benchmarkViews", "overview", "-benchmarkFrames", "30" });
+            Assert.Equal(1, run.ExitCode);
+            Assert.Contains("Error: Device run t5: the state file cannot be written, so started is not recorded", run.Log);
+            Assert.False(File.Exists(Path.Combine(output, "benchmark.json")));
+        }
+
+        [Fact]
         public void ServerPickerTest_opens_the_picker_by_itself_when_the_launch_server_does_not_answer()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
