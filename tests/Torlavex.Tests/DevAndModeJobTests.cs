@@ -4,9 +4,9 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Net.Sockets;
 using System.Text;
 using Newtonsoft.Json.Linq;
-using System.Net.Sockets;
 using Xunit;
 
 namespace Torlavex.Tests
@@ -49,7 +49,7 @@ namespace Torlavex.Tests
                 "-benchmark", output, "-benchmarkViews", "overview,top", "-benchmarkFrames", "30", "-reportServer", server.Url });
             Assert.Equal(0, run.ExitCode);
             Assert.Contains("\"views\"", File.ReadAllText(Path.Combine(output, "benchmark.json")));
-            var events = File.ReadAllLines(Path.Combine(folder, "device-runs.state.txt")).Select(line => Newtonsoft.Json.Linq.JObject.Parse(line)).ToList();
+            var events = File.ReadAllLines(Path.Combine(folder, "device-runs.state.txt")).Select(JObject.Parse).ToList();
             Assert.Equal(new[] { "started", "counted" }, events.Select(e => (string)e["event"]).Take(2));
             Assert.All(events, e => Assert.Equal("t5", (string)e["run"]));
             var sent = run.Lines.Select(l => l.line).Single(line => line.StartsWith("Device run: report "));
