@@ -11,6 +11,7 @@ using Torlavex.Net;
 using Torlavex.World;
 using UnityEngine;
 using Xunit;
+using static Torlavex.Tests.Sessions;
 
 namespace Torlavex.Tests
 {
@@ -64,26 +65,8 @@ namespace Torlavex.Tests
         }
 
         // Submits a plant of pili (a ground cover of the site) and runs frames until it is resolved.
-        (bool, string) Plant(string cell)
-        {
-            (bool, string)? outcome = null;
-            var (id, refused) = session.Submit(new JObject { ["type"] = "plant", ["cell"] = cell, ["species"] = "pili", ["placement"] = "random" });
-            Assert.Null(refused);
-            session.ActionResolved += (action, accepted, reason) => { if ((string)action["id"] == id) outcome = (accepted, reason); };
-            Until(() => outcome != null);
-            return outcome.Value;
-        }
-
-        static void Until(Func<bool> done)
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(30);
-            while (!done())
-            {
-                Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the world authority.");
-                EngineLoop.Step();
-                Thread.Sleep(5);
-            }
-        }
+        (bool, string) Plant(string cell) =>
+            Sessions.Submit(session, new JObject { ["type"] = "plant", ["cell"] = cell, ["species"] = "pili", ["placement"] = "random" });
 
         // The stand-in (built with the tests, see the project file) on a free port of this machine.
         public sealed class Server : IDisposable

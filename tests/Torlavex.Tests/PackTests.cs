@@ -11,6 +11,7 @@ using Torlavex.Packs;
 using Torlavex.World;
 using UnityEngine;
 using Xunit;
+using static Torlavex.Tests.Sessions;
 
 namespace Torlavex.Tests
 {
@@ -127,16 +128,6 @@ namespace Torlavex.Tests
             return PackHosts.FromAuthConfig(JObject.Parse(config.Result), server.Url);
         }
 
-        static void Until(Func<bool> done)
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(30);
-            while (!done())
-            {
-                Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the packs.");
-                EngineLoop.Step();
-                Thread.Sleep(5);
-            }
-        }
 
         // A connection that ends after the first bytes of its first answer, as a cut download does.
         sealed class CutOnce : DelegatingHandler

@@ -9,6 +9,7 @@ using Torlavex.UI;
 using Torlavex.World;
 using UnityEngine;
 using Xunit;
+using static Torlavex.Tests.Sessions;
 
 namespace Torlavex.Tests
 {
@@ -189,40 +190,11 @@ namespace Torlavex.Tests
             Assert.Equal(4, SiteRules.MissionStep(session.World, site));
         }
 
+        void Open(string worldNamespace) => session = Sessions.Open(server.Url, Site, worldNamespace);
+
+        (bool, string) Submit(JObject action) => Sessions.Submit(session, action);
+
         // The dialog's own rule (Hud.TickStartMapChoice) over what the session holds.
         bool Offered() => Hud.StartMapChoiceOpen(session.StartMapOpen, session.Generation, session.EditRevision, session.World["startMap"] != null);
-
-        void Open(string worldNamespace)
-        {
-            var config = new AuthorityConfig { BaseUrl = server.Url, SiteId = Site, WorldNamespace = worldNamespace };
-            session = new WorldSession(new AuthorityClient(config, null), Site, site.WorldSiteDataSha256, "pac-flight-272");
-            var started = session.StartAsync();
-            Until(() => started.IsCompleted && (started.IsFaulted || session.World != null || session.FatalError != null));
-            Assert.Null(started.Exception);
-            Assert.Null(session.FatalError);
-        }
-
-        // Submits an action and runs frames until the authority has answered and the session holds the world of
-        // that answer.
-        (bool, string) Submit(JObject action)
-        {
-            (bool, string)? outcome = null;
-            var (id, refused) = session.Submit(action);
-            Assert.Null(refused);
-            session.ActionResolved += (resolved, accepted, reason) => { if ((string)resolved["id"] == id) outcome = (accepted, reason); };
-            Until(() => outcome != null && (long)session.World["revision"] >= session.LastResultRevision);
-            return outcome.Value;
-        }
-
-        static void Until(Func<bool> done)
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(30);
-            while (!done())
-            {
-                Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the world authority.");
-                EngineLoop.Step();
-                Thread.Sleep(5);
-            }
-        }
     }
 }

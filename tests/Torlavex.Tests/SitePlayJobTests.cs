@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Torlavex.Tests.Sessions;
 
 namespace Torlavex.Tests
 {
@@ -208,27 +209,13 @@ namespace Torlavex.Tests
             Assert.Equal((false, "no-seeds-to-collect"), Submit(new JObject { ["type"] = "seed.collect", ["cell"] = Centre, ["plantId"] = cover }));
         }
 
-        // ---- through the session, as AuthorityActionTests opens and submits ----
+        // ---- through the session ----
 
-        void Open(string worldNamespace)
-        {
-            var config = new Torlavex.Net.AuthorityConfig { BaseUrl = url, SiteId = Site, WorldNamespace = worldNamespace };
-            session = new Torlavex.Net.WorldSession(new Torlavex.Net.AuthorityClient(config, null), Site, site.WorldSiteDataSha256, "pac-flight-272");
-            var started = session.StartAsync();
-            Until(() => started.IsCompleted && (started.IsFaulted || session.World != null || session.FatalError != null));
-            Assert.Null(started.Exception);
-            Assert.Null(session.FatalError);
-        }
+        void Open(string worldNamespace) => session = Sessions.Open(url, Site, worldNamespace);
 
-        (bool, string) Submit(JObject action)
-        {
-            (bool, string)? outcome = null;
-            var (id, refused) = session.Submit(action);
-            Assert.Null(refused);
-            session.ActionResolved += (resolved, accepted, reason) => { if ((string)resolved["id"] == id) outcome = (accepted, reason); };
-            Until(() => outcome != null && (long)session.World["revision"] >= session.LastResultRevision);
-            return outcome.Value;
-        }
+        (bool, string) Submit(JObject action) => Sessions.Submit(session, action);
+
+
 
         // A tend tool runs only as a job: starts one on a single hex and gives the reason the job (as the
         // client's ActionJobs starts it) or its item was refused.
@@ -277,16 +264,5 @@ namespace Torlavex.Tests
         JObject[] Covers(string cell) => Plants(cell, "groundCovers");
         JObject[] Plants(string cell, string list) =>
             (session.World["cells"]?[cell]?["plants"]?[list] as JArray)?.OfType<JObject>().ToArray() ?? Array.Empty<JObject>();
-
-        static void Until(Func<bool> done)
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(30);
-            while (!done())
-            {
-                Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the world authority.");
-                UnityEngine.EngineLoop.Step();
-                System.Threading.Thread.Sleep(10);
-            }
-        }
     }
 }
