@@ -1,0 +1,140 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Torlavex.Net;
+using Torlavex.UI;
+using Torlavex.World;
+using UnityEngine;
+using Xunit;
+
+namespace Torlavex.Tests
+{
+    // The controls and the menus as a player meets them: Player against the authority stand-in, driven by the
+    // game's own self-test harness (-selfTest -<flag>) with injected wheel, mouse, keys and touches; each test reads
+    // the checks that state the job's result, and its run ends once the last of them is logged. Then the feedback
+    // outbox, which the Give feedback form sends through, in-process with the game's own client.
+    public sealed class ControlsMenusJobTests : IClassFixture<AuthorityTests.Server>
+    {
+        readonly AuthorityTests.Server server;
+
+        public ControlsMenusJobTests(AuthorityTests.Server server) => this.server = server;
+
+        // Runs the self-test with its flags until the check that starts with `last` is logged (passed or failed).
+        Game Play(string last, params string[] arguments) =>
+            Game.Play(new[] { "-authority", server.Url, "-selfTest" }.Concat(arguments).ToArray(),
+                line => line.StartsWith("SelfTest PASS: " + last) || line.StartsWith("Error: SelfTest FAIL: " + last), 240);
+
+        static void Passes(Game run, params string[] checks)
+        {
+            foreach (var check in checks)
+                Assert.True(run.Passed(check), "no pass of \"" + check + "\" in:\n" + string.Join("\n",
+                    run.Lines.Select(l => l.line).Where(l => l.StartsWith("SelfTest PASS") || l.StartsWith("Error: SelfTest FAIL"))));
+        }
+
+        [Fact]
+        public void The_wheel_the_drag_and_W_move_the_site_camera()
+        {
+            var run = Play("the wheel zooms back out from eye level", "-eyeLevelTest");
+            Passes(run, "the wheel zooms down to eye level", "at eye level a middle drag turns the view in place",
+                "at eye level W runs at", "the wheel zooms back out from eye level");
+        }
+
+        [Fact]
+        public void Two_fingers_pan_and_the_edge_band_tilts_on_a_phone()
+        {
+            var run = Play("phone: the right edge tilts up", "-touchCameraTest", "-touchLayout", "phone");
+            Passes(run, "phone: two fingers drawn down pan straight forward and do not tilt", "phone: two fingers drawn up pan back",
+                "phone: the right edge tilts up to the sky");
+        }
+
+        [Fact]
+        public void Question_mark_opens_and_closes_the_shortcut_sheet()
+        {
+            var run = Play("? again closes it", "-shortcutTest");
+            Passes(run, "? opens the shortcut sheet", "? again closes it");
+        }
+
+        [Fact]
+        public void Settings_opens_with_the_controls_choice()
+        {
+            var run = Play("the Settings dialog has the Controls row", "-trackpadTest");
+            Passes(run, "the Settings dialog has the Controls row and its two choices");
+        }
+
+        // The outbox keeps a package the server can't be reached for, and the next send delivers it through the
+        // connected world's feedback route and files it as sent with the server's id.
+        [Fact]
+        public void A_feedback_package_that_cannot_reach_its_server_waits_and_goes_on_the_next_send()
+        {
+            EngineLoop.Boot(null, typeof(WorldSession).Assembly);
+            var config = new AuthorityConfig { BaseUrl = server.Url, SiteId = "pacific-flight" };
+            var site = SiteData.LoadProject("pacific-flight");
+            var session = new WorldSession(new AuthorityClient(config), "pacific-flight", site.WorldSiteDataSha256, "pac-flight-272");
+            FeedbackOutbox.FolderOverride = Game.NewFolder("feedback");
+            try
+            {
+                var started = session.StartAsync();
+                Until(() => started.IsCompleted && (started.IsFaulted || session.World != null || session.FatalError != null));
+                Assert.NotNull(session.World);
+
+                Directory.CreateDirectory(FeedbackOutbox.PendingFolder);
+                var package = Path.Combine(FeedbackOutbox.PendingFolder, "feedback-test.tar.gz");
+                File.WriteAllBytes(package, new byte[] { 0x1f, 0x8b, 8, 0, 0, 0, 0, 0, 0, 3, 3, 0, 0, 0, 0, 0, 0, 0, 0, 0 });
+                FeedbackOutbox.RecordPending(package, server.Url, "pacific-flight", "test");
+
+                var away = Send(() => FeedbackOutbox.SendAsync(DeadServer(), null, package, CancellationToken.None));
+                Assert.False(away.Sent);
+                Assert.True(away.Retry, away.Problem);
+                Assert.True(File.Exists(package) && FeedbackOutbox.Retryable(package));
+                Assert.Contains(package, FeedbackOutbox.Pending(server.Url));
+
+                var sent = Send(() => FeedbackOutbox.SendAsync(server.Url, session.Client, package, CancellationToken.None));
+                Assert.True(sent.Sent, sent.Problem);
+                Assert.False(File.Exists(package));
+                var record = JObject.Parse(File.ReadAllText(Path.Combine(FeedbackOutbox.SentFolder, "feedback-test.tar.gz.json")));
+                Assert.Equal(sent.Id, (string)record["id"]);
+                Assert.Equal(2, (int)record["attempts"]);
+                Assert.Empty(FeedbackOutbox.Pending(server.Url));
+            }
+            finally
+            {
+                FeedbackOutbox.FolderOverride = null;
+                session.Dispose();
+                EngineLoop.Reset();
+            }
+        }
+
+        static FeedbackOutbox.SendResult Send(Func<Task<FeedbackOutbox.SendResult>> send)
+        {
+            var task = send();
+            Until(() => task.IsCompleted);
+            return task.Result;
+        }
+
+        // A loopback port that nothing listens on.
+        static string DeadServer()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var url = $"http://{IPAddress.Loopback}:{((IPEndPoint)probe.LocalEndpoint).Port}";
+            probe.Stop();
+            return url;
+        }
+
+        static void Until(Func<bool> done)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(60);
+            while (!done())
+            {
+                Assert.True(DateTime.UtcNow < deadline, "Timed out.");
+                EngineLoop.Step();
+                Thread.Sleep(5);
+            }
+        }
+    }
+}
