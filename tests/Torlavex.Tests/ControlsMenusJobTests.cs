@@ -67,7 +67,8 @@ namespace Torlavex.Tests
         }
 
         // The outbox keeps a package the server can't be reached for, and the next send delivers it through the
-        // connected world's feedback route and files it as sent with the server's id.
+        // connected world's feedback route and files it as sent with the server's id; one the server refuses stays
+        // on the disk and out of the retries.
         [Fact]
         public void A_feedback_package_that_cannot_reach_its_server_waits_and_goes_on_the_next_send()
         {
@@ -100,6 +101,16 @@ namespace Torlavex.Tests
                 Assert.Equal(sent.Id, (string)record["id"]);
                 Assert.Equal(2, (int)record["attempts"]);
                 Assert.Empty(FeedbackOutbox.Pending(server.Url));
+
+                // A package the server refuses (too large) stays on the disk but is never sent again.
+                var refused = Path.Combine(FeedbackOutbox.PendingFolder, "feedback-large.tar.gz");
+                File.Copy(Path.Combine(FeedbackOutbox.SentFolder, "feedback-test.tar.gz"), refused);
+                FeedbackOutbox.RecordPending(refused, server.Url, "pacific-flight", "large");
+                var no = Send(() => FeedbackOutbox.SendAsync(server.Url, (bytes, seconds, cancel) =>
+                    Task.FromException<JObject>(new AuthorityException("The package is too large.", false, 413)), refused, CancellationToken.None, "Feedback", null));
+                Assert.False(no.Sent || no.Retry);
+                Assert.True(File.Exists(refused));
+                Assert.False(FeedbackOutbox.Retryable(refused));
             }
             finally
             {

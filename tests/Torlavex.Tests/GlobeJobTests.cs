@@ -1,5 +1,8 @@
 using System;
 using System.Linq;
+using Newtonsoft.Json.Linq;
+using Torlavex.Net;
+using Torlavex.Tutorials;
 using Xunit;
 
 namespace Torlavex.Tests
@@ -9,7 +12,7 @@ namespace Torlavex.Tests
     // starts each job (injected mouse drags and wheel, the director's Enter and ReturnToGlobe that the pins and the
     // brand button call, the row menu's Reset…); each test reads the checks that state the job's result. Each run
     // ends once its last check is logged; the checks of pointer picks and sizes, which the engine stand-in does not
-    // compute, are not read.
+    // compute, are not read. Then the tutorials gate the globe's Tutorials card follows, in-process.
     public sealed class GlobeJobTests : IClassFixture<AuthorityTests.Server>
     {
         readonly AuthorityTests.Server server;
@@ -43,7 +46,8 @@ namespace Torlavex.Tests
         [Fact]
         public void Entering_a_project_from_the_globe_travels_and_lands_on_its_site()
         {
-            Passes(Landing(), "entering pacific-flight lands on its site");
+            // The trip starts on the globe the return reached, so the landing is a travel from it.
+            Passes(Landing(), "the globe button returns to the planetary view", "entering pacific-flight lands on its site");
         }
 
         [Fact]
@@ -75,12 +79,24 @@ namespace Torlavex.Tests
                 "ʻŌhiʻa Lani's world started over");
         }
 
+        // The globe's Tutorials card shows as TutorialGate says, from the world server's features answer: a server
+        // that turns the tutorial off keeps it off for its session even when a later answer says on; another server,
+        // or a switch that is not a JSON boolean, leaves it as built (on).
         [Fact]
-        public void The_tutorials_show_on_the_globe_when_the_server_turns_them_on()
+        public void The_tutorials_gate_follows_the_servers_first_answer_and_the_build_otherwise()
         {
-            var run = Play("the landing card has a Tutorials button", "-tutorialGateTest", "on", "-welcomeWindow");
-            Passes(run, "the world server turns the tutorial on for this player", "the welcome window suggests the tutorial",
-                "the landing card has a Tutorials button");
+            try
+            {
+                ServerFeatures.Take("http://127.0.0.1:1", JObject.Parse("{\"tutorial\":false}"));
+                Assert.False(TutorialGate.Open);
+                ServerFeatures.Take("http://127.0.0.1:1", JObject.Parse("{\"tutorial\":true}"));
+                Assert.False(TutorialGate.Open);
+                ServerFeatures.Take("http://127.0.0.1:2", new JObject());
+                Assert.True(TutorialGate.Open);
+                ServerFeatures.Take("http://127.0.0.1:3", JObject.Parse("{\"tutorial\":\"false\"}"));
+                Assert.True(TutorialGate.Open);
+            }
+            finally { ServerFeatures.Forget(); }
         }
     }
 }
