@@ -161,13 +161,20 @@ app.MapGet("/snapshot", async (HttpContext context) =>
     {
         if (UserOf(request) is not string user) return Unknown();
         if (WorldOf(request, user) is not World world) return NoSite(request);
+        Tick(world, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
         if (!int.TryParse(request.Query["wait"], out int wait) || wait <= 0) return Reply(Snapshot(world, request));
+        // While jobs are in the book, their items fall due as time passes: hold no longer than a poll.
+        if (world.Document["jobs"] is JArray { Count: > 0 }) wait = Math.Min(wait, 500);
         changed = Task.WhenAny(world.Changed.Task, Task.Delay(Math.Min(wait, LongestWaitMs), context.RequestAborted));
     }
     await changed;
     if (context.RequestAborted.IsCancellationRequested) return Results.Empty;
     lock (gate)
-        return Reply(Snapshot(WorldOf(request, UserOf(request)), request));
+    {
+        var world = WorldOf(request, UserOf(request));
+        Tick(world, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+        return Reply(Snapshot(world, request));
+    }
 });
 
 app.MapPost("/actions", async (HttpRequest request) =>
@@ -184,6 +191,7 @@ app.MapPost("/actions", async (HttpRequest request) =>
         var ordered = actions.Select((action, at) => (action: action as JObject, at))
             .OrderBy(entry => (long?)entry.action?["sequence"] ?? long.MaxValue).ThenBy(entry => entry.at);
         long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        Tick(world, now);
         long before = world.Revision;
         foreach (var (action, _) in ordered)
             results.Add(Judge(world, action, clientId, now));
@@ -568,6 +576,12 @@ JObject Judge(World world, JObject action, string clientId, long now)
     return (JObject)result.DeepClone();
 }
 
+// Job items falling due up to now land in the world (Rules.Tick), a new revision when they did.
+void Tick(World world, long now)
+{
+    if (Rules.Tick(world.Document, world.Directory, now)) Bump(world);
+}
+
 // After each accepted change: the world saved, a history sample taken, held snapshots answered.
 void Changed(World world)
 {
@@ -727,7 +741,7 @@ static string Query(HttpRequest request, string name, string otherwise)
 }
 
 // The world of the request's query (world=<namespace>&site=<site>), made on first use; null when
-// the site has no site.json here.
+// the site, or the map a project names (SiteProject.MapOf), has no site.json here.
 World WorldOf(HttpRequest request, string user)
 {
     string ns = Query(request, "world", DefaultNamespace);
@@ -735,7 +749,7 @@ World WorldOf(HttpRequest request, string user)
     if (worlds.TryGetValue((ns, site), out var world)) return world;
     if (site.Contains('/') || site.Contains('\\') || site.StartsWith('.')) return null;
     string directory = Path.Combine(generated, site);
-    if (!File.Exists(Path.Combine(directory, "site.json"))) return null;
+    if (!File.Exists(Path.Combine(generated, SiteProject.MapOf(site), "site.json"))) return null;
     world = new World
     {
         Namespace = ns, Site = site, Directory = directory, Owner = user, Revision = 1, Generation = generation,
@@ -808,7 +822,8 @@ static string FindAssets()
 // function that builds one from SiteData (its worlds come from the server), so this is the
 // plainest document they take: the schema field (revision) and the site id the bootstrap checks,
 // plant ids from 1, empty fences, the site's mapped canopies as pre-existing trees, goats at the
-// entrances the game's own rule offers where the site has goats, a version-2 seed bank whose
+// entrances the game's own rule offers where the site has goats, a cow on each cell of its cow
+// paddock where it has one, a version-2 seed bank whose
 // pouch holds the site's species (trees first) and the rest carried, ten dry seeds of each, the
 // game's own calendar, the tutorial's training where the site has one, no dogs and no jobs, and
 // the progression record. No "gameplay" object: the rules then read the default ("god") config.
@@ -820,7 +835,7 @@ static class Seed
     public static JObject World(string directory, long revision, long now)
     {
         var site = Rules.SiteOf(directory);
-        string siteId = site.siteId;
+        string siteId = site.ProjectId;
         var species = (site.species ?? new List<SiteData.SpeciesEntry>()).Where(entry => entry.id != null)
             .OrderBy(entry => entry.isGroundCover).ToList();
         var pouch = new JArray();
@@ -880,8 +895,13 @@ static class Seed
         {
             var goats = (JArray)world["goats"];
             foreach (var entrance in Tutorial.OpenGoatEntrances(world, site).Take(2))
-                goats.Add(new JObject { ["id"] = "goat-" + (goats.Count + 1), ["currentIndex"] = entrance.index, ["nextIndex"] = entrance.index });
+                goats.Add(new JObject { ["id"] = "goat-" + (goats.Count + 1), ["currentIndex"] = entrance.index, ["nextIndex"] = null });
         }
+        // Cows where the site has a cow paddock (cells whose pasture is "cows"): one on each of its
+        // cells, at rest in the goats' shape (a null nextIndex: GoatMotion, by which Herd places them).
+        var paddock = site.cells.Where(cell => cell.pasture == "cows").ToList();
+        if (paddock.Count > 0)
+            world["cows"] = new JArray(paddock.Select((cell, n) => new JObject { ["id"] = "cow-" + (n + 1), ["currentIndex"] = cell.index, ["nextIndex"] = null }));
         return world;
     }
 
