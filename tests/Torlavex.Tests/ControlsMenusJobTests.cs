@@ -52,6 +52,15 @@ namespace Torlavex.Tests
                 "phone: the right edge tilts up to the sky");
         }
 
+        // A tap still selects its hex when the frames are slow or the update stalls, and is not read as a long press.
+        [Fact]
+        public void Taps_on_slow_frames_select_the_tapped_hex_without_a_long_press()
+        {
+            var run = Play("slow-update taps:", "-touchSlowFrameTest");
+            Passes(run, "slow-frame taps: 5 taps of 80 ms inside 250 ms frames each selected the tapped hex",
+                "slow-update taps: 3 taps of 80 ms behind a 700 ms stall before LateUpdate each selected the tapped hex, with no long press");
+        }
+
         [Fact]
         public void Question_mark_opens_and_closes_the_shortcut_sheet()
         {

@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Torlavex.Net;
+using Torlavex.Globe;
 using Torlavex.Tutorials;
+using UnityEngine;
 using Xunit;
 
 namespace Torlavex.Tests
@@ -77,6 +80,30 @@ namespace Torlavex.Tests
             var run = Play("ʻŌhiʻa Lani's world started over", "-startOverTest", "-startMapChoice");
             Passes(run, "the question opens and names ʻŌhiʻa Lani", "the start over of ʻŌhiʻa Lani finishes within 60 s (answer Done)",
                 "ʻŌhiʻa Lani's world started over");
+        }
+
+        // The wheel's entry picks the project its aim is in (GameDirector.UpdateWheelEntry): only a playable one whose
+        // whole outline is on the visible side, only when it is the one such project there, and, close in, only when
+        // its outline is large enough on the screen to be meant.
+        [Fact]
+        public void The_wheel_aims_at_the_one_playable_project_its_point_is_in_when_it_is_large_enough()
+        {
+            static GlobeData.Project Square(string id, double half, bool playable = true, double at = 0) => new GlobeData.Project
+            {
+                id = id, playable = playable,
+                boundary = new List<double[]> { new[] { at - half, -half }, new[] { at - half, half }, new[] { at + half, half }, new[] { at + half, -half } },
+            };
+            // Latitude and longitude as the screen's y and x; points north of 5 degrees are behind the globe.
+            (float, float, bool) OnScreen(double lat, double lon) => ((float)lon, (float)lat, lat < 5);
+            string Aimed(bool close, params GlobeData.Project[] projects) => GlobeMath.AimedProject(projects, OnScreen, Vector2.zero, close)?.id;
+
+            var wide = Square("wide", 0.5);
+            Assert.Equal("wide", Aimed(true, wide, Square("closed", 0.4, playable: false)));
+            Assert.Null(Aimed(true, wide, Square("other", 0.3)));
+            Assert.Null(Aimed(true, Square("small", 0.02)));
+            Assert.Equal("small", Aimed(false, Square("small", 0.02)));
+            Assert.Null(Aimed(true, Square("aside", 0.5, at: 2)));
+            Assert.Equal("wide", Aimed(true, wide, Square("behind", 4.6, at: 0.5)));
         }
 
         // The globe's Tutorials card shows as TutorialGate says, from the world server's features answer: a server
