@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Torlavex.Net;
+using Torlavex.Play;
 using Torlavex.UI;
 using Torlavex.World;
 using UnityEngine;
@@ -73,6 +74,38 @@ namespace Torlavex.Tests
         {
             var run = Play("the Settings dialog has the Controls row", "-trackpadTest");
             Passes(run, "the Settings dialog has the Controls row and its two choices");
+        }
+
+        // Settings ▸ Controls: until the player chooses, the game follows the device it detects and says so once; the
+        // choice made in Settings holds against detection and is kept in the device preferences for the next start.
+        [Fact]
+        public void The_controls_chosen_in_Settings_hold_against_detection_and_are_kept_for_the_next_start()
+        {
+            var folder = Game.NewFolder("prefs");
+            DevicePrefs.UseFolderForTests(folder);
+            ControlScheme.ForgetForTest();
+            try
+            {
+                Assert.False(ControlScheme.Trackpad);
+                Assert.True(ControlScheme.Detected(true));
+                Assert.True(ControlScheme.Trackpad);
+                Assert.Equal(ControlScheme.NoteTrackpad, ControlScheme.TakeNote());
+                Assert.Null(ControlScheme.TakeNote());
+
+                ControlScheme.Choose(false);
+                Assert.False(ControlScheme.Detected(true));
+                Assert.False(ControlScheme.Trackpad);
+
+                DevicePrefs.UseFolderForTests(folder);
+                ControlScheme.ForgetForTest();
+                Assert.True(ControlScheme.ChoiceFixed);
+                Assert.False(ControlScheme.Trackpad);
+            }
+            finally
+            {
+                DevicePrefs.UseFolderForTests(null);
+                ControlScheme.ForgetForTest();
+            }
         }
 
         // The outbox keeps a package the server can't be reached for, and the next send delivers it through the
