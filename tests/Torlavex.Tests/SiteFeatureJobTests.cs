@@ -1,0 +1,228 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Torlavex.Net;
+using Torlavex.Play;
+using Torlavex.UI;
+using Torlavex.World;
+using UnityEngine;
+using Xunit;
+
+namespace Torlavex.Tests
+{
+    // The site's features as a player meets them: Player (the scene's camera and SiteBootstrap, the frame loop)
+    // against the authority stand-in, driven by the game's own self-test harness from where a player starts
+    // each job (its key, its button's handler, the landing). Each test asserts the job's result: the world the
+    // authority sent back, the file written, the screen that opened. Each run keeps a per-user folder of its own.
+    public sealed class SiteFeatureJobTests : IClassFixture<AuthorityTests.Server>
+    {
+        readonly AuthorityTests.Server server;
+
+        public SiteFeatureJobTests(AuthorityTests.Server server) => this.server = server;
+
+        // One run of the game on a site with one self-test flag, until a line that starts with `until` is printed.
+        Game Play(string until, string home, params string[] arguments) =>
+            Game.Play(new[] { "-authority", server.Url }.Concat(arguments).ToArray(),
+                line => line.StartsWith("SelfTest PASS: " + until) || line.StartsWith("Error: SelfTest FAIL: " + until), 240, home);
+
+        static void Passed(Game run, params string[] checks)
+        {
+            foreach (var check in checks)
+                Assert.True(run.Passed(check), "no pass of \"" + check + "\" in:\n" + string.Join("\n", run.Lines
+                    .Select(l => l.line).Where(l => l.StartsWith("SelfTest PASS") || l.StartsWith("Error: SelfTest FAIL"))));
+        }
+
+        [Fact]
+        public void Decorate_places_a_picnic_table_that_the_authority_keeps_in_its_hex()
+        {
+            // Decorate mode (what O turns on), the catalogue's picnic table in hand, a click in the field.
+            var run = Play("decor stack: the picnic table is placed", null, "-site", "pacific-flight", "-selfTest", "-decorStackTest");
+            Passed(run, "decor stack: the picnic table is placed in hex");
+        }
+
+        [Fact]
+        public void K_opens_the_Skills_page_on_the_default_skill_tree_with_the_points_its_levels_give()
+        {
+            var run = Play("the page shows one branch, Fencing", null, "-site", "pacific-flight", "-selfTest", "-skillsTest");
+            Passed(run, "K opens the Skills page at the start's window", "the local skill tree loads from the default config",
+                "250 XP is level 3 with 2 points", "the level-up toast", "K opens the Skills page", "the page shows one branch, Fencing");
+        }
+
+        [Fact]
+        public void The_mission_card_shows_the_worlds_current_mission_of_the_six()
+        {
+            // A run with nothing to do but its closing checks, which read the mission card.
+            var run = Game.Play(new[] { "-authority", server.Url, "-site", "pacific-flight", "-selfTest", "-decorTest" });
+            Passed(run, "the mission card holds only the mission, no status line (2 texts: Mission | Plant a native species)",
+                "the mission card's bar shows the missions done and the current one (0 done, 0 now, of 6; step 0;");
+        }
+
+        [Fact]
+        public void The_statistics_start_the_projects_history_and_draw_its_charts()
+        {
+            var run = Play("the Overview draws both charts", null, "-site", "pacific-flight", "-selfTest", "-graphsTest");
+            Passed(run, "project history starts (ok)", "the Overview draws both charts after the first open");
+        }
+
+        [Fact]
+        public void A_time_lapse_camera_placed_from_Photo_Mode_is_kept_by_the_authority_and_saves_its_first_frame()
+        {
+            var run = Play("desktop: scaled time runs again after Esc", null, "-site", "pacific-flight", "-selfTest", "-photoModeTest", "-photoMode");
+            Passed(run, "desktop: Time-lapse asks for a position (placing)", "desktop: Confirm says \"Camera is set.\"");
+            // The camera is a decoration the authority keeps.
+            Assert.DoesNotContain(run.Lines, l => l.line.StartsWith("SiteController: the authority refused decor.place"));
+            const string saved = "TimelapseRecorder: saved first frame ";
+            var frame = run.Lines.Select(l => l.line).LastOrDefault(l => l.StartsWith(saved));
+            Assert.NotNull(frame);
+            Assert.True(File.Exists(frame.Substring(frame.IndexOf(" -> ", StringComparison.Ordinal) + 4)), frame);
+        }
+
+        [Fact]
+        public void Then_and_now_keeps_the_first_arrivals_photo_and_opens_on_a_later_one()
+        {
+            var home = Game.NewFolder("home");
+            var run = Play("the view opens on \"then\"", home, "-selfTest", "-thenNowTest", "-thenNow", "on");
+            Passed(run, "the first arrival saved first.jpg and photo.json", "no view opens at the first arrival",
+                "the view opens after a later arrival's landing", "the view opens on \"then\"");
+            Assert.True(File.Exists(Path.Combine(home, "unity3d", "Torlavex", "Torlavex", "then-now", "pacific-flight", "first.jpg")));
+        }
+
+        [Fact]
+        public void The_backyard_tutorial_restarts_at_step_one_and_a_selected_start_hex_ends_the_step()
+        {
+            var run = Play("selecting the start hex ends step 1", null, "-site", "backyard", "-selfTest", "-tutorialPlayTest");
+            Passed(run, "Restart gives step 1", "Aunty's card shows in the tutorial world", "selecting the start hex ends step 1");
+        }
+    }
+
+    // The rules under the site's features that a player run does not reach under the engine stand-in (their
+    // dialogs are pressed by pointer, their trees are not drawn): the plan map's flags, the starting map's offer,
+    // the mission steps and the ribbons, judged by the authority stand-in with the game's rules, through the
+    // game's own WorldSession; each test has a world of its own (its namespace) on the shared stand-in.
+    public sealed class SiteFeatureRuleTests : IClassFixture<AuthorityTests.Server>, IDisposable
+    {
+        const string Site = "pacific-flight";
+        const string Centre = "8d5d101856ac43f", Beside = "8d5d101856ac4bf", Grassy = "8d5d101856ac47f";
+        readonly AuthorityTests.Server server;
+        readonly SiteData site = SiteData.LoadProject(Site);
+        WorldSession session;
+
+        public SiteFeatureRuleTests(AuthorityTests.Server server)
+        {
+            this.server = server;
+            EngineLoop.Boot(null, typeof(WorldSession).Assembly);
+        }
+
+        public void Dispose()
+        {
+            session?.Dispose();
+            EngineLoop.Reset();
+        }
+
+        [Fact]
+        public void Plan_map_flags_are_placed_moved_refused_on_a_taken_or_unknown_hex_and_taken_down()
+        {
+            Open("t4/flags");
+            Assert.Equal((true, null), Submit(PlanFlags.Place(1, Centre)));
+            Assert.Equal((true, null), Submit(PlanFlags.Place(2, Beside)));
+            Assert.Equal((false, "hex-flagged"), Submit(PlanFlags.Place(2, Centre)));
+            Assert.Equal((false, "no-hex"), Submit(PlanFlags.Place(3, "8d5d1000bc739bf")));
+            Assert.Equal((false, "flag-number"), Submit(PlanFlags.Place(PlanFlags.Max + 1, Grassy)));
+            // A press on another hex with flag 1 moves it there.
+            Assert.Equal((true, null), Submit(PlanFlags.Place(1, Grassy)));
+            Assert.Equal((true, null), Submit(PlanFlags.Remove(2)));
+            Assert.Equal((false, "no-flag"), Submit(PlanFlags.Remove(2)));
+            Assert.Equal(new[] { new PlanFlags.Flag(1, Grassy) }, PlanFlags.Of(session.World));
+        }
+
+        [Fact]
+        public void A_new_world_offers_its_starting_maps_until_one_is_chosen_or_the_first_edit()
+        {
+            Open("t4/start-map-chosen");
+            Assert.True(Offered(), "a new world of a site with starting maps offers them");
+            Assert.Equal((true, null), Submit(new JObject { ["type"] = "start-map.choose", ["map"] = site.startMaps[1].id }));
+            Assert.Equal(site.startMaps[1].id, (string)session.World["startMap"]);
+            Assert.False(Offered(), "a chosen map closes the offer");
+            session.Dispose();
+
+            Open("t4/start-map-edited");
+            Assert.True(Offered());
+            Assert.Equal((true, null), Submit(new JObject { ["type"] = "plant", ["cell"] = Centre, ["species"] = "pili", ["placement"] = "random" }));
+            Assert.False(Offered(), "the first edit closes the offer");
+            Assert.Null(session.World["startMap"]);
+        }
+
+        [Fact]
+        public void A_ribbon_is_tied_on_a_tree_kept_by_the_authority_refused_off_a_tree_and_untied()
+        {
+            Open("t4/ribbons");
+            var (cell, tree) = WorldCells.Of(session.World).SelectMany(pair => ((pair.Value?["plants"]?["trees"] as JArray)?.OfType<JObject>()
+                ?? Enumerable.Empty<JObject>()).Select(plant => (cell: pair.Key, id: (string)plant["id"]))).First();
+            var ribbon = new Ribbons.Ribbon("blue", "lei", "Makana");
+            Assert.Equal((true, null), Submit(Ribbons.Action(cell, tree, ribbon)));
+            Assert.Equal(ribbon, Ribbons.Of(session.World, tree));
+            Assert.Equal((false, "ribbon-no-plant"), Submit(Ribbons.Action(cell, "no-such-plant", ribbon)));
+            Assert.Equal((true, null), Submit(Ribbons.Action(cell, tree, null)));
+            Assert.Null(Ribbons.Of(session.World, tree));
+        }
+
+        // The mission step (Hud.34's card and dialog) as the game's rule reads it off the authority's world.
+        [Fact]
+        public void The_missions_skip_to_the_fence_step_once_a_fence_closes_and_on_to_the_planting_in_it()
+        {
+            Open("t4/missions");
+            Assert.Equal(0, SiteRules.MissionStep(session.World, site));
+            // The wood for three fence lines, from razing three of the site's mapped trees.
+            foreach (var cell in WorldCells.Of(session.World).Where(pair => (pair.Value?["plants"]?["trees"] as JArray)?.Count > 0).Select(pair => pair.Key).Take(3).ToList())
+                Assert.Equal((true, null), Submit(new JObject { ["type"] = "raze", ["cell"] = cell, ["filter"] = "all" }));
+            // A third hex beside both: the three fence lines close a loop.
+            var (centre, beside) = (site.CellsByIndex[Centre], site.CellsByIndex[Beside]);
+            float Apart(SiteData.Cell a, SiteData.Cell b) => Mathf.Sqrt((a.x - b.x) * (a.x - b.x) + (a.z - b.z) * (a.z - b.z));
+            float step = Apart(centre, beside);
+            var third = site.CellsByIndex.Values.First(c => c != beside && Math.Abs(Apart(c, centre) - step) < 0.1f * step && Math.Abs(Apart(c, beside) - step) < 0.1f * step).index;
+            foreach (var (from, to) in new[] { (Centre, Beside), (Beside, third), (third, Centre) })
+                Assert.Equal((true, null), Submit(new JObject { ["type"] = "fence.connect", ["from"] = from, ["to"] = to }));
+            Assert.Equal(3, SiteRules.MissionStep(session.World, site));
+            Assert.Equal((true, null), Submit(new JObject { ["type"] = "plant", ["cell"] = Grassy, ["species"] = "pili", ["placement"] = "random" }));
+            Assert.Equal(4, SiteRules.MissionStep(session.World, site));
+        }
+
+        // The dialog's own rule (Hud.TickStartMapChoice) over what the session holds.
+        bool Offered() => Hud.StartMapChoiceOpen(session.StartMapOpen, session.Generation, session.EditRevision, session.World["startMap"] != null);
+
+        void Open(string worldNamespace)
+        {
+            var config = new AuthorityConfig { BaseUrl = server.Url, SiteId = Site, WorldNamespace = worldNamespace };
+            session = new WorldSession(new AuthorityClient(config, null), Site, site.WorldSiteDataSha256, "pac-flight-272");
+            var started = session.StartAsync();
+            Until(() => started.IsCompleted && (started.IsFaulted || session.World != null || session.FatalError != null));
+            Assert.Null(started.Exception);
+            Assert.Null(session.FatalError);
+        }
+
+        // Submits an action and runs frames until the authority has answered and the session holds the world of
+        // that answer.
+        (bool, string) Submit(JObject action)
+        {
+            (bool, string)? outcome = null;
+            var (id, refused) = session.Submit(action);
+            Assert.Null(refused);
+            session.ActionResolved += (resolved, accepted, reason) => { if ((string)resolved["id"] == id) outcome = (accepted, reason); };
+            Until(() => outcome != null && (long)session.World["revision"] >= session.LastResultRevision);
+            return outcome.Value;
+        }
+
+        static void Until(Func<bool> done)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (!done())
+            {
+                Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the world authority.");
+                EngineLoop.Step();
+                Thread.Sleep(5);
+            }
+        }
+    }
+}
