@@ -11,8 +11,8 @@
 // Development sign-in only: POST session hands out a 64-hex token, and the world routes answer
 // 401 to any other. One world per (namespace, site), seeded from the site's
 // Assets/StreamingAssets/Torlavex/Generated/<site>/site.json (Seed.World below); its revision rises
-// with each accepted action. Actions are judged by the game's own rules (Rules.cs); no ecology runs,
-// no world-sync block is sent (the client then shows the world as sent). With `wait`, a snapshot is
+// with each accepted action. Actions are judged by the game's own rules (Rules.cs); the ecology steps
+// as time passes (Ecology.cs); a request naming `sync` gets a world-sync block (Sync.cs). With `wait`, a snapshot is
 // held until the world changes or the wait ends.
 // The folder DIR (default: a new folder under the temp dir, named on the first line of the log)
 // keeps what the game sends (dev/errors, dev/perf, dev/load, dev/reports, feedback), uploaded
@@ -197,6 +197,7 @@ app.MapPost("/actions", async (HttpRequest request) =>
             results.Add(Judge(world, action, clientId, now));
         if (world.Revision != before) Changed(world);
         var reply = Envelope(world);
+        Sync.Attach(reply, request);
         reply["results"] = results;
         return Reply(reply);
     }
@@ -222,6 +223,7 @@ app.MapPost("/offline", async (HttpRequest request) =>
             results.Add(Judge(world, command["action"] as JObject, clientId, now));
         if (world.Revision != before) Changed(world);
         var reply = Envelope(world);
+        Sync.Attach(reply, request);
         reply["results"] = results;
         reply["replay"] = new JObject { ["exact"] = true, ["steps"] = 0 };
         return Reply(reply);
@@ -537,6 +539,7 @@ JObject Envelope(World world) => new JObject
 JObject Snapshot(World world, HttpRequest request)
 {
     var reply = Envelope(world);
+    Sync.Attach(reply, request);
     string client = request.Query["client"];
     if (!string.IsNullOrEmpty(client))
         reply["clientSequence"] = world.Streams.TryGetValue(client, out long last) ? last : 0;

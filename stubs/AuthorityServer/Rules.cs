@@ -19,9 +19,9 @@ static class Rules
         return Prediction.Apply(world, action, context).Reason;
     }
 
-    /// <summary>Runs the job book up to now (Jobs.Tick); true when the world changed.</summary>
+    /// <summary>Steps the ecology (Ecology.Step), then runs the job book up to now (Jobs.Tick); true when the world changed.</summary>
     public static bool Tick(JObject world, string siteDirectory, long nowMs) =>
-        Jobs.Tick(world, Context(siteDirectory, nowMs), nowMs);
+        Ecology.Step(world, nowMs) | Jobs.Tick(world, Context(siteDirectory, nowMs), nowMs);
 
     static Prediction.Context Context(string siteDirectory, long nowMs)
     {
