@@ -151,6 +151,21 @@ namespace Torlavex.Tests
             Assert.Empty(Covers(Centre));
         }
 
+        [Fact]
+        public void A_planted_plant_makes_seeds_as_time_passes_and_a_collect_job_fills_the_seed_bank()
+        {
+            Open("test/ecology");
+            Accept(new JObject { ["type"] = "plant", ["cell"] = Centre, ["species"] = "pili", ["placement"] = "random" });
+            // Two stages on (Dev › Grow), to the stage that bears seeds; then the ecology fills it as time passes.
+            Accept(new JObject { ["type"] = "debug.grow", ["cell"] = Centre });
+            Accept(new JObject { ["type"] = "debug.grow", ["cell"] = Centre });
+            Until(() => (int?)Covers(Centre).Single()["seeds"] >= 1, 60);
+            int seeds = SiteRules.SeedCount((JObject)session.World["seedBank"], "pili", 0, 0);
+            Accept(new JObject { ["type"] = "job.start", ["verb"] = "collect", ["targetsCode"] = Code(Centre), ["filter"] = "all",
+                ["startAt"] = Now, ["itemMs"] = 100 });
+            Until(() => SiteRules.SeedCount((JObject)session.World["seedBank"], "pili", 0, 0) > seeds);
+        }
+
         // ---- through the session ----
 
         void Open(string worldNamespace)
@@ -191,9 +206,9 @@ namespace Torlavex.Tests
         JObject[] Covers(string cell) => (session.World["cells"]?[cell]?["plants"]?["groundCovers"] as JArray)?.OfType<JObject>().ToArray() ?? Array.Empty<JObject>();
         static string Breed() => DogAdoption.Load().Breeds.FirstOrDefault()?.Id ?? "poi";
 
-        static void Until(Func<bool> done)
+        static void Until(Func<bool> done, int seconds = 30)
         {
-            var deadline = DateTime.UtcNow.AddSeconds(30);
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
             while (!done())
             {
                 Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the world authority.");

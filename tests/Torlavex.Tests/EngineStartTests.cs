@@ -55,6 +55,16 @@ namespace Torlavex.Tests
         }
 
         [Fact]
+        public void A_second_start_finds_the_world_cache_the_first_one_wrote()
+        {
+            var home = NewFolder("home");
+            var first = Play(home, line => line.StartsWith("World cache: saved revision"), 180, null);
+            Assert.Contains(first, l => l.line.StartsWith("World cache: saved revision"));
+            var second = Play(home, line => line.StartsWith("World cache: loaded"), 120, null);
+            Assert.Contains(second, l => l.line.StartsWith("World cache: loaded"));
+        }
+
+        [Fact]
         public void The_music_plays_each_track_of_its_list_for_its_clips_length()
         {
             // The game's own assets, with a music list of three silent three-second clips.
