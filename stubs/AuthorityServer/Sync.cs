@@ -1,5 +1,5 @@
 // Stand-in of the world authority's world-sync block: a request that names `sync` (the client's
-// WorldSyncStore.Query, Net/WorldSyncStore.cs:297-310) gets the world as a `sync` block instead of
+// WorldSyncStore.Query, Net/WorldSyncStore.cs:297-310) gets the world as a `sync` block beside
 // `world`, and the client's store rebuilds the world from it (WorldSyncStore.Receive, WorldPublisher),
 // keeps it, and writes it to its world cache. Always a full reply (every leaf, `full: true`), which
 // the store takes whatever copy it holds, a resumed copy from the cache too. The leaves are the
@@ -16,11 +16,12 @@ static class Sync
     // Fields the publisher writes itself (revision, nextEcologyAt, simulatedAt) or builds from leaves (cells, goats).
     static readonly HashSet<string> Own = new(StringComparer.Ordinal) { "revision", "nextEcologyAt", "simulatedAt", "cells", "goats" };
 
-    /// <summary>Moves the reply's world into a sync block when the request asked for one.</summary>
+    /// <summary>Adds the reply's world as a sync block when the request asked for one. The world stays
+    /// beside it: the store puts the world it rebuilds in its place, and a reply whose rebuild it holds
+    /// back (WorldSyncStore.ChangeIntervalMs) shows the world as sent.</summary>
     public static void Attach(JObject reply, HttpRequest request)
     {
         if (request == null || string.IsNullOrEmpty(request.Query["sync"]) || reply["world"] is not JObject world) return;
-        reply.Remove("world");
         // The leaves as the client parses them (numbers written and read back), so that both hash the same values.
         using var text = new JsonTextReader(new StringReader(world.ToString(Formatting.None))) { DateParseHandling = DateParseHandling.None, MaxDepth = null };
         reply["sync"] = Block(JObject.Load(text));

@@ -92,7 +92,7 @@ namespace Torlavex.Tests
             var view = HistoryCache.Merge(null, reply, "project", "project", HistoryCache.Range.All, metrics, null);
             var planted = view.Series.Single(series => series.Id == "playerPlanted");
             Assert.True(planted.Count >= 2);
-            int plants = ((JObject)session.World["cells"]).Properties().Sum(cell => (cell.Value["plants"]?["groundCovers"] as JArray)?.Count ?? 0);
+            int plants = WorldCells.ToJson(session.World).Properties().Sum(cell => (cell.Value["plants"]?["groundCovers"] as JArray)?.Count ?? 0);
             Assert.Equal(plants, planted.Value[^1]);
             Assert.Equal(new[] { "groundCover:native", "playerPlanted" }, view.Series.Select(series => series.Id).OrderBy(id => id, StringComparer.Ordinal));
         }
@@ -134,7 +134,7 @@ namespace Torlavex.Tests
             Wait(session.RefreshAsync());
             Assert.Equal(result.Generation, session.Generation);
             // The site's own seeded world again: the pili planted before is gone.
-            Assert.Null(session.World["cells"]?["8d5d101856ac57f"]?["plants"]?["groundCovers"]);
+            Assert.Null(WorldCells.Hex(session.World, "8d5d101856ac57f")?["plants"]?["groundCovers"]);
         }
 
         [Fact]

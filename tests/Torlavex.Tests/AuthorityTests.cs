@@ -50,7 +50,7 @@ namespace Torlavex.Tests
             var (accepted, reason) = Plant(cell);
             Assert.True(accepted, reason);
             Until(() => (long)session.World["revision"] > before);
-            var covers = session.World["cells"]?[cell]?["plants"]?["groundCovers"] as JArray;
+            var covers = WorldCells.Hex(session.World, cell)?["plants"]?["groundCovers"] as JArray;
             Assert.Contains(covers ?? new JArray(), plant => (string)plant["species"] == "pili");
         }
 
