@@ -24,23 +24,20 @@ static class Ecology
     {
         if ((long?)world["nextEcologyAt"] is not long due) { world["nextEcologyAt"] = now + WorldAnchors.StepMs; return false; }
         if (now < due) return false;
-        long previous = WorldAnchors.StepTime(world);
+        bool changed = Settle(world);
         long step = due + (now - due) / WorldAnchors.StepMs * WorldAnchors.StepMs;
         world["nextEcologyAt"] = step + WorldAnchors.StepMs;
         bool frozen = world["growthFrozen"] is JObject;
-        bool changed = false;
         foreach (var plant in Plants(world))
         {
-            bool anchored = WorldAnchors.PlantAnchor.TryRead(plant, out var anchor);
-            if (frozen || !anchored || Edited(plant, WorldAnchors.Evaluate(anchor, previous)))
+            WorldAnchors.PlantAnchor.TryRead(plant, out var anchor);
+            if (frozen)
             {
-                // The plant's own fields are the truth: anchored at this step, growing on from them.
-                plant["anchor"] = Anchor(plant, step, (double?)plant["growth"] ?? 1, Age(plant), (double?)plant["seeds"] ?? 0,
-                    (double?)plant["seedProgress"] ?? 0, plant["seedDropAt"]);
-                changed |= !frozen;
-                if (frozen) continue;
+                // Frozen growth: each step anchors the plant where it stands.
+                plant["anchor"] = FromFields(plant, step);
+                continue;
             }
-            else if (anchor.Cap == 0 && WorldAnchors.Evaluate(anchor, step) is var grown && grown.Growth >= SeedStage)
+            if (anchor.Cap == 0 && WorldAnchors.Evaluate(anchor, step) is var grown && grown.Growth >= SeedStage)
             {
                 plant["anchor"] = Anchor(plant, step, grown.Growth.Value, grown.GrowthAge ?? Age(plant), 0, 0, null);
                 changed = true;
@@ -51,6 +48,26 @@ static class Ecology
         }
         return changed;
     }
+
+    /// <summary>Anchors, at the world's step, each plant that has no anchor or that an action changed
+    /// since (planting, collect, debug.grow): the client evaluates a plant from its anchor alone, so
+    /// the plant's own fields become the anchor's. True when one did.</summary>
+    public static bool Settle(JObject world)
+    {
+        if (world["nextEcologyAt"]?.Type != JTokenType.Integer) return false;
+        long at = WorldAnchors.StepTime(world);
+        bool changed = false;
+        foreach (var plant in Plants(world))
+        {
+            if (WorldAnchors.PlantAnchor.TryRead(plant, out var anchor) && !Edited(plant, WorldAnchors.Evaluate(anchor, at))) continue;
+            plant["anchor"] = FromFields(plant, at);
+            changed = true;
+        }
+        return changed;
+    }
+
+    static JObject FromFields(JObject plant, long t) => Anchor(plant, t, (double?)plant["growth"] ?? 1, Age(plant),
+        (double?)plant["seeds"] ?? 0, (double?)plant["seedProgress"] ?? 0, plant["seedDropAt"]);
 
     // The living plants of every cell: trees and ground covers (Live/PlantEcology.cs Residents).
     static IEnumerable<JObject> Plants(JObject world) =>

@@ -15,13 +15,15 @@ static class Rules
     {
         var context = Context(siteDirectory, nowMs);
         // Types Prediction does not know: jobs, pouch, dogs, progression, tutorials, Dev (Actions.cs).
-        if (Actions.TryApply(world, action, context, siteDirectory, out string reason)) return reason;
-        return Prediction.Apply(world, action, context).Reason;
+        if (!Actions.TryApply(world, action, context, siteDirectory, out string reason)) reason = Prediction.Apply(world, action, context).Reason;
+        // The plants the action changed are anchored where they now stand (Ecology.Settle).
+        if (reason == null) Ecology.Settle(world);
+        return reason;
     }
 
-    /// <summary>Steps the ecology (Ecology.Step), then runs the job book up to now (Jobs.Tick); true when the world changed.</summary>
+    /// <summary>Steps the ecology (Ecology.Step), then runs the job book up to now (Jobs.Tick) and anchors the plants its items changed; true when the world changed.</summary>
     public static bool Tick(JObject world, string siteDirectory, long nowMs) =>
-        Ecology.Step(world, nowMs) | Jobs.Tick(world, Context(siteDirectory, nowMs), nowMs);
+        Ecology.Step(world, nowMs) | Jobs.Tick(world, Context(siteDirectory, nowMs), nowMs) | Ecology.Settle(world);
 
     static Prediction.Context Context(string siteDirectory, long nowMs)
     {
