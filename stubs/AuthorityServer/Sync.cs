@@ -58,8 +58,11 @@ static class Sync
             ["globals"] = globals,
             ["root"] = tree.Root,
         };
-        if (world["nextEcologyAt"]?.Type == JTokenType.Integer) sync["stepAt"] = WorldAnchors.StepTime(world);
-        if ((long?)world["simulatedAt"] is long simulated) sync["simulatedAt"] = simulated;
+        long? stepAt = world["nextEcologyAt"]?.Type == JTokenType.Integer ? WorldAnchors.StepTime(world) : null;
+        if (stepAt != null) sync["stepAt"] = stepAt;
+        // Every reply runs the world (its ecology and job book, Rules.Tick) up to now first, so its
+        // simulated time is at least its step: the store measures its world's age by it.
+        if (((long?)world["simulatedAt"] is long simulated ? Math.Max(simulated, stepAt ?? simulated) : stepAt) is long at) sync["simulatedAt"] = at;
         return sync;
     }
 }
