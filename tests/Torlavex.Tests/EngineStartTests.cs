@@ -55,13 +55,17 @@ namespace Torlavex.Tests
         }
 
         [Fact]
-        public void A_second_start_finds_the_world_cache_the_first_one_wrote()
+        public void A_second_start_finds_the_world_cache_the_first_one_wrote_and_the_cache_bench_times_it()
         {
             var home = NewFolder("home");
             var first = Play(home, line => line.StartsWith("World cache: saved revision"), 180, null);
             Assert.Contains(first, l => l.line.StartsWith("World cache: saved revision"));
             var second = Play(home, line => line.StartsWith("World cache: loaded"), 120, null);
             Assert.Contains(second, l => l.line.StartsWith("World cache: loaded"));
+            // -worldCacheBench newest (job 67) times a load and a save of the cache this device wrote last.
+            var bench = Game.Play(new[] { "-worldCacheBench", "newest", "-worldCacheBenchRounds", "1" }, seconds: 60, home: home);
+            Assert.Equal(0, bench.ExitCode);
+            Assert.Contains(bench.Lines, l => l.line.StartsWith("World cache bench: median of 1:"));
         }
 
         [Fact]
