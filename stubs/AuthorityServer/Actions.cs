@@ -17,9 +17,11 @@ static class Actions
         reason = null;
         string type = (string)action["type"];
         long now = (long)context.NowMs;
-        if (type == "reset") { reason = Reset(world, action, siteDirectory, now); return true; }
-        if (!handlers.TryGetValue(type, out var handler)) return false;
-        reason = handler(world, action, context, now);
+        if (type == "reset") reason = Reset(world, action, siteDirectory, now);
+        else if (handlers.TryGetValue(type, out var handler)) reason = handler(world, action, context, now);
+        else return false;
+        // world.gameplay follows the progression record a progression action changed (Gameplay.cs).
+        if (reason == null) Gameplay.Keep(world);
         return true;
     }
 

@@ -826,7 +826,7 @@ static string FindAssets()
 // paddock where it has one, a version-2 seed bank whose
 // pouch holds the site's species (trees first) and the rest carried, ten dry seeds of each, the
 // game's own calendar, the tutorial's training where the site has one, no dogs and no jobs, and
-// the progression record. No "gameplay" object: the rules then read the default ("god") config.
+// the progression record with the world's "gameplay" profile that follows it (Gameplay.cs).
 static class Seed
 {
     const int PouchSlots = 5;
@@ -889,6 +889,7 @@ static class Seed
         };
         if (site.tutorial?.id != null)
             world["training"] = new JObject { ["tutorial"] = site.tutorial.id, ["step"] = 1, ["startedAt"] = now };
+        Gameplay.Keep(world);
         // Goats where the site has goat pens: one at each of the first two entrances the game's
         // own rule opens to them.
         if (site.goats)
