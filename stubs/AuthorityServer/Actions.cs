@@ -80,7 +80,7 @@ static class Actions
             return null;
         },
 
-        // Dogs: world.dogs[{id, breed, name}]; dogs.dismiss names its dog {dog} (Play/ISiteHost.cs:117) (UI/Hud.37.cs:79, :89; 001 Live/AdoptedDogs.cs:238-);
+        // Dogs: world.dogs[{id, breed, name, sex}]; dogs.dismiss names its dog {dog} (Play/ISiteHost.cs:117) (UI/Hud.37.cs:79, :89; 001 Live/AdoptedDogs.cs:238-);
         // names and breeds by the client's DogAdoption (UI/DogAdoption.cs).
         ["dogs.adopt"] = (world, action, context, now) =>
         {
@@ -95,7 +95,9 @@ static class Actions
             if (data.MaxDogs > 0 && dogs.Count >= DogAdoption.Cap(data)) return "dogs-full";
             long next = (long?)world["nextDogId"] ?? 1;
             world["nextDogId"] = next + 1;
-            dogs.Add(new JObject { ["id"] = "dog-" + next, ["breed"] = breed, ["name"] = name, ["adoptedAt"] = now });
+            // The game never chooses a dog's sex (read by Hud.35.cs:218 and DogWords): the client's own id hash picks it.
+            string sex = Torlavex.Live.GoatMotion.IdHash("dog-" + next) % 2 == 0 ? "female" : "male";
+            dogs.Add(new JObject { ["id"] = "dog-" + next, ["breed"] = breed, ["name"] = name, ["sex"] = sex, ["adoptedAt"] = now });
             return null;
         },
         ["dogs.dismiss"] = (world, action, context, now) =>

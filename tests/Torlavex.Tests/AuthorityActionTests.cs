@@ -40,6 +40,8 @@ namespace Torlavex.Tests
         public void A_planting_walk_then_a_raze_end_in_the_world()
         {
             Open("test/walk-raze");
+            // A new world plays the economy: one hex at a time until the queue skills; God Mode queues both.
+            Accept(new JObject { ["type"] = "progression.god", ["on"] = true });
             string walk = Accept(new JObject { ["type"] = "job.start", ["verb"] = "plant", ["targetsCode"] = Code(Centre, Beside), ["species"] = "pili",
                 ["placement"] = "random", ["startAt"] = Now, ["itemMs"] = 100 });
             Until(() => Covers(Centre).Length == 1 && Covers(Beside).Length == 1);
@@ -93,11 +95,13 @@ namespace Torlavex.Tests
             // No breed without Dog Owner's tier; God Mode's opens them all but Bridge's (tier 0).
             Assert.Equal((false, "dogs-locked"), Submit(new JObject { ["type"] = "dogs.adopt", ["breed"] = Breed(), ["name"] = "Poki" }));
             Accept(new JObject { ["type"] = "progression.god", ["on"] = true });
+            Assert.True(GameplayConfig.God(session.World));
             Assert.Equal((false, "dogs-breed"), Submit(new JObject { ["type"] = "dogs.adopt", ["breed"] = "bridge", ["name"] = "Poki" }));
             Assert.Equal((false, "dogs-name"), Submit(new JObject { ["type"] = "dogs.adopt", ["breed"] = Breed(), ["name"] = "  " }));
             Accept(new JObject { ["type"] = "dogs.adopt", ["breed"] = Breed(), ["name"] = "Poki" });
             var dog = (JObject)((JArray)session.World["dogs"]).Single();
             Assert.Equal("Poki", (string)dog["name"]);
+            Assert.Contains((string)dog["sex"], new[] { "female", "male" });
             Accept(new JObject { ["type"] = "dogs.dismiss", ["dog"] = dog["id"] });
             Assert.Empty((JArray)session.World["dogs"]);
             Assert.Equal((false, "dogs-unknown"), Submit(new JObject { ["type"] = "dogs.dismiss", ["dog"] = dog["id"] }));
@@ -118,8 +122,12 @@ namespace Torlavex.Tests
             Accept(new JObject { ["type"] = "progression.unlock", ["node"] = "planting-spreading" });
             var record = ProgressionRecord.FromJson((JObject)session.World["progression"]);
             Assert.Equal(new[] { "planting-quick-1", "planting-spreading" }, record.Owned);
+            // The world's rules read the skills learned (world.gameplay), not only the record.
+            Assert.False(GameplayConfig.God(session.World));
+            Assert.True(GameplayConfig.Learned(session.World, "planting-spreading"));
             Accept(new JObject { ["type"] = "progression.reset" });
             Assert.Empty(ProgressionRecord.FromJson((JObject)session.World["progression"]).Owned);
+            Assert.False(GameplayConfig.Learned(session.World, "planting-spreading"));
         }
 
         [Fact]

@@ -78,7 +78,7 @@ namespace Torlavex.Tests
             readonly AuthorityTests.Server server = new();
             readonly ConcurrentDictionary<string, Lazy<Game>> played = new();
 
-            /// <summary>Plays -selfTest -flag until the check `last` has passed or failed; with `wood`, in a world whose
+            /// <summary>Plays -selfTest -flag until the check `last` has passed or failed; with `wood`, in a God Mode world whose
             /// mapped trees were razed first (a new world has no wood, and fences take it).</summary>
             public Game Play(string flag, string last, bool wood = false) =>
                 played.GetOrAdd(flag, _ => new Lazy<Game>(() =>
@@ -166,6 +166,8 @@ namespace Torlavex.Tests
         public void A_goat_keeps_a_fence_post_off_its_hex_until_it_is_shooed()
         {
             Open("rules/goats");
+            // A post alone is refused outside God Mode (lone-post) before a goat is looked for.
+            Assert.Equal((true, null), Submit(new JObject { ["type"] = "progression.god", ["on"] = true }));
             foreach (var (cell, id) in MappedTrees().ToList())
                 Assert.Equal((true, null), Submit(new JObject { ["type"] = "raze", ["cell"] = cell, ["plantId"] = id }));
             var goat = ((JArray)session.World["goats"]).OfType<JObject>().First();
@@ -258,6 +260,8 @@ namespace Torlavex.Tests
             try
             {
                 rules.Open(worldNamespace);
+                // The harness selects and fences many hexes at once: God Mode, as the Dev panel turns it on.
+                Assert.Equal((true, null), rules.Submit(new JObject { ["type"] = "progression.god", ["on"] = true }));
                 foreach (var (cell, id) in rules.MappedTrees().ToList())
                     Assert.Equal((true, null), rules.Submit(new JObject { ["type"] = "raze", ["cell"] = cell, ["plantId"] = id }));
                 Assert.True(rules.Wood() > 0);
