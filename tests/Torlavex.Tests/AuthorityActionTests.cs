@@ -172,6 +172,9 @@ namespace Torlavex.Tests
         public void A_planted_plant_makes_seeds_as_time_passes_and_a_collect_job_fills_the_seed_bank()
         {
             Open("test/ecology");
+            // God Mode (the Dev panel's): pili rides in no pouch slot of the seeded bank, so outside it a collect
+            // of pili answers pouch-full (SiteRules.PouchRoom).
+            Accept(new JObject { ["type"] = "progression.god", ["on"] = true });
             Accept(new JObject { ["type"] = "plant", ["cell"] = Centre, ["species"] = "pili", ["placement"] = "random" });
             // Two stages on (Dev › Grow), to the stage that bears seeds; then the ecology fills it as time passes.
             Accept(new JObject { ["type"] = "debug.grow", ["cell"] = Centre });
