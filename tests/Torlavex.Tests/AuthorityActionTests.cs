@@ -9,6 +9,7 @@ using Torlavex.UI.TechTree;
 using Torlavex.World;
 using UnityEngine;
 using Xunit;
+using static Torlavex.Tests.Sessions;
 
 namespace Torlavex.Tests
 {
@@ -188,15 +189,8 @@ namespace Torlavex.Tests
 
         // ---- through the session ----
 
-        void Open(string worldNamespace)
-        {
-            var config = new AuthorityConfig { BaseUrl = server.Url, SiteId = Site, WorldNamespace = worldNamespace };
-            session = new WorldSession(new AuthorityClient(config, null), Site, site.WorldSiteDataSha256, "pac-flight-272");
-            var started = session.StartAsync();
-            Until(() => started.IsCompleted && (started.IsFaulted || session.World != null || session.FatalError != null));
-            Assert.Null(started.Exception);
-            Assert.Null(session.FatalError);
-        }
+        void Open(string worldNamespace) => session = Sessions.Open(server.Url, Site, worldNamespace);
+
 
         // Submits an action and runs frames until the authority has answered and the session holds
         // the world of that answer.
@@ -225,16 +219,5 @@ namespace Torlavex.Tests
         JObject Job(string id) => (session.World["jobs"] as JArray)?.OfType<JObject>().FirstOrDefault(job => (string)job["id"] == id);
         JObject[] Covers(string cell) => (session.World["cells"]?[cell]?["plants"]?["groundCovers"] as JArray)?.OfType<JObject>().ToArray() ?? Array.Empty<JObject>();
         static string Breed() => DogAdoption.Load().Breeds.FirstOrDefault()?.Id ?? "poi";
-
-        static void Until(Func<bool> done, int seconds = 30)
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(seconds);
-            while (!done())
-            {
-                Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the world authority.");
-                EngineLoop.Step();
-                Thread.Sleep(5);
-            }
-        }
     }
 }
