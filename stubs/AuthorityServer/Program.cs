@@ -5,15 +5,16 @@
 //     dotnet run --project stubs/AuthorityServer -- --urls http://127.0.0.1:7781 [--data DIR]
 //
 // Routes answer at / and under /api/ (health, auth-config, session, settings, features, snapshot,
-// actions, offline, dev/worlds, world/start-over, history/start, history, datafile, debug/reset,
+// actions, offline, world-sync, world-sync/resume, dev/worlds, world/start-over, history/start, history, datafile, debug/reset,
 // debug/graphics-map, gameplay-configs, dev/errors, dev/perf, dev/load, dev/reports, feedback);
 // every reply is a JSON object, errors too ({error, code}).
 // Development sign-in only: POST session hands out a 64-hex token, and the world routes answer
 // 401 to any other. One world per (namespace, site), seeded from the site's
 // Assets/StreamingAssets/Torlavex/Generated/<site>/site.json (Seed.World below); its revision rises
 // with each accepted action. Actions are judged by the game's own rules (Rules.cs); the ecology steps
-// as time passes (Ecology.cs); a request naming `sync` gets a world-sync block (Sync.cs). With `wait`, a snapshot is
-// held until the world changes or the wait ends.
+// as time passes (Ecology.cs); a request naming `sync` gets a world-sync block, a delta where it can,
+// and world-sync answers resumes and repairs (Sync.cs). With `wait`, a snapshot is held until the
+// world changes (an action, or an ecology step that changes it) or the wait ends.
 // The folder DIR (default: a new folder under the temp dir, named on the first line of the log)
 // keeps what the game sends (dev/errors, dev/perf, dev/load, dev/reports, feedback), uploaded
 // gameplay configs (gameplay-configs/<sha256>.json), world backups (backups/) and the worlds
@@ -152,28 +153,39 @@ app.MapPost("/features", async (HttpRequest request) =>
 });
 
 // With `wait` (ms), the request is held until the world changes after it arrived, or the wait
-// ends; a request the client aborts meanwhile is dropped.
+// ends; a request the client aborts meanwhile is dropped. The world steps while it is held: at each
+// ecology step due (nextEcologyAt) it runs, and a step that changes the world answers it.
 app.MapGet("/snapshot", async (HttpContext context) =>
 {
     var request = context.Request;
     Task changed;
+    long end;
     lock (gate)
     {
         if (UserOf(request) is not string user) return Unknown();
         if (WorldOf(request, user) is not World world) return NoSite(request);
-        Tick(world, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+        long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        Tick(world, now);
         if (!int.TryParse(request.Query["wait"], out int wait) || wait <= 0) return Reply(Snapshot(world, request));
         // While jobs are in the book, their items fall due as time passes: hold no longer than a poll.
         if (world.Document["jobs"] is JArray { Count: > 0 }) wait = Math.Min(wait, 500);
-        changed = Task.WhenAny(world.Changed.Task, Task.Delay(Math.Min(wait, LongestWaitMs), context.RequestAborted));
+        end = now + Math.Min(wait, LongestWaitMs);
+        changed = world.Changed.Task;
     }
-    await changed;
-    if (context.RequestAborted.IsCancellationRequested) return Results.Empty;
-    lock (gate)
+    while (true)
     {
-        var world = WorldOf(request, UserOf(request));
-        Tick(world, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-        return Reply(Snapshot(world, request));
+        long next;
+        lock (gate)
+            next = Math.Min(end, (long?)WorldOf(request, UserOf(request)).Document["nextEcologyAt"] ?? end);
+        await Task.WhenAny(changed, Task.Delay((int)Math.Max(0, next - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()), context.RequestAborted));
+        if (context.RequestAborted.IsCancellationRequested) return Results.Empty;
+        lock (gate)
+        {
+            var world = WorldOf(request, UserOf(request));
+            long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            Tick(world, now);
+            if (changed.IsCompleted || now >= end) return Reply(Snapshot(world, request));
+        }
     }
 });
 
@@ -197,9 +209,34 @@ app.MapPost("/actions", async (HttpRequest request) =>
             results.Add(Judge(world, action, clientId, now));
         if (world.Revision != before) Changed(world);
         var reply = Envelope(world);
-        Sync.Attach(reply, request);
+        Sync.Attach(reply, request, world);
         reply["results"] = results;
         return Reply(reply);
+    }
+});
+
+// World sync's resume of a saved copy by its bucket hashes, and the Merkle repair's reads (Sync.cs).
+app.MapPost("/world-sync/resume", async (HttpRequest request) =>
+{
+    var body = await Body(request);
+    lock (gate)
+    {
+        if (UserOf(request) is not string user) return Unknown();
+        if (WorldOf(request, user) is not World world) return NoSite(request);
+        Tick(world, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+        var reply = Envelope(world);
+        Sync.Resume(reply, body, world);
+        return Reply(reply);
+    }
+});
+
+app.MapGet("/world-sync", (HttpRequest request) =>
+{
+    lock (gate)
+    {
+        if (UserOf(request) is not string user) return Unknown();
+        if (WorldOf(request, user) is not World world) return NoSite(request);
+        return Reply(Sync.Repair(request, world));
     }
 });
 
@@ -223,7 +260,7 @@ app.MapPost("/offline", async (HttpRequest request) =>
             results.Add(Judge(world, command["action"] as JObject, clientId, now));
         if (world.Revision != before) Changed(world);
         var reply = Envelope(world);
-        Sync.Attach(reply, request);
+        Sync.Attach(reply, request, world);
         reply["results"] = results;
         reply["replay"] = new JObject { ["exact"] = true, ["steps"] = 0 };
         return Reply(reply);
@@ -539,7 +576,7 @@ JObject Envelope(World world) => new JObject
 JObject Snapshot(World world, HttpRequest request)
 {
     var reply = Envelope(world);
-    Sync.Attach(reply, request);
+    Sync.Attach(reply, request, world);
     string client = request.Query["client"];
     if (!string.IsNullOrEmpty(client))
         reply["clientSequence"] = world.Streams.TryGetValue(client, out long last) ? last : 0;
@@ -937,6 +974,7 @@ sealed class World
     public readonly List<(long At, JObject Values)> History = new();
     // Completed (and replaced) at each change: what a held snapshot waits for.
     public TaskCompletionSource Changed = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    public Sync.Book SyncBook;   // the leaves last told, for delta replies (Sync.cs)
     public readonly Dictionary<string, JObject> Results = new(StringComparer.Ordinal);   // action id -> result
     public readonly Dictionary<string, long> Streams = new(StringComparer.Ordinal);      // clientId -> last sequence
     public readonly Dictionary<string, JObject> StartOvers = new(StringComparer.Ordinal); // requestId -> reply
