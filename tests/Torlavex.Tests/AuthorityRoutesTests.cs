@@ -218,6 +218,24 @@ namespace Torlavex.Tests
             Assert.Null(session.World["cows"]);
         }
 
+        [Fact]
+        public void World_sync_moves_by_deltas_and_repairs_a_corrupted_hex_through_the_merkle_walk()
+        {
+            var sync = session.Client.Sync;
+            var before = sync.Counters;
+            Assert.Equal((true, null), Plant("8d5d101856ac43f"));
+            Until(() => sync.Counters.Deltas > before.Deltas);
+            Assert.Equal(before.Mismatches, sync.Counters.Mismatches);
+            // A mapped canopy's hex, which the next planting leaves alone: its root check fails and the repair mends it.
+            string canopy = WorldCells.ToJson(session.World).Properties()
+                .First(cell => (cell.Value["plants"]?["trees"] as JArray)?.Any(tree => (bool?)tree["preExisting"] == true) == true).Name;
+            Assert.Equal(canopy, sync.CorruptForTest(canopy));
+            Assert.Equal((true, null), Plant("8d5d101856ac43f"));
+            Until(() => sync.Counters.Repairs > before.Repairs && !sync.NeedsRepair);
+            Assert.True(sync.Counters.Mismatches > before.Mismatches);
+            Assert.False(sync.CorruptedForTest(canopy));
+        }
+
         WorldSession Open(string url, string worldNamespace = "unity/dev", string owner = null, SiteData of = null)
         {
             of ??= site;
