@@ -65,6 +65,17 @@ namespace Torlavex.Tests
                 "the authority moved the tree with the pointer elsewhere");
         }
 
+        // Job 33: the Dogs button shows only with Dog Owner's tier (God Mode), two dogs are adopted (a tier-2 German
+        // Shepherd among them) and the button says the roster; follow and dismiss need the dogs drawn (no models ship).
+        [Fact]
+        public void Dogs_God_Mode_opens_the_Dogs_button_and_adopted_dogs_join_the_roster()
+        {
+            var run = runs.Play("dogListTest", "the world holds Koa");
+            Passed(run, "without Dog Owner the Dogs button is hidden", "with Dog Owner (God Mode) the Dogs button shows",
+                "Koa the beagle can be adopted (accepted)", "Lani the german-shepherd can be adopted (accepted)",
+                "after Lani's adoption the button says \"2/6\"", "the world holds Koa (dog-1) and Lani (dog-2)");
+        }
+
         static void Passed(Game run, params string[] checks)
         {
             foreach (var check in checks)
