@@ -17,20 +17,21 @@ using Torlavex.UI;
 using Torlavex.World;
 using UnityEngine;
 using Xunit;
+using static Torlavex.Tests.Sessions;
 
 namespace Torlavex.Tests
 {
     // The world authority stand-in's replies and routes through the game's own client (AuthorityClient,
     // WorldSession) and the game's readers of those replies, against one stand-in process with its own
     // --data folder (the session opens as in AuthorityTests).
-    public sealed class AuthorityRoutesTests : IClassFixture<AuthorityRoutesTests.Server>, IDisposable
+    public sealed class AuthorityRoutesTests : IClassFixture<AuthorityTests.Server>, IDisposable
     {
         const string Site = "pacific-flight";
-        readonly Server server;
+        readonly AuthorityTests.Server server;
         readonly SiteData site = SiteData.LoadProject(Site);
         readonly WorldSession session;
 
-        public AuthorityRoutesTests(Server server)
+        public AuthorityRoutesTests(AuthorityTests.Server server)
         {
             this.server = server;
             EngineLoop.Boot(null, typeof(WorldSession).Assembly);
@@ -188,7 +189,7 @@ namespace Torlavex.Tests
         {
             // A second owner: another player's world in another namespace.
             using (var other = Open(server.Url, "unity/second", "second-owner")) { }
-            using var restarted = new Server(server.Data);
+            using var restarted = new AuthorityTests.Server(server.Data);
             var client = new AuthorityClient(new AuthorityConfig { BaseUrl = restarted.Url, SiteId = Site }, null);
             var worlds = Wait(client.ListSavedWorldsAsync(CancellationToken.None));
             var saved = worlds.OfType<JObject>().Single(world => (string)world["namespace"] == "unity/dev");
@@ -231,82 +232,7 @@ namespace Torlavex.Tests
         }
 
         // Submits a plant of pili (a ground cover of the site) and runs frames until it is resolved.
-        (bool, string) Plant(string cell)
-        {
-            (bool, string)? outcome = null;
-            var (id, refused) = session.Submit(new JObject { ["type"] = "plant", ["cell"] = cell, ["species"] = "pili", ["placement"] = "random" });
-            Assert.Null(refused);
-            session.ActionResolved += (action, accepted, reason) => { if ((string)action["id"] == id) outcome = (accepted, reason); };
-            Until(() => outcome != null);
-            return outcome.Value;
-        }
-
-        static T Wait<T>(Task<T> task)
-        {
-            Until(() => task.IsCompleted);
-            return task.GetAwaiter().GetResult();
-        }
-
-        static void Wait(Task task)
-        {
-            Until(() => task.IsCompleted);
-            task.GetAwaiter().GetResult();
-        }
-
-        static void Until(Func<bool> done)
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(30);
-            while (!done())
-            {
-                Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the world authority.");
-                EngineLoop.Step();
-                Thread.Sleep(5);
-            }
-        }
-
-        // The stand-in (built with the tests) on a free port of this machine, keeping its files in a
-        // folder of its own under the temp dir, or in the folder given.
-        public sealed class Server : IDisposable
-        {
-            public readonly string Url, Data;
-            readonly Process process;
-            readonly bool ownsData;
-
-            public Server() : this(null) { }
-
-            internal Server(string data)
-            {
-                ownsData = data == null;
-                Data = data ?? Directory.CreateTempSubdirectory("torlavex-authority-test-").FullName;
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                Url = $"http://{IPAddress.Loopback}:{((IPEndPoint)probe.LocalEndpoint).Port}";
-                probe.Stop();
-                string dll = typeof(Server).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "AuthorityServer").Value;
-                process = Process.Start(new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-                    { ArgumentList = { dll, "--urls", Url, "--data", Data }, UseShellExecute = false, RedirectStandardOutput = true });
-                process.BeginOutputReadLine();
-                using var http = new HttpClient();
-                for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline && !process.HasExited; Thread.Sleep(100))
-                {
-                    try { if (http.GetAsync(Url + "/health").Result.IsSuccessStatusCode) return; }
-                    catch (AggregateException) { }
-                }
-                Dispose();
-                throw new TimeoutException("The world authority stand-in did not answer at " + Url);
-            }
-
-            public void Dispose()
-            {
-                if (!process.HasExited) process.Kill(true);
-                process.WaitForExit();
-                process.Dispose();
-                if (ownsData)
-                {
-                    try { Directory.Delete(Data, true); } catch (IOException) { }
-                    try { Directory.Delete(Data + "-outbox", true); } catch (IOException) { }
-                }
-            }
-        }
+        (bool, string) Plant(string cell) =>
+            Submit(session, new JObject { ["type"] = "plant", ["cell"] = cell, ["species"] = "pili", ["placement"] = "random" });
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -68,21 +69,28 @@ namespace Torlavex.Tests
         (bool, string) Plant(string cell) =>
             Sessions.Submit(session, new JObject { ["type"] = "plant", ["cell"] = cell, ["species"] = "pili", ["placement"] = "random" });
 
-        // The stand-in (built with the tests, see the project file) on a free port of this machine.
+        // The stand-in (built with the tests) on a free port of this machine, keeping its files in a
+        // folder of its own under the temp dir, or in the folder given.
         public sealed class Server : IDisposable
         {
-            public readonly string Url;
+            public readonly string Url, Data;
             readonly Process process;
+            readonly bool ownsData;
 
-            public Server()
+            public Server() : this(null) { }
+
+            internal Server(string data)
             {
+                ownsData = data == null;
+                Data = data ?? Directory.CreateTempSubdirectory("torlavex-authority-test-").FullName;
                 var probe = new TcpListener(IPAddress.Loopback, 0);
                 probe.Start();
                 Url = $"http://{IPAddress.Loopback}:{((IPEndPoint)probe.LocalEndpoint).Port}";
                 probe.Stop();
                 string dll = typeof(Server).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "AuthorityServer").Value;
                 process = Process.Start(new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-                    { ArgumentList = { dll, "--urls", Url }, UseShellExecute = false });
+                    { ArgumentList = { dll, "--urls", Url, "--data", Data }, UseShellExecute = false, RedirectStandardOutput = true });
+                process.BeginOutputReadLine();
                 using var http = new HttpClient();
                 for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline && !process.HasExited; Thread.Sleep(100))
                 {
@@ -96,7 +104,13 @@ namespace Torlavex.Tests
             public void Dispose()
             {
                 if (!process.HasExited) process.Kill(true);
+                process.WaitForExit();
                 process.Dispose();
+                if (ownsData)
+                {
+                    try { Directory.Delete(Data, true); } catch (IOException) { }
+                    try { Directory.Delete(Data + "-outbox", true); } catch (IOException) { }
+                }
             }
         }
     }

@@ -27,21 +27,14 @@ namespace Torlavex.Tests
 
         // Runs the self-test with its flags until the check that starts with `last` is logged (passed or failed).
         Game Play(string last, params string[] arguments) =>
-            Game.Play(new[] { "-authority", server.Url, "-selfTest" }.Concat(arguments).ToArray(),
-                line => line.StartsWith("SelfTest PASS: " + last) || line.StartsWith("Error: SelfTest FAIL: " + last), 240);
+            Game.SelfTest(last, new[] { "-authority", server.Url, "-selfTest" }.Concat(arguments).ToArray());
 
-        static void Passes(Game run, params string[] checks)
-        {
-            foreach (var check in checks)
-                Assert.True(run.Passed(check), "no pass of \"" + check + "\" in:\n" + string.Join("\n",
-                    run.Lines.Select(l => l.line).Where(l => l.StartsWith("SelfTest PASS") || l.StartsWith("Error: SelfTest FAIL"))));
-        }
 
         [Fact]
         public void The_wheel_the_drag_and_W_move_the_site_camera()
         {
             var run = Play("the wheel zooms back out from eye level", "-eyeLevelTest");
-            Passes(run, "the wheel zooms down to eye level", "at eye level a middle drag turns the view in place",
+            run.AssertPassed("the wheel zooms down to eye level", "at eye level a middle drag turns the view in place",
                 "at eye level W runs at", "the wheel zooms back out from eye level");
         }
 
@@ -49,7 +42,7 @@ namespace Torlavex.Tests
         public void Two_fingers_pan_and_the_edge_band_tilts_on_a_phone()
         {
             var run = Play("phone: the right edge tilts up", "-touchCameraTest", "-touchLayout", "phone");
-            Passes(run, "phone: two fingers drawn down pan straight forward and do not tilt", "phone: two fingers drawn up pan back",
+            run.AssertPassed("phone: two fingers drawn down pan straight forward and do not tilt", "phone: two fingers drawn up pan back",
                 "phone: the right edge tilts up to the sky");
         }
 
@@ -58,7 +51,7 @@ namespace Torlavex.Tests
         public void Taps_on_slow_frames_select_the_tapped_hex_without_a_long_press()
         {
             var run = Play("slow-update taps:", "-touchSlowFrameTest");
-            Passes(run, "slow-frame taps: 5 taps of 80 ms inside 250 ms frames each selected the tapped hex",
+            run.AssertPassed("slow-frame taps: 5 taps of 80 ms inside 250 ms frames each selected the tapped hex",
                 "slow-update taps: 3 taps of 80 ms behind a 700 ms stall before LateUpdate each selected the tapped hex, with no long press");
         }
 
@@ -66,14 +59,14 @@ namespace Torlavex.Tests
         public void Question_mark_opens_and_closes_the_shortcut_sheet()
         {
             var run = Play("? again closes it", "-shortcutTest");
-            Passes(run, "? opens the shortcut sheet", "? again closes it");
+            run.AssertPassed("? opens the shortcut sheet", "? again closes it");
         }
 
         [Fact]
         public void Settings_opens_with_the_controls_choice()
         {
             var run = Play("the Settings dialog has the Controls row", "-trackpadTest");
-            Passes(run, "the Settings dialog has the Controls row and its two choices");
+            run.AssertPassed("the Settings dialog has the Controls row and its two choices");
         }
 
         // Settings ▸ Controls: until the player chooses, the game follows the device it detects and says so once; the

@@ -14,11 +14,11 @@ namespace Torlavex.Tests
     // The unattended launch modes as a player starts them: Player with the mode's launch arguments against
     // the authority stand-in (with a data folder of its own, to read what the game sent it); each mode runs
     // to its end, writes its files and quits with its exit code, or is ended once it has shown its result.
-    public sealed class LaunchModeJobTests : IClassFixture<AuthorityRoutesTests.Server>
+    public sealed class LaunchModeJobTests : IClassFixture<AuthorityTests.Server>
     {
-        readonly AuthorityRoutesTests.Server server;
+        readonly AuthorityTests.Server server;
 
-        public LaunchModeJobTests(AuthorityRoutesTests.Server server) => this.server = server;
+        public LaunchModeJobTests(AuthorityTests.Server server) => this.server = server;
 
         [Fact]
         public void WindowCapture_shoots_each_view_and_quits_with_the_memory_report_beside_each_and_the_perf_report_sent()
@@ -89,11 +89,11 @@ namespace Torlavex.Tests
     // sub-flag against the authority stand-in; the harness drives the tool from its key or button and prints
     // a PASS line for each result it sees (checks of pointer picking and sizes fail under the engine
     // stand-in, which lays nothing out, and are not read here).
-    public sealed class DevToolJobTests : IClassFixture<AuthorityRoutesTests.Server>
+    public sealed class DevToolJobTests : IClassFixture<AuthorityTests.Server>
     {
-        readonly AuthorityRoutesTests.Server server;
+        readonly AuthorityTests.Server server;
 
-        public DevToolJobTests(AuthorityRoutesTests.Server server) => this.server = server;
+        public DevToolJobTests(AuthorityTests.Server server) => this.server = server;
 
         Game SelfTest(string flag, Func<string, bool> until = null) =>
             Game.Play(new[] { "-authority", server.Url, "-site", "pacific-flight", "-selfTest", flag }, until, 240);
@@ -119,7 +119,7 @@ namespace Torlavex.Tests
         public void A_server_holding_the_saved_worlds_of_two_owners_opens_the_saved_worlds_recovery_instead_of_guessing()
         {
             // Two players' worlds on a stand-in, which is then restarted on its folder.
-            using var first = new AuthorityRoutesTests.Server();
+            using var first = new AuthorityTests.Server();
             using (var http = new HttpClient())
                 foreach (var world in new[] { "unity/dev", "unity/second" })
                 {
@@ -129,7 +129,7 @@ namespace Torlavex.Tests
                     snapshot.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                     Assert.True(http.Send(snapshot).IsSuccessStatusCode);
                 }
-            using var restarted = new AuthorityRoutesTests.Server(first.Data);
+            using var restarted = new AuthorityTests.Server(first.Data);
             // The start that fails goes back to the planetary view, where the problem shows.
             var run = Game.Play(new[] { "-authority", restarted.Url, "-site", "pacific-flight" }, line => line.StartsWith("Surfaces: view Travel → Planet"), 120);
             var shown = run.Lines.Select(l => l.line).LastOrDefault(line => line.StartsWith("Error: Problem shown:"));

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using Xunit;
 
 namespace Torlavex.Tests
 {
@@ -54,6 +55,18 @@ namespace Torlavex.Tests
             game.WaitForExit();
             if (!stopped && clock.Elapsed.TotalSeconds < seconds) run.ExitCode = game.ExitCode;
             return run;
+        }
+
+        /// <summary>Runs the game's self-test harness until the check that starts with `last` is logged, passed or failed.</summary>
+        public static Game SelfTest(string last, string[] arguments, int seconds = 240, string home = null) =>
+            Play(arguments, line => line.StartsWith("SelfTest PASS: " + last) || line.StartsWith("Error: SelfTest FAIL: " + last), seconds, home);
+
+        /// <summary>Asserts that each check passed; the message lists the run's checks.</summary>
+        public void AssertPassed(params string[] checks)
+        {
+            foreach (var check in checks)
+                Assert.True(Passed(check), "no pass of \"" + check + "\" in:\n" + string.Join("\n",
+                    Lines.Select(l => l.line).Where(l => l.StartsWith("SelfTest PASS") || l.StartsWith("Error: SelfTest FAIL"))));
         }
 
         /// <summary>A self-test run's check that passed, by the start of its text.</summary>

@@ -26,15 +26,8 @@ namespace Torlavex.Tests
 
         // Runs the self-test with its flags until the check that starts with `last` is logged (passed or failed).
         Game Play(string last, params string[] arguments) =>
-            Game.Play(new[] { "-authority", server.Url, "-selfTest" }.Concat(arguments).ToArray(),
-                line => line.StartsWith("SelfTest PASS: " + last) || line.StartsWith("Error: SelfTest FAIL: " + last), 240);
+            Game.SelfTest(last, new[] { "-authority", server.Url, "-selfTest" }.Concat(arguments).ToArray());
 
-        static void Passes(Game run, params string[] checks)
-        {
-            foreach (var check in checks)
-                Assert.True(run.Passed(check), "no pass of \"" + check + "\" in:\n" + string.Join("\n",
-                    run.Lines.Select(l => l.line).Where(l => l.StartsWith("SelfTest PASS") || l.StartsWith("Error: SelfTest FAIL"))));
-        }
 
         Game Landing() => landing ??= Play("entering pacific-flight lands on its site", "-landingTest");
 
@@ -42,7 +35,7 @@ namespace Torlavex.Tests
         public void Dragging_the_globe_turns_and_rolls_the_Earth()
         {
             var run = Play("a left drag turns the Earth", "-globeMouseTest");
-            Passes(run, "a right drag turns the Earth under the pointer", "a middle drag rolls the Earth about the view's center",
+            run.AssertPassed("a right drag turns the Earth under the pointer", "a middle drag rolls the Earth about the view's center",
                 "an Option + right drag rolls the Earth too", "a left drag turns the Earth as the right drag does");
         }
 
@@ -50,27 +43,27 @@ namespace Torlavex.Tests
         public void Entering_a_project_from_the_globe_travels_and_lands_on_its_site()
         {
             // The trip starts on the globe the return reached, so the landing is a travel from it.
-            Passes(Landing(), "the globe button returns to the planetary view", "entering pacific-flight lands on its site");
+            Landing().AssertPassed("the globe button returns to the planetary view", "entering pacific-flight lands on its site");
         }
 
         [Fact]
         public void Scrolling_into_a_project_enters_it_and_lands()
         {
             var run = Play("the entry lands on the site", "-creditsTest");
-            Passes(run, "zooming in over Pacific Flight starts the entry", "the entry lands on the site");
+            run.AssertPassed("zooming in over Pacific Flight starts the entry", "the entry lands on the site");
         }
 
         [Fact]
         public void Leaving_a_site_returns_to_the_globe()
         {
-            Passes(Landing(), "the globe button returns to the planetary view");
+            Landing().AssertPassed("the globe button returns to the planetary view");
         }
 
         [Fact]
         public void A_load_that_never_finished_leaves_its_note_on_the_landing_card()
         {
             var run = Play("the landing card says", "-startOverTest", "-loadMarker", "on", "-worldCache", "on", "-testLoadMarker", "pacific-flight");
-            Passes(run, "the start built pacific-flight without its world", "the marker file stays while the world has not shown",
+            run.AssertPassed("the start built pacific-flight without its world", "the marker file stays while the world has not shown",
                 "the landing card says \"Pacific Flight did not finish loading last time.\"");
         }
 
@@ -78,7 +71,7 @@ namespace Torlavex.Tests
         public void Reset_from_the_project_row_starts_the_world_over_on_the_server()
         {
             var run = Play("ʻŌhiʻa Lani's world started over", "-startOverTest", "-startMapChoice");
-            Passes(run, "the question opens and names ʻŌhiʻa Lani", "the start over of ʻŌhiʻa Lani finishes within 60 s (answer Done)",
+            run.AssertPassed("the question opens and names ʻŌhiʻa Lani", "the start over of ʻŌhiʻa Lani finishes within 60 s (answer Done)",
                 "ʻŌhiʻa Lani's world started over");
         }
 

@@ -25,29 +25,22 @@ namespace Torlavex.Tests
 
         // One run of the game on a site with one self-test flag, until a line that starts with `until` is printed.
         Game Play(string until, string home, params string[] arguments) =>
-            Game.Play(new[] { "-authority", server.Url }.Concat(arguments).ToArray(),
-                line => line.StartsWith("SelfTest PASS: " + until) || line.StartsWith("Error: SelfTest FAIL: " + until), 240, home);
+            Game.SelfTest(until, new[] { "-authority", server.Url }.Concat(arguments).ToArray(), home: home);
 
-        static void Passed(Game run, params string[] checks)
-        {
-            foreach (var check in checks)
-                Assert.True(run.Passed(check), "no pass of \"" + check + "\" in:\n" + string.Join("\n", run.Lines
-                    .Select(l => l.line).Where(l => l.StartsWith("SelfTest PASS") || l.StartsWith("Error: SelfTest FAIL"))));
-        }
 
         [Fact]
         public void Decorate_places_a_picnic_table_that_the_authority_keeps_in_its_hex()
         {
             // Decorate mode (what O turns on), the catalogue's picnic table in hand, a click in the field.
             var run = Play("decor stack: the picnic table is placed", null, "-site", "pacific-flight", "-selfTest", "-decorStackTest");
-            Passed(run, "decor stack: the picnic table is placed in hex");
+            run.AssertPassed("decor stack: the picnic table is placed in hex");
         }
 
         [Fact]
         public void K_opens_the_Skills_page_on_the_default_skill_tree_with_the_points_its_levels_give()
         {
             var run = Play("the page shows one branch, Fencing", null, "-site", "pacific-flight", "-selfTest", "-skillsTest");
-            Passed(run, "K opens the Skills page at the start's window", "the local skill tree loads from the default config",
+            run.AssertPassed("K opens the Skills page at the start's window", "the local skill tree loads from the default config",
                 "250 XP is level 3 with 2 points", "the level-up toast", "K opens the Skills page", "the page shows one branch, Fencing");
         }
 
@@ -56,7 +49,7 @@ namespace Torlavex.Tests
         {
             // A run with nothing to do but its closing checks, which read the mission card.
             var run = Game.Play(new[] { "-authority", server.Url, "-site", "pacific-flight", "-selfTest", "-decorTest" });
-            Passed(run, "the mission card holds only the mission, no status line (2 texts: Mission | Plant a native species)",
+            run.AssertPassed("the mission card holds only the mission, no status line (2 texts: Mission | Plant a native species)",
                 "the mission card's bar shows the missions done and the current one (0 done, 0 now, of 6; step 0;");
         }
 
@@ -64,14 +57,14 @@ namespace Torlavex.Tests
         public void The_statistics_start_the_projects_history_and_draw_its_charts()
         {
             var run = Play("the Overview draws both charts", null, "-site", "pacific-flight", "-selfTest", "-graphsTest");
-            Passed(run, "project history starts (ok)", "the Overview draws both charts after the first open");
+            run.AssertPassed("project history starts (ok)", "the Overview draws both charts after the first open");
         }
 
         [Fact]
         public void A_time_lapse_camera_placed_from_Photo_Mode_is_kept_by_the_authority_and_saves_its_first_frame()
         {
             var run = Play("desktop: scaled time runs again after Esc", null, "-site", "pacific-flight", "-selfTest", "-photoModeTest", "-photoMode");
-            Passed(run, "desktop: Time-lapse asks for a position (placing)", "desktop: Confirm says \"Camera is set.\"");
+            run.AssertPassed("desktop: Time-lapse asks for a position (placing)", "desktop: Confirm says \"Camera is set.\"");
             // The camera is a decoration the authority keeps.
             Assert.DoesNotContain(run.Lines, l => l.line.StartsWith("SiteController: the authority refused decor.place"));
             const string saved = "TimelapseRecorder: saved first frame ";
@@ -85,7 +78,7 @@ namespace Torlavex.Tests
         {
             var home = Game.NewFolder("home");
             var run = Play("the view opens on \"then\"", home, "-selfTest", "-thenNowTest", "-thenNow", "on");
-            Passed(run, "the first arrival saved first.jpg and photo.json", "no view opens at the first arrival",
+            run.AssertPassed("the first arrival saved first.jpg and photo.json", "no view opens at the first arrival",
                 "the view opens after a later arrival's landing", "the view opens on \"then\"");
             Assert.True(File.Exists(Path.Combine(home, "unity3d", "Torlavex", "Torlavex", "then-now", "pacific-flight", "first.jpg")));
         }
@@ -94,7 +87,7 @@ namespace Torlavex.Tests
         public void The_backyard_tutorial_restarts_at_step_one_and_a_selected_start_hex_ends_the_step()
         {
             var run = Play("selecting the start hex ends step 1", null, "-site", "backyard", "-selfTest", "-tutorialPlayTest");
-            Passed(run, "Restart gives step 1", "Aunty's card shows in the tutorial world", "selecting the start hex ends step 1");
+            run.AssertPassed("Restart gives step 1", "Aunty's card shows in the tutorial world", "selecting the start hex ends step 1");
         }
     }
 
