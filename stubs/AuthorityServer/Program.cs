@@ -5,8 +5,9 @@
 //     dotnet run --project stubs/AuthorityServer -- --urls http://127.0.0.1:7781 [--data DIR]
 //
 // Routes answer at / and under /api/ (health, auth-config, session, settings, features, snapshot,
-// actions, offline, world-sync, world-sync/resume, dev/worlds, world/start-over, history/start, history, datafile, debug/reset,
-// debug/graphics-map, gameplay-configs, dev/errors, dev/perf, dev/load, dev/reports, feedback);
+// actions, offline, world-sync, world-sync/resume, dev/worlds, world/start-over, history/start,
+// history, datafile, debug/reset, debug/graphics-map, gameplay-configs, dev/errors, dev/perf,
+// dev/load, dev/reports, feedback);
 // every reply is a JSON object, errors too ({error, code}).
 // Development sign-in only: POST session hands out a 64-hex token, and the world routes answer
 // 401 to any other. One world per (namespace, site), seeded from the site's
