@@ -79,6 +79,8 @@ namespace Torlavex.Tests
             var (code, log) = Play("-site", "pacific-flight", "-startupServerTest", "-startupServerTestSaved", dead);
             Assert.Contains("StartupServerTest: the loading screen says:", log);
             Assert.Contains("Cannot reach the authority at " + dead, log);
+            // The failed screen of an unreachable server offers another server, and with it Retry (the screen logs its choice).
+            Assert.Contains("Server choice: Choose.", log);
             // The layout checks fail under the engine stand-in, which lays nothing out; the report ends the run.
             Assert.Contains(code == 0 ? "StartupServerTest: all steps passed" : "step(s) failed", log);
         }

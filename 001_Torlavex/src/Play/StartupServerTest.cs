@@ -115,7 +115,7 @@ namespace Torlavex.Play
             // fault wrapped in an AggregateException.
             if (asking.Result != null)
                 throw new AuthorityException(asking.Result
-                    + " (the startup server test asks the server at the start, as a phone does).", fatal: true);
+                    + " (the startup server test asks the server at the start, as a phone does).", fatal: true, problem: SiteProblem.Unreachable);
         }
 
         /// <summary>
