@@ -582,10 +582,10 @@ namespace Torlavex.Play
         }
         /// <summary>
         /// True only under Requested and with one of the listed test flags, a failure case, a pack
-        /// retry case or the server-away test.
+        /// retry case, the server-away test or the offline start test (it reads the globe's banner).
         /// </summary>
         public static bool StartsOnGlobe =>
-            Requested && (FailureCase != null || PackRetryCase != null || ServerAwayTestRequested
+            Requested && (FailureCase != null || PackRetryCase != null || ServerAwayTestRequested || OfflineStartTestRequested
                 || Torlavex.LaunchArguments.Has("-introCheckTest")
                 || Torlavex.LaunchArguments.Has("-tutorialsTest")
                 || Torlavex.LaunchArguments.Has("-tutorialReopenTest")
