@@ -31,6 +31,8 @@ namespace Torlavex.Play
         {
             var hud = bootstrap.Interface;
             var site = bootstrap.Site;
+            // Aunty's big card holds the guide's focus back while it is open; Next closes it as a player would.
+            yield return CloseTeachCard("come back");
             yield return WaitFor(() => hud.FocusHexesForTest.Count > 0, 10f);
             var cells = hud.FocusHexesForTest.Where(site.CellsByIndex.ContainsKey).Select(h => site.CellsByIndex[h]).ToList();
             Check(cells.Count > 0, $"the guide has focus hexes to come back to ({cells.Count})");
