@@ -149,7 +149,7 @@ static class Actions
 
         // Tutorials: world.training as Play/Tutorial.cs:448-503 reads it.
         ["tutorial.ack"] = (world, action, context, now) =>
-            Training(world) is JObject t && (int?)action["step"] == ((int?)t["step"] ?? 1) ? Set(t, "step", ((int?)t["step"] ?? 1) + 1) : "invalid-action",
+            Training(world) is JObject t && (int?)action["step"] == ((int?)t["step"] ?? 1) ? Stepped(t, ((int?)t["step"] ?? 1) + 1) : "invalid-action",
         ["tutorial.bonus"] = (world, action, context, now) =>
         {
             if (Training(world) is not JObject t || (string)action["lesson"] is not string lesson) return "invalid-action";
@@ -169,7 +169,7 @@ static class Actions
             : Set(world, "training", new JObject { ["tutorial"] = context.Site.tutorial.id, ["step"] = 1, ["startedAt"] = now }),
         ["debug.tutorial.step"] = (world, action, context, now) =>
             (int?)action["step"] is int step && step >= 1
-                ? Set(Training(world) ?? (JObject)(world["training"] = new JObject { ["tutorial"] = context.Site?.tutorial?.id }), "step", step)
+                ? Stepped(Training(world) ?? (JObject)(world["training"] = new JObject { ["tutorial"] = context.Site?.tutorial?.id }), step)
                 : "invalid-action",
 
         // Dev panel (../shared/gaps/authority.md §3.3.9).
@@ -295,6 +295,13 @@ static class Actions
     }
 
     static JObject Training(JObject world) => world["training"] as JObject;
+    // A training at its tutorial's last step, "won" (Tutorial.StepsOf), is won (training.won, as HudCoach's preview writes it).
+    static string Stepped(JObject training, int step)
+    {
+        training["step"] = step;
+        if (Tutorial.StepsOf((string)training["tutorial"]) is { } steps && step >= steps.Length) training["won"] = true;
+        return null;
+    }
 
     // Living and dead plant records, of one cell or every cell.
     static IEnumerable<JObject> Plants(JObject world, string cell) =>
