@@ -16,26 +16,10 @@ namespace Torlavex.Tests
     // The action types the world authority stand-in applies beside Prediction's (its Actions.cs and
     // Jobs.cs), one family a test, through the game's own WorldSession; each test has a world of
     // its own (its namespace) on one shared stand-in.
-    public sealed class AuthorityActionTests : IClassFixture<AuthorityTests.Server>, IDisposable
+    [Collection(Game.InProcess)]
+    public sealed class AuthorityActionTests : SessionTests, IClassFixture<AuthorityTests.Server>
     {
-        const string Site = "pacific-flight";
-        const string Centre = "8d5d101856ac43f", Grassy = "8d5d101856ac47f", Beside = "8d5d101856ac4bf";
-        readonly AuthorityTests.Server server;
-        readonly SiteData site = SiteData.LoadProject(Site);
-        WorldSession session;
-        string lastId;
-
-        public AuthorityActionTests(AuthorityTests.Server server)
-        {
-            this.server = server;
-            EngineLoop.Boot(null, typeof(WorldSession).Assembly);
-        }
-
-        public void Dispose()
-        {
-            session?.Dispose();
-            EngineLoop.Reset();
-        }
+        public AuthorityActionTests(AuthorityTests.Server server) : base(server.Url) { }
 
         [Fact]
         public void A_planting_walk_then_a_raze_end_in_the_world()
@@ -188,22 +172,6 @@ namespace Torlavex.Tests
         }
 
         // ---- through the session ----
-
-        void Open(string worldNamespace) => session = Sessions.Open(server.Url, Site, worldNamespace);
-
-
-        // Submits an action and runs frames until the authority has answered and the session holds
-        // the world of that answer.
-        (bool, string) Submit(JObject action)
-        {
-            (bool, string)? outcome = null;
-            var (id, refused) = session.Submit(action);
-            Assert.Null(refused);
-            lastId = id;
-            session.ActionResolved += (resolved, accepted, reason) => { if ((string)resolved["id"] == id) outcome = (accepted, reason); };
-            Until(() => outcome != null && (long)session.World["revision"] >= session.LastResultRevision);
-            return outcome.Value;
-        }
 
         // Submits an action the authority must accept; the action's id (a job's id).
         string Accept(JObject action)

@@ -24,6 +24,7 @@ namespace Torlavex.Tests
     // The world authority stand-in's replies and routes through the game's own client (AuthorityClient,
     // WorldSession) and the game's readers of those replies, against one stand-in process with its own
     // --data folder (the session opens as in AuthorityTests).
+    [Collection(Game.InProcess)]
     public sealed class AuthorityRoutesTests : IClassFixture<AuthorityTests.Server>, IDisposable
     {
         const string Site = "pacific-flight";

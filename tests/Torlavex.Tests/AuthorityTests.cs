@@ -19,6 +19,7 @@ namespace Torlavex.Tests
     // The game's own client (AuthorityClient, WorldSession) against the world authority stand-in,
     // started as a process on a free loopback port; the session opens as SiteBootstrap's
     // CreateSessionAndLoop opens it, and the stand-in judges actions with the game's rules.
+    [Collection(Game.InProcess)]
     public sealed class AuthorityTests : IClassFixture<AuthorityTests.Server>, IDisposable
     {
         const string Site = "pacific-flight";
@@ -83,10 +84,7 @@ namespace Torlavex.Tests
             {
                 ownsData = data == null;
                 Data = data ?? Directory.CreateTempSubdirectory("torlavex-authority-test-").FullName;
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                Url = $"http://{IPAddress.Loopback}:{((IPEndPoint)probe.LocalEndpoint).Port}";
-                probe.Stop();
+                Url = Game.FreeUrl();
                 string dll = typeof(Server).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "AuthorityServer").Value;
                 process = Process.Start(new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
                     { ArgumentList = { dll, "--urls", Url, "--data", Data }, UseShellExecute = false, RedirectStandardOutput = true });

@@ -19,6 +19,7 @@ namespace Torlavex.Tests
     // game's own self-test harness (-selfTest -<flag>) with injected wheel, mouse, keys and touches; each test reads
     // the checks that state the job's result, and its run ends once the last of them is logged. Then the feedback
     // outbox, which the Give feedback form sends through, in-process with the game's own client.
+    [Collection(Game.InProcess)]
     public sealed class ControlsMenusJobTests : IClassFixture<AuthorityTests.Server>
     {
         readonly AuthorityTests.Server server;
@@ -165,10 +166,7 @@ namespace Torlavex.Tests
         // A loopback port that nothing listens on.
         static string DeadServer()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var url = $"http://{IPAddress.Loopback}:{((IPEndPoint)probe.LocalEndpoint).Port}";
-            probe.Stop();
+            var url = Game.FreeUrl();
             return url;
         }
 

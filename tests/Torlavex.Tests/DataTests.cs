@@ -7,6 +7,7 @@ using Xunit;
 namespace Torlavex.Tests
 {
     // The data the start and the globe read, through the game's own readers.
+    [Collection(Game.InProcess)]
     public class DataTests
     {
         [Fact]

@@ -71,10 +71,7 @@ namespace Torlavex.Tests
         [Fact]
         public void ServerPickerTest_opens_the_picker_by_itself_when_the_launch_server_does_not_answer()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            string dead = $"http://{IPAddress.Loopback}:{((IPEndPoint)probe.LocalEndpoint).Port}";
-            probe.Stop();
+            string dead = Game.FreeUrl();
             // The walk goes on to clicks that the engine stand-in does not deliver (it lays nothing out): the
             // run is ended once the picker's first page has been checked.
             var run = Game.Play(new[] { "-authority", dead, "-site", "pacific-flight", "-serverPickerTest", "-serverPickerTestMode", "unreachable",

@@ -2,11 +2,10 @@ using Torlavex.World;
 using UnityEngine;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Torlavex.Tests
 {
     // The frame loop of the engine stand-in running the game's own behaviours, as a scene does.
+    [Collection(Game.InProcess)]
     public class FrameLoopTests
     {
         [Fact]

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using Xunit;
@@ -14,6 +16,10 @@ namespace Torlavex.Tests
     // player reads). The tests of the jobs read what the run printed, wrote and exited with.
     public sealed class Game
     {
+        /// <summary>The collection of the test classes that run the game's code in the test process (its frame loop and
+        /// caches are one per process), one class at a time; the classes that only run Player run beside them.</summary>
+        public const string InProcess = "in process";
+
         public static readonly string Player = typeof(Game).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "Player").Value;
 
         public readonly List<(double at, string line)> Lines = new();
@@ -55,6 +61,15 @@ namespace Torlavex.Tests
             game.WaitForExit();
             if (!stopped && clock.Elapsed.TotalSeconds < seconds) run.ExitCode = game.ExitCode;
             return run;
+        }
+
+        /// <summary>A loopback address on a free port of this machine: one nothing answers, or one for a server to take.</summary>
+        public static string FreeUrl()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            try { return $"http://{IPAddress.Loopback}:{((IPEndPoint)probe.LocalEndpoint).Port}"; }
+            finally { probe.Stop(); }
         }
 
         /// <summary>Runs the game's self-test harness until the check that starts with `last` is logged, passed or failed.</summary>

@@ -16,6 +16,7 @@ namespace Torlavex.Tests
     // brand button call, the row menu's Reset…); each test reads the checks that state the job's result. Each run
     // ends once its last check is logged; the checks of pointer picks and sizes, which the engine stand-in does not
     // compute, are not read. Then the tutorials gate the globe's Tutorials card follows, in-process.
+    [Collection(Game.InProcess)]
     public sealed class GlobeJobTests : IClassFixture<AuthorityTests.Server>
     {
         readonly AuthorityTests.Server server;

@@ -72,10 +72,7 @@ namespace Torlavex.Tests
         [Fact]
         public void StartupServerTest_fails_the_start_on_a_stored_server_that_does_not_answer_and_reports()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            string dead = $"http://{IPAddress.Loopback}:{((IPEndPoint)probe.LocalEndpoint).Port}";
-            probe.Stop();
+            string dead = Game.FreeUrl();
             var (code, log) = Play("-site", "pacific-flight", "-startupServerTest", "-startupServerTestSaved", dead);
             Assert.Contains("StartupServerTest: the loading screen says:", log);
             Assert.Contains("Cannot reach the authority at " + dead, log);

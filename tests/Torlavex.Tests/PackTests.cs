@@ -18,6 +18,7 @@ namespace Torlavex.Tests
     // The content packs of the shipped catalog (Torlavex/Generated/packs/catalog.json) fetched by the
     // game's own PackTravel and PackFetcher from the pack host of the authority stand-in, which
     // auth-config names.
+    [Collection(Game.InProcess)]
     public sealed class PackTests : IClassFixture<AuthorityTests.Server>, IDisposable
     {
         const string Site = "pacific-flight";

@@ -15,6 +15,7 @@ using Xunit;
 namespace Torlavex.Tests
 {
     // The resources the jobs read (Assets/Resources), each group through the game's own reader.
+    [Collection(Game.InProcess)]
     public class ResourceTests
     {
         // Decor/looks.json holds both readers' parts: the rules (Decor.Read) and the looks (DecorLooks).

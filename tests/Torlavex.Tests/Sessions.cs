@@ -26,11 +26,14 @@ namespace Torlavex.Tests
 
         // Submits an action and runs frames until the authority has answered and the session holds the world of
         // that answer; returns whether it was accepted and the rule's reason.
-        public static (bool, string) Submit(WorldSession session, JObject action)
+        public static (bool, string) Submit(WorldSession session, JObject action) => Submit(session, action, out _);
+
+        public static (bool, string) Submit(WorldSession session, JObject action, out string sent)
         {
             (bool, string)? outcome = null;
             var (id, refused) = session.Submit(action);
             Assert.Null(refused);
+            sent = id;
             session.ActionResolved += (resolved, accepted, reason) => { if ((string)resolved["id"] == id) outcome = (accepted, reason); };
             Until(() => outcome != null && (long)session.World["revision"] >= session.LastResultRevision);
             return outcome.Value;
@@ -58,5 +61,34 @@ namespace Torlavex.Tests
                 Thread.Sleep(5);
             }
         }
+    }
+
+    // A class of tests that each open a world of their own on the shared authority stand-in through the game's
+    // WorldSession, with the frame loop booted for them.
+    public abstract class SessionTests : IDisposable
+    {
+        protected const string Site = "pacific-flight";
+        protected const string Centre = "8d5d101856ac43f", Grassy = "8d5d101856ac47f", Beside = "8d5d101856ac4bf";
+        protected readonly string url;
+        protected readonly SiteData site = SiteData.LoadProject(Site);
+        protected WorldSession session;
+        // The id of the last action submitted (a job's id).
+        protected string lastId;
+
+        protected SessionTests(string url)
+        {
+            this.url = url;
+            EngineLoop.Boot(null, typeof(WorldSession).Assembly);
+        }
+
+        public void Dispose()
+        {
+            session?.Dispose();
+            EngineLoop.Reset();
+        }
+
+        protected void Open(string worldNamespace) => session = Sessions.Open(url, Site, worldNamespace);
+
+        protected (bool, string) Submit(JObject action) => Sessions.Submit(session, action, out lastId);
     }
 }

@@ -66,10 +66,7 @@ namespace Torlavex.Tests
         [Fact]
         public void A_start_whose_server_does_not_answer_opens_the_server_picker_which_closes_once_the_server_answers()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            string url = $"http://{IPAddress.Loopback}:{((IPEndPoint)probe.LocalEndpoint).Port}";
-            probe.Stop();
+            string url = Game.FreeUrl();
             Process late = null;
             try
             {
@@ -164,6 +161,7 @@ namespace Torlavex.Tests
     }
 
     // The rules the start-up and app-shell jobs rest on, run in this process.
+    [Collection(Game.InProcess)]
     public sealed class ShellRuleTests : IClassFixture<AuthorityTests.Server>
     {
         readonly AuthorityTests.Server server;
@@ -222,10 +220,7 @@ namespace Torlavex.Tests
                 var ready = ServerCheck.RunAsync(server.Url, CancellationToken.None);
                 Until(() => ready.IsCompleted);
                 Assert.Equal(ServerCheck.Outcome.Ready, ready.Result.Outcome);
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                string dead = $"http://{IPAddress.Loopback}:{((IPEndPoint)probe.LocalEndpoint).Port}";
-                probe.Stop();
+                string dead = Game.FreeUrl();
                 var gone = ServerCheck.RunAsync(dead, CancellationToken.None);
                 Until(() => gone.IsCompleted);
                 Assert.Equal(ServerCheck.Outcome.Unreachable, gone.Result.Outcome);

@@ -11,6 +11,7 @@ namespace Torlavex.Tests
 {
     // The sites' data (Generated/<site>, Generated/projects, globe.json, SiteOverrides), through the
     // game's own readers.
+    [Collection(Game.InProcess)]
     public class SiteDataTests
     {
         // A planted tree stands only where the site gives its species' crown (crownSpecies):

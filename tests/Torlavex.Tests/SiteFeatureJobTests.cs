@@ -95,25 +95,10 @@ namespace Torlavex.Tests
     // dialogs are pressed by pointer, their trees are not drawn): the plan map's flags, the starting map's offer,
     // the mission steps and the ribbons, judged by the authority stand-in with the game's rules, through the
     // game's own WorldSession; each test has a world of its own (its namespace) on the shared stand-in.
-    public sealed class SiteFeatureRuleTests : IClassFixture<AuthorityTests.Server>, IDisposable
+    [Collection(Game.InProcess)]
+    public sealed class SiteFeatureRuleTests : SessionTests, IClassFixture<AuthorityTests.Server>
     {
-        const string Site = "pacific-flight";
-        const string Centre = "8d5d101856ac43f", Beside = "8d5d101856ac4bf", Grassy = "8d5d101856ac47f";
-        readonly AuthorityTests.Server server;
-        readonly SiteData site = SiteData.LoadProject(Site);
-        WorldSession session;
-
-        public SiteFeatureRuleTests(AuthorityTests.Server server)
-        {
-            this.server = server;
-            EngineLoop.Boot(null, typeof(WorldSession).Assembly);
-        }
-
-        public void Dispose()
-        {
-            session?.Dispose();
-            EngineLoop.Reset();
-        }
+        public SiteFeatureRuleTests(AuthorityTests.Server server) : base(server.Url) { }
 
         [Fact]
         public void Plan_map_flags_are_placed_moved_refused_on_a_taken_or_unknown_hex_and_taken_down()
@@ -183,9 +168,6 @@ namespace Torlavex.Tests
             Assert.Equal(4, SiteRules.MissionStep(session.World, site));
         }
 
-        void Open(string worldNamespace) => session = Sessions.Open(server.Url, Site, worldNamespace);
-
-        (bool, string) Submit(JObject action) => Sessions.Submit(session, action);
 
         // The dialog's own rule (Hud.TickStartMapChoice) over what the session holds.
         bool Offered() => Hud.StartMapChoiceOpen(session.StartMapOpen, session.Generation, session.EditRevision, session.World["startMap"] != null);

@@ -12,6 +12,7 @@ namespace Torlavex.Tests
     // with the game's own self-test harness (-selfTest -<flag>), which presses the job's keys and buttons; each test
     // asserts the checks that state the job's result in the world the authority sent back. A run stops at the
     // job's last result check; each flag gets a world of its own (-world), and a run two jobs share is played once.
+    [Collection(Game.InProcess)]
     public sealed class SitePlayJobTests : IClassFixture<SitePlayJobTests.Runs>
     {
         readonly Runs runs;
@@ -110,25 +111,10 @@ namespace Torlavex.Tests
     // The rules the site jobs rest on, as the game's own WorldSession sends the jobs' actions to the authority
     // stand-in (which judges them with the game's Prediction): what a raze gives, what a fence, a move and the tend
     // tools take, and the reason a refusal brings back. Each test has a world of its own on one shared stand-in.
-    public sealed class SitePlayRuleTests : IClassFixture<AuthorityTests.Server>, IDisposable
+    [Collection(Game.InProcess)]
+    public sealed class SitePlayRuleTests : SessionTests, IClassFixture<AuthorityTests.Server>
     {
-        const string Site = "pacific-flight";
-        const string Centre = "8d5d101856ac43f", Grassy = "8d5d101856ac47f", Beside = "8d5d101856ac4bf";
-        readonly string url;
-        readonly Torlavex.World.SiteData site = Torlavex.World.SiteData.LoadProject(Site);
-        Torlavex.Net.WorldSession session;
-
-        public SitePlayRuleTests(AuthorityTests.Server server)
-        {
-            url = server.Url;
-            UnityEngine.EngineLoop.Boot(null, typeof(Torlavex.Net.WorldSession).Assembly);
-        }
-
-        public void Dispose()
-        {
-            session?.Dispose();
-            UnityEngine.EngineLoop.Reset();
-        }
+        public SitePlayRuleTests(AuthorityTests.Server server) : base(server.Url) { }
 
         [Fact]
         public void A_fence_line_waits_for_wood_and_a_razed_mapped_tree_gives_the_wood_it_costs()
@@ -224,9 +210,6 @@ namespace Torlavex.Tests
 
         // ---- through the session ----
 
-        void Open(string worldNamespace) => session = Sessions.Open(url, Site, worldNamespace);
-
-        (bool, string) Submit(JObject action) => Sessions.Submit(session, action);
 
 
 
@@ -253,7 +236,6 @@ namespace Torlavex.Tests
         /// <summary>Gives a world the wood its fences take, as a player gets it: every tree the site maps, razed.</summary>
         public static void RazeMappedTrees(string url, string worldNamespace)
         {
-            UnityEngine.EngineLoop.Boot(null, typeof(Torlavex.Net.WorldSession).Assembly);
             var rules = new SitePlayRuleTests(url);
             try
             {
@@ -267,7 +249,7 @@ namespace Torlavex.Tests
             finally { rules.Dispose(); }
         }
 
-        SitePlayRuleTests(string url) => this.url = url;
+        SitePlayRuleTests(string url) : base(url) { }
 
         // A tree the site maps, standing in the seeded world: its hex and id.
         (string cell, string id) MappedTree() => MappedTrees().First();

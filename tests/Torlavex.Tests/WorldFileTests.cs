@@ -6,6 +6,7 @@ using Xunit;
 namespace Torlavex.Tests
 {
     // The world file: the text form the game saves and sends its world in.
+    [Collection(Game.InProcess)]
     public class WorldFileTests
     {
         static JObject SampleWorld() => JObject.Parse(@"{
