@@ -220,13 +220,36 @@ static class Actions
             goats.Add(new JObject { ["id"] = "goat-" + Next(goats, "goat-"), ["currentIndex"] = entrance.index, ["nextIndex"] = null });
             return null;
         },
-        // {count} cows packed on the site's start cell, for a site with a herd (001 Play/PlayerSelfTest.151.cs:158-165).
+        // {count} cows packed round the site's start cell, for a site with a herd (001 Play/PlayerSelfTest.151.cs:158-165):
+        // one on each point of a 3.5 m lattice nearest the cell's centre, each but the middle one walking 8 m
+        // straight out, in the polyline motion the client draws (Live/GoatMotion.cs SampleAt/Position, read by
+        // Live/Herd.cs). The client holds no rule for where a herd walks, so this plain walk is the stand-in's own.
         ["debug.cows.gather"] = (world, action, context, now) =>
         {
             if (world["cows"] is not JArray cows || (int?)action["count"] is not int count || count < 1) return "invalid-action";
-            foreach (var cow in cows.OfType<JObject>()) { cow["currentIndex"] = context.Site.startCell; cow["nextIndex"] = null; }
-            while (cows.Count < count)
-                cows.Add(new JObject { ["id"] = "cow-" + Next(cows, "cow-"), ["currentIndex"] = context.Site.startCell, ["nextIndex"] = null });
+            while (cows.Count < count) cows.Add(new JObject { ["id"] = "cow-" + Next(cows, "cow-") });
+            const double Spacing = 3.5, Walk = 8, Speed = 0.5;
+            var centre = context.Site.CellsByIndex[context.Site.startCell];
+            var spots = (from q in Enumerable.Range(-8, 17) from r in Enumerable.Range(-8, 17)
+                         select (x: Spacing * (q + r / 2d), z: Spacing * r * Math.Sqrt(3) / 2))
+                .OrderBy(spot => spot.x * spot.x + spot.z * spot.z).ThenBy(spot => Math.Atan2(spot.z, spot.x)).ToList();
+            string Nearest(double x, double z) => context.Site.cells.OrderBy(cell => (cell.x - x) * (cell.x - x) + (cell.z - z) * (cell.z - z)).First().index;
+            foreach (var (cow, (x, z)) in cows.OfType<JObject>().Zip(spots))
+            {
+                double away = Math.Sqrt(x * x + z * z), fx = centre.x + x, fz = centre.z + z;
+                double tx = away > 0 ? fx + x / away * Walk : fx, tz = away > 0 ? fz + z / away * Walk : fz;
+                cow["currentIndex"] = Nearest(fx, fz);
+                cow["nextIndex"] = null;
+                cow["point"] = new JArray(fx, fz);
+                cow.Remove("motion");
+                if (away > 0)
+                    cow["motion"] = new JObject
+                    {
+                        ["id"] = cow["id"] + "-gather-" + now, ["path"] = new JArray(Nearest(fx, fz), Nearest(tx, tz)),
+                        ["departedAt"] = now, ["arrivalTimes"] = new JArray(now + (long)(Walk / Speed * 1000)),
+                        ["points"] = new JArray(new JArray(fx, fz), new JArray(tx, tz)), ["distances"] = new JArray(Walk),
+                    };
+            }
             return null;
         },
         // {item, amount} flowers into the store, by Decor.AddStock (Play/Decor.3.cs:390; read Decor.Stock).

@@ -572,8 +572,10 @@ public sealed partial class SiteController : MonoBehaviour, ISiteSource, IHexPic
                     else { CollectCells(plan.Targets); Answered(); }
                     break;
                 }
-                // Shoo clears the selection afterwards when an animal is selected.
-                Execute(plan);
+                // Shoo goes out through Shoo (the view expects the pests to flee, the shot fires) and
+                // clears the selection afterwards when an animal is selected.
+                if (verb == Verb.Shoo) Shoo(plan.Intents.SelectMany(intent => intent["ids"].Select(id => (string)id)));
+                else Execute(plan);
                 if (verb == Verb.Shoo && SelectedAnimal != null) ClearSelection();
                 break;
         }
