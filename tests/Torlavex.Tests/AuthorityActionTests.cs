@@ -173,9 +173,6 @@ namespace Torlavex.Tests
         public void A_planted_plant_makes_seeds_as_time_passes_and_a_collect_job_fills_the_seed_bank()
         {
             Open("test/ecology");
-            // God Mode (the Dev panel's): pili rides in no pouch slot of the seeded bank, so outside it a collect
-            // of pili answers pouch-full (SiteRules.PouchRoom).
-            Accept(new JObject { ["type"] = "progression.god", ["on"] = true });
             Accept(new JObject { ["type"] = "plant", ["cell"] = Centre, ["species"] = "pili", ["placement"] = "random" });
             // Two stages on (Dev › Grow), to the stage that bears seeds; then the ecology fills it as time passes.
             Accept(new JObject { ["type"] = "debug.grow", ["cell"] = Centre });
@@ -219,5 +216,20 @@ namespace Torlavex.Tests
         JObject Job(string id) => (session.World["jobs"] as JArray)?.OfType<JObject>().FirstOrDefault(job => (string)job["id"] == id);
         JObject[] Covers(string cell) => (session.World["cells"]?[cell]?["plants"]?["groundCovers"] as JArray)?.OfType<JObject>().ToArray() ?? Array.Empty<JObject>();
         static string Breed() => DogAdoption.Load().Breeds.FirstOrDefault()?.Id ?? "poi";
+
+        [Fact]
+        public void A_shoo_sends_the_cows_of_a_hex_off_the_land_and_leaves_the_rest_of_the_herd()
+        {
+            session = Sessions.Open(server.Url, "ohia-lani", "test/shoo");
+            var herd = ((JArray)session.World["cows"]).OfType<JObject>().ToList();
+            // The cows of one hex, as H's plan finds them (Live/Herd.cs InCell: each cow's hex at server time).
+            string hex = Torlavex.Live.GoatMotion.CurrentHex(herd[0], session.ServerNowMs);
+            var here = herd.Where(cow => Torlavex.Live.GoatMotion.CurrentHex(cow, session.ServerNowMs) == hex).Select(cow => (string)cow["id"]).ToList();
+            Assert.True(herd.Count > here.Count, "the paddock holds cows in other hexes");
+            Accept(new JObject { ["type"] = "shoo", ["ids"] = new JArray(here) });
+            var left = ((JArray)session.World["cows"]).Select(cow => (string)cow["id"]).ToList();
+            Assert.Empty(left.Intersect(here));
+            Assert.Equal(herd.Count - here.Count, left.Count);
+        }
     }
 }
