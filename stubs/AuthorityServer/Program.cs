@@ -827,7 +827,7 @@ static string FindAssets()
 // plant ids from 1, empty fences, the site's mapped canopies as pre-existing trees, goats at the
 // entrances the game's own rule offers where the site has goats, a cow on each cell of its cow
 // paddock where it has one, a version-2 seed bank whose
-// pouch holds the site's starter species and the rest carried, ten dry seeds of each, the
+// pouch holds the site's starter species (else its first, the rest carried), ten dry seeds of each, the
 // game's own calendar, the tutorial's training where the site has one, no dogs and no jobs, and
 // the progression record with the world's "gameplay" profile that follows it (Gameplay.cs).
 static class Seed
@@ -842,12 +842,14 @@ static class Seed
         var species = (site.species ?? new List<SiteData.SpeciesEntry>()).Where(entry => entry.id != null)
             .OrderBy(entry => entry.isGroundCover).ToList();
         // The pouch holds the site's starter species (SiteData.starterSpeciesIds, which only a server
-        // reads), else its first species; the slots left stay empty, so a collect has room for a species
-        // the pouch does not hold yet (SiteRules.PouchRoom).
+        // reads) and nothing else is carried: a species new to the pouch holds only the seeds given it
+        // (001 Play/PlayerSelfTest.234.cs:255); the slots left stay empty, so a collect has room for a
+        // species the pouch does not hold yet (SiteRules.PouchRoom). A site naming none starts with its
+        // first species in the pouch and the rest carried.
         var starters = (site.starterSpeciesIds ?? species.Select(entry => entry.id).ToList())
             .Where(id => species.Any(entry => entry.id == id)).Take(PouchSlots).ToList();
         var pouch = new JArray(starters.Select((id, n) => new JObject { ["id"] = "slot-" + (n + 1), ["species"] = id, ["fresh"] = 0, ["dry"] = Seeds }));
-        var carried = new JArray(species.Where(entry => !starters.Contains(entry.id))
+        var carried = new JArray(species.Where(entry => site.starterSpeciesIds == null && !starters.Contains(entry.id))
             .Select(entry => new JObject { ["species"] = entry.id, ["fresh"] = 0, ["dry"] = Seeds }));
         while (pouch.Count < PouchSlots)
             pouch.Add(new JObject { ["id"] = "slot-" + (pouch.Count + 1), ["species"] = null, ["fresh"] = 0, ["dry"] = 0 });
