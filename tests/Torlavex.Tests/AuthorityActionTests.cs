@@ -168,6 +168,21 @@ namespace Torlavex.Tests
             Until(() => SiteRules.SeedCount((JObject)session.World["seedBank"], "pili", 0, 0) > seeds);
         }
 
+        [Fact]
+        public void A_shoo_sends_the_cows_of_a_hex_off_the_land_and_leaves_the_rest_of_the_herd()
+        {
+            session = Sessions.Open(url, "ohia-lani", "test/shoo");
+            var herd = ((JArray)session.World["cows"]).OfType<JObject>().ToList();
+            // The cows of one hex, as H's plan finds them (Live/Herd.cs InCell: each cow's hex at server time).
+            string hex = Torlavex.Live.GoatMotion.CurrentHex(herd[0], session.ServerNowMs);
+            var here = herd.Where(cow => Torlavex.Live.GoatMotion.CurrentHex(cow, session.ServerNowMs) == hex).Select(cow => (string)cow["id"]).ToList();
+            Assert.True(herd.Count > here.Count, "the paddock holds cows in other hexes");
+            Accept(new JObject { ["type"] = "shoo", ["ids"] = new JArray(here) });
+            var left = ((JArray)session.World["cows"]).Select(cow => (string)cow["id"]).ToList();
+            Assert.Empty(left.Intersect(here));
+            Assert.Equal(herd.Count - here.Count, left.Count);
+        }
+
         // ---- through the session ----
 
         // Submits an action the authority must accept; the action's id (a job's id).
@@ -185,19 +200,5 @@ namespace Torlavex.Tests
         JObject[] Covers(string cell) => (session.World["cells"]?[cell]?["plants"]?["groundCovers"] as JArray)?.OfType<JObject>().ToArray() ?? Array.Empty<JObject>();
         static string Breed() => DogAdoption.Load().Breeds.FirstOrDefault()?.Id ?? "poi";
 
-        [Fact]
-        public void A_shoo_sends_the_cows_of_a_hex_off_the_land_and_leaves_the_rest_of_the_herd()
-        {
-            session = Sessions.Open(server.Url, "ohia-lani", "test/shoo");
-            var herd = ((JArray)session.World["cows"]).OfType<JObject>().ToList();
-            // The cows of one hex, as H's plan finds them (Live/Herd.cs InCell: each cow's hex at server time).
-            string hex = Torlavex.Live.GoatMotion.CurrentHex(herd[0], session.ServerNowMs);
-            var here = herd.Where(cow => Torlavex.Live.GoatMotion.CurrentHex(cow, session.ServerNowMs) == hex).Select(cow => (string)cow["id"]).ToList();
-            Assert.True(herd.Count > here.Count, "the paddock holds cows in other hexes");
-            Accept(new JObject { ["type"] = "shoo", ["ids"] = new JArray(here) });
-            var left = ((JArray)session.World["cows"]).Select(cow => (string)cow["id"]).ToList();
-            Assert.Empty(left.Intersect(here));
-            Assert.Equal(herd.Count - here.Count, left.Count);
-        }
     }
 }
