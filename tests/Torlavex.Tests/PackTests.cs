@@ -60,7 +60,8 @@ namespace Torlavex.Tests
             PackTravel.WorldArrived(Site, session.World);
             Until(() => travel.Done);
             Assert.Null(travel.Error);
-            var species = SiteData.LoadProject(Site).species.Select(s => "species-" + s.id).ToList();
+            // The species the world names: its plants and its seed bank.
+            var species = PackNeeds.FromWorld(session.World).Keys.Select(id => "species-" + id).ToList();
             Assert.NotEmpty(species);
             foreach (var name in species.Prepend("project-" + Site))
             {
