@@ -77,6 +77,15 @@ namespace Torlavex.Tests
                 "after Lani's adoption the button says \"2/6\"", "the world holds Koa (dog-1) and Lani (dog-2)");
         }
 
+        // Job 27: a fence run built with F across four hexes, boxed with a drag and deleted with Del in one delete job.
+        [Fact]
+        public void Delete_Del_on_a_boxed_fence_run_takes_every_post_out_of_the_authoritys_world()
+        {
+            var run = runs.Play("fenceDeleteTest", "mass delete: the run's posts are gone", wood: true);
+            System.IO.File.WriteAllText("/tmp/hx-fd.log", run.Log);
+            Passed(run, "mass delete: the fence run stands", "mass delete: one delete job takes the run's", "mass delete: the run's posts are gone");
+        }
+
         static void Passed(Game run, params string[] checks)
         {
             foreach (var check in checks)

@@ -270,7 +270,18 @@ namespace Torlavex.Play
             var run = area == null ? null : OpenPath(area, 4, new HashSet<string>());
             Check(run != null, "mass delete: four open hexes in a row for a fence run");
             if (run == null) yield break;
-            yield return OrchardFence(run, "the mass delete's fence run");
+            if (touch) yield return OrchardFence(run, "the mass delete's fence run");
+            else
+            {
+                // With the keys: F starts the fence line at the run's first hex, a click on each next hex builds the line
+                // to it, F again ends it.
+                yield return FramePatch(run.Select(id => cells[id]).ToList());
+                controller.ApplySelection(new List<string> { run[0] }, SiteController.SelectOp.Replace, true);
+                yield return Press(Key.F);
+                foreach (var id in run.Skip(1)) yield return FenceLegPress(cells[id], "the mass delete's fence run at " + id);
+                yield return Press(Key.F);
+                yield return WaitFor(() => run.All(controller.IsPost), 15f);
+            }
             var posts = run.Where(controller.IsPost).ToList();
             Check(posts.Count >= 2, $"mass delete: the fence run stands ({posts.Count} posts on {run.Count} hexes)");
             if (posts.Count < 2) yield break;
@@ -289,7 +300,8 @@ namespace Torlavex.Play
             yield return Frames(5);
 
             var before = new HashSet<JobHandle>(controller.Jobs.Handles);
-            yield return Act(ToolButton(Verb.Delete), "Delete, on the boxed run", true);
+            if (touch) yield return Act(ToolButton(Verb.Delete), "Delete, on the boxed run", true);
+            else yield return Press(Key.Delete);
             yield return Frames(3);
             JobHandle job = controller.Jobs.Handles.FirstOrDefault(h => !before.Contains(h) && h.Verb == JobVerb.Delete);
             Check(job != null && job.Total >= posts.Count,
