@@ -82,7 +82,6 @@ namespace Torlavex.Tests
         public void Delete_Del_on_a_boxed_fence_run_takes_every_post_out_of_the_authoritys_world()
         {
             var run = runs.Play("fenceDeleteTest", "mass delete: the run's posts are gone", wood: true);
-            System.IO.File.WriteAllText("/tmp/hx-fd.log", run.Log);
             Passed(run, "mass delete: the fence run stands", "mass delete: one delete job takes the run's", "mass delete: the run's posts are gone");
         }
 
