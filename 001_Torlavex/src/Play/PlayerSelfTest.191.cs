@@ -143,7 +143,7 @@ namespace Torlavex.Play
             yield return WaitFor(() => PlantVisualAt(cell) != null, 10f);
 
             // Eligibility: the player's own planting waits for no glint.
-            string planted = PlantIdAt(cell);
+            string planted = PlantVisualAt(cell) != null ? PlantIdAt(cell) : null;
             Check(planted != null, $"the planting has a visual ({species})");
             if (planted == null) yield break;
             // The player's planting must have been seen and marked unqualified; the message says

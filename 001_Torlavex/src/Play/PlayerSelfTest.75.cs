@@ -370,11 +370,11 @@ namespace Torlavex.Play
         // A -touchLayout launch runs the tutorials on a touchscreen at the phone's or the
         // tablet's width, or a declared phone profile's; any other batch launch at the
         // desktop's design width.
-        private IEnumerator TouchLayoutForTutorials()
+        private IEnumerator TouchLayoutForTutorials(string fallback = null)
         {
-            // Without -touchLayout the run stays on desktop, and BatchDesktopScale decides whether
-            // to rescale.
-            string explicitLayout = LaunchArguments.Value("-touchLayout");
+            // Without -touchLayout (or a fallback layout) the run stays on desktop, and
+            // BatchDesktopScale decides whether to rescale.
+            string explicitLayout = LaunchArguments.Value("-touchLayout") ?? fallback;
             if (explicitLayout == null) { yield return BatchDesktopScale(); yield break; }
             // Both flags are set before any waiting, so TutorialsPanelScale at the end applies the
             // scale.

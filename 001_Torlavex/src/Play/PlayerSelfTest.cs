@@ -1577,8 +1577,10 @@ namespace Torlavex.Play
         IEnumerator TouchTest()
         {
             playTouch = true;
-            yield return TouchLayoutForTutorials();
-            // The taps need a touchscreen even when no -touchLayout brought one.
+            // The touch controls are on the touch frame: the phone's, unless -touchLayout names another
+            // (the slow-frame taps reach hexes alone and keep the frame the run has).
+            yield return TouchLayoutForTutorials(LaunchArguments.Has("-touchSlowFrameTest") ? null : "phone");
+            // The taps need a touchscreen even when no touch layout brought one.
             if (touchscreen == null) { touchscreen = InputSystem.AddDevice<Touchscreen>(); touchscreen.MakeCurrent(); }
             bool tablet = InterfaceLayout.Tablet;
             if (LaunchArguments.Has("-touchFenceCostTest")) yield return FenceCostTest();
