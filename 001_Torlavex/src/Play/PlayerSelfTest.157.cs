@@ -47,7 +47,7 @@ namespace Torlavex.Play
             if (bootstrap.Interface == null || bootstrap.View?.World == null) yield break;
             yield return BatchDesktopScale();
 
-            var controller = bootstrap.Controller;
+            controller = bootstrap.Controller;
             SiteData site = bootstrap.Site;
             var decor = bootstrap.View.Decor;
             Camera cam = bootstrap.CameraController.GetComponent<Camera>();

@@ -180,7 +180,7 @@ namespace Torlavex.Play
             }
 
             var hud = bootstrap.Interface;
-            var controller = bootstrap.Controller;
+            controller = bootstrap.Controller;
             var site = bootstrap.Site;
             var world = bootstrap.View;
             // The animals stay frozen until the end. Every later exit unfreezes them first.

@@ -147,7 +147,7 @@ namespace Torlavex.Play
             mouse.MakeCurrent();
             keyboard.MakeCurrent();
             var hud = bootstrap.Interface;
-            var control = bootstrap.Controller;
+            var control = controller = bootstrap.Controller;
             var site = bootstrap.Site;
             var view = bootstrap.View;
             var camera = bootstrap.CameraController.GetComponent<Camera>();
