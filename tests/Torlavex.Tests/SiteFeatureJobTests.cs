@@ -89,6 +89,14 @@ namespace Torlavex.Tests
             var run = Play("selecting the start hex ends step 1", null, "-site", "backyard", "-selfTest", "-tutorialPlayTest");
             run.AssertPassed("Restart gives step 1", "Aunty's card shows in the tutorial world", "selecting the start hex ends step 1");
         }
+
+        // Pots (Decorate): a catalogue pot placed in a hex, then a flower hosted on the pot's first spot, both kept by the authority.
+        [Fact]
+        public void Decorate_sets_a_flower_in_a_pot_that_the_authority_keeps()
+        {
+            var run = Play("the authority holds pua-kala in the terracotta-pot", null, "-site", "pacific-flight", "-selfTest", "-flowerPotsTest");
+            run.AssertPassed("the catalog's pots (terracotta-pot, low-bowl-pot, small-pot)", "the authority holds pua-kala in the terracotta-pot (no refusal)");
+        }
     }
 
     // The rules under the site's features that a player run does not reach under the engine stand-in (their
