@@ -314,7 +314,8 @@ namespace Torlavex.Play
             var boxes = new LightBoxScope { scope = suite, prefix = prefix };
             var keys = new KeyScope { owner = this, controller = controller, hud = hud, view = view };
 
-            // A light is chosen, so the page opens on its first box.
+            // Decorate on (what O does), and a light chosen, so the page opens on its first box.
+            controller.SetDecorMode(true);
             controller.ChooseDecor("solar-spotlight", -1);
             yield return OpenDecorLights();
             hud.ForceRefresh();
