@@ -95,8 +95,6 @@ namespace Torlavex.Play
             // Freezing the animals stops anything moving on the field between the screenshots and
             // the pointer checks.
             yield return SetAnimalsFrozen(true, "decor height");
-            // Decorate on, as O turns it on: the bar with Height shows.
-            controller.SetDecorMode(true);
             yield return Frames(30);
             // Maps pointer travel to tilt degrees so that 0.35 of the screen height spans
             // WatchSeconds degrees; tiltSpan below turns this back into pixels, and always comes
