@@ -97,6 +97,15 @@ namespace Torlavex.Tests
             var run = Play("the authority holds pua-kala in the terracotta-pot", null, "-site", "pacific-flight", "-selfTest", "-flowerPotsTest");
             run.AssertPassed("the catalog's pots (terracotta-pot, low-bowl-pot, small-pot)", "the authority holds pua-kala in the terracotta-pot (no refusal)");
         }
+
+        // Rest (Decorate): a bench placed by click on a gentle slope rests on its underside (stand.restCm), tilted as the ground asks.
+        [Fact]
+        public void Decorate_rests_a_bench_on_a_gentle_slope_tilted_as_its_ground_asks()
+        {
+            var run = Play("the bench on the gentle slope: it tilts as its ground asks", null, "-site", "pacific-flight", "-selfTest", "-decorRestTest");
+            run.AssertPassed("the bench on the gentle slope: one click places it", "the bench on the gentle slope: it touches the surface",
+                "the bench on the gentle slope: it tilts as its ground asks");
+        }
     }
 
     // The rules under the site's features that a player run does not reach under the engine stand-in (their
