@@ -183,6 +183,23 @@ namespace Torlavex.Tests
             Assert.Equal(herd.Count - here.Count, left.Count);
         }
 
+        // Job: flower supply. A pua kala in a pot has nothing to collect in its first season and gives one seed in the
+        // next year's bloom (Decor.Collect on the authority's world; the catalog names its bloom season).
+        [Fact]
+        public void A_potted_pua_kala_gives_a_seed_in_a_later_bloom_season()
+        {
+            Open("test/flower-supply");
+            Accept(new JObject { ["type"] = "decor.place", ["cell"] = Centre, ["item"] = "terracotta-pot", ["palette"] = 0, ["x"] = 0, ["z"] = 0, ["yaw"] = 0 });
+            long pot = (long)Decor.Items(WorldCells.Hex(session.World, Centre)).Single()["n"];
+            Accept(new JObject { ["type"] = "decor.place", ["cell"] = Centre, ["item"] = "pua-kala", ["palette"] = 0, ["yaw"] = 200, ["host"] = pot, ["spot"] = 0 });
+            var hex = WorldCells.Hex(session.World, Centre);
+            var flower = Decor.Items(hex).Single(item => (string)item["item"] == "pua-kala");
+            long planted = (long)flower["plantedAt"];
+            (string, long) CollectAt(long t) => Decor.Collect(hex, Centre, flower["n"], t, () => 0, Site, Decor.Lives(session.World, Centre));
+            Assert.Equal(("decor-nothing-to-collect", 0L), CollectAt(planted));
+            Assert.Equal(((string)null, 1L), CollectAt(planted + Decor.LifeYearMs));
+        }
+
         // ---- through the session ----
 
         // Submits an action the authority must accept; the action's id (a job's id).
