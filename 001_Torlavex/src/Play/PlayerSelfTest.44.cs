@@ -151,17 +151,22 @@ namespace Torlavex.Play
                 var walls = parts.Obstacles.Where(o => !ReferenceEquals(o.Ring, parts.Floor)).Select(o => o.Ring).ToList();
                 var centre = new Vector2(parts.Floor.Average(p => p.x), parts.Floor.Average(p => p.y));
                 Vector2? start = null;
+                var goal = centre;
+                // Lines through the centre and beside it, a quarter metre apart: a post may stand on the centre line.
                 for (int k = 0; k < 16 && start == null; k++)
-                {
-                    var from = centre + new Vector2(Mathf.Sin(k * Mathf.PI / 8f), Mathf.Cos(k * Mathf.PI / 8f)) * 4f;
-                    if (Enumerable.Range(0, 41).All(step => walls.All(w => WalkInGap(w, Vector2.Lerp(from, centre, step / 40f)) > 0.3f)))
-                        start = from;
-                }
+                    for (int side = 0; side < 9 && start == null; side++)
+                    {
+                        var along = new Vector2(Mathf.Sin(k * Mathf.PI / 8f), Mathf.Cos(k * Mathf.PI / 8f));
+                        var to = centre + new Vector2(along.y, -along.x) * ((side + 1) / 2 * (side % 2 == 0 ? 0.25f : -0.25f));
+                        var from = to + along * 4f;
+                        if (Enumerable.Range(0, 41).All(step => walls.All(w => WalkInGap(w, Vector2.Lerp(from, to, step / 40f)) > 0.3f)))
+                            (start, goal) = (from, to);
+                    }
                 Check(start.HasValue, $"walk-in: the {id} has an open side ({walls.Count} walls)");
                 if (!start.HasValue) continue;
                 Func<float, float, float> standY = camera.StandY ?? bootstrap.GroundY;
                 var s0 = start.Value;
-                camera.Frame(SiteFrame.ToUnity(s0.x, standY(s0.x, s0.y), s0.y), 3f, 0.05f, WalkInYaw(centre - s0));
+                camera.Frame(SiteFrame.ToUnity(s0.x, standY(s0.x, s0.y), s0.y), 3f, 0.05f, WalkInYaw(goal - s0));
                 yield return Frames(6);
                 InputSystem.QueueStateEvent(keyboard, new UnityEngine.InputSystem.LowLevel.KeyboardState(Key.W));
                 var inside = false;
