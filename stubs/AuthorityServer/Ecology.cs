@@ -98,7 +98,8 @@ static class Ecology
         {
             ["v"] = WorldAnchors.Version, ["t"] = t, ["age"] = age, ["growth"] = growth,
             ["rate"] = ((double?)plant["growthSixteenths"] ?? Sixteenths) / Sixteenths,
-            ["ageCap"] = (stageCap - 1) * WorldAnchors.StageSeconds,
+            // A stage set past the cap (debug.grow) is kept, not pulled back to the cap.
+            ["ageCap"] = Math.Max((stageCap - 1) * WorldAnchors.StageSeconds, age),
             ["seeds"] = seeds, ["p"] = progress,
             ["cap"] = growth >= SeedStage ? Cap : 0, ["sps"] = SecondsPerSeed,
         };
