@@ -37,6 +37,8 @@ namespace Torlavex.Play
             if (flowers.Length == 0 || soil4 == null || soil3 == null || host == null || bare == null) yield break;
             yield return SetAnimalsFrozen(true, "ground flowers");
             yield return StockFlowers(bootstrap.Controller);
+            // The sun step plants a koa to mount its orchid on; the seeded pouch holds only the site's starters.
+            bootstrap.Controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = "acacia-koa", ["amount"] = 1 });
             Func<IEnumerator> settled = () => Settle(15f);
             if (int.TryParse(LaunchArguments.Value("-groundFlowerCost"), out var count))
                 yield return GroundFlowerCost(count, flowers, soil4, settled);
@@ -44,7 +46,8 @@ namespace Torlavex.Play
             {
                 yield return GroundFlowerLevelColour(flowers, soil4, settled);
                 yield return GroundFlowerSun(flowers, soil4, soil3, host, settled);
-                yield return GroundFlowerWilt(flowers, bare, settled, DecorOn, c => c.soil);
+                // The wilt step reads each record's number as idx; records carry it as n (Decor NewItem).
+                yield return GroundFlowerWilt(flowers, bare, settled, c => DecorOn(c).Select(j => new JObject(j) { ["idx"] = j["n"] }).ToArray(), c => c.soil);
             }
             yield return SetAnimalsFrozen(false, "ground flowers");
         }
