@@ -81,9 +81,9 @@ namespace Torlavex.Live
             long at;
             switch (item.State)
             {
-                // Only these living states follow the life clock; any other state gets no life
-                // edge, and an item without Life gets none either.
-                case "growing": case "bloom": case "superBloom": case "green": case "regrowing":
+                // These states follow the life clock (a wilting one to its fade, a fading one to
+                // gone); any other state gets no life edge, and an item without Life gets none either.
+                case "growing": case "bloom": case "superBloom": case "green": case "regrowing": case "wilting": case "fading":
                     at = item.Life is { } life ? Play.Decor.NextLifeEdge(life, from) : long.MaxValue; break;
                 default: at = long.MaxValue; break;
             }
