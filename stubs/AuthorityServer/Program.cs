@@ -882,8 +882,8 @@ static class Seed
         // The pouch holds the site's starter species (SiteData.starterSpeciesIds, which only a server
         // reads) and nothing else is carried: a species new to the pouch holds only the seeds given it
         // (001 Play/PlayerSelfTest.234.cs:255); the slots left stay empty, so a collect has room for a
-        // species the pouch does not hold yet (SiteRules.PouchRoom). A site naming none starts with its
-        // first species in the pouch and the rest carried.
+        // species the pouch does not hold yet (SiteRules.PouchRoom). A site naming none fills the pouch with
+        // its first species and carries the rest.
         var starters = (site.starterSpeciesIds ?? species.Select(entry => entry.id).ToList())
             .Where(id => species.Any(entry => entry.id == id)).Take(PouchSlots).ToList();
         var pouch = new JArray(starters.Select((id, n) => new JObject { ["id"] = "slot-" + (n + 1), ["species"] = id, ["fresh"] = 0, ["dry"] = Seeds }));

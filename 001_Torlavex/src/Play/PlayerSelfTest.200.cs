@@ -46,8 +46,7 @@ namespace Torlavex.Play
             {
                 yield return GroundFlowerLevelColour(flowers, soil4, settled);
                 yield return GroundFlowerSun(flowers, soil4, soil3, host, settled);
-                // The wilt step reads each record's number as idx; records carry it as n (Decor NewItem).
-                yield return GroundFlowerWilt(flowers, bare, settled, c => DecorOn(c).Select(j => new JObject(j) { ["idx"] = j["n"] }).ToArray(), c => c.soil);
+                yield return GroundFlowerWilt(flowers, bare, settled, DecorOn, c => c.soil);
             }
             yield return SetAnimalsFrozen(false, "ground flowers");
         }
@@ -88,7 +87,7 @@ namespace Torlavex.Play
                 // Takes the largest idx in the hex as the flower just placed; failed placements
                 // record nothing.
                 if (placed && items(bare).Length > 0)
-                    indices.Add(items(bare).Max(j => (long)j["idx"]));
+                    indices.Add(items(bare).Max(j => (long)j["n"]));
             }
             // If no flower was recorded, the coroutine ends with no camera move or later checks.
             if (indices.Count == 0) yield break;
@@ -133,7 +132,7 @@ namespace Torlavex.Play
                 var state = view.Decor.StateOf(bare.index, n);
                 // A flower with no state left counts the same as one reported gone.
                 Check(state == null || state == "gone", $"flower {n} is gone after its wilt and fade ({view.Decor.StateOf(bare.index, n)})");
-                var item = items(bare).FirstOrDefault(j => (long)j["idx"] == n);
+                var item = items(bare).FirstOrDefault(j => (long)j["n"] == n);
                 Check(item == null || !Decor.Stands(WorldCells.Hex(bootstrap.Controller.World, bare.index), item, ruleTime, bootstrap.Site?.siteId, Decor.Lives(bootstrap.Controller.World, bare.index)),
                       $"flower {n} no longer stands for the rules");
             }
@@ -148,7 +147,7 @@ namespace Torlavex.Play
             // Every flower Raze All left behind must no longer stand, nor be drawn.
             foreach (var n in indices)
             {
-                var item = items(bare).FirstOrDefault(j => (long)j["idx"] == n);
+                var item = items(bare).FirstOrDefault(j => (long)j["n"] == n);
                 Check(item == null || !Decor.Stands(WorldCells.Hex(bootstrap.Controller.World, bare.index), item, afterRaze, bootstrap.Site?.siteId, Decor.Lives(bootstrap.Controller.World, bare.index)),
                       $"no flower {n} stands after Raze All");
                 Check(view.Decor.DrawnAt(bare.index, n) == null, $"no flower {n} is drawn after Raze All");
