@@ -32,8 +32,8 @@ namespace Torlavex.Tests
         public void Decorate_places_a_picnic_table_that_the_authority_keeps_in_its_hex()
         {
             // Decorate mode (what O turns on), the catalogue's picnic table in hand, a click in the field.
-            var run = Play("decor stack: the picnic table is placed", null, "-site", "pacific-flight", "-selfTest", "-decorStackTest");
-            run.AssertPassed("decor stack: the picnic table is placed in hex");
+            var run = Play("decor stack: the picnic table is drawn", null, "-site", "pacific-flight", "-selfTest", "-decorStackTest");
+            run.AssertPassed("decor stack: the picnic table is placed in hex", "decor stack: the picnic table is drawn");
         }
 
         [Fact]
@@ -105,6 +105,15 @@ namespace Torlavex.Tests
             var run = Play("the bench on the gentle slope: it tilts as its ground asks", null, "-site", "pacific-flight", "-selfTest", "-decorRestTest");
             run.AssertPassed("the bench on the gentle slope: one click places it", "the bench on the gentle slope: it touches the surface",
                 "the bench on the gentle slope: it tilts as its ground asks");
+        }
+
+        // Ribbons: the site's mapped kiawe draws from the library's close kiawe and its bake, so the ribbon
+        // test finds a tree to tie on (the tie itself is a press on the tree's line, by pointer).
+        [Fact]
+        public void Ribbons_find_a_drawn_tree_on_the_site_to_tie_a_ribbon_on()
+        {
+            var run = Play("the world has a tree that draws", null, "-site", "pacific-flight", "-selfTest", "-ribbonTest");
+            run.AssertPassed("the site draws ribbons (RibbonView)", "the world has a tree that draws, to tie a ribbon on");
         }
     }
 
