@@ -108,8 +108,8 @@ namespace Torlavex.Tests
             Assert.NotEmpty(SiteShots.Load(site).shots);
         }
 
-        // The placeholder model library holds a kiawe version as a real one does (missing art), so a
-        // mapped kiawe picks it and stands with no model, as every species without its model does.
+        // The placeholder model library holds a kiawe version as a real one does (a blank placeholder), so a
+        // mapped kiawe picks it by hash.
         [Fact]
         public void A_mapped_kiawe_builds_with_the_placeholder_model_library()
         {
