@@ -116,7 +116,7 @@ namespace UnityEngine
             var root = CloneTree(source, map);
             root.activeFlag = false;
             root.objectName = source.objectName + "(Clone)";
-            foreach (var pair in map) if (pair.Value is Component c) Remap(c, map);
+            foreach (var pair in map) if (pair.Value is Component c) { Remap(c, map); c.RemapRefs(map); }
             var t = root.transform;
             if (pose.HasValue) { t.SetParent(parent, false); t.SetPositionAndRotation(pose.Value.p, pose.Value.r); }
             else if (parent is not null && worldStays)
@@ -359,6 +359,8 @@ namespace UnityEngine
         public bool CompareTag(string tag) => go.CompareTag(tag);
 
         internal virtual void Unstarted() { awoken = false; live = false; }
+        // A copy made by Instantiate points its own references to the copied tree (the game's fields are remapped by Clone).
+        internal virtual void RemapRefs(Dictionary<Object, Object> map) { }
 
         public T GetComponent<T>() => go.GetComponent<T>();
         public Component GetComponent(Type type) => go.GetComponent(type);

@@ -185,6 +185,12 @@ namespace UnityEngine
             boneList = (Transform[])boneList.Clone();
         }
 
+        internal override void RemapRefs(Dictionary<Object, Object> map)
+        {
+            boneList = Array.ConvertAll(boneList, b => b is not null && map.TryGetValue(b, out var m) ? (Transform)m : b);
+            if (rootBone is not null && map.TryGetValue(rootBone, out var r)) rootBone = (Transform)r;
+        }
+
         public float GetBlendShapeWeight(int index) => weights.TryGetValue(index, out var w) ? w : 0f;
         public void SetBlendShapeWeight(int index, float value) => weights[index] = value;
 

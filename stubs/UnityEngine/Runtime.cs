@@ -427,7 +427,9 @@ namespace UnityEngine
         static readonly string[] imageExtensions = { ".png", ".jpg", ".jpeg" };
         static readonly string[] audioExtensions = { ".wav", ".ogg", ".mp3", ".aif", ".aiff" };
 
-        internal static void ClearCache() { lock (cache) cache.Clear(); }
+        static Dictionary<string, string> guids;
+
+        internal static void ClearCache() { lock (cache) { cache.Clear(); guids = null; } GLTFast.GltfModel.Forget(); }
 
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
         public static Object Load(string path) => Load(path, typeof(Object));
@@ -443,7 +445,7 @@ namespace UnityEngine
                 if (Path.GetFileNameWithoutExtension(file) != stem) continue;
                 var asset = Read(file, systemTypeInstance);
                 if (asset == null) continue;
-                asset.name = stem;
+                if (!(asset is Shader) && !GLTFast.GltfModel.Is(file)) asset.name = stem;
                 lock (cache) cache[key] = asset;
                 return asset;
             }
@@ -453,6 +455,13 @@ namespace UnityEngine
         static Object Read(string file, Type wanted)
         {
             var ext = Path.GetExtension(file).ToLowerInvariant();
+            if (GLTFast.GltfModel.Is(file)) return GLTFast.GltfModel.Of(file)?.Get(wanted, 0);
+            if (ext == ".shader" && wanted.IsAssignableFrom(typeof(Shader)))
+            {
+                // A shader file as the shader its 'Shader "Name"' line names.
+                var line = File.ReadLines(file).Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith("Shader \""));
+                return Shader.Find(line != null ? line.Split('"')[1] : Path.GetFileNameWithoutExtension(file));
+            }
             if (textExtensions.Contains(ext) && wanted.IsAssignableFrom(typeof(TextAsset))) return new TextAsset(File.ReadAllBytes(file));
             if (ext == ".uss" || ext == ".tss")
             {
@@ -472,7 +481,7 @@ namespace UnityEngine
             {
                 var texture = typeof(Object).Assembly.GetType("UnityEngine.Texture2D");
                 if (texture == null || !wanted.IsAssignableFrom(texture)) return null;
-                var (width, height) = ImageSize(file);
+                var (width, height) = ImageSize(File.ReadAllBytes(file));
                 return (Object)Activator.CreateInstance(wanted.IsAbstract || wanted == typeof(Object) ? texture : wanted, width, height);
             }
             if (wanted == typeof(Object) || wanted.IsAbstract || typeof(GameObject).IsAssignableFrom(wanted) || typeof(Component).IsAssignableFrom(wanted)) return null;
@@ -486,28 +495,85 @@ namespace UnityEngine
             return (Object)Activator.CreateInstance(wanted, true);
         }
 
-        // The serialized fields of an .asset file as Unity writes them: "  name: value" under the
-        // object, a list as "  - item" lines after "  name:", a reference as {fileID: 0} (missing: null).
+        // The serialized fields of an .asset file as Unity writes its YAML: "name: value" lines under the object,
+        // nested by indent, a list as "- item" lines after "name:" (a struct per item as "- field: value" and its
+        // fields below), a reference as {fileID: F, guid: G, type: 3} (its fields; ResolveReference finds the asset).
         static Dictionary<string, object> AssetFields(string file)
         {
-            var fields = new Dictionary<string, object>();
-            List<object> list = null;
-            object value(string text) => text.StartsWith("{fileID:") ? null : text == "[]" ? new List<object>() : text;
-            foreach (var line in File.ReadLines(file))
-            {
-                if (line.StartsWith("  - ") && list != null) { list.Add(value(line.Substring(4).Trim())); continue; }
-                list = null;
-                int colon = line.IndexOf(':');
-                if (!line.StartsWith("  ") || line.StartsWith("   ") || colon < 0) continue;
-                string name = line.Substring(2, colon - 2), text = line.Substring(colon + 1).Trim();
-                fields[name] = text.Length == 0 ? list = new List<object>() : value(text);
-            }
-            return fields;
+            var lines = File.ReadLines(file).Where(l => l.Trim().Length > 0 && !l.StartsWith("%") && !l.StartsWith("---"))
+                .Select(l => (indent: l.Length - l.TrimStart(' ').Length, text: l.Trim())).ToList();
+            var i = 0;
+            return lines.Count > 0 && Yaml(lines, ref i, lines[0].indent) is Dictionary<string, object> top
+                && top.Values.FirstOrDefault() is Dictionary<string, object> fields ? fields : new Dictionary<string, object>();
         }
 
-        static (int, int) ImageSize(string file)
+        static bool Item(string text) => text == "-" || text.StartsWith("- ");
+        static int Key(string text) => text.Length == 0 || "{['\"".IndexOf(text[0]) >= 0 ? -1 : text.EndsWith(":") ? text.Length - 1 : text.IndexOf(": ", StringComparison.Ordinal);
+
+        static object Yaml(List<(int indent, string text)> lines, ref int i, int indent)
         {
-            var b = File.ReadAllBytes(file);
+            if (Item(lines[i].text))
+            {
+                var list = new List<object>();
+                while (i < lines.Count && lines[i].indent == indent && Item(lines[i].text))
+                {
+                    var item = lines[i].text.Substring(1).TrimStart();
+                    if (Key(item) < 0) { list.Add(Scalar(item)); i++; continue; }
+                    lines[i] = (indent + lines[i].text.Length - item.Length, item);
+                    list.Add(Yaml(lines, ref i, lines[i].indent));
+                }
+                return list;
+            }
+            var map = new Dictionary<string, object>();
+            while (i < lines.Count && lines[i].indent >= indent && !(lines[i].indent == indent && Item(lines[i].text)))
+            {
+                var (at, text) = lines[i++];
+                var colon = Key(text);
+                if (at > indent || colon < 0) continue;
+                var rest = text.Substring(colon + 1).Trim();
+                while (rest.Length > 0 && (rest[0] == '\'' || rest[0] == '"') && (rest.Length < 2 || rest[rest.Length - 1] != rest[0]) && i < lines.Count && lines[i].indent > indent)
+                    rest += " " + lines[i++].text;
+                map[text.Substring(0, colon)] = rest.Length > 0 ? Scalar(rest)
+                    : i < lines.Count && (lines[i].indent > indent || lines[i].indent == indent && Item(lines[i].text)) ? Yaml(lines, ref i, lines[i].indent) : "";
+            }
+            return map;
+        }
+
+        static object Scalar(string s)
+        {
+            if (s.StartsWith("{") && s.EndsWith("}"))
+                return s.Substring(1, s.Length - 2).Split(',').Select(p => p.Split(new[] { ':' }, 2)).Where(p => p.Length == 2)
+                    .ToDictionary(p => p[0].Trim(), p => (object)p[1].Trim());
+            if (s == "[]") return new List<object>();
+            if (s.Length > 1 && s[0] == '\'' && s.EndsWith("'")) return s.Substring(1, s.Length - 2).Replace("''", "'");
+            if (s.Length > 1 && s[0] == '"' && s.EndsWith("\"")) return Json.Parse(s);
+            return s;
+        }
+
+        // A reference in an .asset file: the asset under Assets/ whose .meta holds its guid, as the type the field
+        // wants (of a glTF file, the prefab or its fileID-th object of that type); {fileID: 0} and unknown guids give null.
+        internal static Object ResolveReference(Dictionary<string, object> reference, Type type)
+        {
+            if (!(reference.TryGetValue("guid", out var g) && g is string guid)) return null;
+            lock (cache)
+                guids ??= !Directory.Exists(Application.dataPath) ? new Dictionary<string, string>()
+                    : Directory.EnumerateFiles(Application.dataPath, "*.meta", SearchOption.AllDirectories)
+                        .Select(meta => (file: meta.Substring(0, meta.Length - 5), line: File.ReadLines(meta).FirstOrDefault(l => l.StartsWith("guid:"))))
+                        .Where(p => p.line != null).GroupBy(p => p.line.Substring(5).Trim()).ToDictionary(p => p.Key, p => p.First().file);
+            if (!guids.TryGetValue(guid, out var file) || !File.Exists(file)) return null;
+            long.TryParse(reference.TryGetValue("fileID", out var id) ? id as string : null, out var index);
+            if (GLTFast.GltfModel.Is(file)) return GLTFast.GltfModel.Of(file)?.Get(type, index);
+            var key = (file, type);
+            lock (cache) if (cache.TryGetValue(key, out var known) && Object.Alive(known)) return known;
+            var asset = Read(file, type);
+            if (asset == null) return null;
+            if (!(asset is Shader)) asset.name = Path.GetFileNameWithoutExtension(file);
+            lock (cache) cache[key] = asset;
+            return asset;
+        }
+
+        internal static (int, int) ImageSize(byte[] b)
+        {
             if (b.Length > 24 && b[0] == 0x89 && b[1] == 'P')
                 return ((b[16] << 24) | (b[17] << 16) | (b[18] << 8) | b[19], (b[20] << 24) | (b[21] << 16) | (b[22] << 8) | b[23]);
             for (var i = 2; i + 9 < b.Length;)
@@ -532,12 +598,19 @@ namespace UnityEngine
             return request;
         }
 
+        // Every asset of the type in a folder, or in the file the path names; a glTF file gives its prefab and sub-assets.
         public static T[] LoadAll<T>(string path) where T : Object
         {
             var dir = Path.Combine(Application.dataPath, "Resources", path);
-            if (!Directory.Exists(dir)) return new T[0];
-            return Directory.GetFiles(dir).Where(f => !f.EndsWith(".meta")).Select(Path.GetFileNameWithoutExtension).Distinct()
-                .Select(stem => Load<T>(path.TrimEnd('/') + "/" + stem)).Where(a => a != null).ToArray();
+            var folder = Directory.Exists(dir) ? path.TrimEnd('/') : Path.GetDirectoryName(path);
+            var files = Directory.Exists(dir) ? Directory.GetFiles(dir)
+                : Directory.Exists(Path.GetDirectoryName(dir)) ? Directory.GetFiles(Path.GetDirectoryName(dir), Path.GetFileName(dir) + ".*")
+                    .Where(f => Path.GetFileNameWithoutExtension(f) == Path.GetFileName(dir)).ToArray() : new string[0];
+            var found = new List<T>();
+            foreach (var file in files.Where(f => !f.EndsWith(".meta")).OrderBy(f => f))
+                if (GLTFast.GltfModel.Is(file)) found.AddRange(GLTFast.GltfModel.Of(file)?.All(typeof(T)).Cast<T>() ?? new T[0]);
+                else if (Load<T>((folder.Length > 0 ? folder + "/" : "") + Path.GetFileNameWithoutExtension(file)) is T asset && !found.Contains(asset)) found.Add(asset);
+            return found.ToArray();
         }
 
         public static T GetBuiltinResource<T>(string path) where T : Object
@@ -701,6 +774,8 @@ namespace UnityEngine
         static object Convert(object v, Type type, object existing)
         {
             if (v == null) return type.IsValueType ? Activator.CreateInstance(type) : null;
+            if (typeof(Object).IsAssignableFrom(type) && v is Dictionary<string, object> reference && reference.ContainsKey("fileID")) return Resources.ResolveReference(reference, type);
+            if (type == typeof(bool) && v is string flag) return flag == "1" || flag == "true";
             if (type == typeof(string)) return v as string ?? System.Convert.ToString(v, CultureInfo.InvariantCulture);
             if (type.IsEnum) return v is string s ? Enum.Parse(type, s) : Enum.ToObject(type, System.Convert.ToInt64(v));
             if (type.IsPrimitive) return System.Convert.ChangeType(v, type, CultureInfo.InvariantCulture);
