@@ -555,12 +555,13 @@ namespace UnityEngine
         internal static Object ResolveReference(Dictionary<string, object> reference, Type type)
         {
             if (!(reference.TryGetValue("guid", out var g) && g is string guid)) return null;
+            Dictionary<string, string> files;
             lock (cache)
-                guids ??= !Directory.Exists(Application.dataPath) ? new Dictionary<string, string>()
+                files = guids ??= !Directory.Exists(Application.dataPath) ? new Dictionary<string, string>()
                     : Directory.EnumerateFiles(Application.dataPath, "*.meta", SearchOption.AllDirectories)
                         .Select(meta => (file: meta.Substring(0, meta.Length - 5), line: File.ReadLines(meta).FirstOrDefault(l => l.StartsWith("guid:"))))
                         .Where(p => p.line != null).GroupBy(p => p.line.Substring(5).Trim()).ToDictionary(p => p.Key, p => p.First().file);
-            if (!guids.TryGetValue(guid, out var file) || !File.Exists(file)) return null;
+            if (!files.TryGetValue(guid, out var file) || !File.Exists(file)) return null;
             long.TryParse(reference.TryGetValue("fileID", out var id) ? id as string : null, out var index);
             if (GLTFast.GltfModel.Is(file)) return GLTFast.GltfModel.Of(file)?.Get(type, index);
             var key = (file, type);
