@@ -131,6 +131,10 @@ namespace Torlavex.Play
             else if (CommandLine.Has("-captureGlobe")) yield return CaptureGlobe(bootstrap.Director, camera, target, readback, width, height, output);
             else if (CommandLine.Has("-captureSitePhotos")) yield return CaptureSitePhotos(camera, target, readback, width, height, output);
             else if (CommandLine.Has("-capturePhotoViews")) yield return CapturePhotoViews(camera, target, readback, width, height, output);
+            else if (Argument("-captureTrees") is string treeViews && CommandLine.Has("-captureTreeViews")) foreach (var id in treeViews.Split(',')) yield return LodCheckCapture.TreeViews(bootstrap, id, camera, target, readback, output);
+            else if (CommandLine.Has("-captureTrees")) yield return TreeLineupCapture.Run(bootstrap, Argument("-captureTrees"), camera, target, readback, width, height, output);
+            else if (CommandLine.Has("-capturePreviews")) yield return PreviewCapture.Run(bootstrap, bootstrap.Controller, Argument("-capturePreviews"), camera, target, readback, width, height, output);
+            else if (Argument("-lodCheck") is string lod) yield return LodCheckCapture.Run(bootstrap, lod, camera, target, readback, width, height, output);
             else
             {
                 var views = new JArray();
