@@ -80,6 +80,19 @@ namespace Torlavex.Tests
             Assert.Contains("ServerPickerTest: PASS first page: the picker has no access code field", run.Log);
             Assert.Contains("ServerPickerTest: showing unreachable-opened", run.Log);
         }
+
+        [Fact]
+        public void The_tree_and_preview_captures_write_their_pictures_and_quit_with_0()
+        {
+            // -captureTrees shoots the species' growth row from each distance; -capturePreviews each species at five poses.
+            string trees = Game.NewFolder("tree-capture"), previews = Game.NewFolder("preview-capture");
+            var run = Game.Play(new[] { "-authority", server.Url, "-site", "pacific-flight", "-captureViews", trees, "-captureTrees", "kiawe" });
+            Assert.Equal(0, run.ExitCode);
+            Assert.True(File.Exists(Path.Combine(trees, "trees", "kiawe-row-160m.png")));
+            run = Game.Play(new[] { "-authority", server.Url, "-site", "pacific-flight", "-captureViews", previews, "-capturePreviews", "kiawe" });
+            Assert.Equal(0, run.ExitCode);
+            Assert.True(File.Exists(Path.Combine(previews, "previews", "kiawe-pose4-play.png")));
+        }
     }
 
     // The developer tools and the self-test harness as a player meets them: Player with -selfTest and one
