@@ -96,7 +96,9 @@ namespace UnityEngine
         AnimationCurve rolloffCurve;
         AudioClip playing;
         bool paused;
-        float startedAt;
+        float startedAt, pausedAt;
+        // The clip's clock: it stands still while paused.
+        float Now => paused ? pausedAt : Time.realtimeSinceStartup;
 
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
@@ -127,10 +129,10 @@ namespace UnityEngine
             get
             {
                 if (playing == null) return 0f;
-                float t = (Time.realtimeSinceStartup - startedAt) * Math.Abs(pitch);
+                float t = (Now - startedAt) * Math.Abs(pitch);
                 return loop && playing.length > 0f ? t % playing.length : Math.Min(t, playing.length);
             }
-            set => startedAt = Time.realtimeSinceStartup - value / Mathf.Max(Math.Abs(pitch), 1e-6f);
+            set => startedAt = Now - value / Mathf.Max(Math.Abs(pitch), 1e-6f);
         }
 
         public void Play()
@@ -148,8 +150,18 @@ namespace UnityEngine
             paused = false;
         }
 
-        public void Pause() => paused = playing != null;
-        public void UnPause() => paused = false;
+        public void Pause()
+        {
+            if (playing == null || paused) return;
+            pausedAt = Time.realtimeSinceStartup;
+            paused = true;
+        }
+
+        public void UnPause()
+        {
+            if (paused) startedAt += Time.realtimeSinceStartup - pausedAt;
+            paused = false;
+        }
 
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve)
         {

@@ -237,6 +237,17 @@ namespace Torlavex.Packs
                 Error = error;
                 Opened = Done = true;
                 Finish();
+                // As a failed detail does, the failure is the player's to hear, with a retry that
+                // runs the travel again while it is still the site's.
+                Problem?.Invoke(error.Message, () =>
+                {
+                    if (running.TryGetValue(siteId, out var t) && ReferenceEquals(t, this))
+                    {
+                        Error = null;
+                        Opened = Done = false;
+                        Run(server);
+                    }
+                });
                 return;
             }
 
