@@ -180,5 +180,13 @@ namespace Torlavex.Tests
                 Thread.Sleep(5);
             }
         }
+
+        // The Music switch pauses the track heard; on again, the same track goes on from where it was.
+        [Fact]
+        public void The_Music_switch_on_again_resumes_the_track_it_paused()
+        {
+            var run = Play("the Music switch on again resumes the morning track", "-musicTest");
+            run.AssertPassed("the Music switch fades the music out", "the Music switch on again resumes the morning track");
+        }
     }
 }

@@ -122,6 +122,30 @@ namespace Torlavex.Tests
             Assert.True(PackTravel.DetailPending(Site));
         }
 
+        [Fact]
+        public void A_site_pack_the_host_answers_404_for_brings_the_travels_retry_problem_and_the_retry_runs_the_travel_again()
+        {
+            // The shipped catalog whose pacific-flight project pack is carried by a bundle the host does not have.
+            var text = JObject.Parse(File.ReadAllText(Path.Combine(StreamingFiles.Root, StreamingFiles.GameFolder, PackAssets.CatalogPath)));
+            text["packs"]["project-" + Site]["bundle"] = "project-nowhere";
+            text["platforms"][PackAssets.PlatformName]["bundles"]["project-nowhere"] = new JObject { ["sha256"] = new string('0', 64), ["bytes"] = 10 };
+            PackAssets.Use(PackCatalog.Parse(text.ToString(), PackAssets.PlatformName, Application.unityVersion));
+            string problem = null;
+            Action retry = null;
+            PackTravel.Problem = (detail, again) => (problem, retry) = (detail, again);
+
+            var travel = PackTravel.Start(Site, "Pacific Flight", config, PackPriority.Travel);
+            Until(() => problem != null);
+            Assert.True(travel.Opened && travel.Done);
+            Assert.NotNull(travel.Error);
+            Assert.Contains("Cannot download Project: " + Site, problem);
+            Assert.Contains("HTTP 404", problem);
+            problem = null;
+            retry();
+            Until(() => problem != null);
+            Assert.Contains("HTTP 404", problem);
+        }
+
         IReadOnlyList<string> Hosts()
         {
             using var http = new HttpClient();

@@ -158,6 +158,16 @@ namespace Torlavex.Tests
             var feedback = JObject.Parse(http.GetStringAsync(server.Url + "/feedback").Result);
             return Path.GetDirectoryName((string)feedback["folder"]);
         }
+
+        // A plain start of this staging build (Resources/build-info.json, kit-info.json) asks the channel page for a
+        // newer kit; nothing answers there from this machine.
+        [Fact]
+        public void A_plain_start_runs_the_update_check()
+        {
+            var run = Game.Play(new[] { "-authority", server.Url }, line => line.StartsWith("Update check: " + UpdateCheck.KitUrl), 120);
+            Assert.Contains(run.Lines, l => l.line.StartsWith("Update check: " + UpdateCheck.KitUrl + " did not answer"));
+            Assert.DoesNotContain(run.Lines, l => l.line.StartsWith("Update check: off"));
+        }
     }
 
     // The rules the start-up and app-shell jobs rest on, run in this process.
