@@ -138,7 +138,7 @@ namespace Torlavex.Tests
             Until(() => problem != null);
             Assert.True(travel.Opened && travel.Done);
             Assert.NotNull(travel.Error);
-            Assert.Contains("Cannot download Project: " + Site, problem);
+            Assert.Contains("Cannot download Project: nowhere", problem);
             Assert.Contains("HTTP 404", problem);
             problem = null;
             retry();
