@@ -129,7 +129,7 @@ static class Actions
         ["progression.config"] = (world, action, context, now) =>
         {
             string sha = (string)action["sha256"];
-            if (sha != null && GameplayConfig.ConfigOf(sha) == null) return "invalid-action";
+            if (sha != null && GameplayConfig.ConfigOf(sha) == null) return "gameplay-config-missing";
             var json = Progress(world);
             json.Remove("configSha256"); json.Remove("configBase64");
             if (sha == null) return Bump(json);
@@ -149,7 +149,7 @@ static class Actions
 
         // Tutorials: world.training as Play/Tutorial.cs:448-503 reads it.
         ["tutorial.ack"] = (world, action, context, now) =>
-            Training(world) is JObject t && (int?)action["step"] == ((int?)t["step"] ?? 1) ? Stepped(t, ((int?)t["step"] ?? 1) + 1) : "invalid-action",
+            Training(world) is JObject t && (int?)action["step"] == ((int?)t["step"] ?? 1) ? Stepped(world, t, ((int?)t["step"] ?? 1) + 1, now) : "invalid-action",
         ["tutorial.bonus"] = (world, action, context, now) =>
         {
             if (Training(world) is not JObject t || (string)action["lesson"] is not string lesson) return "invalid-action";
@@ -164,12 +164,12 @@ static class Actions
             if ((bool?)action["paused"] == true) t["pausedAt"] = now; else t.Remove("pausedAt");
             return null;
         },
-        // A fresh training of this site's tutorial (Play/SiteController.2.cs:136-144).
+        // A fresh training of this site's tutorial (Play/SiteController.2.cs:136-144), as Seed.Training makes it.
         ["tutorial.restart"] = (world, action, context, now) => context.Site?.tutorial == null ? "invalid-action"
-            : Set(world, "training", new JObject { ["tutorial"] = context.Site.tutorial.id, ["step"] = 1, ["startedAt"] = now }),
+            : Set(world, "training", Seed.Training(context.Site.tutorial, now)),
         ["debug.tutorial.step"] = (world, action, context, now) =>
             (int?)action["step"] is int step && step >= 1
-                ? Stepped(Training(world) ?? (JObject)(world["training"] = new JObject { ["tutorial"] = context.Site?.tutorial?.id }), step)
+                ? Stepped(world, Training(world) ?? (JObject)(world["training"] = new JObject { ["tutorial"] = context.Site?.tutorial?.id }), step, now)
                 : "invalid-action",
 
         // Dev panel (../shared/gaps/authority.md §3.3.9).
@@ -318,11 +318,16 @@ static class Actions
     }
 
     static JObject Training(JObject world) => world["training"] as JObject;
-    // A training at its tutorial's last step, "won" (Tutorial.StepsOf), is won (training.won, as HudCoach's preview writes it).
-    static string Stepped(JObject training, int step)
+    // A training at its tutorial's last step, "won" (Tutorial.StepsOf), is won (training.won, as HudCoach's preview writes it),
+    // with the win's time on the world's calendar (wonCalendarMs: ms since calendar.at, as Live/TutorialSky.cs:Days reads it).
+    static string Stepped(JObject world, JObject training, int step, long now)
     {
         training["step"] = step;
-        if (Tutorial.StepsOf((string)training["tutorial"]) is { } steps && step >= steps.Length) training["won"] = true;
+        if (Tutorial.StepsOf((string)training["tutorial"]) is { } steps && step >= steps.Length && (bool?)training["won"] != true)
+        {
+            training["won"] = true;
+            if (Calendar.Of(world) is { } calendar) training["wonCalendarMs"] = now - calendar.At;
+        }
         return null;
     }
 

@@ -692,6 +692,13 @@ void Sample(World world)
     values["goats"] = (doc["goats"] as JArray)?.Count(goat => goat["deathAt"] == null) ?? 0;
     values["cows"] = (doc["cows"] as JArray)?.Count ?? 0;
     values["fences"] = (doc["fenceSegments"] as JArray)?.Count ?? 0;
+    // The soil rows (Hud.83): each land hex's soil level by the client's SoilValue, 1 to 4 added up
+    // (0 below 1), the count of those hexes, and the invasive seeds in their soil by SoilBank.Read.
+    long stepAt = Torlavex.Net.WorldAnchors.StepTime(doc);
+    var land = site.cells?.Where(cell => !site.OutsideProject(cell, Tutorial.FieldOpen(site, doc))).ToList() ?? new List<SiteData.Cell>();
+    values["soilQuality"] = land.Sum(cell => Math.Max(0, SoilValue.Level(doc, site, catalog, cell.index, stepAt)));
+    values["soilHexes"] = land.Count;
+    values["weedPressure"] = Math.Round(land.Sum(cell => SoilBank.Read(doc, site, catalog, cell.index, stepAt, site.Region).InvasiveMilli) / (double)SoilBank.Milli, 3);
     world.History.Add((DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), values));
 }
 
@@ -930,8 +937,7 @@ static class Seed
             ["jobs"] = new JArray(),
             ["progression"] = Progression(1),
         };
-        if (site.tutorial?.id != null)
-            world["training"] = new JObject { ["tutorial"] = site.tutorial.id, ["step"] = 1, ["startedAt"] = now };
+        if (site.tutorial?.id != null) world["training"] = Training(site.tutorial, now);
         Gameplay.Keep(world);
         // Goats where the site has goat pens: one at each of the first two entrances the game's
         // own rule opens to them.
@@ -947,6 +953,15 @@ static class Seed
         if (paddock.Count > 0)
             world["cows"] = new JArray(paddock.Select((cell, n) => new JObject { ["id"] = "cow-" + (n + 1), ["currentIndex"] = cell.index, ["nextIndex"] = null }));
         return world;
+    }
+
+    // A fresh training of the tutorial at step 1 (Play/Tutorial.cs:Of); where Aunty gives seeds, her
+    // start round counts as given (gifts 1: the rounds of seedGifts.InOrder given so far).
+    public static JObject Training(SiteData.TutorialData tutorial, long now)
+    {
+        var training = new JObject { ["tutorial"] = tutorial.id, ["step"] = 1, ["startedAt"] = now };
+        if (tutorial.seedGifts != null) training["gifts"] = 1;
+        return training;
     }
 
     // The progression record as Play/Progression.cs parses it: no Xp, nothing bought, the default
