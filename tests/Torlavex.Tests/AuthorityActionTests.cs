@@ -4,6 +4,7 @@ using System.Threading;
 using Newtonsoft.Json.Linq;
 using Torlavex.Net;
 using Torlavex.Play;
+using Torlavex.Presentation;
 using Torlavex.UI;
 using Torlavex.UI.TechTree;
 using Torlavex.World;
@@ -198,6 +199,50 @@ namespace Torlavex.Tests
             (string, long) CollectAt(long t) => Decor.Collect(hex, Centre, flower["n"], t, () => 0, Site, Decor.Lives(session.World, Centre));
             Assert.Equal(("decor-nothing-to-collect", 0L), CollectAt(planted));
             Assert.Equal(((string)null, 1L), CollectAt(planted + Decor.LifeYearMs));
+        }
+
+        // Job 51: a gameplay config the authority lacks is refused with the reason the Dev panel words (UI/Hud.30.cs GameplayReason).
+        [Fact]
+        public void A_gameplay_config_the_authority_lacks_is_refused_as_missing()
+        {
+            Open("test/config-missing");
+            Assert.Equal((false, "gameplay-config-missing"), Submit(new JObject { ["type"] = "progression.config", ["sha256"] = new string('0', 64) }));
+        }
+
+        // Job 38: the history carries the soil and weed metrics the trend rows ask for (UI/Hud.83.cs TrendIdsFor), over the project's land.
+        [Fact]
+        public void The_project_history_carries_soil_quality_and_weed_pressure()
+        {
+            Open("test/soil-trends");
+            Wait(session.Client.RequestAsync("POST", "history/start", new JObject { ["scope"] = "project" }, CancellationToken.None));
+            var metrics = new System.Collections.Generic.List<string> { "soilQuality", "soilHexes", "weedPressure" };
+            var reply = Wait(session.Client.RequestAsync("GET", "history", null, CancellationToken.None,
+                "scope=project&metrics=" + string.Join(",", metrics) + "&maxPoints=500&format=columns&steps=tiered"));
+            var view = HistoryCache.Merge(null, reply, "project", "project", HistoryCache.Range.All, metrics, null);
+            Assert.Subset(Hud.TrendIdsFor(new[] { "goats" }, view.Available).ToHashSet(), metrics.ToHashSet());
+            double Latest(string id) => view.Series.Single(series => series.Id == id).Latest.Value;
+            Assert.Equal(site.PlayableCount(false), Latest("soilHexes"));
+            Assert.InRange(Latest("soilQuality"), 1, 4 * Latest("soilHexes"));
+            // Pacific Flight's edges take guinea grass seed (its wild fill), so its soil holds invasive seeds.
+            Assert.True(Latest("weedPressure") > 0);
+        }
+
+        // Job 42: the backyard's training counts Aunty's start gift when seeded and restarted, and a win keeps when it was on the calendar.
+        [Fact]
+        public void The_backyard_training_counts_its_start_gift_and_keeps_the_calendar_time_of_its_win()
+        {
+            session = Sessions.Open(url, "backyard", "test/training-won");
+            var backyard = SiteData.LoadProject("backyard");
+            Assert.Equal(1, Tutorial.Of(backyard, session.World).Gifts);
+            long calendar = Calendar.Of(session.World).Value.At, before = Now;
+            Accept(new JObject { ["type"] = "debug.tutorial.step", ["step"] = Tutorial.StepsOf("backyard").Length });
+            var won = Tutorial.Of(backyard, session.World);
+            Assert.True(won.Won);
+            Assert.InRange(won.WonCalendarMs.Value, before - calendar, Now - calendar);
+            Accept(new JObject { ["type"] = "tutorial.restart" });
+            var again = Tutorial.Of(backyard, session.World);
+            Assert.Equal((1, false, (long?)null), (again.Step, again.Won, again.WonCalendarMs));
+            Assert.Equal(1, again.Gifts);
         }
 
         // ---- through the session ----
