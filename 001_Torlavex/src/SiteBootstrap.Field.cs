@@ -42,8 +42,9 @@ namespace Torlavex
             canopyShadows = CanopyShadows.Attach(WorldRoot, site, View, Canopies, Lighting);
         }
 
-        /// <summary>The wildlife's drivers are made again (and wired) for the field as drawn, and the
-        /// camera pans over the land the field now takes.</summary>
+        /// <summary>The wildlife's drivers are made again (and wired) for the field as drawn, the
+        /// camera pans over the land the field now takes, and the gates stand as held, else as the
+        /// field is drawn (HoldGates).</summary>
         void PlaceWildlifeAndCamera(SiteData site, bool open)
         {
             if (living != null)
@@ -52,6 +53,7 @@ namespace Torlavex
                 WireWildlife();
             }
             if (CameraController != null) SetPanLimits();
+            ((Torlavex.Play.IFieldOpening)this).HoldGates(gatesHeld);
         }
     }
 }

@@ -873,7 +873,8 @@ static string FindAssets()
 // entrances the game's own rule offers where the site has goats, a cow on each cell of its cow
 // paddock where it has one, a version-2 seed bank whose
 // pouch holds the site's starter species (else its first, the rest carried), ten dry seeds of each, the
-// game's own calendar, the tutorial's training where the site has one, no dogs and no jobs, and
+// game's own calendar, the tutorial's training where the site has one (and on the backyard its lanai
+// seats), no dogs and no jobs, and
 // the progression record with the world's "gameplay" profile that follows it (Gameplay.cs).
 static class Seed
 {
@@ -937,6 +938,25 @@ static class Seed
             ["jobs"] = new JArray(),
             ["progression"] = Progression(1),
         };
+        // The backyard's lanai seats, which its rest lesson sits on (001 Play/PlayerSelfTest.44.cs
+        // LanaiSeats): a rocking chair and a bench, placed by the game's own decor rule on the first
+        // hex beyond the yard, nearest its start hex (west first), that takes them, facing the start.
+        if (site.tutorial?.id == "backyard")
+        {
+            var start = site.CellsByIndex[site.startCell];
+            foreach (var cell in site.cells.Where(cell => !site.tutorial.yard.Contains(cell.index) && !site.tutorial.field.Contains(cell.index))
+                .OrderBy(cell => Math.Round(Math.Sqrt((cell.x - start.x) * (cell.x - start.x) + (cell.z - start.z) * (cell.z - start.z)))).ThenBy(cell => cell.x))
+            {
+                long yaw = (long)Math.Round((Math.Atan2(start.x - cell.x, cell.z - start.z) * 180 / Math.PI + 360) % 360);
+                JObject Seat(string item, long x) => new JObject { ["type"] = "decor.place", ["cell"] = cell.index, ["item"] = item, ["palette"] = 0, ["x"] = x, ["z"] = 0, ["yaw"] = yaw };
+                var placed = (JObject)world.DeepClone();
+                if (Rules.Apply(placed, Seat("rocking-chair", -100), directory, now) == null && Rules.Apply(placed, Seat("bench", 100), directory, now) == null)
+                {
+                    world = placed;
+                    break;
+                }
+            }
+        }
         if (site.tutorial?.id != null) world["training"] = Training(site.tutorial, now);
         Gameplay.Keep(world);
         // Goats where the site has goat pens: one at each of the first two entrances the game's

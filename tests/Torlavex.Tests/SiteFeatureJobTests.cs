@@ -106,6 +106,24 @@ namespace Torlavex.Tests
             run.AssertPassed("the bench on the gentle slope: one click places it", "the bench on the gentle slope: it touches the surface",
                 "the bench on the gentle slope: it tilts as its ground asks");
         }
+
+        // Rest: a bench's seats face its front (Decor/looks.json seat turn), and a picnic table's two benches face the table.
+        [Fact]
+        public void A_bench_seats_its_sitter_facing_its_front_and_a_picnic_tables_benches_face_the_table()
+        {
+            var run = Play("each bench faces the table", null, "-site", "pacific-flight", "-selfTest", "-restTest");
+            run.AssertPassed("a bench's sitter faces its front (120)", "a picnic table has a bench on each side (2)", "each bench faces the table (east 270, west 90)");
+        }
+
+        // The backyard's open field: the camera pans within the stewardship outline, both gates stand open and the walk
+        // passes through the back gate (site.json stewardshipBoundary and animalObstacles, SiteOverrides/backyard.json gates).
+        [Fact]
+        public void The_backyards_open_field_keeps_the_camera_in_its_outline_and_opens_both_gates_to_walk_through()
+        {
+            var run = Play("after the travel: the walk passes through the open back gate", null, "-site", "backyard", "-selfTest", "-fieldOpenTest");
+            run.AssertPassed("after the travel: the camera keeps within the stewardship outline (4 of 4 points)",
+                "after the travel: both gates stand open (4 leaves at 1.00)", "after the travel: the walk passes through the open back gate");
+        }
     }
 
     // The rules under the site's features that a player run does not reach under the engine stand-in (their
