@@ -692,6 +692,13 @@ void Sample(World world)
     values["goats"] = (doc["goats"] as JArray)?.Count(goat => goat["deathAt"] == null) ?? 0;
     values["cows"] = (doc["cows"] as JArray)?.Count ?? 0;
     values["fences"] = (doc["fenceSegments"] as JArray)?.Count ?? 0;
+    // The soil rows (Hud.83): each land hex's soil level by the client's SoilValue, 1 to 4 added up
+    // (0 below 1), the count of those hexes, and the invasive seeds in their soil by SoilBank.Read.
+    long stepAt = Torlavex.Net.WorldAnchors.StepTime(doc);
+    var land = site.cells?.Where(cell => !site.OutsideProject(cell, Tutorial.FieldOpen(site, doc))).ToList() ?? new List<SiteData.Cell>();
+    values["soilQuality"] = land.Sum(cell => Math.Max(0, SoilValue.Level(doc, site, catalog, cell.index, stepAt)));
+    values["soilHexes"] = land.Count;
+    values["weedPressure"] = Math.Round(land.Sum(cell => SoilBank.Read(doc, site, catalog, cell.index, stepAt, site.Region).InvasiveMilli) / (double)SoilBank.Milli, 3);
     world.History.Add((DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), values));
 }
 
@@ -866,7 +873,8 @@ static string FindAssets()
 // entrances the game's own rule offers where the site has goats, a cow on each cell of its cow
 // paddock where it has one, a version-2 seed bank whose
 // pouch holds the site's starter species (else its first, the rest carried), ten dry seeds of each, the
-// game's own calendar, the tutorial's training where the site has one, no dogs and no jobs, and
+// game's own calendar, the tutorial's training where the site has one (and on the backyard its lanai
+// seats), no dogs and no jobs, and
 // the progression record with the world's "gameplay" profile that follows it (Gameplay.cs).
 static class Seed
 {
@@ -930,8 +938,26 @@ static class Seed
             ["jobs"] = new JArray(),
             ["progression"] = Progression(1),
         };
-        if (site.tutorial?.id != null)
-            world["training"] = new JObject { ["tutorial"] = site.tutorial.id, ["step"] = 1, ["startedAt"] = now };
+        // The backyard's lanai seats, which its rest lesson sits on (001 Play/PlayerSelfTest.44.cs
+        // LanaiSeats): a rocking chair and a bench, placed by the game's own decor rule on the first
+        // hex beyond the yard, nearest its start hex (west first), that takes them, facing the start.
+        if (site.tutorial?.id == "backyard")
+        {
+            var start = site.CellsByIndex[site.startCell];
+            foreach (var cell in site.cells.Where(cell => !site.tutorial.yard.Contains(cell.index) && !site.tutorial.field.Contains(cell.index))
+                .OrderBy(cell => Math.Round(Math.Sqrt((cell.x - start.x) * (cell.x - start.x) + (cell.z - start.z) * (cell.z - start.z)))).ThenBy(cell => cell.x))
+            {
+                long yaw = (long)Math.Round((Math.Atan2(start.x - cell.x, cell.z - start.z) * 180 / Math.PI + 360) % 360);
+                JObject Seat(string item, long x) => new JObject { ["type"] = "decor.place", ["cell"] = cell.index, ["item"] = item, ["palette"] = 0, ["x"] = x, ["z"] = 0, ["yaw"] = yaw };
+                var placed = (JObject)world.DeepClone();
+                if (Rules.Apply(placed, Seat("rocking-chair", -100), directory, now) == null && Rules.Apply(placed, Seat("bench", 100), directory, now) == null)
+                {
+                    world = placed;
+                    break;
+                }
+            }
+        }
+        if (site.tutorial?.id != null) world["training"] = Training(site.tutorial, now);
         Gameplay.Keep(world);
         // Goats where the site has goat pens: one at each of the first two entrances the game's
         // own rule opens to them.
@@ -947,6 +973,15 @@ static class Seed
         if (paddock.Count > 0)
             world["cows"] = new JArray(paddock.Select((cell, n) => new JObject { ["id"] = "cow-" + (n + 1), ["currentIndex"] = cell.index, ["nextIndex"] = null }));
         return world;
+    }
+
+    // A fresh training of the tutorial at step 1 (Play/Tutorial.cs:Of); where Aunty gives seeds, her
+    // start round counts as given (gifts 1: the rounds of seedGifts.InOrder given so far).
+    public static JObject Training(SiteData.TutorialData tutorial, long now)
+    {
+        var training = new JObject { ["tutorial"] = tutorial.id, ["step"] = 1, ["startedAt"] = now };
+        if (tutorial.seedGifts != null) training["gifts"] = 1;
+        return training;
     }
 
     // The progression record as Play/Progression.cs parses it: no Xp, nothing bought, the default
