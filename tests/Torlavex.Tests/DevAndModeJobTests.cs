@@ -109,7 +109,8 @@ namespace Torlavex.Tests
             var run = SelfTest("-characterCreatorTest", line => line.StartsWith("SelfTest PASS: a new player starts in the middle"));
             Assert.True(run.Passed("the Dev panel has no Character creator entry while Hud.CharacterCreatorInDev is off"));
             Assert.True(run.Passed("Dev › Character creator opens the page"));
-            Assert.True(run.Passed("a new player starts in the middle"));
+            // The stage stands on the blank placeholder models and shaders in Resources/Characters.
+            run.AssertPassed("the stage stands", "a new player starts in the middle");
         }
 
         [Fact]
