@@ -866,12 +866,14 @@ static string FindAssets()
 // entrances the game's own rule offers where the site has goats, a cow on each cell of its cow
 // paddock where it has one, a version-2 seed bank whose
 // pouch holds the site's starter species (else its first, the rest carried), ten dry seeds of each, the
-// game's own calendar, the tutorial's training where the site has one, no dogs and no jobs, and
+// game's own calendar, the tutorial's training where the site has one, no dogs but Bridge where she
+// lives, no jobs, and
 // the progression record with the world's "gameplay" profile that follows it (Gameplay.cs).
 static class Seed
 {
     const int PouchSlots = 5;
     const int Seeds = 10;
+    const string BridgeSite = "pacific-flight";
 
     public static JObject World(string directory, long revision, long now)
     {
@@ -946,6 +948,13 @@ static class Seed
         var paddock = site.cells.Where(cell => cell.pasture == "cows").ToList();
         if (paddock.Count > 0)
             world["cows"] = new JArray(paddock.Select((cell, n) => new JObject { ["id"] = "cow-" + (n + 1), ["currentIndex"] = cell.index, ["nextIndex"] = null }));
+        // Bridge, the patrol dog of dog-breeds.json's tier-0 breed "bridge", is one of Pacific Flight's dogs, female
+        // (001 Play/PlayerSelfTest.172.cs: her row where she lives; .183.cs follows her).
+        if (siteId == BridgeSite)
+        {
+            ((JArray)world["dogs"]).Add(new JObject { ["id"] = "dog-1", ["breed"] = "bridge", ["name"] = "Bridge", ["sex"] = "female", ["adoptedAt"] = now });
+            world["nextDogId"] = 2;
+        }
         return world;
     }
 

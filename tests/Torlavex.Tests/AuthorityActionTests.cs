@@ -84,11 +84,11 @@ namespace Torlavex.Tests
             Assert.Equal((false, "dogs-breed"), Submit(new JObject { ["type"] = "dogs.adopt", ["breed"] = "bridge", ["name"] = "Poki" }));
             Assert.Equal((false, "dogs-name"), Submit(new JObject { ["type"] = "dogs.adopt", ["breed"] = Breed(), ["name"] = "  " }));
             Accept(new JObject { ["type"] = "dogs.adopt", ["breed"] = Breed(), ["name"] = "Poki" });
-            var dog = (JObject)((JArray)session.World["dogs"]).Single();
+            var dog = (JObject)((JArray)session.World["dogs"]).Single(d => (string)d["name"] != "Bridge");
             Assert.Equal("Poki", (string)dog["name"]);
             Assert.Contains((string)dog["sex"], new[] { "female", "male" });
             Accept(new JObject { ["type"] = "dogs.dismiss", ["dog"] = dog["id"] });
-            Assert.Empty((JArray)session.World["dogs"]);
+            Assert.Equal("Bridge", (string)((JArray)session.World["dogs"]).Single()["name"]);
             Assert.Equal((false, "dogs-unknown"), Submit(new JObject { ["type"] = "dogs.dismiss", ["dog"] = dog["id"] }));
         }
 

@@ -67,14 +67,15 @@ namespace Torlavex.Tests
         }
 
         // Job 33: the Dogs button shows only with Dog Owner's tier (God Mode), two dogs are adopted (a tier-2 German
-        // Shepherd among them) and the button says the roster; follow and dismiss need the dogs drawn (no models ship).
+        // Shepherd among them) beside Bridge, the button says the roster, and both are drawn from the placeholder model;
+        // the roster's follow and dismiss are pointer clicks on the Dogs button (the stand-in lays nothing out).
         [Fact]
-        public void Dogs_God_Mode_opens_the_Dogs_button_and_adopted_dogs_join_the_roster()
+        public void Dogs_God_Mode_opens_the_Dogs_button_and_adopted_dogs_join_the_roster_and_are_drawn()
         {
-            var run = runs.Play("dogListTest", "the world holds Koa");
+            var run = runs.Play("dogListTest", "both dogs are drawn");
             Passed(run, "without Dog Owner the Dogs button is hidden", "with Dog Owner (God Mode) the Dogs button shows",
                 "Koa the beagle can be adopted (accepted)", "Lani the german-shepherd can be adopted (accepted)",
-                "after Lani's adoption the button says \"2/6\"", "the world holds Koa (dog-1) and Lani (dog-2)");
+                "after Lani's adoption the button says \"3/6\"", "the world holds Koa (dog-2) and Lani (dog-3)", "both dogs are drawn");
         }
 
         // Job 27: a fence run built with F across four hexes, boxed with a drag and deleted with Del in one delete job.
@@ -83,6 +84,17 @@ namespace Torlavex.Tests
         {
             var run = runs.Play("fenceDeleteTest", "mass delete: the run's posts are gone", wood: true);
             Passed(run, "mass delete: the fence run stands", "mass delete: one delete job takes the run's", "mass delete: the run's posts are gone");
+        }
+
+        // Job 30: Bridge, Pacific Flight's dog, drawn from the placeholder model: a click selects her, F follows her (the
+        // chip, her outline) and the camera keeps her in the middle while she trots and the view turns and tilts.
+        [Fact]
+        public void Follow_a_click_and_F_follow_Bridge_and_the_camera_keeps_her_in_the_middle()
+        {
+            var run = runs.Play("followTest", "tilting toward the horizon keeps her in the middle");
+            Passed(run, "Bridge is on this site as an adopted dog", "a click on Bridge selects her", "the action bar names her",
+                "F follows her and shows the chip", "following her draws her green outline", "while she trots her body stays in the middle",
+                "the portrait draws her own renderers", "turning the view keeps her in the middle", "tilting toward the horizon keeps her in the middle");
         }
 
         static void Passed(Game run, params string[] checks)

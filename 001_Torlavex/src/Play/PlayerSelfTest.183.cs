@@ -361,7 +361,7 @@ namespace Torlavex.Play
             yield return Frames(3);
             yield return HighlightBeamIgnoresClicks();
 
-            bool IsBridge(string id) => adopted.RootOf(id)?.name.StartsWith("Bridge") ?? false;
+            bool IsBridge(string id) => adopted.NameOf(id) == "Bridge";
             // Her scripted walk round the current centre, from t0 on.
             DogState TestDrive(double now) => WalkAround(center, t0, now);
             Vector2 CameraCenter() => cam.pixelRect.center;

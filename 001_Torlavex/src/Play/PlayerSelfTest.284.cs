@@ -473,9 +473,8 @@ namespace Torlavex.Play
             // T10 — Follow Bridge: the camera follows her, and Stop ends it.
             UxBegin("T10", "Follow Bridge, then stop");
             var adopted = bootstrap.View?.AdoptedDogs;
-            // Looks for the adopted dog whose root object's name starts with "Bridge"; bridgeId is
-            // null when there is none.
-            var bridgeId = adopted?.Dogs.Select(d => d.Item1).FirstOrDefault(id => adopted.RootOf(id).name.StartsWith("Bridge"));
+            // Looks for the adopted dog named Bridge; bridgeId is null when there is none.
+            var bridgeId = adopted?.Dogs.Select(d => d.Item1).FirstOrDefault(id => adopted.NameOf(id) == "Bridge");
             if (bridgeId != null)
             {
                 var bridge = adopted.RootOf(bridgeId).transform;
