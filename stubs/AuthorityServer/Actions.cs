@@ -97,7 +97,8 @@ static class Actions
             world["nextDogId"] = next + 1;
             // The game never chooses a dog's sex (read by Hud.35.cs:218 and DogWords): the client's own id hash picks it.
             string sex = Torlavex.Live.GoatMotion.IdHash("dog-" + next) % 2 == 0 ? "female" : "male";
-            dogs.Add(new JObject { ["id"] = "dog-" + next, ["breed"] = breed, ["name"] = name, ["sex"] = sex, ["adoptedAt"] = now });
+            dogs.Add(new JObject { ["id"] = "dog-" + next, ["breed"] = breed, ["name"] = name, ["sex"] = sex, ["adoptedAt"] = now,
+                ["currentIndex"] = DogHome(context.Site), ["nextIndex"] = null });
             return null;
         },
         ["dogs.dismiss"] = (world, action, context, now) =>
@@ -304,6 +305,11 @@ static class Actions
     static long Next(JArray list, string prefix) =>
         list.Select(row => (string)row["id"]).Where(id => id != null && id.StartsWith(prefix))
             .Select(id => long.TryParse(id.Substring(prefix.Length), out long n) ? n : 0).DefaultIfEmpty(0).Max() + 1;
+
+    // Where a dog stands: the game draws it where its record's currentIndex is, as a goat (001 Live/AdoptedDogs.cs
+    // Sample); at rest on the site's cell farthest from its centre, out of the start's way.
+    public static string DogHome(Torlavex.World.SiteData site) =>
+        site?.cells?.OrderByDescending(cell => cell.x * cell.x + cell.z * cell.z).FirstOrDefault()?.index;
 
     // The breed tier the player's skills give (UI/Hud.37.cs:54-66): the dogs.breedTier constant
     // over the progression record's active skills (GameplayConfig.EffectiveValues); null without a record.

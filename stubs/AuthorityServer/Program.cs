@@ -952,7 +952,8 @@ static class Seed
         // (001 Play/PlayerSelfTest.172.cs: her row where she lives; .183.cs follows her).
         if (siteId == BridgeSite)
         {
-            ((JArray)world["dogs"]).Add(new JObject { ["id"] = "dog-1", ["breed"] = "bridge", ["name"] = "Bridge", ["sex"] = "female", ["adoptedAt"] = now });
+            ((JArray)world["dogs"]).Add(new JObject { ["id"] = "dog-1", ["breed"] = "bridge", ["name"] = "Bridge", ["sex"] = "female", ["adoptedAt"] = now,
+                ["currentIndex"] = Actions.DogHome(site), ["nextIndex"] = null });
             world["nextDogId"] = 2;
         }
         return world;
