@@ -31,8 +31,9 @@ namespace Torlavex.Tests
         [Fact]
         public void Decorate_places_a_picnic_table_that_the_authority_keeps_in_its_hex()
         {
-            // Decorate mode (what O turns on), the catalogue's picnic table in hand, a click in the field.
-            var run = Play("decor stack: the picnic table is drawn", null, "-site", "pacific-flight", "-selfTest", "-decorStackTest");
+            // Decorate mode (what O turns on), the catalogue's picnic table in hand, a click in the field
+            // (a world of its own: the other decor runs take the same open area).
+            var run = Play("decor stack: the picnic table is drawn", null, "-world", "test/decorStack", "-site", "pacific-flight", "-selfTest", "-decorStackTest");
             run.AssertPassed("decor stack: the picnic table is placed in hex", "decor stack: the picnic table is drawn");
         }
 
