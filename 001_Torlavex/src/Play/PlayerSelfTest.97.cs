@@ -125,9 +125,9 @@ namespace Torlavex.Play
                     + string.Join(", ", before ?? new List<string>()) + "], after ["
                     + string.Join(", ", now) + "])");
             }
-            // An id counts as razed when some cell of the raze no longer lists it in the confirmed
+            // An id counts as razed when no cell of the raze lists it any longer in the confirmed
             // world.
-            var afterIds = beforeIds.Where(id => cells.Any(c =>
+            var afterIds = beforeIds.Where(id => cells.All(c =>
                 SiteRules.Residents(ggc(controller.ConfirmedWorld, c))
                     .All(p => (string)p["id"] != id))).ToList();
             // A razed id still drawn by the view fails the next check.
