@@ -780,6 +780,7 @@ namespace UnityEngine
             if (type == typeof(string)) return v as string ?? System.Convert.ToString(v, CultureInfo.InvariantCulture);
             if (type.IsEnum) return v is string s ? Enum.Parse(type, s) : Enum.ToObject(type, System.Convert.ToInt64(v));
             if (type.IsPrimitive) return System.Convert.ChangeType(v, type, CultureInfo.InvariantCulture);
+            if (type == typeof(byte[]) && v is string hex) return Enumerable.Range(0, hex.Length / 2).Select(b => System.Convert.ToByte(hex.Substring(b * 2, 2), 16)).ToArray();
             if (type.IsArray && v is List<object> items)
             {
                 var array = Array.CreateInstance(type.GetElementType(), items.Count);
