@@ -117,6 +117,16 @@ namespace Torlavex.Tests
             run.AssertPassed("the site draws ribbons (RibbonView)", "the world has a tree that draws, to tie a ribbon on");
         }
 
+        // Orchids: the mapped kiawe's bark (the placeholder bake's shell) takes an orchid where it is clicked, within
+        // the tree's band, and the authority keeps it (a world of its own: the other decor runs take the same trees).
+        [Fact]
+        public void Decorate_sets_orchids_on_a_mapped_kiawes_bark_at_the_heights_clicked()
+        {
+            const string last = "a click on the kiawe's bark at 275 degrees, 0.9 m up places the orchid";
+            var run = Play(last, null, "-world", "test/orchids", "-site", "pacific-flight", "-selfTest", "-orchidPlaceTest");
+            run.AssertPassed("orchid place: the map holds a kiawe with bark", "the orchid goes at the height clicked on the kiawe's bark at 35 degrees", last);
+        }
+
         // Rest: a bench's seats face its front (Decor/looks.json seat turn), and a picnic table's two benches face the table.
         [Fact]
         public void A_bench_seats_its_sitter_facing_its_front_and_a_picnic_tables_benches_face_the_table()

@@ -323,6 +323,8 @@ namespace Torlavex.Live
                 PlantVisual v = HostVisual(id);
                 if (v != null && v.Extent(out foot, out height, out radius)) return true;
             }
+            // Without a list of canopy ids, a pre-existing tree's own tallest drawn copy (as BarkSurfaceOf).
+            if (canopyIds == null && TallestCanopyOf(id, out int tallest)) return vegetation.CopyExtent(tallest, out foot, out height, out radius);
             // The canopy fallback needs both the renderer and a list of canopy ids.
             if (vegetation == null || canopyIds == null) return false;
             foreach (string cid in canopyIds) {
