@@ -412,7 +412,8 @@ namespace Torlavex.Play
         private static DogState WalkAround(Vector2 center, double? t0, double now)
         {
             const float radius = 7f, speed = 2f;
-            float angle = t0.HasValue ? (float)System.Math.Max(0.0, now - t0.Value) * speed / radius : 0f;
+            // now and t0 are the dogs' clock, in milliseconds.
+            float angle = t0.HasValue ? (float)System.Math.Max(0.0, now - t0.Value) / 1000f * speed / radius : 0f;
             var forward = new Vector2(-Mathf.Sin(angle), Mathf.Cos(angle));
             return new DogState
             {
