@@ -87,14 +87,15 @@ namespace Torlavex.Tests
         }
 
         // Job 30: Bridge, Pacific Flight's dog, drawn from the placeholder model: a click selects her, F follows her (the
-        // chip, her outline) and the camera keeps her in the middle while she trots and the view turns and tilts.
+        // chip, her outline) and the camera keeps her in the middle while she trots and the view turns, tilts and zooms.
         [Fact]
         public void Follow_a_click_and_F_follow_Bridge_and_the_camera_keeps_her_in_the_middle()
         {
-            var run = runs.Play("followTest", "tilting toward the horizon keeps her in the middle");
+            var run = runs.Play("followTest", "zooming keeps following");
             Passed(run, "Bridge is on this site as an adopted dog", "a click on Bridge selects her", "the action bar names her",
                 "F follows her and shows the chip", "following her draws her green outline", "while she trots her body stays in the middle",
-                "the portrait draws her own renderers", "turning the view keeps her in the middle", "tilting toward the horizon keeps her in the middle");
+                "the portrait draws her own renderers", "turning the view keeps her in the middle", "tilting toward the horizon keeps her in the middle",
+                "zooming keeps following");
         }
 
         static void Passed(Game run, params string[] checks)
