@@ -6,6 +6,7 @@
 using Newtonsoft.Json.Linq;
 using Torlavex.Play;
 using Torlavex.UI;
+using Torlavex.World;
 
 static class Actions
 {
@@ -150,7 +151,7 @@ static class Actions
 
         // Tutorials: world.training as Play/Tutorial.cs:448-503 reads it.
         ["tutorial.ack"] = (world, action, context, now) =>
-            Training(world) is JObject t && (int?)action["step"] == ((int?)t["step"] ?? 1) ? Stepped(world, t, ((int?)t["step"] ?? 1) + 1, now) : "invalid-action",
+            Training(world) is JObject t && (int?)action["step"] == ((int?)t["step"] ?? 1) ? Stepped(world, t, ((int?)t["step"] ?? 1) + 1, now, context.Site?.tutorial) : "invalid-action",
         ["tutorial.bonus"] = (world, action, context, now) =>
         {
             if (Training(world) is not JObject t || (string)action["lesson"] is not string lesson) return "invalid-action";
@@ -170,7 +171,7 @@ static class Actions
             : Set(world, "training", Seed.Training(context.Site.tutorial, now)),
         ["debug.tutorial.step"] = (world, action, context, now) =>
             (int?)action["step"] is int step && step >= 1
-                ? Stepped(world, Training(world) ?? (JObject)(world["training"] = new JObject { ["tutorial"] = context.Site?.tutorial?.id }), step, now)
+                ? Stepped(world, Training(world) ?? (JObject)(world["training"] = new JObject { ["tutorial"] = context.Site?.tutorial?.id }), step, now, context.Site?.tutorial)
                 : "invalid-action",
 
         // Dev panel (../shared/gaps/authority.md §3.3.9).
@@ -326,15 +327,28 @@ static class Actions
     static JObject Training(JObject world) => world["training"] as JObject;
     // A training at its tutorial's last step, "won" (Tutorial.StepsOf), is won (training.won, as HudCoach's preview writes it),
     // with the win's time on the world's calendar (wonCalendarMs: ms since calendar.at, as Live/TutorialSky.cs:Days reads it).
-    static string Stepped(JObject world, JObject training, int step, long now)
+    static string Stepped(JObject world, JObject training, int step, long now, SiteData.TutorialData tutorial)
     {
         training["step"] = step;
+        Gifts(world, training, tutorial, step);
         if (Tutorial.StepsOf((string)training["tutorial"]) is { } steps && step >= steps.Length && (bool?)training["won"] != true)
         {
             training["won"] = true;
             if (Calendar.Of(world) is { } calendar) training["wonCalendarMs"] = now - calendar.At;
         }
         return null;
+    }
+
+    // Aunty's later seed rounds (seedGifts.InOrder after the start's) come with the backyard's steps that open
+    // their areas (001 Play/PlayerSelfTest.Tutorial.cs:482, :705): each kind given gets the tutorial's
+    // starterSeeds in its stock, and training.gifts counts the rounds given (Tutorial.GiftPending).
+    static readonly string[] GiftSteps = { "area", "yard" };
+    static void Gifts(JObject world, JObject training, SiteData.TutorialData tutorial, int step)
+    {
+        if (tutorial?.seedGifts == null || tutorial.id != "backyard") return;
+        for (int given = (int?)training["gifts"] ?? 1; given <= GiftSteps.Length && step > Array.IndexOf(Tutorial.Steps, GiftSteps[given - 1]); training["gifts"] = ++given)
+            foreach (var stock in SiteRules.CarriedStocks(world["seedBank"] as JObject).Where(stock => tutorial.seedGifts.InOrder[given]?.Contains((string)stock["species"]) == true))
+                stock["dry"] = ((long?)stock["dry"] ?? 0) + tutorial.starterSeeds;
     }
 
     // Living and dead plant records, of one cell or every cell.

@@ -872,7 +872,7 @@ static string FindAssets()
 // plant ids from 1, empty fences, the site's mapped canopies as pre-existing trees, goats at the
 // entrances the game's own rule offers where the site has goats, a cow on each cell of its cow
 // paddock where it has one, a version-2 seed bank whose
-// pouch holds the site's starter species (else its first, the rest carried), ten dry seeds of each, the
+// pouch holds the site's starter species (else its first, the rest carried), ten dry seeds of each (on the backyard Aunty's seed gifts), the
 // game's own calendar, the tutorial's training where the site has one (and on the backyard its lanai
 // seats), no dogs but Bridge where she lives, no jobs, and
 // the progression record with the world's "gameplay" profile that follows it (Gameplay.cs).
@@ -893,10 +893,14 @@ static class Seed
         // (001 Play/PlayerSelfTest.234.cs:255); the slots left stay empty, so a collect has room for a
         // species the pouch does not hold yet (SiteRules.PouchRoom). A site naming none fills the pouch with
         // its first species and carries the rest.
-        var starters = (site.starterSpeciesIds ?? species.Select(entry => entry.id).ToList())
+        // The backyard's pouch holds Aunty's seed gifts instead (001 Play/PlayerSelfTest.71.cs:253-272): each kind of her
+        // rounds in order, the start round's with the tutorial's starterSeeds, the later ones empty until given (Actions.Gifts).
+        var gifts = site.tutorial?.id == "backyard" ? site.tutorial.seedGifts?.InOrder.SelectMany(kinds => kinds ?? new List<string>()).ToList() : null;
+        var starters = (gifts ?? site.starterSpeciesIds ?? species.Select(entry => entry.id).ToList())
             .Where(id => species.Any(entry => entry.id == id)).Take(PouchSlots).ToList();
-        var pouch = new JArray(starters.Select((id, n) => new JObject { ["id"] = "slot-" + (n + 1), ["species"] = id, ["fresh"] = 0, ["dry"] = Seeds }));
-        var carried = new JArray(species.Where(entry => site.starterSpeciesIds == null && !starters.Contains(entry.id))
+        var pouch = new JArray(starters.Select((id, n) => new JObject { ["id"] = "slot-" + (n + 1), ["species"] = id, ["fresh"] = 0,
+            ["dry"] = gifts == null ? Seeds : site.tutorial.seedGifts.start.Contains(id) ? site.tutorial.starterSeeds : 0 }));
+        var carried = new JArray(species.Where(entry => site.starterSpeciesIds == null && gifts == null && !starters.Contains(entry.id))
             .Select(entry => new JObject { ["species"] = entry.id, ["fresh"] = 0, ["dry"] = Seeds }));
         while (pouch.Count < PouchSlots)
             pouch.Add(new JObject { ["id"] = "slot-" + (pouch.Count + 1), ["species"] = null, ["fresh"] = 0, ["dry"] = 0 });

@@ -227,18 +227,27 @@ namespace Torlavex.Tests
             Assert.True(Latest("weedPressure") > 0);
         }
 
-        // Job 42: the backyard's training counts Aunty's start gift when seeded and restarted, and a win keeps when it was on the calendar.
+        // Job 42: the backyard's training counts Aunty's seed gifts as her rounds come (the pouch holds them) and again from the start when
+        // restarted, and a win keeps when it was on the calendar.
         [Fact]
         public void The_backyard_training_counts_its_start_gift_and_keeps_the_calendar_time_of_its_win()
         {
             session = Sessions.Open(url, "backyard", "test/training-won");
             var backyard = SiteData.LoadProject("backyard");
             Assert.Equal(1, Tutorial.Of(backyard, session.World).Gifts);
+            // The pouch holds her rounds' kinds, the start's with the tutorial's starterSeeds, each later round's given with its step.
+            var (gifts, seeds) = (backyard.tutorial.seedGifts, (long)backyard.tutorial.starterSeeds);
+            long Dry(string kind) => (long)Pouch().Single(slot => (string)slot["species"] == kind)["dry"];
+            Assert.Equal(gifts.InOrder.SelectMany(kinds => kinds), Pouch().Select(slot => (string)slot["species"]));
+            Assert.Equal((seeds, 0L), (Dry(gifts.start[0]), Dry(gifts.area2[0])));
+            Accept(new JObject { ["type"] = "debug.tutorial.step", ["step"] = Array.IndexOf(Tutorial.Steps, "area") + 1 });
+            Assert.Equal(((int?)2, seeds, 0L), (Tutorial.Of(backyard, session.World).Gifts, Dry(gifts.area2[0]), Dry(gifts.yard[0])));
             long calendar = Calendar.Of(session.World).Value.At, before = Now;
             Accept(new JObject { ["type"] = "debug.tutorial.step", ["step"] = Tutorial.StepsOf("backyard").Length });
             var won = Tutorial.Of(backyard, session.World);
             Assert.True(won.Won);
             Assert.InRange(won.WonCalendarMs.Value, before - calendar, Now - calendar);
+            Assert.Equal(((int?)3, seeds), (won.Gifts, Dry(gifts.yard[0])));
             Accept(new JObject { ["type"] = "tutorial.restart" });
             var again = Tutorial.Of(backyard, session.World);
             Assert.Equal((1, false, (long?)null), (again.Step, again.Won, again.WonCalendarMs));
