@@ -19,6 +19,7 @@ static class Actions
         string type = (string)action["type"];
         long now = (long)context.NowMs;
         if (type == "reset") reason = Reset(world, action, siteDirectory, now);
+        else if (type == "tutorial.restart") reason = Restart(world, context, siteDirectory, now);
         else if (handlers.TryGetValue(type, out var handler)) reason = handler(world, action, context, now);
         else return false;
         // world.gameplay follows the progression record a progression action changed (Gameplay.cs).
@@ -166,9 +167,6 @@ static class Actions
             if ((bool?)action["paused"] == true) t["pausedAt"] = now; else t.Remove("pausedAt");
             return null;
         },
-        // A fresh training of this site's tutorial (Play/SiteController.2.cs:136-144), as Seed.Training makes it.
-        ["tutorial.restart"] = (world, action, context, now) => context.Site?.tutorial == null ? "invalid-action"
-            : Set(world, "training", Seed.Training(context.Site.tutorial, now)),
         ["debug.tutorial.step"] = (world, action, context, now) =>
             (int?)action["step"] is int step && step >= 1
                 ? Stepped(world, Training(world) ?? (JObject)(world["training"] = new JObject { ["tutorial"] = context.Site?.tutorial?.id }), step, now, context.Site?.tutorial)
@@ -365,6 +363,21 @@ static class Actions
     {
         plant["diedAt"] = diedAt;
         if (rate == FallenTrees.DevDecayRate) plant["decayRate"] = rate;
+        return null;
+    }
+
+    // tutorial.restart (Play/SiteController.2.cs:136-144, 300-329): the tutorial starts over as a new player's world
+    // (Seed.World) starts it: a fresh training, its yard's cells (no player plants) and its pouch of Aunty's start gift
+    // (001 Play/PlayerSelfTest.71.cs:233-280 CheckFreshStart).
+    static string Restart(JObject world, Prediction.Context context, string siteDirectory, long now)
+    {
+        if (context.Site?.tutorial is not { } tutorial) return "invalid-action";
+        var seed = Seed.World(siteDirectory, (long)world["revision"], now);
+        var cells = (JObject)world["cells"];
+        foreach (var hex in tutorial.yard)
+            if (seed["cells"][hex] is JToken cell) cells[hex] = cell; else cells.Remove(hex);
+        world["seedBank"] = seed["seedBank"];
+        world["training"] = seed["training"];
         return null;
     }
 

@@ -228,7 +228,7 @@ namespace Torlavex.Tests
         }
 
         // Job 42: the backyard's training counts Aunty's seed gifts as her rounds come (the pouch holds them) and again from the start when
-        // restarted, and a win keeps when it was on the calendar.
+        // restarted (a bare yard, the pouch of her start gift), and a win keeps when it was on the calendar.
         [Fact]
         public void The_backyard_training_counts_its_start_gift_and_keeps_the_calendar_time_of_its_win()
         {
@@ -248,10 +248,15 @@ namespace Torlavex.Tests
             Assert.True(won.Won);
             Assert.InRange(won.WonCalendarMs.Value, before - calendar, Now - calendar);
             Assert.Equal(((int?)3, seeds), (won.Gifts, Dry(gifts.yard[0])));
+            Accept(new JObject { ["type"] = "plant", ["cell"] = backyard.tutorial.yard[0], ["species"] = gifts.start[0], ["placement"] = "random" });
+            int PlayerPlants() => backyard.tutorial.yard.Sum(hex => SiteRules.Residents(WorldCells.Hex(session.World, hex)).Count(plant => (bool?)plant["preExisting"] != true));
+            Assert.Equal(1, PlayerPlants());
             Accept(new JObject { ["type"] = "tutorial.restart" });
             var again = Tutorial.Of(backyard, session.World);
             Assert.Equal((1, false, (long?)null), (again.Step, again.Won, again.WonCalendarMs));
             Assert.Equal(1, again.Gifts);
+            // The restart starts the yard over as a new player's: no player plants, and the pouch of her start gift alone.
+            Assert.Equal((0, seeds, 0L), (PlayerPlants(), Dry(gifts.start[0]), Dry(gifts.yard[0])));
         }
 
         // ---- through the session ----
