@@ -307,7 +307,7 @@ static class Actions
 
     // Where a dog stands: the game draws it where its record's currentIndex is, as a goat (001 Live/AdoptedDogs.cs
     // Sample); at rest on the site's cell farthest from its centre, out of the start's way.
-    public static string DogHome(Torlavex.World.SiteData site) =>
+    public static string DogHome(SiteData site) =>
         site?.cells?.OrderByDescending(cell => cell.x * cell.x + cell.z * cell.z).FirstOrDefault()?.index;
 
     // The breed tier the player's skills give (UI/Hud.37.cs:54-66): the dogs.breedTier constant

@@ -443,13 +443,20 @@ namespace UnityEngine
             foreach (var file in Directory.GetFiles(dir, stem + ".*").Where(f => !f.EndsWith(".meta")).OrderBy(f => f))
             {
                 if (Path.GetFileNameWithoutExtension(file) != stem) continue;
-                var asset = Read(file, systemTypeInstance);
-                if (asset == null) continue;
-                if (!(asset is Shader) && !GLTFast.GltfModel.Is(file)) asset.name = stem;
-                lock (cache) cache[key] = asset;
-                return asset;
+                if (Keep(key, file, systemTypeInstance) is Object asset) return asset;
             }
             return null;
+        }
+
+        // The file read as the type wants it, named like the file (a shader and a glTF's objects keep their own
+        // names) and kept under the key; null when the file gives no such asset.
+        static Object Keep((string, Type) key, string file, Type type)
+        {
+            var asset = Read(file, type);
+            if (asset == null) return null;
+            if (!(asset is Shader) && !GLTFast.GltfModel.Is(file)) asset.name = Path.GetFileNameWithoutExtension(file);
+            lock (cache) cache[key] = asset;
+            return asset;
         }
 
         static Object Read(string file, Type wanted)
@@ -566,11 +573,7 @@ namespace UnityEngine
             if (GLTFast.GltfModel.Is(file)) return GLTFast.GltfModel.Of(file)?.Get(type, index);
             var key = (file, type);
             lock (cache) if (cache.TryGetValue(key, out var known) && Object.Alive(known)) return known;
-            var asset = Read(file, type);
-            if (asset == null) return null;
-            if (!(asset is Shader)) asset.name = Path.GetFileNameWithoutExtension(file);
-            lock (cache) cache[key] = asset;
-            return asset;
+            return Keep(key, file, type);
         }
 
         internal static (int, int) ImageSize(byte[] b)
