@@ -97,12 +97,20 @@ namespace Torlavex.Tests
             Assert.Contains(catalog.Species, s => s.Status() == "naturalized");
         }
 
-        // The site overrides hold a footbridge and the field goats' paddock.
+        // The site overrides hold a footbridge and the field goats' paddock; the site's
+        // footbridge-rail obstacles keep a goat off the bridge's two rails, not off its deck.
         [Fact]
         public void The_site_overrides_load()
         {
             Assert.NotEmpty(SiteGardenFeatures.LoadFootbridges("pacific-flight"));
             Assert.True(Torlavex.Live.PastureGoats.Load("pacific-flight").Count > 0);
+            var site = SiteData.LoadProject("pacific-flight");
+            var bridge = SiteGardenFeatures.LoadFootbridges("pacific-flight")[0];
+            var axis = (bridge.To - bridge.From).normalized;
+            var middle = (bridge.From + bridge.To) / 2f;
+            var rail = new UnityEngine.Vector2(-axis.y, axis.x) * (bridge.Width / 2f - 0.05f);
+            Assert.True(Torlavex.Live.SiteAnimals.Blocked(site, middle + rail) && Torlavex.Live.SiteAnimals.Blocked(site, middle - rail));
+            Assert.False(Torlavex.Live.SiteAnimals.Blocked(site, middle));
         }
     }
 }
