@@ -50,8 +50,8 @@ namespace Torlavex.Play
 
             float Along(Vector2 at) => Vector2.Dot(at - bridge.From, axis);
             float Across(Vector2 at) => Vector2.Dot(at - bridge.From, side);
-            Vector2 Position() => new Vector2(camera.transform.position.x, camera.transform.position.z);
-            void Place(Vector2 at, Vector2 facing) => camera.FrameEye(SiteFrame.ToUnity(at.x, camera.GroundY(at.x, at.y) + EyeHeight, at.y), 0f, Mathf.Atan2(facing.x, facing.y));
+            Vector2 Position() { var (x, z) = SiteFrame.FromUnity(camera.transform.position); return new Vector2(x, z); }
+            void Place(Vector2 at, Vector2 facing) => camera.FrameEye(SiteFrame.ToUnity(at.x, camera.GroundY(at.x, at.y) + EyeHeight, at.y), 0f, Mathf.Atan2(-facing.x, -facing.y));
             // Both ends (the ring's first corner and the one halfway round) must lie within 1 cm of the rail line; the absolute value lets the rail on
             // either side match, so exactly two hits are expected.
             bool IsRail(Obstacle obstacle) =>
