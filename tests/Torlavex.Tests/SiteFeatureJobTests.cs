@@ -37,6 +37,14 @@ namespace Torlavex.Tests
             run.AssertPassed("decor stack: the picnic table is placed in hex", "decor stack: the picnic table is drawn");
         }
 
+        // A plinth stands on its foundation from the model library, and a hale's ghost on a slope shows its own.
+        [Fact]
+        public void Decorate_stands_a_plinth_and_a_hales_ghost_on_their_foundations()
+        {
+            var run = Play("the ghost of hale on a slope shows its foundation", null, "-world", "test/decorFoundation", "-site", "pacific-flight", "-selfTest", "-decorFoundationTest");
+            run.AssertPassed("plinth on flat has its foundation", "the ghost of hale on a slope shows its foundation");
+        }
+
         [Fact]
         public void K_opens_the_Skills_page_on_the_default_skill_tree_with_the_points_its_levels_give()
         {
