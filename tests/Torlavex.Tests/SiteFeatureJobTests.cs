@@ -91,12 +91,14 @@ namespace Torlavex.Tests
             run.AssertPassed("Restart gives step 1", "Aunty's card shows in the tutorial world", "selecting the start hex ends step 1");
         }
 
-        // Pots (Decorate): a catalogue pot placed in a hex, then a flower hosted on the pot's first spot, both kept by the authority.
+        // Pots (Decorate): a catalogue pot placed in a hex, then a flower hosted on the pot's first spot, both kept by the authority,
+        // the flower's foot drawn on the soil over the pot's drawn foot (the pot's placeholder model, pots.gltf).
         [Fact]
         public void Decorate_sets_a_flower_in_a_pot_that_the_authority_keeps()
         {
-            var run = Play("the authority holds pua-kala in the terracotta-pot", null, "-site", "pacific-flight", "-selfTest", "-flowerPotsTest");
-            run.AssertPassed("the catalog's pots (terracotta-pot, low-bowl-pot, small-pot)", "the authority holds pua-kala in the terracotta-pot (no refusal)");
+            var run = Play("pua-kala's foot stands on the terracotta-pot's soil", null, "-site", "pacific-flight", "-selfTest", "-flowerPotsTest");
+            run.AssertPassed("the catalog's pots (terracotta-pot, low-bowl-pot, small-pot)", "the authority holds pua-kala in the terracotta-pot (no refusal)",
+                "pua-kala's foot stands on the terracotta-pot's soil");
         }
 
         // Rest (Decorate): a bench placed by click on a gentle slope rests on its underside (stand.restCm), tilted as the ground asks.
