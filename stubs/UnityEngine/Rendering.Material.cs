@@ -1,4 +1,4 @@
-// Stands in for Unity: Shader, Material, MaterialPropertyBlock, ComputeShader and shader keywords. Not the engine; only what Torlavex calls. Properties that are set can be read back; nothing is drawn.
+// Stands in for Unity: Shader, Material, MaterialPropertyBlock, ComputeShader and shader keywords. Not the engine; only what Torlavex calls. Properties that are set can be read back, and a new material starts with the number defaults of its shader file's Properties; nothing is drawn.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
@@ -29,6 +29,7 @@ namespace UnityEngine
         internal static readonly PropertyStore globals = new PropertyStore();
         static readonly HashSet<string> globalKeywords = new HashSet<string>();
         internal readonly List<string> passes = new List<string>();
+        internal readonly PropertyStore defaults = new PropertyStore();
 
         public static int globalMaximumLOD { get; set; } = int.MaxValue;
         public static string globalRenderPipeline { get; set; } = "";
@@ -147,7 +148,7 @@ namespace UnityEngine
             placement = new Dictionary<int, (Vector2, Vector2)>(source.placement);
         }
 
-        public Material(Shader shader) { this.shader = shader; }
+        public Material(Shader shader) { this.shader = shader; if (shader != null) store.CopyFrom(shader.defaults); }
         public Material(Material source)
         {
             shader = source.shader;

@@ -467,7 +467,12 @@ namespace UnityEngine
             {
                 // A shader file as the shader its 'Shader "Name"' line names.
                 var line = File.ReadLines(file).Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith("Shader \""));
-                return Shader.Find(line != null ? line.Split('"')[1] : Path.GetFileNameWithoutExtension(file));
+                var shader = Shader.Find(line != null ? line.Split('"')[1] : Path.GetFileNameWithoutExtension(file));
+                // Its Properties' number defaults (Float, Int, Range), which a new material of it starts with.
+                foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(file),
+                    @"(_\w+)\s*\(\s*""[^""]*""\s*,\s*(?:Float|Int|Range\([^)]*\))\s*\)\s*=\s*(-?[\d.]+)"))
+                    shader.defaults.Set(Shader.PropertyToID(m.Groups[1].Value), float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture));
+                return shader;
             }
             if (textExtensions.Contains(ext) && wanted.IsAssignableFrom(typeof(TextAsset))) return new TextAsset(File.ReadAllBytes(file));
             if (ext == ".uss" || ext == ".tss")
