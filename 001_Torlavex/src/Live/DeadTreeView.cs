@@ -1382,7 +1382,7 @@ public sealed partial class DeadTreeView
   /// A tree that leaves a stump, from its record or from a saw cut, shows it once it is down
   /// (lying or a trunk); while it stands, or where it leaves none, any stump goes. The stump is
   /// made on first need, at the cut height, waiting for its model where that is still to arrive,
-  /// and takes the tree's dead look.
+  /// and takes the tree's dead look; its seat is kept under the tree's id.
   /// </summary>
   private void ShowStump(Tree tree, FallenTrees.Phase phase)
   {
@@ -1407,6 +1407,7 @@ public sealed partial class DeadTreeView
       tree.stump.HoldPose(tree.stagePose);
     }
     tree.stump.SetDead(LookOf(tree, phase), null, height);
+    StumpSeats.Set(tree.id, tree.stump);
   }
 
   /// <summary>
