@@ -127,6 +127,16 @@ namespace Torlavex.Tests
             run.AssertPassed("orchid place: the map holds a kiawe with bark", "the orchid goes at the height clicked on the kiawe's bark at 35 degrees", last);
         }
 
+        // Stumps: a kiawe grown and razed leaves its trunk, drawn as the blank stump bake with the seat its
+        // StumpSurfaces entry cuts, which a plant on the trunk takes (the planting itself is pressed by pointer).
+        [Fact]
+        public void A_razed_kiawes_trunk_is_drawn_as_a_stump_with_a_seat_to_plant_on()
+        {
+            var run = Play("trunk ", null, "-world", "test/trunkPlant", "-site", "pacific-flight", "-selfTest", "-trunkPlantTest");
+            run.AssertPassed("the kiawe reached stage 4");
+            Assert.Contains(run.Lines, l => l.line.StartsWith("SelfTest PASS: trunk ") && l.line.EndsWith(" is drawn with a seat"));
+        }
+
         // Rest: a bench's seats face its front (Decor/looks.json seat turn), and a picnic table's two benches face the table.
         [Fact]
         public void A_bench_seats_its_sitter_facing_its_front_and_a_picnic_tables_benches_face_the_table()
