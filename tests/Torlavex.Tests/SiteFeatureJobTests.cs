@@ -127,12 +127,14 @@ namespace Torlavex.Tests
             run.AssertPassed("orchid place: the map holds a kiawe with bark", "the orchid goes at the height clicked on the kiawe's bark at 35 degrees", last);
         }
 
-        // Rest: a bench's seats face its front (Decor/looks.json seat turn), and a picnic table's two benches face the table.
+        // Rest: a bench's seats face its front (Decor/looks.json seat turn), and a picnic table's two benches face the table;
+        // the Sit Down chip shows only near a seat, never in decoration mode nor well outside its reach.
         [Fact]
         public void A_bench_seats_its_sitter_facing_its_front_and_a_picnic_tables_benches_face_the_table()
         {
             var run = Play("each bench faces the table", null, "-site", "pacific-flight", "-selfTest", "-restTest");
-            run.AssertPassed("a bench's sitter faces its front (120)", "a picnic table has a bench on each side (2)", "each bench faces the table (east 270, west 90)");
+            run.AssertPassed("a bench's sitter faces its front (120)", "a picnic table has a bench on each side (2)", "each bench faces the table (east 270, west 90)",
+                "decoration mode has no Sit Down", "no Sit Down well outside the seat's reach");
         }
 
         // The backyard's open field: the camera pans within the stewardship outline, both gates stand open and the walk

@@ -685,9 +685,9 @@ namespace Torlavex.UI
                 // Shown while seated until rising, and standing near a seat while the
                 // interface is shown.
                 if (rest == null) return false;
-                // While not standing, the chip shows in every phase except Rising.
-                if (rest.State != RestPhase.Standing) return rest.State != RestPhase.Rising;
-                // When standing, it shows only near a seat and only while the player has not
+                // While not walking about, the chip shows in every phase except Rising.
+                if (rest.State != RestPhase.Away) return rest.State != RestPhase.Rising;
+                // When walking about, it shows only near a seat and only while the player has not
                 // hidden the interface.
                 return rest.Near != null && !uiHidden;
             }
