@@ -3,6 +3,10 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
+using Torlavex.Play;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.LowLevel;
 using Xunit;
 using static Torlavex.Tests.Sessions;
 
@@ -129,6 +133,72 @@ namespace Torlavex.Tests
 
 namespace Torlavex.Tests
 {
+    // Job 25, shoo, with the game started in this process as Player starts it (the scene's camera and SiteBootstrap),
+    // TORLAVEX_AUTHORITY pointing it at the authority stand-in: H with a goat selected (as its chip selects it) shoos
+    // that goat, and the authority takes it off; H with nothing selected arms the shoo brush.
+    [Collection(Game.InProcess)]
+    public sealed class ShooJobTests : IClassFixture<AuthorityTests.Server>
+    {
+        readonly AuthorityTests.Server server;
+
+        public ShooJobTests(AuthorityTests.Server server) => this.server = server;
+
+        [Fact]
+        public void H_shoos_the_selected_goat_and_with_nothing_selected_arms_the_shoo_brush()
+        {
+            Environment.SetEnvironmentVariable("TORLAVEX_AUTHORITY", server.Url);
+            SiteBootstrap bootstrap = null;
+            var keyboard = InputSystem.AddDevice<Keyboard>();
+            EngineLoop.Boot(() =>
+            {
+                new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+                var host = new GameObject("Site");
+                host.SetActive(false);
+                bootstrap = host.AddComponent<SiteBootstrap>();
+                bootstrap.siteId = "pacific-flight";
+                bootstrap.buildOnStart = bootstrap.connectOnStart = true;
+                bootstrap.groundMaterial = bootstrap.landMaterial = bootstrap.oceanMaterial = bootstrap.structureMaterial =
+                    new Material(Shader.Find("Universal Render Pipeline/Lit"));
+                bootstrap.skyboxMaterial = new Material(Shader.Find("Skybox/Procedural"));
+                bootstrap.ghostMaterial = new Material(Shader.Find("Torlavex/GhostTree"));
+                bootstrap.surroundingsMaterial = new Material(Shader.Find("Torlavex/Surroundings"));
+                host.SetActive(true);
+            }, typeof(SiteBootstrap).Assembly);
+            try
+            {
+                void Press(Key key)
+                {
+                    InputSystem.QueueStateEvent(keyboard, new KeyboardState(key));
+                    EngineLoop.Step();
+                    InputSystem.QueueStateEvent(keyboard, default(KeyboardState));
+                    EngineLoop.Step();
+                }
+                // The game opens on the globe; its pin enters the site (the director's Enter). A new player's first
+                // landing asks for a starting map and welcomes them: Esc puts each off.
+                Until(() => bootstrap.Director?.Current == Torlavex.Globe.GameDirector.Mode.Globe, 120);
+                bootstrap.Director.Enter("pacific-flight");
+                var controller = bootstrap.Controller;
+                Until(() => controller.SiteActive && !bootstrap.Director.Traveling && controller.ConfirmedWorld?["goats"] is JArray { Count: > 0 }, 120);
+                for (int frame = 0; frame < 600; frame++)
+                    if (controller.ShortcutContextNow == ShortcutContext.Dialog) Press(Key.Escape);
+                    else EngineLoop.Step();
+                string goat = (string)controller.ConfirmedWorld["goats"][0]["id"];
+                controller.SelectAnimal(goat);
+                Press(Key.H);
+                Until(() => ((JArray)controller.ConfirmedWorld["goats"]).All(g => (string)g["id"] != goat));
+                Assert.Null(controller.ActiveBrush);
+                Press(Key.H);
+                Assert.Equal(Verb.Shoo, controller.ActiveBrush);
+            }
+            finally
+            {
+                EngineLoop.Reset();
+                InputSystem.RemoveDevice(keyboard);
+                Environment.SetEnvironmentVariable("TORLAVEX_AUTHORITY", null);
+            }
+        }
+    }
+
     // The rules the site jobs rest on, as the game's own WorldSession sends the jobs' actions to the authority
     // stand-in (which judges them with the game's Prediction): what a raze gives, what a fence, a move and the tend
     // tools take, and the reason a refusal brings back. Each test has a world of its own on one shared stand-in.

@@ -27,7 +27,7 @@ namespace Torlavex.Play
         public Verb FenceVerb => FenceVerbFor(false);
 
         /// <summary>Whether a verb press takes up a brush (a verb brush is already in hand, or nothing is selected) rather than acting on the selection.</summary>
-        public bool BrushVerbIsTool => ActiveBrush.HasValue || selection.Count == 0;
+        public bool BrushVerbIsTool => ActiveBrush.HasValue || selection.Count == 0 && SelectedAnimal == null;
 
         /// <summary>
         /// The broken lines Fence would mend first, as flat (post, peer) pairs: every line a selected
