@@ -41,6 +41,8 @@ namespace Torlavex.Tests
                 { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (var argument in new[] { Player }.Concat(arguments)) start.ArgumentList.Add(argument);
             start.Environment["XDG_CONFIG_HOME"] = home ?? NewFolder("home");
+            // An in-process test may point this process's game at its stand-in; a started game takes only its arguments.
+            start.Environment.Remove("TORLAVEX_AUTHORITY");
             foreach (var pair in environment ?? new Dictionary<string, string>()) start.Environment[pair.Key] = pair.Value;
             var run = new Game();
             var clock = Stopwatch.StartNew();
