@@ -449,6 +449,7 @@ namespace UnityEngine.UIElements
             dragContainer = new VisualElement { name = "unity-drag-container" };
             dragContainer.AddToClassList(dragContainerUssClassName);
             visualInput.Add(dragContainer);
+            dragContainer.Add(new VisualElement { name = "unity-tracker" });
             dragElement = new VisualElement { name = "unity-dragger", pickingMode = PickingMode.Ignore };
             dragElement.AddToClassList(draggerUssClassName);
             dragContainer.Add(dragElement);
