@@ -119,11 +119,11 @@ namespace Torlavex.Tests
         [Fact]
         public void The_character_creator_opens_from_the_dev_panel_with_a_new_player_in_the_middle()
         {
-            var run = SelfTest("-characterCreatorTest", line => line.StartsWith("SelfTest PASS: a new player starts in the middle"));
+            var run = SelfTest("-characterCreatorTest", line => line.Contains("SelfTest PASS: the clips drive the skeleton") || line.Contains("SelfTest FAIL: the clips drive the skeleton"));
             Assert.True(run.Passed("the Dev panel has no Character creator entry while Hud.CharacterCreatorInDev is off"));
             Assert.True(run.Passed("Dev › Character creator opens the page"));
-            // The stage stands on the blank placeholder models and shaders in Resources/Characters.
-            run.AssertPassed("the stage stands", "a new player starts in the middle");
+            // The stage stands on the blank placeholder models and shaders in Resources/Characters, and their clips move its bones.
+            run.AssertPassed("the stage stands", "a new player starts in the middle", "the clips drive the skeleton");
         }
 
         [Fact]

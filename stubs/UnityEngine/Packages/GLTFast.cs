@@ -56,9 +56,10 @@ namespace GLTFast
 
     // A glTF 2.0 file (.gltf JSON or .glb) as Unity assets: a prefab of its default scene (root named like the file,
     // a GameObject a node with its name and transform; a node with a mesh gets MeshFilter and MeshRenderer, a skinned
-    // one SkinnedMeshRenderer with its joints as bones), a Mesh a glTF mesh (a submesh a primitive), a blank Material
-    // a material, a blank Texture2D of its size an image, an AnimationClip an animation (named, its last key time as
-    // length, no curves). glTF's right-handed space comes mirrored in x, and v flipped, as glTFast brings them in.
+    // one SkinnedMeshRenderer with its joints as bones), a Mesh a glTF mesh (a submesh a primitive, a blend shape a
+    // morph target), a blank Material a material, a blank Texture2D of its size an image, an AnimationClip an animation
+    // (named, its last key time as length, a curve a channel). glTF's right-handed space comes mirrored in x, and v
+    // flipped, as glTFast brings them in.
     // The prefab is an asset: it is in no scene; Instantiate copies it.
     internal sealed class GltfModel
     {
@@ -127,6 +128,7 @@ namespace GLTFast
                 var pos = new List<Vector3>(); var normals = new List<Vector3>(); var tangents = new List<Vector4>();
                 var uvs = new List<Vector2>(); var colors = new List<Color>(); var weights = new List<BoneWeight>();
                 var subs = new List<(List<int>, int)>();
+                var morphs = new List<(List<Vector3> dv, List<Vector3> dn)>();
                 for (int k = 0; k < prims.Count; k++)
                 {
                     var attributes = Map(prims[k], "attributes");
@@ -150,6 +152,17 @@ namespace GLTFast
                         boneIndex0 = (int)joints[4 * i], boneIndex1 = (int)joints[4 * i + 1], boneIndex2 = (int)joints[4 * i + 2], boneIndex3 = (int)joints[4 * i + 3],
                         weight0 = v[4 * i], weight1 = v[4 * i + 1], weight2 = v[4 * i + 2], weight3 = v[4 * i + 3],
                     });
+                    var targets = List(prims[k], "targets");
+                    for (int t = 0; t < targets.Count; t++)
+                    {
+                        if (morphs.Count <= t) morphs.Add((new List<Vector3>(), new List<Vector3>()));
+                        foreach (var (into, key) in new[] { (morphs[t].dv, "POSITION"), (morphs[t].dn, "NORMAL") })
+                        {
+                            var d = Int(targets[t], key) >= 0 ? Read(Int(targets[t], key), out _) : null;
+                            while (into.Count < first) into.Add(default);
+                            for (int i = 0; i < count; i++) into.Add(d == null ? default : new Vector3(-d[3 * i], d[3 * i + 1], d[3 * i + 2]));
+                        }
+                    }
                     var indices = Int(prims[k], "indices") >= 0 ? Read(Int(prims[k], "indices"), out _).Select(x => (int)x).ToList() : Enumerable.Range(0, count).ToList();
                     if (Int(prims[k], "mode", 4) != 4) indices.Clear();
                     for (int i = 0; i + 2 < indices.Count; i += 3) { var swap = indices[i + 1]; indices[i + 1] = indices[i + 2]; indices[i + 2] = swap; }
@@ -166,6 +179,13 @@ namespace GLTFast
                 if (weights.Count > 0) mesh.boneWeights = weights.ToArray();
                 mesh.subMeshCount = subs.Count;
                 for (int k = 0; k < subs.Count; k++) mesh.SetTriangles(subs[k].Item1, k, false, subs[k].Item2);
+                // A blend shape a morph target, named from the mesh's extras.targetNames, one frame at weight 100.
+                var targetNames = List(Map(m, "extras"), "targetNames");
+                for (int t = 0; t < morphs.Count; t++)
+                {
+                    foreach (var list in new[] { morphs[t].dv, morphs[t].dn }) while (list.Count < pos.Count) list.Add(default);
+                    mesh.AddBlendShapeFrame(targetNames.ElementAtOrDefault(t) as string ?? t.ToString(), 100f, morphs[t].dv.ToArray(), morphs[t].dn.ToArray(), null);
+                }
                 mesh.RecalculateBounds();
                 meshes.Add((mesh, used));
                 assets.Add(mesh);
@@ -182,13 +202,6 @@ namespace GLTFast
                     : Str(image, "uri") is string path && folder != null && File.Exists(Path.Combine(folder, Uri.UnescapeDataString(path))) ? File.ReadAllBytes(Path.Combine(folder, Uri.UnescapeDataString(path))) : null;
                 var (w, h) = bytes != null ? Resources.ImageSize(bytes) : (1, 1);
                 assets.Add(new Texture2D(w, h) { name = Str(texture, "name") ?? Str(image, "name") ?? "texture" + assets.OfType<Texture2D>().Count() });
-            }
-
-            foreach (var animation in List(json, "animations"))
-            {
-                var length = List(animation, "samplers").Select(s => Int(s, "input")).Where(a => a >= 0)
-                    .Select(a => List(accessors[a], "max").Count > 0 ? Convert.ToSingle(List(accessors[a], "max")[0]) : Read(a, out _).DefaultIfEmpty(0f).Max()).DefaultIfEmpty(0f).Max();
-                assets.Add(new AnimationClip { name = Str(animation, "name") ?? "animation" + assets.OfType<AnimationClip>().Count(), length = length });
             }
 
             root = new GameObject(name);
@@ -219,6 +232,28 @@ namespace GLTFast
             }
             var scenes = List(json, "scenes");
             foreach (var top in List(scenes.ElementAtOrDefault(Math.Max(0, Int(json, "scene"))), "nodes")) Node(Convert.ToInt32(top), root.transform);
+
+            // A channel a curve on the node's path from the root, its keys mirrored like the nodes.
+            string PathOf(Transform t) => t.parent == root.transform ? t.name : PathOf(t.parent) + "/" + t.name;
+            foreach (var animation in List(json, "animations"))
+            {
+                var samplers = List(animation, "samplers");
+                var length = samplers.Select(s => Int(s, "input")).Where(a => a >= 0)
+                    .Select(a => List(accessors[a], "max").Count > 0 ? Convert.ToSingle(List(accessors[a], "max")[0]) : Read(a, out _).DefaultIfEmpty(0f).Max()).DefaultIfEmpty(0f).Max();
+                var clip = new AnimationClip { name = Str(animation, "name") ?? "animation" + assets.OfType<AnimationClip>().Count(), length = length };
+                foreach (var channel in List(animation, "channels"))
+                {
+                    var target = Map(channel, "target");
+                    var sampler = samplers.ElementAtOrDefault(Int(channel, "sampler"));
+                    var path = Str(target, "path");
+                    if (made.ElementAtOrDefault(Int(target, "node")) is not Transform node || sampler == null || path is not ("translation" or "rotation" or "scale")) continue;
+                    var times = Read(Int(sampler, "input"), out _);
+                    var v = Read(Int(sampler, "output"), out _);
+                    clip.curves.Add((PathOf(node), path, times, times.Select((_, i) => path == "translation" ? new Vector4(-v[3 * i], v[3 * i + 1], v[3 * i + 2])
+                        : path == "rotation" ? new Vector4(v[4 * i], -v[4 * i + 1], -v[4 * i + 2], v[4 * i + 3]) : new Vector4(v[3 * i], v[3 * i + 1], v[3 * i + 2])).ToArray()));
+                }
+                assets.Add(clip);
+            }
 
             var skins = List(json, "skins");
             for (int i = 0; i < nodes.Count; i++)
