@@ -427,7 +427,7 @@ namespace Torlavex.Live
             if (stamp == item.RockStamp) return;
             item.RockStamp = stamp;
             var (at, turn) = RestPose(look, item.SiteX, item.SiteZ, item.Yaw);
-            item.NearY = at.y;
+            item.NearY = at.y + item.LiftCm / 100f;
             item.FarShift = FarRest(look, at, turn, item.SiteX, item.SiteZ);
             // A far shift of a centimetre or more puts the item on the standing list, and
             // StandingAt records where; a negative StandingAt means it is not listed, so it is

@@ -461,7 +461,7 @@ namespace Torlavex.Live
                 // is no far terrain; otherwise it comes from the rest, from the decoration's pose,
                 // or from the difference between far and near ground height.
                 item.FarShift = raised || FarGroundY == null || item.Wall != null || item.OldWall != null ? 0f
-                    : rests ? FarRest(look, pos, rot, sx, sz)
+                    : rests ? FarRest(look, pos, rot, sx, sz) + item.LiftCm / 100f
                     : Foundations && look.Decoration != null
                         ? DecorationPose(look, sx, sz, item.Yaw, FarGroundY).Item1.y + item.LiftCm / 100f - pos.y
                     : FarGroundY(sx, sz) - groundY(sx, sz);
