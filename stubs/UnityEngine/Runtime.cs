@@ -9,6 +9,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace UnityEngine
@@ -469,7 +470,7 @@ namespace UnityEngine
                 var line = File.ReadLines(file).Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith("Shader \""));
                 var shader = Shader.Find(line != null ? line.Split('"')[1] : Path.GetFileNameWithoutExtension(file));
                 // Its Properties' number defaults (Float, Int, Range), which a new material of it starts with.
-                foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(file),
+                foreach (Match m in Regex.Matches(File.ReadAllText(file),
                     @"(_\w+)\s*\(\s*""[^""]*""\s*,\s*(?:Float|Int|Range\([^)]*\))\s*\)\s*=\s*(-?[\d.]+)"))
                     shader.defaults.Set(Shader.PropertyToID(m.Groups[1].Value), float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture));
                 return shader;

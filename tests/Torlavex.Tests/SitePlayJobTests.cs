@@ -133,7 +133,7 @@ namespace Torlavex.Tests
 
 namespace Torlavex.Tests
 {
-    // Job 25, shoo, with the game started in this process as Player starts it (the scene's camera and SiteBootstrap),
+    // Job 25, shoo, with the game started in this process on Player's scene (PlayerScene.Load),
     // TORLAVEX_AUTHORITY pointing it at the authority stand-in: H with a goat selected (as its chip selects it) shoos
     // that goat, and the authority takes it off; H with nothing selected arms the shoo brush.
     [Collection(Game.InProcess)]
@@ -147,23 +147,9 @@ namespace Torlavex.Tests
         public void H_shoos_the_selected_goat_and_with_nothing_selected_arms_the_shoo_brush()
         {
             Environment.SetEnvironmentVariable("TORLAVEX_AUTHORITY", server.Url);
-            SiteBootstrap bootstrap = null;
             var keyboard = InputSystem.AddDevice<Keyboard>();
-            EngineLoop.Boot(() =>
-            {
-                new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
-                var host = new GameObject("Site");
-                host.SetActive(false);
-                bootstrap = host.AddComponent<SiteBootstrap>();
-                bootstrap.siteId = "pacific-flight";
-                bootstrap.buildOnStart = bootstrap.connectOnStart = true;
-                bootstrap.groundMaterial = bootstrap.landMaterial = bootstrap.oceanMaterial = bootstrap.structureMaterial =
-                    new Material(Shader.Find("Universal Render Pipeline/Lit"));
-                bootstrap.skyboxMaterial = new Material(Shader.Find("Skybox/Procedural"));
-                bootstrap.ghostMaterial = new Material(Shader.Find("Torlavex/GhostTree"));
-                bootstrap.surroundingsMaterial = new Material(Shader.Find("Torlavex/Surroundings"));
-                host.SetActive(true);
-            }, typeof(SiteBootstrap).Assembly);
+            EngineLoop.Boot(PlayerScene.Load, typeof(SiteBootstrap).Assembly);
+            var bootstrap = UnityEngine.Object.FindFirstObjectByType<SiteBootstrap>();
             try
             {
                 void Press(Key key)
