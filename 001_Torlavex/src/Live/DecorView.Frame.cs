@@ -282,7 +282,6 @@ namespace Torlavex.Live
             timedDue.Clear();
             plantsDue.Clear();
             Space.Clear();
-            if (DecorSpace.Active == Space) DecorSpace.Active = null;
             SceneScan.Unregister(this);
             if (container != null) Object.Destroy(container.gameObject);
         }
