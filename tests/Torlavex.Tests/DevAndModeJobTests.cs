@@ -93,6 +93,18 @@ namespace Torlavex.Tests
             Assert.Equal(0, run.ExitCode);
             Assert.True(File.Exists(Path.Combine(previews, "previews", "kiawe-pose4-play.png")));
         }
+
+        [Fact]
+        public void The_event_capture_plays_the_site_s_Blackburn_blues_from_its_wildlife_criteria_and_quits_with_0()
+        {
+            // The site's wildlife-criteria.json gives the blue-swarm event; -windowEventForce triggers it as Dev does.
+            string output = Game.NewFolder("event-capture");
+            var run = Game.Play(new[] { "-authority", server.Url, "-site", "pacific-flight", "-windowCapture", output,
+                "-windowEvent", "blues", "-windowEventForce", "-windowEventSeconds", "3" });
+            Assert.Equal(0, run.ExitCode);
+            Assert.Contains("Wildlife events: blue-swarm plays (Dev)", run.Log);
+            Assert.Contains("blue-swarm starts in area", File.ReadAllText(Path.Combine(output, "event", "log.txt")));
+        }
     }
 
     // The developer tools and the self-test harness as a player meets them: Player with -selfTest and one
