@@ -121,6 +121,10 @@ namespace Torlavex.Live
       /// Starts true so the first check that reaches an area evaluates it.
       /// </summary>
       public bool Dirty = true;
+      /// <summary>
+      /// The evaluation count when Evaluate last ran here; -1 until then.
+      /// </summary>
+      public int EvaluatedAt = -1;
     }
 
     /// <summary>
@@ -719,6 +723,7 @@ namespace Torlavex.Live
         && Vector3.Dot(eye.Item2, missedView.axis) > 0.9995f
         && Evaluations == missedView.evaluations
         && unmet == missedView.sightings;
+      var firstEvaluation = Evaluations;
       for(var i = 0; i < creatures.Count && i < 64; i++)
       {
         var creature = creatures[i];
@@ -768,10 +773,10 @@ namespace Torlavex.Live
             Evaluate(area, world, index, step);
             evaluated++;
           }
-          // Level 2 is the level that stages. When the view is provably the same, only areas just
-          // evaluated are tried again.
+          // Level 2 is the level that stages. When the view is provably the same, only areas this
+          // check evaluated, for any creature, are tried again.
           if(area.Levels[i] == 2
-             && (!provablySame || stale)
+             && (!provablySame || area.EvaluatedAt >= firstEvaluation)
              && TryStart(creature, area, index, target, time, step, wildlife))
           {
             // A started moment ends the check, leaving missedView unchanged.
@@ -876,7 +881,7 @@ namespace Torlavex.Live
         schedule.Add((next, area.Id));
       }
       area.Dirty = false;
-      Evaluations++;
+      area.EvaluatedAt = Evaluations++;
     }
 
     /// <summary>The calling phase at this light level: "night" when the day
