@@ -105,6 +105,36 @@ namespace Torlavex.Tests
             Assert.Contains("Wildlife events: blue-swarm plays (Dev)", run.Log);
             Assert.Contains("blue-swarm starts in area", File.ReadAllText(Path.Combine(output, "event", "log.txt")));
         }
+
+        [Fact]
+        public void The_arrival_capture_brings_the_Kamehameha_to_a_koa_that_reaches_stage_2_while_the_view_rests()
+        {
+            // A koa planted as the game shows its world is at stage 1 when the capture's view comes to rest; at stage 2
+            // the ʻamakihi's turn evaluates its area, and the Kamehameha, next in the criteria, must still be tried there.
+            string output = Game.NewFolder("arrival-capture"), query = "/actions?world=test%2Farrival&site=pacific-flight";
+            using var http = new HttpClient();
+            var session = http.PostAsync(server.Url + "/session", new StringContent("{}", Encoding.UTF8, "application/json")).Result;
+            string token = (string)JObject.Parse(session.Content.ReadAsStringAsync().Result)["token"], planted = null;
+            bool Plant(string line)
+            {
+                if (planted != null || !line.Contains("first world snapshot applied")) return false;
+                var actions = new HttpRequestMessage(HttpMethod.Post, server.Url + query) { Content = new StringContent(new JObject {
+                    ["protocolVersion"] = 1, ["clientId"] = "arrival-test", ["actions"] = new JArray(
+                        new JObject { ["id"] = "seed", ["type"] = "debug.seed", ["species"] = "acacia-koa", ["amount"] = 1 },
+                        new JObject { ["id"] = "koa", ["type"] = "plant", ["cell"] = "8d5d101856ac57f", ["species"] = "acacia-koa", ["placement"] = "centered" }) }
+                    .ToString(), Encoding.UTF8, "application/json") };
+                actions.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+                planted = http.Send(actions).Content.ReadAsStringAsync().Result;
+                return false;
+            }
+            var run = Game.Play(new[] { "-authority", server.Url, "-world", "test/arrival", "-site", "pacific-flight", "-windowCapture", output,
+                "-windowArrival", "-windowArrivalSeconds", "150", "-captureFocus", "5.708,-5.232" }, Plant, 300);
+            Assert.All(JObject.Parse(planted)["results"], result => Assert.True((bool)result["accepted"], planted));
+            Assert.Equal(0, run.ExitCode);
+            string log = File.ReadAllText(Path.Combine(output, "arrival", "log.txt"));
+            Assert.Contains("kamehameha starts toward plant", log);
+            Assert.Contains("landed", log);
+        }
     }
 
     // The developer tools and the self-test harness as a player meets them: Player with -selfTest and one
