@@ -129,6 +129,7 @@ namespace Torlavex.Tests
             }
             var run = Game.Play(new[] { "-authority", server.Url, "-world", "test/arrival", "-site", "pacific-flight", "-windowCapture", output,
                 "-windowArrival", "-windowArrivalSeconds", "150", "-captureFocus", "5.708,-5.232" }, Plant, 300);
+            Assert.NotNull(planted);
             Assert.All(JObject.Parse(planted)["results"], result => Assert.True((bool)result["accepted"], planted));
             Assert.Equal(0, run.ExitCode);
             string log = File.ReadAllText(Path.Combine(output, "arrival", "log.txt"));
