@@ -399,15 +399,15 @@ namespace Torlavex.CameraControl
         }
 
         /// <summary>
-        /// A pitch at or above the floor passes through; below it, the pitch is pulled toward the
-        /// floor by the look-up share, so it is left alone where the share is 0 and raised to the
-        /// floor where the share is 1.
+        /// A pitch at or above the look-up floor passes through; below it, the pitch is raised to
+        /// that floor, which runs from PitchFloor where the share is 0 to LookUpPitch where it is
+        /// 1.
         /// </summary>
         public static float OrbitPitch(float pitch, float distance)
         {
-            float floor = PitchFloor(Weight(distance));
+            float floor = LookUpFloor(distance);
             if (!(pitch < floor)) return pitch;
-            return Mathf.Lerp(pitch, floor, LookUpShare(distance));
+            return floor;
         }
 
         /// <summary>
