@@ -129,7 +129,7 @@ namespace Torlavex.CameraControl
         /// One RestSit per controller object: an existing one is reused, otherwise one is added.
         /// </summary>
         public static RestSit For(SiteCameraController controller) =>
-            controller.GetComponent<RestSit>() ?? controller.gameObject.AddComponent<RestSit>();
+            controller.GetComponent<RestSit>() is var existing && existing != null ? existing : controller.gameObject.AddComponent<RestSit>();
 
         /// <summary>
         /// The cast throws an InvalidCastException when the host is not a SiteBootstrap.
@@ -353,6 +353,7 @@ namespace Torlavex.CameraControl
             // shows no jump.
             transform.SetPositionAndRotation(heading, pose);
             view.fieldOfView = fov;
+            view.nearClipPlane = Mathf.Min(savedNear, 0.1f);
 
             fromPosition = heading;
             fromRotation = pose;
@@ -446,6 +447,7 @@ namespace Torlavex.CameraControl
                     // The near clip is pulled to at most 0.1 so geometry close to the seat is not
                     // cut away.
                     view.nearClipPlane = Mathf.Min(savedNear, 0.1f);
+                    view.fieldOfView = Mathf.Lerp(fromFov, savedFov, arrive);
                     if (arrive >= 1f)
                     {
                         State = RestPhase.Seated;
@@ -752,7 +754,7 @@ namespace Torlavex.CameraControl
         public event Action Changed;
 
         public static ShotView For(SiteCameraController controller) =>
-            controller.GetComponent<ShotView>() ?? controller.gameObject.AddComponent<ShotView>();
+            controller.GetComponent<ShotView>() is var existing && existing != null ? existing : controller.gameObject.AddComponent<ShotView>();
 
         /// <summary>
         /// A null shot or ground function is ignored and leaves the camera as it was.
