@@ -1350,8 +1350,8 @@ namespace Torlavex.Character
                     }
                     if (hemSkinMesh == null && hemSlug == "Body_LOD0") hemSkinMesh = hs;
                 }
-                // Hem springs run on v3 bodies only; v2 hems stay in the bind pose.
-                var rigHemSprings = isV2 ? null
+                // Hem springs run on v1 and v3 bodies; v2 hems stay in the bind pose.
+                var rigHemSprings = isV2 && !isV3 ? null
                     : CharacterHemSprings.Bind(allBoneTransforms, hemSkinMesh);
                 // Planting contact is bound with the same hem mesh and the member's height, for
                 // every rig version.
