@@ -606,7 +606,7 @@ namespace Torlavex.Character
             this.leftLidBot = leftLidBot;
             this.rightLidBot = rightLidBot;
             this.innerBrows = innerBrows;
-            // A brow counts as left when its name contains an L and no R (ignoring case), and as
+            // A brow counts as left when its name contains an uppercase L and no uppercase R, and as
             // right in the reverse case. A name with both letters or neither leaves it centred,
             // which removes asymmetry and inward slide for that bone.
             this.innerBrowIsLeft = new bool[innerBrows.Length];
@@ -614,8 +614,8 @@ namespace Torlavex.Character
             for (int bi = 0; bi < innerBrows.Length; bi++)
             {
                 string n = innerBrows[bi] != null ? innerBrows[bi].name : "";
-                innerBrowIsLeft[bi] = n.IndexOf("L", StringComparison.OrdinalIgnoreCase) >= 0 && n.IndexOf("R", StringComparison.OrdinalIgnoreCase) < 0;
-                innerBrowIsRight[bi] = n.IndexOf("R", StringComparison.OrdinalIgnoreCase) >= 0 && n.IndexOf("L", StringComparison.OrdinalIgnoreCase) < 0;
+                innerBrowIsLeft[bi] = n.IndexOf("L", StringComparison.Ordinal) >= 0 && n.IndexOf("R", StringComparison.Ordinal) < 0;
+                innerBrowIsRight[bi] = n.IndexOf("R", StringComparison.Ordinal) >= 0 && n.IndexOf("L", StringComparison.Ordinal) < 0;
             }
             this.leftCheek = leftCheek;
             this.rightCheek = rightCheek;
@@ -633,7 +633,7 @@ namespace Torlavex.Character
             for (int oi = 0; oi < outerBrows.Length; oi++)
             {
                 string on = outerBrows[oi] != null ? outerBrows[oi].name : "";
-                outerBrowIsLeft[oi] = on.IndexOf("L", StringComparison.OrdinalIgnoreCase) >= 0 && on.IndexOf("R", StringComparison.OrdinalIgnoreCase) < 0;
+                outerBrowIsLeft[oi] = on.IndexOf("L", StringComparison.Ordinal) >= 0 && on.IndexOf("R", StringComparison.Ordinal) < 0;
             }
             this.outerBrows = outerBrows;
             // Only direct children of the neck with these two naming conventions are found;
