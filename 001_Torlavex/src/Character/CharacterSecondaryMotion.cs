@@ -1801,9 +1801,9 @@ namespace Torlavex.Character
                 // At full band, side slope raises the arm on the side given by the slope's sign by
                 // 8.5° and lowers the other by 1.5°.
                 float rightSideArm = worldSideBalanceBand > 0.001f
-                    ? (worldSideSign < 0f ? 8.5f * worldSideBalanceBand : -1.5f * worldSideBalanceBand) : 0f;
-                float leftSideArm = worldSideBalanceBand > 0.001f
                     ? (worldSideSign > 0f ? 8.5f * worldSideBalanceBand : -1.5f * worldSideBalanceBand) : 0f;
+                float leftSideArm = worldSideBalanceBand > 0.001f
+                    ? (worldSideSign < 0f ? 8.5f * worldSideBalanceBand : -1.5f * worldSideBalanceBand) : 0f;
                 // Carry drop applies only to the left arm. The left side is mirrored by negating
                 // its abduction below.
                 float rightTerrainAdduct = projFwdSlopeAdduct + rightSideArm + rightTurnArm + landingArmFlare + postWorkReleaseArm;
@@ -2087,7 +2087,7 @@ namespace Torlavex.Character
                 && kind == CharacterMotionKind.Idle
                 && idleWeight > 0.9f
                 && landingTimer > 0.45f;
-            if (!canFlourish)
+            if (!canFlourish || flourishInterrupting)
             {
                 if (activeFlourish != IdleFlourishKind.None)
                 {
