@@ -2591,6 +2591,7 @@ namespace Torlavex.Character
 				var savedTarget = view.targetTexture;
 				var savedAspect = view.aspect;
 				var savedActive = RenderTexture.active;
+				Texture2D image = null;
 
 				// Camera target, aspect and the active texture are restored and the temporary
 				// target released even if encoding or writing throws.
@@ -2601,7 +2602,7 @@ namespace Torlavex.Character
 					view.Render();
 
 					RenderTexture.active = target;
-					var image = new Texture2D(shotWidth, shotHeight, TextureFormat.RGB24, false, false);
+					image = new Texture2D(shotWidth, shotHeight, TextureFormat.RGB24, false, false);
 					image.ReadPixels(new Rect(0f, 0f, shotWidth, shotHeight), 0, 0);
 					image.Apply(false, false);
 
@@ -2611,7 +2612,6 @@ namespace Torlavex.Character
 						Directory.CreateDirectory(folder);
 
 					File.WriteAllBytes(outputPath, image.EncodeToPNG());
-					DestroyLabObject(image);
 				}
 				finally
 				{
@@ -2620,6 +2620,7 @@ namespace Torlavex.Character
 					RenderTexture.active = savedActive;
 					target.Release();
 					DestroyLabObject(target);
+					DestroyLabObject(image);
 				}
 
 				return true;
