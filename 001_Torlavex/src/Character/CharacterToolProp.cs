@@ -627,8 +627,8 @@ namespace Torlavex.Character
                 }
             }
 
-            // The pose is written only when the yaw is nonzero or the position moved.
-            if (bestYaw > 0f || bestPos != origPos)
+            // The pose is written only when the rotation or the position changed.
+            if (bestYaw > 0f || bestRot != origRot || bestPos != origPos)
                 rootTransform.SetPositionAndRotation(bestPos, bestRot);
             LastPotAvoidYawDeg = bestYaw;
             // The reported gap is the best found, which can still be below the target or negative
