@@ -521,6 +521,7 @@ namespace Torlavex.Character
             // the solved pose is kept as it is.
             Vector3 hipPosition = snap ? hips.position : default;
             Quaternion hipRotation = snap && spine != null ? spine.rotation : default;
+            Quaternion hipsRotation = snap ? hips.rotation : default;
             Quaternion upperL = snap ? left.upper.rotation : default;
             Quaternion lowerL = snap ? left.lower.rotation : default;
             Quaternion footL  = snap ? left.foot.rotation : default;
@@ -1430,6 +1431,7 @@ namespace Torlavex.Character
             {
                 float weight = Mathf.Clamp01(blendWeight);
                 hips.position = Vector3.Lerp(hipPosition, hips.position, weight);
+                hips.rotation = Quaternion.Slerp(hipsRotation, hips.rotation, weight);
                 if (spine != null) spine.rotation = Quaternion.Slerp(hipRotation, spine.rotation, weight);
                 left.upper.rotation = Quaternion.Slerp(upperL, left.upper.rotation, weight);
                 left.lower.rotation = Quaternion.Slerp(lowerL, left.lower.rotation, weight);
