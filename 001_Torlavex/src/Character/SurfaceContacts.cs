@@ -2412,7 +2412,8 @@ namespace Torlavex.Character
 
             // Move the wrist out of the thigh when the palm is inside, or in toward it when there
             // is a gap, until the closest palm point sits at the target distance.
-            float targetSdRaw = Mathf.Lerp(0.0018f, -0.001f, Mathf.SmoothStep(0.02f, 0.25f, depth));
+            float targetSdRaw = Mathf.Lerp(0.0018f, -0.001f,
+                Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.02f, 0.25f, depth)));
             // At most four moves; the loop stops once a move would be 0.15 mm or less, or when no
             // palm probe was measured.
             for (int iter = 0; iter < 4 && minPalmSq0 < float.PositiveInfinity; iter++)
