@@ -627,6 +627,10 @@ namespace Torlavex.Globe
             // Only 256x256 textures are accepted.
             if (texture is null || texture.width != 256 || texture.height != 256)
             {
+                if (texture is not null)
+                {
+                    UnityEngine.Object.Destroy(texture);
+                }
                 throw new Exception($"{tile.url}: not a 256x256 tile");
             }
             texture.wrapMode = TextureWrapMode.Clamp;
