@@ -688,7 +688,7 @@ namespace Torlavex.Globe
                             images[tile.key] = texture;
                             CacheTile(tile.key, texture, plan.tiles);
                         }
-                        else failed = true;
+                        else { DestroyTexture(texture); failed = true; }
                     }
                     else failed = true;
                     // Each finished request is disposed here; unfinished ones are handed off
@@ -702,9 +702,9 @@ namespace Torlavex.Globe
             // Decided before pending is cleared, so a superseded Load neither charges a failure
             // nor uploads.
             bool superseded = pending == null || pending.Value.replaced || pending.Value.plan != plan;
-            // Cleared only if the pending entry is still this plan, so a newer Load's entry is
-            // left alone.
-            if (pending != null && pending.Value.plan == plan) pending = null;
+            // Cleared here only for a superseded or failed Load, and only if the pending entry is
+            // still this plan; otherwise it stays until this Load exits, so Update starts no other.
+            if (superseded || failed) ReleasePending(plan);
             if (superseded) yield break;              // no failure charge, no upload
             if (failed)
             {
@@ -718,9 +718,9 @@ namespace Torlavex.Globe
                 yield break;
             }
             // Drop a plan the camera has left.
-            if (!Covers(plan, Wanted?.footprint)) yield break;
+            if (!Covers(plan, Wanted?.footprint)) { ReleasePending(plan); yield break; }
             // The view is checked again just before copying, because the fetch spanned frames.
-            if (Hidden) { DropHidden(); yield break; }
+            if (Hidden) { ReleasePending(plan); DropHidden(); yield break; }
             // Buffers are now owned by this Load until GiveBack, including on every early exit
             // below.
             var buffers = TakeBuffers(plan.tiles.Count);
@@ -740,12 +740,13 @@ namespace Torlavex.Globe
                     {
                         if (Hidden) DropHidden();
                         GiveBack(buffers);
+                        ReleasePending(plan);
                         yield break;
                     }
                 }
                 var tile = plan.tiles[i];
                 var texture = images[tile.key];
-                if (texture == null) { GiveBack(buffers); yield break; }
+                if (texture == null) { GiveBack(buffers); ReleasePending(plan); yield break; }
                 {
                     // Both listed formats are 256×256 pixels at 4 or 3 bytes each, which fits the
                     // 256×256×4 tile buffers.
@@ -841,7 +842,7 @@ namespace Torlavex.Globe
                 failures.Remove(failureKey);            // success clears the record
             }
             // Buffers still in use by an unfinished composition are not returned.
-            finally { if (composing.IsCompleted) GiveBack(buffers); }
+            finally { ReleasePending(plan); if (composing.IsCompleted) GiveBack(buffers); }
         }
 
         // At most two spare buffer sets are kept for reuse.
@@ -858,9 +859,14 @@ namespace Torlavex.Globe
         /// </summary>
         private static void GiveBack(Buffers buffers) { if (spare.Count < 2) spare.Push(buffers); }
 
+        private void ReleasePending(Plan plan)
+        {
+            if (pending != null && pending.Value.plan == plan) pending = null;
+        }
+
         /// <summary>
-        /// Waits for requests a stopped Load left in flight. Good 256×256 tiles are cached and
-        /// every request is disposed.
+        /// Waits for requests a stopped Load left in flight. Good 256×256 tiles are cached, other
+        /// decoded images destroyed, and every request is disposed.
         /// </summary>
         IEnumerator Drain(List<(Tile tile, UnityWebRequest request)> requests)
         {
@@ -875,6 +881,7 @@ namespace Torlavex.Globe
                     // Cached with no keep list, so this insert may evict any tile.
                     if (texture != null && texture.width == 256 && texture.height == 256)
                         CacheTile(tile.key, texture);
+                    else DestroyTexture(texture);
                 }
                 request.Dispose();
             }
