@@ -147,6 +147,11 @@ namespace Torlavex
 			// reloaded.
 			Quitting = false;
 
+			lock (releases)
+			{
+				releases.Clear();
+			}
+
 			// Removed first so the handler is never registered twice.
 			Application.quitting -= Quit;
 			Application.quitting += Quit;
