@@ -502,7 +502,7 @@ namespace Torlavex.Grass
             // x holds the hex's offset into clearings, and y the full list length given to
             // SetClearings.
             var range = state[hex * 2 + 1];
-            var list = new Vector4[(int)range.y];
+            var list = new Vector4[Mathf.Min((int)range.y, 8)];
             Array.Copy(clearings, (int)range.x, list, 0, list.Length);
             // Poor is stored as y = 0 and plantable as 1, so 0.5 splits the two.
             return (state[hex * 2].x, state[hex * 2].y < 0.5f, list);
@@ -743,7 +743,7 @@ namespace Torlavex.Grass
             {
                 // A reference comparison: a diff built on any other read, or arriving before any
                 // full apply, is rejected with nothing changed.
-                if (read.Base != appliedState || appliedClearings == null)
+                if (read.Base == null || read.Base != appliedState || appliedClearings == null)
                 {
                     applied = false;
                     return false;
@@ -914,8 +914,8 @@ namespace Torlavex.Grass
         }
 
         /// <summary>
-        /// Uses the cell's state and the read's time. Diff reads call it for every changed hex;
-        /// full reads call it only inside the field.
+        /// Uses the cell's state and the read's time. Diff and full reads call it only inside the
+        /// field.
         /// </summary>
         Vector4 CoverOf(int i, JObject cellState, long now)
         {
@@ -988,7 +988,8 @@ namespace Torlavex.Grass
                         // A cell missing from the resolved world reads as null, meaning no plants.
                         var cell = resolved?[key] as JObject;
                         var (rest, poor, list) = ReadHex(i, cell);
-                        result.Changes.Add((i, rest, poor, list, CoverOf(i, cell, atStamp)));
+                        result.Changes.Add((i, rest, poor, list,
+                            site.OutsideField(site.cells[i]) ? default : CoverOf(i, cell, atStamp)));
                         // Refreshes the hex's regrowth moment from its new state.
                         NoteRegrowth(i, cell, atStamp);
                     }
@@ -1005,7 +1006,8 @@ namespace Torlavex.Grass
                             if (!RegrowthMoved(i, cell, before.Time, atStamp)) continue;
                             seen.Add(i);
                             var (rest, poor, list) = ReadHex(i, cell);
-                            result.Changes.Add((i, rest, poor, list, CoverOf(i, cell, atStamp)));
+                            result.Changes.Add((i, rest, poor, list,
+                                site.OutsideField(site.cells[i]) ? default : CoverOf(i, cell, atStamp)));
                             NoteRegrowth(i, cell, atStamp);
                             RegrowthReads++;
                         }
