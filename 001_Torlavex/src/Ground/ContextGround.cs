@@ -56,7 +56,10 @@ namespace Torlavex.Ground
 			// read the decoded pixels.
 			Texture2D texture = new Texture2D(2, 2, TextureFormat.RGBA32, true, false) { name = Path.GetFileName(path) };
 			if (!texture.LoadImage(File.ReadAllBytes(path), false))
+			{
+				UnityEngine.Object.Destroy(texture);
 				throw new InvalidDataException("Cannot decode texture " + path + ".");
+			}
 			Color32[] pixels = texture.GetPixels32();
 			float metersPerPixel = bounds.z / texture.width;
 			Process(pixels, texture.width, texture.height, bounds, hexRadius, houses);
