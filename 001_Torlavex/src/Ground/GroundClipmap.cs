@@ -233,9 +233,9 @@ namespace Torlavex.Ground
             // The shaders are told to stop sampling before the arrays are released.
             Shader.SetGlobalFloat(OnId, 0);
             // Objects this instance created must not outlive it.
-            if (albedo != null) albedo.Release();
-            if (cover != null) cover.Release();
-            if (layers != null) layers.Release();
+            if (albedo != null) { albedo.Release(); Destroy(albedo); }
+            if (cover != null) { cover.Release(); Destroy(cover); }
+            if (layers != null) { layers.Release(); Destroy(layers); }
             commands?.Release();
         }
 
