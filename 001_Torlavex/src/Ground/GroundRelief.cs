@@ -485,6 +485,9 @@ namespace Torlavex.Ground
 
             private void Apply(Vector2 min, Vector2 max, float outer, Func<Vector2, float> distance, float inner)
             {
+                // An outer distance inside the inner one is raised to it, so everything within
+                // inner stays fully flat.
+                outer = Mathf.Max(outer, inner);
                 // The box is grown by outer, since texels beyond outer are left untouched.
                 int i0 = Mathf.Max(0, Mathf.FloorToInt((min.x - outer - minX) / Texel));
                 int i1 = Mathf.Min(width - 1, Mathf.CeilToInt((max.x + outer - minX) / Texel));
