@@ -258,10 +258,13 @@ namespace Torlavex.Ground
         {
             // Constructs the Shape on first ask; the constructor does all the cutting, chipping,
             // carving and wrapping, so this is the expensive step.
-            if (!shapes.TryGetValue(shape, out var built))
-                shapes[shape] = built = new Shape(shape);
+            lock (shapes)
+            {
+                if (!shapes.TryGetValue(shape, out var built))
+                    shapes[shape] = built = new Shape(shape);
 
-            return built;
+                return built;
+            }
         }
 
         static Rounded RoundedOf(int shape)
