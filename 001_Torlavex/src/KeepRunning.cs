@@ -52,7 +52,7 @@ namespace Torlavex
 		/// </summary>
 		public static bool Skipped => LaunchArguments.Has("-selfTest") && LaunchArguments.Has("-selfTestNoActivity");
 
-		public static bool Applies => Application.platform is RuntimePlatform.OSXPlayer or RuntimePlatform.WindowsPlayer;
+		public static bool Applies => Application.platform is RuntimePlatform.WindowsPlayer;
 
 		/// <summary>
 		/// ProcessPowerThrottling and its control bits.
