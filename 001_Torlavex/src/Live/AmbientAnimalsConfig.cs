@@ -890,14 +890,14 @@ namespace Torlavex.Live
         }
 
         /// <summary>
-        /// Two summaries. A dogless site lists its chickens, flocks and fixed-flock details, and
-        /// reports at least 1 flock even when no range names one, so 6 chickens without names read
-        /// "in 1 flocks". A site with a dog lists spots, links and chickens, plus the cover share
+        /// Two summaries. A dogless site lists its chickens, flocks, fixed-flock details and its wall
+        /// spots when it has any, and reports at least 1 flock even when no range names one, so 6
+        /// chickens without names read "in 1 flocks". A site with a dog lists spots, links and chickens, plus the cover share
         /// when cover rules were read.
         /// </summary>
         public override string ToString()
             => !hasDog
-                ? string.Format(CultureInfo.InvariantCulture, "{0}: no dog, {1} chickens in {2} flocks{3}",
+                ? string.Format(CultureInfo.InvariantCulture, "{0}: no dog, {1} chickens in {2} flocks{3}{4}",
                     siteId, chickenCount, Math.Max(1, chickenFlocks.Count),
                     string.Concat(fixedFlocks.Select(f => string.Format(CultureInfo.InvariantCulture, " ({0}: {1}{2}{3})",
                         f.name, f.count, f.walksAroundPlantings ? ", walk around plantings" : "", f.clickable ? "" : ", not clickable"))),
