@@ -214,8 +214,8 @@ namespace Torlavex.Live
 
         /// <summary>
         /// Copies the places, so later changes to the caller's list have no effect; null or empty
-        /// unpins. Offsets and startles are cleared, and cached frames are forgotten because At
-        /// bakes the pins into them.
+        /// unpins. Offsets and startles are cleared, with the flying and walking-back flags the
+        /// startles left, and cached frames are forgotten because At bakes the pins into them.
         /// </summary>
         public void Pin(IReadOnlyList<(Vector2 position, Vector2 forward)> places)
         {
@@ -227,6 +227,8 @@ namespace Torlavex.Live
             }
             Array.Clear(Offsets, 0, Offsets.Length);
             startles = Array.Empty<ChickenStartle>();
+            Array.Clear(flyingNow, 0, flyingNow.Length);
+            Array.Clear(walksBack, 0, walksBack.Length);
             Forget();
         }
 
@@ -992,9 +994,9 @@ namespace Torlavex.Live
                 float look = Smooth(15f, 4f, gap) * (b.cow ? 0.7f : 0.6f);
                 if (look > looked) { looked = look; at = b.position; }
                 // A bark builds when the body's forward lies within about 46° of the direction
-                // from the dog out to it, it is close, and he is still. Cows count from 5 m,
+                // from it back to the dog, it is close, and he is still. Cows count from 5 m,
                 // others from 3 m.
-                if (Vector2.Dot(b.forward, wayOff) > 0.7f && gap < (b.cow ? 5f : 3f) && !walking)
+                if (Vector2.Dot(b.forward, -wayOff) > 0.7f && gap < (b.cow ? 5f : 3f) && !walking)
                     challenge = Mathf.Max(challenge, Smooth(b.cow ? 5f : 3f, b.cow ? 3.5f : 2f, gap));
                 // A non-cow body 2 to 6 m off while he stands is what allows the stretch below.
                 if (!b.cow && gap > 2f && gap < 6f && !walking) queues = true;
