@@ -1068,16 +1068,28 @@ namespace Torlavex.Live
             // Removes the same delegate instance Attach registered.
             if (prepareStep != null)
                 Torlavex.Net.SnapshotPreparation.Remove(prepareStep);
-            if (mask != null)
+            if (mask != null) {
                 mask.Release();
+                Destroy(mask);
+            }
             commands?.Release();
+            if (material != null)
+                Destroy(material);
+            if (trees != null)
+                Destroy(trees);
+            if (quad != null)
+                Destroy(quad);
             // The globals are reset so the shader sees no canopy shadow or sky loss once this
             // component is gone.
             Shader.SetGlobalFloat(StrengthId, 0f);
-            if (sky != null)
+            if (sky != null) {
                 sky.Release();
-            if (skyBlur != null)
+                Destroy(sky);
+            }
+            if (skyBlur != null) {
                 skyBlur.Release();
+                Destroy(skyBlur);
+            }
             skyCommands?.Release();
             Shader.SetGlobalVector(SkyParamsId, Vector4.zero);
             Shader.SetGlobalFloat(SkyShowId, 0f);
