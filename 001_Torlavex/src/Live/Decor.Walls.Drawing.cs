@@ -80,10 +80,10 @@ namespace Torlavex.Live
             // DrawnChanged.
             foreach (var wall in walls.Values)
                 if (wall.Drawn != null)
-                    Object.Destroy(wall.Drawn);
+                    Herd.Kill(wall.Drawn);
             foreach (var (wall, _) in retiring)
                 if (wall.Drawn != null)
-                    Object.Destroy(wall.Drawn);
+                    Herd.Kill(wall.Drawn);
             retiring.Clear();
             walls.Clear();
             dirty.Clear();
@@ -96,7 +96,7 @@ namespace Torlavex.Live
             // end.
             building = null;
             if (pending != null)
-                Object.Destroy(pending);
+                Herd.Kill(pending);
             pending = null;
             buffers.Dispose();
         }
@@ -205,6 +205,7 @@ namespace Torlavex.Live
                 catch (ArgumentException problem)
                 {
                     Debug.LogWarning("Decor walls: " + order[i].Record.Key + " is not drawn: " + problem.Message);
+                    Undraw(order[i]);
                     order.RemoveAt(i);
                     specs.RemoveAt(i);
                 }
@@ -319,7 +320,7 @@ namespace Torlavex.Live
                     // A wall that was removed, replaced, left without a holder or marked dirty
                     // during the yields throws away its fresh drawing; a dirty key is drawn on a
                     // later pass.
-                    Object.Destroy(drawn);
+                    Herd.Kill(drawn);
                     continue;
                 }
 
