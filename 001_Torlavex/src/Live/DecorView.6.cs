@@ -197,7 +197,7 @@ namespace Torlavex.Live
         private void SetUpSway(Item item, ModelLibrary.FlowerModel model, GameObject root)
         {
             // A model without arms gets no sway data from this method.
-            if (model.arms == null || model.arms.Count == 0) return;
+            if (model.arms == null || model.arms.Count == 0) { item.SwayParts = null; return; }
             var parts = new List<ValueTuple<Renderer, FlowerSwayArm, int>>();
             foreach (var r in root.GetComponentsInChildren<Renderer>(true))
             {
@@ -275,7 +275,7 @@ namespace Torlavex.Live
                     // Local bounds are in the part's own units, so the world margin is divided by
                     // its x scale; a reach of 0.1, an allowance of 0.05 and a scale of 0.5 expand
                     // by 0.6.
-                    bounds.Expand(2f * (SwayReach + (wind?.Allowance ?? 0f)) / Mathf.Max(0.0001f, r.transform.lossyScale.x));
+                    bounds.Expand(2f * (item.SwayReach + (wind?.Allowance ?? 0f)) / Mathf.Max(0.0001f, r.transform.lossyScale.x));
                     r.localBounds = bounds;
                 }
                 // The shared block is reloaded from this renderer first so values set on the
