@@ -569,7 +569,8 @@ namespace Torlavex.Live
             // The ok flag is recovered from the stored palette code, which is non-negative only
             // when the ghost was last shown valid.
             SetGhost(id, palette, ghost.transform.position, ghost.transform.rotation,
-                ghostPalette >= 0, lightColors, lightTest, ghostRaised, ghostVariant);
+                ghostPalette >= 0, lightColors, lightTest, ghostRaised, ghostVariant,
+                ghostSpecies);
         }
 
         // Paints the renderer and, if the ghost shader has the lit float,
