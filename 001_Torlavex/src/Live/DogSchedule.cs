@@ -855,7 +855,7 @@ namespace Torlavex.Live
                 }
                 AddBout(rest, ref now, pose, boutLength, blend, 0, action, actionDelay);
                 if (pose == DogPose.Lie || pose == DogPose.LieSide) down += boutLength;
-                else if (wasDown && pose != DogPose.Sit) down = 0;
+                else if (pose == DogPose.Stand) down = 0;
                 posture = pose;
             }
             var lastBout0 = rest.bouts[rest.bouts.Count - 1];
