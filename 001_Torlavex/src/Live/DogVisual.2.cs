@@ -152,7 +152,7 @@ namespace Torlavex.Live
             foreach (var id in new[] { "fl", "fr", "hl", "hr" })
             {
                 var leg = legList?.FirstOrDefault(l => (string)l["id"] == id)
-                    ?? throw new InvalidOperationException($"quadrupedRig has no leg '{id}'. Re-export bridge-dog.glb.");
+                    ?? throw DiscardInstance($"quadrupedRig has no leg '{id}'. Re-export bridge-dog.glb.");
                 var sole = (JArray)leg["sole"];
                 // x is negated to bring the export's right-handed coordinates into Unity's
                 // left-handed space; the contact points below are flipped the same way.
@@ -179,7 +179,7 @@ namespace Torlavex.Live
             hips = spinePath[0];
             spineMid = spinePath.Length > 1 ? spinePath[1] : spinePath[0];
             var hindRight = legList?.FirstOrDefault(l => (string)l["id"] == "hr")?["bones"] as JArray
-                ?? throw new InvalidOperationException("Bridge's rig metadata has no right hind leg (legs: hr). Re-export bridge-dog.glb.");
+                ?? throw DiscardInstance("Bridge's rig metadata has no right hind leg (legs: hr). Re-export bridge-dog.glb.");
             for (int i = 0; i < 4; i++)
                 scratchLeg[i] = Bone((string)hindRight[Math.Min(i, hindRight.Count - 1)]);
             // Without a tailChain array the single tail bone becomes a one-segment chain, so
@@ -324,6 +324,15 @@ namespace Torlavex.Live
         /// Callers get a read-only view; the list behind it stays owned by this instance.
         /// </summary>
         public IReadOnlyList<string> MissingClips => missingClips;
+
+        /// <summary>
+        /// Removes the half-built instance from the scene and returns the exception to throw.
+        /// </summary>
+        InvalidOperationException DiscardInstance(string message)
+        {
+            UnityEngine.Object.Destroy(Root);
+            return new InvalidOperationException(message);
+        }
 
         /// <summary>Blends a role's loop clip onto the current pose by its difference from the role's
         ///     reference pose, at the given weight; the root, jaw and tongue keep their pose.</summary>
