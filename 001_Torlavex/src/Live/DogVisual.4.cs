@@ -35,6 +35,7 @@ public sealed partial class DogVisual
         // it gives (3.1 - 1.6) / 3 = 0.5.
         panting = Ease(panting, Mathf.Max(state.pant, Mathf.Clamp01((speed - 1.6f) / 3f),
             daylight > MassCentreFromHips ? 0.12f : 0f), 2.5f);
+        breathPhase = Mathf.Repeat(breathPhase + dt * 2f * Mathf.PI * Mathf.Lerp(0.35f, 3.1f, panting), 2f * Mathf.PI);
         wagging = Ease(wagging, state.wag, 0.4f);
         tailHigh = Ease(tailHigh, state.tailUp, 0.4f);
         // Merely having a look target keeps alertness easing toward at least 0.5.
@@ -353,7 +354,9 @@ public sealed partial class DogVisual
     }
 
     /// <summary>Breathing cycle in [-1, 1], faster while panting.</summary>
-    float Breath => Mathf.Sin(time * 2f * Mathf.PI * Mathf.Lerp(0.35f, 3.1f, panting));
+    float Breath => Mathf.Sin(breathPhase);
+
+    float breathPhase;
 
     /// <summary>
     /// Chest swell amplitude is 1.2% at rest, rising to 2.2% at full pant.
