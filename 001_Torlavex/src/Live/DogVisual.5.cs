@@ -33,7 +33,7 @@ public sealed partial class DogVisual
             void setPhase(float at) => gaitClip.SampleAnimation(clipRoot.gameObject, QuadrupedGaits.Fraction(at) * gaitClip.length);
             // Each leg's windows are sorted by start, so index 0 is always its earliest landing.
             var xs = marks.Select(m => stance["l" + m].Select(t => ((float)t[0], (float)t[1])).OrderBy(t => t.Item1).ToArray()).ToArray();
-            if (xs.Any(w => w.Length != 4))
+            if (xs.Any(w => w.Length != strides))
             {
                 Debug.LogError(Root.name + ": the " + key + " clip's stance windows need one window a stride for each leg (rig metadata gaitClips."
                     + key + ".stance). Re-export it with dog_breeds.py (Bridge: bridge_acd.py).");
