@@ -24,6 +24,8 @@ namespace Torlavex.Live
             // Every probe array is reset to empty before any early return, so a missing body mesh
             // leaves the clearance passes with nothing to test instead of probes from an earlier
             // build.
+            bodyProbes = System.Array.Empty<BoneProbe>();
+            headProbes = System.Array.Empty<BoneProbe>();
             for (int i = 0; i < 4; i++) pawProbes[i] = System.Array.Empty<BoneProbe>();
             tailProbes = new BoneProbe[tailChain.Length][];
             for (int i = 0; i < tailChain.Length; i++) tailProbes[i] = System.Array.Empty<BoneProbe>();
