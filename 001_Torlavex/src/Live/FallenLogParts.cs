@@ -517,7 +517,7 @@ namespace Torlavex.Live
                 part.go.transform.SetPositionAndRotation(q * part.restPosition + p + seat,
                                                          q * part.restRotation);
             }
-            if (plate == null) return;
+            if (plate == null || 2 * plate.body + 1 >= pose.Length) return;
             // Uses the plate's own body, the first main stem, as placed in the loop above.
             var (turned, shifted) = Body(pose, plate.body);
             PlateTurn = Quaternion.Angle(Quaternion.identity, turned);
