@@ -1208,7 +1208,10 @@ namespace Torlavex.Live
             from = v;
           }
         }
-        side = -side;
+        if(from == null)
+        {
+          side = -side;
+        }
       }
       if(from == null)
       {
