@@ -966,6 +966,7 @@ namespace Torlavex.Live
             subject = null;
             begin?.Release();
             end?.Release();
+            temporal?.Release();
             // Cleared only if it still points at this component.
             if (instance == this)
             {
