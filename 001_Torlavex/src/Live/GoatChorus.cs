@@ -139,7 +139,7 @@ namespace Torlavex.Live
                 // kid unmarked, so it is tried again at the next count.
                 if (now >= goat.born + GoatVoice.FirstCallMax + 2.0)
                     greeted.Add(goat.key);
-                else if (!Speaking(goat.key) && Call(in goat, (long)System.Math.Floor(now / GoatVoice.Slot), "a newborn's first call"))
+                else if (goat.goat != null && !Speaking(goat.key) && Call(in goat, (long)System.Math.Floor(now / GoatVoice.Slot), "a newborn's first call"))
                     greeted.Add(goat.key);
             }
         }
