@@ -74,6 +74,7 @@ namespace Torlavex.Live
         /// </summary>
         readonly Func<float, float, float> groundY;
         readonly Material template;
+        readonly bool ownsTemplate;
         readonly Mesh farStanding;
         readonly Mesh farLying;
         readonly CowModel model;
@@ -90,6 +91,7 @@ namespace Torlavex.Live
             this.model = model;
             // Without a given material, the creature shader is looked up by name.
             template = creatureTemplate != null ? creatureTemplate : new Material(Shader.Find("Torlavex/Creature"));
+            ownsTemplate = creatureTemplate == null;
             // The two far meshes are built once and shared by every cow, so the herd owns them and
             // releases them in Destroy.
             farStanding = CowMeshes.Far(false);
@@ -391,6 +393,7 @@ namespace Torlavex.Live
             // outlive the place that made them.
             Kill(farStanding);
             Kill(farLying);
+            if (ownsTemplate) Kill(template);
             model?.DestroyMirrors();
         }
 
