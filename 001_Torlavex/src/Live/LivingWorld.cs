@@ -1339,14 +1339,18 @@ public sealed class LivingWorld : MonoBehaviour, ILivingWorld {
             wildlife.SetEventCreatures(gateNow, gateBefore);
     }
     /// <summary>
-    /// Clears the notice, removes the snapshot step, disposes the Wildlife, and disposes any roof
-    /// search through the RoofSearch setter.
+    /// Clears the notice, removes the snapshot step, disposes the Wildlife, disposes any roof
+    /// search through the RoofSearch setter, and destroys the canopy colour mesh and material and
+    /// the clouds' materials it made.
     /// </summary>
     void OnDestroy() {
         if (criteriaMissing) FailureNotice.Clear("wildlife-criteria");
         if (signalStep != null) SnapshotPreparation.Remove(signalStep);
         wildlife?.Dispose();
         RoofSearch = null;
+        if (signalMesh != null) Destroy(signalMesh);
+        if (signalMaterial != null) Destroy(signalMaterial);
+        foreach (var cloud in clouds) if (cloud.m != null) Destroy(cloud.m);
         }
     /// <summary>Flower and fruit colour over grown canopies, drawn as one world-space quad per part.</summary>
     (long log, long shape) signalStamp = WorldStamp.None;
@@ -1379,10 +1383,12 @@ public sealed class LivingWorld : MonoBehaviour, ILivingWorld {
         signalMesh = new Mesh { name = "Canopy color", indexFormat = IndexFormat.UInt32 };
         spin.AddComponent<MeshFilter>().sharedMesh = signalMesh;
         signalRenderer = spin.AddComponent<MeshRenderer>();
-        signalRenderer.sharedMaterial = new Material(Shader.Find("Torlavex/CanopySignal")) { name = "Canopy color" };
+        signalMaterial = new Material(Shader.Find("Torlavex/CanopySignal")) { name = "Canopy color" };
+        signalRenderer.sharedMaterial = signalMaterial;
         signalRenderer.shadowCastingMode = ShadowCastingMode.Off;
     }
     Mesh signalMesh;
+    Material signalMaterial;
     MeshRenderer signalRenderer;
     ulong? signalSignature;
     float nextSignalBuild;
