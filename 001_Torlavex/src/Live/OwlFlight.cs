@@ -104,19 +104,35 @@ namespace Torlavex.Live
         /// <summary>
         /// Hashes the low 32 bits of the leg number with Pcg and reduces it modulo the count, so
         /// the count must be at least 1; At reaches this only when the plan has perches. The
-        /// previous leg's pick is computed the same way, and a match steps the index on by one:
-        /// with three perches and both picks 1, the result is 2.
+        /// previous leg's final pick is rebuilt the same way, and a match steps the index on by one:
+        /// with three perches, a previous pick of 1 and a drawn 1 give 2. Two perches alternate.
         /// </summary>
         private static int PerchIndex(IReadOnlyList<Perch> perches, long leg)
         {
             int count = perches.Count;
             uint seed = (uint)(leg & 0xFFFFFFFF);
             int index = (int)(Pcg(seed * 2654435761u + 17u) % (uint)count);
-            // Never the same perch twice in a row.
-            if (count > 1 && index == (int)(Pcg((seed - 1u) * 2654435761u + 17u) % (uint)count))
-                index = (index + 1) % count;
+            // Never the same perch twice in a row. Two perches can only alternate; with more, the
+            // previous leg's own pick is rebuilt from the nearest leg before it whose pick cannot
+            // have been stepped.
+            if (count == 2)
+                return (int)(seed & 1u);
+            if (count > 2)
+            {
+                uint start = seed - 1u;
+                while ((RawPick(start, count) - RawPick(start - 1u, count) + count) % count <= 1)
+                    start--;
+                int previous = RawPick(start, count);
+                for (uint s = start + 1u; s != seed; s++)
+                    previous = RawPick(s, count) == previous ? (previous + 1) % count : RawPick(s, count);
+                if (index == previous)
+                    index = (index + 1) % count;
+            }
             return index;
         }
+
+        private static int RawPick(uint seed, int count) =>
+            (int)(Pcg(seed * 2654435761u + 17u) % (uint)count);
 
         /// <summary>
         /// Resolves a leg to its perch. The leg before visit.first stands for the visit itself, so
