@@ -416,7 +416,7 @@ namespace Torlavex.Live
                 bool last = i == phrase.Length - 1;
                 double level = new[] { 0.026, 0.016, 0.011, 0.011, 0.014 }[i];
                 double attack = new[] { 0.017, 0.024, 0.029, 0.03, 0.033 }[i];
-                Ring(s, onset, Pitch(phrase[i], dice), attack * Jitter(dice), level,
+                Ring(s, onset, Pitch(phrase[i], dice), level * Jitter(dice), attack,
                     last ? 2.6 : 3.2, Bar, dice);
                 if (!last) onset += gaps[i] * lilt * (0.87 + 0.26 * dice.NextDouble());
             }
