@@ -1719,7 +1719,7 @@ namespace Torlavex.Live
                 {
                     float t = Mathf.Clamp01(leg.stanceProgress);
                     float contact = t < 0.22f ? -amplitude * (1f - Mathf.SmoothStep(0f, 1f, t / 0.22f)) : 0f;
-                    float push = t > 0.66f ? (leg.fore ? 24f : 20f) * slingGait * Mathf.SmoothStep(0.66f, 1f, t) : 0f;
+                    float push = t > 0.66f ? (leg.fore ? 24f : 20f) * slingGait * SmoothBand(0.66f, 1f, t) : 0f;
                     runtimeRoll = contact + Mathf.Max(runtimeRoll, push);
                 }
                 else if (!leg.stance && !leg.settling)
@@ -1728,7 +1728,7 @@ namespace Torlavex.Live
                     // Before 72% of the swing the larger of the swing pitch and toe roll is kept;
                     // after it, this blends toward −amplitude at touchdown.
                     runtimeRoll = leg.swing > 0.72f
-                        ? Mathf.Lerp(effective, -amplitude, Mathf.SmoothStep(0.72f, 1f, leg.swing))
+                        ? Mathf.Lerp(effective, -amplitude, SmoothBand(0.72f, 1f, leg.swing))
                         : effective;
                 }
                 else runtimeRoll = Mathf.Max(swingPitch, runtimeRoll);
