@@ -253,9 +253,12 @@ namespace Torlavex.Live
         void Awake()
         {
             LeakCensus.Track(this);
-            // Each Awake overwrites the static slots, so the last view to wake owns them until its
-            // own OnDestroy unbinds them.
-            BindCoverSlots(this);
+            // Only a view that wakes while no live view holds the static slots binds them; it owns
+            // them until its own OnDestroy unbinds them.
+            if (!(PlantVisual.CoverSlots?.Target is WorldView bound && bound != null))
+            {
+                BindCoverSlots(this);
+            }
         }
 
         /// <summary>
@@ -482,7 +485,10 @@ namespace Torlavex.Live
             }
             // Set off a minute ago on a short walk in, so it already stands at the point.
             GameObject root = AddWalkingReviewGoat(cell, at - facing.normalized * 0.05f, at, serverNow() - 60000.0, 1f);
-            reviewGoats[reviewGoats.Count - 1].Face(facing);
+            if (root != null)
+            {
+                reviewGoats[reviewGoats.Count - 1].Face(facing);
+            }
             return root;
         }
 
