@@ -113,7 +113,7 @@ namespace Torlavex.Live
                     trampledCells[id] = was.cell.index;
             foreach (var id in removed)
             {
-                crowns.Remove(id);
+                growing.Remove(id); crowns.Remove(id);
                 // FellRecord runs while the record still exists; ForgetPlant on the next line
                 // removes it.
                 var world = FellRecord(id, trampledCells.TryGetValue(id, out var cell) ? cell : null, plants[id]);
@@ -466,7 +466,7 @@ namespace Torlavex.Live
                             {
                                 // Non-trees clear a fixed 0.35 m circle of rocks.
                                 keepOuts.Add(RockField.KeepOut.Circle(x, z, 0.35f, false));
-                                plants.TryGetValue(plantId, out visual);
+                                if (plants.TryGetValue(plantId, out var drawn)) visual = drawn;
                             }
                         }
                 // Keyed per hex, so each flush replaces that hex's previous keep-outs.
