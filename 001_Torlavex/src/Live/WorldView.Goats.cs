@@ -179,13 +179,14 @@ namespace Torlavex.Live
             // 0.001 apart (squared 1e-6) count as a single cylinder, anything longer as a segment.
             DecorSpace.Active.CollectNear(new Vector2(eyeX, eyeZ), radius + 2f, (a, b, r, h) =>
             {
-                float low = Mathf.Max(groundY(a.x, a.y), groundY(b.x, b.y));
+                float low = Mathf.Min(groundY(a.x, a.y), groundY(b.x, b.y));
+                float high = Mathf.Max(groundY(a.x, a.y), groundY(b.x, b.y));
                 var u = SiteFrame.ToUnity(a.x, 0f, a.y);
                 var v = SiteFrame.ToUnity(b.x, 0f, b.y);
                 if ((a - b).sqrMagnitude < 1e-6f)
                     cylinders.Add(new PhotoSolidCylinder(u.x, u.z, r, low - 0.5f, low + h));
                 else
-                    segments.Add(new PhotoSolidSegment(new Vector2(u.x, u.z), new Vector2(v.x, v.z), r, low - 0.5f, low + h));
+                    segments.Add(new PhotoSolidSegment(new Vector2(u.x, u.z), new Vector2(v.x, v.z), r, low - 0.5f, high + h));
             });
         }
         /// <summary>
