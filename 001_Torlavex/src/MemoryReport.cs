@@ -209,13 +209,14 @@ namespace Torlavex
             _ => 4,
         };
 
-        /// <summary>Bytes a live render target holds: its colour buffer with its mip chain, and its depth or depth-stencil buffer, both multiplied by the sample count. Zero when the target is not created or is memoryless.</summary>
+        /// <summary>Bytes a live render target holds: its colour buffer with its mip chain, and its depth or depth-stencil buffer, both multiplied by the sample count. A memoryless buffer adds nothing, so zero when the target is not created or all its buffers are memoryless.</summary>
         public static long RenderTextureBytes(RenderTexture texture)
         {
-            // Targets that are not created or are memoryless hold no storage, and the 0 returned
-            // here is what makes Take drop them from the list.
-            if (!texture.IsCreated() || texture.memorylessMode != RenderTextureMemoryless.None) return 0;
-            var samples = Math.Max(1, texture.antiAliasing);
+            // Targets that are not created, and memoryless buffers, hold no storage, and a 0 total
+            // is what makes Take drop them from the list.
+            if (!texture.IsCreated()) return 0;
+            var memoryless = texture.memorylessMode;
+            var samples = (memoryless & RenderTextureMemoryless.MSAA) != 0 ? 1 : Math.Max(1, texture.antiAliasing);
             var depth = texture.dimension switch
             {
                 UnityEngine.Rendering.TextureDimension.Tex3D => Math.Max(1, texture.volumeDepth),
@@ -228,10 +229,11 @@ namespace Torlavex
             // 1920x1080 target with a D24_UNorm_S8_UInt format and 4x MSAA adds 1920 * 1080 * 4 *
             // 4 = 33177600 bytes.
             long bytes = 0;
-            if (texture.graphicsFormat != UnityEngine.Experimental.Rendering.GraphicsFormat.None)
+            if (texture.graphicsFormat != UnityEngine.Experimental.Rendering.GraphicsFormat.None && (memoryless & RenderTextureMemoryless.Color) == 0)
                 bytes += MipChain(texture.width, texture.height, depth, texture.graphicsFormat,
                     0, texture.useMipMap ? Math.Max(1, texture.mipmapCount) : 1, texture.dimension == UnityEngine.Rendering.TextureDimension.Tex3D) * samples;
-            bytes += (long)texture.width * texture.height * DepthBytes(texture.depthStencilFormat) * samples;
+            if ((memoryless & RenderTextureMemoryless.Depth) == 0)
+                bytes += (long)texture.width * texture.height * DepthBytes(texture.depthStencilFormat) * samples;
             return bytes;
         }
 
@@ -370,7 +372,7 @@ namespace Torlavex
                 if (texture is RenderTexture target)
                 {
                     var bytes = RenderTextureBytes(target);
-                    // Zero means not created or memoryless, so such targets are left out of both
+                    // Zero means not created or wholly memoryless, so such targets are left out of both
                     // the list and the counts.
                     if (bytes == 0) continue;
                     report.renderTextures.Add(new Item
