@@ -75,7 +75,7 @@ namespace Torlavex
 
         /// <summary>
         /// Types whose values hold no references to follow; their size is counted but they are
-        /// never walked into.
+        /// never walked into. Walk still pushes a string it reaches, to count its characters.
         /// </summary>
         static bool Leaf(Type type) => type.IsPrimitive || type.IsEnum || type == typeof(string) || type.IsPointer;
 
@@ -141,7 +141,7 @@ namespace Torlavex
                     // One scan of the elements, through each one's reference fields: reflecting once per element
                     // repeats the reflection (and its boxing of every value type element) for nothing,
                     // and an array can be as long as a heightmap or a way's polyline.
-                    if (elementType == null || Leaf(elementType)) continue;
+                    if (elementType == null || (Leaf(elementType) && elementType != typeof(string))) continue;
                     // Each reference element is pushed; null ones are dropped by Enqueue.
                     if (!elementType.IsValueType) foreach (var element in array) Enqueue(element);
                     else
@@ -163,7 +163,7 @@ namespace Torlavex
                 foreach (var field in Fields(type))
                 {
                     bytes += SizeOf(field.FieldType);
-                    if (Leaf(field.FieldType)) continue;
+                    if (Leaf(field.FieldType) && field.FieldType != typeof(string)) continue;
                     object value;
                     try { value = field.GetValue(current); } catch (Exception) { continue; }
                     // GetValue boxes a struct field; only its direct reference fields are
@@ -277,7 +277,8 @@ namespace Torlavex
             if (value == null || (value is UnityEngine.Object && value is not MonoBehaviour && value is not ScriptableObject)) return;
             // Descends by field only into plain objects; arrays, collections and delegates are
             // walked whole. Adding to seen here keeps a cycle of fields from being expanded twice.
-            if (depth > 0 && !Leaf(value.GetType()) && value is not Array && value is not System.Collections.IEnumerable && value is not System.Delegate && seen.Add(value))
+            var expanded = depth > 0 && !Leaf(value.GetType()) && value is not Array && value is not System.Collections.IEnumerable && value is not System.Delegate && seen.Add(value);
+            if (expanded)
                 foreach (var field in Fields(value.GetType()))
                     if (!Leaf(field.FieldType))
                     {
@@ -290,6 +291,7 @@ namespace Torlavex
             // Only the root whose full dotted name equals -memoryRootsTypes, such as site.Ground,
             // gets a per-type breakdown.
             var byType = name == TypesOf ? new Dictionary<Type, (long Bytes, long Count)>() : null;
+            if (expanded) seen.Remove(value);
             var (bytes, count) = Walk(value, seen, byType);
             // Roots that add no new bytes are not listed.
             if (bytes > 0) results.Add((name, bytes, count));
