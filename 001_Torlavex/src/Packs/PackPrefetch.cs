@@ -142,6 +142,7 @@ namespace Torlavex.Packs
         {
             if (!Active) return;
             if (playableSites != null) playable = playableSites.ToList();
+            if (Rule == null) return;
             var sites = Rule.Sites(new PrefetchContext { Playable = playable });
             if (sites.Count > 0) Debug.Log($"Packs: prefetch from the globe ({RuleName}): {string.Join(", ", sites)}.");
             // While the grounds are pending, each call returns here. The ground pass lists the
@@ -182,7 +183,7 @@ namespace Torlavex.Packs
             // queuing.
             groundsDone = true;
             if (PackAssets.Catalog != catalog) return; // the catalog changed meanwhile
-            foreach (var siteId in Rule.Sites(new PrefetchContext { Playable = playable })) AddSite(siteId, PackPriority.Prefetch);
+            foreach (var siteId in Rule?.Sites(new PrefetchContext { Playable = playable }) ?? Enumerable.Empty<string>()) AddSite(siteId, PackPriority.Prefetch);
             Pump();
         }
 
@@ -233,7 +234,7 @@ namespace Torlavex.Packs
                 // The label includes the site, so each site's batch is queued once until Reset.
                 if (lead.Count > 0) Add("next stages at " + siteId, lead, PackPriority.Soon, front: true);
             }
-            foreach (var id in Rule.Sites(new PrefetchContext { CurrentSite = siteId, Playable = playable }))
+            foreach (var id in Rule?.Sites(new PrefetchContext { CurrentSite = siteId, Playable = playable }) ?? Enumerable.Empty<string>())
             {
                 // The current site is skipped because its own packs come with the travel.
                 if (id != siteId) AddSite(id, PackPriority.Prefetch);
