@@ -221,10 +221,10 @@ namespace Torlavex
             // of seeing, so attaching unconditionally repeated the answer to every
             // remaining flush of the session.
             var off = ofOutsideTutorial ? (site ?? "") : null;
-            // Progression is added only when the previous Build call also qualified under the same
-            // site. The first qualifying window only records the site, and a missing site compares
-            // as an empty name.
-            if (off != null && off == progressionOffAt)
+            // Progression is added only when the previous Build call did not already qualify under
+            // the same site. Later qualifying windows at that site leave it out, and a missing site
+            // compares as an empty name.
+            if (off != null && off != progressionOffAt)
             {
                 // featuresOff is absent when no report has answered with the switches yet, so an
                 // array is created just for the progression name.
