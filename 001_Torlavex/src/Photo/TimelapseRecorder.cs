@@ -580,6 +580,7 @@ namespace Torlavex.Photo
                 // and ground ink for this render only.
                 float savedHex = Shader.GetGlobalFloat(HexAmountId);
                 bool rendered = false;
+                string renderError = null;
                 // The cast yields null when the host is not a PhotoHost; the volume calls are then
                 // skipped.
                 var photoHost = PhotoMode.Host as PhotoHost;
@@ -595,7 +596,7 @@ namespace Torlavex.Photo
                 }
                 catch (Exception ex)
                 {
-                    LastError = "render threw (" + ex.GetType().Name + ": " + ex.Message + ")";
+                    renderError = LastError = "render threw (" + ex.GetType().Name + ": " + ex.Message + ")";
                     Debug.LogWarning("TimelapseRecorder: " + LastError);
                 }
                 finally
@@ -613,8 +614,8 @@ namespace Torlavex.Photo
 
                 if (!rendered)
                 {
-                    // ??= keeps an exception message already recorded by the catch.
-                    LastError ??= "ShotCamera.Render returned false";
+                    // Keeps an exception message recorded by this shot's catch.
+                    LastError = renderError ?? "ShotCamera.Render returned false";
                     yield break;
                 }
 
