@@ -235,7 +235,7 @@ public sealed class BlockedFeedback : MonoBehaviour {
 				.Select(p => p.c));
 		}
 		// The scan is done and its layer is already built.
-		if (cursor >= candidates.Count) return;
+		if (cursor >= candidates.Count && nearbyKey == key) return;
 		// At most ChecksPerFrame BlockReason calls per frame.
 		int end = Mathf.Min(candidates.Count, cursor + ChecksPerFrame);
 		while (cursor < end) {
