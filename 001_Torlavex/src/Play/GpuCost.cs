@@ -431,7 +431,7 @@ namespace Torlavex.Play
                 // Each scale gets its own part, named with one decimal: 0.3 gives "variant: ssao
                 // after opaque x0.3" and 1 gives "x1.0".
                 foreach (var scale in new[] { 0.3f, 0.5f, 0.7f, 1f })
-                    parts.Add((string.Format("variant: ssao after opaque x{0:0.0}", scale),
+                    parts.Add((string.Format(System.Globalization.CultureInfo.InvariantCulture, "variant: ssao after opaque x{0:0.0}", scale),
                         on => SsaoTuning.SetAfterOpaque(on ? (bool?)null : true, scale)));
                 // The integers are converted to the enum type of the private field when it is an
                 // enum; see Ssao.
@@ -534,7 +534,7 @@ namespace Torlavex.Play
                     TemporalAntialiasing.Set(on ? savedTaa.Value : TemporalAntialiasing.Mode.Off, false);
                 }));
                 foreach (var scale in new[] { 0.7f, 0.5f })
-                    parts.Add((string.Format("variant: shadow distance x{0:0.0}", scale), on =>
+                    parts.Add((string.Format(System.Globalization.CultureInfo.InvariantCulture, "variant: shadow distance x{0:0.0}", scale), on =>
                     {
                         // Both distance variants share savedReach, so 1.0 becomes 0.7 or 0.5 and
                         // either restores 1.0.
