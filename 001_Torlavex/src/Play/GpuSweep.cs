@@ -192,8 +192,8 @@ namespace Torlavex.Play
 				: Time.unscaledDeltaTime > 0.2f ? "under 5 fps"
 				: null;
 			if (why != null) return false;
-			// The SiteBootstrap is found once and then reused.
-			bootstrap ??= FindAnyObjectByType<SiteBootstrap>();
+			// The SiteBootstrap is found once and then reused until it is destroyed.
+			if (bootstrap == null) bootstrap = FindAnyObjectByType<SiteBootstrap>();
 			if (bootstrap == null || bootstrap.View?.World == null || bootstrap.WorldRoot == null ||
 				!bootstrap.WorldRoot.gameObject.activeInHierarchy) { why = "no site shown"; return false; }
 			why = "no visibility test on this platform";
