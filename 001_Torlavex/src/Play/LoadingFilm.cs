@@ -92,6 +92,7 @@ namespace Torlavex.Play
                 if (screen != null)
                 {
                     screen.Release();
+                    Destroy(screen);
                 }
 
                 screen = new RenderTexture(viewWidth, viewHeight, 0, GraphicsFormat.R8G8B8A8_UNorm);
@@ -102,6 +103,7 @@ namespace Torlavex.Play
                 if (small != null)
                 {
                     small.Release();
+                    Destroy(small);
                 }
 
                 // Sizes are rounded down to even numbers, at least 2: a height of 541 becomes 540.
@@ -164,11 +166,13 @@ namespace Torlavex.Play
             if (screen != null)
             {
                 screen.Release();
+                Destroy(screen);
             }
 
             if (small != null)
             {
                 small.Release();
+                Destroy(small);
             }
         }
     }
