@@ -298,6 +298,8 @@ namespace Torlavex.Play
       checks = null;
       picture?.Show(null, 0);
       critters?.Show(false, 0, null);
+      if (panel != null)
+        Destroy(panel);
       if (!shotTaken && LaunchArguments.Value("-loadingScreenShot") is { } shot)
         Debug.LogWarning("-loadingScreenShot: the screen closed before its picture faded in, so " +
                          shot + " was not saved.");
