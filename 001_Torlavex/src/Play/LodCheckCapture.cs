@@ -523,7 +523,7 @@ namespace Torlavex.Play
                         // forcing the level to the switch index shows the finer level from the
                         // same spot. Afterwards the force is cleared and eight frames are
                         // rendered, so the next pose starts from the renderer's own level choice.
-                        if (!near && !Flag("-lodCheckNoBackground"))
+                        if (!near)
                         {
                             // Forced one level finer: the level drawn on the near side of this switch, seen from here.
                             VegetationRenderer.SetForcedLevel(level);
@@ -977,7 +977,7 @@ namespace Torlavex.Play
             {
                 string asked = Argument("-windowLodCheck");
                 VegetationSpecies species = asked != null ? VegetationSpecies.Load(VegetationSpecies.PlantKey(asked)) : null;
-                if (species == null || bootstrap.Vegetation == null)
+                if (species == null || species.variants.Count == 0 || bootstrap.Vegetation == null)
                 {
                     Debug.LogError($"Window capture: lod-walk needs -windowLodCheck SPECIES with a baked species (got '{asked}').");
                     return null;
@@ -1042,7 +1042,7 @@ namespace Torlavex.Play
             /// Parsed once, when the stand is created, with the invariant culture. An absent or
             /// empty argument gives an empty array, so sizes then come from the switches.
             /// </summary>
-            private readonly float[] sizes = (Argument("-benchmarkStandSizes") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(t => float.Parse(t, CultureInfo.InvariantCulture)).ToArray();
+            private readonly float[] sizes = (Argument("-benchmarkStandSizes") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).Where(t => float.TryParse(t, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _)).Select(t => float.Parse(t, CultureInfo.InvariantCulture)).ToArray();
 
             public int Levels
             {
@@ -1063,7 +1063,7 @@ namespace Torlavex.Play
             public static Stand Start(SiteBootstrap bootstrap, string id)
             {
                 VegetationSpecies species = VegetationSpecies.Load(VegetationSpecies.PlantKey(id));
-                if (species == null || bootstrap.Vegetation == null)
+                if (species == null || species.variants.Count == 0 || bootstrap.Vegetation == null)
                 {
                     Debug.LogError($"Benchmark: -benchmarkStand needs a baked species, not '{id}'.");
                     return null;
