@@ -122,8 +122,8 @@ public sealed class MarkMesh {
         // Two triangles per ring step join outline and inset into a strip of 2n triangles.
         for (var i = 0; i < n; i++) {
             var j = (i + 1) % n;
-            Triangle(past + i, past + j, line + i);
-            Triangle(line + i, past + j, line + j);
+            Triangle(past + i, line + i, past + j);
+            Triangle(line + i, line + j, past + j);
         }
     }
 
