@@ -82,7 +82,7 @@ namespace Torlavex.Play
             /// the viewed world at that point. Changes counts the frames on which the viewed
             /// summary differed from Predicted.
             /// </summary>
-            private sealed class Item { public string Hex; public long At; public string Predicted; public int Changes; }
+            private sealed class Item { public string Hex; public long At; public string Predicted; public int Changes; public bool Seeds; }
             private readonly System.Collections.Generic.List<Item> waiting = new System.Collections.Generic.List<Item>();
             private readonly System.Collections.Generic.List<Newtonsoft.Json.Linq.JObject> mismatches =
                 new System.Collections.Generic.List<Newtonsoft.Json.Linq.JObject>();
@@ -120,10 +120,10 @@ namespace Torlavex.Play
             public void Completed( JobHandle handle, int index )
             {
                 ++completed;
-                // The flag is overwritten on each call, so the latest completed verb decides
-                // whether every summary, including older waiting items, includes seed counts.
-                seeds = handle.Verb == JobVerb.Collect;
+                // Each item keeps its own verb's flag, and Frame sets seeds from it before
+                // building that item's summaries.
                 waiting.Add( new Item {
+                    Seeds = handle.Verb == JobVerb.Collect,
                     Hex = JobSchedule.ItemHexes( handle.Record, index, handle.Owner.Site ).First(),
                     At = JobSchedule.ItemCompletesAt( handle.Record, index ) } );
             }
@@ -167,6 +167,7 @@ namespace Torlavex.Play
                 for( int i = waiting.Count - 1; i >= 0; --i )
                 {
                     var item = waiting[i];
+                    seeds = item.Seeds;
                     // An item's first frame only records the prediction, even if the authority is
                     // already past its completion time. Settling starts on the following frame.
                     if( item.Predicted == null ) { Late( controller.ServerNowMs - item.At ); item.Predicted = Summary( viewed, site, item.Hex ); continue; }
