@@ -265,6 +265,8 @@ namespace Torlavex.Play {
                 // 25,165,824 bytes over 240 frames is 102.4 KB per frame. Math.Max keeps a zero
                 // frame count from dividing by zero.
                 double uploadKB = (VegetationRenderer.UploadedBytes - deviceAt) / 1024.0 / Math.Max(1, frames);
+                double rockUploadKB = (RockRenderer.UploadedBytes - rockDeviceAt) / 1024.0 / Math.Max(1, frames);
+                double uploadRuns = (double)(VegetationRenderer.UploadedRuns - deviceRuns) / Math.Max(1, frames);
                 if (profile) {
                     UnityEngine.Profiling.Profiler.enabled = false;
                     UnityEngine.Profiling.Profiler.enableBinaryLog = false;
@@ -647,10 +649,8 @@ namespace Torlavex.Play {
                     ["markerMaxMs"] = markerMaxMs,
                     ["vegetationUploadKBPerFrame"] = Math.Round(uploadKB, 1),
                     ["gpuCostPairs"] = gpuCostPairs,
-                    ["rockUploadKBPerFrame"] = Math.Round(
-                        (RockRenderer.UploadedBytes - rockDeviceAt) / 1024.0 / Math.Max(1, frames), 1),
-                    ["vegetationUploadsPerFrame"] = Math.Round(
-                        (double)(VegetationRenderer.UploadedRuns - deviceRuns) / Math.Max(1, frames), 2),
+                    ["rockUploadKBPerFrame"] = Math.Round(rockUploadKB, 1),
+                    ["vegetationUploadsPerFrame"] = Math.Round(uploadRuns, 2),
                     // counters are read after warm-up, so these are steady-state-ish
                     ["drawCalls"] = drawCalls,
                     ["setPassCalls"] = setPassCalls,
