@@ -112,6 +112,7 @@ namespace Torlavex.Play
             {
                 // Stopping time keeps the hour fixed across the yielded frames. The saved hour is
                 // put back once the pass ends.
+                bool originalAdvance = lighting.advanceTime;
                 lighting.advanceTime = false;
                 float original = lighting.hour;
                 lighting.hour = 19.6f;
@@ -130,6 +131,7 @@ namespace Torlavex.Play
                     File.WriteAllBytes(Path.Combine(output, views[i].name + "-evening.png"), readback.EncodeToPNG());
                 }
                 lighting.hour = original;
+                lighting.advanceTime = originalAdvance;
                 lighting.Apply();
             }
             Debug.Log($"Captured {views.Count} building views");
