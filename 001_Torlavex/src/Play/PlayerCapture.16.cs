@@ -110,10 +110,11 @@ namespace Torlavex.Play
             Debug.Log(string.Format(CultureInfo.InvariantCulture, "Capture: chickenwalk: hen {0} ({1}, size {2:0.00}) on flat ground at ({3:0.0}, {4:0.0}).", identity, look.Name, look.Size, spot.x, spot.y));
 
             string fps = LaunchArguments.Value("-chickenFps");
-            int hertz = fps != null ? int.Parse(fps, CultureInfo.InvariantCulture) : 15;
+            int hertz = fps == null ? 15 : int.TryParse(fps, NumberStyles.Integer, CultureInfo.InvariantCulture, out int parsed) ? parsed : 0;
             if (hertz != 15 && hertz != 20 && hertz != 30 && hertz != 60)
             {
-                Debug.LogError(string.Format("Capture: -chickenFps {0}: give 15, 20, 30 or 60 (frames saved a second; the pose updates 60 times a second).", hertz));
+                Debug.LogError(string.Format("Capture: -chickenFps {0}: give 15, 20, 30 or 60 (frames saved a second; the pose updates 60 times a second).", fps));
+                PutBack();
                 yield break;
             }
             // Every allowed rate divides 60, so step is a whole number of updates per saved frame:
@@ -187,6 +188,7 @@ namespace Torlavex.Play
                 if (sequences.All(pose => pose.move != asked))
                 {
                     Debug.LogError("Capture: -chickenOnly " + asked + ": no such sequence; the sequences are " + string.Join(", ", sequences.Select(pose => pose.move)) + ".");
+                    PutBack();
                     yield break;
                 }
             }
@@ -335,15 +337,20 @@ namespace Torlavex.Play
             }
             finally
             {
-                // This cleanup runs when the loop finishes or throws, removing the capture hen and
+                // This cleanup runs when the loop finishes or throws, putting the scene back and
                 // clearing the subject and place left in the shot record.
-                hen.Destroy();
+                PutBack();
                 ShotRecord.ClearSubject();
                 ShotRecord.SetPlace(null);
+            }
+
+            // Removes the capture hen, shows the flock again and restores the field of view; the
+            // null check skips flock birds whose objects were destroyed while the capture ran.
+            void PutBack()
+            {
+                hen.Destroy();
                 foreach (ChickenVisual other in hens)
                 {
-                    // The null check skips flock birds whose objects were destroyed while the
-                    // capture ran.
                     if (other.Root != null) other.Root.SetActive(true);
                 }
                 camera.fieldOfView = fieldOfView;
