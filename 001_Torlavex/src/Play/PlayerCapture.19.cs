@@ -203,14 +203,14 @@ namespace Torlavex.Play
                     scene.Capture($"fell-clip/frame-{frame:000}");
                     view.DeadTrees.HoldFalls = false;
                     // On leaving Play, the last saved frame shows the fall's new state and frame
-                    // is not advanced, which is why the count below adds one.
+                    // is not advanced; the count below uses one lean per saved frame.
                     if (view.DeadTrees.FallOf(first.plantId)?.Item1 != DeadTreeView.Fall.Play)
                     {
                         break;
                     }
                     frame++;
                 }
-                Line($"clip: {frame + 1} frames of {first.plantId}'s fall at {fps:0} per second; {view.DeadTrees.FallOf(first.plantId)}");
+                Line($"clip: {leans.Count} frames of {first.plantId}'s fall at {fps:0} per second; {view.DeadTrees.FallOf(first.plantId)}");
                 Line($"clip lean per frame (degrees from upright, {fps:0} per second): {string.Join(" ", leans)}");
             }
 
