@@ -48,7 +48,9 @@ namespace Torlavex.Play
             // locale.
             float scale = float.TryParse(Argument("-uiScale"), NumberStyles.Float,
                 CultureInfo.InvariantCulture, out var requested) ? requested : 1f;
-            var panels = new List<PanelSettings> { director.Interface.Panel, bootstrap.Interface.Panel };
+            var panels = new List<PanelSettings> { director.Interface.Panel };
+            if (bootstrap.Interface != null)
+                panels.Add(bootstrap.Interface.Panel);
             panels.AddRange(director.Interface.OverlayPanels);
             // All panels draw into one texture, and only the first one (the director's main panel)
             // clears it to transparent, so the later panels layer over it instead of erasing it.
@@ -95,8 +97,10 @@ namespace Torlavex.Play
                 RenderTexture.active = interfaceTarget;
                 interfaceReadback.ReadPixels(new Rect(0, 0, width, height), 0, 0);
                 interfaceReadback.Apply();
+                var shot = Composite(readback, interfaceReadback);
                 File.WriteAllBytes(Path.Combine(output, view.name + ".png"),
-                    Composite(readback, interfaceReadback).EncodeToPNG());
+                    shot.EncodeToPNG());
+                Destroy(shot);
                 Debug.Log("Captured " + view.name);
                 // Logs the interface card's size and position as percentages of the area. The last
                 // figure is positive when the card's right edge lies left of the centre; for
@@ -130,12 +134,18 @@ namespace Torlavex.Play
             RenderTexture.active = interfaceTarget;
             interfaceReadback.ReadPixels(new Rect(0, 0, width, height), 0, 0);
             interfaceReadback.Apply();
+            var landed = Composite(readback, interfaceReadback);
             File.WriteAllBytes(Path.Combine(output, "travel-landed.png"),
-                Composite(readback, interfaceReadback).EncodeToPNG());
+                landed.EncodeToPNG());
+            Destroy(landed);
             Debug.Log($"Captured travel-landed (mode {director.Current}, camera far {camera.farClipPlane})");
             // Clearing targetTexture sends the panels back to drawing on screen once the capture
             // is done.
             foreach (var panel in panels) panel.targetTexture = null;
+            RenderTexture.active = null;
+            interfaceTarget.Release();
+            Destroy(interfaceTarget);
+            Destroy(interfaceReadback);
         }
 
         // The scene with the premultiplied interface overlay laid over it, opaque.
