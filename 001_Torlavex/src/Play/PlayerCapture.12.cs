@@ -473,6 +473,7 @@ namespace Torlavex.Play
                     DeviceFrame(frame, profile.Value, true);
                 }
                 File.WriteAllBytes(Path.Combine(output, shot.Layout + "-" + name + ".png"), frame.EncodeToPNG());
+                UnityEngine.Object.Destroy(frame);
                 ShotRecord.Record();
                 Debug.Log("Captured " + shot.Layout + "-" + name);
             }

@@ -634,7 +634,7 @@ namespace Torlavex.Play {
 								}
 								if (step.LabMember > 0) {
 									// A 3xx member's asset pack is downloaded first, then shown.
-									bool fetchPacks = step.LabMember > 300 && !QualityTier.Mobile;
+									bool fetchPacks = step.LabMember >= 300 && !QualityTier.Mobile;
 									CastPackFetch.Fetch fetch = fetchPacks ? CastPackFetch.Ensure(step.LabMember) : null;
 									if (fetch != null) {
 										// Waits until the fetch ends or CastPackWaitSeconds of
@@ -1011,6 +1011,10 @@ namespace Torlavex.Play {
 			RenderTexture.active = null;
 			run.target.Release();
 			run.interfaceTarget.Release();
+			Destroy(run.target);
+			Destroy(run.interfaceTarget);
+			Destroy(run.readback);
+			Destroy(run.interfaceReadback);
 		}
 	}
 }
