@@ -391,7 +391,14 @@ namespace Torlavex.Play
                 File.WriteAllBytes(Path.Combine(output, view.name + ".png"), readback.EncodeToPNG());
                 // Each view's figures are destroyed after its capture, so they never show up in
                 // the next view.
-                if (figures != null) Destroy(figures);
+                if (figures != null)
+                {
+                    var figureMaterialCopy = figures.GetComponent<MeshRenderer>().sharedMaterial;
+                    Destroy(figureMaterialCopy.GetTexture("_NoiseTex"));
+                    Destroy(figureMaterialCopy);
+                    Destroy(figures.GetComponent<MeshFilter>().sharedMesh);
+                    Destroy(figures);
+                }
                 Debug.Log($"Captured {view.name}");
             }
             camera.fieldOfView = savedFov;
