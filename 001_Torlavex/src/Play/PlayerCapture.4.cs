@@ -155,7 +155,9 @@ namespace Torlavex.Play
                 RenderTexture.active = null;
                 camera.targetTexture = null;
                 target.Release();
+                Destroy(readback);
             }
+            Destroy(pixel);
             ArtStyle.Set(startStyle);  // hand the session back in the style it was launched in
             // The CSV is written only once, after all sizes have finished, so a run stopped part
             // way leaves no styles.csv.
