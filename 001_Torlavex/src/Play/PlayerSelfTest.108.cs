@@ -674,7 +674,7 @@ namespace Torlavex.Play
             internal IEnumerator ReachStep(int step)
             {
                 // The dev action is sent only when the tutorial is not already at the step.
-                if (controller.Tutorial.Step != step)
+                if (controller.Tutorial?.Step != step)
                 {
                     controller.DevAction(new JObject { ["type"] = "debug.tutorial.step", ["step"] = step });
                 }
