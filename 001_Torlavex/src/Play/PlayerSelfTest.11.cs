@@ -302,9 +302,9 @@ namespace Torlavex.Play
             var card0 = globe.CardBoxForTest.panelSize;
             var panels = new List<PanelSettings> { globe.Panel, hud.Panel };
             panels.AddRange(globe.OverlayPanels);
-            // Each panel's target, scale and clear flag are saved as a tuple before any of them is
-            // changed.
-            var saved = panels.Select(p => (panel: p, target: p.targetTexture, scale: p.scale, clearColor: p.clearColor)).ToList();
+            // Each panel's target, scale, clear flag and clear colour are saved as a tuple before
+            // any of them is changed.
+            var saved = panels.Select(p => (panel: p, target: p.targetTexture, scale: p.scale, clearColor: p.clearColor, clearValue: p.colorClearValue)).ToList();
             // One shared 24-bit-depth target of the requested size stands in for the window for
             // every panel.
             var target = new RenderTexture(width, height, 24, RenderTextureFormat.ARGB32);
@@ -331,11 +331,12 @@ namespace Torlavex.Play
             DesktopUpdateCheckBox(globe, shape);
             // Settings are restored before the texture is released, so no panel is left pointing
             // at a destroyed target.
-            foreach (var (panel, texture, scale, clearColor) in saved)
+            foreach (var (panel, texture, scale, clearColor, clearValue) in saved)
             {
                 panel.targetTexture = texture;
                 panel.scale = scale;
                 panel.clearColor = clearColor;
+                panel.colorClearValue = clearValue;
             }
             target.Release();
             Destroy(target);
