@@ -261,6 +261,11 @@ namespace Torlavex.Play
             // Moves the pointer to the top-right corner before framing.
             yield return MoveMouse(new Vector2(Screen.width - 6f, Screen.height - 6f));
             var root = decor.RootOf(at.Item1.index, at.Item2);
+            if (root == null)
+            {
+                controller.SetDecorMode(true);
+                yield break;
+            }
             // The focus sits halfway between the ground and the item's root, raised by lookUp.
             focus = new Vector3(root.position.x,
                 Mathf.Lerp(StandY(at.Item3, at.Item4), root.position.y, 0.5f) + lookUp, root.position.z);
