@@ -173,6 +173,11 @@ namespace Torlavex.Play
                 // excuse a tilted flower.
                 float lean = Vector3.Angle(root.up, Vector3.up);
                 Transform potRoot = track.test.decor.RootOf(track.pot.Item1.index, track.pot.Item2);
+                if (potRoot == null)
+                {
+                    track.test.test.Check(false, when + ": the pot is drawn");
+                    return;
+                }
                 float tilt = Vector3.Angle(potRoot.up, Vector3.up);
                 // The flower's root position is brought into the pot's local frame, so x and z are
                 // its offset from the pot's axis and y its height along that axis whatever the
