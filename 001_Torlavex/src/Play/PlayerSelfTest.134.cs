@@ -71,10 +71,11 @@ namespace Torlavex.Play
             yield return Snapshot("touch-add-seeds-" + (TabletLayoutNow ? "tablet" : "phone"));
             Rect screen = hud.InterfaceRoot.worldBound;
             // Collects, by label text or else name, every visible element the menu's query returns
-            // apart from those with class dialog-x; the check below passes only when this list is
-            // empty.
+            // that overlaps the ×, apart from those with class dialog-x, those that hold the × and
+            // the ×'s own parts; the check below passes only when this list is empty.
             List<string> covers = menu.Query<VisualElement>()
-                .Where(e => e != null && e.visible && !e.ClassListContains("dialog-x"))
+                .Where(e => e != null && e.visible && !e.ClassListContains("dialog-x")
+                    && !e.Contains(close) && !close.Contains(e) && e.worldBound.Overlaps(close.worldBound))
                 .ToList().Select(e => e is Label l ? l.text : e.name).ToList();
             // A Rect is axis-aligned, so containing both the min and max corners means the whole ×
             // lies on the screen.
