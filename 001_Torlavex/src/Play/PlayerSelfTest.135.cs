@@ -77,7 +77,10 @@ namespace Torlavex.Play
             // the night opens the card
             Check(hud.BonusCardOpenForTest, "at night the bonus card opens");
             if (!hud.BonusCardOpenForTest)
+            {
+                hud.BonusNightForTest = false;
                 yield break;
+            }
             // Twenty frames pass so that the labels and buttons read below come from a laid-out
             // card.
             yield return Frames(20); // a settled frame: the card is real
