@@ -195,9 +195,9 @@ namespace Torlavex.Play
                     !ok && error == "job-finished" && (string)req?["type"] == "job.cancel" && (string)req["job"] == job?.Id;
                 System.Action<JObject, bool, string> settled = (req, ok, error) =>
                     { if (OnWire(req, ok, error, planting)) finishedInFlight = true; };
-                // This handler sets the flag on any click of the band, so the wait below ends as
-                // soon as the tap lands.
-                System.Action onEnd = () => endedBeforeClick = true;
+                // This handler sets the flag only when the band is clicked after the planting has
+                // already ended, so a click alone does not end the wait below.
+                System.Action onEnd = () => endedBeforeClick = !planting.RunningAt(controller.ServerNowMs);
                 controller.Session.ActionResolved += settled;
                 if (bandOf != null) bandOf.clicked += onEnd;
                 // The finally block unhooks both handlers once the tap and wait are done, so they
@@ -218,7 +218,7 @@ namespace Torlavex.Play
                 else if (endedBeforeClick)
                     Debug.Log($"SelfTest: {label}'s Cancel band clicked after planting {planting.Id} had already ended naturally during TapInterface.");
                 // Any of the three outcomes passes: cancelled, finished in flight, or the band
-                // clicked.
+                // clicked after the planting ended.
                 Check(planting.CancelledAtMs != null || finishedInFlight || endedBeforeClick,
                     $"the slot's band cancels its planting ({label})");
             }
