@@ -350,11 +350,14 @@ namespace Torlavex.Play
                 foreach (string id in ended)
                     ReadShift(c, id, dead, cam, ring, clickFrame, csv, stems);
                 if (folder != null)
+                {
+                    Directory.CreateDirectory(folder);
                     foreach (int at in new[] { -1, 0, 1, 4 })
                         if (ring.FirstOrDefault(r => r.Item1 == start + at).Item2 is Texture2D frame)
                             File.WriteAllBytes(Path.Combine(folder,
                                 $"{c.name}-{(at < 0 ? "m" : "p")}{Mathf.Abs(at)}.png"),
                                 frame.EncodeToPNG());
+                }
             }
             // Every captured texture is released here, whether or not the fall started.
             foreach ((int _, Texture2D frame) in ring) Destroy(frame);
