@@ -443,7 +443,7 @@ namespace Torlavex.Play
             Vector2 bottom = cam.WorldToScreenPoint(stem);
             float pixels = Mathf.Max(1f, ((Vector2)cam.WorldToScreenPoint(stem + Vector3.up * fall.Length)).y - bottom.y);
             var (across, along, changed) = BandShift(before, after, BandRect(0.2f, 0.6f, bottom, 0.25f * pixels, pixels));
-            csv.AppendLine($"{c.name},{shape},{id},{start - clickFrame},{across},{along},{changed:0.0000}");
+            csv.AppendLine($"{c.name},{shape},{id},{start - clickFrame},{across},{along},{changed.ToString("0.0000", System.Globalization.CultureInfo.InvariantCulture)}");
             UnityEngine.Debug.Log($"SelfTest: fall shift {c.name} {shape}: the fall starts {start - clickFrame} frames after the click, " +
                                   $"shifting {across} px across and {along} px along ({100f * changed:0.0} % of the band changed)");
             Check(Mathf.Abs(across) <= 2 && Mathf.Abs(along) <= 2,

@@ -51,7 +51,7 @@ namespace Torlavex.Play
             }
             Coroutine sampler = StartCoroutine(CameraCaptureUntil(
                 () => target, () => running, () => Save(), SampleEvery, name,
-                (unscaled, dt) => { poses.Append($"{index},{unscaled.x},{unscaled.y},{unscaled.z},{dt.ToString(FloatFormat, Numerals)}\n"); ++index; }));
+                (unscaled, dt) => { poses.Append($"{index},{unscaled.x.ToString(FloatFormat, Numerals)},{unscaled.y.ToString(FloatFormat, Numerals)},{unscaled.z.ToString(FloatFormat, Numerals)},{dt.ToString(FloatFormat, Numerals)}\n"); ++index; }));
             // Yielding the IEnumerator runs the action as a nested coroutine, and sampling
             // continues until that action has finished.
             yield return action;
@@ -60,13 +60,13 @@ namespace Torlavex.Play
             yield return new WaitForEndOfFrame();
             StopCoroutine(sampler);
             File.WriteAllText(Path.Combine(folder, "poses.csv"), poses.ToString());
-            target.Release(); Destroy(pixels);
+            target.Release(); Destroy(target); Destroy(pixels);
             Debug.Log($"SelfTest: saved {index} motion frames in {folder}.");
         }
 
         /// <summary>Seconds between motion samples: 0 samples every frame.</summary>
         const float SampleEvery = 0f;
-        /// <summary>How the pose log writes its times: plain and culture-free.</summary>
+        /// <summary>How the pose log writes its positions and times: plain and culture-free.</summary>
         const string FloatFormat = "0.#####";
         static readonly System.Globalization.CultureInfo Numerals = System.Globalization.CultureInfo.InvariantCulture;
 

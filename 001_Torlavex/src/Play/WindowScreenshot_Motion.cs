@@ -295,7 +295,7 @@ namespace Torlavex.Play
                 // and 6 are saved.
                 if (f % every != 0)
                 {
-                    report.Append($"{f},{Time.realtimeSinceStartupAsDouble - runStart:0.000},{Time.unscaledDeltaTime:0.0000}\n");
+                    report.Append(FormattableString.Invariant($"{f},{Time.realtimeSinceStartupAsDouble - runStart:0.000},{Time.unscaledDeltaTime:0.0000}\n"));
                     yield return null;
                     continue;
                 }
@@ -307,7 +307,7 @@ namespace Torlavex.Play
                 // Each frame's texture is destroyed right after encoding, so long runs do not pile
                 // up textures.
                 Destroy(shot);
-                report.Append($"{f},{Time.realtimeSinceStartupAsDouble - runStart:0.000},{Time.unscaledDeltaTime:0.0000}\n");
+                report.Append(FormattableString.Invariant($"{f},{Time.realtimeSinceStartupAsDouble - runStart:0.000},{Time.unscaledDeltaTime:0.0000}\n"));
                 if (trees != null)
                 {
                     Camera cam1 = Camera.main;
