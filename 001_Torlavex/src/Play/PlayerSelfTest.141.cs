@@ -269,10 +269,10 @@ namespace Torlavex.Play
             Hud hud = bootstrap.Interface;
             float landedAt = Time.unscaledTime;
             /* The authority answering the fresh game is some seconds away. */
-            yield return WaitFor(() => controller.Tutorial?.Step != left.Step ||
-                                       (left.Step != 0 && controller.Tutorial.Won != left.Won), LevelColourPlantElevation);
-            Check(controller.Tutorial?.Step != left.Step ||
-                  (left.Step != 0 && controller.Tutorial.Won != left.Won),
+            yield return WaitFor(() => controller.Tutorial != null && controller.Tutorial.Step == left.Step &&
+                                       controller.Tutorial.Won == left.Won, LevelColourPlantElevation);
+            Check(controller.Tutorial != null && controller.Tutorial.Step == left.Step &&
+                  controller.Tutorial.Won == left.Won,
                 how + ": the authority answered after the landing (session " + SessionState() + ")");
             yield return new WaitForSecondsRealtime(1f);
             YardAsLeft back = YardNow();
