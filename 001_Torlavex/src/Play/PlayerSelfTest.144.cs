@@ -265,10 +265,12 @@ namespace Torlavex.Play
             var slots = Frame5Slots71();
             // Slot names count from zero, so "frame-slot-9" is the tenth slot.
             Check(ui.Q("frame-slot-9") != null, "the pouch holds ten slots");
-            // Without ten slots the rest cannot be measured, so the check restores god mode and
-            // stops.
+            // Without ten slots the rest cannot be measured, so the check lowers the pouch back
+            // to tier 0, restores god mode and stops.
             if (ui.Q("frame-slot-9") == null)
             {
+                controller.DevAction(new JObject { ["type"] = "debug.pouch.downgrade" });
+                yield return WaitFor(() => hud.Frame5PouchTierForTest == 0, 10f);
                 if (!wasGod) yield return GodModeForPouch(false);
                 yield break;
             }
