@@ -203,7 +203,7 @@ namespace Torlavex.Play
             if (hud.PlantListFoldedForTest)
                 Check(!hud.CoachOneLineForTest, name + ": with the list folded, Aunty's chip shows her words whole");
             if (!hud.PlantListFoldedForTest)
-                Check(hud.CoachFolded, name + ": with the list open, Aunty's chip shows her one line");
+                Check(hud.CoachOneLineForTest, name + ": with the list open, Aunty's chip shows her one line");
             yield return CheckFrame5HexBarTaps(name);
             Check(RowOverVerb() == null, name + ": the list stands clear of the verbs (" + RowOverVerb() + ")");
             // Without a pouch there is no pouch list to close.
