@@ -202,6 +202,8 @@ namespace Torlavex.Play
             // first1 holds the second layer's still from before the shift, so after the fade the
             // code can tell a real change from a layer that only stayed opaque.
             hud.ShiftCoachFaceForTest();
+            // one frame lets the resolved style take up the shift before the loop reads it
+            yield return null;
             // while waiting, count the frames caught between the stills and the longest frame, so a
             // slow frame rate is not taken for a missing fade.
             int intervening = 0;
