@@ -163,7 +163,7 @@ namespace Torlavex.Play {
             // ends the test after the check.
             controller.DevAction(new Newtonsoft.Json.Linq.JObject { ["type"] = "debug.cows.gather", ["count"] = 24 });
             yield return WaitFor(() => bootstrap.View.Cows.Count(c => c.Root != null) >= 24, 15f);
-            var drawn = bootstrap.View.Cows.ToList();
+            var drawn = bootstrap.View.Cows.Where(c => c.Root != null).ToList();
             Check(drawn.Count >= 24, $"cows: the authority packed {24} cows together ({drawn.Count} drawn)");
             if (drawn.Count < 24) yield break;
             // Three seconds for them to walk off together and start pushing
