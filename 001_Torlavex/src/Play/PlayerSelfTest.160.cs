@@ -328,7 +328,7 @@ namespace Torlavex.Play
             // being measured twice when both picks are the same.
             var limit = 4;
             var byColours = (from look in DecorLooks.Ordered where look.Palettes.Count > 4 orderby look.Palettes.Count descending select look).ToList();
-            var timberLook = byColours.FirstOrDefault(look => look.Palettes.Count > limit);
+            var timberLook = DecorLooks.Ordered.FirstOrDefault(look => look.Palettes.Count <= limit);
             Check(timberLook != null, $"{size}: an item has a row of at most {limit} colours to measure");
             foreach (var look in new[] { timberLook, byColours.FirstOrDefault() }.Where(look => look != null).Distinct())
             {
