@@ -332,7 +332,7 @@ namespace Torlavex.Play
 
             /// Wait until the marks hold the split wall's points.
             deadline = Time.realtimeSinceStartup + 10f;
-            while (Time.realtimeSinceStartup < deadline && marks.PointsForTest != draft.Points.Count) yield return null;
+            while (Time.realtimeSinceStartup < deadline && marks != null && marks.PointsForTest != draft.Points.Count) yield return null;
             yield return Frames(30);
             yield return BatchMousePhase();
 
