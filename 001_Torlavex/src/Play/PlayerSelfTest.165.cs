@@ -90,7 +90,8 @@ namespace Torlavex.Play
             keyboard = InputSystem.AddDevice<Keyboard>();
             var director = bootstrap.Director;
             yield return WaitFor(() => bootstrap.Interface != null && bootstrap.View?.World != null
-                && director != null, OfflineStartSeconds);
+                && bootstrap.Director != null, OfflineStartSeconds);
+            director = bootstrap.Director;
             Check(bootstrap.Interface != null && bootstrap.View?.World != null && director != null,
                 "the site, its interface and the planetary view loaded");
             // A missing interface or director ends the test through Finish instead of failing on
