@@ -318,7 +318,7 @@ namespace Torlavex.Play
             // Reset ends the override: the sliders show the computed look again and
             // the reset button idles.
             Check(!koa.LookOverridden && hud.LookLinesForTest.Item3 == null &&
-                Mathf.Abs(droopSlider.value - computed.x) < 0.005f && !hud.LookResetForTest.enabledSelf,
+                Mathf.Abs(droopSlider.value - Mathf.Clamp01(computed.x)) < 0.005f && !hud.LookResetForTest.enabledSelf,
                 $"Reset ends the override and the sliders show the computed look again (droop {droopSlider.value:0.00}, Reset {(hud.LookResetForTest.enabledSelf ? "on" : "off")})");
             // Keep off: deselecting ends the override.
             droopSlider.value = 0f;
