@@ -302,7 +302,7 @@ namespace Torlavex.Play
                 yield return Frames(3);
                 Check(card.ClassListContains("selected") &&
                           hud.SelectedDatafileName == datafileName &&
-                          loadButton.enabledSelf && deleteButton.enabledSelf,
+                          (loadButton?.enabledSelf ?? false) && (deleteButton?.enabledSelf ?? false),
                     "pressing a card selects it, and Load and Delete act on it " +
                     $"(selected: {hud.SelectedDatafileName})");
                 var cards = hud.InterfaceRoot
