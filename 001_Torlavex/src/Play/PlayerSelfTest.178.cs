@@ -86,9 +86,9 @@ namespace Torlavex.Play
                     ["step"] = earlier.StepCount,
                 });
             }
-            // Waits up to 20 seconds on the same FieldOpen test; the result is judged by the Won
+            // Waits up to 20 seconds for the tutorial to be won; the result is judged by the Won
             // check below, not here.
-            yield return WaitFor(() => Tutorial.FieldOpen(site, controller.ConfirmedWorld), 20f);
+            yield return WaitFor(() => Tutorial.Of(site, controller.ConfirmedWorld)?.Won == true, 20f);
             var won = Tutorial.Of(site, controller.ConfirmedWorld);
             Check(won != null && won.Won, "Dev › Finish won the tutorial");
             yield return Frames(SwayMaskLayer);
