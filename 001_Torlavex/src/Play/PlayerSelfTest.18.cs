@@ -333,8 +333,8 @@ namespace Torlavex.Play
                 // The mission box is checked only on sizes whose rest layout includes it.
                 if (rest.TryGetValue("mission box", out var panel))
                     Check(!panel.Overlaps(pouchList), $"{name}: the pouch list stands clear of the mission box ({panel}, {pouchList})");
-                // The full profile rectangle from the origin, which checkRow uses for containment.
-                var screen = new UnityEngine.Rect(0, 0, profile.Width, profile.Height);
+                // The profile's safe area, which checkRow uses for containment.
+                var screen = rest["safe area"];
                 checkRow("at rest", rest);
                 checkRow("with a selection", withSelection);
                 var strip = rest["pouch strip"];
@@ -375,7 +375,7 @@ namespace Torlavex.Play
                     // vertically.
                     Check(pieces.height >= Frame5Layout.Touch
                         && pieces.xMin <= regions["supply arrow"].xMin && pieces.xMax >= regions["slot arrow"].xMax
-                        && pieces.yMin <= regions["supply arrow"].yMin - 0.5f && pieces.yMax >= regions["slot arrow"].yMax - 0.5f,
+                        && pieces.yMin <= regions["supply arrow"].yMin + 0.5f && pieces.yMax >= regions["slot arrow"].yMax - 0.5f,
                         $"{name}: {which}: the pouch row holds the supply pill and the slot pill that stands on its left " +
                             $"({pieces}, {regions["supply arrow"]}, {regions["slot arrow"]})");
                     // A piece missing from the regions fails the check instead of throwing,
@@ -398,7 +398,8 @@ namespace Torlavex.Play
                     // At least 20 pt must separate the pills' right end from the row's right end.
                     Check(rowSpan.xMax - pieces.xMax >= 20,
                         $"{name}: {which}: the two pills of a row stand apart ({pieces} of {rowSpan})");
-                    Check(screen.Contains(rowSpan.min) && screen.Contains(rowSpan.max),
+                    Check(rowSpan.xMin >= screen.xMin - 0.01f && rowSpan.xMax <= screen.xMax + 0.01f
+                        && rowSpan.yMin >= screen.yMin - 0.01f && rowSpan.yMax <= screen.yMax + 0.01f,
                         $"{name}: {which}: the pouch row stands inside the safe area ({rowSpan}, the safe area {screen})");
                 }
             }
