@@ -358,6 +358,7 @@ namespace Torlavex.Play
             // it three frames before the next test.
             adopted.Drive = null;
             adopted.DrivenId = null;
+            Destroy(bodyMesh);
             yield return Frames(3);
             yield return HighlightBeamIgnoresClicks();
 
