@@ -86,7 +86,8 @@ namespace Torlavex.Play {
         $"the queue is full ({pendingBefore}; {refusedAsk.Item2})");
       // This is the test's own Submit on the confirm element, not the session's Submit used above.
       Submit(confirmAgain);
-      yield return WaitFor(() => hud.DevResultText == "Resetting the map…", 2);
+      yield return WaitFor(() => hud.DevResultText?.StartsWith("Resetting the map") == true
+            && hud.DevResultText.Contains("cancelled"), 2);
       var waiting = controller.Session.Pending;
       // For example, 200 waiting presence actions must become either none or a single "reset".
       Check(waiting.Count <= 1 && waiting.All(a => (string)a["type"] == "reset"),
