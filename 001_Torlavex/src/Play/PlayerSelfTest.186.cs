@@ -83,7 +83,7 @@ namespace Torlavex.Play
 
             // The bottom is where the thumb rests — the pouch rows stand against it.
             var page = root.width > root.height ? 0f : m.Bottom;
-            Check(slot0.worldBound.yMax + page >= root.yMax - 0.5f || slot0.worldBound.yMax + page < root.yMax,
+            Check(slot0.worldBound.yMax + page >= root.yMax - 0.5f && slot0.worldBound.yMax + page <= root.yMax + 0.5f,
                 size + ": the pouch rows sit at the bottom edge (" + slot0.worldBound + ", bottom inset " + page + ")");
             if (landscape)
             {
