@@ -108,7 +108,7 @@ namespace Torlavex.Play
                 Check(apart >= 114f, $"{how}: a click on the cluster frames the two pins' points about " +
                                      114 + " px apart or more (" + apart.ToString("0") + " px)");
                 // Each pin's box must not contain the centre of the other pin's dot.
-                Check(!pinA.worldBound.Contains(dotB.worldBound.center) &&
+                Check(pinA != null && pinB != null && !pinA.worldBound.Contains(dotB.worldBound.center) &&
                     !pinB.worldBound.Contains(dotA.worldBound.center),
                     how + ": neither pin's name tag covers the other pin's point");
             }
