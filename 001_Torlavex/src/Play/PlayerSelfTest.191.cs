@@ -98,7 +98,7 @@ namespace Torlavex.Play
             // Item1 is the pull-out's element; the button is found there by its class name.
             var hereButton = interfaceHud.PullOutForTest("gameplay").Item1.Q<Button>(null, "gameplay-glint-here");
             Check(hereButton != null && hereButton.text == "Glint here", "Dev › Gameplay has Glint here");
-            if (hereButton == null) yield break;
+            if (hereButton == null) { PlantGlint.Measure = false; yield break; }
 
             // The counters are taken just before the click so the check below expects exactly one
             // play and one chime.
@@ -131,7 +131,7 @@ namespace Torlavex.Play
             string species = new[] { "acacia-koa", "ilima", "pili" }
                 .FirstOrDefault(s => controller.Catalog?.Get(s)?.Status() == "native");
             Check(species != null, "the catalog has a native tree or ground cover to plant");
-            if (species == null) yield break;
+            if (species == null) { PlantGlint.Measure = false; yield break; }
             // Grants two seeds of the species so the plant order below has stock.
             controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = species, ["amount"] = 2 });
             yield return Settle();
@@ -145,7 +145,7 @@ namespace Torlavex.Play
             // Eligibility: the player's own planting waits for no glint.
             string planted = PlantVisualAt(cell) != null ? PlantIdAt(cell) : null;
             Check(planted != null, $"the planting has a visual ({species})");
-            if (planted == null) yield break;
+            if (planted == null) { PlantGlint.Measure = false; yield break; }
             // The player's planting must have been seen and marked unqualified; the message says
             // whether it was seen at all.
             Check(glint.QualifiedForTest.TryGetValue(planted, out bool qualified) && !qualified,
