@@ -65,8 +65,8 @@ namespace Torlavex.Play
                 profile = InterfaceLayout.Find(profileName!).Value;
                 Torlavex.UI.InterfaceLayout.Simulate(profile);
                 Torlavex.UI.InterfaceLayout.Force(profile.Layout);
-                // A new texture per profile, released once that profile's panels have been
-                // restored.
+                // A new texture per profile, released and destroyed once that profile's panels
+                // have been restored.
                 texture = new RenderTexture(
                     profile.PixelWidth,
                     profile.PixelHeight,
@@ -282,6 +282,7 @@ namespace Torlavex.Play
                     root.clearColor = clearColor;
                 }
                 texture!.Release();
+                Destroy(texture);
             }
             // Ends the simulation and forces the layout kind that matches this sweep, then gives
             // the view eight frames to settle before logging.

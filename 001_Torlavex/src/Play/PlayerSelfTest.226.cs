@@ -128,6 +128,7 @@ namespace Torlavex.Play
                             drawn++;
                         }
                         marker.Release();
+                        Destroy(marker);
                         FixedCanvas.RestoreCamera(camera);
                         Debug.Log($"SelfTest: palette {subjectName} {timeName}: exposure {sun.Exposure:0.####} ({(steadyFrames >= 3 ? "steady" : "still changing")}).");
                     }
