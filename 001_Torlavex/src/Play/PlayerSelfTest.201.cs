@@ -105,11 +105,10 @@ namespace Torlavex.Play
                 // A slow hold window makes both the ramp and the run inconclusive, and a slow
                 // coast window does the same for the coast, since a stretched frame would distort
                 // every timed figure.
-                if (window.TooSlow || stop.TooSlow)
+                if (window.TooSlow)
                 {
                     Inconclusive(ramp, window.Why);
                     Inconclusive(runs, window.Why);
-                    Inconclusive(coasts, stop.Why);
                 }
                 else
                 {
@@ -118,8 +117,9 @@ namespace Torlavex.Play
                     Check(first >= 0 && speeds[first] < 2.4f
                         && rampSeconds >= 0.1f && rampSeconds <= 0.25f, ramp);
                     Check(holding >= 3.8f && holding <= 4.2f, runs);
-                    Check(stopped && length >= 0.12f && length <= 0.4f, coasts);
                 }
+                if (stop.TooSlow) Inconclusive(coasts, stop.Why);
+                else Check(stopped && length >= 0.12f && length <= 0.4f, coasts);
                 // Logged only: SteadySpeed covers the whole hold including the ramp, so it is
                 // expected to read below the second-half average.
                 Debug.Log($"SelfTest: (steady speed over the whole hold {Num(steady, "0.0")} m/s, with the ramp)");
