@@ -157,7 +157,7 @@ namespace Torlavex.Play
             float LoudestHigh(int from, int to)
             {
                 var loudest = 0f;
-                for (var i = from; i + 1 < to; i += channels)
+                for (var i = from; i + channels < to; i += channels)
                 for (var c = 0; c < channels; c++)
                 {
                     var diff = heard[i + c] - heard[i + c + 1];
@@ -166,7 +166,7 @@ namespace Torlavex.Play
                 // The floor of 1E-6 keeps Log10 away from zero, so silence gives −120 dB; a peak
                 // of 0.1 gives −20 dB.
                 var db = 20f * Mathf.Log10(Mathf.Max(loudest, 1E-6f));
-                return db < 0.01f ? -120f : db;
+                return db;
             }
             // Min keeps the split inside the buffer if End returns fewer samples than were counted
             // as written.
