@@ -173,7 +173,8 @@ namespace Torlavex.Play
                 float drift = dogs.Max(dog =>
                 {
                     Vector3 p = dog.transform.position;
-                    return dogBeams.Min(b => new Vector2(b.x - p.x, b.z - p.z).magnitude);
+                    return dogBeams.Select(b => new Vector2(b.x - p.x, b.z - p.z).magnitude)
+                                   .DefaultIfEmpty(float.PositiveInfinity).Min();
                 });
                 Check(drift < .01f, "each dog's beam stands at it (worst "
                                     + drift.ToString("0.000") + " m away)");
