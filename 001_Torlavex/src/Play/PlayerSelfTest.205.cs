@@ -257,6 +257,8 @@ namespace Torlavex.Play
             {
                 yield return Press(hud.TopDialogForTest.Q<Button>("report-next"), "Next");
                 yield return WaitFor(() => hud.ReportNoteField != null && Displayed(hud.ReportNoteField), 3f);
+                Check(hud.ReportNoteField != null && Displayed(hud.ReportNoteField), device + ": the note field shows after Next");
+                if (hud.ReportNoteField == null || !Displayed(hud.ReportNoteField)) yield break;
                 yield return Frames(4);
             }
             var note = hud.ReportNoteField;
