@@ -214,7 +214,7 @@ namespace Torlavex.Play
             KeyboardCover.Simulated = null;
             HideKeyboardBand();
             yield return Press(back, "‹ Screenshot");
-            yield return WaitFor(() => !hud.ReportDialogOpen, 3f);
+            yield return WaitFor(() => hud.ReportStepForTest == 0, 3f);
             yield return Frames(4);
             Check(!KeyboardCover.IsTextBox(hud.FocusedElement), $"{device}: returning to Step 1 blurs the note");
 
