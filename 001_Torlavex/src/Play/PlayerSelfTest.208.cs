@@ -250,11 +250,12 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
             System.Globalization.CultureInfo.GetCultureInfo("en-US"), out var seedsPerCell);
         // A positive value is required only on the "pacific-flight" site; elsewhere zero is
         // accepted.
-        Check(weedParsed && seedsPerCell >= 0 && (bootstrap.Controller.Site.siteId != "pacific-flight" || seedsPerCell > 0),
+        Check(bootstrap.Controller != null && weedParsed && seedsPerCell >= 0
+              && (bootstrap.Controller.Site.siteId != "pacific-flight" || seedsPerCell > 0),
             $"the weed pressure is a number, above 0 on Pacific Flight "
-            + $"({weedText} on {bootstrap.Controller.Site.siteId})");
+            + $"({weedText} on {bootstrap.Controller?.Site.siteId})");
         // The soil rows colour on a scale from orange-red (0) to green (1).
-        int cellCount = bootstrap.Controller.Site.ProjectCellCount;
+        int cellCount = bootstrap.Controller?.Site.ProjectCellCount ?? 0;
         // SoilGrade takes the project total and the cell count; the message divides by Math.Max(1,
         // cellCount) so a project with no cells does not divide by zero.
         var weedGrade = Hud.SoilGrade("weedPressure", seedsPerCell, cellCount);
