@@ -78,6 +78,7 @@ namespace Torlavex.Play
             Check(open != null, "found an open area");
             if (open == null)
             {
+                iface.SetInterfaceHiddenForTest(false);
                 yield return SetAnimalsFrozen(false, "orchid mount");
                 yield break;
             }
