@@ -103,6 +103,7 @@ namespace Torlavex.Play
             {
                 // Animals are unfrozen before leaving, because nothing later on this path would do
                 // it.
+                openInterface.SetInterfaceHiddenForTest(false);
                 yield return SetAnimalsFrozen(false, "orchid sway");
                 yield break;
             }
@@ -147,6 +148,8 @@ namespace Torlavex.Play
                         if (item == null)
                         {
                             Check(false, $"{ids[0]} is in the world on {highTree}");
+                            openInterface.SetInterfaceHiddenForTest(false);
+                            yield return SetAnimalsFrozen(false, "orchid sway");
                             yield break;
                         }
                         // The "n" number identifies the orchid for the mount lookup and for the
@@ -161,6 +164,11 @@ namespace Torlavex.Play
                         if (!bark.Spot(35f, top, out spot, out normal))
                         {
                             Check(false, $"the bark answers at {top} m on {highTree}");
+                            controller.Submit(new JObject { ["type"] = "decor.remove", ["cell"] = highCell.index,
+                                                              ["n"] = itemId });
+                            yield return RoundTrip();
+                            openInterface.SetInterfaceHiddenForTest(false);
+                            yield return SetAnimalsFrozen(false, "orchid sway");
                             yield break;
                         }
                         // Drops the vertical part of the bark normal so the wind direction lies
@@ -225,7 +233,10 @@ namespace Torlavex.Play
             Check(raze != null && raze.Total >= 100 && raze.Times.ItemMs == 1000,
                   $"a raze of {raze?.Total} hexes starts at one item each second");
             if (raze == null)
+            {
+                ActionSpeed.Preference = preference;
                 yield break;
+            }
             yield return RoundTrip();
             yield return WaitFor(SpeedSwitchShown, 5f);
 
@@ -348,7 +359,7 @@ namespace Torlavex.Play
             Check(Materials.CompostSpeed(controller.Session.World) == 1,
                   "with the switch off, the compost bin runs at the config's rate again ("
                   + controller.Session.World?["materials"]?.ToString(Formatting.None) + ")");
-            // Restores the saved preference only when the run gets this far.
+            // Restores the saved preference.
             ActionSpeed.Preference = preference;
         }
     
