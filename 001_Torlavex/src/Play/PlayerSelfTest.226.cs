@@ -60,6 +60,7 @@ namespace Torlavex.Play
             var sterile = HexSelection.Brush(soil, 3, site).Where(c => !keep.Contains(c)).Select(c => c.index).ToList();
             var sterileJob = controller.StartJob(JobVerb.Raze, sterile, new JobOptions { RazeFilter = "all", Clear = true }, false);
             Check(sterileJob != null, $"a clear of the {sterile.Count} hexes around the soil place starts");
+            if (sterileJob == null) { ActionSpeed.Preference = actionClock; yield break; }
             yield return WaitFor(() => sterileJob.Confirmed && sterileJob.Total > 0, 20f);
             yield return Settle();
 
