@@ -57,6 +57,7 @@ namespace Torlavex.Play
                     else
                     {
                         tried.Add(open);
+                        land.Remove(open);
                         picked.Add((species, open));
                     }
                 }
