@@ -211,6 +211,12 @@ namespace Torlavex.Play
                     // the first tap.
                     rows.Swap(animate: false);
                     yield return Frames(2);
+                    heights.Clear();
+                    Array.Clear(turnedAt, 0, turnedAt.Length);
+                    least = float.MaxValue;
+                    took = 0f;
+                    maxStep = 0f;
+                    budget = Torlavex.UI.PouchRows.SwapSeconds * scale + 0.5f;
                     var (flip, stagger) = (Torlavex.UI.PouchRows.FlipSeconds, Torlavex.UI.PouchRows.StaggerSeconds);
                     Torlavex.UI.PouchRows.FlipSeconds = flip * scale;
                     Torlavex.UI.PouchRows.StaggerSeconds = stagger * scale;
