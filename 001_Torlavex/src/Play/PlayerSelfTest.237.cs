@@ -134,6 +134,7 @@ namespace Torlavex.Play
                 + $"{string.Join(", ", groups.Select(g => g.Count))})");
             if (groups.Count < 3)
             {
+                ActionSpeed.Preference = restoreRunSpeed;
                 yield break;
             }
 
@@ -150,6 +151,7 @@ namespace Torlavex.Play
                 $"the first Collect starts a job of {groups[0].Count} hexes ({first?.Total})");
             if (first == null)
             {
+                ActionSpeed.Preference = restoreRunSpeed;
                 yield break;
             }
 
@@ -167,6 +169,7 @@ namespace Torlavex.Play
             Check(second != null, "the lit Collect button starts a second collect");
             if (second == null)
             {
+                ActionSpeed.Preference = restoreRunSpeed;
                 yield break;
             }
 
@@ -348,6 +351,7 @@ namespace Torlavex.Play
             Check(fertilizeCells.Count >= 9, $"nine empty hexes to fertilize ({fertilizeCells.Count})");
             if (fertilizeCells.Count < 9)
             {
+                ActionSpeed.Preference = restoreRunSpeed;
                 yield break;
             }
             var marked = new[]
@@ -369,6 +373,7 @@ namespace Torlavex.Play
             Check(fertilizes.All(job => job != null), "three fertilize jobs start");
             if (fertilizes.Any(job => job == null))
             {
+                ActionSpeed.Preference = restoreRunSpeed;
                 yield break;
             }
             // Each fertilize starts exactly at the previous one's queue end.
