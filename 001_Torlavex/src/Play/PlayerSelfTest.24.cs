@@ -301,9 +301,9 @@ namespace Torlavex.Play
             float scale = profile?.Scale ?? 1f;
             List<PanelSettings> panels = new List<PanelSettings> { globe.Panel, hud.Panel };
             panels.AddRange(globe.OverlayPanels);
-            // Saves each panel's texture, scale and clear flag so the loop near the end can put
-            // them back.
-            var saved = panels.Select(p => (p, p.targetTexture, p.scale, p.clearColor)).ToList();
+            // Saves each panel's texture, scale, clear flag and clear colour so the loop near the
+            // end can put them back.
+            var saved = panels.Select(p => (p, p.targetTexture, p.scale, p.clearColor, p.colorClearValue)).ToList();
             // Pixel size is points times scale. For example, 390 × 844 pt at scale 3 gives 1170 ×
             // 2532, with a 24-bit depth buffer.
             RenderTexture target = new RenderTexture(Mathf.RoundToInt(width * scale), Mathf.RoundToInt(height * scale), 24, RenderTextureFormat.ARGB32);
@@ -353,12 +353,13 @@ namespace Torlavex.Play
             List<VisualElement> stray = globe.PickerForTest.Query<VisualElement>(className: "row-menu-open").ToList();
             Check(stray.Count == 0, $"{name}: closing the list clears every row menu lit state ({stray.Count} left)");
             
-            // Puts back each panel's own texture, scale and clear flag.
-            foreach ((PanelSettings panel, RenderTexture t, float s, bool c) in saved)
+            // Puts back each panel's own texture, scale, clear flag and clear colour.
+            foreach ((PanelSettings panel, RenderTexture t, float s, bool c, Color cv) in saved)
             {
                 panel.targetTexture = t;
                 panel.scale = s;
                 panel.clearColor = c;
+                panel.colorClearValue = cv;
             }
             // Releases the texture's memory and then destroys the object. No panel points at it
             // any longer.

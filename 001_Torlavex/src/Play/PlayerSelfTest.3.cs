@@ -462,6 +462,7 @@ namespace Torlavex.Play
             // Without a device, the panel's scale is doubled to match the doubled pixel size.
             panel.scale = device?.Scale ?? panelScale * 2f;
             var panelTarget = panel.targetTexture;
+            var panelClearValue = panel.colorClearValue;
             panel.targetTexture = overlay;
             panel.clearColor = true;
             panel.colorClearValue = Color.clear;
@@ -496,6 +497,7 @@ namespace Torlavex.Play
             ActionToast.CaptureScale = 1f;
             panel.targetTexture = panelTarget;
             panel.clearColor = false;
+            panel.colorClearValue = panelClearValue;
             panel.scale = panelScale;
             // Release frees both render textures' GPU memory.
             scene.Release();

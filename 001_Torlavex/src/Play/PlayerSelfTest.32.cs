@@ -339,10 +339,12 @@ namespace Torlavex.Play
         private IEnumerator AtSize(int width, int height, float scale, System.Func<IEnumerator> body,
             System.Action enter, System.Action leave)
         {
-            // Saves the panel's scale and target so they can be put back after the body runs.
+            // Saves the panel's scale, target and clear colour so they can be put back after the
+            // body runs.
             var panel = bootstrap.Interface.Panel;
             float oldScale = panel.scale;
             RenderTexture oldTarget = panel.targetTexture;
+            Color oldClearValue = panel.colorClearValue;
             // The texture is the logical size times the scale, e.g. 390×844 at scale 3 gives
             // 1170×2532.
             sizedTarget = new RenderTexture(Mathf.RoundToInt(width * scale), Mathf.RoundToInt(height * scale),
@@ -363,6 +365,7 @@ namespace Torlavex.Play
             leave?.Invoke();
             panel.targetTexture = oldTarget;
             panel.clearColor = false;
+            panel.colorClearValue = oldClearValue;
             panel.scale = oldScale;
             sizedTarget.Release();
             Object.Destroy(sizedTarget);
