@@ -132,7 +132,7 @@ namespace Torlavex.Play
                 //  Desk: a right-click on the tree's line opens no menu.
                 int rowIndex = hud.PlantRowsShown
                     .Select((r, i) => (r.Text, i)).FirstOrDefault(
-                        t => t.Text.Contains(RibbonTestName)).i;
+                        t => row != null && t.Text == row.Text).i;
                 hud.RightClickPlantRowForTest(rowIndex);
                 yield return Frames(3);
                 Check(!hud.FieldMenuOpen && HoldFigureSlots() == 0,
