@@ -87,8 +87,8 @@ namespace Torlavex.Play
                 yield break;
             }
             controller.ClearPouch(last.SlotId);
-            yield return WaitFor(() => SiteViewModel.Build(controller).Pouch.All(s => s.Species != kind), 5);
-            Check(SiteViewModel.Build(controller).Pouch.All(s => s.Species != kind),
+            yield return WaitFor(() => SiteViewModel.Build(controller).Pouch.Any(s => s.SlotId == last.SlotId && string.IsNullOrEmpty(s.Species)), 5);
+            Check(SiteViewModel.Build(controller).Pouch.Any(s => s.SlotId == last.SlotId && string.IsNullOrEmpty(s.Species)),
                 $"Unassign empties the last pouch (for {kind}, slot {last.SlotId}, was {last.Species})");
         }
 
@@ -196,12 +196,12 @@ namespace Torlavex.Play
             // the camera to the next candidate
             art.pickingMode = PickingMode.Ignore;
             yield return Frames(3);
-            // Up to four cells are kept, so at most four field taps are made. After reframing to
-            // the last candidate, no further tap follows.
+            // Up to four cells are kept, so at most five field taps are made. After reframing to
+            // each candidate, the tap is made again.
             var candidates = bootstrap.Site.cells.OrderBy(FieldTestCellOrder).Where(FieldTestCellFilter).Take(4).ToList();
+            yield return FieldTap(artPoint);
             foreach (var candidate in candidates)
             {
-                yield return FieldTap(artPoint);
                 // Reaching a hex means no animal was selected, so the loop stops at the first tap
                 // that avoids one.
                 if (bootstrap.Controller.SelectedAnimal == null) break;
@@ -210,6 +210,7 @@ namespace Torlavex.Play
                 bootstrap.CameraController.Frame(SiteFrame.ToUnity(candidate.x, bootstrap.GroundY(candidate.x, candidate.z), candidate.z),
                     LevelColourPlantElevation, 0.9f, -Mathf.PI / 2f);
                 yield return Frames(6);
+                yield return FieldTap(artPoint);
             }
             Check(bootstrap.Controller.SelectedCell != null,
                 $"the same tap with the art out of the way selects a hex (animal: {bootstrap.Controller.SelectedAnimal})");
