@@ -63,7 +63,11 @@ namespace Torlavex.Play
             // the run has nothing to work on.
             var area = OpenArea();
             Check(area != null, "found an open area of empty plantable hexes");
-            if (area == null) yield break;
+            if (area == null)
+            {
+                SiteController.HintsAlways = false;
+                yield break;
+            }
             // Places the camera on the area at distance 70, and the frames after it let the view
             // settle before screen positions are worked out.
             Frame(area, distance: 70);
