@@ -134,6 +134,12 @@ namespace Torlavex.Play
             : intersections.Min(c => FrameClearance(sections, c.box, screen));
         parts.Add(intersections.Count + " elements inside them, the nearest "
             + deepestCover.ToString("0.#") + " pt");
+        float least = sections != null ? 7f : 0f;
+        foreach (var c in named.Concat(columns.Union(intersections)))
+        {
+            float ahead = FrameClearance(sections, c.box, screen);
+            if (ahead < least) problems.Add(c.what + " " + FrameClearBox(c.box) + " " + ahead.ToString("0.#") + " pt");
+        }
         Debug.Log("SelfTest frame clear: " + shape + " " + face + " (" + screen.x.ToString("0") + " × "
             + screen.y.ToString("0") + " pt, " + (sections != null
                 ? "clearance from the band, at least 7 pt"
