@@ -53,7 +53,7 @@ namespace Torlavex.Play
             // The playing clip must be a globe clip, the source must report playing, and it must
             // have advanced at least 0.5 s, which allows for stutter but rejects a frozen source.
             bool plays = music?.Playing != null && globe != null && globe.Contains(music.Playing)
-                && lead.isPlaying && lead_moved >= 0.5f;
+                && lead != null && lead.isPlaying && lead_moved >= 0.5f;
             // The numbers are reported whether the check passes or fails. The -1 stands in when
             // there is no first-heard time to show.
             result($"{(plays ? "PASS" : "FAIL")}: the globe song plays on the failed start's screen:"
@@ -118,7 +118,7 @@ namespace Torlavex.Play
 
                 // Put the invasive species in the second-to-last slot and the non-native one
                 // in the last, where the pouch does not hold them yet.
-                if (!slots.Any(p => p.Species == invasive)) {
+                if (!ViewModelNow().Pouch.Any(p => p.Species == invasive)) {
                     // slots is the model read before seeding, so in a six-slot pouch this is index
                     // 4.
                     var freeSlot = slots[slots.Count - 2].SlotId;
