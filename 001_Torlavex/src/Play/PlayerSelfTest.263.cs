@@ -72,6 +72,7 @@ namespace Torlavex.Play
             Renderer[] renderers = group.GetComponentsInChildren<Renderer>(true);
             int[] layers = renderers.Select(LayerOf).ToArray();
             int browseMask = browse.cullingMask;
+            var windBefore = SiteWind.Pinned;
             foreach (Renderer renderer in renderers)
             {
                 renderer.gameObject.layer = SwayMaskLayer;
@@ -177,6 +178,7 @@ namespace Torlavex.Play
                 renderers[i].gameObject.layer = layers[i];
             }
             browse.cullingMask = browseMask;
+            SiteWind.Pinned = windBefore;
         }
 
         /// The sweep's tallies beside sweepSkipped: controls gone when reopened, that only showed a tooltip, and that reacted.
