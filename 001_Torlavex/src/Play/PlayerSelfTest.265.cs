@@ -164,7 +164,7 @@ namespace Torlavex.Play
             else
                 hud.TeachNextForTest();
             // Next shrinks the card away, so the instruction lands a beat later.
-            yield return WaitFor(() => !hud.TeachCardOpenForTest, seconds: 3f);
+            yield return WaitFor(() => !hud.TeachShrinkingForTest && !hud.TeachCardOpenForTest, seconds: 3f);
             // Both flags are checked, because the card can already count as closed while its
             // shrink is still running.
             Check(!hud.TeachShrinkingForTest && !hud.TeachCardOpenForTest,
@@ -216,10 +216,14 @@ namespace Torlavex.Play
             }
             if (step == 5 && playTouch)
             {
-                // The turn buttons are found by their arrow glyphs, once, before the wait.
+                // The turn buttons are found by their arrow glyphs, and looked up again on each
+                // tick of the wait.
                 var left = InterfaceElementAny(element => element is Button { text: "◀" });
                 var right = InterfaceElementAny(element => element is Button { text: "▶" });
-                yield return WaitFor(() => left != null && right != null, seconds: 3f);
+                yield return WaitFor(() =>
+                    (left = InterfaceElementAny(element => element is Button { text: "◀" })) != null
+                    & (right = InterfaceElementAny(element => element is Button { text: "▶" })) != null,
+                    seconds: 3f);
                 Check(DirectiveEdge(left) && DirectiveEdge(right),
                     $"{at}: the turn buttons carry the halo (left: {EdgeText(left)}; right: {EdgeText(right)})");
             }
