@@ -53,7 +53,7 @@ namespace Torlavex.Play
                 ?? touchSlots.FirstOrDefault(item => IsTreeOrShrub(item.Species));
             Check(slot != null, $"a pouch slot on the touch rows holds a tree or shrub ({slot?.Species ?? "none"})");
             // Every later step needs this species, so the test stops here.
-            if (slot == null) yield break;
+            if (slot == null) { hud.Panel.scale = savedScale; yield break; }
             var species = slot.Species;
             var entry = controller.Catalog.Get(species);
             // Give it seeds through the development action; the test waits for them to land
@@ -84,7 +84,7 @@ namespace Torlavex.Play
             Check(pairs.Count > 0 && triples.Count > 0, $"empty hexes that take {species} at the centre: two side by side, and three ({pairs.Count} pairs, {triples.Count} threes)");
             // Both the tap and hold step and the three-hex step need a cluster, so nothing runs
             // without both.
-            if (pairs.Count == 0 || triples.Count == 0) yield break;
+            if (pairs.Count == 0 || triples.Count == 0) { hud.Panel.scale = savedScale; yield break; }
             // Cleared so that the framed value read after ReachHexes comes from that call alone.
             framed = null;
             // One press on the pouch slot picks the species and turns the tool on
