@@ -36,7 +36,7 @@ namespace Torlavex.Play
             string layout = tablet ? "tablet" : "phone";
             // When a device is simulated, the panel scale is set so the device's width spans the
             // screen; for example a 1920 pixel screen and a 960 wide device give scale 2. The
-            // saved scale is put back on the method's last line.
+            // saved scale is put back before the method ends.
             var device = InterfaceLayout.Simulated;
             float scale = hud.Panel.scale;
             if (device.HasValue)
@@ -53,7 +53,7 @@ namespace Torlavex.Play
             // same hex, so a tap there selects it and not a neighbour or nothing.
             var cell = EmptyPlantableCells(8, LevelColourPlantElevation).FirstOrDefault(c => controller.CellAt(ScreenOf(c)) == c);
             Check(pouch != null && cell != null, $"a tree species with seeds ({pouch?.Species ?? "none"}) and an empty plantable hex ({cell?.index ?? "none"})");
-            if (pouch == null || cell == null) yield break;
+            if (pouch == null || cell == null) { hud.Panel.scale = scale; yield break; }
             yield return CameraAt(cell, 16f);
             // StallBegin and StallEnd bracket the tap under one label. The five frames let the
             // selection settle before it is checked.
@@ -71,7 +71,7 @@ namespace Torlavex.Play
             // timeout tree stays null and the test ends after the Check below.
             yield return WaitFor(() => (tree = controller.TouchPlantShapes(cell).Select(p => p.Item1).FirstOrDefault()) != null, 20f);
             Check(tree != null && controller.MoveTreeProblem(cell, tree) == null, $"{pouch.Species} is planted in {cell.index} and can move ({tree ?? "nothing planted"})");
-            if (tree == null) yield break;
+            if (tree == null) { hud.Panel.scale = scale; yield break; }
             if (controller.DeveloperToolsEnabled)
             {
                 controller.DevAction(new JObject { ["type"] = "debug.grow", ["cell"] = cell.index });
