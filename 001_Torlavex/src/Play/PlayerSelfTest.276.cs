@@ -90,6 +90,8 @@ namespace Torlavex.Play
             // With no grove there is nothing to frame, so the animals are unfrozen before leaving.
             if (!grove.HasValue)
             {
+                foreach (var (panel, scale) in panelScales)
+                    panel.scale = scale;
                 yield return SetAnimalsFrozen(false, "touch stick");
                 yield break;
             }
