@@ -270,7 +270,8 @@ namespace Torlavex.Play
             float now = clockStart;
             // The camera's scroll clock is pointed at a local value that the slide callback
             // advances by exactly 1/60 s per step, so the decay measured does not depend on real
-            // frame times.
+            // frame times; the camera's own clock is put back after the slide.
+            var clock = camera.ScrollClock;
             camera.ScrollClock = () => now;
             float startYaw = camera.Yaw;
             float atFade = startYaw;
@@ -281,6 +282,7 @@ namespace Torlavex.Play
                 now = clockStart + (i + 1) / 60f;
                 if (i == 19) atFade = camera.Yaw;
             });
+            camera.ScrollClock = clock;
             float steady = Mathf.Abs(TrackpadTurn(startYaw, atFade));
             float lost = Mathf.Abs(TrackpadTurn(atFade, camera.Yaw));
             float rate = 0.03f * ControlScheme.SlideSpeed;
