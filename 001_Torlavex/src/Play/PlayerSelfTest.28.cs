@@ -484,9 +484,12 @@ public sealed partial class PlayerSelfTest
         yield return Frames(10); // lets the last sound tail out
         float[] mix = recorder.End();
         Object.Destroy(recorder);
-        string heard2 = Path.Combine(CaptureDirectory, folder, "sound.wav");
-        Directory.CreateDirectory(Path.GetDirectoryName(heard2));
-        WindowScreenshot.WriteWave(heard2, mix, recorder.Channels, rate);
+        string heard2 = CaptureDirectory == null ? "not saved" : Path.Combine(CaptureDirectory, folder, "sound.wav");
+        if (CaptureDirectory != null)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(heard2));
+            WindowScreenshot.WriteWave(heard2, mix, recorder.Channels, rate);
+        }
         // An empty mix counts as silent, so the check fails.
         float loudest = mix.Length == 0 ? 0 : mix.Max(Mathf.Abs);
         Check(heard > 0 && loudest > 0.001f,
