@@ -39,6 +39,10 @@ namespace Torlavex.Play
         /// player would make them.</summary>
         IEnumerator UxWalkthrough()
         {
+            // Polls for up to 10 s until the bootstrap has its site and controller, because every
+            // task below uses them.
+            yield return WaitFor(() => bootstrap != null && bootstrap.Site != null && bootstrap.Controller != null,
+                10f);
             var controller = bootstrap.Controller;
             var cam = bootstrap.CameraController;
             var hud = bootstrap.Interface;
@@ -52,14 +56,9 @@ namespace Torlavex.Play
             UnityEngine.Debug.Log($"UX WALKTHROUGH {uxTag}: screen {Screen.width}×{Screen.height}, " +
                 $"interface scale {hud.Panel.scale:0.00}");
 
-            // Called before the site is known to be ready; T6 later looks in seedCells for a ripe
+            // Called once the site is ready; T6 later looks in seedCells for a ripe
             // plant.
             PlantSeedTrees();
-
-            // Polls for up to 10 s until the bootstrap has its site and controller, because every
-            // task below uses them.
-            yield return WaitFor(() => bootstrap != null && bootstrap.Site != null && bootstrap.Controller != null,
-                10f);
 
             // T1 — globe to ground, then look around.
             UxBegin("T1", "Globe to the ground, then look around");
@@ -404,10 +403,9 @@ namespace Torlavex.Play
                 yield return UxShot("tree-clicked");
                 yield return UxButton(hud.VerbButton(Verb.Move));
                 yield return Frames(3);
-                // Read three frames after Move is pressed; the wait that follows gives it up to 3
-                // s more.
-                var moved = controller.MoveHeld;
+                // Read after the wait, which gives the move up to 3 s more to become held.
                 yield return WaitFor(() => controller.MoveHeld, 3f);
+                var moved = controller.MoveHeld;
                 // The drop point is taken again once the move is held, so the offset is measured
                 // from where the tree is on screen at that moment.
                 moveTo = ScreenOf(one) + new Vector2(6f, 4f);
@@ -699,12 +697,13 @@ namespace Torlavex.Play
 
             // T15 — the selection outline seen low through the planted trees.
             UxBegin("T15", "Selection outline through trees");
-            if (patchCells.Count > 0)
+            var patchFound = patchCells.Where(c => c != null).ToList();
+            if (patchFound.Count > 0)
             {
-                controller.ApplySelection(patchCells.Select(c => c.index), SiteController.SelectOp.Replace, true);
+                controller.ApplySelection(patchFound.Select(c => c.index), SiteController.SelectOp.Replace, true);
                 // The patch's middle entry serves as the camera target, 2 m above the ground
                 // there.
-                var middleCell = patchCells[patchCells.Count / 2];
+                var middleCell = patchFound[patchFound.Count / 2];
                 cam.Frame(SiteFrame.ToUnity(middleCell.x, bootstrap.GroundY(middleCell.x, middleCell.z) + 2f, middleCell.z), 28f, 0.42f, 0.6f);
                 yield return Frames(10);
                 yield return UxShot("outline-low");
