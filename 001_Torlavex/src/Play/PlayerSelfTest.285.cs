@@ -273,11 +273,11 @@ namespace Torlavex.Play
                 yield return new WaitForSecondsRealtime(doubleTap + 0.1f);
             }
 
-            yield return WaitFor(() => orbit.Landing || orbit.ZoomGoal == restSeconds, 4f);
+            yield return WaitFor(() => orbit.Landing || orbit.ZoomGoal < before * 0.9f, 4f);
             Check(orbit.Landing || orbit.ZoomGoal < before * 0.9f,
                 $"after a hold, a double tap closes in (goal {before:0.0} to {orbit.ZoomGoal:0.0} m, landing {orbit.Landing})");
 
-            yield return WaitFor(() => orbit.ZoomGoal == restSeconds, 10f);
+            yield return WaitFor(() => !orbit.Landing, 10f);
             yield return DeselectAndCloseMenu();
 
             var preYaw = orbit.Yaw;
