@@ -155,6 +155,13 @@ namespace Torlavex.Play
                 }
             }
             Check(spread.Count == 5, "five hexes apart (" + spread.Count + ")");
+            // With no hex found there is nothing to select, so the saved preference is put back
+            // before leaving.
+            if (spread.Count == 0)
+            {
+                ActionSpeed.Preference = planner;
+                yield break;
+            }
             // ClickHex starts a new selection, and PressHex with true adds each further hex to it.
             yield return ClickHex(spread[0], "the first of five hexes");
             foreach (var cell in spread.Skip(1))
