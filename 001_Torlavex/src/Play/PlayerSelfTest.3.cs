@@ -492,16 +492,23 @@ namespace Torlavex.Play
             interfaceImage.ReadPixels(new Rect(0, 0, width, height), 0, 0);
             interfaceImage.Apply();
             RenderTexture.active = null;
-            File.WriteAllBytes(Path.Combine(directory, name + ".png"), PlayerCapture.Composite(sceneImage, interfaceImage).EncodeToPNG());
+            var composite = PlayerCapture.Composite(sceneImage, interfaceImage);
+            File.WriteAllBytes(Path.Combine(directory, name + ".png"), composite.EncodeToPNG());
             // Undoes every change made to the panel and the toast before the capture.
             ActionToast.CaptureScale = 1f;
             panel.targetTexture = panelTarget;
             panel.clearColor = false;
             panel.colorClearValue = panelClearValue;
             panel.scale = panelScale;
-            // Release frees both render textures' GPU memory.
+            // Release frees both render textures' GPU memory, and Destroy frees every texture made
+            // for the capture.
             scene.Release();
             overlay.Release();
+            Destroy(scene);
+            Destroy(overlay);
+            Destroy(sceneImage);
+            Destroy(interfaceImage);
+            Destroy(composite);
             Debug.Log($"SelfTest: saved {name}.png");
             yield return null;
         }
