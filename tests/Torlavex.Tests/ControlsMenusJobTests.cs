@@ -12,6 +12,7 @@ using Torlavex.UI;
 using Torlavex.World;
 using UnityEngine;
 using Xunit;
+using EyeLevel = Torlavex.CameraControl.EyeLevel;
 
 namespace Torlavex.Tests
 {
@@ -37,6 +38,16 @@ namespace Torlavex.Tests
             var run = Play("the wheel zooms back out from eye level", "-eyeLevelTest");
             run.AssertPassed("the wheel zooms down to eye level", "at eye level a middle drag turns the view in place",
                 "at eye level W runs at", "the wheel zooms back out from eye level");
+        }
+
+        // The orbit places the eye at the pitch the player tilted to, down to the look-up floor: close in
+        // (distance 8.83, ground weight 0.5) the view may look up as far as LookUpPitch, and far out
+        // (40 m) the eye is held at the 0.28 rad floor above the target.
+        [Fact]
+        public void Close_in_the_view_tilts_up_to_the_look_up_floor_and_far_out_it_stays_above_the_floor()
+        {
+            Assert.Equal(EyeLevel.LookUpPitch, EyeLevel.OrbitPitch(EyeLevel.LookUpPitch, 8.83f), 3);
+            Assert.Equal(0.28f, EyeLevel.OrbitPitch(0f, 40f), 3);
         }
 
         [Fact]
