@@ -119,5 +119,35 @@ namespace Torlavex.Tests
             }
             finally { ServerFeatures.Forget(); }
         }
+
+        sealed class ImageryHost : MonoBehaviour { }
+
+        // Zoomed in over Hawaii with no satellite atlas shown yet, the first one (a level coarser than wanted, its
+        // tiles already cached) is copied, stitched and shown while the view asks for imagery every frame.
+        [Fact]
+        public void Zoomed_in_with_no_imagery_shown_the_first_atlas_arrives()
+        {
+            EngineLoop.Boot(null, typeof(ViewportImagery).Assembly);
+            try
+            {
+                double lat = 19.6, lon = -155.05, altitude = 6500;
+                var inverse = Quaternion.Inverse(GlobeMath.FromUnitVectors(GlobeMath.LatLonToSphere(lat, lon).normalized, Vector3.forward));
+                var footprint = ViewportImagery.FootprintOf(1f + (float)(altitude / 6.371e6), 16f / 9f, inverse, lat, lon, 1080f);
+                var wanted = ViewportImagery.PlanFor(footprint, lat, altitude, ViewportImagery.Usgs);
+                var first = ViewportImagery.PlanFor(footprint, lat, altitude, ViewportImagery.Usgs, 15, Math.Max(15, wanted.level - 1));
+                Assert.Equal("planned", first.status);
+                foreach (var tile in first.tiles)
+                    ViewportImagery.CacheTile(tile.key, new Texture2D(256, 256, TextureFormat.RGBA32, false));
+                var imagery = new ViewportImagery(new GameObject("Globe").AddComponent<ImageryHost>());
+                for (int frame = 0; frame < 300 && imagery.Incoming == null; frame++)
+                {
+                    imagery.Update(lat, lon, altitude, footprint, inverse, 1f / 60f);
+                    EngineLoop.Step();
+                    System.Threading.Thread.Sleep(5);
+                }
+                Assert.NotNull(imagery.Incoming);
+            }
+            finally { EngineLoop.Reset(); }
+        }
     }
 }
