@@ -102,6 +102,21 @@ namespace Torlavex.Tests
                 "zooming keeps following");
         }
 
+        // Bridge, standing still, barks at a goat close by that faces him, and not at one that faces away
+        // (the site scene's own reaction, AmbientScene).
+        [Fact]
+        public void Bridge_barks_at_a_goat_close_by_that_faces_him_and_not_at_one_facing_away()
+        {
+            float Bark(Vector2 goatForward)
+            {
+                var scene = new Torlavex.Live.AmbientScene(_ => new Torlavex.Live.DogState { forward = Vector2.up }, null, null, null, 1);
+                scene.Sample(10, new[] { new Torlavex.Live.AmbientBody { position = new Vector2(2f, 0f), forward = goatForward, halfLength = 0.4f, radius = 0.3f } }, false);
+                return scene.Dog.bark;
+            }
+            Assert.True(Bark(Vector2.left) > 0.3f);
+            Assert.Equal(0f, Bark(Vector2.right));
+        }
+
         static void Passed(Game run, params string[] checks)
         {
             foreach (var check in checks)
