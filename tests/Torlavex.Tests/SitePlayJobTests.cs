@@ -117,6 +117,37 @@ namespace Torlavex.Tests
             Assert.Equal(0f, Bark(Vector2.right));
         }
 
+        // Bridge's rests on Pacific Flight: she gets up with a stretch or shake only after a long lie, lying time counted
+        // from when she last stood (DogSchedule).
+        [Fact]
+        public void Bridge_gets_up_with_an_action_only_after_lying_long_since_she_last_stood()
+        {
+            var site = JObject.Parse(@"{ ""siteId"": ""yard"", ""ambientAnimals"": { ""dog"": {
+                ""spots"": [ { ""id"": ""porch"", ""x"": 0, ""z"": 0, ""kind"": ""rest"" }, { ""id"": ""path"", ""x"": 6, ""z"": 4 },
+                    { ""id"": ""gate"", ""x"": 12, ""z"": 0, ""kind"": ""watch"" } ],
+                ""links"": [ [ ""porch"", ""path"" ], [ ""path"", ""gate"" ] ], ""home"": ""porch"", ""chaseFrom"": ""gate"",
+                ""field"": { ""x"": 6, ""z"": 0 } } } }");
+            var schedule = new Torlavex.Live.DogSchedule(Torlavex.Live.AmbientAnimalsConfig.FromJson(site, "yard.json"), null, null);
+            int getUps = 0;
+            for (long block = 0; block < 400; block++)
+                foreach (var rest in schedule.Block(block).OfType<Torlavex.Live.DogSchedule.Rest>())
+                {
+                    double lying = 0;
+                    foreach (var bout in rest.bouts)
+                        if (bout.pose is Torlavex.Live.DogPose.Lie or Torlavex.Live.DogPose.LieSide) lying += bout.end - bout.start;
+                        else if (bout.pose == Torlavex.Live.DogPose.Stand)
+                        {
+                            if (bout.action != Torlavex.Live.DogAction.None)
+                            {
+                                getUps++;
+                                Assert.True(lying > Torlavex.Live.DogSchedule.LongLieSeconds, $"block {block}: a get-up after {lying:0} s lying");
+                            }
+                            lying = 0;
+                        }
+                }
+            Assert.True(getUps > 0);
+        }
+
         static void Passed(Game run, params string[] checks)
         {
             foreach (var check in checks)
