@@ -168,6 +168,28 @@ namespace Torlavex.Tests
         }
     }
 
+    // The site's wildlife as a player watches it (the first arrivals whose photo Then/Now keeps, the owl over the
+    // site), through the game's own flight schedules: pure functions of the time, the perches and the camera.
+    [Collection(Game.InProcess)]
+    public sealed class SiteWildlifeTests
+    {
+        [Fact]
+        public void The_owl_flies_to_another_perch_every_leg()
+        {
+            var perches = new[] { new Vector3(-20, 0, 0), new Vector3(20, 0, 0), new Vector3(0, 0, 25) }
+                .Select(p => new Torlavex.Live.OwlFlight.Perch(p, Torlavex.Live.OwlFlight.PerchKind.Tree)).ToList();
+            Vector3? before = null;
+            for (int leg = 0; leg < 100; leg++)
+            {
+                // Near a leg's end the owl sits on that leg's perch (its flight and any sortie are over).
+                var at = Torlavex.Live.OwlFlight.Pose((leg + 1) * Torlavex.Live.OwlFlight.Leg - 1.5f, perches, Vector3.zero, (x, z) => 0f, 1f / 60f).position;
+                Assert.Contains(perches, p => p.position == at);
+                Assert.False(before == at, $"leg {leg} keeps the owl on the perch of leg {leg - 1}");
+                before = at;
+            }
+        }
+    }
+
     // The rules under the site's features that a player run does not reach under the engine stand-in (their
     // dialogs are pressed by pointer, their trees are not drawn): the plan map's flags, the starting map's offer,
     // the mission steps and the ribbons, judged by the authority stand-in with the game's rules, through the
