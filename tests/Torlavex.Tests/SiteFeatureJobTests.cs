@@ -188,6 +188,27 @@ namespace Torlavex.Tests
                 before = at;
             }
         }
+
+        [Fact]
+        public void A_first_arrival_flies_in_from_one_side_of_the_view_and_away_to_the_other()
+        {
+            var camera = new GameObject("Camera").AddComponent<Camera>();
+            try
+            {
+                camera.transform.position = new Vector3(0, 2, -10);
+                var perch = new Vector3(0, 0, 10);
+                foreach (uint seed in new uint[] { 2, 3 })
+                {
+                    // Species 0 is a bird; the seed's lowest bit picks the side it comes from.
+                    var plan = Torlavex.Live.FirstArrivals.Plan(0, seed, perch, camera);
+                    Assert.NotNull(plan);
+                    float from = Vector3.Dot(plan.Value.from - perch, camera.transform.right);
+                    float away = Vector3.Dot(plan.Value.away - perch, camera.transform.right);
+                    Assert.True(from * away < 0, $"seed {seed}: in from {from:0.0} m and away to {away:0.0} m on the same side");
+                }
+            }
+            finally { UnityEngine.Object.DestroyImmediate(camera.gameObject); }
+        }
     }
 
     // The rules under the site's features that a player run does not reach under the engine stand-in (their
