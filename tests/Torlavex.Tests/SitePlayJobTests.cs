@@ -386,3 +386,33 @@ namespace Torlavex.Tests
             (session.World["cells"]?[cell]?["plants"]?[list] as JArray)?.OfType<JObject>().ToArray() ?? Array.Empty<JObject>();
     }
 }
+
+namespace Torlavex.Tests
+{
+    // Job 19: the selected hexes are drawn by the game's MarkMesh, a fill with an edge line round it; both face the same
+    // way, so back-face culling keeps the line and the fill of the same hex.
+    [Collection(Game.InProcess)]
+    public sealed class SelectionMarkTests
+    {
+        [Fact]
+        public void A_selected_hexs_edge_line_faces_the_same_way_as_its_fill()
+        {
+            var cell = new Torlavex.World.SiteData.Cell { index = "c", boundary = new List<Torlavex.World.SiteData.Point>() };
+            for (var k = 0; k < 6; k++)
+                cell.boundary.Add(new Torlavex.World.SiteData.Point { x = 10f * Mathf.Cos(k * Mathf.PI / 3f), z = 10f * Mathf.Sin(k * Mathf.PI / 3f) });
+            var marks = new MarkMesh();
+            marks.Hex(cell, p => new Vector3(p.x, 0f, p.y), Color.white, Color.black, 0.5f);
+            var mesh = marks.Finish("hex");
+            var v = mesh.vertices;
+            var t = mesh.triangles;
+            // The up component of each triangle's winding normal: all fill and edge triangles share its sign.
+            var ups = Enumerable.Range(0, t.Length / 3).Select(i =>
+            {
+                Vector3 a = v[t[3 * i]], b = v[t[3 * i + 1]], c = v[t[3 * i + 2]];
+                return Math.Sign((b.z - a.z) * (c.x - a.x) - (b.x - a.x) * (c.z - a.z));
+            }).ToArray();
+            Assert.Equal(18 * 3 + 18 * 2, ups.Length);
+            Assert.Single(ups.Distinct());
+        }
+    }
+}
