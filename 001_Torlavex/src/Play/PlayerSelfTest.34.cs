@@ -34,12 +34,13 @@ namespace Torlavex.Play
             // The camera takes the capture's aspect so viewport coordinates map onto capture
             // pixels; the reset after the loop gives it back the screen's aspect.
             camera.aspect = (float)levelColourWidth / levelColourHeight;
-            // Minimums start at 1 and maximums at 0, so the first corner always replaces them; a
-            // box lying wholly off one side ends with zero width after the clamps below.
-            float minX = 1f;
-            float minY = 1f;
-            float maxX = 0f;
-            float maxY = 0f;
+            // Minimums start at positive infinity and maximums at negative infinity, so the first
+            // corner always replaces them; a box lying wholly off one side ends with zero width
+            // after the clamps below.
+            float minX = float.PositiveInfinity;
+            float minY = float.PositiveInfinity;
+            float maxX = float.NegativeInfinity;
+            float maxY = float.NegativeInfinity;
             // Each bit of the corner number picks the sign on one axis: corner 5 (binary 101) is
             // centre + extents × (+1, −1, +1), so the loop visits all eight corners of the box.
             for (int corner = 0; corner < 8; corner++)
@@ -585,8 +586,8 @@ namespace Torlavex.Play
             cell != null && Empty(cell) && !avoid.Contains(cell.index) && !animals.Contains(cell.index);
 
         /// <summary>A path of open hexes from the start, each step to the
-        /// first open neighbour by id, or null when the start is not open or
-        /// the path runs out of open neighbours.</summary>
+        /// first open neighbour by id not yet on the path, or null when the
+        /// start is not open or the path runs out of such neighbours.</summary>
         List<string> OpenPath(SiteData.Cell start, int count, ICollection<string> avoid)
         {
             var site = bootstrap.Site;
@@ -605,7 +606,7 @@ namespace Torlavex.Play
                 SiteData.Cell next = site.CellsByIndex[path[path.Count - 1]].neighbors
                     .OrderBy(id => id, StringComparer.Ordinal)
                     .Select(id => site.CellsByIndex[id])
-                    .FirstOrDefault(cell => Open(cell));
+                    .FirstOrDefault(cell => Open(cell) && !path.Contains(cell.index));
                 if (next == null)
                     return null;
                 path.Add(next.index);
