@@ -487,7 +487,11 @@ namespace Torlavex.Play
                     });
                     Check(commandId != null, "offline: a planting is taken without a connection (" + (reason ?? "taken") + ")");
                     if (commandId == null)
+                    {
+                        offline.Dispose();
+                        copy?.Dispose();
                         yield break;
+                    }
                     for (var step = 0; step < 20; step++)
                         offline.AdvanceOfflineClock(DecorFarMostInOneBin);
                     if (copy != null)
