@@ -215,6 +215,8 @@ namespace Torlavex.Play
             // The list must be shown before the gesture, or the closing check would pass
             // trivially.
             yield return WaitFor(() => hud.PouchListShown, 2f);
+            Check(hud.PouchListShown, "Assign opens the seed list");
+            if (!hud.PouchListShown) yield break;
             yield return ThreeFingerTap(() => !hud.PouchListShown);
             yield return WaitFor(() => !hud.PouchListShown, 2f);
             Check(!hud.PouchListShown, "a three-finger tap closes the list");
