@@ -333,13 +333,13 @@ namespace Torlavex.Play
             // goes to WaitFor as given.
             yield return WaitFor(() => bootstrap.View?.World != null && (bootstrap.Controller.Session?.Connected ?? false), LevelColourPlantElevation);
             Check(bootstrap.View?.World != null, "world snapshot received");
-            if (bootstrap.View?.World == null) yield break;
+            if (bootstrap.View?.World == null) { spaceTouch = false; yield break; }
             yield return Frames(SwayMaskLayer);
             var free = WalkSpot(9f);
             // The jump needs 9 m of free walk ahead; without such a spot the test stops after this
             // check.
             Check(free.HasValue, "found a place with 9 m of free walk ahead");
-            if (!free.HasValue) yield break;
+            if (!free.HasValue) { spaceTouch = false; yield break; }
             var overTest = free.GetValueOrDefault();
             // Collects the buttons on a panel that InterfaceClick.PointOn finds under a pointer,
             // naming each by its element name or else by its non-"unity-" classes.
