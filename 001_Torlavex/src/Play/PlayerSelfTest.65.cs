@@ -177,8 +177,10 @@ namespace Torlavex.Play
             var bank = this.playTouch
                 ? this.InterfaceElementAny(e => e.name == "frame-menu")
                 : this.InterfaceElementAny(e => e.ClassListContains("seed-bank-button"));
-            // The lambda returns the element found above instead of searching again.
-            yield return this.HighlightOn("bank", () => bank, 0, true);
+            // The lambda searches again on every call and keeps the latest element in bank.
+            yield return this.HighlightOn("bank", () => bank = this.playTouch
+                ? this.InterfaceElementAny(e => e.name == "frame-menu")
+                : this.InterfaceElementAny(e => e.ClassListContains("seed-bank-button")), 0, true);
             // On the fifth touch layout the menu is opened and, once its seed-bank row is visible
             // and wider than one point, that row is checked for the pulse as well.
             if (this.playTouch && Hud.Frame5 && bank != null)
