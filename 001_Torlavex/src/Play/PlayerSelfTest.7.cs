@@ -538,7 +538,7 @@ namespace Torlavex.Play
                 case Button button when !string.IsNullOrWhiteSpace(button.text):
                     return button.text;
                 case Toggle toggle when !string.IsNullOrWhiteSpace(toggle.label) || !string.IsNullOrWhiteSpace(toggle.text):
-                    return toggle.label ?? toggle.text;
+                    return !string.IsNullOrWhiteSpace(toggle.label) ? toggle.label : toggle.text;
                 case BaseField<float> floatField when !string.IsNullOrWhiteSpace(floatField.label):
                     return floatField.label;
                 case BaseField<int> intField when !string.IsNullOrWhiteSpace(intField.label):
