@@ -557,7 +557,7 @@ namespace Torlavex.Play
                 for (float z = -1500f; z <= 1500f; z += 60f)
                 {
                     Vector2 at = reportGround + new Vector2(x, z);
-                    if (at.magnitude > 1000f || cellPoints.Any(p => (p - at).sqrMagnitude < 400f))
+                    if ((at - reportGround).magnitude > 1000f || cellPoints.Any(p => (p - at).sqrMagnitude < 400f))
                     {
                         continue;
                     }
