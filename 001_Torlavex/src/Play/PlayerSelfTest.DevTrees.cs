@@ -519,7 +519,8 @@ namespace Torlavex.Play
             Debug.Log($"SelfTest: dev trees, Decay Rate ×10: {shots} captures from the kill to the log; line “{devResult()?.text}”.");
             // The log's decay class is taken at the world's rule time just before the switch goes
             // off, as the baseline for the Check below.
-            var classBefore = FallenTrees.ClassAt(FallenTrees.TimesOf(DeadTree(fast.cell, fast.id), site.siteId), FallenTrees.RuleTime(controller.World));
+            var deadFast = DeadTree(fast.cell, fast.id);
+            var classBefore = FallenTrees.ClassAt(deadFast == null ? default(FallenTrees.Times) : FallenTrees.TimesOf(deadFast, site.siteId), FallenTrees.RuleTime(controller.World));
             // The status text is saved so the Check below can tell that turning the switch off
             // changed it.
             var statusOn = StatusLine();
