@@ -206,6 +206,8 @@ public sealed partial class PlayerSelfTest
             Debug.Log("SelfTest: no hex with a seeding invasive plant in this world; the picked-invasive Collect step is skipped.");
             yield break;
         }
+        controller.SetCollectFilter("non-invasive");
+        yield return WaitFor(() => controller.CollectFilter == "non-invasive", 5);
         var cameraController = bootstrap.CameraController;
         controller.Deselect();
         // Aims the camera at a point 4 units above the ground at the cell.
@@ -224,9 +226,9 @@ public sealed partial class PlayerSelfTest
         hud.ForceRefresh();
         yield return Frames(3);
 
-        // Takes the first invasive resident in Residents order; its display index forms the row
-        // element's name.
-        var invasive = SiteRules.Residents(WorldCells.Hex(World, cell.index)).First(isInvasive);
+        // Takes the first seeding invasive resident in Residents order; its display index forms
+        // the row element's name.
+        var invasive = SiteRules.Residents(WorldCells.Hex(World, cell.index)).First(p => isInvasive(p) && (int?)p["seeds"] > 0);
         var rows = hud.PlantDisplayRows.ToList();
         int row = rows.FindIndex(r => r.Item1 == (string)invasive["id"]);
         Check(row >= 0, $"the Plant display lists the invasive {catalog.Name((string)invasive["species"])} ({rows.Count} rows)");
