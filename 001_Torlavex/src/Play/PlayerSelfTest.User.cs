@@ -378,9 +378,13 @@ namespace Torlavex.Play {
             for (var attempt = 0; attempt < 20 && !compared; attempt++) {
                 var request = session.Client.RequestAsync("GET", "snapshot", null, session.Stopping);
                 yield return new WaitUntil(() => request.IsCompleted);
-                // A failed request fails the check and ends the routine straight away.
+                // A failed request fails the check and ends the routine, thawing the animals first
+                // if this routine froze them.
                 if (request.IsFaulted) {
                     Check(false, "a full snapshot: " + request.Exception?.GetBaseException().Message);
+                    if (thaw) {
+                        yield return SetAnimalsFrozen(false, "the full snapshot comparison");
+                    }
                     yield break;
                 }
 
