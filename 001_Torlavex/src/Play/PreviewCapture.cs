@@ -55,6 +55,8 @@ public static class PreviewCapture
         Debug.Log($"Preview capture: hex {cell.index} at {cell.x:0.0}, {cell.z:0.0}.");
         // These originals are put back at the end.
         float fieldOfView = camera.fieldOfView, nearClip = camera.nearClipPlane;
+        Vector3 cameraPosition = camera.transform.position;
+        Quaternion cameraRotation = camera.transform.rotation;
         camera.nearClipPlane = 0.05f;
         var ground = SiteFrame.ToUnity(cell.x, bootstrap.GroundY(cell.x, cell.z), cell.z);
         foreach (var speciesId in requestedSpecies)
@@ -122,6 +124,7 @@ public static class PreviewCapture
         controller.SetCapturePlant(null, null);
         camera.fieldOfView = fieldOfView;
         camera.nearClipPlane = nearClip;
+        camera.transform.SetPositionAndRotation(cameraPosition, cameraRotation);
     }
 }
 }
