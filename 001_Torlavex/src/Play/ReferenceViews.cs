@@ -37,8 +37,8 @@ namespace Torlavex.Play
             // "x,z"
             var parts = focus.Split(',');
             // Needs at least two comma-separated numbers; any fields after the second are ignored.
-            var x = float.Parse(parts[0]);
-            var z = float.Parse(parts[1]);
+            var x = float.Parse(parts[0], System.Globalization.CultureInfo.InvariantCulture);
+            var z = float.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture);
             result.Add(("live-near", x, z, 45f, 0.3f, -2.4f));
             result.Add(("live-mid", x, z, 110f, 0.45f, -1.9f));
             result.Add(("live-low", x + 8f, z - 6f, 26f, 0.28f, -0.9f));
