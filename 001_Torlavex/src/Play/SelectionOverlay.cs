@@ -595,7 +595,7 @@ namespace Torlavex.Play
             // Hides the move dim first, so it does not outlast the overlay.
             MoveFocusDim.Hide();
             MeshFilter[] layers = { fill, outline, marks, brush, seedMarks, pickedWild, shownDone,
-                tutorialLocked, tutorialPulse, tutorialGuideFill, tutorialGlow, seedlingRings };
+                tutorialLocked, tutorialPulse, tutorialGuideFill, tutorialGlow, tutorialRing, seedlingRings };
             foreach (MeshFilter layer in layers.Concat(outlineChunks))
                 if (layer != null && layer.sharedMesh != null) Destroy(layer.sharedMesh);
             foreach (JobMarks job in jobMarks.Values)
