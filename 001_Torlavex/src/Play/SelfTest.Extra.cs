@@ -244,7 +244,7 @@ namespace Torlavex.Play
                     yield return MoveMouse(PanelCenter(cell));
                     yield return WaitFor(() => hud.TooltipTextForTest != null, 3f);
                     string shown = hud.TooltipTextForTest;
-                    Check(shown != null && shown.Contains(light),
+                    Check(shown != null && light != null && shown.Contains(light),
                         "the tooltip over the card says " + light + " (" + shown?.Replace("\n", " ⏎ ") + ")");
                     yield return PlantInfoShot("2-pouch-tooltip");
                 }
