@@ -223,10 +223,10 @@ namespace Torlavex.Play
                 // The row at each distance, pulled back until it fits the frame.
                 foreach (var distance in RowDistances)
                 {
-                    // The half vertical angle times the aspect is used as the half horizontal
-                    // angle. With fov 60 and aspect 16/9 that is about 53.3°, tan ≈ 1.34, so a 20
-                    // m row needs about 8.2 m and the 12 m distance stands.
-                    var wanted = Mathf.Max(distance, row * 0.55f / Mathf.Tan(fov * 0.5f * Mathf.Deg2Rad * camera.aspect));
+                    // The tangent of the half vertical angle times the aspect gives the tangent of
+                    // the half horizontal angle. With fov 60 and aspect 16/9 that is about 1.03, so
+                    // a 20 m row needs about 10.7 m and the 12 m distance stands.
+                    var wanted = Mathf.Max(distance, row * 0.55f / (Mathf.Tan(fov * 0.5f * Mathf.Deg2Rad) * camera.aspect));
                     // Aim at 40% of the tallest stage's height, capped at 8 m.
                     var at = center + Vector3.up * Mathf.Min(bark * 0.4f, 8f);
                     // The row's foot, 0.5 m above the ground at the center.
@@ -302,7 +302,7 @@ namespace Torlavex.Play
                     yield return Capture(label, eye, at, fov);
                 }
                 // The whole stand, from as far off as it takes to fit the frame.
-                var run = standWidth * 0.55f / Mathf.Tan(fov * 0.5f * Mathf.Deg2Rad * camera.aspect);
+                var run = standWidth * 0.55f / (Mathf.Tan(fov * 0.5f * Mathf.Deg2Rad) * camera.aspect);
                 yield return Capture(plant + "-stand-all", Ground(center + look * run) + Vector3.up * 1.7f, standEye, fov);
                 foreach (var instance in instances) vegetation.Remove(instance);
                 instances.Clear();
