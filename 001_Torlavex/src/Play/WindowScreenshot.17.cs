@@ -85,7 +85,7 @@ namespace Torlavex.Play
 
             // A missing pouch gives an empty list, and slots without a species are dropped. A
             // species that appears in two slots is seeded twice.
-            JArray pouch = controller.World["seedBank"]["pouch"] as JArray;
+            JArray pouch = (controller.World["seedBank"] as JObject)?["pouch"] as JArray;
             List<string> seeds = (pouch == null ? null : pouch
                 .OfType<JObject>().Select(slot => (string)slot["species"]).Where(s => s != null).ToList())
                 ?? new List<string>();

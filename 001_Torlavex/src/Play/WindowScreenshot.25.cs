@@ -91,7 +91,7 @@ namespace Torlavex.Play
                 focus = new(focusX, focusZ);
             // Only pouch species that exist in the catalog, are native and are not invasive are
             // kept, each once. A missing pouch gives an empty list, which ends the run.
-            var trees = (controller.World["seedBank"]["pouch"] as JArray)
+            var trees = ((controller.World["seedBank"] as JObject)?["pouch"] as JArray)
                 ?.OfType<JObject>()
                 .Select(stock => stock["species"]?.ToString())
                 .Where(shots.IsNativeTree)

@@ -71,7 +71,7 @@ namespace Torlavex.Play {
             // Reads the species of each pouch slot and drops slots without one. A missing or
             // non-array pouch gives an empty list, which leaves no tree species and so ends with
             // code 3 below.
-            List<string> carried = controller.World["seedBank"]["pouch"] is Newtonsoft.Json.Linq.JArray pouch
+            List<string> carried = (controller.World["seedBank"] as Newtonsoft.Json.Linq.JObject)?["pouch"] is Newtonsoft.Json.Linq.JArray pouch
                 ? pouch.OfType<Newtonsoft.Json.Linq.JObject>().Select(slot => (string)slot["species"]).Where(s => s != null).ToList()
                 : new List<string>();
             // Keeps pouch order, so trees[0] is the first tree species found in the pouch.

@@ -63,7 +63,7 @@ public sealed partial class WindowScreenshot : MonoBehaviour {
 			: new Vector2(-13.28f, 3.39f);
 		// Takes the first pouch species other than pao and ilima. If the pouch is absent or holds
 		// no other species, it uses koaia.
-		var species = (scene.controller.World["seedBank"]["pouch"] as JArray)
+		var species = ((scene.controller.World["seedBank"] as JObject)?["pouch"] as JArray)
 			?.OfType<JObject>().Select(slot => (string)slot["species"])
 			.FirstOrDefault(s => s != null && s != "pao" && s != "ilima") ?? "koaia";
 		// Grants 40 seeds of that species, then waits 2 s before selecting it.
