@@ -51,9 +51,9 @@ namespace Torlavex.Play
                 }
                 yield return null;
             }
-            // The loop can run out without breaking; only a missing world or camera controller
-            // stops the run at this point.
-            if (controller?.World == null || bootstrap.CameraController == null)
+            // The loop can run out without breaking; a missing world, connection, interface or
+            // camera controller stops the run at this point.
+            if (controller?.World == null || controller.Session is not { Connected: true } || bootstrap.Interface == null || bootstrap.CameraController == null)
             {
                 Debug.LogError("Action box capture: no connected site.");
                 Application.Quit(2);

@@ -51,7 +51,7 @@ namespace Torlavex.Play
             }
             // This check still runs after a timeout. A missing bootstrap leaves the controller
             // null, and the run quits with code 2.
-            if (controller?.World == null || bootstrap.CameraController == null
+            if (controller?.World == null || controller.Session is not { Connected: true } || bootstrap.CameraController == null
                 || controller.Catalog == null || bootstrap.Lighting == null)
             {
                 Debug.LogError("Forest floor capture: no connected site.");

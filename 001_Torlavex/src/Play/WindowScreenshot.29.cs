@@ -50,9 +50,9 @@ public sealed partial class WindowScreenshot : MonoBehaviour
             yield return null;
         }
         var world = controller?.World;
-        // When the wait times out, the controller or its world is still null, so the run takes
-        // this exit with code 2.
-        if (world == null || bootstrap.CameraController == null)
+        // When the wait times out without a connected session, a world and the interface, the run
+        // takes this exit with code 2.
+        if (world == null || controller.Session == null || !controller.Session.Connected || bootstrap.Interface == null || bootstrap.CameraController == null)
         {
             Debug.LogError("Icons capture: no connected site.");
             Application.Quit(2);

@@ -43,7 +43,7 @@ namespace Torlavex.Play {
             }
             // A null bootstrap leaves controller null, so the first test is true and
             // bootstrap.CameraController is never read on a null bootstrap.
-            if (controller?.World == null || bootstrap.CameraController == null) {
+            if (controller?.World == null || controller.Session is not { Connected: true } || bootstrap.Interface == null || bootstrap.CameraController == null) {
                 Debug.LogError("Interface capture: no connected site."); Application.Quit(2); yield break;
             }
 

@@ -39,9 +39,9 @@ public sealed partial class WindowScreenshot : MonoBehaviour {
 			}
 			yield return null;
 		}
-		// After a timeout the run still goes on if a world and a camera controller exist, even if
-		// the loop's full condition was never met.
-		if (scene.controller?.World == null || scene.bootstrap.CameraController == null) {
+		// After a timeout the run goes on only with a world, a connected session and a camera
+		// controller.
+		if (scene.controller?.World == null || scene.controller.Session is not { Connected: true } || scene.bootstrap.CameraController == null) {
 			Debug.LogError("Jobs capture: no connected site.");
 			Application.Quit(2);
 			yield break;
@@ -225,9 +225,8 @@ public sealed partial class WindowScreenshot : MonoBehaviour {
 			}
 			yield return null;
 		}
-		// Only the world is checked after the wait, so a timeout with a world present still goes
-		// on.
-		if (controller?.World == null) {
+		// The world, the connection and the interface are checked again after the wait.
+		if (controller?.World == null || controller.Session is not { Connected: true } || bootstrap.Interface == null) {
 			Debug.LogError("Menus capture: no connected site.");
 			Application.Quit(2);
 			yield break;

@@ -57,8 +57,8 @@ namespace Torlavex.Play
             }
 
             // Checks again after the wait, because the loop can also end on the deadline; a
-            // missing world, camera controller or catalog quits with code 2.
-            if (run.controller?.World == null || boot.CameraController == null || run.controller.Catalog == null)
+            // missing world, connection, interface, camera controller or catalog quits with code 2.
+            if (run.controller?.World == null || run.controller.Session is not { Connected: true } || boot.Interface == null || boot.CameraController == null || run.controller.Catalog == null)
             {
                 Debug.LogError("Soil capture: no connected site.");
                 Application.Quit(2);

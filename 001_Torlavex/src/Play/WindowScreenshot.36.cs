@@ -54,7 +54,7 @@ namespace Torlavex.Play
             var hud = bootstrap != null ? bootstrap.Interface : null;
             // Checked again because the loop may have ended by timeout. Exit status 2 keeps this
             // case apart from check failures, which quit with 1.
-            if (controller?.World == null || hud == null || bootstrap.CameraController == null)
+            if (controller?.World == null || controller.Session is not { Connected: true } || hud == null || bootstrap.CameraController == null)
             {
                 Debug.LogError("Tasty capture: no connected site with its interface.");
                 Application.Quit(2);
