@@ -167,8 +167,9 @@ namespace Torlavex.Play {
             yield return Capture(output, "04-dev-interface", "Dev > Interface: the debug switch under Debug info");
             hud.InterfacePanelOpen = false;
             hud.DevPanelOpen = false;
-            // Restores the preference read before the capture began.
+            // Restores the preference and the clipboard read before the capture began.
             DebugInfo.Preference = debugSaved;
+            GUIUtility.systemCopyBuffer = clipboardSaved;
             yield return Idle(0.5f);
 
             // Takes the first slot that holds a species with at least one seed. With none, the run
