@@ -95,7 +95,7 @@ namespace Torlavex.Play
                 }
             }
 
-            JArray pouch = run.controller.World["seedBank"]["pouch"] as JArray;
+            JArray pouch = (run.controller.World["seedBank"] as JObject)?["pouch"] as JArray;
             // Takes the distinct tree species from the pouch slots. A missing pouch gives an empty
             // list, which fails the count check below.
             List<string> species = pouch?.OfType<JObject>()
