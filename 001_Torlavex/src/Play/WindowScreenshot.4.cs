@@ -389,8 +389,9 @@ namespace Torlavex.Play
         {
             // Clearing the flag first stops further copies before the snapshot is taken.
             this.recording = false;
-            float[] copy = new float[this.written];
-            Array.Copy(this.buffer, copy, this.written);
+            int count = this.written;
+            float[] copy = new float[count];
+            Array.Copy(this.buffer, copy, count);
             return copy;
         }
 
