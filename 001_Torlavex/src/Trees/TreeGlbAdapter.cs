@@ -1094,9 +1094,13 @@ namespace Torlavex.Trees
                 throw new InvalidOperationException($"GLB '{meshName}' has no meshes.");
 
             // JSON primitives are paired with glTFast submeshes by a running counter, following
-            // the first JSON mesh's primitive list. Past the end of that list primObj is null and
-            // the slot falls back to the submesh index.
-            var prims = doc.Root["meshes"]?[0]?["primitives"] as JArray;
+            // the primitive lists of all JSON meshes in order. Past the end of that list primObj
+            // is null and the slot falls back to the submesh index.
+            var prims = new JArray();
+            if (doc.Root["meshes"] is JArray jsonMeshes)
+                foreach (var jm in jsonMeshes)
+                    if (jm?["primitives"] is JArray jp)
+                        foreach (var jpr in jp) prims.Add(jpr);
             var materialsArr = doc.Root["materials"] as JArray;
             var posL = new List<Vector3>();
             var nrmL = new List<Vector3>();
@@ -1455,8 +1459,9 @@ namespace Torlavex.Trees
                     if (name.Contains("foliage") || name.Contains("leaf") || name.Contains("leaves") ||
                         alphaMode == "MASK") return 1;
                     if (name.Contains("bark") || name.Contains("wood") || name.Contains("trunk")) return 0;
+                    return Mathf.Clamp(mi, 0, 2);
                 }
-                // Reached when no keyword matched or the material index is out of range; indices 0
+                // Reached when the material index is out of range; indices 0
                 // to 2 are then taken as the slot itself.
                 if (mi >= 0 && mi <= 2) return mi;
             }
