@@ -650,9 +650,10 @@ namespace Torlavex.Vegetation.Fallen
                     uint hi = (uint)(4500 + 13 * i);
                     float rf = BackHeavy(FallenMesh.Rand(s.seed, hi));
                     float rfd = Mathf.Lerp(0.2f, 0.75f, FallenMesh.Rand(s.seed, hi + 1));
-                    // All hanging roots read spoke 0's radius. They start 0.05 above the underside
+                    int j = Mathf.Clamp(Mathf.RoundToInt(rf / 6.2831855f * rs), 0, rs) % rs;
+                    // Each hanging root reads its nearest spoke's radius. They start 0.05 above the underside
                     // so the base is embedded.
-                    Vector3 start = dir.Invoke(rf) * (rim[0] * shrink * rfd) + Vector3.up * (UnderY(rfd, s.rockiness) * T + 0.05f);
+                    Vector3 start = dir.Invoke(rf) * (rim[j] * shrink * rfd) + Vector3.up * (UnderY(rfd, s.rockiness) * T + 0.05f);
                     // Mostly straight down with an outward lean of 0.8.
                     Vector3 heading = Vector3.down + dir.Invoke(rf) * 0.8f;
                     Vector3 ht = heading.normalized;
