@@ -154,7 +154,8 @@ namespace Torlavex.Vegetation
                 int p = s.ParentIndex;
                 // Only a parent stamped in this build counts; otherwise a stale axis from an older
                 // snapshot could suppress a cap.
-                if (p >= 0 && seenStamp[p] == stamp && axisByIndex[p] == s.Axis) hasSameAxisChild[p] = true;
+                if (p >= 0 && seenStamp[p] == stamp && axisByIndex[p] == s.Axis
+                    && (s.End - s.Start).sqrMagnitude >= 1e-8f) hasSameAxisChild[p] = true;
             }
 
             // Counting pass: it must mirror the emission loop exactly (same skip threshold,
