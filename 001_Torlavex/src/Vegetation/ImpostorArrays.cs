@@ -24,7 +24,7 @@ namespace Torlavex.Vegetation
     /// variant of a species and stage, and one material that draws them with _IMP_ARRAY.
     ///
     /// The arrays are copied level by level on the GPU with CopyTexture. Where the graphics
-    /// device cannot copy between textures at all, or the variants' atlases differ, the
+    /// device cannot copy between texture types, or the variants' atlases differ, the
     /// stage keeps its per-variant 2D atlases and materials.
     /// </summary>
     public static class ImpostorArrays
@@ -69,9 +69,9 @@ namespace Torlavex.Vegetation
 
         static Material Build(VegetationSpecies species, int stage)
         {
-            // A single variant has nothing to share, and without any CopyTexture support the
-            // arrays could not be filled on the GPU.
-            if (species.variants.Count < 2 || SystemInfo.copyTextureSupport == CopyTextureSupport.None) return null;
+            // A single variant has nothing to share, and without CopyTexture support between
+            // texture types the arrays could not be filled on the GPU.
+            if (species.variants.Count < 2 || (SystemInfo.copyTextureSupport & CopyTextureSupport.DifferentTypes) == 0) return null;
 
             var materials = new List<Material>();
             foreach (var variant in species.variants)
