@@ -84,6 +84,13 @@ namespace Torlavex.Vegetation
             // Entries past MaxTargets are ignored, so the list's order decides which crowns get
             // in.
             int count = Mathf.Min(wanted.Count, MaxTargets);
+            // Crowns that already hold a slot are marked first, so claiming a slot below never
+            // takes one that is still named this frame.
+            for (int i = 0; i < count; i++)
+            {
+                Slot held = Find(wanted[i].Key);
+                if (held != null) held.wanted = true;
+            }
             for (int i = 0; i < count; i++)
             {
                 Target target = wanted[i];
