@@ -268,12 +268,13 @@ namespace Torlavex.Vegetation
             void Set(string fieldName, string value)
             {
                 var info = settings.GetType().GetField(fieldName, BindingFlags.Public | BindingFlags.Instance);
-                // An option that was not given leaves its field at the asset value.
-                if (info is null || value is null) return;
+                // An option that was not given, or is empty, leaves its field at the asset value.
+                if (info is null || string.IsNullOrEmpty(value)) return;
                 // Normalizes letter case, so "HIGH" and "high" both become "High". A name that
-                // matches no enum member makes Enum.Parse throw.
+                // matches no enum member leaves the field at the asset value.
                 string name = char.ToUpperInvariant(value[0]) + value[1..].ToLowerInvariant();
-                info.SetValue(settings, Enum.Parse(info.FieldType, name));
+                if (Enum.TryParse(info.FieldType, name, out object parsed))
+                    info.SetValue(settings, parsed);
             }
 
             Set("Samples", samples);
