@@ -293,7 +293,9 @@ namespace Torlavex.Vegetation {
                         px[(h - 1 - row) * w + col] = new Color32(v, v, v, 255); // image convention: UV v grows upward
                     }
                 tex.SetPixels32(px);
-                File.WriteAllBytes(Path.Combine(folder, name + ".png"), tex.EncodeToPNG());
+                var png = tex.EncodeToPNG();
+                UnityEngine.Object.Destroy(tex);
+                File.WriteAllBytes(Path.Combine(folder, name + ".png"), png);
             });
         }
 
