@@ -167,8 +167,11 @@ namespace Torlavex.World
         /// <summary>A play-mode test's handle: down to `rungs` from the start, with the saved rung left alone.</summary>
         public static AutoQuality StartForTests(GameObject host, int rungs)
         {
-            // Unlike Awake, this never reads or writes the saved rung.
+            // Unlike Awake, this never writes the saved rung, and it gives back the rungs Awake
+            // took from it before applying the requested level.
             AutoQuality behaviour = host.AddComponent<AutoQuality>();
+            for (int i = behaviour.level - 1; i >= 0; i--) behaviour.ladder[i].Apply(false);
+            behaviour.level = 0;
             instance = behaviour;
             behaviour.ladder = BuildLadder();
             behaviour.StartAt(rungs);
@@ -462,7 +465,7 @@ namespace Torlavex.World
             // The floor test uses the level after the step.
             floor = NextFloor(floor, level + step, step, now, lastRaise);
             // Frequent bounces back off the raise timer; a quiet minute resets it.
-            if (step > 0 && now - lastRaise < HiddenMotion) raiseAfter = Mathf.Min(raiseAfter * 2f, 60f);
+            if (step > 0 && now - lastRaise < BounceSeconds) raiseAfter = Mathf.Min(raiseAfter * 2f, 60f);
             else if (now - lastChange > 60f) raiseAfter = RaiseAfterSeconds;
             // Only steps back up, which are negative steps, mark the raise time the bounce test
             // compares against.
