@@ -340,7 +340,7 @@ namespace Torlavex.World.Buildings
                 var loc = kit.P(leanMid, we0, z0);
                 var outward = -plan.Across;
                 m.Use(new Color(0.5f, 0.34f, 0.21f), Surface.LapSiding, 0.2f);
-                m.TopY = eoTop + leanH;
+                m.TopY = we0 + leanH;
                 // A thin panel 0.03 deep sits on the outside of the back wall, with a frame beam
                 // across its top and one up each side.
                 m.Box(loc + Vector3.up * leanH / 2f + outward * 0.015f, plan.Along * leanW / 2f, Vector3.up * leanH / 2f, outward * 0.015f);
