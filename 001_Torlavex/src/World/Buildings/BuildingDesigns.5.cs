@@ -429,6 +429,16 @@ namespace Torlavex.World.Buildings
                         }
                     }
                 }
+                // An open fence also gets a post at its final end point, unless that is in a gate.
+                if (!fence.Closed && pts.Count > 1 && !InGate(pts[pts.Count - 1]))
+                {
+                    var qe = pts[pts.Count - 1];
+                    var pe = SiteFrame.ToUnity(qe.x, groundY(qe.x, qe.y), qe.y);
+                    m.GroundY = pe.y;
+                    m.TopY = pe.y + fence.Height;
+                    m.Use(Palette.Galvanized, Surface.Metal, 0.3f);
+                    m.Beam(pe - Vector3.up * 0.2f, pe + Vector3.up * (fence.Height + 0.03f), 0.06f, 0.06f, Vector3.forward);
+                }
             }
         }
 
