@@ -116,7 +116,7 @@ namespace Torlavex.World.Buildings
             {
                 case "tank": Tank(kit, structure, gy, height); return;
                 case "pavilion": Pavilion.Build(kit, gy); return;
-                case "solar":     if (plan.IsRectangle) { Solar(kit, site, structure, gy, height); return; } Shed(kit, gy, height, BarnStyle.Shed); return;
+                case "solar":     if (plan.IsRectangle) { Solar(kit, site, structure, gy, height); return; } Outline(kit, gy, height, false); return;
                 case "container": if (plan.IsRectangle) { Container(kit, site, structure, gy, height); return; } Outline(kit, gy, height, false); return;
                 case "equipment": if (plan.IsRectangle) { Equipment(kit, gy, height); return; } Outline(kit, gy, height, false); return;
                 case "hip-roof":  if (plan.IsRectangle) { House(kit, gy, height); return; } Outline(kit, gy, height, true); return;
