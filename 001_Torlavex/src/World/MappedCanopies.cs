@@ -493,7 +493,7 @@ namespace Torlavex.World
             }
             // A handle of -1 makes PlaceEstimated add a new instance.
             PlaceEstimated(site, canopy, baked, size, groundY, -1);
-            return true;
+            return instances.ContainsKey(canopy.id);
         }
 
         void PlaceEstimated(SiteData site, SiteData.MappedCanopy canopy, VegetationSpecies baked, Vector3 size,
@@ -527,7 +527,13 @@ namespace Torlavex.World
             // turned by the yaw.
             if (fitted.lodFitted) { position -= yaw * Vector3.Scale(new Vector3(fitted.lodFitOffset.x, 0f, fitted.lodFitOffset.z), scales); }
             Matrix4x4 matrix = Matrix4x4.TRS(position, yaw, scales);
-            if (handle < 0) { instances[canopy.id] = vegetation.Add(baked, edge, 0, matrix, Seed(canopy.id), 1f, false, 0f, true); }
+            if (handle < 0)
+            {
+                int added = vegetation.Add(baked, edge, 0, matrix, Seed(canopy.id), 1f, false, 0f, true);
+                // A negative index means Add failed; nothing is recorded and the caller falls back.
+                if (added < 0) { instances.Remove(canopy.id); return; }
+                instances[canopy.id] = added;
+            }
             else { vegetation.Set(handle, baked, edge, 0, matrix, 1f, false, 0f, true); }
             // For example, a 5 m stage with a vertical scale of 1.6 records 8 m. This can differ
             // from the footprint's heightMeters if the stage height differs from the prefab's
