@@ -115,11 +115,10 @@ namespace Torlavex.World
         AudioSource voice;
         AudioClip[] splashes;
         /// <summary>
-        /// Together with lastSoundSeed, identifies the last splash that fired, so it is not
-        /// replayed during its 1.5 s window; NaN never equals a start time.
+        /// Splashes that fired and whose 1.5 s window has not yet ended, each with the time after
+        /// which it can be forgotten.
         /// </summary>
-        double lastSoundStart = double.NaN;
-        uint lastSoundSeed;
+        readonly List<(double start, uint seed, double until)> soundsHeard = new List<(double start, uint seed, double until)>();
 
         static readonly int NightId = Shader.PropertyToID("_OceanNight");
         static readonly int FadeId = Shader.PropertyToID("_OceanFade");
@@ -320,10 +319,12 @@ namespace Torlavex.World
             // anywhere in the 1500 ms after that.
             double heard = e.startMs + (Humpbacks.BreachImpact + distance / SoundSpeed) * 1000.0;
             if (now < heard || now > heard + 1500.0) return;
-            // Only the most recent splash is remembered, so the dedupe covers repeated calls for
-            // the same event across frames.
-            if (e.startMs == lastSoundStart && e.seed == lastSoundSeed) return;
-            lastSoundStart = e.startMs; lastSoundSeed = e.seed; SoundsDue++;
+            // Every splash still inside its window is remembered, so the dedupe covers repeated
+            // calls for the same event across frames, even when windows overlap.
+            soundsHeard.RemoveAll(s => s.until < now);
+            foreach (var s in soundsHeard) if (s.start == e.startMs && s.seed == e.seed) return;
+            soundsHeard.Add((e.startMs, e.seed, heard + 1500.0));
+            SoundsDue++;
             if (soundOn == null || !soundOn() || splashes == null) return;
             // The seed picks one of the three clips, and a multiple of the seed varies the pitch
             // upward from 0.92.
