@@ -199,7 +199,7 @@ namespace Torlavex.World {
       // whole life.
       float u = age / seconds;
       Add(at + Flat(axis) * 1.5f + Vector3.up * 0.05f, Mathf.Lerp(r0, r1, Mathf.Sqrt(u)),
-          Mathf.SmoothStep(0.15f, 1f, u), Unit(seed, 99u), flat: true);
+          Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.15f, 1f, u)), Unit(seed, 99u), flat: true);
     }
 
     /// <summary>
