@@ -103,8 +103,11 @@ namespace Torlavex.World
             {
                 // With renderScale 1.2, applied 0.75 and effective 0.5, the result is 1.2 / 0.75 ×
                 // 0.5 = 0.8.
-                urp.renderScale = Mathf.Clamp(urp.renderScale / applied * Effective, 0.1f, 2f);
+                float baseScale = urp.renderScale / applied;
+                urp.renderScale = Mathf.Clamp(baseScale * Effective, 0.1f, 2f);
+                applied = urp.renderScale / baseScale;
                 TemporalAntialiasing.ApplyPipeline(urp);
+                return;
             }
             // applied is updated even when no URP asset is current.
             applied = Effective;
