@@ -656,7 +656,7 @@ namespace Torlavex.World
             // Nearest texel lookup in the filtered bytes, clamped to the field's edge, returning
             // presence and presence times value in 0 to 1.
             int ix = Mathf.Clamp(Mathf.FloorToInt((x - min.x) / Texel), 0, width - 1);
-            int i = (Mathf.Clamp(Mathf.FloorToInt((z - min.y) / Texel), 0, depth - 1) * width + ix) * 2;
+            int i = (Mathf.Clamp(Mathf.FloorToInt((-z - min.y) / Texel), 0, depth - 1) * width + ix) * 2;
             return new Vector2(pixels[i] / (float)byte.MaxValue, pixels[i + 1] / (float)byte.MaxValue);
         }
 
