@@ -142,6 +142,8 @@ namespace Torlavex.World
         {
             // Clamped to the slices present and to the arrays' size.
             count = Mathf.Min(count, slices.Length, MaxCascades);
+            // Cascades beyond the count get no correction this frame.
+            Array.Clear(Shift, count, MaxCascades - count);
             // A changed cascade count clears every stored resolution, so no cascade is corrected
             // on this frame.
             if (count != lastCount)
@@ -321,6 +323,7 @@ namespace Torlavex.World
                 if (cascades <= 0)
                 {
                     // No main light shadows: the history is off for the frame.
+                    Array.Clear(owner.Shift, 0, owner.Shift.Length);
                     owner.History.Record(renderGraph, frameData, null, 0);
                     return;
                 }
