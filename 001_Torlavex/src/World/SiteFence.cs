@@ -57,9 +57,10 @@ namespace Torlavex.World
             // best starts at MaxValue so the first segment always wins; with fewer than two points
             // the loop never runs and the result is 0.
             float best = float.MaxValue, bestD = 0, d = 0;
-            for (int i = 0; i + 1 < Points.Count; i++)
+            var pts = Chain();
+            for (int i = 0; i + 1 < pts.Count; i++)
             {
-                Vector2 a = Points[i], b = Points[i + 1];
+                Vector2 a = pts[i], b = pts[i + 1];
                 float len = Vector2.Distance(a, b);
                 // t is the foot of the perpendicular, clamped to the segment, and a zero-length
                 // segment takes t = 0 instead of dividing by zero. Example: a=(0,0), b=(4,0),
@@ -78,13 +79,14 @@ namespace Torlavex.World
         public (Vector2 point, Vector2 dir) At(float distance)
         {
             float d = 0;
-            for (int i = 0; i + 1 < Points.Count; i++)
+            var pts = Chain();
+            for (int i = 0; i + 1 < pts.Count; i++)
             {
-                Vector2 a = Points[i], b = Points[i + 1];
+                Vector2 a = pts[i], b = pts[i + 1];
                 float len = Vector2.Distance(a, b);
                 // The last segment also takes distances past the chain's end, and the clamp pins
                 // them to its final point; negative distances likewise clamp to the first point.
-                if (distance <= d + len || i + 2 == Points.Count)
+                if (distance <= d + len || i + 2 == pts.Count)
                     return (a + (b - a) * Mathf.Clamp01(len > 0 ? (distance - d) / len : 0), len > 0 ? (b - a) / len : Vector2.right);
                 d += len;
             }
@@ -120,7 +122,8 @@ namespace Torlavex.World
             var cuts = new List<float> { 0f };
             foreach ((float from, float to) in Openings()) { cuts.Add(from); cuts.Add(to); }
             float end = 0;
-            for (int i = 0; i + 1 < Points.Count; i++) end += Vector2.Distance(Points[i], Points[i + 1]);
+            var pts = Chain();
+            for (int i = 0; i + 1 < pts.Count; i++) end += Vector2.Distance(pts[i], pts[i + 1]);
             cuts.Add(end);
             for (int i = 0; i + 1 < cuts.Count; i += 2)
             {
@@ -129,17 +132,25 @@ namespace Torlavex.World
                 if (to - from < 0.1f) continue;
                 var run = new List<Vector2> { At(from).point };
                 float d = 0;
-                for (int k = 0; k + 1 < Points.Count; k++)
+                for (int k = 0; k + 1 < pts.Count; k++)
                 {
-                    d += Vector2.Distance(Points[k], Points[k + 1]);
+                    d += Vector2.Distance(pts[k], pts[k + 1]);
                     // Strict bounds leave out vertices exactly at a cut, which At already supplies
                     // as endpoints.
-                    if (d > from && d < to) run.Add(Points[k + 1]);
+                    if (d > from && d < to) run.Add(pts[k + 1]);
                 }
                 run.Add(At(to).point);
                 runs.Add(run);
             }
             return runs;
+        }
+
+        /// The chain as walked: Points, plus the first point again when a closed
+        /// loop does not already end where it began.
+        private List<Vector2> Chain()
+        {
+            if (!Closed || Points.Count < 3 || Points[0] == Points[Points.Count - 1]) return Points;
+            return new List<Vector2>(Points) { Points[0] };
         }
     }
 }

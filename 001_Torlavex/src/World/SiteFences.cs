@@ -173,31 +173,6 @@ namespace Torlavex.World
                 foreach (var run in fence.Runs())
                     for (var i = 1; i < run.Count; i++)
                         ActiveSegments.Add((run[i - 1], run[i], height));
-                if (fence.Closed && fence.Points.Count >= 3)
-                {
-                    // The closing side from the last point back to the first
-                    // counts as an active segment unless a gate sits on it.
-                    var last = fence.Points[^1];
-                    var first = fence.Points[0];
-                    var side = first - last;
-                    var crossSquared = side.sqrMagnitude;
-                    var gated = false;
-                    // A closing side of near-zero length skips the gate test and is always
-                    // recorded.
-                    if (crossSquared > 1e-6f)
-                        foreach (var gate in fence.Gates)
-                        {
-                            // The gate centre is projected onto the closing side and clamped to
-                            // it. For example, with last at (0,0), first at (10,0) and a 4 m gate
-                            // at (5,1), along is 0.5 and the nearest point is (5,0). The distance
-                            // of 1 is within 2 + 0.15, so the side counts as gated.
-                            var along = Mathf.Clamp01(Vector2.Dot(gate.point - last, side) / crossSquared);
-                            if (Vector2.Distance(gate.point, last + side * along)
-                                <= gate.width * 0.5f + 0.15f)
-                                gated = true;
-                        }
-                    if (!gated) ActiveSegments.Add((last, first, height));
-                }
 
                 // Chain-link fences only add segments; nothing is drawn for them here.
                 if (fence.Style == "chain-link") continue;
