@@ -737,7 +737,7 @@ namespace Torlavex.World
             haze = profile.Add<Fog>(true);
             haze.enabled.Override(true);
             haze.meanFreePath.Override(Weather.hazeMeanFreePath * ArtStyle.Current.Visibility);
-            float hazeBase = 2f * CloudAltitudeOffset;
+            float hazeBase = CloudAltitudeOffset;
             haze.baseHeight.Override(hazeBase);
             haze.maximumHeight.Override(Weather.hazeMaxHeight + hazeBase);
             haze.maxFogDistance.Override(60000f);
