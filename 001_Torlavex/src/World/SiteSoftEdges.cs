@@ -72,8 +72,11 @@ namespace Torlavex.World
             // Load must run first, because wildStructures only reflects siteId after it. Example:
             // with wildGroundStructures ["easternBuilding"], structures ["easternBuilding",
             // "shed"] return true at "shed", while ["easternBuilding"] alone returns false.
-            Load(siteId);
-            foreach (var s in structures) if (!wildStructures.Contains(s)) return true;
+            lock (loadLock)
+            {
+                Load(siteId);
+                foreach (var s in structures) if (!wildStructures.Contains(s)) return true;
+            }
             return false;
         }
 
