@@ -272,7 +272,8 @@ namespace Torlavex.World
 
             // GetComponent walks every component on the object; the controller is stable while
             // the camera is — re-resolve only when this is a new Camera.main.
-            if (camera != lastCamera)
+            bool switched = camera != lastCamera;
+            if (switched)
             {
                 lastCamera = camera;
                 controller = camera.GetComponent<SiteCameraController>();
@@ -283,9 +284,9 @@ namespace Torlavex.World
             Vector3 position = eye.position;
             Quaternion pose = eye.rotation;
             float delta = Time.deltaTime;
-            // A rate can only be formed when the stored pose is from the immediately preceding
-            // frame and time has advanced.
-            bool boosting = lastFrame == Time.frameCount - 1 && delta > 0f;
+            // A rate can only be formed when the stored pose is from the same camera on the
+            // immediately preceding frame and time has advanced.
+            bool boosting = !switched && lastFrame == Time.frameCount - 1 && delta > 0f;
             // Distance is measured relative to the controller's orbit distance, floored at 1.
             // Without a controller the radius is 10.
             float radius = controller != null ? Mathf.Max(controller.Distance, 1f) : 10f;
