@@ -153,7 +153,10 @@ namespace Torlavex.Globe
 			var texture = new Texture2D(2, 2, TextureFormat.RGBA32, true)
 				{ name = System.IO.Path.GetFileName(path), anisoLevel = 8 };
 			if (!ImageConversion.LoadImage(texture, System.IO.File.ReadAllBytes(path), true))
+			{
+				Destroy(texture);
 				throw new System.IO.InvalidDataException($"Cannot decode {path}.");
+			}
 			texture.wrapMode = wrap;
 			texture.wrapModeV = TextureWrapMode.Clamp;
 			return texture;

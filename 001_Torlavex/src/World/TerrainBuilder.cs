@@ -65,8 +65,11 @@ namespace Torlavex.World
             // LoadImage replaces the 2x2 placeholder size with the image's own dimensions. Without
             // readable, the CPU copy of the pixels is released after upload.
             if (!texture.LoadImage(File.ReadAllBytes(path), markNonReadable: !readable))
+            {
                 // a corrupt file throws; the caller decides what to do with it
+                Object.Destroy(texture);
                 throw new InvalidDataException("Cannot decode texture " + path + ".");
+            }
             return Settle(texture, clamp);
         }
     }
@@ -324,9 +327,9 @@ namespace Torlavex.World
                     float px = ix * Cell, pz = iz * Cell;
                     // Each weight is a sub-triangle's signed area over det. Both flip sign
                     // together, so either winding gives positive weights inside.
-                    float wb = ((b.x - px) * (c.z - pz) - (c.x - px) * (b.z - pz)) / det;
-                    float wc = ((c.x - px) * (a.z - pz) - (a.x - px) * (c.z - pz)) / det;
-                    float wa = 1f - wb - wc;
+                    float wa = ((b.x - px) * (c.z - pz) - (c.x - px) * (b.z - pz)) / det;
+                    float wb = ((c.x - px) * (a.z - pz) - (a.x - px) * (c.z - pz)) / det;
+                    float wc = 1f - wa - wb;
                     if (wb < -bound || wc < -bound || wa < -bound) continue;
                     // The corner takes the triangle's height interpolated at that corner.
                     Set(ix, iz, wa * a.y + wb * b.y + wc * c.y);
