@@ -213,7 +213,7 @@ namespace Torlavex.CameraControl
             if (!(item is JObject o)) return "a spot is not an object";
             // The id is read raw, before it is checked, only for messages; a missing id shows as
             // empty quotes.
-            string named = "spot \"" + (string)o["id"] + "\"";
+            string named = "spot \"" + (string)(o["id"] as JValue) + "\"";
             foreach (string field in RequiredFields)
             {
                 // A field set to JSON null counts as missing, the same as an absent one.
