@@ -36,7 +36,7 @@ namespace Torlavex
         static int version;
         static bool? inspectionRunOverride;
 
-        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         static void ResetOnLoad()
         {
             ResetOnSubsystemRegistration(Application.isEditor);
