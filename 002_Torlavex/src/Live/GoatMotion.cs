@@ -205,10 +205,10 @@ namespace Torlavex.Live
                 ? string.IsNullOrEmpty((string)goat["nextIndex"]) ? Point(goat["point"]) ?? Center((string)goat["currentIndex"], cells) : Center((string)goat["currentIndex"], cells)
                 : Center((string)route["path"]?[sample.Hop], cells);
             if (start == null) return null;
-            (double X, double Z)? end = blocked || sample.Done || sample.From == sample.To ? start : Center(sample.To, cells) ?? start;
+            (double X, double Z)? end = blocked || sample.From == sample.To ? start : Center(sample.To, cells) ?? start;
             double t = blocked ? 0 : sample.T;
             return (start.Value.X + (end.Value.X - start.Value.X) * t, start.Value.Z + (end.Value.Z - start.Value.Z) * t,
-                end.Value.X - start.Value.X, end.Value.Z - start.Value.Z);
+                sample.Done ? 0 : end.Value.X - start.Value.X, sample.Done ? 0 : end.Value.Z - start.Value.Z);
         }
         public static (double X, double Z, double HeadingZ, double HeadingX) Along(JArray points, double distance)
         {
