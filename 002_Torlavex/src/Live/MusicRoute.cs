@@ -81,7 +81,8 @@ namespace Torlavex.Live
             // With no site, as while traveling, nothing changes.
             if (place.site == null) return false;
             if (place.site != Site) Leave(place.site);
-            if (place.tutorial == null) return false;
+            if (place.tutorial == null) { atStart = false; return false; }
+            if (place.tutorial != tutorial) atStart = false;
             tutorial = place.tutorial;
             won = place.won;
             // A tutorial that is no longer won drops its pending win and its over mark.
