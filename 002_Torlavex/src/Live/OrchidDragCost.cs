@@ -26,7 +26,7 @@ namespace Torlavex.Live
 
         public static void Stop(string what, long started)
         {
-            if (!On) return;
+            if (!On || started == 0) return;
             if (!samples.TryGetValue(what, out var list)) samples[what] = list = new List<double>();
             // Converts the timestamp difference from Stopwatch ticks to milliseconds by scaling
             // through Stopwatch.Frequency.
