@@ -240,10 +240,11 @@ namespace Torlavex.Live
             // Without a catalog, or when the hex produced no records, the tree extras and Look are
             // not set.
             if (catalog == null || into.Count == before) return;
-            // Record i is paired with trees entry i - before, because the trees were appended
-            // first and in order.
+            // Record i is paired with the tree object at i - before among the trees entries that
+            // are objects, because only those were appended, first and in order.
+            var treeObjects = trees?.OfType<JObject>().ToList();
             for (var i = before; i < into.Count; i++)
-                if (into[i].Tree && trees?[i - before] is JObject treeJson)
+                if (into[i].Tree && treeObjects?[i - before] is JObject treeJson)
                 {
                     // Foot needs the hex's dead trees only when this tree has a fallen host;
                     // otherwise null is passed and DeadTrees is never read.
