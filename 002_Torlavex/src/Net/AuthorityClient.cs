@@ -256,7 +256,7 @@ namespace Torlavex.Net
                 playerIdentity = true;
                 await NewPlayerSessionAsync(cancel);
                 IdentityKey = "player:" + (config.PlayerId
-                    ?? ServerSetting.PlayerIdFor(config.BaseUrl, null));
+                    ?? ServerSetting.PlayerIdFor(config.BaseUrl, serverId));
                 return;
             }
             if (mode != "development")
@@ -361,7 +361,7 @@ namespace Torlavex.Net
                 try
                 {
                     // Settle the session, then ask the server to start over.
-                    await EnsureSessionAsync(cancel);
+                    if (token == null) await EnsureSessionAsync(cancel);
                     var answer = requestId;
                     var reply = await SendAsync("POST", "world/start-over", query, body, cancel);
                     return StartOverResult.FromReply(answer, reply);
