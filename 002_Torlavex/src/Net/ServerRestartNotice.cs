@@ -22,8 +22,8 @@ namespace Torlavex.Net
     public static class ServerRestartNotice
     {
         /// <summary>
-        /// Notice keys are this prefix plus the restart id, so the same id always yields the same
-        /// key for both FailureNotice.ReportPlayerAffecting and FailureNotice.Clear.
+        /// Notice keys are this prefix plus the server|id pair, so the same restart always yields the
+        /// same key for both FailureNotice.ReportPlayerAffecting and FailureNotice.Clear.
         /// </summary>
         const string NoticePrefix = "server-restart:";
         const int ReasonLimit = 160;
@@ -96,7 +96,7 @@ namespace Torlavex.Net
             // malformed baseUrl still gives a stable key ("" for null).
             string server = ServerSetting.Normalize(baseUrl) ?? (baseUrl ?? "").Trim();
             string recordKey = server + "|" + record.Id;
-            string key = NoticePrefix + record.Id;
+            string key = NoticePrefix + recordKey;
             string clearKey = null;
             lock (gate)
             {
@@ -125,6 +125,13 @@ namespace Torlavex.Net
             detail.Add("id=" + record.Id);
             if (!string.IsNullOrEmpty(record.At)) detail.Add("at=" + record.At);
             FailureNotice.ReportPlayerAffecting(key, body, string.Join(" ", detail));
+            lock (gate)
+            {
+                // A newer restart may have taken over while this one was reported.
+                if (activeNoticeByServer.TryGetValue(server, out string currentKey)
+                    && !string.Equals(currentKey, key, StringComparison.OrdinalIgnoreCase))
+                    FailureNotice.Clear(key);
+            }
             return true;
         }
 
