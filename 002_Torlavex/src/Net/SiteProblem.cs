@@ -202,7 +202,7 @@ namespace Torlavex.Net
                             "The world server at " + server +
                                 " isn't answering, or this device can't reach it.",
                             "Check the network connection and the server address. Then press “Retry”." +
-                                (ServerSetting.IsHomeNetwork(server) ? ServerSetting.LocalNetworkHint(Application.platform) : ""),
+                                (ServerSetting.IsHomeNetwork(server) ? ServerSetting.LocalNetworkHint(platform) : ""),
                             "Developers: the address comes from -connect, -authority or the saved server setting.");
                     // A null or local server gets the instructions for restarting the kit on this
                     // platform.
