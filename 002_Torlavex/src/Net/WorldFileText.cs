@@ -153,8 +153,8 @@ namespace Torlavex.Net
             int i = text.Length;
             while (i > 0 && IsDigit(text[i - 1])) i--;
             if (!IsPlainNumber(text, i, 15)) return -1;
-            // Scans the text before the digits for line breaks; a text holding one is kept whole
-            // instead of being split into prefix and digits.
+            // Scans the text before the digits, save the character just before them, for line
+            // breaks; a text holding one is kept whole instead of being split into prefix and digits.
             for (int j = 0; j < i - 1; j++)
             {
                 char c = text[j];
@@ -1476,7 +1476,7 @@ namespace Torlavex.Net
                 // Bounds list lengths: when every item takes a character, a list cannot hold more
                 // items than characters left. An object place with one key list writes no code, so
                 // it takes a character only if one of its children does.
-                if (node == null || node.Nullable || node.Derivable) return true;
+                if (node == null || node.Nullable && node.Type != 'z' || node.Derivable) return true;
                 if (node.Type == 'z') return false;
                 if (node.Type != 'o' || node.Shapes.Count != 1) return true;
                 foreach (var child in node.ShapeChildren[0])
@@ -1856,7 +1856,7 @@ namespace Torlavex.Net
                         // Item markers are kept as they stand and "-" becomes the root's empty
                         // key; every other name is decoded.
                         string key = parts[3] == "[]" || parts[3] == "{}" ? parts[3]
-                            : parts[3] == "-" ? "" : VlqText.DecodeUriComponent(parts[3]);
+                            : parts[3] == "-" && parts[2] == "-" ? "" : VlqText.DecodeUriComponent(parts[3]);
                         // Type token: a letter, an optional digit, then the optional ?, ^ and /
                         // flags, in that order.
                         var type = Regex.Match(parts[4], "^([zbitdnsamou])([0-9]?)(\\??)(\\^?)(/?)\\z",
