@@ -1541,7 +1541,7 @@ namespace Torlavex.Net
                 replayBody = new JObject
                 {
                     ["protocolVersion"] = 1,
-                    ["rulesetVersion"] = "pac-flight-272",
+                    ["rulesetVersion"] = rulesetVersion,
                     ["clientId"] = clientId,
                     ["replayId"] = NewId(),
                     ["generation"] = restoredGeneration ?? Generation,
