@@ -577,9 +577,15 @@ namespace Torlavex.Packs
                     // last branch.
                     if (status == 206 && resume > 0)
                     {
-                        // A range answer that does not start where it was asked to is written from the start.
+                        // A range answer that does not start where it was asked to deletes the partial, so the
+                        // next attempt starts again from byte 0 without a Range.
                         resumed = response.Content.Headers.ContentRange?.From == resume;
-                        if (!resumed) resume = 0;
+                        if (!resumed)
+                        {
+                            File.Delete(part);
+                            return new PackException.Attempt(host, status,
+                                $"the host answered HTTP 206 with a range not starting at byte {resume:N0}; starting again", 0, transferStarted: false);
+                        }
                     }
                     else if (status == 200)
                     {
