@@ -90,6 +90,7 @@ namespace Torlavex.Packs
         }
 
         static readonly object gate = new object();
+        static readonly long origin = Stopwatch.GetTimestamp();
         static readonly Dictionary<string, Job> jobs = new Dictionary<string, Job>(StringComparer.Ordinal);
         static int order;
 
@@ -206,7 +207,7 @@ namespace Torlavex.Packs
         }
 
         /// <summary>Seconds on the monotonic Stopwatch clock, usable from any thread.</summary>
-        static float Now => (float)((double)Stopwatch.GetTimestamp() / Stopwatch.Frequency);
+        static float Now => (float)((double)(Stopwatch.GetTimestamp() - origin) / Stopwatch.Frequency);
 
         static void Pump()
         {
@@ -302,7 +303,8 @@ namespace Torlavex.Packs
                     job.Finished = true;
                     job.Host = host;
                     // Removing the key means a later Want with the same key starts a new job.
-                    jobs.Remove(job.Key);
+                    Job current;
+                    if (jobs.TryGetValue(job.Key, out current) && current == job) jobs.Remove(job.Key);
                 }
             }
             if (stopped)
@@ -326,6 +328,13 @@ namespace Torlavex.Packs
         }
 
         /// <summary>For the editor windows, which re-enter Play Mode.</summary>
-        public static void Reset() { lock (gate) jobs.Clear(); }
+        public static void Reset()
+        {
+            lock (gate)
+            {
+                foreach (Job j in jobs.Values) j.Result.TrySetCanceled();
+                jobs.Clear();
+            }
+        }
     }
 }
