@@ -154,9 +154,9 @@ namespace Torlavex.Play
                 // Distance to the nearer edge of this interval, measured on the side where the
                 // phase lies.
                 float distance = phase < start ? start - phase : phase - end;
-                // For looped motions the distance is replaced by 1 - distance when that is
-                // smaller.
-                if (Loop) distance = Mathf.Min(distance, 1f - distance);
+                // For looped motions the distance is measured around the loop to whichever edge
+                // is nearer.
+                if (Loop) distance = Mathf.Min(Mathf.Repeat(start - phase, 1f), Mathf.Repeat(phase - end, 1f));
                 if (distance < ramp)
                 {
                     // Smoothstep from 1 at the edge to 0 at the ramp's end: with interval [0.1,
