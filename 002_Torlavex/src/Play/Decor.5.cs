@@ -479,10 +479,9 @@ namespace Torlavex.Play
             // n is cast without checking, so the edit must already have passed EditRefusal.
             long n = (long)action["n"];
             JArray items = new JArray();
-            // Only standing items are copied into the new list, so any other items are left out of
-            // the result.
+            // Every kept item is copied into the new list; the standing ones also serve as supports.
             List<JObject> carriers = Items(state).Where(item => Stands(state, item, t, siteId, lives)).OfType<JObject>().ToList();
-            foreach (JObject item in carriers)
+            foreach (JObject item in Items(state).Where(kept => Kept(state, kept, t, siteId, lives)))
             {
                 // Each item is deep-cloned, so the input state is never changed.
                 JObject copy = (JObject)item.DeepClone();
@@ -534,7 +533,7 @@ namespace Torlavex.Play
                             copy.Remove("lift");
                     }
                 }
-                // Every standing item is added, edited or not, in its original order.
+                // Every kept item is added, edited or not, in its original order.
                 items.Add(copy);
             }
             // Settle runs once over the whole new list after the edit is in place.
