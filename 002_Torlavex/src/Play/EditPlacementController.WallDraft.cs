@@ -546,7 +546,7 @@ namespace Torlavex.Play
             Vector2 last = points.Count > 0 ? points[points.Count - 1].At : corners[0];
             // A first stroke starts with its own first point; a later one continues from the
             // wall's end.
-            if (points.Count == 0) added.Add(new Point(corners[0], false));
+            if (points.Count == 0) added.Add(new Point(corners[0], true));
             for (int i = 1; i < corners.Count; i++)
             {
                 var p = corners[i];
