@@ -145,7 +145,9 @@ namespace Torlavex.Play
                 if (!(item is JObject file)) continue;
                 // Members map onto the public fields by name, so a test file's keys must match the
                 // field names.
-                GraphicsTest test = file.ToObject<GraphicsTest>();
+                GraphicsTest test;
+                try { test = file.ToObject<GraphicsTest>(); }
+                catch (Newtonsoft.Json.JsonException) { continue; }
                 // The id must also match IdForm. A file that fails any test is skipped silently,
                 // and its neighbours are still kept.
                 if (test?.id == null || !IdForm.IsMatch(test.id) || string.IsNullOrEmpty(test.title) ||
@@ -191,12 +193,12 @@ namespace Torlavex.Play
         }
 
         /// <summary>The camera's point: x, z in server-frame metres under the game's own frame
-        /// conversion, y the ground under the point plus the height the test names, or
-        /// GroundClearance.</summary>
+        /// conversion, y the ground under the point plus the height a test in metres names, or
+        /// GroundClearance, as Pose frames it.</summary>
         public static Vector3 Point(GraphicsTest test, System.Func<float, float, float> groundY)
         {
             var c = test.camera;
-            return SiteFrame.ToUnity(c.x, groundY(c.x, c.z) + (test.camera.metres is float ? c.height.GetValueOrDefault() : GroundClearance), c.z);
+            return SiteFrame.ToUnity(c.x, groundY(c.x, c.z) + (c.metres is float ? c.height ?? GroundClearance : GroundClearance), c.z);
         }
 
         /// <summary>
