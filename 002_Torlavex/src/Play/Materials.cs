@@ -827,9 +827,11 @@ namespace Torlavex.Play
             var posts = world["fencePosts"] as JArray;
             var segments = world["fenceSegments"] as JArray;
             var bSegs = before.Segments?.Count ?? 0;
-            // Only the counts are compared. An edit that swaps one segment for another keeps both
-            // counts and settles nothing.
-            if ((posts?.Count ?? 0) == before.Posts && (segments?.Count ?? 0) == bSegs) return; // nothing moved — no cost, no refund
+            // The post count, the segment keys and the broken keys are compared. Only when all
+            // three match is nothing settled.
+            if ((posts?.Count ?? 0) == before.Posts && (segments?.Count ?? 0) == bSegs
+                && Strings(segments).SequenceEqual(Strings(before.Segments))
+                && BrokenKeys(world["brokenFenceSegments"]).SequenceEqual(BrokenKeys(before.Broken))) return; // nothing moved — no cost, no refund
             var buildWood = values["fence.buildWood"];
             // Wood moves only if at least one fence rate is non-zero.
             var pays = buildWood != 0 || values["fence.refundWood"] != 0 || values["fence.brokenRefundWood"] != 0;
