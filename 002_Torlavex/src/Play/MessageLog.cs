@@ -220,9 +220,10 @@ public sealed class MessageLog
     // It returns whether the cleared record could be saved.
     public bool ClearGameplay()
     {
-        // Entries are matched by Channel, the same test ListFor used to file them;
+        // Entries are matched by membership in the game list they were filed in;
         // deliveredSources is kept, so cleared messages with IDs are not added again.
-        entries.RemoveAll(e => Channel(e) == "game");
+        var cleared = new HashSet<Entry>(game);
+        entries.RemoveAll(cleared.Contains);
         game.Clear();
         olderGame = 0;
         Resets++;
@@ -336,8 +337,11 @@ public sealed class MessageLog
         Debug.LogWarning($"Message history could not be saved: {error.Message}");
         // The first two failures in a row only mark a save due again; Tick retries once the
         // interval has passed since the failed attempt began.
-        if(++failedWrites < MaxFailedWrites) { saveDue = true; return; }
-        Writable = false;
+        lock (writeGate)
+        {
+            if(++failedWrites < MaxFailedWrites) { saveDue = true; return; }
+            Writable = false;
+        }
         string reason = $"Message history is no longer saved: the file could not be written {failedWrites} times ({error.Message}).";
         // A save thread does not call Add; it leaves the reason in stoppedReason, and the next
         // Tick adds it.
