@@ -570,6 +570,8 @@ namespace Torlavex.Play
             if (ShiftRazeAsks)
             {
                 PendingRaze = request;
+                razeAskedFor.Clear();
+                razeAskedFor.UnionWith(selection); // the warning check's baseline
                 Changed?.Invoke();
                 return;
             }
