@@ -392,7 +392,7 @@ namespace Torlavex.Play
                 // A hex matches Species only when it holds the seed species as a tree and
                 // SiteRules.LifeDead is false for that hex.
                 case SimilarMode.Species: { var species = (string)seed?["species"]; return (species, c => { var v = cells?[c.index]; return SiteRules.SpeciesIn(v, species, "tree") > 0 && !SiteRules.LifeDead(v); }); }
-                case SimilarMode.GroundCover: { var species = (string)seed?["species"]; return (species, c => SiteRules.SpeciesIn(cells?[c.index], species, "tree") == 0); }
+                case SimilarMode.GroundCover: { var species = (string)seed?["species"]; return (species, c => SiteRules.SpeciesIn(cells?[c.index], species, "groundCover") > 0); }
                 // Wild grass matches on the first species growing wild at the start hex right now.
                 case SimilarMode.WildGrass: { var species = WildNow(start).FirstOrDefault(); return (species, c => WildNow(c).Contains(species)); }
                 // Bare soil matches hexes with no entries, no post aspect and no infrastructure,
