@@ -330,11 +330,11 @@ namespace Torlavex.Play
         bool Invasive(JObject plant) => Catalog.Get((string)plant["species"])?.Status("hawaii") == "invasive";
 
         /// <summary>What a raze selection holds: the invasive plants, the cells holding any
-        /// invasive, and the count of all residents.</summary>
+        /// native, and the count of native residents.</summary>
         public (int invasive, int cellsWithNatives, int native) RazeCounts(VerbPlan plan)
         {
-            // withNatives counts hexes holding at least one invasive, and native counts every
-            // resident, invasive ones included.
+            // withNatives counts hexes holding at least one native, and native counts every
+            // resident that is not invasive.
             int invasive = 0, withNatives = 0, native = 0;
             foreach (var cell in plan.Targets)
             {
@@ -343,8 +343,8 @@ namespace Torlavex.Play
                 var residents = SiteRules.Residents(WorldCells.Hex(World, cell.index));
                 int hexInvasive = residents.Count(Invasive);
                 invasive += hexInvasive;
-                if (hexInvasive > 0) withNatives++;
-                native += residents.Count;
+                if (residents.Count > hexInvasive) withNatives++;
+                native += residents.Count - hexInvasive;
             }
             return (invasive, withNatives, native);
         }
