@@ -76,6 +76,8 @@ namespace Torlavex.Play
         private void HandleGlobeKeys()
         {
             if (!KeyInput.Available) return;
+            if (KeyInput.ShiftPressed) SetShift(true);
+            if (KeyInput.ShiftReleased || (ShiftHeld && !KeyInput.Shift)) SetShift(false);
             // When the delegate is missing or yields no context, Site is used for the
             // hidden-interface check. Site is not Capture, so that check can still run.
             if (DispatchHiddenInterfaceKeys(InterfaceShortcutContext?.Invoke() ?? ShortcutContext.Site)) return;
