@@ -162,6 +162,9 @@ namespace Torlavex.Play
             var lastSnap = decorSnap;
             decorSnap = null;
             decorSnapSpot = null;
+            decorAimUp = null;
+            decorAimOut = 0;
+            decorAimYawFine = 0;
             decorEndsShown = false;
             if (DecorItem == null)
             {
