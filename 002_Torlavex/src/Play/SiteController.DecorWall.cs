@@ -65,7 +65,7 @@ namespace Torlavex.Play
             RefreshExistingDecorWallTJoin();
             if (blocked)
             {
-                decorWallPress = null;
+                DropDecorWallPress();
                 return;
             }
             Vector2? hover = null;
@@ -446,9 +446,21 @@ namespace Torlavex.Play
             decor.HideWallGhost(parts.Count);
         }
 
+        /// <summary>
+        /// Drops any press in progress, ending the draft's move session when a point was being
+        /// dragged.
+        /// </summary>
+        void DropDecorWallPress()
+        {
+            if (decorWallPress is (_, _, var pressPart, var moved) && moved >= 0 &&
+                (pressPart.Part == WallPart.Point || pressPart.Part == WallPart.Dot))
+                decorWall.EndMove();
+            decorWallPress = null;
+        }
+
         void HideDecorWall()
         {
-            decorWallPress = null;
+            DropDecorWallPress();
             DecorWallHover = null;
             DecorWallSnapGuide = null;
             DecorWallTJoin = null;
@@ -527,8 +539,8 @@ namespace Torlavex.Play
         {
             if (decorWallEdit != null) { ResetDecorWallEdit(); return; }
             if (decorWall.Empty) { DecorStepBack(true); return; }
+            DropDecorWallPress();
             decorWall.Clear();
-            decorWallPress = null;
             Changed?.Invoke();
         }
 
