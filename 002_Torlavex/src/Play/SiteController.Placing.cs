@@ -304,7 +304,9 @@ namespace Torlavex.Play
                             step.Edit["up"] = band.Take((int)oldUp).Item1;
                         if (step.Up.HasValue && outCm > 0)
                             step.Edit["out"] = outCm;
-                        refusal = DecorEditCheck(treeCell, step.Edit, world, now, hexOf(treeCell.index), null);
+                        refusal = DecorEditCheck(treeCell, step.Edit, world, now, hexOf(treeCell.index), scratch);
+                        if (several && refusal == null)
+                            scratch[treeCell.index] = Decor.EditHex(hexOf(treeCell.index), step.Edit, now, Site?.siteId, Decor.Lives(world, treeCell.index));
                     }
                     else
                     {
@@ -338,9 +340,14 @@ namespace Torlavex.Play
                         // PlanReturns, the refusal check and PlanSpend run in that order, and
                         // spending is planned only for a placement that was accepted.
                         PlanReturns(world, hexOf(key.Item1), key, now);
-                        refusal = DecorRefusal(treeCell, step.Place, world, now, hex, null, true, false);
+                        refusal = DecorRefusal(treeCell, step.Place, world, now, hex, scratch, true, false);
                         if (refusal == null)
                             PlanSpend(world, step.Place);
+                        if (several && refusal == null)
+                        {
+                            scratch[key.Item1] = Decor.RemoveHex(hexOf(key.Item1), key.Item2, now, Site?.siteId, Decor.Lives(world, key.Item1));
+                            scratch[treeCell.index] = Decor.PlaceHex(hex, step.Place, now, 3, Site?.siteId, Decor.Lives(world, treeCell.index), false);
+                        }
                     }
                     // The band checks run only after the edit or place check passes, so an empty
                     // band or a crowded tree is reported only when nothing else refused first.
