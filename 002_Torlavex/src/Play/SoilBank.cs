@@ -343,8 +343,8 @@ namespace Torlavex.Play
         }
 
         /// <summary>Writes a cell's bank back to the world: species at zero are
-        /// dropped, existing records are kept as they are, and a missing cell
-        /// is created.</summary>
+        /// dropped, live species are stamped with their current amount, and a
+        /// missing cell is created.</summary>
         public static JObject Record(JObject world, SiteData site, SpeciesCatalog catalog, string index, long now)
         {
             // Current banks for every species with seeds; a species absent here has fallen to 0.
@@ -360,12 +360,9 @@ namespace Torlavex.Play
             foreach (var speciesId in ordered)
             {
                 var amount = deficits.TryGetValue(speciesId, out var milli) ? milli : 0L;
-                // A species already recorded keeps its original amount and timestamp, since
-                // BankMilli recomputes its current value from them. Only new species are stamped
-                // with their current amount at now.
-                if (existingRecord?[speciesId] is JObject existing && amount > 0)
-                    result[speciesId] = existing.DeepClone();
-                else if (amount > 0)
+                // Every live species is stamped with its current amount at now, so a later
+                // change in seed rain relaxes the bank only from this point.
+                if (amount > 0)
                     result[speciesId] = new JObject { ["milliSeeds"] = amount, ["at"] = now };
                 // amount == 0: zero species omitted
             }
