@@ -361,7 +361,7 @@ namespace Torlavex.Play
                 try
                 {
                     var meta = JsonConvert.DeserializeObject<FilmMeta>(File.ReadAllText(metaPath, Encoding.UTF8));
-                    if (meta == null) return false;
+                    if (meta == null || meta.version > FormatVersion) return false;
                     meta.frames ??= new List<FrameRecord>();
                     // Null or empty strings keep the stored value, so a later call can add a
                     // MediaStore uri without resending the path; encodedFrames is always
@@ -404,7 +404,7 @@ namespace Torlavex.Play
             }
             // Either no film yet, or the camera's pose changed: the old film (meta only) is marked inactive;
             // nothing here deletes. The new film gets the id {cell}-n{n}-f{k}, with k one above the highest
-            // suffix among the camera's films, so every film folder is unique.
+            // suffix among the camera's films (or higher while that folder already exists), so every film folder is unique.
             foreach (var old in films)
             {
                 // Every active film of this identity is deactivated, not only the first, so after
@@ -423,7 +423,9 @@ namespace Torlavex.Play
                 if (old.filmId != null && old.filmId.StartsWith(prefix, StringComparison.Ordinal) &&
                     int.TryParse(old.filmId.Substring(prefix.Length), NumberStyles.Integer, CultureInfo.InvariantCulture, out int k) && k > maxSuffix)
                     maxSuffix = k;
-            string filmId = prefix + (maxSuffix + 1);
+            int next = maxSuffix + 1;
+            while (Directory.Exists(Path.Combine(worldDir, prefix + next))) next++;
+            string filmId = prefix + next;
             string filmDir = Path.Combine(worldDir, filmId);
             Directory.CreateDirectory(filmDir);
             var meta = new FilmMeta
