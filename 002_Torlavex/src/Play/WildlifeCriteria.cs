@@ -159,7 +159,7 @@ namespace Torlavex.Play
             // A present group must be a string that keys the file's plantGroups. Without a group,
             // species must be an array, whose items are not checked.
             if (group != null
-                ? group.Type != JTokenType.String || groups?[(string)group] == null
+                ? group.Type != JTokenType.String || !((groups?[(string)group] as JObject)?["species"] is JArray)
                 : !(condition["species"] is JArray))
                 fail($"{part} plants: needs the name of a plant group of the file, or a species list");
             // enhanced is optional but, when present, must be a JSON boolean, not a string.
@@ -558,10 +558,10 @@ namespace Torlavex.Play
             var region = site.RegionId ?? "hawaii";
             if (range?["regions"] is JArray regions && !regions.Any(r => (string)r == region)) return false;
             if (range?["islands"] is JArray islands && site.Island != null && !islands.Any(i => (string)i == site.Island)) return false;
-            // Elevation is checked only when both bounds are integer tokens. Bounds [100, 800]
+            // Elevation is checked only when both bounds are whole numbers. Bounds [100, 800]
             // with an elevation of 900 give false, and the bounds are inclusive.
             if (range?["elevationM"] is JArray pair && pair.Count == 2 && site.ElevationM is long elevation
-                && pair[0].Type == JTokenType.Integer && pair[1].Type == JTokenType.Integer
+                && IsWhole(pair[0]) && IsWhole(pair[1])
                 && (elevation < (long)pair[0] || elevation > (long)pair[1])) return false;
             return true;
         }
