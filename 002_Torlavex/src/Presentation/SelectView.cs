@@ -1264,7 +1264,7 @@ namespace Torlavex.Presentation
             }
             if (source.PathActive)
             {
-                return (source.PathCorners.Count == 0
+                return ((source.PathCorners?.Count ?? 0) == 0
                     ? "Fence line: click where the fence starts. Each click after"
                     + " that builds a line to it."
                     : $"Fence line: {source.PathLegsBuilt} {(source.PathLegsBuilt == 1 ? "line" : "lines")}"
