@@ -61,13 +61,14 @@ namespace Torlavex
             {
                 // The 2×2 size is only a starting point; LoadImage resizes the texture to the
                 // image's dimensions.
+                var bytes = File.ReadAllBytes(path);
                 var texture = new Texture2D(2, 2, TextureFormat.RGBA32, mipmaps, linear)
                 {
                     name = Path.GetFileName(path),
                 };
                 // markNonReadable drops the CPU copy after upload when the caller did not ask for
                 // a readable texture.
-                if (ImageConversion.LoadImage(texture, File.ReadAllBytes(path), markNonReadable: !readable))
+                if (ImageConversion.LoadImage(texture, bytes, markNonReadable: !readable))
                 {
                     attempt.decoded = texture;
                 }

@@ -323,10 +323,11 @@ namespace Torlavex.UI
                 // Files larger than 41943040 bytes get no preview; any exception while reading
                 // also yields null.
                 if (!File.Exists(path) || new FileInfo(path).Length > 41943040L) return null;
+                var bytes = File.ReadAllBytes(path);
                 // A 2×2 texture is only a starting size: LoadImage resizes it to the decoded
                 // image, and a failed load destroys it at once.
                 var texture = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = "Feedback thumbnail" };
-                if (!ImageConversion.LoadImage(texture, File.ReadAllBytes(path))) { Destroy(texture); return null; }
+                if (!ImageConversion.LoadImage(texture, bytes)) { Destroy(texture); return null; }
                 return feedbackThumbnails[path] = texture;
             }
             catch { return null; }
