@@ -358,9 +358,10 @@ namespace Torlavex.Touch
             // A joining finger cancels an edge candidate or an edge drag that is under way.
             if (added && fingers.Count >= 2)
                 edgeMode = EdgeMode.None;
-            // Only when the second finger joins are the decision sums reset; the starting midpoint
+            // Only when a pair forms, by a finger joining or by a lift that leaves two, are the
+            // decision sums reset; the starting midpoint
             // and line come from the Last positions sorted by id, the same order Current uses.
-            if (added && fingers.Count == 2)
+            if ((added || lifted.Count > 0) && fingers.Count == 2)
             {
                 mode = TwoFingerMode.Undecided;
                 twoFingerTravel = Vector2.zero;
