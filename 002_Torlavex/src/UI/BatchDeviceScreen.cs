@@ -90,6 +90,7 @@ namespace Torlavex.UI
                 // Reused while the window keeps its size; otherwise a new texture with a 24-bit
                 // depth buffer is made and logged.
                 if (texture != null && texture.width == r.width && texture.height == r.height) return texture;
+                if (texture != null) { texture.Release(); Object.Destroy(texture); }
                 texture = new RenderTexture(r.width, r.height, 24, RenderTextureFormat.ARGB32)
                     { name = "BatchDeviceScreen" };
                 Debug.Log($"Batch device screen: {InterfaceLayout.LaunchProfile?.Name} in batch mode's " +
