@@ -111,7 +111,7 @@ namespace Torlavex.UI
             float reach = height + below;
             float floor = 0.7f * height;
             if (reach >= 2f * touch)
-                return Mathf.Clamp(floor, touch, Mathf.Min(height, reach - touch));
+                return Mathf.Clamp(floor, touch > height ? floor : touch, Mathf.Min(height, reach - touch));
             // When two touch targets do not fit, the band keeps at least half the reach and at
             // least least. Height 40, below 10, touch 44 and least 32 give fits = min(40, max(25,
             // 18)) = 25 and a top of 25.
@@ -190,7 +190,7 @@ namespace Torlavex.UI
             if (!Round)
             {
                 if (measured > host.width) return -1f;
-                return drawn;
+                return drawn < 0.5f + CapShare * size ? -1f : drawn;
             }
             float cx = host.width / 2f;
             if (measured >= 2f * cx) return -1f;
