@@ -295,9 +295,11 @@ namespace Torlavex.UI
                 // coroutine goes on once Grab has finished.
                 yield return Grab(area, hide, show, (read, _, error) => { pixels = read; problem = error; });
                 if (pixels == null) { done?.Invoke(null, problem); yield break; }
-                // The path is chosen on the main thread before the Task starts, so the Task only
+                // The path is chosen and its file created on the main thread before the Task
+                // starts, so a later screenshot gets the next free name and the Task only
                 // encodes and writes.
                 var path = NewPath("Screenshot", ".png");
+                File.Create(path).Dispose();
                 Task.Run(() =>
                 {
                     try
