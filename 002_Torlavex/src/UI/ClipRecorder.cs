@@ -201,10 +201,9 @@ namespace Torlavex.UI
                 done = callback;
                 frame = new RenderTexture(size.x, size.y, 0, RenderTextureFormat.ARGB32)
                 { name = "Capture report clip frame" };
-                lock (frameLock) frames.Clear();
-                // Raised before any capture so callbacks from an earlier clip fail the clip check
-                // in Received.
-                generation++;
+                // Raised with the clear and before any capture, so callbacks and workers from an
+                // earlier clip fail the clip check in Received.
+                lock (frameLock) { frames.Clear(); generation++; }
                 waiting = skipped = encodeFailures = grabs = encodes = 0;
                 grabMsSum = grabMsMax = encodeMsSum = encodeMsMax = 0;
                 // Screen size at start; Frames ends the clip if it changes, since the area and
@@ -220,15 +219,16 @@ namespace Torlavex.UI
             }
 
             /// <summary>
-            /// Runs on the main thread when a readback completes. Every path must lower waiting
-            /// exactly once, here or in the task's finally, or Frames keeps skipping and Finish
+            /// Runs on the main thread when a readback completes. Every path of the current clip must
+            /// lower waiting exactly once, here or in the task's finally, or Frames keeps skipping and Finish
             /// waits its full three seconds.
             /// </summary>
             private void Received(AsyncGPUReadbackRequest request, double at, int clip)
             {
                 if (request.hasError || frame == null || clip != generation)
                 {
-                    Interlocked.Decrement(ref waiting);
+                    // A readback from an earlier clip belongs to a counter that Begin has reset.
+                    if (clip == generation) Interlocked.Decrement(ref waiting);
                     return;
                 }
                 // Copied into a managed array so the worker owns the pixels after the callback
@@ -249,6 +249,7 @@ namespace Torlavex.UI
                         {
                             // Tasks can finish out of order, so each frame carries its capture
                             // time and Finish sorts them.
+                            if (clip != generation) return;
                             frames.Add((at, jpeg));
                             encodeMsSum += encodeMs; encodeMsMax = Math.Max(encodeMsMax, encodeMs);
                             encodes++;
@@ -256,11 +257,11 @@ namespace Torlavex.UI
                     }
                     catch (Exception error)
                     {
-                        Interlocked.Increment(ref encodeFailures);
+                        lock (frameLock) if (clip == generation) Interlocked.Increment(ref encodeFailures);
                         // Queued for Update to log on the main thread.
                         mainThread.Enqueue(() => Debug.LogWarning("Capture report: a clip frame was not encoded (" + error.Message + ")."));
                     }
-                    finally { Interlocked.Decrement(ref waiting); }
+                    finally { lock (frameLock) if (clip == generation) Interlocked.Decrement(ref waiting); }
                 });
             }
 
@@ -341,7 +342,13 @@ namespace Torlavex.UI
                 List<(double at, byte[] jpeg)> kept;
                 // Copied and cleared under the lock so the writer works on a list that no worker
                 // adds to.
-                lock (frameLock) { kept = new List<(double at, byte[] jpeg)>(frames); frames.Clear(); }
+                double encodeMean, encodeMax;
+                lock (frameLock)
+                {
+                    kept = new List<(double at, byte[] jpeg)>(frames); frames.Clear();
+                    encodeMean = encodes > 0 ? Math.Round(encodeMsSum / encodes, 2) : 0;
+                    encodeMax = Math.Round(encodeMsMax, 2);
+                }
                 kept.Sort((a, b) => a.at.CompareTo(b.at));
                 var result = new Result
                 {
@@ -349,8 +356,8 @@ namespace Torlavex.UI
                     Frames = kept.Count, Skipped = skipped, Seconds = Math.Round((double)seconds, 2),
                     GrabMsMean = grabs > 0 ? Math.Round(grabMsSum / grabs, 2) : 0,
                     GrabMsMax = Math.Round(grabMsMax, 2),
-                    EncodeMsMean = encodes > 0 ? Math.Round(encodeMsSum / encodes, 2) : 0,
-                    EncodeMsMax = Math.Round(encodeMsMax, 2),
+                    EncodeMsMean = encodeMean,
+                    EncodeMsMax = encodeMax,
                     FirstFrame = kept.Count > 0 ? kept[0].jpeg : null,
                 };
                 // Only the JPEGs are needed from here on, and Received treats a null frame as the
