@@ -538,7 +538,7 @@ namespace Torlavex.UI
                 if (lead is not null && lead.isPlaying && lead.clip != null)
                 {
                     // The title is added only beside a playing clip, because it sits inside that
-                    // check; AudioWords relies on musicTitle alone to say what is playing.
+                    // check; AudioWords falls back to the clip name when no title is recorded.
                     audio["musicPlaying"] = lead.clip.name;
                     if (player.Track?.title is {} playing)
                     {
@@ -577,11 +577,13 @@ namespace Torlavex.UI
             }
             if (audio["music"] is JValue music)
             {
-                // Only musicTitle counts as playing here; musicPlaying is never read.
+                // The title is preferred; the clip name stands in when no title was recorded.
                 parts.Add((bool)music
                     ? (audio["musicTitle"] is JValue playing
                         ? $"music playing {playing}"
-                        : "music on, no song playing")
+                        : audio["musicPlaying"] is JValue clip
+                            ? $"music playing {clip}"
+                            : "music on, no song playing")
                     : "music off");
             }
             return parts.Count == 0 ? null : string.Join(", ", parts);
