@@ -215,6 +215,8 @@ namespace Torlavex.UI
             string temporary = path + ".part";
             // The using block ends before File.Move, so the gzip trailer is flushed and the file
             // closed before it is renamed.
+            try
+            {
             using (FileStream file = File.Create(temporary))
             using (GZipStream gzip = new GZipStream(file, CompressionLevel.Fastest))
             {
@@ -235,6 +237,12 @@ namespace Torlavex.UI
                 }
 
                 gzip.Write(new byte[1024], 0, 1024); // two zero blocks: end of a tar
+            }
+            }
+            catch
+            {
+                File.Delete(temporary);
+                throw;
             }
 
             File.Move(temporary, path);
