@@ -265,11 +265,11 @@ namespace Torlavex.UI
                 float foot   = Mathf.Min(4f, r.height / 5f);
                 DrawLit(shape, p, dy =>
                 {
-                    float frame = r.yMin, end = frame - 1f;
+                    float frame = r.yMin + dy, end = frame - 1f;
                     p.MoveTo(new Vector2(r.xMin - 2f * foot, end));
                     p.LineTo(new Vector2(r.xMin - 2f * foot, frame));
-                    Vector2 sw = new Vector2(r.xMin + slant, r.yMax);
-                    Vector2 se = new Vector2(r.xMax - slant, r.yMax);
+                    Vector2 sw = new Vector2(r.xMin + slant, r.yMax + dy);
+                    Vector2 se = new Vector2(r.xMax - slant, r.yMax + dy);
                     p.ArcTo(new Vector2(r.xMin, frame), sw, foot);
                     p.ArcTo(sw, se, radius);
                     p.ArcTo(se, new Vector2(r.xMax, frame), radius);
@@ -352,7 +352,7 @@ namespace Torlavex.UI
                 // from the same arithmetic.
                 int marks = CloseMarksFit(r);
                 float cx = r.center.x;
-                p.strokeColor = UiPalette.Color(shape.MarkToken);
+                p.strokeColor = shape.mark is { } m ? shape.AtLevel(m) : UiPalette.Color(shape.MarkToken);
                 p.lineWidth = 2f;
                 p.lineJoin = LineJoin.Round;
                 for (int i = 0; i < marks; i++)
