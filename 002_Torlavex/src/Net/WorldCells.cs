@@ -335,7 +335,7 @@ namespace Torlavex.Net {
             /// </summary>
             public IEnumerator<KeyValuePair<string, JToken>> GetEnumerator () {
                 if (compact != null) foreach (var id in compact.Order) {
-                    var cell = own?[id];
+                    var cell = compact.Map.ContainsKey(id) ? own?[id] : null;
                     // a hex the index holds is made without keeping it in the bounded memo
                     if (cell != null) yield return new KeyValuePair<string, JToken>(id, cell);
                     else if (compact.Map.TryGetValue(id, out var e))

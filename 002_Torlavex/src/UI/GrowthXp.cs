@@ -124,7 +124,7 @@ namespace Torlavex.UI
                     // The live document is the newer answer for any hex it carries,
                     // loaded or produced — the record's copy of the same hex is
                     // settled history, not a competing one.
-                    if (own && cells[order[i]] is { } token)
+                    if (own && hexes.Map.ContainsKey(order[i]) && cells[order[i]] is { } token)
                     {
                         AddHex(token, order[i], statusOf, now, into, ref residents);
                         continue;
