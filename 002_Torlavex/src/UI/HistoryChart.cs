@@ -787,7 +787,7 @@ namespace Torlavex.UI
             }
             // Picks the closer of the two neighbours, the earlier one on ties: for samples at 100
             // and 200, a cursor at 150 gives 100.
-            if (lo > 0 && at - series.AtOf(lo - 1, CurrentAt) <= series.AtOf(lo, CurrentAt) - at) lo--;
+            if (lo > (indexed?.First ?? 0) && at - series.AtOf(lo - 1, CurrentAt) <= series.AtOf(lo, CurrentAt) - at) lo--;
             return lo;
         }
 
