@@ -478,6 +478,7 @@ namespace Torlavex.UI {
 		}
 
 		static void Bloom(VisualElement element) {
+			element.style.transitionDuration = StyleKeyword.Null;
 			element.AddToClassList(ToolBloomClass);
 			element.AddToClassList(ToolBloomStartClass);
 			bool grown = false;
