@@ -405,7 +405,7 @@ namespace Torlavex.UI
                 // The 2 by 2 texture is only a holder; LoadImage resizes it to the decoded
                 // picture, with mipmaps since the flag is true.
                 loaded = InterfaceImage(new Texture2D(2, 2, TextureFormat.RGBA32, true), relative);
-                if (!loaded.LoadImage(File.ReadAllBytes(path))) loaded = null;
+                if (!loaded.LoadImage(File.ReadAllBytes(path))) { Destroy(loaded); loaded = null; }
             }
             return images[relative] = loaded;
         }
