@@ -522,7 +522,7 @@ namespace Torlavex.UI
                     // swatch's right edge is aligned instead, leaving 24 px plus the corner radius
                     // at the right.
                     if (!frame5 && swatchEdge > 0f && scroll.contentViewport.worldBound.width - 28f - 2f * swatchEdge >= 1f)
-                        offset = chosenSwatch.worldBound.xMax - scroll.contentViewport.worldBound.xMax - 24f - swatchEdge;
+                        offset = chosenSwatch.worldBound.xMax - scroll.contentViewport.worldBound.xMax + 24f + swatchEdge;
                     // The offset is clamped to the scrollable range; with 600 of content in a 200
                     // viewport, an offset of 450 becomes 400.
                     scroll.scrollOffset = new Vector2(Mathf.Clamp(offset, 0f, Mathf.Max(0f,
