@@ -106,7 +106,12 @@ namespace Torlavex.UI
             // dropped; e.g. Start 40, OlderSeen 3, now 8 dropped gives Start 35. A negative
             // OlderSeen means nothing was recorded yet, so no shift is made.
             if (view.Start >= 0 && droppedOlder > view.OlderSeen && view.OlderSeen >= 0)
+            {
                 view.Start = Math.Max(0, view.Start - (droppedOlder - view.OlderSeen));
+                // Rendered rows no longer line up with the shifted indices, so a full rebuild
+                // is forced.
+                view.RenderedResets = -1;
+            }
             view.OlderSeen = droppedOlder;
             // A negative Start means no page is chosen yet, so the list opens on the last
             // MessagePage entries.
