@@ -488,7 +488,7 @@ namespace Torlavex.UI
                 ? " · " + when.ToLocalTime().ToString("MMM d, h:mm tt", SiteRules.Numbers) : "";
             var label = (marked ? "✓ " : "") + name + "\n" + sha256[..8] + at;
 
-            var isDefault = sha256 == "dde55bbacc6c24cb43df40e2d97ff5cfc3ecc99420ea0a181cb4e7a43e4c639d";
+            var isDefault = sha256 == ((string)gameplayConfigs?["defaultSha256"] ?? "dde55bbacc6c24cb43df40e2d97ff5cfc3ecc99420ea0a181cb4e7a43e4c639d");
             // Choosing the Default row sends null rather than its sha256.
             var button = Btn(gameplayConfigList, label, () => ChooseGameplayConfig(isDefault ? null : sha256, name),
                 "dev-button", "gameplay-config");
