@@ -378,12 +378,11 @@ namespace Torlavex.UI
         // otherwise remember as the way the words are made).
         static float SheetSize(Label word)
         {
-            // The size is recorded in the label's userData the first time it is read with an
-            // inline value set (keyword Undefined) and nothing recorded yet. After that, the
+            // The size is recorded in the label's userData the first time it is read, before
+            // FitWord has written a size of its own. After that, the
             // recorded float always wins, even once FitWord has lowered the inline size.
             float current = word.resolvedStyle.fontSize;
-            if (word.style.fontSize.keyword == StyleKeyword.Undefined
-                && word.userData is not float)
+            if (word.userData is not float)
                 word.userData = current;
             return word.userData is float recorded ? recorded : current;
         }
