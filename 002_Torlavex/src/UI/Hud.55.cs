@@ -242,16 +242,20 @@ namespace Torlavex.UI
             // No action text means no button, and ShowPhotoWords reads that hidden button as a
             // toast that only reports.
             photoToastAction.style.display = action == null ? DisplayStyle.None : DisplayStyle.Flex;
+            photoToastSerial++;
             if (seconds > 0f)
             {
-                // The text is passed along so the expiry can tell whether this toast is still the
-                // one on screen.
+                // The expiry notes the toast count at its start so it can tell whether this toast
+                // is still the one on screen.
                 StartCoroutine(HideToastAfter(text, seconds));
             }
         }
 
+        private int photoToastSerial;
+
         private IEnumerator HideToastAfter(string text, float seconds)
         {
+            int mine = photoToastSerial;
             // Uses real time, so the wait is the same whatever Time.timeScale is.
             float until = Time.realtimeSinceStartup + seconds;
             while (Time.realtimeSinceStartup < until)
@@ -259,7 +263,7 @@ namespace Torlavex.UI
                 yield return null;
             }
             // Only this toast's own expiry: a newer one owns the label by then.
-            if (photoToast.text == text)
+            if (photoToast.text == text && photoToastSerial == mine)
             {
                 photoToastBox.style.display = DisplayStyle.None;
             }
