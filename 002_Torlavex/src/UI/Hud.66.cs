@@ -486,12 +486,15 @@ namespace Torlavex.UI
                 }).StartingIn(300);
                 // repeat is assigned after the first timer is set, but that timer fires 300 ms
                 // later, so repeat is set before it is used.
-                repeat = () =>
+                Action self = null;
+                repeat = self = () =>
                 {
-                    if (button.panel?.GetCapturingElement(pointerId) != button) return;
+                    // A newer press owns repeat, so this chain ends and only one steps.
+                    if (repeat != self || button.panel?.GetCapturingElement(pointerId) != button) return;
                     repeated = true;
                     Feedback.Raise(Feedback.Kind.SeedBankStep);
                     step(Time.unscaledTime - started >= 1f);
+                    button.schedule.Execute(self).StartingIn((long)Mathf.Max(0f, 0.055f / faster * 1000f));
                 };
             }, TrickleDown.TrickleDown);
             // All of these are registered in the trickle-down phase, so the button sees press,
