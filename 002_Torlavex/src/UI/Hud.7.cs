@@ -502,12 +502,13 @@ namespace Torlavex.UI
                 return;
             }
 
+            // The snapshot may be null; the file name then uses character 0.
             var snap = host.LabSnapshot;
             // The local time stamp has one-second resolution. Character 7 gives a name beginning
             // "character-lab-c07-", followed by the stamp and ".png", in Captures.Folder.
             string stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss");
 
-            string fileName = $"character-lab-c{snap.CharacterNumber:00}-{stamp}.png";
+            string fileName = $"character-lab-c{snap?.CharacterNumber ?? 0:00}-{stamp}.png";
             string filePath = Path.Combine(Captures.Folder, fileName);
 
             // If the capture fails, its reason is shown in a five-second toast and no feedback
