@@ -384,7 +384,7 @@ namespace Torlavex.UI
             box.RegisterCallback<PointerUpEvent>(e => ThenNowRelease(view, e.pointerId, e.position));
             box.RegisterCallback<PointerCancelEvent>(e => ThenNowRelease(view, e.pointerId, e.position));
             // The continuation passed in by the caller, such as the step after a win, runs last.
-            dialog.OnClose = () => { thenNow = null; EndThenNowWithInterface(); after?.Invoke(); };
+            dialog.OnClose = () => { EndThenNowWithInterface(); thenNow = null; after?.Invoke(); };
             thenNow = view;
             PlaceThenNow(view);
             OpenDialog(dialog, scope);
@@ -453,7 +453,7 @@ namespace Torlavex.UI
             // picture.
             if (!view.Moved && (at - view.PressAt).magnitude < 8f) return;
             view.Moved = view.Dragged = true;
-            var r = view.Frame.layout;
+            var r = view.Frame.worldBound;
             // The split is the pointer's x across the frame. For example, a frame at x 100 with
             // width 400 and a pointer at 300 gives 0.5.
             if (r.width > 0f) SetThenNowSplit(view, Mathf.Clamp01((at.x - r.x) / r.width));
