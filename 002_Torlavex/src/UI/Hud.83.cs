@@ -124,7 +124,7 @@ namespace Torlavex.UI
                 row.name = "trend-" + id;
                 row.tooltip = id switch
                 {
-                    "soil" => "Soil quality: all land hexes' quality added up, 1 to 4 each, 0 below 1 · open graph",
+                    "soilQuality" => "Soil quality: all land hexes' quality added up, 1 to 4 each, 0 below 1 · open graph",
                     "weedPressure" => "Weed pressure: invasive seeds in every hex's soil · lower is better · open graph",
                     _ => Tips.TrendGraph(label),
                 };
