@@ -779,9 +779,8 @@ namespace Torlavex.UI
                     painter.BeginPath();
                     painter.MoveTo(center + new Vector2(-length, -row));
                     painter.LineTo(center + new Vector2(length, -row));
-                    painter.LineTo(center + new Vector2(-length, row));
+                    painter.MoveTo(center + new Vector2(-length, row));
                     painter.LineTo(center + new Vector2(length, row));
-                    painter.ClosePath();
                     painter.Stroke();
                     return;
                 }
