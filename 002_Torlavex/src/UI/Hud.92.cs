@@ -132,12 +132,12 @@ namespace Torlavex.UI
                 plantsNamed = plantCount;
                 // Polls every 250 ms and acts at most once: when the count was negative at build
                 // time and has since turned positive.
-                root.schedule.Execute(() => {
+                row.schedule.Execute(() => {
                     if (plantsNamed >= 0 || plantCount <= 0)
                         return;
                     plantsNamed = plantCount;
                     refresh();
-                }).Every(250);
+                }).Every(250).Until(() => plantsNamed >= 0);
                 // Registered on the container rather than the row, so leaving the whole area
                 // restores the chosen colour's name and preview.
                 into.RegisterCallback<PointerLeaveEvent>(e => refresh());
