@@ -27,6 +27,9 @@ namespace Torlavex.UI
         /// <summary>Test door: the touch calendar box, or null before it is built.</summary>
         public VisualElement? TouchCalendarForTest => frCalendar;
 
+        // Pending clear of the touch month hover; replaced on each tap.
+        IVisualElementScheduledItem? touchMonthHoverClear;
+
         /// <summary>World title column, second self-hiding cell. Desktop painter for the
         /// seasons line; the touch rail's path owns its own box.</summary>
         void BuildCalendar(VisualElement chip)
@@ -60,7 +63,9 @@ namespace Torlavex.UI
             // Nothing is shown unless seasons exist and are live.
             if (seasons == null || !seasons.Live) return;
             SetStatusLine("calendar", seasons.MonthHover);
-            frCalendar.schedule.Execute(() => SetStatusLine("calendar", null)).ExecuteLater(4000);
+            touchMonthHoverClear?.Pause();
+            touchMonthHoverClear = frCalendar.schedule.Execute(() => SetStatusLine("calendar", null));
+            touchMonthHoverClear.ExecuteLater(4000);
         }
 
         /// <summary>Dock painter: each branch re-applies only on change.</summary>
