@@ -33,6 +33,7 @@ namespace Torlavex.UI
             fr5DecorBlocks.Clear();
             fr5DecorTileCounts.Clear();
             fr5DecorTileOf.Clear();
+            fr5DecorLitTab = null;
             foreach (var group in DecorGroupsListed())
             {
                 // The click scrolls to this tab's own group, because each pass of the foreach
