@@ -93,8 +93,15 @@ namespace Torlavex.UI {
             var scrollKey = $"{skBranch}|{skSelected}|{layout.Width:0}x{layout.Height:0}|{grid.AreaWidth:0}";
             // Bring the selected tile into view when the view changes, or when the tree still sits where it was last brought.
             if ((scrollKey != skScrolledFor || skScrolledTo is { } at && (skTreeScroll.scrollOffset - at).sqrMagnitude < 0.25f)
-                && skSelected != null && skTiles.TryGetValue(skSelected, out var selected) && selected.parent == skCanvas)
-                selected.RegisterCallback<GeometryChangedEvent>(_ => this.ScrollSkillIntoView(selected), TrickleDown.NoTrickleDown);
+                && skSelected != null && skTiles.TryGetValue(skSelected, out var selected) && selected.parent == skCanvas) {
+                EventCallback<GeometryChangedEvent> onGeometry = null;
+                onGeometry = _ => {
+                    if (!this.ScrollSkillIntoView(selected)) return;
+                    skScrolledFor = scrollKey;
+                    selected.UnregisterCallback(onGeometry, TrickleDown.NoTrickleDown);
+                };
+                selected.RegisterCallback(onGeometry, TrickleDown.NoTrickleDown);
+            }
         }
 
         /// <summary>
