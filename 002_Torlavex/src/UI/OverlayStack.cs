@@ -115,8 +115,8 @@ namespace Torlavex.UI
 
             /// <summary>
             /// The drawn height learnt for each form, with the drawn width it was measured at.
-            /// These stay NaN until measured, and HeightOf ignores them once the width has moved by
-            /// more than a point plus a pixel.
+            /// These stay NaN until measured, and HeightOf uses them only as a last resort once the
+            /// width has moved by more than a point plus a pixel.
             /// </summary>
             internal float FullHeight = float.NaN, ShortHeight = float.NaN, FullWidth = float.NaN, ShortWidth = float.NaN;
             /// <summary>
@@ -605,13 +605,15 @@ namespace Torlavex.UI
             bool Fresh(float measured) => !float.IsNaN(measured) && Mathf.Abs(measured - width) <= 1f + pixel;
             var full = !float.IsNaN(entry.FullHeight) && Fresh(entry.FullWidth) ? entry.FullHeight : float.NaN;
             var shortHeight = !float.IsNaN(entry.ShortHeight) && Fresh(entry.ShortWidth) ? entry.ShortHeight : float.NaN;
-            // Full form: the full height, else the short one, else 0. An unmeasured entry is
-            // placed with no height until it is laid out.
+            // Full form: the full height, else the short one, else the full height learnt at
+            // another width, else 0. An unmeasured entry is placed with no height until it is laid
+            // out.
             if (!collapsed)
-                return !float.IsNaN(full) ? full : float.IsNaN(shortHeight) ? 0f : shortHeight;
-            // A collapsed entry without a fresh short height takes its full height capped at 32,
-            // or 0 when neither height is known.
-            return !float.IsNaN(shortHeight) ? shortHeight : Mathf.Min(float.IsNaN(full) ? 0f : full, 32f);
+                return !float.IsNaN(full) ? full : !float.IsNaN(shortHeight) ? shortHeight : float.IsNaN(entry.FullHeight) ? 0f : entry.FullHeight;
+            // A collapsed entry without a fresh short height takes the short height learnt at
+            // another width, else its full height capped at 32, or 0 when no height is known.
+            return !float.IsNaN(shortHeight) ? shortHeight : !float.IsNaN(entry.ShortHeight) ? entry.ShortHeight
+                : Mathf.Min(!float.IsNaN(full) ? full : float.IsNaN(entry.FullHeight) ? 0f : entry.FullHeight, 32f);
         }
 
         /// <summary>
