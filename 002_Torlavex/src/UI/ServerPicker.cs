@@ -381,7 +381,7 @@ namespace Torlavex.UI
             else if (ServerSetting.IsLocal(setting.Server) && OffersThisComputer) Select(Choice.ThisComputer);
             else
             {
-                address.value = setting.Server;
+                address.SetValueWithoutNotify(setting.Server);
                 Select(Choice.Lan);
             }
         }
@@ -426,7 +426,7 @@ namespace Torlavex.UI
         }
 
         /// Sets the address box without marking the visitor as having typed.
-        public void SetAddress(string text) => address.value = text;
+        public void SetAddress(string text) => address.SetValueWithoutNotify(text);
 
         void PasteFromClipboard()
         {
@@ -445,7 +445,7 @@ namespace Torlavex.UI
                 // A bad code is shown with at most 120 characters of the pasted text and an
                 // ellipsis, so a long paste does not flood the error box.
                 if (setting == null) ShowError("That is not a server code", problem, text.Length > 120 ? text.Substring(0, 120) + "…" : text);
-                else Prefill(setting);
+                else { Touched = true; Prefill(setting); }
                 return;
             }
 
@@ -459,7 +459,7 @@ namespace Torlavex.UI
         {
             // A check already in progress makes further presses do nothing, and the button is also
             // disabled while the check runs.
-            if (checking != null) return;
+            if (checking != null || Finished) return;
             Touched = true;
             HideError();
 
