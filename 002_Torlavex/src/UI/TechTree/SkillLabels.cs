@@ -2,7 +2,7 @@
  * Gives each tuning constant a player-facing name and renders its raw integer in a unit read off
  * the constant's name. Switches read Yes or No, milliseconds become seconds, minutes or hours,
  * tenths become wood, fertilizer or green waste, basis points become percent, and sixteenths
- * become a multiplier. SkillRules passes every before and after value through Label and Format
+ * and the rain scale become a multiplier. SkillRules passes every before and after value through Label and Format
  * when it builds rows.
  */
 using System;
@@ -107,6 +107,9 @@ namespace Torlavex.UI.TechTree
                     return (v / 60_000.0).ToString("0.#", inv) + " min";
                 return (v / 1000.0).ToString("#,0.##", inv) + " s";
             }
+            // The rain scale is a multiplier stored in tenths: 15 gives ×1.5.
+            if (c == "rain.scaleTenths")
+                return "×" + (v / 10.0).ToString("0.#", inv);
             // Tenths constants and fence wood amounts are both stored in tenths, so 25 reads as
             // 2.5.
             if (c.EndsWith("Tenths", StringComparison.Ordinal)
