@@ -110,7 +110,7 @@ namespace Torlavex.UI.TechTree
             // Only constants whose object has a scalar base are kept; the others are skipped.
             if (doc["constants"] is JObject constants)
                 foreach (KeyValuePair<string, JToken> c in constants)
-                    if (c.Value?["base"] is JValue bv)
+                    if (c.Value is JObject co && co["base"] is JValue bv)
                         d.Bases[c.Key] = (long)bv;
 
             // A skill-tree file holds its tables under `tables`; a gameplay config (the progression
