@@ -1029,10 +1029,10 @@ namespace Torlavex.Vegetation
                 ? Vector2.Dot(toMiddle - new Vector2(origin.x, origin.z), along) / along.sqrMagnitude
                 : (Top * 0.5f - origin.y) / direction.y;
             float span = 3f;                                      // walked either side of that point
-            float from = Mathf.Max(0f, over - span);
+            float from = Mathf.Clamp(over - span, 0f, length);
             // Walks 6 parameter units centred there, cut to the beam's start and length; with a
             // unit direction the 161 samples lie 3.75 cm apart.
-            float to   = Mathf.Min(length, over + span);
+            float to   = Mathf.Clamp(over + span, 0f, length);
             const int Through = 160;
             for (int i = 0; i <= Through; i++)
             {
