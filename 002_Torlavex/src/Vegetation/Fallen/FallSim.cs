@@ -224,7 +224,7 @@ namespace Torlavex.Vegetation.Fallen
             // The axial moment is raised to at least a quarter of the transverse one. Example: m
             // 10, r 0.1, L 2 gives ia 0.05 and ib ≈ 3.358, so ia becomes ≈ 0.84.
             ia = F.Max(ia, ib / 4);
-            b.invI = new FV3(F.One / ib, F.One / ia, F.One / ib);
+            b.invI = m.raw > 0 ? new FV3(F.One / ib, F.One / ia, F.One / ib) : FV3.Zero;
         }
 
         /// <summary>One frame: gravity, drag, verlet, then constraint passes,
@@ -498,6 +498,7 @@ namespace Torlavex.Vegetation.Fallen
             {
                 jt.broken = true;
                 jt.breakFrame = frame;
+                broken++;
             }
         }
 
