@@ -140,7 +140,7 @@ namespace Torlavex.Vegetation.Fallen
                 if (sim.frame % BendCheckFrames == 0) sim.Lost();
                 // A caught fall stops RestAfterFrames after its strike frame, whether or not it
                 // has come to rest.
-                if (caught && struck >= 0 && f - struck >= RestAfterFrames)
+                if (caught && struck >= 0 && start + f - struck >= RestAfterFrames)
                 {
                     break;
                 }
@@ -208,12 +208,12 @@ namespace Torlavex.Vegetation.Fallen
 
             if (s.strikeBody >= 0)
             {
-                // First strike: records the relative frame and the strike rate, floored at zero.
+                // First strike: records the sim frame and the strike rate, floored at zero.
                 // catchFrames = (1/4 + chordLength/20) * 60; for a 10 m chord that is (0.25 + 0.5)
                 // * 60 = 45 frames. It also cuts the gust off and caps the rise.
                 if (struck < 0)
                 {
-                    struck = t;
+                    struck = s.frame;
                     struckRate = F.Max(F.Zero, omega);
                     catchFrames = ((F.Ratio(1, 4) + chordLength * F.Ratio(1, SettleAfterFrames))
                         * 60).FloorToInt();
@@ -221,7 +221,7 @@ namespace Torlavex.Vegetation.Fallen
                     s.riseCap = RiseCap;
                 }
 
-                var since = t - struck;
+                var since = s.frame - struck;
                 // altitude is how far the chord's vertical share stands above DownShare. The floor
                 // is the larger of sqrt(Brake * altitude * 12/5) = sqrt(6 * altitude), for example
                 // sqrt(6 * 0.25) ≈ 1.22 at a share of 0.5, and the strike rate ramping linearly to
@@ -431,7 +431,7 @@ namespace Torlavex.Vegetation.Fallen
 
         private bool driving = true;
         /// <summary>
-        /// Relative frame of the first strike, or -1 before one.
+        /// Sim frame of the first strike, or -1 before one.
         /// </summary>
         private int struck = -1;
 
