@@ -142,16 +142,16 @@ namespace Torlavex.World
             if (project == null) return site;
             // A tutorial may come from the map or from the project, never both; this check runs
             // before anything is overwritten.
-            if (site.tutorial != null)
+            if (site.tutorial != null && project.tutorial != null)
                 throw new InvalidDataException($"Project {projectId} adds a tutorial to the map {project.map}, which has one already.");
             // Skipped when the project records no hash, so older project exports load without this
             // check.
             if (!string.IsNullOrEmpty(project.mapSiteDataSha256) && project.mapSiteDataSha256 != site.siteDataSha256)
                 throw new InvalidDataException($"The export of project {projectId} came from other map data than the export of {project.map}. Re-run unity/tools/site-exports.sh.");
-            // The overlay assigns the project's tutorial even when it is null, and replaces the
+            // The overlay keeps the map's tutorial when the project has none, and replaces the
             // map's name only with a non-empty project name.
             site.Project = project;
-            site.tutorial = project.tutorial;
+            site.tutorial = project.tutorial ?? site.tutorial;
             if (!string.IsNullOrEmpty(project.name)) site.name = project.name;
             return site;
         }
