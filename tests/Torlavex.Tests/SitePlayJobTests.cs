@@ -415,4 +415,25 @@ namespace Torlavex.Tests
             Assert.Single(ups.Distinct());
         }
     }
+
+    // The shade view of the selected and hovered trees (SelectionOverlay.UpdateShadeView): with every slot taken, a
+    // new crown listed first takes a slot no longer wanted, and the crowns still wanted keep their fade.
+    [Collection(Game.InProcess)]
+    public sealed class ShadeViewTests
+    {
+        [Fact]
+        public void A_crown_still_wanted_keeps_its_fade_when_a_new_crown_joins_a_full_shade_view()
+        {
+            var shade = new Torlavex.Vegetation.ShadeView();
+            var crowns = Enumerable.Range(0, Torlavex.Vegetation.ShadeView.MaxTargets)
+                .Select(i => new Torlavex.Vegetation.ShadeView.Target("tree-" + i, Vector3.zero, 2f, 1f, 1f)).ToList();
+            shade.SetWanted(crowns);
+            shade.Settle();
+            float full = shade.FadeOf("tree-0");
+            Assert.True(full > 0f);
+            var kept = crowns.Take(crowns.Count - 1).ToList();
+            shade.SetWanted(kept.Prepend(new Torlavex.Vegetation.ShadeView.Target("new", Vector3.zero, 2f, 1f, 1f)).ToList());
+            Assert.All(kept, crown => Assert.Equal(full, shade.FadeOf(crown.Key)));
+        }
+    }
 }
