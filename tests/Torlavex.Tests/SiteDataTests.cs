@@ -112,5 +112,26 @@ namespace Torlavex.Tests
             Assert.True(Torlavex.Live.SiteAnimals.Blocked(site, middle + rail) && Torlavex.Live.SiteAnimals.Blocked(site, middle - rail));
             Assert.False(Torlavex.Live.SiteAnimals.Blocked(site, middle));
         }
+
+        // A walker on a footbridge whose banks stand at different heights stands on the sloped deck
+        // at the deck's own height there (WalkSurfaces, what the site's walkers stand on).
+        [Fact]
+        public void A_sloped_footbridge_deck_is_walked_at_its_own_height()
+        {
+            var bridge = SiteGardenFeatures.LoadFootbridges("pacific-flight")[0];
+            float Ground(float x, float z) => 0.2f * x + 0.1f * z;
+            var walk = WalkSurfaces.Build(null, new[] { bridge }, Ground);
+            var (from, to, _) = SiteGardenFeatures.DeckTop(bridge, Ground);
+            Assert.NotEqual(from.y, to.y);
+            foreach (var share in new[] { 0.25f, 0.5f, 0.75f })
+            {
+                var at = UnityEngine.Vector3.Lerp(from, to, share);
+                float x = UnityEngine.Mathf.RoundToInt(at.x / WalkSurfaces.Cell) * WalkSurfaces.Cell;
+                float z = UnityEngine.Mathf.RoundToInt(at.z / WalkSurfaces.Cell) * WalkSurfaces.Cell;
+                float along = ((x - from.x) * (to.x - from.x) + (z - from.z) * (to.z - from.z))
+                    / ((to.x - from.x) * (to.x - from.x) + (to.z - from.z) * (to.z - from.z));
+                Assert.Equal(UnityEngine.Mathf.Lerp(from.y, to.y, along), walk.Top(x, z).Value, 2);
+            }
+        }
     }
 }
