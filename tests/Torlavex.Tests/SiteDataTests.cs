@@ -133,5 +133,21 @@ namespace Torlavex.Tests
                 Assert.Equal(UnityEngine.Mathf.Lerp(from.y, to.y, along), walk.Top(x, z).Value, 2);
             }
         }
+
+        // A goat whose walk to the next hex has ended stands on that hex, the one CurrentHex names,
+        // not back on the hex it left.
+        [Fact]
+        public void A_goat_whose_walk_has_ended_stands_on_the_hex_it_walked_to()
+        {
+            var site = SiteData.LoadProject("pacific-flight");
+            var from = site.CellsByIndex[site.startCell];
+            var to = site.CellsByIndex[from.neighbors[0]];
+            var goat = new JObject { ["currentIndex"] = from.index, ["nextIndex"] = to.index, ["departedAt"] = 0, ["arrivesAt"] = 1000 };
+            var at = Torlavex.Live.GoatMotion.Position(goat, Torlavex.Live.GoatMotion.SampleAt(goat, 2000), site.CellsByIndex).Value;
+            Assert.Equal(to.index, Torlavex.Live.GoatMotion.CurrentHex(goat, 2000));
+            Assert.Equal(to.x, at.X, 3);
+            Assert.Equal(to.z, at.Z, 3);
+            Assert.Equal((0d, 0d), (at.HeadingZ, at.HeadingX));
+        }
     }
 }
