@@ -33,5 +33,33 @@ namespace Torlavex.Tests
             }
             finally { EngineLoop.Reset(); }
         }
+
+        // The render size hands the pipeline back its own scale once the thermal and visit limits
+        // lift, even after their product fell below the pipeline's 10 % floor.
+        [Fact]
+        public void The_render_scale_recovers_when_the_thermal_and_visit_limits_lift()
+        {
+            var before = QualitySettings.renderPipeline;
+            var pipeline = new UnityEngine.Rendering.Universal.UniversalRenderPipelineAsset();
+            QualitySettings.renderPipeline = pipeline;
+            try
+            {
+                RenderSizeSetting.PipelineReset();
+                RenderSizeSetting.Apply();
+                float own = pipeline.renderScale;
+                RenderSizeSetting.SetThermalScale(0.25f);
+                RenderSizeSetting.SetVisitScale(0.25f);
+                RenderSizeSetting.SetThermalScale(1f);
+                RenderSizeSetting.SetVisitScale(1f);
+                Assert.Equal(own, pipeline.renderScale, 3);
+            }
+            finally
+            {
+                RenderSizeSetting.SetThermalScale(1f);
+                RenderSizeSetting.SetVisitScale(1f);
+                RenderSizeSetting.PipelineReset();
+                QualitySettings.renderPipeline = before;
+            }
+        }
     }
 }
