@@ -100,6 +100,24 @@ namespace Torlavex.Tests
         }
 
         [Fact]
+        public void A_resume_answered_without_its_range_starts_the_download_again()
+        {
+            var catalog = PackAssets.Catalog;
+            var bundle = catalog.bundles["species-pili"];
+            string destination = Path.Combine(Path.GetTempPath(), "torlavex-pack-" + Guid.NewGuid().ToString("N"), bundle.sha256 + ".bundle");
+            var cut = new CutOnce(40, dropRange: true);
+            using var fetcher = new PackFetcher(cut) { GiveUpWithoutProgress = TimeSpan.FromSeconds(20), RetryDelay = TimeSpan.FromMilliseconds(10) };
+            var request = new PackFetcher.Request { Label = "Species: pili", RelativeUrl = catalog.BundleUrl(bundle), Sha256 = bundle.sha256, Bytes = bundle.bytes, Destination = destination };
+            var fetched = fetcher.FetchAsync(request, Hosts());
+            Until(() => fetched.IsCompleted);
+            Assert.Null(fetched.Exception);
+            // The 206 named no range, so its bytes were not written; the next asked for the whole file.
+            Assert.Equal(new[] { "", "bytes=40-", "" }, cut.Ranges);
+            Assert.Equal(bundle.sha256, PackFetcher.Sha256Of(destination));
+            Directory.Delete(Path.GetDirectoryName(destination), true);
+        }
+
+        [Fact]
         public void A_pack_the_host_answers_404_for_brings_the_travels_retry_problem_after_the_site_opened()
         {
             // The shipped catalog with one more species, whose bundle the host does not have.
@@ -159,10 +177,11 @@ namespace Torlavex.Tests
         sealed class CutOnce : DelegatingHandler
         {
             readonly int keep;
+            readonly bool dropRange;
             public readonly List<string> Ranges = new List<string>();
             public readonly List<int> Statuses = new List<int>();
 
-            public CutOnce(int keep) : base(new HttpClientHandler()) => this.keep = keep;
+            public CutOnce(int keep, bool dropRange = false) : base(new HttpClientHandler()) => (this.keep, this.dropRange) = (keep, dropRange);
 
             protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
             {
@@ -171,6 +190,9 @@ namespace Torlavex.Tests
                 Statuses.Add((int)response.StatusCode);
                 if (Ranges.Count == 1)
                     response.Content = new ByteArrayContent((await response.Content.ReadAsByteArrayAsync(cancel)).Take(keep).ToArray());
+                // A host that answers a resume with 206 but names no range.
+                else if (dropRange && (int)response.StatusCode == 206)
+                    response.Content.Headers.ContentRange = null;
                 return response;
             }
         }
