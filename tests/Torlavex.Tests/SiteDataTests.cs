@@ -42,6 +42,20 @@ namespace Torlavex.Tests
             }
         }
 
+        // A fence edit that swaps one segment for another (Materials.Settle, as Prediction.Apply
+        // calls it) pays for the new segment and refunds the old one.
+        [Fact]
+        public void A_fence_segment_swapped_for_another_costs_its_wood()
+        {
+            var world = new JObject { ["fencePosts"] = new JArray("a", "b", "c"), ["fenceSegments"] = new JArray("a|b") };
+            Materials.Change(world, "wood", 100, 1000);
+            var before = Materials.Before(world);
+            world["fenceSegments"] = new JArray("b|c");
+            var values = new System.Collections.Generic.Dictionary<string, long> { ["fence.buildWood"] = 30, ["fence.refundWood"] = 20, ["fence.brokenRefundWood"] = 0, ["wood.capTenths"] = 1000 };
+            Materials.Settle(world, before, values, false, 0);
+            Assert.Equal(90, Materials.Amount(world, "wood"));
+        }
+
         // The site is several rings wider than the 19 cells, its camera frames the cells and their
         // trees from past 100 m, its ground rises and falls, and its soils run from rock to restored.
         [Theory]
