@@ -111,6 +111,27 @@ namespace Torlavex.Tests
             Assert.Contains(catalog.Species, s => s.Status() == "naturalized");
         }
 
+        // Razing writes the hex's soil bank first (SoilBank.Record, as Prediction's raze does), so
+        // the seeds a tree had rained into the soil stay there once the tree is gone.
+        [Fact]
+        public void Razing_a_seeding_tree_keeps_the_soil_bank_it_built()
+        {
+            var site = SiteData.LoadProject("pacific-flight");
+            var catalog = new SpeciesCatalog(site);
+            long halfLife = SoilBank.HalfLifeMs(catalog.Get("acacia-koa"));
+            var hex = new JObject
+            {
+                ["plants"] = new JObject { ["trees"] = new JArray(new JObject { ["species"] = "acacia-koa", ["growth"] = 5 }), ["groundCovers"] = new JArray() },
+                ["soilBank"] = new JObject { ["acacia-koa"] = new JObject { ["milliSeeds"] = 10, ["at"] = 0 } },
+            };
+            var world = new JObject { ["siteId"] = "pacific-flight", ["cells"] = new JObject { [site.startCell] = hex } };
+            long before = SoilBank.BankMilli(world, site, catalog, site.startCell, "acacia-koa", halfLife);
+            Assert.True(before > 20, before.ToString());
+            SoilBank.Record(world, site, catalog, site.startCell, halfLife);
+            hex["plants"]["trees"] = new JArray();
+            Assert.Equal(before, SoilBank.BankMilli(world, site, catalog, site.startCell, "acacia-koa", halfLife));
+        }
+
         // The site overrides hold a footbridge and the field goats' paddock; the site's
         // footbridge-rail obstacles keep a goat off the bridge's two rails, not off its deck.
         [Fact]
