@@ -30,10 +30,10 @@ static class Actions
     static readonly Dictionary<string, Handler> handlers = new(StringComparer.Ordinal)
     {
         ["job.start"] = Jobs.Apply, ["job.cancel"] = Jobs.Apply, ["job.add"] = Jobs.Apply, ["job.release"] = Jobs.Apply, ["jobs.pace"] = Jobs.Apply,
-        // The Fertilize verb on a selection (Play/SiteController.21.cs:451): Prediction's fertilize on that cell.
+        // The Fertilize verb on a selection (Play/SiteController.VerbPlan.cs:451): Prediction's fertilize on that cell.
         ["placeFertilizer"] = (world, action, context, now) =>
             Prediction.Apply(world, new JObject { ["type"] = "fertilize", ["cell"] = action["hexIndex"] }, context).Reason,
-        // Housekeeping with nothing read back (Play/SiteController.2.cs:578-600, Live/WorldView.8.cs:42-55).
+        // Housekeeping with nothing read back (Play/SiteController.Routing.cs:578-600, Live/WorldView.GoatReport.cs:42-55).
         ["presence"] = (world, action, context, now) => null,
         ["rest"] = (world, action, context, now) => null,
         ["goat.report"] = (world, action, context, now) => null,
@@ -47,9 +47,9 @@ static class Actions
             : Slot(world, action) is JObject slot ? Set(slot, "species", (string)action["species"]) : "invalid-action",
         ["seed.pouch.clear"] = (world, action, context, now) =>
             Slot(world, action) is JObject slot ? Set(slot, "species", JValue.CreateNull()) : "invalid-action",
-        // seedBank.acknowledgedEventId (Play/SiteController.2.cs:86-95).
+        // seedBank.acknowledgedEventId (Play/SiteController.Routing.cs:86-95).
         ["seed.events.ack"] = (world, action, context, now) => Set(Bank(world), "acknowledgedEventId", action["throughEventId"]),
-        // Five more slots, slot-6..slot-10, or back to five (UI/Hud.25.cs:195-208, read UI/Hud.26.cs:131-133).
+        // Five more slots, slot-6..slot-10, or back to five (UI/Hud.DevPanel.cs:195-208, read UI/Hud.SoundsPanel.cs:131-133).
         ["debug.pouch.upgrade"] = (world, action, context, now) =>
         {
             var pouch = Pouch(world);
@@ -62,7 +62,7 @@ static class Actions
             while (pouch.Count > 5) pouch.RemoveAt(pouch.Count - 1);
             return null;
         },
-        // Five dry seeds into the slot ("Adding 5 … seeds", UI/Hud.25.cs:243-251; read SiteRules.SeedCount).
+        // Five dry seeds into the slot ("Adding 5 … seeds", UI/Hud.DevPanel.cs:243-251; read SiteRules.SeedCount).
         ["debug.seeds.add"] = (world, action, context, now) =>
         {
             if (Slot(world, action) is not JObject slot || context.Catalog.Get((string)action["species"]) == null) return "invalid-action";
@@ -70,7 +70,7 @@ static class Actions
             slot["dry"] = ((long?)slot["dry"] ?? 0) + 5;
             return null;
         },
-        // {species, amount} dry seeds carried (UI/Hud.45.cs:254-257).
+        // {species, amount} dry seeds carried (UI/Hud.PouchListRows.cs:254-257).
         ["debug.seed"] = (world, action, context, now) =>
         {
             string species = (string)action["species"];
@@ -82,7 +82,7 @@ static class Actions
             return null;
         },
 
-        // Dogs: world.dogs[{id, breed, name, sex}]; dogs.dismiss names its dog {dog} (Play/ISiteHost.cs:117) (UI/Hud.37.cs:79, :89; 001 Live/AdoptedDogs.cs:238-);
+        // Dogs: world.dogs[{id, breed, name, sex}]; dogs.dismiss names its dog {dog} (Play/ISiteHost.cs:117) (UI/Hud.Dogs.cs:79, :89; 001 Live/AdoptedDogs.cs:238-);
         // names and breeds by the client's DogAdoption (UI/DogAdoption.cs).
         ["dogs.adopt"] = (world, action, context, now) =>
         {
@@ -97,7 +97,7 @@ static class Actions
             if (data.MaxDogs > 0 && dogs.Count >= DogAdoption.Cap(data)) return "dogs-full";
             long next = (long?)world["nextDogId"] ?? 1;
             world["nextDogId"] = next + 1;
-            // The game never chooses a dog's sex (read by Hud.35.cs:218 and DogWords): the client's own id hash picks it.
+            // The game never chooses a dog's sex (read by Hud.DogRelease.cs:218 and DogWords): the client's own id hash picks it.
             string sex = Torlavex.Live.GoatMotion.IdHash("dog-" + next) % 2 == 0 ? "female" : "male";
             dogs.Add(new JObject { ["id"] = "dog-" + next, ["breed"] = breed, ["name"] = name, ["sex"] = sex, ["adoptedAt"] = now,
                 ["currentIndex"] = DogHome(context.Site), ["nextIndex"] = null });
@@ -140,7 +140,7 @@ static class Actions
             json["configBase64"] = Convert.ToBase64String(GameplayConfig.ConfigBytesOf(sha));
             return Bump(json, "configSha256", sha);
         },
-        // Xp 0, nothing owned, no dev tree; config and god kept (UI/Hud.30.cs:138-140, :153-154).
+        // Xp 0, nothing owned, no dev tree; config and god kept (UI/Hud.GameplayPanel.cs:138-140, :153-154).
         ["progression.reset"] = (world, action, context, now) =>
         {
             var json = Progress(world);
@@ -180,15 +180,15 @@ static class Actions
             foreach (var plant in Plants(world, only)) plant["growth"] = Math.Min(5, ((int?)plant["growth"] ?? 1) + 1);
             return null;
         },
-        // world.growthFrozen / world.animalsFrozen objects (UI/Hud.50.cs:190, UI/Hud.26.cs:657).
+        // world.growthFrozen / world.animalsFrozen objects (UI/Hud.ProgressRings.cs:190, UI/Hud.SoundsPanel.cs:657).
         ["debug.growth.freeze"] = (world, action, context, now) => Flag(world, "growthFrozen", (bool?)action["frozen"], new JObject { ["since"] = now }),
         ["debug.animals.freeze"] = (world, action, context, now) => Flag(world, "animalsFrozen", (bool?)action["frozen"], new JObject { ["since"] = now }),
-        // world.drought (UI/Hud.29.cs:430).
+        // world.drought (UI/Hud.Datafiles.cs:430).
         ["debug.drought"] = (world, action, context, now) => Flag(world, "drought", (bool?)action["on"], true),
         // world.treeDecayRate, 10 or 1 (Play/FallenTrees.cs:218-219).
         ["debug.tree.decayRate"] = (world, action, context, now) =>
             (long?)action["rate"] is long rate && (rate == 1 || rate == 10) ? Set(world, "treeDecayRate", rate) : "invalid-action",
-        // A tree's diedAt and decay as Play/FallenTrees.cs:213-276 reads them (messages UI/Hud.32.cs:476-494).
+        // A tree's diedAt and decay as Play/FallenTrees.cs:213-276 reads them (messages UI/Hud.PlantsPanel.cs:476-494).
         ["debug.tree.kill"] = (world, action, context, now) => Tree(world, action) is JObject plant && plant["diedAt"] == null
             ? Died(plant, now, FallenTrees.WorldDecayRate(world)) : "invalid-action",
         ["debug.tree.fell"] = (world, action, context, now) =>
@@ -211,7 +211,7 @@ static class Actions
             return null;
         },
         // A goat at the first open border entrance, by the client's own rule (Play/Tutorial.cs:247);
-        // goats as UI/Hud.26.cs:598 and the live view read world.goats.
+        // goats as UI/Hud.SoundsPanel.cs:598 and the live view read world.goats.
         ["debug.goat.add"] = (world, action, context, now) =>
         {
             if (!context.Site.goats) return "goats-disabled";
@@ -220,7 +220,7 @@ static class Actions
             goats.Add(new JObject { ["id"] = "goat-" + Next(goats, "goat-"), ["currentIndex"] = entrance.index, ["nextIndex"] = null });
             return null;
         },
-        // {count} cows packed round the site's start cell, for a site with a herd (001 Play/PlayerSelfTest.151.cs:158-165):
+        // {count} cows packed round the site's start cell, for a site with a herd (001 Play/PlayerSelfTest.CornerTurnCows.cs:158-165):
         // one on each point of a 3.5 m lattice nearest the cell's centre, each but the middle one walking 8 m
         // straight out, in the polyline motion the client draws (Live/GoatMotion.cs SampleAt/Position, read by
         // Live/Herd.cs). The client holds no rule for where a herd walks, so this plain walk is the stand-in's own.
@@ -252,7 +252,7 @@ static class Actions
             }
             return null;
         },
-        // {item, amount} flowers into the store, by Decor.AddStock (Play/Decor.3.cs:390; read Decor.Stock).
+        // {item, amount} flowers into the store, by Decor.AddStock (Play/Decor.FlowerLife.cs:390; read Decor.Stock).
         ["debug.flowers"] = (world, action, context, now) =>
         {
             string item = (string)action["item"];
@@ -260,7 +260,7 @@ static class Actions
             Decor.AddStock(world, item, amount);
             return null;
         },
-        // Plants (all, or the player's: establishment.origin "player", Play/Prediction.cs:378) and fences (UI/Hud.26.cs:460-465).
+        // Plants (all, or the player's: establishment.origin "player", Play/Prediction.cs:378) and fences (UI/Hud.SoundsPanel.cs:460-465).
         ["debug.clear.plants"] = (world, action, context, now) =>
         {
             bool all = (string)action["scope"] == "all";
@@ -310,7 +310,7 @@ static class Actions
     public static string DogHome(SiteData site) =>
         site?.cells?.OrderByDescending(cell => cell.x * cell.x + cell.z * cell.z).FirstOrDefault()?.index;
 
-    // The breed tier the player's skills give (UI/Hud.37.cs:54-66): the dogs.breedTier constant
+    // The breed tier the player's skills give (UI/Hud.Dogs.cs:54-66): the dogs.breedTier constant
     // over the progression record's active skills (GameplayConfig.EffectiveValues); null without a record.
     static long? DogTier(JObject world)
     {
@@ -366,9 +366,9 @@ static class Actions
         return null;
     }
 
-    // tutorial.restart (Play/SiteController.2.cs:136-144, 300-329): the tutorial starts over as a new player's world
+    // tutorial.restart (Play/SiteController.Routing.cs:136-144, 300-329): the tutorial starts over as a new player's world
     // (Seed.World) starts it: a fresh training, its yard's cells (no player plants) and its pouch of Aunty's start gift
-    // (001 Play/PlayerSelfTest.71.cs:233-280 CheckFreshStart).
+    // (001 Play/PlayerSelfTest.TutorialRowReset.cs:233-280 CheckFreshStart).
     static string Restart(JObject world, Prediction.Context context, string siteDirectory, long now)
     {
         if (context.Site?.tutorial is not { } tutorial) return "invalid-action";
@@ -381,7 +381,7 @@ static class Actions
         return null;
     }
 
-    // reset {startMap?} (UI/Hud.26.cs:474-535): the world seeded afresh (Seed.World), its progression
+    // reset {startMap?} (UI/Hud.SoundsPanel.cs:474-535): the world seeded afresh (Seed.World), its progression
     // and revision kept; the start map chosen, when one is named.
     static string Reset(JObject world, JObject action, string siteDirectory, long now)
     {

@@ -1,5 +1,5 @@
 // Stand-in of the world's `gameplay` object: the profile the client's rules read
-// (GameplayConfig.God, Learned and WorldValues, Play/GameplayConfig.2.cs:466-492; FenceWear
+// (GameplayConfig.God, Learned and WorldValues, Play/GameplayConfig.RuleFiles.cs:466-492; FenceWear
 // keeps its own wearEpoch beside them) kept in step with the progression record: the record's
 // config, its God Mode and the skills in effect by the client's own Progression.ActiveNodes.
 using Newtonsoft.Json.Linq;

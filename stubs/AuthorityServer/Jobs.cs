@@ -12,7 +12,7 @@ static class Jobs
 {
     // The host ActionJobs plans through: the world being judged is both its picture and its
     // confirmed book; the one send it makes answers with the action's own id (the job id,
-    // Play/SiteController.13.cs:428-430).
+    // Play/SiteController.JobStart.cs:428-430).
     sealed class Host(Prediction.Context context, JObject world, long now, string actionId) : IJobHost
     {
         public SiteData Site => context.Site;

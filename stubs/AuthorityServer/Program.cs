@@ -641,7 +641,7 @@ void Bump(World world)
 }
 
 // The world's own counts, one history sample: the metrics the Graphs and Seed Bank trends ask for
-// (Hud.48, Hud.87), each plant's status as the game's species catalogue gives it.
+// (Hud.GraphTabs, Hud.Tables), each plant's status as the game's species catalogue gives it.
 void Sample(World world)
 {
     var doc = world.Document;
@@ -692,7 +692,7 @@ void Sample(World world)
     values["goats"] = (doc["goats"] as JArray)?.Count(goat => goat["deathAt"] == null) ?? 0;
     values["cows"] = (doc["cows"] as JArray)?.Count ?? 0;
     values["fences"] = (doc["fenceSegments"] as JArray)?.Count ?? 0;
-    // The soil rows (Hud.83): each land hex's soil level by the client's SoilValue, 1 to 4 added up
+    // The soil rows (Hud.Trends): each land hex's soil level by the client's SoilValue, 1 to 4 added up
     // (0 below 1), the count of those hexes, and the invasive seeds in their soil by SoilBank.Read.
     long stepAt = Torlavex.Net.WorldAnchors.StepTime(doc);
     var land = site.cells?.Where(cell => !site.OutsideProject(cell, Tutorial.FieldOpen(site, doc))).ToList() ?? new List<SiteData.Cell>();
@@ -890,10 +890,10 @@ static class Seed
             .OrderBy(entry => entry.isGroundCover).ToList();
         // The pouch holds the site's starter species (SiteData.starterSpeciesIds, which only a server
         // reads) and nothing else is carried: a species new to the pouch holds only the seeds given it
-        // (001 Play/PlayerSelfTest.234.cs:255); the slots left stay empty, so a collect has room for a
+        // (001 Play/PlayerSelfTest.PouchPlanting.cs:255); the slots left stay empty, so a collect has room for a
         // species the pouch does not hold yet (SiteRules.PouchRoom). A site naming none fills the pouch with
         // its first species and carries the rest.
-        // The backyard's pouch holds Aunty's seed gifts instead (001 Play/PlayerSelfTest.71.cs:253-272): each kind of her
+        // The backyard's pouch holds Aunty's seed gifts instead (001 Play/PlayerSelfTest.TutorialRowReset.cs:253-272): each kind of her
         // rounds in order, the start round's with the tutorial's starterSeeds, the later ones empty until given (Actions.Gifts).
         var gifts = site.tutorial?.id == "backyard" ? site.tutorial.seedGifts?.InOrder.SelectMany(kinds => kinds ?? new List<string>()).ToList() : null;
         var starters = (gifts ?? site.starterSpeciesIds ?? species.Select(entry => entry.id).ToList())
@@ -943,7 +943,7 @@ static class Seed
             ["jobs"] = new JArray(),
             ["progression"] = Progression(1),
         };
-        // The backyard's lanai seats, which its rest lesson sits on (001 Play/PlayerSelfTest.44.cs
+        // The backyard's lanai seats, which its rest lesson sits on (001 Play/PlayerSelfTest.RestSeats.cs
         // LanaiSeats): a rocking chair and a bench, placed by the game's own decor rule on the first
         // hex beyond the yard, nearest its start hex (west first), that takes them, facing the start.
         if (site.tutorial?.id == "backyard")
@@ -978,7 +978,7 @@ static class Seed
         if (paddock.Count > 0)
             world["cows"] = new JArray(paddock.Select((cell, n) => new JObject { ["id"] = "cow-" + (n + 1), ["currentIndex"] = cell.index, ["nextIndex"] = null }));
         // Bridge, the patrol dog of dog-breeds.json's tier-0 breed "bridge", is one of Pacific Flight's dogs, female
-        // (001 Play/PlayerSelfTest.172.cs: her row where she lives; .183.cs follows her).
+        // (001 Play/PlayerSelfTest.DogList.cs: her row where she lives; .183.cs follows her).
         if (siteId == BridgeSite)
         {
             ((JArray)world["dogs"]).Add(new JObject { ["id"] = "dog-1", ["breed"] = "bridge", ["name"] = "Bridge", ["sex"] = "female", ["adoptedAt"] = now,

@@ -201,7 +201,7 @@ namespace Torlavex.Tests
             Assert.Equal(((string)null, 1L), CollectAt(planted + Decor.LifeYearMs));
         }
 
-        // Job 51: a gameplay config the authority lacks is refused with the reason the Dev panel words (UI/Hud.30.cs GameplayReason).
+        // Job 51: a gameplay config the authority lacks is refused with the reason the Dev panel words (UI/Hud.GameplayPanel.cs GameplayReason).
         [Fact]
         public void A_gameplay_config_the_authority_lacks_is_refused_as_missing()
         {
@@ -209,7 +209,7 @@ namespace Torlavex.Tests
             Assert.Equal((false, "gameplay-config-missing"), Submit(new JObject { ["type"] = "progression.config", ["sha256"] = new string('0', 64) }));
         }
 
-        // Job 38: the history carries the soil and weed metrics the trend rows ask for (UI/Hud.83.cs TrendIdsFor), over the project's land.
+        // Job 38: the history carries the soil and weed metrics the trend rows ask for (UI/Hud.Trends.cs TrendIdsFor), over the project's land.
         [Fact]
         public void The_project_history_carries_soil_quality_and_weed_pressure()
         {

@@ -267,7 +267,7 @@ namespace Torlavex.Tests
             Assert.Null(Ribbons.Of(session.World, tree));
         }
 
-        // The mission step (Hud.34's card and dialog) as the game's rule reads it off the authority's world.
+        // The mission step (Hud.Tooltips's card and dialog) as the game's rule reads it off the authority's world.
         [Fact]
         public void The_missions_skip_to_the_fence_step_once_a_fence_closes_and_on_to_the_planting_in_it()
         {

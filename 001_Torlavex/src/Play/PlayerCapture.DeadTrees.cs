@@ -542,7 +542,7 @@ namespace Torlavex.Play {
             rowMiddle = new Vector2(
                 trees.Average(x => x.Item2.x),
                 trees.Average(x => x.Item2.z));
-            // The dead-tree closure (PlayerCapture.9) keeps the records and judges the phases.
+            // The dead-tree closure (PlayerCapture.DeadTreeScene) keeps the records and judges the phases.
             var run = new aad
             {
                 scene = new DeadTreeScene

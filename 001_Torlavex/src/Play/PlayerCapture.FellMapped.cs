@@ -67,7 +67,7 @@ namespace Torlavex.Play
             outputDir = Path.Combine(output, "dead-trees");
             Directory.CreateDirectory(Path.Combine(outputDir, "fell-clip"));
             notes = new List<string>();
-            // The fell capture's closure (PlayerCapture.11) shoots, frames and reads the dead records.
+            // The fell capture's closure (PlayerCapture.ScenarioStates) shoots, frames and reads the dead records.
             var scene = new acp { owner = this, camera = camera, controller = controller, view = view, target = target, readback = readback,
                 width = width, height = height, outputDir = outputDir, cameraControl = cameraControl };
 

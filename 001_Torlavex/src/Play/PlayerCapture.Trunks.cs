@@ -956,7 +956,7 @@ namespace Torlavex.Play
         }
 
         /// <summary>
-        /// The map foot's camera scene (PlayerCapture.6's xu) over this capture's fields: ShootMap shoots
+        /// The map foot's camera scene (PlayerCapture.TrunksScene's xu) over this capture's fields: ShootMap shoots
         /// the eight views in two lightings (map-phase[-backlit]-view.png), ShootRoots the roots views.
         /// </summary>
         xu MapScene() => new xu

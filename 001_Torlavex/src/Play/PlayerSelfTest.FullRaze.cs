@@ -25,7 +25,7 @@ namespace Torlavex.Play
         // With the economy on (progression on, God Mode off), raze everything with the filter "all",
         // then restore the raze filter and confirmation setting and check the compost bin is as it was.
 
-        // The raze-full walk itself, with the compost bin off (PlayerSelfTest.96).
+        // The raze-full walk itself, with the compost bin off (PlayerSelfTest.RazeCompostOff).
         private IEnumerator RazeFullLoop(bool touch) =>
             new ajk { test = this, controller = bootstrap.Controller, touch = touch, site = bootstrap.Site }.uqp();
 

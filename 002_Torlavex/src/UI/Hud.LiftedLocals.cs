@@ -1,5 +1,5 @@
 /*
- * The state that the Hud's lifted helpers (Hud.87) take by reference: what their local functions
+ * The state that the Hud's lifted helpers (Hud.Tables) take by reference: what their local functions
  * captured from the method around them.
  */
 using System.Collections.Generic;

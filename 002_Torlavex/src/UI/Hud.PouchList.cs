@@ -1,8 +1,8 @@
 /*
  * The touch layout's floating seed pouch list (frame 5): built once beside the pouch strip, opened
  * for one pouch slot (the target) and closed with a short slide, placed from the strip's resting
- * rects, and narrowed to the widest species name. RefreshPouchList (Hud.45) fills it; the slide
- * frames are AdvanceListSlide and AdvancePouchList (Hud.93).
+ * rects, and narrowed to the widest species name. RefreshPouchList (Hud.PouchListRows) fills it; the slide
+ * frames are AdvanceListSlide and AdvancePouchList (Hud.SmallControls).
  */
 using System;
 using System.Collections;

@@ -1,5 +1,5 @@
 /*
- * The tool card's candidate places and how PlaceToolCard (Hud.19) ranks them: a place is worse the
+ * The tool card's candidate places and how PlaceToolCard (Hud.ToolCardLayout) ranks them: a place is worse the
  * more of the tools' glows it covers, then the more of it spills out of the screen's inner area,
  * then by its rank, and among equals the one nearest the tools wins.
  */

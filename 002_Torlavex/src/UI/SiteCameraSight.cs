@@ -1,6 +1,6 @@
 /*
  * Whether the site camera sees a cell: its centre, on the ground, projects in front of the camera
- * and inside the view. The tutorial guide asks it before framing a patch (Hud.16).
+ * and inside the view. The tutorial guide asks it before framing a patch (Hud.SolderaCamera).
  */
 using Torlavex.Play;
 using Torlavex.World;
