@@ -27,10 +27,10 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// Keeps seed records whose "species" entry casts to a non-null string; pairs with qhu,
+            /// Keeps seed records whose "species" entry casts to a non-null string; pairs with SeedSpecies,
             /// which then reads that same value.
             /// </summary>
-            internal bool qhn(Newtonsoft.Json.Linq.JObject s)
+            internal bool SeedHasSpecies(Newtonsoft.Json.Linq.JObject s)
             {
                 return (string)s["species"] !=  null;
             }
@@ -40,7 +40,7 @@ namespace Torlavex.Play
             /// "See all accessions"; every other element type fails the pattern test before the
             /// text is read.
             /// </summary>
-            internal bool qho(UnityEngine.UIElements.VisualElement e)
+            internal bool IsSeeAllAccessionsButton(UnityEngine.UIElements.VisualElement e)
             {
                 return e as UnityEngine.UIElements.Button is UnityEngine.UIElements.Button button && button.text.Contains("See all accessions");
             }
@@ -49,7 +49,7 @@ namespace Torlavex.Play
             /// Both conditions must hold: the element is the named accessions list, and it does not
             /// carry the "hidden" class. A hidden list with the right name is rejected.
             /// </summary>
-            internal bool qhp(UnityEngine.UIElements.VisualElement e)
+            internal bool IsShownAccessionsList(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "seed-bank-accessions" && !e.ClassListContains("hidden");
             }
@@ -58,38 +58,38 @@ namespace Torlavex.Play
             /// Class tests match on any one class in the element's class list, so an element with
             /// other classes besides "sb-dialog" still matches.
             /// </summary>
-            internal bool qhq(UnityEngine.UIElements.VisualElement e)
+            internal bool IsSeedBankDialog(UnityEngine.UIElements.VisualElement e)
             {
                 return e.ClassListContains("sb-dialog");
             }
 
-            internal bool qhr(UnityEngine.UIElements.VisualElement e)
+            internal bool IsInventoryDialog(UnityEngine.UIElements.VisualElement e)
             {
                 return e.ClassListContains("inventory-dialog");
             }
 
             /// <summary>
-            /// Returns null when the record has no "species" value, which is why qhn or qhv filters
+            /// Returns null when the record has no "species" value, which is why SeedHasSpecies or IsSpeciesNotNull filters
             /// come before or after this selector.
             /// </summary>
-            internal string qhu(Newtonsoft.Json.Linq.JObject s)
+            internal string SeedSpecies(Newtonsoft.Json.Linq.JObject s)
             {
                 return (string)s["species"];
             }
 
             /// <summary>
-            /// Drops null strings from a selected sequence, such as species names from qhu; empty
+            /// Drops null strings from a selected sequence, such as species names from SeedSpecies; empty
             /// strings still pass.
             /// </summary>
-            internal bool qhv(string s)
+            internal bool IsSpeciesNotNull(string s)
             {
                 return s !=  null;
             }
 
             /// <summary>
-            /// Rows are (name, value, warn) triples; this and qid both pick the value text.
+            /// Rows are (name, value, warn) triples; this and ValueOfInfoRow both pick the value text.
             /// </summary>
-            internal string qhw((string name, string value, bool warn) r)
+            internal string InfoRowValue((string name, string value, bool warn) r)
             {
                 return r.value;
             }
@@ -98,7 +98,7 @@ namespace Torlavex.Play
             /// Case-sensitive suffix test on the row's value, so "3 packets, no seeds yet" matches
             /// but "No seeds yet." does not.
             /// </summary>
-            internal bool qhx((string name, string value, bool warn) r)
+            internal bool InfoRowSaysNoSeedsYet((string name, string value, bool warn) r)
             {
                 return r.value.EndsWith("no seeds yet");
             }
@@ -107,7 +107,7 @@ namespace Torlavex.Play
             /// Formats with exactly two decimals and the invariant culture, so 1.5 becomes "1.50"
             /// whatever the machine's locale.
             /// </summary>
-            internal string qhy(double t)
+            internal string FormatTwoDecimalsInvariant(double t)
             {
                 return t.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
             }
@@ -115,7 +115,7 @@ namespace Torlavex.Play
             /// <summary>
             /// Keeps only the rows whose warn flag is set.
             /// </summary>
-            internal bool qia((string name, string value, bool warn) r)
+            internal bool IsWarnInfoRow((string name, string value, bool warn) r)
             {
                 return r.warn;
             }
@@ -124,20 +124,20 @@ namespace Torlavex.Play
             /// True only when the value text has neither a percent sign nor a slash, so "12" passes
             /// while "40%" and "3/5" fail.
             /// </summary>
-            internal bool qib((string name, string value, bool warn) r)
+            internal bool InfoRowHasNoPercentOrSlash((string name, string value, bool warn) r)
             {
                 return !r.value.Contains("%") && !r.value.Contains("/");
             }
 
             /// <summary>
-            /// Selects the cell's index text; qii, qik and qre do the same.
+            /// Selects the cell's index text; CellIndexText, CellIndexString and qre do the same.
             /// </summary>
-            internal string qic(Torlavex.World.SiteData.Cell c)
+            internal string CellIndexKey(Torlavex.World.SiteData.Cell c)
             {
                 return c.index;
             }
 
-            internal string qid((string name, string value, bool warn) r)
+            internal string ValueOfInfoRow((string name, string value, bool warn) r)
             {
                 return r.value;
             }
@@ -146,15 +146,15 @@ namespace Torlavex.Play
             /// Pairs a row with its position in the sequence, so later steps can report where in
             /// the list a row sits.
             /// </summary>
-            internal ((string name, string value, bool warn) r, int i) qie((string name, string value, bool warn) r, int i)
+            internal ((string name, string value, bool warn) r, int i) InfoRowWithIndex((string name, string value, bool warn) r, int i)
             {
                 return (r, i);
             }
 
             /// <summary>
-            /// Keeps jobs whose verb is Fertilise; qil does the same for Plant and qjf for Remove.
+            /// Keeps jobs whose verb is Fertilise; HasPlantVerb does the same for Plant and HasDeleteVerb for Remove.
             /// </summary>
-            internal bool qif(JobHandle h)
+            internal bool HasFertilizeVerb(JobHandle h)
             {
                 return h.Verb == JobVerb.Fertilize;
             }
@@ -162,34 +162,34 @@ namespace Torlavex.Play
             /// <summary>
             /// Squared distance of the cell from the origin in the x-z plane. It skips the square
             /// root but still sorts cells in the same order as true distance; a cell at x 3, z 4
-            /// gives 25. qih, qij and qll have the same body.
+            /// gives 25. CellDistanceSquaredKey, SquaredCellDistance and CellSquaredDistanceFromOrigin have the same body.
             /// </summary>
-            internal float qig(Torlavex.World.SiteData.Cell c)
+            internal float CellDistanceSquared(Torlavex.World.SiteData.Cell c)
             {
                 return c.x * c.x + c.z * c.z;
             }
 
-            internal float qih(Torlavex.World.SiteData.Cell c)
+            internal float CellDistanceSquaredKey(Torlavex.World.SiteData.Cell c)
             {
                 return c.x * c.x + c.z * c.z;
             }
 
-            internal string qii(Torlavex.World.SiteData.Cell c)
+            internal string CellIndexText(Torlavex.World.SiteData.Cell c)
             {
                 return c.index;
             }
 
-            internal float qij(Torlavex.World.SiteData.Cell c)
+            internal float SquaredCellDistance(Torlavex.World.SiteData.Cell c)
             {
                 return c.x * c.x + c.z * c.z;
             }
 
-            internal string qik(Torlavex.World.SiteData.Cell c)
+            internal string CellIndexString(Torlavex.World.SiteData.Cell c)
             {
                 return c.index;
             }
 
-            internal bool qil(JobHandle h)
+            internal bool HasPlantVerb(JobHandle h)
             {
                 return h.Verb == JobVerb.Plant;
             }
@@ -199,7 +199,7 @@ namespace Torlavex.Play
             /// lookup of "deathAt" yields null, as it does when the job itself is null or has no
             /// such key. A missing or inactive object fails before the job is read.
             /// </summary>
-            internal bool qim((string verb, UnityEngine.GameObject mote, Newtonsoft.Json.Linq.JObject job) g)
+            internal bool IsActiveMoteOfLiveJob((string verb, UnityEngine.GameObject mote, Newtonsoft.Json.Linq.JObject job) g)
             {
                 if (g.mote !=  null && g.mote.activeInHierarchy)
                 {
@@ -212,7 +212,7 @@ namespace Torlavex.Play
             /// Both tests must hold: the look belongs to the "Light" group and DecorLooks.Listed
             /// accepts it.
             /// </summary>
-            internal bool qit(Torlavex.Live.DecorLooks.Look look)
+            internal bool IsListedLightLook(Torlavex.Live.DecorLooks.Look look)
             {
                 return look.Group ==  "Light" && Torlavex.Live.DecorLooks.Listed(look);
             }
@@ -221,7 +221,7 @@ namespace Torlavex.Play
             /// Names that belong to the decoration menu: five exact names plus any name starting
             /// with "decor-tab-" or "decor-tile-". Prefix tests are case-sensitive.
             /// </summary>
-            internal bool qiu(string name)
+            internal bool IsDecorMenuName(string name)
             {
                 return name ==  "decor-button" || name ==  "frame-decorations" || name ==  "decor-catalogue" || name ==  "frame-decor-catalogue" || name ==  "menu-decorate" || name.StartsWith("decor-tab-") || name.StartsWith("decor-tile-");
             }
@@ -231,7 +231,7 @@ namespace Torlavex.Play
             /// three classes in brackets. An unnamed element with classes "tile", "big", "lit" and
             /// "x" reads "[tile big lit]"; one with no classes reads "[]".
             /// </summary>
-            internal string qiv(UnityEngine.UIElements.VisualElement element)
+            internal string ElementNameOrClasses(UnityEngine.UIElements.VisualElement element)
             {
                 return string.IsNullOrEmpty(element.name) ? ("[" + string.Join(" ", System.Linq.Enumerable.Take(element.GetClasses(), 3)) + "]") : element.name;
             }
@@ -240,7 +240,7 @@ namespace Torlavex.Play
             /// An element counts only when it is attached to a panel and PlayerSelfTest.Displayed
             /// also accepts it; the panel test is evaluated first.
             /// </summary>
-            internal bool qiw(UnityEngine.UIElements.VisualElement element)
+            internal bool IsOnPanelAndDisplayed(UnityEngine.UIElements.VisualElement element)
             {
                 return element.panel !=  null && PlayerSelfTest.Displayed(element);
             }
@@ -248,7 +248,7 @@ namespace Torlavex.Play
             /// <summary>
             /// Picks labels marked with the "active" class.
             /// </summary>
-            internal bool qiy(UnityEngine.UIElements.Label l)
+            internal bool IsActiveLabel(UnityEngine.UIElements.Label l)
             {
                 return l.ClassListContains("active");
             }
@@ -257,7 +257,7 @@ namespace Torlavex.Play
             /// Collects every Label below the button, at any depth, into a list when called, so
             /// later changes to the tree do not alter the returned list.
             /// </summary>
-            internal System.Collections.Generic.IEnumerable<UnityEngine.UIElements.Label> qiz(UnityEngine.UIElements.Button b)
+            internal System.Collections.Generic.IEnumerable<UnityEngine.UIElements.Label> LabelsInButton(UnityEngine.UIElements.Button b)
             {
                 return b.Query<UnityEngine.UIElements.Label>((string)null, (string)null).ToList();
             }
@@ -270,7 +270,7 @@ namespace Torlavex.Play
             /// measuring 120 in a 119.4-wide box gives 120 &gt; 119.9, so it is flagged without
             /// checking the edges.
             /// </summary>
-            internal bool qja(UnityEngine.UIElements.Label l)
+            internal bool LabelOverflowsButton(UnityEngine.UIElements.Label l)
             {
                 if (!string.IsNullOrEmpty(l.text))
                 {
@@ -290,7 +290,7 @@ namespace Torlavex.Play
                 return false;
             }
 
-            internal string qjb(UnityEngine.UIElements.Label l)
+            internal string LabelText(UnityEngine.UIElements.Label l)
             {
                 return l.text;
             }
@@ -298,7 +298,7 @@ namespace Torlavex.Play
             /// <summary>
             /// Selects the job's Total, such as for summing counts across jobs.
             /// </summary>
-            internal int qjd(JobHandle job)
+            internal int JobTotalCount(JobHandle job)
             {
                 return job.Total;
             }
@@ -307,12 +307,12 @@ namespace Torlavex.Play
             /// Builds a short "verb total" tag, such as "Plant 12", from the enum name and the
             /// count.
             /// </summary>
-            internal string qje(JobHandle j)
+            internal string JobVerbAndTotal(JobHandle j)
             {
                 return string.Format("{0} {1}", j.Verb, (object)j.Total);
             }
 
-            internal bool qjf(JobHandle job)
+            internal bool HasDeleteVerb(JobHandle job)
             {
                 return job.Verb == JobVerb.Delete;
             }
@@ -321,35 +321,35 @@ namespace Torlavex.Play
             /// True when the cell lists at least one infrastructure item; a null list counts the
             /// same as an empty one.
             /// </summary>
-            internal bool qjg(Torlavex.World.SiteData.Cell c)
+            internal bool CellHasInfrastructure(Torlavex.World.SiteData.Cell c)
             {
                 System.Collections.Generic.List<string> infrastructure = c.infrastructure;
                 return infrastructure !=  null && infrastructure.Count > 0;
             }
 
             /// <summary>
-            /// Never returns null: missing text becomes the empty string, so qji can call Contains
+            /// Never returns null: missing text becomes the empty string, so SaysOpenSeedBank can call Contains
             /// without a null check.
             /// </summary>
-            internal string qjh(UnityEngine.UIElements.TextElement t)
+            internal string TextOrEmpty(UnityEngine.UIElements.TextElement t)
             {
                 return t.text ?? "";
             }
 
-            internal bool qji(string t)
+            internal bool SaysOpenSeedBank(string t)
             {
                 return t.Contains("Open seed bank");
             }
 
             /// <summary>
-            /// A strict threshold: 0.01 itself fails and 0.011 passes. qjk is identical.
+            /// A strict threshold: 0.01 itself fails and 0.011 passes. ExceedsOneHundredth is identical.
             /// </summary>
-            internal bool qjj(float s)
+            internal bool IsAboveOneHundredth(float s)
             {
                 return s > 0.01f;
             }
 
-            internal bool qjk(float s)
+            internal bool ExceedsOneHundredth(float s)
             {
                 return s > 0.01f;
             }
@@ -357,12 +357,12 @@ namespace Torlavex.Play
             /// <summary>
             /// Selects the arc value from a (arc, sun, eye, time) sample.
             /// </summary>
-            internal float qjl((float arc, UnityEngine.Vector2 sun, UnityEngine.Vector3 eye, float time) s)
+            internal float SunSampleArc((float arc, UnityEngine.Vector2 sun, UnityEngine.Vector3 eye, float time) s)
             {
                 return s.arc;
             }
 
-            internal string qjm(float s)
+            internal string FormatNoDecimals(float s)
             {
                 return PlayerSelfTest.Num(s, "0");
             }
@@ -371,7 +371,7 @@ namespace Torlavex.Play
             /// Scales the arc by 1000 before formatting with no decimals, so small arcs still show
             /// as whole numbers in the log.
             /// </summary>
-            internal string qjn((float arc, UnityEngine.Vector2 sun, UnityEngine.Vector3 eye, float time) s)
+            internal string FormatArcThousandths((float arc, UnityEngine.Vector2 sun, UnityEngine.Vector3 eye, float time) s)
             {
                 return PlayerSelfTest.Num(s.arc * 1000f, "0");
             }
@@ -379,7 +379,7 @@ namespace Torlavex.Play
             /// <summary>
             /// Formats the eye height with one decimal through PlayerSelfTest.Num.
             /// </summary>
-            internal string qjo((float arc, UnityEngine.Vector2 sun, UnityEngine.Vector3 eye, float time) x)
+            internal string FormatEyeHeight((float arc, UnityEngine.Vector2 sun, UnityEngine.Vector3 eye, float time) x)
             {
                 return PlayerSelfTest.Num(x.eye.y, "0.0");
             }
@@ -387,7 +387,7 @@ namespace Torlavex.Play
             /// <summary>
             /// Maps the map point's x and z onto the vector's x and y, dropping height.
             /// </summary>
-            internal UnityEngine.Vector2 qjp(Torlavex.World.SiteData.Point b)
+            internal UnityEngine.Vector2 FlatMapPoint(Torlavex.World.SiteData.Point b)
             {
                 return new UnityEngine.Vector2(b.x, b.z);
             }
@@ -395,12 +395,12 @@ namespace Torlavex.Play
             /// <summary>
             /// Case-sensitive prefix test on a log or status line.
             /// </summary>
-            internal bool qjq(string line)
+            internal bool IsCursorHexLine(string line)
             {
                 return line.StartsWith("cursor hex");
             }
 
-            internal string qkc(string n)
+            internal string NameAsIs(string n)
             {
                 return n;
             }
@@ -408,7 +408,7 @@ namespace Torlavex.Play
             /// <summary>
             /// Picks the test step named "Diagnostics" out of the list of named runners.
             /// </summary>
-            internal bool qkf((string name, System.Func<System.Collections.IEnumerator> run) s)
+            internal bool IsDiagnosticsStep((string name, System.Func<System.Collections.IEnumerator> run) s)
             {
                 return s.name ==  "Diagnostics";
             }
@@ -417,7 +417,7 @@ namespace Torlavex.Play
             /// Collects every Button below the root that carries the "sb-station" class, at any
             /// depth, into a list when called.
             /// </summary>
-            internal System.Collections.Generic.IEnumerable<UnityEngine.UIElements.Button> qkg(UnityEngine.UIElements.VisualElement r)
+            internal System.Collections.Generic.IEnumerable<UnityEngine.UIElements.Button> SeedBankStationButtons(UnityEngine.UIElements.VisualElement r)
             {
                 return r.Query<UnityEngine.UIElements.Button>((string)null, "sb-station").ToList();
             }
@@ -425,31 +425,31 @@ namespace Torlavex.Play
             /// <summary>
             /// Drops null keys; empty strings still pass.
             /// </summary>
-            internal bool qkn(string k)
+            internal bool IsKeyNotNull(string k)
             {
                 return k !=  null;
             }
 
-            internal string qko(UnityEngine.UIElements.TextElement t)
+            internal string TextElementText(UnityEngine.UIElements.TextElement t)
             {
                 return t.text;
             }
 
-            internal string qkp(UnityEngine.UIElements.TextElement t)
+            internal string TextOfElement(UnityEngine.UIElements.TextElement t)
             {
                 return t.text;
             }
 
             /// <summary>
             /// Joins a (type, item) pair as "type=item"; ("terracotta-pot", "fern") gives
-            /// "terracotta-pot=fern". qla has the same body.
+            /// "terracotta-pot=fern". TypeAndItemText has the same body.
             /// </summary>
-            internal string qkz((string type, string item) b)
+            internal string JoinTypeAndItem((string type, string item) b)
             {
                 return b.type + "=" + b.item;
             }
 
-            internal string qla((string type, string item) b)
+            internal string TypeAndItemText((string type, string item) b)
             {
                 return b.type + "=" + b.item;
             }
@@ -458,27 +458,27 @@ namespace Torlavex.Play
             /// True for any character that is not a decimal digit, such as for trimming or
             /// splitting the numeric part of a name.
             /// </summary>
-            internal bool qlg(char c)
+            internal bool IsNotDigit(char c)
             {
                 return !char.IsDigit(c);
             }
 
             /// <summary>
             /// Keeps classes that are not in SweepLitClasses, not "hidden", and not a built-in
-            /// "unity-" class. qli applies the same three tests in a different order, with the same
+            /// "unity-" class. IsOwnStyleClassUnityFirst applies the same three tests in a different order, with the same
             /// result.
             /// </summary>
-            internal bool qlh(string c)
+            internal bool IsOwnStyleClass(string c)
             {
                 return !System.Linq.Enumerable.Contains(PlayerSelfTest.SweepLitClasses, c) && c !=  "hidden" && !c.StartsWith("unity-");
             }
 
-            internal bool qli(string c)
+            internal bool IsOwnStyleClassUnityFirst(string c)
             {
                 return !c.StartsWith("unity-") && c !=  "hidden" && !System.Linq.Enumerable.Contains(PlayerSelfTest.SweepLitClasses, c);
             }
 
-            internal float qll(Torlavex.World.SiteData.Cell c)
+            internal float CellSquaredDistanceFromOrigin(Torlavex.World.SiteData.Cell c)
             {
                 return c.x * c.x + c.z * c.z;
             }
@@ -486,7 +486,7 @@ namespace Torlavex.Play
             /// <summary>
             /// Selects the job's Id.
             /// </summary>
-            internal string qlm(JobHandle job)
+            internal string JobIdOf(JobHandle job)
             {
                 return job.Id;
             }
@@ -494,12 +494,12 @@ namespace Torlavex.Play
             /// <summary>
             /// Identity filter over flags: keeps only true values.
             /// </summary>
-            internal bool qlo(bool d)
+            internal bool IsTrueFlag(bool d)
             {
                 return d;
             }
 
-            internal string qlp((string id, UnityEngine.GameObject mote, Newtonsoft.Json.Linq.JObject job) c)
+            internal string MoteId((string id, UnityEngine.GameObject mote, Newtonsoft.Json.Linq.JObject job) c)
             {
                 return c.id;
             }
@@ -522,7 +522,7 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// Same existence and activity test as qim, without looking at the job.
+            /// Same existence and activity test as IsActiveMoteOfLiveJob, without looking at the job.
             /// </summary>
             internal bool qls((string id, UnityEngine.GameObject mote, Newtonsoft.Json.Linq.JObject job) c)
             {
@@ -1505,7 +1505,7 @@ namespace Torlavex.Play
 
             /// <summary>
             /// Pairs an item id with the fixed "terracotta-pot" type, making the same (type, item)
-            /// shape that qkz formats.
+            /// shape that JoinTypeAndItem formats.
             /// </summary>
             internal (string type, string item) qtn(string id)
             {
