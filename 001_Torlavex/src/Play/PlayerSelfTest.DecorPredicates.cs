@@ -507,16 +507,16 @@ namespace Torlavex.Play
             /// <summary>
             /// Maps each tuple's object to a 2D point through PlayerSelfTest.Flat.
             /// </summary>
-            internal UnityEngine.Vector2 qlq((string id, UnityEngine.GameObject mote, Newtonsoft.Json.Linq.JObject job) c)
+            internal UnityEngine.Vector2 MoteFlatPosition((string id, UnityEngine.GameObject mote, Newtonsoft.Json.Linq.JObject job) c)
             {
                 return PlayerSelfTest.Flat(c.mote.transform.position);
             }
 
             /// <summary>
             /// Accumulator step: adds one point to a running sum, so a fold over the points from
-            /// qlq yields their total.
+            /// MoteFlatPosition yields their total.
             /// </summary>
-            internal UnityEngine.Vector2 qlr(UnityEngine.Vector2 sum, UnityEngine.Vector2 p)
+            internal UnityEngine.Vector2 AddToPointSum(UnityEngine.Vector2 sum, UnityEngine.Vector2 p)
             {
                 return sum + p;
             }
@@ -524,7 +524,7 @@ namespace Torlavex.Play
             /// <summary>
             /// Same existence and activity test as IsActiveMoteOfLiveJob, without looking at the job.
             /// </summary>
-            internal bool qls((string id, UnityEngine.GameObject mote, Newtonsoft.Json.Linq.JObject job) c)
+            internal bool IsActiveMote((string id, UnityEngine.GameObject mote, Newtonsoft.Json.Linq.JObject job) c)
             {
                 return c.mote !=  null && c.mote.activeInHierarchy;
             }
@@ -533,7 +533,7 @@ namespace Torlavex.Play
             /// Matches the quit button by both type and name; a non-Button element named
             /// "settings-quit" does not match.
             /// </summary>
-            internal bool qmd(UnityEngine.UIElements.VisualElement e)
+            internal bool IsSettingsQuitButton(UnityEngine.UIElements.VisualElement e)
             {
                 return e as UnityEngine.UIElements.Button is UnityEngine.UIElements.Button && e.name ==  "settings-quit";
             }
@@ -542,7 +542,7 @@ namespace Torlavex.Play
             /// Formats the laid-out height with at most one decimal in the current culture: 42.0
             /// gives "42" and 42.4 gives "42.4".
             /// </summary>
-            internal string qmk(UnityEngine.UIElements.VisualElement r)
+            internal string FormatLayoutHeight(UnityEngine.UIElements.VisualElement r)
             {
                 return r.layout.height.ToString("0.#");
             }
@@ -551,17 +551,17 @@ namespace Torlavex.Play
             /// Looks at the first Label below the row. A row with no label gives null and does not
             /// match; only the exact text "1 day" matches.
             /// </summary>
-            internal bool qml(UnityEngine.UIElements.VisualElement r)
+            internal bool IsOneDayRow(UnityEngine.UIElements.VisualElement r)
             {
                 return (r.Q<UnityEngine.UIElements.Label>((string)null, (string)null)?.text) ==  "1 day";
             }
 
-            internal bool qmq(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameDecorBar(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor";
             }
 
-            internal bool qmr(UnityEngine.UIElements.VisualElement e)
+            internal bool IsTouchDecorBar(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor";
             }
@@ -570,12 +570,12 @@ namespace Torlavex.Play
             /// Visible means display is not None and visibility is Visible; opacity and size are
             /// not checked.
             /// </summary>
-            internal bool qms(UnityEngine.UIElements.Button b)
+            internal bool IsVisibleButton(UnityEngine.UIElements.Button b)
             {
                 return b.resolvedStyle.display != UnityEngine.UIElements.DisplayStyle.None && (b.resolvedStyle.visibility == UnityEngine.UIElements.Visibility.Visible);
             }
 
-            internal bool qmt(UnityEngine.UIElements.VisualElement e)
+            internal bool IsColourStrip(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-colour-strip";
             }
@@ -585,7 +585,7 @@ namespace Torlavex.Play
             /// page name sets b false and returns true; any other name sets b to "not the strip"
             /// and returns its negation, which is true only for the strip.
             /// </summary>
-            internal bool qmu(UnityEngine.UIElements.VisualElement e)
+            internal bool IsColourPageOrStrip(UnityEngine.UIElements.VisualElement e)
             {
                 string a = e.name;
                 bool b;
@@ -600,64 +600,64 @@ namespace Torlavex.Play
                 return !b;
             }
 
-            internal bool qmv(UnityEngine.UIElements.VisualElement e)
+            internal bool IsDecorColourStrip(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-colour-strip";
             }
 
             /// <summary>
-            /// Finds the swatch marked with the "decor-swatch-chosen" class; qnx is the same test.
+            /// Finds the swatch marked with the "decor-swatch-chosen" class; IsChosenPageSwatch is the same test.
             /// </summary>
-            internal bool qmw(UnityEngine.UIElements.Button sw)
+            internal bool IsChosenSwatch(UnityEngine.UIElements.Button sw)
             {
                 return sw.ClassListContains("decor-swatch-chosen");
             }
 
-            internal string qmx(UnityEngine.UIElements.Button sw)
+            internal string SwatchName(UnityEngine.UIElements.Button sw)
             {
                 return sw.name;
             }
 
-            internal bool qmy(UnityEngine.UIElements.VisualElement e)
+            internal bool IsColourPicture(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-colour-picture";
             }
 
             /// <summary>
-            /// Uses the cell's x coordinate alone as a sort key; qpk, qst and qto do the same, and
-            /// qpl and qtp use z.
+            /// Uses the cell's x coordinate alone as a sort key; CellXOrder, qst and qto do the same, and
+            /// CellZOrder and qtp use z.
             /// </summary>
-            internal float qmz(Torlavex.World.SiteData.Cell c)
+            internal float CellXKey(Torlavex.World.SiteData.Cell c)
             {
                 return c.x;
             }
 
-            internal bool qna(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameMenu(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-menu";
             }
 
-            internal bool qnb(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameDecorBarElement(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor";
             }
 
-            internal bool qnc(UnityEngine.UIElements.VisualElement e)
+            internal bool IsDecorBar(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-bar";
             }
 
-            internal bool qnd(UnityEngine.UIElements.VisualElement e)
+            internal bool IsActionGrid(UnityEngine.UIElements.VisualElement e)
             {
                 return e.ClassListContains("action-grid");
             }
 
-            internal bool qne(UnityEngine.UIElements.VisualElement e)
+            internal bool IsActionOptions(UnityEngine.UIElements.VisualElement e)
             {
                 return e.ClassListContains("action-options");
             }
 
-            internal bool qnf(UnityEngine.UIElements.VisualElement e)
+            internal bool IsDecorButton(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-button";
             }
@@ -665,12 +665,12 @@ namespace Torlavex.Play
             /// <summary>
             /// A row counts only when it is displayed and has at least one child.
             /// </summary>
-            internal bool qng(UnityEngine.UIElements.VisualElement row)
+            internal bool IsShownFilledRow(UnityEngine.UIElements.VisualElement row)
             {
                 return PlayerSelfTest.Displayed(row) && (row.childCount > 0);
             }
 
-            internal string qnh(UnityEngine.UIElements.Button tile)
+            internal string TileName(UnityEngine.UIElements.Button tile)
             {
                 return tile.name;
             }
@@ -678,24 +678,24 @@ namespace Torlavex.Play
             /// <summary>
             /// Drops (name, item) pairs whose item is null.
             /// </summary>
-            internal bool qni((string name, string item) t)
+            internal bool PairHasItem((string name, string item) t)
             {
                 return t.item !=  null;
             }
 
-            internal string qnj((string name, string item) t)
+            internal string FormatNameAndItem((string name, string item) t)
             {
                 return t.name + " " + t.item;
             }
 
-            internal string qnk(UnityEngine.UIElements.Button tile)
+            internal string TileNameAndTop(UnityEngine.UIElements.Button tile)
             {
                 // Logs a tile's name with its top edge at one decimal, such as "decor-tile-bench
                 // 212.5".
                 return string.Format("{0} {1:0.#}", (object)tile.name, (object)tile.worldBound.yMin);
             }
 
-            internal string qnl(UnityEngine.UIElements.Button tile)
+            internal string TileParentBounds(UnityEngine.UIElements.Button tile)
             {
                 // Gives the parent's world rectangle as text, so log lines can show where a tile
                 // sits in its container.
@@ -705,7 +705,7 @@ namespace Torlavex.Play
             /// <summary>
             /// Ordinal prefix test, so culture rules never change the match.
             /// </summary>
-            internal bool qnm(string name)
+            internal bool IsPlaceholderTileName(string name)
             {
                 return name.StartsWith("decor-tile-placeholder-", System.StringComparison.Ordinal);
             }
@@ -714,14 +714,14 @@ namespace Torlavex.Play
             /// Strips the "decor-tile-" prefix and asks DecorLooks for that look:
             /// "decor-tile-birdbath" looks up "birdbath". An unknown look gives false through the
             /// null fallback. The name must be at least as long as the prefix or Substring throws.
-            /// qno is identical.
+            /// TileLookIsHeld is identical.
             /// </summary>
-            internal bool qnn(string name)
+            internal bool IsHeldTileLook(string name)
             {
                 return Torlavex.Live.DecorLooks.LookOf(name.Substring("decor-tile-".Length))?.Held ?? false;
             }
 
-            internal bool qno(string name)
+            internal bool TileLookIsHeld(string name)
             {
                 return Torlavex.Live.DecorLooks.LookOf(name.Substring("decor-tile-".Length))?.Held ?? false;
             }
@@ -730,7 +730,7 @@ namespace Torlavex.Play
             /// Rounds the top edge to a whole pixel so swatches a fraction apart share one key:
             /// 99.6 and 100.4 both give 100.
             /// </summary>
-            internal float qnp(UnityEngine.UIElements.Button sw)
+            internal float SwatchRowKey(UnityEngine.UIElements.Button sw)
             {
                 return UnityEngine.Mathf.Round(sw.worldBound.yMin);
             }
@@ -738,7 +738,7 @@ namespace Torlavex.Play
             /// <summary>
             /// Builds a swatch name from its index, such as "decor-swatch-3".
             /// </summary>
-            internal string qnq(int i)
+            internal string SwatchNameAt(int i)
             {
                 return string.Format("decor-swatch-{0}", (object)i);
             }
@@ -746,22 +746,22 @@ namespace Torlavex.Play
             /// <summary>
             /// Uses the left edge as a sort key, ordering swatches from left to right.
             /// </summary>
-            internal float qnr(UnityEngine.UIElements.Button sw)
+            internal float SwatchLeftEdge(UnityEngine.UIElements.Button sw)
             {
                 return sw.worldBound.xMin;
             }
 
-            internal string qns(UnityEngine.UIElements.Button sw)
+            internal string NameOfSwatch(UnityEngine.UIElements.Button sw)
             {
                 return sw.name;
             }
 
-            internal bool qnt(UnityEngine.UIElements.VisualElement e)
+            internal bool IsColourNext(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-colour-next";
             }
 
-            internal bool qnu(UnityEngine.UIElements.VisualElement e)
+            internal bool IsColourPage(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-colour-page";
             }
@@ -769,65 +769,65 @@ namespace Torlavex.Play
             /// <summary>
             /// Both must hold: the element has the "decor-item-picture" class and is displayed.
             /// </summary>
-            internal bool qnv(UnityEngine.UIElements.VisualElement e)
+            internal bool IsShownItemPicture(UnityEngine.UIElements.VisualElement e)
             {
                 return e.ClassListContains("decor-item-picture") && PlayerSelfTest.Displayed(e);
             }
 
-            internal bool qnw(UnityEngine.UIElements.VisualElement e)
+            internal bool IsColourStripElement(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-colour-strip";
             }
 
-            internal bool qnx(UnityEngine.UIElements.Button pageSwatch)
+            internal bool IsChosenPageSwatch(UnityEngine.UIElements.Button pageSwatch)
             {
                 return pageSwatch.ClassListContains("decor-swatch-chosen");
             }
 
-            internal string qny(UnityEngine.UIElements.Button pageSwatch)
+            internal string PageSwatchName(UnityEngine.UIElements.Button pageSwatch)
             {
                 return pageSwatch.name;
             }
 
-            internal bool qnz(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameDecorStatus(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor-status";
             }
 
             /// <summary>
-            /// Casts a JSON token to string for collecting item names; qou is identical.
+            /// Casts a JSON token to string for collecting item names; TokenAsString is identical.
             /// </summary>
-            internal string qoa(Newtonsoft.Json.Linq.JToken v)
+            internal string TokenString(Newtonsoft.Json.Linq.JToken v)
             {
                 return (string)v;
             }
 
-            internal bool qob(UnityEngine.UIElements.VisualElement e)
+            internal bool IsColourStripByName(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-colour-strip";
             }
 
-            internal bool qoc(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameDecorPlace(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor-place";
             }
 
-            internal bool qod(UnityEngine.UIElements.VisualElement e)
+            internal bool IsDecorStatus(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-status";
             }
 
-            internal bool qoe(UnityEngine.UIElements.VisualElement e)
+            internal bool MatchesColourStrip(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-colour-strip";
             }
 
-            internal bool qof(UnityEngine.UIElements.VisualElement e)
+            internal bool IsActionGridElement(UnityEngine.UIElements.VisualElement e)
             {
                 return e.ClassListContains("action-grid");
             }
 
-            internal bool qog(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameDecor(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor";
             }
@@ -836,25 +836,25 @@ namespace Torlavex.Play
             /// Unlike the plain name tests, this also requires display not to be None; visibility
             /// is not checked.
             /// </summary>
-            internal bool qoj(UnityEngine.UIElements.VisualElement e)
+            internal bool IsShownDecorStatus(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-status" && e.resolvedStyle.display != UnityEngine.UIElements.DisplayStyle.None;
             }
 
             /// <summary>
-            /// Lifts a piece's X and Z into a plain tuple; qol and qom then read each part.
+            /// Lifts a piece's X and Z into a plain tuple; PlanPositionX and PlanPositionZ then read each part.
             /// </summary>
-            internal (double x, double z) qok(DecorSnap.Piece w)
+            internal (double x, double z) PiecePlanPosition(DecorSnap.Piece w)
             {
                 return (w.X, w.Z);
             }
 
-            internal double qol((double x, double z) w)
+            internal double PlanPositionX((double x, double z) w)
             {
                 return w.x;
             }
 
-            internal double qom((double x, double z) w)
+            internal double PlanPositionZ((double x, double z) w)
             {
                 return w.z;
             }
@@ -862,27 +862,27 @@ namespace Torlavex.Play
             /// <summary>
             /// Keeps cell and distance pairs strictly closer than 150; exactly 150 fails.
             /// </summary>
-            internal bool qor((Torlavex.World.SiteData.Cell cell, float d) c)
+            internal bool IsNearerThan150((Torlavex.World.SiteData.Cell cell, float d) c)
             {
                 return c.d < 150f;
             }
 
-            internal float qos((Torlavex.World.SiteData.Cell cell, float d) c)
+            internal float DistanceOfCellPair((Torlavex.World.SiteData.Cell cell, float d) c)
             {
                 return c.d;
             }
 
-            internal Torlavex.World.SiteData.Cell qot((Torlavex.World.SiteData.Cell cell, float d) c)
+            internal Torlavex.World.SiteData.Cell CellOfPair((Torlavex.World.SiteData.Cell cell, float d) c)
             {
                 return c.cell;
             }
 
-            internal string qou(Newtonsoft.Json.Linq.JToken v)
+            internal string TokenAsString(Newtonsoft.Json.Linq.JToken v)
             {
                 return (string)v;
             }
 
-            internal bool qov(UnityEngine.Renderer d)
+            internal bool RendererExists(UnityEngine.Renderer d)
             {
                 return d !=  null;
             }
@@ -891,7 +891,7 @@ namespace Torlavex.Play
             /// Copies the renderer's property block into a new block and reads "_Size" from it, so
             /// the value is the per-renderer override rather than the shared material's.
             /// </summary>
-            internal float qow(UnityEngine.Renderer d)
+            internal float RendererSizeOverride(UnityEngine.Renderer d)
             {
                 UnityEngine.MaterialPropertyBlock materialPropertyBlock = new UnityEngine.MaterialPropertyBlock();
                 d.GetPropertyBlock(materialPropertyBlock);
@@ -901,12 +901,12 @@ namespace Torlavex.Play
             /// <summary>
             /// Accepts sizes above zero up to and including 0.6: 0.6 passes, while 0.61 and 0 fail.
             /// </summary>
-            internal bool qox(float size)
+            internal bool IsSizeUpToSixTenths(float size)
             {
                 return size > 0f && size <= 0.6f;
             }
 
-            internal string qoy(float size)
+            internal string FormatSizeTwoDecimals(float size)
             {
                 // Two decimals in the current culture, for log text.
                 return size.ToString("0.00");
@@ -915,23 +915,23 @@ namespace Torlavex.Play
             /// <summary>
             /// Keeps renderers that Unity reports as visible to some camera.
             /// </summary>
-            internal bool qoz(UnityEngine.Renderer d)
+            internal bool IsRendererVisible(UnityEngine.Renderer d)
             {
                 return d.isVisible;
             }
 
-            internal bool qpa(UnityEngine.Renderer d)
+            internal bool IsRenderingForcedOff(UnityEngine.Renderer d)
             {
                 // Selects renderers that have rendering forced off.
                 return d.forceRenderingOff;
             }
 
-            internal UnityEngine.GameObject qpb((string kind, UnityEngine.GameObject stage, float dead) g)
+            internal UnityEngine.GameObject StageObject((string kind, UnityEngine.GameObject stage, float dead) g)
             {
                 return g.stage;
             }
 
-            internal bool qpc(UnityEngine.GameObject g)
+            internal bool ObjectExists(UnityEngine.GameObject g)
             {
                 return g !=  null;
             }
@@ -941,7 +941,7 @@ namespace Torlavex.Play
             /// zero and which needs no soil. Null Hosts gives a null number, and a null compared
             /// with 0 is false, so such entries fail. qtg is identical.
             /// </summary>
-            internal bool qpd(Decor.Entry entry)
+            internal bool IsLiveSoilSpotDecoration(Decor.Entry entry)
             {
                 if (entry.Kind  == "decoration" && !entry.Retired)
                 {
@@ -954,7 +954,7 @@ namespace Torlavex.Play
                 return false;
             }
 
-            internal string qpe(Decor.Entry entry)
+            internal string DecorEntryId(Decor.Entry entry)
             {
                 return entry.Id;
             }
@@ -962,17 +962,17 @@ namespace Torlavex.Play
             /// <summary>
             /// Live "flower" entries only; retired ones are dropped.
             /// </summary>
-            internal bool qpf(Decor.Entry entry)
+            internal bool IsLiveFlowerEntry(Decor.Entry entry)
             {
                 return entry.Kind  == "flower" && !entry.Retired;
             }
 
-            internal bool qpg(Decor.Entry entry)
+            internal bool EntryIsOnTree(Decor.Entry entry)
             {
                 return entry.OnTree;
             }
 
-            internal string qph(Decor.Entry entry)
+            internal string EntryIdOf(Decor.Entry entry)
             {
                 return entry.Id;
             }
@@ -980,24 +980,24 @@ namespace Torlavex.Play
             /// <summary>
             /// Looks up the entry with this id in Decor.Entries and keeps ids that are not on a
             /// tree. First throws when no entry has the id, so ids must come from that same list.
-            /// qpj is the inverse test.
+            /// IsIdOnTree is the inverse test.
             /// </summary>
-            internal bool qpi(string id)
+            internal bool IsIdOffTree(string id)
             {
                 return !System.Linq.Enumerable.First(Decor.Entries, entry => entry.Id ==  id).OnTree;
             }
 
-            internal bool qpj(string id)
+            internal bool IsIdOnTree(string id)
             {
                 return System.Linq.Enumerable.First(Decor.Entries, entry => entry.Id ==  id).OnTree;
             }
 
-            internal float qpk(Torlavex.World.SiteData.Cell c)
+            internal float CellXOrder(Torlavex.World.SiteData.Cell c)
             {
                 return c.x;
             }
 
-            internal float qpl(Torlavex.World.SiteData.Cell c)
+            internal float CellZOrder(Torlavex.World.SiteData.Cell c)
             {
                 return c.z;
             }
