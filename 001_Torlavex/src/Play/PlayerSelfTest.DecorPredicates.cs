@@ -27,8 +27,8 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// Keeps seed records whose "species" entry casts to a non-null string; pairs with SeedSpecies,
-            /// which then reads that same value.
+            /// Keeps seed records whose "species" entry casts to a non-null string; pairs with
+            /// SeedSpecies, which then reads that same value.
             /// </summary>
             internal bool SeedHasSpecies(Newtonsoft.Json.Linq.JObject s)
             {
@@ -69,8 +69,8 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// Returns null when the record has no "species" value, which is why SeedHasSpecies or IsSpeciesNotNull filters
-            /// come before or after this selector.
+            /// Returns null when the record has no "species" value, which is why SeedHasSpecies or
+            /// IsSpeciesNotNull filters come before or after this selector.
             /// </summary>
             internal string SeedSpecies(Newtonsoft.Json.Linq.JObject s)
             {
@@ -78,8 +78,8 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// Drops null strings from a selected sequence, such as species names from SeedSpecies; empty
-            /// strings still pass.
+            /// Drops null strings from a selected sequence, such as species names from SeedSpecies;
+            /// empty strings still pass.
             /// </summary>
             internal bool IsSpeciesNotNull(string s)
             {
@@ -87,7 +87,8 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// Rows are (name, value, warn) triples; this and ValueOfInfoRow both pick the value text.
+            /// Rows are (name, value, warn) triples; this and ValueOfInfoRow both pick the value
+            /// text.
             /// </summary>
             internal string InfoRowValue((string name, string value, bool warn) r)
             {
@@ -130,7 +131,8 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// Selects the cell's index text; CellIndexText, CellIndexString and qre do the same.
+            /// Selects the cell's index text; CellIndexText, CellIndexString and CellIndexValue do
+            /// the same.
             /// </summary>
             internal string CellIndexKey(Torlavex.World.SiteData.Cell c)
             {
@@ -152,7 +154,8 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// Keeps jobs whose verb is Fertilise; HasPlantVerb does the same for Plant and HasDeleteVerb for Remove.
+            /// Keeps jobs whose verb is Fertilise; HasPlantVerb does the same for Plant and
+            /// HasDeleteVerb for Remove.
             /// </summary>
             internal bool HasFertilizeVerb(JobHandle h)
             {
@@ -162,7 +165,8 @@ namespace Torlavex.Play
             /// <summary>
             /// Squared distance of the cell from the origin in the x-z plane. It skips the square
             /// root but still sorts cells in the same order as true distance; a cell at x 3, z 4
-            /// gives 25. CellDistanceSquaredKey, SquaredCellDistance and CellSquaredDistanceFromOrigin have the same body.
+            /// gives 25. CellDistanceSquaredKey, SquaredCellDistance and
+            /// CellSquaredDistanceFromOrigin have the same body.
             /// </summary>
             internal float CellDistanceSquared(Torlavex.World.SiteData.Cell c)
             {
@@ -328,8 +332,8 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// Never returns null: missing text becomes the empty string, so SaysOpenSeedBank can call Contains
-            /// without a null check.
+            /// Never returns null: missing text becomes the empty string, so SaysOpenSeedBank can
+            /// call Contains without a null check.
             /// </summary>
             internal string TextOrEmpty(UnityEngine.UIElements.TextElement t)
             {
@@ -342,7 +346,8 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// A strict threshold: 0.01 itself fails and 0.011 passes. ExceedsOneHundredth is identical.
+            /// A strict threshold: 0.01 itself fails and 0.011 passes. ExceedsOneHundredth is
+            /// identical.
             /// </summary>
             internal bool IsAboveOneHundredth(float s)
             {
@@ -465,8 +470,8 @@ namespace Torlavex.Play
 
             /// <summary>
             /// Keeps classes that are not in SweepLitClasses, not "hidden", and not a built-in
-            /// "unity-" class. IsOwnStyleClassUnityFirst applies the same three tests in a different order, with the same
-            /// result.
+            /// "unity-" class. IsOwnStyleClassUnityFirst applies the same three tests in a
+            /// different order, with the same result.
             /// </summary>
             internal bool IsOwnStyleClass(string c)
             {
@@ -522,7 +527,8 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// Same existence and activity test as IsActiveMoteOfLiveJob, without looking at the job.
+            /// Same existence and activity test as IsActiveMoteOfLiveJob, without looking at the
+            /// job.
             /// </summary>
             internal bool IsActiveMote((string id, UnityEngine.GameObject mote, Newtonsoft.Json.Linq.JObject job) c)
             {
@@ -582,22 +588,22 @@ namespace Torlavex.Play
 
             /// <summary>
             /// True when the name is "decor-colour-page" or "decor-colour-strip". Tracing it: the
-            /// page name sets b false and returns true; any other name sets b to "not the strip"
-            /// and returns its negation, which is true only for the strip.
+            /// page name sets neither false and returns true; any other name sets neither to "not
+            /// the strip" and returns its negation, which is true only for the strip.
             /// </summary>
             internal bool IsColourPageOrStrip(UnityEngine.UIElements.VisualElement e)
             {
-                string a = e.name;
-                bool b;
-                if (!(a ==  "decor-colour-page"))
+                string name = e.name;
+                bool neither;
+                if (!(name ==  "decor-colour-page"))
                 {
-                    b = !(a ==  "decor-colour-strip");
+                    neither = !(name ==  "decor-colour-strip");
                 }
                 else
                 {
-                    b = false;
+                    neither = false;
                 }
-                return !b;
+                return !neither;
             }
 
             internal bool IsDecorColourStrip(UnityEngine.UIElements.VisualElement e)
@@ -606,7 +612,8 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// Finds the swatch marked with the "decor-swatch-chosen" class; IsChosenPageSwatch is the same test.
+            /// Finds the swatch marked with the "decor-swatch-chosen" class; IsChosenPageSwatch is
+            /// the same test.
             /// </summary>
             internal bool IsChosenSwatch(UnityEngine.UIElements.Button sw)
             {
@@ -624,8 +631,8 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// Uses the cell's x coordinate alone as a sort key; CellXOrder, qst and qto do the same, and
-            /// CellZOrder and qtp use z.
+            /// Uses the cell's x coordinate alone as a sort key; CellXOrder, CellXValue and
+            /// CellXCoordinate do the same, and CellZOrder and CellZCoordinate use z.
             /// </summary>
             internal float CellXKey(Torlavex.World.SiteData.Cell c)
             {
@@ -842,7 +849,8 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// Lifts a piece's X and Z into a plain tuple; PlanPositionX and PlanPositionZ then read each part.
+            /// Lifts a piece's X and Z into a plain tuple; PlanPositionX and PlanPositionZ then
+            /// read each part.
             /// </summary>
             internal (double x, double z) PiecePlanPosition(DecorSnap.Piece w)
             {
@@ -939,14 +947,14 @@ namespace Torlavex.Play
             /// <summary>
             /// An entry passes only when it is a live "decoration" whose first Hosts value is above
             /// zero and which needs no soil. Null Hosts gives a null number, and a null compared
-            /// with 0 is false, so such entries fail. qtg is identical.
+            /// with 0 is false, so such entries fail. IsLiveDecorationWithSoilSpots is identical.
             /// </summary>
             internal bool IsLiveSoilSpotDecoration(Decor.Entry entry)
             {
                 if (entry.Kind  == "decoration" && !entry.Retired)
                 {
-                    int? num = entry.Hosts?[0];
-                    if (num > 0)
+                    int? soilSpots = entry.Hosts?[0];
+                    if (soilSpots > 0)
                     {
                         return entry.SoilCm ==  0;
                     }
@@ -1003,10 +1011,10 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// Keeps renderers that have no parent or whose parent is not named "foundation"; qsz
-            /// gives the same result through a null-conditional name check.
+            /// Keeps renderers that have no parent or whose parent is not named "foundation";
+            /// IsOffFoundationMesh gives the same result through a null-conditional name check.
             /// </summary>
-            internal bool qqd(UnityEngine.Renderer r)
+            internal bool IsOffFoundationRenderer(UnityEngine.Renderer r)
             {
                 return r.transform.parent ==  null || r.transform.parent.name !=  "foundation";
             }
@@ -1015,81 +1023,81 @@ namespace Torlavex.Play
             /// Picks placed items whose "item" value is "stump-seat"; a missing key gives null and
             /// does not match.
             /// </summary>
-            internal bool qqf(Newtonsoft.Json.Linq.JObject i)
+            internal bool IsStumpSeatRecord(Newtonsoft.Json.Linq.JObject i)
             {
                 return (string)i["item"] ==  "stump-seat";
             }
 
-            internal bool qqg(UnityEngine.UIElements.VisualElement e)
+            internal bool IsDecorStatusElement(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-status";
             }
 
-            internal bool qqj(UnityEngine.UIElements.VisualElement e)
+            internal bool IsMissionClose(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-mission-close";
             }
 
             /// <summary>
-            /// Returns the up vector as a nullable value. Here it always holds a value; qsh and qsj
-            /// work the same way for up and position.
+            /// Returns the up vector as a nullable value. Here it always holds a value; NullableUp
+            /// and PosAsNullable work the same way for up and position.
             /// </summary>
-            internal UnityEngine.Vector3? qqk((UnityEngine.Vector3 pos, UnityEngine.Vector3 up) s)
+            internal UnityEngine.Vector3? UpAsNullable((UnityEngine.Vector3 pos, UnityEngine.Vector3 up) s)
             {
                 return new UnityEngine.Vector3?(s.up);
             }
 
-            internal bool qqm(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameMenuElement(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-menu";
             }
 
-            internal bool qqn(UnityEngine.UIElements.VisualElement e)
+            internal bool IsMenuDecorate(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "menu-decorate";
             }
 
-            internal bool qqo(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameDecorMove(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor-move";
             }
 
-            internal bool qqp(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameDecorSet(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor-set";
             }
 
-            internal bool qqq(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameDecorSetButton(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor-set";
             }
 
-            internal bool qqr(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameDecorCancel(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor-cancel";
             }
 
-            internal bool qqs(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameDecorMoveButton(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor-move";
             }
 
-            internal bool qqt(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameDecorRemove(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor-remove";
             }
 
-            internal bool qqu(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameDecorTurnLeft(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor-turn-left";
             }
 
-            internal bool qqv(UnityEngine.UIElements.VisualElement e)
+            internal bool IsDecorTurnLeft(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-turn-left";
             }
 
-            internal bool qqw(UnityEngine.UIElements.VisualElement e)
+            internal bool IsDecorMove(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-move";
             }
@@ -1100,7 +1108,7 @@ namespace Torlavex.Play
             /// empty. The null check comes first so that a missing cell fails before any field is
             /// read.
             /// </summary>
-            internal bool qqx(Torlavex.World.SiteData.Cell c)
+            internal bool IsBarePlantableCell(Torlavex.World.SiteData.Cell c)
             {
                 if (c !=  null && SoilValue.BarePlantable(c) && !c.excluded && (c.pasture ==  null))
                 {
@@ -1113,7 +1121,7 @@ namespace Torlavex.Play
             /// <summary>
             /// Flowers that can stand on the ground: not on a tree and not retired.
             /// </summary>
-            internal bool qqz(Decor.Entry e)
+            internal bool IsStandingFlower(Decor.Entry e)
             {
                 return e.IsFlower && !e.OnTree && !e.Retired;
             }
@@ -1121,12 +1129,12 @@ namespace Torlavex.Play
             /// <summary>
             /// Selects the footprint in centimetres, such as for sorting by or totalling space.
             /// </summary>
-            internal int qra(Decor.Entry e)
+            internal int EntryFootprint(Decor.Entry e)
             {
                 return e.FootprintCm;
             }
 
-            internal bool qrb(Newtonsoft.Json.Linq.JObject i)
+            internal bool IsTerracottaPotRecord(Newtonsoft.Json.Linq.JObject i)
             {
                 return (string)i["item"] ==  "terracotta-pot";
             }
@@ -1135,12 +1143,12 @@ namespace Torlavex.Play
             /// Expands a cell to its neighbour index strings, for flattening into the set of
             /// adjacent cells.
             /// </summary>
-            internal System.Collections.Generic.IEnumerable<string> qrc(Torlavex.World.SiteData.Cell n)
+            internal System.Collections.Generic.IEnumerable<string> NeighbourIndices(Torlavex.World.SiteData.Cell n)
             {
                 return n.neighbors;
             }
 
-            internal string qre(Torlavex.World.SiteData.Cell c)
+            internal string CellIndexValue(Torlavex.World.SiteData.Cell c)
             {
                 return c.index;
             }
@@ -1148,45 +1156,45 @@ namespace Torlavex.Play
             /// <summary>
             /// Casts a JSON token to int.
             /// </summary>
-            internal int qrf(Newtonsoft.Json.Linq.JToken c)
+            internal int TokenInt(Newtonsoft.Json.Linq.JToken c)
             {
                 return (int)c;
             }
 
             /// <summary>
-            /// Picks placements of kind "solar-spotlight"; qsd and qsf pick path lights and
-            /// bollards.
+            /// Picks placements of kind "solar-spotlight"; IsPathLightOrBollard and
+            /// IsPathLightOrBollardPlacement pick path lights and bollards.
             /// </summary>
-            internal bool qrg((string kind, string item, long at) g)
+            internal bool IsSpotlightPlacement((string kind, string item, long at) g)
             {
                 return g.kind ==  "solar-spotlight";
             }
 
-            internal UnityEngine.Vector3 qrh((UnityEngine.Vector3 pos, UnityEngine.Vector3 up) s)
+            internal UnityEngine.Vector3 PosOfPair((UnityEngine.Vector3 pos, UnityEngine.Vector3 up) s)
             {
                 return s.pos;
             }
 
             /// <summary>
             /// The element must be named "decor-swatch-open" and must also pass PlayerSelfTest.gfv.
-            /// qrs is identical.
+            /// IsShownSwatchOpenButton is identical.
             /// </summary>
-            internal bool qri(UnityEngine.UIElements.VisualElement e)
+            internal bool IsShownSwatchOpen(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-swatch-open" && PlayerSelfTest.gfv(e);
             }
 
-            internal bool qrj(UnityEngine.UIElements.VisualElement e)
+            internal bool IsNamedDecorColourStrip(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-colour-strip";
             }
 
-            internal bool qrk(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameLightBoxZero(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor-light-box-0";
             }
 
-            internal bool qrl(UnityEngine.UIElements.VisualElement e)
+            internal bool IsDecorTiltControl(UnityEngine.UIElements.VisualElement e)
             {
                 // True when the name contains both "decor" and "tilt" anywhere, case-sensitively,
                 // so "frame-decor-tilt-up" matches.
@@ -1196,21 +1204,21 @@ namespace Torlavex.Play
             /// <summary>
             /// Builds a light-box element name from its index, such as "frame-decor-light-box-0".
             /// </summary>
-            internal string qrn(int i)
+            internal string FrameLightBoxName(int i)
             {
                 return string.Format("frame-decor-light-box-{0}", (object)i);
             }
 
             /// <summary>
-            /// Flags a named element that is missing or fails gfv. qrx is the opposite test,
-            /// needing the element to exist and pass gfv.
+            /// Flags a named element that is missing or fails gfv. IsPartPresentAndShown is the
+            /// opposite test, needing the element to exist and pass gfv.
             /// </summary>
-            internal bool qro((string name, UnityEngine.UIElements.VisualElement e) r)
+            internal bool IsPartMissingOrHidden((string name, UnityEngine.UIElements.VisualElement e) r)
             {
                 return r.e ==  null || !PlayerSelfTest.gfv(r.e);
             }
 
-            internal string qrp((string name, UnityEngine.UIElements.VisualElement e) r)
+            internal string PartNameOf((string name, UnityEngine.UIElements.VisualElement e) r)
             {
                 return r.name;
             }
@@ -1219,27 +1227,27 @@ namespace Torlavex.Play
             /// Pairs the name with the element's world rectangle. Callers must drop missing
             /// elements first, because e is read without a null check.
             /// </summary>
-            internal (string name, UnityEngine.Rect box) qrq((string name, UnityEngine.UIElements.VisualElement e) r)
+            internal (string name, UnityEngine.Rect box) PartWithBox((string name, UnityEngine.UIElements.VisualElement e) r)
             {
                 return (r.name, r.e.worldBound);
             }
 
-            internal string qrr((string name, UnityEngine.Rect box) b)
+            internal string BoxName((string name, UnityEngine.Rect box) b)
             {
                 return b.name;
             }
 
-            internal bool qrs(UnityEngine.UIElements.VisualElement e)
+            internal bool IsShownSwatchOpenButton(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-swatch-open" && PlayerSelfTest.gfv(e);
             }
 
-            internal bool qrt(UnityEngine.UIElements.VisualElement e)
+            internal bool IsColourStripNamed(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-colour-strip";
             }
 
-            internal bool qru(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFirstFrameLightBox(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor-light-box-0";
             }
@@ -1248,50 +1256,50 @@ namespace Torlavex.Play
             /// True only when the screen is exactly 1280 wide and its height equals
             /// VegShadowHeight.
             /// </summary>
-            internal bool qrv()
+            internal bool IsVegShadowScreen()
             {
                 return UnityEngine.Screen.width ==  1280 && UnityEngine.Screen.height ==  VegShadowHeight;
             }
 
             /// <summary>
-            /// Builds names such as "decor-light-box-11", which qry looks for.
+            /// Builds names such as "decor-light-box-11", which IsLightBoxEleven looks for.
             /// </summary>
-            internal string qrw(int i)
+            internal string LightBoxName(int i)
             {
                 return string.Format("decor-light-box-{0}", (object)i);
             }
 
-            internal bool qrx((string name, UnityEngine.UIElements.VisualElement e) r)
+            internal bool IsPartPresentAndShown((string name, UnityEngine.UIElements.VisualElement e) r)
             {
                 return r.e !=  null && PlayerSelfTest.gfv(r.e);
             }
 
-            internal bool qry((string name, UnityEngine.UIElements.VisualElement e) r)
+            internal bool IsLightBoxEleven((string name, UnityEngine.UIElements.VisualElement e) r)
             {
                 return r.name ==  "decor-light-box-11";
             }
 
-            internal bool qrz((string name, UnityEngine.UIElements.VisualElement e) r)
+            internal bool IsLightTestPart((string name, UnityEngine.UIElements.VisualElement e) r)
             {
                 return r.name ==  "decor-light-test";
             }
 
-            internal string qsa((string name, UnityEngine.UIElements.VisualElement e) r)
+            internal string NameOfPart((string name, UnityEngine.UIElements.VisualElement e) r)
             {
                 return r.name;
             }
 
-            internal (string name, UnityEngine.Rect box) qsb((string name, UnityEngine.UIElements.VisualElement e) r)
+            internal (string name, UnityEngine.Rect box) PartAndBox((string name, UnityEngine.UIElements.VisualElement e) r)
             {
                 return (r.name, r.e.worldBound);
             }
 
-            internal string qsc((string name, UnityEngine.Rect box) b)
+            internal string NameOfBox((string name, UnityEngine.Rect box) b)
             {
                 return b.name;
             }
 
-            internal bool qsd((string kind, string item, long at) g)
+            internal bool IsPathLightOrBollard((string kind, string item, long at) g)
             {
                 return g.kind ==  "solar-path-light" || g.kind ==  "solar-bollard";
             }
@@ -1299,32 +1307,32 @@ namespace Torlavex.Play
             /// <summary>
             /// Drops the kind and keeps the item and its time.
             /// </summary>
-            internal (string item, long at) qse((string kind, string item, long at) g)
+            internal (string item, long at) ItemAndTime((string kind, string item, long at) g)
             {
                 return (g.item, g.at);
             }
 
-            internal bool qsf((string kind, string item, long at) g)
+            internal bool IsPathLightOrBollardPlacement((string kind, string item, long at) g)
             {
                 return g.kind ==  "solar-path-light" || g.kind ==  "solar-bollard";
             }
 
-            internal string qsg((string kind, string item, long at) g)
+            internal string PlacementKind((string kind, string item, long at) g)
             {
                 return g.kind;
             }
 
-            internal UnityEngine.Vector3? qsh((UnityEngine.Vector3 pos, UnityEngine.Vector3 up) b)
+            internal UnityEngine.Vector3? NullableUp((UnityEngine.Vector3 pos, UnityEngine.Vector3 up) b)
             {
                 return new UnityEngine.Vector3?(b.up);
             }
 
-            internal UnityEngine.Vector3? qsj((UnityEngine.Vector3 pos, UnityEngine.Vector3 up) s)
+            internal UnityEngine.Vector3? PosAsNullable((UnityEngine.Vector3 pos, UnityEngine.Vector3 up) s)
             {
                 return new UnityEngine.Vector3?(s.pos);
             }
 
-            internal bool qsk(UnityEngine.UIElements.VisualElement e)
+            internal bool IsDecorToolPlace(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-tool-place";
             }
@@ -1332,26 +1340,26 @@ namespace Torlavex.Play
             /// <summary>
             /// Everything except boulders passes.
             /// </summary>
-            internal bool qsl((string kind, string item, long at) g)
+            internal bool IsNotBoulder((string kind, string item, long at) g)
             {
                 return g.kind !=  "boulder";
             }
 
-            internal (string item, long at) qsm((string kind, string item, long at) g)
+            internal (string item, long at) ItemAndTimeOnly((string kind, string item, long at) g)
             {
                 return (g.item, g.at);
             }
 
             /// <summary>
-            /// Expands a LOD group into its levels, and qso expands each level into its renderers,
-            /// so a flattened query reaches every renderer of every level.
+            /// Expands a LOD group into its levels, and LodRenderers expands each level into its
+            /// renderers, so a flattened query reaches every renderer of every level.
             /// </summary>
-            internal System.Collections.Generic.IEnumerable<UnityEngine.LOD> qsn(UnityEngine.LODGroup g)
+            internal System.Collections.Generic.IEnumerable<UnityEngine.LOD> LodLevels(UnityEngine.LODGroup g)
             {
                 return g.GetLODs();
             }
 
-            internal System.Collections.Generic.IEnumerable<UnityEngine.Renderer> qso(UnityEngine.LOD l)
+            internal System.Collections.Generic.IEnumerable<UnityEngine.Renderer> LodRenderers(UnityEngine.LOD l)
             {
                 return l.renderers;
             }
@@ -1360,7 +1368,7 @@ namespace Torlavex.Play
             /// True when the renderer's mesh filter holds a mesh with at least one vertex. A null
             /// shared mesh gives a null count, which compares false.
             /// </summary>
-            internal bool qsp(UnityEngine.Renderer part)
+            internal bool HasMeshVertices(UnityEngine.Renderer part)
             {
                 return part.GetComponent<UnityEngine.MeshFilter>().sharedMesh?.vertexCount > 0;
             }
@@ -1369,32 +1377,32 @@ namespace Torlavex.Play
             /// Parses with the invariant culture so "1.25" reads the same in every locale;
             /// malformed text throws.
             /// </summary>
-            internal float qsq(string p)
+            internal float ParseInvariantFloat(string p)
             {
                 return float.Parse(p, System.Globalization.CultureInfo.InvariantCulture);
             }
 
-            internal bool qss(UnityEngine.UIElements.VisualElement e)
+            internal bool IsDecorStatusLine(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-status";
             }
 
-            internal float qst(Torlavex.World.SiteData.Cell c)
+            internal float CellXValue(Torlavex.World.SiteData.Cell c)
             {
                 return c.x;
             }
 
-            internal bool qsu(Newtonsoft.Json.Linq.JObject i)
+            internal bool IsPlinthRecord(Newtonsoft.Json.Linq.JObject i)
             {
                 return (string)i["item"] ==  PlinthId;
             }
 
-            internal bool qsv(UnityEngine.MeshRenderer r)
+            internal bool IsFoundationMesh(UnityEngine.MeshRenderer r)
             {
                 return r.transform.parent?.name ==  "foundation";
             }
 
-            internal float qsw(UnityEngine.MeshRenderer r)
+            internal float MeshBottom(UnityEngine.MeshRenderer r)
             {
                 return r.bounds.min.y;
             }
@@ -1402,40 +1410,40 @@ namespace Torlavex.Play
             /// <summary>
             /// Keeps distances strictly between SkyDayTurnSeconds and 45, with both ends excluded.
             /// </summary>
-            internal bool qsx((Torlavex.World.SiteData.Cell cell, float d) c)
+            internal bool IsBetweenDayTurnAndFortyFive((Torlavex.World.SiteData.Cell cell, float d) c)
             {
                 return c.d > SkyDayTurnSeconds && c.d < 45f;
             }
 
-            internal Torlavex.World.SiteData.Cell qsy((Torlavex.World.SiteData.Cell cell, float d) c)
+            internal Torlavex.World.SiteData.Cell CellOfDistancePair((Torlavex.World.SiteData.Cell cell, float d) c)
             {
                 return c.cell;
             }
 
-            internal bool qsz(UnityEngine.MeshRenderer r)
+            internal bool IsOffFoundationMesh(UnityEngine.MeshRenderer r)
             {
                 return r.transform.parent?.name !=  "foundation";
             }
 
-            internal bool qta(UnityEngine.MeshRenderer r)
+            internal bool IsFoundationMeshRenderer(UnityEngine.MeshRenderer r)
             {
                 return r.transform.parent?.name ==  "foundation";
             }
 
-            internal bool qtb(Newtonsoft.Json.Linq.JObject i)
+            internal bool IsTerracottaPotItem(Newtonsoft.Json.Linq.JObject i)
             {
                 return (string)i["item"] ==  "terracotta-pot";
             }
 
-            internal bool qtc(Newtonsoft.Json.Linq.JObject i)
+            internal bool IsPlinthItem(Newtonsoft.Json.Linq.JObject i)
             {
                 return (string)i["item"] ==  PlinthId;
             }
 
             /// <summary>
-            /// Selects the x of the position, for checks such as qte that read it later.
+            /// Selects the x of the position, for checks such as IsNotNaN that read it later.
             /// </summary>
-            internal float qtd((string item, long id, UnityEngine.Vector2 at, int x, int c) p)
+            internal float PlacementX((string item, long id, UnityEngine.Vector2 at, int x, int c) p)
             {
                 return p.at.x;
             }
@@ -1443,7 +1451,7 @@ namespace Torlavex.Play
             /// <summary>
             /// Rejects only NaN; infinities still pass.
             /// </summary>
-            internal bool qte(float v)
+            internal bool IsNotNaN(float v)
             {
                 return !float.IsNaN(v);
             }
@@ -1451,17 +1459,17 @@ namespace Torlavex.Play
             /// <summary>
             /// Keeps placements whose c count is exactly 1.
             /// </summary>
-            internal bool qtf((string item, long id, UnityEngine.Vector2 at, int x, int c) p)
+            internal bool IsCountOne((string item, long id, UnityEngine.Vector2 at, int x, int c) p)
             {
                 return p.c ==  1;
             }
 
-            internal bool qtg(Decor.Entry entry)
+            internal bool IsLiveDecorationWithSoilSpots(Decor.Entry entry)
             {
                 if (entry.Kind  == "decoration" && !entry.Retired)
                 {
-                    int? num = entry.Hosts?[0];
-                    if (num > 0)
+                    int? soilSpots = entry.Hosts?[0];
+                    if (soilSpots > 0)
                     {
                         return entry.SoilCm ==  0;
                     }
@@ -1469,36 +1477,37 @@ namespace Torlavex.Play
                 return false;
             }
 
-            internal string qth(Decor.Entry entry)
+            internal string IdOfDecorEntry(Decor.Entry entry)
             {
                 return entry.Id;
             }
 
-            internal bool qti(Decor.Entry entry)
+            internal bool IsLiveAnthurium(Decor.Entry entry)
             {
                 // Exactly the live anthurium flower entry.
                 return entry.Id ==  "anthurium" && entry.Kind  == "flower" && !entry.Retired;
             }
 
-            internal bool qtj(Decor.Entry entry)
+            internal bool IsPottedPlantEntry(Decor.Entry entry)
             {
                 return entry.Id ==  "potted-plant";
             }
 
             /// <summary>
-            /// Keeps capacity pairs whose value is exactly 2, and qtl then reads their keys.
+            /// Keeps capacity pairs whose value is exactly 2, and CapacityKey then reads their
+            /// keys.
             /// </summary>
-            internal bool qtk(System.Collections.Generic.KeyValuePair<string, int> cap)
+            internal bool IsCapacityTwo(System.Collections.Generic.KeyValuePair<string, int> cap)
             {
                 return cap.Value ==  2;
             }
 
-            internal string qtl(System.Collections.Generic.KeyValuePair<string, int> cap)
+            internal string CapacityKey(System.Collections.Generic.KeyValuePair<string, int> cap)
             {
                 return cap.Key;
             }
 
-            internal string qtm(string id)
+            internal string IdAsIs(string id)
             {
                 return id;
             }
@@ -1507,17 +1516,17 @@ namespace Torlavex.Play
             /// Pairs an item id with the fixed "terracotta-pot" type, making the same (type, item)
             /// shape that JoinTypeAndItem formats.
             /// </summary>
-            internal (string type, string item) qtn(string id)
+            internal (string type, string item) InTerracottaPot(string id)
             {
                 return ("terracotta-pot", id);
             }
 
-            internal float qto(Torlavex.World.SiteData.Cell c)
+            internal float CellXCoordinate(Torlavex.World.SiteData.Cell c)
             {
                 return c.x;
             }
 
-            internal float qtp(Torlavex.World.SiteData.Cell c)
+            internal float CellZCoordinate(Torlavex.World.SiteData.Cell c)
             {
                 return c.z;
             }
@@ -1525,7 +1534,7 @@ namespace Torlavex.Play
             /// <summary>
             /// Drops planned placements whose item is "anthurium"; all other items pass.
             /// </summary>
-            internal bool qtq((string verb, string item, Torlavex.World.SiteData.Cell cell, long at, long id) p)
+            internal bool IsNotAnthuriumPlan((string verb, string item, Torlavex.World.SiteData.Cell cell, long at, long id) p)
             {
                 return p.item !=  "anthurium";
             }
