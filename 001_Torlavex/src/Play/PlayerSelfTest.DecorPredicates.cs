@@ -27,10 +27,10 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// Keeps seed records whose "species" entry casts to a non-null string; pairs with qhu,
-            /// which then reads that same value.
+            /// Keeps seed records whose "species" entry casts to a non-null string; pairs with
+            /// SeedSpecies, which then reads that same value.
             /// </summary>
-            internal bool qhn(Newtonsoft.Json.Linq.JObject s)
+            internal bool SeedHasSpecies(Newtonsoft.Json.Linq.JObject s)
             {
                 return (string)s["species"] !=  null;
             }
@@ -40,7 +40,7 @@ namespace Torlavex.Play
             /// "See all accessions"; every other element type fails the pattern test before the
             /// text is read.
             /// </summary>
-            internal bool qho(UnityEngine.UIElements.VisualElement e)
+            internal bool IsSeeAllAccessionsButton(UnityEngine.UIElements.VisualElement e)
             {
                 return e as UnityEngine.UIElements.Button is UnityEngine.UIElements.Button button && button.text.Contains("See all accessions");
             }
@@ -49,7 +49,7 @@ namespace Torlavex.Play
             /// Both conditions must hold: the element is the named accessions list, and it does not
             /// carry the "hidden" class. A hidden list with the right name is rejected.
             /// </summary>
-            internal bool qhp(UnityEngine.UIElements.VisualElement e)
+            internal bool IsShownAccessionsList(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "seed-bank-accessions" && !e.ClassListContains("hidden");
             }
@@ -58,38 +58,39 @@ namespace Torlavex.Play
             /// Class tests match on any one class in the element's class list, so an element with
             /// other classes besides "sb-dialog" still matches.
             /// </summary>
-            internal bool qhq(UnityEngine.UIElements.VisualElement e)
+            internal bool IsSeedBankDialog(UnityEngine.UIElements.VisualElement e)
             {
                 return e.ClassListContains("sb-dialog");
             }
 
-            internal bool qhr(UnityEngine.UIElements.VisualElement e)
+            internal bool IsInventoryDialog(UnityEngine.UIElements.VisualElement e)
             {
                 return e.ClassListContains("inventory-dialog");
             }
 
             /// <summary>
-            /// Returns null when the record has no "species" value, which is why qhn or qhv filters
-            /// come before or after this selector.
+            /// Returns null when the record has no "species" value, which is why SeedHasSpecies or
+            /// IsSpeciesNotNull filters come before or after this selector.
             /// </summary>
-            internal string qhu(Newtonsoft.Json.Linq.JObject s)
+            internal string SeedSpecies(Newtonsoft.Json.Linq.JObject s)
             {
                 return (string)s["species"];
             }
 
             /// <summary>
-            /// Drops null strings from a selected sequence, such as species names from qhu; empty
-            /// strings still pass.
+            /// Drops null strings from a selected sequence, such as species names from SeedSpecies;
+            /// empty strings still pass.
             /// </summary>
-            internal bool qhv(string s)
+            internal bool IsSpeciesNotNull(string s)
             {
                 return s !=  null;
             }
 
             /// <summary>
-            /// Rows are (name, value, warn) triples; this and qid both pick the value text.
+            /// Rows are (name, value, warn) triples; this and ValueOfInfoRow both pick the value
+            /// text.
             /// </summary>
-            internal string qhw((string name, string value, bool warn) r)
+            internal string InfoRowValue((string name, string value, bool warn) r)
             {
                 return r.value;
             }
@@ -98,7 +99,7 @@ namespace Torlavex.Play
             /// Case-sensitive suffix test on the row's value, so "3 packets, no seeds yet" matches
             /// but "No seeds yet." does not.
             /// </summary>
-            internal bool qhx((string name, string value, bool warn) r)
+            internal bool InfoRowSaysNoSeedsYet((string name, string value, bool warn) r)
             {
                 return r.value.EndsWith("no seeds yet");
             }
@@ -107,7 +108,7 @@ namespace Torlavex.Play
             /// Formats with exactly two decimals and the invariant culture, so 1.5 becomes "1.50"
             /// whatever the machine's locale.
             /// </summary>
-            internal string qhy(double t)
+            internal string FormatTwoDecimalsInvariant(double t)
             {
                 return t.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
             }
@@ -115,7 +116,7 @@ namespace Torlavex.Play
             /// <summary>
             /// Keeps only the rows whose warn flag is set.
             /// </summary>
-            internal bool qia((string name, string value, bool warn) r)
+            internal bool IsWarnInfoRow((string name, string value, bool warn) r)
             {
                 return r.warn;
             }
@@ -124,20 +125,21 @@ namespace Torlavex.Play
             /// True only when the value text has neither a percent sign nor a slash, so "12" passes
             /// while "40%" and "3/5" fail.
             /// </summary>
-            internal bool qib((string name, string value, bool warn) r)
+            internal bool InfoRowHasNoPercentOrSlash((string name, string value, bool warn) r)
             {
                 return !r.value.Contains("%") && !r.value.Contains("/");
             }
 
             /// <summary>
-            /// Selects the cell's index text; qii, qik and qre do the same.
+            /// Selects the cell's index text; CellIndexText, CellIndexString and CellIndexValue do
+            /// the same.
             /// </summary>
-            internal string qic(Torlavex.World.SiteData.Cell c)
+            internal string CellIndexKey(Torlavex.World.SiteData.Cell c)
             {
                 return c.index;
             }
 
-            internal string qid((string name, string value, bool warn) r)
+            internal string ValueOfInfoRow((string name, string value, bool warn) r)
             {
                 return r.value;
             }
@@ -146,15 +148,16 @@ namespace Torlavex.Play
             /// Pairs a row with its position in the sequence, so later steps can report where in
             /// the list a row sits.
             /// </summary>
-            internal ((string name, string value, bool warn) r, int i) qie((string name, string value, bool warn) r, int i)
+            internal ((string name, string value, bool warn) r, int i) InfoRowWithIndex((string name, string value, bool warn) r, int i)
             {
                 return (r, i);
             }
 
             /// <summary>
-            /// Keeps jobs whose verb is Fertilise; qil does the same for Plant and qjf for Remove.
+            /// Keeps jobs whose verb is Fertilise; HasPlantVerb does the same for Plant and
+            /// HasDeleteVerb for Remove.
             /// </summary>
-            internal bool qif(JobHandle h)
+            internal bool HasFertilizeVerb(JobHandle h)
             {
                 return h.Verb == JobVerb.Fertilize;
             }
@@ -162,34 +165,35 @@ namespace Torlavex.Play
             /// <summary>
             /// Squared distance of the cell from the origin in the x-z plane. It skips the square
             /// root but still sorts cells in the same order as true distance; a cell at x 3, z 4
-            /// gives 25. qih, qij and qll have the same body.
+            /// gives 25. CellDistanceSquaredKey, SquaredCellDistance and
+            /// CellSquaredDistanceFromOrigin have the same body.
             /// </summary>
-            internal float qig(Torlavex.World.SiteData.Cell c)
+            internal float CellDistanceSquared(Torlavex.World.SiteData.Cell c)
             {
                 return c.x * c.x + c.z * c.z;
             }
 
-            internal float qih(Torlavex.World.SiteData.Cell c)
+            internal float CellDistanceSquaredKey(Torlavex.World.SiteData.Cell c)
             {
                 return c.x * c.x + c.z * c.z;
             }
 
-            internal string qii(Torlavex.World.SiteData.Cell c)
+            internal string CellIndexText(Torlavex.World.SiteData.Cell c)
             {
                 return c.index;
             }
 
-            internal float qij(Torlavex.World.SiteData.Cell c)
+            internal float SquaredCellDistance(Torlavex.World.SiteData.Cell c)
             {
                 return c.x * c.x + c.z * c.z;
             }
 
-            internal string qik(Torlavex.World.SiteData.Cell c)
+            internal string CellIndexString(Torlavex.World.SiteData.Cell c)
             {
                 return c.index;
             }
 
-            internal bool qil(JobHandle h)
+            internal bool HasPlantVerb(JobHandle h)
             {
                 return h.Verb == JobVerb.Plant;
             }
@@ -199,7 +203,7 @@ namespace Torlavex.Play
             /// lookup of "deathAt" yields null, as it does when the job itself is null or has no
             /// such key. A missing or inactive object fails before the job is read.
             /// </summary>
-            internal bool qim((string verb, UnityEngine.GameObject mote, Newtonsoft.Json.Linq.JObject job) g)
+            internal bool IsActiveMoteOfLiveJob((string verb, UnityEngine.GameObject mote, Newtonsoft.Json.Linq.JObject job) g)
             {
                 if (g.mote !=  null && g.mote.activeInHierarchy)
                 {
@@ -212,7 +216,7 @@ namespace Torlavex.Play
             /// Both tests must hold: the look belongs to the "Light" group and DecorLooks.Listed
             /// accepts it.
             /// </summary>
-            internal bool qit(Torlavex.Live.DecorLooks.Look look)
+            internal bool IsListedLightLook(Torlavex.Live.DecorLooks.Look look)
             {
                 return look.Group ==  "Light" && Torlavex.Live.DecorLooks.Listed(look);
             }
@@ -221,7 +225,7 @@ namespace Torlavex.Play
             /// Names that belong to the decoration menu: five exact names plus any name starting
             /// with "decor-tab-" or "decor-tile-". Prefix tests are case-sensitive.
             /// </summary>
-            internal bool qiu(string name)
+            internal bool IsDecorMenuName(string name)
             {
                 return name ==  "decor-button" || name ==  "frame-decorations" || name ==  "decor-catalogue" || name ==  "frame-decor-catalogue" || name ==  "menu-decorate" || name.StartsWith("decor-tab-") || name.StartsWith("decor-tile-");
             }
@@ -231,7 +235,7 @@ namespace Torlavex.Play
             /// three classes in brackets. An unnamed element with classes "tile", "big", "lit" and
             /// "x" reads "[tile big lit]"; one with no classes reads "[]".
             /// </summary>
-            internal string qiv(UnityEngine.UIElements.VisualElement element)
+            internal string ElementNameOrClasses(UnityEngine.UIElements.VisualElement element)
             {
                 return string.IsNullOrEmpty(element.name) ? ("[" + string.Join(" ", System.Linq.Enumerable.Take(element.GetClasses(), 3)) + "]") : element.name;
             }
@@ -240,7 +244,7 @@ namespace Torlavex.Play
             /// An element counts only when it is attached to a panel and PlayerSelfTest.Displayed
             /// also accepts it; the panel test is evaluated first.
             /// </summary>
-            internal bool qiw(UnityEngine.UIElements.VisualElement element)
+            internal bool IsOnPanelAndDisplayed(UnityEngine.UIElements.VisualElement element)
             {
                 return element.panel !=  null && PlayerSelfTest.Displayed(element);
             }
@@ -248,7 +252,7 @@ namespace Torlavex.Play
             /// <summary>
             /// Picks labels marked with the "active" class.
             /// </summary>
-            internal bool qiy(UnityEngine.UIElements.Label l)
+            internal bool IsActiveLabel(UnityEngine.UIElements.Label l)
             {
                 return l.ClassListContains("active");
             }
@@ -257,7 +261,7 @@ namespace Torlavex.Play
             /// Collects every Label below the button, at any depth, into a list when called, so
             /// later changes to the tree do not alter the returned list.
             /// </summary>
-            internal System.Collections.Generic.IEnumerable<UnityEngine.UIElements.Label> qiz(UnityEngine.UIElements.Button b)
+            internal System.Collections.Generic.IEnumerable<UnityEngine.UIElements.Label> LabelsInButton(UnityEngine.UIElements.Button b)
             {
                 return b.Query<UnityEngine.UIElements.Label>((string)null, (string)null).ToList();
             }
@@ -270,7 +274,7 @@ namespace Torlavex.Play
             /// measuring 120 in a 119.4-wide box gives 120 &gt; 119.9, so it is flagged without
             /// checking the edges.
             /// </summary>
-            internal bool qja(UnityEngine.UIElements.Label l)
+            internal bool LabelOverflowsButton(UnityEngine.UIElements.Label l)
             {
                 if (!string.IsNullOrEmpty(l.text))
                 {
@@ -290,7 +294,7 @@ namespace Torlavex.Play
                 return false;
             }
 
-            internal string qjb(UnityEngine.UIElements.Label l)
+            internal string LabelText(UnityEngine.UIElements.Label l)
             {
                 return l.text;
             }
@@ -298,7 +302,7 @@ namespace Torlavex.Play
             /// <summary>
             /// Selects the job's Total, such as for summing counts across jobs.
             /// </summary>
-            internal int qjd(JobHandle job)
+            internal int JobTotalCount(JobHandle job)
             {
                 return job.Total;
             }
@@ -307,12 +311,12 @@ namespace Torlavex.Play
             /// Builds a short "verb total" tag, such as "Plant 12", from the enum name and the
             /// count.
             /// </summary>
-            internal string qje(JobHandle j)
+            internal string JobVerbAndTotal(JobHandle j)
             {
                 return string.Format("{0} {1}", j.Verb, (object)j.Total);
             }
 
-            internal bool qjf(JobHandle job)
+            internal bool HasDeleteVerb(JobHandle job)
             {
                 return job.Verb == JobVerb.Delete;
             }
@@ -321,35 +325,36 @@ namespace Torlavex.Play
             /// True when the cell lists at least one infrastructure item; a null list counts the
             /// same as an empty one.
             /// </summary>
-            internal bool qjg(Torlavex.World.SiteData.Cell c)
+            internal bool CellHasInfrastructure(Torlavex.World.SiteData.Cell c)
             {
                 System.Collections.Generic.List<string> infrastructure = c.infrastructure;
                 return infrastructure !=  null && infrastructure.Count > 0;
             }
 
             /// <summary>
-            /// Never returns null: missing text becomes the empty string, so qji can call Contains
-            /// without a null check.
+            /// Never returns null: missing text becomes the empty string, so SaysOpenSeedBank can
+            /// call Contains without a null check.
             /// </summary>
-            internal string qjh(UnityEngine.UIElements.TextElement t)
+            internal string TextOrEmpty(UnityEngine.UIElements.TextElement t)
             {
                 return t.text ?? "";
             }
 
-            internal bool qji(string t)
+            internal bool SaysOpenSeedBank(string t)
             {
                 return t.Contains("Open seed bank");
             }
 
             /// <summary>
-            /// A strict threshold: 0.01 itself fails and 0.011 passes. qjk is identical.
+            /// A strict threshold: 0.01 itself fails and 0.011 passes. ExceedsOneHundredth is
+            /// identical.
             /// </summary>
-            internal bool qjj(float s)
+            internal bool IsAboveOneHundredth(float s)
             {
                 return s > 0.01f;
             }
 
-            internal bool qjk(float s)
+            internal bool ExceedsOneHundredth(float s)
             {
                 return s > 0.01f;
             }
@@ -357,12 +362,12 @@ namespace Torlavex.Play
             /// <summary>
             /// Selects the arc value from a (arc, sun, eye, time) sample.
             /// </summary>
-            internal float qjl((float arc, UnityEngine.Vector2 sun, UnityEngine.Vector3 eye, float time) s)
+            internal float SunSampleArc((float arc, UnityEngine.Vector2 sun, UnityEngine.Vector3 eye, float time) s)
             {
                 return s.arc;
             }
 
-            internal string qjm(float s)
+            internal string FormatNoDecimals(float s)
             {
                 return PlayerSelfTest.Num(s, "0");
             }
@@ -371,7 +376,7 @@ namespace Torlavex.Play
             /// Scales the arc by 1000 before formatting with no decimals, so small arcs still show
             /// as whole numbers in the log.
             /// </summary>
-            internal string qjn((float arc, UnityEngine.Vector2 sun, UnityEngine.Vector3 eye, float time) s)
+            internal string FormatArcThousandths((float arc, UnityEngine.Vector2 sun, UnityEngine.Vector3 eye, float time) s)
             {
                 return PlayerSelfTest.Num(s.arc * 1000f, "0");
             }
@@ -379,7 +384,7 @@ namespace Torlavex.Play
             /// <summary>
             /// Formats the eye height with one decimal through PlayerSelfTest.Num.
             /// </summary>
-            internal string qjo((float arc, UnityEngine.Vector2 sun, UnityEngine.Vector3 eye, float time) x)
+            internal string FormatEyeHeight((float arc, UnityEngine.Vector2 sun, UnityEngine.Vector3 eye, float time) x)
             {
                 return PlayerSelfTest.Num(x.eye.y, "0.0");
             }
@@ -387,7 +392,7 @@ namespace Torlavex.Play
             /// <summary>
             /// Maps the map point's x and z onto the vector's x and y, dropping height.
             /// </summary>
-            internal UnityEngine.Vector2 qjp(Torlavex.World.SiteData.Point b)
+            internal UnityEngine.Vector2 FlatMapPoint(Torlavex.World.SiteData.Point b)
             {
                 return new UnityEngine.Vector2(b.x, b.z);
             }
@@ -395,12 +400,12 @@ namespace Torlavex.Play
             /// <summary>
             /// Case-sensitive prefix test on a log or status line.
             /// </summary>
-            internal bool qjq(string line)
+            internal bool IsCursorHexLine(string line)
             {
                 return line.StartsWith("cursor hex");
             }
 
-            internal string qkc(string n)
+            internal string NameAsIs(string n)
             {
                 return n;
             }
@@ -408,7 +413,7 @@ namespace Torlavex.Play
             /// <summary>
             /// Picks the test step named "Diagnostics" out of the list of named runners.
             /// </summary>
-            internal bool qkf((string name, System.Func<System.Collections.IEnumerator> run) s)
+            internal bool IsDiagnosticsStep((string name, System.Func<System.Collections.IEnumerator> run) s)
             {
                 return s.name ==  "Diagnostics";
             }
@@ -417,7 +422,7 @@ namespace Torlavex.Play
             /// Collects every Button below the root that carries the "sb-station" class, at any
             /// depth, into a list when called.
             /// </summary>
-            internal System.Collections.Generic.IEnumerable<UnityEngine.UIElements.Button> qkg(UnityEngine.UIElements.VisualElement r)
+            internal System.Collections.Generic.IEnumerable<UnityEngine.UIElements.Button> SeedBankStationButtons(UnityEngine.UIElements.VisualElement r)
             {
                 return r.Query<UnityEngine.UIElements.Button>((string)null, "sb-station").ToList();
             }
@@ -425,31 +430,31 @@ namespace Torlavex.Play
             /// <summary>
             /// Drops null keys; empty strings still pass.
             /// </summary>
-            internal bool qkn(string k)
+            internal bool IsKeyNotNull(string k)
             {
                 return k !=  null;
             }
 
-            internal string qko(UnityEngine.UIElements.TextElement t)
+            internal string TextElementText(UnityEngine.UIElements.TextElement t)
             {
                 return t.text;
             }
 
-            internal string qkp(UnityEngine.UIElements.TextElement t)
+            internal string TextOfElement(UnityEngine.UIElements.TextElement t)
             {
                 return t.text;
             }
 
             /// <summary>
             /// Joins a (type, item) pair as "type=item"; ("terracotta-pot", "fern") gives
-            /// "terracotta-pot=fern". qla has the same body.
+            /// "terracotta-pot=fern". TypeAndItemText has the same body.
             /// </summary>
-            internal string qkz((string type, string item) b)
+            internal string JoinTypeAndItem((string type, string item) b)
             {
                 return b.type + "=" + b.item;
             }
 
-            internal string qla((string type, string item) b)
+            internal string TypeAndItemText((string type, string item) b)
             {
                 return b.type + "=" + b.item;
             }
@@ -458,27 +463,27 @@ namespace Torlavex.Play
             /// True for any character that is not a decimal digit, such as for trimming or
             /// splitting the numeric part of a name.
             /// </summary>
-            internal bool qlg(char c)
+            internal bool IsNotDigit(char c)
             {
                 return !char.IsDigit(c);
             }
 
             /// <summary>
             /// Keeps classes that are not in SweepLitClasses, not "hidden", and not a built-in
-            /// "unity-" class. qli applies the same three tests in a different order, with the same
-            /// result.
+            /// "unity-" class. IsOwnStyleClassUnityFirst applies the same three tests in a
+            /// different order, with the same result.
             /// </summary>
-            internal bool qlh(string c)
+            internal bool IsOwnStyleClass(string c)
             {
                 return !System.Linq.Enumerable.Contains(PlayerSelfTest.SweepLitClasses, c) && c !=  "hidden" && !c.StartsWith("unity-");
             }
 
-            internal bool qli(string c)
+            internal bool IsOwnStyleClassUnityFirst(string c)
             {
                 return !c.StartsWith("unity-") && c !=  "hidden" && !System.Linq.Enumerable.Contains(PlayerSelfTest.SweepLitClasses, c);
             }
 
-            internal float qll(Torlavex.World.SiteData.Cell c)
+            internal float CellSquaredDistanceFromOrigin(Torlavex.World.SiteData.Cell c)
             {
                 return c.x * c.x + c.z * c.z;
             }
@@ -486,7 +491,7 @@ namespace Torlavex.Play
             /// <summary>
             /// Selects the job's Id.
             /// </summary>
-            internal string qlm(JobHandle job)
+            internal string JobIdOf(JobHandle job)
             {
                 return job.Id;
             }
@@ -494,12 +499,12 @@ namespace Torlavex.Play
             /// <summary>
             /// Identity filter over flags: keeps only true values.
             /// </summary>
-            internal bool qlo(bool d)
+            internal bool IsTrueFlag(bool d)
             {
                 return d;
             }
 
-            internal string qlp((string id, UnityEngine.GameObject mote, Newtonsoft.Json.Linq.JObject job) c)
+            internal string MoteId((string id, UnityEngine.GameObject mote, Newtonsoft.Json.Linq.JObject job) c)
             {
                 return c.id;
             }
@@ -507,24 +512,25 @@ namespace Torlavex.Play
             /// <summary>
             /// Maps each tuple's object to a 2D point through PlayerSelfTest.Flat.
             /// </summary>
-            internal UnityEngine.Vector2 qlq((string id, UnityEngine.GameObject mote, Newtonsoft.Json.Linq.JObject job) c)
+            internal UnityEngine.Vector2 MoteFlatPosition((string id, UnityEngine.GameObject mote, Newtonsoft.Json.Linq.JObject job) c)
             {
                 return PlayerSelfTest.Flat(c.mote.transform.position);
             }
 
             /// <summary>
             /// Accumulator step: adds one point to a running sum, so a fold over the points from
-            /// qlq yields their total.
+            /// MoteFlatPosition yields their total.
             /// </summary>
-            internal UnityEngine.Vector2 qlr(UnityEngine.Vector2 sum, UnityEngine.Vector2 p)
+            internal UnityEngine.Vector2 AddToPointSum(UnityEngine.Vector2 sum, UnityEngine.Vector2 p)
             {
                 return sum + p;
             }
 
             /// <summary>
-            /// Same existence and activity test as qim, without looking at the job.
+            /// Same existence and activity test as IsActiveMoteOfLiveJob, without looking at the
+            /// job.
             /// </summary>
-            internal bool qls((string id, UnityEngine.GameObject mote, Newtonsoft.Json.Linq.JObject job) c)
+            internal bool IsActiveMote((string id, UnityEngine.GameObject mote, Newtonsoft.Json.Linq.JObject job) c)
             {
                 return c.mote !=  null && c.mote.activeInHierarchy;
             }
@@ -533,7 +539,7 @@ namespace Torlavex.Play
             /// Matches the quit button by both type and name; a non-Button element named
             /// "settings-quit" does not match.
             /// </summary>
-            internal bool qmd(UnityEngine.UIElements.VisualElement e)
+            internal bool IsSettingsQuitButton(UnityEngine.UIElements.VisualElement e)
             {
                 return e as UnityEngine.UIElements.Button is UnityEngine.UIElements.Button && e.name ==  "settings-quit";
             }
@@ -542,7 +548,7 @@ namespace Torlavex.Play
             /// Formats the laid-out height with at most one decimal in the current culture: 42.0
             /// gives "42" and 42.4 gives "42.4".
             /// </summary>
-            internal string qmk(UnityEngine.UIElements.VisualElement r)
+            internal string FormatLayoutHeight(UnityEngine.UIElements.VisualElement r)
             {
                 return r.layout.height.ToString("0.#");
             }
@@ -551,17 +557,17 @@ namespace Torlavex.Play
             /// Looks at the first Label below the row. A row with no label gives null and does not
             /// match; only the exact text "1 day" matches.
             /// </summary>
-            internal bool qml(UnityEngine.UIElements.VisualElement r)
+            internal bool IsOneDayRow(UnityEngine.UIElements.VisualElement r)
             {
                 return (r.Q<UnityEngine.UIElements.Label>((string)null, (string)null)?.text) ==  "1 day";
             }
 
-            internal bool qmq(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameDecorBar(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor";
             }
 
-            internal bool qmr(UnityEngine.UIElements.VisualElement e)
+            internal bool IsTouchDecorBar(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor";
             }
@@ -570,94 +576,95 @@ namespace Torlavex.Play
             /// Visible means display is not None and visibility is Visible; opacity and size are
             /// not checked.
             /// </summary>
-            internal bool qms(UnityEngine.UIElements.Button b)
+            internal bool IsVisibleButton(UnityEngine.UIElements.Button b)
             {
                 return b.resolvedStyle.display != UnityEngine.UIElements.DisplayStyle.None && (b.resolvedStyle.visibility == UnityEngine.UIElements.Visibility.Visible);
             }
 
-            internal bool qmt(UnityEngine.UIElements.VisualElement e)
+            internal bool IsColourStrip(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-colour-strip";
             }
 
             /// <summary>
             /// True when the name is "decor-colour-page" or "decor-colour-strip". Tracing it: the
-            /// page name sets b false and returns true; any other name sets b to "not the strip"
-            /// and returns its negation, which is true only for the strip.
+            /// page name sets neither false and returns true; any other name sets neither to "not
+            /// the strip" and returns its negation, which is true only for the strip.
             /// </summary>
-            internal bool qmu(UnityEngine.UIElements.VisualElement e)
+            internal bool IsColourPageOrStrip(UnityEngine.UIElements.VisualElement e)
             {
-                string a = e.name;
-                bool b;
-                if (!(a ==  "decor-colour-page"))
+                string name = e.name;
+                bool neither;
+                if (!(name ==  "decor-colour-page"))
                 {
-                    b = !(a ==  "decor-colour-strip");
+                    neither = !(name ==  "decor-colour-strip");
                 }
                 else
                 {
-                    b = false;
+                    neither = false;
                 }
-                return !b;
+                return !neither;
             }
 
-            internal bool qmv(UnityEngine.UIElements.VisualElement e)
+            internal bool IsDecorColourStrip(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-colour-strip";
             }
 
             /// <summary>
-            /// Finds the swatch marked with the "decor-swatch-chosen" class; qnx is the same test.
+            /// Finds the swatch marked with the "decor-swatch-chosen" class; IsChosenPageSwatch is
+            /// the same test.
             /// </summary>
-            internal bool qmw(UnityEngine.UIElements.Button sw)
+            internal bool IsChosenSwatch(UnityEngine.UIElements.Button sw)
             {
                 return sw.ClassListContains("decor-swatch-chosen");
             }
 
-            internal string qmx(UnityEngine.UIElements.Button sw)
+            internal string SwatchName(UnityEngine.UIElements.Button sw)
             {
                 return sw.name;
             }
 
-            internal bool qmy(UnityEngine.UIElements.VisualElement e)
+            internal bool IsColourPicture(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-colour-picture";
             }
 
             /// <summary>
-            /// Uses the cell's x coordinate alone as a sort key; qpk, qst and qto do the same, and
-            /// qpl and qtp use z.
+            /// Uses the cell's x coordinate alone as a sort key; CellXOrder, CellXValue and
+            /// CellXCoordinate do the same, and CellZOrder and CellZCoordinate use z.
             /// </summary>
-            internal float qmz(Torlavex.World.SiteData.Cell c)
+            internal float CellXKey(Torlavex.World.SiteData.Cell c)
             {
                 return c.x;
             }
 
-            internal bool qna(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameMenu(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-menu";
             }
 
-            internal bool qnb(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameDecorBarElement(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor";
             }
 
-            internal bool qnc(UnityEngine.UIElements.VisualElement e)
+            internal bool IsDecorBar(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-bar";
             }
 
-            internal bool qnd(UnityEngine.UIElements.VisualElement e)
+            internal bool IsActionGrid(UnityEngine.UIElements.VisualElement e)
             {
                 return e.ClassListContains("action-grid");
             }
 
-            internal bool qne(UnityEngine.UIElements.VisualElement e)
+            internal bool IsActionOptions(UnityEngine.UIElements.VisualElement e)
             {
                 return e.ClassListContains("action-options");
             }
 
-            internal bool qnf(UnityEngine.UIElements.VisualElement e)
+            internal bool IsDecorButton(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-button";
             }
@@ -665,12 +672,12 @@ namespace Torlavex.Play
             /// <summary>
             /// A row counts only when it is displayed and has at least one child.
             /// </summary>
-            internal bool qng(UnityEngine.UIElements.VisualElement row)
+            internal bool IsShownFilledRow(UnityEngine.UIElements.VisualElement row)
             {
                 return PlayerSelfTest.Displayed(row) && (row.childCount > 0);
             }
 
-            internal string qnh(UnityEngine.UIElements.Button tile)
+            internal string TileName(UnityEngine.UIElements.Button tile)
             {
                 return tile.name;
             }
@@ -678,24 +685,24 @@ namespace Torlavex.Play
             /// <summary>
             /// Drops (name, item) pairs whose item is null.
             /// </summary>
-            internal bool qni((string name, string item) t)
+            internal bool PairHasItem((string name, string item) t)
             {
                 return t.item !=  null;
             }
 
-            internal string qnj((string name, string item) t)
+            internal string FormatNameAndItem((string name, string item) t)
             {
                 return t.name + " " + t.item;
             }
 
-            internal string qnk(UnityEngine.UIElements.Button tile)
+            internal string TileNameAndTop(UnityEngine.UIElements.Button tile)
             {
                 // Logs a tile's name with its top edge at one decimal, such as "decor-tile-bench
                 // 212.5".
                 return string.Format("{0} {1:0.#}", (object)tile.name, (object)tile.worldBound.yMin);
             }
 
-            internal string qnl(UnityEngine.UIElements.Button tile)
+            internal string TileParentBounds(UnityEngine.UIElements.Button tile)
             {
                 // Gives the parent's world rectangle as text, so log lines can show where a tile
                 // sits in its container.
@@ -705,7 +712,7 @@ namespace Torlavex.Play
             /// <summary>
             /// Ordinal prefix test, so culture rules never change the match.
             /// </summary>
-            internal bool qnm(string name)
+            internal bool IsPlaceholderTileName(string name)
             {
                 return name.StartsWith("decor-tile-placeholder-", System.StringComparison.Ordinal);
             }
@@ -714,14 +721,14 @@ namespace Torlavex.Play
             /// Strips the "decor-tile-" prefix and asks DecorLooks for that look:
             /// "decor-tile-birdbath" looks up "birdbath". An unknown look gives false through the
             /// null fallback. The name must be at least as long as the prefix or Substring throws.
-            /// qno is identical.
+            /// TileLookIsHeld is identical.
             /// </summary>
-            internal bool qnn(string name)
+            internal bool IsHeldTileLook(string name)
             {
                 return Torlavex.Live.DecorLooks.LookOf(name.Substring("decor-tile-".Length))?.Held ?? false;
             }
 
-            internal bool qno(string name)
+            internal bool TileLookIsHeld(string name)
             {
                 return Torlavex.Live.DecorLooks.LookOf(name.Substring("decor-tile-".Length))?.Held ?? false;
             }
@@ -730,7 +737,7 @@ namespace Torlavex.Play
             /// Rounds the top edge to a whole pixel so swatches a fraction apart share one key:
             /// 99.6 and 100.4 both give 100.
             /// </summary>
-            internal float qnp(UnityEngine.UIElements.Button sw)
+            internal float SwatchRowKey(UnityEngine.UIElements.Button sw)
             {
                 return UnityEngine.Mathf.Round(sw.worldBound.yMin);
             }
@@ -738,7 +745,7 @@ namespace Torlavex.Play
             /// <summary>
             /// Builds a swatch name from its index, such as "decor-swatch-3".
             /// </summary>
-            internal string qnq(int i)
+            internal string SwatchNameAt(int i)
             {
                 return string.Format("decor-swatch-{0}", (object)i);
             }
@@ -746,22 +753,22 @@ namespace Torlavex.Play
             /// <summary>
             /// Uses the left edge as a sort key, ordering swatches from left to right.
             /// </summary>
-            internal float qnr(UnityEngine.UIElements.Button sw)
+            internal float SwatchLeftEdge(UnityEngine.UIElements.Button sw)
             {
                 return sw.worldBound.xMin;
             }
 
-            internal string qns(UnityEngine.UIElements.Button sw)
+            internal string NameOfSwatch(UnityEngine.UIElements.Button sw)
             {
                 return sw.name;
             }
 
-            internal bool qnt(UnityEngine.UIElements.VisualElement e)
+            internal bool IsColourNext(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-colour-next";
             }
 
-            internal bool qnu(UnityEngine.UIElements.VisualElement e)
+            internal bool IsColourPage(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-colour-page";
             }
@@ -769,65 +776,65 @@ namespace Torlavex.Play
             /// <summary>
             /// Both must hold: the element has the "decor-item-picture" class and is displayed.
             /// </summary>
-            internal bool qnv(UnityEngine.UIElements.VisualElement e)
+            internal bool IsShownItemPicture(UnityEngine.UIElements.VisualElement e)
             {
                 return e.ClassListContains("decor-item-picture") && PlayerSelfTest.Displayed(e);
             }
 
-            internal bool qnw(UnityEngine.UIElements.VisualElement e)
+            internal bool IsColourStripElement(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-colour-strip";
             }
 
-            internal bool qnx(UnityEngine.UIElements.Button pageSwatch)
+            internal bool IsChosenPageSwatch(UnityEngine.UIElements.Button pageSwatch)
             {
                 return pageSwatch.ClassListContains("decor-swatch-chosen");
             }
 
-            internal string qny(UnityEngine.UIElements.Button pageSwatch)
+            internal string PageSwatchName(UnityEngine.UIElements.Button pageSwatch)
             {
                 return pageSwatch.name;
             }
 
-            internal bool qnz(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameDecorStatus(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor-status";
             }
 
             /// <summary>
-            /// Casts a JSON token to string for collecting item names; qou is identical.
+            /// Casts a JSON token to string for collecting item names; TokenAsString is identical.
             /// </summary>
-            internal string qoa(Newtonsoft.Json.Linq.JToken v)
+            internal string TokenString(Newtonsoft.Json.Linq.JToken v)
             {
                 return (string)v;
             }
 
-            internal bool qob(UnityEngine.UIElements.VisualElement e)
+            internal bool IsColourStripByName(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-colour-strip";
             }
 
-            internal bool qoc(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameDecorPlace(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor-place";
             }
 
-            internal bool qod(UnityEngine.UIElements.VisualElement e)
+            internal bool IsDecorStatus(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-status";
             }
 
-            internal bool qoe(UnityEngine.UIElements.VisualElement e)
+            internal bool MatchesColourStrip(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-colour-strip";
             }
 
-            internal bool qof(UnityEngine.UIElements.VisualElement e)
+            internal bool IsActionGridElement(UnityEngine.UIElements.VisualElement e)
             {
                 return e.ClassListContains("action-grid");
             }
 
-            internal bool qog(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameDecor(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor";
             }
@@ -836,25 +843,26 @@ namespace Torlavex.Play
             /// Unlike the plain name tests, this also requires display not to be None; visibility
             /// is not checked.
             /// </summary>
-            internal bool qoj(UnityEngine.UIElements.VisualElement e)
+            internal bool IsShownDecorStatus(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-status" && e.resolvedStyle.display != UnityEngine.UIElements.DisplayStyle.None;
             }
 
             /// <summary>
-            /// Lifts a piece's X and Z into a plain tuple; qol and qom then read each part.
+            /// Lifts a piece's X and Z into a plain tuple; PlanPositionX and PlanPositionZ then
+            /// read each part.
             /// </summary>
-            internal (double x, double z) qok(DecorSnap.Piece w)
+            internal (double x, double z) PiecePlanPosition(DecorSnap.Piece w)
             {
                 return (w.X, w.Z);
             }
 
-            internal double qol((double x, double z) w)
+            internal double PlanPositionX((double x, double z) w)
             {
                 return w.x;
             }
 
-            internal double qom((double x, double z) w)
+            internal double PlanPositionZ((double x, double z) w)
             {
                 return w.z;
             }
@@ -862,27 +870,27 @@ namespace Torlavex.Play
             /// <summary>
             /// Keeps cell and distance pairs strictly closer than 150; exactly 150 fails.
             /// </summary>
-            internal bool qor((Torlavex.World.SiteData.Cell cell, float d) c)
+            internal bool IsNearerThan150((Torlavex.World.SiteData.Cell cell, float d) c)
             {
                 return c.d < 150f;
             }
 
-            internal float qos((Torlavex.World.SiteData.Cell cell, float d) c)
+            internal float DistanceOfCellPair((Torlavex.World.SiteData.Cell cell, float d) c)
             {
                 return c.d;
             }
 
-            internal Torlavex.World.SiteData.Cell qot((Torlavex.World.SiteData.Cell cell, float d) c)
+            internal Torlavex.World.SiteData.Cell CellOfPair((Torlavex.World.SiteData.Cell cell, float d) c)
             {
                 return c.cell;
             }
 
-            internal string qou(Newtonsoft.Json.Linq.JToken v)
+            internal string TokenAsString(Newtonsoft.Json.Linq.JToken v)
             {
                 return (string)v;
             }
 
-            internal bool qov(UnityEngine.Renderer d)
+            internal bool RendererExists(UnityEngine.Renderer d)
             {
                 return d !=  null;
             }
@@ -891,7 +899,7 @@ namespace Torlavex.Play
             /// Copies the renderer's property block into a new block and reads "_Size" from it, so
             /// the value is the per-renderer override rather than the shared material's.
             /// </summary>
-            internal float qow(UnityEngine.Renderer d)
+            internal float RendererSizeOverride(UnityEngine.Renderer d)
             {
                 UnityEngine.MaterialPropertyBlock materialPropertyBlock = new UnityEngine.MaterialPropertyBlock();
                 d.GetPropertyBlock(materialPropertyBlock);
@@ -901,12 +909,12 @@ namespace Torlavex.Play
             /// <summary>
             /// Accepts sizes above zero up to and including 0.6: 0.6 passes, while 0.61 and 0 fail.
             /// </summary>
-            internal bool qox(float size)
+            internal bool IsSizeUpToSixTenths(float size)
             {
                 return size > 0f && size <= 0.6f;
             }
 
-            internal string qoy(float size)
+            internal string FormatSizeTwoDecimals(float size)
             {
                 // Two decimals in the current culture, for log text.
                 return size.ToString("0.00");
@@ -915,23 +923,23 @@ namespace Torlavex.Play
             /// <summary>
             /// Keeps renderers that Unity reports as visible to some camera.
             /// </summary>
-            internal bool qoz(UnityEngine.Renderer d)
+            internal bool IsRendererVisible(UnityEngine.Renderer d)
             {
                 return d.isVisible;
             }
 
-            internal bool qpa(UnityEngine.Renderer d)
+            internal bool IsRenderingForcedOff(UnityEngine.Renderer d)
             {
                 // Selects renderers that have rendering forced off.
                 return d.forceRenderingOff;
             }
 
-            internal UnityEngine.GameObject qpb((string kind, UnityEngine.GameObject stage, float dead) g)
+            internal UnityEngine.GameObject StageObject((string kind, UnityEngine.GameObject stage, float dead) g)
             {
                 return g.stage;
             }
 
-            internal bool qpc(UnityEngine.GameObject g)
+            internal bool ObjectExists(UnityEngine.GameObject g)
             {
                 return g !=  null;
             }
@@ -939,14 +947,14 @@ namespace Torlavex.Play
             /// <summary>
             /// An entry passes only when it is a live "decoration" whose first Hosts value is above
             /// zero and which needs no soil. Null Hosts gives a null number, and a null compared
-            /// with 0 is false, so such entries fail. qtg is identical.
+            /// with 0 is false, so such entries fail. IsLiveDecorationWithSoilSpots is identical.
             /// </summary>
-            internal bool qpd(Decor.Entry entry)
+            internal bool IsLiveSoilSpotDecoration(Decor.Entry entry)
             {
                 if (entry.Kind  == "decoration" && !entry.Retired)
                 {
-                    int? num = entry.Hosts?[0];
-                    if (num > 0)
+                    int? soilSpots = entry.Hosts?[0];
+                    if (soilSpots > 0)
                     {
                         return entry.SoilCm ==  0;
                     }
@@ -954,7 +962,7 @@ namespace Torlavex.Play
                 return false;
             }
 
-            internal string qpe(Decor.Entry entry)
+            internal string DecorEntryId(Decor.Entry entry)
             {
                 return entry.Id;
             }
@@ -962,17 +970,17 @@ namespace Torlavex.Play
             /// <summary>
             /// Live "flower" entries only; retired ones are dropped.
             /// </summary>
-            internal bool qpf(Decor.Entry entry)
+            internal bool IsLiveFlowerEntry(Decor.Entry entry)
             {
                 return entry.Kind  == "flower" && !entry.Retired;
             }
 
-            internal bool qpg(Decor.Entry entry)
+            internal bool EntryIsOnTree(Decor.Entry entry)
             {
                 return entry.OnTree;
             }
 
-            internal string qph(Decor.Entry entry)
+            internal string EntryIdOf(Decor.Entry entry)
             {
                 return entry.Id;
             }
@@ -980,33 +988,33 @@ namespace Torlavex.Play
             /// <summary>
             /// Looks up the entry with this id in Decor.Entries and keeps ids that are not on a
             /// tree. First throws when no entry has the id, so ids must come from that same list.
-            /// qpj is the inverse test.
+            /// IsIdOnTree is the inverse test.
             /// </summary>
-            internal bool qpi(string id)
+            internal bool IsIdOffTree(string id)
             {
                 return !System.Linq.Enumerable.First(Decor.Entries, entry => entry.Id ==  id).OnTree;
             }
 
-            internal bool qpj(string id)
+            internal bool IsIdOnTree(string id)
             {
                 return System.Linq.Enumerable.First(Decor.Entries, entry => entry.Id ==  id).OnTree;
             }
 
-            internal float qpk(Torlavex.World.SiteData.Cell c)
+            internal float CellXOrder(Torlavex.World.SiteData.Cell c)
             {
                 return c.x;
             }
 
-            internal float qpl(Torlavex.World.SiteData.Cell c)
+            internal float CellZOrder(Torlavex.World.SiteData.Cell c)
             {
                 return c.z;
             }
 
             /// <summary>
-            /// Keeps renderers that have no parent or whose parent is not named "foundation"; qsz
-            /// gives the same result through a null-conditional name check.
+            /// Keeps renderers that have no parent or whose parent is not named "foundation";
+            /// IsOffFoundationMesh gives the same result through a null-conditional name check.
             /// </summary>
-            internal bool qqd(UnityEngine.Renderer r)
+            internal bool IsOffFoundationRenderer(UnityEngine.Renderer r)
             {
                 return r.transform.parent ==  null || r.transform.parent.name !=  "foundation";
             }
@@ -1015,81 +1023,81 @@ namespace Torlavex.Play
             /// Picks placed items whose "item" value is "stump-seat"; a missing key gives null and
             /// does not match.
             /// </summary>
-            internal bool qqf(Newtonsoft.Json.Linq.JObject i)
+            internal bool IsStumpSeatRecord(Newtonsoft.Json.Linq.JObject i)
             {
                 return (string)i["item"] ==  "stump-seat";
             }
 
-            internal bool qqg(UnityEngine.UIElements.VisualElement e)
+            internal bool IsDecorStatusElement(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-status";
             }
 
-            internal bool qqj(UnityEngine.UIElements.VisualElement e)
+            internal bool IsMissionClose(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-mission-close";
             }
 
             /// <summary>
-            /// Returns the up vector as a nullable value. Here it always holds a value; qsh and qsj
-            /// work the same way for up and position.
+            /// Returns the up vector as a nullable value. Here it always holds a value; NullableUp
+            /// and PosAsNullable work the same way for up and position.
             /// </summary>
-            internal UnityEngine.Vector3? qqk((UnityEngine.Vector3 pos, UnityEngine.Vector3 up) s)
+            internal UnityEngine.Vector3? UpAsNullable((UnityEngine.Vector3 pos, UnityEngine.Vector3 up) s)
             {
                 return new UnityEngine.Vector3?(s.up);
             }
 
-            internal bool qqm(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameMenuElement(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-menu";
             }
 
-            internal bool qqn(UnityEngine.UIElements.VisualElement e)
+            internal bool IsMenuDecorate(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "menu-decorate";
             }
 
-            internal bool qqo(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameDecorMove(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor-move";
             }
 
-            internal bool qqp(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameDecorSet(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor-set";
             }
 
-            internal bool qqq(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameDecorSetButton(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor-set";
             }
 
-            internal bool qqr(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameDecorCancel(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor-cancel";
             }
 
-            internal bool qqs(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameDecorMoveButton(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor-move";
             }
 
-            internal bool qqt(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameDecorRemove(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor-remove";
             }
 
-            internal bool qqu(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameDecorTurnLeft(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor-turn-left";
             }
 
-            internal bool qqv(UnityEngine.UIElements.VisualElement e)
+            internal bool IsDecorTurnLeft(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-turn-left";
             }
 
-            internal bool qqw(UnityEngine.UIElements.VisualElement e)
+            internal bool IsDecorMove(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-move";
             }
@@ -1100,7 +1108,7 @@ namespace Torlavex.Play
             /// empty. The null check comes first so that a missing cell fails before any field is
             /// read.
             /// </summary>
-            internal bool qqx(Torlavex.World.SiteData.Cell c)
+            internal bool IsBarePlantableCell(Torlavex.World.SiteData.Cell c)
             {
                 if (c !=  null && SoilValue.BarePlantable(c) && !c.excluded && (c.pasture ==  null))
                 {
@@ -1113,7 +1121,7 @@ namespace Torlavex.Play
             /// <summary>
             /// Flowers that can stand on the ground: not on a tree and not retired.
             /// </summary>
-            internal bool qqz(Decor.Entry e)
+            internal bool IsStandingFlower(Decor.Entry e)
             {
                 return e.IsFlower && !e.OnTree && !e.Retired;
             }
@@ -1121,12 +1129,12 @@ namespace Torlavex.Play
             /// <summary>
             /// Selects the footprint in centimetres, such as for sorting by or totalling space.
             /// </summary>
-            internal int qra(Decor.Entry e)
+            internal int EntryFootprint(Decor.Entry e)
             {
                 return e.FootprintCm;
             }
 
-            internal bool qrb(Newtonsoft.Json.Linq.JObject i)
+            internal bool IsTerracottaPotRecord(Newtonsoft.Json.Linq.JObject i)
             {
                 return (string)i["item"] ==  "terracotta-pot";
             }
@@ -1135,12 +1143,12 @@ namespace Torlavex.Play
             /// Expands a cell to its neighbour index strings, for flattening into the set of
             /// adjacent cells.
             /// </summary>
-            internal System.Collections.Generic.IEnumerable<string> qrc(Torlavex.World.SiteData.Cell n)
+            internal System.Collections.Generic.IEnumerable<string> NeighbourIndices(Torlavex.World.SiteData.Cell n)
             {
                 return n.neighbors;
             }
 
-            internal string qre(Torlavex.World.SiteData.Cell c)
+            internal string CellIndexValue(Torlavex.World.SiteData.Cell c)
             {
                 return c.index;
             }
@@ -1148,45 +1156,45 @@ namespace Torlavex.Play
             /// <summary>
             /// Casts a JSON token to int.
             /// </summary>
-            internal int qrf(Newtonsoft.Json.Linq.JToken c)
+            internal int TokenInt(Newtonsoft.Json.Linq.JToken c)
             {
                 return (int)c;
             }
 
             /// <summary>
-            /// Picks placements of kind "solar-spotlight"; qsd and qsf pick path lights and
-            /// bollards.
+            /// Picks placements of kind "solar-spotlight"; IsPathLightOrBollard and
+            /// IsPathLightOrBollardPlacement pick path lights and bollards.
             /// </summary>
-            internal bool qrg((string kind, string item, long at) g)
+            internal bool IsSpotlightPlacement((string kind, string item, long at) g)
             {
                 return g.kind ==  "solar-spotlight";
             }
 
-            internal UnityEngine.Vector3 qrh((UnityEngine.Vector3 pos, UnityEngine.Vector3 up) s)
+            internal UnityEngine.Vector3 PosOfPair((UnityEngine.Vector3 pos, UnityEngine.Vector3 up) s)
             {
                 return s.pos;
             }
 
             /// <summary>
             /// The element must be named "decor-swatch-open" and must also pass PlayerSelfTest.gfv.
-            /// qrs is identical.
+            /// IsShownSwatchOpenButton is identical.
             /// </summary>
-            internal bool qri(UnityEngine.UIElements.VisualElement e)
+            internal bool IsShownSwatchOpen(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-swatch-open" && PlayerSelfTest.gfv(e);
             }
 
-            internal bool qrj(UnityEngine.UIElements.VisualElement e)
+            internal bool IsNamedDecorColourStrip(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-colour-strip";
             }
 
-            internal bool qrk(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFrameLightBoxZero(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor-light-box-0";
             }
 
-            internal bool qrl(UnityEngine.UIElements.VisualElement e)
+            internal bool IsDecorTiltControl(UnityEngine.UIElements.VisualElement e)
             {
                 // True when the name contains both "decor" and "tilt" anywhere, case-sensitively,
                 // so "frame-decor-tilt-up" matches.
@@ -1196,21 +1204,21 @@ namespace Torlavex.Play
             /// <summary>
             /// Builds a light-box element name from its index, such as "frame-decor-light-box-0".
             /// </summary>
-            internal string qrn(int i)
+            internal string FrameLightBoxName(int i)
             {
                 return string.Format("frame-decor-light-box-{0}", (object)i);
             }
 
             /// <summary>
-            /// Flags a named element that is missing or fails gfv. qrx is the opposite test,
-            /// needing the element to exist and pass gfv.
+            /// Flags a named element that is missing or fails gfv. IsPartPresentAndShown is the
+            /// opposite test, needing the element to exist and pass gfv.
             /// </summary>
-            internal bool qro((string name, UnityEngine.UIElements.VisualElement e) r)
+            internal bool IsPartMissingOrHidden((string name, UnityEngine.UIElements.VisualElement e) r)
             {
                 return r.e ==  null || !PlayerSelfTest.gfv(r.e);
             }
 
-            internal string qrp((string name, UnityEngine.UIElements.VisualElement e) r)
+            internal string PartNameOf((string name, UnityEngine.UIElements.VisualElement e) r)
             {
                 return r.name;
             }
@@ -1219,27 +1227,27 @@ namespace Torlavex.Play
             /// Pairs the name with the element's world rectangle. Callers must drop missing
             /// elements first, because e is read without a null check.
             /// </summary>
-            internal (string name, UnityEngine.Rect box) qrq((string name, UnityEngine.UIElements.VisualElement e) r)
+            internal (string name, UnityEngine.Rect box) PartWithBox((string name, UnityEngine.UIElements.VisualElement e) r)
             {
                 return (r.name, r.e.worldBound);
             }
 
-            internal string qrr((string name, UnityEngine.Rect box) b)
+            internal string BoxName((string name, UnityEngine.Rect box) b)
             {
                 return b.name;
             }
 
-            internal bool qrs(UnityEngine.UIElements.VisualElement e)
+            internal bool IsShownSwatchOpenButton(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-swatch-open" && PlayerSelfTest.gfv(e);
             }
 
-            internal bool qrt(UnityEngine.UIElements.VisualElement e)
+            internal bool IsColourStripNamed(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-colour-strip";
             }
 
-            internal bool qru(UnityEngine.UIElements.VisualElement e)
+            internal bool IsFirstFrameLightBox(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "frame-decor-light-box-0";
             }
@@ -1248,50 +1256,50 @@ namespace Torlavex.Play
             /// True only when the screen is exactly 1280 wide and its height equals
             /// VegShadowHeight.
             /// </summary>
-            internal bool qrv()
+            internal bool IsVegShadowScreen()
             {
                 return UnityEngine.Screen.width ==  1280 && UnityEngine.Screen.height ==  VegShadowHeight;
             }
 
             /// <summary>
-            /// Builds names such as "decor-light-box-11", which qry looks for.
+            /// Builds names such as "decor-light-box-11", which IsLightBoxEleven looks for.
             /// </summary>
-            internal string qrw(int i)
+            internal string LightBoxName(int i)
             {
                 return string.Format("decor-light-box-{0}", (object)i);
             }
 
-            internal bool qrx((string name, UnityEngine.UIElements.VisualElement e) r)
+            internal bool IsPartPresentAndShown((string name, UnityEngine.UIElements.VisualElement e) r)
             {
                 return r.e !=  null && PlayerSelfTest.gfv(r.e);
             }
 
-            internal bool qry((string name, UnityEngine.UIElements.VisualElement e) r)
+            internal bool IsLightBoxEleven((string name, UnityEngine.UIElements.VisualElement e) r)
             {
                 return r.name ==  "decor-light-box-11";
             }
 
-            internal bool qrz((string name, UnityEngine.UIElements.VisualElement e) r)
+            internal bool IsLightTestPart((string name, UnityEngine.UIElements.VisualElement e) r)
             {
                 return r.name ==  "decor-light-test";
             }
 
-            internal string qsa((string name, UnityEngine.UIElements.VisualElement e) r)
+            internal string NameOfPart((string name, UnityEngine.UIElements.VisualElement e) r)
             {
                 return r.name;
             }
 
-            internal (string name, UnityEngine.Rect box) qsb((string name, UnityEngine.UIElements.VisualElement e) r)
+            internal (string name, UnityEngine.Rect box) PartAndBox((string name, UnityEngine.UIElements.VisualElement e) r)
             {
                 return (r.name, r.e.worldBound);
             }
 
-            internal string qsc((string name, UnityEngine.Rect box) b)
+            internal string NameOfBox((string name, UnityEngine.Rect box) b)
             {
                 return b.name;
             }
 
-            internal bool qsd((string kind, string item, long at) g)
+            internal bool IsPathLightOrBollard((string kind, string item, long at) g)
             {
                 return g.kind ==  "solar-path-light" || g.kind ==  "solar-bollard";
             }
@@ -1299,32 +1307,32 @@ namespace Torlavex.Play
             /// <summary>
             /// Drops the kind and keeps the item and its time.
             /// </summary>
-            internal (string item, long at) qse((string kind, string item, long at) g)
+            internal (string item, long at) ItemAndTime((string kind, string item, long at) g)
             {
                 return (g.item, g.at);
             }
 
-            internal bool qsf((string kind, string item, long at) g)
+            internal bool IsPathLightOrBollardPlacement((string kind, string item, long at) g)
             {
                 return g.kind ==  "solar-path-light" || g.kind ==  "solar-bollard";
             }
 
-            internal string qsg((string kind, string item, long at) g)
+            internal string PlacementKind((string kind, string item, long at) g)
             {
                 return g.kind;
             }
 
-            internal UnityEngine.Vector3? qsh((UnityEngine.Vector3 pos, UnityEngine.Vector3 up) b)
+            internal UnityEngine.Vector3? NullableUp((UnityEngine.Vector3 pos, UnityEngine.Vector3 up) b)
             {
                 return new UnityEngine.Vector3?(b.up);
             }
 
-            internal UnityEngine.Vector3? qsj((UnityEngine.Vector3 pos, UnityEngine.Vector3 up) s)
+            internal UnityEngine.Vector3? PosAsNullable((UnityEngine.Vector3 pos, UnityEngine.Vector3 up) s)
             {
                 return new UnityEngine.Vector3?(s.pos);
             }
 
-            internal bool qsk(UnityEngine.UIElements.VisualElement e)
+            internal bool IsDecorToolPlace(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-tool-place";
             }
@@ -1332,26 +1340,26 @@ namespace Torlavex.Play
             /// <summary>
             /// Everything except boulders passes.
             /// </summary>
-            internal bool qsl((string kind, string item, long at) g)
+            internal bool IsNotBoulder((string kind, string item, long at) g)
             {
                 return g.kind !=  "boulder";
             }
 
-            internal (string item, long at) qsm((string kind, string item, long at) g)
+            internal (string item, long at) ItemAndTimeOnly((string kind, string item, long at) g)
             {
                 return (g.item, g.at);
             }
 
             /// <summary>
-            /// Expands a LOD group into its levels, and qso expands each level into its renderers,
-            /// so a flattened query reaches every renderer of every level.
+            /// Expands a LOD group into its levels, and LodRenderers expands each level into its
+            /// renderers, so a flattened query reaches every renderer of every level.
             /// </summary>
-            internal System.Collections.Generic.IEnumerable<UnityEngine.LOD> qsn(UnityEngine.LODGroup g)
+            internal System.Collections.Generic.IEnumerable<UnityEngine.LOD> LodLevels(UnityEngine.LODGroup g)
             {
                 return g.GetLODs();
             }
 
-            internal System.Collections.Generic.IEnumerable<UnityEngine.Renderer> qso(UnityEngine.LOD l)
+            internal System.Collections.Generic.IEnumerable<UnityEngine.Renderer> LodRenderers(UnityEngine.LOD l)
             {
                 return l.renderers;
             }
@@ -1360,7 +1368,7 @@ namespace Torlavex.Play
             /// True when the renderer's mesh filter holds a mesh with at least one vertex. A null
             /// shared mesh gives a null count, which compares false.
             /// </summary>
-            internal bool qsp(UnityEngine.Renderer part)
+            internal bool HasMeshVertices(UnityEngine.Renderer part)
             {
                 return part.GetComponent<UnityEngine.MeshFilter>().sharedMesh?.vertexCount > 0;
             }
@@ -1369,32 +1377,32 @@ namespace Torlavex.Play
             /// Parses with the invariant culture so "1.25" reads the same in every locale;
             /// malformed text throws.
             /// </summary>
-            internal float qsq(string p)
+            internal float ParseInvariantFloat(string p)
             {
                 return float.Parse(p, System.Globalization.CultureInfo.InvariantCulture);
             }
 
-            internal bool qss(UnityEngine.UIElements.VisualElement e)
+            internal bool IsDecorStatusLine(UnityEngine.UIElements.VisualElement e)
             {
                 return e.name ==  "decor-status";
             }
 
-            internal float qst(Torlavex.World.SiteData.Cell c)
+            internal float CellXValue(Torlavex.World.SiteData.Cell c)
             {
                 return c.x;
             }
 
-            internal bool qsu(Newtonsoft.Json.Linq.JObject i)
+            internal bool IsPlinthRecord(Newtonsoft.Json.Linq.JObject i)
             {
                 return (string)i["item"] ==  PlinthId;
             }
 
-            internal bool qsv(UnityEngine.MeshRenderer r)
+            internal bool IsFoundationMesh(UnityEngine.MeshRenderer r)
             {
                 return r.transform.parent?.name ==  "foundation";
             }
 
-            internal float qsw(UnityEngine.MeshRenderer r)
+            internal float MeshBottom(UnityEngine.MeshRenderer r)
             {
                 return r.bounds.min.y;
             }
@@ -1402,40 +1410,40 @@ namespace Torlavex.Play
             /// <summary>
             /// Keeps distances strictly between SkyDayTurnSeconds and 45, with both ends excluded.
             /// </summary>
-            internal bool qsx((Torlavex.World.SiteData.Cell cell, float d) c)
+            internal bool IsBetweenDayTurnAndFortyFive((Torlavex.World.SiteData.Cell cell, float d) c)
             {
                 return c.d > SkyDayTurnSeconds && c.d < 45f;
             }
 
-            internal Torlavex.World.SiteData.Cell qsy((Torlavex.World.SiteData.Cell cell, float d) c)
+            internal Torlavex.World.SiteData.Cell CellOfDistancePair((Torlavex.World.SiteData.Cell cell, float d) c)
             {
                 return c.cell;
             }
 
-            internal bool qsz(UnityEngine.MeshRenderer r)
+            internal bool IsOffFoundationMesh(UnityEngine.MeshRenderer r)
             {
                 return r.transform.parent?.name !=  "foundation";
             }
 
-            internal bool qta(UnityEngine.MeshRenderer r)
+            internal bool IsFoundationMeshRenderer(UnityEngine.MeshRenderer r)
             {
                 return r.transform.parent?.name ==  "foundation";
             }
 
-            internal bool qtb(Newtonsoft.Json.Linq.JObject i)
+            internal bool IsTerracottaPotItem(Newtonsoft.Json.Linq.JObject i)
             {
                 return (string)i["item"] ==  "terracotta-pot";
             }
 
-            internal bool qtc(Newtonsoft.Json.Linq.JObject i)
+            internal bool IsPlinthItem(Newtonsoft.Json.Linq.JObject i)
             {
                 return (string)i["item"] ==  PlinthId;
             }
 
             /// <summary>
-            /// Selects the x of the position, for checks such as qte that read it later.
+            /// Selects the x of the position, for checks such as IsNotNaN that read it later.
             /// </summary>
-            internal float qtd((string item, long id, UnityEngine.Vector2 at, int x, int c) p)
+            internal float PlacementX((string item, long id, UnityEngine.Vector2 at, int x, int c) p)
             {
                 return p.at.x;
             }
@@ -1443,7 +1451,7 @@ namespace Torlavex.Play
             /// <summary>
             /// Rejects only NaN; infinities still pass.
             /// </summary>
-            internal bool qte(float v)
+            internal bool IsNotNaN(float v)
             {
                 return !float.IsNaN(v);
             }
@@ -1451,17 +1459,17 @@ namespace Torlavex.Play
             /// <summary>
             /// Keeps placements whose c count is exactly 1.
             /// </summary>
-            internal bool qtf((string item, long id, UnityEngine.Vector2 at, int x, int c) p)
+            internal bool IsCountOne((string item, long id, UnityEngine.Vector2 at, int x, int c) p)
             {
                 return p.c ==  1;
             }
 
-            internal bool qtg(Decor.Entry entry)
+            internal bool IsLiveDecorationWithSoilSpots(Decor.Entry entry)
             {
                 if (entry.Kind  == "decoration" && !entry.Retired)
                 {
-                    int? num = entry.Hosts?[0];
-                    if (num > 0)
+                    int? soilSpots = entry.Hosts?[0];
+                    if (soilSpots > 0)
                     {
                         return entry.SoilCm ==  0;
                     }
@@ -1469,55 +1477,56 @@ namespace Torlavex.Play
                 return false;
             }
 
-            internal string qth(Decor.Entry entry)
+            internal string IdOfDecorEntry(Decor.Entry entry)
             {
                 return entry.Id;
             }
 
-            internal bool qti(Decor.Entry entry)
+            internal bool IsLiveAnthurium(Decor.Entry entry)
             {
                 // Exactly the live anthurium flower entry.
                 return entry.Id ==  "anthurium" && entry.Kind  == "flower" && !entry.Retired;
             }
 
-            internal bool qtj(Decor.Entry entry)
+            internal bool IsPottedPlantEntry(Decor.Entry entry)
             {
                 return entry.Id ==  "potted-plant";
             }
 
             /// <summary>
-            /// Keeps capacity pairs whose value is exactly 2, and qtl then reads their keys.
+            /// Keeps capacity pairs whose value is exactly 2, and CapacityKey then reads their
+            /// keys.
             /// </summary>
-            internal bool qtk(System.Collections.Generic.KeyValuePair<string, int> cap)
+            internal bool IsCapacityTwo(System.Collections.Generic.KeyValuePair<string, int> cap)
             {
                 return cap.Value ==  2;
             }
 
-            internal string qtl(System.Collections.Generic.KeyValuePair<string, int> cap)
+            internal string CapacityKey(System.Collections.Generic.KeyValuePair<string, int> cap)
             {
                 return cap.Key;
             }
 
-            internal string qtm(string id)
+            internal string IdAsIs(string id)
             {
                 return id;
             }
 
             /// <summary>
             /// Pairs an item id with the fixed "terracotta-pot" type, making the same (type, item)
-            /// shape that qkz formats.
+            /// shape that JoinTypeAndItem formats.
             /// </summary>
-            internal (string type, string item) qtn(string id)
+            internal (string type, string item) InTerracottaPot(string id)
             {
                 return ("terracotta-pot", id);
             }
 
-            internal float qto(Torlavex.World.SiteData.Cell c)
+            internal float CellXCoordinate(Torlavex.World.SiteData.Cell c)
             {
                 return c.x;
             }
 
-            internal float qtp(Torlavex.World.SiteData.Cell c)
+            internal float CellZCoordinate(Torlavex.World.SiteData.Cell c)
             {
                 return c.z;
             }
@@ -1525,7 +1534,7 @@ namespace Torlavex.Play
             /// <summary>
             /// Drops planned placements whose item is "anthurium"; all other items pass.
             /// </summary>
-            internal bool qtq((string verb, string item, Torlavex.World.SiteData.Cell cell, long at, long id) p)
+            internal bool IsNotAnthuriumPlan((string verb, string item, Torlavex.World.SiteData.Cell cell, long at, long id) p)
             {
                 return p.item !=  "anthurium";
             }
