@@ -21,7 +21,7 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
-        private sealed partial class bsp
+        private sealed partial class WoodFenceScope
         {
             /// Razes the next kiawe the way a player does: select it, read the forecast on the
             /// Raze button, confirm, and wait for the wood to arrive.
@@ -32,10 +32,10 @@ namespace Torlavex.Play
                 var cell = kiawe[razed++];
                 // Read before any input, so the later wait and log compare against the pre-raze
                 // amount.
-                var before = aagv();
+                var before = WoodNow();
                 // Clearing first means the selection checked below comes from this click alone.
                 controller.Deselect();
-                yield return aahp(cell, OfflineStartSeconds);
+                yield return AimAndSettle(cell, OfflineStartSeconds);
                 yield return test.Single(test.ScreenOf(cell));
                 yield return Frames(5);
                 // A wrong selection only logs and ends this step without a failed check, so the
@@ -55,42 +55,42 @@ namespace Torlavex.Play
                     WorldAnchors.StepTime(test.World), controller.ServerNowMs, controller.Site?.siteId);
                 // This may time out after 5 seconds, and the check below then reports the
                 // mismatch.
-                yield return WaitFor(() => aaha(Verb.Raze) == gain?.Text, 5f);
+                yield return WaitFor(() => EffectWords(Verb.Raze) == gain?.Text, 5f);
 
                 // HasValue is tested first, so gain.Value is read only when a forecast exists.
                 test.Check(gain.HasValue && gain.Value.WoodAdded > 0L
-                        && aaha(Verb.Raze) == gain?.Text
-                        && aaha(Verb.Raze).StartsWith("+")
-                        && aaha(Verb.Raze).Contains(" wood"),
-                    $"the line in Raze names the kiawe's wood (\"{aaha(Verb.Raze)}\", forecast \"{gain?.Text}\")");
+                        && EffectWords(Verb.Raze) == gain?.Text
+                        && EffectWords(Verb.Raze).StartsWith("+")
+                        && EffectWords(Verb.Raze).Contains(" wood"),
+                    $"the line in Raze names the kiawe's wood (\"{EffectWords(Verb.Raze)}\", forecast \"{gain?.Text}\")");
 
                 var parts = hud.VerbEffectPartsForTest(Verb.Raze);
                 // Without a forecast, want stays null, and FirstOrDefault on empty parts also
                 // gives null.
                 var want = gain.HasValue ? "+" + RazeGain.Short(gain.Value.WoodAdded) + " wood" : null;
-                // A null from aahd is shown as "inside" in the message.
-                test.Check(parts.FirstOrDefault() == want && aahd(Verb.Raze) == null
+                // A null from EffectPlacementProblem is shown as "inside" in the message.
+                test.Check(parts.FirstOrDefault() == want && EffectPlacementProblem(Verb.Raze) == null
                         && hud.VerbButton(Verb.Raze)?.tooltip?.Contains(Tips.RazeGives(gain?.Text)) == true,
                     $"Raze shows the wood with its icon, inside the button and clear of the gear (parts \"{string.Join(", ", parts)}\", "
-                    + $"want \"{want}\" first; {aahd(Verb.Raze) ?? "inside"}; "
+                    + $"want \"{want}\" first; {EffectPlacementProblem(Verb.Raze) ?? "inside"}; "
                     + $"hover \"{hud.VerbButton(Verb.Raze)?.tooltip?.Replace("\n", " / ")}\")");
                 // Only the first raze is captured.
                 if (razed == 1) yield return test.Snapshot("fcost-raze-line");
 
-                yield return aaht(Verb.Raze, "Raze");
+                yield return PressVerb(Verb.Raze, "Raze");
                 var yes = hud.InterfaceRoot.Q<UnityEngine.UIElements.Button>("raze-ok");
                 // Pressing Raze must leave a pending raze and a "raze-ok" button rather than
                 // acting at once.
                 test.Check(controller.PendingRaze != null && yes != null,
                     $"Raze asks before it razes the kiawe in {cell.index} (asks {controller.PendingRaze != null}, Yes button {yes != null})");
-                if (yes != null) yield return aahu(yes);
+                if (yes != null) yield return ClickButton(yes);
 
                 // No check here; whether wood rose within 20 seconds only reaches the log, with
                 // the problem and job record when it did not.
-                yield return WaitFor(() => aagv() > before, 20f);
+                yield return WaitFor(() => WoodNow() > before, 20f);
                 var job = controller.Jobs.Handles.LastOrDefault(j => j.Verb == JobVerb.Raze);
-                Debug.Log($"SelfTest: razed the kiawe in {cell.index}: wood {Hud.ResourceText(before)} → {Hud.ResourceText(aagv())}"
-                    + (aagv() > before
+                Debug.Log($"SelfTest: razed the kiawe in {cell.index}: wood {Hud.ResourceText(before)} → {Hud.ResourceText(WoodNow())}"
+                    + (WoodNow() > before
                         ? "."
                         : $" (problem {controller.LastProblem ?? "none"}; last raze job {job?.Record?.ToString(Formatting.None) ?? "none"})."));
             }
@@ -101,7 +101,7 @@ namespace Torlavex.Play
             {
                 controller.Deselect();
                 // Touch runs wait 70 seconds instead of OfflineStartSeconds.
-                yield return aahp(place.Item1, touch ? 70f : OfflineStartSeconds);
+                yield return AimAndSettle(place.Item1, touch ? 70f : OfflineStartSeconds);
                 if (touch)
                 {
                     yield return TapCell(place.Item1);
@@ -110,9 +110,9 @@ namespace Torlavex.Play
                 yield return test.Single(test.ScreenOf(place.Item1));
                 yield return Frames(HudJobsStopAsksAbove);
 
-                // Neighbours are mapped by aahi and filtered by aahr, and the highest aahs wins;
-                // if none qualify, the pair's second cell is used.
-                var second = place.Item1.neighbors.Select(aahi).Where(aahr).OrderByDescending(aahs).FirstOrDefault()
+                // Neighbours are mapped by CellById and filtered by OpenAndClickable, and the
+                // highest ScreenY wins; if none qualify, the pair's second cell is used.
+                var second = place.Item1.neighbors.Select(CellById).Where(OpenAndClickable).OrderByDescending(ScreenY).FirstOrDefault()
                     ?? place.Item2;
                 yield return test.WithKey(Key.LeftShift, test.Single(test.ScreenOf(second)));
                 yield return Frames(5);

@@ -1,5 +1,5 @@
 /*
- * Helpers inside the self-test's nested class bsp pick cells where clearing wild trees yields
+ * Helpers inside the self-test's nested class WoodFenceScope pick cells where clearing wild trees yields
  * wood, or where a plot can be planted. They also read the verb buttons' progress counters and
  * effect chips, and measure each chip piece against its button's bounds. Other members frame the
  * camera on a cell, poll a condition each frame until a deadline, and compare job shortage endings
@@ -22,7 +22,7 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
-        private sealed partial class bsp
+        private sealed partial class WoodFenceScope
         {
             public bool windowed;
 
@@ -48,22 +48,22 @@ namespace Torlavex.Play
             public JobHandle fertilizeJob, job;
             public Previews previews;
             public HashSet<string> ghostOverStanding = new HashSet<string>();
-            public Func<JobHandle, bool> aags;
+            public Func<JobHandle, bool> cachedJobSettled;
 
             // Whether the world is in god mode, as the authority keeps it.
-            internal bool aagu() => GameplayConfig.God(controller.World);
+            internal bool WorldGod() => GameplayConfig.God(controller.World);
             // Wood on hand at the current server time, or 0 when the world has no config values.
-            internal long aagv() => GameplayConfig.WorldValues(test.World) is { } values ? Materials.WoodNow(test.World, controller.ServerNowMs, values) : 0;
+            internal long WoodNow() => GameplayConfig.WorldValues(test.World) is { } values ? Materials.WoodNow(test.World, controller.ServerNowMs, values) : 0;
 
             /// <summary>
             /// Returns no cells when the world has no config values. Otherwise it takes every
-            /// project cell passing aagx and sorts by squared planar distance from the from cell.
-            /// It prices each cell as a single-cell removal through RazeWood and drops cells worth
-            /// no wood. For example, with from at (0,0), a cell at (3,4) sorts by 25, ahead of one
+            /// project cell passing IsWildTreeCell and sorts by squared planar distance from the
+            /// from cell. It prices each cell as a single-cell removal through RazeWood and drops
+            /// cells worth no wood. For example, with from at (0,0), a cell at (3,4) sorts by 25, ahead of one
             /// at (6,0) at 36.
             /// </summary>
-            internal List<(SiteData.Cell at, long gold)> aagw(SiteData.Cell from, string filter) { var compost = GameplayConfig.WorldValues(test.World)
-            ; var now = WorldAnchors.StepTime(test.World); return compost is null ? new List<(SiteData.Cell, long gold)>() : test.bootstrap.Site.ProjectCells.Where(c => aagx(c)).OrderBy(c => (c.x - from.x) * (c.x - from.x) + (c.z - from.z) * (c.z - from.z))
+            internal List<(SiteData.Cell at, long gold)> WoodCellsNear(SiteData.Cell from, string filter) { var compost = GameplayConfig.WorldValues(test.World)
+            ; var now = WorldAnchors.StepTime(test.World); return compost is null ? new List<(SiteData.Cell, long gold)>() : test.bootstrap.Site.ProjectCells.Where(c => IsWildTreeCell(c)).OrderBy(c => (c.x - from.x) * (c.x - from.x) + (c.z - from.z) * (c.z - from.z))
 .Select(c => (c, Materials.RazeWood(RazeConfirmationView.Removed(controller.Catalog, test.World, new[] { c }, null, false, filter, now), controller.Catalog, compost, now, controller.Site?.siteId)))
 .Where(t => t.Item2 > 0)
 .ToList();
@@ -72,35 +72,35 @@ namespace Torlavex.Play
             /// A cell qualifies only if it is not a post and its hex holds a tree entry whose wild
             /// flag is true; a missing flag compares as not true, so that tree is skipped.
             /// </summary>
-            internal bool aagx(SiteData.Cell c) => controller.IsPost(c.index) is false
+            internal bool IsWildTreeCell(SiteData.Cell c) => controller.IsPost(c.index) is false
             && SiteRules.Entries(WorldCells.Hex(test.World, c.index)).Any(e => e.Item1 == "tree" && (bool?)((JObject)e.Item2)["wild"] == true);
             /// <summary>
             /// Reads the world's fenceSegments array as strings; a null world or a missing or
             /// non-array field gives an empty set.
             /// </summary>
-            internal HashSet<string> aagy() => new HashSet<string>((test.World?["fenceSegments"] as JArray)?.Select(s => (string)s) ?? Enumerable.Empty<string>());
+            internal HashSet<string> FenceSegments() => new HashSet<string>((test.World?["fenceSegments"] as JArray)?.Select(s => (string)s) ?? Enumerable.Empty<string>());
             /// <summary>
             /// On touch, the frame's word label counts as progress only when it differs from the
             /// plain verb name. On desktop, the progress-count label must be displayed and
             /// non-empty. Null means no progress is shown, and any verb other than Fence reads the
             /// fertilize frame.
             /// </summary>
-            internal string aagz(Verb verb = Verb.Fence) => touch
+            internal string ProgressText(Verb verb = Verb.Fence) => touch
             ? (((test.FrameCell(verb == Verb.Fence ? "frame-fence" : "frame-fertilize")?.Q<Label>(null, PlayerSelfTest.VerbWordClass))?.text) is { } home && home != (verb == Verb.Fence ? "Fence" : "Fertilize") ? home : null)
                 : hud.VerbButton(verb)?.Q<Label>("verb-progress-count") is { } counter && counter.resolvedStyle.display != DisplayStyle.None && !string.IsNullOrEmpty(counter.text) ? counter.text : null;
-            internal string aaha(Verb verb = Verb.Fence) => hud.VerbEffectWordsForTest(verb);
-            internal bool aahb(Verb verb = Verb.Fence) => hud.VerbEffectForTest(verb) is { } effect && effect.ClassListContains("verb-effect-short");
+            internal string EffectWords(Verb verb = Verb.Fence) => hud.VerbEffectWordsForTest(verb);
+            internal bool EffectIsShort(Verb verb = Verb.Fence) => hud.VerbEffectForTest(verb) is { } effect && effect.ClassListContains("verb-effect-short");
             /// <summary>
             /// While a counter shows, the effect words must be gone and the counter must contain a
             /// slash; with no counter, the words must equal want and the chip must carry the short
             /// class.
             /// </summary>
-            internal bool aahc(Verb verb, string want) => aagz(verb) is { } counter ? aaha(verb) is null && counter.Contains("/") : aaha(verb) == want && aahb(verb);
+            internal bool EffectOrCounterRight(Verb verb, string want) => ProgressText(verb) is { } counter ? EffectWords(verb) is null && counter.Contains("/") : EffectWords(verb) == want && EffectIsShort(verb);
             // The chip writes over the verb name, so it may not cover the name
             // (swaying grass worth "1 hexes" reads over "Hexpand"), sit under
             // the filter gear, or spill past its button: it is click-through,
             // so any of that is words in the wrong place the reader trusts.
-            internal string aahd(Verb verb)
+            internal string EffectPlacementProblem(Verb verb)
             {
                 var effect = hud.VerbEffectForTest(verb);
                 if (effect is null) return "none";
@@ -149,131 +149,131 @@ namespace Torlavex.Play
             /// Picks from the select-then-act model the first entry for this verb with a negative
             /// slot; null when no such model or entry exists.
             /// </summary>
-            internal VerbView aahe(Verb verb) => SiteViewModel.Build(controller).SelectThenAct is { } sel
+            internal VerbView SelectThenActVerb(Verb verb) => SiteViewModel.Build(controller).SelectThenAct is { } sel
             ? sel.Verbs.FirstOrDefault(v => v.Verb == verb && v.Slot < 0)
             : null;
-            internal VerbView aahf() => aahe(Verb.Fence);
+            internal VerbView FenceVerbView() => SelectThenActVerb(Verb.Fence);
             /// <summary>
             /// Compost on hand at the current server time, or 0 when the world has no config
             /// values.
             /// </summary>
-            internal long aahg() => GameplayConfig.WorldValues(test.World) is { } compost
+            internal long CompostNow() => GameplayConfig.WorldValues(test.World) is { } compost
             ? Materials.CompostNow(test.World, controller.ServerNowMs, compost).Item2
             : 0;
-            internal bool aahh() => ProgressionState.Current.God && aagu();
-            internal SiteData.Cell aahi(string id) => id is not null && test.bootstrap.Site.CellsByIndex.TryGetValue(id, out var n) ? n : null;
+            internal bool GodEverywhere() => ProgressionState.Current.God && WorldGod();
+            internal SiteData.Cell CellById(string id) => id is not null && test.bootstrap.Site.CellsByIndex.TryGetValue(id, out var n) ? n : null;
             /// <summary>
             /// Every condition must hold, ending with the post placement rules checked against the
             /// removed set.
             /// </summary>
-            internal bool aahj(SiteData.Cell c) => SoilValue.BarePlantable(c) && c.pasture is null && c.infrastructure.Count == 0 && c.canopies.Count == 0 && test.Empty(c)
+            internal bool OpenForPlanting(SiteData.Cell c) => SoilValue.BarePlantable(c) && c.pasture is null && c.infrastructure.Count == 0 && c.canopies.Count == 0 && test.Empty(c)
             && !controller.IsPost(c.index) && !animals.Contains(c.index) && SiteRules.PostPlacementProblem(c, WorldCells.Hex(test.World, c.index), removed) is null;
             // The patch a whole brush stamps, and whether it fits.
-            internal bool aahk(SiteData.Cell c) => HexSelection.Brush(c, 2, test.bootstrap.Site) is { Count: 19 } p && p.All(aahj);
+            internal bool BrushFits(SiteData.Cell c) => HexSelection.Brush(c, 2, test.bootstrap.Site) is { Count: 19 } p && p.All(OpenForPlanting);
             /// <summary>
             /// Pairs the cell with its lowest-index neighbour by ordinal order among those that
             /// resolve; First throws when none resolves.
             /// </summary>
-            internal (SiteData.Cell, SiteData.Cell) aahl(SiteData.Cell c) => (c, c.neighbors.Select(aahi).Where(n => n is not null).OrderBy(n => n.index, StringComparer.Ordinal).First());
-            internal bool aahm((SiteData.Cell, SiteData.Cell) p) => HexSelection.Brush(first.Item1, 4, test.bootstrap.Site).Contains(p.Item1) is false;
+            internal (SiteData.Cell, SiteData.Cell) PairWithNeighbour(SiteData.Cell c) => (c, c.neighbors.Select(CellById).Where(n => n is not null).OrderBy(n => n.index, StringComparer.Ordinal).First());
+            internal bool FarFromFirst((SiteData.Cell, SiteData.Cell) p) => HexSelection.Brush(first.Item1, 4, test.bootstrap.Site).Contains(p.Item1) is false;
             /// <summary>
             /// Aims 4 units above the ground at the cell; the third argument is 0.9 on touch and
             /// HighlightPeriod otherwise.
             /// </summary>
-            internal void aahn(SiteData.Cell cell, float distance) => test.bootstrap.CameraController.Frame(
+            internal void FrameCameraOn(SiteData.Cell cell, float distance) => test.bootstrap.CameraController.Frame(
                 SiteFrame.ToUnity(cell.x, test.bootstrap.GroundY(cell.x, cell.z) + 4f, cell.z),
                 distance, touch ? 0.9f : HighlightPeriod, 0);
             /// <summary>
             /// After framing, waits SwayMaskLayer frames and then one real-time second so the view
             /// can settle.
             /// </summary>
-            internal IEnumerator aahp(SiteData.Cell cell, float distance) { aahn(cell, distance); yield return Frames(SwayMaskLayer); yield return new WaitForSecondsRealtime(1); }
+            internal IEnumerator AimAndSettle(SiteData.Cell cell, float distance) { FrameCameraOn(cell, distance); yield return Frames(SwayMaskLayer); yield return new WaitForSecondsRealtime(1); }
             /// <summary>
             /// The cell must be plantable and its screen point must not fall on interface.
             /// </summary>
-            internal bool aahr(SiteData.Cell n) => n is not null && aahj(n) && hud.InterfaceAt(test.ScreenOf(n)) is false;
-            internal float aahs(SiteData.Cell n) => test.ScreenOf(n).y;
-            internal bool aahv() => !ProgressionState.Current.God && !aagu();
-            internal bool aahw() => aahf()?.EffectShort is true;
-            internal bool aahx() => aaha(Verb.Fence) == want;
+            internal bool OpenAndClickable(SiteData.Cell n) => n is not null && OpenForPlanting(n) && hud.InterfaceAt(test.ScreenOf(n)) is false;
+            internal float ScreenY(SiteData.Cell n) => test.ScreenOf(n).y;
+            internal bool GodNowhere() => !ProgressionState.Current.God && !WorldGod();
+            internal bool FenceEffectShort() => FenceVerbView()?.EffectShort is true;
+            internal bool FenceWordsShown() => EffectWords(Verb.Fence) == want;
             /// <summary>
             /// Caps the dosable count at fertilizable. For example, 250 compost at dose 100 gives 2
             /// by integer division, so with 5 fertilizable it passes 2 and 5 to CountText.
             /// </summary>
-            internal string aahy() => CountText((int)Math.Min(fertilizable, aahg() / dose), fertilizable, "hex", "hexes");
-            internal bool aahz() => aahe(Verb.Plant)?.EffectShort is true;
-            internal bool aaia() => aaha(Verb.Plant) == aahy();
-            internal (Verb, string) aaib(Verb v) => (v, aahd(v));
-            internal string aaic() => touch
+            internal string FertilizeCountText() => CountText((int)Math.Min(fertilizable, CompostNow() / dose), fertilizable, "hex", "hexes");
+            internal bool PlantEffectShort() => SelectThenActVerb(Verb.Plant)?.EffectShort is true;
+            internal bool PlantWordsShowCount() => EffectWords(Verb.Plant) == FertilizeCountText();
+            internal (Verb, string) VerbWithPlacementProblem(Verb v) => (v, EffectPlacementProblem(v));
+            internal string FirstResourceText() => touch
             ? (hud.TouchResourceTexts is { } t ? t.FirstOrDefault() : null)
             : hud.LandResourceTexts.FirstOrDefault();
             /// <summary>
             /// The touch card counts as hidden when it is absent, invisible, not displayed, or
             /// carries the hidden class.
             /// </summary>
-            internal bool aaid() => hud.TouchResourcesForTest is not { } card || card.resolvedStyle.visibility == Visibility.Hidden || card.resolvedStyle.display == DisplayStyle.None || card.ClassListContains("hidden");
-            internal bool aaie() => aaic() == "Wood " + Hud.ResourceText(aagv());
-            internal bool aaif(JobHandle j) => !beforeFertilize.Contains(j) && j.Verb == JobVerb.Fertilize;
-            internal bool aaig((string, int, float, Vector2) b) => b.Item1 == fertilizeJob.Id;
+            internal bool TouchResourcesHidden() => hud.TouchResourcesForTest is not { } card || card.resolvedStyle.visibility == Visibility.Hidden || card.resolvedStyle.display == DisplayStyle.None || card.ClassListContains("hidden");
+            internal bool WoodTextShown() => FirstResourceText() == "Wood " + Hud.ResourceText(WoodNow());
+            internal bool NewFertilizeJob(JobHandle j) => !beforeFertilize.Contains(j) && j.Verb == JobVerb.Fertilize;
+            internal bool IsFertilizeJobBar((string, int, float, Vector2) b) => b.Item1 == fertilizeJob.Id;
             /// <summary>
             /// The fertilize job must end for shortage after 0 doses, with its cancel time equal to
             /// the completion time for 0.
             /// </summary>
-            internal bool aaih() => fertilizeJob?.Record is { } r && JobSchedule.ShortageEnd(r) is (0, "not-enough-fertilizer") && fertilizeJob.Times.CancelledAt == fertilizeJob.Times.CompletesAt(0);
-            internal bool aaii() => fertilizeJob is { Confirmed: true } && fertilizeJob.RunningAt(controller.ServerNowMs) is false && aaih();
-            internal bool aaik() => aaha(Verb.Fence) == want;
-            internal bool aail(JobHandle j) => !before4.Contains(j) && j.Verb == JobVerb.Plant;
-            internal bool aaim((string, int, float, Vector2) b) => b.Item1 == job.Id;
+            internal bool FertilizeEndedShort() => fertilizeJob?.Record is { } r && JobSchedule.ShortageEnd(r) is (0, "not-enough-fertilizer") && fertilizeJob.Times.CancelledAt == fertilizeJob.Times.CompletesAt(0);
+            internal bool FertilizeJobDone() => fertilizeJob is { Confirmed: true } && fertilizeJob.RunningAt(controller.ServerNowMs) is false && FertilizeEndedShort();
+            internal bool FenceWordsShownAgain() => EffectWords(Verb.Fence) == want;
+            internal bool NewPlantJobAfter4(JobHandle j) => !before4.Contains(j) && j.Verb == JobVerb.Plant;
+            internal bool IsPlantJobBar((string, int, float, Vector2) b) => b.Item1 == job.Id;
             /// <summary>
             /// The plant job must end for lack of wood after exactly paid units, cancelling when
             /// that many would complete.
             /// </summary>
-            internal bool aain() => job?.Record is { } r && JobSchedule.ShortageEnd(r) is { } e && e.Item1 == paid && e.Item2 == "not-enough-wood" && job.Times.CancelledAt == job.Times.CompletesAt(paid);
-            internal bool aaip() => controller.LastJobSummary == fenceSummary;
-            internal bool aaiq() => aaha(Verb.Fence) == want;
+            internal bool PlantEndedForWood() => job?.Record is { } r && JobSchedule.ShortageEnd(r) is { } e && e.Item1 == paid && e.Item2 == "not-enough-wood" && job.Times.CancelledAt == job.Times.CompletesAt(paid);
+            internal bool FenceSummaryShown() => controller.LastJobSummary == fenceSummary;
+            internal bool FenceWordsStillShown() => EffectWords(Verb.Fence) == want;
             /// <summary>
             /// Polls done once per frame until it holds or the seconds of real time run out. Each
             /// frame, any ghost segment that stood on the previous frame is added once to
             /// ghostOverStanding before the standing set is refreshed. The first frame only seeds
             /// standingBefore, since nothing is compared while it is null.
             /// </summary>
-            internal IEnumerator aair(Func<bool> done, float seconds) {
+            internal IEnumerator WaitWatchingGhosts(Func<bool> done, float seconds) {
                 var end = Time.realtimeSinceStartup + seconds;
                 while (!done() && Time.realtimeSinceStartup < end)
                 {
                     if (standingBefore is not null && previews != null)
                         foreach (var g in previews.JobGhostSegments)
                             if (standingBefore.Contains(g) && ghostOverStanding.Contains(g) is false) ghostOverStanding.Add(g);
-                    standingBefore = aagy();
+                    standingBefore = FenceSegments();
                     yield return null;
                 }
             }
-            internal bool aais((string, string) l) => aagy().Contains(SiteRules.SegmentKey(l.Item1, l.Item2)) is false;
-            internal bool aait(string line) => aagy().Contains(line) is false;
-            internal bool aaiu(JobHandle j) => !before6.Contains(j) && j.Verb == JobVerb.Plant;
-            internal bool aaiv(string line) => aagy().Contains(line) is false;
-            internal bool aaix()
+            internal bool PairUnfenced((string, string) l) => FenceSegments().Contains(SiteRules.SegmentKey(l.Item1, l.Item2)) is false;
+            internal bool LineUnfenced(string line) => FenceSegments().Contains(line) is false;
+            internal bool NewPlantJobAfter6(JobHandle j) => !before6.Contains(j) && j.Verb == JobVerb.Plant;
+            internal bool LineUnfencedAgain(string line) => FenceSegments().Contains(line) is false;
+            internal bool Jobs6Settled()
             {
-                // Stores aaiy in aags on first use so later calls reuse one delegate; every job in
-                // jobs6 must be confirmed and no longer running.
-                return jobs6.All(aags ?? (aags = aaiy));
+                // Stores JobSettled in cachedJobSettled on first use so later calls reuse one
+                // delegate; every job in jobs6 must be confirmed and no longer running.
+                return jobs6.All(cachedJobSettled ?? (cachedJobSettled = JobSettled));
             }
-            internal bool aaiy(JobHandle j) => j.Confirmed && j.RunningAt(controller.ServerNowMs) is false;
+            internal bool JobSettled(JobHandle j) => j.Confirmed && j.RunningAt(controller.ServerNowMs) is false;
             /// <summary>
             /// Expects the desktop wood text to show the cap followed by full.
             /// </summary>
-            internal bool aaiz() => hud.LandResourceTexts.FirstOrDefault() == "Wood " + Hud.ResourceText(cap) + " full";
+            internal bool WoodFullShown() => hud.LandResourceTexts.FirstOrDefault() == "Wood " + Hud.ResourceText(cap) + " full";
             /// <summary>
             /// Windowed runs click the button's panel centre, others use an interface click; both
             /// then wait 5 frames.
             /// </summary>
-            internal IEnumerator aahu(VisualElement button) { if (windowed) yield return test.Click(test.PanelCenter(button));
+            internal IEnumerator ClickButton(VisualElement button) { if (windowed) yield return test.Click(test.PanelCenter(button));
             else yield return test.ClickInterface(button);
             yield return Frames(5); }
             /// <summary>
             /// On touch it taps the fence frame for Fence and the raze frame for any other verb.
             /// </summary>
-            internal IEnumerator aaht(Verb verb, string what) { if (touch) yield return test.TapInterface(test.FrameCell(verb == Verb.Fence ? "frame-fence" : "frame-raze"), what); else yield return aahu(hud.VerbButton(verb)); }
+            internal IEnumerator PressVerb(Verb verb, string what) { if (touch) yield return test.TapInterface(test.FrameCell(verb == Verb.Fence ? "frame-fence" : "frame-raze"), what); else yield return ClickButton(hud.VerbButton(verb)); }
         }
     }
 }
