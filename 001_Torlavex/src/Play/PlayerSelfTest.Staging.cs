@@ -466,15 +466,15 @@ namespace Torlavex.Play
             s.rim = s.RimItems().Select(i => (long)i["n"]).ToList();
             Check(s.rim.Count == 3, $"stump plant: three orchids ride the stump's rim ({s.rim.Count})");
             if (s.rim.Count == 0) yield break;
-            foreach (var n in s.rim) s.before[n] = s.last[n] = s.vur(n);
-            yield return s.vsv("stump-plant-1-rim");
+            foreach (var n in s.rim) s.before[n] = s.last[n] = s.RimRootPosition(n);
+            yield return s.LitShot("stump-plant-1-rim");
             // The koaia on the stump; the rim orchids must stay where they were.
             yield return PlantOnStump(s.cell, s.trunk, "koaia");
             yield return WaitFor(s.KoaiaPlaced, 15f);
             s.koaId = (string)s.Koaia()?["id"];
             Check(s.koaId != null, "stump plant: a koaia stands on the stump");
             if (s.koaId == null) yield break;
-            yield return s.vup("planted", 0.02f);
+            yield return s.CheckRimStayed("planted", 0.02f);
             // Each stage: grow, let the pose catch up, then the orchids may only move out.
             for (var pass = 2; pass <= 4; pass++)
             {
@@ -482,11 +482,11 @@ namespace Torlavex.Play
                 controller.DevAction(new JObject { ["type"] = "debug.grow", ["all"] = false, ["cell"] = s.cell.index });
                 yield return WaitFor(grown.vvk, 10f);
                 Check(grown.vvk(), $"stump plant: the koaia grew to stage {pass} ({(int?)s.Koa()?["growth"]})");
-                yield return s.vuy();
-                yield return s.vup($"stage {pass}", 0f);
+                yield return s.WaitForPose();
+                yield return s.CheckRimStayed($"stage {pass}", 0f);
             }
-            foreach (var n in s.rim) Debug.Log("SelfTest: stump plant: " + s.vuz(n));
-            yield return s.vsv("stump-plant-2-grown");
+            foreach (var n in s.rim) Debug.Log("SelfTest: stump plant: " + s.FromSpotLine(n));
+            yield return s.LitShot("stump-plant-2-grown");
         }
 
         private IEnumerator StumpTreeOrchidTest()

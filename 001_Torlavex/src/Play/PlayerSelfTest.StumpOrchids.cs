@@ -5,8 +5,9 @@
  * and `last`. Probes read the decor renderer's root transforms and test hooks by cell index and
  * orchid number, then turn the results into log text or checks. Several small classes capture a
  * target growth in `next` plus a reference to the shared state, and report when a resident's
- * growth in the world JSON reaches it. `before` and `last` must hold every rim orchid before vux,
- * vuz, vuy or vup run, because those index the dictionaries directly.
+ * growth in the world JSON reaches it. `before` and `last` must hold every rim orchid before
+ * MovesSinceLast, FromSpotLine, WaitForPose or CheckRimStayed run, because those index the
+ * dictionaries directly.
  */
 using System;
 using System.Collections;
@@ -39,62 +40,62 @@ namespace Torlavex.Play
             /// Sweeps every whole-degree yaw from 0 to 359 and is true as soon as ReachFits holds for one
             /// of them at the given span.
             /// </summary>
-            internal bool vua(int span)
+            internal bool AnyYawFits(int span)
             {
                 return Enumerable.Range(0, 360).Any(yaw => ReachFits(yaw, span));
             }
 
             /// <summary>
-            /// Runs the same whole-degree sweep as vua.
+            /// Runs the same whole-degree sweep as AnyYawFits.
             /// </summary>
-            internal bool vub(int span)
+            internal bool AnyYawFitsAgain(int span)
             {
                 return Enumerable.Range(0, 360).Any(yaw => ReachFits(yaw, span));
             }
 
-            internal bool vuc(int yaw)
+            internal bool FitsKnownReach(int yaw)
             {
                 // A reachSpan of zero or below short-circuits to false, so ReachFits is only asked once
                 // a positive reach span is known.
                 return reachSpan > 0 && ReachFits(yaw, reachSpan);
             }
 
-            internal float vud(int yaw)
+            internal float HighestSideClearance(int yaw)
             {
                 return PlayerSelfTest.ghn(side, yaw, 1f, true, reachSpan);
             }
 
-            internal bool vue(int yaw)
+            internal bool FarFromFirstAndReach(int yaw)
             {
                 // Hands FarFromAll the candidate yaw together with the two yaws already remembered,
                 // firstYaw and reachYaw.
                 return FarFromAll(yaw, new[] { firstYaw, reachYaw });
             }
 
-            internal float vuf(int yaw)
+            internal float LowestTopClearance(int yaw)
             {
                 return PlayerSelfTest.ghn(top, yaw, 0.049999997f, false, HudJobsStopAsksAbove);
             }
 
-            internal bool vug(long n)
+            internal bool IsNotFirst(long n)
             {
                 return n != firstN;
             }
 
-            internal bool vuh(JObject i)
+            internal bool IsReachOrchid(JObject i)
             {
-                // Items must carry "n", since the non-nullable cast needs a value; vuh picks the
-                // reach orchid and vui picks those that are neither the first nor the reach
-                // orchid.
+                // Items must carry "n", since the non-nullable cast needs a value; IsReachOrchid
+                // picks the reach orchid and IsOtherOrchid picks those that are neither the first
+                // nor the reach orchid.
                 return (long)i["n"] == reachN;
             }
 
-            internal bool vui(JObject i)
+            internal bool IsOtherOrchid(JObject i)
             {
                 return (long)i["n"] != firstN && ((long)i["n"] != reachN);
             }
 
-            internal void vuj(int a)
+            internal void NoteRefusal(int a)
             {
                 // Only the first ghost seen is recorded; while no ghost exists refused stays null
                 // and the next call tries again.
@@ -105,7 +106,7 @@ namespace Torlavex.Play
                 }
             }
 
-            internal void vuk()
+            internal void ForeseeClearances()
             {
                 foreach (JObject i in OnKoa())
                 {
@@ -118,7 +119,7 @@ namespace Torlavex.Play
                 }
             }
 
-            internal string vul(long n)
+            internal string ForeseenText(long n)
             {
                 // A missing entry and a null clearance both read as "no bark"; otherwise the
                 // clearance is printed to three decimals.
@@ -129,19 +130,19 @@ namespace Torlavex.Play
                 return "no bark";
             }
 
-            internal string vum(long n)
+            internal string ForeseenLine(long n)
             {
-                return $"orchid {n} {vul(n)} m outside it";
+                return $"orchid {n} {ForeseenText(n)} m outside it";
             }
 
-            internal Vector3 vun(long n)
+            internal Vector3 RootPosition(long n)
             {
                 // Gives the zero vector when the orchid has no root transform, so callers cannot
                 // tell that apart from a root at the origin.
                 return view.Decor.RootOf(cell.index, n)?.position ?? Vector3.zero;
             }
 
-            internal JObject vuo(long n)
+            internal JObject ItemNumbered(long n)
             {
                 // The nullable cast lets items without "n" simply fail to match instead of
                 // throwing.
@@ -149,7 +150,7 @@ namespace Torlavex.Play
                     (long?)i["n"] == n);
             }
 
-            internal float vuq(Vector3 v)
+            internal float BearingFromSeat(Vector3 v)
             {
                 // Horizontal bearing around the seat top in degrees, from -180 to 180; Atan2(dx,
                 // dz) makes 0 point along +z and 90 along +x, e.g. an offset of (1, 0, 1) gives
@@ -158,43 +159,43 @@ namespace Torlavex.Play
                        * Mathf.Rad2Deg;
             }
 
-            internal Vector3 vur(long n)
+            internal Vector3 RimRootPosition(long n)
             {
                 return view.Decor.RootOf(cell.index, n)?.position ?? Vector3.zero;
             }
 
-            internal int vus(long n)
+            internal int RootTriangles(long n)
             {
                 var m = view.Decor.MountForTest(cell.index, n);
                 // Item2 of the mount is the root triangle count as logged elsewhere; -1 marks no
-                // mount, so vvc and vvd treat both -1 and 0 as not rooted.
+                // mount, so IsRooted and IsRootedAgain treat both -1 and 0 as not rooted.
                 return m.HasValue ? m.Value.Item2 : -1;
             }
 
-            internal float vut(long n)
+            internal float RideShare(long n)
             {
                 // A missing ride share reads as 0.
                 return view.Decor.RideShareForTest(cell.index, n) ?? 0f;
             }
 
-            internal object vuu(long n)
+            internal object RideShell(long n)
             {
                 return view.Decor.RideShellForTest(cell.index, n);
             }
 
-            internal string vuv(long n)
+            internal string SpotClearanceText(long n)
             {
                 return view.Decor.SpotClearanceForTest(cell.index, n)?.ToString("F3") ?? "unknown";
             }
 
-            internal string vuw(long n)
+            internal string RideSeatText(long n)
             {
                 var s = view.Decor.RideSeatForTest(cell.index, n);
                 // The seat's x is printed as degrees and its y as height.
                 return !s.HasValue ? "none" : $"{s.Value.x:F1} degrees, {s.Value.y:F3} up";
             }
 
-            internal Dictionary<long, float> vux()
+            internal Dictionary<long, float> MovesSinceLast()
             {
                 // Returns how far each rim orchid's root moved since the previous call and
                 // advances `last`; an orchid with no root is left out and keeps its old `last`, so
@@ -213,13 +214,13 @@ namespace Torlavex.Play
                 return moved;
             }
 
-            internal string vuz(long n)
+            internal string FromSpotLine(long n)
             {
                 return
-                    $"orchid {n} {(last[n] - before[n]).magnitude:F3} m from its spot, roots {vus(n)}, the spot {vuv(n)} m outside the bark";
+                    $"orchid {n} {(last[n] - before[n]).magnitude:F3} m from its spot, roots {RootTriangles(n)}, the spot {SpotClearanceText(n)} m outside the bark";
             }
 
-            internal IEnumerator vva(float pose, Func<bool> done,
+            internal IEnumerator HoldPoseUntil(float pose, Func<bool> done,
                 float seconds)
             {
                 float until = Time.realtimeSinceStartup + seconds;
@@ -233,33 +234,33 @@ namespace Torlavex.Play
                     !done.Invoke() && Time.realtimeSinceStartup < until);
             }
 
-            internal float vvb(long n)
+            internal float SpotDepthInBark(long n)
             {
                 // Unary minus lifts over the nullable, so a null clearance becomes 0 and only a
                 // spot inside the bark counts, e.g. -0.02 gives 0.02 and 0.05 gives 0.
                 return Mathf.Max(0f, -view.Decor.SpotClearanceForTest(cell.index, n) ?? 0f);
             }
 
-            internal bool vvc(long n)
+            internal bool IsRooted(long n)
             {
-                return vus(n) > 0;
+                return RootTriangles(n) > 0;
             }
 
-            internal bool vvd(long n)
+            internal bool IsRootedAgain(long n)
             {
-                return vus(n) > 0;
+                return RootTriangles(n) > 0;
             }
 
-            internal string vve(long n)
+            internal string TrianglesLine(long n)
             {
-                return $"{n}: {vus(n)} triangles";
+                return $"{n}: {RootTriangles(n)} triangles";
             }
 
             /// <summary>
             /// Waits, a second at a time, for the koa's pose to catch up with the growth the world has it at,
             /// logging how far each rim orchid moved in that second.
             /// </summary>
-            internal IEnumerator vuy()
+            internal IEnumerator WaitForPose()
             {
                 // A koa with no growth value is treated as stage 0.
                 int shown = ((int?)Koa()?["growth"]) ?? 0;
@@ -277,18 +278,18 @@ namespace Torlavex.Play
                     }
                     yield return new WaitForSecondsRealtime(1f);
                     // Measured after each second so every log line shows that second's movement.
-                    Dictionary<long, float> moves = vux();
+                    Dictionary<long, float> moves = MovesSinceLast();
                     UnityEngine.Debug.Log(
                         $"SelfTest: stump plant: Dev › Grow to stage {shown}, second {++second}, pose {view.PlantOf(koaId)?.CurrentPose:F3}: " +
-                        string.Join(", ", rim.Select(n => $"orchid {n} moved {(moves.TryGetValue(n, out var p) ? p : 0f):F3} m, the spot {vuv(n)} m outside the bark, roots {vus(n)}, seat {vuw(n)}")));
+                        string.Join(", ", rim.Select(n => $"orchid {n} moved {(moves.TryGetValue(n, out var p) ? p : 0f):F3} m, the spot {SpotClearanceText(n)} m outside the bark, roots {RootTriangles(n)}, seat {RideSeatText(n)}")));
                 }
-                // After settling, vux runs once more so `last` holds the final positions and later
-                // moves are measured from them.
+                // After settling, MovesSinceLast runs once more so `last` holds the final positions
+                // and later moves are measured from them.
                 yield return PlayerSelfTest.Frames(SwayMaskLayer);
-                vux();
+                MovesSinceLast();
             }
 
-            internal IEnumerator vsv(string name)
+            internal IEnumerator LitShot(string name)
             {
                 // Sets the lighting hour and waits frames so the screenshot shows the applied
                 // lighting; aqs.vwz does the same.
@@ -298,7 +299,7 @@ namespace Torlavex.Play
                 yield return test.WindowShot(name);
             }
 
-            internal IEnumerator vup(string when, float most)
+            internal IEnumerator CheckRimStayed(string when, float most)
             {
                 // The real-time pause plus four frames lets the decor settle before positions are
                 // read.
@@ -326,7 +327,7 @@ namespace Torlavex.Play
                     {
                         Vector3 t = now.Value;
                         // The change in bearing is only logged, never checked.
-                        float swung = Mathf.Abs(Mathf.DeltaAngle(vuq(t), vuq(before[n])));
+                        float swung = Mathf.Abs(Mathf.DeltaAngle(BearingFromSeat(t), BearingFromSeat(before[n])));
                         float meters = t.y - before[n].y;
                         float outward =
                             new Vector2(t.x - seat.Top.x, t.z - seat.Top.z).magnitude -
@@ -362,10 +363,10 @@ namespace Torlavex.Play
 
             internal string vvm(long n)
             {
-                // Joins the move from the latest vux call with the total distance from the
-                // starting spot and the current seat readings.
+                // Joins the move from the latest MovesSinceLast call with the total distance from
+                // the starting spot and the current seat readings.
                 return
-                    $"orchid {n} moved {(moves.TryGetValue(n, out var p) ? p : 0f):F3} m, {(vvl.vvj.last[n] - vvl.vvj.before[n]).magnitude:F3} m from its spot, the spot {vvl.vvj.vuv(n)} m outside the bark, roots {vvl.vvj.vus(n)}, seat {vvl.vvj.vuw(n)}";
+                    $"orchid {n} moved {(moves.TryGetValue(n, out var p) ? p : 0f):F3} m, {(vvl.vvj.last[n] - vvl.vvj.before[n]).magnitude:F3} m from its spot, the spot {vvl.vvj.SpotClearanceText(n)} m outside the bark, roots {vvl.vvj.RootTriangles(n)}, seat {vvl.vvj.RideSeatText(n)}";
             }
         }
 
