@@ -478,10 +478,10 @@ namespace Torlavex.Play
             // Each stage: grow, let the pose catch up, then the orchids may only move out.
             for (var pass = 2; pass <= 4; pass++)
             {
-                var grown = new aqf { next = pass, vvj = s };
+                var grown = new SettledGrowthScope { next = pass, stumpScope = s };
                 controller.DevAction(new JObject { ["type"] = "debug.grow", ["all"] = false, ["cell"] = s.cell.index });
-                yield return WaitFor(grown.vvk, 10f);
-                Check(grown.vvk(), $"stump plant: the koaia grew to stage {pass} ({(int?)s.Koa()?["growth"]})");
+                yield return WaitFor(grown.KoaGrownAndSettled, 10f);
+                Check(grown.KoaGrownAndSettled(), $"stump plant: the koaia grew to stage {pass} ({(int?)s.Koa()?["growth"]})");
                 yield return s.WaitForPose();
                 yield return s.CheckRimStayed($"stage {pass}", 0f);
             }

@@ -292,7 +292,7 @@ namespace Torlavex.Play
             internal IEnumerator LitShot(string name)
             {
                 // Sets the lighting hour and waits frames so the screenshot shows the applied
-                // lighting; aqs.vwz does the same.
+                // lighting; StumpTreeScope.LitShot does the same.
                 test.bootstrap.Lighting.hour = FootstepsWalkSeconds;
                 test.bootstrap.Lighting.Apply();
                 yield return PlayerSelfTest.Frames(SwayMaskLayer);
@@ -343,63 +343,63 @@ namespace Torlavex.Play
             }
         }
 
-        private sealed class aqf
+        private sealed class SettledGrowthScope
         {
             public int next;
-            public StumpScope vvj;
+            public StumpScope stumpScope;
 
-            internal bool vvk()
+            internal bool KoaGrownAndSettled()
             {
                 // A missing growth value makes the lifted comparison false, so the wait continues
                 // until the koa is present, at stage `next`, and no requests are pending.
-                return vvj.controller.Session.Pending.Count == 0 && (int?)vvj.Koa()?["growth"] >= next;
+                return stumpScope.controller.Session.Pending.Count == 0 && (int?)stumpScope.Koa()?["growth"] >= next;
             }
         }
 
-        private sealed class aqg
+        private sealed class OrchidMovesScope
         {
             public Dictionary<long, float> moves;
-            public aqf vvl;
+            public SettledGrowthScope grown;
 
-            internal string vvm(long n)
+            internal string MoveLine(long n)
             {
                 // Joins the move from the latest MovesSinceLast call with the total distance from
                 // the starting spot and the current seat readings.
                 return
-                    $"orchid {n} moved {(moves.TryGetValue(n, out var p) ? p : 0f):F3} m, {(vvl.vvj.last[n] - vvl.vvj.before[n]).magnitude:F3} m from its spot, the spot {vvl.vvj.SpotClearanceText(n)} m outside the bark, roots {vvl.vvj.RootTriangles(n)}, seat {vvl.vvj.RideSeatText(n)}";
+                    $"orchid {n} moved {(moves.TryGetValue(n, out var p) ? p : 0f):F3} m, {(grown.stumpScope.last[n] - grown.stumpScope.before[n]).magnitude:F3} m from its spot, the spot {grown.stumpScope.SpotClearanceText(n)} m outside the bark, roots {grown.stumpScope.RootTriangles(n)}, seat {grown.stumpScope.RideSeatText(n)}";
             }
         }
 
-        private sealed class aqh
+        private sealed class KiaweGrowthScope
         {
             public int next;
-            public StumpScope vvn;
+            public StumpScope stumpScope;
 
-            internal bool vvo()
+            internal bool KiaweGrown()
             {
                 // Targets the "kiawe" resident rather than the koa.
-                return (int?)vvn.Resident("kiawe")?["growth"] >= next;
+                return (int?)stumpScope.Resident("kiawe")?["growth"] >= next;
             }
         }
 
-        private sealed class aqn
+        private sealed class KoaGrowthScope
         {
             public int next;
-            public StumpScope vvy;
+            public StumpScope stumpScope;
 
-            internal bool vvz()
+            internal bool KoaGrown()
             {
-                return (int?)vvy.Koa()?["growth"] >= next;
+                return (int?)stumpScope.Koa()?["growth"] >= next;
             }
         }
 
-        private sealed class aqp
+        private sealed class PouchSeedScope
         {
             public Hud hud;
             public string seed;
             public SiteController controller;
 
-            internal int vwb(string key)
+            internal int ShownRowIndex(string key)
             {
                 // Snapshots the shown rows and returns the index of the first row whose key
                 // matches, or -1.
@@ -414,21 +414,21 @@ namespace Torlavex.Play
                 return -1;
             }
 
-            internal bool vwc(PouchSlotView p)
+            internal bool IsSeed(PouchSlotView p)
             {
                 return p.Species == seed;
             }
 
-            internal bool vwd()
+            internal bool Idle()
             {
                 return controller.Session.Pending.Count == 0;
             }
         }
 
-        private sealed class aqs
+        private sealed class StumpTreeScope
         {
             public SiteController controller;
-            public PlayerSelfTest vws;
+            public PlayerSelfTest test;
             public SiteCameraController cam;
             public SiteData site;
             public SiteData.Cell cell;
@@ -439,9 +439,9 @@ namespace Torlavex.Play
             public JObject[] orchids;
             public Torlavex.Live.WorldView view;
             public MountCard mount;
-            public Func<string, SiteData.Cell> vwt;
+            public Func<string, SiteData.Cell> cachedCellById;
 
-            internal IEnumerator vwu()
+            internal IEnumerator SettleRequests()
             {
                 // Waits up to 15 seconds for pending requests to drain, then four frames so the
                 // view reflects them.
@@ -449,21 +449,21 @@ namespace Torlavex.Play
                 yield return PlayerSelfTest.Frames(4);
             }
 
-            internal JToken vww(SiteData.Cell c)
+            internal JToken HexAt(SiteData.Cell c)
             {
                 return WorldCells.Hex(controller.World, c.index);
             }
 
-            internal JObject[] vwx(SiteData.Cell c)
+            internal JObject[] DecorItemsAt(SiteData.Cell c)
             {
                 // A missing hex, decor or items array yields an empty array, and entries that are
                 // not objects are dropped.
-                return (vww(c)?["decor"]?["items"] as JArray ?? new JArray())
+                return (HexAt(c)?["decor"]?["items"] as JArray ?? new JArray())
                     .OfType<JObject>()
                     .ToArray();
             }
 
-            internal IEnumerator vwy(Vector3 subject, float back, float yaw, float rise = 0f)
+            internal IEnumerator FrameFrom(Vector3 subject, float back, float yaw, float rise = 0f)
             {
                 // Places the camera `back` metres from the subject along yaw in radians, in site
                 // coordinates, at ground height plus ClickRiseRatio, pitched down toward the
@@ -471,61 +471,61 @@ namespace Torlavex.Play
                 var (x, z) = SiteFrame.FromUnity(subject);
                 float dx = x + (Mathf.Sin(yaw) * back);
                 float dz = z + (Mathf.Cos(yaw) * back);
-                float y1 = vws.bootstrap.GroundY(dx, dz) + ClickRiseRatio;
+                float y1 = test.bootstrap.GroundY(dx, dz) + ClickRiseRatio;
                 cam.Frame(SiteFrame.ToUnity(dx, y1, dz), 3f, Mathf.Atan2(y1 - subject.y - rise, back) + 0.05f, yaw);
                 yield return PlayerSelfTest.Frames(40);
             }
 
-            internal SiteData.Cell vxa(string n)
+            internal SiteData.Cell CellById(string n)
             {
                 return site.CellsByIndex.TryGetValue(n, out var c) ? c : null;
             }
 
-            internal JObject vxb(string species)
+            internal JObject NewResident(string species)
             {
                 // Only a resident whose id was absent from kiaweBefore qualifies, so this finds a
                 // newly appeared plant of that species.
-                return SiteRules.Residents(vww(cell))
+                return SiteRules.Residents(HexAt(cell))
                     .FirstOrDefault(p => (string)p["species"] == species &&
                                          !kiaweBefore.Contains((string)p["id"]));
             }
 
-            internal List<JObject> vxc()
+            internal List<JObject> FreeTrunks()
             {
-                return FallenTrees.FreeTrunks(vww(cell), site.siteId, FallenTrees.RuleTime(controller.World)).ToList();
+                return FallenTrees.FreeTrunks(HexAt(cell), site.siteId, FallenTrees.RuleTime(controller.World)).ToList();
             }
 
-            internal bool vxd()
+            internal bool HasFreeTrunk()
             {
-                return vxc().Count > 0;
+                return FreeTrunks().Count > 0;
             }
 
-            internal bool vxe()
+            internal bool SeatFound()
             {
                 return StumpSeats.Find(trunk, out _);
             }
 
-            internal JObject vxf()
+            internal JObject TreeOnTrunk()
             {
                 // Matches the tree of treeSpecies tied to the trunk either as its current host or
                 // as the trunk it superseded.
                 return
-                    SiteRules.Residents(vww(cell)).FirstOrDefault(p =>
+                    SiteRules.Residents(HexAt(cell)).FirstOrDefault(p =>
                         (string)p["species"] == treeSpecies && ((string)p["hostTrunk"] == trunk ||
                                                                 (string)p["supersededTrunk"] == trunk));
             }
 
-            internal bool vxh()
+            internal bool TreeOnTrunkStands()
             {
-                return vxf() != null;
+                return TreeOnTrunk() != null;
             }
 
-            internal bool vxi(JObject i)
+            internal bool OnTree(JObject i)
             {
                 return (string)i["tree"] == treeId;
             }
 
-            internal float vxj(BarkSurface on, out int count)
+            internal float WorstSeatMiss(BarkSurface on, out int count)
             {
                 // Returns the largest gap between where DecorSeats.Find seats each orchid on the
                 // given bark and its drawn root; count covers only orchids that are both drawn and
@@ -553,50 +553,50 @@ namespace Torlavex.Play
                 return miss;
             }
 
-            internal IEnumerator vwz(string name)
+            internal IEnumerator LitShot(string name)
             {
-                vws.bootstrap.Lighting.hour = FootstepsWalkSeconds;
-                vws.bootstrap.Lighting.Apply();
+                test.bootstrap.Lighting.hour = FootstepsWalkSeconds;
+                test.bootstrap.Lighting.Apply();
                 yield return PlayerSelfTest.Frames(SwayMaskLayer);
-                yield return vws.WindowShot(name);
+                yield return test.WindowShot(name);
             }
         }
 
-        private sealed class aqu
+        private sealed class NewKiaweGrowthScope
         {
             public int next;
-            public aqs vxm;
+            public StumpTreeScope stumpTreeScope;
 
-            internal bool vxn()
+            internal bool KiaweGrown()
             {
-                // Same growth wait as aqf, but for the newly appeared kiawe and without checking
-                // pending requests.
-                return (int?)vxm.vxb("kiawe")?["growth"] >= next;
+                // Same growth wait as SettledGrowthScope, but for the newly appeared kiawe and
+                // without checking pending requests.
+                return (int?)stumpTreeScope.NewResident("kiawe")?["growth"] >= next;
             }
         }
 
-        private sealed class aqv
+        private sealed class TrunkTreeGrowthScope
         {
             public int next;
-            public aqs vxo;
+            public StumpTreeScope stumpTreeScope;
 
-            internal bool vxp()
+            internal bool TreeGrown()
             {
-                // Waits on the tree found by vxf for this trunk.
-                return (int?)vxo.vxf()?["growth"] >= next;
+                // Waits on the tree found by TreeOnTrunk for this trunk.
+                return (int?)stumpTreeScope.TreeOnTrunk()?["growth"] >= next;
             }
         }
 
-        private sealed class aqz
+        private sealed class SeenSurfaceScope
         {
             public SeenSurface seen;
 
-            internal bool vxt(Surface s)
+            internal bool SameElement(Surface s)
             {
                 return s.Element == seen.Element;
             }
 
-            internal bool vxu(string[] names)
+            internal bool NamedAny(string[] names)
             {
                 // Matches when any given name appears in the seen surface's key or in its
                 // element's class list.
@@ -604,58 +604,58 @@ namespace Torlavex.Play
             }
         }
 
-        private sealed class arh
+        private sealed class DogScope
         {
-            public PlayerSelfTest vyg;
+            public PlayerSelfTest test;
             public GameObject dog;
             public Hud hud;
 
-            internal Vector3? vyh()
+            internal Vector3? DogPosition()
             {
                 // Unity's null check also returns null once the dog object has been destroyed.
                 return dog != null ? dog.transform.position : (Vector3?)null;
             }
 
-            internal bool vyi()
+            internal bool GrowthFrozen()
             {
                 return hud.GrowthFrozen;
             }
 
-            internal bool vyj()
+            internal bool ProjectHistoryReady()
             {
                 return !hud.ProjectHistoryStarting;
             }
 
-            internal bool vyk(string name)
+            internal bool ClassShown(string name)
             {
                 // True while at least one shown element carries the class name.
-                return vyg.InterfaceElementAny(e => e.ClassListContains(name) && PlayerSelfTest.SurfaceShown(e)) !=
+                return test.InterfaceElementAny(e => e.ClassListContains(name) && PlayerSelfTest.SurfaceShown(e)) !=
                        null;
             }
         }
 
-        private sealed class ari
+        private sealed class ClassNameScope
         {
             public string name;
 
-            internal bool vyl(VisualElement e)
+            internal bool ShownWithClass(VisualElement e)
             {
                 return e.ClassListContains(name) && PlayerSelfTest.SurfaceShown(e);
             }
         }
 
-        private sealed class arl
+        private sealed class TipScope
         {
             public VisualElement tip;
             public Func<VisualElement> shownTip;
 
-            internal bool vyo()
+            internal bool TipGone()
             {
                 return
                     shownTip.Invoke() == null;
             }
 
-            internal bool vyp()
+            internal bool TipShown()
             {
                 // The assignment stores the shown tip as a side effect, so the caller can use it
                 // once this wait succeeds.
@@ -664,16 +664,16 @@ namespace Torlavex.Play
             }
         }
 
-        private sealed partial class aro
+        private sealed partial class DirectorScope
         {
-            public PlayerSelfTest vyr;
+            public PlayerSelfTest test;
             public Hud hud;
             public GameDirector director;
 
-            internal bool vys(string name)
+            internal bool NameShown(string name)
             {
                 // Looks for a shown element by its exact name rather than by class.
-                return vyr.InterfaceElementAny(e => e.name == name && PlayerSelfTest.SurfaceShown(e)) != null;
+                return test.InterfaceElementAny(e => e.name == name && PlayerSelfTest.SurfaceShown(e)) != null;
             }
         }
     }
