@@ -5,8 +5,9 @@
  * and `last`. Probes read the decor renderer's root transforms and test hooks by cell index and
  * orchid number, then turn the results into log text or checks. Several small classes capture a
  * target growth in `next` plus a reference to the shared state, and report when a resident's
- * growth in the world JSON reaches it. `before` and `last` must hold every rim orchid before vux,
- * vuz, vuy or vup run, because those index the dictionaries directly.
+ * growth in the world JSON reaches it. `before` and `last` must hold every rim orchid before
+ * MovesSinceLast, FromSpotLine, WaitForPose or CheckRimStayed run, because those index the
+ * dictionaries directly.
  */
 using System;
 using System.Collections;
@@ -39,62 +40,62 @@ namespace Torlavex.Play
             /// Sweeps every whole-degree yaw from 0 to 359 and is true as soon as ReachFits holds for one
             /// of them at the given span.
             /// </summary>
-            internal bool vua(int span)
+            internal bool AnyYawFits(int span)
             {
                 return Enumerable.Range(0, 360).Any(yaw => ReachFits(yaw, span));
             }
 
             /// <summary>
-            /// Runs the same whole-degree sweep as vua.
+            /// Runs the same whole-degree sweep as AnyYawFits.
             /// </summary>
-            internal bool vub(int span)
+            internal bool AnyYawFitsAgain(int span)
             {
                 return Enumerable.Range(0, 360).Any(yaw => ReachFits(yaw, span));
             }
 
-            internal bool vuc(int yaw)
+            internal bool FitsKnownReach(int yaw)
             {
                 // A reachSpan of zero or below short-circuits to false, so ReachFits is only asked once
                 // a positive reach span is known.
                 return reachSpan > 0 && ReachFits(yaw, reachSpan);
             }
 
-            internal float vud(int yaw)
+            internal float HighestSideClearance(int yaw)
             {
                 return PlayerSelfTest.ghn(side, yaw, 1f, true, reachSpan);
             }
 
-            internal bool vue(int yaw)
+            internal bool FarFromFirstAndReach(int yaw)
             {
                 // Hands FarFromAll the candidate yaw together with the two yaws already remembered,
                 // firstYaw and reachYaw.
                 return FarFromAll(yaw, new[] { firstYaw, reachYaw });
             }
 
-            internal float vuf(int yaw)
+            internal float LowestTopClearance(int yaw)
             {
                 return PlayerSelfTest.ghn(top, yaw, 0.049999997f, false, HudJobsStopAsksAbove);
             }
 
-            internal bool vug(long n)
+            internal bool IsNotFirst(long n)
             {
                 return n != firstN;
             }
 
-            internal bool vuh(JObject i)
+            internal bool IsReachOrchid(JObject i)
             {
-                // Items must carry "n", since the non-nullable cast needs a value; vuh picks the
-                // reach orchid and vui picks those that are neither the first nor the reach
-                // orchid.
+                // Items must carry "n", since the non-nullable cast needs a value; IsReachOrchid
+                // picks the reach orchid and IsOtherOrchid picks those that are neither the first
+                // nor the reach orchid.
                 return (long)i["n"] == reachN;
             }
 
-            internal bool vui(JObject i)
+            internal bool IsOtherOrchid(JObject i)
             {
                 return (long)i["n"] != firstN && ((long)i["n"] != reachN);
             }
 
-            internal void vuj(int a)
+            internal void NoteRefusal(int a)
             {
                 // Only the first ghost seen is recorded; while no ghost exists refused stays null
                 // and the next call tries again.
@@ -105,7 +106,7 @@ namespace Torlavex.Play
                 }
             }
 
-            internal void vuk()
+            internal void ForeseeClearances()
             {
                 foreach (JObject i in OnKoa())
                 {
@@ -118,7 +119,7 @@ namespace Torlavex.Play
                 }
             }
 
-            internal string vul(long n)
+            internal string ForeseenText(long n)
             {
                 // A missing entry and a null clearance both read as "no bark"; otherwise the
                 // clearance is printed to three decimals.
@@ -129,19 +130,19 @@ namespace Torlavex.Play
                 return "no bark";
             }
 
-            internal string vum(long n)
+            internal string ForeseenLine(long n)
             {
-                return $"orchid {n} {vul(n)} m outside it";
+                return $"orchid {n} {ForeseenText(n)} m outside it";
             }
 
-            internal Vector3 vun(long n)
+            internal Vector3 RootPosition(long n)
             {
                 // Gives the zero vector when the orchid has no root transform, so callers cannot
                 // tell that apart from a root at the origin.
                 return view.Decor.RootOf(cell.index, n)?.position ?? Vector3.zero;
             }
 
-            internal JObject vuo(long n)
+            internal JObject ItemNumbered(long n)
             {
                 // The nullable cast lets items without "n" simply fail to match instead of
                 // throwing.
@@ -149,7 +150,7 @@ namespace Torlavex.Play
                     (long?)i["n"] == n);
             }
 
-            internal float vuq(Vector3 v)
+            internal float BearingFromSeat(Vector3 v)
             {
                 // Horizontal bearing around the seat top in degrees, from -180 to 180; Atan2(dx,
                 // dz) makes 0 point along +z and 90 along +x, e.g. an offset of (1, 0, 1) gives
@@ -158,43 +159,43 @@ namespace Torlavex.Play
                        * Mathf.Rad2Deg;
             }
 
-            internal Vector3 vur(long n)
+            internal Vector3 RimRootPosition(long n)
             {
                 return view.Decor.RootOf(cell.index, n)?.position ?? Vector3.zero;
             }
 
-            internal int vus(long n)
+            internal int RootTriangles(long n)
             {
                 var m = view.Decor.MountForTest(cell.index, n);
                 // Item2 of the mount is the root triangle count as logged elsewhere; -1 marks no
-                // mount, so vvc and vvd treat both -1 and 0 as not rooted.
+                // mount, so IsRooted and IsRootedAgain treat both -1 and 0 as not rooted.
                 return m.HasValue ? m.Value.Item2 : -1;
             }
 
-            internal float vut(long n)
+            internal float RideShare(long n)
             {
                 // A missing ride share reads as 0.
                 return view.Decor.RideShareForTest(cell.index, n) ?? 0f;
             }
 
-            internal object vuu(long n)
+            internal object RideShell(long n)
             {
                 return view.Decor.RideShellForTest(cell.index, n);
             }
 
-            internal string vuv(long n)
+            internal string SpotClearanceText(long n)
             {
                 return view.Decor.SpotClearanceForTest(cell.index, n)?.ToString("F3") ?? "unknown";
             }
 
-            internal string vuw(long n)
+            internal string RideSeatText(long n)
             {
                 var s = view.Decor.RideSeatForTest(cell.index, n);
                 // The seat's x is printed as degrees and its y as height.
                 return !s.HasValue ? "none" : $"{s.Value.x:F1} degrees, {s.Value.y:F3} up";
             }
 
-            internal Dictionary<long, float> vux()
+            internal Dictionary<long, float> MovesSinceLast()
             {
                 // Returns how far each rim orchid's root moved since the previous call and
                 // advances `last`; an orchid with no root is left out and keeps its old `last`, so
@@ -213,13 +214,13 @@ namespace Torlavex.Play
                 return moved;
             }
 
-            internal string vuz(long n)
+            internal string FromSpotLine(long n)
             {
                 return
-                    $"orchid {n} {(last[n] - before[n]).magnitude:F3} m from its spot, roots {vus(n)}, the spot {vuv(n)} m outside the bark";
+                    $"orchid {n} {(last[n] - before[n]).magnitude:F3} m from its spot, roots {RootTriangles(n)}, the spot {SpotClearanceText(n)} m outside the bark";
             }
 
-            internal IEnumerator vva(float pose, Func<bool> done,
+            internal IEnumerator HoldPoseUntil(float pose, Func<bool> done,
                 float seconds)
             {
                 float until = Time.realtimeSinceStartup + seconds;
@@ -233,33 +234,33 @@ namespace Torlavex.Play
                     !done.Invoke() && Time.realtimeSinceStartup < until);
             }
 
-            internal float vvb(long n)
+            internal float SpotDepthInBark(long n)
             {
                 // Unary minus lifts over the nullable, so a null clearance becomes 0 and only a
                 // spot inside the bark counts, e.g. -0.02 gives 0.02 and 0.05 gives 0.
                 return Mathf.Max(0f, -view.Decor.SpotClearanceForTest(cell.index, n) ?? 0f);
             }
 
-            internal bool vvc(long n)
+            internal bool IsRooted(long n)
             {
-                return vus(n) > 0;
+                return RootTriangles(n) > 0;
             }
 
-            internal bool vvd(long n)
+            internal bool IsRootedAgain(long n)
             {
-                return vus(n) > 0;
+                return RootTriangles(n) > 0;
             }
 
-            internal string vve(long n)
+            internal string TrianglesLine(long n)
             {
-                return $"{n}: {vus(n)} triangles";
+                return $"{n}: {RootTriangles(n)} triangles";
             }
 
             /// <summary>
             /// Waits, a second at a time, for the koa's pose to catch up with the growth the world has it at,
             /// logging how far each rim orchid moved in that second.
             /// </summary>
-            internal IEnumerator vuy()
+            internal IEnumerator WaitForPose()
             {
                 // A koa with no growth value is treated as stage 0.
                 int shown = ((int?)Koa()?["growth"]) ?? 0;
@@ -277,28 +278,28 @@ namespace Torlavex.Play
                     }
                     yield return new WaitForSecondsRealtime(1f);
                     // Measured after each second so every log line shows that second's movement.
-                    Dictionary<long, float> moves = vux();
+                    Dictionary<long, float> moves = MovesSinceLast();
                     UnityEngine.Debug.Log(
                         $"SelfTest: stump plant: Dev › Grow to stage {shown}, second {++second}, pose {view.PlantOf(koaId)?.CurrentPose:F3}: " +
-                        string.Join(", ", rim.Select(n => $"orchid {n} moved {(moves.TryGetValue(n, out var p) ? p : 0f):F3} m, the spot {vuv(n)} m outside the bark, roots {vus(n)}, seat {vuw(n)}")));
+                        string.Join(", ", rim.Select(n => $"orchid {n} moved {(moves.TryGetValue(n, out var p) ? p : 0f):F3} m, the spot {SpotClearanceText(n)} m outside the bark, roots {RootTriangles(n)}, seat {RideSeatText(n)}")));
                 }
-                // After settling, vux runs once more so `last` holds the final positions and later
-                // moves are measured from them.
+                // After settling, MovesSinceLast runs once more so `last` holds the final positions
+                // and later moves are measured from them.
                 yield return PlayerSelfTest.Frames(SwayMaskLayer);
-                vux();
+                MovesSinceLast();
             }
 
-            internal IEnumerator vsv(string name)
+            internal IEnumerator LitShot(string name)
             {
                 // Sets the lighting hour and waits frames so the screenshot shows the applied
-                // lighting; aqs.vwz does the same.
+                // lighting; StumpTreeScope.LitShot does the same.
                 test.bootstrap.Lighting.hour = FootstepsWalkSeconds;
                 test.bootstrap.Lighting.Apply();
                 yield return PlayerSelfTest.Frames(SwayMaskLayer);
                 yield return test.WindowShot(name);
             }
 
-            internal IEnumerator vup(string when, float most)
+            internal IEnumerator CheckRimStayed(string when, float most)
             {
                 // The real-time pause plus four frames lets the decor settle before positions are
                 // read.
@@ -326,7 +327,7 @@ namespace Torlavex.Play
                     {
                         Vector3 t = now.Value;
                         // The change in bearing is only logged, never checked.
-                        float swung = Mathf.Abs(Mathf.DeltaAngle(vuq(t), vuq(before[n])));
+                        float swung = Mathf.Abs(Mathf.DeltaAngle(BearingFromSeat(t), BearingFromSeat(before[n])));
                         float meters = t.y - before[n].y;
                         float outward =
                             new Vector2(t.x - seat.Top.x, t.z - seat.Top.z).magnitude -
@@ -342,63 +343,63 @@ namespace Torlavex.Play
             }
         }
 
-        private sealed class aqf
+        private sealed class SettledGrowthScope
         {
             public int next;
-            public StumpScope vvj;
+            public StumpScope stumpScope;
 
-            internal bool vvk()
+            internal bool KoaGrownAndSettled()
             {
                 // A missing growth value makes the lifted comparison false, so the wait continues
                 // until the koa is present, at stage `next`, and no requests are pending.
-                return vvj.controller.Session.Pending.Count == 0 && (int?)vvj.Koa()?["growth"] >= next;
+                return stumpScope.controller.Session.Pending.Count == 0 && (int?)stumpScope.Koa()?["growth"] >= next;
             }
         }
 
-        private sealed class aqg
+        private sealed class OrchidMovesScope
         {
             public Dictionary<long, float> moves;
-            public aqf vvl;
+            public SettledGrowthScope grown;
 
-            internal string vvm(long n)
+            internal string MoveLine(long n)
             {
-                // Joins the move from the latest vux call with the total distance from the
-                // starting spot and the current seat readings.
+                // Joins the move from the latest MovesSinceLast call with the total distance from
+                // the starting spot and the current seat readings.
                 return
-                    $"orchid {n} moved {(moves.TryGetValue(n, out var p) ? p : 0f):F3} m, {(vvl.vvj.last[n] - vvl.vvj.before[n]).magnitude:F3} m from its spot, the spot {vvl.vvj.vuv(n)} m outside the bark, roots {vvl.vvj.vus(n)}, seat {vvl.vvj.vuw(n)}";
+                    $"orchid {n} moved {(moves.TryGetValue(n, out var p) ? p : 0f):F3} m, {(grown.stumpScope.last[n] - grown.stumpScope.before[n]).magnitude:F3} m from its spot, the spot {grown.stumpScope.SpotClearanceText(n)} m outside the bark, roots {grown.stumpScope.RootTriangles(n)}, seat {grown.stumpScope.RideSeatText(n)}";
             }
         }
 
-        private sealed class aqh
+        private sealed class KiaweGrowthScope
         {
             public int next;
-            public StumpScope vvn;
+            public StumpScope stumpScope;
 
-            internal bool vvo()
+            internal bool KiaweGrown()
             {
                 // Targets the "kiawe" resident rather than the koa.
-                return (int?)vvn.Resident("kiawe")?["growth"] >= next;
+                return (int?)stumpScope.Resident("kiawe")?["growth"] >= next;
             }
         }
 
-        private sealed class aqn
+        private sealed class KoaGrowthScope
         {
             public int next;
-            public StumpScope vvy;
+            public StumpScope stumpScope;
 
-            internal bool vvz()
+            internal bool KoaGrown()
             {
-                return (int?)vvy.Koa()?["growth"] >= next;
+                return (int?)stumpScope.Koa()?["growth"] >= next;
             }
         }
 
-        private sealed class aqp
+        private sealed class PouchSeedScope
         {
             public Hud hud;
             public string seed;
             public SiteController controller;
 
-            internal int vwb(string key)
+            internal int ShownRowIndex(string key)
             {
                 // Snapshots the shown rows and returns the index of the first row whose key
                 // matches, or -1.
@@ -413,21 +414,21 @@ namespace Torlavex.Play
                 return -1;
             }
 
-            internal bool vwc(PouchSlotView p)
+            internal bool IsSeed(PouchSlotView p)
             {
                 return p.Species == seed;
             }
 
-            internal bool vwd()
+            internal bool Idle()
             {
                 return controller.Session.Pending.Count == 0;
             }
         }
 
-        private sealed class aqs
+        private sealed class StumpTreeScope
         {
             public SiteController controller;
-            public PlayerSelfTest vws;
+            public PlayerSelfTest test;
             public SiteCameraController cam;
             public SiteData site;
             public SiteData.Cell cell;
@@ -438,9 +439,9 @@ namespace Torlavex.Play
             public JObject[] orchids;
             public Torlavex.Live.WorldView view;
             public MountCard mount;
-            public Func<string, SiteData.Cell> vwt;
+            public Func<string, SiteData.Cell> cachedCellById;
 
-            internal IEnumerator vwu()
+            internal IEnumerator SettleRequests()
             {
                 // Waits up to 15 seconds for pending requests to drain, then four frames so the
                 // view reflects them.
@@ -448,21 +449,21 @@ namespace Torlavex.Play
                 yield return PlayerSelfTest.Frames(4);
             }
 
-            internal JToken vww(SiteData.Cell c)
+            internal JToken HexAt(SiteData.Cell c)
             {
                 return WorldCells.Hex(controller.World, c.index);
             }
 
-            internal JObject[] vwx(SiteData.Cell c)
+            internal JObject[] DecorItemsAt(SiteData.Cell c)
             {
                 // A missing hex, decor or items array yields an empty array, and entries that are
                 // not objects are dropped.
-                return (vww(c)?["decor"]?["items"] as JArray ?? new JArray())
+                return (HexAt(c)?["decor"]?["items"] as JArray ?? new JArray())
                     .OfType<JObject>()
                     .ToArray();
             }
 
-            internal IEnumerator vwy(Vector3 subject, float back, float yaw, float rise = 0f)
+            internal IEnumerator FrameFrom(Vector3 subject, float back, float yaw, float rise = 0f)
             {
                 // Places the camera `back` metres from the subject along yaw in radians, in site
                 // coordinates, at ground height plus ClickRiseRatio, pitched down toward the
@@ -470,61 +471,61 @@ namespace Torlavex.Play
                 var (x, z) = SiteFrame.FromUnity(subject);
                 float dx = x + (Mathf.Sin(yaw) * back);
                 float dz = z + (Mathf.Cos(yaw) * back);
-                float y1 = vws.bootstrap.GroundY(dx, dz) + ClickRiseRatio;
+                float y1 = test.bootstrap.GroundY(dx, dz) + ClickRiseRatio;
                 cam.Frame(SiteFrame.ToUnity(dx, y1, dz), 3f, Mathf.Atan2(y1 - subject.y - rise, back) + 0.05f, yaw);
                 yield return PlayerSelfTest.Frames(40);
             }
 
-            internal SiteData.Cell vxa(string n)
+            internal SiteData.Cell CellById(string n)
             {
                 return site.CellsByIndex.TryGetValue(n, out var c) ? c : null;
             }
 
-            internal JObject vxb(string species)
+            internal JObject NewResident(string species)
             {
                 // Only a resident whose id was absent from kiaweBefore qualifies, so this finds a
                 // newly appeared plant of that species.
-                return SiteRules.Residents(vww(cell))
+                return SiteRules.Residents(HexAt(cell))
                     .FirstOrDefault(p => (string)p["species"] == species &&
                                          !kiaweBefore.Contains((string)p["id"]));
             }
 
-            internal List<JObject> vxc()
+            internal List<JObject> FreeTrunks()
             {
-                return FallenTrees.FreeTrunks(vww(cell), site.siteId, FallenTrees.RuleTime(controller.World)).ToList();
+                return FallenTrees.FreeTrunks(HexAt(cell), site.siteId, FallenTrees.RuleTime(controller.World)).ToList();
             }
 
-            internal bool vxd()
+            internal bool HasFreeTrunk()
             {
-                return vxc().Count > 0;
+                return FreeTrunks().Count > 0;
             }
 
-            internal bool vxe()
+            internal bool SeatFound()
             {
                 return StumpSeats.Find(trunk, out _);
             }
 
-            internal JObject vxf()
+            internal JObject TreeOnTrunk()
             {
                 // Matches the tree of treeSpecies tied to the trunk either as its current host or
                 // as the trunk it superseded.
                 return
-                    SiteRules.Residents(vww(cell)).FirstOrDefault(p =>
+                    SiteRules.Residents(HexAt(cell)).FirstOrDefault(p =>
                         (string)p["species"] == treeSpecies && ((string)p["hostTrunk"] == trunk ||
                                                                 (string)p["supersededTrunk"] == trunk));
             }
 
-            internal bool vxh()
+            internal bool TreeOnTrunkStands()
             {
-                return vxf() != null;
+                return TreeOnTrunk() != null;
             }
 
-            internal bool vxi(JObject i)
+            internal bool OnTree(JObject i)
             {
                 return (string)i["tree"] == treeId;
             }
 
-            internal float vxj(BarkSurface on, out int count)
+            internal float WorstSeatMiss(BarkSurface on, out int count)
             {
                 // Returns the largest gap between where DecorSeats.Find seats each orchid on the
                 // given bark and its drawn root; count covers only orchids that are both drawn and
@@ -552,50 +553,50 @@ namespace Torlavex.Play
                 return miss;
             }
 
-            internal IEnumerator vwz(string name)
+            internal IEnumerator LitShot(string name)
             {
-                vws.bootstrap.Lighting.hour = FootstepsWalkSeconds;
-                vws.bootstrap.Lighting.Apply();
+                test.bootstrap.Lighting.hour = FootstepsWalkSeconds;
+                test.bootstrap.Lighting.Apply();
                 yield return PlayerSelfTest.Frames(SwayMaskLayer);
-                yield return vws.WindowShot(name);
+                yield return test.WindowShot(name);
             }
         }
 
-        private sealed class aqu
+        private sealed class NewKiaweGrowthScope
         {
             public int next;
-            public aqs vxm;
+            public StumpTreeScope stumpTreeScope;
 
-            internal bool vxn()
+            internal bool KiaweGrown()
             {
-                // Same growth wait as aqf, but for the newly appeared kiawe and without checking
-                // pending requests.
-                return (int?)vxm.vxb("kiawe")?["growth"] >= next;
+                // Same growth wait as SettledGrowthScope, but for the newly appeared kiawe and
+                // without checking pending requests.
+                return (int?)stumpTreeScope.NewResident("kiawe")?["growth"] >= next;
             }
         }
 
-        private sealed class aqv
+        private sealed class TrunkTreeGrowthScope
         {
             public int next;
-            public aqs vxo;
+            public StumpTreeScope stumpTreeScope;
 
-            internal bool vxp()
+            internal bool TreeGrown()
             {
-                // Waits on the tree found by vxf for this trunk.
-                return (int?)vxo.vxf()?["growth"] >= next;
+                // Waits on the tree found by TreeOnTrunk for this trunk.
+                return (int?)stumpTreeScope.TreeOnTrunk()?["growth"] >= next;
             }
         }
 
-        private sealed class aqz
+        private sealed class SeenSurfaceScope
         {
             public SeenSurface seen;
 
-            internal bool vxt(Surface s)
+            internal bool SameElement(Surface s)
             {
                 return s.Element == seen.Element;
             }
 
-            internal bool vxu(string[] names)
+            internal bool NamedAny(string[] names)
             {
                 // Matches when any given name appears in the seen surface's key or in its
                 // element's class list.
@@ -603,58 +604,58 @@ namespace Torlavex.Play
             }
         }
 
-        private sealed class arh
+        private sealed class DogScope
         {
-            public PlayerSelfTest vyg;
+            public PlayerSelfTest test;
             public GameObject dog;
             public Hud hud;
 
-            internal Vector3? vyh()
+            internal Vector3? DogPosition()
             {
                 // Unity's null check also returns null once the dog object has been destroyed.
                 return dog != null ? dog.transform.position : (Vector3?)null;
             }
 
-            internal bool vyi()
+            internal bool GrowthFrozen()
             {
                 return hud.GrowthFrozen;
             }
 
-            internal bool vyj()
+            internal bool ProjectHistoryReady()
             {
                 return !hud.ProjectHistoryStarting;
             }
 
-            internal bool vyk(string name)
+            internal bool ClassShown(string name)
             {
                 // True while at least one shown element carries the class name.
-                return vyg.InterfaceElementAny(e => e.ClassListContains(name) && PlayerSelfTest.SurfaceShown(e)) !=
+                return test.InterfaceElementAny(e => e.ClassListContains(name) && PlayerSelfTest.SurfaceShown(e)) !=
                        null;
             }
         }
 
-        private sealed class ari
+        private sealed class ClassNameScope
         {
             public string name;
 
-            internal bool vyl(VisualElement e)
+            internal bool ShownWithClass(VisualElement e)
             {
                 return e.ClassListContains(name) && PlayerSelfTest.SurfaceShown(e);
             }
         }
 
-        private sealed class arl
+        private sealed class TipScope
         {
             public VisualElement tip;
             public Func<VisualElement> shownTip;
 
-            internal bool vyo()
+            internal bool TipGone()
             {
                 return
                     shownTip.Invoke() == null;
             }
 
-            internal bool vyp()
+            internal bool TipShown()
             {
                 // The assignment stores the shown tip as a side effect, so the caller can use it
                 // once this wait succeeds.
@@ -663,16 +664,16 @@ namespace Torlavex.Play
             }
         }
 
-        private sealed partial class aro
+        private sealed partial class DirectorScope
         {
-            public PlayerSelfTest vyr;
+            public PlayerSelfTest test;
             public Hud hud;
             public GameDirector director;
 
-            internal bool vys(string name)
+            internal bool NameShown(string name)
             {
                 // Looks for a shown element by its exact name rather than by class.
-                return vyr.InterfaceElementAny(e => e.name == name && PlayerSelfTest.SurfaceShown(e)) != null;
+                return test.InterfaceElementAny(e => e.name == name && PlayerSelfTest.SurfaceShown(e)) != null;
             }
         }
     }
