@@ -1168,12 +1168,12 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// The element must be named "decor-swatch-open" and must also pass PlayerSelfTest.gfv.
+            /// The element must be named "decor-swatch-open" and must also pass PlayerSelfTest.ShownWithWidth.
             /// qrs is identical.
             /// </summary>
             internal bool qri(UnityEngine.UIElements.VisualElement e)
             {
-                return e.name ==  "decor-swatch-open" && PlayerSelfTest.gfv(e);
+                return e.name ==  "decor-swatch-open" && PlayerSelfTest.ShownWithWidth(e);
             }
 
             internal bool qrj(UnityEngine.UIElements.VisualElement e)
@@ -1202,12 +1202,12 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// Flags a named element that is missing or fails gfv. qrx is the opposite test,
-            /// needing the element to exist and pass gfv.
+            /// Flags a named element that is missing or fails ShownWithWidth. qrx is the opposite test,
+            /// needing the element to exist and pass ShownWithWidth.
             /// </summary>
             internal bool qro((string name, UnityEngine.UIElements.VisualElement e) r)
             {
-                return r.e ==  null || !PlayerSelfTest.gfv(r.e);
+                return r.e ==  null || !PlayerSelfTest.ShownWithWidth(r.e);
             }
 
             internal string qrp((string name, UnityEngine.UIElements.VisualElement e) r)
@@ -1231,7 +1231,7 @@ namespace Torlavex.Play
 
             internal bool qrs(UnityEngine.UIElements.VisualElement e)
             {
-                return e.name ==  "decor-swatch-open" && PlayerSelfTest.gfv(e);
+                return e.name ==  "decor-swatch-open" && PlayerSelfTest.ShownWithWidth(e);
             }
 
             internal bool qrt(UnityEngine.UIElements.VisualElement e)
@@ -1263,7 +1263,7 @@ namespace Torlavex.Play
 
             internal bool qrx((string name, UnityEngine.UIElements.VisualElement e) r)
             {
-                return r.e !=  null && PlayerSelfTest.gfv(r.e);
+                return r.e !=  null && PlayerSelfTest.ShownWithWidth(r.e);
             }
 
             internal bool qry((string name, UnityEngine.UIElements.VisualElement e) r)

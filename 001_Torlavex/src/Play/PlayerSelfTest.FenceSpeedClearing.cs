@@ -139,7 +139,7 @@ namespace Torlavex.Play
             internal bool Covers(InterfaceOverlap.Item bar)
             {
                 // Only the two rects are compared.
-                return gfo(bar.Rect, arrow.Rect);
+                return OverlapsDeeply(bar.Rect, arrow.Rect);
             }
         }
 

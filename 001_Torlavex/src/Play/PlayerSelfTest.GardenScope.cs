@@ -36,7 +36,7 @@ namespace Torlavex.Play
             internal IEnumerable<JObject> SeedRecords(SiteData.Cell cell) => PlantsOn(cell).Select(e => e.Plant);
             // The pouch's species, slot by slot.
             List<string> PouchSpecies() => (controller.SeedBank?["pouch"] as JArray)?.Select(s => (string)(s as JObject)?["species"]).ToList() ?? new List<string>();
-            string DescribeHex(JObject world, SiteData.Cell cell) => string.Join(", ", gge(world, cell));
+            string DescribeHex(JObject world, SiteData.Cell cell) => string.Join(", ", CellContents(world, cell));
             // A ground point of the site, lifted, in Unity space.
             Vector3 GroundAt(float x, float z, float lift) => SiteFrame.ToUnity(x, owner.bootstrap.GroundY(x, z) + lift, z);
 

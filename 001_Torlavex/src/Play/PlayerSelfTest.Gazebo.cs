@@ -297,7 +297,7 @@ namespace Torlavex.Play
                 // The front pass starts 4.5 m out along the facing and the back pass 4 m behind
                 // it, both turned toward the centre and framed 4 m above the ground.
                 Vector2 start = walk.centre + facing * (fromPath ? 4.5f : -4f);
-                walk.camera.Frame(SiteFrame.ToUnity(start.x, bootstrap.GroundY(start.x, start.y) + 4f, start.y), 3f, 0.04f, gga(walk.centre - start));
+                walk.camera.Frame(SiteFrame.ToUnity(start.x, bootstrap.GroundY(start.x, start.y) + 4f, start.y), 3f, 0.04f, FacingYaw(walk.centre - start));
                 yield return Frames(5);
 
                 pass.track = new CameraTrack(walk.camera);
@@ -339,7 +339,7 @@ namespace Torlavex.Play
                 {
                     // The camera is turned back along the facing before the inside snapshot is
                     // taken.
-                    walk.camera.Frame(walk.camera.Target, 3f, 0.04f, gga(facing));
+                    walk.camera.Frame(walk.camera.Target, 3f, 0.04f, FacingYaw(facing));
                     yield return Frames(3);
                     yield return Snapshot("eye-gazebo-inside");
 
@@ -404,7 +404,7 @@ namespace Torlavex.Play
             internal Vector3 FloorPoint(Vector2 p) => new Vector3(p.x, owner.bootstrap.GroundY(p.x, p.y), p.y);
 
             internal void PlaceAt(Vector2 at, Vector2 toward, float distance, float pitch) =>
-                camera.Frame(SiteFrame.ToUnity(at.x, owner.bootstrap.GroundY(at.x, at.y) + 4f, at.y), distance, pitch, gga(toward));
+                camera.Frame(SiteFrame.ToUnity(at.x, owner.bootstrap.GroundY(at.x, at.y) + 4f, at.y), distance, pitch, FacingYaw(toward));
 
             // One notch of the wheel out, at the parked mouse.
             internal void WheelOut() => InputSystem.QueueStateEvent(owner.mouse, new MouseState { position = mouseAt, scroll = new Vector2(0f, -1f) });

@@ -52,7 +52,7 @@ namespace Torlavex.Play {
                     .Select(item => item["n"].ToObject<long>()).DefaultIfEmpty(-1L).Max();
                 if (n < 0L) {
                     UnityEngine.Debug.Log("SelfTest: level colour, " +
-                        $"the soil-4 hex holds {gep(DecorOn(soil4))}");
+                        $"the soil-4 hex holds {ItemListText(DecorOn(soil4))}");
                     Check(false, id + " stayed in the soil-4 hex"); continue; }
                 // The scene's clear removes the flower and waits for settling only when the
                 // removal is accepted, and changed reads the drawn state of the same record.

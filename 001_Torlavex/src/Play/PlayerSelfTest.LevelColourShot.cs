@@ -116,7 +116,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         {
             for (var i = 0; i < count; i++)
             {
-                InputSystem.QueueStateEvent(site.test.mouse, gen(point));
+                InputSystem.QueueStateEvent(site.test.mouse, MouseStateAt(point));
                 yield return null;
             }
         }
@@ -159,7 +159,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
                 var gone = Others(keep);
                 if (gone.Count == 0)
                     yield break;
-                Debug.Log($"SelfTest: level colour, the soil-4 hex holds {gep(gone)}"
+                Debug.Log($"SelfTest: level colour, the soil-4 hex holds {ItemListText(gone)}"
                                + (keep < 0 ? "" : $" beside n {keep}") + ": they go");
                 // Submits one decor.remove command per stray item, addressed by the hex index and
                 // the item's n.
@@ -201,9 +201,9 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         public string id;
         public PlayerSelfTest.SoilHex hex;
         /// <summary>
-        /// True when the item's "item" string equals id and geo returns false for the item.
+        /// True when the item's "item" string equals id and IsSown returns false for the item.
         /// </summary>
-        internal bool Matches(Newtonsoft.Json.Linq.JObject item) => (string)item["item"] == id && !geo(item);
+        internal bool Matches(Newtonsoft.Json.Linq.JObject item) => (string)item["item"] == id && !IsSown(item);
     }
 
     private sealed class PlantedCopy
@@ -217,7 +217,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
             var took = item.hex.Others(n);
             // Returns null when the hex holds nothing besides this copy, so callers can treat null
             // as no problem.
-            return took is { Count: > 0 } ? "the soil-4 hex took " + gep(took) : null;
+            return took is { Count: > 0 } ? "the soil-4 hex took " + ItemListText(took) : null;
         }
 
         internal bool Drawn()

@@ -34,7 +34,7 @@ namespace Torlavex.Play {
         // A track's row in the music list.
         internal VisualElement RowOf(string clip) => Named("music-row-" + clip);
         // Whether a clip is one of a music group's tracks.
-        internal bool InGroup(string clip, string group) => PlayerSelfTest.gfc(clip, group, music.Catalog);
+        internal bool InGroup(string clip, string group) => PlayerSelfTest.ClipInMusicGroup(clip, group, music.Catalog);
 
       // Opens the settings as a page on a touch device and as a dialog on a mouse one, and reads the music
       // setting there: the switch on the page, the On/Off choice in the dialog.

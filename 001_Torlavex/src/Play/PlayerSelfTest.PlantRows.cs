@@ -428,8 +428,8 @@ namespace Torlavex.Play
             internal (Verb v, string, string) VerbKeys(Verb v)
             {
                 // Builds the same label-and-hint pair as CheckShortcuts, but passes -1 to
-                // VerbShortcutId and reads the label through ggy.
-                return (v, ((TextElement)ggy(hud.VerbButton(v), "verb-key"))?.text ?? "", controller.ShortcutHint(SiteController.VerbShortcutId(v, -1)) ?? "");
+                // VerbShortcutId and reads the label through KeyMarkLabel.
+                return (v, ((TextElement)KeyMarkLabel(hud.VerbButton(v), "verb-key"))?.text ?? "", controller.ShortcutHint(SiteController.VerbShortcutId(v, -1)) ?? "");
             }
 
             internal bool KeyDiffers((Verb v, string, string hint) t)

@@ -42,9 +42,9 @@ namespace Torlavex.Play
             yield return checks.Snapshot(string.Format("raze-{0:00}-before", cases));
             // Keyed by cell index, so a cell listed twice makes ToDictionary throw.
             var razedBefore = cells.ToDictionary(c => c.index, c =>
-                gge(controller.ConfirmedWorld, c));
+                CellContents(controller.ConfirmedWorld, c));
             var beforeIds = cells.SelectMany(c =>
-                SiteRules.Residents(ggc(controller.ConfirmedWorld, c))
+                SiteRules.Residents(HexRecord(controller.ConfirmedWorld, c))
                     .Select(p => (string)p["id"])).ToList();
             var beforeSounds = sounds.Count;
             var beforeProblem = controller.ProblemSequence;
@@ -102,9 +102,9 @@ namespace Torlavex.Play
                 Debug.Log("RAZE-CASE " + name + ": hex " + cell.index + ": before ["
                     + string.Join(", ", razedBefore[cell.index])
                     + "] after ["
-                    + string.Join(", ", gge(
+                    + string.Join(", ", CellContents(
                         controller.ConfirmedWorld, cell)) + "] shown ["
-                    + string.Join(", ", gge(controller.World, cell)) + "]");
+                    + string.Join(", ", CellContents(controller.World, cell)) + "]");
             foreach (var sound in newSounds)
             {
                 var hex = sound.hex;
@@ -116,7 +116,7 @@ namespace Torlavex.Play
                 // Residents recorded with the sound win over the before-state; with neither, the
                 // hex counts as changed.
                 var before = sound.residents ?? (razedBefore.TryGetValue(hex, out var kept) ? kept : null);
-                var now = gge(controller.ConfirmedWorld, c);
+                var now = CellContents(controller.ConfirmedWorld, c);
                 var changed = before == null || !before.SequenceEqual(now);
                 // Silent sounds are collected for the closing sound check and for the summary.
                 if (!changed) silent.Add(name + " " + hex);
@@ -128,7 +128,7 @@ namespace Torlavex.Play
             // An id counts as razed when no cell of the raze lists it any longer in the confirmed
             // world.
             var afterIds = beforeIds.Where(id => cells.All(c =>
-                SiteRules.Residents(ggc(controller.ConfirmedWorld, c))
+                SiteRules.Residents(HexRecord(controller.ConfirmedWorld, c))
                     .All(p => (string)p["id"] != id))).ToList();
             // A razed id still drawn by the view fails the next check.
             var still = afterIds.Where(id => view.PlantOf(id) != null).ToList();
@@ -336,7 +336,7 @@ namespace Torlavex.Play
         /// found.
         /// </summary>
         string ShownResident(SiteData.Cell cell, string species) =>
-            (string)SiteRules.Residents(ggc(controller.ConfirmedWorld, cell))
+            (string)SiteRules.Residents(HexRecord(controller.ConfirmedWorld, cell))
                 .FirstOrDefault(p => (string)p["species"] == species
                     && (bool?)p["preExisting"] != true)?["id"];
 
@@ -361,7 +361,7 @@ namespace Torlavex.Play
         List<SiteData.Cell> CellsNear(Func<SiteData.Cell, JToken, bool> match) =>
             site.ProjectCells
                 .Where(c => c.pasture == null && !taken.Contains(c.index)
-                    && match(c, ggc(controller.ConfirmedWorld, c)))
+                    && match(c, HexRecord(controller.ConfirmedWorld, c)))
                 .OrderBy(c => (c.x - area.x) * (c.x - area.x) + (c.z - area.z) * (c.z - area.z))
                 .ToList();
         }

@@ -281,7 +281,7 @@ namespace Torlavex.Play
 
             /// <summary>
             /// One tuple per completed raze item: job id, item index, cell index or null, and the
-            /// gge result or null.
+            /// CellContents result or null.
             /// </summary>
             public List<(string job, int item, string hex, List<string> residents)> sounds;
 
@@ -333,7 +333,7 @@ namespace Torlavex.Play
                 IReadOnlyList<string> items = handle.Items;
                 string cellIndex = index < items.Count ? items[index] : null;
                 List<string> found = cellIndex != null && site.CellsByIndex.TryGetValue(cellIndex, out SiteData.Cell cell)
-                    ? gge(controller.ConfirmedWorld, cell)
+                    ? CellContents(controller.ConfirmedWorld, cell)
                     : null;
                 sounds.Add((handle.Id, index, cellIndex, found));
             }
@@ -392,11 +392,11 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// Looks up the same gge result that urp records, but for a cell given directly.
+            /// Looks up the same CellContents result that urp records, but for a cell given directly.
             /// </summary>
             internal List<string> urz(SiteData.Cell c)
             {
-                return gge(controller.ConfirmedWorld, c);
+                return CellContents(controller.ConfirmedWorld, c);
             }
         }
     }

@@ -35,19 +35,19 @@ namespace Torlavex.Play
         // compared string.
         return ""
             + "Cancel \""
-            + PlayerSelfTest.ggy(cancel, "verb-key-inline")?.text
+            + PlayerSelfTest.KeyMarkLabel(cancel, "verb-key-inline")?.text
             + "\", "
             + "Yes, Raze \""
-            + PlayerSelfTest.ggy(yes, "verb-key-inline")?.text
+            + PlayerSelfTest.KeyMarkLabel(yes, "verb-key-inline")?.text
             + "\", "
             + everything?.Q<Label>(null, "verb-inline-label")?.text
             + " "
             + "\""
-            + PlayerSelfTest.ggy(everything, "verb-key-inline")?.text
+            + PlayerSelfTest.KeyMarkLabel(everything, "verb-key-inline")?.text
             + "\", Deselect \""
-            + PlayerSelfTest.ggy(deselect, "verb-key")?.text
+            + PlayerSelfTest.KeyMarkLabel(deselect, "verb-key")?.text
             + "\", Raze \""
-            + PlayerSelfTest.ggy(hud.VerbButton(Verb.Raze), "verb-key")?.text
+            + PlayerSelfTest.KeyMarkLabel(hud.VerbButton(Verb.Raze), "verb-key")?.text
             + "\"";
     }
 

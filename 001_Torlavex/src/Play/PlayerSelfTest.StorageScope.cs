@@ -844,9 +844,9 @@ namespace Torlavex.Play
 
             internal bool ReachFits(int yaw, int span)
             {
-                // Besides staying Apart from firstYaw, the ghn result over the side clearances
+                // Besides staying Apart from firstYaw, the ExtremeNearYaw result over the side clearances
                 // must be at most -0.03.
-                return FarFromAll(yaw, new[] { firstYaw }) && ghn(side, yaw, 1f, true, span) <= -0.03f;
+                return FarFromAll(yaw, new[] { firstYaw }) && ExtremeNearYaw(side, yaw, 1f, true, span) <= -0.03f;
             }
         }
     }

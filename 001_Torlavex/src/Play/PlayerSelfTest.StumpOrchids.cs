@@ -61,7 +61,7 @@ namespace Torlavex.Play
 
             internal float vud(int yaw)
             {
-                return PlayerSelfTest.ghn(side, yaw, 1f, true, reachSpan);
+                return PlayerSelfTest.ExtremeNearYaw(side, yaw, 1f, true, reachSpan);
             }
 
             internal bool vue(int yaw)
@@ -73,7 +73,7 @@ namespace Torlavex.Play
 
             internal float vuf(int yaw)
             {
-                return PlayerSelfTest.ghn(top, yaw, 0.049999997f, false, HudJobsStopAsksAbove);
+                return PlayerSelfTest.ExtremeNearYaw(top, yaw, 0.049999997f, false, HudJobsStopAsksAbove);
             }
 
             internal bool vug(long n)

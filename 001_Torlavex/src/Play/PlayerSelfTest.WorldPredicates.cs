@@ -1224,8 +1224,8 @@ namespace Torlavex.Play
 
             internal bool ros(Cell c)
             {
-                // A cell must pass gfq and also SoilValue.BarePlantable. rox applies gfq alone.
-                return PlayerSelfTest.gfq(c) && SoilValue.BarePlantable(c);
+                // A cell must pass NothingStandsOn and also SoilValue.BarePlantable. rox applies NothingStandsOn alone.
+                return PlayerSelfTest.NothingStandsOn(c) && SoilValue.BarePlantable(c);
             }
 
             internal float rou(Cell c)
@@ -1240,7 +1240,7 @@ namespace Torlavex.Play
 
             internal bool rox(Cell c)
             {
-                return PlayerSelfTest.gfq(c);
+                return PlayerSelfTest.NothingStandsOn(c);
             }
 
             internal bool roy(SpeciesCatalog.Entry e)
