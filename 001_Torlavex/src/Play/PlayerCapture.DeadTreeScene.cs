@@ -1,11 +1,11 @@
 /*
  * Stages dead trees and checks them at each life phase. Each tree's phase worked out from its dead
  * record and the server clock is set against the phase the view actually shows, and mismatches are
- * logged. lfw sends a dev action to chosen trees and then polls the server records, which fills
- * the shared dead map and died set. lfu saves one still per shot, lfq measures GPU time with
- * falling leaves on and off, and lge saves one tree's fall as numbered JPG frames. All of them
- * share the trees list of (label, cell, plant id) and the camera, render target, readback texture,
- * view and clock reached through scene.
+ * logged. ActAndWait sends a dev action to chosen trees and then polls the server records, which
+ * fills the shared dead map and died set. SaveStill saves one still per shot, MeasureDyingCost
+ * measures GPU time with falling leaves on and off, and FilmFallClip saves one tree's fall as
+ * numbered JPG frames. All of them share the trees list of (label, cell, plant id) and the camera,
+ * render target, readback texture, view and clock reached through scene.
  */
 using System;
 using System.Collections;
@@ -76,7 +76,7 @@ namespace Torlavex.Play
             internal Vector3 GroundPoint(Vector2 p) => SiteFrame.ToUnity(p.x, owner.bootstrap.GroundY(p.x, p.y), p.y);
         }
 
-        private sealed partial class aad
+        private sealed partial class DeadTreeRun
         {
             public DeadTreeScene scene;
             public List<(string, Cell, string)> trees;
@@ -92,7 +92,7 @@ namespace Torlavex.Play
             /// Builds the one-line state text used in logs and errors: the phase from the rules
             /// plus a detail, then the view's phase in brackets.
             /// </summary>
-            internal string lfp(string id)
+            internal string StateText(string id)
             {
                 JObject j = this.RecordOf(id);
                 if (j == null)
@@ -130,7 +130,7 @@ namespace Torlavex.Play
             /// Frames the whole cluster and times GPU frames with falling leaves toggled, then logs
             /// leaf counts and mean timings.
             /// </summary>
-            internal IEnumerator lfq(List<ValueTuple<string, Cell, string>> cluster, long killedAt)
+            internal IEnumerator MeasureDyingCost(List<ValueTuple<string, Cell, string>> cluster, long killedAt)
             {
                 Vector2 middle = new Vector2((float)cluster.Average(t => t.Item2.x), (float)cluster.Average(t => t.Item2.z));
                 // The camera aims at the average cell position, and its distance is the farthest
@@ -177,7 +177,7 @@ namespace Torlavex.Play
                             }
                             // Recounted after every half, so the logged count is the one taken
                             // after the last "off" run.
-                            dying = cluster.Count(t => this.lfx(t, FallenTrees.Phase.Dying));
+                            dying = cluster.Count(t => this.ShownAs(t, FallenTrees.Phase.Dying));
                         }
                     }
                 }
@@ -214,7 +214,7 @@ namespace Torlavex.Play
             /// Returns points along where the tree lies for framing shots. Without a record it
             /// returns the single point for the cluster middle.
             /// </summary>
-            internal Vector3[] lft(ValueTuple<string, Cell, string> tree, Vector2 middle)
+            internal Vector3[] LyingPoints(ValueTuple<string, Cell, string> tree, Vector2 middle)
             {
                 JObject j = this.RecordOf(tree.Item3);
                 if (j == null)
@@ -240,7 +240,7 @@ namespace Torlavex.Play
             /// Renders one still for the current phase, saves it as dead-{phase}-{name}.png, and
             /// adds living/dead triangle counts to triangles.
             /// </summary>
-            internal void lfu(string name, string phase, List<string> triangles)
+            internal void SaveStill(string name, string phase, List<string> triangles)
             {
                 // Surroundings and vegetation are queued before Render so this render draws them.
                 Surroundings.QueueAll();
@@ -275,9 +275,9 @@ namespace Torlavex.Play
                 }
             }
 
-            internal string lfv(ValueTuple<string, Cell, string> t)
+            internal string TreeStateLine(ValueTuple<string, Cell, string> t)
             {
-                return t.Item1 + " " + this.lfp(t.Item3);
+                return t.Item1 + " " + this.StateText(t.Item3);
             }
 
             /// <summary>
@@ -285,7 +285,7 @@ namespace Torlavex.Play
             /// satisfies done. Any tree still not done after the wait is logged with its state and
             /// the word what.
             /// </summary>
-            internal IEnumerator lfw(string type, Func<ValueTuple<string, Cell, string>, bool> need, Func<ValueTuple<string, Cell, string>, bool> done, string what)
+            internal IEnumerator ActAndWait(string type, Func<ValueTuple<string, Cell, string>, bool> need, Func<ValueTuple<string, Cell, string>, bool> done, string what)
             {
                 // The selection is turned into a list first, so need is judged for all trees
                 // before any action goes out.
@@ -331,14 +331,14 @@ namespace Torlavex.Play
                 foreach (ValueTuple<string, Cell, string> t in this.trees.Where(t2 => !done(t2)))
                 {
                     Debug.LogError("Dead-tree capture: after " + type + ", " + t.Item1 + " " + t.Item3 + " is not " +
-                        what + ": " + this.lfp(t.Item3) + ".");
+                        what + ": " + this.StateText(t.Item3) + ".");
                 }
             }
 
             /// <summary>
             /// True only when the tree has a record and the view shows exactly the given phase.
             /// </summary>
-            internal bool lfx(ValueTuple<string, Cell, string> tree, FallenTrees.Phase phase)
+            internal bool ShownAs(ValueTuple<string, Cell, string> tree, FallenTrees.Phase phase)
             {
                 return this.RecordOf(tree.Item3) != null && this.scene.view.DeadTrees.PhaseOf(tree.Item3) == phase;
             }
@@ -346,7 +346,7 @@ namespace Torlavex.Play
             /// <summary>
             /// Size class at the current server time, or 0 for a tree with no record.
             /// </summary>
-            internal int lfy(string id)
+            internal int LogClassNow(string id)
             {
                 JObject j = this.RecordOf(id);
                 return j == null
@@ -354,12 +354,12 @@ namespace Torlavex.Play
                     : FallenTrees.ClassAt(FallenTrees.TimesOf(j, this.scene.site.siteId), (long)System.Math.Floor(this.scene.owner.bootstrap.ServerNow));
             }
 
-            internal bool lfz(ValueTuple<string, Cell, string> t)
+            internal bool ShownAsDying(ValueTuple<string, Cell, string> t)
             {
-                return this.lfx(t, FallenTrees.Phase.Dying);
+                return this.ShownAs(t, FallenTrees.Phase.Dying);
             }
 
-            internal bool lga(ValueTuple<string, Cell, string> t)
+            internal bool HasRecord(ValueTuple<string, Cell, string> t)
             {
                 return this.RecordOf(t.Item3) != null;
             }
@@ -367,12 +367,12 @@ namespace Torlavex.Play
             /// <summary>
             /// Needs a record; with none, indexing the null result throws.
             /// </summary>
-            internal long lgb(ValueTuple<string, Cell, string> t)
+            internal long RecordDiedAt(ValueTuple<string, Cell, string> t)
             {
                 return (long)this.RecordOf(t.Item3)["diedAt"];
             }
 
-            internal bool lgc(ValueTuple<string, Cell, string> t)
+            internal bool HasRecordForSpan(ValueTuple<string, Cell, string> t)
             {
                 return this.RecordOf(t.Item3) != null;
             }
@@ -380,12 +380,12 @@ namespace Torlavex.Play
             /// <summary>
             /// How long dying lasts in milliseconds, from diedAt to BareAt; also needs a record.
             /// </summary>
-            internal long lgd(ValueTuple<string, Cell, string> t)
+            internal long DyingSpan(ValueTuple<string, Cell, string> t)
             {
                 return FallenTrees.TimesOf(this.RecordOf(t.Item3), this.scene.site.siteId).BareAt - (long)this.RecordOf(t.Item3)["diedAt"];
             }
 
-            internal IEnumerator lge(int fps)
+            internal IEnumerator FilmFallClip(int fps)
             {
                 // The tree index comes from -captureFallClipTree, or else -captureDyingClipTree,
                 // defaulting to 0 and clamped into the list, so at least one tree is required.
@@ -396,7 +396,7 @@ namespace Torlavex.Play
                 if (died == null)
                 {
                     Debug.LogError("Dead-tree capture: fall clip: " + tree.Item1 + " " + tree.Item3 +
-                        " has no dead record: " + this.lfp(tree.Item3) + ".");
+                        " has no dead record: " + this.StateText(tree.Item3) + ".");
                     yield break;
                 }
                 FallenTrees.Times times = FallenTrees.TimesOf(died, this.scene.site.siteId);
@@ -542,11 +542,11 @@ namespace Torlavex.Play
                         tree.Item3,
                         length,
                         distance,
-                        this.lfp(tree.Item3)));
+                        this.StateText(tree.Item3)));
                 if (stillAt < 0)
                 {
                     Debug.LogError("Dead-tree capture: fall clip: " + tree.Item1 + " " + tree.Item3 +
-                        " did not come to rest: " + this.lfp(tree.Item3) + ".");
+                        " did not come to rest: " + this.StateText(tree.Item3) + ".");
                 }
                 // A tree that became lying during the clip without ever showing Play or Hinge
                 // reached the log state with no fall drawn.
@@ -558,62 +558,62 @@ namespace Torlavex.Play
                 }
             }
 
-            internal bool lgf(ValueTuple<string, Cell, string> t)
+            internal bool ShownAsSnag(ValueTuple<string, Cell, string> t)
             {
-                return this.lfx(t, FallenTrees.Phase.Snag);
+                return this.ShownAs(t, FallenTrees.Phase.Snag);
             }
 
-            internal bool lgg(ValueTuple<string, Cell, string> t)
+            internal bool NotShownAsSnag(ValueTuple<string, Cell, string> t)
             {
-                return !this.lfx(t, FallenTrees.Phase.Snag);
+                return !this.ShownAs(t, FallenTrees.Phase.Snag);
             }
 
-            internal bool lgh(ValueTuple<string, Cell, string> t)
+            internal bool HasRecordForTimes(ValueTuple<string, Cell, string> t)
             {
                 return this.RecordOf(t.Item3) != null;
             }
 
-            internal FallenTrees.Times lgi(ValueTuple<string, Cell, string> t)
+            internal FallenTrees.Times RecordTimes(ValueTuple<string, Cell, string> t)
             {
                 return FallenTrees.TimesOf(this.RecordOf(t.Item3), this.scene.site.siteId);
             }
 
-            internal bool lgj(ValueTuple<string, Cell, string> t)
+            internal bool NotShownAsLog(ValueTuple<string, Cell, string> t)
             {
-                return !this.lfx(t, FallenTrees.Phase.Log);
+                return !this.ShownAs(t, FallenTrees.Phase.Log);
             }
 
-            internal bool lgk(ValueTuple<string, Cell, string> t)
+            internal bool ShownAsLog(ValueTuple<string, Cell, string> t)
             {
-                return this.lfx(t, FallenTrees.Phase.Log);
+                return this.ShownAs(t, FallenTrees.Phase.Log);
             }
 
-            internal bool lgl(string id)
+            internal bool WillLeaveTrunk(string id)
             {
                 JObject j = this.RecordOf(id);
                 return j != null && FallenTrees.LeavesTrunk(j);
             }
 
-            internal bool lgm(ValueTuple<string, Cell, string> t)
+            internal bool TreeLeavesTrunk(ValueTuple<string, Cell, string> t)
             {
-                return this.lgl(t.Item3);
+                return this.WillLeaveTrunk(t.Item3);
             }
 
-            internal bool lgn(ValueTuple<string, Cell, string> t)
+            internal bool LeavesTrunkWithRecord(ValueTuple<string, Cell, string> t)
             {
-                return this.lgl(t.Item3) && this.RecordOf(t.Item3) != null;
+                return this.WillLeaveTrunk(t.Item3) && this.RecordOf(t.Item3) != null;
             }
 
             /// <summary>
             /// Trees that never leave a trunk count as done at once; the rest only once the view
             /// shows Down.
             /// </summary>
-            internal bool lgo(ValueTuple<string, Cell, string> t)
+            internal bool DownOrNoTrunk(ValueTuple<string, Cell, string> t)
             {
-                return !this.lgl(t.Item3) || this.scene.view.DeadTrees.PhaseOf(t.Item3) == FallenTrees.Phase.Log;
+                return !this.WillLeaveTrunk(t.Item3) || this.scene.view.DeadTrees.PhaseOf(t.Item3) == FallenTrees.Phase.Log;
             }
 
-            internal bool lgp(ValueTuple<string, Cell, string> t)
+            internal bool StillHasRecord(ValueTuple<string, Cell, string> t)
             {
                 return this.RecordOf(t.Item3) != null;
             }
@@ -622,7 +622,7 @@ namespace Torlavex.Play
             /// A tree with no record, or none shown by the view (treated as Hinging), counts along
             /// with trees shown as Hinging.
             /// </summary>
-            internal bool lgq(ValueTuple<string, Cell, string> t)
+            internal bool ShownSnagOrUnrecorded(ValueTuple<string, Cell, string> t)
             {
                 return this.RecordOf(t.Item3) == null ||
                     (this.scene.view.DeadTrees.PhaseOf(t.Item3) ?? FallenTrees.Phase.Snag) == FallenTrees.Phase.Snag;

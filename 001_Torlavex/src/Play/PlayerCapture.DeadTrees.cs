@@ -543,7 +543,7 @@ namespace Torlavex.Play {
                 trees.Average(x => x.Item2.x),
                 trees.Average(x => x.Item2.z));
             // The dead-tree closure (PlayerCapture.DeadTreeScene) keeps the records and judges the phases.
-            var run = new aad
+            var run = new DeadTreeRun
             {
                 scene = new DeadTreeScene
                 {
@@ -827,35 +827,35 @@ namespace Torlavex.Play {
                 {
                     cameraControl.Frame(SiteFrame.ToUnity(rowMiddle.x, bootstrap.GroundY(rowMiddle.x, rowMiddle.y) + 2f, rowMiddle.y), distance, pitch, yaw);
                     yield return SettleView(camera);
-                    run.lfu(name, phase, triangles);
+                    run.SaveStill(name, phase, triangles);
                 }
                 Note(phase + " triangles (living/dead): " + string.Join(", ", triangles));
             }
             IEnumerator WaitGone(string type, Func<(string, Cell, string), bool> need, Func<(string, Cell, string), bool> done, string what) =>
-                run.lfw(type, need, done, what);
-            IEnumerator DyingCostRun(List<(string, Cell, string)> cluster, long killedAt) => run.lfq(cluster, killedAt);
-            IEnumerator FallClip(int fps) => run.lge(fps);
-            string FallSeed(string id) => run.lfp(id);
-            bool IsDying((string, Cell, string) t) => run.lfz(t);
-            bool HasDied((string, Cell, string) t) => run.lga(t);
-            long DiedAt((string, Cell, string) t) => run.lgb(t);
-            long StandingFor((string, Cell, string) t) => run.lgd(t);
-            bool IsSnag((string, Cell, string) t) => run.lgf(t);
-            bool IsStanding((string, Cell, string) t) => run.lgf(t);
-            FallenTrees.Times FallTimes((string, Cell, string) t) => run.lgi(t);
-            bool FellTarget((string, Cell, string) t) => run.lgj(t);
-            bool HasFallen((string, Cell, string) t) => run.lgk(t);
-            bool HasTrunk((string, Cell, string) t) => run.lgm(t);
+                run.ActAndWait(type, need, done, what);
+            IEnumerator DyingCostRun(List<(string, Cell, string)> cluster, long killedAt) => run.MeasureDyingCost(cluster, killedAt);
+            IEnumerator FallClip(int fps) => run.FilmFallClip(fps);
+            string FallSeed(string id) => run.StateText(id);
+            bool IsDying((string, Cell, string) t) => run.ShownAsDying(t);
+            bool HasDied((string, Cell, string) t) => run.HasRecord(t);
+            long DiedAt((string, Cell, string) t) => run.RecordDiedAt(t);
+            long StandingFor((string, Cell, string) t) => run.DyingSpan(t);
+            bool IsSnag((string, Cell, string) t) => run.ShownAsSnag(t);
+            bool IsStanding((string, Cell, string) t) => run.ShownAsSnag(t);
+            FallenTrees.Times FallTimes((string, Cell, string) t) => run.RecordTimes(t);
+            bool FellTarget((string, Cell, string) t) => run.NotShownAsLog(t);
+            bool HasFallen((string, Cell, string) t) => run.ShownAsLog(t);
+            bool HasTrunk((string, Cell, string) t) => run.TreeLeavesTrunk(t);
             bool FallsAsLog((string, Cell, string) t) => FallMotions.HasRig(t.Item1);
             bool FallNotStarted((string, Cell, string) t) => view.DeadTrees.FallOf(t.Item3) is not { } fall || fall.Item1 is DeadTreeView.Fall.None or DeadTreeView.Fall.Wait;
             bool FallShort((string, Cell, string) t, float at) => view.DeadTrees.FallOf(t.Item3) is { } fall && fall.Item1 == DeadTreeView.Fall.Play && fall.Item2 < at;
             bool FallMoving((string, Cell, string) t) => view.DeadTrees.FallOf(t.Item3) is { } fall && fall.Item1 != DeadTreeView.Fall.Still;
-            bool LogBelow((string, Cell, string) t, int logClass) => run.lfx(t, FallenTrees.Phase.Log) && run.lfy(t.Item3) < logClass;
-            bool LogReached((string, Cell, string) t, int logClass) => !run.lfx(t, FallenTrees.Phase.Log) || run.lfy(t.Item3) >= logClass;
-            bool IsTrunk((string, Cell, string) t) => !run.lgm(t) || run.lfx(t, FallenTrees.Phase.Trunk);
+            bool LogBelow((string, Cell, string) t, int logClass) => run.ShownAs(t, FallenTrees.Phase.Log) && run.LogClassNow(t.Item3) < logClass;
+            bool LogReached((string, Cell, string) t, int logClass) => !run.ShownAs(t, FallenTrees.Phase.Log) || run.LogClassNow(t.Item3) >= logClass;
+            bool IsTrunk((string, Cell, string) t) => !run.TreeLeavesTrunk(t) || run.ShownAs(t, FallenTrees.Phase.Trunk);
             bool TrunkTarget((string, Cell, string) t) => !IsTrunk(t);
-            bool GoneTarget((string, Cell, string) t) => run.lgp(t);
-            bool IsGone((string, Cell, string) t) => !run.lgp(t);
+            bool GoneTarget((string, Cell, string) t) => run.StillHasRecord(t);
+            bool IsGone((string, Cell, string) t) => !run.StillHasRecord(t);
             }
             finally
             {
