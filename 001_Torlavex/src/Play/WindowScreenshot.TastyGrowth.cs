@@ -242,7 +242,7 @@ namespace Torlavex.Play
                 if (Reward("grow3") <= 0L || Reward("grow5") <= 0L)
                     Fail("growth: this world's profile gives xp.grow3 or xp.grow5 no XP, so no \"+N XP\" shows");
                 // The toasts still run after that Fail, passing whatever reward was read, possibly 0.
-                var grow = new dvk { species = best, cell = pick, dir = dir, part = part, run = this };
+                var grow = new PlantGrowthShots { species = best, cell = pick, dir = dir, part = part, run = this };
                 yield return grow.GrowAndWatchXp(3, "growth-xp-size3", Reward("grow3"));
                 yield return grow.GrowAndWatchXp(5, "growth-xp-size5", Reward("grow5"));
             }

@@ -4,7 +4,7 @@
  * camera headings whose sight lines stay clear of other trees. One grows a plant through Dev ›
  * Grow and records its "+N XP" pop-ups and a screenshot. Others poll until the site, goats and
  * birds are loaded, note the first crash of one tree, filter dog and log lines, and write JPEG
- * frames. Mismatches go to aqkx or come back as message strings, and progress goes to the log.
+ * frames. Mismatches go to Fail or come back as message strings, and progress goes to the log.
  */
 using System;
 using System.Collections;
@@ -33,37 +33,38 @@ namespace Torlavex.Play
         /// job-item logging with elapsed time, a completion counter and a tally-line test for one
         /// kind.
         /// </summary>
-        private sealed class dvj
+        private sealed class CaptureStepState
         {
             public UnityEngine.Vector2 middle;
             public string name;
             /// <summary>
-            /// Time.realtimeSinceStartup baseline, so aqmr logs seconds since the step began.
+            /// Time.realtimeSinceStartup baseline, so LogJobItem logs seconds since the step began.
             /// </summary>
             public float start;
             public int completions;
             public string kind;
-            public TastyRun aqmo;
+            public TastyRun run;
             /// <summary>
-            /// Caches the aqmu delegate, so aqmt builds it once and reuses it on later calls.
+            /// Caches the IsTallyOfKind delegate, so EndsWithKindLabel builds it once and reuses it on
+            /// later calls.
             /// </summary>
-            public Func<ValueTuple<string, string>, bool> aqmp;
+            public Func<ValueTuple<string, string>, bool> kindMatch;
 
             /// <summary>
             /// Planar distance from the cell's x,z to middle; for example, a cell at (3,4) with
             /// middle (0,0) gives 5.
             /// </summary>
-            public float aqmq(Torlavex.World.SiteData.Cell c)
+            public float DistanceFromMiddle(Torlavex.World.SiteData.Cell c)
             {
                 return (new Vector2((float)c.x, (float)c.z) - middle).magnitude;
             }
 
-            public void aqmr(Torlavex.Play.JobHandle handle, int index)
+            public void LogJobItem(Torlavex.Play.JobHandle handle, int index)
             {
-                aqmo.Log(string.Format("{0}: item of job {1} (place {2}) at {3:0.00} s", name, handle.Id, index, Time.realtimeSinceStartup - start));
+                run.Log(string.Format("{0}: item of job {1} (place {2}) at {3:0.00} s", name, handle.Id, index, Time.realtimeSinceStartup - start));
             }
 
-            public void aqms(Torlavex.Play.JobHandle handle, int index)
+            public void CountCompletion(Torlavex.Play.JobHandle handle, int index)
             {
                 completions++;
             }
@@ -73,14 +74,14 @@ namespace Torlavex.Play
             /// and tests whether the line ends with a space and that label; First throws when no
             /// entry matches kind.
             /// </summary>
-            public bool aqmt(string line)
+            public bool EndsWithKindLabel(string line)
             {
-                return line.EndsWith(" " + Torlavex.UI.Hud.TallyKinds.First(aqmp ??= aqmu).Item2);
+                return line.EndsWith(" " + Torlavex.UI.Hud.TallyKinds.First(kindMatch ??= IsTallyOfKind).Item2);
             }
 
-            public bool aqmu(ValueTuple<string, string> tk)
+            public bool IsTallyOfKind(ValueTuple<string, string> tally)
             {
-                return tk.Item1 == kind;
+                return tally.Item1 == kind;
             }
         }
 
@@ -88,7 +89,7 @@ namespace Torlavex.Play
         /// Carries one plant's species, cell, output folder and the JSON part that GrowAndWatchXp fills with
         /// one entry per frame.
         /// </summary>
-        private sealed class dvk
+        private sealed class PlantGrowthShots
         {
             public string species;
             public SiteData.Cell cell;
@@ -212,7 +213,7 @@ namespace Torlavex.Play
         /// Holds one graphics test's wait and crash state: wanted goat and bird counts, the dog and
         /// tree ids to follow, and the crash time and point.
         /// </summary>
-        private sealed class dvo
+        private sealed class GraphicsTestWait
         {
             public SiteController controller;
             public SiteBootstrap bootstrap;
@@ -225,7 +226,7 @@ namespace Torlavex.Play
             public Vector3 strike;
 
             /// <summary> Whether the site is connected and its world and dead trees are loaded. </summary>
-            public bool aqna()
+            public bool SiteLoaded()
             {
                 // Refetches controller from bootstrap on each call, so a controller added after
                 // start is picked up and a missing bootstrap yields false.
@@ -235,23 +236,23 @@ namespace Torlavex.Play
                     && bootstrap.View?.DeadTrees != null;
             }
 
-            public bool aqnb(GraphicsTest t)
+            public bool IsNamedTest(GraphicsTest t)
             {
                 return t.id == name;
             }
 
-            public bool aqnc()
+            public bool SiteAndAnimalsReady()
             {
                 // Ready only when the site is loaded and at least wantGoats review goats exist.
                 // With wantBirds at zero, animals are not required.
-                if (!aqna() || bootstrap.View.ReviewGoats.Count() < wantGoats)
+                if (!SiteLoaded() || bootstrap.View.ReviewGoats.Count() < wantGoats)
                     return false;
                 if (wantBirds == 0)
                     return true;
                 return SiteAnimals.Active is { } animals && animals.Scene != null && animals.Chickens.Count >= wantBirds;
             }
 
-            public bool aqnd((string, GameObject, DogState) d)
+            public bool IsFollowedDog((string, GameObject, DogState) d)
             {
                 return d.Item1 == dogId;
             }
@@ -260,7 +261,7 @@ namespace Torlavex.Play
             /// Records only the first crash of treeId. crashAt must start below zero, since any
             /// value of zero or more makes later calls return at once.
             /// </summary>
-            public void aqne(string id, Vector3 where, Vector3 middle, float size)
+            public void NoteFirstCrash(string id, Vector3 where, Vector3 middle, float size)
             {
                 if (id != treeId || crashAt >= 0f)
                     return;
@@ -273,12 +274,12 @@ namespace Torlavex.Play
             /// Expects comma-separated lines with at least four fields, and matches the dog id in
             /// the fourth one.
             /// </summary>
-            public bool aqnf(string line)
+            public bool IsDogLine(string line)
             {
                 return line.Split(',')[3] == dogId;
             }
 
-            public bool aqng(string line)
+            public bool IsDogBarkLine(string line)
             {
                 // Also needs the second field to end in "-bark", picking this dog's bark lines out
                 // of the same log.
@@ -286,7 +287,7 @@ namespace Torlavex.Play
             }
         }
 
-        private sealed class dvp
+        private sealed class NewDogPin
         {
             public HashSet<string> known;
             public Vector2 dogPlace;
@@ -295,7 +296,7 @@ namespace Torlavex.Play
             /// Matches a dog whose id is not yet in known and whose object exists and is active in
             /// the hierarchy.
             /// </summary>
-            public bool aqnh((string, GameObject, DogState) d)
+            public bool IsNewActiveDog((string, GameObject, DogState) d)
             {
                 return !known.Contains(d.Item1) && d.Item2 != null && d.Item2.activeInHierarchy;
             }
@@ -304,13 +305,13 @@ namespace Torlavex.Play
             /// Ignores t and always places the dog at dogPlace facing +x, which pins her still for
             /// every sampled time.
             /// </summary>
-            public DogState aqni(double t)
+            public DogState StandAtPlace(double t)
             {
                 return new DogState { position = dogPlace, forward = Vector2.right };
             }
         }
 
-        private sealed class dvq
+        private sealed class PendingJpeg
         {
             public string path;
             public byte[] pixels;
@@ -318,7 +319,7 @@ namespace Torlavex.Play
             public uint width;
             public uint height;
 
-            public void aqnj()
+            public void Save()
             {
                 // Encodes the raw pixels as a JPEG at quality 92; a row stride of 0 lets the
                 // encoder work it out from width and format.
@@ -442,10 +443,10 @@ namespace Torlavex.Play
                 // The first heading always replaces best, because its depth is zero or more and so
                 // beats bestDepth of -1.
                 float best = -1.2f, bestDepth = -1;
-                const int nfrag = 32;
-                for (int f = 0; f < nfrag; f++)
+                const int headings = 32;
+                for (int f = 0; f < headings; f++)
                 {
-                    float yaw = -Mathf.PI + f * Mathf.PI * 2 / nfrag;
+                    float yaw = -Mathf.PI + f * Mathf.PI * 2 / headings;
                     // Yaw 0 puts the eye on +z of the target, and yaw ±π puts it on -z.
                     var eye = target + new Vector2(Mathf.Sin(yaw), Mathf.Cos(yaw)) * reach;
                     float depth = float.MaxValue;
