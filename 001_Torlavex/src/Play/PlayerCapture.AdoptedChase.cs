@@ -108,35 +108,35 @@ namespace Torlavex.Play
                     || !director.Cover.Active && !director.Interface.CoverLoading;
             }
 
-            internal bool lrs()
+            internal bool NoTravelOrCover()
             {
                 return !director.Traveling && !director.Cover.Active;
             }
         }
 
-        private sealed class ads
+        private sealed class StepConditions
         {
             public ShotList.Step step;
-            public ShotSession lry;
+            public ShotSession run;
 
-            internal bool lrz()
+            internal bool CoverReached()
             {
                 // True once the cover amount has reached the step's Number.
-                return lry.director.Cover.Amount >= step.Number;
+                return run.director.Cover.Amount >= step.Number;
             }
 
-            internal bool lsa()
+            internal bool ElementFound()
             {
                 return !(FindElement(step.Name) is null);
             }
 
-            internal bool lsb()
+            internal bool PhraseFound()
             {
                 return !(FindText(step.Phrase) is null);
             }
         }
 
-        private sealed class adt
+        private sealed class AnswerLog
         {
             /// <summary>
             /// Each entry holds the sent id, the ok flag, the reply text and the session's
@@ -146,13 +146,13 @@ namespace Torlavex.Play
             public WorldSession session;
             public long revision;
 
-            internal void lsc(JObject sent, bool ok, string said)
+            internal void AddAnswer(JObject sent, bool ok, string said)
             {
                 // The id comes from the sent JObject's "id" field cast to string.
                 answers.Add(((string)sent["id"], ok, said, session.LastResultRevision));
             }
 
-            internal bool lsd()
+            internal bool RevisionReached()
             {
                 // A missing world or revision counts as -1, so this stays false for any revision
                 // of 0 or more until the world reports one.
@@ -160,25 +160,25 @@ namespace Torlavex.Play
             }
         }
 
-        private sealed class adu
+        private sealed class AnswerMatch
         {
             public string id;
-            public adt lse;
-            public Func<(string, bool, string, long), bool> lsf;
+            public AnswerLog answerLog;
+            public Func<(string, bool, string, long), bool> matchesId;
 
-            internal bool lsg()
+            internal bool Answered()
             {
-                // Builds the lsh delegate on first use and caches it in lsf, so later polls reuse
-                // it.
-                return lse.answers.Any(lsf ?? (lsf = lsh));
+                // Builds the IsAnswerToId delegate on first use and caches it in matchesId, so later
+                // polls reuse it.
+                return answerLog.answers.Any(matchesId ?? (matchesId = IsAnswerToId));
             }
 
-            internal bool lsh((string, bool, string, long) answer)
+            internal bool IsAnswerToId((string, bool, string, long) answer)
             {
                 return answer.Item1 == id;
             }
 
-            internal bool lsi((string, bool, string, long) answer)
+            internal bool IsAnswerToIdAgain((string, bool, string, long) answer)
             {
                 return answer.Item1 == id;
             }
