@@ -3,8 +3,8 @@
  * element's parent chain or compare world-space rectangles with a pixel or half-pixel of slack.
  * World checks read cells and the JSON world record through SiteRules, WorldCells and related
  * readers. Numeric helpers turn directions, readings and samples into angles, medians and
- * extremes. Several take a state argument passed by ref, and KeepNearerShellPoint writes its best match back into
- * it, so repeated calls against the same state accumulate.
+ * extremes. Several take a state argument passed by ref, and KeepNearerShellPoint writes its best
+ * match back into it, so repeated calls against the same state accumulate.
  */
 using System;
 using System.Collections;
@@ -108,8 +108,8 @@ namespace Torlavex.Play
             => string.Join(", ", items.Select(item => $"{item["item"]} n {item["n"]}{(IsSown(item) ? " sown" : "")}"));
 
         /// <summary>
-        /// Checks three ways of hiding on the element alone; unlike ShownWithWidth, a hidden parent is not
-        /// looked at.
+        /// Checks three ways of hiding on the element alone; unlike ShownWithWidth, a hidden parent is
+        /// not looked at.
         /// </summary>
         internal static bool VisibleItself(VisualElement e) => e != null && !e.ClassListContains("hidden")
             && e.resolvedStyle.display != DisplayStyle.None && e.resolvedStyle.visibility != Visibility.Hidden;
