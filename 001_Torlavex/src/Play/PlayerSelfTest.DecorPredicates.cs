@@ -1176,12 +1176,12 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// The element must be named "decor-swatch-open" and must also pass PlayerSelfTest.gfv.
+            /// The element must be named "decor-swatch-open" and must also pass PlayerSelfTest.ShownWithWidth.
             /// IsShownSwatchOpenButton is identical.
             /// </summary>
             internal bool IsShownSwatchOpen(UnityEngine.UIElements.VisualElement e)
             {
-                return e.name ==  "decor-swatch-open" && PlayerSelfTest.gfv(e);
+                return e.name ==  "decor-swatch-open" && PlayerSelfTest.ShownWithWidth(e);
             }
 
             internal bool IsNamedDecorColourStrip(UnityEngine.UIElements.VisualElement e)
@@ -1210,12 +1210,12 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// Flags a named element that is missing or fails gfv. IsPartPresentAndShown is the
-            /// opposite test, needing the element to exist and pass gfv.
+            /// Flags a named element that is missing or fails ShownWithWidth. IsPartPresentAndShown is
+            /// the opposite test, needing the element to exist and pass ShownWithWidth.
             /// </summary>
             internal bool IsPartMissingOrHidden((string name, UnityEngine.UIElements.VisualElement e) r)
             {
-                return r.e ==  null || !PlayerSelfTest.gfv(r.e);
+                return r.e ==  null || !PlayerSelfTest.ShownWithWidth(r.e);
             }
 
             internal string PartNameOf((string name, UnityEngine.UIElements.VisualElement e) r)
@@ -1239,7 +1239,7 @@ namespace Torlavex.Play
 
             internal bool IsShownSwatchOpenButton(UnityEngine.UIElements.VisualElement e)
             {
-                return e.name ==  "decor-swatch-open" && PlayerSelfTest.gfv(e);
+                return e.name ==  "decor-swatch-open" && PlayerSelfTest.ShownWithWidth(e);
             }
 
             internal bool IsColourStripNamed(UnityEngine.UIElements.VisualElement e)
@@ -1271,7 +1271,7 @@ namespace Torlavex.Play
 
             internal bool IsPartPresentAndShown((string name, UnityEngine.UIElements.VisualElement e) r)
             {
-                return r.e !=  null && PlayerSelfTest.gfv(r.e);
+                return r.e !=  null && PlayerSelfTest.ShownWithWidth(r.e);
             }
 
             internal bool IsLightBoxEleven((string name, UnityEngine.UIElements.VisualElement e) r)

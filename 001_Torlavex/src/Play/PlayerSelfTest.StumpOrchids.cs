@@ -62,7 +62,7 @@ namespace Torlavex.Play
 
             internal float HighestSideClearance(int yaw)
             {
-                return PlayerSelfTest.ghn(side, yaw, 1f, true, reachSpan);
+                return PlayerSelfTest.ExtremeNearYaw(side, yaw, 1f, true, reachSpan);
             }
 
             internal bool FarFromFirstAndReach(int yaw)
@@ -74,7 +74,7 @@ namespace Torlavex.Play
 
             internal float LowestTopClearance(int yaw)
             {
-                return PlayerSelfTest.ghn(top, yaw, 0.049999997f, false, HudJobsStopAsksAbove);
+                return PlayerSelfTest.ExtremeNearYaw(top, yaw, 0.049999997f, false, HudJobsStopAsksAbove);
             }
 
             internal bool IsNotFirst(long n)
