@@ -27,7 +27,7 @@ namespace Torlavex.Play
 
         // The raze-full walk itself, with the compost bin off (PlayerSelfTest.RazeCompostOff).
         private IEnumerator RazeFullLoop(bool touch) =>
-            new ajk { test = this, controller = bootstrap.Controller, touch = touch, site = bootstrap.Site }.uqp();
+            new RazeFullRun { test = this, controller = bootstrap.Controller, touch = touch, site = bootstrap.Site }.Walk();
 
         private IEnumerator RazeFullTest(bool touch)
         {

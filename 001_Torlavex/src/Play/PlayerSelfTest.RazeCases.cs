@@ -22,8 +22,8 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
-        /// <summary>The raze run's cases; its state is the closure ajo holds.</summary>
-        private sealed partial class ajo
+        /// <summary>The raze run's cases; its state is the closure RazeKindsRun holds.</summary>
+        private sealed partial class RazeKindsRun
         {
         /// <summary>
         /// The input coroutine is only stepped at the yield of input, so everything it does lands
@@ -36,9 +36,9 @@ namespace Torlavex.Play
             cases += 1;
             if (cells.Count == 0 || cells[0] == null)
             { checks.Check(false, name + ": found its hex"); yield break; }
-            urt(cells[0]);
-            yield return uru();
-            yield return urs(15f);
+            LookAtCell(cells[0]);
+            yield return WaitForSettledCamera();
+            yield return WaitUntilIdle(15f);
             yield return checks.Snapshot(string.Format("raze-{0:00}-before", cases));
             // Keyed by cell index, so a cell listed twice makes ToDictionary throw.
             var razedBefore = cells.ToDictionary(c => c.index, c =>
@@ -71,7 +71,7 @@ namespace Torlavex.Play
                 && pending.Any(h => h.RunningAt(controller.ServerNowMs)))
                 yield return null;
             yield return new WaitForSecondsRealtime(3f);
-            yield return urs(15f);
+            yield return WaitUntilIdle(15f);
             yield return checks.Snapshot(string.Format("raze-{0:00}-after", cases));
             // Only sounds added since the count taken before the input belong to this case.
             var newSounds = sounds.Skip(beforeSounds).ToList();
@@ -290,7 +290,7 @@ namespace Torlavex.Play
             plan.AddRange(mass.Select((c, i) => (c, "ilima", 3 + i)));
             foreach (var species in plan.Select(e => e.Item2).Distinct())
                 controller.DevAction(new JObject { ["type"] = "debug.seed", ["species"] = species, ["amount"] = plan.Count });
-            yield return urs(15f);
+            yield return WaitUntilIdle(15f);
             // The first plant of a hex stands centred, the next at a random spot.
             foreach (var entry in plan)
                 controller.Submit(new JObject
@@ -298,7 +298,7 @@ namespace Torlavex.Play
                     ["type"] = "plant", ["cell"] = entry.Item1.index, ["species"] = entry.Item2,
                     ["placement"] = plan.First(e => e.Item1 == entry.Item1).Item2 == entry.Item2 ? "centered" : "random",
                 }, null, true);
-            yield return urs(15f);
+            yield return WaitUntilIdle(15f);
             yield return WaitFor(() => plan.All(e => ShownResident(e.Item1, e.Item2) != null), 20f);
             checks.Check(plan.All(e => ShownResident(e.Item1, e.Item2) != null), "raze kinds: every planned plant stands ("
                 + string.Join(", ", plan.Where(e => ShownResident(e.Item1, e.Item2) == null).Select(e => e.Item1.index + " " + e.Item2)) + " missing)");

@@ -1,8 +1,8 @@
 /*
  * Drives a raze scenario with composting off through the live site controller and checks its
- * results. uqp turns composting off and picks wild-grass hexes nearest an open starting hex. It
- * sets the closest eight aside and razes the rest one at a time until uqi() reaches cap. It then
- * plants ʻilima and kiawe on two of the kept hexes and runs RazeFullCase on four selections.
+ * results. Walk turns composting off and picks wild-grass hexes nearest an open starting hex. It
+ * sets the closest eight aside and razes the rest one at a time until GreenWaste() reaches cap. It
+ * then plants ʻilima and kiawe on two of the kept hexes and runs RazeFullCase on four selections.
  * RazeFullCase selects the hexes, opens and confirms the raze question, waits for clearing, and
  * checks the plants left, the cap and the last problem line. The second nested class holds state
  * shared by handlers and waits that record raze items, count outline flashes and let the camera
@@ -22,39 +22,39 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
-        private sealed partial class ajk
+        private sealed partial class RazeFullRun
         {
             public PlayerSelfTest test;
             public SiteController controller;
             public bool touch;
             public SiteData site;
 
-            bool uqq() => !controller.CompostOn;
+            bool CompostIsOff() => !controller.CompostOn;
             // The authority's hex record for a cell.
-            JToken uqk(SiteData.Cell c) => Torlavex.Net.WorldCells.Hex(controller.ConfirmedWorld, c.index);
+            JToken ConfirmedHex(SiteData.Cell c) => Torlavex.Net.WorldCells.Hex(controller.ConfirmedWorld, c.index);
             // Open ground holding only wild grass.
-            bool uqr(SiteData.Cell c) => IsOpen(c) && SiteRules.Residents(uqk(c)).Count == 0 && GroundCoverSlots.WildCover(c, uqk(c)).Count > 0;
+            bool OnlyWildGrass(SiteData.Cell c) => IsOpen(c) && SiteRules.Residents(ConfirmedHex(c)).Count == 0 && GroundCoverSlots.WildCover(c, ConfirmedHex(c)).Count > 0;
             // Plants on a cell, wild grass included.
-            int uql(SiteData.Cell c) => SiteRules.Residents(uqk(c)).Count + GroundCoverSlots.WildCover(c, uqk(c)).Count;
-            bool uqw(SiteData.Cell c) => uql(c) == 0;
+            int PlantsOn(SiteData.Cell c) => SiteRules.Residents(ConfirmedHex(c)).Count + GroundCoverSlots.WildCover(c, ConfirmedHex(c)).Count;
+            bool HasNoPlants(SiteData.Cell c) => PlantsOn(c) == 0;
             // Green waste held now, and what the store holds at most, in tenths.
-            long uqi() => GameplayConfig.WorldValues(controller.ConfirmedWorld) is { } values
+            long GreenWaste() => GameplayConfig.WorldValues(controller.ConfirmedWorld) is { } values
                 ? Materials.CompostNow(controller.ConfirmedWorld, controller.ServerNowMs, values).clippings : 0;
             long cap => GameplayConfig.WorldValues(controller.ConfirmedWorld) is { } values && values.TryGetValue("clippings.capTenths", out var most) ? most : 0;
-            bool uqs() => controller.Session.Pending.Count == 0;
+            bool NothingPending() => controller.Session.Pending.Count == 0;
             // Waits until no session work is pending, or the time runs out.
-            IEnumerator uqj(float seconds)
+            IEnumerator WaitUntilIdle(float seconds)
             {
                 float until = Time.realtimeSinceStartup + seconds;
-                while (!uqs() && Time.realtimeSinceStartup < until) yield return null;
+                while (!NothingPending() && Time.realtimeSinceStartup < until) yield return null;
             }
 
-            internal IEnumerator uqp()
+            internal IEnumerator Walk()
             {
                 // The checks below expect the waste to stay once razing starts, so the switch is
                 // confirmed first; WaitFor gives it up to 10 seconds.
                 controller.SetCompost(false);
-                yield return WaitFor(uqq, 10f);
+                yield return WaitFor(CompostIsOff, 10f);
                 test.Check(!controller.CompostOn, "raze full: the compost bin is off, so the green waste stays");
 
                 // The start hex is the first cell passing afk.mth.ros after ordering by
@@ -69,7 +69,7 @@ namespace Torlavex.Play
                 // Squared distance orders the cells without a square root: a cell 3 across and 4
                 // along from centre sorts at 25, ahead of one 5 across and 1 along at 26.
                 List<SiteData.Cell> grass = site.cells
-                    .Where(uqr)
+                    .Where(OnlyWildGrass)
                     .OrderBy<SiteData.Cell, float>(c => (c.x - centre.x) * (c.x - centre.x) + (c.z - centre.z) * (c.z - centre.z))
                     .ToList();
                 // Eight hexes are set aside and the rest fill the store, so the run stops when
@@ -85,10 +85,10 @@ namespace Torlavex.Play
                 List<SiteData.Cell> kept = grass.Take(8).ToList();
                 foreach (SiteData.Cell cell in grass.Skip(8))
                 {
-                    // The test runs before each submit, so filling stops once uqi() reaches cap;
+                    // The test runs before each submit, so filling stops once GreenWaste() reaches cap;
                     // if the remaining hexes never get there, the loop simply ends and the check
                     // after it fails.
-                    if (uqi() >= cap)
+                    if (GreenWaste() >= cap)
                     {
                         break;
                     }
@@ -98,13 +98,13 @@ namespace Torlavex.Play
                         ["cell"] = cell.index,
                         ["target"] = "all"
                     }, null, true);
-                    // Waiting on uqj after each submit keeps the razes one at a time.
-                    yield return uqj(15f);
+                    // Waiting on WaitUntilIdle after each submit keeps the razes one at a time.
+                    yield return WaitUntilIdle(15f);
                 }
 
-                yield return WaitFor(uqs, 10f);
+                yield return WaitFor(NothingPending, 10f);
                 // The equality expects the store to settle exactly at cap, not above it.
-                test.Check(uqi() == cap, "raze full: the green waste is at its cap (" + Materials.Tenths(uqi()) + " of " + Materials.Tenths(cap) + ")");
+                test.Check(GreenWaste() == cap, "raze full: the green waste is at its cap (" + Materials.Tenths(GreenWaste()) + " of " + Materials.Tenths(cap) + ")");
 
                 SiteData.Cell lone = kept[6];
                 SiteData.Cell mixed = kept[7];
@@ -122,7 +122,7 @@ namespace Torlavex.Play
                     ["species"] = "kiawe",
                     ["amount"] = 10
                 });
-                yield return uqj(15f);
+                yield return WaitUntilIdle(15f);
 
                 // Each hex is razed, then given an ʻilima at a random spot; only mixed also gets a
                 // centred kiawe, which gives the 1 and 2 residents expected below.
@@ -149,14 +149,14 @@ namespace Torlavex.Play
                     ["species"] = "kiawe",
                     ["placement"] = "centered"
                 }, null, true);
-                yield return uqj(15f);
+                yield return WaitUntilIdle(15f);
 
                 // The Check repeats the condition after WaitFor, so running out the 10 seconds is
                 // recorded as a failure.
-                yield return WaitFor(() => SiteRules.Residents(uqk(lone)).Count() == 1 && SiteRules.Residents(uqk(mixed)).Count() == 2, 10f);
-                test.Check(SiteRules.Residents(uqk(lone)).Count() == 1 && SiteRules.Residents(uqk(mixed)).Count() == 2, $"raze full: an ʻilima stands alone and an ʻilima with a kiawe ({SiteRules.Residents(uqk(lone)).Count()}, {SiteRules.Residents(uqk(mixed)).Count()} plants)");
+                yield return WaitFor(() => SiteRules.Residents(ConfirmedHex(lone)).Count() == 1 && SiteRules.Residents(ConfirmedHex(mixed)).Count() == 2, 10f);
+                test.Check(SiteRules.Residents(ConfirmedHex(lone)).Count() == 1 && SiteRules.Residents(ConfirmedHex(mixed)).Count() == 2, $"raze full: an ʻilima stands alone and an ʻilima with a kiawe ({SiteRules.Residents(ConfirmedHex(lone)).Count()}, {SiteRules.Residents(ConfirmedHex(mixed)).Count()} plants)");
                 // Planting on and razing these two hexes must leave the store at cap.
-                test.Check(uqi() == cap, "raze full: the green waste is still at its cap (" + Materials.Tenths(uqi()) + ")");
+                test.Check(GreenWaste() == cap, "raze full: the green waste is still at its cap (" + Materials.Tenths(GreenWaste()) + ")");
 
                 // The cases run in this order on kept hexes; only the mixed case captures its open
                 // question, and rfull-2-after is taken once that case has finished.
@@ -174,9 +174,9 @@ namespace Torlavex.Play
             /// </summary>
             internal IEnumerator RazeFullCase(string name, IReadOnlyList<SiteData.Cell> cells, string capture)
             {
-                // uql gives the plants on a cell; a zero sum fails the check, but the case still
+                // PlantsOn gives the plants on a cell; a zero sum fails the check, but the case still
                 // runs.
-                int plants = cells.Sum(uql);
+                int plants = cells.Sum(PlantsOn);
                 test.Check(plants > 0, $"raze full: {name}: plants to raze ({plants})");
                 SiteData.Cell first = cells[0];
                 test.bootstrap.CameraController.Frame(SiteFrame.ToUnity(first.x, test.bootstrap.GroundY(first.x, first.z) + 2f, first.z), LevelColourPlantElevation, 0.6f, CloseLookDown);
@@ -261,9 +261,9 @@ namespace Torlavex.Play
                 }
 
                 // The timeout grows with the hex count: 18 seconds for one hex, 30 for five.
-                yield return WaitFor(() => cells.All(uqw), 15f + 3f * cells.Count);
-                test.Check(cells.All(c => uql(c) == 0), "raze full: " + name + ": every plant and its wild grass is razed (" + string.Join(", ", cells.Select(c => $"{c.index} {uql(c)} left")) + ")");
-                test.Check(uqi() == cap, "raze full: " + name + ": the green waste stays at its cap; the excess is discarded (" + Materials.Tenths(uqi()) + ")");
+                yield return WaitFor(() => cells.All(HasNoPlants), 15f + 3f * cells.Count);
+                test.Check(cells.All(c => PlantsOn(c) == 0), "raze full: " + name + ": every plant and its wild grass is razed (" + string.Join(", ", cells.Select(c => $"{c.index} {PlantsOn(c)} left")) + ")");
+                test.Check(GreenWaste() == cap, "raze full: " + name + ": the green waste stays at its cap; the excess is discarded (" + Materials.Tenths(GreenWaste()) + ")");
                 // Passes when no new problem was raised, or when the latest problem line does not
                 // mention "full"; a null LastProblem counts as not mentioning it.
                 test.Check(controller.ProblemSequence == problems || !(controller.LastProblem?.Contains("full") ?? false), $"raze full: {name}: no line says a store is full (\"{controller.LastProblem}\")");
@@ -273,7 +273,7 @@ namespace Torlavex.Play
             }
         }
 
-        private sealed partial class ajo
+        private sealed partial class RazeKindsRun
         {
             public SiteData site;
 
@@ -286,7 +286,7 @@ namespace Torlavex.Play
             public List<(string job, int item, string hex, List<string> residents)> sounds;
 
             /// <summary>
-            /// Incremented once per outline flash by urq, whatever cells flashed.
+            /// Incremented once per outline flash by CountFlash, whatever cells flashed.
             /// </summary>
             public int flashes;
 
@@ -324,7 +324,7 @@ namespace Torlavex.Play
             /// Non-raze jobs are ignored; an index past Items still records an entry, with a null
             /// cell index and a null list.
             /// </summary>
-            internal void urp(JobHandle handle, int index)
+            internal void RecordRazeItem(JobHandle handle, int index)
             {
                 if (handle.Verb != JobVerb.Raze)
                 {
@@ -338,7 +338,7 @@ namespace Torlavex.Play
                 sounds.Add((handle.Id, index, cellIndex, found));
             }
 
-            internal void urq(IReadOnlyList<SiteData.Cell> flashed)
+            internal void CountFlash(IReadOnlyList<SiteData.Cell> flashed)
             {
                 flashes++;
             }
@@ -347,17 +347,17 @@ namespace Torlavex.Play
             /// Detaches both handlers; removing a delegate that is not subscribed leaves the event
             /// unchanged.
             /// </summary>
-            internal void urr()
+            internal void StopListening()
             {
-                controller.OutlineFlash -= urq;
-                controller.Jobs.ItemCompleted -= urp;
+                controller.OutlineFlash -= CountFlash;
+                controller.Jobs.ItemCompleted -= RecordRazeItem;
             }
 
             /// <summary>
             /// Returns as soon as no session work is pending or the time runs out, without telling
             /// which happened.
             /// </summary>
-            internal IEnumerator urs(float seconds = 15f)
+            internal IEnumerator WaitUntilIdle(float seconds = 15f)
             {
                 float until = Time.realtimeSinceStartup + seconds;
                 while (controller.Session.Pending.Count > 0 && Time.realtimeSinceStartup < until)
@@ -366,7 +366,7 @@ namespace Torlavex.Play
                 }
             }
 
-            internal void urt(SiteData.Cell cell)
+            internal void LookAtCell(SiteData.Cell cell)
             {
                 checks.bootstrap.CameraController.Frame(SiteFrame.ToUnity(cell.x, checks.bootstrap.GroundY(cell.x, cell.z) + 2f, cell.z), LevelColourPlantElevation, 0.6f, CloseLookDown);
             }
@@ -375,7 +375,7 @@ namespace Torlavex.Play
             /// Samples the camera every five frames and stops once it moves less than 0.001 units
             /// between samples (squared 1e-6), or after 8 seconds.
             /// </summary>
-            internal IEnumerator uru()
+            internal IEnumerator WaitForSettledCamera()
             {
                 Transform cam = checks.bootstrap.CameraController.transform;
                 Vector3 last = cam.position;
@@ -392,9 +392,9 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// Looks up the same gge result that urp records, but for a cell given directly.
+            /// Looks up the same gge result that RecordRazeItem records, but for a cell given directly.
             /// </summary>
-            internal List<string> urz(SiteData.Cell c)
+            internal List<string> ConfirmedResidents(SiteData.Cell c)
             {
                 return gge(controller.ConfirmedWorld, c);
             }

@@ -196,25 +196,25 @@ namespace Torlavex.Play
             yield return WaitFor(() => controller.Session.Pending.Count == 0, 10f);
         }
 
-        // The raze kinds cases: the closure ajo holds their state, listens to the
+        // The raze kinds cases: the closure RazeKindsRun holds their state, listens to the
         // raze items and outline flashes while they run, and lets go after.
         IEnumerator RazeKindsCases()
         {
-            var run = new ajo
+            var run = new RazeKindsRun
             {
                 checks = this, controller = bootstrap.Controller, site = bootstrap.Site, view = bootstrap.View,
                 sounds = new List<(string, int, string, List<string>)>(), silent = new List<string>(),
                 taken = new HashSet<string>(), plan = new List<(SiteData.Cell, string, int)>(),
             };
-            run.controller.OutlineFlash += run.urq;
-            run.controller.Jobs.ItemCompleted += run.urp;
+            run.controller.OutlineFlash += run.CountFlash;
+            run.controller.Jobs.ItemCompleted += run.RecordRazeItem;
             try
             {
                 yield return run.Cases();
             }
             finally
             {
-                run.urr();
+                run.StopListening();
             }
         }
 
