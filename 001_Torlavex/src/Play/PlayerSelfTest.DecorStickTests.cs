@@ -1,10 +1,11 @@
 /*
  * Runs a scripted touch test of decor placing and moving in the stick's zone of the screen,
- * recording each result through test.Check and logging the measured distances. ytw is the main
- * sequence: it picks the Place tool and the bench, taps and drags the ghost, checks that no stick
- * shows while the colour strip is open, then places the bench, selects it, switches to Move and
- * drags it. ysu carries every button tap, ysm closes the colour strip and ysi checks a spot before
- * tapping it. All of them share the controller, stick and hud state, and ytw hands one shot object
+ * recording each result through test.Check and logging the measured distances.
+ * PlaceAndMoveInStickZone is the main sequence: it picks the Place tool and the bench, taps and
+ * drags the ghost, checks that no stick shows while the colour strip is open, then places the
+ * bench, selects it, switches to Move and drags it. TapFrameButton carries every button tap,
+ * CloseColourStrip closes the colour strip and TapFieldSpot checks a spot before tapping it. All of
+ * them share the controller, stick and hud state, and PlaceAndMoveInStickZone hands one shot object
  * to each drag.
  */
 using System;
@@ -27,7 +28,7 @@ namespace Torlavex.Play
 
             /// <summary>Taps a frame button, through the option's own tap where the step asks for it; the catalogue
             /// button is left alone while the catalogue is already open.</summary>
-            internal IEnumerator ysu(string name, string what)
+            internal IEnumerator TapFrameButton(string name, string what)
             {
                 // The catalogue button is skipped only when OptionDLayout() is true and the catalogue is
                 // already open; otherwise it is tapped even while open.
@@ -43,7 +44,7 @@ namespace Torlavex.Play
             }
 
             /// <summary>Saves the window as the next numbered decor clip.</summary>
-            internal IEnumerator ysp()
+            internal IEnumerator SaveClip()
             {
                 // The counter is post-incremented, so the first call saves decor-clip-000 and the
                 // next decor-clip-001; it carries over between calls on this instance.
@@ -51,20 +52,20 @@ namespace Torlavex.Play
             }
 
             /// <summary>Closes the colour strip with its X, when it shows.</summary>
-            internal IEnumerator ysm()
+            internal IEnumerator CloseColourStrip()
             {
                 // Nothing is tapped when the strip is missing or not displayed, so this can be
                 // called whether or not the strip is open.
                 var strip = test.InterfaceElement(e => e.name == "decor-colour-strip");
                 if (strip != null && Displayed(strip))
-                    yield return ysu("decor-colour-close", "the colours' X");
+                    yield return TapFrameButton("decor-colour-close", "the colours' X");
             }
 
             /// <summary>Places and moves with the stick: switches back to Place, taps the ghost's place in the stick's
             /// zone, drags the ghost, and checks it follows the finger while the camera stands still; then puts the
             /// bench down, switches to Move, drags the bench the same way and checks the bench followed and never
             /// the camera.</summary>
-            internal IEnumerator ytw(SiteData.Cell spot)
+            internal IEnumerator PlaceAndMoveInStickZone(SiteData.Cell spot)
             {
                 // Both drags share this shot; zone is an x bound in pixels, and a drag start
                 // counts as inside the stick's zone only when its x is below it.
@@ -79,7 +80,7 @@ namespace Torlavex.Play
                 // The Place tool is tapped only while DecorEditing is set, so the sequence always
                 // begins in Place.
                 if (controller.DecorEditing)
-                    yield return ysu("frame-decor-tool-place", "Place");
+                    yield return TapFrameButton("frame-decor-tool-place", "Place");
                 controller.ChooseDecor(WalkInBenchId, 0);
                 FrameSpot(spot.x, spot.z, 20f, Array.Empty<Vector2>());
                 yield return shot.Settle();
@@ -89,7 +90,7 @@ namespace Torlavex.Play
                 // ends it when no spot was found, so nothing after it runs without a ghost spot.
                 test.Check(shot.FreeSpot().HasValue, $"the stick's zone has field for the ghost, clear of the thumb at {StickPlace()}");
                 if (!(shot.FreeSpot() is { } ghost0)) yield break;
-                yield return ysi(ghost0, "the ghost's place in the stick's zone", quick: true);
+                yield return TapFieldSpot(ghost0, "the ghost's place in the stick's zone", quick: true);
                 // Four frames pass before GhostSpot() is read, because the check takes GhostSpot() having a
                 // value as the sign that the tap placed the ghost.
                 yield return PlayerSelfTest.Frames(4);
@@ -103,7 +104,7 @@ namespace Torlavex.Play
                     // is open before the stick is checked.
                     var shown = test.InterfaceElement(e => e.name == "decor-colour-strip");
                     if (shown == null || !Displayed(shown))
-                        yield return ysu("decor-swatch-open", "Colors…");
+                        yield return TapFrameButton("decor-swatch-open", "Colors…");
                     yield return PlayerSelfTest.SettleShort();
                     var beside = StickProblem();
                     Debug.Log(
@@ -114,7 +115,7 @@ namespace Torlavex.Play
                     yield return test.SaveWindow("decor-stick-place-strip");
                     // The strip is closed before the ghost is tapped and dragged, so the drag
                     // checks below run with it shut.
-                    yield return ysm();
+                    yield return CloseColourStrip();
                 }
 
                 yield return shot.Settle();
@@ -122,7 +123,7 @@ namespace Torlavex.Play
                 // found, the drag below uses wherever GhostSpot() reports the ghost.
                 if (shot.FreeSpot() is { } ghost1)
                 {
-                    yield return ysi(ghost1, "the ghost's place in the stick's zone, after the push", quick: true);
+                    yield return TapFieldSpot(ghost1, "the ghost's place in the stick's zone, after the push", quick: true);
                     yield return PlayerSelfTest.Frames(4);
                 }
 
@@ -131,7 +132,7 @@ namespace Torlavex.Play
                 if (GhostSpot() is { } ghost)
                 {
                     // The drag starts at the ghost's world position turned into a screen point by
-                    // ysb.
+                    // ScreenOf.
                     var drag = new ShortStroke { pan = shot, from = ScreenOf(ghost.x, ghost.y) };
                     // Each of the four offsets is mapped through drag.Along, kept only if GroundAt
                     // accepts it, and the lowest by Side is taken; if none pass, FirstOrDefault
@@ -178,7 +179,7 @@ namespace Torlavex.Play
                 // Item1 is captured before Place is tapped and supplies the cell index and origin
                 // used to find and locate the bench.
                 var placed = controller.DecorGhost?.Item1;
-                yield return ysu("frame-decor-place", "Place");
+                yield return TapFrameButton("frame-decor-place", "Place");
                 yield return Settle(15f);
 
                 var previewed = placed != null ? LastDecorItem(placed) : null;
@@ -192,12 +193,12 @@ namespace Torlavex.Play
                 float onX = placed.x + (long)previewed["x"] / ShotPanSpeed;
                 float onZ = placed.z + (long)previewed["z"] / ShotPanSpeed;
 
-                yield return ysu("frame-decor-tool-edit", "Edit");
+                yield return TapFrameButton("frame-decor-tool-edit", "Edit");
                 // Tapping the bench's screen point in Edit is expected to select it, which the
                 // next check confirms.
                 yield return test.QuickTap(ScreenOf(onX, onZ));
                 test.Check(controller.DecorSelected == benchId, $"a tap selects the bench ({controller.DecorSelected})");
-                yield return ysu("frame-decor-move", "Move");
+                yield return TapFrameButton("frame-decor-move", "Move");
                 yield return shot.Settle();
 
                 // Move: the same drag on the picked-up bench moves the bench, and the camera stands still.
@@ -231,7 +232,7 @@ namespace Torlavex.Play
                     // there is no refusal and with Cancel otherwise, so the test always leaves
                     // Move.
                     if (controller.DecorMoving)
-                        yield return ysu(refusal == null ? "frame-decor-place" : "frame-decor-cancel", refusal == null ? "Place" : "Cancel");
+                        yield return TapFrameButton(refusal == null ? "frame-decor-place" : "frame-decor-cancel", refusal == null ? "Place" : "Cancel");
                     yield return Settle(15f);
 
                     // The bench is looked up again through the current selection's cell, and its
@@ -248,7 +249,7 @@ namespace Torlavex.Play
                 {
                     // A Move that never armed is cancelled, so the later checks start outside
                     // Move.
-                    yield return ysu("frame-decor-cancel", "Cancel");
+                    yield return TapFrameButton("frame-decor-cancel", "Cancel");
                 }
 
                 // benchId follows the selection after the move, so the pan check compares against
@@ -261,12 +262,12 @@ namespace Torlavex.Play
                 // shots are taken.
                 shot.orbit.Frame(SiteFrame.ToUnity(spot.x, test.bootstrap.GroundY(spot.x, spot.z) + 0.5f, spot.z), 3f, 0.04f, CloseLookDown);
                 yield return shot.PanCheck("edit-eye");
-                yield return ysu("frame-decor-tool-place", "Place");
+                yield return TapFrameButton("frame-decor-tool-place", "Place");
                 yield return shot.PanCheck("place-eye");
             }
 
             /// <summary>Checks that the finger's spot is on the field and not under the interface, then taps it.</summary>
-            internal IEnumerator ysi(Vector2 at, string what, bool quick = true)
+            internal IEnumerator TapFieldSpot(Vector2 at, string what, bool quick = true)
             {
                 // The check only records a failure; the tap below still happens.
                 test.Check(GroundAt(at) && !hud.InterfaceAt(at), $"the finger's spot for {what} is on the field ({at}, under {ControlAt(at)})");

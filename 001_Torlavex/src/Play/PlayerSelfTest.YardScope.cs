@@ -25,13 +25,13 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
-        private sealed partial class bax
+        private sealed partial class BloomTimingScope
         {
             public SiteController controller;
             public Torlavex.UI.Hud hud;
 
             public float bloomTo;
-            public PlayerSelfTest xsk;
+            public PlayerSelfTest test;
             // Whether the frames are still counted, and the first frames of step 4 and of the bloom.
             public bool counting;
             public float? step4At, bloomFrom;
@@ -41,7 +41,7 @@ namespace Torlavex.Play
             /// step4At with the first such frame, and on frames where Pulsing returns true for the
             /// bloom tool button it stamps bloomFrom once and moves bloomTo forward.
             /// </summary>
-            internal IEnumerator xst()
+            internal IEnumerator StampBloomFrames()
             {
                 while (counting)
                 {
@@ -53,7 +53,7 @@ namespace Torlavex.Play
                         // ??= keeps only the first stamp, so later frames never move the start
                         // time.
                         step4At ??= now;
-                        if (Pulsing(xsk.ToolButton(Verb.Plant)))
+                        if (Pulsing(test.ToolButton(Verb.Plant)))
                         {
                             bloomFrom ??= now;
                             bloomTo = now;
@@ -97,7 +97,7 @@ namespace Torlavex.Play
         private sealed class WeedyScope
         {
             public SiteData.Cell weedy;
-            public bax scope;
+            public BloomTimingScope scope;
 
             /// <summary>
             /// Holds only after the player has a plant in the weedy hex and the coach line is
@@ -105,7 +105,7 @@ namespace Torlavex.Play
             /// </summary>
             internal bool CoachedToRaze()
             {
-                return scope.xsk.PlayerPlantsIn(weedy.index) > 0 && scope.hud.CoachLine == "Weeds slow plants down. Raze them first.";
+                return scope.test.PlayerPlantsIn(weedy.index) > 0 && scope.hud.CoachLine == "Weeds slow plants down. Raze them first.";
             }
 
             /// <summary>
@@ -637,32 +637,32 @@ namespace Torlavex.Play
             }
         }
 
-        private sealed partial class bcl
+        private sealed partial class BloomViewScope
         {
             public Hud hud;
             public string area;
             public IReadOnlyList<string> hexes;
-            public PlayerSelfTest xyv;
+            public PlayerSelfTest test;
             public SiteCameraController camera;
 
-            internal bool xyx()
+            internal bool WidenedOrInView()
             {
                 // && binds tighter than ||, so this holds when the HUD reports the bloom widened
                 // for this area, or when all hexes fit the bloom-free viewport and no bloom is
                 // pending.
-                return hud.BloomWidenedForTest == area || xyy(hexes) && !hud.BloomPendingForTest;
+                return hud.BloomWidenedForTest == area || AllInBloomFree(hexes) && !hud.BloomPendingForTest;
             }
 
-            internal bool xyy(IReadOnlyList<string> ids)
+            internal bool AllInBloomFree(IReadOnlyList<string> ids)
             {
                 // Each id must exist in the site, lie in front of the camera, and project its
                 // ground centre inside Hud.BloomFree. An unknown id fails, while an empty list
                 // passes because All holds on no items.
                 return ids.All(id =>
                 {
-                    if (xyv.bootstrap.Site.CellsByIndex.TryGetValue(id, out var cell))
+                    if (test.bootstrap.Site.CellsByIndex.TryGetValue(id, out var cell))
                     {
-                        var v = camera.GetComponent<Camera>().WorldToViewportPoint(SiteFrame.ToUnity(cell.x, xyv.bootstrap.GroundY(cell.x, cell.z), cell.z));
+                        var v = camera.GetComponent<Camera>().WorldToViewportPoint(SiteFrame.ToUnity(cell.x, test.bootstrap.GroundY(cell.x, cell.z), cell.z));
                         if (v.z > 0f)
                         {
                             return Hud.BloomFree.Contains(new Vector2(v.x, v.y));
@@ -676,26 +676,26 @@ namespace Torlavex.Play
             /// Collects, for each known id, the ground centre raised by ClickRiseRatio plus every
             /// boundary point at ground height; unknown ids are skipped.
             /// </summary>
-            internal List<Vector3> xza(IReadOnlyList<string> ids)
+            internal List<Vector3> OutlinePoints(IReadOnlyList<string> ids)
             {
                 var points = new List<Vector3>();
                 foreach (var id in ids)
                 {
-                    if (xyv.bootstrap.Site.CellsByIndex.TryGetValue(id, out var cell))
+                    if (test.bootstrap.Site.CellsByIndex.TryGetValue(id, out var cell))
                     {
-                        points.Add(SiteFrame.ToUnity(cell.x, xyv.bootstrap.GroundY(cell.x, cell.z) + ClickRiseRatio, cell.z));
+                        points.Add(SiteFrame.ToUnity(cell.x, test.bootstrap.GroundY(cell.x, cell.z) + ClickRiseRatio, cell.z));
                         if (cell.boundary != null)
                         {
-                            points.AddRange(cell.boundary.Select(xzb));
+                            points.AddRange(cell.boundary.Select(GroundPoint));
                         }
                     }
                 }
                 return points;
             }
 
-            internal Vector3 xzb(SiteData.Point c)
+            internal Vector3 GroundPoint(SiteData.Point c)
             {
-                return SiteFrame.ToUnity(c.x, xyv.bootstrap.GroundY(c.x, c.z), c.z);
+                return SiteFrame.ToUnity(c.x, test.bootstrap.GroundY(c.x, c.z), c.z);
             }
         }
     }
