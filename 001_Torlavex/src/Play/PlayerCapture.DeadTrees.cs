@@ -99,14 +99,14 @@ namespace Torlavex.Play {
             // A bare flag with no value, so it is looked up directly in LaunchArguments.All
             // instead of through Argument.
             var closeShots = Array.IndexOf(LaunchArguments.All, "-captureDeadTreesClose") >= 0;
-            var lib = bootstrap.Lighting;
+            var lighting = bootstrap.Lighting;
             // Stops the day clock at one hour (10.5 by default) so every shot in the run has the
             // same lighting; skipped when there is no lighting object.
-            if (lib != null)
+            if (lighting != null)
             {
-                lib.advanceTime = false;
-                lib.hour = Fraction(Argument("-captureDeadTreesHour"), 10.5f);
-                lib.Apply();
+                lighting.advanceTime = false;
+                lighting.hour = Fraction(Argument("-captureDeadTreesHour"), 10.5f);
+                lighting.Apply();
             }
 
             // Focus order: CapturePlace.Focus when it has a value, otherwise the site's start

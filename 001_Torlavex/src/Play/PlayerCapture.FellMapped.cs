@@ -68,7 +68,7 @@ namespace Torlavex.Play
             Directory.CreateDirectory(Path.Combine(outputDir, "fell-clip"));
             notes = new List<string>();
             // The fell capture's closure (PlayerCapture.ScenarioStates) shoots, frames and reads the dead records.
-            var scene = new acp { owner = this, camera = camera, controller = controller, view = view, target = target, readback = readback,
+            var scene = new FellCapture { owner = this, camera = camera, controller = controller, view = view, target = target, readback = readback,
                 width = width, height = height, outputDir = outputDir, cameraControl = cameraControl };
 
             // Canopies with a null id are dropped because ToDictionary cannot take a null key. A

@@ -24,7 +24,7 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerCapture : MonoBehaviour
     {
-        private sealed partial class acp
+        private sealed partial class FellCapture
         {
             public PlayerCapture owner;
 
@@ -658,7 +658,7 @@ namespace Torlavex.Play
             }
         }
 
-        private sealed partial class ade
+        private sealed partial class RazeClipCells
         {
             /// <summary>
             /// taken holds cell indexes that the free-cell and matching checks skip. area is the

@@ -956,10 +956,10 @@ namespace Torlavex.Play
         }
 
         /// <summary>
-        /// The map foot's camera scene (PlayerCapture.TrunksScene's xu) over this capture's fields: ShootMap shoots
+        /// The map foot's camera scene (PlayerCapture.TrunksScene) over this capture's fields: ShootMap shoots
         /// the eight views in two lightings (map-phase[-backlit]-view.png), ShootRoots the roots views.
         /// </summary>
-        xu MapScene() => new xu
+        TrunksScene MapScene() => new TrunksScene
         {
             owner = this, controller = controller, view = view, site = site, camera = captureCamera, cameraControl = cameraControl,
             target = captureTarget, readback = captureReadback, width = captureWidth, height = captureHeight, outputDir = outputDir,
@@ -976,10 +976,10 @@ namespace Torlavex.Play
             return SiteFrame.ToUnity(at.x, bootstrap.GroundY(at.x, at.y), at.y);
         }
 
-        /// <summary>Places the capture camera 5 m back from the foot along a 0.35 rad tilt (the xu scene's FlyToFoot).</summary>
+        /// <summary>Places the capture camera 5 m back from the foot along a 0.35 rad tilt (the TrunksScene's FlyToFoot).</summary>
         IEnumerator MoveCamera(Vector3 foot) => MapScene().FlyToFoot(foot);
 
-        /// <summary>Shoots count frames from the camera's pose, gap real seconds apart, as pop-name-NN.png (the xu scene's ShootPops).</summary>
+        /// <summary>Shoots count frames from the camera's pose, gap real seconds apart, as pop-name-NN.png (the TrunksScene's ShootPops).</summary>
         IEnumerator ClipFrames(string name, int from, int count, float gap) => MapScene().ShootPops(name, from, count, gap);
 
         /// <summary>Plants the seed on the map kiawe's trunk, then waits for it to stand there.</summary>

@@ -23,7 +23,7 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerCapture : MonoBehaviour
     {
-        private sealed partial class xu
+        private sealed partial class TrunksScene
         {
             public PlayerCapture owner;
 

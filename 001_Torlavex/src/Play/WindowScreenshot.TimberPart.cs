@@ -138,20 +138,20 @@ namespace Torlavex.Play
                     var dogScene = SiteAnimals.Active?.Scene;
                     if (dogScene != null && dogScene.HasDog) {
                         var toDog = dogScene.Dog.position - mid;
-                        float upd = toDog.magnitude;
+                        float dogDistance = toDog.magnitude;
                         // Below 90 m the camera turns to face along the line from the trees to the
                         // dog.
-                        if (upd < 90f) {   // only if the dog is there to be seen
+                        if (dogDistance < 90f) {   // only if the dog is there to be seen
                             toDog = dogScene.Dog.position - mid; var to = toDog.normalized;
                             yaw = Mathf.Atan2(-to.y, to.x);
                             // The camera backs off with the dog's distance: at 30 m it is
                             // (30+18)/1.33 ≈ 36.1 m away. At 0 m it would be 13.5, raised to the
                             // 18 m floor, and near 90 m about 81 m, capped at 80.
-                            distance = Mathf.Clamp((upd + 18f) / 1.33f, 18f, 80f);
+                            distance = Mathf.Clamp((dogDistance + 18f) / 1.33f, 18f, 80f);
                             // The camera aims halfway between the trees' centre and the dog, so
                             // both stay in view.
                             look = Vector2.Lerp(mid, dogScene.Dog.position, 0.5f);
-                            Log($"{name}: Bridge {upd:0.0} m from the trees, camera {distance:0.0} m away");
+                            Log($"{name}: Bridge {dogDistance:0.0} m from the trees, camera {distance:0.0} m away");
                         }
                     }
                 }
