@@ -28,7 +28,7 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
-        private sealed partial class bmi
+        private sealed partial class DecorScene
         {
             public PlayerSelfTest test;
 
@@ -82,7 +82,7 @@ namespace Torlavex.Play
         private sealed class RockSink
         {
             public RockTops rockNow;
-            public bmi test;
+            public DecorScene test;
 
             internal float Sunk(Vector2 p)
             {
@@ -95,7 +95,7 @@ namespace Torlavex.Play
         private sealed class RestLimit
         {
             public float limit;
-            public bmi test;
+            public DecorScene test;
 
             internal bool ClearOfRest(Vector2 p)
             {
@@ -114,7 +114,7 @@ namespace Torlavex.Play
         private sealed class PotTrack
         {
             public (Cell, long, float, float) pot;
-            public bmi test;
+            public DecorScene test;
 
             internal bool IsPot((string, long) s)
             {
@@ -255,7 +255,7 @@ namespace Torlavex.Play
             public Vector3 focus;
             public float heading;
             public (Vector3, float, float, float, Vector3)? operatorView;
-            public bmi test;
+            public DecorScene test;
 
             internal void Restore()
             {
@@ -490,7 +490,7 @@ namespace Torlavex.Play
             }
         }
 
-        private sealed partial class bnh
+        private sealed partial class DeckScene
         {
             public bool touch;
             public PlayerSelfTest owner;

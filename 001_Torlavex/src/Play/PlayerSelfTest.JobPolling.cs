@@ -22,7 +22,7 @@ using UnityEngine;
 
 namespace Torlavex.Play {
     public sealed partial class PlayerSelfTest : MonoBehaviour {
-        private sealed partial class auq {
+        private sealed partial class PlantPairRun {
             public CameraControl.SiteCameraController camera;
             public SiteController controller;
 
@@ -35,7 +35,7 @@ namespace Torlavex.Play {
             public HashSet<JobHandle> before;
             public float clear;
             // Which cells a ring may grow into.
-            public Func<SiteData.Cell, bool> wjx;
+            public Func<SiteData.Cell, bool> mayGrowInto;
 
             /// <summary>
             /// Takes the last handle that is absent from the `before` snapshot, has the Plant verb
@@ -72,7 +72,7 @@ namespace Torlavex.Play {
 
         private sealed class CellClearance {
             public SiteData.Cell c;
-            public auq scope;
+            public PlantPairRun scope;
 
             /// <summary>
             /// Compares the tuple's point with the cell's x,z in the ground plane. For example,
@@ -86,14 +86,14 @@ namespace Torlavex.Play {
 
         private sealed class NextRing {
             public HashSet<SiteData.Cell> next;
-            public auq scope;
+            public PlantPairRun scope;
 
             /// <summary>
-            /// Rejects cells already in `next` before applying `scope.wjx`, so a cell is never
+            /// Rejects cells already in `next` before applying `scope.mayGrowInto`, so a cell is never
             /// added to the ring twice.
             /// </summary>
             internal bool Fresh(SiteData.Cell c) {
-                return !next.Contains(c) && scope.wjx(c);
+                return !next.Contains(c) && scope.mayGrowInto(c);
             }
         }
 
@@ -270,7 +270,7 @@ namespace Torlavex.Play {
             }
         }
 
-        private sealed partial class ava {
+        private sealed partial class PouchPlantScope {
             public int shot;
             public PlayerSelfTest owner;
             public string layout;

@@ -2,10 +2,10 @@
  * Nested helpers of PlayerSelfTest that hold the state and small steps for UI self-checks.
  * ShowsMusic opens settings, reads the music setting and can change it. The small classes wrap one
  * value each so it can be used as a predicate for the music track list or the view band. KoaProbe
- * and bqm hold the world view, controller, HUD panel and chosen cells for the plant inspector and
- * dead-tree checks. Coroutines yield frames or realtime waits after each UI action so the HUD can
- * redraw before a Check reads it. Predicates read current state without waiting, so callers can
- * poll them.
+ * and DeadTreeScope hold the world view, controller, HUD panel and chosen cells for the plant
+ * inspector and dead-tree checks. Coroutines yield frames or realtime waits after each UI action so
+ * the HUD can redraw before a Check reads it. Predicates read current state without waiting, so
+ * callers can poll them.
  */
 using System;
 using System.Collections;
@@ -23,7 +23,7 @@ using UnityEngine.UIElements;
 
 namespace Torlavex.Play {
   public sealed partial class PlayerSelfTest : MonoBehaviour {
-    sealed partial class bqc {
+    sealed partial class MusicSettingsScope {
         public PlayerSelfTest test;
 
         public Torlavex.UI.Hud hud;
@@ -51,19 +51,19 @@ namespace Torlavex.Play {
         var word = shows ? "On" : "Off";
 
         if (touch) {
-          var dev = Named("settings-music");
-          if (dev != null) {
-            yield return test.ScrollIntoView(dev);
+          var musicSwitch = Named("settings-music");
+          if (musicSwitch != null) {
+            yield return test.ScrollIntoView(musicSwitch);
           }
           // Passes only when the switch exists and carries the "on" class exactly when shows is
           // true. A missing switch fails the check and skips the click below.
-          test.Check(dev != null && dev.ClassListContains("on") == shows,
+          test.Check(musicSwitch != null && musicSwitch.ClassListContains("on") == shows,
             $"{what}'s Music switch shows {word}, as the Dev switch does");
           // The switch toggles, so it is clicked only when the wanted value differs from what it
           // shows. For example, shows true and set false gives one click, which should turn it
           // off.
-          if (dev != null && @set.HasValue && @set.GetValueOrDefault() != shows) {
-            InterfaceClick.Click(dev, EventModifiers.None, 1);
+          if (musicSwitch != null && @set.HasValue && @set.GetValueOrDefault() != shows) {
+            InterfaceClick.Click(musicSwitch, EventModifiers.None, 1);
             yield return PlayerSelfTest.Frames(2);
           }
         } else {
@@ -99,7 +99,7 @@ namespace Torlavex.Play {
 
     sealed class GroupMatch {
       internal string group;
-      internal bqc owner;
+      internal MusicSettingsScope owner;
 
       /// <summary>
       /// Holds the group so Plays can be passed where a one-argument predicate is expected. The
@@ -125,7 +125,7 @@ namespace Torlavex.Play {
       internal System.Collections.Generic.List<UnityEngine.UIElements.Button> rows;
       internal string afternoon;
       internal Torlavex.Live.MusicCatalog.Track firstTrack;
-      internal bqc owner;
+      internal MusicSettingsScope owner;
 
       internal Label LabelOf(string name) {
         return this.panel.Q<Label>(name);
@@ -203,7 +203,7 @@ namespace Torlavex.Play {
       }
       internal Newtonsoft.Json.Linq.JObject KoaEntry() {
         // Takes the first koa tree entry in the area's hex, or null when there is none. Unlike
-        // bqm.TreeOf, preExisting entries are not excluded.
+        // DeadTreeScope.TreeOf, preExisting entries are not excluded.
         return SiteRules.Entries(Torlavex.Net.WorldCells.Hex(this.controller.World, this.area.index))
           .Where(e => e.Item1 == "tree" && (string)e.Item2["species"] == "acacia-koa").Select(e => e.Item2).FirstOrDefault();
       }
@@ -263,7 +263,7 @@ namespace Torlavex.Play {
       }
     }
 
-    sealed partial class bqm {
+    sealed partial class DeadTreeScope {
       internal Torlavex.Live.WorldView view;
       internal SiteController controller;
       internal Torlavex.World.SiteData.Cell second;

@@ -28,7 +28,7 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
-        sealed partial class anf
+        sealed partial class PlantRowScope
         {
             public PlayerSelfTest test;
             public SiteController controller;
@@ -377,11 +377,11 @@ namespace Torlavex.Play
             internal bool IsVanishingTarget((string id, GameObject body, float size, float extent) g) { return g.id == id; }
         }
 
-        sealed partial class ann
+        sealed partial class ShortcutScope
         {
             public SiteController controller;
             public List<SiteData.Cell> hexes;
-            public PlayerSelfTest vkt;
+            public PlayerSelfTest test;
             public Hud hud;
             public ShortcutMap map;
             public Button cancel;
@@ -401,7 +401,7 @@ namespace Torlavex.Play
                 return controller.Session.Pending.Count == 0 && hexes.All(HasResidents);
             }
 
-            internal bool HasResidents(SiteData.Cell h) { return SiteRules.Residents(WorldCells.Hex(vkt.World, h.index)).Count > 0; }
+            internal bool HasResidents(SiteData.Cell h) { return SiteRules.Residents(WorldCells.Hex(test.World, h.index)).Count > 0; }
 
             internal bool RazeAll() { return controller.RazeFilter == "all"; }
 
@@ -421,7 +421,7 @@ namespace Torlavex.Play
                     .ToList();
                 // All three conditions go into a single check, and the message lists every clash
                 // and every label mismatch.
-                vkt.Check(now == expected && clashes.Count == 0 && seen.Count == 0,
+                test.Check(now == expected && clashes.Count == 0 && seen.Count == 0,
                     $"{how}: the keys go to {now}, no key has two owners ({string.Join("; ", clashes.Select(c => $"{c.a} and {c.b}"))}), and the hints are the map's ({string.Join("; ", seen)})");
             }
 

@@ -26,7 +26,7 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
-    private sealed partial class ann
+    private sealed partial class ShortcutScope
     {
     internal string ConfirmShortcuts()
     {
@@ -55,7 +55,7 @@ namespace Torlavex.Play
     {
         // Looks at hexes[1], so at least two hexes must have been collected. True only when that
         // hex has no residents at all.
-        return SiteRules.Residents(Torlavex.Net.WorldCells.Hex(vkt.World, hexes[1].index)).Count == 0;
+        return SiteRules.Residents(Torlavex.Net.WorldCells.Hex(test.World, hexes[1].index)).Count == 0;
     }
 
     internal string PouchShortcut()
@@ -69,7 +69,7 @@ namespace Torlavex.Play
     {
         // A cell qualifies only if its soil is bare and plantable and no resident occupies its
         // hex.
-        return SoilValue.BarePlantable(c) && SiteRules.Residents(Torlavex.Net.WorldCells.Hex(vkt.World, c.index)).Count == 0;
+        return SoilValue.BarePlantable(c) && SiteRules.Residents(Torlavex.Net.WorldCells.Hex(test.World, c.index)).Count == 0;
     }
     }
     /// <summary>

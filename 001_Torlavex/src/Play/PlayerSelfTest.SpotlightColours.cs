@@ -1,11 +1,11 @@
 /*
- * Runs a scripted in-game check: the nested bkn class moves the main camera, places decorations
- * through the controller, reads back where they are drawn and which light colours the world data
- * stores, presses interface elements and saves window screenshots. The small helper classes hold
- * the values that box, screen-size, name and beam-foot tests compare against. Its coroutines
- * change the scene first and then wait a set number of frames before they log, measure or shoot.
- * LookFrom turns the camera controller off and only ReleaseCamera turns it back on, so the camera
- * keeps the last pose set here until then.
+ * Runs a scripted in-game check: the nested LightsWalk class moves the main camera, places
+ * decorations through the controller, reads back where they are drawn and which light colours the
+ * world data stores, presses interface elements and saves window screenshots. The small helper
+ * classes hold the values that box, screen-size, name and beam-foot tests compare against. Its
+ * coroutines change the scene first and then wait a set number of frames before they log, measure
+ * or shoot. LookFrom turns the camera controller off and only ReleaseCamera turns it back on, so
+ * the camera keeps the last pose set here until then.
  */
 using System.Collections;
 using System.Collections.Generic;
@@ -20,7 +20,7 @@ using UnityEngine.UIElements;
 
 namespace Torlavex.Play {
     public sealed partial class PlayerSelfTest : MonoBehaviour {
-        private sealed partial class bkn {
+        private sealed partial class LightsWalk {
             public UnityEngine.Texture2D first;
             public UnityEngine.Texture2D again;
             public UnityEngine.Texture2D second;
@@ -474,13 +474,13 @@ namespace Torlavex.Play {
             }
         }
 
-        private sealed partial class bky {
+        private sealed partial class ColourBoxSteps {
             public int clipFrame;
             public string clipPrefix;
             /// <summary>
             /// Supplies the controller, test and touch flag that the coroutines below use.
             /// </summary>
-            public bkn walk;
+            public LightsWalk walk;
 
             /// <summary>
             /// Presses the box button (colour − current + HudJobsStopAsksAbove) %
