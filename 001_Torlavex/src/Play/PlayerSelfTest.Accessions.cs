@@ -24,7 +24,7 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
-        private sealed partial class cey
+        private sealed partial class BarkOrchidRun
         {
             public SiteController controller;
             public Torlavex.Live.WorldView view;
@@ -46,7 +46,7 @@ namespace Torlavex.Play
             /// height, if placement is refused, or if no decor item can be read back; otherwise it
             /// always ends by submitting decor.remove for the placed item.
             /// </summary>
-            internal IEnumerator acer(string orchidId, string label, SiteData.Cell cell, string treeId, float up, bool clips, bool pop)
+            internal IEnumerator OrchidOnBark(string orchidId, string label, SiteData.Cell cell, string treeId, float up, bool clips, bool pop)
             {
                 Vector3 spot = default;
                 Vector3 facing = default;

@@ -19,7 +19,7 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
-        private sealed partial class bjs
+        private sealed partial class DecorModeSteps
         {
             public PlayerSelfTest test;
             public SiteController controller;

@@ -24,7 +24,7 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
-        private sealed partial class axf
+        private sealed partial class PouchAndStumpSteps
         {
             public PlayerSelfTest test;
 
@@ -124,12 +124,12 @@ namespace Torlavex.Play
         }
 
         /// <summary>
-        /// Wait predicate that turns true once the growth value read from xbn reaches next.
+        /// Wait predicate that turns true once the growth value read from area.Kiawe() reaches next.
         /// </summary>
         private sealed class GrowthWait
         {
             public int next;
-            public axf outer;
+            public PouchAndStumpSteps outer;
             public Area area;
 
             /// <summary>
@@ -139,8 +139,8 @@ namespace Torlavex.Play
 
             internal bool ReachedGrowth()
             {
-                // The cast gives null when xbn returns null or the growth entry is missing or
-                // null.
+                // The cast gives null when area.Kiawe() returns null or the growth entry is missing
+                // or null.
                 int? growth = (int?)area.Kiawe()?["growth"];
                 // A missing growth never counts as reached, even when next is zero or below. With
                 // next 3, a growth of 2 gives false and a growth of 3 gives true.

@@ -20,7 +20,7 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
-        private sealed partial class ave
+        private sealed partial class TreeBlocksFenceRun
         {
             public PlayerSelfTest test;
             public SiteController controller;
@@ -36,7 +36,7 @@ namespace Torlavex.Play
             // A tap on a touch screen, a click otherwise.
             IEnumerator PressHex(Cell c) => test.playTouch ? test.Tap(test.NextInterfaceTouch(), test.ScreenOf(c)) : test.Click(test.ScreenOf(c));
 
-            internal IEnumerator wor()
+            internal IEnumerator TreeBlocksFence()
             {
                 // A tree on the middle hex of a straight route of three or four lines, then a fence
                 // along that route.
@@ -214,7 +214,7 @@ namespace Torlavex.Play
             /// Waits half a real second, taps the given screen point with the next interface touch
             /// from test, then gives the UI five frames to settle.
             /// </summary>
-            internal IEnumerator wom(Vector2 at)
+            internal IEnumerator TapPoint(Vector2 at)
             {
                 yield return new WaitForSecondsRealtime(0.5f);
                 yield return test.Tap(test.NextInterfaceTouch(), at);
