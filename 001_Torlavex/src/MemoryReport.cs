@@ -252,7 +252,7 @@ namespace Torlavex
             for (var part = 0; part < mesh.subMeshCount; part++)
             {
                 var descriptor = mesh.GetSubMesh(part);
-                indices = Math.Max(indices, (long)(descriptor.indexStart + descriptor.indexCount));
+                indices = Math.Max(indices, descriptor.indexStart + descriptor.indexCount);
             }
             var size = vertices + indices * (mesh.indexFormat == UnityEngine.Rendering.IndexFormat.UInt16 ? 2 : 4);
             // A readable mesh is counted twice, once on the GPU and once as an equally sized CPU
@@ -342,7 +342,7 @@ namespace Torlavex
                     // The copy's cost is the heap growth across a second forced collection.
                     // KeepAlive below keeps the duplicate reachable until after that measurement,
                     // so it is not collected before being counted.
-                    var duplicate = (JToken)probe.DeepClone();
+                    var duplicate = probe.DeepClone();
                     worldCopy = GC.GetTotalMemory(true) - live;
                     tokens = ((JContainer)duplicate).DescendantsAndSelf().Count();
                     GC.KeepAlive(duplicate);

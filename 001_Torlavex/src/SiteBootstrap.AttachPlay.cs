@@ -233,7 +233,7 @@ namespace Torlavex
                 // so the line reports the bytes received, or 0 without a session. While the world
                 // is showing, an integer percent of 47 displays as 40.
                 if (View.World == null && !PreparingWorld && heldWorld == null)
-                    LoadingStatus.Set(GameDirector.WorldWaitLine((ulong)(Session?.Client.ReceivingBytes ?? 0L)));
+                    LoadingStatus.Set(GameDirector.WorldWaitLine(Session?.Client.ReceivingBytes ?? 0L));
                 else if (View.ShowingWorld)
                     // The progress in steps of ten percent.
                     LoadingStatus.Set($"{ShowingWorld} ({View.ShowingPercent / 10 * 10} %)");

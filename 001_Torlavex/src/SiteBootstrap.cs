@@ -313,7 +313,7 @@ namespace Torlavex
         /// ('since'); otherwise <see cref="ServerNow"/>.</summary>
         private double AmbientAnimalClock =>
             (View?.World?["animalsFrozen"]?["since"] as JValue) is { Type: JTokenType.Integer } since
-                ? (double)(JToken)since
+                ? (double)since
                 : ServerNow;
 
         /// <summary>The current ground height at a point, for anything the bootstrap places

@@ -89,7 +89,7 @@ namespace Torlavex
             string stack, System.Collections.Generic.IReadOnlyList<string> logLines, string player)
         {
             // Without a Where callback, the view is "unknown" and no site is added.
-            var context = Where == null ? (view: "unknown", site: (string)null) : Where();
+            var context = Where == null ? (view: "unknown", site: null) : Where();
             var report = new JObject
             {
                 ["kind"] = kind,

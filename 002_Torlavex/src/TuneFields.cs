@@ -180,7 +180,7 @@ namespace Torlavex
             {
                 // TryColour yields a Color32, which is converted when the field is a Color, so
                 // both types accept the same text.
-                if (TryColour(text, out var colour)) return type == typeof(Color32) ? (object)colour : (Color)colour;
+                if (TryColour(text, out var colour)) return type == typeof(Color32) ? colour : (Color)colour;
                 why = "a colour as #rrggbb or #rrggbbaa, such as #7ce85a";
             }
             else if (type == typeof(Vector2) || type == typeof(Vector3) || type == typeof(Vector4))

@@ -1749,7 +1749,7 @@ namespace Torlavex.Character
 			{
 				envKey = key;
 				var cmd = new CommandBuffer { name = "Character studio environment" };
-				cmd.Blit((UnityEngine.Texture)null, envMap, envMaterial, 0);
+				cmd.Blit(null, envMap, envMaterial, 0);
 				cmd.GenerateMips(envMap);
 				context.ExecuteCommandBuffer(cmd);
 				cmd.Release();

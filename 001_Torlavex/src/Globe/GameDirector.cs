@@ -676,7 +676,7 @@ namespace Torlavex.Globe
                     bool packsWait = worldShown && PackTravel.WaitsForWorld(targetProject);
                     string packsLine = worldShown && !packsWait ? PackTravel.CoverLine(targetProject) : null;
                     var status = TravelCoverStatus(travel == Travel.Warmup, siteBuilt, bootstrap.View?.World == null,
-                        bootstrap.PreparingWorld, (ulong)(bootstrap.Session?.Client.ReceivingBytes ?? 0), bootstrap.Session?.CatchUp,
+                        bootstrap.PreparingWorld, bootstrap.Session?.Client.ReceivingBytes ?? 0, bootstrap.Session?.CatchUp,
                         bootstrap.View?.ShowingWorld ?? false, bootstrap.View?.ShowingPercent ?? 0,
                         RockRenderer.InitialPlacementPending, packsWait, packsLine,
                         packsWait || packsLine != null ? PackTravel.ReceivedFor(targetProject) : 0L,

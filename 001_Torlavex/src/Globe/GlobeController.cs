@@ -761,7 +761,7 @@ namespace Torlavex.Globe
             // The outer limit is the larger of 5.2 radii and fitDistance.
             double radius = Math.Min((double)Math.Max(5.2f, fitDistance ?? 0), 1d + moved / 6.371e6);
             if (factor > 1f && pinchCeiling is double ceiling)
-                radius = Math.Min(radius, Math.Max((double)view.Distance, GlobeMath.MetersToRadius(ceiling)));
+                radius = Math.Min(radius, Math.Max(view.Distance, GlobeMath.MetersToRadius(ceiling)));
             double meters = GlobeMath.RadiusToMeters(radius);
             // Writes all log fields directly, so Step holds the pinched distance without easing.
             LogDistance = LogTarget = Math.Log(meters);

@@ -1441,7 +1441,7 @@ namespace Torlavex.Globe
             const float popupMargin = 8f;
             // The label's own laid-out size; on the first frame it may be zero, and the geometry
             // callback then places it again.
-            var safeArea = (Vector2)tooltipLabel.layout.size;
+            var safeArea = tooltipLabel.layout.size;
             var area = SurfaceLayout.Area(tooltipLabel.parent.worldBound,
                 popupMargin, popupMargin, popupMargin, popupMargin);
             var worldPosition = SurfaceLayout.PopUpAt(safeArea, area, tooltipFrom);
@@ -2350,7 +2350,7 @@ namespace Torlavex.Globe
             var safeR = SurfaceLayout.Area(root.worldBound,
                 insetsR.Left + popupMargin, insetsR.Top + popupMargin,
                 insetsR.Right + popupMargin, root.layout.height - MenuFloor() + popupMargin);
-            var popupSize = (Vector2)rowMenu.layout.size;
+            var popupSize = rowMenu.layout.size;
             // Before its first layout the menu is assumed to be 180×64.
             var fallback = new Vector2(popupSize.x > 0f ? popupSize.x : 180f, popupSize.y > 0f ? popupSize.y : 64f);
             var anchor = rowMenuAnchor.worldBound;

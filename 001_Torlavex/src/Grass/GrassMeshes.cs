@@ -815,17 +815,17 @@ namespace Torlavex.Grass
                     {
                         // The tip gets side 0 and width 0, so nothing widens it.
                         int tip = Vertex(p, normal, new Vector4(side.x, side.y, side.z, 0f),
-                            new Vector4(s, 0f, Mathf.Min(blade.tier, 2), (float)part),
+                            new Vector4(s, 0f, Mathf.Min(blade.tier, 2), part),
                             data, rootData);
                         indices.Add(previousEnd[0]); indices.Add(previousEnd[1]); indices.Add(tip);
                     }
                     else
                     {
                         int nextStart = Vertex(p, normal, new Vector4(side.x, side.y, side.z, width),
-                            new Vector4(s, -1f, Mathf.Min(blade.tier, 2), (float)part),
+                            new Vector4(s, -1f, Mathf.Min(blade.tier, 2), part),
                             data, rootData);
                         int nextEndPair = Vertex(p, normal, new Vector4(side.x, side.y, side.z, width),
-                            new Vector4(s, 1f, Mathf.Min(blade.tier, 2), (float)part),
+                            new Vector4(s, 1f, Mathf.Min(blade.tier, 2), part),
                             data, rootData);
 
                         // The first row has nothing behind it; every later row closes a quad with
@@ -889,10 +889,10 @@ namespace Torlavex.Grass
                         // than across it, the normal is straight up, and uv2 is zero, so root data
                         // points to the origin and the close-up flag is off.
                         int vertexA = Vertex(p, Vector3.up, new Vector4(tangent.x, tangent.y, tangent.z, width(rows[i])),
-                            new Vector4(t, -1f, plume.tier, (float)part),
+                            new Vector4(t, -1f, plume.tier, part),
                             ride, Vector4.zero);
                         int vertexB = Vertex(p, Vector3.up, new Vector4(tangent.x, tangent.y, tangent.z, width(rows[i])),
-                            new Vector4(t, 1f, plume.tier, (float)part),
+                            new Vector4(t, 1f, plume.tier, part),
                             ride, Vector4.zero);
                         if (i > 0)
                         {

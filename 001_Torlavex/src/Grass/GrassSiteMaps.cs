@@ -686,7 +686,7 @@ namespace Torlavex.Grass
                 var range = state[i * 2 + 1];
                 // A null list in the read counts as empty, just as SetClearings treats it.
                 var list = full.HexClearings[i] ?? NoClearings;
-                if (!range.y.Equals((float)list.Length)) return false;
+                if (!range.y.Equals(list.Length)) return false;
                 // Only the stored slots are compared, because clearings past the eighth are not
                 // kept.
                 for (var k = 0; k < Mathf.Min(list.Length, 8); k++)

@@ -814,7 +814,7 @@ namespace Torlavex.Live
             {
                 windSite = wind;
                 SiteWind.Configure(
-                    catalog.profiles.TryGetValue("wind", out var windProfile) ? (Func<float, float>)windProfile.At : null,
+                    catalog.profiles.TryGetValue("wind", out var windProfile) ? windProfile.At : null,
                     catalog.windSwing, wind);
             }
             // SiteWind advances even while sound is off, so the wind is where it should be when

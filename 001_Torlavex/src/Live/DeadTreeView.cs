@@ -2259,9 +2259,9 @@ public sealed partial class DeadTreeView
   public static (double, double, float) StumpLine(FallenTrees.Times times, bool felled, long lifeMs)
   {
     var (from, span, hold) = felled
-      ? (times.FallAt, (double)Math.Max(1L, lifeMs), 1f)
+      ? (times.FallAt, Math.Max(1L, lifeMs), 1f)
       : times.Razed
-        ? (times.BareAt, (double)Math.Max(1L, lifeMs), 1f)
+        ? (times.BareAt, Math.Max(1L, lifeMs), 1f)
         : (times.FallAt, LogSpan(times), HoldOrOne(times));
     return (from, span, hold);
   }

@@ -398,7 +398,7 @@ namespace Torlavex.Live
         /// Null when no item is drawn for the record.
         /// </summary>
         public System.Nullable<Vector3> FootOf(string cell, long n)
-            => items.TryGetValue(Key(cell, n), out var item) ? item.Foot : (System.Nullable<Vector3>)null;
+            => items.TryGetValue(Key(cell, n), out var item) ? item.Foot : null;
 
         /// <summary>
         /// Items are keyed by cell and record number, so cell "a" with n 3 gives "a/3".

@@ -637,7 +637,7 @@ namespace Torlavex.Live
             var light = look.Light;
             // A null or empty list falls back to the look's own colours.
             var record = lightColors == null || lightColors.Count <= 0
-                ? (IReadOnlyList<int>)light.Colors : lightColors;
+                ? light.Colors : lightColors;
             if (ghostJoint != null)
                 ghostJoint.localRotation = Quaternion.Euler(-light.HeadTilt, 0f, 0f);
             // LightFade yields two indices into the colour list and a blend factor. Without a

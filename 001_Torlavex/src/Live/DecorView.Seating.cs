@@ -489,7 +489,7 @@ namespace Torlavex.Live
                         new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
                     // low starts at 0, so geometry that stays above the origin leaves the lift at
                     // 0 instead of lowering the piece.
-                    low = Mathf.Min(low, ((Vector3)(to.MultiplyPoint3x4(p))).y);
+                    low = Mathf.Min(low, to.MultiplyPoint3x4(p).y);
                 }
             }
             // The sign is flipped so the lift is a positive height: a lowest corner at y = −0.12

@@ -493,7 +493,7 @@ public sealed partial class DecorView : IDecorView, SceneScan.IBulk {
 		foreach (Item item in plantsDue) {
 			// The stage is one more than the whole 65-second steps since planting, capped; 140000
 			// ms after planting gives stage 3.
-			item.PlantStage = (int)Math.Min((long)item.PlantCap, 1L + Math.Max(0L, t - item.PlantedAt) / 65000L);
+			item.PlantStage = (int)Math.Min(item.PlantCap, 1L + Math.Max(0L, t - item.PlantedAt) / 65000L);
 			TimePlant(item);
 			item.Potted?.ShowPose(PlantPose(item.PlantStage));
 			// Pick shapes are cleared because the plant's shape has changed.

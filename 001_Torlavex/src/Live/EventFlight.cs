@@ -258,7 +258,7 @@ namespace Torlavex.Live
             float height = 0.5f + 0.9f * Rand(seed, 6u) + 0.45f * Mathf.Sin(0.77f * local + Rand(seed, 8u) * 6.28f) + 0.2f * Mathf.Sin(2.1f * local);
             Vector3 p = plan.centre + new Vector3(Mathf.Cos(angle) * reach, height, Mathf.Sin(angle) * reach);
             // Small fast jitter; seed modulo small primes shifts its phases per pair.
-            p += 0.1f * new Vector3(Mathf.Sin(5.3f * local + (float)(seed % 7u)), 0.7f * Mathf.Sin(4.1f * local + (float)(seed % 5u)), Mathf.Cos(5.9f * local + (float)(seed % 3u)));
+            p += 0.1f * new Vector3(Mathf.Sin(5.3f * local + seed % 7u), 0.7f * Mathf.Sin(4.1f * local + seed % 5u), Mathf.Cos(5.9f * local + seed % 3u));
             // The chaser also spins in a small loop around the shared path, using absolute t
             // rather than the lagged time.
             if ((i & 1) == 1)
@@ -400,7 +400,7 @@ namespace Torlavex.Live
             float reach = plan.radius * (1f + 0.12f * Mathf.Sin(1.9f * local + Rand(seed, 2u) * 6.28f));
             float height = 0.2f * Mathf.Sin(1.3f * local + Rand(seed, 3u) * 6.28f) + 0.08f * Mathf.Sin(3.1f * local);
             return plan.centre + new Vector3(Mathf.Cos(angle) * reach, height, Mathf.Sin(angle) * reach)
-                + 0.08f * new Vector3(Mathf.Sin(5.3f * t + (float)(seed % 7u)), 0.7f * Mathf.Sin(4.1f * t + (float)(seed % 5u)), Mathf.Cos(5.9f * t + (float)(seed % 3u)));
+                + 0.08f * new Vector3(Mathf.Sin(5.3f * t + seed % 7u), 0.7f * Mathf.Sin(4.1f * t + seed % 5u), Mathf.Cos(5.9f * t + seed % 3u));
         }
 
         public static Vector3 CirclePosition(in CirclePlan plan, float t)
@@ -730,7 +730,7 @@ namespace Torlavex.Live
                 Vector3[] path = new Vector3[17];
                 for (int k = 0; k < path.Length; k++)
                 {
-                    float u = (float)k / (float)(path.Length - 1);
+                    float u = k / (float)(path.Length - 1);
                     path[k] = (1f - u) * (1f - u) * from + 2f * (1f - u) * u * gap + u * u * spots[n];
                 }
 

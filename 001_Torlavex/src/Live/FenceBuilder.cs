@@ -305,7 +305,7 @@ namespace Torlavex.Live
         {
             // Returns the unscaled height above ground, so neither the ground height nor the
             // anchor's 1.15 y scale is included.
-            PresentationRandom random = new((uint)GoatLook.Hash(id) ^ 0x68E31DA4u);
+            PresentationRandom random = new(GoatLook.Hash(id) ^ 0x68E31DA4u);
             return LogPostHeight(ref random);
         }
 
@@ -318,7 +318,7 @@ namespace Torlavex.Live
             // The draw order is height, radius, lean angle and direction, bend, knot height, angle
             // and size, seed, then the slope of the cut; adding a draw anywhere shifts all the
             // shape values after it.
-            PresentationRandom profile = new((uint)GoatLook.Hash(id) ^ 0x68E31DA4u);
+            PresentationRandom profile = new(GoatLook.Hash(id) ^ 0x68E31DA4u);
             float ground = groundY(x, z);
             float height = LogPostHeight(ref profile) * scale.y;
             // For draws of 0 to 1 the radius is 0.88 to 1.13 of PostRadius, then scale.x widens

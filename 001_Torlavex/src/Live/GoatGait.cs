@@ -1264,7 +1264,7 @@ namespace Torlavex.Live
             // The bend direction is flattened to horizontal. When the pole is vertical, the root's
             // forward is used instead.
             var toward = bend.sqrMagnitude > 1e-8f
-                ? bend.normalized : (Vector3) root.forward;
+                ? bend.normalized : root.forward;
             var front = root.TransformDirection(new Vector3(0f, 0f, rig.forwardSign));
             var side = root.TransformDirection(new Vector3(
                 Mathf.Sign(root.InverseTransformPoint(upper).x), 0f, 0f));

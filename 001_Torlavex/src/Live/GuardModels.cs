@@ -312,7 +312,7 @@ namespace Torlavex.Live
             {
                 // Each UTF-16 char is XORed in and then multiplied; unchecked lets the product
                 // wrap around.
-                int hash = (int)2166136261, kind = (int)16777619;
+                int hash = (int)2166136261, kind = 16777619;
                 foreach (var c in id)
                     hash = (hash ^ c) * kind;
                 // Clearing the sign bit keeps the result non-negative, so Hash(id) % 360 lies

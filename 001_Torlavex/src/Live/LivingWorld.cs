@@ -1592,7 +1592,7 @@ public sealed class LivingWorld : MonoBehaviour, ILivingWorld {
             hash ^= ch;
             hash *= 16777619;
         }
-        return (float)hash / 4294967296f;
+        return hash / 4294967296f;
     }
     /// <summary>
     /// Each frame, unless paused or without a view: advances the component's own clock by the

@@ -797,7 +797,7 @@ namespace Torlavex.Live
             }
             // Keeps the current foot reach, because only UpdateFootReach knows the eased value.
             ShowLook(plant.Look.WhileGrowing(plant.GrowthAge, plant.GrowthCap)
-                .WithRaised(plant.Raise > 0f, (int)growthLook.FootReach));
+                .WithRaised(plant.Raise > 0f, growthLook.FootReach));
             float x = cell.x + plant.X, z = cell.z + plant.Z;
             // Without a stored rotation, yaw comes from the cell index hash. For example, hash %
             // 100 = 37 gives 3.7, and -3.7 for ground cover, so neighbouring kinds turn opposite

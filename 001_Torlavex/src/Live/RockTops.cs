@@ -78,7 +78,7 @@ namespace Torlavex.Live
                 // The result is created only when a rock qualifies, so callers get null rather
                 // than an empty set.
                 tops = tops ?? new RockTops();
-                tops.rocks.Add((up, up.inverse, (int)rock.Shape, up.MultiplyPoint3x4(Vector3.up).y));
+                tops.rocks.Add((up, up.inverse, rock.Shape, up.MultiplyPoint3x4(Vector3.up).y));
             }
             return tops;
         }

@@ -438,8 +438,8 @@ namespace Torlavex.Live
 					: animals.Schedule.Sample(t)
 				: animals.AdoptedChases != null
 					// The shared dog's state in this scene, or no dog at all.
-					? (Func<double, DogState>)(_ => animals.AdoptedSceneDog ?? NoDog)
-					: null;
+					? (_ => animals.AdoptedSceneDog ?? NoDog)
+                    : null;
 			// The scene's chases are the schedule, the shared dog's chases, or null when the site
 			// has no dog at all.
 			animals.Scene = new AmbientScene(drive, animals.Schedule ?? (IDogChases)animals.AdoptedChases,

@@ -190,7 +190,7 @@ namespace Torlavex.Live
             // Only the part of the choreography before the first colon, trimmed, picks the kind.
             // For example "sky-dance:slow" plays as a sky dance, while a missing entry, happens
             // block or choreography becomes an empty string and gives null.
-            string choreography = (string)entry?["happens"]?[(object)"choreography"];
+            string choreography = (string)entry?["happens"]?["choreography"];
             choreography = (choreography ?? "").Split(':')[0].Trim();
             return choreography switch
             {
@@ -540,7 +540,7 @@ namespace Torlavex.Live
         /// </summary>
         public IReadOnlyList<Wildlife.NearCreature> EventPoses =>
             playing == null && family == null && sign == null
-                ? (IReadOnlyList<Wildlife.NearCreature>)Array.Empty<Wildlife.NearCreature>()
+                ? Array.Empty<Wildlife.NearCreature>()
                 : posesNow;
 
         /// <summary>The hint sign showing now, or null.</summary>
@@ -1448,7 +1448,7 @@ namespace Torlavex.Live
             // the same area within one tenth match.
             uint seed = WildlifeFlight.Pcg((uint)Mathf.RoundToInt(time * 10f) ^ GoatLook.Hash(areaId ?? "forced"));
             // Example: seed % 5 = 3 gives 8 + 3 = 11 blues.
-            int count = SwarmLow + (int)(seed % (uint)(SwarmHigh - SwarmLow + 1));
+            int count = SwarmLow + (int)(seed % (SwarmHigh - SwarmLow + 1));
             var starts = new Vector3[count];
             var landings = new Vector3[count];
             for (int b = 0; b < count; b++)

@@ -491,7 +491,7 @@ namespace Torlavex.Packs
                     // Dropping the marker lets Want, Planted or RetryLater request the pack again.
                     requested.Remove(pack);
                     // A first failure starts Since at now; later failures keep the earlier Since.
-                    var fail = failures.TryGetValue(pack, out var f) ? f : (0f, 0, now, (string)null);
+                    var fail = failures.TryGetValue(pack, out var f) ? f : (0f, 0, now, null);
                     attempts = fail.Item2 + 1;
                     // Example: first failure at t=100 gives Until 110; a second at t=112 gives
                     // Until 132, with Since still 100.

@@ -354,7 +354,7 @@ namespace Torlavex.Photo
                     if (shotCamera != null)
                     {
                         shotCamera.transform.SetPositionAndRotation(preEye, preRot);
-                        shotCamera.fieldOfView = (float)pre.Fov;
+                        shotCamera.fieldOfView = pre.Fov;
                         if (!shotCamera.gameObject.activeSelf) shotCamera.gameObject.SetActive(true);
                     }
                 }
@@ -521,7 +521,7 @@ namespace Torlavex.Photo
             }
             if (!shotCamera.gameObject.activeSelf) shotCamera.gameObject.SetActive(true);
             shotCamera.transform.SetPositionAndRotation(eye, rotation);
-            shotCamera.fieldOfView = (float)item.Spec.Fov;
+            shotCamera.fieldOfView = item.Spec.Fov;
             // The near plane is fixed, and the far plane follows the main camera.
             shotCamera.nearClipPlane = 0.2f;
             shotCamera.farClipPlane = main.farClipPlane;

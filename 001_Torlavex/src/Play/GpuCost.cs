@@ -482,7 +482,7 @@ namespace Torlavex.Play
                 {
                     // The "5 15 40" in the name matches the split values 0.05, 0.15 and 0.4 of the
                     // four-cascade override; null removes it, and Update applies either choice.
-                    EyeLevelShadows.CascadeOverride = on ? ((int, Vector3)?)null : (4, new Vector3(0.05f, 0.15f, 0.4f));
+                    EyeLevelShadows.CascadeOverride = on ? null : (4, new Vector3(0.05f, 0.15f, 0.4f));
                     EyeLevelShadows.Update(Camera.main);
                 }));
                 parts.Add(("variant: shadow map 2048", on => Pipeline(asset =>

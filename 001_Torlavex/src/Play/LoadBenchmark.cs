@@ -321,7 +321,7 @@ namespace Torlavex.Play
                         yield return null;
                     // Left out of the report when no profile arrived in time.
                     if (LoadProfile.Last != null)
-                        report["loadProfile"] = (JToken)LoadProfile.Last;
+                        report["loadProfile"] = LoadProfile.Last;
                     while (shooting && Time.realtimeSinceStartup < travelDeadline + 10)
                         yield return null;
                 }

@@ -93,7 +93,7 @@ namespace Torlavex.Play
 			var workset = hotFirst.Take(hexes).ToList();
 			var center = new Vector2(workset.Average(c => c.x), workset.Average(c => c.z));
 			result["hexes"] = workset.Count;
-			result["center"] = new JArray(Math.Round((double)center.x, 1), Math.Round((double)center.y, 1));
+			result["center"] = new JArray(Math.Round(center.x, 1), Math.Round(center.y, 1));
 			result["plants"] = PlantCount(controller.World);
 			var camera = bootstrap.CameraController;
 			// Reorders the workset around its own centroid, not the focus, and these indices are

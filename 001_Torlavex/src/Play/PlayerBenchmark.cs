@@ -581,7 +581,7 @@ namespace Torlavex.Play
                 JObject snapshot = new JObject
                 {
                     ["label"] = label, ["t"] = t, ["footprintMB"] = row["footprintMB"],
-                    ["managedUsedMB"] = (long)UnityEngine.Profiling.Profiler.GetMonoUsedSizeLong() >> 20,
+                    ["managedUsedMB"] = UnityEngine.Profiling.Profiler.GetMonoUsedSizeLong() >> 20,
                     ["development"] = Debug.isDebugBuild, ["types"] = census
                 };
                 File.WriteAllText(Path.Combine(output, "soak-objects-" + label.Substring(5) + ".json"),

@@ -415,7 +415,7 @@ namespace Torlavex.Play
                 (long unitX, long unitZ) = FallenTrees.Direction(FallenTrees.Bearing(tree.Item3));
                 // middle is the centre of the lying trunk: the base plus half the length (cm/100)
                 // along the fall direction.
-                Vector2 away = new Vector2((float)unitX, (float)unitZ).normalized;
+                Vector2 away = new Vector2(unitX, unitZ).normalized;
                 float length = FallenTrees.LengthCm(died, this.scene.site) / 100f;
                 Vector2 middle = new Vector2((float)originX, (float)originZ) + away * (length * 0.5f);
                 // Camera bearing taken from the fall direction for viewing the fall from the side.

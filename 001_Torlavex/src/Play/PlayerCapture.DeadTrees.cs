@@ -477,7 +477,7 @@ namespace Torlavex.Play {
                     var (bx, bz) = FallenTrees.Base(tree.Item2, grown);
                     var (dx, dz) = FallenTrees.Direction(FallenTrees.Bearing(tree.Item3));
                     long tall = FallenTrees.LengthCm(grown, site);
-                    var flat = new Vector2((float)dx, (float)dz).normalized;
+                    var flat = new Vector2(dx, dz).normalized;
                     var side = new Vector2(flat.y, -flat.x); // a quarter turn from the fall line
                     for (long atCm = 0; atCm <= tall; atCm += 200)
                     {
@@ -502,7 +502,7 @@ namespace Torlavex.Play {
                     // Around the base, three ranges (2, 3.5 and 5) times eight angles give 24
                     // points. Angle 0 maps to the reverse of the fall direction, so the fan
                     // spreads out from behind the base.
-                    var forward = new Vector2((float)dx, (float)dz).normalized;
+                    var forward = new Vector2(dx, dz).normalized;
                     for (float range = 2f; range <= 5f; range += 1.5f)
                     {
                         foreach (float angle in new[] { 0.6f, -0.6f, 2.17079635f, -2.17079635f,

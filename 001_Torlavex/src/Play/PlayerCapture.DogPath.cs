@@ -84,7 +84,7 @@ namespace Torlavex.Play
         internal static float ForestBearing(string id)
         {
             var fallen = FallenTrees.Direction(FallenTrees.Bearing(id));
-            var yaw = Mathf.Atan2((float)fallen.Item2, (float)fallen.Item1);
+            var yaw = Mathf.Atan2(fallen.Item2, fallen.Item1);
             // The sum equals cos(yaw − π) = −cos(yaw), which is negative exactly when the x part
             // is positive. So (1, 0) gives yaw 0 and becomes π, while (−1, 1) keeps 3π/4.
             if (Mathf.Sin(yaw) * Mathf.Sin(Mathf.PI) + Mathf.Cos(yaw) * Mathf.Cos(Mathf.PI) < 0f)

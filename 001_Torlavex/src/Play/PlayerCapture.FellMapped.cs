@@ -316,7 +316,7 @@ namespace Torlavex.Play
             float HeadingOf(string plantId)
             {
                 var (dx, dz) = FallenTrees.Direction(FallenTrees.Bearing(plantId));
-                return Mathf.Atan2(-(float)dz, (float)dx);
+                return Mathf.Atan2(-(float)dz, dx);
             }
             IEnumerator WaitSeconds(float seconds)
             {

@@ -106,7 +106,7 @@ namespace Torlavex.Play
 
                     if (sun != null)
                     {
-                        var camera = ((Component)bootstrap.CameraController).GetComponent<Camera>();
+                        var camera = bootstrap.CameraController.GetComponent<Camera>();
                         var marker = new RenderTexture(320, 240, 24);
                         var displayed = camera.targetTexture;
                         var justRead = float.NaN;

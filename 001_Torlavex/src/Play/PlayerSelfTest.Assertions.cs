@@ -49,7 +49,7 @@ namespace Torlavex.Play
                     released = true;
                     // The -1 time is the Input System's default, leaving the event to be stamped
                     // when it is queued.
-                    InputSystem.QueueStateEvent((InputDevice)test.keyboard,
+                    InputSystem.QueueStateEvent(test.keyboard,
                         new KeyboardState(Key.W), -1d);
                 }
                 // The OR keeps a launch seen on any earlier call recorded, even after the camera's

@@ -266,7 +266,7 @@ namespace Torlavex.Play
                     ?.GetFirstAncestorOfType<VisualElement>()?.ClassListContains("report-strip-selected") == false, 3f);
                 yield return Frames(4);
             }
-            ((BaseField<string>)hud.ReportNoteField).value = $"Self-test panel screenshot ({layout})";
+            hud.ReportNoteField.value = $"Self-test panel screenshot ({layout})";
             yield return Press(Find(e => e is Button && e.ClassListContains("report-send")), "Send");
             // The dialog must close at once, before the server answers; the stored report shows up
             // later as a change in LastReportId.

@@ -67,8 +67,8 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
             {
                 var r = new RoundCornerResult { Button = b };
                 var face = b.Face.worldBound;
-                var center = face.width > 0 ? (Vector2)face.center
-                    : (Vector2)b.worldBound.center;
+                var center = face.width > 0 ? face.center
+                    : b.worldBound.center;
                 // A button is seen when a 2×2 patch at its centre changes by more than 0.03 once
                 // hidden, or when any of its marks has width.
                 r.Seen = RoundCornerDiff(capture, before, hidden[b], new Rect(center - Vector2.one,

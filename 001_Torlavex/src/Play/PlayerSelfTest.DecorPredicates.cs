@@ -259,7 +259,7 @@ namespace Torlavex.Play
             /// </summary>
             internal System.Collections.Generic.IEnumerable<UnityEngine.UIElements.Label> qiz(UnityEngine.UIElements.Button b)
             {
-                return b.Query<UnityEngine.UIElements.Label>((string)null, (string)null).ToList();
+                return b.Query<UnityEngine.UIElements.Label>(null, null).ToList();
             }
 
             /// <summary>
@@ -309,7 +309,7 @@ namespace Torlavex.Play
             /// </summary>
             internal string qje(JobHandle j)
             {
-                return string.Format("{0} {1}", j.Verb, (object)j.Total);
+                return string.Format("{0} {1}", j.Verb, j.Total);
             }
 
             internal bool qjf(JobHandle job)
@@ -419,7 +419,7 @@ namespace Torlavex.Play
             /// </summary>
             internal System.Collections.Generic.IEnumerable<UnityEngine.UIElements.Button> qkg(UnityEngine.UIElements.VisualElement r)
             {
-                return r.Query<UnityEngine.UIElements.Button>((string)null, "sb-station").ToList();
+                return r.Query<UnityEngine.UIElements.Button>(null, "sb-station").ToList();
             }
 
             /// <summary>
@@ -553,7 +553,7 @@ namespace Torlavex.Play
             /// </summary>
             internal bool qml(UnityEngine.UIElements.VisualElement r)
             {
-                return (r.Q<UnityEngine.UIElements.Label>((string)null, (string)null)?.text) ==  "1 day";
+                return (r.Q<UnityEngine.UIElements.Label>(null, null)?.text) ==  "1 day";
             }
 
             internal bool qmq(UnityEngine.UIElements.VisualElement e)
@@ -692,7 +692,7 @@ namespace Torlavex.Play
             {
                 // Logs a tile's name with its top edge at one decimal, such as "decor-tile-bench
                 // 212.5".
-                return string.Format("{0} {1:0.#}", (object)tile.name, (object)tile.worldBound.yMin);
+                return string.Format("{0} {1:0.#}", tile.name, tile.worldBound.yMin);
             }
 
             internal string qnl(UnityEngine.UIElements.Button tile)
@@ -740,7 +740,7 @@ namespace Torlavex.Play
             /// </summary>
             internal string qnq(int i)
             {
-                return string.Format("decor-swatch-{0}", (object)i);
+                return string.Format("decor-swatch-{0}", i);
             }
 
             /// <summary>
@@ -1198,7 +1198,7 @@ namespace Torlavex.Play
             /// </summary>
             internal string qrn(int i)
             {
-                return string.Format("frame-decor-light-box-{0}", (object)i);
+                return string.Format("frame-decor-light-box-{0}", i);
             }
 
             /// <summary>
@@ -1258,7 +1258,7 @@ namespace Torlavex.Play
             /// </summary>
             internal string qrw(int i)
             {
-                return string.Format("decor-light-box-{0}", (object)i);
+                return string.Format("decor-light-box-{0}", i);
             }
 
             internal bool qrx((string name, UnityEngine.UIElements.VisualElement e) r)

@@ -109,7 +109,7 @@ namespace Torlavex.Play
                 // cell overwrites an earlier one, so placed holds one cell and its n per id.
                 foreach (SiteData.Cell cell in cells)
                 {
-                    JToken envelope = Net.WorldCells.Hex((JToken)controller.World, cell.index);
+                    JToken envelope = Net.WorldCells.Hex(controller.World, cell.index);
                     JArray items = ((envelope?["decor"])?["items"]) as JArray;
                     JObject record = items?.OfType<JObject>().LastOrDefault(value => (string)value["item"] == id);
                     if (record != null) placed[id] = (cell.index, (long)record["n"]);

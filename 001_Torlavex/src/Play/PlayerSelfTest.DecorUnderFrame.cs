@@ -25,14 +25,14 @@ namespace Torlavex.Play
             float deadline = Time.realtimeSinceStartup + OfflineStartSeconds;
             // The cast to object tests the reference itself rather than Unity's overloaded
             // equality; the wait ends at the deadline even if loading never finishes.
-            while (((object)bootstrap.View?.World == null || bootstrap.Interface == null || bootstrap.Controller == null)
+            while ((bootstrap.View?.World == null || bootstrap.Interface == null || bootstrap.Controller == null)
                    && Time.realtimeSinceStartup < deadline)
                 yield return null;
-            Check(bootstrap.Interface != null && ((object)bootstrap.View?.World != null),
+            Check(bootstrap.Interface != null && (bootstrap.View?.World != null),
                 "the site and its interface loaded");
             // The check above records the failure first, so stopping here still leaves a reported
             // result.
-            if (bootstrap.Interface == null || ((object)bootstrap.View?.World == null)) yield break;
+            if (bootstrap.Interface == null || (bootstrap.View?.World == null)) yield break;
             var hud = bootstrap.Interface;
             var controller = bootstrap.Controller;
             var site = bootstrap.Site;

@@ -211,7 +211,7 @@ namespace Torlavex.Play
                 }
                 // The button must still be attached to a panel and be the same instance found in
                 // the tree after three refreshes.
-                Check(choice.panel != null && Find(e => e == (VisualElement)choice) != null,
+                Check(choice.panel != null && Find(e => e == choice) != null,
                     "the Add seeds buttons are not rebuilt by refreshes");
 
                 // Waits up to 10 seconds for the status to start with "Added".

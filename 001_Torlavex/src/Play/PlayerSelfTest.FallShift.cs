@@ -52,7 +52,7 @@ namespace Torlavex.Play
             mouse ??= UnityEngine.InputSystem.InputSystem.AddDevice<UnityEngine.InputSystem.Mouse>();
             var cases = MappedShiftCases(3);
             var wanted = (LaunchArguments.Value("-fallShiftPlant") ?? "").Split(',').Select(s => s.Trim()).Where(s => s.Length > 0)
-                .Select(s => s.Split(':')).Select(p => p.Length == 2 ? (p[1], p[0]) : (p[0], (string)null))
+                .Select(s => s.Split(':')).Select(p => p.Length == 2 ? (p[1], p[0]) : (p[0], null))
                 .Where(w => controller.Catalog.Has(w.Item1)).ToList();
             yield return PlantForShift(wanted, cases, controller, bootstrap.Site, controller.Catalog);
             Check(cases.Count > 0, $"trees to fell ({string.Join(", ", cases.Select(c => c.name))})");

@@ -424,7 +424,7 @@ namespace Torlavex.Play
             /// Finds buttons by the "decor-tile-pick" class with no name filter, then keeps only
             /// those that are displayed.
             /// </summary>
-            internal List<Button> Entries() => UQueryExtensions.Query<Button>(documentRoot, (string)null, "decor-tile-pick").ToList()
+            internal List<Button> Entries() => UQueryExtensions.Query<Button>(documentRoot, null, "decor-tile-pick").ToList()
                 .Where(Displayed).ToList();
 
             internal bool ShowsDecoration((string, long, string) p)
@@ -595,7 +595,7 @@ namespace Torlavex.Play
             {
                 // Levels within 2 of the deck's level fall in tier 0, others in tier 1: with the
                 // deck at 4, level 6 is tier 0 and level 7 tier 1.
-                return Mathf.Abs((float)(s.Item3 - deckLevel)) <= 2f ? 0 : 1;
+                return Mathf.Abs(s.Item3 - deckLevel) <= 2f ? 0 : 1;
             }
 
             internal bool AwayFromWall(Cell c)

@@ -419,7 +419,7 @@ namespace Torlavex.Play
                     long rate = book != null ? Materials.ChipperRate(World, book) : 0L;
                     // The rate is read as thousandths of a second, with one second added: a rate
                     // of 3000 waits 4 seconds.
-                    yield return new WaitForSecondsRealtime((float)rate / 1000f + 1f);
+                    yield return new WaitForSecondsRealtime(rate / 1000f + 1f);
                     yield return Frame5Snapshot("frame5-chipper-on");
                 }
                 yield return TapInterface(wood, "the wood switch again");

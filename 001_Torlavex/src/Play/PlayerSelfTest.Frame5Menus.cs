@@ -191,7 +191,7 @@ namespace Torlavex.Play
             // lies inside it. It is replaced by the menu box's bounds before any check.
             var box = ui.worldBound;
             {
-                var discBounds = ((VisualElement)brushHold).worldBound;
+                var discBounds = brushHold.worldBound;
                 // When the disc's center lies outside the root, the hold is not attempted, so the
                 // step logs and ends without recording a check.
                 if (!box.Contains(discBounds.center))

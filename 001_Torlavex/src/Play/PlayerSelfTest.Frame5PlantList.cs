@@ -280,7 +280,7 @@ namespace Torlavex.Play
             var idleRail = hud.Frame5MapShownForTest;
             // Rest takes the same screen inputs given to Verbs plus the HUD's two shown-for-test
             // flags. Its result is the layout the pouch list's foot is measured against.
-            var rest = Frame5Layout.Rest(h, v, safe, radius, fit, null, null, (DisplayShape)null, null, eligible, idleRail);
+            var rest = Frame5Layout.Rest(h, v, safe, radius, fit, null, null, null, null, eligible, idleRail);
             // A new-mission pop-up is raised before the toast, so the toast is placed while the
             // pop-up and both lists are up.
             hud.ShowNewMissionForTest();

@@ -95,7 +95,7 @@ namespace Torlavex.Play
             var addGoat = Find(e => e is Button && e.ClassListContains("add-goat")) as Button;
             // The && stops at a null button before the casts; Button derives from TextElement, so
             // it has both text and tooltip.
-            Check(addGoat != null && ((TextElement)addGoat).text == "Add goat" && !string.IsNullOrEmpty(((VisualElement)addGoat).tooltip),
+            Check(addGoat != null && addGoat.text == "Add goat" && !string.IsNullOrEmpty(addGoat.tooltip),
                   "the Animals pull-out has Add goat with a tooltip");
             int goatsBefore = controller.Session.GoatCount();
             if (addGoat != null)

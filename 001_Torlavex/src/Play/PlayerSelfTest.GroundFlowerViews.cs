@@ -93,7 +93,7 @@ namespace Torlavex.Play {
             // turned into a bearing in whole degrees: a flattened vector of (1,0,0) gives 90,
             // (0,0,-1) gives 180, and 359.6 rounds to 360 and wraps to 0.
             var sunForward = -RenderSettings.sun.transform.forward;
-            var along = (Vector3)(Quaternion.Euler(0f, LevelColourPlantElevation, 0f)
+            var along = (Quaternion.Euler(0f, LevelColourPlantElevation, 0f)
                 * new Vector3(sunForward.x, 0f, sunForward.z)).normalized;
             int lit = UnityEngine.Mathf.RoundToInt(UnityEngine.Mathf.Repeat(UnityEngine.Mathf.Atan2(along.x, along.z) * UnityEngine.Mathf.Rad2Deg, 360f)) % 360;
             UnityEngine.Debug.Log($"SelfTest: sun at {UnityEngine.Mathf.Asin(sunForward.y) * UnityEngine.Mathf.Rad2Deg:0} degrees above the horizon; the camera stands on bearing {lit}");

@@ -162,9 +162,9 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
             var toastWords = hud.Toast.Element.Q<Label>();
             // Each space-separated word's preferred width is measured; an empty text yields 0, and
             // the check then passes.
-            float longestWord = ((TextElement)toastWords).text.Split(' ')
+            float longestWord = toastWords.text.Split(' ')
                 .Where(w => w.Length > 0)
-                .Select(w => ((TextElement)toastWords).MeasureTextSize(w, 0f, VisualElement.MeasureMode.Undefined, 0f, VisualElement.MeasureMode.Undefined).x)
+                .Select(w => toastWords.MeasureTextSize(w, 0f, VisualElement.MeasureMode.Undefined, 0f, VisualElement.MeasureMode.Undefined).x)
                 .DefaultIfEmpty(0f).Max();
             // Half a point of slack allows for rounding between layout and measured text widths.
             Check(toastWords.layout.width + 0.5f >= longestWord,
@@ -181,7 +181,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         var count = dot?.Q<Label>(null, "land-skills-count");
         var leaf = dot?.Q(null, "tt-leaf");
         Check(dot != null && Displayed(dot) && count != null
-              && ((TextElement)count).text == $"{source.Progress.PointsFree}"
+              && count.text == $"{source.Progress.PointsFree}"
               && leaf != null && leaf.resolvedStyle.backgroundImage.texture != null
               && leaf.layout.width >= 10f && leaf.layout.height >= 10f,
             $"Skills shows the free skill points with the green leaf " +

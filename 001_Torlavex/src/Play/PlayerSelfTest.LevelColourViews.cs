@@ -23,7 +23,7 @@ namespace Torlavex.Play
     {
         private IEnumerator LevelColourViews(LevelColourRow row, string subject, Bounds bounds, float switchSize, string keepGroup, LevelColourTally tally, float radius = 0f, System.Action<float, Vector3> aim = null, LevelColourScene scene = null)
         {
-            var camera = ((Component)bootstrap.CameraController).GetComponent<Camera>();
+            var camera = bootstrap.CameraController.GetComponent<Camera>();
 
             // `-levelColourSize WIDTHxHEIGHT` renders at another size.
             string sizeArg = LaunchArguments.Value("-levelColourSize");

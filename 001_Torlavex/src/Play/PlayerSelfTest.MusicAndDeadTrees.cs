@@ -116,7 +116,7 @@ namespace Torlavex.Play {
       internal IEnumerable<Button> In(VisualElement r) {
         // ToList takes a snapshot of the matching buttons at call time, so later changes to the
         // tree do not change what the caller iterates.
-        return r.Query<Button>(this.name, (string)null).ToList();
+        return r.Query<Button>(this.name, null).ToList();
       }
     }
 
@@ -133,7 +133,7 @@ namespace Torlavex.Play {
       internal bool OnlyPlaying(string clip) {
         // True when every row carries "music-playing" exactly when it is the same object zwk
         // returns for clip. If zwk gives null, no row may be marked.
-        return this.rows.All(r => r.ClassListContains("music-playing") == ((object)r == (object)this.owner.RowOf(clip)));
+        return this.rows.All(r => r.ClassListContains("music-playing") == (r == this.owner.RowOf(clip)));
       }
       internal bool IsAfternoon(Torlavex.Live.MusicCatalog.Track t) {
         return t.clip == this.afternoon;

@@ -201,7 +201,7 @@ namespace Torlavex.Play
                     if (kind != "tree" || !view.BarkSurfaceOf((string)entry["id"], out var candidate)) continue;
                     // The cast compares Shell as a plain reference, so any overloaded == on its
                     // type is bypassed.
-                    if ((object)candidate.Shell == null || !candidate.Spot(yawDegrees: 35, upMeters: HighlightPeriod, out var point, out _)) continue;
+                    if (candidate.Shell == null || !candidate.Spot(yawDegrees: 35, upMeters: HighlightPeriod, out var point, out _)) continue;
                     cells.Add((c, (string)entry["id"], Vector3.Distance(point, centre)));
                 }
             var reach = cells.OrderBy(c => c.distance).Take(count).ToList(); // every orchid's own cell, the host first

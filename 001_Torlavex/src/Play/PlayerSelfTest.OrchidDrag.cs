@@ -145,7 +145,7 @@ namespace Torlavex.Play
             // reports only this drag; the waypoints are every pad after the press, the release's
             // own pad included.
             yield return OrchidGesture(false, pads[0], pads[pads.Count - 1], 3, reach,
-                clip ? MushroomClip : (Func<Vector2?, bool, int, IEnumerator>)null, pads.Skip(1).ToArray());
+                clip ? MushroomClip : null, pads.Skip(1).ToArray());
             yield return WaitFor(() => (DecorListAt(view, cell)?.Count ?? 0) > found, 15f);
             yield return Frames(20);
             // The placed orchid is the newest entry in the cell's list.

@@ -223,7 +223,7 @@ namespace Torlavex.Play
                     // Views are taken only when the decor is drawn and the bark yields a spot and
                     // a normal for this yaw and height; in every other case the orchid is still
                     // removed below.
-                    if (drawn.HasValue && bark.Spot((float)yaw, up, out spot, out normal))
+                    if (drawn.HasValue && bark.Spot(yaw, up, out spot, out normal))
                     {
                         // The normal is flattened onto the horizontal plane, so each view turns
                         // only around the vertical axis; the camera's pitch comes from climb

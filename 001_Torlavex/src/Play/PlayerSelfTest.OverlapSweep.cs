@@ -83,7 +83,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour {
       string kind = selectable != null ? "gold hex" : "closed yard hex";
       // IsSoldera tutorials take their candidates from the site's ring and the others from its yard.
       IEnumerable<string> ids = tutorial.IsSoldera
-          ? (IEnumerable<string>) tutorial.Site.ring
+          ? tutorial.Site.ring
           : tutorial.Site.yard;
       SiteData.Cell target = ids
           .Where(id => selectable?.Contains(id) ?? tutorial.LooksLocked(id))

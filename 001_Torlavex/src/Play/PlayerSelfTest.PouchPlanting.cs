@@ -167,7 +167,7 @@ namespace Torlavex.Play
             {
                 // The filter is set only for the second click and cleared four frames later, so
                 // only that planting's send is changed.
-                controller.SendFilterForTest = i == 1 ? (Func<JObject, JObject>)RefusePlanting : null;
+                controller.SendFilterForTest = i == 1 ? RefusePlanting : null;
                 yield return ClickAt(ScreenOf(targets[5 + i]));
                 yield return Frames(4);
                 controller.SendFilterForTest = null;

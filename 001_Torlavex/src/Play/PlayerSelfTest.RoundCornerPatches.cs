@@ -40,16 +40,16 @@ namespace Torlavex.Play
             // Example: a target 1920 pixels wide over a root 960 points wide gives 2 pixels per
             // point; Max(1, ...) keeps a zero-sized root from dividing by zero.
             capture.PixelsPerPoint = new Vector2(
-                ((Texture) capture.Target).width / Mathf.Max(1f, root.width),
-                ((Texture) capture.Target).height / Mathf.Max(1f, root.height));
+                capture.Target.width / Mathf.Max(1f, root.width),
+                capture.Target.height / Mathf.Max(1f, root.height));
             // ReadPixels reads from whatever texture is active, so the target is made active only
             // for the copy and the previous one is put back.
             RenderTexture previous = RenderTexture.active;
             RenderTexture.active = capture.Target;
             // Copies into Read at its origin, so Read must be at least as large as the target;
             // GetPixels32 then yields rows from the bottom up, which RoundCornerDiff relies on.
-            capture.Read.ReadPixels(new Rect(0, 0, ((Texture) capture.Target).width,
-                ((Texture) capture.Target).height), 0, 0);
+            capture.Read.ReadPixels(new Rect(0, 0, capture.Target.width,
+                capture.Target.height), 0, 0);
             RenderTexture.active = previous;
             capture.Pixels = capture.Read.GetPixels32();
         }
@@ -106,8 +106,8 @@ namespace Torlavex.Play
         /// </summary>
         private static float RoundCornerDiff(RoundCornerCapture capture, Color32[] a, Color32[] b, Rect patch)
         {
-            int width = ((Texture) capture.Target).width;
-            int height = ((Texture) capture.Target).height;
+            int width = capture.Target.width;
+            int height = capture.Target.height;
             Vector2 scale = capture.PixelsPerPoint;
             // Points become pixel columns measured from the root's left edge; the floor and the
             // ceiling take in partly covered pixels, and the clamp keeps them inside the texture.
@@ -256,8 +256,8 @@ namespace Torlavex.Play
         {
             // The casts make these plain reference comparisons against the button's own face,
             // paint and ring.
-            return parts.Where(e => e != (VisualElement) button.Face && e != (VisualElement) button.Paint
-                && e != (VisualElement) button.Ring
+            return parts.Where(e => e != button.Face && e != button.Paint
+                && e != button.Ring
                 && (e.ClassListContains("round-icon") || e is Label));
         }
 

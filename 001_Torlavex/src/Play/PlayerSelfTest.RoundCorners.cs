@@ -117,7 +117,7 @@ namespace Torlavex.Play
             Rect inside = Rect.MinMaxRect(screen.xMin + safe.Left, screen.yMin + safe.Top, screen.xMin + (InterfaceLayout.Simulated is { } p ? p.Width : screen.width) - safe.Right, screen.yMin + (InterfaceLayout.Simulated is { } q ? q.Height : screen.height) - safe.Bottom);
             VisualElement sheet = hud.InterfaceRoot.Q("round-sheet");
             // Buttons, plant names and row ends are all checked against the same safe rectangle.
-            IEnumerable<VisualElement> marks = ((IEnumerable<VisualElement>)sheet.Query<RoundButton>().ToList()).Concat(sheet.Query(className: "round-word").ToList()).Concat(sheet.Query(className: "plant-end").ToList());
+            IEnumerable<VisualElement> marks = sheet.Query<RoundButton>().ToList().Concat(sheet.Query(className: "round-word").ToList()).Concat(sheet.Query(className: "plant-end").ToList());
             foreach (VisualElement mark in marks)
             {
                 Rect b = mark.worldBound;
@@ -126,7 +126,7 @@ namespace Torlavex.Play
                     $"{mark.parent?.name}/{mark.name}: {mark.GetClasses().FirstOrDefault()} stands in the safe area ({b}, the area {inside})");
             }
             // Every shown plant's name fits its plate at its full advance.
-            foreach (Label words in ((IEnumerable<Label>)sheet.Query<Label>(className: "round-word").ToList())
+            foreach (Label words in sheet.Query<Label>(className: "round-word").ToList()
                 .Where(label => label.parent?.ClassListContains("tutorial-locked") != true))
             {
                 // The text is measured with no width or height limit, so its full width is

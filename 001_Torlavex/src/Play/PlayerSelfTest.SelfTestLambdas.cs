@@ -604,7 +604,7 @@ namespace Torlavex.Play
 			/// </summary>
 			internal IEnumerable<string> StrayLabels(Button b)
 			{
-				return (from l in b.Query<Label>(null, (string)null).ToList()
+				return (from l in b.Query<Label>(null, null).ToList()
 					where !l.ClassListContains("fr-slot-name") && !l.ClassListContains("fr-slot-count") && !l.ClassListContains("fr-slot-empty") && !string.IsNullOrEmpty(l.text) && l.resolvedStyle.display != DisplayStyle.None && l.resolvedStyle.visibility != Visibility.Hidden
 					select b.name + " \"" + l.text + "\"");
 			}

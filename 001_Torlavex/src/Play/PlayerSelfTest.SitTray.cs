@@ -41,8 +41,8 @@ namespace Torlavex.Play {
             // Read once here and reused later as the tooltip's expected scale.
             float trayScale = hud.ShownPanelScale("tray");
             Debug.Log($"SelfTest: sit tray: {size}: tray {tray.worldBound} at {trayScale:0.00}×, cap {hud.PanelScaleCap("tray"):0.00}×; chip {chip.worldBound}, layout {chip.layout}.");
-            Check(hud.RestChipShownForTest && ((TextElement)hud.RestButtonForTest).text == "Sit Down (T)",
-                $"{size}: the button says Sit Down (T) (\"{((TextElement)hud.RestButtonForTest).text}\", shows: {hud.RestChipShownForTest})");
+            Check(hud.RestChipShownForTest && hud.RestButtonForTest.text == "Sit Down (T)",
+                $"{size}: the button says Sit Down (T) (\"{hud.RestButtonForTest.text}\", shows: {hud.RestChipShownForTest})");
             CheckTakesTray(chip, "Sit Down (T)", size);
             CheckTrayText(hud.RestButtonForTest, "Sit Down (T)", size);
             // The chip's bottom must sit at or above the tray's top, with half a point allowed for
@@ -191,7 +191,7 @@ namespace Torlavex.Play {
             float want = InterfaceLayout.Touch ? 1f : hud.ShownPanelScale("tray");
             Rect chipBounds = chip.worldBound;
             Debug.Log($"SelfTest: sit tray: {size}: seated, chip {chipBounds}, root {root}, tray {want:0.00}×.");
-            Check(hud.RestHintShownForTest && ((TextElement)hud.RestHintForTest).text == "Press T to stand",
+            Check(hud.RestHintShownForTest && hud.RestHintForTest.text == "Press T to stand",
                 size + ": seated, the desktop shows Press T to stand");
             CheckDrawnAt(chip, want, "Press T to stand", size);
             CheckTrayText(hud.RestHintForTest, "Press T to stand", size);
@@ -204,9 +204,9 @@ namespace Torlavex.Play {
             Check(Mathf.Abs(chipBounds.center.x - root.center.x) <= ClickRiseRatio,
                 $"{size}: Press T to stand is centred ({chipBounds.center.x:0.0}, window {root.center.x:0.0})");
             // It takes no pointer, so a drag that begins over it looks around; what the panel picks there goes into the message.
-            VisualElement under = chip.panel.Pick(((VisualElement)hud.RestHintForTest).worldBound.center);
+            VisualElement under = chip.panel.Pick(hud.RestHintForTest.worldBound.center);
             // InterfaceAt must report no interface under the hint's centre in window coordinates.
-            Check(!hud.InterfaceAt(PanelToWindow(chip.panel, ((VisualElement)hud.RestHintForTest).worldBound.center)),
+            Check(!hud.InterfaceAt(PanelToWindow(chip.panel, hud.RestHintForTest.worldBound.center)),
                 size + ": Press T to stand takes no pointer, so a drag from it looks around (the interface's panel picks " + (under == null ? "nothing" : under.name + " [" + string.Join(" ", under.GetClasses()) + "]") + ")");
         }
 
@@ -241,8 +241,8 @@ namespace Torlavex.Play {
 
             // The chip is read once here and then re-checked after sitting.
             VisualElement chip = hud.RestChipForTest;
-            Check(hud.RestChipShownForTest && ((TextElement)hud.RestButtonForTest).text == "Sit Down",
-                device.Name + ": the button says Sit Down, with no key (\"" + ((TextElement)hud.RestButtonForTest).text + "\")");
+            Check(hud.RestChipShownForTest && hud.RestButtonForTest.text == "Sit Down",
+                device.Name + ": the button says Sit Down, with no key (\"" + hud.RestButtonForTest.text + "\")");
             // Touch layouts expect 1× regardless of the tray.
             CheckDrawnAt(chip, 1f, "Sit Down", device.Name);
             CheckInsideRoot(chip, "Sit Down", device.Name);
@@ -252,7 +252,7 @@ namespace Torlavex.Play {
             Rect root = hud.InterfaceRoot.worldBound;
             // The safe area's bottom edge: the root's bottom raised by the device's bottom inset.
             float floor = root.yMax - device.Safe.Bottom;
-            Check(((TextElement)hud.RestButtonForTest).text == "Stand" && !hud.RestHintShownForTest, device.Name + ": seated, a Stand button shows (\"" + ((TextElement)hud.RestButtonForTest).text + "\")");
+            Check(hud.RestButtonForTest.text == "Stand" && !hud.RestHintShownForTest, device.Name + ": seated, a Stand button shows (\"" + hud.RestButtonForTest.text + "\")");
             CheckDrawnAt(chip, 1f, "Stand", device.Name);
             // Stand must end at or above the safe bottom, with half a point of slack, and no more
             // than 16 pt above it.

@@ -55,9 +55,9 @@ namespace Torlavex.Play
             yield return Frames(5);
             // The label carries the key hint only on the desktop path.
             this.Check(hud.RestChipShownForTest
-                       && ((UnityEngine.UIElements.TextElement)hud.RestButtonForTest).text == (restTouch ? "Sit Down" : "Sit Down (T)"),
+                       && hud.RestButtonForTest.text == (restTouch ? "Sit Down" : "Sit Down (T)"),
                 "Sit Down shows beside the seat (" + name + ": \""
-                + ((UnityEngine.UIElements.TextElement)hud.RestButtonForTest).text + "\")");
+                + hud.RestButtonForTest.text + "\")");
             yield return this.RestShot($"rest-{name}-beside");
 
             // The player sits.
@@ -89,9 +89,9 @@ namespace Torlavex.Play
                 $"the interface hides and the stand control stays ({name}: {hud.HiddenForRestForTest} panels)");
             if (restTouch)
             {
-                this.Check(((UnityEngine.UIElements.TextElement)hud.RestButtonForTest).text == "Stand" && !hud.RestHintShownForTest,
+                this.Check(hud.RestButtonForTest.text == "Stand" && !hud.RestHintShownForTest,
                     "touch keeps a small Stand button (" + name + ": \""
-                    + ((UnityEngine.UIElements.TextElement)hud.RestButtonForTest).text + "\")");
+                    + hud.RestButtonForTest.text + "\")");
             }
             else
             {

@@ -346,7 +346,7 @@ namespace Torlavex.Play {
             if (fresh?.World == null) yield break;
             // The message prints the hex's tree list as compact JSON, or "no trees" when the hex
             // or the list is absent.
-            Check(!HasOwnTreeAt(fresh.World, cell), "the new world has no tree of the player's in " + cell + " (" + (WorldCells.Hex((JToken)fresh.World, cell)?["plants"]?["trees"]?.ToString(Formatting.None) ?? "no trees") + ")");
+            Check(!HasOwnTreeAt(fresh.World, cell), "the new world has no tree of the player's in " + cell + " (" + (WorldCells.Hex(fresh.World, cell)?["plants"]?["trees"]?.ToString(Formatting.None) ?? "no trees") + ")");
             // The new session's edit revision must equal the one in the reset's reply.
             Check(fresh.EditRevision == result.EditRevision, "the new world's edit revision is the start over's (" + fresh.EditRevision + ", reply " + result.EditRevision + ")");
             // StartMapOpen is a nullable bool; an absent value fails this check, the same as

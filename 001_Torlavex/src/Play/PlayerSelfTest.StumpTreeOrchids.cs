@@ -199,7 +199,7 @@ namespace Torlavex.Play
                     }
                     // The height is turned into metres before the seat search, so 80 cm becomes
                     // 0.8 m. One seat value is reused through ref for every orchid.
-                    var seatedTrue = DecorSeats.Find(footShell, (float)(int)orchid["yaw"], (int)orchid["up"] * 0.01f, mount, ref seat, 0f);
+                    var seatedTrue = DecorSeats.Find(footShell, (int)orchid["yaw"], (int)orchid["up"] * 0.01f, mount, ref seat, 0f);
                     // A missing seat gives NaN. Every comparison with NaN is false, so such an
                     // orchid never raises worstSeat; only the seat count at the end catches it.
                     var gap = seatedTrue ? DrawnBarkGap(footShell, footHeight, footRadius, seat.Point) : float.NaN;

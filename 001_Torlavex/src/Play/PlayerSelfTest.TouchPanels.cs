@@ -100,7 +100,7 @@ namespace Torlavex.Play
                 // InterfaceLayout.Simulated is set, otherwise the root's measured size, and the
                 // box is rebuilt from it with the same insets, corner radius and tablet flag.
                 var sz = InterfaceLayout.Simulated is { } sim ? new Vector2(sim.Width, sim.Height) : panelScreen.size;
-                var pouches = Frame5Layout.Rest((float)sz.x, (float)sz.y,
+                var pouches = Frame5Layout.Rest(sz.x, sz.y,
                         InterfaceLayout.SafeInsets(hud.Panel.scale), InterfaceLayout.CornerRadius(hud.Panel.scale),
                         InterfaceLayout.Tablet, null, null, null, null,
                         hud.Frame5DogsShownForTest, hud.Frame5MapShownForTest);
@@ -244,7 +244,7 @@ namespace Torlavex.Play
                     var s = InterfaceLayout.Simulated is { } sim ? new Vector2(sim.Width, sim.Height) : chipRoot.size;
                     // ChipColumn is relative to the root, so chipRoot.xMin and yMin are added;
                     // sides get 0.5 units of slack and the top gets ClickRiseRatio.
-                    var column = Frame5Layout.ChipColumn(Frame5Layout.Rest((float)s.x, (float)s.y,
+                    var column = Frame5Layout.ChipColumn(Frame5Layout.Rest(s.x, s.y,
                             InterfaceLayout.SafeInsets(hud.Panel.scale), InterfaceLayout.CornerRadius(hud.Panel.scale),
                             InterfaceLayout.Tablet, null, null, null, null,
                             hud.Frame5DogsShownForTest, hud.Frame5MapShownForTest),
@@ -368,7 +368,7 @@ namespace Torlavex.Play
                     ? new Vector2(simulated.Width, simulated.Height) : root.size;
             // rest maps names to rectangles relative to the root; "pill" gives the top edge and
             // "inset" the left edge, each offset by the root's position.
-            var rest = Hud.Frame5 ? Frame5Layout.Rest((float)rootSize.x, (float)rootSize.y,
+            var rest = Hud.Frame5 ? Frame5Layout.Rest(rootSize.x, rootSize.y,
                     InterfaceLayout.SafeInsets(hud.Panel.scale), InterfaceLayout.CornerRadius(hud.Panel.scale),
                     InterfaceLayout.Tablet, null, null, null, null,
                     hud.Frame5DogsShownForTest, hud.Frame5MapShownForTest) : null;

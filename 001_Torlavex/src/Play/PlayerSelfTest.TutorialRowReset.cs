@@ -136,11 +136,11 @@ namespace Torlavex.Play
             {
                 // Waits the HudJobsStopAsksAbove number of frames before the capture and again
                 // after the confirm.
-                yield return Frames((int)HudJobsStopAsksAbove);
+                yield return Frames(HudJobsStopAsksAbove);
                 yield return SaveTutorialWindow("tutorial-reset-question" + suffix);
                 // The confirm button is found by its class inside the dialog itself.
                 yield return Act(question.Q<Button>(null, "reset-new-player-confirm"), "Reset (the question)");
-                yield return Frames((int)HudJobsStopAsksAbove);
+                yield return Frames(HudJobsStopAsksAbove);
                 // Any backyard state other than Won passes, since the reset only has to undo the
                 // win.
                 Check(!interfaceHud.DialogOpen && TutorialProgress.State(backyard) != TutorialState.Done,
@@ -425,13 +425,13 @@ namespace Torlavex.Play
             yield return Press(more, how + "'s \"⋯\"");
             // Waits the HudJobsStopAsksAbove number of frames after each press before reading the
             // menu or the question.
-            yield return Frames((int)HudJobsStopAsksAbove);
+            yield return Frames(HudJobsStopAsksAbove);
             var entry = globe.RowMenuStartOverForTest;
             Check(entry != null && entry.text == "Reset…", how + ": \"⋯\" opens a menu with Reset… (" + (entry?.text ?? "none") + ")");
             if (entry == null) yield break;
             if (capture != null) yield return SaveTutorialWindow(capture + "-menu" + suffix);
             yield return Press(entry, how + ": Reset…");
-            yield return Frames((int)HudJobsStopAsksAbove);
+            yield return Frames(HudJobsStopAsksAbove);
             var dialog = bootstrap.Interface.StartOverDialogForTest;
             Check(dialog != null && dialog.ClassListContains("tutorial-reset-dialog"), how + ": Reset… opens the tutorial's question");
             if (dialog == null) yield break;
@@ -457,7 +457,7 @@ namespace Torlavex.Play
             // The question is saved only with a capture name, after the same frame wait.
             if (capture != null)
             {
-                yield return Frames((int)HudJobsStopAsksAbove);
+                yield return Frames(HudJobsStopAsksAbove);
                 yield return SaveTutorialWindow(capture + "-question" + suffix);
             }
         }

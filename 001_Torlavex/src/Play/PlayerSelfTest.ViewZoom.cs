@@ -124,7 +124,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
         var spotPoint = Vector3.zero;
         var spotNormal = Vector3.zero;
         if (!view.BarkSurfaceOf(id, out var bark)
-            || !bark.Spot((float)OrchidSpots[1].angle, OrchidSpots[1].d, out spotPoint, out spotNormal))
+            || !bark.Spot(OrchidSpots[1].angle, OrchidSpots[1].d, out spotPoint, out spotNormal))
         {
             Check(false, "the " + host + " has a bark surface");
             yield return SetAnimalsFrozen(false, "view zoom");

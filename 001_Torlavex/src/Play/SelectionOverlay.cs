@@ -1613,7 +1613,7 @@ namespace Torlavex.Play
             ShadeTargets.Build(shadeWanted, shadePlants, ShadeTargets.Hexes(controller.Selection,
                     site.CellsByIndex, new Vector2(overX, overZ)),
                 cell => SiteRules.Residents(WorldCells.Hex(world, cell.index)),
-                view != null ? (ShadeTargets.Extent)view.PlantExtent : NotDrawn,
+                view != null ? view.PlantExtent : NotDrawn,
                 bootstrap.GroundY, shadeHexRadius);
         }
 

@@ -184,12 +184,12 @@ namespace Torlavex.Play
                 // distance, times half the image height. Example: radius 2, distance 40, height
                 // 1080: 2 / (tan 21° × 40 ≈ 15.4) ≈ 0.13, times 540 ≈ 70 px.
                 float half = (radius / (Mathf.Tan(FieldOfView * 0.5f * Mathf.Deg2Rad) * Vector3.Distance(eye, center)))
-                    * ((Texture)target).height * 0.5f;
+                    * target.height * 0.5f;
                 json.Append(first ? "" : ","); first = false;
                 json.Append(FormattableString.Invariant($"{{\"name\":\"{name}\",\"eye\":[{eye.x - foot.x:0.###},{eye.y - foot.y:0.###},{eye.z - foot.z:0.###}],\"distance\":{Vector3.Distance(eye, center):0.##},"));
                 // Viewport y counts from the bottom, so it is flipped to a top-left origin before
                 // half is subtracted to get the box corner.
-                json.Append(FormattableString.Invariant($"\"box\":[{box.x * ((Texture)target).width - half:0.#},{(1f - box.y) * ((Texture)target).height - half:0.#},{2f * half:0.#},{2f * half:0.#}]}}"));
+                json.Append(FormattableString.Invariant($"\"box\":[{box.x * target.width - half:0.#},{(1f - box.y) * target.height - half:0.#},{2f * half:0.#},{2f * half:0.#}]}}"));
                 Debug.Log($"Tree views: {id} {name} from {Vector3.Distance(eye, center):0.0} m.");
             }
             // Closes the views array and the root object that Header left open.
@@ -470,7 +470,7 @@ namespace Torlavex.Play
             Vector3 view = a.camera.WorldToViewportPoint(world);
             // Viewport y counts from the bottom, hence the flip. Example: viewport (0.5, 0.25) on
             // 1920×1080 gives (960, 810).
-            return new Vector2(view.x * ((Texture)a.target).width, (1f - view.y) * ((Texture)a.target).height);
+            return new Vector2(view.x * a.target.width, (1f - view.y) * a.target.height);
         }
 
         /// the mean (x, z) of the points at one height and the greatest distance from that mean
@@ -536,7 +536,7 @@ namespace Torlavex.Play
             // Opens the root object and leaves the views array open; callers append
             // comma-separated view objects and close with "]}".
             json.Append(FormattableString.Invariant($"{{\"species\":\"{id}\",\"variant\":{variant},\"stage\":{stage},\"radius\":{radius:0.###},\"fieldOfView\":{FieldOfView},"));
-            json.Append(FormattableString.Invariant($"\"width\":{((Texture)target).width},\"height\":{((Texture)target).height},\"away\":[{away.x:0.####},{away.z:0.####}],\"tier\":\"{QualityTier.Current}\","));
+            json.Append(FormattableString.Invariant($"\"width\":{target.width},\"height\":{target.height},\"away\":[{away.x:0.####},{away.z:0.####}],\"tier\":\"{QualityTier.Current}\","));
             // extra goes just before the wind entry, so it must be empty or end in a comma.
             json.Append(extra);
             json.Append(FormattableString.Invariant($"\"wind\":{{\"strength\":{strength:0.###},\"direction\":[{windDirection.x:0.###},{windDirection.y:0.###}]}},\"views\":["));
@@ -583,7 +583,7 @@ namespace Torlavex.Play
             // ReadPixels reads from the active render texture, and readback must be at least the
             // target's size.
             RenderTexture.active = target;
-            readback.ReadPixels(new Rect(0f, 0f, ((Texture)target).width, ((Texture)target).height), 0, 0);
+            readback.ReadPixels(new Rect(0f, 0f, target.width, target.height), 0, 0);
             readback.Apply();
             // An existing file at the path is overwritten.
             File.WriteAllBytes(path, readback.EncodeToPNG());
@@ -620,7 +620,7 @@ namespace Torlavex.Play
                 VegetationRenderer.QueueAll(camera);
                 camera.Render();
                 RenderTexture.active = target;
-                readback.ReadPixels(new Rect(0f, 0f, ((Texture)target).width, ((Texture)target).height), 0, 0);
+                readback.ReadPixels(new Rect(0f, 0f, target.width, target.height), 0, 0);
                 readback.Apply();
                 // Example: time 2.5 writes "VIEW-t2.5.png", time 0 writes "VIEW-t0.png", where
                 // VIEW is the view name.

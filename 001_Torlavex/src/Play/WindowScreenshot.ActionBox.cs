@@ -150,7 +150,7 @@ namespace Torlavex.Play
                 {
                     controller.DevAction(new JObject { ["type"] = "debug.grow", ["all"] = false, ["cell"] = brushCell.index });
                 }
-                yield return WaitFor(() => controller.World?["grass"]?[(string)hex.index] != null, 15f);
+                yield return WaitFor(() => controller.World?["grass"]?[hex.index] != null, 15f);
             }
             yield return new WaitForSecondsRealtime(3f);
             controller.ApplySelection(new[] { hex.index }, SiteController.SelectOp.Replace);

@@ -52,7 +52,7 @@ namespace Torlavex.Play
             {
                 var view = UnityEngine.Camera.main;
                 var fov = view.fieldOfView;
-                ((UnityEngine.Behaviour)camera).enabled = false;
+                camera.enabled = false;
                 // A narrow 25-degree view makes the subject larger at the same distance; the old
                 // value is kept in fov.
                 view.fieldOfView = 25f;
@@ -65,8 +65,8 @@ namespace Torlavex.Play
                     // not normalised. With c = 0.6 and distance 10, the offset is about (5.6, 3.6,
                     // 8.3), so the camera ends about 10.6 m away.
                     var heading = new UnityEngine.Vector3(UnityEngine.Mathf.Sin(c), 0.36f, UnityEngine.Mathf.Cos(c));
-                    ((UnityEngine.Component)view).transform.position = at + heading * distance;
-                    ((UnityEngine.Component)view).transform.LookAt(at);
+                    view.transform.position = at + heading * distance;
+                    view.transform.LookAt(at);
                     // Two updates let the scene catch up with the new pose, and the end-of-frame
                     // wait lets rendering finish before SaveShot runs.
                     yield return null;
@@ -76,7 +76,7 @@ namespace Torlavex.Play
                 }
 
                 view.fieldOfView = fov;
-                ((UnityEngine.Behaviour)camera).enabled = true;
+                camera.enabled = true;
                 // Hands the view back to the controller and frames frameAt with 7, 0.5 and 0.6,
                 // then waits one frame so the call takes effect before the coroutine ends.
                 camera.Frame(frameAt, 7f, 0.5f, 0.6f);
@@ -179,11 +179,11 @@ namespace Torlavex.Play
             {
                 bootstrap.CameraController.Frame(head, meters, 0.5f, yaw);
                 // Without a main camera, only the controller call takes effect.
-                if ((UnityEngine.Camera)(UnityEngine.Object)UnityEngine.Camera.main == (UnityEngine.Object)null) return;
+                if ((UnityEngine.Camera)(UnityEngine.Object)UnityEngine.Camera.main == null) return;
                 var a = new UnityEngine.Vector3(UnityEngine.Mathf.Sin(yaw), 0f, UnityEngine.Mathf.Cos(yaw));
-                ((UnityEngine.Component)UnityEngine.Camera.main).transform.position = head
+                Camera.main.transform.position = head
                     - a * (meters * UnityEngine.Mathf.Cos(0.5f)) + UnityEngine.Vector3.up * (meters * UnityEngine.Mathf.Sin(0.5f));
-                ((UnityEngine.Component)UnityEngine.Camera.main).transform.LookAt(head);
+                Camera.main.transform.LookAt(head);
             }
 
             /// <summary>
@@ -269,7 +269,7 @@ namespace Torlavex.Play
             internal UnityEngine.Vector3 DogHead()
             {
                 var current = dogs.VisualOf("dog-1");
-                return current != null && (UnityEngine.Object)current.Root != (UnityEngine.Object)null
+                return current != null && current.Root != null
                     ? current.HeadPosition
                     : Torlavex.World.SiteFrame.ToUnity(from.x, bootstrap.GroundY(from.x, from.y) + 0.4f, from.y);
             }
@@ -290,8 +290,8 @@ namespace Torlavex.Play
                 }
 
                 dogs.Update(clock, UnityEngine.Time.unscaledDeltaTime,
-                    (UnityEngine.Object)UnityEngine.Camera.main != (UnityEngine.Object)null
-                        ? ((UnityEngine.Component)UnityEngine.Camera.main).transform.position : (System.Nullable<UnityEngine.Vector3>)null, 1f);
+                    Camera.main != null
+                        ? UnityEngine.Camera.main.transform.position : null, 1f);
                 return (DogHead(), dogs.VisualOf("dog-1")?.Panting ?? 0f);
             }
 
@@ -403,7 +403,7 @@ namespace Torlavex.Play
             /// </summary>
             internal void LogCamera()
             {
-                var cam = (UnityEngine.Object)UnityEngine.Camera.main != (UnityEngine.Object)null
+                var cam = Camera.main != null
                     ? UnityEngine.Camera.main.transform : null;
                 if (cam != null)
                     log.Add(string.Format(
@@ -494,7 +494,7 @@ namespace Torlavex.Play
                 // Scale from UI units to screenshot pixels, with Max guarding a zero-width root. A
                 // 1920 px shot of a 960-wide root gives 2, so the portrait rect is logged in shot
                 // pixels.
-                var scale = (float)shot.width / UnityEngine.Mathf.Max(1f, hud.InterfaceRoot.worldBound.width);
+                var scale = shot.width / UnityEngine.Mathf.Max(1f, hud.InterfaceRoot.worldBound.width);
                 var rect = portrait?.worldBound ?? default;
                 // Braces are doubled because string.Format treats single braces as placeholders.
                 log.Add(string.Format(System.Globalization.CultureInfo.InvariantCulture,

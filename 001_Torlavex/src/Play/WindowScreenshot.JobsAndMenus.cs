@@ -164,7 +164,7 @@ public sealed partial class WindowScreenshot : MonoBehaviour {
 		var item = fenceJob.ActiveItem(scene.controller.ServerNowMs) is var active && active.HasValue
 			? active.Value.Item1 : 8;
 		var window = scene.controller.Jobs.ItemPoint(fenceJob, item + 1)
-			?? ((double)fenceCenter.x, (double)fenceCenter.y);
+			?? (fenceCenter.x, fenceCenter.y);
 		scene.Frame((float)window.Item1, (float)window.Item2, 28f, 0.42f, -1.2f);
 		yield return scene.WaitUntil(fenceJob, 9600);
 		yield return scene.Shot("12-fence-near", "near view of the same job: the bar keeps its size on screen");

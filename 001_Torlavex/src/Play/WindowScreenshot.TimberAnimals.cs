@@ -503,7 +503,7 @@ namespace Torlavex.Play
                   $"none of the {chickensNear} chickens within reach of the strike squawked " +
                   $"(sound {(ambience != null && ambience.Playing ? "on" : "off")})"
                 : !reaction && squawks > 0 ? $"{squawks} squawks played with the reaction off"
-                : (string)null;
+                : null;
 
             // The strike point is converted from Unity coordinates to site x and z for the
             // summary.

@@ -55,7 +55,7 @@ namespace Torlavex.Play
             /// </summary>
             public float aqmq(Torlavex.World.SiteData.Cell c)
             {
-                return (new Vector2((float)c.x, (float)c.z) - middle).magnitude;
+                return (new Vector2(c.x, c.z) - middle).magnitude;
             }
 
             public void aqmr(Torlavex.Play.JobHandle handle, int index)
@@ -436,8 +436,8 @@ namespace Torlavex.Play
             internal float Yaw(Vector2 target, float reach, int self)
             {
                 var crowns = chosen.Where((c, k) => k != self)
-                    .Select(c => new Vector2((float)c.x, (float)c.z))
-                    .Concat(site.cells.Where(c => c.canopies?.Count > 0).Select(c => new Vector2((float)c.x, (float)c.z)))
+                    .Select(c => new Vector2(c.x, c.z))
+                    .Concat(site.cells.Where(c => c.canopies?.Count > 0).Select(c => new Vector2(c.x, c.z)))
                     .Where(p => (p - target).sqrMagnitude < (reach + 10) * (reach + 10)).ToList();
                 // The first heading always replaces best, because its depth is zero or more and so
                 // beats bestDepth of -1.
@@ -481,8 +481,8 @@ namespace Torlavex.Play
                 // The eye's horizontal distance from middle at the given pitch; for example, most
                 // 30 at pitch 0 gives 30.
                 float flat = most * Mathf.Cos(pitch);
-                var crowns = chosen.Except(cells).Select(c => new Vector2((float)c.x, (float)c.z))
-                    .Concat(site.cells.Where(c => c.canopies?.Count > 0).Select(c => new Vector2((float)c.x, (float)c.z))).ToList();
+                var crowns = chosen.Except(cells).Select(c => new Vector2(c.x, c.z))
+                    .Concat(site.cells.Where(c => c.canopies?.Count > 0).Select(c => new Vector2(c.x, c.z))).ToList();
                 float best = -1.2f, bestGap = -1;
                 float atDistance = most * 1.33f;
                 for (int f = 0; f < steps; f++)
@@ -491,10 +491,10 @@ namespace Torlavex.Play
                     var eye = middle + new Vector2(Mathf.Sin(yaw), Mathf.Cos(yaw)) * flat;
                     // Skips a heading when another crown stands within 3 m of the sight line to
                     // any of the cells, short of its last 4 m (as in Yaw).
-                    if (cells.Any(c => Blocked(eye, new Vector2((float)c.x, (float)c.z))))
+                    if (cells.Any(c => Blocked(eye, new Vector2(c.x, c.z))))
                         continue;
                     // A cell's depth is how far it lies from the eye along the view to middle.
-                    var depths = cells.Select(c => Vector2.Dot(new Vector2((float)c.x, (float)c.z) - eye, (middle - eye).normalized)).OrderBy(x => x).ToList();
+                    var depths = cells.Select(c => Vector2.Dot(new Vector2(c.x, c.z) - eye, (middle - eye).normalized)).OrderBy(x => x).ToList();
                     // Takes the smallest gap between depths in sorted order; for example, depths
                     // 5, 12 and 20 give gaps 7 and 8, so the gap is 7. A single cell gives 0.
                     float gap = depths.Zip(depths.Skip(1), (a, b) => b - a).DefaultIfEmpty(0).Min();

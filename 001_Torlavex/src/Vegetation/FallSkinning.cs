@@ -51,7 +51,7 @@ namespace Torlavex.Vegetation
         /// NoBody marker, and Unpack also uses it as the 11-bit mask.
         /// </summary>
         public const int MaxBodies = 2047;
-        public const uint NoBody = (uint)MaxBodies;
+        public const uint NoBody = MaxBodies;
 
         /// <summary>The bind weight's step: 10 bits across a 0.5 weight range.</summary>
         public const float WeightStep = 1f / 2046;
@@ -494,7 +494,7 @@ namespace Torlavex.Vegetation
             if (mesh.GetVertexAttributeDimension(VertexAttribute.TexCoord1) != 4
                 || (format != VertexAttributeFormat.Float32 && format != VertexAttributeFormat.Float16))
                 return "its UV1 (wind and branch phase) is not 4 half or full floats";
-            if (first < 0 || count <= 0 || first + count > (int)mesh.vertexCount)
+            if (first < 0 || count <= 0 || first + count > mesh.vertexCount)
                 return $"vertices {first} to {first + count} are not in its {mesh.vertexCount}";
             // One thread per vertex, in groups of 64 capped at 65535 groups, allows at most 65535
             // * 64 = 4,194,240 vertices per dispatch.

@@ -60,11 +60,11 @@ namespace Torlavex.Vegetation
             if (catalog?.Members == null || catalog.Members.Count == 0) return null;
             // Casting to object compares references directly, bypassing any == overload on the
             // member type; null entries are skipped.
-            var member = catalog.Members.Find(m => (object)m != null && m.Id == PreferredMemberId);
-            if ((object)member == null)
+            var member = catalog.Members.Find(m => m != null && m.Id == PreferredMemberId);
+            if (member == null)
             {
                 // When every entry is null this also returns null.
-                member = catalog.Members.Find(m => (object)m != null);
+                member = catalog.Members.Find(m => m != null);
             }
             return member;
         }
@@ -100,7 +100,7 @@ namespace Torlavex.Vegetation
                 return new Result<TRig>(null, null, null, Outcome.CatalogMissingReported, text);
             }
 
-            if ((object)catalog == null)
+            if (catalog == null)
             {
                 string text = FormatFallbackText("cast catalog missing or unreadable");
                 FailureNotice.Report(NoticeThing, text, "CastCharacterRig.LoadCatalog returned null");
@@ -108,7 +108,7 @@ namespace Torlavex.Vegetation
             }
 
             var member = PickMember(catalog);
-            if ((object)member == null)
+            if (member == null)
             {
                 string text = FormatFallbackText("cast catalog has no members");
                 FailureNotice.Report(NoticeThing, text, "CastCatalog.Members is empty");

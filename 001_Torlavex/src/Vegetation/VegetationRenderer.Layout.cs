@@ -354,7 +354,7 @@ namespace Torlavex.Vegetation
             {
                 VegetationSpecies.Impostor impostor = prototype.stage.impostor;
                 bySpecies[prototype.index * 2] = impostor != null ? new Vector4(impostor.center.x, impostor.center.y, impostor.center.z, impostor.radius) : Vector4.zero;
-                bySpecies[prototype.index * 2 + 1] = new Vector4((float)prototype.variant, 0, 0, 0);
+                bySpecies[prototype.index * 2 + 1] = new Vector4(prototype.variant, 0, 0, 0);
             }
             Replace(ref impostorBuffer, bySpecies.Length, 16, "Vegetation impostor frames");
             impostorBuffer.SetData(bySpecies);

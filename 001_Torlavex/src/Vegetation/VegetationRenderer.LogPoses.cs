@@ -516,7 +516,7 @@ namespace Torlavex.Vegetation
 				    for (int at = Mathf.Max(0, top.indexStart[ranged]), end = Mathf.Min(top.indexStart[ranged] + top.indexCount[ranged], readable);
 					    at < end; at++)
 				    {
-					    int vertex = (thirtyTwo ? wide[at] : (int)narrow[at]) + top.baseVertex[ranged];
+					    int vertex = (thirtyTwo ? wide[at] : narrow[at]) + top.baseVertex[ranged];
 					    if (vertex < 0 || vertex >= frondPivots.Count) continue;
 					    var pivot = frondPivots[vertex];
 					    if (pivot.x * pivot.x + pivot.y * pivot.y + pivot.z * pivot.z <= 1e-8f) continue;

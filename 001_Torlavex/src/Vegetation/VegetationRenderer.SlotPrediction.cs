@@ -768,7 +768,7 @@ namespace Torlavex.Vegetation
             }
             // Example: 64 frame pixels, cull radius 3 and impostor radius 2 give 0.5 × 1.5 = 0.75,
             // then clamped to between ImpostorSwitchFloor and 1.
-            return Mathf.Clamp((float)impostor.framePixels / 128f
+            return Mathf.Clamp(impostor.framePixels / 128f
                 * cullRadius / impostor.radius, ImpostorSwitchFloor, 1);
         }
 

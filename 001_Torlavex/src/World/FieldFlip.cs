@@ -379,7 +379,7 @@ namespace Torlavex.World
             // Marked dynamic because Draw rewrites the mesh every frame.
             mesh.MarkDynamic();
             gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
-            var shown = (MeshRenderer)gameObject.AddComponent<MeshRenderer>();
+            var shown = gameObject.AddComponent<MeshRenderer>();
             shown.sharedMaterial = material;
             shown.shadowCastingMode = ShadowCastingMode.Off;
             shown.receiveShadows = false;

@@ -75,7 +75,7 @@ namespace Torlavex.World
                 Heading = heading, Id = id, Label = label, Argument = argument,
                 Tooltip = tooltip, Type = GraphicsOption.Kind.Toggle,
                 Get = () => On(get()),
-                Set = set == null ? (Action<float>)null : value => set(IsOn(value)),
+                Set = set == null ? null : value => set(IsOn(value)),
                 Default = () => On(fallback()),
             };
 

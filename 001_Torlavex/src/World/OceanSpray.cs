@@ -151,7 +151,7 @@ namespace Torlavex.World {
       // One base hash per event seed and channel; each drop's values then come from that hash with
       // their own index.
       uint s = Humpbacks.Hash(seed, channel, 0xB0B5u, 1u);
-      for (uint i = 0u; (long)i < count; i++) {
+      for (uint i = 0u; i < count; i++) {
         // Each drop owns 16 hash indices (i*16 to i*16+15), of which p 0 to 8 are used, so two
         // drops never share a value.
         float U(uint p) => Unit(s, i * 16u + p);

@@ -37,7 +37,7 @@ namespace Torlavex.World
                 int nz = Mathf.RoundToInt(Mathf.Sin(angle) * period);
                 if (nx == 0 && nz == 0) continue;
                 // Amplitude falls as 1/|k|, so (-7, -7) gets about 0.101.
-                waves.Add((nx, nz, 1f / Mathf.Sqrt((float)(nx * nx + nz * nz)),
+                waves.Add((nx, nz, 1f / Mathf.Sqrt(nx * nx + nz * nz),
                     (float)(random.NextDouble() * System.Math.PI * 2.0)));
             }
 

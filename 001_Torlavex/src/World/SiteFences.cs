@@ -501,7 +501,7 @@ namespace Torlavex.World
             var random = new System.Random((int)BuildingDesigns.Hash(fence.Id));
             float Next() => (float)random.NextDouble();
             // The seed is the id hash modulo 997, scaled into the range 0 to 1.
-            m.Seed = (float)(BuildingDesigns.Hash(fence.Id) % 997) / 997f;
+            m.Seed = BuildingDesigns.Hash(fence.Id) % 997 / 997f;
             m.PatternOrigin = Vector3.zero;
             m.PatternScale = Vector2.one;
             for (var i = 0; i < places.Count; i++)
@@ -563,7 +563,7 @@ namespace Torlavex.World
         static void TPosts(BuildingMesh m, SiteFence fence, Func<float, float, float> groundY,
             IReadOnlyList<FenceClearance.Trunk> trunks)
         {
-            m.Seed = (float)(BuildingDesigns.Hash(fence.Id) % 997) / 997f;
+            m.Seed = BuildingDesigns.Hash(fence.Id) % 997 / 997f;
             m.PatternOrigin = Vector3.zero;
             m.PatternScale = Vector2.one;
             foreach (var run in fence.Runs())
@@ -613,7 +613,7 @@ namespace Torlavex.World
         // boards up the fence's full height between the posts on the board fence.
         static void PostAndRail(BuildingMesh m, SiteFence fence, Func<float, float, float> groundY)
         {
-            m.Seed = (float)(BuildingDesigns.Hash(fence.Id) % 997) / 997f;
+            m.Seed = BuildingDesigns.Hash(fence.Id) % 997 / 997f;
             m.PatternOrigin = Vector3.zero;
             m.PatternScale = Vector2.one;
             var board = fence.Style == "board";
@@ -681,7 +681,7 @@ namespace Torlavex.World
             var flat = SiteFrame.ToUnity(tangent.x, 0, tangent.y).normalized;
             // The lower of the two opening ends sets the ground level for the gate.
             m.GroundY = Mathf.Min(groundY(a.x, a.y), groundY(b.x, b.y));
-            m.Seed = (float)(BuildingDesigns.Hash(fence.Id) % 997) / 997f;
+            m.Seed = BuildingDesigns.Hash(fence.Id) % 997 / 997f;
             m.PatternOrigin = Vector3.zero;
             m.PatternScale = Vector2.one;
             m.Use(GatePostWood, Surface.Planks, 0.45f);

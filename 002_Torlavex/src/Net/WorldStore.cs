@@ -549,7 +549,7 @@ namespace Torlavex.Net
                 case True: return new JValue(true);
                 case Long: return new JValue(r.Signed());
                 // Int64BitsToDouble restores exactly the bits that Fixed wrote.
-                case Double: return new JValue(BitConverter.Int64BitsToDouble((long)r.Fixed()));
+                case Double: return new JValue(BitConverter.Int64BitsToDouble(r.Fixed()));
                 case Text: return new JValue(StringAt((int)r.Unsigned()));
                 case Numbered:
                     var prefix = StringAt((int)r.Unsigned());

@@ -513,7 +513,7 @@ namespace Torlavex.Play
                         SiteData.Cell cell = Cell(items[index]);
                         JToken hex = cells?[items[index]];
                         IReadOnlyCollection<string> leftovers = picks != null
-                            ? new[] { picks[index] } : (IReadOnlyCollection<string>)sets?[index]?.ToList();
+                            ? new[] { picks[index] } : (sets?[index]?.ToList());
                         return JobSchedule.RazeTakesOnlyGround(cell, hex, leftovers, only, options.Clear,
                             options.RazeFilter, host.Catalog, trimAt, removed);
                     });
@@ -1520,7 +1520,7 @@ namespace Torlavex.Play
                 // For walks the index is a position in the site's hex table.
                 if (index < 0 || index >= Table.Ids.Length || !host.Site.CellsByIndex.TryGetValue(Table.Ids[index], out SiteData.Cell cell))
                     return null;
-                return ((double)cell.x, (double)cell.z);
+                return (cell.x, cell.z);
             }
             if (handle == null || index < 0 || index >= handle.Total) return null;
             return ItemPoint(JobSchedule.Items(handle.Record, host.Site), index);
@@ -1537,10 +1537,10 @@ namespace Torlavex.Play
             {
                 if (!byHex.TryGetValue((string)line[0], out SiteData.Cell endA) || !byHex.TryGetValue((string)line[1], out SiteData.Cell endB))
                     return null;
-                return (((double)endA.x + (double)endB.x) / 2d, ((double)endA.z + (double)endB.z) / 2d);
+                return ((endA.x + (double)endB.x) / 2d, (endA.z + (double)endB.z) / 2d);
             }
             if (!byHex.TryGetValue((string)entry, out SiteData.Cell cell)) return null;
-            return ((double)cell.x, (double)cell.z);
+            return (cell.x, cell.z);
         }
 
         /// <summary>

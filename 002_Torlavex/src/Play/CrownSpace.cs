@@ -126,7 +126,7 @@ namespace Torlavex.Play
         public static double? CrownBound(JObject world, SiteData site)
         {
             if (world == null) return null;
-            string revision = (string)world["revision"]?.ToString();
+            string revision = world["revision"]?.ToString();
             if (bounds.TryGetValue(world, out var kept) && kept.Item1 == revision) return kept.Item2;
             return ScanBound(world, site);
         }
@@ -146,7 +146,7 @@ namespace Torlavex.Play
                 foreach (var spec in site.crownSpecies.Values)
                     if (spec?.stageRadiiMeters is { Length: 5 } radii)
                         widest = Math.Max(widest ?? 0d, radii[4]);
-            string revision = (string)world["revision"]?.ToString();
+            string revision = world["revision"]?.ToString();
             bounds.Remove(world);
             bounds.Add(world, Tuple.Create(revision, widest));
             return widest;

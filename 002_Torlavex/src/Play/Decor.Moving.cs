@@ -237,7 +237,7 @@ namespace Torlavex.Play
             if (cap <= size || PlantGrown(item, t) <= size)
             {
                 var at = item["plantedAt"];
-                return (at == null || at.Type == JTokenType.Null) ? (JToken)new JValue(0L) : at.DeepClone();
+                return (at == null || at.Type == JTokenType.Null) ? new JValue(0L) : at.DeepClone();
             }
             return new JValue(t - (size - 1) * StageMs);
         }

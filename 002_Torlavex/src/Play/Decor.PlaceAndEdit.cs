@@ -173,7 +173,7 @@ namespace Torlavex.Play
             // when that is larger: with over 20 and a height of 35, now is built at 20 and grown
             // at 35.
             long over = OverOf(CarriedOver(state), n);
-            Body now = ItemBody(hostRow, over), grown = ItemBody(hostRow, Math.Max(over, (long)entry.HeightCm.Value));
+            Body now = ItemBody(hostRow, over), grown = ItemBody(hostRow, Math.Max(over, entry.HeightCm.Value));
             // Only obstacles that the grown body meets and the current body does not meet cause a
             // refusal, so an overlap that already exists never blocks the placement.
             return Obstacles(state, t, siteId, lives, site, n, (long?)hostRow["floor"], (long?)hostRow["on"], grown)
@@ -441,7 +441,7 @@ namespace Torlavex.Play
             }
             // Support fields are judged at the new position when moving, and otherwise where the
             // item stands now.
-            JToken lifted = moved ? (JToken)action : target;
+            JToken lifted = moved ? action : target;
             if (action["lift"] != null && (!entry.Lifts || !ValidLift(action["lift"], entry.DeepestCm, entry.HighestCm) || fromStump
                 || lifted["floor"] != null || lifted["on"] != null))
                 return "decor-invalid";

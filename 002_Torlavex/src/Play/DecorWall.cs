@@ -289,7 +289,7 @@ namespace Torlavex.Play
                      x1 = points[i][0] * SegmentLowestCm,
                      z1 = points[i][1] * SegmentLowestCm;
                 long dx = x1 - x0, dz = z1 - z0;
-                double len = Math.Sqrt((double)(dx * dx + dz * dz));
+                double len = Math.Sqrt(dx * dx + dz * dz);
                 // The offset is the leg's perpendicular scaled to half, rounded away from zero so
                 // the box is never narrower. Example: leg (0,0)-(1000,0) cm gives dx 10000 and dz
                 // 0, so ox is 0, oz is 360, and the corners sit at z = ±360.
@@ -538,7 +538,7 @@ namespace Torlavex.Play
                      z = points[i - 1][1] * SegmentLowestCm,
                      dx = points[i][0] * SegmentLowestCm - x,
                      dz = points[i][1] * SegmentLowestCm - z;
-                double lenC = Math.Sqrt((double)(dx * dx + dz * dz));
+                double lenC = Math.Sqrt(dx * dx + dz * dz);
                 // The offset is rounded away from zero, as in Solid.
                 long al = AwayDiv(-dz * a, lenC), aw = AwayDiv(dx * a, lenC);
                 // Steps are at most 100 mm apart; a 10 m leg (10000 mm) gives 100 steps and 101

@@ -223,7 +223,7 @@ namespace Torlavex.Play
         public bool SetHeight(int cm)
         {
             // Out-of-range values are pulled in: 150 becomes 120 and 20 becomes 40.
-            cm = (int)Math.Clamp(cm, 40, 120);
+            cm = Math.Clamp(cm, 40, 120);
             if (cm == HeightCm) return false;
             Save();
             HeightCm = cm;
@@ -252,7 +252,7 @@ namespace Torlavex.Play
         /// none is open, so one that never got its start cannot be lost.</summary>
         public bool SetHeightLive(int cm)
         {
-            cm = (int)Math.Clamp(cm, 40, 120);
+            cm = Math.Clamp(cm, 40, 120);
             if (cm == HeightCm) return false;
             // Opening the drag here pushes the pre-drag state, so the gesture stays undoable even
             // if BeginHeight never arrived.
@@ -1122,7 +1122,7 @@ namespace Torlavex.Play
             var path = new JArray();
             for (int i = 1; i < rule.Length; i++)                // the first rides on x and z
                 path.Add(rule[i][2] == 1
-                    ? (JToken)new JArray(rule[i][0], rule[i][1], rule[i][2])
+                    ? new JArray(rule[i][0], rule[i][1], rule[i][2])
                     : new JArray(rule[i][0], rule[i][1]));
             // For example, a first point at (12.5 m, 3.0 m) with hex origin (1000, 300) cm gives x
             // 250 and z 0.

@@ -233,7 +233,7 @@ namespace Torlavex.Play
                         return null;
                     ids[r] = table.Ids[index];
                 }
-                items.Add(refs == 1 ? (JToken)new JArray(ids[0], ids[1]) : new JValue(ids[0]));
+                items.Add(refs == 1 ? new JArray(ids[0], ids[1]) : new JValue(ids[0]));
             }
             // The data must end in the digit holding the last read bit. Example: a pair and a
             // single at width 3 read 1+3+3+1+3 = 11 bits, so exactly 2 digits. Zero entries need 0

@@ -233,7 +233,7 @@ namespace Torlavex.Play
                     if (d < reached) done--;
             if (skipRuns != null)
                 foreach ((int From, int To) in skipRuns)
-                    done -= (int)Math.Max(0, Math.Min(To, reached) - From);
+                    done -= Math.Max(0, Math.Min(To, reached) - From);
             return done;
         }
 

@@ -60,7 +60,7 @@ namespace Torlavex.Play {
             // Math.Sqrt on a large long can come out one off after the round trip through double,
             // and the two loops correct that. For 8 the guess is 2, which both loops leave as it
             // is because 4 <= 8 < 9.
-            long guess = (long)Math.Floor(Math.Sqrt((double)value));
+            long guess = (long)Math.Floor(Math.Sqrt(value));
             while (guess * guess > value)
                 guess--;
             while ((guess + 1) * (guess + 1) <= value)

@@ -1007,7 +1007,7 @@ public static partial class Prediction {
     if (filter != null || bySpecies) {
       members = SiteRules.Entries(cellState);
       members.AddRange(FallenTrees.RazableDeadTrees(cellState).Select(plant => ("tree", plant)));
-      members.AddRange(wild.Select(w => ("groundCover", (JObject)WildRecord(w))));
+      members.AddRange(wild.Select(w => ("groundCover", WildRecord(w))));
       var only = bySpecies ? new HashSet<string>(((JArray)action["onlySpecies"]).Select(id => (string)id), StringComparer.Ordinal) : null;
       members = members.Where(e => bySpecies
         ? only.Contains(SiteRules.OnlySpeciesKey(e.Plant))

@@ -572,7 +572,7 @@ namespace Torlavex.Play
             Send(new JObject
             {
                 ["type"] = "progression.dev",
-                ["nodes"] = nodes != null ? new JArray(nodes) : JValue.CreateNull() as JToken,
+                ["nodes"] = nodes != null ? new JArray(nodes) : JValue.CreateNull(),
                 ["enforce"] = enforce,
             });
 

@@ -69,7 +69,7 @@ namespace Torlavex.Play
 
         /// <summary>The overlay's job items over a confirmed world at a time.</summary>
         IReadOnlyList<ActionJobs.PredictedItem> OverlayJobItems(JObject world, long at) =>
-            jobs?.PredictedItems(world, at) ?? (IReadOnlyList<ActionJobs.PredictedItem>)Array.Empty<ActionJobs.PredictedItem>();
+            jobs?.PredictedItems(world, at) ?? Array.Empty<ActionJobs.PredictedItem>();
 
         /// <summary>The overlay's fold of the walks over a base world.</summary>
         ActionJobs.Run OverlayWalkRun(JObject world) => jobs?.NewRun(world);

@@ -324,7 +324,7 @@ namespace Torlavex.Play
             // out and yawFine go only to tree pieces aimed with an up and a positive out; yawFine
             // is inserted right after yaw.
             if (tree != null && decorAimUp != null && decorAimOut > 0) action["out"] = decorAimOut;
-            if (tree != null && decorAimUp != null && decorAimOut > 0 && decorAimYawFine != 0) ((JToken)action.Property("yaw")).AddAfterSelf(new JProperty("yawFine", decorAimYawFine));
+            if (tree != null && decorAimUp != null && decorAimOut > 0 && decorAimYawFine != 0) action.Property("yaw").AddAfterSelf(new JProperty("yawFine", decorAimYawFine));
             // Variant 0 is left out; lightColors go only to lit items and species only to plants,
             // both needing a catalog entry.
             if (DecorVariant > 0) action["variant"] = DecorVariant;

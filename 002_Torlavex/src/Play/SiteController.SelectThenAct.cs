@@ -428,8 +428,8 @@ namespace Torlavex.Play
                     if (canopyId == null || !canopiesById.TryGetValue(canopyId, out var canopy)) continue;
                     // The plant's mapped height is used before the canopy's own height, with a
                     // floor of 0.5; a crown of 4 m diameter gives a half width of 2.
-                    float height = Mathf.Max(0.5f, MappedHeight(plant) ?? (float)canopy.heightMeters);
-                    yield return (id, canopy.x, canopy.z, height, Mathf.Max(0.5f, (float)canopy.crownDiameterMeters / 2f));
+                    float height = Mathf.Max(0.5f, MappedHeight(plant) ?? canopy.heightMeters);
+                    yield return (id, canopy.x, canopy.z, height, Mathf.Max(0.5f, canopy.crownDiameterMeters / 2f));
                 }
             }
         }

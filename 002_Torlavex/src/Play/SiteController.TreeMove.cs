@@ -257,7 +257,7 @@ namespace Torlavex.Play
             if (mouse == null || HoverPoint is not { } point || !mouse.leftButton.isPressed) return;
             // Offsets are relative to the cell's centre, which is the form ClampPlantOffset and
             // the move action take.
-            QueueMove(point - new Vector2((float)movingCell.x, (float)movingCell.z));
+            QueueMove(point - new Vector2(movingCell.x, movingCell.z));
         }
         public void ConfirmMove()
         {
@@ -315,7 +315,7 @@ namespace Torlavex.Play
             if (DecorMode) { DragDecorTo(window); return; }
             if (!MoveHeld || !MovingPlantExists()) return;
             if (GroundHit(viewCamera.ScreenPointToRay(Torlavex.UI.FixedCanvas.Pointer(window))) is not var (point, _)) return;
-            QueueMove(point - new Vector2((float)movingCell.x, (float)movingCell.z));
+            QueueMove(point - new Vector2(movingCell.x, movingCell.z));
         }
         private void FlushMove()
         {

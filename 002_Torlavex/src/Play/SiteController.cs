@@ -586,7 +586,7 @@ namespace Torlavex.Play
         /// </summary>
         public static SiteController Attach(ISiteHost bootstrap, Camera camera)
         {
-            return Attach(bootstrap, (IFieldCamera)new UnityFieldCamera(camera));
+            return Attach(bootstrap, new UnityFieldCamera(camera));
         }
 
         /// <summary>

@@ -530,7 +530,7 @@ namespace Torlavex.Play
             {
                 // Tries quality 85, then 72, then 60, and returns the first result of at most
                 // 600,000 bytes.
-                var jpeg = ImageConversion.EncodeArrayToJPG(pixels, UnityEngine.Experimental.Rendering.GraphicsFormat.R8G8B8A8_SRGB, (uint)Width, (uint)Height, 0, quality);
+                var jpeg = ImageConversion.EncodeArrayToJPG(pixels, UnityEngine.Experimental.Rendering.GraphicsFormat.R8G8B8A8_SRGB, Width, Height, 0, quality);
                 if (jpeg.Length <= ThenNowPhotos.MaxPhotoBytes)
                     return jpeg;
             }

@@ -494,7 +494,7 @@ namespace Torlavex.Presentation
             {
                 // Mixing 0xFF before each array keeps the two sections apart, so a hex ID moving
                 // from posts to segments changes the hash.
-                h = (h ^ (uint)0xFF) * prime;
+                h = (h ^ 0xFF) * prime;
                 if (world?[name] is JArray a)
                     foreach (var t in a)
                     {

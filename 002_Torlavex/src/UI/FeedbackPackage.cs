@@ -363,7 +363,7 @@ namespace Torlavex.UI
 
             // The checksum is the sum of all 512 bytes, with its own field counted as spaces,
             // written as six octal digits, a NUL and a space.
-            string checksum = Convert.ToString(header.Sum(b => (int)b), 8).PadLeft(6, '0') + "\0 ";
+            string checksum = Convert.ToString(header.Sum(b => b), 8).PadLeft(6, '0') + "\0 ";
             Encoding.ASCII.GetBytes(checksum, 0, 8, header, 148);
             output.Write(header, 0, 512);
 

@@ -34,7 +34,7 @@ namespace Torlavex.UI
             var window = SurfaceArea();
             // The window area is shifted into the same root-local space as the feedback group
             // bounds.
-            window.position -= (Vector2)root.worldBound.position;
+            window.position -= root.worldBound.position;
             var scale = MenuScale(captureMenu);
             // Before the menu has been laid out its size reads as zero, so SolderaMoveMaxDistance and
             // PhotoWordsProbeSize stand in for width and height.

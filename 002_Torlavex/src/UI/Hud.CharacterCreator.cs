@@ -82,7 +82,7 @@ namespace Torlavex.UI
             // intended range, but its cells take no presses.
             bool display = !feature.Built;
             var section = CcSection(ccScroll, feature.Label,
-                display ? (Func<string>)null : () => CcPickWords(feature, ccRecord.Shape(key)), display);
+                display ? null : () => CcPickWords(feature, ccRecord.Shape(key)), display);
             CcGrid(section, feature.Axes, (line, col, row) =>
             {
                 // Each cell captures its own pick, which both the press and the highlight check

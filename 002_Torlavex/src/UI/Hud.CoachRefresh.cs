@@ -681,7 +681,7 @@ namespace Torlavex.UI
             // Elements that are missing, have NaN width or are narrower than 1 are skipped. The
             // rest are merged into one bounding rect, so cards at x 10–50 and 60–100 give 10–100.
             foreach (VisualElement e in touchActive
-                         ? (IEnumerable<VisualElement>)new[] { frSlots }
+                         ? (new[] { frSlots })
                          : pouchCards.Select(c => (VisualElement)c.Item1))
             {
                 if (e != null && !float.IsNaN(e.worldBound.width) && e.worldBound.width >= 1f)

@@ -68,7 +68,7 @@ namespace Torlavex.UI
             // back; the tooltip goes on the row that Check creates as the toggle's parent.
             highlightAnimals = Check(devActions, "Highlight animals",
                 FieldHooks.GetAnimalHighlight(), value => FieldHooks.SetAnimalHighlight(value));
-            (highlightAnimals.parent as VisualElement).tooltip =
+            highlightAnimals.parent.tooltip =
                 "Highlight animals: beams on goats, Bridge, chickens · view only";
             var groups = Box(devScroll, "dev-groups");
             // Each group button only flips the matching PanelOpen property.

@@ -164,7 +164,7 @@ namespace Torlavex.UI
         // and stands over the span.
         float BelowTopStack(float xMin, float xMax, float roof)
         {
-            foreach (var entry in touchStack?.Entries ?? (IReadOnlyList<OverlayStack.Entry>)Array.Empty<OverlayStack.Entry>())
+            foreach (var entry in touchStack?.Entries ?? Array.Empty<OverlayStack.Entry>())
                 if (entry.InStack && entry.Grow == OverlayStack.Grow.Down && entry.Placed.xMax > xMin && entry.Placed.xMin < xMax)
                     roof = Mathf.Max(roof, entry.Placed.yMax + entry.Gap);
             return roof;

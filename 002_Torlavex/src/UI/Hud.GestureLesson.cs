@@ -662,7 +662,7 @@ namespace Torlavex.UI
         /// <summary>Test seam: the orchard goal rows the player can read right now, from
         /// the legend in use.</summary>
         public IReadOnlyList<(string, string, string, bool)> OrchardGoalRowsForTest =>
-            (touchActive ? (IEnumerable<GoalRow>)frOrchardRows : orchardRows)
+            (touchActive ? frOrchardRows : orchardRows)
                 .Where(r => !r.Element.ClassListContains("hidden"))
                 .Select(r => (r.ZoneId, r.Words.text, r.Count.text, r.Element.ClassListContains("goal-row-met")))
                 .ToList();

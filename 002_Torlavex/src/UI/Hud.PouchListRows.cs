@@ -219,7 +219,7 @@ namespace Torlavex.UI
         /// </summary>
         void FinishPouchListRows()
         {
-            foreach (var child in ((VisualElement)fr5ListRows).Children()) SetPicking(child);
+            foreach (var child in fr5ListRows.Children()) SetPicking(child);
             UiFonts.Apply(fr5ListRows);
         }
 

@@ -351,7 +351,7 @@ namespace Torlavex.UI
         /// Touch play opens the restart menu from the frame menu; other input uses the coach menu
         /// button.
         /// </summary>
-        public VisualElement RestartMenuForTest => touchActive ? frMenu : (VisualElement)coachMenuButton;
+        public VisualElement RestartMenuForTest => touchActive ? frMenu : coachMenuButton;
         private void RestartRow(Button row)
         {
             restartRow = row;

@@ -344,7 +344,7 @@ namespace Torlavex.UI
         private void OpenThenNowAtWin(System.Action next) {
             // The typed null tuple lets both branches of the conditional share one nullable type.
             var pair = !thenNowShownWon ? Torlavex.Play.ThenNow.ForWin(bootstrap)
-                : (((UnityEngine.Texture2D then, ThenNowShoot now)?)null);
+                : null;
             if (pair is { } p) OpenThenNow(p.then, null, p.now, SurfaceScope.Tutorial, next, tutorial?.Id);
             else next();
         }

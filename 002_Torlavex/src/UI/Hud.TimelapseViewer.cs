@@ -402,7 +402,7 @@ namespace Torlavex.UI
             var read = System.Threading.Tasks.Task.Run(() =>
             {
                 if (!System.IO.File.Exists(path))
-                    return (byte[])null;
+                    return null;
                 return System.IO.File.ReadAllBytes(path);
             });
             while (!read.IsCompleted)

@@ -357,7 +357,7 @@ namespace Torlavex.UI
                     CloseDialogsUnderToolCard();
                     OpenToolCard(id);
                 })))
-                .Append(("toolcard-tend-hex", (Action)(() => ToolCardTendHex(selectCell))))
+                .Append(("toolcard-tend-hex", () => ToolCardTendHex(selectCell)))
                 .ToList();
         }
 

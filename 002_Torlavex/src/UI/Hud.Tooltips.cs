@@ -125,7 +125,7 @@ namespace Torlavex.UI
             // A ScrollView scrolls inside the dialog, while a plain element grows with its rows;
             // the two get different classes.
             var list = scrolls
-                ? (VisualElement)new ScrollView(ScrollViewMode.Vertical) { name = "saved-worlds" }
+                ? new ScrollView(ScrollViewMode.Vertical) { name = "saved-worlds" }
                 : new VisualElement { name = "saved-worlds" };
             list.AddToClassList(scrolls ? "saved-worlds" : "saved-worlds-inline");
             box.Add(list);

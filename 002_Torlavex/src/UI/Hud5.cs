@@ -98,7 +98,7 @@ namespace Torlavex.UI
                 // When verb info is hidden, the effect line is built into a new element that is
                 // never attached, so cell.Effect still exists for later code but does not draw
                 // inside the cell.
-                cell.Effect = BuildEffectLine(TouchHidden.VerbInfo ? (VisualElement)new UnityEngine.UIElements.VisualElement() : cell.Root,
+                cell.Effect = BuildEffectLine(TouchHidden.VerbInfo ? new UnityEngine.UIElements.VisualElement() : cell.Root,
                     verb, 10f);
                 TextFit.Shrink(cell.Effect.Plain, FrameRadius);
             }

@@ -98,7 +98,7 @@ namespace Torlavex.Vegetation.Fallen {
             float brash = look.Brashness(s.breakX);
             float splint = look.toughness * (1f - brash);
             float slabbing = look.slabs * (1f - 0.5f * brash);
-            float hairline = (int)look.rot == 0 ? brash : 0.3f * brash;
+            float hairline = look.rot == 0 ? brash : 0.3f * brash;
 
             // The keeper side is +1 with a 0.65 draw and −1 otherwise. It sets which way the
             // shoulder and tongue rise, which side peels more bark and where Splinters sends its

@@ -245,7 +245,7 @@ namespace Torlavex.World.Buildings
             int seg = Mathf.Max(1, Mathf.CeilToInt(depth / 2.4f));
             for (int i = 0; i <= seg; i++)
             {
-                var post = a + dir * (depth * i / (float)seg);
+                var post = a + dir * (depth * i / seg);
                 float g0 = kit.Ground(post);
                 m.Use(wood * 0.9f, Surface.Planks, CarportOverhang);
                 m.TopY = g0 + 1.2f + 0.05f;
@@ -257,7 +257,7 @@ namespace Torlavex.World.Buildings
                 if (i == seg) break;
                 // Board infill and a cap rail.
                 var boardA = a + dir * (depth * i / seg);
-                var boardB = a + dir * (depth * (i + 1) / (float)seg);
+                var boardB = a + dir * (depth * (i + 1) / seg);
                 var mid = (boardA + boardB) / 2f;
                 float gA = g0;
                 float gB = kit.Ground(boardB);

@@ -76,7 +76,7 @@ namespace Torlavex.Vegetation.Fallen
             var s = plantId ?? "";
             for (var i = 0; i < s.Length; i++)
             {
-                h ^= (uint)s[i];
+                h ^= s[i];
                 h *= 16777619u;
             }
 
