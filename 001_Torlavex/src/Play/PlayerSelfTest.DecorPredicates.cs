@@ -263,7 +263,7 @@ namespace Torlavex.Play
             /// </summary>
             internal System.Collections.Generic.IEnumerable<UnityEngine.UIElements.Label> LabelsInButton(UnityEngine.UIElements.Button b)
             {
-                return b.Query<UnityEngine.UIElements.Label>((string)null, (string)null).ToList();
+                return b.Query<UnityEngine.UIElements.Label>(null, null).ToList();
             }
 
             /// <summary>
@@ -313,7 +313,7 @@ namespace Torlavex.Play
             /// </summary>
             internal string JobVerbAndTotal(JobHandle j)
             {
-                return string.Format("{0} {1}", j.Verb, (object)j.Total);
+                return string.Format("{0} {1}", j.Verb, j.Total);
             }
 
             internal bool HasDeleteVerb(JobHandle job)
@@ -424,7 +424,7 @@ namespace Torlavex.Play
             /// </summary>
             internal System.Collections.Generic.IEnumerable<UnityEngine.UIElements.Button> SeedBankStationButtons(UnityEngine.UIElements.VisualElement r)
             {
-                return r.Query<UnityEngine.UIElements.Button>((string)null, "sb-station").ToList();
+                return r.Query<UnityEngine.UIElements.Button>(null, "sb-station").ToList();
             }
 
             /// <summary>
@@ -559,7 +559,7 @@ namespace Torlavex.Play
             /// </summary>
             internal bool IsOneDayRow(UnityEngine.UIElements.VisualElement r)
             {
-                return (r.Q<UnityEngine.UIElements.Label>((string)null, (string)null)?.text) ==  "1 day";
+                return (r.Q<UnityEngine.UIElements.Label>(null, null)?.text) ==  "1 day";
             }
 
             internal bool IsFrameDecorBar(UnityEngine.UIElements.VisualElement e)
@@ -699,7 +699,7 @@ namespace Torlavex.Play
             {
                 // Logs a tile's name with its top edge at one decimal, such as "decor-tile-bench
                 // 212.5".
-                return string.Format("{0} {1:0.#}", (object)tile.name, (object)tile.worldBound.yMin);
+                return string.Format("{0} {1:0.#}", tile.name, tile.worldBound.yMin);
             }
 
             internal string TileParentBounds(UnityEngine.UIElements.Button tile)
@@ -747,7 +747,7 @@ namespace Torlavex.Play
             /// </summary>
             internal string SwatchNameAt(int i)
             {
-                return string.Format("decor-swatch-{0}", (object)i);
+                return string.Format("decor-swatch-{0}", i);
             }
 
             /// <summary>
@@ -1206,7 +1206,7 @@ namespace Torlavex.Play
             /// </summary>
             internal string FrameLightBoxName(int i)
             {
-                return string.Format("frame-decor-light-box-{0}", (object)i);
+                return string.Format("frame-decor-light-box-{0}", i);
             }
 
             /// <summary>
@@ -1266,7 +1266,7 @@ namespace Torlavex.Play
             /// </summary>
             internal string LightBoxName(int i)
             {
-                return string.Format("decor-light-box-{0}", (object)i);
+                return string.Format("decor-light-box-{0}", i);
             }
 
             internal bool IsPartPresentAndShown((string name, UnityEngine.UIElements.VisualElement e) r)
