@@ -42,7 +42,7 @@ namespace Torlavex.Play
             /// </summary>
             internal bool IsSeeAllAccessionsButton(UnityEngine.UIElements.VisualElement e)
             {
-                return e as UnityEngine.UIElements.Button is UnityEngine.UIElements.Button button && button.text.Contains("See all accessions");
+                return e is UnityEngine.UIElements.Button button && button.text.Contains("See all accessions");
             }
 
             /// <summary>
