@@ -651,7 +651,7 @@ namespace Torlavex.Play {
                 // active.
                 Note($"clip: {frame} frames in {Time.realtimeSinceStartup - clipStart:0} s, " +
                     $"{trees[aboutTree].Item1} at {distance:0} m " +
-                    FallSeed(trees[aboutTree].Item3) + "; " +
+                    TreeState(trees[aboutTree].Item3) + "; " +
                     $"falling-leaf draws {(renderer != null ? renderer.LeafDrawsIssued : -1)}, " +
                     $"quads {(renderer != null ? renderer.LeafQuadsDrawn : -1)}");
             }
@@ -687,7 +687,7 @@ namespace Torlavex.Play {
             }
             foreach (var tree in trees.Where(x => !IsSnag(x)))
             {
-                Debug.LogError($"Dead-tree capture: {tree.Item1} {tree.Item3} is not a snag: {FallSeed(tree.Item3)}.");
+                Debug.LogError($"Dead-tree capture: {tree.Item1} {tree.Item3} is not a snag: {TreeState(tree.Item3)}.");
             }
 
             float fallFor = Fraction(Argument("-captureFallClip"), 0f);
@@ -835,7 +835,7 @@ namespace Torlavex.Play {
                 run.ActAndWait(type, need, done, what);
             IEnumerator DyingCostRun(List<(string, Cell, string)> cluster, long killedAt) => run.MeasureDyingCost(cluster, killedAt);
             IEnumerator FallClip(int fps) => run.FilmFallClip(fps);
-            string FallSeed(string id) => run.StateText(id);
+            string TreeState(string id) => run.StateText(id);
             bool IsDying((string, Cell, string) t) => run.ShownAsDying(t);
             bool HasDied((string, Cell, string) t) => run.HasRecord(t);
             long DiedAt((string, Cell, string) t) => run.RecordDiedAt(t);

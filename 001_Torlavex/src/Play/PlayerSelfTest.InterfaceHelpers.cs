@@ -219,13 +219,13 @@ namespace Torlavex.Play
         internal static float SquaredCellDistanceAgain(Torlavex.World.SiteData.Cell a, Torlavex.World.SiteData.Cell b)
             => (a.x - b.x) * (a.x - b.x) + (a.z - b.z) * (a.z - b.z);
 
-        static float GroundLeanDegrees(float x, float z, SiteBootstrap orbit) // lean of the surface at that spot, in degrees, off a finite difference of it
+        static float GroundLeanDegrees(float x, float z, SiteBootstrap bootstrap) // lean of the surface at that spot, in degrees, off a finite difference of it
         {
             const float step = 1f;
             // Halving the difference over two units gives the rise per unit; heights 1 and 2 at
             // x-1 and x+1 give 0.5.
-            var eastSlope = (orbit.GroundY(x + step, z) - orbit.GroundY(x - step, z)) * 0.5f;
-            var northSlope = (orbit.GroundY(x, z + step) - orbit.GroundY(x, z - step)) * 0.5f;
+            var eastSlope = (bootstrap.GroundY(x + step, z) - bootstrap.GroundY(x - step, z)) * 0.5f;
+            var northSlope = (bootstrap.GroundY(x, z + step) - bootstrap.GroundY(x, z - step)) * 0.5f;
             // The gradient's length is the tangent of the steepest lean, so east 0.5 and north 0
             // give atan(0.5), about 26.6 degrees, and flat ground gives 0.
             return Mathf.Atan(Mathf.Sqrt(eastSlope * eastSlope + northSlope * northSlope)) * Mathf.Rad2Deg;

@@ -62,9 +62,9 @@ namespace Torlavex.Play
             /// cells worth no wood. For example, with from at (0,0), a cell at (3,4) sorts by 25, ahead of one
             /// at (6,0) at 36.
             /// </summary>
-            internal List<(SiteData.Cell at, long gold)> WoodCellsNear(SiteData.Cell from, string filter) { var compost = GameplayConfig.WorldValues(test.World)
-            ; var now = WorldAnchors.StepTime(test.World); return compost is null ? new List<(SiteData.Cell, long gold)>() : test.bootstrap.Site.ProjectCells.Where(c => IsWildTreeCell(c)).OrderBy(c => (c.x - from.x) * (c.x - from.x) + (c.z - from.z) * (c.z - from.z))
-.Select(c => (c, Materials.RazeWood(RazeConfirmationView.Removed(controller.Catalog, test.World, new[] { c }, null, false, filter, now), controller.Catalog, compost, now, controller.Site?.siteId)))
+            internal List<(SiteData.Cell at, long wood)> WoodCellsNear(SiteData.Cell from, string filter) { var values = GameplayConfig.WorldValues(test.World)
+            ; var now = WorldAnchors.StepTime(test.World); return values is null ? new List<(SiteData.Cell, long wood)>() : test.bootstrap.Site.ProjectCells.Where(c => IsWildTreeCell(c)).OrderBy(c => (c.x - from.x) * (c.x - from.x) + (c.z - from.z) * (c.z - from.z))
+.Select(c => (c, Materials.RazeWood(RazeConfirmationView.Removed(controller.Catalog, test.World, new[] { c }, null, false, filter, now), controller.Catalog, values, now, controller.Site?.siteId)))
 .Where(t => t.Item2 > 0)
 .ToList();
             }
@@ -157,8 +157,8 @@ namespace Torlavex.Play
             /// Compost on hand at the current server time, or 0 when the world has no config
             /// values.
             /// </summary>
-            internal long CompostNow() => GameplayConfig.WorldValues(test.World) is { } compost
-            ? Materials.CompostNow(test.World, controller.ServerNowMs, compost).Item2
+            internal long CompostNow() => GameplayConfig.WorldValues(test.World) is { } values
+            ? Materials.CompostNow(test.World, controller.ServerNowMs, values).Item2
             : 0;
             internal bool GodEverywhere() => ProgressionState.Current.God && WorldGod();
             internal SiteData.Cell CellById(string id) => id is not null && test.bootstrap.Site.CellsByIndex.TryGetValue(id, out var n) ? n : null;
