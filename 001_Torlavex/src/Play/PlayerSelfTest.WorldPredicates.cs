@@ -29,7 +29,7 @@ namespace Torlavex.Play
     {
         private sealed partial class afk
         {
-            internal string rbz(Slider s)
+            internal string SliderValueText(Slider s)
             {
                 // Formats the slider value with two decimals in the current culture, so 0.5
                 // becomes "0.50". rpi, by contrast, parses with the invariant culture.
@@ -37,81 +37,81 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// Projects a cell to its x coordinate as a sort key along x. rcc, rha, rmi and rpg
+            /// Projects a cell to its x coordinate as a sort key along x. CellXEastFirst, rha, rmi and rpg
             /// compute the same value.
             /// </summary>
-            internal float rcb(Cell c)
+            internal float CellXWestFirst(Cell c)
             {
                 return c.x;
             }
 
-            internal float rcc(Cell c)
+            internal float CellXEastFirst(Cell c)
             {
                 return c.x;
             }
 
-            internal string rcd((Cell, string) p)
+            internal string PlantedCellIndex((Cell, string) p)
             {
                 // Keys a (cell, string) pair by the cell's index and ignores the string.
                 return p.Item1.index;
             }
 
-            internal bool rce((Cell, string, string) t)
+            internal bool TreeIdMissing((Cell, string, string) t)
             {
                 // Selects triples whose third element is null.
                 return t.Item3 == null;
             }
 
-            internal bool rcg(JObject r)
+            internal bool LogRecordExists(JObject r)
             {
                 return r != null;
             }
 
-            internal bool rch(JObject r)
+            internal bool DecaysAtRateTen(JObject r)
             {
                 // Passes only when FallenTrees.DecayRateOf reports exactly 10 as a long. Any other
                 // rate fails, whether smaller or larger.
                 return FallenTrees.DecayRateOf(r) == 10L;
             }
 
-            internal bool rcl(JObject d)
+            internal bool IsDogLani(JObject d)
             {
                 // Matches a record whose "name" field is exactly "Lani". A missing field casts to
                 // null and does not match.
                 return (string)d["name"] == "Lani";
             }
 
-            internal bool rcm(JObject d)
+            internal bool IsDogKoa(JObject d)
             {
                 return (string)d["name"] == "Koa";
             }
 
-            internal bool rcn(Label label)
+            internal bool IsBridgeLabel(Label label)
             {
                 return label.text == "Bridge";
             }
 
-            internal string rco(JObject d)
+            internal string DogSex(JObject d)
             {
                 // Reads "sex" as a string, giving null when the field is missing.
                 return (string)d["sex"];
             }
 
-            internal bool rcp(string sex)
+            internal bool IsMaleOrFemale(string sex)
             {
                 // Only the exact lowercase words "male" and "female" pass, so null, empty text or
                 // other casing fail.
                 return sex == "male" || sex == "female";
             }
 
-            internal string rcq(string s)
+            internal string SexOrNone(string s)
             {
                 // Replaces null with the word "none" so a missing value can still be printed. rfr
                 // treats that same word as absent.
                 return s ?? "none";
             }
 
-            internal bool rcr(JObject d)
+            internal bool IsDogBridge(JObject d)
             {
                 return (string)d["name"] == "Bridge";
             }
@@ -120,12 +120,12 @@ namespace Torlavex.Play
             /// Wraps the five-part tuple as a nullable value so it can stand beside null as a
             /// result.
             /// </summary>
-            internal (string, GameObject, float, float, int)? rcs((string, GameObject, float, float, int) d)
+            internal (string, GameObject, float, float, int)? LeavingDogAsNullable((string, GameObject, float, float, int) d)
             {
                 return d;
             }
 
-            internal float rcw(Structure s)
+            internal float StructureHeight(Structure s)
             {
                 return s.heightMeters;
             }
@@ -134,37 +134,37 @@ namespace Torlavex.Play
             /// A null footprint lifts the comparison to null &gt;= 3, which is false. Only
             /// structures with at least three footprint entries pass.
             /// </summary>
-            internal bool rcx(Structure s)
+            internal bool HasThreeFootprintPoints(Structure s)
             {
                 return s.footprint?.Count >= 3;
             }
 
-            internal Vector2 rcy(Point p)
+            internal Vector2 FootprintPointFlat(Point p)
             {
                 // Drops the vertical axis: the point's x and z become the vector's x and y, so a
                 // point with x 2 and z 7 gives (2, 7).
                 return new Vector2(p.x, p.z);
             }
 
-            internal bool rcz()
+            internal bool IsLoading()
             {
                 // True while LoadingStatus.Step holds a value.
                 return LoadingStatus.Step != null;
             }
 
-            internal string rda(Button b)
+            internal string DialogButtonText(Button b)
             {
                 return b.text;
             }
 
-            internal string rdb(Button b)
+            internal string DialogButtonTextAndBounds(Button b)
             {
                 // Describes a button by its text followed by its world-space bounding rectangle in
                 // Rect's own string form.
                 return string.Format("{0} {1}", b.text, b.worldBound);
             }
 
-            internal bool rdc(Button b)
+            internal bool IsBackToGlobeButton(Button b)
             {
                 // Exact text match, so a label with extra spaces or different casing is not found.
                 return b.text == "Back to globe";
@@ -174,24 +174,24 @@ namespace Torlavex.Play
             /// True for cells with at least one canopy, and a null list counts as none. rdz asks
             /// for two or more.
             /// </summary>
-            internal bool rdd(Cell c)
+            internal bool CellHasCanopy(Cell c)
             {
-                var List = c.canopies;
-                return List != null && List.Count > 0;
+                var canopies = c.canopies;
+                return canopies != null && canopies.Count > 0;
             }
 
-            internal bool rde((string kind, JObject entity) e)
+            internal bool IsTreeEntity((string kind, JObject entity) e)
             {
-                // Keeps entities of kind "tree". rdf then keeps only their JSON.
+                // Keeps entities of kind "tree". TreeEntityRecord then keeps only their JSON.
                 return e.kind == "tree";
             }
 
-            internal JObject rdf((string kind, JObject entity) e)
+            internal JObject TreeEntityRecord((string kind, JObject entity) e)
             {
                 return e.entity;
             }
 
-            internal bool rdg(JObject p)
+            internal bool IsMappedTreeThatFalls(JObject p)
             {
                 // A tree qualifies only when "preExisting" is literally true (a missing or null
                 // field casts to null and fails) and "canopyIds" is a JSON array.
@@ -201,70 +201,70 @@ namespace Torlavex.Play
                        && DeadTreeView.Fells((string)p["species"], (int?)p["growth"] ?? 1);
             }
 
-            internal string rdh(JToken c)
+            internal string CanopyIdText(JToken c)
             {
                 // Casts a JSON token to a string; a JSON null gives null.
                 return (string)c;
             }
 
-            internal string rdi(string s)
+            internal string TrimWanted(string s)
             {
-                // Trims surrounding whitespace. Combined with rdj, blank or whitespace-only
+                // Trims surrounding whitespace. Combined with WantedNotEmpty, blank or whitespace-only
                 // strings drop out because their trimmed length is 0.
                 return s.Trim();
             }
 
-            internal bool rdj(string s)
+            internal bool WantedNotEmpty(string s)
             {
                 return s.Length > 0;
             }
 
-            internal string rdk(SpeciesCatalog.Entry e)
+            internal string ShiftSpeciesId(SpeciesCatalog.Entry e)
             {
                 return e.id;
             }
 
-            internal string[] rdl(string p)
+            internal string[] SplitWanted(string p)
             {
-                // Splits an id on ':'. rdm keeps only ids with exactly one colon, so "a:b" passes
+                // Splits an id on ':'. WantedHasCellAndSpecies keeps only ids with exactly one colon, so "a:b" passes
                 // and "a:b:c", which gives three parts, is rejected.
                 return p.Split(':');
             }
 
-            internal bool rdm(string[] p)
+            internal bool WantedHasCellAndSpecies(string[] p)
             {
                 return p.Length == 2;
             }
 
-            internal (string, string) rdn(string id)
+            internal (string, string) WantedSpeciesOnly(string id)
             {
                 // Pairs an id that has no colon with null, giving the same two-string shape that
-                // rdo produces, with null in the slot where rdo puts the first part.
+                // WantedSpeciesAndCell produces, with null in the slot where WantedSpeciesAndCell puts the first part.
                 return (id, null);
             }
-            internal (string, string) rdo(string[] p)
+            internal (string, string) WantedSpeciesAndCell(string[] p)
             {
                 // Returns the second part first, so ["x", "y"] gives ("y", "x"). The array must
-                // have exactly two parts, as rdm checks, because p[1] is out of range for a
+                // have exactly two parts, as WantedHasCellAndSpecies checks, because p[1] is out of range for a
                 // one-part array.
                 return (p[1], p[0]);
             }
 
-            internal string rdp(ShiftCase c)
+            internal string ShiftCaseName(ShiftCase c)
             {
                 return c.name;
             }
 
             /// <summary>
-            /// Projects a (key, cell) pair to its key; rdr projects the same pair to the cell's
+            /// Projects a (key, cell) pair to its key; IndexOfKeyedCell projects the same pair to the cell's
             /// index.
             /// </summary>
-            internal string rdq((string k, Cell c) p)
+            internal string KeyOfKeyedCell((string k, Cell c) p)
             {
                 return p.k;
             }
 
-            internal string rdr((string k, Cell c) p)
+            internal string IndexOfKeyedCell((string k, Cell c) p)
             {
                 return p.c.index;
             }
@@ -285,14 +285,14 @@ namespace Torlavex.Play
 
             internal bool reb(JObject p)
             {
-                // First half of rdg's test: "preExisting" is literally true and "canopyIds" is a
+                // First half of IsMappedTreeThatFalls's test: "preExisting" is literally true and "canopyIds" is a
                 // JSON array.
                 return (bool?)p["preExisting"] == true && p["canopyIds"] is JArray;
             }
 
             internal bool rec(JObject p)
             {
-                // Second half of rdg's test: DeadTreeView.Fells on the species and growth, with
+                // Second half of IsMappedTreeThatFalls's test: DeadTreeView.Fells on the species and growth, with
                 // growth taken as 1 when the field is missing or null.
                 return DeadTreeView.Fells((string)p["species"], (int?)p["growth"] ?? 1);
             }
