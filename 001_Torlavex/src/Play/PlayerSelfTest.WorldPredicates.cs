@@ -171,7 +171,7 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// True for cells with at least one canopy, and a null list counts as none. rdz asks
+            /// True for cells with at least one canopy, and a null list counts as none. CellHasTwoCanopies asks
             /// for two or more.
             /// </summary>
             internal bool CellHasCanopy(Cell c)
@@ -196,7 +196,7 @@ namespace Torlavex.Play
                 // A tree qualifies only when "preExisting" is literally true (a missing or null
                 // field casts to null and fails) and "canopyIds" is a JSON array.
                 // DeadTreeView.Fells must also accept its species at its growth, which defaults to
-                // 1 when absent. reb and rec split this same test into two steps.
+                // 1 when absent. IsMappedPreExistingTree and FellsAtItsGrowth split this same test into two steps.
                 return (bool?)p["preExisting"] == true && p["canopyIds"] is JArray
                        && DeadTreeView.Fells((string)p["species"], (int?)p["growth"] ?? 1);
             }
@@ -272,145 +272,145 @@ namespace Torlavex.Play
             /// <summary>
             /// True for cells holding two or more canopies; a null list counts as none.
             /// </summary>
-            internal bool rdz(Cell c)
+            internal bool CellHasTwoCanopies(Cell c)
             {
-                var List = c.canopies;
-                return List != null && List.Count > 1;
+                var canopies = c.canopies;
+                return canopies != null && canopies.Count > 1;
             }
 
-            internal JObject rea((string kind, JObject entity) e)
+            internal JObject TreeEntityRecord2((string kind, JObject entity) e)
             {
                 return e.entity;
             }
 
-            internal bool reb(JObject p)
+            internal bool IsMappedPreExistingTree(JObject p)
             {
                 // First half of IsMappedTreeThatFalls's test: "preExisting" is literally true and "canopyIds" is a
                 // JSON array.
                 return (bool?)p["preExisting"] == true && p["canopyIds"] is JArray;
             }
 
-            internal bool rec(JObject p)
+            internal bool FellsAtItsGrowth(JObject p)
             {
                 // Second half of IsMappedTreeThatFalls's test: DeadTreeView.Fells on the species and growth, with
                 // growth taken as 1 when the field is missing or null.
                 return DeadTreeView.Fells((string)p["species"], (int?)p["growth"] ?? 1);
             }
 
-            internal string red(JToken c)
+            internal string CanopyIdText2(JToken c)
             {
                 return (string)c;
             }
 
-            internal string ree(string c)
+            internal string SameCanopyId(string c)
             {
                 return c;
             }
 
-            internal string reg(JToken c)
+            internal string CanopyIdText3(JToken c)
             {
                 return (string)c;
             }
 
-            internal bool reh(Torlavex.World.MappedCanopies.Footprint? f)
+            internal bool HasCrownFootprint(Torlavex.World.MappedCanopies.Footprint? f)
             {
                 // True when the nullable footprint holds a value.
                 return f != null;
             }
 
-            internal string rei(JToken c)
+            internal string CanopyIdText4(JToken c)
             {
                 return (string)c;
             }
 
-            internal string rej(string c)
+            internal string SameCanopyId2(string c)
             {
                 return c;
             }
 
-            internal string rek(string c)
+            internal string SameCanopyId3(string c)
             {
                 return c;
             }
 
-            internal bool reu(VisualElement e)
+            internal bool IsGiveFeedbackButton(VisualElement e)
             {
                 // Finds the button whose text is exactly "Give Feedback / Report Bugs". The
-                // pattern match rejects other element types before any text is read, and rfa tests
+                // pattern match rejects other element types before any text is read, and IsGiveFeedbackButtonToReopen tests
                 // the same thing.
                 return e is Button b && b.text == "Give Feedback / Report Bugs";
             }
 
-            internal bool rev(VisualElement e)
+            internal bool IsFeedbackSubmitButtonForEmpty(VisualElement e)
             {
-                // Finds a button carrying the "feedback-submit" class, whatever its text. rfh
+                // Finds a button carrying the "feedback-submit" class, whatever its text. IsFeedbackSubmitButtonToSend
                 // tests the same thing.
                 return e is Button && e.ClassListContains("feedback-submit");
             }
 
-            internal bool rew(VisualElement e)
+            internal bool IsIncludeImagesButton(VisualElement e)
             {
                 // The text ends in the single ellipsis character, so a label written with three
                 // dots does not match.
                 return e is Button b && b.text == "Include images…";
             }
 
-            internal bool rex(VisualElement e)
+            internal bool IsFeedbackAttachmentTile(VisualElement e)
             {
                 return e.name == "feedback-tile";
             }
 
-            internal bool rey(VisualElement e)
+            internal bool IsDialogCloseXToMeasure(VisualElement e)
             {
-                // Finds a button carrying the "dialog-x" class. rez tests the same thing.
+                // Finds a button carrying the "dialog-x" class. IsDialogCloseXToPress tests the same thing.
                 return e is Button b && b.ClassListContains("dialog-x");
             }
 
-            internal bool rez(VisualElement e)
+            internal bool IsDialogCloseXToPress(VisualElement e)
             {
                 return e is Button b && b.ClassListContains("dialog-x");
             }
 
-            internal bool rfa(VisualElement e)
+            internal bool IsGiveFeedbackButtonToReopen(VisualElement e)
             {
                 return e is Button b && b.text == "Give Feedback / Report Bugs";
             }
 
-            internal bool rfb(VisualElement e)
+            internal bool IsShowWhatIsSentButton(VisualElement e)
             {
-                // rfb, rfc and rfe look for the "Show what is sent" text and rfd looks for "Hide
+                // IsShowWhatIsSentButton, IsShowWhatIsSentButtonBeforeHide and IsShowWhatIsSentButtonAfterHide look for the "Show what is sent" text and IsHideWhatIsSentButton looks for "Hide
                 // what is sent", so a test can find the button under either label.
                 return e is Button b && b.text == "Show what is sent";
             }
 
-            internal bool rfc(VisualElement e)
+            internal bool IsShowWhatIsSentButtonBeforeHide(VisualElement e)
             {
                 return e is Button b && b.text == "Show what is sent";
             }
 
-            internal bool rfd(VisualElement e)
+            internal bool IsHideWhatIsSentButton(VisualElement e)
             {
                 return e is Button b && b.text == "Hide what is sent";
             }
 
-            internal bool rfe(VisualElement e)
+            internal bool IsShowWhatIsSentButtonAfterHide(VisualElement e)
             {
                 return e is Button b && b.text == "Show what is sent";
             }
 
-            internal string rff(Label l)
+            internal string FeedbackDetailText(Label l)
             {
                 return l.text;
             }
 
-            internal bool rfg(VisualElement e)
+            internal bool IsFeedbackServerFolderLink(VisualElement e)
             {
                 // Matches any element carrying the "feedback-server-folder" class, whatever its
                 // type.
                 return e.ClassListContains("feedback-server-folder");
             }
 
-            internal bool rfh(VisualElement e)
+            internal bool IsFeedbackSubmitButtonToSend(VisualElement e)
             {
                 return e is Button && e.ClassListContains("feedback-submit");
             }
