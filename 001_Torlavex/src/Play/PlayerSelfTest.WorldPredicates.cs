@@ -4,8 +4,8 @@
  * state and UI Toolkit elements, and two of them are callbacks that log refused intents and
  * skipped walk beats. The helpers keep no fields of their own; the only shared state they read is
  * static: ProgressionState.Current, LoadingStatus.Step and Application.isFocused. Entities arrive
- * as (kind, JObject) tuples, are filtered by kind and are then projected to their JObject. rgi,
- * rkm, rkv and rkw read ProgressionState.Current without a null check, so rfj or rkk must return
+ * as (kind, JObject) tuples, are filtered by kind and are then projected to their JObject. IsGodMode,
+ * rkm, rkv and rkw read ProgressionState.Current without a null check, so HasProgression or rkk must return
  * true first or those calls throw a NullReferenceException.
  */
 using System;
@@ -37,7 +37,7 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// Projects a cell to its x coordinate as a sort key along x. CellXEastFirst, rha, rmi and rpg
+            /// Projects a cell to its x coordinate as a sort key along x. CellXEastFirst, FlowerSupplyCellX, rmi and rpg
             /// compute the same value.
             /// </summary>
             internal float CellXWestFirst(Cell c)
@@ -106,7 +106,7 @@ namespace Torlavex.Play
 
             internal string SexOrNone(string s)
             {
-                // Replaces null with the word "none" so a missing value can still be printed. rfr
+                // Replaces null with the word "none" so a missing value can still be printed. VerbPlaceIsNotNone
                 // treats that same word as absent.
                 return s ?? "none";
             }
@@ -415,38 +415,38 @@ namespace Torlavex.Play
                 return e is Button && e.ClassListContains("feedback-submit");
             }
 
-            internal string rfi(JProperty p)
+            internal string NameOfProperty(JProperty p)
             {
                 return p.Name;
             }
 
-            internal bool rfj()
+            internal bool HasProgression()
             {
-                // Guards the progression state. rgi, rkm, rkv and rkw dereference
+                // Guards the progression state. IsGodMode, rkm, rkv and rkw dereference
                 // ProgressionState.Current and rely on this having returned true.
                 return ProgressionState.Current != null;
             }
 
-            internal bool rfk((string kind, JObject entity) e)
+            internal bool IsNonWildTree((string kind, JObject entity) e)
             {
                 // Keeps tree entities unless "wild" is literally true. A missing "wild" field
                 // casts to null, so those trees are kept.
                 return e.kind == "tree" && (bool?)e.entity["wild"] != true;
             }
 
-            internal bool rfl((Cell c, long seq) t)
+            internal bool HasPositiveSeq((Cell c, long seq) t)
             {
                 // Keeps entries with a positive sequence number; zero and negative ones are
                 // dropped.
                 return t.seq > 0;
             }
 
-            internal string rfm(JToken s)
+            internal string FenceSegmentText(JToken s)
             {
                 return (string)s;
             }
 
-            internal bool rfn(VisualElement e)
+            internal bool IsDrawnEffectPiece(VisualElement e)
             {
                 // Matches leaf elements that are actually laid out: no children, a resolved
                 // display other than None, and a world bound wider than zero. Collapsed or hidden
@@ -454,117 +454,117 @@ namespace Torlavex.Play
                 return e.childCount == 0 && e.resolvedStyle.display != DisplayStyle.None && e.worldBound.width > 0;
             }
 
-            internal string rfo(JToken id)
+            internal string IdTokenText(JToken id)
             {
                 return (string)id;
             }
 
-            internal bool rfr((Verb verb, string loc) p)
+            internal bool VerbPlaceIsNotNone((Verb verb, string loc) p)
             {
                 // Drops pairs whose location is the text "none". A null location still passes and
-                // is printed as "inside" by rfs.
+                // is printed as "inside" by VerbPlaceText.
                 return p.loc != "none";
             }
 
-            internal string rfs((Verb verb, string loc) p)
+            internal string VerbPlaceText((Verb verb, string loc) p)
             {
                 return string.Format("{0}: {1}", p.verb, p.loc ?? "inside");
             }
 
-            internal bool rft((Verb verb, string loc) p)
+            internal bool VerbPlaceIsInside((Verb verb, string loc) p)
             {
-                // Selects pairs with a null location, which rfu prints as the verb followed by ":
+                // Selects pairs with a null location, which InsideVerbPlaceText prints as the verb followed by ":
                 // inside".
                 return p.loc == null;
             }
 
-            internal string rfu((Verb verb, string loc) p)
+            internal string InsideVerbPlaceText((Verb verb, string loc) p)
             {
                 return string.Format("{0}: {1}", p.verb, p.loc ?? "inside");
             }
 
-            internal long rfv((Cell c, long seq) t)
+            internal long SeqOfCellEntry((Cell c, long seq) t)
             {
                 return t.seq;
             }
 
-            internal string rfw((VisualElement land, Label count) pair)
+            internal string LandCountText((VisualElement land, Label count) pair)
             {
                 // Reads the count label's text from a (land, count) pair and ignores the land
                 // element.
                 return pair.count.text;
             }
 
-            internal bool rfx(JObject e)
+            internal bool IsShortOfFertilizer(JObject e)
             {
-                // Matches refusals whose "reason" is exactly "not-enough-fertilizer"; rgd does the
+                // Matches refusals whose "reason" is exactly "not-enough-fertilizer"; IsShortOfWood does the
                 // same for "not-enough-wood".
                 return (string)e["reason"] == "not-enough-fertilizer";
             }
 
-            internal Cell rfy((Cell c, long seq) t)
+            internal Cell CellOfCellEntry((Cell c, long seq) t)
             {
                 return t.c;
             }
 
-            internal long rfz((Cell c, long seq) t)
+            internal long SeqOfCellEntry2((Cell c, long seq) t)
             {
                 return t.seq;
             }
 
-            internal bool rga(JobHandle j)
+            internal bool IsFertilizeVerbJob(JobHandle j)
             {
                 // Keeps only jobs whose verb is Fertilize.
                 return j.Verb == JobVerb.Fertilize;
             }
 
-            internal string rgc((string, string) l)
+            internal string SegmentKeyOfLine((string, string) l)
             {
                 // Turns a pair of ids into the key SiteRules.SegmentKey builds from them, passing
-                // them in the order given. rge does the same.
+                // them in the order given. SegmentKeyOfLine2 does the same.
                 return SiteRules.SegmentKey(l.Item1, l.Item2);
             }
 
-            internal bool rgd(JObject s)
+            internal bool IsShortOfWood(JObject s)
             {
                 return (string)s["reason"] == "not-enough-wood";
             }
 
-            internal string rge((string, string) l)
+            internal string SegmentKeyOfLine2((string, string) l)
             {
                 return SiteRules.SegmentKey(l.Item1, l.Item2);
             }
 
-            internal int rgf(JobHandle j)
+            internal int JobTotal(JobHandle j)
             {
-                // Projects a job to its Total; rgg is the same.
+                // Projects a job to its Total; JobTotal2 is the same.
                 return j.Total;
             }
 
-            internal int rgg(JobHandle j)
+            internal int JobTotal2(JobHandle j)
             {
                 return j.Total;
             }
 
-            internal bool rgh(JToken t)
+            internal bool IsNotDeadTree(JToken t)
             {
                 // Keeps tokens that FallenTrees.IsDead does not report as dead.
                 return !FallenTrees.IsDead(t);
             }
 
-            internal bool rgi()
+            internal bool IsGodMode()
             {
                 // Reads the God flag and throws if ProgressionState.Current is null, so callers
-                // check rfj or rkk first.
+                // check HasProgression or rkk first.
                 return ProgressionState.Current.God;
             }
 
-            internal string rgj(string id)
+            internal string SameId(string id)
             {
                 return id;
             }
 
-            internal float rgk(Cell c)
+            internal float FenceCellDistanceSquared(Cell c)
             {
                 // Squared distance of the cell from the origin in the x–z plane, used as a sort
                 // key without a square root. A cell at x 3, z 4 gives 25. Ordering matches true
@@ -573,18 +573,18 @@ namespace Torlavex.Play
                 return c.x * c.x + c.z * c.z;
             }
 
-            internal (string, string) rgl(string a, string b)
+            internal (string, string) FenceLinePair(string a, string b)
             {
-                // Packs two strings into a tuple in the given order; rgm is the same.
+                // Packs two strings into a tuple in the given order; FenceLinePair2 is the same.
                 return (a, b);
             }
 
-            internal (string, string) rgm(string a, string b)
+            internal (string, string) FenceLinePair2(string a, string b)
             {
                 return (a, b);
             }
 
-            internal JObject rgn((string, string) pair)
+            internal JObject FenceConnectIntent((string, string) pair)
             {
                 // Builds a "fence.connect" intent from the first id to the second, with "long" set
                 // to false. Swapping the pair swaps from and to.
@@ -594,41 +594,41 @@ namespace Torlavex.Play
                 };
             }
 
-            internal int rgo(int n)
+            internal int SameCount(int n)
             {
                 return n;
             }
 
-            internal IEnumerable<string> rgp(string line)
+            internal IEnumerable<string> PostsOfFenceLine(string line)
             {
                 // Splits a line on '|' into its items, keeping empty items between adjacent
                 // separators.
                 return line.Split('|');
             }
 
-            internal bool rgq(string item)
+            internal bool IsFencePairItem(string item)
             {
                 // Detects strings that contain a '|' character.
                 return item.Contains('|');
             }
 
-            internal string rgr(JToken p)
+            internal string FencePostIdText(JToken p)
             {
                 return (string)p;
             }
 
-            internal string rgs(string k)
+            internal string SameFenceKey(string k)
             {
                 return k;
             }
 
-            internal bool rgv(SiteProp prop)
+            internal bool IsWoodenGate(SiteProp prop)
             {
                 // Matches props whose type is exactly "wooden-gate".
                 return prop.Type == "wooden-gate";
             }
 
-            internal float rgw(SiteProp prop)
+            internal float PropPositionX(SiteProp prop)
             {
                 return prop.Position.x;
             }
@@ -636,59 +636,59 @@ namespace Torlavex.Play
             /// <summary>
             /// Takes a point's x and z into a vector's x and y for flat distance checks.
             /// </summary>
-            internal Vector2 rgx(Point point)
+            internal Vector2 BoundaryPointFlat(Point point)
             {
                 return new Vector2(point.x, point.z);
             }
 
-            internal float rgy(Vector2 point)
+            internal float FlatSquaredLength(Vector2 point)
             {
                 // Squared length of the vector, so (3, 4) gives 25. It orders points by distance
                 // from the origin without a square root.
                 return point.sqrMagnitude;
             }
 
-            internal bool rgz(VisualElement e)
+            internal bool IsShownDecorItemCount(VisualElement e)
             {
                 // Matches either count element name, but only while it is displayed. A count
                 // hidden with display None is ignored.
                 return (e.name == "decor-item-count" || e.name == "frame-decor-item-count") && e.resolvedStyle.display != DisplayStyle.None;
             }
 
-            internal float rha(Cell c)
+            internal float FlowerSupplyCellX(Cell c)
             {
                 return c.x;
             }
 
-            internal float rhb(Cell c)
+            internal float FlowerSupplyCellZ(Cell c)
             {
                 return c.z;
             }
 
-            internal bool rhc(JObject item)
+            internal bool IsFlowerSupplyPot(JObject item)
             {
-                // Matches inventory items by exact "item" id; rhd does the same for "pua-kala".
+                // Matches inventory items by exact "item" id; IsFlowerSupplyPuaKala does the same for "pua-kala".
                 return (string)item["item"] == "terracotta-pot";
             }
 
-            internal bool rhd(JObject item)
+            internal bool IsFlowerSupplyPuaKala(JObject item)
             {
                 return (string)item["item"] == "pua-kala";
             }
 
-            internal bool rhe(VisualElement e)
+            internal bool IsPuaKalaTileCount(VisualElement e)
             {
-                // Finds the count element of the pua-kala decor tile by its exact name; rhf does
+                // Finds the count element of the pua-kala decor tile by its exact name; IsOhaiTileCount does
                 // the same for ohai.
                 return e.name == "decor-tile-count-pua-kala";
             }
 
-            internal bool rhf(VisualElement e)
+            internal bool IsOhaiTileCount(VisualElement e)
             {
                 return e.name == "decor-tile-count-ohai";
             }
 
-            internal (string, long) rhg((Cell c, long n) p)
+            internal (string, long) ChosenDecorKey((Cell c, long n) p)
             {
                 // Flattens a (cell, count) pair to (cell index, count). The result compares by
                 // value, not by cell reference.
