@@ -5,7 +5,7 @@
  * skipped walk beats. The helpers keep no fields of their own; the only shared state they read is
  * static: ProgressionState.Current, LoadingStatus.Step and Application.isFocused. Entities arrive
  * as (kind, JObject) tuples, are filtered by kind and are then projected to their JObject. IsGodMode,
- * rkm, rkv and rkw read ProgressionState.Current without a null check, so HasProgression or rkk must return
+ * RunsGoodConfigWithoutGod, RunsGoodConfig and HasNoXp read ProgressionState.Current without a null check, so HasProgression or HasProgressionForGameplayPanel must return
  * true first or those calls throw a NullReferenceException.
  */
 using System;
@@ -422,7 +422,7 @@ namespace Torlavex.Play
 
             internal bool HasProgression()
             {
-                // Guards the progression state. IsGodMode, rkm, rkv and rkw dereference
+                // Guards the progression state. IsGodMode, RunsGoodConfigWithoutGod, RunsGoodConfig and HasNoXp dereference
                 // ProgressionState.Current and rely on this having returned true.
                 return ProgressionState.Current != null;
             }
@@ -555,7 +555,7 @@ namespace Torlavex.Play
             internal bool IsGodMode()
             {
                 // Reads the God flag and throws if ProgressionState.Current is null, so callers
-                // check HasProgression or rkk first.
+                // check HasProgression or HasProgressionForGameplayPanel first.
                 return ProgressionState.Current.God;
             }
 
@@ -568,7 +568,7 @@ namespace Torlavex.Play
             {
                 // Squared distance of the cell from the origin in the x–z plane, used as a sort
                 // key without a square root. A cell at x 3, z 4 gives 25. Ordering matches true
-                // distance because squaring keeps the order of non-negative values. rin, rou and
+                // distance because squaring keeps the order of non-negative values. Frame5CellDistanceSquared, rou and
                 // rpf compute the same.
                 return c.x * c.x + c.z * c.z;
             }
@@ -695,108 +695,108 @@ namespace Torlavex.Play
                 return (p.c.index, p.n);
             }
 
-            internal bool rhj()
+            internal bool IsWindowFocused()
             {
                 return Application.isFocused;
             }
 
-            internal bool rhk(PouchSlotView p)
+            internal bool PouchSlotHasSeeds(PouchSlotView p)
             {
-                // A pouch slot counts only if it holds a species and at least one seed. rip
+                // A pouch slot counts only if it holds a species and at least one seed. PouchSlotHasSeedsForFrame5Menu
                 // applies the same rule, and rqi drops the seed condition.
                 return p.Species != null && p.Seeds > 0;
             }
 
-            internal bool rhl()
+            internal bool AlwaysTrue()
             {
                 return true;
             }
 
-            internal string rht((string stage, Rect bound) b)
+            internal string MovedTitleItemName((string stage, Rect bound) b)
             {
                 return b.stage;
             }
 
-            internal bool rhu((string stage, Rect bound) b)
+            internal bool IsInfoTitleItem((string stage, Rect bound) b)
             {
-                // Marks the entry whose stage text is exactly "the (i)"; rhv marks the one whose
+                // Marks the entry whose stage text is exactly "the (i)"; IsPlayArrowTitleItem marks the one whose
                 // stage is "▶".
                 return b.stage == "the (i)";
             }
 
-            internal bool rhv((string stage, Rect bound) b)
+            internal bool IsPlayArrowTitleItem((string stage, Rect bound) b)
             {
                 return b.stage == "▶";
             }
 
-            internal string rhw((string stage, Rect bound) b)
+            internal string TitleItemName((string stage, Rect bound) b)
             {
                 return b.stage;
             }
 
-            internal string rhx(float d)
+            internal string WholeNumberText(float d)
             {
                 // Rounds to a whole number for display in the current culture, so 2.6 becomes "3".
                 return d.ToString("0");
             }
-            internal bool rhz(VisualElement e)
+            internal bool IsBrushSevenButton(VisualElement e)
 
             {
                 // Matches only a button whose element name is "brush-7", not its text.
                 return e is Button b && b.name == "brush-7";
             }
 
-            internal (string, Rect) rik(KeyValuePair<string, Rect> pair)
+            internal (string, Rect) DiscPlanTuple(KeyValuePair<string, Rect> pair)
             {
                 // Converts a dictionary entry to a (key, rect) tuple.
                 return (pair.Key, pair.Value);
             }
 
-            internal float rin(Cell c)
+            internal float Frame5CellDistanceSquared(Cell c)
             {
                 return c.x * c.x + c.z * c.z;
             }
 
-            internal string rio(Button b)
+            internal string FaintButtonName(Button b)
             {
                 return b.name;
             }
 
-            internal bool rip(PouchSlotView p)
+            internal bool PouchSlotHasSeedsForFrame5Menu(PouchSlotView p)
             {
                 return p.Species != null && p.Seeds > 0;
             }
 
-            internal bool riq(VisualElement d)
+            internal bool IsShownVerbDisc(VisualElement d)
             {
                 // Checks d for null before calling Frame5Shows, so a missing element counts as not
                 // shown.
                 return d != null && PlayerSelfTest.Frame5Shows(d);
             }
 
-            internal float rir(VisualElement d)
+            internal float VerbDiscFoot(VisualElement d)
             {
                 // yMax is the element's bottom edge in panel space, where y grows downwards.
                 return d.worldBound.yMax;
             }
 
-            internal Rect ris(VisualElement d)
+            internal Rect TopDiscBounds(VisualElement d)
             {
                 return d.worldBound;
             }
 
-            internal string rjk(VisualElement p)
+            internal string AccordionPartName(VisualElement p)
             {
                 return p.name;
             }
 
-            internal VisualElement rjl((VisualElement back, Label the) i)
+            internal VisualElement StockItemElement((VisualElement back, Label the) i)
             {
                 // Keeps the back element of a (back, label) pair.
                 return i.back;
             }
 
-            internal bool rjm(VisualElement e)
+            internal bool StockItemStillShows(VisualElement e)
             {
                 // True while the element still shows any sign of being visible or usable:
                 // Frame5Shows reports it, its resolved opacity is above 0.01, or it is a button
@@ -804,79 +804,79 @@ namespace Torlavex.Play
                 return PlayerSelfTest.Frame5Shows(e) || e.resolvedStyle.opacity > 0.01f || (e is Button && e.pickingMode == PickingMode.Position);
             }
 
-            internal string rjn(VisualElement e)
+            internal string FoldedStockItemName(VisualElement e)
             {
                 return e.name;
             }
 
-            internal bool rjo(VisualElement e)
+            internal bool StockItemNotFullyShown(VisualElement e)
             {
-                // The mirror of rjm: true while any sign of being fully shown is missing, meaning
+                // The mirror of StockItemStillShows: true while any sign of being fully shown is missing, meaning
                 // Frame5Shows is false, opacity is below 0.99, or it is a button that ignores
                 // picks.
                 return !PlayerSelfTest.Frame5Shows(e) || e.resolvedStyle.opacity < 0.99f || (e is Button && e.pickingMode == PickingMode.Ignore);
             }
 
-            internal string rjp(VisualElement e)
+            internal string NotReturnedStockItemName(VisualElement e)
             {
                 return e.name;
             }
 
-            internal string rjq((string id, string item) p)
+            internal string IdOfItemPair((string id, string item) p)
             {
                 return p.id;
             }
 
-            internal bool rkk()
+            internal bool HasProgressionForGameplayPanel()
             {
                 return ProgressionState.Current != null;
             }
 
-            internal string rkl(byte b)
+            internal string HexByte(byte b)
             {
                 // Formats a byte as two lowercase hex digits, so 10 gives "0a" and 255 gives "ff".
                 // Joining these over a byte array gives a lowercase hex string.
                 return b.ToString("x2");
             }
 
-            internal bool rkm()
+            internal bool RunsGoodConfigWithoutGod()
             {
                 // True only when the config digest equals this fixed lowercase hex string and God
-                // mode is off. rkv checks the same string without the God condition.
+                // mode is off. RunsGoodConfig checks the same string without the God condition.
                 return ProgressionState.Current.ConfigSha256 == "dde55bbacc6c24cb43df40e2d97ff5cfc3ecc99420ea0a181cb4e7a43e4c639d" && !ProgressionState.Current.God;
             }
 
-            internal bool rkn(Button b)
+            internal bool IsDevGroupButton(Button b)
             {
-                // Section buttons are recognised by a leading "▶ " or "▼ " marker. rko then strips
+                // Section buttons are recognised by a leading "▶ " or "▼ " marker. DevGroupName then strips
                 // those two characters, so "▶ Trees" gives "Trees".
                 return b.text.StartsWith("▶ ") || b.text.StartsWith("▼ ");
             }
 
-            internal string rko(Button b)
+            internal string DevGroupName(Button b)
             {
-                // Assumes the text is at least two characters long, which rkn guarantees.
+                // Assumes the text is at least two characters long, which IsDevGroupButton guarantees.
                 return b.text.Substring(2);
             }
 
-            internal string rkp(Label l)
+            internal string GameplayHeadingText(Label l)
             {
                 return l.text;
             }
 
-            internal bool rkq(Button b)
+            internal bool IsDefaultConfigInForce(Button b)
             {
-                // Needs the text to begin with "✓ Default", while rku accepts "Default" anywhere
+                // Needs the text to begin with "✓ Default", while IsDefaultConfigButton accepts "Default" anywhere
                 // in the text.
                 return b.text.StartsWith("✓ Default");
             }
 
-            internal string rkr(Button b)
+            internal string GameplayConfigText(Button b)
             {
                 return b.text;
             }
 
-            internal bool rks(Button c)
+            internal bool IsBrokenTreeCard(Button c)
             {
                 // Looks inside the button for the first Label with the "datafile-name" class. When
                 // there is none, the null-conditional yields null and the match fails instead of
@@ -884,22 +884,22 @@ namespace Torlavex.Play
                 return c.Q<Label>(null, "datafile-name")?.text == "broken-tree.json";
             }
 
-            internal string rkt(Button b)
+            internal string GameplayConfigTextAfterUpload(Button b)
             {
                 return b.text;
             }
 
-            internal bool rku(Button b)
+            internal bool IsDefaultConfigButton(Button b)
             {
                 return b.text.Contains("Default");
             }
 
-            internal bool rkv()
+            internal bool RunsGoodConfig()
             {
                 return ProgressionState.Current.ConfigSha256 == "dde55bbacc6c24cb43df40e2d97ff5cfc3ecc99420ea0a181cb4e7a43e4c639d";
             }
 
-            internal bool rkw()
+            internal bool HasNoXp()
             {
                 // Passes only while the progression shows no experience at all.
                 return ProgressionState.Current.Xp == 0;
