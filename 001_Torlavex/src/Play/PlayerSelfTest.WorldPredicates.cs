@@ -32,12 +32,12 @@ namespace Torlavex.Play
             internal string SliderValueText(Slider s)
             {
                 // Formats the slider value with two decimals in the current culture, so 0.5
-                // becomes "0.50". rpi, by contrast, parses with the invariant culture.
+                // becomes "0.50". InvariantFloatOrNaN, by contrast, parses with the invariant culture.
                 return s.value.ToString("0.00");
             }
 
             /// <summary>
-            /// Projects a cell to its x coordinate as a sort key along x. CellXEastFirst, FlowerSupplyCellX, rmi and rpg
+            /// Projects a cell to its x coordinate as a sort key along x. CellXEastFirst, FlowerSupplyCellX, GroundFlowerCellX and CellXCoordinate
             /// compute the same value.
             /// </summary>
             internal float CellXWestFirst(Cell c)
@@ -568,8 +568,8 @@ namespace Torlavex.Play
             {
                 // Squared distance of the cell from the origin in the x–z plane, used as a sort
                 // key without a square root. A cell at x 3, z 4 gives 25. Ordering matches true
-                // distance because squaring keeps the order of non-negative values. Frame5CellDistanceSquared, rou and
-                // rpf compute the same.
+                // distance because squaring keeps the order of non-negative values. Frame5CellDistanceSquared, RazeCellDistanceSquared and
+                // CellSquaredDistance compute the same.
                 return c.x * c.x + c.z * c.z;
             }
 
@@ -703,7 +703,7 @@ namespace Torlavex.Play
             internal bool PouchSlotHasSeeds(PouchSlotView p)
             {
                 // A pouch slot counts only if it holds a species and at least one seed. PouchSlotHasSeedsForFrame5Menu
-                // applies the same rule, and rqi drops the seed condition.
+                // applies the same rule, and PouchSlotHasSpecies drops the seed condition.
                 return p.Species != null && p.Seeds > 0;
             }
 
@@ -790,10 +790,10 @@ namespace Torlavex.Play
                 return p.name;
             }
 
-            internal VisualElement StockItemElement((VisualElement back, Label the) i)
+            internal VisualElement StockItemElement((VisualElement box, Label count) i)
             {
-                // Keeps the back element of a (back, label) pair.
-                return i.back;
+                // Keeps the box element of a (box, count) pair.
+                return i.box;
             }
 
             internal bool StockItemStillShows(VisualElement e)
@@ -905,87 +905,87 @@ namespace Torlavex.Play
                 return ProgressionState.Current.Xp == 0;
             }
 
-            internal bool rkx((Footsteps.Surface surface, bool indoors) s)
+            internal bool IsFloorFootstep((Footsteps.Surface surface, bool indoors) s)
             {
-                // Keeps indoor footstep samples. rky projects their surface and rla tests it for
+                // Keeps indoor footstep samples. FootstepSurface projects their surface and IsWoodFootstep tests it for
                 // Wood.
                 return s.indoors;
             }
 
-            internal Footsteps.Surface rky((Footsteps.Surface surface, bool indoors) s)
+            internal Footsteps.Surface FootstepSurface((Footsteps.Surface surface, bool indoors) s)
             {
                 return s.surface;
             }
 
-            internal string rkz((Footsteps.Surface surface, bool indoors) s)
+            internal string FootstepText((Footsteps.Surface surface, bool indoors) s)
             {
                 // Labels a sample "floor" when indoors and "lawn" otherwise, followed by the
                 // surface's enum name, so (Wood, true) gives "floor Wood".
                 return (s.indoors ? "floor " : "lawn ") + s.surface;
             }
 
-            internal bool rla(Footsteps.Surface s)
+            internal bool IsWoodFootstep(Footsteps.Surface s)
             {
                 return s == Footsteps.Surface.Wood;
             }
 
-            internal long rlb(long t)
+            internal long SameLongValue(long t)
             {
                 return t;
             }
 
-            internal bool rld(Cell c)
+            internal bool CellIsPresent(Cell c)
             {
                 return c != null;
             }
 
-            internal float rle(Vector2 p)
+            internal float FlatPointX(Vector2 p)
             {
                 return p.x;
             }
 
-            internal float rlf(Vector2 p)
+            internal float FlatPointX2(Vector2 p)
             {
                 return p.x;
             }
 
-            internal float rlg(Vector2 p)
+            internal float FlatPointY(Vector2 p)
             {
                 return p.y;
             }
 
-            internal float rlh(Vector2 p)
+            internal float FlatPointY2(Vector2 p)
             {
                 return p.y;
             }
 
-            internal Vector2 rlm(Vector2 a, Vector2 b)
+            internal Vector2 FlatSum(Vector2 a, Vector2 b)
             {
-                // Sums two vectors component-wise; rln is the same.
+                // Sums two vectors component-wise; FlatSum2 is the same.
                 return a + b;
             }
 
-            internal Vector2 rln(Vector2 a, Vector2 b)
+            internal Vector2 FlatSum2(Vector2 a, Vector2 b)
             {
                 return a + b;
             }
 
-            internal string rlo(GraphicsOption option)
+            internal string GraphicsOptionId(GraphicsOption option)
             {
                 return option.Id;
             }
 
-            internal string rlp(Label l)
+            internal string GraphicsHeadingText(Label l)
             {
                 return l.text;
             }
 
-            internal string rlq(VisualElement e)
+            internal string GraphicsElementName(VisualElement e)
             {
                 return e.name;
             }
 
-            internal bool rlr(GraphicsOption option)
+            internal bool IsOptionOffDefault(GraphicsOption option)
             {
                 // True when a changeable option sits away from its default by more than half a
                 // step, with 0.01 as the floor. With Step 0.1 the threshold is 0.05, so Get 0.8
@@ -994,23 +994,23 @@ namespace Torlavex.Play
                 return option.Changeable && Mathf.Abs(option.Get() - option.Default()) > Mathf.Max(0.01f, option.Step / 2f);
             }
 
-            internal string rls(GraphicsOption option)
+            internal string OptionWithDefaultText(GraphicsOption option)
             {
                 // Prints the option id, its current value and its default for the log.
                 return string.Format("{0} {1} (default {2})", option.Id, option.Get(), option.Default());
             }
 
-            internal bool rlt(GraphicsOption o)
+            internal bool IsOptionChangeable(GraphicsOption o)
             {
                 return o.Changeable;
             }
 
-            internal bool rlu(GraphicsOption option)
+            internal bool IsToggleOption(GraphicsOption option)
             {
                 return option.Type == GraphicsOption.Kind.Toggle;
             }
 
-            internal bool rlv((GraphicsOption option, Toggle toggle) pair)
+            internal bool ToggleDisagreesWithOption((GraphicsOption option, Toggle toggle) pair)
             {
                 // Relational operators bind tighter than !=, so this compares the toggle's value
                 // with Get() > 0.5f. A toggle that is on while Get returns 0.3 is reported, and a
@@ -1018,263 +1018,263 @@ namespace Torlavex.Play
                 return pair.toggle != null && pair.toggle.value != pair.option.Get() > 0.5f;
             }
 
-            internal string rlw((GraphicsOption option, Toggle toggle) pair)
+            internal string OptionIdOfToggleRow((GraphicsOption option, Toggle toggle) pair)
             {
                 return pair.option.Id;
             }
 
-            internal bool rlx(GraphicsTest t)
+            internal bool IsKiaweCrownTest(GraphicsTest t)
             {
-                // Selects the graphics test by exact id; rnz and roa do the same for the hex-fit
+                // Selects the graphics test by exact id; IsHexFitClosePairTest and IsHexFitCrowdedHexTest do the same for the hex-fit
                 // cases.
                 return t.id == "kiawe-crown-1600";
             }
 
-            internal void rmh(JObject intent, bool accepted, string reason)
+            internal void LogRefusedIntent(JObject intent, bool accepted, string reason)
             {
                 // Intent callback: accepted intents are ignored. A refused one is logged with its
                 // type, item, cell and the reason, and missing fields print as empty text.
                 if (!accepted) Debug.Log(string.Format("SelfTest: the authority refused {0} {1} in {2}: {3}", intent["type"], intent["item"], intent["cell"], reason));
             }
 
-            internal float rmi(Cell c)
+            internal float GroundFlowerCellX(Cell c)
             {
                 return c.x;
             }
 
-            internal long rmj(JObject item)
+            internal long GroundFlowerItemNumber(JObject item)
             {
-                // Reads the "n" count as a long; rmk, rml, rmm and rmo read it the same way.
+                // Reads the "n" count as a long; GroundFlowerItemNumber2, GroundFlowerItemNumber3, GroundFlowerItemNumber4 and GroundFlowerItemNumber5 read it the same way.
                 return (long)item["n"];
             }
 
-            internal long rmk(JObject item)
-            {
-                return (long)item["n"];
-            }
-
-            internal long rml(JObject item)
+            internal long GroundFlowerItemNumber2(JObject item)
             {
                 return (long)item["n"];
             }
 
-            internal long rmm(JObject item)
+            internal long GroundFlowerItemNumber3(JObject item)
             {
                 return (long)item["n"];
             }
 
-            internal long rmo(JObject item)
+            internal long GroundFlowerItemNumber4(JObject item)
             {
                 return (long)item["n"];
             }
 
-            internal bool rmp((string, JObject) e)
+            internal long GroundFlowerItemNumber5(JObject item)
+            {
+                return (long)item["n"];
+            }
+
+            internal bool IsKoaTreeEntity((string, JObject) e)
             {
                 // Keeps tree entities whose species is exactly "acacia-koa".
                 return e.Item1 == "tree" && (string)e.Item2["species"] == "acacia-koa";
             }
 
-            internal JObject rmq((string, JObject) e)
+            internal JObject KoaTreeRecord((string, JObject) e)
             {
                 return e.Item2;
             }
 
-            internal int rmr((Cell, long, int) p)
+            internal int ThirdOfCellTriple((Cell, long, int) p)
             {
                 // Projects a triple to its third element, the int.
                 return p.Item3;
             }
 
-            internal bool rmt(float s)
+            internal bool IsPastStartSpeed(float s)
             {
-                // Threshold checks on a float: rmt passes above 0.05, rmu above 3.8 and rmw below
+                // Threshold checks on a float: IsPastStartSpeed passes above 0.05, IsPastFullSpeed above 3.8 and IsStoppedSpeed below
                 // 0.01, all with exclusive bounds.
                 return s > 0.05f;
             }
 
-            internal bool rmu(float s)
+            internal bool IsPastFullSpeed(float s)
             {
                 return s > 3.8f;
             }
 
-            internal float rmv((float, Vector2, Vector3, float) s)
+            internal float TrackSampleFrameTime((float, Vector2, Vector3, float) s)
             {
                 return s.Item1;
             }
 
-            internal bool rmw(float s)
+            internal bool IsStoppedSpeed(float s)
             {
                 return s < 0.01f;
             }
 
-            internal string rmx(int c, int i)
+            internal string FootstepSurfaceCountText(int c, int i)
             {
                 // Formats one slot of a per-surface count array. Counts of zero or less give null,
-                // which rmy filters out.
+                // which HasSurfaceCountText filters out.
                 if (c <= 0) return null;
                 // Index i is cast to the Footsteps.Surface member with that numeric value and
                 // printed by name with its count.
                 return string.Format("{0} {1}", (Footsteps.Surface)i, c);
             }
 
-            internal bool rmy(string s)
+            internal bool HasSurfaceCountText(string s)
             {
                 return s != null;
             }
 
-            internal bool rmz((float, Vector2) h)
+            internal bool IsSteadyFootfall((float, Vector2) h)
             {
-                // Keeps entries whose first value is at least 0.5, inclusive. rna passes that
+                // Keeps entries whose first value is at least 0.5, inclusive. FootfallSecondsText passes that
                 // value to Num with the "0.000" format.
                 return h.Item1 >= 0.5f;
             }
 
-            internal string rna((float, Vector2) h)
+            internal string FootfallSecondsText((float, Vector2) h)
             {
                 return PlayerSelfTest.Num(h.Item1, "0.000");
             }
 
-            internal bool rnb(Cell c)
+            internal bool IsPastureFreeCell(Cell c)
             {
                 // Keeps cells that have no pasture.
                 return c.pasture == null;
             }
-            internal bool rnz(GraphicsTest t)
+            internal bool IsHexFitClosePairTest(GraphicsTest t)
             {
                 return t.id == "hex-fit-close-pair";
             }
 
-            internal bool roa(GraphicsTest t)
+            internal bool IsHexFitCrowdedHexTest(GraphicsTest t)
             {
                 return t.id == "hex-fit-crowded-hex";
             }
 
-            internal string roe(JObject s)
+            internal string SpeciesOfHexFitPlant(JObject s)
             {
                 return (string)s["species"];
             }
 
-            internal void rog(JobHandle handle, string hex)
+            internal void LogSkippedWalkBeat(JobHandle handle, string hex)
             {
                 // Math.Min keeps Substring in range, so the job id is cut to six characters and
                 // shorter ids print whole.
                 Debug.Log("SelfTest: hex-fit: a walk beat skipped hex " + hex + " (job " + handle.Id.Substring(0, Math.Min(6, handle.Id.Length)) + ").");
             }
 
-            internal string roh((string, JObject) e)
+            internal string GardenPlantId((string, JObject) e)
             {
                 return (string)e.Item2["id"];
             }
 
-            internal WalkState roi(JobHandle h)
+            internal WalkState WalkOfJob(JobHandle h)
             {
                 return h.WalkNow;
             }
 
-            internal bool roj(WalkState w)
+            internal bool IsWalkUnderway(WalkState w)
             {
                 // A walk counts as active only when it exists and has at least one entry.
                 return w != null && w.Entries.Count > 0;
             }
 
-            internal bool rok(VisualElement e)
+            internal bool IsGrowSelectedButton(VisualElement e)
             {
                 return e is Button b && b.text == "Grow selected · next stage";
             }
 
-            internal bool rol(UIDocument d)
+            internal bool IsDocumentRootShown(UIDocument d)
             {
                 // Reads the inline style display, not the resolved style, so a root hidden only
                 // through a stylesheet still passes.
                 return d.rootVisualElement != null && d.rootVisualElement.style.display.value != DisplayStyle.None;
             }
 
-            internal IEnumerable<ResidentView> rom(ResidentGroupView g)
+            internal IEnumerable<ResidentView> ResidentsOfGroup(ResidentGroupView g)
             {
                 return g.Residents;
             }
 
-            internal (int, int) ron(int a, int b)
+            internal (int, int) IntPair(int a, int b)
             {
                 return (a, b);
             }
 
-            internal (int a, int b) roo((int, int) a)
+            internal (int a, int b) NamedIntPair((int, int) a)
             {
                 // Gives an unnamed int pair the field names a and b.
                 return (a.Item1, a.Item2);
             }
 
-            internal string rop(JObject d)
+            internal string HexFitPlantId(JObject d)
             {
                 return (string)d["id"];
             }
 
-            internal bool roq(Torlavex.World.MappedCanopies.Footprint f)
+            internal bool IsMidHeightCrown(Torlavex.World.MappedCanopies.Footprint f)
             {
-                // Keeps canopy footprints whose height is from 4 to 14 inclusive. ror supplies
+                // Keeps canopy footprints whose height is from 4 to 14 inclusive. CrownDistanceSquared supplies
                 // their squared x–z distance for ordering by nearness to the origin.
                 return f.Height >= 4 && f.Height <= 14;
             }
 
-            internal float ror(Torlavex.World.MappedCanopies.Footprint f)
+            internal float CrownDistanceSquared(Torlavex.World.MappedCanopies.Footprint f)
             {
                 return f.X * f.X + f.Z * f.Z;
             }
 
-            internal bool ros(Cell c)
+            internal bool IsFreeBareCellForRaze(Cell c)
             {
-                // A cell must pass gfq and also SoilValue.BarePlantable. rox applies gfq alone.
+                // A cell must pass gfq and also SoilValue.BarePlantable. IsFreeCellForRaze applies gfq alone.
                 return PlayerSelfTest.gfq(c) && SoilValue.BarePlantable(c);
             }
 
-            internal float rou(Cell c)
+            internal float RazeCellDistanceSquared(Cell c)
             {
                 return c.x * c.x + c.z * c.z;
             }
 
-            internal string rov(Cell c)
+            internal string RazeCellIndex(Cell c)
             {
                 return c.index;
             }
 
-            internal bool rox(Cell c)
+            internal bool IsFreeCellForRaze(Cell c)
             {
                 return PlayerSelfTest.gfq(c);
             }
 
-            internal bool roy(SpeciesCatalog.Entry e)
+            internal bool IsKnownSpeciesEntry(SpeciesCatalog.Entry e)
             {
                 return e != null;
             }
 
-            internal string roz((Cell cell, SpeciesCatalog.Entry plantable) h)
+            internal string IndexOfPlantablePair((Cell cell, SpeciesCatalog.Entry plantable) h)
             {
                 // Keys a (cell, plantable) pair by the cell's index.
                 return h.cell.index;
             }
 
-            internal string rpa(Cell c)
+            internal string PlantableCellIndex(Cell c)
             {
                 return c.index;
             }
 
-            internal float rpf(Cell c)
+            internal float CellSquaredDistance(Cell c)
             {
                 return c.x * c.x + c.z * c.z;
             }
 
-            internal float rpg(Cell c)
+            internal float CellXCoordinate(Cell c)
             {
                 return c.x;
             }
 
-            internal string rph(Cell c)
+            internal string CellIndexText(Cell c)
             {
                 return c.index;
             }
 
-            internal float rpi(string v)
+            internal float InvariantFloatOrNaN(string v)
             {
                 // Parses with the invariant culture, so "1.5" gives 1.5 whatever the machine
                 // locale. Text that does not parse, such as "abc", gives NaN instead of throwing,
@@ -1282,75 +1282,75 @@ namespace Torlavex.Play
                 return float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var f) ? f : float.NaN;
             }
 
-            internal string rpj(Cell c)
+            internal string CellIndexText2(Cell c)
             {
                 return c.index;
             }
 
-            internal float rpk(Vector3 p)
+            internal float WorldPointX(Vector3 p)
             {
                 return p.x;
             }
 
-            internal float rpl(Vector3 p)
+            internal float WorldPointX2(Vector3 p)
             {
                 return p.x;
             }
 
-            internal float rpm(Vector3 p)
+            internal float WorldPointY(Vector3 p)
             {
                 return p.y;
             }
 
-            internal float rpn(Vector3 p)
+            internal float WorldPointY2(Vector3 p)
             {
                 return p.y;
             }
 
-            internal bool rpo()
+            internal bool IsWindowFocusedOnReturn()
             {
                 return Application.isFocused;
             }
 
-            internal bool rpp()
+            internal bool IsWindowUnfocused()
             {
-                // The negation of rpo and rpq, true while the application window lacks focus.
+                // The negation of IsWindowFocusedOnReturn and IsWindowFocusedAfterLoad, true while the application window lacks focus.
                 return !Application.isFocused;
             }
 
-            internal bool rpq()
+            internal bool IsWindowFocusedAfterLoad()
             {
                 return Application.isFocused;
             }
 
-            internal bool rpr(VisualElement e)
+            internal bool IsGraphicsEntryButton(VisualElement e)
             {
                 // Matches buttons carrying the "graphics-toggle" class.
                 return e is Button && e.ClassListContains("graphics-toggle");
             }
 
-            internal bool rps(Label l)
+            internal bool IsFreezeCycleLabel(Label l)
             {
                 // Matches a label by its leading text, so any suffix after "Freeze day/night
                 // cycle" is allowed.
                 return l.text.StartsWith("Freeze day/night cycle");
             }
 
-            internal bool rpt(VisualElement e)
+            internal bool IsShownHelpScroll(VisualElement e)
             {
                 // Matches a displayed ScrollView that holds at least one descendant Label with the
                 // "help-term" class.
                 return e is ScrollView && PlayerSelfTest.Displayed(e) && e.Query<Label>(null, "help-term").ToList().Count > 0;
             }
-            internal void rpu(ServerSetting _)
+            internal void IgnoreServerSetting(ServerSetting _)
             {
             }
 
-            internal void rpv()
+            internal void NoAction()
             {
             }
 
-            internal bool rqi(PouchSlotView p)
+            internal bool PouchSlotHasSpecies(PouchSlotView p)
             {
                 return p.Species != null;
             }
