@@ -57,8 +57,9 @@ namespace Torlavex.Play
                 yield return WaitFor(uqq, 10f);
                 test.Check(!controller.CompostOn, "raze full: the compost bin is off, so the green waste stays");
 
-                // The start hex is the first cell passing afk.mth.IsFreeBareCellForRaze after ordering by
-                // afk.mth.RazeCellDistanceSquared; if none exists, the check fails and the run stops.
+                // The start hex is the first cell passing afk.mth.IsFreeBareCellForRaze after
+                // ordering by afk.mth.RazeCellDistanceSquared; if none exists, the check fails and
+                // the run stops.
                 SiteData.Cell centre = site.cells.Where(afk.mth.IsFreeBareCellForRaze).OrderBy<SiteData.Cell, float>(afk.mth.RazeCellDistanceSquared).FirstOrDefault();
                 test.Check(centre != null, "raze full: found an open hex to start from");
                 if (centre == null)

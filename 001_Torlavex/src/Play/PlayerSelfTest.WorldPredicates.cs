@@ -1,12 +1,13 @@
 /*
  * Holds one-expression helpers that the self-test passes around as predicates, selectors and
  * formatters. They cover cells, trees, structures, jobs, footsteps, graphics options, progression
- * state and UI Toolkit elements, and two of them are callbacks that log refused intents and
- * skipped walk beats. The helpers keep no fields of their own; the only shared state they read is
- * static: ProgressionState.Current, LoadingStatus.Step and Application.isFocused. Entities arrive
- * as (kind, JObject) tuples, are filtered by kind and are then projected to their JObject. IsGodMode,
- * RunsGoodConfigWithoutGod, RunsGoodConfig and HasNoXp read ProgressionState.Current without a null check, so HasProgression or HasProgressionForGameplayPanel must return
- * true first or those calls throw a NullReferenceException.
+ * state and UI Toolkit elements, and two of them are callbacks that log refused intents and skipped
+ * walk beats. The helpers keep no fields of their own; the only shared state they read is static:
+ * ProgressionState.Current, LoadingStatus.Step and Application.isFocused. Entities arrive as (kind,
+ * JObject) tuples, are filtered by kind and are then projected to their JObject. IsGodMode,
+ * RunsGoodConfigWithoutGod, RunsGoodConfig and HasNoXp read ProgressionState.Current without a null
+ * check, so HasProgression or HasProgressionForGameplayPanel must return true first or those calls
+ * throw a NullReferenceException.
  */
 using System;
 using System.Collections.Generic;
@@ -31,14 +32,14 @@ namespace Torlavex.Play
         {
             internal string SliderValueText(Slider s)
             {
-                // Formats the slider value with two decimals in the current culture, so 0.5
-                // becomes "0.50". InvariantFloatOrNaN, by contrast, parses with the invariant culture.
+                // Formats the slider value with two decimals in the current culture, so 0.5 becomes
+                // "0.50". InvariantFloatOrNaN, by contrast, parses with the invariant culture.
                 return s.value.ToString("0.00");
             }
 
             /// <summary>
-            /// Projects a cell to its x coordinate as a sort key along x. CellXEastFirst, FlowerSupplyCellX, GroundFlowerCellX and CellXCoordinate
-            /// compute the same value.
+            /// Projects a cell to its x coordinate as a sort key along x. CellXEastFirst,
+            /// FlowerSupplyCellX, GroundFlowerCellX and CellXCoordinate compute the same value.
             /// </summary>
             internal float CellXWestFirst(Cell c)
             {
@@ -106,8 +107,8 @@ namespace Torlavex.Play
 
             internal string SexOrNone(string s)
             {
-                // Replaces null with the word "none" so a missing value can still be printed. VerbPlaceIsNotNone
-                // treats that same word as absent.
+                // Replaces null with the word "none" so a missing value can still be printed.
+                // VerbPlaceIsNotNone treats that same word as absent.
                 return s ?? "none";
             }
 
@@ -171,8 +172,8 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// True for cells with at least one canopy, and a null list counts as none. CellHasTwoCanopies asks
-            /// for two or more.
+            /// True for cells with at least one canopy, and a null list counts as none.
+            /// CellHasTwoCanopies asks for two or more.
             /// </summary>
             internal bool CellHasCanopy(Cell c)
             {
@@ -196,7 +197,8 @@ namespace Torlavex.Play
                 // A tree qualifies only when "preExisting" is literally true (a missing or null
                 // field casts to null and fails) and "canopyIds" is a JSON array.
                 // DeadTreeView.Fells must also accept its species at its growth, which defaults to
-                // 1 when absent. IsMappedPreExistingTree and FellsAtItsGrowth split this same test into two steps.
+                // 1 when absent. IsMappedPreExistingTree and FellsAtItsGrowth split this same test
+                // into two steps.
                 return (bool?)p["preExisting"] == true && p["canopyIds"] is JArray
                        && DeadTreeView.Fells((string)p["species"], (int?)p["growth"] ?? 1);
             }
@@ -209,8 +211,8 @@ namespace Torlavex.Play
 
             internal string TrimWanted(string s)
             {
-                // Trims surrounding whitespace. Combined with WantedNotEmpty, blank or whitespace-only
-                // strings drop out because their trimmed length is 0.
+                // Trims surrounding whitespace. Combined with WantedNotEmpty, blank or
+                // whitespace-only strings drop out because their trimmed length is 0.
                 return s.Trim();
             }
 
@@ -226,8 +228,8 @@ namespace Torlavex.Play
 
             internal string[] SplitWanted(string p)
             {
-                // Splits an id on ':'. WantedHasCellAndSpecies keeps only ids with exactly one colon, so "a:b" passes
-                // and "a:b:c", which gives three parts, is rejected.
+                // Splits an id on ':'. WantedHasCellAndSpecies keeps only ids with exactly one
+                // colon, so "a:b" passes and "a:b:c", which gives three parts, is rejected.
                 return p.Split(':');
             }
 
@@ -239,14 +241,15 @@ namespace Torlavex.Play
             internal (string, string) WantedSpeciesOnly(string id)
             {
                 // Pairs an id that has no colon with null, giving the same two-string shape that
-                // WantedSpeciesAndCell produces, with null in the slot where WantedSpeciesAndCell puts the first part.
+                // WantedSpeciesAndCell produces, with null in the slot where WantedSpeciesAndCell
+                // puts the first part.
                 return (id, null);
             }
             internal (string, string) WantedSpeciesAndCell(string[] p)
             {
                 // Returns the second part first, so ["x", "y"] gives ("y", "x"). The array must
-                // have exactly two parts, as WantedHasCellAndSpecies checks, because p[1] is out of range for a
-                // one-part array.
+                // have exactly two parts, as WantedHasCellAndSpecies checks, because p[1] is out of
+                // range for a one-part array.
                 return (p[1], p[0]);
             }
 
@@ -256,8 +259,8 @@ namespace Torlavex.Play
             }
 
             /// <summary>
-            /// Projects a (key, cell) pair to its key; IndexOfKeyedCell projects the same pair to the cell's
-            /// index.
+            /// Projects a (key, cell) pair to its key; IndexOfKeyedCell projects the same pair to
+            /// the cell's index.
             /// </summary>
             internal string KeyOfKeyedCell((string k, Cell c) p)
             {
@@ -285,15 +288,15 @@ namespace Torlavex.Play
 
             internal bool IsMappedPreExistingTree(JObject p)
             {
-                // First half of IsMappedTreeThatFalls's test: "preExisting" is literally true and "canopyIds" is a
-                // JSON array.
+                // First half of IsMappedTreeThatFalls's test: "preExisting" is literally true and
+                // "canopyIds" is a JSON array.
                 return (bool?)p["preExisting"] == true && p["canopyIds"] is JArray;
             }
 
             internal bool FellsAtItsGrowth(JObject p)
             {
-                // Second half of IsMappedTreeThatFalls's test: DeadTreeView.Fells on the species and growth, with
-                // growth taken as 1 when the field is missing or null.
+                // Second half of IsMappedTreeThatFalls's test: DeadTreeView.Fells on the species
+                // and growth, with growth taken as 1 when the field is missing or null.
                 return DeadTreeView.Fells((string)p["species"], (int?)p["growth"] ?? 1);
             }
 
@@ -335,16 +338,16 @@ namespace Torlavex.Play
 
             internal bool IsGiveFeedbackButton(VisualElement e)
             {
-                // Finds the button whose text is exactly "Give Feedback / Report Bugs". The
-                // pattern match rejects other element types before any text is read, and IsGiveFeedbackButtonToReopen tests
-                // the same thing.
+                // Finds the button whose text is exactly "Give Feedback / Report Bugs". The pattern
+                // match rejects other element types before any text is read, and
+                // IsGiveFeedbackButtonToReopen tests the same thing.
                 return e is Button b && b.text == "Give Feedback / Report Bugs";
             }
 
             internal bool IsFeedbackSubmitButtonForEmpty(VisualElement e)
             {
-                // Finds a button carrying the "feedback-submit" class, whatever its text. IsFeedbackSubmitButtonToSend
-                // tests the same thing.
+                // Finds a button carrying the "feedback-submit" class, whatever its text.
+                // IsFeedbackSubmitButtonToSend tests the same thing.
                 return e is Button && e.ClassListContains("feedback-submit");
             }
 
@@ -362,7 +365,8 @@ namespace Torlavex.Play
 
             internal bool IsDialogCloseXToMeasure(VisualElement e)
             {
-                // Finds a button carrying the "dialog-x" class. IsDialogCloseXToPress tests the same thing.
+                // Finds a button carrying the "dialog-x" class. IsDialogCloseXToPress tests the
+                // same thing.
                 return e is Button b && b.ClassListContains("dialog-x");
             }
 
@@ -378,8 +382,10 @@ namespace Torlavex.Play
 
             internal bool IsShowWhatIsSentButton(VisualElement e)
             {
-                // IsShowWhatIsSentButton, IsShowWhatIsSentButtonBeforeHide and IsShowWhatIsSentButtonAfterHide look for the "Show what is sent" text and IsHideWhatIsSentButton looks for "Hide
-                // what is sent", so a test can find the button under either label.
+                // IsShowWhatIsSentButton, IsShowWhatIsSentButtonBeforeHide and
+                // IsShowWhatIsSentButtonAfterHide look for the "Show what is sent" text and
+                // IsHideWhatIsSentButton looks for "Hide what is sent", so a test can find the
+                // button under either label.
                 return e is Button b && b.text == "Show what is sent";
             }
 
@@ -422,8 +428,9 @@ namespace Torlavex.Play
 
             internal bool HasProgression()
             {
-                // Guards the progression state. IsGodMode, RunsGoodConfigWithoutGod, RunsGoodConfig and HasNoXp dereference
-                // ProgressionState.Current and rely on this having returned true.
+                // Guards the progression state. IsGodMode, RunsGoodConfigWithoutGod, RunsGoodConfig
+                // and HasNoXp dereference ProgressionState.Current and rely on this having returned
+                // true.
                 return ProgressionState.Current != null;
             }
 
@@ -473,8 +480,8 @@ namespace Torlavex.Play
 
             internal bool VerbPlaceIsInside((Verb verb, string loc) p)
             {
-                // Selects pairs with a null location, which InsideVerbPlaceText prints as the verb followed by ":
-                // inside".
+                // Selects pairs with a null location, which InsideVerbPlaceText prints as the verb
+                // followed by ": inside".
                 return p.loc == null;
             }
 
@@ -497,8 +504,8 @@ namespace Torlavex.Play
 
             internal bool IsShortOfFertilizer(JObject e)
             {
-                // Matches refusals whose "reason" is exactly "not-enough-fertilizer"; IsShortOfWood does the
-                // same for "not-enough-wood".
+                // Matches refusals whose "reason" is exactly "not-enough-fertilizer"; IsShortOfWood
+                // does the same for "not-enough-wood".
                 return (string)e["reason"] == "not-enough-fertilizer";
             }
 
@@ -566,10 +573,11 @@ namespace Torlavex.Play
 
             internal float FenceCellDistanceSquared(Cell c)
             {
-                // Squared distance of the cell from the origin in the x–z plane, used as a sort
-                // key without a square root. A cell at x 3, z 4 gives 25. Ordering matches true
-                // distance because squaring keeps the order of non-negative values. Frame5CellDistanceSquared, RazeCellDistanceSquared and
-                // CellSquaredDistance compute the same.
+                // Squared distance of the cell from the origin in the x–z plane, used as a sort key
+                // without a square root. A cell at x 3, z 4 gives 25. Ordering matches true
+                // distance because squaring keeps the order of non-negative values.
+                // Frame5CellDistanceSquared, RazeCellDistanceSquared and CellSquaredDistance
+                // compute the same.
                 return c.x * c.x + c.z * c.z;
             }
 
@@ -667,7 +675,8 @@ namespace Torlavex.Play
 
             internal bool IsFlowerSupplyPot(JObject item)
             {
-                // Matches inventory items by exact "item" id; IsFlowerSupplyPuaKala does the same for "pua-kala".
+                // Matches inventory items by exact "item" id; IsFlowerSupplyPuaKala does the same
+                // for "pua-kala".
                 return (string)item["item"] == "terracotta-pot";
             }
 
@@ -678,8 +687,8 @@ namespace Torlavex.Play
 
             internal bool IsPuaKalaTileCount(VisualElement e)
             {
-                // Finds the count element of the pua-kala decor tile by its exact name; IsOhaiTileCount does
-                // the same for ohai.
+                // Finds the count element of the pua-kala decor tile by its exact name;
+                // IsOhaiTileCount does the same for ohai.
                 return e.name == "decor-tile-count-pua-kala";
             }
 
@@ -702,8 +711,9 @@ namespace Torlavex.Play
 
             internal bool PouchSlotHasSeeds(PouchSlotView p)
             {
-                // A pouch slot counts only if it holds a species and at least one seed. PouchSlotHasSeedsForFrame5Menu
-                // applies the same rule, and PouchSlotHasSpecies drops the seed condition.
+                // A pouch slot counts only if it holds a species and at least one seed.
+                // PouchSlotHasSeedsForFrame5Menu applies the same rule, and PouchSlotHasSpecies
+                // drops the seed condition.
                 return p.Species != null && p.Seeds > 0;
             }
 
@@ -719,8 +729,8 @@ namespace Torlavex.Play
 
             internal bool IsInfoTitleItem((string stage, Rect bound) b)
             {
-                // Marks the entry whose stage text is exactly "the (i)"; IsPlayArrowTitleItem marks the one whose
-                // stage is "▶".
+                // Marks the entry whose stage text is exactly "the (i)"; IsPlayArrowTitleItem marks
+                // the one whose stage is "▶".
                 return b.stage == "the (i)";
             }
 
@@ -811,9 +821,9 @@ namespace Torlavex.Play
 
             internal bool StockItemNotFullyShown(VisualElement e)
             {
-                // The mirror of StockItemStillShows: true while any sign of being fully shown is missing, meaning
-                // Frame5Shows is false, opacity is below 0.99, or it is a button that ignores
-                // picks.
+                // The mirror of StockItemStillShows: true while any sign of being fully shown is
+                // missing, meaning Frame5Shows is false, opacity is below 0.99, or it is a button
+                // that ignores picks.
                 return !PlayerSelfTest.Frame5Shows(e) || e.resolvedStyle.opacity < 0.99f || (e is Button && e.pickingMode == PickingMode.Ignore);
             }
 
@@ -848,14 +858,15 @@ namespace Torlavex.Play
 
             internal bool IsDevGroupButton(Button b)
             {
-                // Section buttons are recognised by a leading "▶ " or "▼ " marker. DevGroupName then strips
-                // those two characters, so "▶ Trees" gives "Trees".
+                // Section buttons are recognised by a leading "▶ " or "▼ " marker. DevGroupName
+                // then strips those two characters, so "▶ Trees" gives "Trees".
                 return b.text.StartsWith("▶ ") || b.text.StartsWith("▼ ");
             }
 
             internal string DevGroupName(Button b)
             {
-                // Assumes the text is at least two characters long, which IsDevGroupButton guarantees.
+                // Assumes the text is at least two characters long, which IsDevGroupButton
+                // guarantees.
                 return b.text.Substring(2);
             }
 
@@ -866,8 +877,8 @@ namespace Torlavex.Play
 
             internal bool IsDefaultConfigInForce(Button b)
             {
-                // Needs the text to begin with "✓ Default", while IsDefaultConfigButton accepts "Default" anywhere
-                // in the text.
+                // Needs the text to begin with "✓ Default", while IsDefaultConfigButton accepts
+                // "Default" anywhere in the text.
                 return b.text.StartsWith("✓ Default");
             }
 
@@ -907,8 +918,8 @@ namespace Torlavex.Play
 
             internal bool IsFloorFootstep((Footsteps.Surface surface, bool indoors) s)
             {
-                // Keeps indoor footstep samples. FootstepSurface projects their surface and IsWoodFootstep tests it for
-                // Wood.
+                // Keeps indoor footstep samples. FootstepSurface projects their surface and
+                // IsWoodFootstep tests it for Wood.
                 return s.indoors;
             }
 
@@ -1025,8 +1036,8 @@ namespace Torlavex.Play
 
             internal bool IsKiaweCrownTest(GraphicsTest t)
             {
-                // Selects the graphics test by exact id; IsHexFitClosePairTest and IsHexFitCrowdedHexTest do the same for the hex-fit
-                // cases.
+                // Selects the graphics test by exact id; IsHexFitClosePairTest and
+                // IsHexFitCrowdedHexTest do the same for the hex-fit cases.
                 return t.id == "kiawe-crown-1600";
             }
 
@@ -1044,7 +1055,8 @@ namespace Torlavex.Play
 
             internal long GroundFlowerItemNumber(JObject item)
             {
-                // Reads the "n" count as a long; GroundFlowerItemNumber2, GroundFlowerItemNumber3, GroundFlowerItemNumber4 and GroundFlowerItemNumber5 read it the same way.
+                // Reads the "n" count as a long; GroundFlowerItemNumber2, GroundFlowerItemNumber3,
+                // GroundFlowerItemNumber4 and GroundFlowerItemNumber5 read it the same way.
                 return (long)item["n"];
             }
 
@@ -1087,8 +1099,8 @@ namespace Torlavex.Play
 
             internal bool IsPastStartSpeed(float s)
             {
-                // Threshold checks on a float: IsPastStartSpeed passes above 0.05, IsPastFullSpeed above 3.8 and IsStoppedSpeed below
-                // 0.01, all with exclusive bounds.
+                // Threshold checks on a float: IsPastStartSpeed passes above 0.05, IsPastFullSpeed
+                // above 3.8 and IsStoppedSpeed below 0.01, all with exclusive bounds.
                 return s > 0.05f;
             }
 
@@ -1124,8 +1136,8 @@ namespace Torlavex.Play
 
             internal bool IsSteadyFootfall((float, Vector2) h)
             {
-                // Keeps entries whose first value is at least 0.5, inclusive. FootfallSecondsText passes that
-                // value to Num with the "0.000" format.
+                // Keeps entries whose first value is at least 0.5, inclusive. FootfallSecondsText
+                // passes that value to Num with the "0.000" format.
                 return h.Item1 >= 0.5f;
             }
 
@@ -1212,8 +1224,9 @@ namespace Torlavex.Play
 
             internal bool IsMidHeightCrown(Torlavex.World.MappedCanopies.Footprint f)
             {
-                // Keeps canopy footprints whose height is from 4 to 14 inclusive. CrownDistanceSquared supplies
-                // their squared x–z distance for ordering by nearness to the origin.
+                // Keeps canopy footprints whose height is from 4 to 14 inclusive.
+                // CrownDistanceSquared supplies their squared x–z distance for ordering by nearness
+                // to the origin.
                 return f.Height >= 4 && f.Height <= 14;
             }
 
@@ -1224,7 +1237,8 @@ namespace Torlavex.Play
 
             internal bool IsFreeBareCellForRaze(Cell c)
             {
-                // A cell must pass gfq and also SoilValue.BarePlantable. IsFreeCellForRaze applies gfq alone.
+                // A cell must pass gfq and also SoilValue.BarePlantable. IsFreeCellForRaze applies
+                // gfq alone.
                 return PlayerSelfTest.gfq(c) && SoilValue.BarePlantable(c);
             }
 
@@ -1314,7 +1328,8 @@ namespace Torlavex.Play
 
             internal bool IsWindowUnfocused()
             {
-                // The negation of IsWindowFocusedOnReturn and IsWindowFocusedAfterLoad, true while the application window lacks focus.
+                // The negation of IsWindowFocusedOnReturn and IsWindowFocusedAfterLoad, true while
+                // the application window lacks focus.
                 return !Application.isFocused;
             }
 
