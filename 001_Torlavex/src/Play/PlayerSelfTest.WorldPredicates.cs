@@ -39,7 +39,7 @@ namespace Torlavex.Play
 
             /// <summary>
             /// Projects a cell to its x coordinate as a sort key along x. CellXEastFirst,
-            /// FlowerSupplyCellX, GroundFlowerCellX and CellXCoordinate compute the same value.
+            /// FlowerSupplyCellX, GroundFlowerCellX and HexXCoordinate compute the same value.
             /// </summary>
             internal float CellXWestFirst(Cell c)
             {
@@ -576,8 +576,8 @@ namespace Torlavex.Play
                 // Squared distance of the cell from the origin in the x–z plane, used as a sort key
                 // without a square root. A cell at x 3, z 4 gives 25. Ordering matches true
                 // distance because squaring keeps the order of non-negative values.
-                // Frame5CellDistanceSquared, RazeCellDistanceSquared and CellSquaredDistance
-                // compute the same.
+                // Frame5CellDistanceSquared, RazeCellDistanceSquared and
+                // HexDistanceSquaredFromOrigin compute the same.
                 return c.x * c.x + c.z * c.z;
             }
 
@@ -1273,17 +1273,17 @@ namespace Torlavex.Play
                 return c.index;
             }
 
-            internal float CellSquaredDistance(Cell c)
+            internal float HexDistanceSquaredFromOrigin(Cell c)
             {
                 return c.x * c.x + c.z * c.z;
             }
 
-            internal float CellXCoordinate(Cell c)
+            internal float HexXCoordinate(Cell c)
             {
                 return c.x;
             }
 
-            internal string CellIndexText(Cell c)
+            internal string HexIndexText(Cell c)
             {
                 return c.index;
             }
@@ -1296,7 +1296,7 @@ namespace Torlavex.Play
                 return float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var f) ? f : float.NaN;
             }
 
-            internal string CellIndexText2(Cell c)
+            internal string HexIndexText2(Cell c)
             {
                 return c.index;
             }
