@@ -14,15 +14,15 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : UnityEngine.MonoBehaviour
     {
-        private sealed partial class afk
+        private sealed partial class Predicates
         {
             /// <summary>
             /// One shared instance, created once when the type is first used, through which callers
             /// reach these instance methods.
             /// </summary>
-            public static readonly afk mth = new afk();
+            public static readonly Predicates Shared = new Predicates();
 
-            public afk()
+            public Predicates()
             {
             }
 

@@ -57,10 +57,10 @@ namespace Torlavex.Play
                 yield return WaitFor(CompostIsOff, 10f);
                 test.Check(!controller.CompostOn, "raze full: the compost bin is off, so the green waste stays");
 
-                // The start hex is the first cell passing afk.mth.IsFreeBareCellForRaze after
-                // ordering by afk.mth.RazeCellDistanceSquared; if none exists, the check fails and
+                // The start hex is the first cell passing Predicates.Shared.IsFreeBareCellForRaze after
+                // ordering by Predicates.Shared.RazeCellDistanceSquared; if none exists, the check fails and
                 // the run stops.
-                SiteData.Cell centre = site.cells.Where(afk.mth.IsFreeBareCellForRaze).OrderBy<SiteData.Cell, float>(afk.mth.RazeCellDistanceSquared).FirstOrDefault();
+                SiteData.Cell centre = site.cells.Where(Predicates.Shared.IsFreeBareCellForRaze).OrderBy<SiteData.Cell, float>(Predicates.Shared.RazeCellDistanceSquared).FirstOrDefault();
                 test.Check(centre != null, "raze full: found an open hex to start from");
                 if (centre == null)
                 {

@@ -28,7 +28,7 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
-        private sealed partial class afk
+        private sealed partial class Predicates
         {
             internal string SliderValueText(Slider s)
             {
