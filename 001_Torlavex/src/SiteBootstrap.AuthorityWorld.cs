@@ -604,21 +604,21 @@ public sealed partial class SiteBootstrap : MonoBehaviour, ISiteHost, ICharacter
     /// <summary>The wooden gate's two posts: the thin runs at the outer ends of its
     /// ring, which stay put when the leaf is walked through.</summary>
     public static Vector2[][] GatePosts(Vector2[] ring) {
-        // lo and hi bound the ring along the gate's longest edge. durch0 and durch1 bound it
+        // lo and hi bound the ring along the gate's longest edge. acrossLo and acrossHi bound it
         // across that edge.
         var (center, along, across) = GateAxes(ring);
-        float lo = float.MaxValue, hi = float.MinValue, durch0 = float.MaxValue, durch1 = float.MinValue;
+        float lo = float.MaxValue, hi = float.MinValue, acrossLo = float.MaxValue, acrossHi = float.MinValue;
         foreach (var v in ring) {
-            float durch = Vector2.Dot(v - center, along), quer = Vector2.Dot(v - center, across);
-            lo = Mathf.Min(lo, durch); hi = Mathf.Max(hi, durch);
-            durch0 = Mathf.Min(durch0, quer); durch1 = Mathf.Max(durch1, quer);
+            float alongAt = Vector2.Dot(v - center, along), acrossAt = Vector2.Dot(v - center, across);
+            lo = Mathf.Min(lo, alongAt); hi = Mathf.Max(hi, alongAt);
+            acrossLo = Mathf.Min(acrossLo, acrossAt); acrossHi = Mathf.Max(acrossHi, acrossAt);
         }
         // Each post is 0.14 m long along the gate. For example, with an along range of −1.5 to
         // 1.5, the posts span −1.5 to −1.36 and 1.36 to 1.5, each the gate's full depth.
         const float Post = 0.14f;
         Vector2[] Box(float from, float to) => new[] {
-            center + along * from + across * durch0, center + along * to + across * durch0,
-            center + along * to + across * durch1, center + along * from + across * durch1 };
+            center + along * from + across * acrossLo, center + along * to + across * acrossLo,
+            center + along * to + across * acrossHi, center + along * from + across * acrossHi };
         return new[] { Box(lo, lo + Post), Box(hi - Post, hi) };
     }
 

@@ -530,9 +530,9 @@ namespace Torlavex.Live
                         continue;
                     // Overlap test with each answer's span extended 2.2 s early (run-up plus one
                     // second): answers at 100 and 102, each 3 s long, collide.
-                    if (Answers(r, rival, activity, out var rivalty)
-                        && rivalty.start - RunUp - 1d < crow.start + crow.length
-                        && crow.start - RunUp - 1d < rivalty.start + rivalty.length)
+                    if (Answers(r, rival, activity, out var rivalAnswer)
+                        && rivalAnswer.start - RunUp - 1d < crow.start + crow.length
+                        && crow.start - RunUp - 1d < rivalAnswer.start + rivalAnswer.length)
                         return false;
                 }
             }

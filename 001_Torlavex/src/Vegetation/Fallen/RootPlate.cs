@@ -220,7 +220,7 @@ namespace Torlavex.Vegetation.Fallen
 
             // The rim radius of each spoke. Clods, Stones and Roots receive it as rim and look up
             // spokes by angle, so its length must stay equal to sides.
-            float[] wroughten = new float[sides];
+            float[] rimRadius = new float[sides];
             for (int w = 0; w < sides; w++)
             {
                 // rip marks stretches of rim torn back by up to 32%. It is a smooth noise band
@@ -229,7 +229,7 @@ namespace Torlavex.Vegetation.Fallen
                 // The ellipse radius is multiplied by the tear, then by two random bites (roughly
                 // 14% and 20% of spokes, cutting to 0.8–0.92 or 0.9–0.95), then by lobes of order
                 // 3, 5 and 11 plus noise and a ±0.04 jitter per spoke.
-                wroughten[w] = InvSpeed(a) * (1f - 0.32f * rip)
+                rimRadius[w] = InvSpeed(a) * (1f - 0.32f * rip)
                     * (FallenMesh.Rand(s.seed, (uint)(650 + w)) < 0.14f ? 0.8f + 0.12f * FallenMesh.Rand(s.seed, (uint)(660 + w)) : 1f)
                     * (FallenMesh.Rand(s.seed, (uint)(670 + w)) < 0.2f ? 0.9f + 0.05f * FallenMesh.Rand(s.seed, (uint)(680 + w)) : 1f)
                     * (0.94f + 0.09f * Mathf.Sin(3f * a + twist) + 0.06f * Mathf.Sin(5f * a + lean)
@@ -260,7 +260,7 @@ namespace Torlavex.Vegetation.Fallen
                     // optional per-vertex value.
                     reach.Add(Mathf.Clamp01(ro));
                     Vector3 dir = EllipseDir(a);
-                    Vector3 pos = dir * (wroughten[w] * shrink * ro) + Vector3.up * (y * thickness);
+                    Vector3 pos = dir * (rimRadius[w] * shrink * ro) + Vector3.up * (y * thickness);
                     // The normal used for displacement. Face and underside rows push along ±up
                     // plus outward, and the four rim rows get only 0.2 of the vertical part, so
                     // they bulge sideways. At a pole the outward part is dropped.
@@ -321,9 +321,9 @@ namespace Torlavex.Vegetation.Fallen
             Smooth(into, v, t, rad, uv, FallenMesh.Part.Plate, Vector3.zero, reach);
             // The clutter passes run after the plate and reuse its spoke radii, shrink and eroded
             // thickness, so they follow its rim and underside.
-            Clods(into, in s, wroughten, shrink, thickness, erode, EllipseDir);
-            Stones(into, in s, wroughten, shrink, thickness, erode, EllipseDir);
-            Roots(into, in s, look, wroughten, shrink, thickness, erode, EllipseDir, worldM);
+            Clods(into, in s, rimRadius, shrink, thickness, erode, EllipseDir);
+            Stones(into, in s, rimRadius, shrink, thickness, erode, EllipseDir);
+            Roots(into, in s, look, rimRadius, shrink, thickness, erode, EllipseDir, worldM);
         }
 
         /// <summary>Voronoi clump cells: 1 at a cell centre, falling to 0 at its edges.</summary>

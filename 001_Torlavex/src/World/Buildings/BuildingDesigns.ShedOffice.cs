@@ -221,7 +221,7 @@ namespace Torlavex.World.Buildings
             // The body starts 0.9 in from the -S end and stops gs short of the S end. For d = 20
             // and S = 1 it spans -9.1 to 6.4.
             float gx0 = -S * (d / 2f - 0.9f), gx1 = S * (d / 2f - gs);
-            float eoxlo = Mathf.Min(gx0, gx1), eoxhi = Mathf.Max(gx0, gx1);
+            float bodyXLo = Mathf.Min(gx0, gx1), bodyXHi = Mathf.Max(gx0, gx1);
             float z0 = -halfSpan + 0.9f, z1 = halfSpan - 0.9f;
             // The same fit as the shed: roof rise over a 0.9 overhang, less a roof thickness of
             // 0.16.
@@ -236,11 +236,11 @@ namespace Torlavex.World.Buildings
             }
 
             // The body splits at its middle into a high half and a low half.
-            float mx = (eoxlo + eoxhi) / 2;
-            float cx0 = S > 0 ? mx : eoxlo;
-            float cx1 = S > 0 ? eoxhi : mx;
-            float latX0 = S > 0 ? eoxlo : mx;
-            float latX1 = S > 0 ? mx : eoxhi;
+            float mx = (bodyXLo + bodyXHi) / 2;
+            float cx0 = S > 0 ? mx : bodyXLo;
+            float cx1 = S > 0 ? bodyXHi : mx;
+            float latX0 = S > 0 ? bodyXLo : mx;
+            float latX1 = S > 0 ? mx : bodyXHi;
             // The low floor is the mean ground height at the low half's two quarter points, 0.4
             // behind the back wall, plus 0.03.
             float we0 = 0;
@@ -303,7 +303,7 @@ namespace Torlavex.World.Buildings
             var deckAlong = plan.Along * S;
             // The door and its fittings go on the high half's outer end wall, LaneSpacing in from
             // the front wall line.
-            float deckX = S > 0 ? eoxhi : eoxlo;
+            float deckX = S > 0 ? bodyXHi : bodyXLo;
             var deckFront = kit.P(deckX, eoTop, z1 - LaneSpacing) + deckAlong * 0.01f;
             var weather = new Color(0.62f, 0.58f, 0.5f);
             float grainH = eoTop + 2.05f;
