@@ -54,16 +54,16 @@ namespace Torlavex.Play
             Keyboard keyboard = this.keyboard;
             // With LeftShift held, pressing A queues the state {A, LeftShift} and then
             // {LeftShift}, so the modifier never drops between presses.
-            KeyboardState val = (!heldModifier.HasValue)
+            KeyboardState pressed = (!heldModifier.HasValue)
                 ? new KeyboardState(key)
                 : new KeyboardState(key, heldModifier.GetValueOrDefault());
-            InputSystem.QueueStateEvent(keyboard, val);
+            InputSystem.QueueStateEvent(keyboard, pressed);
             yield return Frames(2);
             Keyboard keyboard2 = this.keyboard;
-            KeyboardState val2 = heldModifier.HasValue
+            KeyboardState released = heldModifier.HasValue
                 ? new KeyboardState(heldModifier.GetValueOrDefault())
                 : default(KeyboardState);
-            InputSystem.QueueStateEvent(keyboard2, val2);
+            InputSystem.QueueStateEvent(keyboard2, released);
             yield return Frames(2);
         }
 
@@ -78,37 +78,37 @@ namespace Torlavex.Play
                 dialogSkipped = true;
                 yield break;
             }
-            ScrollView firstAncestorOfType = t.GetFirstAncestorOfType<ScrollView>();
-            if (firstAncestorOfType != null)
+            ScrollView scroll = t.GetFirstAncestorOfType<ScrollView>();
+            if (scroll != null)
             {
                 // Scrolling the nearest ScrollView first, with three frames for layout, gives
                 // ScrollIntoView a settled position to work from.
-                firstAncestorOfType.ScrollTo(t);
+                scroll.ScrollTo(t);
                 yield return Frames(3);
             }
             yield return ScrollIntoView(t);
             // A null point means no on-screen point was found on the row even after both scrolls.
-            Vector2? vector2 = InterfaceClick.PointOn(t);
-            if (!vector2.HasValue)
+            Vector2? point = InterfaceClick.PointOn(t);
+            if (!point.HasValue)
             {
-                ScrollView firstAncestorOfType2 = t.GetFirstAncestorOfType<ScrollView>();
+                ScrollView scrollAgain = t.GetFirstAncestorOfType<ScrollView>();
                 Rect bound = t.worldBound;
-                string str = string.Format("SelfTest: surfaces: {0} is not reachable after the scroll: its box {1}, the list's view ", what, bound);
-                object[] objArray = new object[3];
-                objArray[0] = firstAncestorOfType2?.contentViewport.worldBound;
-                Vector2? nullable;
-                if (firstAncestorOfType2 == null)
+                string opening = string.Format("SelfTest: surfaces: {0} is not reachable after the scroll: its box {1}, the list's view ", what, bound);
+                object[] details = new object[3];
+                details[0] = scrollAgain?.contentViewport.worldBound;
+                Vector2? offset;
+                if (scrollAgain == null)
                 {
-                    nullable = null;
+                    offset = null;
                 }
                 else
                 {
-                    nullable = firstAncestorOfType2.scrollOffset;
+                    offset = scrollAgain.scrollOffset;
                 }
-                objArray[1] = nullable;
-                Rect bound2 = bootstrap.Interface.InterfaceRoot.worldBound;
-                objArray[2] = bound2;
-                string message = str + string.Format("{0}, offset {1}, window {2}.", objArray);
+                details[1] = offset;
+                Rect window = bootstrap.Interface.InterfaceRoot.worldBound;
+                details[2] = window;
+                string message = opening + string.Format("{0}, offset {1}, window {2}.", details);
                 // This is only a log: the press below is still attempted on the same element.
                 Debug.Log(message);
             }

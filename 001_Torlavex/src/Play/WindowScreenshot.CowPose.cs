@@ -69,11 +69,11 @@ namespace Torlavex.Play {
 					).OrderBy(c => c.Item1, System.StringComparer.Ordinal)
 					.ToList();
 				if (list.Count > 0) {
-					(string, GameObject) tuple = list.OrderBy(c => PickOrder(c.Item1)
+					(string, GameObject) picked = list.OrderBy(c => PickOrder(c.Item1)
 						).Select(c => (c.Item1, c.Item2)
 						).First();
-					rig.id = tuple.Item1;
-					rig.root = tuple.Item2;
+					rig.id = picked.Item1;
+					rig.root = picked.Item2;
 				}
 				else
 					yield return new WaitForSecondsRealtime(0.25f);
@@ -96,12 +96,12 @@ namespace Torlavex.Play {
 			}
 			var cowBreed = CowLook.Breed(GoatLook.Hash(rig.id));
 			Debug.Log($"Cow pose capture: {rig.id} ({cowBreed}) at {rig.root.transform.position}.");
-			(float mapX, float mapY) tuple2 = SiteFrame.FromUnity(rig.root.transform.position);
-			float item = tuple2.Item1;
-			float item2 = tuple2.Item2;
+			(float mapX, float mapY) mapPoint = SiteFrame.FromUnity(rig.root.transform.position);
+			float mapX = mapPoint.Item1;
+			float mapY = mapPoint.Item2;
 			rig.script = new CowReviewPose() {
 				id = rig.id,
-				start = new Vector2(item, item2),
+				start = new Vector2(mapX, mapY),
 				activity = "stand"
 			};
 			// The pose script is installed before the cow is selected. The one-frame yield lets

@@ -263,7 +263,7 @@ namespace Torlavex.Vegetation
                 float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var f) &&
                 f >= 0 && f <= 1 ? f : -1;
             var all = LaunchArguments.Value("-shadeStressAll");
-            var text2 = LaunchArguments.Value("-shadeStress");
+            var shaded = LaunchArguments.Value("-shadeStress");
             // -shadeStressAll wins when both options are given; an invalid one logs and falls
             // through to -shadeStress.
             if (all != null)
@@ -274,12 +274,12 @@ namespace Torlavex.Vegetation
                 if (hold >= 0) return new Vector4(2, hold, 0, 0);
                 Debug.LogError($"-shadeStressAll {all}: give a stress from 0 to 1. Drawing each copy's own stress.");
             }
-            if (text2 == "off") return new Vector4(3, 0, 0, 0);
-            if (text2 != null)
+            if (shaded == "off") return new Vector4(3, 0, 0, 0);
+            if (shaded != null)
             {
-                var value = Fraction(text2);
+                var value = Fraction(shaded);
                 if (value >= 0) return new Vector4(1, value, 0, 0);
-                Debug.LogError($"-shadeStress {text2}: give off or a stress from 0 to 1. Drawing each copy's own stress.");
+                Debug.LogError($"-shadeStress {shaded}: give off or a stress from 0 to 1. Drawing each copy's own stress.");
             }
             return Vector4.zero;
         }

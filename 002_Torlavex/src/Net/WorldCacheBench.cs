@@ -139,8 +139,8 @@ namespace Torlavex.Net
             Begin();
             var snapshot = store.Snapshot();
             var globals = new JObject();
-            foreach (var (text0, leaf, _) in snapshot.Globals)
-                globals[text0] = leaf.DeepClone();
+            foreach (var (globalKey, leaf, _) in snapshot.Globals)
+                globals[globalKey] = leaf.DeepClone();
             var savedState = snapshot.State;
             WorldCache.Save(key, new WorldCache.Stamp
             {
@@ -161,8 +161,8 @@ namespace Torlavex.Net
                 using (var hasher = new WorldHash.Hasher())
                 {
                     Begin();
-                    foreach (var (text1, leaf) in hashed)
-                        hasher.Leaf(text1, leaf, 0);
+                    foreach (var (cellKey, leaf) in hashed)
+                        hasher.Leaf(cellKey, leaf, 0);
                     End("load: decode + hash");
                 }
                 var compacted = WorldFileText.OpenWithFlatMap(text, "cells").Item2;

@@ -1064,8 +1064,8 @@ namespace Torlavex.Net
                             // A map writes its keys in the data, so its keys are counted into the
                             // dictionary now, before the dictionary is built.
                             node.Type = 'm';
-                            foreach (var (key1, count) in stat.KeyCounts())
-                                inference.Count(key1, count);
+                            foreach (var (childKey, count) in stat.KeyCounts())
+                                inference.Count(childKey, count);
                             node.Breaks = breaks && stat.MapObjects;
                             // A forced map has already gathered its entry values in Item; any
                             // other map merges all its member Stats into one, so every entry
@@ -1074,8 +1074,8 @@ namespace Torlavex.Net
                                 ? stat.Item ?? new Stat()
                                 : new Stat();
                             if (!stat.ForceMap)
-                                foreach (var key1 in stat.ChildOrder)
-                                    collective.Merge(stat.Children[key1]);
+                                foreach (var childKey in stat.ChildOrder)
+                                    collective.Merge(stat.Children[childKey]);
                             node.Item = Decide(inference, collective, "{}", node, breaks && !node.Breaks);
                         }
                         else

@@ -377,16 +377,16 @@ namespace Torlavex.Play
                 return null;
             }
 
-            var item1 = action["item"]?.Type == JTokenType.String ? (string)action["item"] : null;
-            var cameraFailure = CameraRefusal(world, item1, t, site?.siteId);
+            var itemId = action["item"]?.Type == JTokenType.String ? (string)action["item"] : null;
+            var cameraFailure = CameraRefusal(world, itemId, t, site?.siteId);
             if (cameraFailure != null) return cameraFailure;
-            // SiteRefusal runs only when PlaceRefusal returns null, and Catalog[item1] is read
+            // SiteRefusal runs only when PlaceRefusal returns null, and Catalog[itemId] is read
             // only after both checks pass.
             var failure1 = PlaceRefusal(node, PavedCell(world, site, cell, null), action, t,
-                site?.siteId, lives, site?.DecorTopsTable, site, Stock(world, item1), species, seeds)
+                site?.siteId, lives, site?.DecorTopsTable, site, Stock(world, itemId), species, seeds)
                 ?? SiteRefusal(world, site, cell, action, t);
             if (failure1 != null) return failure1;
-            var entry = Catalog[item1];
+            var entry = Catalog[itemId];
             // Soil is read only for free-standing flowers not on a tree. All other items use 0.
             var soil = entry.IsFlower && !entry.OnTree && action["x"] != null
                 ? SoilValue.Level(world, site, species, cell.index, t)
@@ -406,7 +406,7 @@ namespace Torlavex.Play
                 ? HoldNewest(placed)
                 : placed;
             // Only flowers use up stock when placed.
-            if (entry.IsFlower) AddStock(world, item1, -1);
+            if (entry.IsFlower) AddStock(world, itemId, -1);
             return null;
         }
 

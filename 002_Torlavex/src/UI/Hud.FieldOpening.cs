@@ -360,10 +360,10 @@ namespace Torlavex.UI
             double day;
             // If no day can be worked out for now, it is not night.
             if (TutorialSky.Days(seasons.Field, seasons.NowMs, tutorial, latitude) is double atFiveAm) day = atFiveAm; else return false;
-            // Unless the test flag is set, the day must fall in the first night's span [local0,
+            // Unless the test flag is set, the day must fall in the first night's span [dusk0,
             // dawn0). The dark check then uses the whole day number and the site's hour.
-            if (!BonusNightForTest && !(TutorialSky.FirstNight(seasons.Field, tutorial, latitude) is (double local0, double dawn0)
-                && !(day < local0 || day >= dawn0))) return false;
+            if (!BonusNightForTest && !(TutorialSky.FirstNight(seasons.Field, tutorial, latitude) is (double dusk0, double dawn0)
+                && !(day < dusk0 || day >= dawn0))) return false;
             return TutorialSky.NightHour(Math.Floor(day), site.hour, latitude);
         }
 
