@@ -323,7 +323,7 @@ static class Actions
     }
 
     static JObject Training(JObject world) => world["training"] as JObject;
-    // A training at its tutorial's last step, "won" (Tutorial.StepsOf), is won (training.won, as HudCoach's preview writes it),
+    // A training at its tutorial's last step, "won" (Tutorial.StepsOf), is won (training.won, as the HUD coach's preview (Hud.Coach.cs) writes it),
     // with the win's time on the world's calendar (wonCalendarMs: ms since calendar.at, as Live/TutorialSky.cs:Days reads it).
     static string Stepped(JObject world, JObject training, int step, long now, SiteData.TutorialData tutorial)
     {
