@@ -75,13 +75,13 @@ namespace Torlavex
         public static readonly float IntervalSeconds;
         /// <summary>
         /// Off on `-perfReport off` and nowhere else: there is no off-switch a player reaches, because
-        /// the whole plan asks someone each phone once (`docs/plans/perf-plan.md`, Step 2).
+        /// the report is meant to come from each phone once.
         /// </summary>
         public static readonly bool Sends;
         /// <summary>
         /// What the view is and, after “site”, optionally which world build it is: “site,WORLD-ID”, or
         /// the default objects view. “site” in both shapes is the only thing that opens the one
-        /// feature this table lets the report speak of — progression (docs/plans/progression-plan.md).
+        /// feature this table lets the report speak of — progression.
         /// Supplied once by the shell; the reporter alone knows when a frame window closes, and the
         /// pair is sampled when the window does, not when the report does.
         /// </summary>
@@ -205,8 +205,8 @@ namespace Torlavex
             // taken with the switch off. Omitted when none of this session's reports
             // answered with the switches at all.
             if (ServerFeatures.Answered) report["featuresOff"] = FeaturesOff();
-            // Progression refuses itself on the site two-tile view
-            // (docs/plans/progression-plan.md, "training, never a world") — after the
+            // Progression refuses itself on the site two-tile view (a training view,
+            // never a world) — after the
             // player has actually been shown that view, because a lesson brought up on
             // it owns it on load and no report would ever account for those frames if
             // the switch were attached to being on it. Reported under the `site` view
@@ -398,8 +398,8 @@ namespace Torlavex
             // Build advances progressionOffAt and takes PowerBudget's report tallies even when
             // sending is off, so calling Report twice for one window changes the second envelope.
             var report = Build(window);
-            // Always in the editor log, whatever the server switch says — the code-
-            // release leg of perf-plan Step 1 reads this directly off the device.
+            // Always in the editor log, whatever the server switch says, so the report
+            // can be read directly off the device.
             Debug.Log("Perf report: " + report.ToString(Formatting.None));
             Send(report);
         }

@@ -12,7 +12,7 @@ namespace Torlavex.Live
     /// <summary>Coat, build, and breed bookkeeping of the farm's cows.</summary>
     public static class CowLook
     {
-        /// <summary>The farm's cows (0266): Holsteins (mostly black or mostly white),
+        /// <summary>The farm's cows: Holsteins (mostly black or mostly white),
         /// Aberdeen Angus, and Blackbaldies, whose white is one simple belly patch
         /// rather than a Holstein's broken pattern.</summary>
         public const float HolsteinShare = 0.55f, AngusShare = 0.30f, BaldyShare = 0.15f;

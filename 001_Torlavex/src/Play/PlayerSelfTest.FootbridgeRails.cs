@@ -24,7 +24,7 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
-        // Footbridges (#1785)
+        // Footbridges
         //
         // Both rails of a footbridge are obstacles of the eye-level camera. Walking into either rail
         // at 45 degrees, sprinting too, must stop outside the rail and slide along it. Walking across

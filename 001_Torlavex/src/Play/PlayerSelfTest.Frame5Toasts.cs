@@ -395,7 +395,7 @@ namespace Torlavex.Play
             => 1f / Mathf.Max(0.01f, bootstrap.Interface.InterfaceRoot.panel?.scaledPixelsPerPoint ?? 1f) + 0.5f;
 
         /// <summary>
-        /// The pouch strip (FMM§10.7, frame5-024, frame5-evo-06-15): the one plate the slots stand on,
+        /// The pouch strip (FMM§10.7): the one plate the slots stand on,
         /// laid before them and only wide enough for the case's five corners - so its left lies
         /// under slot 1's left corner, inside slot 5's right one, and its top inside every slot
         /// (slot 1's inside corners are the left end). An edge of the strip out from under a slot is

@@ -20,7 +20,7 @@ namespace Torlavex.Play
 {
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
-        // Raze full (#1740)
+        // Raze full
         //
         // With the economy on (progression on, God Mode off), raze everything with the filter "all",
         // then restore the raze filter and confirmation setting and check the compost bin is as it was.

@@ -18,7 +18,7 @@ namespace Torlavex.Play
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
         /// <summary>
-        /// The Animals pull-out and the goat tuning (§20.3): the freeze switch, Add goat, the two
+        /// The Animals pull-out and the goat tuning: the freeze switch, Add goat, the two
         /// tuning steps and Reset to defaults, each read back from the panel and from the world.
         /// </summary>
         private System.Collections.IEnumerator GoatsPanelTest()
@@ -91,7 +91,7 @@ namespace Torlavex.Play
                       $"a thaw from elsewhere turns the switch off ({frozen.note})");
             }
 
-            // ── Goats (§20.3) ───────────────────────────────────────────────
+            // ── Goats ────────────────────────────────────────────────────
             var addGoat = Find(e => e is Button && e.ClassListContains("add-goat")) as Button;
             // The && stops at a null button before the casts; Button derives from TextElement, so
             // it has both text and tooltip.

@@ -37,8 +37,7 @@ namespace Torlavex.Play
         /// <summary>
         /// An orchid needs its base pressed, a touch drag can start a frame before the screen
         /// reads as down, and the input system reports position from the stroke's first event:
-        /// the growth lands where the stroke began, not where the reading first says so (300j
-        /// §16.1).
+        /// the growth lands where the stroke began, not where the reading first says so.
         /// </summary>
         private IEnumerator OrchidGesture(bool touch, Vector2 from, Vector2 to, int steps = 10,
             Action<int> during = null,
@@ -47,7 +46,7 @@ namespace Torlavex.Play
             int idSteps = steps;
             var controller = bootstrap.Controller;
             // The whole route, every pair of points joined straight: a corner is the same turn
-            // of a stroke whether it is one gesture or several (300k §17.3).
+            // of a stroke whether it is one gesture or several.
             var path = new List<Vector2> { from };
             if (via != null) path.AddRange(via);
             path.Add(to);
@@ -62,8 +61,8 @@ namespace Torlavex.Play
             if (touch)
             {
                 // The touches, not the mouse: a drag the mouse path makes passes in every mode
-                // and proves nothing, and the orchid verdict is the drag's own two-line readback
-                // (300i). Place needs the grab's own stroke (300j §16.2).
+                // and proves nothing, and the orchid verdict is the drag's own two-line readback.
+                // Place needs the grab's own stroke.
                 int fingerId = NextInterfaceTouch();
                 // The clip is given the pointer position, whether the pointer is down, and a
                 // count. The flag is false here because the press has not been sent yet.

@@ -18,7 +18,7 @@ namespace Torlavex.Play
 {
     // SelfTest's plan-map checks: Hoʻohui's plan map opens from the HUD's button, a
     // flag is planted on a hex by a press and moved by a drag, every flag the test
-    // has named stands in the 3-D world, and each is taken down again. §16.15's gate.
+    // has named stands in the 3-D world, and each is taken down again.
     public sealed partial class PlayerSelfTest : MonoBehaviour
     {
         /// <summary>
@@ -81,7 +81,7 @@ namespace Torlavex.Play
             yield return Frames(10);
 
             // Press on a hex → a plant_flag for that hex; press on a flag and drag →
-            // a move_flag (§16.15).
+            // a move_flag.
             var expected = new System.Collections.Generic.SortedDictionary<int, string>();
             view = controller.View as WorldView;
             var picture = ui.PlanMapPictureForTest.worldBound;
@@ -185,7 +185,7 @@ namespace Torlavex.Play
             }
 
             // A press on a flag's box picks it; the Take down button shows inside
-            // the picture, and Take down asks for the flag's removal (§16.15).
+            // the picture, and Take down asks for the flag's removal.
             ui.OpenPlanMap();
             yield return WaitFor(PlanMapShownAgain, 3f);
             yield return Frames(10);

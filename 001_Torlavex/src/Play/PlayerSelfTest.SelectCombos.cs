@@ -223,7 +223,7 @@ namespace Torlavex.Play
             vie.Check(vie.PlantPicks() == vie.Picked(beechAt, matureAt, youngAt),
                 $"rows, Shift-double-click on a row that the first Shift-click unpicked: picks every {oak} ({vie.PlantPicks()})");
 
-            // A click and a quick Shift-click on the same row take it out again (#337).
+            // A click and a quick Shift-click on the same row take it out again.
             yield return NextFrame();
             yield return Click(beechAt);
             // A click followed at once by a Shift-click on the same row must leave no picks.

@@ -15,24 +15,24 @@ using UnityEngine;
 namespace Torlavex.Net
 {
     /// <summary>
-    /// Desktop-app Update Checks (spec 271): the planet page's popup names a public release
-    /// newer than this build's. Pure decisions up top (§2.7). A catalogue decoded without the
-    /// knowledge of which build it is about cannot be compared at all (271/F3), so only
+    /// Desktop-app update checks: the planet page's popup names a public release
+    /// newer than this build's. Pure decisions up top. A catalogue decoded without the
+    /// knowledge of which build it is about cannot be compared at all, so only
     /// callers holding the comparison inputs can call <see cref="Decide"/>.
     /// </summary>
     public static class DesktopUpdate
     {
-        /// <summary>The playback URL's link id and colour (spec 271 §4.1) — the only place
+        /// <summary>The playback URL's link id and colour — the only place
         /// those two stand in code.</summary>
         public const string LinkId = "download";
         public const string LinkColor = "#a4da88"; // pale green — deliberately unlike the build's
                                                    // blue version/commit widget
 
-        /// <summary>The held notice of this run's first and only arrival (spec 271 §2.2).</summary>
+        /// <summary>The held notice of this run's first and only arrival.</summary>
         public sealed class Notice
         {
-            public string Current;      // the build's own version-and-commit phrase (§2.6)
-            public string Latest;       // the page's phrase for its build (§2.6)
+            public string Current;      // the build's own version-and-commit phrase
+            public string Latest;       // the page's phrase for its build
             public string Url;          // that channel's releases page, its platform anchor
             /// <summary>
             /// Only ShowForCapture ever sets this; Decide always returns notices with it left
@@ -47,7 +47,7 @@ namespace Torlavex.Net
                 "download it here",
                 Current, Latest);
 
-            /// <summary>The words exactly as spec 271 §4.1 pins them, with the link's markup
+            /// <summary>The agreed words, with the link's markup
             /// around the agreed phrase.</summary>
             public string RichText => Words(
                 $"<link=\"{LinkId}\"><color={LinkColor}><u>download it here</u></color></link>",
@@ -76,12 +76,12 @@ namespace Torlavex.Net
         /// <summary>The arrival held for the rest of this run, or null.</summary>
         public static Notice Pending => pending;
 
-        /// <summary>Set on a link open: the URL it asked the browser for (271 §4.5).</summary>
+        /// <summary>Set on a link open: the URL it asked the browser for.</summary>
         public static string LastOpened { get; private set; }
 
         /// <summary>The platform every decision here reads — UnityEngine.Application.platform
         /// unless a host test has pinned another, which the production code cannot do: it
-        /// reaches this only through the static Accept and Decide (271 F1).</summary>
+        /// reaches this only through the static Accept and Decide.</summary>
         public static RuntimePlatform Platform =>
             platformForTest ?? Application.platform;
 
@@ -104,7 +104,7 @@ namespace Torlavex.Net
         /// <summary>The notice's surface applies: a desktop copy on the planet page.</summary>
         public static bool Active => OnDesktop && PlanetPage;
 
-        /// <summary>The capture aid (spec 271 §3.2): the shipped line shape with its test
+        /// <summary>The capture aid: the shipped line shape with its test
         /// marker, raised by hand.</summary>
         public static void ShowForCapture()
         {
@@ -162,7 +162,7 @@ namespace Torlavex.Net
 
         #region Pure decisions
 
-        /// <summary>Mac and Windows players and editors are in scope (271 §2.1); nothing
+        /// <summary>Mac and Windows players and editors are in scope; nothing
         /// else Unity might report is.</summary>
         public static bool Covers(RuntimePlatform platform) =>
             platform == RuntimePlatform.OSXPlayer || platform == RuntimePlatform.OSXEditor ||
@@ -177,7 +177,7 @@ namespace Torlavex.Net
 
         /// <summary>
         /// Convert a just-accepted planet reply into the arrival, and hold it if it names one.
-        /// Per-run first-ever (§2.2): a held notice is never replaced by a reply that raises
+        /// Per-run first-ever: a held notice is never replaced by a reply that raises
         /// nothing.
         /// </summary>
         public static void Accept(JObject kit)
@@ -191,7 +191,7 @@ namespace Torlavex.Net
             bool keptFirst = raised == null && pending != null;
             if (!keptFirst)
                 pending = raised;
-            // auditable either way (99 §enforcement 1): a reply that raises nothing held is
+            // auditable either way: a reply that raises nothing held is
             // logged with the reason it raised nothing
             UnityEngine.Debug.Log(raised != null
                 ? $"Update check (planet): a newer version is on the page: {raised.Latest} " +
@@ -200,8 +200,8 @@ namespace Torlavex.Net
                   (keptFirst ? $"; the earlier notice of {pending.Latest} stays" : "") + ".");
         }
 
-        /// <summary>The pure decision (271 §2.4), with its reason — every case auditable — and,
-        /// only when it raises one, the held notice's two phrases (§2.6), the second played
+        /// <summary>The pure decision, with its reason — every case auditable — and,
+        /// only when it raises one, the held notice's two phrases, the second played
         /// through the test offset.</summary>
         public static Notice Decide(RuntimePlatform platform, KitLabel own, JObject kit,
                                     out string reason, TimeZoneInfo zone = null)
@@ -232,14 +232,14 @@ namespace Torlavex.Net
             // Str gives null for a missing or non-string channel, which skips the channel check
             // rather than failing it.
             string channel = Str(kit["channel"]);
-            // A planet build of this copy's channel (271/F7): when both name a channel, the
+            // A planet build of this copy's channel: when both name a channel, the
             // two must match.
             if (own.Channel is not null && channel is not null && channel != own.Channel)
                 return None($"the page offers a build of the {channel} channel, " +
                             $"and this build is of the {own.Channel} channel");
             // The Mac and Windows clients' own bundles are one update unit with shared pages.
-            // A kit without a platforms block knows one build for every reader (212 §2.3), and
-            // is its own newest (265 §2.0).
+            // A kit without a platforms block knows one build for every reader, and
+            // is its own newest.
             bool win = Windows(platform);
             string name = win ? "Windows" : "Mac";
             // With a platforms block, only this platform's entry counts, and a missing or
@@ -278,7 +278,7 @@ namespace Torlavex.Net
                 Current = own.AboutIn(zone),
                 // the page's own phrase where it has one; otherwise built from its facts
                 Latest = LatestName(kit, build, newestGroup, position, commit, zone),
-                // a platform-anchored releases URL (271 §5)
+                // a platform-anchored releases URL
                 Url = ReleaseChannel.PageUrlOf(own.Channel) + (win ? "#windows" : "#mac"),
             }, $"this build is staging {mine}; the page's {name} build is staging {position}");
         }
@@ -314,9 +314,9 @@ namespace Torlavex.Net
 
         #region Open
 
-        /// <summary>The link's host action: the platform's browser at the URL, announced first
-        /// (271 §4.3). The one OpenURL in this client (§4.5); a self-test announces the line
-        /// but opens nothing (the 265/F6 guard), so no run ever fills a real browser.</summary>
+        /// <summary>The link's host action: the platform's browser at the URL, announced first.
+        /// The one OpenURL in this client; a self-test announces the line
+        /// but opens nothing, so no run ever fills a real browser.</summary>
         public static void Open(string url)
         {
             // Set before the self-test check, so tests can read the URL even though no browser
@@ -353,7 +353,7 @@ namespace Torlavex.Net
         }
 
         // One commit may be spoken as a prefix and as a full hash: compare the shorter as a
-        // prefix of the longer, as the updater's gates compare short and full commits (297).
+        // prefix of the longer, as the updater's gates compare short and full commits.
         static bool SameCommit(string a, string b) =>
             !string.IsNullOrEmpty(a) && !string.IsNullOrEmpty(b) &&
             a.Length >= 7 && b.Length >= 7 &&

@@ -13,7 +13,7 @@ using Newtonsoft.Json.Linq;
 namespace Torlavex.Net
 {
     /// <summary>
-    /// The development authority token, per server (295): the current token for each server,
+    /// The development authority token, per server: the current token for each server,
     /// with up to 8 previous tokens kept beside it.
     /// Local development only; <see cref="ReleaseToken"/> never reads this.
     /// </summary>
@@ -21,10 +21,10 @@ namespace Torlavex.Net
     {
         public const string Key = "torlavex-local-authority-tokens-v2";
         public const string LegacyKey = "torlavex-local-authority-token-v1";
-        /// <summary>Up to 8 previous tokens are kept per server (295 §7.3.3).</summary>
+        /// <summary>Up to 8 previous tokens are kept per server.</summary>
         public const int KeptPrevious = 8;
 
-        // The identity key for an address (297 §4.2).
+        // The identity key for an address.
         static string ServerKey(string server, string serverId = null) =>
             ServerSetting.IdentityKey(server, serverId);
 
@@ -45,15 +45,14 @@ namespace Torlavex.Net
         static bool IsToken(string token) =>
             token != null && token.Length == 64 && Regex.IsMatch(token, @"^[a-f0-9]{64}$");
 
-        /// <summary>Every authority this build holds for the server (295 §7.3.3): the exact
+        /// <summary>Every authority this build holds for the server: the exact
         /// pin first, then the normalized address's entries, other local addresses' entries
-        /// for a local server (297 §4.3), and any legacy single token; distinct.</summary>
+        /// for a local server, and any legacy single token; distinct.</summary>
         public static List<string> For(string server, string serverId = null)
         {
             var list = new List<string>();
             JObject store = Read();
-            // THIS server's own entries first: a session generation belongs to one authority
-            // (121 §4.6)
+            // THIS server's own entries first: a session generation belongs to one authority.
             string key = ServerKey(server, serverId);
             string currentIdentity = ServerSetting.Normalize(server);
             // Adds an entry's current token, then its previous tokens in stored order, skipping
@@ -85,9 +84,9 @@ namespace Torlavex.Net
                             add(property.Value);
                 }
             }
-            string legacy = DevicePrefs.GetString(LegacyKey, null); // real localStorage/file on every platform (265 §2.11)
+            string legacy = DevicePrefs.GetString(LegacyKey, null); // real localStorage/file on every platform
             // a non-token legacy entry is inert — a stray empty value must not make a
-            // request ride a blank token (212/F3)
+            // request ride a blank token
             if (IsToken(legacy) && !list.Contains(legacy)) list.Add(legacy);
             // Example: the key's entry holds current A with previous [B], the normalized entry
             // holds current B, and the legacy token is C; the result is [A, B, C].
@@ -96,7 +95,7 @@ namespace Torlavex.Net
 
         /// <summary>Remember a client-token answer for this server — the token replaces this
         /// server's current one, which moves to the front of its previous list. Rejects a
-        /// non-token. (295 §7.3.3.)</summary>
+        /// non-token.</summary>
         public static void Remember(string server, string token, string serverId = null)
         {
             if (!IsToken(token))
@@ -126,7 +125,7 @@ namespace Torlavex.Net
             // The whole store is rewritten in compact form on every change, not just this server's
             // entry.
             DevicePrefs.SetString(Key, store.ToString(Newtonsoft.Json.Formatting.None));
-            DevicePrefs.Save(); // a gesture-path write on web reaches disk the same gesture (272/F45)
+            DevicePrefs.Save(); // a gesture-path write on web reaches disk the same gesture
         }
     }
 }

@@ -16,7 +16,7 @@ using Newtonsoft.Json.Linq;
 namespace Torlavex.Net
 {
     /// <summary>
-    /// A parsed JSON document as a FLAT node array (156 §0.3): one node struct for every
+    /// A parsed JSON document as a FLAT node array: one node struct for every
     /// kind, no child pointers (arrays and objects are contiguous runs of the one array), and
     /// no wrapper objects per node.
     ///
@@ -29,7 +29,7 @@ namespace Torlavex.Net
         public enum Kind : byte { Null, False, True, Long, Double, String, Array, Object, Big }
 
         /// <summary>A node: a KIND and its scalar — nothing else. An integer is a long and
-        /// its kind, a double its bits and its kind. NO LINK FIELD (297 F12): arrays and
+        /// its kind, a double its bits and its kind. NO LINK FIELD: arrays and
         /// objects are CONTIGUOUS runs — a First/Count range, plus the parallel Keys array
         /// for an object.</summary>
         public struct Node
@@ -58,8 +58,8 @@ namespace Torlavex.Net
             public bool IsNumber => Kind == Kind.Long || Kind == Kind.Double || Kind == Kind.Big;
         }
 
-        /// <summary>Key-array comparison (130 §7.2): keys compare by VALUE, ordinally — never
-        /// by reference identity (156 §0.3).</summary>
+        /// <summary>Key-array comparison: keys compare by VALUE, ordinally — never
+        /// by reference identity.</summary>
         public sealed class KeysComparer : IEqualityComparer<string[]>
         {
             public static readonly KeysComparer Instance = new KeysComparer();
@@ -117,7 +117,7 @@ namespace Torlavex.Net
             return first;
         }
 
-        /// <summary>The foundation's literal builder: a node replaced wholesale (188 §2.7).</summary>
+        /// <summary>The foundation's literal builder: a node replaced wholesale.</summary>
         public void SetNull(int at) => nodes[at] = default;
         public void SetBool(int at, bool value) => nodes[at] = new Node { Kind = value ? Kind.True : Kind.False };
         public void SetLong(int at, long value) => nodes[at] = new Node { Kind = Kind.Long, Bits = value };

@@ -12,7 +12,7 @@ namespace Torlavex.Net
     /// <summary>
     /// Copies a server reply's value into an already-built element tree WITHOUT rebuilding the
     /// structure: scalars are assigned in place (JValue is mutable), objects and arrays are
-    /// recursed. Used by the warm refresh (212/F4 conclusion; spec 121 §6.12.8) so that an
+    /// recursed. Used by the warm refresh so that an
     /// UNCHANGED refresh allocates nothing and leaves the drawn surface untouched, while a CHANGED
     /// value (or a changed shape) falls back to adopting the server's token.
     /// </summary>
@@ -35,7 +35,7 @@ namespace Torlavex.Net
         /// same shape, recursing arrays and objects so child tokens keep their identity; scalars
         /// assign only when the underlying value changes (so a no-op never redraws). Different
         /// type or shape returns <see cref="Result.Different"/> — left unchanged, the caller then
-        /// replaces the whole branch. (212/F4.)
+        /// replaces the whole branch.
         /// </summary>
         public static Result Into(JToken target, JToken source)
         {
@@ -53,7 +53,7 @@ namespace Torlavex.Net
                         // {"b":2,"a":1} is Different.
                         if (to.Count != so.Count) return Result.Different;
                         // Same ORDER as well as key set: reordered keys mean a reordered
-                        // payload (272/F25), so the target's shape is replaced wholesale.
+                        // payload, so the target's shape is replaced wholesale.
                         {
                             // Equal counts keep ta in step with sa, so ta is not null while sa is
                             // not.
@@ -68,7 +68,7 @@ namespace Torlavex.Net
                         bool changed = false;
                         {
                             // Recurse child tokens by NAME while keeping the target's identity
-                            // (212/F4). A child whose shape changed is replaced in place —
+                            // A child whose shape changed is replaced in place —
                             // later siblings must still refresh.
                             JProperty ta = to.First as JProperty, sa = so.First as JProperty;
                             while (sa != null)

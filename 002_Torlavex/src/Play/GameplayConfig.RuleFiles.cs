@@ -21,16 +21,14 @@ namespace Torlavex.Play
     // rules, can therefore change the tick hash, and lives outside ordinary player
     // settings.
     //
-    // The token DSL belongs to the existing §5.6 fixed-point spike. Constants,
+    // The token DSL belongs to the existing fixed-point spike. Constants,
     // tables, queues, and tree-node effects are therefore exact integers parsed
     // from strict UTF-8 JSON. No binary floating point appears opposite the
-    // simulation (`GDD.md:217-221`,
-    // `GDD/20260513-1518-gameplay-config-budget/relevant-rules.md:11-20`).
+    // simulation (`GDD.md:217-221`).
     //
     // A race currently has one training field: `tree`. Its only consumer is
     // `GDD.md:696-752`; the generic race note rightly stops short of naming a
-    // second stock training discipline
-    // (`GDD/20260509-2131-playable-races-and-races-of-might/gdd-synthesis.md:45-53`).
+    // second stock training discipline.
     // The same rule names `tree` explicitly, including its clear-on-transcend
     // behaviour (`GDD.md:688-721`). Therefore this schema does not add empty
     // placeholder lanes merely to say races are plural.

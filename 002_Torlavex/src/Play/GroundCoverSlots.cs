@@ -65,7 +65,7 @@ namespace Torlavex.Play
         }
 
         /// One marked-down invasive grass: the matching N stays with it
-        /// (GROUND-COVER-PLAN.md §6.4) — until the mark expires.
+        /// — until the mark expires.
         public readonly struct WeededMark
         {
             public readonly string Species;
@@ -183,7 +183,7 @@ namespace Torlavex.Play
             return slots;
         }
 
-        /// Active weeded:<species> marks (GROUND-COVER-PLAN.md §6.4).
+        /// Active weeded:<species> marks.
         /// An unparseable or expired mark is ignored.
         public static List<WeededMark> ActiveWeeded(Newtonsoft.Json.Linq.JToken state, long now)
         {
@@ -204,9 +204,9 @@ namespace Torlavex.Play
             return marks;
         }
 
-        /// The N of every wild slot (GROUND-COVER-PLAN.md §6.2): the
+        /// The N of every wild slot: the
         /// lowest not held — that a marked N is skipped is how the
-        /// suppression "keeps working" (§6.4).  Per species in hex slot
+        /// suppression "keeps working".  Per species in hex slot
         /// order, so the first slot of a species reads 0 unless 0 is
         /// marked.
         public static int[] WildNumbers(IReadOnlyList<WildSlot> wild, IReadOnlyList<WeededMark> active)
@@ -284,7 +284,7 @@ namespace Torlavex.Play
         public static int WildMaxStage(SpeciesCatalog.Entry species, string region = "hawaii") =>
             species?.Status(region) == "invasive" ? 4 : 5;
 
-        /// The stage a wild slot shows now (LIFE.md §5, YOUR-60): a
+        /// The stage a wild slot shows now (LIFE.md §5): a
         /// grazed slot climbs from its grazed stage, +1 per StageMs
         /// since the graze; a sprouted slot climbs from 1, +1 per
         /// StageMs since it sprouted; both capped at maxStage.  A slot
@@ -433,7 +433,7 @@ namespace Torlavex.Play
             return entry;
         }
 
-        /// A weed slot id (GROUND-COVER-PLAN.md §4.3): "wild:" + a
+        /// A weed slot id: "wild:" + a
         /// species id, a final '#' and the single digit 0..2, nothing
         /// after, at most 100 characters — anything else was never a
         /// weed.

@@ -195,7 +195,7 @@ namespace Torlavex.Presentation
         /// </summary>
         Dictionary<string, int> PlantSelectionSeeds();       // same target-and-preview projection sown SSN slots first, optional animals one each
         // How many species the selection skips by the mode's filter: an invasive in a selection that named none, a native where an invasive was
-        // named — those cells did change (the Check-sowing dialog's ask). Animals are never counted out — they are counted as they are (569)
+        // named — those cells did change (the Check-sowing dialog's ask). Animals are never counted out — they are counted as they are
         int PlantSelectionSkippedByFilter();
 
         // everything below is a snapshot value, answered from committed Play state and the owning system's master configuration.
@@ -209,10 +209,10 @@ namespace Torlavex.Presentation
         // the animal the hex under the pointer offers to follow
         string HexAnimalToFollow();
 
-        // the cost of a verb's one action, for the verb's row and tooltip (698): null where the verb has no single cost to show
+        // the cost of a verb's one action, for the verb's row and tooltip: null where the verb has no single cost to show
         (long Gravel, long Wood)? VerbCost(Verb verb) => null;
 
-        // the verb's per-day rate — gravel, wood, green waste, and the label the left panel speaks it by (618)
+        // the verb's per-day rate — gravel, wood, green waste, and the label the left panel speaks it by
         (long Amount, string Gravel, string Teaching)? VerbRate(Verb verb) => null;
 
         // the verb row's one effect sentence, with its wait-or-backlog flag — null where the text is the whole story (511/598)
@@ -227,7 +227,7 @@ namespace Torlavex.Presentation
         bool FenceAroundOpen => false;    // the Shift gate
 
         // what raze does beyond the stock — the selection's, or else the lone hex's, NOT the
-        // selection and the lone hex together: right-click escapes the selection, so the lone hex's gain is the world the click would act on (598)
+        // selection and the lone hex together: right-click escapes the selection, so the lone hex's gain is the world the click would act on
         RazeGain? RazeEffect() => null;
 
         // the ribbons the SELECTION's post hexes are tied with, each with ITS OWN post cell — the hub's menu
@@ -246,7 +246,7 @@ namespace Torlavex.Presentation
 
         // all plant rows own their gate — a plant row's click also toggles the Select checkbox
         // and the callers were interchangeable
-        bool CollectAll => false;                            // at 100 every undamaged kept animal gathers 30/day (662)
+        bool CollectAll => false;                            // at 100 every undamaged kept animal gathers 30/day
 
         // Collect's targets: by default each selected kind's seed count, the kinds with any seeds counted as targets.
         Dictionary<string, (int take, int held)> PlantSelectionCollect(long fractionBp, out int targets)

@@ -25,7 +25,7 @@ namespace Torlavex.Presentation
         public string Species;
         public string Name;                      // common name alone: "grass", "(none)", "butterfly", "pill bug"
         public string Text;                      // what the description block shows for the row's text, when the row is one whole text (the tool and species lists)
-        public string Middle = "";               // at list size only (story 600): the class column, an invasive mark for a collected mix
+        public string Middle = "";               // at list size only: the class column, an invasive mark for a collected mix
         public string SeedsShort = "";           // the seeds column, right-aligned, at the size of the range numbers
         public List<string> SpeciesKeys = new List<string>();  // a mix row: the species in it, by these keys, ordered most-wanted first
         public string Status;                    // a sentence, not a control state

@@ -402,8 +402,8 @@ namespace Torlavex.UI
         // Points the server scored one measure with, counting up over the moment's own
         // tones — a small rise as it climbs, one higher for a row taken to full — so the
         // score reads as a pay-out. Each row is hidden until its turn, the total ticks up,
-        // then the RATING lands, then the skill-point count, then the best
-        // (fourth-wall-fx-plan.md 2.1). The end-of-run screen and the archive entry share this.
+        // then the RATING lands, then the skill-point count, then the best.
+        // The end-of-run screen and the archive entry share this.
         sealed class ScoreTally
         {
             /// <summary>

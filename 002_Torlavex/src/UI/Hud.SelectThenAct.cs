@@ -23,7 +23,7 @@ namespace Torlavex.UI
 {
     public sealed partial class Hud : MonoBehaviour, IFieldProjector
     {
-        // ---- #30 renderer ----
+        // ---- renderer ----
 
         private void RefreshSelect(SiteViewModel view)
         {
@@ -35,21 +35,21 @@ namespace Torlavex.UI
             Show(actionOptions, shown);
             // This runs before the branch, so the job parts are repositioned on both the show and
             // the hide paths.
-            PlaceJobParts(shown);            // the desk grid now lives inside #site, not at the screen's edges (GLASS/10)
+            PlaceJobParts(shown);            // the desk grid now lives inside #site, not at the screen's edges
             if (!shown)
             {
-                // Leaving the site hands follow back (ARCH/110 §8); DialogOpen (true on site too, for modal dialogs) no longer masks the site, so followWanted is what says "following".
+                // Leaving the site hands follow back; DialogOpen (true on site too, for modal dialogs) no longer masks the site, so followWanted is what says "following".
                 followWanted = false;
                 Show(followChip, false);
                 Show(selectBox, false);
                 Show(pointerHint, false);
                 Show(pointerLabel, false);
-                CloseFilterMenu();           // gone with the plants (GLASS/9/COMPACT/5)
+                CloseFilterMenu();           // gone with the plants
                 RefreshDebugStrip(select, false);
                 // PointerCursorWanted reads this field, so after teardown it reports the default
                 // cursor.
                 pointerCursor = "default";
-                // COMPACT/13: the desk strip hides; their place takes the dashes.
+                // The desk strip hides; their place takes the dashes.
                 foreach (var effect in deskEffects.Values) RenderEffectLine(effect, null, false);
                 return;
             }
@@ -76,7 +76,7 @@ namespace Torlavex.UI
             // the space, the plain label otherwise.
             Show(actionLine, !plantRows && !string.IsNullOrEmpty(line));
             Show(actionMarquee, plantRows && !string.IsNullOrEmpty(line));
-            actionLine.text = line ?? "";                            // GLASS/10: the line's one reader is the selection summary
+            actionLine.text = line ?? "";                            // the line's one reader is the selection summary
             if (plantRows) actionMarquee.Text = line ?? "";
             // Each kind toggles its own class on both carriers. "summary" is styled as "result",
             // so LineKind "summary" turns on only line-result. An unknown kind turns all four off.
@@ -109,7 +109,7 @@ namespace Torlavex.UI
                 if (v.Verb == Verb.Fence)
                 {
                     var verbLabel = button.Q<Label>(null, "verb-label");
-                    if (verbLabel != null && verbLabel.text != v.Label) verbLabel.text = v.Label; // "nothing"/"line" (ARCH/154/1.2)
+                    if (verbLabel != null && verbLabel.text != v.Label) verbLabel.text = v.Label; // "nothing"/"line"
                 }
                 // Whether the fence line mark shows is left to FenceEntry.LineMarkShows. The
                 // tutorial flag counts as unlocked when there is no tutorial.
@@ -153,7 +153,7 @@ namespace Torlavex.UI
             // The context row stays visible while any one of its possible contents is showing.
             Show(contextRow, select.Mode != null || select.FocusItems.Count > 0 || ribbonShown || tendEntryShown);
             RefreshFollowChip(select);
-            // The disc (§3.2/§6): the slot out beside Follow, revealed by the same swing (`SelectHereOpen` on the chip's own
+            // The disc: the slot out beside Follow, revealed by the same swing (`SelectHereOpen` on the chip's own
             // hover), sampled like every other click, picked by the always-on pointer ray.
             RefreshFollowPortrait(select, razing);
             RefreshBox(select);
@@ -178,7 +178,7 @@ namespace Torlavex.UI
         /// An out-of-range slot yields null rather than throwing.
         /// </summary>
         public Marquee PlantRowMarquee(int slot) => slot >= 0 && slot < plantRowSlots.Count ? plantRowSlots[slot].Label : null;
-        public Marquee ActionMarquee => actionMarquee;    // the desk line's marquee (#156 step 3)
+        public Marquee ActionMarquee => actionMarquee;    // the desk line's marquee
         /// <summary>
         /// A slot that is out of range or has no bound key is ignored. This path goes straight to
         /// PlantRowClicked, skipping the double-press detection in PlantRowPressed.
@@ -187,7 +187,7 @@ namespace Torlavex.UI
         {
             if (slot >= 0 && slot < plantRowSlots.Count && plantRowSlots[slot].Key is { } key) PlantRowClicked(key, pick);
         }
-        /// <summary>The strip's keyboard/wheel hand (#399): -1 to step back, 1 forward. True if a paged list is showing — the
+        /// <summary>The strip's keyboard/wheel hand: -1 to step back, 1 forward. True if a paged list is showing — the
         /// caller ate the key — with `plantPage` already moved a page on.</summary>
         private bool StepPlantPage(int step)
         {
@@ -205,8 +205,8 @@ namespace Torlavex.UI
             return true;
         }
         /// <summary>A plant row: first pick selects, a second pick while it's selected helps ("give" / "(+)") — the same trip as
-        /// the badge — and a third opens the menu (#31). A double click is one trip ending where the doubling started; shift is
-        /// the Shift+click companion (#157 §4). No selection in a shift click (#161/4: shift is the OPTION).</summary>
+        /// the badge — and a third opens the menu. A double click is one trip ending where the doubling started; shift is
+        /// the Shift+click companion. No selection in a shift click (shift is the OPTION).</summary>
         private void PlantRowPressed(string key, bool shift)
         {
             var now = Time.unscaledTime;
@@ -222,27 +222,27 @@ namespace Torlavex.UI
             lastRowPressTime = now;
             PlantRowClicked(key, doubled ? (shift ? PlantPick.AddSpecies : PlantPick.Species) : (shift ? PlantPick.Toggle : PlantPick.Only));
         }
-        /// <summary>The tooltip's target (#157 step 2): the species' own strip row while the list is shown, else the field ground.</summary>
+        /// <summary>The tooltip's target: the species' own strip row while the list is shown, else the field ground.</summary>
         public VisualElement PlantRowElement(int slot) => slot < 0 || slot >= plantRowSlots.Count || plantRowSlots[slot].Row.ClassListContains("hidden") ? null : plantRowSlots[slot].Row;
         private void PlantRowClicked(string key, PlantPick pick)
         {
             // The key is searched in the whole list, not just the visible page. A key that is no
             // longer listed does nothing.
-            var row = shownRows.FirstOrDefault(r => r.Key == key);    // the VM's page reaches the screen (0126)
+            var row = shownRows.FirstOrDefault(r => r.Key == key);    // the VM's page reaches the screen
             if (row == null) return;
             // Animal rows and ribbon rows ignore the pick kind; only plant rows pass the pick and
             // their species keys on.
             if (row.Animal) { controller.SelectAnimal(key); return; }
             if (row.RibbonRow)
             {
-                controller.GoToRibbon(row.RibbonCell, row.RibbonPlant);   // a mark row: the plant, selected where it stands (ARCH/159 #398)
+                controller.GoToRibbon(row.RibbonCell, row.RibbonPlant);   // a mark row: the plant, selected where it stands
                 return;
             }
-            controller.PickPlant(key, pick, row.SpeciesKeys);         // SPECIES/1 (0159): native, cultivated and wild forms of one plant
+            controller.PickPlant(key, pick, row.SpeciesKeys);         // native, cultivated and wild forms of one plant
         }
 
-        /// <summary>The index when the list is shown (#205 step 5): the strip's own components, nothing else moved during a turn.
-        /// 0167/27: the pooled components resize to the page, so a count change is hidden today.</summary>
+        /// <summary>The index when the list is shown: the strip's own components, nothing else moved during a turn.
+        /// The pooled components resize to the page, so a count change is hidden today.</summary>
         private void RefreshPlantList(SelectView select, bool visible)
         {
             Show(plantList, visible);
@@ -290,13 +290,13 @@ namespace Torlavex.UI
                 text.AddToClassList("pickable");
                 row.Add(text);
                 row.Add(new PlantStatusDot("native") { name = "plant-row-dot" });
-                row.Add(new RibbonGlyph(13f) { name = "plant-row-ribbon" });    // the horizontal strip's twin (#395)
+                row.Add(new RibbonGlyph(13f) { name = "plant-row-ribbon" });    // the horizontal strip's twin
                 // The callback captures the slot index, not the key, and reads the key when the
                 // event fires. A reused slot therefore acts on whatever key it last bound.
                 var slot = plantRowSlots.Count;
                 row.RegisterCallback<PointerDownEvent>(e =>
                 {
-                    // A right click anywhere on the row snaps the menu to the far corner — the badge's, because the channel's (ARCH/159 #398).
+                    // A right click anywhere on the row snaps the menu to the far corner — the badge's, because the channel's.
                     if (e.button == (int)MouseButton.RightMouse && plantRowSlots[slot].Key is { } rowKeyR) { OpenPlantRowMenu(rowKeyR, e.position); e.StopPropagation(); return; }
                     if (e.button == (int)MouseButton.LeftMouse && plantRowSlots[slot].Key is { } rowKey) PlantRowPressed(rowKey, e.shiftKey || ShiftHeld());
                 });
@@ -316,14 +316,14 @@ namespace Torlavex.UI
                 if (vm == null) { plantRowSlots[i] = (row, text, null); continue; }
                 // The second argument is true only when the slot now holds a different key, so an
                 // unchanged row keeps its marquee state.
-                text.SetText(vm.Text, boundKey != vm.Key);            // told TO animate, or we alone swing the reel (ARCH/166 1.4) — MoveSelection's is gone
+                text.SetText(vm.Text, boundKey != vm.Key);            // told TO animate, or we alone swing the reel — MoveSelection's is gone
                 row.EnableInClassList("plant-row-selected", vm.Selected);
-                row.EnableInClassList("plant-row-animal", vm.Animal);   // which strip; the tile keeps "the other kind" (#031)
-                row.EnableInClassList("plant-row-wild", vm.Wild);   // the VM's classification, the strip's background (ARCH/159 #398)
+                row.EnableInClassList("plant-row-animal", vm.Animal);   // which strip; the tile keeps "the other kind"
+                row.EnableInClassList("plant-row-wild", vm.Wild);   // the VM's classification, the strip's background
                 row.tooltip = vm.Animal ? Tips.SelectAnimal(vm.Name) : vm.Tooltip;
-                row.EnableInClassList("plant-row-ribboned", vm.RibbonColor != null);  // the dark mark slid to the left (#395)
+                row.EnableInClassList("plant-row-ribboned", vm.RibbonColor != null);  // the dark mark slid to the left
                 SetRibbonMark(row.Q<RibbonGlyph>("plant-row-ribbon"), vm.RibbonColor);
-                var rowDot = row.Q<PlantStatusDot>("plant-row-dot");           // the status dot & tier icon (#194): the bundle's own widget — it sizes and reads status and tier itself
+                var rowDot = row.Q<PlantStatusDot>("plant-row-dot");           // the status dot & tier icon: the bundle's own widget — it sizes and reads status and tier itself
                 // The dot hides when there is no status, and Status is assigned only when it
                 // differs.
                 if (rowDot != null) { Show(rowDot, vm.Status != null); if (vm.Status != null && rowDot.Status != vm.Status) rowDot.Status = vm.Status; }
@@ -333,19 +333,19 @@ namespace Torlavex.UI
             }
         }
 
-        /// <summary>The pointer's name over the field (#27): a translucent glass note one notch above the pointer, clamped inside
-        /// the page and kept clear of the desk's dock — the ARCH/096 affordance idiom (the pointer file as spec).</summary>
+        /// <summary>The pointer's name over the field: a translucent glass note one notch above the pointer, clamped inside
+        /// the page and kept clear of the desk's dock — the same affordance idiom as the pointer's.</summary>
         private void UpdatePointerFeedback()
         {
             // Nothing runs before the label exists.
             if (pointerLabel == null) return;
             var select = current?.SelectThenAct;
-            // The pen's floating label (ARCH/156): the glass note over the SOLDERA button and pen — its tip can't be the §2.3 ray
+            // The pen's floating label: the glass note over the SOLDERA button and pen — its tip can't be the pointer ray
             // (the finger sits over the board to draw one), so this label and the button inside it are wire-and-paint. Showing-glass
-            // and touch agree only until menus wake (the GLASS/9 debt).
+            // and touch agree only until menus wake.
             if (touchActive && select != null && select.Active && SiteMode && !DialogOpen && !string.IsNullOrEmpty(select.PointerLabel) && controller.PathActive)
             {
-                // ARCH/161 §3: the callout rides the drawing tip, not the button's silhouette — a label carried over the clamped drawing would lie about where ground it points to.
+                // The callout rides the drawing tip, not the button's silhouette — a label carried over the clamped drawing would lie about where ground it points to.
                 var pending = controller.PathPendingScreen();
                 // If there is no pending path point on screen, this falls through to the mouse
                 // placement below.
@@ -354,7 +354,7 @@ namespace Torlavex.UI
                     Show(pointerLabel, true);
                     // Dividing screen pixels by this factor gives panel units. The fallback sizes
                     // of 200, 22 and 1200 cover frames before layout has measured.
-                    var unitTap = FixedCanvas.LayoutScale(Panel) / ActionToast.CaptureScale;   // ARCH/161: the fixed size pouch clamped against the canvas, not the window (001 §3b)
+                    var unitTap = FixedCanvas.LayoutScale(Panel) / ActionToast.CaptureScale;   // the fixed size pouch clamped against the canvas, not the window
                     var tipW = pointerLabel.layout.width > 0f ? pointerLabel.layout.width : 200f;
                     var tipH = pointerLabel.layout.height > 0f ? pointerLabel.layout.height : 22f;
                     var pageW = root.layout.width > 0f ? root.layout.width : 1200f;
@@ -373,20 +373,20 @@ namespace Torlavex.UI
             // The mouse label needs an active panel on site, no touch, no dialog, a mouse, the
             // pointer off the interface, a focused screen and the mouse inside the canvas.
             var showing = select != null && select.Active && SiteMode && !touchActive && !DialogOpen && mouse != null
-                          && !PointerOverInterface() && SharedScreen.Focused && FixedCanvas.MouseInside;   // suppressed over floating controls, not only while a menu covers the site (#29/#203)
+                          && !PointerOverInterface() && SharedScreen.Focused && FixedCanvas.MouseInside;   // suppressed over floating controls, not only while a menu covers the site
             // The label is suppressed while a selection box is present.
             var shown = showing && !string.IsNullOrEmpty(select.PointerLabel) && select.Box is null;   // the box names itself; one floating name is enough
             Show(pointerLabel, shown);
-            // The converters' drag (ARCH/113): crosshair for the line already planted under the pointer, ew/ns resize beside a
-            // fence or gate — the race's idle, and the resize hand once (DR/3). The resize hand is the affordance, independent of
-            // a selection (#203/11).
+            // The converters' drag: crosshair for the line already planted under the pointer, ew/ns resize beside a
+            // fence or gate — the race's idle, and the resize hand once. The resize hand is the affordance, independent of
+            // a selection.
             PointerCursors.Apply(ResizeCursor ?? (showing ? pointerCursor : "default"));
             if (!shown) return;
             var unit = FixedCanvas.LayoutScale(Panel) / ActionToast.CaptureScale;
             var pointer = FixedCanvas.Pointer(mouse.position.ReadValue());
             var width = root.layout.width > 0f ? root.layout.width : 1200f;
             var w = pointerLabel.layout.width > 0f ? pointerLabel.layout.width : 200f;
-            var left = pointer.x / unit + SolderaApproachMeters;                      // the configured distance (ARCH/155#9, 0166/24; overridden in edit mode)
+            var left = pointer.x / unit + SolderaApproachMeters;                      // the configured distance (overridden in edit mode)
             // The label moves to the pointer's other side when its right edge would pass 8 units
             // from the page edge. For example, with width 1200, w 200, pointer x 1100 and left at
             // 1110, left becomes 1100 − 12 − 200 = 888.
@@ -396,7 +396,7 @@ namespace Torlavex.UI
                 pointerLabel.layout.height > 0f ? pointerLabel.layout.height : 22f);
             pointerLabel.BringToFront();                                          // above the dock's glass
         }
-        /// <summary>One notch above the pointer, nudged below when the desk's dock holds that ground (#031) — the ARCH/096 shared
+        /// <summary>One notch above the pointer, nudged below when the desk's dock holds that ground — the shared
         /// half of the hint pair (`Hud.EffectHint`'s `BlockedBelow`), the dock's top edge the observer's.</summary>
         private float BesidePointer(float pointerTop, float gap, float height)
         {
@@ -412,11 +412,11 @@ namespace Torlavex.UI
             return above + height <= dockTop - 4f ? above : Mathf.Max(8f, pointerTop - gap - height + 6f);
         }
         public string PointerLabelWanted => current?.SelectThenAct?.PointerLabel;
-        // The last cursor the view commanded (ARCH/113) — tests read this; the pointer class itself fights in a headless pass.
+        // The last cursor the view commanded — tests read this; the pointer class itself fights in a headless pass.
         public string PointerCursorWanted => pointerCursor;
 
-        // The verb confirms where its verb lives (#111 steps 2-3): orange in the focus row above the deselect row, green in its
-        // place for selected plants, fireworks over the tree always (renamed "Ashes"/"Vengeance", 0130). The row names every
+        // The verb confirms where its verb lives: orange in the focus row above the deselect row, green in its
+        // place for selected plants, fireworks over the tree always (renamed "Ashes"/"Vengeance"). The row names every
         // verb its kind answers to; the target's footprint shows only once something is armed.
         private void RefreshFocusRow(SelectView select)
         {
@@ -429,7 +429,7 @@ namespace Torlavex.UI
             focusRow.Clear();
             focusButtons.Clear();
             // The row is hidden while a mode is active, even though its buttons are still rebuilt.
-            Show(focusRow, select.FocusItems.Count > 0 && select.Mode == null);               // Done/Undo line: one row above the field (ARCH/086)
+            Show(focusRow, select.FocusItems.Count > 0 && select.Mode == null);               // Done/Undo line: one row above the field
             foreach (var item in select.FocusItems)
             {
                 // The verb is copied to a local so each button's lambda runs its own item's verb.
@@ -448,7 +448,7 @@ namespace Torlavex.UI
             UiFonts.Apply(focusRow);
         }
 
-        /// <summary>The fence-line and move rows (#111 step 6): one active at a time — drawing a line replaces a selection, moving
+        /// <summary>The fence-line and move rows: one active at a time — drawing a line replaces a selection, moving
         /// a tree is one grab.</summary>
         private void RefreshModeRow(SelectView select)
         {
@@ -488,9 +488,9 @@ namespace Torlavex.UI
             UiFonts.Apply(modeRow);
         }
 
-        /// <summary>Following any escaper's name (#27) — the view's own note, one box wide, never the desk strip. One strip serves all
-        /// followers (GLASS/9/78 #51): the chip HE last followed, not kept per kind, so the operator reads who's going to hand over.
-        /// 47/2: the chip is no longer the handoff's target, so it rides the pointer — wire-and-test until its hunt parks never pins
+        /// <summary>Following any escaper's name — the view's own note, one box wide, never the desk strip. One strip serves all
+        /// followers: the chip HE last followed, not kept per kind, so the operator reads who's going to hand over.
+        /// The chip is no longer the handoff's target, so it rides the pointer — wire-and-test until its hunt parks never pins
         /// the cursor; the chip's own clicks are real hand-operated ones.</summary>
         private void RefreshFollowChip(SelectView select)
         {
@@ -505,7 +505,7 @@ namespace Torlavex.UI
             SetPicking(followChip);
             followChip.BringToFront();
         }
-        // The touch chip is the hunt's (ARCH/101 §6) — follow/capture it ride their escapers' hunts.
+        // The touch chip is the hunt's — follow/capture it ride their escapers' hunts.
         private void RefreshFollowChipTouch(SiteViewModel view)
         {
             // Off site, follow is dropped and the chip hidden, matching the teardown in
@@ -513,10 +513,10 @@ namespace Torlavex.UI
             if (SiteMode) RefreshFollowChip(view.SelectThenAct);
             else { followWanted = false; Show(followChip, false); }
         }
-        // 41/2: the mechanical follow/capture strip is retired — the face is the whole relationship (ARCH/110 §5); the disc's job (#178) moves onto the face's own hover. The readback stays the tests'.
+        // The mechanical follow/capture strip is retired — the face is the whole relationship; the disc's job moves onto the face's own hover. The readback stays the tests'.
         public bool FollowChipShown => followChip != null && !followChip.ClassListContains("hidden");
 
-        /// <summary>A view with nothing selected on it owns nothing on its screen (#194): the pair of floating name notes — the two
+        /// <summary>A view with nothing selected on it owns nothing on its screen: the pair of floating name notes — the two
         /// named for the same selection, and doubling is never honest. Called by the site's swap, which may Hide while invisible;
         /// the hunt's next trip re-placed anyway, so this keeps the dismissal honest, not immediate.</summary>
         private void HideSelectFloating()
@@ -527,7 +527,7 @@ namespace Torlavex.UI
             Show(pointerHint, false);
             Show(pointerLabel, false);
             pointerCursor = "default";
-            PlaceJobParts(false);            // the drag handle steps back out of the device strokes (GLASS/9/8)
+            PlaceJobParts(false);            // the drag handle steps back out of the device strokes
         }
 
         private void RefreshBox(SelectView select)
@@ -535,7 +535,7 @@ namespace Torlavex.UI
             Show(selectBox, select.Box.HasValue);
             // With no box the element hides and keeps its previous geometry.
             if (select.Box is not { } b) return;
-            var unit = FixedCanvas.LayoutScale(Panel) / ActionToast.CaptureScale;  // the box is ground-pixel coordinates → reference points (ARCH/161, 001 §3c)
+            var unit = FixedCanvas.LayoutScale(Panel) / ActionToast.CaptureScale;  // the box is ground-pixel coordinates → reference points
             selectBox.style.left = b.xMin / unit;
             // The rectangle is in pointer pixels with y counting up, so its top edge comes from
             // yMax. For example, with unit 2, PointerHeight 1080, yMax 800 and height 100, top is
@@ -549,19 +549,19 @@ namespace Torlavex.UI
         private void RefreshPointerHint(SelectView select)
         {
             // The hint shows only while HintAge is under 7 and no dialog is open.
-            var shown = select.Hint != null && select.HintAge < 7f && !DialogOpen;   // #168: the click lesson keeps its room while a dialog reads on the wall
+            var shown = select.Hint != null && select.HintAge < 7f && !DialogOpen;   // the click lesson keeps its room while a dialog reads on the wall
             Show(pointerHint, shown);
             if (!shown) return;
             pointerHint.Q<Label>().text = select.Hint;
             var mouse = MouseInput.Current;
-            var unit = FixedCanvas.LayoutScale(Panel) / ActionToast.CaptureScale;  // pointer pixels → panel points at this size (ARCH/161)
+            var unit = FixedCanvas.LayoutScale(Panel) / ActionToast.CaptureScale;  // pointer pixels → panel points at this size
             // Without a mouse the hint is placed from the screen centre.
             var point = mouse == null ? new Vector2(Screen.width / 2f, Screen.height / 2f) : FixedCanvas.Pointer(mouse.position.ReadValue());
             var width = root.layout.width > 0f ? root.layout.width : 1200f;
             // The hint sits 22 units right of the pointer and is kept between 8 from the left and
             // 330 from the right edge.
             pointerHint.style.left = Mathf.Clamp(point.x / unit + 22f, 8f, width - 330f);
-            // Above the pointer, below it when the desk's dock is there instead (#031 step 4) — one notch closer is ~18 px, the smallest gap that reads as a label when the form has to drop.
+            // Above the pointer, below it when the desk's dock is there instead — one notch closer is ~18 px, the smallest gap that reads as a label when the form has to drop.
             pointerHint.style.top = BesidePointer((FixedCanvas.PointerHeight - point.y) / unit, 50f,
                 pointerHint.layout.height > 0f ? pointerHint.layout.height : 60f);
             pointerHint.BringToFront();
@@ -570,7 +570,7 @@ namespace Torlavex.UI
             dirty = true;
         }
 
-        // ---- the keyboard sheet (#31) ----
+        // ---- the keyboard sheet ----
 
         private bool ShortcutSheetOnTop =>
             shortcutSheet != null && dialogs.Count > 0 && dialogs[dialogs.Count - 1] == shortcutSheet
