@@ -569,7 +569,7 @@ namespace Torlavex.Play
         feetPeak = Mathf.Max(feetPeak, this.camera.Walk.Feet - feetStart);
     }
     }
-    private sealed partial class ape
+    private sealed partial class OpenSpotDistance
     {
     public PlayerSelfTest test;
 
