@@ -59,11 +59,10 @@ namespace Torlavex.Play
                 : new KeyboardState(key, heldModifier.GetValueOrDefault());
             InputSystem.QueueStateEvent(keyboard, pressed);
             yield return Frames(2);
-            Keyboard keyboard2 = this.keyboard;
             KeyboardState released = heldModifier.HasValue
                 ? new KeyboardState(heldModifier.GetValueOrDefault())
                 : default(KeyboardState);
-            InputSystem.QueueStateEvent(keyboard2, released);
+            InputSystem.QueueStateEvent(keyboard, released);
             yield return Frames(2);
         }
 
