@@ -2591,7 +2591,7 @@ namespace Torlavex.Live
         /// <summary>
         /// Scratch rows for UpdateStepsGround, the same length as StepRowsMax.
         /// </summary>
-        readonly float[] stepRowZ = new float[160];
+        readonly float[] stepRowZ = new float[StepRowsMax];
         readonly float[] restFootAboveGround = new float[4];
 
         /// <summary>
