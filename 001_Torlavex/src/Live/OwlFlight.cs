@@ -83,7 +83,7 @@ namespace Torlavex.Live
             foreach (var p in all)
             {
                 var d = new Vector2(p.position.x - anchor.x, p.position.z - anchor.z);
-                if (d.sqrMagnitude < 70 * 70)
+                if (d.sqrMagnitude < PerchRadius * PerchRadius)
                     into.Add(p);
             }
 
