@@ -503,7 +503,7 @@ namespace Torlavex.Net
                 // steps, so the drop is t + 6000 + 60000.
                 state.Seeds = cap;
                 state.SeedProgress = 0;
-                state.SeedDropAt = t + FillSteps(cap - seeds, progress, sps) * 1000
+                state.SeedDropAt = t + FillSteps(cap - seeds, progress, sps) * StepMs
                                    + SeedDropDelayMs;
             }
             else
@@ -543,7 +543,7 @@ namespace Torlavex.Net
             double first;
             if (seeds0 < a.Cap)
             {
-                first = a.T + FillSteps(a.Cap - seeds0, p0, a.SecondsPerSeed) * 1000
+                first = a.T + FillSteps(a.Cap - seeds0, p0, a.SecondsPerSeed) * StepMs
                         + SeedDropDelayMs;
             }
             else
@@ -554,7 +554,7 @@ namespace Torlavex.Net
             // The drop is rounded up to a whole step after T and is never earlier than T's next
             // step. Example: T 0 with a stored drop of 65500 gives 66000, and a stored drop at or
             // before T gives 1000.
-            return Math.Max(a.T + StepMs, a.T + Math.Ceiling((first - a.T) / 1000.0) * 1000);
+            return Math.Max(a.T + StepMs, a.T + Math.Ceiling((first - a.T) / StepMs) * StepMs);
         }
 
         /// <summary>The period of a drop once cyc has reset to zero.</summary>
@@ -564,7 +564,7 @@ namespace Torlavex.Net
             // need ceil((3 − 1e-9) / 0.25) = 12 steps, so the period is 12000 + 60000 = 72000 ms.
             // LastDropStep calls this only after FirstDropStep returned a value, so Cyc is set
             // there.
-            return FillSteps(a.Cap - a.Cyc!.Value, 0, a.SecondsPerSeed) * 1000 + SeedDropDelayMs;
+            return FillSteps(a.Cap - a.Cyc!.Value, 0, a.SecondsPerSeed) * StepMs + SeedDropDelayMs;
         }
 
         /// <summary>The last ecology step at which a seed actually entered.</summary>
