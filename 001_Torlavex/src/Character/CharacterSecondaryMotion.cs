@@ -1495,8 +1495,8 @@ namespace Torlavex.Character
                     // per meter of forward reach beyond 0.18 m. Each is clamped to ±0.008 m and
                     // scaled by workWeight. Example: hands 0.4 m to the right give -0.0088 m,
                     // clamped to -0.008 m.
-                    workCounterRight = Mathf.Clamp(-rightProj * 0.022f, -0.008f, MaxWorkCounterShiftMeters) * workWeight;
-                    workCounterFwd = Mathf.Clamp(-(fwdProj - 0.18f) * 0.020f, -0.008f, MaxWorkCounterShiftMeters) * workWeight;
+                    workCounterRight = Mathf.Clamp(-rightProj * 0.022f, -MaxWorkCounterShiftMeters, MaxWorkCounterShiftMeters) * workWeight;
+                    workCounterFwd = Mathf.Clamp(-(fwdProj - 0.18f) * 0.020f, -MaxWorkCounterShiftMeters, MaxWorkCounterShiftMeters) * workWeight;
 
                     // On the first frame with hands, or at zero dt, the history is only seeded, so
                     // no velocity is computed from a stale position.
