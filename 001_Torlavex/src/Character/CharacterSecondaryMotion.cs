@@ -1522,7 +1522,7 @@ namespace Torlavex.Character
                         // The follow-through yaws with sideways hand speed and offset, and pitches
                         // with forward speed and any reach beyond 0.22 m. The results are clamped
                         // to ±4.5° and ±3°.
-                        workFollowYawTarget = Mathf.Clamp((velRight * 3.2f + rightProj * 4.5f) * workWeight, -4.5f, MaxWorkFollowYawDeg);
+                        workFollowYawTarget = Mathf.Clamp((velRight * 3.2f + rightProj * 4.5f) * workWeight, -MaxWorkFollowYawDeg, MaxWorkFollowYawDeg);
                         workFollowPitchTarget = Mathf.Clamp(
                             (velFwd * 2.2f + Mathf.Max(0f, fwdProj - 0.22f) * 3.5f) * workWeight,
                             -3.0f,
