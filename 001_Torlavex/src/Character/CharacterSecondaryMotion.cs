@@ -1525,8 +1525,8 @@ namespace Torlavex.Character
                         workFollowYawTarget = Mathf.Clamp((velRight * 3.2f + rightProj * 4.5f) * workWeight, -MaxWorkFollowYawDeg, MaxWorkFollowYawDeg);
                         workFollowPitchTarget = Mathf.Clamp(
                             (velFwd * 2.2f + Mathf.Max(0f, fwdProj - 0.22f) * 3.5f) * workWeight,
-                            -3.0f,
-                            3.0f);
+                            -MaxWorkFollowPitchDeg,
+                            MaxWorkFollowPitchDeg);
                     }
                 }
                 else
