@@ -2103,7 +2103,7 @@ namespace Torlavex.CameraControl {
             float perPixel = viewCamera.fieldOfView * Mathf.Deg2Rad / Mathf.Max(1, viewCamera.pixelHeight);
             // Each scroll unit is turned into the pixel span of 0.03 rad of view, times the slide
             // speed.
-            Vector2 move = -scroll * (0.03f / perPixel * ControlScheme.SlideSpeed);
+            Vector2 move = -scroll * (SlideLookPerUnit / perPixel * ControlScheme.SlideSpeed);
             if (EyeWeight >= LookWeight) {
                 float scale = Mathf.Max(0.01f, InterfaceScale());
                 PanPixels(move.x / scale * LensRate, -move.y / scale * LensRate);
