@@ -2560,7 +2560,7 @@ namespace Torlavex.Live
                 if (p >= 3.999f && map[Bloom] >= 0 && map[4] >= 0)
                 {
                     renderer.SetBlendShapeWeight(map[4], (1f - bloom) * peak[4]);
-                    renderer.SetBlendShapeWeight(map[5], bloom * peak[5]);
+                    renderer.SetBlendShapeWeight(map[Bloom], bloom * peak[Bloom]);
                 }
             }
             // A static-growth model: the SAME geometry at every size, so grow it
