@@ -301,8 +301,8 @@ namespace Torlavex.Live
             if (plumeInfluence > 0f)
             {
                 float rootHalf = Smooth(plumeBowl.y - 0.06f, plumeBowl.y + 0.06f, p.y);
-                AddInfluence(4, plumeInfluence * rootHalf);
-                AddInfluence(3, plumeInfluence * (1f - rootHalf));
+                AddInfluence(LayoutBone.TailMid, plumeInfluence * rootHalf);
+                AddInfluence(LayoutBone.Tail, plumeInfluence * (1f - rootHalf));
                 body -= plumeInfluence;
             }
             if (legInfluence > 0f)
@@ -310,22 +310,22 @@ namespace Torlavex.Live
                 // Falling ramp: 1 from 0.04 below the joint, 0 from 0.05 above it. Points below
                 // the joint go to the Lower bone 9 + leg, points above to the Upper bone 5 + leg.
                 float knee = Smooth(jointLocal.y + 0.05f, jointLocal.y - 0.04f, p.y);
-                AddInfluence(9 + leg, legInfluence * knee);
-                AddInfluence(5 + leg, legInfluence * (1f - knee));
+                AddInfluence(LayoutBone.Lower + leg, legInfluence * knee);
+                AddInfluence(LayoutBone.Upper + leg, legInfluence * (1f - knee));
                 body -= legInfluence;
             }
             if (udderInfluence > 0f)
             {
-                AddInfluence(13, udderInfluence * (1f - legInfluence));
+                AddInfluence(LayoutBone.Udder, udderInfluence * (1f - legInfluence));
                 body -= udderInfluence * (1f - legInfluence);
             }
             if (headInfluence > 0f)
             {
-                AddInfluence(2, headInfluence * muzzle);
-                AddInfluence(1, headInfluence * (1f - muzzle));
+                AddInfluence(LayoutBone.Head, headInfluence * muzzle);
+                AddInfluence(LayoutBone.Neck, headInfluence * (1f - muzzle));
                 body -= headInfluence;
             }
-            AddInfluence(0, Mathf.Max(0f, body));
+            AddInfluence(LayoutBone.Body, Mathf.Max(0f, body));
             // Strongest first; only two survive. Example: body 0.6, upper leg 0.3 and lower leg
             // 0.1 keep 0.6 and 0.3, normalised to 0.667 and 0.333.
             influences.Sort((a, b) => b.weight.CompareTo(a.weight));
