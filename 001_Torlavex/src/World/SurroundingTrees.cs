@@ -163,7 +163,7 @@ namespace Torlavex.World
 											name = $"{materials[m].name} coverage {level}/{CoverageLevels}"
 										};
 										// For example, level 16 gives a coverage of 0.5.
-										faded.SetFloat("_Coverage", level / 32f);
+										faded.SetFloat("_Coverage", level / (float)CoverageLevels);
 									}
 									materials[m] = faded;
 								}
