@@ -53,7 +53,7 @@ namespace Torlavex.Play
             double v = m ?? 1;
             // The negated range test also rejects NaN, because NaN fails both comparisons. The
             // Floor test rejects fractions such as 2.5.
-            if (!(v >= 1 && v <= 64) || Math.Floor(v) != v)
+            if (!(v >= 1 && v <= MaxStageTimeMultiplier) || Math.Floor(v) != v)
                 throw new InvalidOperationException(
                     $"Stage time multiplier of {entry.id} is {v}: give a whole number from 1 to {MaxStageTimeMultiplier}. Fix the species catalog.");
             return (int)v;
