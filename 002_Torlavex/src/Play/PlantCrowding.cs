@@ -149,7 +149,7 @@ namespace Torlavex.Play {
             long taken = 0;
             for (int i = 0; i < neighbours.Count; i++)
                 taken += TakenMilli(own, neighbours[i], sharing);
-            return (int)Math.Min(1000, taken);
+            return (int)Math.Min(Whole, taken);
         }
 
         /// What stays of `own`'s circle after its neighbours' share, in
