@@ -74,7 +74,7 @@ namespace Torlavex.Play
             if (token.Type != JTokenType.Float) return false; double number2 = (double)token;
             // A float must be whole and within the safe range: 12.0 is read as 12, while 12.5 is
             // refused.
-            if (System.Math.Floor(number2) != number2 || System.Math.Abs(number2) > 9007199254740991.0) return false;
+            if (System.Math.Floor(number2) != number2 || System.Math.Abs(number2) > MaxSafeInteger) return false;
             value = (long)number2; return true;
         }
         /// <summary>
