@@ -232,7 +232,7 @@ namespace Torlavex.UI
         /// Whether the box meets any registered obstacle by more than
         /// <paramref name="slack"/> in each direction.
         /// </summary>
-        public bool MeetsObstacle(Rect box, float slack = 1.5f)
+        public bool MeetsObstacle(Rect box, float slack = Tolerance)
         {
             // Uses the caller's slack, unlike Layout, which always uses Tolerance.
             foreach (var o in obstacles)
@@ -245,7 +245,7 @@ namespace Torlavex.UI
         }
 
         /// <summary>The lowest bottom among the obstacles it meets above <paramref name="split"/>, and the highest top among those below it. Null where no obstacle does.</summary>
-        public (float? below, float? above) MetEdges(Rect box, float split, float slack = 1.5f)
+        public (float? below, float? above) MetEdges(Rect box, float split, float slack = Tolerance)
         {
             // Example: with split 300, obstacles spanning y 0-120 and 0-80 both have centres above
             // it, so below is 120.
@@ -281,7 +281,7 @@ namespace Torlavex.UI
         /// each direction; rectangles that only touch along an edge or a
         /// corner do not meet.
         /// </summary>
-        public static bool Meet(Rect a, Rect b, float slack = 1.5f) =>
+        public static bool Meet(Rect a, Rect b, float slack = Tolerance) =>
             Mathf.Min(a.xMax, b.xMax) - Mathf.Max(a.xMin, b.xMin) > slack &&
             Mathf.Min(a.yMax, b.yMax) - Mathf.Max(a.yMin, b.yMin) > slack;
 
