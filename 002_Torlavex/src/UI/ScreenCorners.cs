@@ -46,12 +46,12 @@ public static class ScreenCorners
         // each.
         var segments = new[]
         {
-            new[] { new Vector2(1.528665f, 0f), new Vector2(1.088493f, 0f),
+            new[] { new Vector2(Reach, 0f), new Vector2(1.088493f, 0f),
                     new Vector2(0.868407f, 0f), new Vector2(0.631494f, 0.074911f) },
             new[] { new Vector2(0.631494f, 0.074911f), new Vector2(0.372824f, 0.169059f),
                     new Vector2(0.169059f, 0.372824f), new Vector2(0.074911f, 0.631494f) },
             new[] { new Vector2(0.074911f, 0.631494f), new Vector2(0f, 0.868407f),
-                    new Vector2(0f, 1.088493f), new Vector2(0f, 1.528665f) },
+                    new Vector2(0f, 1.088493f), new Vector2(0f, Reach) },
         };
         // Three segments of 48 samples, plus a closing point, make 145 samples.
         var samples = new Vector2[segments.Length * 48 + 1];
@@ -66,7 +66,7 @@ public static class ScreenCorners
             }
         }
         // The loop never reaches t = 1, so the last end point is written here.
-        samples[samples.Length - 1] = new Vector2(0f, 1.528665f);
+        samples[samples.Length - 1] = new Vector2(0f, Reach);
         return samples;
     }
 
