@@ -186,11 +186,11 @@ namespace Torlavex.Ground
             switch (stream)
             {
                 case 25:
-                    return 0.2f;
+                    return WarpR3;
                 case 24:
-                    return 0.2f;
+                    return WarpR2;
                 case 22:
-                    return 0.2f;
+                    return WarpR2;
                 case 21:
                     return WarpR1;
                 case 23:
