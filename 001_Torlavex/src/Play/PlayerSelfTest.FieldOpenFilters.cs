@@ -126,7 +126,7 @@ namespace Torlavex.Play
                 Debug.Log($"SelfTest: field: redraw in play on {layoutName}: "
                     + $"workers {moved.firstClosedAt:0} ms, {moved.framesClosed} frames, the longest "
                     + $"{moved.redrawAt:0.0} ms ({moved.detectedVia}), {moved.seconds:0} ms in all.");
-                Check(moved.redrawAt < 250d,
+                Check(moved.redrawAt < FieldRedrawFrameMs,
                     $"the redraw's longest main-thread part is under {FieldRedrawFrameMs:0} ms "
                     + $"({moved.redrawAt:0.0} ms, {moved.detectedVia})");
             }
