@@ -59,7 +59,7 @@ namespace Torlavex.UI
 
         /// <summary>The painted sizes, smallest first; 112 is the painting's own size, loaded by its
         /// plain name, the others from a folder per size.</summary>
-        public static readonly int[] SharpSizes = { 60, 77, 112, 154, 180 };
+        public static readonly int[] SharpSizes = { 60, 77, OwnSize, 154, 180 };
         private const float SharpStretch = 1.05f;
         private const int OwnSize = 112;
         private static readonly Dictionary<string, Texture2D> sharp = new Dictionary<string, Texture2D>();
