@@ -32,8 +32,8 @@ namespace Torlavex.Ground
         ///                            size.</summary>
         public static string KernelFor(int bytes) => bytes switch
         {
-            64 => "Scatter",
-            80 => "Scatter80",
+            RecordBytes => "Scatter",
+            PlantRecordBytes => "Scatter80",
             _ => null,
         };
         /// <summary>How many records of a GPU buffer differ from the CPU array, judging the shorter overlap -
@@ -176,7 +176,7 @@ namespace Torlavex.Ground
                 commands.SetComputeIntParam(shader, InstanceScatter.CountId, chunk);
                 // 80-byte records bind the kernel's differently named update and target
                 // properties, while the index buffer shares one name.
-                bool plant = bytes == 80;   // Shaders/InstanceScatter.compute's Scatter80
+                bool plant = bytes == InstanceScatter.PlantRecordBytes;   // Shaders/InstanceScatter.compute's Scatter80
                 commands.SetComputeBufferParam(shader, kernel,
                     plant ? InstanceScatter.UpdatesPlantId : InstanceScatter.UpdatesId, updates);
                 commands.SetComputeBufferParam(shader, kernel, InstanceScatter.IndicesId, indices);
