@@ -732,7 +732,7 @@ namespace Torlavex.Live
                 float range = eye is Vector3 e ? Vector3.Distance(e, Root.transform.position) : 0f;
                 // At 62.5 m the far weight is (62.5 - 55) / 15 = 0.5. A cow that
                 // FollowPortrait.Holds keeps its near body at any range.
-                float farWeight = FollowPortrait.Holds(Root) ? 0f : Mathf.Clamp01((range - 55f) / (70f - 55f));
+                float farWeight = FollowPortrait.Holds(Root) ? 0f : Mathf.Clamp01((range - FarStart) / (FarEnd - FarStart));
                 float shown = 1f;   // an arrived cow fades in rather than appearing
                 if (appear >= 0f)
                 {
@@ -853,7 +853,7 @@ namespace Torlavex.Live
 
                 float range = eye is Vector3 e ? Vector3.Distance(e, Root.transform.position) : 0f;
                 // The same 55 to 70 m crossfade, with both bodies scaled by the fading opacity.
-                SetOpacity(Mathf.Clamp01((range - 55f) / (70f - 55f)), opacity);
+                SetOpacity(Mathf.Clamp01((range - FarStart) / (FarEnd - FarStart)), opacity);
                 return true;
             }
 
