@@ -370,7 +370,7 @@ namespace Torlavex.Character
         /// <summary>
         /// Angle limit used both for noticing the camera and for pulling work targets into view.
         /// </summary>
-        public float SeeAcross = 26f;
+        public float SeeAcross = SeeAcrossDegrees;
         /// <summary>
         /// Measured in the rig's mesh space. A camera farther than this is never noticed, and the
         /// chance of turning to it falls to its lowest here.
