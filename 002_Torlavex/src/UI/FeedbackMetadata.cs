@@ -287,8 +287,8 @@ namespace Torlavex.UI
             Vector3 cameraPosition,
             Func<float, float, float> groundY = null,
             PlantEcology ecology = null,
-            float radiusMeters = 25f,
-            int limit = 60)
+            float radiusMeters = NearPlantRadiusMeters,
+            int limit = NearPlantLimit)
         {
             // Invalid input gives null rather than an empty result. A limit of zero is allowed and
             // yields the total with no plants listed.
