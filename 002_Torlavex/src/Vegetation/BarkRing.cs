@@ -385,7 +385,7 @@ namespace Torlavex.Vegetation
             out UnityEngine.Vector3 normal)
         {
             // Interpolate only where the two contours' points lie close together.
-            if (hasLow && hasHigh && (high - low).sqrMagnitude <= 0.03f * 0.03f)
+            if (hasLow && hasHigh && (high - low).sqrMagnitude <= Apart * Apart)
             {
                 // Unity's Lerp clamps Share. Example: low (1,0), high (1.02,0) and Share 0.25 are
                 // 0.02 apart, within 0.03, so the result is (1.005,0).
