@@ -2005,9 +2005,9 @@ namespace Torlavex.Globe
             // For example, on a 1280×800 desktop: 0.3 × 1280 = 384, which lies within 340–400 and
             // is under 640 − 48 − 16. The card is therefore 384 wide, and its height is capped at
             // 0.72 × 800 = 576.
-            var width = Mathf.Clamp(area.x * 0.3f, minWidth, natural);
-            width = Mathf.Max(0f, Mathf.Min(width, area.x / 2f - 48f - left));
-            var height = Mathf.Min(naturalHeight, area.y * 0.72f);
+            var width = Mathf.Clamp(area.x * CardShare, minWidth, natural);
+            width = Mathf.Max(0f, Mathf.Min(width, area.x / 2f - CardCentreClear - left));
+            var height = Mathf.Min(naturalHeight, area.y * CardHeightShare);
             // The card starts at the bottom-left and is moved clear of the frame sections, given
             // the direction (1, −1) and the margin.
             var placement = FrameClear.Clear(obstacles,
@@ -2018,7 +2018,7 @@ namespace Torlavex.Globe
             height = Mathf.Min(height, available);
             // Wide and short windows would otherwise stretch the card across
             // the globe.
-            width = Mathf.Max(0f, Mathf.Min(width, area.x / 2f - 48f - placement.x));
+            width = Mathf.Max(0f, Mathf.Min(width, area.x / 2f - CardCentreClear - placement.x));
             // Both cards get the same box, so the slide between faces keeps them aligned.
             foreach (var card in new[] { intro, listCard })
             {
