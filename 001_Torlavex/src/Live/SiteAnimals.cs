@@ -1665,9 +1665,9 @@ namespace Torlavex.Live
 			}
 
 			// Always one block ahead of the one playing.
-			long nextChicken = (long)Math.Floor(now / 600) + 1;
+			long nextChicken = (long)Math.Floor(now / ChickenFlock.BlockSeconds) + 1;
 			if (chickenTask == null && nextChicken != chickenBlock
-				&& Flock.Count > 0 && now > nextChicken * 600.0 - ChickenLead)
+				&& Flock.Count > 0 && now > nextChicken * ChickenFlock.BlockSeconds - ChickenLead)
 			{
 				chickenBlock = chickenTaskBlock = nextChicken;
 				// The live obstacles and the cover the copy was made with, taken together.
@@ -1678,9 +1678,9 @@ namespace Torlavex.Live
 			}
 			// With now at 6700, the next dog block is 1; it starts at 7200, and since 6700 is past
 			// 7200 − 600 = 6600, it is laid now.
-			long nextDog = (long)Math.Floor(now / 7200) + 1;
+			long nextDog = (long)Math.Floor(now / DogSchedule.BlockSeconds) + 1;
 			if (dogTask == null && Schedule != null
-				&& nextDog != dogBlock && now > nextDog * 7200.0 - DogLead)
+				&& nextDog != dogBlock && now > nextDog * DogSchedule.BlockSeconds - DogLead)
 			{
 				dogBlock = nextDog;
 				// The worker's schedule gets its own copy of the flock, pointing back at that
@@ -1829,7 +1829,7 @@ namespace Torlavex.Live
 			// On a worker the new walks start half a second ahead; run here, they start now.
 			double cut = now + (offThread ? ReplanLeadSeconds : 0);
 			// The cut's block: a cut at 1199.8 s falls in block 1.
-			long block = (long)Math.Floor(cut / 600);
+			long block = (long)Math.Floor(cut / ChickenFlock.BlockSeconds);
 			int[] bodies = liveChickens;
 			// The old walks are read on the main thread before the worker starts.
 			var old = new IReadOnlyList<ChickenFlock.Segment>[bodies.Length];
@@ -1989,7 +1989,7 @@ namespace Torlavex.Live
 			bool offThread = PrefetchEnabled && Workers.Available;
 			// The cut lies coverLead ahead on a worker, or now when run here.
 			double cut = now + (offThread ? coverLead : 0);
-			long block = (long)Math.Floor(cut / 600);
+			long block = (long)Math.Floor(cut / ChickenFlock.BlockSeconds);
 			var old = new IReadOnlyList<ChickenFlock.Segment>[roamers.Length];
 			for (int i = 0; i < roamers.Length; i++)
 				old[i] = Flock.Segments(roamers[i], block);

@@ -46,7 +46,7 @@ namespace Torlavex.Play
             // Index of the first 600-second block after the one holding start: a start of 1234.5
             // gives floor(2.06) + 1 = 3. Thirty-six such blocks make the six hours the warnings
             // below speak of.
-            var minute = (long)Math.Floor(start / 600) + 1;
+            var minute = (long)Math.Floor(start / ChickenFlock.BlockSeconds) + 1;
 
             // The wall: a chicken flying up onto it, one flying off it into the yard, one sitting on it.
             var spots = animals.Config.wallSpots;

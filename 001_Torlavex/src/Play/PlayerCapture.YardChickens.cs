@@ -102,7 +102,7 @@ namespace Torlavex.Play
             }
             camera.fieldOfView = fieldOfView;
             // one chicken walking round a trunk or a stem: two consecutive walk trips, each with a clear line, whose shortcut is blocked
-            var window = (long)Math.Floor(start / 600f) + 1;
+            var window = (long)Math.Floor(start / ChickenFlock.BlockSeconds) + 1;
             (int chicken, ChickenFlock.Segment first, ChickenFlock.Segment second)? round = null;
             for (var minute = window; minute < window + 36 && round == null; minute++)
                 foreach (var chicken in chickens)
