@@ -345,7 +345,7 @@ namespace Torlavex.Play
                     float peekWantedPt = probe.MeasureTextSize(probe.text, 0f, VisualElement.MeasureMode.Undefined, 0f, VisualElement.MeasureMode.Undefined).x * FootstepsWalkSeconds / probe.resolvedStyle.fontSize;
                     probe.RemoveFromHierarchy();
                     Check(peekWantedPt <= 133.5f,
-                        string.Format("the longest pouch name fits Frame5Layout.LongestName at 12 pt ({0:0.#} pt, the limit {1} pt)", peekWantedPt, 133f));
+                        string.Format("the longest pouch name fits Frame5Layout.LongestName at 12 pt ({0:0.#} pt, the limit {1} pt)", peekWantedPt, Frame5Layout.LongestName));
                 }
             }
             yield return CheckPouchListHeader(ui, sheet);
