@@ -223,8 +223,8 @@ namespace Torlavex.Play
                 List<string> jump = new List<string>();
                 // Hour allows max(0.05, 0.1 × seconds); the blend limit is capped at 0.6 however
                 // long the frame took; sun and air share one atmosphere limit.
-                float hourLimit = SkyTrace.Limits.Of(LightFloor, 0.1f, seconds), blendLimit = Mathf.Min(0.6f, Limits.Of(0.03f, 0.9f, seconds)), atmosphereLimit = Limits.Of(0.04f, 0.15f, seconds);
-                float lightLimit = Limits.Of(0.04f, 0.15f, reach);
+                float hourLimit = SkyTrace.Limits.Of(LightFloor, Limits.HourRate, seconds), blendLimit = Mathf.Min(Limits.BlendMost, Limits.Of(Limits.Blend, Limits.BlendRate, seconds)), atmosphereLimit = Limits.Of(Limits.Share, Limits.ShareRate, seconds);
+                float lightLimit = Limits.Of(Limits.Share, Limits.ShareRate, reach);
                 if (hourStep > hourLimit) jump.Add($"hour {before.hour:0.000} to {now.hour:0.000}");
                 if (blend > blendLimit) jump.Add($"blend by {blend:0.000}");
                 // Cover is held to the blend limit, not the atmosphere limit.
