@@ -874,8 +874,8 @@ namespace Torlavex.Ground
             // 0.09 is the square of the 0.3 m scan step, so candidates × 0.09 is roughly the kept
             // area. For 400 candidates and 20 copies: space = √1.8 ≈ 1.34 m, sigma ≈ 0.66 m,
             // parents = round(13) = 13.
-            float sigma = 0.49f * space;
-            int parents = Mathf.Max(1, Mathf.RoundToInt(0.65f * count));
+            float sigma = ThomasSigma * space;
+            int parents = Mathf.Max(1, Mathf.RoundToInt(ThomasKappa * count));
             // The first colony centres on the deepest point; the others are random candidates, and
             // repeats are possible.
             var centres = new List<Vector2>(parents) { candidates[first].at };
