@@ -70,7 +70,7 @@ namespace Torlavex.Live
         {
             // Example: self 10 and other 6 give (0.6 - 0.5) / 0.3 ≈ 0.33; other 4 gives 0, and
             // other 9 gives 1 after clamping. A self height of zero or less is never pushed.
-            return self <= 0f ? 0f : Mathf.Clamp01((other / self - 0.5f) / 0.3f);
+            return self <= 0f ? 0f : Mathf.Clamp01((other / self - UnderBelow) / (BesideFrom - UnderBelow));
         }
 
         /// <summary>
