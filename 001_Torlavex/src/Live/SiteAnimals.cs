@@ -1903,7 +1903,7 @@ namespace Torlavex.Live
 			// counts as 0, which gives the floor of 1 s.
 			double observed = Math.Max(0, elapsedSeconds) * 1.5 + 0.5;
 			double next = late ? Math.Max(currentLead * 1.5, observed) : Math.Max(1, observed);
-			return Math.Clamp(next, 1, 6);
+			return Math.Clamp(next, 1, CoverReplanMaxLeadSeconds);
 		}
 
 		/// <summary>
