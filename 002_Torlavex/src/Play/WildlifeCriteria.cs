@@ -603,9 +603,9 @@ namespace Torlavex.Play
             var resolution = (int)entry["area"]["resolution"];
             // The full needs are tested first, so a ready event reports 2 even when its hint would
             // also hold.
-            if (NeedsHold(entry["needs"], hexes, resolution, context, creatureLevel)) return 2;
-            if ((entry["hint"] as JObject)?["needs"] is JToken hint && NeedsHold(hint, hexes, resolution, context, creatureLevel)) return 1;
-            return 0;
+            if (NeedsHold(entry["needs"], hexes, resolution, context, creatureLevel)) return EventReady;
+            if ((entry["hint"] as JObject)?["needs"] is JToken hint && NeedsHold(hint, hexes, resolution, context, creatureLevel)) return EventHint;
+            return EventNone;
         }
 
         // The hexes of every triangle that no chain of unfenced sides joins to the lattice's
