@@ -875,8 +875,8 @@ namespace Torlavex.Live
                         // carries it on and this check ends.
                         if (!GoOn(running, Stopwatch.GetTimestamp())) return;
                     }
-                    int state = forcedSign ? 1 : area.State;
-                    if (state == 1)
+                    int state = forcedSign ? WildlifeCriteria.EventHint : area.State;
+                    if (state == WildlifeCriteria.EventHint)
                     {
                         // A shown sign clears signDue, so at most one sign per event per check.
                         if (signDue && ShowSign(watched, area, index, step, time, forcedSign)) signDue = false;
@@ -885,7 +885,7 @@ namespace Torlavex.Live
                         if (wanted || signDue) continue;
                         break;
                     }
-                    if (wanted && state == 2)
+                    if (wanted && state == WildlifeCriteria.EventReady)
                     {
                         long planning = Stopwatch.GetTimestamp();
                         Play plan = staying
