@@ -278,9 +278,9 @@ namespace Torlavex.Grass
             }
 
             // Eight slots per hex, all empty until the first apply.
-            clearings = new Vector4[count * 8];
+            clearings = new Vector4[count * ClearingsPerHex];
             // Each hex's range starts at its own eight-slot block with a count of 0.
-            for (var i = 0; i < count; i++) state[i * 2 + 1] = new Vector4(i * 8, 0, 0, 0);
+            for (var i = 0; i < count; i++) state[i * 2 + 1] = new Vector4(i * ClearingsPerHex, 0, 0, 0);
             dirtyHex = new bool[count];
 
             // Each hex's own bounding rect in the grass frame.
@@ -502,7 +502,7 @@ namespace Torlavex.Grass
             // x holds the hex's offset into clearings, and y the full list length given to
             // SetClearings.
             var range = state[hex * 2 + 1];
-            var list = new Vector4[Mathf.Min((int)range.y, 8)];
+            var list = new Vector4[Mathf.Min((int)range.y, ClearingsPerHex)];
             Array.Copy(clearings, (int)range.x, list, 0, list.Length);
             // Poor is stored as y = 0 and plantable as 1, so 0.5 splits the two.
             return (state[hex * 2].x, state[hex * 2].y < 0.5f, list);
@@ -602,11 +602,11 @@ namespace Torlavex.Grass
             list ??= NoClearings;
             // Only the first eight clearings fit the hex's slots. Worked: three clearings fill
             // slots i*8 to i*8+2 and zero the other five.
-            var n = Mathf.Min(list.Length, 8);
-            System.Array.Copy(list, 0, clearings, i * 8, n);
-            System.Array.Clear(clearings, i * 8 + n, 8 - n);
+            var n = Mathf.Min(list.Length, ClearingsPerHex);
+            System.Array.Copy(list, 0, clearings, i * ClearingsPerHex, n);
+            System.Array.Clear(clearings, i * ClearingsPerHex + n, ClearingsPerHex - n);
             // y records list.Length rather than the number of slots copied.
-            state[i * 2 + 1] = new Vector4(i * 8, list.Length, 0, 0);
+            state[i * 2 + 1] = new Vector4(i * ClearingsPerHex, list.Length, 0, 0);
         }
 
         /// <summary>How much a canopy's crown shades the lawn channel.</summary>
@@ -689,8 +689,8 @@ namespace Torlavex.Grass
                 if (!range.y.Equals(list.Length)) return false;
                 // Only the stored slots are compared, because clearings past the eighth are not
                 // kept.
-                for (var k = 0; k < Mathf.Min(list.Length, 8); k++)
-                    if (!clearings[i * 8 + k].Equals(list[k])) return false;
+                for (var k = 0; k < Mathf.Min(list.Length, ClearingsPerHex); k++)
+                    if (!clearings[i * ClearingsPerHex + k].Equals(list[k])) return false;
             }
             return true;
         }
@@ -825,7 +825,7 @@ namespace Torlavex.Grass
                 var length = last - first + 1;
                 CellState.SetData(state, first * 2, first * 2, length * 2);
                 CellCover.SetData(cover, first, first, length);
-                Clearings.SetData(clearings, first * 8, first * 8, length * 8);
+                Clearings.SetData(clearings, first * ClearingsPerHex, first * ClearingsPerHex, length * ClearingsPerHex);
                 UploadedHexes += length;
                 Uploads++;
             }
@@ -845,7 +845,7 @@ namespace Torlavex.Grass
                     var length = end - start;
                     CellState.SetData(state, start * 2, start * 2, length * 2);
                     CellCover.SetData(cover, start, start, length);
-                    Clearings.SetData(clearings, start * 8, start * 8, length * 8);
+                    Clearings.SetData(clearings, start * ClearingsPerHex, start * ClearingsPerHex, length * ClearingsPerHex);
                     UploadedHexes += length;
                     Uploads++;
                 }
