@@ -260,8 +260,8 @@ namespace Torlavex.Grass
                 var c = site.cells[i];
                 state[i * 2] = new Vector4(
                     0, site.DrawnPlantable(c) && !SoilValue.PoorGround(c, false) ? 1 : 0, 0,
-                    (SiteSoftEdges.ClearsWholeHex(site.siteId, c.infrastructure) ? 1 : 0) |
-                    (c.roadside ? 2 : 0));
+                    (SiteSoftEdges.ClearsWholeHex(site.siteId, c.infrastructure) ? FlagInfrastructure : 0) |
+                    (c.roadside ? FlagRoadside : 0));
             }
             cover = new Vector4[count];
             // Reading wildCover.Result waits for the prepared task to finish. Without a usable
