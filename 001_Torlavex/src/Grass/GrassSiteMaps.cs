@@ -50,8 +50,7 @@ namespace Torlavex.Grass
         public const int FlagInfrastructure = 1;
         public const int FlagRoadside = 2;
         /// <summary>
-        /// Slots reserved per hex in the clearings array; the code uses the literal 8 for the same
-        /// stride, so the two values must stay equal.
+        /// Slots reserved per hex in the clearings array.
         /// </summary>
         public const int ClearingsPerHex = 8;
         /// <summary>

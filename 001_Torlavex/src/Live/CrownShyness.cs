@@ -57,7 +57,7 @@ namespace Torlavex.Live
         public const float MinGap = 0.15f;
 
         /// <summary>
-        /// Push writes these two ratios as literals: 0.5, and the ramp width 0.3 = 0.8 - 0.5.
+        /// The two height ratios of Push: no push up to UnderBelow, a full push from BesideFrom.
         /// </summary>
         public const float UnderBelow = 0.5f;
         public const float BesideFrom = 0.8f;

@@ -59,7 +59,7 @@ namespace Torlavex.Play
         public const int Arrive = 2;
 
         /// <summary>
-        /// EventState returns these values as the literals 0, 1 and 2.
+        /// The values EventState returns.
         /// </summary>
         public const int EventNone = 0;
         public const int EventHint = 1;

@@ -294,7 +294,7 @@ namespace Torlavex.Vegetation
     public readonly struct BarkRingBlend
     {
         /// <summary>
-        /// Equals the closeness threshold written out in Blend.
+        /// The closeness threshold in Blend.
         /// </summary>
         public const float Apart = 0.03f;
         public const float Other = 0.01f;
