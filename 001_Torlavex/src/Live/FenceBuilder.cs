@@ -34,8 +34,7 @@ namespace Torlavex.Live
         private const float LinePostHeight = 1.45f;
         private const float LinePostRadius = 0.07f;
         /// <summary>
-        /// Values for data.w: split post vertices write Split, while log post vertices write a
-        /// literal 0 there.
+        /// Values for data.w: split post vertices write Split, and log post vertices write Log.
         /// </summary>
         private const float Log = 0f;
         private const float Split = 0.5f;
@@ -388,7 +387,7 @@ namespace Torlavex.Live
                     // seed; the axis channel holds the centre's xz.
                     mesh.Add(center + direction * size, direction,
                         new Vector4(side / 10f, cut, 0f, 0f),
-                        new Vector4(cut, size, seed, 0f),
+                        new Vector4(cut, size, seed, Log),
                         new Vector2(center.x, center.z), color);
                 }
             }
@@ -406,7 +405,7 @@ namespace Torlavex.Live
             int top = mesh.Count;
             mesh.Add(topCenter, Vector3.up,
                 new Vector4(0f, height, 1f, 0f),
-                new Vector4(height, 0f, seed, 0f),
+                new Vector4(height, 0f, seed, Log),
                 new Vector2(topCenter.x, topCenter.z), color);
             for (int side = 0; side <= 10; side++)
             {
@@ -417,7 +416,7 @@ namespace Torlavex.Live
                 float size = Radius(cut, angle);
                 mesh.Add(Axis(cut) + direction * size, Vector3.up,
                     new Vector4(1f, cut, 1f, 0f),
-                    new Vector4(cut, size, seed, 0f),
+                    new Vector4(cut, size, seed, Log),
                     new Vector2(topCenter.x, topCenter.z), color);
             }
             // A fan from the centre through the eleven rim vertices; Triangle turns each face to
