@@ -154,7 +154,7 @@ namespace Torlavex.Globe
         private bool entering;
 
         /// <summary>
-        /// Threshold named for long frames. TravelFrameEnded compares against the literal 100 ms.
+        /// The CPU time above which TravelFrameEnded counts a travel frame as long.
         /// </summary>
         public const float LongFrameMs = 100f;
 
@@ -894,7 +894,7 @@ namespace Torlavex.Globe
             int collections = System.GC.CollectionCount(0);
             double stopped = WorldStops.TotalMs, stoppedNow = stopped - frameStopsMs;
             frameStopsMs = stopped;
-            if (cpuMs > 100.0)
+            if (cpuMs > LongFrameMs)
             {
                 LongTravelFrames++;
                 longFrames.Add(($"Long travel frame: {cpuMs:0} ms, step \"{frameStep ?? "none"}\", travel {travel}, " +

@@ -65,7 +65,7 @@ namespace Torlavex.Play
             SuppressedLifetimeMs * StageTimeMultiplier(entry, catalogStageTimes);
 
         /// <summary>
-        /// Used only in the error message; the check above uses the literal 64.
+        /// The largest whole stage time multiplier StageTimeMultiplier accepts.
         /// </summary>
         public const int MaxStageTimeMultiplier = 64;
 
