@@ -1495,8 +1495,8 @@ namespace Torlavex.Character
                     // per meter of forward reach beyond 0.18 m. Each is clamped to ±0.008 m and
                     // scaled by workWeight. Example: hands 0.4 m to the right give -0.0088 m,
                     // clamped to -0.008 m.
-                    workCounterRight = Mathf.Clamp(-rightProj * 0.022f, -0.008f, MaxWorkCounterShiftMeters) * workWeight;
-                    workCounterFwd = Mathf.Clamp(-(fwdProj - 0.18f) * 0.020f, -0.008f, MaxWorkCounterShiftMeters) * workWeight;
+                    workCounterRight = Mathf.Clamp(-rightProj * 0.022f, -MaxWorkCounterShiftMeters, MaxWorkCounterShiftMeters) * workWeight;
+                    workCounterFwd = Mathf.Clamp(-(fwdProj - 0.18f) * 0.020f, -MaxWorkCounterShiftMeters, MaxWorkCounterShiftMeters) * workWeight;
 
                     // On the first frame with hands, or at zero dt, the history is only seeded, so
                     // no velocity is computed from a stale position.
@@ -1522,11 +1522,11 @@ namespace Torlavex.Character
                         // The follow-through yaws with sideways hand speed and offset, and pitches
                         // with forward speed and any reach beyond 0.22 m. The results are clamped
                         // to ±4.5° and ±3°.
-                        workFollowYawTarget = Mathf.Clamp((velRight * 3.2f + rightProj * 4.5f) * workWeight, -4.5f, MaxWorkFollowYawDeg);
+                        workFollowYawTarget = Mathf.Clamp((velRight * 3.2f + rightProj * 4.5f) * workWeight, -MaxWorkFollowYawDeg, MaxWorkFollowYawDeg);
                         workFollowPitchTarget = Mathf.Clamp(
                             (velFwd * 2.2f + Mathf.Max(0f, fwdProj - 0.22f) * 3.5f) * workWeight,
-                            -3.0f,
-                            3.0f);
+                            -MaxWorkFollowPitchDeg,
+                            MaxWorkFollowPitchDeg);
                     }
                 }
                 else

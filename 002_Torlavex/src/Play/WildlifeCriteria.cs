@@ -59,7 +59,7 @@ namespace Torlavex.Play
         public const int Arrive = 2;
 
         /// <summary>
-        /// EventState returns these values as the literals 0, 1 and 2.
+        /// The values EventState returns.
         /// </summary>
         public const int EventNone = 0;
         public const int EventHint = 1;
@@ -603,9 +603,9 @@ namespace Torlavex.Play
             var resolution = (int)entry["area"]["resolution"];
             // The full needs are tested first, so a ready event reports 2 even when its hint would
             // also hold.
-            if (NeedsHold(entry["needs"], hexes, resolution, context, creatureLevel)) return 2;
-            if ((entry["hint"] as JObject)?["needs"] is JToken hint && NeedsHold(hint, hexes, resolution, context, creatureLevel)) return 1;
-            return 0;
+            if (NeedsHold(entry["needs"], hexes, resolution, context, creatureLevel)) return EventReady;
+            if ((entry["hint"] as JObject)?["needs"] is JToken hint && NeedsHold(hint, hexes, resolution, context, creatureLevel)) return EventHint;
+            return EventNone;
         }
 
         // The hexes of every triangle that no chain of unfenced sides joins to the lattice's
