@@ -978,7 +978,7 @@ static class Seed
         if (paddock.Count > 0)
             world["cows"] = new JArray(paddock.Select((cell, n) => new JObject { ["id"] = "cow-" + (n + 1), ["currentIndex"] = cell.index, ["nextIndex"] = null }));
         // Bridge, the patrol dog of dog-breeds.json's tier-0 breed "bridge", is one of Pacific Flight's dogs, female
-        // (001 Play/PlayerSelfTest.DogList.cs: her row where she lives; .183.cs follows her).
+        // (001 Play/PlayerSelfTest.DogList.cs: her row where she lives; PlayerSelfTest.DogFollow.cs follows her).
         if (siteId == BridgeSite)
         {
             ((JArray)world["dogs"]).Add(new JObject { ["id"] = "dog-1", ["breed"] = "bridge", ["name"] = "Bridge", ["sex"] = "female", ["adoptedAt"] = now,
