@@ -402,9 +402,8 @@ namespace Torlavex.UI
         private RoundButton BackDisc(string name, Action back, string tooltip = "Back", float? across = null)
         {
             UseRoundSheet();
-            const float BackBubbleDp = 48f;
             float dp = across ?? (touchActive ? (tabletActive
-                ? Frame5Layout.Tablet : Frame5Layout.Phone).Button : BackBubbleDp);
+                ? Frame5Layout.Tablet : Frame5Layout.Phone).Button : BackDiscDesktop);
             RoundButton disc = new RoundButton(name, dp, () =>
             {
                 Feedback.Raise(Feedback.Kind.Selection);
