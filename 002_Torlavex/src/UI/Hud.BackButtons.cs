@@ -413,7 +413,7 @@ namespace Torlavex.UI
             UiClicks.Soft(disc);
             disc.AddToClassList("fr5-page-back");
             if (touchActive) disc.AddToClassList(CornerClass);
-            disc.SetIcon(RoomIcon(BackArrow(20f)), 20f);
+            disc.SetIcon(RoomIcon(BackArrow(BackGlyph)), BackGlyph);
             return disc;
         }
 
