@@ -425,8 +425,8 @@ namespace Torlavex.UI
         {
             if (touchActive && fr5Places != null
                 && fr5Places.TryGetValue("Back", out Rect place)) return place;
-            float gap = touchActive ? Mathf.Max(16f, phSafe.Top + 6f) : 16f;
-            float edge = touchActive ? Mathf.Max(16f, phContent.Right + 6f) : 16f;
+            float gap = touchActive ? Mathf.Max(16f, phSafe.Top + 6f) : DesktopBackInset;
+            float edge = touchActive ? Mathf.Max(16f, phContent.Right + 6f) : DesktopBackInset;
             return new Rect(pageWidth - edge - discSize, gap, discSize, discSize);
         }
         /// <summary>
@@ -444,8 +444,8 @@ namespace Torlavex.UI
                 return;
             }
             disc.style.left = StyleKeyword.Auto;
-            disc.style.top = touchActive ? Mathf.Max(16f, phSafe.Top + 6f) : 16f;
-            disc.style.right = touchActive ? Mathf.Max(16f, phContent.Right + 6f) : 16f;
+            disc.style.top = touchActive ? Mathf.Max(16f, phSafe.Top + 6f) : DesktopBackInset;
+            disc.style.right = touchActive ? Mathf.Max(16f, phContent.Right + 6f) : DesktopBackInset;
         }
 
         /// <summary>
