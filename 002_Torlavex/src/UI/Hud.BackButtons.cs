@@ -300,7 +300,7 @@ namespace Torlavex.UI
         /// </summary>
         public static (float disc, float touch) CloseXSize(bool touch, float touchTarget) =>
             touch ? (Mathf.Round(touchTarget / 1.2272727f), touchTarget)
-                : (24f, CloseXTouchDesktop);
+                : (CloseXDiscDesktop, CloseXTouchDesktop);
         private (float disc, float touch) CloseXSizeNow => CloseXSize(touchActive, SizeRules.Now.Touch);
         /// <summary>
         /// Resizes a back disc and scales its icon by the disc's diameter, reduced in proportion
