@@ -481,7 +481,7 @@ namespace Torlavex.UI
                     // The cancel button has no text; CancelCross supplies its visual.
                     var cancel = Add("", "Esc", controller.CancelMove, "mode-cancel");
                     cancel.name = "move-cancel";
-                    CancelCross(cancel, 26f);
+                    CancelCross(cancel, CancelCrossDesktop);
                     break;
             }
             SetPicking(modeRow);
