@@ -589,7 +589,7 @@ namespace Torlavex.UI
             if (moveSheetShown)
             {
                 var cancel = frHoldMenu.Q<Button>("move-cancel");
-                if (cancel != null) CancelCross(cancel, 32f);
+                if (cancel != null) CancelCross(cancel, CancelCrossTouch);
             }
         }
 
