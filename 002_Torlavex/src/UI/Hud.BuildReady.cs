@@ -108,7 +108,7 @@ namespace Torlavex.UI
             // deadline is set before the task starts.
             if (buildCheck == null && Time.unscaledTime >= nextBuildCheck)
             {
-                nextBuildCheck = Time.unscaledTime + 60f;
+                nextBuildCheck = Time.unscaledTime + BuildReadySeconds;
                 // Application.dataPath is read here on the main thread; only the resulting string
                 // goes to the worker.
                 string? paths = BuildReadyDataPathForTest ?? Application.dataPath;
