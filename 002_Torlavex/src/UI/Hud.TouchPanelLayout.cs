@@ -296,7 +296,7 @@ namespace Torlavex.UI
                 || OverlayStack.BoxOf(frSlots) is not Rect pouch) return;
             // The ceiling is the unshrunk cell height: 60 pt on tablet, CaptureCellPhone
             // otherwise.
-            float ceiling = tabletActive ? 60f : CaptureCellPhone;
+            float ceiling = tabletActive ? CaptureCellTablet : CaptureCellPhone;
             float floor = pouch.yMin;
             // In Frame 5, the brush and assign pieces lower the floor when they overlap the panel
             // horizontally and start below its top.
