@@ -460,7 +460,7 @@ namespace Torlavex.UI
             if (line == coachFaceLine) return;
             bool firstLine = coachFaceLine == null;
             coachFaceLine = line;
-            if (!firstLine && !coachHidden && Time.unscaledTime - coachFaceShiftAt >= 8f) ShiftCoachFace();
+            if (!firstLine && !coachHidden && Time.unscaledTime - coachFaceShiftAt >= CoachFaceRest) ShiftCoachFace();
         }
 
         private void ShiftCoachFace()
