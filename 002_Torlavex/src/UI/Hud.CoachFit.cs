@@ -122,7 +122,7 @@ namespace Torlavex.UI
             if (next == coachHeldShort) return;
             // A turn within ten frames of the previous one counts as a flicker, which
             // CoachHeldFlickersForTest reports.
-            if (CoachHeldOpen && Time.frameCount - coachHeldTurnFrame <= 10) coachHeldFlickers++;
+            if (CoachHeldOpen && Time.frameCount - coachHeldTurnFrame <= CoachHeldFlickerFrames) coachHeldFlickers++;
             if (CoachHeldOpen) coachHeldTurnFrame = Time.frameCount;
             coachHeldShort = next;
             frCoach.EnableInClassList("fr-coach-slim", CoachSlim(CoachInnerWidth));
