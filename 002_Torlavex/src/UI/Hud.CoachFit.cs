@@ -152,7 +152,7 @@ namespace Torlavex.UI
             else if (coachOneLineFrom < 0) coachOneLineFrom = Time.frameCount;
             // Settles on the third frame after the spell began; while waiting, dirty keeps the fit
             // running each frame.
-            var settled = roomShort && !(Time.frameCount - coachOneLineFrom < 3);
+            var settled = roomShort && !(Time.frameCount - coachOneLineFrom < CoachOneLineSettleFrames);
             if (roomShort && !settled) dirty = true;
             // And binds before or: once on, one line holds for as long as the chip stays open,
             // even though roomShort is then false.
