@@ -183,7 +183,7 @@ namespace Torlavex.UI
             Show(debugCopy, select.DebugId != null);
             // For example, copied at 10.0 s: at 11.2 s the gap is 1.2 < 1.5, so it reads "Copied";
             // at 11.6 s it is back to "Copy". The label only changes when a refresh runs.
-            var copied = Time.unscaledTime - controller.HexIdsCopiedAt < 1.5f ? "Copied" : "Copy";
+            var copied = Time.unscaledTime - controller.HexIdsCopiedAt < CopiedSeconds ? "Copied" : "Copy";
             if (debugCopy.text != copied) debugCopy.text = copied;
 
             // Placing after Show matters: PlaceDebugStrip returns while the hidden class is
