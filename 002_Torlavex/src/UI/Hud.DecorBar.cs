@@ -398,7 +398,7 @@ namespace Torlavex.UI
             if (shows && decorStatus.layout.height > 0f) decorStatusHeight = decorStatus.layout.height;
             // For example, a colour strip 40 px high with an 8 px bottom margin gives 48, so the
             // status line's margin becomes 54 and it sits above the strip.
-            var margin = 6f + DecorStripOrCatalogueHeight;
+            var margin = DecorStatusGap + DecorStripOrCatalogueHeight;
             if (Mathf.Abs(decorStatus.resolvedStyle.marginBottom - margin) > 0.25f)
                 decorStatus.style.marginBottom = margin;
             // The panels are rescaled only when the total over the tray has moved by more than
@@ -433,7 +433,7 @@ namespace Torlavex.UI
         /// height, plus the status line's remembered height and gap.
         private float DecorOverTrayHeight =>
             DecorStripOrCatalogueHeight + (decorStatus != null && decorShown && !touchActive
-                ? decorStatusHeight + 6f : 0);
+                ? decorStatusHeight + DecorStatusGap : 0);
 
         /// <summary>
         /// Builds one half of the Place/Edit pill. The press raises tool-change feedback, then sets
