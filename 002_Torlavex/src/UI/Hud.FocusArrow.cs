@@ -493,7 +493,7 @@ public sealed partial class Hud : MonoBehaviour, IFieldProjector
         // This is the placement signature: panel width, panel height and arrow size. Any change
         // forces the arrow to be placed again. The size is 72 off touch; on touch it comes from
         // Frame5Layout.LeastButton.
-        return new(root.layout.width, root.layout.height, touchActive ? Frame5Layout.LeastButton(tabletActive) : 72f);
+        return new(root.layout.width, root.layout.height, touchActive ? Frame5Layout.LeastButton(tabletActive) : DesktopFocusArrow);
     }
 
     /// <summary>Whether nine probe points across the arrow's square, widened 6 units toward
