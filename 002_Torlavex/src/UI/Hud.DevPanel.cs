@@ -338,13 +338,13 @@ namespace Torlavex.UI
                 : (!developerBar.ClassListContains("hidden") ? hud.WorldToLocal(developerBar.worldBound.min).y : hud.layout.height);
             // The roof is the column's top in column mode, else the seam itself.
             var lowest = inColumn ? hud.WorldToLocal(column.worldBound.min).y : seam.y;
-            return (seam.x, seam.y + 10f, floor - 8f, lowest, inColumn);
+            return (seam.x, seam.y + DevPanelGapAbove, floor - 8f, lowest, inColumn);
         }
 
         // The most the panel may ask of the room: two thirds of the column's span in a
         // column, the whole room otherwise.
         private static float DevPanelFloorRoom((float x, float top, float bottom, float roof, bool inColumn) room)
-            => room.inColumn ? (room.bottom - 10f - room.roof) * 0.6666666f : room.bottom - room.top;
+            => room.inColumn ? (room.bottom - DevPanelGapAbove - room.roof) * 0.6666666f : room.bottom - room.top;
 
         private void FitDevPanel()
         {
@@ -376,7 +376,7 @@ namespace Torlavex.UI
             if (!hidden && hud.IndexOf(devPanel) != hud.childCount - 1) devPanel.BringToFront();
 
             // fit is the span from the column's top to 10 above the floor.
-            var fit = floor - 10f - roofTop;
+            var fit = floor - DevPanelGapAbove - roofTop;
 
             // In a column, the column yields what the panel's floor does not need and the
             // panel moves up to sit a gap below the yielded column.
@@ -389,7 +389,7 @@ namespace Torlavex.UI
                 var most = fit - Mathf.Min(DevPanelFloorNatural() * DevPanelScale, DevPanelFloorRoom(roomed.Value));
                 YieldColumn(most);
                 // Min means the top only ever rises from the seam, never drops below it.
-                top = Mathf.Min(top, roofTop + most + 10f);
+                top = Mathf.Min(top, roofTop + most + DevPanelGapAbove);
             }
             else YieldColumn(0);
 
