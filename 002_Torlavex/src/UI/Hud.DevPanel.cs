@@ -338,7 +338,7 @@ namespace Torlavex.UI
                 : (!developerBar.ClassListContains("hidden") ? hud.WorldToLocal(developerBar.worldBound.min).y : hud.layout.height);
             // The roof is the column's top in column mode, else the seam itself.
             var lowest = inColumn ? hud.WorldToLocal(column.worldBound.min).y : seam.y;
-            return (seam.x, seam.y + DevPanelGapAbove, floor - 8f, lowest, inColumn);
+            return (seam.x, seam.y + DevPanelGapAbove, floor - DevPanelGapBelow, lowest, inColumn);
         }
 
         // The most the panel may ask of the room: two thirds of the column's span in a
