@@ -79,7 +79,7 @@ namespace Torlavex.UI
                     // FieldBirdsForTest; a negative value means not yet. The gates open 0.3 s
                     // after landing, or at FieldBirdsLatestSeconds if the birds never land.
                     if (fieldBirdsLandedAt < 0 && play.GateBirdsLanded >= FieldBirdsForTest) fieldBirdsLandedAt = Time.unscaledTime;
-                    if ((fieldBirdsLandedAt >= 0 && Time.unscaledTime - fieldBirdsLandedAt >= 0.3f)
+                    if ((fieldBirdsLandedAt >= 0 && Time.unscaledTime - fieldBirdsLandedAt >= FieldBirdsBeatSeconds)
                         || elapsed >= FieldBirdsLatestSeconds)
                         OpenGates(play);
                     break;
