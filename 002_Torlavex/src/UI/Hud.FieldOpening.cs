@@ -104,7 +104,7 @@ namespace Torlavex.UI
                         RiseOverField(camera, site);
                         FieldPart(FieldOpeningPart.Rising);
                     }
-                    else if (elapsed > 12f) EndFieldOpening("the field was not drawn open in time");
+                    else if (elapsed > FieldWaitSeconds) EndFieldOpening("the field was not drawn open in time");
                     break;
 
                 case FieldOpeningPart.Rising:
