@@ -120,7 +120,7 @@ namespace Torlavex.UI
                     if (seen || !camera.Guiding)
                     {
                         FieldFlipStartForTest = seen ? "the whole field in view" : "the rise ended";
-                        FieldFlipAtRiseForTest = (Time.unscaledTime - fieldRiseAt) / 3f;
+                        FieldFlipAtRiseForTest = (Time.unscaledTime - fieldRiseAt) / FieldRiseSeconds;
                         FieldFlipSecondsForTest = play.StartFlip();
                         FieldPart(FieldOpeningPart.Flipping);
                     }
@@ -197,9 +197,9 @@ namespace Torlavex.UI
             // When a gate view was recorded, the rise passes through the RiseBack waypoint so it
             // leaves the gate smoothly; otherwise it is a direct coach guide. Both take 3 s.
             if (fieldGateView is CameraView gate)
-                camera.GuideThrough(new[] { RiseBack(gate, high), high }, 3f);
-            else CoachGuideTo(camera, target, distance, 1f, yaw, 3f);
-            Debug.Log($"Camera: the field's opening rises to {distance:0} m over {3f:0.0} s, looking out over the field.");
+                camera.GuideThrough(new[] { RiseBack(gate, high), high }, FieldRiseSeconds);
+            else CoachGuideTo(camera, target, distance, 1f, yaw, FieldRiseSeconds);
+            Debug.Log($"Camera: the field's opening rises to {distance:0} m over {FieldRiseSeconds:0.0} s, looking out over the field.");
         }
 
         /// <summary>How far to turn to face along <paramref name="direction"/>, flat on the ground.</summary>
