@@ -144,7 +144,7 @@ namespace Torlavex.UI
                 case FieldOpeningPart.Holding:
                     // The high view is held for 0.6 s, then a 2 s guide takes the camera back to
                     // fieldReturnView.
-                    if (elapsed >= 0.6f)
+                    if (elapsed >= FieldHoldSeconds)
                     {
                         CoachGuideTo(camera, fieldReturnView.Target, fieldReturnView.Distance,
                             fieldReturnView.Pitch, fieldReturnView.Yaw, 2f);
