@@ -147,7 +147,7 @@ namespace Torlavex.UI
                     if (elapsed >= FieldHoldSeconds)
                     {
                         CoachGuideTo(camera, fieldReturnView.Target, fieldReturnView.Distance,
-                            fieldReturnView.Pitch, fieldReturnView.Yaw, 2f);
+                            fieldReturnView.Pitch, fieldReturnView.Yaw, FieldReturnSeconds);
                         FieldPart(FieldOpeningPart.Returning);
                     }
                     break;
