@@ -611,7 +611,7 @@ namespace Torlavex.UI
             fieldGatePoints = gate.Points;
             fieldBirdPerches = gate.WallPerches;
             FieldGateViewForTest = fieldGateView = new CameraView(gateView.Target, zoom, 0.45f, yaw);
-            CoachGuideTo(camera, gateView.Target, zoom, 0.45f, yaw, 1.8f);
+            CoachGuideTo(camera, gateView.Target, zoom, 0.45f, yaw, FieldDescendSeconds);
             Debug.Log($"Camera: the field's opening comes down to the gate, {zoom:0.0} m from it, over 1.8 s.");
             return true;
         }
