@@ -648,7 +648,7 @@ namespace Torlavex.UI
             // Birds start from the camera's position, with 4.5 passed along. No camera or no
             // perches means zero birds.
             FieldBirdsForTest = eye != null && fieldBirdPerches.Count > 0
-                ? opening.StartGateBirds(fieldBirdPerches, eye.transform.position, 4.5f) : 0;
+                ? opening.StartGateBirds(fieldBirdPerches, eye.transform.position, FieldBirdsPerchSeconds) : 0;
             // Zero birds, including when the opening started none, opens the gates at once.
             if (FieldBirdsForTest == 0)
             {
