@@ -218,9 +218,9 @@ namespace Torlavex.UI
             // give a turn of 20°, not -340°, so the waypoint turns 4°. The distance is the
             // geometric mean: 10 m and 40 m give 20 m.
             float turn = Mathf.DeltaAngle(gate.Yaw * Mathf.Rad2Deg, high.Yaw * Mathf.Rad2Deg) * Mathf.Deg2Rad;
-            return new CameraView(Vector3.Lerp(gate.Target, high.Target, .2f),
+            return new CameraView(Vector3.Lerp(gate.Target, high.Target, FieldRiseBackShare),
                 Mathf.Sqrt(gate.Distance * high.Distance), (gate.Pitch + high.Pitch) / 2,
-                gate.Yaw + turn * .2f);
+                gate.Yaw + turn * FieldRiseBackShare);
         }
 
         private void StopSlowRise(ISiteCamera camera)
