@@ -49,7 +49,7 @@ namespace Torlavex.UI
             // spot would leave the safe band, cross the side inset or cover another control.
             Vector2? BesideFinger(bool toRight, float at, bool slide)
             {
-                float x = toRight ? finger.x + 36f : finger.x - 36f - size.x;
+                float x = toRight ? finger.x + FingerGap : finger.x - FingerGap - size.x;
                 // With slide, the sheet moves vertically off what it meets: only an edge above the
                 // finger line puts it 4 pt below that edge, only an edge below puts it 4 pt above;
                 // both or neither gives up.
@@ -73,9 +73,9 @@ namespace Torlavex.UI
             if (anchor.Point is Vector2 point)
             {
                 finger = point;
-                float above = finger.y - 36f - size.y;
+                float above = finger.y - FingerGap - size.y;
                 SheetSide side = above >= top ? SheetSide.Above : SheetSide.Below;
-                float atY = side == SheetSide.Above ? above : ClampY(finger.y + 36f);
+                float atY = side == SheetSide.Above ? above : ClampY(finger.y + FingerGap);
                 float atX = AlongCurve(finger.x - size.x / 2f, atY);
                 // Outside Frame5 the first choice is taken even when it covers a control; in
                 // Frame5 it is kept only when clear.
@@ -99,7 +99,7 @@ namespace Torlavex.UI
                         first = !first;
                     }
                 }
-                float under = finger.y + 36f;
+                float under = finger.y + FingerGap;
                 // A sheet first put above the finger gets a centered spot below it tried, when
                 // that fits in the safe band.
                 if (side == SheetSide.Above && under + size.y <= bottom + 0.5f)
