@@ -146,8 +146,8 @@ namespace Torlavex.UI
             float wanted = wide ? left : overfar ? right - size.x : control.center.x > screen.center.x ? control.xMax - size.x : control.xMin;
             // A sheet landing within 12 pt of the safe edge that its group touches is snapped onto
             // that edge and flagged as in the ToGroupEdge case.
-            if (!wide && !overfar && group.xMin - screen.xMin <= 0.5f && wanted - left < 12f) { wide = true; wanted = left; }
-            else if (!wide && !overfar && screen.xMax - group.xMax <= 0.5f && right - (wanted + size.x) < 12f) { overfar = true; wanted = right - size.x; }
+            if (!wide && !overfar && group.xMin - screen.xMin <= 0.5f && wanted - left < SheetSnap) { wide = true; wanted = left; }
+            else if (!wide && !overfar && screen.xMax - group.xMax <= 0.5f && right - (wanted + size.x) < SheetSnap) { overfar = true; wanted = right - size.x; }
             // The sheet sits directly above the group but not above the safe top; wide and overfar
             // come back as full and span for PlaceSheet's SetEdges call.
             return (new Vector2(ClampX(wanted), Mathf.Max(group.yMin - size.y, top)), SheetSide.Above, wide, overfar);
