@@ -56,8 +56,8 @@ namespace Torlavex.UI
                 if (slide)
                 {
                     var (edge, other) = FrameEdgesMet(new Rect(x, at, size.x, size.y), at + size.y / 2f);
-                    if (edge != null && other == null) at = edge.Value + 4f;
-                    else if (other != null && edge == null) at = other.Value - 4f - size.y;
+                    if (edge != null && other == null) at = edge.Value + SheetClear;
+                    else if (other != null && edge == null) at = other.Value - SheetClear - size.y;
                     else return null;
                     // After sliding the sheet must still span the finger's height and stay in the
                     // safe band, with 0.5 pt of tolerance.
@@ -112,7 +112,7 @@ namespace Torlavex.UI
                 // overlaps.
                 if (FrameEdgesMet(new Rect(atX, atY, size.x, size.y), finger.y).edge is float beyond)
                 {
-                    atY = Mathf.Max(top, beyond + 4f);
+                    atY = Mathf.Max(top, beyond + SheetClear);
                     atX = AlongCurve(finger.x - size.x / 2f, atY);
                 }
                 sheetCrowded = true;
