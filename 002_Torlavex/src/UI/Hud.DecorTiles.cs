@@ -281,7 +281,7 @@ namespace Torlavex.UI
             if (count == 0 || box.width < 1.0f || box.height < 1.0f) return;
             // need comes from the child count of the fullest tile. DefaultIfEmpty keeps Max from
             // failing on an empty sequence.
-            var need = (view.Tiles.Children().Select(t => t.childCount).DefaultIfEmpty(0).Max() * 30.0f) + 14.0f;
+            var need = (view.Tiles.Children().Select(t => t.childCount).DefaultIfEmpty(0).Max() * FitSwatchStep) + TileFrame;
             var bestColumns = 1;
             var bestSide = 0.0f;
             var bestRows = int.MaxValue;
