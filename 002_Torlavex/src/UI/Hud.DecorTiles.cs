@@ -291,7 +291,7 @@ namespace Torlavex.UI
                 // when every side is zero or negative the result stays at one column.
                 if (columns > 1 && TileWidth(columns) < need) break;
                 var rows = Mathf.CeilToInt(count / (float)columns);
-                var side = Mathf.Min(148.0f, (box.width / columns) - 6.0f - 14.0f, (box.height / rows) - 6.0f - 76.0f);
+                var side = Mathf.Min(148.0f, (box.width / columns) - 6.0f - TileFrame, (box.height / rows) - 6.0f - 76.0f);
                 if (side > bestSide || (side == bestSide && rows < bestRows))
                 {
                     bestSide = side;
