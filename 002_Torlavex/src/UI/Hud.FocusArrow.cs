@@ -536,7 +536,7 @@ public sealed partial class Hud : MonoBehaviour, IFieldProjector
     void BreatheFocusArrow(float now)
     {
         // One breath lasts 1.6 s.
-        float phase = now / 1.6f;
+        float phase = now / FocusBreath;
         // Outward: to the right flank the pull is +, to the left -.
         float reach = 6f * (0.5f - 0.5f * Mathf.Cos(Mathf.PI * 2f * phase));
         focusArrow.style.translate = new Translate(focusSide == FocusSide.Left ? -reach : reach, 0f);
