@@ -538,7 +538,7 @@ public sealed partial class Hud : MonoBehaviour, IFieldProjector
         // One breath lasts 1.6 s.
         float phase = now / FocusBreath;
         // Outward: to the right flank the pull is +, to the left -.
-        float reach = 6f * (0.5f - 0.5f * Mathf.Cos(Mathf.PI * 2f * phase));
+        float reach = FocusFloat * (0.5f - 0.5f * Mathf.Cos(Mathf.PI * 2f * phase));
         focusArrow.style.translate = new Translate(focusSide == FocusSide.Left ? -reach : reach, 0f);
         // Fades in over 0.3 s after it shows.
         focusArrow.style.opacity = Mathf.Clamp01((now - focusShownAt) / 0.30f);
