@@ -451,16 +451,16 @@ public sealed partial class Hud : MonoBehaviour, IFieldProjector
         // Smaller y is higher on screen. Example: height 1080, size 72: middle 504, low 129.6,
         // settled 878.4. Steps go up to 46 (504 − 368 = 136 ≥ 129.6), and the matching downward
         // probes reach 872, which is within settled.
-        for (int step = 0; placeY == null && middle - step * 8f >= low; step++)
+        for (int step = 0; placeY == null && middle - step * FocusSearchStep >= low; step++)
         {
-            if (FreeAt(placeX, middle - step * 8f, size, left))
+            if (FreeAt(placeX, middle - step * FocusSearchStep, size, left))
             {
-                placeY = middle - step * 8f;
+                placeY = middle - step * FocusSearchStep;
             }
-            else if (step > 0 && middle + step * 8f <= settled
-                     && FreeAt(placeX, middle + step * 8f, size, left))
+            else if (step > 0 && middle + step * FocusSearchStep <= settled
+                     && FreeAt(placeX, middle + step * FocusSearchStep, size, left))
             {
-                placeY = middle + step * 8f;
+                placeY = middle + step * FocusSearchStep;
             }
         }
         // Picking is restored so the button takes taps again, whether or not a place was found.
