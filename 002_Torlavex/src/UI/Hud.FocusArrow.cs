@@ -589,7 +589,7 @@ public sealed partial class Hud : MonoBehaviour, IFieldProjector
             // The arrow is hidden before the guide starts. While the camera guides,
             // UpdateFocusArrow's "a camera move" hold keeps it down.
             HideFocusArrow(fromCard ? "a tap on Aunty's card" : "its tap");
-            GuideToPose(cam, pose, seeAs, 2.2f,
+            GuideToPose(cam, pose, seeAs, FocusReturnSeconds,
                 $"{(fromCard ? "Aunty's card, the way back" : what)} to the tutorial's focus ({focusHexes.Count} hex(es), step {tutorial?.StepId})",
                 false);
             return true;
@@ -606,7 +606,7 @@ public sealed partial class Hud : MonoBehaviour, IFieldProjector
                   + $"from a zoom of {cam.Distance:0} to {view2.Distance:0}.");
         HideFocusArrow(fromCard ? "a tap on Aunty's card" : "its tap");
         // Yaw is kept, and the move takes 2.2 s, the same as on the pose path.
-        cam.GuideTo(view2.Target, view2.Distance, pitch, cam.Yaw, 2.2f);
+        cam.GuideTo(view2.Target, view2.Distance, pitch, cam.Yaw, FocusReturnSeconds);
         return true;
     }
 
