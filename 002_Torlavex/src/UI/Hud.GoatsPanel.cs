@@ -190,7 +190,7 @@ namespace Torlavex.UI
             var (meals, seconds) = GoatTuning.Values(world);
             float now = Time.unscaledTime;
             // A draft is sent 0.3 s after its last change.
-            if (mealsDraft is { } d && now - d.at >= 0.3f)
+            if (mealsDraft is { } d && now - d.at >= GoatsSendDelay)
             {
                 // The draft is cleared before sending. SendGoatTuning calls back into this method,
                 // which would otherwise send the same draft again without end.
