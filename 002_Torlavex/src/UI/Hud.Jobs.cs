@@ -299,7 +299,7 @@ namespace Torlavex.UI
             if (world == null || site == null) { growthXp.Reset(); return; }
             if (site != growthXpSite) { growthXp.Reset(); growthXpSite = site; growthXpLookAt = 0f; }
             if (Time.unscaledTime < growthXpLookAt) return;
-            growthXpLookAt = Time.unscaledTime + 1f;
+            growthXpLookAt = Time.unscaledTime + GrowthXpLookSeconds;
             growthXpStatusOf ??= species => SoilValue.StatusOf(controller.Catalog, species, growthXpSite.Region);
             GrowthXpPlants.Look(world, growthXpStatusOf, (long)bootstrap.ServerNow, growthXpPlants);
             var grown = growthXp.Look(growthXpPlants);
