@@ -313,7 +313,7 @@ namespace Torlavex.UI
             if (ProgressionState.Current == null || !site.CellsByIndex.TryGetValue(hex, out var covered)) return;
             var values = GameplayConfig.WorldValues(world);
             if (values == null || !values.TryGetValue("xp." + kind, out var amount) || amount <= 0) return;
-            if (xpFloats.Count == 8) xpFloats.RemoveAt(0);
+            if (xpFloats.Count == MaxXpFloats) xpFloats.RemoveAt(0);
             xpFloats.Add((covered.x + plant.X, covered.z + plant.Z, string.Format("+{0} XP", amount), Time.unscaledTime, kind == "grow5"));
         }
 
