@@ -187,7 +187,7 @@ namespace Torlavex.UI
             float pageWide = paged ? WideAtSheet(frInfoPage) : 0f;
             // A hint takes precedence over the page words as the neighbour on the title's line,
             // with a 5 pt gap against 8 pt for page words.
-            float beside = hint ? InfoHintGap + hintWide : paged ? 8f + pageWide : 0f;
+            float beside = hint ? InfoHintGap + hintWide : paged ? InfoPageGap + pageWide : 0f;
 
             // Stacks when title and neighbour overrun the room less 2 pt: room 200, title 150 and
             // hint 60 give 215 > 198, so the header is stacked.
