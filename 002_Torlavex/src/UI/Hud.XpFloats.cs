@@ -311,7 +311,7 @@ namespace Torlavex.UI
                 // Short when under 240 is left above the keyboard: e.g. height 800, top inset 40
                 // and room 520 leave 800 - 40 - 520 - 8 = 232.
                 root.EnableInClassList("keyboard-short", dialogRoom > 0f &&
-                    root.layout.height - phSafe.Top - dialogRoom - 8f < 240f);
+                    root.layout.height - phSafe.Top - dialogRoom - 8f < KeyboardShortBelow);
                 // DialogLayerBottom reads keyboardRoom, so it must be assigned first, as above.
                 dialogLayer.style.paddingBottom = DialogLayerBottom;
                 PadDialogHolders();
