@@ -455,7 +455,7 @@ namespace Torlavex.UI
             }
             // The camera waits 0.3 s of unbroken cover before moving, so brief overlaps during
             // layout are ignored.
-            if (Time.unscaledTime - lessonCoveredSince < 0.3f)
+            if (Time.unscaledTime - lessonCoveredSince < LessonCoveredSeconds)
             {
                 return;
             }
