@@ -493,7 +493,7 @@ namespace Torlavex.UI
                 CameraView home = LessonClearTarget(PoseView(cam, pose, new[] {hex}), BloomPoints(new[] {hex}), cam.RestFieldOfView, cam.ViewCamera.aspect,
                     size.x, sides.Left, sides.Right);
                 LessonViewMoveForTest = (view, "pose", cam.Distance, home.Distance, Vector3.Distance(cam.Target, home.Target));
-                GuideToPose(cam, pose, home, 0.8f,
+                GuideToPose(cam, pose, home, LessonViewSeconds,
                     $"Aunty's {teachStep} card shows its hex {hex}", false);
                 return;
             }
@@ -533,7 +533,7 @@ namespace Torlavex.UI
             Debug.Log($"Camera: Aunty's {teachStep} card hides its hex {hex} (its box {under?.ToString() ?? "behind the eye"}, the paper {teachCard.worldBound}):"
                 + $" the view glides to put it {(onLeft ? "left" : "right")} of the paper, from a zoom of {cam.Distance:0} to {fit.Distance:0}.");
             LessonViewMoveForTest = (view, "fit", cam.Distance, fit.Distance, Vector3.Distance(cam.Target, fit.Target));
-            cam.GuideTo(fit.Target, fit.Distance, cam.Pitch, cam.Yaw, 0.8f);
+            cam.GuideTo(fit.Target, fit.Distance, cam.Pitch, cam.Yaw, LessonViewSeconds);
         }
 
         public (string Card, string Move, float From, float To, float Shift)? LessonViewMoveForTest { get; private set; }
@@ -612,7 +612,7 @@ namespace Torlavex.UI
                 + $" to put it {(onLeft ? "left" : "right")} of the paper, at x {left:0} pt.");
             LessonViewMoveForTest = (teachStep + ":" + teachPage.ToString(CultureInfo.InvariantCulture), step > 0f ? "back out" : "slide",
                 cam.Distance, distance, slideBy.magnitude);
-            cam.GuideTo(cam.Target + slideBy, distance, cam.Pitch, cam.Yaw, 0.8f);
+            cam.GuideTo(cam.Target + slideBy, distance, cam.Pitch, cam.Yaw, LessonViewSeconds);
         }
 
         /// <summary>
