@@ -514,7 +514,7 @@ namespace Torlavex.UI {
 				if (seedsPose != null) {
 					seedsLeadSeen = seedsLead;
 					LoadPoseStepForTest = seedsPose.Step;
-					GuideToPose(camera, seedsPose, PoseView(camera, seedsPose, new[] { seedsLead }), 1.6f,
+					GuideToPose(camera, seedsPose, PoseView(camera, seedsPose, new[] { seedsLead }), LoadPoseSeconds,
 						string.Format("the yard loaded at step {0} with the pouch empty: the plant with seeds in hex {1}", tutorial.Step, seedsLead), true);
 					return;
 				}
@@ -527,7 +527,7 @@ namespace Torlavex.UI {
 			else if (area == "area2") hexes = tutorial.Site.area2.Append(tutorial.Site.startHex);
 			else hexes = new[] { tutorial.Site.startHex };
 			LoadPoseStepForTest = pose.Step;
-			GuideToPose(camera, pose, PoseView(camera, pose, hexes), 1.6f,
+			GuideToPose(camera, pose, PoseView(camera, pose, hexes), LoadPoseSeconds,
 				string.Format("the yard loaded at step {0}", tutorial.Step), true);
 		}
 	}
