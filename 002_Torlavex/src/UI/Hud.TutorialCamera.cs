@@ -66,7 +66,7 @@ namespace Torlavex.UI
             SeedsLeadMovedForTest = lead;
             // The flight takes 1.6 s with easing. seedsLeadSeen is already set, so a flight that
             // is interrupted is not retried for this lead.
-            GuideToPose(camera, pose, view, 1.6f, "the pouch ran out: the plant with seeds in hex " + lead, holdMarks: true);
+            GuideToPose(camera, pose, view, SeedsLeadSeconds, "the pouch ran out: the plant with seeds in hex " + lead, holdMarks: true);
         }
 
         /// <summary>
