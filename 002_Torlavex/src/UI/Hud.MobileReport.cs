@@ -328,7 +328,7 @@ namespace Torlavex.UI
             }
             float dist = Mathf.Max(8, Vector2.Distance(a, b));
             Vector2 mid = (a + b) * 0.5f;
-            float z = Mathf.Clamp(view.PinchStartZoom * (dist / view.PinchStartDist), 1f, 4f);
+            float z = Mathf.Clamp(view.PinchStartZoom * (dist / view.PinchStartDist), MobileReportMinZoom, MobileReportMaxZoom);
             float scale = z / Mathf.Max(0.01f, view.PinchStartZoom);
             Vector2 center = new Vector2(view.StageWidth * 0.5f, view.StageHeight * 0.5f);
             Vector2 mid0 = view.PinchStartMid - center;
@@ -358,7 +358,7 @@ namespace Torlavex.UI
         private void StepMobileReportZoom(float delta)
         {
             if (mobileReport == null) return;
-            float z = Mathf.Clamp(Mathf.Round((mobileReport.Zoom + delta) * 2) * 0.5f, 1f, 4f);
+            float z = Mathf.Clamp(Mathf.Round((mobileReport.Zoom + delta) * 2) * 0.5f, MobileReportMinZoom, MobileReportMaxZoom);
             if (Mathf.Abs(z - mobileReport.Zoom) < 0.01f) return;
             float scale = z / Mathf.Max(0.01f, mobileReport.Zoom);
             mobileReport.Zoom = z;
