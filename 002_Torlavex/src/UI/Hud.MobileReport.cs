@@ -384,7 +384,7 @@ namespace Torlavex.UI
             if (mobileReport.Zoom > 1.05f) { ResetMobileReportZoom(); return; }
             Vector2 center = new Vector2(mobileReport.StageWidth * 0.5f, mobileReport.StageHeight * 0.5f);
             Vector2 toTap = localPos - center;
-            mobileReport.Zoom = 2.5f;
+            mobileReport.Zoom = MobileReportDoubleTapZoom;
             mobileReport.Pan = -toTap * 1.5f;
             PlaceMobileReportPicture();
         }
