@@ -126,7 +126,7 @@ namespace Torlavex.UI
         {
             LastReportProblem = problem;
             Toast?.Show(problem, 8f, null);
-            captureNoticeClearAt = Time.unscaledTime + 15f;
+            captureNoticeClearAt = Time.unscaledTime + OneShotCaptureNoticeSeconds;
             RecordCaptureReportProblem(problem, noticeKey, logDetail);
         }
 
