@@ -136,7 +136,7 @@ namespace Torlavex.UI
         Vector2 at = e.localPosition;
         // An 8-pixel dead zone keeps a tap with slight jitter a press; once it is crossed, pmMoved
         // stays true until release.
-        if (!pmMoved && Vector2.Distance(at, pmDownAt) < 8f) return;
+        if (!pmMoved && Vector2.Distance(at, pmDownAt) < PlanMapTapSlop) return;
         pmMoved = true;
         if (pmIcons.TryGetValue(pmDragging, out var icon)) PlaceFlagIcon(icon, at);   // follow the finger
         // The take-down control would point at the flag's old spot, so it is hidden during the
@@ -157,7 +157,7 @@ namespace Torlavex.UI
         int dragging = pmDragging;
         // Movement is also judged from the release point, because the pointer can travel 8 pixels
         // or more after the last move event handled.
-        bool moved = pmMoved || Vector2.Distance(at, pmDownAt) >= 8f;
+        bool moved = pmMoved || Vector2.Distance(at, pmDownAt) >= PlanMapTapSlop;
         // The press state is cleared before acting, so a later EndPlanMapDrag finds nothing to
         // undo.
         pmDragging = 0;
