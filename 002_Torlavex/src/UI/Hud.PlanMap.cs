@@ -107,7 +107,7 @@ namespace Torlavex.UI
             // The square in the picture, whatever covers it, or the nearest within reach.
             bool square = new Rect(foot.x - 4f, foot.y - 32f - 4f, 32f, PhotoWordsProbeSize).Contains(at);
             float d = Vector2.Distance(foot, at);
-            if (!square && d > 22f) continue;
+            if (!square && d > PlanMapFlagReach) continue;
             if (square) d = Mathf.Min(d, 11f);
             if (d < best) { nearest = n; best = d; }
         }
