@@ -54,7 +54,7 @@ namespace Torlavex.UI
     private static void PlaceFlagIcon(VisualElement icon, Vector2 foot)
     {
         icon.style.left = foot.x - 1f;
-        icon.style.top = foot.y - 32f;
+        icon.style.top = foot.y - PlanMapPinHeight;
     }
 
     private void PlaceTakeDown()
@@ -103,9 +103,9 @@ namespace Torlavex.UI
         foreach (var (n, icon) in pmIcons)
         {
             // The foot is recovered by undoing PlaceFlagIcon's offsets.
-            var foot = new Vector2(icon.style.left.value.value + 1f, icon.style.top.value.value + 32f);
+            var foot = new Vector2(icon.style.left.value.value + 1f, icon.style.top.value.value + PlanMapPinHeight);
             // The square in the picture, whatever covers it, or the nearest within reach.
-            bool square = new Rect(foot.x - 4f, foot.y - 32f - 4f, 32f, PhotoWordsProbeSize).Contains(at);
+            bool square = new Rect(foot.x - 4f, foot.y - PlanMapPinHeight - 4f, 32f, PhotoWordsProbeSize).Contains(at);
             float d = Vector2.Distance(foot, at);
             if (!square && d > PlanMapFlagReach) continue;
             if (square) d = Mathf.Min(d, 11f);
