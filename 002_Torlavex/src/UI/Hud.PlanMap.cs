@@ -214,9 +214,9 @@ namespace Torlavex.UI
             float d = dx * dx + dz * dz;
             if (d < best) { best = d; nearest = cell; }
         }
-        // best is a squared distance, so 20.25 is a reach of 4.5 world units; a point farther from
-        // every cell, or a site with no cells, gives null.
-        return nearest != null && best <= 20.25f ? nearest.index : null;
+        // best is a squared distance, so it is held against PlanMapHexReach squared, a reach of 4.5
+        // world units; a point farther from every cell, or a site with no cells, gives null.
+        return nearest != null && best <= PlanMapHexReach * PlanMapHexReach ? nearest.index : null;
     }
 
     /// <summary>
