@@ -155,7 +155,7 @@ namespace Torlavex.UI
             Rect collect = fr5VerbPlaces["Collect word"];
             // For example, with words spanning x 40 to 200 and the Collect word at y 300 to 314,
             // the plank covers x 33 to 207 and y 291 to 316.
-            Place(fr5VerbPlank, Rect.MinMaxRect(left - 7f, collect.y - 9f, right + 7f, collect.yMax + 2f));
+            Place(fr5VerbPlank, Rect.MinMaxRect(left - PlankPast, collect.y - PlankOverDisc, right + PlankPast, collect.yMax + PlankUnderWords));
         }
 
         float Frame5VerbFoot
