@@ -761,7 +761,7 @@ public sealed partial class Hud : MonoBehaviour, IFieldProjector
                 float height = Mathf.Min(120f, bottom - top);
                 float edge = animalless
                     ? Mathf.Min(height * 16f / 9f, Mathf.Min(box.width * PortraitWideShare, box.width - 6f - PortraitMinTitle))
-                    : Mathf.Min(height * 4f / 3f, Mathf.Min(box.width * 0.5f, box.width - 6f - 120f));
+                    : Mathf.Min(height * 4f / 3f, Mathf.Min(box.width * PortraitShare, box.width - 6f - PortraitMinText));
                 height = Mathf.Min(height, edge * 0.75f); // never taller than it is wide
                 // Written as !(≥ 44) so a NaN height also hides the strip.
                 if (!(height >= 44f))
@@ -769,7 +769,7 @@ public sealed partial class Hud : MonoBehaviour, IFieldProjector
                     FollowPortraitWhyHidden =
                         $"the free height is {Mathf.Max(0f, bottom - top):0} units (it needs {44f:0})";
                 }
-                else if (box.width - edge - 6f < (animalless ? PortraitMinTitle : 120f))
+                else if (box.width - edge - 6f < (animalless ? PortraitMinTitle : PortraitMinText))
                 {
                     FollowPortraitWhyHidden =
                         $"the box is {box.width:0} units wide";
