@@ -203,8 +203,8 @@ namespace Torlavex.UI
                 // Reaching 48 sends the job once and ends the pull. Sent then makes the click that
                 // follows do nothing.
                 float pulled = marker.Down.y - e.position.y;
-                marker.Pull = Mathf.Clamp(pulled, 0f, 48f);
-                if (pulled < 48f) return;
+                marker.Pull = Mathf.Clamp(pulled, 0f, PullFreePointsTend);
+                if (pulled < PullFreePointsTend) return;
                 marker.Pulling = false;
                 marker.Pull = 0f;
                 marker.Sent = true;
