@@ -87,7 +87,7 @@ namespace Torlavex.UI
                         restartPendingWaitId = siteId;
                         restartPendingWaitSince = offlineNow;
                     }
-                    else if (offlineNow - restartPendingWaitSince > 20f)
+                    else if (offlineNow - restartPendingWaitSince > RestartWaitTimeoutSeconds)
                     {
                         float waited = offlineNow - restartPendingWaitSince;
                         // Giving up clears the pending restart rather than keeping it for later,
