@@ -235,7 +235,7 @@ namespace Torlavex.UI
             Debug.Log($"Camera: the restart of {shown.Site.id} brings the view to its first gold hex ({string.Join(", ", frNow.Select(c => c.index))}).");
             // Distance, pitch and yaw are those of the arrival view, so only the target point
             // moves.
-            CoachGuideTo(camView, framed, entryView.Distance, entryView.Pitch, entryView.Yaw, 2.2f);
+            CoachGuideTo(camView, framed, entryView.Distance, entryView.Pitch, entryView.Yaw, RestartMoveSeconds);
         }
 
         // ---- teaching ----------------------------------------------
