@@ -584,7 +584,7 @@ namespace Torlavex.UI
                 && tutorial.IsBackyard && tutorial.StepId == "grow" ? tutorial.Site.startHex : null;
             long predictedNow = (long)bootstrap.ServerNow;
             JObject seedling = ringHex == null ? null : FirstPlayerPlant(ringHex);
-            Place(growthRing, seedling != null ? ringHex : null, 1.4f, 0f);
+            Place(growthRing, seedling != null ? ringHex : null, RingLift, 0f);
             if (seedling != null)
             {
                 // Growth age comes from the plant anchor evaluated at predicted server time, else
