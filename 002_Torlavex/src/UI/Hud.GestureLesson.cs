@@ -603,13 +603,13 @@ namespace Torlavex.UI
                 (string hex, string name) = namesWaiting.Dequeue();
                 nameLabel.text = name;
                 nameHex = hex;
-                nameUntil = Time.unscaledTime + 5f;
+                nameUntil = Time.unscaledTime + NameSeconds;
             }
             bool showingName = named && nameHex != null && Time.unscaledTime < nameUntil;
             // The bob goes from 0 to -8 over the five seconds, so the label drifts up by 8 points.
             // Opacity stays at 1 until the last second, then fades to 0.
             Place(nameLabel, showingName ? nameHex : null, NameLift,
-                -8f * (1f - (nameUntil - Time.unscaledTime) / 5f));
+                -8f * (1f - (nameUntil - Time.unscaledTime) / NameSeconds));
             if (showingName)
             {
                 nameLabel.style.opacity = Mathf.Clamp01(nameUntil - Time.unscaledTime);
