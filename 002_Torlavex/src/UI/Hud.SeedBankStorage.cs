@@ -28,7 +28,7 @@ namespace Torlavex.UI
                         - sbEffectQueue.Sum(v => v.Stored)
                         - (sbEffect == null ? 0
                            : sbEffect.Stored - Mathf.RoundToInt(sbEffect.Stored * Mathf.Clamp01(
-                                 (Time.unscaledTime - sbEffectStart - 0.35f) / SeedBankCountUpSeconds(sbEffect.Stored)))));
+                                 (Time.unscaledTime - sbEffectStart - SbDingLead) / SeedBankCountUpSeconds(sbEffect.Stored)))));
 
         /// <summary>Overrides the shown storage total in tests.</summary>
         public int? SeedBankStorageCountForTest { get; set; }
@@ -80,7 +80,7 @@ namespace Torlavex.UI
                 sbEffectStart = now;
                 // The first flip sound cannot come before the 0.35 s lead-in that the count-up
                 // also waits for.
-                sbNextShuffle = now + 0.35f;
+                sbNextShuffle = now + SbDingLead;
                 // Consecutive pulses pitch upward; a break starts a new run.
                 sbDingRun = sbRunContinues ? sbDingRun + 1 : 1;
                 // sbRunContinues is read but not changed here, so whether a run continues is
@@ -98,7 +98,7 @@ namespace Torlavex.UI
                 // Flip sounds fire only when the displayed number has changed, and at most 24
                 // times a second. For example, a count from 0 to 40 over one second makes about 24
                 // flips, not 40.
-                if (timeIn >= 0.35f && show != sbFlipShown && now >= sbNextShuffle)
+                if (timeIn >= SbDingLead && show != sbFlipShown && now >= sbNextShuffle)
                 {
                     sbNextShuffle = now + 1f / 24f;
                     // While sbFlipShown is negative, the first change is only recorded and plays
@@ -108,7 +108,7 @@ namespace Torlavex.UI
                 sbFlipShown = show;
                 // t becomes non-negative once the lead-in and the whole count-up have passed, and
                 // that starts the 0.3 s collapse.
-                float t = (timeIn - 0.35f) - countUp;
+                float t = (timeIn - SbDingLead) - countUp;
                 if (t >= 0f)
                 {
                     // Height is measured once, on the first collapse tick, while the box still has
