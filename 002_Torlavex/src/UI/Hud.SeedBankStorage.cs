@@ -114,7 +114,7 @@ namespace Torlavex.UI
                     // Height is measured once, on the first collapse tick, while the box still has
                     // its full layout. The negative value works as "not measured yet".
                     if (v.Height < 0f) v.Height = v.Box.layout.height + v.Box.resolvedStyle.marginBottom;
-                    float u = Mathf.Clamp01(t / 0.3f);
+                    float u = Mathf.Clamp01(t / SbLeave);
                     // Smoothstep easing. At u = 0.5, eased = 0.25 × 2 = 0.5, so the box is at half
                     // height while its opacity (1 − 2u) has already reached 0.
                     float eased = u * u * (3f - 2f * u);
