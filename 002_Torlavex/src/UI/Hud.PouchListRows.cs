@@ -344,7 +344,7 @@ namespace Torlavex.UI
             page.Header.style.paddingTop = page.Card == null ? phSafe.Top : 0;
             // Without a card the header is 44 tall plus the top safe inset, which is also its top
             // padding.
-            if (page.Card == null) page.Header.style.height = 44 + phSafe.Top;
+            if (page.Card == null) page.Header.style.height = RoomHeader + phSafe.Top;
             // Icons stroked in text colour take the room's ink.
             var icons = page.Root.Query<VectorIcon>().ToList().Where(i => i.StrokeToken == "text").ToList();
             foreach (var icon in icons)

@@ -359,7 +359,7 @@ namespace Torlavex.UI
                 page.Header.style.paddingTop = phSafe.Top;
                 // The header reaches at least 44 pt below the safe top, and 6 pt below the disc's
                 // place.
-                page.Header.style.minHeight = Mathf.Max(44f + phSafe.Top, back.yMax + 6f);
+                page.Header.style.minHeight = Mathf.Max(RoomHeader + phSafe.Top, back.yMax + 6f);
                 // Right padding keeps header text 8 pt clear of the disc: width 800, content right
                 // 20 and disc at x 700 give 800 - 20 - 692 = 88.
                 page.Header.style.paddingRight = Mathf.Max(0f, width - phContent.Right - (back.xMin - 8f));
