@@ -328,7 +328,7 @@ namespace Torlavex.UI {
                 // "node-tutorial".
                 var earned = SkillUnearned(selected) && !selected.ComingLater;
                 var head = Box(skDetailsBody, "tt-detail-head");
-                if (!phone) Box(head, "tt-detail-art", "tt-dark").Add(SkillArt(selected, touchActive ? 72 : 56, false));
+                if (!phone) Box(head, "tt-detail-art", "tt-dark").Add(SkillArt(selected, touchActive ? SkDetailArt : SkDetailArtDesktop, false));
                 var words = Box(head, "tt-detail-words");
                 Text(Box(words, "tt-detail-title"), selected.Name, "tt-detail-name", "w7");
                 // The node's text shows only when it is coming later or earned; the line under it says why it is out of reach.
@@ -339,7 +339,7 @@ namespace Torlavex.UI {
                 var owns = skDev ? on.Contains(node.Id) : SkillRules.Owns(p, node);
                 var head = Box(skDetailsBody, "tt-detail-head");
                 // On the phone the art is left out to save room.
-                if (!phone) Box(head, "tt-detail-art").Add(SkillArt(node, touchActive ? 72 : 56, owns));
+                if (!phone) Box(head, "tt-detail-art").Add(SkillArt(node, touchActive ? SkDetailArt : SkDetailArtDesktop, owns));
                 var words = Box(head, "tt-detail-words");
                 var title = Box(words, "tt-detail-title");
                 Text(title, node.Name, "tt-detail-name", "w7");
