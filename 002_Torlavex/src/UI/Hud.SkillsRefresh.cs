@@ -290,12 +290,12 @@ namespace Torlavex.UI
             bool overflows = touchActive && !float.IsNaN(shown) && !float.IsNaN(content) && content > shown + margin + 0.5f;
             // While the list overflows, the margin plus the bottom inset leave 16 units for the
             // arrow strip. For example, an inset of 10 gives a margin of 6.
-            float wantMargin = overflows ? Mathf.Max(0f, 16f - skSafeBottom) : 0f;
+            float wantMargin = overflows ? Mathf.Max(0f, SkMoreStrip - skSafeBottom) : 0f;
             // The style is written only when it changes by more than 0.1, so an unchanged margin
             // doesn't trigger another layout pass.
             if (Mathf.Abs(margin - wantMargin) > 0.1f)
                 skSelectorScroll.style.marginBottom = wantMargin;
-            skMore.style.height = Mathf.Max(skSafeBottom, 16f);
+            skMore.style.height = Mathf.Max(skSafeBottom, SkMoreStrip);
             // The arrow stays until the list is scrolled to within 1 unit of its end.
             bool more = overflows && skSelectorScroll.scrollOffset.y < content - shown - 1f;
             Show(skMore, more);
