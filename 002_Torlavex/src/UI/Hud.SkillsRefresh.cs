@@ -208,7 +208,7 @@ namespace Torlavex.UI
                 // font * width / widest is the size at which the one-line name would just fit.
                 // With base 20, font 20, width 150 and widest 200 that size is 15, under 16, so
                 // the name wraps.
-                if (!(width > 0f) || font <= 0f || widest <= 0f || (font * width) / widest >= 0.8f * baseSize) return;
+                if (!(width > 0f) || font <= 0f || widest <= 0f || (font * width) / widest >= SkNameLeast * baseSize) return;
                 wrapped = true;
                 // Two lines measured at the current font size, scaled to the base size, give the
                 // wrapped height.
