@@ -531,7 +531,7 @@ namespace Torlavex.UI
             if (step == "compost" && economy) SolderaCompostNow(confirmed, values);
             // The guide waits while the goats eat: six seconds from the meal's framing, while the
             // selection stays as it was.
-            bool hold = !float.IsNaN(solderaMealAt) && Time.unscaledTime - solderaMealAt < 6f
+            bool hold = !float.IsNaN(solderaMealAt) && Time.unscaledTime - solderaMealAt < SolderaMealGuideSeconds
                 && controller.SelectionVersion == solderaSelectionSeen;
             if (hold != !float.IsNaN(solderaGuideHeldAt))
             {
