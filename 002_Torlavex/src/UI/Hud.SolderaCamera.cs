@@ -79,7 +79,7 @@ namespace Torlavex.UI
             }
             // Settled means nothing is guiding the camera and the player's last move is more than
             // 2.5 s old; a last move at 10.0 s and a clock at 12.6 s gives settled.
-            bool settled = !camera.Guiding && Time.unscaledTime - camera.LastPlayerMoveAt > 2.5f;
+            bool settled = !camera.Guiding && Time.unscaledTime - camera.LastPlayerMoveAt > SolderaQuietSeconds;
             var patch = Cover(TutorialGuide.SolderaGoalPatch(board, 0));
             string step = tutorial.StepId;
             // A step change only resets per-step state and may make one opening move; the
