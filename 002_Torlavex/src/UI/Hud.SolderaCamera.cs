@@ -59,12 +59,12 @@ namespace Torlavex.UI
             void GuideSoldera(List<SiteData.Cell> cells, TutorialCamera.Pose pose, bool holdMarks)
             {
                 if (pose != null)
-                    GuideToPose(camera, pose, PoseView(camera, pose, cells.Select(c => c.index)), 2.2f, "Soldera's " + tutorial.StepId + " step", holdMarks);
+                    GuideToPose(camera, pose, PoseView(camera, pose, cells.Select(c => c.index)), SolderaMoveSeconds, "Soldera's " + tutorial.StepId + " step", holdMarks);
                 else if (cells.Count > 0)
                 {
                     var (target, distance, yaw) = SolderaFit(cells, view, camera.Yaw);
-                    if (holdMarks) CoachGuideTo(camera, target, distance, TendPitch, yaw, 2.2f);
-                    else camera.GuideTo(target, distance, TendPitch, yaw, 2.2f);
+                    if (holdMarks) CoachGuideTo(camera, target, distance, TendPitch, yaw, SolderaMoveSeconds);
+                    else camera.GuideTo(target, distance, TendPitch, yaw, SolderaMoveSeconds);
                 }
                 solderaMovedAt = Time.unscaledTime;
             }
