@@ -249,7 +249,7 @@ namespace Torlavex.UI
             {
                 var view = PoseView(camera, zoomPose, new[] { hex });
                 StartZoomedForTest = view;
-                GuideToPose(camera, zoomPose, view, 2.2f, "step 1 zooms in on the gold hex " + hex, holdMarks: true);
+                GuideToPose(camera, zoomPose, view, StartZoomSeconds, "step 1 zooms in on the gold hex " + hex, holdMarks: true);
                 return;
             }
             var points = BloomPoints(new[] { hex });
@@ -263,7 +263,7 @@ namespace Torlavex.UI
             float distance = camera.FitDistance(target, pitch, camera.Yaw, points, StartZoomPart, 20f, null);
             StartZoomedForTest = new CameraView(target, distance, pitch, camera.Yaw);
             Debug.Log($"Camera: step 1 zooms in on the gold hex {hex}, from a zoom of {camera.Distance:0} at pitch {camera.Pitch:0.00} to {distance:0} at {pitch:0.00}.");
-            CoachGuideTo(camera, target, distance, pitch, camera.Yaw, 2.2f);
+            CoachGuideTo(camera, target, distance, pitch, camera.Yaw, StartZoomSeconds);
         }
 
         /// <summary>
