@@ -260,7 +260,7 @@ namespace Torlavex.UI
             float pitch = bootstrap.ArrivalView.Pitch;
             // Only the distance is fitted, with the arrival's pitch and the current yaw, so that
             // the outline's points stay inside StartZoomPart.
-            float distance = camera.FitDistance(target, pitch, camera.Yaw, points, StartZoomPart, 20f, null);
+            float distance = camera.FitDistance(target, pitch, camera.Yaw, points, StartZoomPart, StartZoomNearest, null);
             StartZoomedForTest = new CameraView(target, distance, pitch, camera.Yaw);
             Debug.Log($"Camera: step 1 zooms in on the gold hex {hex}, from a zoom of {camera.Distance:0} at pitch {camera.Pitch:0.00} to {distance:0} at {pitch:0.00}.");
             CoachGuideTo(camera, target, distance, pitch, camera.Yaw, StartZoomSeconds);
