@@ -297,7 +297,7 @@ namespace Torlavex.UI
                 camera.FitDistance(target, pitch, yaw, points, SweepFree, 20f, null));
             // The camera is guided through the out view and then the back view over 8 s, while the
             // interface fades out.
-            camera.GuideThrough(new[] { out2, back2 }, 8f);
+            camera.GuideThrough(new[] { out2, back2 }, WinSweepSeconds);
             SweepInterface(true);
             // Running makes BloomCamera watch for the arrival or the 16 s limit; winSweepAt marks
             // the start of that limit.
