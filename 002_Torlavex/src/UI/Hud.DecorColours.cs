@@ -235,7 +235,7 @@ namespace Torlavex.UI
             if (look.OfferedCount < 2) return;
             var palette = swatchClass == "decor-tile-swatch" || row != frDecorSwatches;
             // More than four offers collapse into the chooser button instead of inline swatches.
-            if (look.OfferedCount > (swatchClass == "decor-tile-swatch" ? 4 : palette ? 4 : 4)) { FillColourChooser(row, look, chosen, choose, prefix, swatchClass == "decor-tile-swatch"); return; }
+            if (look.OfferedCount > (swatchClass == "decor-tile-swatch" ? SwatchesOnATile : palette ? SwatchesInARow : SwatchesInTheFrame5Bar)) { FillColourChooser(row, look, chosen, choose, prefix, swatchClass == "decor-tile-swatch"); return; }
             for (int colourOption = 0; colourOption < look.Palettes.Count; colourOption++)
             {
                 if (!look.Offers(colourOption)) continue;
