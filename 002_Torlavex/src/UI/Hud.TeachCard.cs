@@ -263,7 +263,7 @@ namespace Torlavex.UI
                     top = Mathf.Max(surface.yMin, bottom - TeachLeastTouch);
                 }
                 // A grown card takes the whole surface, inset 4 px top and bottom.
-                if (TeachGrows(bottom - top)) { top = surface.yMin + 4f; bottom = surface.yMax - 4f; }
+                if (TeachGrows(bottom - top)) { top = surface.yMin + TeachGrownMargin; bottom = surface.yMax - TeachGrownMargin; }
                 // The area spans the full band sides; the narrower paper width is set on the card
                 // further down.
                 area = Rect.MinMaxRect(band0, top, band1, bottom);
