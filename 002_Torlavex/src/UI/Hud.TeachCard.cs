@@ -497,7 +497,7 @@ namespace Torlavex.UI
             if (teachDialog == null || !teachShrinking) { teachTween?.Pause(); return; }
             // A non-negative teachPose holds a fixed pose. Otherwise progress runs over 0.6 s, so
             // 0.3 s gives 0.5.
-            float raw = teachPose >= 0f ? teachPose : Mathf.Clamp01((Time.unscaledTime - teachShrinkAt) / 0.6f);
+            float raw = teachPose >= 0f ? teachPose : Mathf.Clamp01((Time.unscaledTime - teachShrinkAt) / TeachShrinkSeconds);
             // Only time-driven progress closes the card; a held pose never does.
             if (teachPose < 0f && raw >= 1f)
             {

@@ -354,7 +354,7 @@ namespace Torlavex.UI
             // pose of 0.5 moves it 0.3 earlier); after that t is clamped to 0..1, and -1 marks no
             // pose.
             if (t < 0 && teachPose >= 0 && teachShrinking)
-                teachShrinkAt = Time.unscaledTime - teachPose * 0.6f;
+                teachShrinkAt = Time.unscaledTime - teachPose * TeachShrinkSeconds;
             teachPose = t < 0 ? -1 : Mathf.Clamp01(t);
             if (teachShrinking) TeachShrinkStep();
         }
