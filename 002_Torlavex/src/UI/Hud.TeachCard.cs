@@ -522,7 +522,7 @@ namespace Torlavex.UI
                 if (teachPlacedFrame < 0 || float.IsNaN(from.width) || from.width <= 1f || from.height <= 1f) return;
                 // Then waits for a frame past that placement, or 0.5 s since the grow was asked,
                 // whichever comes first.
-                if (Time.frameCount <= teachPlacedFrame && Time.unscaledTime - teachGrowAsked < 0.5f) return;
+                if (Time.frameCount <= teachPlacedFrame && Time.unscaledTime - teachGrowAsked < TeachGrowWaitSeconds) return;
                 teachGrowAt = Time.unscaledTime;
             }
             float raw = Mathf.Clamp01((Time.unscaledTime - teachGrowAt) / 0.6f);
