@@ -564,9 +564,9 @@ namespace Torlavex.UI
                     Mathf.Lerp(1f, target.height / from.height, eased)));
             }
             // Words fade over the first 0.45 of the pose, before the card itself.
-            teachWords.style.opacity = 1f - Mathf.Clamp01(eased / 0.45f);        // instructions give way first
+            teachWords.style.opacity = 1f - Mathf.Clamp01(eased / TeachWordsFade);        // instructions give way first
             if (!teachStacked)
-                teachPrint.style.opacity = 1f - Mathf.Clamp01(eased / 0.45f);    // the print too, when it isn't the card itself
+                teachPrint.style.opacity = 1f - Mathf.Clamp01(eased / TeachWordsFade);    // the print too, when it isn't the card itself
             // The card fades over the span after TeachPaperFade while the bubble rises over the
             // same span, so the two cross-fade.
             teachCard.style.opacity = 1f - Mathf.Clamp01((eased - TeachPaperFade) / 0.45f);
