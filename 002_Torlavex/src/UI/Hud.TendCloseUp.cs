@@ -40,7 +40,7 @@ namespace Torlavex.UI
                 // boundary is fitted on its centre alone.
                 var points = cell.boundary?.Select(p => SiteFrame.ToUnity(p.x, bootstrap.GroundY(p.x, p.z) + 0.5f, p.z)).ToList()
                     ?? new List<Vector3> { center };
-                var view = cam.FitView(center, TendPitch, cam.Yaw, points, TendFreeView(), null, 3f);
+                var view = cam.FitView(center, TendPitch, cam.Yaw, points, TendFreeView(), null, TendNearest);
                 cam.GuideTo(view.Target, view.Distance, TendPitch, cam.Yaw, 0.8f);
             }
             dirty = true;
