@@ -41,7 +41,7 @@ namespace Torlavex.UI
                 var points = cell.boundary?.Select(p => SiteFrame.ToUnity(p.x, bootstrap.GroundY(p.x, p.z) + 0.5f, p.z)).ToList()
                     ?? new List<Vector3> { center };
                 var view = cam.FitView(center, TendPitch, cam.Yaw, points, TendFreeView(), null, TendNearest);
-                cam.GuideTo(view.Target, view.Distance, TendPitch, cam.Yaw, 0.8f);
+                cam.GuideTo(view.Target, view.Distance, TendPitch, cam.Yaw, TendGlideSeconds);
             }
             dirty = true;
         }
@@ -53,7 +53,7 @@ namespace Torlavex.UI
         private void CloseTend() {
             if (tendHex == null) return;
             tendHex = null;
-            if (tendReturn is CameraView back) bootstrap.CameraController?.GuideTo(back.Target, back.Distance, back.Pitch, back.Yaw, 0.8f);
+            if (tendReturn is CameraView back) bootstrap.CameraController?.GuideTo(back.Target, back.Distance, back.Pitch, back.Yaw, TendGlideSeconds);
             tendReturn = null;
             foreach (var marker in tendMarkerFor.Values) marker.Button.RemoveFromHierarchy();
             tendMarkerFor.Clear();
