@@ -180,7 +180,7 @@ namespace Torlavex.UI
         private TendMarker MakeTendMarker(TendTargets.Target target) {
             // The lambdas capture this marker, so they always act on its current Target.
             var marker = new TendMarker { Target = target };
-            var button = marker.Button = new RoundButton("tend-" + target.Verb.ToString().ToLowerInvariant() + "-marker", 30f,
+            var button = marker.Button = new RoundButton("tend-" + target.Verb.ToString().ToLowerInvariant() + "-marker", TendMarkerDisc,
                 () => TendMarkerClicked(marker), 44f);
             button.AddToClassList("round-verb-ringed");
             button.AddToClassList(GlassDiscClass);
