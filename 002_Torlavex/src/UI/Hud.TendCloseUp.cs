@@ -373,7 +373,7 @@ namespace Torlavex.UI
             box.pickingMode = PickingMode.Position;
             // When Now is given, the sweep starts 0.35 s later. Otherwise TickThenNow starts the
             // sweep when the shot lands.
-            if (now != null) view.SweepAt = Time.unscaledTime + 0.35f;
+            if (now != null) view.SweepAt = Time.unscaledTime + ThenNowPause;
             var dialog = new Dialog { Box = box, Backdrop = "backdrop-photo", Tick = () => TickThenNow(view) };
             view.Dialog = dialog;
             view.Close = CloseX(view.Frame, "then-now-close", () => CloseDialog(dialog), "then-now-close");
