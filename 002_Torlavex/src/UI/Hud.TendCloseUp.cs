@@ -431,7 +431,7 @@ namespace Torlavex.UI
                 // A smoothstep ease. For example, u=0.5 gives 0.5, so the split is 0.75.
                 float u = Mathf.Clamp01((Time.unscaledTime - view.SweepAt) / ThenNowSweepSeconds);
                 float smooth = u * u * (3f - 2f * u);
-                SetThenNowSplit(view, Mathf.Lerp(1f, 0.5f, smooth));
+                SetThenNowSplit(view, Mathf.Lerp(1f, ThenNowRestSplit, smooth));
             }
         }
 
