@@ -462,7 +462,7 @@ namespace Torlavex.UI
         private void ThenNowRelease(ThenNowView view, int pointer, Vector2 at) {
             if (!view.Pressed || pointer != view.Pointer) return;
             // A tap means no drag, less than 8 of movement and under 0.6 s.
-            bool tapped = !view.Moved && (at - view.PressAt).magnitude < ThenNowTapPoints && Time.unscaledTime - view.PressTime < 0.6f;
+            bool tapped = !view.Moved && (at - view.PressAt).magnitude < ThenNowTapPoints && Time.unscaledTime - view.PressTime < ThenNowTapSeconds;
             EndThenNowPress(view);
             // A tap closes; a drag does not. A stale press against a card that has since closed
             // does not close the next one.
