@@ -460,7 +460,7 @@ namespace Torlavex.UI
                 fingersQuietUntil = Time.frameCount + 1;
                 // Timed from the first tick with three down, e.g. down at 10.0 and all lifted at
                 // 10.4 closes; lifted at 10.6 does nothing.
-                if (Time.unscaledTime - threeFingersAt <= 0.5f) CloseRoomOrList();
+                if (Time.unscaledTime - threeFingersAt <= ThreeFingerSeconds) CloseRoomOrList();
             }
         }
 
