@@ -196,7 +196,7 @@ namespace Torlavex.UI
             {
                 // Real time is used, so the half-second interval is not stretched or frozen by
                 // Time.timeScale.
-                float until = Time.realtimeSinceStartup + 0.5f;
+                float until = Time.realtimeSinceStartup + TimelapseListPollSeconds;
                 while (Time.realtimeSinceStartup < until && PhotoMode.Active && timelapseListOpen) yield return null;
                 // Re-checked after the wait so that a list closed during the wait never triggers a
                 // rebuild.
