@@ -145,7 +145,7 @@ namespace Torlavex.UI
             // Real time is used, so the five-second deadline does not depend on the game's time
             // scale. When the deadline passes the loop ends and the save still goes ahead with the
             // last path found.
-            float waitUntil = Time.realtimeSinceStartup + 5f;
+            float waitUntil = Time.realtimeSinceStartup + TimelapseSaveWaitMaxSeconds;
             while (Time.realtimeSinceStartup < waitUntil
                    && PhotoMode.Active && saveGen == timelapseSaveGeneration)
             {
