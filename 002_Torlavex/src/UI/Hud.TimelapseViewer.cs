@@ -202,7 +202,7 @@ namespace Torlavex.UI
                 }
                 // With 0.2 s between probes, the five-second deadline allows at most about 25 of
                 // them.
-                float nextCheck = Time.realtimeSinceStartup + 0.2f;
+                float nextCheck = Time.realtimeSinceStartup + TimelapseSavePollSeconds;
                 while (Time.realtimeSinceStartup < nextCheck
                        && PhotoMode.Active && saveGen == timelapseSaveGeneration)
                     yield return null;
