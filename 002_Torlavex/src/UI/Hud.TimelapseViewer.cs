@@ -328,7 +328,7 @@ namespace Torlavex.UI
             timelapseViewerPlaying = !timelapseViewerPlaying;
             // The timer is reset, so pressing Play waits a full second before the next frame
             // instead of jumping at once.
-            timelapseViewerNextAt = Time.realtimeSinceStartup + 1f;
+            timelapseViewerNextAt = Time.realtimeSinceStartup + 1f / TimelapsePlaybackFps;
             UpdateTimelapseViewerButtons();
         }
 
@@ -379,7 +379,7 @@ namespace Torlavex.UI
             timelapseViewerIndex = index;
             // Every frame shown, by hand or by the loop, restarts the one-second wait before the
             // loop advances.
-            timelapseViewerNextAt = Time.realtimeSinceStartup + 1f;
+            timelapseViewerNextAt = Time.realtimeSinceStartup + 1f / TimelapsePlaybackFps;
             var frame = timelapseViewerFrames[index];
             // SetValueWithoutNotify moves the slider without firing its change event.
             timelapseViewerScrub.SetValueWithoutNotify(index + 1);
