@@ -162,12 +162,12 @@ namespace Torlavex.UI
             // The pin: a disc over a short stem whose tip marks the spot.
             timelapseMarker = new VisualElement { name = "timelapse-marker", pickingMode = PickingMode.Ignore };
             timelapseMarker.style.position = Position.Absolute;
-            timelapseMarker.style.width = 26;
+            timelapseMarker.style.width = TimelapseMarkerDisc;
             timelapseMarker.style.height = 35;
             timelapseMarker.style.alignItems = Align.Center;
             timelapseMarkerRing = new VisualElement { name = "timelapse-marker-disc", pickingMode = PickingMode.Ignore };
-            timelapseMarkerRing.style.width = 26;
-            timelapseMarkerRing.style.height = 26;
+            timelapseMarkerRing.style.width = TimelapseMarkerDisc;
+            timelapseMarkerRing.style.height = TimelapseMarkerDisc;
             timelapseMarkerRing.style.flexShrink = 0;
             timelapseMarkerRing.style.alignItems = Align.Center;
             timelapseMarkerRing.style.justifyContent = Justify.Center;
