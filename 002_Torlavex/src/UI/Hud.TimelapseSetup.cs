@@ -177,7 +177,7 @@ namespace Torlavex.UI
             timelapseMarker.Add(timelapseMarkerRing);
             timelapseMarkerStem = new VisualElement { name = "timelapse-marker-stem", pickingMode = PickingMode.Ignore };
             timelapseMarkerStem.style.width = 2;
-            timelapseMarkerStem.style.height = 9;
+            timelapseMarkerStem.style.height = TimelapseMarkerStemHeight;
             timelapseMarkerStem.style.flexShrink = 0;
             timelapseMarkerStem.style.backgroundColor = TimelapseFreeColor;
             timelapseMarker.Add(timelapseMarkerStem);
