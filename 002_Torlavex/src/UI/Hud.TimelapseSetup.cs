@@ -457,11 +457,11 @@ namespace Torlavex.UI
             // puts the stem tip 2 units above it. For a local point of (200, 300), the pin gets
             // left 187 and top 263, so it spans 263 to 298.
             timelapseMarker.style.left = local.x - 13;
-            timelapseMarker.style.top = local.y - 2 - 26 - 9;
+            timelapseMarker.style.top = local.y - TimelapseMarkerGap - TimelapseMarkerDisc - TimelapseMarkerStemHeight;
             timelapseMarker.style.display = DisplayStyle.Flex;
             // The tip is kept in panel coordinates, not layer coordinates, with the same 2-unit
             // lift.
-            timelapseMarkerTip = new Vector2(panelPoint.x, panelPoint.y - 2);
+            timelapseMarkerTip = new Vector2(panelPoint.x, panelPoint.y - TimelapseMarkerGap);
             timelapseMarkerShown = true;
         }
 
