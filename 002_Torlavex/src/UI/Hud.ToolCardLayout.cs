@@ -44,7 +44,7 @@ namespace Torlavex.UI
         private Rect PlaceToolCard(Rect bars, Rect layer)
         {
             var fit = new ToolCardFit { Bars = bars, Area = SurfaceArea() };
-            fit.Inner = Inset(fit.Area, 16f);
+            fit.Inner = Inset(fit.Area, ToolCardMargin);
             float width = Mathf.Max(0f, Mathf.Min(TeachPaperWidth(layer.width), fit.Bars.width - 8f));
             fit.Tools = ToolCardTools();
             fit.Glows = fit.Tools.Select(t => Inset(t.Item2, -12f)).ToList();
