@@ -72,7 +72,7 @@ namespace Torlavex.UI
                 // becomes min(500, 600) = 500 and is added, but with Inner 400 wide it stays 400
                 // and is skipped.
                 AddToolCardPlaces(fit, width, 0, "");
-                float wider = Mathf.Min(fit.Inner.width, width * 1.5f);
+                float wider = Mathf.Min(fit.Inner.width, width * ToolCardWiden);
                 if (wider > width + 1f)
                 {
                     AddToolCardPlaces(fit, wider, 6, ", wider");
