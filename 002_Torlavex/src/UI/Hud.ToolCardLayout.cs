@@ -86,11 +86,11 @@ namespace Torlavex.UI
                     // left 268, which for width 400 passes (268 ≥ 200 and < 399.5).
                     float left = fit.All.xMin - 16f - fit.Inner.xMin;
                     float right = fit.Inner.xMax - fit.All.xMax - 16f;
-                    if (left >= width * 0.5f && left < width - 0.5f)
+                    if (left >= width * ToolCardNarrowest && left < width - 0.5f)
                     {
                         AddToolCardPlace(fit, fit.Sides[2] + ", narrower", 12, left, 2);
                     }
-                    if (right >= width * 0.5f && right < width - 0.5f)
+                    if (right >= width * ToolCardNarrowest && right < width - 0.5f)
                     {
                         AddToolCardPlace(fit, fit.Sides[3] + ", narrower", 12, right, 3);
                     }
