@@ -339,7 +339,7 @@ namespace Torlavex.UI
             var now = Time.unscaledTime;
             // Example: checks at 1.00 and 1.10 s give one run, because 1.10 is skipped; a check at
             // 1.26 runs again.
-            if (now - toolCardTickAt < 0.25f) return false;
+            if (now - toolCardTickAt < ToolCardTickInterval) return false;
             toolCardTickAt = now;
             return TryOpenDueToolCard(current);
         }
