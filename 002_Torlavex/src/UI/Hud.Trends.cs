@@ -163,7 +163,7 @@ namespace Torlavex.UI
             // Allows at most one fetch in flight. trendsNextAt moves forward before the fetch
             // starts, so a failed fetch also waits 15 seconds before the next try.
             if (session == null || trendsLoading || Time.unscaledTime < trendsNextAt) return;
-            trendsNextAt = Time.unscaledTime + 15f;
+            trendsNextAt = Time.unscaledTime + TrendRefreshSeconds;
             // The task is discarded; FetchTrends catches its own exceptions.
             _ = FetchTrends(session);
         }
