@@ -548,7 +548,7 @@ namespace Torlavex.UI
             // Pausing any pending hide stops an earlier tap from cutting the new hint short, and
             // the timer restarts at 3000 ms.
             fr5WeedHintHide?.Pause();
-            fr5WeedHintHide = fr5WeedHint.schedule.Execute(HideFrame5WeedHint).StartingIn(3000);
+            fr5WeedHintHide = fr5WeedHint.schedule.Execute(HideFrame5WeedHint).StartingIn(WeedHintMilliseconds);
         }
 
         private void HideFrame5WeedHint()
