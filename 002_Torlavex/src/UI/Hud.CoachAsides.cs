@@ -120,7 +120,7 @@ namespace Torlavex.UI {
         /// <summary>When the aside with these words showed: seconds after the step line came back, and the
         /// instruction under it. Null until it shows.</summary>
         public (float, string)? AsideWhenItShowedForTest(string line) => coachExtra == line && coachExtraShown && stepLineSince is float since
-            ? (coachExtraUntil - 10f - since, coachTip?.text) : null;
+            ? (coachExtraUntil - AsideSeconds - since, coachTip?.text) : null;
         public void SayForTest(string line) => Say(line);
         public void ShowCoachForTest() {
             // Clearing the arrangement makes it rebuild with the chip unfolded and the hex panel
@@ -140,7 +140,7 @@ namespace Torlavex.UI {
         private void Say(string line) {
             // coachExtraShown starts false, so AsideTurn sets a fresh ten seconds when the line
             // first appears, and the deadline set here is replaced then.
-            coachExtra = line; coachExtraShown = false; coachExtraUntil = Time.unscaledTime + 10f;
+            coachExtra = line; coachExtraShown = false; coachExtraUntil = Time.unscaledTime + AsideSeconds;
             dirty = true;
         }
         private void AsideTurn() {
@@ -162,7 +162,7 @@ namespace Torlavex.UI {
             if (!coachExtraShown) {
                 // Example: an aside first shown at 100 s stays until 110 s, and the first turn
                 // after that ends it.
-                coachExtraShown = true; coachExtraUntil = now + 10f;
+                coachExtraShown = true; coachExtraUntil = now + AsideSeconds;
             } else if (now > coachExtraUntil) {
                 EndAside();
             }
