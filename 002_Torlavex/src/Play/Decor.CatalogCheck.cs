@@ -72,7 +72,7 @@ namespace Torlavex.Play {
             "Decor catalog item " + id + ": invalid footprintCm.");
         }
         if (!IsInt(item["palettes"], out long palettes) ||
-            palettes < 1 || palettes > 64) {
+            palettes < 1 || palettes > MaxPalettes) {
           throw new FormatException(
             "Decor catalog item " + id + ": invalid palettes.");
         }
@@ -92,7 +92,7 @@ namespace Torlavex.Play {
         bool multi = kind == "flower" && attach == "ground";
         if (item["paletteWeights"] != null) {
           weights = (item["paletteWeights"] as JArray)?.Select(weight =>
-            IsInt(weight, out long value) && value >= 0 && value <= 1000
+            IsInt(weight, out long value) && value >= 0 && value <= MaxPaletteWeight
               ? (int)value : -1).ToArray();
           // For example, palettes 3 accepts [0, 5, 1] but rejects [0, 0, 0] (no positive weight),
           // [1, 2] (wrong length) and [1, 2, 1001] (over 1000).
@@ -189,7 +189,7 @@ namespace Torlavex.Play {
         long deepestCm = 0;
         // When lifts is set, deepestCm is required (0 to 30); otherwise it must be absent.
         if (lifts ? !IsInt(item["deepestCm"], out deepestCm) || deepestCm < 0 ||
-                 deepestCm > 30 : item["deepestCm"] != null) {
+                 deepestCm > MaxDeepestCm : item["deepestCm"] != null) {
           throw new FormatException(
             "Decor catalog item " + id + ": invalid deepestCm.");
         }
@@ -197,7 +197,7 @@ namespace Torlavex.Play {
         long highestCm = lifts ? 60 : 0;
         if (item["highestCm"] != null) {
           if (!lifts || !IsInt(item["highestCm"], out highestCm)
-              || highestCm < 0 || highestCm > 120) {
+              || highestCm < 0 || highestCm > MaxHighestCm) {
             throw new FormatException(
               "Decor catalog item " + id + ": invalid highestCm.");
           }
@@ -216,7 +216,7 @@ namespace Torlavex.Play {
         if (fitted) {
           // When an outline is present, heightCm is required rather than optional.
           if (!IsInt(item["heightCm"], out heightCm) ||
-              heightCm < 1 || heightCm > 1000) {
+              heightCm < 1 || heightCm > MaxHeightCm) {
             throw new FormatException(
               "Decor catalog item " + id + ": invalid heightCm.");
           }
@@ -235,7 +235,7 @@ namespace Torlavex.Play {
           // Legs are required once clearance is given: one to eight shapes, each a valid convex
           // polygon.
           if (!(item["legsCm"] is JArray jlegs) || jlegs.Count < 1 ||
-              jlegs.Count > 8 ||
+              jlegs.Count > MaxLegs ||
               !(legsCm = jlegs.Select(ConvexPolygon).ToArray()).All(leg => leg != null)) {
             throw new FormatException(
               "Decor catalog item " + id + ": invalid legsCm.");
@@ -260,13 +260,13 @@ namespace Torlavex.Play {
         if (item["bloomMonths"] != null &&
             (kind != "flower" || attach != "ground" ||
              !IsInt(item["bloomMonths"], out bloomMonths) || bloomMonths < 1 ||
-             bloomMonths > 240)) {
+             bloomMonths > MaxBloomMonths)) {
           throw new FormatException(
             "Decor catalog item " + id + ": invalid bloomMonths.");
         }
         if (item["lifeYears"] != null &&
             (kind != "flower" || !IsInt(item["lifeYears"], out lifeYears) ||
-             lifeYears < 1 || lifeYears > 200)) {
+             lifeYears < 1 || lifeYears > MaxLifeYears)) {
           throw new FormatException(
             "Decor catalog item " + id + ": invalid lifeYears.");
         }
@@ -292,7 +292,7 @@ namespace Torlavex.Play {
         // 4; every other kind must leave it out.
         if (kind != "plant" && item["stageCaps"] != null ||
             kind == "plant" && (!(item["stageCaps"] is JObject jcaps) ||
-            !jcaps.Properties().All(cap => ValidId(cap.Name) && IsInt(cap.Value, out long rule) && rule >= 1 && rule <= 4))) {
+            !jcaps.Properties().All(cap => ValidId(cap.Name) && IsInt(cap.Value, out long rule) && rule >= 1 && rule <= MaxStageCap))) {
           throw new FormatException(
             "Decor catalog item " + id + ": invalid stageCaps.");
         }
@@ -308,7 +308,7 @@ namespace Torlavex.Play {
           // Like soilCm, this cap needs a positive first hosted count.
           if (hosts == null || hosts[0] <= 0 ||
               !IsInt(item["soilStageCap"], out soilStageCap)
-              || soilStageCap < 1 || soilStageCap > 4) {
+              || soilStageCap < 1 || soilStageCap > MaxStageCap) {
             throw new FormatException(
               "Decor catalog item " + id + ": invalid soilStageCap.");
           }
@@ -367,7 +367,7 @@ namespace Torlavex.Play {
       int[][][] legs = null;
       // A frame, meaning an item with clearance, must give joined legs; an item without clearance
       // must not.
-      if (frame ? !(jsaid["legsCm"] is JArray jlegs && jlegs.Count >= 1 && jlegs.Count <= 8 &&
+      if (frame ? !(jsaid["legsCm"] is JArray jlegs && jlegs.Count >= 1 && jlegs.Count <= MaxLegs &&
             (legs = jlegs.Select(ConvexPolygon).ToArray()).All(leg => leg != null))
           : jsaid["legsCm"] != null) {
         return null;
@@ -440,31 +440,31 @@ namespace Torlavex.Play {
     /// A spot index from 0 to 15.
     /// </summary>
     private static bool ValidSpot(JToken spot) {
-      return IsInt(spot, out long value) && value >= 0 && value < 16;
+      return IsInt(spot, out long value) && value >= 0 && value < MaxSpots;
     }
 
     // An up value, a whole number between 1 and 244.
     private static bool ValidUp(JToken up) {
-      return IsInt(up, out long value) && value >= 1 && value <= 244;
+      return IsInt(up, out long value) && value >= 1 && value <= OrchidHighestCm;
     }
 
     /// <summary>
     /// A fine yaw step from -50 to 49, one hundred values.
     /// </summary>
     private static bool ValidYawFine(JToken token) {
-      return IsInt(token, out long value) && value >= -50 && value <= 49;
+      return IsInt(token, out long value) && value >= YawFineLowest && value <= YawFineHighest;
     }
 
     /// <summary>
     /// A fine up step from -5 to 4, ten values.
     /// </summary>
     private static bool ValidUpFine(JToken token) {
-      return IsInt(token, out long value) && value >= -5 && value <= 4;
+      return IsInt(token, out long value) && value >= UpFineLowest && value <= UpFineHighest;
     }
 
     // The spin, in tenths of a degree from 0 to 359.9 (7G-26).
     private static bool ValidSpin(JToken token) {
-      return IsInt(token, out long value) && value >= 0 && value <= 3599;
+      return IsInt(token, out long value) && value >= 0 && value <= SpinHighest;
     }
 
     // How long a removal plays before the decoration has gone, in
@@ -493,12 +493,12 @@ namespace Torlavex.Play {
 
     // A variant (7E-14), from 0 to 15.
     private static bool ValidVariant(JToken variant) {
-      return IsInt(variant, out long value) && value >= 0 && value < 16;
+      return IsInt(variant, out long value) && value >= 0 && value < VariantLimit;
     }
 
     // A lean, in whole degrees from -30 to 90 (7G-26).
     private static bool ValidTilt(JToken tilt) {
-      return IsInt(tilt, out long value) && value >= -30 && value <= 90;
+      return IsInt(tilt, out long value) && value >= TiltMin && value <= TiltMax;
     }
 
     // A placement's camera fields (7F-36): pitch from -80 to 85, fov
@@ -506,8 +506,8 @@ namespace Torlavex.Play {
     private static bool ValidCameraField(string key, JToken token) {
       // For example, pitch -80 and fov 10 pass, pitch 86 and fov 9 fail, and any other key accepts
       // 0 to 23.
-      return IsInt(token, out long value) && (key == "pitch" ? value >= -80 && value <= 85
-        : key == "fov" ? value >= 10 && value <= 90 : value >= 0 && value <= 23);
+      return IsInt(token, out long value) && (key == "pitch" ? value >= PitchMin && value <= PitchMax
+        : key == "fov" ? value >= FovMin && value <= FovMax : value >= HourMin && value <= HourMax);
     }
 
     /// <summary>
@@ -564,7 +564,7 @@ namespace Torlavex.Play {
       if (!CameraUnlocked(world)) { return "timelapse-locked"; }
       // The limit is five: with four cameras standing a fifth is allowed, and with five the next
       // is refused.
-      return CameraCount(world, t, siteId) < 5 ? null : "decor-camera-limit";
+      return CameraCount(world, t, siteId) < CameraLimit ? null : "decor-camera-limit";
     }
 
     // The form of a catalogued id: 1 to 48 lowercase letters, digits or
