@@ -250,7 +250,7 @@ public static partial class Decor
       // Metres become centimetres, then take the x10 scale; 300 is the 30 cm trunk radius on that
       // scale.
       if (!Beyond(edges, treeX * 10L, treeZ * 10L, 300L))
-        bodies.Add(TrunkBody(treeX, treeZ, 30L));
+        bodies.Add(TrunkBody(treeX, treeZ, TrunkCm));
     }
 
     foreach (JObject dead in FallenTrees.DeadTrees(state))
@@ -265,7 +265,7 @@ public static partial class Decor
       long stumpX = RoundJs(((double?)position?["x"] ?? 0d) * 100d);
       long stumpZ = RoundJs(((double?)position?["z"] ?? 0d) * 100d);
       // Stumps never get a radius below the 30 cm used for living trunks.
-      long radius = Math.Max(30L, FallenTrees.StumpTopRadiusCm(dead, site));
+      long radius = Math.Max(TrunkCm, FallenTrees.StumpTopRadiusCm(dead, site));
       if (!Beyond(edges, stumpX * 10L, stumpZ * 10L, radius * 10L))
         bodies.Add(TrunkBody(stumpX, stumpZ, radius));
     }
@@ -464,8 +464,8 @@ public static partial class Decor
     long dz = z - (long)holder["z"];
     // Projections carry the 1e7 scale, so r and the holds are scaled to match before the integer
     // comparison. Example: holds[0] = 40 and r = 10 accept an along offset of 30 cm but not 31.
-    return Math.Abs(dx * cos + dz * sin) + r * 10000000L <= holds[0] * 10000000L &&
-      Math.Abs(dx * sin - dz * cos) + r * 10000000L <= holds[1] * 10000000L;
+    return Math.Abs(dx * cos + dz * sin) + r * SineScale <= holds[0] * SineScale &&
+      Math.Abs(dx * sin - dz * cos) + r * SineScale <= holds[1] * SineScale;
   }
 
   public static long StackHeight(IReadOnlyList<JObject> items, JObject item)
@@ -474,7 +474,7 @@ public static partial class Decor
     JObject current = item;
     // Adds holds[2] of each holder down the "on" chain. The walk stops at a missing or non-holding
     // holder. The 64-step cap ends the walk even when the links form a loop.
-    for (int depth = 0; depth < 64 && current?["on"] is not null; depth++)
+    for (int depth = 0; depth < MaxStack && current?["on"] is not null; depth++)
     {
       JObject below = Numbered(items, (long)current["on"]);
       int[] holds = below is null ? null : HoldsOf(below);
@@ -491,7 +491,7 @@ public static partial class Decor
     JObject current = item;
     // True when n is anywhere below the item in its chain. Callers use this to stop a piece from
     // being placed on something that stands on it.
-    for (int depth = 0; depth < 64 && current?["on"] is not null; depth++)
+    for (int depth = 0; depth < MaxStack && current?["on"] is not null; depth++)
     {
       if ((long)current["on"] == n)
         return true;
@@ -559,7 +559,7 @@ public static partial class Decor
   private static bool ValidSupport(JObject action)
   {
     // An action may give a floor within ±10,000,000 or a positive holder number, but not both.
-    if (action["floor"] is not null && (!IsInt(action["floor"], out long floor) || Math.Abs(floor) > 10000000L))
+    if (action["floor"] is not null && (!IsInt(action["floor"], out long floor) || Math.Abs(floor) > MaxFloorCm))
       return false;
     if (action["on"] is not null && (!IsInt(action["on"], out long on) || on < 1L))
       return false;

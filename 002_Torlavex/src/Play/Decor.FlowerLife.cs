@@ -354,7 +354,7 @@ namespace Torlavex.Play
         /// "superBloom": soil 3 on a stump blooms super, soil 3 on the ground does not.
         /// </summary>
         public static string BloomLook(JObject item, int soil)
-            => item?["host"] == null ? (item?["stump"] != null ? soil + 1 : soil) >= 4 ? "superBloom" : "bloom" : "bloom";
+            => item?["host"] == null ? (item?["stump"] != null ? soil + 1 : soil) >= SuperSoil ? "superBloom" : "bloom" : "bloom";
 
         /// <summary>
         /// Returns the next time the flower's state can change. r is the position within the year.
@@ -525,8 +525,8 @@ namespace Torlavex.Play
             var cos = YawSine((yaw + 90) % 360);
             return solid.Select(prism => new Prism(prism.Poly.Select(p => new[]
             {
-                x * 10 + RoundDiv((p[0] * cos + p[1] * sin) * 10, 10_000_000),
-                z * 10 + RoundDiv((p[0] * sin - p[1] * cos) * 10, 10_000_000),
+                x * 10 + RoundDiv((p[0] * cos + p[1] * sin) * 10, SineScale),
+                z * 10 + RoundDiv((p[0] * sin - p[1] * cos) * 10, SineScale),
             }).ToArray(), prism.Low, prism.High)).ToArray();
         }
 

@@ -342,7 +342,7 @@ namespace Torlavex.Play
                     return "decor-tree-missing";
                 // For example, two items on the tree allow a third, and three items refuse a
                 // fourth.
-                if (standing.Count(item => (string)item["tree"] == treeId) >= 3)
+                if (standing.Count(item => (string)item["tree"] == treeId) >= TreeLimit)
                     return "decor-tree-full";
                 return null;
             }
@@ -454,7 +454,7 @@ namespace Torlavex.Play
                     return "decor-tree-missing";
                 // The item's own record leaves the count it has been a member of.
                 if (Items(state).Count(item => Stands(state, item, t, siteId, lives) && (long?)item["n"] != n
-                        && (string)item["tree"] == treeId) >= 3)
+                        && (string)item["tree"] == treeId) >= TreeLimit)
                     return "decor-tree-full";
             }
             // Passing moving: n lets the item ignore its own spot, and it skips the carrier body

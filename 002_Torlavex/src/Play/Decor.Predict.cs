@@ -204,7 +204,7 @@ namespace Torlavex.Play
         /// textual order; swapping the two would pass a null array to ReachOf.
         /// </summary>
         private static readonly Prism[] SownSolid =
-            new[] { new Prism(Octagon(10), 0, 100000) };
+            new[] { new Prism(Octagon(SownCm), 0, AllHeightsCm) };
         private static readonly long SownReach = ReachOf(SownSolid);
 
         private static readonly long[] YawSines =
