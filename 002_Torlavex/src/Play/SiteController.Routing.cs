@@ -566,7 +566,7 @@ namespace Torlavex.Play
                 if (viewCamera == null) return null;
                 Vector3 p = viewCamera.Position;
                 var (x, z) = SiteFrame.FromUnity(p);
-                float leaveAt = presenceCell != null ? PresenceLeaveHeightMeters : 3f;
+                float leaveAt = presenceCell != null ? PresenceLeaveHeightMeters : PresenceHeightMeters;
                 if (p.y - bootstrap.GroundY(x, z) > leaveAt) return null;
                 return locator.Find(x, z)?.index;
             }
@@ -581,9 +581,9 @@ namespace Torlavex.Play
             // The same cell is repeated at most every 5 seconds, and a null cell never repeats.
             // Any change still waits 0.5 seconds from the last send. Example: moving across three
             // cells in 0.3 seconds sends only the first.
-            if (cell == presenceCell && (cell == null || Time.unscaledTime - presenceSentAt < 5))
+            if (cell == presenceCell && (cell == null || Time.unscaledTime - presenceSentAt < PresenceRefreshSeconds))
                 return;
-            if (Time.unscaledTime - presenceSentAt < 0.5f)
+            if (Time.unscaledTime - presenceSentAt < PresenceMinIntervalSeconds)
                 return;                                // never burst while the camera moves
             // The send time is updated even when the session refuses, so a refusal also throttles
             // retries.

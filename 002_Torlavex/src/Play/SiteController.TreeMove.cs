@@ -278,7 +278,7 @@ namespace Torlavex.Play
             var displacement = new Vector2(Mathf.Cos(yaw) * horizontal - Mathf.Sin(yaw) * vertical, -Mathf.Sin(yaw) * horizontal - Mathf.Cos(yaw) * vertical);
             // Any non-zero direction becomes a 0.3 step, so a diagonal (1, -1) at yaw 0 becomes
             // about (0.212, -0.212).
-            if (displacement.sqrMagnitude > 0) displacement = displacement.normalized * 0.3f;
+            if (displacement.sqrMagnitude > 0) displacement = displacement.normalized * MoveNudgeMeters;
             return (from, from + displacement);
         }
         // How far the next arrow keypress actually reaches once its endpoint is clamped to the rootable radius.
