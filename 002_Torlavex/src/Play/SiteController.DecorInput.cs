@@ -39,7 +39,7 @@ public sealed partial class SiteController : MonoBehaviour, ISiteSource, IHexPic
             treeUnderRay = ray;
             // The search ends at the ground hit or at TreeRayMeters, whichever is nearer, so trees
             // behind a hill are not read. Sample points more than 40 above the ground are skipped.
-            HexesUnderRay(ray, Mathf.Min(GroundHit(ray)?.Item2 ?? TreeRayMeters, TreeRayMeters), 40f, treeUnderHexes);
+            HexesUnderRay(ray, Mathf.Min(GroundHit(ray)?.Item2 ?? TreeRayMeters, TreeRayMeters), TreeRayHeight, treeUnderHexes);
             // Cleared before the search so a ray that crosses no tree returns null instead of the
             // last tree.
             treeUnder = null;
@@ -57,7 +57,7 @@ public sealed partial class SiteController : MonoBehaviour, ISiteSource, IHexPic
                     var (toStem, along) = RayToStem(ray, foot, height);
                     // Stems behind the ray's origin are skipped. So are stems the ray misses by
                     // more than their radius, with the catchment never narrower than 0.4.
-                    if (along <= 0f || toStem > Mathf.Max(radius, 0.4f)) continue;
+                    if (along <= 0f || toStem > Mathf.Max(radius, TreeRayMinReach)) continue;
                     // Dividing by distance along the ray favours nearer stems. A stem missed by
                     // 0.3 at 10 scores 0.03, which beats one missed by 0.2 at 4, which scores
                     // 0.05.
@@ -82,7 +82,7 @@ public sealed partial class SiteController : MonoBehaviour, ISiteSource, IHexPic
         var rate = new Vector2(ray.direction.x, ray.direction.z).magnitude;
         // A near-vertical ray gets one step of the whole length, so only its end and its origin
         // are read.
-        var step = rate > 0.001f ? 3f / rate : end;
+        var step = rate > 0.001f ? TreeRayStep / rate : end;
         for (var distance = end; distance >= 0f; distance -= step)
         {
             var point = ray.GetPoint(distance);
@@ -122,10 +122,10 @@ public sealed partial class SiteController : MonoBehaviour, ISiteSource, IHexPic
     {
         var decor = View?.Decor;
         if (decor == null) return null;
-        if (decor.EpiphyteUnder(ray, 0.4f) is var epiphyte && epiphyte.HasValue) return epiphyte;
+        if (decor.EpiphyteUnder(ray, EpiphytePickMeters) is var epiphyte && epiphyte.HasValue) return epiphyte;
         // Models and holders are searched 0.15 past the ground hit, or past DecorRayMeters when
         // the ray meets no ground.
-        var height = (GroundHit(ray)?.Item2 ?? DecorRayMeters) + 0.15f;
+        var height = (GroundHit(ray)?.Item2 ?? DecorRayMeters) + DecorModelPastGround;
         if (decor.ModelUnder(ray, height) is var model && model.HasValue) return model;
         // The item at the ground point is tried only when a ground point was supplied.
         if (ground is { } at && decor.ItemAt(at.x, at.y) is var item && item.HasValue) return item;
@@ -303,7 +303,7 @@ public sealed partial class SiteController : MonoBehaviour, ISiteSource, IHexPic
         if (decorPress is var (anchor, pressRay))
         {
             // Dragging away from the press point turns the thing to face the drag.
-            if (anchor is { } start && point is { } now && (now - start).magnitude >= 0.25f && !DecorOnTree)
+            if (anchor is { } start && point is { } now && (now - start).magnitude >= DecorTurnDragMeters && !DecorOnTree)
             {
                 // The angle wraps into 0–359 whole degrees. A drag from (0,0) to (1,-1) gives
                 // atan2(1,1) = 45. A drag to (-1,0) gives -90, and (-90 % 360 + 360) % 360 gives

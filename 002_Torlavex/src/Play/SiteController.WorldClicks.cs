@@ -201,7 +201,7 @@ namespace Torlavex.Play
             // The cache key is stored before the walk, and the answer is stored at the end.
             stumpPickWorld = pickWorld; stumpPickEnd = end; stumpPickRay = ray;
             // Fills stumpPickHexes in place with the hexes along the ray, capped at TreeRayMeters.
-            HexesUnderRay(ray, Mathf.Min(end, TreeRayMeters), 6f, stumpPickHexes);
+            HexesUnderRay(ray, Mathf.Min(end, TreeRayMeters), StumpRayHeight, stumpPickHexes);
             var now = FallenTrees.RuleTime(pickWorld);
             (Cell, JObject, Vector2)? best = null;
             // Hexes outside the site's cells, or with no hex data, are skipped.
