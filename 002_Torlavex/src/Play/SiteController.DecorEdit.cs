@@ -53,7 +53,7 @@ namespace Torlavex.Play
 
             // Every call resets the deadline to 0.4 s after the current DecorClock, so a run of
             // quick picks keeps moving it later.
-            decorTurnSendAt = DecorClock + 0.4f;
+            decorTurnSendAt = DecorClock + DecorTurnSettleSeconds;
             Changed?.Invoke();
         }
 
@@ -154,7 +154,7 @@ namespace Torlavex.Play
                     View?.Decor?.PreviewYaw(item.cell, item.n, atYaw, null, null);
                 }
 
-                decorTurnSendAt = DecorClock + 0.4f;
+                decorTurnSendAt = DecorClock + DecorTurnSettleSeconds;
                 Changed?.Invoke();
                 return;
             }
@@ -295,7 +295,7 @@ namespace Torlavex.Play
             var shift = KeyInput.Shift;
             // A double-click means the same item again within 0.4 s of unscaled time. A click on
             // nothing is never a double.
-            var twice = clicked != null && clicked == decorLastClick && now - decorLastClickAt < 0.4f;
+            var twice = clicked != null && clicked == decorLastClick && now - decorLastClickAt < DoubleClickSeconds;
             decorLastClick = clicked;
             // After a double the stored time becomes -10, so a third quick click is single. With
             // clicks at 1.0, 1.2 and 1.3, the second is double and the third gives 1.3 - (-10) =
@@ -580,7 +580,7 @@ namespace Torlavex.Play
 
             DecorNote = CollectedWords(take);
             // The note's end time is set five unscaled seconds ahead.
-            decorNoteUntil = Time.unscaledTime + 5f;
+            decorNoteUntil = Time.unscaledTime + DecorNoteSeconds;
             Changed?.Invoke();
         }
 

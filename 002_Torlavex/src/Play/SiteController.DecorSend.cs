@@ -66,7 +66,7 @@ namespace Torlavex.Play
                     // A Lift whose pointer has moved and whose value lands close to zero snaps to
                     // exactly 0; the snap threshold grows with metres-per-pixel.
                     if (decorHeightKind == DecorHeightKind.Lift && decorHeightPointerMoved
-                        && Mathf.Abs(target) * DecorHeightRescale <= 6f * decorHeightMetresPerPixel) target = 0;
+                        && Mathf.Abs(target) * DecorHeightRescale <= DecorHeightGroundPixels * decorHeightMetresPerPixel) target = 0;
                 }
                 // For example, with low 0 and high 40, a target of 55 becomes 40; in the orchid
                 // case a target of -3 becomes 1 rather than low.
@@ -266,7 +266,7 @@ namespace Torlavex.Play
             }
             // The send time is set 0.4 seconds ahead on the decoration clock, and each further
             // step resets it.
-            decorTurnSendAt = DecorClock + 0.4f;
+            decorTurnSendAt = DecorClock + DecorTurnSettleSeconds;
             Changed?.Invoke();
         }
 

@@ -391,7 +391,7 @@ namespace Torlavex.Play
                 if (perMetre < 1e-3f) return null;
                 // Returns a site position, not a screen one: 44 points out from the end. At 2
                 // pixels per point and 88 pixels per metre, that is 1 m.
-                return (end + outward * (44f * OrchidPixelsPerPoint / perMetre), outward);
+                return (end + outward * (DecorWallGripPoints * OrchidPixelsPerPoint / perMetre), outward);
             }
         }
 
@@ -433,7 +433,7 @@ namespace Torlavex.Play
             if (segment < 0 || segment + 1 >= points.Count) return false;
             if (DecorWallScreen(points[segment].At) is not Vector2 a || DecorWallScreen(points[segment + 1].At) is not Vector2 b) return false;
             // Two ends closer than 44 points on screen get no dot.
-            return (b - a).magnitude >= 44f * OrchidPixelsPerPoint;
+            return (b - a).magnitude >= DecorWallDotSpacing * OrchidPixelsPerPoint;
         }
     }
 }

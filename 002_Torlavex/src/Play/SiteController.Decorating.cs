@@ -378,7 +378,7 @@ namespace Torlavex.Play
             // A new run starts on another box, after 0.3 s unscaled time, or when a step or fill
             // has cleared the start; each press recomputes from the strip kept at the run's start,
             // so a third quick press on box 4 applies three presses to that strip.
-            if (box != decorPressBox || now - decorPressAt > 0.3f || decorPressStart == null)
+            if (box != decorPressBox || now - decorPressAt > DecorDoublePressSeconds || decorPressStart == null)
             { decorPressBox = box; decorPresses = 0; decorPressStart = Live.DecorLooks.StripOf(choice.colors); }
             decorPresses++;
             decorPressAt = now;

@@ -155,7 +155,7 @@ namespace Torlavex.Play
 
         // Notes on hexes where work was refused or skipped, each kept for four seconds.
         // A plant that could not grow on that ground is not recorded.
-        public IReadOnlyList<HexNote> HexNotes { get { hexNotes.RemoveAll(note => Time.unscaledTime - note.At > 4f); return hexNotes; } }
+        public IReadOnlyList<HexNote> HexNotes { get { hexNotes.RemoveAll(note => Time.unscaledTime - note.At > HexNoteSeconds); return hexNotes; } }
 
         public void NoteAt(double x, double z, JobHandle handle, string reason)
         {

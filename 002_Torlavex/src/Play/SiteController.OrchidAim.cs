@@ -164,7 +164,7 @@ namespace Torlavex.Play {
                 return;
             }
             // Just past the host, still close to the last aim: keep the last aim.
-            float slack = (TouchLayout ? 40f : OrchidSlackPoints) * OrchidPixelsPerPoint;
+            float slack = (TouchLayout ? OrchidTouchSlackPoints : OrchidSlackPoints) * OrchidPixelsPerPoint;
             // The last ray is aimed again, so the ghost is drawn at the last good spot rather than
             // under the pointer.
             if (
@@ -326,7 +326,7 @@ namespace Torlavex.Play {
             }
             // The yolk against the tree, in metres at that spot.
             float mpp = OrchidMetersPerPixel(units);
-            float slackPixels = (TouchLayout ? 40f : OrchidSlackPoints) * OrchidPixelsPerPoint;
+            float slackPixels = (TouchLayout ? OrchidTouchSlackPoints : OrchidSlackPoints) * OrchidPixelsPerPoint;
             // A held press gets the pixel slack added in metres at that depth. Example: a reach of
             // 0.4 m, 80 pixels of slack and 0.002 m per pixel allow 0.56 m.
             if (dist > press.Reach + (held ? slackPixels * mpp : 0f)) {

@@ -566,7 +566,7 @@ namespace Torlavex.Play
             ClearDeadAnimal();
             // A hint noted by the control scheme shows only when no hint is up, or when the
             // current one has been up for 7 seconds or more.
-            if (Hint == null || Time.unscaledTime - HintTime >= 7f)
+            if (Hint == null || Time.unscaledTime - HintTime >= HintShowSeconds)
                 if (ControlScheme.TakeNote() is string noted) ShowHint(noted);
             EndPlantToolWhenOut();
             EndAddHexesWhenClosed();

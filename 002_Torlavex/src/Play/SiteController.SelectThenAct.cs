@@ -215,7 +215,7 @@ namespace Torlavex.Play
             var clickOp = OpFromModifiers(false);
             // A double click needs the same op, less than 0.4 s of unscaled time and less than 6
             // screen pixels between clicks.
-            bool doubleClick = clickOp == lastClickOp && now - lastClickTime < 0.4f && (window - lastClickScreen).magnitude < 6f;
+            bool doubleClick = clickOp == lastClickOp && now - lastClickTime < DoubleClickSeconds && (window - lastClickScreen).magnitude < DoubleClickPixels;
             // Setting the time to -10 after a double click stops a third click from pairing with
             // the second.
             lastClickTime = doubleClick ? -10f : now;

@@ -323,12 +323,12 @@ namespace Torlavex.Play
             map.Add(new ShortcutBinding
             {
                 Id = "decor-raise", Label = "]", Contexts = decorating, Keys = new[] { Key.RightBracket, Key.PageUp }, Repeats = true,
-                Run = shift => c.StepDecorHeight(shift ? 1 : 5),
+                Run = shift => c.StepDecorHeight(shift ? 1 : DecorHeightStep),
             });
             map.Add(new ShortcutBinding
             {
                 Id = "decor-lower", Label = "[", Contexts = decorating, Keys = new[] { Key.LeftBracket, Key.PageDown }, Repeats = true,
-                Run = shift => c.StepDecorHeight(shift ? -1 : -5),
+                Run = shift => c.StepDecorHeight(shift ? -1 : -DecorHeightStep),
             });
             // A plain press turns by DecorTurnStep, and with Shift by 1.
             map.Add(new ShortcutBinding

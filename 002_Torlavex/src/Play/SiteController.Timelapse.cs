@@ -472,7 +472,7 @@ namespace Torlavex.Play
             // Sends when the wish changes. It also resends a request to run when the world still
             // stands 5 seconds after the last ask: asked at 10.0 s, no resend at 14 s, a resend at
             // 15.0 s.
-            if (wanted != pauseAsked || (!wanted && t != null && t.Paused && Time.realtimeSinceStartup - pauseAskedAt >= 5f))
+            if (wanted != pauseAsked || (!wanted && t != null && t.Paused && Time.realtimeSinceStartup - pauseAskedAt >= PauseRetrySeconds))
             {
                 pauseAsked = wanted;
                 pauseAskedAt = Time.realtimeSinceStartup;
