@@ -73,7 +73,7 @@ namespace Torlavex.Play
             float across = new Vector2(ray.direction.x, ray.direction.z).magnitude;
             // Each step moves 0.1 m horizontally, so with across 0.866 a step is about 0.115 m of
             // ray. A nearly vertical ray is checked in one step over the whole remaining range.
-            float step = across > 0.001f ? 0.1f / across : end - from;
+            float step = across > 0.001f ? DecorTopStepMeters / across : end - from;
             while (from < end)
             {
                 float to = Mathf.Min(from + step, end);

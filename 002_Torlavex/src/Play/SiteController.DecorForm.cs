@@ -184,7 +184,7 @@ namespace Torlavex.Play
                 && (stump != null && (string)item["tree"] == stump ? true
                   : stump != null ? (string)item["stump"] == stump && Decor.Catalog.TryGetValue((string)item["item"] ?? "", out var flat) && flat.OnTree   // only the stump's tree-borne kinds keep their distance
                   : (string)item["tree"] == tree)
-                && (upCm == null || (stump != null && (string)item["tree"] == stump ? Mathf.Abs((int)Decor.FelledHostUp(item, stumpCut) - upCm.Value) < 60 : item["up"] == null || Mathf.Abs((int)item["up"] - upCm.Value) < 60))).Select(item => (int)item["yaw"]).ToList();
+                && (upCm == null || (stump != null && (string)item["tree"] == stump ? Mathf.Abs((int)Decor.FelledHostUp(item, stumpCut) - upCm.Value) < EpiphyteApartCm : item["up"] == null || Mathf.Abs((int)item["up"] - upCm.Value) < EpiphyteApartCm))).Select(item => (int)item["yaw"]).ToList();
             // The order of EpiphyteSides sets the preference; if no side keeps apart, the yaw is
             // left unchanged.
             foreach (var side in EpiphyteSides)                            // the first side that keeps apart from every other wins
@@ -278,7 +278,7 @@ namespace Torlavex.Play
             (SiteData.Cell cell, string tree, Vector3 centre, float radius)? nearest = null;
             // Only trees strictly nearer than 3 m qualify, and each closer one lowers the bar; the
             // under cell is scanned first, so it wins ties.
-            var best = 3f;
+            var best = EpiphyteReachMeters;
             // A cell with no neighbour list is searched alone.
             foreach (var index in new[] { under.index }.Concat(under.neighbors ?? new List<string>()))
             {

@@ -128,7 +128,7 @@ namespace Torlavex.Play
         {
             var mount = item != null ? View?.Decor?.MountOf(item, variant) : null;
             // Without a mount, a hang depth of 0.6 m is assumed.
-            var hang = mount != null ? mount.HangDepth : 0.6f;
+            var hang = mount != null ? mount.HangDepth : OrchidHangUnknown;
             var bark = default(BarkSurface);
             // Bark counts only when BarkSurfaceOf succeeds and the surface reports Ok.
             var hasBark = tree != null && View != null && View.BarkSurfaceOf(tree, out bark) && bark.Ok;
@@ -141,7 +141,7 @@ namespace Torlavex.Play
                 plantHeight = height;
             }
             // With no foot at all, the default band is 60–244.
-            if (!(foot is Vector3 at)) return new OrchidBand(60, 244, OrchidStopGround, OrchidStopTop);
+            if (!(foot is Vector3 at)) return new OrchidBand(EpiphyteLowestCm, 244, OrchidStopGround, OrchidStopTop);
 
             var low = OrchidLowAt(at, yaw, hang, hasBark, bark);
             var high = 244;
@@ -212,9 +212,9 @@ namespace Torlavex.Play
                     }
                 }
             }
-            else if (plantHeight > 0f && Mathf.FloorToInt(plantHeight * 0.6f * 100f) < high)
+            else if (plantHeight > 0f && Mathf.FloorToInt(plantHeight * OrchidStandInTop * 100f) < high)
             {
-                high = Mathf.FloorToInt(plantHeight * 0.6f * 100f);
+                high = Mathf.FloorToInt(plantHeight * OrchidStandInTop * 100f);
                 why = OrchidStopSmall;
             }
             // The low always stops at the ground; high may end below low, which the caller reads
@@ -248,7 +248,7 @@ namespace Torlavex.Play
             // Takes the higher ground of the rim and 0.25 m beyond it, adds the hang and subtracts
             // the foot height, then rounds up in centimetres and clamps to 1–244; ground 0.1 and
             // 0.15, hang 0.6 and foot 0 give 75.
-            return Mathf.Clamp(Mathf.CeilToInt((Mathf.Max(GroundAt(rim), GroundAt(rim + outward * 0.25f)) + hang - at.y) * 100f), 1, 244);
+            return Mathf.Clamp(Mathf.CeilToInt((Mathf.Max(GroundAt(rim), GroundAt(rim + outward * OrchidGroundProbeOut)) + hang - at.y) * 100f), 1, 244);
         }
 
         /// The lowest height for an orchid's record when it faces this way.
@@ -260,8 +260,8 @@ namespace Torlavex.Play
             var bark = default(BarkSurface);
             var hasBark = tree != null && View != null && View.BarkSurfaceOf(tree, out bark) && bark.Ok;
             // With no foot, this returns the same 60 cm default as OrchidBandAt.
-            if (tree == null || View == null || !View.PlantExtent(tree, null, out var foot, out _, out _)) return 60;
-            return OrchidLowAt(foot, yaw, mount != null ? mount.HangDepth : 0.6f, hasBark, bark);
+            if (tree == null || View == null || !View.PlantExtent(tree, null, out var foot, out _, out _)) return EpiphyteLowestCm;
+            return OrchidLowAt(foot, yaw, mount != null ? mount.HangDepth : OrchidHangUnknown, hasBark, bark);
         }
 
         /// One step of an orchid up or down its stem: where it lands, pushed up off the ground when it would touch it, and settled as low as it may go.

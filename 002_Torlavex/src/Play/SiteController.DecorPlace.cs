@@ -222,11 +222,11 @@ namespace Torlavex.Play
             // onScreen is the pixel length of one horizontal metre at the anchor, or 0 when that
             // metre falls behind the camera.
             float onScreen = screenBeyond.z > 0 ? ((Vector2)screenBeyond - (Vector2)screenCentre).magnitude : 0f;
-            float tooClose = 0.1f * shorter;
+            float tooClose = DecorNextScreenShare * shorter;
             // ring, in metres, is at least two footprints plus a margin and at least tooClose
             // pixels out. Example: footprint 0.3 gives 0.9 m; with onScreen 50 px and a 1000 px
             // short side, tooClose is 100 px, 100 / 50 = 2 m, so ring is 2 m.
-            float ring = Mathf.Max(2f * footprint + Mathf.Max(footprint / 2, 0.3f), onScreen > 0 ? tooClose / onScreen : 0f);
+            float ring = Mathf.Max(2f * footprint + Mathf.Max(footprint / 2, DecorNextGapMeters), onScreen > 0 ? tooClose / onScreen : 0f);
             // gap, in pixels, sets both the screen border band and the interface margin.
             float gap = Mathf.Max(footprint * onScreen, 0.03f * shorter);
             // Spots pointing back toward the middle of the view are preferred, so an anchor right

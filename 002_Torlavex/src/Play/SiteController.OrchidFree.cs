@@ -25,7 +25,7 @@ namespace Torlavex.Play
             var hex = WorldCells.Hex(World, cell.index);
             var others = Decor.StandingItems(hex, FallenTrees.RuleTime(World), Site?.siteId, Decor.Lives(World, cell.index))
                 .Where(item => (long?)item["n"] != moving && (string)item["tree"] == tree
-                    && (item["up"] == null || Mathf.Abs((int)item["up"] - upCm) < 60))
+                    && (item["up"] == null || Mathf.Abs((int)item["up"] - upCm) < EpiphyteApartCm))
                 .Select(item => (int)item["yaw"] + ((int?)item["yawFine"] ?? 0) / 100f).ToList();
             bool Apart(float bearing) => others.All(other => Mathf.Abs(Mathf.DeltaAngle(other, bearing)) >= EpiphyteApartDegrees);
             if (Apart(yaw + yawFine / 100f)) return (yaw, yawFine, outMm);

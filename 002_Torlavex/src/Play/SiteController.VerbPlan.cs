@@ -95,7 +95,7 @@ namespace Torlavex.Play
         bool PlanBudgetSpent()
         {
             return !planComplete && planSpentMs + (Stopwatch.GetTimestamp() - planStarted)
-                * 1000.0 / Stopwatch.Frequency >= 3.0;
+                * 1000.0 / Stopwatch.Frequency >= PlanBudgetMs;
         }
         static string CountingText(string verb, VerbPlan plan, int total)
         {
