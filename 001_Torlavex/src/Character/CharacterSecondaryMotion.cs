@@ -1685,7 +1685,7 @@ namespace Torlavex.Character
                                * (1f + 0.28f * deepBreathFactor * idleWeight);
             // Breath pitch is centred on 0.35 of the cycle rather than half, so it is positive
             // over more of the cycle. chestPitch inverts it for the spine.
-            float breathPitch = (BreathCycle01 - 0.35f) * 1.35f * breathGain;
+            float breathPitch = (BreathCycle01 - 0.35f) * ChestBreathPitchDeg * breathGain;
             float chestPitch = -breathPitch;
             // Full work weight adds 2.2° of thoracic pitch.
             float workPoisePitch = workWeight * WorkPoiseThoracicPitchDeg;
@@ -1741,7 +1741,7 @@ namespace Torlavex.Character
             // bias.
             float clavicle = BreathCycle01 * ClavicleBreathRiseDeg * breathGain
                                 - workWeight * WorkShoulderDropDeg - postWorkReleaseShoulder - sitClavicleRelease + smoothedJumpAscentDeg * 0.9f;
-            float asymRelax = stanceBias * 1.35f * idleWeight;
+            float asymRelax = stanceBias * MaxAsymShoulderRelaxDeg * idleWeight;
 
             // The right shoulder rolls by the positive value and the left by the mirrored
             // negative. Asymmetry and carry drop enter with opposite signs on each side, and the

@@ -702,7 +702,7 @@ namespace Torlavex.Vegetation
                     if (vertex < 0 || vertex >= vertices.Length) continue;
                     var p = vertices[vertex];
                     // Keeps points below 6 in mesh coordinates, before any fit into a stage frame.
-                    if (p.y < 6f) samples.Add(p);
+                    if (p.y < BarkSampleTop) samples.Add(p);
                 }
                 vertices.Dispose();
             }
