@@ -575,7 +575,7 @@ namespace Torlavex.Live
                 // scale by localScale over 0.9 × look size, so scale 0.9 with look size 1 walks
                 // out at 1.6 m/s.
                 float speed = (walkingOut ? 1.6f : Mathf.Lerp(2f, 4.2f, Mathf.Clamp01(vanishSeconds / 0.3f)))
-                    * scale / (0.9f * (life?.Look.size ?? 1f));
+                    * scale / (GoatScale * (life?.Look.size ?? 1f));
                 boltDistance += speed * dt;
                 x += boltDirection.x * speed * dt;
                 z += boltDirection.y * speed * dt;
@@ -621,7 +621,7 @@ namespace Torlavex.Live
                 GoatMotion.Sample sample = GoatMotion.SampleAt(State, sampledAt);
                 // Age size × 0.9 × look size, later multiplied by the distance boost; dividing by
                 // boost and 0.9 gets back the body size used below.
-                float size = (float)GoatMotion.SizeAt(State, sampledAt) * 0.9f * (life?.Look.size ?? 1f);
+                float size = (float)GoatMotion.SizeAt(State, sampledAt) * GoatScale * (life?.Look.size ?? 1f);
                 float boost = 1f;
                 // The distance boost applies only with a camera eye and a life rig.
                 if (eye is Vector3 eyeAt && life != null)
@@ -671,7 +671,7 @@ namespace Torlavex.Live
                 x = (float)correctedX;
                 z = (float)correctedZ;
                 bool startled = StartleAt(now, !death.HasValue, ref x, ref z, out AnimalStartle.GoatPhase phase);
-                Vector2 push = DecorSpace.Active.Step(ref decorLeash, new Vector2(x, z), 0.25f * size / boost / 0.9f, Mathf.Clamp(deltaTime, 0f, 0.1f), 0f);
+                Vector2 push = DecorSpace.Active.Step(ref decorLeash, new Vector2(x, z), 0.25f * size / boost / GoatScale, Mathf.Clamp(deltaTime, 0f, 0.1f), 0f);
                 x += push.x;
                 z += push.y;
                 Root.transform.position = SiteFrame.ToUnity(x, groundY(x, z), z);
@@ -740,7 +740,7 @@ namespace Torlavex.Live
 
                 ClearDeathOpacity();
                 deathHeadingBlend = null;
-                float body = size / boost / 0.9f;
+                float body = size / boost / GoatScale;
                 AmbientSpace.Report(this, new AmbientBody
                 {
                     position = new Vector2(x, z),
@@ -748,7 +748,7 @@ namespace Torlavex.Live
                     halfLength = 0.34f * body,
                     radius = RetireSeconds * body,
                 });
-                Torlavex.Vegetation.VegetationOcclusion.NoteMover(Root.transform.position + Vector3.up * (0.45f * size / 0.9f), 1f * size / 0.9f);
+                Torlavex.Vegetation.VegetationOcclusion.NoteMover(Root.transform.position + Vector3.up * (0.45f * size / GoatScale), 1f * size / GoatScale);
 
                 var motion = State["motion"] as JObject;
                 bool walking = moving && !blocked && !sample.Done;

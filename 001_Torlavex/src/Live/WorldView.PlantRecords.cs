@@ -476,7 +476,7 @@ namespace Torlavex.Live
                     wireLines.Clear();
                     if (fenceCell != null) FenceClearance.WiresNear(fenceCentre, 6f, wireLines, false);
                     visual.SetTrunks(hexTrunks.ToArray(), wireLines.Count > 0 ? wireLines.ToArray() : null,
-                        WoodyCover(visual.Species) ? 0.9f : 0f);
+                        WoodyCover(visual.Species) ? CoverStemShare : 0f);
                 }
                 TrunkGrid.Set(hex, flares, flareLitter); // an empty list clears the cell
             }
@@ -607,7 +607,7 @@ namespace Torlavex.Live
                 var id = pair.Key; var (record, cell) = pair.Value;
                 if (cell == null || !YardChickensWalkAround(in record) || !plants.ContainsKey(id)) continue;
                 var radius = CrownRadius(record);
-                if (radius <= 0) radius = 0.5f;
+                if (radius <= 0) radius = DefaultPlantedCoverRadius;
                 into.Add((new Vector2(cell.x + record.X, cell.z + record.Z), radius));
             }
         }

@@ -632,7 +632,7 @@ namespace Torlavex.Live
                     {
                         // Flushes crowns for the shown world with a budget of 8 while playing and
                         // no bound outside play mode.
-                        crowns.Flush(ShowingWorld, Application.isPlaying ? 8 : double.PositiveInfinity);
+                        crowns.Flush(ShowingWorld, Application.isPlaying ? CrownFlushBudgetMs : double.PositiveInfinity);
                     }
                 }
                 if (retiring.Count > 0)
