@@ -87,7 +87,7 @@ namespace Torlavex.Character
         static Dictionary<int, string> castJsonBodySources;
 
         /// <summary>
-        /// Equal to the default maxDistance of the viewer-gated ApplySpringChains overload.
+        /// The default maxDistance of the viewer-gated ApplySpringChains overload.
         /// </summary>
         public const float SpringChainsMaxDistance = 8f;
         /// <summary>
@@ -1646,7 +1646,7 @@ namespace Torlavex.Character
         /// Distance-gated spring chains: beyond the range the springs are put to
         /// rest once and then skipped.
         /// </summary>
-        public void ApplySpringChains(float dt, Vector3 viewer, float maxDistance = 8f)
+        public void ApplySpringChains(float dt, Vector3 viewer, float maxDistance = SpringChainsMaxDistance)
         {
             // Distance is measured from the head, and without a head bone the springs always step.
             // For example, a maxDistance of 8 compares the squared distance with 64, so a head 9 m

@@ -54,9 +54,9 @@ namespace Torlavex.Live
             // Example: 0.075 s after the start the fraction is 0.5 and SmoothStep keeps it at 0.5.
             // The ghost is then drawn halfway between the remembered and settled poses, with seat
             // state 1.
-            if (ghostGlide is var g && g.HasValue && g.Value.Item1 == place && clock - g.Value.Item4 < 0.15f)
+            if (ghostGlide is var g && g.HasValue && g.Value.Item1 == place && clock - g.Value.Item4 < GhostGlideSeconds)
             {
-                float t = Mathf.SmoothStep(0f, 1f, (clock - g.Value.Item4) / 0.15f);
+                float t = Mathf.SmoothStep(0f, 1f, (clock - g.Value.Item4) / GhostGlideSeconds);
                 ghostSeatState = 1;
                 return (Vector3.Lerp(g.Value.Item2, position, t), Quaternion.Slerp(g.Value.Item3, rotation, t));
             }

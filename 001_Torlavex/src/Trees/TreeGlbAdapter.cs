@@ -43,9 +43,8 @@ namespace Torlavex.Trees
         /// </summary>
         public const float DefaultCrownNormalBlend = 0.75f;
         /// <summary>
-        /// Has the same value as the literal default of ExtractedMaterials.AlphaCutoff, but the two
-        /// are separate. Changing this constant does not change the cutoff that loaded materials
-        /// receive.
+        /// The default of ExtractedMaterials.AlphaCutoff: the cutoff that loaded materials receive
+        /// when the file gives none.
         /// </summary>
         public const float DefaultAlphaCutoff = 0.38f;
 
@@ -299,7 +298,7 @@ namespace Torlavex.Trees
             /// </summary>
             public bool HasFlowersSubmesh;
             /// <summary>Alpha cutoff for the foliage.</summary>
-            public float AlphaCutoff = 0.38f;
+            public float AlphaCutoff = DefaultAlphaCutoff;
             /// <summary>Asset-supplied mip coverage scales, 16 values, or null
             /// when the asset sends none.</summary>
             public float[]? GlbMipCoverage;
