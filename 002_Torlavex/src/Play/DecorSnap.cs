@@ -316,7 +316,7 @@ namespace Torlavex.Play
                         // The end is taken when any other piece's outline is 2 units or less from
                         // that slab, overlap included, and the loop stops at the first such piece;
                         // every joint is tested against every piece.
-                        taken = o != p && Apart(footprint, polygons[o]) <= 2;
+                        taken = o != p && Apart(footprint, polygons[o]) <= TakenCm;
                     }
 
                     if (!taken)

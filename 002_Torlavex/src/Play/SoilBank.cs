@@ -282,7 +282,7 @@ namespace Torlavex.Play
             if (startingBank == null || !startingBank.TryGetValue(speciesId, out var seeds) || !(seeds > 0)) return 0L;
             // Starting amounts are in whole seeds, scaled to millis with half-up rounding; 2.5
             // seeds give 2500.
-            return RoundJs(seeds * 1000);
+            return RoundJs(seeds * Milli);
         }
 
         /// <summary>The current bank in millis: the recorded amount relaxes toward

@@ -99,7 +99,7 @@ namespace Torlavex.Play
 
         // Kept share against need, rounded to whole quarters and capped at four.
         public static int SpeedQuarters(long kept, long need) =>
-            need > 0 ? (int)Math.Min(4, (4 * kept + need / 2) / need) : 4;
+            need > 0 ? (int)Math.Min(Full, (4 * kept + need / 2) / need) : Full;
 
         /// <summary>
         /// Only roots whose circle overlaps the footprint circle count. Under Spread, each

@@ -53,9 +53,9 @@ namespace Torlavex.Vegetation.Fallen
         /// Stored ints become raw values shifted up 16 bits, or 8 for Volume; Length(3) is raw
         /// 196608.
         /// </summary>
-        public static F Length(int value) => F.FromRaw((long)value << 16);
+        public static F Length(int value) => F.FromRaw((long)value << LengthBits);
         public static F Volume(int value) => F.FromRaw((long)value << 8);
-        public static F Share(int value) => F.FromRaw((long)value << 16);
+        public static F Share(int value) => F.FromRaw((long)value << ShareBits);
 
         public FV3 Start(int body)
         {
