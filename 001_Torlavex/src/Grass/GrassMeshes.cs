@@ -610,7 +610,7 @@ namespace Torlavex.Grass
                     // GPU tier mask: cumulative base / +mid / +high / +flowerless.
                     tier = i < 6 ? 0 : (i < 12 ? 1 : (i < 18 ? 2 : 3)),
                     // The last eighteen tuft blades are flagged as close-up fronds.
-                    closeUp = i >= 18
+                    closeUp = i >= TuftCloseUp
                 });
             }
             return blades;

@@ -60,11 +60,11 @@ namespace Torlavex.Live
             private void Add(Vector2 a, Vector2 b, float radius, float height, Kind kind)
                 => shapes.Add(new Shape(Mm(a), Mm(b), Mm(radius), Mathf.Round(height * 100f) / 100f, kind));
             public void Stem(float x, float z, float stemRadius)
-                => Add(new Vector2(x, z), new Vector2(x, z), Mathf.Max(0.02f, stemRadius) + 0.12f, 1f, Kind.Solid);
+                => Add(new Vector2(x, z), new Vector2(x, z), Mathf.Max(0.02f, stemRadius) + ChickenClearance, 1f, Kind.Solid);
             public void Trunk(float x, float z, float crownRadius)
-                => Add(new Vector2(x, z), new Vector2(x, z), LiveObstacles.TrunkRadius(crownRadius) + 0.12f, 2f, Kind.Solid);
+                => Add(new Vector2(x, z), new Vector2(x, z), LiveObstacles.TrunkRadius(crownRadius) + ChickenClearance, 2f, Kind.Solid);
             public void Decor(Vector2 a, Vector2 b, float radius, float height)
-                => Add(a, b, radius + 0.12f + 0.03f, height, Kind.Solid);
+                => Add(a, b, radius + ChickenClearance + 0.03f, height, Kind.Solid);
             public void Post(float x, float z)
                 => Add(new Vector2(x, z), new Vector2(x, z), LiveObstacles.FenceReach, 1.7f, Kind.Solid);
             /// <summary>
@@ -77,7 +77,7 @@ namespace Torlavex.Live
                 for (int j = 1; j <= 2; j++)
                 {
                     Vector2 post = Vector2.Lerp(a, b, j / 3f);
-                    Add(post, post, 0.5f, 1.7f, Kind.Solid);
+                    Add(post, post, LinePostReach, 1.7f, Kind.Solid);
                 }
             }
             public LiveObstacles Build(int version)
