@@ -296,7 +296,7 @@ namespace Torlavex.Ground
 
             // Sample the center where the camera will be in half a second, so a surface is baked before it
             // enters the view rather than as it arrives.
-            var center = eye + velocity * 0.5f;
+            var center = eye + velocity * PrefetchSeconds;
             // Map space is (x, -z), which BakeMatrix and the culling rect in Bake also use. At 20
             // m/s along +x, the centre leads the eye by 10 m.
             var center2 = new Vector2(center.x, -center.z);

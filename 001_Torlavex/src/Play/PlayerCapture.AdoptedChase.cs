@@ -200,7 +200,7 @@ namespace Torlavex.Play
             bool Chasing((string id, GameObject root, DogState state) dog) => GoatMotion.IdHash(dog.id) == episode.dog;
             // The distance that holds two subjects this far apart in the chase's field of view.
             float Reach(float apart) =>
-                Mathf.Clamp(apart * 0.5f / Mathf.Tan(AdoptedChaseFov * 0.5f * Mathf.Deg2Rad) / AdoptedChaseFit, 8f, AdoptedChaseFar);
+                Mathf.Clamp(apart * 0.5f / Mathf.Tan(AdoptedChaseFov * 0.5f * Mathf.Deg2Rad) / AdoptedChaseFit, AdoptedChaseNear, AdoptedChaseFar);
             // Where the film aims: between the dog and its chicken, or at the dog.
             Vector3 Aim() => chicken != null ? (dogRoot.transform.position + chicken.position) * 0.5f : dogRoot.transform.position;
             // How far the dog is from its chicken; -1 without one.
@@ -251,11 +251,11 @@ namespace Torlavex.Play
             spot = SiteFrame.ToUnity(chaseSpot.x, bootstrap.GroundY(chaseSpot.x, chaseSpot.y), chaseSpot.y);
             var sights = new List<Vector3> { spot };
             sights.AddRange(animals.Chickens.Select(c => c.Root.transform.position).Where(NearSpot));
-            (Vector3 heading, int hidden) = AdoptedChaseHeading(playerForward, spot, sights, 8f);
+            (Vector3 heading, int hidden) = AdoptedChaseHeading(playerForward, spot, sights, AdoptedChaseNear);
             Debug.Log(string.Format("Capture: -captureAdoptedChase stands {0:0} degrees round from the player's view; {1} of {2} sight lines to the chase spot and its chickens hidden.",
                 Vector3.SignedAngle(-playerForward, Vector3.ProjectOnPlane(heading, Vector3.up), Vector3.up), hidden, sights.Count));
             Vector3 centre = spot;
-            float distance = 8f;
+            float distance = AdoptedChaseNear;
             float fov = camera.fieldOfView;
             // The player's field of view is kept in fov and put back on every exit after this
             // point.

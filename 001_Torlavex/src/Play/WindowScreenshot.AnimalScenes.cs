@@ -189,9 +189,9 @@ namespace Torlavex.Play
                 var movement = Time.time;
                 if (walking)
                 {
-                    var f = Mathf.Max(0f, Time.time - walkStart) * 0.6f;
+                    var f = Mathf.Max(0f, Time.time - walkStart) * CelWalkSpeed;
                     position = celWalkFrom + facing * f;
-                    movement = f / 0.6f * cel.WalkLength;
+                    movement = f / CelWalkSpeed * cel.WalkLength;
                 }
                 // This local hides the field at, but Out(facing) below still measures from the
                 // field.

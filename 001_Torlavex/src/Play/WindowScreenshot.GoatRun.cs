@@ -55,7 +55,7 @@ namespace Torlavex.Play
             SiteController.HideHover = true;
             // leapHalf is the clock step per pinned frame, so 200 frames cover one
             // GoatLeap.Seconds(CarryProbeSeconds) span.
-            float leapHalf = GoatLeap.Seconds(CarryProbeSeconds) / 200f;
+            float leapHalf = GoatLeap.Seconds(CarryProbeSeconds) / StepsALeap;
             // Each tuple holds a name, clip seconds and a duration in seconds. The path length is
             // clip × (duration + 3), so lie, with clip 0, gets a path of zero length.
             var known = new[]

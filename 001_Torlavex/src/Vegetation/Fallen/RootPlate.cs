@@ -283,10 +283,10 @@ namespace Torlavex.Vegetation.Fallen
                     {
                         // Seven ridges around the face. Raising to the fourth power sharpens the
                         // cosine into narrow crests, and noise bends their paths.
-                        float kink = Mathf.Pow(0.5f + 0.5f * Mathf.Cos(7f * a + lean + 1.6f * BreakEnd.Noise(ro * 2.5f, a * 1.3f, s.seed + 41)), 4f);
+                        float kink = Mathf.Pow(0.5f + 0.5f * Mathf.Cos(Ridges * a + lean + 1.6f * BreakEnd.Noise(ro * 2.5f, a * 1.3f, s.seed + 41)), 4f);
                         // The ridges fade in from radius 0.06 to 0.3 and lower toward the rim, so
                         // the centre stays flat.
-                        pos.y += 0.2f * thickness * kink * Smooth(0.06f, 0.3f, ro) * (1.15f - ro);
+                        pos.y += RidgeHeight * thickness * kink * Smooth(0.06f, 0.3f, ro) * (1.15f - ro);
                         // The block lookup uses the displaced horizontal position. Its cell size
                         // grows with thickness, from 0.8 to 1.15 times BlockCell (0.336–0.483).
                         var (bh, tilt, bcell) = Block(pos.x, pos.z, s.seed + 13, BlockCell * Mathf.Clamp(thickness / 0.5f, 0.8f, 1.15f));
