@@ -263,8 +263,8 @@ namespace Torlavex
                 .ContinueWith(new Action<Task>(save.Report), TaskScheduler.Default);
             // Only the quitting path waits, and for at most 2 s; past that the write goes on in
             // the background.
-            if (wait && !worldCacheSaving.Wait(TimeSpan.FromSeconds(2d)))
-                UnityEngine.Debug.LogWarning(string.Format("World cache: the save of revision {0} did not finish within {1} s of quitting; the file of the save before stays.", save.snapshot.State.Revision, 2d));
+            if (wait && !worldCacheSaving.Wait(TimeSpan.FromSeconds(WorldCacheQuitWaitSeconds)))
+                UnityEngine.Debug.LogWarning(string.Format("World cache: the save of revision {0} did not finish within {1} s of quitting; the file of the save before stays.", save.snapshot.State.Revision, WorldCacheQuitWaitSeconds));
         }
 
         /// <summary>

@@ -891,7 +891,7 @@ namespace Torlavex.Ground
                 // Log-normal size, clamped so no copy grows much larger than the rest.
                 float scale = Mathf.Clamp(
                     TuftMedian * Mathf.Exp(TuftLogSd * Gaussian(ref random)),
-                    0.5f, TuftScaleMax);
+                    TuftScaleMin, TuftScaleMax);
                 float radius = context.Mature * scale;
                 // The very first copy always belongs to colony 0 and on its first try stands
                 // exactly at the deepest point.

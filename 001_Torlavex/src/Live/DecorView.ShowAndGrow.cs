@@ -354,15 +354,15 @@ namespace Torlavex.Live
             if (following.Count == 0)
             {
                 if ((followWait -= Time.unscaledDeltaTime) > 0) return;
-                followWait = 1f;
+                followWait = FollowSeconds;
                 foreach (var item in items.Values)
                     if (item.Placed && Visible(item.State)
                         && (item.Tree != null || item.Stump != null)) following.Add(item);
                 return;
             }
             var clock = System.Diagnostics.Stopwatch.StartNew();
-            for (int n = 0; n < 8 && following.Count > 0
-                    && clock.Elapsed.TotalMilliseconds < 2; n++)
+            for (int n = 0; n < FollowPerFrame && following.Count > 0
+                    && clock.Elapsed.TotalMilliseconds < FollowMilliseconds; n++)
             {
                 var item = following[following.Count - 1];
                 following.RemoveAt(following.Count - 1);

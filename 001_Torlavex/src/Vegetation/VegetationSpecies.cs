@@ -930,7 +930,7 @@ namespace Torlavex.Vegetation
         {
             radius = 0;
             middle = default;
-            if (slice.Count < 6) return false;
+            if (slice.Count < MinStemSamples) return false;
             float robust = Ring(slice, out middle, out radius);
             if (radius <= 0f || robust < 0.55f * radius) return false;
             var arc = new List<float>(slice.Count);
@@ -952,7 +952,7 @@ namespace Torlavex.Vegetation
             float bestRadius = 0f, bestShape = 0f;
             void Try(List<Vector2> part, int depth)
             {
-                if (part.Count < 6) return;
+                if (part.Count < MinStemSamples) return;
                 // A round part is not split further.
                 if (RoundStem(part, out _, out float radius))
                 {

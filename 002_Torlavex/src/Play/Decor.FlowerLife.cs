@@ -381,7 +381,7 @@ namespace Torlavex.Play
         public static long Stock(JToken world, string id)
             => id != null && world?["flowerStock"] is JObject stock
                && stock["counts"] is JObject counts && counts.TryGetValue(id, out var n)
-               && IsInt(n, out var count) ? count : 5;
+               && IsInt(n, out var count) ? count : StarterStock;
 
         /// <summary>
         /// The new count is read before any repair, so a missing entry starts from 5 and 5 + (−2)

@@ -321,7 +321,7 @@ namespace Torlavex.Play
             {
                 // At most two searches run at once, and a key already being searched is not
                 // started twice.
-                if (orchidLimbTopsSearching.Count < 2 && orchidLimbTopsSearching.Add(key))
+                if (orchidLimbTopsSearching.Count < OrchidLimbTopSearches && orchidLimbTopsSearching.Add(key))
                 {
                     Task.Run(() =>
                     {
