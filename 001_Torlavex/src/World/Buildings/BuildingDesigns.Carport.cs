@@ -86,7 +86,7 @@ namespace Torlavex.World.Buildings
             m.Weathering = kit.Look.Weathering ?? CarportOverhang;
             // The roof falls 0.38 from high at z1 to low at z0, and Solid interpolates between the
             // two.
-            var slabTop = baseY + 0.06f;
+            var slabTop = baseY + CarportSlabHeight;
             float high = baseY + h;
             float low = baseY + h - 0.38f;
             m.Use(Palette.Concrete, Surface.Concrete, 0.50f);

@@ -293,7 +293,7 @@ namespace Torlavex.World.Buildings
                 {
                     var ring = new List<Vector3>();
                     foreach (var v in pad.Outline)
-                        ring.Add(SiteFrame.ToUnity(v.x, pad.Height + 0.03f, v.y));
+                        ring.Add(SiteFrame.ToUnity(v.x, pad.Height + PadGravelLift, v.y));
                     m.TopY = pad.Height;
                     m.Use(new Color(0.57f, 0.53f, 0.5f), Surface.Gravel, 0.2f);
                     m.Face(ring, Vector3.up, Vector3.right, null);

@@ -98,7 +98,7 @@ namespace Torlavex.World.Buildings
             var origin = new Vector3(profile.Dense[0].x, 0, profile.Dense[0].y);
             float half = profile.Spec.Base / 2 + 0.05f;
             var stations = new List<Vector4>();
-            var result = new Vector4[pieces.Count * 2];
+            var result = new Vector4[pieces.Count * PieceRows];
             var bounds = new Bounds[pieces.Count];
             for (int run = 0; run < profile.RunEnd.Length; run++)
             {
@@ -159,9 +159,9 @@ namespace Torlavex.World.Buildings
                     // sFirst and 1/step place any s on the station grid: with sFirst 2.0 and step
                     // 0.2, s = 2.5 lies 2.5 stations past firstStation, between the third and
                     // fourth.
-                    result[i * 2] = new Vector4(p.Offset, p.Scale, s0 + first * step, 1 / step);
+                    result[i * PieceRows] = new Vector4(p.Offset, p.Scale, s0 + first * step, 1 / step);
                     // half is the same half-width FarGround samples at: half the base plus 5 cm.
-                    result[i * 2 + 1] = new Vector4(row0, stationCount, half, 0);
+                    result[i * PieceRows + 1] = new Vector4(row0, stationCount, half, 0);
                     bounds[i] = PieceBounds(stations, row0, stationCount, s0 + first * step,
                         step, p, modules(p.Module));
                 }
