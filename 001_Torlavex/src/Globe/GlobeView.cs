@@ -92,7 +92,7 @@ namespace Torlavex.Globe
 				LaunchArguments.Value("-earthImage") != "jpeg" ? Resources.Load<Texture2D>("Globe/earth") : null;
 			// The loaded fallback repeats horizontally so the longitude seam wraps.
 			earthMaterial.SetTexture("_BaseMap",
-                shipped != null ? shipped : LoadTexture(System.IO.Path.Combine(Data.Directory, Data.earth.texture), TextureWrapMode.Repeat));
+				shipped != null ? shipped : LoadTexture(System.IO.Path.Combine(Data.Directory, Data.earth.texture), TextureWrapMode.Repeat));
 			earthMaterial.SetColor("_OceanColor", new Color32(22, 53, 76, 255));
 			earthMaterial.SetColor("_IceColor", new Color32(200, 222, 227, 255));
 			earthMaterial.SetFloat("_GridOpacity", 0.28f);

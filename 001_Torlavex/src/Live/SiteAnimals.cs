@@ -439,7 +439,7 @@ namespace Torlavex.Live
 				: animals.AdoptedChases != null
 					// The shared dog's state in this scene, or no dog at all.
 					? (_ => animals.AdoptedSceneDog ?? NoDog)
-                    : null;
+					: null;
 			// The scene's chases are the schedule, the shared dog's chases, or null when the site
 			// has no dog at all.
 			animals.Scene = new AmbientScene(drive, animals.Schedule ?? (IDogChases)animals.AdoptedChases,
