@@ -2261,14 +2261,14 @@ namespace Torlavex.Globe
         public void ReturnToGlobe()
         {
             if (Current != Mode.Site || travel != Travel.None && travel != Travel.Landing && travel != Travel.Arrival) return;
+            GlobeData.Project project = Globe.Data.FileProjectById(SiteProject);
+            if (project == null) return;
             EndLighterLoad();
             if (arrival != null)
             {
                 arrival.HandOver();
                 arrival = null;
             }
-            GlobeData.Project project = Globe.Data.FileProjectById(SiteProject);
-            if (project == null) return;
             GlobeInput.Interrupt();
             returnFrame = GlobeMath.OverviewFrame(project, Globe.Data.projects, GlobeInput.Aspect, GlobeInput.ViewportWidth, GlobeInput.ViewportHeight);
             SiteCameraController controller = bootstrap.CameraController;
