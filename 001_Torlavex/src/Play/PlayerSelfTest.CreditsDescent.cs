@@ -42,8 +42,8 @@ namespace Torlavex.Play
             yield return WaitFor(() => director.Current == GameDirector.Mode.Globe, SwayPopLimit);
             Check(director.Current == GameDirector.Mode.Globe, "the globe button returns to the planetary view");
             if (director.Current != GameDirector.Mode.Globe) yield break;
-            var travelInput = director.GlobeInput;
             yield return WaitFor(() => director.GlobeInput != null && !director.Globe.Loading, 10f);
+            var travelInput = director.GlobeInput;
             // Every run starts the zoom from the same distance: a radius of 3.15 converted to
             // meters.
             travelInput.SetMeters(GlobeMath.RadiusToMeters(3.15f));
