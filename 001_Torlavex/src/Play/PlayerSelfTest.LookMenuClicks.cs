@@ -75,20 +75,21 @@ namespace Torlavex.Play
             Check(turnPoints >= 1000f && turnPoints <= 1150f,
                 $"a full turn takes about 1,050 points of drag ({name}: {turnPoints:0})");
             Check(dragged < SwayCalmLevel, $"the view catches a drag soon ({name}: {dragged:0.00} s)");
-            rest.SetLookForTest(Vector2.zero);
-            yield return Frames(2);
-            // Two very large vertical middle-button drags, up then down; each must leave the pitch
-            // at 79° or more in magnitude.
+            // Two very large vertical middle-button drags, up then down, each from a zero look;
+            // each must leave the seated pitch (SeatedPitch plus the look) at 79° or more in
+            // magnitude.
             var limits = new[] { new Vector2(0f, 60000f), new Vector2(0f, -60000f) };
             for (var k = 0; k < limits.Length; k++)
             {
+                rest.SetLookForTest(Vector2.zero);
+                yield return Frames(2);
                 var delta = limits[k];
                 yield return DragLook(delta, button: MouseButton.Middle);
                 // Waits up to 3 s for both the goal and the eased view to reach 79°.
-                yield return WaitFor(() => (rest.LookGoalForTest - Vector2.zero).magnitude >= 79f && rest.Look.magnitude >= 79f, 3f);
+                yield return WaitFor(() => Mathf.Abs(RestSit.SeatedPitch + rest.LookGoalForTest.y) >= 79f && Mathf.Abs(RestSit.SeatedPitch + rest.Look.y) >= 79f, 3f);
                 yield return Frames(2);
-                Check(Mathf.Abs(rest.Look.y) >= 79f,
-                    $"a long drag of {delta.y:0} px tilts the view to the limit ({name}: pitch {rest.Look.y:0.0}°)");
+                Check(Mathf.Abs(RestSit.SeatedPitch + rest.Look.y) >= 79f,
+                    $"a long drag of {delta.y:0} px tilts the view to the limit ({name}: pitch {RestSit.SeatedPitch + rest.Look.y:0.0}°)");
             }
             var trimmed = new List<string>();
             // A 5 by 4 grid of starts, x from 0.1 to 0.9 of the width and y from 0.14 to 0.86 of
