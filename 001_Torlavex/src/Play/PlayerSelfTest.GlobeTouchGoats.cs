@@ -310,7 +310,7 @@ namespace Torlavex.Play
                 }
                 else Debug.Log("SelfTest: -solderaGoatFilm saves no film: it needs a window and -selfTestCaptures.");
             }
-            yield return WaitFor(() => TutorialGuide.GoatsFenced(controller.World, site, board).Count > 0, 20f);
+            yield return WaitFor(() => TutorialGuide.GoatsFenced(controller.ConfirmedWorld ?? controller.World, site, board).Count > 0, 20f);
             // Reads ConfirmedWorld when present, else World. No fenced goat is not a failure: it
             // is logged as not run and the watcher is stopped.
             var goats = TutorialGuide.GoatsFenced(controller.ConfirmedWorld ?? controller.World, site, board);
