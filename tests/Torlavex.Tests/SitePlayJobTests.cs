@@ -436,4 +436,19 @@ namespace Torlavex.Tests
             Assert.All(kept, crown => Assert.Equal(full, shade.FadeOf(crown.Key)));
         }
     }
+
+    // Job 25's cows: an imported cow mesh is skinned by CowModel.Weight, where the tail below its middle joint
+    // follows the lower tail bone, so the tail bends at that joint.
+    [Collection(Game.InProcess)]
+    public sealed class CowSkinTests
+    {
+        [Fact]
+        public void A_vertex_of_the_lower_tail_is_bound_to_the_lower_tail_bone()
+        {
+            var layout = Torlavex.Live.CowLayout.Model;
+            var below = layout.TailRoot + layout.TailMidOffset + new Vector3(0f, -0.18f, 0f);
+            var weight = Torlavex.Live.CowModel.Weight(below, layout);
+            Assert.Equal(Torlavex.Live.CowLayout.TailMid, weight.boneIndex0);
+        }
+    }
 }

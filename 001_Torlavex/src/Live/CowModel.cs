@@ -300,7 +300,9 @@ namespace Torlavex.Live
             float body = 1f;
             if (plumeInfluence > 0f)
             {
-                float rootHalf = Smooth(plumeBowl.y - 0.06f, plumeBowl.y + 0.06f, p.y);
+                // Falling ramp about the tail's middle joint: points below it go to TailMid,
+                // points above to Tail.
+                float rootHalf = Smooth(plumeBowl.y + layout.TailMidOffset.y + 0.06f, plumeBowl.y + layout.TailMidOffset.y - 0.06f, p.y);
                 AddInfluence(LayoutBone.TailMid, plumeInfluence * rootHalf);
                 AddInfluence(LayoutBone.Tail, plumeInfluence * (1f - rootHalf));
                 body -= plumeInfluence;
