@@ -286,4 +286,30 @@ namespace Torlavex.Tests
             }
         }
     }
+
+    // Job 7's anti-aliasing: under TAA a held camera blends in at least as much history, and clamps it no tighter,
+    // than URP's defaults (0.9 and 0.9), the values it eases to while the camera moves.
+    [Collection(Game.InProcess)]
+    public sealed class TemporalAntialiasingTests
+    {
+        [Fact]
+        public void A_held_camera_under_TAA_keeps_its_history()
+        {
+            var before = Torlavex.World.TemporalAntialiasing.Current;
+            var camera = new GameObject("taa camera").AddComponent<Camera>();
+            try
+            {
+                Torlavex.World.TemporalAntialiasing.Set(Torlavex.World.TemporalAntialiasing.Mode.Taa, false);
+                Torlavex.World.TemporalAntialiasing.ApplyCamera(camera);
+                var taa = UnityEngine.Rendering.Universal.CameraExtensions.GetUniversalAdditionalCameraData(camera).taaSettings;
+                Assert.True(taa.baseBlendFactor >= 0.9f, $"blend {taa.baseBlendFactor}");
+                Assert.True(taa.varianceClampScale >= 0.9f, $"clamp {taa.varianceClampScale}");
+            }
+            finally
+            {
+                Torlavex.World.TemporalAntialiasing.Set(before, false);
+                UnityEngine.Object.DestroyImmediate(camera.gameObject);
+            }
+        }
+    }
 }

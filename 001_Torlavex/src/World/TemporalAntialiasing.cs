@@ -49,8 +49,8 @@ namespace Torlavex.World
         /// The held-camera ends of the blend and clamp. ApplyCamera writes them, and AdaptToMotion
         /// lerps from them toward the moving values by Moving.
         /// </summary>
-        static readonly float StillBlend;
-        static readonly float StillClamp;
+        const float StillBlend = 0.95f;
+        const float StillClamp = 1.6f;
         const float MovingBlend = 0.9f;
         const float MovingClamp = 0.9f;
         /// <summary>
