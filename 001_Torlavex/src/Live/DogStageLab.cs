@@ -95,7 +95,7 @@ namespace Torlavex.Live
         public RenderTexture Texture => texture;
         /// <summary>
         /// Counts successful RenderStageNow calls, which includes captures of the interactive
-        /// texture. A capture at a requested size calls the camera directly and does not add to it.
+        /// texture. A capture at a requested size renders into its own texture and does not add to it.
         /// </summary>
         public int RenderedFrames { get; private set; }
         public DogVisual ActiveDogForTest => activeDog;
@@ -597,9 +597,9 @@ namespace Torlavex.Live
                     if (!string.IsNullOrEmpty(directory)) System.IO.Directory.CreateDirectory(directory);
                     view.targetTexture = captureTexture;
                     view.aspect = (float)captureWidth / captureHeight;
-                    // Renders by calling the camera directly rather than through RenderStageNow,
-                    // so RenderedFrames does not change.
-                    view.Render();
+                    // Renders through RenderStageNow with the stage lighting; a capture texture
+                    // does not add to RenderedFrames.
+                    RenderStageNow(captureTexture);
                     RenderTexture.active = captureTexture;
                     // RGB24 drops alpha. ReadPixels copies from RenderTexture.active, which was
                     // set just above.
@@ -1183,8 +1183,8 @@ namespace Torlavex.Live
             var cameraGo = new GameObject("DogLabCamera") { layer = Layer };
             cameraGo.transform.SetParent(transform, false);
             view = cameraGo.AddComponent<Camera>();
-            // The camera is disabled so that Unity never renders it on its own. RenderStageNow and
-            // CaptureScreenshot call Render explicitly.
+            // The camera is disabled so that Unity never renders it on its own. RenderStageNow
+            // calls Render explicitly, for CaptureScreenshot too.
             view.enabled = false;
             view.fieldOfView = FieldOfView;
             view.nearClipPlane = 0.05f;
@@ -2196,11 +2196,12 @@ namespace Torlavex.Live
         /// For one render it swaps in a trilight ambient, an ambient probe built from the same
         /// colours, no fog, the mode's reflection intensity and two shader globals. All of them are
         /// restored in finally, even if rendering throws. Nothing happens without a camera and a
-        /// texture.
+        /// texture. A given target is rendered instead of the interactive texture.
         /// </summary>
-        void RenderStageNow()
+        void RenderStageNow(RenderTexture target = null)
         {
-            if (view == null || texture == null) return;
+            target ??= texture;
+            if (view == null || target == null) return;
             var previousAmbientMode = RenderSettings.ambientMode;
             var previousSky = RenderSettings.ambientSkyColor;
             var previousEquator = RenderSettings.ambientEquatorColor;
@@ -2236,10 +2237,10 @@ namespace Torlavex.Live
                 Shader.SetGlobalFloat(FurNoDitheredShellsId, 0f);
                 // Retargets the camera if something else changed its target, and takes the aspect
                 // from the texture so the image matches the panel size.
-                if (view.targetTexture != texture) view.targetTexture = texture;
-                view.aspect = texture.width / (float)texture.height;
+                if (view.targetTexture != target) view.targetTexture = target;
+                view.aspect = target.width / (float)target.height;
                 view.Render();
-                RenderedFrames++;
+                if (target == texture) RenderedFrames++;
             }
             finally
             {
