@@ -157,14 +157,16 @@ namespace Torlavex.Play
             foreach (int copyCount in copies)
             {
                 int filled = Mathf.CeilToInt(Mathf.Sqrt(copyCount));
-                for (int i = handles.Count + trees.Count; i < copyCount; i++)
+                // The copies of a smaller count move onto this count's grid; the rest are added.
+                for (int i = 0; i < copyCount; i++)
                 {
                     int cx = i % filled, cz = i / filled;
                     float x = origin.x + (cx - (filled - 1) * 0.5f) * pitch;
                     float z = origin.y + (cz - (filled - 1) * 0.5f) * pitch;
                     Vector3 position = SiteFrame.ToUnity(x, bootstrap.GroundY(x, z), z);
                     Quaternion turn = Quaternion.Euler(0, 47f * i, 0);
-                    if (path == "grd")
+                    if (path == "grd" && i < trees.Count) trees[i].transform.SetPositionAndRotation(position, turn);
+                    else if (path == "grd")
                     {
                         var copy = new GameObject($"tree-{i}");
                         copy.transform.SetPositionAndRotation(position, turn);
@@ -173,6 +175,7 @@ namespace Torlavex.Play
                         renderer.shadowCastingMode = ShadowCastingMode.On;
                         trees.Add(copy);
                     }
+                    else if (i < handles.Count) bootstrap.Vegetation.Set(handles[i], species, variant, stageIndex, Matrix4x4.TRS(position, turn, Vector3.one));
                     else handles.Add(bootstrap.Vegetation.Add(species, variant, stageIndex, Matrix4x4.TRS(position, turn, Vector3.one),
                         Mathf.Repeat(0.11f + 0.07f * i, 1f), 1f, false, 0f, true));
                 }
