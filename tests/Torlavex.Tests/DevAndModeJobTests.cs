@@ -69,6 +69,19 @@ namespace Torlavex.Tests
         }
 
         [Fact]
+        public void A_travel_load_benchmark_takes_its_later_view_shots_before_it_measures()
+        {
+            // The views are shot again 20 s after the arrival; they move the camera, so the warm-up and jumps wait for them.
+            string output = Game.NewFolder("load-bench");
+            var run = Game.Play(new[] { "-authority", server.Url, "-loadBenchmark", output, "-loadBenchmarkTravel", "ohia-lani",
+                "-loadBenchmarkShots", "0.5", "-loadBenchmarkViewsAt", "a=0,0,30,0.3,0", "-loadBenchmarkLaterSeconds", "20" });
+            Assert.Equal(0, run.ExitCode);
+            Assert.True(File.Exists(Path.Combine(output, "site-a-later.png")));
+            var report = JObject.Parse(File.ReadAllText(Path.Combine(output, "loadbench.json")));
+            Assert.True((double)report["interactiveSeconds"] - (double)report["firstFrameSeconds"] >= 20, report.ToString());
+        }
+
+        [Fact]
         public void ServerPickerTest_opens_the_picker_by_itself_when_the_launch_server_does_not_answer()
         {
             string dead = Game.FreeUrl();

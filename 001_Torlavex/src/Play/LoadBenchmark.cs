@@ -142,8 +142,8 @@ namespace Torlavex.Play
                 yield return ViewShots(output, "later", views);
             }
 
-            // Cleared only after the last shot, so Start's wait on it covers every capture above.
-            shooting = false;
+            // Cleared only after the last shot, so Start's waits on them cover every capture above.
+            shooting = viewShooting = false;
         }
 
         /// <summary>Screenshots at the chosen viewpoints, and puts the camera back afterwards.</summary>
@@ -154,8 +154,7 @@ namespace Torlavex.Play
                 yield break;
             viewShooting = true;
 
-            // Waits up to 30 s for the camera controller; without one no shots are taken, but
-            // viewShooting is still cleared.
+            // Waits up to 30 s for the camera controller; without one no shots are taken.
             var deadline = Time.realtimeSinceStartup + 30;
             while (bootstrap.CameraController == null && Time.realtimeSinceStartup < deadline)
                 yield return null;
@@ -175,7 +174,6 @@ namespace Torlavex.Play
                 }
                 controller.Frame(target, distance, pitch, yaw);
             }
-            viewShooting = false;
         }
 
         private IEnumerator Start()
