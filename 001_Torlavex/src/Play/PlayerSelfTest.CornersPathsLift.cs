@@ -130,11 +130,11 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
             yield return ScriptedPath("sprint", walks: 240, (step) =>
                 (start + new Vector2(-heading.y, heading.x) * Mathf.Pow(0.82f, step), 0f, 0f));
 
-            // The second value is tan(min(step, 120 − step)·0.8π/60), which is 0 at step 0 and
-            // about 3.08 at step 30.
+            // The second value is tan(min(step, 240 − step)·0.8π/240), which rises from 0 at step 0
+            // to about 3.08 at step 120 and falls back toward 0 by the last step.
             yield return ScriptedPath("flight", walks: 240, (step) =>
                 (start + new Vector2(-heading.y, heading.x) * Mathf.Pow(0.82f, step),
-                 (float)Math.Tan(Math.Min(step, 120 - step) * Math.PI / 60.0 * 0.8), 0f));
+                 (float)Math.Tan(Math.Min(step, 240 - step) * Math.PI / 240.0 * 0.8), 0f));
 
             // Moves the view's target along the path a step a frame, the second value lifting it
             // over the ground and the third turning the view, and keeps each frame in the directory.
