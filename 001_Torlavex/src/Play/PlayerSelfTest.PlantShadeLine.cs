@@ -126,7 +126,7 @@ namespace Torlavex.Play
 				                                   && Growth(plant) >= 0.55
 				                                   && ShadesBelow(index, plant) >= 0.25
 				                                   && hud.StoppedTreeInForTest(index);
-			double shadedShare(string index) => PlantIn(index) is { } plant ? ShadesBelow(index, plant) : 0;
+			double shadedShare(string index) => ShadesBelow(index, PlantIn(index) ?? probe);
 			// The ordinal tie-break keeps the search order the same from run to run.
 			List<string> byTrees = yard.OrderByDescending(hex => TreesIn(hex))
 				.ThenBy(hex => hex, StringComparer.Ordinal).ToList();
