@@ -273,7 +273,7 @@ namespace Torlavex.Play
                 : "misses the stump";
             Debug.Log($"SelfTest: orchid report press: the side stands at {seat.Value.Item1}, on the screen at {screen} of {UnityEngine.Screen.width} x {UnityEngine.Screen.height}; the pointer's ray {met}");
             // A short, barely sideways gesture at the seat.
-            yield return OrchidGesture(false, screen, screen + new Vector2(4f, 0f), 2, accumulated => { });
+            yield return OrchidGesture(false, screen, screen + new Vector2(4f, 0f), 2, accumulated => { if (controller.OrchidHoldNow is { Pressed: true, Stump: { } held }) pressedStump = held; });
             Check(pressedStump == stump, $"orchid report press: the press at {screen} holds the stump {stump} (held: {pressedStump ?? "nothing"})");
             // Exactly one more worn node is expected; an extra or missing node fails the check.
             Check(StumpWorn() == before + 1, $"orchid report press: the release leaves {item} on {stump} ({before} before, {StumpWorn()} after; {controller.LastProblem})");
