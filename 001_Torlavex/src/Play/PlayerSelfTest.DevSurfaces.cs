@@ -62,7 +62,7 @@ public sealed partial class PlayerSelfTest : MonoBehaviour
                 // rect, so it has to come back for every resize
                 InterfaceLayout.Force(InterfaceLayout.Kind.Desktop);
                 if (largest)
-                    hud.SetPanelScale("devbar", WeatherHoldSeconds, save: false);
+                    hud.SetPanelScale("devbar", 2.5f, save: false);
                 else
                     Ensure(hud, ownDevBar, devBar);
                 hud.ForceRefresh();
