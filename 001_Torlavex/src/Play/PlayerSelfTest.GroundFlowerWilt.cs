@@ -81,7 +81,7 @@ namespace Torlavex.Play
                 // it gives -165,-55,55,165.
                 var x = (int)Mathf.Round((n - (flowers.Length - 1) * 0.5f) * 110f);
                 placed = controller.Submit(new JObject { ["type"] = "decor.place", ["cell"] = bare.index, ["item"] = flowers[n],
-                                                          ["palette"] = 0, ["x"] = x, ["z"] = RibbonPerfCount, ["yaw"] = 200 }).sent;
+                                                          ["palette"] = 0, ["x"] = x, ["z"] = 0, ["yaw"] = 200 }).sent;
                 Check(placed, $"{flowers[n]} goes in the bare hex ({controller.LastProblem})");
                 yield return settled();
                 // Takes the largest idx in the hex as the flower just placed; failed placements
