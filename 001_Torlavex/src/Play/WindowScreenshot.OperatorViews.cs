@@ -235,7 +235,7 @@ namespace Torlavex.Play
                     for (var turn = 0; turn < 12; turn++)
                         foreach (var height in heights)
                         {
-                            var yaw = turn / PadClearance * Mathf.PI * 2f;
+                            var yaw = turn / 12f * Mathf.PI * 2f;
                             yield return scene.Score(center, distance, yaw, height);
                             if (scene.bestScore > bestScore) { bestScore = scene.bestScore; bestYaw = yaw; bestHeight = height; }
                         }
