@@ -138,7 +138,7 @@ namespace Torlavex.Play
                     // along across by 30% of reach.
                     step = new Vector2(originEast, originNorth) + outward * reach * 0.55f + across * reach * 0.5f;
                     yield return shots.Shot(species + "-grove-h" + stamp, step.x, step.y,
-                        ground + Vector3.up * CarryToleranceDb - SiteFrame.ToUnity(across.x, 0f, across.y) * reach * 0.3f);
+                        ground + Vector3.up * 1.5f - SiteFrame.ToUnity(across.x, 0f, across.y) * reach * 0.3f);
                 }
                 // Removing every planted id leaves the site as it was before this species; five
                 // frames then pass before the next species is planted.
