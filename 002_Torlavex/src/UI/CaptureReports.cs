@@ -144,7 +144,7 @@ namespace Torlavex.UI
                 {
                     ["width"] = clip.Width,
                     ["height"] = clip.Height,
-                    ["fps"] = PendingKept,
+                    ["fps"] = ClipRecorder.Fps,
                     ["frames"] = clip.Frames,
                     ["skipped"] = clip.Skipped,
                     ["seconds"] = clip.Seconds,
