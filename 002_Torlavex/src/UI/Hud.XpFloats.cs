@@ -452,7 +452,7 @@ namespace Torlavex.UI
             // points in a small pill hung off its corner.
             landSkills = Btn(landPlayer, "", () => ToggleSkills(false), "land-skills");
             landSkills.name = "land-skills";
-            landSkills.Add(LeafIcon(SolderaApproachMeters));
+            landSkills.Add(LeafIcon(18f));
             Text(landSkills, "Skills", "land-skills-label", "w6");
             landSkillsPoints = Box(landSkills, "land-skills-points");
             landSkillsPoints.pickingMode = PickingMode.Ignore;
