@@ -71,7 +71,7 @@ namespace Torlavex.Play
             // what this test plants.
             controller.Submit(new JObject { ["type"] = "raze", ["cell"] = bare.index, ["target"] = "all" }, null);
             yield return settled();
-            yield return ClearSight(bare, across, FootstepsWalkSeconds, settled);
+            yield return ClearSight(bare, across, 12f, settled);
 
             var indices = new List<long>();
             var placed = false;
