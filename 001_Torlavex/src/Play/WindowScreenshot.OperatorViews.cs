@@ -131,7 +131,7 @@ namespace Torlavex.Play
             if (float.TryParse((Argument("-windowHours") ?? "11").Split(',')[0], NumberStyles.Float,
                 CultureInfo.InvariantCulture, out var wHour)) { lighting.hour = wHour; lighting.Apply(); }
             scene.camera.transform.position = scene.AboveGround(-25.28f, -4.61f, 1.7f);
-            scene.camera.transform.LookAt(scene.AboveGround(-13.28f, 3.39f, CarryToleranceDb));
+            scene.camera.transform.LookAt(scene.AboveGround(-13.28f, 3.39f, 1.5f));
             var deadline0 = Time.realtimeSinceStartup + 60f;
             // The wait lasts up to 60 s of real time for at least one nearby creature; after a
             // timeout only a null Creatures aborts the run.
@@ -219,7 +219,7 @@ namespace Torlavex.Play
                 foreach (var distance in kinds)
                 {
                     // Re-pin the pose: a perched bird may resume flight between sweeps.
-                    if (!scene.wildlife.TryPose(chosen, scene.wildlife.Time + CarryToleranceDb, out var still) || !still.resting)
+                    if (!scene.wildlife.TryPose(chosen, scene.wildlife.Time + 1.5f, out var still) || !still.resting)
                     {
                         var replacement = scene.FindResting(resting, 3f, chosen);
                         // When the chosen creature stops resting and FindPinned returns no
