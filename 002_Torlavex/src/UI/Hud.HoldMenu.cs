@@ -340,17 +340,17 @@ namespace Torlavex.UI
             // A multi-column in-box sheet whose box is too short for its rows packs them tighter.
             var rowCount = (choices.Length + Mathf.Max(1, anchor.Columns) - 1) / Mathf.Max(1, anchor.Columns);
             // Tight needs an in-box sheet with more than one column whose box is shorter than 47
-            // per row plus SbStorageDefault when there is a note, plus 15. Example without a note:
+            // per row plus 20 when there is a note, plus 15. Example without a note:
             // 3 rows need 156, so a box 150 high is tight.
             var tight = fills && anchor.Columns > 1 &&
-                anchor.Group.worldBound.height < 47 * rowCount + (note != null ? SbStorageDefault : 0) + 15;
+                anchor.Group.worldBound.height < 47 * rowCount + (note != null ? 20 : 0) + 15;
             frHoldMenu.EnableInClassList("fr5-box-tight", tight);
             // StyleKeyword.Null clears the inline width, so a free sheet takes its width from its
             // content.
             frHoldMenu.style.width = grid ? (fills ? anchor.Group.worldBound.width : anchor.GridWidth) : StyleKeyword.Null;
             // The box's height is taken only when the tight rows fit in it; otherwise the natural
             // height stands.
-            frHoldMenu.style.height = tight && 44 * rowCount + (note != null ? SbStorageDefault : 0) <= anchor.Group.worldBound.height
+            frHoldMenu.style.height = tight && 44 * rowCount + (note != null ? 20 : 0) <= anchor.Group.worldBound.height
                 ? anchor.Group.worldBound.height : StyleKeyword.Null;
             foreach (var (label, name, run, mark) in choices)
             {
@@ -379,8 +379,8 @@ namespace Torlavex.UI
             // A grid sheet is as wide as its box or grid and has a row per column's worth of
             // choices; a free sheet stacks its choices in one column.
             var size = grid
-                ? new Vector2(fills ? anchor.Group.worldBound.width : anchor.GridWidth, 47 * rowCount + (note != null ? SbStorageDefault : 0) + 4)
-                : new Vector2(OrchardGrassWaitSeconds, 47 * choices.Length + (note != null ? 40 : 0) + 4);
+                ? new Vector2(fills ? anchor.Group.worldBound.width : anchor.GridWidth, 47 * rowCount + (note != null ? 20 : 0) + 4)
+                : new Vector2(180f, 47 * choices.Length + (note != null ? 40 : 0) + 4);
             // SheetPlace returns the menu's top-left world point and the placement it chose; that
             // placement is stored back on the anchor.
             var placed = SheetPlace(size, anchor, anchor.Group.worldBound, anchor.Control.worldBound);
