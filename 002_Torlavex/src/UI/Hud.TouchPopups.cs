@@ -694,7 +694,7 @@ namespace Torlavex.UI
             // The outline sits 2 units out from the ring's edge.
             Place(stickRingOutline, at, radius + 2f);
             Place(stickKnob, knobAt, knobRadius);
-            stickRing.style.opacity = stickRingOutline.style.opacity = live ? 0.9f : TeachPaperFade;
+            stickRing.style.opacity = stickRingOutline.style.opacity = live ? 0.9f : 0.55f;
             stickKnob.style.opacity = live ? 0.95f : 0.6f;
         }
 
@@ -705,7 +705,7 @@ namespace Torlavex.UI
             stickView.style.left = stickView.style.top = stickView.style.right = stickView.style.bottom = 0f;
             stickRing = Circle("touch-stick-ring", new Color(0.05f, 0.08f, 0.06f, 0.28f), new Color(1f, 1f, 1f, 0.75f), 3f);
             stickRingOutline = Circle("touch-stick-ring-outline", Color.clear, new Color(0.05f, 0.08f, 0.06f, 0.5f), 1.5f);
-            stickKnob = Circle("touch-stick-knob", new Color(1f, 1f, 1f, TendPulseSeconds), new Color(0.05f, 0.08f, 0.06f, TeachPaperFade), 2f);
+            stickKnob = Circle("touch-stick-knob", new Color(1f, 1f, 1f, 0.7f), new Color(0.05f, 0.08f, 0.06f, 0.55f), 2f);
             // Later children draw on top, so the knob covers the ring and the ring covers the
             // outline.
             stickView.Add(stickRingOutline);
