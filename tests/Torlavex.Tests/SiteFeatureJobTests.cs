@@ -267,6 +267,19 @@ namespace Torlavex.Tests
             Assert.Null(Ribbons.Of(session.World, tree));
         }
 
+        // RibbonMesh's cloth ribbon under a back-face-culling material: each triangle's front (clockwise, Unity's
+        // rule) must face the way its normals point, the ring's and both wrappers' as the knot's and the tails'.
+        [Fact]
+        public void A_cloth_ribbons_triangles_face_the_way_their_normals_point()
+        {
+            var mesh = new Mesh();
+            Torlavex.Live.RibbonMesh.Build(mesh, "cloth", "blue", 0.15f, 1f, 0f);
+            var (v, n, t) = (mesh.vertices, mesh.normals, mesh.triangles);
+            for (int i = 0; i < t.Length; i += 3)
+                Assert.True(Vector3.Dot(Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]), n[t[i]] + n[t[i + 1]] + n[t[i + 2]]) > 0,
+                    $"triangle {i / 3} of {t.Length / 3} faces against its normals");
+        }
+
         // The mission step (Hud.Tooltips's card and dialog) as the game's rule reads it off the authority's world.
         [Fact]
         public void The_missions_skip_to_the_fence_step_once_a_fence_closes_and_on_to_the_planting_in_it()

@@ -63,7 +63,7 @@ namespace Torlavex.Live
 				b.Add(outward * radius - Vector3.up * (width / 2), outward, tie);
 			}
 			for (int i = 0; i < segments; i++)
-				b.Quad(ring + 2 * i, ring + 2 * i + 2, ring + 2 * i + 3, ring + 2 * i + 1);
+				b.Quad(ring + 2 * i, ring + 2 * i + 1, ring + 2 * i + 3, ring + 2 * i + 2);
 			// the knot: over the join, standing just off the ring
 			float depth = 0.012f * scale;
 			{
@@ -90,8 +90,8 @@ namespace Torlavex.Live
 						float arch = along * 0.5f * Mathf.Sin(theta) + Mathf.Abs(drape) * 0.25f;
 						var outward = new Vector3(gather * -Mathf.Cos(theta) * along, Mathf.Sin(theta) * thick / 2, 0);
 						float ride = radius + depth / 2 + Mathf.Abs(drape) * 0.12f;
-						b.Add(new Vector3(drape, arch, ride - width * 0.4f), outward.normalized, tie);
-						b.Add(new Vector3(drape, arch, ride + width * 0.4f), outward.normalized, tie);
+						b.Add(new Vector3(drape, arch, ride + gather * width * 0.4f), outward.normalized, tie);
+						b.Add(new Vector3(drape, arch, ride - gather * width * 0.4f), outward.normalized, tie);
 					}
 					for (int i = 0; i < slices; i++)
 						b.Quad(start + 2 * i, start + 2 * i + 2, start + 2 * i + 3, start + 2 * i + 1);
