@@ -605,7 +605,7 @@ namespace Torlavex.Vegetation
             prototype.shadowLevels = IsStandIn(species) ? prototype.levels : Mathf.Clamp(species.shadowLevels, 0, prototype.levels);
             prototype.switches = switches;
             if (prototype.switches.Length > 1 && prototype.meshLevels > 1)
-                prototype.switches[0] = Mathf.Max(Mathf.Min(prototype.switches[0], NearSwitch), prototype.switches[1] * StandInFadeSeconds);
+                prototype.switches[0] = Mathf.Max(Mathf.Min(prototype.switches[0], NearSwitch), prototype.switches[1] * 1.5f);
 
             // Every switch scales by the species's own scales where the quality tier has a full set for it, and by
             // the tier's detail scale otherwise.
