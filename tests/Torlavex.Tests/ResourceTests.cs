@@ -46,6 +46,17 @@ namespace Torlavex.Tests
             Assert.Contains("5 → 4 wood", SkillRules.Rows(source.Tree, new HashSet<string>(), source.Tree.ById["fence-thrift-1"]).Select(r => r.Change));
         }
 
+        // A node's icon is optional in a config (as Dev › Gameplay uploads one): without it the config still reads.
+        [Fact]
+        public void A_gameplay_config_whose_nodes_leave_out_the_icon_reads()
+        {
+            var json = Newtonsoft.Json.Linq.JObject.Parse(System.Text.Encoding.UTF8.GetString(GameplayConfig.DefaultConfigBytes));
+            foreach (Newtonsoft.Json.Linq.JObject node in json["nodes"]) node.Remove("icon");
+            var (config, problem) = GameplayConfig.Read(System.Text.Encoding.UTF8.GetBytes(json.ToString()));
+            Assert.Null(problem);
+            Assert.All(config.Nodes, node => Assert.Null(node.Icon));
+        }
+
         // Gameplay/dog-breeds.json through DogAdoption: Dog Owner's tier (the skills page's own sum) opens
         // breeds, the breeds the code names are there, and Bridge's breed is offered at no tier.
         [Fact]

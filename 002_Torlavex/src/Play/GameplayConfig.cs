@@ -424,7 +424,7 @@ namespace Torlavex.Play
             var nodes = root.Member("nodes").Items.Select(item => new TreeNode
             {
                 Id = item.Member("id").Text, Branch = item.Member("branch").Text, Name = item.Member("name").Text,
-                Text = item.Member("text").Text, Icon = item.Member("icon").Text,
+                Text = item.Member("text").Text, Icon = item.Member("icon")?.Text,
                 X = item.Member("at").Member("x").Int, Y = item.Member("at").Member("y").Int,
                 Cost = item.Member("cost").Int, Starting = item.Member("starting").Bool,
                 ComingLater = item.Member("comingLater")?.Bool ?? false,
