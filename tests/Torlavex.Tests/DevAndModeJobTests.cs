@@ -69,6 +69,17 @@ namespace Torlavex.Tests
         }
 
         [Fact]
+        public void A_plain_launch_with_a_state_folder_and_a_capture_report_waiting_plays_on()
+        {
+            // No run and no run's report to send: the waiting report is the game's own to retry, and the game plays.
+            string folder = Game.NewFolder("device-run"), user = Game.NewFolder("user"), pending = Path.Combine(user, "Reports", "pending");
+            Directory.CreateDirectory(pending);
+            File.WriteAllBytes(Path.Combine(pending, "capture-old.tar.gz"), new byte[] { 31, 139 });
+            var run = Game.Play(new[] { "-authority", server.Url, "-site", "pacific-flight", "-deviceRunFolder", folder, "-userData", user }, seconds: 30);
+            Assert.Null(run.ExitCode);
+        }
+
+        [Fact]
         public void A_travel_load_benchmark_takes_its_later_view_shots_before_it_measures()
         {
             // The views are shot again 20 s after the arrival; they move the camera, so the warm-up and jumps wait for them.

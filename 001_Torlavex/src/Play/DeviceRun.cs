@@ -169,7 +169,7 @@ namespace Torlavex.Play
                 return;
             }
             // Nothing to do, and nothing to report.
-            if (run == null && DeviceRunQueue.Unreported(folder).Count == 0 && UI.CaptureReports.PendingCount == 0) return;
+            if (run == null && DeviceRunQueue.Unreported(folder).Count == 0) return;
 
             // DontDestroyOnLoad keeps the run and its subscriptions alive across scene loads.
             var host = new GameObject("Device run");
