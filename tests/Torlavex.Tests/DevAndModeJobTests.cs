@@ -80,6 +80,15 @@ namespace Torlavex.Tests
         }
 
         [Fact]
+        public void A_launch_that_takes_up_an_earlier_runs_report_marks_that_run_reported()
+        {
+            string folder = Game.NewFolder("device-run");
+            File.WriteAllText(Path.Combine(folder, DeviceRunQueue.StateFileName), "{\"run\":\"t4\",\"event\":\"not-counted\",\"at\":\"2026-01-01T00:00:00Z\"}\n");
+            Game.Play(new[] { "-authority", server.Url, "-site", "pacific-flight", "-deviceRunFolder", folder, "-reportServer", server.Url }, seconds: 25);
+            Assert.Empty(DeviceRunQueue.Unreported(folder));
+        }
+
+        [Fact]
         public void A_travel_load_benchmark_takes_its_later_view_shots_before_it_measures()
         {
             // The views are shot again 20 s after the arrival; they move the camera, so the warm-up and jumps wait for them.

@@ -600,8 +600,8 @@ namespace Torlavex.Play
                     ["problems"] = pending.Data["problems"] ?? new JArray(),
                 },
             };
-            // Record uses this launch's run value, which is null when Start found no run.
-            Record("reported", null);
+            // Marked under the report's own run, which is the outcome Unreported pairs it with.
+            DeviceRunQueue.Append(folder, pending.Run, "reported", DateTime.UtcNow, null, null, null);
             // pending.Run is passed by reference, so ReportWaiting can change it.
             var pack = UI.CaptureReports.ReportWaiting(summary, ref pending.Run, null, null, null);
             // The send is awaited when the game is about to leave or when no age limit applies.
