@@ -35,7 +35,7 @@ namespace Torlavex.Play
             // The reference frame: the whole Earth, clear of everything.
             director.CaptureView(null);
             var card = hud.LandingCardForTest;
-            yield return WaitFor(() => card != null, 5f);
+            yield return WaitFor(() => (card = hud.LandingCardForTest) != null, 5f);
             yield return Frames(HudJobsStopAsksAbove);
             var fit = GlobeFitCheck.Run(director, bootstrap.Interface);
             Check(fit.Item1, $"the start view shows the whole Earth inside the safe area, clear of Menu and the landing card ({fit.Item2})");
