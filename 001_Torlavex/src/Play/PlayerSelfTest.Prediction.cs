@@ -173,7 +173,7 @@ namespace Torlavex.Play
                     ? $"a {(string)other.Value.Plant["species"]} ({(string)((other.Value.Plant["establishment"] as JObject)?["origin"])}) in hex {other.Value.Cell.index}"
                     : "no plant";
                 Debug.Log($"SelfTest: plant ({predictionWord}): the authority gave the planting {confirmedId}; the prediction's id {predictedId} is {seen}.");
-                Check(ShowsPlant(), $"plant ({predictionWord}): the prediction's id, which the authority gave to another plant, shows that plant or nothing ({predictedId}: {seen})");
+                Check(!other.HasValue || ShownAt(predictedId, other.Value.Cell, other.Value.Plant), $"plant ({predictionWord}): the prediction's id, which the authority gave to another plant, shows that plant or nothing ({predictedId}: {seen})");
             }
             // The authority's id is preferred. The prediction's id is used only when no
             // confirmation arrived, and the move step is skipped when both are null.
