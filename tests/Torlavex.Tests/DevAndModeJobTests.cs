@@ -82,6 +82,7 @@ namespace Torlavex.Tests
         [Fact]
         public void A_launch_that_takes_up_an_earlier_runs_report_marks_that_run_reported()
         {
+            // A run's not-counted outcome left unreported: the launch sends it and marks that run's outcome reported.
             string folder = Game.NewFolder("device-run");
             File.WriteAllText(Path.Combine(folder, DeviceRunQueue.StateFileName), "{\"run\":\"t4\",\"event\":\"not-counted\",\"at\":\"2026-01-01T00:00:00Z\"}\n");
             Game.Play(new[] { "-authority", server.Url, "-site", "pacific-flight", "-deviceRunFolder", folder, "-reportServer", server.Url }, seconds: 25);

@@ -2200,7 +2200,7 @@ namespace Torlavex.Live
         /// </summary>
         void RenderStageNow(RenderTexture target = null)
         {
-            target ??= texture;
+            if (target == null) target = texture;
             if (view == null || target == null) return;
             var previousAmbientMode = RenderSettings.ambientMode;
             var previousSky = RenderSettings.ambientSkyColor;
